@@ -1,0 +1,146 @@
+using System;
+using System.Threading.Tasks;
+using Halfling.Application;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Graphics.RenderTrees;
+using Halfling.Serialization;
+
+namespace Halfling.Gui.Dialogs;
+
+/// <summary>A dialog with a message and one button.</summary>
+[ReflectiveSerialization(Explicit = true)]
+public partial class OneButtonDialog : DialogBase
+{
+	#region Events
+
+	public event EventHandler<EventArgs>? ButtonClicked;
+
+	#endregion
+
+	#region Properties
+
+	public static OneButtonDialog Default
+	{
+		get
+		{
+			if (p_default is null)
+			{
+				// Built with null so that reading Default does not recurse. The empty message is
+				// replaced per dialog.
+				p_default = new OneButtonDialog(null, "");
+
+				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
+				p_default.OuterBox.AnchorRect = AnchorPresets.Center;
+				// With the center anchor, X = -200 and Width = 400 put the box from 200 left of
+				// center to 200 right of it. The height comes from auto-size around the vertical
+				// middle and is never below 150.
+				p_default.OuterBox.X = -200;
+				p_default.OuterBox.Width = 400;
+				p_default.OuterBox.AutoSize.AutoHeightMode = AutoSizeMode.Enable;
+				p_default.OuterBox.AutoSize.Anchor = new Vector2(0.5f, 0.5f);
+				p_default.OuterBox.AutoSize.MinHeight = 150;
+				p_default.OuterBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+				p_default.OuterBox.Children.BorderPadding = new Borders(10f);
+				p_default.OuterBox.DockedChildren.BorderPadding = new Borders(10f, 0f, 10f, 10f);
+				p_default.OuterBox.RenderSettings.PerformanceMode = RenderPerformanceMode.Static;
+
+				p_default.MessageLabel.CopySettingsFrom(Label.Default);
+				p_default.MessageLabel.AnchorRect = AnchorPresets.Fill;
+				p_default.MessageLabel.AutoSize.AutoHeightMode = AutoSizeMode.CalculateOnly;
+
+				p_default.ButtonBox.CopySettingsFrom(LayoutBox.Default);
+				p_default.ButtonBox.Height = 50f;
+				p_default.ButtonBox.DockMode = DockMode.Bottom;
+				p_default.ButtonBox.NineSlice.SelfActive = false;
+
+				p_default.Button.CopySettingsFrom(Button.Default);
+				p_default.Button.PercentileRect = new Rect(25f, 0, 50f, 100f);
+				p_default.Button.Text = "Okay";
+				p_default.Button.Hotkey = App.Keyboard.CreateHotkey(Input.Key.ViEnter);
+			}
+
+			return p_default;
+		}
+		set => p_default = value;
+	}
+
+	#endregion
+
+	public OneButtonDialog(OneButtonDialog? copySettingsFrom, string message, string? buttonText = null)
+	{
+		if (message is null) throw new ArgumentNullException(nameof(message));
+
+		// create outer box that holds the label (and button)
+		// note: cannot just have a label without this so we can initialize everything
+		OuterBox = new LayoutBox(null);
+		AddChild(OuterBox);
+
+		// create the button box so we can initialize it if it was brought in
+		ButtonBox = new LayoutBox(null);
+		OuterBox.DockedChildren.Add(ButtonBox);
+
+		// create the context button so we can initialize it if it was brought in
+		Button = new Button(null);
+		ButtonBox.AddChild(Button);
+		// The dialog is popped first, then ButtonClicked is raised, so handlers see it already
+		// being removed.
+		Button.Clicked += (_, _) =>
+		{
+			App.Director.PopState(this);
+			ButtonClicked?.Invoke(this, EventArgs.Empty);
+		};
+
+		// create the message label so we can initialize it if it was brought in
+		MessageLabel = new Label(null);
+		OuterBox.AddChild(MessageLabel);
+
+		//
+		// copy the settings
+		// must do this after the sub-widgets are created so we can copy the settings into them (otherwise one could be null)
+		//
+		if (copySettingsFrom is not null) CopySettingsFrom(copySettingsFrom);
+
+		//
+		// copy the dialog
+		// must do this after copying the settings so we're not overriden
+		//
+		MessageLabel.Text = message;
+		if (buttonText is not null) Button.Text = buttonText;
+	}
+
+	/// <summary>
+	/// Uses Default as the style source, which builds Default on first use.
+	/// </summary>
+	public OneButtonDialog(string message, string? buttonText = null) : this(Default, message, buttonText) { }
+
+	public static Task Show(OneButtonDialog copySettingsFrom, string message, string? buttonText = null)
+	{
+		var dialog = new OneButtonDialog(copySettingsFrom, message, buttonText);
+		return App.Director.PushState(dialog, PopTaskMode.Immediate);
+	}
+
+	public static Task Show(string message, string? buttonText = null)
+	{
+		var dialog = new OneButtonDialog(message, buttonText);
+		return App.Director.PushState(dialog, PopTaskMode.Immediate);
+	}
+
+	public void CopySettingsFrom(OneButtonDialog other)
+	{
+		if (other is null) throw new ArgumentNullException(nameof(other));
+
+		base.CopySettingsFrom(other);
+
+		OuterBox.CopySettingsFrom(other.OuterBox);
+		MessageLabel.CopySettingsFrom(other.MessageLabel);
+		ButtonBox.CopySettingsFrom(other.ButtonBox);
+		Button.CopySettingsFrom(other.Button);
+	}
+
+	/// <summary>
+	/// Appends the message so dialogs can be told apart in logs and debug views.
+	/// </summary>
+	public override string ToString() =>
+		base.ToString() + " \"" + MessageLabel.Text + "\"";
+}

@@ -1,0 +1,17 @@
+internal sealed class StringHasher
+{
+    internal static uint ComputeStringHash(string s)
+    {
+        uint num = 0u;
+        if (s != null)
+        {
+            // 32-bit FNV-1a over UTF-16 code units; null hashes to 0.
+            num = 2166136261u;
+            for (int i = 0; i < s.Length; i++)
+            {
+                num = ((uint)s[i] ^ num) * 16777619u;
+            }
+        }
+        return num;
+    }
+}

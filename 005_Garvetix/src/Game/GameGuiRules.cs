@@ -1,0 +1,252 @@
+using System.Collections.Generic;
+using Garvetix.Data;
+using Garvetix.Game.Gui.Brushes;
+using Garvetix.Localization;
+using Garvetix.Simulation.Overlays;
+using Halfling;
+using Halfling.Audio;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
+using Halfling.Serialization.Generic;
+using Halfling.Settings;
+using Halfling.Timing;
+using Halfling.Windows;
+
+namespace Garvetix.Game;
+
+/// <summary>
+/// Only GameGui-level fields marked PortableHash (Minimap here) contribute to the portable hash;
+/// sounds, sprites and colours do not.
+/// </summary>
+[ReflectiveSerialization(Explicit = true)]
+[ReflectivePortableHashing(Explicit = true)]
+internal class GameGuiRules
+{
+	[Serialize]
+	public ISoundEffect MoneyTickUpSound;
+
+	[Serialize]
+	public ISoundEffect MoneyTickDownSound;
+
+	[Serialize]
+	public UIColorRules Colors;
+
+	[Serialize]
+	public ShipIndicatorRules ShipIndicators;
+
+	[Serialize]
+	public BuildGuiRules Build;
+
+	[Serialize]
+	public PaintGuiRules Paint;
+
+	/// <summary>
+	/// Jagged array: each inner array is its own group of brushes, and groups may differ in length.
+	/// </summary>
+	[Serialize]
+	public BrushRules[][] Brushes;
+
+	[Serialize]
+	public RepairGuiRules Repairs;
+
+	[Serialize]
+	public CrewGuiRules Crew;
+
+	[Serialize]
+	[PortableHash]
+	public MinimapRules Minimap;
+
+	[Serialize]
+	public PartStatRules[] PartStats;
+
+	[Serialize]
+	public ISprite CloseHudButtonIcon;
+
+	[Serialize]
+	public ISprite PopoutConnector;
+
+	[Serialize]
+	public ISprite PopoutArrow;
+
+	[Serialize]
+	public ISprite RoofToggleOnIcon;
+
+	[Serialize]
+	public ISprite RoofToggleOffIcon;
+
+	[Serialize]
+	public ISprite FormationIcon;
+
+	[Serialize]
+	public ISprite CancelFormationIcon;
+
+	[Serialize]
+	public ISprite DirectControlOnIcon;
+
+	[Serialize]
+	public ISprite DirectControlOffIcon;
+
+	[Serialize]
+	public ISprite MoveIcon;
+
+	[Serialize]
+	public ISprite RotateIcon;
+
+	[Serialize]
+	public ISprite StrafeIcon;
+
+	[Serialize]
+	public ISprite AttackIcon;
+
+	[Serialize]
+	public ISprite HaltIcon;
+
+	[Serialize]
+	public Cursor MoveCursor;
+
+	[Serialize]
+	public Cursor StrafeCursor;
+
+	[Serialize]
+	public Cursor RotateCursor;
+
+	[Serialize]
+	public Cursor AttackCursor;
+
+	[Serialize]
+	public Cursor TargetCursor;
+
+	[Serialize]
+	public Cursor DirectControlAimCursor;
+
+	[Serialize]
+	public Cursor DirectControlAimDisabledCursor;
+
+	/// <summary>
+	/// Plain float with no range check on load.
+	/// </summary>
+	[Serialize]
+	public float DirectControlMaxTargetDistance;
+
+	[Serialize]
+	public CircleRenderer DirectControlSoftTargetCircle;
+
+	[Serialize]
+	public CircleRenderer DirectControlHardTargetCircle;
+
+	/// <summary>
+	/// Optional, so this may stay null when the data omits it; the other entries here are not
+	/// optional.
+	/// </summary>
+	[Serialize(Optional = true)]
+	public ISoundEffect DirectControlHardTargetSound;
+
+	[Serialize]
+	public ISprite CancelPartSelectionIcon;
+
+	[Serialize]
+	public ISprite TargetIcon;
+
+	[Serialize]
+	public ISprite CancelTargetIcon;
+
+	[Serialize]
+	public ISprite AutoThrustOffIcon;
+
+	[Serialize]
+	public ISprite AutoThrustOnIcon;
+
+	[Serialize]
+	public ISprite GalaxyMapIcon;
+
+	[Serialize]
+	public ISprite PauseSprite;
+
+	[Serialize]
+	public ISprite IncreaseSpeedSprite;
+
+	[Serialize]
+	public ISprite DecreaseSpeedSprite;
+
+	[Serialize]
+	public PartTriggerGuiRules[] PartTriggers;
+
+	[Serialize]
+	public PartTargetorGuiRules[] PartTargetors;
+
+	[Serialize]
+	public PartToggleGuiRules[] PartToggles;
+
+	[Serialize]
+	public ISoundEffect ErrorSound;
+
+	/// <summary>
+	/// Distinct from the Build ErrorFlash settings, which use a Time interval instead of a float.
+	/// </summary>
+	[Serialize]
+	public int ErrorFlashCount;
+
+	[Serialize]
+	public float ErrorFlashInterval;
+
+	[Serialize]
+	public Color ErrorFlashColor;
+
+	[Serialize]
+	public ISoundEffect PlotCourseSound;
+
+	[Serialize]
+	public Color ShipLogoColorFactor;
+
+	[Serialize]
+	public Color ShipLogoRedprintsColor;
+
+	[Serialize]
+	public Color ShipLogoUnselectedColorFactor;
+
+	/// <summary>
+	/// Built once in the constructor from the loaded arrays and never rebuilt afterwards.
+	/// </summary>
+	public IReadOnlyDictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules> TriggersByID { get; }
+
+	public IReadOnlyDictionary<ID<PartTargetorGuiRules>, PartTargetorGuiRules> TargetorsByID { get; }
+
+	public IReadOnlyDictionary<ID<PartToggleGuiRules>, PartToggleGuiRules> TogglesByID { get; }
+
+	/// <summary>
+	/// The reflective read must come first, because the lookup tables below are built from the
+	/// arrays it fills.
+	/// </summary>
+	[GenericConstructor]
+	public GameGuiRules(GenericSerialReader reader, ProgressTracker pt)
+	{
+		reader.ReflectiveRead(this, explicitOnly: false, pt);
+		Dictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules> dictionary = new Dictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules>();
+		PartTriggerGuiRules[] partTriggers = PartTriggers;
+		foreach (PartTriggerGuiRules partTriggerGuiRules in partTriggers)
+		{
+			// Dictionary.Add throws on a duplicate ID, so two triggers sharing an ID make loading
+			// fail rather than one silently replacing the other.
+			dictionary.Add(partTriggerGuiRules.TriggerID, partTriggerGuiRules);
+		}
+		TriggersByID = dictionary;
+		Dictionary<ID<PartTargetorGuiRules>, PartTargetorGuiRules> dictionary2 = new Dictionary<ID<PartTargetorGuiRules>, PartTargetorGuiRules>();
+		PartTargetorGuiRules[] partTargetors = PartTargetors;
+		foreach (PartTargetorGuiRules partTargetorGuiRules in partTargetors)
+		{
+			// The same rule applies here: duplicate targetor IDs throw during construction.
+			dictionary2.Add(partTargetorGuiRules.TargetorID, partTargetorGuiRules);
+		}
+		TargetorsByID = dictionary2;
+		Dictionary<ID<PartToggleGuiRules>, PartToggleGuiRules> dictionary3 = new Dictionary<ID<PartToggleGuiRules>, PartToggleGuiRules>();
+		PartToggleGuiRules[] partToggles = PartToggles;
+		foreach (PartToggleGuiRules partToggleGuiRules in partToggles)
+		{
+			// The same rule applies here: duplicate toggle IDs throw during construction.
+			dictionary3.Add(partToggleGuiRules.ToggleID, partToggleGuiRules);
+		}
+		TogglesByID = dictionary3;
+	}
+}

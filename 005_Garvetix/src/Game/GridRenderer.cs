@@ -1,0 +1,262 @@
+using System;
+using System.Linq;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Scene.Decouple;
+using Halfling.Scene.Dim2;
+using Halfling.Serialization;
+using Halfling.Timing;
+
+namespace Garvetix.Game
+{
+	/// <summary>
+	/// A component that renders the grid.
+	/// </summary>
+	class GridRenderer : Component
+	{
+		// The game root instance
+		readonly GameRoot _game;
+
+		// The grid rules.
+		readonly GridRules _rules;
+
+		public GridRenderer(GameRoot game, GridRules rules)
+		{
+			if (game == null)
+			{
+				throw new ArgumentNullException(nameof(game));
+			}
+			if (rules == null)
+			{
+				throw new ArgumentNullException(nameof(rules));
+			}
+
+			_game = game;
+			_rules = rules;
+            // Bucket -30 puts the grid before the ship stages (10 and 40), so ships are drawn over
+            // it.
+            RenderBucket = -30;
+            RenderLayer = 2;
+		}
+
+		/// <summary>
+		/// Draws the grid using the current app graphics transforms.
+		/// Caller is responsible for setting up camera transform.
+		/// </summary>
+		/// <param name="viewRect"></param>
+		/// <param name="rules"></param>
+		public static void DrawGrid(RotRect viewRect, GridRules rules, float opacity)
+		{
+			// Zero or negative opacity draws nothing and leaves the graphics color unchanged.
+			if (opacity <= 0) return;
+
+			// Clear the material and apply the grid opacity.
+			App.Graphics.SetToMaterial((IMaterial)null);
+			// This multiplies the current color and is not undone here, so the caller's color
+			// state stays dimmed after the call.
+			App.Graphics.Color *= new Color(1f, 1f, 1f, opacity);
+
+			// Grid cell size that gives the desired number of lines across the view.
+			float desiredResolution = Math.Max(viewRect.Width, viewRect.Height) / rules.DesiredLinesAcross;
+
+			// Smallest power of the increment factor that is at least the desired resolution.
+			int largerPowerOfTwo = 1;
+			// Needs ResolutionIncrementFactor of at least 2 and DesiredLinesAcross above zero, or
+			// the loop never ends or the spacing is meaningless. For example, a 100-wide view with
+			// 4 lines across wants 25, so with factor 2 the loop stops at 32.
+			while (largerPowerOfTwo < desiredResolution)
+			{
+				largerPowerOfTwo *= rules.ResolutionIncrementFactor;
+			}
+
+			// The next smaller power of the increment factor.
+			float smallerPowerOfTwo = (float)largerPowerOfTwo / rules.ResolutionIncrementFactor;
+
+			// In the 25 example the smaller level is 16, so the blend value is 1 - (25 - 16) / (32
+			// - 16) ≈ 0.44: spacing 16 at 44% and spacing 32 at 56%.
+			float desiredGridPower = largerPowerOfTwo;
+
+			// Blend factor between the smaller and the larger grid level.
+			float value = Mathx.Lerp(1f, 0f,
+				(desiredResolution - smallerPowerOfTwo) / (desiredGridPower - smallerPowerOfTwo));
+
+			Rect viewBounds = viewRect.BoundingRect; ;
+
+			// If we are on the lowest grid level then just draw the main grid lines
+			if (largerPowerOfTwo == 1)
+			{
+				// At spacing 1 there is no smaller level to fade from, so the one-unit grid is
+				// drawn at full strength.
+				DrawGrid(1, 1f, viewBounds, rules);
+			}
+			else
+			{
+				// Smaller grid level, fading out as we zoom out.
+				DrawGrid(largerPowerOfTwo / rules.ResolutionIncrementFactor, value, viewBounds, rules);
+				// Larger grid level, fading in as we zoom out.
+				DrawGrid(largerPowerOfTwo, 1f - value, viewBounds, rules);
+			}
+		}
+
+		/// <summary>
+		/// Draws the whole grid render.
+		/// </summary>
+		/// <param name="viewport"></param>
+		/// <param name="camera"></param> 
+		/// <param name="root"></param> 
+		/// <param name="viewRect"></param> 
+		protected override void Draw(Viewport viewport, Camera camera, SceneRoot root, RotRect viewRect)
+		{
+			// An overlay opacity of 1 or more hides the grid entirely, and lower values make the
+			// grid stronger.
+			if (_game.Overlays.ShipGridOpacity >= 1) return;
+
+			// Move view to this node's coordinate space.
+			viewRect = Node.TransformShapeFromWorld(viewRect);
+
+			// Draw the grid using gputransform
+			using (App.Graphics.PushTransformMultiply(Node.WorldTransform))
+			{
+				// The view is first moved into node space, so line positions here follow the
+				// node's transform.
+				DrawGrid(viewRect, _rules, 1 - _game.Overlays.ShipGridOpacity);
+			}
+		}
+
+		/// <summary>
+		/// Draws a grid with the specified cell size.
+		/// </summary>
+		/// <param name="resolution"></param>
+		/// <param name="alpha"></param>
+		/// <param name="rect"></param>
+		private static void DrawGrid(int resolution, float alpha, Rect rect, GridRules rules)
+		{
+            Color color = rules.LineColor;
+            // The alpha scales the rule color's own alpha rather than replacing it.
+            color.A *= alpha;
+
+            // The start is snapped to a multiple of the spacing so lines stay fixed in world space
+            // while the view pans. Integer division rounds toward zero, so for a negative edge the
+            // first line may sit one spacing before the view, which is harmless.
+            for (int y = (int)(Math.Ceiling(rect.Top) / resolution) * resolution; y < rect.Bottom; y += resolution)
+            {
+                Seg segment = new Seg(new Segment(new Vector2D(rect.Left, y), new Vector2D(rect.Right, y)), color);
+                App.Graphics.Draw(ref segment);
+            }
+            for (int x = (int)(Math.Ceiling(rect.Left) / resolution) * resolution; x < rect.Right; x += resolution)
+            {
+                Seg segment = new Seg(new Segment(new Vector2D(x, rect.Top), new Vector2D(x, rect.Bottom)), color);
+                App.Graphics.Draw(ref segment);
+            }
+        }
+	}
+
+	/// <summary>
+	/// Describes grid color, resolution, increment.
+	/// </summary>
+	[ReflectiveSerializable(Explicit = true)]
+	class GridRules
+	{
+		[Serial] public Color LineColor;
+		/// <summary>
+		/// Must be above zero; it divides the view size.
+		/// </summary>
+		[Serial] public int DesiredLinesAcross = 4;
+		/// <summary>
+		/// Must be at least 2, or the level search in DrawGrid never ends.
+		/// </summary>
+		[Serial] public int ResolutionIncrementFactor = 2;
+	}
+
+	/// <summary>
+	/// Describes a game player spawn point.
+	/// </summary>
+	[ReflectiveSerializable(Explicit = true)]
+	class PlayerSlotRules
+	{
+		[Serial]
+		public SpawnPointRules[] SpawnPoints;
+	}
+
+	[ReflectiveSerializable(Explicit = true)]
+	class SpawnPointRules
+	{
+		[Serial]
+		public Vector2D Location;
+		[Serial]
+		public Direction Rotation;
+	}
+
+	/// <summary>
+	/// Describes game overlays.
+	/// </summary>
+	[ReflectiveSerializable(Explicit = true)]
+	class OverlayRules
+	{
+		[Serial]
+		public ISprite SelectionOutlineSprite;
+		[Serial]
+		public ISprite SelectionFillSprite;
+		[Serial]
+		public ISprite FocusOutlineSprite;
+		[Serial]
+		public ISprite FocusFillSprite;
+		[Serial]
+		public CircleRenderer TentativeShipCircle;
+		[Serial]
+		public CircleRenderer SelectedShipCircle;
+		[Serial]
+		public CircleRenderer FocusShipCircle;
+		[Serial]
+		public CircleRenderer TentativeUncontrollableShipCircle;
+		[Serial]
+		public CircleRenderer SelectedUncontrollableShipCircle;
+		[Serial]
+		public CircleRenderer TentativeAttackCommandCircle;
+		[Serial]
+		public Halfling.Windows.Cursor FocusModeCursor;
+		[Serial]
+		public Time BlueprintTransitionDuration;
+		[Serial]
+		public Time BackgroundTransitionDuration;
+		[Serial]
+		public Time GridTransitionDuration;
+		[Serial]
+		public Color ShipGridLiveModeColor;
+		[Serial]
+		public Color ShipGridBlueprintModeColor;
+		[Serial]
+		public Color ShipDarkenColor;
+		[Serial]
+		public Overlays.NineSlice SelectedPartNineSlice;
+		[Serial]
+		public Overlays.NineSlice TentativePartNineSlice;
+		[Serial]
+		public Overlays.NineSlice SelectedUncontrollablePartNineSlice;
+		[Serial]
+		public Overlays.NineSlice TentativeUncontrollablePartNineSlice;
+		[Serial]
+		public Overlays.NineSlice FocusPartNineSlice;
+		[Serial]
+		public ISprite HealthBarBlockSprite;
+		[Serial]
+		public float HealthBarHPPerBlock;
+	}
+
+	/// <summary>
+	/// This component draws nothing; only its render bucket matters.
+	/// </summary>
+	class RenderHook : Component
+	{
+		public RenderHook(int bucket)
+		{
+			RenderBucket = bucket;
+		}
+
+		protected override void Draw(Viewport viewport, Camera camera, SceneRoot root, RotRect viewRect)
+		{
+			
+		}
+	}
+}

@@ -1,0 +1,308 @@
+#nullable enable
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Input;
+using Garvetix.Rules;
+using Garvetix.Ships;
+using Garvetix.Simulation;
+using Garvetix.Simulation.Cameras;
+using Garvetix.Simulation.Computers;
+using Garvetix.Simulation.Sensors;
+using Halfling;
+using Halfling.Collections;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Gui.Components;
+using Halfling.Gui.Components.Geometry;
+using Halfling.Gui.Components.Graphics;
+using Halfling.Gui.Components.Input;
+using Halfling.Gui.Components.Layout;
+using Halfling.Gui.Controllers;
+using Halfling.Gui.Effects;
+using Halfling.Gui.Layouts;
+using Halfling.Gui.Styles;
+using Halfling.Gui.Text;
+using Halfling.Input;
+using Halfling.Graphics;
+using Halfling.Gui.Scripting;
+using Halfling.Logging;
+using Halfling.Threading;
+using Garvetix.Particles;
+using Halfling.Data;
+using Halfling.Pooling;
+using Garvetix.Rules.UI;
+using Halfling.Input.Buttons;
+
+namespace Garvetix.Game.Gui;
+
+partial class Minimap : SimpleBox, IDisposable
+{
+	public GameRoot Game { get; }
+	public SimRoot Sim => Game.Sim;
+	public MinimapRules Rules => Game.Rules.GameGui.Minimap;
+
+	public Vector2? WorldMouseLoc
+	{
+		get
+		{
+			if(!IsMouseOver) return null;
+
+			return GetWorldPoint(Root.UIMouseLocation, GetMinimapWorldRect(), Children.RectProvider.ScreenRect);
+		}
+	}
+
+	readonly Dictionary<Ship, ShipWidget> _shipWidgets = new();
+
+	RenderTarget _sightTarget;
+
+	public Minimap(GameRoot game, GameGui gui)
+	{
+		Game = game ?? throw new ArgumentNullException(nameof(game));
+
+		Size = new Vector2(174, 174);
+		Children.ClipChildren = true;
+
+		// Inserted just before Children so the background is drawn beneath the ship widgets.
+		Components.Insert(Components.IndexOf(Children), new WidgetDelegatedRenderer(OnRenderBackground, Children.RectProvider));
+
+		Components.Add(WidgetFader.ShowWhenMapHidden(game, true, true, new Vector2(0, 200)));
+
+		gui.IndicatorBlockers.Add(this);
+
+		var catcher = new DynamicWidget
+		{
+			AnchorRect  = AnchorPresets.Fill,
+			StateNormalNineSlice = { Flags = 0 },
+			StateHighlightedNineSlice = { Flags = 0 },
+			StatePressedNineSlice = { Flags = 0 },
+			StateDisabledNineSlice = { Flags = 0 },
+		};
+		catcher.InputStateController.MouseButton = new MultiInputButton(App.Input, ButtonCombineMode.AnyPressed, new IInputButton[] {
+			Inputs.General.UIClick,
+			Inputs.Game.Command,
+			Inputs.View.DragFocus,
+		});
+		catcher.InputStateController.InputStateChanged += OnClickCatcherStateChanged;
+
+		AddChild(catcher);
+
+		BeforeInputWhileActive(OnBeforeInput);
+		BeforeDrawWhileActive(OnUpdateMinimap);
+	}
+
+	public void Dispose()
+	{
+		_sightTarget?.Dispose();
+	}
+
+	public Ship? GetShipUnderCursor()
+	{
+		if(!IsMouseOver) return null;
+
+		// Walks children from last to first so the topmost drawn ship wins where widgets overlap.
+		for(int i = Children.Count - 1; i >= 0; i--)
+		{
+			var widget = Children[i] as ShipWidget;
+			// A widget may still exist for a ship that has left the sim until the next update
+			// removes it, so such ships are skipped.
+			if(widget is null || !widget.IsMouseOver || !widget.Ship.ExistsInSim(Sim)) continue;
+
+			return widget.Ship;
+		}
+		return null;
+	}
+
+	partial class ShipWidget : Image
+	{
+		static MinimapRules s_rules => GameApp.Rules.Game.GameGui.Minimap;
+
+		public Ship Ship { get; }
+
+		ISprite? _curSprite;
+
+		public ShipWidget(Ship ship)
+		{
+			Ship = ship ?? throw new ArgumentNullException(nameof(ship));
+
+			NineSlice.Flags = 0;
+
+			// Blocking self and parents stops a ship click from also reaching the click catcher
+			// behind it.
+			InputBlockMode = InputBlockMode.SelfAndParents;
+
+			ConfigureAltClick(Inputs.General.UIClick, OnFocusClicked);
+			ConfigureAltClick(Inputs.General.UIFocusClick, OnFocusClicked);
+		}
+
+		void OnFocusClicked(object? sender, EventArgs e)
+		{
+			Ship.Sim?.Camera.ViewController.FocusOn(Ship, keepRotation: false, moveCameraToUnlock: true,
+				onlyIfAlreadyFocusing: false, setSelection: Inputs.View.FocusCursorMode, zoomToShow: true);
+		}
+	}
+
+	/// <summary>
+	/// Maps a UI point to world space: normalise within the panel rect to 0..1 per axis, lerp
+	/// across the unrotated world rect, then rotate about the rect's location by its rotation.
+	/// </summary>
+	private static Vector2 GetWorldPoint(Vector2 uiPoint, RotRect minimapWorldRect, Rect uiScreenRect)
+	{
+		var original = uiPoint;
+		uiPoint.X = Mathx.InverseLerp(uiScreenRect.Left, uiScreenRect.Right, uiPoint.X);
+		uiPoint.Y = Mathx.InverseLerp(uiScreenRect.Top, uiScreenRect.Bottom, uiPoint.Y);
+		uiPoint.X = Mathx.Lerp(minimapWorldRect.Left, minimapWorldRect.Right, uiPoint.X);
+		uiPoint.Y = Mathx.Lerp(minimapWorldRect.Top, minimapWorldRect.Bottom, uiPoint.Y);
+		var pivot = minimapWorldRect.Location;
+		uiPoint = uiPoint.RotateAround(ref pivot, minimapWorldRect.Rotation);
+
+		// A degenerate panel or world rect makes InverseLerp divide by zero; the inputs are logged
+		// before throwing so the cause can be traced.
+		if(float.IsNaN(uiPoint.X) || float.IsNaN(uiPoint.Y))
+		{
+			Logger.Log($"uiPoint: {uiPoint}");
+			Logger.Log($"original: {original}");
+			Logger.Log($"minimapWorldRect: {minimapWorldRect}");
+			Logger.Log($"uiScreenRect: {uiScreenRect}");
+			throw new Exception($"GetWorldPoint returned NaN");
+		}
+
+		return uiPoint;
+	}
+
+	void OnBeforeInput(object? sender, EventArgs e)
+	{
+		// The minimap only takes input while a focus click or an allowed UI click is down or just
+		// released, so it does not swallow other input otherwise.
+		SelfInputActive = Inputs.General.UIFocusClick ||
+			Inputs.General.UIFocusClick.WasReleased ||
+			((Inputs.General.UIClick || Inputs.General.UIClick.WasReleased) && !(Game.Gui.GetSelectionState()?.DisableMinimapClicking ?? false));
+		InputBlockMode = SelfInputActive ? InputBlockMode.SelfAndParents : InputBlockMode.None;
+	}
+
+	private void OnUpdateMinimap(object? sender, EventArgs e)
+	{
+		// Hidden ships are gathered first and removed afterwards because removing from
+		// _shipWidgets while enumerating its keys would invalidate the enumerator.
+		using var stack = TempList<Ship>.Alloc();
+		// Remove hidden ship widgets
+		foreach(var ship in _shipWidgets.Keys)
+		{
+			if(!ship.ShouldShowInMinimap(Sim)) stack.Add(ship);
+		}
+		foreach(var ship in stack)
+		{
+			var widget = _shipWidgets[ship];
+			Children.Remove(widget);
+			_shipWidgets.Remove(ship);
+		}
+
+		// Update ship widgets
+		var minimapWorldRect = GetMinimapWorldRect();
+		foreach(var ship in Sim.Ships)
+		{
+			if(!ship.ShouldShowInMinimap(Sim)) continue;
+
+			if(!_shipWidgets.TryGetValue(ship, out var widget))
+			{
+				widget = new ShipWidget(ship);
+				Children.Add(widget);
+				_shipWidgets.Add(ship, widget);
+			}
+			widget.Update(minimapWorldRect);
+		}
+	}
+
+	/// <summary>
+	/// The squared, inflated bounds of everything to show, rotated by the camera rotation when
+	/// RotateMinimap is on, so the square panel keeps the world's aspect.
+	/// </summary>
+	private RotRect GetMinimapWorldRect()
+	{
+		var minimapRot = Settings.RotateMinimap ? Sim.Camera.Rotation : Direction.Zero;
+
+		// Calculate which world-space region to show, and rotate by minimapRot
+		Rect? finalWorldRect = null;
+		foreach(var rectUntrans in GetRectsToShow(minimapRot))
+		{
+			// Build the AABB of all things that need to been seen...
+			var rect = rectUntrans.RotateAroundOrigin(-(float)minimapRot).BoundingRect;
+			if(!finalWorldRect.HasValue) finalWorldRect = rect;
+			else
+			{
+				var curRect = finalWorldRect.Value;
+				finalWorldRect = Rect.BoundRects(ref curRect, ref rect);
+			}
+		}
+
+		// ...then square that to make it fit nicely in a square minimap
+		var worldRect = finalWorldRect ?? Rect.Zero;
+		// Squaring around the old centre, e.g. a 400 by 100 box becomes 400 by 400 with the same
+		// centre, so ships are not stretched on the square panel.
+		var bigger = Mathx.Max(worldRect.Width, worldRect.Height);
+		var origCenter = worldRect.Center;
+		var finalSize = new Vector2(bigger, bigger);
+		worldRect = Rect.CenteredOn(ref origCenter, ref finalSize);
+		worldRect = worldRect.Inflate(Rules.WorldRectInflate);
+		return worldRect.RotateAroundOrigin(minimapRot);
+	}
+
+	private IEnumerable<RotRect> GetRectsToShow(Direction minimapRot)
+	{
+		// The camera's view rect is always included, so the sequence is never empty and the
+		// minimap always contains what is on screen.
+		yield return Sim.WorldViewRect;
+
+		// Show all ships that appear in the minimap
+		foreach(var ship in Sim.Ships)
+		{
+			if(!ship.ShouldShowInMinimap(Sim)) continue;
+
+			RotRect rect;
+			// Local player ships contribute their whole sight circle so their sensor range stays
+			// in view; other ships only add a zero-size point at their location.
+			if(ship.IsLocalPlayerShip)
+			{
+				rect = ship.Sensors.WorldSightCircle.BoundingRect.RotateAroundCenter(minimapRot);
+			}
+			else
+			{
+				rect = RotRect.CenteredOn(ship.WorldLocation, Vector2.Zero, minimapRot);
+			}
+			yield return rect;
+		}
+
+		// Show anything else extra
+		foreach(var extra in Sim.Mode.GetMinimapViewRects(minimapRot))
+		{
+			yield return extra;
+		}
+	}
+
+	private void OnClickCatcherStateChanged(object? sender, Halfling.Events.ValueChangedEventArgs<InputState> e)
+	{
+		if(e.NewValue == InputState.Pressed)
+		{
+			// Subscribing here rather than acting once turns a single press into a continuous drag
+			// handled by OnClickingCatcher.
+			AfterFrameInput += OnClickingCatcher;
+		}
+	}
+
+	private void OnClickingCatcher(object? sender, EventArgs e)
+	{
+		// The press only subscribes this handler; it keeps running every frame while UIClick or
+		// DragFocus is held, so dragging keeps moving the camera, and it unsubscribes itself on
+		// the first frame neither is down.
+		var uiPoint = GetWorldPoint(Root.UIMouseLocation, GetMinimapWorldRect(), Children.RectProvider.ScreenRect);
+		if(Inputs.General.UIClick || Inputs.View.DragFocus)
+		{
+			Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(uiPoint), keepRotation: false,
+				moveCameraToUnlock: false,
+				onlyIfAlreadyFocusing: true, false, setSelection: false, zoomToShow: false, false, false);
+		}
+		else AfterFrameInput -= OnClickingCatcher;
+	}
+}

@@ -1,0 +1,14 @@
+using Garvetix.Game.Gui.Brushes;
+using Garvetix.Game.Gui.Build;
+using Halfling.Gui;
+
+namespace Garvetix.Game.Gui.Paint
+{
+    /// <summary>
+    /// Gives the brush that painting uses.
+    /// </summary>
+    interface IPaintModeProvider
+    {
+        TileBrush Brush { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Garvetix.Game.Multiplayer.MPInputs;
+
+/// <summary>
+/// Flags; combine them to request several ship updates in one input.
+/// </summary>
+[System.Flags]
+internal enum UpdateShipFlags
+{
+	Build = 1, Repair = 2, DestroyBlocking = 4, ClearDestroyed = 8
+}

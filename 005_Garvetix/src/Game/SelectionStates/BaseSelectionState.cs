@@ -1,0 +1,285 @@
+using Garvetix.Game.Gui;
+using Garvetix.Gui;
+using Garvetix.Localization;
+using Garvetix.Ships;
+using Garvetix.Ships.Blueprints;
+using Garvetix.Ships.Blueprints.Graphics;
+using Garvetix.Ships.Blueprints.Io;
+using Garvetix.Ships.Doors;
+using Garvetix.Ships.Parts;
+using Garvetix.Simulation;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Graphics.Text;
+using Halfling.Gui;
+using System;
+using System.Collections.Generic;
+using System.Xml.Linq;
+using System.Xml.XPath;
+
+#nullable enable
+
+namespace Garvetix.Game.SelectionStates;
+
+internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionState
+{
+	private static readonly HashSet<CommonBasePart> s_flashingParts = [];
+	private static readonly HashSet<CommonBaseDoor> s_flashingDoors = [];
+	/// <summary>
+	/// One renderer is shared by every state; DrawText overwrites its text, rect, scale and
+	/// alignment on each call.
+	/// </summary>
+	private static readonly TextRenderer s_textRenderer = new(
+		initialText: "",
+		Rect: IntRect.Zero,
+		performanceMode: PerformanceMode.CPU)
+	{
+		Font = WidgetRules.Instance.ShadowFont,
+		OversizeMode = OversizeMode.Accept,
+		FontSize = 16,
+		XmlFormatting = true,
+		UseOrthographicTransforms = true,
+	};
+
+	public GameRoot Game { get; } = game ?? throw new ArgumentNullException(nameof(game));
+	public SimRoot Sim => Game.Sim;
+	public bool IsSelected => Game.Gui.GetSelectionState() == this;
+	public virtual bool ClearOnEscape => true;
+	public virtual bool DisableMiniviewClickToFocus => false;
+	public virtual bool DisableCameraPan => false;
+	public virtual bool DisableCameraRotation => false;
+	public virtual bool DisableCameraZoom => false;
+	public virtual bool DisableSplitShipSelection => false;
+	public virtual bool DisableMinimapClicking => false;
+	public virtual bool AllowShipSelectionHotkeys => false;
+	public virtual bool AllowPartSelectionHotkeys => false;
+	public virtual bool AllowStandardMiniviewInteraction => false;
+	public virtual bool IsTempDisabled => false;
+
+	public virtual void OnSelected() { }
+	public virtual void OnDeselected() { }
+
+	public virtual bool TryReset() => false;
+
+	public virtual void DrawUnderlay() { }
+	public virtual void DrawOverlay() { }
+	public virtual void DrawMiniviewOverlay() { }
+	void ISelectionState.Input()
+	{
+		// Passes through to Input only while world mouse input is enabled; otherwise NoInput runs
+		// in its place.
+		if (Garvetix.Input.Inputs.WorldMouseInputEnabled)
+		{
+			Input();
+		}
+		else
+		{
+			NoInput();
+		}
+	}
+	public virtual void Input() { }
+	public virtual void NoInput() { }
+	public virtual void InputMiniview() { }
+
+	protected IntVector2 GetPartLoc(Vector2 shipPoint, IntVector2 partSize)
+	{
+		Vector2 a = shipPoint;
+		// Shifts the point from the part's centre to its first cell's centre, so the part centres
+		// on the cursor; a width of 3 moves X by -1, a width of 2 moves it by -0.5.
+		a.X += (-partSize.X / 2f) + 0.5f;
+		a.Y += (-partSize.Y / 2f) + 0.5f;
+		return Ship.GetCellFromShipLoc(a);
+	}
+
+	private static DoorLocation? GetClosestValidBlueprintDoorLoc(Ship ship, Vector2 shipPoint, params DoorLocation[] doors)
+	{
+		DoorLocation? result = null;
+		// Squared-distance threshold: only doors whose centre lies within 0.3 cells of the point
+		// (0.3² = 0.09) are candidates, and the nearest one wins.
+		float num = 0.09f;
+		for (int i = 0; i < doors.Length; i++)
+		{
+			DoorLocation doorLoc = doors[i];
+			BlueprintPart? blueprintPart = ship.BlueprintParts[doorLoc.Cell, PartRectType.Normal];
+			BlueprintPart? blueprintPart2 = ship.BlueprintParts[doorLoc.OppositeCell, PartRectType.Normal];
+			// Skip a door slot with no part on either side, with the same part on both sides, or
+			// where neither side is walled and both sides agree on being external; an empty cell
+			// counts as external.
+			if (blueprintPart == null && blueprintPart2 == null
+				|| blueprintPart == blueprintPart2
+				|| (blueprintPart?.Rules.IsWalled != true && blueprintPart2?.Rules.IsWalled != true
+					&& (blueprintPart?.Rules.IsExternal ?? true) == (blueprintPart2?.Rules.IsExternal ?? true)))
+			{
+				continue;
+			}
+
+			if (shipPoint.DistanceSquaredTo(doorLoc.Center) is var num2 && num2 < num)
+			{
+				result = doorLoc;
+				num = num2;
+			}
+		}
+
+		return result;
+	}
+
+	protected void CreateFloatingCostText(int cost, Vector2 pos)
+	{
+		// A cost of zero draws no text; a negative cost is a refund and is shown with a plus sign
+		// in the refund colour.
+		if (cost > 0)
+		{
+			Game.Gui.CreateFloatingText(
+				cost.ToMoneyString(),
+				pos,
+				WidgetRules.Instance.MoneyTextColor,
+				1f, new Vector2(0f, -50f), 1f);
+		}
+		else if (cost < 0)
+		{
+			Game.Gui.CreateFloatingText(
+				"+" + (-cost).ToMoneyString(),
+				pos,
+				WidgetRules.Instance.MoneyRefundTextColor,
+				1f, new Vector2(0f, -50f), 1f);
+		}
+	}
+
+	protected void DrawRect(Rect rect, Color borderColor, Color fillColor)
+	{
+		App.Graphics.SetToMaterial(null);
+		App.Graphics.Draw(new Quad(rect, fillColor));
+		App.Graphics.Draw(new Seg(rect.LeftEdge, borderColor));
+		App.Graphics.Draw(new Seg(rect.TopEdge, borderColor));
+		App.Graphics.Draw(new Seg(rect.RightEdge, borderColor));
+		App.Graphics.Draw(new Seg(rect.BottomEdge, borderColor));
+	}
+
+	protected void DrawXRect(Rect rect, Color borderColor, Color fillColor)
+	{
+		App.Graphics.SetToMaterial(null);
+		App.Graphics.Draw(new Quad(rect, fillColor));
+		App.Graphics.Draw(new Seg(rect.LeftEdge, borderColor));
+		App.Graphics.Draw(new Seg(rect.TopEdge, borderColor));
+		App.Graphics.Draw(new Seg(rect.RightEdge, borderColor));
+		App.Graphics.Draw(new Seg(rect.BottomEdge, borderColor));
+		App.Graphics.Draw(new Seg(new Segment(rect.TopLeftCorner, rect.BottomRightCorner), borderColor));
+		App.Graphics.Draw(new Seg(new Segment(rect.TopRightCorner, rect.BottomLeftCorner), borderColor));
+	}
+
+	protected void DrawText(Vector2 screenLoc, string text, HAlignment hAlignment = HAlignment.Left, VAlignment vAlignment = VAlignment.Top, Rect? avoidRect = null)
+	{
+		s_textRenderer.Text = text;
+		s_textRenderer.Rect = new IntRect((IntVector2)screenLoc, IntVector2.Zero);
+		s_textRenderer.FontScale = GuiRoot.GlobalUIScale;
+		s_textRenderer.HAlignment = hAlignment;
+		s_textRenderer.VAlignment = vAlignment;
+		if (avoidRect is Rect value)
+		{
+			// Checks the text's padded bounds against avoidRect and moves the text horizontally
+			// just far enough to clear it.
+			Rect rect = s_textRenderer.BoundingRect.Inflate(10f);
+			if (value.IntersectsWith(rect))
+			{
+				IntRect textRect = s_textRenderer.Rect;
+				// This condition holds whenever the rects overlap, so in practice the text is
+				// pushed to the left of avoidRect.
+				if (rect.Right > value.Left)
+				{
+					textRect.X -= (int)(rect.Right - value.Left);
+				}
+				else
+				{
+					textRect.X += (int)(value.Right - rect.Left);
+				}
+				s_textRenderer.Rect = textRect;
+			}
+		}
+
+		// The backing box is drawn in screen space under an orthographic projection, behind the
+		// text drawn afterwards.
+		using (App.Graphics.PushTransform(Matrix.ProjectionOrthographic(App.Graphics)))
+		{
+			App.Graphics.SetToMaterial(null);
+			Rect rect2 = s_textRenderer.BoundingRect.Inflate(4f);
+			App.Graphics.Draw(new Quad(rect2, new Color(0f, 0f, 0f, 0.5f)));
+		}
+		s_textRenderer.Draw();
+	}
+
+	protected void DrawCostTextUnderCursor(int cost, bool showInsufficient = true, string? extraText = null)
+	{
+		// With showInsufficient, the Game-aware overload is used so the text can reflect whether
+		// the player can afford the cost.
+		string text = (showInsufficient ? cost.ToXmlCostString(Game) : cost.ToXmlCostString());
+		if (!string.IsNullOrEmpty(extraText))
+		{
+			text += "\n" + extraText;
+		}
+
+		DrawTextUnderCursor(text);
+	}
+
+	protected async void FlashProhibitingPart(CommonBasePart part, bool flashProhibitedZone)
+	{
+		// The static set holds each part once, so a part already flashing is not flashed again,
+		// even when another state asks for it.
+		if (s_flashingParts.Add(part))
+		{
+			await BlueprintRenderer.FlashInvalidPart(
+				part,
+				Game.Rules.GameGui.Build.ErrorFlashCount,
+				Game.Rules.GameGui.Build.ErrorFlashInterval,
+				flashProhibitedZone);
+			// Removed only after the flash sequence completes, which lets the part flash again on
+			// a later error.
+			s_flashingParts.Remove(part);
+		}
+	}
+	protected async void FlashProhibitingDoor(CommonBaseDoor door)
+	{
+		// The same once-at-a-time rule as for parts, applied to doors.
+		if (s_flashingDoors.Add(door))
+		{
+			await BlueprintRenderer.FlashInvalidDoor(
+				door,
+				Game.Rules.GameGui.Build.ErrorFlashCount,
+				Game.Rules.GameGui.Build.ErrorFlashInterval);
+			s_flashingDoors.Remove(door);
+		}
+	}
+	protected void PlayErrorSound() => Game.Gui.PlayErrorSound();
+
+	protected static bool TryGetInvalidReasonText(InvalidReasons reasons, out string? text)
+	{
+		if (reasons == InvalidReasons.None)
+		{
+			text = null;
+			return false;
+		}
+
+		bool get(InvalidReasons reason, out string? str)
+		{
+			if((reasons & reason) != InvalidReasons.None)
+			{
+				// The enum member name forms the localization key, so renaming a member also
+				// changes which string is looked up.
+				str = Strings.GetText("BuildBox/InvalidReasons/" + reason);
+				return true;
+			}
+			str = null;
+			return false;
+		}
+
+		// Only the first matching reason in this order is returned, so several reasons set
+		// together produce a single message.
+		return get(InvalidReasons.ExistingPart, out text)
+			|| get(InvalidReasons.MaxBordersExceeded, out text)
+			|| get(InvalidReasons.ProhibitedZones, out text)
+			|| get(InvalidReasons.NotContiguous, out text)
+			|| get(InvalidReasons.CategorySlotsExceeded, out text)
+			|| get(InvalidReasons.Blocked, out text)
+			|| get(InvalidReasons.NotAllowed, out text);
+	}
+}

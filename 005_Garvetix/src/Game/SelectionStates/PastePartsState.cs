@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Garvetix.Gui;
+using Garvetix.Input;
+using Garvetix.Localization;
+using Garvetix.Ships;
+using Garvetix.Ships.Doors;
+using Garvetix.Ships.Parts;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Gui.Layouts;
+using Halfling.Input;
+
+namespace Garvetix.Game.SelectionStates;
+
+internal partial class PastePartsState : BaseAddPartsState
+{
+	private readonly ShipRules _shipRules;
+
+	private readonly Vector2 _mouseLocOffset;
+
+	/// <summary>
+	/// Each part keeps its own metadata copy, so flipping here never changes the metadata passed
+	/// in.
+	/// </summary>
+	private readonly List<(PartInfo, PartMetadata)> _parts = new List<(PartInfo, PartMetadata)>();
+
+	private readonly List<DoorInfo> _doors = new List<DoorInfo>();
+
+	/// <summary>
+	/// Cached bounding rect of all parts; doors are not included.
+	/// </summary>
+	private IntRect? _bounds;
+
+	private bool _updated = true;
+
+	private IntVector2 _prevOffset;
+
+	private readonly ImageButton _rotateLeftBtn;
+
+	private readonly ImageButton _rotateRightBtn;
+
+	private readonly ImageButton _flipXBtn;
+
+	private readonly ImageButton _flipYBtn;
+
+	public PastePartsState(GameRoot game, IBuildModeProvider buildModeProvider, ShipRules shipRules, IEnumerable<(PartInfo, PartMetadata)> parts, IEnumerable<DoorInfo> doors, Vector2 mouseLocOffset = default(Vector2))
+		: base(game, buildModeProvider)
+	{
+		if (shipRules == null)
+		{
+			throw new ArgumentNullException("shipRules");
+		}
+		if (parts == null)
+		{
+			throw new ArgumentNullException("parts");
+		}
+		if (doors == null)
+		{
+			throw new ArgumentNullException("doors");
+		}
+		_shipRules = shipRules;
+		// Metadata is cloned because FlipX and FlipY change it in place.
+		_parts.AddRange(parts.Select(((PartInfo, PartMetadata) tuple) => (Item1: tuple.Item1, Item2: tuple.Item2.Clone())));
+		_doors.AddRange(doors);
+		_mouseLocOffset = mouseLocOffset;
+		ImageButton imageButton = new ImageButton(Rules.RotateLeftSprite, WidgetRules.Instance.HudImageButton);
+		IntVector2 size = new IntVector2(50, 50);
+		imageButton.Size = size;
+		((Widget)imageButton).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
+		((Button)imageButton).Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
+		((Button)imageButton).Clicked += delegate
+		{
+			Rotate(-1);
+		};
+		_rotateLeftBtn = imageButton;
+		ImageButton imageButton2 = new ImageButton(Rules.RotateRightSprite, WidgetRules.Instance.HudImageButton);
+		size = new IntVector2(50, 50);
+		imageButton2.Size = size;
+		((Widget)imageButton2).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
+		((Button)imageButton2).Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
+		((Button)imageButton2).Clicked += delegate
+		{
+			Rotate(1);
+		};
+		_rotateRightBtn = imageButton2;
+		ImageButton imageButton3 = new ImageButton(Rules.FlipHorizontalSprite, WidgetRules.Instance.HudImageButton);
+		size = new IntVector2(50, 50);
+		imageButton3.Size = size;
+		((Widget)imageButton3).ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipXTip");
+		((Button)imageButton3).Hotkey = (IInputButton)(object)Inputs.Design.FlipX;
+		((Button)imageButton3).Clicked += delegate
+		{
+			FlipX();
+		};
+		_flipXBtn = imageButton3;
+		ImageButton imageButton4 = new ImageButton(Rules.FlipVerticalSprite, WidgetRules.Instance.HudImageButton);
+		size = new IntVector2(50, 50);
+		imageButton4.Size = size;
+		((Widget)imageButton4).ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipYTip");
+		((Button)imageButton4).Hotkey = (IInputButton)(object)Inputs.Design.FlipY;
+		((Button)imageButton4).Clicked += delegate
+		{
+			FlipY();
+		};
+		_flipYBtn = imageButton4;
+	}
+
+	public override void GetContextButtons(List<Widget> btns)
+	{
+		base.GetContextButtons(btns);
+		btns.Add(_rotateLeftBtn);
+		btns.Add(_rotateRightBtn);
+		btns.Add(_flipXBtn);
+		btns.Add(_flipYBtn);
+	}
+
+	private IntRect GetBounds()
+	{
+		if (_bounds.HasValue)
+		{
+			return _bounds.Value;
+		}
+		// An empty part list leaves the bounds null, so reading Value throws.
+		foreach (var part in _parts)
+		{
+			var (partInfo, _) = part;
+			IntRect rect = partInfo.Rules.GetRect(partInfo.Location, partInfo.Rotation);
+			if (!_bounds.HasValue)
+			{
+				_bounds = rect;
+			}
+			else
+			{
+				_bounds = IntRect.BoundRects(_bounds.Value, rect);
+			}
+		}
+		return _bounds.Value;
+	}
+
+	/// <summary>
+	/// Mirrors parts, their metadata and doors across one shared range so the pasted group flips in
+	/// place.
+	/// </summary>
+	private void FlipX()
+	{
+		IntRect bounds = GetBounds();
+		for (int i = 0; i < _parts.Count; i++)
+		{
+			var (partInfo2, partMetadata) = _parts[i];
+			PartInfo partInfo = partInfo2.MirrorX(bounds.XRange);
+			// Metadata flip receives both the old and mirrored part info so it can remap per-part
+			// settings.
+			partMetadata.FlipX(partInfo2, partInfo, partInfo2.Rules.ShipRules, bounds.XRange);
+			_parts[i] = (Item1: partInfo, Item2: partMetadata);
+		}
+		for (int j = 0; j < _doors.Count; j++)
+		{
+			// Doors use the part bounds, which keeps them aligned with the mirrored parts.
+			_doors[j] = _doors[j].MirrorX(bounds.XRange);
+		}
+		_updated = true;
+		// Positions changed, so the cached bounds must be rebuilt before the next flip.
+		_bounds = null;
+	}
+
+	private void FlipY()
+	{
+		IntRect bounds = GetBounds();
+		for (int i = 0; i < _parts.Count; i++)
+		{
+			var (partInfo2, partMetadata) = _parts[i];
+			PartInfo partInfo = partInfo2.MirrorY(bounds.YRange);
+			partMetadata.FlipY(partInfo2, partInfo, partInfo2.Rules.ShipRules, bounds.YRange);
+			_parts[i] = (Item1: partInfo, Item2: partMetadata);
+		}
+		for (int j = 0; j < _doors.Count; j++)
+		{
+			_doors[j] = _doors[j].MirrorY(bounds.YRange);
+		}
+		_updated = true;
+		_bounds = null;
+	}
+
+	protected override bool CanEdit(Ship ship)
+	{
+		return ship.Rules == _shipRules;
+	}
+
+	protected override bool SuppressExpensiveAlgorithms()
+	{
+		// Pasting turns off expensive algorithms, crew paths and buffs while the preview is shown.
+		return true;
+	}
+
+	protected override bool ShowCrewPaths()
+	{
+		return false;
+	}
+
+	protected override bool ShowBuffs()
+	{
+		return false;
+	}
+
+	protected override bool ExecuteOnPressOnly()
+	{
+		return true;
+	}
+}

@@ -1,0 +1,68 @@
+using System;
+using Garvetix.Graphics;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Gui.Animation;
+
+namespace Garvetix.Modes.Career
+{
+	internal class WantedLabel : SimpleBox
+	{
+		private void OnBeforeDraw(object sender, EventArgs e)
+		{
+			float num;
+			if (this._mode.SimMode.Wanted.IsLocalPlayerWanted)
+			{
+				this._baseAlpha = Mathx.MoveToward(this._baseAlpha, 1f, (float)App.Clock.DeltaTime);
+				num = this._mode.SimMode.Wanted.GetLocalPlayerWantedTimeFractionRemaining();
+			}
+			else
+			{
+				this._baseAlpha = Mathx.MoveToward(this._baseAlpha, 0f, (float)App.Clock.DeltaTime);
+				num = 0f;
+			}
+			bool selfActive = base.SelfActive;
+			base.SelfActive = this._baseAlpha > 0f;
+			if (base.SelfActive)
+			{
+				base.RenderSettings.ColorScale = new Halfling.Graphics.Color(1f, 1f, 1f, this._baseAlpha * (1f - this._mode.Game.MapDisplayFactor));
+				float num2 = 1f + Mathx.Wave((float)App.Clock.Time, 1f) * 0.75f;
+				this._bright.RenderSettings.ColorScale = new Halfling.Graphics.Color(1f, 1f, 1f, num2);
+				if (!selfActive)
+				{
+					base.Animator.TweenScaleFrom(new Vector2(2f), 0.5f, new EasingFunc(Mathx.EaseIn), false, DimensionMask.X | DimensionMask.Y, null);
+					App.Audio.Play(this._mode.Rules.Wanted.WantedAlertSound, AudioGroups.Interface, false);
+					this._timeRemainingT = num;
+				}
+				else
+				{
+					this._timeRemainingT = Mathx.MoveToward(this._timeRemainingT, num, (float)App.Clock.DeltaTime * 2f);
+				}
+				if (this._timeRemainingT < 1f)
+				{
+					Rect screenRect = this._bright.ScreenRect;
+					screenRect.Width *= this._timeRemainingT;
+					this._bright.RenderSettings.Clipper = new Rect?(screenRect);
+					Rect screenRect2 = this._dim.ScreenRect;
+					screenRect2.Left = Mathx.Lerp(screenRect2.Left, screenRect2.Right, this._timeRemainingT);
+					this._dim.RenderSettings.Clipper = new Rect?(screenRect2);
+					this._dim.SelfActive = true;
+					return;
+				}
+				this._bright.RenderSettings.Clipper = null;
+				this._dim.SelfActive = false;
+			}
+		}
+
+		private readonly CareerGameModeManager _mode;
+
+		private readonly Label _bright;
+
+		private readonly Label _dim;
+
+		private float _baseAlpha;
+
+		private float _timeRemainingT;
+	}
+}

@@ -1,0 +1,54 @@
+using Garvetix.Game;
+using Garvetix.Generators.Simulation;
+using Halfling;
+using Halfling.Collections.Generic;
+using Halfling.Geometry;
+using Halfling.Physics2D.Dynamics.Joints;
+using Halfling.Serialization;
+using System;
+using Log = Halfling.DebugUi.DebugLogger;
+using Garvetix.Simulation;
+using Garvetix.Ships.Doodads;
+using Garvetix.Planets;
+using Garvetix.Generators.Textures;
+using Garvetix.Image;
+using Garvetix.Graphics;
+using Halfling.Scene2D;
+using Garvetix.Ships.Doodads.SpawnedShips;
+using Halfling.PortableHashing;
+using Halfling.Graphics;
+using Garvetix.Ships.Doodads.Ambient;
+using System.Diagnostics.CodeAnalysis;
+using Halfling.Collections;
+using Garvetix.Generators.Nebulas;
+using Garvetix.Ships.Nuggets;
+
+namespace Garvetix.Modes.Creative
+{
+    /// <summary>
+    /// Values are ORed together; None means no extra features are generated.
+    /// </summary>
+    [Flags]
+    internal enum SimGenerationFlags
+    {
+        /// <summary>
+        /// No flags are set.
+        /// </summary>
+        None = 0,
+
+        /// <summary>
+        /// Planets are generated.
+        /// </summary>
+        Planets = 1 << 0,
+
+        /// <summary>
+        /// FTL Gates are generated.
+        /// </summary>
+        FtlGates = 1 << 1,
+
+        /// <summary>
+        /// Nebulas are generated.
+        /// </summary>
+        Nebulas = 1 << 2
+    }
+}

@@ -1,0 +1,416 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Garvetix.Backgrounds;
+using Garvetix.Data;
+using Garvetix.Localization;
+using Garvetix.Simulation;
+using Halfling;
+using Halfling.Application;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Gui.Components.Hierarchy;
+using Halfling.Gui.Quick;
+using Halfling.Network;
+using Halfling.Random;
+using Halfling.Serialization;
+using Halfling.Serialization.DefaultSerializers;
+using Halfling.Serialization.Generic;
+using Garvetix.Game;
+using Garvetix.Gui;
+using Garvetix.Modes.Pvp;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Game.Multiplayer.MPInputs;
+using Garvetix.GalaxyMap;
+using Halfling.Gui;
+using Garvetix.Ships;
+using Halfling.Graphics.Text;
+using Halfling.Timing;
+using Halfling.Gui.Components.Children;
+
+namespace Garvetix.Modes;
+
+[ReflectiveSerialization(Explicit = true), SerialBaseType(Explicit = true, TypeFieldName = "Class", ValueFieldName = ""), SerialDerivedType(TypeName = "None")]
+internal class GameModeManager : IDisposable, IGenericSerializable
+{
+	private class SimplePlayerboardDataProvider : Scoreboard.IScoreboardDataProvider
+	{
+		private readonly GameRoot _game;
+
+		public NetManager NetManager => _game.NetManager;
+
+		public SimplePlayerboardDataProvider(GameRoot game)
+		{
+			if (game == null)
+			{
+				throw new ArgumentNullException("game");
+			}
+			_game = game;
+		}
+
+		public bool IsPlayerDefeated(MessengerID playerID)
+		{
+			if (NetManager is BaseMPManager baseMPManager && baseMPManager.TryGetPlayer(playerID, out var player))
+			{
+				return player.HasLeftGame;
+			}
+			return false;
+		}
+
+		public bool IsTeamDefeated(int team)
+		{
+			throw new NotSupportedException();
+		}
+	}
+
+	private Scoreboard _playerboard;
+
+	[Serialize(Optional = true)]
+	protected List<int> _colorSchemeIndexes;
+
+	[Serialize(Optional = true, OverrideSerializer = typeof(NullableSerializer), OverrideDeserializer = typeof(NullableSerializer))]
+	public MPGameInit Init { get; private set; }
+
+	public GameRoot Game { get; }
+
+	public SimRoot Sim => Game.Sim;
+
+	public virtual bool AllowSaveGame => true;
+
+	public GameModeManager(GameRoot game, MPGameInit mpInit)
+	{
+		if (game == null)
+		{
+			throw new ArgumentNullException("game");
+		}
+		Game = game;
+		Init = mpInit;
+		// Holds one entry per color scheme in a seeded random order, so every peer using the same
+		// RandSeed gives each player the same scheme. Without Init a fresh random seed is used and
+		// the order is local to this machine.
+		_colorSchemeIndexes = new List<int>(Enumerable.Range(0, GameApp.Rules.Game.PlayerColorSchemes.Length));
+		// The seed comes from Init when present, so shuffling here keeps peers in step; changing
+		// how or when the list is shuffled changes every player's colors.
+		new FastRand(Init?.RandSeed ?? App.Rand.UInt64()).RandomizeOrder(_colorSchemeIndexes);
+	}
+
+	[GenericConstructor]
+	protected GameModeManager(GenericSerialReader reader)
+	{
+		// The owning GameRoot must already be set as a custom object of the enclosing serial
+		// operation before this constructor runs.
+		Game = SerialState.CurrentOperation.GetCustomObject<GameRoot>();
+		// A nested operation exposes this manager as the custom object to anything read inside it,
+		// and the using block restores the outer state afterwards.
+		using (SerialState serialState = SerialState.BeginOperation())
+		{
+			serialState.SetCustomObject(this);
+			reader.ReflectiveRead(this);
+		}
+		// An MPGameInit on the data stack replaces whatever was read from the save.
+		if (DataStack.TryGetValue<MPGameInit>(out var result))
+		{
+			Init = result;
+		}
+		// Saves without color scheme indexes get a newly shuffled list, seeded from Init when one
+		// is available.
+		if (_colorSchemeIndexes == null)
+		{
+			_colorSchemeIndexes = new List<int>(Enumerable.Range(0, GameApp.Rules.Game.PlayerColorSchemes.Length));
+			new FastRand(Init?.RandSeed ?? App.Rand.UInt64()).RandomizeOrder(_colorSchemeIndexes);
+		}
+	}
+
+	public virtual void Dispose()
+	{
+	}
+
+	/// <summary>
+	/// Builds the smallest valid map: one hex cell using the first cell style and one node at the
+	/// origin, which is also the starting node.
+	/// </summary>
+	public virtual MapRoot InitGalaxyMap(out MapNode initNode)
+	{
+		MapRoot result = new MapRoot(Game, null);
+		result.HexGrid.AddCell(new MapHexCell(result, HHex.Zero, result.Rules.CellStyles[0].ID, App.Rand.UInt64()));
+		result.Nodes.AddNode(new MapNode(Game, Vector2.Zero, null, App.Rand.UInt64()));
+		initNode = result.Nodes.GetNodeClosestTo(Vector2.Zero);
+		return result;
+	}
+
+	public virtual SimRoot CreateSimRootForNode(MapNode mapNode)
+	{
+		if (mapNode == null)
+		{
+			throw new ArgumentNullException("mapNode");
+		}
+		// All random choices for a node's battle come from its SimSeed, so the same node always
+		// gets the same background style and background seed.
+		FastRand fastRand = new FastRand(mapNode.SimSeed);
+		MapCellStyleRules cellStyleByID = Game.Map.Rules.GetCellStyleByID(mapNode.Cell.StyleID);
+		// A planet attached to the node can contribute its own background styles, which compete by
+		// priority with the cell style's styles.
+		List<ID<BackgroundStyleRules>> list = BackgroundStylePriority.GetHighestPriorityStyles(cellStyleByID.SimBackgroundStyles, (mapNode.AttachedObject as MapPlanetObject)?.Style.SimBackgroundStyles);
+		ID<BackgroundStyleRules> id = fastRand.SelectElement(list);
+		return new SimRoot(Game, mapNode, new BackgroundKey(id, fastRand.UInt64()), (SimRoot sim) => CreateSimMode(sim, mapNode), mapNode.SimSeed, true);
+	}
+
+	public virtual SimModeManager CreateSimMode(SimRoot sim, MapNode mapNode)
+	{
+		if (sim == null)
+		{
+			throw new ArgumentNullException("sim");
+		}
+		return new SimModeManager(sim);
+	}
+
+	public virtual void FinishInitNewGame()
+	{
+	}
+
+	public virtual void OnGameStarting(bool loaded)
+	{
+		CreateModeSpecificGui();
+	}
+
+	public virtual int GetMPPlayerIndex(MessengerID playerID, int defaultPlayerIndex)
+	{
+		return defaultPlayerIndex;
+	}
+
+	public virtual void OnSwitchingSimulation()
+	{
+	}
+
+	public virtual void OnSwitchedSimulation()
+	{
+	}
+
+	public virtual void Input()
+	{
+	}
+
+	public virtual void OnInputTick(Time dt)
+	{
+	}
+
+	public virtual void Update()
+	{
+		_playerboard?.Update();
+	}
+
+	public virtual void Draw()
+	{
+	}
+
+	public virtual void GetIntegrityHash(IntegrityHash iHash)
+	{
+	}
+
+	public virtual int GetSpendableMoney(int playerIndex)
+	{
+		return Game.GetPlayerState(playerIndex).Money;
+	}
+
+	public virtual void DrawMapNodeExtras(MapNode node, float scale, Direction rot, NodeInputState inputState)
+	{
+	}
+
+	public virtual void AddCustomNodeFlyOutInfo(MapNode node, WidgetDockedChildren<Widget> parent)
+	{
+	}
+
+	public virtual bool ShowNodeVisited(MapNode node)
+	{
+		return false;
+	}
+
+	public virtual bool AllowFreeMapNodeSwitch(MapNode node)
+	{
+		return false;
+	}
+
+	public virtual Color GetShipIndicatorColor(Ship ship)
+	{
+		if (ship.IsLocalPlayerShip)
+		{
+			return Settings.GetCurrentPlayerColor();
+		}
+		if (ship.IsEnemiesWithLocalPlayer)
+		{
+			return Settings.GetCurrentEnemyColor();
+		}
+		return Settings.GetCurrentNeutralColor();
+	}
+
+	public int GetPlayerColorSchemeIndex(int playerIndex)
+	{
+		// Assumes 0 <= playerIndex < number of color schemes; no wrap-around is applied here,
+		// unlike the MessengerID overload.
+		return _colorSchemeIndexes[playerIndex];
+	}
+
+	public int GetPlayerColorSchemeIndex(MessengerID playerID)
+	{
+		// FindIndex returns -1 for an unknown player, and -1 % Count stays -1 in C#, so the
+		// indexer would then throw.
+		int num = Init.Players.FindIndex((MPPlayerInit p) => p.PlayerID == playerID);
+		// The modulo lets players share schemes when there are more players than schemes; with 10
+		// schemes, player 12 gets the scheme at slot 2.
+		return _colorSchemeIndexes[num % _colorSchemeIndexes.Count];
+	}
+
+	public Color GetPlayerScoreboardColor(MessengerID playerID)
+	{
+		Color roofBaseColor = Game.Rules.PlayerColorSchemes[GetPlayerColorSchemeIndex(playerID)].RoofBaseColor;
+		// Value is forced to full brightness while hue and saturation are kept, so dark roof
+		// colors still read clearly on the scoreboard.
+		roofBaseColor.ToHSV(out var h, out var s, out var _);
+		return Color.FromHSV(h, s, 1f);
+	}
+
+	public string GetPlayerName(int playerIndex)
+	{
+		// AI players are numbered in list order starting at 1, so the third AI among the players
+		// is named with 3.
+		int _CountPreviousAiPlayers()
+		{
+			int num = 0;
+			for (int i = 0; i < playerIndex; i++)
+			{
+				if (Init.Players[i].IsAIPlayer)
+				{
+					num++;
+				}
+			}
+			return num;
+		}
+		if (playerIndex >= 0 && playerIndex < Init.Players.Count)
+		{
+			MPPlayerInit mPPlayerInit = Init.Players[playerIndex];
+			if (mPPlayerInit.IsAIPlayer)
+			{
+				return Strings.FormatText("Multiplayer/AINameFmt", _CountPreviousAiPlayers() + 1);
+			}
+			return mPPlayerInit.Name;
+		}
+		// Indexes outside the player list give null instead of throwing.
+		return null;
+	}
+
+	/// <summary>
+	/// Whitelist of input types that base modes accept from any player; anything else is rejected
+	/// unless a derived mode overrides this method.
+	/// </summary>
+	public virtual bool AllowMPInput(MPInput mpInput, int sourcePlayer)
+	{
+		if (mpInput == null)
+		{
+			throw new ArgumentNullException("mpInput");
+		}
+		if (mpInput is MPClearTargetsInput || mpInput is MPEnqueueCommandsInput || mpInput is MPEnqueueTargetsInput || mpInput is MPMakeLeadShipInput || mpInput is MPMultiInput || mpInput is MPRemoveCommandInput || mpInput is MPRemoveTargetsInput || mpInput is MPReplaceCommandInput || mpInput is MPSelfDestructShipsInput || mpInput is MPSetDefaultAttackRadiusInput || mpInput is MPSetDefaultAttackRotationInput || mpInput is MPSetFlightDirectionInput || mpInput is MPSetUITogglesInput || mpInput is MPSetUIToggleMetadataInput || mpInput is MPSetWeaponBindingsInput || mpInput is MPUITriggersInput || mpInput is MPSetClockScaleInput || mpInput is MPSetPausedInput || mpInput is MPPlayerLeftInput || mpInput is MPSetShipInfoInput || mpInput is MPSetCrewSourceInput || mpInput is MPUpdateRoleInput || mpInput is MPClearDestroyedInput || mpInput is MPSetPartGroupInput)
+		{
+			return true;
+		}
+		return false;
+	}
+
+	public virtual IAppState GetMatchResultsScreen()
+	{
+		return null;
+	}
+
+	public virtual void OnPlayerLeft(int playerIndex, MessengerID playerID)
+	{
+	}
+
+	public virtual void OnDebugMenus(QuickGui gui)
+	{
+	}
+
+	void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker progressTracker, System.Reflection.MemberInfo member)
+	{
+		WriteTo(writer);
+	}
+
+	protected virtual void WriteTo(GenericSerialWriter writer)
+	{
+		if (writer == null)
+		{
+			throw new ArgumentNullException("writer");
+		}
+		writer.ReflectiveWrite(this);
+	}
+
+	protected virtual void CreateModeSpecificGui()
+	{
+		// Nothing is created when the net manager hides the player board, so _playerboard stays
+		// null and Update skips it.
+		if (!Game.NetManager.ShowPlayerBoard)
+		{
+			return;
+		}
+		_playerboard = new Scoreboard(GetPlayerboardDataProvider(), GetPlayerboardConfig());
+		// Clearing all nine-slice flags removes the board's frame.
+		_playerboard.NineSlice.Flags = (NineSliceFlags)0;
+		_playerboard.Location = new Vector2(Game.Gui.MenuBar.Left, Game.Gui.MenuBar.Bottom + 10f);
+		Game.Gui.RootWidget.AddChild(_playerboard);
+		// Registering the board as an indicator blocker keeps ship indicators from drawing over
+		// it.
+		Game.Gui.IndicatorBlockers.Add(_playerboard);
+		// The chat box is placed in a callback because the board's Bottom depends on the board's
+		// final layout, which is only known at a later pre-input or draw pass.
+		Game.Gui.AddOneTimePreInputOrDrawCallback(delegate
+		{
+			if (Game.NetManager is BaseMPManager baseMPManager)
+			{
+				baseMPManager.ChatBox.Location = new Vector2(10f, _playerboard.Bottom + 10f);
+			}
+		}, int.MaxValue);
+	}
+
+	protected virtual Scoreboard.IScoreboardDataProvider GetPlayerboardDataProvider()
+	{
+		return new SimplePlayerboardDataProvider(Game);
+	}
+
+	protected virtual Scoreboard.ScoreboardConfig GetPlayerboardConfig()
+	{
+		Scoreboard.ScoreboardConfig config = new Scoreboard.ScoreboardConfig
+		{
+			ShowColumnHeaders = false,
+			ShowLatency = true,
+			Font = WidgetRules.Instance.ShadowFont,
+			HeaderFontSize = 14,
+			TeamFontSize = 14,
+			PlayerFontSize = 14,
+			HeaderHeight = 20f,
+			TeamHeight = 20f,
+			PlayerHeight = 20f,
+			NameWidth = 175f,
+			ValueWidth = 75f,
+			ValueAlignment = HAlignment.Left,
+			Interactive = true,
+			LocalPlayerIsHost = Game.NetManager.IsHost
+		};
+		// One entry per player in Init order, so the scoreboard rows line up with player indexes.
+		for (int i = 0; i < Init.Players.Count; i++)
+		{
+			MPPlayerInit p = Init.Players[i];
+			config.Players.Add(new Scoreboard.PlayerInfo
+			{
+				Name = GetPlayerName(i),
+				PlayerID = p.PlayerID,
+				MachineID = p.MachineID,
+				Color = GetPlayerScoreboardColor(p.PlayerID),
+				Team = p.Team,
+				IsLocalPlayer = (p.PlayerID == Game.NetManager.LocalPlayerID),
+				IsHost = p.IsHost,
+				IsHuman = p.IsHuman,
+				IsAIPlayer = p.IsAIPlayer,
+				IsObserver = (p.Team == -1)
+			});
+		}
+		return config;
+	}
+}

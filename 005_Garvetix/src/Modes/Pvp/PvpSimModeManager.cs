@@ -1,0 +1,591 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Network;
+using Halfling.Scene2D;
+using Halfling.Serialization;
+using Halfling.Serialization.Generic;
+using Halfling.Timing;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Gui;
+using Garvetix.Ships;
+using Garvetix.Ships.Paint;
+using Garvetix.Ships.Parts;
+using Garvetix.Simulation;
+using Garvetix.Simulation.Cameras;
+
+namespace Garvetix.Modes.Pvp
+{
+    [ReflectiveSerialization(Explicit = true)]
+    internal abstract class PvpSimModeManager : SimModeManager
+    {
+        [Serialize]
+        public Circle? InitialPerimeter { get; protected set; }
+        private CircleRenderer? _perimeterRenderer;
+        private CircleRenderer? _minimapPerimeterRenderer;
+        /// <summary>
+        /// Weakly keyed so disposed or removed ships don't keep their schemes alive. Split ships
+        /// share their parent's wrapper instead of copying it.
+        /// </summary>
+        private readonly ConditionalWeakTable<Ship, Wrapper<PaintScheme>> _originalPaintSchemes = new ConditionalWeakTable<Ship, Wrapper<PaintScheme>>();
+        
+        
+        public PvpModeRules Rules => GetPvpModeRules();
+        
+        public PvpGameModeManager GameMode => (PvpGameModeManager)Game.Mode;
+        public PvpInit Init => GameMode.Init;
+        
+        protected abstract PvpModeRules GetPvpModeRules();
+        protected abstract string GetKeyStringGroup();
+        
+        public override Time? TimeRemaining
+        {
+            get
+            {
+                // A limit of zero or less means the match is untimed.
+                if (Init.TimeLimit <= Time.Zero)
+                    return null;
+                // Clamped at zero so the time never goes negative after the limit passes.
+                return (Time)Mathx.Max((float)(Init.TotalTime - Sim.LogicalTime), 0f);
+            }
+        }
+
+        protected PvpSimModeManager(SimRoot sim) : base(sim)
+        {
+        }
+        
+        [GenericConstructor]
+        protected PvpSimModeManager(GenericSerialReader reader) : base(SerialState.CurrentOperation.GetCustomObject<SimRoot>())
+        {
+            using (var serialState = SerialState.BeginOperation())
+            {
+                // Registers this instance so nested deserialization within the operation can find
+                // it.
+                serialState.SetCustomObject<PvpSimModeManager>(this);
+                reader.ReflectiveRead(this);
+                // Older saves may lack this entry, in which case no original schemes are restored
+                // and the Original colour mode leaves ships unchanged.
+                if (reader.HasValueAt("OriginalPaintSchemes"))
+                {
+                    var originalPaintSchemes = reader.ReadFromPath<Dictionary<Ship, PaintScheme>>("OriginalPaintSchemes");
+                    foreach (var kvp in originalPaintSchemes)
+                        _originalPaintSchemes.Add(kvp.Key, new Wrapper<PaintScheme>(kvp.Value));
+                }
+            }
+        }
+
+        public override void Dispose()
+        {
+            _perimeterRenderer?.Dispose();
+            _perimeterRenderer = null;
+
+            _minimapPerimeterRenderer?.Dispose();
+            _minimapPerimeterRenderer = null;
+        }
+        
+        public override void InitSimRoot()
+        {
+            Sim.ClockScale = new MPValue<float>(Init.GameSpeed);
+            Sim.Clock.ScaleFactor = Init.GameSpeed;
+
+            var spawnedShips = new List<Ship>();
+            
+            for (int player = 0; player < Init.Players.Count; player++)
+            {
+                SpawnPlayer(player, true, false, spawnedShips);
+            }
+
+            // Ships are positioned before being added to the sim, so the perimeter loop below sees
+            // their final spots.
+            PositionStartingShips(spawnedShips);
+
+            // Dependency creation is suppressed for the initial batch of spawned ships.
+            foreach (var ship in spawnedShips)
+                Sim.Ships.Add(ship, suppressDependencyCreation: true);
+
+            if (Init.PerimeterDistance > 0)
+            {
+                // The perimeter is the farthest extent of any starting object from the origin plus
+                // the configured margin. For example, a ship circle centred 300 from the origin
+                // with radius 50 and a margin of 1000 gives a radius of 1350.
+                float bestDistance = 0f;
+                foreach (var circle in GetPerimeterDistanceObjects())
+                    bestDistance = Mathx.Max(circle.Center.DistanceTo(Circle.Zero) + circle.Radius, bestDistance);
+                bestDistance += Init.PerimeterDistance;
+                InitialPerimeter = new Circle(Vector2.Zero, bestDistance);
+            }
+        }
+
+        public override void OnSimStarting(bool loaded)
+        {
+            // Deferred to the first pre-input tick so the renderers and camera are set up once the
+            // sim is running, not during construction or load.
+            Sim.AddOneTimePreInputCallback((_, _, _) =>
+            {
+                if (InitialPerimeter != null)
+                {
+                    _perimeterRenderer = new CircleRenderer(Rules.PerimeterCircle);
+                    _perimeterRenderer.InnerRadius = InitialPerimeter.Value.Radius;
+                    _minimapPerimeterRenderer = new CircleRenderer(Rules.MinimapPerimeterCircle);
+                    // The minimap ring starts at the initial radius; DrawMinimapObjects updates it
+                    // to the shrinking radius every draw.
+                    _minimapPerimeterRenderer.InnerRadius = _perimeterRenderer.InnerRadius;
+                    Sim.Overlays.DrawingCustomOverlays += OnDrawPerimeter;
+                }
+                if (!loaded)
+                {
+                    InitializeCamera();
+                }
+            });
+            
+            // The subscription is weak and static, so this manager is not kept alive by the
+            // settings tab.
+            Halfling.Events.WeakEventHandler.SubscribeStatic<EventArgs>(
+                typeof(SettingsConfig.MultiplayerSettingsTab), "MPShipColorModeChanged", OnMPShipColorModeChanged);
+
+            // Loaded ships carry whatever paint was saved, so repaint them under the current
+            // colour mode.
+            if (loaded)
+            {
+                // Gotta refresh the ship paint scheme to a valid one for this mode
+                OnMPShipColorModeChanged(null, null);
+            }
+        }
+        
+        public override bool CanAttack(int sourcePlayer, int targetPlayer)
+        {
+            // A player may always target their own ships; otherwise it falls back to the
+            // Operational damage rule.
+            return sourcePlayer == targetPlayer
+                || CanDamage(sourcePlayer, targetPlayer, HealthType.Operational, false, false);
+        }
+        
+        public override bool CanDamage(int sourcePlayer, int targetPlayer, HealthType? healthType, bool isExplicitlyTargeted, bool isSameShip)
+        {
+            // Can't do friendly fire to Structural hitboxes
+            if (Init.FriendlyFire && healthType != HealthType.Structural)
+                return true;
+
+            return base.CanDamage(sourcePlayer, targetPlayer, healthType, isExplicitlyTargeted, isSameShip);
+        }
+
+        public override bool TeamHasUnlimitedSight(int team)
+        {
+            // Fog is lifted for everyone once the battle ends, and spectators (Team.None) always
+            // see everything.
+            return !Init.FogOfWar
+                   || GameMode.IsBattleEnded
+                   || team == Team.None;
+        }
+
+        public override bool IsConstructionLegalFor(Ship ship)
+        {
+            // Ships can never be built or modified during PvP battles.
+            return false;
+        }
+
+        public override int GetSaleRefund(int baseCost)
+        {
+            // The refund is truncated toward zero.
+            return (int)(baseCost * Rules.FractionalSaleRefund);
+        }
+
+        public override bool IsShipSignificant(Ship ship)
+        {
+            // Must have a player to be significant
+            return ship.Metadata.PlayerIndex >= 0
+                   // Must be controllable to matter
+                   && ship.Commands.HasCommandParts;
+        }
+
+        public override void OnShipSplit(Ship oldShip, List<Ship> newShips)
+        {
+            base.OnShipSplit(oldShip, newShips);
+            
+            // Pieces of a split ship inherit the parent's original scheme so the Original colour
+            // mode still works for them.
+            if (_originalPaintSchemes.TryGetValue(oldShip, out var wrapper))
+            {
+                for (int i = 0; i < newShips.Count; i++)
+                    _originalPaintSchemes.Add(newShips[i], wrapper);
+            }
+        }
+        
+        public override int GetAllegianceForReducedShip(Ship ship)
+        {
+            // Kill booters, explicitly defensive ships, and ships without crew
+            if (ship.Crew.Count == 0 || (!ship.Commands.HasCommandParts && ship.Weapons.All(w => w.Rules.IsDefensiveOnly)))
+                return PlayerIndex.Neutral;
+            // else, fall through and return its owner as its allegiance
+            return ship.Metadata.PlayerIndex;
+        }
+        
+        public override void FixedUpdate()
+        {
+            if (InitialPerimeter != null)
+            {
+                // As the battle goes on, the perimeter will shrink to insist upon a resolution
+                var curPerimeter = GetPerimeterCircle();
+                foreach (var ship in Sim.Ships)
+                {
+                    // Damage starts as soon as any part of the bounding circle leaves the ring,
+                    // and grows with the centre's distance from it. The predicate limits damage to
+                    // parts whose centre lies outside.
+                    if (!curPerimeter.Contains(ship.Physics.WorldBoundingCircle))
+                    {
+                        float distance = ship.Physics.WorldCenter.DistanceTo(curPerimeter);
+                        float dmgFraction = Rules.PerimeterDamageFractionPerTick + Rules.PerimeterDamageFractionPerTickPerDistance * distance;
+                        // Attributes the perimeter damage to the ship's own player while the scope
+                        // is open.
+                        using var pop = Sim.PushCurrentActionSourcePlayer(ship.Metadata.PlayerIndex);
+                        ship.ApplyContinuousDamage(Rules.PerimeterDamageChancePerTick, dmgFraction, Rules.PerimeterDamageMediaEffects,
+                            part => !curPerimeter.Contains(part.Ship.Physics.TransformShapeToWorld(part.LocalPhysicalCenter)));
+                    }
+                }
+            }
+        }
+
+        public override void ClampAIDestination(Ship ship, ref Vector2 avoidanceLoc)
+        {
+            // can't go too near the perimeter
+            if (InitialPerimeter != null)
+            {
+                var curPerimeter = GetPerimeterCircle();
+                // The target circle is pulled in by twice the ship's bounding radius so the AI
+                // stays clear of the edge. It is clamped at 0 because late in a shrink the
+                // perimeter can be smaller than that margin.
+                curPerimeter.Radius = Mathx.Max(curPerimeter.Radius - ship.Parts.BoundingRadius * 2f, 0f); // guard from going past minimum
+                avoidanceLoc = curPerimeter.ClampPoint(ref avoidanceLoc);
+            }
+        }
+
+        public override bool AllowAIToAttack(Ship sourceShip, Ship targetShip)
+        {
+            if (InitialPerimeter != null)
+            {
+                var curPerimeter = GetPerimeterCircle();
+                // The AI only attacks targets at least partly inside the perimeter, so it isn't
+                // drawn outside to chase them.
+                return curPerimeter.IntersectsWith(targetShip.Physics.WorldBoundingCircle);
+            }
+            // no perimeter, so always allow it
+            return true;
+        }
+        
+        public override IEnumerable<RotRect> GetMinimapViewRects(Direction minimapRot)
+        {
+            if (InitialPerimeter != null)
+            {
+                yield return GetPerimeterCircle().BoundingRect.RotateAroundCenter((float) minimapRot);
+            }
+        }
+
+        public override void DrawMinimapObjects(float pixelScale)
+        {
+            if (_minimapPerimeterRenderer != null)
+            {
+                var curPerimeter = GetPerimeterCircle();
+                _minimapPerimeterRenderer.InnerRadius = curPerimeter.Radius;
+                _minimapPerimeterRenderer.Draw(App.Graphics, curPerimeter.Center, Color.White);
+            }
+        }
+
+        public override string GetShipMouseOverText(Ship ship, int fontSize)
+        {
+            var teamName = GameMode.GetPlayerName(ship.Metadata.PlayerIndex);
+            if (teamName != null)
+                return base.GetShipMouseOverText(ship, fontSize) +
+                       $"\n<nostyle><s{fontSize}>{teamName.EscapeForXml()}</s{fontSize}></nostyle>";
+            return base.GetShipMouseOverText(ship, fontSize);
+        }
+
+        public int CalculateTeamValue(int team)
+        {
+            int value = 0;
+            foreach (var ship in Sim.Ships)
+                if (ship.Metadata.Team == team && ship.IsSignificant)
+                    value += ship.TotalPhysicalValue;
+            return value;
+        }
+        
+        public int CalculatePlayerValue(int playerIndex)
+        {
+            int value = 0;
+            foreach (var ship in Sim.Ships)
+                if (ship.Metadata.PlayerIndex == playerIndex && ship.IsSignificant)
+                    value += ship.TotalPhysicalValue;
+            return value;
+        }
+
+        /// <summary>
+        /// Turns all of a player's ships' allegiances to AI
+        /// </summary>
+        public virtual void OnPlayerForfeited(int playerIndex)
+        {
+            foreach (var ship in Sim.Ships.Where(s => s.Metadata.PlayerIndex == playerIndex))
+            {
+                // Clearing the crew disables the ship's AI before it turns neutral.
+                ship.Crew.Clear(); // kill AI
+                ship.Metadata.PlayerIndex = PlayerIndex.Neutral;
+            }
+        }
+
+        public override void OnPlayerLeft(int playerIndex, MessengerID playerID)
+        {
+            base.OnPlayerLeft(playerIndex, playerID);
+            
+            int playerTeam = Game.GetPlayerState(playerIndex).Team;
+            // Spectators own no ships, so only team members forfeit on leaving.
+            if (playerTeam != Team.None)
+            {
+                OnPlayerForfeited(playerIndex);
+            }
+        }
+
+        protected virtual IEnumerable<Circle> GetPerimeterDistanceObjects()
+        {
+            // default logic is based on starting ships
+            foreach (var ship in Sim.Ships)
+                yield return ship.WorldBoundingCircle;
+        }
+
+        protected virtual void InitializeCamera()
+        {
+            Rect? curBounds = null;
+            // always only use your own ships' bounds, even though it may occasionally result in you panning to see the enemy ships
+            bool isUnbounded = Game.LocalPlayerState.Team == Team.None;
+            // Players frame only their own ships and have them preselected. Spectators frame every
+            // ship and select nothing.
+            foreach (var ship in isUnbounded ? Sim.Ships : Sim.Ships.LocalPlayerShips)
+            {
+                if (!isUnbounded)
+                    Sim.PlayerInput.SelectedShips.Add(ship);
+                var shipBounds = ship.WorldBoundingCircle.BoundingRect;
+                curBounds = curBounds == null ? shipBounds : Rect.BoundRects(curBounds.Value, shipBounds);
+            }
+            if (curBounds != null)
+            {
+                Sim.Camera.WorldLocation = curBounds.Value.Center;
+                Sim.Camera.ViewController.ZoomToFit(curBounds.Value.Size, force: true);
+            }
+        }
+
+        protected virtual void SpawnPlayer(int playerIndex, bool setControlGroups, bool addToSim = true, List<Ship>? ships = null)
+        {
+            var playerInit = Init.Players[playerIndex];
+
+            for (int i = 0; i < playerInit.Ships.Count; i++)
+            {
+                var ship = SpawnShip(playerIndex, i, setControlGroups, addToSim);
+                if (ship != null)
+                    ships?.Add(ship);
+            }
+        }
+        
+        protected virtual Ship? SpawnShip(int playerIndex, int shipIndex, bool setControlGroup, bool addToSim = true)
+        {
+            var ship = LoadSpawnShip(playerIndex, shipIndex);
+            
+            // Ships that fail the legality check are disposed and skipped instead of aborting the
+            // spawn.
+            if (!GameMode.IsShipLegal(playerIndex, shipIndex, ship))
+            {
+                ship.Dispose();
+                return null;
+            }
+            
+            // The loaded paint is stored before it is overwritten, so the Original mode and saves
+            // can restore it. Adding the same ship twice would throw.
+            _originalPaintSchemes.Add(ship, new Wrapper<PaintScheme>(ship.Metadata.GetPaintScheme()));
+            AssignShipPaintScheme(ship);
+
+            // Only the first ten ships get control groups, numbered by their spawn index.
+            if (setControlGroup && playerIndex == Game.LocalPlayerIndex && shipIndex < 10)
+                ship.Metadata.ControlGroups.Add(shipIndex);
+            
+            if (Init.InitToMax)
+                ship.InitializeToReady();
+            
+            var player = Init.Players[playerIndex];
+            if (player.IsAIPlayer)
+                ship.AI = GameApp.Rules.ShipAIs[player.AIType!.Value].CreateAI();
+            
+            if (addToSim)
+                Sim.Ships.Add(ship);
+
+            // The jump-in animation is deferred to the first draw, and skipped if the ship has
+            // left the sim by then.
+            Sim.AddOneTimePreDrawCallback((_, _, _, _, _) =>
+            {
+                if (ship.ExistsInSim(Sim))
+                    ship.Renderer.AnimateFtlJumpIn();
+            });
+            
+            return ship;
+        }
+
+        protected virtual Ship LoadSpawnShip(int playerIndex, int shipIndex)
+        {
+            var playerInit = Init.Players[playerIndex];
+            
+            var shipInit = playerInit.Ships[shipIndex];
+            return LoadSpawnShip(playerIndex, shipIndex, shipInit);
+        }
+
+        protected Ship LoadSpawnShip(int playerIndex, int shipIndex, MPShipInit shipInit)
+        {
+            if (shipInit is null)
+                throw new ArgumentNullException(nameof(shipInit));
+            
+            using (var reader = new MemoryStream(shipInit.ShipData))
+            {
+                try
+                {
+                    var ship = Ship.Load(reader, shipInit.ShipName, playerIndex,
+                        suppressMinimapDraw: false, suppressWarnings: false, isAutoSave: false, bytesOffset: 0);
+
+                    // This check runs on load failures only in the sense that any exception,
+                    // including this one, attaches the ship file to crash reports before
+                    // rethrowing.
+                    if (!GameMode.IsShipLegal(playerIndex, shipIndex, ship))
+                        throw new InvalidOperationException($"Player {GameMode.GetPlayerName(playerIndex)} tried to spawn an illegal ship.");
+                    
+                    return ship;
+                }
+                catch
+                {
+                    // The raw ship bytes are attached under the ship's name before the exception
+                    // is rethrown.
+                    Metrics.AttachFilesOnCrash.Add((shipInit.ShipData, shipInit.ShipName + ".ship"));
+                    throw;
+                }
+            }
+        }
+
+        private void AssignShipPaintScheme(Ship ship)
+        {
+            int player = ship.Metadata.PlayerIndex;
+            // Team is looked up even for negative player indices; each branch checks its own index
+            // before painting.
+            int team = Game.GetPlayerState(player).Team;
+            switch (Settings.MPShipColorMode)
+            {
+                case MPShipColorMode.RandomPerPlayer:
+                    if (player >= 0)
+                    {
+                        var scheme = Game.Rules.PlayerColorSchemes[GameMode.GetPlayerColorSchemeIndex(player)];
+                        ship.Metadata.SetPaintScheme(scheme, coloredHulls: true, coloredOther: false, ignoreLock: true,
+                            suppressSync: true);
+                    }
+                    break;
+                // Spectators have no side, so FriendAndFoe falls back to per-team colours for
+                // them. This case must stay before the plain FriendAndFoe case.
+                case MPShipColorMode.FriendAndFoe when Game.LocalPlayerState.Team == Team.None:
+                case MPShipColorMode.RandomPerTeam:
+                    if (team >= 0)
+                    {
+                        var scheme = Game.Rules.PlayerColorSchemes[GameMode.GetTeamColorSchemeIndex(team)];
+                        ship.Metadata.SetPaintScheme(scheme, coloredHulls: true, coloredOther: false, ignoreLock: true, suppressSync: true);
+                    }
+                    break;
+                case MPShipColorMode.FriendAndFoe:
+                    // Ships with no team (team < 0) keep their current paint.
+                    if (ship.Metadata.PlayerIndex == Game.LocalPlayerIndex)
+                        ship.Metadata.SetPaintScheme(Game.Rules.LocalPlayerColorScheme,
+                            coloredHulls: true, coloredOther: false, ignoreLock: true, suppressSync: true);
+                    else if (team == Game.LocalPlayerState.Team)
+                        ship.Metadata.SetPaintScheme(Game.Rules.FriendlyPlayerColorScheme,
+                            coloredHulls: true, coloredOther: false, ignoreLock: true, suppressSync: true);
+                    else if (team >= 0)
+                        ship.Metadata.SetPaintScheme(Game.Rules.EnemyPlayerColorScheme,
+                            coloredHulls: true, coloredOther: false, ignoreLock: true, suppressSync: true);
+                    break;
+                case MPShipColorMode.Original:
+                    if (_originalPaintSchemes.TryGetValue(ship, out var wrapper))
+                    {
+                        ship.Metadata.SetPaintScheme(wrapper.Value, coloredHulls: true, coloredOther: true,
+                            ignoreLock: true, suppressSync: true);
+                    }
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException();
+            }
+        }
+
+        protected Ship? GetClosestShip(Vector2 loc, Predicate<Ship>? condition = null)
+        {
+            Ship? closestShip = null;
+            float bestDist = float.MaxValue;
+            foreach (var ship in Sim.Ships)
+            {
+                if (condition == null || condition(ship))
+                {
+                    // Distance is measured to the ship's bounding circle, not its centre. Ties
+                    // keep the first ship found, and null is returned when nothing matches.
+                    float dist = ship.Physics.WorldBoundingCircle.DistanceTo(loc);
+                    if (dist < bestDist)
+                    {
+                        closestShip = ship;
+                        bestDist = dist;
+                    }
+                }
+            }
+            return closestShip;
+        }
+
+        private Circle GetPerimeterCircle()
+        {
+            // Shrinks linearly with remaining time: with TotalTime 600s and 150s left, a 4000
+            // radius becomes 1000. Callers must check InitialPerimeter first; the null-forgiving
+            // access throws when there is no perimeter. With no time limit, TimeRemaining is null
+            // and the radius stays at its initial value.
+            Circle curPerimeter = InitialPerimeter!.Value;
+            if (Init.ShrinkingPerimeter)
+            {
+                if (TimeRemaining is { } time)
+                    curPerimeter.Radius *= time / Init.TotalTime;
+            }
+            return curPerimeter;
+        }
+
+        private void OnDrawPerimeter(object? sender, EventArgs e)
+        {
+            var curPerimeter = GetPerimeterCircle();
+            // The ring is skipped while the whole view lies inside the perimeter.
+            if (!curPerimeter.Contains(Sim.WorldViewRect))
+            {
+                _perimeterRenderer!.InnerRadius = curPerimeter.Radius;
+                _perimeterRenderer.Draw(App.Graphics, curPerimeter.Center, Color.White);
+            }
+        }
+
+        private void OnMPShipColorModeChanged(object? sender, EventArgs e)
+        {
+            foreach (var ship in Sim.Ships)
+                AssignShipPaintScheme(ship);
+        }
+        
+        protected override void WriteTo(GenericSerialWriter writer)
+        {
+            base.WriteTo(writer);
+            
+            var originalPaintSchemes = new Dictionary<Ship, PaintScheme>();
+            foreach (var kvp in _originalPaintSchemes)
+            {
+                // Only save ships from within this sim
+                var ship = kvp.Key;
+                // The weak table may hold ships from other sims, so only those in this sim are
+                // saved.
+                if (ship.Sim == Sim)
+                    originalPaintSchemes.Add(ship, kvp.Value.Value);
+            }
+            
+            writer.WriteToPath("OriginalPaintSchemes", originalPaintSchemes);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Garvetix.Nebulas
+{
+    /// <summary>
+    /// How a nebula's edge feathering is set.
+    /// </summary>
+    internal enum NebulaFeatherType
+    {
+        LogicalFeather,
+        AvoidDistance
+    }
+}

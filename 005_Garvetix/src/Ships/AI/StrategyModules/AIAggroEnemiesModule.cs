@@ -1,0 +1,266 @@
+using System.Collections.Generic;
+using Garvetix.Game;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Modes.Career.TradeRoutes;
+using Garvetix.Ships.Commands;
+using Garvetix.Simulation;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Pooling;
+using Halfling.Serialization;
+using Halfling.Timing;
+
+namespace Garvetix.Ships.AI.StrategyModules;
+
+[ReflectiveSerialization(Explicit = true)]
+internal partial class AIAggroEnemiesModule : AIStrategyModule
+{
+	[Serialize(Alias = "Target", Optional = true)]
+	private Ship _target;
+
+	/// <summary>
+	/// Per-target firepower with the time it was computed, reused until TargetFirepowerCacheTime
+	/// has passed.
+	/// </summary>
+	private readonly Dictionary<Ship, (float Firepower, Time CacheCreationTime)> _cachedFirepowerRatings = new Dictionary<Ship, (float, Time)>();
+
+	[Serialize(Alias = "LastKnownTargetLoc", Optional = true)]
+	private Circle? _lastKnownTargetLoc;
+
+	/// <summary>
+	/// Own physical value from the previous scan; a drop since then counts as taking damage.
+	/// </summary>
+	private int? _lastSelfValue;
+
+	public AIAggroEnemiesModuleRules Rules { get; }
+
+	public AIAggroEnemiesModule(AIAggroEnemiesModuleRules rules)
+	{
+		if (rules == null)
+		{
+			throw new System.ArgumentNullException("rules");
+		}
+		Rules = rules;
+	}
+
+	public override void GetIntegrityHash(IntegrityHash iHash)
+	{
+		base.GetIntegrityHash(iHash);
+		(_target?.UniqueID ?? default(ObjectID)).GetIntegrityHash(iHash);
+	}
+
+	public override void OnEnteringStasis(Ship ship)
+	{
+		base.OnEnteringStasis(ship);
+		// A stale target reference must not survive stasis; the next tick picks afresh.
+		_target = null;
+	}
+
+	public override bool OnAITick(Ship ship, ShipAI ai)
+	{
+		Ship oldTarget = _target;
+		_target = FindBestTarget(ship, ai);
+		if (_target == null)
+		{
+			// With no target visible, keep flying to where the last one was seen, but only while
+			// that ship still exists and is still an enemy.
+			if (Rules.GotoLastKnownTargetLocation && !Rules.RotateOnly && _lastKnownTargetLoc.HasValue)
+			{
+				Circle value = _lastKnownTargetLoc.Value;
+				if (!ship.DetWorldBoundingCircle.IntersectsWith(in value))
+				{
+					// A move already under way counts as handling the tick, so no duplicate
+					// command is queued.
+					if (IsMovingToLastKnownTargetLoc(ship))
+					{
+						return true;
+					}
+					if (oldTarget != null && oldTarget.ExistsInSim(ship.Sim) && oldTarget.IsEnemiesWith(ship))
+					{
+						ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), value.Center));
+						return true;
+					}
+					// Reached, or no longer worth chasing, so the location is dropped.
+					_lastKnownTargetLoc = null;
+				}
+			}
+			// False lets lower-priority modules act this tick.
+			return false;
+		}
+		// Remembered each tick so the ship can follow a target that slips out of view.
+		_lastKnownTargetLoc = _target.DetWorldBoundingCircle;
+		if (!IsAttackCommandForTarget(ship))
+		{
+			// With RotateOnly the ship only turns to face, so no movement avoidance flags apply.
+			ship.Commands.EnqueueCommand(new AttackCommand(ship, ship.Commands.AllocGlobalCommandID(), _target, Rules.RotateOnly ? CollisionAvoidanceFlags.None : (CollisionAvoidanceFlags.AllySafe | CollisionAvoidanceFlags.LineOfSight | CollisionAvoidanceFlags.MaintainRng), Precise: false, AimOnly: true, Rules.RotateOnly));
+		}
+		return true;
+	}
+
+	public override AIStrategyModule Clone(AIParameters parameters)
+	{
+		AIAggroEnemiesModule aIAggroEnemiesModule = new AIAggroEnemiesModule(Rules);
+		aIAggroEnemiesModule._target = _target;
+		return aIAggroEnemiesModule;
+	}
+
+	private Ship FindBestTarget(Ship ship, ShipAI ai)
+	{
+		SimRoot sim = ship.Sim;
+		Vector2 dest = ship.DetWorldCenter;
+		sim.Mode.ClampAIDestination(ship, ref dest);
+		// The mode moved the ship's own position, meaning it stands where the AI may not be, so it
+		// does not hunt.
+		if (!dest.Equals(ship.DetWorldCenter))
+		{
+			return null;
+		}
+		// Two ranges give hysteresis: a new target needs the acquire range, a held one is dropped
+		// only past the unacquire range.
+		if (_target == null)
+		{
+			float? patrolRadius = ai.Parameters?.TargetAcquireRangeFromOrigin;
+			if (patrolRadius.HasValue)
+			{
+				float valueOrDefault = patrolRadius.GetValueOrDefault();
+				if (dest.DistanceSquaredTo(ai.Origin) > valueOrDefault * valueOrDefault)
+				{
+					return null;
+				}
+			}
+		}
+		else
+		{
+			float? patrolRadius2 = ai.Parameters?.TargetUnacquireRangeFromOrigin;
+			if (patrolRadius2.HasValue)
+			{
+				float valueOrDefault2 = patrolRadius2.GetValueOrDefault();
+				if (dest.DistanceSquaredTo(ai.Origin) > valueOrDefault2 * valueOrDefault2)
+				{
+					return null;
+				}
+			}
+		}
+		bool flag = Rules.AcquireAggroWithinRadar;
+		// Damage taken since the last scan widens the search from sight to radar for this tick.
+		if (!flag && Rules.ReleaseAggroWithinRadar)
+		{
+			int basePhysicalValue = ship.BasePhysicalValue;
+			int? lastSelfValue = _lastSelfValue;
+			if (lastSelfValue.HasValue && basePhysicalValue < lastSelfValue.GetValueOrDefault())
+			{
+				flag = true;
+			}
+			_lastSelfValue = basePhysicalValue;
+		}
+		Circle circle = (sim.Mode.TeamHasUnlimitedSight(ship.Metadata.Team) ? new Circle(Vector2.Zero, float.MaxValue) : (flag ? ship.Sensors.DetWorldRadarCircle : ship.Sensors.DetWorldSightCircle));
+		using TempList<Ship> tempList = TempList<Ship>.Alloc();
+		sim.Ships.DetFindIntersectingWith(circle, tempList);
+		// A held target that left the scan circle stays a candidate while it still touches the
+		// radar circle.
+		if (Rules.ReleaseAggroWithinRadar && _target?.Sim != null && !tempList.Contains(_target))
+		{
+			Circle value = _target.DetWorldBoundingCircle;
+			Circle value2 = ship.Sensors.DetWorldRadarCircle;
+			if (value.IntersectsWith(in value2))
+			{
+				tempList.Add(_target);
+			}
+		}
+		IReadOnlyList<Ship> shipsForPlayer = sim.Ships.GetShipsForPlayer(ship.Metadata.PlayerIndex);
+		using TempHashSet<Ship> tempHashSet = TempHashSet<Ship>.Alloc();
+		// Targets already attacked by this player's other ships, used to spread fire.
+		foreach (Ship item2 in shipsForPlayer)
+		{
+			if (item2 != ship && item2.Commands.CurConfirmedCommand is AttackCommand attackCommand && attackCommand.Target != null)
+			{
+				tempHashSet.Add(attackCommand.Target);
+			}
+		}
+		Ship result = null;
+		float num = 0f;
+		float num2 = 0f;
+		Circle value3 = ship.DetWorldBoundingCircle;
+		for (int i = 0; i < tempList.Count; i++)
+		{
+			Ship ship2 = tempList[i];
+			if (ship2 == ship)
+			{
+				continue;
+			}
+			if (ship.IsAlliesWith(ship2))
+			{
+				// Targets of allied attacks are added to the list, so this loop also scores them.
+				if (ship2.Commands.CurConfirmedCommand is AttackCommand attackCommand2 && !tempList.Contains(attackCommand2.Target) && attackCommand2.IsValid())
+				{
+					tempList.Add(attackCommand2.Target);
+				}
+				continue;
+			}
+			if (!ship.IsEnemiesWith(ship2) || !sim.Mode.AllowAIToAttack(ship, ship2))
+			{
+				continue;
+			}
+			if (flag && _target != ship2 || (Rules.ReleaseAggroWithinRadar && _target == ship2))
+			{
+				if (!ship2.IsWithinRadarOfPlayer(ship.Metadata.PlayerIndex))
+				{
+					continue;
+				}
+			}
+			else if (!ship2.IsWithinSightOfPlayer(ship.Metadata.PlayerIndex))
+			{
+				continue;
+			}
+			float value4 = 1f;
+			Circle value5 = ship2.DetWorldBoundingCircle;
+			// Closeness weight: 1 over distance, floored at 1, to TargetDistanceFactorExponent. At
+			// distance 100 and exponent 2 this is 0.0001.
+			float num3 = ((float)Mathx.Pow(value4 / Mathx.Max(value3.DistanceTo(in value5), 1f), Rules.TargetDistanceFactorExponent));
+			float shipFirepowerRating = GetShipFirepowerRating(ship2);
+			sim.Mode.ModifyAIAttackValue(ship, ship2, ref shipFirepowerRating);
+			// Score is weight times firepower; mass times weight breaks exact ties.
+			float val = num3 * shipFirepowerRating;
+			float val2 = ship2.Parts.Mass * num3;
+			if (tempHashSet.Contains(ship2))
+			{
+				val *= Rules.AlreadyTargetedByAllyFactor;
+				val2 *= Rules.AlreadyTargetedByAllyFactor;
+			}
+			if (ship2 == _target)
+			{
+				// A factor above 1 favours the current target, so a rival must beat it by that
+				// margin to take over.
+				val *= Rules.TargetSwitchThresholdFactor;
+				val2 *= Rules.TargetSwitchThresholdFactor;
+			}
+			// Strictly greater wins, so on a full tie the earlier ship in the list is kept.
+			if (val > num || (float.Equals(val, num) && val2 > num2))
+			{
+				result = ship2;
+				num = val;
+				num2 = val2;
+			}
+		}
+		return result;
+	}
+
+	private float GetShipFirepowerRating(Ship ship)
+	{
+		SimRoot sim = ship.Sim;
+		// A cached entry counts only while younger than TargetFirepowerCacheTime.
+		if (_cachedFirepowerRatings.TryGetValue(ship, out (float, Time) value) && value.Item2 > sim.LogicalTime - Rules.TargetFirepowerCacheTime)
+		{
+			return value.Item1;
+		}
+		float totalFirePower = ship.Weapons.GetTotalFirePower();
+		_cachedFirepowerRatings[ship] = (totalFirePower, sim.LogicalTime);
+		return totalFirePower;
+	}
+
+	private bool IsAttackCommandForTarget(Ship ship)
+	{
+		AttackCommand attackCommand = ship.Commands.CurConfirmedCommand as AttackCommand;
+		return attackCommand != null && attackCommand.Target == _target;
+	}
+}

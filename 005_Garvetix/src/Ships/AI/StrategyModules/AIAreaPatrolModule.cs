@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using Garvetix.Data;
+using Garvetix.Ships.Commands;
+using Garvetix.Simulation;
+using Garvetix.Simulation.Stasis;
+using Halfling.Geometry;
+using Halfling.Random;
+using Halfling.Serialization;
+
+namespace Garvetix.Ships.AI.StrategyModules;
+
+[ReflectiveSerialization(Explicit = true)]
+internal class AIAreaPatrolModule : AIStrategyModule
+{
+	public AIAreaPatrolModuleRules Rules { get; }
+
+	public AIAreaPatrolModule(AIAreaPatrolModuleRules rules)
+	{
+		if (rules == null)
+		{
+			throw new ArgumentNullException("rules");
+		}
+		Rules = rules;
+	}
+
+	public override bool OnAITick(Ship ship, ShipAI ai)
+	{
+		SimRoot sim = ship.Sim;
+		// Patrol centres on the world origin or on the AI's own origin; the radius falls back to
+		// DefaultPatrolRadius.
+		bool num = ai.Parameters?.PatrolAroundWorldOrigin ?? false;
+		Vector2 origin = (num ? Vector2.Zero : ai.Origin);
+		float? patrolRadius = ai.Parameters?.PatrolRadius;
+		float radius = (patrolRadius.HasValue ? patrolRadius.GetValueOrDefault() : Rules.DefaultPatrolRadius);
+		Circle patrolArea = new Circle(origin, radius);
+		bool HasValidPatrolCommand()
+		{
+			if (ship.Commands.CurConfirmedCommand is MoveCommand moveCommand && moveCommand.Location.HasValue)
+			{
+				Vector2 value = moveCommand.Location.Value;
+				if (patrolArea.Contains(in value) && IsValidPatrolLoc(value))
+				{
+					// A move that is done is not valid, so a new point is picked.
+					return !moveCommand.IsSatisfied();
+				}
+			}
+			return false;
+		}
+		bool IsValidPatrolLoc(Vector2 dest)
+		{
+			if (sim.ShouldAIAvoidLocation(dest, Rules.AvoidableDoodadTags, Rules.AvoidableDoodadBuffer))
+			{
+				return false;
+			}
+			// Inside sight range, a spot where the ship would overlap another ship is rejected;
+			// unseen spots are accepted.
+			if (ship.Sensors.DetWorldSightCircle.Contains(in dest))
+			{
+				return !sim.Ships.DetHasIntersectingWith(new Circle(dest, ship.WorldBoundingRadius));
+			}
+			return true;
+		}
+		float? minPatrolRadius = ai.Parameters?.MinPatrolRadius;
+		if (!HasValidPatrolCommand())
+		{
+			// At most one random point is tried per tick; a rejected point just waits for the next
+			// tick.
+			Vector2 vector = ship.Rand.PointInside(patrolArea);
+			sim.Mode.ClampAIDestination(ship, ref vector);
+			bool value2 = true;
+			if (minPatrolRadius.HasValue)
+			{
+				Circle circle = new Circle(origin, minPatrolRadius.GetValueOrDefault());
+				Circle value3 = circle;
+				Vector2 point = ship.DetWorldCenter;
+				bool? obj;
+				if (!value3.Contains(in point))
+				{
+					// From outside the inner circle, a path that crosses it is rejected, so
+					// patrols stay out of the minimum radius.
+					obj = !new Line(ship.DetWorldCenter, vector).IntersectsWith(in circle);
+				}
+				else
+				{
+					obj = true;
+				}
+				value2 = obj.GetValueOrDefault();
+			}
+			if (value2 && IsValidPatrolLoc(vector))
+			{
+				if (ship.Commands.CurConfirmedCommand is MoveCommand moveCommand)
+				{
+					// An existing move is retargeted, not queued again.
+					moveCommand.Location = vector;
+				}
+				else
+				{
+					ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), vector));
+				}
+			}
+		}
+		return true;
+	}
+
+	public override AIStrategyModule Clone(AIParameters parameters)
+	{
+		return new AIAreaPatrolModule(Rules);
+	}
+}

@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using Garvetix.Data;
+using Garvetix.Game;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Ships.Blueprints;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Repairs;
+using Halfling.Collections;
+using Halfling.Geometry;
+using Halfling.Geometry.Grids;
+using Halfling.Pooling;
+using Halfling.Serialization.Generic;
+using Halfling.Timing;
+
+namespace Garvetix.Ships.Doors;
+
+internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
+{
+    public interface IDoorMembers
+    {
+        void OnMatched(BlueprintDoor matchingDoor);
+        void OnUnmatched();
+    }
+
+    public event Action<Door> DoorMatched, DoorUnmatched;
+
+    public ICollection<Door> UnmatchedDoors { get; }
+    /// <summary>
+    /// True only when every physical door has a blueprint match and every blueprint door has a
+    /// physical one.
+    /// </summary>
+    public bool MatchesBlueprints => _unmatchedDoors.Count == 0 && Ship.BlueprintDoors.UnmatchedDoors.Count == 0;
+
+    private readonly HashSet<Door> _unmatchedDoors = new HashSet<Door>();
+
+    private readonly Dictionary<DoorRules, int> _discounts = new Dictionary<DoorRules, int>();
+
+    private Time _lastFullRefundTime = Time.MinValue;
+
+    public DoorsManager(Ship ship) : base(ship.Parts)
+    {
+        UnmatchedDoors = _unmatchedDoors.AsReadOnly();
+
+        // Blueprint door events are hooked later, once the ship's components exist, because
+        // BlueprintDoors is not available yet.
+        ship.ComponentsCreated += OnShipComponentsCreated;
+
+        DoorAdded += OnPhysicalDoorAdded;
+        DoorRemoving += OnPhysicalDoorRemoving;
+    }
+
+    public void GetIntegrityHash(IntegrityHash iHash)
+    {
+        Count.GetIntegrityHash(iHash);
+    }
+
+    public void WriteTo(GenericSerialWriter writer)
+    {
+        if (writer == null)
+            throw new ArgumentNullException(nameof(writer));
+
+        // Copied into a list so the doors are written as a plain collection.
+        writer.WriteToPath("Doors", new List<Door>(this));
+
+        using (var discounts = TempDictionary<ID<DoorRules>, int>.Alloc())
+        {
+            // Keys are stored as IDs, since rules objects cannot be written directly.
+            foreach (var kv in _discounts)
+                discounts.Add(kv.Key.ID, kv.Value);
+            writer.WriteToPath("DiscountCounts", discounts);
+        }
+
+        writer.WriteToPath("LastFullRefundTime", _lastFullRefundTime);
+    }
+
+    public void ReadFrom(GenericSerialReader reader)
+    {
+        if (reader == null)
+            throw new ArgumentNullException(nameof(reader));
+
+        var doors = reader.ReadFromPath<Door[]>("Doors");
+        foreach (var door in doors)
+            AddDoor(door);
+
+        // Older saves may lack these paths; discounts then start empty and the refund time stays
+        // at its minimum.
+        if (reader.HasValueAt("DiscountCounts"))
+        {
+            using (var discounts = TempDictionary<ID<DoorRules>, int>.Alloc())
+            {
+                reader.ReadContentFromPath("DiscountCounts", discounts);
+                // Discounts for door IDs no longer in the ship rules are dropped silently.
+                foreach (var (key, value) in discounts)
+                    if (Ship.Rules.DoorsByID.TryGetValue(key, out var rules))
+                        _discounts.Add(rules, value);
+            }
+        }
+        if (reader.HasValueAt("LastFullRefundTime"))
+            _lastFullRefundTime = reader.ReadFromPath<Time>("LastFullRefundTime");
+    }
+
+    public Door CreateDoor(DoorRules rules, DoorLocation doorLoc)
+    {
+        if (rules == null)
+            throw new ArgumentNullException(nameof(rules));
+            
+        var door = new Door(rules, doorLoc);
+        AddDoor(door);
+        return door;
+    }
+
+    public void AddDoor(Door door)
+    {
+        AddDoor(door, null);
+    }
+
+    public void RemoveDoor(Door door, bool destroyed)
+    {
+        if (door == null)
+            throw new ArgumentNullException(nameof(door));
+                
+        RemoveDoor(door, null);
+        // A destroyed-door marker is left only for non-hole doors whose both adjacent cells still
+        // hold a normal part, live or destroyed.
+        if (destroyed && !door.Rules.IsHole &&
+            (Ship.Parts.HasPartAt(door.Location.Cell, PartRectType.Normal) ||
+            Ship.DestroyedParts.HasPartAt(door.Location.Cell, PartRectType.Normal)) &&
+            (Ship.Parts.HasPartAt(door.Location.OppositeCell, PartRectType.Normal) ||
+            Ship.DestroyedParts.HasPartAt(door.Location.OppositeCell, PartRectType.Normal)))
+            Ship.DestroyedDoors.CreateDestroyedDoor(door.Rules, door.Location);
+    }
+
+    public Door GetMatchingDoor(BlueprintDoor door)
+    {
+        return GetExactDoor(door.Rules, door.Location);
+    }
+
+    public void AddDiscount(DoorRules door)
+    {
+        if (door == null)
+            throw new ArgumentNullException(nameof(door));
+
+        // Discounts are cleared first if a full refund happened since they were recorded, so stale
+        // counts never carry over.
+        ExpireDiscounts();
+        _discounts.AddCount(door, 1);
+    }
+
+    public void RemoveDiscount(DoorRules door)
+    {
+        if (door == null)
+            throw new ArgumentNullException(nameof(door));
+
+        ExpireDiscounts();
+        // Counts can go to zero or below here; nothing in this method prevents that.
+        _discounts.AddCount(door, -1);
+    }
+
+    public void GetDiscounts(IDictionary<DoorRules, int> discounts)
+    {
+        if (discounts == null)
+            throw new ArgumentNullException(nameof(discounts));
+
+        ExpireDiscounts();
+
+        // Adds into the caller's dictionary, which throws if it already holds a key for one of
+        // these rules.
+        foreach (var discount in _discounts)
+            discounts.Add(discount);
+    }
+
+    private void OnShipComponentsCreated(object sender, EventArgs e)
+    {
+        Ship.BlueprintDoors.DoorAdded += OnBlueprintDoorAdded;
+        Ship.BlueprintDoors.DoorRemoving += OnBlueprintDoorRemoving;
+    }
+
+    private void OnBlueprintDoorAdded(BlueprintDoor blueprintDoor)
+    {
+        // A newly placed blueprint door may complete a match for an existing physical door.
+        var door = GetMatchingDoor(blueprintDoor);
+        if (door != null)
+        {
+            _unmatchedDoors.Remove(door);
+            ((IDoorMembers)door).OnMatched(blueprintDoor);
+            DoorMatched?.Invoke(door);
+        }
+    }
+
+    private void OnBlueprintDoorRemoving(BlueprintDoor blueprintDoor)
+    {
+        var door = GetMatchingDoor(blueprintDoor);
+        if (door != null)
+        {
+            _unmatchedDoors.Add(door);
+            ((IDoorMembers)door).OnUnmatched();
+            DoorUnmatched?.Invoke(door);
+        }
+    }
+
+    /// <summary>
+    /// Every added physical door ends up either matched or in the unmatched set, and listeners are
+    /// told which.
+    /// </summary>
+    private void OnPhysicalDoorAdded(Door door)
+    {
+        var match = Ship.BlueprintDoors.GetMatchingBlueprintDoor(door);
+        if (match == null)
+        {
+            _unmatchedDoors.Add(door);
+            ((IDoorMembers)door).OnUnmatched();
+            DoorUnmatched?.Invoke(door);
+        }
+        else
+        {
+            ((IDoorMembers)door).OnMatched(match);
+            DoorMatched?.Invoke(door);
+        }
+    }
+
+    private void OnPhysicalDoorRemoving(Door door)
+    {
+        _unmatchedDoors.Remove(door);
+    }
+
+    private void ExpireDiscounts()
+    {
+        // Comparing against the ship's last full refund time means at most one clear per refund.
+        if (_lastFullRefundTime < Ship.FullRefundTime)
+        {
+            _discounts.Clear();
+            _lastFullRefundTime = Ship.FullRefundTime;
+        }
+    }
+
+    /// <summary>
+    /// Yields edge positions around the rect: horizontal at the top and bottom rows, vertical at
+    /// the left and right columns; a 2x1 rect gives 4 horizontal and 2 vertical locations.
+    /// </summary>
+    public static IEnumerable<DoorLocation> GetAllDoorLocationsFor(IntRect rect)
+    {
+        for (int x = rect.Left; x < rect.Right; x++)
+        {
+            yield return new DoorLocation(new IntVector2(x, rect.Top), DoorOrientation.Horizontal);
+            yield return new DoorLocation(new IntVector2(x, rect.Bottom), DoorOrientation.Horizontal);
+        }
+        for (int y = rect.Top; y < rect.Bottom; y++)
+        {
+            yield return new DoorLocation(new IntVector2(rect.Left, y), DoorOrientation.Vertical);
+            yield return new DoorLocation(new IntVector2(rect.Right, y), DoorOrientation.Vertical);
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using Garvetix.Simulation.ForceFields;
+using Garvetix.Ships.Parts.Graphics;
+using Garvetix.Ships.Parts.Weapons;
+using Garvetix.Simulation;
+using Garvetix.Simulation.MediaEffects;
+using Halfling.Math;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
+using Halfling.Utility;
+using System;
+using System.Collections.Generic;
+using Garvetix.Resources;
+using Garvetix.Ships.Parts.AI;
+using Garvetix.Simulation.Particles;
+using Halfling.Resources;
+using HalflingCore;
+using Garvetix.Ships.Parts.Accessories;
+using Garvetix.Simulation.Numeral;
+using Garvetix.Simulation.PartContext;
+
+namespace Garvetix.Ships.Parts.Effects
+{
+    /////////////// RULES CODE ///////////////
+
+    [ReflectiveSerialization( Explicit = true )]
+    [SerialDerivedType( TypeName = "OperationEffects" )]
+    [ReflectivePortableHashing( Explicit = true )]
+    class PartOperationEffectsRules : ChainablePartComponentRules
+    {
+        /// <summary>
+        /// Null means no effect plays and no handler is attached; nothing here is marked for
+        /// portable hashing.
+        /// </summary>
+        [Serialize( Optional = true )]
+        public MultiMediaEffectRules BecameOperationalMediaEffects;
+
+        [Serialize( Optional = true )]
+        public MultiMediaEffectRules BecameNonOperationalMediaEffects;
+
+        /// <summary>
+        /// Passed through to every one-shot effect played by PartOperationEffects; false when
+        /// omitted.
+        /// </summary>
+        [Serialize( Optional = true )]
+        public bool AnchorMediaEffects;
+
+        /// <summary>
+        /// Must stay paired with CreateComponent, which builds the one component named here.
+        /// </summary>
+        public override IEnumerable<Type> ComponentTypes => OneComponent<PartOperationEffects>();
+
+        public override PartComponent CreateComponent( Part part ) => new PartOperationEffects( part, this );
+    }
+}

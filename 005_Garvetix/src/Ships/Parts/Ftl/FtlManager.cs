@@ -1,0 +1,156 @@
+using Garvetix.GalaxyMap;
+using Garvetix.GameScene;
+using Garvetix.Ships.Attaching;
+using Garvetix.Ships.Commands;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Timing;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Garvetix.Ships.Parts.Ftl
+{
+	/// <summary>
+	/// A ship component that keeps track of the ship's FTL drives. Also handles
+	/// turning an FTL drive's toggle on when an <see cref="FtlJumpCommand"/> is
+	/// confirmed.
+	/// </summary>
+	partial class FtlManager : ShipComponent, FtlDrive.IFtlManagerMembers
+	{
+		/// <summary>
+		/// Only operational drives are held here; drives add and remove themselves as they change
+		/// state.
+		/// </summary>
+		private readonly HashSet<FtlDrive> _ftlDrives = new HashSet<FtlDrive>();
+		private float? _cachedJumpCostFactor;
+		private float? _cachedJumpCostEfficiency;
+
+		/// <summary>
+		/// Indicates whether this ship has at least one FTL drive.
+		/// </summary>
+		public bool HasFtlDrives => _ftlDrives.Count > 0;
+
+		/// <summary>
+		/// Indicates whether this ship is currently ready to jump, i.e. has at least one FTL drive and they are all ready to jump.
+		/// </summary>
+		public bool IsReadyToJump
+			=> HasFtlDrives && Ship.Commands.CanExecuteCommands && _ftlDrives.All(x => x.IsReadyToJump);
+
+		/// <summary>
+		/// A value between 0 and 1 indicating the this ship's aggregated readiness progress for performing an FTL jump.
+		/// </summary>
+		public float FtlReadinessProgress
+		{
+			get
+			{
+				float num = 0.0f;
+				float denom = 0.0f;
+				foreach (FtlDrive ftlDrive in _ftlDrives)
+				{
+					num += ftlDrive.ReadinessNumerator;
+					denom += ftlDrive.ReadinessDenominator;
+				}
+				// Sums fuel over all drives so larger tanks weigh more; with no drives, 0 over 0
+				// gives NaN.
+				return num / denom;
+			}
+		}
+
+		/// <summary>
+		/// A value between 0 and 1 indicating how much fuel this ship will save in FTL jumps if it moves this turn
+		/// thanks to its operational FTL drives.
+		/// </summary>
+		public float FtlFuelCostEfficiency
+		{
+			get
+			{
+				// The factor and efficiency are computed together and cached until parts or
+				// operational drives change.
+				if (!_cachedJumpCostEfficiency.HasValue)
+				{
+					_cachedJumpCostFactor = CalculateJumpCostFactor(out float efficiency);
+					_cachedJumpCostEfficiency = efficiency;
+				}
+				return _cachedJumpCostEfficiency.Value;
+			}
+		}
+
+		public FtlManager(Ship ship)
+		{
+			// Sets this component's fixed-update bucket value.
+			FixedUpdateBucket = -6;
+			// Any part change may alter the jump cost, so both cached values are dropped.
+			ship.Parts.PartsChanged += (a, b) =>
+			{
+				_cachedJumpCostFactor = null;
+				_cachedJumpCostEfficiency = null;
+			};
+		}
+
+		/// <summary>
+		/// Computes how much FTL fuel this ship will have to spend in an FTL jump to the specified
+		/// <paramref name="destNode"/>.
+		/// </summary>
+		public int GetTotalFtlJumpFuelCost(MapNode destNode)
+		{
+			if (destNode == null)
+				throw new ArgumentNullException(nameof(destNode));
+			if (!HasFtlDrives)
+				throw new InvalidOperationException("This ship has no FTL drives.");
+
+			// Same lazy cache as FtlFuelCostEfficiency; either path fills both values.
+			if (!_cachedJumpCostFactor.HasValue)
+			{
+				_cachedJumpCostFactor = CalculateJumpCostFactor(out float efficiency);
+				_cachedJumpCostEfficiency = efficiency;
+			}
+
+			float dist = Sim.MapNode.Location.DistanceTo(destNode.Location);
+			float distPow = Mathx.Pow(dist, Ship.Rules.FtlDistanceExponent);
+			// Base fuel is a fixed per-mass cost plus a distance term raised to the ship's
+			// exponent.
+			float baseFuel = Ship.Rules.FtlFuelCostPerMass + distPow * Ship.Rules.FtlFuelCostPerMassDistance;
+			// Rounded up so any fractional fuel costs a whole unit.
+			return (int)(_cachedJumpCostFactor.Value * baseFuel).Ceiling();
+		}
+
+		void FtlDrive.IFtlManagerMembers.OnFtlDriveOperational(FtlDrive drive)
+		{
+			if (drive == null)
+				throw new ArgumentNullException(nameof(drive));
+			if (drive.Ship != Ship)
+				throw new InvalidOperationException("The specified FTL drive does not belong to this manager's ship.");
+			// A drive registering twice is treated as an error, as is removing one that is not
+			// registered.
+			if (!_ftlDrives.Add(drive))
+				throw new InvalidOperationException("The specified FTL drive is already managed by this manager.");
+
+			_cachedJumpCostFactor = null;
+			_cachedJumpCostEfficiency = null;
+		}
+
+		void FtlDrive.IFtlManagerMembers.OnFtlDriveNonOperational(FtlDrive drive)
+		{
+			if (drive == null)
+				throw new ArgumentNullException(nameof(drive));
+			if (!_ftlDrives.Remove(drive))
+				throw new InvalidOperationException("The specified FTL drive is not managed by this manager.");
+
+			_cachedJumpCostFactor = null;
+			_cachedJumpCostEfficiency = null;
+		}
+
+		/// <summary>
+		/// Every operational drive's toggle follows whether a jump command is confirmed, so
+		/// cancelling it turns drives off and empties their fuel.
+		/// </summary>
+		protected override void FixedUpdate(FixedUpdater fixedUpdater, Halfling.Scene2D.SceneRoot root)
+		{
+			bool isJumpConfirmed = Ship.Commands.CurConfirmedCommand is FtlJumpCommand;
+			foreach (FtlDrive ftlDrive in _ftlDrives)
+				ftlDrive.IsToggleOn = isJumpConfirmed;
+		}
+	}
+}

@@ -1,0 +1,24 @@
+using Halfling.Geometry;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
+
+namespace Garvetix.Ships.Parts.Graphics;
+
+[SerialDerivedType(TypeName = "BlendSpriteGrid")]
+[ReflectiveSerialization(Explicit = true)]
+[ReflectivePortableHashing(Explicit = true)]
+class PartBlendSpriteGridRules : PartBlendSpriteRules
+{
+	/// <summary>
+	/// Not serialized, so it must be set outside object text; a zero size gives an empty grid.
+	/// </summary>
+	public IntVector2 GridSize;
+
+	/// <summary>
+	/// Optional; when omitted it stays at Vector2.Zero.
+	/// </summary>
+	[Serialize(Optional = true)]
+	public Vector2 GridSpacing;
+
+	public override PartComponent CreateComponent() => new PartBlendSpriteGrid(this);
+}

@@ -1,0 +1,179 @@
+using System;
+using System.Runtime.CompilerServices;
+using Garvetix.Ships.Parts.Logic;
+using Garvetix.Ships.Rendering;
+using Halfling.Gui.Quick;
+using Halfling.Graphics;
+using Halfling.Serialization.Generic;
+using Color = Halfling.Graphics.Color;
+
+namespace Garvetix.Ships.Parts.Graphics;
+
+internal partial class PartMultiColor : PartComponent, IPartComponentColor
+{
+	/// <summary>
+	/// Filled from Rules.Colors in OnAddedToPart, one slot per ID in the same order; stays null
+	/// when no Colors are configured.
+	/// </summary>
+	private readonly IPartComponentColor[] _colors;
+
+	private readonly BuffMultiProxyHandler<IPartComponentColor> _viaBuffs;
+
+	private Color p_color;
+
+	public event EventHandler<EventArgs> ColorChanged;
+
+	public PartMultiColorRules Rules
+	{
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		get
+		{
+			return Unsafe.As<PartMultiColorRules>((object)base.Rules);
+		}
+	}
+
+	public Color Color
+	{
+		get
+		{
+			return p_color;
+		}
+		private set
+		{
+			// The event fires only on an actual change, so listeners are not woken by
+			// recalculations that give the same colour.
+			if (!value.Equals(ref p_color))
+			{
+				p_color = value;
+				this.ColorChanged?.Invoke(this, EventArgs.Empty);
+			}
+		}
+	}
+
+	public PartMultiColor(PartMultiColorRules rules)
+		: base(rules)
+	{
+		if (rules.Colors != null)
+		{
+			_colors = new IPartComponentColor[rules.Colors.Length];
+		}
+		if (rules.ViaBuffs != null)
+		{
+			// Buff-provided colours come and go at runtime; the added and removed callbacks keep
+			// subscriptions and the combined colour in step with them.
+			_viaBuffs = new BuffMultiProxyHandler<IPartComponentColor>(rules.ViaBuffs, OnViaBuffValueAdded, OnViaBuffValueRemoved);
+		}
+	}
+
+	public override void DoExpandedDebugGui(QuickGui gui)
+	{
+		base.DoExpandedDebugGui(gui);
+		if (_colors != null)
+		{
+			for (int i = 0; i < _colors.Length; i++)
+			{
+				PartDebugger.DoExpandableComponentGui(gui, (PartComponent)(object)_colors[i], "#" + i);
+			}
+		}
+		if (_viaBuffs != null)
+		{
+			for (int j = 0; j < _viaBuffs.ProxiedComponents.Count; j++)
+			{
+				PartDebugger.DoExpandableComponentGui(gui, (PartComponent)(object)_viaBuffs.ProxiedComponents[j], "via buff");
+			}
+		}
+	}
+
+	protected sealed override void OnAddedToPart(Part part)
+	{
+		if (Rules.Colors != null)
+		{
+			for (int i = 0; i < Rules.Colors.Length; i++)
+			{
+				// A ref into the array lets the slot be assigned and then subscribed to without a
+				// second index lookup.
+				ref IPartComponentColor reference = ref _colors[i];
+				reference = part.GetComponent<IPartComponentColor>(Rules.Colors[i]);
+				reference.ColorChanged += OnColorChanged;
+			}
+			// Computes the initial colour once all sources are subscribed, since no source event
+			// may fire before the first read.
+			OnColorChanged(null, null);
+		}
+	}
+
+	protected sealed override void OnRemovedFromPart(Part part)
+	{
+		if (_colors != null)
+		{
+			for (int i = 0; i < _colors.Length; i++)
+			{
+				ref IPartComponentColor reference = ref _colors[i];
+				// Unsubscribing here keeps the sources from holding this component alive and
+				// calling into it after removal.
+				reference.ColorChanged -= OnColorChanged;
+				reference = null;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Folds every configured colour and then every buff colour into an accumulator starting at
+	/// initColor; with no sources the result is initColor unchanged.
+	/// </summary>
+	private Halfling.Geometry.Vector3 CombineRGB(Halfling.Geometry.Vector3 initColor, Func<Halfling.Geometry.Vector3, Halfling.Geometry.Vector3, Halfling.Geometry.Vector3> combine)
+	{
+		Halfling.Geometry.Vector3 val = initColor;
+		if (_colors != null)
+		{
+			for (int i = 0; i < _colors.Length; i++)
+			{
+				val = combine(val, _colors[i].Color.RGB);
+			}
+		}
+		if (_viaBuffs != null)
+		{
+			for (int j = 0; j < _viaBuffs.ProxiedComponents.Count; j++)
+			{
+				val = combine(val, _viaBuffs.ProxiedComponents[j].Color.RGB);
+			}
+		}
+		return val;
+	}
+
+	/// <summary>
+	/// Same fold as CombineRGB but over alpha, so colour and alpha can use different combine modes.
+	/// </summary>
+	private float CombineAlpha(float initValue, Func<float, float, float> combine)
+	{
+		float num = initValue;
+		if (_colors != null)
+		{
+			for (int i = 0; i < _colors.Length; i++)
+			{
+				num = combine(num, _colors[i].Color.A);
+			}
+		}
+		if (_viaBuffs != null)
+		{
+			for (int j = 0; j < _viaBuffs.ProxiedComponents.Count; j++)
+			{
+				num = combine(num, _viaBuffs.ProxiedComponents[j].Color.A);
+			}
+		}
+		return num;
+	}
+
+	private void OnViaBuffValueAdded(IPartComponentColor value)
+	{
+		value.ColorChanged += OnColorChanged;
+		// Passing nulls triggers a full recalculation rather than reacting to one specific source.
+		OnColorChanged(null, null);
+	}
+
+	private void OnViaBuffValueRemoved(IPartComponentColor value)
+	{
+		value.ColorChanged -= OnColorChanged;
+		OnColorChanged(null, null);
+	}
+}

@@ -1,0 +1,134 @@
+using System;
+using System.Runtime.CompilerServices;
+using Halfling.Geometry;
+using Garvetix.Ships.Buffs;
+using Garvetix.Ships.Blueprints;
+using Halfling.Serialization;
+
+namespace Garvetix.Ships.Parts;
+
+/// <summary>
+/// Only fields marked Serialize are saved: rules, location and rotation. Rect values are always
+/// derived.
+/// </summary>
+[ReflectiveSerialization(Explicit = true)]
+internal struct PartInfo : IEquatable<PartInfo>, IComparable<PartInfo>
+{
+	[Serialize] public PartRules Rules;
+	[Serialize] public IntVector2 Location;
+	[Serialize] public int Rotation;
+
+	public readonly IntRect Rect => Rules.GetRect(Location, Rotation);
+	public readonly IntRect PhysicalRect => Rules.GetPhysicalRect(Location, Rotation);
+
+	public PartInfo(PartRules rules, IntVector2 loc, int rot)
+	{
+		if (rules == null)
+			throw new ArgumentNullException(nameof(rules));
+
+		Rules = rules;
+		Location = loc;
+		Rotation = rot;
+	}
+
+	public PartInfo(CommonBasePart part)
+	{
+		if (part == null)
+			throw new ArgumentNullException(nameof(part));
+
+		Rules = part.Rules;
+		Location = part.Location;
+		Rotation = part.Rotation;
+	}
+
+	public readonly bool Equals(PartInfo other)
+	{
+		return Equals(Rules, other.Rules) &&
+			Location.Equals(ref other.Location) &&
+			Rotation == other.Rotation;
+	}
+
+	public override readonly bool Equals(object? obj)
+	{
+		return obj is PartInfo other && Equals(other);
+	}
+
+	public override readonly int GetHashCode()
+	{
+		// A default struct has null Rules, so it hashes with 0 there.
+		var hash = Rules?.GetHashCode() ?? 0;
+		hash = (hash * 397) ^ Location.GetHashCode();
+		hash = (hash * 397) ^ Rotation;
+		return hash;
+	}
+
+	/// <summary>
+	/// Orders by X then Y only; parts with the same location but different rules or rotation
+	/// compare as 0 while Equals may still be false.
+	/// </summary>
+	public readonly int CompareTo(PartInfo other)
+	{
+		var d = Location.X.CompareTo(other.Location.X);
+		if (d == 0)
+			d = Location.Y.CompareTo(other.Location.Y);
+		return d;
+	}
+
+	public override readonly string ToString()
+	{
+		return $"{Rules.ID} {Location} {Rotation}";
+	}
+
+	/// <summary>
+	/// With ignoreRotation the match is by occupied rect, so any rotation covering the same cells
+	/// is found.
+	/// </summary>
+	public readonly Part? GetPart(Ship ship, bool ignoreRotation = false)
+	{
+		return ignoreRotation ?
+			ship.Parts.GetExactPart(Rules, Rect, PartRectType.Normal) :
+			ship.Parts.GetExactPart(Rules, Location, Rotation, PartRectType.Normal);
+	}
+
+	public readonly BlueprintPart? GetBlueprintPart(Ship ship, bool ignoreRotation = false)
+	{
+		return ignoreRotation ?
+			ship.BlueprintParts.GetExactPart(Rules, Rect, PartRectType.Normal) :
+			ship.BlueprintParts.GetExactPart(Rules, Location, Rotation, PartRectType.Normal);
+	}
+
+	public readonly PartInfo MirrorX(Halfling.Range<int> shipBounds)
+	{
+		var result = this;
+		// Reflects the near edge about the bounds. With bounds 0..10, X 2 and width 3, the result
+		// is 0 + (10 - 2) - 3 = 5. Width uses the pre-flip rotation.
+		result.Location.X = shipBounds.Min + (shipBounds.Max - result.Location.X) - result.Rect.Width;
+		if (result.Rules.IsRotateable)
+			result.Rotation = result.Rules.FlipHRotate![result.Rotation];
+		if (result.Rules.UsePartWhenFlipped != null)
+			result.Rules = result.Rules.ShipRules.PartsByID[result.Rules.UsePartWhenFlipped.Value];
+		return result;
+	}
+
+	public readonly PartInfo MirrorY(Halfling.Range<int> shipBounds)
+	{
+		var result = this;
+		// Same reflection as MirrorX along Y, using the rect height.
+		result.Location.Y = shipBounds.Min + (shipBounds.Max - result.Location.Y) - result.Rect.Height;
+		if (result.Rules.IsRotateable)
+			result.Rotation = result.Rules.FlipVRotate![result.Rotation];
+		if (result.Rules.UsePartWhenFlipped != null)
+			result.Rules = result.Rules.ShipRules.PartsByID[result.Rules.UsePartWhenFlipped.Value];
+		return result;
+	}
+
+	[MethodImpl(MethodImplOptions.AggressiveInlining)]
+	public static implicit operator PartInfo(CommonBasePart part)
+	{
+		// Unlike the constructor, this has no null check.
+		return new(part.Rules, part.Location, part.Rotation);
+	}
+
+	public static bool operator==(PartInfo pi1, PartInfo pi2) => pi1.Equals(pi2);
+	public static bool operator!=(PartInfo pi1, PartInfo pi2) => !pi1.Equals(pi2);
+}

@@ -1,0 +1,185 @@
+using Garvetix.Game.Multiplayer;
+using Garvetix.MonoWrap;
+using Garvetix.Ships.Crew;
+using Garvetix.Ships.Crew.Jobs;
+using Garvetix.Ships.Doors;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Pooling;
+using Halfling.Scene2D;
+using Halfling.Timing;
+
+namespace Garvetix.Ships.Parts
+{
+    /// <summary>
+    /// Splits a ship once its parts stop forming one connected piece, keeping the origin piece in
+    /// this ship.
+    /// </summary>
+    internal class StructureContiguityManager : CommonBaseContiguityManager<Part>
+    {
+        public event Action<Ship, /*newShip*/Ship> ShipSplit;
+
+        public StructureContiguityManager(Ship ship) : base(ship.Parts)
+        {
+            // Runs in fixed update bucket 7.
+            FixedUpdateBucket = 7;
+        }
+
+        protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
+        {
+            UpdateContiguity();
+
+            if (!IsContiguous)
+                SplitIntoNewShips();
+        }
+
+        private void SplitIntoNewShips()
+        {
+            using (TempList<Ship> newShips = TempList<Ship>.Alloc())
+            {
+                Ship _GetNewShip(int contiguityNum)
+                {
+                    // Numbers above the origin shift down by one so new ships pack from index 0
+                    // with no slot left for the origin piece.
+                    if (contiguityNum > OriginContiguityNumber)
+                        contiguityNum--;
+
+                    // Pieces can arrive in any order, so the list is padded with nulls up to the
+                    // needed index.
+                    while (contiguityNum >= newShips.Count)
+                        newShips.Add(null);
+
+                    Ship ship = newShips[contiguityNum];
+                    if (ship != null)
+                        return ship;
+
+                    // Each piece gets an empty clone with a fresh random seed, added to the sim
+                    // before it takes parts.
+                    newShips[contiguityNum] = ship = Ship.CloneEmptyFrom(Ship, Rand.UInt64());
+                    Sim.Ships.Add(ship, false);
+
+                    ship.Metadata.CopyPartMetadataFrom(Ship.Metadata);
+                    ship.Roles.CopyRolesFrom(Ship.Roles);
+                    ship.IsInvulnerable = Ship.IsInvulnerable;
+
+                    return ship;
+                }
+
+                using (TempList<ContiguousPartsSet<Part>> sets = TempList<ContiguousPartsSet<Part>>.Alloc())
+                using (TempList<Part> splitParts = TempList<Part>.Alloc())
+                using (TempList<Crewman> crew = TempList<Crewman>.Alloc())
+                using (TempList<Door> doors = TempList<Door>.Alloc())
+                using (TempList<IntVector2> fires = TempList<IntVector2>.Alloc())
+                {
+                    // Sets are copied first because moving parts changes the contiguity data being
+                    // enumerated.
+                    sets.AddRange(GetAllSets());
+
+                    foreach (ContiguousPartsSet<Part> set in sets)
+                    {
+                        if (set.ContiguityNumber != OriginContiguityNumber)
+                        {
+                            Ship ship = _GetNewShip(set.ContiguityNumber);
+                            splitParts.AddRange(set);
+                            foreach (Part part in splitParts)
+                            {
+                                crew.AddRange(part.CrewPresent);
+                                doors.AddRange(part.GetDoors());
+                                fires.AddRange(part.GetFires());
+
+                                // Doors, crew and fires are gathered before the part leaves the
+                                // old ship; removal is done without refunding positions.
+                                Ship.Parts.RemovePart(part, refundPositions: false);
+                                part.SpawnedFromDestroyed = false;
+                                ship.Parts.AddPart(part);
+                                foreach (Door door in doors)
+                                {
+                                    Ship.Doors.RemoveDoor(door);
+                                    ship.Doors.AddDoor(door);
+                                }
+                                doors.Clear();
+                                foreach (Crewman crewman in crew)
+                                {
+                                    Ship.Crew.RemoveCrewman(crewman);
+                                    ship.Crew.AddCrewman(crewman);
+                                }
+                                crew.Clear();
+                                foreach (IntVector2 fire in fires)
+                                {
+                                    // Fires are only added to the new ship; nothing here removes
+                                    // them from the old one.
+                                    ship.Fires.AddFire(fire);
+                                }
+                                fires.Clear();
+                            }
+                            splitParts.Clear();
+                        }
+                    }
+
+                    // Unassign invalid crew
+                    foreach (Crewman crewman in Ship.Crew)
+                    {
+                        // Crew left behind may hold jobs whose ship is now another piece; those
+                        // assignments are dropped.
+                        Job job = crewman.Job;
+                        if (job != null && job.Ship != Ship)
+                            job.UnassignCrewman(crewman);
+                    }
+
+                    // Fixtures change with the lost parts and are rebuilt before the ship is
+                    // marked contiguous.
+                    Ship.Physics.ForceUpdateFixtures();
+                    Ship.FullRefundTime = Sim.LogicalTime;
+
+                    MarkAsContiguous();
+
+                    foreach (Ship ship in newShips)
+                    {
+                        foreach (Crewman crewman in ship.Crew)
+                        {
+                            Job job = crewman.Job;
+                            if (job != null && job.Ship != ship)
+                                job.UnassignCrewman(crewman);
+                        }
+                        // Blueprints and metadata follow the moved parts; blueprints are rebuilt
+                        // first, and part metadata is culled only after the other copies.
+                        ship.MatchBlueprintsToPhysical(refundPositions: false);
+                        ship.Decals1.CopyDecalsFrom(Ship.Decals1, attachOnly: false, createBlueprint: true);
+                        ship.Decals2.CopyDecalsFrom(Ship.Decals2, attachOnly: false, createBlueprint: true);
+                        ship.Metadata.CopyAestheticsFrom(Ship.Metadata);
+                        ship.Physics.ForceUpdateFixtures();
+                        // The new body takes the old pose, and its linear velocity is the old
+                        // body's velocity at the new centre of mass, so spin becomes drift.
+                        var newBody = ship.Physics.Body;
+                        var oldBody = Ship.Physics.Body;
+                        newBody.Position = oldBody.Position;
+                        newBody.Rotation = oldBody.Rotation;
+                        newBody.LinearVelocity = oldBody.GetLinearVelocityFromWorldPoint(ship.Physics.Body.WorldCenter);
+                        newBody.AngularVelocity = oldBody.AngularVelocity;
+                        ship.Physics.PhysicsWrapper.CopyInterpolationFrom(Ship.Physics.PhysicsWrapper);
+
+                        ship.Metadata.DefaultAttackRadius = Ship.Metadata.DefaultAttackRadius;
+                        ship.Metadata.DefaultAttackRotation = Ship.Metadata.DefaultAttackRotation;
+                        ship.Metadata.CullPartMetadata();
+                        ship.Metadata.FlightDirection = new MPValue<ShipFlightDirection>(ship.Thrusters.GetBestFlightDirection());
+
+                        if (ship.Commands.HasCommandParts)
+                        {
+                            // Only pieces with command parts get a copy of the AI.
+                            if (Ship.AI != null)
+                                ship.AI = Ship.AI.Clone();
+                        }
+
+                        ship.FullRefundTime = Sim.LogicalTime;
+                        // Marked contiguous so the new ship does not split again on its first
+                        // update.
+                        ship.StructureContiguity.MarkAsContiguous();
+                        ShipSplit?.Invoke(Ship, ship);
+                    }
+                    // The game mode is told once, after every new ship is set up.
+                    Sim.Mode.OnShipSplit(Ship, newShips);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,146 @@
+using System;
+using Garvetix.Ships.Buffs;
+using Garvetix.Ships.Parts.Logic;
+using Garvetix.Ships.Skins;
+using Garvetix.Simulation;
+using Garvetix.Simulation.Overlays;
+using Halfling;
+using Halfling.Assets;
+using Halfling.Content;
+using Halfling.Geometry;
+using Halfling.Mathematics;
+using Halfling.PortableHashing;
+using Halfling.Scene2D;
+using Halfling.Serialization;
+using Halfling.Serialization.Generic;
+using Halfling.Timing;
+using Halfling.Utility;
+
+namespace Garvetix.Ships.Parts.Weapons;
+
+/// <summary>
+/// Slug that moves each fixed tick from its current location toward a destination, reporting its
+/// progress as Value and triggering on arrival.
+/// </summary>
+internal class RailgunProjectile : OperationalChainablePartComponent, IPartComponentTrigger, IPartComponentValue, IPartComponentTime
+{
+	private Vector2 _curLoc;
+
+	private Vector2 _prevLoc;
+
+	private Vector2 _destLoc;
+
+	private float _totalDist;
+
+	private float p_value;
+
+	private Time? _cachedTime;
+
+	public RailgunProjectileRules Rules { get; }
+
+	public event EventHandler<EventArgs> Triggered;
+
+	public float Value
+	{
+		get
+		{
+			return p_value;
+		}
+		private set
+		{
+			if (!value.Equals(p_value))
+			{
+				p_value = value;
+				// Listeners are notified only on an actual change of value, not on every tick.
+				this.ValueChanged?.Invoke(this, EventArgs.Empty);
+			}
+		}
+	}
+
+	public event EventHandler<EventArgs> ValueChanged;
+
+	public event EventHandler<EventArgs> TimeChanged;
+
+	public RailgunProjectile(RailgunProjectileRules rules)
+		: base(rules)
+	{
+		Rules = rules;
+	}
+
+	protected sealed override void OnAddedToPart3(Part part)
+	{
+		part.BuffAdded += OnBuffsUpdated;
+		part.BuffUpdated += OnBuffsUpdated;
+		part.BuffRemoved += OnBuffsUpdated;
+	}
+
+	protected sealed override void OnRemovedFromPart3(Part part)
+	{
+		part.BuffAdded -= OnBuffsUpdated;
+		part.BuffUpdated -= OnBuffsUpdated;
+		part.BuffRemoved -= OnBuffsUpdated;
+	}
+
+	protected sealed override void OnNonOperational()
+	{
+		Ship.Parts.BeforeFixedUpdate -= OnOperationalFixedUpdate;
+		if (Rules.Interpolate)
+		{
+			Ship.Parts.AfterUpdate -= OnInterpolate;
+		}
+		InvalidateLocation();
+	}
+
+	private void OnOperationalFixedUpdate(object sender, FixedUpdateEventArgs e)
+	{
+		_prevLoc = _curLoc;
+		float num = _curLoc.DistanceTo(in _destLoc);
+		// At the destination it triggers again on every tick until it is no longer operational,
+		// because nothing stops the handler here.
+		if (num <= 0f)
+		{
+			this.Triggered?.Invoke(this, EventArgs.Empty);
+			return;
+		}
+		// Progress runs from 0 at the start of the path to 1 at the end: with _totalDist 100 and
+		// 25 remaining, progress is 0.75.
+		float value = Mathx.InverseLerp(_totalDist, 0f, num);
+		float value2 = Rules.SpeedStart.GetValue(Part);
+		float value3 = Rules.SpeedEnd.GetValue(Part);
+		// Speed blends linearly from the start speed to the end speed as progress grows; at 0.75
+		// with speeds 10 and 50 it is 40.
+		float num2 = Mathx.Lerp(value2, value3, value);
+		_curLoc = _curLoc.TranslateToward(in _destLoc, num2 * (float)e.FixedUpdater.Interval);
+		Value = value;
+		InvalidateLocation();
+	}
+
+	private void OnInterpolate(object sender, UpdateEventArgs e)
+	{
+		InvalidateLocation();
+	}
+
+	protected override Vector2 GetLocation()
+	{
+		if (IsOperational)
+		{
+			if (Rules.Interpolate)
+			{
+				// t is the fraction of the next fixed tick that has already elapsed: 8 ms
+				// accumulated into a 16 ms interval gives 0.5, halfway from the previous to the
+				// current location.
+				float t = (float)(Sim.FixedUpdater.AccumulatedTime - Sim.FixedUpdater.LogicalTime) / (float)Sim.FixedUpdater.Interval;
+				return Vector2.Lerp(ref _prevLoc, ref _curLoc, t);
+			}
+			return _curLoc;
+		}
+		return base.GetLocation();
+	}
+
+	private void OnBuffsUpdated(BuffType arg1, float arg2)
+	{
+		// Buffs can change the speeds, so any cached time is dropped and listeners are told.
+		_cachedTime = null;
+		this.TimeChanged?.Invoke(this, EventArgs.Empty);
+	}
+}

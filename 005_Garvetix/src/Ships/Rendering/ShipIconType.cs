@@ -1,0 +1,8 @@
+namespace Garvetix.Ships.Rendering
+{
+	internal enum ShipIconType
+	{
+		Indicator,
+		ShipsCard
+	}
+}

@@ -1,0 +1,2141 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Threading;
+using Garvetix.Data;
+using Garvetix.Game;
+using Garvetix.Game.AI.Reports;
+using Garvetix.Game.CameraShake;
+using Garvetix.Game.Cockpit;
+using Garvetix.Game.Cockpit.Cosmapedia;
+using Garvetix.Game.Commanding;
+using Garvetix.Game.Commanding.Commands;
+using Garvetix.Game.Formation;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Game.Multiplayer.MPInputs;
+using Garvetix.Game.Network;
+using Garvetix.Game.Options;
+using Garvetix.Game.ShipNaming;
+using Garvetix.Game.Tutorial;
+using Garvetix.Game.Tutorial.Tooltips;
+using Garvetix.Game.Victory;
+using Garvetix.Gui;
+using Garvetix.Localization;
+using Garvetix.Ships.AI;
+using Garvetix.Ships.Blueprints;
+using Garvetix.Ships.Blueprints.Graphics;
+using Garvetix.Ships.Commands;
+using Garvetix.Ships.Crew;
+using Garvetix.Ships.Crew.Jobs;
+using Garvetix.Ships.Crew.Navigation;
+using Garvetix.Ships.Crew.Pathing;
+using Garvetix.Ships.Crew.Population;
+using Garvetix.Ships.Crew.Roles;
+using Garvetix.Ships.Damaging;
+using Garvetix.Ships.Decay;
+using Garvetix.Ships.Doors;
+using Garvetix.Ships.Fire;
+using Garvetix.Ships.Paint;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Ammo;
+using Garvetix.Ships.Parts.Armor;
+using Garvetix.Ships.Parts.Crew;
+using Garvetix.Ships.Parts.Ftl;
+using Garvetix.Ships.Parts.Graphics;
+using Garvetix.Ships.Parts.Seams;
+using Garvetix.Ships.Parts.Sensors;
+using Garvetix.Ships.Parts.Thrusters;
+using Garvetix.Ships.Parts.Thrusters.Effects;
+using Garvetix.Ships.Parts.Thrusters.Graphics;
+using Garvetix.Ships.Parts.Weapons;
+using Garvetix.Ships.Parts.Weapons.Effects;
+using Garvetix.Ships.Repairs;
+using Garvetix.Ships.Repairs.Graphics;
+using Garvetix.Ships.Rendering;
+using Garvetix.Ships.Roles;
+using Garvetix.Simulation;
+using Garvetix.Simulation.Cameras;
+using Garvetix.Simulation.Cameras.States;
+using Garvetix.Simulation.MediaEffects;
+using Garvetix.Simulation.Star;
+using Halfling;
+using Halfling.Collections;
+using Halfling.Geometry;
+using Halfling.Geometry.Serialization;
+using Halfling.Graphics;
+using Halfling.Gui;
+using Halfling.Gui.Dialogs;
+using Halfling.IO;
+using Halfling.Logging;
+using Halfling.ObjectBits;
+using Halfling.ObjectText;
+using Halfling.Physics2D.Dynamics;
+using Halfling.Pooling;
+using Halfling.Random;
+using Halfling.Reflection;
+using Halfling.Scene2D;
+using Halfling.Serialization;
+using Halfling.Serialization.Base;
+using Halfling.Serialization.Binary;
+using Halfling.Serialization.Generic;
+using Halfling.Serialization.ObjectBits;
+using Halfling.Timing;
+using JetBrains.Profiler.Api;
+
+namespace Garvetix.Ships
+{
+	[TrackMultipleReferences(ExcludeSerializers = new Type[] { typeof(BinarySerializer) })]
+	internal partial class Ship : SceneNode, IGenericSerializable, ITarget, IFocusTarget, IFrameOfReference, IFrameOfRotation
+	{
+		private bool? _inSightOfLocalPlayer;
+
+		private int p_uniqueID;
+
+		private Thread p_shipThread = Thread.CurrentThread;
+
+		private ShipScriptAccess p_scriptAccess;
+
+		private ShipAI p_ai;
+
+		private static readonly char[] SAVE_FILE_HEADER = "COSMOSHIP".ToCharArray();
+
+		public bool IsDisposed { get; private set; }
+
+		public int UniqueID
+		{
+			get
+			{
+				return p_uniqueID;
+			}
+			set
+			{
+				p_uniqueID = value;
+			}
+		}
+
+		public Thread ShipThread
+		{
+			get
+			{
+				return p_shipThread;
+			}
+			set
+			{
+				// The thread must be set to null before it can be set to a new thread. Setting it
+				// to null is always allowed.
+				if (p_shipThread != null && value != null)
+				{
+					throw new InvalidOperationException("Should clear ship thread before setting it to a new thread.");
+				}
+				p_shipThread = value;
+			}
+		}
+
+		public ShipRules Rules { get; }
+
+		public ShipMetadata Metadata { get; }
+
+		public RoleManager Roles { get; }
+
+		public PartsManager Parts { get; }
+
+		public DoorsManager Doors { get; }
+
+		public ExternalWallsManager ExternalWalls { get; }
+
+		public StructureContiguityManager StructureContiguity { get; }
+
+		public PathContiguityManager PathContiguity { get; }
+
+		public ThrusterManager Thrusters { get; }
+
+		public FtlManager Ftl { get; }
+
+		public WeaponManager Weapons { get; }
+
+		public SensorManager Sensors { get; }
+
+		public CrewManager Crew { get; }
+
+		public ShipRenderer Renderer { get; }
+
+		public ShipPhysics Physics { get; }
+
+		public FireManager Fires { get; }
+
+		public CommandManager Commands { get; }
+
+		public PathManager Paths { get; }
+
+		public JobManager Jobs { get; }
+
+		public BlueprintPartsManager BlueprintParts { get; }
+
+		public BlueprintDoorsManager BlueprintDoors { get; }
+
+		public BlueprintContiguityManager BlueprintContiguity { get; }
+
+		public BlueprintRenderer BlueprintRenderer { get; }
+
+		public ExternalBlueprintWallsManager ExternalBlueprintWalls { get; }
+
+		public ShipHistoryManager BuildHistory { get; }
+
+		public PaintHistoryManager PaintHistory { get; }
+
+		public RoleHistoryManager RoleHistory { get; }
+
+		public DestroyedPartsManager DestroyedParts { get; }
+
+		public DestroyedDoorsManager DestroyedDoors { get; }
+
+		public RedprintRenderer RedprintRenderer { get; }
+
+		public ExternalRedprintWallsManager ExternalRedprintWalls { get; }
+
+		public DecalsManager Decals1 { get; }
+
+		public DecalsManager Decals2 { get; }
+
+		public FastRand Rand { get; }
+
+		public ShipScriptAccess ScriptAccess => p_scriptAccess ?? (p_scriptAccess = new ShipScriptAccess(this));
+
+		public ShipAI AI
+		{
+			get
+			{
+				return p_ai;
+			}
+			set
+			{
+				// The old AI is detached before the new one is attached, so an AI is never bound
+				// to two nodes at once.
+				if (value != p_ai)
+				{
+					if (p_ai != null)
+					{
+						p_ai.Node = null;
+					}
+					p_ai = value;
+					if (p_ai != null)
+					{
+						p_ai.Node = this;
+					}
+				}
+			}
+		}
+
+		public SimRoot Sim => base.Root as SimRoot;
+
+		public GameRoot Game => Sim?.Game;
+
+		public bool IsSignificant => Sim.Mode.IsShipSignificant(this);
+
+		public bool IsLocalPlayerShip => Commands.IsCommandableByLocalPlayer;
+
+		public bool IsViewableByLocalPlayer
+		{
+			get
+			{
+				if (IsLocalPlayerShip)
+				{
+					return true;
+				}
+				if (Game != null)
+				{
+					// Team -1 is treated as seeing everything; the same convention appears in
+					// GivesSightFor and IsWithinSightOfTeam.
+					if (Game.LocalPlayerState.Team == -1)
+					{
+						return true;
+					}
+					if (Sim.Mode.AreAllies(Metadata.PlayerIndex, Game.LocalPlayerIndex))
+					{
+						return true;
+					}
+				}
+				return false;
+			}
+		}
+
+		public bool IsWithinSightOfLocalPlayer
+		{
+			get
+			{
+				// The cached result is kept until ResetSightCache clears it.
+				bool? obj = _inSightOfLocalPlayer;
+				if (!obj.HasValue)
+				{
+					bool? obj2 = (bool?)(_inSightOfLocalPlayer = IsWithinSightOfTeam(Game.LocalPlayerState.Team));
+					return obj2.GetValueOrDefault();
+				}
+				return obj.GetValueOrDefault();
+			}
+		}
+
+		public bool IsWithinRadarOfLocalPlayer => IsWithinRadarOfTeam(Game.LocalPlayerState.Team);
+
+		public bool IsEnemiesWithLocalPlayer => IsEnemiesWith(Game.LocalPlayerIndex);
+
+		public bool IsAlliesWithLocalPlayer => IsAlliesWith(Game.LocalPlayerIndex);
+
+		// Player index -3 marks junk. Junk defaults to being attacked even when it is not an
+		// enemy.
+		public bool IsJunk => Metadata.PlayerIndex == -3;
+
+		public bool DefaultToAttack => Sim.PlayerInput.SelectedShips.Any((Ship s) => DefaultToAttackFrom(s));
+
+		public bool CanBeAttackedByLocalPlayer => CanBeAttackedBy(Game.LocalPlayerIndex);
+
+		public bool IsConstructionLegal
+		{
+			get
+			{
+				if (Sim != null && !IsSelfDestructing)
+				{
+					return Sim.Mode.IsConstructionLegalFor(this);
+				}
+				return false;
+			}
+		}
+
+		public bool IsSelected
+		{
+			get
+			{
+				if (Sim != null)
+				{
+					return Sim.PlayerInput.SelectedShips.Contains(this);
+				}
+				return false;
+			}
+		}
+
+		public bool IsSelectable
+		{
+			get
+			{
+				if (IsWithinSightOfLocalPlayer)
+				{
+					// When deselection is not allowed and one of the local player's own ships is
+					// selected, other ships cannot be added to the selection.
+					if (!Settings.AllowShipDeselection && !IsLocalPlayerShip)
+					{
+						List<Ship> selectedShips = Sim.PlayerInput.SelectedShips;
+						return !selectedShips.Any((Ship s) => s.IsLocalPlayerShip);
+					}
+					return true;
+				}
+				return false;
+			}
+		}
+
+		public bool IsOnScreen
+		{
+			get
+			{
+				if (Sim != null)
+				{
+					RotRect worldViewRect = Sim.WorldViewRect;
+					Circle worldBoundingCircle = WorldBoundingCircle;
+					return worldViewRect.IntersectsWith(ref worldBoundingCircle);
+				}
+				return false;
+			}
+		}
+
+		public bool IsCenterOnScreen
+		{
+			get
+			{
+				if (Sim != null)
+				{
+					RotRect worldViewRect = Sim.WorldViewRect;
+					Vector2 worldCenter = WorldCenter;
+					return worldViewRect.Contains(ref worldCenter);
+				}
+				return false;
+			}
+		}
+
+		public Direction FlightDirection => Metadata.FlightDirection.Confirmed switch
+		{
+			ShipFlightDirection.UpLeft => Direction.UpLeft, 
+			ShipFlightDirection.Up => Direction.Up, 
+			ShipFlightDirection.UpRight => Direction.UpRight, 
+			ShipFlightDirection.Right => Direction.Right, 
+			ShipFlightDirection.DownRight => Direction.DownRight, 
+			ShipFlightDirection.Down => Direction.Down, 
+			ShipFlightDirection.DownLeft => Direction.DownLeft, 
+			ShipFlightDirection.Left => Direction.Left, 
+			_ => throw new ArgumentOutOfRangeException(), 
+		};
+
+		public Vector2 WorldCenter => Parts.WorldCenter;
+
+		public Circle WorldBoundingCircle => Parts.WorldBoundingCircle;
+
+		public Time FullRefundTime { get; set; } = Time.MinValue;
+
+		// Physical value is the value of parts, minus their repair cost, plus the value of doors
+		// and crew.
+		public int TotalPhysicalValue => Parts.TotalMoneyValue - Parts.GetTotalCostToRepairDamagedParts() + Doors.TotalMoneyValue + Crew.TotalMoneyValue;
+
+		// Blueprint cost includes one crewman's cost for each unit of crew capacity.
+		public int TotalBlueprintCost => BlueprintParts.TotalMoneyValue + BlueprintDoors.TotalMoneyValue + BlueprintParts.TotalCrewCapacity * GameApp.Rules.Crew.CostPerCrewman;
+
+		public int TotalBlueprintCostWithoutCrew => BlueprintParts.TotalMoneyValue + BlueprintDoors.TotalMoneyValue;
+
+		public bool PhysicalMatchesBlueprints
+		{
+			get
+			{
+				if (Parts.MatchesBlueprints)
+				{
+					return Doors.MatchesBlueprints;
+				}
+				return false;
+			}
+		}
+
+		public bool AreBlueprintsValid => BlueprintParts.IsValid && BlueprintDoors.IsValid;
+
+		public bool CanSaveBlueprints => BlueprintParts.Count > 0 && AreBlueprintsValid;
+
+		public bool NeedsRepairs
+		{
+			get
+			{
+				// Lost crew only count toward needing repairs while the crew is below full
+				// capacity, including the capacity of destroyed parts.
+				if (Parts.DamagedParts.Count <= 0 && !NeedsRebuild)
+				{
+					if (Crew.KilledCrew > 0)
+					{
+						return Crew.Count < Crew.TotalCrewCapacity + DestroyedParts.TotalCrewCapacity;
+					}
+					return false;
+				}
+				return true;
+			}
+		}
+
+		public bool NeedsRebuild
+		{
+			get
+			{
+				if (DestroyedParts.Count <= 0)
+				{
+					return DestroyedDoors.Count > 0;
+				}
+				return true;
+			}
+		}
+
+		public bool IsInvulnerable { get; set; }
+
+		public bool IsSelfDestructing { get; private set; }
+
+		public Ship(ShipRules rules, string shipName, int playerIndex, ulong? randSeed = null)
+			: this(rules, shipName, playerIndex, randSeed, createDefaultRole: true)
+		{
+		}
+
+		private Ship(ShipRules rules, string shipName, int playerIndex, ulong? randSeed, bool createDefaultRole)
+			: base("Ship: " + shipName)
+		{
+			Rules = rules;
+			base.Name = "Ship: " + shipName;
+			base.Components.Add(Metadata = new ShipMetadata(this, shipName, playerIndex));
+			base.Components.Add(Roles = new RoleManager(createDefaultRole));
+			base.Components.Add(Parts = new PartsManager(this));
+			base.Components.Add(Doors = new DoorsManager(this));
+			base.Components.Add(StructureContiguity = new StructureContiguityManager(this));
+			base.Components.Add(PathContiguity = new PathContiguityManager(this));
+			base.Components.Add(Thrusters = new ThrusterManager(this));
+			base.Components.Add(Ftl = new FtlManager(this));
+			base.Components.Add(Weapons = new WeaponManager(this));
+			base.Components.Add(Sensors = new SensorManager(this));
+			base.Components.Add(Crew = new CrewManager());
+			base.Components.Add(Renderer = new ShipRenderer(this));
+			base.Components.Add(ExternalWalls = new ExternalWallsManager(this));
+			base.Components.Add(Physics = new ShipPhysics(this));
+			base.Components.Add(Fires = new FireManager(this));
+			base.Components.Add(Commands = new CommandManager(this));
+			base.Components.Add(Paths = new PathManager(this));
+			base.Components.Add(Jobs = new JobManager());
+			base.Components.Add(BlueprintParts = new BlueprintPartsManager(this));
+			base.Components.Add(BlueprintDoors = new BlueprintDoorsManager(this));
+			base.Components.Add(BlueprintContiguity = new BlueprintContiguityManager(this));
+			base.Components.Add(BlueprintRenderer = new BlueprintRenderer(this));
+			base.Components.Add(ExternalBlueprintWalls = new ExternalBlueprintWallsManager(this));
+			base.Components.Add(DestroyedParts = new DestroyedPartsManager());
+			base.Components.Add(DestroyedDoors = new DestroyedDoorsManager(this));
+			base.Components.Add(RedprintRenderer = new RedprintRenderer(this));
+			base.Components.Add(ExternalRedprintWalls = new ExternalRedprintWallsManager(this));
+			base.Components.Add(Decals1 = new DecalsManager(this, Renderer.DecalQuads1));
+			base.Components.Add(Decals2 = new DecalsManager(this, Renderer.DecalQuads2));
+			// The history managers are not scene components, so they are created after every
+			// component has been added. Rand is seeded from the app RNG when no seed is given.
+			// Subscribers to ComponentsCreated see every component in place.
+			BuildHistory = new ShipHistoryManager(this, UpdateShipFlags.Build | UpdateShipFlags.DestroyBlocking);
+			PaintHistory = new PaintHistoryManager(this);
+			RoleHistory = new RoleHistoryManager(this);
+			Rand = new FastRand(randSeed ?? App.Rand.UInt64());
+			this.ComponentsCreated?.Invoke(this, EventArgs.Empty);
+		}
+
+		// The deserializer constructor builds the ship with an empty name, player 0 and seed 0.
+		// The real values are then filled in from the reader, and the random state is restored
+		// later from "Rand" when that path is present.
+		[GenericConstructor]
+		private Ship(GenericSerialReader reader)
+			: this(GameApp.Rules.GetShipRules(reader.ReadFromPath<ID<ShipRules>>("RulesID")), "", 0, 0uL)
+		{
+			if (reader == null)
+			{
+				throw new ArgumentNullException("reader");
+			}
+			using SerialState serialState = SerialState.BeginOperation();
+			// The object is registered before its children are read, so references back to this
+			// ship resolve to this instance.
+			serialState.TrackObject(reader.SourceKey, this);
+			UniqueID = reader.ReadOptionalFromPath<int>("UniqueID", 0);
+			if (reader.HasValueAt("Roles"))
+			{
+				Roles.ReadFrom(reader.GetReaderAtPath("Roles"));
+			}
+			// A ship must always have at least one role, so a default one is added when none were
+			// loaded.
+			if (Roles.Count == 0)
+			{
+				Roles.AddDefaultExistingShipRole();
+			}
+			Metadata.ReadFrom(reader.GetReaderAtPath("Metadata"));
+			Parts.ReadFrom(reader.GetReaderAtPath("Parts"));
+			Doors.ReadFrom(reader.GetReaderAtPath("Doors"));
+			Crew.ReadFrom(reader.GetReaderAtPath("Crew"));
+			Jobs.ReadFrom(reader.GetReaderAtPath("Jobs"));
+			Physics.ReadFrom(reader.GetReaderAtPath("Physics"));
+			Commands.ReadFrom(reader.GetReaderAtPath("Commands"));
+			if (reader.HasValueAt("Weapons"))
+			{
+				Weapons.ReadFrom(reader.GetReaderAtPath("Weapons"));
+			}
+			BlueprintParts.ReadFrom(reader.GetReaderAtPath("BlueprintParts"));
+			BlueprintDoors.ReadFrom(reader.GetReaderAtPath("BlueprintDoors"));
+			if (reader.HasValueAt("DestroyedParts"))
+			{
+				DestroyedParts.ReadFrom(reader.GetReaderAtPath("DestroyedParts"));
+			}
+			if (reader.HasValueAt("DestroyedDoors"))
+			{
+				DestroyedDoors.ReadFrom(reader.GetReaderAtPath("DestroyedDoors"));
+			}
+			if (reader.HasValueAt("Decals1"))
+			{
+				Decals1.ReadFrom(reader.GetReaderAtPath("Decals1"));
+			}
+			if (reader.HasValueAt("Decals2"))
+			{
+				Decals2.ReadFrom(reader.GetReaderAtPath("Decals2"));
+			}
+			if (reader.HasValueAt("FullRefundTime"))
+			{
+				FullRefundTime = reader.ReadFromPath<Time>("FullRefundTime");
+			}
+			if (reader.HasValueAt("Fires"))
+			{
+				Fires.ReadFrom(reader.GetReaderAtPath("Fires"));
+			}
+			if (reader.HasValueAt("Rand"))
+			{
+				reader.ReadContentFromPath("Rand", Rand);
+			}
+			ID<ShipAIRules>? valueOrDefault = ((!reader.HasValueAt("AIType")) ? null : reader.ReadFromPath<ID<ShipAIRules>?>("AIType"));
+			if (valueOrDefault.HasValue)
+			{
+				ID<ShipAIRules> value = valueOrDefault.Value;
+				// An AI is created only when an AI type was saved and its ID is not empty.
+				if (value.ToString() != "")
+				{
+					ShipAIRules shipAIRules = GameApp.Rules.ShipAIs[value];
+					AI = shipAIRules.CreateAI();
+					AI.ReadFrom(reader.GetReaderAtPath("AI"));
+				}
+			}
+			IsInvulnerable = reader.ReadOptionalFromPath<bool>("IsInvulnerable", false);
+			// Metadata is culled after everything else is read, so stale part references are
+			// dropped.
+			Metadata.CullPartMetadata();
+		}
+
+		public override void Dispose()
+		{
+			base.Dispose();
+			IsDisposed = true;
+		}
+
+		// The AI slot always contributes a value, 0 when there is no AI, so the position of every
+		// later field in the hash stays the same.
+		public void GetIntegrityHash(IntegrityHash iHash)
+		{
+			UniqueID.GetIntegrityHash(iHash);
+			if (AI != null)
+			{
+				AI.GetIntegrityHash(iHash);
+			}
+			else
+			{
+				0.GetIntegrityHash(iHash);
+			}
+			Roles.GetIntegrityHash(iHash);
+			Crew.GetIntegrityHash(iHash);
+			Jobs.GetIntegrityHash(iHash);
+			Parts.GetIntegrityHash(iHash);
+			Doors.GetIntegrityHash(iHash);
+			Weapons.GetIntegrityHash(iHash);
+			Fires.GetIntegrityHash(iHash);
+			Commands.GetIntegrityHash(iHash);
+			Thrusters.GetIntegrityHash(iHash);
+			Sensors.GetIntegrityHash(iHash);
+			Physics.GetIntegrityHash(iHash);
+			Rand.GetIntegrityHash(iHash);
+		}
+
+		public bool ExistsInSim(SimRoot sim)
+		{
+			if (sim == null)
+			{
+				throw new ArgumentNullException("sim");
+			}
+			if (Sim == sim)
+			{
+				// A ship with no parts is treated as no longer existing in its sim.
+				return Parts.Count > 0;
+			}
+			return false;
+		}
+
+		public void SaveDesign(OBNode node)
+		{
+			if (node == null)
+			{
+				throw new ArgumentNullException("node");
+			}
+			// The design format version is written first; it is read on load by the upgrader.
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Version"), 2);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("ShipRulesID"), Rules.ID);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Name"), Metadata.ShipName);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Author"), Metadata.Author);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Description"), Metadata.Description);
+			Roles.WriteTo(App.ObjectsBitsSerializer.CreateGenericSerialWriter(node.GetOrMakeChild("Roles")));
+			Dictionary<int, HashSet<PartSaveData>> dictionary = new Dictionary<int, HashSet<PartSaveData>>();
+			foreach (var (num, hashSet) in Metadata.PartControlGroups)
+			{
+				foreach (PartSaveData item in hashSet)
+				{
+					// Only metadata for parts that exist in the blueprints is saved. Groups left
+					// with no surviving part are omitted entirely.
+					if (BlueprintParts.GetExactPart(item) != null)
+					{
+						if (!dictionary.TryGetValue(num, out var value))
+						{
+							dictionary.Add(num, value = new HashSet<PartSaveData>());
+						}
+						value.Add(item);
+					}
+				}
+			}
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("PartControlGroups"), dictionary);
+			Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int> dictionary2 = new Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int>();
+			foreach (var (value2, num2) in Metadata.PartUIToggleStates)
+			{
+				(PartSaveData, ID<PartToggleGuiRules>) tuple = value2;
+				var (key, key2) = tuple;
+				int value3 = num2;
+				if (BlueprintParts.GetExactPart(key) != null)
+				{
+					dictionary2.Add((key, key2), value3);
+				}
+			}
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("PartUIToggleStates"), dictionary2);
+			Dictionary<PartSaveData, int> dictionary3 = new Dictionary<PartSaveData, int>();
+			foreach (var (value4, num3) in Metadata.CrewSourceRoles)
+			{
+				var (key3, value5) = (value4, num3);
+				// Crew source roles are kept only when both the part and the role still exist.
+				if (BlueprintParts.GetExactPart(key3) != null && Roles.GetRoleByID(value5) != null)
+				{
+					dictionary3.Add(key3, value5);
+				}
+			}
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("CrewSourceRoles"), dictionary3);
+			Dictionary<PartSaveData, List<PartSaveData>> dictionary4 = new Dictionary<PartSaveData, List<PartSaveData>>();
+			foreach (KeyValuePair<PartSaveData, PartSaveData> crewSourceTarget in Metadata.CrewSourceTargets)
+			{
+				var (key4, value6) = crewSourceTarget;
+				if (BlueprintParts.GetExactPart(key4) != null && BlueprintParts.GetExactPart(value6) != null)
+				{
+					if (!dictionary4.TryGetValue(key4, out var value7))
+					{
+						dictionary4.Add(key4, value7 = new List<PartSaveData>());
+					}
+					value7.Add(value6);
+				}
+			}
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("CrewSourceTargets"), dictionary4);
+			Dictionary<PartSaveData, List<PartSaveData>> dictionary5 = new Dictionary<PartSaveData, List<PartSaveData>>();
+			foreach (KeyValuePair<PartSaveData, PartSaveData> ammoSupplierTarget in Metadata.AmmoSupplierTargets)
+			{
+				var (key5, value8) = ammoSupplierTarget;
+				if (BlueprintParts.GetExactPart(key5) != null && BlueprintParts.GetExactPart(value8) != null)
+				{
+					if (!dictionary5.TryGetValue(key5, out var value9))
+					{
+						dictionary5.Add(key5, value9 = new List<PartSaveData>());
+					}
+					value9.Add(value8);
+				}
+			}
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("AmmoSupplierTargets"), dictionary5);
+			ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData> reversibleDictionary = new ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData>();
+			foreach (KeyValuePair<(PartSaveData, ID<PartComponentRules>), PartSaveData> weaponSelfTarget in Metadata.WeaponSelfTargets)
+			{
+				var (item2, key6) = weaponSelfTarget;
+				var (key7, value10) = item2;
+				PartSaveData partSaveData = key6;
+				if (BlueprintParts.GetExactPart(key7) != null && BlueprintParts.GetExactPart(partSaveData) != null)
+				{
+					reversibleDictionary.Add((key7, value10), partSaveData);
+				}
+			}
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponSelfTargets"), reversibleDictionary);
+			Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2> dictionary6 = new Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2>();
+			foreach (var (value11, value12) in Metadata.WeaponShipRelativeTargets)
+			{
+				(PartSaveData, ID<PartComponentRules>) tuple = value11;
+				var (key8, key9) = tuple;
+				if (BlueprintParts.GetExactPart(key8) != null)
+				{
+					dictionary6.Add((key8, key9), value12);
+				}
+			}
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponShipRelativeTargets"), dictionary6);
+			Dictionary<(PartSaveData, ID<PartComponentRules>), int?> dictionary7 = new Dictionary<(PartSaveData, ID<PartComponentRules>), int?>();
+			foreach (var (value13, value14) in Metadata.WeaponDirectControlBindings)
+			{
+				(PartSaveData, ID<PartComponentRules>) tuple = value13;
+				var (key10, key11) = tuple;
+				int? value15 = value14;
+				if (BlueprintParts.GetExactPart(key10) != null)
+				{
+					dictionary7.Add((key10, key11), value15);
+				}
+			}
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponDirectControlBindings"), dictionary7);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Parts"), BlueprintParts.GetSaveData());
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Doors"), BlueprintDoors.GetSaveData());
+			// The displayed value is saved rather than the confirmed one, so an edit the player
+			// has not yet confirmed is stored.
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("FlightDirection"), Metadata.FlightDirection.Displayed);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("BuildCenterlineX"), Metadata.BuildCenterlineX, typeof(Range<int>?));
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("BuildCenterlineY"), Metadata.BuildCenterlineY, typeof(Range<int>?));
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("FormationOrder"), Metadata.FormationOrder);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("RoofBaseColor"), Metadata.RoofBaseColor);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("RoofBaseTexture"), Metadata.RoofBaseTexture?.CreateParams.FilePath.FilenameWithoutExtension, typeof(string));
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("RoofDecalColor1"), Metadata.RoofDecalColor1);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("RoofDecalColor2"), Metadata.RoofDecalColor2);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Decals1"), Decals1.GetSaveData());
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Decals2"), Decals2.GetSaveData());
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("PaintCenterlineX"), Metadata.PaintCenterlineX, typeof(Range<int>?));
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("PaintCenterlineY"), Metadata.PaintCenterlineY, typeof(Range<int>?));
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("DefaultAttackRadius"), Metadata.DefaultAttackRadius.Displayed, typeof(float?));
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("DefaultAttackRotation"), Metadata.DefaultAttackRotation.Displayed, typeof(Direction?));
+		}
+
+		public void SaveDesign(Stream stream)
+		{
+			stream.WriteHeader(SAVE_FILE_HEADER);
+			OBNode node = new OBNode();
+			SaveDesign(node);
+			// leaveOpen keeps the caller's stream open once the compressed body has been written
+			// after the plain header.
+			using (GZipStream gZipStream = new GZipStream(stream, CompressionLevel.Optimal, leaveOpen: true))
+			{
+				node.WriteTo(gZipStream);
+			}
+		}
+
+		public void SaveDesignAs(string filepath, bool dialogOnError, out bool error)
+		{
+			if (filepath == null)
+			{
+				throw new ArgumentNullException("filepath");
+			}
+			error = false;
+			try
+			{
+				string directoryName = Path.GetDirectoryName(filepath);
+				if (directoryName != null)
+				{
+					Directory.CreateDirectory(directoryName);
+				}
+				using TextureData textureData = SaveDesignToTextureData();
+				using (FileStream stream = _OpenFileStream())
+				{
+					textureData.SaveTo(stream, ImageFileFormat.PNG);
+					// The unsaved flag is cleared only after the PNG has been fully written to the
+					// stream.
+					Metadata.HasUnsavedChanges = false;
+				}
+			}
+			catch (Exception err) when (dialogOnError)
+			{
+				Logger.Log(err.ToString());
+				Metrics.OnException(err);
+				if (err is UnauthorizedAccessException)
+				{
+					OneButtonDialog.Show(Strings.FormatText("Misc/SaveShipUnauthorizedAccess", StringTools.EscapeForXml(filepath), StringTools.EscapeForXml(err.Message)));
+				}
+				else
+				{
+					OneButtonDialog.Show(Strings.FormatText("Misc/SaveShipError", StringTools.EscapeForXml(filepath), StringTools.EscapeForXml(err.Message)));
+				}
+				error = true;
+			}
+			FileStream _OpenFileStream()
+			{
+				int num = 10;
+				while (true)
+				{
+					num--;
+					try
+					{
+						return new FileStream(filepath, FileMode.Create, FileAccess.Write);
+					}
+					catch (IOException ex) when (ex.HResult == -2147024864)
+					{
+						if (num <= 0)
+						{
+							throw;
+						}
+						Thread.Sleep(250);
+					}
+				}
+			}
+		}
+
+		public async void ShowSaveDialog(bool renameShip)
+		{
+			string text = await ShipLibraryDialog.Show(ShipDialogMode.Save, Metadata.ShipName);
+			if (text == null)
+			{
+				return;
+			}
+			SaveDesignAs(text, dialogOnError: true, out var error);
+			if (renameShip && !error)
+			{
+				string nameFromFilename = GetNameFromFilename(text);
+				if (Game != null)
+				{
+					Game.NetManager.EnqueueInput(new MPSetShipInfoInput(this, nameFromFilename, Metadata.Author, Metadata.Description));
+				}
+				else
+				{
+					Metadata.ShipName = nameFromFilename;
+				}
+			}
+		}
+
+		public bool GivesSightFor(int team)
+		{
+			if (team != -1)
+			{
+				return team == Metadata.Team;
+			}
+			return true;
+		}
+
+		public bool IsWithinSightOfTeam(int team)
+		{
+			if (team == -1)
+			{
+				return true;
+			}
+			// A team sees a ship if the ship gives sight to that team while it has sight, or if
+			// any of the team's sight circles overlaps the ship's bounds.
+			if ((!GivesSightFor(team) || !Sim.Mode.DoesShipHaveSight(this)) && !Sim.Ships.TeamSightCirclesIntersectWith(team, Physics.WorldBoundingCircle))
+			{
+				return false;
+			}
+			return true;
+		}
+
+		public bool IsWithinRadarOfTeam(int team)
+		{
+			return Sim.Mode.IsShipOnRadar(this, team);
+		}
+
+		public void ResetSightCache()
+		{
+			_inSightOfLocalPlayer = null;
+		}
+
+		public bool IsEnemiesWith(Ship ship)
+		{
+			if (ship == null)
+			{
+				throw new ArgumentNullException("ship");
+			}
+			// A ship is never its own enemy, and is always its own ally.
+			if (ship != this && Sim != null)
+			{
+				return Sim.Mode.AreEnemies(Metadata.PlayerIndex, ship.Metadata.PlayerIndex);
+			}
+			return false;
+		}
+
+		public bool IsEnemiesWith(int playerIndex)
+		{
+			return Sim.Mode.AreEnemies(Metadata.PlayerIndex, playerIndex);
+		}
+
+		public bool IsAlliesWith(Ship ship)
+		{
+			if (ship == null)
+			{
+				throw new ArgumentNullException("ship");
+			}
+			if (ship != this)
+			{
+				if (Sim != null)
+				{
+					return Sim.Mode.AreAllies(Metadata.PlayerIndex, ship.Metadata.PlayerIndex);
+				}
+				return false;
+			}
+			return true;
+		}
+
+		public bool IsAlliesWith(int playerIndex)
+		{
+			return Sim.Mode.AreAllies(Metadata.PlayerIndex, playerIndex);
+		}
+
+		public bool CanBeDamagedBy(Ship ship, Ship target, HealthType? healthType = null)
+		{
+			if (ship == null)
+			{
+				throw new ArgumentNullException("ship");
+			}
+			if (Sim == null)
+			{
+				return false;
+			}
+			// Whether a hit counts depends on the mode, which is told whether the hit is aimed at
+			// this ship and whether the ship is hitting itself.
+			if (Sim.Mode.CanDamage(ship.Metadata.PlayerIndex, Metadata.PlayerIndex, healthType, target == this, ship == this))
+			{
+				return true;
+			}
+			return false;
+		}
+
+		public bool CanBeAttackedBy(Ship ship, bool allowSelfTarget = false)
+		{
+			if (ship == null)
+			{
+				throw new ArgumentNullException("ship");
+			}
+			if (allowSelfTarget || ship != this)
+			{
+				return Sim.Mode.CanAttack(ship.Metadata.PlayerIndex, Metadata.PlayerIndex);
+			}
+			return false;
+		}
+
+		public bool CanBeAttackedBy(int playerIndex)
+		{
+			return Sim.Mode.CanAttack(playerIndex, Metadata.PlayerIndex);
+		}
+
+		public bool DefaultToAttackFrom(Ship ship)
+		{
+			if (ship == null)
+			{
+				throw new ArgumentNullException("ship");
+			}
+			if (ship.Commands.CanExecuteCommands && CanBeAttackedBy(ship) && (IsJunk || IsEnemiesWith(ship)))
+			{
+				return true;
+			}
+			return false;
+		}
+
+		void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker progressTracker, MemberInfo member)
+		{
+			writer.WriteToPath("RulesID", Rules.ID);
+			writer.WriteToPath("UniqueID", UniqueID);
+			Roles.WriteTo(writer.GetWriterAtPath("Roles"));
+			Metadata.WriteTo(writer.GetWriterAtPath("Metadata"));
+			Parts.WriteTo(writer.GetWriterAtPath("Parts"));
+			Doors.WriteTo(writer.GetWriterAtPath("Doors"));
+			Crew.WriteTo(writer.GetWriterAtPath("Crew"));
+			Jobs.WriteTo(writer.GetWriterAtPath("Jobs"));
+			Physics.WriteTo(writer.GetWriterAtPath("Physics"));
+			Commands.WriteTo(writer.GetWriterAtPath("Commands"));
+			Weapons.WriteTo(writer.GetWriterAtPath("Weapons"));
+			BlueprintParts.WriteTo(writer.GetWriterAtPath("BlueprintParts"));
+			BlueprintDoors.WriteTo(writer.GetWriterAtPath("BlueprintDoors"));
+			DestroyedParts.WriteTo(writer.GetWriterAtPath("DestroyedParts"));
+			DestroyedDoors.WriteTo(writer.GetWriterAtPath("DestroyedDoors"));
+			Decals1.WriteTo(writer.GetWriterAtPath("Decals1"));
+			Decals2.WriteTo(writer.GetWriterAtPath("Decals2"));
+			writer.WriteToPath("FullRefundTime", FullRefundTime);
+			Fires.WriteTo(writer.GetWriterAtPath("Fires"));
+			writer.WriteToPath("Rand", Rand);
+			if (AI != null)
+			{
+				writer.WriteToPath("AIType", AI.Rules.ID);
+				AI.WriteTo(writer.GetWriterAtPath("AI"));
+			}
+			else
+			{
+				// A null AI type is always written, so the load side finds the path and reads
+				// null.
+				writer.WriteToPath("AIType", (ID<ShipAIRules>?)null, typeof(ID<ShipAIRules>?));
+			}
+			writer.WriteToPath("IsInvulnerable", IsInvulnerable);
+		}
+
+		public void MatchPhysicalToBlueprints(bool adjustCrew)
+		{
+			// Destroyed records are cleared first, so the rebuilt parts are not also kept as
+			// destroyed.
+			ClearDestroyed();
+			using ShipUpdateInfo shipUpdateInfo = ShipUpdateInfo.Alloc(this);
+			shipUpdateInfo.MatchPhysicalToBlueprints();
+			shipUpdateInfo.Apply();
+			if (adjustCrew)
+			{
+				Crew.AdjustCrewPopulation();
+			}
+		}
+
+		public void MatchBlueprintsToPhysical(bool matchDestroyed)
+		{
+			using ShipUpdateInfo shipUpdateInfo = ShipUpdateInfo.Alloc(this);
+			shipUpdateInfo.MatchBlueprintsToPhysical(matchDestroyed);
+			shipUpdateInfo.Apply();
+		}
+
+		public void ClearBlueprints()
+		{
+			BlueprintDoors.Clear();
+			BlueprintParts.Clear();
+		}
+
+		public void ClearDestroyed()
+		{
+			DestroyedDoors.Clear();
+			DestroyedParts.Clear();
+		}
+
+		public bool ConstructionEqualsRebuild()
+		{
+			if (Doors.UnmatchedDoors.Count((Door d) => !d.Rules.IsHole) > 0)
+			{
+				return false;
+			}
+			// Construction counts as a pure rebuild only when every unmatched blueprint door and
+			// part has a destroyed record with the same rules at the same location, and no new
+			// physical part or door exists other than holes and parts spawned from destroyed ones.
+			if (DestroyedDoors.Count != BlueprintDoors.UnmatchedDoors.Count || BlueprintDoors.UnmatchedDoors.Any((BlueprintDoor d) => DestroyedDoors[d.Location]?.Rules != d.Rules))
+			{
+				return false;
+			}
+			if (Parts.UnmatchedParts.Count((Part p) => !p.SpawnedFromDestroyed) > 0)
+			{
+				return false;
+			}
+			if (DestroyedParts.Count != BlueprintParts.UnmatchedParts.Count || BlueprintParts.UnmatchedParts.Any((BlueprintPart p) => DestroyedParts[p.Location, PartRectType.Normal]?.Rules != p.Rules))
+			{
+				return false;
+			}
+			return true;
+		}
+
+		public void SelfDestruct(Time duration)
+		{
+			// Calling this again does nothing, so parts never restart their countdown.
+			if (IsSelfDestructing)
+			{
+				return;
+			}
+			IsSelfDestructing = true;
+			foreach (Part part in Parts)
+			{
+				part.SelfDestruct((Time)0f, duration);
+			}
+		}
+
+		public void InitializeToReady(bool isPvp = false)
+		{
+			PathContiguity.UpdateContiguity();
+			using TempList<AmmoStorage> tempList = TempList<AmmoStorage>.Alloc();
+			using TempList<PartCrew> tempList2 = TempList<PartCrew>.Alloc();
+			foreach (Part part in Parts)
+			{
+				foreach (PartComponent component in part.Components)
+				{
+					if (component is AmmoStorage item)
+					{
+						tempList.Add(item);
+					}
+					else if (component is PartCrew item2)
+					{
+						tempList2.Add(item2);
+					}
+				}
+			}
+			foreach (AmmoStorage item3 in (List<AmmoStorage>)tempList)
+			{
+				// Components are gathered before initialization starts. The ship owner is checked
+				// again for each one because earlier steps may have moved a part to a different
+				// ship.
+				if (item3.Ship == this)
+				{
+					item3.InitializeToMax(isPvp);
+				}
+			}
+			bool flag;
+			// Assigning crew to one part can change what other parts can take, so assignment is
+			// repeated until a full pass assigns nothing new.
+			do
+			{
+				flag = false;
+				foreach (PartCrew item4 in (List<PartCrew>)tempList2)
+				{
+					if (item4.Ship == this)
+					{
+						flag = item4.AssignInitialCrew() || flag;
+					}
+				}
+			}
+			while (flag);
+			// Crew are only teleported after every assignment has settled, so each crewman moves
+			// exactly once to his final part.
+			foreach (PartCrew item5 in (List<PartCrew>)tempList2)
+			{
+				if (item5.Ship == this)
+				{
+					item5.TeleportAssignedCrew();
+				}
+			}
+		}
+
+		public bool UpdateBlueprintValidity()
+		{
+			BlueprintParts.UpdateValidity();
+			BlueprintDoors.UpdateValidity();
+			return AreBlueprintsValid;
+		}
+
+		public DecalsManager GetDecalsLayer(DecalLayer layer)
+		{
+			return layer switch
+			{
+				DecalLayer.Decals1 => Decals1, 
+				DecalLayer.Decals2 => Decals2, 
+				_ => throw new ArgumentOutOfRangeException("layer", layer, null), 
+			};
+		}
+
+		public int GetTotalSellValue()
+		{
+			int num = 0;
+			using TempDictionary<PartRules, int> tempDictionary = TempDictionary<PartRules, int>.Alloc();
+			Parts.GetDiscounts(tempDictionary);
+			foreach (Part part in Parts)
+			{
+				// AddCount returns the remaining discount count for these rules. While that count
+				// is above zero, the part is valued at the mode's sale refund; otherwise it is
+				// valued at its full cost.
+				num += ((tempDictionary.AddCount(part.Rules, 1) > 0) ? Sim.Mode.GetSaleRefund(part.Rules.Cost) : part.Rules.Cost);
+			}
+			using TempDictionary<DoorRules, int> tempDictionary2 = TempDictionary<DoorRules, int>.Alloc();
+			Doors.GetDiscounts(tempDictionary2);
+			foreach (Door door in Doors)
+			{
+				num += ((tempDictionary2.AddCount(door.Rules, 1) > 0) ? Sim.Mode.GetSaleRefund(door.Rules.Cost) : door.Rules.Cost);
+			}
+			num += Crew.Count * Crew.Rules.RefundPerCrewman;
+			// Repair cost is subtracted, so a damaged ship sells for less than an intact one. The
+			// result can be negative.
+			return num - Parts.GetTotalCostToRepairDamagedParts();
+		}
+
+		public bool ShouldShowInMinimap(SimRoot sim)
+		{
+			if (ExistsInSim(sim) && IsSignificant)
+			{
+				if (!IsLocalPlayerShip)
+				{
+					return IsWithinRadarOfLocalPlayer;
+				}
+				return true;
+			}
+			return false;
+		}
+
+		public event EventHandler<EventArgs> ComponentsCreated;
+
+		public event EventHandler<EventArgs> BeforeFtlJump;
+
+		public event EventHandler<EventArgs> AfterFtlJump;
+
+		public void OnBeforeFtlJump()
+		{
+			this.BeforeFtlJump?.Invoke(this, EventArgs.Empty);
+		}
+
+		public void OnAfterFtlJump()
+		{
+			// An FTL jump restarts the full-refund window.
+			FullRefundTime = Sim.LogicalTime;
+			this.AfterFtlJump?.Invoke(this, EventArgs.Empty);
+		}
+
+		public void ApplyContinuousDamage(float damageChancePerPart, float damageFractionPerPart, MultiMediaEffectRules mediaEffects = null, Predicate<Part> partFilter = null)
+		{
+			using TempList<Part> partsToDamage = TempList<Part>.Alloc();
+			using TempList<Part> tempList = TempList<Part>.Alloc();
+			int num = ((partFilter != null) ? Parts.Count((Part p) => partFilter(p)) : Parts.Count);
+			// The expected number of hits is the chance per part times the number of parts. For
+			// example, 0.25 × 10 parts gives 2.5 hits. Each full unit always hits, and the
+			// fractional 0.5 that remains hits with that probability.
+			for (float num2 = damageChancePerPart * (float)num; num2 > 0f; num2 -= 1f)
+			{
+				// Candidates are drawn without replacement from the parts that share the highest
+				// health ratio. Once that pool runs out, the pending damage is applied and the
+				// pool is rebuilt from the new health values, so damage spreads toward the
+				// healthiest parts first.
+				if (tempList.Count == 0)
+				{
+					applyCurrentDamage();
+					GetHighestHealthRatioParts(tempList);
+					if (tempList.Count == 0)
+					{
+						// The loop stops early when no part passes the filter, or when the ship
+						// has no parts.
+						break;
+					}
+				}
+				if (!(num2 > 1f) && !(((Rand)Sim.Rand).Single() < num2))
+				{
+					continue;
+				}
+				// The upper bound of the random draw is passed as the last valid index, which
+				// keeps the index inside the list.
+				int index = ((Rand)Sim.Rand).Int32(0, tempList.Count - 1);
+				Part item = tempList[index];
+				tempList.RemoveAt(index);
+				partsToDamage.Add(item);
+			}
+			applyCurrentDamage();
+			void applyCurrentDamage()
+			{
+				for (int i = 0; i < partsToDamage.Count; i++)
+				{
+					Part part = partsToDamage[i];
+					if (mediaEffects != null)
+					{
+						using DataStack.StackFramePopper stackFramePopper = DataStack.PushStackFrame<Part>(part);
+						Ship ship = part.Ship;
+						Rect part2 = part.Rect;
+						Vector2 center = part2.Center;
+						Vector2 p = ship.TransformPointToWorld(center);
+						Direction d = part.Ship.TransformRotationToWorld(part.Direction);
+						MultiMediaEffectNode multiMediaEffectNode = MultiMediaEffectNode.Alloc(mediaEffects, Sim, p, d);
+						MediaEffectParams obj = multiMediaEffectNode.Parameters;
+						System.Numerics.Vector2 worldVel = part.Ship.Physics.Body.GetLinearVelocityFromWorldPoint(p);
+						obj.FrameOfReference = (Vector2)worldVel;
+						multiMediaEffectNode.Parameters.Intensity = damageFractionPerPart;
+						multiMediaEffectNode.PlayOneShot();
+					}
+					// The damage is rounded up, so any damage fraction above zero deals at least 1
+					// health.
+					part.OnHit((int)Mathx.Ceiling(damageFractionPerPart * (float)part.Rules.MaxHealth));
+				}
+				partsToDamage.Clear();
+			}
+			void GetHighestHealthRatioParts(IList<Part> parts)
+			{
+				float num3 = 0f;
+				foreach (Part part2 in Parts)
+				{
+					if (partFilter == null || partFilter(part2))
+					{
+						float num4 = (float)part2.Health / (float)part2.Rules.MaxHealth;
+						// Parts whose ratio equals the current maximum join the pool. A strictly
+						// higher ratio clears the pool and raises the threshold. The threshold
+						// starts at 0, so parts at 0 health can still be chosen when nothing
+						// healthier remains.
+						if (!(num4 < num3))
+						{
+							if (num4 > num3)
+							{
+								num3 = num4;
+								parts.Clear();
+							}
+							parts.Add(part2);
+						}
+					}
+				}
+			}
+		}
+
+		public async void SetTemporaryInvulnerability(Time duration)
+		{
+			if (duration <= Time.Zero)
+			{
+				return;
+			}
+			// Game saving is blocked for the whole duration, because this state lives only in the
+			// running async method.
+			using (Game.BlockGameSaving())
+			{
+				using TempList<Ship> ships = TempList<Ship>.Alloc();
+				SetInvulnerable(this);
+				await Sim.UntilLogicalTimeElapsed(duration);
+				// After the wait, the flag is cleared and the split handler is removed on every
+				// ship that was collected, including pieces that split off during the wait.
+				foreach (Ship item in (List<Ship>)ships)
+				{
+					item.IsInvulnerable = false;
+					item.StructureContiguity.ShipSplit -= new Action<Ship, Ship>(StructureContiguity_ShipSplit);
+				}
+				void SetInvulnerable(Ship ship)
+				{
+					ship.IsInvulnerable = true;
+					((List<Ship>)ships).Add(ship);
+					// When a ship splits, the new pieces are made invulnerable too and added to
+					// the list, so they are cleared along with the rest when the time runs out.
+					ship.StructureContiguity.ShipSplit += new Action<Ship, Ship>(StructureContiguity_ShipSplit);
+				}
+				void StructureContiguity_ShipSplit(Ship oldShip, Ship newShip)
+				{
+					SetInvulnerable(newShip);
+				}
+			}
+		}
+
+		public override string ToString()
+		{
+			return $"{{Ship: {base.Name} #{UniqueID}}}";
+		}
+
+		[Conditional("DEBUG")]
+		public void AssertOnShipThread()
+		{
+		}
+
+		Vector2 ITarget.WorldCenter => Physics.WorldCenter;
+
+		Vector2 ITarget.InterpolatedWorldCenter => WorldCenter;
+
+		Direction ITarget.WorldRotation => Physics.Rotation;
+
+		Direction ITarget.InterpolatedWorldRotation => base.WorldRotation;
+
+		Vector2 ITarget.WorldVelocity
+		{
+			get
+			{
+				System.Numerics.Vector2 linearVelocity = Physics.Body.LinearVelocity;
+				return (Vector2)linearVelocity;
+			}
+		}
+
+		Angle ITarget.AngularVelocity => (Angle)Physics.Body.AngularVelocity;
+
+		Vector2 ITarget.WorldAcceleration => Thrusters.WorldLinearAcceleration;
+
+		Angle ITarget.AngularAcceleration => Thrusters.AngularAcceleration;
+
+		Vector2 ITarget.WorldCenterOfMass
+		{
+			get
+			{
+				System.Numerics.Vector2 worldCenter = Physics.Body.WorldCenter;
+				return (Vector2)worldCenter;
+			}
+		}
+
+		float ITarget.LinearDrag
+		{
+			get
+			{
+				// Drag is reported only for a ship with zero thrust. Otherwise it is 0, which
+				// leaves the damping to the thrusters' model.
+				if (!Thrusters.HasZeroThrust)
+				{
+					return 0f;
+				}
+				return Physics.Body.LinearDamping;
+			}
+		}
+
+		float ITarget.AngularDrag
+		{
+			get
+			{
+				if (!Thrusters.HasZeroThrust)
+				{
+					return 0f;
+				}
+				return Physics.Body.AngularDamping;
+			}
+		}
+
+		Ship ITarget.Ship => this;
+
+		Vector2 IFocusTarget.WorldCenter
+		{
+			get
+			{
+				if (Game != null && Game.Gui.ShipGui.BuildToolbox.SelfActive && Game.Gui.ShipGui.BuildToolbox.IsEditingBlueprints)
+				{
+					return BlueprintParts.WorldCenter;
+				}
+				return WorldCenter;
+			}
+		}
+
+		Vector2 IFocusTarget.WorldVelocity
+		{
+			get
+			{
+				Body body = Physics.Body;
+				// The body can be null here, and in that case the velocity is zero.
+				System.Numerics.Vector2 vector = body?.LinearVelocity ?? System.Numerics.Vector2.Zero;
+				return (Vector2)vector;
+			}
+		}
+
+		bool IFocusTarget.ExistsInScene(SceneRoot scene)
+		{
+			// A focus target stays in the scene while it is selected, even after it has left the
+			// sim.
+			if (!ExistsInSim((SimRoot)scene) && !IsSelected)
+			{
+				return false;
+			}
+			if (!ShouldShowInMinimap(Sim))
+			{
+				return IsWithinSightOfLocalPlayer;
+			}
+			return true;
+		}
+
+		event EventHandler<EventArgs> IFrameOfReference.WorldTransformChanged
+		{
+			add
+			{
+				base.WorldTransformChanged += value;
+			}
+			remove
+			{
+				base.WorldTransformChanged -= value;
+			}
+		}
+
+		Direction IFrameOfReference.Rotation => base.Rotation;
+
+		bool IFrameOfReference.AllowZoomAtCursor => false;
+
+		IFrameOfReference IFrameOfReference.SelectionRectFrameOfReference => this;
+
+		bool IFrameOfReference.ExistsInScene(SceneRoot scene)
+		{
+			return ((IFocusTarget)this).ExistsInScene(scene);
+		}
+
+		bool IFrameOfReference.ShouldCancel(BaseViewController viewController)
+		{
+			if (viewController.IsFocusedOnShipOrParts(this, true))
+			{
+				return false;
+			}
+			Vector2 worldCenter = Parts.WorldCenter;
+			// When the ship is out of sight, the radius shrinks to 0.1, so the view cancels almost
+			// as soon as the camera moves off the center.
+			Circle circle = new Circle(in worldCenter, IsWithinSightOfLocalPlayer ? Parts.BoundingRadius : 0.1f);
+			return !circle.Contains(viewController.Node.WorldLocation);
+		}
+
+		Vector2 IFrameOfReference.GetVelocityAtWorldPoint(Vector2 point)
+		{
+			System.Numerics.Vector2 linearVelocityFromWorldPoint = Physics.Body.GetLinearVelocityFromWorldPoint(point);
+			return (Vector2)linearVelocityFromWorldPoint;
+		}
+
+		event EventHandler<EventArgs> IFrameOfRotation.WorldRotationChanged
+		{
+			add
+			{
+				base.WorldTransformChanged += value;
+			}
+			remove
+			{
+				base.WorldTransformChanged -= value;
+			}
+		}
+
+		Direction IFrameOfRotation.WorldRotation => base.WorldRotation;
+
+		// Zero rotation is the flight direction turned by 90 degrees.
+		Direction IFrameOfRotation.FRZeroRotation => FlightDirection + (float)Angle.Ninety;
+
+		bool IFrameOfRotation.ExistsInScene(SceneRoot scene)
+		{
+			return ((IFocusTarget)this).ExistsInScene(scene);
+		}
+
+		bool IFrameOfRotation.ShouldCancel(BaseViewController viewController)
+		{
+			return ((IFrameOfReference)this).ShouldCancel(viewController);
+		}
+
+		Vector2 IFrameOfReference.TransformPointToWorld(Vector2 point)
+		{
+			return base.TransformPointToWorld(point);
+		}
+
+		Vector2 IFrameOfReference.TransformPointFromWorld(Vector2 point)
+		{
+			return base.TransformPointFromWorld(point);
+		}
+
+		Vector2 IFrameOfReference.TransformOffsetToWorld(Vector2 offset)
+		{
+			return base.TransformOffsetToWorld(offset);
+		}
+
+		Vector2 IFrameOfReference.TransformOffsetFromWorld(Vector2 offset)
+		{
+			return base.TransformOffsetFromWorld(offset);
+		}
+
+		T IFrameOfReference.TransformShapeToWorld<T>(T shape)
+		{
+			return base.TransformShapeToWorld(shape);
+		}
+
+		IShape IFrameOfReference.TransformShapeToWorld(IShape shape)
+		{
+			return base.TransformShapeToWorld(shape);
+		}
+
+		T IFrameOfReference.TransformShapeFromWorld<T>(T shape)
+		{
+			return base.TransformShapeFromWorld(shape);
+		}
+
+		IShape IFrameOfReference.TransformShapeFromWorld(IShape shape)
+		{
+			return base.TransformShapeFromWorld(shape);
+		}
+
+		float IFrameOfReference.TransformScaleToWorld(float scale)
+		{
+			return base.TransformScaleToWorld(scale);
+		}
+
+		float IFrameOfReference.TransformScaleFromWorld(float scale)
+		{
+			return base.TransformScaleFromWorld(scale);
+		}
+
+		public static Ship CloneFromBlueprints(Ship prototype, int playerIndex, bool cloneAesthetics, bool blueprintsOnly, bool initializeToMax, ulong? randSeed = null)
+		{
+			if (prototype == null)
+			{
+				throw new ArgumentNullException("prototype");
+			}
+			Ship result = new Ship(prototype.Rules, prototype.Metadata.ShipName, playerIndex, randSeed);
+			result.Roles.CopyRolesFrom(prototype.Roles);
+			result.Metadata.Author = prototype.Metadata.Author;
+			result.Metadata.Description = prototype.Metadata.Description;
+			result.Metadata.CopyPartMetadataFrom(prototype.Metadata);
+			if (cloneAesthetics)
+			{
+				result.Decals1.CopyDecalsFrom(prototype.Decals1, copyVariants: false);
+				result.Decals2.CopyDecalsFrom(prototype.Decals2, copyVariants: false);
+				result.Metadata.CopyAestheticsFrom(prototype.Metadata);
+			}
+			foreach (BlueprintPart blueprintPart in prototype.BlueprintParts)
+			{
+				result.BlueprintParts.CreateBlueprintPart(blueprintPart.Rules, blueprintPart.Location, blueprintPart.Rotation);
+			}
+			foreach (BlueprintDoor blueprintDoor in prototype.BlueprintDoors)
+			{
+				// One-way door state is not cloned; every door is created with oneWayLeft false.
+				result.BlueprintDoors.CreateBlueprintDoor(blueprintDoor.Rules, blueprintDoor.Location, oneWayLeft: false);
+			}
+			result.Metadata.CullPartMetadata();
+			if (!blueprintsOnly)
+			{
+				result.MatchPhysicalToBlueprints(adjustCrew: true);
+			}
+			if (initializeToMax)
+			{
+				result.InitializeToReady();
+			}
+			result.Weapons.InstantAimAtTargets();
+			return result;
+		}
+
+		public static Ship CloneEmptyFrom(Ship cloneFrom, ulong? randSeed = null)
+		{
+			Ship ship = new Ship(cloneFrom.Rules, cloneFrom.Metadata.ShipName, cloneFrom.Metadata.PlayerIndex, randSeed)
+			{
+				Location = cloneFrom.Physics.Location,
+				Rotation = cloneFrom.Physics.Rotation
+			};
+			// Only the transform and the self-destruct state are copied. The clone starts with no
+			// parts.
+			ship.IsSelfDestructing = cloneFrom.IsSelfDestructing;
+			return ship;
+		}
+
+		public static OBNode LoadOBNode(TextureData data)
+		{
+			if (data == null)
+			{
+				throw new ArgumentNullException("data");
+			}
+			using TextureDataStream textureDataStream = new TextureDataStream(data);
+			return LoadOBNode(textureDataStream);
+		}
+
+		public static OBNode LoadOBNode(Stream stream)
+		{
+			OBNode result;
+			// Files with the header hold a gzip-compressed binary node. Files without it are read
+			// as gzip-compressed object text and converted. Both kinds then go through the
+			// upgrader, so the result always matches the current layout.
+			if (stream.CheckHeader(SAVE_FILE_HEADER))
+			{
+				using GZipStream gZipStream = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
+				result = new OBNode(gZipStream, ignoreWhitespace: false);
+			}
+			else
+			{
+				using GZipStream gZipStream2 = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
+				result = SavedShipUpgrader.ConvertFromObjectText(new OTFile(gZipStream2));
+			}
+			SavedShipUpgrader.Upgrade(result);
+			return result;
+		}
+
+		public static Ship Load(OBNode node, string shipName, int playerIndex = 0, bool blueprintsOnly = false, bool centerOnZero = false, bool initializeToMax = false, ulong? randSeed = null)
+		{
+			if (node == null)
+			{
+				throw new ArgumentNullException("node");
+			}
+			if (string.IsNullOrEmpty(shipName))
+			{
+				if (node.ContainsChild("Name"))
+				{
+					shipName = TextUtils.SanitizeShipName(App.ObjectsBitsSerializer.ReadFromPath<string>(node, "Name"));
+				}
+				else
+				{
+					shipName = Strings.GetText("Misc/DefaultShipName");
+				}
+			}
+			// When the node has no rules ID, the first ship rules entry is used.
+			ShipRules shipRules = (node.ContainsChild("ShipRulesID") ? GameApp.Rules.GetShipRules(App.ObjectsBitsSerializer.Read<ID<ShipRules>>(node["ShipRulesID"])) : GameApp.Rules.Ships[0]);
+			// No default role is created here. A role is added below only if the file supplied
+			// none, so loaded roles are not mixed with a default one.
+			Ship ship = new Ship(shipRules, shipName, playerIndex, randSeed, createDefaultRole: false);
+			ship.Metadata.Author = App.ObjectsBitsSerializer.ReadOptionalFromPath(node, "Author", "");
+			ship.Metadata.Description = App.ObjectsBitsSerializer.ReadOptionalFromPath(node, "Description", "");
+			if (node.ContainsChild("Roles"))
+			{
+				ship.Roles.ReadFrom(App.ObjectsBitsSerializer.CreateGenericSerialReader(node["Roles"]));
+			}
+			if (ship.Roles.Count == 0)
+			{
+				ship.Roles.AddDefaultExistingShipRole();
+			}
+			if (node.ContainsChild("RoofBaseColor"))
+			{
+				ship.Metadata.RoofBaseColor = App.ObjectsBitsSerializer.Read<Color>(node["RoofBaseColor"]);
+			}
+			ship.Metadata.RoofBaseTexture = shipRules.Roofs.ReadRoofTexture(App.ObjectsBitsSerializer.CreateGenericSerialReader(node), "RoofBaseTexture");
+			if (node.ContainsChild("RoofDecalColor1"))
+			{
+				ship.Metadata.RoofDecalColor1 = App.ObjectsBitsSerializer.Read<Color>(node["RoofDecalColor1"]);
+			}
+			if (node.ContainsChild("RoofDecalColor2"))
+			{
+				ship.Metadata.RoofDecalColor2 = App.ObjectsBitsSerializer.Read<Color>(node["RoofDecalColor2"]);
+			}
+			if (node.ContainsChild("FlightDirection"))
+			{
+				ship.Metadata.FlightDirection = new MPValue<ShipFlightDirection>(App.ObjectsBitsSerializer.Read<ShipFlightDirection>(node["FlightDirection"]));
+			}
+			if (node.ContainsChild("BuildCenterlineX"))
+			{
+				ship.Metadata.BuildCenterlineX = App.ObjectsBitsSerializer.Read<Range<int>?>(node["BuildCenterlineX"]);
+			}
+			if (node.ContainsChild("BuildCenterlineY"))
+			{
+				ship.Metadata.BuildCenterlineY = App.ObjectsBitsSerializer.Read<Range<int>?>(node["BuildCenterlineY"]);
+			}
+			if (node.ContainsChild("PaintCenterlineX"))
+			{
+				ship.Metadata.PaintCenterlineX = App.ObjectsBitsSerializer.Read<Range<int>?>(node["PaintCenterlineX"]);
+			}
+			if (node.ContainsChild("PaintCenterlineY"))
+			{
+				ship.Metadata.PaintCenterlineY = App.ObjectsBitsSerializer.Read<Range<int>?>(node["PaintCenterlineY"]);
+			}
+			if (node.ContainsChild("DefaultAttackRadius"))
+			{
+				ship.Metadata.DefaultAttackRadius = new MPValue<float?>(App.ObjectsBitsSerializer.Read<float?>(node["DefaultAttackRadius"]));
+			}
+			if (node.ContainsChild("DefaultAttackRotation"))
+			{
+				ship.Metadata.DefaultAttackRotation = new MPValue<Direction?>(App.ObjectsBitsSerializer.Read<Direction?>(node["DefaultAttackRotation"]));
+			}
+			if (node.ContainsChild("FormationOrder"))
+			{
+				ship.Metadata.FormationOrder = App.ObjectsBitsSerializer.Read<int>(node["FormationOrder"]);
+			}
+			if (node.ContainsChild("PartUIToggleStates"))
+			{
+				Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int> dictionary = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int>>(node["PartUIToggleStates"]);
+				foreach (var (value, result) in dictionary)
+				{
+					var (partSaveData, key) = value;
+					PartSaveData key2 = partSaveData;
+					// A saved part ID can map to rules whose ID differs, for example through an
+					// alias. The key is then rewritten to the current ID. If the file already
+					// holds an entry under the rewritten key, this one is dropped so the two never
+					// collide on Add.
+					if (ship.Rules.PartsByID.TryGetValue(key2.ID, out var value2) && value2.ID != key2.ID)
+					{
+						key2.ID = value2.ID;
+						if (dictionary.ContainsKey((key2, key)))
+						{
+							continue;
+						}
+					}
+					ship.Metadata.PartUIToggleStates.Add((key2, key), result);
+				}
+			}
+			if (node.ContainsChild("CrewSourceRoles"))
+			{
+				Dictionary<PartSaveData, int> dictionary2 = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, int>>(node["CrewSourceRoles"]);
+				foreach (var (partSaveData2, num) in dictionary2)
+				{
+					PartSaveData key3 = partSaveData2;
+					if (ship.Roles.GetRoleByID(num) != null)
+					{
+						PartSaveData key4 = key3;
+						if (ship.Rules.PartsByID.TryGetValue(key4.ID, out var value3) && value3.ID != key4.ID)
+						{
+							key4.ID = value3.ID;
+							if (dictionary2.ContainsKey(key4))
+							{
+								continue;
+							}
+						}
+						ship.Metadata.CrewSourceRoles.Add(key4, num);
+					}
+				}
+			}
+			if (node.ContainsChild("CrewSourceTargets"))
+			{
+				Dictionary<PartSaveData, List<PartSaveData>> dictionary3 = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["CrewSourceTargets"]);
+				foreach (var (partSaveData3, list) in dictionary3)
+				{
+					PartSaveData key5 = partSaveData3;
+					if (ship.Rules.PartsByID.TryGetValue(key5.ID, out var value4) && value4.ID != key5.ID)
+					{
+						key5.ID = value4.ID;
+						if (dictionary3.ContainsKey(key5))
+						{
+							continue;
+						}
+					}
+					foreach (PartSaveData item in list)
+					{
+						PartSaveData key6 = item;
+						if (ship.Rules.PartsByID.TryGetValue(key6.ID, out var value5) && value5.ID != key6.ID)
+						{
+							key6.ID = value5.ID;
+							// The same remap applies to the target entries. A remapped target that
+							// already appears in the list is skipped so it is not added twice.
+							if (list.Contains(key6))
+							{
+								continue;
+							}
+						}
+						ship.Metadata.CrewSourceTargets.Add(key5, key6);
+					}
+				}
+			}
+			if (node.ContainsChild("AmmoSupplierTargets"))
+			{
+				Dictionary<PartSaveData, List<PartSaveData>> dictionary4 = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["AmmoSupplierTargets"]);
+				foreach (var (partSaveData4, list2) in dictionary4)
+				{
+					PartSaveData key7 = partSaveData4;
+					if (ship.Rules.PartsByID.TryGetValue(key7.ID, out var value6) && value6.ID != key7.ID)
+					{
+						key7.ID = value6.ID;
+						if (dictionary4.ContainsKey(key7))
+						{
+							continue;
+						}
+					}
+					foreach (PartSaveData item2 in list2)
+					{
+						PartSaveData key8 = item2;
+						if (ship.Rules.PartsByID.TryGetValue(key8.ID, out var value7) && value7.ID != key8.ID)
+						{
+							key8.ID = value7.ID;
+							if (list2.Contains(key8))
+							{
+								continue;
+							}
+						}
+						ship.Metadata.AmmoSupplierTargets.Add(key7, key8);
+					}
+				}
+			}
+			if (node.ContainsChild("WeaponSelfTargets"))
+			{
+				ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData> reversibleDictionary = App.ObjectsBitsSerializer.Read<ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData>>(node["WeaponSelfTargets"]);
+				foreach (var (value8, value9) in reversibleDictionary)
+				{
+					(PartSaveData, ID<PartComponentRules>) tuple = value8;
+					var (key9, item3) = tuple;
+					PartSaveData partSaveData5 = value9;
+					PartSaveData partSaveData6 = key9;
+					if (ship.Rules.PartsByID.TryGetValue(partSaveData6.ID, out var value10) && value10.ID != partSaveData6.ID)
+					{
+						partSaveData6.ID = value10.ID;
+						if (reversibleDictionary.ContainsKey((partSaveData6, item3)))
+						{
+							continue;
+						}
+					}
+					PartSaveData partSaveData7 = partSaveData5;
+					// The target side of a self-target is remapped without a duplicate check,
+					// because only the key side of the pair can collide.
+					if (ship.Rules.PartsByID.TryGetValue(partSaveData7.ID, out var value11) && value11.ID != partSaveData7.ID)
+					{
+						partSaveData7.ID = value11.ID;
+					}
+					ship.Metadata.WeaponSelfTargets.Add((partSaveData6, item3), partSaveData7);
+				}
+			}
+			if (node.ContainsChild("WeaponShipRelativeTargets"))
+			{
+				Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2> dictionary5 = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2>>(node["WeaponShipRelativeTargets"]);
+				foreach (var (value12, value13) in dictionary5)
+				{
+					(PartSaveData, ID<PartComponentRules>) tuple = value12;
+					var (key10, item4) = tuple;
+					Vector2 value14 = value13;
+					PartSaveData key11 = key10;
+					if (ship.Rules.PartsByID.TryGetValue(key11.ID, out var value15) && value15.ID != key11.ID)
+					{
+						key11.ID = value15.ID;
+						if (dictionary5.ContainsKey((key11, item4)))
+						{
+							continue;
+						}
+					}
+					ship.Metadata.WeaponShipRelativeTargets.Add((key11, item4), value14);
+				}
+			}
+			if (node.ContainsChild("WeaponDirectControlBindings"))
+			{
+				Dictionary<(PartSaveData, ID<PartComponentRules>), int?> dictionary6 = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartComponentRules>), int?>>(node["WeaponDirectControlBindings"]);
+				foreach (var (value16, value17) in dictionary6)
+				{
+					(PartSaveData, ID<PartComponentRules>) tuple = value16;
+					var (key12, item5) = tuple;
+					int? value18 = value17;
+					PartSaveData partSaveData8 = key12;
+					if (ship.Rules.PartsByID.TryGetValue(partSaveData8.ID, out var value19) && value19.ID != partSaveData8.ID)
+					{
+						partSaveData8.ID = value19.ID;
+						if (dictionary6.ContainsKey((partSaveData8, item5)))
+						{
+							continue;
+						}
+					}
+					ship.Metadata.WeaponDirectControlBindings.Add((partSaveData8, item5), value18);
+				}
+			}
+			if (node.ContainsChild("PartControlGroups"))
+			{
+				Dictionary<int, HashSet<PartSaveData>> dictionary7 = App.ObjectsBitsSerializer.Read<Dictionary<int, HashSet<PartSaveData>>>(node["PartControlGroups"]);
+				foreach (var (num2, hashSet) in dictionary7)
+				{
+					foreach (PartSaveData item6 in hashSet)
+					{
+						PartSaveData key13 = item6;
+						if (ship.Rules.PartsByID.TryGetValue(key13.ID, out var value20) && value20.ID != key13.ID)
+						{
+							key13.ID = value20.ID;
+							if (hashSet.Contains(key13))
+							{
+								continue;
+							}
+						}
+						if (!ship.Metadata.PartControlGroups.TryGetValue(num2, out var value21))
+						{
+							Dictionary<int, HashSet<PartSaveData>> partControlGroups = ship.Metadata.PartControlGroups;
+							int key14 = num2;
+							HashSet<PartSaveData> value22 = new HashSet<PartSaveData>();
+							value21 = value22;
+							partControlGroups.Add(key14, value22);
+						}
+						value21.Add(key13);
+					}
+				}
+			}
+			IntVector2 item7 = IntVector2.Zero;
+			if (node.ContainsChild("Parts"))
+			{
+				PartSaveData[] array = App.ObjectsBitsSerializer.Read<PartSaveData[]>(node["Parts"]);
+				if (centerOnZero)
+				{
+					// Every part is shifted by the negated center, so a design centered at (5, 3)
+					// is loaded with its center at (0, 0). Doors and both decal layers use the
+					// same offset so they stay aligned with the parts.
+					item7 = -PartSaveData.GetCenter(shipRules, array);
+				}
+				// Parts are sorted by location before loading, so the blueprint build order
+				// depends only on where parts sit and not on the order they were saved in.
+				Array.Sort(array, (PartSaveData psd1, PartSaveData psd2) => psd1.Location.CompareTo(psd2.Location));
+				ship.BlueprintParts.LoadSaveData(array, item7);
+				// Part metadata is culled once parts exist, so entries that point at absent parts
+				// are removed.
+				ship.Metadata.CullPartMetadata();
+			}
+			if (node.ContainsChild("Doors"))
+			{
+				DoorSaveData[] array2 = App.ObjectsBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
+				Array.Sort(array2, (DoorSaveData d1, DoorSaveData d2) => d1.Location.CompareTo(d2.Location));
+				ship.BlueprintDoors.LoadSaveData(array2, item7);
+			}
+			if (!blueprintsOnly)
+			{
+				// Physical parts are built before the decals are loaded.
+				ship.MatchPhysicalToBlueprints(adjustCrew: true);
+			}
+			if (node.ContainsChild("Decals1"))
+			{
+				Decal[] array3 = App.ObjectsBitsSerializer.Read<Decal[]>(node["Decals1"]);
+				Array.Sort(array3, (Decal d1, Decal d2) => d1.Location.CompareTo(d2.Location));
+				ship.Decals1.LoadSaveData(array3, item7);
+			}
+			if (node.ContainsChild("Decals2"))
+			{
+				Decal[] array4 = App.ObjectsBitsSerializer.Read<Decal[]>(node["Decals2"]);
+				Array.Sort(array4, (Decal d1, Decal d2) => d1.Location.CompareTo(d2.Location));
+				ship.Decals2.LoadSaveData(array4, item7);
+			}
+			if (initializeToMax)
+			{
+				ship.InitializeToReady();
+			}
+			// Weapons are aimed immediately, so a freshly loaded ship does not visibly swing its
+			// turrets on the first frame.
+			ship.Weapons.InstantAimAtTargets();
+			return ship;
+		}
+
+		public static Ship Load(Stream stream, string shipName, int playerIndex = 0, bool blueprintsOnly = false, bool centerOnZero = false, bool initializeToMax = false, ulong? randSeed = null)
+		{
+			if (stream == null)
+			{
+				throw new ArgumentNullException("stream");
+			}
+			OBNode node = LoadOBNode(stream);
+			return Load(node, shipName, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
+		}
+
+		public static Ship Load(TextureData data, string shipName, int playerIndex = 0, bool blueprintsOnly = false, bool centerOnZero = false, bool initializeToMax = false, ulong? randSeed = null)
+		{
+			if (data == null)
+			{
+				throw new ArgumentNullException("data");
+			}
+			OBNode node = LoadOBNode(data);
+			return Load(node, shipName, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
+		}
+
+		public static Ship Load(string filepath, int playerIndex = 0, bool blueprintsOnly = false, bool centerOnZero = false, bool initializeToMax = false, ulong? randSeed = null)
+		{
+			if (filepath == null)
+			{
+				throw new ArgumentNullException("filepath");
+			}
+			string nameFromFilename = GetNameFromFilename(filepath);
+			using FileStream fileStream = File.OpenRead(filepath);
+			// CheckHeader consumes bytes, so the position is reset before either path reads the
+			// file again from the start.
+			if (fileStream.CheckHeader(SAVE_FILE_HEADER))
+			{
+				fileStream.Position = 0L;
+				OBNode node = LoadOBNode(fileStream);
+				return Load(node, nameFromFilename, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
+			}
+			fileStream.Position = 0L;
+			using TextureData data = TextureData.LoadFrom(fileStream);
+			return Load(data, nameFromFilename, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
+		}
+
+		public static Ship TryLoad(string filepath, bool showErrorDialog, int playerIndex = 0, bool blueprintsOnly = false, bool centerOnZero = false, bool initializeToMax = false, ulong? randSeed = null)
+		{
+			try
+			{
+				return Load(filepath, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
+			}
+			catch (Exception ex)
+			{
+				Logger.Log(ex.ToString());
+				if (showErrorDialog)
+				{
+					OneButtonDialog.Show(Strings.FormatText("Misc/LoadShipError", StringTools.EscapeForXml(ex.Message)));
+				}
+				return null;
+			}
+		}
+
+		public static Ship LoadFromBase64(string base64, string shipName, int playerIndex = 0, bool blueprintsOnly = false, bool centerOnZero = false, bool initializeToMax = false, ulong? randSeed = null)
+		{
+			if (base64 == null)
+			{
+				throw new ArgumentNullException("base64");
+			}
+			byte[] buffer = Convert.FromBase64String(base64);
+			using MemoryStream stream = new MemoryStream(buffer);
+			// Base64 input is read directly as an uncompressed node, without the header check or
+			// the upgrader.
+			OBNode node = new OBNode(stream, ignoreWhitespace: false);
+			return Load(node, shipName, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
+		}
+
+		public static void LoadMetrics(OBNode node, out ShipRules rules, Dictionary<ID<PartRules>, int> parts, Dictionary<ID<DoorRules>, int> doors, out int cost, out int crew, out string author, out string description)
+		{
+			if (node == null)
+			{
+				throw new ArgumentNullException("node");
+			}
+			rules = (node.ContainsChild("ShipRulesID") ? GameApp.Rules.GetShipRules(App.ObjectsBitsSerializer.Read<ID<ShipRules>>(node["ShipRulesID"])) : GameApp.Rules.Ships[0]);
+			cost = 0;
+			crew = 0;
+			if (node.ContainsChild("Parts"))
+			{
+				PartSaveData[] array = App.ObjectsBitsSerializer.Read<PartSaveData[]>(node["Parts"]);
+				foreach (PartSaveData partSaveData in array)
+				{
+					// Parts whose ID is unknown to these rules add nothing to cost, crew or the
+					// counts.
+					if (!rules.PartsByID.TryGetValue(partSaveData.ID, out var value))
+					{
+						continue;
+					}
+					cost += value.Cost;
+					crew += value.CrewCapacity;
+					if (parts != null)
+					{
+						parts.TryGetValue(partSaveData.ID, out var value2);
+						parts[partSaveData.ID] = value2 + 1;
+					}
+				}
+			}
+			if (node.ContainsChild("Doors"))
+			{
+				DoorSaveData[] array2 = App.ObjectsBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
+				foreach (DoorSaveData doorSaveData in array2)
+				{
+					// A door with no ID is counted as the ship rules' default door.
+					ID<DoorRules> key = doorSaveData.ID ?? rules.DefaultDoorID;
+					if (!rules.DoorsByID.TryGetValue(key, out var value3))
+					{
+						continue;
+					}
+					cost += value3.Cost;
+					if (doors != null)
+					{
+						doors.TryGetValue(key, out var value4);
+						doors[key] = value4 + 1;
+					}
+				}
+			}
+			// Crew cost is added once at the end, based on the total crew capacity of all counted
+			// parts.
+			cost += crew * GameApp.Rules.Crew.CostPerCrewman;
+			author = App.ObjectsBitsSerializer.ReadOptionalFromPath(node, "Author", "");
+			description = App.ObjectsBitsSerializer.ReadOptionalFromPath(node, "Description", "");
+			// The description is capped at 1000 characters.
+			description = description.Substring(0, Mathx.Min(1000, description.Length));
+		}
+
+		public static void LoadMetrics(TextureData data, out ShipRules rules, Dictionary<ID<PartRules>, int> parts, Dictionary<ID<DoorRules>, int> doors, out int cost, out int crew, out string author, out string description)
+		{
+			OBNode node = LoadOBNode(data);
+			LoadMetrics(node, out rules, parts, doors, out cost, out crew, out author, out description);
+		}
+
+		public static void LoadMetrics(Stream stream, out ShipRules rules, Dictionary<ID<PartRules>, int> parts, Dictionary<ID<DoorRules>, int> doors, out int cost, out int crew, out string author, out string description)
+		{
+			OBNode node = LoadOBNode(stream);
+			LoadMetrics(node, out rules, parts, doors, out cost, out crew, out author, out description);
+		}
+
+		public static void LoadMetrics(string filepath, out ShipRules rules, Dictionary<ID<PartRules>, int> parts, Dictionary<ID<DoorRules>, int> doors, out int cost, out int crew, out string author, out string description)
+		{
+			using TextureData data = TextureData.LoadFrom(filepath);
+			LoadMetrics(data, out rules, parts, doors, out cost, out crew, out author, out description);
+		}
+
+		public static string GetNameFromFilename(string filename)
+		{
+			filename = Path.GetFileName(filename);
+			if (filename.EndsWith(".ship.png", StringComparison.OrdinalIgnoreCase))
+			{
+				return TextUtils.SanitizeShipName(filename.Substring(0, filename.Length - ".ship.png".Length));
+			}
+			// Names that do not end in ".ship.png" give null.
+			return null;
+		}
+
+		public static IntVector2 GetCellFromShipLoc(Vector2 loc)
+		{
+			// Flooring maps negative coordinates down, so -0.5 falls in cell -1, not 0.
+			return new IntVector2((int)Mathx.Floor(loc.X), (int)Mathx.Floor(loc.Y));
+		}
+	}
+}

@@ -1,0 +1,13 @@
+using Garvetix.Ships.Commands;
+
+namespace Garvetix.Ships.Special
+{
+	internal interface ISpecialCommandContext
+	{
+		Command CreateCommand(Ship commandedShip, bool isTentative);
+
+		bool DrawContextCircle(Ship targetShip);
+
+		bool SuppressTentativeSelectionCircle(Ship targetShip);
+	}
+}

@@ -1,0 +1,8 @@
+namespace Garvetix.Simulation
+{
+	public enum BlueprintGraphicsMode
+	{
+		Full,
+		Delta
+	}
+}

@@ -1,0 +1,9 @@
+using Halfling.Geometry;
+
+namespace Garvetix.Simulation.Doodads
+{
+	internal interface ILightSource
+	{
+		Vector3 LightSource { get; }
+	}
+}

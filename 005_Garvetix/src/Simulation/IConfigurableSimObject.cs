@@ -1,0 +1,7 @@
+namespace Garvetix.Simulation
+{
+	internal interface IConfigurableSimObject : ISelectableSimObject
+	{
+		void ShowConfigWindow();
+	}
+}

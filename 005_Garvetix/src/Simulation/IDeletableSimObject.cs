@@ -1,0 +1,11 @@
+using Garvetix.Game;
+
+namespace Garvetix.Simulation
+{
+	internal interface IDeletableSimObject
+	{
+		ObjectID UniqueID { get; }
+
+		void DeleteSelf();
+	}
+}

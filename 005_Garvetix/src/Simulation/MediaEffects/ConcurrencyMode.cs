@@ -1,0 +1,8 @@
+namespace Garvetix.Simulation.MediaEffects
+{
+	internal enum ConcurrencyMode
+	{
+		Global,
+		PerShip
+	}
+}

@@ -1,0 +1,13 @@
+using Garvetix.Data.Simulation;
+
+namespace Garvetix.Simulation.MediaEffects;
+
+/// <summary>
+/// Nodes from Alloc should be handed back through Recycle for reuse.
+/// </summary>
+internal interface IMediaEffectCache
+{
+    MultiMediaEffectNode Alloc(MultiMediaEffectRules rules);
+
+    void Recycle(MultiMediaEffectNode node);
+}

@@ -1,0 +1,627 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Game.Input;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Mission.Modes;
+using Garvetix.Ships;
+using Garvetix.Ships.Commands;
+using Garvetix.Simulation.MediaEffects;
+using Halfling.Clipboard;
+using Halfling.Collections;
+using Halfling.Containers;
+using Halfling.Extensions;
+using Halfling.Generation;
+using Halfling.Geometry;
+using Halfling.Geometry.Containers;
+using Halfling.Geometry.Containers.Collections;
+using Halfling.Geometry.Containers2D;
+using Halfling.Interaction.Input;
+using Halfling.Pooling;
+using Halfling.Random;
+using Halfling.Runtime;
+using Halfling.Scene2D;
+using Halfling.Serialization;
+using Halfling.Serialization.Generic;
+using Halfling.Settings;
+using Halfling.Settings.Controls;
+using Halfling.Timing;
+using Garvetix.Ships.Parts;
+
+namespace Garvetix.Simulation
+{
+	internal partial class SimShipsManager :
+		SceneComponent
+		, IReadOnlyCollection<Ship>
+	{
+		private class TeamSightCircles
+		{
+			public bool NeedsRefresh = true;
+			public readonly List<(Circle Circle, Ship Ship)> Circles = new List<(Circle, Ship)>();
+			public readonly ReadOnlyCollection<(Circle Circle, Ship Ship)> ReadOnlyCircles;
+
+			public TeamSightCircles() =>
+				ReadOnlyCircles = Circles.AsReadOnly();
+		}
+
+		private const float MAX_DIST_FROM_CENTER = 100000;
+
+		private readonly List<Ship> _ships = new();
+		private readonly Dictionary<int, Ship> _shipsById = new();
+		private readonly GeoTree<Ship, Circle> _shipsTree = new();
+		private readonly Dictionary<Ship, int> _geoKeys = new();
+		private readonly Dictionary<int, TeamSightCircles> _sightCirclesByTeam = new();
+
+		public event Action<Ship> Adding, Added, Removing, Removed;
+
+		public SimRoot Sim { get; }
+		public GameRoot Game => Sim.Game;
+		public int Count => _ships.Count;
+		public Ship this[int index] => _ships[index];
+		public IEnumerable<Ship> SignificantShips => _ships.Where(s => s.IsSignificant);
+		public IEnumerable<Ship> LocalPlayerShips => _ships.Where(s => s.IsLocalPlayerShip);
+		public IEnumerable<Ship> LocalPlayerSignificantShips => _ships.Where(s => s.IsLocalPlayerShip && s.IsSignificant);
+
+		public SimShipsManager(SimRoot sim) : base()
+		{
+			if(sim is null)
+				throw new ArgumentNullException(nameof(sim));
+
+			this.Sim = sim;
+
+			// The bucket number is matched in GetIntegrityHash to choose when sight circles are
+			// hashed.
+			this.FixedUpdateBucket = 9;
+			var _AddUpdate = new CustomUpdateProxy(3, this.UploadCrewQuads);
+			sim.Components.Add(_AddUpdate);
+			var _AddFixedUpdate = new CustomFixedUpdateProxy(10, this.UpdateShipsTree);
+			sim.Components.Add(_AddFixedUpdate);
+			sim.Components.Add(this);
+		}
+
+		public void GetIntegrityHash(IntegrityHash iHash)
+		{
+			_ships.Count.GetIntegrityHash(iHash);
+
+			foreach(var ship in _ships)
+			{
+				ship.GetIntegrityHash(iHash);
+			}
+
+			// Sight circles are hashed only in this manager's own fixed-update bucket. Each real
+			// team (not -1) is hashed once, so ships, circle order and radii must match across
+			// peers.
+			if(iHash.Phase == IntegrityHashPhase.FixedUpdate && iHash.Bucket == FixedUpdateBucket)
+			{
+				using(var playerTeams = TempHashSet<int>.Alloc())
+				{
+					foreach(var playerState in Game.PlayerStates)
+					{
+						if(playerState.Team != -1 && playerTeams.Add(playerState.Team))
+						{
+							playerState.Team.GetIntegrityHash(iHash);
+							var teamSightCircles = GetSightCirclesForTeam(playerState.Team);
+							var teamSightCirclesCount = teamSightCircles.Count;
+							teamSightCirclesCount.GetIntegrityHash(iHash);
+							for(var i = 0; i < teamSightCirclesCount; i++)
+							{
+								(teamSightCircles[i].Ship?.UniqueID ?? 0).GetIntegrityHash(iHash);
+								teamSightCircles[i].Circle.GetIntegrityHash(iHash);
+							}
+						}
+					}
+				}
+			}
+		}
+
+		public void WriteTo(GenericSerialWriter writer)
+		{
+			if(writer is null)
+				throw new ArgumentNullException(nameof(writer));
+
+			writer.Write(_ships);
+		}
+
+		public void ReadFrom(GenericSerialReader reader)
+		{
+			if(reader is null)
+				throw new ArgumentNullException(nameof(reader));
+
+			var ships = reader.Read<Ship[]>();
+
+			foreach(var ship in ships)
+			{
+				Add(ship, false, false);
+			}
+		}
+
+		public void Add(Ship ship, bool giveDefaultCommand = false, bool reseedShipRand = true)
+		{
+			if(ship is null)
+				throw new ArgumentNullException(nameof(ship));
+			if(ship.Root is not null)
+				throw new InvalidOperationException("The specified ship is already part of another scene.");
+
+			// Id 0 is reserved and ids must be unique in _shipsById. Keep drawing from the sim's
+			// random source until a free id turns up. This advances Sim.Rand, so every peer must
+			// add ships in the same order.
+			while(ship.UniqueID == 0 || _shipsById.ContainsKey(ship.UniqueID))
+				ship.UniqueID = Sim.Rand.Int32();
+
+			// Ships read from a save pass false here to keep their stored random state.
+			if(reseedShipRand)
+				ship.Rand.Reseed(Sim.Rand.UInt64());
+		
+			ship.ShipThread = null;
+
+			Adding?.Invoke(ship);
+
+			_ships.Add(ship);
+			ship.Parent = this.Sim;
+			_shipsById.Add(ship.UniqueID, ship);
+			// The geo key is kept so Remove can take the ship out of the tree. UpdateShipsTree
+			// refreshes the position on each fixed update.
+			_geoKeys.Add(ship, _shipsTree.AddGetKey(ship, ship.Physics.WorldBoundingCircle));
+
+			if(giveDefaultCommand)
+			{
+				var newMoveCommand = new MoveCommand(ship, Game.AllocGlobalCommandID(), ship.Physics.WorldCenter, ship.Physics.Rotation);
+				ship.Commands.EnqueueCommand(newMoveCommand);
+			}
+
+			ship.Physics.ForceUpdateFixtures();
+			// Any added or removed ship can change every team's sight, so all cached circles are
+			// marked stale.
+			this.InvalidateAllSightCircles();
+
+			// The returned value is ignored. The call is made only for any effect GetPlayerState
+			// has for this player index.
+			Game?.GetPlayerState(ship.Metadata.PlayerIndex);
+
+			Added?.Invoke(ship);
+		}
+
+		public void Remove(Ship ship, bool dispose, bool handleLostShip)
+		{
+			if(ship is null)
+				throw new ArgumentNullException(nameof(ship));
+			if(ship.Root != this.Sim)
+				throw new InvalidOperationException("The specified ship is not part of this scene.");
+
+			Removing?.Invoke(ship);
+			// The ship is dropped from selection before it leaves the lists, so no selected ship
+			// or part points at a ship that is gone.
+			Sim.PlayerInput.SelectedShips.Remove(ship);
+			Sim.PlayerInput.SelectedParts.RemoveWhere((p) => p.Ship == ship);
+
+			_ships.Remove(ship);
+			_shipsById.Remove(ship.UniqueID);
+			_shipsTree.Remove(_geoKeys[ship]);
+			_geoKeys.Remove(ship);
+			ship.Parent = null;
+			ship.Physics.ForceUpdateFixtures();
+			this.InvalidateAllSightCircles();
+
+			Removed?.Invoke(ship);
+
+			// When handleLostShip is set, LostShipSaver receives the dispose flag instead of this
+			// method disposing the ship itself.
+			if(handleLostShip)
+				LostShipSaver.OnShipPotentiallyLost(ship, dispose, true);
+			else if(dispose)
+				ship.Dispose();
+		}
+
+		public Ship GetShipByID(int uniqueID)
+		{
+			_shipsById.TryGetValue(uniqueID, out var ship);
+			return ship;
+		}
+
+		IEnumerator IEnumerable.GetEnumerator() => _ships.GetEnumerator();
+		public IEnumerator<Ship> GetEnumerator() => _ships.GetEnumerator();
+
+		public void FindIntersectingWith(RotRect worldRect, bool usePhysicsLocation, ICollection<Ship> found, Predicate<Ship> condition = null)
+		{
+			if(found is null)
+				throw new ArgumentNullException(nameof(found));
+
+			using(var temp = TempList<Geo<Ship, Circle>>.Alloc())
+			{
+				_shipsTree.FindIntersectsWith(worldRect, temp);
+				for(var i = 0; i < temp.Count; i++)
+				{
+					var ship = temp[i].Object;
+
+					if(condition is not null && !condition(ship))
+						continue;
+
+					if(usePhysicsLocation)
+					{
+						if(ship.Parts.IntersectsWithPhysicsWorldShape(worldRect))
+							found.Add(ship);
+					}
+					else // true location
+					{
+						// A ship with no parts counts as hit whenever its bounding circle is hit,
+						// so empty ships can still be found.
+						if(ship.Parts.Count == 0 || ship.Parts.IntersectsWithWorldShape(worldRect))
+							found.Add(ship);
+					}
+				}
+			}
+		}
+
+		public void FindIntersectingWith(I2DShape worldShape, bool usePhysicsLocation, ICollection<Ship> found
+			, bool approximate = false, Predicate<Ship> condition = null)
+		{
+			if(found is null)
+				throw new ArgumentNullException(nameof(found));
+
+			using(var temp = TempList<Geo<Ship, Circle>>.Alloc())
+			{
+				_shipsTree.FindIntersectsWith(worldShape, temp);
+				for(var i = 0; i < temp.Count; i++)
+				{
+					var ship = temp[i].Object;
+
+					if(condition is not null && !condition(ship))
+						continue;
+
+					// Approximate mode trusts the tree's bounding-circle test alone and skips the
+					// exact per-part test.
+					if(approximate)
+					{
+						found.Add(ship);
+					}
+					else if(usePhysicsLocation)
+					{
+						if(ship.Parts.IntersectsWithPhysicsWorldShape(worldShape))
+							found.Add(ship);
+					}
+					else // true location
+					{
+						if(ship.Parts.IntersectsWithWorldShape(worldShape))
+							found.Add(ship);
+					}
+				}
+			}
+		}
+
+		public bool HasIntersectingWith(I2DShape worldShape, bool usePhysicsLocation, bool approximate = false, Predicate<Ship> condition = null)
+		{
+			using(var temp = TempList<Geo<Ship, Circle>>.Alloc())
+			{
+				_shipsTree.FindIntersectsWith(worldShape, temp);
+				for(var i = 0; i < temp.Count; i++)
+				{
+					var ship = temp[i].Object;
+
+					if(condition is not null && !condition(ship))
+						continue;
+
+					if(approximate)
+					{
+						return true;
+					}
+					else if(usePhysicsLocation)
+					{
+						if(ship.Parts.IntersectsWithPhysicsWorldShape(worldShape))
+							return true;
+					}
+					else // true location
+					{
+						if(ship.Parts.IntersectsWithWorldShape(worldShape))
+							return true;
+					}
+				}
+
+				return false;
+			}
+		}
+
+		public Ship FindUnderPoint(Vector2 worldPoint, bool usePhysicsLocation, Predicate<Ship> condition = null)
+		{
+			using(var temp = TempList<Geo<Ship, Circle>>.Alloc())
+			{
+				_shipsTree.FindIntersectsWith(worldPoint, temp);
+
+				for(var i = 0; i < temp.Count; i++)
+				{
+					var ship = temp[i].Object;
+
+					if(condition is not null && !condition(ship))
+						continue;
+
+					if(usePhysicsLocation)
+					{
+						if(ship.Parts.IntersectsWithPhysicsWorldShape(worldPoint))
+							return ship;
+					}
+					else // true location
+					{
+						if(ship.Parts.IntersectsWithWorldShape(worldPoint))
+							return ship;
+					}
+				}
+
+				return null;
+			}
+		}
+
+		public (Ship Ship, float Distance) GetClosest(Vector2 worldPoint, Predicate<Ship> condition = null)
+		{
+			if(condition is null)
+			{
+				// With no condition, only the single nearest ship is needed. With a condition,
+				// FindClosest is walked in distance order and the first ship that passes is taken.
+				if(_shipsTree.FindSingleClosest(worldPoint) is var hit && hit.HasValue)
+					return (hit.Value.Item1.Object, hit.Value.Item2);
+			}
+			else
+			{
+				foreach(var hit in _shipsTree.FindClosest(worldPoint))
+				{
+					if(condition(hit.Item1.Object))
+						return (hit.Item1.Object, hit.Item2);
+				}
+			}
+
+			// When nothing is found, the distance comes back as NaN, so check the ship for null
+			// rather than comparing distances.
+			return (null, float.NaN);
+		}
+
+		public void GetOnScreen(ICollection<Ship> found, Predicate<Ship> condition = null) =>
+			FindIntersectingWith(Sim.WorldViewRect, usePhysicsLocation: false, found, approximate: true, condition);
+
+		public void GetOffScreen(ICollection<Ship> found, Predicate<Ship> condition = null)
+		{
+			for(var i = 0; i < _ships.Count; i++)
+			{
+				var ship = _ships[i];
+				if(condition is not null && !condition(ship))
+					continue;
+
+				// This uses the bounding circle, so GetOffScreen is the inverse of GetOnScreen's
+				// approximate test.
+				if(!ship.WorldBoundingCircle.IntersectsWith(Sim.WorldViewRect))
+					found.Add(ship);
+			}
+		}
+
+		public void GetInControlGroup(int group, ICollection<Ship> found, Predicate<Ship> condition = null)
+		{
+			if(found is null)
+				throw new ArgumentNullException(nameof(found));
+
+			foreach(var ship in _ships)
+			{
+				if(!ship.Metadata.ControlGroups.Contains(group))
+					continue;
+
+				if(condition is not null && !condition(ship))
+					continue;
+
+				found.Add(ship);
+			}
+		}
+
+		public bool HasControlGroup(int group, Predicate<Ship> condition = null)
+		{
+			foreach(var ship in _ships)
+			{
+				if(!ship.Metadata.ControlGroups.Contains(group))
+					continue;
+
+				if(condition is not null && !condition(ship))
+					continue;
+
+				return true;
+			}
+
+			return false;
+		}
+
+		public void ClearControlGroup(int group)
+		{
+			foreach(var ship in _ships)
+			{
+				ship.Metadata.ControlGroups.Remove(group);
+			}
+		}
+
+		public ReadOnlyCollection<(Circle Circle, Ship Ship)> GetSightCirclesForLocalPlayer() =>
+			GetSightCirclesForTeam(Game?.LocalPlayerState.Team ?? 0);
+
+		public ReadOnlyCollection<(Circle Circle, Ship Ship)> GetSightCirclesForTeam(int team)
+		{
+			// The lock guards both the per-team cache and its lazy rebuild, so callers on other
+			// threads never see a half-built list. The returned read-only view still wraps the
+			// live list, so a later rebuild changes what it shows.
+			lock(_sightCirclesByTeam)
+			{
+				if(!_sightCirclesByTeam.TryGetValue(team, out var teamSightCircles))
+					_sightCirclesByTeam.Add(team, teamSightCircles = new TeamSightCircles());
+
+				if(teamSightCircles.NeedsRefresh)
+				{
+					if(Sim.Mode is not null && Sim.Mode.TeamHasUnlimitedSight(team))
+					{
+						teamSightCircles.Circles.Clear();
+						// Unlimited sight is one infinite circle with no ship. The Contains and
+						// IntersectsWith helpers test for the infinite radius first instead of
+						// relying on geometry with infinity.
+						teamSightCircles.Circles.Add((new Circle(Vector2.Zero, float.PositiveInfinity), null));
+					}
+					else
+					{
+						var circles = teamSightCircles.Circles;
+
+						void _AddCircle(Circle m, Ship ship)
+						{
+							// Sight circles stay sorted by radius, largest first, so a new circle
+							// only needs checking against larger ones until its slot is found. The
+							// i == Count pass appends it at the end.
+							for(var i = 0; i <= circles.Count; i++)
+							{
+								if(i == circles.Count)
+								{
+									circles.Add((m, ship));
+									break;
+								}
+
+								var c = circles[i].Circle;
+								// A strictly larger circle goes in front of the first smaller one.
+								// Only the circles after it can be swallowed by it, so the cleanup
+								// scans only the tail.
+								if(m.Radius > c.Radius)
+								{
+									circles.Insert(i, (m, ship));
+									// Remove any circles that the new one completely contains
+									for(var l2 = i + 1; l2 < circles.Count;)
+									{
+										if(m.Contains(circles[l2].Circle))
+											circles.RemoveAt(l2);
+										else
+											l2++;
+									}
+									break;
+								}
+								else if(c.Contains(m))
+									break; // it's inside this circle, so don't do anything
+							}
+						}
+
+						// The rebuild clears and refills the same list, which keeps the
+						// ReadOnlyCircles wrapper valid. Mode circles go in before ship circles.
+						circles.Clear();
+						using(var circlesRes = TempList<Circle>.Alloc())
+						{
+							Sim.Mode?.GetCustomSightCircles(team, circlesRes);
+							for(var i = 0; i < circlesRes.Count; i++)
+							{
+								_AddCircle(circlesRes[i], null);
+							}
+
+							foreach(var ship in _ships)
+							{
+								// Sim.Mode is dereferenced here without a null check, unlike the
+								// custom-circles call above.
+								if(ship.GivesSightFor(team) && Sim.Mode.DoesShipHaveSight(ship))
+								{
+									var circle = ship.Physics.WorldSightCircle;
+									_AddCircle(circle, ship);
+								}
+							}
+						}
+					}
+
+					teamSightCircles.NeedsRefresh = false;
+				}
+
+				return teamSightCircles.ReadOnlyCircles;
+			}
+		}
+
+		public bool LocalPlayerSightCirclesContains(Vector2 p) =>
+			TeamSightCirclesContains(Game?.LocalPlayerState.Team ?? 0, p);
+
+		public bool TeamSightCirclesContains(int team, Vector2 p)
+		{
+			var teamSightCircles = this.GetSightCirclesForTeam(team);
+			for(int i = teamSightCircles.Count, j = 0; j < i; j++)
+			{
+				var c = teamSightCircles[j].Circle;
+				if(c.Radius == float.PositiveInfinity || c.Contains(p))
+					return true;
+			}
+
+			return false;
+		}
+
+		public bool LocalPlayerSightCirclesContains(Circle c) =>
+			TeamSightCirclesContains(Game?.LocalPlayerState.Team ?? 0, c);
+
+		public bool TeamSightCirclesContains(int team, Circle c)
+		{
+			var teamSightCircles = this.GetSightCirclesForTeam(team);
+			for(int i = teamSightCircles.Count, j = 0; j < i; j++)
+			{
+				var c2 = teamSightCircles[j].Circle;
+				// Shrinking each sight circle by c's radius turns "does the sight circle hold all
+				// of c" into a point test on c's center. For example, sight radius 10 and c radius
+				// 3 means c's center must lie within 7. An infinite sight radius stays infinite.
+				c2.Radius -= c.Radius;
+				if(c2.Radius == float.PositiveInfinity || c2.Contains(c.Center))
+					return true;
+			}
+
+			return false;
+		}
+
+		public bool LocalPlayerSightCirclesIntersectWith<TShape>(TShape s)
+			where TShape : I2DShape =>
+			this.TeamSightCirclesIntersectWith(Game?.LocalPlayerState.Team ?? 0, s);
+
+		public bool LocalPlayerSightCirclesIntersectWith(ICustomEffectShape s) =>
+			TeamSightCirclesIntersectWith(Game?.LocalPlayerState.Team ?? 0, s);
+
+		public bool TeamSightCirclesIntersectWith(int team, ICustomEffectShape s)
+		{
+			var teamSightCircles = this.GetSightCirclesForTeam(team);
+			for(int i = teamSightCircles.Count, j = 0; j < i; j++)
+			{
+				var c = teamSightCircles[j].Circle;
+				if(c.Radius == float.PositiveInfinity || s.IntersectsWith(c))
+					return true;
+			}
+
+			return false;
+		}
+
+		public void InvalidateAllSightCircles()
+		{
+			lock(_sightCirclesByTeam)
+			{
+				foreach(var teamSightCircles in _sightCirclesByTeam.Values)
+				{
+					teamSightCircles.NeedsRefresh = true;
+				}
+			}
+		}
+
+		public void InvalidateTeamSightCircles(int team)
+		{
+			lock(_sightCirclesByTeam)
+			{
+				if(_sightCirclesByTeam.TryGetValue(team, out var teamSightCircles))
+				{
+					teamSightCircles.NeedsRefresh = true;
+				}
+			}
+		}
+
+		private void UpdateShipsTree(FixedUpdater fixedUpdater, SceneRoot _)
+		{
+			for(var i = 0; i < _ships.Count; i++)
+			{
+				var ship = _ships[i];
+				this.RefreshShipPosition(ship);
+			}
+		}
+
+		private void UploadCrewQuads(SceneRoot _)
+		{
+			for(int i = _ships.Count, j = 0; j < i; j++)
+			{
+				_ships[j].Renderer.CrewQuadsStatic.UploadHint();
+				_ships[j].Renderer.CrewQuadsDynamic.UploadHint();
+			}
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Garvetix.Simulation.Stasis
+{
+	internal enum StasisMode
+	{
+		Normal,
+		Root,
+		Exempt
+	}
+}

@@ -1,0 +1,5 @@
+namespace TsfSharp
+{
+    using SharpGen.Runtime;
+    using SharpGen.Runtime.Win32;
+}
