@@ -6,13 +6,13 @@ using SharpGen.Runtime;
 
 namespace TsfSharp
 {
-    internal partial class ITextStoreACPShadow : ComObjectShadow
+    internal partial class ITextStoreACPShadow
     {
         /// <summary>
         /// Returns the shared static vtable, so all instances expose identical slot layouts to
         /// native code.
         /// </summary>
-        protected override CppObjectVtbl Vtbl { get { return VtblInstance; } } 
+        public static IntPtr[] Vtbl => VtblInstance.Slots;
         public ITextStoreACPShadow()
         {
 
@@ -23,10 +23,8 @@ namespace TsfSharp
         /// callback methods, since this class adds no slots beyond the interface.
         /// </summary>
         private static readonly ITextStoreACPVtbl VtblInstance = new ITextStoreACPVtbl(0);
-
-        [DebuggerTypeProxy(typeof(CppObjectVtbl.CppObjectVtblDebugView))]
         protected internal unsafe partial class ITextStoreACPVtbl 
-            : ComObjectVtbl
+            : CallbackVtbl
         {
             public ITextStoreACPVtbl(int numberOfCallbackMethods)
                 : base(numberOfCallbackMethods + 26)
@@ -79,8 +77,7 @@ namespace TsfSharp
                     // The shadow is recovered from the native this pointer. Its Callback is the
                     // managed object that implements ITextStoreACP, and the cast throws if it does
                     // not.
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     // The lock session's own result goes to the caller through _phrSession, while
                     // the return value only says whether the call itself was made. A refused or
                     // failed lock reported by the callee still returns Ok here. Only an exception
@@ -90,7 +87,7 @@ namespace TsfSharp
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -100,14 +97,13 @@ namespace TsfSharp
                 try
                 {
                     ref var _pdcsLocal = ref Unsafe.AsRef<TsStatus>(_pdcs);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     _pdcsLocal = __target__.GetStatus();
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -121,14 +117,13 @@ namespace TsfSharp
                     var _cchLocal =  _cch;
                     ref var _pacpResultStartLocal = ref Unsafe.AsRef<int>(_pacpResultStart);
                     ref var _pacpResultEndLocal = ref Unsafe.AsRef<int>(_pacpResultEnd);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __target__.QueryInsert(_acpTestStartLocal, _acpTestEndLocal, _cchLocal, out _pacpResultStartLocal, out _pacpResultEndLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -142,8 +137,7 @@ namespace TsfSharp
                     // fills are visible to the native caller without copying.
                     ref var _selectionRefLocal = ref Unsafe.AsRef<TsSelectionAcp>(_selectionRef);
                     ref var _pcFetchedLocal = ref Unsafe.AsRef<uint>(_pcFetched);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     // Only the first element of the caller's selection array is handed on, by
                     // reference. The callee returns the fetched count, which is written straight
                     // to _pcFetched.
@@ -152,7 +146,7 @@ namespace TsfSharp
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -165,14 +159,13 @@ namespace TsfSharp
                     // The callee receives _count together with a reference to the first selection,
                     // and reads the entries from the native array through it.
                     ref var _selectionRefLocal = ref Unsafe.AsRef<TsSelectionAcp>(_selectionRef);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __target__.SetSelection(_countLocal, ref _selectionRefLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -195,8 +188,7 @@ namespace TsfSharp
                     var _cRunInfoReqLocal =  _cRunInfoReq;
                     ref var _pcRunInfoRetLocal = ref Unsafe.AsRef<uint>(_pcRunInfoRet);
                     ref var _pacpNextLocal = ref Unsafe.AsRef<int>(_pacpNext);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     // The out arguments are ref locals aliasing the caller's pointers, so the
                     // callee's writes land directly in native memory. No copy-back step follows.
                     __target__.GetText(_acpStartLocal, _acpEndLocal, _pchPlainLocal, _cchPlainReqLocal, out _pcchPlainRetLocal, ref _prgRunInfoLocal, _cRunInfoReqLocal, out _pcRunInfoRetLocal, out _pacpNextLocal);
@@ -204,7 +196,7 @@ namespace TsfSharp
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -223,8 +215,7 @@ namespace TsfSharp
                     var __tempPchText = (IntPtr)_pchText;
                     var _cchLocal =  _cch;
                     ref var _changeRefLocal = ref Unsafe.AsRef<TsTextchange>(_changeRef);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     // The text is read up to its first null character, not for _cch characters.
                     // _cch is passed on separately so the callee can rely on the count. A null
                     // pointer decodes to a null string, so SetText must accept null text.
@@ -234,7 +225,7 @@ namespace TsfSharp
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -247,8 +238,7 @@ namespace TsfSharp
                     var _acpStartLocal =  _acpStart;
                     var _acpEndLocal =  _acpEnd;
                     ref var _dataObjectOutLocal = ref Unsafe.AsRef<IntPtr>(_dataObjectOut);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __result__ = __target__.GetFormattedText(_acpStartLocal, _acpEndLocal);
                     // The managed IDataObject is converted to a native interface pointer for the
                     // caller. The pointer is written only after GetFormattedText returns without
@@ -258,7 +248,7 @@ namespace TsfSharp
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -275,8 +265,7 @@ namespace TsfSharp
                     var _rguidServiceLocal = Unsafe.AsRef<System.Guid>(_rguidService);
                     var _riidLocal = Unsafe.AsRef<System.Guid>(_riid);
                     ref var _ppunkLocal = ref Unsafe.AsRef<IntPtr>(_ppunk);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __result__ = __target__.GetEmbedded(_acpPosLocal, _rguidServiceLocal, _riidLocal);
                     // The embedded object is returned as a native IUnknown pointer. Nothing is
                     // written to _ppunk if GetEmbedded throws.
@@ -285,7 +274,7 @@ namespace TsfSharp
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -299,8 +288,7 @@ namespace TsfSharp
                     // local copy, never the caller's structure.
                     var _formatEtcRefLocal = Unsafe.AsRef<Formatetc>(_formatEtcRef);
                     ref var _pfInsertableLocal = ref Unsafe.AsRef<RawBool>(_pfInsertable);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     // RawBool keeps the native four-byte BOOL layout. A managed bool would
                     // overwrite only one byte of the caller's slot.
                     _pfInsertableLocal = __target__.QueryInsertEmbedded(_pguidServiceLocal, ref _formatEtcRefLocal);
@@ -308,7 +296,7 @@ namespace TsfSharp
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -326,8 +314,7 @@ namespace TsfSharp
                     ref var _pacpStartLocal = ref Unsafe.AsRef<int>(_pacpStart);
                     ref var _pacpEndLocal = ref Unsafe.AsRef<int>(_pacpEnd);
                     ref var _changeRefLocal = ref Unsafe.AsRef<TsTextchange>(_changeRef);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     // As in SetText_, the text is decoded up to the first null character, and _cch
                     // is passed alongside it. A null _pchText gives the callee a null string.
                     _pchTextLocal = Marshal.PtrToStringUni( __tempPchText); 
@@ -336,7 +323,7 @@ namespace TsfSharp
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -351,14 +338,13 @@ namespace TsfSharp
                     // holding _cFilterAttrs entries. The callee must not read past that count.
                     // With a count of zero the reference must not be dereferenced.
                     ref var _paFilterAttrsLocal = ref Unsafe.AsRef<System.Guid>(_paFilterAttrs);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __target__.RequestSupportedAttrs(_flagsLocal, _cFilterAttrsLocal, ref _paFilterAttrsLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -373,14 +359,13 @@ namespace TsfSharp
                     // the first of _cFilterAttrs GUIDs in native memory.
                     ref var _paFilterAttrsLocal = ref Unsafe.AsRef<System.Guid>(_paFilterAttrs);
                     var _flagsLocal =  _flags;
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __target__.RequestAttrsAtPosition(_acpPosLocal, _cFilterAttrsLocal, ref _paFilterAttrsLocal, _flagsLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -395,14 +380,13 @@ namespace TsfSharp
                     // GUIDs, and a zero count means nothing may be read.
                     ref var _paFilterAttrsLocal = ref Unsafe.AsRef<System.Guid>(_paFilterAttrs);
                     var _flagsLocal =  _flags;
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __target__.RequestAttrsTransitioningAtPosition(_acpPosLocal, _cFilterAttrsLocal, ref _paFilterAttrsLocal, _flagsLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -421,14 +405,13 @@ namespace TsfSharp
                     ref var _pacpNextLocal = ref Unsafe.AsRef<int>(_pacpNext);
                     ref var _pfFoundLocal = ref Unsafe.AsRef<RawBool>(_pfFound);
                     ref var _plFoundOffsetLocal = ref Unsafe.AsRef<int>(_plFoundOffset);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __target__.FindNextAttrTransition(_acpStartLocal, _acpHaltLocal, _cFilterAttrsLocal, ref _paFilterAttrsLocal, _flagsLocal, out _pacpNextLocal, out _pfFoundLocal, out _plFoundOffsetLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -442,14 +425,13 @@ namespace TsfSharp
                     // The number actually filled is what the callee returns.
                     ref var _paAttrValsLocal = ref Unsafe.AsRef<TsAttrval>(_paAttrVals);
                     ref var _pcFetchedLocal = ref Unsafe.AsRef<uint>(_pcFetched);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     _pcFetchedLocal = __target__.RetrieveRequestedAttrs(_countLocal, ref _paAttrValsLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -459,14 +441,13 @@ namespace TsfSharp
                 try
                 {
                     ref var _pacpLocal = ref Unsafe.AsRef<int>(_pacp);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     _pacpLocal = __target__.GetEndACP();
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -476,14 +457,13 @@ namespace TsfSharp
                 try
                 {
                     ref var _pvcViewLocal = ref Unsafe.AsRef<int>(_pvcView);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     _pvcViewLocal = __target__.GetActiveView();
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -497,14 +477,13 @@ namespace TsfSharp
                     var _ptScreenLocal = Unsafe.AsRef<Point>(_ptScreen);
                     var _flagsLocal =  _flags;
                     ref var _pacpLocal = ref Unsafe.AsRef<int>(_pacp);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     _pacpLocal = __target__.GetACPFromPoint(_vcViewLocal, _ptScreenLocal, _flagsLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -520,14 +499,13 @@ namespace TsfSharp
                     // go straight to native memory.
                     ref var _prcLocal = ref Unsafe.AsRef<Rect>(_prc);
                     ref var _pfClippedLocal = ref Unsafe.AsRef<RawBool>(_pfClipped);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     __target__.GetTextExt(_vcViewLocal, _acpStartLocal, _acpEndLocal, out _prcLocal, out _pfClippedLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -538,14 +516,13 @@ namespace TsfSharp
                 {
                     var _vcViewLocal =  _vcView;
                     ref var _prcLocal = ref Unsafe.AsRef<Rect>(_prc);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     _prcLocal = __target__.GetScreenExt(_vcViewLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -556,14 +533,13 @@ namespace TsfSharp
                 {
                     var _vcViewLocal =  _vcView;
                     ref var _phwndLocal = ref Unsafe.AsRef<IntPtr>(_phwnd);
-                    var __shadow__ = ToShadow<ITextStoreACPShadow>(thisObject);
-                    var __target__ = (ITextStoreACP) __shadow__.Callback;
+                    var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
                     _phwndLocal = __target__.GetWnd(_vcViewLocal);
                     return Result.Ok.Code;
                 }
                 catch(Exception __exception__)
                 {
-                    (ToShadow<ITextStoreACPShadow>(thisObject).Callback as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITextStoreACP>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return Result.GetResultFromException(__exception__).Code;
                 }
             }

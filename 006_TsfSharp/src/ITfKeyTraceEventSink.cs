@@ -7,10 +7,9 @@ namespace TsfSharp
     using SharpGen.Runtime.Win32;
     // Unmanaged Shadow class for interface ITfKeyTraceEventSink
     // Declared in ITfKeyTraceEventSink.cs
-    unsafe class ITfKeyTraceEventSinkShadow : global::SharpGen.Runtime.ComObjectShadow
+    unsafe class ITfKeyTraceEventSinkShadow
     {
-        [global::System.Diagnostics.DebuggerTypeProxyAttribute(typeof(global::SharpGen.Runtime.CppObjectVtbl.CppObjectVtblDebugView))]
-        protected internal class ITfKeyTraceEventSinkVtbl : global::SharpGen.Runtime.ComObjectVtbl
+        protected internal class ITfKeyTraceEventSinkVtbl : CallbackVtbl
         {
             /// <summary>
             /// The base count covers the three IUnknown slots plus these two callbacks; a derived
@@ -34,12 +33,12 @@ namespace TsfSharp
                 {
                     var __result__ = new global::System.UIntPtr(_wParam);
                     var __result1__ = new global::System.IntPtr(_lParam);
-                    ((ITfKeyTraceEventSink)(CppObjectVtbl.ToShadow<ITfKeyTraceEventSinkShadow>(thisObject)).Callback).OnKeyTraceDown(__result__, __result1__);
+                    CppObjectShadow.ToCallback<ITfKeyTraceEventSink>(thisObject).OnKeyTraceDown(__result__, __result1__);
                     return global::SharpGen.Runtime.Result.Ok.Code;
                 }
                 catch (Exception __exception__)
                 {
-                    (((ITfKeyTraceEventSink)(CppObjectVtbl.ToShadow<ITfKeyTraceEventSinkShadow>(thisObject)).Callback) as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITfKeyTraceEventSink>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     // An exception must not cross into native code, so it is reported to the
                     // callback if it opts in and turned into a failure HRESULT.
                     return global::SharpGen.Runtime.Result.GetResultFromException(__exception__).Code;
@@ -55,12 +54,12 @@ namespace TsfSharp
                 {
                     var __result__ = new global::System.UIntPtr(_wParam);
                     var __result1__ = new global::System.IntPtr(_lParam);
-                    ((ITfKeyTraceEventSink)(CppObjectVtbl.ToShadow<ITfKeyTraceEventSinkShadow>(thisObject)).Callback).OnKeyTraceUp(__result__, __result1__);
+                    CppObjectShadow.ToCallback<ITfKeyTraceEventSink>(thisObject).OnKeyTraceUp(__result__, __result1__);
                     return global::SharpGen.Runtime.Result.Ok.Code;
                 }
                 catch (Exception __exception__)
                 {
-                    (((ITfKeyTraceEventSink)(CppObjectVtbl.ToShadow<ITfKeyTraceEventSinkShadow>(thisObject)).Callback) as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITfKeyTraceEventSink>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return global::SharpGen.Runtime.Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -76,7 +75,7 @@ namespace TsfSharp
             private unsafe delegate global::System.Int32 OnKeyTraceUpDelegate_(global::System.IntPtr thisObject, void* _wParam, void* _lParam);
         }
 
-        protected override global::SharpGen.Runtime.CppObjectVtbl Vtbl => VtblInstance;
+        public static global::System.IntPtr[] Vtbl => VtblInstance.Slots;
 
         /// <summary>
         /// One shared vtable serves every shadow of this type, so the delegates it holds stay alive

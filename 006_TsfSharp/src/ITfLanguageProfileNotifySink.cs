@@ -7,10 +7,9 @@ namespace TsfSharp
     using SharpGen.Runtime.Win32;
     // Unmanaged Shadow class for interface ITfLanguageProfileNotifySink
     // Declared in ITfLanguageProfileNotifySink.cs
-    unsafe class ITfLanguageProfileNotifySinkShadow : global::SharpGen.Runtime.ComObjectShadow
+    unsafe class ITfLanguageProfileNotifySinkShadow
     {
-        [global::System.Diagnostics.DebuggerTypeProxyAttribute(typeof(global::SharpGen.Runtime.CppObjectVtbl.CppObjectVtblDebugView))]
-        protected internal class ITfLanguageProfileNotifySinkVtbl : global::SharpGen.Runtime.ComObjectVtbl
+        protected internal class ITfLanguageProfileNotifySinkVtbl : CallbackVtbl
         {
             /// <summary>
             /// Base count is three IUnknown slots plus these two callbacks; derived vtables add
@@ -33,7 +32,7 @@ namespace TsfSharp
                     // the accept flag straight back to the caller.
                     ref var __result1__ = ref global::System.Runtime.CompilerServices.Unsafe.AsRef<global::SharpGen.Runtime.RawBool>(_pfAccept);
 
-                    var __this__ = (ITfLanguageProfileNotifySink)(CppObjectVtbl.ToShadow<ITfLanguageProfileNotifySinkShadow>(thisObject)).Callback;
+                    var __this__ = CppObjectShadow.ToCallback<ITfLanguageProfileNotifySink>(thisObject);
                     // The boolean returned here is what native code sees as the accept answer for
                     // the new language.
                     __result1__ = __this__.OnLanguageChange(__result__);
@@ -41,7 +40,7 @@ namespace TsfSharp
                 }
                 catch (Exception __exception__)
                 {
-                    (((ITfLanguageProfileNotifySink)(CppObjectVtbl.ToShadow<ITfLanguageProfileNotifySinkShadow>(thisObject)).Callback) as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITfLanguageProfileNotifySink>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     // Exceptions are reported and converted to a failure HRESULT so none cross
                     // into native code; the accept flag is then left unwritten.
                     return global::SharpGen.Runtime.Result.GetResultFromException(__exception__).Code;
@@ -55,13 +54,13 @@ namespace TsfSharp
             {
                 try
                 {
-                    var __this__ = (ITfLanguageProfileNotifySink)(CppObjectVtbl.ToShadow<ITfLanguageProfileNotifySinkShadow>(thisObject)).Callback;
+                    var __this__ = CppObjectShadow.ToCallback<ITfLanguageProfileNotifySink>(thisObject);
                     __this__.OnLanguageChanged();
                     return global::SharpGen.Runtime.Result.Ok.Code;
                 }
                 catch (Exception __exception__)
                 {
-                    (((ITfLanguageProfileNotifySink)(CppObjectVtbl.ToShadow<ITfLanguageProfileNotifySinkShadow>(thisObject)).Callback) as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITfLanguageProfileNotifySink>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     return global::SharpGen.Runtime.Result.GetResultFromException(__exception__).Code;
                 }
             }
@@ -73,7 +72,7 @@ namespace TsfSharp
             private delegate global::System.Int32 OnLanguageChangedDelegate_(global::System.IntPtr thisObject);
         }
 
-        protected override global::SharpGen.Runtime.CppObjectVtbl Vtbl => VtblInstance;
+        public static global::System.IntPtr[] Vtbl => VtblInstance.Slots;
 
         /// <summary>
         /// One shared vtable instance keeps its delegates alive for every shadow of this type.

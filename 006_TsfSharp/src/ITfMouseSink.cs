@@ -7,10 +7,9 @@ namespace TsfSharp
     using SharpGen.Runtime.Win32;
     // Unmanaged Shadow class for interface ITfMouseSink
     // Declared in ITfMouseSink.cs
-    unsafe class ITfMouseSinkShadow : global::SharpGen.Runtime.ComObjectShadow
+    unsafe class ITfMouseSinkShadow
     {
-        [global::System.Diagnostics.DebuggerTypeProxyAttribute(typeof(global::SharpGen.Runtime.CppObjectVtbl.CppObjectVtblDebugView))]
-        protected internal class ITfMouseSinkVtbl : global::SharpGen.Runtime.ComObjectVtbl
+        protected internal class ITfMouseSinkVtbl : CallbackVtbl
         {
             /// <summary>
             /// Base count is three IUnknown slots plus this one callback.
@@ -27,15 +26,14 @@ namespace TsfSharp
                     var __result__ = _edge;
                     var __result1__ = _quadrant;
                     var __result2__ = _btnStatus;
-                    // Copies the flag by value, so anything the handler does to it is not written
-                    // back to the native out-parameter.
-                    var __result3__ = global::System.Runtime.CompilerServices.Unsafe.AsRef<global::SharpGen.Runtime.RawBool>(_pfEaten);
-                    ((ITfMouseSink)(CppObjectVtbl.ToShadow<ITfMouseSinkShadow>(thisObject)).Callback).OnMouseEvent(__result__, __result1__, __result2__, __result3__);
+                    // Aliases the native out-parameter, so the handler's answer reaches the caller.
+                    ref var __result3__ = ref global::System.Runtime.CompilerServices.Unsafe.AsRef<global::SharpGen.Runtime.RawBool>(_pfEaten);
+                    CppObjectShadow.ToCallback<ITfMouseSink>(thisObject).OnMouseEvent(__result__, __result1__, __result2__, out __result3__);
                     return global::SharpGen.Runtime.Result.Ok.Code;
                 }
                 catch (Exception __exception__)
                 {
-                    (((ITfMouseSink)(CppObjectVtbl.ToShadow<ITfMouseSinkShadow>(thisObject)).Callback) as IExceptionCallback)?.RaiseException(__exception__);
+                    (CppObjectShadow.ToCallback<ITfMouseSink>(thisObject) as IExceptionCallback)?.RaiseException(__exception__);
                     // Exceptions become a failure HRESULT so none reach native code.
                     return global::SharpGen.Runtime.Result.GetResultFromException(__exception__).Code;
                 }
@@ -45,7 +43,7 @@ namespace TsfSharp
             private unsafe delegate global::System.Int32 OnMouseEventDelegate_(global::System.IntPtr thisObject, global::System.UInt32 _edge, global::System.UInt32 _quadrant, global::System.Int32 _btnStatus, void* _pfEaten);
         }
 
-        protected override global::SharpGen.Runtime.CppObjectVtbl Vtbl => VtblInstance;
+        public static global::System.IntPtr[] Vtbl => VtblInstance.Slots;
 
         /// <summary>
         /// One shared vtable keeps the delegate alive for all shadows of this type.

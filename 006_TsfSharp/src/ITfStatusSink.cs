@@ -7,10 +7,9 @@ namespace TsfSharp
     using SharpGen.Runtime.Win32;
     // Unmanaged Shadow class for interface ITfStatusSink
     // Declared in ITfStatusSink.cs
-    unsafe partial class ITfStatusSinkShadow : global::SharpGen.Runtime.ComObjectShadow
+    unsafe partial class ITfStatusSinkShadow
     {
-        [global::System.Diagnostics.DebuggerTypeProxyAttribute(typeof(global::SharpGen.Runtime.CppObjectVtbl.CppObjectVtblDebugView))]
-        protected internal partial class ITfStatusSinkVtbl : global::SharpGen.Runtime.ComObjectVtbl
+        protected internal partial class ITfStatusSinkVtbl : CallbackVtbl
         {
             /// <summary>
             /// Base count is three IUnknown slots plus one callback; OnStatusChange_ lives in
@@ -27,7 +26,7 @@ namespace TsfSharp
             private unsafe delegate global::System.Int32 OnStatusChangeDelegate_(global::System.IntPtr thisObject, void* _pic, global::System.Int32 _flags);
         }
 
-        protected override global::SharpGen.Runtime.CppObjectVtbl Vtbl => VtblInstance;
+        public static global::System.IntPtr[] Vtbl => VtblInstance.Slots;
 
         /// <summary>
         /// One shared vtable keeps the delegate alive for every shadow of this type.

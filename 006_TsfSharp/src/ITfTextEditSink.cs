@@ -7,10 +7,9 @@ namespace TsfSharp
     using SharpGen.Runtime.Win32;
     // Unmanaged Shadow class for interface ITfTextEditSink
     // Declared in ITfTextEditSink.cs
-    unsafe partial class ITfTextEditSinkShadowImproved : global::SharpGen.Runtime.ComObjectShadow
+    unsafe partial class ITfTextEditSinkShadowImproved
     {
-        [global::System.Diagnostics.DebuggerTypeProxyAttribute(typeof(global::SharpGen.Runtime.CppObjectVtbl.CppObjectVtblDebugView))]
-        protected internal partial class ITfTextEditSinkVtbl : global::SharpGen.Runtime.ComObjectVtbl
+        protected internal partial class ITfTextEditSinkVtbl : CallbackVtbl
         {
             /// <summary>
             /// Base count is three IUnknown slots plus one callback; OnEndEdit_ is defined in
@@ -26,7 +25,7 @@ namespace TsfSharp
             private unsafe delegate global::System.Int32 OnEndEditDelegate_(global::System.IntPtr thisObject, void* _pic, global::System.Int32 _ecReadOnly, void* _editRecordRef);
         }
 
-        protected override global::SharpGen.Runtime.CppObjectVtbl Vtbl => VtblInstance;
+        public static global::System.IntPtr[] Vtbl => VtblInstance.Slots;
 
         /// <summary>
         /// One shared vtable keeps the delegate alive for every shadow of this type.

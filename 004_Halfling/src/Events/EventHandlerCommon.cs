@@ -2,20 +2,16 @@ using System;
 using System.Reflection;
 
 namespace Halfling.Events {
-    public partial class ValueChangedEventArgs<TValue> : EventArgs {
-        public ValueChangedEventArgs(TValue oldValue, TValue newValue) {
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-    }
-
-    public partial class CollectionItemEventArgs<TItem> : EventArgs {
-        public CollectionItemEventArgs(TItem item) {
-            Item = item;
-        }
-    }
-
     public static partial class WeakEventHandler<E> where E : EventArgs {
+        /// <summary>
+        /// Detaches a weak handler from its event once the handler's target has been collected.
+        /// </summary>
+        public delegate void UnregisterCallback(EventHandler<E> eventHandler);
+
+        private interface IWeakEventHandler {
+            EventHandler<E> Handler { get; }
+        }
+
         public static EventHandler<E> Create(
             EventHandler<E> eventHandler, UnregisterCallback onUnregister) {
             if (eventHandler == null) {
@@ -39,7 +35,18 @@ namespace Halfling.Events {
             return weh.Handler;
         }
 
-        private partial class WeakEventHandlerImpl<T> where T : class {
+        private partial class WeakEventHandlerImpl<T> : IWeakEventHandler where T : class {
+            private delegate void OpenEventHandler(T @this, object sender, E e);
+
+            private readonly WeakReference<T> _targetRef;
+            private readonly OpenEventHandler _openHandler;
+            private UnregisterCallback _onUnregister;
+
+            /// <summary>
+            /// The handler to subscribe; it holds only this instance, never the target.
+            /// </summary>
+            public EventHandler<E> Handler { get; }
+
             public WeakEventHandlerImpl(EventHandler<E> eventHandler, UnregisterCallback onUnregister) {
                 _targetRef = new WeakReference<T>((T)eventHandler.Target);
                 // The open delegate takes the target as its first argument, so it keeps no strong

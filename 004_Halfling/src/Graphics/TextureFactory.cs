@@ -73,7 +73,7 @@ namespace Halfling.Graphics {
 			if(useExisting) {
 				Texture existingTexture;
 				lock(_textures) {
-					existingTexture = _textures.FirstOrDefault(t => (string)(Path)t.CreateParams.FilePath == filepath &&
+					existingTexture = _textures.FirstOrDefault(t => (string)(FilePath)t.CreateParams.FilePath == filepath &&
 						t.CreateParams.ColorKey == colorKey &&
 						t.CreateParams.FixTransparentColors == fixTransparentColors &&
 						t.CreateParams.PreMultiplyByAlpha == preMultiplyByAlpha &&
@@ -263,7 +263,7 @@ namespace Halfling.Graphics {
 			// A non-Texture obj throws InvalidCastException. A null obj is allowed and is written
 			// as an empty file path.
 			Texture actualValue = (Texture)obj;
-			string filePath = (actualValue == null) ? "" : (string)(Path)actualValue.CreateParams.FilePath;
+			string filePath = (actualValue == null) ? "" : (string)(FilePath)actualValue.CreateParams.FilePath;
 			// Only textures created through Load carry a file path, so textures from the Create
 			// overloads end up here.
 			if(filePath == null) { throw new SerializeException("Cannot serialize the path of a Texture that was not originally created from a file."); }
@@ -279,7 +279,7 @@ namespace Halfling.Graphics {
 				// The empty path is written as a plain string, because Read tests the raw string
 				// against "" before it parses a path.
 				if(filePath == "") { s.Write(node, "", WriteFlags.None); }
-				else { s.Write(node, (Path)filePath, WriteFlags.None); }
+				else { s.Write(node, (FilePath)filePath, WriteFlags.None); }
 				return;
 			}
 			//Write the properties
@@ -291,7 +291,7 @@ namespace Halfling.Graphics {
 			// the key, so an old value is overwritten and not left stale. These defaults must stay
 			// the same as the ones Read starts from. Otherwise, a key that is left out would read
 			// back as a different value.
-			if(filePath != "" || group.Contains("File")) { s.WriteToPath(group, "File", (Path)filePath); }
+			if(filePath != "" || group.Contains("File")) { s.WriteToPath(group, "File", (FilePath)filePath); }
 			if(actualValue != null) {
 				if(actualValue.SampleMode != TextureSampleMode.Linear || group.Contains("SampleMode")) { s.WriteToPath(group, "SampleMode", actualValue.SampleMode); }
 				if(actualValue.UMode != TextureUVMode.Clamp || group.Contains("UMode")) { s.WriteToPath(group, "UMode", actualValue.UMode); }
@@ -363,7 +363,7 @@ namespace Halfling.Graphics {
 				if(group.Contains("PerformanceMode")) { perfMode = s.Read<PerformanceMode>(group["PerformanceMode"]); }
 			}
 			//Create the Texture from the settings and return it
-			return Load((string)(Path)file, sampleMode, uMode, vMode, mipLevels, colorKey, fixTransparentColors, preMultiplyByAlpha, perfMode, true);
+			return Load((string)(FilePath)file, sampleMode, uMode, vMode, mipLevels, colorKey, fixTransparentColors, preMultiplyByAlpha, perfMode, true);
 		}
 	}
 }

@@ -190,4 +190,12 @@ namespace Halfling.Network
                 ReceiveAsyncFrom( ( Socket )sender, receiveFrom );
         }
     }
+
+    public partial class NonVirtualSocket : IVirtualSocket
+    {
+        private readonly ConcurrentStack<SocketAsyncEventArgs> _socketAsyncEventArgsPool;
+        private readonly UdpClient _udpV4;
+        private readonly UdpClient _udpV6;
+        private readonly Boolean _ownsSockets;
+    }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using Halfling.Timing;
 
 namespace Halfling.Network
 {
@@ -19,6 +21,23 @@ namespace Halfling.Network
             // The messenger is kept here in addition to being passed to the base constructor.
             LocalMessenger = localMessenger;
         }
+        #endregion
+
+        #region Properties
+        /// <summary>
+        /// The local messenger that contains this connection.
+        /// </summary>
+        public new NetworkMessenger LocalMessenger { get; }
+
+        /// <summary>
+        /// The address of the remote computer.
+        /// </summary>
+        public abstract IPEndPoint TargetEndPoint { get; }
+
+        /// <summary>
+        /// Half the round trip time to the remote computer, smoothed over the last measurements.
+        /// </summary>
+        public abstract Time Latency { get; }
         #endregion
 
         #region Other Overrides

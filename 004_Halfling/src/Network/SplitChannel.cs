@@ -23,5 +23,10 @@ namespace Halfling.Network
             UniqueID = id;
         }
         #endregion
+
+        /// <summary>
+        /// The identifier of this logical channel.
+        /// </summary>
+        public TIdentifier UniqueID { get; }
     }
 }

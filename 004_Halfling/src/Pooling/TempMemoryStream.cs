@@ -18,6 +18,16 @@ public partial class TempMemoryStream : MemoryStream {
         Reader = new BinaryReader(this);
     }
 
+    /// <summary>
+    /// Writes to this stream at its position.
+    /// </summary>
+    public BinaryWriter Writer { get; }
+
+    /// <summary>
+    /// Reads from this stream at its position.
+    /// </summary>
+    public BinaryReader Reader { get; }
+
     public static TempMemoryStream Alloc() {
         var stream = ObjectPool<TempMemoryStream>.Alloc();
         return stream;

@@ -17,6 +17,18 @@ public partial class TempStringBuilder : IDisposable {
         StringBuilder = new StringBuilder();
     }
 
+    /// <summary>
+    /// The pooled builder.
+    /// </summary>
+    public StringBuilder StringBuilder { get; }
+
+    /// <summary>
+    /// The length of the text built so far.
+    /// </summary>
+    public int Length => StringBuilder.Length;
+
+    public StringBuilder Append(string? value) => StringBuilder.Append(value);
+
     public static TempStringBuilder Alloc() {
         return ObjectPool<TempStringBuilder>.Alloc();
     }

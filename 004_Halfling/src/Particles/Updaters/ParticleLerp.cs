@@ -40,7 +40,9 @@ public partial class ParticleLerp : BaseParticleDataUpdater
     /// </summary>
     protected override unsafe void UpdateParticles(ParticleSystemState state, float dt, int startIndex, int count)
     {
-        var lerpIn = (float*)state.GetParticleData(LerpIn, ParticleDataType.Float);
+        // Offset to the first particle of the range, as the Do* methods read t[i] for particle
+        // startIndex + i.
+        var lerpIn = (float*)state.GetParticleData(LerpIn, ParticleDataType.Float) + startIndex;
 
         switch (Range!.Type)
         {

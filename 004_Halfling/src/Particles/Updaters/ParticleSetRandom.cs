@@ -12,7 +12,7 @@ namespace Halfling.Particles.Updaters;
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
 [SerialDerivedType(TypeName = "SetRandom")]
-public class ParticleSetRandom : BaseParticleDataUpdater, IEditable
+public partial class ParticleSetRandom : BaseParticleDataUpdater, IEditable
 {
     /// <summary>
     /// The particle data to set.

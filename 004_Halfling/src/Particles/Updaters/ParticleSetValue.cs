@@ -14,7 +14,7 @@ namespace Halfling.Particles.Updaters
     /// </summary>
     [ReflectiveSerialization(Explicit = true)]
     [SerialDerivedType(TypeName = "SetValue")]
-    public class ParticleSetValue : BaseParticleDataUpdater, IEditable
+    public partial class ParticleSetValue : BaseParticleDataUpdater, IEditable
     {
         [Serialize(Optional = true)]
         public ParticleDataID DataOut { get; set; }

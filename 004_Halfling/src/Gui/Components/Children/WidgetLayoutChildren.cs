@@ -134,7 +134,7 @@ public partial class WidgetLayoutChildren<TChild> : WidgetChildren<TChild>
         var autoSize = (WidgetAutoSizeController)sender!;
 
         // Only children auto-sized on this axis can change the desired width.
-        if (autoSize.AutoWidthMode != WidgetAutoSizeMode.None) {
+        if (autoSize.AutoWidthMode != AutoSizeMode.Disable) {
             base.InvalidateDesiredWidth();
         }
     }
@@ -142,7 +142,7 @@ public partial class WidgetLayoutChildren<TChild> : WidgetChildren<TChild>
     private void OnChildDesiredHeightPotentiallyChanged(object? sender, EventArgs e) {
         var autoSize = (WidgetAutoSizeController)sender!;
 
-        if (autoSize.AutoHeightMode != WidgetAutoSizeMode.None) {
+        if (autoSize.AutoHeightMode != AutoSizeMode.Disable) {
             base.InvalidateDesiredHeight();
         }
     }

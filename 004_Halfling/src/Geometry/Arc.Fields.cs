@@ -1,0 +1,33 @@
+using System;
+
+namespace Halfling.Geometry
+{
+    /// <summary>
+    /// The fields of Arc and the arc seen from a point.
+    /// </summary>
+    public partial struct Arc
+    {
+        /// <summary>
+        /// The direction the arc starts from.
+        /// </summary>
+        public Direction NearEdge;
+
+        /// <summary>
+        /// How far the arc winds from NearEdge; positive is counterclockwise.
+        /// </summary>
+        public Angle Width;
+
+        /// <summary>
+        /// The directions from `origin` that hit the circle: the arc between the two tangents.
+        /// Null when the origin lies inside the circle, where every direction hits it.
+        /// </summary>
+        public static Arc? FromCircleTangents(in Vector2 origin, in Circle circle)
+        {
+            var d = origin.DistanceTo(in circle.Center);
+            if (d <= circle.Radius) return null;
+            var half = MathF.Asin(circle.Radius / d);
+            var toCenter = origin.DirectionTo(in circle.Center);
+            return new Arc(toCenter - half, new Angle(half * 2));
+        }
+    }
+}

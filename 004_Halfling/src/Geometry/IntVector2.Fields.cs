@@ -1,0 +1,55 @@
+using System;
+using System.Runtime.CompilerServices;
+
+namespace Halfling.Geometry
+    {
+    /// <summary>
+    /// The fields and the remaining helpers of IntVector2.
+    /// </summary>
+    public partial struct IntVector2
+        {
+        public static readonly IntVector2 Zero = new IntVector2( 0, 0 );
+
+        public int X;
+        public int Y;
+
+        public readonly IntVector2 Abs()
+            {
+            return new IntVector2( Math.Abs( X ), Math.Abs( Y ) );
+            }
+
+        public static IntVector2 Abs( in IntVector2 v )
+            {
+            return v.Abs();
+            }
+
+        [MethodImpl( MethodImplOptions.AggressiveInlining )]
+        public readonly Vector2 ToVector2()
+            {
+            return new Vector2( X, Y );
+            }
+
+        /// <summary>
+        /// Distances are taken in float, so large coordinates do not overflow.
+        /// </summary>
+        public readonly float DistanceTo( in IntVector2 v )
+            {
+            return MathF.Sqrt( DistanceSquaredTo( in v ) );
+            }
+
+        public readonly float DistanceSquaredTo( in IntVector2 v )
+            {
+            float dx = X - v.X;
+            float dy = Y - v.Y;
+            return dx * dx + dy * dy;
+            }
+
+        /// <summary>
+        /// Turns this point by quarter turns about `point`, exactly, as Rotate90 does about the origin.
+        /// </summary>
+        public readonly IntVector2 Rotate90Around( in IntVector2 point, int rotations )
+            {
+            return ( this - point ).Rotate90( rotations ) + point;
+            }
+        }
+    }

@@ -1,0 +1,17 @@
+namespace Halfling.Graphics;
+
+/// <summary>
+/// What a field of a vertex means to a shader (see <see cref="VertexFieldAttribute"/>).
+/// </summary>
+public enum Semantic
+{
+	Position,
+	Normal,
+	TexCoord,
+	Tangent,
+	PositionT,
+	Color,
+	Fog,
+
+	UV = TexCoord,
+}

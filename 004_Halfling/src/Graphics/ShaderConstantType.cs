@@ -1,0 +1,17 @@
+namespace Halfling.Graphics;
+
+/// <summary>
+/// The type of a shader constant.
+/// </summary>
+public enum ShaderConstantType
+{
+	Bool,
+	Int,
+	Float,
+	Vector2,
+	Vector3,
+	Vector4,
+	Color,
+	Matrix,
+	Texture,
+}

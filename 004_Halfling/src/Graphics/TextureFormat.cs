@@ -1,0 +1,25 @@
+namespace Halfling.Graphics;
+
+/// <summary>
+/// The pixel format of <see cref="TextureData"/>.
+/// </summary>
+public enum TextureFormat
+{
+	/// <summary>
+	/// 32 bits a pixel, one <see cref="IntColor"/> each.
+	/// </summary>
+	Color,
+	/// <summary>
+	/// Block compressed, 4 bits a pixel with one bit of alpha.
+	/// </summary>
+	Dxt1,
+	/// <summary>
+	/// Block compressed, 8 bits a pixel with interpolated alpha.
+	/// </summary>
+	Dxt5,
+
+	/// <summary>
+	/// Another name for <see cref="Color"/>.
+	/// </summary>
+	RGBA = Color,
+}

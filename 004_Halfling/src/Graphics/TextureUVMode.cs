@@ -1,0 +1,18 @@
+namespace Halfling.Graphics;
+
+/// <summary>
+/// What a texture gives for texture coordinates outside 0 to 1.
+/// </summary>
+public enum TextureUVMode
+{
+	/// <summary>
+	/// The edge pixel.
+	/// </summary>
+	Clamp,
+	/// <summary>
+	/// The texture again, tiled.
+	/// </summary>
+	Repeat,
+
+	Wrap = Repeat,
+}

@@ -1,0 +1,29 @@
+using Halfling.Timing;
+
+namespace Halfling.Network
+{
+    /// <summary>
+    /// One participant in a network session, identified by <see cref="UniqueID"/>.
+    /// </summary>
+    public abstract class Messenger
+    {
+        /// <summary>
+        /// Constructor.
+        /// </summary>
+        /// <param name="uniqueID">The ID of this messenger.</param>
+        protected Messenger(MessengerID uniqueID)
+        {
+            UniqueID = uniqueID;
+        }
+
+        /// <summary>
+        /// The ID of this messenger, as its peers know it.
+        /// </summary>
+        public MessengerID UniqueID { get; }
+
+        /// <summary>
+        /// The time since this messenger started.
+        /// </summary>
+        public abstract Time ClockTime { get; }
+    }
+}

@@ -1,0 +1,20 @@
+namespace Halfling.Network.Rpc
+{
+    /// <summary>
+    /// Who may call an RPC on a messenger.
+    /// </summary>
+    public enum RpcAccessibility
+    {
+        /// <summary>Anyone.</summary>
+        All,
+
+        /// <summary>Anyone; clients are expected to call it.</summary>
+        AllowFromClient,
+
+        /// <summary>Only the server (calls from clients reaching the server are ignored).</summary>
+        AllowFromHost,
+
+        /// <summary>As <see cref="AllowFromHost"/>.</summary>
+        FromHostOnly,
+    }
+}

@@ -1,0 +1,6 @@
+namespace Halfling.Physics2D.Collision.Shapes;
+
+public enum ShapeType {
+    Circle,
+    Polygon
+}

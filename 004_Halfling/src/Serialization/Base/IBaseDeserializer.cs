@@ -1,0 +1,15 @@
+using System;
+using System.Reflection;
+
+namespace Halfling.Serialization.Base
+{
+    /// <summary>
+    /// A deserializer that creates the types it accepts from one format's source.
+    /// </summary>
+    public interface IBaseDeserializer<TSerializer, TSource>
+    {
+        bool CanRead(Type type);
+
+        object Read(TSerializer s, TSource source, Type type, ProgressTracker? progressTracker, MemberInfo? member);
+    }
+}

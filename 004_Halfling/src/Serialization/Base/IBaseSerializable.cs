@@ -1,0 +1,13 @@
+using System;
+using System.Reflection;
+
+namespace Halfling.Serialization.Base
+{
+    /// <summary>
+    /// A type that writes itself to one format's destination.
+    /// </summary>
+    public interface IBaseSerializable<TSerializer, TDest>
+    {
+        void WriteTo(TSerializer s, TDest dest, ProgressTracker? progressTracker, MemberInfo? member);
+    }
+}
