@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Halfling;
 using Halfling.Collections;
-using Halfling.Math;
 
 namespace Garvetix.Server
 {

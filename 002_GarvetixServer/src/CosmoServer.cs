@@ -4,22 +4,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 
-using BinaryExternalReference = Halfling.ExternalReference<System.IO.BinaryWriter,System.IO.BinaryWriter>;
 using Halfling.Collections;
 using Halfling.IO;
-using Halfling.Math;
-using Halfling.Modes.Session;
-using Halfling.Modes.Game;
 using Halfling.Network;
 using Halfling.Network.Rpc;
 using Halfling.Platforms;
 using Halfling.Random;
-using Halfling.Reflection;
 using Halfling.Serialization;
 using Halfling.Serialization.Binary;
-using Halfling.Serialization.Text;
 using Halfling.Timing;
-using Halfling.Util;
 using System.Threading;
 
 using static System.Linq.Enumerable;
@@ -70,7 +63,7 @@ namespace Garvetix.Server
 			_vlanChannel = channelSplitter.OpenChannel(VLAN_STREAM_INDEX);
 			_vlanChannel.MessageReceived += OnVLanMessageReceived;
 			var rpcChannel = channelSplitter.OpenChannel(RPC_STREAM_INDEX);
-			var rpcReflector = new RpcReflector(_mes, rpcChannel, _serializer);
+			var rpcReflector = new RpcReflector(_mes, rpcChannel, _serializer, true);
 			rpcReflector.RegisterRpcsFor(this);
 
 			ServerLog.Log("Successful! CosmoServer is now running.");
@@ -138,7 +131,7 @@ namespace Garvetix.Server
 							continue;
 						if (IPAddress.TryParse(maybeIP, out var ip))
 							_bannedIPs.Add(ip);
-						else if (MachineID.TryParse(maybeIP, ref machineID))
+						else if (MachineID.TryParse(maybeIP, out machineID))
 							_bannedMachines.Add(machineID);
 						else
 							ServerLog.Log("Couldn't parse ban: " + maybeIP);

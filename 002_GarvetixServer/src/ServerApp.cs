@@ -6,9 +6,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 
 using Halfling.Collections;
-using Halfling.Game;
 using Halfling.Network;
-using Halfling.Utility;
 
 namespace Garvetix.Server
 {

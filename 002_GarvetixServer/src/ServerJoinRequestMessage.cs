@@ -1,5 +1,4 @@
 using Halfling;
-using Halfling.App;
 using Halfling.Network;
 using Halfling.Platforms;
 using Halfling.Serialization;

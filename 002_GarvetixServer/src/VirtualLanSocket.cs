@@ -8,7 +8,6 @@ using Halfling.Collections;
 using Halfling.Input;
 using Halfling.Network;
 using Halfling.Pooling;
-using Halfling.Utility;
 
 namespace Garvetix.Server
 {

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Halfling.Collections;
 
@@ -9,7 +10,7 @@ namespace Halfling.Async
 	/// </summary>
 	public class UntilDoubleTaskQueue
 	{
-		private class MyTask
+		private class MyTask : IComparable<MyTask>
 		{
 			public double TargetValue;
 

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Halfling.Collections;
 
@@ -8,7 +9,7 @@ namespace Halfling.Async
 	/// </summary>
 	public class UntilIntTaskQueue
 	{
-		private class MyTask
+		private class MyTask : IComparable<MyTask>
 		{
 			public int TargetValue;
 

@@ -1,11 +1,18 @@
 using System;
+using System.IO;
+using Halfling.ObjectBits;
+using Halfling.ObjectText;
+using Halfling.Serialization.Base;
+using Halfling.Serialization.Binary;
+using Halfling.Serialization.ObjectBits;
+using Halfling.Serialization.ObjectText;
 
 namespace Halfling.Geometry
 {
     /// <summary>
     /// The fields of Arc and the arc seen from a point.
     /// </summary>
-    public partial struct Arc
+    public partial struct Arc : IEquatable<Arc>, IComparable<Arc>, IBaseSerializable<ObjectTextSerializer, IOTNode>, IBaseSerializable<ObjectBitsSerializer, OBNode>, IBaseContentDeserializable<ObjectTextSerializer, IOTNode>, IBaseContentDeserializable<ObjectBitsSerializer, OBNode>
     {
         /// <summary>
         /// The direction the arc starts from.

@@ -40,20 +40,20 @@ namespace Halfling.Geometry
         /// <summary>
         /// Gets the direction of arc's far edge.
         /// </summary>
-        public Direction FarEdge
+        public readonly Direction FarEdge
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            readonly get { return NearEdge + (float)Width; }
+            get { return NearEdge + (float)Width; }
         }
 
         /// <summary>
         /// Gets the direction of arc's center.
         /// </summary>
-        public Direction Center
+        public readonly Direction Center
         {
             // For example, near 0 with width π/2 gives π/4. The center follows the sign of Width.
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            readonly get { return NearEdge + (float)Width / 2; }
+            get { return NearEdge + (float)Width / 2; }
         }
 
         /// <summary>

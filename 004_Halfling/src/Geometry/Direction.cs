@@ -1,7 +1,6 @@
 using Halfling.Developer.Editing;
 using Halfling.Gui;
 using Halfling.Gui.Quick;
-using Halfling.Just;
 using Halfling.ObjectBits;
 using Halfling.ObjectText;
 using Halfling.Serialization;
@@ -21,7 +20,7 @@ namespace Halfling.Geometry
 	/// <summary>
 	/// A 1-dimensional direction value between -Pi and Pi.
 	/// </summary>
-	public readonly struct Direction : IBinarySerializable, IComparable, IFormattable
+	public readonly struct Direction : IBinarySerializable, IComparable, IFormattable, IBaseSerializable<ObjectBitsSerializer, OBNode>, IBaseSerializable<ObjectTextSerializer, IOTNode>, IEditable
 	{
 		// ------------------------------ Constants ------------------------------ //
 

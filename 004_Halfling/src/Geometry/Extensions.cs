@@ -1,4 +1,4 @@
-using Halfling.Just;
+using Halfling.Graphics;
 using System;
 using System.IO;
 

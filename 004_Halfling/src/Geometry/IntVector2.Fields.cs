@@ -1,4 +1,11 @@
 using System;
+using System.IO;
+using Halfling.ObjectBits;
+using Halfling.ObjectText;
+using Halfling.Serialization.Base;
+using Halfling.Serialization.Binary;
+using Halfling.Serialization.ObjectBits;
+using Halfling.Serialization.ObjectText;
 using System.Runtime.CompilerServices;
 
 namespace Halfling.Geometry
@@ -6,7 +13,7 @@ namespace Halfling.Geometry
     /// <summary>
     /// The fields and the remaining helpers of IntVector2.
     /// </summary>
-    public partial struct IntVector2
+    public partial struct IntVector2 : IBaseSerializable<ObjectTextSerializer, IOTNode>, IBaseSerializable<ObjectBitsSerializer, OBNode>, IBaseContentDeserializable<ObjectTextSerializer, IOTNode>, IBaseContentDeserializable<ObjectBitsSerializer, OBNode>, IBaseContentDeserializable<BinarySerializer, BinaryReader>
         {
         public static readonly IntVector2 Zero = new IntVector2( 0, 0 );
 

@@ -1,11 +1,18 @@
 using System;
+using System.IO;
+using Halfling.ObjectBits;
+using Halfling.ObjectText;
+using Halfling.Serialization.Base;
+using Halfling.Serialization.Binary;
+using Halfling.Serialization.ObjectBits;
+using Halfling.Serialization.ObjectText;
 
 namespace Halfling.Geometry
 {
     /// <summary>
     /// The fields of IntVector4.
     /// </summary>
-    public partial struct IntVector4
+    public partial struct IntVector4 : IEquatable<IntVector4>, IComparable<IntVector4>, IBaseSerializable<ObjectTextSerializer, IOTNode>, IBaseSerializable<ObjectBitsSerializer, OBNode>, IBaseContentDeserializable<ObjectTextSerializer, IOTNode>, IBaseContentDeserializable<ObjectBitsSerializer, OBNode>, Halfling.Developer.Editing.IEditable
     {
         public static readonly IntVector4 Zero = new IntVector4(0, 0, 0, 0);
 

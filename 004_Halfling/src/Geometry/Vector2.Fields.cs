@@ -1,4 +1,11 @@
 using System;
+using System.IO;
+using Halfling.ObjectBits;
+using Halfling.ObjectText;
+using Halfling.Serialization.Base;
+using Halfling.Serialization.Binary;
+using Halfling.Serialization.ObjectBits;
+using Halfling.Serialization.ObjectText;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -7,7 +14,7 @@ namespace Halfling.Geometry
   /// <summary>
   /// The fields, constants and the point-as-shape members of Vector2.
   /// </summary>
-  public partial struct Vector2 : ISector<Vector2>
+  public partial struct Vector2 : ISector<Vector2>, IBaseSerializable<ObjectTextSerializer, IOTNode>, IBaseSerializable<ObjectBitsSerializer, OBNode>, IBaseContentDeserializable<ObjectTextSerializer, IOTNode>, IBaseContentDeserializable<ObjectBitsSerializer, OBNode>
   {
     public static readonly Vector2 Zero = new Vector2(0f, 0f);
     public static readonly Vector2 One;
@@ -116,8 +123,6 @@ namespace Halfling.Geometry
     public static Vector2 TransformNormal(in Vector2 v, in System.Numerics.Matrix4x4 m) => System.Numerics.Vector2.TransformNormal(v, m);
 
     #region Point as a shape
-
-    readonly bool IShapeMethods<IShape>.Contains(in IShape s) => GeometryHelpers.Contains<Vector2>(this, s);
 
     /// <summary>
     /// A point contains only itself, or a shape that has shrunk to it.

@@ -4,7 +4,6 @@ using Halfling.ObjectText;
 using Halfling.Serialization;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.ObjectText;
-using Halfling.Utility;
 
 namespace Halfling.Gui;
 

@@ -7,13 +7,10 @@ using Halfling.Gui.Components.Input;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Components.Toggles;
 using Halfling.Graphics;
-using Halfling.Graphics.SpriteRenderers;
 using Halfling.Graphics.Text;
 using Halfling.Input;
-using Halfling.Messaging;
 using Halfling.Serialization;
 using Halfling.Timing;
-using Halfling.Utility;
 
 namespace Halfling.Gui;
 

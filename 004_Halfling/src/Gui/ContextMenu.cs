@@ -1,5 +1,4 @@
 using System;
-using Halfling.Diagnostics;
 using Halfling.Events;
 using Halfling.Gui.Components.Audio;
 using Halfling.Gui.Components.Droppers;
@@ -16,7 +15,6 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Serialization;
 using Halfling.Timing;
-using Halfling.Utility;
 
 namespace Halfling.Gui;
 

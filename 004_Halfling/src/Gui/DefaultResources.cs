@@ -1,7 +1,6 @@
 using System.IO;
 using Halfling.Graphics;
 using Halfling.Geometry;
-using Halfling.Core;
 using Halfling.Gui.Components.Hierarchy;
 
 namespace Halfling.Gui

@@ -4,20 +4,14 @@ using Halfling.Graphics;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Input;
-using Halfling.Gui.Components.State;
 using Halfling.Gui.Components.Toggles;
-using Halfling.Gui.Components.Layout;
 using Halfling.Input;
 using Halfling.Serialization;
 using System;
 using System.Xml.Serialization;
-using Halfling.Core;
 using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Components.AutoSizing;
-using Halfling.Gui.Win32;
-using Halfling.Gui.Components.Debug;
 using Halfling.Gui.Components.Audio;
-using Halfling.Gui.Components.Styling;
 
 namespace Halfling.Gui
 {

@@ -1,6 +1,5 @@
 using System;
 using Halfling.Geometry;
-using Halfling.Numerics;
 
 namespace Halfling.Input
 {

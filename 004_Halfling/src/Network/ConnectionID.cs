@@ -107,5 +107,17 @@ namespace Halfling.Network
 		/// <param name="cid2">The second <see cref="ConnectionID"/> to compare.</param>
 		/// <returns>TRUE if <paramref name="cid1"/> is not equal to <paramref name="cid2"/>, else FALSE.</returns>
 		public static bool operator !=(ConnectionID cid1, ConnectionID cid2) => !cid1.Equals(cid2);
+
+		/// <summary>
+		/// The ID of the messenger associated with this connection ID.
+		/// </summary>
+		[Serialize]
+		public readonly int MessengerID;
+
+		/// <summary>
+		/// The connection's unique identifier within its messenger.
+		/// </summary>
+		[Serialize]
+		public readonly short SessionID;
 	}
 }

@@ -196,5 +196,16 @@ namespace Halfling.Network
         {
             Close();
         }
+
+        #region Fields
+        /// <summary>
+        /// The channel this one is built on; null once closed.
+        /// </summary>
+        public IChannel InputChannel { get; private set; }
+
+        private readonly BinarySerializer _serializer;
+        private readonly Queue<DeserializedMessage<TObject>> _receivedMessages;
+        private Boolean _closed;
+        #endregion
     }
 }

@@ -16,7 +16,8 @@ namespace Halfling.Serialization
         private readonly SerialState? _outer;
         private readonly Dictionary<string, object?> _namedObjects = new Dictionary<string, object?>();
         private readonly List<object> _objects = new List<object>();
-        private readonly HashSet<object> _trackedObjects = new HashSet<object>(ReferenceEqualityComparer.Instance);
+        private readonly Dictionary<object, object> _trackedObjects = new Dictionary<object, object>();
+        private bool _isSerializerOperation;
         private bool _disposed;
 
         private SerialState(SerialState? outer)
@@ -99,12 +100,46 @@ namespace Halfling.Serialization
         }
 
         /// <summary>
-        /// Records that <paramref name="obj"/> was reached in this operation; returns false when it
-        /// was already recorded.
+        /// Records the object read from the source with the given key (a reader's SourceKey), so
+        /// that later references to that source give this same object. A constructor calls this
+        /// before reading members that may refer back to the object itself.
         /// </summary>
-        public bool TrackObject(object obj)
+        public void TrackObject(object? key, object obj)
         {
-            return _trackedObjects.Add(obj);
+            if (key == null)
+                return;
+            var state = this;
+            while (!state._isSerializerOperation && state._outer != null)
+                state = state._outer;
+            state._trackedObjects[key] = obj;
+        }
+
+        /// <summary>
+        /// Finds the object recorded for a source key in this operation or the ones around it.
+        /// </summary>
+        public bool TryGetTrackedObject(object key, out object? obj)
+        {
+            for (var state = this; state != null; state = state._outer)
+            {
+                if (state._trackedObjects.TryGetValue(key, out var found))
+                {
+                    obj = found;
+                    return true;
+                }
+            }
+            obj = null;
+            return false;
+        }
+
+        /// <summary>
+        /// Begins the operation of one top-level read or write; objects tracked inside it stay
+        /// known until it ends.
+        /// </summary>
+        internal static SerialState BeginSerializerOperation()
+        {
+            var state = BeginOperation();
+            state._isSerializerOperation = true;
+            return state;
         }
 
         public void Dispose()

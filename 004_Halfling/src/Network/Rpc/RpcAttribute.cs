@@ -17,5 +17,28 @@ namespace Halfling.Network.Rpc
 		}
 
 		#endregion
+		#region Properties
+
+		/// <summary>
+		/// How calls are sent.
+		/// </summary>
+		public TransmitMode Mode { get; set; }
+
+		/// <summary>
+		/// Who may call the RPC.
+		/// </summary>
+		public RpcAccessibility Accessibility { get; set; }
+
+		/// <summary>
+		/// The name to register the RPC under instead of the method's name.
+		/// </summary>
+		public string? Alias { get; set; }
+
+		/// <summary>
+		/// The stream index calls are sent on.
+		/// </summary>
+		public byte StreamIndex { get; set; }
+
+		#endregion
 	}
 }

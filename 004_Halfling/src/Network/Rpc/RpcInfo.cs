@@ -16,5 +16,15 @@ namespace Halfling.Network.Rpc
             SenderID = senderID;
             Mode = mode;
         }
+
+        /// <summary>
+        /// The ID of the messenger that made the call.
+        /// </summary>
+        public MessengerID SenderID { get; }
+
+        /// <summary>
+        /// The transmit mode of the RPC.
+        /// </summary>
+        public TransmitMode Mode { get; }
     }
 }

@@ -16,5 +16,10 @@ namespace Halfling.Network.Rpc
             // in two classes do not collide.
             RpcName = rpcName;
         }
+
+        /// <summary>
+        /// The name of the RPC the member invokes.
+        /// </summary>
+        public String RpcName { get; }
     }
 }

@@ -34,11 +34,16 @@ namespace Halfling.Network.Rpc
     public class RpcObjectAttribute : Attribute
     {
         /// <summary>
-        /// The attribute carries no data. Its presence alone makes registration look inside the
-        /// member's object and register the RPC invokers found there.
+        /// Its presence makes registration look inside the member's object and register the RPC
+        /// invokers found there, under the member's name (or <see cref="Prefix"/>) and a dot.
         /// </summary>
         public RpcObjectAttribute()
         {
         }
+
+        /// <summary>
+        /// The name the object's RPCs are registered under, instead of the member's name.
+        /// </summary>
+        public String? Prefix { get; set; }
     }
 }

@@ -1,0 +1,19 @@
+using System.IO;
+using Halfling.ObjectBits;
+using Halfling.ObjectText;
+using Halfling.Serialization.Base;
+using Halfling.Serialization.Binary;
+using Halfling.Serialization.ObjectBits;
+using Halfling.Serialization.ObjectText;
+using Halfling.Developer.Editing;
+
+namespace Halfling.Geometry
+{
+    /// <summary>
+    /// The field of Angle and the interfaces its explicit members implement.
+    /// </summary>
+    public readonly partial struct Angle : IBaseSerializable<ObjectTextSerializer, IOTNode>, IBaseSerializable<ObjectBitsSerializer, OBNode>, IEditable
+    {
+        readonly float _radians;
+    }
+}

@@ -1,0 +1,13 @@
+namespace Halfling.Graphics.Text;
+
+/// <summary>
+/// Where text sits across its rectangle.
+/// </summary>
+public enum HAlignment
+{
+	Left,
+	Center,
+	Right,
+
+	Middle = Center,
+}

@@ -1,0 +1,156 @@
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Gui.Components.Rects;
+using Halfling.Serialization;
+using System;
+
+namespace Halfling.Gui.Components.Graphics;
+
+/// <summary>
+/// A widget background cut in nine: four corners of Borders' size, four edges stretched along the
+/// sides, and the center filling the rest. Flags tells which parts are shown; Bleed moves the
+/// outer edge outward past the rect it is given. Its desired size is the borders' size.
+/// </summary>
+[ReflectiveSerialization(Explicit = true)]
+public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvider {
+
+    public event EventHandler<EventArgs>? DesiredScreenWidthPotentiallyChanged;
+    public event EventHandler<EventArgs>? DesiredScreenHeightPotentiallyChanged;
+
+    private IRectProvider p_rectProvider;
+    private Borders p_borders;
+    private readonly SimpleRectProvider _innerRectProvider;
+
+    public WidgetSprite TopLeftSprite { get; } = new();
+    public WidgetSprite TopSprite { get; } = new();
+    public WidgetSprite TopRightSprite { get; } = new();
+    public WidgetSprite LeftSprite { get; } = new();
+    public WidgetSprite CenterSprite { get; } = new();
+    public WidgetSprite RightSprite { get; } = new();
+    public WidgetSprite BottomLeftSprite { get; } = new();
+    public WidgetSprite BottomSprite { get; } = new();
+    public WidgetSprite BottomRightSprite { get; } = new();
+
+    /// <summary>
+    /// Gets or sets the rect the nine-slice covers.
+    /// </summary>
+    public IRectProvider RectProvider {
+        get => p_rectProvider;
+        set {
+            if (value is null) throw new ArgumentNullException(nameof(value));
+            p_rectProvider.ScreenRectChanged -= OnOuterRectChanged;
+            p_rectProvider = value;
+            p_rectProvider.ScreenRectChanged += OnOuterRectChanged;
+            RefreshInnerRect();
+        }
+    }
+
+    /// <summary>
+    /// Gets or sets the size of the border parts.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public Borders Borders {
+        get => p_borders;
+        set {
+            if (value != p_borders) {
+                p_borders = value;
+                RefreshInnerRect();
+                DesiredScreenWidthPotentiallyChanged?.Invoke(this, EventArgs.Empty);
+                DesiredScreenHeightPotentiallyChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Gets or sets how far the drawn parts reach out past the rect.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public Borders Bleed { get; set; }
+
+    /// <summary>
+    /// Gets or sets which of the nine parts are shown.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public NineSliceFlags Flags { get; set; } = NineSliceFlags.All;
+
+    /// <summary>
+    /// Gets the screen rect the parts are drawn in: the provider's rect grown by Bleed.
+    /// </summary>
+    public Rect OuterScreenRect => Bleed.ExtendRect(p_rectProvider.ScreenRect);
+
+    /// <summary>
+    /// Gets the screen rect inside the borders.
+    /// </summary>
+    public Rect InnerScreenRect => Borders.ShrinkRect(p_rectProvider.ScreenRect);
+
+    public float DesiredScreenWidth => Borders.Left + Borders.Right;
+
+    public float DesiredScreenHeight => Borders.Top + Borders.Bottom;
+
+    public WidgetNineSlice(IRectProvider rectProvider) {
+        p_rectProvider = rectProvider ?? throw new ArgumentNullException(nameof(rectProvider));
+        _innerRectProvider = new SimpleRectProvider(InnerScreenRect, this);
+        p_rectProvider.ScreenRectChanged += OnOuterRectChanged;
+    }
+
+    private void OnOuterRectChanged(object? sender, RectEventArgs e) {
+        RefreshInnerRect();
+    }
+
+    private void RefreshInnerRect() {
+        _innerRectProvider.ScreenRect = InnerScreenRect;
+    }
+
+    /// <summary>
+    /// As a rect provider the nine-slice gives its inner rect, the space inside the borders.
+    /// </summary>
+    event EventHandler<RectEventArgs> IRectProvider.ScreenRectChanged {
+        add => _innerRectProvider.ScreenRectChanged += value;
+        remove => _innerRectProvider.ScreenRectChanged -= value;
+    }
+
+    event EventHandler<RectEventArgs> IRectProvider.ScreenRectLocationChanged {
+        add => _innerRectProvider.ScreenRectLocationChanged += value;
+        remove => _innerRectProvider.ScreenRectLocationChanged -= value;
+    }
+
+    event EventHandler<RectEventArgs> IRectProvider.ScreenRectSizeChanged {
+        add => _innerRectProvider.ScreenRectSizeChanged += value;
+        remove => _innerRectProvider.ScreenRectSizeChanged -= value;
+    }
+
+    Rect IRectProvider.ScreenRect => _innerRectProvider.ScreenRect;
+
+    /// <summary>
+    /// Gives the eight border parts the sprite's settings.
+    /// </summary>
+    public void CopyBordersFrom(ISprite sprite) {
+        TopLeftSprite.CopyFrom(sprite);
+        TopSprite.CopyFrom(sprite);
+        TopRightSprite.CopyFrom(sprite);
+        LeftSprite.CopyFrom(sprite);
+        RightSprite.CopyFrom(sprite);
+        BottomLeftSprite.CopyFrom(sprite);
+        BottomSprite.CopyFrom(sprite);
+        BottomRightSprite.CopyFrom(sprite);
+    }
+
+    public void CopySettingsFrom(WidgetNineSlice other) {
+        if (other is null) throw new ArgumentNullException(nameof(other));
+
+        base.CopySettingsFrom(other);
+
+        TopLeftSprite.CopyFrom(other.TopLeftSprite);
+        TopSprite.CopyFrom(other.TopSprite);
+        TopRightSprite.CopyFrom(other.TopRightSprite);
+        LeftSprite.CopyFrom(other.LeftSprite);
+        CenterSprite.CopyFrom(other.CenterSprite);
+        RightSprite.CopyFrom(other.RightSprite);
+        BottomLeftSprite.CopyFrom(other.BottomLeftSprite);
+        BottomSprite.CopyFrom(other.BottomSprite);
+        BottomRightSprite.CopyFrom(other.BottomRightSprite);
+        Borders = other.Borders;
+        Bleed = other.Bleed;
+        Flags = other.Flags;
+    }
+}

@@ -1,0 +1,274 @@
+using Halfling.Application;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Graphics.RenderTrees;
+using Halfling.Gui.Components.Hierarchy;
+using Halfling.Gui.Components.Rects;
+using Halfling.Serialization;
+using System;
+using System.Collections.Generic;
+
+namespace Halfling.Gui;
+
+/// <summary>
+/// An AppState that hosts a widget tree. RootWidget fills the UI space, which is the window's size
+/// divided by GlobalUIScale; drop targets float above it. Each frame, input runs the deferred
+/// callbacks (layout, auto-size), passes the mouse through the tree front to back and raises the
+/// frame events; draw runs the pre-draw callbacks and renders the tree.
+/// </summary>
+[ReflectiveSerialization(Explicit = true)]
+public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, IFrameEvents
+    where TRoot : Widget {
+
+    /// <summary>
+    /// Gets or sets how many window pixels one UI unit covers, for every root.
+    /// </summary>
+    public static float GlobalUIScale { get; set; } = 1f;
+
+    /// <summary>
+    /// Gets or sets a color every root's BackgroundColor is scaled by.
+    /// </summary>
+    public static Color GlobalBackgroundColorScale { get; set; } = Color.White;
+
+    public event EventHandler<EventArgs>? OutputRetrievable;
+
+    event EventHandler<EventArgs>? IWidgetStatus.Activated { add { } remove { } }
+    event EventHandler<EventArgs>? IWidgetStatus.Deactivated { add { } remove { } }
+    event EventHandler<EventArgs>? IWidgetStatus.InputActivated { add { } remove { } }
+    event EventHandler<EventArgs>? IWidgetStatus.InputDeactivated { add { } remove { } }
+    event EventHandler<EventArgs>? IWidgetStatus.RenderingActivated { add { } remove { } }
+    event EventHandler<EventArgs>? IWidgetStatus.RenderingDeactivated { add { } remove { } }
+
+    private event EventHandler<EventArgs>? e_beforeFrameDraw;
+    private event EventHandler<EventArgs>? e_afterFrameDraw;
+    private event EventHandler<EventArgs>? e_beforeFrameInput;
+    private event EventHandler<EventArgs>? e_afterFrameInput;
+
+    private readonly SimpleRectProvider _rectProvider;
+    private readonly RenderTreeRoot _renderTree = new RenderTreeRoot();
+    private readonly List<Widget> _dropTargets = new();
+    private readonly PriorityQueue<Action<IGuiRoot>, (int, long)> _preDrawCallbacks = new();
+    private readonly PriorityQueue<Action<IGuiRoot>, (int, long)> _preInputOrDrawCallbacks = new();
+    private long _callbackCounter;
+    private float _appliedUIScale;
+    private TRoot? p_rootWidget;
+
+    /// <summary>
+    /// Gets or sets the widget that fills the UI space. Assigning one links it to this root.
+    /// </summary>
+    public TRoot RootWidget {
+        get => p_rootWidget!;
+        set {
+            if (value != p_rootWidget) {
+                if (p_rootWidget is not null) {
+                    ((IChildWidget)p_rootWidget).UnsetParent();
+                    _renderTree.Remove(((IChildWidget)p_rootWidget).GetRenderNode());
+                }
+                p_rootWidget = value;
+                if (p_rootWidget is not null) {
+                    ((IChildWidget)p_rootWidget).SetParent(this);
+                    _renderTree.Insert(0, ((IChildWidget)p_rootWidget).GetRenderNode());
+                    ((IChildWidget)p_rootWidget).SetRootRecursive(this);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Gets or sets whether the screen is cleared to BackgroundColor before drawing.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool AutoClear { get; set; }
+
+    /// <summary>
+    /// Gets or sets the color drawn behind the widgets (when AutoClear) and whose alpha tells
+    /// dialogs whether the states behind them show through.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public Color BackgroundColor { get; set; } = Color.Zero;
+
+    /// <summary>
+    /// Gets or sets whether the states below keep updating while this one is on top.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool UpdateParent { get; set; }
+
+    /// <summary>
+    /// Gets the rect of the UI space.
+    /// </summary>
+    public IRectProvider ScaledBoundsProvider => _rectProvider;
+
+    public IRectProvider RectProvider => _rectProvider;
+
+    public float UIScale => GlobalUIScale;
+
+    public Vector2 UIMouseLocation => TransformToUI(App.Mouse.Location);
+
+    public GuiRoot(TRoot? rootWidget, bool autoClear = false) {
+        _rectProvider = new SimpleRectProvider(Rect.Zero, this);
+        _appliedUIScale = GlobalUIScale;
+        RefreshScreenRect();
+        AutoClear = autoClear;
+
+        if (rootWidget is not null) {
+            RootWidget = rootWidget;
+        }
+    }
+
+    public Vector2 TransformToUI(Vector2 windowPoint) {
+        return windowPoint / UIScale;
+    }
+
+    public void AddOneTimePreDrawCallback(Action<IGuiRoot> callback, int priority) {
+        if (callback is null) throw new ArgumentNullException(nameof(callback));
+        _preDrawCallbacks.Enqueue(callback, (priority, _callbackCounter++));
+    }
+
+    public void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback, int priority) {
+        if (callback is null) throw new ArgumentNullException(nameof(callback));
+        _preInputOrDrawCallbacks.Enqueue(callback, (priority, _callbackCounter++));
+    }
+
+    public void AddDropTarget(Widget widget) {
+        if (widget is null) throw new ArgumentNullException(nameof(widget));
+        if (_dropTargets.Contains(widget)) {
+            return;
+        }
+        ((IChildWidget)widget).SetParent(this);
+        _dropTargets.Add(widget);
+        _renderTree.Add(((IChildWidget)widget).GetRenderNode());
+        ((IChildWidget)widget).SetRootRecursive(this);
+    }
+
+    public void RemoveDropTarget(Widget widget) {
+        if (_dropTargets.Remove(widget)) {
+            ((IChildWidget)widget).UnsetParent();
+            _renderTree.Remove(((IChildWidget)widget).GetRenderNode());
+        }
+    }
+
+    /// <summary>
+    /// Adds a child to the root widget.
+    /// </summary>
+    public void AddChild(Widget child) {
+        if (RootWidget is LayoutBox<Widget> box) {
+            box.AddChild(child);
+        }
+        else {
+            throw new InvalidOperationException($"The root widget ({RootWidget?.GetType().Name ?? "null"}) takes no children.");
+        }
+    }
+
+    /// <summary>
+    /// Runs one input frame for the tree: the deferred callbacks, the frame events and the mouse,
+    /// front (drop targets, last added first) to back.
+    /// </summary>
+    public virtual void Input() {
+        RefreshScreenRect();
+        RunCallbacks(_preInputOrDrawCallbacks);
+
+        e_beforeFrameInput?.Invoke(this, EventArgs.Empty);
+
+        bool reacted = false;
+        for (int i = _dropTargets.Count - 1; i >= 0; i--) {
+            reacted = ((IChildWidget)_dropTargets[i]).OnMouseInParent(reacted) || reacted;
+        }
+        if (p_rootWidget is not null) {
+            ((IChildWidget)p_rootWidget).OnMouseInParent(reacted);
+        }
+
+        e_afterFrameInput?.Invoke(this, EventArgs.Empty);
+        OutputRetrievable?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// Draws the tree: runs the pending callbacks, then renders the widgets.
+    /// </summary>
+    public virtual void Draw() {
+        RefreshScreenRect();
+        RunCallbacks(_preInputOrDrawCallbacks);
+        RunCallbacks(_preDrawCallbacks);
+
+        e_beforeFrameDraw?.Invoke(this, EventArgs.Empty);
+
+        if (App.Graphics is not null) {
+            if (AutoClear) {
+                Color c = BackgroundColor * GlobalBackgroundColorScale;
+                App.Graphics.Clear(c);
+            }
+            using (App.Graphics.PushTransform(Matrix.Scaling(UIScale, UIScale))) {
+                _renderTree.Draw(App.Graphics);
+            }
+        }
+
+        e_afterFrameDraw?.Invoke(this, EventArgs.Empty);
+    }
+
+    protected override void Input(Action inputParent) {
+        Input();
+    }
+
+    protected override void Draw(Action drawParent) {
+        Draw();
+    }
+
+    /// <summary>
+    /// Runs callbacks in ascending priority until none are left, including those added meanwhile.
+    /// </summary>
+    private void RunCallbacks(PriorityQueue<Action<IGuiRoot>, (int, long)> queue) {
+        while (queue.TryDequeue(out Action<IGuiRoot>? callback, out _)) {
+            callback(this);
+        }
+    }
+
+    private void RefreshScreenRect() {
+        if (App.Window is not null) {
+            IntVector2 size = App.Window.Size;
+            _rectProvider.ScreenRect = new Rect(0, 0, size.X / UIScale, size.Y / UIScale);
+        }
+
+        if (_appliedUIScale != GlobalUIScale) {
+            _appliedUIScale = GlobalUIScale;
+            if (p_rootWidget is not null) {
+                ((IChildWidget)p_rootWidget).OnUIScaleChanged(_appliedUIScale);
+            }
+            foreach (Widget widget in _dropTargets.ToArray()) {
+                ((IChildWidget)widget).OnUIScaleChanged(_appliedUIScale);
+            }
+        }
+    }
+
+    #region IWidgetParent
+
+    IFrameEvents IWidgetParent.FrameEvents => this;
+
+    IWidgetStatus IWidgetParent.WidgetStatus => this;
+
+    bool IWidgetStatus.IsActive => true;
+
+    bool IWidgetStatus.IsInputActive => true;
+
+    bool IWidgetStatus.IsRenderingActive => true;
+
+    event EventHandler<EventArgs>? IFrameEvents.BeforeFrameDrawDescendants {
+        add => e_beforeFrameDraw += value;
+        remove => e_beforeFrameDraw -= value;
+    }
+
+    event EventHandler<EventArgs>? IFrameEvents.AfterFrameDrawDescendants {
+        add => e_afterFrameDraw += value;
+        remove => e_afterFrameDraw -= value;
+    }
+
+    event EventHandler<EventArgs>? IFrameEvents.BeforeFrameInputDescendants {
+        add => e_beforeFrameInput += value;
+        remove => e_beforeFrameInput -= value;
+    }
+
+    event EventHandler<EventArgs>? IFrameEvents.AfterFrameInputDescendants {
+        add => e_afterFrameInput += value;
+        remove => e_afterFrameInput -= value;
+    }
+
+    #endregion
+}

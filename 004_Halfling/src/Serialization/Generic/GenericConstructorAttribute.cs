@@ -1,0 +1,15 @@
+using System;
+using System.Reflection;
+
+namespace Halfling.Serialization.Generic
+{
+    /// <summary>
+    /// Marks the constructor that reads an object from a <see cref="GenericSerialReader"/>. Its
+    /// other parameters may be a <see cref="ProgressTracker"/> and the <see cref="MemberInfo"/>
+    /// being read.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Constructor)]
+    public class GenericConstructorAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,110 @@
+using System;
+using System.Linq;
+using System.Reflection;
+
+namespace Halfling.Serialization.Generic
+{
+    /// <summary>
+    /// Writes values by path without knowing the format; each format's serializer hands one out
+    /// for the place being written. Paths are names separated by '/', and list items are named by
+    /// their index.
+    /// </summary>
+    public class GenericSerialWriter
+    {
+        private readonly IGenericTarget _target;
+        private readonly object[] _customSerializers;
+
+        internal GenericSerialWriter(IGenericTarget target)
+            : this(target, Array.Empty<object>())
+        {
+        }
+
+        private GenericSerialWriter(IGenericTarget target, object[] customSerializers)
+        {
+            _target = target;
+            _customSerializers = customSerializers;
+        }
+
+        public void Write<T>(T obj, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
+            Write(obj, typeof(T), flags, progressTracker, member);
+        }
+
+        /// <summary>
+        /// Writes with the value's own type as the declared type.
+        /// </summary>
+        public void Write(object? obj, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
+            Write(obj, obj?.GetType() ?? typeof(object), flags, progressTracker, member);
+        }
+
+        public void Write(object? obj, Type type, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
+            if (obj != null)
+            {
+                foreach (var custom in _customSerializers)
+                {
+                    if (custom is IGenericSerializer serializer && serializer.CanWrite(type))
+                    {
+                        serializer.Write(this, obj, type, progressTracker, member);
+                        return;
+                    }
+                }
+            }
+            _target.Write(obj, type, flags, progressTracker, member);
+        }
+
+        public void WriteToPath<T>(string path, T obj, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
+            GetWriterAtPath(path).Write(obj, typeof(T), flags, progressTracker, member);
+        }
+
+        public void WriteToPath(string path, object? obj, Type type, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
+            GetWriterAtPath(path).Write(obj, type, flags, progressTracker, member);
+        }
+
+        public GenericSerialWriter GetWriterAtPath(string path)
+        {
+            return new GenericSerialWriter(_target.GetChild(path), _customSerializers);
+        }
+
+        /// <summary>
+        /// A writer for the same place that asks the given serializers first. They apply to the
+        /// values written through it and the writers taken from it by path.
+        /// </summary>
+        public GenericSerialWriter GetWriterWithCustomSerializers(params object[] serializers)
+        {
+            return new GenericSerialWriter(_target, serializers.Concat(_customSerializers).ToArray());
+        }
+
+        /// <summary>
+        /// Writes every serialized member of <paramref name="obj"/> under its name.
+        /// </summary>
+        public void ReflectiveWrite(object obj, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
+            ReflectiveWrite(obj, obj.GetType(), progressTracker);
+        }
+
+        internal void ReflectiveWrite(object obj, Type type, ProgressTracker? progressTracker)
+        {
+            var members = ReflectiveMember.Get(type);
+            using (progressTracker?.BeginSubOperation(members.Length))
+            {
+                foreach (var m in members)
+                {
+                    if (m.Attribute.Write)
+                    {
+                        var value = m.GetValue(obj);
+                        var writer = GetWriterAtPath(m.Name);
+                        if (m.Attribute.OverrideSerializer != null)
+                            ((IGenericSerializer)DefaultSerializers.SerializerCache.Get(m.Attribute.OverrideSerializer)).Write(writer, value!, m.Type, progressTracker, m.Member);
+                        else
+                            writer.Write(value, m.Type, WriteFlags.None, null, m.Member);
+                    }
+                    progressTracker?.IncreaseProgress();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Reflection;
+
+namespace Halfling.Serialization.Generic
+{
+    /// <summary>
+    /// A type that fills itself through the format-independent reader.
+    /// </summary>
+    public interface IGenericContentDeserializable
+    {
+        void ReadContentFrom(GenericSerialReader reader, ProgressTracker? progressTracker, MemberInfo? member);
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Reflection;
+
+namespace Halfling.Serialization.Generic
+{
+    /// <summary>
+    /// A deserializer that fills existing objects of the types it accepts.
+    /// </summary>
+    public interface IGenericContentDeserializer
+    {
+        bool CanReadContent(Type type);
+
+        void ReadContent(GenericSerialReader reader, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member);
+    }
+}

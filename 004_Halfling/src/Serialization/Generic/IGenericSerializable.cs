@@ -1,0 +1,14 @@
+using System;
+using System.Reflection;
+
+namespace Halfling.Serialization.Generic
+{
+    /// <summary>
+    /// A type that writes itself through the format-independent writer. It is read back by a
+    /// [GenericConstructor] or through <see cref="IGenericContentDeserializable"/>.
+    /// </summary>
+    public interface IGenericSerializable
+    {
+        void WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, MemberInfo? member);
+    }
+}
