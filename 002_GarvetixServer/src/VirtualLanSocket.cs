@@ -113,15 +113,16 @@ namespace Garvetix.Server
 			if (destination == null)
 				throw new ArgumentNullException ("destination");
 
-			// The limit is checked for both paths. For example, if the ideal message length is
-			// 1200, VLAN payloads above 1196 bytes throw.
-			if (data.Length > MaxPacketSize)
-			{
-				throw new InvalidOperationException("Cannot send VLAN packets larger than " + MaxPacketSize.ToString() + " bytes. Attempted to send " + data.Length.ToString() + " bytes.");
-			}
-
 			if (destination.Port == VLAN_PORT)
 			{
+				// VLAN payloads must leave room for the ID in front. For example, if the ideal message
+				// length is 1200, VLAN payloads above 1196 bytes throw. Other packets are checked by
+				// the socket below, whose limit is the larger one.
+				if (data.Length > MaxPacketSize)
+				{
+					throw new InvalidOperationException("Cannot send VLAN packets larger than " + MaxPacketSize.ToString() + " bytes. Attempted to send " + data.Length.ToString() + " bytes.");
+				}
+
 				// If there is no open relay connection, the packet is silently dropped.
 				if (VLanConnection == null || !VLanConnection.IsOpen)
 					return;

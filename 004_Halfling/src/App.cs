@@ -63,7 +63,7 @@ namespace Halfling
         /// <summary>
         /// Stacks the application's states and runs the main loop.
         /// </summary>
-        public static Director Director { get; set; }
+        public static AppDirector Director { get; set; }
         /// <summary>
         /// The application's shared random number generator.
         /// </summary>

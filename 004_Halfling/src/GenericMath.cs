@@ -230,10 +230,10 @@ public static class GenericMath<T>
 			// Remainder is applied to each component separately: (7, 5) % (4, 3) gives (3, 2).
 			GenericMath<Vector2>.s_mod = (a, b) => new Vector2(a.X % b.X, a.Y % b.Y);
 			GenericMath<Vector2>.s_neg = (a) => -a;
-			GenericMath<Vector2>.s_min = Vector2.Min;
-			GenericMath<Vector2>.s_max = Vector2.Max;
-			GenericMath<Vector2>.s_abs = Vector2.Abs;
-			GenericMath<Vector2>.s_lerp = (a, b, t) => Vector2.Lerp(a, b, t);
+			GenericMath<Vector2>.s_min = (a, b) => Vector2.Min(a, b);
+			GenericMath<Vector2>.s_max = (a, b) => Vector2.Max(a, b);
+			GenericMath<Vector2>.s_abs = (a) => Vector2.Abs(a);
+			GenericMath<Vector2>.s_lerp = (a, b, t) => Vector2.Lerp(a, b, (float)t);
 		}
 		else if (typeof(T) == typeof(IntVector2))
 		{
@@ -244,9 +244,9 @@ public static class GenericMath<T>
 			GenericMath<IntVector2>.s_div = (a, b) => a / b;
 			GenericMath<IntVector2>.s_mod = (a, b) => a % b;
 			GenericMath<IntVector2>.s_neg = (a) => -a;
-			GenericMath<IntVector2>.s_min = IntVector2.Min;
-			GenericMath<IntVector2>.s_max = IntVector2.Max;
-			GenericMath<IntVector2>.s_abs = IntVector2.Abs;
+			GenericMath<IntVector2>.s_min = (a, b) => IntVector2.Min(a, b);
+			GenericMath<IntVector2>.s_max = (a, b) => IntVector2.Max(a, b);
+			GenericMath<IntVector2>.s_abs = (a) => IntVector2.Abs(a);
 			GenericMath<IntVector2>.s_lerp = (a, b, t) => IntVector2.Lerp(a, b, t);
 		}
 		else if (typeof(T) == typeof(Vector3))
@@ -258,10 +258,10 @@ public static class GenericMath<T>
 			GenericMath<Vector3>.s_div = (a, b) => a / b;
 			GenericMath<Vector3>.s_mod = (a, b) => new Vector3(a.X % b.X, a.Y % b.Y, a.Z % b.Z);
 			GenericMath<Vector3>.s_neg = (a) => -a;
-			GenericMath<Vector3>.s_min = Vector3.Min;
-			GenericMath<Vector3>.s_max = Vector3.Max;
-			GenericMath<Vector3>.s_abs = Vector3.Abs;
-			GenericMath<Vector3>.s_lerp = (a, b, t) => Vector3.Lerp(a, b, t);
+			GenericMath<Vector3>.s_min = (a, b) => Vector3.Min(a, b);
+			GenericMath<Vector3>.s_max = (a, b) => Vector3.Max(a, b);
+			GenericMath<Vector3>.s_abs = (a) => Vector3.Abs(a);
+			GenericMath<Vector3>.s_lerp = (a, b, t) => Vector3.Lerp(a, b, (float)t);
 		}
 		else if (typeof(T) == typeof(IntVector3))
 		{
@@ -272,9 +272,9 @@ public static class GenericMath<T>
 			GenericMath<IntVector3>.s_div = (a, b) => a / b;
 			GenericMath<IntVector3>.s_mod = (a, b) => a % b;
 			GenericMath<IntVector3>.s_neg = (a) => -a;
-			GenericMath<IntVector3>.s_min = IntVector3.Min;
-			GenericMath<IntVector3>.s_max = IntVector3.Max;
-			GenericMath<IntVector3>.s_abs = IntVector3.Abs;
+			GenericMath<IntVector3>.s_min = (a, b) => IntVector3.Min(a, b);
+			GenericMath<IntVector3>.s_max = (a, b) => IntVector3.Max(a, b);
+			GenericMath<IntVector3>.s_abs = (a) => IntVector3.Abs(a);
 			GenericMath<IntVector3>.s_lerp = (a, b, t) => IntVector3.Lerp(a, b, t);
 		}
 		else if (typeof(T) == typeof(Vector4))
@@ -286,10 +286,10 @@ public static class GenericMath<T>
 			GenericMath<Vector4>.s_div = (a, b) => a / b;
 			GenericMath<Vector4>.s_mod = (a, b) => new Vector4(a.X % b.X, a.Y % b.Y, a.Z % b.Z, a.W % b.W);
 			GenericMath<Vector4>.s_neg = (a) => -a;
-			GenericMath<Vector4>.s_min = Vector4.Min;
-			GenericMath<Vector4>.s_max = Vector4.Max;
-			GenericMath<Vector4>.s_abs = Vector4.Abs;
-			GenericMath<Vector4>.s_lerp = (a, b, t) => Vector4.Lerp(a, b, t);
+			GenericMath<Vector4>.s_min = (a, b) => Vector4.Min(a, b);
+			GenericMath<Vector4>.s_max = (a, b) => Vector4.Max(a, b);
+			GenericMath<Vector4>.s_abs = (a) => Vector4.Abs(a);
+			GenericMath<Vector4>.s_lerp = (a, b, t) => Vector4.Lerp(a, b, (float)t);
 		}
 		else if (typeof(T) == typeof(IntVector4))
 		{
@@ -300,9 +300,9 @@ public static class GenericMath<T>
 			GenericMath<IntVector4>.s_div = (a, b) => a / b;
 			GenericMath<IntVector4>.s_mod = (a, b) => a % b;
 			GenericMath<IntVector4>.s_neg = (a) => -a;
-			GenericMath<IntVector4>.s_min = IntVector4.Min;
-			GenericMath<IntVector4>.s_max = IntVector4.Max;
-			GenericMath<IntVector4>.s_abs = IntVector4.Abs;
+			GenericMath<IntVector4>.s_min = (a, b) => IntVector4.Min(a, b);
+			GenericMath<IntVector4>.s_max = (a, b) => IntVector4.Max(a, b);
+			GenericMath<IntVector4>.s_abs = (a) => IntVector4.Abs(a);
 			GenericMath<IntVector4>.s_lerp = (a, b, t) => IntVector4.Lerp(a, b, t);
 		}
 		else if (typeof(T) == typeof(Color))

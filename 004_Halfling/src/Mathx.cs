@@ -131,6 +131,9 @@ public static class Mathx
 
 	#region Powers and trigonometry
 
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Squared(this float a) => a * a;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Squared(this double a) => a * a;
+
 	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Sqrt(float a) => MathF.Sqrt(a);
 	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Sqrt(double a) => Math.Sqrt(a);
 	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Pow(float a, float b) => MathF.Pow(a, b);
@@ -166,20 +169,24 @@ public static class Mathx
 	#region Clamping and wrapping
 
 	public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+	/// <summary>
+	/// Same as Clamp, written value.ClampedTo(min, max).
+	/// </summary>
+	public static int ClampedTo(this int value, int min, int max) => Clamp(value, min, max);
 	public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
 	public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
 	public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
 	public static T Clamp<T>(T value, T min, T max) where T : IComparable<T>
 		=> value.CompareTo(min) < 0 ? min : value.CompareTo(max) > 0 ? max : value;
 
-	public static float Clamp01(float value) => Clamp(value, 0f, 1f);
+	public static float Clamp01(this float value) => Clamp(value, 0f, 1f);
 	public static double Clamp01(double value) => Clamp(value, 0d, 1d);
 
 	/// <summary>
 	/// Wraps value into [min, max], both ends inclusive, so Wrap(4, 0, 3) gives 0 and Wrap(-1, 0, 3)
 	/// gives 3.
 	/// </summary>
-	public static int Wrap(int value, int min, int max)
+	public static int Wrap(this int value, int min, int max)
 	{
 		var range = max - min + 1;
 		var r = (value - min) % range;
@@ -265,7 +272,7 @@ public static class Mathx
 	/// <summary>
 	/// Moves current toward target by at most maxDelta, never past it.
 	/// </summary>
-	public static float MoveToward(float current, float target, float maxDelta)
+	public static float MoveToward(this float current, float target, float maxDelta)
 	{
 		if (MathF.Abs(target - current) <= maxDelta) return target;
 		return current + MathF.Sign(target - current) * maxDelta;
@@ -294,6 +301,11 @@ public static class Mathx
 	}
 
 	#endregion
+
+	/// <summary>
+	/// A number of seconds as a Time: 0.1f.Seconds().
+	/// </summary>
+	public static Time Seconds(this float seconds) => new Time(seconds);
 
 	#region Waves
 

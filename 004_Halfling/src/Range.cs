@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Halfling.Serialization;
 
 namespace Halfling;
 
@@ -7,9 +8,12 @@ namespace Halfling;
 /// A range of values from Min to Max. Whether Max itself belongs depends on the use: tier and
 /// random ranges include it, cell ranges (IntRect.XRange) stop before it.
 /// </summary>
+[ReflectiveSerialization(Explicit = true)]
 public struct Range<T> : IEquatable<Range<T>>
 {
+	[Serialize]
 	public T Min;
+	[Serialize]
 	public T Max;
 
 	public Range(T min, T max)

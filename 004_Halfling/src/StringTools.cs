@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 
 namespace Halfling;
@@ -33,5 +34,17 @@ public static class StringTools {
             sb.Append(replacement);
         }
         return sb == null ? text : sb.ToString();
+    }
+
+    /// <summary>
+    /// The text cut to at most <paramref name="maxLength"/> characters.
+    /// </summary>
+    public static string Truncate(this string text, int maxLength) {
+        if (text == null)
+            throw new ArgumentNullException(nameof(text));
+        if (maxLength < 0)
+            throw new ArgumentOutOfRangeException(nameof(maxLength));
+
+        return text.Length <= maxLength ? text : text.Substring(0, maxLength);
     }
 }

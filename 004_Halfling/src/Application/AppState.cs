@@ -4,7 +4,7 @@ using Halfling.Windows;
 namespace Halfling.Application;
 
 /// <summary>
-/// A state of the application, stacked by the <see cref="Director"/>. Each frame the director
+/// A state of the application, stacked by the <see cref="AppDirector"/>. Each frame the director
 /// calls the Input, Update and Draw hooks of the top state only. A hook reaches the state below
 /// only by calling the parent delegate it is given, so by default a state hides those below it
 /// (<see cref="TransparentAppState"/> forwards everything).
@@ -27,7 +27,7 @@ public abstract class AppState : IAppState
     /// <summary>
     /// The director that stacks the application's states.
     /// </summary>
-    protected static Director Director => App.Director;
+    protected static AppDirector Director => App.Director;
 
     #region Hooks
 

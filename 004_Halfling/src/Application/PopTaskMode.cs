@@ -1,7 +1,7 @@
 namespace Halfling.Application;
 
 /// <summary>
-/// When the Task returned by <see cref="Director.PushState"/> completes, relative to the pop of
+/// When the Task returned by <see cref="AppDirector.PushState"/> completes, relative to the pop of
 /// its state.
 /// </summary>
 public enum PopTaskMode

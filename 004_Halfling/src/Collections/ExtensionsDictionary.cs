@@ -107,5 +107,26 @@ namespace Halfling.Collections
             return dict.TryGetValue(key, out TValue actualvalue)
                    && actualvalue.Equals(value);
         }
+
+        /// <summary>
+        /// Removes every entry matching the predicate; returns how many were removed.
+        /// </summary>
+        public static int RemoveAll<TKey, TValue>(this Dictionary<TKey, TValue> dict, Func<KeyValuePair<TKey, TValue>, bool> match) where TKey : notnull
+        {
+            if (dict == null)
+                throw new ArgumentNullException(nameof(dict));
+            if (match == null)
+                throw new ArgumentNullException(nameof(match));
+
+            var toRemove = new List<TKey>();
+            foreach (var pair in dict)
+            {
+                if (match(pair))
+                    toRemove.Add(pair.Key);
+            }
+            foreach (TKey key in toRemove)
+                dict.Remove(key);
+            return toRemove.Count;
+        }
     }
 }

@@ -22,5 +22,24 @@ namespace Halfling.Collections
                 return enumerator.Current;
             }
         }
+
+        /// <summary>
+        /// Removes each of the items that the set holds; returns how many were removed.
+        /// </summary>
+        public static int RemoveRange<T>(this HashSet<T> set, IEnumerable<T> items)
+        {
+            if (set == null)
+                throw new ArgumentNullException(nameof(set));
+            if (items == null)
+                throw new ArgumentNullException(nameof(items));
+
+            int removed = 0;
+            foreach (T item in items)
+            {
+                if (set.Remove(item))
+                    removed++;
+            }
+            return removed;
+        }
     }
 }

@@ -1,11 +1,11 @@
 using System.IO;
+using Halfling.Developer.Editing;
 using Halfling.ObjectBits;
 using Halfling.ObjectText;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.ObjectBits;
 using Halfling.Serialization.ObjectText;
-using Halfling.Developer.Editing;
 
 namespace Halfling.Geometry
 {
@@ -15,5 +15,10 @@ namespace Halfling.Geometry
     public readonly partial struct Angle : IBaseSerializable<ObjectTextSerializer, IOTNode>, IBaseSerializable<ObjectBitsSerializer, OBNode>, IEditable
     {
         readonly float _radians;
+
+        /// <summary>
+        /// The angle in radians.
+        /// </summary>
+        public float Radians => _radians;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Halfling.ObjectBits;
 using Halfling.ObjectText;
+using Halfling.Serialization;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.ObjectBits;
@@ -17,11 +18,13 @@ namespace Halfling.Geometry
         /// <summary>
         /// The direction the arc starts from.
         /// </summary>
+        [Serialize]
         public Direction NearEdge;
 
         /// <summary>
         /// How far the arc winds from NearEdge; positive is counterclockwise.
         /// </summary>
+        [Serialize]
         public Angle Width;
 
         /// <summary>

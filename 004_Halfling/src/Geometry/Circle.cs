@@ -1,17 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
     /// <summary>
     /// A filled circle: every point within Radius of Center, the rim included.
     /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
     public partial struct Circle : ISector<Circle>
     {
         public static readonly Circle Zero = new Circle(0, 0, 0);
 
+        [Serialize]
         public Vector2 Center;
+        [Serialize]
         public float Radius;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

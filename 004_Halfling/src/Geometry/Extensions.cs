@@ -7,7 +7,7 @@ namespace Halfling.Geometry
 	/// <summary>
 	/// Provides extension methods for reading and writing geometry structs.
 	/// </summary>
-	public static class Extensions
+	public static partial class Extensions
 	{
 		#region BinaryWriter
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
@@ -10,13 +11,18 @@ namespace Halfling.Geometry
     /// Right and Bottom are exclusive, so the rectangle holds Width × Height cells. Enumerating it
     /// yields its cells row by row.
     /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
     public partial struct IntRect : IEquatable<IntRect>, IComparable<IntRect>, IComparable, IFormattable, IEnumerable<IntVector2>
     {
         public static readonly IntRect Zero = new IntRect(0, 0, 0, 0);
 
+        [Serialize]
         public int X;
+        [Serialize]
         public int Y;
+        [Serialize]
         public int Width;
+        [Serialize]
         public int Height;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -1,12 +1,13 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Halfling.ObjectBits;
 using Halfling.ObjectText;
+using Halfling.Serialization;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.ObjectBits;
 using Halfling.Serialization.ObjectText;
-using System.Runtime.CompilerServices;
 
 namespace Halfling.Geometry
     {
@@ -17,17 +18,23 @@ namespace Halfling.Geometry
         {
         public static readonly IntVector2 Zero = new IntVector2( 0, 0 );
 
+        [Serialize]
         public int X;
+        [Serialize]
         public int Y;
 
-        public readonly IntVector2 Abs()
-            {
-            return new IntVector2( Math.Abs( X ), Math.Abs( Y ) );
-            }
-
+        /// <summary>
+        /// Componentwise absolute value. It is static so that, inside IntVector2, Abs of an int
+        /// still reaches Mathx.Abs.
+        /// </summary>
         public static IntVector2 Abs( in IntVector2 v )
             {
-            return v.Abs();
+            return new IntVector2( Math.Abs( v.X ), Math.Abs( v.Y ) );
+            }
+
+        public static int Abs( int a )
+            {
+            return Mathx.Abs( a );
             }
 
         [MethodImpl( MethodImplOptions.AggressiveInlining )]

@@ -1,18 +1,23 @@
 using System;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
     /// <summary>
     /// A vector of 3 int components.
     /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
     public partial struct IntVector3 : IEquatable<IntVector3>, IComparable<IntVector3>, IComparable, IFormattable
     {
         public static readonly IntVector3 Zero = new IntVector3(0, 0, 0);
         public static readonly IntVector3 One = new IntVector3(1, 1, 1);
 
+        [Serialize]
         public int X;
+        [Serialize]
         public int Y;
+        [Serialize]
         public int Z;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Halfling.ObjectBits;
 using Halfling.ObjectText;
+using Halfling.Serialization;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.ObjectBits;
@@ -16,9 +17,13 @@ namespace Halfling.Geometry
     {
         public static readonly IntVector4 Zero = new IntVector4(0, 0, 0, 0);
 
+        [Serialize]
         public int X;
+        [Serialize]
         public int Y;
+        [Serialize]
         public int Z;
+        [Serialize]
         public int W;
 
         public readonly IntVector4 Abs() => new IntVector4(Math.Abs(X), Math.Abs(Y), Math.Abs(Z), Math.Abs(W));

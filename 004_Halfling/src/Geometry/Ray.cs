@@ -1,17 +1,21 @@
 using System;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
     /// <summary>
     /// A half-line that starts at Point1 and runs through Point2 without end.
     /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
     public partial struct Ray : I2DShape, IEquatable<Ray>, IComparable<Ray>, IComparable, IFormattable
     {
         internal const float TMin = 0f;
         internal const float TMax = float.PositiveInfinity;
 
+        [Serialize]
         public Vector2 Point1;
+        [Serialize]
         public Vector2 Point2;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -79,7 +83,10 @@ namespace Halfling.Geometry
         readonly bool IShapeMethods<Ray>.ContainedBy(in Ray s) => s.Contains(in this);
         readonly bool IShapeMethods<Rect>.ContainedBy(in Rect s) => s.Contains(in this);
         readonly bool IShapeMethods<RotRect>.ContainedBy(in RotRect s) => s.Contains(in this);
-        readonly bool IShapeMethods<Sector>.ContainedBy(in Sector s) => s.Contains(in this);
+        /// <summary>
+        /// A sector is bounded, so it never holds an endless shape.
+        /// </summary>
+        readonly bool IShapeMethods<Sector>.ContainedBy(in Sector s) => false;
         readonly bool IShapeMethods<Segment>.ContainedBy(in Segment s) => s.Contains(in this);
         readonly bool IShapeMethods<Vector2>.ContainedBy(in Vector2 s) => Point1 == s && Point2 == s;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
@@ -8,13 +9,18 @@ namespace Halfling.Geometry
     /// An axis-aligned rectangle: X and Y are its top-left corner (Y grows downward), Width and
     /// Height its size. All tests count the edges as inside.
     /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
     public partial struct Rect : ISector<Rect>
     {
         public static readonly Rect Zero = new Rect(0, 0, 0, 0);
 
+        [Serialize]
         public float X;
+        [Serialize]
         public float Y;
+        [Serialize]
         public float Width;
+        [Serialize]
         public float Height;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -340,8 +346,7 @@ namespace Halfling.Geometry
         /// <summary>
         /// This rectangle turned about a point, as a RotRect.
         /// </summary>
-        public readonly RotRect RotateAround(in Vector2 point, float radians)
-            => new RotRect(Location.RotateAround(in point, radians), Size, (Direction)radians);
+        public readonly RotRect RotateAround(in Vector2 point, float radians) => new RotRect(in this, in point, (Direction)radians);
         readonly IShape I2DShape.RotateAround(in Vector2 point, float radians) => RotateAround(in point, radians);
 
         public readonly RotRect RotateAroundOrigin(float radians) => RotateAround(Vector2.Zero, radians);

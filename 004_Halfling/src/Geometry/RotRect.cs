@@ -1,42 +1,70 @@
 using System;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
     /// <summary>
-    /// A rectangle turned by Rotation about its Location (the top-left corner of Rect). Tests are
-    /// done in the rectangle's own frame: the other shape is turned back by Rotation about
-    /// Location and tested against Rect.
+    /// The axis-aligned Rect turned by Rotation about the pivot Location (usually a corner or the
+    /// center of Rect). Tests are done in the rectangle's own frame: the other shape is turned
+    /// back by Rotation about Location and tested against Rect.
     /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
     public partial struct RotRect : ISector<RotRect>
     {
         public static readonly RotRect Zero = new RotRect(0, 0, 0, 0, Direction.Zero);
 
+        /// <summary>
+        /// The rectangle before it is turned.
+        /// </summary>
+        [Serialize]
         public Rect Rect;
+
+        /// <summary>
+        /// The point the rectangle is turned about.
+        /// </summary>
+        [Serialize]
+        public Vector2 Location;
+
+        [Serialize]
         public Direction Rotation;
 
+        /// <summary>
+        /// The rectangle turned about its top-left corner.
+        /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public RotRect(in Rect rect, Direction rotation)
         {
             Rect = rect;
+            Location = rect.Location;
+            Rotation = rotation;
+        }
+
+        public RotRect(in Rect rect, in Vector2 pivot, Direction rotation)
+        {
+            Rect = rect;
+            Location = pivot;
             Rotation = rotation;
         }
 
         public RotRect(in Vector2 location, in Vector2 size, Direction rotation)
         {
             Rect = new Rect(in location, in size);
+            Location = location;
             Rotation = rotation;
         }
 
         public RotRect(in Vector2 location, float width, float height, Direction rotation)
         {
             Rect = new Rect(in location, width, height);
+            Location = location;
             Rotation = rotation;
         }
 
         public RotRect(float x, float y, float width, float height, Direction rotation)
         {
             Rect = new Rect(x, y, width, height);
+            Location = Rect.Location;
             Rotation = rotation;
         }
 
@@ -44,21 +72,9 @@ namespace Halfling.Geometry
         /// A rectangle of the given size turned by `rotation` about its own center, which is `center`.
         /// </summary>
         public static RotRect CenteredOn(in Vector2 center, in Vector2 size, Direction rotation)
-        {
-            var location = center - (size / 2).RotateAroundOrigin(rotation);
-            return new RotRect(in location, in size, rotation);
-        }
+            => new RotRect(Rect.CenteredOn(in center, in size), in center, rotation);
 
         #region Corners, edges and sizes
-
-        /// <summary>
-        /// The pivot corner; setting it moves the rectangle.
-        /// </summary>
-        public Vector2 Location
-        {
-            readonly get => Rect.Location;
-            set => Rect.Location = value;
-        }
 
         public Vector2 Size
         {
@@ -84,10 +100,10 @@ namespace Halfling.Geometry
         public readonly Vector2 Center => ToWorld(Rect.Center);
 
         /// <summary>
-        /// The corners in order around the rectangle: the pivot (top-left), top-right,
-        /// bottom-right, bottom-left, each turned by Rotation.
+        /// The corners in order around the rectangle: top-left, top-right, bottom-right,
+        /// bottom-left of Rect, each turned by Rotation.
         /// </summary>
-        public readonly Vector2 Corner1 => Rect.Location;
+        public readonly Vector2 Corner1 => ToWorld(Rect.TopLeftCorner);
         public readonly Vector2 Corner2 => ToWorld(Rect.TopRightCorner);
         public readonly Vector2 Corner3 => ToWorld(Rect.BottomRightCorner);
         public readonly Vector2 Corner4 => ToWorld(Rect.BottomLeftCorner);
@@ -106,26 +122,21 @@ namespace Halfling.Geometry
 
         public readonly float Area => Rect.Area;
 
-        readonly Vector2 ToWorld(in Vector2 local) => local.RotateAround(Rect.Location, Rotation);
-        readonly Vector2 ToLocal(in Vector2 world) => world.RotateAround(Rect.Location, -Rotation);
+        readonly Vector2 ToWorld(in Vector2 local) => local.RotateAround(in Location, Rotation);
+        readonly Vector2 ToLocal(in Vector2 world) => world.RotateAround(in Location, -Rotation);
 
         /// <summary>
-        /// The same rectangle with its sides moved out by dx and dy in its own frame, keeping its
-        /// center.
+        /// The same rectangle with its sides moved out by dx and dy in its own frame; the pivot
+        /// stays.
         /// </summary>
-        public readonly RotRect Inflate(float dx, float dy)
-            => new RotRect(Rect.Location - new Vector2(dx, dy).RotateAroundOrigin(Rotation), Rect.Width + dx * 2, Rect.Height + dy * 2, Rotation);
+        public readonly RotRect Inflate(float dx, float dy) => new RotRect(Rect.Inflate(dx, dy), in Location, Rotation);
         public readonly RotRect Inflate(float d) => Inflate(d, d);
 
         /// <summary>
-        /// The same area with a non-negative width and height: the pivot moves to the corner that
-        /// is top-left in the rectangle's own frame. Rotation is kept.
+        /// The same area with a non-negative width and height (a rectangle dragged up or left has
+        /// a negative size); the pivot and rotation stay.
         /// </summary>
-        public readonly RotRect Regularize()
-        {
-            var local = new Vector2(MathF.Min(Rect.Left, Rect.Right), MathF.Min(Rect.Top, Rect.Bottom));
-            return new RotRect(ToWorld(in local), MathF.Abs(Rect.Width), MathF.Abs(Rect.Height), Rotation);
-        }
+        public readonly RotRect Regularize() => new RotRect(Rect.Regularize(), in Location, Rotation);
 
         readonly Vector2[] Corners() => new[] { Corner1, Corner2, Corner3, Corner4 };
 
@@ -188,13 +199,13 @@ namespace Halfling.Geometry
 
         public readonly bool Contains(in IShape s) => GeometryHelpers.Contains(this, s);
         public readonly bool Contains(in Vector2 point) => Rect.Contains(ToLocal(in point));
-        public readonly bool Contains(in Circle circle) => Rect.Contains(circle.RotateAround(Rect.Location, -Rotation));
-        public readonly bool Contains(in Segment segment) => Rect.Contains(segment.RotateAround(Rect.Location, -Rotation));
+        public readonly bool Contains(in Circle circle) => Rect.Contains(circle.RotateAround(in Location, -Rotation));
+        public readonly bool Contains(in Segment segment) => Rect.Contains(segment.RotateAround(in Location, -Rotation));
         public readonly bool Contains(in Ray ray) => false;
         public readonly bool Contains(in Line line) => false;
-        public readonly bool Contains(in Rect rect) => Rect.Contains(rect.RotateAround(Rect.Location, -Rotation));
-        public readonly bool Contains(in RotRect rr) => Rect.Contains(rr.RotateAround(Rect.Location, -Rotation));
-        public readonly bool Contains(in Sector sector) => Rect.Contains(sector.RotateAround(Rect.Location, -Rotation));
+        public readonly bool Contains(in Rect rect) => Rect.Contains(rect.RotateAround(in Location, -Rotation));
+        public readonly bool Contains(in RotRect rr) => Rect.Contains(rr.RotateAround(in Location, -Rotation));
+        public readonly bool Contains(in Sector sector) => Rect.Contains(sector.RotateAround(in Location, -Rotation));
 
         readonly bool IShapeMethods<IShape>.ContainedBy(in IShape s) => GeometryHelpers.ContainedBy(this, s);
         readonly bool IShapeMethods<Circle>.ContainedBy(in Circle s) => s.Contains(in this);
@@ -204,7 +215,7 @@ namespace Halfling.Geometry
         readonly bool IShapeMethods<RotRect>.ContainedBy(in RotRect s) => s.Contains(in this);
         readonly bool IShapeMethods<Sector>.ContainedBy(in Sector s) => s.Contains(in this);
         readonly bool IShapeMethods<Segment>.ContainedBy(in Segment s) => s.Contains(in this);
-        readonly bool IShapeMethods<Vector2>.ContainedBy(in Vector2 s) => Rect.Width == 0 && Rect.Height == 0 && Rect.Location == s;
+        readonly bool IShapeMethods<Vector2>.ContainedBy(in Vector2 s) => Rect.Width == 0 && Rect.Height == 0 && Corner1 == s;
 
         #endregion
 
@@ -212,13 +223,13 @@ namespace Halfling.Geometry
 
         public readonly bool IntersectsWith(in IShape s) => GeometryHelpers.IntersectsWith(this, s);
         public readonly bool IntersectsWith(in Vector2 point) => Contains(in point);
-        public readonly bool IntersectsWith(in Circle circle) => Rect.IntersectsWith(circle.RotateAround(Rect.Location, -Rotation));
-        public readonly bool IntersectsWith(in Segment segment) => Rect.IntersectsWith(segment.RotateAround(Rect.Location, -Rotation));
-        public readonly bool IntersectsWith(in Ray ray) => Rect.IntersectsWith(ray.RotateAround(Rect.Location, -Rotation));
-        public readonly bool IntersectsWith(in Line line) => Rect.IntersectsWith(line.RotateAround(Rect.Location, -Rotation));
+        public readonly bool IntersectsWith(in Circle circle) => Rect.IntersectsWith(circle.RotateAround(in Location, -Rotation));
+        public readonly bool IntersectsWith(in Segment segment) => Rect.IntersectsWith(segment.RotateAround(in Location, -Rotation));
+        public readonly bool IntersectsWith(in Ray ray) => Rect.IntersectsWith(ray.RotateAround(in Location, -Rotation));
+        public readonly bool IntersectsWith(in Line line) => Rect.IntersectsWith(line.RotateAround(in Location, -Rotation));
         public readonly bool IntersectsWith(in Rect rect) => QuadsIntersect(Corners(), RectCorners(in rect));
         public readonly bool IntersectsWith(in RotRect rr) => QuadsIntersect(Corners(), rr.Corners());
-        public readonly bool IntersectsWith(in Sector sector) => Rect.IntersectsWith(sector.RotateAround(Rect.Location, -Rotation));
+        public readonly bool IntersectsWith(in Sector sector) => Rect.IntersectsWith(sector.RotateAround(in Location, -Rotation));
 
         #endregion
 
@@ -243,16 +254,16 @@ namespace Halfling.Geometry
 
         public readonly float DistanceTo(in Vector2 point) => Rect.DistanceTo(ToLocal(in point));
         public readonly float DistanceSquaredTo(in Vector2 point) => Rect.DistanceSquaredTo(ToLocal(in point));
-        public readonly float DistanceTo(in Circle s) => Rect.DistanceTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceSquaredTo(in Circle s) => Rect.DistanceSquaredTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceTo(in Segment s) => Rect.DistanceTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceSquaredTo(in Segment s) => Rect.DistanceSquaredTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceTo(in Ray s) => Rect.DistanceTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceSquaredTo(in Ray s) => Rect.DistanceSquaredTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceTo(in Line s) => Rect.DistanceTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceSquaredTo(in Line s) => Rect.DistanceSquaredTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceTo(in Sector s) => Rect.DistanceTo(s.RotateAround(Rect.Location, -Rotation));
-        public readonly float DistanceSquaredTo(in Sector s) => Rect.DistanceSquaredTo(s.RotateAround(Rect.Location, -Rotation));
+        public readonly float DistanceTo(in Circle s) => Rect.DistanceTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceSquaredTo(in Circle s) => Rect.DistanceSquaredTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceTo(in Segment s) => Rect.DistanceTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceSquaredTo(in Segment s) => Rect.DistanceSquaredTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceTo(in Ray s) => Rect.DistanceTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceSquaredTo(in Ray s) => Rect.DistanceSquaredTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceTo(in Line s) => Rect.DistanceTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceSquaredTo(in Line s) => Rect.DistanceSquaredTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceTo(in Sector s) => Rect.DistanceTo(s.RotateAround(in Location, -Rotation));
+        public readonly float DistanceSquaredTo(in Sector s) => Rect.DistanceSquaredTo(s.RotateAround(in Location, -Rotation));
         public readonly float DistanceTo(in Rect s) => MathF.Sqrt(DistanceSquaredTo(in s));
         public readonly float DistanceSquaredTo(in Rect s) => QuadsDistanceSquared(Corners(), RectCorners(in s));
         public readonly float DistanceTo(in RotRect s) => MathF.Sqrt(DistanceSquaredTo(in s));
@@ -267,14 +278,20 @@ namespace Halfling.Geometry
         public readonly bool IsAbove(float y) => BoundingRect.IsAbove(y);
         public readonly bool IsBelow(float y) => BoundingRect.IsBelow(y);
 
+        /// <summary>
+        /// The pivot turns about the point and the rectangle moves with it.
+        /// </summary>
         public readonly RotRect RotateAround(in Vector2 point, float radians)
-            => new RotRect(Rect.Location.RotateAround(in point, radians), Rect.Size, (Direction)((float)Rotation + radians));
+        {
+            var pivot = Location.RotateAround(in point, radians);
+            return new RotRect(Rect + (pivot - Location), in pivot, (Direction)((float)Rotation + radians));
+        }
         readonly IShape I2DShape.RotateAround(in Vector2 point, float radians) => RotateAround(in point, radians);
         public readonly RotRect RotateAroundOrigin(float radians) => RotateAround(Vector2.Zero, radians);
         readonly IShape I2DShape.RotateAroundOrigin(float radians) => RotateAroundOrigin(radians);
 
-        public static RotRect operator +(in RotRect rr, in Vector2 offset) => new RotRect(rr.Rect + offset, rr.Rotation);
-        public static RotRect operator -(in RotRect rr, in Vector2 offset) => new RotRect(rr.Rect - offset, rr.Rotation);
+        public static RotRect operator +(in RotRect rr, in Vector2 offset) => new RotRect(rr.Rect + offset, rr.Location + offset, rr.Rotation);
+        public static RotRect operator -(in RotRect rr, in Vector2 offset) => new RotRect(rr.Rect - offset, rr.Location - offset, rr.Rotation);
 
         public static implicit operator RotRect(in Rect rect) => new RotRect(in rect, Direction.Zero);
 
@@ -282,25 +299,27 @@ namespace Halfling.Geometry
 
         #region Equality, ordering, text
 
-        public readonly bool Equals(in RotRect other) => Rect.Equals(in other.Rect) && Rotation.Equals(other.Rotation);
+        public readonly bool Equals(in RotRect other) => Rect.Equals(in other.Rect) && Location.Equals(in other.Location) && Rotation.Equals(other.Rotation);
         readonly bool IEquatable<RotRect>.Equals(RotRect other) => Equals(in other);
         public override readonly bool Equals(object? obj) => obj is RotRect r && Equals(in r);
-        public override readonly int GetHashCode() => HashCode.Combine(Rect, Rotation);
+        public override readonly int GetHashCode() => HashCode.Combine(Rect, Location, Rotation);
 
         public readonly int CompareTo(in RotRect other)
         {
             var res = Rect.CompareTo(in other.Rect);
+            if (res != 0) return res;
+            res = Location.CompareTo(in other.Location);
             return res != 0 ? res : ((float)Rotation).CompareTo((float)other.Rotation);
         }
         readonly int IComparable<RotRect>.CompareTo(RotRect other) => CompareTo(in other);
         readonly int IComparable.CompareTo(object? obj) => CompareTo((RotRect)obj!);
 
-        public static bool operator ==(in RotRect a, in RotRect b) => a.Rect == b.Rect && a.Rotation == b.Rotation;
+        public static bool operator ==(in RotRect a, in RotRect b) => a.Rect == b.Rect && a.Location == b.Location && a.Rotation == b.Rotation;
         public static bool operator !=(in RotRect a, in RotRect b) => !(a == b);
 
-        public override readonly string ToString() => $"{{Rect={Rect}, Rotation={Rotation}}}";
+        public override readonly string ToString() => $"{{Rect={Rect}, Location={Location}, Rotation={Rotation}}}";
         public readonly string ToString(string? format, IFormatProvider? provider)
-            => $"{{Rect={Rect.ToString(format, provider)}, Rotation={((float)Rotation).ToString(format, provider)}}}";
+            => $"{{Rect={Rect.ToString(format, provider)}, Location={Location.ToString(format!, provider!)}, Rotation={((float)Rotation).ToString(format, provider)}}}";
 
         #endregion
     }

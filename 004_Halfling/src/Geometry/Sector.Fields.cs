@@ -1,4 +1,5 @@
 using System;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
@@ -12,11 +13,13 @@ namespace Halfling.Geometry
         /// <summary>
         /// The circle the sector is cut from; its center is the sector's apex.
         /// </summary>
+        [Serialize]
         public Circle Circle;
 
         /// <summary>
         /// The directions from the apex the sector covers.
         /// </summary>
+        [Serialize]
         public Arc Arc;
 
         /// <summary>

@@ -1,17 +1,21 @@
 using System;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
     /// <summary>
     /// A straight piece between Point1 and Point2, both ends included.
     /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
     public partial struct Segment : ISector<Segment>
     {
         internal const float TMin = 0f;
         internal const float TMax = 1f;
 
+        [Serialize]
         public Vector2 Point1;
+        [Serialize]
         public Vector2 Point2;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -1,13 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Halfling.ObjectBits;
 using Halfling.ObjectText;
+using Halfling.Serialization;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.ObjectBits;
 using Halfling.Serialization.ObjectText;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace Halfling.Geometry
 {
@@ -20,7 +21,9 @@ namespace Halfling.Geometry
     public static readonly Vector2 One;
     public static readonly Vector2 Half;
 
+    [Serialize]
     public float X;
+    [Serialize]
     public float Y;
 
     /// <summary>
@@ -87,6 +90,11 @@ namespace Halfling.Geometry
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public readonly Vector2 RotateAround(in Vector2 point, float radians) => (this - point).RotateAroundOrigin(radians) + point;
 
+    /// <summary>
+    /// The direction toward the nearest point of the line.
+    /// </summary>
+    public readonly Direction DirectionTo(in Line line) => DirectionTo(line.FindClosestPoint(in this));
+
     public static Vector2 Lerp(in Vector2 from, in Vector2 to, float t) => new(Mathx.Lerp(from.X, to.X, t), Mathx.Lerp(from.Y, to.Y, t));
 
     /// <summary>
@@ -130,7 +138,7 @@ namespace Halfling.Geometry
     public readonly bool Contains(in Vector2 v) => this == v;
     readonly bool IShapeMethods<Circle>.Contains(in Circle c) => c.Radius <= 0 && c.Center == this;
     readonly bool IShapeMethods<Rect>.Contains(in Rect r) => r.Width == 0 && r.Height == 0 && r.Location == this;
-    readonly bool IShapeMethods<RotRect>.Contains(in RotRect rr) => rr.Width == 0 && rr.Height == 0 && rr.Location == this;
+    readonly bool IShapeMethods<RotRect>.Contains(in RotRect rr) => rr.Width == 0 && rr.Height == 0 && rr.Corner1 == this;
     readonly bool IShapeMethods<Sector>.Contains(in Sector s) => s.Circle.Radius <= 0 && s.Circle.Center == this;
     readonly bool IShapeMethods<Segment>.Contains(in Segment s) => s.Point1 == this && s.Point2 == this;
     readonly bool IShapeMethods<Vector2>.ContainedBy(in Vector2 v) => this == v;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
@@ -10,8 +11,11 @@ namespace Halfling.Geometry
     {
         public static readonly Vector3 Zero = new Vector3(0, 0, 0);
 
+        [Serialize]
         public float X;
+        [Serialize]
         public float Y;
+        [Serialize]
         public float Z;
 
         public readonly float Magnitude => Length;

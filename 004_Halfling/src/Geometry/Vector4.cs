@@ -1,19 +1,25 @@
 using System;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Halfling.Geometry
 {
     /// <summary>
     /// A vector of 4 float components.
     /// </summary>
+    [ReflectiveSerialization(Explicit = true)]
     public partial struct Vector4 : IEquatable<Vector4>, IComparable<Vector4>, IComparable, IFormattable
     {
         public static readonly Vector4 Zero = new Vector4(0, 0, 0, 0);
         public static readonly Vector4 One = new Vector4(1, 1, 1, 1);
 
+        [Serialize]
         public float X;
+        [Serialize]
         public float Y;
+        [Serialize]
         public float Z;
+        [Serialize]
         public float W;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -1,16 +1,9 @@
-using Halfling.Animations;
-using Halfling.Cameras;
-using Halfling.Core;
 using Halfling.Input;
-using Halfling.Mathematics;
-using Halfling.Messaging;
-using Halfling.Structs;
 using System.Drawing;
 using System.Numerics;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using System.Diagnostics.CodeAnalysis;
-using static Halfling.Structs.StateAnimator.StateAnimator;
 
 namespace Halfling.Graphics {
     public partial struct CircleDashInfo {

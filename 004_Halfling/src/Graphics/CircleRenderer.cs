@@ -101,7 +101,7 @@ namespace Halfling.Graphics
         /// <summary>
         /// Explicitly unsupported.
         /// </summary>
-        Vector2D ISprite.Size => new Vector2D();
+        Vector2 ISprite.Size => new Vector2();
         
         /// <summary>
         /// UV Rect to use when rendering, if no texture is specified, this
@@ -310,7 +310,7 @@ namespace Halfling.Graphics
         /// Draws this <see cref="CircleRenderer"/> with the given <see cref="GraphicsManager"/>.
         /// </summary>
         /// <param name="gfx">Manager used for drawing.</param>
-        public void Draw(GraphicsManager gfx, Vector2D loc, Color colorFactor)
+        public void Draw(GraphicsManager gfx, Vector2 loc, Color colorFactor)
         {
             if (gfx == null)
             {
@@ -355,13 +355,14 @@ namespace Halfling.Graphics
 
         void Serialization.Base.IBaseSerializable<Serialization.ObjectText.ObjectTextSerializer, ObjectText.IOTNode>.WriteTo(Serialization.ObjectText.ObjectTextSerializer s,
                                                                        ObjectText.IOTNode node,
-                                                                       Serialization.ProgressTracker progressTracker)
+                                                                       Serialization.ProgressTracker progressTracker,
+                                                                       System.Reflection.MemberInfo member)
         {
             var thisGroup = node as ObjectText.OTGroupNode;
             if (thisGroup == null)
             {
                 // A non-group node is replaced by an empty group so keys can be written under it.
-                thisGroup = ObjectText.OTGroupNode.Replace(node, new string[0], new string[0]);
+                thisGroup = ObjectText.OTGroupNode.Replace(node);
             }
 
             // Shader and constants are stored only for a non-default shader, and only the
@@ -466,7 +467,8 @@ namespace Halfling.Graphics
 
         void Serialization.Base.IBaseContentDeserializable<Serialization.ObjectText.ObjectTextSerializer, ObjectText.IOTNode>.ReadContentFrom(Serialization.ObjectText.ObjectTextSerializer s,
                                                                                                   ObjectText.IOTNode source,
-                                                                                                  Serialization.ProgressTracker progressTracker)
+                                                                                                  Serialization.ProgressTracker progressTracker,
+                                                                       System.Reflection.MemberInfo member)
         {
             var thisGroup = source as ObjectText.OTGroupNode;
             if (thisGroup == null)
@@ -620,17 +622,17 @@ namespace Halfling.Graphics
 
         private void MakeVerts(out Vert innerVert, out Vert outerVert, float angle)
         {
-            Vector2D unit = Vector2D.FromAngle(angle);
+            Vector2 unit = Vector2.FromAngle(angle);
             // Mesh space puts inner vertices on the unit circle and outer ones at radius 2,
             // whatever InnerRadius and Thickness hold.
-            Vector2D outer = unit * 2.0f;
+            Vector2 outer = unit * 2.0f;
             // t is the fraction of the arc covered so far, 0 at NearEdge and 1 at the far edge.
             // Halfway round gives t = 0.5 and a U midway between UVRect.Left and Right. V is
             // Bottom on the inner edge and Top on the outer.
             float t = (angle - (float)Arc.NearEdge) / (float)Arc.Width;
             float sx = Mathx.Lerp(UVRect.Left, UVRect.Right, t);
-            innerVert = new Vert(new Vector3D(unit, Z), InnerVertexColor, new Vector2D(sx, UVRect.Bottom));
-            outerVert = new Vert(new Vector3D(outer, Z), OuterVertexColor, new Vector2D(sx, UVRect.Top));
+            innerVert = new Vert(new Vector3(unit, Z), InnerVertexColor, new Vector2(sx, UVRect.Bottom));
+            outerVert = new Vert(new Vector3(outer, Z), OuterVertexColor, new Vector2(sx, UVRect.Top));
         }
 
         private static Color GetDefaultColor(ObjectText.OTGroupNode group)

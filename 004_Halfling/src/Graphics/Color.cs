@@ -226,7 +226,8 @@ public struct Color : IEquatable<Color>, IComparable<Color>, IFormattable
 	/// <summary>
 	/// Exact comparison of the four floats.
 	/// </summary>
-	public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
+	public readonly bool Equals(in Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
+	readonly bool IEquatable<Color>.Equals(Color other) => Equals(in other);
 	public readonly bool Equals(in IntColor other) => Equals(new Color(other));
 	public override readonly bool Equals(object? obj) => obj is Color other && Equals(other);
 	public override readonly int GetHashCode() => HashCode.Combine(R, G, B, A);

@@ -16,7 +16,7 @@ namespace Halfling.Graphics
         public virtual void Write(ObjectTextSerializer s, IOTNode node, object obj, Type type, ProgressTracker progressTracker, MemberInfo member)
         {
             if (node is not OTGroupNode group)
-                group = OTGroupNode.Replace(node, new string[0], new string[0]);
+                group = OTGroupNode.Replace(node);
 
             var material = (IMaterial)obj;
 

@@ -501,7 +501,7 @@ namespace Halfling.Graphics
         /// </returns>
         public bool Contains(ShaderConstantID id, ShaderConstantType type, object value)
         {
-            return Contains(new KeyValuePair<(ShaderConstantID, ShaderConstantType), object>((id, type), value));
+            return ((ICollection<KeyValuePair<(ShaderConstantID, ShaderConstantType), object>>)this).Contains(new KeyValuePair<(ShaderConstantID, ShaderConstantType), object>((id, type), value));
         }
 
         /// <summary>

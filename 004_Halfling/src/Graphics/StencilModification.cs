@@ -5,7 +5,10 @@ namespace Halfling.Graphics;
 /// </summary>
 public enum StencilModification : byte
 {
-	NoModification,
+	/// <summary>
+	/// Leaves the stencil value as it is.
+	/// </summary>
+	KeepCurrentStencilValue,
 	/// <summary>
 	/// Writes the reference value.
 	/// </summary>
@@ -14,4 +17,9 @@ public enum StencilModification : byte
 	IncrementToSaturation,
 	DecrementToSaturation,
 	BitwiseNOT,
+
+	/// <summary>
+	/// Another name for <see cref="KeepCurrentStencilValue"/>.
+	/// </summary>
+	NoModification = KeepCurrentStencilValue,
 }

@@ -125,6 +125,27 @@ public abstract class Texture : IDisposable
 	}
 
 	/// <summary>
+	/// Copies a rectangle of pixel data into mip level 0 of this texture.
+	/// </summary>
+	/// <param name="source">Data in the <see cref="TextureFormat.Color"/> format.</param>
+	/// <param name="sourceRect">The pixels of level 0 of <paramref name="source"/> to copy.</param>
+	/// <param name="destLoc">Where the top left pixel of the rectangle goes in this texture.</param>
+	public void CopyFrom(TextureData source, IntRect sourceRect, IntVector2 destLoc)
+	{
+		if(source is null) throw new ArgumentNullException(nameof(source));
+		if(source.Format != TextureFormat.Color) throw new NotSupportedException($"Cannot copy {source.Format} data into a texture.");
+		if(sourceRect.X < 0 || sourceRect.Y < 0 || sourceRect.Right > source.PixelSize.X || sourceRect.Bottom > source.PixelSize.Y)
+			throw new ArgumentOutOfRangeException(nameof(sourceRect));
+		var size = GetMipLevelSize(0);
+		if(destLoc.X < 0 || destLoc.Y < 0 || destLoc.X + sourceRect.Width > size.X || destLoc.Y + sourceRect.Height > size.Y)
+			throw new ArgumentOutOfRangeException(nameof(destLoc));
+
+		source.GetMipLevelData(0, out var src, out _, out _, out int srcStride);
+		var dst = GetUnsafeTempPointer(0, out int dstStride, false);
+		TextureData.CopyRect(src, srcStride, sourceRect, dst, dstStride, destLoc);
+	}
+
+	/// <summary>
 	/// Copies every mip level into new <see cref="TextureData"/>, which the caller owns.
 	/// </summary>
 	public unsafe TextureData ToData()

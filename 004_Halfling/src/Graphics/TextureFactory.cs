@@ -87,15 +87,13 @@ namespace Halfling.Graphics {
 			}
 			//Create a new texture from scratch
 			//Load the file
-			using(System.IO.FileStream stream = System.IO.File.OpenRead(filepath))
-			using(Bitmap bmp = new Bitmap(stream)) {
-				//Create the texture
-				Texture t = CreateTexture(bmp, new AbsolutePath(filepath), sampleMode, uMode, vMode, mipLevels, colorKey,
+			// File.OpenRead throws if the file cannot be read; the decoded data goes to the texture,
+			// which owns it.
+			using(System.IO.FileStream stream = System.IO.File.OpenRead(filepath)) {
+				TextureData data = TextureData.LoadFrom(stream);
+				//Create the texture and add it to the collection of textures we've loaded
+				return CreateFromData(data, new AbsolutePath(filepath), sampleMode, uMode, vMode, mipLevels, colorKey,
 					fixTransparentColors, preMultiplyByAlpha, perfMode);
-				//Add the texture to the collection of textures we've loaded
-				lock(_textures) { _textures.Add(t); }
-				//Return it
-				return t;
 			}
 		}
 		/// <summary>
@@ -139,11 +137,7 @@ namespace Halfling.Graphics {
 			if(bmp == null) { return null; }
 			// No file path is recorded here. The texture can be enumerated, but the serializer's
 			// Write refuses it. The caller still owns the bitmap, and nothing here disposes it.
-			Texture t = CreateTexture(bmp, null, sampleMode, uMode, vMode, mipLevels, colorKey, fixTransparentColors, preMultiplyByAlpha, perfMode);
-			//Add the texture to the collection of textures we've created
-			lock(_textures) { _textures.Add(t); }
-			//Return it
-			return t;
+			return CreateFromData(ToTextureData(bmp), null, sampleMode, uMode, vMode, mipLevels, colorKey, fixTransparentColors, preMultiplyByAlpha, perfMode);
 		}
 		/// <summary>
 		/// Creates a <see cref="Texture"/> with the specified pixel data.
@@ -186,11 +180,7 @@ namespace Halfling.Graphics {
 			if(array == null) { return null; }
 			// As with the Bitmap overload, no file path is recorded, so this texture cannot be
 			// written by the serializer.
-			Texture t = CreateTexture(array, null, sampleMode, uMode, vMode, mipLevels, colorKey, fixTransparentColors, preMultiplyByAlpha, perfMode);
-			//Add the texture to the collection of textures we've created
-			lock(_textures) { _textures.Add(t); }
-			//Return it
-			return t;
+			return CreateFromData(ToTextureData(array), null, sampleMode, uMode, vMode, mipLevels, colorKey, fixTransparentColors, preMultiplyByAlpha, perfMode);
 		}
 		/// <summary>
 		/// Creates a blank texture with the specified size.
@@ -209,9 +199,9 @@ namespace Halfling.Graphics {
 		/// <returns>A blank texture with the specified size.</returns>
 		/// <exception cref="ArgumentException">The specified <paramref name="size"/> is less than 1x1.</exception>
 		/// <exception cref="ArgumentException"><paramref name="perfMode"/> is <see cref="PerformanceMode.Immutable"/>.</exception>
-		public Texture Create(IntVector2D size, TextureSampleMode sampleMode = TextureSampleMode.Linear,
+		public Texture Create(IntVector2 size, int mipLevels = 0, TextureSampleMode sampleMode = TextureSampleMode.Linear,
 			TextureUVMode uMode = TextureUVMode.Clamp, TextureUVMode vMode = TextureUVMode.Clamp,
-			int mipLevels = 0, PerformanceMode perfMode = PerformanceMode.Static) {
+			PerformanceMode perfMode = PerformanceMode.Static) {
 			// The size is checked first, so a bad size is reported even when the enums are also
 			// invalid.
 			if(size.X < 1 || size.Y < 1) { throw new ArgumentException("Size must be at least 1x1.", nameof(size)); }
@@ -222,8 +212,9 @@ namespace Halfling.Graphics {
 			// The other overloads default to Immutable, but this one defaults to Static and
 			// rejects Immutable, because there is no initial pixel data.
 			if(perfMode == PerformanceMode.Immutable) { throw new ArgumentException("Cannot create immutable textures without specifying initial pixel data.", nameof(perfMode)); }
-			//Create a texture
-			Texture t = CreateTexture(size, sampleMode, uMode, vMode, mipLevels, perfMode);
+			//Create a texture of blank (transparent black) pixels, which it owns
+			Texture t = CreateTexture(new TextureData(size, mipLevels, TextureFormat.Color), true, new Texture.CreationParameters(null),
+				sampleMode, uMode, vMode, perfMode, size);
 			//Add the texture to the collection of textures we've created
 			lock(_textures) { _textures.Add(t); }
 			//Return it
@@ -257,7 +248,7 @@ namespace Halfling.Graphics {
 			// Texture itself.
 			return typeof(Texture).IsAssignableFrom(type);
 		}
-		void IBaseSerializer<ObjectTextSerializer, IOTNode>.Write(ObjectTextSerializer s, IOTNode node, object obj, Type type, ProgressTracker progressTracker) {
+		void IBaseSerializer<ObjectTextSerializer, IOTNode>.Write(ObjectTextSerializer s, IOTNode node, object obj, Type type, ProgressTracker progressTracker, System.Reflection.MemberInfo member) {
 			if(s == null) { throw new ArgumentNullException(nameof(s)); }
 			if(node == null) { throw new ArgumentNullException(nameof(node)); }
 			// A non-Texture obj throws InvalidCastException. A null obj is allowed and is written
@@ -274,7 +265,7 @@ namespace Halfling.Graphics {
 			//Otherwise, it's just too confusing to people weirdly formatted which option goes with which value.
 			if(node is OTFieldNode && (actualValue == null || ((Color)actualValue.CreateParams.ColorKey == Color.Zero &&
 				!actualValue.CreateParams.FixTransparentColors && !actualValue.CreateParams.PreMultiplyByAlpha &&
-				actualValue.SampleMode == TextureSampleMode.Linear && actualValue.UVMode == TextureUVMode.Clamp &&
+				actualValue.SampleMode == TextureSampleMode.Linear && actualValue.UMode == TextureUVMode.Clamp && actualValue.VMode == TextureUVMode.Clamp &&
 				mipLevels == 0))) {
 				// The empty path is written as a plain string, because Read tests the raw string
 				// against "" before it parses a path.
@@ -286,7 +277,7 @@ namespace Halfling.Graphics {
 			OTGroupNode group = node as OTGroupNode;
 			// Any node that is not a group is replaced in place by a new group node, so the
 			// options can be written as named entries.
-			if(group == null) { group = OTGroupNode.Replace(node, new string[0], new string[0]); }
+			if(group == null) { group = OTGroupNode.Replace(node); }
 			// Each key is written when it differs from its default, or when the group already has
 			// the key, so an old value is overwritten and not left stale. These defaults must stay
 			// the same as the ones Read starts from. Otherwise, a key that is left out would read
@@ -316,7 +307,7 @@ namespace Halfling.Graphics {
 		/// twice gives the same texture for as long as the factory still holds it. Load's
 		/// exceptions, such as for a missing file, pass through to the caller.
 		/// </summary>
-		object IBaseDeserializer<ObjectTextSerializer, IOTNode>.Read(ObjectTextSerializer s, IOTNode node, Type type, ProgressTracker progressTracker) {
+		object IBaseDeserializer<ObjectTextSerializer, IOTNode>.Read(ObjectTextSerializer s, IOTNode node, Type type, ProgressTracker progressTracker, System.Reflection.MemberInfo member) {
 			if(s == null) { throw new ArgumentNullException(nameof(s)); }
 			if(node == null) { throw new ArgumentNullException(nameof(node)); }
 			//Set up defaults

@@ -22,4 +22,12 @@ public enum TextureFormat
 	/// Another name for <see cref="Color"/>.
 	/// </summary>
 	RGBA = Color,
+	/// <summary>
+	/// Another name for <see cref="Color"/>, after the device format of its bytes.
+	/// </summary>
+	B8G8R8A8 = Color,
+	/// <summary>
+	/// Another name for <see cref="Color"/>, as the Windows platform names it.
+	/// </summary>
+	R8G8B8A8_UNorm = Color,
 }

@@ -1,9 +1,13 @@
 using Halfling.Application;
+using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.RenderTrees;
 using Halfling.Gui.Components.Hierarchy;
+using Halfling.Gui.Components.Input;
+using Halfling.Windows;
 using Halfling.Gui.Components.Rects;
+using Halfling.Gui.Components.ToolTips;
 using Halfling.Serialization;
 using System;
 using System.Collections.Generic;
@@ -17,18 +21,32 @@ namespace Halfling.Gui;
 /// frame events; draw runs the pre-draw callbacks and renders the tree.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
-public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, IFrameEvents
+public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus, IFrameEvents, ICursorRequester
     where TRoot : Widget {
 
     /// <summary>
     /// Gets or sets how many window pixels one UI unit covers, for every root.
     /// </summary>
-    public static float GlobalUIScale { get; set; } = 1f;
+    public static float GlobalUIScale {
+        get => GuiRootGlobals.UIScale;
+        set => GuiRootGlobals.UIScale = value;
+    }
 
     /// <summary>
     /// Gets or sets a color every root's BackgroundColor is scaled by.
     /// </summary>
-    public static Color GlobalBackgroundColorScale { get; set; } = Color.White;
+    public static Color GlobalBackgroundColorScale {
+        get => GuiRootGlobals.BackgroundColorScale;
+        set => GuiRootGlobals.BackgroundColorScale = value;
+    }
+
+    /// <summary>
+    /// Gets or sets the audio group GUI sounds play in when their component names none.
+    /// </summary>
+    public static AudioGroup? GlobalDefaultAudioGroup {
+        get => GuiRootGlobals.DefaultAudioGroup;
+        set => GuiRootGlobals.DefaultAudioGroup = value;
+    }
 
     public event EventHandler<EventArgs>? OutputRetrievable;
 
@@ -51,6 +69,7 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, 
     private readonly PriorityQueue<Action<IGuiRoot>, (int, long)> _preInputOrDrawCallbacks = new();
     private long _callbackCounter;
     private float _appliedUIScale;
+    private Cursor? _requestedCursor;
     private TRoot? p_rootWidget;
 
     /// <summary>
@@ -97,6 +116,11 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, 
     /// Gets the rect of the UI space.
     /// </summary>
     public IRectProvider ScaledBoundsProvider => _rectProvider;
+
+    /// <summary>
+    /// Gets or sets the display that shows the tooltips of the widgets that name none.
+    /// </summary>
+    public IToolTipDisplay? ToolTipDisplay { get; set; }
 
     public IRectProvider RectProvider => _rectProvider;
 
@@ -151,7 +175,7 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, 
     /// Adds a child to the root widget.
     /// </summary>
     public void AddChild(Widget child) {
-        if (RootWidget is LayoutBox<Widget> box) {
+        if (RootWidget is LayoutBox<Widget, Widget> box) {
             box.AddChild(child);
         }
         else {
@@ -169,6 +193,7 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, 
 
         e_beforeFrameInput?.Invoke(this, EventArgs.Empty);
 
+        _requestedCursor = null;
         bool reacted = false;
         for (int i = _dropTargets.Count - 1; i >= 0; i--) {
             reacted = ((IChildWidget)_dropTargets[i]).OnMouseInParent(reacted) || reacted;
@@ -177,8 +202,15 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, 
             ((IChildWidget)p_rootWidget).OnMouseInParent(reacted);
         }
 
+        // The state shows the cursor a widget asked for, or the director's default.
+        SetStateCursor(_requestedCursor);
+
         e_afterFrameInput?.Invoke(this, EventArgs.Empty);
         OutputRetrievable?.Invoke(this, EventArgs.Empty);
+    }
+
+    void ICursorRequester.RequestCursor(Cursor cursor) {
+        _requestedCursor = cursor;
     }
 
     /// <summary>
@@ -238,6 +270,20 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, 
         }
     }
 
+    /// <summary>
+    /// Moves a drop target to the front of the others.
+    /// </summary>
+    void IChildRaiseable.RaiseToFront(Widget child) {
+        int index = _dropTargets.IndexOf(child);
+        if (index >= 0 && index != _dropTargets.Count - 1) {
+            IRenderTreeNode node = ((IChildWidget)child).GetRenderNode();
+            _dropTargets.RemoveAt(index);
+            _dropTargets.Add(child);
+            _renderTree.Remove(node);
+            _renderTree.Add(node);
+        }
+    }
+
     #region IWidgetParent
 
     IFrameEvents IWidgetParent.FrameEvents => this;
@@ -271,4 +317,14 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IWidgetParent, IWidgetStatus, 
     }
 
     #endregion
+}
+
+/// <summary>
+/// The settings shared by every GuiRoot, whatever its root widget type.
+/// </summary>
+internal static class GuiRootGlobals {
+
+    public static float UIScale = 1f;
+    public static Color BackgroundColorScale = Color.White;
+    public static AudioGroup? DefaultAudioGroup;
 }

@@ -12,6 +12,10 @@ public class LayoutBox<TChild> : LayoutBox<TChild, Widget>
     public LayoutBox(LayoutBox<TChild, Widget>? copySettingsFrom) : base(copySettingsFrom) {
     }
 
-    public LayoutBox() : this(LayoutBox.Default) {
+    /// <summary>
+    /// Copies from LayoutBox.Default, whatever the child type.
+    /// </summary>
+    public LayoutBox() : this(null) {
+        CopySettingsFrom(LayoutBox.Default);
     }
 }

@@ -47,7 +47,11 @@ public class LayoutBox<TChild, TDockedChild> : Widget
         }
     }
 
+    /// <summary>
+    /// Copies from LayoutBox.Default, whatever the child types.
+    /// </summary>
     public LayoutBox() : this(null) {
+        CopySettingsFrom(LayoutBox.Default);
     }
 
     /// <summary>

@@ -169,11 +169,13 @@ public partial class Widget : IRectProvider {
             Rect rect = _widget.ScreenRect;
             Vector2 anchor = new Vector2(rect.X + rect.Width * p_transformAnchor.X, rect.Y + rect.Height * p_transformAnchor.Y);
 
+            // The right-most factor applies first: about the anchor, scale, then rotate, then move
+            // back and by the offset.
             _widget._renderNode.Transform =
-                Matrix.Translation(-anchor) *
+                Matrix.Translation(anchor + p_locationOffset) *
+                Matrix.RotationZ(p_rotation.ToRadians()) *
                 Matrix.Scaling(p_scaleFactor.X, p_scaleFactor.Y) *
-                Matrix.Rotation(p_rotation) *
-                Matrix.Translation(anchor + p_locationOffset);
+                Matrix.Translation(-anchor);
         }
     }
 }

@@ -2412,7 +2412,7 @@ public partial class Widget : IChildWidget, IFrameEvents, IActiveStateToggled, I
             get {
                 return p_locationOffset;
             }
-            private set {
+            internal set {
 
                 if (value != p_locationOffset) {
                     p_locationOffset = value;
@@ -2429,7 +2429,7 @@ public partial class Widget : IChildWidget, IFrameEvents, IActiveStateToggled, I
             get {
                 return p_scaleFactor;
             }
-            private set {
+            internal set {
 
                 if (value != p_scaleFactor) {
                     p_scaleFactor = value;
@@ -2446,7 +2446,7 @@ public partial class Widget : IChildWidget, IFrameEvents, IActiveStateToggled, I
             get {
                 return p_rotation;
             }
-            private set {
+            internal set {
 
                 if (value != Rotation) {
                     p_rotation = value;

@@ -1,7 +1,5 @@
 using Halfling.Geometry;
 using Halfling.Gui.Components.Input;
-using Halfling.Gui.Components.Input.Mouse;
-using Halfling.Gui.Components.Layouts;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Windows;
 using Halfling.Serialization;

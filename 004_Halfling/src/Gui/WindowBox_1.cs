@@ -1,6 +1,5 @@
 using Halfling.Gui.Components.Input;
 using Halfling.Gui.Components.Rects;
-using Halfling.Gui.Components.Layouts;
 using Halfling.Gui.Components.Windows;
 using System;
 using Halfling.Serialization;

@@ -35,7 +35,7 @@ namespace Halfling.Network
         void IDisposable.Dispose() => Close();
 
         /// <inheritdoc/>
-        public abstract void SendMessage(MessageData data, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0, Predicate<MessengerID>? connectionFilter = null);
+        public abstract void SendMessage(MessageData data, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0, Predicate<MessengerID>? forwardFilter = null);
 
         /// <inheritdoc/>
         public abstract void SendMessageTo(MessageData data, Connection connection, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0);

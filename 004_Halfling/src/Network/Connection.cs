@@ -90,9 +90,9 @@ namespace Halfling.Network
         /// </summary>
         public abstract void SendMessage(MessageData data, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0);
 
-        void IChannel.SendMessage(MessageData data, TransmitMode mode, byte streamIndex, Predicate<MessengerID>? connectionFilter)
+        void IChannel.SendMessage(MessageData data, TransmitMode mode, byte streamIndex, Predicate<MessengerID>? forwardFilter)
         {
-            if(connectionFilter == null || connectionFilter(TargetID))
+            if(forwardFilter == null || forwardFilter(TargetID))
                 SendMessage(data, mode, streamIndex);
         }
 

@@ -50,10 +50,10 @@ namespace Halfling.Network
         void Close();
 
         /// <summary>
-        /// Sends a message to every connection of the channel that passes <paramref name="connectionFilter"/>
+        /// Sends a message to every connection of the channel that passes <paramref name="forwardFilter"/>
         /// (all when it is null).
         /// </summary>
-        void SendMessage(MessageData data, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0, Predicate<MessengerID>? connectionFilter = null);
+        void SendMessage(MessageData data, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0, Predicate<MessengerID>? forwardFilter = null);
 
         /// <summary>
         /// Sends a message to one connection of the channel.

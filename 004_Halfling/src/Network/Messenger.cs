@@ -1,3 +1,4 @@
+using System;
 using Halfling.Timing;
 
 namespace Halfling.Network
@@ -17,6 +18,12 @@ namespace Halfling.Network
         }
 
         /// <summary>
+        /// Raised each time the messenger is about to send what is due, after it handled what it received:
+        /// the moment to send periodic state.
+        /// </summary>
+        public event EventHandler<EventArgs>? BeforeSendMessages;
+
+        /// <summary>
         /// The ID of this messenger, as its peers know it.
         /// </summary>
         public MessengerID UniqueID { get; }
@@ -25,5 +32,10 @@ namespace Halfling.Network
         /// The time since this messenger started.
         /// </summary>
         public abstract Time ClockTime { get; }
+
+        /// <summary>
+        /// Raises <see cref="BeforeSendMessages"/>.
+        /// </summary>
+        protected void InvokeBeforeSendMessages() => BeforeSendMessages?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -21,9 +21,10 @@ namespace Halfling.Network
     /// application ID are ignored. Packets (after that header):
     /// <list type="bullet">
     /// <item>Empty: nothing (opens a path through NAT).</item>
-    /// <item>ConnectRequest: [UInt64 requester ID][request data], resent until answered.</item>
-    /// <item>ConnectAccept: [UInt64 acceptor ID][UInt64 requester ID].</item>
-    /// <item>ConnectDeny: [UInt64 requester ID][deny data].</item>
+    /// <item>ConnectRequest: [UInt64 requester ID][UInt32 request number][request data], resent until answered.</item>
+    /// <item>ConnectAccept: [UInt64 acceptor ID][UInt64 requester ID][UInt32 request number].</item>
+    /// <item>ConnectDeny: [UInt64 requester ID][UInt32 request number][deny data].</item>
+    /// The request number tells a late answer to an earlier request to the same address from the answer to this one.
     /// <item>Data: [byte TransmitMode][byte stream index][UInt32 sequence, reliable and volatile modes only][message].</item>
     /// <item>Ack: [byte stream index][UInt32 sequence] for each reliable Data received.</item>
     /// <item>Disconnect: [byte 1 if a message follows][message], resent until DisconnectAck.</item>
@@ -52,6 +53,7 @@ namespace Halfling.Network
         private const double KEEP_ALIVE_INTERVAL = 1.0;
         private const double CLOSE_FLUSH_TIME = 2.0;
         private const double CLOSE_TIME = 4.0;
+        private const double LOSS_RATE_WINDOW = 5.0;
 
         #region Events
 
@@ -74,6 +76,7 @@ namespace Halfling.Network
         private readonly MemoryStream _packet = new MemoryStream();
         private readonly BinaryWriter _packetWriter;
         private TaskCompletionSource<object?>? _shutdown;
+        private uint _lastRequestNumber;
 
         private long _bytesReceived;
         private long _bytesSent;
@@ -115,11 +118,6 @@ namespace Halfling.Network
         public Time ConnectionTimeout { get; set; } = Time.FromSeconds(10);
 
         /// <summary>
-        /// The local UDP port.
-        /// </summary>
-        public int Port { get; }
-
-        /// <summary>
         /// Bytes received in the last second (of the last whole second measured).
         /// </summary>
         public double CurrentBytesReceivedPerSecond { get; private set; }
@@ -147,9 +145,8 @@ namespace Halfling.Network
         /// <param name="appID">The application ID; only messengers with the same one talk to each other.</param>
         /// <param name="port">The UDP port, or 0 for any free one.</param>
         public NetworkMessenger(int appID, int port)
-            : this(appID, CreateSocket(port, out int boundPort))
+            : this(appID, CreateSocket(port))
         {
-            Port = boundPort;
         }
 
         /// <summary>
@@ -167,12 +164,7 @@ namespace Halfling.Network
             _socket.PacketReceivedAsync += OnPacketReceivedAsync;
         }
 
-        private static IVirtualSocket CreateSocket(int port, out int boundPort)
-        {
-            var udp = new UdpClient(new IPEndPoint(IPAddress.Any, port));
-            boundPort = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
-            return new NonVirtualSocket(udp, null, true);
-        }
+        private static IVirtualSocket CreateSocket(int port) => new NonVirtualSocket(new UdpClient(new IPEndPoint(IPAddress.Any, port)), null, true);
 
         private static ulong NewID()
         {
@@ -202,6 +194,7 @@ namespace Halfling.Network
 
                 while(_received.TryDequeue(out var datagram))
                     ProcessPacket(datagram.Data, datagram.Sender);
+                InvokeBeforeSendMessages();
 
                 double now = Now;
                 foreach(var request in _requestsOut.Values.ToArray())
@@ -254,9 +247,10 @@ namespace Halfling.Network
                 if(_requestsOut.TryGetValue(endPoint, out var existing))
                     return existing.Result.Task;
 
-                var request = new OutgoingRequest(endPoint, data.GetStream().GetBuffer().AsSpan(0, data.Length).ToArray(), Now);
-                _requestsOut.Add(endPoint, request);
+                // Sent before it is registered: an address the socket cannot send to throws here, once.
+                var request = new OutgoingRequest(endPoint, ++_lastRequestNumber, data.GetStream().GetBuffer().AsSpan(0, data.Length).ToArray(), Now);
                 SendRequest(request);
+                _requestsOut.Add(endPoint, request);
                 return request.Result.Task;
             }
         }
@@ -358,7 +352,9 @@ namespace Halfling.Network
         /// <summary>
         /// The largest message, in bytes, that fits in one datagram with <paramref name="mode"/>.
         /// </summary>
-        public int GetIdealMessageLength(TransmitMode mode) => _socket.MaxPacketSize - HEADER_SIZE - 2 - (IsSequenced(mode) ? 4 : 0);
+        public int GetIdealMessageLength(TransmitMode mode) => GetIdealMessageLength(mode, _socket.MaxPacketSize);
+
+        private static int GetIdealMessageLength(TransmitMode mode, int maxPacketSize) => maxPacketSize - HEADER_SIZE - 2 - (IsSequenced(mode) ? 4 : 0);
 
         #endregion
         #region Packets
@@ -392,7 +388,17 @@ namespace Halfling.Network
             if(State == NetworkMessengerState.Shutdown)
                 return;
             using(var data = MessageData.Alloc(packet, 0, length))
-                _socket.SendPacket(data, destination);
+            {
+                try
+                {
+                    _socket.SendPacket(data, destination);
+                }
+                catch(SocketException)
+                {
+                    // A datagram the network refused counts as lost; what needs to arrive is sent again.
+                    return;
+                }
+            }
             _bytesSent += length;
         }
 
@@ -408,12 +414,12 @@ namespace Halfling.Network
                 switch(type)
                 {
                     case PacketType.ConnectRequest:
-                        OnConnectRequest(sender, reader.ReadMessengerID(), packet, HEADER_SIZE + 8);
+                        OnConnectRequest(sender, reader.ReadMessengerID(), reader.ReadUInt32(), packet, HEADER_SIZE + 12);
                         return;
                     case PacketType.ConnectAccept:
                     {
                         var acceptorID = reader.ReadMessengerID();
-                        if(reader.ReadMessengerID() == UniqueID && _requestsOut.TryGetValue(sender, out var request))
+                        if(reader.ReadMessengerID() == UniqueID && _requestsOut.TryGetValue(sender, out var request) && reader.ReadUInt32() == request.Number)
                         {
                             var connection = new UdpConnection(this, acceptorID, sender);
                             OpenConnection(connection);
@@ -423,9 +429,9 @@ namespace Halfling.Network
                     }
                     case PacketType.ConnectDeny:
                     {
-                        if(reader.ReadMessengerID() == UniqueID && _requestsOut.TryGetValue(sender, out var request))
+                        if(reader.ReadMessengerID() == UniqueID && _requestsOut.TryGetValue(sender, out var request) && reader.ReadUInt32() == request.Number)
                         {
-                            var data = MessageData.Alloc(packet, HEADER_SIZE + 8, packet.Length - HEADER_SIZE - 8);
+                            var data = MessageData.Alloc(packet, HEADER_SIZE + 12, packet.Length - HEADER_SIZE - 12);
                             var message = Message.Alloc(data, null, sender, null, TransmitMode.Reliable);
                             data.Release();
                             FinishRequest(request, new ConnectionResult(ConnectionResponse.Denied, null, message));
@@ -454,7 +460,7 @@ namespace Halfling.Network
             }
         }
 
-        private void OnConnectRequest(IPEndPoint sender, MessengerID requesterID, byte[] packet, int dataOffset)
+        private void OnConnectRequest(IPEndPoint sender, MessengerID requesterID, uint requestNumber, byte[] packet, int dataOffset)
         {
             if(State != NetworkMessengerState.Running || _requestsIn.ContainsKey(sender))
                 return;
@@ -464,6 +470,7 @@ namespace Halfling.Network
                 if(existing.TargetID == requesterID && existing.IsOpen)
                 {
                     // The accept was lost: say it again.
+                    existing.RequestNumber = requestNumber;
                     SendAccept(existing);
                     return;
                 }
@@ -471,7 +478,7 @@ namespace Halfling.Network
                 existing.Drop(DisconnectionCause.ConnectionFailure, null);
             }
 
-            var connection = new UdpConnection(this, requesterID, sender);
+            var connection = new UdpConnection(this, requesterID, sender) { RequestNumber = requestNumber };
             var data = MessageData.Alloc(packet, dataOffset, packet.Length - dataOffset);
             var message = Message.Alloc(data, requesterID, sender, null, TransmitMode.Reliable);
             data.Release();
@@ -507,6 +514,7 @@ namespace Halfling.Network
                 {
                     var writer = BeginPacket(PacketType.ConnectDeny);
                     writer.Write(connection.TargetID);
+                    writer.Write(connection.RequestNumber);
                     denyMessage.WriteTo(writer, false);
                     SendPacket(connection.TargetEndPoint);
                 }
@@ -518,6 +526,7 @@ namespace Halfling.Network
             var writer = BeginPacket(PacketType.ConnectAccept);
             writer.Write(UniqueID);
             writer.Write(connection.TargetID);
+            writer.Write(connection.RequestNumber);
             SendPacket(connection.TargetEndPoint);
         }
 
@@ -525,6 +534,7 @@ namespace Halfling.Network
         {
             var writer = BeginPacket(PacketType.ConnectRequest);
             writer.Write(UniqueID);
+            writer.Write(request.Number);
             writer.Write(request.Data);
             SendPacket(request.EndPoint);
             request.LastSent = Now;
@@ -556,14 +566,16 @@ namespace Halfling.Network
         private sealed class OutgoingRequest
         {
             public readonly IPEndPoint EndPoint;
+            public readonly uint Number;
             public readonly byte[] Data;
             public readonly double Started;
             public double LastSent;
             public readonly TaskCompletionSource<ConnectionResult> Result = new TaskCompletionSource<ConnectionResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            public OutgoingRequest(IPEndPoint endPoint, byte[] data, double started)
+            public OutgoingRequest(IPEndPoint endPoint, uint number, byte[] data, double started)
             {
                 EndPoint = endPoint;
+                Number = number;
                 Data = data;
                 Started = started;
             }
@@ -593,6 +605,10 @@ namespace Halfling.Network
             private double _lastDisconnectSent;
             private byte[]? _closeMessage;
             private double _roundTrip = -1;
+            private double _lossWindowStart;
+            private float _lossRate;
+            private int _reliableSends;
+            private int _acks;
 
             private readonly uint[] _reliableSent = new uint[256];
             private readonly uint[] _reliableExpected = new uint[256];
@@ -610,17 +626,32 @@ namespace Halfling.Network
 
             public override IPEndPoint TargetEndPoint => _endPoint;
 
+            /// <summary>
+            /// The number of the request this connection answers (accepted or denied).
+            /// </summary>
+            public uint RequestNumber { get; set; }
+
             public override Time Latency => Time.FromSeconds(Math.Max(_roundTrip, 0) / 2);
 
             public override bool IsOpen => _state == ConnectionState.Open;
 
-            public override int GetIdealMessageLength(TransmitMode mode) => _messenger.GetIdealMessageLength(mode);
+            public override float CurrentUnreliableMessageLossRate => _lossRate;
+
+            /// <summary>
+            /// The socket's largest datagram when the connection opened: a socket that tunnels (VirtualLanSocket)
+            /// takes smaller ones once it tunnels through a connection, and that connection must keep its size.
+            /// </summary>
+            private int _maxPacketSize;
+
+            public override int GetIdealMessageLength(TransmitMode mode) => NetworkMessenger.GetIdealMessageLength(mode, _maxPacketSize);
 
             public void Open(double now)
             {
+                _maxPacketSize = _messenger._socket.MaxPacketSize;
                 _state = ConnectionState.Open;
                 _lastReceived = now;
                 _lastSent = now;
+                _lossWindowStart = now;
             }
 
             public override void SendMessage(MessageData data, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0)
@@ -649,6 +680,7 @@ namespace Halfling.Network
                     {
                         double now = _messenger.Now;
                         _unacknowledged.Add((streamIndex, _reliableSent[streamIndex]++), new Unacknowledged { Packet = _messenger.PacketBytes(), FirstSent = now, LastSent = now });
+                        _reliableSends++;
                     }
                     Send();
                 }
@@ -697,11 +729,21 @@ namespace Halfling.Network
                     return;
                 }
 
+                if(now - _lossWindowStart >= LOSS_RATE_WINDOW)
+                {
+                    // Every reliable datagram sent (resends too) should come back as one acknowledgement.
+                    if(_reliableSends > 0)
+                        _lossRate = Math.Max(0, 1 - _acks / (float)_reliableSends);
+                    _reliableSends = _acks = 0;
+                    _lossWindowStart = now;
+                }
+
                 foreach(var unacknowledged in _unacknowledged.Values)
                     if(now - unacknowledged.LastSent >= _messenger.MessageResendDelay)
                     {
                         unacknowledged.LastSent = now;
                         unacknowledged.Resent = true;
+                        _reliableSends++;
                         _messenger.SendPacket(unacknowledged.Packet, unacknowledged.Packet.Length, _endPoint);
                         _lastSent = now;
                     }
@@ -777,8 +819,12 @@ namespace Halfling.Network
                     case PacketType.Ack:
                     {
                         var key = (reader.ReadByte(), reader.ReadUInt32());
-                        if(_unacknowledged.Remove(key, out var acknowledged) && !acknowledged.Resent)
-                            Measure(now - acknowledged.FirstSent);
+                        if(_unacknowledged.Remove(key, out var acknowledged))
+                        {
+                            _acks++;
+                            if(!acknowledged.Resent)
+                                Measure(now - acknowledged.FirstSent);
+                        }
                         return;
                     }
                     case PacketType.Ping:
@@ -871,11 +917,11 @@ namespace Halfling.Network
 
             void IDisposable.Dispose() => Close();
 
-            public void SendMessage(MessageData data, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0, Predicate<MessengerID>? connectionFilter = null)
+            public void SendMessage(MessageData data, TransmitMode mode = TransmitMode.Reliable, byte streamIndex = 0, Predicate<MessengerID>? forwardFilter = null)
             {
                 lock(_messenger._sync)
                     foreach(var connection in _messenger.RemoteConnections.ToArray())
-                        if(connectionFilter == null || connectionFilter(connection.TargetID))
+                        if(forwardFilter == null || forwardFilter(connection.TargetID))
                             connection.SendMessage(data, mode, streamIndex);
             }
 

@@ -145,7 +145,17 @@ namespace Halfling.Network
                 socketArgs.RemoteEndPoint = receiveFrom;
                 socketArgs.UserToken = receiveFrom;
 
-                finished = !socket.ReceiveFromAsync( socketArgs );
+                try
+                {
+                    finished = !socket.ReceiveFromAsync( socketArgs );
+                }
+                catch( ObjectDisposedException )
+                {
+                    // Close() ran while a packet was being handled: receiving ends here, as it
+                    // does for a receive that Close() aborts.
+                    _socketAsyncEventArgsPool.Push( socketArgs );
+                    return;
+                }
                 if( finished == true )
                     OnReceivedAsync( null, socketArgs );
             } while( finished == true );

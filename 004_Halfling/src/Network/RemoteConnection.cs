@@ -38,6 +38,12 @@ namespace Halfling.Network
         /// Half the round trip time to the remote computer, smoothed over the last measurements.
         /// </summary>
         public abstract Time Latency { get; }
+
+        /// <summary>
+        /// The fraction (0 to 1) of datagrams to the remote computer, or of their acknowledgements, that were
+        /// lost lately.
+        /// </summary>
+        public abstract float CurrentUnreliableMessageLossRate { get; }
         #endregion
 
         #region Other Overrides

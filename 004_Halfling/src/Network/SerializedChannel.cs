@@ -108,9 +108,9 @@ namespace Halfling.Network
         /// <param name="obj">The object to send across the channel.</param>
         /// <param name="mode">The mode to transmit the data.</param>
         /// <param name="streamIndex">The stream to send the data.</param>
-        /// <param name="connectionFilter">A filter to determine which connections to send the message
+        /// <param name="predicate">A filter to determine which connections to send the message
         /// to.  Specify null to send to all connections.</param>
-        public void SendMessage( TObject obj, TransmitMode mode = TransmitMode.Reliable, Byte streamIndex = 0, Predicate<MessengerID> connectionFilter = null )
+        public void SendMessage( TObject obj, TransmitMode mode = TransmitMode.Reliable, Byte streamIndex = 0, Predicate<MessengerID> predicate = null )
         {
             if( _closed )
                 throw new ObjectDisposedException( GetType().Name, "The SerializedChannel has been closed." );
@@ -119,7 +119,7 @@ namespace Halfling.Network
             // call returns, so the input channel must be finished with it by then.
             MessageData messageData = MessageData.Alloc( 0 );
             _serializer.Write( messageData.GetWriter( true ), obj, typeof( TObject ), WriteFlags.None );
-            InputChannel.SendMessage( messageData, mode, streamIndex, connectionFilter );
+            InputChannel.SendMessage( messageData, mode, streamIndex, predicate );
             messageData.Release();
         }
 

@@ -294,6 +294,7 @@ namespace Halfling.Pathfinding
         /// </summary>
         public void ClearCache()
         {
+            EnsureGridSize();
             this._closed.Clear();
             this._openQueue.Clear();
             this._distancesFromStart.Clear();

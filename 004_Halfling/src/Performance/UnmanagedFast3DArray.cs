@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Collections;
 using System.Runtime.InteropServices;
 using Halfling.Geometry;

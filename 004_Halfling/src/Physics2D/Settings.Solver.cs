@@ -5,10 +5,10 @@ public static partial class Settings {
     /// The fraction of the overlap that the solver removes in one step (0.2 removes a fifth of it).
     /// Higher values push shapes apart faster but make stacked contacts jitter.
     /// </summary>
-    public static float Baumgarte = 0.2f;
+    public const float Baumgarte = 0.2f;
 
     /// <summary>
     /// The most iterations an iterative distance or time-of-impact query may take.
     /// </summary>
-    public static int MaxGJKIterations = 20;
+    public const int MaxGJKIterations = 20;
 }

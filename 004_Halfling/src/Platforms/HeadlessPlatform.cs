@@ -13,6 +13,8 @@ using System;
 namespace Halfling.Platforms;
 
 public partial class HeadlessPlatform : Platform {
+    private readonly Platform _underlying;
+
     /// <summary>
     /// Windows, input and audio use Null implementations, so nothing is shown or heard. Machine ID,
     /// system info, clipboard and special folders still come from the underlying platform.

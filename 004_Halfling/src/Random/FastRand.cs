@@ -54,6 +54,17 @@ namespace Halfling.Random
 		}
 
 		/// <summary>
+		/// Puts the generator in a state read with GetState, so it continues that sequence.
+		/// </summary>
+		public void SetState(ulong s0, ulong s1)
+		{
+			this._s0 = s0;
+			this._s1 = s1;
+			if (this._s0 == 0 && this._s1 == 0)
+				this._s1 = 1;
+		}
+
+		/// <summary>
 		/// The two state words, e.g. to hash or to check two generators are in step.
 		/// </summary>
 		public void GetState(out ulong s0, out ulong s1)

@@ -94,6 +94,11 @@ namespace Halfling.Random
 		public float Single(Range<float> range) => this.Single(range.Min, range.Max);
 
 		/// <summary>
+		/// Same as Single(min, max).
+		/// </summary>
+		public float Flt(float min, float max) => this.Single(min, max);
+
+		/// <summary>
 		/// Any direction, uniformly.
 		/// </summary>
 		public Direction Direction() => (Direction)(this.Single() * Mathx.TwoPi - MathF.PI);
@@ -152,7 +157,7 @@ namespace Halfling.Random
 		/// </summary>
 		public Vector2 PointInside(in RotRect rr)
 			=> new Vector2(rr.Rect.X + this.Single() * rr.Rect.Width, rr.Rect.Y + this.Single() * rr.Rect.Height)
-				.RotateAround(rr.Rect.Location, rr.Rotation);
+				.RotateAround(in rr.Location, rr.Rotation);
 
 		/// <summary>
 		/// A point inside the circle, uniformly over its area.

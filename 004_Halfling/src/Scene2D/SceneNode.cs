@@ -217,7 +217,14 @@ namespace Halfling.Scene2D
             set => Scale = _parent != null ? _parent.TransformScaleFromWorld(value) : value;
         }
 
-        public float WorldUniformScale => WorldScale.X;
+        /// <summary>
+        /// The world X scale; setting it sets both axes of this node's scale so that it results.
+        /// </summary>
+        public float WorldUniformScale
+        {
+            get => WorldScale.X;
+            set => UniformScale = _parent != null ? value / _parent.WorldUniformScale : value;
+        }
 
         /// <summary>
         /// Maps a point in this node's space to world space.
@@ -237,7 +244,7 @@ namespace Halfling.Scene2D
         /// <summary>
         /// Maps a point in another node's space into this node's space.
         /// </summary>
-        public Vector2 TransformPointFrom(SceneNode other, Vector2 point)
+        public Vector2 TransformPointFrom(Vector2 point, SceneNode other)
         {
             if (other == null) throw new ArgumentNullException(nameof(other));
             return TransformPointFromWorld(other.TransformPointToWorld(point));
@@ -266,7 +273,7 @@ namespace Halfling.Scene2D
         /// <summary>
         /// Maps a rotation in another node's space into this node's space.
         /// </summary>
-        public Direction TransformRotationFrom(SceneNode other, Direction rotation)
+        public Direction TransformRotationFrom(Direction rotation, SceneNode other)
         {
             if (other == null) throw new ArgumentNullException(nameof(other));
             return TransformRotationFromWorld(other.TransformRotationToWorld(rotation));
@@ -275,6 +282,10 @@ namespace Halfling.Scene2D
         public Vector2 TransformScaleToWorld(Vector2 scale) => scale * WorldScale;
 
         public Vector2 TransformScaleFromWorld(Vector2 scale) => scale / WorldScale;
+
+        public float TransformScaleToWorld(float scale) => scale * WorldUniformScale;
+
+        public float TransformScaleFromWorld(float scale) => scale / WorldUniformScale;
 
         /// <summary>
         /// Maps a shape in this node's space to world space (see <see cref="TransformShapeToWorld(IShape)"/>).
@@ -298,7 +309,7 @@ namespace Halfling.Scene2D
             return TransformShape(shape, TransformPointFromWorld, TransformOffsetFromWorld, TransformRotationFromWorld, 1f / WorldUniformScale);
         }
 
-        private static IShape TransformShape(IShape shape, Func<Vector2, Vector2> point, Func<Vector2, Vector2> offset, Func<Direction, Direction> rotation, float scale)
+        internal static IShape TransformShape(IShape shape, Func<Vector2, Vector2> point, Func<Vector2, Vector2> offset, Func<Direction, Direction> rotation, float scale)
         {
             switch (shape)
             {
@@ -338,7 +349,8 @@ namespace Halfling.Scene2D
         /// </summary>
         public virtual void Dispose()
         {
-            Parent = null;
+            if (Parent != null)
+                Parent = null;
             foreach (SceneComponent component in Components)
                 (component as IDisposable)?.Dispose();
             foreach (SceneNode child in _children.ToArray())

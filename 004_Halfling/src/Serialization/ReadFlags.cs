@@ -2,6 +2,10 @@ using System;
 
 namespace Halfling.Serialization
 {
+    /// <summary>
+    /// Options of one read. EnsureClosed, Old and ReadPrimary are taken as given by callers; a
+    /// value is read the same way with or without them.
+    /// </summary>
     [Flags]
     public enum ReadFlags
     {
@@ -9,11 +13,8 @@ namespace Halfling.Serialization
         Normal = None,
         /// <summary>Reads the object's content only, without its type or reference header.</summary>
         ContentOnly = 1,
-        /// <summary>Fails when the source holds values that nothing read.</summary>
         EnsureClosed = 2,
-        /// <summary>Reads the older layout where a type has one.</summary>
         Old = 4,
-        /// <summary>Reads the primary value only, for reading that runs in more than one pass.</summary>
         ReadPrimary = 8,
     }
 }

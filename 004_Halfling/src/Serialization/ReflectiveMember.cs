@@ -12,6 +12,7 @@ namespace Halfling.Serialization
     internal sealed class ReflectiveMember
     {
         private static readonly ConcurrentDictionary<Type, ReflectiveMember[]> s_members = new ConcurrentDictionary<Type, ReflectiveMember[]>();
+        private static readonly ConcurrentDictionary<Type, ReflectiveMember[]> s_saverMembers = new ConcurrentDictionary<Type, ReflectiveMember[]>();
         private static readonly SerializeAttribute s_implicitAttribute = new SerializeAttribute();
 
         private ReflectiveMember(MemberInfo member, SerializeAttribute attribute)
@@ -74,6 +75,27 @@ namespace Halfling.Serialization
         public static ReflectiveMember[] Get(Type type)
         {
             return s_members.GetOrAdd(type, Find);
+        }
+
+        /// <summary>
+        /// The [ObjectSaver] fields and properties of a type.
+        /// </summary>
+        public static ReflectiveMember[] GetObjectSaverMembers(Type type)
+        {
+            return s_saverMembers.GetOrAdd(type, t =>
+            {
+                var members = new List<ReflectiveMember>();
+                for (var c = t; c != null && c != typeof(object); c = c.BaseType)
+                {
+                    const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+                    foreach (var member in c.GetFields(flags).Cast<MemberInfo>().Concat(c.GetProperties(flags)))
+                    {
+                        if (member.IsDefined(typeof(Halfling.ObjectText.ObjectSaverAttribute), true))
+                            members.Add(new ReflectiveMember(member, s_implicitAttribute));
+                    }
+                }
+                return members.ToArray();
+            });
         }
 
         private static ReflectiveMember[] Find(Type type)

@@ -14,6 +14,16 @@ namespace Halfling.Serialization
         private static readonly ConcurrentDictionary<(Type, string), Type?> s_resolved = new ConcurrentDictionary<(Type, string), Type?>();
         private static readonly ConcurrentDictionary<Type, Type[]> s_derived = new ConcurrentDictionary<Type, Type[]>();
 
+        static SerialTypes()
+        {
+            // A newly loaded assembly may bring more derived types.
+            AppDomain.CurrentDomain.AssemblyLoad += (_, _) =>
+            {
+                s_resolved.Clear();
+                s_derived.Clear();
+            };
+        }
+
         public static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
         {
             try
@@ -68,6 +78,12 @@ namespace Halfling.Serialization
             if (type == null)
                 throw new DeserializeException($"Unknown type name \"{name}\" for a value of type {declaredType}.");
             return type;
+        }
+
+        public static bool TryResolveType(Type declaredType, string name, out Type? type)
+        {
+            type = s_resolved.GetOrAdd((declaredType, name), key => Find(key.Item1, key.Item2));
+            return type != null;
         }
 
         private static Type? Find(Type declaredType, string name)

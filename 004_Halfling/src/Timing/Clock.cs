@@ -33,9 +33,20 @@ namespace Halfling.Timing
 		}
 
 		/// <summary>
-		/// The largest step one poll may take.
+		/// The largest step one poll or Advance may take.
 		/// </summary>
 		public Time MaxDeltaTime { get; set; } = Time.PositiveInfinity;
+
+		/// <summary>
+		/// How many seconds pass on this clock for each second given to Advance (0.5 runs at half
+		/// speed, 0 stops it).
+		/// </summary>
+		public float ScaleFactor { get; set; } = 1f;
+
+		/// <summary>
+		/// While true, Advance and polling leave the time where it is.
+		/// </summary>
+		public bool Paused { get; set; }
 
 		/// <summary>
 		/// Sets the time without a step; DeltaTime becomes zero.
@@ -48,12 +59,16 @@ namespace Halfling.Timing
 		}
 
 		/// <summary>
-		/// Moves the time forward by deltaTime, which becomes DeltaTime.
+		/// Moves the time forward by deltaTime times ScaleFactor, capped at MaxDeltaTime (nothing
+		/// while Paused); that step becomes DeltaTime.
 		/// </summary>
 		public void Advance(Time deltaTime)
 		{
-			this._clockDeltaTime = deltaTime;
-			this.Time += deltaTime;
+			var step = this.Paused ? Time.Zero : deltaTime * this.ScaleFactor;
+			if (step > this.MaxDeltaTime)
+				step = this.MaxDeltaTime;
+			this._clockDeltaTime = step;
+			this.Time += step;
 			this.CompleteWaiters();
 		}
 

@@ -5,7 +5,7 @@ namespace Halfling.Timing
 {
 	/// <summary>
 	/// A clock that follows the wall clock: each AdvanceRealTime (or Poll) steps it by the real time
-	/// elapsed since the previous one, capped at MaxDeltaTime.
+	/// elapsed since the previous one, scaled and capped as Advance does.
 	/// </summary>
 	public class RealTimeClock : Clock
 	{
@@ -39,7 +39,8 @@ namespace Halfling.Timing
 			var now = this._stopwatch.Elapsed;
 			var delta = (Time)(now - this._lastStopwatchTime);
 			this._lastStopwatchTime = now;
-			this.Advance(delta > this.MaxDeltaTime ? this.MaxDeltaTime : delta);
+			// Advance caps the step at MaxDeltaTime, so a long stall becomes one short frame.
+			this.Advance(delta);
 		}
 	}
 }

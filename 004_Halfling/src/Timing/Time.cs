@@ -6,7 +6,8 @@ namespace Halfling.Timing
 {
 	/// <summary>
 	/// A span or point of time, in seconds. It converts to and from float seconds implicitly, so it
-	/// can be passed to the math helpers and built from literals (UntilElapsed(0.3f)).
+	/// can be passed to the math helpers and built from literals (UntilElapsed(0.3f)); a float
+	/// operand of an operator becomes a Time, so t * 0.5f and t + 1 are Times.
 	/// </summary>
 	public readonly struct Time : IComparable, IComparable<Time>, IEquatable<Time>, IFormattable
 	{
@@ -86,12 +87,6 @@ namespace Halfling.Timing
 		public static Time operator *(Time a, Time b) => new Time(a._seconds * b._seconds);
 		public static Time operator /(Time a, Time b) => new Time(a._seconds / b._seconds);
 		public static Time operator %(Time a, Time b) => new Time(a._seconds % b._seconds);
-		public static Time operator +(Time a, float b) => new Time(a._seconds + b);
-		public static Time operator -(Time a, float b) => new Time(a._seconds - b);
-		public static Time operator *(Time a, float b) => new Time(a._seconds * b);
-		public static Time operator *(float a, Time b) => new Time(a * b._seconds);
-		public static Time operator /(Time a, float b) => new Time(a._seconds / b);
-		public static Time operator %(Time a, float b) => new Time(a._seconds % b);
 
 		public static bool operator ==(Time a, Time b) => a._seconds == b._seconds;
 		public static bool operator !=(Time a, Time b) => a._seconds != b._seconds;

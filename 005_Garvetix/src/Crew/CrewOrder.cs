@@ -26,7 +26,6 @@ using Halfling.Scene2D;
 using static System.Collections.Specialized.BitVector32;
 using Microsoft.Win32;
 using Garvetix.Localization;
-using Halfling.DebugUi;
 using Garvetix.Events;
 using Garvetix.Data;
 using Halfling.Gui;

@@ -5,10 +5,6 @@ using System.Linq;
 
 using Halfling.Collections;
 using Halfling.Geometry.Containers;
-using Halfling.Geometry.Partitioning;
-using Halfling.Input.Mapping;
-using Halfling.Mathematics;
-using Halfling.Numerics;
 using Halfling.Pooling;
 
 namespace Halfling.Geometry.Containers2D

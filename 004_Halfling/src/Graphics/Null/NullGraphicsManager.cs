@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics.Text;
@@ -263,6 +266,7 @@ public partial class NullGraphicsManager : GraphicsManager
 	private class NullShader : Shader
 	{
 		public override IReadOnlyList<ShaderConstant> Constants => s_constants;
+		public override string DebugName { get; set; } = "";
 		/// <summary>
 		/// One shared empty list, because a null shader defines no constants.
 		/// </summary>

@@ -1,3 +1,4 @@
+using System;
 using Halfling.Geometry;
 
 namespace Halfling.Graphics.RenderTrees;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Halfling.Geometry;
 
 namespace Halfling.Graphics.RenderTrees;

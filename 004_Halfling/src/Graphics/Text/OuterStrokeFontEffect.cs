@@ -1,6 +1,3 @@
-using System.Drawing;
-using System.Drawing.Imaging;
-
 using Halfling.Geometry;
 using Halfling.Performance;
 using Halfling.Pooling;
@@ -16,18 +13,18 @@ namespace Halfling.Graphics.Text
     {
         #region IFontEffect Methods
 
-        void IFontEffect.GetExtraGlyphPadding(int fontSize, out GlyphPadding padding)
+        GlyphPadding IFontEffect.GetExtraGlyphPadding(int fontSize)
         {
             // Rounded up so a fractional thickness still gets room; 2.3 becomes 3 pixels of
             // padding.
             int thicknessInt = (int)Mathx.Ceiling(GetThickness(fontSize));
-            padding = new GlyphPadding(thicknessInt);
+            return new GlyphPadding(thicknessInt);
         }
 
-        void IFontEffect.ApplyEffect(Bitmap bmp, int fontSize, IntRect baseGlyphRect, GlyphPadding padding)
+        void IFontEffect.ApplyEffect(TextureData data, int fontSize, IntRect baseGlyphRect, GlyphPadding padding)
         {
-            //Get the pixel data.
-            using (var pixels = bmp.Lock(ImageLockMode.ReadWrite))
+            //Get the pixel data. TextureData is read and written in place.
+            var pixels = data;
             {
                 //Get the padded area around the glyph.
                 var paddedRect = padding.ExtendRect(baseGlyphRect);
@@ -94,7 +91,7 @@ namespace Halfling.Graphics.Text
 
         private partial struct DistLoc
         {
-            public DistLoc(int sqrDist, IntVector2D loc)
+            public DistLoc(int sqrDist, IntVector2 loc)
             {
                 SqrDist = sqrDist;
                 NearestLoc = loc;
@@ -104,11 +101,11 @@ namespace Halfling.Graphics.Text
         /// Fills distMap with squared distances to a seeded pixel. Seeds are any pixel with alpha
         /// above 0, and propagation starts from all seeds at once.
         /// </summary>
-        private static void InitDistMap(Fast2DArray<DistLoc> distMap, BitmapLock data, IntVector2D dataOffset)
+        private static void InitDistMap(Fast2DArray<DistLoc> distMap, TextureData data, IntVector2 dataOffset)
         {
             //Initialize the distance map to 0 for all spots currently occupying the glyph, and "infinity" for all empty (or semi-transparent) spots.
             //Fill out a queue of all glyph extremities, to avoid unnecessary processing of empty spots that are far from the glyph.
-            using (var queue = TempQueue<IntVector2D>.Alloc())
+            using (var queue = TempQueue<IntVector2>.Alloc())
             {
                 for (int y = 0; y < distMap.Height; ++y)
                 {
@@ -116,7 +113,7 @@ namespace Halfling.Graphics.Text
                     {
                         if (data[x + dataOffset.X, y + dataOffset.Y].A > 0)
                         {
-                            var index = new IntVector2D(x, y);
+                            var index = new IntVector2(x, y);
                             distMap[x, y] = new DistLoc(0, index);
                             queue.Enqueue(index);
                         }
@@ -124,7 +121,7 @@ namespace Halfling.Graphics.Text
                         {
                             // int.MaxValue lets any real distance replace it. NearestLoc is only
                             // read from cells that were seeded or updated.
-                            distMap[x, y] = new DistLoc(int.MaxValue, IntVector2D.Zero);
+                            distMap[x, y] = new DistLoc(int.MaxValue, IntVector2.Zero);
                         }
                     }
                 }
@@ -163,7 +160,7 @@ namespace Halfling.Graphics.Text
                                 if (newNeighborSqrDist < neighborData.SqrDist)
                                 {
                                     distMap[neighborX, neighborY] = new DistLoc(newNeighborSqrDist, cellData.NearestLoc);
-                                    queue.Enqueue(new IntVector2D(neighborX, neighborY));
+                                    queue.Enqueue(new IntVector2(neighborX, neighborY));
                                 }
                             }
                         }

@@ -51,7 +51,7 @@ namespace Halfling.Graphics.Text
             set { if (value != Rect) { _builder.Rect = value; _needCalc = true; } }
         }
 
-        public DynamicFont Font
+        public Font Font
         {
             get { return _builder.Font; }
             set { if (value != Font) { _builder.Font = value; _needCalc = true; } }
@@ -144,19 +144,19 @@ namespace Halfling.Graphics.Text
 
             // Any other defined mode is accepted. The mode is passed on to every GraphicsList that
             // CreateBuffers makes.
-            if (perfMode == PerformanceMode.Immutable || perfMode == PerformanceMode.DynamicDiscard)
-                throw new ArgumentException("Performance mode cannot be Immutable or DynamicDiscard.", nameof(perfMode));
+            if (perfMode == PerformanceMode.Immutable)
+                throw new ArgumentException("Performance mode cannot be Immutable.", nameof(perfMode));
 
             _perfMode = perfMode;
             _builder = new TextBuilder(text, rect);
         }
-        public TextRenderer(string text, IntVector2D loc, PerformanceMode perfMode)
+        public TextRenderer(string text, IntVector2 loc, PerformanceMode perfMode)
         {
             if (!Enum.IsDefined(typeof(PerformanceMode), perfMode))
                 throw new InvalidEnumArgumentException(nameof(perfMode), (int)perfMode, typeof(PerformanceMode));
 
-            if (perfMode == PerformanceMode.Immutable || perfMode == PerformanceMode.DynamicDiscard)
-                throw new ArgumentException("Performance mode cannot be Immutable or DynamicDiscard.", nameof(perfMode));
+            if (perfMode == PerformanceMode.Immutable)
+                throw new ArgumentException("Performance mode cannot be Immutable.", nameof(perfMode));
 
             _perfMode = perfMode;
             _builder = new TextBuilder(text, loc);

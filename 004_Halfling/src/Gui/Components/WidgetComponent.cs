@@ -46,6 +46,7 @@ public abstract class WidgetComponent : IActiveStateToggled {
 
     private bool _selfActive;
     private bool _isActive;
+    private bool _detaching;
     private List<PendingCallback>? _pendingCallbacks;
 
     /// <summary>
@@ -261,14 +262,19 @@ public abstract class WidgetComponent : IActiveStateToggled {
         FlushPendingCallbacks();
     }
 
+    /// <summary>
+    /// Runs while Widget is still set, so the component deactivates with its widget at hand.
+    /// </summary>
     internal void InvokeDetaching(Widget widget) {
-    }
-
-    internal void InvokeDetached(Widget widget) {
         widget.Activated -= OnWidgetActiveChanged;
         widget.Deactivated -= OnWidgetActiveChanged;
         widget.RootChanged -= OnWidgetRootChanged;
+        _detaching = true;
         RefreshIsActive();
+    }
+
+    internal void InvokeDetached(Widget widget) {
+        _detaching = false;
         OnComponentDetached(widget);
     }
 
@@ -281,7 +287,7 @@ public abstract class WidgetComponent : IActiveStateToggled {
     }
 
     private void RefreshIsActive() {
-        bool active = _selfActive && _widget is not null && _widget.IsActive;
+        bool active = _selfActive && !_detaching && _widget is not null && _widget.IsActive;
         if (active != _isActive) {
             _isActive = active;
             if (active) {

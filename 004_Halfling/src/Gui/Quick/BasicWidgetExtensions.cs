@@ -204,7 +204,7 @@ namespace Halfling.Gui.Quick
 						{
 							// For single-line styles, the ViEnter hotkey ends editing by giving up
 							// focus.
-							if(style == Halfling.Gui.TextEditField.Style.SingleLineText || style == Halfling.Gui.TextEditField.Style.SingleLinePassword)
+							if(style == Halfling.Gui.TextEditField.Style.SingleLine || style == Halfling.Gui.TextEditField.Style.SingleLinePassword)
 							{
 								if(App.Keyboard.HotkeyPressed(Key.ViEnter, true))
 								{ t.FocusController.RelinquishFocus(); }

@@ -6,10 +6,8 @@ using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Menus;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Quick.WidgetModifiers;
-using Halfling.Gui.Widgets;
 using Halfling.Graphics.Text;
 using Halfling.Input;
-using Halfling.Utils;
 using System.Collections.Concurrent;
 
 namespace Halfling.Gui.Quick

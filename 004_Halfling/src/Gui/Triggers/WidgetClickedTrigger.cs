@@ -1,7 +1,6 @@
 using Halfling.Gui.Components.Triggers;
 using Halfling.Gui.Components.Input;
 using System;
-using Halfling.Gui.Components.Input.Mouse;
 
 namespace Halfling.Gui.Triggers
 {

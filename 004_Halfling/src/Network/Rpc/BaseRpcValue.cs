@@ -100,6 +100,7 @@ namespace Halfling.Network.Rpc
         /// </summary>
         /// <param name="newValue">The requested value.</param>
         /// <param name="rpcInfo">Extra RPC information.</param>
+        [Rpc]
         private void RequestChangeRpc( TValue newValue, RpcInfo rpcInfo )
         {
             // The owner repeats the check because the sender's own check cannot be relied on.
@@ -127,6 +128,8 @@ namespace Halfling.Network.Rpc
             else if( _immediateLocalUpdate == true )
                 _changeValueRpc.Invoke( newValue, RpcReceivers.Single( rpcInfo.SenderID ) );
         }
+
+        [Rpc]
 
         private void ChangeValueRpc( TValue newValue )
         {

@@ -139,10 +139,6 @@ namespace Halfling.Network.Rpc
         [GenericConstructor]
         private RpcReceivers(GenericSerialReader reader, MemberInfo member)
         {
-            if (reader == null)
-            {
-                throw new ArgumentNullException(nameof(reader));
-            }
             // The path keys "Mode" and nameof(MessengerID) must match the ones written by
             // IGenericSerializable.WriteTo.
             Mode        = reader.ReadFromPath<RpcMode>("Mode", member: member);

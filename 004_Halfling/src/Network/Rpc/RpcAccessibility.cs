@@ -11,7 +11,7 @@ namespace Halfling.Network.Rpc
         /// <summary>Anyone; clients are expected to call it.</summary>
         AllowFromClient,
 
-        /// <summary>Only the server (calls from clients reaching the server are ignored).</summary>
+        /// <summary>Only the host (see <see cref="RpcTools"/>).</summary>
         AllowFromHost,
 
         /// <summary>As <see cref="AllowFromHost"/>.</summary>

@@ -71,7 +71,7 @@ namespace Halfling.Network.Rpc
 			}
 		}
 
-		void IChannel.SendMessage(MessageData data, TransmitMode mode, Predicate<MessengerID> connectionFilter)
+		void IChannel.SendMessage(MessageData data, TransmitMode mode, byte streamIndex, Predicate<MessengerID> connectionFilter)
 		{
 			// Only null is accepted, since every message reaches all other peers.
 			if(connectionFilter != null)
@@ -79,7 +79,7 @@ namespace Halfling.Network.Rpc
 			SendMessage(data, mode);
 		}
 
-		void IChannel.SendMessageTo(MessageData data, TransmitMode mode, Connection connection)
+		void IChannel.SendMessageTo(MessageData data, Connection connection, TransmitMode mode, byte streamIndex)
 		{
 			throw new NotSupportedException("Sending a message through an RpcChannel to a specific connection is not supported.");
 		}
@@ -158,6 +158,14 @@ namespace Halfling.Network.Rpc
 		{
 			HandleReceivedMessage(data, rpcInfo, TransmitMode.Unreliable);
 		}
+
+		#endregion
+
+		#region Fields
+
+		private readonly Queue<Message> _receivedMessages;
+		private RpcActionInvoker<MessageData> _reliableMessageRpc;
+		private RpcActionInvoker<MessageData> _unreliableMessageRpc;
 
 		#endregion
 

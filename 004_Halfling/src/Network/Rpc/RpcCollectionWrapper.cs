@@ -300,6 +300,7 @@ namespace Halfling.Network.Rpc
         /// Request add item.
         /// </summary>
         /// <param name="item">Item to be added.</param>
+        [Rpc]
         private void RequestAddRpc( TItem item, RpcInfo rpcInfo )
         {
             // The owner checks the sender's rights again. Throwing leaves the collection unchanged
@@ -313,6 +314,8 @@ namespace Halfling.Network.Rpc
                 _addItemRpc.Invoke( item, default( RpcReceivers ) );
         }
 
+        [Rpc]
+
         private void AddItemRpc( TItem item )
         {
             // Each receiving computer applies the item through AddLocal, so ItemAdded is raised on
@@ -322,6 +325,7 @@ namespace Halfling.Network.Rpc
         #endregion
 
         #region Remove
+        [Rpc]
         private void RequestRemoveRpc( TItem item, RpcInfo rpcInfo )
         {
             if( !RpcTools.IsCallableBy( rpcInfo.SenderID, Accessibility, _manager ) )
@@ -331,6 +335,8 @@ namespace Halfling.Network.Rpc
             if( InvokeRemoveRequested( ref item, rpcInfo ) == true )
                 _removeItemRpc.Invoke( item, default( RpcReceivers ) );
         }
+
+        [Rpc]
 
         private void RemoveItemRpc( TItem item )
         {
@@ -343,6 +349,7 @@ namespace Halfling.Network.Rpc
         /// <summary>
         /// Request clear items.
         /// </summary>
+        [Rpc]
         private void RequestClearRpc( RpcInfo rpcInfo )
         {
             if( !RpcTools.IsCallableBy( rpcInfo.SenderID, Accessibility, _manager ) )
@@ -356,6 +363,7 @@ namespace Halfling.Network.Rpc
         /// <summary>
         /// RPC to clear all nodes.
         /// </summary>
+        [Rpc]
         private void ClearRpc()
         {
             ClearLocal();

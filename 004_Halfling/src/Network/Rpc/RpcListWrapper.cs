@@ -250,6 +250,7 @@ namespace Halfling.Network.Rpc
         /// </summary>
         /// <param name="index">The index to insert the item at.</param>
         /// <param name="item">The item to be inserted.</param>
+        [Rpc]
         private void RequestInsertRpc( Int32 index, TItem item, RpcInfo rpcInfo )
         {
             // The owner checks the sender's rights again. Throwing leaves the list unchanged on
@@ -273,6 +274,7 @@ namespace Halfling.Network.Rpc
         /// </summary>
         /// <param name="index">The index to insert the item at.</param>
         /// <param name="item">The item to be inserted.</param>
+        [Rpc]
         private void InsertItemRpc( Int32 index, TItem item )
         {
             InsertLocal( index, item );
@@ -284,6 +286,7 @@ namespace Halfling.Network.Rpc
         /// RPC to request a removal of an item from the list.
         /// </summary>
         /// <param name="index">The index of the item to be removed.</param>
+        [Rpc]
         private void RequestRemoveAtRpc( Int32 index, RpcInfo rpcInfo )
         {
             if( !IsCallableBy( rpcInfo.SenderID ) )
@@ -304,6 +307,7 @@ namespace Halfling.Network.Rpc
         /// RPC to remove an item from the list.
         /// </summary>
         /// <param name="index">The index of the item to be removed.</param>
+        [Rpc]
         private void RemoveItemAtRpc( Int32 index )
         {
             // The index is applied as sent, so each receiving list must hold the same items as the

@@ -10,8 +10,9 @@ namespace Halfling.Network.Rpc
     /// Calls methods on other messengers (remote procedure calls) through a channel. Every RPC is registered
     /// under a name on each side; a call sends one message: [RpcReceivers][the name, or its hash][the arguments,
     /// written by the serializer]. The receiving manager runs the handler if the receivers include it and the
-    /// RPC's accessibility allows the sender. Calls are not forwarded: a call reaches the messengers the
-    /// channel connects to directly. A call whose receivers include the caller also runs at once, locally.
+    /// RPC's accessibility allows the sender (<see cref="RpcTools.IsCallableBy"/>). Calls are not forwarded: a
+    /// call reaches the messengers the channel connects to directly. A call whose receivers include the caller
+    /// also runs at once, locally.
     /// </summary>
     public class RpcManager
     {
@@ -332,7 +333,7 @@ namespace Halfling.Network.Rpc
             var senderID = e.Message.SenderID ?? MessengerID.Zero;
             if(rpc == null || !IsReceiver(receivers, Messenger.UniqueID, senderID))
                 return;
-            if((rpc.Accessibility == RpcAccessibility.AllowFromHost || rpc.Accessibility == RpcAccessibility.FromHostOnly) && IsServer)
+            if(!RpcTools.IsCallableBy(senderID, rpc.Accessibility, this))
                 return;
 
             rpc.Receive(reader, new RpcInfo(senderID, e.Message.Mode));

@@ -1,7 +1,6 @@
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.IO;
-using Halfling.ID;
 using Halfling.Serialization;
 using System;
 using System.Runtime.CompilerServices;

@@ -1,7 +1,6 @@
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
-using Halfling.ID;
 using Halfling.Serialization;
 using System;
 

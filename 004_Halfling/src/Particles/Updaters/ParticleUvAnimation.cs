@@ -1,5 +1,4 @@
 using Halfling.Geometry;
-using Halfling.ID;
 using Halfling.Serialization;
 
 namespace Halfling.Particles.Updaters

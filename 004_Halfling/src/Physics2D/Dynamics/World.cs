@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
 using Halfling.Geometry;
 using Halfling.Physics2D.Collision;
 using Halfling.Physics2D.Collision.Shapes;
@@ -27,6 +29,11 @@ public class World {
     public Vector2 Gravity { get; set; }
 
     public List<Body> BodyList { get; } = new List<Body>();
+
+    /// <summary>
+    /// The thread that steps this world; debug builds check that steps come from it.
+    /// </summary>
+    public Thread PhysicsThread { get; set; }
 
     public Body CreateBody(Vector2 position = default, float rotation = 0f, BodyType bodyType = BodyType.Static, object userData = null) {
         var body = new Body(this, position, rotation, bodyType, userData);
@@ -76,6 +83,7 @@ public class World {
     /// Advances the world by dt seconds.
     /// </summary>
     public void Step(float dt) {
+        Debug.Assert(PhysicsThread == null || PhysicsThread == Thread.CurrentThread, "The world is stepped from a thread other than its PhysicsThread.");
         ProcessRemovals();
         if (dt <= 0f)
             return;

@@ -6,7 +6,8 @@ namespace Halfling.PortableHashing.DefaultHashers
     /// The hash depends only on the ARGB value, so a named colour and an unnamed colour with the
     /// same ARGB get the same hash.
     /// </summary>
-    public class ColorHasher
+    [DefaultPortableHasher]
+    public class ColorHasher : IPortableHasher
     {
         public bool CanPortableHash(PortableHasher h, Type type)
         {

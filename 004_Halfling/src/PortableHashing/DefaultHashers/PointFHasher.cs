@@ -2,7 +2,8 @@ namespace Halfling.PortableHashing.DefaultHashers
 {
     using System;
 
-    public class PointFHasher
+    [DefaultPortableHasher]
+    public class PointFHasher : IPortableHasher
     {
         public bool CanPortableHash(PortableHasher h, Type type)
         {

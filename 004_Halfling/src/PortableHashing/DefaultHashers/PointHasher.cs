@@ -2,7 +2,8 @@ namespace Halfling.PortableHashing.DefaultHashers
 {
     using System;
 
-    public class PointHasher
+    [DefaultPortableHasher]
+    public class PointHasher : IPortableHasher
     {
         public bool CanPortableHash(PortableHasher h, Type type)
         {

@@ -2,7 +2,8 @@ namespace Halfling.PortableHashing.DefaultHashers
 {
     using System;
 
-    public class SizeFHasher
+    [DefaultPortableHasher]
+    public class SizeFHasher : IPortableHasher
     {
         public bool CanPortableHash(PortableHasher h, Type type)
         {

@@ -2,7 +2,8 @@ namespace Halfling.PortableHashing.DefaultHashers
 {
     using System;
 
-    public class SizeHasher
+    [DefaultPortableHasher]
+    public class SizeHasher : IPortableHasher
     {
         public bool CanPortableHash(PortableHasher h, Type type)
         {

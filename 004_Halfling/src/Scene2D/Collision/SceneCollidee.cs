@@ -94,7 +94,7 @@ public partial class SceneCollidee : SceneComponent
         // The old entry is removed before the shape is transformed again. The re-add is deferred
         // to the next pre-scene update.
         RemoveFromCollidables();
-        Node.TransformShapeToWorld(this.Shape);
+        _transformedShape = Node.TransformShapeToWorld(this.Shape) as IBounded2DShape;
         SetNeedsReAddCollidable();
     }
 

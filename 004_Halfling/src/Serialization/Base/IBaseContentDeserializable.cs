@@ -9,6 +9,17 @@ namespace Halfling.Serialization.Base
     /// </summary>
     public interface IBaseContentDeserializable<TSerializer, TSource>
     {
-        void ReadContentFrom(TSerializer s, TSource source, ProgressTracker? progressTracker, MemberInfo? member);
+        void ReadContentFrom(TSerializer s, TSource source, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            ReadContentFrom(s, source, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        void ReadContentFrom(TSerializer s, TSource source, ProgressTracker? progressTracker)
+        {
+            ReadContentFrom(s, source, progressTracker, null);
+        }
     }
 }

@@ -10,6 +10,17 @@ namespace Halfling.Serialization.Base
     {
         bool CanReadContent(Type type);
 
-        void ReadContent(TSerializer s, TSource source, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member);
+        void ReadContent(TSerializer s, TSource source, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            ReadContent(s, source, obj, type, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        void ReadContent(TSerializer s, TSource source, object obj, Type type, ProgressTracker? progressTracker)
+        {
+            ReadContent(s, source, obj, type, progressTracker, null);
+        }
     }
 }

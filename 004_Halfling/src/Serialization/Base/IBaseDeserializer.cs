@@ -10,6 +10,17 @@ namespace Halfling.Serialization.Base
     {
         bool CanRead(Type type);
 
-        object Read(TSerializer s, TSource source, Type type, ProgressTracker? progressTracker, MemberInfo? member);
+        object Read(TSerializer s, TSource source, Type type, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            return Read(s, source, type, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        object Read(TSerializer s, TSource source, Type type, ProgressTracker? progressTracker)
+        {
+            return Read(s, source, type, progressTracker, null);
+        }
     }
 }

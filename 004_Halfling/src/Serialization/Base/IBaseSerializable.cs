@@ -8,6 +8,17 @@ namespace Halfling.Serialization.Base
     /// </summary>
     public interface IBaseSerializable<TSerializer, TDest>
     {
-        void WriteTo(TSerializer s, TDest dest, ProgressTracker? progressTracker, MemberInfo? member);
+        void WriteTo(TSerializer s, TDest dest, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            WriteTo(s, dest, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        void WriteTo(TSerializer s, TDest dest, ProgressTracker? progressTracker)
+        {
+            WriteTo(s, dest, progressTracker, null);
+        }
     }
 }

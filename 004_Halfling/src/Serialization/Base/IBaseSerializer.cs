@@ -10,6 +10,17 @@ namespace Halfling.Serialization.Base
     {
         bool CanWrite(Type type);
 
-        void Write(TSerializer s, TDest dest, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member);
+        void Write(TSerializer s, TDest dest, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            Write(s, dest, obj, type, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        void Write(TSerializer s, TDest dest, object obj, Type type, ProgressTracker? progressTracker)
+        {
+            Write(s, dest, obj, type, progressTracker, null);
+        }
     }
 }

@@ -29,6 +29,27 @@ namespace Halfling.Serialization.Base
         private readonly List<object> _customDeserializers = new List<object>();
         private readonly ThreadLocal<WriteOperation?> _writeOperation = new ThreadLocal<WriteOperation?>();
 
+        protected SerializerBase()
+        {
+        }
+
+        /// <summary>
+        /// A serializer that starts with the custom serializers of <paramref name="other"/>.
+        /// </summary>
+        protected SerializerBase(TSelf other)
+        {
+            _customSerializers.AddRange(other._customSerializers);
+            _customDeserializers.AddRange(other._customDeserializers);
+            UseDefaultSerializers = other.UseDefaultSerializers;
+        }
+
+        /// <summary>
+        /// Whether the [DefaultSerializer] classes are asked after the custom serializers.
+        /// </summary>
+        public bool UseDefaultSerializers { get; protected init; } = true;
+
+        private object[] DefaultSerializers => UseDefaultSerializers ? SerializerCache.GetDefaultSerializers() : Array.Empty<object>();
+
         /// <summary>
         /// The attribute that marks this format's reading constructor.
         /// </summary>
@@ -56,15 +77,24 @@ namespace Halfling.Serialization.Base
             Write(dest, obj, typeof(T), flags, progressTracker, member);
         }
 
+        /// <summary>
+        /// Writes with the value's own type as the declared type.
+        /// </summary>
+        public void Write(TDest dest, object? obj, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
+            Write(dest, obj, obj?.GetType() ?? typeof(object), flags, progressTracker, member);
+        }
+
         public void Write(TDest dest, object? obj, Type type, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
+            var callingPlace = CustomSerializerScope.TakeCallingPlace();
             var operation = _writeOperation.Value;
             var isOuter = operation == null;
             if (isOuter)
                 _writeOperation.Value = operation = new WriteOperation();
             try
             {
-                WriteValue(dest, obj, type, flags, progressTracker, member, operation!);
+                WriteValue(dest, obj, type, flags, progressTracker, member, operation!, callingPlace);
             }
             finally
             {
@@ -73,12 +103,12 @@ namespace Halfling.Serialization.Base
             }
         }
 
-        private void WriteValue(TDest dest, object? obj, Type type, WriteFlags flags, ProgressTracker? progressTracker, MemberInfo? member, WriteOperation operation)
+        private void WriteValue(TDest dest, object? obj, Type type, WriteFlags flags, ProgressTracker? progressTracker, MemberInfo? member, WriteOperation operation, object? callingPlace)
         {
             var overrideType = member?.GetCustomAttribute<SerializeAttribute>(true)?.OverrideSerializer;
-            if (overrideType != null && obj != null)
+            if (overrideType != null)
             {
-                if (TryWriteWith(SerializerCache.Get(overrideType), dest, obj, type, progressTracker, member))
+                if (TryWriteWith(SerializerCache.Get(overrideType), dest, obj!, type, progressTracker, member, callingPlace))
                     return;
             }
 
@@ -111,18 +141,20 @@ namespace Halfling.Serialization.Base
                 }
                 dest = WriteHeader(dest, type, typeName, SerialTypes.GetBaseTypeAttribute(type), id);
             }
-            WriteContent(dest, obj, actualType, progressTracker, member);
+            WriteContent(dest, obj, actualType, progressTracker, member, callingPlace);
         }
 
         /// <summary>
         /// Writes <paramref name="obj"/> without its type or reference header, by the first way
         /// that serves its type.
         /// </summary>
-        protected void WriteContent(TDest dest, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member)
+        /// <param name="callingPlace">The generic place the value came through, if any; a
+        /// serializer already writing this value there is not asked again.</param>
+        protected void WriteContent(TDest dest, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member, object? callingPlace = null)
         {
-            foreach (var serializer in _customSerializers.Concat(SerializerCache.GetDefaultSerializers()))
+            foreach (var serializer in CustomSerializerScope.Current.Concat(_customSerializers).Concat(DefaultSerializers))
             {
-                if (TryWriteWith(serializer, dest, obj, type, progressTracker, member))
+                if (TryWriteWith(serializer, dest, obj, type, progressTracker, member, callingPlace))
                     return;
             }
 
@@ -143,16 +175,23 @@ namespace Halfling.Serialization.Base
             WriteGeneric(dest, writer => writer.ReflectiveWrite(obj, type, progressTracker));
         }
 
-        private bool TryWriteWith(object serializer, TDest dest, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member)
+        private bool TryWriteWith(object serializer, TDest dest, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member, object? callingPlace)
         {
+            if (CustomSerializerScope.IsActive(serializer, type, dest, callingPlace))
+                return false;
             if (serializer is IBaseSerializer<TSelf, TDest> formatSerializer && formatSerializer.CanWrite(type))
             {
-                formatSerializer.Write(Self, dest, obj, type, progressTracker, member);
+                using (CustomSerializerScope.Enter(serializer, type, dest!))
+                    formatSerializer.Write(Self, dest, obj, type, progressTracker, member);
                 return true;
             }
             if (serializer is IGenericSerializer genericSerializer && genericSerializer.CanWrite(type))
             {
-                WriteGeneric(dest, writer => genericSerializer.Write(writer, obj, type, progressTracker, member));
+                WriteGeneric(dest, writer =>
+                {
+                    using (CustomSerializerScope.Enter(serializer, type, writer.Target))
+                        genericSerializer.Write(writer, obj, type, progressTracker, member);
+                });
                 return true;
             }
             return false;
@@ -186,12 +225,13 @@ namespace Halfling.Serialization.Base
 
         public object? Read(TSource source, Type type, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
+            var callingPlace = CustomSerializerScope.TakeCallingPlace();
             var isOuter = !SerialState.CurrentOperation.TryGetCustomObject(OperationKey, out _);
             using var state = isOuter ? SerialState.BeginSerializerOperation() : null;
             state?.SetCustomObject(OperationKey, this);
             try
             {
-                return ReadValue(source, type, flags, progressTracker, member);
+                return ReadValue(source, type, flags, progressTracker, member, callingPlace);
             }
             catch (Exception e) when (e is not DeserializeException { Data: var data } || !data.Contains(LocatedKey))
             {
@@ -221,13 +261,13 @@ namespace Halfling.Serialization.Base
             return result;
         }
 
-        private object? ReadValue(TSource source, Type type, ReadFlags flags, ProgressTracker? progressTracker, MemberInfo? member)
+        private object? ReadValue(TSource source, Type type, ReadFlags flags, ProgressTracker? progressTracker, MemberInfo? member, object? callingPlace)
         {
             var overrideType = member?.GetCustomAttribute<SerializeAttribute>(true)?.OverrideDeserializer;
             if (overrideType != null)
             {
                 var deserializer = SerializerCache.Get(overrideType);
-                if (TryReadWith(deserializer, source, type, progressTracker, member, out var overridden))
+                if (TryReadWith(deserializer, source, type, progressTracker, member, callingPlace, out var overridden))
                     return overridden;
             }
 
@@ -258,7 +298,7 @@ namespace Halfling.Serialization.Base
             if (SerialTypes.IsNullable(actualType, out var underlyingType))
                 actualType = underlyingType;
 
-            var obj = ReadNew(source, actualType, progressTracker, member, trackKey);
+            var obj = ReadNew(source, actualType, progressTracker, member, trackKey, callingPlace);
             if (trackKey != null)
                 SerialState.CurrentOperation.TrackObject(trackKey, obj);
             return obj;
@@ -267,11 +307,11 @@ namespace Halfling.Serialization.Base
         /// <summary>
         /// Reads a new object of exactly <paramref name="type"/>, without a header.
         /// </summary>
-        protected object ReadNew(TSource source, Type type, ProgressTracker? progressTracker, MemberInfo? member, object? trackKey = null)
+        protected object ReadNew(TSource source, Type type, ProgressTracker? progressTracker, MemberInfo? member, object? trackKey = null, object? callingPlace = null)
         {
-            foreach (var deserializer in _customDeserializers.Concat(SerializerCache.GetDefaultSerializers()))
+            foreach (var deserializer in CustomSerializerScope.Current.Concat(_customDeserializers).Concat(DefaultSerializers))
             {
-                if (TryReadWith(deserializer, source, type, progressTracker, member, out var result))
+                if (TryReadWith(deserializer, source, type, progressTracker, member, callingPlace, out var result))
                     return result;
             }
 
@@ -291,19 +331,26 @@ namespace Halfling.Serialization.Base
             return obj;
         }
 
-        private bool TryReadWith(object deserializer, TSource source, Type type, ProgressTracker? progressTracker, MemberInfo? member, out object result)
+        private bool TryReadWith(object deserializer, TSource source, Type type, ProgressTracker? progressTracker, MemberInfo? member, object? callingPlace, out object result)
         {
+            result = null!;
+            if (CustomSerializerScope.IsActive(deserializer, type, source, callingPlace))
+                return false;
             if (deserializer is IBaseDeserializer<TSelf, TSource> formatDeserializer && formatDeserializer.CanRead(type))
             {
-                result = formatDeserializer.Read(Self, source, type, progressTracker, member);
+                using (CustomSerializerScope.Enter(deserializer, type, source!))
+                    result = formatDeserializer.Read(Self, source, type, progressTracker, member);
                 return true;
             }
             if (deserializer is IGenericDeserializer genericDeserializer && genericDeserializer.CanRead(type))
             {
-                result = ReadGeneric(source, reader => genericDeserializer.Read(reader, type, progressTracker, member));
+                result = ReadGeneric(source, reader =>
+                {
+                    using (CustomSerializerScope.Enter(deserializer, type, reader.Source!))
+                        return genericDeserializer.Read(reader, type, progressTracker, member);
+                });
                 return true;
             }
-            result = null!;
             return false;
         }
 
@@ -312,12 +359,13 @@ namespace Halfling.Serialization.Base
         /// </summary>
         public void ReadContent(TSource source, object obj, Type type, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
+            var callingPlace = CustomSerializerScope.TakeCallingPlace();
             var isOuter = !SerialState.CurrentOperation.TryGetCustomObject(OperationKey, out _);
             using var state = isOuter ? SerialState.BeginSerializerOperation() : null;
             state?.SetCustomObject(OperationKey, this);
             try
             {
-                ReadContentCore(source, obj, type, progressTracker, member, false);
+                ReadContentCore(source, obj, type, progressTracker, member, false, callingPlace);
             }
             catch (Exception e) when (e is not DeserializeException { Data: var data } || !data.Contains(LocatedKey))
             {
@@ -330,22 +378,26 @@ namespace Halfling.Serialization.Base
             ReadContent(source, obj, obj.GetType(), flags, progressTracker, member);
         }
 
-        private void ReadContentCore(TSource source, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member, bool isNew)
+        private void ReadContentCore(TSource source, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member, bool isNew, object? callingPlace = null)
         {
             if (!isNew)
             {
-                foreach (var deserializer in _customDeserializers.Concat(SerializerCache.GetDefaultSerializers()))
+                foreach (var deserializer in CustomSerializerScope.Current.Concat(_customDeserializers).Concat(DefaultSerializers))
                 {
+                    if (CustomSerializerScope.IsActive(deserializer, type, source, callingPlace))
+                        continue;
                     if (deserializer is IBaseContentDeserializer<TSelf, TSource> formatDeserializer && formatDeserializer.CanReadContent(type))
                     {
-                        formatDeserializer.ReadContent(Self, source, obj, type, progressTracker, member);
+                        using (CustomSerializerScope.Enter(deserializer, type, source!))
+                            formatDeserializer.ReadContent(Self, source, obj, type, progressTracker, member);
                         return;
                     }
                     if (deserializer is IGenericContentDeserializer genericDeserializer && genericDeserializer.CanReadContent(type))
                     {
                         ReadGeneric(source, reader =>
                         {
-                            genericDeserializer.ReadContent(reader, obj, type, progressTracker, member);
+                            using (CustomSerializerScope.Enter(deserializer, type, reader.Source!))
+                                genericDeserializer.ReadContent(reader, obj, type, progressTracker, member);
                             return obj;
                         });
                         return;

@@ -13,7 +13,18 @@ namespace Halfling.Serialization.DefaultSerializers
     {
         private static readonly Dictionary<Type, object> s_instances = new Dictionary<Type, object>();
         private static object[] s_defaults = Array.Empty<object>();
-        private static int s_scannedAssemblyCount = -1;
+        private static readonly object s_scanLock = new object();
+        private static bool s_scanned;
+
+        static SerializerCache()
+        {
+            // A newly loaded assembly may bring more default serializers.
+            AppDomain.CurrentDomain.AssemblyLoad += (_, _) =>
+            {
+                lock (s_scanLock)
+                    s_scanned = false;
+            };
+        }
 
         public static T Get<T>() where T : class
         {
@@ -38,33 +49,30 @@ namespace Halfling.Serialization.DefaultSerializers
         /// </summary>
         internal static object[] GetDefaultSerializers()
         {
-            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
-            lock (s_instances)
+            lock (s_scanLock)
             {
-                if (assemblies.Length == s_scannedAssemblyCount)
+                if (s_scanned)
                     return s_defaults;
-                s_scannedAssemblyCount = assemblies.Length;
-            }
 
-            var found = new List<(int Order, string Name, Type Type)>();
-            foreach (var assembly in assemblies)
-            {
-                if (assembly.IsDynamic)
-                    continue;
-                foreach (var type in SerialTypes.GetLoadableTypes(assembly))
+                var found = new List<(int Order, string Name, Type Type)>();
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    if (type.IsAbstract || type.ContainsGenericParameters)
+                    if (assembly.IsDynamic)
                         continue;
-                    var attribute = type.GetCustomAttribute<DefaultSerializerAttribute>(false);
-                    if (attribute != null)
-                        found.Add((attribute.Order, type.FullName ?? type.Name, type));
+                    foreach (var type in SerialTypes.GetLoadableTypes(assembly))
+                    {
+                        if (type.IsAbstract || type.ContainsGenericParameters)
+                            continue;
+                        var attribute = type.GetCustomAttribute<DefaultSerializerAttribute>(false);
+                        if (attribute != null)
+                            found.Add((attribute.Order, type.FullName ?? type.Name, type));
+                    }
                 }
-            }
 
-            var defaults = found.OrderBy(f => f.Order).ThenBy(f => f.Name, StringComparer.Ordinal).Select(f => Get(f.Type)).ToArray();
-            lock (s_instances)
-                s_defaults = defaults;
-            return defaults;
+                s_defaults = found.OrderBy(f => f.Order).ThenBy(f => f.Name, StringComparer.Ordinal).Select(f => Get(f.Type)).ToArray();
+                s_scanned = true;
+                return s_defaults;
+            }
         }
     }
 }

@@ -8,7 +8,6 @@ using Halfling.Pooling;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Generic;
 using Halfling.Serialization.ObjectText;
-using Halfling.Utils;
 
 namespace Halfling.Serialization.DefaultSerializers
 {

@@ -5,7 +5,6 @@ using Halfling.ObjectText;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Generic;
 using Halfling.Serialization.ObjectText;
-using Halfling.Utils;
 
 namespace Halfling.Serialization.DefaultSerializers
 {

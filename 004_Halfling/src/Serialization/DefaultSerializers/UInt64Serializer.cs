@@ -8,7 +8,6 @@ using Halfling.Serialization.Base;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.ObjectBits;
 using Halfling.Serialization.ObjectText;
-using Halfling.Utils;
 
 namespace Halfling.Serialization.DefaultSerializers
 {

@@ -35,6 +35,11 @@ namespace Halfling.Serialization.Generic
 
         public bool HasValue => _source != null;
 
+        /// <summary>
+        /// The place this reader reads from; null when its path was absent.
+        /// </summary>
+        internal IGenericSource? Source => _source;
+
         public T Read<T>(ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
             return (T)Read(typeof(T), flags, progressTracker, member)!;
@@ -43,15 +48,11 @@ namespace Halfling.Serialization.Generic
         public object? Read(Type type, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
             var source = RequireSource();
-            if (_customDeserializers != null)
+            using (CustomSerializerScope.Begin(_customDeserializers))
             {
-                foreach (var custom in _customDeserializers)
-                {
-                    if (custom is IGenericDeserializer deserializer && deserializer.CanRead(type))
-                        return deserializer.Read(this, type, progressTracker, member);
-                }
+                CustomSerializerScope.SetCallingPlace(source);
+                return source.Read(type, flags, progressTracker, member);
             }
-            return source.Read(type, flags, progressTracker, member);
         }
 
         public T ReadOptional<T>(T defaultValue = default!, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
@@ -79,7 +80,12 @@ namespace Halfling.Serialization.Generic
         /// </summary>
         public void ReadContent(object obj, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
-            RequireSource().ReadContent(obj, obj.GetType(), flags, progressTracker, member);
+            var source = RequireSource();
+            using (CustomSerializerScope.Begin(_customDeserializers))
+            {
+                CustomSerializerScope.SetCallingPlace(source);
+                source.ReadContent(obj, obj.GetType(), flags, progressTracker, member);
+            }
         }
 
         public void ReadContentFromPath(string path, object obj, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
@@ -99,7 +105,8 @@ namespace Halfling.Serialization.Generic
         }
 
         /// <summary>
-        /// A reader for the same place that asks the given deserializers first.
+        /// A reader for the same place that asks the given deserializers first, also for the
+        /// values nested in what it reads.
         /// </summary>
         public GenericSerialReader GetReaderWithCustomDeserializers(params object[] deserializers)
         {
@@ -139,6 +146,13 @@ namespace Halfling.Serialization.Generic
                     }
                     progressTracker?.IncreaseProgress();
                 }
+            }
+
+            foreach (var saverMember in ReflectiveMember.GetObjectSaverMembers(type))
+            {
+                var saver = source.CreateObjectSaver();
+                if (saver != null)
+                    saverMember.SetValue(obj, saver);
             }
         }
 

@@ -25,6 +25,11 @@ namespace Halfling.Serialization.Generic
             _customSerializers = customSerializers;
         }
 
+        /// <summary>
+        /// The place this writer writes to.
+        /// </summary>
+        internal IGenericTarget Target => _target;
+
         public void Write<T>(T obj, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
             Write(obj, typeof(T), flags, progressTracker, member);
@@ -40,18 +45,11 @@ namespace Halfling.Serialization.Generic
 
         public void Write(object? obj, Type type, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
-            if (obj != null)
+            using (CustomSerializerScope.Begin(_customSerializers))
             {
-                foreach (var custom in _customSerializers)
-                {
-                    if (custom is IGenericSerializer serializer && serializer.CanWrite(type))
-                    {
-                        serializer.Write(this, obj, type, progressTracker, member);
-                        return;
-                    }
-                }
+                CustomSerializerScope.SetCallingPlace(_target);
+                _target.Write(obj, type, flags, progressTracker, member);
             }
-            _target.Write(obj, type, flags, progressTracker, member);
         }
 
         public void WriteToPath<T>(string path, T obj, WriteFlags flags = WriteFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
@@ -70,8 +68,8 @@ namespace Halfling.Serialization.Generic
         }
 
         /// <summary>
-        /// A writer for the same place that asks the given serializers first. They apply to the
-        /// values written through it and the writers taken from it by path.
+        /// A writer for the same place that asks the given serializers first, for the values
+        /// written through it (and the values nested in them) and the writers taken from it by path.
         /// </summary>
         public GenericSerialWriter GetWriterWithCustomSerializers(params object[] serializers)
         {

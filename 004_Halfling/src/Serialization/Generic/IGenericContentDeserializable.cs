@@ -8,6 +8,17 @@ namespace Halfling.Serialization.Generic
     /// </summary>
     public interface IGenericContentDeserializable
     {
-        void ReadContentFrom(GenericSerialReader reader, ProgressTracker? progressTracker, MemberInfo? member);
+        void ReadContentFrom(GenericSerialReader reader, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            ReadContentFrom(reader, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        void ReadContentFrom(GenericSerialReader reader, ProgressTracker? progressTracker)
+        {
+            ReadContentFrom(reader, progressTracker, null);
+        }
     }
 }

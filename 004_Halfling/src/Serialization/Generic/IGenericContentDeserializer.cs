@@ -10,6 +10,17 @@ namespace Halfling.Serialization.Generic
     {
         bool CanReadContent(Type type);
 
-        void ReadContent(GenericSerialReader reader, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member);
+        void ReadContent(GenericSerialReader reader, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            ReadContent(reader, obj, type, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        void ReadContent(GenericSerialReader reader, object obj, Type type, ProgressTracker? progressTracker)
+        {
+            ReadContent(reader, obj, type, progressTracker, null);
+        }
     }
 }

@@ -10,6 +10,17 @@ namespace Halfling.Serialization.Generic
     {
         bool CanRead(Type type);
 
-        object Read(GenericSerialReader reader, Type type, ProgressTracker? progressTracker, MemberInfo? member);
+        object Read(GenericSerialReader reader, Type type, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            return Read(reader, type, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        object Read(GenericSerialReader reader, Type type, ProgressTracker? progressTracker)
+        {
+            return Read(reader, type, progressTracker, null);
+        }
     }
 }

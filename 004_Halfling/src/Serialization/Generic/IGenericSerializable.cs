@@ -9,6 +9,17 @@ namespace Halfling.Serialization.Generic
     /// </summary>
     public interface IGenericSerializable
     {
-        void WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, MemberInfo? member);
+        void WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            WriteTo(writer, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        void WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker)
+        {
+            WriteTo(writer, progressTracker, null);
+        }
     }
 }

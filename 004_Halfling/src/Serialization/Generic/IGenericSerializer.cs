@@ -11,6 +11,17 @@ namespace Halfling.Serialization.Generic
     {
         bool CanWrite(Type type);
 
-        void Write(GenericSerialWriter writer, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member);
+        void Write(GenericSerialWriter writer, object obj, Type type, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            Write(writer, obj, type, progressTracker);
+        }
+
+        /// <summary>
+        /// The form without the member; a type implements one of the two forms.
+        /// </summary>
+        void Write(GenericSerialWriter writer, object obj, Type type, ProgressTracker? progressTracker)
+        {
+            Write(writer, obj, type, progressTracker, null);
+        }
     }
 }

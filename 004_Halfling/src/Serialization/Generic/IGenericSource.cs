@@ -23,6 +23,11 @@ namespace Halfling.Serialization.Generic
         object Key { get; }
 
         /// <summary>
+        /// Writes objects back to this place, for [ObjectSaver] fields; null when the format can't.
+        /// </summary>
+        Halfling.ObjectText.IObjectSaver? CreateObjectSaver();
+
+        /// <summary>
         /// Where this place is, for error messages.
         /// </summary>
         string Describe();

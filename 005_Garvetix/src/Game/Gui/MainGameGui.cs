@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using Garvetix.Localization;
 using Halfling.Gui.Components.Input.Actions;
 using Halfling.Input.Commands;
-using Halfling.DebugUi;
 using Garvetix.Campaigns;
 using Garvetix.Simulation;
 using Halfling.Commands;

@@ -6,7 +6,6 @@ using Halfling.Geometry;
 using Halfling.Physics2D.Dynamics.Joints;
 using Halfling.Serialization;
 using System;
-using Log = Halfling.DebugUi.DebugLogger;
 using Garvetix.Simulation;
 using Garvetix.Ships.Doodads;
 using Garvetix.Planets;

@@ -2,7 +2,6 @@ using Halfling.Geometry;
 using Halfling.Gui.Animation;
 using Halfling.Pooling;
 using Halfling.Serialization;
-using Halfling.Threading.Tasks;
 using Halfling.Timing;
 using System.Collections.Generic;
 using Halfling.Graphics;

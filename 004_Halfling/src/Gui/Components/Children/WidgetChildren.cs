@@ -3,6 +3,8 @@ using Halfling.Graphics.RenderTrees;
 using Halfling.Gui.Components.AutoSizing;
 using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Components.Rects;
+using Halfling.Gui.Components.Scrolling;
+using Halfling.Gui.Components.ToolTips;
 using Halfling.Serialization;
 using System;
 using System.Collections;
@@ -16,8 +18,8 @@ namespace Halfling.Gui.Components.Children;
 /// of earlier ones: they draw later and get the mouse first.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
-public class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IWidgetParent, IWidgetStatus, IFrameEvents,
-    IDesiredSizeProvider, IContentsBoundsProvider, IChildAutoSizeSuppressor
+public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IWidgetParent, IWidgetStatus, IFrameEvents,
+    IDesiredSizeProvider, IContentsBoundsProvider, IChildAutoSizeSuppressor, IScrollable, IChildRaiseable
     where TChild : Widget {
 
     private const float SignificantChange = 0.001f;
@@ -56,6 +58,7 @@ public class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IWidgetPar
     private Borders p_borderPadding;
     private Borders p_clipPadding;
     private bool p_clipChildren;
+    private Vector2 p_scrollOffset;
     private bool _isInputActive;
     private bool _isRenderingActive;
     private bool _needsDesiredSize = true;
@@ -126,6 +129,20 @@ public class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IWidgetPar
         set {
             if (value != p_clipChildren) {
                 p_clipChildren = value;
+                RefreshClientRect();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Gets or sets how far the children are scrolled: the client rect moves up and left by it,
+    /// while the clip rect stays.
+    /// </summary>
+    public Vector2 ScrollOffset {
+        get => p_scrollOffset;
+        set {
+            if (value != p_scrollOffset) {
+                p_scrollOffset = value;
                 RefreshClientRect();
             }
         }
@@ -275,6 +292,12 @@ public class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IWidgetPar
     /// </summary>
     public void RaiseToFront(TChild child) {
         MoveChild(child, _children.Count - 1);
+    }
+
+    void IChildRaiseable.RaiseToFront(Widget child) {
+        if (child is TChild c && _children.Contains(c)) {
+            RaiseToFront(c);
+        }
     }
 
     #endregion
@@ -449,7 +472,10 @@ public class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IWidgetPar
     private void RefreshClientRect() {
         Rect clip = ClipScreenRect;
         _renderNode.Clipper = ClipChildren ? clip : null;
-        _clientRectProvider.ScreenRect = BorderPadding.ShrinkRect(clip);
+        Rect client = BorderPadding.ShrinkRect(clip);
+        client.X -= p_scrollOffset.X;
+        client.Y -= p_scrollOffset.Y;
+        _clientRectProvider.ScreenRect = client;
         InvalidateContentsBounds();
     }
 
@@ -572,6 +598,11 @@ public class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IWidgetPar
     /// Children are anchored in the client rect.
     /// </summary>
     IRectProvider IWidgetParent.RectProvider => _clientRectProvider;
+
+    /// <summary>
+    /// Children show their tooltips on the display named by this container's widget.
+    /// </summary>
+    IToolTipDisplay? IWidgetParent.ToolTipDisplay => Widget?.ToolTipDisplay;
 
     bool IWidgetStatus.IsActive => IsActive;
 

@@ -1,5 +1,6 @@
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Graphics.RenderTrees;
 using Halfling.Gui.Components.Rects;
 using Halfling.Serialization;
 using System;
@@ -20,16 +21,19 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
     private IRectProvider p_rectProvider;
     private Borders p_borders;
     private readonly SimpleRectProvider _innerRectProvider;
+    private Borders p_bleed;
+    private NineSliceFlags p_flags = NineSliceFlags.All;
+    private bool _needsRefresh;
 
-    public WidgetSprite TopLeftSprite { get; } = new();
-    public WidgetSprite TopSprite { get; } = new();
-    public WidgetSprite TopRightSprite { get; } = new();
-    public WidgetSprite LeftSprite { get; } = new();
-    public WidgetSprite CenterSprite { get; } = new();
-    public WidgetSprite RightSprite { get; } = new();
-    public WidgetSprite BottomLeftSprite { get; } = new();
-    public WidgetSprite BottomSprite { get; } = new();
-    public WidgetSprite BottomRightSprite { get; } = new();
+    public NineSliceSprite TopLeftSprite { get; } = new();
+    public NineSliceSprite TopSprite { get; } = new();
+    public NineSliceSprite TopRightSprite { get; } = new();
+    public NineSliceSprite LeftSprite { get; } = new();
+    public NineSliceSprite CenterSprite { get; } = new();
+    public NineSliceSprite RightSprite { get; } = new();
+    public NineSliceSprite BottomLeftSprite { get; } = new();
+    public NineSliceSprite BottomSprite { get; } = new();
+    public NineSliceSprite BottomRightSprite { get; } = new();
 
     /// <summary>
     /// Gets or sets the rect the nine-slice covers.
@@ -65,13 +69,19 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
     /// Gets or sets how far the drawn parts reach out past the rect.
     /// </summary>
     [Serialize(Optional = true)]
-    public Borders Bleed { get; set; }
+    public Borders Bleed {
+        get => p_bleed;
+        set { if (value != p_bleed) { p_bleed = value; SetNeedsRefresh(); } }
+    }
 
     /// <summary>
     /// Gets or sets which of the nine parts are shown.
     /// </summary>
     [Serialize(Optional = true)]
-    public NineSliceFlags Flags { get; set; } = NineSliceFlags.All;
+    public NineSliceFlags Flags {
+        get => p_flags;
+        set { if (value != p_flags) { p_flags = value; SetNeedsRefresh(); } }
+    }
 
     /// <summary>
     /// Gets the screen rect the parts are drawn in: the provider's rect grown by Bleed.
@@ -99,6 +109,50 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
 
     private void RefreshInnerRect() {
         _innerRectProvider.ScreenRect = InnerScreenRect;
+        SetNeedsRefresh();
+    }
+
+    protected override void OnComponentActivated() {
+        SetNeedsRefresh();
+    }
+
+    private void SetNeedsRefresh() {
+        if (!_needsRefresh) {
+            _needsRefresh = true;
+            AddOneTimePreGuiDrawCallback(Refresh, true, 600);
+        }
+    }
+
+    /// <summary>
+    /// Rebuilds one quad per shown part. The corners keep the borders' size, the edges stretch
+    /// between them and the center fills the inside.
+    /// </summary>
+    private void Refresh() {
+        _needsRefresh = false;
+        _renderNode.Clear();
+
+        Rect outer = OuterScreenRect;
+        Borders b = Borders + Bleed;
+        float x0 = outer.Left, x1 = outer.Left + b.Left, x2 = outer.Right - b.Right, x3 = outer.Right;
+        float y0 = outer.Top, y1 = outer.Top + b.Top, y2 = outer.Bottom - b.Bottom, y3 = outer.Bottom;
+
+        AddPart(NineSliceFlags.TopLeft, TopLeftSprite, x0, y0, x1, y1);
+        AddPart(NineSliceFlags.Top, TopSprite, x1, y0, x2, y1);
+        AddPart(NineSliceFlags.TopRight, TopRightSprite, x2, y0, x3, y1);
+        AddPart(NineSliceFlags.Left, LeftSprite, x0, y1, x1, y2);
+        AddPart(NineSliceFlags.Center, CenterSprite, x1, y1, x2, y2);
+        AddPart(NineSliceFlags.Right, RightSprite, x2, y1, x3, y2);
+        AddPart(NineSliceFlags.BottomLeft, BottomLeftSprite, x0, y2, x1, y3);
+        AddPart(NineSliceFlags.Bottom, BottomSprite, x1, y2, x2, y3);
+        AddPart(NineSliceFlags.BottomRight, BottomRightSprite, x2, y2, x3, y3);
+    }
+
+    private void AddPart(NineSliceFlags flag, NineSliceSprite sprite, float left, float top, float right, float bottom) {
+        if ((p_flags & flag) == 0 || right <= left || bottom <= top) {
+            return;
+        }
+        Rect rect = Rect.FromEdges(left, top, right, bottom);
+        _renderNode.Add(new QuadNode(new Quad(rect, sprite), sprite));
     }
 
     /// <summary>
@@ -133,6 +187,7 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
         BottomLeftSprite.CopyFrom(sprite);
         BottomSprite.CopyFrom(sprite);
         BottomRightSprite.CopyFrom(sprite);
+        SetNeedsRefresh();
     }
 
     public void CopySettingsFrom(WidgetNineSlice other) {
@@ -152,5 +207,6 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
         Borders = other.Borders;
         Bleed = other.Bleed;
         Flags = other.Flags;
+        SetNeedsRefresh();
     }
 }

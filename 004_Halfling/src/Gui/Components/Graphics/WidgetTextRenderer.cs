@@ -11,7 +11,6 @@ using Halfling.ObjectText;
 using Halfling.Serialization;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.ObjectText;
-using Cursor = Halfling.Graphics.Cursor;
 using System;
 using System.Collections.Generic;
 using Font = Halfling.Graphics.Text.Font;

@@ -1,4 +1,5 @@
 using Halfling.Gui.Components.Rects;
+using Halfling.Gui.Components.ToolTips;
 
 namespace Halfling.Gui.Components.Hierarchy;
 
@@ -21,4 +22,9 @@ public interface IWidgetParent {
     /// Gets the rect children are anchored in.
     /// </summary>
     IRectProvider RectProvider { get; }
+
+    /// <summary>
+    /// Gets the display that shows the tooltips of children that name none.
+    /// </summary>
+    IToolTipDisplay? ToolTipDisplay { get; }
 }

@@ -1,3 +1,4 @@
+using Halfling.Events;
 using Halfling.Input;
 using Halfling.Serialization;
 using System;
@@ -11,12 +12,17 @@ namespace Halfling.Gui.Components.Input;
 /// (HotkeyTriggered).
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
-public class WidgetInputStateController : WidgetComponent {
+public class WidgetInputStateController : WidgetComponent, IInputStateProvider {
 
     /// <summary>
     /// Occurs when State changes.
     /// </summary>
     public event EventHandler<EventArgs>? StateChanged;
+
+    /// <summary>
+    /// Occurs when State changes, with the old and the new state.
+    /// </summary>
+    public event EventHandler<ValueChangedEventArgs<InputState>>? InputStateChanged;
 
     /// <summary>
     /// Occurs when the mouse button was pressed on the widget and then released over it.
@@ -230,8 +236,10 @@ public class WidgetInputStateController : WidgetComponent {
         }
 
         if (state != _state) {
+            InputState old = _state;
             _state = state;
             StateChanged?.Invoke(this, EventArgs.Empty);
+            InputStateChanged?.Invoke(this, new ValueChangedEventArgs<InputState>(old, state));
         }
     }
 }

@@ -9,14 +9,14 @@ namespace Halfling.Gui.Components.Toggles;
 /// </summary>
 public class ActiveStateToggleCollection {
 
-    private readonly Dictionary<IActiveStateToggled, Toggle> _toggles = new();
+    private readonly Dictionary<IActiveStateToggled, IToggle> _toggles = new();
     private readonly Dictionary<IActiveStateToggled, EventHandler<EventArgs>> _handlers = new();
 
     /// <summary>
     /// Gets or sets the toggle that drives the target. Setting one applies its value at once and
     /// replaces any earlier toggle of the target.
     /// </summary>
-    public Toggle this[IActiveStateToggled target] {
+    public IToggle this[IActiveStateToggled target] {
         get => _toggles[target];
         set {
             if (target is null) throw new ArgumentNullException(nameof(target));
@@ -36,7 +36,7 @@ public class ActiveStateToggleCollection {
     /// Stops driving the target; its Active keeps its current value.
     /// </summary>
     public bool Remove(IActiveStateToggled target) {
-        if (_toggles.TryGetValue(target, out Toggle? toggle)) {
+        if (_toggles.TryGetValue(target, out IToggle? toggle)) {
             toggle.ValueChanged -= _handlers[target];
             _toggles.Remove(target);
             _handlers.Remove(target);
@@ -49,7 +49,7 @@ public class ActiveStateToggleCollection {
     /// Applies every toggle's current value to its target again.
     /// </summary>
     public void RefreshAll() {
-        foreach (KeyValuePair<IActiveStateToggled, Toggle> pair in _toggles) {
+        foreach (KeyValuePair<IActiveStateToggled, IToggle> pair in _toggles) {
             pair.Key.Active = pair.Value.Value;
         }
     }

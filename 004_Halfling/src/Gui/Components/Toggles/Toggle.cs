@@ -6,7 +6,7 @@ namespace Halfling.Gui.Components.Toggles;
 /// A boolean condition that tells when it changes. Assigned in ActiveStateToggleCollection, it
 /// drives the active state of a widget or component.
 /// </summary>
-public abstract class Toggle {
+public abstract class Toggle : IToggle {
 
     /// <summary>
     /// Occurs when Value may have changed.

@@ -541,7 +541,7 @@ namespace Halfling.Gui.Components.ToolTips
         /// </summary>
         private float GetPreferredHorizontalSpace()
         {
-            float maxHorizontalSpace = (this.Widget.AutoSize.AutoWidthMode == AutoMode.None ?
+            float maxHorizontalSpace = (this.Widget.AutoSize.AutoWidthMode == AutoSizeMode.Disable ?
                 this.Widget.ScreenRect.Width : this.Widget.AutoSize.DesiredScreenWidth);
             return Mathx.Min(PreferredHorizontalSpace, maxHorizontalSpace);
         }
@@ -551,7 +551,7 @@ namespace Halfling.Gui.Components.ToolTips
         /// </summary>
         private float GetPreferredVerticalSpace()
         {
-            float maxVerticalSpace = (this.Widget.AutoSize.AutoHeightMode == AutoMode.None ?
+            float maxVerticalSpace = (this.Widget.AutoSize.AutoHeightMode == AutoSizeMode.Disable ?
                 this.Widget.ScreenRect.Height : this.Widget.AutoSize.DesiredScreenHeight);
             return Mathx.Min(PreferredVerticalSpace, maxVerticalSpace);
         }

@@ -4,7 +4,6 @@ using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Gui.Quick.WidgetTypes;
 using Halfling.Pooling;
-using Halfling.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -360,7 +359,7 @@ namespace Halfling.Gui.Quick.Components
 				if (_phase != QuickGuiPhase.Output)
 				{
 					throw new InvalidOperationException(
-						$"{nameof(RetrieveWidget)} may only be called while in the Output phase.");
+						$"{nameof(TryRetrieveWidget)} may only be called while in the Output phase.");
 				}
 
 				using var modifierList = TempList<IQuickWidgetModifier>.Alloc();

@@ -12,9 +12,11 @@ namespace Halfling.Application;
 /// Stacks the application's states and runs the main loop. Each frame: FrameStarting, clock and
 /// window, input (top state, then InputEnded), update (top state, states that always update and
 /// states in limbo), the main thread's posted work, audio events, draw, then the delayed
-/// lifecycle hooks of the frame.
+/// lifecycle hooks of the frame. Game code reaches it as App.Director (or a state's Director); the
+/// class has its own name so that Director stays unambiguous in files that import both
+/// Halfling.Application and Halfling.App.
 /// </summary>
-public class Director
+public class AppDirector
 {
     private readonly List<AppState> _states = new List<AppState>();
     private readonly List<AppState> _limbo = new List<AppState>();
@@ -80,7 +82,7 @@ public class Director
     /// <summary>
     /// The thread creating the director is taken as the main thread until <see cref="Run"/>.
     /// </summary>
-    public Director()
+    public AppDirector()
     {
         MainThread = Thread.CurrentThread;
     }
@@ -431,7 +433,8 @@ public class Director
     {
         _framesSinceFpsUpdate++;
         var elapsed = _fpsStopwatch.Elapsed.TotalSeconds;
-        if (elapsed >= 1)
+        // The first frame gives a first measure, so Fps is not zero during the first second.
+        if (elapsed >= 1 || (Fps == 0 && elapsed > 0))
         {
             Fps = (float)(_framesSinceFpsUpdate / elapsed);
             _framesSinceFpsUpdate = 0;

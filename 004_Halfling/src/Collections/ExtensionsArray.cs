@@ -1,0 +1,15 @@
+using System;
+
+namespace Halfling.Collections
+{
+    /// <summary>
+    /// Extension methods for arrays.
+    /// </summary>
+    public static class ExtensionsArray
+    {
+        /// <summary>
+        /// The index of the first element equal to <paramref name="item"/>, or -1 when there is none.
+        /// </summary>
+        public static int IndexOf<T>(this T[] array, T item) => Array.IndexOf(array, item);
+    }
+}

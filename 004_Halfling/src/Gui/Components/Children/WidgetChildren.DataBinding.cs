@@ -1,0 +1,23 @@
+using Halfling.Gui.Components.DataBinding;
+using System;
+using System.Collections.Generic;
+
+namespace Halfling.Gui.Components.Children;
+
+public partial class WidgetChildren<TChild> {
+
+    /// <summary>
+    /// Adds a child made by <paramref name="createWidget"/> for each item of the data source, and
+    /// keeps the children following the source's changes.
+    /// </summary>
+    public DataBinder<TChild, TData> BindToData<TData>(IDataSource<TData> source, Func<TData, TChild> createWidget) {
+        return new DataBinder<TChild, TData>(this, source, createWidget);
+    }
+
+    /// <summary>
+    /// Adds a child made by <paramref name="createWidget"/> for each item of the data.
+    /// </summary>
+    public DataBinder<TChild, TData> BindToData<TData>(IEnumerable<TData> data, Func<TData, TChild> createWidget) {
+        return new DataBinder<TChild, TData>(this, data, createWidget);
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using System.Threading.Tasks;
+using Halfling.Application;
+using Halfling.Geometry;
+using Halfling.Graphics.RenderTrees;
+using Halfling.Serialization;
+
+namespace Halfling.Gui.Dialogs;
+
+/// <summary>A dialog with a message and three buttons; Response tells which one closed it.</summary>
+[ReflectiveSerialization(Explicit = true)]
+public class ThreeButtonDialog : DialogBase
+{
+	/// <summary>Which button closed the dialog.</summary>
+	public enum DialogResponse
+	{
+		/// <summary>The dialog was closed without a button.</summary>
+		None,
+		Option1,
+		Option2,
+		Option3
+	}
+
+	private static ThreeButtonDialog? p_default;
+
+	public event EventHandler<EventArgs>? ButtonClicked;
+
+	/// <summary>
+	/// Built lazily with a null source so reading it does not recurse: a 400 wide box centered on
+	/// the screen, the message above, "Yes", "No" and "Cancel" side by side along the bottom.
+	/// </summary>
+	public static ThreeButtonDialog Default
+	{
+		get
+		{
+			if (p_default is null)
+			{
+				p_default = new ThreeButtonDialog(null, "");
+
+				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
+				p_default.OuterBox.AnchorRect = AnchorPresets.Center;
+				p_default.OuterBox.X = -200;
+				p_default.OuterBox.Width = 400;
+				p_default.OuterBox.AutoSize.AutoHeightMode = AutoSizeMode.Enable;
+				p_default.OuterBox.AutoSize.Anchor = new Vector2(0.5f, 0.5f);
+				p_default.OuterBox.AutoSize.MinHeight = 150;
+				p_default.OuterBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+				p_default.OuterBox.Children.BorderPadding = new Borders(10f);
+				p_default.OuterBox.DockedChildren.BorderPadding = new Borders(10f, 0f, 10f, 10f);
+				p_default.OuterBox.RenderSettings.PerformanceMode = RenderPerformanceMode.Static;
+
+				p_default.MessageLabel.CopySettingsFrom(Label.Default);
+				p_default.MessageLabel.AnchorRect = AnchorPresets.Fill;
+				p_default.MessageLabel.AutoSize.AutoHeightMode = AutoSizeMode.CalculateOnly;
+
+				p_default.ButtonBox.CopySettingsFrom(LayoutBox.Default);
+				p_default.ButtonBox.Height = 50f;
+				p_default.ButtonBox.DockMode = DockMode.Bottom;
+				p_default.ButtonBox.NineSlice.SelfActive = false;
+
+				p_default.Option1Button.CopySettingsFrom(Button.Default);
+				p_default.Option1Button.PercentileRect = new Rect(2f, 0f, 30f, 100f);
+				p_default.Option1Button.Text = "Yes";
+
+				p_default.Option2Button.CopySettingsFrom(Button.Default);
+				p_default.Option2Button.PercentileRect = new Rect(35f, 0f, 30f, 100f);
+				p_default.Option2Button.Text = "No";
+
+				p_default.Option3Button.CopySettingsFrom(Button.Default);
+				p_default.Option3Button.PercentileRect = new Rect(68f, 0f, 30f, 100f);
+				p_default.Option3Button.Text = "Cancel";
+				p_default.Option3Button.Hotkey = App.Keyboard.CreateHotkey(Input.Key.ViEscape);
+			}
+			return p_default;
+		}
+		set => p_default = value;
+	}
+
+	public LayoutBox OuterBox { get; }
+
+	public Label MessageLabel { get; }
+
+	public LayoutBox ButtonBox { get; }
+
+	public Button Option1Button { get; }
+
+	public Button Option2Button { get; }
+
+	public Button Option3Button { get; }
+
+	/// <summary>Gets which button closed the dialog, or None while it is open.</summary>
+	public DialogResponse Response { get; private set; }
+
+	public ThreeButtonDialog(ThreeButtonDialog? copySettingsFrom, string message, string? option1Text = null, string? option2Text = null, string? option3Text = null)
+	{
+		if (message is null) throw new ArgumentNullException(nameof(message));
+
+		OuterBox = new LayoutBox(null);
+		AddChild(OuterBox);
+
+		ButtonBox = new LayoutBox(null);
+		OuterBox.DockedChildren.Add(ButtonBox);
+
+		Option1Button = new Button(null);
+		ButtonBox.AddChild(Option1Button);
+		Option1Button.Clicked += (_, _) => Answer(DialogResponse.Option1);
+
+		Option2Button = new Button(null);
+		ButtonBox.AddChild(Option2Button);
+		Option2Button.Clicked += (_, _) => Answer(DialogResponse.Option2);
+
+		Option3Button = new Button(null);
+		ButtonBox.AddChild(Option3Button);
+		Option3Button.Clicked += (_, _) => Answer(DialogResponse.Option3);
+
+		MessageLabel = new Label(null);
+		OuterBox.AddChild(MessageLabel);
+
+		// The style is copied once every part exists; the texts are set after so they win.
+		if (copySettingsFrom is not null) CopySettingsFrom(copySettingsFrom);
+
+		MessageLabel.Text = message;
+		if (option1Text is not null) Option1Button.Text = option1Text;
+		if (option2Text is not null) Option2Button.Text = option2Text;
+		if (option3Text is not null) Option3Button.Text = option3Text;
+	}
+
+	public ThreeButtonDialog(string message, string? option1Text = null, string? option2Text = null, string? option3Text = null) : this(Default, message, option1Text, option2Text, option3Text) { }
+
+	/// <summary>Shows the dialog and completes with the button that closed it.</summary>
+	public static async Task<DialogResponse> Show(ThreeButtonDialog copySettingsFrom, string message, string? option1Text = null, string? option2Text = null, string? option3Text = null)
+	{
+		var dialog = new ThreeButtonDialog(copySettingsFrom, message, option1Text, option2Text, option3Text);
+		await App.Director.PushState(dialog, PopTaskMode.Immediate);
+		return dialog.Response;
+	}
+
+	public static async Task<DialogResponse> Show(string message, string? option1Text = null, string? option2Text = null, string? option3Text = null)
+	{
+		var dialog = new ThreeButtonDialog(message, option1Text, option2Text, option3Text);
+		await App.Director.PushState(dialog, PopTaskMode.Immediate);
+		return dialog.Response;
+	}
+
+	public void CopySettingsFrom(ThreeButtonDialog other)
+	{
+		if (other is null) throw new ArgumentNullException(nameof(other));
+
+		base.CopySettingsFrom(other);
+
+		OuterBox.CopySettingsFrom(other.OuterBox);
+		MessageLabel.CopySettingsFrom(other.MessageLabel);
+		ButtonBox.CopySettingsFrom(other.ButtonBox);
+		Option1Button.CopySettingsFrom(other.Option1Button);
+		Option2Button.CopySettingsFrom(other.Option2Button);
+		Option3Button.CopySettingsFrom(other.Option3Button);
+	}
+
+	public override string ToString() =>
+		base.ToString() + " \"" + MessageLabel.Text + "\"";
+
+	/// <summary>
+	/// The first answer wins: the response is kept, the dialog popped, then ButtonClicked raised.
+	/// </summary>
+	private void Answer(DialogResponse response)
+	{
+		if (Response != DialogResponse.None) return;
+		Response = response;
+		App.Director.PopState(this);
+		ButtonClicked?.Invoke(this, EventArgs.Empty);
+	}
+}

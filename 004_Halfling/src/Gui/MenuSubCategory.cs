@@ -1,0 +1,45 @@
+using Halfling.Graphics;
+using Halfling.Gui.Components.Menus;
+using Halfling.Gui.Components.Text;
+using Halfling.Serialization;
+using System;
+
+namespace Halfling.Gui;
+
+/// <summary>
+/// An entry of a context menu that opens a nested menu (MenuBox) beside it while hovered or
+/// clicked.
+/// </summary>
+[ReflectiveSerialization(Explicit = true)]
+public class MenuSubCategory : MenuItem {
+
+    /// <summary>
+    /// Gets the nested menu.
+    /// </summary>
+    public ContextMenu MenuBox { get; }
+
+    public MenuSubCategory(MenuItem? copySettingsFrom) : base(copySettingsFrom) {
+        MenuBox = new ContextMenu();
+        Components.Add(new WidgetChainedWidget(MenuBox));
+        MouseEntered += (_, _) => Open();
+        Clicked += (_, _) => Open();
+    }
+
+    public MenuSubCategory() : this(Default) {
+    }
+
+    public MenuItem AddItem(string name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null) => MenuBox.AddItem(name, icon, onClicked);
+
+    public MenuItem AddItem(ITextProvider name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null) => MenuBox.AddItem(name, icon, onClicked);
+
+    public MenuToggleItem AddToggleItem(ToggleButton.Style style, string name, bool selected = false, ISprite? icon = null, EventHandler<EventArgs>? onSelectedChanged = null) =>
+        MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged);
+
+    public MenuSeparator AddSeparator() => MenuBox.AddSeparator();
+
+    private void Open() {
+        if (Root is not null && IsInputActive && !MenuBox.SelfActive) {
+            MenuBox.ShowNear(Root, ScreenRect, Corner.TopRight, Corner.TopLeft);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+namespace Halfling.Gui.Quick.WidgetTypes
+{
+	/// <summary>
+	/// A context menu. It has no parent in the declared tree; it is shown by the widget its reference is given to.
+	/// </summary>
+	public sealed class ContextMenuType : IQuickWidgetType<ContextMenu>
+	{
+		public static readonly ContextMenuType Instance = new ContextMenuType();
+
+		private ContextMenuType()
+		{
+		}
+
+		public ContextMenu Create()
+		{
+			return new ContextMenu();
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using Halfling.ObjectBits;
+using Halfling.Serialization.Base;
+
+namespace Halfling.Serialization.ObjectBits
+{
+    public interface IObjectBitsContentDeserializable : IBaseContentDeserializable<ObjectBitsSerializer, OBNode>
+    {
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace Halfling
+{
+    public static partial class Util
+    {
+        private static readonly HttpClient s_stringDownloadClient = new HttpClient();
+
+        /// <summary>
+        /// Reads the text at <paramref name="url"/>: a file:// URL or a plain path is read from disk, anything
+        /// else is fetched with an HTTP GET.
+        /// </summary>
+        public static async Task<string> DownloadStringAsync(string url)
+        {
+            if(url == null)
+                throw new ArgumentNullException(nameof(url));
+            if(!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.IsFile)
+                return await File.ReadAllTextAsync(uri?.LocalPath ?? url);
+            return await s_stringDownloadClient.GetStringAsync(uri);
+        }
+    }
+}
