@@ -131,6 +131,7 @@ public static class Mathx
 
 	#region Powers and trigonometry
 
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static int Squared(this int a) => a * a;
 	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Squared(this float a) => a * a;
 	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Squared(this double a) => a * a;
 
@@ -265,6 +266,27 @@ public static class Mathx
 		t = Clamp01(t);
 		return UnclampedLerp(from, to, t * t * (3 - 2 * t));
 	}
+	public static double EaseIn(double from, double to, double t)
+	{
+		t = Clamp01(t);
+		return UnclampedLerp(from, to, t * t);
+	}
+	public static double EaseOut(double from, double to, double t)
+	{
+		t = 1 - Clamp01(t);
+		return UnclampedLerp(from, to, 1 - t * t);
+	}
+	public static double EaseInOut(double from, double to, double t)
+	{
+		t = Clamp01(t);
+		return UnclampedLerp(from, to, t * t * (3 - 2 * t));
+	}
+	/// <summary>
+	/// The byte forms (colour channels) ease in double and round to the nearest byte.
+	/// </summary>
+	public static byte EaseIn(byte from, byte to, double t) => (byte)Math.Round(EaseIn((double)from, to, t));
+	public static byte EaseOut(byte from, byte to, double t) => (byte)Math.Round(EaseOut((double)from, to, t));
+	public static byte EaseInOut(byte from, byte to, double t) => (byte)Math.Round(EaseInOut((double)from, to, t));
 	public static float EaseIn(float t) => EaseIn(0f, 1f, t);
 	public static float EaseOut(float t) => EaseOut(0f, 1f, t);
 	public static float EaseInOut(float t) => EaseInOut(0f, 1f, t);

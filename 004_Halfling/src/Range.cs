@@ -23,6 +23,15 @@ public struct Range<T> : IEquatable<Range<T>>
 	}
 
 	/// <summary>
+	/// A range holding the single value `value`.
+	/// </summary>
+	public Range(T value)
+	{
+		Min = value;
+		Max = value;
+	}
+
+	/// <summary>
 	/// False when Min and Max are the same value, so the range holds just that value.
 	/// </summary>
 	public readonly bool IsRanged => !EqualityComparer<T>.Default.Equals(Min, Max);
@@ -49,6 +58,11 @@ public struct Range<T> : IEquatable<Range<T>>
 	public override readonly int GetHashCode() => HashCode.Combine(Min, Max);
 	public static bool operator ==(Range<T> a, Range<T> b) => a.Equals(b);
 	public static bool operator !=(Range<T> a, Range<T> b) => !a.Equals(b);
+
+	/// <summary>
+	/// A single value stands for the range of just that value.
+	/// </summary>
+	public static implicit operator Range<T>(T value) => new Range<T>(value);
 
 	public override readonly string ToString() => $"{Min}..{Max}";
 }

@@ -9,7 +9,7 @@ namespace Halfling
 {
     public static partial class Util
     {
-        private static readonly HttpClient s_httpClient = new HttpClient();
+        private static readonly HttpClient s_downloadClient = new HttpClient();
 
         /// <summary>
         /// Opens the file or folder with the program the system associates with it (a folder opens
@@ -51,7 +51,7 @@ namespace Halfling
             if (uri.IsFile)
                 return File.OpenRead(uri.LocalPath);
 
-            var response = await s_httpClient.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
+            var response = await s_downloadClient.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
         }
@@ -68,19 +68,6 @@ namespace Halfling
             using (var source = await DownloadFileAsync(url, cancellationToken).ConfigureAwait(false))
             {
                 await source.CopyToAsync(destination, cancellationToken).ConfigureAwait(false);
-            }
-        }
-
-        /// <summary>
-        /// Reads the resource at <paramref name="url"/> as UTF-8 text (or the encoding its byte-order
-        /// mark names).
-        /// </summary>
-        public static async Task<string> DownloadStringAsync(string url, CancellationToken cancellationToken = default)
-        {
-            using (var source = await DownloadFileAsync(url, cancellationToken).ConfigureAwait(false))
-            using (var reader = new StreamReader(source))
-            {
-                return await reader.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
             }
         }
     }

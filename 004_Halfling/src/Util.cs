@@ -1,43 +1,28 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
 
 namespace Halfling
 {
     /// <summary>
-    /// Helpers shared by the engine and the game.
+    /// Odds and ends used across the engine and the programs built on it.
     /// </summary>
     public static partial class Util
     {
+        private static readonly HttpClient s_httpClient = new HttpClient();
+
         /// <summary>
-        /// The concrete types of the loaded assemblies that derive from (or implement)
-        /// <paramref name="baseType"/> and carry the attribute <typeparamref name="T"/>, with it.
+        /// Reads the text at <paramref name="url"/>: a file:// URL or a plain path is read from disk, anything
+        /// else is fetched with an HTTP GET.
         /// </summary>
-        public static IEnumerable<(Type Type, T Metadata)> GetTypesWithAttribute<T>(Type baseType) where T : Attribute
+        public static async Task<string> DownloadStringAsync(string url)
         {
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                if (assembly.IsDynamic)
-                    continue;
-                Type[] types;
-                try
-                {
-                    types = assembly.GetTypes();
-                }
-                catch (ReflectionTypeLoadException e)
-                {
-                    types = e.Types.Where(t => t != null).ToArray()!;
-                }
-                foreach (var type in types)
-                {
-                    if (type.IsAbstract || type.ContainsGenericParameters || !baseType.IsAssignableFrom(type))
-                        continue;
-                    var attribute = type.GetCustomAttribute<T>(false);
-                    if (attribute != null)
-                        yield return (type, attribute);
-                }
-            }
+            if(url == null)
+                throw new ArgumentNullException(nameof(url));
+            if(!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.IsFile)
+                return await File.ReadAllTextAsync(uri?.LocalPath ?? url);
+            return await s_httpClient.GetStringAsync(uri);
         }
     }
 }

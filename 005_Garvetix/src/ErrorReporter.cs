@@ -1,6 +1,5 @@
 using Garvetix.Data;
 using Garvetix.Game;
-using Garvetix.ModUI.Config;
 using Garvetix.Steamworks;
 using Halfling;
 using Halfling.App;

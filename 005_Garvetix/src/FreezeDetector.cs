@@ -1,4 +1,3 @@
-using Garvetix.ModUI.Config;
 using Halfling.App;
 using Halfling.IO;
 using Halfling.Logging;

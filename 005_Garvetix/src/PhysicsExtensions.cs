@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using Halfling.Physics2D.Dynamics.Joints;
 using Halfling.Physics2D.Dynamics;
 using Halfling.Physics2D.Collision.Shapes;
 using Halfling.Geometry;

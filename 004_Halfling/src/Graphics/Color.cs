@@ -190,6 +190,8 @@ public struct Color : IEquatable<Color>, IComparable<Color>, IFormattable
 	public static Color Lerp(Color from, Color to, float t)
 		=> new(from.R + (to.R - from.R) * t, from.G + (to.G - from.G) * t, from.B + (to.B - from.B) * t, from.A + (to.A - from.A) * t);
 
+	public static Color Lerp(Color from, Color to, double t) => Lerp(from, to, (float)t);
+
 	/// <summary>
 	/// Interpolates in hue, saturation, value and alpha, the hue taking the shorter way round the
 	/// color wheel.

@@ -118,10 +118,10 @@ float4 pix(PixelIn input) : SV_TARGET
 	/// False while nothing can be shown (e.g. the window is minimized); callers may skip drawing.
 	/// </summary>
 	public abstract bool CanRender { get; }
-	public virtual TextureFactory Textures { get; protected set; } = null!;
-	public virtual ShaderFactory Shaders { get; protected set; } = null!;
-	public virtual FontFactory Fonts { get; protected set; } = null!;
-	public virtual GraphicsCapabilities Capabilities { get; protected set; } = null!;
+	public abstract TextureFactory Textures { get; }
+	public abstract ShaderFactory Shaders { get; }
+	public abstract FontFactory Fonts { get; }
+	public abstract GraphicsCapabilities Capabilities { get; }
 
 	/// <summary>
 	/// The shader drawing uses when <see cref="Shader"/> is null.
@@ -324,9 +324,14 @@ float4 pix(PixelIn input) : SV_TARGET
 	public abstract void EndDraw();
 
 	/// <summary>
-	/// Draws one primitive, a struct with a <see cref="CustomPrimitiveAttribute"/>.
+	/// Draws one primitive, a struct with a <see cref="CustomPrimitiveAttribute"/>. This draws it
+	/// through a temporary array; a platform with a faster path overrides it.
 	/// </summary>
-	public abstract void Draw<T>(in T primitive) where T : unmanaged;
+	public virtual void Draw<T>(in T primitive) where T : unmanaged
+	{
+		using var array = CreateGraphicsArray(new[] { primitive }, PerformanceMode.DynamicStreaming);
+		Draw(array, 0, 1);
+	}
 	/// <summary>
 	/// Draws <paramref name="count"/> primitives of an array from <paramref name="start"/>.
 	/// </summary>
@@ -403,7 +408,10 @@ float4 pix(PixelIn input) : SV_TARGET
 	}
 
 	public abstract GraphicsArray<T> CreateGraphicsArray<T>(int size, PerformanceMode perfMode) where T : unmanaged;
-	public abstract GraphicsArray<T> CreateGraphicsArray<T>(T[] initData, PerformanceMode perfMode) where T : unmanaged;
+	/// <summary>
+	/// An array holding a copy of <paramref name="initData"/>; by default it never changes.
+	/// </summary>
+	public abstract GraphicsArray<T> CreateGraphicsArray<T>(T[] initData, PerformanceMode perfMode = PerformanceMode.Immutable) where T : unmanaged;
 
 	/// <summary>
 	/// The last frame shown, read back from the screen.

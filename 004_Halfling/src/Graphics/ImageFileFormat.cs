@@ -8,4 +8,7 @@ public enum ImageFileFormat
 	Png,
 	Jpeg,
 	Bmp,
+
+	PNG = Png,
+	Jpg = Jpeg,
 }

@@ -28,6 +28,16 @@ namespace Halfling.Graphics
 		/// </summary>
 		private static readonly Dictionary<string, IntColor> NamedColors;
 
+		/// <summary>
+		/// Negates each channel, wrapping as the other byte operators do.
+		/// </summary>
+		public static IntColor operator -(IntColor c) => new IntColor((byte)-c.R, (byte)-c.G, (byte)-c.B, (byte)-c.A);
+
+		/// <summary>
+		/// The channels are unsigned, so the absolute value is the color itself.
+		/// </summary>
+		public static IntColor Abs(IntColor c) => c;
+
 		[FieldOffset(0)]
 		public byte B;
 		[FieldOffset(1)]

@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Halfling.Geometry;
 using Halfling.Gui;
+using Halfling.Gui.Quick;
 using Halfling.ObjectBits;
 using Halfling.ObjectText;
 using Halfling.Serialization;

@@ -36,13 +36,22 @@ public abstract class RenderTarget : Texture
 	/// </summary>
 	public abstract void GenerateMipLevels();
 	/// <summary>
-	/// Draws into this target use the depth and stencil buffer of another target.
+	/// Draws into this target use the depth and stencil buffer of another target. Platforms that
+	/// cannot share depth buffers throw <see cref="NotSupportedException"/>.
 	/// </summary>
-	public abstract void LinkDepthStencilTo(RenderTarget target);
+	public virtual void LinkDepthStencilTo(RenderTarget target)
+	{
+		throw new NotSupportedException("This platform cannot link render target depth and stencil buffers.");
+	}
+
 	/// <summary>
-	/// Draws into this target use the depth and stencil buffer of the back buffer.
+	/// Draws into this target use the depth and stencil buffer of the back buffer. Platforms that
+	/// cannot share depth buffers throw <see cref="NotSupportedException"/>.
 	/// </summary>
-	public abstract void LinkDepthStencilToBackBuffer();
+	public virtual void LinkDepthStencilToBackBuffer()
+	{
+		throw new NotSupportedException("This platform cannot link render target depth and stencil buffers.");
+	}
 	/// <summary>
 	/// Copies a rectangle of this target into another.
 	/// </summary>

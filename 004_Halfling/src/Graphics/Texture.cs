@@ -125,6 +125,15 @@ public abstract class Texture : IDisposable
 	}
 
 	/// <summary>
+	/// The pixel rectangle of a UV rectangle: the inverse of <see cref="GetUVRect"/>.
+	/// </summary>
+	public Rect GetPixelSourceRect(Rect uvRect)
+	{
+		var actual = ActualSize;
+		return new Rect(uvRect.X * actual.X, uvRect.Y * actual.Y, uvRect.Width * actual.X, uvRect.Height * actual.Y);
+	}
+
+	/// <summary>
 	/// Copies a rectangle of pixel data into mip level 0 of this texture.
 	/// </summary>
 	/// <param name="source">Data in the <see cref="TextureFormat.Color"/> format.</param>

@@ -81,8 +81,7 @@ namespace Halfling.Graphics {
 						(t.MipLevels == mipLevels || (mipLevels == 0 && t.MipLevels == Texture.GetMipLevelsForSize(t.ActualSize))));
 				}
 				// A match is returned as is, so callers share one texture. Otherwise the file is
-				// opened below, File.OpenRead throws if it cannot be read, and the bitmap is
-				// disposed as soon as CreateTexture returns.
+				// opened and decoded below.
 				if(existingTexture != null) { return existingTexture; }
 			}
 			//Create a new texture from scratch

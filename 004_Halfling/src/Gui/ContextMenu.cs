@@ -167,7 +167,7 @@ public partial class ContextMenu : ScrollBox
 		if (SelfActive) { return; }
 		// While the menu is still drawn when inactive, removal waits and retries before each frame
 		// until drawing stops.
-		if (ShouldForceWidgetRenderingWhenInactive(checkRoot: true)) { BeforeFrameDraw += _BeforeNextDraw; return; }
+		if (ShouldForceWidgetRenderingWhenInactive(recurseToChainedWidgets: true)) { BeforeFrameDraw += _BeforeNextDraw; return; }
 		Root?.RemoveDropTarget(this);
 
 		void _BeforeNextDraw(object? sender, EventArgs e)

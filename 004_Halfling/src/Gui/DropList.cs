@@ -3,9 +3,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Selection;
-using Halfling.Gui.Components.State;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Components.Graphics.Text;
 using Halfling.Gui.Components.Scrolling;
 using Halfling.Gui.Components.Toggles;
 using Halfling.Input;
@@ -15,8 +13,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using Halfling.Gui.Components.AutoSizing;
 using Halfling.Gui.Components.Hierarchy;
-using Halfling.Gui.Components.Layout;
-using Halfling.Gui.Components.Scripting;
 using Halfling.Gui.Components.Rects;
 using System.Text;
 

@@ -88,10 +88,6 @@ public class Label : Widget {
     public Label() : this(Default) {
     }
 
-    public Label(string text) : this(Default) {
-        Text = text;
-    }
-
     public void CopySettingsFrom(Label other) {
         if (other is null) throw new ArgumentNullException(nameof(other));
 

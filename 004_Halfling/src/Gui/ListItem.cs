@@ -42,10 +42,6 @@ public class ListItem : SelectableButton {
     public ListItem() : this(Default) {
     }
 
-    public ListItem(string text) : this(Default) {
-        Text = text;
-    }
-
     public void CopySettingsFrom(ListItem other) {
         if (other is null) throw new ArgumentNullException(nameof(other));
         CopySettingsFrom((SelectableButton)other);

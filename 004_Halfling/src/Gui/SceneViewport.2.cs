@@ -1,5 +1,4 @@
 using Halfling.Gui.Components.Scene;
-using Halfling.Scene;
 using Halfling.Scene.Dim2;
 using Halfling.Serialization;
 

@@ -1,9 +1,7 @@
 using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Input;
-using Halfling.Gui.Components.Rects;
 using Halfling.Serialization;
 using System;
 
@@ -11,8 +9,8 @@ namespace Halfling.Gui;
 
 /// <summary>
 /// A bar that picks a value between MinValue and MaxValue. Its two end buttons step the value by
-/// Interval; pressing the track between them moves the paddle's middle to the mouse, and holding
-/// the button drags it. The paddle covers the share PageSize has of the whole range.
+/// Interval, and the mouse wheel over it by IncrementAmount. Pressing the track between the
+/// buttons moves the paddle's middle to the mouse, and holding the button drags it.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
 public class ScrollBar : LayoutBox {
@@ -43,15 +41,19 @@ public class ScrollBar : LayoutBox {
     /// </summary>
     public event EventHandler<ValueChangedEventArgs<float>>? ValueChanged;
 
-    private readonly SimpleRectProvider _paddleRect;
+    /// <summary>
+    /// Occurs when MinValue or MaxValue changes.
+    /// </summary>
+    public event EventHandler<EventArgs>? RangeChanged;
+
     private float p_value;
     private float p_minValue;
     private float p_maxValue = 100f;
-    private float p_pageSize = 10f;
+    private Direction p_barDirection;
     private bool _dragging;
 
     /// <summary>
-    /// Gets or sets which way the bar runs; it docks its buttons to match.
+    /// Gets or sets which way the bar runs; its buttons dock and its paddle moves to match.
     /// </summary>
     [Serialize(Optional = true)]
     public Direction BarDirection {
@@ -60,39 +62,50 @@ public class ScrollBar : LayoutBox {
             p_barDirection = value;
             DecrementButton.DockMode = value == Direction.Horizontal ? DockMode.Left : DockMode.Top;
             IncrementButton.DockMode = value == Direction.Horizontal ? DockMode.Right : DockMode.Bottom;
-            RefreshPaddle();
+            Paddle.RectController.PaddleDirection = value == Direction.Horizontal ? PaddleDirection.LeftToRight : PaddleDirection.TopToBottom;
         }
     }
-    private Direction p_barDirection;
 
     public ImageButton DecrementButton { get; }
 
     public ImageButton IncrementButton { get; }
 
     /// <summary>
-    /// Gets the paddle drawn over the track.
+    /// Gets the paddle, placed along the track between the buttons.
     /// </summary>
-    public WidgetNineSlice Paddle { get; }
+    public ScrollBarPaddle Paddle { get; }
 
     [Serialize(Optional = true)]
     public float MinValue {
         get => p_minValue;
-        set { p_minValue = value; Value = p_value; RefreshPaddle(); }
+        set {
+            if (value != p_minValue) {
+                p_minValue = value;
+                RangeChanged?.Invoke(this, EventArgs.Empty);
+                Value = p_value;
+            }
+        }
     }
 
     [Serialize(Optional = true)]
     public float MaxValue {
         get => p_maxValue;
-        set { p_maxValue = value; Value = p_value; RefreshPaddle(); }
+        set {
+            if (value != p_maxValue) {
+                p_maxValue = value;
+                RangeChanged?.Invoke(this, EventArgs.Empty);
+                Value = p_value;
+            }
+        }
     }
 
     /// <summary>
-    /// Gets or sets the span of the range that is in view, which sizes the paddle.
+    /// Gets or sets the span of the range that is in view; the paddle covers it.
     /// </summary>
     [Serialize(Optional = true)]
     public float PageSize {
-        get => p_pageSize;
-        set { p_pageSize = Math.Max(0, value); RefreshPaddle(); }
+        get => Paddle.RectController.PaddleValueSize;
+        set => Paddle.RectController.PaddleValueSize = value;
     }
 
     /// <summary>
@@ -100,6 +113,12 @@ public class ScrollBar : LayoutBox {
     /// </summary>
     [Serialize(Optional = true)]
     public float Interval { get; set; } = 10f;
+
+    /// <summary>
+    /// Gets or sets how far one mouse wheel step moves the value.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public float IncrementAmount { get; set; } = 10f;
 
     /// <summary>
     /// Gets or sets whether Value is kept between MinValue and MaxValue.
@@ -117,7 +136,6 @@ public class ScrollBar : LayoutBox {
             if (value != p_value) {
                 float old = p_value;
                 p_value = value;
-                RefreshPaddle();
                 ValueChanged?.Invoke(this, new ValueChangedEventArgs<float>(old, value));
             }
         }
@@ -132,12 +150,12 @@ public class ScrollBar : LayoutBox {
         IncrementButton.Clicked += (_, _) => Value += Interval;
         DockedChildren.Add(IncrementButton);
 
-        _paddleRect = new SimpleRectProvider(Rect.Zero, this);
-        Paddle = new WidgetNineSlice(_paddleRect);
-        Components.Add(Paddle);
+        Paddle = new ScrollBarPaddle(this);
+        Children.Add(Paddle);
+        Paddle.InputStateController.StateChanged += OnPaddleStateChanged;
 
-        DockedChildren.RemainderScreenRectChanged += (_, _) => RefreshPaddle();
         RegisterMouseButtonPressed(GlobalDefaultInteractionButton, OnPressed);
+        MouseStayed += OnMouseStayed;
         BarDirection = Direction.Horizontal;
 
         if (copySettingsFrom is not null) {
@@ -158,57 +176,34 @@ public class ScrollBar : LayoutBox {
             BarDirection = other.BarDirection;
             ClampValue = other.ClampValue;
             Interval = other.Interval;
+            IncrementAmount = other.IncrementAmount;
             MinValue = other.MinValue;
             MaxValue = other.MaxValue;
-            PageSize = other.PageSize;
         });
     }
 
     /// <summary>
-    /// The value whose paddle is centered on the given point of the track.
+    /// A press on the track (not on the paddle or a button) moves the paddle to the mouse and
+    /// starts a drag.
     /// </summary>
-    private float ValueAt(Vector2 uiPoint) {
-        Rect track = DockedChildren.RemainderScreenRect;
-        (float start, float length, float point) = p_barDirection == Direction.Horizontal
-            ? (track.Left, track.Width, uiPoint.X)
-            : (track.Top, track.Height, uiPoint.Y);
-
-        float range = p_maxValue - p_minValue;
-        float paddleLength = GetPaddleLength(length);
-        if (length - paddleLength <= 0 || range <= 0) {
-            return p_minValue;
-        }
-        return p_minValue + (point - start - paddleLength / 2) / (length - paddleLength) * range;
-    }
-
-    private float GetPaddleLength(float trackLength) {
-        float range = p_maxValue - p_minValue;
-        return range + p_pageSize <= 0 ? trackLength : trackLength * p_pageSize / (range + p_pageSize);
-    }
-
-    private void RefreshPaddle() {
-        if (_paddleRect is null) {
-            return;
-        }
-        Rect track = DockedChildren.RemainderScreenRect;
-        float range = p_maxValue - p_minValue;
-        float t = range > 0 ? Math.Clamp((p_value - p_minValue) / range, 0, 1) : 0;
-
-        if (p_barDirection == Direction.Horizontal) {
-            float length = GetPaddleLength(track.Width);
-            _paddleRect.ScreenRect = new Rect(track.Left + (track.Width - length) * t, track.Top, length, track.Height);
-        }
-        else {
-            float length = GetPaddleLength(track.Height);
-            _paddleRect.ScreenRect = new Rect(track.Left, track.Top + (track.Height - length) * t, track.Width, length);
-        }
-    }
-
     private void OnPressed(object? sender, InputButtonEventArgs e) {
-        if (Root is null || !IsInputActive || !DockedChildren.RemainderScreenRect.Contains(Root.UIMouseLocation)) {
+        if (Root is null || !IsInputActive || Paddle.IsMouseOver || !Children.ClientScreenRect.Contains(Root.UIMouseLocation)) {
             return;
         }
-        Value = ValueAt(Root.UIMouseLocation);
+        Value = Paddle.RectController.GetValueAt(Root.UIMouseLocation);
+        StartDragging();
+    }
+
+    /// <summary>
+    /// Pressing the paddle itself starts a drag.
+    /// </summary>
+    private void OnPaddleStateChanged(object? sender, EventArgs e) {
+        if (Paddle.InputStateController.State == InputState.Pressed) {
+            StartDragging();
+        }
+    }
+
+    private void StartDragging() {
         if (!_dragging) {
             _dragging = true;
             BeforeFrameInput += OnBeforeFrameInputWhileDragging;
@@ -221,7 +216,19 @@ public class ScrollBar : LayoutBox {
             BeforeFrameInput -= OnBeforeFrameInputWhileDragging;
             return;
         }
-        Value = ValueAt(Root.UIMouseLocation);
+        Value = Paddle.RectController.GetValueAt(Root.UIMouseLocation);
+    }
+
+    /// <summary>
+    /// Wheeling up (positive) moves toward MinValue.
+    /// </summary>
+    private void OnMouseStayed(object? sender, EventArgs e) {
+        if (App.Mouse is not null && IsInputActive) {
+            float wheel = App.Mouse.WheelVelocity;
+            if (wheel != 0) {
+                Value -= wheel * IncrementAmount;
+            }
+        }
     }
 
     private static ScrollBar CreateDefault(Direction direction) {
@@ -239,9 +246,7 @@ public class ScrollBar : LayoutBox {
             button.Width = 16;
             button.Height = 16;
         }
-        bar.Paddle.CopyBordersFrom(new Sprite(null, new Color(0.8f, 0.8f, 0.8f, 0.8f), default, default));
-        bar.Paddle.CenterSprite.CopyFrom(new Sprite(null, new Color(0.6f, 0.6f, 0.6f, 0.8f), default, default));
-        bar.Paddle.Borders = new Borders(1f);
+        bar.Paddle.CopySettingsFrom(Button.Default);
         return bar;
     }
 }

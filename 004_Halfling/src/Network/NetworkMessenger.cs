@@ -25,7 +25,8 @@ namespace Halfling.Network
     /// <item>ConnectAccept: [UInt64 acceptor ID][UInt64 requester ID][UInt32 request number].</item>
     /// <item>ConnectDeny: [UInt64 requester ID][UInt32 request number][deny data].</item>
     /// The request number tells a late answer to an earlier request to the same address from the answer to this one.
-    /// <item>Data: [byte TransmitMode][byte stream index][UInt32 sequence, reliable and volatile modes only][message].</item>
+    /// <item>Data: [byte TransmitMode][byte stream index][UInt32 sequence][message]; the sequence counts per stream
+    /// and mode for reliable and volatile messages and is 0 for the others, so every mode has the same room.</item>
     /// <item>Ack: [byte stream index][UInt32 sequence] for each reliable Data received.</item>
     /// <item>Disconnect: [byte 1 if a message follows][message], resent until DisconnectAck.</item>
     /// <item>Ping/Pong: [Double send time], sent after a second without traffic; they measure latency.</item>
@@ -354,7 +355,7 @@ namespace Halfling.Network
         /// </summary>
         public int GetIdealMessageLength(TransmitMode mode) => GetIdealMessageLength(mode, _socket.MaxPacketSize);
 
-        private static int GetIdealMessageLength(TransmitMode mode, int maxPacketSize) => maxPacketSize - HEADER_SIZE - 2 - (IsSequenced(mode) ? 4 : 0);
+        private static int GetIdealMessageLength(TransmitMode mode, int maxPacketSize) => maxPacketSize - HEADER_SIZE - 6;
 
         #endregion
         #region Packets
@@ -362,8 +363,6 @@ namespace Halfling.Network
         private double Now => _clock.Elapsed.TotalSeconds;
 
         private static bool IsReliable(TransmitMode mode) => mode >= TransmitMode.Reliable;
-
-        private static bool IsSequenced(TransmitMode mode) => mode == TransmitMode.Volatile || IsReliable(mode);
 
         private void OnPacketReceivedAsync(MessageData data, IPEndPoint sender)
         {
@@ -610,6 +609,10 @@ namespace Halfling.Network
             private int _reliableSends;
             private int _acks;
 
+            // The socket's largest datagram when the connection opened: a socket that tunnels (VirtualLanSocket)
+            // takes smaller ones once it tunnels through a connection, and that connection must keep its size.
+            private int _maxPacketSize;
+
             private readonly uint[] _reliableSent = new uint[256];
             private readonly uint[] _reliableExpected = new uint[256];
             private readonly uint[] _volatileSent = new uint[256];
@@ -636,12 +639,6 @@ namespace Halfling.Network
             public override bool IsOpen => _state == ConnectionState.Open;
 
             public override float CurrentUnreliableMessageLossRate => _lossRate;
-
-            /// <summary>
-            /// The socket's largest datagram when the connection opened: a socket that tunnels (VirtualLanSocket)
-            /// takes smaller ones once it tunnels through a connection, and that connection must keep its size.
-            /// </summary>
-            private int _maxPacketSize;
 
             public override int GetIdealMessageLength(TransmitMode mode) => NetworkMessenger.GetIdealMessageLength(mode, _maxPacketSize);
 
@@ -672,8 +669,8 @@ namespace Halfling.Network
                     writer.Write(streamIndex);
                     if(IsReliable(mode))
                         writer.Write(_reliableSent[streamIndex]);
-                    else if(mode == TransmitMode.Volatile)
-                        writer.Write(++_volatileSent[streamIndex]);
+                    else
+                        writer.Write(mode == TransmitMode.Volatile ? ++_volatileSent[streamIndex] : 0u);
                     data.WriteTo(writer, false);
 
                     if(IsReliable(mode))
@@ -778,7 +775,7 @@ namespace Halfling.Network
                     {
                         var mode = (TransmitMode)reader.ReadByte();
                         byte stream = reader.ReadByte();
-                        uint sequence = IsSequenced(mode) ? reader.ReadUInt32() : 0;
+                        uint sequence = reader.ReadUInt32();
                         int offset = (int)reader.BaseStream.Position + HEADER_SIZE;
                         if(_state != ConnectionState.Open)
                             return;

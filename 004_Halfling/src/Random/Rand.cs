@@ -87,9 +87,14 @@ namespace Halfling.Random
 		public float Single() => (this.UInt64() >> 40) * (1f / (1 << 24));
 
 		/// <summary>
-		/// A float in [min, max).
+		/// A float in [min, max); min itself when min equals max.
 		/// </summary>
-		public float Single(float min, float max) => min + (max - min) * this.Single();
+		public float Single(float min, float max)
+		{
+			var value = min + (max - min) * this.Single();
+			// Rounding can carry a value just below max up onto max.
+			return value < max || max <= min ? value : MathF.BitDecrement(max);
+		}
 
 		public float Single(Range<float> range) => this.Single(range.Min, range.Max);
 

@@ -9,7 +9,7 @@ namespace Halfling.Timing
 	/// can be passed to the math helpers and built from literals (UntilElapsed(0.3f)); a float
 	/// operand of an operator becomes a Time, so t * 0.5f and t + 1 are Times.
 	/// </summary>
-	public readonly struct Time : IComparable, IComparable<Time>, IEquatable<Time>, IFormattable
+	public readonly partial struct Time : IComparable, IComparable<Time>, IEquatable<Time>, IFormattable
 	{
 		public static readonly Time Zero = new Time(0);
 		public static readonly Time MinValue = new Time(float.MinValue);

@@ -5,14 +5,21 @@ using System.Collections.Generic;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.IO;
+using Halfling.ObjectText;
+using Halfling.Serialization;
+using Halfling.Serialization.Base;
+using Halfling.Serialization.ObjectText;
 
 namespace Halfling.Windows;
 
 /// <summary>
 /// Makes and keeps the cursors of a <see cref="Window"/>, and holds which one is shown.
 /// Enumerating it gives every cursor it made.
+/// <para>As a serializer it writes and reads cursors in object text, as
+/// <see cref="TextureFactory"/> does textures: an image cursor as its file path, or as a group
+/// with <c>File</c>, <c>HotSpot</c> and <c>Scale</c>; a stock cursor as a group with <c>OS</c>.</para>
 /// </summary>
-public abstract class CursorManager : IEnumerable<Cursor>
+public abstract class CursorManager : IEnumerable<Cursor>, IBaseSerializer<ObjectTextSerializer, IOTNode>, IBaseDeserializer<ObjectTextSerializer, IOTNode>
 {
 	private readonly List<Cursor> _cursors = new();
 	private readonly Dictionary<OSCursor, Cursor> _osCursors = new();
@@ -62,11 +69,23 @@ public abstract class CursorManager : IEnumerable<Cursor>
 	}
 
 	/// <summary>
-	/// Loads a cursor from an image file.
+	/// Gets the cursor of an image file. A file already loaded with the same hot spot and scale
+	/// gives the same cursor.
 	/// </summary>
 	public Cursor Load(AbsolutePath filepath, IntVector2 hotSpot, float scale = 1)
 	{
 		if(filepath is null) throw new ArgumentNullException(nameof(filepath));
+
+		lock(_cursors)
+		{
+			foreach(var cursor in _cursors)
+			{
+				var cp = cursor.CreateParams;
+				if(cp.OSCursor is null && filepath.Equals(cp.FilePath) && cp.HotSpot == hotSpot && cp.Scale == scale)
+					return cursor;
+			}
+		}
+
 		var data = TextureData.LoadFrom(filepath);
 		return Add(CreateCursor(data, true, filepath, hotSpot, scale));
 	}
@@ -99,4 +118,53 @@ public abstract class CursorManager : IEnumerable<Cursor>
 	}
 
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+	bool IBaseSerializer<ObjectTextSerializer, IOTNode>.CanWrite(Type type) => typeof(Cursor).IsAssignableFrom(type);
+
+	void IBaseSerializer<ObjectTextSerializer, IOTNode>.Write(ObjectTextSerializer s, IOTNode node, object obj, Type type, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
+	{
+		if(s is null) throw new ArgumentNullException(nameof(s));
+		if(node is null) throw new ArgumentNullException(nameof(node));
+		var cp = ((Cursor)obj).CreateParams;
+
+		// A plain image cursor in a field is written as its path alone.
+		if(cp.OSCursor is null && node is OTFieldNode && cp.HotSpot == IntVector2.Zero && cp.Scale == 1)
+		{
+			if(cp.FilePath is null) throw new SerializeException("Cannot serialize a cursor that was not loaded from a file.");
+			s.Write(node, (FilePath)cp.FilePath, WriteFlags.None);
+			return;
+		}
+
+		var group = node as OTGroupNode ?? OTGroupNode.Replace(node);
+		if(cp.OSCursor is OSCursor osCursor)
+		{
+			s.WriteToPath(group, "OS", osCursor);
+			return;
+		}
+
+		if(cp.FilePath is null) throw new SerializeException("Cannot serialize a cursor that was not loaded from a file.");
+		s.WriteToPath(group, "File", (FilePath)cp.FilePath);
+		if(cp.HotSpot != IntVector2.Zero || group.Contains("HotSpot")) s.WriteToPath(group, "HotSpot", cp.HotSpot);
+		if(cp.Scale != 1 || group.Contains("Scale")) s.WriteToPath(group, "Scale", cp.Scale);
+	}
+
+	bool IBaseDeserializer<ObjectTextSerializer, IOTNode>.CanRead(Type type) => type == typeof(Cursor);
+
+	object IBaseDeserializer<ObjectTextSerializer, IOTNode>.Read(ObjectTextSerializer s, IOTNode node, Type type, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
+	{
+		if(s is null) throw new ArgumentNullException(nameof(s));
+		if(node is null) throw new ArgumentNullException(nameof(node));
+
+		if(node is OTFieldNode)
+			return Load(s.Read<AbsolutePath>(node), IntVector2.Zero);
+
+		var group = (OTGroupNode)node;
+		if(group.Contains("OS"))
+			return GetOSCursor(s.Read<OSCursor>(group["OS"]));
+
+		var file = s.Read<AbsolutePath>(group["File"]);
+		var hotSpot = group.Contains("HotSpot") ? s.Read<IntVector2>(group["HotSpot"]) : IntVector2.Zero;
+		var scale = group.Contains("Scale") ? s.Read<float>(group["Scale"]) : 1f;
+		return Load(file, hotSpot, scale);
+	}
 }

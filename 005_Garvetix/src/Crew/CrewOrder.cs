@@ -1,7 +1,3 @@
-using Garvetix.Crew.Gui;
-using Garvetix.Crew.Jobs;
-using Garvetix.Date;
-using Garvetix.Generators.Crew;
 using Garvetix.Graphics;
 using Garvetix.Resources;
 using Garvetix.Ships;
@@ -10,23 +6,18 @@ using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Collections;
-using Halfling.Commands;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.PathFinding;
 using Halfling.PortableHashing;
-using Halfling.Scene2D.Components.Graphics;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Garvetix.Ships.Commands;
 using Halfling.Physics2D.Collision;
-using Halfling.Physics2D.Pathfinding;
 using Halfling.Scene2D;
 using static System.Collections.Specialized.BitVector32;
 using Microsoft.Win32;
 using Garvetix.Localization;
-using Garvetix.Events;
 using Garvetix.Data;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
@@ -34,15 +25,6 @@ using Garvetix.Gui;
 
 namespace Garvetix.Crew
 {
-    /// <summary>
-    /// Why a crew member died.
-    /// </summary>
-    internal enum DeathCause
-    {
-        LostInSpace,
-        Fire
-    }
-
     /// <summary>
     /// The kind of target a crew member is heading to; None means there is none.
     /// </summary>

@@ -31,6 +31,17 @@ namespace Garvetix.Crew
 
 		[Serialize, PortableHash]
 		public int CostPerCrew;
+		/// <summary>
+		/// The share of CostPerCrew paid back for each crew member fired.
+		/// </summary>
+		[Serialize(Optional = true), PortableHash]
+		public float FractionalFireRefund;
+
+		/// <summary>
+		/// Money paid back for each crew member fired: CostPerCrew times FractionalFireRefund,
+		/// rounded down.
+		/// </summary>
+		public int RefundPerCrewman => (int)(CostPerCrew * FractionalFireRefund);
 		[Serialize, PortableHash]
 		public int MaxHealth;
 

@@ -31,10 +31,6 @@ using Garvetix.Localization;
 using Halfling.Gui.Components.Text;
 using Halfling.Serialization.Base;
 using Garvetix.Modes;
-using Garvetix.Multiplayer.Messages;
-using Garvetix.Multiplayer.Messages.Server;
-using Halfling.Generics;
-using Garvetix.Net.Matching.Client;
 
 namespace Garvetix.Data
 {

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 using Garvetix.Factions;
 using Halfling;
-using Halfling.Mono;
 using Halfling.Pooling;
 using Halfling.IO;
 using Halfling.PortableHashing;
@@ -10,7 +9,6 @@ using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Geometry;
-using Halfling.Script;
 
 namespace Garvetix.Data;
 

@@ -5,7 +5,6 @@ using System.Reflection;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 using Halfling.Logging;
-using Halfling.MathExtensions;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

@@ -1,7 +1,6 @@
 using Garvetix.Localization;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Script;
 using Halfling.Graphics;
 
 namespace Garvetix.Data;

@@ -1,15 +1,22 @@
 using Garvetix.Bullets;
+using Garvetix.Codex;
+using Garvetix.Crew;
+using Garvetix.Factions;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Generators.Planets;
 using Garvetix.GalaxyMap;
 using Garvetix.Gui;
 using Garvetix.Modes.Bounty;
+using Garvetix.Modes.Career;
 using Garvetix.Modes.Creative;
 using Garvetix.Modes.Pvp.Elimination;
 using Garvetix.Modes.Pvp.Pointmatch.Arena;
 using Garvetix.Modes.Pvp.Domination;
-using Garvetix.Nodes;
+using Garvetix.Modes.Pvp.BuildBattle;
+using Garvetix.Music;
+using Garvetix.Nebulas;
+using Garvetix.Resources;
 using Garvetix.Ships;
 using Garvetix.Ships.AI;
 using Garvetix.Ships.Buffs;
@@ -18,6 +25,9 @@ using Garvetix.Ships.Crew;
 using Garvetix.Ships.Formations;
 using Garvetix.Ships.Roles;
 using Garvetix.Simulation;
+using Garvetix.Simulation.Doodads;
+using Garvetix.Simulation.HitEffects;
+using Garvetix.Simulation.MediaEffects;
 using Garvetix.Tutorials;
 using Halfling;
 using Halfling.Geometry;
@@ -27,6 +37,7 @@ using Halfling.IO;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
+using System.Diagnostics.CodeAnalysis;
 using DateTime = System.DateTime;
 
 namespace Garvetix.Data;
@@ -96,6 +107,37 @@ internal class Rules
    [Serialize]
    public Shader EightBitModeShader;
 
+   [Serialize][PortableHash]
+   public BuiltinShipsDatabase BuiltinShips;
+   [Serialize][PortableHash]
+   public List<FactionRules> Factions;
+   /// <summary>
+   /// In the order of the rules file, which is the order the game lists resources in.
+   /// </summary>
+   [Serialize][PortableHash]
+   public List<ResourceRules> Resources;
+   [Serialize][PortableHash]
+   public NuggetRules Nuggets;
+   [Serialize][PortableHash]
+   public List<DoodadRules> Doodads;
+   [Serialize][PortableHash]
+   public NebulaRules Nebulas;
+   [Serialize][PortableHash]
+   public CareerModeRules CareerMode;
+   [Serialize][PortableHash]
+   public BuildBattleModeRules BuildBattleMode;
+   [Serialize]
+   public MediaEffectBucketsRules EffectBuckets;
+   /// <summary>
+   /// Set again when a mod replaces the music.
+   /// </summary>
+   [Serialize]
+   public MusicRules Music;
+   [Serialize]
+   public CodexRules Codex;
+   [Serialize]
+   public Material IndicatorMaterial;
+
    #region Hashing
 
    private int? p_rulesHash;
@@ -128,6 +170,19 @@ internal class Rules
          new Dictionary<ID<BulletRules>, BulletRules>();
    private readonly Dictionary<ID<AmmoRules>, AmmoRules> _ammoRulesById =
          new Dictionary<ID<AmmoRules>, AmmoRules>();
+   // The four tables below are filled by the rules themselves as they are read (each constructor
+   // adds itself), like the three above.
+   private readonly Dictionary<ID<ResourceRules>, ResourceRules> _resourceRulesById =
+         new Dictionary<ID<ResourceRules>, ResourceRules>();
+   private readonly Dictionary<ID<DoodadRules>, DoodadRules> _doodadRulesById =
+         new Dictionary<ID<DoodadRules>, DoodadRules>();
+   private readonly Dictionary<ID<NebulaTypeRules>, NebulaTypeRules> _nebulaTypeRulesById =
+         new Dictionary<ID<NebulaTypeRules>, NebulaTypeRules>();
+   private readonly Dictionary<int, HitEffectRules> _hitEffectRulesById =
+         new Dictionary<int, HitEffectRules>();
+   // Built from Factions once the read is done.
+   private readonly Dictionary<ID<FactionRules>, FactionRules> _factionRulesById =
+         new Dictionary<ID<FactionRules>, FactionRules>();
    #endregion
 
    #region Constructors
@@ -146,8 +201,18 @@ internal class Rules
          SerialState.CurrentOperation.SetCustomObject(_shipRulesById);
          SerialState.CurrentOperation.SetCustomObject(_bulletRulesById);
          SerialState.CurrentOperation.SetCustomObject(_ammoRulesById);
+         SerialState.CurrentOperation.SetCustomObject(_resourceRulesById);
+         SerialState.CurrentOperation.SetCustomObject(_doodadRulesById);
+         SerialState.CurrentOperation.SetCustomObject(_nebulaTypeRulesById);
+         SerialState.CurrentOperation.SetCustomObject(_hitEffectRulesById);
 
          reader.ReflectiveRead(this, false, pt);
+      }
+
+      // A faction ID that appears twice throws, so no ID resolves to two factions.
+      foreach (FactionRules faction in Factions)
+      {
+         _factionRulesById.Add(faction.ID, faction);
       }
 
       // This runs after the read, so TextSprites must be present in the data; if it were null the
@@ -178,6 +243,53 @@ internal class Rules
    public AmmoRules GetAmmoRules(ID<AmmoRules> id)
    {
       return _ammoRulesById[id];
+   }
+
+   public ResourceRules GetResourceRules(ID<ResourceRules> id)
+   {
+      return _resourceRulesById[id];
+   }
+
+   public bool TryGetResourceRules(ID<ResourceRules> id, [MaybeNullWhen(false)] out ResourceRules rules)
+   {
+      return _resourceRulesById.TryGetValue(id, out rules);
+   }
+
+   /// <summary>
+   /// A doodad is found by its ID and by each of its OtherIDs.
+   /// </summary>
+   public DoodadRules GetDoodadRules(ID<DoodadRules> id)
+   {
+      return _doodadRulesById[id];
+   }
+
+   public bool TryGetDoodadRules(ID<DoodadRules> id, [MaybeNullWhen(false)] out DoodadRules rules)
+   {
+      return _doodadRulesById.TryGetValue(id, out rules);
+   }
+
+   public FactionRules GetFactionRules(ID<FactionRules> id)
+   {
+      return _factionRulesById[id];
+   }
+
+   public NebulaTypeRules GetNebulaTypeRules(ID<NebulaTypeRules> id)
+   {
+      return _nebulaTypeRulesById[id];
+   }
+
+   public PlanetStyleRules GetPlanetStyleRules(ID<PlanetStyleRules> id)
+   {
+      return Planets.Styles[id];
+   }
+
+   /// <summary>
+   /// Finds a hit effect by <see cref="HitEffectRules.ID"/>; false when no effect read with these
+   /// rules has that number (a save made with other rules may name one).
+   /// </summary>
+   public bool TryGetHitEffectRules(int id, [MaybeNullWhen(false)] out HitEffectRules rules)
+   {
+      return _hitEffectRulesById.TryGetValue(id, out rules);
    }
    #endregion
 }

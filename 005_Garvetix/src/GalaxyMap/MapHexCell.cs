@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Data;
-using Halfling.Graphics.Atlases;
 using Halfling.Geometry;
 using Halfling.Random;
 using Halfling.Serialization;

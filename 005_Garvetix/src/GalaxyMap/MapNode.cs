@@ -7,7 +7,6 @@ using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Graphics.Atlases;
 using Halfling.Random;
 using Halfling.Scene2D;
 using Halfling.Serialization;

@@ -13,7 +13,6 @@ using Halfling.Pooling;
 using Halfling.Timing;
 using Halfling.Scene.Dim2;
 using Halfling.Geometry;
-using Halfling.Scene;
 using static Halfling.App;
 using static Halfling.Mathx;
 using Halfling.Gui;

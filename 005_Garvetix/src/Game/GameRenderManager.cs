@@ -12,12 +12,9 @@ using Halfling.Graphics;
 using Halfling.Input;
 using Halfling.IO;
 using Halfling.Messaging;
-using Halfling.Persistence;
 using Halfling.Scene.Dim2;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Time;
-using Halfling.Physics;
 using Matrix = Halfling.Graphics.Matrix;
 using Type = System.Type;
 

@@ -1,5 +1,3 @@
-using Garvetix.Content.Configs;
-using Garvetix.Gui.Elements;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
@@ -15,7 +13,6 @@ using Halfling.Logging;
 using Halfling.ObjectBits;
 using Halfling.Pooling;
 using Halfling.Serialization;
-using Halfling.Sound;
 using Halfling.Timing;
 using System;
 using System.Collections.Generic;

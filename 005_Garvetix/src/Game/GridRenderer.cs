@@ -3,7 +3,6 @@ using System.Linq;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Scene.Decouple;
 using Halfling.Scene.Dim2;
 using Halfling.Serialization;
 using Halfling.Timing;
@@ -179,15 +178,6 @@ namespace Garvetix.Game
 		public SpawnPointRules[] SpawnPoints;
 	}
 
-	[ReflectiveSerializable(Explicit = true)]
-	class SpawnPointRules
-	{
-		[Serial]
-		public Vector2D Location;
-		[Serial]
-		public Direction Rotation;
-	}
-
 	/// <summary>
 	/// Describes game overlays.
 	/// </summary>
@@ -242,21 +232,5 @@ namespace Garvetix.Game
 		public ISprite HealthBarBlockSprite;
 		[Serial]
 		public float HealthBarHPPerBlock;
-	}
-
-	/// <summary>
-	/// This component draws nothing; only its render bucket matters.
-	/// </summary>
-	class RenderHook : Component
-	{
-		public RenderHook(int bucket)
-		{
-			RenderBucket = bucket;
-		}
-
-		protected override void Draw(Viewport viewport, Camera camera, SceneRoot root, RotRect viewRect)
-		{
-			
-		}
 	}
 }

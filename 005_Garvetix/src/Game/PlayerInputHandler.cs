@@ -9,7 +9,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
 using Halfling;
 using Halfling.Collections;
-using Halfling.Effects;
 using Halfling.Geometry;
 using Halfling.Input;
 using Halfling.Pooling;

@@ -5,7 +5,6 @@ using Garvetix.Ships.Rendering;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Scene.Decouple;
 using Halfling.Scene.Dim2;
 
 namespace Garvetix.Game

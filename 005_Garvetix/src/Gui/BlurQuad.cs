@@ -1,20 +1,15 @@
 using System.Runtime.InteropServices;
-using Garvetix.Content;
 using Garvetix.Data;
 using Garvetix.Modes.Career;
-using Garvetix.Rules.ModesGuiRules;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Boxels.Surfaces;
 using Garvetix.Simulation.Doodads;
 using Halfling;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Graphics.Rendering;
 using Halfling.Gui;
 using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Components.Rects;
-using Halfling.Inputs;
 using Halfling.Logging;
 using Halfling.Serialization;
 

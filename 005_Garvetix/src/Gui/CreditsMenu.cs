@@ -1,7 +1,4 @@
-using Garvetix.Application;
 using Garvetix.Game;
-using Garvetix.Gui.Styles;
-using Garvetix.Gui.Widgets;
 using Garvetix.Input;
 using Halfling.Geometry;
 using Halfling.Gui;

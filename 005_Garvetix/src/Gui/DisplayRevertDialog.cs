@@ -7,7 +7,6 @@ using Halfling.Assets;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.RenderTrees;
-using Halfling.Graphics.Sprites;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;

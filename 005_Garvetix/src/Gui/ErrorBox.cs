@@ -1,4 +1,3 @@
-using Garvetix.Game.Graphics;
 using Halfling.IO;
 using Halfling.Math;
 using System;

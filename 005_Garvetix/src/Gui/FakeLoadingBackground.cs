@@ -1,8 +1,6 @@
-using Garvetix.Content;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Graphics.Rendering;
 using Halfling.Gui.Components.Hierarchy;
 using System;
 

@@ -1,13 +1,9 @@
 using Garvetix.Ships;
-using Halfling.Ai;
 using Halfling.Audio;
-using Halfling.Data;
 using Halfling.Graphics;
-using Halfling.Graphics.Sprites;
 using Halfling.Gui;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.Graphics;
-using Halfling.Gui.RectProviders;
 using Halfling.Serialization;
 using Halfling.Timing;
 using Halfling.Geometry;

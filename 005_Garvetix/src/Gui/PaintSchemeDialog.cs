@@ -11,7 +11,6 @@ using Halfling.Gui;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Paint;
 using Halfling.Geometry;
 using Halfling.Gui.Components.Hierarchy;
 

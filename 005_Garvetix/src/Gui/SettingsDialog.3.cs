@@ -1,14 +1,9 @@
 using Halfling.Gui;
 using Halfling.Gui.Menus;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.WindowManager;
-using Halfling.Gui.Controls;
-using Halfling.Input.Devices;
-using Halfling.Input.Controls;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Localization;
-using Halfling.Components;
 
 namespace Garvetix.Gui
 {

@@ -1,4 +1,3 @@
-using Halfling.Gui.Controls;
 using Halfling.Gui.Dialogs;
 using System.Collections.Generic;
 

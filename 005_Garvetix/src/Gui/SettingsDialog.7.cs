@@ -1,13 +1,10 @@
-using Garvetix.Graphics.Effects;
 using Garvetix.Localization;
 using Halfling.Application;
 using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Gui.Components.Events;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Styles.Renderers;
 using Halfling.IO;
 using Halfling.Network;
 

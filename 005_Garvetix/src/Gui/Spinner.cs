@@ -1,7 +1,5 @@
 using System.Numerics;
-using Garvetix.Rendering;
 using Halfling;
-using Halfling.Code;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.Graphics;

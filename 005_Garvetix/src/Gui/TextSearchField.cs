@@ -1,5 +1,4 @@
 using System;
-using Halfling.Core;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.Graphics;

@@ -6,7 +6,6 @@ using Halfling.Serialization;
 using System;
 using System.Linq;
 using System.Text;
-using Halfling.Animation;
 using Halfling.Serialization.Base;
 using Halfling.Logging;
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Garvetix.Ships.Layout;
 using Halfling;
 using Halfling.Gui.Dialogs;
 using Halfling.IO;

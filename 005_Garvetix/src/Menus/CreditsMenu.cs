@@ -1,27 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using GameApp;
-using GameApp.Rules;
 using Halfling;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
-using Halfling.Gui.Components.Backgrounds;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Dialogs;
 using Halfling.ObjectBits;
 using Halfling.Logging;
 using Halfling.Input;
-using Halfling.Events.EventHandling;
 using Garvetix.Game;
-using Garvetix.GuiStuff;
 using Halfling.IO;
 using Halfling.Gui.Components.Text;
 using Garvetix.Input;
 using Garvetix.Rules;
-using Halfling.Configuration;
 using Halfling.Utility;
 using Garvetix.Localization;
 

@@ -1,10 +1,8 @@
 using Garvetix.Game;
 using Halfling;
 using Halfling.Graphics;
-using Halfling.HUD;
 using Halfling.Input;
 using Halfling.IO;
-using Halfling.Structs;
 using Microsoft.CSharp;
 using Garvetix;
 

@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Localization;
-using Garvetix.Menus.MainMenu.Addons;
 using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Dialogs;
 using KeyCode = Halfling.Input.KeyCode;
-using Halfling.Gui.Components.Drawing.Animation;
 using Halfling.Gui.Components.Layout;
 using Halfling.Input;
 using Color = System.Drawing.Color;

@@ -1,6 +1,5 @@
 using System;
 using Garvetix.Input;
-using Garvetix.MenuDialogs;
 using Halfling;
 using Halfling.Assets;
 using Halfling.Audio;

@@ -1,5 +1,4 @@
 using Garvetix.Localization;
-using Garvetix.MenuDialogs;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;

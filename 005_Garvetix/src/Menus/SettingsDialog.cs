@@ -1,14 +1,9 @@
 using Halfling.Gui;
-using Garvetix.UI;
 using System.Collections.Generic;
 using Halfling.Gui.Components;
 using Garvetix.Localization;
-using Garvetix.UI.Gui;
-using Garvetix.Audio;
 using Halfling.Input;
-using Garvetix.UI.Components;
 using Halfling.Gui.Components.DataBinding;
-using Halfling.Gui.Components.Color;
 using Halfling.Gui.Components.Toggles;
 using Halfling.Gui.Dialogs;
 using OpenTK;

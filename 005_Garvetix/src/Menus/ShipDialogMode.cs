@@ -1,9 +1,7 @@
 using Garvetix.Game;
 using Halfling;
 using Halfling.Graphics;
-using Halfling.HUD;
 using Halfling.IO;
-using Halfling.Structs;
 using Garvetix;
 
 namespace Garvetix.Menus {

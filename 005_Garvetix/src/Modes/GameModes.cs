@@ -1,5 +1,4 @@
 using Garvetix.Game;
-using Garvetix.Game.Hosting;
 using Garvetix.Ships;
 using Garvetix.Modes.Creative;
 using Garvetix.Modes.Bounty;

@@ -1,5 +1,4 @@
 using Garvetix.Game.Multiplayer;
-using Garvetix.Ships.Parts.Sticky;
 using Garvetix.Ships;
 using Halfling;
 using Halfling.Gui;

@@ -1,4 +1,3 @@
-using Garvetix.Lib;
 using Halfling.ObjectText;
 using Halfling.Serialization;
 

@@ -1,5 +1,4 @@
 using System;
-using Garvetix.Game.Multiplayer.Data;
 using Halfling;
 using Halfling.Random;
 using Halfling.Scripting;

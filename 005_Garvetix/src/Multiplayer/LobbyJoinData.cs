@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Mods;
 using Garvetix.Multiplayer;
-using Garvetix.Multiplayer.Steam;
 using Halfling;
 using Halfling.ObjectText;
 using Halfling.Platforms;

@@ -11,7 +11,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Garvetix.Net;
 using System.Runtime.CompilerServices;
 
 namespace Garvetix.Multiplayer

@@ -7,24 +7,6 @@ using Halfling.Serialization.Generic;
 
 namespace Garvetix.Music;
 
-/// <summary>
-/// Rules for layered tracks that all play at the same time and are summed into one output.
-/// </summary>
-[ReflectiveSerialization(Explicit = true)]
-[SerialDerivedType("Layers")]
-[ParallelSerialization(Complete = false)]
-internal class MusicLayersTrackRules : MusicTrackRules
-{
-	[Serialize]
-	[ParallelDeserialize]
-	public MusicTrackRules[] Layers;
-
-	public override MusicTrack CreateMusicTrack(MusicParameters parameters, int channelCount, int frequency) =>
-		new MusicLayersTrack(this, parameters, channelCount, frequency);
-
-	public override string GetDefaultDebugName() => "Layers";
-}
-
 internal class MusicLayersTrack : MusicTrack
 {
 	private readonly MusicTrack[] _layers;

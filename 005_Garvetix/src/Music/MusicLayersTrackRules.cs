@@ -1,5 +1,4 @@
 using Halfling.Serialization;
-using Halfling.Serialization.ErrorHandling;
 using Halfling.Serialization.Generic;
 using Halfling.IO;
 

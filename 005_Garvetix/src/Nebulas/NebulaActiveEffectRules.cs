@@ -1,24 +1,15 @@
 #nullable enable
 using System.Numerics;
 using Garvetix.Data;
-using Garvetix.ObjectModel;
 using Garvetix.Ships;
 using Garvetix.Simulation;
-using Garvetix.Simulation.ContactEffects;
-using Garvetix.Simulation.Encounters;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
-using Halfling.Collisions;
-using Halfling.Collisions.Broadphases;
 using Halfling.Geometry;
-using Halfling.Physics;
-using Halfling.Physics.Colliders.Shapes;
-using Halfling.Physics.ContactEffects;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Serialization.Impl;
 
 namespace Garvetix.Nebulas;
 /// <summary>

@@ -4,7 +4,6 @@ using Garvetix.Simulation.MediaEffects;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Serialization.Impl;
 
 namespace Garvetix.Nebulas;
 [ReflectiveSerialization(Explicit = true), ReflectivePortableHashing(Explicit = true), SerialDerivedType(TypeName = "DamageShips")]

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Localization;
-using Garvetix.ObjectModel;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
 using Halfling.Graphics;

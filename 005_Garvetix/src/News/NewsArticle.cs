@@ -3,14 +3,11 @@ using Garvetix.Localization;
 using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
-using Halfling.Gui.Atlases;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Graphics;
-using Halfling.Gui.Components.Sizing;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.StandardWidgets;
 using Halfling.Gui.Text;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -26,9 +23,7 @@ using Garvetix.Serialization;
 using Halfling.Serialization.ObjectText;
 using Halfling.Logging;
 using System.Collections.Concurrent;
-using Garvetix.Multiplayers;
 using Garvetix.Input;
-using Garvetix.GameAnalytics;
 
 namespace Garvetix.News
 {

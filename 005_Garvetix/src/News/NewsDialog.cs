@@ -3,14 +3,11 @@ using Garvetix.Localization;
 using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
-using Halfling.Gui.Atlases;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Graphics;
-using Halfling.Gui.Components.Sizing;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.StandardWidgets;
 using Halfling.Gui.Text;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -25,7 +22,6 @@ using Halfling.ObjectText;
 using Garvetix.Gui;
 using Garvetix.Serialization;
 using Halfling.Serialization.ObjectText;
-using Halfling.Media;
 using Garvetix.Input;
 
 namespace Garvetix.News

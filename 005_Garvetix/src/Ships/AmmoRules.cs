@@ -2,7 +2,6 @@ using Garvetix.Ships.Rendering;
 using System.Collections.Generic;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Garvetix.Base;
 using Garvetix.Data;
 using Halfling.PortableHashing;
 using Garvetix.Localization;

@@ -35,7 +35,7 @@ internal class BillOfSale : ReferenceCounted
 
     public int CostsSubtotal =>
         TotalRepairsCost +
-        CrewHired * GameApp.Rules.Crew.CostPerCrewman +
+        CrewHired * GameApp.Rules.Crew.CostPerCrew +
         ConstructionCosts.Sum(kvp => kvp.Key.MoneyPerItem * kvp.Value);
 
     public int RefundsSubtotal =>
@@ -274,9 +274,9 @@ internal class BillOfSale : ReferenceCounted
 
         if (CrewHired > 0)
         {
-            int cost = CrewHired * GameApp.Rules.Crew.CostPerCrewman;
+            int cost = CrewHired * GameApp.Rules.Crew.CostPerCrew;
             txtBuilder.Append(Strings.FormatText("BillOfSale/HireCrewFmt", CrewHired,
-                                  GameApp.Rules.Crew.CostPerCrewman.ToMoneyString(), cost.ToMoneyString()) +
+                                  GameApp.Rules.Crew.CostPerCrew.ToMoneyString(), cost.ToMoneyString()) +
                               "\n\n");
         }
 

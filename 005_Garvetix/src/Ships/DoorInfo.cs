@@ -8,7 +8,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Serialization.Format.Halfling;
 
 #endregion
 

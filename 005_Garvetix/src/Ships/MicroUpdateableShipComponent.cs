@@ -5,7 +5,7 @@ using Garvetix.Simulation;
 using Halfling;
 using Halfling.Timing;
 using System.Threading;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Async;
 using System.Collections.Concurrent;
 

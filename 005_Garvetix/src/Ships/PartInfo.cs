@@ -8,7 +8,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Blueprints;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Serialization.Format.Halfling;
 
 #endregion
 

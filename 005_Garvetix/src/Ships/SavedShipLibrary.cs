@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Threading;
 using Halfling;
-using Halfling.Application.Bases;
 using Halfling.Graphics;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Dialogs;

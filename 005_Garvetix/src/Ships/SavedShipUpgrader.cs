@@ -4,7 +4,6 @@ using Halfling.ObjectBits;
 using Halfling.ObjectText;
 using Halfling.Serialization;
 using Halfling.Serialization.ObjectBits;
-using Garvetix.Serialization;
 using Halfling.Geometry;
 using static Halfling.App;
 using Garvetix.Ships.Doors;
@@ -12,7 +11,6 @@ using System.Linq;
 using Halfling.Files;
 using Garvetix.Data;
 using Halfling.Graphics;
-using Halfling.Settings;
 
 namespace Garvetix.Ships
 {

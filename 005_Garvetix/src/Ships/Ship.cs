@@ -10,21 +10,8 @@ using System.Security.Cryptography;
 using System.Threading;
 using Garvetix.Data;
 using Garvetix.Game;
-using Garvetix.Game.AI.Reports;
-using Garvetix.Game.CameraShake;
-using Garvetix.Game.Cockpit;
-using Garvetix.Game.Cockpit.Cosmapedia;
-using Garvetix.Game.Commanding;
-using Garvetix.Game.Commanding.Commands;
-using Garvetix.Game.Formation;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
-using Garvetix.Game.Network;
-using Garvetix.Game.Options;
-using Garvetix.Game.ShipNaming;
-using Garvetix.Game.Tutorial;
-using Garvetix.Game.Tutorial.Tooltips;
-using Garvetix.Game.Victory;
 using Garvetix.Gui;
 using Garvetix.Localization;
 using Garvetix.Ships.AI;
@@ -33,41 +20,29 @@ using Garvetix.Ships.Blueprints.Graphics;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Crew.Jobs;
-using Garvetix.Ships.Crew.Navigation;
 using Garvetix.Ships.Crew.Pathing;
-using Garvetix.Ships.Crew.Population;
 using Garvetix.Ships.Crew.Roles;
-using Garvetix.Ships.Damaging;
-using Garvetix.Ships.Decay;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Fire;
 using Garvetix.Ships.Paint;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
-using Garvetix.Ships.Parts.Armor;
 using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Parts.Ftl;
 using Garvetix.Ships.Parts.Graphics;
-using Garvetix.Ships.Parts.Seams;
 using Garvetix.Ships.Parts.Sensors;
 using Garvetix.Ships.Parts.Thrusters;
-using Garvetix.Ships.Parts.Thrusters.Effects;
-using Garvetix.Ships.Parts.Thrusters.Graphics;
 using Garvetix.Ships.Parts.Weapons;
-using Garvetix.Ships.Parts.Weapons.Effects;
 using Garvetix.Ships.Repairs;
 using Garvetix.Ships.Repairs.Graphics;
 using Garvetix.Ships.Rendering;
 using Garvetix.Ships.Roles;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
-using Garvetix.Simulation.Cameras.States;
 using Garvetix.Simulation.MediaEffects;
-using Garvetix.Simulation.Star;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
-using Halfling.Geometry.Serialization;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
@@ -78,7 +53,6 @@ using Halfling.ObjectText;
 using Halfling.Physics2D.Dynamics;
 using Halfling.Pooling;
 using Halfling.Random;
-using Halfling.Reflection;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Base;
@@ -389,7 +363,7 @@ namespace Garvetix.Ships
 		public int TotalPhysicalValue => Parts.TotalMoneyValue - Parts.GetTotalCostToRepairDamagedParts() + Doors.TotalMoneyValue + Crew.TotalMoneyValue;
 
 		// Blueprint cost includes one crewman's cost for each unit of crew capacity.
-		public int TotalBlueprintCost => BlueprintParts.TotalMoneyValue + BlueprintDoors.TotalMoneyValue + BlueprintParts.TotalCrewCapacity * GameApp.Rules.Crew.CostPerCrewman;
+		public int TotalBlueprintCost => BlueprintParts.TotalMoneyValue + BlueprintDoors.TotalMoneyValue + BlueprintParts.TotalCrewCapacity * GameApp.Rules.Crew.CostPerCrew;
 
 		public int TotalBlueprintCostWithoutCrew => BlueprintParts.TotalMoneyValue + BlueprintDoors.TotalMoneyValue;
 
@@ -2096,7 +2070,7 @@ namespace Garvetix.Ships
 			}
 			// Crew cost is added once at the end, based on the total crew capacity of all counted
 			// parts.
-			cost += crew * GameApp.Rules.Crew.CostPerCrewman;
+			cost += crew * GameApp.Rules.Crew.CostPerCrew;
 			author = App.ObjectsBitsSerializer.ReadOptionalFromPath(node, "Author", "");
 			description = App.ObjectsBitsSerializer.ReadOptionalFromPath(node, "Description", "");
 			// The description is capped at 1000 characters.

@@ -1,6 +1,5 @@
 using System;
 using Garvetix.Simulation;
-using Halfling.Logic;
 using Halfling.Random;
 using Halfling.Scene2D;
 using Halfling.Serialization;

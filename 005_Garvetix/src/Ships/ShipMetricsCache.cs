@@ -98,9 +98,9 @@ internal class ShipMetricsCache : IDisposable
                 }
             }
 
-            // Crew capacity also adds cost: with 10 crew and CostPerCrewman 50, 500 is added to
+            // Crew capacity also adds cost: with 10 crew and CostPerCrew 50, 500 is added to
             // the part and door total.
-            cost += crew * GameApp.Rules.Crew.CostPerCrewman;
+            cost += crew * GameApp.Rules.Crew.CostPerCrew;
         }
     }
 

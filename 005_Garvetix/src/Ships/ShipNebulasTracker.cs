@@ -5,7 +5,6 @@ using Garvetix.Nebulas;
 using Garvetix.Ships.Buffs;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Mathematics;
 using Halfling.Pooling;
 
 namespace Garvetix.Ships

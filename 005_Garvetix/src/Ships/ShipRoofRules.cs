@@ -1,9 +1,6 @@
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
 using Halfling;
-using Halfling.Assets;
-using Halfling.Data;
-using Halfling.Extensions;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.IO;

@@ -1,21 +1,17 @@
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Rendering;
 using Halfling;
-using Halfling.Assets;
-using Halfling.Data;
 using Halfling.Graphics;
 using Halfling.IO;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Utility;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
 using System.Collections.Generic;
 using Halfling.Geometry;
-using Halfling.Extensions;
 
 namespace Garvetix.Ships
 {

@@ -6,8 +6,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.PortableHashing;
-using Halfling.Randomness;
-using Halfling.Rendering;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

@@ -1,6 +1,4 @@
 using Garvetix.Data;
-using Garvetix.GameComponents;
-using Garvetix.Projectiles;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
 using System;

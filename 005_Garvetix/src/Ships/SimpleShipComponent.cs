@@ -3,7 +3,6 @@ using Garvetix.Game;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Random;
-using Halfling.Reflection;
 using Halfling.Serialization;
 
 namespace Garvetix.Ships

@@ -6,9 +6,7 @@ using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Defenses;
 using Garvetix.Simulation.MediaEffects;
-using Halfling.Asset;
 using Halfling.PortableHashing;
-using Halfling.Rendering;
 using Halfling.Serialization;
 using Halfling.Utilities;
 

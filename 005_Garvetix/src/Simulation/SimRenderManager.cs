@@ -2,27 +2,17 @@ using System;
 using Garvetix.Backgrounds;
 using Garvetix.Ships;
 using Halfling;
-using Halfling.Assets;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Random;
 using Halfling.Scene2D;
-using Halfling.UI;
 using Garvetix.Game;
 using Garvetix.GalaxyMap;
 using Halfling.Collections;
-using Halfling.Logic;
-using Halfling.Utils;
 using Garvetix.Data;
 using Halfling.Developer;
-using Halfling.Developer.Preview.Inspection;
 using Halfling.Developer.Editing;
-using Halfling.Diagnostics;
-using Halfling.Developer.IO;
-using Halfling.Noise;
-using Halfling.UI.Input;
 using Halfling.Pooling;
-using Halfling.UI.Text;
 
 namespace Garvetix.Simulation
 {

@@ -5,7 +5,6 @@ using Halfling.Gui.Animation;
 using Halfling.Gui.Components.Selection;
 using Halfling.Gui.Components.Toggles;
 using Halfling.Gui.Components.Triggers;
-using Halfling.Gui.Components.Visibility;
 using Halfling.Gui.Triggers.TweenTriggers;
 using Halfling.Gui.Widgets;
 using System;

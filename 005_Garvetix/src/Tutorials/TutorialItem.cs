@@ -4,7 +4,6 @@ using Garvetix.Gui;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Drawables;
 using Halfling.Timing;
 
 namespace Garvetix.Tutorials

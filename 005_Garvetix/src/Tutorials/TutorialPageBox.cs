@@ -1,8 +1,6 @@
 using Halfling.Geometry;
 using System;
-using Halfling.Modding;
 using Halfling.Gui;
-using Halfling.Gui.Drawables;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Text;
 using Garvetix.Gui;

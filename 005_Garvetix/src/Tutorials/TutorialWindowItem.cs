@@ -3,7 +3,6 @@ using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Halfling.Gui;
 using Halfling.Gui.Components.Selection;
-using Halfling.Gui.Menuing;
 
 namespace Garvetix.Tutorials
 {

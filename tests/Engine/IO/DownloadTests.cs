@@ -14,11 +14,12 @@ public class DownloadTests
         string dir = Directory.CreateTempSubdirectory().FullName;
         try
         {
-            // The lobby server points its ban list at a local file this way.
+            // Ban lists and news can point at local files this way.
             AbsolutePath file = new AbsolutePath(dir) / "ban list.txt";
             File.WriteAllText(file, "player-1\nplayer-2\n");
 
-            Assert.Equal("player-1\nplayer-2\n", await Util.DownloadStringAsync("file://" + (string)(FilePath)file));
+            using (var reader = new StreamReader(await Util.DownloadFileAsync("file://" + (string)(FilePath)file)))
+                Assert.Equal("player-1\nplayer-2\n", reader.ReadToEnd());
 
             using var copy = new MemoryStream();
             await Util.DownloadFileAsync(file, copy);

@@ -1,4 +1,3 @@
-using Halfling.Audio.Sources;
 using SharpDX.Multimedia;
 using SharpDX.XAudio2;
 using System;

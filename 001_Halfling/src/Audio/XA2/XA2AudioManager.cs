@@ -1,4 +1,5 @@
 using SharpDX.XAudio2;
+using SharpDX.Multimedia;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -87,10 +88,11 @@ internal class XA2AudioManager : AudioManager {
 	/// is created.
 	/// </summary>
 	static XA2AudioManager() {
-		// Bypasses initialization of all of XAudio2's internal logging, which isn't necessary.
-		HarmonyLib.Memory.DetourMethod(
+		// Bypasses initialization of all of XAudio2's internal logging, which isn't necessary: a
+		// Harmony prefix that returns false skips the original method.
+		new HarmonyLib.Harmony("Halfling.Audio.XA2").Patch(
 			typeof(XAudio2).GetMethod("RegisterForCallbacks", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!,
-			typeof(XA2AudioManager).GetMethod("RegisterForCallbacksReplacement", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+			prefix: new HarmonyLib.HarmonyMethod(typeof(XA2AudioManager).GetMethod("RegisterForCallbacksReplacement", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!)
 		);
 	}
 
@@ -461,7 +463,8 @@ internal class XA2AudioManager : AudioManager {
 		return Interlocked.Increment(ref _nextOperationSet);
 	}
 
-	private void RegisterForCallbacksReplacement(object obj) {
-		// Empty intentionally
+	private static bool RegisterForCallbacksReplacement() {
+		// Empty intentionally: returning false skips XAudio2's own RegisterForCallbacks.
+		return false;
 	}
 }

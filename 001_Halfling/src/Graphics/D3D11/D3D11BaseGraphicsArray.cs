@@ -1,4 +1,5 @@
 using SharpDX.Direct3D11;
+using Buffer = SharpDX.Direct3D11.Buffer;
 
 namespace Halfling.Graphics.D3D11
 {

@@ -1321,7 +1321,8 @@ internal partial class D3D11GraphicsManager : GraphicsManager
         if(!_blendStates.TryGetValue(key, out var blendState))
         {
             var desc = BlendStateDescription.Default();
-            desc.RenderTarget[0].RenderTargetWriteMask = channelWriteMask;
+            // ChannelMask has the bit values of ColorWriteMaskFlags (red 1, green 2, blue 4, alpha 8).
+            desc.RenderTarget[0].RenderTargetWriteMask = (ColorWriteMaskFlags)channelWriteMask;
             // A plain replace (One, Zero, with an additive or subtractive operator) for both RGB
             // and alpha needs no blending. A write mask of None forces blending on anyway,
             // together with the mask.

@@ -24,6 +24,30 @@ internal class D3D11ImmutableGraphicsArray<T> : D3D11BaseGraphicsArray<T>
 
     public override int Size => _size;
 
+    /// <summary>
+    /// Creates the GPU buffer filled with initData, which can never change afterwards. An empty
+    /// array still gets a one-element buffer, because Direct3D has no empty buffers.
+    /// </summary>
+    internal unsafe D3D11ImmutableGraphicsArray(D3D11GraphicsManager gfx, T[] initData)
+        : base(PerformanceMode.Immutable)
+    {
+        _gfx = gfx;
+        _size = initData.Length;
+        _gfx.AddOwnedDisposable(this, out _wr);
+
+        var desc = new BufferDescription()
+        {
+            BindFlags = BindFlags.VertexBuffer,
+            CpuAccessFlags = CpuAccessFlags.None,
+            OptionFlags = ResourceOptionFlags.None,
+            SizeInBytes = Math.Max(_size, 1) * sizeof(T),
+            StructureByteStride = 0,
+            Usage = ResourceUsage.Immutable
+        };
+        T empty = default;
+        fixed (T* data = initData)
+            _vertices = new SharpDX.Direct3D11.Buffer(_gfx.Device, _size > 0 ? (IntPtr)data : (IntPtr)(&empty), desc);
+    }
 
     /// <summary>
     /// The finalizer still unregisters from the graphics manager, but managed members are left

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using SharpDX;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
+using MapFlags = SharpDX.Direct3D11.MapFlags;
 
 namespace Halfling.Graphics.D3D11;
 

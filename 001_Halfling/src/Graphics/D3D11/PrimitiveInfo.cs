@@ -89,7 +89,7 @@ namespace Halfling.Graphics.D3D11
                 return Format.R32G32_Float;
             else if (fieldType == typeof(Geometry.Vector3))
                 return Format.R32G32B32_Float;
-            else if (fieldType == typeof(Geometry.Vector4) || fieldType == typeof(Halfling.Color))
+            else if (fieldType == typeof(Geometry.Vector4) || fieldType == typeof(Halfling.Graphics.Color))
                 return Format.R32G32B32A32_Float;
             else
                 throw new InvalidOperationException("Field type '" + fieldType.Name + "' is not supported in vertex structures.");

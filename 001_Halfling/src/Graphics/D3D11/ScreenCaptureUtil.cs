@@ -16,7 +16,7 @@ namespace Halfling.Graphics.D3D11 {
             // GetWindowDC puts the origin at the window's outer corner, so the client area's
             // offset is its screen origin minus the window's. For example, a form at 100,50 whose
             // client area starts at 108,81 gives an offset of 8,31.
-            formRect.Location     = (IntVector2D) form.PointToScreen(Point.Empty) - (IntVector2D) form.Location;
+            formRect.Location     = (IntVector2) form.PointToScreen(Point.Empty) - (IntVector2) form.Location;
             IntPtr hdcSrc         = User32.GetWindowDC(form.Handle);
             IntPtr hdcDest        = GDI32.CreateCompatibleDC(hdcSrc);
             IntPtr bitmap         = GDI32.CreateCompatibleBitmap(hdcSrc, formRect.Width, formRect.Height);

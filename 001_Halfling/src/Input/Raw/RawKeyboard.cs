@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Halfling.Core;
 using Halfling.Windows.Win32;
 
 using WinForms = System.Windows.Forms;

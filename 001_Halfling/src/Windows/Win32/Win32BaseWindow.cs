@@ -22,15 +22,15 @@ internal abstract partial class Win32BaseWindow : Window
 		// Note the mapping: ignoring display DPI selects PerMonitor, otherwise the process is DPI
 		// unaware and the system scales it.
 		var dpiMode = ignoreDisplayDpi ? HighDpiMode.PerMonitor : HighDpiMode.DpiUnaware;
-		Application.SetHighDpiMode(dpiMode);
+		System.Windows.Forms.Application.SetHighDpiMode(dpiMode);
 		Logger.Log("Set application DPI mode: " + dpiMode);
 
 		_cursors = new Win32CursorManager(this);
 
 		// Filters are added per window construction, so each new window adds another pair to the
 		// application.
-		Application.AddMessageFilter(new ScreensaverFilter());
-		Application.AddMessageFilter(new AltKeyFilter());
+		System.Windows.Forms.Application.AddMessageFilter(new ScreensaverFilter());
+		System.Windows.Forms.Application.AddMessageFilter(new AltKeyFilter());
 	}
 
 	public override void Close()
@@ -109,7 +109,7 @@ internal abstract partial class Win32BaseWindow : Window
 	/// Text wins over files; dropped file paths are joined with ';'. Returns null when neither
 	/// format is present.
 	/// </summary>
-	protected static string GetDragText(DragEventArgs e)
+	protected static string GetDragText(System.Windows.Forms.DragEventArgs e)
 	{
 		if (e.Data.GetDataPresent(typeof(string)))
 		{

@@ -104,7 +104,7 @@ public static class EditorHelpers
 			case EditorFormFactor.Window:
 			{
 				var expanded = gui.GetVariable(curPath + ".expanded", false);
-				expanded.Value = gui.ToggleButton(ToggleButton.Style.Expander, label, expanded);
+				expanded.Value = gui.ToggleButton(ToggleButton.Style.Button, label, expanded);
 				return expanded ? onEditorGui() : value;
 			}
 

@@ -1,13 +1,20 @@
 using System;
 
 using Halfling.Geometry;
+using Halfling.Graphics.Text;
 
 namespace Halfling.Graphics.Null;
 
-// The fields, constructors and plain properties of the Null texture and render target, whose
-// other members are in NullGraphicsManager.cs.
+// The factories of NullGraphicsManager (set by its constructor), and the fields, constructors
+// and plain properties of the Null texture and render target, whose other members are in
+// NullGraphicsManager.cs.
 public partial class NullGraphicsManager
 {
+	public override TextureFactory Textures { get; }
+	public override ShaderFactory Shaders { get; }
+	public override FontFactory Fonts { get; }
+	public override GraphicsCapabilities Capabilities { get; }
+
 	private partial class NullTexture
 	{
 		private readonly NullGraphicsManager _gfx;

@@ -17,4 +17,6 @@ public enum OversizeMode
 	/// The text is drawn smaller until it fits.
 	/// </summary>
 	Shrink,
+
+	ShrinkToFit = Shrink,
 }

@@ -14,4 +14,8 @@ public enum ColorChannelMask {
     A = 1 << 3,
     RGB = R | G | B,
     All = R | G | B | A,
+    /// <summary>Every channel: the same as All.</summary>
+    RGBA = R | G | B | A,
+    /// <summary>Every channel, alpha included: the same as All.</summary>
+    RGBAlpha = R | G | B | A,
 }

@@ -1,5 +1,6 @@
 using Halfling.Graphics;
 using Halfling.Timing;
+using Halfling.Gui.Triggers.TweenTriggers;
 using System;
 
 namespace Halfling.Gui.Animation;
@@ -13,13 +14,13 @@ public class ColorInfluencer : AnimInfluencer {
 
     public ColorChannelMask Mask { get; }
 
-    public ColorInfluencer(Color color, Func<float> weightFunc, bool forceWidgetRendering, ColorChannelMask mask = ColorChannelMask.All)
+    public ColorInfluencer(Color color, InfluencerWeightFunc weightFunc, bool forceWidgetRendering = false, ColorChannelMask mask = ColorChannelMask.All)
         : base(weightFunc, forceWidgetRendering) {
         Color = color;
         Mask = mask;
     }
 
-    private ColorInfluencer(Color color, (Func<float> weight, Func<bool> isFinished) tween, bool forceWidgetRendering, ColorChannelMask mask)
+    private ColorInfluencer(Color color, (InfluencerWeightFunc weight, Func<bool> isFinished) tween, bool forceWidgetRendering, ColorChannelMask mask)
         : base(tween.weight, tween.isFinished, forceWidgetRendering) {
         Color = color;
         Mask = mask;

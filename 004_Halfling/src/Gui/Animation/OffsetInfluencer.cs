@@ -1,5 +1,6 @@
 using Halfling.Geometry;
 using Halfling.Timing;
+using Halfling.Gui.Triggers.TweenTriggers;
 using System;
 
 namespace Halfling.Gui.Animation;
@@ -13,13 +14,13 @@ public class OffsetInfluencer : AnimInfluencer {
 
     public DimensionMask Mask { get; }
 
-    public OffsetInfluencer(Vector2 offset, Func<float> weightFunc, bool forceWidgetRendering, DimensionMask mask = DimensionMask.All)
+    public OffsetInfluencer(Vector2 offset, InfluencerWeightFunc weightFunc, bool forceWidgetRendering = false, DimensionMask mask = DimensionMask.All)
         : base(weightFunc, forceWidgetRendering) {
         Offset = offset;
         Mask = mask;
     }
 
-    private OffsetInfluencer(Vector2 offset, (Func<float> weight, Func<bool> isFinished) tween, bool forceWidgetRendering, DimensionMask mask)
+    private OffsetInfluencer(Vector2 offset, (InfluencerWeightFunc weight, Func<bool> isFinished) tween, bool forceWidgetRendering, DimensionMask mask)
         : base(tween.weight, tween.isFinished, forceWidgetRendering) {
         Offset = offset;
         Mask = mask;

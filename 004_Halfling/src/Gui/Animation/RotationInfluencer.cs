@@ -1,5 +1,6 @@
 using Halfling.Geometry;
 using Halfling.Timing;
+using Halfling.Gui.Triggers.TweenTriggers;
 using System;
 
 namespace Halfling.Gui.Animation;
@@ -11,12 +12,12 @@ public class RotationInfluencer : AnimInfluencer {
 
     public Angle Rotation { get; }
 
-    public RotationInfluencer(Angle rotation, Func<float> weightFunc, bool forceWidgetRendering)
+    public RotationInfluencer(Angle rotation, InfluencerWeightFunc weightFunc, bool forceWidgetRendering = false)
         : base(weightFunc, forceWidgetRendering) {
         Rotation = rotation;
     }
 
-    private RotationInfluencer(Angle rotation, (Func<float> weight, Func<bool> isFinished) tween, bool forceWidgetRendering)
+    private RotationInfluencer(Angle rotation, (InfluencerWeightFunc weight, Func<bool> isFinished) tween, bool forceWidgetRendering)
         : base(tween.weight, tween.isFinished, forceWidgetRendering) {
         Rotation = rotation;
     }

@@ -1,5 +1,6 @@
 using Halfling.Geometry;
 using Halfling.Timing;
+using Halfling.Gui.Triggers.TweenTriggers;
 using System;
 
 namespace Halfling.Gui.Animation;
@@ -13,13 +14,13 @@ public class ScaleInfluencer : AnimInfluencer {
 
     public DimensionMask Mask { get; }
 
-    public ScaleInfluencer(Vector2 scale, Func<float> weightFunc, bool forceWidgetRendering, DimensionMask mask = DimensionMask.All)
+    public ScaleInfluencer(Vector2 scale, InfluencerWeightFunc weightFunc, bool forceWidgetRendering = false, DimensionMask mask = DimensionMask.All)
         : base(weightFunc, forceWidgetRendering) {
         Scale = scale;
         Mask = mask;
     }
 
-    private ScaleInfluencer(Vector2 scale, (Func<float> weight, Func<bool> isFinished) tween, bool forceWidgetRendering, DimensionMask mask)
+    private ScaleInfluencer(Vector2 scale, (InfluencerWeightFunc weight, Func<bool> isFinished) tween, bool forceWidgetRendering, DimensionMask mask)
         : base(tween.weight, tween.isFinished, forceWidgetRendering) {
         Scale = scale;
         Mask = mask;

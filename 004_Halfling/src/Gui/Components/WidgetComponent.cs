@@ -159,7 +159,8 @@ public abstract class WidgetComponent : IActiveStateToggled {
     }
 
     /// <summary>
-    /// Called after the component has been detached from a widget.
+    /// Called when the component is being detached from a widget, after it has been deactivated;
+    /// Widget is still set.
     /// </summary>
     protected virtual void OnComponentDetached(Widget widget) {
     }
@@ -263,7 +264,8 @@ public abstract class WidgetComponent : IActiveStateToggled {
     }
 
     /// <summary>
-    /// Runs while Widget is still set, so the component deactivates with its widget at hand.
+    /// Runs while Widget is still set, so the component deactivates and detaches with its widget at
+    /// hand.
     /// </summary>
     internal void InvokeDetaching(Widget widget) {
         widget.Activated -= OnWidgetActiveChanged;
@@ -271,11 +273,11 @@ public abstract class WidgetComponent : IActiveStateToggled {
         widget.RootChanged -= OnWidgetRootChanged;
         _detaching = true;
         RefreshIsActive();
+        OnComponentDetached(widget);
     }
 
     internal void InvokeDetached(Widget widget) {
         _detaching = false;
-        OnComponentDetached(widget);
     }
 
     private void OnWidgetActiveChanged(object? sender, EventArgs e) {

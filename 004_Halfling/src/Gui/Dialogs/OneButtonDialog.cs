@@ -57,7 +57,7 @@ public partial class OneButtonDialog : DialogBase
 				p_default.Button.CopySettingsFrom(Button.Default);
 				p_default.Button.PercentileRect = new Rect(25f, 0, 50f, 100f);
 				p_default.Button.Text = "Okay";
-				p_default.Button.Hotkey = App.Keyboard.CreateHotkey(Input.Key.ViEnter);
+				p_default.Button.Hotkey = App.Keyboard.CreateHotkey(Halfling.Input.Key.ViEnter);
 			}
 
 			return p_default;

@@ -29,7 +29,7 @@ public partial class OneButtonTextEntryDialog : DialogBase
 			// replaced per dialog.
 			if (p_default is null)
 			{
-				p_default = new OneButtonTextEntryDialog(null, "");
+				p_default = new OneButtonTextEntryDialog((OneButtonTextEntryDialog?)null, "");
 
 				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
 				p_default.OuterBox.AnchorRect = AnchorPresets.Center;
@@ -60,7 +60,7 @@ public partial class OneButtonTextEntryDialog : DialogBase
 				p_default.Button.CopySettingsFrom(Button.Default);
 				p_default.Button.PercentileRect = new Rect(25f, 0, 50f, 100f);
 				p_default.Button.Text = "Okay";
-				p_default.Button.Hotkey = App.Keyboard.CreateHotkey(Input.Key.ViEnter);
+				p_default.Button.Hotkey = App.Keyboard.CreateHotkey(Halfling.Input.Key.ViEnter);
 			}
 
 			return p_default;

@@ -35,7 +35,7 @@ public class ThreeButtonDialog : DialogBase
 		{
 			if (p_default is null)
 			{
-				p_default = new ThreeButtonDialog(null, "");
+				p_default = new ThreeButtonDialog((ThreeButtonDialog?)null, "");
 
 				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
 				p_default.OuterBox.AnchorRect = AnchorPresets.Center;
@@ -69,7 +69,7 @@ public class ThreeButtonDialog : DialogBase
 				p_default.Option3Button.CopySettingsFrom(Button.Default);
 				p_default.Option3Button.PercentileRect = new Rect(68f, 0f, 30f, 100f);
 				p_default.Option3Button.Text = "Cancel";
-				p_default.Option3Button.Hotkey = App.Keyboard.CreateHotkey(Input.Key.ViEscape);
+				p_default.Option3Button.Hotkey = App.Keyboard.CreateHotkey(Halfling.Input.Key.ViEscape);
 			}
 			return p_default;
 		}

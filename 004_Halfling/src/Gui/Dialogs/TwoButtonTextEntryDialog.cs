@@ -24,7 +24,7 @@ public class TwoButtonTextEntryDialog : DialogBase
 		{
 			if (p_default is null)
 			{
-				p_default = new TwoButtonTextEntryDialog(null, "");
+				p_default = new TwoButtonTextEntryDialog((TwoButtonTextEntryDialog?)null, "");
 
 				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
 				p_default.OuterBox.AnchorRect = AnchorPresets.Center;
@@ -53,12 +53,12 @@ public class TwoButtonTextEntryDialog : DialogBase
 				p_default.Option1Button.CopySettingsFrom(Button.Default);
 				p_default.Option1Button.PercentileRect = new Rect(5f, 0f, 40f, 100f);
 				p_default.Option1Button.Text = "Okay";
-				p_default.Option1Button.Hotkey = App.Keyboard.CreateHotkey(Input.Key.ViEnter);
+				p_default.Option1Button.Hotkey = App.Keyboard.CreateHotkey(Halfling.Input.Key.ViEnter);
 
 				p_default.Option2Button.CopySettingsFrom(Button.Default);
 				p_default.Option2Button.PercentileRect = new Rect(55f, 0f, 40f, 100f);
 				p_default.Option2Button.Text = "Cancel";
-				p_default.Option2Button.Hotkey = App.Keyboard.CreateHotkey(Input.Key.ViEscape);
+				p_default.Option2Button.Hotkey = App.Keyboard.CreateHotkey(Halfling.Input.Key.ViEscape);
 			}
 			return p_default;
 		}

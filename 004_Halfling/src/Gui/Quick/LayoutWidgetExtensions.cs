@@ -18,20 +18,22 @@ namespace Halfling.Gui.Quick
 		private static readonly IQuickWidgetModifier<Widget> s_inlineLabelWidth = QuickWidgetModifiers.Width(150);
 
 		/// <summary>
-		/// A box whose children are placed by <paramref name="layoutAlgorithm"/>. Dispose the result
-		/// to end the region.
+		/// A box whose children are placed by <paramref name="a"/> (the layout algorithm; null places
+		/// them by their own rects), with the modifiers <paramref name="b"/>. Dispose the result to
+		/// end the region.
 		/// </summary>
-		public static IDisposable LayoutRegion(this IQuickGui gui, ILayoutAlgorithm layoutAlgorithm, params IQuickWidgetModifier<LayoutBox<Widget, Widget>>[] modifiers)
+		public static IDisposable LayoutRegion(this IQuickGui gui, ILayoutAlgorithm? a = null, params IQuickWidgetModifier<LayoutBox<Widget, Widget>>[] b)
 		{
+			var modifiers = b;
 			switch (gui.Phase)
 			{
 				case QuickGuiPhase.Declaration:
-					LayoutBox box = gui.DeclareWidget(LayoutBoxType.Instance, modifiers);
-					box.Children.LayoutAlgorithm = layoutAlgorithm;
+					LayoutBox box = gui.DeclareWidget<LayoutBox>(LayoutBoxType.Instance, modifiers);
+					box.Children.LayoutAlgorithm = a;
 					gui.PushLayout(box.Children, box.DockedChildren);
 					return new QuickGui.Scope(gui.PopLayout);
 				case QuickGuiPhase.Output:
-					gui.TryRetrieveWidget(LayoutBoxType.Instance, out LayoutBox _, modifiers);
+					gui.TryRetrieveWidget<LayoutBox>(LayoutBoxType.Instance, out _, modifiers);
 					return QuickGui.Scope.Empty;
 				default: throw new NotSupportedException($"Unknown {nameof(QuickGuiPhase)} '{gui.Phase}'.");
 			}
@@ -47,14 +49,14 @@ namespace Halfling.Gui.Quick
 			switch (gui.Phase)
 			{
 				case QuickGuiPhase.Declaration:
-					ScrollBox box = gui.DeclareWidget(ScrollBoxType.Instance, modifiers);
+					ScrollBox box = gui.DeclareWidget<ScrollBox>(ScrollBoxType.Instance, modifiers);
 					box.Children.LayoutAlgorithm = layoutAlgorithm;
 					box.HorizontalScrollBar.Value = scroll.X;
 					box.VerticalScrollBar.Value = scroll.Y;
 					gui.PushLayout(box.Children, box.DockedChildren);
 					return new QuickGui.Scope(gui.PopLayout);
 				case QuickGuiPhase.Output:
-					if (gui.TryRetrieveWidget(ScrollBoxType.Instance, out ScrollBox? b, modifiers))
+					if (gui.TryRetrieveWidget<ScrollBox>(ScrollBoxType.Instance, out ScrollBox? b, modifiers))
 					{
 						scroll = new Vector2(b.HorizontalScrollBar.Value, b.VerticalScrollBar.Value);
 					}

@@ -19,11 +19,11 @@ namespace Halfling.Gui.Quick
 			switch (gui.Phase)
 			{
 				case QuickGuiPhase.Declaration:
-					LayoutBox bar = gui.DeclareWidget(MenuBarType.Instance, s_dockTop);
+					LayoutBox bar = gui.DeclareWidget<LayoutBox>(MenuBarType.Instance, s_dockTop);
 					gui.PushLayout(bar.Children, bar.DockedChildren);
 					return new QuickGui.Scope(gui.PopLayout);
 				case QuickGuiPhase.Output:
-					gui.TryRetrieveWidget(MenuBarType.Instance, out LayoutBox _, s_dockTop);
+					gui.TryRetrieveWidget<LayoutBox>(MenuBarType.Instance, out _, s_dockTop);
 					return QuickGui.Scope.Empty;
 				default: throw new NotSupportedException($"Unknown {nameof(QuickGuiPhase)} '{gui.Phase}'.");
 			}
@@ -114,10 +114,10 @@ namespace Halfling.Gui.Quick
 		}
 
 		/// <summary>
-		/// A toggle item of the current menu. <paramref name="selected"/> is shown, and takes the
+		/// A toggle item of the current menu. <paramref name="pressed"/> is shown, and takes the
 		/// item's state when the user toggles it.
 		/// </summary>
-		public static void MenuToggleItem(this IQuickGui gui, ToggleButton.Style style, string text, ref bool selected, params IQuickWidgetModifier<MenuToggleItem>[] modifiers)
+		public static void MenuToggleItem(this IQuickGui gui, ToggleButton.Style style, string text, ref bool pressed, params IQuickWidgetModifier<MenuToggleItem>[] modifiers)
 		{
 			var type = MenuToggleItemType.GetTypeInstanceForStyle(style);
 			switch (gui.Phase)
@@ -125,12 +125,12 @@ namespace Halfling.Gui.Quick
 				case QuickGuiPhase.Declaration:
 					MenuToggleItem item = gui.DeclareWidget(type, modifiers);
 					item.Text = text ?? "";
-					item.IsSelected = selected;
+					item.IsSelected = pressed;
 					break;
 				case QuickGuiPhase.Output:
-					if (gui.TryRetrieveWidget(type, out MenuToggleItem? t, modifiers) && t.IsSelected != selected)
+					if (gui.TryRetrieveWidget(type, out MenuToggleItem? t, modifiers) && t.IsSelected != pressed)
 					{
-						selected = t.IsSelected;
+						pressed = t.IsSelected;
 						gui.InvalidateFutureRetrievals();
 					}
 					break;
@@ -142,10 +142,10 @@ namespace Halfling.Gui.Quick
 		/// A toggle item of the current menu; returns its state, which the caller must store to keep
 		/// a change.
 		/// </summary>
-		public static bool MenuToggleItem(this IQuickGui gui, ToggleButton.Style style, string text, bool selected, params IQuickWidgetModifier<MenuToggleItem>[] modifiers)
+		public static bool MenuToggleItem(this IQuickGui gui, ToggleButton.Style style, string text, bool pressed, params IQuickWidgetModifier<MenuToggleItem>[] modifiers)
 		{
-			MenuToggleItem(gui, style, text, ref selected, modifiers);
-			return selected;
+			MenuToggleItem(gui, style, text, ref pressed, modifiers);
+			return pressed;
 		}
 
 		/// <summary>

@@ -21,26 +21,11 @@ namespace Halfling.Gui.Quick
 		}
 
 		/// <summary>
-		/// Lets a QuickVar&lt;bool&gt; be tested directly in conditions.
+		/// Negates a QuickVar&lt;bool&gt;: true unless the value is true.
 		/// </summary>
-		public static bool operator true(QuickVar<T> var)
-		{
-			return var.Value is true;
-		}
-
-		public static bool operator false(QuickVar<T> var)
-		{
-			return var.Value is not true;
-		}
-
 		public static bool operator !(QuickVar<T> var)
 		{
 			return var.Value is not true;
-		}
-
-		public override string ToString()
-		{
-			return Value?.ToString() ?? "";
 		}
 	}
 }

@@ -9,13 +9,14 @@ using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Graphics.Text;
 using Halfling.Input;
 using System.Collections.Concurrent;
+using System.Linq;
 
 namespace Halfling.Gui.Quick
 {
    /// <summary>
    /// Modifier extensions for widgets used with <see cref="QuickUserInterfaceSceneComponent"/>.
    /// </summary>
-   public static class QuickWidgetModifiers
+   public static partial class QuickWidgetModifiers
    {
       /// <summary>
       /// Sets the debug name on the widget.
@@ -866,7 +867,7 @@ namespace Halfling.Gui.Quick
       /// order and the same exclusive flag. So (key1, key2) and (key2, key1) create two separate
       /// hotkeys, and a repeated key makes a different entry than the key on its own.
       /// </summary>
-      private readonly struct HotkeyKey
+      private readonly partial struct HotkeyKey
       {
          public HotkeyKey(Key[] keys, bool exclusiveModifiers)
          {

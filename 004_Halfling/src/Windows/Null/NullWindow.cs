@@ -114,14 +114,14 @@ public class NullWindow : Window
 	public override WindowMode WindowMode { get; set; }
 	public override ScreenMode FullScreenMode { get; set; }
 
+	/// <summary>
+	/// Any index past the one virtual monitor falls back to 0, as a real window falls back to the
+	/// first monitor when a saved one is gone.
+	/// </summary>
 	public override int MonitorIndex
 	{
 		get => _monitorIndex;
-		set
-		{
-			if(value < 0 || value >= MonitorCount) throw new ArgumentOutOfRangeException(nameof(value));
-			_monitorIndex = value;
-		}
+		set => _monitorIndex = value >= 0 && value < MonitorCount ? value : 0;
 	}
 
 	public override int MonitorCount => 1;
@@ -148,7 +148,7 @@ public class NullWindow : Window
 		VSync = vSync;
 		AntialiasMode = antialiasMode;
 		AdapterIndex = adapterIndex;
-		_monitorIndex = monitorIndex >= 0 && monitorIndex < MonitorCount ? monitorIndex : 0;
+		MonitorIndex = monitorIndex;
 		Caption = caption;
 	}
 

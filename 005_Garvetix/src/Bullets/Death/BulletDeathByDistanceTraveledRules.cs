@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;
 using Garvetix.Simulation;
-using Garvetix.Strings;
 using Halfling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

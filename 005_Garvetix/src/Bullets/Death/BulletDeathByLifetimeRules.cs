@@ -1,7 +1,5 @@
 using Garvetix.Ships.Buffs;
-using Garvetix.Utils;
 using Halfling;
-using Halfling.FileAccess;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components.Children;
@@ -9,7 +7,6 @@ using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;
 using System;
-using Halfling.Utils;
 using System.Collections.Immutable;
 using Garvetix.Simulation;
 using System.Collections.Generic;

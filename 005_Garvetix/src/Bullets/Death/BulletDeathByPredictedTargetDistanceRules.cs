@@ -1,5 +1,4 @@
 using Garvetix.Ships.Buffs;
-using Garvetix.Utils;
 using Halfling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

@@ -1,6 +1,4 @@
 using Garvetix.Ships.Buffs;
-using Garvetix.Utils;
-using Halfling.FileAccess;
 using Halfling.Gui;
 using Halfling.Gui.Components.Children;
 using Halfling.PortableHashing;

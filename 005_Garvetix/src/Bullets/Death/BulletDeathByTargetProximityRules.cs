@@ -1,5 +1,4 @@
 using Garvetix.Ships.Buffs;
-using Garvetix.Utils;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Garvetix.Simulation;

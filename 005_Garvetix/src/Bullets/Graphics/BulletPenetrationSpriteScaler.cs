@@ -2,7 +2,7 @@ using System;
 using Garvetix.Bullets.Hits;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 
 namespace Garvetix.Bullets.Graphics;

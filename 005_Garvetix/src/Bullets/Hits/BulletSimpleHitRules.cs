@@ -5,7 +5,6 @@ using Garvetix.Ships;
 using Garvetix.Simulation;
 using Garvetix.Simulation.HitEffects;
 using Garvetix.Simulation.MediaEffects;
-using Garvetix.Strings;
 using Halfling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

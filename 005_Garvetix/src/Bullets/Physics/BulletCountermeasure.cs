@@ -1,11 +1,10 @@
 using System;
 using System.Linq;
-using Garvetix.Bullets.Targetable;
+using Garvetix.Bullets.Targeting;
 using Halfling.Geometry;
-using Halfling.Geometry.ClosestPoint;
 using Halfling.Geometry.Containers;
 using Halfling.Pooling;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Timing;
 
 namespace Garvetix.Bullets.Physics;
@@ -32,11 +31,11 @@ class BulletCountermeasure : BaseBulletComponent
         if (chancePerTick <= 0f)
             return;
 
-        using var geo = TempList<Geo<BulletTargetable, Vector2D>>.Alloc();
+        using var geo = TempList<Geo<BulletTargetable, Vector2>>.Alloc();
 
         var circle = new Circle(Bullet.Physics.Location, _rules.Range.GetValue(Bullet));
         Sim.Bullets.TargetableBullets.FindIntersectsWith(circle, geo);
-        foreach (Geo<BulletTargetable, Vector2D> hit in geo)
+        foreach (Geo<BulletTargetable, Vector2> hit in geo)
         {
             // A bullet is captured at most once, and only if its rules allow it.
             if (hit.Object.IsCountermeasured || !hit.Object.Rules.CanBeCountermeasured)

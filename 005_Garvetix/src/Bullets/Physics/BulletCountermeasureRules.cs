@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Garvetix.Bullets.Targetable;
+using Garvetix.Bullets.Targeting;
+using Garvetix.Data;
 using Garvetix.Ships.Buffs;
+using Garvetix.Simulation;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 
@@ -26,7 +28,7 @@ class BulletCountermeasureRules : BulletComponentRules
     [PortableHash] [Serialize(Optional = true)]
     public bool EffectsFriendlies;
 
-    public override void AddComponents(Bullet b, Dictionary<BulletComponentID, IBulletComponent> components,
+    public override void AddComponents(SimRoot sim, Bullet b, Dictionary<ID<BulletComponentRules>, IBulletComponent> components,
         BulletParams bp)
     {
         var countermeasure = new BulletCountermeasure(b, this);

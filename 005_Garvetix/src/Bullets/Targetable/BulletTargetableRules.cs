@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Garvetix.Bullets.Hits;
-using Garvetix.Simulation.Geometry;
 using Garvetix.Ships.Buffs;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

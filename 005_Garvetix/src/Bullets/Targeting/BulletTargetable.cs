@@ -22,6 +22,13 @@ namespace Garvetix.Bullets.Targeting
         public BulletTargetableRules Rules { get; }
 
         /// <summary>
+        /// Set once a countermeasure has pulled this bullet onto itself, so it is captured only
+        /// once.
+        /// </summary>
+        [Serialize(Optional = true)]
+        public bool IsCountermeasured { get; set; }
+
+        /// <summary>
         /// Fraction of full health left, clamped so overkill never gives a negative factor.
         /// Example: 30 of 120 health gives 0.25.
         /// </summary>

@@ -25,6 +25,12 @@ namespace Garvetix.Bullets.Targeting
         [Serialize(Optional = true)]
         [PortableHash]
         public BuffableFloat ExplosiveDamageResistance;
+        /// <summary>
+        /// Only bullets with this set can be pulled off course by countermeasures.
+        /// </summary>
+        [Serialize(Optional = true)]
+        [PortableHash]
+        public bool CanBeCountermeasured;
 
         public override void AddComponents(SimRoot sim, Bullet b, Dictionary<ID<BulletComponentRules>, IBulletComponent> components, BulletParams bp)
         {

@@ -7,7 +7,6 @@ using Garvetix.Localization;
 using Garvetix.Menus;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Engines;
 using Garvetix.Ships.Parts.Weapons;
 using Halfling;
 using Halfling.Audio;

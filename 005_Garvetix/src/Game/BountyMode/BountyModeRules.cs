@@ -2,8 +2,6 @@ using Garvetix.Ships;
 using Halfling.IO;
 using Halfling.Serialization;
 using Microsoft.Scripting.Hosting;
-using Garvetix.Game.Scenes;
-using Garvetix.Audio;
 using Garvetix.Generators.Galaxies;
 using Garvetix.Generators.Ships;
 using Halfling;

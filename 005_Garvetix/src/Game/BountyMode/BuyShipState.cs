@@ -6,7 +6,6 @@ using Halfling.Gui;
 using Halfling.Gui.Components.Selection;
 using Halfling.Gui.Dialogs;
 using Halfling.Graphics;
-using Garvetix.Ships.Parts.BlueprintGroups;
 using Halfling.Geometry;
 using Halfling.Pooling;
 

@@ -1,4 +1,3 @@
-using Garvetix.Graphics.Scene;
 using Halfling.Audio;
 using Halfling.Serialization;
 

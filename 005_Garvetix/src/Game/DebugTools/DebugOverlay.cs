@@ -1,15 +1,11 @@
 using Garvetix.Extensions;
 using Garvetix.Game.Gui;
-using Garvetix.Game.Gui.InGame.Debug;
 using Garvetix.Scripting;
 using Garvetix.Scripting.MoonSharp;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Blueprints.Stats;
-using Garvetix.Ships.Devices;
-using Garvetix.Ships.Devices.ShipComputers;
 using Garvetix.ShipUtils;
-using Garvetix.ShipUtils.Movement;
 using Garvetix.Sounds;
 using Garvetix.Sounds.Mixer;
 using Halfling;

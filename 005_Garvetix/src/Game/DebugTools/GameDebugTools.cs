@@ -17,7 +17,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Rendering;
 using Garvetix.Simulation;
-using Garvetix.Steam;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;

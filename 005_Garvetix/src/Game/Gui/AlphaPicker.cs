@@ -7,7 +7,6 @@ using Halfling.Gui.Components.Input;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Text;
 using Halfling.Input;
-using Halfling.Text;
 using System;
 using System.Linq;
 

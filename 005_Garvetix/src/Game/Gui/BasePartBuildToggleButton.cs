@@ -7,7 +7,6 @@ using Halfling.Gui;
 using Halfling.Gui.Components.Input;
 using Halfling.Gui.Components.Text;
 using Halfling.Pooling;
-using Halfling.Text;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -14,7 +14,6 @@ using Halfling.Gui.Components;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Contexts;
 using Halfling.Gui.Dialogs;
 using Halfling.Gui.Triggers.TweenTriggers;
 using Halfling.Pooling;

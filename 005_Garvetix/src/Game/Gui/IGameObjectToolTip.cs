@@ -1,4 +1,3 @@
-using Garvetix.Game.Gui.ToolTips;
 using Halfling.Geometry;
 using Halfling.Gui.Components.Text;
 

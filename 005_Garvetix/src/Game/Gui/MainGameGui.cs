@@ -6,13 +6,8 @@ using Halfling;
 using Garvetix.Game;
 using System.Runtime.CompilerServices;
 using Garvetix.Localization;
-using Halfling.Gui.Components.Input.Actions;
-using Halfling.Input.Commands;
-using Garvetix.Campaigns;
 using Garvetix.Simulation;
-using Halfling.Commands;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Campaigns.Chapter3;
 using Garvetix.Player;
 using Garvetix.Resources;
 using Garvetix.Ships.Parts;
@@ -20,11 +15,7 @@ using Garvetix.Ships;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Commands;
 using Garvetix.Crew;
-using Halfling.Scene2D.Components.Graphics;
 using Halfling.Graphics;
-using Halfling.SceneGraphs.Tween;
-using Halfling.SceneGraphs;
-using Garvetix.Gui.SceneGraphs;
 using Garvetix.Gui;
 
 namespace Garvetix.Game.Gui

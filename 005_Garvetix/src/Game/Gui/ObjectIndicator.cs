@@ -3,7 +3,6 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Components;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;

@@ -14,7 +14,6 @@ using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.UI;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Engine.DebugDraws;
 using System;
 using System.Collections.Generic;
 using System.Linq;

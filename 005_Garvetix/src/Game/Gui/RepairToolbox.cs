@@ -10,7 +10,6 @@ using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.App;
-using Halfling.DataStructures.Events;
 using Halfling.Geometry;
 using Halfling.Graphics.Text;
 using Halfling.Gui;
@@ -23,7 +22,6 @@ using Halfling.Gui.Dialogs;
 using Halfling.Gui.Triggers;
 using Halfling.Gui.Triggers.TweenTriggers;
 using Halfling.Input;
-using Halfling.Patterns;
 using System;
 using System.Linq;
 

@@ -1,9 +1,7 @@
 using System;
-using Garvetix.Content;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
-using Garvetix.Ships.Boards;
 using Garvetix.Simulation;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
@@ -14,7 +12,6 @@ using Halfling.Gui;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Graphics;
-using Halfling.Gui.Components.Serialization.Serializers;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;

@@ -1,10 +1,8 @@
 using System;
-using Garvetix.Content;
 using Garvetix.Gui;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
-using Garvetix.Ships.Boards;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;

@@ -1,4 +1,3 @@
-using Garvetix.Assets;
 using Garvetix.Gui;
 using Garvetix.Loading;
 using Garvetix.Ships;

@@ -1,6 +1,5 @@
 using Garvetix.Gui;
 using Garvetix.Localization;
-using Garvetix.Windows;
 using Halfling;
 using Halfling.Events;
 using Halfling.Geometry;

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Garvetix.Enums;
 using Garvetix.Gui.Dialogs;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
-using Garvetix.Main;
 using Garvetix.Modes;
 using Garvetix.Multiplayer;
 using Garvetix.Server;

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using Garvetix.Debugging;
-using Garvetix.Main;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.App;

@@ -1,4 +1,3 @@
-using Garvetix.Game.Multiplayer.NetEvents;
 
 namespace Garvetix.Game.Multiplayer;
 

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Garvetix.Particles;
 using Garvetix.Ships;
 using Garvetix.Ships.Decals;
-using Garvetix.Sim;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Geometry;

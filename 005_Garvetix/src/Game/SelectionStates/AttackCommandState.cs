@@ -1,13 +1,10 @@
-using Garvetix.Config.Effects;
 using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
-using Garvetix.Ships.Rules;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Pooling;
-using Halfling.Viewports;
 using Halfling.Windows;
 
 namespace Garvetix.Game.SelectionStates

@@ -1,7 +1,5 @@
 using System.Text;
 using Garvetix.Data;
-using Garvetix.Game.Rates;
-using Garvetix.Game.Rates.RateHandlers;
 using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;

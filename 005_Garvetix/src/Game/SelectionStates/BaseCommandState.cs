@@ -8,7 +8,6 @@ using Halfling.Input;
 using Halfling.Windows;
 using Halfling.Pooling;
 using Garvetix.Simulation;
-using Garvetix.SimMath;
 
 namespace Garvetix.Game.SelectionStates;
 

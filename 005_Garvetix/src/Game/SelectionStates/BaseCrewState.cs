@@ -1,7 +1,4 @@
-using Garvetix.Audio;
 using Garvetix.Input;
-using Garvetix.Net;
-using Garvetix.SimMath;
 using Garvetix.Ships;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Parts;
@@ -11,7 +8,6 @@ using Garvetix.Simulation.Overlays;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Net;
 using Halfling.Graphics;
 using Halfling.Input;
 using Halfling.Pooling;

@@ -1,7 +1,5 @@
-using Garvetix.Audio;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
-using Garvetix.SimMath;
 using Garvetix.Ships;
 using Garvetix.Ships.Paint;
 using Garvetix.Simulation.Overlays;

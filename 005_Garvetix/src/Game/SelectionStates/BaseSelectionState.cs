@@ -4,7 +4,6 @@ using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Blueprints.Graphics;
-using Garvetix.Ships.Blueprints.Io;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;

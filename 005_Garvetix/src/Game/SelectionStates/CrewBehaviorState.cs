@@ -19,7 +19,6 @@ using Halfling.Collections;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Game.Multiplayer.MPInputs;
-using Garvetix.Game.UI.Misc;
 
 namespace Garvetix.Game.SelectionStates
 {

@@ -1,10 +1,8 @@
 using Garvetix.Ships;
 using Garvetix.Ships.Paint;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Skins;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Overlays;
-using Garvetix.Utilities;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;

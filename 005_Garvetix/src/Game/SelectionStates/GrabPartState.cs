@@ -4,7 +4,6 @@ using Garvetix.Ships.Damage;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Overlays;
-using Garvetix.Utilities;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;

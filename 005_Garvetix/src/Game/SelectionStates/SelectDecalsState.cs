@@ -4,7 +4,6 @@ using System.Linq;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Game.Gui.Brushes;
-using Garvetix.Game.PaintModes;
 using Garvetix.Gui;
 using Garvetix.Ships;
 using Garvetix.Ships.Paint;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Ships.Decals;
-using Garvetix.UndoRedo;
 using Halfling;
 using Halfling.App;
 using Halfling.Geometry;

@@ -1,7 +1,6 @@
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
-using Halfling.Modes;
 using Halfling.Pooling;
 using Halfling.Windows;
 

@@ -7,7 +7,6 @@ using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;
-using Halfling.Serialization.Extraction;
 
 #pragma warning disable CS0169
 

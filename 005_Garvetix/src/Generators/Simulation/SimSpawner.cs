@@ -12,16 +12,12 @@ using Garvetix.Ships;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Stasis;
 using Halfling;
-using Halfling.Console;
 using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;
 using System.Runtime;
-using Garvetix.Utils;
 using Garvetix.Modes.Career.Missions;
-using Halfling.Developer.UI;
-using Garvetix.Controllers;
 
 namespace Garvetix.Generators.Simulation;
 

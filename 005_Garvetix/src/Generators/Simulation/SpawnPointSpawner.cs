@@ -5,11 +5,9 @@ using Halfling.Serialization;
 using Garvetix.Game;
 using Garvetix.Modes.Career;
 using Garvetix.Ships.Blueprints;
-using Garvetix.Ships.Parts.Components;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Stasis;
 using Garvetix.Ships;
-using Halfling.Game;
 using Halfling.ObjectText;
 using System.Collections.Generic;
 

@@ -11,14 +11,10 @@ using Garvetix.Ships;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Stasis;
 using Halfling;
-using Halfling.Console;
 using Halfling.Geometry;
 using Halfling.Random;
 using System.Runtime;
-using Garvetix.Utils;
 using Garvetix.Modes.Career.Missions;
-using Halfling.Developer.UI;
-using Garvetix.Controllers;
 
 namespace Garvetix.Generators.Simulation;
 

@@ -8,14 +8,10 @@ using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Modes;
 using Garvetix.Modes.Career;
-using Garvetix.Scenarios;
 using Garvetix.Ships.Blueprints;
-using Garvetix.Ships.Parts.Components;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Collisions;
 using Garvetix.Simulation.Stasis;
 using Garvetix.Ships;
-using Halfling.Game;
 using Halfling.ObjectText;
 using System.Collections.Generic;
 

@@ -1,7 +1,6 @@
 using Halfling;
 using Halfling.App;
 using Halfling.Developer.Editing;
-using Halfling.Developer.GuiAtlas;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui.Quick;

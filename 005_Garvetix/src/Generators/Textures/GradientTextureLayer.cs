@@ -3,8 +3,6 @@ using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Developer.Editing;
-using Halfling.Developer.GuiAtlas;
-using Halfling.PropertySystem.Reflection;
 
 namespace Garvetix.Generators.Textures
 {

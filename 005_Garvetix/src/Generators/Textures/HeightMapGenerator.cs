@@ -1,5 +1,4 @@
 using Halfling.Developer.Editing;
-using Halfling.Developer.GuiAtlas;
 using Halfling.Geometry;
 using Halfling.Performance;
 using Halfling.Serialization;

@@ -12,7 +12,6 @@ using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Components.Toggles;
-using Halfling.Gui.Styles;
 using Halfling.Logging;
 using Halfling.Windows;
 

@@ -1,7 +1,6 @@
 using System;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Game.Multiplayer.Messages;
 using Garvetix.Gui;
 using Garvetix.Ships;
 using Halfling;

@@ -1,7 +1,5 @@
-using Garvetix.Applications;
 using Garvetix.Data;
 using Garvetix.Generators.Ships;
-using Garvetix.Graphs;
 using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.AI;

@@ -12,11 +12,9 @@ using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Graphics.Drawing;
 using Halfling.IO;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.StateMachine;
 
 namespace Garvetix.Modes.Bounty
 {

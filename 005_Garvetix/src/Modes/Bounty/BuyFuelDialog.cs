@@ -9,7 +9,6 @@ using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Graphics.Drawing;
 using Halfling.Input;
 
 namespace Garvetix.Modes.Bounty

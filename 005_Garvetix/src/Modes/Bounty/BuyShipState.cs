@@ -1,11 +1,9 @@
 using System;
-using Garvetix.CosmteerContent;
 using Garvetix.Game;
 using Garvetix.Modes.Creative.SelectionStates;
 using Garvetix.Ships;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Interactivity;
 using Halfling.Pooling;
 
 namespace Garvetix.Modes.Bounty {

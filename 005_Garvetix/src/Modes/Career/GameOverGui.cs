@@ -7,7 +7,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics.Text;
 using Halfling.Gui;
-using Halfling.Settings.Inputs;
 
 namespace Garvetix.Modes.Career;
 

@@ -1,26 +1,17 @@
 using Garvetix.Game;
 using Garvetix.Generators.Simulation;
 using Halfling;
-using Halfling.Collections.Generic;
 using Halfling.Geometry;
-using Halfling.Physics2D.Dynamics.Joints;
 using Halfling.Serialization;
 using System;
 using Garvetix.Simulation;
-using Garvetix.Ships.Doodads;
-using Garvetix.Planets;
 using Garvetix.Generators.Textures;
-using Garvetix.Image;
 using Garvetix.Graphics;
 using Halfling.Scene2D;
-using Garvetix.Ships.Doodads.SpawnedShips;
 using Halfling.PortableHashing;
 using Halfling.Graphics;
-using Garvetix.Ships.Doodads.Ambient;
 using System.Diagnostics.CodeAnalysis;
 using Halfling.Collections;
-using Garvetix.Generators.Nebulas;
-using Garvetix.Ships.Nuggets;
 
 namespace Garvetix.Modes.Creative
 {

@@ -5,13 +5,11 @@ using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Simulation;
 using Halfling.Audio;
-using Halfling.Collision;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Localization;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Serialization.Json;
 using Halfling.Timing;
 
 #nullable enable

@@ -1,4 +1,3 @@
-using Garvetix.Data.AssetManagement;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Gui.Settings;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Halfling.Graphics;

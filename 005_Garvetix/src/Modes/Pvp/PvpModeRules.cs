@@ -1,7 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Generators.Galaxies;
 using Garvetix.Localization;
-using Garvetix.Modes.Pvp.Rules;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;

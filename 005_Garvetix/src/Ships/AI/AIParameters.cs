@@ -6,7 +6,6 @@ using Garvetix.Ships.Parts.Weapons;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
-using Halfling.Math;
 using Halfling.Serialization;
 using Halfling.PortableHashing;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Garvetix.Ships.Graphics;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Camera;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -61,14 +59,14 @@ namespace Garvetix.Ships.AI
 			_scope.SetVariable("persist", _persist);
 			// Scripts issue orders only through these delegates rather than building commands
 			// themselves.
-			_scope.SetVariable("MOVE", (Action<Vector2D, Direction?>)Move);
+			_scope.SetVariable("MOVE", (Action<Vector2, Direction?>)Move);
 			_scope.SetVariable("ATTACK", (Action<Ship>)Attack);
 
 			Rules.Script.Execute(_scope);
 		}
 
 
-		private void Move(Vector2D loc, Direction? rot)
+		private void Move(Vector2 loc, Direction? rot)
 		{
 			Ship.Commands.GiveCommand(new Commands.MoveCommand(Ship, loc, rot, false, false), false, false);
 		}

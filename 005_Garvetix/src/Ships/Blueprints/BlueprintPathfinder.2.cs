@@ -5,7 +5,6 @@ using Garvetix.Resources;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
-using Halfling.Core;
 using Halfling.Geometry;
 using Halfling.Pathfinding;
 

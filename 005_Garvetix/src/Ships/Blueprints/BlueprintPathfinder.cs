@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Data;
 using Garvetix.Game;
-using Garvetix.Primitives;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;

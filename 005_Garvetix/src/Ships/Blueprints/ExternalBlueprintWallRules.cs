@@ -1,8 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Controllers;
 using Garvetix.Ships.Rendering;
-using Garvetix.Ships.Weapons;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Serialization;

@@ -1,6 +1,3 @@
-using Halfling.Exceptions;
-using Halfling.Exceptions.Generic;
-using Halfling.Lua;
 using System;
 using System.Collections.Generic;
 

@@ -1,7 +1,4 @@
-using Garvetix.Serialization;
-using Halfling.Core;
 using Halfling.Graphics;
-using Halfling.Lua;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

@@ -6,7 +6,6 @@ using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation.HitEffects;
 using Garvetix.Simulation.MediaEffects;
-using Garvetix.Simulation.Weapons;
 using Halfling;
 using Halfling.ObjectText;
 using Halfling.Serialization;

@@ -1,26 +1,18 @@
 using Halfling.Scene2D;
-using Halfling.Scene2D.Registries;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Halfling;
-using Garvetix.Image;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Components.Buffs;
 using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Collections.Generic;
 using Halfling.Graphics;
 using Garvetix.Localization;
-using Garvetix.Ships.Buffs.BuffProviders;
 using System.Buffers;
-using Garvetix.Scene2D;
 using Halfling.Serialization.Generic;
-using Halfling.Geometry.SpatialQueries;
-using Garvetix.Game.Mods;
 
 namespace Garvetix.Ships.Buffs
 {

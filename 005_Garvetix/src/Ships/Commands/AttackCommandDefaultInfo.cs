@@ -1,6 +1,5 @@
 using Garvetix.Data;
 using Garvetix.Crew;
-using Garvetix.Crew.Tools;
 using Garvetix.Ships.Parts.Construction;
 using Garvetix.Simulation.Overlays;
 using Halfling.Input;

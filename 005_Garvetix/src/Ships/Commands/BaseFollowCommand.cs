@@ -1,19 +1,13 @@
 using System;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Objects;
-using Garvetix.Ships.Input;
 using Garvetix.Simulation;
 using Halfling;
-using Halfling.Game;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Input;
-using Halfling.Input.XInput;
-using Halfling.PlatformInterface;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Sound;
 using Halfling.Timing;
 
 #nullable enable

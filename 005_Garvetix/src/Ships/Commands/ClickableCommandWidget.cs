@@ -1,10 +1,8 @@
 using System;
 
-using Garvetix.Ships.Input;
 using Garvetix.Simulation;
 
 using Halfling;
-using Halfling.Game;
 using Halfling.Geometry;
 using Halfling.Gui;
 

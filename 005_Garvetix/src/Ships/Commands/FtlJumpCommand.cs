@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Halfling.AssetTypes;
-using Halfling.Display;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Serialization;

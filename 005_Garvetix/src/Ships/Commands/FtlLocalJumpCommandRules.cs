@@ -3,7 +3,6 @@ using Halfling.Graphics;
 using Halfling.Timing;
 using Garvetix.Ships.Special;
 using Garvetix.Simulation.Overlays;
-using Garvetix.Render;
 
 namespace Garvetix.Ships.Commands {
 

@@ -1,11 +1,8 @@
 using Halfling.Graphics;
 using Halfling.Serialization;
 using Halfling.Timing;
-using Halfling.Utility;
 using Garvetix.Game;
 using Garvetix.Game.Overlays;
-using Garvetix.Ships.Skills;
-using Halfling.Core;
 
 namespace Garvetix.Ships.Commands
 {

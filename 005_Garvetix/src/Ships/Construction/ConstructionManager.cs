@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Participation;
 using Garvetix.Resources;
 using Garvetix.Ships.Construction;
 using Garvetix.Ships.Crew.Jobs;

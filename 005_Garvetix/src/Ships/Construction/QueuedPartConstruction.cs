@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Crew;
-using Garvetix.Crew.Pathing;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Crew;
-using Garvetix.Crew.Pathing;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Crew.Jobs;

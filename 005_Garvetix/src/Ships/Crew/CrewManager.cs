@@ -1,8 +1,6 @@
 #nullable enable
 
-using Garvetix.Bugs;
 using Garvetix.Game;
-using Garvetix.Game.Missions;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Crew;
@@ -14,8 +12,6 @@ using Halfling.Geometry;
 using Halfling.Performance;
 using Halfling.Pooling;
 using Halfling.Random;
-using Halfling.Reflection;
-using Halfling.Render;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
@@ -68,7 +64,7 @@ namespace Garvetix.Ships.Crew
 		public CrewRules Rules => GameApp.Rules.Crew;
 		public int TotalCrewCapacity => Ship!.Parts.TotalCrewCapacity;
 		public int RemainingCrewCapacity => TotalCrewCapacity - Count;
-		public int TotalMoneyValue => Count * Rules.CostPerCrewman;
+		public int TotalMoneyValue => Count * Rules.CostPerCrew;
 		private int p_killedCrew;
 		[Serialize]
 		public int KilledCrew { get => p_killedCrew; set => p_killedCrew = Mathx.Max(0, value); }

@@ -3,8 +3,6 @@ using Garvetix.Ships.Rendering;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
 using Halfling.Graphics;
-using Halfling.Portability;
-using Halfling.Portability.Graphics;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 

@@ -1,7 +1,6 @@
 using System;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Portability;
 
 namespace Garvetix.Ships.Crew
 {

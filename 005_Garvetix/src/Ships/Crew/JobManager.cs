@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
-using Halfling.Message;
 using Halfling.Performance;
 using Halfling.Pooling;
 using Halfling.Scene2D;

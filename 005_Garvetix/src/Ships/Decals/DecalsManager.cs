@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;
-using Halfling.Geometry.Containers.Dim2;
 using Halfling.Graphics;
 using Halfling.Pooling;
 using Halfling.Serialization;

@@ -1,6 +1,5 @@
 using System;
 using Garvetix.Game.Gui;
-using Garvetix.Simulation.Actions;
 using Halfling.Gui.Components.Text;
 using Halfling.Geometry;
 

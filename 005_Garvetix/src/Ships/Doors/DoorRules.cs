@@ -9,7 +9,6 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Localization;
 using Halfling.Input;
 using Halfling.Pooling;
 using Halfling.PortableHashing;

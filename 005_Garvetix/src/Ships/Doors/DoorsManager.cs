@@ -8,7 +8,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Repairs;
 using Halfling.Collections;
 using Halfling.Geometry;
-using Halfling.Geometry.Grids;
 using Halfling.Pooling;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

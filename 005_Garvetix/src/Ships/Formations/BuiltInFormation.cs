@@ -1,14 +1,6 @@
-using Garvetix.Battles.Behaviors;
-using Garvetix.Battles.Commanding;
-using Garvetix.Battles.Weapons;
-using Garvetix.Battles.Weapons.Ammo;
-using Garvetix.Ships.Behaviors;
-using Garvetix.Ships.Details;
-using Garvetix.Ships.Ingame;
 using Halfling.Geometry;
 
 using Halfling.Serialization;
-using Halfling.Text;
 using Halfling.PortableHashing;
 using Garvetix.Localization;
 using Halfling.Graphics;

@@ -1,4 +1,3 @@
-using Halfling.Serialization.XmlTypes;
 using System;
 using Halfling.Serialization;
 

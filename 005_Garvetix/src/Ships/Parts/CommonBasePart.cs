@@ -3,7 +3,6 @@ using Garvetix.Extensions;
 using Garvetix.Game.Gui;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Crew;
-using Garvetix.Ships.Parts.Function;
 using Halfling.Geometry;
 using Halfling.Gui.Components.Text;
 using System;

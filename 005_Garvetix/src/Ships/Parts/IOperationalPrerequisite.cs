@@ -1,4 +1,3 @@
-using Halfling.Simulation;
 using System;
 
 namespace Garvetix.Ships.Parts

@@ -1,11 +1,8 @@
 using System;
-using Garvetix.Battle;
-using Garvetix.Screens.Battle.UI;
 using System.Runtime.CompilerServices;
 using Garvetix.Ships.Parts.Logic;
 using Halfling.Geometry;
 using Garvetix.Data;
-using Garvetix.Screens.Battle;
 using Halfling;
 using Halfling.Gui.Quick;
 

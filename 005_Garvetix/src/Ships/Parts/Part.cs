@@ -8,7 +8,6 @@ using Garvetix.Ships.Doors;
 using Garvetix.Ships.Fire;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Game.Players;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Garvetix.Ships.Buffs;

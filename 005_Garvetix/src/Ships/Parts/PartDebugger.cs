@@ -1,23 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Garvetix.Developer.Editing;
 using Garvetix.Game;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Buffs;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Parts.Movement;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Components;
 using Halfling.Gui;
 using Halfling.Gui.Quick;
-using Halfling.Gui.Quick.ValueEditing;
 using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Developer.Editing;
-using Halfling.Inputs;
 using Halfling.Pooling;
 using Halfling.Timing;
-using Halfling.Developer.Editing.QuickGuiExtensions;
 
 #nullable enable
 

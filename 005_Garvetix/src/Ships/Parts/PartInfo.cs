@@ -31,6 +31,20 @@ internal struct PartInfo : IEquatable<PartInfo>, IComparable<PartInfo>
 		Rotation = rot;
 	}
 
+	/// <summary>
+	/// The part that <paramref name="saveData"/> names, its kind looked up in
+	/// <paramref name="shipRules"/>; an ID the rules do not know throws.
+	/// </summary>
+	public PartInfo(PartSaveData saveData, ShipRules shipRules)
+	{
+		if (shipRules == null)
+			throw new ArgumentNullException(nameof(shipRules));
+
+		Rules = shipRules.PartsByID[saveData.ID];
+		Location = saveData.Location;
+		Rotation = saveData.Rotation;
+	}
+
 	public PartInfo(CommonBasePart part)
 	{
 		if (part == null)

@@ -1,5 +1,4 @@
 using System;
-using Garvetix.IO.Serialization;
 using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts

@@ -104,16 +104,16 @@ namespace Garvetix.Ships.Parts
 		public float DestroyedPartHealthFraction = 1f;
 		[Serialize]
 		[PortableHash]
-		public Range<Buffs.BuffableFloat> ExplosiveDamageAbsorption;
+		public Range<Ships.Buffs.BuffableFloat> ExplosiveDamageAbsorption;
 		[Serialize]
 		[PortableHash]
-		public Range<Buffs.BuffableFloat> ExplosiveDamageResistance;
+		public Range<Ships.Buffs.BuffableFloat> ExplosiveDamageResistance;
 		[Serialize]
 		[PortableHash]
 		public bool Flammable;
 		[Serialize(Optional = true)]
 		[PortableHash]
-		public Buffs.BuffableFloat FireDamageFactor = 1f;
+		public Ships.Buffs.BuffableFloat FireDamageFactor = 1f;
 		[Serialize(Optional = true)]
 		[PortableHash]
 		public ID<PartRules> CreatePartWhenDestroyed;
@@ -128,10 +128,10 @@ namespace Garvetix.Ships.Parts
 		public bool CreatePassableHolesWhenDestroyed;
 		[Serialize]
 		[PortableHash]
-		public Range<Buffs.BuffableFloat> InitialPenetrationResistance;
+		public Range<Ships.Buffs.BuffableFloat> InitialPenetrationResistance;
 		[Serialize]
 		[PortableHash]
-		public Range<Buffs.BuffableFloat> ContinuingPenetrationResistance;
+		public Range<Ships.Buffs.BuffableFloat> ContinuingPenetrationResistance;
 		[Serialize]
 		[PortableHash]
 		public PartRectType PenetrationRectType;
@@ -234,7 +234,7 @@ namespace Garvetix.Ships.Parts
 		[Serialize(Optional = true, Alias = "ReceivableBuffs")]
 		[PortableHash]
 		public HashSet<string> ReceivableBuffIDs;
-		public readonly HashSet<Buffs.BuffType> ReceivableBuffs;
+		public readonly HashSet<Ships.Buffs.BuffType> ReceivableBuffs;
 		[Serialize(Optional = true)]
 		public Dictionary<ID<PartStatRules>, PartStatValues> Stats;
 		[Serialize(Optional = true)]
@@ -345,7 +345,7 @@ namespace Garvetix.Ships.Parts
 			// ReceivableBuffs stays null when no buff IDs are listed or the list is empty.
 			if (ReceivableBuffIDs != null && ReceivableBuffIDs.Count > 0)
 			{
-				ReceivableBuffs = new HashSet<Buffs.BuffType>();
+				ReceivableBuffs = new HashSet<Ships.Buffs.BuffType>();
 				foreach (string id in ReceivableBuffIDs)
 					ReceivableBuffs.Add(GameApp.Rules.Buffs[id]);
 			}
@@ -484,13 +484,13 @@ namespace Garvetix.Ships.Parts
 					yield return c;
 		}
 		/// <summary>
-		/// The rects are translated to the part location first and then rotated using the unrotated
-		/// Size.
+		/// The rects are rules-relative: each is turned into the part's rotated footprint and then
+		/// moved to the part's location.
 		/// </summary>
 		public IEnumerable<IntRect> GetProhibitedRects(IntVector2 loc, int rot)
 		{
 			foreach (IntRect ir in ProhibitRects)
-				yield return ir.Translate(loc).Rotate(Size, rot);
+				yield return GetShipRelativeRect(ir, loc, rot);
 		}
 
 		/// <summary>
@@ -747,7 +747,7 @@ namespace Garvetix.Ships.Parts
 				sb.Append($"\n{Cost.ToXmlMoneyString()}");
 				if (CrewCapacity > 0)
 				{
-					int crewCost = CrewCapacity * GameApp.Rules.Crew.CostPerCrewman;
+					int crewCost = CrewCapacity * GameApp.Rules.Crew.CostPerCrew;
 					sb.Append(Strings.FormatText("BuildBox/PartToHireCrewFmt",
 						crewCost.ToMoneyString(), CrewCapacity));
 				}

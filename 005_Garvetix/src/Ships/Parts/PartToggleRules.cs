@@ -3,7 +3,6 @@ using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Settings;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

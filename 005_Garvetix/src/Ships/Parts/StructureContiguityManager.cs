@@ -1,5 +1,4 @@
 using Garvetix.Game.Multiplayer;
-using Garvetix.MonoWrap;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Doors;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Halfling.Serialization;
-using Halfling.Xml;
 
 namespace Garvetix.Ships.Rendering
 {

@@ -10,7 +10,6 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Pooling;
 using Halfling.Scene2D;
-using Halfling.UI;
 
 namespace Garvetix.Ships.Repairs;
 

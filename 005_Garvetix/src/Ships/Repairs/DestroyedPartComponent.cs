@@ -1,7 +1,6 @@
 #nullable enable
 using System;
 using Garvetix.Game;
-using Garvetix.Scripting;
 using Garvetix.Simulation;
 using Garvetix.Ships.Parts;
 using Halfling.Geometry;

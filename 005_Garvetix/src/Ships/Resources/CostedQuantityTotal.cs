@@ -5,14 +5,10 @@ using Halfling.Geometry;
 using Halfling.IO;
 using Halfling.Logging;
 using Halfling.Serialization;
-using Halfling.Utils;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 using Halfling.Serialization.Generic;
-using Garvetix.Game.Resources;
 using Garvetix.Resources;
-using Halfling.Offloading;
-using Halfling.Utils.Pooling;
 
 namespace Garvetix.Ships.Resources;
 

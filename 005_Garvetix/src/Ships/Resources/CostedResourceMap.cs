@@ -1,4 +1,3 @@
-using Garvetix.Game.Resources;
 using Garvetix.Resources;
 using Halfling.Serialization;
 using System.Collections;

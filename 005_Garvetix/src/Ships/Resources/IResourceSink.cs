@@ -7,11 +7,9 @@ using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Crew.Pathing;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Roles;
-using Garvetix.Ships.Weapons;
 using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.IO;
-using Halfling.Offloading;
 
 namespace Garvetix.Ships.Resources;
 

@@ -10,8 +10,6 @@ using Garvetix.Ships.Parts;
 
 using Halfling.Pooling;
 
-using Microsoft.Xna.Framework;
-
 using Garvetix.Ships.Parts.Resources;
 
 #nullable enable
@@ -21,37 +19,8 @@ namespace Garvetix.Ships.Resources;
 /// <summary>
 /// Manages the resources in and on a ship!
 /// </summary>
-internal class ResourceManager : PermanentShipComponent, ResourceTransferJob.IResourceManagerMembers
+internal partial class ResourceManager : PermanentShipComponent, ResourceTransferJob.IResourceManagerMembers
 {
-
-
-
-	#region Manual Transfers
-	private readonly List<ResourceTransferJob> _manualTransferJobs;
-	private readonly Dictionary<CommandID, ResourceTransferJob> _manualTransferJobsByID;
-	#endregion
-
-
-
-	#region Salvaging
-	private readonly List<SalvageJob> _salvageJobs;
-	private readonly Dictionary<Part, SalvageJob> _salvageJobsByPart;
-	#endregion
-
-
-
-	#region Quantities
-	private readonly Dictionary<ID<ResourceRules>, int> _storedResourceTotals;
-	private readonly Dictionary<ID<ResourceRules>, int> _heldResourceTotals;
-	private readonly Dictionary<ID<ResourceRules>, int> _inTransitResourceTotals;
-	private readonly Dictionary<ID<ResourceRules>, int> _explicitCapacityTotals;
-	private readonly Dictionary<ID<ResourceRules>, int> _implicitCapacityTotals;
-	private readonly Dictionary<ID<ResourceRules>, MPValue<int>> _anticipatedResourceDeliveries;
-	private readonly Dictionary<ID<ResourceRules>, MPValue<int>> _anticipatedResourcePickups;
-	#endregion
-
-
-
 	public void ClearAllManualExternalTransferJobs()
 	{
 		using TempList<ResourceTransferJob> toClear = TempList<ResourceTransferJob>.Alloc();

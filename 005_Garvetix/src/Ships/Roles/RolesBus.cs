@@ -1,9 +1,5 @@
-using Basic_Reactive_Programming;
 using Halfling;
-using Halfling.ChangeHistory;
-using Halfling.Commands;
 using Halfling.Graphics;
-using Halfling.Modding;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 

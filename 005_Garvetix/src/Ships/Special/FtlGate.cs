@@ -4,9 +4,7 @@ using Garvetix.Simulation.Doodads;
 using Garvetix.Simulation.Overlays;
 using Garvetix.Ships.Parts.Ftl;
 using Halfling;
-using Halfling.Diagnostics;
 using Halfling.Geometry;
-using Halfling.Geometry.Vectors;
 using Halfling.Graphics;
 using Halfling.Scene2D;
 using Halfling.Serialization;
@@ -22,8 +20,6 @@ using Garvetix.Game;
 using Garvetix.GalaxyMap;
 using Garvetix.Simulation;
 using Garvetix.Localization;
-using Garvetix.Simulation.MetaLayers;
-using Garvetix.Simulation.Rendering;
 
 namespace Garvetix.Ships.Special
 {

@@ -1,9 +1,7 @@
 using Garvetix;
 using Garvetix.Ships;
-using Garvetix.Scripting;
 using System.Diagnostics.CodeAnalysis;
 using Halfling;
-using Halfling.Code;
 using Halfling.Geometry;
 using Halfling.Graphics;
 

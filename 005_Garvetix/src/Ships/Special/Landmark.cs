@@ -5,7 +5,6 @@ using Garvetix.Simulation.Overlays;
 using Garvetix.Ships.Parts.Ftl;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Geometry.Vectors;
 using Halfling.Graphics;
 using Halfling.Scene2D;
 using Halfling.Serialization;
@@ -21,10 +20,7 @@ using Garvetix.Game;
 using Garvetix.Localization;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation.Doodads;
-using Garvetix.Simulation.MetaLayers;
 using Garvetix.Simulation.Stasis;
-using Garvetix.Simulation.Time;
-using Halfling.Code;
 
 namespace Garvetix.Ships.Special
 {

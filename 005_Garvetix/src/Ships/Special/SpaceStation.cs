@@ -12,7 +12,6 @@ using Halfling.Graphics;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Serialization.Nodes;
 using Halfling.Timing;
 
 namespace Garvetix.Ships.Special

@@ -1,7 +1,6 @@
 #region using
 using System;
 using System.Linq;
-using Garvetix.Pulling;
 using Garvetix.Ships;
 using Halfling;
 using Halfling.Geometry;

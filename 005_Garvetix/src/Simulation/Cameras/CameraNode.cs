@@ -1,14 +1,11 @@
 using Halfling.Generation;
 using Halfling.Geometry;
-using Garvetix.Simulation.Rendering;
 using System;
 using Halfling.Logging;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Garvetix.Base;
 using static Halfling.Mathx;
-using Halfling.Extensions;
 
 namespace Garvetix.Simulation.Cameras
 {

@@ -3,9 +3,7 @@ using Halfling.Serialization;
 using static Halfling.Mathx;
 using Halfling;
 using Halfling.Scene2D;
-using Garvetix.Base;
 using Halfling.Geometry;
-using Halfling.Extensions;
 using Halfling.Generation;
 using Halfling.Audio;
 

@@ -2,11 +2,8 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Input;
 using Halfling.Scene2D;
-using Garvetix.Base;
 using Halfling.Events;
 using static Halfling.Mathx;
-using Halfling.Input.Devices;
-using Halfling.Extensions;
 
 namespace Garvetix.Simulation.Cameras
 {

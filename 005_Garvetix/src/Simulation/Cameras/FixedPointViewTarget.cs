@@ -21,12 +21,12 @@ namespace Garvetix.Simulation.Cameras
             remove { }
         }
 
-        public Vector2D WorldCenter { get; }
+        public Vector2 WorldCenter { get; }
         public Direction WorldRotation { get; }
 
         bool IViewTarget.Exists => true;
 
-        Vector2D IViewTarget.LinearVelocity => Vector2D.Zero;
+        Vector2 IViewTarget.LinearVelocity => Vector2.Zero;
 
         Angle IViewTarget.AngularVelocity => Angle.Zero;
 
@@ -35,7 +35,7 @@ namespace Garvetix.Simulation.Cameras
         /// </summary>
         object IViewTarget.FocusLinkKey { get { return this; } }
 
-        public FixedPointViewTarget(ViewController viewController, Vector2D worldCenter, Direction worldRotation = default(Direction))
+        public FixedPointViewTarget(ViewController viewController, Vector2 worldCenter, Direction worldRotation = default(Direction))
         {
             if (viewController == null)
             {

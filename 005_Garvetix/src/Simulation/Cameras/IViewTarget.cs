@@ -10,11 +10,11 @@ namespace Garvetix.Simulation.Cameras
 	{
 		event Action<IViewTarget> FocusCanceled;
 
-		Vector2D WorldCenter { get; }
+		Vector2 WorldCenter { get; }
 		Direction WorldRotation { get; }
 
 		bool Exists { get; }
-		Vector2D LinearVelocity { get; }
+		Vector2 LinearVelocity { get; }
 		Angle AngularVelocity { get; }
 
 		/// <summary>

@@ -1,9 +1,7 @@
-using Garvetix.Base;
 using Halfling.Generation;
 using Halfling.Geometry;
 using Halfling.Audio;
 using Halfling.Scene2D;
-using Halfling.Settings;
 using System;
 using System.Collections.Generic;
 using Halfling.Threading;

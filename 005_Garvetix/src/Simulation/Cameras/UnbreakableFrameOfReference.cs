@@ -1,8 +1,6 @@
 using Halfling.Scene2D;
 using Halfling.Geometry;
 using System;
-using Garvetix.Base;
-using Halfling.Physics;
 using Garvetix.Simulation;
 using Garvetix.Ships;
 

@@ -1,17 +1,13 @@
 using Halfling.Scene2D;
 using Halfling.Geometry;
 using System;
-using Garvetix.Base;
 using Halfling.Threading;
 using Garvetix.Input;
-using Halfling.Input.Devices;
 using static Halfling.Mathx;
-using Halfling.Settings;
 using Halfling.Events;
 using Garvetix.Simulation;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships;
-using Halfling.Extensions;
 
 namespace Garvetix.Simulation.Cameras
 {

@@ -1,6 +1,5 @@
 using Garvetix.Game;
 using Garvetix.Generators.Simulation;
-using Garvetix.Serialization;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;

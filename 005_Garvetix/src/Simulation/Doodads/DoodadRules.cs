@@ -3,7 +3,6 @@ using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Generators.Simulation;
 using Garvetix.Localization;
-using Garvetix.Serialization;
 using Garvetix.Simulation.Stasis;
 using Halfling.Geometry;
 using Halfling.Graphics;

@@ -12,8 +12,6 @@ using Garvetix.Input;
 using Halfling.Input;
 using Halfling.Network;
 using Halfling.Graphics;
-using Halfling.Graphics.D2D;
-using Garvetix.Input.Networked;
 
 namespace Garvetix.Simulation.Doodads
 {

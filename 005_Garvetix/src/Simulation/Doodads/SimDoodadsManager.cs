@@ -7,7 +7,6 @@ using Garvetix.Generators.Simulation;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Scene2D;
-using Halfling.Scene2D.Backdrops;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 

@@ -1,10 +1,8 @@
 using System;
 using Garvetix.Bullets.Targeting;
-using Garvetix.Players;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Defenses;
-using Garvetix.Types;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;

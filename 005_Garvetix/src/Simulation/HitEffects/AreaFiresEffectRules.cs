@@ -1,7 +1,6 @@
 using System;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
-using Garvetix.Types;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Pooling;

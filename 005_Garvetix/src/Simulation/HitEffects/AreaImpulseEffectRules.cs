@@ -1,9 +1,7 @@
 using System;
 using Garvetix.Bullets.Targeting;
-using Garvetix.Players;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
-using Garvetix.Types;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;

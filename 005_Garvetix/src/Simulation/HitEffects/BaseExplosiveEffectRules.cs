@@ -5,7 +5,6 @@ using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Objects;
 using Garvetix.Ships.Parts;
 using Halfling;
 using System.Collections.Generic;

@@ -4,13 +4,10 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Resources;
 using Garvetix.Ships;
 using Garvetix.Ships.Construction;
-using Garvetix.Ships.Crew.AI;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Resources;
 
 using Halfling;
-using Halfling.Loading;
-using Halfling.Math;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;

@@ -20,13 +20,8 @@ using System.Runtime.InteropServices;
 
 using Garvetix.Ships.Crew;
 
-using Halfling.Loading;
-using Halfling.Math;
 using Halfling.Timing;
-using Halfling.Custom;
-using Halfling.Geometry.Tracing;
 using Halfling.Pooling;
-using Halfling.Serialization.Extensions;
 
 #pragma warning disable CS9082 // A field of type 'T' is accessed via a ref readonly returning member. The field won't be defensively copied.
 namespace Garvetix.Simulation.HitEffects

@@ -2,7 +2,6 @@ using Garvetix.Ships;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using Halfling.Geometry;
-using Halfling.Math;
 using Halfling.Timing;
 
 namespace Garvetix.Simulation.HitEffects

@@ -1,7 +1,7 @@
 #region using
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Garvetix.Ships;
-using Garvetix.Ships.Targeting;
 using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
@@ -17,6 +17,29 @@ namespace Garvetix.Simulation.HitEffects
 	[SerialBaseType(Explicit = true, TypeFieldName = "Type", ValueFieldName = "")]
 	internal abstract class HitEffectRules
 	{
+		/// <summary>
+		/// Number (from 1) of this effect among the hit effects read with the rules, in reading order. Saves
+		/// name a resumable effect by it (see Rules.TryGetHitEffectRules), so it holds across runs
+		/// of the same rules.
+		/// </summary>
+		public int ID { get; }
+
+		/// <summary>
+		/// While the rules are read, each effect adds itself to the table the rules keep in the
+		/// serial state; effects made elsewhere keep ID 0 and are not listed.
+		/// </summary>
+		protected HitEffectRules()
+		{
+			if (SerialState.CurrentOperation.TryGetCustomObject(out Dictionary<int, HitEffectRules>? allEffects) && allEffects != null)
+			{
+				lock (allEffects)
+				{
+					ID = allEffects.Count + 1;
+					allEffects.Add(ID, this);
+				}
+			}
+		}
+
 		public abstract void DoEffect(HitEffectParams effectParams);
 
 		/// <summary>

@@ -2,9 +2,7 @@
 using System;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Physics;
 using Halfling.Geometry;
-using Halfling.Mathematics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

@@ -2,18 +2,12 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Splatter;
-using Garvetix.Ships.Systems;
 using Garvetix.Ships.Crew;
 using Halfling;
-using Halfling.Geometry.Tracing;
-using Halfling.Custom;
 using Halfling.Geometry;
-using Halfling.Math;
 using Halfling.Pooling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Serialization.Extensions;
 
 namespace Garvetix.Simulation.HitEffects
 {

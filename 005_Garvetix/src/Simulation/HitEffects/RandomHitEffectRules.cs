@@ -1,7 +1,6 @@
 #region using
 using System;
 using System.Collections.Immutable;
-using Halfling.Hashing;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;

@@ -3,13 +3,6 @@ using Halfling.Serialization;
 
 namespace Garvetix.Simulation.HitEffects;
 
-interface IResumableHitEffectRules
-{
-	int ID { get; }
-
-	void ResumeEffect(EffectResumeData data);
-}
-
 abstract class ResumableHitEffectRules<TResumeData> : HitEffectRules, IResumableHitEffectRules where TResumeData : EffectResumeData
 {
 	void IResumableHitEffectRules.ResumeEffect(EffectResumeData baseData)

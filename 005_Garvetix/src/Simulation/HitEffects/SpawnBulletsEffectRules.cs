@@ -3,7 +3,6 @@ using System;
 using Garvetix.Bullets;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Physics;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.PortableHashing;

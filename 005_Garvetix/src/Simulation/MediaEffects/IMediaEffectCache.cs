@@ -1,4 +1,3 @@
-using Garvetix.Data.Simulation;
 
 namespace Garvetix.Simulation.MediaEffects;
 

@@ -1,5 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Data.RuleFireing;
 using Halfling.Developer.Editing;
 using Halfling.Gui;
 using Halfling.Gui.Quick;

@@ -1,5 +1,4 @@
 using Halfling.Graphics;
-using Halfling.Scene2D.NodeTypes;
 using Halfling.Serialization;
 using System;
 using System.Runtime.CompilerServices;

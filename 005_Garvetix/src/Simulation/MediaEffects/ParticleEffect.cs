@@ -1,6 +1,5 @@
 #nullable enable
 
-using Garvetix.Simulation.MediaEffects.Emitters;
 using Halfling;
 using Halfling.Particles;
 using Halfling.Scene2D;

@@ -1,6 +1,5 @@
 using Garvetix.Ships.Parts;
 using Halfling.Geometry;
-using Halfling.Gfx;
 using Halfling.Particles;
 using Halfling.Serialization;
 using Halfling.Timing;

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Garvetix.Graphics;
 using Halfling.Random;
-using Halfling.Scene2D.NodeTypes;
 
 namespace Garvetix.Simulation.MediaEffects;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Garvetix.Ships.Buffs;
 using Halfling.App;
-using Halfling.Bridge;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Serialization;

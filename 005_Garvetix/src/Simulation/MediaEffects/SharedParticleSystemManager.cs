@@ -8,7 +8,6 @@ using Halfling.Graphics;
 using Halfling.Particles;
 using Halfling.Scene2D;
 using Halfling.Scene2D.Particles;
-using Halfling.Updates;
 
 namespace Garvetix.Simulation.MediaEffects
 {

@@ -7,7 +7,6 @@ using Halfling.Particles;
 using Halfling.Scene2D;
 using Halfling.Scene2D.Particles;
 using Halfling.Timing;
-using Halfling.Updates;
 
 namespace Garvetix.Simulation.MediaEffects
 {

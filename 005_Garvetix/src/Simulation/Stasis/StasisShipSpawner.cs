@@ -19,7 +19,6 @@ using Halfling.Timing;
 using Garvetix.Generators.Simulation;
 using Garvetix.Ships.Special;
 using Halfling.Events;
-using Garvetix.Modes.Sandbox;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.AI;
 using Garvetix.Data;

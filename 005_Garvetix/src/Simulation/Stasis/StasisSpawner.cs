@@ -5,8 +5,6 @@ using Garvetix.Modes.Career;
 using Garvetix.Modes.Career.Missions;
 using Garvetix.Nebulas;
 using Garvetix.Ships;
-using Garvetix.Ships.Parts.Physics;
-using Halfling.Assets;
 using Halfling.Geometry;
 using Halfling.Scene2D;
 using Halfling.Serialization;

@@ -109,6 +109,29 @@ public class WidgetAutoSizeController : WidgetComponent, IDesiredSizeProvider {
     public Vector2 Anchor { get; set; }
 
     /// <summary>
+    /// Gets or sets the space added to the width the contents ask for, before MinWidth and MaxWidth
+    /// apply.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public float WidthPadding {
+        get => p_widthPadding;
+        set { if (value != p_widthPadding) { p_widthPadding = value; OnProvidedWidthChanged(this, EventArgs.Empty); } }
+    }
+
+    /// <summary>
+    /// Gets or sets the space added to the height the contents ask for, before MinHeight and
+    /// MaxHeight apply.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public float HeightPadding {
+        get => p_heightPadding;
+        set { if (value != p_heightPadding) { p_heightPadding = value; OnProvidedHeightChanged(this, EventArgs.Empty); } }
+    }
+
+    private float p_widthPadding;
+    private float p_heightPadding;
+
+    /// <summary>
     /// Gets the width the widget would like: the provider's width within MinWidth and MaxWidth, or
     /// the widget's own width when the axis is disabled or there is no provider.
     /// </summary>
@@ -117,7 +140,7 @@ public class WidgetAutoSizeController : WidgetComponent, IDesiredSizeProvider {
             if (p_autoWidthMode == AutoSizeMode.Disable || p_desiredSizeProvider is null) {
                 return Widget?.ScreenRect.Width ?? 0;
             }
-            return Math.Clamp(p_desiredSizeProvider.DesiredScreenWidth, p_minWidth, Math.Max(p_minWidth, p_maxWidth));
+            return Math.Clamp(p_desiredSizeProvider.DesiredScreenWidth + p_widthPadding, p_minWidth, Math.Max(p_minWidth, p_maxWidth));
         }
     }
 
@@ -130,7 +153,7 @@ public class WidgetAutoSizeController : WidgetComponent, IDesiredSizeProvider {
             if (p_autoHeightMode == AutoSizeMode.Disable || p_desiredSizeProvider is null) {
                 return Widget?.ScreenRect.Height ?? 0;
             }
-            return Math.Clamp(p_desiredSizeProvider.DesiredScreenHeight, p_minHeight, Math.Max(p_minHeight, p_maxHeight));
+            return Math.Clamp(p_desiredSizeProvider.DesiredScreenHeight + p_heightPadding, p_minHeight, Math.Max(p_minHeight, p_maxHeight));
         }
     }
 
@@ -154,6 +177,8 @@ public class WidgetAutoSizeController : WidgetComponent, IDesiredSizeProvider {
         MinHeight = other.MinHeight;
         MaxHeight = other.MaxHeight;
         Anchor = other.Anchor;
+        WidthPadding = other.WidthPadding;
+        HeightPadding = other.HeightPadding;
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ namespace Halfling.Gui.Components.Droppers;
 [ReflectiveSerialization(Explicit = true)]
 public class WidgetRelativeRectController : WidgetComponent {
 
-    private readonly IRectProvider _sourceRectProvider;
+    private readonly Func<Rect> _getSourceRect;
     private bool _needsRefresh;
 
     [Serialize(Optional = true)]
@@ -32,9 +32,37 @@ public class WidgetRelativeRectController : WidgetComponent {
     [Serialize(Optional = true)]
     public float PreferredVerticalSpace { get; set; } = float.MaxValue;
 
+    /// <summary>
+    /// Gets or sets whether the widget takes the source's width.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool MatchWidth { get; set; }
+
+    /// <summary>
+    /// Gets or sets whether the widget takes the source's height.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool MatchHeight { get; set; }
+
+    /// <summary>
+    /// Gets or sets an offset added to the placed location.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public Vector2 PositionOffset { get; set; }
+
     public WidgetRelativeRectController(IRectProvider sourceRectProvider) {
-        _sourceRectProvider = sourceRectProvider ?? throw new ArgumentNullException(nameof(sourceRectProvider));
-        _sourceRectProvider.ScreenRectChanged += (_, _) => SetNeedsRefresh();
+        if (sourceRectProvider is null) throw new ArgumentNullException(nameof(sourceRectProvider));
+        _getSourceRect = () => sourceRectProvider.ScreenRect;
+        sourceRectProvider.ScreenRectChanged += (_, _) => SetNeedsRefresh();
+    }
+
+    /// <summary>
+    /// Places the widget next to <paramref name="sourceWidget"/>'s screen rect.
+    /// </summary>
+    public WidgetRelativeRectController(Widget sourceWidget) {
+        if (sourceWidget is null) throw new ArgumentNullException(nameof(sourceWidget));
+        _getSourceRect = () => sourceWidget.ScreenRect;
+        sourceWidget.ScreenRectChanged += (_, _) => SetNeedsRefresh();
     }
 
     public void CopySettingsFrom(WidgetRelativeRectController other) {
@@ -47,6 +75,9 @@ public class WidgetRelativeRectController : WidgetComponent {
         RestrictAutoSizeBounds = other.RestrictAutoSizeBounds;
         PreferredHorizontalSpace = other.PreferredHorizontalSpace;
         PreferredVerticalSpace = other.PreferredVerticalSpace;
+        MatchWidth = other.MatchWidth;
+        MatchHeight = other.MatchHeight;
+        PositionOffset = other.PositionOffset;
     }
 
     protected override void OnComponentAttached(Widget widget) {
@@ -96,8 +127,11 @@ public class WidgetRelativeRectController : WidgetComponent {
             widget.AutoSize.MaxHeight = Math.Min(PreferredVerticalSpace, space.Value.Height);
         }
 
+        Rect source = _getSourceRect();
         Rect rect = widget.ScreenRect;
-        Vector2 target = GetCorner(_sourceRectProvider.ScreenRect, SourceCorner);
+        if (MatchWidth) rect.Width = source.Width;
+        if (MatchHeight) rect.Height = source.Height;
+        Vector2 target = GetCorner(source, SourceCorner) + PositionOffset;
         Vector2 offset = GetCorner(new Rect(Vector2.Zero, rect.Size), TargetCorner);
         rect.X = target.X - offset.X;
         rect.Y = target.Y - offset.Y;

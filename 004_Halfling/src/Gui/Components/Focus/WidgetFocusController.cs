@@ -37,7 +37,40 @@ public class WidgetFocusController : WidgetComponent, IFocusStateProvider {
     /// Gets or sets whether pressing the widget requests focus.
     /// </summary>
     [Serialize(Optional = true)]
-    public bool EnableClickToFocus { get; set; } = true;
+    public bool EnableClickInsideToFocus { get; set; } = true;
+
+    /// <summary>
+    /// Gets or sets whether pressing the widget while it holds focus gives the focus up.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool EnableClickInsideToDefocus { get; set; }
+
+    /// <summary>
+    /// Gets or sets a trigger (a button's click, a hotkey) that toggles the focus: it requests focus
+    /// when the widget does not hold it and gives it up when it does. Null for none.
+    /// </summary>
+    public ITrigger? ToggleTrigger {
+        get => p_toggleTrigger;
+        set {
+            if (value == p_toggleTrigger) {
+                return;
+            }
+            if (p_toggleTrigger is not null) {
+                p_toggleTrigger.Triggered -= OnToggleTriggered;
+            }
+            p_toggleTrigger = value;
+            if (p_toggleTrigger is not null) {
+                p_toggleTrigger.Triggered += OnToggleTriggered;
+            }
+        }
+    }
+
+    private ITrigger? p_toggleTrigger;
+
+    /// <summary>
+    /// Gets the button whose presses focus and defocus the widget.
+    /// </summary>
+    protected virtual Halfling.Input.IInputButton PressButton => Widget.GlobalDefaultInteractionButton;
 
     /// <summary>
     /// Gets or sets whether pressing the interaction button away from the widget gives the focus
@@ -66,7 +99,8 @@ public class WidgetFocusController : WidgetComponent, IFocusStateProvider {
 
         base.CopySettingsFrom(other);
 
-        EnableClickToFocus = other.EnableClickToFocus;
+        EnableClickInsideToFocus = other.EnableClickInsideToFocus;
+        EnableClickInsideToDefocus = other.EnableClickInsideToDefocus;
         EnableClickOutsideToDefocus = other.EnableClickOutsideToDefocus;
         EnableChainedWidgetChecking = other.EnableChainedWidgetChecking;
     }
@@ -99,14 +133,33 @@ public class WidgetFocusController : WidgetComponent, IFocusStateProvider {
     }
 
     private bool CheckPress() {
-        if (EnableClickToFocus && IsActive && Widget!.IsInputActive && Widget.GlobalDefaultInteractionButton.WasPressed) {
-            RequestFocus();
+        if (IsActive && Widget!.IsInputActive && PressButton.WasPressed) {
+            if (_isFocused) {
+                if (EnableClickInsideToDefocus) {
+                    RelinquishFocus();
+                }
+            }
+            else if (EnableClickInsideToFocus) {
+                RequestFocus();
+            }
         }
         return false;
     }
 
     protected override void OnComponentDeactivated() {
         RelinquishFocus();
+    }
+
+    private void OnToggleTriggered(object? sender, EventArgs e) {
+        if (!IsActive) {
+            return;
+        }
+        if (_isFocused) {
+            RelinquishFocus();
+        }
+        else {
+            RequestFocus();
+        }
     }
 
     protected override void OnComponentDetached(Widget widget) {
@@ -146,7 +199,7 @@ public class WidgetFocusController : WidgetComponent, IFocusStateProvider {
     /// After the mouse pass, a press the widget (or a chained widget) did not get defocuses it.
     /// </summary>
     private void OnAfterFrameInput(object? sender, EventArgs e) {
-        if (!EnableClickOutsideToDefocus || Widget is null || !Widget.GlobalDefaultInteractionButton.WasPressed) {
+        if (!EnableClickOutsideToDefocus || Widget is null || !PressButton.WasPressed) {
             return;
         }
 

@@ -18,6 +18,15 @@ public class NineSliceSprite : Sprite {
     }
 
     /// <summary>
+    /// Shows the whole texture, at its size.
+    /// </summary>
+    public void CopyFrom(Texture? texture) {
+        SetTo(null);
+        CopySpriteFrom(texture);
+        VertexColor = Color.White;
+    }
+
+    /// <summary>
     /// Same as CopyFrom; a null sprite leaves a blank one.
     /// </summary>
     public void CopySpriteFrom(ISprite? sprite) {

@@ -95,6 +95,17 @@ public class WidgetSprite : WidgetComponent, ISprite, IWidgetSprite, IDesiredSiz
     }
 
     /// <summary>
+    /// Gets or sets whether the part of a scaled sprite that falls outside its rect is cut off.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool Clip {
+        get => p_clip;
+        set { p_clip = value; SetNeedsRefresh(); }
+    }
+
+    private bool p_clip;
+
+    /// <summary>
     /// Gets the screen rect the sprite is drawn in after scaling.
     /// </summary>
     public Rect RenderedRect => GetRenderedRect(p_rectProvider.ScreenRect);
@@ -141,6 +152,7 @@ public class WidgetSprite : WidgetComponent, ISprite, IWidgetSprite, IDesiredSiz
         CopySpriteFrom(other);
         ScaleMode = other.ScaleMode;
         DesiredSize = other.DesiredSize;
+        Clip = other.Clip;
     }
 
     /// <summary>
@@ -187,8 +199,29 @@ public class WidgetSprite : WidgetComponent, ISprite, IWidgetSprite, IDesiredSiz
         _needsRefresh = false;
         _renderNode.Clear();
         Rect rect = RenderedRect;
-        if (rect.Width > 0 && rect.Height > 0) {
-            _renderNode.Add(new QuadNode(new Quad(rect, _sprite), _sprite));
+        if (rect.Width <= 0 || rect.Height <= 0) {
+            return;
         }
+        if (!p_clip) {
+            _renderNode.Add(new QuadNode(new Quad(rect, _sprite), _sprite));
+            return;
+        }
+
+        // The rect is cut to the provider's rect, and the UV rect by the same fractions.
+        Rect bounds = p_rectProvider.ScreenRect;
+        float left = MathF.Max(rect.Left, bounds.Left);
+        float top = MathF.Max(rect.Top, bounds.Top);
+        float right = MathF.Min(rect.Right, bounds.Right);
+        float bottom = MathF.Min(rect.Bottom, bounds.Bottom);
+        if (right <= left || bottom <= top) {
+            return;
+        }
+        Rect uv = _sprite.UVRect;
+        Rect clippedUV = new Rect(
+            uv.X + uv.Width * (left - rect.Left) / rect.Width,
+            uv.Y + uv.Height * (top - rect.Top) / rect.Height,
+            uv.Width * (right - left) / rect.Width,
+            uv.Height * (bottom - top) / rect.Height);
+        _renderNode.Add(new QuadNode(new Quad(new Rect(left, top, right - left, bottom - top), _sprite.VertexColor, clippedUV), _sprite));
     }
 }

@@ -76,7 +76,7 @@ namespace Halfling.Gui.Components.Graphics
 
                         // Layout is recomputed only when the screen rect differs from the previous
                         // provider's.
-                        if (!Extensions.Equals(oldValue, newValue))
+                        if (!Halfling.Geometry.Extensions.Equals(oldValue, newValue))
                             OnScreenRectOrOffsetOrUIScaleChanged(null, null!);
                     }
                 }
@@ -111,7 +111,7 @@ namespace Halfling.Gui.Components.Graphics
                             OffsetProvider, nameof(OffsetProvider.ValueChanged), OnScreenRectOrOffsetOrUIScaleChanged, false);
                         Vector2 newValue = p_offsetProvider.Value;
 
-                        if (!Extensions.Equals(oldValue, newValue))
+                        if (!Halfling.Geometry.Extensions.Equals(oldValue, newValue))
                             OnScreenRectOrOffsetOrUIScaleChanged(null, null!);
                     }
                 }

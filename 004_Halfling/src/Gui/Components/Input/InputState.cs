@@ -32,4 +32,7 @@ public enum InputState {
     InactiveDisabled = 1 << 6,
 
     All = Normal | Highlighted | Pressed | HotkeyPressed | Disabled | Inactive | InactiveDisabled,
+
+    /// <summary>Input-enabled and at rest (neither highlighted nor pressed): the same as Normal.</summary>
+    Active = Normal,
 }

@@ -20,6 +20,21 @@ public class WidgetSelectionController : WidgetComponent, ISelectionStateProvide
     public event EventHandler<EventArgs>? SelectionChanged;
 
     private bool _isSelected;
+    private SelectionManager? p_selectionManager;
+
+    /// <summary>
+    /// Gets or sets the group this widget's selection belongs to, or null. Leaving a group
+    /// deselects the widget.
+    /// </summary>
+    public SelectionManager? SelectionManager {
+        get => p_selectionManager;
+        set {
+            if (value != p_selectionManager) {
+                SetSelected(false);
+                p_selectionManager = value;
+            }
+        }
+    }
 
     public bool IsSelected => _isSelected;
 
@@ -74,18 +89,24 @@ public class WidgetSelectionController : WidgetComponent, ISelectionStateProvide
     }
 
     /// <summary>
-    /// Sets the selection state directly, whatever EnableSelect and EnableDeselect say.
+    /// Sets the selection state directly, whatever EnableSelect and EnableDeselect say. In a
+    /// selection group, a selection the full group refuses does not happen.
     /// </summary>
     public void SetSelected(bool selected) {
         if (selected == _isSelected) {
             return;
         }
+        if (selected && p_selectionManager is not null && !p_selectionManager.MakeRoomFor(this)) {
+            return;
+        }
 
         _isSelected = selected;
         if (selected) {
+            p_selectionManager?.OnSelected(this);
             Selected?.Invoke(this, EventArgs.Empty);
         }
         else {
+            p_selectionManager?.OnDeselected(this);
             Deselected?.Invoke(this, EventArgs.Empty);
         }
         SelectionChanged?.Invoke(this, EventArgs.Empty);
@@ -106,8 +127,11 @@ public class WidgetSelectionController : WidgetComponent, ISelectionStateProvide
                 SetSelected(true);
             }
         }
-        else if (EnableDeselect) {
+        else if (EnableDeselect && (p_selectionManager?.CanDeselect(this) ?? true)) {
             SetSelected(false);
+        }
+        else {
+            p_selectionManager?.OnReSelected(this);
         }
     }
 }

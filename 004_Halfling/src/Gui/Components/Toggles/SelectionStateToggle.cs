@@ -13,7 +13,7 @@ public class SelectionStateToggle : Toggle {
 
     public override bool Value => _provider.IsSelected == _selected;
 
-    public SelectionStateToggle(ISelectionStateProvider provider, bool selected) {
+    public SelectionStateToggle(ISelectionStateProvider provider, bool selected = true) {
         _provider = provider ?? throw new ArgumentNullException(nameof(provider));
         _selected = selected;
         _provider.Selected += (_, _) => OnValueChanged();

@@ -50,7 +50,7 @@ namespace Halfling.Gui.Components.ToolTips
                     {
                         // The old provider is unsubscribed first, so its later changes no longer
                         // overwrite Text.
-                        WeakEventHandler.Unsubscribe(p_textProvider, "TextChanged",
+                        WeakEventHandler.Unsubscribe<ITextProvider, ValueChangedEventArgs<string>>(p_textProvider, "TextChanged",
                             OnProvidedTextChanged);
                     }
 
@@ -58,7 +58,7 @@ namespace Halfling.Gui.Components.ToolTips
 
                     if (p_textProvider != null)
                     {
-                        WeakEventHandler.Subscribe(p_textProvider, "TextChanged",
+                        WeakEventHandler.Subscribe<ITextProvider, ValueChangedEventArgs<string>>(p_textProvider, "TextChanged",
                             OnProvidedTextChanged);
                         // The provider's current text goes through the Text setter, so it takes
                         // effect now. Setting the provider to null keeps the last Text.
@@ -103,7 +103,7 @@ namespace Halfling.Gui.Components.ToolTips
                     {
                         // The old provider is unsubscribed first, so its later changes no longer
                         // overwrite InputDisabledText.
-                        WeakEventHandler.Unsubscribe(p_inputDisabledTextProvider, "TextChanged",
+                        WeakEventHandler.Unsubscribe<ITextProvider, ValueChangedEventArgs<string>>(p_inputDisabledTextProvider, "TextChanged",
                             OnProvidedInputDisabledTextChanged);
                     }
 
@@ -111,7 +111,7 @@ namespace Halfling.Gui.Components.ToolTips
 
                     if (p_inputDisabledTextProvider != null)
                     {
-                        WeakEventHandler.Subscribe(p_inputDisabledTextProvider, "TextChanged",
+                        WeakEventHandler.Subscribe<ITextProvider, ValueChangedEventArgs<string>>(p_inputDisabledTextProvider, "TextChanged",
                             OnProvidedInputDisabledTextChanged);
                         // The provider's current text goes through the setter, so the shown text
                         // refreshes now.

@@ -53,7 +53,7 @@ namespace Halfling.Gui.Components.Values
             _valProvider = valProvider;
             // The handler forwards every change of the underlying provider as a change of this
             // one.
-            WeakEventHandler.Subscribe(_valProvider, "ValueChanged", OnValueChanged);
+            WeakEventHandler.Subscribe<IValueProvider<float>, ValueChangedEventArgs<float>>(_valProvider, "ValueChanged", OnValueChanged);
         }
 
         #endregion

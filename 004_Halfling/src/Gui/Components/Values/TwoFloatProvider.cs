@@ -57,8 +57,8 @@ namespace Halfling.Gui.Components.Values
             _y = y;
             // Each axis has its own handler, so the event knows which coordinate the old value
             // belongs to.
-            WeakEventHandler.Subscribe(x, "ValueChanged", OnXValueChanged);
-            WeakEventHandler.Subscribe(y, "ValueChanged", OnYValueChanged);
+            WeakEventHandler.Subscribe<IValueProvider<float>, ValueChangedEventArgs<float>>(x, "ValueChanged", OnXValueChanged);
+            WeakEventHandler.Subscribe<IValueProvider<float>, ValueChangedEventArgs<float>>(y, "ValueChanged", OnYValueChanged);
         }
 
         #endregion

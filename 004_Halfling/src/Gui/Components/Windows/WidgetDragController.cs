@@ -69,7 +69,7 @@ public class WidgetDragController : WidgetComponent {
 
     private void OnBeforeFrameInput(object? sender, EventArgs e) {
         Widget? widget = Widget;
-        if (widget is null || widget.Root is null || !IsActive || !widget.GlobalDefaultInteractionButton.IsDown) {
+        if (widget is null || widget.Root is null || !IsActive || !Halfling.Gui.Widget.GlobalDefaultInteractionButton.IsDown) {
             StopDragging(widget);
             return;
         }

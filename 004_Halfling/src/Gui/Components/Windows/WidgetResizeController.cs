@@ -136,7 +136,7 @@ public class WidgetResizeController : WidgetComponent {
     private bool CheckPress() {
         Widget? widget = Widget;
         if (IsResizing || !IsActive || widget is null || widget.Root is null || !widget.IsInputActive
-            || !widget.GlobalDefaultInteractionButton.WasPressed) {
+            || !Halfling.Gui.Widget.GlobalDefaultInteractionButton.WasPressed) {
             return false;
         }
 
@@ -151,7 +151,7 @@ public class WidgetResizeController : WidgetComponent {
     private void OnBeforeFrameInput(object? sender, EventArgs e) {
         Widget? widget = Widget;
         Widget? target = ResizeTarget ?? widget;
-        if (widget is null || widget.Root is null || target is null || !IsActive || !widget.GlobalDefaultInteractionButton.IsDown) {
+        if (widget is null || widget.Root is null || target is null || !IsActive || !Halfling.Gui.Widget.GlobalDefaultInteractionButton.IsDown) {
             StopResizing(widget);
             return;
         }

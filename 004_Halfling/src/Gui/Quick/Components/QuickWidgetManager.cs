@@ -276,7 +276,7 @@ namespace Halfling.Gui.Quick.Components
 					}
 					// DeclaredWidget copies the modifiers; modifierList is disposed when this
 					// method exits.
-					node = new DeclaredWidget(instance, widgetType, modifierList);
+					node = new LinkedListNode<DeclaredWidget>(new DeclaredWidget(instance, widgetType, modifierList));
 					_newDeclaredWidgets.AddLast(node);
 					parent?.Insert(insertionIndex, instance);
 				}

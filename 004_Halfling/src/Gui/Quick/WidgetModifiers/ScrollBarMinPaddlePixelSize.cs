@@ -7,7 +7,7 @@ namespace Halfling.Gui.Quick.WidgetModifiers
 	{
 		public override void Modify(ScrollBar widget)
 		{
-			widget.MinPaddlePixelSize = MinPaddlePixelSize;
+			widget.Paddle.RectController.MinPaddlePixelSize = MinPaddlePixelSize;
 		}
 	}
 }

@@ -7,7 +7,7 @@ namespace Halfling.Gui.Quick.WidgetModifiers
 	{
 		public override void Modify(ScrollBar widget)
 		{
-			widget.PaddleDirection = PaddleDirection;
+			widget.Paddle.RectController.PaddleDirection = PaddleDirection;
 		}
 	}
 }

@@ -7,7 +7,7 @@ namespace Halfling.Gui.Quick.WidgetModifiers
 	{
 		public override void Modify(ScrollBar widget)
 		{
-			widget.PaddlePixelSize = PaddlePixelSize;
+			widget.Paddle.RectController.PaddlePixelSize = PaddlePixelSize;
 		}
 	}
 }

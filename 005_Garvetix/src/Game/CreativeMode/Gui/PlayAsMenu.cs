@@ -3,7 +3,6 @@ using Garvetix.Game.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Halfling.Gui;
-using Halfling.Gui.Components.Containers;
 
 namespace Garvetix.Game.CreativeMode.Gui {
 	/// <summary>

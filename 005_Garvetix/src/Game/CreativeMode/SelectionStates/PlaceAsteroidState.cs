@@ -6,7 +6,6 @@ using Halfling.Graphics;
 using Halfling.Gui.Components.Text;
 using Garvetix.Doodads;
 using Garvetix.Ships;
-using Garvetix.Ships.Rotation;
 
 namespace Garvetix.Game.CreativeMode.SelectionStates
 {

@@ -1,4 +1,3 @@
-using Garvetix.Game.Gui.MainMenu;
 using Garvetix.Input;
 using Garvetix.Simulation;
 using Halfling;

@@ -8,9 +8,7 @@ using Garvetix.Ships.Parts;
 using Garvetix.Simulation.Overlays;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Gui.Components.Gui;
 using Halfling.Input;
-using Halfling.ThreadChecking;
 
 using static Garvetix.Gui.CosmoGui;
 

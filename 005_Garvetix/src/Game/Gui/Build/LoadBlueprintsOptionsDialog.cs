@@ -1,5 +1,4 @@
 using System;
-using Garvetix.Components.Text;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;

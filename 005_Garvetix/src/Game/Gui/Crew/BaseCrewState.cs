@@ -9,7 +9,6 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Graphics;
-using Halfling.MemoryPacks;
 using Halfling.Utilities;
 using System;
 using System.Collections.Generic;

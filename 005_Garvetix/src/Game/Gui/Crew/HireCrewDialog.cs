@@ -6,7 +6,6 @@ using Garvetix.Game.Multiplayer.MPInputs;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Properties.WidgetTween;
 using Halfling.Input;
 using Garvetix.Input;
 using Garvetix.Ships.Parts;

@@ -1,7 +1,5 @@
 using System;
-using Garvetix.Doors;
 using Garvetix.Simulation.Overlays;
-using Garvetix.Simulation.Resources;
 using Halfling;
 using Halfling.Audio;
 using Halfling.Geometry;

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Data;
-using Garvetix.Game.Gui.Pointables;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
-using Garvetix.Objects;
 using Garvetix.Resources;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts.Resources;

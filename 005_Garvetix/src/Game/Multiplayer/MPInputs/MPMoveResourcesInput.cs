@@ -7,7 +7,6 @@ using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Resources;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Modes;
 using Halfling.Network;
 using Halfling.Serialization;
 using System;

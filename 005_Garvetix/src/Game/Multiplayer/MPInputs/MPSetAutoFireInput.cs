@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using Garvetix.Overlord.CustomContent.Commands;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
-using Garvetix.Ships.Parts.Weapons.Carousels;
 using Halfling.Logic;
 using Halfling.Serialization;
 

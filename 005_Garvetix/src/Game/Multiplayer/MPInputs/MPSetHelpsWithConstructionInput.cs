@@ -1,9 +1,7 @@
 using Garvetix.Ships;
-using Garvetix.Ships.Modes;
 using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Resources;
 using Halfling.Network;
-using Halfling.Primitives;
 using Halfling.Serialization;
 using System;
 

@@ -4,7 +4,6 @@ using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Halfling.Developer.Editing;
 using Halfling.Network;
-using Halfling.Primitives;
 using Halfling.Serialization;
 using System;
 

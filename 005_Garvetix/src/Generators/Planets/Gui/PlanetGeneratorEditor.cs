@@ -17,7 +17,6 @@ using Halfling.Serialization;
 using Garvetix.Menus;
 using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Gui.Dialogs;
-using Garvetix.CosmteerContent;
 using System.IO;
 
 namespace Garvetix.Generators.Planets.Gui {

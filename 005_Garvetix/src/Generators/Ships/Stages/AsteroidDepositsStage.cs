@@ -6,7 +6,6 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Garvetix.Data;
 using Garvetix.Ships.Blueprints;
-using Garvetix.Ships.Parts.Components;
 using System;
 using System.Collections.Generic;
 using System.Linq;

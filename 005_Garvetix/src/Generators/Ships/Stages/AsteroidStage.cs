@@ -4,7 +4,6 @@ using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Garvetix.Data;
-using Garvetix.Ships.Parts.Components;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
-using Garvetix.Ships.Components.Blueprints;
 using Garvetix.Ships.Parts;
 using Halfling;
 using Halfling.Developer.Editing;

@@ -3,24 +3,17 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Xml.Linq;
-using Garvetix.DevEditing;
-using Garvetix.IoC;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;
 using Halfling;
 using Halfling.Collections;
-using Halfling.Drawing;
 using Halfling.Geometry;
 using Halfling.Random;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.Generic;
-using Halfling.Serialization.Json;
-using Halfling.Text;
 using Halfling.Developer.Editing;
-using Halfling.Numbers;
 using Halfling.Serialization;
-using Garvetix.Objects;
 
 namespace Garvetix.Generators.Ships.Stages
 {

@@ -2,7 +2,6 @@ using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Halfling.Collections;
 using Halfling.Geometry;
-using Halfling.Log;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

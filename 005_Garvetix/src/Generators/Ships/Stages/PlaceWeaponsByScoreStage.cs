@@ -1,4 +1,3 @@
-using Garvetix.Damage;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Halfling.Developer.Editing;

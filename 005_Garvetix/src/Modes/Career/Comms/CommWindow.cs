@@ -6,27 +6,19 @@ using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Localization;
-using Garvetix.Modes.Career.Gui;
-using Garvetix.Rules.ModesGuiRules;
-using Garvetix.Scripts.Api;
 using Garvetix.Ships;
 using Garvetix.Simulation;
-using Garvetix.TextConsole;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Gui.Components.Hierarchy;
-using Halfling.Gui.Components.Mouse;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Components.Tweening;
 using Halfling.Gui.Text;
 using Halfling.Logging;
 using Halfling.PortableHashing;
-using Halfling.Serialization.Portable;
-using Halfling.UserData;
 
 namespace Garvetix.Modes.Career.Comms;
 

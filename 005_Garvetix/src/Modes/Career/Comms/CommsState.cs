@@ -1,8 +1,6 @@
 using System;
-using Garvetix.Game.Selection;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Ships.Parts;
-using Garvetix.UI;
 using Halfling.Assets;
 using Halfling.Graphics;
 using Halfling.Gui;

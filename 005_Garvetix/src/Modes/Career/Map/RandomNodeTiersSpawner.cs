@@ -2,7 +2,6 @@ using System;
 using Garvetix.Generators.Galaxies;
 using Garvetix.GalaxyMap;
 using Halfling;
-using Halfling.Generators;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;

@@ -4,7 +4,6 @@ using Garvetix.Data;
 using Garvetix.Generators.Simulation;
 using Garvetix.Localization;
 using Garvetix.Modes.Career.Encounter;
-using Garvetix.Modes.Career.Resupplying;
 using Garvetix.Modes.Career.TradeRoutes;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

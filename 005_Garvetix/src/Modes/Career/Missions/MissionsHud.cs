@@ -6,7 +6,6 @@ using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Modes.Career.Missions.Objectives;
-using Garvetix.Modes.Career.Missions.Ui;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;

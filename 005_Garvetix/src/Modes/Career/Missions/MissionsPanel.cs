@@ -22,7 +22,6 @@ using Halfling.Gui.Components.Selection;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Components.Toggles;
 using Halfling.Gui.Triggers.TweenTriggers;
-using Halfling.Massive;
 using Halfling.Pooling;
 using Halfling.Timing;
 using Garvetix.Gui;

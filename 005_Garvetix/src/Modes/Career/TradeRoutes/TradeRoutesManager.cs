@@ -21,7 +21,6 @@ using Garvetix.Resources;
 using Garvetix.Ships.AI;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Stasis;
-using Garvetix.Ships.Doodads;
 using Garvetix.Ships.Parts;
 
 namespace Garvetix.Modes.Career.TradeRoutes

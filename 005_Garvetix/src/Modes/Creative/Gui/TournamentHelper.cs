@@ -11,7 +11,6 @@ using Garvetix.Menus;
 using Garvetix.Ships;
 using Garvetix.Ships.AI;
 using Garvetix.Ships.Commands;
-using Garvetix.SimUI.Widgets;
 using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.Geometry;

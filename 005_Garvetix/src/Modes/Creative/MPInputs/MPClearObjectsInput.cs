@@ -7,7 +7,6 @@ using Garvetix.Ships;
 using Garvetix.Simulation.Doodads;
 using Halfling.Network;
 using Halfling.Pooling;
-using Halfling.Scene2D.Components;
 using Halfling.Scene2D.Particles;
 using Halfling.Serialization;
 

@@ -10,7 +10,6 @@ using Garvetix.Ships;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Special;
 using Garvetix.Simulation.Doodads;
-using Garvetix.Simulation.Uids;
 using Halfling.Geometry;
 using Halfling.Random;
 using Halfling.Serialization;

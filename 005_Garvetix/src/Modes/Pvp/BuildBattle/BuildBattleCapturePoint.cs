@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Graphics;
-using Garvetix.Graphics.Vertices;
 using Garvetix.Ships;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Components;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -16,7 +14,6 @@ using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Gui;
-using Garvetix.Mix;
 
 namespace Garvetix.Modes.Pvp.BuildBattle;
 

@@ -3,7 +3,6 @@ using Garvetix.Gui;
 using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Reactors;
 using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Simulation.Doodads;
 using Halfling;

@@ -1,4 +1,3 @@
-using Garvetix.Audio;
 using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;

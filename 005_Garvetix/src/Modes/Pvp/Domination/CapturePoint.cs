@@ -9,12 +9,9 @@ using Garvetix.Ships;
 using Halfling.Graphics.Text;
 using Halfling.Pooling;
 using Halfling.Timing;
-using Garvetix.Battle;
 using Halfling.Graphics;
-using Garvetix.Audio;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Graphics.Text;
 
 namespace Garvetix.Modes.Pvp.Domination
 {

@@ -1,6 +1,5 @@
 using Garvetix.Game.Gui;
 using Garvetix.Gui;
-using Garvetix.Gui.NewGui;
 using Garvetix.Localization;
 using Garvetix.Mods;
 using Halfling;

@@ -2,7 +2,6 @@ using Garvetix.Localization;
 using Halfling.Audio;
 using Halfling.Graphics;
 using Halfling.PortableHashing;
-using Halfling.Rules.Xml;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

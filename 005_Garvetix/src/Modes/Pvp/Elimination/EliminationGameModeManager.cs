@@ -6,7 +6,6 @@ using Halfling.Gui;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Garvetix.Battle;
 using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Graphics;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using Garvetix.Game;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Garvetix.Ships.Daemons;
 using Garvetix.Simulation;
-using Garvetix.Battle;
 using Halfling.Timing;
 using Garvetix.Ships;
 

@@ -1,4 +1,3 @@
-using Garvetix.Editor;
 using Halfling.Audio;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

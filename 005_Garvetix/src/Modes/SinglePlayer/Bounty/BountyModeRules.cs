@@ -10,14 +10,12 @@ using Halfling.ObjectText;
 using Halfling.Geometry;
 using Halfling.IO;
 using Path = Halfling.IO.Path;
-using Halfling.Gui.Components.DataBinding.Converters;
 using Halfling.Gui;
 using Halfling.Graphics;
 using Halfling.Collections;
 using Microsoft.Scripting.Hosting;
 using System.Collections.Generic;
 using Halfling.Logging;
-using Halfling.Gui.Components.Appearance;
 using Halfling.Audio;
 
 namespace Garvetix.Modes.SinglePlayer.Bounty

@@ -9,7 +9,6 @@ using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Quick;
-using Halfling.Ids;
 using Halfling.Input;
 using Halfling.Pooling;
 using Halfling.Random;
@@ -23,7 +22,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Game;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Halfling.Choreography.RuleChoices;
 using Halfling.Graphics;
 
 namespace Garvetix.Modes.SinglePlayer.Bounty

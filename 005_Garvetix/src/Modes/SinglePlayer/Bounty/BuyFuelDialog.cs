@@ -1,7 +1,6 @@
 using Garvetix.Game;
 using Garvetix.Gui;
 using Garvetix.Localization;
-using Garvetix.Gui.Forms;
 using Halfling;
 using Halfling.Application;
 using Halfling.Geometry;

@@ -1,5 +1,4 @@
 using Garvetix.Ships.AI.TacticsModules;
-using Garvetix.Ships.Weapons;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;

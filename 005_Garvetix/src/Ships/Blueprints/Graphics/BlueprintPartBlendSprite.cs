@@ -1,6 +1,5 @@
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
-using Halfling.Assets;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using System;

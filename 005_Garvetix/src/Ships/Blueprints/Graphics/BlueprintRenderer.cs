@@ -4,13 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using Halfling;
 using Garvetix.Game;
-using Halfling.Drawing;
 using Halfling.Geometry;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
 using Garvetix.Ships.Doors;
 using Halfling.Graphics;
-using Halfling.Physics;
 using Garvetix.Data;
 using Halfling.Timing;
 using Halfling.Collections;
@@ -286,11 +284,6 @@ namespace Garvetix.Ships.Blueprints.Graphics
 	}
 
 	//For drawing stuff that doesn't line up well with the cell grid.
-	interface ICustomBlueprintRenderer
-	{
-		void DrawCustomBlueprint(Color colorScale);
-	}
-
 	class RulesRenderedCustomBlueprint : BlueprintPartComponent, ICustomBlueprintRenderer
 	{
 		public RulesRenderedCustomBlueprint(PartComponentRules rules) : base(rules)

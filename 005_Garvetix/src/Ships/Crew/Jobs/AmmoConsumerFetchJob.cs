@@ -3,8 +3,6 @@ using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Roles;
 using Halfling.Geometry;
 using Halfling.Serialization.Generic;
-using Halfling.StringTools;
-using Halfling.Utility;
 using JetBrains.Annotations;
 using System;
 using System.Linq;

@@ -5,14 +5,10 @@ using Garvetix.Data;
 using Garvetix.Localization;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
-using Garvetix.Ships.Rooms;
 using Garvetix.Ships.Roles;
-using Garvetix.UI;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Interpolation;
 using Halfling.Logging;
-using Halfling.StringFormatting;
 using Halfling.Timing;
 
 namespace Garvetix.Ships.Crew.Jobs {
@@ -298,7 +294,7 @@ internal class AmmoFetchJob : Job, IAmmoJob
 		}
 	}
 
-	private (AmmoStorage Supplier, IntVector2D? Cell, float Dist) GetAmmoSupplier()
+	private (AmmoStorage Supplier, IntVector2? Cell, float Dist) GetAmmoSupplier()
 	{
 		if (_cachedSupplier != null)
 		{
@@ -332,7 +328,7 @@ internal class AmmoFetchJob : Job, IAmmoJob
 		return (_cachedSupplier, _cachedSupplierCell, _cachedSupplierDist);
 	}
 
-	private (AmmoStorage Supplier, IntVector2D? Cell, float Dist) GetAmmoSupplierUncached(Part searchFrom,
+	private (AmmoStorage Supplier, IntVector2? Cell, float Dist) GetAmmoSupplierUncached(Part searchFrom,
 		bool requireActualAmmo, bool useTraffic)
 	{
 		bool _ValidateSupplier(AmmoStorage supplier)
@@ -386,7 +382,7 @@ internal class AmmoFetchJob : Job, IAmmoJob
 	}
 
 	private AmmoStorage _cachedSupplier;
-	private IntVector2D? _cachedSupplierCell;
+	private IntVector2? _cachedSupplierCell;
 	private float _cachedSupplierDist;
 	private Time _lastSupplierSearchTime = Time.MinValue;
 	private readonly Dictionary<Crewman, Time> _crewWaiting = new();

@@ -5,7 +5,6 @@ using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Utility;
 using static Halfling.Mathx;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using Halfling.Geometry;
 using Halfling.Random;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Halfling.Utility;
 using System;
 using System.Collections.Generic;
 using Garvetix.Localization;

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Halfling.Geometry;
-using Halfling.Messaging;
 using Halfling.Random;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.Generic;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.ShipManagement;
 using Garvetix.Simulation;
 
 namespace Garvetix.Ships.Crew.Jobs

@@ -1,8 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Garvetix.Ships.Doodads;
-using Garvetix.Ships.Parts.Collision;
-using Garvetix.Ships.Parts.Components;
-using Garvetix.Ships.Parts.Components.Logic;
 using Garvetix.Simulation;
 using Halfling.Scene2D;
 

@@ -5,7 +5,6 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
 using Garvetix.Data;
-using Garvetix.Ships.Layers;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Parts.Crew;

@@ -7,7 +7,6 @@ using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Resources;
 using Halfling.Geometry;
-using Halfling.Mathx;
 using Halfling.Pooling;
 using Halfling.Serialization.Generic;
 using Garvetix.Game;

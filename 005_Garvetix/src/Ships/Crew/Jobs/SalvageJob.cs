@@ -17,7 +17,6 @@ using Garvetix.Resources;
 using Garvetix.Localization;
 using Halfling;
 using Halfling.Geometry;
-using Halfling.Effects;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Pooling;

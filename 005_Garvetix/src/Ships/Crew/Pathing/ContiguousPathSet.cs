@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Garvetix.Ships.Parts;
-using Garvetix.Utils;
 using Halfling;
 using Halfling.Geometry;
 

@@ -3,7 +3,6 @@
 using System;
 using Garvetix.Data;
 using Garvetix.Ships.Crew;
-using Garvetix.Ships.Damage;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;

@@ -1,6 +1,5 @@
 using Garvetix.Data;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Parts.Reactor;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using System;

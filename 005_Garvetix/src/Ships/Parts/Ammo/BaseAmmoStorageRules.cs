@@ -3,7 +3,6 @@ using Garvetix.Data;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
-using Garvetix.Ships.Parts.Filters;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Serialization;

@@ -4,14 +4,11 @@ using System.Linq;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Commands;
-using Garvetix.Ships.Parts.Filters;
 using Garvetix.Ships.Parts.Sensors;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Serialization;
-using Garvetix.Ships.Threats;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Parts.Controls;
 
 namespace Garvetix.Ships.Parts.Ammo
 {

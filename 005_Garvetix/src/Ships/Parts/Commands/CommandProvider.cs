@@ -1,8 +1,5 @@
 using System;
-using Garvetix.Ships.Parts.Engines;
 using Garvetix.Ships.Parts.Graphics;
-using Garvetix.Ships.Parts.Power;
-using Garvetix.Ships.Parts.Power.Generators;
 
 namespace Garvetix.Ships.Parts.Commands;
 

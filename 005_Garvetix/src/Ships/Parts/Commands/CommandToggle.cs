@@ -1,6 +1,5 @@
 using System;
 using Garvetix.Ships.Parts.Crew;
-using Garvetix.Ships.Parts.DevicesNeedingMore;
 using Garvetix.Ships.Parts.Graphics;
 using Garvetix.Ships.Parts.Logic;
 using Halfling.Serialization;

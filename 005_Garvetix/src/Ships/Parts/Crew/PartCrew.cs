@@ -7,11 +7,9 @@ using Garvetix.Ships.Parts.Graphics;
 using Garvetix.Ships.Parts.Logic;
 using Halfling.Gui;
 using Halfling.Gui.Quick;
-using Halfling.Gui.Quick.Colors;
 using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Serialization;
 using Color = Halfling.Graphics.Color;
-using static Halfling.Gui.Quick.GlobalWidgetModifiers;
 
 namespace Garvetix.Ships.Parts.Crew;
 

@@ -2,7 +2,6 @@ using System.Linq;
 using Garvetix.Data;
 using Garvetix.Localization;
 using Garvetix.Ships.Crew.Jobs;
-using Garvetix.Ships.Parts.ComponentRulesExtras;
 using Garvetix.Ships.Roles;
 using Halfling.Geometry;
 using Halfling.PortableHashing;

@@ -1,7 +1,6 @@
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Rendering;
-using Garvetix.Ships.Rules;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.Geometry;
 using Halfling.Scene.Dim2;

@@ -1,6 +1,5 @@
 using Garvetix.Localization;
 using Halfling;
-using Halfling.AssetManaging;
 using Halfling.Geometry;
 using Halfling.Gui.Components.Text;
 using Halfling.Serialization;

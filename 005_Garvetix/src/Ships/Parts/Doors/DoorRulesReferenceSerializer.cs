@@ -1,6 +1,5 @@
 using Halfling.Serialization.Generic;
 using Halfling.Serialization;
-using Halfling.Serialization.Recording;
 using System;
 using System.Runtime.CompilerServices;
 

@@ -1,16 +1,10 @@
-using Garvetix.Simulation.ForceFields;
 using Garvetix.Simulation.MediaEffects;
 using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Simulation;
 using Halfling.Serialization;
 using System;
-using Garvetix.Ships.Parts.Accessories;
-using Garvetix.Simulation.Particles;
 using Halfling.Geometry;
-using HalflingCore;
-using Garvetix.Simulation.Numeral;
-using Halfling.Resources;
-using Garvetix.Simulation.PartContext;
+using Halfling;
 using Halfling.PortableHashing;
 
 namespace Garvetix.Ships.Parts.Effects
@@ -41,7 +35,7 @@ namespace Garvetix.Ships.Parts.Effects
         {
             // Scale 1 with zero offset and angle places the effect at the part itself.
             PlayOneShotMediaEffects( Rules.BecameOperationalMediaEffects, 1f, Rules.AnchorMediaEffects,
-                default(Vector2D), default(Angle) );
+                default(Vector2), default(Angle) );
         }
 
         void OnPartBecameNonOperational( object sender, EventArgs e )
@@ -51,7 +45,7 @@ namespace Garvetix.Ships.Parts.Effects
             if( Part.Health > 0 && Part.IsActive )
             {
                 PlayOneShotMediaEffects( Rules.BecameNonOperationalMediaEffects, 1f, Rules.AnchorMediaEffects,
-                    default(Vector2D), default(Angle) );
+                    default(Vector2), default(Angle) );
             }
         }
     }

@@ -1,22 +1,13 @@
-using Garvetix.Simulation.ForceFields;
 using Garvetix.Ships.Parts.Graphics;
 using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Simulation;
 using Garvetix.Simulation.MediaEffects;
-using Halfling.Math;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Utility;
 using System;
 using System.Collections.Generic;
 using Garvetix.Resources;
-using Garvetix.Ships.Parts.AI;
-using Garvetix.Simulation.Particles;
-using Halfling.Resources;
-using HalflingCore;
-using Garvetix.Ships.Parts.Accessories;
-using Garvetix.Simulation.Numeral;
-using Garvetix.Simulation.PartContext;
+using Halfling;
 
 namespace Garvetix.Ships.Parts.Effects
 {

@@ -1,34 +1,18 @@
-using Garvetix.Simulation.Graphics.Animation;
-using Garvetix.Simulation.Graphics.Lighting;
 using Garvetix.Simulation.MediaEffects;
-using Garvetix.Ships.Parts.AI;
 using Garvetix.Ships.Parts.Graphics;
 using Garvetix.Simulation;
-using Garvetix.Tools;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.PortableHashing;
 using System;
 using System.Collections.Generic;
-using Halfling.Simulation;
-using Garvetix.Simulation.WorkDone;
 using Halfling.Input;
-using Garvetix.Ships.Game;
-using Garvetix.Simulation.Flight;
 using FarseerPhysics.Dynamics;
 using FarseerPhysics.Dynamics.Contacts;
-using Garvetix.NetworkProtocol;
-using Halfling.Networks;
 using Garvetix.Resources;
 using Halfling.Resources;
 using HalflingCore;
-using Garvetix.Simulation.Numeral;
-using Garvetix.Simulation.PartContext;
-using Garvetix.Simulation.Parts.Resources;
-using Garvetix.Ships.Customization;
-using Garvetix.Simulation.Ships;
 using HalflingCore.Utility;
-using Halfling.Freezing;
 
 namespace Garvetix.Ships.Parts.Flight
 {

@@ -1,10 +1,7 @@
 using Garvetix.Data;
-using Garvetix.Ships.Attaching;
-using Garvetix.Ships.Paths;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
-using Halfling.Numerics;
 using Halfling.PortableHashing;
 using Halfling.Scene2D;
 using Halfling.Serialization;

@@ -1,6 +1,4 @@
 using Garvetix.GalaxyMap;
-using Garvetix.GameScene;
-using Garvetix.Ships.Attaching;
 using Garvetix.Ships.Commands;
 using Halfling;
 using Halfling.Geometry;

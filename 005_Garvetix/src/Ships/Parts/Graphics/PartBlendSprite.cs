@@ -1,10 +1,8 @@
 using System;
-using Halfling.Compat;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
 using System.Linq;
 using Garvetix.Ships.Rendering;
-using Garvetix.Physics;
 
 namespace Garvetix.Ships.Parts.Graphics {
     partial class PartBlendSprite : ChainablePartComponent, IGeometryRefreshable {

@@ -1,7 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Ships.Rendering;
 using Halfling.Geometry;
-using Halfling.Linear;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using System.Collections.Generic;

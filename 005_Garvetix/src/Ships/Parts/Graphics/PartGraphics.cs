@@ -1,6 +1,5 @@
 using System;
 using Garvetix.Ships.Rendering;
-using Garvetix.Ships.Parts.Layout;
 using Garvetix.Ships.Parts.Logic;
 using Halfling.Gui.Quick;
 using Halfling.Timing;

@@ -4,7 +4,6 @@ using Garvetix.Ships.Rendering;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Numerics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Ships.Attaching;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Rendering;
 using Halfling;

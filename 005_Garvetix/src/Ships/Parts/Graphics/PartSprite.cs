@@ -3,7 +3,6 @@ using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Rendering;
 using Halfling;
-using Halfling.Assets;
 using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Scene2D;

@@ -19,7 +19,7 @@ namespace Garvetix.Ships.Parts.Logic
         /// itself.
         /// </summary>
         [Serialize(Optional = true), PortableHash]
-        public IntVector2D? PartLocation;
+        public IntVector2? PartLocation;
         /// <summary>
         /// When set, a part at the cell is followed only if it matches these criteria against this
         /// part.

@@ -1,6 +1,6 @@
 using System;
 using Halfling.PortableHashing;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Ships.Buffs;

@@ -1,9 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using Garvetix.Data;
-using Garvetix.Ships.Affectors;
 using Halfling;
-using Halfling.Reflection;
 using Halfling.Serialization;
 using Halfling.Timing;
 

@@ -1,5 +1,4 @@
 using Halfling.Graphics;
-using Garvetix.Ships.Systems.ShipMenus;
 using Halfling.Serialization;
 using Halfling.PortableHashing;
 using System.Runtime.CompilerServices;

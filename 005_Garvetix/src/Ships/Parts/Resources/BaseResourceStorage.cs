@@ -1,5 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Developer;
 using Garvetix.Crew;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
@@ -9,9 +8,7 @@ using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Roles;
-using Garvetix.Ships.Rules;
 using Garvetix.Ships.Resources;
-using Garvetix.Ships.Visuals;
 using Halfling;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;

@@ -1,33 +1,21 @@
 using Garvetix.Data;
 using Garvetix.Localization;
 using Garvetix.Resources;
-using Garvetix.Ships.Parts.MessageLogic;
 using Garvetix.Ships.Rendering;
 using Garvetix.Ships.Roles;
-using Garvetix.UI;
-using Garvetix.Utility;
-using Garvetix.Utility.Pooling;
 using Halfling.Collections;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
-using Halfling.Gui.Compound;
-using Halfling.Gui.Containers;
 using Halfling.Gui.Quick;
 using Halfling.Gui.Quick.WidgetModifiers;
-using Halfling.Mathematics.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Microsoft.Xna.Framework;
 using System.Collections.Generic;
 using System.Linq;
-using Garvetix.Controls;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Parts.Subsystems;
-using Garvetix.UI.Controls;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Widgets;
-using static Garvetix.Ships.Roles.PriorityKeysHelper;
 
 namespace Garvetix.Ships.Parts.Resources
 {

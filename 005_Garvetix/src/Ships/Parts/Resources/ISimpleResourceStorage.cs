@@ -1,28 +1,19 @@
 using Garvetix.Data;
 using Halfling.Developer.Editing;
-using Halfling.Gui.Compound;
-using Halfling.Gui.Containers;
 using Halfling.Gui.Quick.WidgetModifiers;
 using Garvetix.Gui;
-using Garvetix.Ships.Parts.Subsystems;
 using Garvetix.Ships.Roles;
-using Garvetix.UI;
 using Halfling.Serialization;
 using Halfling;
 using JetBrains.Annotations;
 using System.Diagnostics.CodeAnalysis;
 using Garvetix.Localization;
 using Garvetix.Resources;
-using Halfling.Comparison;
 using Halfling.Graphics;
-using Halfling.Gui.Cores;
-using Halfling.Inputting;
-using Halfling.Mathematics;
 using Halfling.Serialization.Generic;
 using Garvetix.Ships.Parts.Logic;
 using Halfling.Gui;
 using Halfling.Gui.Widgets;
-using static Garvetix.Ships.Roles.PriorityKeysHelper;
 
 namespace Garvetix.Ships.Parts.Resources
 {

@@ -1,7 +1,6 @@
 using System;
 using Garvetix.Gui;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Utility;
 using Halfling;
 using Halfling.Developer.Editing;
 using Halfling.Gui.Quick;

@@ -1,13 +1,9 @@
 using System;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Resources;
-using Garvetix.Scripting;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Parts.Subsystems;
-using Garvetix.Utility;
 using Halfling;
 using Halfling.Gui.Quick;
-using Halfling.Mathematics.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using System.Collections.Generic;

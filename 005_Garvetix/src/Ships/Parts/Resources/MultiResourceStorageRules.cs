@@ -1,8 +1,5 @@
 using Garvetix.Data;
-using Garvetix.Gfx;
-using Garvetix.Save;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Pickups;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 

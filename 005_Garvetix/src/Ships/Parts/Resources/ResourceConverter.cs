@@ -3,9 +3,7 @@ using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Resources;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Parts.Internal;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Parts.Resources.Storage;
 using Garvetix.Ships.Resources;
 using Halfling;
 using Halfling.Collections;
@@ -335,44 +333,5 @@ namespace Garvetix.Ships.Parts.Resources
                 }
             }
         }
-    }
-
-    [ReflectiveSerialization(Explicit = true)]
-    [SerialDerivedType(TypeName = Constants.SerialTypeNames.ResourceConverter)]
-    class ResourceConverterRules : OperationalPartComponentRules
-    {
-        [ReflectiveSerialization(Explicit = true)]
-        public class ResourceConverterInfo
-        {
-            [Serialize, PortableHash]
-            public ID<PartComponentRules> Storage;
-            [Serialize, PortableHash]
-            public BuffableInt Quantity;
-            [Serialize(Optional = true), PortableHash]
-            public BuffableInt? MinQuantityForConversion;
-            [Serialize(Optional = true), PortableHash]
-            public bool CheckAnticipatedCapacity = true;
-        }
-
-        /// <summary>
-        /// From and To entries match storages by index; the storage arrays are sized from these
-        /// lists.
-        /// </summary>
-        [Serialize, PortableHash]
-        public List<ResourceConverterInfo> From;
-        [Serialize, PortableHash]
-        public List<ResourceConverterInfo> To;
-        [Serialize, PortableHash]
-        public BuffableTime Interval;
-        [Serialize(Optional = true), PortableHash]
-        public ID<PartComponentRules>? DelayTrigger;
-        [Serialize(Optional = true), PortableHash]
-        public BuffableTime DelayAfterTrigger;
-        [Serialize(Optional = true), PortableHash]
-        public BuffableTime? InitialDelay;
-        [Serialize(Optional = true), PortableHash]
-        public bool CheckResourceLimits;
-
-        public override PartComponent CreateComponent() => new ResourceConverter(this);
     }
 }

@@ -7,7 +7,6 @@ using Halfling.Geometry;
 using Garvetix.Modes;
 using Halfling.Serialization;
 using Halfling.Gui.Quick;
-using Garvetix.Game.Graphics;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Resources;
 using Halfling.Timing;

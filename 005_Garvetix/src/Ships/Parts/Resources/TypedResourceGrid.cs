@@ -1,5 +1,4 @@
 using Garvetix.Crew;
-using Garvetix.Crew.Pathing;
 using Garvetix.Data;
 using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;

@@ -1,5 +1,4 @@
 using System.Collections;
-using Garvetix.Ships.Power;
 using Halfling.Geometry;
 using Halfling.Performance;
 

@@ -1,4 +1,3 @@
-using Garvetix.Ships.Power;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

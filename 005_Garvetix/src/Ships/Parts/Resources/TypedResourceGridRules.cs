@@ -1,5 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Ships.Power;
 using Garvetix.Ships.Rendering;
 using Halfling.Geometry;
 using Halfling.Gui;

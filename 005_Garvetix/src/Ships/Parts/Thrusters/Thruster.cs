@@ -1,5 +1,4 @@
 using Halfling.Geometry;
-using Garvetix.Ai;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Ammo;
@@ -8,7 +7,6 @@ using Halfling;
 using Halfling.Gui.Quick;
 using Halfling.Timing;
 using JetBrains.Annotations;
-using Sim;
 using System;
 using System.Collections.Generic;
 using System.Linq;

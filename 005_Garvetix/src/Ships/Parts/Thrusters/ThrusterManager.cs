@@ -1,15 +1,12 @@
 using Halfling.Geometry;
-using Garvetix.Ai;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Parts.Ammo;
 using Halfling;
-using Halfling.Debugging;
 using Halfling.Pooling;
 using Halfling.Random;
 using Halfling.Timing;
 using JetBrains.Annotations;
-using Sim;
 using System;
 using System.Collections;
 using System.Collections.Generic;

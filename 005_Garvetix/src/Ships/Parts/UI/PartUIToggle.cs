@@ -3,7 +3,6 @@ using Garvetix.Game;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts.Logic;
 using Halfling.Gui.Quick;
-using Halfling.Net;
 using Halfling.Serialization;
 using System.Runtime.CompilerServices;
 

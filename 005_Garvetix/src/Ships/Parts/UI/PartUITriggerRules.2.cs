@@ -10,34 +10,6 @@ using System;
 namespace Garvetix.Ships.Parts.UI;
 
 /// <summary>
-/// Rules for a part component that exposes a UI trigger; each part instance gets its own
-/// PartUITrigger built from these rules.
-/// </summary>
-[UsedImplicitly]
-[ReflectiveSerialization(Explicit = true)]
-[SerialDerivedType(TypeName = "UITrigger")]
-[ReflectivePortableHashing(Explicit = true)]
-class PartUITriggerRules : OperationalPartComponentRules
-{
-	[Serialize]
-	[PortableHash]
-	public ID<PartTriggerGuiRules> TriggerID;
-
-	[Serialize(Optional = true)]
-	[PortableHash]
-	public bool RequiresCommand = true;
-
-	[Serialize(Optional = true)]
-	[PortableHash]
-	public ID<PartComponentRules>? AutoTrigger;
-
-	public override PartComponent CreateComponent()
-	{
-		return new PartUITrigger(this);
-	}
-}
-
-/// <summary>
 /// Equality covers both fields, so the same toggle in a different mode counts as a distinct pair.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]

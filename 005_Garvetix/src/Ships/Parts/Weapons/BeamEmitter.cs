@@ -7,13 +7,10 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
 using Halfling.IO;
-using Halfling.Lua;
-using Halfling.Physics2D.Collision.Broadphase;
 using Halfling.Physics2D.Dynamics;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Timing;
-using HalflingCore;
 
 namespace Garvetix.Ships.Parts.Weapons
 {

@@ -1,14 +1,11 @@
 using System;
 using System.Numerics;
 using Garvetix.Data;
-using Garvetix.Events;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Ships.Actions;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Simulation;
 using Halfling;
-using Halfling.Gui.Markup;
 using Halfling.Gui.Quick;
 using Halfling.Geometry;
 

@@ -1,11 +1,7 @@
 using Garvetix.Data;
-using Garvetix.Events;
-using Garvetix.Lang;
-using Garvetix.Ships.Actions;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Logic;
 using Halfling;
-using Halfling.Gui.Markup;
 using Halfling.Gui.Quick;
 using Halfling.Serialization;
 using Halfling.PortableHashing;

@@ -4,19 +4,14 @@ using Garvetix.Bullets.Hits;
 using Garvetix.Simulation;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts.Ammo;
-using Garvetix.Ships.Parts.Mods;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.Timing;
-using Halfling.AI;
 using Halfling.Gui;
-using Halfling.Gui.Markup;
 using Halfling.Gui.Quick;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Graphics.Render;
 using Halfling.Input;
 using Halfling.Random;
-using Garvetix.Ships.Actions;
 using Halfling;
 
 namespace Garvetix.Ships.Parts.Weapons

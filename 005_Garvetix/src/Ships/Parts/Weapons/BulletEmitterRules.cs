@@ -1,5 +1,4 @@
 using Garvetix.Bullets;
-using Garvetix.Ships.Actions;
 using Garvetix.Ships.Buffs;
 using Halfling;
 using Halfling.Geometry;

@@ -1,14 +1,10 @@
-using Garvetix.Events;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Ships.Actions;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Ammo;
-using Garvetix.Ships.Parts.Mods;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Simulation;
 using Halfling.Gui.Quick;
 using Halfling;
-using Halfling.AI;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Serialization.Generic;

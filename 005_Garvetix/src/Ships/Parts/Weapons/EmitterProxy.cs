@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Skins;
 using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.PortableHashing;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Parts.Weapons.Types;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.PortableHashing;

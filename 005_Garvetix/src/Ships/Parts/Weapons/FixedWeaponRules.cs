@@ -1,7 +1,6 @@
 using System;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Simulations;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Overlays;
 using Halfling.Geometry;

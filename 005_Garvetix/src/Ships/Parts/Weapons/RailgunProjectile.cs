@@ -1,20 +1,15 @@
 using System;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Skins;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Overlays;
 using Halfling;
-using Halfling.Assets;
-using Halfling.Content;
 using Halfling.Geometry;
-using Halfling.Mathematics;
 using Halfling.PortableHashing;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Halfling.Utility;
 
 namespace Garvetix.Ships.Parts.Weapons;
 

@@ -1,5 +1,4 @@
 using Garvetix.Ships.Buffs;
-using Garvetix.Ships.Skins;
 using Garvetix.Simulation;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

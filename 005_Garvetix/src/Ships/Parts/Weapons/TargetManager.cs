@@ -1,12 +1,8 @@
-using Garvetix.Bookkeeping;
-using Garvetix.Bookkeeping.RoundExt;
 using Garvetix.Data;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Commands;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Overlays;
-using GameApp.Rules.Commands;
-using Halfling.Assets;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Timing;

@@ -1,12 +1,6 @@
-using Garvetix.Combat;
-using Garvetix.Doodads.Rules;
 using Garvetix.Ships.Commands;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Events.Rules;
 using Garvetix.Simulation.Overlays;
-using Garvetix.Simulation.Physics;
-using Halfling.Diagnostics;
-using Halfling.Factories;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Network;

@@ -1,17 +1,12 @@
 using System;
 using System.Runtime.CompilerServices;
 using Garvetix.Bullets.Targeting;
-using Garvetix.Bullets.Weaponry;
-using Garvetix.Game.Assets.Paths;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Commands;
-using Garvetix.Ships.Effects;
-using Garvetix.Ships.Partables;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Logic;
-using Garvetix.Ships.Weaponry;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Geometry;
@@ -19,12 +14,8 @@ using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Garvetix.Game.Tradelanes;
 using Halfling.Geometry.Containers;
 using Halfling.Physics2D.Dynamics;
-using Garvetix.Effects;
-using Garvetix.Networking.ShipTransmission;
-using Garvetix.Networking;
 using Halfling.Pooling;
 
 namespace Garvetix.Ships.Parts.Weapons

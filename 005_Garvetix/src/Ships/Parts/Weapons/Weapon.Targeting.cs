@@ -1,10 +1,8 @@
-using Garvetix.Combat;
 using Garvetix.Data;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Commands;
 using Garvetix.Simulation;
 using Halfling.Diagnostics;
-using Halfling.Factories;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Logic;
@@ -12,7 +10,6 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
 using System.Runtime.CompilerServices;
-using Garvetix.Simulation.Physics;
 
 namespace Garvetix.Ships.Parts.Weapons;
 

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using Garvetix.Ships.Crew;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.App;
-using Halfling.Bridge;
 using Halfling.Developer.Editing;
 using Halfling.Graphics;
 using Halfling.Particles;

@@ -1,7 +1,6 @@
 using Halfling;
 using Halfling.Particles.Updaters;
 using Garvetix.Ships.Parts;
-using Halfling.Components;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Particles;

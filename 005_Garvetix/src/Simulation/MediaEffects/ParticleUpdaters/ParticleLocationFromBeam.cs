@@ -18,7 +18,7 @@ namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 	class ParticleLocationFromBeam : BaseParticleDataUpdater
 	{
 		[Serialize(Optional=true)]
-		[Editable(Name = "Location (Out, Vector2D)")]
+		[Editable(Name = "Location (Out, Vector2)")]
 		public ParticleDataID LocationOut { get; set; } = ParticleDataID.Allocate("location");
 
 		[Serialize(Optional = true)]
@@ -39,14 +39,14 @@ namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 			var rect = new Rect
 			{
 				X = 0,
-				Width = mediaParams.Get<float>(MediaEffectParam.BeamLength),
+				Width = mediaParams.BeamLength,
 				Y = -MaxDistFromBeam,
 				Height = MaxDistFromBeam * 2
 			};
 
 			// The pointer is offset by startIndex, so loc[0] is the first particle in this batch
 			// and loc[count - 1] is the last one written.
-			var loc = (Vector2D*)state.GetParticleData(LocationOut, ParticleDataType.Vector2D) + startIndex;
+			var loc = (Vector2*)state.GetParticleData(LocationOut, ParticleDataType.Vector2) + startIndex;
 
 			for (int i = 0; i < count; i++)
 				loc[i] = rand.PointInRect(rect);

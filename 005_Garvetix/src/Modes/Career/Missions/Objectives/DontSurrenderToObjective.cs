@@ -15,7 +15,6 @@ using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Timers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

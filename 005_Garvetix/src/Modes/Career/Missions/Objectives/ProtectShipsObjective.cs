@@ -1,5 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Exceptions;
 using Garvetix.Factions;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;

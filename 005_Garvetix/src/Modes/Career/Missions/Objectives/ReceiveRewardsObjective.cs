@@ -21,7 +21,6 @@ using Garvetix.Ships.AI.CommsModules;
 using Garvetix.Ships.Special;
 using LS = Garvetix.Localization.Strings;
 using ST = Garvetix.Simulation.Stasis;
-using Garvetix.Ships.Import;
 
 namespace Garvetix.Modes.Career.Missions.Objectives
 {

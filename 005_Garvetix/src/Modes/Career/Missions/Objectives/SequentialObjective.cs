@@ -12,7 +12,6 @@ using Garvetix.Generators.Simulation;
 using Halfling;
 using Halfling.Gui.Components.Text;
 using Halfling.PortableHashing;
-using Halfling.Profiling;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

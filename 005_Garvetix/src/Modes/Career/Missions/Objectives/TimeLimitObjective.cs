@@ -8,7 +8,6 @@ using Garvetix.Simulation;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.PortableHashing;
-using Halfling.Profiling;
 using Halfling.Random;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

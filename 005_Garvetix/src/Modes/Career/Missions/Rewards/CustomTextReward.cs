@@ -13,7 +13,6 @@ using Halfling.Gui.Components.Text;
 using Halfling.PortableHashing;
 using Halfling.Random;
 using Halfling.Serialization;
-using Halfling.Serialization.Serializers;
 using System;
 using System.Collections.Generic;
 using static Garvetix.GameApp;

@@ -1,12 +1,9 @@
-using Garvetix.Components.Power;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Modes.MultiPlayer.Pvp.Elimination;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
-using Garvetix.Utils;
-using Garvetix.Utils.Collections;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;

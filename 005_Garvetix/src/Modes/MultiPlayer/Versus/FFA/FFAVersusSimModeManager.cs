@@ -1,6 +1,4 @@
-using Garvetix.AchievementStats;
 using Garvetix.Game;
-using Garvetix.Game.Events;
 using Garvetix.Game.Gui;
 using Garvetix.Simulation;
 using Halfling.Geometry;

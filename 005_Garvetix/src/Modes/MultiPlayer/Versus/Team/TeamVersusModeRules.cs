@@ -1,7 +1,5 @@
-using Garvetix.PlayerData;
 using Halfling.Serialization;
 using Halfling.Graphics;
-using Halfling.Spells;
 using Halfling.Geometry;
 using Halfling.PortableHashing;
 

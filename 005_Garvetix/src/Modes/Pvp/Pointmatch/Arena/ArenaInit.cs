@@ -1,10 +1,7 @@
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Simulation;
-using Garvetix.Simulation.Messages;
 using Garvetix.Ships;
-using Garvetix.Ships.ShipBuilding;
-using Garvetix.Ships.Weapons;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

@@ -1,7 +1,6 @@
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Simulation;
-using Garvetix.Ships.ShipBuilding;
 using Halfling.Gui;
 using Halfling;
 using Halfling.Timing;
@@ -9,7 +8,6 @@ using Halfling.Serialization;
 using Halfling.Graphics;
 using Halfling.Geometry;
 using Halfling.Localization;
-using Garvetix.Ships.Plans.MapGen;
 using Garvetix.GalaxyMap;
 using LightAttribute = Halfling.Serialization.LightAttribute;
 using StringsCfg = Garvetix.Localization.Strings;

@@ -1,4 +1,3 @@
-using Garvetix.Ships.ShipBuilding;
 using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Graphics;

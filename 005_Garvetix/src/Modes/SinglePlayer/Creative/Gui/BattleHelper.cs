@@ -1,7 +1,6 @@
 using Garvetix.Bullets;
 using Garvetix.Game;
 using Garvetix.Gui;
-using Garvetix.GuiFramework;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Ships;

@@ -2,7 +2,6 @@ using Halfling;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Gui.Geometry;
 using Halfling.Gui.Quick;
 using Halfling.Gui.Quick.Components;
 using Halfling.Serialization;

@@ -13,7 +13,6 @@ using Halfling.Input;
 using Halfling.Graphics;
 using Halfling.Pooling;
 using Garvetix.Localization;
-using Halfling.Accessing;
 
 namespace Garvetix.Modes.SinglePlayer.Creative.SelectionStates
 {

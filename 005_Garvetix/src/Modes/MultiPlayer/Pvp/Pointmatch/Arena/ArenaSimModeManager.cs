@@ -1,6 +1,5 @@
 using Garvetix.Gui;
 using Garvetix.Localization;
-using Garvetix.ObjectModel;
 using Garvetix.Ships;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Parts;

@@ -1,0 +1,16 @@
+namespace Halfling.Graphics;
+
+/// <summary>
+/// How <see cref="TextureData.Resize(Geometry.IntVector2, ResizeMode)"/> computes the new pixels.
+/// </summary>
+public enum ResizeMode
+{
+	/// <summary>
+	/// Each new pixel interpolates the four source pixels around its center.
+	/// </summary>
+	Bilinear,
+	/// <summary>
+	/// Each new pixel averages the source pixels it covers; good for shrinking by large factors.
+	/// </summary>
+	BoxFilter,
+}

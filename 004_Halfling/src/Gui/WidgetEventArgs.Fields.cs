@@ -1,0 +1,10 @@
+namespace Halfling.Gui
+{
+    public partial class WidgetEventArgs
+    {
+        /// <summary>
+        /// The widget the event concerns.
+        /// </summary>
+        public Widget Widget { get; }
+    }
+}

@@ -1,0 +1,615 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Garvetix.Backgrounds;
+using Garvetix.Crew;
+using Garvetix.GalaxyMap;
+using Garvetix.Game;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Input;
+using Garvetix.Modes;
+using Garvetix.Nebulas;
+using Garvetix.Resources;
+using Garvetix.Ships.Commands;
+using Garvetix.Simulation.Cameras;
+using Garvetix.Simulation.Doodads;
+using Garvetix.Simulation.HitEffects;
+using Garvetix.Simulation.MediaEffects;
+using Garvetix.Simulation.Stasis;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Physics2D.Dynamics;
+using Halfling.Random;
+using Halfling.Scene2D;
+using Halfling.Timing;
+
+namespace Garvetix.Simulation;
+
+/// <summary>
+/// Called once at the start or end of the next microupdate step (see
+/// <see cref="SimRoot.AddOneTimePreMicroUpdateCallback"/>).
+/// </summary>
+internal delegate void SimMicroUpdateCallback(FixedUpdater microUpdater, SimRoot sim, object? customData);
+
+/// <summary>
+/// A sim object with a gameplay step that runs once per sim tick, in the order of its bucket
+/// (see <see cref="MicroUpdateBuckets"/>).
+/// </summary>
+internal interface IMicroUpdateableSimObject
+{
+	void MicroUpdate(FixedUpdater microUpdater, SimRoot sim);
+}
+
+/// <summary>
+/// The root of one simulation (the battle space of a map node, or a menu backdrop): its ships,
+/// bullets, doodads, crew, nuggets, stasis objects and effects, its camera and viewport, its clock
+/// and its audio group.
+/// <para>
+/// Time: each fixed update is one sim tick. A lockstep sim only moves its clock when the network
+/// manager hands it an input tick (<see cref="OnInputTick"/>), so every peer runs the same ticks; a
+/// sim that is not lockstep follows the app's clock. In each tick the microupdates run first, then
+/// the scene's fixed updates and physics, then the work queued with
+/// <see cref="EnqueueDeterministic(ObjectID, Action)"/>.
+/// </para>
+/// </summary>
+internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene, IGridScene, IViewControllerScene
+{
+	#region Fields
+	private readonly Dictionary<ObjectID, SimObject> _objectsByID = new();
+
+	private readonly List<(SimMicroUpdateCallback callback, object? data)> _preMicroUpdateCallbacks = new();
+	private readonly List<(SimMicroUpdateCallback callback, object? data)> _postMicroUpdateCallbacks = new();
+	private IMicroUpdateableSimObject[] _copiedMicroUpdateables = Array.Empty<IMicroUpdateableSimObject>();
+
+	// Deterministic work runs sorted by key, then in the order it was queued for that key.
+	private readonly object _deterministicLock = new();
+	private List<(ObjectID key, long order, Action action)> _deterministicQueue = new();
+	private List<(ObjectID key, long order, Action action)> _runningDeterministic = new();
+	private long _nextDeterministicOrder;
+	private readonly ConcurrentQueue<Action> _nonDeterministicQueue = new();
+
+	private readonly Stack<int?> _actionSourcePlayers = new();
+	private int _nextGlobalCommandID;
+	private int _nextLocalCommandID;
+
+	private MPValue<bool> _isPaused;
+	private MPValue<float> _clockScale = new MPValue<float>(1f);
+	#endregion
+
+	#region Properties
+	public SimRules Rules => GameApp.Rules.Simulation;
+
+	/// <summary>
+	/// Null for a sim that belongs to no game, such as a menu backdrop.
+	/// </summary>
+	public GameRoot? Game { get; }
+
+	/// <summary>
+	/// The map node this sim is the battle space of; null outside a game.
+	/// </summary>
+	public MapNode? MapNode { get; }
+
+	/// <summary>
+	/// Whether the clock moves only by input ticks (see <see cref="OnInputTick"/>).
+	/// </summary>
+	public bool IsLockstep { get; }
+
+	/// <summary>
+	/// The sim's own random numbers. Every peer draws them in the same order, so only sim logic may
+	/// use it.
+	/// </summary>
+	public FastRand Rand { get; }
+
+	/// <summary>
+	/// Number of ticks (fixed updates) run so far.
+	/// </summary>
+	public int Tick => FixedUpdater.FixedUpdateCount;
+
+	/// <summary>
+	/// Sim time of the last tick.
+	/// </summary>
+	public Time LogicalTime => FixedUpdater.LogicalTime;
+
+	/// <summary>
+	/// Steps once per tick, before the scene's fixed updates.
+	/// </summary>
+	public FixedUpdater MicroUpdater { get; }
+
+	/// <summary>
+	/// The objects with a gameplay step, by bucket.
+	/// </summary>
+	public SceneBuckets<IMicroUpdateableSimObject> MicroUpdateables { get; } = new();
+
+	public SimModeManager Mode { get; }
+	public CameraNode Camera { get; }
+	public SceneViewport Viewport { get; }
+	public SimRenderManager Rendering { get; }
+	public SimOverlayRenderer Overlays { get; }
+	public SimShipsManager Ships { get; }
+	public SimBulletsManager Bullets { get; }
+	public SimDoodadsManager Doodads { get; }
+	public SimCrewManager Crew { get; }
+	public SimNuggetManager Nuggets { get; }
+	public SimNebulasManager Nebulas { get; }
+	public SimStasisManager Stasis { get; }
+	public SimResumableEffectsManager ResumableEffects { get; }
+	public SharedParticleSystemManager SharedParticleSystems { get; }
+	public ConcurrentSoundEffectManager ConcurrentSounds { get; }
+
+	/// <summary>
+	/// The mouse in world coordinates, as of the last <see cref="Input(bool)"/> or
+	/// <see cref="Update"/>.
+	/// </summary>
+	public Vector2 WorldMouseLoc { get; private set; }
+
+	/// <summary>
+	/// How many world units one screen pixel covers at the current zoom.
+	/// </summary>
+	public float PixelToWorldScale => Viewport.TransformScreenOffsetToWorld(new Vector2(1, 0)).Length;
+
+	/// <summary>
+	/// The player whose action is being carried out, so that its effects count as theirs; null when
+	/// no action is (see <see cref="PushCurrentActionSourcePlayer(int?)"/>).
+	/// </summary>
+	public int? CurrentActionSourcePlayer => _actionSourcePlayers.Count > 0 ? _actionSourcePlayers.Peek() : null;
+
+	/// <summary>
+	/// The game's pause: Displayed is what this machine shows, Confirmed what every peer has
+	/// agreed. The clock stops while Confirmed is set.
+	/// </summary>
+	public MPValue<bool> IsPaused
+	{
+		get => _isPaused;
+		set
+		{
+			bool wasPaused = _isPaused.Confirmed;
+			_isPaused = value;
+			Clock.Paused = value.Confirmed;
+			if (wasPaused && !value.Confirmed)
+				Unpaused?.Invoke(this, EventArgs.Empty);
+		}
+	}
+
+	/// <summary>
+	/// The confirmed pause, set for every peer at once.
+	/// </summary>
+	public bool Paused
+	{
+		get => IsPaused.Confirmed;
+		set => IsPaused = new MPValue<bool>(value);
+	}
+
+	/// <summary>
+	/// Game speed: sim seconds per real second. The clock runs at the confirmed value.
+	/// </summary>
+	public MPValue<float> ClockScale
+	{
+		get => _clockScale;
+		set
+		{
+			_clockScale = value;
+			Clock.ScaleFactor = value.Confirmed;
+		}
+	}
+	#endregion
+
+	#region Events
+	/// <summary>
+	/// Raised when the confirmed pause ends.
+	/// </summary>
+	public event EventHandler<EventArgs>? Unpaused;
+	#endregion
+
+	#region Interface implementations
+	float IBackgroundScene.BackgroundDimOpacity => Overlays.BackgroundDimOpacity;
+
+	SceneNode IBackgroundScene.CameraNode => Camera;
+
+	bool IBackgroundScene.IsRenderingMiniview => Rendering.IsRenderingMiniview;
+
+	/// <summary>
+	/// The backdrop grid fades out as the ship grid fades in.
+	/// </summary>
+	float IGridScene.GridOpacity => 1 - Overlays.ShipGridOpacity;
+
+	/// <summary>
+	/// Zoom sounds fade out as the galaxy map takes over the screen.
+	/// </summary>
+	float IViewControllerScene.ZoomSoundVolume => 1 - (Game?.MapDisplayFactor ?? 0);
+	#endregion
+
+	#region Constructors
+	/// <param name="game">The game the sim belongs to; null for a menu backdrop.</param>
+	/// <param name="mapNode">The map node it is the battle space of; null outside a game.</param>
+	/// <param name="backgroundKey">The backdrop; null picks one at random.</param>
+	/// <param name="createMode">Makes the mode's part of the sim; null for the plain
+	/// <see cref="SimModeManager"/>.</param>
+	/// <param name="seed">Seed of <see cref="Rand"/>.</param>
+	/// <param name="isLockstep">See <see cref="IsLockstep"/>.</param>
+	public SimRoot(GameRoot? game, MapNode? mapNode, BackgroundKey? backgroundKey,
+		Func<SimRoot, SimModeManager>? createMode, ulong seed, bool isLockstep)
+		: base("Sim", 1f / GameApp.Rules.Simulation.PhysicsUpdatesPerSecond)
+	{
+		Game = game;
+		MapNode = mapNode;
+		IsLockstep = isLockstep;
+		Rand = new FastRand(seed);
+		MicroUpdater = new FixedUpdater(FixedUpdater.Interval);
+		PhysicsWorld = new World(Vector2.Zero);
+		DefaultAudioGroup = App.Audio.CreateAudioGroup("Sim", AudioGroups.Effects);
+
+		// The camera comes first: the view controller, the viewport and the renderers read it.
+		Camera = new CameraNode(this);
+		Camera.Parent = this;
+		Viewport = new SceneViewport
+		{
+			ClearColor = null,
+			ClearDepth = null,
+			ClearStencil = null,
+			AspectMode = AspectMode.FixedWidth,
+			ForcePixelOrthographicLens = true,
+			PixelOrthographicFactor = Rules.Camera.PixelOrthographicFactor / GuiRoot.GlobalUIScale,
+			Camera = Camera.Camera
+		};
+
+		// The renderers before the overlays, which hook into the render manager's hooks.
+		Rendering = new SimRenderManager(this, backgroundKey, mapNode);
+		Overlays = new SimOverlayRenderer(this);
+
+		// The managers that are scene components add themselves to the sim.
+		Ships = new SimShipsManager(this);
+		Bullets = new SimBulletsManager(this);
+		Doodads = new SimDoodadsManager(this);
+		Crew = new SimCrewManager(this);
+		Nuggets = new SimNuggetManager(this);
+		Nebulas = new SimNebulasManager(this);
+		Stasis = new SimStasisManager(this);
+		ResumableEffects = new SimResumableEffectsManager(this);
+		SharedParticleSystems = new SharedParticleSystemManager(this);
+		ConcurrentSounds = new ConcurrentSoundEffectManager(DefaultAudioGroup);
+
+		Mode = createMode?.Invoke(this) ?? new SimModeManager(this);
+		Mode.InitSimRoot();
+	}
+	#endregion
+
+	#region Time and pausing
+	/// <summary>
+	/// Hands the sim one input tick of <paramref name="dt"/> real time. A lockstep sim's clock
+	/// moves only here (by dt times the clock scale, and not while paused); the ticks it makes room
+	/// for run in the next <see cref="Update"/>. Does nothing to a sim that is not lockstep.
+	/// </summary>
+	public void OnInputTick(Time dt)
+	{
+		if (IsLockstep)
+			Clock.Advance(dt);
+	}
+
+	/// <summary>
+	/// Carries the time of <paramref name="other"/> over to this sim, so the game's time runs on
+	/// without a jump when it switches to this sim.
+	/// </summary>
+	public void CopyTimeFrom(SimRoot other)
+	{
+		if (other == null)
+			throw new ArgumentNullException(nameof(other));
+
+		Clock.SetTime(other.Clock.Time);
+		FixedUpdater.AccumulatedTime = other.FixedUpdater.AccumulatedTime;
+		FixedUpdater.LogicalTime = other.FixedUpdater.LogicalTime;
+		FixedUpdater.FixedUpdateCount = other.FixedUpdater.FixedUpdateCount;
+		MicroUpdater.AccumulatedTime = other.MicroUpdater.AccumulatedTime;
+		MicroUpdater.LogicalTime = other.MicroUpdater.LogicalTime;
+		MicroUpdater.FixedUpdateCount = other.MicroUpdater.FixedUpdateCount;
+		IsPaused = other.IsPaused;
+		ClockScale = other.ClockScale;
+	}
+
+	/// <summary>
+	/// Completes once <paramref name="delay"/> of sim time has passed in ticks.
+	/// </summary>
+	public async Task UntilLogicalTimeElapsed(Time delay)
+	{
+		Time end = LogicalTime + delay;
+		while (LogicalTime < end)
+			await UntilAfterFixedUpdate();
+	}
+
+	protected override void AdvanceClockTime()
+	{
+		// A lockstep clock moves by input ticks only (OnInputTick).
+		if (!IsLockstep)
+			base.AdvanceClockTime();
+	}
+	#endregion
+
+	#region Update, input and drawing
+	/// <summary>
+	/// Runs the ticks that are due, then the frame's update; the queued presentation work
+	/// (<see cref="EnqueueNonDeterministic"/>) runs after both.
+	/// </summary>
+	public override void Update()
+	{
+		base.Update();
+		ExecuteNonDeterministic();
+		WorldMouseLoc = Viewport.TransformScreenPointToWorld(App.Mouse.Location);
+	}
+
+	/// <summary>
+	/// Hands the mouse to the sim; with <paramref name="allowWorldInput"/> unset (the GUI took the
+	/// mouse) the world does not react to it.
+	/// </summary>
+	public void Input(bool allowWorldInput)
+	{
+		WorldMouseLoc = Viewport.TransformScreenPointToWorld(App.Mouse.Location);
+
+		if (!allowWorldInput)
+			Inputs.WorldMouseInputEnabled = false;
+		Viewport.Input();
+		// Again, as the input may have moved the camera.
+		WorldMouseLoc = Viewport.TransformScreenPointToWorld(App.Mouse.Location);
+		if (!allowWorldInput)
+			Inputs.WorldMouseInputEnabled = true;
+	}
+
+	/// <summary>
+	/// Draws the sim through <see cref="Viewport"/>, zoomed by <paramref name="zoomScale"/> for this
+	/// draw only (the galaxy map transition uses it).
+	/// </summary>
+	public void Draw(bool allowWorldInput, float zoomScale = 1f)
+	{
+		if (!allowWorldInput)
+			Inputs.WorldMouseInputEnabled = false;
+		Viewport.PixelOrthographicFactor = Rules.Camera.PixelOrthographicFactor / GuiRoot.GlobalUIScale;
+
+		var oldZoomScale = Camera.ViewController.FRZoomScale;
+		Camera.ViewController.FRZoomScale *= zoomScale;
+		Viewport.Draw();
+		Camera.ViewController.UpdateZoomSound();
+		Camera.ViewController.FRZoomScale = oldZoomScale;
+
+		if (!allowWorldInput)
+			Inputs.WorldMouseInputEnabled = true;
+	}
+
+	/// <summary>
+	/// One tick: the microupdates, then the scene's fixed updates and physics, then the
+	/// deterministic work queued during the tick.
+	/// </summary>
+	protected override void FixedUpdate()
+	{
+		MicroUpdater.AccumulatedTime = FixedUpdater.LogicalTime;
+		MicroUpdater.Advance(MicroUpdate);
+
+		base.FixedUpdate();
+
+		ExecuteQueued();
+	}
+
+	private void MicroUpdate()
+	{
+		RunMicroUpdateCallbacks(_preMicroUpdateCallbacks);
+
+		foreach (int bucket in MicroUpdateables.Keys)
+		{
+			var updateables = MicroUpdateables.GetBucket(bucket);
+			int count = updateables.Count;
+			// Walks a copy, so an object may add or remove objects of its bucket while it runs.
+			Util.EnsureCapacity(ref _copiedMicroUpdateables, count, false, 2f);
+			updateables.CopyTo(_copiedMicroUpdateables);
+			for (int i = 0; i < count; i++)
+				_copiedMicroUpdateables[i].MicroUpdate(MicroUpdater, this);
+			Array.Clear(_copiedMicroUpdateables, 0, count);
+		}
+
+		RunMicroUpdateCallbacks(_postMicroUpdateCallbacks);
+	}
+
+	private void RunMicroUpdateCallbacks(List<(SimMicroUpdateCallback callback, object? data)> callbacks)
+	{
+		(SimMicroUpdateCallback callback, object? data)[] toRun;
+		lock (callbacks)
+		{
+			if (callbacks.Count == 0)
+				return;
+			toRun = callbacks.ToArray();
+			callbacks.Clear();
+		}
+		foreach (var (callback, data) in toRun)
+			callback(MicroUpdater, this, data);
+	}
+
+	/// <summary>
+	/// Runs <paramref name="callback"/> once, before the microupdates of the next tick.
+	/// </summary>
+	public void AddOneTimePreMicroUpdateCallback(SimMicroUpdateCallback callback, object? customData = null)
+	{
+		if (callback == null)
+			throw new ArgumentNullException(nameof(callback));
+		lock (_preMicroUpdateCallbacks)
+			_preMicroUpdateCallbacks.Add((callback, customData));
+	}
+
+	/// <summary>
+	/// Runs <paramref name="callback"/> once, after the microupdates of the next tick.
+	/// </summary>
+	public void AddOneTimePostMicroUpdateCallback(SimMicroUpdateCallback callback, object? customData = null)
+	{
+		if (callback == null)
+			throw new ArgumentNullException(nameof(callback));
+		lock (_postMicroUpdateCallbacks)
+			_postMicroUpdateCallbacks.Add((callback, customData));
+	}
+	#endregion
+
+	#region Queued work
+	/// <summary>
+	/// Queues sim work (from any thread) to run at the end of the tick, or at the next
+	/// <see cref="ExecuteQueued"/>. Work runs sorted by <paramref name="key"/>, and in queued order
+	/// for one key, so every peer runs it in the same order however threads interleave.
+	/// </summary>
+	public void EnqueueDeterministic(ObjectID key, Action action)
+	{
+		if (action == null)
+			throw new ArgumentNullException(nameof(action));
+		lock (_deterministicLock)
+			_deterministicQueue.Add((key, _nextDeterministicOrder++, action));
+	}
+
+	/// <summary>
+	/// Like <see cref="EnqueueDeterministic(ObjectID, Action)"/>, handing <paramref name="state"/>
+	/// to <paramref name="action"/> so that it needs no closure.
+	/// </summary>
+	public void EnqueueDeterministic<T>(ObjectID key, T state, Action<T> action)
+	{
+		if (action == null)
+			throw new ArgumentNullException(nameof(action));
+		EnqueueDeterministic(key, () => action(state));
+	}
+
+	/// <summary>
+	/// Queues presentation work that is no part of the sim's state (effects, sounds, warnings), to
+	/// run at the end of the next <see cref="Update"/>, in no promised order.
+	/// </summary>
+	public void EnqueueNonDeterministic(Action action)
+	{
+		if (action == null)
+			throw new ArgumentNullException(nameof(action));
+		_nonDeterministicQueue.Enqueue(action);
+	}
+
+	/// <summary>
+	/// Runs the deterministic work queued so far. With <paramref name="untilEmpty"/>, also the work
+	/// that work queues, until none is left; with <paramref name="includeNonDeterministic"/>, the
+	/// queued presentation work too.
+	/// </summary>
+	public void ExecuteQueued(bool untilEmpty = false, bool includeNonDeterministic = false)
+	{
+		do
+		{
+			lock (_deterministicLock)
+			{
+				(_runningDeterministic, _deterministicQueue) = (_deterministicQueue, _runningDeterministic);
+			}
+			_runningDeterministic.Sort((a, b) =>
+			{
+				int byKey = a.key.CompareTo(b.key);
+				return byKey != 0 ? byKey : a.order.CompareTo(b.order);
+			});
+			foreach (var (_, _, action) in _runningDeterministic)
+				action();
+			_runningDeterministic.Clear();
+
+			if (includeNonDeterministic)
+				ExecuteNonDeterministic();
+		}
+		while (untilEmpty && HasQueuedWork(includeNonDeterministic));
+	}
+
+	private bool HasQueuedWork(bool includeNonDeterministic)
+	{
+		lock (_deterministicLock)
+		{
+			if (_deterministicQueue.Count > 0)
+				return true;
+		}
+		return includeNonDeterministic && !_nonDeterministicQueue.IsEmpty;
+	}
+
+	private void ExecuteNonDeterministic()
+	{
+		// Only what was queued before this call; work queued meanwhile waits for the next one.
+		int count = _nonDeterministicQueue.Count;
+		for (int i = 0; i < count && _nonDeterministicQueue.TryDequeue(out Action? action); i++)
+			action();
+	}
+	#endregion
+
+	#region Players, commands and objects
+	/// <summary>
+	/// Makes <paramref name="playerIndex"/> the <see cref="CurrentActionSourcePlayer"/> until the
+	/// returned frame is disposed.
+	/// </summary>
+	public ActionSourcePlayerFrame PushCurrentActionSourcePlayer(int? playerIndex)
+	{
+		_actionSourcePlayers.Push(playerIndex);
+		return new ActionSourcePlayerFrame(this);
+	}
+
+	/// <summary>
+	/// Pushes the player a hit acts for: the one recorded with the hit, else the source ship's.
+	/// </summary>
+	public ActionSourcePlayerFrame PushCurrentActionSourcePlayer(HitEffectParams effectParams)
+	{
+		if (effectParams == null)
+			throw new ArgumentNullException(nameof(effectParams));
+		return PushCurrentActionSourcePlayer(effectParams.CurrentActionSourcePlayer ?? effectParams.SourceShip?.Metadata.PlayerIndex);
+	}
+
+	/// <summary>
+	/// Ends a <see cref="PushCurrentActionSourcePlayer(int?)"/>.
+	/// </summary>
+	public readonly struct ActionSourcePlayerFrame : IDisposable
+	{
+		private readonly SimRoot _sim;
+
+		public ActionSourcePlayerFrame(SimRoot sim)
+		{
+			_sim = sim;
+		}
+
+		public void Dispose()
+		{
+			_sim?._actionSourcePlayers.Pop();
+		}
+	}
+
+	/// <summary>
+	/// A command ID every peer allocates in the same order (see
+	/// <see cref="GameRoot.AllocGlobalCommandID"/>).
+	/// </summary>
+	public CommandID AllocGlobalCommandID() =>
+		Game != null ? Game.AllocGlobalCommandID() : new CommandID(null, _nextGlobalCommandID++);
+
+	/// <summary>
+	/// A command ID of the local player, for commands no other peer sees.
+	/// </summary>
+	public CommandID AllocLocalCommandID() =>
+		Game != null ? Game.AllocLocalCommandID() : new CommandID(null, _nextLocalCommandID++);
+
+	/// <summary>
+	/// True when no object in this sim has <paramref name="id"/>.
+	/// </summary>
+	public bool IsObjectIDAvailable(ObjectID id) => !_objectsByID.ContainsKey(id);
+
+	void SimObject.ISimRootMembers.OnSimObjectAdded(SimObject obj) => _objectsByID.Add(obj.UniqueID, obj);
+
+	void SimObject.ISimRootMembers.OnSimObjectRemoved(SimObject obj) => _objectsByID.Remove(obj.UniqueID);
+
+	/// <summary>
+	/// Feeds the sim's state into <paramref name="iHash"/>, to check that every peer's sim is the
+	/// same.
+	/// </summary>
+	public void GetIntegrityHash(IntegrityHash iHash)
+	{
+		Tick.GetIntegrityHash(iHash);
+		Ships.GetIntegrityHash(iHash);
+		Bullets.GetIntegrityHash(iHash);
+		Doodads.GetIntegrityHash(iHash);
+		Crew.GetIntegrityHash(iHash);
+		Nuggets.GetIntegrityHash(iHash);
+		Stasis.GetIntegrityHash(iHash);
+		Mode.GetIntegrityHash(iHash);
+	}
+	#endregion
+
+	public override void Dispose()
+	{
+		Mode.Dispose();
+		Rendering.Dispose();
+		base.Dispose();
+		DefaultAudioGroup.Dispose();
+	}
+}
