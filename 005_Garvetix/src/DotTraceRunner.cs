@@ -1,4 +1,4 @@
-using Halfling.App;
+using static Halfling.App;
 using Halfling.IO;
 using Halfling.Logging;
 using JetBrains.Profiler.Api;

@@ -2,7 +2,7 @@ using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Steamworks;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.IO;

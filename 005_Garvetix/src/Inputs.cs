@@ -1,5 +1,5 @@
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Gui;
 using Halfling.Input;
 using System;

@@ -24,6 +24,18 @@ namespace Halfling.Collections
 
         public abstract IEnumerator<T> GetEnumerator();
 
+        /// <summary>
+        /// Adds each item in turn through <see cref="Add"/>.
+        /// </summary>
+        public virtual void AddRange(IEnumerable<T> items)
+        {
+            if (items == null)
+                throw new ArgumentNullException(nameof(items));
+
+            foreach (T item in items)
+                Add(item);
+        }
+
         public virtual void CopyTo(T[] array, int arrayIndex)
         {
             if (array == null)

@@ -583,6 +583,12 @@ namespace Halfling.Geometry
 		public static Direction operator +(float radians, Direction d) => new Direction(radians + d._radians);
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		public static Direction operator +(Direction d1, Direction d2) => new Direction(d1._radians + d2._radians);
+
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		public static Direction operator -(Direction d1, Direction d2) => new Direction(d1._radians - d2._radians);
+
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static Direction operator -(Direction d, float radians) => new Direction(d._radians - radians);
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

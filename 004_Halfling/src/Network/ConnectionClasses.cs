@@ -1,12 +1,11 @@
 using System;
 using Halfling.Serialization;
-using Halfling.Messaging;
 
 namespace Halfling.Network
 {
 	public abstract class LocalConnection : Connection
 	{
-		protected LocalConnection(ConnectionID id, Messenger localMessenger) : base(id, localMessenger)
+		protected LocalConnection(ConnectionID id, Messenger localMessenger) : base(new MessengerID((ulong)id.MessengerID), localMessenger)
 		{
 		}
 	}

@@ -38,6 +38,21 @@ namespace Halfling.Performance
         }
 
         /// <summary>
+        /// Gets a value in the array. Throws <see cref="IndexOutOfRangeException"/> outside the grid.
+        /// </summary>
+        public ref T this[int x, int y]
+        {
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            get
+            {
+                if ((uint)x >= (uint)_width || (uint)y >= (uint)_height)
+                    throw new IndexOutOfRangeException($"Cell ({x}, {y}) is outside the {_width} x {_height} grid.");
+
+                return ref _array[y * _width + x];
+            }
+        }
+
+        /// <summary>
         /// Gets a value in the array.
         /// </summary>
         public ref T this[IntVector2 cell]

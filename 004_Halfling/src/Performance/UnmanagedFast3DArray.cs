@@ -60,6 +60,18 @@ public partial class UnmanagedFast3DArray<T> : IDisposable, IEnumerable<T>, IClo
 
     #region Indexers
 
+    public unsafe ref T this[int x, int y, int z]
+    {
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        get
+        {
+            if ((uint)x >= (uint)_width || (uint)y >= (uint)_height || (uint)z >= (uint)_depth)
+                throw new IndexOutOfRangeException($"Cell ({x}, {y}, {z}) is outside the {_width} x {_height} x {_depth} grid.");
+
+            return ref _array[(z * _height + y) * _width + x];
+        }
+    }
+
     public ref T this[IntVector3 cell]
     {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

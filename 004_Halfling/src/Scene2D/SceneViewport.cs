@@ -45,7 +45,7 @@ namespace Halfling.Scene2D
         /// </summary>
         public Color? ClearColor { get; set; } = Color.Black;
         public float? ClearDepth { get; set; } = 1f;
-        public int? ClearStencil { get; set; } = 0;
+        public byte? ClearStencil { get; set; } = 0;
 
         /// <summary>
         /// The render layers shown: bit n shows layer n.

@@ -256,9 +256,9 @@ namespace Garvetix.Bullets
         /// <summary>
         /// A bullet that is marked for destruction counts as gone even before it is removed.
         /// </summary>
-        public bool ExistsInSim(SimRoot sim)
+        public bool ExistsInSim(SimRoot sim, bool allowNullSim = false)
         {
-            if (Sim == sim)
+            if ((sim != null || allowNullSim) && Sim == sim)
             {
                 return !IsMarkedForDestruction;
             }
@@ -309,13 +309,13 @@ namespace Garvetix.Bullets
         /// The logical properties come from the physics body. The Interpolated properties come from
         /// the scene node's rendered transform.
         /// </summary>
-        Vector2 ITarget.WorldCenter => Physics.Body.Position;
+        Vector2 ITarget.DetWorldCenter => Physics.Body.Position;
 
-        Vector2 ITarget.InterpolatedWorldCenter => base.WorldLocation;
+        Vector2 ITarget.WorldCenter => base.WorldLocation;
 
-        Direction ITarget.WorldRotation => (Direction)Physics.Body.Rotation;
+        Direction ITarget.DetWorldRotation => (Direction)Physics.Body.Rotation;
 
-        Direction ITarget.InterpolatedWorldRotation => base.WorldRotation;
+        Direction ITarget.WorldRotation => base.WorldRotation;
 
         Vector2 ITarget.WorldVelocity => Physics.Body.LinearVelocity;
 

@@ -8,7 +8,6 @@ using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Events;
 using Halfling.Input;
 using System;
 using Garvetix.Ships;

@@ -24,7 +24,7 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Scene2D;
 using Halfling.Scene2D.Physics;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Collections;
 using Halfling.Graphics;
 using Halfling.Timing;

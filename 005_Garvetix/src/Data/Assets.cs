@@ -1,7 +1,6 @@
 using Garvetix.Backgrounds;
 using Garvetix.Editors;
 using Garvetix.Generators.Textures;
-using Garvetix.Loading;
 using Garvetix.Modes.Bounty;
 using Garvetix.Modes.Creative;
 using Garvetix.Mods;
@@ -51,6 +50,12 @@ namespace Garvetix.Data
 		private readonly List<(string id,string error)> _modLoadErrors = GameApp.IsDeveloperMode ? null : new();
 
 		public HashSet<ModData> LoadedMultiplayerMods { get; } = new ();
+
+		/// <summary>
+		/// The loaded mods that change the game's rules: the same set as
+		/// <see cref="LoadedMultiplayerMods"/>, named for saved games, which record them.
+		/// </summary>
+		public HashSet<ModData> LoadedGameplayMods => LoadedMultiplayerMods;
 
 		ProgressTracker _pt;
 		Thread _loaderThread;

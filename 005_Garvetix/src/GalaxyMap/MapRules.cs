@@ -14,7 +14,6 @@ using Halfling.IO;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
-using Halfling.Utility;
 
 namespace Garvetix.GalaxyMap {
 	[ReflectiveSerialization(Explicit = true)]

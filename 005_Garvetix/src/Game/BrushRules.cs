@@ -11,7 +11,6 @@ using Halfling.Input;
 using Halfling.Pooling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Settings;
 using Halfling.Windows;
 
 namespace Garvetix.Game;

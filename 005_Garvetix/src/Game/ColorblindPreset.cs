@@ -2,7 +2,6 @@ using Garvetix.Data;
 using Garvetix.Localization;
 using Halfling.Graphics;
 using Halfling.Serialization;
-using Halfling.Settings;
 
 namespace Garvetix.Game;
 

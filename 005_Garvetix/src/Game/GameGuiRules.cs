@@ -10,7 +10,6 @@ using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Settings;
 using Halfling.Timing;
 using Halfling.Windows;
 

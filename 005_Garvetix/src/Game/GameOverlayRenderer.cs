@@ -11,7 +11,7 @@ using Halfling.Graphics.Text;
 using Halfling.Input;
 using Halfling.Pooling;
 using Halfling.Timing;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Geometry;
 using static Halfling.App;
 using static Halfling.Mathx;

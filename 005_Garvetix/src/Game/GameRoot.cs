@@ -140,6 +140,16 @@ namespace Garvetix.Game
 
 		public bool IsGameSavingBlocked => _gameSaveBlocks > 0;
 
+		/// <summary>
+		/// Whether this game may be replaced by a loaded one; the net manager decides.
+		/// </summary>
+		public bool AllowLoadGame => NetManager.AllowLoadNewGame;
+
+		/// <summary>
+		/// Whether this game may be replaced by a new one; the net manager decides.
+		/// </summary>
+		public bool AllowNewGame => NetManager.AllowLoadNewGame;
+
 		public bool IsMapInteractionBlocked => _mapInteractBlocks > 0;
 
 		public GameScriptAccess ScriptAccess { get; }

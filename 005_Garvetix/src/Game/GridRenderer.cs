@@ -3,7 +3,7 @@ using System.Linq;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
 

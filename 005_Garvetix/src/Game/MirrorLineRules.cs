@@ -6,7 +6,6 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
-using Halfling.Settings;
 using Halfling.Windows;
 
 namespace Garvetix.Game;

@@ -6,7 +6,6 @@ using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Settings;
 
 namespace Garvetix.Game;
 

@@ -3,7 +3,6 @@ using Garvetix.Input;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components.Rects;
-using Halfling.Gui.Components.Widgets;
 using System;
 using System.IO;
 using System.Linq;

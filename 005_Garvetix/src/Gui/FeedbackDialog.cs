@@ -1,7 +1,6 @@
 using Garvetix.Game;
 using Garvetix.Input;
 using Garvetix.Localization;
-using GameAnalyticsSDK;
 using Halfling;
 using Halfling.Application;
 using Halfling.Gui;

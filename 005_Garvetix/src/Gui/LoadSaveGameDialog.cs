@@ -62,6 +62,119 @@ namespace Garvetix.Gui
 			_taskQueue?.Dispose(false);
 		}
 
+		/// <summary>
+		/// The window lists the saved games of one folder at a time, with buttons for the
+		/// folders on the left and the game's name, the okay and the cancel buttons below.
+		/// <paramref name="gameModeFilter"/>, when given, leaves only games of the modes it
+		/// accepts selectable.
+		/// </summary>
+		LoadSaveGameDialog(LoadSaveGameDialogMode mode, string defaultGameName, Predicate<string> gameModeFilter)
+		{
+			_mode = mode;
+			_gameModeFilter = gameModeFilter;
+
+			_window = new WindowBox();
+			_window.Size = new Vector2(DEFAULT_WIDTH, DEFAULT_HEIGHT);
+			_window.ResizeController.MinSize = _window.Size;
+			_window.BoundsProvider = RootWidget;
+			_window.TitleTextProvider = GetTitleText(mode);
+			// Closing goes through OnCanceled, which pops this state.
+			_window.AutoClose = false;
+			_window.CloseButton.Hotkey = Inputs.General.Cancel;
+			_window.CloseButton.Clicked += OnCanceled;
+			AddChild(_window);
+
+			var folderBox = new LayoutBox();
+			folderBox.CopySettingsFrom(WidgetRules.Instance.HollowWidget);
+			folderBox.DockMode = DockMode.Left;
+			folderBox.Width = 150;
+			folderBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+			folderBox.Children.BorderPadding = new Borders(10);
+			folderBox.Children.WidgetPadding = new Vector2(10);
+			_window.DockedChildren.Add(folderBox);
+
+			folderBox.AddChild(CreateButton("LoadSaveGame/SavedGames", OnClickSavedGamesFolder));
+			// Auto and quick saves are written by the game itself, so they are only offered for
+			// loading.
+			if(mode == LoadSaveGameDialogMode.Load)
+			{
+				folderBox.AddChild(CreateButton("LoadSaveGame/AutoSaves", OnClickAutoSavesFolder));
+				folderBox.AddChild(CreateButton("LoadSaveGame/QuickSaves", OnClickQuickSavesFolder));
+				folderBox.AddChild(CreateButton("LoadSaveGame/LoadFile", OnClickLoadFile));
+			}
+			folderBox.AddChild(CreateButton("LoadSaveGame/OpenFolder", OnClickFolder));
+
+			var bottomBox = new LayoutBox();
+			bottomBox.CopySettingsFrom(WidgetRules.Instance.HollowWidget);
+			bottomBox.NineSlice.Flags = NineSliceFlags.FlipVertical;
+			bottomBox.DockMode = DockMode.Bottom;
+			bottomBox.Height = 60;
+			bottomBox.DockedChildren.BorderPadding = new Borders(10);
+			bottomBox.DockedChildren.WidgetPadding = new Vector2(10);
+			_window.DockedChildren.Insert(0, bottomBox);
+
+			var cancelBtn = new Button();
+			cancelBtn.TextProvider = Strings.KeyString("Misc/Cancel");
+			cancelBtn.DockMode = DockMode.Right;
+			cancelBtn.AutoSize.AutoWidthMode = AutoSizeMode.Shrink;
+			cancelBtn.AutoSize.WidthPadding = 40;
+			cancelBtn.Clicked += OnCanceled;
+			bottomBox.DockedChildren.Add(cancelBtn);
+
+			var okayBtn = new Button(WidgetRules.Instance.OkayButton);
+			okayBtn.TextProvider = GetOkayBtnText(mode);
+			okayBtn.DockMode = DockMode.Right;
+			okayBtn.AutoSize.AutoWidthMode = AutoSizeMode.Shrink;
+			okayBtn.AutoSize.WidthPadding = 40;
+			okayBtn.Hotkey = Inputs.General.Confirm;
+			okayBtn.Clicked += OnConfirmed;
+			bottomBox.DockedChildren.Add(okayBtn);
+
+			_savedGameName = new TextEditField();
+			_savedGameName.DockMode = DockMode.Default;
+			_savedGameName.MaxTextLength = 100;
+			_savedGameName.TextEditController.CharFilter = CharFilters.FileName;
+			_savedGameName.BlockOtherInputWhileFocused = true;
+			// A game is only chosen from the list when loading; when saving the name is typed.
+			_savedGameName.SelfInputActive = mode == LoadSaveGameDialogMode.Save;
+			bottomBox.DockedChildren.Add(_savedGameName);
+
+			_savedGameList = new ListBox<ImageListItem>();
+			_savedGameList.AnchorRect = AnchorPresets.Fill;
+			_savedGameList.NineSlice.Flags = NineSliceFlags.None;
+			_savedGameList.SelectionManager.WidgetSelected += (a, b) =>
+			{
+				if(_savedGameList.SelectedWidget is { } item)
+					_savedGameName.Text = (string)item.UserData;
+			};
+			_window.AddChild(_savedGameList);
+
+			// The okay button works only while the name points at something to load or save.
+			this.RootWidget.BeforeInputWhileActive((a, b) =>
+			{
+				okayBtn.SelfInputActive = _overrideFilename != null || (_savedGameName.Text.Length > 0
+					&& (mode == LoadSaveGameDialogMode.Save || (_savedGameList.SelectedWidget?.IsInputActive ?? false)));
+			});
+
+			OnFolderSelected(Paths.SavedGamesFolder);
+			if(defaultGameName != null)
+			{
+				_savedGameName.Text = defaultGameName;
+				SelectGameWithName(defaultGameName);
+			}
+
+			WidgetRules.AddDialogTweens(this, _window);
+			WidgetRules.AddBlur(_window);
+
+			static Button CreateButton(string textKey, EventHandler<EventArgs> clicked)
+			{
+				var button = new Button();
+				button.TextProvider = Strings.KeyString(textKey);
+				button.Clicked += clicked;
+				return button;
+			}
+		}
+
 		public static async Task<string> Show(LoadSaveGameDialogMode mode, string defaultGameName = null,
 			Predicate<string> gameModeFilter = null)
 		{

@@ -1,6 +1,5 @@
 using System;
 using Garvetix.Backgrounds;
-using Garvetix.Gui.Screens;
 using Garvetix.Input;
 using Halfling;
 using Halfling.Geometry;

@@ -6,7 +6,6 @@ using Garvetix.Localization;
 using Garvetix.Mods;
 using Garvetix.Multiplayer;
 using Halfling;
-using Halfling.App;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Gui;

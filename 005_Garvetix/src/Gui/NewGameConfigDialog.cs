@@ -6,7 +6,6 @@ using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Modes;
 using Halfling;
-using Halfling.App;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Gui;

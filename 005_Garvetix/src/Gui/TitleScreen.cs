@@ -9,10 +9,8 @@ using Garvetix.Localization;
 using Garvetix.News;
 using Garvetix.Ships;
 using Garvetix.Simulation;
-using GameAnalyticsSDK.Net;
 using Halfling;
 using Halfling.Application;
-using Halfling.Assets;
 using Halfling.Audio;
 using Halfling.Collections;
 using Halfling.Gui;
@@ -23,6 +21,8 @@ using Halfling.Gui.Components.Toggles;
 using Halfling.Gui.Dialogs;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
+using Halfling.Graphics.Text;
+using Halfling.Gui.Components.Scene;
 
 namespace Garvetix.Gui
 {
@@ -37,6 +37,115 @@ namespace Garvetix.Gui
         private readonly SimpleToggle _uiToggle;
 
         public MenuBackground Background { get; }
+
+        /// <summary>
+        /// Builds the menu over the background the settings pick (<see cref="Settings.MainMenuBackgroundIndex"/>)
+        /// and a small sim that shows the logo ship. Its buttons hide and show together with the
+        /// ToggleUI input.
+        /// </summary>
+        public TitleScreen() : base(null)
+        {
+            // The background covers the whole screen every frame, so nothing needs clearing.
+            AutoClear = false;
+
+            var menus = GameApp.Rules.Menus;
+            var backgroundRules = menus.MainMenuBackgrounds[Mathx.Wrap(Settings.MainMenuBackgroundIndex, menus.MainMenuBackgrounds.Length)];
+            Background = new MenuBackground(GameApp.Rules.Game.Backgrounds.GetStyleByID(backgroundRules.BackgroundStyle), menus.MenuBackgroundLensSize, backgroundRules.Planet);
+            AddChild(Background);
+
+            // The logo ship floats in a sim of its own, drawn over the background.
+            _sim = new SimRoot(null, null, null, null, App.Rand.UInt64(), false);
+            _logoShip = Ship.CloneFromBlueprints(menus.LogoShip, 0, true, false, true);
+            _logoShip.Location = menus.LogoShipOffset;
+            _sim.Ships.Add(_logoShip);
+            var simWidget = new Widget { AnchorRect = AnchorPresets.Fill };
+            simWidget.Components.Add(new WidgetSceneViewportController(_sim.Viewport, simWidget));
+            AddChild(simWidget);
+
+            var toolTipLabel = new ToolTipLabel();
+            AddDropTarget(toolTipLabel);
+            ToolTipDisplay = toolTipLabel;
+
+            var layout = new LayoutBox
+            {
+                AnchorRect = AnchorPresets.Fill,
+                NineSlice = { Flags = NineSliceFlags.None },
+            };
+            _uiToggle = new SimpleToggle(true);
+            layout.ComponentToggles[layout] = _uiToggle;
+            AddChild(layout);
+
+            // The game's own actions along the bottom, the menus and links along the top.
+            var bottomBox = new LayoutBox(WidgetRules.Instance.MainMenuBox)
+            {
+                DockMode = DockMode.Bottom,
+                Height = 50f,
+                AnchorRect = AnchorPresets.TopStretch,
+                NineSlice = { Flags = NineSliceFlags.Left | NineSliceFlags.Right | NineSliceFlags.Bottom },
+            };
+            layout.DockedChildren.Add(bottomBox);
+            bottomBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.NewGameButton, "TitleScreen/NewGame", DockMode.None, OnNewGameClicked));
+            bottomBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/LoadGame", DockMode.None, OnLoadGameClicked));
+            bottomBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/Multiplayer", DockMode.None, OnMultiplayerClicked));
+            bottomBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/Exit", DockMode.Right, OnExitClicked));
+
+            var topBox = new LayoutBox(WidgetRules.Instance.MainMenuBox)
+            {
+                DockMode = DockMode.Top,
+                Height = 40f,
+                AnchorRect = AnchorPresets.TopStretch,
+                NineSlice = { Flags = NineSliceFlags.Left | NineSliceFlags.Right | NineSliceFlags.Top },
+            };
+            layout.DockedChildren.Add(topBox);
+            topBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/Settings", DockMode.None, OnSettingsClicked));
+            topBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/Mods", DockMode.None, OnModsClicked));
+            topBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/Ships", DockMode.None, OnShipsClicked));
+            // Right-docked buttons are placed from the right edge inward.
+            topBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/Feedback", DockMode.Right, OnFeedbackClicked));
+            topBox.DockedChildren.Add(CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/Credits", DockMode.Right, OnCreditsClicked));
+            // Shown by OnNewsUpdated once there are articles.
+            _newsBtn = CreateButton(WidgetRules.Instance.MainMenuButton, "TitleScreen/News", DockMode.Right, OnNewsClicked);
+            _newsBtn.SelfActive = NewsChecker.Articles.Count > 0;
+            topBox.DockedChildren.Add(_newsBtn);
+
+            _alertsBox = new LayoutBox
+            {
+                AnchorRect = AnchorPresets.TopRight,
+                Left = -400f,
+                Top = 50f,
+                NineSlice = { Flags = NineSliceFlags.None },
+                AutoSize = { AutoHeightMode = AutoSizeMode.ExpandToFit },
+                Children = { LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom },
+            };
+            layout.AddChild(_alertsBox);
+
+            // Filled by Update while an update is announced.
+            _nextUpdateLbl = new Label
+            {
+                AnchorRect = AnchorPresets.Fill,
+                TextRenderer =
+                {
+                    Font = WidgetRules.Instance.ShadowFont,
+                    HAlignment = HAlignment.Center,
+                    VAlignment = VAlignment.Top,
+                    OversizeMode = OversizeMode.None,
+                    Padding = new Borders(4f, 44f, 4f, 4f),
+                },
+            };
+            layout.AddChild(_nextUpdateLbl);
+        }
+
+        private static Button CreateButton(Button style, string textKey, DockMode dockMode, EventHandler onClicked)
+        {
+            var button = new Button(style)
+            {
+                DockMode = dockMode,
+                AutoSize = { AutoWidthMode = AutoSizeMode.ExpandToFit },
+                TextProvider = Strings.KeyString(textKey),
+            };
+            button.Clicked += onClicked;
+            return button;
+        }
 
         protected override void Pushed()
         {
@@ -199,6 +308,46 @@ namespace Garvetix.Gui
         partial class NewsAlertItem : LayoutBox
         {
             readonly NewsAlert _alert;
+
+            /// <summary>
+            /// The alert's text, with a button that opens it and one that hides it for good.
+            /// </summary>
+            public NewsAlertItem(NewsAlert alert) : base(WidgetRules.Instance.MainMenuBox)
+            {
+                _alert = alert ?? throw new ArgumentNullException(nameof(alert));
+
+                AutoSize.AutoHeightMode = AutoSizeMode.ExpandToFit;
+                Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+
+                AddChild(new Label
+                {
+                    Text = alert.Text,
+                    TextRenderer = { Font = WidgetRules.Instance.ShadowFont, Color = WidgetRules.Instance.AlertTextColor },
+                });
+
+                var buttons = new LayoutBox
+                {
+                    Height = 36f,
+                    NineSlice = { Flags = NineSliceFlags.None },
+                };
+                AddChild(buttons);
+                var linkBtn = new Button(WidgetRules.Instance.MainMenuButton)
+                {
+                    DockMode = DockMode.None,
+                    AutoSize = { AutoWidthMode = AutoSizeMode.ExpandToFit },
+                    TextProvider = Strings.KeyString("TitleScreen/OpenAlert"),
+                };
+                linkBtn.Clicked += OnLinkBtnClicked;
+                buttons.DockedChildren.Add(linkBtn);
+                var hideBtn = new Button(WidgetRules.Instance.MainMenuButton)
+                {
+                    DockMode = DockMode.Right,
+                    AutoSize = { AutoWidthMode = AutoSizeMode.ExpandToFit },
+                    TextProvider = Strings.KeyString("TitleScreen/HideAlert"),
+                };
+                hideBtn.Clicked += OnHideClicked;
+                buttons.DockedChildren.Add(hideBtn);
+            }
 
             void OnLinkBtnClicked(object sender, EventArgs e)
             {

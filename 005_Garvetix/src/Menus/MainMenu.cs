@@ -8,7 +8,7 @@ using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Simulation;
 using Halfling.Application;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Graphics;

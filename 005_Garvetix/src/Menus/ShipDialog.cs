@@ -1,5 +1,5 @@
 using Garvetix.Ships;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Graphics;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using Halfling;
 using Halfling.Gui.Components.DataBinding;
-using Halfling.Math;
 using Halfling.Network;
 using Halfling.Serialization.Binary;
 using Halfling.Timing;

@@ -27,7 +27,7 @@ internal interface ILobbyProvider
     /// <summary>
     /// With the defaults, the lobby is enabled with no subscriptions and no local info.
     /// </summary>
-    void Enable(LobbySubscriptions subscriptions = LobbySubscriptions.Off, LobbyPlayerInfo localPlayerInfo = null,
+    void Enable(LobbySubscriptions subscriptions = LobbySubscriptions.None, LobbyPlayerInfo localPlayerInfo = null,
         LobbyGameInfo localGameInfo = null);
 
     /// <summary>

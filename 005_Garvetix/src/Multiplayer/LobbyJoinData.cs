@@ -8,8 +8,6 @@ using Halfling.Platforms;
 using Halfling.Serialization.Generic;
 using Halfling.Serialization;
 using Halfling.Collections;
-using Halfling.Utils;
-using Halfling.Diagnostics;
 using Halfling.Logging;
 using System.Diagnostics.CodeAnalysis;
 

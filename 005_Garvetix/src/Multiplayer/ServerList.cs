@@ -4,7 +4,6 @@ using Halfling.Collections;
 using Halfling.ObjectText;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Utils;
 using Halfling.Logging;
 using System;
 using System.IO;

@@ -7,7 +7,6 @@ using Garvetix.Server;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Gui.Components.DataBinding;
-using Halfling.Logic;
 using Halfling.Network;
 using Halfling.Network.Rpc;
 using Halfling.Platforms;

@@ -12,7 +12,6 @@ using Halfling;
 using Halfling.Collections;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Pooling;
-using Halfling.Resources;
 using Halfling.Timing;
 using Steamworks;
 

@@ -1,5 +1,4 @@
 using Halfling;
-using Halfling.App;
 using Halfling.Gui.Quick;
 using Halfling.Pooling;
 using Halfling.Serialization;

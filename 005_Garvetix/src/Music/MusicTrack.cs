@@ -6,7 +6,6 @@ using Halfling.Gui.Components.Children;
 using Halfling.Gui.Quick;
 using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Timing;
-using Halfling.Utility;
 using Microsoft.Scripting.Hosting;
 
 namespace Garvetix.Music;

@@ -3,7 +3,6 @@ using Halfling.Serialization.Generic;
 using Halfling.Timing;
 using Microsoft.Scripting.Hosting;
 using System.Threading.Tasks;
-using static Garvetix.Loading.CosmoSerializable;
 
 namespace Garvetix.Music;
 

@@ -1,4 +1,3 @@
-using Garvetix.Loading;
 using Halfling;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

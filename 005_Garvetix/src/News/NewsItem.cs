@@ -8,7 +8,6 @@ using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Text;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Text;
@@ -17,7 +16,6 @@ using Halfling.Serialization;
 using NV = Halfling.Geometry.Vector2;
 using Halfling.ObjectText;
 using Garvetix.Gui;
-using Garvetix.Serialization;
 using Halfling.Serialization.ObjectText;
 using Halfling.Timing;
 

@@ -135,7 +135,9 @@ namespace Garvetix.Ships
 
 		public SensorManager Sensors { get; }
 
-		public CrewManager Crew { get; }
+		public ShipNebulasTracker Nebulas { get; }
+
+		public ShipCrewManager Crew { get; }
 
 		public ShipRenderer Renderer { get; }
 
@@ -393,7 +395,7 @@ namespace Garvetix.Ships
 				{
 					if (Crew.KilledCrew > 0)
 					{
-						return Crew.Count < Crew.TotalCrewCapacity + DestroyedParts.TotalCrewCapacity;
+						return Crew.Assigned.Count < Crew.TotalCrewCapacity + DestroyedParts.TotalCrewCapacity;
 					}
 					return false;
 				}
@@ -437,7 +439,8 @@ namespace Garvetix.Ships
 			base.Components.Add(Ftl = new FtlManager(this));
 			base.Components.Add(Weapons = new WeaponManager(this));
 			base.Components.Add(Sensors = new SensorManager(this));
-			base.Components.Add(Crew = new CrewManager());
+			Nebulas = new ShipNebulasTracker(this);
+			base.Components.Add(Crew = new ShipCrewManager(this));
 			base.Components.Add(Renderer = new ShipRenderer(this));
 			base.Components.Add(ExternalWalls = new ExternalWallsManager(this));
 			base.Components.Add(Physics = new ShipPhysics(this));
@@ -584,10 +587,14 @@ namespace Garvetix.Ships
 			Rand.GetIntegrityHash(iHash);
 		}
 
-		public bool ExistsInSim(SimRoot sim)
+		public bool ExistsInSim(SimRoot sim, bool allowNullSim = false)
 		{
 			if (sim == null)
 			{
+				if (allowNullSim)
+				{
+					return Sim == null;
+				}
 				throw new ArgumentNullException("sim");
 			}
 			if (Sim == sim)
@@ -1151,7 +1158,7 @@ namespace Garvetix.Ships
 			{
 				num += ((tempDictionary2.AddCount(door.Rules, 1) > 0) ? Sim.Mode.GetSaleRefund(door.Rules.Cost) : door.Rules.Cost);
 			}
-			num += Crew.Count * Crew.Rules.RefundPerCrewman;
+			num += Crew.Assigned.Count * Crew.Rules.RefundPerCrewman;
 			// Repair cost is subtracted, so a damaged ship sells for less than an intact one. The
 			// result can be negative.
 			return num - Parts.GetTotalCostToRepairDamagedParts();
@@ -1322,13 +1329,13 @@ namespace Garvetix.Ships
 		{
 		}
 
-		Vector2 ITarget.WorldCenter => Physics.WorldCenter;
+		Vector2 ITarget.DetWorldCenter => Physics.WorldCenter;
 
-		Vector2 ITarget.InterpolatedWorldCenter => WorldCenter;
+		Vector2 ITarget.WorldCenter => WorldCenter;
 
-		Direction ITarget.WorldRotation => Physics.Rotation;
+		Direction ITarget.DetWorldRotation => Physics.Rotation;
 
-		Direction ITarget.InterpolatedWorldRotation => base.WorldRotation;
+		Direction ITarget.WorldRotation => base.WorldRotation;
 
 		Vector2 ITarget.WorldVelocity
 		{

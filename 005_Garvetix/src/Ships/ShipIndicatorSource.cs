@@ -9,7 +9,7 @@ using Garvetix.Ships.Special;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Input;

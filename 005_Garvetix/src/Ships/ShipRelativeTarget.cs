@@ -25,11 +25,11 @@ namespace Garvetix.Ships
 		/// Non-interpolated members read the physics state; the Interpolated ones read the ship's
 		/// own transform.
 		/// </summary>
-		Vector2 ITarget.WorldCenter => Ship.Physics.TransformPointToWorld(ShipLoc);
-		Vector2 ITarget.InterpolatedWorldCenter => Ship.TransformPointToWorld(ShipLoc);
+		Vector2 ITarget.DetWorldCenter => Ship.Physics.TransformPointToWorld(ShipLoc);
+		Vector2 ITarget.WorldCenter => Ship.TransformPointToWorld(ShipLoc);
 
-		Direction ITarget.WorldRotation => Ship.Physics.Rotation;
-		Direction ITarget.InterpolatedWorldRotation => Ship.WorldRotation;
+		Direction ITarget.DetWorldRotation => Ship.Physics.Rotation;
+		Direction ITarget.WorldRotation => Ship.WorldRotation;
 
 		Vector2 ITarget.WorldVelocity => Ship.Physics.Body.LinearVelocity;
 		Angle ITarget.AngularVelocity => (Angle)Ship.Physics.Body.AngularVelocity;
@@ -80,7 +80,7 @@ namespace Garvetix.Ships
 		/// <summary>
 		/// A null Part counts as absent from every sim.
 		/// </summary>
-		bool ITarget.ExistsInSim(SimRoot sim) => Part?.ExistsInSim(sim) ?? false;
+		bool ITarget.ExistsInSim(SimRoot sim, bool allowNullSim) => Part?.ExistsInSim(sim, allowNullSim) ?? false;
 		bool ITarget.CanBeAttackedBy(Ship ship, bool allowSelfTarget) => ((ITarget)Part).CanBeAttackedBy(ship, allowSelfTarget);
 		bool ITarget.IsEnemiesWith(Ship ship) => ((ITarget)Part).IsEnemiesWith(ship);
 

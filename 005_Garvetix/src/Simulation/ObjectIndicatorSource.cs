@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Garvetix.Game;
 using Garvetix.Ships.Commands;
 using Halfling.Geometry;
 using Halfling.Graphics;

@@ -4,9 +4,11 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Garvetix.Backgrounds;
 using Garvetix.Crew;
+using Garvetix.Data;
 using Garvetix.GalaxyMap;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
+using Garvetix.Generators.Simulation;
 using Garvetix.Input;
 using Garvetix.Modes;
 using Garvetix.Nebulas;
@@ -584,6 +586,43 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	/// </summary>
 	public bool IsObjectIDAvailable(ObjectID id) => !_objectsByID.ContainsKey(id);
 
+	/// <summary>
+	/// Stands for this sim to the music, which fades some tracks out when the sim changes; a sim
+	/// resynced from another keeps the other's key (see <see cref="OnResyncedFrom"/>), so a resync
+	/// does not count as a change.
+	/// </summary>
+	public object MusicParamsKey { get; private set; } = new object();
+
+	/// <summary>
+	/// Takes over what must carry on from the sim this one was resynced from: the local command ID
+	/// counter (the global one comes with the resynced state) and the music key.
+	/// </summary>
+	public void OnResyncedFrom(SimRoot fromSim)
+	{
+		if (fromSim == null)
+			throw new ArgumentNullException(nameof(fromSim));
+
+		_nextLocalCommandID = fromSim._nextLocalCommandID;
+		MusicParamsKey = fromSim.MusicParamsKey;
+	}
+
+	/// <summary>
+	/// Whether AI ships should keep away from <paramref name="loc"/>: it lies within
+	/// <paramref name="buffer"/> of an avoidable doodad with one of <paramref name="tags"/>, or in
+	/// reach of a nebula the AI avoids, measured with the nebula's avoid distance.
+	/// </summary>
+	public bool ShouldAIAvoidLocation(Vector2 loc, HashSet<ID<SimObjectSpawner>> tags, float buffer)
+	{
+		if (Doodads.ShouldAvoidLocation(loc, tags, buffer))
+			return true;
+		foreach (var info in Nebulas.GetStrengths(loc, NebulaFeatherType.AvoidDistance))
+		{
+			if (info.TypeRules.AIShouldAvoid)
+				return true;
+		}
+		return false;
+	}
+
 	void SimObject.ISimRootMembers.OnSimObjectAdded(SimObject obj) => _objectsByID.Add(obj.UniqueID, obj);
 
 	void SimObject.ISimRootMembers.OnSimObjectRemoved(SimObject obj) => _objectsByID.Remove(obj.UniqueID);
@@ -600,6 +639,7 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		Doodads.GetIntegrityHash(iHash);
 		Crew.GetIntegrityHash(iHash);
 		Nuggets.GetIntegrityHash(iHash);
+		Nebulas.GetIntegrityHash(iHash);
 		Stasis.GetIntegrityHash(iHash);
 		Mode.GetIntegrityHash(iHash);
 	}

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Eco;
-using GameApp.Rules.Menus;
 using Halfling.Pooling;
 using Halfling.Random;
 using Steamworks;

@@ -190,7 +190,7 @@ public class GuiTests
     {
         // A template laid out like the default: the buttons side by side along the bottom, the
         // second with the escape key as its hotkey.
-        var template = new TwoButtonDialog(null, "");
+        var template = new TwoButtonDialog((TwoButtonDialog)null, "");
         template.OuterBox.AnchorRect = AnchorPresets.Fill;
         template.ButtonBox.Height = 50;
         template.ButtonBox.DockMode = DockMode.Bottom;

@@ -1207,7 +1207,7 @@ namespace Halfling.Gui.Quick
       /// </summary>
       /// <param name="showHorizontal"></param>
       /// <returns></returns>
-      public static IQuickWidgetModifier<ScrollBox<Widget>> HorizontalScrollBar(ScrollBarShowMode showHorizontal)
+      public static IQuickWidgetModifier<Widget> HorizontalScrollBar(ScrollBarShowMode showHorizontal)
       {
          return new ScrollBoxShowHorizontalModifier(showHorizontal);
       }
@@ -1217,7 +1217,7 @@ namespace Halfling.Gui.Quick
       /// </summary>
       /// <param name="showVertical"></param>
       /// <returns></returns>
-      public static IQuickWidgetModifier<ScrollBox<Widget>> VerticalScrollBar(ScrollBarShowMode showVertical)
+      public static IQuickWidgetModifier<Widget> VerticalScrollBar(ScrollBarShowMode showVertical)
       {
          return new ScrollBoxShowVerticalModifier(showVertical);
       }
@@ -1227,7 +1227,7 @@ namespace Halfling.Gui.Quick
       /// </summary>
       /// <param name="showBoth"></param>
       /// <returns></returns>
-      public static IQuickWidgetModifier<ScrollBox<Widget>> ScrollBars(ScrollBarShowMode showBoth)
+      public static IQuickWidgetModifier<Widget> ScrollBars(ScrollBarShowMode showBoth)
       {
          // One mode is applied to both the horizontal and the vertical bar.
          return new ScrollBoxShowBothModifier(showBoth);

@@ -5,6 +5,7 @@ using Halfling.Serialization;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using Vector2 = System.Numerics.Vector2;
+using Vector4 = System.Numerics.Vector4;
 
 namespace Halfling.Scene2D.Particles
 {

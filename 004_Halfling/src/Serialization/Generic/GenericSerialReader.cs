@@ -80,11 +80,20 @@ namespace Halfling.Serialization.Generic
         /// </summary>
         public void ReadContent(object obj, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
+            ReadContent(obj, obj.GetType(), flags, progressTracker, member);
+        }
+
+        /// <summary>
+        /// Fills <paramref name="obj"/> from this place, read as <paramref name="type"/> (a type
+        /// or interface it implements) instead of its own type.
+        /// </summary>
+        public void ReadContent(object obj, Type type, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
             var source = RequireSource();
             using (CustomSerializerScope.Begin(_customDeserializers))
             {
                 CustomSerializerScope.SetCallingPlace(source);
-                source.ReadContent(obj, obj.GetType(), flags, progressTracker, member);
+                source.ReadContent(obj, type, flags, progressTracker, member);
             }
         }
 

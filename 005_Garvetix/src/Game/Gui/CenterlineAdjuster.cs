@@ -1,4 +1,3 @@
-using Garvetix.Rules;
 using Garvetix.Ships;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Ships.Parts;

@@ -6,18 +6,14 @@ using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Focus;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Input;
-using Halfling.Gui.Components.Layout;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Components.Widgets;
-using Halfling.Gui.Text;
 using Garvetix.Gui;
 using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Text;
 using Halfling.Input;
-using Halfling.Utility;
 using Garvetix.Localization;
 using Garvetix.Input;
 

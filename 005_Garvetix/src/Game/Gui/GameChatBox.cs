@@ -8,7 +8,6 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.Children;
-using Halfling.Gui.Components.Data;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Components.Focus;
 using Halfling.Gui.Components.Hierarchy;

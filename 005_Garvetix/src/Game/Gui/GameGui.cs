@@ -1,7 +1,6 @@
 using Garvetix.Game.SelectionStates;
 using Garvetix.GalaxyMap;
 using Garvetix.Gui;
-using Garvetix.Gui.Dialogs;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Ships;

@@ -4,7 +4,6 @@ using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Events;
 using Halfling.Input;
 using System;
 

@@ -1,5 +1,4 @@
 using Halfling.Geometry;
-using Halfling.Gui.Events;
 using Halfling.Gui;
 using Halfling.Input;
 using Halfling;
@@ -8,7 +7,6 @@ using System.Runtime.CompilerServices;
 using Garvetix.Localization;
 using Garvetix.Simulation;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Player;
 using Garvetix.Resources;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships;

@@ -9,7 +9,6 @@ using Garvetix.Ships;
 using Garvetix.Ships.Commands;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Halfling;
-using Halfling.App;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Graphics;

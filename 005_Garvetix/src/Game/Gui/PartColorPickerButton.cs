@@ -8,7 +8,6 @@ using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Components.Triggers;
 using Halfling.Pooling;
-using Halfling.Utils;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;

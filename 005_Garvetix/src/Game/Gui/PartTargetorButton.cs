@@ -16,7 +16,6 @@ using Halfling.Input;
 using Halfling.Pooling;
 using System.Collections.Generic;
 using System.Linq;
-using static Garvetix.Game.Gui.GuiUtils;
 using System;
 
 namespace Garvetix.Game.Gui;

@@ -8,7 +8,6 @@ using Halfling.Gui;
 using Halfling.Gui.Components.Input;
 using Halfling.Pooling;
 using System.Linq;
-using static Garvetix.Game.Gui.GuiUtils;
 using System;
 
 namespace Garvetix.Game.Gui;

@@ -9,7 +9,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Halfling;
-using Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics.Text;
 using Halfling.Gui;

@@ -1,14 +1,10 @@
 using Garvetix.Gui;
-using Garvetix.Loading;
 using Garvetix.Ships;
 using Halfling;
-using Halfling.Assets;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.Graphics;
-using Halfling.Gui.Layouts;
-using Halfling.Math;
 using Halfling.Pooling;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Modes;
 using Garvetix.Multiplayer;
-using Garvetix.Multiplayer.VLAN;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
 using Halfling;
@@ -17,7 +16,6 @@ using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
 using Halfling.IO;
 using Halfling.Logging;
-using Halfling.Mathx;
 using Halfling.Network;
 using Halfling.Network.Rpc;
 using Halfling.Pooling;
@@ -29,6 +27,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Garvetix.Game.Multiplayer;
 
@@ -302,6 +301,10 @@ internal abstract class BaseMPManager : NetManager
 
 	private readonly List<MPInput> _outgoingInputs = new List<MPInput>();
 
+	private Time _lastProcessedInputTime;
+
+	private readonly List<(int Tick, TaskCompletionSource Source)> _tickWaiters = new List<(int, TaskCompletionSource)>();
+
 	private readonly SortedDictionary<MessengerID, PlayerInfo> _playerInfos = new SortedDictionary<MessengerID, PlayerInfo>();
 
 	private Time _realDeltaTime;
@@ -351,6 +354,8 @@ internal abstract class BaseMPManager : NetManager
 	}
 
 	public override Time InputTickInterval => 1f / Rules.InputTicksPerSecond;
+
+	public override Time TimeSinceLastProcessedInput => NetworkTime - _lastProcessedInputTime;
 
 	public int NetworkInputTick => _curInputTick;
 
@@ -565,6 +570,7 @@ internal abstract class BaseMPManager : NetManager
 								mPInput.SetLocalData(inputTick.InputsLocalData[i]);
 							}
 							mPInput.Execute(Game, value.PlayerIndex, value.PlayerID);
+							_lastProcessedInputTime = _networkTime;
 						}
 					}
 				}
@@ -611,6 +617,7 @@ internal abstract class BaseMPManager : NetManager
 							if (Game.Mode.AllowMPInput(mPInput3, item4))
 							{
 								mPInput3.Execute(Game, item4, item3.PlayerID);
+								_lastProcessedInputTime = _networkTime;
 							}
 						}
 					}
@@ -620,6 +627,7 @@ internal abstract class BaseMPManager : NetManager
 				Sim.ExecuteQueued();
 				CheckGameSync(IntegrityHashPhase.TickStart, 0);
 				OnTick(_curInputTick);
+				CompleteTickWaiters();
 				isInputTick = true;
 			}
 			else
@@ -762,6 +770,35 @@ internal abstract class BaseMPManager : NetManager
 	protected abstract void OnConnectionClosed(GameEndReason reason, MessengerID connectionID);
 
 	protected abstract void ResyncGame();
+
+	public override bool IsPlayerHost(MessengerID playerID) => playerID == HostPlayerID;
+
+	public override Task UntilTick(int count = 1)
+	{
+		if (count <= 0)
+		{
+			return Task.CompletedTask;
+		}
+		TaskCompletionSource source = new TaskCompletionSource();
+		_tickWaiters.Add((_curInputTick + count, source));
+		return source.Task;
+	}
+
+	/// <summary>
+	/// Completes the waiters whose tick has run, after its inputs, sim work and OnTick.
+	/// </summary>
+	private void CompleteTickWaiters()
+	{
+		for (int i = _tickWaiters.Count - 1; i >= 0; i--)
+		{
+			if (_tickWaiters[i].Tick <= _curInputTick)
+			{
+				TaskCompletionSource source = _tickWaiters[i].Source;
+				_tickWaiters.RemoveAt(i);
+				source.SetResult();
+			}
+		}
+	}
 
 	protected virtual void OnTick(int tick)
 	{

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using Garvetix.Game.Simulation;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Modes;
-using Halfling.App;
 using Halfling.Logging;
 using Halfling.Network;
 using Halfling.Network.Rpc;

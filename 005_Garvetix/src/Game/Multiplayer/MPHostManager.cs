@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Garvetix.Gui.Dialogs;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Modes;
@@ -8,8 +7,6 @@ using Garvetix.Multiplayer;
 using Garvetix.Server;
 using Garvetix.Simulation;
 using Halfling;
-using Halfling.App;
-using Halfling.Debug;
 using Halfling.Network;
 using Halfling.Network.Rpc;
 using Halfling.Pooling;
@@ -110,7 +107,7 @@ namespace Garvetix.Game.Multiplayer
 			// Remaining sim time is divided by the confirmed clock scale to give wall-clock time;
 			// for example 60 s at 2x speed shows as 30 s.
 			_lobbyGameInfo.TimeRemaining = (TimeSpan?)(Sim.Mode.TimeRemaining / (Time)Sim.ClockScale.Confirmed);
-			_lobbyProvider.Enable(LobbySubscriptions.AllChatting, null, _lobbyGameInfo);
+			_lobbyProvider.Enable(LobbySubscriptions.Chat, null, _lobbyGameInfo);
 			LobbyInfoRefreshLoop();
 		}
 

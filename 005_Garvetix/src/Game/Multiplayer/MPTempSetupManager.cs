@@ -32,6 +32,7 @@ namespace Garvetix.Game.Multiplayer
 		public override bool IsHost { get; }
 		public override bool ShowTutorials => false;
 		public override int LastIntegrityHash => throw new NotSupportedException();
+		public override Time TimeSinceLastProcessedInput => throw new NotSupportedException();
 
 		/// <summary>
 		/// Desync debugging is always off here.
@@ -57,6 +58,16 @@ namespace Garvetix.Game.Multiplayer
 		}
 
 		public override void CheckGameSync(IntegrityHashPhase phase, int bucket)
+		{
+			throw new NotSupportedException();
+		}
+
+		public override bool IsPlayerHost(MessengerID playerID)
+		{
+			throw new NotSupportedException();
+		}
+
+		public override System.Threading.Tasks.Task UntilTick(int count = 1)
 		{
 			throw new NotSupportedException();
 		}

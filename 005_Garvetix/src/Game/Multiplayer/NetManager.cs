@@ -1,9 +1,8 @@
 using System;
 using System.Diagnostics;
-using Garvetix.Debugging;
+using System.Threading.Tasks;
 using Garvetix.Simulation;
 using Halfling;
-using Halfling.App;
 using Halfling.IO;
 using Halfling.Network;
 using Halfling.Timing;
@@ -36,6 +35,17 @@ namespace Garvetix.Game.Multiplayer
 		public abstract bool ShowTutorials { get; }
 		public abstract int LastIntegrityHash { get; }
 
+		/// <summary>
+		/// Network time since an input was last executed, so a game can tell that its players
+		/// have been idle.
+		/// </summary>
+		public abstract Time TimeSinceLastProcessedInput { get; }
+
+		/// <summary>
+		/// True while the game is a recording being played back rather than played.
+		/// </summary>
+		public virtual bool IsViewingReplay => false;
+
 		protected NetManager(GameRoot game, bool enableDesyncDebugging)
 		{
 			if (game is null)
@@ -51,6 +61,22 @@ namespace Garvetix.Game.Multiplayer
 		public abstract void EnqueueInput(MPInput input);
 
 		public abstract void CheckGameSync(IntegrityHashPhase phase, int bucket);
+
+		public abstract bool IsPlayerHost(MessengerID playerID);
+
+		/// <summary>
+		/// Completes once <paramref name="count"/> more input ticks have run.
+		/// </summary>
+		public abstract Task UntilTick(int count = 1);
+
+		/// <summary>
+		/// Replaces the game with one loaded from <paramref name="filepath"/>, where the manager
+		/// allows loading.
+		/// </summary>
+		public virtual void LoadGame(string filepath)
+		{
+			throw new NotSupportedException();
+		}
 
 		/// <summary>
 		/// Integrity checks run here only when desync debugging was enabled at construction.

@@ -4,6 +4,7 @@ using Halfling.Network;
 using Halfling.Timing;
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace Garvetix.Game.Multiplayer
 {
@@ -33,6 +34,11 @@ namespace Garvetix.Game.Multiplayer
         private Time _networkTime;
         private Time _networkDeltaTime;
         private bool _doneTick;
+        private Time _lastProcessedInputTime;
+        private int _tickCount;
+        private readonly List<(int Tick, TaskCompletionSource Source)> _tickWaiters = new List<(int, TaskCompletionSource)>();
+
+        public override Time TimeSinceLastProcessedInput => _networkTime - _lastProcessedInputTime;
 
         public SPManager(GameRoot game)
             : base(game, false)
@@ -53,12 +59,26 @@ namespace Garvetix.Game.Multiplayer
                 MPInput input = _queuedInputs.Dequeue();
                 input.Execute(Game, Game.LocalPlayerIndex, Game.NetManager.LocalPlayerID);
                 input.Dispose();
+                _lastProcessedInputTime = _networkTime;
             }
 
             // Queued sim work runs after this frame's inputs so it sees their effects.
             Sim.ExecuteQueued();
             // Re-arms AdvanceNetworkTime so it reports exactly one input tick per Update.
             _doneTick = false;
+
+            // Each Update is one input tick; waiters whose tick has come complete after the
+            // tick's inputs and sim work.
+            _tickCount++;
+            for (int i = _tickWaiters.Count - 1; i >= 0; i--)
+            {
+                if (_tickWaiters[i].Tick <= _tickCount)
+                {
+                    var source = _tickWaiters[i].Source;
+                    _tickWaiters.RemoveAt(i);
+                    source.SetResult();
+                }
+            }
         }
 
         public override bool AdvanceNetworkTime(out bool isInputTick)
@@ -92,5 +112,34 @@ namespace Garvetix.Game.Multiplayer
         }
 
         public override void CheckGameSync(IntegrityHashPhase phase, int bucket) { }
+
+        /// <summary>
+        /// The local player is the only player, and the host.
+        /// </summary>
+        public override bool IsPlayerHost(MessengerID playerID) => playerID == LocalPlayerID;
+
+        public override Task UntilTick(int count = 1)
+        {
+            if (count <= 0)
+                return Task.CompletedTask;
+            var source = new TaskCompletionSource();
+            _tickWaiters.Add((_tickCount + count, source));
+            return source.Task;
+        }
+
+        /// <summary>
+        /// The loaded game replaces this one on the director's stack; a failed load leaves this
+        /// game running.
+        /// </summary>
+        public override async void LoadGame(string filepath)
+        {
+            GameRoot newGame = await GameRoot.TryLoadAsync(filepath, game => new SPManager(game), true, true, true);
+            if (newGame != null)
+            {
+                App.Director.PopStatesUntil(Game, true);
+                App.Director.PushState(newGame);
+                App.Clock.ResetThisFrameElapsedTime();
+            }
+        }
     }
 }

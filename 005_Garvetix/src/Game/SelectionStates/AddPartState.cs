@@ -3,7 +3,7 @@ using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Doors;
 using Garvetix.Ships.Parts.Flight;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Input;

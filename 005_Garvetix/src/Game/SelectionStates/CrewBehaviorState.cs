@@ -10,7 +10,7 @@ using Garvetix.Ships.Crew;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Parts.Crew;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Input;
 using Garvetix.Ships.Roles;

@@ -1,6 +1,5 @@
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
-using Garvetix.Ships.Damage;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Overlays;

@@ -15,7 +15,6 @@ using Garvetix.Ships.Parts.UI;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Gui.Layouts;
 using Halfling.Input;
 using Halfling.Pooling;
 

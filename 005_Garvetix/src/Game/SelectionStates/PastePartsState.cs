@@ -10,7 +10,6 @@ using Garvetix.Ships.Parts;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Halfling.Gui.Layouts;
 using Halfling.Input;
 
 namespace Garvetix.Game.SelectionStates;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Ships.Decals;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;

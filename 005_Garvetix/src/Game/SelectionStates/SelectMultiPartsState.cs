@@ -11,7 +11,7 @@ using Halfling.Gui.Components.Text;
 using Halfling.Gui;
 using Halfling.Geometry;
 using Halfling.Pooling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Collections;
 using Halfling.Input;
 using Halfling.Graphics;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Halfling;
-using Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;

@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Halfling.App;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Performance;
 using Halfling.Random;
 using Halfling.Timing;
-using Halfling.Utils;
 
 namespace Garvetix.Generators.Planets;
 using System.Threading;

@@ -1,5 +1,4 @@
 using System.Threading;
-using Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 

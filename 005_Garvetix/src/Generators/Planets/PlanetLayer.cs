@@ -1,5 +1,4 @@
 using System;
-using Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Random;

@@ -1,6 +1,5 @@
 using System.Threading;
 using Halfling;
-using Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Random;

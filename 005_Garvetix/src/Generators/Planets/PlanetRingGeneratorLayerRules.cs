@@ -1,6 +1,5 @@
 using System.Threading;
 using Halfling;
-using Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Graphics;

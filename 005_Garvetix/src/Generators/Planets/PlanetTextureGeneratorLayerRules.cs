@@ -1,6 +1,5 @@
 using System.Threading;
 using Garvetix.Generators.Textures;
-using Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Graphics;

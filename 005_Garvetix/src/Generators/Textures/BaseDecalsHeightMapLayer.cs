@@ -1,5 +1,4 @@
 using Halfling;
-using Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Generation;
 using Halfling.Geometry;

@@ -266,9 +266,8 @@ namespace Garvetix.Gui.Multiplayer {
 			// The lobby is joined under the sanitised saved name; later edits are sent through
 			// SetLocalLobbyPlayerInfo.
 			_lobbyProvider.Enable(
-				LobbySubscriptions.GameInfoChanged | LobbySubscriptions.PlayerListChanged | LobbySubscriptions.ChatChanged,
-				LobbyPlayerInfo.CreateLocal(_playerName.Text),
-				password: null);
+				LobbySubscriptions.Games | LobbySubscriptions.Players | LobbySubscriptions.Chat,
+				LobbyPlayerInfo.CreateLocal(_playerName.Text));
 		}
 
 		protected override void Update(Action updateParent) {

@@ -2,7 +2,6 @@ using Garvetix.Localization;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
-using Halfling.Gui.Components.Layout;
 using Halfling.Gui.Components.Text;
 using System.Collections.Generic;
 

@@ -218,7 +218,7 @@ internal class SavesSettingsTab : SettingsTab
 	/// Builds a 50-unit-wide field seeded with text; the filter limits typing, such as digits only
 	/// for UnsignedInteger, but does not stop an empty field.
 	/// </summary>
-	private static TextEditField CreateNumberField(string text, string toolTipKey, CharFilterDelegate filter)
+	private static TextEditField CreateNumberField(string text, string toolTipKey, CharFilter filter)
 	{
 		TextEditField field = new TextEditField(default);
 		field.Width = 50f;

@@ -4,7 +4,7 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
 using Garvetix.Ships;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Gui;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Text;

@@ -195,7 +195,7 @@ namespace Garvetix.Modes.Bounty
       shipMenu.AddItem( Strings.KeyString( "BountyModeConfig/LoadShip" ), null, clicked: async ( _, _ ) =>
       {
         var difficulty = _difficultyBinding.GetDataForWidget(_difficulty.ListBox.SelectedWidget);
-        if (await ShipLibraryDialog.Show( ShipDialogMode.Buy, startingMoney: difficulty.StartingMoney ) is {} filepath)
+        if (await ShipLibraryDialog.Show( ShipDialogMode.Buy, maxCost: difficulty.StartingMoney ) is {} filepath)
         {
           _customShip = new( new AbsolutePath( filepath ) );
           // -1 marks the custom ship; the arrow buttons treat it as a point before the first

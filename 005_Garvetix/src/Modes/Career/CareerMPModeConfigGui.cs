@@ -5,7 +5,6 @@ using System.Reflection;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
-using Garvetix.Gui.Screens;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
 using Garvetix.Ships;

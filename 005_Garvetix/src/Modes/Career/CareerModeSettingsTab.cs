@@ -10,7 +10,6 @@ using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Construction;
 using Halfling;
-using Halfling.App;
 using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Components.Text;

@@ -1,12 +1,9 @@
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
-using Garvetix.Gui.Dialogs;
 using Garvetix.Input;
 using Garvetix.Localization;
-using Garvetix.Player;
 using Garvetix.Ships;
-using Garvetix.Ships.Parts.Interfaces;
 using Halfling;
 using Halfling.Application;
 using Halfling.Collections;
@@ -172,7 +169,7 @@ namespace Garvetix.Modes.Career {
                 // With no crew construction the cost shown is int.MaxValue, so the library shows
                 // no money limit; RefreshShipInfo then counts such a ship's cost as zero.
                 var cost = econDifficultyBinding.ConstructionMode == CrewConstructionMode.None ? int.MaxValue : econDifficultyBinding.StartingMoney;
-                var path = await ShipLibraryDialog.Show(ShipDialogMode.Buy, cost: cost, prettySave: true);
+                var path = await ShipLibraryDialog.Show(ShipDialogMode.Buy, maxCost: cost);
                 if(path is not null) {
                     _customShip = new ShipFile(new AbsolutePath(path));
                     // RefreshShipInfo refuses an illegal design before touching the picture or

@@ -20,7 +20,6 @@ using Halfling.Pooling;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
-using Halfling.Settings;
 using Halfling.Timing;
 
 namespace Garvetix.Modes.Career;

@@ -1,6 +1,5 @@
 using Garvetix.Modes.Career.Missions;
 using Garvetix.Modes.Career.Missions.Rewards;
-using Halfling.Mathematics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Serialization.DefaultSerializers;

@@ -4,14 +4,10 @@ namespace Garvetix.Modes.Creative
     using Garvetix.Game.Multiplayer;
     using Garvetix.Ships;
     using Garvetix.Simulation;
-    using Garvetix.Netcode.MPModeConfigMessages;
-    using Garvetix.Gui.Console.Commands;
     using Garvetix.Gui;
     using Garvetix.Localization;
     using Garvetix.Ships.Parts;
-    using Garvetix.AI.FlightControl;
     using Garvetix.Modes.Creative.Gui;
-    using Garvetix.Modes.Creative.Netcode;
 
     using Halfling;
     using Halfling.Serialization;
@@ -21,7 +17,6 @@ namespace Garvetix.Modes.Creative
     using Halfling.Gui.Components.DataBinding;
     using Halfling.Graphics.Text;
     using Halfling.Graphics;
-    using Halfling.App;
     using Halfling.Network;
     using Halfling.Network.Rpc;
     using Halfling.Geometry;

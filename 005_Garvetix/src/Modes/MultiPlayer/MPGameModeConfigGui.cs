@@ -9,7 +9,7 @@ using Garvetix.Localization;
 using Garvetix.Modes.MultiPlayer.Pvp;
 using Garvetix.Ships;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Graphics;

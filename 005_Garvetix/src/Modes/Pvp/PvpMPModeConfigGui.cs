@@ -6,7 +6,6 @@ using Garvetix.Gui;
 using Garvetix.Localization;
 using Garvetix.Simulation;
 using Halfling;
-using Halfling.App;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics.Text;

@@ -6,7 +6,7 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Roles;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Performance;

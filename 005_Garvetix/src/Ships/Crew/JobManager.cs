@@ -10,7 +10,11 @@ using Halfling.Scene2D;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
+using Garvetix.Crew;
 using Garvetix.Game.Multiplayer;
+using Garvetix.Ships.Commands;
+using Garvetix.Ships.Parts;
+using Garvetix.Simulation;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Roles;
 
@@ -36,7 +40,7 @@ namespace Garvetix.Ships.Crew
         /// Results of the parallel search, applied on the update thread in the order the searches
         /// dequeued their jobs.
         /// </summary>
-        readonly List<(Job Job, TempList<Crewman> AssignedCrew, TempHashSet<Crewman> AssignedCrewHash)> _foundCrews = new List<(Job, TempList<Crewman>, TempHashSet<Crewman>)>();
+        readonly List<(Job Job, TempList<CrewSoul> AssignedCrew, TempHashSet<CrewSoul> AssignedCrewHash)> _foundCrews = new List<(Job, TempList<CrewSoul>, TempHashSet<CrewSoul>)>();
 
         public JobManager()
         {
@@ -61,18 +65,46 @@ namespace Garvetix.Ships.Crew
             if (job.Ship != null) { throw new InvalidOperationException("The specified job already belongs to a ship."); }
             _jobs.Enqueue(job);
             ((IJobMembers)job).OnAddedToShip(Ship);
+            if (Sim != null) { ((IJobMembers)job).OnAddedToSim(Sim); }
 
             JobAdded?.Invoke(job);
         }
-        public void RemoveJob(Job job)
+        /// <summary>
+        /// Crew of a removed job drop it at once when <paramref name="returnCrewImmediately"/> is
+        /// set; otherwise each lets it go at its next job update, when the job is no longer in the sim.
+        /// </summary>
+        public void RemoveJob(Job job, bool returnCrewImmediately = false)
         {
             if (job == null) { throw new ArgumentNullException(nameof(job)); }
             if (job.Ship != Ship) { throw new InvalidOperationException("The specified job does not belong to the ship."); }
+            if (returnCrewImmediately)
+            {
+                for (var i = job.AssignedCrew.Count - 1; i >= 0; i--)
+                {
+                    job.UnassignCrew(job.AssignedCrew[i]);
+                }
+            }
+            if (Sim != null) { ((IJobMembers)job).OnRemovingFromSim(); }
             ((IJobMembers)job).OnRemovingFromShip();
             _jobs.Remove(job);
 
             JobRemoved?.Invoke(job);
         }
+
+        public bool HasJobsForPart(Part part)
+        {
+            foreach (var job in _jobs)
+            {
+                if (job.Part == part) { return true; }
+            }
+            return false;
+        }
+
+        /// <summary>An ID for a job the local player asks for (see <see cref="SimRoot.AllocLocalCommandID"/>).</summary>
+        public CommandID AllocLocalJobID() => Sim.AllocLocalCommandID();
+
+        /// <summary>An ID for a job every peer creates in the same order (see <see cref="SimRoot.AllocGlobalCommandID"/>).</summary>
+        public CommandID AllocGlobalJobID() => Sim.AllocGlobalCommandID();
 
 
         public IEnumerator<Job> GetEnumerator()
@@ -108,20 +140,20 @@ namespace Garvetix.Ships.Crew
 
             if (desiredCrew > 0)
             {
-                using (var crew = TempList<Crewman>.Alloc())
-                using (var newCrewHash = TempHashSet<Crewman>.Alloc())
+                using (var crew = TempList<CrewSoul>.Alloc())
+                using (var newCrewHash = TempHashSet<CrewSoul>.Alloc())
                 {
                     if (GetCrewForJob(job, crew, newCrewHash, desiredCrew, ref wasExpensive,
-                        Rand.Int32(0, Mathx.Max(Ship.Crew.Count - 1, 0))))
+                        Rand.Int32(0, Mathx.Max(Ship.Crew.Assigned.Count - 1, 0))))
                     {
                         // Backwards so unassigning does not skip entries; a crewman stays if it
                         // was chosen again, is sticky, and is still on this ship.
                         for (var i = job.AssignedCrew.Count - 1; i >= 0; i--)
                         {
                             var cm = job.AssignedCrew[i];
-                            if (cm.Ship != Ship || (!newCrewHash.Contains(cm) && !job.IsCrewmanSticky(cm)))
+                            if (!job.IsValidFor(cm) || (!newCrewHash.Contains(cm) && !job.IsCrewmanSticky(cm)))
                             {
-                                job.UnassignCrewman(cm);
+                                job.UnassignCrew(cm);
                                 anyNewCrewAssigned = true;
                             }
                         }
@@ -131,8 +163,8 @@ namespace Garvetix.Ships.Crew
                             var prevJob = cm.Job;
                             if (prevJob != job)
                             {
-                                prevJob?.UnassignCrewman(cm);
-                                job.AssignCrewman(cm);
+                                prevJob?.UnassignCrew(cm);
+                                job.AssignCrew(cm);
                                 anyNewCrewAssigned = true;
                             }
                         }
@@ -147,9 +179,9 @@ namespace Garvetix.Ships.Crew
                 for (var i = job.AssignedCrew.Count - 1; i >= 0; i--)
                 {
                     var cm = job.AssignedCrew[i];
-                    if ((cm.Ship != Ship || !job.IsCrewmanSticky(cm)))
+                    if ((!job.IsValidFor(cm) || !job.IsCrewmanSticky(cm)))
                     {
-                        job.UnassignCrewman(cm);
+                        job.UnassignCrew(cm);
                         anyNewCrewAssigned = true;
                     }
                 }
@@ -163,9 +195,20 @@ namespace Garvetix.Ships.Crew
 
             JobAdded?.Invoke(IdleJob);
         }
+        /// <summary>The jobs follow the ship into and out of a sim.</summary>
+        protected override void OnComponentActivated()
+        {
+            ((IJobMembers)IdleJob).OnAddedToSim(Sim);
+            foreach (var job in _jobs) { ((IJobMembers)job).OnAddedToSim(Sim); }
+        }
+        protected override void OnComponentDeactivated()
+        {
+            foreach (var job in _jobs) { ((IJobMembers)job).OnRemovingFromSim(); }
+            ((IJobMembers)IdleJob).OnRemovingFromSim();
+        }
         protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
         {
-            if (Ship.Crew.Count == 0) { return; }
+            if (Ship.Crew.Assigned.Count == 0) { return; }
             if (_jobs.Count <= 0) { return; }
 
             // Example: 30 assignments per second at a 1/60 s step adds 0.5 per step, so one job is
@@ -177,7 +220,7 @@ namespace Garvetix.Ships.Crew
             FastParallel.For(0, numAssignments, _asyncGetCrewForNextJob, 1);//每帧派活
             _accumulatedAssignments -= numAssignments;
 
-            using (var newCrewAssignedHash = TempHashSet<Crewman>.Alloc())
+            using (var newCrewAssignedHash = TempHashSet<CrewSoul>.Alloc())
             {
                 for (var i = 0; i < _foundCrews.Count; i++)
                 {
@@ -193,9 +236,9 @@ namespace Garvetix.Ships.Crew
                         for (var j = job.AssignedCrew.Count - 1; j >= 0; j--)
                         {
                             var cm = job.AssignedCrew[j];
-                            if (cm.Ship != Ship || (!newCrewHash.Contains(cm) && !job.IsCrewmanSticky(cm)))
+                            if (!job.IsValidFor(cm) || (!newCrewHash.Contains(cm) && !job.IsCrewmanSticky(cm)))
                             {
-                                job.UnassignCrewman(cm);
+                                job.UnassignCrew(cm);
                             }
                         }
                         for (var j = 0; j < newCrew.Count; j++)
@@ -206,8 +249,8 @@ namespace Garvetix.Ships.Crew
                             // since parallel searches may pick the same one.
                             if (prevJob != job && newCrewAssignedHash.Add(cm))
                             {
-                                prevJob?.UnassignCrewman(cm);
-                                job.AssignCrewman(cm);
+                                prevJob?.UnassignCrew(cm);
+                                job.AssignCrew(cm);
                             }
                         }
                     }
@@ -228,8 +271,8 @@ namespace Garvetix.Ships.Crew
             for (; ; )
             {
                 bool wasExpensive;
-                TempList<Crewman> crew;
-                TempHashSet<Crewman> crewHash;
+                TempList<CrewSoul> crew;
+                TempHashSet<CrewSoul> crewHash;
                 Job job;
                 int randCrewOffset;
                 // Dequeuing, allocating, recording and drawing from Rand share the lock so the
@@ -237,15 +280,16 @@ namespace Garvetix.Ships.Crew
                 lock (_jobs)
                 {
                     if (!_jobs.TryDequeue(out job)) { break; }
-                    crew = TempList<Crewman>.Alloc();
-                    crewHash = TempHashSet<Crewman>.Alloc();
+                    crew = TempList<CrewSoul>.Alloc();
+                    crewHash = TempHashSet<CrewSoul>.Alloc();
                     _foundCrews.Add((job, crew, crewHash));
-                    randCrewOffset = Rand.Int32(0, Ship.Crew.Count - 1);
+                    randCrewOffset = Rand.Int32(0, Ship.Crew.Assigned.Count - 1);
                 }
                 job.OnUpdatingCrew(out wasExpensive);
                 var desiredCrew = job.DesiredCrew;
-                if (desiredCrew > 0 && !GetCrewForJob(job, crew, crewHash, desiredCrew, ref wasExpensive,
-                    randCrewOffset))
+                // A job that keeps the crew it was given is left as it is.
+                if (job.StaticCrewAssignments || (desiredCrew > 0 && !GetCrewForJob(job, crew, crewHash, desiredCrew, ref wasExpensive,
+                    randCrewOffset)))
                 {
                     crew.Clear();
                     crew.Add(null);
@@ -261,14 +305,14 @@ namespace Garvetix.Ships.Crew
         /// Fills crew with up to desiredCrew crewmen, highest priority first, and returns whether
         /// that set differs from the job's current crew.
         /// </summary>
-        bool GetCrewForJob(Job job, List<Crewman> crew, HashSet<Crewman> crewHash, int desiredCrew, ref bool wasExpensive,
+        bool GetCrewForJob(Job job, List<CrewSoul> crew, HashSet<CrewSoul> crewHash, int desiredCrew, ref bool wasExpensive,
             int randCrewOffset)
         {
             var hasChanges = false;
             int maxPriority;
             var priorities = TempList<int>.Alloc();
 
-            void _TestAndInsert(Crewman cm, float dist)
+            void _TestAndInsert(CrewSoul cm, float dist)
             {
                 var otherJob = cm.Job;
                 if (otherJob == job) { return; }
@@ -298,7 +342,7 @@ namespace Garvetix.Ships.Crew
                     }
                 }
 
-                if (!job.CanAssignCrewman(cm))
+                if (!job.IsValidFor(cm))
                 {
                     return;
                 }
@@ -308,7 +352,7 @@ namespace Garvetix.Ships.Crew
             }
 
 
-            void _Insert(Crewman crew2, int priority)
+            void _Insert(CrewSoul crew2, int priority)
             {
                 // Appending is the common case because candidates come roughly in order of
                 // distance.
@@ -374,7 +418,7 @@ namespace Garvetix.Ships.Crew
                 for (var i = 0; i < job.AssignedCrew.Count; i++)
                 {
                     var otherCr = job.AssignedCrew[i];
-                    if (otherCr.Ship == Ship && job.GetPriority(otherCr) is int priorityInt)
+                    if (job.IsValidFor(otherCr) && job.GetPriority(otherCr, true) is int priorityInt)
                     { _Insert(otherCr, priorityInt); }
                     else
                     { hasChanges = true; }
@@ -385,8 +429,15 @@ namespace Garvetix.Ships.Crew
                 // Reaching here means the crew must be searched, which workers treat as costly.
                 wasExpensive = true;
 
-                if (job.GetSearchOrigin(out IntRect? origin, out float distanceToOrigin))
+                using var additionalSearchShips = TempList<Ship>.Alloc();
+                if (job.GetSearchOrigin(out Destination? originDest, out float distanceToOrigin, additionalSearchShips))
                 {
+                    // An origin on this ship (a part, or a point anchored to it) is searched along
+                    // the ship's paths; any other origin is measured in a straight line.
+                    IntVector2? originCell = originDest?.ShipCell
+                        ?? (originDest?.Part is { } originPart && originPart.Ship == Ship ? (IntVector2?)originPart.Location : null)
+                        ?? (originDest?.SpacePointAnchorShip == Ship ? (IntVector2?)Ship.GetCellFromShipLoc(originDest.Value.SpecificPoint!.Value) : null);
+                    IntRect? origin = originCell is IntVector2 oc ? new IntRect(oc, 1, 1) : null;
                     if (origin != null)
                     {
                         foreach (var (testCrewman, path) in Ship.Paths.SearchCrewFrom(origin.Value,
@@ -394,13 +445,14 @@ namespace Garvetix.Ships.Crew
                         {
                             // The threshold is added to every candidate distance so a crewman only
                             // leaves an equal-priority job that is clearly closer.
-                            _TestAndInsert(testCrewman, path + distanceToOrigin + Rules.EqualPriorityJobDistanceThreshold);
+                            _TestAndInsert(testCrewman.Soul, path + distanceToOrigin + Rules.EqualPriorityJobDistanceThreshold);
                             if (_HasBestPossibleCrew()) { return hasChanges; }
                         }
                         // Crew not reached by the path search are tried by contiguity, with
                         // distance estimated from contiguity and the slowest crew speed.
-                        foreach (var (cm, contiguity) in Ship.PathContiguity.SearchCrewFrom(origin.Value.TopLeft))//如果已经找到一个所有角色中优先级最高的角色(满足desiredCrew),就点到为止
+                        foreach (var (shipCrew, contiguity) in Ship.PathContiguity.SearchCrewFrom(origin.Value.TopLeft))//如果已经找到一个所有角色中优先级最高的角色(满足desiredCrew),就点到为止
                         {
+                            var cm = shipCrew.Soul;
                             if (!crewHash.Contains(cm))
                             {
                                 // Contiguity below 1 is raised to 1, so example: contiguity 3 at
@@ -416,15 +468,28 @@ namespace Garvetix.Ships.Crew
                     }
                     else
                     {
-                        var count = Ship.Crew.Count;
+                        var count = Ship.Crew.Assigned.Count;
                         for (var i = 0; i < count; i++)
                         {
                             var crewmanIndex = (i + randCrewOffset) % count;
-                            var otherCr = Ship.Crew[crewmanIndex];
-                            _TestAndInsert(otherCr, distanceToOrigin + Rules.EqualPriorityJobDistanceThreshold);
+                            var otherCr = Ship.Crew.Assigned[crewmanIndex];
+                            _TestAndInsert(otherCr, _StraightDistance(otherCr) + distanceToOrigin + Rules.EqualPriorityJobDistanceThreshold);
                             if (_HasBestPossibleCrew()) { return hasChanges; }
                         }
                     }
+                    // Crew of the other ships the job names are measured in a straight line.
+                    foreach (var otherShip in additionalSearchShips)
+                    {
+                        if (otherShip == Ship) { continue; }
+                        foreach (var otherCr in otherShip.Crew.Assigned)
+                        {
+                            _TestAndInsert(otherCr, _StraightDistance(otherCr) + distanceToOrigin + Rules.OffShipEqualPriorityJobDistanceThreshold);
+                            if (_HasBestPossibleCrew()) { return hasChanges; }
+                        }
+                    }
+
+                    float _StraightDistance(CrewSoul c) =>
+                        originDest?.SpacePoint is Vector2 p && c.Form != null ? c.Form.DetWorldLocation.DistanceTo(p) : 0f;
                 }
                 
                 // Fewer than the minimum is treated as no crew at all, releasing any current crew.
@@ -462,6 +527,8 @@ namespace Garvetix.Ships.Crew
         {
             void OnAddedToShip(Ship ship);
             void OnRemovingFromShip();
+            void OnAddedToSim(SimRoot sim);
+            void OnRemovingFromSim();
         }
     }
 }

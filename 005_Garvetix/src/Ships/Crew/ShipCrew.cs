@@ -75,7 +75,15 @@ namespace Garvetix.Ships.Crew {
 		public Direction Rotation => p_rotation;
 		public Vector2 DetWorldLocation => this.Ship.DetTransformPointToWorld(Location);
 		public Direction DetWorldRotation => this.Ship.DetTransformRotationToWorld(Rotation);
-		public Vector2? OverrideApparentLocation => p_overrideApparentLocation;
+		public Vector2? OverrideApparentLocation {
+			get => p_overrideApparentLocation;
+			set {
+				if(p_overrideApparentLocation != value) {
+					p_overrideApparentLocation = value;
+					SetNeedsUpdateQuads(false, this.Ship != null);
+				}
+			}
+		}
 
 		public Direction? OverrideApparentRotation {
 			get => p_overrideApparentRotation;

@@ -26,7 +26,7 @@ namespace Garvetix.Ships.Parts;
 [TrackMultipleReferences(ExcludeSerializers = [typeof(BinarySerializer)])]
 internal partial class Part : CommonBasePart,
     PathContiguityManager.IPartMembers,
-    Crewman.IPartMembers,
+    ShipCrew.IPartMembers,
     FireManager.IPartMembers,
     PartsManager.IPartMembers,
     ITarget,
@@ -93,7 +93,7 @@ internal partial class Part : CommonBasePart,
 
     private readonly List<(ContiguousPathSet set, IntRect subPart)> _contiguousPathSets;
     
-    private readonly List<Crewman> _crewPresent;
+    private readonly List<ShipCrew> _crewPresent;
     
     private Dictionary<BuffType, float> _buffs;
 
@@ -105,8 +105,8 @@ internal partial class Part : CommonBasePart,
     public event EventHandler<EventArgs>? Destroying;
     public event EventHandler<EventArgs>? Destroyed;
 
-    public event Action<Crewman>? CrewmanEntered;
-    public event Action<Crewman>? CrewmanLeft;
+    public event Action<ShipCrew>? CrewmanEntered;
+    public event Action<ShipCrew>? CrewmanLeft;
 
     public event EventHandler<EventArgs>? FireIgnited;
     public event EventHandler<EventArgs>? FireExtinguished;
@@ -157,7 +157,7 @@ internal partial class Part : CommonBasePart,
     /// </summary>
     public int CostToRepair => (int)(DamageFraction * Rules.FractionalCostToRepair * Rules.Cost).Ceiling();
 
-    public ReadOnlyCollection<Crewman> CrewPresent { get; }
+    public ReadOnlyCollection<ShipCrew> CrewPresent { get; }
     
     public BlueprintPart? MatchingBlueprintPart { get; private set; }
     
@@ -572,15 +572,15 @@ internal partial class Part : CommonBasePart,
         return false;
     }
 
-    public bool ExistsInSim(SimRoot sim) => Sim == sim && !IsDestroyed;
+    public bool ExistsInSim(SimRoot sim, bool allowNullSim = false) => (sim != null || allowNullSim) && Sim == sim && !IsDestroyed;
     #endregion
 
     #region ITarget Implementation
     
-    Vector2 ITarget.WorldCenter => Ship.Physics.TransformPointToWorld(LocalCenter);
-    Vector2 ITarget.InterpolatedWorldCenter => Ship.TransformPointToWorld(LocalCenter);
-    Direction ITarget.WorldRotation => Ship.Physics.TransformRotationToWorld(Direction);
-    Direction ITarget.InterpolatedWorldRotation => Ship.TransformRotationToWorld(Direction);
+    Vector2 ITarget.DetWorldCenter => Ship.Physics.TransformPointToWorld(LocalCenter);
+    Vector2 ITarget.WorldCenter => Ship.TransformPointToWorld(LocalCenter);
+    Direction ITarget.DetWorldRotation => Ship.Physics.TransformRotationToWorld(Direction);
+    Direction ITarget.WorldRotation => Ship.TransformRotationToWorld(Direction);
     Vector2 ITarget.WorldVelocity => Ship.Physics.Body.LinearVelocity;
     Angle ITarget.AngularVelocity => (Angle)Ship.Physics.Body.AngularVelocity;
     Vector2 ITarget.WorldAcceleration => Ship.Thrusters.WorldLinearAcceleration;
@@ -619,8 +619,8 @@ internal partial class Part : CommonBasePart,
     }
     #endregion
 
-    #region Crewman.IPartMembers
-    void Crewman.IPartMembers.OnCrewmanEntered(Crewman crewman)
+    #region ShipCrew.IPartMembers
+    void ShipCrew.IPartMembers.OnCrewEntered(ShipCrew crewman)
     {
         if (crewman == null)
             throw new ArgumentNullException(nameof(crewman));
@@ -629,7 +629,7 @@ internal partial class Part : CommonBasePart,
         CrewmanEntered?.Invoke(crewman);
     }
 
-    void Crewman.IPartMembers.OnCrewmanLeft(Crewman crewman)
+    void ShipCrew.IPartMembers.OnCrewLeft(ShipCrew crewman)
     {
         if (crewman == null)
             throw new ArgumentNullException(nameof(crewman));

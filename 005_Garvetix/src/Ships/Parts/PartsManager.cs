@@ -230,7 +230,7 @@ internal class PartsManager : CommonBasePartsManager<Part>
 				throw new ArgumentOutOfRangeException();
 		}
 
-		using TempList<Crewman> crewHere = TempList<Crewman>.Alloc();
+		using TempList<ShipCrew> crewHere = TempList<ShipCrew>.Alloc();
 		// The crew are copied to a temp list first, because UpdateCurrentPart may change the
 		// collection that GetCrewAt reads from.
 		crewHere.AddRange(Ship.Crew.GetCrewAt(part.Rect));
@@ -373,32 +373,32 @@ internal class PartsManager : CommonBasePartsManager<Part>
 
 		if (killCrew)
 		{
-			using TempList<Crewman> crewHere = TempList<Crewman>.Alloc();
+			using TempList<ShipCrew> crewHere = TempList<ShipCrew>.Alloc();
 			crewHere.AddRange(Ship.Crew.GetCrewAt(part.Rect));
 			for (int k = 0; k < crewHere.Count; k += 1)
 			{
-				crewHere[k].Kill(DeathCause.LostInSpace);
+				crewHere[k].Soul.Kill(DeathCause.LostInSpace);
 			}
 		}
 		else if (moveCrew)
 		{
 			// Move back to the source or delete.
-			using TempList<Crewman> crewHere = TempList<Crewman>.Alloc();
+			using TempList<ShipCrew> crewHere = TempList<ShipCrew>.Alloc();
 			crewHere.AddRange(Ship.Crew.GetCrewAt(part.Rect));
 			for (int k = 0; k < crewHere.Count; k += 1)
 			{
-				Crewman crewman = crewHere[k];
+				ShipCrew crewman = crewHere[k];
 				// If a crewman cannot go back to the source, it is removed from the ship so it is
 				// not left on a cell that no longer exists.
-				if (!crewman.ResetToSource())
+				if (!crewman.Soul.ResetToSource())
 				{
-					Ship.Crew.RemoveCrewman(crewman, false, true);
+					crewman.Soul.Delete(false);
 				}
 			}
 		}
 		else
 		{
-			using TempList<Crewman> crewHere = TempList<Crewman>.Alloc();
+			using TempList<ShipCrew> crewHere = TempList<ShipCrew>.Alloc();
 			crewHere.AddRange(Ship.Crew.GetCrewAt(part.Rect));
 			for (int k = 0; k < crewHere.Count; k += 1)
 			{

@@ -66,7 +66,7 @@ namespace Garvetix.Ships.Parts
 
                 using (TempList<ContiguousPartsSet<Part>> sets = TempList<ContiguousPartsSet<Part>>.Alloc())
                 using (TempList<Part> splitParts = TempList<Part>.Alloc())
-                using (TempList<Crewman> crew = TempList<Crewman>.Alloc())
+                using (TempList<ShipCrew> crew = TempList<ShipCrew>.Alloc())
                 using (TempList<Door> doors = TempList<Door>.Alloc())
                 using (TempList<IntVector2> fires = TempList<IntVector2>.Alloc())
                 {
@@ -97,10 +97,10 @@ namespace Garvetix.Ships.Parts
                                     ship.Doors.AddDoor(door);
                                 }
                                 doors.Clear();
-                                foreach (Crewman crewman in crew)
+                                foreach (ShipCrew crewman in crew)
                                 {
-                                    Ship.Crew.RemoveCrewman(crewman);
-                                    ship.Crew.AddCrewman(crewman);
+                                    Ship.Crew.RemoveCrew(crewman, false);
+                                    ship.Crew.AddCrew(crewman, false);
                                 }
                                 crew.Clear();
                                 foreach (IntVector2 fire in fires)
@@ -116,13 +116,13 @@ namespace Garvetix.Ships.Parts
                     }
 
                     // Unassign invalid crew
-                    foreach (Crewman crewman in Ship.Crew)
+                    foreach (ShipCrew crewman in Ship.Crew.OnShip)
                     {
                         // Crew left behind may hold jobs whose ship is now another piece; those
                         // assignments are dropped.
-                        Job job = crewman.Job;
+                        Job job = crewman.Soul.Job;
                         if (job != null && job.Ship != Ship)
-                            job.UnassignCrewman(crewman);
+                            job.UnassignCrew(crewman.Soul);
                     }
 
                     // Fixtures change with the lost parts and are rebuilt before the ship is
@@ -134,11 +134,11 @@ namespace Garvetix.Ships.Parts
 
                     foreach (Ship ship in newShips)
                     {
-                        foreach (Crewman crewman in ship.Crew)
+                        foreach (ShipCrew crewman in ship.Crew.OnShip)
                         {
-                            Job job = crewman.Job;
+                            Job job = crewman.Soul.Job;
                             if (job != null && job.Ship != ship)
-                                job.UnassignCrewman(crewman);
+                                job.UnassignCrew(crewman.Soul);
                         }
                         // Blueprints and metadata follow the moved parts; blueprints are rebuilt
                         // first, and part metadata is culled only after the other copies.

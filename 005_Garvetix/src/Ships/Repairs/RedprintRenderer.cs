@@ -1,6 +1,6 @@
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Scene.Dim2;

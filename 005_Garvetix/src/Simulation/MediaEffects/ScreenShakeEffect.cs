@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Garvetix.Ships.Buffs;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Serialization;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Graphics;
 using Halfling.Particles;
 using Halfling.Scene2D;

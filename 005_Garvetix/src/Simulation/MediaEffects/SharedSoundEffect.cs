@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Logging;

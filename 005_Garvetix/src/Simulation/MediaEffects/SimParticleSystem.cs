@@ -1,6 +1,6 @@
 using System;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Particles;

@@ -56,7 +56,7 @@ namespace Halfling.Gui.Components.Rects
                         // The rect is set right away because no resize event fires for the
                         // window's current size; origin stays at zero so the rect always covers
                         // the whole window.
-                        _srp.ScreenRect = new Rect(Vector2D.Zero, p_window.Size);
+                        _srp.ScreenRect = new Rect(Vector2.Zero, p_window.Size);
                     }
                 }
 
@@ -72,15 +72,15 @@ namespace Halfling.Gui.Components.Rects
         /// <summary>
         /// Without a window the rect keeps this size; nothing resizes it later.
         /// </summary>
-        public FullWindowRectProvider(Vector2D defaultSize)
+        public FullWindowRectProvider(Vector2 defaultSize)
         {
             _srp = new SimpleRectProvider(Rect.Zero, this);
-            _srp.ScreenRect = new Rect(Vector2D.Zero, defaultSize);
+            _srp.ScreenRect = new Rect(Vector2.Zero, defaultSize);
         }
 
         private void OnWindowResized(object sender, EventArgs e)
         {
-            _srp.ScreenRect = new Rect(Vector2D.Zero, Window.Size);
+            _srp.ScreenRect = new Rect(Vector2.Zero, Window.Size);
         }
 
     }

@@ -1,13 +1,21 @@
+using System.Linq;
+using Halfling.Gui.Components.Scrolling;
+
 namespace Halfling.Gui.Quick.WidgetModifiers
 {
 	/// <summary>
 	/// Sets when the scroll box shows its horizontal scroll bar.
 	/// </summary>
-	public sealed record ScrollBoxShowHorizontalModifier(ScrollBarShowMode ShowHorizontal) : QuickWidgetModifier<ScrollBox<Widget>>
+	public sealed record ScrollBoxShowHorizontalModifier(ScrollBarShowMode ShowHorizontal) : QuickWidgetModifier<Widget>
 	{
-		public override void Modify(ScrollBox<Widget> widget)
+		public override void Modify(Widget widget)
 		{
-			widget.ScrollBarController.ShowHorizontal = ShowHorizontal;
+			// A scroll box, or any widget that scrolls its content (a multi-line text field), carries
+			// a scroll bar controller among its components.
+			foreach (var controller in widget.Components.OfType<WidgetScrollBarController>())
+			{
+				controller.ShowHorizontal = ShowHorizontal;
+			}
 		}
 	}
 }

@@ -3,7 +3,7 @@ using Garvetix.Game.Gui;
 using Garvetix.Generators.Ships;
 using Garvetix.Input;
 using Garvetix.Localization;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Gui;
 using Halfling.Gui.Components.Selection;
 using Halfling.ObjectText;

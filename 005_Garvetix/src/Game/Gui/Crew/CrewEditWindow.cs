@@ -15,7 +15,6 @@ using Halfling.Gui.Components.Focus;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Layouts;
 using Halfling.Gui.Widgets;
 using Halfling.Input;
 using Halfling.Pooling;

@@ -829,7 +829,7 @@ namespace Garvetix.Game.Gui.Crew
 		}
 		private async void OnLoadClicked(bool replaceExisting)
 		{
-			string savePath = await ShipLibraryDialog.Show(ShipDialogMode.Load, null, 0, int.MaxValue, false);
+			string savePath = await ShipLibraryDialog.Show(ShipDialogMode.Load, null, 0, int.MaxValue);
 			// The dialog is awaited, so the box may have closed or the simulation changed
 			// meanwhile, and the ship is checked again afterwards.
 			if (savePath == null || _ship?.Sim != Sim)

@@ -9,7 +9,6 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Roles;
 using Halfling;
-using Halfling.App;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components;

@@ -12,7 +12,6 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Input;
 using Halfling.Pooling;
-using Halfling.Utils;
 
 namespace Garvetix.Game.Gui.Paint
 {

@@ -4,7 +4,6 @@ using Garvetix.Game.SelectionStates;
 using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Paint;
-using Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Pooling;

@@ -14,7 +14,6 @@ using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Resources;
 using Garvetix.Simulation;
 using Halfling;
-using Halfling.App;
 using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Gui;

@@ -15,7 +15,6 @@ using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Resources;
 using Garvetix.Gui;
 using Halfling;
-using Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;

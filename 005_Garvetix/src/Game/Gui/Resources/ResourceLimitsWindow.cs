@@ -1,5 +1,4 @@
 using Halfling;
-using Halfling.App;
 using Halfling.Gui;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Components.Focus;

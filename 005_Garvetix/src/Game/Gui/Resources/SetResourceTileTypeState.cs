@@ -7,7 +7,6 @@ using Garvetix.Resources;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Resources;
-using Halfling.App;
 using Halfling.Pooling;
 
 namespace Garvetix.Game.Gui.Resources

@@ -1,4 +1,3 @@
-using Garvetix.Input.Inputs;
 using Garvetix.Ships.Commands;
 using Halfling;
 using Halfling.Network;

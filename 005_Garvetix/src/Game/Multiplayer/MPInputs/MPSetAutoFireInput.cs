@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
-using Halfling.Logic;
 using Halfling.Serialization;
 
 namespace Garvetix.Game.Multiplayer.MPInputs;

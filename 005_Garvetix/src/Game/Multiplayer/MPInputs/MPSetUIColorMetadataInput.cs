@@ -1,5 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Rules;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Halfling.Developer.Editing;

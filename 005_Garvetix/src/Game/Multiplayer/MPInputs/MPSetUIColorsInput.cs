@@ -2,7 +2,6 @@ using Garvetix.Data;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.UI;
 using Halfling.Developer.Editing;
-using Halfling.Math;
 using Halfling.Network;
 using Halfling.Serialization;
 using System;

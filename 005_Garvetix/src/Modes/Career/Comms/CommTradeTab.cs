@@ -12,7 +12,6 @@ using Garvetix.Localization;
 using System;
 using System.Collections.Generic;
 using Halfling;
-using Halfling.App;
 using System.Threading.Tasks;
 using Halfling.Pooling;
 using Garvetix.Game;

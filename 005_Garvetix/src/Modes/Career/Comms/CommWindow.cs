@@ -16,7 +16,6 @@ using Halfling.Gui;
 using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Text;
-using Halfling.Gui.Text;
 using Halfling.Logging;
 using Halfling.PortableHashing;
 

@@ -1,7 +1,6 @@
 using System;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Ships.Parts;
-using Halfling.Assets;
 using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Serialization;

@@ -5,7 +5,6 @@ using Garvetix.Gui;
 using Garvetix.Ships;
 using Garvetix.Input;
 using Garvetix.Localization;
-using Garvetix.Serialization;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Halfling;

@@ -1,6 +1,5 @@
 using Garvetix.Resources;
 using Halfling;
-using Halfling.Mathematics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;

@@ -58,7 +58,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             get
             {
                 // With no teams, every non-observer player counts as their own side.
-                int teams = this.Teams > 0 ? this.Teams : MPPlayers.Count(p => !p.IsObserver);
+                int teams = this.Teams > 0 ? this.Teams : Players.Count(p => !p.IsObserver);
                 // Each team can win at most VictoryPointLimit-1 rounds without ending the game, so
                 // one more round always decides it. Example: 3 teams, limit 5 gives 3*4+1 = 13
                 // rounds.

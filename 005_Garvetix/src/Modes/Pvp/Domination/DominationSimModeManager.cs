@@ -17,7 +17,6 @@ namespace Garvetix.Modes.Pvp.Domination
 	using Halfling.Timing;
 	using Garvetix.Game.Multiplayer;
 	using Garvetix.Game;
-	using Garvetix.Ships.Media;
 	using Halfling.Collections;
 	using Halfling.Graphics;
 

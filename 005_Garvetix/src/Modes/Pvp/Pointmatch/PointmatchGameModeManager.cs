@@ -13,7 +13,6 @@ using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Gui.Components.ToolTips;
 using Halfling.Gui.Dialogs;
-using Halfling.Messaging;
 using Halfling.Network;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

@@ -3,7 +3,7 @@ using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Graphics;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.ObjectText;

@@ -212,7 +212,7 @@ namespace Garvetix.Ships.Crew.Jobs
             return part.IsUnderConstruction ? part : null;
         }
 
-        public override int? GetBaseRolePriority(Roles.Role role)
+        public override int? GetBaseRolePriority(Ships.Roles.Role role)
         {
             if (Ship == null)
                 return default;
@@ -220,7 +220,7 @@ namespace Garvetix.Ships.Crew.Jobs
             int priority;
             if (Ship.Rules.AssociateConstructJobWithPart != null)
             {
-                var priorityKey = new Roles.PriorityKey(Ship.Rules.AssociateConstructJobWithPart.Value, FakeComponentID);
+                var priorityKey = new Ships.Roles.PriorityKey(Ship.Rules.AssociateConstructJobWithPart.Value, FakeComponentID);
                 if (role == null || !role.Priorities.TryGetValue(priorityKey, out priority))
                     priority = Ship.Rules.DefaultConstructPriority;
             }

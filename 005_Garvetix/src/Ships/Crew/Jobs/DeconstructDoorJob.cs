@@ -125,12 +125,12 @@ namespace Garvetix.Ships.Crew.Jobs
             newDest = new Destination();
         }
 
-        public override int? GetBaseRolePriority(Roles.Role role)
+        public override int? GetBaseRolePriority(Ships.Roles.Role role)
         {
             int priority;
             if (Ship.Rules.AssociateDeconstructJobWithPart != null)
             {
-                var priorityKey = new Roles.PriorityKey(Ship.Rules.AssociateDeconstructJobWithPart.Value, SalvageJob.FakeDeconstructComponentID);
+                var priorityKey = new Ships.Roles.PriorityKey(Ship.Rules.AssociateDeconstructJobWithPart.Value, SalvageJob.FakeDeconstructComponentID);
                 if (role == null || !role.Priorities.TryGetValue(priorityKey, out priority))
                     priority = Ship.Rules.DefaultDeconstructPriority;
             }

@@ -79,7 +79,7 @@ namespace Garvetix.Ships.Crew.Jobs
             return GetBaseRolePriority(null);
         }
 
-        public sealed override int? GetBaseRolePriority(Roles.Role role)
+        public sealed override int? GetBaseRolePriority(Ships.Roles.Role role)
         {
             // This sits far below any real job's priority, so it acts only as a fallback that
             // every crew can take.

@@ -4,6 +4,7 @@ using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
+using Garvetix.Crew;
 using Garvetix.Data;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
@@ -25,7 +26,7 @@ namespace Garvetix.Ships.Crew.Jobs
 		Time _timeWithoutHighPriorityPrerequisiteMet;
 		Time? _lastUpdateCrewTime;
 
-		public event Action<Job, Crewman> CrewmanLeft;
+		public event Action<Job, CrewSoul> CrewmanLeft;
 		public event EventHandler<EventArgs> GainedMinCrew;
 		public event EventHandler<EventArgs> LostMinCrew;
 
@@ -52,13 +53,13 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		public bool AreHighPriorityPrerequisitesMet => _timeWithoutHighPriorityPrerequisiteMet < _partCrew.Rules.PrerequisitesUnmetAbandonDelay;
 
-		public ReadOnlyCollection<Crewman> ArrivedCrew { get; }
-		private readonly List<Crewman> _arrivedCrew = new List<Crewman>();
-		private readonly Dictionary<Crewman, int> _crewDestinationIndexes = new Dictionary<Crewman, int>();
+		public ReadOnlyCollection<CrewSoul> ArrivedCrew { get; }
+		private readonly List<CrewSoul> _arrivedCrew = new List<CrewSoul>();
+		private readonly Dictionary<CrewSoul, int> _crewDestinationIndexes = new Dictionary<CrewSoul, int>();
 
 
 		private readonly List<CrewLocation> _unusedCrewLocations = new List<CrewLocation>();
-		private readonly Dictionary<Crewman, CrewLocationWrapper> _usedCrewLocations = new Dictionary<Crewman, CrewLocationWrapper>();
+		private readonly Dictionary<CrewSoul, CrewLocationWrapper> _usedCrewLocations = new Dictionary<CrewSoul, CrewLocationWrapper>();
 
 
 		public PartCrewJob(PartCrew partCrew)
@@ -66,9 +67,6 @@ namespace Garvetix.Ships.Crew.Jobs
 			if (partCrew == null) throw new ArgumentNullException(nameof(partCrew));
 			_partCrew = partCrew;
 			ArrivedCrew = _arrivedCrew.AsReadOnly();
-
-			CrewmanAssigned += OnCrewmanAssigned;
-			CrewmanUnassigned += OnCrewmanUnassigned;
 
 			if (partCrew.Rules.CrewLocations != null)
 			{
@@ -101,17 +99,17 @@ namespace Garvetix.Ships.Crew.Jobs
 			_lastUpdateCrewTime = Sim.LogicalTime;
 		}
 
-		public override bool IsCrewmanSticky(Crewman crewman)
+		public override bool IsCrewmanSticky(CrewSoul crewman)
 		{
 			// Stickiness is withheld while more crew have arrived than the rules ask for, so the
-			// trim in OnCrewmanArrived can still remove someone.
+			// trim in OnCrewArrived can still remove someone.
 			return _arrivedCrew.Count <= _partCrew.Rules.Crew // trimming 'excess' crew comes first
 				&& _arrivedCrew.Contains(crewman)
 				&& AssignedCrew.Count >= MinAssignedCrew
 				&& GetBaseRolePriority(crewman.Role) != null;
 		}
 
-		public override Destination GetDestination(Crewman crewman)
+		public override Destination GetDestination(CrewSoul crewman)
 		{
 			if (crewman == null) throw new ArgumentNullException(nameof(crewman));
 			if (AssignedCrew.Contains(crewman) == false)
@@ -137,7 +135,7 @@ namespace Garvetix.Ships.Crew.Jobs
 					Rand.Single(partRect.Top + 0.01f, partRect.Bottom - 0.01f)));
 		}
 
-		public override void OnCrewmanArrived(Crewman crewman, out Destination newDest)
+		public override void OnCrewArrived(CrewSoul crewman, Time dt, out Destination newDest)
 		{
 			if (crewman == null) throw new ArgumentNullException(nameof(crewman));
 
@@ -155,45 +153,45 @@ namespace Garvetix.Ships.Crew.Jobs
 				// index; -1 matches nobody, so ties then go to the first found.
 				if (!_crewDestinationIndexes.TryGetValue(crewman, out int destIndex))
 					destIndex = -1;
-				UnassignCrewman(GetLowestPriorityArrivedCrew(destIndex));
+				UnassignCrew(GetLowestPriorityArrivedCrew(destIndex));
 			}
 
-			CrewLocation bestCrewLoc = GetBestCrewLocation(crewman.Location);
+			CrewLocation bestCrewLoc = GetBestCrewLocation(crewman.ShipCrew.Location);
 			if (bestCrewLoc != null)
 			{
 				_unusedCrewLocations.Remove(bestCrewLoc);
-				_usedCrewLocations.Add(crewman, new CrewLocationWrapper(crewman, bestCrewLoc));
+				_usedCrewLocations.Add(crewman, new CrewLocationWrapper(crewman.ShipCrew, bestCrewLoc));
 			}
 
 			newDest = default;
 		}
 
-		public override bool GetSearchOrigin(out IntRect? origin, out float distanceToOrigin)
+		public override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin, List<Ship> additionalSearchShips)
 		{
-			origin = _partCrew.Part.PhysicalRect;
+			origin = new Destination(_partCrew.Part);
 			distanceToOrigin = 0f;
 			return true;
 		}
 
-		public override void WriteTo(GenericSerialWriter writer)
+		public void WriteTo(GenericSerialWriter writer)
 		{
-			base.WriteTo(writer);
+			WriteAssignedCrew(writer);
 
 			writer.WriteToPath("ArrivedCrew", _arrivedCrew);
 			writer.WriteToPath("CrewDestinationIndexes", _crewDestinationIndexes);
 		}
 
-		public override void ReadFrom(GenericSerialReader reader)
+		public void ReadFrom(GenericSerialReader reader)
 		{
-			base.ReadFrom(reader);
+			ReadAssignedCrew(reader);
 
 			if (reader.HasValueAt("ArrivedCrew"))
 			{
-				// Replaying OnCrewmanArrived rebuilds crew locations and may fire GainedMinCrew.
+				// Replaying OnCrewArrived rebuilds crew locations and may fire GainedMinCrew.
 				// Destination indexes are read afterwards, so during the replay they hold only
 				// what assignment already put there.
-				foreach (var crewman in reader.ReadFromPath<Crewman[]>("ArrivedCrew")!)
-					OnCrewmanArrived(crewman, out _);
+				foreach (var crewman in reader.ReadFromPath<CrewSoul[]>("ArrivedCrew")!)
+					OnCrewArrived(crewman, default, out _);
 			}
 
 			if (reader.HasValueAt("CrewDestinationIndexes"))
@@ -202,14 +200,18 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		public override string ToString() => $"{base.ToString()} for {_partCrew.Part}";
 
-		public override string GetJobName(Crewman c)
+		public override string GetJobName(CrewSoul c)
 		{
 			if (c.Destination.HasDestination)
 				return Strings.FormatText("Jobs/OperateTravelingFmt", StringTools.EscapeForXml(Part.Rules.NameKey.Text));	
 			return Strings.FormatText("Jobs/OperateArrivedFmt", StringTools.EscapeForXml(Part.Rules.NameKey.Text));	
 		}
 
-		private void OnCrewmanAssigned(Job job, Crewman crewman)
+		protected override void OnCrewAssigned(CrewSoul crew) => OnCrewmanAssigned(this, crew);
+
+		protected override void OnCrewUnassigned(CrewSoul crew) => OnCrewmanUnassigned(this, crew);
+
+		private void OnCrewmanAssigned(Job job, CrewSoul crewman)
 		{
 			if (_partCrew.Rules.CrewDestinations.Length == 0)
 				return;
@@ -255,7 +257,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			}
 		}
 
-		private void OnCrewmanUnassigned(Job job, Crewman crewman)
+		private void OnCrewmanUnassigned(Job job, CrewSoul crewman)
 		{
 			_crewDestinationIndexes.Remove(crewman);
 
@@ -297,10 +299,10 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		private class CrewLocationWrapper
 		{
-			private readonly Crewman _crewman;
+			private readonly ShipCrew _crewman;
 			private readonly CrewLocation _crewLoc;
 
-			public CrewLocationWrapper(Crewman crewman, CrewLocation crewLoc)
+			public CrewLocationWrapper(ShipCrew crewman, CrewLocation crewLoc)
 			{
 				_crewman = crewman;
 				_crewLoc = crewLoc;
@@ -341,9 +343,9 @@ namespace Garvetix.Ships.Crew.Jobs
 			}
 		}
 
-		private Crewman GetLowestPriorityArrivedCrew(int preferDestIndex)
+		private CrewSoul GetLowestPriorityArrivedCrew(int preferDestIndex)
 		{
-			Crewman worstCrew = null;
+			CrewSoul worstCrew = null;
 			int worstPriority = int.MaxValue;
 			foreach (var crewman in _arrivedCrew)
 			{
@@ -370,6 +372,9 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		public override int? GetBaseRolePriority(Role role)
 		{
+			// Crew without a home ship have no role, and no priority for operating parts.
+			if (role == null)
+				return null;
 			if (role.Priorities.TryGetValue(_partCrew.Rules.PriorityKey, out int priority) == false)
 				priority = _partCrew.Rules.DefaultPriority;
 

@@ -22,11 +22,11 @@ namespace Garvetix.Ships.Crew.Pathing
 		public IReadOnlyCollection<ContiguousPathSet> AdjacentSets => this._adjacent;
 		public int ContiguityNumber { get; private set; }
 		public IntRect Bounds { get; private set; }
-		public IReadOnlyCollection<Crewman> CrewPresent => this._crewPresent;
+		public IReadOnlyCollection<ShipCrew> CrewPresent => this._crewPresent;
 
 		private readonly List<(Part part, IntRect subRect)> _subParts = new();
 		private readonly List<ContiguousPathSet> _adjacent = new();
-		private readonly List<Crewman> _crewPresent = new();
+		private readonly List<ShipCrew> _crewPresent = new();
 
 		/// <summary>
 		/// Bounds starts at the whole part rect, not the sub-rect, so it always covers at least the
@@ -106,7 +106,7 @@ namespace Garvetix.Ships.Crew.Pathing
 			this.ContiguityNumber = num;
 		}
 
-		private void OnCrewmanEntered(Crewman c)
+		private void OnCrewmanEntered(ShipCrew c)
 		{
 			// The same part might be contained in multiple path sets with different sub-rect sizes. As crew can't
 			// change their cells between calls and we basically only want to know their *current* cell, we loop over
@@ -121,7 +121,7 @@ namespace Garvetix.Ships.Crew.Pathing
 			}
 		}
 
-		private void OnCrewmanLeft(Crewman c)
+		private void OnCrewmanLeft(ShipCrew c)
 		{
 			// Removal is not checked against the sub-rect, so a crewman who was never added is
 			// simply not found.

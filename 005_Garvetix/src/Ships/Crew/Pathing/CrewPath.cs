@@ -12,7 +12,7 @@ namespace Garvetix.Ships.Crew.Pathing
 	/// </summary>
 	partial class CrewPath : IEnumerator<Vector2>, PathManager.ICrewPathMembers
 	{
-		public Crewman Crewman { get; set; }
+		public ShipCrew Crew { get; set; }
 
 		object IEnumerator.Current => this.Current;
 		public Vector2 Current { get; private set; }
@@ -88,7 +88,7 @@ namespace Garvetix.Ships.Crew.Pathing
 			this._gridPath.Clear();
 			this._finalPoint = null;
 			this._nextIndex = 0;
-			this.Crewman = null;
+			this.Crew = null;
 			this.TotalLength = 0f;
 
 			ObjectPool<CrewPath>.Recycle(this);

@@ -98,21 +98,21 @@ internal class PathContiguityManager : ShipComponent, IEnumerable<ContiguousPath
     public IEnumerator<ContiguousPathSet> GetEnumerator() => _contiguitySets.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-    public IEnumerable<(Crewman crew, int iters)> SearchCrewFrom(IntVector2 searchOrigin)
+    public IEnumerable<(ShipCrew crew, int iters)> SearchCrewFrom(IntVector2 searchOrigin)
     {
         // A cell with no part gives an empty result instead of throwing.
         var part = Ship.Parts[searchOrigin];
-        return part is null ? Enumerable.Empty<(Crewman, int)>() : SearchCrewFrom(part);
+        return part is null ? Enumerable.Empty<(ShipCrew, int)>() : SearchCrewFrom(part);
     }
-    public IEnumerable<(Crewman crew, int iters)> SearchCrewFrom(Part searchOrigin, IntRect? fromRect = null)
+    public IEnumerable<(ShipCrew crew, int iters)> SearchCrewFrom(Part searchOrigin, IntRect? fromRect = null)
     {
         ArgumentNullException.ThrowIfNull(searchOrigin);
         return searchOrigin.ContiguousPathSets.Count == 0
-            ? Enumerable.Empty<(Crewman, int)>()
+            ? Enumerable.Empty<(ShipCrew, int)>()
             : SearchCrewFrom(searchOrigin.ContiguousPathSets, fromRect);
     }
 
-    public IEnumerable<(Crewman crew, int iters)> SearchCrewFrom(ContiguousPathSet searchOrigin)
+    public IEnumerable<(ShipCrew crew, int iters)> SearchCrewFrom(ContiguousPathSet searchOrigin)
     {
         foreach (var (set, iters) in SearchSetsFrom(searchOrigin))
         {
@@ -123,7 +123,7 @@ internal class PathContiguityManager : ShipComponent, IEnumerable<ContiguousPath
         }
     }
 
-    public IEnumerable<(Crewman crew, int iters)> SearchCrewFrom(IList<(ContiguousPathSet set, IntRect rect)> searchOrigins, IntRect? fromRect = null)
+    public IEnumerable<(ShipCrew crew, int iters)> SearchCrewFrom(IList<(ContiguousPathSet set, IntRect rect)> searchOrigins, IntRect? fromRect = null)
     {
         foreach (var (set, iters) in SearchSetsFrom(searchOrigins, fromRect))
         {

@@ -115,7 +115,7 @@ namespace Garvetix.Ships.Crew.Pathing
 
             if (_paths.Remove(path))
             {
-                path.Crewman = null;
+                path.Crew = null;
 
                 // Traffic is taken off with the same amount that RegisterPath added.
                 AddPathTraffic(path, -Rules.TotalPathTrafficIncrease);
@@ -142,7 +142,7 @@ namespace Garvetix.Ships.Crew.Pathing
             return false;
         }
 
-        public IEnumerable<(Crewman Crewman, float Distance)> SearchCrewFrom(IntRect searchOrigin, bool useTraffic, int maxSearchIterations = int.MaxValue)
+        public IEnumerable<(ShipCrew Crewman, float Distance)> SearchCrewFrom(IntRect searchOrigin, bool useTraffic, int maxSearchIterations = int.MaxValue)
         {
             // Before any walkable part has been added there is no grid, so nothing is found.
             if (_pathfinders == null)
@@ -154,8 +154,8 @@ namespace Garvetix.Ships.Crew.Pathing
 
             foreach ((IntVector2 cellLoc, float dist) in pathfinder.FindAllShortestPaths(searchOrigin, null, maxSearchIterations, true))
             {
-                IEnumerable<Crewman> crew = Ship.Crew.GetCrewAt(cellLoc);
-                foreach (Crewman man in crew)
+                IEnumerable<ShipCrew> crew = Ship.Crew.GetCrewAt(cellLoc);
+                foreach (ShipCrew man in crew)
                     yield return (man, dist);
             }
         }

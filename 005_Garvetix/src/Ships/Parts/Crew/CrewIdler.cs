@@ -1,3 +1,4 @@
+using Garvetix.Crew;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Crew.Pathing;
 using Halfling.Geometry;
@@ -23,7 +24,7 @@ namespace Garvetix.Ships.Parts.Crew
 
     public CrewIdlerRules Rules { get; }
 
-    public List<Crewman> AssignedCrew { get; } = new List<Crewman>();
+    public List<CrewSoul> AssignedCrew { get; } = new List<CrewSoul>();
 
     public CrewIdler(CrewIdlerRules rules)
       : base((PartComponentRules) rules)

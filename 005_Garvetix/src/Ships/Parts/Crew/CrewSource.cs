@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Garvetix.Crew;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Crew;
@@ -17,12 +18,12 @@ using Halfling.Serialization;
 using Color = Halfling.Graphics.Color;
 
 namespace Garvetix.Ships.Parts.Crew {
-	/// <summary>Hold and assign <see cref="Garvetix.Ships.Crew.Crewman"/>.</summary>
+	/// <summary>Hold and assign <see cref="CrewSoul"/>.</summary>
 	internal class CrewSource : PartComponent, IPartComponentColor {
 		public CrewSourceRules Rules { get; }
-		public ReadOnlyCollection<Crewman> AssignedCrew { get; }
+		public ReadOnlyCollection<CrewSoul> AssignedCrew { get; }
 		/// <summary>
-		/// Never negative in normal use, since AssignCrewman refuses to add past Rules.Crew;
+		/// Never negative in normal use, since AssignCrew refuses to add past Rules.Crew;
 		/// ReadFrom goes through the same check.
 		/// </summary>
 		public int RemainingCapacity { get => Rules.Crew - this._assignedCrew.Count; }
@@ -40,7 +41,7 @@ namespace Garvetix.Ships.Parts.Crew {
 					foreach (var crewman in _assignedCrew) {
 						// Existing crew are re-roled here, so a role change reaches crew already
 						// seated, not just ones assigned later.
-						crewman.SetRole(value, true);
+						crewman.RoleID = value;
 					}
 					// Notify listeners that our color may have changed.
 					this.e_colorChanged?.Invoke(this, EventArgs.Empty);
@@ -95,12 +96,12 @@ namespace Garvetix.Ships.Parts.Crew {
 			void OnCrewSourceAdded(CrewSource source);
 		}
 
-		public interface ICrewmanMembers {
+		public interface ICrewSoulMembers {
 			CrewSource? CrewSource { set; }
 			IntVector2 CrewSourceLoc { set; }
 		}
 
-		private readonly List<Crewman> _assignedCrew = new List<Crewman>();
+		private readonly List<CrewSoul> _assignedCrew = new List<CrewSoul>();
 		/// <summary>
 		/// Stays null while nothing is targeted; RemovePartTarget sets it back to null when the
 		/// last target goes.
@@ -118,8 +119,8 @@ namespace Garvetix.Ships.Parts.Crew {
 			AssignedCrew = this._assignedCrew.AsReadOnly();
 		}
 
-		/// <summary>Assigns the given <see cref="Crewman"/> to this source.</summary>
-		public void AssignCrewman(Crewman c) {
+		/// <summary>Assigns the given <see cref="CrewSoul"/> to this source.</summary>
+		public void AssignCrew(CrewSoul c) {
 			// Throws when the source is full, so callers must check RemainingCapacity first.
 			_ = c ?? throw new ArgumentNullException(nameof(c));
 			if (RemainingCapacity <= 0) {
@@ -129,25 +130,25 @@ namespace Garvetix.Ships.Parts.Crew {
 			}
 
 			this._assignedCrew.Add(c);
-			var cs = (ICrewmanMembers)c;
+			var cs = (ICrewSoulMembers)c;
 			// The location is set before the source itself, so the crewman already has its seat
 			// position when its source changes.
 			cs.CrewSourceLoc = this.Part.Location;
 			cs.CrewSource    = this;
 			// Refresh the crewman's color.
-			c.SetRole(this.RoleID, true);
+			c.RoleID = this.RoleID;
 		}
 
-		/// <summary>Unassigns the given <see cref="Ships.Crew.Crewman"/> from this source.</summary>
-		public void UnassignCrewman(Crewman c) {
+		/// <summary>Unassigns the given <see cref="CrewSoul"/> from this source.</summary>
+		public void UnassignCrew(CrewSoul c) {
 			_ = c ?? throw new ArgumentNullException(nameof(c));
 			if (!this._assignedCrew.Remove(c)) {
 				throw new InvalidOperationException(
-					"The specified Crewman was not assigned to this CrewSource."
+					"The specified crew was not assigned to this CrewSource."
 				);
 			}
 
-			((ICrewmanMembers)c).CrewSource = null;
+			((ICrewSoulMembers)c).CrewSource = null;
 		}
 
 		/// <summary>A location near this crew source to idle during downtime.</summary>
@@ -222,11 +223,11 @@ namespace Garvetix.Ships.Parts.Crew {
 		public override void ReadFrom(Halfling.Serialization.Generic.GenericSerialReader reader) {
 			base.ReadFrom(reader);
 
-			// Each loaded crewman goes through AssignCrewman, so its back-reference and role are
+			// Each loaded crewman goes through AssignCrew, so its back-reference and role are
 			// set up again and capacity is still enforced.
-			var crew = reader.ReadFromPath<List<Crewman>>("AssignedCrew")!;
+			var crew = reader.ReadFromPath<List<CrewSoul>>("AssignedCrew")!;
 			foreach (var c in crew) {
-				AssignCrewman(c);
+				AssignCrew(c);
 			}
 		}
 
@@ -262,6 +263,14 @@ namespace Garvetix.Ships.Parts.Crew {
 		public static bool IsPartTargeted(Part part) {
 			_ = part ?? throw new ArgumentNullException(nameof(part));
 			return s_targetedParts.TryGetValue(part, out var sources) && sources.Count > 0;
+		}
+
+		/// <summary>The sources targeting the given <see cref="Part"/>, none when it is not targeted.</summary>
+		public static IReadOnlyList<CrewSource> GetPartTargeters(Part part) {
+			_ = part ?? throw new ArgumentNullException(nameof(part));
+			return s_targetedParts.TryGetValue(part, out var sources)
+				? sources
+				: Array.Empty<CrewSource>();
 		}
 
 		/// <summary>When the given <see cref="Part"/> is destroyed, call this method.</summary>
@@ -317,7 +326,6 @@ namespace Garvetix.Ships.Parts.Crew {
 				}
 			}
 
-			((ICrewManagerMembers)Ship.Crew).OnCrewSourceAdded(this);
 			var thisList = s_shipSources.GetValue(Ship, _ => new List<CrewSource>());
 			thisList.Add(this);
 		}
@@ -325,7 +333,7 @@ namespace Garvetix.Ships.Parts.Crew {
 			// Crew are cut loose before the list is cleared, so no crewman keeps pointing at a
 			// detached source.
 			foreach (var c in this._assignedCrew) {
-				((ICrewmanMembers)c).CrewSource = null;
+				((ICrewSoulMembers)c).CrewSource = null;
 			}
 			this._assignedCrew.Clear();
 

@@ -99,7 +99,7 @@ internal class PartCrew : PartComponent, IPartComponentToggle {
 		foreach (var crewman in this._crewJob!.AssignedCrew) {
 			var destination = this._crewJob.GetDestination(crewman);
 			// Assumes every assigned crewman's destination has a point.
-			crewman.SetLocation(destination.Point!.Value, forceUpdate: true);
+			crewman.ShipCrew?.SetLocation(destination.SpecificPoint!.Value, forceUpdate: true);
 		}
 	}
 

@@ -12,7 +12,7 @@ using System.Text;
 using Halfling.Graphics;
 using Garvetix.Input;
 using Garvetix.Ships;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Input;
 using Halfling.Pooling;
 using Garvetix.Ships.Blueprints;

@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using Garvetix.Ships.Crew;
 using Garvetix.Simulation.MediaEffects;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Graphics;
 using Halfling.Particles;

@@ -1,7 +1,7 @@
-using Garvetix.Ships.Crew;
+using Garvetix.Crew;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Graphics;
 using Halfling.Particles;
@@ -23,9 +23,9 @@ namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 
 		protected override unsafe void UpdateParticles(ParticleSystemState state, float dt, int startIndex, int count)
 		{
-			// Without a Crewman on the data stack, or without a role, the colour falls back to
+			// Without a crew soul on the data stack, or without a role, the colour falls back to
 			// red.
-			DataStack.TryGetValue<Crewman>(out Crewman value);
+			DataStack.TryGetValue<CrewSoul>(out CrewSoul value);
 			Color color = value?.Role?.Color.Displayed ?? Color.Red;
 			// Writes only the slice from startIndex to startIndex + count. Every particle in that
 			// slice gets the same colour.

@@ -1,4 +1,4 @@
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Particles;
 using Halfling.Particles.Updaters;

@@ -1,5 +1,5 @@
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Particles;

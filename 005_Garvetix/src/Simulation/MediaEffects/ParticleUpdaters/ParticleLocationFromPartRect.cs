@@ -2,7 +2,7 @@ using System;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Halfling;
-using Halfling.App;
+using static Halfling.App;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Particles;

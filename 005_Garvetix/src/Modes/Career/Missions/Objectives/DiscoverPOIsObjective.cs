@@ -16,7 +16,6 @@ using Halfling.Random;
 using Halfling.Serialization;
 using Garvetix.GalaxyMap;
 using Garvetix.Localization;
-using Garvetix.Maps;
 using Halfling.Geometry;
 
 namespace Garvetix.Modes.Career.Missions.Objectives;

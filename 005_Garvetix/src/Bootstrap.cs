@@ -1,0 +1,229 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Halfling;
+using Halfling.Application;
+using Halfling.Gui;
+using Halfling.IO;
+using Halfling.Logging;
+using Halfling.Platforms;
+using Halfling.Random;
+using Halfling.Scripting;
+using Halfling.Serialization.Binary;
+using Halfling.Serialization.ObjectBits;
+using Halfling.Serialization.ObjectText;
+using Halfling.Timing;
+
+namespace Garvetix;
+
+/// <summary>
+/// Starts the game: the log and the crash handler, the platform and its window, graphics, input
+/// and audio, Halfling.App's services, <see cref="GameApp"/>, then the director's main loop with
+/// the loading state until the game exits. On Windows the platform is HalflingPlatformWDX; on any
+/// other OS the engine's HeadlessPlatform runs over the host platform (the portable build only),
+/// so the game runs without a window, sound or input. There, SIGINT or SIGTERM (Ctrl+C) asks the
+/// game to exit as its Exit button does.
+/// </summary>
+internal static class Bootstrap
+{
+	private const string CAPTION = "Garvetix";
+
+	private static bool s_crashed;
+
+	public static void RunApp(string[] args)
+	{
+		AppDomain.CurrentDomain.UnhandledException += (_, e) => OnCrash(e.ExceptionObject as Exception);
+		try
+		{
+			Run(args);
+		}
+		catch (Exception e)
+		{
+			OnCrash(e);
+			Environment.ExitCode = 1;
+		}
+		finally
+		{
+			App.Platform?.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// Runs the game, from its platform to the end of the main loop.
+	/// </summary>
+	private static void Run(string[] args)
+	{
+		var gameApp = Start(args);
+
+		using (ListenForExitSignals())
+			App.Director.Run();
+		Logger.Log("Main loop ended.");
+
+		Shutdown(gameApp);
+	}
+
+	/// <summary>
+	/// Brings the game up to its first frame: the platform and the log, Halfling.App's services,
+	/// <see cref="GameApp"/> (which reads the settings), the window, graphics, input and audio,
+	/// and the director with the loading state pushed. The caller runs the director's frames.
+	/// </summary>
+	public static GameApp Start(string[] args)
+	{
+		Logger.Log($"Starting {CAPTION} ({RuntimeInformation.OSDescription}, {RuntimeInformation.FrameworkDescription}); arguments: {string.Join(" ", args)}");
+
+		App.Platform = CreatePlatform();
+		Logger.LogFile = Paths.LogsFolder / "log.txt";
+		Logger.Log($"Platform: {App.Platform.GetDebugText() ?? App.Platform.GetType().Name}");
+		Logger.Log($"System: {App.Platform.GetSystemInfo()}");
+
+		App.BinarySerializer = new BinarySerializer(true);
+		App.ObjectBitsSerializer = new ObjectBitsSerializer(App.BinarySerializer);
+		App.ObjectTextSerializer = new ObjectTextSerializer();
+		App.Preferences = new Preferences();
+		App.Scripts = new ScriptManager();
+		App.Rand = new FastRand();
+		App.Clock = new RealTimeClock();
+
+		var gameApp = new GameApp(args);
+		Logger.Log($"Developer mode: {GameApp.IsDeveloperMode}; no mods: {GameApp.IsNoModsMode}");
+
+		App.Window = App.Platform.CreateWindow(caption: CAPTION);
+		Logger.Log($"Window: {App.Window.GetType().Name} {App.Window.Size.X}x{App.Window.Size.Y}");
+		App.Graphics = App.Platform.CreateGraphicsManager(App.Window);
+		Logger.Log($"Graphics: {App.Graphics.GetType().Name}");
+		App.Input = App.Platform.CreateInputManager(App.Window);
+		Logger.Log($"Input: {App.Input.GetType().Name}");
+		App.Audio = App.Platform.CreateAudioManager();
+		Logger.Log($"Audio: {App.Audio.GetType().Name}");
+		AudioGroups.Create();
+		GuiRoot.GlobalDefaultAudioGroup = AudioGroups.Interface;
+		GuiRoot.GlobalUIScale = (int)Settings.DpiScaleMode / 100f;
+		if (App.Platform is HeadlessPlatform)
+		{
+			// No display paces a null window, so the loop keeps to the frame rate the game targets.
+			App.Window.FpsLimit = (int)Settings.TargetFps;
+		}
+
+		App.Director = new AppDirector();
+		App.Director.PushState(gameApp.CreateInitialState());
+		Logger.Log("Loading.");
+		return gameApp;
+	}
+
+	/// <summary>
+	/// Ends the game once its main loop has ended: <see cref="GameApp.OnExit"/>, the managers and
+	/// the window, then the program left to run after the game.
+	/// </summary>
+	public static void Shutdown(GameApp gameApp)
+	{
+		gameApp.OnExit();
+		App.Audio.Dispose();
+		App.Graphics.Dispose();
+		App.Window.Close();
+		RunFileOnExit();
+		Logger.Log("Exited.");
+	}
+
+	/// <summary>
+	/// The Windows platform where the game runs on Windows; elsewhere the headless platform over
+	/// the host platform, which the portable build carries.
+	/// </summary>
+	private static Platform CreatePlatform()
+	{
+		if (OperatingSystem.IsWindows())
+			return Platform.Create();
+#if HOST_PLATFORM
+		return new HeadlessPlatform(new Halfling.Platforms.Host.HostPlatform());
+#else
+		throw new PlatformNotSupportedException($"This build of {CAPTION} runs on Windows only; the portable build runs elsewhere.");
+#endif
+	}
+
+	/// <summary>
+	/// Headless, SIGINT and SIGTERM ask the game to exit (on the main thread, as the title
+	/// screen's Exit button does); a second signal ends the process at once.
+	/// </summary>
+	private static IDisposable? ListenForExitSignals()
+	{
+		if (App.Platform is not HeadlessPlatform)
+			return null;
+
+		bool asked = false;
+		void OnSignal(PosixSignalContext context)
+		{
+			if (asked)
+				return;
+			asked = true;
+			context.Cancel = true;
+			Logger.Log($"{context.Signal}: exiting.");
+			App.Director.SynchronizationContext.Post(GameApp.UserExit);
+		}
+
+		return new SignalRegistrations(
+			PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal),
+			PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal));
+	}
+
+	private sealed class SignalRegistrations : IDisposable
+	{
+		private readonly PosixSignalRegistration[] _registrations;
+
+		public SignalRegistrations(params PosixSignalRegistration[] registrations)
+		{
+			_registrations = registrations;
+		}
+
+		public void Dispose()
+		{
+			foreach (var registration in _registrations)
+				registration.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// Starts the program the game left to run after it (an installer, or the game itself on a
+	/// restart).
+	/// </summary>
+	private static void RunFileOnExit()
+	{
+		if (GameApp.FileToRunOnExit is not { } run)
+			return;
+
+		var (file, args, workDir) = run;
+		Logger.Log($"Running {file} {args}");
+		using (Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = workDir }))
+		{
+		}
+	}
+
+	/// <summary>
+	/// Logs the exception and shows it: in the game's ErrorBox on Windows, through the platform
+	/// elsewhere (or on standard error when there is no platform yet). Only the first crash is
+	/// shown.
+	/// </summary>
+	private static void OnCrash(Exception? e)
+	{
+		if (s_crashed)
+			return;
+		s_crashed = true;
+
+		string details = e?.ToString() ?? "Unknown error";
+		Logger.LogError(details);
+		if (e != null)
+			App.Platform?.LogPlatformSpecificExceptionInfo(e);
+		string message = e?.Message ?? "Unknown error";
+		try
+		{
+			if (OperatingSystem.IsWindows())
+				Gui.ErrorBox.Show(message, details, Logger.LogFile!, GameApp.Assets?.HasMods ?? false);
+			else if (App.Platform != null)
+				App.Platform.ShowError(message, details, Logger.LogFile);
+			else
+				Console.Error.WriteLine(message);
+		}
+		catch (Exception showError)
+		{
+			Logger.LogError("The error could not be shown: " + showError);
+		}
+	}
+}
