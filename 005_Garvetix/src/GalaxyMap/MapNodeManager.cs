@@ -3,10 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using Garvetix.Game;
 using Garvetix.Simulation.Cameras;
+using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;
 using Halfling.Geometry.Containers2D;
+using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Input;
 using Halfling.Pooling;
@@ -37,6 +39,22 @@ namespace Garvetix.GalaxyMap
 		private readonly GeoTree<MapNode, Vector2> _nodeTree = new GeoTree<MapNode, Vector2>();
 
 		private MapNode _nodeUnderCursor;
+
+		/// <summary>
+		/// How far from a node or a connection, in screen pixels, the cursor still counts as over
+		/// it.
+		/// </summary>
+		private const float CURSOR_PICK_PIXELS = 16f;
+
+		/// <summary>
+		/// Raised after a node was added.
+		/// </summary>
+		public event EventHandler<MapNode> NodeAdded;
+
+		/// <summary>
+		/// Raised after a node was removed.
+		/// </summary>
+		public event EventHandler<MapNode> NodeRemoved;
 
 		/// <summary>
 		/// Gets the map that this instance belongs to.
@@ -118,6 +136,7 @@ namespace Garvetix.GalaxyMap
 			_nodesByHex.Add(node.Hex, node);
 
 			_nodeTree.Add(node, node.Location);
+			NodeAdded?.Invoke(this, node);
 		}
 
 		/// <summary>
@@ -144,6 +163,344 @@ namespace Garvetix.GalaxyMap
 			_nodesByHex.Remove(node.Hex, node);
 
 			_nodeTree.Remove(node, node.Location);
+			NodeRemoved?.Invoke(this, node);
+		}
+
+		/// <summary>
+		/// Removes a node, and with <paramref name="removeConnections"/> its connections, which
+		/// otherwise still lead to it from the other nodes; with <paramref name="removeAttachedObject"/>
+		/// the map object it is attached to goes too.
+		/// </summary>
+		public void RemoveNode(MapNode node, bool removeConnections, bool removeAttachedObject)
+		{
+			RemoveNode(node);
+			if (removeConnections)
+			{
+				foreach (var other in new List<MapNode>(node.Connections))
+				{
+					RemoveConnection(node, other);
+				}
+			}
+			if (removeAttachedObject && node.AttachedObject != null && Map.Objects.ContainsObject(node.AttachedObject))
+			{
+				Map.Objects.RemoveObject(node.AttachedObject, true);
+			}
+		}
+
+		/// <summary>
+		/// Moves a node, keeping the indexes by location and hex in step.
+		/// </summary>
+		public void MoveNode(MapNode node, Vector2 loc)
+		{
+			if (node == null)
+			{
+				throw new ArgumentNullException(nameof(node));
+			}
+			if (!ContainsNode(node))
+			{
+				throw new ArgumentException("The specified MapNode is not contained by this MapNodeManager.", nameof(node));
+			}
+			if (node.Location == loc)
+			{
+				return;
+			}
+			if (_nodesByLoc.ContainsKey(loc))
+			{
+				throw new ArgumentException("Another node already uses the specified location.", nameof(loc));
+			}
+
+			_nodesByLoc.Remove(node.Location);
+			_nodesByHex.Remove(node.Hex, node);
+			_nodeTree.Remove(node, node.Location);
+
+			node.SetLocation(loc);
+
+			_nodesByLoc.Add(node.Location, node);
+			_nodesByHex.Add(node.Hex, node);
+			_nodeTree.Add(node, node.Location);
+		}
+
+		/// <summary>
+		/// Connects two nodes both ways; connecting nodes that already are does nothing.
+		/// </summary>
+		public void AddConnection(MapNode node1, MapNode node2)
+		{
+			if (node1 == null)
+			{
+				throw new ArgumentNullException(nameof(node1));
+			}
+			if (node2 == null)
+			{
+				throw new ArgumentNullException(nameof(node2));
+			}
+			if (node1 == node2)
+			{
+				throw new ArgumentException("A node cannot be connected to itself.", nameof(node2));
+			}
+			node1.AddConnectionTo(node2);
+			node2.AddConnectionTo(node1);
+		}
+
+		public void RemoveConnection(MapNode node1, MapNode node2)
+		{
+			if (node1 == null)
+			{
+				throw new ArgumentNullException(nameof(node1));
+			}
+			if (node2 == null)
+			{
+				throw new ArgumentNullException(nameof(node2));
+			}
+			node1.RemoveConnectionTo(node2);
+			node2.RemoveConnectionTo(node1);
+		}
+
+		/// <summary>
+		/// True when a connection from <paramref name="node"/> to <paramref name="loc"/> would
+		/// cross a connection between two other nodes.
+		/// </summary>
+		public bool HasIntersectingConnections(MapNode node, Vector2 loc)
+		{
+			var segment = new Segment(node.Location, loc);
+			foreach (var other in this)
+			{
+				if (other == node)
+				{
+					continue;
+				}
+				foreach (var other2 in other.Connections)
+				{
+					if (other2 == node)
+					{
+						continue;
+					}
+					if (segment.IntersectsWith(new Segment(other.Location, other2.Location)))
+					{
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Whether the game's mode lets paths lead through <paramref name="node"/>.
+		/// </summary>
+		private bool IsAccessible(MapNode node)
+		{
+			return Game.Mode.IsMapNodeKnown(node);
+		}
+
+		/// <summary>
+		/// Every node reachable from <paramref name="start"/> along connections, nearest first,
+		/// with the length of the shortest way there (the sum of the connections' lengths);
+		/// <paramref name="start"/> itself comes first at zero. With
+		/// <paramref name="ignoreInaccessible"/>, ways never lead through nodes the mode keeps
+		/// unknown.
+		/// </summary>
+		public IEnumerable<(MapNode Node, float Distance)> SearchAllNodesFrom(MapNode start, bool ignoreInaccessible = true)
+		{
+			if (start == null)
+			{
+				throw new ArgumentNullException(nameof(start));
+			}
+			var done = new HashSet<MapNode>();
+			var queue = new PriorityQueue<MapNode, float>();
+			queue.Enqueue(start, 0f);
+			while (queue.TryDequeue(out var node, out float dist))
+			{
+				if (!done.Add(node))
+				{
+					continue;
+				}
+				yield return (node, dist);
+				foreach (var next in node.Connections)
+				{
+					if (done.Contains(next) || (ignoreInaccessible && !IsAccessible(next)))
+					{
+						continue;
+					}
+					queue.Enqueue(next, dist + node.Location.DistanceTo(next.Location));
+				}
+			}
+		}
+
+		/// <summary>
+		/// The length of the shortest way from the current node to <paramref name="node"/>, or
+		/// infinity when there is none.
+		/// </summary>
+		public float FindDistanceTo(MapNode node, bool ignoreInaccessible)
+		{
+			if (node == null)
+			{
+				throw new ArgumentNullException(nameof(node));
+			}
+			var cur = Game.CurrentMapNode;
+			if (cur == null)
+			{
+				return float.PositiveInfinity;
+			}
+			foreach (var (found, dist) in SearchAllNodesFrom(cur, ignoreInaccessible))
+			{
+				if (found == node)
+				{
+					return dist;
+				}
+			}
+			return float.PositiveInfinity;
+		}
+
+		/// <summary>
+		/// The shortest way from the current node to <paramref name="dest"/>, the current node
+		/// first and <paramref name="dest"/> last, or null when there is none.
+		/// </summary>
+		private List<MapNode> FindPathTo(MapNode dest, bool treatUnknownNodesAsImpassable)
+		{
+			var cur = Game.CurrentMapNode;
+			if (cur == null || dest == null)
+			{
+				return null;
+			}
+			var previous = new Dictionary<MapNode, MapNode>();
+			var best = new Dictionary<MapNode, float> { [cur] = 0f };
+			var queue = new PriorityQueue<MapNode, float>();
+			queue.Enqueue(cur, 0f);
+			while (queue.TryDequeue(out var node, out float dist))
+			{
+				if (dist > best[node])
+				{
+					continue;
+				}
+				if (node == dest)
+				{
+					var path = new List<MapNode> { dest };
+					while (previous.TryGetValue(path[^1], out var prev))
+					{
+						path.Add(prev);
+					}
+					path.Reverse();
+					return path;
+				}
+				foreach (var next in node.Connections)
+				{
+					// The destination itself may be unknown; only the way there must be known.
+					if (treatUnknownNodesAsImpassable && next != dest && !IsAccessible(next))
+					{
+						continue;
+					}
+					float nextDist = dist + node.Location.DistanceTo(next.Location);
+					if (!best.TryGetValue(next, out float known) || nextDist < known)
+					{
+						best[next] = nextDist;
+						previous[next] = node;
+						queue.Enqueue(next, nextDist);
+					}
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// The node the first jump on the shortest way to <paramref name="dest"/> leads to, or
+		/// null when there is no way or <paramref name="dest"/> is the current node.
+		/// </summary>
+		public MapNode GetFirstNodeInPathTo(MapNode dest, bool treatUnknownNodesAsImpassable)
+		{
+			var path = FindPathTo(dest, treatUnknownNodesAsImpassable);
+			return path != null && path.Count > 1 ? path[1] : null;
+		}
+
+		/// <summary>
+		/// True when a way along connections leads from the current node to <paramref name="node"/>.
+		/// </summary>
+		public bool CanJumpTo(MapNode node)
+		{
+			return node != null && node != Game.CurrentMapNode && FindPathTo(node, true) != null;
+		}
+
+		/// <summary>
+		/// Draws the course from the current node along the shortest way to <paramref name="dest"/>.
+		/// </summary>
+		public void DrawCoursePath(MapNode dest)
+		{
+			var path = FindPathTo(dest, true);
+			if (path == null)
+			{
+				return;
+			}
+			for (int i = 1; i < path.Count; i++)
+			{
+				DrawCourseLine(path[i - 1].Location, path[i].Location, Color.White);
+			}
+		}
+
+		public void DrawCourseLine(Vector2 from, Vector2 to, Color color)
+		{
+			App.Graphics.SetToMaterial(null);
+			App.Graphics.Draw(new Seg(from, to, color));
+		}
+
+		/// <summary>
+		/// The world distance that <see cref="CURSOR_PICK_PIXELS"/> covers at the map camera's
+		/// current zoom.
+		/// </summary>
+		private float CursorPickDistance => CURSOR_PICK_PIXELS * Map.Camera.Node.WorldUniformScale;
+
+		/// <summary>
+		/// The node nearest the cursor within the pick distance that passes
+		/// <paramref name="filter"/>, or null.
+		/// </summary>
+		public MapNode GetNodeUnderCursor(Func<MapNode, bool> filter = null)
+		{
+			Vector2 mouse = Map.WorldMouseLoc;
+			float pick = CursorPickDistance;
+			MapNode closest = null;
+			float closestDist = float.MaxValue;
+			foreach (var node in FindNodesWithin(new Circle(mouse, pick)))
+			{
+				if (filter != null && !filter(node))
+				{
+					continue;
+				}
+				float dist = node.Location.DistanceTo(mouse);
+				if (dist < closestDist)
+				{
+					closest = node;
+					closestDist = dist;
+				}
+			}
+			return closest;
+		}
+
+		/// <summary>
+		/// The connection nearest the cursor within the pick distance, or null.
+		/// </summary>
+		public (MapNode, MapNode)? GetConnectionUnderCursor()
+		{
+			Vector2 mouse = Map.WorldMouseLoc;
+			float pick = CursorPickDistance;
+			(MapNode, MapNode)? closest = null;
+			float closestDist = pick;
+			var checkedNodes = new HashSet<MapNode>();
+			foreach (var node in this)
+			{
+				checkedNodes.Add(node);
+				foreach (var other in node.Connections)
+				{
+					// Each connection is seen from both ends; the first one is enough.
+					if (checkedNodes.Contains(other))
+					{
+						continue;
+					}
+					float dist = new Segment(node.Location, other.Location).DistanceTo(mouse);
+					if (dist <= closestDist)
+					{
+						closest = (node, other);
+						closestDist = dist;
+					}
+				}
+			}
+			return closest;
 		}
 
 		/// <summary>

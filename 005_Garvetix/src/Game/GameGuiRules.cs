@@ -12,6 +12,8 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
 using Halfling.Windows;
+using Garvetix.Game.Gui.Crew;
+using Garvetix.Game.Gui.Paint;
 
 namespace Garvetix.Game;
 

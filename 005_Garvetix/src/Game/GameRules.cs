@@ -16,6 +16,7 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
 using Halfling.Windows;
+using Garvetix.Ships;
 
 namespace Garvetix.Game;
 

@@ -6,6 +6,7 @@ using Halfling.Graphics;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
+using Garvetix.Modes.Pvp.Domination;
 
 namespace Garvetix.Game
 {

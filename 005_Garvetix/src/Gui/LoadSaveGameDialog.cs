@@ -17,6 +17,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Garvetix.Game;
+using Garvetix.Game.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
 
@@ -134,7 +135,6 @@ namespace Garvetix.Gui
 			_savedGameName.DockMode = DockMode.Default;
 			_savedGameName.MaxTextLength = 100;
 			_savedGameName.TextEditController.CharFilter = CharFilters.FileName;
-			_savedGameName.BlockOtherInputWhileFocused = true;
 			// A game is only chosen from the list when loading; when saving the name is typed.
 			_savedGameName.SelfInputActive = mode == LoadSaveGameDialogMode.Save;
 			bottomBox.DockedChildren.Add(_savedGameName);

@@ -20,7 +20,17 @@ namespace Garvetix.Modes
         InstantFree,
         InstantCredits,
         InstantResources,
-        CrewResources
+        CrewResources,
+        /// <summary>
+        /// Crew build, paid with the resources of collected nuggets; like
+        /// <see cref="CrewResources"/>, construction goes through the crew.
+        /// </summary>
+        NuggetResources,
+        /// <summary>
+        /// The name the career and crew screens use for <see cref="InstantFree"/>: building and
+        /// hiring cost nothing and nothing is locked.
+        /// </summary>
+        Unlimited = InstantFree
     }
 
     internal enum NuggetDropSource

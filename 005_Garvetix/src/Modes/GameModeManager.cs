@@ -133,7 +133,7 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 	{
 		MapRoot result = new MapRoot(Game, null);
 		result.HexGrid.AddCell(new MapHexCell(result, HHex.Zero, result.Rules.CellStyles[0].ID, App.Rand.UInt64()));
-		result.Nodes.AddNode(new MapNode(Game, Vector2.Zero, null, App.Rand.UInt64()));
+		result.Nodes.AddNode(new MapNode(Game, Vector2.Zero, (MapObject)null, App.Rand.UInt64()));
 		initNode = result.Nodes.GetNodeClosestTo(Vector2.Zero);
 		return result;
 	}
@@ -228,6 +228,15 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 	public virtual bool AllowFreeMapNodeSwitch(MapNode node)
 	{
 		return false;
+	}
+
+	/// <summary>
+	/// Whether the players know <paramref name="node"/>, so that courses may be plotted
+	/// through it. Every node is known unless a mode hides some.
+	/// </summary>
+	public virtual bool IsMapNodeKnown(MapNode node)
+	{
+		return true;
 	}
 
 	public virtual Color GetShipIndicatorColor(Ship ship)

@@ -128,6 +128,89 @@ namespace Garvetix.Modes
 		}
 
 		/// <summary>
+		/// How construction on <paramref name="ship"/> is paid for and carried out. Unless a mode
+		/// says otherwise, parts are bought with credits and appear at once.
+		/// </summary>
+		public virtual ConstructionMode GetConstructionMode(Ship ship)
+		{
+			return ConstructionMode.InstantCredits;
+		}
+
+		/// <summary>
+		/// Whether construction on <paramref name="ship"/> may go ahead now, and if not why.
+		/// </summary>
+		public virtual ConstructionLegality GetConstructionLegality(Ship ship)
+		{
+			return IsConstructionLegalFor(ship) ? ConstructionLegality.Legal : ConstructionLegality.IllegalUnknown;
+		}
+
+		/// <summary>
+		/// Ships of allied players help build each other.
+		/// </summary>
+		public virtual bool CanShipHelpWithConstruction(Ship helper, Ship underConstruction)
+		{
+			return AreAllies(helper.Metadata.PlayerIndex, underConstruction.Metadata.PlayerIndex);
+		}
+
+		/// <summary>
+		/// The price of one unit of a resource; <paramref name="sourcePlayerIndex"/> is the
+		/// player buying it, when there is one.
+		/// </summary>
+		public virtual int GetResourceBuyCost(Data.ID<Resources.ResourceRules> resourceType, int? sourcePlayerIndex)
+		{
+			return GameApp.Rules.GetResourceRules(resourceType).BuyPrice;
+		}
+
+		/// <summary>
+		/// What selling one unit of a resource gives back: its price, through
+		/// <see cref="GetSaleRefund"/>.
+		/// </summary>
+		public virtual int GetResourceSellRefund(Data.ID<Resources.ResourceRules> resourceType, int? destPlayerIndex)
+		{
+			return GetSaleRefund(GameApp.Rules.GetResourceRules(resourceType).BuyPrice);
+		}
+
+		public virtual bool IsInvulnerable(Ship ship)
+		{
+			return false;
+		}
+
+		public virtual bool CanStartFire(Ship ship)
+		{
+			return true;
+		}
+
+		public virtual bool TeamHasUnlimitedRadar(int team)
+		{
+			return false;
+		}
+
+		/// <summary>
+		/// Scales damage from <paramref name="sourcePlayer"/> to <paramref name="hitPlayer"/>; a
+		/// null player is no player's (debris, the environment).
+		/// </summary>
+		public virtual float GetDamageFactor(int? sourcePlayer, int? hitPlayer)
+		{
+			return 1f;
+		}
+
+		public virtual float GetFireChanceFactor(int? sourcePlayer, int hitPlayer)
+		{
+			return 1f;
+		}
+
+		public virtual float GetResourceDrainFactor(int? sourcePlayer, int hitPlayer)
+		{
+			return 1f;
+		}
+
+		public virtual bool AllowFreeBuild => false;
+
+		public virtual void OnShipSpawned(Ship ship, bool isInitSpawn) { }
+
+		protected virtual void OnShipJunked(Ship ship, int oldAllegiance) { }
+
+		/// <summary>
 		/// Used for all determinism-related slots.
 		/// </summary>
 		public virtual bool DoesShipHaveSight(Ship ship)

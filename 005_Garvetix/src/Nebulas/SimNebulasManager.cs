@@ -10,6 +10,7 @@ using Halfling.Geometry;
 using Halfling.Scene2D;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
+using Garvetix.Game.Multiplayer;
 
 namespace Garvetix.Nebulas;
 

@@ -10,6 +10,7 @@ using Halfling.Serialization;
 using Halfling.Timing;
 using Halfling.Windows;
 using System;
+using Garvetix.Game;
 
 namespace Garvetix.Simulation
 {

@@ -47,19 +47,25 @@ public class EditorFactory
 
 	/// <summary>
 	/// Draws the editor of a value of type <paramref name="type"/>; returns the edited value.
+	/// Without <paramref name="useCustomEditors"/> the value's own editor (<see cref="IEditable"/>)
+	/// and the default editors are passed over; with <paramref name="makeForm"/> the editors of
+	/// its members are drawn. An <see cref="IEditable"/> uses either to draw the rest of itself.
 	/// </summary>
-	public object? OnEditorGui(QuickGui gui, Type type, MemberInfo? member, object? value, string curPath, EditorFlags flags)
+	public object? OnEditorGui(QuickGui gui, Type type, MemberInfo? member, object? value, string curPath, EditorFlags flags,
+		bool useCustomEditors = true, bool makeForm = false)
 	{
 		if (gui == null) throw new ArgumentNullException(nameof(gui));
 		if (type == null) throw new ArgumentNullException(nameof(type));
 
 		if (value == null)
 			return OnNullEditorGui(gui, type, curPath, flags);
-		if (value is IEditable editable)
+		if (makeForm)
+			return OnMembersEditorGui(gui, value, curPath, flags);
+		if (useCustomEditors && value is IEditable editable)
 			return editable.OnEditorGui(gui, this, member!, curPath, flags);
 
 		var valueType = (flags & EditorFlags.Polymorphic) != 0 ? value.GetType() : type;
-		var editor = FindEditor(valueType, member);
+		var editor = useCustomEditors ? FindEditor(valueType, member) : null;
 		if (editor != null)
 			return editor.OnEditorGui(gui, this, valueType, member!, value, curPath, flags);
 		if (IsBuiltIn(valueType))

@@ -14,7 +14,7 @@ namespace Halfling.Network.Rpc
     /// call reaches the messengers the channel connects to directly. A call whose receivers include the caller
     /// also runs at once, locally.
     /// </summary>
-    public class RpcManager
+    public partial class RpcManager
     {
         private sealed class RegisteredRpc
         {
@@ -33,32 +33,52 @@ namespace Halfling.Network.Rpc
         /// <summary>
         /// Constructor.
         /// </summary>
-        /// <param name="messenger">The local messenger.</param>
-        /// <param name="channel">The channel calls go through.</param>
-        /// <param name="serializer">Writes and reads the arguments.</param>
+        /// <param name="messenger">The local messenger; may be set later.</param>
+        /// <param name="channel">The channel calls go through; may be set later.</param>
+        /// <param name="serializer">Writes and reads the arguments; may be set later.</param>
         /// <param name="isServer">True on the messenger that the RpcMode "Server" means.</param>
         /// <param name="ownerID">The messenger the RpcMode "Owner" means; null for the server.</param>
         /// <param name="aliasSize">How RPCs are named in messages.</param>
-        public RpcManager(Messenger messenger, IChannel channel, BinarySerializer serializer, bool isServer, MessengerID? ownerID = null, AliasSize aliasSize = AliasSize.None)
+        public RpcManager(Messenger? messenger, IChannel? channel, BinarySerializer? serializer, bool isServer, MessengerID? ownerID = null, AliasSize aliasSize = AliasSize.None)
         {
-            Messenger = messenger ?? throw new ArgumentNullException(nameof(messenger));
-            Channel = channel ?? throw new ArgumentNullException(nameof(channel));
-            Serializer = serializer ?? throw new ArgumentNullException(nameof(serializer));
+            Messenger = messenger;
+            Channel = channel;
+            Serializer = serializer;
             IsServer = isServer;
             OwnerID = ownerID;
             AliasSize = aliasSize;
-            Channel.MessageReceived += OnMessageReceived;
         }
 
         #region Properties
 
-        public Messenger Messenger { get; }
+        private IChannel? _channel;
 
-        public IChannel Channel { get; }
+        /// <summary>
+        /// The local messenger. A manager without one (or without a channel) can't make calls.
+        /// </summary>
+        public Messenger? Messenger { get; set; }
 
-        public BinarySerializer Serializer { get; }
+        /// <summary>
+        /// The channel calls go through and arrive from; null while the manager is not connected.
+        /// </summary>
+        public IChannel? Channel
+        {
+            get => _channel;
+            set
+            {
+                if(_channel == value)
+                    return;
+                if(_channel != null)
+                    _channel.MessageReceived -= OnMessageReceived;
+                _channel = value;
+                if(_channel != null)
+                    _channel.MessageReceived += OnMessageReceived;
+            }
+        }
 
-        public bool IsServer { get; }
+        public BinarySerializer? Serializer { get; set; }
+
+        public bool IsServer { get; set; }
 
         /// <summary>
         /// The messenger that owns the RPCs of this manager; null when the server does.
@@ -68,7 +88,7 @@ namespace Halfling.Network.Rpc
         /// <summary>
         /// True if the local messenger is the owner.
         /// </summary>
-        public bool IsOwner => OwnerID.HasValue ? OwnerID.Value == Messenger.UniqueID : IsServer;
+        public bool IsOwner => OwnerID.HasValue ? OwnerID.Value == Messenger?.UniqueID : IsServer;
 
         public AliasSize AliasSize { get; }
 
@@ -298,6 +318,8 @@ namespace Halfling.Network.Rpc
 
         private void Invoke(RegisteredRpc rpc, RpcReceivers receivers, Action<BinaryWriter> writeArguments, Action<RpcInfo> callLocally)
         {
+            if(Messenger == null || Channel == null)
+                throw new InvalidOperationException($"RPC '{rpc.Name}' can't be called: the manager has no messenger or channel.");
             var self = Messenger.UniqueID;
             if(receivers.Mode != RpcMode.Self && !(receivers.Mode == RpcMode.Single && receivers.MessengerID == self))
             {
@@ -331,7 +353,7 @@ namespace Halfling.Network.Rpc
 
             // Calls of RPCs not registered here, or not meant for this messenger, are ignored.
             var senderID = e.Message.SenderID ?? MessengerID.Zero;
-            if(rpc == null || !IsReceiver(receivers, Messenger.UniqueID, senderID))
+            if(rpc == null || Messenger == null || !IsReceiver(receivers, Messenger.UniqueID, senderID))
                 return;
             if(!RpcTools.IsCallableBy(senderID, rpc.Accessibility, this))
                 return;
@@ -370,9 +392,9 @@ namespace Halfling.Network.Rpc
             }
         }
 
-        private void Write<T>(BinaryWriter writer, T value) => Serializer.Write(writer, value);
+        private void Write<T>(BinaryWriter writer, T value) => Serializer!.Write(writer, value);
 
-        private T Read<T>(BinaryReader reader) => Serializer.Read<T>(reader);
+        private T Read<T>(BinaryReader reader) => Serializer!.Read<T>(reader);
 
         /// <summary>
         /// FNV-1a of the name's UTF-8 bytes: the same on every machine and run.

@@ -16,7 +16,7 @@ namespace Halfling.Network.Rpc
                 return true;
             if(manager.OwnerID.HasValue)
                 return senderID == manager.OwnerID.Value;
-            return !manager.IsServer || senderID == manager.Messenger.UniqueID;
+            return !manager.IsServer || senderID == manager.Messenger?.UniqueID;
         }
 
         /// <summary>

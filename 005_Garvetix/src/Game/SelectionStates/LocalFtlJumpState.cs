@@ -2,6 +2,9 @@ using Garvetix.Simulation.Cameras;
 using Halfling.Pooling;
 using static Garvetix.Input.Inputs.Game;
 using static Garvetix.Input.Inputs.General;
+using Garvetix.Game.Gui;
+using Garvetix.Ships;
+using Halfling.Geometry;
 
 namespace Garvetix.Game.SelectionStates;
 

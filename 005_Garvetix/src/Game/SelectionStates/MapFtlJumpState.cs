@@ -1,5 +1,8 @@
 using Halfling.Pooling;
 using static Garvetix.Input.Inputs.General;
+using Garvetix.GalaxyMap;
+using Garvetix.Ships;
+using Halfling.Timing;
 
 namespace Garvetix.Game.SelectionStates;
 

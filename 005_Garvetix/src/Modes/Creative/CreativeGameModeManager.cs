@@ -26,6 +26,20 @@ namespace Garvetix.Modes.Creative
 		[Serialize(Optional = true)]
 		public bool FriendlyFire { get; private set; } = false;
 
+		/// <summary>
+		/// How construction works in this game; the players change it through
+		/// MPSetConstructionModeInput.
+		/// </summary>
+		[Serialize(Optional = true)]
+		public ConstructionMode ConstructionMode { get; set; } = ConstructionMode.InstantFree;
+
+		/// <summary>
+		/// Whether destroyed parts leave resource nuggets; set through
+		/// MPSetDestructionDropsResourcesInput.
+		/// </summary>
+		[Serialize(Optional = true)]
+		public bool DestructionDropsResources { get; set; } = false;
+
 		[Serialize(Optional = true)]
 		public Gui.BenchmarkHelper.ConfigState BenchmarkHelperConfig { get; set; }
 

@@ -27,6 +27,11 @@ namespace Garvetix.Modes.Creative
 		public CreativeGameModeManager GameMode { get => ((CreativeGameModeManager)(this.Game.Mode)); }
 		
 		public override bool AllowLastPartDeletion { get => true; }
+
+		/// <summary>
+		/// Creative games use the construction mode the players picked.
+		/// </summary>
+		public override ConstructionMode GetConstructionMode(Ship ship) => this.GameMode.ConstructionMode;
 		
 		[Serialize(Optional=true)]
 		public CameraHelper.ConfigState CameraHelperConfig { get; set; }

@@ -6,6 +6,8 @@ using Halfling.Input;
 using Garvetix.Game.Multiplayer;
 using Garvetix.GalaxyMap;
 using Garvetix.Simulation;
+using Halfling.Geometry;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Commands
 {

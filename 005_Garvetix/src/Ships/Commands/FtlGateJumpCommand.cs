@@ -6,6 +6,12 @@ using Garvetix.Simulation.Overlays;
 using Garvetix.Game.Multiplayer;
 using Garvetix.GalaxyMap;
 using Halfling.Input;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
+using Halfling.Serialization.Generic;
+using Halfling.Timing;
 
 namespace Garvetix.Ships.Commands {
 

@@ -3,6 +3,8 @@ using Halfling.Graphics;
 using Halfling.Timing;
 using Garvetix.Ships.Special;
 using Garvetix.Simulation.Overlays;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Commands {
 

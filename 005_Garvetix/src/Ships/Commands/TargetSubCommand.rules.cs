@@ -3,6 +3,7 @@ using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Game;
 using Garvetix.Game.Overlays;
+using Garvetix.Simulation.Overlays;
 
 namespace Garvetix.Ships.Commands
 {

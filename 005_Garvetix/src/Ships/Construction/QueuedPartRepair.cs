@@ -2,6 +2,12 @@ using Garvetix.Ships.Parts.Construction;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Crew;
 using Garvetix.Data;
+using Garvetix.Resources;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Resources;
+using Halfling.Geometry;
+using Halfling.Serialization;
+using Halfling.Serialization.Generic;
 
 namespace Garvetix.Ships.Construction {
 

@@ -5,6 +5,7 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using System;
 using System.Reflection;
+using Garvetix.Game.Multiplayer;
 
 namespace Garvetix.Ships.Doors
 {

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Garvetix.Crew;
 using Garvetix.Resources;
+using Garvetix.Data;
 
 namespace Garvetix.Ships.Doors;
 

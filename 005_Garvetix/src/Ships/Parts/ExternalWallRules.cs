@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Garvetix.Data;
 using Garvetix.Ships.Rendering;
 using Halfling;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts
 {

@@ -5,6 +5,8 @@ using Halfling.Geometry;
 using Garvetix.Data;
 using Halfling;
 using Halfling.Gui.Quick;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts
 {

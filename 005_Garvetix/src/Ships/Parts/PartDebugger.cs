@@ -12,6 +12,7 @@ using Halfling.Gui.Quick.WidgetModifiers;
 using Halfling.Developer.Editing;
 using Halfling.Pooling;
 using Halfling.Timing;
+using Halfling;
 
 #nullable enable
 

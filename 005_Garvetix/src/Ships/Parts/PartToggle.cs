@@ -4,6 +4,7 @@ using Halfling.PortableHashing;
 using Halfling.Serialization;
 using System;
 using System.Runtime.CompilerServices;
+using Garvetix.Ships.Parts.Logic;
 
 namespace Garvetix.Ships.Parts;
 

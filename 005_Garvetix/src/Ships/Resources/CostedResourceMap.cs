@@ -2,6 +2,7 @@ using Garvetix.Resources;
 using Halfling.Serialization;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
+using Garvetix.Data;
 
 namespace Garvetix.Ships.Resources;
 

@@ -2,6 +2,7 @@ using System;
 using Halfling;
 using Halfling.Performance;
 using Halfling.Serialization;
+using Garvetix.Ships.Buffs;
 
 namespace Garvetix.Simulation.MediaEffects
 {

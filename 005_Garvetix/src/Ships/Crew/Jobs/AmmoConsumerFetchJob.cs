@@ -9,6 +9,7 @@ using System.Linq;
 using Garvetix.Data;
 using Garvetix.Localization;
 using static Halfling.Mathx;
+using Garvetix.Crew;
 
 namespace Garvetix.Ships.Crew.Jobs
 {

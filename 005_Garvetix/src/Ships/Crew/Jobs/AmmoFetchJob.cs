@@ -10,6 +10,7 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Logging;
 using Halfling.Timing;
+using Garvetix.Crew;
 
 namespace Garvetix.Ships.Crew.Jobs {
 /// <summary>

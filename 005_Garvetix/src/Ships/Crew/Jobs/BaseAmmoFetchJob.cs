@@ -14,6 +14,7 @@ using Garvetix.Ships.Roles;
 using JetBrains.Annotations;
 using static System.StringComparison;
 using Debug = Halfling.Debug;
+using Garvetix.Crew;
 
 namespace Garvetix.Ships.Crew.Jobs
 {

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Localization;
 using static Halfling.Mathx;
+using Garvetix.Crew;
 
 namespace Garvetix.Ships.Crew.Jobs
 {

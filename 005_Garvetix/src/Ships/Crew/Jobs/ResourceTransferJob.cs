@@ -16,6 +16,7 @@ using Garvetix.Ships.Roles;
 using Halfling.Serialization;
 using Garvetix.Simulation;
 using System.Runtime.CompilerServices;
+using Garvetix.Ships.Parts;
 
 namespace Garvetix.Ships.Crew.Jobs;
 

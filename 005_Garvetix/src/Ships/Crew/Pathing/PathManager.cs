@@ -1,3 +1,4 @@
+using Garvetix.Crew;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
 using Halfling.Geometry;
@@ -56,7 +57,7 @@ namespace Garvetix.Ships.Crew.Pathing
             CrewPath path;
             // With an exact end point, a part that forces Manhattan paths is aimed at the single
             // cell holding that point; otherwise any cell of the part will do.
-            if (end.Point is Vector2 exactEnd)
+            if (end.SpecificPoint is Vector2 exactEnd)
             {
                 IntVector2 endCell = Ship.GetCellFromShipLoc(exactEnd);
                 if (end.Part.Rules.ForceManhattenPathInPart)
@@ -71,7 +72,7 @@ namespace Garvetix.Ships.Crew.Pathing
             if (path == null)
                 return null;
 
-            ((ICrewPathMembers)path).SetFinalPoint(end.Point);
+            ((ICrewPathMembers)path).SetFinalPoint(end.SpecificPoint);
 
             return path;
         }

@@ -1,3 +1,5 @@
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 namespace Garvetix.Ships.Parts.Crew;
 
 [PartComponent(typeof(CrewLocationRules))]

@@ -3,6 +3,12 @@ using Garvetix.Ships.Blueprints.Graphics;
 using Garvetix.Ships.Parts.Ammo;
 using Halfling.Graphics;
 using Halfling.Serialization.Generic;
+using Garvetix.Data;
+using Garvetix.Ships.Buffs;
+using Garvetix.Simulation.MediaEffects;
+using Halfling.Geometry;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts.Defenses;
 

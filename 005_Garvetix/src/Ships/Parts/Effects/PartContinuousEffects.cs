@@ -1,5 +1,9 @@
 using Garvetix.Simulation.MediaEffects;
 using Garvetix.Ships.Parts.Logic;
+using Garvetix.Data;
+using Garvetix.Ships.Buffs;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts.Effects;
 

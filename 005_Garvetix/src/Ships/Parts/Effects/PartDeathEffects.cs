@@ -1,4 +1,10 @@
 using Garvetix.Ships.Parts.Logic;
+using Garvetix.Data;
+using Garvetix.Ships.Buffs;
+using Garvetix.Simulation.HitEffects;
+using Garvetix.Simulation.MediaEffects;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts.Effects;
 

@@ -1,4 +1,8 @@
 using Garvetix.Ships.Parts.Logic;
+using Garvetix.Data;
+using Garvetix.Simulation.MediaEffects;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts.Effects;
 

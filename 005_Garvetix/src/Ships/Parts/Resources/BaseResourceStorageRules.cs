@@ -1,4 +1,10 @@
 using Garvetix.Simulation.MediaEffects;
+using Garvetix.Data;
+using Garvetix.Resources;
+using Garvetix.Ships.Buffs;
+using Halfling.Geometry;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts.Resources
 {

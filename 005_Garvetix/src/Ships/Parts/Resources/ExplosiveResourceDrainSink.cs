@@ -1,6 +1,12 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Garvetix.Simulation.MediaEffects;
+using Garvetix.Data;
+using Garvetix.Resources;
+using Garvetix.Ships.Buffs;
+using Halfling.PortableHashing;
+using Halfling.Serialization;
+using Halfling.Timing;
 
 namespace Garvetix.Ships.Parts.Resources
 {

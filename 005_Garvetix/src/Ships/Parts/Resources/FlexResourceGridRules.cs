@@ -16,6 +16,7 @@ using Garvetix.Ships.Parts.Logic;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Gui.Widgets;
+using Halfling.PortableHashing;
 
 namespace Garvetix.Ships.Parts.Resources
 {

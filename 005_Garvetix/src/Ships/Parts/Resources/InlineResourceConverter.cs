@@ -6,6 +6,8 @@ using Halfling.Developer.Editing;
 using Halfling.Gui.Quick;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
+using Garvetix.Data;
+using Halfling.PortableHashing;
 
 namespace Garvetix.Ships.Parts.Resources
 {

@@ -8,6 +8,7 @@ using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using System.Collections.Generic;
 using System.Linq;
+using Halfling.PortableHashing;
 
 namespace Garvetix.Ships.Parts.Resources
 {

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts.Thrusters;
 
