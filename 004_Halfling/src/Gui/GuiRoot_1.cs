@@ -318,13 +318,3 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
 
     #endregion
 }
-
-/// <summary>
-/// The settings shared by every GuiRoot, whatever its root widget type.
-/// </summary>
-internal static class GuiRootGlobals {
-
-    public static float UIScale = 1f;
-    public static Color BackgroundColorScale = Color.White;
-    public static AudioGroup? DefaultAudioGroup;
-}

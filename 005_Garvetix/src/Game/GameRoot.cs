@@ -129,6 +129,12 @@ namespace Garvetix.Game
 		[Editable]
 		public IEnumerable<PlayerState> PlayerStates => _playerStates.Values;
 
+		/// <summary>
+		/// The human players still in the game: those of a multiplayer game who have not left,
+		/// else the one local player.
+		/// </summary>
+		public int HumanPlayerCount => NetManager is BaseMPManager mp ? mp.Players.Count(p => !p.HasLeftGame) : 1;
+
 		[Editable]
 		public GameGui Gui { get; }
 
@@ -483,7 +489,7 @@ namespace Garvetix.Game
 
 			if (Sim != null)
 			{
-				Mode.OnSwitchingSimulation();
+				Mode.OnSwitchingSimulation(Sim);
 
 				// The new sim inherits the old sim's time, so the clock continues across the
 				// switch.

@@ -35,6 +35,11 @@ namespace Garvetix.Gui
 
 		[Serialize] public ISprite PlayerInGameSprite;
 		[Serialize] public ISprite SearchIcon;
+		/// <summary>
+		/// Names the Steam lobbies, seeded with each lobby's ID so every client shows the same
+		/// name.
+		/// </summary>
+		[Serialize(Optional = true)] public Generators.Names.NameGenerator LobbyNameGenerator;
 		[Serialize] public ISprite LockIcon;
 		[Serialize] public ISprite HostIcon;
 		[Serialize] public ISprite AiIcon;

@@ -17,6 +17,8 @@ using Halfling.Serialization;
 using Halfling.Serialization.DefaultSerializers;
 using Halfling.Serialization.Generic;
 using Garvetix.Game;
+using Halfling.Gui.Components.Text;
+using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Modes.Pvp;
 using Garvetix.Game.Multiplayer;
@@ -182,6 +184,33 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 	{
 	}
 
+	/// <summary>
+	/// Called before the game leaves <paramref name="oldSim"/> for another simulation; by
+	/// default the same as <see cref="OnSwitchingSimulation()"/>.
+	/// </summary>
+	public virtual void OnSwitchingSimulation(SimRoot oldSim)
+	{
+		OnSwitchingSimulation();
+	}
+
+	/// <summary>
+	/// The player index a human player of a new multiplayer game plays as; by default the
+	/// player's place in the players list.
+	/// </summary>
+	protected virtual int GetInitHumanPlayerIndex(MPPlayerInit playerInit, int rawIndex)
+	{
+		return rawIndex;
+	}
+
+	/// <summary>
+	/// The player index an observer of a new multiplayer game gets; by default the player's
+	/// place in the players list.
+	/// </summary>
+	protected virtual int GetInitObserverPlayerIndex(MPPlayerInit playerInit, int rawIndex)
+	{
+		return rawIndex;
+	}
+
 	public virtual void OnSwitchedSimulation()
 	{
 	}
@@ -237,6 +266,119 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 	public virtual bool IsMapNodeKnown(MapNode node)
 	{
 		return true;
+	}
+
+	/// <summary>
+	/// Whether ships may jump straight from <paramref name="fromNode"/> to
+	/// <paramref name="toNode"/>; by default along any connection.
+	/// </summary>
+	public virtual bool CanJumpBetween(MapNode fromNode, MapNode toNode)
+	{
+		return fromNode != null && toNode != null && fromNode.IsConnectedTo(toNode);
+	}
+
+	/// <summary>
+	/// Whether the map marks <paramref name="node"/> as not visited yet.
+	/// </summary>
+	public virtual bool ShowNodeUnvisited(MapNode node)
+	{
+		return false;
+	}
+
+	/// <summary>
+	/// Adds the mode's lines about <paramref name="node"/> to the map's text for it.
+	/// </summary>
+	public virtual void GetMapNodeText(MapNode node, System.Text.StringBuilder sb)
+	{
+	}
+
+	/// <summary>
+	/// The tool tip of <paramref name="node"/> on the map, or null for none.
+	/// </summary>
+	public virtual string GetMapNodeToolTip(MapNode node)
+	{
+		return null;
+	}
+
+	/// <summary>
+	/// Runs the mode's own input on the galaxy map.
+	/// </summary>
+	public virtual void InputMap()
+	{
+	}
+
+	/// <summary>
+	/// Draws the mode's own things on the galaxy map.
+	/// </summary>
+	public virtual void DrawMap()
+	{
+	}
+
+	/// <summary>
+	/// Whether the simulation slows down by itself in hectic moments; the host decides for
+	/// everyone, so only it may.
+	/// </summary>
+	public virtual bool AllowAutoSlow()
+	{
+		return Game.NetManager.IsHost;
+	}
+
+	/// <summary>
+	/// Whether the player at <paramref name="playerIndex"/> is a human one.
+	/// </summary>
+	public virtual bool IsHumanPlayerIndex(int playerIndex)
+	{
+		return playerIndex == Game.LocalPlayerIndex
+			|| (Game.NetManager is BaseMPManager mp && mp.Players.Any(p => p.PlayerIndex == playerIndex));
+	}
+
+	/// <summary>
+	/// Whether building <paramref name="part"/> is locked for the player (or
+	/// <paramref name="playerIndex"/>), with the tool tip that says why. Nothing is locked
+	/// unless a mode locks it.
+	/// </summary>
+	public virtual bool IsPartLocked(Ships.Parts.PartRules part, bool hasExisting, bool isRepair, out ITextProvider tooltip, int? playerIndex = null)
+	{
+		tooltip = null;
+		return false;
+	}
+
+	public virtual bool IsDoorLocked(Ships.Doors.DoorRules door, bool hasExisting, bool isRepair, out ITextProvider tooltip)
+	{
+		tooltip = null;
+		return false;
+	}
+
+	public virtual bool IsToggleChoiceLocked(Ships.Parts.PartRules part, ID<PartToggleGuiRules> toggleID, int choice, Ship ship)
+	{
+		return false;
+	}
+
+	public virtual bool IsResourceLocked(Resources.ResourceRules resourceRules, int? playerIndex = null)
+	{
+		return false;
+	}
+
+	/// <summary>
+	/// Adds the mode's details to the header of a game being saved.
+	/// </summary>
+	public virtual void FillSaveHeaderInfo(GameSaveHandler.SaveHeaderInfo saveHeaderInfo)
+	{
+	}
+
+	/// <summary>
+	/// A settings tab for the game under way, or null when the mode has none.
+	/// </summary>
+	public virtual Gui.SettingsConfig.SettingsTab GetCurrentGameSettingsTab()
+	{
+		return null;
+	}
+
+	/// <summary>
+	/// Places the multiplayer chat box on the screen; by default it stays where it was made.
+	/// </summary>
+	protected virtual void OnPositionChatBox(GameChatBox chatBox)
+	{
 	}
 
 	public virtual Color GetShipIndicatorColor(Ship ship)
@@ -322,6 +464,15 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 			return true;
 		}
 		return false;
+	}
+
+	/// <summary>
+	/// The check the net managers make for every input; <paramref name="sourcePlayerID"/> is the
+	/// machine that sent it. Unless a mode needs the sender, the player index decides.
+	/// </summary>
+	public virtual bool AllowMPInput(MPInput mpInput, int sourcePlayerIndex, MessengerID sourcePlayerID)
+	{
+		return AllowMPInput(mpInput, sourcePlayerIndex);
 	}
 
 	public virtual IAppState GetMatchResultsScreen()

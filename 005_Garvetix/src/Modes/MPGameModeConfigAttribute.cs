@@ -18,11 +18,17 @@ namespace Garvetix.Modes
 		/// </summary>
 		public int SortOrder { get; set; }
 
-		public MPGameModeConfigAttribute(string id, string nameKey, string descriptionKey)
+		/// <summary>
+		/// The kind of lobby games of this mode are listed in.
+		/// </summary>
+		public Multiplayer.LobbyType LobbyType { get; }
+
+		public MPGameModeConfigAttribute(string id, string nameKey, string descriptionKey, Multiplayer.LobbyType lobbyType = Multiplayer.LobbyType.PvP)
 		{
 			ID = id;
 			NameKey = new KeyString(nameKey);
 			DescriptionKey = new KeyString(descriptionKey);
+			LobbyType = lobbyType;
 		}
 	}
 }

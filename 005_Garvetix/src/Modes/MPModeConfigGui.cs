@@ -40,6 +40,26 @@ namespace Garvetix.Modes
 			RpcManager RpcManager { get; }
 			IPlayerInfo LocalPlayer { get; }
 			IEnumerable<IPlayerInfo> Players { get; }
+
+			/// <summary>
+			/// Raised when a player joined the game being set up.
+			/// </summary>
+			event EventHandler<PlayerEventArgs> PlayerAdded;
+
+			/// <summary>
+			/// Raised when a player left the game being set up.
+			/// </summary>
+			event EventHandler<PlayerEventArgs> PlayerRemoved;
+		}
+
+		public class PlayerEventArgs : EventArgs
+		{
+			public IPlayerInfo Player { get; }
+
+			public PlayerEventArgs(IPlayerInfo player)
+			{
+				Player = player ?? throw new ArgumentNullException(nameof(player));
+			}
 		}
 
 		public interface IPlayerInfo
@@ -53,6 +73,11 @@ namespace Garvetix.Modes
 			int ShipCount { get; }
 			int TotalShipValue { get; }
 			int GetShipCost(int shipIndex);
+
+			/// <summary>
+			/// Raised when the player moved to another team.
+			/// </summary>
+			event EventHandler<EventArgs> TeamChanged;
 		}
 
 		protected readonly IGameInfo _gameInfo;

@@ -54,6 +54,9 @@ namespace Garvetix.Modes
 			public Halfling.Network.Rpc.RpcManager RpcManager => throw new NotSupportedException();
 			public MPModeConfigGui.IPlayerInfo LocalPlayer => throw new NotSupportedException();
 			public IEnumerable<MPModeConfigGui.IPlayerInfo> Players => throw new NotSupportedException();
+			// A prototype has no players, so none ever join or leave.
+			public event EventHandler<MPModeConfigGui.PlayerEventArgs> PlayerAdded { add { } remove { } }
+			public event EventHandler<MPModeConfigGui.PlayerEventArgs> PlayerRemoved { add { } remove { } }
 		}
 
 		public struct ModeInfo

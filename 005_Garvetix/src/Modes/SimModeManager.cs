@@ -211,6 +211,130 @@ namespace Garvetix.Modes
 		protected virtual void OnShipJunked(Ship ship, int oldAllegiance) { }
 
 		/// <summary>
+		/// The text shown over a ship under the mouse: its name, in <paramref name="nameColor"/>
+		/// when given. Modes add their lines below it.
+		/// </summary>
+		public virtual string GetShipMouseOverText(Ship ship, Halfling.Graphics.Color? nameColor)
+		{
+			string name = Halfling.StringTools.EscapeForXml(ship.Metadata.ShipName ?? "");
+			if (nameColor is { } color)
+			{
+				// The markup takes channels from 0 to 255, as elsewhere in the game's text.
+				int r = (int)Math.Round(color.R * 255f), g = (int)Math.Round(color.G * 255f),
+					b = (int)Math.Round(color.B * 255f), a = (int)Math.Round(color.A * 255f);
+				return $"<color r='{r}' g='{g}' b='{b}' a='{a}'><b>{name}</b></color>";
+			}
+			return $"<b>{name}</b>";
+		}
+
+		/// <summary>
+		/// The same text at a font size, for modes that add lines of their own size.
+		/// </summary>
+		public virtual string GetShipMouseOverText(Ship ship, int fontSize)
+		{
+			return GetShipMouseOverText(ship, (Halfling.Graphics.Color?)null);
+		}
+
+		/// <summary>
+		/// The chance that a unit of <paramref name="rr"/> is left behind as a nugget, from the
+		/// resource's drop rates: for parts and storage between the destroyed rate (nothing
+		/// salvaged) and the salvaged rate (<paramref name="salvageFraction"/> 1); a player's
+		/// own rates, where the data gives them, apply to the player's ships.
+		/// </summary>
+		public virtual float GetNuggetDropChance(Resources.ResourceRules rr, NuggetDropSource dropSource, float salvageFraction, bool isPlayer, Ship sourceShip)
+		{
+			var rates = rr.DropRates;
+			switch (dropSource)
+			{
+				case NuggetDropSource.Part:
+					return Halfling.Mathx.Lerp(
+						isPlayer ? rates.PlayerPartDestroyed ?? rates.PartDestroyed : rates.PartDestroyed,
+						isPlayer ? rates.PlayerPartSalvaged ?? rates.PartSalvaged : rates.PartSalvaged,
+						salvageFraction);
+				case NuggetDropSource.Storage:
+					return Halfling.Mathx.Lerp(
+						isPlayer ? rates.PlayerStorageDestroyed ?? rates.StorageDestroyed : rates.StorageDestroyed,
+						isPlayer ? rates.PlayerStorageSalvaged ?? rates.StorageSalvaged : rates.StorageSalvaged,
+						salvageFraction);
+				case NuggetDropSource.Crew:
+					return (isPlayer ? rates.PlayerCrewKilled ?? rates.CrewKilled : rates.CrewKilled) ?? 0f;
+				default:
+					throw new ArgumentOutOfRangeException(nameof(dropSource));
+			}
+		}
+
+		public virtual bool AllowAddCrew(Ship ship, bool automatic)
+		{
+			return true;
+		}
+
+		/// <summary>
+		/// Whether crew may leave <paramref name="ship"/>, and whether their cost comes back.
+		/// </summary>
+		public virtual bool AllowRemoveCrew(Ship ship, bool automatic, out bool givesRefund)
+		{
+			givesRefund = true;
+			return true;
+		}
+
+		/// <summary>
+		/// Whether crew with no ship left to live on may be removed from the game.
+		/// </summary>
+		public virtual bool AllowCullHomelessCrew(Crew.CrewSoul crew)
+		{
+			return true;
+		}
+
+		public virtual int GetMaxAdditionalPlayerCrew(int playerIndex)
+		{
+			return int.MaxValue;
+		}
+
+		public virtual bool AllowO2Refill(Ship ship, Crew.CrewSoul crew)
+		{
+			return AreAllies(ship.Metadata.PlayerIndex, crew.PlayerIndex);
+		}
+
+		public virtual bool AllowResourceTrade(Ship caller, Ship callee)
+		{
+			return AreAllies(caller.Metadata.PlayerIndex, callee.Metadata.PlayerIndex);
+		}
+
+		public virtual bool DontUsePlayerNuggetsForConstruction(Ship ship)
+		{
+			return false;
+		}
+
+		public virtual bool IsPartialDeconstructionRefund(Part part)
+		{
+			return false;
+		}
+
+		public virtual bool IsHumanPlayerAllegiance(int playerIndex)
+		{
+			return Game.Mode.IsHumanPlayerIndex(playerIndex);
+		}
+
+		/// <summary>
+		/// Whether a landmark shows on a team's radar; null leaves it to the usual sight rules.
+		/// </summary>
+		public virtual bool? IsLandmarkOnRadarOfTeam(bool isDiscovered, int team)
+		{
+			return null;
+		}
+
+		public virtual Simulation.Stasis.StasisMode GetShipStasisMode(Ship ship)
+		{
+			return Simulation.Stasis.StasisMode.Normal;
+		}
+
+		public virtual void OnShieldDamaged(Ship ship, Ships.Parts.Defenses.ArcShield shield, int damage) { }
+
+		public virtual void OnResourceTradePickup(Ships.Crew.Jobs.TradeType tradeType, Data.ID<Resources.ResourceRules> resourceType, int amount, Crew.CrewSoul crew, Ship sourceShip, Ship sinkShip) { }
+
+		public virtual void OnResourceTradeDelivery(Ships.Crew.Jobs.TradeType tradeType, Data.ID<Resources.ResourceRules> resourceType, int amount, Crew.CrewSoul crew, Ship sourceShip, Ship sinkShip) { }
+
+		/// <summary>
 		/// Used for all determinism-related slots.
 		/// </summary>
 		public virtual bool DoesShipHaveSight(Ship ship)

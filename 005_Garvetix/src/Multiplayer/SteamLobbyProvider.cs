@@ -118,6 +118,14 @@ namespace Garvetix.Multiplayer
         public bool IsConnected => _connection.IsJoined;
 
         /// <summary>
+        /// Steam relays the connections, so there is no port to open.
+        /// </summary>
+        void ILobbyProvider.RequestOpenPort(IPEndPoint mainEndPoint)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
         /// Gets if this manager is enabled.
         /// </summary>
         public bool IsEnabled { get; private set; }

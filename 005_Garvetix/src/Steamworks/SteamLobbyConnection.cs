@@ -168,7 +168,7 @@ namespace Garvetix.Steamworks
 			}
 			// The prefix comes from the lobby type, so the name changes if that lobby data is
 			// missing or can't be parsed.
-			return prefix + " - " + LobbyNameGenerator.GenerateName(rand, int.MaxValue);
+			return prefix + " - " + GameApp.Rules.Menus.LobbyNameGenerator.GenerateName(rand, int.MaxValue);
 		}
 
 		/// <summary>

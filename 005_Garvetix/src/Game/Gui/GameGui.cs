@@ -43,6 +43,11 @@ namespace Garvetix.Game.Gui
 		SoundInstance _errorSound;
 
 		public GameRoot Game { get; }
+
+		/// <summary>
+		/// The votes now open, by ID.
+		/// </summary>
+		public Dictionary<int, Garvetix.Gui.Multiplayer.VoteWindow.Vote> OngoingVotes { get; } = new Dictionary<int, Garvetix.Gui.Multiplayer.VoteWindow.Vote>();
 		public Simulation.SimRoot Sim => Game.Sim;
 		public GameGuiRules Rules => Game.Rules.GameGui;
 		public ToolTipLabel ToolTipLabelRight { get; }

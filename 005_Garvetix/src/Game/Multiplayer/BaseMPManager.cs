@@ -303,6 +303,10 @@ internal abstract class BaseMPManager : NetManager
 
 	private Time _lastProcessedInputTime;
 
+	private int _nextGlobalVoteID = 1;
+
+	private int _nextLocalVoteID = -1;
+
 	private readonly List<(int Tick, TaskCompletionSource Source)> _tickWaiters = new List<(int, TaskCompletionSource)>();
 
 	private readonly SortedDictionary<MessengerID, PlayerInfo> _playerInfos = new SortedDictionary<MessengerID, PlayerInfo>();
@@ -387,6 +391,11 @@ internal abstract class BaseMPManager : NetManager
 
 	public GameChatBox ChatBox { get; }
 
+	/// <summary>
+	/// Whether the players play in teams, as the game was set up.
+	/// </summary>
+	public bool HasTeams { get; }
+
 	protected BaseMPManager(GameSetupScreen gameSetupScreen, GameRoot game, ConnectionSet<RemoteConnection> connections, MPGameInit initForRecording, MPNetworkSetupInfo setupInfo, bool isHost, bool isResync)
 		: base(game, setupInfo.EnableDesyncDebugging)
 	{
@@ -394,6 +403,7 @@ internal abstract class BaseMPManager : NetManager
 		{
 			throw new ArgumentNullException("gameSetupScreen");
 		}
+		HasTeams = setupInfo.HasTeams;
 		if (connections == null)
 		{
 			throw new ArgumentNullException("connections");
@@ -563,7 +573,7 @@ internal abstract class BaseMPManager : NetManager
 						// Each machine runs the mode's own check again on execution, so the
 						// outcome depends only on the simulated state, which is the same
 						// everywhere.
-						if (Game.Mode.AllowMPInput(mPInput, value.PlayerIndex))
+						if (Game.Mode.AllowMPInput(mPInput, value.PlayerIndex, value.PlayerID))
 						{
 							if (inputTick.InputsLocalData != null)
 							{
@@ -593,7 +603,7 @@ internal abstract class BaseMPManager : NetManager
 							MemoryStream stream2 = new MemoryStream(item.Inputs[j]);
 							BinaryReader reader2 = new BinaryReader(stream2);
 							using MPInput mPInput2 = _serializer.Read<MPInput>(reader2);
-							if (Game.Mode.AllowMPInput(mPInput2, item2))
+							if (Game.Mode.AllowMPInput(mPInput2, item2, item.PlayerID))
 							{
 								mPInput2.ExecuteLocalImmediate(Game);
 							}
@@ -614,7 +624,7 @@ internal abstract class BaseMPManager : NetManager
 							MemoryStream stream3 = new MemoryStream(item3.Inputs[k]);
 							BinaryReader reader3 = new BinaryReader(stream3);
 							using MPInput mPInput3 = _serializer.Read<MPInput>(reader3);
-							if (Game.Mode.AllowMPInput(mPInput3, item4))
+							if (Game.Mode.AllowMPInput(mPInput3, item4, item3.PlayerID))
 							{
 								mPInput3.Execute(Game, item4, item3.PlayerID);
 								_lastProcessedInputTime = _networkTime;
@@ -665,7 +675,7 @@ internal abstract class BaseMPManager : NetManager
 		// Empty inputs, and inputs the mode disallows for the local player, are dropped. Accepted
 		// inputs take effect locally at once and are also queued for the next send in Update,
 		// which disposes them after serializing.
-		if (!input.IsEmpty && Game.Mode.AllowMPInput(input, Game.LocalPlayerIndex))
+		if (!input.IsEmpty && Game.Mode.AllowMPInput(input, Game.LocalPlayerIndex, LocalPlayerID))
 		{
 			input.ExecuteLocalImmediate(Game);
 			_outgoingInputs.Add(input);
@@ -772,6 +782,16 @@ internal abstract class BaseMPManager : NetManager
 	protected abstract void ResyncGame();
 
 	public override bool IsPlayerHost(MessengerID playerID) => playerID == HostPlayerID;
+
+	/// <summary>
+	/// An ID for a new vote. Called while an input executes (<paramref name="synchronized"/>),
+	/// every machine advances the same counter at the same tick and so gets the same ID; other
+	/// callers get IDs from a local counter that never meets the shared one.
+	/// </summary>
+	public int AllocGlobalVoteID(bool synchronized)
+	{
+		return synchronized ? _nextGlobalVoteID++ : _nextLocalVoteID--;
+	}
 
 	public override Task UntilTick(int count = 1)
 	{

@@ -130,7 +130,7 @@ internal class MPClientManager : BaseMPManager
 
     protected override async void ResyncGame()
     {
-        var resyncChannel = _splitter.OpenChannel(ChannelIDs.GameResync);
+        var resyncChannel = _splitter.OpenChannel(ChannelIDs.GameResyncRpc);
         var resyncedGame = await GameResyncFlow.StartClientResyncFlow(_connections, resyncChannel, this.Game, _gameSetupScreen);
         // The channel is closed whether or not the resync produced a game.
         resyncChannel.Close();

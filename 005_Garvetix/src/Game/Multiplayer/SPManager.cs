@@ -102,7 +102,7 @@ namespace Garvetix.Game.Multiplayer
 
             // Empty or disallowed inputs are dropped entirely, so neither the local preview nor
             // the confirmed execution ever sees them.
-            if (!input.IsEmpty && Game.Mode.AllowMPInput(input, Game.LocalPlayerIndex))
+            if (!input.IsEmpty && Game.Mode.AllowMPInput(input, Game.LocalPlayerIndex, LocalPlayerID))
             {
                 // The preview runs at once for responsiveness; the authoritative Execute follows
                 // on the next Update.

@@ -18,7 +18,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Halfling.Pooling;
-using Settings = Garvetix.Game.Serialization.Settings;
+using Settings = Garvetix.Settings;
 
 namespace Garvetix.Game.SelectionStates
 {

@@ -1,3 +1,4 @@
+using Halfling;
 using Garvetix.Game;
 using Garvetix.Localization;
 using Halfling.PortableHashing;
@@ -38,6 +39,31 @@ namespace Garvetix.Ships.AI
 		[Serialize(Optional = true)]
 		[PortableHash]
 		public bool IsMultiplayerDefault;
+
+
+		/// <summary>
+		/// The modules each AI of these rules is made of (see <see cref="ShipAI"/>); the stasis
+		/// modules run the ship while its sector is in stasis.
+		/// </summary>
+		[Serialize(Optional = true)]
+		[PortableHash]
+		public List<AIStrategyModuleRules> StrategyModules = new List<AIStrategyModuleRules>();
+
+		[Serialize(Optional = true)]
+		[PortableHash]
+		public List<AICommsModuleRules> CommsModules = new List<AICommsModuleRules>();
+
+		[Serialize(Optional = true)]
+		[PortableHash]
+		public List<AITacticsModuleRules> TacticsModules = new List<AITacticsModuleRules>();
+
+		[Serialize(Optional = true)]
+		[PortableHash]
+		public List<AITargetingModuleRules> TargetingModules = new List<AITargetingModuleRules>();
+
+		[Serialize(Optional = true)]
+		[PortableHash]
+		public List<AIStasisModuleRules> StasisModules = new List<AIStasisModuleRules>();
 
 
 		public abstract ShipAI CreateAI();

@@ -42,7 +42,7 @@ class AutoThrustCommand : Command
 	public override Direction? GetCurrentIntendedRotation()
 		=> Ship.Physics.Rotation;
 
-	public override void GetWorldDestinations(List<(Vector2 Dst, Direction Rot, Time Time, Color col)> dests, Vector2 origin)
+	public override void GetWorldDestinations(List<(Vector2, Direction, Time, Color)> dests, Vector2 origin)
 		=> dests.Add((Ship.WorldCenter, Ship.Rotation, PlayerTimeGiven, Settings.GetCurrentPlayerColor()));
 
 	public override void SetThrusterActivations()

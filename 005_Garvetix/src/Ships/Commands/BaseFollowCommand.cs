@@ -165,7 +165,7 @@ internal abstract partial class BaseFollowCommand : Command
                Target.IsWithinRadarOfTeam(Ship.Metadata.Team) && float.IsFinite(EdgeToEdgeFollowRadius);
     }
 
-    public override (Vector2 destLoc, Direction? destRot) GetDestination()
+    public override (Vector2, Direction?) GetDestination()
     {
         GetDestination(out Vector2 destLoc, out Direction? destRot);
         return (destLoc, destRot);

@@ -120,13 +120,13 @@ class DirectControlCommand : Command, IAttackCommand
 	/// <summary>
 	/// The destination is where the ship already is, with no rotation.
 	/// </summary>
-	public override (Vector2 loc, Direction? rot) GetDestination()
+	public override (Vector2, Direction?) GetDestination()
 		=> (Ship.Physics.WorldCenter, default);
 
 	/// <summary>
 	/// Left empty: this order draws no destination ghosts.
 	/// </summary>
-	public override void GetWorldDestinations(List<(Vector2 loc, Direction rot, Time delay, Color factor)> dests, Vector2 origin)
+	public override void GetWorldDestinations(List<(Vector2, Direction, Time, Color)> dests, Vector2 origin)
 	{
 	}
 

@@ -83,7 +83,7 @@ namespace Garvetix.Ships.Commands
 
 
     public override void GetWorldDestinations(
-        List<(Vector2 position, Direction rotation, Time time, Color color)> dests, Vector2 origin)
+        List<(Vector2, Direction, Time, Color)> dests, Vector2 origin)
     {
       if (AdjustmentCommand != null)
       {

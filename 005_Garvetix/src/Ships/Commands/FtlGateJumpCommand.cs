@@ -97,7 +97,7 @@ namespace Garvetix.Ships.Commands {
             return true;
         }
 
-        public override void GetWorldDestinations(List<(Vector2 pos, Direction dir, Time time, Color color)> dests, Vector2 origin) {
+        public override void GetWorldDestinations(List<(Vector2, Direction, Time, Color)> dests, Vector2 origin) {
             // When an adjustment command exists, its destinations are shown in place of this
             // command's own. This assumes the adjustment is also a gate jump command.
             if (AdjustmentCommand != null) {

@@ -49,7 +49,7 @@ namespace Garvetix.Ships.Commands
     }
 
 
-    public override (Vector2 position, Direction? rotation) GetDestination()
+    public override (Vector2, Direction?) GetDestination()
     {
       Vector2 pos = Ship.Physics.WorldCenter;
       // The jump heading is the map direction from the current node to the destination node, not
@@ -63,8 +63,7 @@ namespace Garvetix.Ships.Commands
 
 
     public override void
-      GetWorldDestinations(List<(Vector2 position, Direction rotation,
-                                 Time time, Color color)> dests, Vector2 origin)
+      GetWorldDestinations(List<(Vector2, Direction, Time, Color)> dests, Vector2 origin)
     {
       dests.Add((Ship.Location,
                  Game.CurrentMapNode.Location

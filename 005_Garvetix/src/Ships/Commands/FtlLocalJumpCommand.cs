@@ -131,7 +131,7 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 		return (detWorldCenter, value);
 	}
 
-	public override void GetWorldDestinations(List<(Vector2 Position, Direction Rotation, Time Time, Color Color)> dests, Vector2 origin)
+	public override void GetWorldDestinations(List<(Vector2, Direction, Time, Color)> dests, Vector2 origin)
 	{
 		Vector2 worldCenter = base.Ship.WorldCenter;
 		Direction value;

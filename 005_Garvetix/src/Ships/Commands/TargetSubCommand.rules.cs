@@ -2,7 +2,6 @@ using Halfling.Graphics;
 using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Game;
-using Garvetix.Game.Overlays;
 using Garvetix.Simulation.Overlays;
 
 namespace Garvetix.Ships.Commands

@@ -1,3 +1,4 @@
+using Halfling;
 using Garvetix.Ships.Blueprints;
 using Halfling.Geometry;
 using Halfling.Serialization;

@@ -9,7 +9,7 @@ namespace Garvetix.Ships.Doors;
 /// Keeps track of resources that have been received and need to be deposited into doors
 /// when they are constructing.
 /// </summary>
-[Serialization.ReflectiveSerialization(Explicit = true)]
+[Halfling.Serialization.ReflectiveSerialization(Explicit = true)]
 internal class DoorConstructionTracker
 {
     /// <summary>
@@ -20,7 +20,7 @@ internal class DoorConstructionTracker
     /// <summary>
     /// Missing from old saves is allowed; without data it stays empty.
     /// </summary>
-    [Serialization.Serialize(Alias = "StoredResources", ReadContentOnly = true, Optional = true)]
+    [Halfling.Serialization.Serialize(Alias = "StoredResources", ReadContentOnly = true, Optional = true)]
     private readonly Dictionary<ID<ResourceRules>, int> _storedResources = new Dictionary<ID<ResourceRules>, int>();
 
     public Door Door { get; }

@@ -6,7 +6,6 @@ using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts
 {
-    using Serialization;
     [ReflectiveSerialization(Explicit = true)]
     class ExternalWallRules
     {

@@ -10,8 +10,6 @@ using Halfling.Serialization;
 
 namespace Garvetix.Ships.Parts
 {
-    using Serialization;
-    using PortableHashing;
     [ReflectiveSerialization(Explicit = true)]
     [ReflectivePortableHashing(Explicit = true)]
     abstract class OperationalPartComponentRules : PartComponentRules {

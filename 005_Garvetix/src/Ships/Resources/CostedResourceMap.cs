@@ -142,7 +142,7 @@ internal class CostedResourceMap
 
     #region IEnumerable
 
-    public IEnumerator<(ID<ResourceRules> Type, IReadOnlyCostedQuantities Resources)> GetEnumerator()
+    public IEnumerator<(ID<ResourceRules> resourceType, IReadOnlyCostedQuantities resources)> GetEnumerator()
     {
         foreach (var (resourceType, resources) in _resources)
         {

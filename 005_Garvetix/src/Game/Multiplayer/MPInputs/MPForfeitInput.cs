@@ -1,6 +1,7 @@
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
-using Garvetix.Modes.MultiPlayer.Pvp;
+using Garvetix.Modes.Pvp;
+using Halfling.Network;
 using Halfling.Serialization;
 
 namespace Garvetix.Game.Multiplayer.MPInputs
@@ -11,7 +12,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		[Serialize]
 		public int? DisconnectionForfeit { get; set; }
 
-		public override void Execute(GameRoot game, int sourcePlayer, bool force = false)
+		public override void Execute(GameRoot game, int sourcePlayer, MessengerID playerID, bool force = false)
 		{
 			if (DisconnectionForfeit != null)
 			{

@@ -35,7 +35,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                 MPInput subInput = SubInputs[i];
                 // Each sub-input is rechecked against mode rules, so one disallowed part does not
                 // block the others.
-                if (!subInput.IsEmpty && game.Mode.AllowMPInput(subInput, game.LocalPlayerIndex))
+                if (!subInput.IsEmpty && game.Mode.AllowMPInput(subInput, game.LocalPlayerIndex, game.NetManager.LocalPlayerID))
                 {
                     subInput.ExecuteLocalImmediate(game);
                 }
@@ -47,7 +47,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             for (int i = 0; i < SubInputs.Count; ++i)
             {
                 MPInput subInput = SubInputs[i];
-                if (!subInput.IsEmpty && game.Mode.AllowMPInput(subInput, playerIndex))
+                if (!subInput.IsEmpty && game.Mode.AllowMPInput(subInput, playerIndex, playerID))
                 {
                     // force passes through to every allowed sub-input.
                     subInput.Execute(game, playerIndex, playerID, force);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Halfling.Network;
 using Halfling.Serialization;
 
@@ -14,6 +15,11 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             // already updated.
             game.Sim.Mode.OnPlayerLeft(playerIndex, playerID);
             game.Mode.OnPlayerLeft(playerIndex, playerID);
+            // Open votes stop waiting for a player who is gone.
+            foreach (var vote in new List<Garvetix.Gui.Multiplayer.VoteWindow.Vote>(game.Gui.OngoingVotes.Values))
+            {
+                vote.RemoveVoter(playerID);
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
+using Halfling.Network;
 using Halfling.Serialization;
 
 namespace Garvetix.Game.Multiplayer.MPInputs;
@@ -53,7 +54,7 @@ class MPSetAutoFireInput : MPInput
         }
     }
 
-    public override void Execute(GameRoot game, int sourcePlayer, bool force = false)
+    public override void Execute(GameRoot game, int sourcePlayer, MessengerID playerID, bool force = false)
     {
         foreach (var weapon in Weapons)
         {

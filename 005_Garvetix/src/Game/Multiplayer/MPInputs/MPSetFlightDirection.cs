@@ -1,4 +1,5 @@
 using Garvetix.Ships;
+using Halfling.Network;
 using Halfling.Serialization;
 using System;
 
@@ -23,7 +24,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 			FlightDirection = flightDirection;
 		}
 
-		public override void Execute(GameRoot game, int sourcePlayer, bool force = false)
+		public override void Execute(GameRoot game, int sourcePlayer, MessengerID playerID, bool force = false)
 		{
 			// When force is false, the direction changes only if the sender may select the ship
 			// and the ship still exists in the simulation; otherwise the command is silently

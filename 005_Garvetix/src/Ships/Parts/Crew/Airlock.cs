@@ -15,8 +15,7 @@ namespace Garvetix.Ships.Parts.Crew
     internal class Airlock : OperationalPartComponent, IResourceSink
     {
 		#region Typed Properties
-		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public new AirlockRules Rules => Unsafe.As<AirlockRules>(base.Rules);
+        public new AirlockRules Rules { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => Unsafe.As<AirlockRules>(base.Rules); }
 
         #endregion
         #region Local Variables

@@ -174,7 +174,7 @@ internal partial class ArcShield : OperationalChainablePartComponent
 
 
 	#region	Debugging
-	public override void DoExpandedDebugGui(Quick.QuickGui gui)
+	public override void DoExpandedDebugGui(Halfling.Gui.Quick.QuickGui gui)
 	{
 		base.DoExpandedDebugGui(gui);
 		gui.Label($"<white>Shield Health:</white> {EffectiveHealth}/{MaxEffectiveHealth}");

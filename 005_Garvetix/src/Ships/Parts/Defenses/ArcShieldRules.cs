@@ -1,3 +1,4 @@
+using Halfling;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Blueprints.Graphics;
 using Garvetix.Ships.Parts.Ammo;

@@ -21,7 +21,7 @@ internal class PartContinuousEffects : OperationalChainablePartComponent
 		Rules = rules;
 	}
 
-	public override void DoExpandedDebugGui(Quick.QuickGui gui)
+	public override void DoExpandedDebugGui(Halfling.Gui.Quick.QuickGui gui)
 	{
 		base.DoExpandedDebugGui(gui);
 		PartDebugger.DoExpandableComponentGui(gui, _factorIntensityWith, "FactorMediaEffectsIntensityWith");

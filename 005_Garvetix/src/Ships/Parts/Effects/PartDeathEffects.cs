@@ -22,7 +22,7 @@ internal class PartDeathEffects : OperationalChainablePartComponent
 		Rules = rules;
 	}
 
-	public override void DoExpandedDebugGui(Quick.QuickGui gui)
+	public override void DoExpandedDebugGui(Halfling.Gui.Quick.QuickGui gui)
 	{
 		base.DoExpandedDebugGui(gui);
 		PartDebugger.DoExpandableComponentGui(gui, _factorMediaEffectsWith, "FactorMediaEffectsWith");

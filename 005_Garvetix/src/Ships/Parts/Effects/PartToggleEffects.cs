@@ -19,7 +19,7 @@ internal class PartToggleEffects : ChainablePartComponent
 		Rules = rules;
 	}
 
-	public override void DoExpandedDebugGui(Quick.QuickGui gui)
+	public override void DoExpandedDebugGui(Halfling.Gui.Quick.QuickGui gui)
 	{
 		base.DoExpandedDebugGui(gui);
 		PartDebugger.DoExpandableComponentGui(gui, _toggle, "Toggle");

@@ -13,8 +13,7 @@ namespace Garvetix.Ships.Parts.Graphics
         /// Reinterprets the base rules without a type check; valid because the constructor only
         /// accepts PartSpriteGridRules.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public new PartSpriteGridRules Rules => Unsafe.As<PartSpriteGridRules>(base.Rules);
+		public new PartSpriteGridRules Rules { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => Unsafe.As<PartSpriteGridRules>(base.Rules); }
 
 		/// <summary>
 		/// One entry per grid cell, sized once from GridSize. A Quad is non-null only while the

@@ -1,3 +1,4 @@
+using Halfling;
 using Garvetix.Simulation.MediaEffects;
 using Garvetix.Data;
 using Garvetix.Resources;

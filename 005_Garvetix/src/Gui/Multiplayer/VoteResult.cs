@@ -1,0 +1,8 @@
+namespace Garvetix.Gui.Multiplayer
+{
+	internal enum VoteResult
+	{
+		Passed,
+		Failed,
+	}
+}
