@@ -130,7 +130,7 @@ namespace Halfling.Graphics
 
 			// Uses the row pitch of the mip level instead of width * 4, because rows in texture
 			// data may be padded.
-			dest.GetMipLevelData(destMipLevel, out IntPtr destPtr, out _, out int destRowPitch, out int _);
+			dest.GetMipLevelData(destMipLevel, out IntPtr destPtr, out _, out int _, out int destRowPitch);
 			TextureData.CopyRect(Pointer, Stride, sourceRect, destPtr, destRowPitch, destLocation);
 		}
 
@@ -168,7 +168,7 @@ namespace Halfling.Graphics
 			if (!destBounds.Contains(copiedBounds))
 				throw new ArgumentOutOfRangeException(nameof(destLocation));
 
-			source.GetMipLevelData(sourceMipLevel, out IntPtr sourcePtr, out _, out int sourceRowPitch, out int _);
+			source.GetMipLevelData(sourceMipLevel, out IntPtr sourcePtr, out _, out int _, out int sourceRowPitch);
 			TextureData.CopyRect(sourcePtr, sourceRowPitch, sourceRect, Pointer, Stride, destLocation);
 		}
 

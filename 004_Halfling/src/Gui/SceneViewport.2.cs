@@ -1,5 +1,5 @@
 using Halfling.Gui.Components.Scene;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 
 namespace Halfling.Gui

@@ -6,7 +6,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Debug;
 using Halfling.ObjectText;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.ObjectText;
 using Halfling.Timing;

@@ -12,7 +12,7 @@ using Halfling.Graphics;
 using Halfling.Input;
 using Halfling.IO;
 using Halfling.Messaging;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Matrix = Halfling.Graphics.Matrix;

@@ -72,6 +72,13 @@ namespace Garvetix.Game
 
 		private string? _lastSaveFile;
 
+		/// <summary>
+		/// Counts this game's input passes, for <see cref="UntilInput"/> (counted as a pass
+		/// starts) and <see cref="UntilAfterInput"/> (counted once the pass is done).
+		/// </summary>
+		private readonly Halfling.Async.UntilIntTaskQueue _inputTasks = new Halfling.Async.UntilIntTaskQueue();
+		private readonly Halfling.Async.UntilIntTaskQueue _afterInputTasks = new Halfling.Async.UntilIntTaskQueue();
+
 		private bool _isSavingAsync;
 		#endregion
 
@@ -147,6 +154,12 @@ namespace Garvetix.Game
 		public bool IsGameSavingBlocked => _gameSaveBlocks > 0;
 
 		/// <summary>
+		/// The file this game was last saved to or loaded from, or null when it has neither been
+		/// saved nor loaded (QuickLoad reloads it).
+		/// </summary>
+		public string? LastSaveFile => _lastSaveFile;
+
+		/// <summary>
 		/// Whether this game may be replaced by a loaded one; the net manager decides.
 		/// </summary>
 		public bool AllowLoadGame => NetManager.AllowLoadNewGame;
@@ -182,6 +195,12 @@ namespace Garvetix.Game
 		public Time DestinationChangedTime { get; private set; }
 
 		public GameSimArchive SimArchive { get; }
+
+		/// <summary>
+		/// The game's events that outlive any one simulation (sim ticks, trades, discoveries, fame
+		/// and reputation changes).
+		/// </summary>
+		public EventHub EventHub { get; } = new EventHub();
 
 		public bool ShowMap
 		{
@@ -298,7 +317,7 @@ namespace Garvetix.Game
 			: this(netManager)
 		{
 			// The game mode must exist first: it builds the map, start node and sim used below.
-			Mode = gameMode?.Invoke(this) ?? new GameModeManager(this);
+			Mode = gameMode?.Invoke(this) ?? new GameModeManager(this, null);
 
 			SwitchGalaxyMap(Mode.InitGalaxyMap(out MapNode mapNode), false);
 			CurrentMapNode = mapNode;
@@ -497,15 +516,23 @@ namespace Garvetix.Game
 				//Mute the previous simulation's audio
 				Sim.DefaultAudioGroup.Volume = 0;
 
+				Sim.AfterFixedUpdate -= OnSimAfterFixedUpdate;
 				if (disposeCurrent)
 					Sim.Dispose();
 			}
 			Sim = newSim;
+			// Every tick of the current sim is passed on as the game's EventHub.Tick.
+			Sim.AfterFixedUpdate += OnSimAfterFixedUpdate;
 
 			// OnSwitchedSimulation runs even on the first switch, with no previous sim.
 			Mode.OnSwitchedSimulation();
 
 			SwitchedSimulation?.Invoke(this, EventArgs.Empty);
+		}
+
+		private void OnSimAfterFixedUpdate(object? sender, Halfling.Scene2D.FixedUpdateEventArgs e)
+		{
+			EventHub.OnTick(Sim);
 		}
 
 		/// <summary>
@@ -1104,6 +1131,22 @@ namespace Garvetix.Game
 			}
 		}
 
+		/// <summary>
+		/// Captures the game's view and shrinks it to fit inside <paramref name="maxSize"/>, keeping
+		/// its aspect ratio: a view wider than <paramref name="maxSizeAspectRatio"/> is fitted to the
+		/// width, any other to the height.
+		/// </summary>
+		public TextureData CaptureScreenShot(IntVector2 maxSize, float maxSizeAspectRatio)
+		{
+			TextureData ret = CaptureScreenShot();
+			float screenshotAspectRatio = (float)ret.PixelSize.X / ret.PixelSize.Y;
+			IntVector2 newSize = screenshotAspectRatio >= maxSizeAspectRatio
+				? new IntVector2(maxSize.X, (int)(maxSize.X / screenshotAspectRatio))
+				: new IntVector2((int)(maxSize.Y * screenshotAspectRatio), maxSize.Y);
+			ret.Resize(newSize, ResizeMode.BoxFilter);
+			return ret;
+		}
+
 		public TextureData CaptureScreenShot(IntVector2? maxSize = null)
 		{
 			TextureData? ret = null;
@@ -1192,6 +1235,15 @@ namespace Garvetix.Game
 				GameRoot game = Load(obnd, netManager, paused);
 				return game;
 			}
+		}
+
+		/// <summary>
+		/// Reads the header of a saved game (mode, thumbnail and the details its mode adds, such as
+		/// a career's credits and fame); an unreadable file gives an empty header.
+		/// </summary>
+		public static GameSaveHandler.SaveHeaderInfo GetHeaderInfo(string filepath)
+		{
+			return GameLoadHandler.GetHeaderInfo(filepath);
 		}
 
 		public static void GetHeaderInfo(string filepath, out string? mode, out byte[]? thumbnailData)
@@ -1408,6 +1460,7 @@ namespace Garvetix.Game
 
 		protected override void Input(Action inputParent)
 		{
+			_inputTasks.Value++;
 			Gui.Input();
 			Cursor = Gui.Cursor;
 			float factor = MapDisplayFactor;
@@ -1429,6 +1482,25 @@ namespace Garvetix.Game
 			Mode.Input();
 
 			Gui.InputSelectionState();
+			_afterInputTasks.Value++;
+		}
+
+		/// <summary>
+		/// Sleeps the async task (without blocking) until <paramref name="count"/> more input passes
+		/// of this game have started.
+		/// </summary>
+		public Task UntilInput(int count = 1)
+		{
+			return _inputTasks.UntilDelta(count);
+		}
+
+		/// <summary>
+		/// Sleeps the async task (without blocking) until <paramref name="count"/> more input passes
+		/// of this game have finished.
+		/// </summary>
+		public Task UntilAfterInput(int count = 1)
+		{
+			return _afterInputTasks.UntilDelta(count);
 		}
 
 		private void OnAfterAppInput(object? sender, EventArgs e)
@@ -1572,7 +1644,7 @@ namespace Garvetix.Game
 
 			// Ask the player to confirm exiting
 			_isShowingQuitDialogSince = DateTime.Now;
-			if (await TwoButtonDialog.Show(NetManager.QuitGameText) == TwoButtonDialog.DialogResponse.OK)
+			if (await TwoButtonDialog.Show(NetManager.QuitGameText) == TwoButtonDialog.DialogResponse.Option1)
 				App.Director.Exit();
 
 			_isShowingQuitDialogSince = null;

@@ -4,7 +4,6 @@ using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
-using Garvetix.Ships.Decals;
 using Garvetix.Ships.Paint;
 using Garvetix.Simulation.Overlays;
 using Halfling;

@@ -6,38 +6,43 @@ using Halfling.Graphics;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
+using Garvetix.Backgrounds;
 using Garvetix.Modes.Pvp.Domination;
+using Garvetix.Simulation.Overlays;
 
 namespace Garvetix.Game
 {
 	/// <summary>
 	/// A component that renders the grid.
 	/// </summary>
-	class GridRenderer : Component
+	class GridRenderer : SceneComponent
 	{
-		// The game root instance
-		readonly GameRoot _game;
+		// The scene whose grid this is; it gives the grid's opacity.
+		readonly IGridScene _scene;
 
 		// The grid rules.
 		readonly GridRules _rules;
 
-		public GridRenderer(GameRoot game, GridRules rules)
+		/// <summary>
+		/// Creates a grid renderer for a scene.
+		/// </summary>
+		/// <param name="scene">The scene whose grid opacity the grid follows.</param>
+		/// <param name="rules">The grid rules.</param>
+		/// <param name="bucket">The render bucket to draw into; ships and other scene objects drawn in later buckets cover the grid.</param>
+		public GridRenderer(IGridScene scene, GridRules rules, int bucket)
 		{
-			if (game == null)
+			if (scene == null)
 			{
-				throw new ArgumentNullException(nameof(game));
+				throw new ArgumentNullException(nameof(scene));
 			}
 			if (rules == null)
 			{
 				throw new ArgumentNullException(nameof(rules));
 			}
 
-			_game = game;
+			_scene = scene;
 			_rules = rules;
-            // Bucket -30 puts the grid before the ship stages (10 and 40), so ships are drawn over
-            // it.
-            RenderBucket = -30;
-            RenderLayer = 2;
+			RenderBucket = bucket;
 		}
 
 		/// <summary>
@@ -106,11 +111,12 @@ namespace Garvetix.Game
 		/// <param name="camera"></param> 
 		/// <param name="root"></param> 
 		/// <param name="viewRect"></param> 
-		protected override void Draw(Viewport viewport, Camera camera, SceneRoot root, RotRect viewRect)
+		protected override void Draw(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
 		{
-			// An overlay opacity of 1 or more hides the grid entirely, and lower values make the
-			// grid stronger.
-			if (_game.Overlays.ShipGridOpacity >= 1) return;
+			// A grid opacity of 0 or less hides the grid entirely (in a simulation it fades out
+			// as the ship grid fades in).
+			float opacity = _scene.GridOpacity;
+			if (opacity <= 0) return;
 
 			// Move view to this node's coordinate space.
 			viewRect = Node.TransformShapeFromWorld(viewRect);
@@ -120,7 +126,7 @@ namespace Garvetix.Game
 			{
 				// The view is first moved into node space, so line positions here follow the
 				// node's transform.
-				DrawGrid(viewRect, _rules, 1 - _game.Overlays.ShipGridOpacity);
+				DrawGrid(viewRect, _rules, opacity);
 			}
 		}
 
@@ -141,13 +147,13 @@ namespace Garvetix.Game
             // first line may sit one spacing before the view, which is harmless.
             for (int y = (int)(Math.Ceiling(rect.Top) / resolution) * resolution; y < rect.Bottom; y += resolution)
             {
-                Seg segment = new Seg(new Segment(new Vector2D(rect.Left, y), new Vector2D(rect.Right, y)), color);
-                App.Graphics.Draw(ref segment);
+                Seg segment = new Seg(new Segment(new Vector2(rect.Left, y), new Vector2(rect.Right, y)), color);
+                App.Graphics.Draw(segment);
             }
             for (int x = (int)(Math.Ceiling(rect.Left) / resolution) * resolution; x < rect.Right; x += resolution)
             {
-                Seg segment = new Seg(new Segment(new Vector2D(x, rect.Top), new Vector2D(x, rect.Bottom)), color);
-                App.Graphics.Draw(ref segment);
+                Seg segment = new Seg(new Segment(new Vector2(x, rect.Top), new Vector2(x, rect.Bottom)), color);
+                App.Graphics.Draw(segment);
             }
         }
 	}
@@ -220,15 +226,15 @@ namespace Garvetix.Game
 		[Serial]
 		public Color ShipDarkenColor;
 		[Serial]
-		public Overlays.NineSlice SelectedPartNineSlice;
+		public NineSlice SelectedPartNineSlice;
 		[Serial]
-		public Overlays.NineSlice TentativePartNineSlice;
+		public NineSlice TentativePartNineSlice;
 		[Serial]
-		public Overlays.NineSlice SelectedUncontrollablePartNineSlice;
+		public NineSlice SelectedUncontrollablePartNineSlice;
 		[Serial]
-		public Overlays.NineSlice TentativeUncontrollablePartNineSlice;
+		public NineSlice TentativeUncontrollablePartNineSlice;
 		[Serial]
-		public Overlays.NineSlice FocusPartNineSlice;
+		public NineSlice FocusPartNineSlice;
 		[Serial]
 		public ISprite HealthBarBlockSprite;
 		[Serial]

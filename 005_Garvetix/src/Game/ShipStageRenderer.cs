@@ -5,7 +5,7 @@ using Garvetix.Ships.Rendering;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 
 namespace Garvetix.Game
 {

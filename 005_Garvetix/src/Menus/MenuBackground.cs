@@ -5,7 +5,7 @@ using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Scene;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using System;
 
 namespace Garvetix.Menus

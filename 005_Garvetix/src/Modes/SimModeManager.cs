@@ -386,14 +386,18 @@ namespace Garvetix.Modes
 				newShip.Metadata.PlayerIndex = GetAllegianceForReducedShip(newShip);
 		}
 
-		public virtual void OnCrewKilled(Ship ship, Ships.Crew.Crewman crewman)
+		/// <summary>
+		/// A crew member died at <paramref name="worldLoc"/>, aboard <paramref name="wasOnShip"/>
+		/// (null when out in space); the ship's allegiance is worked out again, since it may have
+		/// lost the last of its crew.
+		/// </summary>
+		public virtual void OnCrewKilled(Crew.CrewSoul crew, Vector2 worldLoc, Ship wasOnShip, Ship wasAssignedToShip)
 		{
-			if (ship == null)
-				throw new ArgumentNullException(nameof(ship));
-			if (crewman == null)
-				throw new ArgumentNullException(nameof(crewman));
+			if (crew == null)
+				throw new ArgumentNullException(nameof(crew));
 
-			ship.Metadata.PlayerIndex = GetAllegianceForReducedShip(ship);
+			if (wasOnShip != null)
+				wasOnShip.Metadata.PlayerIndex = GetAllegianceForReducedShip(wasOnShip);
 		}
 
 		/// <summary>

@@ -6,7 +6,6 @@ using Halfling.Gui.Components.DataBinding;
 using Halfling.Network;
 using Halfling.Serialization.Binary;
 using Halfling.Timing;
-using Garvetix.Server;
 
 namespace Garvetix.Multiplayer {
 

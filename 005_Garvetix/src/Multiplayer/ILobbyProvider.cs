@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using Garvetix.Game;
-using Garvetix.Server;
 using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
 

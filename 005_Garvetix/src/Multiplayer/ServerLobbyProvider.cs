@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
-using Garvetix.Server;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Gui.Components.DataBinding;

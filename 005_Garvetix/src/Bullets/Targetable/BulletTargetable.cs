@@ -12,7 +12,7 @@ using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;
 using Halfling.PortableHashing;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
 

@@ -7,7 +7,7 @@ using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Logging;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Timing;
 using System.Linq;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Modes;
 using Garvetix.Multiplayer;
-using Garvetix.Server;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Network;

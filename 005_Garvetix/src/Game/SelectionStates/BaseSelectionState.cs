@@ -1,3 +1,4 @@
+using Garvetix.GalaxyMap;
 using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Localization;
@@ -30,12 +31,12 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 	/// alignment on each call.
 	/// </summary>
 	private static readonly TextRenderer s_textRenderer = new(
-		initialText: "",
-		Rect: IntRect.Zero,
-		performanceMode: PerformanceMode.CPU)
+		"",
+		IntRect.Zero,
+		PerformanceMode.Dynamic)
 	{
 		Font = WidgetRules.Instance.ShadowFont,
-		OversizeMode = OversizeMode.Accept,
+		OversizeMode = OversizeMode.None,
 		FontSize = 16,
 		XmlFormatting = true,
 		UseOrthographicTransforms = true,
@@ -43,8 +44,16 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 
 	public GameRoot Game { get; } = game ?? throw new ArgumentNullException(nameof(game));
 	public SimRoot Sim => Game.Sim;
+	/// <summary>
+	/// The galaxy map of the game, which the map states draw on and pick nodes from.
+	/// </summary>
+	public MapRoot Map => Game.Map;
 	public bool IsSelected => Game.Gui.GetSelectionState() == this;
 	public virtual bool ClearOnEscape => true;
+	/// <summary>
+	/// Whether a right click clears this state, as Escape does.
+	/// </summary>
+	public virtual bool ClearOnRightClick => false;
 	public virtual bool DisableMiniviewClickToFocus => false;
 	public virtual bool DisableCameraPan => false;
 	public virtual bool DisableCameraRotation => false;
@@ -55,6 +64,10 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 	public virtual bool AllowPartSelectionHotkeys => false;
 	public virtual bool AllowStandardMiniviewInteraction => false;
 	public virtual bool IsTempDisabled => false;
+	/// <summary>
+	/// How much the object indicators can be used while this state is selected.
+	/// </summary>
+	public virtual IndicatorInteractionsMode AllowIndicatorInteractions => IndicatorInteractionsMode.Full;
 
 	public virtual void OnSelected() { }
 	public virtual void OnDeselected() { }
@@ -64,6 +77,18 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 	public virtual void DrawUnderlay() { }
 	public virtual void DrawOverlay() { }
 	public virtual void DrawMiniviewOverlay() { }
+	/// <summary>
+	/// Draws over the game's GUI, in screen space.
+	/// </summary>
+	public virtual void DrawGuiOverlay() { }
+	/// <summary>
+	/// Draws under the galaxy map's nodes; <paramref name="scale"/> is the map's zoom scale.
+	/// </summary>
+	public virtual void DrawMapUnderlay(float scale) { }
+	/// <summary>
+	/// Draws over the galaxy map's nodes; <paramref name="scale"/> is the map's zoom scale.
+	/// </summary>
+	public virtual void DrawMapOverlay(float scale) { }
 	void ISelectionState.Input()
 	{
 		// Passes through to Input only while world mouse input is enabled; otherwise NoInput runs
@@ -81,7 +106,12 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 	public virtual void NoInput() { }
 	public virtual void InputMiniview() { }
 
-	protected IntVector2 GetPartLoc(Vector2 shipPoint, IntVector2 partSize)
+	/// <summary>
+	/// The cell under a ship-space point, for a single-cell part.
+	/// </summary>
+	protected static IntVector2 GetPartLoc(Vector2 shipPoint) => GetPartLoc(shipPoint, IntVector2.One);
+
+	protected static IntVector2 GetPartLoc(Vector2 shipPoint, IntVector2 partSize)
 	{
 		Vector2 a = shipPoint;
 		// Shifts the point from the part's centre to its first cell's centre, so the part centres
@@ -168,6 +198,9 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 	}
 
 	protected void DrawText(Vector2 screenLoc, string text, HAlignment hAlignment = HAlignment.Left, VAlignment vAlignment = VAlignment.Top, Rect? avoidRect = null)
+		=> DrawTextAt(screenLoc, text, hAlignment, vAlignment, avoidRect);
+
+	private static void DrawTextAt(Vector2 screenLoc, string text, HAlignment hAlignment, VAlignment vAlignment, Rect? avoidRect)
 	{
 		s_textRenderer.Text = text;
 		s_textRenderer.Rect = new IntRect((IntVector2)screenLoc, IntVector2.Zero);
@@ -205,6 +238,28 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 			App.Graphics.Draw(new Quad(rect2, new Color(0f, 0f, 0f, 0.5f)));
 		}
 		s_textRenderer.Draw();
+	}
+
+	/// <summary>
+	/// Draws a hint text just below and right of the mouse cursor (see the static overload).
+	/// </summary>
+	protected void DrawTextUnderCursor(string text) => DrawTextUnderCursor(text, false);
+
+	/// <summary>
+	/// Draws a hint text just below and right of the mouse cursor, in screen space, on a dimmed box.
+	/// The text may hold XML formatting.
+	/// </summary>
+	/// <param name="text">The text to draw.</param>
+	/// <param name="immediate">
+	/// Passed by states that draw the text outside their usual overlay pass. The text is drawn at
+	/// once either way: no deferred cursor-text pass is known to the code here.
+	/// </param>
+	public static void DrawTextUnderCursor(string text, bool immediate = false)
+	{
+		// The text starts a little right of and below the cursor's hot spot, so the cursor doesn't
+		// cover its first letters.
+		Vector2 loc = (Vector2)App.Mouse.Location + new Vector2(16f, 20f) * GuiRoot.GlobalUIScale;
+		DrawTextAt(loc, text, HAlignment.Left, VAlignment.Top, null);
 	}
 
 	protected void DrawCostTextUnderCursor(int cost, bool showInsufficient = true, string? extraText = null)

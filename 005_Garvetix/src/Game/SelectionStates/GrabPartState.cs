@@ -71,10 +71,10 @@ class GrabPartState : BaseBuildState
         if (clearOnEscape is null)
             throw new ArgumentNullException(nameof(clearOnEscape));
         _clearOnEscape = clearOnEscape;
-        _trashcanBtn = new ImageButton(Rules.TrashcanSprite, Gui.WidgetRules.Instance.HudImageButton);
+        _trashcanBtn = new ImageButton(Rules.TrashcanSprite, Garvetix.Gui.WidgetRules.Instance.HudImageButton);
         _trashcanBtn.Size = new Vector2(50, 50);
         _trashcanBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/DeletePartTip");
-        _trashcanBtn.Hotkey = Input.Design.Delete;
+        _trashcanBtn.Hotkey = Garvetix.Input.Inputs.Design.Delete;
         _trashcanBtn.Clicked += (_, _) => GrabbedState = null;
     }
 
@@ -207,7 +207,7 @@ class GrabPartState : BaseBuildState
     /// </summary>
     void OnGrabStateExecuted(object sender, EventArgs e)
     {
-        if (!Input.Game.AppendSelection.IsDown)
+        if (!Garvetix.Input.Inputs.Game.AppendSelection.IsDown)
             GrabbedState = null;
     }
 }

@@ -5,6 +5,12 @@ using static Garvetix.Input.Inputs.General;
 using Garvetix.Game.Gui;
 using Garvetix.Ships;
 using Halfling.Geometry;
+using Halfling;
+using Halfling.Graphics;
+using Garvetix.Gui;
+using Garvetix.Localization;
+using Garvetix.Ships.Commands;
+using MPInputs = Garvetix.Game.Multiplayer.MPInputs;
 
 namespace Garvetix.Game.SelectionStates;
 

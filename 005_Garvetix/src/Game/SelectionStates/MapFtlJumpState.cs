@@ -3,6 +3,12 @@ using static Garvetix.Input.Inputs.General;
 using Garvetix.GalaxyMap;
 using Garvetix.Ships;
 using Halfling.Timing;
+using Halfling;
+using Halfling.Graphics;
+using Halfling.Gui.Dialogs;
+using Garvetix.Gui;
+using Garvetix.Localization;
+using MPInputs = Garvetix.Game.Multiplayer.MPInputs;
 
 namespace Garvetix.Game.SelectionStates;
 
@@ -143,7 +149,7 @@ internal class MapFtlJumpState : BaseSelectionState
                 }
                 num = await TwoButtonDialog.Show(Sb.ToString());
             }
-            if (num == TwoButtonDialog.DialogResponse.Cancelled)
+            if (num == TwoButtonDialog.DialogResponse.Option2)
             {
                 return;
             }

@@ -39,7 +39,25 @@ internal abstract class GalaxySpawner
         DoSpawn(map, rand, spawnInfo, spawnerQueue);
     }
 
-    protected abstract void DoSpawn(MapRoot map, Rand rand, SpawnInfo spawnInfo, Queue<KeyValuePair<GalaxySpawner, SpawnInfo>> spawnerQueue);
+    /// <summary>
+    /// A spawner overrides this one or <see cref="DoSpawn(MapRoot, Rand, Action{MapNode})"/>.
+    /// Spawners that place things around a parent's spawn point use this one and may queue
+    /// further spawners; spawners working on the nodes of the whole map use the other, which
+    /// this one calls by default.
+    /// </summary>
+    protected virtual void DoSpawn(MapRoot map, Rand rand, SpawnInfo spawnInfo, Queue<KeyValuePair<GalaxySpawner, SpawnInfo>> spawnerQueue)
+    {
+        DoSpawn(map, rand, (Action<MapNode>)null);
+    }
+
+    /// <summary>
+    /// Spawns over the whole map; <paramref name="onNodeCreated"/>, when given, is called with
+    /// each node the spawner creates.
+    /// </summary>
+    protected virtual void DoSpawn(MapRoot map, Rand rand, Action<MapNode> onNodeCreated)
+    {
+        throw new NotSupportedException($"{GetType().Name} overrides neither DoSpawn.");
+    }
 
     /// <summary>
     /// Context passed from a parent spawner to the spawners it enqueues.

@@ -7,7 +7,6 @@ using Garvetix.Gui.SettingsConfig;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
-using Garvetix.Server;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Gui;

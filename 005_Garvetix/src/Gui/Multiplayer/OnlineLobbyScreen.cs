@@ -9,7 +9,6 @@ using Halfling.Network;
 using Halfling.Serialization.Binary;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
-using Garvetix.Server;
 
 namespace Garvetix.Gui.Multiplayer
 {

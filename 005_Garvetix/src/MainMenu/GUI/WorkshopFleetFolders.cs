@@ -7,6 +7,7 @@ using System;
 using Halfling.IO;
 using Steamworks;
 using Garvetix.Steamworks;
+using Garvetix.Ships;
 
 namespace Garvetix.MainMenu.GUI
 {

@@ -8,7 +8,7 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Pooling;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

@@ -16,7 +16,7 @@ namespace Garvetix.Ships.AI
     /// </summary>
     [ReflectiveSerialization(Explicit = true)]
     [ReflectivePortableHashing(Explicit = true)]
-    internal class AIParameters : ICloneable<AIParameters>
+    internal class AIParameters : ICloneable, ICloneable<AIParameters>
     {
         /// <summary>
         /// All fields are optional; null means "not set" to users.

@@ -40,6 +40,10 @@ internal class PartToggle : PartComponent, IOperationalPrerequisite, IIndicatorS
     bool IIndicatorSource.ShowIndicator { get { return ! IsToggleOn; }}
     public event EventHandler<EventArgs> ToggleChanged;
     /// <summary>
+    /// The toggle changes at once, so the anticipated state is the current one.
+    /// </summary>
+    bool IPartComponentToggle.IsToggleOnAnticipated { get { return IsToggleOn; }}
+    /// <summary>
     /// Toggle state is saved only when the rules ask for it.
     /// </summary>
     public override bool HasSaveState { get { return Rules.SerializeState; }}

@@ -2,7 +2,7 @@ using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
 using Halfling.Geometry;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using System;
 using System.Linq;
 

@@ -1,6 +1,6 @@
 using Garvetix.Ships.Rendering;
 using Halfling.Geometry;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using System;
 
 namespace Garvetix.Ships.Repairs

@@ -3,7 +3,7 @@ using Garvetix.Ships.Rendering;
 using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using System;
 using System.Collections.Generic;
 

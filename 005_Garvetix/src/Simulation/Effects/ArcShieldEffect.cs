@@ -3,7 +3,7 @@ using Garvetix.Serialization;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

@@ -3,7 +3,7 @@ using Halfling;
 using Halfling.Audio;
 using Halfling.Graphics;
 using Halfling.Performance;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

@@ -1,7 +1,7 @@
 using System;
 using Garvetix.Ships.Parts;
 using Halfling.Geometry;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 
 namespace Garvetix.Simulation.Effects
 {

@@ -5,7 +5,7 @@ using System.Text;
 using Garvetix.Game;
 using Garvetix.Simulation.Effects;
 using Halfling.Geometry;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 
 namespace Garvetix.Simulation.Effects
 {

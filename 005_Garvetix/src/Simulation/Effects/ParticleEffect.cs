@@ -3,8 +3,8 @@ using Garvetix.Simulation.Effects;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Particles;
-using Halfling.Scene.Dim2;
-using Halfling.Scene.Dim2.Particles;
+using Halfling.Scene2D;
+using Halfling.Scene2D.Particles;
 
 namespace Garvetix.Simulation.Effects
 {

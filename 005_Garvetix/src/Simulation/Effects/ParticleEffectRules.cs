@@ -1,6 +1,6 @@
 using Halfling.Particles;
-using Halfling.Scene.Dim2;
-using Halfling.Scene.Dim2.Particles;
+using Halfling.Scene2D;
+using Halfling.Scene2D.Particles;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 

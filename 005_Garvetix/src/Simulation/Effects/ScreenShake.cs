@@ -4,7 +4,7 @@ using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Performance;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using Halfling;
 using Halfling.Particles;
-using Halfling.Scene.Dim2;
-using Halfling.Scene.Dim2.Particles;
+using Halfling.Scene2D;
+using Halfling.Scene2D.Particles;
 
 namespace Garvetix.Simulation.Effects
 {

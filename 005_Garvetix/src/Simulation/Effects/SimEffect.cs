@@ -3,7 +3,7 @@ using Garvetix.Game;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Performance;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Timing;
 
 namespace Garvetix.Simulation.Effects

@@ -264,12 +264,9 @@ namespace Garvetix.Simulation.HitEffects
 				}
 			}
 
-			float IProxy.GetResistance(in ExplosiveResourceDrainEffectRules hitInfo)
-			{
-				return GetResistance(hitInfo);
-			}
+			float IProxy.Resistance => GetResistance(null);
 
-			void IProxy.OnHit(SimRoot sim, int amount, in EffectInfo effectInfo, HitEffectParams effectParams, in ExplosiveResourceDrainEffectRules hitInfo)
+			void IProxy.OnHit(SimRoot sim, int amount, EffectInfo effectInfo, HitEffectParams effectParams, ExplosiveResourceDrainEffectRules hitInfo)
 			{
 				OnHit(sim, amount, effectInfo, effectParams, hitInfo);
 			}

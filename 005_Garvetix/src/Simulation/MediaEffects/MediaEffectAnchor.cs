@@ -2,7 +2,7 @@ using System;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships;
 using Halfling.Geometry;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Timing;
 using Garvetix.Simulation;
 using Halfling;

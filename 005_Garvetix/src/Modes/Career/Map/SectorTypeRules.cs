@@ -4,6 +4,7 @@ using Garvetix.Data;
 using Garvetix.Generators.Simulation;
 using Garvetix.Localization;
 using Garvetix.Modes.Career.Encounter;
+using Garvetix.Modes.Career.Missions;
 using Garvetix.Modes.Career.TradeRoutes;
 using Halfling.PortableHashing;
 using Halfling.Serialization;

@@ -17,7 +17,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Pooling;
 using Halfling.Random;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

@@ -3,7 +3,7 @@ using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Rendering;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.Geometry;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

@@ -4,7 +4,7 @@ using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Pooling;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Timing;
 using System;
 using System.Collections;

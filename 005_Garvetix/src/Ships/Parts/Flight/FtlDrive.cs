@@ -1,5 +1,5 @@
 using Garvetix.Ships.Parts.Ammo;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
 using System;

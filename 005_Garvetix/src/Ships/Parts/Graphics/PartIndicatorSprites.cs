@@ -11,7 +11,6 @@ using Halfling.Serialization;
 using Halfling.Timing;
 using System;
 using System.Collections.Generic;
-using Rectangle = Halfling.Geometry.Rectangle;
 
 namespace Garvetix.Ships.Parts.Graphics
 {

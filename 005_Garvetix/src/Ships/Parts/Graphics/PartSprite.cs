@@ -10,7 +10,6 @@ using Halfling.Serialization;
 using Halfling.Timing;
 using System;
 using System.Collections.Generic;
-using Rectangle = Halfling.Geometry.Rectangle;
 using Vector2 = Halfling.Geometry.Vector2;
 
 namespace Garvetix.Ships.Parts.Graphics

@@ -8,7 +8,7 @@ using Halfling.Geometry;
 using Halfling.Mathematics;
 using Halfling.Pooling;
 using Halfling.Timing;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 
 namespace Garvetix.Ships.Parts.Propulsion
 {

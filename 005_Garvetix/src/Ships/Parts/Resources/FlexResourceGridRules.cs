@@ -15,7 +15,6 @@ using System.Linq;
 using Garvetix.Ships.Parts.Logic;
 using Halfling;
 using Halfling.Gui;
-using Halfling.Gui.Widgets;
 using Halfling.PortableHashing;
 
 namespace Garvetix.Ships.Parts.Resources

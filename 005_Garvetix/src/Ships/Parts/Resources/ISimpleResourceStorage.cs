@@ -13,7 +13,6 @@ using Halfling.Graphics;
 using Halfling.Serialization.Generic;
 using Garvetix.Ships.Parts.Logic;
 using Halfling.Gui;
-using Halfling.Gui.Widgets;
 
 namespace Garvetix.Ships.Parts.Resources
 {

@@ -6,7 +6,7 @@ using Garvetix.Simulation.HitEffects;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.Geometry;
 using Halfling.Random;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
 

@@ -9,7 +9,7 @@ using Halfling.Graphics;
 using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Pooling;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Gui;

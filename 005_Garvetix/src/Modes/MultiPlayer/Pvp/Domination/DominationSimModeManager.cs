@@ -18,7 +18,7 @@ using Halfling.Logging;
 using Halfling.Pooling;
 using Halfling.PortableHashing;
 using Halfling.Random;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;

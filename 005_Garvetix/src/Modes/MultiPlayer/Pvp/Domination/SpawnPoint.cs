@@ -8,7 +8,7 @@ using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics;
-using Halfling.Scene.Dim2;
+using Halfling.Scene2D;
 using System;
 
 namespace Garvetix.Modes.MultiPlayer.Pvp.Domination
