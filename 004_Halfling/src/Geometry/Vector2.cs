@@ -210,6 +210,11 @@ namespace Halfling.Geometry
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public readonly Vector2 RotateAroundOrigin(float cosRot, float sinRot) => new(X * cosRot - Y * sinRot, X * sinRot + Y * cosRot);
 
+    /// <summary>
+    /// Turns this vector about the origin by <paramref name="rotation"/>.
+    /// </summary>
+    public readonly Vector2 Transform(Direction rotation) => RotateAroundOrigin(rotation);
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public readonly Vector2 Rotate90(int rotations)
     {

@@ -16,10 +16,10 @@ public sealed class CustomPrimitiveAttribute : Attribute
 	public Type VertexType { get; }
 	public ushort[] IndexPattern { get; }
 
-	public CustomPrimitiveAttribute(UnderlyingPrimitiveType underlyingType, int underlyingCount, Type vertexType, params ushort[] indexPattern)
+	public CustomPrimitiveAttribute(UnderlyingPrimitiveType underlyingType, int indicesPerPrimitive, Type vertexType, params ushort[] indexPattern)
 	{
 		UnderlyingType = underlyingType;
-		UnderlyingCount = underlyingCount;
+		UnderlyingCount = indicesPerPrimitive;
 		VertexType = vertexType ?? throw new ArgumentNullException(nameof(vertexType));
 		IndexPattern = indexPattern ?? throw new ArgumentNullException(nameof(indexPattern));
 	}

@@ -7,9 +7,8 @@ namespace Halfling.Graphics;
 /// A growing list over a <see cref="GraphicsArray{T}"/>: primitives are added and removed like a
 /// <see cref="List{T}"/> and drawn in one call. The array is made at the first add and grows by
 /// doubling, so its <see cref="GraphicsArray{T}.Size"/> may be larger than <see cref="Count"/>.
-/// A mutable struct: keep it in a field, not a readonly one.
 /// </summary>
-public struct GraphicsList<T> : IDisposable where T : unmanaged
+public class GraphicsList<T> : IDisposable where T : unmanaged
 {
 	private readonly GraphicsManager _gfx;
 	private readonly PerformanceMode _perfMode;
@@ -20,12 +19,12 @@ public struct GraphicsList<T> : IDisposable where T : unmanaged
 	/// <summary>
 	/// The array holding the elements, or null before the first add.
 	/// </summary>
-	public readonly GraphicsArray<T>? InternalArray => _array;
-	public readonly int Count => _count;
+	public GraphicsArray<T>? InternalArray => _array;
+	public int Count => _count;
 
 	public T this[int index]
 	{
-		readonly get
+		get
 		{
 			if((uint)index >= (uint)_count) throw new ArgumentOutOfRangeException(nameof(index));
 			return _array![index];
@@ -37,7 +36,7 @@ public struct GraphicsList<T> : IDisposable where T : unmanaged
 		}
 	}
 
-	public GraphicsList(GraphicsManager gfx, PerformanceMode perfMode)
+	public GraphicsList(GraphicsManager gfx, PerformanceMode perfMode = PerformanceMode.Dynamic)
 		: this(gfx, 16, perfMode)
 	{}
 
@@ -87,7 +86,7 @@ public struct GraphicsList<T> : IDisposable where T : unmanaged
 		_count++;
 	}
 
-	public readonly ref T GetRef(int index, bool readOnly = false)
+	public ref T GetRef(int index, bool readOnly = false)
 	{
 		if((uint)index >= (uint)_count) throw new ArgumentOutOfRangeException(nameof(index));
 		return ref _array!.GetRef(index, readOnly);
@@ -120,7 +119,7 @@ public struct GraphicsList<T> : IDisposable where T : unmanaged
 		_count = 0;
 	}
 
-	public readonly void CopyTo(T[] array, int arrayIndex)
+	public void CopyTo(T[] array, int arrayIndex)
 	{
 		for(int i = 0; i < _count; i++)
 		{
@@ -128,7 +127,7 @@ public struct GraphicsList<T> : IDisposable where T : unmanaged
 		}
 	}
 
-	public readonly void UploadHint()
+	public void UploadHint()
 	{
 		_array?.UploadHint();
 	}
@@ -136,7 +135,7 @@ public struct GraphicsList<T> : IDisposable where T : unmanaged
 	/// <summary>
 	/// Draws the elements in order.
 	/// </summary>
-	public readonly void Draw(GraphicsManager gfx)
+	public void Draw(GraphicsManager gfx)
 	{
 		if(_count > 0)
 		{

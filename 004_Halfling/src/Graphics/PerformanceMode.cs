@@ -26,6 +26,7 @@ public enum PerformanceMode
 	/// <summary>
 	/// The texture name for <see cref="Static"/>.
 	/// </summary>
+	Unchanging = Immutable,
 	ReadWriteFast = Static,
 	/// <summary>
 	/// The texture name for <see cref="Dynamic"/>.

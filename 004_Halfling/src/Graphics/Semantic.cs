@@ -12,6 +12,13 @@ public enum Semantic
 	PositionT,
 	Color,
 	Fog,
+	Coordinate2,
+	Color4,
+	TextureCoordinates2,
+	Attribute,
+	Status,
+	AtlasAnyAddressData,
 
 	UV = TexCoord,
+	TextureCoordinate = TexCoord,
 }

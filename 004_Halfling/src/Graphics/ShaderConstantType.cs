@@ -14,4 +14,9 @@ public enum ShaderConstantType
 	Color,
 	Matrix,
 	Texture,
+
+	Float2 = Vector2,
+	Float3 = Vector3,
+	Float4 = Vector4,
+	Float3x3 = Matrix,
 }

@@ -47,6 +47,10 @@ public class ImageListItem : ImageButton, ISelectableWidget {
 
     public WidgetSelectionController SelectionController { get; }
 
+    ISelectionManager? ISelectableWidget.SelectionManager {
+        set => SelectionController.SelectionManager = value;
+    }
+
     public WidgetNineSlice SelectedNineSlice { get; }
 
     public WidgetTextRenderer SelectedTextRenderer { get; }

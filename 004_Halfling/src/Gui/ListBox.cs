@@ -18,7 +18,7 @@ public class ListBox : ListBox<SelectableButton> {
     public static new ListBox Default {
         get {
             if (p_default is null) {
-                p_default = new ListBox(null);
+                p_default = new ListBox((ListBox<SelectableButton>?)null);
                 p_default.CopySettingsFrom(ScrollBox.Default);
                 p_default.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
                 p_default.MaxSelected = 1;
@@ -31,6 +31,13 @@ public class ListBox : ListBox<SelectableButton> {
     }
 
     public ListBox(ListBox<SelectableButton>? copySettingsFrom) : base(copySettingsFrom) {
+    }
+
+    /// <summary>
+    /// Copies the settings of a list of any items, such as a TabBox's TabsListBox.
+    /// </summary>
+    public ListBox(ListBox<Widget> copySettingsFrom) : base(null) {
+        CopySettingsFrom(copySettingsFrom);
     }
 
     public ListBox() : this(Default) {

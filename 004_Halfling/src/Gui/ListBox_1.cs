@@ -56,7 +56,7 @@ public class ListBox<TChild> : ScrollBox<TChild>
                 SelectionManager.ClearSelected();
             }
             else if (value is ISelectableWidget selectable) {
-                selectable.SelectionController.SetSelected(true);
+                selectable.IsSelected = true;
             }
         }
     }
@@ -64,12 +64,12 @@ public class ListBox<TChild> : ScrollBox<TChild>
     public ListBox(ListBox<TChild>? copySettingsFrom) : base(null) {
         Children.ChildAdded += (_, e) => {
             if (e.Child is ISelectableWidget selectable) {
-                selectable.SelectionController.SelectionManager = SelectionManager;
+                selectable.SelectionManager = SelectionManager;
             }
         };
         Children.ChildRemoved += (_, e) => {
-            if (e.Child is ISelectableWidget selectable && selectable.SelectionController.SelectionManager == SelectionManager) {
-                selectable.SelectionController.SelectionManager = null;
+            if (e.Child is ISelectableWidget selectable) {
+                selectable.SelectionManager = null;
             }
         };
 

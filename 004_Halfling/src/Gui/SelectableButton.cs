@@ -51,6 +51,10 @@ public class SelectableButton : Button, ISelectableWidget {
 
     public WidgetSelectionController SelectionController { get; }
 
+    ISelectionManager? ISelectableWidget.SelectionManager {
+        set => SelectionController.SelectionManager = value;
+    }
+
     public WidgetNineSlice SelectedNineSlice { get; }
 
     public WidgetTextRenderer SelectedTextRenderer { get; }

@@ -30,6 +30,12 @@ public class ToggleButton : SelectableButton {
 
         /// <summary>A round mark at the left; clicking only selects.</summary>
         Radio,
+
+        Toggle = Button,
+        Checkbox = CheckBox,
+        Check = CheckBox,
+        Checkmark = CheckBox,
+        RadioButton = Radio,
     }
 
     private static ToggleButton? p_defaultButton;

@@ -80,7 +80,7 @@ internal class BrushRules
 			});
 			// Subscribed once, inside the null check, so repeated calls do not add duplicate
 			// handlers; the handler keeps this object alive for as long as the event holds it.
-			SettingsConfig.ControlBindingsTab.ControlBindingsChanged += delegate
+			Garvetix.Gui.SettingsConfig.ControlBindingsTab.ControlBindingsChanged += delegate
 			{
 				_toolTipText.Reload();
 			};

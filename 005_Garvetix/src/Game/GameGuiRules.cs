@@ -207,6 +207,46 @@ internal class GameGuiRules
 	[Serialize]
 	public Color ShipLogoUnselectedColorFactor;
 
+	[Serialize]
+	public ISoundEffect FameTickUpSound;
+
+	[Serialize]
+	public ISoundEffect FameTickDownSound;
+
+	[Serialize]
+	public ObjectIndicatorRules ObjectIndicators;
+
+	[Serialize]
+	public Cursor ForceMoveCursor;
+
+	/// <summary>
+	/// The galaxy map's jump button.
+	/// </summary>
+	[Serialize]
+	public ISprite FtlJumpIcon;
+
+	[Serialize]
+	public Cursor FtlJumpCursor;
+
+	/// <summary>
+	/// The line from each jumping ship to the destination of a local FTL jump.
+	/// </summary>
+	[Serialize]
+	public CappedLine FtlJumpLine;
+
+	/// <summary>
+	/// How fast the texture of <see cref="FtlJumpLine"/> runs toward the destination, in line
+	/// texture lengths per second at a camera scale of 1.
+	/// </summary>
+	[Serialize]
+	public float FtlJumpLinePulseSpeed;
+
+	/// <summary>
+	/// The color of FTL points (landmarks and stations ships can jump to) in indicators and names.
+	/// </summary>
+	[Serialize]
+	public Color FtlPointColor;
+
 	/// <summary>
 	/// Built once in the constructor from the loaded arrays and never rebuilt afterwards.
 	/// </summary>
@@ -223,7 +263,7 @@ internal class GameGuiRules
 	[GenericConstructor]
 	public GameGuiRules(GenericSerialReader reader, ProgressTracker pt)
 	{
-		reader.ReflectiveRead(this, explicitOnly: false, pt);
+		reader.ReflectiveRead(this, progressTracker: pt);
 		Dictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules> dictionary = new Dictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules>();
 		PartTriggerGuiRules[] partTriggers = PartTriggers;
 		foreach (PartTriggerGuiRules partTriggerGuiRules in partTriggers)

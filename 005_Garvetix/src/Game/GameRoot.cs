@@ -79,6 +79,16 @@ namespace Garvetix.Game
 		private readonly Halfling.Async.UntilIntTaskQueue _inputTasks = new Halfling.Async.UntilIntTaskQueue();
 		private readonly Halfling.Async.UntilIntTaskQueue _afterInputTasks = new Halfling.Async.UntilIntTaskQueue();
 
+		/// <summary>
+		/// Counts this game's update passes, for <see cref="UntilUpdate"/>.
+		/// </summary>
+		private readonly Halfling.Async.UntilIntTaskQueue _updateTasks = new Halfling.Async.UntilIntTaskQueue();
+
+		/// <summary>
+		/// The ships carried along by the node jump under way (see <see cref="ShipsInJumpLimbo"/>).
+		/// </summary>
+		private readonly HashSet<Ship> _shipsInJumpLimbo = new HashSet<Ship>();
+
 		private bool _isSavingAsync;
 		#endregion
 
@@ -248,6 +258,12 @@ namespace Garvetix.Game
 		}
 
 		public bool IsDoingNodeJump { get; private set; }
+
+		/// <summary>
+		/// The ships being carried to another node by <see cref="JumpToNode"/>: they are between
+		/// the simulation they leave and the one they join until the jump is done.
+		/// </summary>
+		public IReadOnlySet<Ship> ShipsInJumpLimbo => _shipsInJumpLimbo;
 
 		public ThreadedTaskQueue SingleThreadTaskQueue { get; private set; }
 
@@ -616,8 +632,17 @@ namespace Garvetix.Game
 			using var mapInteractBlocker = BlockMapInteraction();
 
 			// Switch simulation
-			await SwitchToNodeSimulation(shipsToJump);
-			CurrentMapNode = node;
+			if (shipsToJump != null)
+				_shipsInJumpLimbo.UnionWith(shipsToJump);
+			try
+			{
+				await SwitchToNodeSimulation(shipsToJump);
+				CurrentMapNode = node;
+			}
+			finally
+			{
+				_shipsInJumpLimbo.Clear();
+			}
 
 			async Task SwitchToNodeSimulation(List<Ship>? shipsToJumpIn)
 			{
@@ -1495,6 +1520,24 @@ namespace Garvetix.Game
 		}
 
 		/// <summary>
+		/// Sleeps the async task (without blocking) until <paramref name="count"/> more update passes
+		/// of this game have started.
+		/// </summary>
+		public Task UntilUpdate(int count = 1)
+		{
+			return _updateTasks.UntilDelta(count);
+		}
+
+		/// <summary>
+		/// Sleeps the async task (without blocking) until this game has been drawn
+		/// <paramref name="count"/> more times.
+		/// </summary>
+		public Task UntilAfterDraw(int count = 1)
+		{
+			return UntilDraw(count);
+		}
+
+		/// <summary>
 		/// Sleeps the async task (without blocking) until <paramref name="count"/> more input passes
 		/// of this game have finished.
 		/// </summary>
@@ -1513,6 +1556,7 @@ namespace Garvetix.Game
 
 		protected override void Update(Action updateParent)
 		{
+			_updateTasks.Value++;
 			float factor = MapDisplayFactor;
 			NetManager.AdvanceNetworkTime(out bool updateInputTickTimes);
 			// The body runs once even when AdvanceNetworkTime reports nothing to catch up. It then

@@ -6,6 +6,7 @@ using Halfling.ObjectText;
 using Halfling.Serialization;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.DefaultSerializers;
+using Halfling.Serialization.Generic;
 using Halfling.Serialization.ObjectBits;
 using Halfling.Serialization.ObjectText;
 using Xunit;
@@ -82,6 +83,36 @@ namespace Tests.Engine.Serialization
             "Armory = [ { Type = Laser; Damage = 1 }, { Type = Cannon; Damage = 12; Shells = 4 } ]\n" +
             "Rewards [ { Tier = 1; Reward = Medal }, { Tier = 2; Reward = Trophy } ]\n";
 
+        /// <summary>
+        /// Built only through its static [GenericConstructor] factory, which hands out one
+        /// instance per key, as the game's localized key strings are.
+        /// </summary>
+        public class Key
+        {
+            public static readonly Dictionary<string, Key> Interned = new Dictionary<string, Key>();
+
+            public string Name { get; private set; }
+
+            private Key()
+            {
+            }
+
+            [GenericConstructor]
+            private static Key ReadFrom(GenericSerialReader reader)
+            {
+                var name = reader.Read<string>();
+                if (!Interned.TryGetValue(name, out var key))
+                    Interned[name] = key = new Key { Name = name };
+                return key;
+            }
+        }
+
+        [ReflectiveSerialization(Explicit = true)]
+        public class KeyList
+        {
+            [Serialize] public List<Key> Keys;
+        }
+
         private static string Describe(RulesFile rules)
         {
             var ships = rules.Ships.Select(s =>
@@ -110,6 +141,16 @@ namespace Tests.Engine.Serialization
                 "LaserRules:1 | CannonRules:12 | 1=Medal | 2=Trophy",
                 Describe(rules));
             Assert.Same(rules.Armory[1], rules.Ships[1].Weapon);
+        }
+
+        [Fact]
+        public void StaticGenericConstructorBuildsTheValues()
+        {
+            var keys = new ObjectTextSerializer().Read<KeyList>(new OTFile(new StringReader("Keys = [Hull, Speed, Hull]"))).Keys;
+
+            Assert.Equal("Hull Speed Hull", string.Join(" ", keys.Select(k => k.Name)));
+            Assert.Same(keys[0], keys[2]);
+            Assert.Same(Key.Interned["Speed"], keys[1]);
         }
 
         [Fact]

@@ -17,7 +17,13 @@ public class TwoButtonDialog : DialogBase
 		/// <summary>The dialog was closed without a button.</summary>
 		None,
 		Option1,
-		Option2
+		Option2,
+
+		Yes = Option1,
+		No = Option2,
+		Ok = Option1,
+		Okay = Option1,
+		OK = Option1,
 	}
 
 	private static TwoButtonDialog? p_default;

@@ -320,7 +320,8 @@ namespace Halfling.Serialization.Base
             if (formatConstructor != null)
                 return Construct(formatConstructor, source, null, progressTracker, member);
 
-            var genericConstructor = constructors.FirstOrDefault(c => c.IsDefined(typeof(GenericConstructorAttribute), false));
+            var genericConstructor = (MethodBase?)constructors.FirstOrDefault(c => c.IsDefined(typeof(GenericConstructorAttribute), false))
+                ?? type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m => m.IsDefined(typeof(GenericConstructorAttribute), false));
             if (genericConstructor != null)
                 return ReadGeneric(source, reader => Construct(genericConstructor, source, reader, progressTracker, member));
 
@@ -445,7 +446,7 @@ namespace Halfling.Serialization.Base
             return new GenericSerialReader(CreateGenericSource(source));
         }
 
-        private object Construct(ConstructorInfo constructor, TSource source, GenericSerialReader? reader, ProgressTracker? progressTracker, MemberInfo? member)
+        private object Construct(MethodBase constructor, TSource source, GenericSerialReader? reader, ProgressTracker? progressTracker, MemberInfo? member)
         {
             var parameters = constructor.GetParameters();
             var args = new object?[parameters.Length];
@@ -453,7 +454,7 @@ namespace Halfling.Serialization.Base
             {
                 var parameterType = parameters[i].ParameterType;
                 if (reader != null && parameterType == typeof(GenericSerialReader))
-                    args[i] = reader.Value;
+                    args[i] = reader;
                 else if (parameterType == typeof(ProgressTracker))
                     args[i] = progressTracker;
                 else if (typeof(MemberInfo).IsAssignableFrom(parameterType))
@@ -469,7 +470,7 @@ namespace Halfling.Serialization.Base
             }
             try
             {
-                return constructor.Invoke(args);
+                return constructor is ConstructorInfo c ? c.Invoke(args) : constructor.Invoke(null, args)!;
             }
             catch (TargetInvocationException e) when (e.InnerException != null)
             {

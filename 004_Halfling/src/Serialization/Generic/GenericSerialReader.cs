@@ -10,7 +10,7 @@ namespace Halfling.Serialization.Generic
     /// the place being read. A reader taken for a path that is absent has no source: reading from
     /// it fails, and optional reads give their default.
     /// </summary>
-    public readonly struct GenericSerialReader
+    public sealed class GenericSerialReader
     {
         private readonly IGenericSource? _source;
         private readonly object[]? _customDeserializers;

@@ -352,7 +352,7 @@ internal abstract class BaseMPManager : NetManager
 	{
 		get
 		{
-			Time time = NetworkInputTick / (double)Rules.InputTicksPerSecond;
+			Time time = (Time)(NetworkInputTick / (double)Rules.InputTicksPerSecond);
 			return NetworkTime - time;
 		}
 	}
@@ -534,7 +534,7 @@ internal abstract class BaseMPManager : NetManager
 		// BitDecrement keeps network time just below a tick boundary, so reaching the boundary is
 		// what allows the next tick to run; the clamp below never lets time pass it while a tick
 		// is still missing.
-		if (_networkTime >= num.BitDecrement())
+		if (_networkTime >= Mathx.BitDecrement(num))
 		{
 			// The game waits here until every player still in the game has queued inputs for the
 			// next tick. This lockstep wait is what keeps every machine running the same inputs on
@@ -653,13 +653,13 @@ internal abstract class BaseMPManager : NetManager
 		{
 			isInputTick = false;
 		}
-		double b = num.BitDecrement();
+		double b = Mathx.BitDecrement(num);
 		// Time moves forward by the real time banked in Update, but never past the next tick
 		// boundary, and whatever is used is taken out of the bank.
-		double num2 = (_networkTime + _realDeltaTime).Min(b);
+		double num2 = Mathx.Min((double)(_networkTime + _realDeltaTime), b);
 		if (num2 > _networkTime)
 		{
-			_realDeltaTime -= num2 - _networkTime;
+			_realDeltaTime -= (Time)num2 - _networkTime;
 			_networkTime = (Time)num2;
 			return true;
 		}

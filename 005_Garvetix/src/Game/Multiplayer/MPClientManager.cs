@@ -33,7 +33,7 @@ internal class MPClientManager : BaseMPManager
         : base(gameSetupScreen, game, connections, initForRecording, setupInfo, false, isResync)
     {
         this._inputTickDelay = Rules.MinInputTickDelay;
-        var channel = new SerializedChannel<HostUpdate>(_splitter.OpenChannel(BaseMPManager.ChannelIDs.HostUpdate), this._serializer);
+        var channel = new SerializedChannel<HostUpdate>(_splitter.OpenChannel(ChannelIDs.HostUpdate), this._serializer);
         channel.MessageReceived += this.OnHostUpdateReceived;
     }
 
@@ -143,6 +143,6 @@ internal class MPClientManager : BaseMPManager
         // The current game is only ended once a resynced game exists, then that game is pushed in
         // its place.
         EndGame(GameEndReason.Resyncing, false);
-        Director.PushState(resyncedGame);
+        Halfling.App.Director.PushState(resyncedGame);
     }
 }

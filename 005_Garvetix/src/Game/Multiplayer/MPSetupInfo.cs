@@ -38,7 +38,7 @@ namespace Garvetix.Game.Multiplayer
             // The local messenger is added first, then each connection in enumeration order, so
             // earlier entries claim free slots first.
             Players.Add(makePlayerEntry(mes.UniqueID));
-            foreach (var c in mes)
+            foreach (var c in mes.RemoteConnections)
             {
                 Players.Add(makePlayerEntry(c.TargetID));
             }

@@ -275,7 +275,7 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 		DrawTextUnderCursor(text);
 	}
 
-	protected async void FlashProhibitingPart(CommonBasePart part, bool flashProhibitedZone)
+	protected async void FlashProhibitingPart(CommonBasePart part, bool flashProhibitedZone = false)
 	{
 		// The static set holds each part once, so a part already flashing is not flashed again,
 		// even when another state asks for it.

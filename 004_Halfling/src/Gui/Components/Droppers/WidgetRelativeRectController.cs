@@ -14,7 +14,8 @@ namespace Halfling.Gui.Components.Droppers;
 [ReflectiveSerialization(Explicit = true)]
 public class WidgetRelativeRectController : WidgetComponent {
 
-    private readonly Func<Rect> _getSourceRect;
+    private Func<Rect> _getSourceRect;
+    private IRectProvider? p_sourceRectProvider;
     private bool _needsRefresh;
 
     [Serialize(Optional = true)]
@@ -50,10 +51,31 @@ public class WidgetRelativeRectController : WidgetComponent {
     [Serialize(Optional = true)]
     public Vector2 PositionOffset { get; set; }
 
+    /// <summary>
+    /// Gets or sets the rect the widget is placed next to; null while placed next to the source
+    /// widget given at construction.
+    /// </summary>
+    public IRectProvider? SourceRectProvider {
+        get => p_sourceRectProvider;
+        set {
+            if (value is null) throw new ArgumentNullException(nameof(value));
+            if (p_sourceRectProvider is not null) {
+                p_sourceRectProvider.ScreenRectChanged -= OnSourceRectChanged;
+            }
+            p_sourceRectProvider = value;
+            _getSourceRect = () => value.ScreenRect;
+            value.ScreenRectChanged += OnSourceRectChanged;
+            if (Widget is not null) {
+                SetNeedsRefresh();
+            }
+        }
+    }
+
     public WidgetRelativeRectController(IRectProvider sourceRectProvider) {
         if (sourceRectProvider is null) throw new ArgumentNullException(nameof(sourceRectProvider));
+        p_sourceRectProvider = sourceRectProvider;
         _getSourceRect = () => sourceRectProvider.ScreenRect;
-        sourceRectProvider.ScreenRectChanged += (_, _) => SetNeedsRefresh();
+        sourceRectProvider.ScreenRectChanged += OnSourceRectChanged;
     }
 
     /// <summary>
@@ -90,6 +112,10 @@ public class WidgetRelativeRectController : WidgetComponent {
     }
 
     protected override void OnComponentActivated() {
+        SetNeedsRefresh();
+    }
+
+    private void OnSourceRectChanged(object? sender, RectEventArgs e) {
         SetNeedsRefresh();
     }
 

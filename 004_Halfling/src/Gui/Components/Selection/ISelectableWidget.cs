@@ -1,9 +1,12 @@
 namespace Halfling.Gui.Components.Selection;
 
 /// <summary>
-/// A widget that can be selected, through its selection controller.
+/// A widget that can be selected: a ListBox puts it in its selection group and selects it through
+/// these.
 /// </summary>
 public interface ISelectableWidget {
 
-    WidgetSelectionController SelectionController { get; }
+    ISelectionManager? SelectionManager { set; }
+
+    bool IsSelected { set; }
 }

@@ -11,7 +11,7 @@ namespace Halfling.Gui.Components.Selection;
 /// MinSelected are selected, no deselecting goes below it. Enumerates the selected widgets in the
 /// order they were selected.
 /// </summary>
-public class SelectionManager : IEnumerable<Widget> {
+public class SelectionManager : ISelectionManager {
 
     public event EventHandler<WidgetEventArgs>? WidgetSelected;
     public event EventHandler<WidgetEventArgs>? WidgetDeselected;

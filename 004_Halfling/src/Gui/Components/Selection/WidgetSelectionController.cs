@@ -24,14 +24,14 @@ public class WidgetSelectionController : WidgetComponent, ISelectionStateProvide
 
     /// <summary>
     /// Gets or sets the group this widget's selection belongs to, or null. Leaving a group
-    /// deselects the widget.
+    /// deselects the widget. The group is a <see cref="Selection.SelectionManager"/>.
     /// </summary>
-    public SelectionManager? SelectionManager {
+    public ISelectionManager? SelectionManager {
         get => p_selectionManager;
         set {
             if (value != p_selectionManager) {
                 SetSelected(false);
-                p_selectionManager = value;
+                p_selectionManager = (SelectionManager?)value;
             }
         }
     }

@@ -1,4 +1,4 @@
-namespace Halfling.Gui.Components.Values;
+namespace Halfling.Gui;
 
 /// <summary>
 /// How a filled rect grows across its width as its value rises.
@@ -12,4 +12,6 @@ public enum HorizontalFillMode {
     RightToLeft,
     /// <summary>Grows out from the center to both edges.</summary>
     CenterOut,
+    /// <summary>The mirror of LeftToRight: grows from the right edge.</summary>
+    InverseLeftToRight = RightToLeft,
 }
