@@ -6,9 +6,10 @@ using Halfling.IO;
 namespace Halfling.Graphics;
 
 /// <summary>
-/// An image on the graphics device, made by a <see cref="TextureFactory"/>.
+/// An image on the graphics device, made by a <see cref="TextureFactory"/>. A texture is also a
+/// material of its own: the default shader drawing it white with alpha blending.
 /// </summary>
-public abstract class Texture : IDisposable
+public abstract class Texture : IDisposable, IMaterial
 {
 	/// <summary>
 	/// What a texture was made from. A texture loaded from a file keeps its path, so it can be
@@ -46,6 +47,12 @@ public abstract class Texture : IDisposable
 		public override bool Equals(object? obj) => obj is CreationParameters other && Equals(other);
 		public override int GetHashCode() => HashCode.Combine(FilePath, ColorKey.GetHashCode(), FixTransparentColors, PreMultiplyByAlpha);
 	}
+
+	Shader? IMaterial.Shader => null;
+	ShaderConstantCollection? IMaterial.ShaderConstants => null;
+	Texture? IMaterial.Texture => this;
+	Color IMaterial.Color => Color.White;
+	TargetBlendMode IMaterial.TargetBlendMode => TargetBlendMode.AlphaBlend;
 
 	public CreationParameters CreateParams { get; }
 	public PerformanceMode PerformanceMode { get; }

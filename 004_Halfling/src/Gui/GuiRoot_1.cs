@@ -50,6 +50,15 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
 
     public event EventHandler<EventArgs>? OutputRetrievable;
 
+    /// <summary>
+    /// Raised each input frame after the deferred callbacks and before the mouse passes through the
+    /// tree, together with the widgets' own BeforeFrameInput handlers.
+    /// </summary>
+    public event EventHandler<EventArgs>? BeforeFrameInput {
+        add => e_beforeFrameInput += value;
+        remove => e_beforeFrameInput -= value;
+    }
+
     event EventHandler<EventArgs>? IWidgetStatus.Activated { add { } remove { } }
     event EventHandler<EventArgs>? IWidgetStatus.Deactivated { add { } remove { } }
     event EventHandler<EventArgs>? IWidgetStatus.InputActivated { add { } remove { } }

@@ -7,9 +7,10 @@ namespace Halfling.Pooling;
 /// An object shared by several owners: each owner holds one reference, taken with
 /// <see cref="Retain"/> (or set as the first owner's when the object is allocated) and given back
 /// with <see cref="Release"/>. When the last reference goes, <see cref="Destroy"/> runs, typically
-/// returning the object to its pool.
+/// returning the object to its pool. Disposing the object releases its owner's reference, so
+/// <c>using (var obj = T.Alloc())</c> gives it back at the end of the block.
 /// </summary>
-public abstract class ReferenceCounted {
+public abstract class ReferenceCounted : IDisposable {
     /// <summary>
     /// The number of references held. Allocators set it to 1 for the first owner.
     /// </summary>
@@ -34,6 +35,13 @@ public abstract class ReferenceCounted {
             Destroy();
         else if (count < 0)
             throw new InvalidOperationException($"{GetType().Name} was released more times than it was retained.");
+    }
+
+    /// <summary>
+    /// Same as <see cref="Release"/>.
+    /// </summary>
+    public void Dispose() {
+        Release();
     }
 
     /// <summary>

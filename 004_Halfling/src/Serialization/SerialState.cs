@@ -52,6 +52,14 @@ namespace Halfling.Serialization
             _objects.Insert(0, obj);
         }
 
+        /// <summary>
+        /// Same as <see cref="SetCustomObject(object)"/>, with the type named by the caller.
+        /// </summary>
+        public void SetCustomObject<T>(T obj)
+        {
+            SetCustomObject((object)obj!);
+        }
+
         public void SetCustomObject(string key, object? obj)
         {
             _namedObjects[key] = obj;

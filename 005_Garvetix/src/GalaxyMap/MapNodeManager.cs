@@ -38,6 +38,11 @@ namespace Garvetix.GalaxyMap
 
 		private readonly GeoTree<MapNode, Vector2> _nodeTree = new GeoTree<MapNode, Vector2>();
 
+		/// <summary>
+		/// Finds nodes by their unique ID, which is fixed when a node is made or loaded.
+		/// </summary>
+		private readonly Dictionary<ObjectID, MapNode> _nodesByID = new Dictionary<ObjectID, MapNode>();
+
 		private MapNode _nodeUnderCursor;
 
 		/// <summary>
@@ -82,6 +87,21 @@ namespace Garvetix.GalaxyMap
 			{
 				MapNode node;
 				_nodesByLoc.TryGetValue(loc, out node);
+				return node;
+			}
+		}
+
+		/// <summary>
+		/// Gets the node with the specified unique ID.
+		/// </summary>
+		/// <param name="id">The <see cref="MapNode.UniqueID"/> of the node to get.</param>
+		/// <returns>The node with that ID if this instance contains one, else <c>null</c>.</returns>
+		public MapNode this[ObjectID id]
+		{
+			get
+			{
+				MapNode node;
+				_nodesByID.TryGetValue(id, out node);
 				return node;
 			}
 		}
@@ -136,6 +156,7 @@ namespace Garvetix.GalaxyMap
 			_nodesByHex.Add(node.Hex, node);
 
 			_nodeTree.Add(node, node.Location);
+			_nodesByID[node.UniqueID] = node;
 			NodeAdded?.Invoke(this, node);
 		}
 
@@ -163,6 +184,7 @@ namespace Garvetix.GalaxyMap
 			_nodesByHex.Remove(node.Hex, node);
 
 			_nodeTree.Remove(node, node.Location);
+			_nodesByID.Remove(node.UniqueID);
 			NodeRemoved?.Invoke(this, node);
 		}
 
@@ -511,6 +533,7 @@ namespace Garvetix.GalaxyMap
 			_nodesByLoc.Clear();
 			_nodesByHex.Clear();
 			_nodeTree.Clear();
+			_nodesByID.Clear();
 		}
 
 		#region IEnumerable<MapNode> Members

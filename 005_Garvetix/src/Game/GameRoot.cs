@@ -164,6 +164,12 @@ namespace Garvetix.Game
 		public bool IsGameSavingBlocked => _gameSaveBlocks > 0;
 
 		/// <summary>
+		/// Random numbers for this machine's own use (delays and effects that no other peer sees);
+		/// sim logic draws from <see cref="SimRoot.Rand"/> instead.
+		/// </summary>
+		public Halfling.Random.Rand Rand { get; } = new Halfling.Random.FastRand(Halfling.Random.CryptoRand.Instance.UInt64());
+
+		/// <summary>
 		/// The file this game was last saved to or loaded from, or null when it has neither been
 		/// saved nor loaded (QuickLoad reloads it).
 		/// </summary>
@@ -971,6 +977,12 @@ namespace Garvetix.Game
 			Interlocked.Increment(ref _gameSaveBlocks);
 			return new GameSavingUnblocker(this);
 		}
+
+		/// <summary>
+		/// Blocks game saving for as long as the work that holds the returned unblocker runs; the
+		/// unblocker lifts the block when disposed. Same as <see cref="BlockGameSaving"/>.
+		/// </summary>
+		public GameSavingUnblocker GetSavingUnblocker() => BlockGameSaving();
 
 		/// <summary>
 		/// Unblocks game saving and previous call to <see cref="BlockGameSaving"/>.

@@ -354,7 +354,15 @@ namespace Garvetix.Ships
 			_ => throw new ArgumentOutOfRangeException(), 
 		};
 
-		public Vector2 WorldCenter => Parts.WorldCenter;
+		/// <summary>
+		/// The center of the ship's parts in world space; setting it moves the ship so that its
+		/// center lands there (with the rotation it has).
+		/// </summary>
+		public Vector2 WorldCenter
+		{
+			get => Parts.WorldCenter;
+			set => WorldLocation += value - Parts.WorldCenter;
+		}
 
 		public Circle WorldBoundingCircle => Parts.WorldBoundingCircle;
 

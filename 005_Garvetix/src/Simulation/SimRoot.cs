@@ -141,6 +141,16 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	public ConcurrentSoundEffectManager ConcurrentSounds { get; }
 
 	/// <summary>
+	/// The local player's selection and what lies under the cursor.
+	/// </summary>
+	public SimPlayerInputHandler PlayerInput { get; }
+
+	/// <summary>
+	/// The object of this sim with <paramref name="id"/>; null when none has it.
+	/// </summary>
+	public SimObject? this[ObjectID id] => _objectsByID.TryGetValue(id, out SimObject? obj) ? obj : null;
+
+	/// <summary>
 	/// The mouse in world coordinates, as of the last <see cref="Input(bool)"/> or
 	/// <see cref="Update"/>.
 	/// </summary>
@@ -271,6 +281,7 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		ResumableEffects = new SimResumableEffectsManager(this);
 		SharedParticleSystems = new SharedParticleSystemManager(this);
 		ConcurrentSounds = new ConcurrentSoundEffectManager(DefaultAudioGroup);
+		PlayerInput = new SimPlayerInputHandler(this);
 
 		Mode = createMode?.Invoke(this) ?? new SimModeManager(this);
 		Mode.InitSimRoot();
@@ -621,6 +632,42 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 				return true;
 		}
 		return false;
+	}
+
+	/// <summary>
+	/// The FTL fuel the local player's fleet spends to jump to <paramref name="destNode"/>: the sum
+	/// of the costs of their significant ships with FTL drives that can execute commands.
+	/// </summary>
+	public int GetTotalFtlJumpFuelCost(MapNode destNode) => GetTotalFtlJumpFuelCost(destNode, false, false, null);
+
+	/// <summary>
+	/// Like <see cref="GetTotalFtlJumpFuelCost(MapNode)"/>, counting only the ships ready to jump
+	/// (<paramref name="readyShipsOnly"/>, the ships a jump takes along) or only the selected ones
+	/// (<paramref name="selectedShipsOnly"/>), and handing each counted ship's cost to
+	/// <paramref name="fuelCostPerShip"/> when given.
+	/// </summary>
+	public int GetTotalFtlJumpFuelCost(MapNode destNode, bool readyShipsOnly, bool selectedShipsOnly,
+		IDictionary<Garvetix.Ships.Ship, int>? fuelCostPerShip)
+	{
+		if (destNode == null)
+			throw new ArgumentNullException(nameof(destNode));
+
+		int total = 0;
+		foreach (var ship in Ships.LocalPlayerSignificantShips)
+		{
+			if (!ship.Ftl.HasFtlDrives || !ship.Commands.CanExecuteCommands)
+				continue;
+			if (readyShipsOnly && !ship.Ftl.IsReadyToJump)
+				continue;
+			if (selectedShipsOnly && !PlayerInput.IsShipSelected(ship))
+				continue;
+
+			int cost = ship.Ftl.GetTotalFtlJumpFuelCost(destNode);
+			if (fuelCostPerShip != null)
+				fuelCostPerShip[ship] = cost;
+			total += cost;
+		}
+		return total;
 	}
 
 	void SimObject.ISimRootMembers.OnSimObjectAdded(SimObject obj) => _objectsByID.Add(obj.UniqueID, obj);

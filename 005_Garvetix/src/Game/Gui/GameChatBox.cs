@@ -143,6 +143,19 @@ internal class GameChatBox : ChatBox {
 		});
 	}
 
+	/// <summary>
+	/// Whether the box offers the team-only toggle, i.e. the game has teams.
+	/// </summary>
+	public bool HasTeamToggle => _teamToggle != null;
+
+	/// <summary>
+	/// Shows a message from the game itself (a player left, was kicked ...) among the players'
+	/// messages. The text is plain, not markup.
+	/// </summary>
+	public void DisplaySystemMessage(string text) {
+		Messages.Add(new ChatRecord(StringTools.EscapeForXml(text), App.Clock.Time));
+	}
+
 	private void HideOldMessages() {
 		// Walks from newest to oldest. Messages are hidden oldest first, so hidden ones form a
 		// prefix and the loop can stop at the first hidden child. Child indices must match indices

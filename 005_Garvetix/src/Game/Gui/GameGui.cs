@@ -45,6 +45,12 @@ namespace Garvetix.Game.Gui
 		public GameRoot Game { get; }
 
 		/// <summary>
+		/// The "paused" notice; screens shown over the game (the saving dialog) keep it in step with the
+		/// sim.
+		/// </summary>
+		public Label PausedLabel => _pausedLbl;
+
+		/// <summary>
 		/// The votes now open, by ID.
 		/// </summary>
 		public Dictionary<int, Garvetix.Gui.Multiplayer.VoteWindow.Vote> OngoingVotes { get; } = new Dictionary<int, Garvetix.Gui.Multiplayer.VoteWindow.Vote>();
@@ -757,6 +763,30 @@ namespace Garvetix.Game.Gui
 		void OnSelectionStateDeselected(object sender, WidgetEventArgs e)
 		{
 			GetSelectionState(e.Widget)?.OnDeselected();
+		}
+
+		/// <summary>
+		/// The cursor the widgets asked for in the last input pass, or null for the default. The GUI
+		/// is not a state of the director itself, so the game shows this cursor as its own.
+		/// </summary>
+		public Halfling.Windows.Cursor Cursor => GetStateCursor();
+
+		/// <summary>
+		/// Called by the game when it becomes the top state again: interface sounds left playing
+		/// (the money and fame tick-ups) carry on.
+		/// </summary>
+		public void OnActivated()
+		{
+			InterfaceAudioGroup.ResumeAll();
+		}
+
+		/// <summary>
+		/// Called by the game when another state covers it: interface sounds pause until it is
+		/// activated again.
+		/// </summary>
+		public void OnDeactivated()
+		{
+			InterfaceAudioGroup.PauseAll();
 		}
 
 		void OnGameActivatingDelayed(object sender, EventArgs e)

@@ -19,6 +19,11 @@ internal interface ISelectionState
 	bool AllowStandardMiniviewInteraction { get; }
 
 	/// <summary>
+	/// How far the object indicators answer the mouse while this state is selected.
+	/// </summary>
+	IndicatorInteractionsMode AllowIndicatorInteractions { get; }
+
+	/// <summary>
 	/// Lets a state pause itself without being deselected.
 	/// </summary>
 	bool IsTempDisabled { get; }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Halfling;
+using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Dialogs;
@@ -24,6 +25,152 @@ namespace Garvetix.Gui.Multiplayer
         bool          _transitioningSameServer;
         bool          _hadConnectionException;
         ListDataSource<ChatRecord> _chatMessages;
+
+        #endregion
+
+        #region Constructors
+
+        /// <summary>
+        /// Opens the online lobby for a chosen server and connects to it once pushed; with no server
+        /// only the picker is shown.
+        /// </summary>
+        /// <param name="serverInfo">The server to connect to, or null.</param>
+        /// <param name="bg">The menu background, owned by this screen.</param>
+        /// <param name="chatMessages">Chat carried over from an earlier screen, or null.</param>
+        public OnlineLobbyScreen( ServerInfo serverInfo, MenuBackground bg, ListDataSource<ChatRecord> chatMessages = null )
+            : base( bg, false )
+        {
+            _serverInfo = serverInfo;
+            _chatMessages = chatMessages;
+            BuildServerPicker();
+
+            if(_serverInfo != null)
+            {
+                _connectingBox = new SimpleBox
+                {
+                    AnchorRect = AnchorPresets.Fill
+                };
+                _connectingWidget = new Spinner
+                {
+                    AnchorRect = AnchorPresets.Center,
+                    Size = new Vector2( 48f, 48f )
+                };
+                _connectingBox.AddChild( _connectingWidget );
+                _connectionFailureLbl = new Label
+                {
+                    AnchorRect = AnchorPresets.Fill,
+                    SelfActive = false
+                };
+                _connectingBox.AddChild( _connectionFailureLbl );
+                // Stands where the lobby's lists come once connected; ConnectToServer removes it.
+                _centerColumn.AddChild( _connectingBox );
+            }
+        }
+
+        /// <summary>
+        /// Opens the online lobby on the default server. A connection to that server that is still
+        /// open (coming back from a game) is used as it is; otherwise the screen connects once pushed.
+        /// </summary>
+        /// <param name="serverConnection">The open connection to the lobby server, or null.</param>
+        /// <param name="background">The menu background, owned by this screen.</param>
+        public OnlineLobbyScreen( RemoteConnection serverConnection, MenuBackground background )
+            : this( ServerListManager.GetDefaultServer(), background )
+        {
+            if(serverConnection != null)
+            {
+                _centerColumn.Children.Remove( _connectingBox );
+                _connectingBox = null;
+                _connectingWidget = null;
+                _connectionFailureLbl = null;
+                _serverConnection = serverConnection;
+                GameApp.VLanConnection = _serverConnection;
+                _serverConnection.Closed += OnServerConnectionClosed;
+                OnConnected( new ServerLobbyProvider( _serverConnection ), null );
+            }
+        }
+
+        /// <summary>
+        /// Opens the online lobby on the default server and connects to it once pushed.
+        /// </summary>
+        public OnlineLobbyScreen( MenuBackground background )
+            : this( (RemoteConnection)null, background )
+        {
+        }
+
+        /// <summary>
+        /// Lists the known servers, the chosen one selected, with the buttons that add a custom
+        /// server and edit or remove the chosen one when it is custom.
+        /// </summary>
+        void BuildServerPicker()
+        {
+            var pickerBox = new LayoutBox
+            {
+                DockMode = DockMode.Left,
+                Width = 220f,
+                NineSlice = { Flags = NineSliceFlags.None }
+            };
+            _centerColumn.DockedChildren.Add( pickerBox );
+
+            var buttonRow = new LayoutBox
+            {
+                DockMode = DockMode.Bottom,
+                Height = 36f,
+                NineSlice = { Flags = NineSliceFlags.None }
+            };
+            pickerBox.DockedChildren.Add( buttonRow );
+
+            var addButton = new Button
+            {
+                DockMode = DockMode.Left,
+                AutoSize = { AutoWidthMode = AutoSizeMode.Enable },
+                Text = "+"
+            };
+            addButton.Clicked += OnAddCustomServerClicked;
+            buttonRow.DockedChildren.Add( addButton );
+
+            bool isCustom = (_serverInfo != null) && ServerListManager.CustomServers.Contains( _serverInfo );
+            if(isCustom)
+            {
+                var editButton = new Button
+                {
+                    DockMode = DockMode.Left,
+                    AutoSize = { AutoWidthMode = AutoSizeMode.Enable },
+                    Text = "..."
+                };
+                editButton.Clicked += OnEditCustomServerClicked;
+                buttonRow.DockedChildren.Add( editButton );
+
+                var removeButton = new Button
+                {
+                    DockMode = DockMode.Left,
+                    AutoSize = { AutoWidthMode = AutoSizeMode.Enable },
+                    Text = "-"
+                };
+                removeButton.Clicked += OnRemoveCustomServerClicked;
+                buttonRow.DockedChildren.Add( removeButton );
+            }
+
+            var serverList = new ListBox
+            {
+                AnchorRect = AnchorPresets.Fill,
+                MinSelected = 0,
+                MaxSelected = 1
+            };
+            pickerBox.AddChild( serverList );
+            foreach(var server in ServerListManager.AllServers)
+            {
+                var item = new SelectableButton
+                {
+                    Text = server.Name ?? server.Address,
+                    UserData = server
+                };
+                serverList.Children.Add( item );
+                item.IsSelected = ReferenceEquals( server, _serverInfo );
+            }
+            // Subscribed after the current server is marked, so only a new choice reopens the
+            // screen.
+            serverList.SelectionManager.WidgetSelected += OnServerSelected;
+        }
 
         #endregion
 

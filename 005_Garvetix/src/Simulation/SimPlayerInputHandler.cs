@@ -1,0 +1,404 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Input;
+using Garvetix.Resources;
+using Garvetix.Ships;
+using Garvetix.Ships.Commands;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Weapons;
+using Halfling;
+using Halfling.Collections;
+using Halfling.Geometry;
+using Halfling.Pooling;
+
+namespace Garvetix.Simulation;
+
+/// <summary>
+/// The local player's selection in a <see cref="SimRoot"/>: the selected ships and parts, the
+/// commands being given but not yet issued, the selection rectangle, and what lies under the
+/// cursor.
+/// </summary>
+internal class SimPlayerInputHandler
+{
+	#region Properties
+	/// <summary>
+	/// The sim this handler belongs to.
+	/// </summary>
+	public SimRoot Sim { get; }
+
+	/// <summary>
+	/// The game of the sim; null for a sim that belongs to no game.
+	/// </summary>
+	public GameRoot? Game => Sim.Game;
+
+	/// <summary>
+	/// The selected ships, in the order they were selected.
+	/// </summary>
+	public List<Ship> SelectedShips { get; } = new();
+
+	/// <summary>
+	/// The selected parts.
+	/// </summary>
+	public HashSet<Part> SelectedParts { get; } = new();
+
+	/// <summary>
+	/// The commands that are being given but not yet issued, by ship.
+	/// </summary>
+	public Dictionary<Ship, Command> PendingCommands { get; } = new();
+
+	/// <summary>
+	/// The selected ships that the local player may command.
+	/// </summary>
+	public IEnumerable<Ship> SelectedCommandableShips => SelectedShips.Where(s => s.Commands.IsCommandableByLocalPlayer);
+
+	/// <summary>
+	/// Same as <see cref="SelectedCommandableShips"/>.
+	/// </summary>
+	public IEnumerable<Ship> CommandableSelectedShips => SelectedCommandableShips;
+
+	/// <summary>
+	/// The selected ships that can carry out the local player's commands now (they have an
+	/// operational command part).
+	/// </summary>
+	public IEnumerable<Ship> SelectedCommandExecutableShips => SelectedShips.Where(s => s.Commands.CanExecuteCommandsFromLocalPlayer);
+
+	/// <summary>
+	/// The selected ships whose crew takes the local player's orders: the local player's ships,
+	/// whether or not a command part is operational.
+	/// </summary>
+	public IEnumerable<Ship> SelectedCrewCommandableShips => SelectedShips.Where(s => s.Commands.IsCommandableByLocalPlayer);
+
+	/// <summary>
+	/// The selection rectangle in world space while one is being dragged; its size may be
+	/// negative, so readers regularize it.
+	/// </summary>
+	public RotRect? WorldSelectionRect { get; set; }
+
+	/// <summary>
+	/// Whether the player controls the sim directly: a game is running, and no selection state
+	/// (tool) and no toolbox has taken over the input.
+	/// </summary>
+	public bool IsPlayerControlEnabled =>
+		Game != null && Game.Gui.GetSelectionState() == null && !Game.Gui.ShipGui.HasOpenToolbox;
+	#endregion
+
+	#region Constructors
+	public SimPlayerInputHandler(SimRoot sim)
+	{
+		Sim = sim ?? throw new ArgumentNullException(nameof(sim));
+	}
+	#endregion
+
+	#region Selecting
+	/// <summary>
+	/// Whether <paramref name="ship"/> is selected.
+	/// </summary>
+	public bool IsShipSelected(Ship ship) => SelectedShips.Contains(ship);
+
+	/// <summary>
+	/// Adds <paramref name="ship"/> to the selection if the local player may select it.
+	/// </summary>
+	/// <returns>Whether the ship is selected now.</returns>
+	public bool SelectShip(Ship ship, bool playSound = true)
+	{
+		if (ship == null || !ship.IsSelectable)
+			return false;
+		if (!SelectedShips.Contains(ship))
+		{
+			SelectedShips.Add(ship);
+			if (playSound)
+				App.Audio.Play(Sim.Rules.SimGui.ShipSelectSound, AudioGroups.Interface);
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Selects <paramref name="ships"/>. With <paramref name="forceDeselect"/>, the ships and parts
+	/// selected before are deselected first; otherwise the ships are added to the selection. With
+	/// <paramref name="updateMode"/>, the tool the player was using on the old selection is put
+	/// away.
+	/// </summary>
+	public void SelectShips(IEnumerable<Ship> ships, bool forceDeselect = true, bool updateMode = true)
+	{
+		if (ships == null)
+			throw new ArgumentNullException(nameof(ships));
+
+		if (forceDeselect)
+		{
+			SelectedShips.Clear();
+			SelectedParts.Clear();
+		}
+		foreach (var ship in ships)
+		{
+			if (!SelectedShips.Contains(ship))
+				SelectedShips.Add(ship);
+		}
+		if (updateMode)
+			Game?.Gui.StateSelectionManager.ClearSelected();
+	}
+
+	/// <summary>
+	/// Selects only <paramref name="ship"/>; null clears the ship selection.
+	/// </summary>
+	public void SelectSingleShip(Ship? ship, bool playSound = false)
+	{
+		SelectedShips.Clear();
+		if (ship != null)
+		{
+			SelectedShips.Add(ship);
+			if (playSound)
+				App.Audio.Play(Sim.Rules.SimGui.ShipSelectSound, AudioGroups.Interface);
+		}
+	}
+
+	/// <summary>
+	/// Removes <paramref name="ship"/> from the selection, with its selected parts.
+	/// </summary>
+	public void DeselectShip(Ship ship)
+	{
+		if (SelectedShips.Remove(ship))
+			SelectedParts.RemoveWhere(p => p.Ship == ship);
+	}
+
+	/// <summary>
+	/// Deselects every ship, and so every part.
+	/// </summary>
+	public void ClearSelectedShips()
+	{
+		SelectedShips.Clear();
+		SelectedParts.Clear();
+	}
+
+	/// <summary>
+	/// The single selected ship; null when none or more than one is selected.
+	/// </summary>
+	/// <param name="allowSelectedParts">Whether the ship counts while parts are selected.</param>
+	/// <param name="forBuild">For the build tools, which work on the ship's parts: parts may be
+	/// selected.</param>
+	/// <param name="requireCommandable">Only a ship the local player may command.</param>
+	public Ship? GetSingleSelectedShip(bool allowSelectedParts = false, bool forBuild = false, bool requireCommandable = false)
+	{
+		if (SelectedShips.Count != 1)
+			return null;
+		if (!allowSelectedParts && !forBuild && SelectedParts.Count != 0)
+			return null;
+		var ship = SelectedShips[0];
+		if (requireCommandable && !ship.Commands.IsCommandableByLocalPlayer)
+			return null;
+		return ship;
+	}
+
+	/// <summary>
+	/// The single selected part; null when none or more than one is selected.
+	/// </summary>
+	public Part? GetSingleSelectedPart() => SelectedParts.Count == 1 ? SelectedParts.GetAnyItem() : null;
+
+	/// <summary>
+	/// Deselects the parts whose rules differ from <paramref name="partRules"/>.
+	/// </summary>
+	public void CullSelectedPartsOtherThan(PartRules partRules, bool playSound = false)
+	{
+		if (partRules == null)
+			throw new ArgumentNullException(nameof(partRules));
+		if (SelectedParts.RemoveWhere(p => p.Rules != partRules) > 0 && playSound)
+			App.Audio.Play(Sim.Rules.SimGui.PartSelectSound, AudioGroups.Interface);
+	}
+
+	/// <summary>
+	/// Deselects the parts with the rules <paramref name="partRules"/>.
+	/// </summary>
+	public void CullSelectedPartsOfType(PartRules partRules, bool playSound = false)
+	{
+		if (partRules == null)
+			throw new ArgumentNullException(nameof(partRules));
+		if (SelectedParts.RemoveWhere(p => p.Rules == partRules) > 0 && playSound)
+			App.Audio.Play(Sim.Rules.SimGui.PartSelectSound, AudioGroups.Interface);
+	}
+	#endregion
+
+	#region Under the cursor and in the selection rectangle
+	/// <summary>
+	/// The topmost ship under the mouse that meets <paramref name="condition"/>, or null.
+	/// </summary>
+	public Ship? GetShipUnderCursor(Predicate<Ship>? condition = null) =>
+		Sim.Ships.FindUnderPoint(Sim.WorldMouseLoc, false, condition);
+
+	/// <summary>
+	/// The part under the mouse on <paramref name="ship"/>, or on the ship
+	/// under the mouse when <paramref name="ship"/> is null.
+	/// </summary>
+	public Part? GetPartUnderCursor(Ship? ship = null)
+	{
+		ship ??= GetShipUnderCursor();
+		return ship?.Parts.GetPartUnderWorldPoint(Sim.WorldMouseLoc);
+	}
+
+	/// <summary>
+	/// A nugget under the mouse, or null.
+	/// </summary>
+	public Nugget? GetNuggetUnderCursor()
+	{
+		using var found = TempList<Nugget>.Alloc();
+		Sim.Nuggets.FindUnderPoint(Sim.WorldMouseLoc, found);
+		return found.Count > 0 ? found[0] : null;
+	}
+
+	/// <summary>
+	/// Adds the ships in the selection rectangle to <paramref name="found"/>: any ship in focus
+	/// mode, else the ships the local player may select.
+	/// </summary>
+	public void GetShipsInSelectionRect(ICollection<Ship> found, bool focusMode)
+	{
+		if (WorldSelectionRect.HasValue)
+		{
+			if (focusMode)
+				GetShipsInRect(WorldSelectionRect.Value.Regularize(), found);
+			else
+				GetShipsInRect(WorldSelectionRect.Value.Regularize(), found, s => s.IsSelectable);
+		}
+	}
+
+	/// <summary>
+	/// Adds the ships in the selection rectangle that the local player may command to
+	/// <paramref name="found"/>.
+	/// </summary>
+	public void GetCommandableShipsInSelectionRect(ICollection<Ship> found)
+	{
+		if (WorldSelectionRect.HasValue)
+			GetShipsInRect(WorldSelectionRect.Value.Regularize(), found, s => s.Commands.IsCommandableByLocalPlayer);
+	}
+
+	/// <summary>
+	/// Adds the parts of <paramref name="ship"/> in the selection rectangle to
+	/// <paramref name="found"/>: of the parts there, only those of the highest selection priority.
+	/// </summary>
+	public void GetPartsInSelectionRect(Ship ship, ICollection<Part> found)
+	{
+		if (!WorldSelectionRect.HasValue)
+			return;
+
+		using var bufferFound = TempList<Part>.Alloc();
+		ship.Parts.FindIntersectsWithWorldShape(WorldSelectionRect.Value.Regularize(), bufferFound);
+		if (bufferFound.Count == 0)
+			return;
+
+		// E.g. with priorities 2, 5 and 5, only the two priority-5 parts are found.
+		int selectionPriority = bufferFound.Max(p => p.Rules.SelectionPriority);
+		foreach (var part in bufferFound)
+		{
+			if (part.Rules.SelectionPriority == selectionPriority)
+				found.Add(part);
+		}
+	}
+
+	/// <summary>
+	/// Whether any part of <paramref name="ship"/> lies in the selection rectangle.
+	/// </summary>
+	public bool HasPartsInSelectionRect(Ship ship)
+	{
+		using var found = TempList<Part>.Alloc();
+		GetPartsInSelectionRect(ship, found);
+		return found.Count > 0;
+	}
+
+	private void GetShipsInRect(RotRect rect, ICollection<Ship> found, Predicate<Ship>? condition = null)
+	{
+		// Pads small rects up to a minimum world size that scales with zoom, so a click hits
+		// ships near the cursor. E.g. at UniformScale 10 the minimum is 4 x 4; a 1 x 3 rect is
+		// inflated by 1.5 and 0.5 per side.
+		var inflatedSize = new Vector2(0.4f, 0.4f) * Sim.Camera.UniformScale;
+		var inflatedRect = rect.Inflate(Math.Max(0f, (inflatedSize.X - rect.Width) / 2f), Math.Max(0f, (inflatedSize.Y - rect.Height) / 2f));
+		Sim.Ships.FindIntersectingWith(inflatedRect, false, found, condition);
+	}
+	#endregion
+
+	#region Commands and weapons
+	/// <summary>
+	/// What a command given at the mouse would act on: a point in space (empty space, or one of the
+	/// selected ships), an enemy ship of a selected ship that can execute commands, or nothing
+	/// (null).
+	/// </summary>
+	public CommandContext? GetCommandContext()
+	{
+		var shipUnderCursor = GetShipUnderCursor();
+		if (shipUnderCursor == null || SelectedShips.Contains(shipUnderCursor))
+			return new CommandContext.PointContext(Sim.WorldMouseLoc);
+		if (SelectedShips.Any(s => s.Commands.CanExecuteCommands && s.IsEnemiesWith(shipUnderCursor)))
+			return new CommandContext.ShipContext(shipUnderCursor);
+		return null;
+	}
+
+	/// <summary>
+	/// The state of the player's modifier inputs.
+	/// </summary>
+	/// <param name="showSelected">Whether the current selection is shown (rather than what the
+	/// rectangle being dragged would select).</param>
+	/// <param name="appendMode">Whether selections add to the current one.</param>
+	/// <param name="widgetMode">Whether the command widgets react to the mouse.</param>
+	/// <param name="focusMode">Whether clicks focus the camera instead of selecting.</param>
+	public void GetPlayerInputState(out bool showSelected, out bool appendMode, out bool widgetMode, out bool focusMode)
+	{
+		appendMode = Inputs.Game.AppendSelection;
+		focusMode = Inputs.View.FocusCursorMode;
+		// Also true while a press on empty space would not deselect because ship deselection
+		// is disabled.
+		showSelected = appendMode || focusMode || !Inputs.Game.Selection || !IsPlayerControlEnabled ||
+			(!Settings.AllowShipDeselection && !HasShipsInSelectionRect(false));
+		widgetMode = appendMode;
+	}
+
+	/// <summary>
+	/// Like <see cref="GetPlayerInputState(out bool, out bool, out bool, out bool)"/>, with which
+	/// ships' parts respond to the mouse: under plain selection only the parts of the single
+	/// selected ship, none while the player has no control.
+	/// </summary>
+	public void GetPlayerInputState(out bool showSelected, out bool appendMode, out bool widgetMode, out bool focusMode, out PartInputMode partsMode)
+	{
+		GetPlayerInputState(out showSelected, out appendMode, out widgetMode, out focusMode);
+		partsMode = IsPlayerControlEnabled ? PartInputMode.SelectedShipOnly : PartInputMode.Off;
+	}
+
+	private bool HasShipsInSelectionRect(bool focusMode)
+	{
+		using var found = TempList<Ship>.Alloc();
+		GetShipsInSelectionRect(found, focusMode);
+		return found.Count > 0;
+	}
+
+	/// <summary>
+	/// Adds the weapons of the selected parts that meet <paramref name="condition"/> to
+	/// <paramref name="weapons"/>.
+	/// </summary>
+	public void GetSelectedWeapons(ICollection<Weapon> weapons, Predicate<Weapon>? condition = null)
+	{
+		if (weapons == null)
+			throw new ArgumentNullException(nameof(weapons));
+		foreach (var part in SelectedParts)
+		{
+			foreach (var component in part.Components)
+			{
+				if (component is Weapon weapon && (condition == null || condition(weapon)))
+					weapons.Add(weapon);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Whether any selected part has a weapon that meets <paramref name="condition"/>.
+	/// </summary>
+	public bool HasSelectedWeapons(Predicate<Weapon>? condition = null)
+	{
+		foreach (var part in SelectedParts)
+		{
+			foreach (var component in part.Components)
+			{
+				if (component is Weapon weapon && (condition == null || condition(weapon)))
+					return true;
+			}
+		}
+		return false;
+	}
+	#endregion
+}
