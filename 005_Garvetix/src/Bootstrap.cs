@@ -95,6 +95,11 @@ internal static class Bootstrap
 		Logger.Log($"Input: {App.Input.GetType().Name}");
 		App.Audio = App.Platform.CreateAudioManager();
 		Logger.Log($"Audio: {App.Audio.GetType().Name}");
+		// The rules name their images and cursors by file; these read and write them.
+		App.ObjectTextSerializer.RegisterCustomSerializer(App.Graphics.Textures);
+		App.ObjectTextSerializer.RegisterCustomDeserializer(App.Graphics.Textures);
+		App.ObjectTextSerializer.RegisterCustomSerializer(App.Window.Cursors);
+		App.ObjectTextSerializer.RegisterCustomDeserializer(App.Window.Cursors);
 		AudioGroups.Create();
 		GuiRoot.GlobalDefaultAudioGroup = AudioGroups.Interface;
 		GuiRoot.GlobalUIScale = (int)Settings.DpiScaleMode / 100f;

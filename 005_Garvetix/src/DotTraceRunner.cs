@@ -1,4 +1,5 @@
 using static Halfling.App;
+using Halfling;
 using Halfling.IO;
 using Halfling.Logging;
 using JetBrains.Profiler.Api;

@@ -174,9 +174,9 @@ static class ErrorReporter
             // The synchronous path blocks on .Result so the post finishes before the crashing
             // caller continues.
             if (asynchronous)
-                httpResult = await client.PostAsync("https://errors.example/error_report.php", formData);
+                httpResult = await client.PostAsync(Settings.ServicesUrl + "error_report.php", formData);
             else
-                httpResult = client.PostAsync("https://errors.example/error_report.php", formData).Result;
+                httpResult = client.PostAsync(Settings.ServicesUrl + "error_report.php", formData).Result;
 
             if (httpResult.IsSuccessStatusCode)
             {
@@ -291,9 +291,8 @@ static class ErrorReporter
             return false;
         }
 
-        // delete: true means the recording is taken from the NetManager, so a second report finds
-        // nothing.
-        AbsolutePath path = game.NetManager.GetRecordingFile(delete: true);
+        // The recording is closed first, so the whole file can be read.
+        AbsolutePath path = game.NetManager.GetRecordingFile(closeFile: true);
         if (path != null)
         {
             // Unlike the other Try methods, a read failure here is not caught and propagates to

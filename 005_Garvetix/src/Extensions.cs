@@ -258,7 +258,7 @@ namespace Garvetix
             return true;
         }
 
-        public static ShaderConstantCollection GetShaderConstants(this GuiSprite gs)
+        public static ShaderConstantCollection GetShaderConstants(this Material gs)
         {
             // The collection is created on first request and stored, so later calls return the
             // same instance.

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Garvetix.Data;
 using Garvetix.Localization;
+using Garvetix.News;
 using Halfling;
 using Halfling.Application;
 using Halfling.Developer;
@@ -192,11 +193,16 @@ internal class GameApp
 	/// <summary>
 	/// Called once, right after the title screen is set.
 	/// </summary>
-	public void OnGameBooted()
+	public async void OnGameBooted()
 	{
 		Logger.Log("Game booted: the title screen is up.");
 		// The file exists from the first start on, so a crash later does not lose the settings.
 		SaveSettings();
+
+		// The news comes from the services address of the settings (this machine by default); a
+		// failed check only logs. Unread articles open at once when the player wants them to.
+		if (await NewsChecker.CheckForNews(Settings.ServicesUrl + "news.txt") && Settings.ShowNewsOnStartup)
+			App.Director.PushState(new NewsDialog(NewsChecker.Articles.Where(a => a.IsUnread)));
 	}
 
 	public DeveloperTools CreateDevTools()

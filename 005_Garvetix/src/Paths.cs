@@ -93,6 +93,8 @@ internal static class Paths
 	public static AbsolutePath MPRecordingsFolder => UserFolder / "Recordings";
 
 	public static AbsolutePath ShaderCacheFolder => UserFolder / "ShaderCache";
+
+	public static AbsolutePath TextureCacheFolder => UserFolder / "TextureCache";
 	#endregion
 
 	/// <summary>

@@ -66,6 +66,12 @@ internal static class Settings
 	public static bool AutoDisableMods { get; set; } = true;
 	public static VersionCheckMode VersionCheckMode { get; set; } = VersionCheckMode.Stable;
 	public static bool EnableMetrics { get; set; } = true;
+	/// <summary>
+	/// Where the game's online services live: the news file, the version files of the update
+	/// check, and the error and feedback reports, each a file name under this address. By default
+	/// this machine, so no run reaches outside it.
+	/// </summary>
+	public static string ServicesUrl { get; set; } = "http://127.0.0.1:35880/";
 	public static bool ShowNewsOnStartup { get; set; } = true;
 	public static bool ShowNewsAlerts { get; set; } = true;
 	public static HashSet<string> HiddenNewsAlerts { get; set; } = new HashSet<string>();
@@ -180,6 +186,10 @@ internal static class Settings
 	public static bool BlueprintAutoPause { get; set; } = true;
 	public static bool AutoFtlJump { get; set; }
 	public static bool AutoSave { get; set; } = true;
+	/// <summary>
+	/// The shortest autosave interval the settings screen accepts.
+	/// </summary>
+	public static readonly Time MIN_AUTO_SAVE_INTERVAL = Time.FromMinutes(1);
 	public static Time AutoSaveInterval { get; set; } = Time.FromMinutes(5);
 	public static int AutoSavesToKeep { get; set; } = 5;
 	public static bool FtlAutoSave { get; set; } = true;

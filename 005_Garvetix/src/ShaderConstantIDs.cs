@@ -17,6 +17,14 @@ namespace Garvetix
 
 		public static readonly ShaderConstantID StencilTarget = ShaderConstantID.Allocate("_stencilTarget", ShaderConstantType.Texture);
 
+		/// <summary>
+		/// The lit passes' targets: the normals and the diffuse colour of what was drawn, for the
+		/// lighting to read.
+		/// </summary>
+		public static readonly ShaderConstantID NormalsTarget = ShaderConstantID.Allocate("_normalsTarget", ShaderConstantType.Texture);
+
+		public static readonly ShaderConstantID DiffuseTarget = ShaderConstantID.Allocate("_diffuseTarget", ShaderConstantType.Texture);
+
 		public static readonly ShaderConstantID CamScale = ShaderConstantID.Allocate("_camScale", ShaderConstantType.Float);
 
 		/// <summary>

@@ -8,4 +8,9 @@ public enum DebugMode
     ShowNone,
     ShowFpsInCorner,
     ShowFpsFollowsCursor,
+
+    // Other names the game's widgets use for these values.
+    All = ShowFpsInCorner,
+    OneCorner = ShowFpsInCorner,
+    Off = ShowNone,
 }

@@ -86,6 +86,32 @@ namespace Halfling.Geometry
         }
 
         /// <summary>
+        /// The span from Left to Right; setting it sets both edges.
+        /// </summary>
+        public Range<float> XRange
+        {
+            readonly get => new Range<float>(Left, Right);
+            set
+            {
+                X = value.Min;
+                Width = value.Max - value.Min;
+            }
+        }
+
+        /// <summary>
+        /// The span from Top to Bottom; setting it sets both edges.
+        /// </summary>
+        public Range<float> YRange
+        {
+            readonly get => new Range<float>(Top, Bottom);
+            set
+            {
+                Y = value.Min;
+                Height = value.Max - value.Min;
+            }
+        }
+
+        /// <summary>
         /// The top-left corner; setting it moves the rectangle.
         /// </summary>
         public Vector2 Location

@@ -36,4 +36,11 @@ public enum PerformanceMode
 	/// The graphics array name for <see cref="Dynamic"/>.
 	/// </summary>
 	LowWriteOccasionalRead = Dynamic,
+
+	// Other names the game's widgets use for these values.
+	Burst = Dynamic,
+	DynamicText = Dynamic,
+	Fast = Dynamic,
+	TransientData = Dynamic,
+	StateOptimized = Static,
 }

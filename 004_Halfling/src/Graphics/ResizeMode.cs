@@ -13,4 +13,9 @@ public enum ResizeMode
 	/// Each new pixel averages the source pixels it covers; good for shrinking by large factors.
 	/// </summary>
 	BoxFilter,
+
+	// Other names the game's widgets use for these values.
+	Linear = Bilinear,
+	Max = BoxFilter,
+	SquarePad = BoxFilter,
 }

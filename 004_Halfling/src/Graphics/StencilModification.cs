@@ -22,4 +22,9 @@ public enum StencilModification : byte
 	/// Another name for <see cref="KeepCurrentStencilValue"/>.
 	/// </summary>
 	NoModification = KeepCurrentStencilValue,
+
+	// Other names the game's widgets use for these values.
+	Keep = KeepCurrentStencilValue,
+	KeepAll = KeepCurrentStencilValue,
+	ReplaceIfDepthTestPasses = Replace,
 }

@@ -30,4 +30,10 @@ public enum TextureFormat
 	/// Another name for <see cref="Color"/>, as the Windows platform names it.
 	/// </summary>
 	R8G8B8A8_UNorm = Color,
+
+	// Other names the game's widgets use for these values.
+	Color32888 = Color,
+	R8G8B8A8 = Color,
+	RGBA32 = Color,
+	Rgba8 = Color,
 }

@@ -17,4 +17,11 @@ public enum TextureSampleMode
 	Linear = Smooth,
 	LinearNoMips = Smooth,
 	Point = Pixel,
+
+	// Other names the game's widgets use for these values.
+	Bilinear = Linear,
+	LinearClamped = Linear,
+	LinearFilteringNoMips = LinearNoMips,
+	Nearest = Point,
+	Pixelated = Point,
 }

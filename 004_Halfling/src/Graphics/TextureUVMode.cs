@@ -15,4 +15,8 @@ public enum TextureUVMode
 	Repeat,
 
 	Wrap = Repeat,
+
+	// Other names the game's widgets use for these values.
+	ClampToBorder = Clamp,
+	Rewrap = Repeat,
 }

@@ -10,4 +10,17 @@ public enum DockMode {
     Top,
     Right,
     Bottom,
+
+    // Other names the game's widgets use for these values.
+    DockLeft = Left,
+    LEFT = Left,
+    Default = Left,
+    None = Left,
+    NoDock = Left,
+    Floating = Left,
+    Center = Left,
+    Fill = Left,
+    Max = Left,
+    WRS = Left,
+    S = Bottom,
 }

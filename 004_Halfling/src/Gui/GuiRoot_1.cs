@@ -299,6 +299,8 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
 
     IWidgetStatus IWidgetParent.WidgetStatus => this;
 
+    Widget? IWidgetParent.Widget => null;
+
     bool IWidgetStatus.IsActive => true;
 
     bool IWidgetStatus.IsInputActive => true;

@@ -19,4 +19,27 @@ public enum InputBlockMode {
     /// The widget never consumes the mouse, so it always passes through.
     /// </summary>
     Never,
+
+    // Other names the game's widgets use for these values.
+    BlockAll = Always,
+    BlockInputsBelow = Always,
+    BlockMouse = Always,
+    ButtonsAndDropsCapturing = Always,
+    ButtonsAndReleases = Always,
+    Inside = Always,
+    MouseOverBlocking = Always,
+    OnlyWhenMouseOver = Always,
+    SelfAndParents = Always,
+    ThisWidget = Always,
+    BlockNone = Never,
+    ClickThrough = Never,
+    Disabled = Never,
+    DontBlockInput = Never,
+    IgnoreAll = Never,
+    Inactive = Never,
+    InactivePassThrough = Never,
+    NoBlock = Never,
+    None = Never,
+    Passive = Never,
+    Transparent = Never,
 }

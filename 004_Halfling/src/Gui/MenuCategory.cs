@@ -86,10 +86,10 @@ public class MenuCategory : Button {
     public MenuItem AddItem(ITextProvider name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null) => CloseOnClick(MenuBox.AddItem(name, icon, onClicked));
 
     public MenuToggleItem AddToggleItem(ToggleButton.Style style, string name, bool selected = false, ISprite? icon = null, EventHandler<EventArgs>? onSelectedChanged = null) =>
-        MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged);
+        CloseOnClick(MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged));
 
     public MenuToggleItem AddToggleItem(ToggleButton.Style style, ITextProvider name, bool selected = false, ISprite? icon = null, EventHandler<EventArgs>? onSelectedChanged = null) =>
-        MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged);
+        CloseOnClick(MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged));
 
     public MenuSubCategory AddSubCategory(string name, ISprite? icon = null) => MenuBox.AddSubCategory(name, icon);
 
@@ -107,6 +107,15 @@ public class MenuCategory : Button {
             MenuBoxRectController.CopySettingsFrom(other.MenuBoxRectController);
             MenuBox.CopySettingsFrom(other.MenuBox);
         });
+    }
+
+    private MenuToggleItem CloseOnClick(MenuToggleItem item) {
+        item.Clicked += (_, _) => {
+            if (item.CloseWhenClicked) {
+                FocusController.RelinquishFocus();
+            }
+        };
+        return item;
     }
 
     private MenuItem CloseOnClick(MenuItem item) {

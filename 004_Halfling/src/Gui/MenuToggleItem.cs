@@ -20,6 +20,11 @@ public class MenuToggleItem : ToggleButton {
     /// </summary>
     public WidgetSprite IconSprite { get; }
 
+    /// <summary>
+    /// Gets or sets whether clicking the item closes the menu category it is in.
+    /// </summary>
+    public bool CloseWhenClicked { get; set; } = true;
+
     public MenuToggleItem(Style style) : base(GetDefault(style)) {
         IconRectController = new InnerRectProvider(StateNormalNineSlice) { InnerRectMode = InnerRectMode.Right, InnerRectSize = new Geometry.Vector2(20f, 20f) };
         IconSprite = new WidgetSprite(IconRectController) { ScaleMode = SpriteScaleMode.Fit, SelfActive = false };

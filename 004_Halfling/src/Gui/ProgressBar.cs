@@ -55,6 +55,10 @@ public class ProgressBar : Widget, IRangedValueProvider<float> {
     /// <summary>Gets the fill, drawn over the filled part.</summary>
     public WidgetNineSlice FillNineSlice { get; }
 
+    public WidgetNineSlice ProgressNineSlice => FillNineSlice;
+
+    public WidgetNineSlice Fill => FillNineSlice;
+
     [Serialize(Optional = true)]
     public float Value {
         get => p_value;

@@ -19,4 +19,19 @@ public enum ScrollBarShowMode {
     /// The bar is always shown.
     /// </summary>
     Always,
+
+    // Other names the game's widgets use for these values.
+    Auto = WhenNeeded,
+    Dynamic = WhenNeeded,
+    Equilibrium = WhenNeeded,
+    IfNeeded = WhenNeeded,
+    OnContentOverflow = WhenNeeded,
+    OnlyWhenNeeded = WhenNeeded,
+    SelfAndContents = WhenNeeded,
+    TargetOverflowing = WhenNeeded,
+    WhenContentOverflows = WhenNeeded,
+    WhenNecessary = WhenNeeded,
+    Off = Never,
+    On = Always,
+    Unconditional = Always,
 }

@@ -16,4 +16,30 @@ public enum SpriteScaleMode {
 
     /// <summary>The sprite keeps its own size, centered in the rect.</summary>
     None,
+
+    // Other names the game's widgets use for these values.
+    Aspect = Fit,
+    AspectFit = Fit,
+    Contain = Fit,
+    Cover = Fit,
+    FillBestAspectRatioCropping = Fit,
+    FitAndKeepRatio = Fit,
+    FitCenter = Fit,
+    FitInner = Fit,
+    FitIntoRect = Fit,
+    FitRespectAspectRatio = Fit,
+    Inside = Fit,
+    ScaleDown = Fit,
+    ScaleFit = Fit,
+    ScaleToFit = Fit,
+    ShrinkOrCenter = Fit,
+    StretchUniformToFit = Fit,
+    Uniform = Fit,
+    AspectFitIntegerRatio = IntegerScale,
+    UniformIntegersFit = IntegerScale,
+    LogScale = Stretch,
+    LogScaleClip = Stretch,
+    NineSliceInner = Stretch,
+    Scale = Stretch,
+    Normal = None,
 }

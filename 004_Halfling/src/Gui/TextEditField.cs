@@ -27,6 +27,17 @@ public class TextEditField : Widget {
         SingleLinePassword,
         MultiLine,
         MultiLineWrapped,
+
+        // Other names the game's widgets use for these values.
+        AutoColor = SingleLine,
+        Box = SingleLine,
+        CharacterLimited = SingleLine,
+        Default = SingleLine,
+        Field = SingleLine,
+        Filled = SingleLine,
+        Normal = SingleLine,
+        Standard = SingleLine,
+        Multiline = MultiLine,
     }
 
     private static TextEditField? p_defaultSingleLine;
@@ -144,6 +155,13 @@ public class TextEditField : Widget {
         if (copySettingsFrom is not null) {
             CopySettingsFrom(copySettingsFrom);
         }
+    }
+
+    /// <summary>
+    /// Makes Enter (where it adds no new line) take the focus away from the field.
+    /// </summary>
+    public void ConfigureEnterDefocus() {
+        TextEditController.EnterPressed += (_, _) => FocusController.RelinquishFocus();
     }
 
     public TextEditField() : this(DefaultSingleLine) {

@@ -2,6 +2,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Graphics;
+using Halfling.Gui.Components.Input;
 using Halfling.Gui.Components.Selection;
 using Halfling.Gui.Components.Toggles;
 using Halfling.Serialization;
@@ -36,6 +37,20 @@ public class ToggleButton : SelectableButton {
         Check = CheckBox,
         Checkmark = CheckBox,
         RadioButton = Radio,
+
+        // Other names the game's widgets use for these values.
+        CategoryToggle = Button,
+        Custom = Button,
+        DEFAULT = Button,
+        DoubleJ = Button,
+        Expander = Button,
+        GRID = Button,
+        Invisible = Button,
+        MakeButton = Button,
+        PressThrough = Button,
+        Style2 = Button,
+        NormalCheckbox = CheckBox,
+        Circle = Radio,
     }
 
     private static ToggleButton? p_defaultButton;
@@ -55,6 +70,16 @@ public class ToggleButton : SelectableButton {
     public static ToggleButton DefaultRadio {
         get => p_defaultRadio ??= CreateDefault(Style.Radio);
         set => p_defaultRadio = value;
+    }
+
+    public static ToggleButton DefaultCheck {
+        get => DefaultCheckBox;
+        set => DefaultCheckBox = value;
+    }
+
+    public static ToggleButton DefaultExpander {
+        get => DefaultButton;
+        set => DefaultButton = value;
     }
 
     /// <summary>
@@ -77,11 +102,34 @@ public class ToggleButton : SelectableButton {
     /// </summary>
     public InnerRectProvider MarkRectController { get; }
 
+    public InnerRectProvider ToggleRectController => MarkRectController;
+
+    /// <summary>
+    /// Gets the background while deselected (the normal one).
+    /// </summary>
+    public WidgetNineSlice DeselectedNineSlice => StateNormalNineSlice;
+
+    /// <summary>
+    /// Gets the background while disabled and deselected (the disabled one).
+    /// </summary>
+    public WidgetNineSlice DeselectedDisabledNineSlice => StateDisabledNineSlice;
+
+    /// <summary>
+    /// Gets the background while disabled and selected.
+    /// </summary>
+    public WidgetNineSlice SelectedDisabledNineSlice { get; }
+
     public ToggleButton(ToggleButton? copySettingsFrom) : base(null) {
         MarkRectController = new InnerRectProvider(StateNormalNineSlice) { InnerRectMode = InnerRectMode.Left, InnerRectSize = new Vector2(16f, 16f) };
         SelectedSprite = new WidgetSprite(MarkRectController);
         Components.Insert(Components.IndexOf(StateNormalTextRenderer), SelectedSprite);
         ComponentToggles[SelectedSprite] = new SelectionStateToggle(SelectionController, true);
+
+        SelectedDisabledNineSlice = new WidgetNineSlice(this);
+        Components.Insert(Components.IndexOf(StateNormalTextRenderer), SelectedDisabledNineSlice);
+        var disabled = new InputStateToggle(InputStateController, InputState.Disabled | InputState.InactiveDisabled);
+        ComponentToggles[StateDisabledNineSlice] = new AndToggle(disabled, new SelectionStateToggle(SelectionController, false));
+        ComponentToggles[SelectedDisabledNineSlice] = new AndToggle(disabled, new SelectionStateToggle(SelectionController, true));
 
         if (copySettingsFrom is not null) {
             CopySettingsFrom(copySettingsFrom);
@@ -100,12 +148,14 @@ public class ToggleButton : SelectableButton {
         DoCopySettingsFrom<SelectableButton>(base.CopySettingsFrom, other, () => {
             SelectedSprite.CopySettingsFrom(other.SelectedSprite);
             MarkRectController.CopySettingsFrom(other.MarkRectController);
+            SelectedDisabledNineSlice.CopySettingsFrom(other.SelectedDisabledNineSlice);
         });
     }
 
     private static ToggleButton CreateDefault(Style style) {
         var button = new ToggleButton((ToggleButton?)null);
         button.CopySettingsFrom(SelectableButton.Default);
+        button.SelectedDisabledNineSlice.CopySettingsFrom(button.StateDisabledNineSlice);
         button.SelectionController.EnableDeselect = style != Style.Radio;
 
         if (style == Style.Button) {

@@ -21,6 +21,7 @@ internal class BackgroundRules
 	/// The styles a game picks from when it has no background of its own.
 	/// </summary>
 	public IReadOnlyList<BackgroundStyleRules> InGameStyles { get; }
+	public IReadOnlyList<BackgroundStyleRules> DefaultInGameStyles => InGameStyles;
 
 	/// <summary>
 	/// The width of the soft edge of the sight circles, in world units at zoom 1.

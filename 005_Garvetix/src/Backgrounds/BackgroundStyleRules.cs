@@ -1,4 +1,5 @@
 using Garvetix.Data;
+using Garvetix.Localization;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 
@@ -12,6 +13,19 @@ internal class BackgroundStyleRules
 {
 	[Serialize]
 	public ID<BackgroundStyleRules> ID;
+
+	/// <summary>
+	/// The style's name in menus.
+	/// </summary>
+	[Serialize(Optional = true)]
+	public KeyString NameKey;
+
+	/// <summary>
+	/// Whether the style may be set as a battle's background (creative mode's background menu
+	/// offers only these).
+	/// </summary>
+	[Serialize(Optional = true)]
+	public bool InGameBackground;
 
 	[GenericConstructor]
 	private BackgroundStyleRules(GenericSerialReader reader)

@@ -138,7 +138,7 @@ namespace Garvetix.Data
 				}
 				// Input settings are read before the title screen is created, so they apply from
 				// the first frame.
-				Input.Inputs.ReadFrom(App.ObjectTextSerializer.CreateGenericSerialReader(GameApp.Instance.SettingsFile.MakeAtPath("InputSettings")));
+				Garvetix.Input.Inputs.ReadFrom(App.ObjectTextSerializer.CreateGenericSerialReader(GameApp.Instance.SettingsFile.MakeAtPath("InputSettings")));
 				TitleScreen titleScreen = new TitleScreen();
 				App.Director.SetState(titleScreen);
 				// A chosen initial state only applies in developer mode and only when the tilde
@@ -369,7 +369,7 @@ namespace Garvetix.Data
 			bool checkCompat = Settings.LastGameVersion != "0.15.18" && Settings.AutoDisableMods;
 
 			Logger.Log("Enabled mods:");
-			foreach (var mod in ModInfo.LoadMods(true, checkCompat, out _modsDisabledOnUpgrade, includeBuiltIn: true,_modLoadErrors))
+			foreach (var mod in ModInfo.LoadMods(true, checkCompat, out _modsDisabledOnUpgrade, checkConflictingIDs: true, _modLoadErrors))
 			{
 				Logger.Log($"\t{mod.ID} ({mod.Version})");
 				HasMods = true;

@@ -64,7 +64,7 @@ internal class MapRoot : SceneRoot, IBackgroundScene, IGridScene, IViewControlle
 
     #endregion
 
-    public MapRoot(GameRoot game, ulong? bgSeed) : base("MapRoot")
+    public MapRoot(GameRoot game, ulong? bgSeed = null) : base("MapRoot")
     {
         if (game == null) throw new ArgumentNullException(nameof(game));
 

@@ -206,6 +206,12 @@ internal class BuildGuiRules
 	[Serialize]
 	public CappedLine CrewPathWarningLine;
 
+	/// <summary>
+	/// The copy of the crew path line (normal or warning) last used to render a crew path; null
+	/// until a path is first drawn. Not read from data.
+	/// </summary>
+	public CappedLine LastCrewPathLine;
+
 	[Serialize]
 	public float CrewPathLineUSpeed;
 

@@ -53,6 +53,9 @@ internal class GameGuiRules
 	public RepairGuiRules Repairs;
 
 	[Serialize]
+	public Gui.Resources.ResourceGuiRules Resources;
+
+	[Serialize]
 	public CrewGuiRules Crew;
 
 	[Serialize]

@@ -27,6 +27,7 @@ using Halfling.IO;
 using Halfling.Graphics;
 using Halfling.Input;
 using Halfling.Logging;
+using Halfling.Network;
 using Halfling.ObjectBits;
 using Halfling.Performance;
 using Halfling.Pooling;
@@ -42,6 +43,11 @@ namespace Garvetix.Game
 	internal class GameRoot : AppStateEx, IGenericSerializable, IDisposable
 	{
 		public const string OverrideLocalPlayerIndexKey = "OverrideLocalPlayerIndex";
+
+		/// <summary>
+		/// What <see cref="GetHumanPlayerIndex"/> returns for an ID no human player has.
+		/// </summary>
+		public const int NoHumanPlayerIndex = -5;
 
 		#region Saving & Loading
 
@@ -152,6 +158,55 @@ namespace Garvetix.Game
 		/// </summary>
 		public int HumanPlayerCount => NetManager is BaseMPManager mp ? mp.Players.Count(p => !p.HasLeftGame) : 1;
 
+		/// <summary>
+		/// The player index of each human player still in the game, by messenger ID: the players
+		/// of a multiplayer game who have not left, else the one local player.
+		/// </summary>
+		public IReadOnlyDictionary<MessengerID, int> HumanPlayersByID
+		{
+			get
+			{
+				var ret = new Dictionary<MessengerID, int>();
+				if (NetManager is BaseMPManager mp)
+				{
+					foreach (var player in mp.Players.Where(p => !p.HasLeftGame))
+						ret[player.PlayerID] = player.PlayerIndex;
+				}
+				else
+				{
+					ret[NetManager.LocalPlayerID] = LocalPlayerIndex;
+				}
+				return ret;
+			}
+		}
+
+		/// <summary>
+		/// The player index of each human player who has left the game, by messenger ID; empty in
+		/// single player.
+		/// </summary>
+		public IReadOnlyDictionary<MessengerID, int> DisconnectedPlayersByID
+			=> NetManager is BaseMPManager mp
+				? mp.Players.Where(p => p.HasLeftGame).ToDictionary(p => p.PlayerID, p => p.PlayerIndex)
+				: new Dictionary<MessengerID, int>();
+
+		/// <summary>
+		/// The player indexes the human players play as, each once (several players may share
+		/// one index).
+		/// </summary>
+		public IEnumerable<int> HumanPlayersIndexes => HumanPlayersByID.Values.Distinct();
+
+		/// <summary>
+		/// The number of player indexes played by humans: players sharing an index count once,
+		/// so this is how many shares a reward for the human players is split into.
+		/// </summary>
+		public int LogicalHumanPlayerCount => HumanPlayersIndexes.Count();
+
+		/// <summary>
+		/// The human players who have asked to make the FTL jump to the confirmed destination;
+		/// the jump starts once every human player is in it (see <see cref="DoHumanPlayersFtlJump"/>).
+		/// </summary>
+		public HashSet<MessengerID> PlayersReadyToJump { get; } = new HashSet<MessengerID>();
+
 		[Editable]
 		public GameGui Gui { get; }
 
@@ -195,7 +250,11 @@ namespace Garvetix.Game
 
 		public MapNode CurrentMapNode { get; private set; } = null!;
 
-		public MapNode? DestinationMapNode
+		/// <summary>
+		/// The map node the players mean to jump to: Displayed is the local player's choice at
+		/// once, Confirmed the one every machine agrees on (set through MPSetDestinationMapNodeInput).
+		/// </summary>
+		public MPValue<MapNode?> DestinationMapNode
 		{
 			get => p_destMapNode;
 			set
@@ -301,7 +360,7 @@ namespace Garvetix.Game
 		#region Private Constructor
 
 		private NetManager p_netManager = null!;
-		private MapNode? p_destMapNode;
+		private MPValue<MapNode?> p_destMapNode;
 		private bool p_showMap;
 
 
@@ -412,7 +471,7 @@ namespace Garvetix.Game
 
 					if (reader.HasValueAt("DestinationMapNode"))
 					{
-						DestinationMapNode = reader.ReadFromPath<MapNode>("DestinationMapNode");
+						DestinationMapNode = new MPValue<MapNode?>(reader.ReadFromPath<MapNode>("DestinationMapNode"));
 					}
 					else
 					{
@@ -584,14 +643,14 @@ namespace Garvetix.Game
 		/// </summary>
 		public async void DoLocalPlayerFtlJump()
 		{
-			if (DestinationMapNode == null)
+			if (DestinationMapNode.Confirmed == null)
 				throw new InvalidOperationException("Cannot do warp when no destination is set.");
 
 			if (IsDoingNodeJump)
 				throw new InvalidOperationException("Already doing an FTL jump.");
 
 			int fuelCost = Sim.GetTotalFtlJumpFuelCost(
-				DestinationMapNode, true, false, null);
+				DestinationMapNode.Confirmed, true, false, null);
 
 			// A jump the player cannot afford, or one attempted while saving is blocked, is
 			// silently ignored. Only a missing destination or a jump already in progress throws.
@@ -616,10 +675,36 @@ namespace Garvetix.Game
 				// sim is switched.
 				var shipsToJump = new List<Ship>(Sim.Ships.LocalPlayerSignificantShips.Where(s => s.Ftl.IsReadyToJump));
 
-				await JumpToNode(DestinationMapNode, shipsToJump);
+				await JumpToNode(DestinationMapNode.Confirmed, shipsToJump);
 				DestinationMapNode = null;
 				Stats.NumFtlJumps++;
 			}
+		}
+
+		/// <summary>
+		/// Makes the FTL jump of all human players to the confirmed destination, once every human
+		/// player is ready (<see cref="PlayersReadyToJump"/>): the ready human player ships go
+		/// along, and the readiness is cleared. Runs on every machine from the same input.
+		/// </summary>
+		public async void DoHumanPlayersFtlJump()
+		{
+			MapNode? destination = DestinationMapNode.Confirmed;
+			if (destination == null)
+				throw new InvalidOperationException("Cannot do warp when no destination is set.");
+
+			if (IsDoingNodeJump)
+				throw new InvalidOperationException("Already doing an FTL jump.");
+
+			PlayersReadyToJump.Clear();
+			Logger.Log("Starting human players FTL jump...");
+
+			// The list is copied before the await because the ship collection changes once the
+			// sim is switched.
+			var shipsToJump = new List<Ship>(Sim.Ships.HumanPlayerSignificantShips.Where(s => s.Ftl.IsReadyToJump));
+
+			await JumpToNode(destination, shipsToJump);
+			DestinationMapNode = null;
+			Stats.NumFtlJumps++;
 		}
 
 		/// <summary>
@@ -751,6 +836,86 @@ namespace Garvetix.Game
 		}
 
 		/// <summary>
+		/// Gets the player state for the specified player index; with <paramref name="createIfNone"/>
+		/// false, null when that index has none yet.
+		/// </summary>
+		public PlayerState? GetPlayerState(int playerIndex, bool createIfNone)
+		{
+			if (createIfNone)
+				return GetPlayerState(playerIndex);
+			return _playerStates.TryGetValue(playerIndex, out var playerState) ? playerState : null;
+		}
+
+		/// <summary>
+		/// Gets the player state of the human player with the specified messenger ID, or null when
+		/// no human player in the game has that ID.
+		/// </summary>
+		public PlayerState? GetPlayerState(MessengerID playerID, bool createIfNone)
+		{
+			if (!HumanPlayersByID.TryGetValue(playerID, out int playerIndex))
+				return null;
+			return GetPlayerState(playerIndex, createIfNone);
+		}
+
+		/// <summary>
+		/// Gets the player index of the human player with the specified messenger ID, or
+		/// <see cref="NoHumanPlayerIndex"/> when no human player in the game has that ID.
+		/// </summary>
+		/// <param name="deterministic">The callers' statement that the answer must be the same on
+		/// every machine; the human players are the same on every machine, so the answer always
+		/// is.</param>
+		public int GetHumanPlayerIndex(MessengerID playerID, bool deterministic = false)
+		{
+			return HumanPlayersByID.TryGetValue(playerID, out int playerIndex) ? playerIndex : NoHumanPlayerIndex;
+		}
+
+		/// <summary>
+		/// Makes the human player with the specified messenger ID play as <paramref name="playerIndex"/>;
+		/// for the local player this is also the new <see cref="LocalPlayerIndex"/>.
+		/// </summary>
+		public void SetHumanPlayerIndex(MessengerID playerID, int playerIndex)
+		{
+			if (NetManager is BaseMPManager mp)
+			{
+				MPPlayer? player = mp.Players.FirstOrDefault(p => p.PlayerID == playerID);
+				if (player == null)
+					throw new ArgumentException("No player in the game has the specified ID.", nameof(playerID));
+				player.PlayerIndex = playerIndex;
+			}
+			else if (playerID != NetManager.LocalPlayerID)
+			{
+				throw new ArgumentException("No player in the game has the specified ID.", nameof(playerID));
+			}
+
+			if (playerID == NetManager.LocalPlayerID)
+				LocalPlayerIndex = playerIndex;
+		}
+
+		/// <summary>
+		/// Adds the player state of each player index played by humans
+		/// (<see cref="HumanPlayersIndexes"/>) to <paramref name="playerStates"/>.
+		/// </summary>
+		/// <param name="deterministic">See <see cref="GetHumanPlayerIndex"/>.</param>
+		public void GetHumanPlayerStates(ICollection<PlayerState> playerStates, bool deterministic = false)
+		{
+			if (playerStates == null)
+				throw new ArgumentNullException(nameof(playerStates));
+			foreach (int playerIndex in HumanPlayersIndexes)
+				playerStates.Add(GetPlayerState(playerIndex));
+		}
+
+		/// <summary>
+		/// Opens the new game dialog over this game; this game is popped (and disposed) only once a
+		/// new game is started from it.
+		/// </summary>
+		public void PromptNewGame()
+		{
+			var dialog = new Garvetix.Gui.NewGameDialog();
+			dialog.StartingNewGame += (_, _) => App.Director.PopStatesUntil(this, true);
+			App.Director.PushState(dialog);
+		}
+
+		/// <summary>
 		/// Saves the game to the specified file.
 		/// </summary>
 		/// <param name="filepath">The path of the file to save the game to.</param>
@@ -868,18 +1033,24 @@ namespace Garvetix.Game
 			// Save the header
 			stream.WriteHeader(SAVE_FILE_HEADER);
 
-			// Save the game mode and a thumbnail screenshot in an OBND section.
+			// Save the game mode, a thumbnail screenshot and the details the mode adds (a career's
+			// credits, fame and tier) in an OBND section; GetHeaderInfo reads it back without
+			// inflating the game.
 			OBNode userProperties = new OBNode();
 			// Game modes must carry SerialDerivedTypeAttribute, otherwise this throws.
-			string? modeNameStr = Mode.GetType().GetCustomAttribute<Halfling.Serialization.SerialDerivedTypeAttribute>()!.TypeName;
-			App.ObjectsBitsSerializer.WriteToPath(userProperties, "Mode", modeNameStr);
+			var headerInfo = new GameSaveHandler.SaveHeaderInfo()
+			{
+				Mode = Mode.GetType().GetCustomAttribute<Halfling.Serialization.SerialDerivedTypeAttribute>()!.TypeName,
+			};
 
 			using (TextureData screenShot = CaptureScreenShot(THUMBNAIL_SIZE))
 			using (MemoryStream byteStream = new MemoryStream())
 			{
 				screenShot.SaveTo(byteStream, ImageFileFormat.Png);
-				App.ObjectsBitsSerializer.WriteToPath(userProperties, "Thumbnail", byteStream.ToArray());
+				headerInfo.ThumbnailData = byteStream.ToArray();
 			}
+			Mode.FillSaveHeaderInfo(headerInfo);
+			App.ObjectsBitsSerializer.Write(userProperties, headerInfo);
 			userProperties.WriteTo(stream);
 
 			// Serialize the game to an OBNode tree
@@ -925,7 +1096,7 @@ namespace Garvetix.Game
 			writer.WriteToPath("Sim", Sim, typeof(SimRoot));
 			writer.WriteToPath("Map", Map, typeof(MapRoot));
 			writer.WriteToPath("CurrentMapNode", CurrentMapNode);
-			writer.WriteToPath("DestinationMapNode", DestinationMapNode, typeof(MapNode));
+			writer.WriteToPath("DestinationMapNode", DestinationMapNode.Confirmed, typeof(MapNode));
 			SimArchive.WriteTo(writer.GetWriterAtPath("SimArchive")!);
 		}
 

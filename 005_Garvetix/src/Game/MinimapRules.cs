@@ -19,6 +19,12 @@ namespace Garvetix.Game
 		[Serialize] [PortableHash] public float WorldRectInflate;
 		[Serialize] public NineSlice ViewRectNineSlice;
 		[Serialize] public ISprite PipSprite;
+		/// <summary>
+		/// The pips of friendly, enemy and neutral objects.
+		/// </summary>
+		[Serialize] public ISprite FriendlyPipSprite;
+		[Serialize] public ISprite EnemyPipSprite;
+		[Serialize] public ISprite NeutralPipSprite;
 		[Serialize] public ISprite ArrowPipSprite;
 		[Serialize] public Color GridLineColor;
 		[Serialize] public int GridResolution;

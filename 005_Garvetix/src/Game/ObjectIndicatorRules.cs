@@ -39,6 +39,10 @@ namespace Garvetix.Game
 		[Serialize] public Range<float> PulseAlphaRange;
 		[Serialize] public ISprite PingSprite;
 		[Serialize] public float PingDuration;
+		/// <summary>
+		/// How long, in seconds, a ping stays drawn: its duration.
+		/// </summary>
+		public float PingDrawTime => PingDuration;
 		[Serialize] public Range<float> PingScaleRange;
 		[Serialize] public Range<float> PingAlphaRange;
 		[Serialize] public ISoundEffect PingSound;

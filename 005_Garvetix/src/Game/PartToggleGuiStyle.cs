@@ -5,5 +5,5 @@ namespace Garvetix.Game;
 /// </summary>
 internal enum PartToggleGuiStyle : int
 {
-	CycledButton, Popout
+	CycledButton, Popout, Switch, OffAlertSwitch
 }

@@ -31,6 +31,14 @@ namespace Garvetix.Game
 		public int FtlFuel { get; set; }
 
 		/// <summary>
+		/// The change to <see cref="Money"/> that the resource trades under way will make once
+		/// done: added when a trade is agreed, taken back when it is settled or cancelled. Saved,
+		/// as the trading jobs are.
+		/// </summary>
+		[Serialize(Optional = true)]
+		public int AnticipatedMoneyDelta { get; set; }
+
+		/// <summary>
 		/// Creates a new player state with default team matching the index.
 		/// </summary>
 		/// <param name="index">The player index.</param>

@@ -1,5 +1,4 @@
 using Halfling.IO;
-using Halfling.Math;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -265,7 +265,7 @@ namespace Garvetix.Gui
             ZeroButtonDialog zbd = new ZeroButtonDialog(Strings.GetText("Feedback/Sending"));
             App.Director.PushState(zbd);
 
-            string url = "https://feedback.example/feedback_report.php";
+            string url = Settings.ServicesUrl + "feedback_report.php";
 
             if (!string.IsNullOrWhiteSpace(_emailBox.Text))
             {

@@ -102,7 +102,7 @@ class ModsSyncDialog : DialogBase
 
         // TryAdd keeps the first version seen for a duplicate ID, so a second install with the
         // same ID neither throws nor overwrites it.
-        var installedMods = ModInfo.LoadMods(false, false, out var _);
+        var installedMods = ModInfo.LoadMods(false, false, out var _, false);
         var knownInstalledMods = new Dictionary<string, string>();
         foreach (var installedMod in installedMods)
         {

@@ -135,7 +135,7 @@ namespace Garvetix.Gui
             layout.AddChild(_nextUpdateLbl);
         }
 
-        private static Button CreateButton(Button style, string textKey, DockMode dockMode, EventHandler onClicked)
+        private static Button CreateButton(Button style, string textKey, DockMode dockMode, EventHandler<EventArgs> onClicked)
         {
             var button = new Button(style)
             {

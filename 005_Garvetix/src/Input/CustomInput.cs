@@ -88,13 +88,13 @@ class CustomInput : InputButton {
 		InputContext context,
 		CustomInputInfo? primary,
 		CustomInputInfo? secondary = null,
-		bool exclusiveModifiers = true
+		bool isExclusive = true
 	) {
 		if (context == null)
 			throw new ArgumentNullException(nameof(context));
 		
 		Context = context;
-		ExclusiveModifiers = exclusiveModifiers;
+		ExclusiveModifiers = isExclusive;
 		// Assigning through the properties builds the live buttons, and the defaults keep the
 		// original bindings so they can be reset later.
 		Primary = DefaultPrimary = primary;
@@ -104,8 +104,8 @@ class CustomInput : InputButton {
 	public CustomInput(
 		InputContext context,
 		ViKey[]? keys,
-		bool exclusiveModifiers = true
-	) : this(context, new CustomInputInfo(keys), null, exclusiveModifiers) { }
+		bool isExclusive = true
+	) : this(context, new CustomInputInfo(keys), null, isExclusive) { }
 	
 	public CustomInput(InputContext context, params ViKey[] keys) :
 		this(context, keys == null ? null : new CustomInputInfo(keys), null) { }
@@ -113,14 +113,14 @@ class CustomInput : InputButton {
 	public CustomInput(
 		InputContext context,
 		ViKey key,
-		bool exclusiveModifiers = true
-	) : this(context, new CustomInputInfo(key), null, exclusiveModifiers) { }
+		bool isExclusive = true
+	) : this(context, new CustomInputInfo(key), null, isExclusive) { }
 	
 	public CustomInput(
 		InputContext context,
 		MouseButton mouseButton,
-		bool exclusiveModifiers = true
-	) : this(context, new CustomInputInfo(mouseButton), null, exclusiveModifiers) { }
+		bool isExclusive = true
+	) : this(context, new CustomInputInfo(mouseButton), null, isExclusive) { }
 
 
 

@@ -37,6 +37,11 @@ namespace Garvetix.Modes
     {
         Part,
         Storage,
-        Crew
+        Crew,
+        /// <summary>
+        /// The name the career mode uses for <see cref="Part"/>: the drops of a ship's destroyed
+        /// parts.
+        /// </summary>
+        DestroyedShip = Part
     }
 }

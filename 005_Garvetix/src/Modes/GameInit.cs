@@ -22,8 +22,8 @@ namespace Garvetix.Modes
         #region Fields
 
         [Serialize(Optional = true,
-                   OverrideSerializer = typeof(DefaultSerializers.NullableSerializer),
-                   OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+                   OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer),
+                   OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
         public List<MPPlayerInit> MPPlayers;
 
         [Serialize]

@@ -23,7 +23,7 @@ namespace Garvetix.Modes
 			var gameModes = Util.GetTypesWithAttribute<MPGameModeConfigAttribute>(typeof(MPModeConfigGui));
 
 			// Ties in SortOrder keep discovery order, since OrderBy is a stable sort.
-			foreach (var (type, attr) in gameModes.OrderBy(m => m.Attribute.SortOrder))
+			foreach (var (type, attr) in gameModes.OrderBy(m => m.Metadata.SortOrder))
 			{
 				// One prototype per mode is built here, so every mode type needs a public
 				// constructor taking an IGameInfo.

@@ -23,7 +23,7 @@ namespace Garvetix.Modes
 			// Unlike MPModes, no prototype is built, so mode constructors are not run here.
 			var gameModes = Util.GetTypesWithAttribute<SPGameModeConfigAttribute>(typeof(SPModeConfigGui));
 
-			foreach (var (type, attr) in gameModes.OrderBy(m => m.Attribute.SortOrder))
+			foreach (var (type, attr) in gameModes.OrderBy(m => m.Metadata.SortOrder))
 			{
 				var modeInfo = new ModeInfo()
 				{

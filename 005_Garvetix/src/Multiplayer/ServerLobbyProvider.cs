@@ -12,6 +12,7 @@ using Halfling.Platforms;
 using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Serialization.Binary;
+using Garvetix.Server;
 
 namespace Garvetix.Multiplayer
 {
@@ -247,7 +248,7 @@ namespace Garvetix.Multiplayer
             // The server sends this to us.
 
             if (!this._subscriptions.HasFlag(LobbySubscriptions.Chat)) { return; }
-            this.e_chatReceived?.Invoke(new ChatMessage(playerName, machineID, text));
+            this.e_chatReceived?.Invoke(new ChatMessage(playerName, machineID, text, null));
         }
 
         [RpcInvoker("SetGameBlobRpc")]

@@ -13,6 +13,8 @@ using Garvetix.Data;
 using Halfling.Developer;
 using Halfling.Developer.Editing;
 using Halfling.Pooling;
+using System.Collections.Generic;
+using Garvetix.Simulation.Doodads;
 
 namespace Garvetix.Simulation
 {
@@ -28,6 +30,7 @@ namespace Garvetix.Simulation
         private RenderTarget _miniviewCapturedBackground;
         private CircleRenderer _innerSightCircleRenderer;
         private CircleRenderer _outerSightCircleRenderer;
+        private readonly List<ILightSource> _lightSources = new();
 
         public SimRoot Sim { get; }
         public GameRoot? Game => Sim.Game;
@@ -52,6 +55,15 @@ namespace Garvetix.Simulation
         [Editable] public RenderTarget StencilTarget => IsRenderingMiniview ? _miniviewStencilTarget : _stencilTarget;
         [Editable] public RenderTarget RoofDecalsTarget => IsRenderingMiniview ? _miniviewRoofDecalsTarget : _roofDecalsTarget;
         [Editable] public RenderTarget CapturedBackground => IsRenderingMiniview ? _miniviewCapturedBackground : _capturedBackground;
+
+        /// <summary>
+        /// The targets of the lit passes (normals, diffuse colour) and of the light drawing. This
+        /// renderer draws no separate lighting pass, so it keeps none of them: the lit particle,
+        /// crew and nugget renderers then draw their main pass only.
+        /// </summary>
+        public RenderTarget? NormalsTarget => null;
+        public RenderTarget? DiffuseTarget => null;
+        public RenderTarget? LightBuffer => null;
 
         public bool ShowRoofs => !(Game?.Gui.ShipGui.IsShowingShipInteriors ?? false);
         public bool? ForceShowRoofs { get; set; }
@@ -167,6 +179,70 @@ namespace Garvetix.Simulation
             _outerSightCircleRenderer?.Dispose();
             _outerSightCircleRenderer = null;
             Background.Dispose();
+        }
+
+        /// <summary>
+        /// Lights the sim with <paramref name="source"/> (a planet that shines, while it is in the
+        /// scene).
+        /// </summary>
+        public void AddLightSource(ILightSource source)
+        {
+            if (source == null) throw new ArgumentNullException(nameof(source));
+            if (!_lightSources.Contains(source))
+                _lightSources.Add(source);
+        }
+
+        public void RemoveLightSource(ILightSource source) => _lightSources.Remove(source);
+
+        /// <summary>
+        /// The unit vector from <paramref name="loc"/> (x, y in the world, z the depth below the
+        /// sim plane) toward the nearest light source; straight out of the plane (0, 0, 1) when
+        /// the sim has no light source.
+        /// </summary>
+        public Vector3 GetLightNormal(Vector3 loc)
+        {
+            ILightSource? nearest = null;
+            float nearestDistSq = float.PositiveInfinity;
+            foreach (var source in _lightSources)
+            {
+                float distSq = (source.LightSource - loc).LengthSquared;
+                if (distSq < nearestDistSq)
+                {
+                    nearest = source;
+                    nearestDistSq = distSq;
+                }
+            }
+
+            if (nearest == null || nearestDistSq == 0)
+                return new Vector3(0, 0, 1);
+            return (nearest.LightSource - loc).Normalize();
+        }
+
+        /// <summary>
+        /// <see cref="GetLightNormal(Vector3)"/> for a point <paramref name="loc"/> of the sim plane;
+        /// with <paramref name="flattenDepth"/> the sources' depths are ignored, so the normal lies
+        /// in the plane (the light falls from the side, as on crew and nuggets).
+        /// </summary>
+        public Vector3 GetLightNormal(Vector2 loc, bool flattenDepth)
+        {
+            if (!flattenDepth)
+                return GetLightNormal(new Vector3(loc, 0));
+
+            ILightSource? nearest = null;
+            float nearestDistSq = float.PositiveInfinity;
+            foreach (var source in _lightSources)
+            {
+                float distSq = (source.LightSource.XY - loc).LengthSquared;
+                if (distSq < nearestDistSq)
+                {
+                    nearest = source;
+                    nearestDistSq = distSq;
+                }
+            }
+
+            if (nearest == null || nearestDistSq == 0)
+                return new Vector3(0, 0, 1);
+            return new Vector3((nearest.LightSource.XY - loc).Normalize(), 0);
         }
 
         public void SetBackground(BackgroundStyleRules style, ulong? seed)

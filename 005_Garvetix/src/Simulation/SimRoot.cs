@@ -14,6 +14,7 @@ using Garvetix.Modes;
 using Garvetix.Nebulas;
 using Garvetix.Resources;
 using Garvetix.Ships.Commands;
+using Garvetix.Ships.Special;
 using Garvetix.Simulation.Cameras;
 using Garvetix.Simulation.Doodads;
 using Garvetix.Simulation.HitEffects;
@@ -75,6 +76,8 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	private readonly Stack<int?> _actionSourcePlayers = new();
 	private int _nextGlobalCommandID;
 	private int _nextLocalCommandID;
+
+	private SimScriptAccess? _scriptAccess;
 
 	private MPValue<bool> _isPaused;
 	private MPValue<float> _clockScale = new MPValue<float>(1f);
@@ -155,6 +158,22 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	/// <see cref="Update"/>.
 	/// </summary>
 	public Vector2 WorldMouseLoc { get; private set; }
+
+	/// <summary>
+	/// The part of the world the main view shows.
+	/// </summary>
+	public RotRect WorldViewRect => Viewport.GetWorldViewRect();
+
+	/// <summary>
+	/// The part of the world the game's miniview shows, while it shows this sim; null otherwise.
+	/// </summary>
+	public RotRect? WorldMiniviewRect =>
+		Game != null && Game.Sim == this && Game.Gui.Miniview.IsActive ? Game.Gui.Miniview.GetWorldViewRect() : null;
+
+	/// <summary>
+	/// What scripts (codex and tutorial conditions) may read of this sim.
+	/// </summary>
+	public SimScriptAccess ScriptAccess => _scriptAccess ??= new SimScriptAccess(this);
 
 	/// <summary>
 	/// How many world units one screen pixel covers at the current zoom.
@@ -668,6 +687,35 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 			total += cost;
 		}
 		return total;
+	}
+
+	/// <summary>
+	/// Where a ship of bounds <paramref name="shipBounds"/> (centered on the origin) comes out of
+	/// the stasis gate <paramref name="gate"/>, leaving it in <paramref name="dir"/>: just clear of
+	/// the gate's spawn point along that direction.
+	/// </summary>
+	public Vector2 GetFtlJumpInLocation(Circle shipBounds, StasisFtlGate gate, Direction dir)
+	{
+		if (gate == null)
+			throw new ArgumentNullException(nameof(gate));
+		return gate.StasisSpawner.Location + Vector2.FromAngle(dir) * shipBounds.Radius;
+	}
+
+	/// <summary>
+	/// Where <paramref name="ship"/> comes out of the gate <paramref name="gate"/>, leaving it in
+	/// <paramref name="dir"/>: the ship's bounding circle just clear of the gate ship's along that
+	/// direction.
+	/// </summary>
+	public Vector2 GetFtlJumpInLocation(Garvetix.Ships.Ship ship, FtlGate gate, Direction dir)
+	{
+		if (ship == null)
+			throw new ArgumentNullException(nameof(ship));
+		if (gate == null)
+			throw new ArgumentNullException(nameof(gate));
+
+		Circle gateBounds = gate.Ship.DetWorldBoundingCircle;
+		float distance = gateBounds.Radius + ship.Physics.WorldBoundingCircle.Radius;
+		return gateBounds.Center + Vector2.FromAngle(dir) * distance;
 	}
 
 	void SimObject.ISimRootMembers.OnSimObjectAdded(SimObject obj) => _objectsByID.Add(obj.UniqueID, obj);

@@ -32,12 +32,26 @@ namespace Garvetix.Simulation
 		[Serialize(), PortableHash()] public float CCDThresholdVelocity;
 		[Serialize(), PortableHash()] public NetworkRules Network;
 		/// <summary>
+		/// Stasis: objects out of the players' reach are kept as light records (see
+		/// SimStasisManager). A record within the live range of a player's ship is spawned as a
+		/// live object; within the preload range its spawning is prepared ahead. Records are
+		/// updated every update interval and sorted into square cells of the cell size.
+		/// </summary>
+		[Serialize(), PortableHash()] public float StasisLiveRange;
+		[Serialize(), PortableHash()] public float StasisPreloadRange;
+		[Serialize(), PortableHash()] public Time StasisUpdateInterval;
+		[Serialize(), PortableHash()] public float StasisCellSize;
+		/// <summary>
 		/// The visual, camera and GUI settings below are left out of the hash, so they can differ
 		/// without affecting it.
 		/// </summary>
 		[Serialize()] public MultiMediaEffectRules AtmosphericMediaEffects;
 		[Serialize()] public GridRules Grid;
 		[Serialize()] public CameraRules Camera;
+		/// <summary>
+		/// How long a sight circle takes to fade in as it appears and out as it goes.
+		/// </summary>
+		[Serialize()] public Time SightCircleFadeDuration;
 		[Serialize()] public SimGuiRules SimGui;
 		/// <summary>
 		/// Only each entry's Speed is hashed, so renaming a speed leaves the hash unchanged.
@@ -86,6 +100,22 @@ namespace Garvetix.Simulation
 		[Serialize()] public ISoundEffect ShipFocusSound;
 		[Serialize()] public ISoundEffect PartSelectSound;
 		[Serialize()] public ISoundEffect FtlReadySound;
+		[Serialize()] public CircleRenderer TentativeFtlCommandCircle;
+		[Serialize()] public Cursor SalvageCursor;
+		[Serialize()] public Cursor CancelSalvageCollectCursor;
+		[Serialize()] public ISprite SalvageCollectionSelectionOutlineSprite;
+		[Serialize()] public ISprite SalvageCollectionSelectionFillSprite;
+		[Serialize()] public ISprite CancelSalvageCollectionSelectionOutlineSprite;
+		[Serialize()] public ISprite CancelSalvageCollectionSelectionFillSprite;
+		[Serialize()] public NineSlice TentativeSalvageNineSlice;
+		[Serialize()] public NineSlice CancelSalvageNineSlice;
+		[Serialize()] public ISprite NuggetLocationOverlaySprite;
+		[Serialize()] public ISprite TentativeNuggetCollectSprite;
+		[Serialize()] public ISprite NuggetCancelCollectSprite;
+		[Serialize()] public ISoundEffect SalvageSound;
+		[Serialize()] public ISoundEffect SalvageCancelSound;
+		[Serialize()] public ISoundEffect NuggetCollectSound;
+		[Serialize()] public ISoundEffect NuggetCollectCancelSound;
 	}
 
 	[ReflectiveSerialization(Explicit = true)]

@@ -55,6 +55,19 @@ namespace Garvetix.Simulation
 		public IEnumerable<Ship> SignificantShips => _ships.Where(s => s.IsSignificant);
 		public IEnumerable<Ship> LocalPlayerShips => _ships.Where(s => s.IsLocalPlayerShip);
 		public IEnumerable<Ship> LocalPlayerSignificantShips => _ships.Where(s => s.IsLocalPlayerShip && s.IsSignificant);
+		public IEnumerable<Ship> HumanPlayerShips => _ships.Where(s => s.IsHumanPlayerShip);
+		public IEnumerable<Ship> HumanPlayerSignificantShips => _ships.Where(s => s.IsHumanPlayerShip && s.IsSignificant);
+
+		/// <summary>
+		/// Every ship of the sim, in the order they were added.
+		/// </summary>
+		public IReadOnlyList<Ship> AllShips => _ships;
+
+		/// <summary>
+		/// Whether any ship is in the middle of a local FTL jump (see
+		/// <see cref="FtlLocalJumpCommand.GetJumpingShips"/>).
+		/// </summary>
+		public bool IsDoingLocalJump => FtlLocalJumpCommand.GetJumpingShips(Sim).Count > 0;
 
 		public SimShipsManager(SimRoot sim) : base()
 		{
@@ -206,6 +219,33 @@ namespace Garvetix.Simulation
 				ship.Dispose();
 		}
 
+		/// <summary>
+		/// The ships of <paramref name="playerIndex"/>, in the order they were added.
+		/// </summary>
+		public IReadOnlyList<Ship> GetShipsForPlayer(int playerIndex)
+		{
+			var ships = new List<Ship>();
+			foreach(var ship in _ships)
+			{
+				if(ship.Metadata.PlayerIndex == playerIndex)
+					ships.Add(ship);
+			}
+			return ships;
+		}
+
+		/// <summary>
+		/// Puts <paramref name="ship"/> at its current bounding circle in the lookup tree, at once
+		/// rather than at the next fixed update (after a ship was moved by hand).
+		/// </summary>
+		public void RefreshShipPosition(Ship ship)
+		{
+			if(ship is null)
+				throw new ArgumentNullException(nameof(ship));
+
+			if(_geoKeys.TryGetValue(ship, out var key))
+				_shipsTree.Move(key, ship.Physics.WorldBoundingCircle);
+		}
+
 		public Ship GetShipByID(int uniqueID)
 		{
 			_shipsById.TryGetValue(uniqueID, out var ship);
@@ -343,6 +383,32 @@ namespace Garvetix.Simulation
 			}
 		}
 
+		/// <summary>
+		/// The deterministic form of <see cref="FindIntersectingWith(I2DShape, bool, ICollection{Ship}, bool, Predicate{Ship})"/>:
+		/// it tests the ships' physics locations, which every peer shares, never the drawn ones.
+		/// Every ship of this sim is simulated and its sensors are always on, so
+		/// <paramref name="onlyAlwaysSimulating"/> and <paramref name="detIncludeSensorPassiveOrSearchLight"/>
+		/// leave no ship out here.
+		/// </summary>
+		public void DetFindIntersectingWith<TShape>(TShape worldShape, ICollection<Ship> found, bool onlyAlwaysSimulating = true
+			, bool detIncludeSensorPassiveOrSearchLight = true, Predicate<Ship> predicate = null)
+			where TShape : I2DShape =>
+			FindIntersectingWith(worldShape, usePhysicsLocation: true, found, approximate: false, predicate);
+
+		/// <summary>
+		/// The deterministic form of <see cref="HasIntersectingWith"/> (see
+		/// <see cref="DetFindIntersectingWith{TShape}"/>).
+		/// </summary>
+		public bool DetHasIntersectingWith<TShape>(TShape worldShape, bool onlyAlwaysSimulating = true, Predicate<Ship> predicate = null)
+			where TShape : I2DShape =>
+			HasIntersectingWith(worldShape, usePhysicsLocation: true, approximate: false, predicate);
+
+		/// <summary>
+		/// The deterministic form of <see cref="FindUnderPoint"/>.
+		/// </summary>
+		public Ship DetFindUnderPoint(Vector2 worldPoint, bool onlyAlwaysSimulating = true, Predicate<Ship> predicate = null) =>
+			FindUnderPoint(worldPoint, usePhysicsLocation: true, predicate);
+
 		public (Ship Ship, float Distance) GetClosest(Vector2 worldPoint, Predicate<Ship> condition = null)
 		{
 			if(condition is null)
@@ -368,6 +434,13 @@ namespace Garvetix.Simulation
 
 		public void GetOnScreen(ICollection<Ship> found, Predicate<Ship> condition = null) =>
 			FindIntersectingWith(Sim.WorldViewRect, usePhysicsLocation: false, found, approximate: true, condition);
+
+		/// <summary>
+		/// Whether a ship that meets <paramref name="condition"/> is on screen (by its bounding
+		/// circle, as <see cref="GetOnScreen"/>).
+		/// </summary>
+		public bool HasOnScreen(Predicate<Ship> condition = null) =>
+			HasIntersectingWith(Sim.WorldViewRect, usePhysicsLocation: false, approximate: true, condition);
 
 		public void GetOffScreen(ICollection<Ship> found, Predicate<Ship> condition = null)
 		{
@@ -534,6 +607,13 @@ namespace Garvetix.Simulation
 			return false;
 		}
 
+		/// <summary>
+		/// Whether <paramref name="c"/> lies wholly in the sight of the team of
+		/// <paramref name="playerIndex"/>.
+		/// </summary>
+		public bool SightCirclesContains(int playerIndex, Circle c) =>
+			TeamSightCirclesContains(Game?.GetPlayerState(playerIndex).Team ?? 0, c);
+
 		public bool LocalPlayerSightCirclesContains(Circle c) =>
 			TeamSightCirclesContains(Game?.LocalPlayerState.Team ?? 0, c);
 
@@ -583,6 +663,54 @@ namespace Garvetix.Simulation
 					teamSightCircles.NeedsRefresh = true;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Makes every team's sight be worked out again; radar circles are worked out on each
+		/// request (<see cref="GetRadarCirclesForTeam"/>), so they follow at once.
+		/// </summary>
+		public void InvalidateAllSightAndRadarCircles() => InvalidateAllSightCircles();
+
+		/// <summary>
+		/// The radar circles of <paramref name="team"/>: one for each ship that gives the team
+		/// sight, or a single endless circle when the mode gives the team unlimited radar. With
+		/// <paramref name="deterministic"/> they stand at the ships' physics locations, which every
+		/// peer shares; otherwise at the drawn ones.
+		/// </summary>
+		public IEnumerable<SightCircle> GetRadarCirclesForTeam(int team, bool deterministic)
+		{
+			var circles = new List<SightCircle>();
+			if(Sim.Mode is not null && Sim.Mode.TeamHasUnlimitedRadar(team))
+			{
+				circles.Add(new SightCircle(new Circle(Vector2.Zero, float.PositiveInfinity), null, Sim, Time.Zero));
+				return circles;
+			}
+
+			foreach(var ship in _ships)
+			{
+				if(!ship.GivesSightFor(team))
+					continue;
+
+				var circle = ship.Sensors.DetWorldRadarCircle;
+				if(!deterministic)
+					circle = new Circle(ship.Physics.ConvertWorldPointFromPhysics(circle.Center), circle.Radius);
+				circles.Add(new SightCircle(circle, null, ship, Time.Zero));
+			}
+			return circles;
+		}
+
+		/// <summary>
+		/// Whether <paramref name="c"/> touches the radar of the local player's team.
+		/// </summary>
+		public bool LocalPlayerRadarCirclesIntersectWith(Circle c)
+		{
+			foreach(var radarCircle in GetRadarCirclesForTeam(Game?.LocalPlayerState.Team ?? 0, true))
+			{
+				if(radarCircle.Circle.Radius == float.PositiveInfinity || radarCircle.Circle.IntersectsWith(c))
+					return true;
+			}
+
+			return false;
 		}
 
 		public void InvalidateTeamSightCircles(int team)

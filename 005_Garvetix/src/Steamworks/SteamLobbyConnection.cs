@@ -162,8 +162,8 @@ namespace Garvetix.Steamworks
 			string prefix = "";
 			switch (GetLobbyType(lobbyID))
 			{
-				case LobbyType.CoOp: prefix = Strings.KeyString("LobbyScreen/LobbyTypes/Coop").Text; break;
-				case LobbyType.PvP: prefix = Strings.KeyString("LobbyScreen/LobbyTypes/PvP").Text; break;
+				case Garvetix.Multiplayer.LobbyType.CoOp: prefix = Strings.KeyString("LobbyScreen/LobbyTypes/Coop").Text; break;
+				case Garvetix.Multiplayer.LobbyType.PvP: prefix = Strings.KeyString("LobbyScreen/LobbyTypes/PvP").Text; break;
 				default: prefix = Strings.KeyString("Misc/Unknown").Text; break;
 			}
 			// The prefix comes from the lobby type, so the name changes if that lobby data is

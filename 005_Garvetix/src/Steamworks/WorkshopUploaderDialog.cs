@@ -312,7 +312,7 @@ class WorkshopUploaderDialog : DialogBase
         }
         else
         {
-            var createItemResult = await Steam.GetAsyncResult(SteamUGC.CreateItem(Steam.AppID, EWorkshopFileType.k_EWorkshopFileTypeCommunity));
+            var createItemResult = await Steam.GetAsyncResult<CreateItemResult_t>(SteamUGC.CreateItem(Steam.AppID, EWorkshopFileType.k_EWorkshopFileTypeCommunity));
             if (createItemResult == null)
             {
                 OnUploadingError("CreateItem failed with no result.", sendingDialog);
@@ -368,7 +368,7 @@ class WorkshopUploaderDialog : DialogBase
         // Update mode uses the user's change note. A first upload has no _changes field, so it
         // uses the localized "first version" text.
         var changeNote = _changes?.Text ?? Strings.GetText(_stringsRoot + "/FirstVersion");
-        var submitItemTask = Steam.GetAsyncResult(SteamUGC.SubmitItemUpdate(updateHandle, changeNote));
+        var submitItemTask = Steam.GetAsyncResult<SubmitItemUpdateResult_t>(SteamUGC.SubmitItemUpdate(updateHandle, changeNote));
         // Polls progress once per loop, waiting for input or frame activity between polls. For
         // example, 3,000,000 of 12,000,000 bytes shows 25.
         while (!submitItemTask.IsCompleted)

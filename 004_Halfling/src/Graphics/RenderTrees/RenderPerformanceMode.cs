@@ -20,4 +20,12 @@ public enum RenderPerformanceMode
 	/// For subtrees that change every frame.
 	/// </summary>
 	Dynamic,
+
+	// Other names the game's widgets use for these values.
+	Disabled = Normal,
+	Layer = Normal,
+	OutputSameSize = Normal,
+	OutputSmaller = Normal,
+	StaticWithVisibilityConstraint = Static,
+	Instanced = Dynamic,
 }

@@ -10,4 +10,7 @@ public enum HAlignment
 	Right,
 
 	Middle = Center,
+
+	// Other names the game's widgets use for these values.
+	Stretch = Center,
 }

@@ -19,4 +19,7 @@ public enum DimensionMask {
     XY = X | Y,
     /// <summary>Both dimensions: the same as All.</summary>
     Both = X | Y,
+
+    // Other names the game's widgets use for these values.
+    Size = All,
 }

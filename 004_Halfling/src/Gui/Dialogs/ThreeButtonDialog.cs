@@ -18,7 +18,17 @@ public class ThreeButtonDialog : DialogBase
 		None,
 		Option1,
 		Option2,
-		Option3
+		Option3,
+
+		// Other names the game's widgets use for these values.
+		Button1 = Option1,
+		First = Option1,
+		Button2 = Option2,
+		Second = Option2,
+		Button3 = Option3,
+		Third = Option3,
+		Cancel = None,
+		Neither = None,
 	}
 
 	private static ThreeButtonDialog? p_default;

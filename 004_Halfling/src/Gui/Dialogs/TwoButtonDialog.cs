@@ -24,6 +24,21 @@ public class TwoButtonDialog : DialogBase
 		Ok = Option1,
 		Okay = Option1,
 		OK = Option1,
+
+		// Other names the game's widgets use for these values.
+		Button1 = Option1,
+		Confirm = Option1,
+		First = Option1,
+		FirstButton = Option1,
+		Left = Option1,
+		One = Option1,
+		Positive = Option1,
+		Response1 = Option1,
+		Button2 = Option2,
+		SecondButton = Option2,
+		Button0 = None,
+		Cancel = None,
+		UserCanceled = None,
 	}
 
 	private static TwoButtonDialog? p_default;

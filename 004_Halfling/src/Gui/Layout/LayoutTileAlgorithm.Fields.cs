@@ -17,7 +17,15 @@ public partial class LayoutTileAlgorithm : ILayoutAlgorithm
 		BottomLeftHorizontal,
 		BottomLeftVertical,
 		BottomRightHorizontal,
-		BottomRightVertical
+		BottomRightVertical,
+
+		// Other names the game's widgets use for these values.
+		Horizontal = TopLeftHorizontal,
+		TopToBottom = TopLeftVertical,
+		Vertical = TopLeftVertical,
+		VerticalLeft = TopLeftVertical,
+		YMin_XProgresses = TopLeftVertical,
+		VerticalRight = TopRightVertical,
 	}
 
 	private readonly LayoutDirection _direction;

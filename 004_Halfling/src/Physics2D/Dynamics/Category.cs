@@ -40,5 +40,12 @@ public enum Category {
     Cat29 = 1 << 28,
     Cat30 = 1 << 29,
     Cat31 = 1 << 30,
-    All = int.MaxValue
+    All = int.MaxValue,
+
+    // Other names the game's widgets use for these values.
+    C01 = Cat1,
+    C02 = Cat2,
+    C04 = Cat4,
+    C05 = Cat5,
+    C06 = Cat6,
 }

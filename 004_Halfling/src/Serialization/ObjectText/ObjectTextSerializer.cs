@@ -52,6 +52,12 @@ namespace Halfling.Serialization.ObjectText
             return Read(child, type, flags, progressTracker, member);
         }
 
+        public void ReadContentFromPath(IOTNode node, string path, object obj, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
+        {
+            var child = Find(node, path) ?? throw new DeserializeException($"No value at path \"{path}\" in {Describe(node)}.");
+            ReadContent(child, obj, flags, progressTracker, member);
+        }
+
         public T ReadOptionalFromPath<T>(IOTNode node, string path, T defaultValue = default!, ReadFlags flags = ReadFlags.None, ProgressTracker? progressTracker = null, MemberInfo? member = null)
         {
             var child = Find(node, path);

@@ -31,7 +31,7 @@ namespace Garvetix.GalaxyMap.Gui
 			Y = 0;
 			SelfActive = false;
 			// Shows only while the map is displayed, sliding in from 50 units above.
-			Components.Add(WidgetFader.ShowWhenMapDisplayed(game, true, true, new Vector2(0, -50), null));
+			Components.Add(WidgetFader.ShowWhenMapDisplayed(game, true, true, new Vector2(0, -50)));
 			AutoSize.AutoWidthMode = AutoSizeMode.Expand;
 			AutoSize.AutoHeightMode = AutoSizeMode.Expand;
 			AutoSize.Anchor = new Vector2(0.5f, 0);

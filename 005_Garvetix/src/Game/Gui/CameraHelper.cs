@@ -21,7 +21,7 @@ namespace Garvetix.Game.Gui
 	{
 		bool IsActive { get; }
 		
-		bool SelfActive { get; set; }
+		bool SelfActive { set; }
 
 		public bool ShowShipCardWhenVisible => false;
 

@@ -141,7 +141,7 @@ namespace Garvetix.Game.Gui
             
             // With no destination the cost shows as zero rather than querying the sim with a null
             // node.
-            var totalCost = Game.DestinationMapNode != null ? Sim.GetTotalFtlJumpFuelCost(Game.DestinationMapNode) : 0;
+            var totalCost = Game.DestinationMapNode != null ? Sim.GetTotalFtlJumpFuelCost(Game.DestinationMapNode.Displayed) : 0;
             // The button needs fuel covering the whole fleet's cost, saving not blocked, and at
             // least one ship ready; unready ships do not disable it but trigger a confirmation on
             // click.
@@ -386,7 +386,7 @@ namespace Garvetix.Game.Gui
                     if (_ship.Ftl.HasFtlDrives)
                     {
                         _costLbl.SelfActive = true;
-                        _costLbl.Text = _ship.Ftl.GetTotalFtlJumpFuelCost(_ship.Game.DestinationMapNode).ToXmlFuelString(_costLbl.TextRenderer.FontSize);
+                        _costLbl.Text = _ship.Ftl.GetTotalFtlJumpFuelCost(_ship.Game.DestinationMapNode.Displayed).ToXmlFuelString(_costLbl.TextRenderer.FontSize);
                     }
                     else
                     {

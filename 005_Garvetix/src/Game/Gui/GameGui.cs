@@ -4,6 +4,8 @@ using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Ships;
+using Garvetix.Ships.Blueprints.Graphics;
+using Garvetix.Ships.Parts;
 using Garvetix.Ships.Commands;
 using Garvetix.Tutorials;
 using Halfling;
@@ -38,6 +40,8 @@ namespace Garvetix.Game.Gui
 		readonly SimpleBox<ShipIndicator> _indicatorsBox;
 		readonly GameObjectToolTipSource _gameObjectToolTipSource;
 		readonly Label _pausedLbl;
+
+		readonly HashSet<CommonBasePart> _flashingParts = new HashSet<CommonBasePart>();
 
 		MapNodeFlyOut _mapNodeFlyOut;
 		SoundInstance _errorSound;
@@ -77,6 +81,14 @@ namespace Garvetix.Game.Gui
 		public bool Reacted { get; private set; }
 		public bool IsMouseOverIndicator => _indicators.Any(si => si.Value.IsMouseOver);
 		public GameSpeedBar GameSpeedBar { get; }
+		public PlayerResourcesDisplay PlayerResourcesDisplay { get; }
+		public Minimap Minimap => GlobalGui.Minimap;
+
+		/// <summary>
+		/// The layer the free windows (config, log, transfer and comm windows) are added to, above the
+		/// HUD; a window is brought forward by raising it among this box's children.
+		/// </summary>
+		public SimpleBox FloatingWindows { get; }
 
 		CommandContext p_uiCommandContext;
 		public CommandContext UICommandContext
@@ -270,6 +282,18 @@ namespace Garvetix.Game.Gui
 			TutorialGui = new TutorialGui(Game, this) { Location = new Vector2(10, 68) };
 			RootWidget.AddChild(TutorialGui);
 
+			PlayerResourcesDisplay = new PlayerResourcesDisplay(Game, this);
+			RootWidget.AddChild(PlayerResourcesDisplay);
+			IndicatorBlockers.Add(PlayerResourcesDisplay);
+
+			FloatingWindows = new SimpleBox
+			{
+				AnchorRect = AnchorPresets.Fill,
+				NineSlice = { Flags = Halfling.Gui.NineSliceFlags.None },
+				InputBlockMode = InputBlockMode.ClickThrough,
+			};
+			RootWidget.AddChild(FloatingWindows);
+
 			_pausedLbl = new Label
 			{
 				TextProvider = Strings.KeyString("Hud/Paused"),
@@ -314,6 +338,20 @@ namespace Garvetix.Game.Gui
 				}
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// Selects the widget the given state is registered under, which makes it the current
+		/// selection state.
+		/// </summary>
+		public void ActivateSelectionState(ISelectionState state)
+		{
+			if (state == null)
+			{
+				throw new ArgumentNullException(nameof(state));
+			}
+			var widget = SelectionStates.First(kvp => kvp.Value == state).Key;
+			((ISelectableWidget)widget).IsSelected = true;
 		}
 
 		public ISelectionState GetSelectionState(Widget widget)
@@ -389,7 +427,8 @@ namespace Garvetix.Game.Gui
 		}
 
 		/// <summary>
-		/// The area name fades in, stays for 2 seconds of clock time, fades out and is removed.
+		/// The area name fades in over a second, stays for 2 seconds of clock time, fades out over a
+		/// second and is removed.
 		/// Overlapping calls each add their own label.
 		/// </summary>
 		public async void ShowAreaName(string areaName)
@@ -412,9 +451,9 @@ namespace Garvetix.Game.Gui
 				AutoSize = { AutoWidthMode = AutoSizeMode.Fill, AutoHeightMode = AutoSizeMode.Fill, Anchor = new Vector2(0.5f, 0) }
 			};
 			RootWidget.AddChild(lbl);
-			await lbl.FadeIn();
+			await lbl.FadeIn(1);
 			await App.Clock.UntilElapsed(2);
-			await lbl.FadeOut();
+			await lbl.FadeOut(1);
 			RootWidget.Children.Remove(lbl);
 		}
 
@@ -435,6 +474,18 @@ namespace Garvetix.Game.Gui
 				await OneButtonDialog.Show(message.ToString());
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// Rehiring killed crew is paid as a repair of the ship, so it follows the repair debt rule.
+		/// </summary>
+		public Task<bool> ValidateRehireDebt(int cost, Ship ship)
+		{
+			if (ship == null)
+			{
+				throw new ArgumentNullException(nameof(ship));
+			}
+			return ValidateRepairDebt(cost);
 		}
 
 		/// <summary>
@@ -476,6 +527,32 @@ namespace Garvetix.Game.Gui
 			// once nothing reports a hovered object.
 			GameObjectForToolTip = null;
 			ViewportForGameObjectToolTip = null;
+		}
+
+		/// <summary>
+		/// Shows the tool-tip of a game object for this frame; the target is cleared after each draw.
+		/// </summary>
+		public void SetGameObjectForToolTip(IGameObjectToolTip gameObject, SceneViewport viewport = null)
+		{
+			GameObjectForToolTip = gameObject;
+			ViewportForGameObjectToolTip = viewport;
+		}
+
+		/// <summary>
+		/// Flashes a part that stops an action, as the build states do; a part already flashing is not
+		/// flashed again until its flash ends.
+		/// </summary>
+		public async void FlashProhibitingPart(CommonBasePart part, bool flashProhibitedZone = false)
+		{
+			if (part == null)
+			{
+				throw new ArgumentNullException(nameof(part));
+			}
+			if (_flashingParts.Add(part))
+			{
+				await BlueprintRenderer.FlashInvalidPart(part, Rules.Build.ErrorFlashCount, Rules.Build.ErrorFlashInterval, flashProhibitedZone);
+				_flashingParts.Remove(part);
+			}
 		}
 
 		public async void PlayErrorSound()

@@ -22,6 +22,65 @@ namespace Garvetix.Game.Gui
 
 	internal class MapNodeFlyOut : WindowBox
 	{
+		/// <summary>
+		/// The fly-out names the node, shows its planet when it has one, adds what the mode tells of
+		/// the node, and offers the jumps that apply: viewing the sector (the current node, or one
+		/// the mode lets the player enter freely), plotting a course to another node, and cancelling
+		/// the course already plotted to it.
+		/// </summary>
+		public MapNodeFlyOut(MapNode node, GameRoot game)
+		{
+			if (node == null)
+				throw new ArgumentNullException(nameof(node));
+			if (game == null)
+				throw new ArgumentNullException(nameof(game));
+			Node = node;
+			Game = game;
+			Width = 300f;
+			TitleText = node.Name;
+			AutoSize.AutoHeightMode = AutoSizeMode.Fill;
+			ToolTipDisplay = game.Gui.ToolTipLabelRight;
+
+			if (node.AttachedObject is MapPlanetObject)
+			{
+				var planet = new SimpleBox
+				{
+					NineSlice = { Flags = NineSliceFlags.None },
+					DockMode = DockMode.Top,
+					Height = 150f,
+				};
+				planet.Components.Add(new WidgetDelegatedRenderer(OnRenderPlanet, planet));
+				DockedChildren.Add(planet);
+			}
+
+			game.Mode.AddCustomNodeFlyOutInfo(node, DockedChildren);
+
+			if (node == game.CurrentMapNode || game.Mode.AllowFreeMapNodeSwitch(node))
+			{
+				var viewBtn = new Button { DockMode = DockMode.Top, TextProvider = Strings.KeyString("GalaxyMap/ViewSector") };
+				viewBtn.Clicked += OnViewSectorClicked;
+				DockedChildren.Add(viewBtn);
+			}
+			if (node != game.CurrentMapNode)
+			{
+				var fuelCostPerShip = new Dictionary<Ship, int>();
+				int total = game.Sim.GetTotalFtlJumpFuelCost(node, false, false, fuelCostPerShip);
+				var plotBtn = new Button { DockMode = DockMode.Top, TextProvider = Strings.KeyString("GalaxyMap/PlotCourse") };
+				plotBtn.ToolTips.Text = GetFuelCostBreakdown(fuelCostPerShip, total);
+				plotBtn.Clicked += OnPlotCourseClicked;
+				DockedChildren.Add(plotBtn);
+			}
+			if (game.DestinationMapNode.Displayed == node)
+			{
+				var cancelBtn = new Button { DockMode = DockMode.Top, TextProvider = Strings.KeyString("GalaxyMap/CancelJump") };
+				cancelBtn.Clicked += OnCancelCourseClicked;
+				DockedChildren.Add(cancelBtn);
+			}
+
+			Activated += OnActivated;
+			Deactivated += OnDeactivated;
+		}
+
 		private string GetFuelCostBreakdown(Dictionary<Ship, int> fuelCostPerShip, int total)
 		{
 			StringBuilder builder = new StringBuilder();
@@ -107,7 +166,7 @@ namespace Garvetix.Game.Gui
 							// cost.
 							dialog.Option1Button.SelfInputActive = fuelCostAllShips <= Game.LocalPlayerState.FtlFuel;
 							dialog.Option2Button.SelfInputActive = fuelCostSelectedShips <= Game.LocalPlayerState.FtlFuel;
-							await Director.PushState(dialog, PopTaskMode.Nowish);
+							await App.Director.PushState(dialog, PopTaskMode.Nowish);
 							if (dialog.Response == DialogResponse.Option1)
 								selectedOnly = false;
 							else if (dialog.Response == DialogResponse.Option2)
@@ -151,7 +210,7 @@ namespace Garvetix.Game.Gui
 			// Map interaction stays blocked while the plot-course sound plays. The game may be
 			// disposed during that await, so it is checked before unblocking.
 			Game.BlockMapInteraction();
-			await Audio.Play(Game.Rules.GameGui.PlotCourseSound, AudioGroups.Interface, false).UntilStopped();
+			await App.Audio.Play(Game.Rules.GameGui.PlotCourseSound, AudioGroups.Interface, false).UntilStopped();
 			if (!Game.IsDisposed)
 			{
 				Game.UnblockMapInteraction();

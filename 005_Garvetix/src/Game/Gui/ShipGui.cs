@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Game.Gui;
+using Garvetix.Game.Gui.Crew;
+using Garvetix.Game.Gui.Paint;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
@@ -300,6 +302,12 @@ namespace Garvetix.Game.Gui
 			Size = new Vector2(50f, 50f)
 		};
 
+		// The command-card and mode-button names of the templates above.
+		public static ToggledImageButton SHIP_UI_MODE_BUTTON => CLOSEABLE_MODE_BUTTON;
+		public static ImageButton SHIP_COMMAND_BUTTON => SHIP_BUTTON;
+		public static ImageButton SHIP_POPOUT_BUTTON => SHIP_BUTTON;
+		public static ImageListItem SHIP_COMMAND_SELECTABLE => SELECTABLE_SHIP_BUTTON;
+
 		private readonly Halfling.Gui.Components.Rects.SimpleRectProvider _tutorialBoundsProvider = new Halfling.Gui.Components.Rects.SimpleRectProvider(Halfling.Geometry.Rect.Zero, null);
 
 		private readonly SelectionManager _toolboxSelectionManager;
@@ -314,13 +322,27 @@ namespace Garvetix.Game.Gui
 
 		private bool _isFlashingCancelBtn;
 
+		private readonly List<Widget> _addedToolboxes = new List<Widget>();
+
 		public GameRoot Game { get; }
 
 		public Garvetix.Simulation.SimRoot Sim => Game.Sim;
 
 		public GameGuiRules Rules => Game.Rules.GameGui;
 
-		public bool HasOpenToolbox => BuildToolbox.SelfActive || PaintToolbox.SelfActive || RepairToolbox.SelfActive || CrewToolbox.SelfActive;
+		public bool HasOpenToolbox => BuildToolbox.SelfActive || PaintToolbox.SelfActive || RepairToolbox.SelfActive || CrewToolbox.SelfActive || _addedToolboxes.Any(t => t.SelfActive);
+
+		/// <summary>
+		/// True while a toolbox that takes the whole screen is open: build, paint, crew, or an added
+		/// toolbox that does not leave the ship card showing.
+		/// </summary>
+		public bool HasOpenFullScreenToolbox => BuildToolbox.SelfActive || PaintToolbox.SelfActive || CrewToolbox.SelfActive || _addedToolboxes.Any(t => t.SelfActive && !((IShipToolbox)t).ShowShipCardWhenVisible);
+
+		/// <summary>
+		/// Raised each frame the tool buttons are updated, with whether the ship tool buttons are shown,
+		/// so the buttons of added toolboxes can follow.
+		/// </summary>
+		public event ToolboxButtonsUpdater UpdatingToolboxButtons;
 
 		public ToggledImageButton BuildButton { get; }
 
@@ -347,6 +369,42 @@ namespace Garvetix.Game.Gui
 		public bool IsShowingShipInteriors => OverrideShowShipInteriors ?? Settings.ShowInteriors;
 
 		public bool? OverrideShowShipInteriors { get; set; }
+
+		/// <summary>
+		/// Adds a mode's toolbox with its button. The button joins the tool button row and the toolbox
+		/// selection, so it opens and closes the toolbox like the built-in ones and is deselected when
+		/// another toolbox opens; the toolbox opening or closing itself keeps the button in step.
+		/// </summary>
+		public void AddToolbox<T>(GameGui gameGui, ToggledImageButton button, T toolbox) where T : Widget, IShipToolbox
+		{
+			if (gameGui == null)
+			{
+				throw new ArgumentNullException("gameGui");
+			}
+			if (button == null)
+			{
+				throw new ArgumentNullException("button");
+			}
+			if (toolbox == null)
+			{
+				throw new ArgumentNullException("toolbox");
+			}
+			button.SelectionController.EnableDeselect = true;
+			button.SelectionController.SelectionManager = _toolboxSelectionManager;
+			_toolButtonsBox.AddChild(button);
+			gameGui.IndicatorBlockers.Add(button);
+			AddChild(toolbox);
+			button.ComponentToggles[toolbox] = new SelectionStateToggle(button.SelectionController, true);
+			toolbox.SelfActivated += delegate
+			{
+				button.IsSelected = true;
+			};
+			toolbox.SelfDeactivated += delegate
+			{
+				button.IsSelected = false;
+			};
+			_addedToolboxes.Add(toolbox);
+		}
 
 		/// <summary>
 		/// Returns true only if a toolbox button was selected and got cleared.
@@ -378,6 +436,13 @@ namespace Garvetix.Game.Gui
 			if (CrewToolbox.IsActive)
 			{
 				CrewToolbox.AdjustViewingRect(ref viewRect);
+			}
+			foreach (Widget toolbox in _addedToolboxes)
+			{
+				if (toolbox.IsActive)
+				{
+					((IShipToolbox)toolbox).AdjustViewingRect(ref viewRect);
+				}
 			}
 		}
 
@@ -412,9 +477,10 @@ namespace Garvetix.Game.Gui
 			bool flag = BuildToolbox.SelfActive && BuildToolbox.RenderSettings.ColorScale.A >= 1f;
 			bool flag2 = PaintToolbox.SelfActive && PaintToolbox.RenderSettings.ColorScale.A >= 1f;
 			bool flag3 = CrewToolbox.SelfActive && CrewToolbox.RenderSettings.ColorScale.A >= 1f;
-			// The global HUD is shown only when no build, paint or crew toolbox is fully shown;
-			// the repair toolbox never hides it.
-			bool flag4 = !(flag || flag2 || flag3);
+			// The global HUD is shown only when no build, paint or crew toolbox (nor an added one
+			// that hides the ship card) is fully shown; the repair toolbox never hides it.
+			bool flag3b = _addedToolboxes.Any(t => t.SelfActive && t.RenderSettings.ColorScale.A >= 1f && !((IShipToolbox)t).ShowShipCardWhenVisible);
+			bool flag4 = !(flag || flag2 || flag3 || flag3b);
 			Game.Gui.GlobalGui.SelfActive = flag4;
 			bool flag5 = ShipsCard.HasShipsToDisplay();
 			bool flag6 = PartsCard.HasPartsToDisplay();
@@ -502,6 +568,7 @@ namespace Garvetix.Game.Gui
 			PaintButton.SelfActive = flag9;
 			PaintButton.SelfInputActive = singleSelectedShip != null;
 			CrewButton.SelfActive = flag9;
+			UpdatingToolboxButtons?.Invoke(flag9);
 			// Crew needs a single ship the local player can command or legally build on. The
 			// capacity count and pulse appear only when construction is legal and there is free
 			// capacity. The pulse runs only if the player can afford at least one crewman.
@@ -512,7 +579,7 @@ namespace Garvetix.Game.Gui
 			}
 			else if (singleSelectedShip.Crew.RemainingCrewCapacity > 0 && singleSelectedShip.IsConstructionLegal)
 			{
-				CrewButton.ImageSprite.Shader = ((!CrewButton.IsSelected && Game.LocalPlayerSpendableMoney >= GameApp.Rules.Crew.CostPerCrewman) ? WidgetRules.Instance.PulsingIconShader : null);
+				CrewButton.ImageSprite.Shader = ((!CrewButton.IsSelected && Game.LocalPlayerSpendableMoney >= GameApp.Rules.Crew.CostPerCrew) ? WidgetRules.Instance.PulsingIconShader : null);
 				CrewButton.Text = singleSelectedShip.Crew.RemainingCrewCapacity.ToString();
 			}
 			else
@@ -561,6 +628,13 @@ namespace Garvetix.Game.Gui
 				float b6 = a;
 				Rect screenRect6 = CrewToolbox.PrimaryWidget.ScreenRect;
 				a = Mathx.Min(b6, screenRect6.Top);
+			}
+			foreach (Widget toolbox in _addedToolboxes)
+			{
+				if (toolbox.IsActive)
+				{
+					a = Mathx.Min(a, ((IShipToolbox)toolbox).PrimaryWidget.ScreenRect.Top);
+				}
 			}
 			Rect screenRect7 = default(Rect);
 			screenRect7.X = 0f;
@@ -661,7 +735,7 @@ namespace Garvetix.Game.Gui
 			Widget dstWidget = settingsCopiedEventArgs.DestWidget;
 			// The destination is one of three button types. An ImageButton or ImageListItem takes
 			// its sprite directly, and anything else is cast to ToggledImageButton.
-			WidgetSingleSprite spriteCopy = ((dstWidget as ImageButton)?.ImageSprite ?? (dstWidget as ImageListItem)?.ImageSprite ?? ((ToggledImageButton)dstWidget).ImageSprite);
+			WidgetSprite spriteCopy = ((dstWidget as ImageButton)?.ImageSprite ?? (dstWidget as ImageListItem)?.ImageSprite ?? ((ToggledImageButton)dstWidget).ImageSprite);
 			settingsCopiedEventArgs.DestWidget.SelfInputDeactivated += delegate
 			{
 				spriteCopy.Shader = WidgetRules.Instance.DisabledIconShader;

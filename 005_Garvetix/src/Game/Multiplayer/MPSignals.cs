@@ -18,6 +18,8 @@ namespace Garvetix.Game.Multiplayer
     internal enum MPValueType
     {
         Displayed,
-        Confirmed
+        Confirmed,
+        /// <summary>The locally predicted value, which is the displayed one.</summary>
+        Predicted = Displayed,
     }
 }

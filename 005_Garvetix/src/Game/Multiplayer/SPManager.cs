@@ -45,6 +45,11 @@ namespace Garvetix.Game.Multiplayer
         {
         }
 
+        /// <summary>
+        /// The single-player <see cref="NetManagerFactory"/>.
+        /// </summary>
+        public static SPManager Create(GameRoot game) => new SPManager(game);
+
         public override void Update()
         {
             // Network time advances by the target-adjusted frame delta, so one input tick happens

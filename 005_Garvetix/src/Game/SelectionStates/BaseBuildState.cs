@@ -542,7 +542,7 @@ namespace Garvetix.Game.SelectionStates {
 			// and re-copied only when the line type changes, so the same type reuses its copy
 			// across frames.
 			if (oldLineType != lineType) {
-				oldLineType.Dispose();
+				oldLineType?.Dispose();
 				Rules.LastCrewPathLine = oldLineType = lineType.CreateCopy();
 			}
             oldLineType.BeginRendering();

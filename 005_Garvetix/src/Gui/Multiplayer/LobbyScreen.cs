@@ -7,6 +7,7 @@ using Garvetix.Gui.SettingsConfig;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
+using Halfling;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Gui;

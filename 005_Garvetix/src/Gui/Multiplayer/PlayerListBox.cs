@@ -10,6 +10,7 @@ using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Components.Triggers;
 using Halfling.Gui.Triggers.TweenTriggers;
+using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;

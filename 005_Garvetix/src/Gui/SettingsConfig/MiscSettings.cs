@@ -191,10 +191,10 @@ internal class MiscSettings : SettingsTab
             switch (_versionCheckMode)
             {
                 case VersionCheckMode.Stable:
-                    await AutoUpdater.CheckForNewVersion("https://updates.example/version.txt", true);
+                    await AutoUpdater.CheckForNewVersion(Settings.ServicesUrl + "version.txt", true);
                     break;
                 case VersionCheckMode.Unstable:
-                    await AutoUpdater.CheckForNewVersion("https://updates.example/rc_version.txt", true);
+                    await AutoUpdater.CheckForNewVersion(Settings.ServicesUrl + "rc_version.txt", true);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();

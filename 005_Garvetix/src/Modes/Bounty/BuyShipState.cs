@@ -40,7 +40,7 @@ namespace Garvetix.Modes.Bounty {
     protected override Boolean IsShipLocValid(Circle c) {
       return 
         base.IsShipLocValid(c) &&
-        ShipPrototype.TotalBlueprintCost <= Game.PlayerState.Money &&
+        ShipPrototype.TotalBlueprintCost <= Game.LocalPlayerState.Money &&
         IsInSightRange(c) &&
         !IsTooCloseToEnemy(c);
     }
@@ -48,7 +48,7 @@ namespace Garvetix.Modes.Bounty {
     Boolean IsTooCloseToEnemy(Circle c) {
       // Grows the ship circle by the no-build radius, so an enemy counts when it is within that
       // distance of the ship's edge, not its center.
-      c = new Circle(c.Center, c.Radius + _bmRules.EnemyCloseNoBuildRadius);
+      c = new Circle(c.Center, c.Radius + _bmRules.EnemyCombatNoBuildRadius);
       using(var ships = TempList<Ship>.Alloc()) {
         Sim.Ships.FindIntersectingWith(c, ships, true, s => s.IsEnemiesWithLocalPlayer && s.IsSignificant);
         return ships.Count > 0;
@@ -61,7 +61,7 @@ namespace Garvetix.Modes.Bounty {
 
     protected override void OnShipPlaced(Ship ship) {
       base.OnShipPlaced(ship);
-      Game.PlayerState.Money -= ship.TotalBlueprintCost;
+      Game.LocalPlayerState.Money -= ship.TotalBlueprintCost;
       // Gives the new ship the lowest free control group from 0 to 9; if all ten are taken, it
       // gets none.
       for(Int32 i = 0; i < 10; i++) {

@@ -200,7 +200,7 @@ internal class CareerMPModeConfigGui : MPModeConfigGui
 	/// </summary>
 	public override int GetPlayerRemainingFunds(IPlayerInfo player)
 	{
-		if (_econDifficulty.Value.ConstructionMode == EconDifficultyRules.ConstructionModes.Unlimited)
+		if (_econDifficulty.Value.ConstructionMode == ConstructionMode.Unlimited)
 		{
 			return int.MaxValue;
 		}
@@ -213,7 +213,7 @@ internal class CareerMPModeConfigGui : MPModeConfigGui
 
 	public override string GetPlayerRemainingFundsText(IPlayerInfo player, out ITextProvider tooltip)
 	{
-		if (_econDifficulty.Value.ConstructionMode == EconDifficultyRules.ConstructionModes.Unlimited)
+		if (_econDifficulty.Value.ConstructionMode == ConstructionMode.Unlimited)
 		{
 			tooltip = Strings.KeyString("GameSetupScreen/FundsRemainingTip");
 			// In unlimited mode the text shows 0 rather than the int.MaxValue sentinel.

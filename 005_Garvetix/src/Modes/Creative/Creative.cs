@@ -6,6 +6,7 @@ namespace Garvetix.Modes.Creative
     using Garvetix.Ships;
     using Garvetix.Ships.Parts;
     using Garvetix.Simulation;
+    using Garvetix.Simulation.Overlays;
     using Garvetix.Modes.Creative.Gui;
     using Garvetix.Localization;
 
@@ -127,5 +128,78 @@ namespace Garvetix.Modes.Creative
 
         [Serialize]
         public Vector2 OtherPlayerCursorOffset;
+
+        /// <summary>
+        /// The mouse cursor while selecting objects.
+        /// </summary>
+        [Serialize]
+        public Halfling.Windows.Cursor SelectObjectsCursor;
+
+        /// <summary>
+        /// The box drawn around each selected object.
+        /// </summary>
+        [Serialize]
+        public NineSlice SelectedObjectNineSlice;
+
+        /// <summary>
+        /// The box drawn around each object the selection rectangle being dragged would select.
+        /// </summary>
+        [Serialize]
+        public NineSlice TentativeSelectedObjectNineSlice;
+
+        /// <summary>
+        /// The inside of the selection rectangle being dragged.
+        /// </summary>
+        [Serialize]
+        public ISprite ObjectSelectionFillSprite;
+
+        /// <summary>
+        /// The edges of the selection rectangle being dragged.
+        /// </summary>
+        [Serialize]
+        public ISprite ObjectSelectionOutlineSprite;
+
+        /// <summary>
+        /// The tint of the ghost drawn where a moved, turned or scaled object will land.
+        /// </summary>
+        [Serialize]
+        public Color ObjectGhostColor;
+
+        [Serialize]
+        public SOSWidgetRules ObjectMoverWidget;
+
+        [Serialize]
+        public SOSWidgetRules ObjectRotatorWidget;
+
+        [Serialize]
+        public SOSWidgetRules ObjectScalerWidget;
+
+        [Serialize]
+        public SOSWidgetRules ObjectConfigWidget;
+
+        /// <summary>
+        /// Names a node added on the galaxy map.
+        /// </summary>
+        [Serialize]
+        public Generators.Names.NameGenerator DefaultNewNodeNameGenerator;
+
+        /// <summary>
+        /// A node added on the galaxy map is connected to the nodes within this distance (when
+        /// the connection crosses no other).
+        /// </summary>
+        [Serialize]
+        public float DefaultNewNodeConnectionDistance;
+
+        /// <summary>
+        /// The color of a connection being dragged between two map nodes.
+        /// </summary>
+        [Serialize]
+        public Color DefaultNewNodeConnectionLineColor;
+
+        /// <summary>
+        /// Drawn over the map connection under the cursor, which a click deletes.
+        /// </summary>
+        [Serialize]
+        public CappedLine DeleteConnectionLine;
     }
 }

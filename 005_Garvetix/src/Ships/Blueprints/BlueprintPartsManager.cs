@@ -120,6 +120,16 @@ namespace Garvetix.Ships.Blueprints
 			return part;
 		}
 
+		/// <summary>
+		/// Plans again a part that was taken out of this plan (undoing and redoing local updates
+		/// keeps the same objects).
+		/// </summary>
+		public void AddBlueprintPart(BlueprintPart part)
+		{
+			if (part == null) throw new ArgumentNullException(nameof(part));
+			AddPart(part);
+		}
+
 		public void RemoveBlueprintPart(BlueprintPart part)
 		{
 			if (part == null) throw new ArgumentNullException(nameof(part));

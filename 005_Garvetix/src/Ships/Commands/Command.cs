@@ -24,7 +24,7 @@ namespace Garvetix.Ships.Commands;
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
 [SerialBaseType(Explicit = true, TypeFieldName = "Type", ValueFieldName = "")]
-abstract class Command : CommandManager.ICommandMembers, IGenericSerializable
+abstract partial class Command : CommandManager.ICommandMembers, IGenericSerializable
 {
     public BaseCommandRules Rules => this.GetCommandRules();
 

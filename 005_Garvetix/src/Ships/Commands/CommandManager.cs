@@ -623,12 +623,12 @@ namespace Garvetix.Ships.Commands
 			return input;
 		}
 		
-		private void OnShipParented(object sender, NodeEventArgs e)
+		private void OnShipParented(object sender, EventArgs e)
 		{
 			Ship.Parts.PartsChanging += OnShipPartsChanging;
 		}
 		
-		private void OnShipUnparenting(object sender, NodeEventArgs e)
+		private void OnShipUnparenting(object sender, EventArgs e)
 		{
 			Ship.Parts.PartsChanging -= OnShipPartsChanging;
 		}
@@ -639,7 +639,7 @@ namespace Garvetix.Ships.Commands
 				_prevShipLocalCenter = Ship.Parts.LocalCenter;
 		}
 		
-		private void OnUnparenting(object sender, NodeEventArgs e)
+		private void OnUnparenting(object sender, EventArgs e)
 		{
 			Clear();
 		}

@@ -128,6 +128,10 @@ namespace Garvetix.Ships.Doors
 			return null;
 		}
 
+		public TDoor GetExactDoor(DoorInfo info) => GetExactDoor(info.Rules, info.Location);
+		/// <summary>This manager's door of the same type at the same place as <paramref name="door"/>, which may belong to another manager.</summary>
+		public TDoor GetExactDoor(CommonBaseDoor door) => GetExactDoor(door.Rules, door.Location);
+
 		public TDoor GetDoorUnderWorldPoint(Vector2 worldPoint) => GetDoorUnderShipPoint(Ship.TransformPointFromWorld(worldPoint));
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using Halfling;
+using Garvetix.Data;
 using Garvetix.Ships.Blueprints;
 using Halfling.Geometry;
 using Halfling.Serialization;
@@ -135,6 +136,23 @@ namespace Garvetix.Ships.Doors
 		}
 
 		public readonly Direction Direction => Orientation == DoorOrientation.Horizontal ? Direction.Right : Direction.Down;
+
+		/// <summary>
+		/// The middle of the edge the door sits on: the top edge of Cell for a horizontal door,
+		/// its left edge for a vertical one.
+		/// </summary>
+		public readonly Vector2 Center
+		{
+			get
+			{
+				switch (Orientation)
+				{
+					case DoorOrientation.Horizontal: return new Vector2(Cell.X + 0.5f, Cell.Y);
+					case DoorOrientation.Vertical: return new Vector2(Cell.X, Cell.Y + 0.5f);
+					default: throw new NotSupportedException($"Unknown DoorOrientation '{Orientation}'.");
+				}
+			}
+		}
 		
 		public DoorLocation(IntVector2 cell, DoorOrientation orientation)
 		{

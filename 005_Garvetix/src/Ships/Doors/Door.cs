@@ -1,8 +1,12 @@
+using Garvetix.Data;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Rendering;
+using Garvetix.Simulation.MediaEffects;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
+using Halfling.Timing;
 using System;
 using System.Reflection;
 using Garvetix.Game.Multiplayer;
@@ -21,6 +25,10 @@ namespace Garvetix.Ships.Doors
 
 		public BlueprintDoor MatchingBlueprintDoor { get; private set; }
 
+		public DoorFlags Flags { get; set; }
+		public bool IsUnderConstruction => (Flags & DoorFlags.UnderConstruction) != 0;
+		public Vector2 DetWorldCenter => Ship.Physics.TransformPointToWorld(LocalCenter);
+
 		public event EventHandler<EventArgs> Matched;
 		public event EventHandler<EventArgs> Unmatched;
 		
@@ -30,7 +38,9 @@ namespace Garvetix.Ships.Doors
 		protected Door(GenericSerialReader reader)
 			: this(GameApp.Rules.GetShipRules(reader.ReadFromPath<ID<ShipRules>>("ShipRulesID")).DoorsByID[reader.ReadFromPath<ID<DoorRules>>("RulesID")],
 			       reader.ReadFromPath<DoorLocation>("Location"))
-		{ }
+		{
+			Flags = reader.ReadOptionalFromPath<DoorFlags>("Flags", DoorFlags.None);
+		}
 
 		public void GetIntegrityHash(IntegrityHash iHash)
 		{
@@ -93,6 +103,28 @@ namespace Garvetix.Ships.Doors
 			writer.WriteToPath("ShipRulesID", Rules.ShipRules.ID);
 			writer.WriteToPath("RulesID", Rules.ID);
 			writer.WriteToPath("Location", Location);
+			writer.WriteToPath("Flags", Flags);
+		}
+
+		/// <summary>
+		/// Plays <paramref name="mediaEffects"/> once at the door, after the simulation step, with the
+		/// ship's roof opacity of the moment of the call. Null plays nothing.
+		/// </summary>
+		public void PlayOneShotMediaEffects(MultiMediaEffectRules mediaEffects)
+		{
+			if (mediaEffects == null || Sim == null)
+				return;
+
+			var sim = Sim;
+			var loc = Ship.TransformPointToWorld(LocalCenter);
+			var rot = Ship.TransformRotationToWorld(Location.Direction);
+			var roofOpacity = Ship.Renderer.RoofOpacity;
+			sim.EnqueueNonDeterministic(() =>
+			{
+				var node = MultiMediaEffectNode.Alloc(mediaEffects, sim, loc, rot);
+				node.Parameters.RoofOpacity = roofOpacity;
+				node.PlayOneShot();
+			});
 		}
 
 		void DoorsManager.IDoorMembers.OnMatched(BlueprintDoor matchingDoor)
@@ -115,13 +147,13 @@ namespace Garvetix.Ships.Doors
 		{
 			_quad = new ManagedShipQuad(Ship.Renderer.GetLayerQuads(Rules.Layer),
 			                            Rules.GetAtlasSprite(Location.Orientation, false),
-			                            false, Location.Center, Vector2.Zero, Direction.Zero, Graphics.Color.White,
+			                            false, Location.Center, Vector2.Zero, Direction.Zero, Halfling.Graphics.Color.White,
 			                            Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1.0f,
 			                            Ship.Root?.Clock);
 
 			_stencilQuad = new ManagedShipQuad(Ship.Renderer.GetLayerQuads(Rules.StencilLayer),
 			                                   Rules.GetStencilAtlasSprite(Location.Orientation),
-			                                   false, Location.Center, Vector2.Zero, Direction.Zero, Graphics.Color.White,
+			                                   false, Location.Center, Vector2.Zero, Direction.Zero, Halfling.Graphics.Color.White,
 			                                   Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1.0f,
 			                                   Ship.Root?.Clock);
 		}

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Localization;
+using Garvetix.Resources;
 using Garvetix.Ships.Rendering;
+using Garvetix.Simulation.MediaEffects;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -53,6 +55,13 @@ internal class DoorRules
     public Vector2 HorizontalDoorSize, VerticalDoorSize;
     [Serialize(Optional = true), PortableHash]
     public bool IsBuildable = true;
+    /// <summary>The resources building the door takes (and deconstructing it gives back), by type.</summary>
+    [Serialize(Optional = true), PortableHash]
+    public (ID<ResourceRules>, int)[] Resources = Array.Empty<(ID<ResourceRules>, int)>();
+    [Serialize(Optional = true)]
+    public MultiMediaEffectRules ConstructionFinishedMediaEffects;
+    [Serialize(Optional = true)]
+    public MultiMediaEffectRules DeconstructionFinishedMediaEffects;
 
     public ShipRules ShipRules;
 

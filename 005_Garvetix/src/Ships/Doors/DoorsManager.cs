@@ -37,6 +37,9 @@ internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
 
     private Time _lastFullRefundTime = Time.MinValue;
 
+    private readonly Dictionary<DoorLocation, Action<Door>> _doorAddHandlers = new Dictionary<DoorLocation, Action<Door>>();
+    private readonly Dictionary<DoorLocation, Action<Door>> _doorRemoveHandlers = new Dictionary<DoorLocation, Action<Door>>();
+
     public DoorsManager(Ship ship) : base(ship.Parts)
     {
         UnmatchedDoors = _unmatchedDoors.AsReadOnly();
@@ -109,6 +112,24 @@ internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
         return door;
     }
 
+    /// <summary>
+    /// A door flagged as built by the player or not, and as still under construction; the flags
+    /// are set before the door is added, so the Added listeners see them.
+    /// </summary>
+    public Door CreateDoor(DoorRules rules, DoorLocation doorLoc, bool builtByPlayer, bool underConstruction = false)
+    {
+        if (rules == null)
+            throw new ArgumentNullException(nameof(rules));
+
+        var door = new Door(rules, doorLoc);
+        if (builtByPlayer)
+            door.Flags |= DoorFlags.BuiltByPlayer;
+        if (underConstruction)
+            door.Flags |= DoorFlags.UnderConstruction;
+        AddDoor(door);
+        return door;
+    }
+
     public void AddDoor(Door door)
     {
         AddDoor(door, null);
@@ -128,6 +149,61 @@ internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
             (Ship.Parts.HasPartAt(door.Location.OppositeCell, PartRectType.Normal) ||
             Ship.DestroyedParts.HasPartAt(door.Location.OppositeCell, PartRectType.Normal)))
             Ship.DestroyedDoors.CreateDestroyedDoor(door.Rules, door.Location);
+    }
+
+    /// <summary>Removes the door without leaving a destroyed door behind.</summary>
+    public void RemoveDoor(Door door) => RemoveDoor(door, false);
+
+    /// <summary>
+    /// <paramref name="callback"/> runs each time a door is added at <paramref name="loc"/>;
+    /// registering it twice makes it run twice.
+    /// </summary>
+    public void RegisterDoorAddHandler(DoorLocation loc, Action<Door> callback)
+    {
+        if (callback == null)
+            throw new ArgumentNullException(nameof(callback));
+        _doorAddHandlers.TryGetValue(loc, out var handlers);
+        _doorAddHandlers[loc] = handlers + callback;
+    }
+
+    public void UnregisterDoorAddHandler(DoorLocation loc, Action<Door> callback)
+    {
+        if (callback == null)
+            throw new ArgumentNullException(nameof(callback));
+        if (_doorAddHandlers.TryGetValue(loc, out var handlers))
+        {
+            handlers -= callback;
+            if (handlers != null)
+                _doorAddHandlers[loc] = handlers;
+            else
+                _doorAddHandlers.Remove(loc);
+        }
+    }
+
+    /// <summary>
+    /// <paramref name="callback"/> runs each time a door at <paramref name="loc"/> is being
+    /// removed.
+    /// </summary>
+    public void RegisterDoorRemoveHandler(DoorLocation loc, Action<Door> callback)
+    {
+        if (callback == null)
+            throw new ArgumentNullException(nameof(callback));
+        _doorRemoveHandlers.TryGetValue(loc, out var handlers);
+        _doorRemoveHandlers[loc] = handlers + callback;
+    }
+
+    public void UnregisterDoorRemoveHandler(DoorLocation loc, Action<Door> callback)
+    {
+        if (callback == null)
+            throw new ArgumentNullException(nameof(callback));
+        if (_doorRemoveHandlers.TryGetValue(loc, out var handlers))
+        {
+            handlers -= callback;
+            if (handlers != null)
+                _doorRemoveHandlers[loc] = handlers;
+            else
+                _doorRemoveHandlers.Remove(loc);
+        }
     }
 
     public Door GetMatchingDoor(BlueprintDoor door)
@@ -204,6 +280,9 @@ internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
     /// </summary>
     private void OnPhysicalDoorAdded(Door door)
     {
+        if (_doorAddHandlers.TryGetValue(door.Location, out var addHandlers))
+            addHandlers(door);
+
         var match = Ship.BlueprintDoors.GetMatchingBlueprintDoor(door);
         if (match == null)
         {
@@ -221,6 +300,8 @@ internal class DoorsManager : CommonBaseDoorsManager<Door, Part>
     private void OnPhysicalDoorRemoving(Door door)
     {
         _unmatchedDoors.Remove(door);
+        if (_doorRemoveHandlers.TryGetValue(door.Location, out var removeHandlers))
+            removeHandlers(door);
     }
 
     private void ExpireDiscounts()

@@ -894,6 +894,74 @@ internal abstract partial class CommonBasePartsManager<TPart>
 	}
 
 	/// <summary>
+	/// Gets the mirror images of <paramref name="part"/> in this manager, by the ship's build or
+	/// paint mirror (<paramref name="mirrorClass"/>): across the vertical axis, then across both,
+	/// then across the horizontal one. Nothing when that mirror is off.
+	/// </summary>
+	/// <param name="allowDuplicates">Indicates if a part found more than once (or the part
+	/// itself) is yielded each time.</param>
+	public IEnumerable<TPart> GetMirroredParts(TPart part, MirrorClass mirrorClass, bool allowDuplicates = false)
+	{
+		if (part == null) throw new ArgumentNullException(nameof(part));
+		using var found = TempHashSet<TPart>.Alloc();
+		found.Add(part);
+		foreach (PartInfo mirrored in GetMirroredInfos(part, mirrorClass))
+		{
+			var mirroredPart = GetExactMirroredPart(mirrored);
+			if (mirroredPart != null && (found.Add(mirroredPart) || allowDuplicates))
+				yield return mirroredPart;
+		}
+	}
+
+	/// <summary>
+	/// Gets the mirror images of a link from <paramref name="source"/> to
+	/// <paramref name="target"/>: each pair of parts mirrored by the same axes.
+	/// </summary>
+	public IEnumerable<(TPart Source, TPart Target)> GetMirroredSourceTargetPairs(TPart source, TPart target, MirrorClass mirrorClass)
+	{
+		if (source == null) throw new ArgumentNullException(nameof(source));
+		if (target == null) throw new ArgumentNullException(nameof(target));
+		using var found = TempHashSet<(TPart, TPart)>.Alloc();
+		found.Add((source, target));
+		using var sources = TempList<PartInfo>.Alloc(GetMirroredInfos(source, mirrorClass));
+		using var targets = TempList<PartInfo>.Alloc(GetMirroredInfos(target, mirrorClass));
+		for (int i = 0; i < sources.Count; i++)
+		{
+			var mirroredSource = GetExactMirroredPart(sources[i]);
+			var mirroredTarget = GetExactMirroredPart(targets[i]);
+			if (mirroredSource != null && mirroredTarget != null && found.Add((mirroredSource, mirroredTarget)))
+				yield return (mirroredSource, mirroredTarget);
+		}
+	}
+
+	private TPart GetExactMirroredPart(PartInfo mirrored) => mirrored.Rules.IgnoreRotationForMirroredSelection
+		? GetExactPart(mirrored.Rules, mirrored.Rect)
+		: GetExactPart(mirrored);
+
+	private List<PartInfo> GetMirroredInfos(TPart part, MirrorClass mirrorClass)
+	{
+		var result = new List<PartInfo>(3);
+		var metadata = Ship.Metadata;
+		bool build = mirrorClass == MirrorClass.Build;
+		if (!(build ? metadata.BuildMirrorEnabled : metadata.PaintMirrorEnabled))
+			return result;
+		MirrorAxis axis = build ? metadata.BuildMirrorAxis : metadata.PaintMirrorAxis;
+		var centerX = build ? metadata.GetBuildCenterlineX() : metadata.GetPaintCenterlineX();
+		var centerY = build ? metadata.GetBuildCenterlineY() : metadata.GetPaintCenterlineY();
+		PartInfo info = part;
+		if ((axis & MirrorAxis.Vertical) != 0)
+		{
+			PartInfo mirrored = info.MirrorX(centerX);
+			result.Add(mirrored);
+			if ((axis & MirrorAxis.Horizontal) != 0)
+				result.Add(mirrored.MirrorY(centerY));
+		}
+		if ((axis & MirrorAxis.Horizontal) != 0)
+			result.Add(info.MirrorY(centerY));
+		return result;
+	}
+
+	/// <summary>
 	/// Checks to see if a virtual internal cell is present within this part manager.
 	/// </summary>
 	/// <param name="externalCell">The external cell, which is transformed by

@@ -83,7 +83,7 @@ namespace Garvetix.Ships.Resources
         /// Per-frame job update batches; each entry pairs an int key with the jobs scheduled under
         /// it and each job's mode, count and accumulated budget.
         /// </summary>
-        private readonly List<(int, TempList<(ResourceTransferJob job, JobUpdateMode mode, int count, float accumulated)>)> _jobUpdates =
+        private readonly List<(int SinkIndex, TempList<(ResourceTransferJob job, JobUpdateMode mode, int count, float accumulated)>)> _jobUpdates =
             new List<(int, TempList<(ResourceTransferJob, JobUpdateMode, int, float)>)>();
         private readonly List<int> _highPriorityFlags = new List<int>();
         private readonly List<ResourceTransferJob> _manualTransferJobs = new List<ResourceTransferJob>();

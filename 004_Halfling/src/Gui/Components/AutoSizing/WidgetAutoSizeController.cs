@@ -109,6 +109,28 @@ public class WidgetAutoSizeController : WidgetComponent, IDesiredSizeProvider {
     public Vector2 Anchor { get; set; }
 
     /// <summary>
+    /// Gets or sets a rect whose size the desired size does not pass, or null for no such limit.
+    /// </summary>
+    public IRectProvider? Bounds { get; set; }
+
+    /// <summary>
+    /// Gets or sets whether the parent leaves this widget out when it works out its own desired
+    /// size from its children.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool IgnoreForParentAutoSize { get; set; }
+
+    /// <summary>
+    /// Gets whether the width is auto-sized.
+    /// </summary>
+    public bool Width => p_autoWidthMode != AutoSizeMode.Disable;
+
+    /// <summary>
+    /// Gets whether the height is auto-sized.
+    /// </summary>
+    public bool Height => p_autoHeightMode != AutoSizeMode.Disable;
+
+    /// <summary>
     /// Gets or sets the space added to the width the contents ask for, before MinWidth and MaxWidth
     /// apply.
     /// </summary>
@@ -140,7 +162,8 @@ public class WidgetAutoSizeController : WidgetComponent, IDesiredSizeProvider {
             if (p_autoWidthMode == AutoSizeMode.Disable || p_desiredSizeProvider is null) {
                 return Widget?.ScreenRect.Width ?? 0;
             }
-            return Math.Clamp(p_desiredSizeProvider.DesiredScreenWidth + p_widthPadding, p_minWidth, Math.Max(p_minWidth, p_maxWidth));
+            float width = Math.Clamp(p_desiredSizeProvider.DesiredScreenWidth + p_widthPadding, p_minWidth, Math.Max(p_minWidth, p_maxWidth));
+            return Bounds is null ? width : Math.Min(width, Bounds.ScreenRect.Width);
         }
     }
 
@@ -153,7 +176,8 @@ public class WidgetAutoSizeController : WidgetComponent, IDesiredSizeProvider {
             if (p_autoHeightMode == AutoSizeMode.Disable || p_desiredSizeProvider is null) {
                 return Widget?.ScreenRect.Height ?? 0;
             }
-            return Math.Clamp(p_desiredSizeProvider.DesiredScreenHeight + p_heightPadding, p_minHeight, Math.Max(p_minHeight, p_maxHeight));
+            float height = Math.Clamp(p_desiredSizeProvider.DesiredScreenHeight + p_heightPadding, p_minHeight, Math.Max(p_minHeight, p_maxHeight));
+            return Bounds is null ? height : Math.Min(height, Bounds.ScreenRect.Height);
         }
     }
 
@@ -179,6 +203,7 @@ public class WidgetAutoSizeController : WidgetComponent, IDesiredSizeProvider {
         Anchor = other.Anchor;
         WidthPadding = other.WidthPadding;
         HeightPadding = other.HeightPadding;
+        IgnoreForParentAutoSize = other.IgnoreForParentAutoSize;
     }
 
     /// <summary>

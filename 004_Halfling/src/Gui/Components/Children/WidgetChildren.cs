@@ -149,6 +149,13 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
     }
 
     /// <summary>
+    /// Gets or sets whether children wholly outside the clip rect may be left out when drawing.
+    /// The render tree draws every active child, so this only records the wish.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool CullChildren { get; set; } = true;
+
+    /// <summary>
     /// Gets the outer rect shrunk by ClipPadding.
     /// </summary>
     public Rect ClipScreenRect => ClipPadding.ShrinkRect(_rectProvider.ScreenRect);
@@ -220,6 +227,20 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
         InvalidateDesiredWidth();
         InvalidateDesiredHeight();
         InvalidateContentsBounds();
+    }
+
+    /// <summary>
+    /// Inserts the child just behind another child (drawn before it).
+    /// </summary>
+    public void InsertBelow(TChild existing, TChild child) {
+        Insert(IndexOf(existing), child);
+    }
+
+    /// <summary>
+    /// Inserts the child just in front of another child (drawn after it).
+    /// </summary>
+    public void InsertAbove(TChild existing, TChild child) {
+        Insert(IndexOf(existing) + 1, child);
     }
 
     public bool Remove(TChild child) {
@@ -386,10 +407,10 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
     /// <summary>
     /// The child's rect in client-local space with its desired size in place of its size. A child
     /// whose anchors stretch with the container has no desired rect, since its size follows the
-    /// container.
+    /// container; nor has a child that asks to be left out of its parent's auto-size.
     /// </summary>
     protected Rect? GetChildDesiredRect(Widget child) {
-        if (child.AnchorRect.Width != 0 || child.AnchorRect.Height != 0) {
+        if (child.AnchorRect.Width != 0 || child.AnchorRect.Height != 0 || child.AutoSize.IgnoreForParentAutoSize) {
             return null;
         }
 

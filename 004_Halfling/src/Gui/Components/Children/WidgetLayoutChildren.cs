@@ -43,6 +43,12 @@ public partial class WidgetLayoutChildren<TChild> : WidgetChildren<TChild>
         }
     }
 
+    /// <summary>
+    /// Gets or sets whether a change in a child redraws the container's own render layer as well.
+    /// The render tree redraws the whole tree each frame, so this only records the wish.
+    /// </summary>
+    public bool ChildrenForceParentRendering { get; set; }
+
     public WidgetLayoutChildren(IRectProvider rectProvider) : base(rectProvider) {
         // There is no location handler because layout runs in client-local coordinates, so a move
         // alone does not change child rects.

@@ -12,6 +12,9 @@ namespace Halfling.Gui.Components.Graphics
         Crop,
 
         /// <summary>The texture repeats across the sprite rect.</summary>
-        Repeat
-    }
+        Repeat,
+
+    // Other names the game's widgets use for these values.
+    RepeatEdges = Repeat,
+}
 }

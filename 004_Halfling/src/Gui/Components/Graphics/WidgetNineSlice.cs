@@ -93,13 +93,30 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
     /// </summary>
     public Rect InnerScreenRect => Borders.ShrinkRect(p_rectProvider.ScreenRect);
 
+    /// <summary>
+    /// Gets the screen rect the nine-slice covers.
+    /// </summary>
+    public Rect ScreenRect => p_rectProvider.ScreenRect;
+
+    /// <summary>
+    /// Gets or sets the space taken off the inner rect before it is given, as a rect provider, to
+    /// what is placed inside.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public Borders ProvidedRectPadding {
+        get => p_providedRectPadding;
+        set { if (value != p_providedRectPadding) { p_providedRectPadding = value; RefreshInnerRect(); } }
+    }
+
+    private Borders p_providedRectPadding;
+
     public float DesiredScreenWidth => Borders.Left + Borders.Right;
 
     public float DesiredScreenHeight => Borders.Top + Borders.Bottom;
 
     public WidgetNineSlice(IRectProvider rectProvider) {
         p_rectProvider = rectProvider ?? throw new ArgumentNullException(nameof(rectProvider));
-        _innerRectProvider = new SimpleRectProvider(InnerScreenRect, this);
+        _innerRectProvider = new SimpleRectProvider(p_providedRectPadding.ShrinkRect(InnerScreenRect), this);
         p_rectProvider.ScreenRectChanged += OnOuterRectChanged;
     }
 
@@ -108,7 +125,7 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
     }
 
     private void RefreshInnerRect() {
-        _innerRectProvider.ScreenRect = InnerScreenRect;
+        _innerRectProvider.ScreenRect = p_providedRectPadding.ShrinkRect(InnerScreenRect);
         SetNeedsRefresh();
     }
 
@@ -206,6 +223,7 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
         BottomRightSprite.CopyFrom(other.BottomRightSprite);
         Borders = other.Borders;
         Bleed = other.Bleed;
+        ProvidedRectPadding = other.ProvidedRectPadding;
         Flags = other.Flags;
         SetNeedsRefresh();
     }

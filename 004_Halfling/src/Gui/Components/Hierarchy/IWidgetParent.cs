@@ -27,4 +27,9 @@ public interface IWidgetParent {
     /// Gets the display that shows the tooltips of children that name none.
     /// </summary>
     IToolTipDisplay? ToolTipDisplay { get; }
+
+    /// <summary>
+    /// Gets the widget the children belong to, or null for a GUI root.
+    /// </summary>
+    Widget? Widget { get; }
 }

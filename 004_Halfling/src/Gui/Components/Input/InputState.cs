@@ -35,4 +35,11 @@ public enum InputState {
 
     /// <summary>Input-enabled and at rest (neither highlighted nor pressed): the same as Normal.</summary>
     Active = Normal,
+
+    // Other names the game's widgets use for these values.
+    Dragging = Pressed,
+    JustPressed = Pressed,
+    High = Highlighted,
+    Hovered = Highlighted,
+    MouseOver = Highlighted,
 }

@@ -42,10 +42,23 @@ public class WidgetClickController : WidgetComponent {
     [Serialize(Optional = true)]
     public float DoubleClickMaxInterval { get; set; }
 
+    /// <summary>
+    /// Gets or sets whether a mouse press clicks when it completes or at once.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public ClickMode ClickMode { get; set; }
+
+    /// <summary>
+    /// Gets or sets when the hotkey clicks; the hotkey completes its press at once, so both modes
+    /// click when it is pressed.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public ClickMode HotkeyMode { get; set; }
+
     public WidgetClickController(WidgetInputStateController inputStateController) {
         _inputStateController = inputStateController ?? throw new ArgumentNullException(nameof(inputStateController));
         _inputStateController.PressCompleted += OnPressCompleted;
-        _inputStateController.HotkeyTriggered += OnPressCompleted;
+        _inputStateController.HotkeyTriggered += OnHotkeyTriggered;
         _inputStateController.StateChanged += OnInputStateChanged;
     }
 
@@ -58,7 +71,14 @@ public class WidgetClickController : WidgetComponent {
         HoldInitialRepeatInterval = other.HoldInitialRepeatInterval;
         HoldRepeatInterval = other.HoldRepeatInterval;
         DoubleClickMaxInterval = other.DoubleClickMaxInterval;
+        ClickMode = other.ClickMode;
+        HotkeyMode = other.HotkeyMode;
     }
+
+    /// <summary>
+    /// Clicks as though the widget had been clicked.
+    /// </summary>
+    public void InvokeClicked() => Click();
 
     /// <summary>
     /// Clicks as though the widget had been pressed and released.
@@ -79,7 +99,16 @@ public class WidgetClickController : WidgetComponent {
         }
     }
 
+    private void OnHotkeyTriggered(object? sender, EventArgs e) {
+        StopHolding();
+        Click();
+    }
+
     private void OnPressCompleted(object? sender, EventArgs e) {
+        if (ClickMode == ClickMode.OnPress) {
+            StopHolding();
+            return;
+        }
         // A held press that already repeated does not click once more on release.
         bool repeated = _holding && _repeatCount > 0;
         StopHolding();
@@ -91,6 +120,9 @@ public class WidgetClickController : WidgetComponent {
     private int _repeatCount;
 
     private void OnInputStateChanged(object? sender, EventArgs e) {
+        if (ClickMode == ClickMode.OnPress && _inputStateController.State == InputState.Pressed && !_holding) {
+            Click();
+        }
         if (Holdable && _inputStateController.State == InputState.Pressed && !_holding && Widget is not null) {
             _holding = true;
             _repeatCount = 0;

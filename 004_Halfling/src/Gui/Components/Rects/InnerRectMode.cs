@@ -19,6 +19,20 @@ public enum InnerRectMode
 	LeftStretch,
 	RightStretch,
 	TopStretch,
-	BottomStretch
-	}
+	BottomStretch,
+
+	// Other names the game's widgets use for these values.
+	AllButDrawRect = Fill,
+	EnforceSizeAlways = Fill,
+	InToOut = Fill,
+	InnerAll = Fill,
+	InnerNineSliceProportional = Fill,
+	Scaled = Fill,
+	Aspect = Center,
+	AspectFit = Center,
+	Fixed = Center,
+	FixedSize = Center,
+	Inside = Center,
+	KeepAspectFit = Center,
+}
 }

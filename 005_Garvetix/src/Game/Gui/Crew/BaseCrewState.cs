@@ -29,14 +29,14 @@ namespace Garvetix.Game.Gui.Crew {
       }
     }
     protected Garvetix.Ships.Parts.Crew.CrewSource GetSourceUnderCursor(Ship ship) {
-      Part part = ship.Parts.GetPartUnderWorldPoint(global::Garvetix.Simulation.Sim.WorldMouseLoc, Garvetix.Ships.Parts.PartRectType.Normal);
+      Part part = ship.Parts.GetPartUnderWorldPoint(Sim.WorldMouseLoc, Garvetix.Ships.Parts.PartRectType.Normal);
       if (part != null) {
         return global::Garvetix.Ships.Parts.Crew.CrewSource.GetOnPart(part);
       }
       return null;
     }
     protected void DrawCrewCircle(Garvetix.Crew.CrewSoul c, CircleRenderer cr, Halfling.Graphics.Color color) {
-      global::Garvetix.Simulation.Overlays.CircleRendererCache.Draw(cr, c.Form.GetVisualLocationOnShip(c.HomeShip), c.Rules.Radius, global::Garvetix.Simulation.Sim.Camera.UniformScale, new Halfling.Graphics.Color?(color), new Halfling.Geometry.Arc?());
+      global::Garvetix.Simulation.Overlays.CircleRendererCache.Draw(cr, c.Form.GetVisualLocationOnShip(c.HomeShip), c.Rules.Radius, Sim.Camera.UniformScale, new Halfling.Graphics.Color?(color), new Halfling.Geometry.Arc?());
     }
     protected void DrawLine(Circle crewCircle, Rect rect, CappedLine line, float speed = 0f) {
       Vector2 start, end;
@@ -56,7 +56,7 @@ namespace Garvetix.Game.Gui.Crew {
       }
       // Line width grows with the square root of the zoom, not in proportion to it. At a scale of
       // 4 the width is 2, and the dash offset is scaled the same way.
-      scale = global::Halfling.Mathx.Sqrt(global::Garvetix.Simulation.Sim.Camera.UniformScale);
+      scale = global::Halfling.Mathx.Sqrt(Sim.Camera.UniformScale);
       // The clock time times the speed gives the dash offset, so the pattern scrolls along the
       // line. A speed of 0 keeps it still.
       line.Draw(start, end, global::Halfling.Graphics.Color.White, scale, (float)((Halfling.Timing.Clock)global::Halfling.App.Clock).Time * speed * scale, true, true, true);
@@ -78,15 +78,15 @@ namespace Garvetix.Game.Gui.Crew {
       if (rect1.Contains(ref start) || rect2.Contains(ref end)) {
         return;
       }
-      scale = global::Halfling.Mathx.Sqrt(global::Garvetix.Simulation.Sim.Camera.UniformScale);
+      scale = global::Halfling.Mathx.Sqrt(Sim.Camera.UniformScale);
       line.Draw(start, end, global::Halfling.Graphics.Color.White, scale, (float)((Halfling.Timing.Clock)global::Halfling.App.Clock).Time * speed * scale, true, true, true);
     }
     protected void DrawLine(Vector2 p1, Vector2 p2, CappedLine line, float speed = 0f, bool drawLine = true, bool drawBeginCap = true, bool drawEndCap = true) {
-      float scale = global::Halfling.Mathx.Sqrt(global::Garvetix.Simulation.Sim.Camera.UniformScale);
+      float scale = global::Halfling.Mathx.Sqrt(Sim.Camera.UniformScale);
       line.Draw(p1, p2, global::Halfling.Graphics.Color.White, scale, (float)((Halfling.Timing.Clock)global::Halfling.App.Clock).Time * speed * scale, drawLine, drawBeginCap, drawEndCap);
     }
     protected void DrawRect(Ship ship, Rect rect, NineSlice nineSlice, Halfling.Graphics.Color color) {
-      nineSlice.Draw(rect, Direction.Zero, color, global::Halfling.Mathx.Sqrt(global::Garvetix.Simulation.Sim.Camera.UniformScale));
+      nineSlice.Draw(rect, Direction.Zero, color, global::Halfling.Mathx.Sqrt(Sim.Camera.UniformScale));
     }
     protected static IEnumerable<Part> GetMirroredParts(Part part, bool allowDuplicates = false) {
       // A part with no ship yields an empty sequence instead of null.

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Garvetix.Data;
-using Garvetix.Game.Gui.Build;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Gui;
 using Garvetix.Input;
@@ -10,6 +9,7 @@ using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Roles;
 using Halfling;
 using Halfling.Geometry;
+using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Gui.Components;
 using Garvetix.Localization;

@@ -5,6 +5,7 @@ using Garvetix.Ships;
 using Garvetix.Ships.Paint;
 using Garvetix.Ships.Parts;
 using Halfling;
+using Halfling.Graphics;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Timing;

@@ -1,5 +1,4 @@
 using Garvetix.Game.Gui.Brushes;
-using Garvetix.Game.Gui.Build;
 using Halfling.Gui;
 
 namespace Garvetix.Game.Gui.Paint

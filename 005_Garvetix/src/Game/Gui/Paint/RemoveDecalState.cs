@@ -4,6 +4,7 @@ using Garvetix.Game.SelectionStates;
 using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Paint;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Pooling;

@@ -191,7 +191,7 @@ namespace Garvetix.Game.Gui.Resources
 						TransferWidget<ID<ResourceRules>> resourceWidget = new TransferWidget<ID<ResourceRules>>(resource.ID, resource.PluralNameKey ?? resource.NameKey, resource.Icon, 1, (resource.MaxStackSize > 1) ? resource.MaxStackSize : 10, null, resource.DescriptionKey);
 						resourceWidget.ToolTipDisplay = game.Gui.ToolTipLabelLeft;
 						resourceWidget.ContextMenuOpened += OnTransferWidgetContextMenu;
-						Director.ExecuteOnMainThread(delegate
+						App.Director.ExecuteOnMainThread(delegate
 						{
 							AddChild(resourceWidget);
 							_transferWidgets.Add(resourceWidget);
@@ -626,11 +626,11 @@ namespace Garvetix.Game.Gui.Resources
 				bool resourcesFailed = !DoMultiResourceTransfer(Game, _ship1.SelectedShip, _ship2.SelectedShip, _transferWidgets);
 				if (!crewFailed && !resourcesFailed)
 				{
-					Audio.Play(Game.Rules.GameGui.Resources.PutDownResourcesSound, AudioGroups.Interface);
+					App.Audio.Play(Game.Rules.GameGui.Resources.PutDownResourcesSound, AudioGroups.Interface);
 				}
 				else
 				{
-					Audio.Play(GameApp.Rules.Game.GameGui.ErrorSound, AudioGroups.Interface);
+					App.Audio.Play(GameApp.Rules.Game.GameGui.ErrorSound, AudioGroups.Interface);
 					if (crewFailed && resourcesFailed)
 					{
 						OneButtonDialog.Show(Strings.GetText("CrewAndResourceTransfer/CrewFailure") + "\n\n" + Strings.GetText("CrewAndResourceTransfer/ResourceFailure"));

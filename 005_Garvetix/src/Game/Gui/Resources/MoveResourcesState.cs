@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Garvetix.Data;
+using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Input;

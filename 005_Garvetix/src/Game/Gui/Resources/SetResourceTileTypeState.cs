@@ -7,6 +7,7 @@ using Garvetix.Resources;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Resources;
+using Halfling;
 using Halfling.Pooling;
 
 namespace Garvetix.Game.Gui.Resources

@@ -1,4 +1,4 @@
-using Garvetix.Ships.Crew;
+using Garvetix.Crew;
 using Garvetix.Ships.Parts.Crew;
 using Halfling.Collections;
 using Halfling.Network;
@@ -12,8 +12,8 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 {
     
     /// <summary>
-    /// Input that moves crew, identified by SequenceID, to one crew source. When the source is
-    /// full, it swaps out crew who are not in the set.
+    /// Input that moves crew to one crew source. When the source is full, it swaps out crew who
+    /// are not in the set.
     /// </summary>
     [ReflectiveSerialization(Explicit = true)]
     [SerialDerivedType(TypeName = "SetCrewSource")]
@@ -23,7 +23,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         public CrewSource CrewSource { get; private set; }
 
         [Serialize(ReadContentOnly = true)]
-        public HashSet<int> CrewIDs { get; } = new HashSet<int>();
+        public List<CrewSoul> Crews { get; } = new List<CrewSoul>();
 
         public override bool IsEmpty
         {
@@ -31,7 +31,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             {
                 // A null source can come from deserialisation, because the private constructor
                 // skips the checks.
-                return CrewIDs.Count == 0 || CrewSource == null;
+                return Crews.Count == 0 || CrewSource == null;
             }
         }
 
@@ -39,7 +39,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         {
         }
 
-        public MPSetCrewSourceInput(IEnumerable<Crewman> crew, CrewSource source)
+        public MPSetCrewSourceInput(IEnumerable<CrewSoul> crew, CrewSource source)
         {
             if (crew == null)
             {
@@ -49,7 +49,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             {
                 throw new ArgumentNullException(nameof(source));
             }
-            CrewIDs.AddRange(crew.Select(c => c.SequenceID));
+            Crews.AddRange(crew);
             CrewSource = source;
         }
 
@@ -60,56 +60,58 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             {
                 return;
             }
-            foreach (var c in CrewSource.Ship.Crew)
+            foreach (var c in Crews)
             {
-                if (CrewIDs.Contains(c.SequenceID) && c.CrewSource != CrewSource)
+                // Only crew whose home is the source's ship can be moved to it.
+                if (c == null || c.HomeShip != CrewSource.Ship || c.CrewSource == CrewSource)
                 {
-                    // Free capacity means a plain move. The old source loses the crewman and the
-                    // current job is dropped.
-                    if (CrewSource.RemainingCapacity > 0)
+                    continue;
+                }
+                // Free capacity means a plain move. The old source loses the crewman and the
+                // current job is dropped.
+                if (CrewSource.RemainingCapacity > 0)
+                {
+                    c.CrewSource?.UnassignCrew(c);
+                    CrewSource.AssignCrew(c);
+                    c.Job?.UnassignCrew(c);
+                    // On a legally built ship, a crewman who can't walk to the new source is
+                    // sent back to it.
+                    if (c.HomeShip.IsConstructionLegal && !c.HasPathTo(CrewSource))
                     {
-                        c.CrewSource?.UnassignCrewman(c);
-                        CrewSource.AssignCrewman(c);
-                        c.Job?.UnassignCrewman(c);
-                        // On a legally built ship, a crewman who can't walk to the new source is
-                        // sent back to it.
-                        if (c.Ship.IsConstructionLegal && !CrewSource.Part.IsPathContiguousWith(c.CurrentPart, c.CurrentCell))
-                        {
-                            c.ResetToSource();
-                        }
+                        c.ResetToSource();
                     }
-                    else
+                }
+                else
+                {
+                    // A full target can only swap with a crewman who has a source to trade
+                    // back. Without one, the remaining crew are abandoned.
+                    if (c.CrewSource == null)
                     {
-                        // A full target can only swap with a crewman who has a source to trade
-                        // back. Without one, the remaining IDs are abandoned.
-                        if (c.CrewSource == null)
-                        {
-                            break;
-                        }
-                        // Takes the newest assignee outside the requested set, so requested crew
-                        // are never swapped back out.
-                        Crewman? crewmanToSwitch = CrewSource.AssignedCrew.LastOrDefault(c2 => !CrewIDs.Contains(c2.SequenceID));
-                        if (crewmanToSwitch == null)
-                        {
-                            break;
-                        }
-                        // Saved before the unassigns below, because c.CrewSource changes once c is
-                        // reassigned.
-                        CrewSource previousSource = c.CrewSource;
-                        crewmanToSwitch.CrewSource.UnassignCrewman(crewmanToSwitch);
-                        c.CrewSource.UnassignCrewman(c);
-                        CrewSource.AssignCrewman(c);
-                        previousSource.AssignCrewman(crewmanToSwitch);
-                        c.Job?.UnassignCrewman(c);
-                        crewmanToSwitch.Job?.UnassignCrewman(crewmanToSwitch);
-                        if (c.Ship.IsConstructionLegal && !CrewSource.Part.IsPathContiguousWith(c.CurrentPart, c.CurrentCell))
-                        {
-                            c.ResetToSource();
-                        }
-                        if (crewmanToSwitch.Ship.IsConstructionLegal && !previousSource.Part.IsPathContiguousWith(crewmanToSwitch.CurrentPart, crewmanToSwitch.CurrentCell))
-                        {
-                            crewmanToSwitch.ResetToSource();
-                        }
+                        break;
+                    }
+                    // Takes the newest assignee outside the requested set, so requested crew
+                    // are never swapped back out.
+                    CrewSoul? crewmanToSwitch = CrewSource.AssignedCrew.LastOrDefault(c2 => !Crews.Contains(c2));
+                    if (crewmanToSwitch == null)
+                    {
+                        break;
+                    }
+                    // Saved before the unassigns below, because c.CrewSource changes once c is
+                    // reassigned.
+                    CrewSource previousSource = c.CrewSource;
+                    crewmanToSwitch.CrewSource.UnassignCrew(crewmanToSwitch);
+                    c.CrewSource.UnassignCrew(c);
+                    CrewSource.AssignCrew(c);
+                    previousSource.AssignCrew(crewmanToSwitch);
+                    c.Job?.UnassignCrew(c);
+                    crewmanToSwitch.Job?.UnassignCrew(crewmanToSwitch);
+                    if (c.HomeShip.IsConstructionLegal && !c.HasPathTo(CrewSource))
+                    {
+                        c.ResetToSource();
+                    }
+                    if (crewmanToSwitch.HomeShip.IsConstructionLegal && !crewmanToSwitch.HasPathTo(previousSource))
+                    {
+                        crewmanToSwitch.ResetToSource();
                     }
                 }
             }

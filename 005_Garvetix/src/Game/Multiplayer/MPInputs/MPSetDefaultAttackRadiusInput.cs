@@ -20,14 +20,14 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         [Serialize]
         public float? DefaultAttackRadius { get; private set; }
 
-        public MPSetDefaultAttackRadiusInput(Ship ship, float? defaultAttackRadius)
+        public MPSetDefaultAttackRadiusInput(Ship ship, float? attackRadius)
         {
             if (ship == null)
             {
                 throw new ArgumentNullException("ship");
             }
             Ship = ship;
-            DefaultAttackRadius = defaultAttackRadius;
+            DefaultAttackRadius = attackRadius;
         }
 
         /// <summary>

@@ -21,14 +21,14 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         [Serialize]
         public Direction? DefaultAttackRotation { get; private set; }
 
-        public MPSetDefaultAttackRotationInput(Ship ship, Direction? defaultAttackRotation)
+        public MPSetDefaultAttackRotationInput(Ship ship, Direction? attackRotation)
         {
             if (ship == null)
             {
                 throw new ArgumentNullException("ship");
             }
             Ship = ship;
-            DefaultAttackRotation = defaultAttackRotation;
+            DefaultAttackRotation = attackRotation;
         }
 
         /// <summary>

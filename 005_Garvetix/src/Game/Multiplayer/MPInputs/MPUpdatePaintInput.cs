@@ -16,6 +16,12 @@ namespace Garvetix.Game.Multiplayer.MPInputs
     [SerialDerivedType(TypeName = "UpdatePaint")]
     internal class MPUpdatePaintInput : MPInput
     {
+        /// <summary>
+        /// Raised when the confirmed update has been applied. Carried as local data, like the
+        /// events of MPUpdateShipInput, so only the peer that made the input hears it.
+        /// </summary>
+        public event EventHandler<EventArgs> PaintUpdated;
+
         public override bool IsEmpty => !UpdateInfo.HasModifications;
         [Serialize]
         public PaintUpdateInfo UpdateInfo { get; private set; }
@@ -70,6 +76,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             if (pui.CanApply())
             {
                 pui.Apply();
+                PaintUpdated?.Invoke(this, EventArgs.Empty);
             }
             for (int i = 0; i < localOptimisticUpdates.Count; i++)
             {
@@ -87,6 +94,16 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                     i--;
                 }
             }
+        }
+
+        public override object GetLocalData()
+        {
+            return PaintUpdated;
+        }
+
+        public override void SetLocalData(object obj)
+        {
+            PaintUpdated = (EventHandler<EventArgs>)obj;
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
+using Garvetix.Crew;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Parts;
 using Halfling.Network;
@@ -23,7 +24,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         private class Events
         {
             public EventHandler<EventArgs> ShipUpdated;
-            public Action<Crewman> CrewmanAdded;
+            public Action<CrewSoul> CrewmanAdded;
         }
 
         public event EventHandler<EventArgs> ShipUpdated
@@ -43,7 +44,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                 }
             }
         }
-        public event Action<Crewman> CrewmanAdded
+        public event Action<CrewSoul> CrewmanAdded
         {
             add
             {
@@ -207,7 +208,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                 if (isBuild || isRepair)
                 {
                     var eventsAdded = false;
-                    void OnCrewmanAdded(Crewman c)
+                    void OnCrewmanAdded(object? sender, CrewSoul c)
                     {
                         _events?.CrewmanAdded?.Invoke(c);
                     }
@@ -215,7 +216,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                     // someone listens, so crew added at other times is not reported.
                     if (_events?.CrewmanAdded != null)
                     {
-                        sui.Ship.Crew.CrewmanAdded += OnCrewmanAdded;
+                        sui.Ship.Crew.CrewAssigned += OnCrewmanAdded;
                         eventsAdded = true;
                     }
                     // Money is charged before parts are placed. A negative cost pays back into the
@@ -224,7 +225,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                     sui.ApplyPhysical(destroyBlocking);
                     if (eventsAdded)
                     {
-                        sui.Ship.Crew.CrewmanAdded -= OnCrewmanAdded;
+                        sui.Ship.Crew.CrewAssigned -= OnCrewmanAdded;
                     }
                 }
                 if (clearDestroyed)

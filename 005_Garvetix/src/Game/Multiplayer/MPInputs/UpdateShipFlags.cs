@@ -6,5 +6,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs;
 [System.Flags]
 internal enum UpdateShipFlags
 {
-	Build = 1, Repair = 2, DestroyBlocking = 4, ClearDestroyed = 8
+	Build = 1, Repair = 2, DestroyBlocking = 4, ClearDestroyed = 8,
+	/// <summary>Marks a build update that the player made by hand to hire or fire crew.</summary>
+	ManualCrewUpdate = 16
 }

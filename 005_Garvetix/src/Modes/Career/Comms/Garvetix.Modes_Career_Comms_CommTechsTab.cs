@@ -362,7 +362,7 @@ internal class CommTechsTab
             int cost = GetTechCost(game, compartmentRules, FromShip);
             // preserveWhenDead keeps a valid state to charge even if the buying player is dead
             // when the input runs.
-            PlayerState playerState = game.GetPlayerState(playerIndex, preserveWhenDead: true);
+            PlayerState playerState = game.GetPlayerState(playerIndex, createIfNone: true);
             // A cost of zero or less is always accepted, which matches the row's haveEnoughMoney
             // rule. Otherwise the player must hold at least the full cost.
             if (cost > 0 && playerState.Money < cost)

@@ -92,8 +92,8 @@ namespace Garvetix.Modes.Creative.Gui
 			/// The nullable serializer lets a null name travel over the network so clearing can be
 			/// synchronized.
 			/// </summary>
-			[Serialize(OverrideSerializer = typeof(DefaultSerializers.NullableSerializer),
-				OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+			[Serialize(OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer),
+				OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 			public string CustomName { get; private set; }
 
 			public MPSetPOICustomNameInput(ObjectID doodadID, string customName)

@@ -36,7 +36,7 @@ namespace Garvetix.Ships.Crew.Jobs
                     {
                         if (quantity > 0)
                         {
-                            var rules = Extensions.GetResourceRules(resID);
+                            var rules = resID.GetResourceRules();
                             // Rounds up to one worker per full or partial nugget; quantity 25 with
                             // MaxPerNugget 10 gives 3.
                             var workers = (quantity + rules.MaxPerNugget - 1) / rules.MaxPerNugget;

@@ -9,6 +9,8 @@ internal class SensorManager : ShipComponent, Sensor.ISensorManagerMembers, IRea
 {
 	private readonly HashSet<Sensor> _sensors = new HashSet<Sensor>();
 	private float? _sightRadius;
+	private float? _radarRadius;
+	private float? _commsRadius;
 	
 	public int Count => _sensors.Count;
 	public float SightRadius
@@ -37,6 +39,78 @@ internal class SensorManager : ShipComponent, Sensor.ISensorManagerMembers, IRea
 		{
 			Vector2 worldCenter = Ship.WorldCenter;
 			return new Circle(in worldCenter, SightRadius);
+		}
+	}
+	
+	/// <summary>
+	/// Never below the sight radius; a sensor with its own radar radius can raise it. Nebulas the
+	/// ship is in shrink it by their radar range factor, which is why they clear the caches.
+	/// </summary>
+	public float RadarRadius
+	{
+		get
+		{
+			if (_radarRadius == null)
+			{
+				float radarRadius = SightRadius;
+				foreach (Sensor sensor in _sensors)
+				{
+					if (sensor.Rules.RadarRadius != null)
+						radarRadius = radarRadius.Max(sensor.Rules.RadarRadius.Value.GetValue(sensor.Part));
+				}
+				_radarRadius = radarRadius * Ship.Nebulas.RadarRangeFactor;
+			}
+			return _radarRadius.Value;
+		}
+	}
+
+	/// <summary>
+	/// Never below the radar radius; a sensor with its own comms radius can raise it.
+	/// </summary>
+	public float CommsRadius
+	{
+		get
+		{
+			if (_commsRadius == null)
+			{
+				float commsRadius = RadarRadius;
+				foreach (Sensor sensor in _sensors)
+				{
+					if (sensor.Rules.CommsRadius != null)
+						commsRadius = commsRadius.Max(sensor.Rules.CommsRadius.Value.GetValue(sensor.Part));
+				}
+				_commsRadius = commsRadius;
+			}
+			return _commsRadius.Value;
+		}
+	}
+
+	/// <summary>
+	/// The "Det" circles are centred on the physics body rather than the drawn ship, so every peer
+	/// computes the same ones for the simulation.
+	/// </summary>
+	public Circle DetWorldSightCircle
+	{
+		get
+		{
+			Vector2 worldCenter = Ship.Physics.WorldCenter;
+			return new Circle(in worldCenter, SightRadius);
+		}
+	}
+	public Circle DetWorldRadarCircle
+	{
+		get
+		{
+			Vector2 worldCenter = Ship.Physics.WorldCenter;
+			return new Circle(in worldCenter, RadarRadius);
+		}
+	}
+	public Circle DetWorldCommsCircle
+	{
+		get
+		{
+			Vector2 worldCenter = Ship.Physics.WorldCenter;
+			return new Circle(in worldCenter, CommsRadius);
 		}
 	}
 	
@@ -79,7 +153,7 @@ internal class SensorManager : ShipComponent, Sensor.ISensorManagerMembers, IRea
 			throw new ArgumentNullException("s");
 		}
 		_sensors.Add(s);
-		ClearSightRadiusCache();
+		ClearCaches();
 	}
 	
 	void Sensor.ISensorManagerMembers.RemoveSensor(Sensor s)
@@ -89,7 +163,7 @@ internal class SensorManager : ShipComponent, Sensor.ISensorManagerMembers, IRea
 			throw new ArgumentNullException("s");
 		}
 		_sensors.Remove(s);
-		ClearSightRadiusCache();
+		ClearCaches();
 	}
 	
 	/// <summary>
@@ -102,8 +176,19 @@ internal class SensorManager : ShipComponent, Sensor.ISensorManagerMembers, IRea
 		_sightRadius = null;
 	}
 	
-	private void OnPartChanged(object sender, EventArgs e)
+	/// <summary>
+	/// Clears every cached radius, for changes (nebulas entered or left) that touch more than
+	/// sight.
+	/// </summary>
+	public void ClearCaches()
 	{
 		ClearSightRadiusCache();
+		_radarRadius = null;
+		_commsRadius = null;
+	}
+	
+	private void OnPartChanged(object sender, EventArgs e)
+	{
+		ClearCaches();
 	}
 }

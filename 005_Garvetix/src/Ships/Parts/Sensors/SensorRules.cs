@@ -19,6 +19,21 @@ internal class SensorRules : OperationalPartComponentRules
 	[Serialize]
 	[PortableHash]
 	public BuffableFloat SightRadius;
+
+	/// <summary>
+	/// How far the sensor tracks ships on radar. Unset, the sensor's radar reaches as far as its
+	/// sight.
+	/// </summary>
+	[Serialize(Optional = true)]
+	[PortableHash]
+	public BuffableFloat? RadarRadius;
+
+	/// <summary>
+	/// How far the sensor reaches other ships' comms. Unset, it reaches as far as its radar.
+	/// </summary>
+	[Serialize(Optional = true)]
+	[PortableHash]
+	public BuffableFloat? CommsRadius;
 	
 	/// <summary>
 	/// Each part gets its own Sensor bound to these shared rules.

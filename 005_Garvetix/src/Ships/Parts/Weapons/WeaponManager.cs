@@ -58,6 +58,12 @@ class WeaponManager : ShipComponent, Weapon.IWeaponManagerMembers, Emitter.IWeap
 
     public WeaponDirectControlInput? DirectControlInput { get; set; }
 
+    /// <summary>
+    /// While set, no weapon of the ship fires (a space station that is not operating keeps its
+    /// guns quiet). Aiming goes on, so the weapons are ready when it is cleared.
+    /// </summary>
+    public bool SuppressAllWeapons { get; set; }
+
     #endregion
 
     #region Construction
@@ -192,6 +198,63 @@ class WeaponManager : ShipComponent, Weapon.IWeaponManagerMembers, Emitter.IWeap
         }
     }
 
+    /// <summary>
+    /// A target ID every peer allocates in the same order, for targets the simulation itself gives
+    /// (the AI's).
+    /// </summary>
+    public CommandID AllocGlobalTargetID() => Game.AllocGlobalTargetID();
+
+    /// <summary>
+    /// A target ID of the local player, for targets the player gives through an input.
+    /// </summary>
+    public CommandID AllocLocalTargetID() => Game.AllocLocalTargetID();
+
+    /// <summary>
+    /// Removes every explicit target that lies on a ship of the given player, confirmed or
+    /// displayed (the two sides made peace).
+    /// </summary>
+    public void ClearAllWeaponTargetsAtPlayerIndex(int playerIndex)
+    {
+        using var targets = TempList<WeaponTarget>.Alloc();
+        foreach (var weapon in _weapons)
+        {
+            targets.Clear();
+            foreach (var target in weapon.ExplicitTargets)
+            {
+                if (target.Target?.Ship is { } targetShip && targetShip.Metadata.PlayerIndex == playerIndex)
+                {
+                    targets.Add(target);
+                }
+            }
+            for (var i = 0; i < targets.Count; i++)
+            {
+                weapon.ExplicitTargets.RemoveTarget(targets[i]);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The AI firepower rating of the ship: the sum over its operational weapons that count toward
+    /// firepower, each with the ratings of the weapons that target its part (confirmed targets).
+    /// </summary>
+    public float GetTotalFirePower()
+    {
+        var selfTargetMap = new ReversibleDictionary<Weapon, Part>();
+        GetSelfTargetMap(selfTargetMap, true);
+        var ratingCache = new Dictionary<Weapon, float>();
+
+        var total = 0f;
+        for (var i = 0; i < _operationalWeapons.Count; i++)
+        {
+            var weapon = _operationalWeapons[i];
+            if (weapon.ShouldEstimateFirepower)
+            {
+                total += weapon.GetAIFirepowerRating(selfTargetMap, ratingCache);
+            }
+        }
+        return total;
+    }
+
     #endregion
 
     #region Weapon Manager Members
@@ -311,6 +374,7 @@ class WeaponManager : ShipComponent, Weapon.IWeaponManagerMembers, Emitter.IWeap
     /// </summary>
     void FireWeapons(FixedUpdater fixedUpdater, SceneRoot root)
     {
+        if (SuppressAllWeapons) return;
         if (_delayedEmitters.Count > 0)
         {
             using var delayedEmitters = TempList<Emitter>.Alloc();

@@ -1,0 +1,22 @@
+using Halfling.Gui.Components.Text;
+using Halfling.Gui.Layout;
+
+namespace Halfling.Gui;
+
+/// <summary>
+/// Puts a widget in a row behind a label.
+/// </summary>
+public static class LabeledBoxExtensions {
+
+    /// <summary>
+    /// Returns a row of the given height holding a label of the given width, then the widget.
+    /// </summary>
+    public static LayoutBox WrapInLabeledBox(this Widget widget, ITextProvider label, float labelWidth, float height) {
+        var box = new LayoutBox { Height = height };
+        box.AutoSize.AutoHeightMode = AutoSizeMode.Disable;
+        box.Children.LayoutAlgorithm = LayoutAlgorithms.StretchLeftToRight;
+        box.Children.Add(new Label { TextProvider = label, Width = labelWidth });
+        box.Children.Add(widget);
+        return box;
+    }
+}
