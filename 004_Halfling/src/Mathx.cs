@@ -179,6 +179,11 @@ public static class Mathx
 	public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
 	public static T Clamp<T>(T value, T min, T max) where T : IComparable<T>
 		=> value.CompareTo(min) < 0 ? min : value.CompareTo(max) > 0 ? max : value;
+	/// <summary>
+	/// Clamps to the range, both ends included.
+	/// </summary>
+	public static int Clamp(int value, Range<int> range) => Clamp(value, range.Min, range.Max);
+	public static float Clamp(float value, Range<float> range) => Clamp(value, range.Min, range.Max);
 
 	public static float Clamp01(this float value) => Clamp(value, 0f, 1f);
 	public static double Clamp01(double value) => Clamp(value, 0d, 1d);
@@ -234,10 +239,16 @@ public static class Mathx
 	public static uint Lerp(uint from, uint to, double t) => (uint)Math.Round(Lerp((double)from, to, t));
 	public static long Lerp(long from, long to, double t) => (long)Math.Round(Lerp((double)from, to, t));
 	public static ulong Lerp(ulong from, ulong to, double t) => (ulong)Math.Round(Lerp((double)from, to, t));
+	/// <summary>
+	/// The Lerp from the range's Min to its Max.
+	/// </summary>
+	public static float Lerp(Range<float> range, float t) => Lerp(range.Min, range.Max, t);
+	public static int Lerp(Range<int> range, double t) => Lerp(range.Min, range.Max, t);
 
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	public static float UnclampedLerp(float from, float to, float t) => from + (to - from) * t;
 	public static double UnclampedLerp(double from, double to, double t) => from + (to - from) * t;
+	public static float UnclampedLerp(Range<float> range, float t) => UnclampedLerp(range.Min, range.Max, t);
 
 	/// <summary>
 	/// Where value lies between from and to, clamped to [0, 1]. When from equals to the result is 0.
@@ -246,6 +257,11 @@ public static class Mathx
 	public static double InverseLerp(double from, double to, double value) => Clamp01(UnclampedInverseLerp(from, to, value));
 	public static float UnclampedInverseLerp(float from, float to, float value) => from == to ? 0f : (value - from) / (to - from);
 	public static double UnclampedInverseLerp(double from, double to, double value) => from == to ? 0d : (value - from) / (to - from);
+	/// <summary>
+	/// The InverseLerp between the range's Min and its Max.
+	/// </summary>
+	public static float InverseLerp(Range<float> range, float value) => InverseLerp(range.Min, range.Max, value);
+	public static float UnclampedInverseLerp(Range<float> range, float value) => UnclampedInverseLerp(range.Min, range.Max, value);
 
 	/// <summary>
 	/// Quadratic ease: slow start (EaseIn), slow end (EaseOut), or both (EaseInOut, a smoothstep).

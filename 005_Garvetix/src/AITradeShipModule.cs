@@ -155,6 +155,34 @@ namespace Garvetix
 				TradeInProgress = false;
 			}
 
+			/// <summary>
+			/// A gate still in stasis has no ship: the trader moves to the gate's place (the move
+			/// waits on the gate's ID and becomes a follow of the gate once it spawns), and jumps
+			/// out there.
+			/// </summary>
+			private void UpdateForStasisGate(Ship ship, StasisSpawner gateSpawner)
+			{
+				SimRoot sim = ship.Sim;
+				if (ship.Commands.CurConfirmedCommand is MoveCommand c && c.TargetObjectID == gateSpawner.ReservedObjectID)
+				{
+					if (c.IsSatisfied() && ship.Ftl.IsReadyToJump)
+					{
+						TradeRoutesManager trm = ((CareerSimModeManager)sim.Mode).TradeRoutes;
+						ship.Renderer.AnimateFtlJumpOut(ship.DetWorldCenter.DirectionTo(gateSpawner.Location));
+						_ftlRemoveAt = sim.LogicalTime + trm.Rules.FtlRemoveDelay;
+					}
+				}
+				else
+				{
+					ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), gateSpawner.Location, null, CollisionAvoidanceFlags.All)
+					{
+						TargetObjectID = gateSpawner.ReservedObjectID
+					}, false, true);
+					_ftlRemoveAt = null;
+				}
+				TradeInProgress = false;
+			}
+
 			private void UpdateForPhysicalStation(TradeRoutesManager trm, Ship ship, Ship stationShip)
 			{
 				if (ship.Commands.CurConfirmedCommand is FollowCommand c && c.Target == stationShip)
@@ -167,7 +195,7 @@ namespace Garvetix
 							TradeInProgress = false;
 						}
 					}
-					else if (ship.DetWorldCenter.DistanceSquaredTo(c.GetDestination().Item1) <= trm.Rules.DestinationReachedDistance.Squared() && (ship.Physics.Body.LinearVelocity.LengthSquared() <= trm.Rules.DestinationReachedSpeed))
+					else if (ship.DetWorldCenter.DistanceSquaredTo(c.GetDestination().Item1) <= trm.Rules.DestinationReachedDistance.Squared() && (ship.Physics.Body.LinearVelocity.LengthSquared <= trm.Rules.DestinationReachedSpeed))
 					{
 						// DestinationID is non-null here, because the destination was resolved
 						// from it on this tick. A full station sends the ship on to another stop.

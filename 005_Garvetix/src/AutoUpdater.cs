@@ -176,12 +176,12 @@ static class AutoUpdater
             {
                 PercentileRect = new Halfling.Geometry.Rect(30, 70, 40, 25),
                 TextProvider = Localization.Strings.KeyString("Misc/Cancel"),
-                Hotkey = Input.Inputs.General.Cancel,
+                Hotkey = Garvetix.Input.Inputs.General.Cancel,
             };
             _cancelButton.Clicked += OnCanceled;
             topBox.AddChild(_cancelButton);
 
-            BeforeFrameDraw += OnBeforeDraw;
+            RootWidget.BeforeFrameDraw += OnBeforeDraw;
 
             Gui.WidgetRules.AddDialogTweens(this);
         }

@@ -234,6 +234,21 @@ namespace Garvetix
                 stream.WriteByte((byte)characters[i]);
         }
 
+        /// <summary>
+        /// Reads the gzip data from the stream's position to its end and returns it unpacked, in a
+        /// memory stream at its start. The source stream stays open.
+        /// </summary>
+        public static MemoryStream DecompressGzip(this Stream stream)
+        {
+            if (stream == null) throw new ArgumentNullException(nameof(stream));
+
+            var result = new MemoryStream();
+            using (var gzip = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress, true))
+                gzip.CopyTo(result);
+            result.Position = 0;
+            return result;
+        }
+
         public static bool CheckHeader(this Stream stream, params char[] characters)
         {
             if (stream == null) throw new ArgumentNullException(nameof(stream));
@@ -256,6 +271,15 @@ namespace Garvetix
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// <see cref="WidgetRules.AddChildrenLocationTweens{TChild}"/> for the children of a widget.
+        /// </summary>
+        public static void AddChildrenLocationTweens<TChild>(this Halfling.Gui.Components.Children.WidgetChildren<TChild> children)
+            where TChild : Widget
+        {
+            WidgetRules.AddChildrenLocationTweens(children);
         }
 
         public static ShaderConstantCollection GetShaderConstants(this Material gs)

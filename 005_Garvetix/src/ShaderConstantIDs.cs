@@ -128,5 +128,52 @@ namespace Garvetix
 		public static readonly ShaderConstantID LerpFrom = ShaderConstantID.Allocate("_lerpFrom", ShaderConstantType.Float);
 
 		public static readonly ShaderConstantID LerpTo = ShaderConstantID.Allocate("_lerpTo", ShaderConstantType.Float);
+
+		/// <summary>
+		/// The space crew's normals, split over two textures: x and y in one, z and alpha in the
+		/// other.
+		/// </summary>
+		public static readonly ShaderConstantID NormalsXYTexture = ShaderConstantID.Allocate("_normalsXYTexture", ShaderConstantType.Texture);
+
+		public static readonly ShaderConstantID NormalsZATexture = ShaderConstantID.Allocate("_normalsZATexture", ShaderConstantType.Texture);
+
+		/// <summary>
+		/// A crewman's colours, tinting the parts of the crew sprites.
+		/// </summary>
+		public static readonly ShaderConstantID ShirtColor = ShaderConstantID.Allocate("_shirtColor", ShaderConstantType.Vector4);
+
+		public static readonly ShaderConstantID SkinColor = ShaderConstantID.Allocate("_skinColor", ShaderConstantType.Vector4);
+
+		public static readonly ShaderConstantID HairColor = ShaderConstantID.Allocate("_hairColor", ShaderConstantType.Vector4);
+
+		/// <summary>
+		/// The way a transfer bar runs: the sign of the transfer in progress.
+		/// </summary>
+		public static readonly ShaderConstantID TransferDirection = ShaderConstantID.Allocate("_transferDirection", ShaderConstantType.Float);
+
+		/// <summary>
+		/// Planet layers: how dark a layer is, and how fast it turns.
+		/// </summary>
+		public static readonly ShaderConstantID Darkness = ShaderConstantID.Allocate("_darkness", ShaderConstantType.Float);
+
+		public static readonly ShaderConstantID RotSpeed = ShaderConstantID.Allocate("_rotSpeed", ShaderConstantType.Float);
+
+		/// <summary>
+		/// A planet's waves: two normal maps and how far each weighs in the blend.
+		/// </summary>
+		public static readonly ShaderConstantID NormalsTexture = ShaderConstantID.Allocate("_normalsTexture", ShaderConstantType.Texture);
+
+		public static readonly ShaderConstantID NormalsTexture2 = ShaderConstantID.Allocate("_normalsTexture2", ShaderConstantType.Texture);
+
+		public static readonly ShaderConstantID WaveT1 = ShaderConstantID.Allocate("_waveT1", ShaderConstantType.Float);
+
+		public static readonly ShaderConstantID WaveT2 = ShaderConstantID.Allocate("_waveT2", ShaderConstantType.Float);
+
+		/// <summary>
+		/// The turn and scale pivot quads apply about their pivots (batched nine-slices).
+		/// </summary>
+		public static readonly ShaderConstantID PivotRotate = ShaderConstantID.Allocate("_pivotRotate", ShaderConstantType.Float);
+
+		public static readonly ShaderConstantID PivotScale = ShaderConstantID.Allocate("_pivotScale", ShaderConstantType.Float);
 	}
 }

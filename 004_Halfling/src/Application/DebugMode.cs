@@ -10,7 +10,7 @@ public enum DebugMode
     ShowFpsFollowsCursor,
 
     // Other names the game's widgets use for these values.
-    All = ShowFpsInCorner,
+    All = ShowFpsFollowsCursor,
     OneCorner = ShowFpsInCorner,
     Off = ShowNone,
 }

@@ -15,6 +15,8 @@ namespace Halfling.Audio
         public class CreationParameters
         {
             public AbsolutePath Filepath { get; }
+            /// <summary>Same as <see cref="Filepath"/>.</summary>
+            public AbsolutePath FilePath => Filepath;
             public StreamingMode StreamingMode { get; }
 
             public CreationParameters(AbsolutePath filepath, StreamingMode streamingMode)

@@ -11,5 +11,10 @@ namespace Halfling.Collections
         /// The index of the first element equal to <paramref name="item"/>, or -1 when there is none.
         /// </summary>
         public static int IndexOf<T>(this T[] array, T item) => Array.IndexOf(array, item);
+
+        /// <summary>
+        /// The index of the first element that matches, or -1 when there is none.
+        /// </summary>
+        public static int FindIndex<T>(this T[] array, Predicate<T> match) => Array.FindIndex(array, match);
     }
 }

@@ -13,7 +13,7 @@ namespace Halfling.Collections
 
         public T Object { get; }
 
-        public TWeight Weight { get; }
+        public TWeight Weight { get; set; }
 
         public override string ToString() => $"{Object} ({Weight})";
     }

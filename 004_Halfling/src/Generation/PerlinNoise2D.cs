@@ -13,6 +13,10 @@ namespace Halfling.Generation
 		public Vector2 GridSize { get; set; }
 		[Serialize(Optional = true)]
 		public IntVector2 Repeat { get; set; }
+		/// <summary>The X of <see cref="Repeat"/>.</summary>
+		public int RepeatX { get => Repeat.X; set => Repeat = new IntVector2(value, Repeat.Y); }
+		/// <summary>The Y of <see cref="Repeat"/>.</summary>
+		public int RepeatY { get => Repeat.Y; set => Repeat = new IntVector2(Repeat.X, value); }
 		[Serialize(Optional = true)]
 		public int Octaves { get; set; }
 		[Serialize(Optional = true)]

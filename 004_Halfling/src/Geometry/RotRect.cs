@@ -47,6 +47,14 @@ namespace Halfling.Geometry
             Rotation = rotation;
         }
 
+        /// <summary>
+        /// The rectangle of no size at <paramref name="location"/>, unturned.
+        /// </summary>
+        public RotRect(in Vector2 location)
+            : this(in location, Vector2.Zero, Direction.Zero)
+        {
+        }
+
         public RotRect(in Vector2 location, in Vector2 size, Direction rotation)
         {
             Rect = new Rect(in location, in size);
@@ -294,6 +302,7 @@ namespace Halfling.Geometry
         public static RotRect operator -(in RotRect rr, in Vector2 offset) => new RotRect(rr.Rect - offset, rr.Location - offset, rr.Rotation);
 
         public static implicit operator RotRect(in Rect rect) => new RotRect(in rect, Direction.Zero);
+        public static implicit operator RotRect(in IntRect rect) => new RotRect((Rect)rect, Direction.Zero);
 
         #endregion
 

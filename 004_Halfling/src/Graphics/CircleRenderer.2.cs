@@ -31,5 +31,27 @@ namespace Halfling.Graphics
         {
             CopyFrom((IMaterial)null!);
         }
+
+        /// <summary>
+        /// A ring of <paramref name="quadCount"/> quads showing <paramref name="texture"/> (none for plain
+        /// white), <paramref name="thickness"/> wide from <paramref name="innerRadius"/> outwards.
+        /// </summary>
+        public CircleRenderer(Texture? texture, float thickness, float innerRadius, int quadCount)
+            : this()
+        {
+            Texture = texture!;
+            Thickness = thickness;
+            InnerRadius = innerRadius;
+            QuadCount = quadCount;
+        }
+
+        /// <summary>
+        /// A renderer with the settings of <paramref name="copyFrom"/> (see <see cref="CopyFrom(CircleRenderer)"/>).
+        /// </summary>
+        public CircleRenderer(CircleRenderer copyFrom)
+            : this()
+        {
+            CopyFrom(copyFrom);
+        }
     }
 }

@@ -74,21 +74,21 @@ public partial class ContextMenu : ScrollBox
 	public void ShowNear(IGuiRoot root, Vector2 screenLoc) { ShowNear(root, new Rect(screenLoc, Vector2.One), Corner.TopLeft, Corner.TopLeft); }
 	public void ShowNearCursor(IGuiRoot root) { ShowNear(root, root.UIMouseLocation); }
 
-	public MenuItem AddItem(string name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null)
+	public MenuItem AddItem(string name, ISprite? icon = null, EventHandler<EventArgs>? onClick = null)
 	{
 		var item = new MenuItem();
 		item.Text = name;
 		if (icon != null) { item.IconSprite.SelfActive = true; item.IconSprite.CopySpriteFrom(icon); }
-		if (onClicked != null) { item.Clicked += onClicked; }
+		if (onClick != null) { item.Clicked += onClick; }
 		AddChild(item);
 		return item;
 	}
-	public MenuItem AddItem(ITextProvider name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null)
+	public MenuItem AddItem(ITextProvider name, ISprite? icon = null, EventHandler<EventArgs>? onClick = null)
 	{
 		var item = new MenuItem();
 		item.TextProvider = name;
 		if (icon != null) { item.IconSprite.SelfActive = true; item.IconSprite.CopySpriteFrom(icon); }
-		if (onClicked != null) { item.Clicked += onClicked; }
+		if (onClick != null) { item.Clicked += onClick; }
 		AddChild(item);
 		return item;
 	}

@@ -1,4 +1,5 @@
 using Halfling.Application;
+using Halfling.Async;
 using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -11,6 +12,7 @@ using Halfling.Gui.Components.ToolTips;
 using Halfling.Serialization;
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace Halfling.Gui;
 
@@ -72,6 +74,7 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
     private event EventHandler<EventArgs>? e_afterFrameInput;
 
     private readonly SimpleRectProvider _rectProvider;
+    private readonly UntilIntTaskQueue _inputTasks = new UntilIntTaskQueue();
     private readonly RenderTreeRoot _renderTree = new RenderTreeRoot();
     private readonly List<Widget> _dropTargets = new();
     private readonly PriorityQueue<Action<IGuiRoot>, (int, long)> _preDrawCallbacks = new();
@@ -133,6 +136,12 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
 
     public IRectProvider RectProvider => _rectProvider;
 
+    /// <summary>
+    /// Gets whether a widget took the mouse in the last input frame, so what lies behind the
+    /// tree (a game world) should leave it alone.
+    /// </summary>
+    public bool Reacted { get; private set; }
+
     public float UIScale => GlobalUIScale;
 
     public Vector2 UIMouseLocation => TransformToUI(App.Mouse.Location);
@@ -151,6 +160,21 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
     public Vector2 TransformToUI(Vector2 windowPoint) {
         return windowPoint / UIScale;
     }
+
+    public Vector2 TransformToPixels(Vector2 uiPoint) {
+        return uiPoint * UIScale;
+    }
+
+    public Rect TransformToPixels(Rect uiRect) {
+        return new Rect(uiRect.X * UIScale, uiRect.Y * UIScale, uiRect.Width * UIScale, uiRect.Height * UIScale);
+    }
+
+    public Matrix PixelToUIMatrix => Matrix.Scaling(1f / UIScale, 1f / UIScale);
+
+    /// <summary>
+    /// Gets or sets the audio group for widget sounds that name none.
+    /// </summary>
+    public AudioGroup? DefaultAudioGroup { get; set; }
 
     public void AddOneTimePreDrawCallback(Action<IGuiRoot> callback, int priority) {
         if (callback is null) throw new ArgumentNullException(nameof(callback));
@@ -197,6 +221,7 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
     /// front (drop targets, last added first) to back.
     /// </summary>
     public virtual void Input() {
+        _inputTasks.Value++;
         RefreshScreenRect();
         RunCallbacks(_preInputOrDrawCallbacks);
 
@@ -208,14 +233,23 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
             reacted = ((IChildWidget)_dropTargets[i]).OnMouseInParent(reacted) || reacted;
         }
         if (p_rootWidget is not null) {
-            ((IChildWidget)p_rootWidget).OnMouseInParent(reacted);
+            reacted = ((IChildWidget)p_rootWidget).OnMouseInParent(reacted) || reacted;
         }
+        Reacted = reacted;
 
         // The state shows the cursor a widget asked for, or the director's default.
         SetStateCursor(_requestedCursor);
 
         e_afterFrameInput?.Invoke(this, EventArgs.Empty);
         OutputRetrievable?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// Sleeps the async task (without blocking) until <paramref name="count"/> more input frames of
+    /// this root have started; only a root on the director's stack that takes input gets them.
+    /// </summary>
+    public Task UntilInput(int count = 1) {
+        return _inputTasks.UntilDelta(count);
     }
 
     void ICursorRequester.RequestCursor(Cursor cursor) {

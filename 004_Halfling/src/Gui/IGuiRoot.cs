@@ -1,4 +1,6 @@
+using Halfling.Audio;
 using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.Gui.Components.Rects;
 using System;
 
@@ -34,6 +36,26 @@ public interface IGuiRoot {
     /// Turns a point in window pixels into UI space.
     /// </summary>
     Vector2 TransformToUI(Vector2 windowPoint);
+
+    /// <summary>
+    /// Transforms a point in UI units to window pixels.
+    /// </summary>
+    Vector2 TransformToPixels(Vector2 uiPoint);
+
+    /// <summary>
+    /// Transforms a rect in UI units to window pixels.
+    /// </summary>
+    Rect TransformToPixels(Rect uiRect);
+
+    /// <summary>
+    /// Gets the transform from window pixels to UI units.
+    /// </summary>
+    Matrix PixelToUIMatrix { get; }
+
+    /// <summary>
+    /// Gets the audio group for widget sounds that name none, or null.
+    /// </summary>
+    AudioGroup? DefaultAudioGroup { get; }
 
     /// <summary>
     /// Runs the callback once before the next draw. Callbacks run in ascending priority; those

@@ -81,9 +81,9 @@ public class MenuCategory : Button {
     public MenuCategory() : this(Default) {
     }
 
-    public MenuItem AddItem(string name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null) => CloseOnClick(MenuBox.AddItem(name, icon, onClicked));
+    public MenuItem AddItem(string name, ISprite? icon = null, EventHandler<EventArgs>? onClick = null) => CloseOnClick(MenuBox.AddItem(name, icon, onClick));
 
-    public MenuItem AddItem(ITextProvider name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null) => CloseOnClick(MenuBox.AddItem(name, icon, onClicked));
+    public MenuItem AddItem(ITextProvider name, ISprite? icon = null, EventHandler<EventArgs>? onClick = null) => CloseOnClick(MenuBox.AddItem(name, icon, onClick));
 
     public MenuToggleItem AddToggleItem(ToggleButton.Style style, string name, bool selected = false, ISprite? icon = null, EventHandler<EventArgs>? onSelectedChanged = null) =>
         CloseOnClick(MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged));

@@ -28,9 +28,9 @@ public class MenuSubCategory : MenuItem {
     public MenuSubCategory() : this(Default) {
     }
 
-    public MenuItem AddItem(string name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null) => MenuBox.AddItem(name, icon, onClicked);
+    public MenuItem AddItem(string name, ISprite? icon = null, EventHandler<EventArgs>? onClick = null) => MenuBox.AddItem(name, icon, onClick);
 
-    public MenuItem AddItem(ITextProvider name, ISprite? icon = null, EventHandler<EventArgs>? onClicked = null) => MenuBox.AddItem(name, icon, onClicked);
+    public MenuItem AddItem(ITextProvider name, ISprite? icon = null, EventHandler<EventArgs>? onClick = null) => MenuBox.AddItem(name, icon, onClick);
 
     public MenuToggleItem AddToggleItem(ToggleButton.Style style, string name, bool selected = false, ISprite? icon = null, EventHandler<EventArgs>? onSelectedChanged = null) =>
         MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged);

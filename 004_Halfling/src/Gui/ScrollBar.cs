@@ -166,6 +166,12 @@ public class ScrollBar : LayoutBox {
     public ScrollBar(Direction direction) : this(direction == Direction.Horizontal ? DefaultHorizontal : DefaultVertical) {
     }
 
+    /// <summary>
+    /// A horizontal bar with the settings of DefaultHorizontal.
+    /// </summary>
+    public ScrollBar() : this(DefaultHorizontal) {
+    }
+
     public void CopySettingsFrom(ScrollBar other) {
         if (other is null) throw new ArgumentNullException(nameof(other));
 

@@ -6,6 +6,7 @@ using Halfling.Gui.Components.Focus;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Components.Toggles;
+using Halfling.Input;
 using Halfling.Serialization;
 using System;
 
@@ -13,11 +14,13 @@ namespace Halfling.Gui;
 
 /// <summary>
 /// A box the user types text into. Pressing it focuses it; while focused, its TextEditController
-/// (on InternalTextField) takes the typed characters. The text shows through
-/// StateEnabledTextRenderer, or StateDisabledTextRenderer while input is disabled.
+/// (on InternalTextField) takes the typed characters and TextCaretRenderer shows the caret, and
+/// MouseTextSelector places the caret and selects with the mouse. The text shows through
+/// StateEnabledTextRenderer, or StateDisabledTextRenderer while input is disabled. The field is
+/// the provider of its own text, so other widgets can show or read it.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
-public class TextEditField : Widget {
+public class TextEditField : Widget, ITextProvider {
 
     /// <summary>
     /// The kinds of text field the defaults are made for.
@@ -76,6 +79,13 @@ public class TextEditField : Widget {
 
     private readonly SimpleTextProvider _text = new SimpleTextProvider();
     private readonly WidgetChildren<Widget> _internalChildren;
+    private bool _blockOtherInputWhileFocused;
+    private bool _blocking;
+
+    // The fields blocking other input now, and the filter that was set before the first of them.
+    private static int s_blockingFields;
+    private static IInputFilter? s_filterBeforeBlocking;
+    private static readonly IInputFilter s_keyboardBlock = new KeyboardBlockFilter();
 
     public WidgetNineSlice NineSlice { get; }
 
@@ -93,6 +103,10 @@ public class TextEditField : Widget {
     public WidgetTextSelection TextSelection { get; }
 
     public WidgetTextEditController TextEditController { get; }
+
+    public WidgetTextCaretRenderer TextCaretRenderer { get; }
+
+    public WidgetMouseTextSelector MouseTextSelector { get; }
 
     [Serialize(Optional = true)]
     public Style FieldStyle { get; private set; }
@@ -116,6 +130,20 @@ public class TextEditField : Widget {
     public int MaxLines {
         get => TextEditController.MaxLines;
         set => TextEditController.MaxLines = value;
+    }
+
+    /// <summary>
+    /// Gets or sets whether the keyboard's keys read as up for everything else while the field
+    /// holds focus (through App.Input.InputFilter), so typing does not also trigger shortcuts. The
+    /// typed characters still reach the field, and the mouse buttons stay readable.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public bool BlockOtherInputWhileFocused {
+        get => _blockOtherInputWhileFocused;
+        set {
+            _blockOtherInputWhileFocused = value;
+            UpdateInputBlock();
+        }
     }
 
     public TextEditField(TextEditField? copySettingsFrom) : base(null) {
@@ -142,12 +170,21 @@ public class TextEditField : Widget {
         TextEditController = new WidgetTextEditController(_text, TextSelection);
         InternalTextField.Components.Add(TextEditController);
 
+        MouseTextSelector = new WidgetMouseTextSelector(StateEnabledTextRenderer, TextSelection);
+        InternalTextField.Components.Add(MouseTextSelector);
+
+        TextCaretRenderer = new WidgetTextCaretRenderer(StateEnabledTextRenderer, TextSelection);
+        InternalTextField.Components.Add(TextCaretRenderer);
+
         // Typing goes only to the focused field.
         InternalTextField.ComponentToggles[TextEditController] = new FocusStateToggle(FocusController, true);
+        InternalTextField.ComponentToggles[TextCaretRenderer] = new FocusStateToggle(FocusController, true);
         ComponentToggles[StateEnabledTextRenderer] = new InputActiveToggle(this, true);
         ComponentToggles[StateDisabledTextRenderer] = new InputActiveToggle(this, false);
 
         _text.TextChanged += OnTextChanged;
+        FocusController.Focused += (_, _) => UpdateInputBlock();
+        FocusController.Defocused += (_, _) => UpdateInputBlock();
 
         AutoSize.DesiredSizeProvider = new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Add, NineSlice,
             new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateEnabledTextRenderer, StateDisabledTextRenderer));
@@ -167,6 +204,17 @@ public class TextEditField : Widget {
     public TextEditField() : this(DefaultSingleLine) {
     }
 
+    /// <summary>
+    /// A field with the settings of the default for the style.
+    /// </summary>
+    public TextEditField(Style style) : this(style switch {
+        Style.SingleLinePassword => DefaultSingleLinePassword,
+        Style.MultiLine => DefaultMultiLine,
+        Style.MultiLineWrapped => DefaultMultiLineWrapped,
+        _ => DefaultSingleLine,
+    }) {
+    }
+
     public void CopySettingsFrom(TextEditField other) {
         if (other is null) throw new ArgumentNullException(nameof(other));
 
@@ -176,7 +224,10 @@ public class TextEditField : Widget {
             StateDisabledTextRenderer.CopySettingsFrom(other.StateDisabledTextRenderer);
             FocusController.CopySettingsFrom(other.FocusController);
             TextEditController.CopySettingsFrom(other.TextEditController);
+            TextCaretRenderer.CopySettingsFrom(other.TextCaretRenderer);
+            MouseTextSelector.CopySettingsFrom(other.MouseTextSelector);
             FieldStyle = other.FieldStyle;
+            BlockOtherInputWhileFocused = other.BlockOtherInputWhileFocused;
             _internalChildren.CopySettingsFrom(other._internalChildren);
 
             // The renderers copied the other field's text; they show this field's own.
@@ -204,10 +255,35 @@ public class TextEditField : Widget {
         }
         field.StateEnabledTextRenderer.Color = Color.White;
         field.StateDisabledTextRenderer.Color = new Color(0.5f, 0.5f, 0.5f);
+        field.TextCaretRenderer.CaretColor = Color.White;
 
         field.TextEditController.AllowNewLines = style is Style.MultiLine or Style.MultiLineWrapped;
         field.MaxLines = field.TextEditController.AllowNewLines ? int.MaxValue : 1;
         return field;
+    }
+
+    /// <summary>
+    /// Starts blocking other input when the field is focused with BlockOtherInputWhileFocused set,
+    /// and stops when either goes; the filter set before is put back once no field blocks.
+    /// </summary>
+    private void UpdateInputBlock() {
+        bool block = _blockOtherInputWhileFocused && FocusController.IsFocused;
+        if (block == _blocking || App.Input is null) {
+            return;
+        }
+        _blocking = block;
+        if (block) {
+            if (s_blockingFields++ == 0) {
+                s_filterBeforeBlocking = App.Input.InputFilter;
+            }
+            App.Input.InputFilter = s_keyboardBlock;
+        }
+        else if (--s_blockingFields == 0) {
+            if (App.Input.InputFilter == s_keyboardBlock) {
+                App.Input.InputFilter = s_filterBeforeBlocking;
+            }
+            s_filterBeforeBlocking = null;
+        }
     }
 
     private void OnTextChanged(object? sender, ValueChangedEventArgs<string> e) {
@@ -222,5 +298,12 @@ public class TextEditField : Widget {
         string shown = FieldStyle == Style.SingleLinePassword ? new string('*', _text.Text.Length) : _text.Text;
         StateEnabledTextRenderer.Text = shown;
         StateDisabledTextRenderer.Text = shown;
+    }
+
+    /// <summary>
+    /// Refuses the keyboard's keys, lets the mouse buttons through.
+    /// </summary>
+    private sealed class KeyboardBlockFilter : IInputFilter {
+        public bool AllowsInput(InputButtonID button) => button >= InputButtonID.MouseLeft;
     }
 }

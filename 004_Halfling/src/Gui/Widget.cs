@@ -2405,6 +2405,15 @@ public partial class Widget : IChildWidget, IFrameEvents, IActiveStateToggled, I
     public partial class WidgetRenderSettings {
 
         /// <summary>
+        /// Gets or sets the screen rect this widget and its descendants are clipped to when drawn,
+        /// or null for none.
+        /// </summary>
+        public Rect? Clipper {
+            get => _widget._renderNode.Clipper;
+            set => _widget._renderNode.Clipper = value;
+        }
+
+        /// <summary>
         /// Gets the translation / offset to apply to this Widget when rendering.
         /// </summary>
         public Vector2 LocationOffset {

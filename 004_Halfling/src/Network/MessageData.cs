@@ -132,11 +132,13 @@ namespace Halfling.Network
         }
 
         /// <summary>
-        /// Adds a reference; each needs a matching <see cref="Release"/>.
+        /// Adds a reference; each needs a matching <see cref="Release"/>. Disposing the returned value gives it
+        /// back, so <c>using (data.Retain())</c> keeps the message alive for a block.
         /// </summary>
-        public void Retain()
+        public Releaser Retain()
         {
             Interlocked.Increment(ref _refCount);
+            return new Releaser(this);
         }
 
         /// <summary>
@@ -155,5 +157,20 @@ namespace Halfling.Network
         /// Same as <see cref="Release"/>.
         /// </summary>
         public void Dispose() => Release();
+
+        /// <summary>
+        /// Gives back the reference taken by <see cref="Retain"/> when disposed.
+        /// </summary>
+        public readonly struct Releaser : IDisposable
+        {
+            private readonly MessageData _data;
+
+            internal Releaser(MessageData data)
+            {
+                _data = data;
+            }
+
+            public void Dispose() => _data?.Release();
+        }
     }
 }

@@ -30,6 +30,8 @@ namespace Halfling.Network
     /// <item>Ack: [byte stream index][UInt32 sequence] for each reliable Data received.</item>
     /// <item>Disconnect: [byte 1 if a message follows][message], resent until DisconnectAck.</item>
     /// <item>Ping/Pong: [Double send time], sent after a second without traffic; they measure latency.</item>
+    /// <item>Broadcast: [UInt64 sender ID][byte stream index][message], sent to the broadcast address on the
+    /// <see cref="Broadcaster"/>'s port and read only by the Broadcaster's socket.</item>
     /// </list>
     /// A connection that hears nothing for <see cref="ConnectionTimeout"/> closes with
     /// <see cref="DisconnectionCause.ConnectionFailure"/>.
@@ -48,9 +50,11 @@ namespace Halfling.Network
             DisconnectAck,
             Ping,
             Pong,
+            Broadcast,
         }
 
         private const int HEADER_SIZE = 5;
+        private const int BROADCAST_HEADER_SIZE = HEADER_SIZE + 9;
         private const double KEEP_ALIVE_INTERVAL = 1.0;
         private const double CLOSE_FLUSH_TIME = 2.0;
         private const double CLOSE_TIME = 4.0;
@@ -97,6 +101,12 @@ namespace Halfling.Network
         /// A channel over all open connections: it sends to each and receives what any of them receives.
         /// </summary>
         public IChannel Multicaster { get; }
+
+        /// <summary>
+        /// A channel to every messenger of the same application on the local network, or null when the
+        /// messenger was made without a broadcast port.
+        /// </summary>
+        public Broadcaster? Broadcaster { get; }
 
         /// <summary>
         /// Where this messenger is.
@@ -165,7 +175,21 @@ namespace Halfling.Network
             _socket.PacketReceivedAsync += OnPacketReceivedAsync;
         }
 
-        private static IVirtualSocket CreateSocket(int port) => new NonVirtualSocket(new UdpClient(new IPEndPoint(IPAddress.Any, port)), null, true);
+        /// <summary>
+        /// Constructor: opens a UDP socket (IPv4, all local addresses) on <paramref name="port"/>, with a
+        /// <see cref="Broadcaster"/> on <paramref name="broadcastPort"/>.
+        /// </summary>
+        /// <param name="appID">The application ID; only messengers with the same one talk to each other.</param>
+        /// <param name="port">The UDP port, or 0 for any free one.</param>
+        /// <param name="broadcastPort">The UDP port every messenger of the application broadcasts to and listens on.</param>
+        public NetworkMessenger(int appID, int port, int broadcastPort)
+            : this(appID, CreateSocket(port))
+        {
+            Broadcaster = new Broadcaster(this, broadcastPort);
+        }
+
+        // Broadcasting is allowed so the Broadcaster's messages leave from this socket, with its address.
+        private static IVirtualSocket CreateSocket(int port) => new NonVirtualSocket(new UdpClient(new IPEndPoint(IPAddress.Any, port)) { EnableBroadcast = true }, null, true);
 
         private static ulong NewID()
         {
@@ -195,6 +219,7 @@ namespace Halfling.Network
 
                 while(_received.TryDequeue(out var datagram))
                     ProcessPacket(datagram.Data, datagram.Sender);
+                Broadcaster?.DeliverReceived();
                 InvokeBeforeSendMessages();
 
                 double now = Now;
@@ -223,6 +248,7 @@ namespace Halfling.Network
                     State = NetworkMessengerState.Shutdown;
                     _socket.PacketReceivedAsync -= OnPacketReceivedAsync;
                     _socket.Close();
+                    Broadcaster?.OnMessengerShutdown();
                     _shutdown!.TrySetResult(null);
                 }
             }
@@ -271,6 +297,58 @@ namespace Halfling.Network
             var addresses = await Dns.GetHostAddressesAsync(address);
             var target = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses.First();
             return await ConnectTo(new IPEndPoint(target, port), copy);
+        }
+
+        /// <summary>
+        /// Reads an address typed by a user: an IP address or a host name (looked up, IPv4 first), optionally
+        /// followed by ":port"; an IPv6 address with a port is written in brackets ("[::1]:35862").
+        /// </summary>
+        /// <param name="address">The address.</param>
+        /// <param name="defaultPort">The port when <paramref name="address"/> names none.</param>
+        /// <exception cref="FormatException">The address or its port is malformed.</exception>
+        /// <exception cref="SocketException">The host name cannot be looked up.</exception>
+        public IPEndPoint ParseIPEndPoint(string address, int defaultPort)
+        {
+            if(address == null)
+                throw new ArgumentNullException(nameof(address));
+
+            string host = address.Trim();
+            string? portText = null;
+            if(host.StartsWith('['))
+            {
+                int close = host.IndexOf(']');
+                if(close < 0 || (close + 1 < host.Length && host[close + 1] != ':'))
+                    throw new FormatException($"'{address}' is not a valid address.");
+                if(close + 1 < host.Length)
+                    portText = host.Substring(close + 2);
+                host = host.Substring(1, close - 1);
+            }
+            else
+            {
+                // Only one colon separates a port; more make a bare IPv6 address.
+                int colon = host.IndexOf(':');
+                if(colon >= 0 && colon == host.LastIndexOf(':'))
+                {
+                    portText = host.Substring(colon + 1);
+                    host = host.Substring(0, colon);
+                }
+            }
+            if(host.Length == 0)
+                throw new FormatException($"'{address}' is not a valid address.");
+
+            int port = defaultPort;
+            if(portText != null && (!int.TryParse(portText, out port) || port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort))
+                throw new FormatException($"'{portText}' is not a valid port.");
+
+            if(!IPAddress.TryParse(host, out var ip))
+            {
+                if(Uri.CheckHostName(host) != UriHostNameType.Dns)
+                    throw new FormatException($"'{address}' is not a valid address.");
+                var addresses = Dns.GetHostAddresses(host);
+                ip = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses.FirstOrDefault()
+                    ?? throw new FormatException($"'{host}' has no address.");
+            }
+            return new IPEndPoint(ip, port);
         }
 
         /// <summary>
@@ -447,6 +525,7 @@ namespace Halfling.Network
                         }
                         break;
                     case PacketType.Empty:
+                    case PacketType.Broadcast:
                         return;
                 }
 
@@ -458,6 +537,49 @@ namespace Halfling.Network
                 // A truncated datagram is dropped like a lost one.
             }
         }
+
+        /// <summary>
+        /// Sends <paramref name="data"/> as a Broadcast packet to the broadcast address on <paramref name="port"/>.
+        /// </summary>
+        internal void SendBroadcast(MessageData data, byte streamIndex, int port)
+        {
+            lock(_sync)
+            {
+                var writer = BeginPacket(PacketType.Broadcast);
+                writer.Write(UniqueID);
+                writer.Write(streamIndex);
+                data.WriteTo(writer, false);
+                SendPacket(new IPEndPoint(IPAddress.Broadcast, port));
+            }
+        }
+
+        /// <summary>
+        /// The message of a Broadcast packet another messenger of this application sent, or null for any other
+        /// datagram (this messenger's own broadcasts included). The caller releases the message.
+        /// </summary>
+        internal Message? ReadBroadcast(byte[] packet, IPEndPoint sender, Broadcaster broadcaster)
+        {
+            if(packet.Length < BROADCAST_HEADER_SIZE || BitConverter.ToUInt32(packet, 0) != _appID || (PacketType)packet[4] != PacketType.Broadcast)
+                return null;
+            var senderID = new MessengerID(BitConverter.ToUInt64(packet, HEADER_SIZE));
+            if(senderID == UniqueID)
+                return null;
+
+            var data = MessageData.Alloc(packet, BROADCAST_HEADER_SIZE, packet.Length - BROADCAST_HEADER_SIZE);
+            var message = Message.Alloc(data, senderID, sender, broadcaster, TransmitMode.None, packet[HEADER_SIZE + 8]);
+            data.Release();
+            return message;
+        }
+
+        /// <summary>
+        /// The largest message, in bytes, that fits in one Broadcast packet.
+        /// </summary>
+        internal int GetIdealBroadcastLength() => _socket.MaxPacketSize - BROADCAST_HEADER_SIZE;
+
+        /// <summary>
+        /// The lock everything that sends or handles what was received takes.
+        /// </summary>
+        internal object SyncRoot => _sync;
 
         private void OnConnectRequest(IPEndPoint sender, MessengerID requesterID, uint requestNumber, byte[] packet, int dataOffset)
         {

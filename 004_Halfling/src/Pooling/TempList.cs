@@ -13,7 +13,16 @@ public class TempList<T> : List<T>, IDisposable {
         ObjectPool<TempList<T>>.Deinitializer = obj => obj.Clear();
     }
 
-    private TempList() { }
+    /// <summary>
+    /// A list outside the pool until its first Dispose, which puts it in; Alloc is the usual way.
+    /// </summary>
+    public TempList() { }
+
+    /// <summary>The list itself, under the name its users read it by.</summary>
+    public List<T> Value => this;
+
+    /// <summary>Same as <see cref="Value"/>.</summary>
+    public List<T> List => this;
 
     public static TempList<T> Alloc() {
         return ObjectPool<TempList<T>>.Alloc();

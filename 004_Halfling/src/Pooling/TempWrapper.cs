@@ -6,7 +6,7 @@ namespace Halfling.Pooling;
 /// Pooled Wrapper. The deinitializer resets Value to default so a pooled instance holds no
 /// reference to the old value.
 /// </summary>
-internal class TempWrapper<T> : Wrapper<T>, IDisposable {
+public class TempWrapper<T> : Wrapper<T>, IDisposable {
     static TempWrapper() {
         ObjectPool<TempWrapper<T>>.Allocator = () => new TempWrapper<T>();
         ObjectPool<TempWrapper<T>>.Deinitializer = obj => obj.Value = default;

@@ -58,6 +58,16 @@ namespace Halfling.Random
 		public int Int32(Range<int> range) => this.Int32(range.Min, range.Max);
 
 		/// <summary>
+		/// A uint in [min, max], both ends included. Throws when max is less than min.
+		/// </summary>
+		public uint UInt32(uint min, uint max)
+		{
+			if (max < min)
+				throw new ArgumentOutOfRangeException(nameof(max), "max must not be less than min.");
+			return min + (uint)this.Below((ulong)(max - min) + 1);
+		}
+
+		/// <summary>
 		/// Like Int32(min, max), but a max below min gives min instead of throwing.
 		/// </summary>
 		public int SafeRange(int min, int max) => max <= min ? min : this.Int32(min, max);
@@ -156,6 +166,11 @@ namespace Halfling.Random
 		/// </summary>
 		public Vector2 PointInside(in Rect rect)
 			=> new Vector2(rect.X + this.Single() * rect.Width, rect.Y + this.Single() * rect.Height);
+
+		/// <summary>
+		/// Same as <see cref="PointInside(in Rect)"/>.
+		/// </summary>
+		public Vector2 PointInRect(in Rect rect) => this.PointInside(in rect);
 
 		/// <summary>
 		/// A point inside the turned rectangle, uniformly.

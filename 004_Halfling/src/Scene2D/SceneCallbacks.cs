@@ -10,6 +10,11 @@ namespace Halfling.Scene2D
     public delegate void SceneDrawCallback(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect, object? customData);
 
     /// <summary>
+    /// A callback that draws in place of a scene component's own Draw.
+    /// </summary>
+    public delegate void DrawCallback(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect);
+
+    /// <summary>
     /// A one-time callback run around a scene update.
     /// </summary>
     public delegate void SceneUpdateCallback(SceneRoot root, object? customData);

@@ -50,6 +50,11 @@ namespace Halfling.Scene2D
         public event EventHandler<EventArgs>? Unparenting;
 
         /// <summary>
+        /// Raised just after the node joins a parent.
+        /// </summary>
+        public event EventHandler<EventArgs>? Parented;
+
+        /// <summary>
         /// Raised when this node's own location, rotation or scale changes.
         /// </summary>
         public event EventHandler<EventArgs>? LocalTransformChanged;
@@ -88,10 +93,14 @@ namespace Halfling.Scene2D
                 _parent?._children.Add(this);
                 InvalidateWorldTransform();
                 SetActive(GetInitParentIsActive() && _selfActive);
+                if (_parent != null)
+                    Parented?.Invoke(this, EventArgs.Empty);
             }
         }
 
-        public IReadOnlyList<SceneNode> Children => _children;
+        public SceneNodeChildren Children => _childrenView ??= new SceneNodeChildren(this, _children);
+
+        private SceneNodeChildren? _childrenView;
 
         public SceneComponentCollection Components { get; }
 

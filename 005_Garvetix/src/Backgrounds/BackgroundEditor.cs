@@ -34,7 +34,7 @@ internal class BackgroundEditor : GuiRoot<LayoutBox>, IBackgroundScene
     private Vector2 _scroll;
     private bool _stopLoop;
 
-    public BackgroundEditor() : base()
+    public BackgroundEditor() : base(null)
     {
         this.RootWidget = new LayoutBox
         {
@@ -43,7 +43,7 @@ internal class BackgroundEditor : GuiRoot<LayoutBox>, IBackgroundScene
             {
                 SelfActive = false,
                 Flags = 0,
-                Borders = 0f
+                Borders = new Borders(0f)
             },
             InputBlockMode = InputBlockMode.None
         };

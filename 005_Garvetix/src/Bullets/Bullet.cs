@@ -55,12 +55,44 @@ namespace Garvetix.Bullets
             }
         }
 
-        public Ship SourceShip { get; }
+        /// <summary>
+        /// The ship that fired the bullet; a countermeasure that captures the bullet clears it, so
+        /// the bullet then belongs to no one.
+        /// </summary>
+        public Ship SourceShip { get; set; }
         public Part SourcePart { get; }
         public Vector2 SourceShipRelativePoint { get; }
 
         public ITarget Target { get; set; }
         public Ship TargetShip { get; set; }
+
+        /// <summary>
+        /// The part the bullet is aimed at, when its <see cref="Target"/> is a part; setting null
+        /// clears only a part target.
+        /// </summary>
+        public Part TargetPart
+        {
+            get => Target as Part;
+            set
+            {
+                if (value != null || Target is Part)
+                    Target = value;
+            }
+        }
+
+        /// <summary>
+        /// The bullet this bullet is aimed at (a countermeasure's lure, say), when its
+        /// <see cref="Target"/> is a bullet; setting null clears only a bullet target.
+        /// </summary>
+        public Bullet TargetBullet
+        {
+            get => Target as Bullet;
+            set
+            {
+                if (value != null || Target is Bullet)
+                    Target = value;
+            }
+        }
 
         public Dictionary<BuffType, float> Buffs { get; }
 
@@ -151,7 +183,7 @@ namespace Garvetix.Bullets
             }
             // The target is dropped when the bullet leaves the scene, so a removed bullet does not
             // keep referring to its target.
-            Unparented += delegate
+            Unparenting += delegate
             {
                 Target = null;
             };

@@ -67,7 +67,7 @@ namespace Garvetix.Bullets
         [ObjectTextConstructor]
         private BulletRules(ObjectTextSerializer s, IOTNode node, ProgressTracker pt)
         {
-            s.ReflectiveRead(node, this, fileBase: false, pt);
+            s.ReflectiveRead(node, this, progressTracker: pt);
             // The ID needs a '.' that is neither the first nor the last character. For example,
             // "a.b" passes, while ".b" and "a." fail.
             int num = ID.ToString().IndexOf('.');

@@ -40,7 +40,7 @@ namespace Garvetix.Bullets
 			var result = reader.Read<BulletRules>(ReadFlags.EnsureClosed, progressTracker);
 			// Dictionary.Add throws ArgumentException on a duplicate ID, so two rule sets sharing
 			// an ID make the read fail rather than letting one silently replace the other.
-			_rulesById.Add(result.ID, result);
+			_rulesById.Add(result.ID.ToString(), result);
 			return result;
 		}
 	}

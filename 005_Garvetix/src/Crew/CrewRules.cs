@@ -31,6 +31,7 @@ namespace Garvetix.Crew
 
 		[Serialize, PortableHash]
 		public int CostPerCrew;
+		public int CostPerCrewman => CostPerCrew;
 		/// <summary>
 		/// The share of CostPerCrew paid back for each crew member fired.
 		/// </summary>
@@ -332,9 +333,9 @@ namespace Garvetix.Crew
 				bodyType.IconSprite.Shader = CrewIconShader;
 				var uvRect = sprite.UVRect;
 				// This shifts the UV rect right by three frame steps. For example, with
-				// UVOffsetPerFrame.X = 0.05 and UVRect.X = 0.2, the icon samples from X = 0.35.
+				// UVOffsetPerFrame = 0.05 and UVRect.X = 0.2, the icon samples from X = 0.35.
 				// WalkSprite therefore needs at least four frames laid out along X.
-				uvRect.X += sprite.UVOffsetPerFrame.X * 3;  // use the frame at index 3 as the icon
+				uvRect.X += sprite.UVOffsetPerFrame * 3;  // use the frame at index 3 as the icon
 				bodyType.IconSprite.UVRect = uvRect;
 				bodyType.IconSprite.Size = sprite.Size;
 				// Each icon gets its own collection, so tint constants set on one body type never

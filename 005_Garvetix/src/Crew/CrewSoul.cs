@@ -356,6 +356,18 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 		}
 	}
 
+	/// <summary>
+	/// A crew member with no form, home ship or job yet; <paramref name="playerIndex"/> is -1 for
+	/// none until a home ship gives it one.
+	/// </summary>
+	public CrewSoul(string name, uint appearanceSeed, int roleID, int playerIndex)
+	{
+		Name = name;
+		p_appearanceSeed = appearanceSeed;
+		p_roleID = roleID;
+		PlayerIndex = playerIndex;
+	}
+
 	[GenericConstructor]
 	protected CrewSoul(GenericSerialReader reader)
 		: this(reader.ReadOptionalFromPath<string>("Name"),
@@ -411,6 +423,7 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 		// current ship is still known for the resource totals.
 		Job?.UnassignCrew(this);
 		ResetCarriedResources();
+		CarriedAmmo = CarriedAmmo.None;
 		var location = source.GetIdleLocation();
 		if (!IsOnShip)
 		{
@@ -418,7 +431,7 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 			// spot.
 			Form?.Remove();
 			Form = null;
-			Form = new ShipCrew(this, location);
+			Form = new ShipCrew(this, location, Direction.Zero);
 			source.Ship.Crew.AddCrew(ShipCrew);
 		}
 		else if (ShipCrew.Ship != source.Ship)
@@ -572,7 +585,7 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 
 		return Form switch
 		{
-			SpaceCrew => Airlock.HasContiguousWith(part),
+			SpaceCrew _ => Airlock.HasContiguousWith(part),
 			ShipCrew shipCrew => shipCrew.CurrentPart.HasPathTo(shipCrew.CurrentCell, part),
 			_ => throw new ArgumentOutOfRangeException(nameof(Form))
 		};
@@ -835,7 +848,7 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 		// Carried totals are moved from the old job key to the new one. They are removed before
 		// Job changes, because the key has to match the one they were added under.
 		if (CarriedResource.Quantity > 0)
-			ShipCrew?.Ship?.Resources.UpdateCarriedResourceTotal(CarriedResource.Type, -CarriedResource.Quantity);
+			ShipCrew?.Ship?.Resources.UpdateCarriedResourceTotal(CarriedResource.Type, -CarriedResource.Quantity, Job);
 
 		Job = job;
 
@@ -860,7 +873,7 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 
 		if (CarriedResource.Quantity > 0)
 		{
-			ShipCrew?.Ship?.Resources.UpdateCarriedResourceTotal(CarriedResource.Type, CarriedResource.Quantity);
+			ShipCrew?.Ship?.Resources.UpdateCarriedResourceTotal(CarriedResource.Type, CarriedResource.Quantity, Job);
 			if (foreignResource)
 			{
 				Sim?.EnqueueDeterministic(UniqueID, () =>
@@ -933,7 +946,7 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 	}
 
 
-	private void DiscardCarriedResources()
+	public void DiscardCarriedResources()
 	{
 		if (CarriedResource.Quantity == 0)
 			return;

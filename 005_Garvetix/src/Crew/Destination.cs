@@ -71,13 +71,14 @@ readonly struct Destination : IEquatable<Destination>
 		? (Ship?)Object
 		: null;
 
-	public Destination(Part part, Vector2? shipPoint = null)
+	/// <param name="location">A point on the part's ship, in ship coordinates, or null for the part itself.</param>
+	public Destination(Part part, Vector2? location = null)
 	{
 		if (part is null) throw new ArgumentNullException(nameof(part));
 			
 		Type = DestinationType.Part;
 		Object = part;
-		SpecificPoint = shipPoint;
+		SpecificPoint = location;
 		SpecificRot = null;
 		Distance = 0f;
 	}
@@ -116,7 +117,7 @@ readonly struct Destination : IEquatable<Destination>
 
 	public void GetIntegrityHash(IntegrityHash iHash)
 	{
-		Type.GetIntegrityHash(iHash);
+		((int)Type).GetIntegrityHash(iHash);
 		// A missing point hashes as negative infinity so it differs from a real point at the
 		// origin. A missing rotation hashes the same as Direction.Zero.
 		SpecificPoint.GetValueOrDefault(new(float.NegativeInfinity)).GetIntegrityHash(iHash);

@@ -201,7 +201,7 @@ namespace Garvetix.Crew {
 
 			RemovedSpaceCrew?.Invoke(this, crew);
 		}
-		public void DetFindSpaceCrewIntersectingWith<TShape>(TShape detWorldShape, ICollection<SpaceCrew> found, Predicate<SpaceCrew> condition = null) where TShape : IShapeMethods<Rect>, IShapeMethods<Circle> {
+		public void DetFindSpaceCrewIntersectingWith<TShape>(TShape detWorldShape, ICollection<SpaceCrew> found, Predicate<SpaceCrew> condition = null) where TShape : I2DShape, IShapeMethods<Rect>, IShapeMethods<Circle> {
 			if (found == null)
 				throw new ArgumentNullException(nameof(found));
 
@@ -215,7 +215,7 @@ namespace Garvetix.Crew {
 				}
 			}
 		}
-		public void FindSpaceCrewIntersectingWith<TShape>(TShape worldShape, ICollection<SpaceCrew> found, Predicate<SpaceCrew> condition = null) where TShape : IShapeMethods<Circle>, IShapeMethods<Rect> {
+		public void FindSpaceCrewIntersectingWith<TShape>(TShape worldShape, ICollection<SpaceCrew> found, Predicate<SpaceCrew> condition = null) where TShape : I2DShape, IShapeMethods<Circle>, IShapeMethods<Rect> {
 			if (found == null)
 				throw new ArgumentNullException(nameof(found));
 
@@ -235,7 +235,7 @@ namespace Garvetix.Crew {
 		/// Uses the deterministic tree, so results match across peers.
 		/// FindSpaceCrewIntersectingWith instead uses render bounds and non-deterministic circles.
 		/// </summary>
-		public bool DetHasSpaceCrewIntersectingWith<TShape>(TShape detWorldShape, Predicate<SpaceCrew> condition = null) where TShape : IShapeMethods<Rect>, IShapeMethods<Circle> {
+		public bool DetHasSpaceCrewIntersectingWith<TShape>(TShape detWorldShape, Predicate<SpaceCrew> condition = null) where TShape : I2DShape, IShapeMethods<Rect>, IShapeMethods<Circle> {
 			if (condition == null) {
 				return _crewTree.HasIntersectsWith(detWorldShape);
 			}

@@ -259,7 +259,7 @@ namespace Garvetix.Crew
 			_quad.V3.LightNormal = lightNormal;
 			_quad.V4.Center = pos;
 			_quad.V4.LightNormal = lightNormal;
-			Graphics.Draw(ref _quad);
+			App.Graphics.Draw(ref _quad);
 			// The carried-resource quad is only valid after UpdateQuads has seen a positive
 			// quantity, so it is drawn under the same condition.
 			if (Soul.CarriedResource.Quantity > 0) {
@@ -271,7 +271,7 @@ namespace Garvetix.Crew
 				_carriedQuad.V3.LightNormal = lightNormal;
 				_carriedQuad.V4.Center = pos;
 				_carriedQuad.V4.LightNormal = lightNormal;
-				Graphics.Draw(ref _carriedQuad);
+				App.Graphics.Draw(ref _carriedQuad);
 			}
 		}
 
@@ -308,7 +308,7 @@ namespace Garvetix.Crew
 			// otherwise a pure space destination is used directly.
 			if (_destAirlock != null) {
 				_intermediateDest = new Destination(_destAirlock.Ship, _destAirlock.LocalEnterExitPoint,
-				                                    spaceRot: null, spaceDistance: 0);
+				                                    null, 0);
 			} else if (Soul.Destination.HasDestination) {
 				_intermediateDest = Soul.Destination;
 			} else {
@@ -459,7 +459,7 @@ namespace Garvetix.Crew
 			return WorldCircle.IntersectsWith(rr);
 		}
 		void IDeletableSimObject.DeleteSelf() {
-			Soul.Delete(sendEvent:false);
+			Soul.Delete(false);
 		}
 		Vector2 ITransformableSimObject.WorldCenter {
 			get {return Location;}
@@ -518,7 +518,7 @@ namespace Garvetix.Crew
 			Location = worldLoc;
 			Rotation = worldRot;
 
-			Physics = new ScenePhysicsWrapper(CreateBody);
+			Physics = new ScenePhysicsWrapper(spw => CreateBody(spw, Location, Rotation));
 			Physics.Interpolate       = true;
 			// The physics wrapper interpolates between fixed steps for smooth drawing, while the
 			// deterministic state is read through the Det* members.
@@ -766,7 +766,7 @@ namespace Garvetix.Crew
 		/// On removal from the scene, any opened door is closed and the beam effects are ended so
 		/// none of them are left behind.
 		/// </summary>
-		void OnUnparenting(object sender, NodeEventArgs e) {
+		void OnUnparenting(object sender, EventArgs e) {
 			CurrentOpenedToggle = null;
 			ClearSalvageBeams();
 			ClearConstructionBeams();

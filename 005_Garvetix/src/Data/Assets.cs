@@ -158,7 +158,7 @@ namespace Garvetix.Data
 					case GameApp.InitialState.NewGameCreativeMode:
 					{
 						GameRoot game = new GameRoot(
-							g => new CreativeGameModeManager(g, Rules.CreativeMode.MapSizes[Settings.DefaultCreativeModeMapSize].MapGenerator),
+							g => new CreativeGameModeManager(g, Rules.CreativeMode.MapSizes[Settings.DefaultCreativeModeMapSize].MapGenerator, null),
 							g => new SPManager(g));
 						App.Director.PushState(game);
 						break;

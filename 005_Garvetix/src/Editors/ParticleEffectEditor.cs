@@ -9,6 +9,7 @@ using Halfling.Gui;
 using Halfling.Gui.Dialogs;
 using Halfling.Gui.Quick;
 using Halfling.Gui.Quick.WidgetModifiers;
+using Modifiers = Halfling.Gui.Quick.QuickWidgetModifiers;
 using Halfling.Input;
 using Halfling.IO;
 using Halfling.Scene2D;
@@ -69,12 +70,12 @@ namespace Garvetix.Editors
 
 			_ef = new EditorFactory();
 
-			_scene = new SceneRoot() { Clock = { ScaleFactor = App.Preferences.Get("ParticleEffectEditorSpeed", 1.0f) } };
+			_scene = new SceneRoot("ParticleEffectEditor") { Clock = { ScaleFactor = App.Preferences.Get("ParticleEffectEditorSpeed", 1.0f) } };
 
 			_camNode = new SceneNode { UniformScale = App.Preferences.Get("ParticleEffectEditorScale", 1.0f) };
 			var cam = new SceneCamera();
 			_camNode.Components.Add(cam);
-			_scene.Children.Add(_camNode);
+			_camNode.Parent = _scene;
 
 			_effectNode = new SceneNode { Parent = _scene };
 

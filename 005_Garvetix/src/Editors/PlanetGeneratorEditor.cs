@@ -50,7 +50,7 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 		RootWidget.NineSlice.Borders = new Borders(0);
 		RootWidget.InputBlockMode = InputBlockMode.None;
 
-		_curBgStyle = Preferences.Get<ID<Backgrounds.BackgroundStyleRules>>(
+		_curBgStyle = App.Preferences.Get<ID<Backgrounds.BackgroundStyleRules>>(
 			"PlanetEditorBackgroundStyle", GameApp.Rules.Game.Backgrounds.Styles[0].ID
 		);
 		CreateBackground();
@@ -69,7 +69,7 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 
 		_ef = new EditorFactory();
 
-		Preferences.TryGet("PlanetGeneratorEditorDefaultPath", out _defaultSavePath);
+		App.Preferences.TryGet("PlanetGeneratorEditorDefaultPath", out _defaultSavePath);
 		// A remembered path whose file is gone falls back to default rules rather than failing.
 		if (_defaultSavePath is not null && System.IO.File.Exists(_defaultSavePath))
 		{
@@ -92,7 +92,7 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 	{
 		base.Popped();
 		// Saved on pop so the next session reopens the last loaded or saved file.
-		Preferences.Set("PlanetGeneratorEditorDefaultPath", _defaultSavePath);
+		App.Preferences.Set("PlanetGeneratorEditorDefaultPath", _defaultSavePath);
 	}
 
 	protected override void PoppedDelayed()
@@ -189,7 +189,7 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 						if (wasChecked)
 						{
 							_curBgStyle = bgStyle.ID;
-							Preferences.Set("PlanetEditorBackgroundStyle", bgStyle.ID);
+							App.Preferences.Set("PlanetEditorBackgroundStyle", bgStyle.ID);
 							CreateBackground();
 						}
 					}
@@ -300,5 +300,21 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 		{
 			_editorWindow.SelfActive = !_editorWindow.SelfActive;
 		}
+	}
+
+	/// <summary>
+	/// Draws the planet as large as fits, centred in the room the editor panel leaves, lit from
+	/// the top left and turning with the clock.
+	/// </summary>
+	void OnRenderPlanet(Halfling.Graphics.GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Halfling.Graphics.Color colorScale)
+	{
+		if (_planet == null)
+			return;
+
+		var area = uiScreenRect;
+		if (_editorWindow.SelfActive)
+			area.Width -= _editorWindow.Width;
+		float size = Mathx.Min(area.Width, area.Height);
+		_planet.Draw(Rect.CenteredOn(area.Center, size, size), new Vector3(-1, -1, 1).Normalize(), App.Clock.Time, colorScale);
 	}
 }

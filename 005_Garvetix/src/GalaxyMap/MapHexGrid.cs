@@ -208,6 +208,8 @@ namespace Garvetix.GalaxyMap
 
 		private void RefreshQuads()
 		{
+			// The quads are rebuilt from scratch, so the old ones go first.
+			_quads.Clear();
 			foreach (var (hex, node) in _cells)
 			{
 				node.CreateQuads(hex.ToPoint(), _quads);

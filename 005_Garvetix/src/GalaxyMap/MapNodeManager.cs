@@ -459,7 +459,7 @@ namespace Garvetix.GalaxyMap
 		public void DrawCourseLine(Vector2 from, Vector2 to, Color color)
 		{
 			App.Graphics.SetToMaterial(null);
-			App.Graphics.Draw(new Seg(from, to, color));
+			App.Graphics.Draw(new Seg(new Segment(from, to), color));
 		}
 
 		/// <summary>

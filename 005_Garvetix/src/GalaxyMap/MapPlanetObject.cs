@@ -46,6 +46,31 @@ class MapPlanetObject : MapObject
     public float Mass => 4.1887903f * (UniformScale * UniformScale * UniformScale);
 
     private MapPlanetRenderer _mpr;
+
+    public MapPlanetObject(Vector2 loc, float scale, float backgroundScaleFactor, ID<PlanetStyleRules> styleID, uint seed,
+        Vector3 lightNormal, Vector2? orbitsAround, string planetName)
+        : base(loc, scale)
+    {
+        BackgroundScaleFactor = backgroundScaleFactor;
+        StyleID = styleID;
+        Seed = seed;
+        LightNormal = lightNormal;
+        OrbitsAround = orbitsAround;
+        PlanetName = planetName;
+        AddComponents();
+    }
+
+    /// <summary>
+    /// The base reads the common object fields, then the members marked [Serialize] here are read
+    /// reflectively, mirroring WriteTo.
+    /// </summary>
+    [GenericConstructor]
+    private MapPlanetObject(GenericSerialReader reader)
+        : base(reader)
+    {
+        reader.ReflectiveRead(this);
+        AddComponents();
+    }
     /// <summary>
     /// An orbit renderer is added only when OrbitsAround is set, and a name renderer only when
     /// PlanetName is non-empty.

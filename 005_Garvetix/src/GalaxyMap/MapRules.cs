@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Backgrounds;
 using Garvetix.Data;
@@ -9,6 +10,7 @@ using Halfling;
 using Halfling.Audio;
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Graphics.Atlasing;
 using Halfling.Graphics.Text;
 using Halfling.IO;
 using Halfling.Serialization;
@@ -89,6 +91,50 @@ namespace Garvetix.GalaxyMap {
 		/// </summary>
 		public MapCellStyleRules GetCellStyleByID(ID<MapCellStyleRules> id) {
 			return CellStyles.FirstOrDefault(mcsr => mcsr.ID == id);
+		}
+
+		/// <summary>
+		/// Packs the images of every cell object into one atlas, the texture of
+		/// CellStylesMaterial, and gives each object the UV rects of its images (in the order of
+		/// its TextureFiles). An image used by several objects is packed once. Without any cell
+		/// object image the material keeps its texture.
+		/// </summary>
+		void BuildAtlas() {
+			var datas = new Dictionary<string, TextureData>();
+			try {
+				foreach (var style in CellStyles ?? Array.Empty<MapCellStyleRules>()) {
+					foreach (var obj in style.Objects ?? Array.Empty<MapCellObjectRules>()) {
+						foreach (var file in obj.TextureFiles ?? Array.Empty<AbsolutePath>()) {
+							if (!datas.ContainsKey(file))
+								datas.Add(file, TextureData.LoadFrom(file));
+						}
+					}
+				}
+				if (datas.Count == 0)
+					return;
+
+				var rects = new List<KeyValuePair<TextureData, IntRect>>();
+				var atlas = AtlasGenerator.CreateAtlasTexture(datas.Values, App.Graphics.Capabilities.MaxTextureSize, 1, rects,
+					new PostProcessParams(), CellStylesAtlasParams.GetSampleMode())
+					?? throw new InvalidOperationException("The map cell object images don't fit in one texture.");
+				var rectsByData = rects.ToDictionary(kv => kv.Key, kv => kv.Value);
+				var atlasSize = (Vector2)atlas.ActualSize;
+
+				foreach (var style in CellStyles) {
+					foreach (var obj in style.Objects ?? Array.Empty<MapCellObjectRules>()) {
+						var files = obj.TextureFiles ?? Array.Empty<AbsolutePath>();
+						obj.UVRects = new Rect[files.Length];
+						for (int i = 0; i < files.Length; i++) {
+							var r = rectsByData[datas[files[i]]];
+							obj.UVRects[i] = new Rect(r.X / atlasSize.X, r.Y / atlasSize.Y, r.Width / atlasSize.X, r.Height / atlasSize.Y);
+						}
+					}
+				}
+				CellStylesMaterial.Texture = atlas;
+			} finally {
+				foreach (var data in datas.Values)
+					data.Dispose();
+			}
 		}
 	}
 

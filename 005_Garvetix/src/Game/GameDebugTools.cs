@@ -8,7 +8,10 @@ using Halfling.Collections;
 using Halfling.Gui;
 using Halfling.Gui.Quick;
 using Halfling.Gui.Quick.WidgetModifiers;
+using Halfling.Physics2D.Collision.Shapes;
 using Halfling.Physics2D.Dynamics;
+using Halfling.Geometry;
+using Halfling.Graphics;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,8 +37,8 @@ namespace Garvetix.Game
 			Game = game;
 
 			// Debug menus are registered only while the game is pushed and removed again on pop.
-			Game.PushingDelayed += (a, b) => Dev.AddDebugMenus(OnDebugMenu);
-			Game.PoppingDelayed += (a, b) => Dev.RemoveDebugMenus(OnDebugMenu);
+			Game.PushingDelayed += (a, b) => App.Dev.AddDebugMenus(OnDebugMenu);
+			Game.PoppingDelayed += (a, b) => App.Dev.RemoveDebugMenus(OnDebugMenu);
 		}
 
 		public void DrawSimulationOverlays()
@@ -43,7 +46,7 @@ namespace Garvetix.Game
 			// The world-to-viewport transform is pushed so fixtures are drawn in world
 			// coordinates.
 			if(_debugFixtures)
-			using (Graphics.PushTransform(Sim.Viewport.WorldToViewportTransform))
+			using (App.Graphics.PushTransform(Sim.Viewport.WorldToViewportTransform))
 			{
 				foreach (var body in Sim.PhysicsWorld.BodyList)
 				{
@@ -61,7 +64,7 @@ namespace Garvetix.Game
 
 				if(gui.MenuItem("Edit GameRoot"))
 				{
-					Dev.OpenEditorWindow(Game);
+					App.Dev.OpenEditorWindow(Game);
 				}
 				if(gui.MenuItem("Part Debugger") )
 				{
@@ -92,12 +95,12 @@ namespace Garvetix.Game
 
 				if (gui.MenuItem("View Stencil Target"))
 				{
-					Dev.ViewTexture(Sim.Rendering.StencilTarget);
+					App.Dev.ViewTexture(Sim.Rendering.StencilTarget);
 				}
 				if (gui.MenuItem("View Decals Target"))
 				{
 
-					Dev.ViewTexture(Sim.Rendering.RoofDecalsTarget);
+					App.Dev.ViewTexture(Sim.Rendering.RoofDecalsTarget);
 				}
 				gui.MenuSeparator();
 
@@ -141,7 +144,7 @@ namespace Garvetix.Game
 					if (gui.MenuItem("Random"))
 					{
 						foreach (var part in GetSelectedParts())
-							part.Health = Rand.Int32(1, part.Rules.MaxHealth);
+							part.Health = Game.Rand.Int32(1, part.Rules.MaxHealth);
 					}
 				}
 				using(gui.MenuSubCategory("Crew"))
@@ -286,6 +289,55 @@ namespace Garvetix.Game
 			// Game mode and sim mode append their own menus after these built-in categories.
 			Game.Mode.OnDebugMenus(gui);
 			Sim.Mode.OnDebugMenus(gui);
+		}
+
+		/// <summary>
+		/// Draws the outline of each fixture of <paramref name="body"/> in the world: polygons edge
+		/// by edge, circles as 16-sided rings.
+		/// </summary>
+		private static void DrawBodyFixtures(Body body)
+		{
+			App.Graphics.SetToMaterial(null);
+			foreach (Fixture fixture in body.FixtureList)
+			{
+				switch (fixture.Shape)
+				{
+					case PolygonShape polygon:
+						for (int i = 0; i < polygon.Vertices.Count; i++)
+						{
+							Vector2 a = body.GetWorldPoint(polygon.Vertices[i]);
+							Vector2 b = body.GetWorldPoint(polygon.Vertices[(i + 1) % polygon.Vertices.Count]);
+							App.Graphics.Draw(new Seg(new Segment(a, b), Color.White));
+						}
+						break;
+					case CircleShape circle:
+						Vector2 center = body.GetWorldPoint(circle.Position);
+						const int sides = 16;
+						for (int i = 0; i < sides; i++)
+						{
+							Vector2 a = center + Vector2.FromAngle(MathF.Tau * i / sides) * circle.Radius;
+							Vector2 b = center + Vector2.FromAngle(MathF.Tau * (i + 1) / sides) * circle.Radius;
+							App.Graphics.Draw(new Seg(new Segment(a, b), Color.White));
+						}
+						break;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Moves all ships of the simulation together so that their mean center is the world's
+		/// origin, keeping their places relative to one another.
+		/// </summary>
+		private void RecenterShips()
+		{
+			if (Sim.Ships.Count == 0)
+				return;
+			Vector2 mean = Vector2.Zero;
+			foreach (Ship ship in Sim.Ships)
+				mean += ship.WorldCenter;
+			mean /= Sim.Ships.Count;
+			foreach (Ship ship in Sim.Ships)
+				ship.WorldCenter -= mean;
 		}
 
 		/// <summary>

@@ -1536,7 +1536,7 @@ namespace Garvetix.Game
 
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
 #pragma warning disable CS4014 // Compiler incorrectly thinks that we need to await this line. https://github.com/dotnet/csharplang/discussions/2258#discussioncomment-869317
-		public static async Task<GameRoot?> TryLoadAsync(string filepath, NetManagerFactory netManager, bool showLoadingDialog, bool showErrorDialog, bool paused = false)
+		public static async Task<GameRoot?> TryLoadAsync(string filepath, NetManagerFactory netManager, bool showLoadingDialog = true, bool showErrorDialog = true, bool paused = false)
 		{
 			ZeroButtonDialog? zeroButtonDialog = null;
 			Task? zeroButtonDialogTask = null;

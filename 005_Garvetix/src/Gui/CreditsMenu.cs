@@ -112,7 +112,7 @@ namespace Garvetix.Gui
             // It moves 20 units per second and is clamped at MaxValue, so it stops at the end.
             if (!_creditsBox.ScrollWheelController.IsSmoothScrolling)
             {
-                _creditsBox.VerticalScrollBar.Value = (_creditsBox.VerticalScrollBar.Value + (float)Halfling.App.Clock.DeltaTime * 20).Min(_creditsBox.VerticalScrollBar.MaxValue);
+                _creditsBox.VerticalScrollBar.Value = Halfling.Mathx.Min(_creditsBox.VerticalScrollBar.Value + (float)Halfling.App.Clock.DeltaTime * 20, _creditsBox.VerticalScrollBar.MaxValue);
             }
 
             base.Input();

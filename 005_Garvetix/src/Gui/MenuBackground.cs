@@ -43,7 +43,7 @@ namespace Garvetix.Gui
 				_bgRenderer.AddBackgroundObject(_planet);
 			}
 
-			_scene = new SceneRoot();
+			_scene = new SceneRoot("MenuBackground");
 			_scene.Components.Add(_bgRenderer);
 
 			var camNode = new SceneNode
@@ -117,5 +117,18 @@ namespace Garvetix.Gui
 		}
 
 		public MenuBackground Clone() => new MenuBackground(this);
+
+		/// <summary>
+		/// Steps the scene and drifts the camera along the background's direction, 700 units a
+		/// second. The first frame does not move: its elapsed time may hold the whole wait before
+		/// the menu showed.
+		/// </summary>
+		void OnBeforeDraw(object sender, EventArgs e)
+		{
+			_scene.Update();
+			if(MovingBackground && !_isFirstFrame)
+				_cam.Node.Location += Vector2.FromAngle(_direction) * 700 * (float)App.Clock.DeltaTime;
+			_isFirstFrame = false;
+		}
 	}
 }

@@ -35,6 +35,7 @@ namespace Garvetix.Gui
 
 		[Serialize] public ISprite PlayerInGameSprite;
 		[Serialize] public ISprite SearchIcon;
+		[Serialize] public ISprite ExitIcon;
 		/// <summary>
 		/// Names the Steam lobbies, seeded with each lobby's ID so every client shows the same
 		/// name.

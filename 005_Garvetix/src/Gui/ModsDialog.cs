@@ -7,6 +7,7 @@ using System.Xml;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Mods;
+using Garvetix.Multiplayer;
 using Halfling;
 using Halfling.Application;
 using Halfling.Geometry;
@@ -500,6 +501,33 @@ namespace Garvetix.Gui
 		static void OnFindTranslationsClicked(Object sender, EventArgs e)
 		{
 			Paths.OpenUrl("https://community.example/t/translations");
+		}
+
+		/// <summary>
+		/// Sets the list as a multiplayer host's mods need it: the installed mods of
+		/// <paramref name="enable"/> (same ID and version) are turned on and the mods of
+		/// <paramref name="disable"/> turned off; the player applies the change with Okay, as any
+		/// other. A mod of <paramref name="enable"/> that is not installed here is named in an
+		/// error, since it has to be installed first.
+		/// </summary>
+		public void SynchronizeMods(IEnumerable<ModData> enable, IEnumerable<ModData> disable)
+		{
+			var missing = new List<(string ModName, string Message)>();
+			foreach (var mod in enable)
+			{
+				var item = _mods.Children.FirstOrDefault(i => i.ModInfo.ID == mod.ID && (i.ModInfo.Version ?? "") == mod.Version);
+				if (item != null)
+					item.IsModEnabled = true;
+				else
+					missing.Add((mod.Name, Strings.GetText("ModsSync/NotInstalled")));
+			}
+			foreach (var mod in disable)
+			{
+				foreach (var item in _mods.Children.Where(i => i.ModInfo.ID == mod.ID))
+					item.IsModEnabled = false;
+			}
+			RefreshToggleButtons();
+			ShowErrors(missing);
 		}
 
 		void OnActivateClicked(Object sender, EventArgs e)

@@ -71,6 +71,182 @@ namespace Garvetix.Gui
         private readonly Mode _mode;
         private readonly Texture[] _frames;
 
+        private const int DEFAULT_WIDTH = 800;
+        private const int DEFAULT_HEIGHT = 600;
+
+        /// <summary>
+        /// The window shows the first frame with a crop box over it, the output scale (10 to 100
+        /// percent of the captured size) and what will be saved; a GIF also gets a timeline with
+        /// play and a trim box over the frames to keep. Below are quick save (to the screenshots
+        /// or GIFs folder), save as, copy (an image) or the GIF's file size, and cancel.
+        /// </summary>
+        private SaveMediaDialog(Mode mode, Texture[] frames, int framerate)
+        {
+            s_displayCount++;
+            _mode = mode;
+            _frames = frames;
+            _framerate = framerate;
+            _scaledSize = frames[0].Size;
+            _cropRect = new IntRect(IntVector2.Zero, _scaledSize);
+            _trimRange = new Range<int>(0, frames.Length);
+
+            _window = new WindowBox();
+            _window.Size = new Vector2(DEFAULT_WIDTH, DEFAULT_HEIGHT);
+            _window.ResizeController.MinSize = _window.Size;
+            _window.BoundsProvider = RootWidget;
+            _window.TitleTextProvider = Strings.KeyString(mode == Mode.Image ? "SaveMedia/SaveImage" : "SaveMedia/SaveGif");
+            _window.AutoClose = false;
+            _window.CloseButton.Clicked += OnCanceled;
+            AddChild(_window);
+
+            var bottomBox = new LayoutBox();
+            bottomBox.CopySettingsFrom(WidgetRules.Instance.HollowWidget);
+            bottomBox.DockMode = DockMode.Bottom;
+            bottomBox.Height = 60;
+            bottomBox.DockedChildren.BorderPadding = new Borders(10);
+            bottomBox.DockedChildren.WidgetPadding = new Vector2(10);
+            _window.DockedChildren.Insert(0, bottomBox);
+
+            bottomBox.DockedChildren.Add(CreateButton("Misc/Cancel", OnCanceled));
+            bottomBox.DockedChildren.Add(CreateButton("SaveMedia/SaveAs", OnSaveAsClicked));
+            var quickSaveBtn = CreateButton("SaveMedia/QuickSave", OnQuickSaveClicked);
+            quickSaveBtn.CopySettingsFrom(WidgetRules.Instance.OkayButton);
+            bottomBox.DockedChildren.Add(quickSaveBtn);
+            if (mode == Mode.Image)
+                bottomBox.DockedChildren.Add(CreateButton("SaveMedia/Copy", OnCopyClicked));
+            else
+                bottomBox.DockedChildren.Add(CreateButton("SaveMedia/CalculateSize", OnCalculateSizeClicked));
+
+            _infoLbl = new Label { DockMode = DockMode.Left, Width = 300 };
+            bottomBox.DockedChildren.Add(_infoLbl);
+
+            var scaleBox = new LayoutBox { DockMode = DockMode.Bottom, Height = 32, NineSlice = { Flags = NineSliceFlags.None } };
+            _window.DockedChildren.Insert(1, scaleBox);
+            scaleBox.AddChild(new Label { PercentileWidth = 20, TextProvider = Strings.KeyString("SaveMedia/Scale") });
+            _scale = new ScrollBar(ScrollBar.Direction.Horizontal)
+            {
+                PercentileLeft = 20,
+                PercentileWidth = 80,
+                MinValue = 10,
+                MaxValue = 100,
+                Interval = 1,
+                IncrementAmount = 1,
+                Value = 100,
+            };
+            _scale.ValueChanged += OnScaleChanged;
+            scaleBox.AddChild(_scale);
+
+            if (mode == Mode.Gif)
+            {
+                var timelineBox = new LayoutBox { DockMode = DockMode.Bottom, Height = 40, NineSlice = { Flags = NineSliceFlags.None } };
+                _window.DockedChildren.Insert(1, timelineBox);
+
+                _play = new ImageListItem { DockMode = DockMode.Left, Width = 60, TextProvider = Strings.KeyString("SaveMedia/Play"), IsSelected = true };
+                _play.Clicked += (_, _) => _play.IsSelected = !_play.IsSelected;
+                timelineBox.DockedChildren.Add(_play);
+
+                var sliderBox = new LayoutBox { DockMode = DockMode.Left, NineSlice = { Flags = NineSliceFlags.None } };
+                sliderBox.AnchorRect = AnchorPresets.Fill;
+                timelineBox.AddChild(sliderBox);
+                _slider = new ScrollBar(ScrollBar.Direction.Horizontal)
+                {
+                    AnchorRect = AnchorPresets.Fill,
+                    MinValue = 0,
+                    MaxValue = frames.Length - 1,
+                    Interval = 1,
+                    IncrementAmount = 1,
+                };
+                _slider.ValueChanged += OnSliderChanged;
+                _slider.ScreenRectChanged += OnTimelineBoundsChanged;
+                sliderBox.AddChild(_slider);
+
+                // Only the sides of the trim box move; they snap to frames when let go.
+                _frameTrim = new WindowBox();
+                _frameTrim.TitleBox.SelfActive = false;
+                _frameTrim.CloseButton.SelfActive = false;
+                _frameTrim.DragController.SelfActive = false;
+                _frameTrim.ResizeController.BoundsProvider = sliderBox;
+                _frameTrim.ResizeController.EdgeDragEnded += OnFrameTrimChanged;
+                sliderBox.AddChild(_frameTrim);
+
+                RootWidget.BeforeFrameDraw += OnAnimate;
+            }
+
+            _img = new Image(new Sprite(frames[0])) { AnchorRect = AnchorPresets.Fill };
+            _img.Sprite.ScaleMode = SpriteScaleMode.Fit;
+            _img.ScreenRectChanged += OnCropBoundsChanged;
+            _window.AddChild(_img);
+
+            // The crop box is moved by its title-less body and sized by its edges; both snap to
+            // whole pixels of the scaled image when let go.
+            _cropBox = new WindowBox();
+            _cropBox.TitleBox.SelfActive = false;
+            _cropBox.CloseButton.SelfActive = false;
+            _cropBox.BoundsProvider = _img;
+            _cropBox.ResizeController.EdgeDragEnded += OnCropResized;
+            _cropBox.DragController.DragEnded += OnCropMoved;
+            _window.AddChild(_cropBox);
+
+            RootWidget.RenderingDeactivated += OnRenderingDeactivated;
+            WidgetRules.AddDialogTweens(this, _window);
+            RefreshInfo();
+
+            static Button CreateButton(string textKey, EventHandler<EventArgs> clicked)
+            {
+                var button = new Button();
+                button.TextProvider = Strings.KeyString(textKey);
+                button.DockMode = DockMode.Right;
+                button.AutoSize.AutoWidthMode = AutoSizeMode.Shrink;
+                button.AutoSize.WidthPadding = 40;
+                button.Clicked += clicked;
+                return button;
+            }
+        }
+
+        /// <summary>
+        /// A new scale keeps the crop on the same part of the image, in pixels of the new size.
+        /// </summary>
+        private void OnScaleChanged(object sender, ValueChangedEventArgs<float> e)
+        {
+            var oldSize = _scaledSize;
+            var size = _frames[0].Size;
+            _scaledSize = new IntVector2(
+                Math.Max(1, (int)Mathx.Round(size.X * _scale.Value / 100f)),
+                Math.Max(1, (int)Mathx.Round(size.Y * _scale.Value / 100f)));
+            _cropRect = IntRect.FromEdges(
+                _cropRect.Left * _scaledSize.X / oldSize.X, _cropRect.Top * _scaledSize.Y / oldSize.Y,
+                Math.Max(_cropRect.Left * _scaledSize.X / oldSize.X + 1, _cropRect.Right * _scaledSize.X / oldSize.X),
+                Math.Max(_cropRect.Top * _scaledSize.Y / oldSize.Y + 1, _cropRect.Bottom * _scaledSize.Y / oldSize.Y));
+            _cropBox.ScreenRect = ScreenRectFromCrop(_cropRect);
+            RefreshInfo();
+        }
+
+        /// <summary>
+        /// Scales a captured frame to the chosen size and cuts it to the crop, in place.
+        /// </summary>
+        private void EditFrame(TextureData data)
+        {
+            data.Resize(_scaledSize, ResizeMode.BoxFilter);
+            data.Crop(_cropRect);
+        }
+
+        /// <summary>
+        /// Writes a captured frame, scaled and cropped, into a frame of the GIF (which has the
+        /// crop's size).
+        /// </summary>
+        private void CopyFrame(TextureData data, ImageFrame<Bgra32> dest)
+        {
+            data.Resize(_scaledSize, ResizeMode.BoxFilter);
+            for (int y = 0; y < _cropRect.Height; y++)
+            {
+                for (int x = 0; x < _cropRect.Width; x++)
+                {
+                    var c = data[_cropRect.Left + x, _cropRect.Top + y];
+                    dest[x, y] = new Bgra32(c.R, c.G, c.B, c.A);
+                }
+            }
+        }
+
         protected override void Popped()
         {
             s_displayCount--;

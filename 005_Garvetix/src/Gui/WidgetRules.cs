@@ -48,6 +48,12 @@ class WidgetRules
     public Halfling.Graphics.Text.Font ShadowFont { get; set; }
 
     [Serialize]
+    public Halfling.Graphics.Text.Font GlowFont { get; set; }
+
+    [Serialize]
+    public Halfling.Graphics.Text.Font ShadowGlowFont { get; set; }
+
+    [Serialize]
     public Cursor DefaultCursor
     {
         get { return App.Director.DefaultCursor; }
@@ -56,6 +62,12 @@ class WidgetRules
 
     [Serialize]
     public Cursor RightClickCursor;
+
+    /// <summary>
+    /// Shown where the current tool can't act (an unaffordable jump, a forbidden target).
+    /// </summary>
+    [Serialize]
+    public Cursor InvalidCursor;
 
     [Serialize]
     public Halfling.Graphics.Color GoodTextColor;
@@ -73,6 +85,10 @@ class WidgetRules
     public Halfling.Graphics.Color InsufficientFuelTextColor;
     [Serialize]
     public Halfling.Graphics.Color AlertTextColor;
+    [Serialize]
+    public Halfling.Graphics.Color FameTextColor;
+    [Serialize]
+    public Halfling.Graphics.Color InsufficientFameTextColor;
 
     /// <summary>
     /// Gets the default plain widget rules.
@@ -256,6 +272,82 @@ class WidgetRules
     public Button NewGameButton { get; } = new Button();
 
     [Serialize(ReadContentOnly = true)]
+    public Button FlatButton { get; } = new Button();
+
+    [Serialize(ReadContentOnly = true)]
+    public ImageButton SquareButton { get; } = new ImageButton();
+
+    [Serialize(ReadContentOnly = true)]
+    public ImageButton FlatPopoutButton { get; } = new ImageButton();
+
+    [Serialize(ReadContentOnly = true)]
+    public ImageButton UndoButton { get; } = new ImageButton();
+
+    [Serialize(ReadContentOnly = true)]
+    public ImageButton RedoButton { get; } = new ImageButton();
+
+    /// <summary>
+    /// The image joining a popout button to the box it opens.
+    /// </summary>
+    [Serialize(ReadContentOnly = true)]
+    public Image PopoutConnector { get; } = new Image();
+
+    [Serialize(ReadContentOnly = true)]
+    public ToggledImageButton SwitchButton { get; } = new ToggledImageButton();
+
+    /// <summary>
+    /// A switch button that stands out while off, for a switch that should normally be on.
+    /// </summary>
+    [Serialize(ReadContentOnly = true)]
+    public ToggledImageButton OffAlertSwitchButton { get; } = new ToggledImageButton();
+
+    [Serialize(ReadContentOnly = true)]
+    public SelectableButton TutorialButton { get; } = new SelectableButton();
+
+    [Serialize(ReadContentOnly = true)]
+    public MenuCategory HamburgerMenuUp { get; } = new MenuCategory();
+
+    [Serialize(ReadContentOnly = true)]
+    public MenuCategory HamburgerMenuDown { get; } = new MenuCategory();
+
+    [Serialize(ReadContentOnly = true)]
+    public MenuCategory HamburgerButtonDown { get; } = new MenuCategory();
+
+    [Serialize(ReadContentOnly = true)]
+    public MenuCategory HamburgerFlatButtonUp { get; } = new MenuCategory();
+
+    [Serialize(ReadContentOnly = true)]
+    public ScrollBar HorizontalSlider { get; } = new ScrollBar(ScrollBar.Direction.Horizontal);
+
+    [Serialize(ReadContentOnly = true)]
+    public ListBox<Widget> MaskedListBox { get; } = new ListBox<Widget>();
+
+    /// <summary>
+    /// The thin bars and milestone dots of progress displays (reputation, fame): good, bad,
+    /// fame, and a dot not yet reached.
+    /// </summary>
+    [Serialize(ReadContentOnly = true)]
+    public ProgressBar ThinProgressBarGood { get; } = new ProgressBar();
+
+    [Serialize(ReadContentOnly = true)]
+    public ProgressBar ThinProgressBarBad { get; } = new ProgressBar();
+
+    [Serialize(ReadContentOnly = true)]
+    public ProgressBar ThinProgressBarFame { get; } = new ProgressBar();
+
+    [Serialize(ReadContentOnly = true)]
+    public Image ProgressDotGood { get; } = new Image();
+
+    [Serialize(ReadContentOnly = true)]
+    public Image ProgressDotBad { get; } = new Image();
+
+    [Serialize(ReadContentOnly = true)]
+    public Image ProgressDotFame { get; } = new Image();
+
+    [Serialize(ReadContentOnly = true)]
+    public Image ProgressDotEmpty { get; } = new Image();
+
+    [Serialize(ReadContentOnly = true)]
     public Button HudButton { get; } = new Button();
 
     [Serialize(ReadContentOnly = true)]
@@ -377,6 +469,18 @@ class WidgetRules
 
     [Serialize(ReadContentOnly = true)]
     public LayoutBox CategoryBox { get; } = new LayoutBox();
+
+    /// <summary>
+    /// A box with a frame and no fill, whose settings panels copy.
+    /// </summary>
+    [Serialize(ReadContentOnly = true)]
+    public LayoutBox HollowWidget { get; } = new LayoutBox();
+
+    /// <summary>
+    /// A box whose children are masked to it, which dialogs with moving contents start from.
+    /// </summary>
+    [Serialize(ReadContentOnly = true)]
+    public LayoutBox MaskedLayoutBox { get; } = new LayoutBox();
 
     /// <summary>
     /// Gets the default scroll bar rules.
@@ -668,6 +772,14 @@ class WidgetRules
 
     [Serialize]
     public Halfling.Graphics.Shader GrayscaleIconShader;
+
+    /// <summary>
+    /// Blurs what lies behind the widgets given <see cref="AddBlur"/>: it samples the copied back
+    /// buffer (its texture) at a <see cref="BlurQuad"/>'s first UVs and the widget's area at the
+    /// second. Without one those widgets show what lies behind them unblurred.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public Halfling.Graphics.Shader BlurShader;
 
     /// <summary>
     /// Builds the rules object for the deserializer in a fixed order: hard-coded defaults first,
@@ -1171,6 +1283,49 @@ class WidgetRules
                 widget.Animator.AddActiveInfluencer(new OffsetInfluencer((oi.Offset * widget.RenderSettings.TransformMatrix.Copy.Inverted()), oi.WeightFunc, true));
             }
         };
+    }
+
+    private static Halfling.Graphics.RenderTarget s_blurTarget;
+    private static readonly Halfling.Graphics.Material s_blurMaterial = new Halfling.Graphics.Material();
+
+    /// <summary>
+    /// Blurs what lies behind <paramref name="widget"/> each time it draws: the back buffer under
+    /// its screen rect is copied and drawn back through <see cref="BlurShader"/> just before the
+    /// widget draws over it.
+    /// </summary>
+    public static void AddBlur(Widget widget)
+    {
+        if (widget == null)
+            throw new ArgumentNullException(nameof(widget));
+        widget.BeforeFrameDraw += (_, _) => DrawBlur(widget);
+    }
+
+    private static void DrawBlur(Widget widget)
+    {
+        var shader = Instance.BlurShader;
+        if (shader == null)
+            return;
+
+        var gfx = App.Graphics;
+        gfx.UpdateOrCreateFullViewportRenderTarget(ref s_blurTarget);
+        var targetRect = new Halfling.Geometry.IntRect(Halfling.Geometry.IntVector2.Zero, s_blurTarget.Size);
+        var screenRect = widget.ScreenRect;
+        float scale = GuiRoot.GlobalUIScale;
+        var pixelRect = Halfling.Geometry.IntRect.FromEdges(
+            (int)Mathx.Floor(screenRect.Left * scale), (int)Mathx.Floor(screenRect.Top * scale),
+            (int)Mathx.Ceiling(screenRect.Right * scale), (int)Mathx.Ceiling(screenRect.Bottom * scale));
+        if (targetRect.FindIntersection(pixelRect) is not { } copyRect)
+            return;
+
+        gfx.CopyBackBufferTo(s_blurTarget, copyRect, copyRect.Location);
+        var uvRect = new Halfling.Geometry.Rect(
+            (float)pixelRect.X / targetRect.Width, (float)pixelRect.Y / targetRect.Height,
+            (float)pixelRect.Width / targetRect.Width, (float)pixelRect.Height / targetRect.Height);
+        s_blurMaterial.Shader = shader;
+        s_blurMaterial.Texture = s_blurTarget;
+        gfx.SetToMaterial(s_blurMaterial);
+        gfx.Draw(new BlurQuad(screenRect, uvRect, new Halfling.Geometry.Rect(0, 0, 1, 1)));
+        gfx.SetToMaterial(null);
     }
 
     /// <summary>

@@ -61,6 +61,15 @@ class CustomInput : InputButton {
 	
 	public override bool WasReleased => (_primary?.WasReleased == true || _secondary?.WasReleased == true) && Condition?.WasDown != false;
 
+	/// <summary>
+	/// Whether the button is held now; the same as <see cref="IsDown"/>.
+	/// </summary>
+	public bool Value => IsDown;
+
+	public bool IsPressed() => IsDown;
+
+	public bool IsUnpressed() => !IsDown;
+
 	public CustomInputInfo? DefaultPrimary { get; }
 	
 	public CustomInputInfo? DefaultSecondary { get; }

@@ -29,5 +29,6 @@ static class InputContexts {
 	public static readonly InputContext DOOR_TOOL = new InputContext(DESIGN);
 	public static readonly InputContext REPAIR = new InputContext(TOOLBOX);
 	public static readonly InputContext CREW = new InputContext(TOOLBOX);
+	public static readonly InputContext RESOURCES = new InputContext(TOOLBOX);
 	public static readonly InputContext PLACE_SHIP = new InputContext(GAME);
 }

@@ -433,8 +433,12 @@ namespace Garvetix.Input
 			[CustomInput("Inputs/General/UIAltClick")]
 			public static readonly CustomInput UIAltClick = new CustomInput(InputContexts.GLOBAL, MouseButton.Right) { UICursorContext = true };
 			public static readonly MultiInputButton UIEitherClick = new MultiInputButton(App.Input, ButtonCombineMode.Or, UIClick, UIAltClick);
+			public static readonly MultiPressInputButton UIEitherDoubleClick = new MultiPressInputButton(App.Input, UIEitherClick, App.Clock, UIScaledMouseLoc) { PressesRequired = 2 };
+			public static readonly MultiPressInputButton UIEitherTripleClick = new MultiPressInputButton(App.Input, UIEitherClick, App.Clock, UIScaledMouseLoc) { PressesRequired = 3 };
+			public static readonly MultiPressInputButton UIEitherQuadrupleClick = new MultiPressInputButton(App.Input, UIEitherClick, App.Clock, UIScaledMouseLoc) { PressesRequired = 4 };
 			[CustomInput("Inputs/General/UIFocusClick")]
 			public static readonly CustomInput UIFocusClick = new CustomInput(InputContexts.GLOBAL, MouseButton.Middle) { UICursorContext = true };
+			public static readonly MultiInputButton UIAnyClick = new MultiInputButton(App.Input, ButtonCombineMode.Or, UIClick, UIAltClick, UIFocusClick);
 
 			[CustomInput("Inputs/General/Confirm")]
 			public static readonly CustomInput Confirm = new CustomInput(InputContexts.DIALOG, ViKey.Enter);
@@ -559,6 +563,16 @@ namespace Garvetix.Input
 			public static readonly CustomInput ToggleMap = new CustomInput(InputContexts.COMMAND, ViKey.G, isExclusive: true);
 			[CustomInput("Inputs/Game/DoFtlJump")]
 			public static readonly CustomInput DoFtlJump = new CustomInput(InputContexts.GAME, ViKey.J, isExclusive: true);
+			[CustomInput("Inputs/Game/MapFtlJump")]
+			public static readonly CustomInput MapFtlJump = new CustomInput(InputContexts.GAME, null, null, isExclusive: true);
+			[CustomInput("Inputs/Game/MissionLog")]
+			public static readonly CustomInput MissionLog = new CustomInput(InputContexts.GAME, null, null, isExclusive: true);
+			[CustomInput("Inputs/Game/CustomMarker")]
+			public static readonly CustomInput CustomMarker = new CustomInput(InputContexts.GAME, null, null, isExclusive: true);
+			[CustomInput("Inputs/Game/CancelSalvageCollect")]
+			public static readonly CustomInput CancelSalvageCollect = new CustomInput(InputContexts.SELECTION_STATE, ViKey.Alt, isExclusive: false);
+			[CustomInput("Inputs/Game/AllowSalvageOwnShip")]
+			public static readonly CustomInput AllowSalvageOwnShip = new CustomInput(InputContexts.SELECTION_STATE, ViKey.Control, isExclusive: false);
 			[CustomInput("Inputs/Game/CancelFtlJump")]
 			public static readonly CustomInput CancelFtlJump = new CustomInput(InputContexts.GAME, ViKey.Shift, ViKey.J);
 			[CustomInput("Inputs/Game/ToggleUI")]
@@ -893,6 +907,54 @@ namespace Garvetix.Input
 			public static readonly CustomInput SelectAll = new CustomInput(InputContexts.CREW, ViKey.Ctrl, ViKey.A);
 			[CustomInput("Inputs/Crew/FiveAtATime")]
 			public static readonly CustomInput FiveAtATime = new CustomInput(InputContexts.CREW, ViKey.Shift, isExclusive: false);
+			[CustomInput("Inputs/Crew/Roster")]
+			public static readonly CustomInput Roster = new CustomInput(InputContexts.CREW, null, null, isExclusive: true);
+			[CustomInput("Inputs/Crew/TargetTool")]
+			public static readonly CustomInput TargetTool = new CustomInput(InputContexts.CREW, null, null, isExclusive: true);
+			[CustomInput("Inputs/Crew/RemoveSelected")]
+			public static readonly CustomInput RemoveSelected = new CustomInput(InputContexts.CREW, ViKey.Delete, isExclusive: true) { DontConflictWith = ci => ci == ClearPriorityTargets };
+			[CustomInput("Inputs/Crew/AddToSelection")]
+			public static readonly CustomInput AddToSelection = new CustomInput(InputContexts.CREW, ViKey.Control, isExclusive: false);
+			[CustomInput("Inputs/Crew/SelectRange")]
+			public static readonly CustomInput SelectRange = new CustomInput(InputContexts.CREW, ViKey.Shift, isExclusive: false) { DontConflictWith = ci => ci == FiveAtATime };
+		}
+		#endregion
+
+		#region Resources
+		[InputCategory("Inputs/Resources/Name")]
+		public static class Resources
+		{
+			[CustomInput("Inputs/Resources/OpenClose")]
+			public static readonly CustomInput OpenClose = new CustomInput(InputContexts.GAME, null, null, isExclusive: true);
+			[CustomInput("Inputs/Resources/GrabTool")]
+			public static readonly CustomInput GrabTool = new CustomInput(InputContexts.RESOURCES, ViKey.G, isExclusive: true);
+			[CustomInput("Inputs/Resources/ClearTool")]
+			public static readonly CustomInput ClearTool = new CustomInput(InputContexts.RESOURCES, ViKey.R, isExclusive: true);
+			[CustomInput("Inputs/Resources/SupplyTool")]
+			public static readonly CustomInput SupplyTool = new CustomInput(InputContexts.RESOURCES, null, null, isExclusive: true);
+			[CustomInput("Inputs/Resources/Eject")]
+			public static readonly CustomInput Eject = new CustomInput(InputContexts.RESOURCES, ViKey.Delete, isExclusive: true);
+			[CustomInput("Inputs/Resources/SetAllToolMode")]
+			public static readonly CustomInput SetAllToolMode = new CustomInput(InputContexts.RESOURCES, ViKey.Shift, isExclusive: false);
+			[CustomInput("Inputs/Resources/SetAllSameToolMode")]
+			public static readonly CustomInput SetAllSameToolMode = new CustomInput(InputContexts.RESOURCES, ViKey.Control, isExclusive: false);
+			[CustomInput("Inputs/Resources/ClearToolMode")]
+			public static readonly CustomInput ClearToolMode = new CustomInput(InputContexts.RESOURCES, ViKey.Alt, isExclusive: false);
+			[CustomInput("Inputs/Resources/Move1")]
+			public static readonly CustomInput Move1 = new CustomInput(InputContexts.GAME, ViKey.Control, isExclusive: false) { IgnoreNonExclusiveConflicts = true };
+			[CustomInput("Inputs/Resources/Move5")]
+			public static readonly CustomInput Move5 = new CustomInput(InputContexts.GAME, ViKey.Shift, isExclusive: false) { IgnoreNonExclusiveConflicts = true };
+			[CustomInput("Inputs/Resources/Transfer5")]
+			public static readonly CustomInput Transfer5 = new CustomInput(InputContexts.GAME, ViKey.Shift, isExclusive: false) { IgnoreNonExclusiveConflicts = true };
+		}
+		#endregion
+
+		#region Comms
+		[InputCategory("Inputs/Comms/Name")]
+		public static class Comms
+		{
+			[CustomInput("Inputs/Comms/OpenClose")]
+			public static readonly CustomInput OpenClose = new CustomInput(InputContexts.GAME, null, null, isExclusive: true);
 		}
 		#endregion
 
@@ -924,6 +986,14 @@ namespace Garvetix.Input
 			public static readonly CustomInput SpawnNotReady = new CustomInput(InputContexts.PLACE_SHIP, ViKey.Grave, isExclusive: true);
 			[CustomInput("Inputs/CreativeMode/AutoBattleCamera")]
 			public static readonly CustomInput AutoBattleCamera = new CustomInput(InputContexts.GAME, ViKey.Shift, ViKey.C);
+			[CustomInput("Inputs/CreativeMode/Delete")]
+			public static readonly CustomInput Delete = new CustomInput(InputContexts.SELECTION_STATE, ViKey.Delete, isExclusive: true);
+			[CustomInput("Inputs/CreativeMode/RemoveNebula")]
+			public static readonly CustomInput RemoveNebula = new CustomInput(InputContexts.SELECTION_STATE, new CustomInputInfo(MouseButton.Right), null, isExclusive: false) { Condition = s_worldMouseInputEnabled };
+			[CustomInput("Inputs/CreativeMode/RotateFtlGate")]
+			public static readonly CustomInput RotateFtlGate = new CustomInput(InputContexts.PLACE_SHIP, new CustomInputInfo(MouseButton.Right), null, isExclusive: false) { Condition = s_worldMouseInputEnabled };
+			[CustomInput("Inputs/CreativeMode/ZeroPlanetCoordinates")]
+			public static readonly CustomInput ZeroPlanetCoordinates = new CustomInput(InputContexts.PLACE_SHIP, ViKey.Control, isExclusive: false);
 		}
 		#endregion
 

@@ -131,9 +131,54 @@ static class Strings {
 
     public static string FormatText(string key, params object[] args) =>
 		string.Format(GetText(key), args);
+
+	/// <summary>
+	/// The text of <paramref name="key"/> with each <c>{name}</c> or <c>{name:format}</c> replaced
+	/// by the argument of that name (formatted as string.Format would); <c>{{</c> and <c>}}</c>
+	/// stand for braces. A name without an argument is left as it is.
+	/// </summary>
+	public static string NamedFormatText(string key, IDictionary<string, object?> args) {
+		if (args == null)
+			throw new ArgumentNullException(nameof(args));
+
+		string text = GetText(key);
+		var sb = new StringBuilder(text.Length);
+		for (int i = 0; i < text.Length; i++) {
+			char c = text[i];
+			if ((c == '{' || c == '}') && i + 1 < text.Length && text[i + 1] == c) {
+				sb.Append(c);
+				i++;
+				continue;
+			}
+			int end = c == '{' ? text.IndexOf('}', i + 1) : -1;
+			if (end < 0) {
+				sb.Append(c);
+				continue;
+			}
+			string field = text.Substring(i + 1, end - i - 1);
+			int colon = field.IndexOf(':');
+			string name = colon < 0 ? field : field.Substring(0, colon);
+			if (args.TryGetValue(name, out object? value)) {
+				string? format = colon < 0 ? null : field.Substring(colon + 1);
+				sb.Append(value is IFormattable formattable ? formattable.ToString(format, null) : value?.ToString());
+			}
+			else {
+				sb.Append(text, i, end - i + 1);
+			}
+			i = end;
+		}
+		return sb.ToString();
+	}
 	
 	public static FormattedKeyString KeyStringFmt(string key, params object[] args) =>
 		new FormattedKeyString(key, args);
+
+	/// <summary>
+	/// The text of <paramref name="key"/> with its named arguments (see <see cref="NamedFormatText"/>),
+	/// kept translated.
+	/// </summary>
+	public static NameFormattedKeyString KeyStringNamedFmt(string key, IDictionary<string, object> args) =>
+		new NameFormattedKeyString(key, args);
 
 	
 	public static void LoadLanguage(LanguageInfo lang) {

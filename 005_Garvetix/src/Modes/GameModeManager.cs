@@ -65,13 +65,13 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		}
 	}
 
-	private Scoreboard _playerboard;
+	protected Scoreboard _playerboard;
 
 	[Serialize(Optional = true)]
 	protected List<int> _colorSchemeIndexes;
 
 	[Serialize(Optional = true, OverrideSerializer = typeof(NullableSerializer), OverrideDeserializer = typeof(NullableSerializer))]
-	public MPGameInit Init { get; private set; }
+	public GameInit Init { get; private set; }
 
 	public GameRoot Game { get; }
 
@@ -79,7 +79,40 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 
 	public virtual bool AllowSaveGame => true;
 
-	public GameModeManager(GameRoot game, MPGameInit mpInit)
+	/// <summary>
+	/// Raised when the parts the players may build change (a tech unlocked, a build phase over).
+	/// </summary>
+	public event EventHandler<EventArgs>? UnlockedPartsChanged
+	{
+		add => e_unlockedPartsChanged += value;
+		remove => e_unlockedPartsChanged -= value;
+	}
+
+	protected EventHandler<EventArgs>? e_unlockedPartsChanged;
+
+	/// <summary>
+	/// The ship the local player keeps from being culled (see SimModeManager.CullLocks), or null.
+	/// </summary>
+	public Ship? LocalCullLock { get; set; }
+
+	/// <summary>
+	/// The key under which the ship metadata keeps things of the human player with the specified
+	/// ID (such as control groups): the player index the player plays as, and the player's place
+	/// among the human players sharing that index, so each keeps their own.
+	/// </summary>
+	public virtual MetadataPlayerKey GetMetadataPlayerKey(MessengerID playerID)
+	{
+		int index = Game.GetHumanPlayerIndex(playerID, true);
+		int subIndex = Game.HumanPlayersByID
+			.Where(p => p.Value == index)
+			.Select(p => p.Key)
+			.OrderBy(id => id)
+			.TakeWhile(id => id != playerID)
+			.Count();
+		return new MetadataPlayerKey(index, subIndex);
+	}
+
+	public GameModeManager(GameRoot game, GameInit mpInit)
 	{
 		if (game == null)
 		{
@@ -109,8 +142,9 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 			serialState.SetCustomObject(this);
 			reader.ReflectiveRead(this);
 		}
-		// An MPGameInit on the data stack replaces whatever was read from the save.
-		if (DataStack.TryGetValue<MPGameInit>(out var result))
+		// A game init on the data stack (an MPGameInit, or the LoadGameInit of a multiplayer load)
+		// replaces whatever was read from the save.
+		if (DataStack.TryGetValue<GameInit>(out var result))
 		{
 			Init = result;
 		}
@@ -149,12 +183,22 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		// All random choices for a node's battle come from its SimSeed, so the same node always
 		// gets the same background style and background seed.
 		FastRand fastRand = new FastRand(mapNode.SimSeed);
+		return new SimRoot(Game, mapNode, GetNewSimBackgroundKey(mapNode, fastRand), (SimRoot sim) => CreateSimMode(sim, mapNode), mapNode.SimSeed, true);
+	}
+
+	/// <summary>
+	/// The background of a new simulation for <paramref name="mapNode"/>, drawn from
+	/// <paramref name="rand"/>: one of the highest-priority styles of the node's map cell and of
+	/// its planet, if any, with a seed.
+	/// </summary>
+	protected virtual BackgroundKey GetNewSimBackgroundKey(MapNode mapNode, Rand rand)
+	{
 		MapCellStyleRules cellStyleByID = Game.Map.Rules.GetCellStyleByID(mapNode.Cell.StyleID);
 		// A planet attached to the node can contribute its own background styles, which compete by
 		// priority with the cell style's styles.
 		List<ID<BackgroundStyleRules>> list = BackgroundStylePriority.GetHighestPriorityStyles(cellStyleByID.SimBackgroundStyles, (mapNode.AttachedObject as MapPlanetObject)?.Style.SimBackgroundStyles);
-		ID<BackgroundStyleRules> id = fastRand.SelectElement(list);
-		return new SimRoot(Game, mapNode, new BackgroundKey(id, fastRand.UInt64()), (SimRoot sim) => CreateSimMode(sim, mapNode), mapNode.SimSeed, true);
+		ID<BackgroundStyleRules> id = rand.SelectElement(list);
+		return new BackgroundKey(id, rand.UInt64());
 	}
 
 	public virtual SimModeManager CreateSimMode(SimRoot sim, MapNode mapNode)
@@ -405,7 +449,7 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 	{
 		// FindIndex returns -1 for an unknown player, and -1 % Count stays -1 in C#, so the
 		// indexer would then throw.
-		int num = Init.Players.FindIndex((MPPlayerInit p) => p.PlayerID == playerID);
+		int num = Init.MPPlayers.FindIndex((MPPlayerInit p) => p.PlayerID == playerID);
 		// The modulo lets players share schemes when there are more players than schemes; with 10
 		// schemes, player 12 gets the scheme at slot 2.
 		return _colorSchemeIndexes[num % _colorSchemeIndexes.Count];
@@ -429,16 +473,16 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 			int num = 0;
 			for (int i = 0; i < playerIndex; i++)
 			{
-				if (Init.Players[i].IsAIPlayer)
+				if (Init.MPPlayers[i].IsAIPlayer)
 				{
 					num++;
 				}
 			}
 			return num;
 		}
-		if (playerIndex >= 0 && playerIndex < Init.Players.Count)
+		if (playerIndex >= 0 && playerIndex < Init.MPPlayers.Count)
 		{
-			MPPlayerInit mPPlayerInit = Init.Players[playerIndex];
+			MPPlayerInit mPPlayerInit = Init.MPPlayers[playerIndex];
 			if (mPPlayerInit.IsAIPlayer)
 			{
 				return Strings.FormatText("Multiplayer/AINameFmt", _CountPreviousAiPlayers() + 1);
@@ -529,6 +573,31 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		}, int.MaxValue);
 	}
 
+	/// <summary>
+	/// Adds the menu bar's new-ship menu, with an item for each of <paramref name="shipClasses"/>:
+	/// choosing one makes the new-ship tool place a ship of that class where the player clicks,
+	/// where the mode allows it. Like the mode's other tools, the menu is hidden while the map is
+	/// shown and disabled while a ship toolbox is open.
+	/// </summary>
+	protected void CreateNewShipButton(IEnumerable<ShipRules> shipClasses)
+	{
+		var newShipCategory = new MenuCategory
+		{
+			TextProvider = Strings.KeyString("Hud/NewShip"),
+		};
+		newShipCategory.Components.Add(WidgetFader.ShowWhenMapHidden(Game, true, true, new Vector2(0, -50)));
+		newShipCategory.BeforeFrameInput += (a, b) =>
+			newShipCategory.SelfInputActive = !Game.Gui.ShipGui.HasOpenToolbox;
+		Game.Gui.MenuBar.AddChild(newShipCategory);
+
+		foreach (ShipRules shipRules in shipClasses)
+		{
+			MenuItem item = newShipCategory.AddItem(shipRules.NameKey, null, null);
+			item.Clicked += (a, b) =>
+				Game.Gui.ActivateSelectionState(new Garvetix.Game.SelectionStates.NewShipState(Game, () => shipRules));
+		}
+	}
+
 	protected virtual Scoreboard.IScoreboardDataProvider GetPlayerboardDataProvider()
 	{
 		return new SimplePlayerboardDataProvider(Game);
@@ -554,9 +623,9 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 			LocalPlayerIsHost = Game.NetManager.IsHost
 		};
 		// One entry per player in Init order, so the scoreboard rows line up with player indexes.
-		for (int i = 0; i < Init.Players.Count; i++)
+		for (int i = 0; i < Init.MPPlayers.Count; i++)
 		{
-			MPPlayerInit p = Init.Players[i];
+			MPPlayerInit p = Init.MPPlayers[i];
 			config.Players.Add(new Scoreboard.PlayerInfo
 			{
 				Name = GetPlayerName(i),

@@ -7,21 +7,22 @@ using Garvetix.Game.Multiplayer;
 
 namespace Garvetix.Modes;
 
+/// <summary>
+/// The <see cref="GameInit"/> of a mode set up in the multiplayer lobby: its players (with their
+/// teams and ships) and the local player's index among them.
+/// </summary>
 [ReflectiveSerialization(Explicit = true), SerialBaseType(Explicit = true)]
-internal abstract class MPGameInit
+internal abstract class MPGameInit : GameInit
 {
 	/// <summary>
 	/// Order matters: a player's position in this list is its player index throughout the game
-	/// modes.
+	/// modes. The same list as <see cref="GameInit.MPPlayers"/> (the serialized one).
 	/// </summary>
-	[Serialize]
-	public List<MPPlayerInit> Players;
-
-	/// <summary>
-	/// Shared seed that keeps random setup, such as color order, the same on every peer.
-	/// </summary>
-	[Serialize]
-	public ulong RandSeed;
+	public List<MPPlayerInit> Players
+	{
+		get => MPPlayers;
+		set => MPPlayers = value;
+	}
 
 	/// <summary>
 	/// Not serialized; it is set per machine, and on load it comes from the
@@ -46,15 +47,13 @@ internal abstract class MPGameInit
 		}
 	}
 
-	public abstract bool HasTeams { get; }
-
 	protected MPGameInit(List<MPPlayerInit> players, ulong randSeed)
+		: base(players, randSeed)
 	{
-		Players = players;
-		RandSeed = randSeed;
 	}
 
 	protected MPGameInit(GenericSerialReader reader)
+		: base(null, 0)
 	{
 		reader.ReflectiveRead(this);
 		if (SerialState.CurrentOperation.TryGetCustomObject("OverrideLocalPlayerIndex", out var outVal))
@@ -63,6 +62,4 @@ internal abstract class MPGameInit
 			LocalPlayerIndex = (int)outVal;
 		}
 	}
-
-	public abstract GameRoot CreateGame(NetManagerFactory netManager);
 }

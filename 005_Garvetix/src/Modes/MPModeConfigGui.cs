@@ -218,7 +218,7 @@ namespace Garvetix.Modes
 		public abstract bool CanPlayerJoinTeam(IPlayerInfo player, int team, bool requestedByHost);
 		public abstract bool IsShipLegal(IPlayerInfo player, int shipIndex, Ship ship);
 		public abstract bool CanPlayerReady(IPlayerInfo player);
-		public abstract MPGameInit CreateMPGameInit(List<MPPlayerInit> players, ulong randSeed);
+		public abstract GameInit CreateMPGameInit(List<MPPlayerInit> players, ulong randSeed);
 
 		public virtual void GetModeSettingsForLobbyGameUpdate(List<(string, int)> modeSettings, out int? officialRuleset)
 		{

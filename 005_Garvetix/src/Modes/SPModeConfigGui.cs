@@ -24,10 +24,10 @@ namespace Garvetix.Modes
 
 
 		/// <summary>
-		/// Adds a 32-pixel row to parent with the label at labelPercWidth percent and toWrap taking
+		/// Adds a 32-pixel row to parent with the label at labelPercWidth percent (45 unless given) and toWrap taking
 		/// the rest; e.g. 40 gives label 40 and widget 60.
 		/// </summary>
-		protected static LayoutBox WrapInLabeledBox(Widget toWrap, LayoutBox<Widget, Widget> parent, ITextProvider label, float labelPercWidth)
+		protected static LayoutBox WrapInLabeledBox(Widget toWrap, LayoutBox<Widget, Widget> parent, ITextProvider label, float labelPercWidth = 45f)
 		{
 			LayoutBox box = new LayoutBox();
 			box.Height = 32.0f;

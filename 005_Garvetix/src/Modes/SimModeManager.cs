@@ -33,6 +33,12 @@ namespace Garvetix.Modes
 
 		public virtual Time? TimeRemaining => null;
 
+		/// <summary>
+		/// The ship each player keeps from being culled, by messenger ID (set through
+		/// MPSetCullLockInput and when a player starts a new ship).
+		/// </summary>
+		public Dictionary<MessengerID, Ship> CullLocks { get; } = new Dictionary<MessengerID, Ship>();
+
 		public SimModeManager(SimRoot sim)
 		{
 			if (sim == null)
@@ -128,6 +134,81 @@ namespace Garvetix.Modes
 		}
 
 		/// <summary>
+		/// The refund for selling <paramref name="ware"/>, by a player or not; by default the same
+		/// as for its cost.
+		/// </summary>
+		public virtual int GetSaleRefund(IRefundable ware, bool isPlayer)
+		{
+			return GetSaleRefund(ware.Cost);
+		}
+
+		/// <summary>
+		/// Whether <paramref name="playerIndex"/> may start a new ship at <paramref name="worldLoc"/>;
+		/// when not, <paramref name="errorText"/> says why.
+		/// </summary>
+		public virtual bool AllowStartNewShip(int playerIndex, Vector2 worldLoc, [System.Diagnostics.CodeAnalysis.MaybeNullWhen(true)] out string errorText)
+		{
+			errorText = null;
+			return true;
+		}
+
+		/// <summary>
+		/// Whether <paramref name="playerIndex"/> may salvage the parts of <paramref name="ship"/>:
+		/// by default any ship that is not an enemy's.
+		/// </summary>
+		public virtual bool CanSalvage(int playerIndex, Ship ship, bool deterministic)
+		{
+			return !AreEnemies(playerIndex, ship.Metadata.PlayerIndex);
+		}
+
+		/// <summary>
+		/// The team of <paramref name="playerIndex"/>; without a game, the index itself.
+		/// </summary>
+		public virtual int GetTeamFromPlayerIndex(int playerIndex)
+		{
+			return Game?.GetPlayerState(playerIndex).Team ?? playerIndex;
+		}
+
+		/// <summary>
+		/// How many of <paramref name="quantity"/> units of <paramref name="rr"/> it takes to repair a
+		/// part that has lost <paramref name="damageFraction"/> of its health (salvage damage not
+		/// counted): the resource's repair cost rate (the player's own, where the data gives it),
+		/// rounded up, so any damage to a part with a repair cost needs at least one unit.
+		/// </summary>
+		public virtual int GetRepairCost(Resources.ResourceRules rr, int quantity, float damageFraction, bool isPlayer)
+		{
+			var rates = rr.DropRates;
+			float rate = isPlayer ? rates.PlayerPartRepairCost ?? rates.PartRepairCost : rates.PartRepairCost;
+			return (int)Math.Ceiling(quantity * damageFraction * rate);
+		}
+
+		/// <summary>
+		/// The money value of the resources a part spawns with; free unless the mode charges for them.
+		/// </summary>
+		public virtual int GetSpawnedResourceCost(PartRules part, Func<Data.ID<PartToggleGuiRules>, int?> getToggleMode)
+		{
+			return 0;
+		}
+
+		/// <summary>
+		/// The money value of a flex storage stack of <paramref name="resourceType"/> spawned with a
+		/// ship; free unless the mode charges for it.
+		/// </summary>
+		public virtual int GetSpawnedFlexResourceCost(Resources.ResourceRules resourceType)
+		{
+			return 0;
+		}
+
+		/// <summary>
+		/// Whether crew who can't reach an airlock may drop the resource they carry on the spot
+		/// rather than walk it out; by default they walk it out.
+		/// </summary>
+		public virtual bool AllowDeleteCarriedResource(Crew.CrewSoul crew)
+		{
+			return false;
+		}
+
+		/// <summary>
 		/// How construction on <paramref name="ship"/> is paid for and carried out. Unless a mode
 		/// says otherwise, parts are bought with credits and appear at once.
 		/// </summary>
@@ -156,7 +237,7 @@ namespace Garvetix.Modes
 		/// The price of one unit of a resource; <paramref name="sourcePlayerIndex"/> is the
 		/// player buying it, when there is one.
 		/// </summary>
-		public virtual int GetResourceBuyCost(Data.ID<Resources.ResourceRules> resourceType, int? sourcePlayerIndex)
+		public virtual int GetResourceBuyCost(Data.ID<Resources.ResourceRules> resourceType, int? sourcePlayerIndex = null)
 		{
 			return GameApp.Rules.GetResourceRules(resourceType).BuyPrice;
 		}
@@ -165,7 +246,7 @@ namespace Garvetix.Modes
 		/// What selling one unit of a resource gives back: its price, through
 		/// <see cref="GetSaleRefund"/>.
 		/// </summary>
-		public virtual int GetResourceSellRefund(Data.ID<Resources.ResourceRules> resourceType, int? destPlayerIndex)
+		public virtual int GetResourceSellRefund(Data.ID<Resources.ResourceRules> resourceType, int? destPlayerIndex = null)
 		{
 			return GetSaleRefund(GameApp.Rules.GetResourceRules(resourceType).BuyPrice);
 		}
@@ -372,6 +453,15 @@ namespace Garvetix.Modes
 			ship.Metadata.PlayerIndex = GetAllegianceForReducedShip(ship);
 		}
 
+		/// <summary>
+		/// A ship split into <paramref name="oldShip"/> and <paramref name="newShips"/>; by default
+		/// as <see cref="OnShipSplit(Ship, List{Ship})"/>.
+		/// </summary>
+		public virtual void OnShipSplit(Ship oldShip, IReadOnlyList<Ship> newShips)
+		{
+			OnShipSplit(oldShip, newShips as List<Ship> ?? new List<Ship>(newShips));
+		}
+
 		public virtual void OnShipSplit(Ship oldShip, List<Ship> newShips)
 		{
 			if (oldShip == null)
@@ -405,6 +495,18 @@ namespace Garvetix.Modes
 		/// parts and only defensive weapons (or none, since All is true on empty); otherwise keeps
 		/// the owner.
 		/// </summary>
+		/// <summary>
+		/// The allegiance of <paramref name="ship"/>, reduced from <paramref name="originalShip"/>
+		/// (by damage or a split); <paramref name="updateCrewAllegiance"/> is the allegiance its crew
+		/// take on, or null to leave them. By default as <see cref="GetAllegianceForReducedShip(Ship)"/>,
+		/// crew left alone.
+		/// </summary>
+		public virtual int GetAllegianceForReducedShip(Ship ship, Ship originalShip, out int? updateCrewAllegiance)
+		{
+			updateCrewAllegiance = null;
+			return GetAllegianceForReducedShip(ship);
+		}
+
 		public virtual int GetAllegianceForReducedShip(Ship ship)
 		{
 			if (ship.IsSignificant) return ship.Metadata.PlayerIndex;
@@ -425,7 +527,23 @@ namespace Garvetix.Modes
 			return false;
 		}
 
-		public virtual void GetCustomSightCircles(int team, ICollection<Circle> sightCircles) { }
+		/// <summary>
+		/// Adds the sight circles the mode gives <paramref name="team"/> besides its ships': by
+		/// default those of <see cref="GetCustomSightCircles(int, ICollection{ValueTuple{Circle, object}})"/>.
+		/// </summary>
+		public virtual void GetCustomSightCircles(int team, ICollection<Circle> sightCircles)
+		{
+			var withSources = new List<(Circle, object)>();
+			GetCustomSightCircles(team, withSources);
+			foreach (var (circle, _) in withSources)
+				sightCircles.Add(circle);
+		}
+
+		/// <summary>
+		/// Adds the sight circles the mode gives <paramref name="team"/>, each with the object it
+		/// comes from.
+		/// </summary>
+		public virtual void GetCustomSightCircles(int team, ICollection<(Circle, object)> sightCircles) { }
 
 		public virtual void ClampAIDestination(Ship ship, ref Vector2 avoidanceLoc) { }
 
@@ -463,6 +581,26 @@ namespace Garvetix.Modes
 			return Enumerable.Empty<RotRect>();
 		}
 		public virtual void DrawMinimapObjects(float pixelScale) { }
+
+		/// <summary>
+		/// Draws the mode's objects on the minimap showing <paramref name="minimapWorldBounds"/>,
+		/// with <paramref name="viewRect"/> the part of the world in view; by default as
+		/// <see cref="DrawMinimapObjects(float)"/>.
+		/// </summary>
+		public virtual void DrawMinimapObjects(Halfling.Graphics.Color colorScale, RotRect viewRect, float pixelScale, RotRect minimapWorldBounds)
+		{
+			DrawMinimapObjects(pixelScale);
+		}
+
+		/// <summary>
+		/// The texture that covers the unexplored parts of the simulation on the minimap, and the
+		/// transform from world to its UV space; none by default.
+		/// </summary>
+		public virtual void GetUnexploredTexture(out Halfling.Graphics.Texture tex, out Halfling.Graphics.Matrix worldToUVTransform)
+		{
+			tex = null;
+			worldToUVTransform = Halfling.Graphics.Matrix.Identity;
+		}
 
 		public virtual void OnPlayerLeft(int playerIndex, MessengerID playerID) { }
 

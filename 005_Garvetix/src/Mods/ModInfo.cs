@@ -1,5 +1,6 @@
 using Garvetix.Localization;
 using Garvetix.Ships;
+using Halfling;
 using Halfling.IO;
 using Halfling.Logging;
 using Halfling.ObjectText;
@@ -92,7 +93,7 @@ class ModInfo
                 {
                     var nameKey = Strings.KeyString(shipLibrary.NameKey);
                     var tooltipKey = shipLibrary.TooltipKey != null ? Strings.KeyString(shipLibrary.TooltipKey) : null;
-                    ShipLibrary.Libraries.Add(new ShipLibrary.Params(nameKey, tooltipKey!, shipLibrary.Folder, true));
+                    ShipLibrary.Libraries.Add(new ShipLibrary.Params(nameKey, tooltipKey!, shipLibrary.Folder, showInLibrary: true, allowModifications: false, usesCloud: false));
                 }
             }
         }

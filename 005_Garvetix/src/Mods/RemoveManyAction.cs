@@ -1,4 +1,3 @@
-using Halfling.Localization;
 using Halfling.ObjectText;
 using Halfling.Serialization;
 

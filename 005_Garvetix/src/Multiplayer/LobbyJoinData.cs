@@ -68,13 +68,29 @@ namespace Garvetix.Multiplayer
 		public readonly string ID;
 		[Serialize]
 		public readonly string Version;
+		/// <summary>
+		/// Where the sender's copy of the mod came from.
+		/// </summary>
+		[Serialize]
+		public readonly ModInstallSource InstallSource;
+		/// <summary>
+		/// The mod's Workshop item ID, through which a player without the mod can subscribe to it;
+		/// null for a mod that did not come from the Workshop.
+		/// </summary>
+		[Serialize]
+		public readonly ulong? SteamID;
 
+		/// <summary>
+		/// Mods are loaded from the built-in and the user mod folders only, so a local mod is never a
+		/// Workshop mod and has no Workshop ID.
+		/// </summary>
 		public ModData(ModInfo modInfo)
 		{
 			this.Name = modInfo.Name;
 			this.ID = modInfo.ID;
 			// A missing mod version is stored as an empty string rather than null.
 			Version = modInfo.Version ?? "";
+			InstallSource = modInfo.IsBuiltIn ? ModInstallSource.BuiltIn : ModInstallSource.User;
 		}
 
 		[GenericConstructor]

@@ -200,7 +200,7 @@ public class MusicFsmTrack : MusicTrack
 				if (availableTracks.Count > 0)
 				{
 					var prevState = _curState;
-					_curState = Rand.SelectElement(availableTracks);
+					_curState = App.Rand.SelectElement(availableTracks);
 					_curTrack = _curState.Track.CreateMusicTrack(parameters, ChannelCount, Frequency);
 					// The play count restarts at 1 when the state changes and goes up when the
 					// same state is picked again.
@@ -219,7 +219,7 @@ public class MusicFsmTrack : MusicTrack
 		_curTrack?.Dispose();
 		// A reset ignores cue conditions and FirstBootIntroTracks, and does not reset
 		// _curTrackPlayCount.
-		_curState = _debugSkipToTrack ?? Rand.SelectElement(Rules.IntroTracks);
+		_curState = _debugSkipToTrack ?? App.Rand.SelectElement(Rules.IntroTracks);
 		_curTrack = _curState.Track.CreateMusicTrack(parameters, ChannelCount, Frequency);
 		_debugSkipToTrack = null;
 	}

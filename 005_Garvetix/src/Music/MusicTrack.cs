@@ -234,7 +234,8 @@ public abstract class MusicTrack : IDisposable
 	public abstract void Dispose();
 
 	public virtual void DoDebuggerGui(QuickGui gui, int indent) {
-		using(gui.ContextMenu(out ContextMenuRef menu))
+		ContextMenuRef menu;
+		using(gui.ContextMenu(out menu))
 			OnDebuggerContextMenu(gui);
 		using(gui.LayoutRegion(null, QuickWidgetModifiers.Height(28), QuickWidgetModifiers.DisableAutoHeight, menu)) {
 			if(indent > 0)

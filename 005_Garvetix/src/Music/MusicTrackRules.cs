@@ -41,7 +41,7 @@ public abstract class MusicTrackRules {
 	public abstract string GetDefaultDebugName();
 
 	protected MusicTrackRules(GenericSerialReader reader, ProgressTracker pt) {
-		reader.ReflectiveRead(this, pt: pt);
+		reader.ReflectiveRead(this, progressTracker: pt);
 		// Runs each script once in the background so the first real Execute during playback
 		// doesn't pay for compilation or first-call cost. Results and any exceptions are
 		// discarded.

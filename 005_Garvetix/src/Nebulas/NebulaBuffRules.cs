@@ -26,6 +26,6 @@ internal class NebulaBuffRules
 	protected NebulaBuffRules(GenericSerialReader reader)
 	{
 		reader.ReflectiveRead(this, throwOnError: false, null);
-		BuffType = GameApp.Rules.Buffs[BuffTypeID];
+		BuffType = GameApp.Rules.Buffs[BuffTypeID.ToString()];
 	}
 }

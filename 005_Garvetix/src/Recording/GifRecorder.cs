@@ -28,7 +28,14 @@ namespace Garvetix.Recording
 
 
 		public static Time CaptureInterval =>
-			1.0 / Mathx.Clamp(Settings.GifRecorderFramerate, MIN_FRAMERATE, MAX_FRAMERATE);
+			(Time)(1.0 / Mathx.Clamp(Settings.GifRecorderFramerate, MIN_FRAMERATE, MAX_FRAMERATE));
+
+		/// <summary>
+		/// How many frames the recording keeps: the last <see cref="Settings.GifRecorderSeconds"/>
+		/// seconds at the capture frame rate.
+		/// </summary>
+		public static int MaxFrames =>
+			Mathx.Clamp(Settings.GifRecorderSeconds, MIN_SECONDS, MAX_SECONDS) * Mathx.Clamp(Settings.GifRecorderFramerate, MIN_FRAMERATE, MAX_FRAMERATE);
 
 
 		public static IntVector2 CaptureSize
@@ -89,6 +96,28 @@ namespace Garvetix.Recording
 			}
 
 			s_capturedFrames.Enqueue(frame);
+		}
+
+
+		/// <summary>
+		/// The target of the next frame, of <see cref="CaptureSize"/>. Once the recording holds
+		/// <see cref="MaxFrames"/> frames the oldest ones leave it, and the last of them is reused
+		/// when it still has the right size.
+		/// </summary>
+		static RenderTarget AllocFrame()
+		{
+			var size = CaptureSize;
+			RenderTarget? reused = null;
+			while (s_capturedFrames.Count >= MaxFrames)
+			{
+				reused?.Dispose();
+				reused = s_capturedFrames.Dequeue();
+			}
+			if (reused != null && reused.Size == size)
+				return reused;
+
+			reused?.Dispose();
+			return App.Graphics.CreateRenderTarget(size);
 		}
 
 

@@ -115,6 +115,9 @@ namespace Garvetix.Resources {
 
 		public NuggetFlags Flags { get; set; }
 
+		/// <summary>A nugget that neither drifts nor spins; only moving nuggets are stepped each tick.</summary>
+		public bool IsStatic => p_linearVelocity == Vector2.Zero && p_angularVelocity.Equals(Angle.Zero);
+
 		public Circle WorldSelectionCircle {
 			get {
 				Vector2 wCenter = WorldLocation;
@@ -196,7 +199,7 @@ namespace Garvetix.Resources {
 			if (sound != null) {
 				// Pickup sound plays at the nugget and moves with its velocity, so the effect
 				// drifts with it.
-				MultiMediaEffectNode node = MultiMediaEffectNode.Alloc(sound, Sim, WorldLocation, WorldRotation, intensity: 1, autoRelease: false);
+				MultiMediaEffectNode node = MultiMediaEffectNode.Alloc(sound, Sim, WorldLocation, WorldRotation, intensity: 1);
 				node.Parameters.FrameOfReference = LinearVelocity;
 				node.PlayOneShot();
 			}
@@ -232,6 +235,28 @@ namespace Garvetix.Resources {
 		int p_batchIndex = -1;
 		int SimNuggetManager.INuggetMembers.Index { get => p_index; set => p_index = value; }
 		int SimNuggetManager.INuggetMembers.BatchIndex { get => p_batchIndex; set => p_batchIndex = value; }
+		/// <summary>
+		/// One simulation step of drifting: the velocities fade by the nugget rules' damping and
+		/// the deterministic location moves on; the visual location catches up in UpdateDynamic.
+		/// A drifting nugget stays on the manager's moving list, so the velocities are faded in
+		/// their fields without the static switch.
+		/// </summary>
+		void SimNuggetManager.INuggetMembers.FixedUpdateDynamic(float dt) {
+			_prevDetWorldLoc = DetWorldLocation;
+			p_linearVelocity *= Mathx.Max(0f, 1f - Rules.LinearDamping * dt);
+			p_angularVelocity = (Angle)((float)p_angularVelocity * Mathx.Max(0f, 1f - Rules.AngularDamping * dt));
+			DetWorldLocation += p_linearVelocity * dt;
+		}
+
+		/// <summary>The nugget's sprite at <paramref name="worldCenter"/>, tinted <paramref name="color"/>, as a placement preview.</summary>
+		void ITransformableSimObject.DrawGhost(Vector2 worldCenter, Direction worldRot, float worldScale, Halfling.Graphics.Color color) {
+			var atlas = ResourceTypeRules.GetAtlasSprite(Quantity);
+			var quad = new CrewQuadCombined(worldCenter, (float)worldRot, Vector2.Zero, 0, 0, new Vector3(0, 0, 1), atlas, -atlas.Offset);
+			quad.V1.ShirtColor = quad.V2.ShirtColor = quad.V3.ShirtColor = quad.V4.ShirtColor = color;
+			App.Graphics.SetToMaterial(GameApp.Rules.Crew.SpaceCrewAtlasMaterial);
+			App.Graphics.Draw(ref quad);
+		}
+
 		void SimNuggetManager.INuggetMembers.UpdateDynamic(float t, float dt) {
 			var oldWorldLoc = Location;
 			// t blends from the previous to the current deterministic position; at t = 0.5 the

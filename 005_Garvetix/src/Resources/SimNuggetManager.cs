@@ -207,6 +207,7 @@ namespace Garvetix.Resources
 			TShape worldShape, ICollection<Nugget> found, Predicate<Nugget> condition = null
 		)
 			where TShape :
+				I2DShape,
 				IShapeMethods<Rect>,
 				IShapeMethods<Circle>
 		{
@@ -230,6 +231,7 @@ namespace Garvetix.Resources
 			ID<ResourceRules> resourceType, TSearch worldShape, ICollection<Nugget> found, Predicate<Nugget> condition = null
 		)
 			where TSearch :
+				I2DShape,
 				IShapeMethods<Rect>,
 				IShapeMethods<Vector2>
 		{
@@ -267,6 +269,7 @@ namespace Garvetix.Resources
 			ID<ResourceRules> resourceType, TSearch worldShape, Func<Nugget, int> getNuggetCount = null
 		)
 			where TSearch :
+				I2DShape,
 				IShapeMethods<Rect>,
 				IShapeMethods<Vector2>
 		{
@@ -286,6 +289,38 @@ namespace Garvetix.Resources
 		}
 		
 		
+		/// <summary>
+		/// Drops exactly <paramref name="quantity"/> resources as nuggets of at most the type's
+		/// MaxPerNugget each, at random places in <paramref name="worldRect"/>, flung out at the
+		/// nugget rules' drop speeds on top of <paramref name="inheritVelocity"/>. A player's
+		/// nuggets belong to the player. The random draws come from the simulation's Rand, in a
+		/// fixed order, so every peer drops the same nuggets.
+		/// </summary>
+		private void DropNuggets(ID<ResourceRules> resourceType, int quantity, RotRect worldRect,
+			Vector2 inheritVelocity, bool destroyed, bool isPlayer)
+		{
+			int maxPerNugget = Mathx.Max(resourceType.GetResourceRules().MaxPerNugget, 1);
+			var rules = GameApp.Rules.Nuggets;
+			var flags = isPlayer ? NuggetFlags.BelongsToPlayer : NuggetFlags.None;
+			while (quantity > 0)
+			{
+				int amount = Mathx.Min(quantity, maxPerNugget);
+				quantity -= amount;
+
+				Vector2 loc = Sim.Rand.PointInside(worldRect.Rect).RotateAround(worldRect.Location, worldRect.Rotation);
+				Vector2 velocity = inheritVelocity + Vector2.FromAngle((float)Sim.Rand.Direction()) * Sim.Rand.Single(rules.DropLinearVelocity);
+				Angle spin = Sim.Rand.Angle(rules.DropAngularVelocity);
+				AddNugget(new Nugget(resourceType, amount, loc, Sim.Rand.Direction(), flags, velocity, spin));
+			}
+		}
+
+		/// <summary>
+		/// Drops all <paramref name="quantity"/> resources, at rest, with no chance of losing any;
+		/// nuggets kept for a player's construction belong to that player.
+		/// </summary>
+		public void DropNuggets(ID<ResourceRules> resourceType, int quantity, RotRect worldRect, bool isForConstruction) =>
+			DropNuggets(resourceType, quantity, worldRect, Vector2.Zero, false, isForConstruction);
+
 		/// <summary>
 		/// Drops the given number of resources, having some chance of not dropping each, as resource nuggets in the game.
 		/// </summary>
@@ -361,7 +396,7 @@ namespace Garvetix.Resources
 			
 			// Expected drop only: it floors quantity times chance and never rolls dice. It mirrors
 			// the repair comparison in DropNuggets but uses Max on integer counts.
-			int quantity = part.ResourcesMinusUnderlying.GetCount(resourceType);
+			int quantity = part.ResourcesMinusUnderlying.GetValueOrDefault(resourceType);
 			float chance = Sim.Mode.GetNuggetDropChance(resourceType.GetResourceRules(), NuggetDropSource.Part, salvageFraction, builtByPlayer, sourceShip);
 			int count = (int) Mathx.Floor(quantity * chance);
 			
@@ -396,7 +431,7 @@ namespace Garvetix.Resources
 			{
 				// With underlying parts included, the repair floor uses ResourcesByType, the total
 				// including underlying parts, so it matches the summed count.
-				int fullQuantity = includeUnderlying ? part.ResourcesByType.GetCount(resourceType) : quantity;
+				int fullQuantity = includeUnderlying ? part.ResourcesByType.GetValueOrDefault(resourceType) : quantity;
 				
 				// Do not take the salvage fraction here - we want the full chance.
 				float baseChance = Sim.Mode.GetNuggetDropChance(resourceType.GetResourceRules(), NuggetDropSource.Part, 1f, builtByPlayer, sourceShip);
@@ -433,7 +468,7 @@ namespace Garvetix.Resources
 			}
 			else
 			{
-				quantity = rules.ResourcesMinusUnderlying.GetCount(resourceType);
+				quantity = rules.ResourcesMinusUnderlying.GetValueOrDefault(resourceType);
 				float chance = Sim.Mode.GetNuggetDropChance(resourceType.GetResourceRules(), NuggetDropSource.Part, salvageFraction, builtByPlayer, part.Ship);
 				count = (int) Mathx.Floor(quantity * chance);
 			}
@@ -463,7 +498,7 @@ namespace Garvetix.Resources
 			// Unlike the PartRules overload, this does not also require the chance to be below 1.
 			if (implicitRepair && salvageFraction < 1f)
 			{
-				int fullQuantity = includeUnderlying ? rules.ResourcesByType.GetCount(resourceType) : quantity;
+				int fullQuantity = includeUnderlying ? rules.ResourcesByType.GetValueOrDefault(resourceType) : quantity;
 				
 				// Do not take the salvage fraction here - we want the full chance.
 				float chance = Sim.Mode.GetNuggetDropChance(resourceType.GetResourceRules(), NuggetDropSource.Part, 1f, builtByPlayer, part.Ship);
@@ -516,6 +551,25 @@ namespace Garvetix.Resources
 			// if the nugget has stayed in the batch it was added to.
 			var batch = _batches[(GetBatchCell(nugget.Location), nugget.IsHiddenToSight)];
 			nugget.InitializeQuad(Sim, out batch.GetQuad(nugget));
+		}
+		
+		/// <summary>
+		/// A nugget that moved into another batch cell, or into or out of hiding, changes batch;
+		/// otherwise its quad in its batch is rebuilt at the new place.
+		/// </summary>
+		void Nugget.ISimNuggetManagerMembers.OnVisualLocationChanged(Nugget nugget, Vector2 oldLoc, Vector2 newLoc, int? oldHidden, int? newHidden)
+		{
+			var oldCell = GetBatchCell(oldLoc);
+			var newCell = GetBatchCell(newLoc);
+			if (oldCell != newCell || oldHidden != newHidden)
+			{
+				RemoveFromRenderBatch(nugget, oldCell, oldHidden);
+				AddToRenderBatch(nugget, newCell, newHidden);
+			}
+			else
+			{
+				nugget.InitializeQuad(Sim, out _batches[(newCell, newHidden)].GetQuad(nugget));
+			}
 		}
 		
 		void Nugget.ISimNuggetManagerMembers.OnDetLocationChanged(Nugget nugget)

@@ -22,7 +22,7 @@ namespace Garvetix.Ships
       string roofBaseTexture,
       Color roofDecalColor1,
       Color roofDecalColor2,
-      Color crewUniformColor)
+      Color crewUniformColor = default)
     {
       this.RoofBaseColor = roofBaseColor;
       this.RoofBaseTexture = roofBaseTexture;

@@ -27,6 +27,11 @@ using Garvetix.Ships.Fire;
 using Garvetix.Ships.Paint;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
+using Garvetix.Ships.Parts.Resources;
+using Garvetix.Ships.Resources;
+using Garvetix.Ships.Special;
+using Garvetix.Ships.Construction;
+using Garvetix.Generators.Simulation;
 using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Parts.Ftl;
 using Garvetix.Ships.Parts.Graphics;
@@ -65,11 +70,9 @@ using JetBrains.Profiler.Api;
 namespace Garvetix.Ships
 {
 	[TrackMultipleReferences(ExcludeSerializers = new Type[] { typeof(BinarySerializer) })]
-	internal partial class Ship : SceneNode, IGenericSerializable, ITarget, IFocusTarget, IFrameOfReference, IFrameOfRotation
+	internal partial class Ship : SimObject, ISelectableSimObject, IGenericSerializable, ITarget, IFocusTarget, IFrameOfReference, IFrameOfRotation
 	{
 		private bool? _inSightOfLocalPlayer;
-
-		private int p_uniqueID;
 
 		private Thread p_shipThread = Thread.CurrentThread;
 
@@ -80,18 +83,6 @@ namespace Garvetix.Ships
 		private static readonly char[] SAVE_FILE_HEADER = "COSMOSHIP".ToCharArray();
 
 		public bool IsDisposed { get; private set; }
-
-		public int UniqueID
-		{
-			get
-			{
-				return p_uniqueID;
-			}
-			set
-			{
-				p_uniqueID = value;
-			}
-		}
 
 		public Thread ShipThread
 		{
@@ -179,6 +170,143 @@ namespace Garvetix.Ships
 
 		public DecalsManager Decals2 { get; }
 
+		/// <summary>
+		/// Decals1 and Decals2 by their layer.
+		/// </summary>
+		public IReadOnlyDictionary<DecalLayer, DecalsManager> DecalLayers { get; }
+
+		public ResourceManager Resources { get; }
+
+		public ResourcesHistoryManager ResourcesHistory { get; }
+
+		/// <summary>
+		/// The queue of parts, doors and repairs the crew builds, made when first needed (a ship
+		/// nobody builds on has none).
+		/// </summary>
+		public ConstructionManager ConstructionManager
+		{
+			get
+			{
+				if (_constructionManager == null)
+				{
+					base.Components.Add(_constructionManager = new ConstructionManager(this));
+				}
+				return _constructionManager;
+			}
+		}
+
+		/// <summary>
+		/// The construction queue if one was made, else null.
+		/// </summary>
+		public ConstructionManager OptionalConstructionManager => _constructionManager;
+
+		private ConstructionManager _constructionManager;
+
+		public BlueprintRenderer OptionalBlueprintRenderer => BlueprintRenderer;
+
+		#region Special components
+		private readonly List<SpecialShipComponent> _specialComponents = new List<SpecialShipComponent>();
+
+		/// <summary>
+		/// The components that make the ship a landmark, station, gate and the like.
+		/// </summary>
+		public IReadOnlyList<SpecialShipComponent> SpecialComponents => _specialComponents;
+
+		public ISpecialShipIndicator SpecialShipIndicator { get; set; }
+
+		/// <summary>
+		/// The source of the ship's indicator (its blip and icon on the game's screen).
+		/// </summary>
+		public ShipIndicatorSource IndicatorSource { get; }
+
+		/// <summary>
+		/// Whether ships of <paramref name="playerIndex"/> may jump to this ship (a gate or landmark
+		/// that allows it).
+		/// </summary>
+		public bool IsUsableFtlPointFor(int playerIndex) => SpecialShipIndicator?.IsUsableFtlPointFor(playerIndex) ?? false;
+
+		public bool IsUsableFtlPointForLocalPlayer => Game != null && IsUsableFtlPointFor(Game.LocalPlayerIndex);
+
+		public ISpecialSightProvider SpecialSightProvider { get; set; }
+
+		public ISpecialSignificanceProvider SpecialSignificanceProvider { get; set; }
+
+		public ISpecialStasisHandler SpecialStasisHandler { get; set; }
+
+		/// <summary>
+		/// Whether the ship may go into stasis now: its stasis handler decides, and a ship without
+		/// one always may.
+		/// </summary>
+		public bool OnEnteringStasis() => SpecialStasisHandler?.OnEnteringStasis() ?? true;
+
+		/// <summary>
+		/// Makes the ship a landmark, station or the like, as a spawner asks.
+		/// </summary>
+		public void AddFeatures(SpawnedShipFeatures features) => ShipSpawner.AddFeatures(this, features);
+
+		/// <summary>
+		/// Fills the ship's resource storages with <paramref name="loadout"/>, picked from
+		/// <paramref name="seed"/>.
+		/// </summary>
+		public void AddResourceLoadout(List<ResourceTypeLoadoutRules> loadout, ulong seed) => ShipSpawner.AddResourceLoadout(this, loadout, seed);
+
+		private readonly HashSet<string> _labels = new HashSet<string>();
+
+		/// <summary>
+		/// The names a spawner gave the ship.
+		/// </summary>
+		public IReadOnlyCollection<string> Labels => _labels;
+
+		public void AddLabel(string label)
+		{
+			if (label == null)
+			{
+				throw new ArgumentNullException("label");
+			}
+			_labels.Add(label);
+		}
+
+		public ISpecialCommandContext SpecialCommandContext { get; set; }
+
+		public void AddSpecialComponent(SpecialShipComponent component)
+		{
+			if (component == null)
+			{
+				throw new ArgumentNullException("component");
+			}
+			_specialComponents.Add(component);
+			base.Components.Add(component);
+		}
+
+		public void RemoveSpecialComponent(SpecialShipComponent component)
+		{
+			if (component == null)
+			{
+				throw new ArgumentNullException("component");
+			}
+			if (_specialComponents.Remove(component))
+			{
+				base.Components.Remove(component);
+			}
+		}
+
+		public bool TryGetSpecialComponent<T>(out T component) where T : SpecialShipComponent
+		{
+			component = _specialComponents.OfType<T>().FirstOrDefault();
+			return component != null;
+		}
+		#endregion
+
+		/// <summary>
+		/// The spawner tags the ship was made under (the simulation generator finds it by them).
+		/// </summary>
+		public HashSet<ID<SimObjectSpawner>> Tags { get; set; }
+
+		/// <summary>
+		/// Whether crew leave the ship by themselves (to build or carry resources elsewhere).
+		/// </summary>
+		public bool AllowAutoCrewExit { get; set; } = true;
+
 		public FastRand Rand { get; }
 
 		public ShipScriptAccess ScriptAccess => p_scriptAccess ?? (p_scriptAccess = new ShipScriptAccess(this));
@@ -208,11 +336,42 @@ namespace Garvetix.Ships
 			}
 		}
 
-		public SimRoot Sim => base.Root as SimRoot;
-
-		public GameRoot Game => Sim?.Game;
-
 		public bool IsSignificant => Sim.Mode.IsShipSignificant(this);
+
+		public int PlayerIndex => Metadata.PlayerIndex;
+
+		/// <summary>
+		/// Whether the ship belongs to a human player (false outside a simulation).
+		/// </summary>
+		public bool IsHumanPlayerShip => Sim?.Mode.IsHumanPlayerAllegiance(Metadata.PlayerIndex) == true;
+
+		public bool IsInView => IsOnScreen;
+
+		public bool ShowOnMinimap => ShouldShowInMinimap(Sim);
+
+		public bool SelfInvulnerable
+		{
+			get => IsInvulnerable;
+			set => IsInvulnerable = value;
+		}
+
+		public float WorldBoundingRadius => WorldBoundingCircle.Radius;
+
+		/// <summary>
+		/// The bounds of the built parts, turned with the ship, in world space.
+		/// </summary>
+		public RotRect SelectionRect => TransformShapeToWorld(new RotRect((Rect)Parts.BoundingRect.GetValueOrDefault(IntRect.Zero), Direction.Zero));
+
+		public bool IntersectsWith(RotRect rr) => Parts.IntersectsWithWorldShape(rr);
+
+		public Direction WorldFlightDirection => TransformRotationToWorld(FlightDirection);
+
+		// Base values leave out the crew, which the callers add or compare apart.
+		public int BasePhysicalValue => Parts.TotalMoneyValue - Parts.GetTotalCostToRepairDamagedParts() + Doors.TotalMoneyValue;
+
+		public int BaseBlueprintCost => TotalBlueprintCostWithoutCrew;
+
+		public bool NeedsPhysicalRepairs => Parts.DamagedParts.Count > 0 || NeedsRebuild;
 
 		public bool IsLocalPlayerShip => Commands.IsCommandableByLocalPlayer;
 
@@ -432,8 +591,10 @@ namespace Garvetix.Ships
 		{
 		}
 
-		private Ship(ShipRules rules, string shipName, int playerIndex, ulong? randSeed, bool createDefaultRole)
-			: base("Ship: " + shipName)
+		// The ID is made unique in the simulation when the ship joins it; a loaded ship keeps its
+		// saved ID when it is free.
+		private Ship(ShipRules rules, string shipName, int playerIndex, ulong? randSeed, bool createDefaultRole, ObjectID uniqueID = default)
+			: base(uniqueID, "Ship: " + shipName)
 		{
 			Rules = rules;
 			base.Name = "Ship: " + shipName;
@@ -467,22 +628,34 @@ namespace Garvetix.Ships
 			base.Components.Add(ExternalRedprintWalls = new ExternalRedprintWallsManager(this));
 			base.Components.Add(Decals1 = new DecalsManager(this, Renderer.DecalQuads1));
 			base.Components.Add(Decals2 = new DecalsManager(this, Renderer.DecalQuads2));
+			DecalLayers = new Dictionary<DecalLayer, DecalsManager>
+			{
+				{ DecalLayer.Decals1, Decals1 },
+				{ DecalLayer.Decals2, Decals2 },
+			};
+			// The resource manager adds itself to the components once it is wired to the crew and
+			// structure.
+			Resources = new ResourceManager(this);
 			// The history managers are not scene components, so they are created after every
 			// component has been added. Rand is seeded from the app RNG when no seed is given.
 			// Subscribers to ComponentsCreated see every component in place.
 			BuildHistory = new ShipHistoryManager(this, UpdateShipFlags.Build | UpdateShipFlags.DestroyBlocking);
 			PaintHistory = new PaintHistoryManager(this);
 			RoleHistory = new RoleHistoryManager(this);
+			ResourcesHistory = new ResourcesHistoryManager(this);
+			// The indicator source adds itself to the components.
+			IndicatorSource = new ShipIndicatorSource(this);
 			Rand = new FastRand(randSeed ?? App.Rand.UInt64());
 			this.ComponentsCreated?.Invoke(this, EventArgs.Empty);
 		}
 
-		// The deserializer constructor builds the ship with an empty name, player 0 and seed 0.
-		// The real values are then filled in from the reader, and the random state is restored
+		// The deserializer constructor builds the ship with its saved ID, an empty name, player 0 and
+		// seed 0. The real values are then filled in from the reader, and the random state is restored
 		// later from "Rand" when that path is present.
 		[GenericConstructor]
 		private Ship(GenericSerialReader reader)
-			: this(GameApp.Rules.GetShipRules(reader.ReadFromPath<ID<ShipRules>>("RulesID")), "", 0, 0uL)
+			: this(GameApp.Rules.GetShipRules(reader.ReadFromPath<ID<ShipRules>>("RulesID")), "", 0, 0uL, createDefaultRole: true,
+				reader.ReadOptionalFromPath("UniqueID", default(ObjectID)))
 		{
 			if (reader == null)
 			{
@@ -492,7 +665,6 @@ namespace Garvetix.Ships
 			// The object is registered before its children are read, so references back to this
 			// ship resolve to this instance.
 			serialState.TrackObject(reader.SourceKey, this);
-			UniqueID = reader.ReadOptionalFromPath<int>("UniqueID", 0);
 			if (reader.HasValueAt("Roles"))
 			{
 				Roles.ReadFrom(reader.GetReaderAtPath("Roles"));
@@ -570,9 +742,9 @@ namespace Garvetix.Ships
 
 		// The AI slot always contributes a value, 0 when there is no AI, so the position of every
 		// later field in the hash stays the same.
-		public void GetIntegrityHash(IntegrityHash iHash)
+		public override void GetIntegrityHash(IntegrityHash iHash)
 		{
-			UniqueID.GetIntegrityHash(iHash);
+			base.GetIntegrityHash(iHash);
 			if (AI != null)
 			{
 				AI.GetIntegrityHash(iHash);
@@ -867,6 +1039,81 @@ namespace Garvetix.Ships
 			}
 			return true;
 		}
+
+		public bool IsWithinSightOfPlayer(int playerIndex) => IsWithinSightOfTeam(Game?.GetPlayerState(playerIndex).Team ?? playerIndex);
+
+		public bool IsWithinRadarOfPlayer(int playerIndex) => IsWithinRadarOfTeam(Game?.GetPlayerState(playerIndex).Team ?? playerIndex);
+
+		public bool IsSelectableBy(int playerIndex) => IsWithinSightOfPlayer(playerIndex);
+
+		public bool IsSamePlayerAs(Ship ship) => ship != null && ship.Metadata.PlayerIndex == Metadata.PlayerIndex;
+
+		/// <summary>
+		/// The bounding radius, at least <paramref name="minRadius"/> (a ship with no parts has
+		/// none).
+		/// </summary>
+		public float GetWorldBoundingRadius(float minRadius = 0f) => Mathx.Max(WorldBoundingRadius, minRadius);
+
+		public int GetTotalBlueprintCost() => TotalBlueprintCost;
+
+		/// <summary>
+		/// Readies the ship: with <paramref name="physical"/> its ammo is filled and its crew
+		/// assigned (see <see cref="InitializeToReady"/>), with <paramref name="resources"/> its
+		/// resource storages are filled.
+		/// </summary>
+		public void InitializeToMax(bool physical = true, bool resources = true)
+		{
+			if (physical)
+			{
+				InitializeToReady();
+			}
+			if (resources)
+			{
+				foreach (Part part in Parts)
+				{
+					foreach (PartComponent component in part.Components)
+					{
+						switch (component)
+						{
+							case ResourceStorage storage:
+								storage.InitializeToMax();
+								break;
+							case TypedResourceGrid typedGrid:
+								typedGrid.InitializeToMax();
+								break;
+							case FlexResourceGrid flexGrid:
+								flexGrid.InitializeToMax();
+								break;
+						}
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Gives each part a health picked in <paramref name="range"/> (fractions of its maximum,
+		/// at least 1) from <paramref name="randSeed"/>, so the same seed gives the same health;
+		/// nothing without a range.
+		/// </summary>
+		public void SetRandomHealth(Range<float>? range, ulong randSeed)
+		{
+			if (range is not Range<float> healthRange)
+			{
+				return;
+			}
+			var rand = new FastRand(randSeed);
+			foreach (Part part in Parts)
+			{
+				int min = Mathx.Max((int)(part.Rules.MaxHealth * healthRange.Min), 1);
+				int max = Mathx.Min((int)(part.Rules.MaxHealth * healthRange.Max), part.Rules.MaxHealth);
+				part.Health = rand.Int32(min, Mathx.Max(min, max));
+			}
+		}
+
+		/// <summary>
+		/// Points the simulation's camera at the ship.
+		/// </summary>
+		public void FocusCamera() => Sim?.Camera.ViewController.FocusOn(this);
 
 		public bool IsWithinRadarOfTeam(int team)
 		{
@@ -1567,8 +1814,8 @@ namespace Garvetix.Ships
 			result.Metadata.CopyPartMetadataFrom(prototype.Metadata);
 			if (cloneAesthetics)
 			{
-				result.Decals1.CopyDecalsFrom(prototype.Decals1, copyVariants: false);
-				result.Decals2.CopyDecalsFrom(prototype.Decals2, copyVariants: false);
+				result.Decals1.CopyDecalsFrom(prototype.Decals1);
+				result.Decals2.CopyDecalsFrom(prototype.Decals2);
 				result.Metadata.CopyAestheticsFrom(prototype.Metadata);
 			}
 			foreach (BlueprintPart blueprintPart in prototype.BlueprintParts)
@@ -1577,8 +1824,7 @@ namespace Garvetix.Ships
 			}
 			foreach (BlueprintDoor blueprintDoor in prototype.BlueprintDoors)
 			{
-				// One-way door state is not cloned; every door is created with oneWayLeft false.
-				result.BlueprintDoors.CreateBlueprintDoor(blueprintDoor.Rules, blueprintDoor.Location, oneWayLeft: false);
+				result.BlueprintDoors.CreateBlueprintDoor(blueprintDoor.Rules, blueprintDoor.Location);
 			}
 			result.Metadata.CullPartMetadata();
 			if (!blueprintsOnly)
@@ -1589,6 +1835,27 @@ namespace Garvetix.Ships
 			{
 				result.InitializeToReady();
 			}
+			result.Weapons.InstantAimAtTargets();
+			return result;
+		}
+
+		/// <summary>
+		/// A copy of <paramref name="prototype"/> for <paramref name="playerIndex"/> as it stands:
+		/// its plan, looks, and the parts and doors it has built, each part at the same health. Its
+		/// crew is hired anew to fill the crew places.
+		/// </summary>
+		public static Ship CloneExactFrom(Ship prototype, int playerIndex, ulong? randSeed = null)
+		{
+			Ship result = CloneFromBlueprints(prototype, playerIndex, cloneAesthetics: true, blueprintsOnly: true, initializeToMax: false, randSeed);
+			foreach (Part part in prototype.Parts)
+			{
+				result.Parts.CreatePart(part.Rules, part.Location, part.Rotation, part.SpawnedFromDestroyed).Health = part.Health;
+			}
+			foreach (Door door in prototype.Doors)
+			{
+				result.Doors.CreateDoor(door.Rules, door.Location);
+			}
+			result.Crew.AdjustCrewPopulation();
 			result.Weapons.InstantAimAtTargets();
 			return result;
 		}
@@ -2120,6 +2387,52 @@ namespace Garvetix.Ships
 			// Names that do not end in ".ship.png" give null.
 			return null;
 		}
+
+		#region Mirroring
+		// A straight centreline is the range of X (or Y) it halves; a diagonal one the range of
+		// X + Y (NE-SW) or X - Y (NW-SE). Cells and rects are mirrored whole.
+
+		public static IntVector2 MirrorCellX(IntVector2 cell, Range<int> centerline) =>
+			new IntVector2(centerline.Min + centerline.Max - cell.X - 1, cell.Y);
+
+		public static IntVector2 MirrorCellY(IntVector2 cell, Range<int> centerline) =>
+			new IntVector2(cell.X, centerline.Min + centerline.Max - cell.Y - 1);
+
+		public static IntVector2 MirrorCellNESW(IntVector2 cell, Range<int> centerline)
+		{
+			int k = (centerline.Min + centerline.Max) / 2;
+			return new IntVector2(k - cell.Y - 1, k - cell.X - 1);
+		}
+
+		public static IntVector2 MirrorCellNWSE(IntVector2 cell, Range<int> centerline)
+		{
+			int k = (centerline.Min + centerline.Max) / 2;
+			return new IntVector2(cell.Y + k, cell.X - k);
+		}
+
+		public static IntRect MirrorRectX(IntRect rect, Range<int> centerline) =>
+			new IntRect(centerline.Min + centerline.Max - rect.Right, rect.Top, rect.Width, rect.Height);
+
+		public static IntRect MirrorRectY(IntRect rect, Range<int> centerline) =>
+			new IntRect(rect.Left, centerline.Min + centerline.Max - rect.Bottom, rect.Width, rect.Height);
+
+		public static IntRect MirrorRectNESW(IntRect rect, Range<int> centerline)
+		{
+			int k = (centerline.Min + centerline.Max) / 2;
+			return new IntRect(k - rect.Bottom, k - rect.Right, rect.Height, rect.Width);
+		}
+
+		public static IntRect MirrorRectNWSE(IntRect rect, Range<int> centerline)
+		{
+			int k = (centerline.Min + centerline.Max) / 2;
+			return new IntRect(rect.Top + k, rect.Left - k, rect.Height, rect.Width);
+		}
+		#endregion
+
+		/// <summary>
+		/// The bytes of a ship file, to be sent or loaded later.
+		/// </summary>
+		public static byte[] LoadBytes(string filepath) => File.ReadAllBytes(filepath);
 
 		public static IntVector2 GetCellFromShipLoc(Vector2 loc)
 		{

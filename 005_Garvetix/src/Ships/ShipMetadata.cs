@@ -19,10 +19,12 @@ using Halfling.Audio;
 using Halfling.Input;
 using Halfling.Collections;
 using Garvetix.Ships.Parts.Weapons;
+using Garvetix.Resources;
+using Halfling.Events;
 
 namespace Garvetix.Ships
 {
-    class ShipMetadata : ShipComponent
+    class ShipMetadata : PermanentShipComponent
     {
         string p_shipName;
 
@@ -49,6 +51,10 @@ namespace Garvetix.Ships
         }
 
         public string XmlSafeShipName { get { return StringTools.EscapeForXml(ShipName); } }
+
+        public string XmlShipName => XmlSafeShipName;
+
+        public string PlainShipName => ShipName;
 
         string p_author = Settings.DefaultAuthorName;
 
@@ -86,13 +92,27 @@ namespace Garvetix.Ships
                 // example before the ship joins a simulation.
                 if (p_playerIndex != value)
                 {
+                    int oldIndex = p_playerIndex;
                     p_playerIndex = value;
                     // This uses the team worked out from the new index, so only that team's sight
                     // is invalidated.
                     Sim?.Ships.InvalidateTeamSightCircles(Ship.Metadata.Team);
+                    PlayerIndexChanged?.Invoke(this, new ValueChangedEventArgs<int>(oldIndex, value));
                 }
             }
         }
+
+        /// <summary>
+        /// Raised when the ship changes hands (allegiance), with the old and new player index.
+        /// </summary>
+        public event EventHandler<ValueChangedEventArgs<int>> PlayerIndexChanged;
+
+        /// <summary>
+        /// The player the ship belonged to before a mode handed it to another (career mode gives it
+        /// back to a returning human player); null when it never changed hands that way.
+        /// </summary>
+        [Serialize(Optional = true)]
+        public int? OriginalPlayerIndex { get; set; }
 
         // This is non-nullable (since it used to be) to maintain backwards compatibility in mods.
         public int Team => Game?.GetPlayerState(PlayerIndex).Team ?? PlayerIndex;
@@ -110,6 +130,37 @@ namespace Garvetix.Ships
         [Serialize(Optional = true)]
         public Color RoofDecalColor2 { get; set; }
 
+        /// <summary>
+        /// RoofDecalColor1 and RoofDecalColor2 by their decal layer.
+        /// </summary>
+        public RoofDecalColorsByLayer RoofDecalColors => new RoofDecalColorsByLayer(this);
+
+        public readonly struct RoofDecalColorsByLayer
+        {
+            readonly ShipMetadata _metadata;
+
+            public RoofDecalColorsByLayer(ShipMetadata metadata) => _metadata = metadata;
+
+            public Color this[DecalLayer layer]
+            {
+                get => layer switch
+                {
+                    DecalLayer.Decals1 => _metadata.RoofDecalColor1,
+                    DecalLayer.Decals2 => _metadata.RoofDecalColor2,
+                    _ => throw new ArgumentOutOfRangeException(nameof(layer)),
+                };
+                set
+                {
+                    switch (layer)
+                    {
+                        case DecalLayer.Decals1: _metadata.RoofDecalColor1 = value; break;
+                        case DecalLayer.Decals2: _metadata.RoofDecalColor2 = value; break;
+                        default: throw new ArgumentOutOfRangeException(nameof(layer));
+                    }
+                }
+            }
+        }
+
         #endregion
 
         #region Control groups
@@ -125,7 +176,34 @@ namespace Garvetix.Ships
         public Dictionary<(PartSaveData partSaveData, ID<PartToggleGuiRules> guiRules), int> PartUIToggleStates { get; } =
             new Dictionary<(PartSaveData partSaveData, ID<PartToggleGuiRules> guiRules), int>();
 
+        public Dictionary<(PartSaveData partSaveData, ID<PartColorGuiRules> guiRules), Color> PartUIColorValues { get; } =
+            new Dictionary<(PartSaveData partSaveData, ID<PartColorGuiRules> guiRules), Color>();
+
         public Dictionary<PartSaveData, int> CrewSourceRoles { get; } = new Dictionary<PartSaveData, int>();
+
+        /// <summary>
+        /// The control groups each player has put the ship in; each player keeps their own.
+        /// </summary>
+        public Dictionary<MetadataPlayerKey, HashSet<int>> ControlGroupsByPlayer { get; } = new Dictionary<MetadataPlayerKey, HashSet<int>>();
+
+        /// <summary>
+        /// Puts the ship in control group <paramref name="group"/> of each of
+        /// <paramref name="players"/> who may command it.
+        /// </summary>
+        public void AddControlGroupForCommandablePlayers(int group, IEnumerable<MPPlayerInit> players, Garvetix.Modes.GameModeManager mode)
+        {
+            if (players == null) throw new ArgumentNullException(nameof(players));
+            if (mode == null) throw new ArgumentNullException(nameof(mode));
+            foreach (MPPlayerInit player in players)
+            {
+                MetadataPlayerKey key = mode.GetMetadataPlayerKey(player.PlayerID);
+                if (!Ship.Commands.IsCommandableBy(key.Index))
+                    continue;
+                if (!ControlGroupsByPlayer.TryGetValue(key, out HashSet<int> groups))
+                    ControlGroupsByPlayer.Add(key, groups = new HashSet<int>());
+                groups.Add(group);
+            }
+        }
 
         #endregion
 
@@ -134,6 +212,84 @@ namespace Garvetix.Ships
         public ReversibleMultiDictionary<PartSaveData, PartSaveData> CrewSourceTargets { get; } = new ReversibleMultiDictionary<PartSaveData, PartSaveData>();
 
         public ReversibleMultiDictionary<PartSaveData, PartSaveData> AmmoSupplierTargets { get; } = new ReversibleMultiDictionary<PartSaveData, PartSaveData>();
+
+        #endregion
+
+        #region Resources
+
+        /// <summary>
+        /// The supplier links between parts: each supplying part to the parts it supplies.
+        /// </summary>
+        public ReversibleMultiDictionary<PartSaveData, PartSaveData> ResourceSupplierTargets { get; } = new ReversibleMultiDictionary<PartSaveData, PartSaveData>();
+
+        /// <summary>
+        /// Whether each storage component supplies its resources.
+        /// </summary>
+        public Dictionary<(PartSaveData partSaveData, ID<PartComponentRules> component), bool> ResourceSupplyToggles { get; } =
+            new Dictionary<(PartSaveData partSaveData, ID<PartComponentRules> component), bool>();
+
+        /// <summary>
+        /// Whether each consumer component takes resources.
+        /// </summary>
+        public Dictionary<(PartSaveData partSaveData, ID<PartComponentRules> component), bool> ResourceConsumptionToggles { get; } =
+            new Dictionary<(PartSaveData partSaveData, ID<PartComponentRules> component), bool>();
+
+        /// <summary>
+        /// The resource types the crew must not collect; null when none is banned.
+        /// </summary>
+        [Serialize(Optional = true)]
+        public HashSet<ID<ResourceRules>> BannedResourceTypes { get; set; }
+
+        /// <summary>
+        /// The most of each resource type the ship keeps, as shown and as agreed.
+        /// </summary>
+        readonly Dictionary<ID<ResourceRules>, MPValue<int>> _resourceLimits = new Dictionary<ID<ResourceRules>, MPValue<int>>();
+
+        public bool IsResourceTypeBanned(ID<ResourceRules> resourceType) => BannedResourceTypes?.Contains(resourceType) == true;
+
+        /// <summary>
+        /// The resource types the crew collects by itself when salvaging: all but the banned ones;
+        /// null when none is banned (every type).
+        /// </summary>
+        public HashSet<ID<ResourceRules>> GetAutoCollectResourceTypes()
+        {
+            if (BannedResourceTypes == null)
+                return null;
+            var types = new HashSet<ID<ResourceRules>>();
+            foreach (ResourceRules rules in GameApp.Rules.Resources)
+            {
+                if (!BannedResourceTypes.Contains(rules.ID))
+                    types.Add(rules.ID);
+            }
+            return types;
+        }
+
+        /// <summary>
+        /// The limit of <paramref name="resourceType"/>; int.MaxValue when it has none.
+        /// </summary>
+        public int GetResourceLimit(ID<ResourceRules> resourceType, MPValueType valueType = MPValueType.Confirmed) =>
+            _resourceLimits.TryGetValue(resourceType, out MPValue<int> limit) ? limit.GetValue(valueType) : int.MaxValue;
+
+        public bool HasResourceLimit(ID<ResourceRules> resourceType, MPValueType valueType = MPValueType.Confirmed) =>
+            GetResourceLimit(resourceType, valueType) != int.MaxValue;
+
+        /// <summary>
+        /// Sets the limit of <paramref name="resourceType"/> (int.MaxValue clears it): only the shown
+        /// value until the input is <paramref name="confirmed"/>, both once it is.
+        /// </summary>
+        public void SetResourceLimit(ID<ResourceRules> resourceType, int limit, bool confirmed)
+        {
+            _resourceLimits.TryGetValue(resourceType, out MPValue<int> value);
+            if (!_resourceLimits.ContainsKey(resourceType))
+                value = new MPValue<int>(int.MaxValue);
+            value.Displayed = limit;
+            if (confirmed)
+                value.Confirmed = limit;
+            if (value.Displayed == int.MaxValue && value.Confirmed == int.MaxValue)
+                _resourceLimits.Remove(resourceType);
+            else
+                _resourceLimits[resourceType] = value;
+        }
 
         #endregion
 
@@ -157,6 +313,42 @@ namespace Garvetix.Ships
         [Serialize(Optional = true)]
         public MPValue<Direction?> DefaultAttackRotation { get; set; }
         
+        [Serialize(Optional = true)]
+        public MPValue<Direction?> DefaultAttackFollowAngle { get; set; }
+
+        /// <summary>
+        /// Whether the ship's crew helps build other ships.
+        /// </summary>
+        [Serialize(Optional = true)]
+        public MPValue<bool> HelpsWithConstruction { get; set; }
+
+        [Serialize(Optional = true)]
+        public bool BuildMirrorEnabled { get; set; }
+
+        [Serialize(Optional = true)]
+        public MirrorAxis BuildMirrorAxis { get; set; } = MirrorAxis.Vertical;
+
+        [Serialize(Optional = true)]
+        public bool PaintMirrorEnabled { get; set; }
+
+        [Serialize(Optional = true)]
+        public MirrorAxis PaintMirrorAxis { get; set; } = MirrorAxis.Vertical;
+
+        /// <summary>
+        /// The diagonal centrelines, as the range of X + Y (NE-SW) or X - Y (NW-SE) they span.
+        /// </summary>
+        [Serialize(Optional = true)]
+        public Range<int>? BuildCenterlineNESW { get; set; }
+
+        [Serialize(Optional = true)]
+        public Range<int>? BuildCenterlineNWSE { get; set; }
+
+        [Serialize(Optional = true)]
+        public Range<int>? PaintCenterlineNESW { get; set; }
+
+        [Serialize(Optional = true)]
+        public Range<int>? PaintCenterlineNWSE { get; set; }
+
         [Serialize(Optional = true)]
         public Range<int>? BuildCenterlineX { get; set; }
 
@@ -899,6 +1091,27 @@ namespace Garvetix.Ships
                 return br.Value.YRange;
             }
             return PaintCenterlineY.Value;
+        }
+
+
+        public Range<int> GetBuildCenterlineNESW() => BuildCenterlineNESW ?? GetDiagonalRange(Ship.BlueprintParts.BoundingRect, true);
+
+        public Range<int> GetBuildCenterlineNWSE() => BuildCenterlineNWSE ?? GetDiagonalRange(Ship.BlueprintParts.BoundingRect, false);
+
+        public Range<int> GetPaintCenterlineNESW() => PaintCenterlineNESW ?? GetDiagonalRange(Ship.Parts.BoundingRect, true);
+
+        public Range<int> GetPaintCenterlineNWSE() => PaintCenterlineNWSE ?? GetDiagonalRange(Ship.Parts.BoundingRect, false);
+
+        /// <summary>
+        /// The span of X + Y (<paramref name="nesw"/>) or X - Y over the corners of the bounds, or of
+        /// the rules' maximum borders when there are none; like the straight centrelines.
+        /// </summary>
+        Range<int> GetDiagonalRange(IntRect? bounds, bool nesw)
+        {
+            IntRect r = bounds ?? Ship.Rules.MaxBorders;
+            return nesw
+                ? new Range<int>(r.Left + r.Top, r.Right + r.Bottom)
+                : new Range<int>(r.Left - r.Bottom, r.Right - r.Top);
         }
 
 

@@ -30,6 +30,10 @@ namespace Garvetix.Ships
         [Serialize] public Vector2 RoofTextureSizePerTile;
 
         [Serialize(Optional = true)] public AbsolutePath[] RoofDecalsFolders;
+        /// <summary>
+        /// The decals as the paint toolbox groups them; each group's folders add to the decals.
+        /// </summary>
+        [Serialize(Optional = true)] public DecalGroupRules[] RoofDecalGroups;
         [Serialize] public AtlasTextureParams DecalsAtlasParams;
         [Serialize] public IntVector2 DecalSizePerTile;
 
@@ -40,6 +44,15 @@ namespace Garvetix.Ships
         [Serialize] public Color DefaultBaseColor, DefaultDecals1Color, DefaultDecals2Color;
 
         public Texture[] AtlasTextures;
+
+        /// <summary>
+        /// The decal IDs of each decal group.
+        /// </summary>
+        public readonly Dictionary<DecalGroupRules, List<string>> RoofDecalsByGroup = new Dictionary<DecalGroupRules, List<string>>();
+
+        // The paint toolbox gives all decal layers the ranges of the first.
+        public Range<float> DecalsSRange => Decals1SRange;
+        public Range<float> DecalsVRange => Decals1VRange;
 
         [SuppressMessage("ReflectiveSerializationExplicitInfo", "", Justification = "")]
         [PortableHash] public IEnumerable<string> RoofTextureIDs => RoofTextures.Keys;
@@ -126,12 +139,56 @@ namespace Garvetix.Ships
                         // folders yields one entry.
                         if (!RoofTextures.ContainsKey(texName))
                         {
-                            var tex = App.Graphics.Textures.Load(filePath, 0, null, null, null, null, default(TextureSampleMode),
+                            var tex = App.Graphics.Textures.Load(filePath, default(TextureSampleMode),
                             TextureUVMode.Rewrap, TextureUVMode.Rewrap);
                             RoofTextures.Add(texName, tex);
                         }
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Packs the decal images of the decal folders into the decal atlas. Each image is one decal,
+        /// named by its file name (a later folder wins, as for the roof textures), and covers as many
+        /// tiles as its pixel size holds DecalSizePerTile.
+        /// </summary>
+        private void BuildRoofDecalsAtlas()
+        {
+            var sprites = new SortedDictionary<string, AtlasSprite>(StringComparer.InvariantCulture);
+            void AddFolders(AbsolutePath[] folders, List<string> names)
+            {
+                for (int i = folders.Length - 1; i >= 0; i--)
+                {
+                    foreach (var filePath in Directory.GetFiles(folders[i].ToString(), "*.png"))
+                    {
+                        string decalName = Path.GetFileNameWithoutExtension(filePath);
+                        if (!sprites.ContainsKey(decalName))
+                            sprites.Add(decalName, new AtlasSprite(filePath));
+                        if (names != null && !names.Contains(decalName))
+                            names.Add(decalName);
+                    }
+                }
+            }
+            if (RoofDecalsFolders != null)
+                AddFolders(RoofDecalsFolders, null);
+            if (RoofDecalGroups != null)
+            {
+                foreach (var group in RoofDecalGroups)
+                {
+                    var names = new List<string>();
+                    AddFolders(group.Folders ?? Array.Empty<AbsolutePath>(), names);
+                    RoofDecalsByGroup[group] = names;
+                }
+            }
+
+            AtlasTextures = AtlasTools.BuildAtlases(sprites.Values, DecalsAtlasParams);
+            foreach (var (name, sprite) in sprites)
+            {
+                var size = new IntVector2(
+                    Mathx.Max(1, (int)MathF.Round(sprite.Size.X / DecalSizePerTile.X)),
+                    Mathx.Max(1, (int)MathF.Round(sprite.Size.Y / DecalSizePerTile.Y)));
+                RoofDecals.Add(name, new RoofDecalInfo(sprite.UVRect, size, sprite.SubLayerIndex));
             }
         }
     }
@@ -150,6 +207,11 @@ namespace Garvetix.Ships
             Rot0Size = rot0Size;
             SubLayerIndex = subLayerIndex;
         }
+
+        /// <summary>
+        /// Whether the decal can be painted with a brush (dragged over tiles): it covers one tile.
+        /// </summary>
+        public readonly bool IsBrushCompatible => Rot0Size == IntVector2.One;
 
         public readonly IntVector2 GetSize(int rot)
         {

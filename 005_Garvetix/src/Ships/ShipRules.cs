@@ -14,6 +14,7 @@ using Garvetix.Localization;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Fire;
+using Garvetix.Resources;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
 using Garvetix.Ships.Roles;
@@ -141,6 +142,57 @@ namespace Garvetix.Ships {
 
 		[Serialize, PortableHash]
 		public FireRules Fire;
+
+		/// <summary>
+		/// The resources parts and repairs are paid in, in the order they are spent.
+		/// </summary>
+		[Serialize(Optional = true), PortableHash]
+		public List<ID<ResourceRules>> ConstructionResources = new List<ID<ResourceRules>>();
+		[Serialize(Optional = true), PortableHash]
+		public int ConstructionResourceSearchesPerTick = 1;
+		[Serialize(Optional = true), PortableHash]
+		public int ConstructionNuggetSinkSearchesPerTick = 1;
+		/// <summary>
+		/// How long building or repairing takes per point of the part's health, when the part's
+		/// rules give no time of their own.
+		/// </summary>
+		[Serialize(Optional = true), PortableHash]
+		public Time DefaultConstructionDurationPerHealth, DefaultRepairDurationPerHealth;
+
+		// The crew's default priority for each kind of job, and the part whose priority list shows
+		// it (none: the job is not listed).
+		[Serialize(Optional = true), PortableHash]
+		public int DefaultConstructPriority, DefaultDeconstructPriority, DefaultRepairPriority, DefaultSalvagePriority,
+			DefaultCollectNuggetPriority, DefaultEjectNuggetPriority;
+		[Serialize(Optional = true), PortableHash]
+		public ID<PartRules>? AssociateConstructJobWithPart, AssociateDeconstructJobWithPart, AssociateRepairJobWithPart,
+			AssociateSalvageJobWithPart, AssociateCollectNuggetJobWithPart, AssociateEjectNuggetJobWithPart;
+
+		/// <summary>
+		/// The shortest jump a ship of these rules makes within a sector.
+		/// </summary>
+		[Serialize(Optional = true), PortableHash]
+		public float LocalJumpMinDistance;
+		/// <summary>
+		/// The size of a cell of these ships against the standard cell.
+		/// </summary>
+		[Serialize(Optional = true), PortableHash]
+		public float ShipScale = 1;
+		[Serialize(Optional = true), PortableHash]
+		public bool IsAsteroid;
+		[Serialize(Optional = true), PortableHash]
+		public bool ImmuneToEnvDamage;
+		/// <summary>
+		/// Whether a ship that cannot be salvaged also drops no resources when destroyed.
+		/// </summary>
+		[Serialize(Optional = true), PortableHash]
+		public bool SalvagingDisabledSuppressesResourceDrops;
+
+		/// <summary>
+		/// The rules of the ships players build: the first ship rules, as a ship file that names
+		/// none is loaded with.
+		/// </summary>
+		public static ShipRules Player => GameApp.Rules.Ships[0];
 
 		/// <summary>
 		/// Min defaults to 0 and Max defaults to int.MaxValue when they are left out.
@@ -342,7 +394,43 @@ namespace Garvetix.Ships {
 				if (part.CanBeAmmoSupplierForTypes != null)
 					foreach (var type in part.CanBeAmmoSupplierForTypes)
 						_MarkDownstreamSuppliers(part, type, type);
+
+			// The same walk for resources, and the parts that supply or take each resource type.
+			void _MarkDownstreamResourceSuppliers(PartRules part, ID<ResourceRules> upstreamType, ID<ResourceRules> neededType) {
+				if (part.CanBeResourceSupplierTargetForType(neededType))
+					return; // Don't allow loops
+				part.IsDownstreamResourceSupplierForTypes ??= new HashSet<ID<ResourceRules>>();
+				if (part.IsDownstreamResourceSupplierForTypes.Add(upstreamType) && part.CanBeResourceSupplierTargetForTypes != null) {
+					foreach (var targetType in part.CanBeResourceSupplierTargetForTypes)
+						foreach (var p in Parts)
+							if (p.CanBeResourceSupplierForType(targetType))
+								_MarkDownstreamResourceSuppliers(p, upstreamType, targetType);
+				}
+			}
+			foreach (var part in Parts) {
+				if (part.CanBeResourceSupplierForTypes != null) {
+					foreach (var type in part.CanBeResourceSupplierForTypes) {
+						_MarkDownstreamResourceSuppliers(part, type, type);
+						AddPartByType(SupplierPartsByType, type, part);
+					}
+				}
+				if (part.CanBeResourceSupplierTargetForTypes != null)
+					foreach (var type in part.CanBeResourceSupplierTargetForTypes)
+						AddPartByType(ConsumerPartsByType, type, part);
+			}
+
+			static void AddPartByType(Dictionary<ID<ResourceRules>, List<PartRules>> byType, ID<ResourceRules> type, PartRules part) {
+				if (!byType.TryGetValue(type, out var parts))
+					byType.Add(type, parts = new List<PartRules>());
+				parts.Add(part);
+			}
 		}
+
+		/// <summary>
+		/// The parts that can supply (or take) each resource type.
+		/// </summary>
+		public readonly Dictionary<ID<ResourceRules>, List<PartRules>> SupplierPartsByType = new Dictionary<ID<ResourceRules>, List<PartRules>>();
+		public readonly Dictionary<ID<ResourceRules>, List<PartRules>> ConsumerPartsByType = new Dictionary<ID<ResourceRules>, List<PartRules>>();
 
 		/// <summary>
 		/// Categories without an entry are unlimited.
@@ -366,11 +454,11 @@ namespace Garvetix.Ships {
 		/// matching entry is used.
 		/// </summary>
 		public Halfling.Gui.Components.Text.ITextProvider GetCategorySingularNoun(ID<PartCategory> category) {
-			var provider = _categoryNouns.FirstOrDefault(cnd => cnd.Category == category)?.SingularKey;
+			Halfling.Gui.Components.Text.ITextProvider provider = _categoryNouns.FirstOrDefault(cnd => cnd.Category == category)?.SingularKey;
 			return provider ?? new Halfling.Gui.Components.Text.SimpleTextProvider(category.ToString());
 		}
 		public Halfling.Gui.Components.Text.ITextProvider GetCategoryPluralNoun(ID<PartCategory> category) {
-			var provider = _categoryNouns.FirstOrDefault(cnd => cnd.Category == category)?.PluralKey;
+			Halfling.Gui.Components.Text.ITextProvider provider = _categoryNouns.FirstOrDefault(cnd => cnd.Category == category)?.PluralKey;
 			return provider ?? new Halfling.Gui.Components.Text.SimpleTextProvider(category.ToString());
 		}
 

@@ -217,13 +217,13 @@ internal class ShipUpdateInfo : ReferenceCounted
 	{
 		if (rules == null) throw new ArgumentNullException(nameof(rules));
 		IntRect rect = rules.GetRect(loc, rot);
-		foreach (var (cell, outside, doorLoc) in GetEdgeCells(rect))
+		foreach (var (_, outside, doorLoc) in GetEdgeCells(rect))
 		{
 			PartInfo? neighbor = GetCurrentBlueprintPartAtCell(outside);
 			if (neighbor == null || !neighbor.Value.Rules.IsWalled)
 				continue;
-			bool allowed = rules.AllowsDoorAt(cell, loc, rot)
-				&& neighbor.Value.Rules.AllowsDoorAt(outside, neighbor.Value.Location, neighbor.Value.Rotation);
+			bool allowed = PartRules.AllowsDoorBetween(doorLoc, rules, loc, rot,
+				neighbor.Value.Rules, neighbor.Value.Location, neighbor.Value.Rotation);
 			if (allowed == valid)
 				yield return doorLoc;
 		}
@@ -314,7 +314,7 @@ internal class ShipUpdateInfo : ReferenceCounted
 	{
 		DoorRules doorRules = _ship.Rules.DefaultDoor;
 		using var reached = TempHashSet<PartInfo>.Alloc();
-		foreach (var (cell, outside, doorLoc) in GetEdgeCells(info.Rect))
+		foreach (var (_, outside, doorLoc) in GetEdgeCells(info.Rect))
 		{
 			PartInfo? neighbor = GetCurrentBlueprintPartAtCell(outside);
 			if (neighbor == null || !neighbor.Value.Rules.IsWalled || reached.Contains(neighbor.Value))
@@ -324,8 +324,8 @@ internal class ShipUpdateInfo : ReferenceCounted
 				reached.Add(neighbor.Value);
 				continue;
 			}
-			if (!info.Rules.AllowsDoorAt(cell, info.Location, info.Rotation)
-				|| !neighbor.Value.Rules.AllowsDoorAt(outside, neighbor.Value.Location, neighbor.Value.Rotation))
+			if (!PartRules.AllowsDoorBetween(doorLoc, info.Rules, info.Location, info.Rotation,
+				neighbor.Value.Rules, neighbor.Value.Location, neighbor.Value.Rotation))
 				continue;
 			var door = new DoorInfo(doorRules, doorLoc);
 			AddBlueprint(BlueprintDoorsToAdd, BlueprintDoorsToRemove, door);

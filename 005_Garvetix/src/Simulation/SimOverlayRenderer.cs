@@ -203,6 +203,7 @@ namespace Garvetix.Simulation
             {
 
                 Game.Gui.GetSelectionState(false)?.DrawUnderlay();
+                DrawingCustomUnderlays?.Invoke(this, EventArgs.Empty);
 
                 Sim.PlayerInput.GetPlayerInputState(out var showSelected, out var appendMode, out var widgetMode, out var focusMode, out var partsMode);
 
@@ -297,7 +298,7 @@ namespace Garvetix.Simulation
             // single selected ship has parts under the rectangle. Ships already shown as selected
             // are skipped so they are not drawn twice.
             if (!focusMode && !Settings.ShowAllCommands &&
-                (Sim.PlayerInput.SelectedShips.Count != 1 || !Sim.PlayerInput.HasPartsInSelectionRect(Sim.PlayerInput.SelectedShips.GetAnyItem())))
+                (Sim.PlayerInput.SelectedShips.Count != 1 || !Sim.PlayerInput.HasPartsInSelectionRect(Sim.PlayerInput.SelectedShips[0])))
             {
 
                 using (var ships = Halfling.Pooling.TempList<Ships.Ship>.Alloc())
@@ -353,7 +354,7 @@ namespace Garvetix.Simulation
 
             using (var ships = Halfling.Pooling.TempList<Ships.Ship>.Alloc())
             {
-                Sim.PlayerInput.GetShipsInSelectionRect(ships, !focusMode, !focusMode, focusMode);
+                Sim.PlayerInput.GetShipsInSelectionRect(ships, focusMode);
                 if (focusMode)
                 {
                     if (ships.Count == 1)
@@ -711,7 +712,7 @@ namespace Garvetix.Simulation
                 // Mirrors the hover logic in DrawCommandUnderlays. The two must stay in step, or a
                 // command's underlay and overlay would be shown for different ships.
                 if (!focusMode && !Settings.ShowAllCommands &&
-                    (Sim.PlayerInput.SelectedShips.Count != 1 || !Sim.PlayerInput.HasPartsInSelectionRect(Sim.PlayerInput.SelectedShips.GetAnyItem())))
+                    (Sim.PlayerInput.SelectedShips.Count != 1 || !Sim.PlayerInput.HasPartsInSelectionRect(Sim.PlayerInput.SelectedShips[0])))
                 {
                     using (var ships = Halfling.Pooling.TempList<Ships.Ship>.Alloc())
                     {

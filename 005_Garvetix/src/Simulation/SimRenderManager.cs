@@ -363,10 +363,10 @@ namespace Garvetix.Simulation
                     var innerThickness = circle.Radius - sightMaskEdgeSize;
 
                     _innerSightCircleRenderer.Thickness = innerThickness;
-                    _innerSightCircleRenderer.Draw(App.Graphics, circle.Center);
+                    _innerSightCircleRenderer.Draw(App.Graphics, circle.Center, Color.White);
                     _outerSightCircleRenderer.InnerRadius = innerThickness;
                     _outerSightCircleRenderer.Thickness = sightMaskEdgeSize;
-                    _outerSightCircleRenderer.Draw(App.Graphics, circle.Center);
+                    _outerSightCircleRenderer.Draw(App.Graphics, circle.Center, Color.White);
                 }
             }
         }

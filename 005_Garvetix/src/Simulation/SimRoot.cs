@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Garvetix.Backgrounds;
 using Garvetix.Crew;
@@ -169,6 +170,32 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	/// </summary>
 	public RotRect? WorldMiniviewRect =>
 		Game != null && Game.Sim == this && Game.Gui.Miniview.IsActive ? Game.Gui.Miniview.GetWorldViewRect() : null;
+
+	/// <summary>
+	/// Every node under the sim, depth first (each node before its children).
+	/// </summary>
+	public IEnumerable<SceneNode> Descendants
+	{
+		get
+		{
+			var stack = new Stack<SceneNode>();
+			for (int i = Children.Count - 1; i >= 0; i--)
+				stack.Push(Children[i]);
+			while (stack.Count > 0)
+			{
+				var node = stack.Pop();
+				yield return node;
+				for (int i = node.Children.Count - 1; i >= 0; i--)
+					stack.Push(node.Children[i]);
+			}
+		}
+	}
+
+	/// <summary>
+	/// The components of the sim itself and of every node under it.
+	/// </summary>
+	public IEnumerable<SceneComponent> DescendantComponents =>
+		Components.Concat(Descendants.SelectMany(node => node.Components));
 
 	/// <summary>
 	/// What scripts (codex and tutorial conditions) may read of this sim.

@@ -172,7 +172,7 @@ namespace Garvetix.Simulation
 
 			if(giveDefaultCommand)
 			{
-				var newMoveCommand = new MoveCommand(ship, Game.AllocGlobalCommandID(), ship.Physics.WorldCenter, ship.Physics.Rotation);
+				var newMoveCommand = new MoveCommand(ship, Sim.AllocGlobalCommandID(), ship.Physics.WorldCenter, ship.Physics.Rotation);
 				ship.Commands.EnqueueCommand(newMoveCommand);
 			}
 
@@ -637,6 +637,20 @@ namespace Garvetix.Simulation
 		public bool LocalPlayerSightCirclesIntersectWith<TShape>(TShape s)
 			where TShape : I2DShape =>
 			this.TeamSightCirclesIntersectWith(Game?.LocalPlayerState.Team ?? 0, s);
+
+		public bool TeamSightCirclesIntersectWith<TShape>(int team, TShape s)
+			where TShape : I2DShape
+		{
+			var teamSightCircles = this.GetSightCirclesForTeam(team);
+			for(int i = teamSightCircles.Count, j = 0; j < i; j++)
+			{
+				var c = teamSightCircles[j].Circle;
+				if(c.Radius == float.PositiveInfinity || s.IntersectsWith(c))
+					return true;
+			}
+
+			return false;
+		}
 
 		public bool LocalPlayerSightCirclesIntersectWith(ICustomEffectShape s) =>
 			TeamSightCirclesIntersectWith(Game?.LocalPlayerState.Team ?? 0, s);

@@ -1,3 +1,4 @@
+using Garvetix.Gui;
 using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 using System;

@@ -14,6 +14,43 @@ namespace Garvetix.Tutorials
         private readonly TutorialPageRules _page;
         private readonly Widget _fromWidget;
 
+        /// <summary>
+        /// The window showing <paramref name="page"/>, opened from <paramref name="fromWidget"/> (its
+        /// entry in the tutorial list), beside which it is placed once laid out. Its okay button
+        /// hides the page and closes the window.
+        /// </summary>
+        public TutorialWindow(TutorialPageRules page, Widget fromWidget)
+        {
+            _page = page ?? throw new ArgumentNullException(nameof(page));
+            _fromWidget = fromWidget ?? throw new ArgumentNullException(nameof(fromWidget));
+
+            TitleTextProvider = page.TitleKey;
+            Width = 400;
+            AutoSize.AutoHeightMode = AutoSizeMode.SizeToContent;
+            Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+            AddChild(new TutorialPageBox(page));
+
+            var okayButton = new Button(WidgetRules.Instance.OkayButton)
+            {
+                TextProvider = Localization.Strings.KeyString("Misc/Okay"),
+            };
+            okayButton.Clicked += OnOkayClicked;
+            AddChild(okayButton);
+
+            RootChanged += OnRootChanged;
+            Parented += OnParented;
+        }
+
+        /// <summary>
+        /// Places the window to the right of the entry it was opened from, level with its top; the
+        /// bounds (the root's rect) keep it on screen.
+        /// </summary>
+        private void UpdateAfterLayout(IGuiRoot root)
+        {
+            Rect from = _fromWidget.ScreenRect;
+            Location = new Vector2(from.Right + 10, from.Top);
+        }
+
         private void OnRootChanged(object sender, EventArgs e)
         {
             BoundsProvider = Root?.RectProvider;

@@ -99,6 +99,19 @@ namespace Tests.Engine.Network
             Assert.Equal(0, b.RemoteConnections.ConnectionCount);
         }
 
+        [Fact]
+        public void TypedAddressesTakeTheirOwnPortOrTheDefault_MalformedOnesThrow()
+        {
+            var messenger = new NetworkMessenger(AppID, new LossySocket());
+
+            Assert.Equal(new IPEndPoint(IPAddress.Parse("10.1.2.3"), 35862), messenger.ParseIPEndPoint(" 10.1.2.3 ", 35862));
+            Assert.Equal(new IPEndPoint(IPAddress.Parse("10.1.2.3"), 4000), messenger.ParseIPEndPoint("10.1.2.3:4000", 35862));
+            Assert.Equal(new IPEndPoint(IPAddress.IPv6Loopback, 35862), messenger.ParseIPEndPoint("::1", 35862));
+            Assert.Equal(new IPEndPoint(IPAddress.IPv6Loopback, 4000), messenger.ParseIPEndPoint("[::1]:4000", 35862));
+            foreach(var malformed in new[] { "", ":4000", "10.1.2.3:", "10.1.2.3:70000", "[::1]4000", "[::1", "bad host" })
+                Assert.Throws<FormatException>(() => messenger.ParseIPEndPoint(malformed, 35862));
+        }
+
         private static MessageData Int(int value)
         {
             var data = MessageData.Alloc();

@@ -43,6 +43,12 @@ namespace Halfling.Geometry.Containers2D
         public Geo<TObj, TPos> this[int key] => _leaves[key].Geo;
 
         /// <summary>
+        /// Extra padding around each leaf's bounds, so that an entry that moves a little stays in
+        /// its leaf instead of being reinserted.
+        /// </summary>
+        public float BoundsInflate { get; set; }
+
+        /// <summary>
         /// Number of spare nodes pre-created by every constructor so that early inserts do not
         /// allocate.
         /// </summary>
@@ -1642,6 +1648,19 @@ namespace Halfling.Geometry.Containers2D
         /// </summary>
         /// <param name="search">The shape to find <see cref="Geo{TObj, TPos}"/>s that intersect it.</param>
         /// <param name="found">The collection to add the boxes that intersect the specified <paramref name="search"/> region to.</param>
+        /// <summary>
+        /// Sums a count over the entries that intersect the shape.
+        /// </summary>
+        public int CountIntersectsWith(I2DShape search, uint layerMask, Func<Geo<TObj, TPos>, int> count)
+        {
+            var total = 0;
+            foreach (var geo in FindIntersectsWith(search, layerMask))
+            {
+                total += count(geo);
+            }
+            return total;
+        }
+
         public void FindIntersectsWith(I2DShape search, ICollection<Geo<TObj, TPos>> found, uint layerMask = uint.MaxValue)
         {
             if (found == null)
@@ -2819,7 +2838,7 @@ namespace Halfling.Geometry.Containers2D
                 // The leaf must be detached before its bounds change, so that RemoveLeaf works on
                 // the tree as it was built. The key and the _leaves entry stay the same.
                 RemoveLeaf(leaf);
-                leaf.Bounds = GetLeafBounds(newPos, _posTester);
+                leaf.Bounds = GetLeafBounds(newPos, _posTester, BoundsInflate);
                 leaf.LayerMask = layerMask;
                 AddLeaf(leaf);
             }
@@ -3228,7 +3247,7 @@ namespace Halfling.Geometry.Containers2D
             {
                 key = _nextKey++;
             } while (_leaves.ContainsKey(key));
-            node.Set(geo, key, _posTester);
+            node.Set(geo, key, _posTester, BoundsInflate);
             _leaves.Add(key, node);
 
             return node;
@@ -3283,13 +3302,13 @@ namespace Halfling.Geometry.Containers2D
         /// <summary>
         /// Pads the position's bounding rect by half its smaller side. For example, a 4 by 10 rect
         /// is inflated by 2, as Inflate applies it. This lets MoveLeaf skip reinsertion while the
-        /// position stays inside the padded box.
+        /// position stays inside the padded box. BoundsInflate is added to that padding.
         /// </summary>
-        private static Rect GetLeafBounds(TPos pos, IShapeTester<I2DShape, TPos> posTester)
+        private static Rect GetLeafBounds(TPos pos, IShapeTester<I2DShape, TPos> posTester, float boundsInflate)
         {
             var posBounds = posTester.GetPosBoundingRect(pos);
             var smallestSide = Mathx.Min(posBounds.Width, posBounds.Height);
-            var inflateBy = smallestSide * 0.5f;
+            var inflateBy = smallestSide * 0.5f + boundsInflate;
             return posBounds.Inflate(inflateBy, inflateBy);
         }
 
@@ -3317,12 +3336,12 @@ namespace Halfling.Geometry.Containers2D
                 Geo = default;
             }
 
-            public void Set(Geo<TObj, TPos> geo, int key, IShapeTester<I2DShape, TPos> posTester)
+            public void Set(Geo<TObj, TPos> geo, int key, IShapeTester<I2DShape, TPos> posTester, float boundsInflate)
             {
                 Geo = geo;
                 Key = key;
                 IsLeaf = true;
-                Bounds = GetLeafBounds(geo.Position, posTester);
+                Bounds = GetLeafBounds(geo.Position, posTester, boundsInflate);
                 // The mask holds exactly one bit. Branch masks are unions of these bits.
                 LayerMask = 1u << geo.Layer;
                 // Leaves have height 0, and branch heights count up from there.

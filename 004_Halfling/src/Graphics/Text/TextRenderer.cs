@@ -150,6 +150,23 @@ namespace Halfling.Graphics.Text
             _perfMode = perfMode;
             _builder = new TextBuilder(text, rect);
         }
+        /// <summary>
+        /// Text from the origin with no width or height limit, its buffers made
+        /// <see cref="PerformanceMode.Dynamic"/>.
+        /// </summary>
+        public TextRenderer(string text)
+            : this(text, IntVector2.Zero, PerformanceMode.Dynamic)
+        {
+        }
+
+        /// <summary>
+        /// Text in <paramref name="rect"/>, its buffers made <see cref="PerformanceMode.Dynamic"/>.
+        /// </summary>
+        public TextRenderer(string text, IntRect rect)
+            : this(text, rect, PerformanceMode.Dynamic)
+        {
+        }
+
         public TextRenderer(string text, IntVector2 loc, PerformanceMode perfMode)
         {
             if (!Enum.IsDefined(typeof(PerformanceMode), perfMode))

@@ -11,12 +11,13 @@ namespace Halfling.Gui.Dialogs;
 /// <summary>
 /// A dialog with a message, a text entry field, and two buttons: the first accepts the text (while
 /// the validator passes it), the second cancels. Text is the accepted text, or null when the
-/// dialog was cancelled.
+/// dialog was cancelled; Response tells which button closed it.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
 public class TwoButtonTextEntryDialog : DialogBase
 {
 	private static TwoButtonTextEntryDialog? p_default;
+	private static TwoButtonTextEntryDialog? p_defaultPassword;
 
 	public static TwoButtonTextEntryDialog Default
 	{
@@ -65,6 +66,23 @@ public class TwoButtonTextEntryDialog : DialogBase
 		set => p_default = value;
 	}
 
+	/// <summary>As <see cref="Default"/>, with a password field: the typed text shows as asterisks.</summary>
+	public static TwoButtonTextEntryDialog DefaultPassword
+	{
+		get
+		{
+			if (p_defaultPassword is null)
+			{
+				p_defaultPassword = new TwoButtonTextEntryDialog(Default, "");
+
+				p_defaultPassword.TextEditField.CopySettingsFrom(TextEditField.DefaultSingleLinePassword);
+				p_defaultPassword.TextEditField.DockMode = DockMode.Top;
+			}
+			return p_defaultPassword;
+		}
+		set => p_defaultPassword = value;
+	}
+
 	/// <summary>Decides whether the current text may be accepted; null accepts any text.</summary>
 	public Predicate<string>? Validator { get; }
 
@@ -82,6 +100,9 @@ public class TwoButtonTextEntryDialog : DialogBase
 
 	/// <summary>Gets the accepted text, or null while the dialog is open or after it was cancelled.</summary>
 	public string? Text { get; private set; }
+
+	/// <summary>Gets which button closed the dialog (Option1 accepted, Option2 cancelled), or None while it is open.</summary>
+	public TwoButtonDialog.DialogResponse Response { get; private set; }
 
 	public TwoButtonTextEntryDialog(TwoButtonTextEntryDialog? copySettingsFrom, string message, string? initText = null,
 		string? option1Text = null, string? option2Text = null, Predicate<string>? validator = null)
@@ -127,6 +148,16 @@ public class TwoButtonTextEntryDialog : DialogBase
 		Predicate<string>? validator = null) :
 		this(Default, message, initText, option1Text, option2Text, validator) { }
 
+	/// <summary>Shows a dialog with the settings of <paramref name="copySettingsFrom"/> and completes with the
+	/// accepted text, or null when cancelled.</summary>
+	public static async Task<string?> Show(TwoButtonTextEntryDialog copySettingsFrom, string message, string? initText = null,
+		string? option1Text = null, string? option2Text = null, Predicate<string>? validator = null)
+	{
+		var dialog = new TwoButtonTextEntryDialog(copySettingsFrom, message, initText, option1Text, option2Text, validator);
+		await App.Director.PushState(dialog, PopTaskMode.Immediate);
+		return dialog.Text;
+	}
+
 	/// <summary>Shows the dialog and completes with the accepted text, or null when cancelled.</summary>
 	public static async Task<string?> Show(string message, string? initText = null, string? option1Text = null, string? option2Text = null,
 		Predicate<string>? validator = null)
@@ -157,6 +188,7 @@ public class TwoButtonTextEntryDialog : DialogBase
 	{
 		if (!App.Director.ContainsState(this)) return;
 		Text = text;
+		Response = text is null ? TwoButtonDialog.DialogResponse.Option2 : TwoButtonDialog.DialogResponse.Option1;
 		App.Director.PopState(this);
 	}
 

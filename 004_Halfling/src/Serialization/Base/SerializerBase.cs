@@ -129,8 +129,12 @@ namespace Halfling.Serialization.Base
                     return;
                 }
 
+                // A registered serializer that takes the declared abstract type itself (a factory
+                // writing a texture as its file path) is read back through the declared type, so
+                // no derived type name is written.
                 string? typeName = null;
-                if (actualType != type && !(SerialTypes.IsNullable(type, out var underlying) && underlying == actualType))
+                if (actualType != type && !(SerialTypes.IsNullable(type, out var underlying) && underlying == actualType)
+                    && !((type.IsAbstract || type.IsInterface) && HasCustomSerializerFor(type, dest, callingPlace)))
                     typeName = SerialTypes.GetTypeName(actualType);
 
                 var id = -1;
@@ -193,6 +197,19 @@ namespace Halfling.Serialization.Base
                         genericSerializer.Write(writer, obj, type, progressTracker, member);
                 });
                 return true;
+            }
+            return false;
+        }
+
+        private bool HasCustomSerializerFor(Type type, TDest dest, object? callingPlace)
+        {
+            foreach (var serializer in CustomSerializerScope.Current.Concat(_customSerializers))
+            {
+                if (CustomSerializerScope.IsActive(serializer, type, dest, callingPlace))
+                    continue;
+                if ((serializer is IBaseSerializer<TSelf, TDest> formatSerializer && formatSerializer.CanWrite(type))
+                    || (serializer is IGenericSerializer genericSerializer && genericSerializer.CanWrite(type)))
+                    return true;
             }
             return false;
         }
@@ -288,7 +305,7 @@ namespace Halfling.Serialization.Base
                 {
                     actualType = SerialTypes.ResolveType(type, typeName);
                 }
-                else if (type.IsAbstract || type.IsInterface)
+                else if ((type.IsAbstract || type.IsInterface) && !HasDeserializerFor(type, source, callingPlace))
                 {
                     throw new DeserializeException($"No type is given for a value of the abstract type {type}.");
                 }
@@ -330,6 +347,23 @@ namespace Halfling.Serialization.Base
                 SerialState.CurrentOperation.TrackObject(trackKey, obj);
             ReadContentCore(source, obj, type, progressTracker, member, true);
             return obj;
+        }
+
+        /// <summary>
+        /// Whether a deserializer reads values declared as the abstract <paramref name="type"/>
+        /// without a derived type name, as a factory reads a texture from its file path.
+        /// </summary>
+        private bool HasDeserializerFor(Type type, TSource source, object? callingPlace)
+        {
+            foreach (var deserializer in CustomSerializerScope.Current.Concat(_customDeserializers).Concat(DefaultSerializers))
+            {
+                if (CustomSerializerScope.IsActive(deserializer, type, source, callingPlace))
+                    continue;
+                if ((deserializer is IBaseDeserializer<TSelf, TSource> formatDeserializer && formatDeserializer.CanRead(type))
+                    || (deserializer is IGenericDeserializer genericDeserializer && genericDeserializer.CanRead(type)))
+                    return true;
+            }
+            return false;
         }
 
         private bool TryReadWith(object deserializer, TSource source, Type type, ProgressTracker? progressTracker, MemberInfo? member, object? callingPlace, out object result)

@@ -88,6 +88,16 @@ namespace Garvetix.Bullets.Hits
 		}
 
 		/// <summary>
+		/// The hit's effects on the bullet <paramref name="targetable"/> belongs to, scaled by this
+		/// component's factor. The effects point along the bullet's flight, which
+		/// <paramref name="bulletFlight"/> gives.
+		/// </summary>
+		private void DoHitEffect(BulletTargetable targetable, HitRules hitRules, Vector2 bulletPos, Vector2 bulletFlight)
+		{
+			DoHitEffects(hitRules, bulletPos, ((IBulletComponentFactor)this).Factor, hitBullet: targetable);
+		}
+
+		/// <summary>
 		/// With no linked factor component, the factor is 1, meaning full effect.
 		/// </summary>
 		float IBulletComponentFactor.Factor => _factorEffectsWith?.Factor ?? 1f;

@@ -106,7 +106,7 @@ namespace Garvetix.Bullets.Hits
 		/// Clears all per-ship state when the hit ship leaves the scene, so stale parts or
 		/// positions are not reused.
 		/// </summary>
-		private void OnHitShipRemoving(object sender, NodeEventArgs e)
+		private void OnHitShipRemoving(object sender, EventArgs e)
 		{
 			_hitShip.Unparenting -= OnHitShipRemoving;
 			_hitShip = null;
@@ -281,7 +281,7 @@ namespace Garvetix.Bullets.Hits
 		private static bool IsPartCollisionAtCell(Part part, IntVector2 cell, ref FactoryLocals a)
 		{
 			// Parts with a special penetration rect only collide in cells inside it.
-			if (part.Rules.PenetrationRectType != RectType.Generic)
+			if (part.Rules.PenetrationRectType != PartRectType.Normal)
 			{
 				var rect = part.GetRect(part.Rules.PenetrationRectType);
 				if (!rect.Contains(cell))

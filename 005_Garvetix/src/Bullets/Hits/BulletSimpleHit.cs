@@ -137,4 +137,13 @@ internal class BulletSimpleHit : BaseBulletComponent, IBulletComponentFactor
 			Bullet.MarkForDestruction(worldPoint);
 	}
 
+	/// <summary>
+	/// The hit's effects on <paramref name="ship"/> (its <paramref name="part"/> or
+	/// <paramref name="shield"/>), scaled by this component's factor.
+	/// </summary>
+	private void DoHitEffect(Ship ship, Part part, ArcShield shield, HitRules hitRules, GVector2 worldPoint, out bool bounce)
+	{
+		bounce = DoHitEffects(hitRules, worldPoint, ((IBulletComponentFactor)this).Factor, ship, part, shield);
+	}
+
 }

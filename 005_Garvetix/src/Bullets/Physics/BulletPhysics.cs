@@ -22,6 +22,47 @@ namespace Garvetix.Bullets.Physics
         public SimRoot Sim => RootNode as SimRoot;
         public GameRoot Game => Sim?.Game;
 
+        /// <summary>
+        /// The velocity the bullet took over from what fired it (a moving ship's), on top of its
+        /// own speed.
+        /// </summary>
+        public Vector2 InheritedVelocity { get; }
+
+        /// <summary>
+        /// The velocity the bullet's damping and its effects are relative to (the firing ship's),
+        /// for the rules' FrameOfReferenceDuration after the bullet was fired; zero afterwards.
+        /// </summary>
+        public Vector2 FrameOfReference => _frameOfReferenceTimeRemaining > Time.Zero ? _initialFrameOfReference : Vector2.Zero;
+
+        /// <summary>
+        /// Makes the physics of <paramref name="bullet"/>: it flies in the bullet's direction at
+        /// the rules' speed (plus a random extra speed from the sim's random numbers when the rules
+        /// give a range), plus <paramref name="inheritedVelocity"/>.
+        /// </summary>
+        protected BulletPhysics(SimRoot sim, Bullet bullet, BulletPhysicsRules rules, Vector2 inheritedVelocity, Vector2 frameOfReference)
+            : base(OnCreateBody)
+        {
+            if (sim == null) throw new System.ArgumentNullException(nameof(sim));
+            if (bullet == null) throw new System.ArgumentNullException(nameof(bullet));
+            if (rules == null) throw new System.ArgumentNullException(nameof(rules));
+
+            Bullet = bullet;
+            _rules = rules;
+            InheritedVelocity = inheritedVelocity;
+            _initialFrameOfReference = frameOfReference;
+            _frameOfReferenceTimeRemaining = rules.FrameOfReferenceDuration.GetValue(bullet.Buffs);
+            ((IBulletMembers)bullet).Physics = this;
+
+            float speed = bullet.Rules.Speed.GetValue(bullet.Buffs);
+            float minExtra = rules.RandomExtraSpeed.Min.GetValue(bullet.Buffs);
+            float maxExtra = rules.RandomExtraSpeed.Max.GetValue(bullet.Buffs);
+            if (maxExtra != minExtra)
+                speed += sim.Rand.Single(minExtra, maxExtra);
+            else
+                speed += minExtra;
+            LinearVelocity = Vector2.FromAngle(bullet.Rotation) * speed + inheritedVelocity;
+        }
+
         public virtual void GetIntegrityHash(IntegrityHash iHash) {
             // Only position and rotation enter the integrity hash; velocity does not.
             Location.GetIntegrityHash(iHash);

@@ -1,6 +1,8 @@
 using Garvetix.Input;
 using Garvetix.Simulation;
 using Halfling;
+using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Input;
@@ -18,7 +20,7 @@ namespace Garvetix.Game.Gui
 
         public event EventHandler<AlphaEventArgs>? AlphaChangeStarted;
         public event EventHandler<AlphaEventArgs>? AlphaChanged;
-        public event EventHandler<AlphaEventArgs>? AlphaChangeComitted;
+        public event EventHandler<AlphaEventArgs>? AlphaChangeCommitted;
         public SimRoot Sim => Game.Sim;
 
         /// <summary>
@@ -73,6 +75,28 @@ namespace Garvetix.Game.Gui
             Sim.Camera.ViewController.DisablePanByMouse = true;
         }
 
+        /// <summary>
+        /// Draws the alpha bar, from AlphaRange.Min at the bottom to Max at the top, with a line
+        /// across it at the current alpha.
+        /// </summary>
+        private void OnRender(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+        {
+            var rect = NineSlice.InnerScreenRect;
+            Color top = new Color(1f, 1f, 1f, AlphaRange.Max) * colorScale;
+            Color bottom = new Color(1f, 1f, 1f, AlphaRange.Min) * colorScale;
+            var quad = new Quad(
+                new Vert(new Vector3(rect.Left, rect.Top, 0), top, Vector2.Zero),
+                new Vert(new Vector3(rect.Right, rect.Top, 0), top, Vector2.Zero),
+                new Vert(new Vector3(rect.Left, rect.Bottom, 0), bottom, Vector2.Zero),
+                new Vert(new Vector3(rect.Right, rect.Bottom, 0), bottom, Vector2.Zero));
+            gfx.SetToMaterial(null);
+            gfx.Draw(quad);
+
+            float y = Mathx.Lerp(rect.Bottom, rect.Top, Mathx.InverseLerp(AlphaRange.Min, AlphaRange.Max, Alpha));
+            var line = new Seg(new Segment(new Vector2(rect.Left, y), new Vector2(rect.Right, y)), Color.White * colorScale);
+            gfx.Draw(line);
+        }
+
         private void OnSelectingAlpha(object? sender, EventArgs e)
         {
             // The drag ends on button release or deactivation. Commit reports the starting alpha
@@ -80,7 +104,7 @@ namespace Garvetix.Game.Gui
             if (!Inputs.General.UIClick || !IsActive)
             {
                 Sim.Camera.ViewController.DisablePanByMouse = false;
-                AlphaChangeComitted?.Invoke(this, new AlphaEventArgs(_initAlpha, Alpha));
+                AlphaChangeCommitted?.Invoke(this, new AlphaEventArgs(_initAlpha, Alpha));
                 AfterFrameInput -= OnSelectingAlpha;
                 Deactivated -= OnSelectingAlpha;
                 return;

@@ -28,7 +28,7 @@ namespace Garvetix.Game.Gui
         /// When requireShowWithShipCommands is false, every rule gets a button; when true, only
         /// rules flagged ShowWithShipCommands get one.
         /// </summary>
-        protected void CreatePartCommandButtons(GameGui gameGui, LayoutBox commandsBox, bool requireShowWithShipCommands)
+        protected void CreatePartCommandButtons(GameGui gameGui, LayoutBox commandsBox, bool requireShowWithShipCommands = false)
         {
             foreach (var triggerRule in Rules.PartTriggers)
             {

@@ -2,6 +2,7 @@ using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.UI;
+using Halfling;
 using Halfling.Gui;
 using Halfling.Pooling;
 using System;

@@ -77,6 +77,13 @@ namespace Garvetix.Game.Gui
 		private SelectableButton _blueprintsToggle = default!;
 		private ImageButton _brushBtn = default!;
 		private readonly Button _constructBtn;
+
+		/// <summary>
+		/// The menu items that load a saved ship in place of this one, or into it; modes that forbid
+		/// loading ships take them out.
+		/// </summary>
+		public MenuItem LoadReplaceButton { get; private set; }
+		public MenuItem LoadIntoButton { get; private set; }
 		private readonly Label _insufficientFundsLbl;
 		private readonly Label _hudInfoLbl;
 		private ToggleButton _hireCrewToggle = default!;
@@ -907,10 +914,12 @@ namespace Garvetix.Game.Gui
 			MenuItem loadShipReplace = _menu.AddItem(Strings.KeyString("BuildBox/LoadShipReplace"));
 			loadShipReplace.ToolTips.TextProvider = Strings.KeyString("BuildBox/LoadShipReplaceTip");
 			loadShipReplace.Clicked += OnLoadShipReplaceClicked;
+			LoadReplaceButton = loadShipReplace;
 
 			MenuItem loadShipInto = _menu.AddItem(Strings.KeyString("BuildBox/LoadShipInto"));
 			loadShipInto.ToolTips.TextProvider = Strings.KeyString("BuildBox/LoadShipIntoTip");
 			loadShipInto.Clicked += OnLoadShipIntoClicked;
+			LoadIntoButton = loadShipInto;
 
 			if (!Game.NetManager.AlwaysUpdate)
 			{

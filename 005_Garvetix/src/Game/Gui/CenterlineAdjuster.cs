@@ -95,6 +95,30 @@ internal partial class CenterlineAdjuster : Widget
         gfx.Draw(ref seg);
     }
 
+    /// <summary>
+    /// Puts a handle at each end of the line before it is drawn, turned along it; the handles are
+    /// hidden while there is no ship. The resize cursor across the line shows while a handle is
+    /// hovered or dragged.
+    /// </summary>
+    private void OnUpdateHandles(object sender, EventArgs e)
+    {
+        Ship ship = _getShip.Invoke();
+        _handle1.SelfActive = ship != null;
+        _handle2.SelfActive = ship != null;
+        if (ship == null)
+            return;
+
+        Segment uiSeg = GetUISegment(ship);
+        Direction rot = uiSeg.Point1.DirectionTo(uiSeg.Point2);
+        Cursor cursor = GetCursor(rot);
+        _handle1.ScreenRect = Rect.CenteredOn(uiSeg.Point1, Rules.HandleSize);
+        _handle2.ScreenRect = Rect.CenteredOn(uiSeg.Point2, Rules.HandleSize);
+        _dragController1.DragCursor = cursor;
+        _dragController2.DragCursor = cursor;
+        if (_handle1.IsMouseOver || _handle2.IsMouseOver || _dragController1.IsDragging || _dragController2.IsDragging)
+            _gameGui.Game.Cursor = cursor;
+    }
+
     private static Cursor GetCursor(Direction rot)
     {
         // The handle's rotation runs along the mirror line, but the drag moves across it. Turning
@@ -146,6 +170,39 @@ internal partial class CenterlineAdjuster : Widget
                 }
                 break;
 
+            case Centerline.BuildNESW:
+            case Centerline.PaintNESW:
+                {
+                    // The line X + Y = value, cut to the part of it inside the bounds (or across the
+                    // bounds' X span when it misses them).
+                    float x1 = Mathx.Max(bounds.Left, value - bounds.Bottom);
+                    float x2 = Mathx.Min(bounds.Right, value - bounds.Top);
+                    if (x1 > x2)
+                    {
+                        x1 = bounds.Left;
+                        x2 = bounds.Right;
+                    }
+                    shipSeg.Point1 = new Vector2(x1, value - x1);
+                    shipSeg.Point2 = new Vector2(x2, value - x2);
+                }
+                break;
+
+            case Centerline.BuildNWSE:
+            case Centerline.PaintNWSE:
+                {
+                    // The line X - Y = value, cut the same way.
+                    float x1 = Mathx.Max(bounds.Left, bounds.Top + value);
+                    float x2 = Mathx.Min(bounds.Right, bounds.Bottom + value);
+                    if (x1 > x2)
+                    {
+                        x1 = bounds.Left;
+                        x2 = bounds.Right;
+                    }
+                    shipSeg.Point1 = new Vector2(x1, x1 - value);
+                    shipSeg.Point2 = new Vector2(x2, x2 - value);
+                }
+                break;
+
             default: throw new ArgumentOutOfRangeException();
         }
 
@@ -164,6 +221,10 @@ internal partial class CenterlineAdjuster : Widget
             case Centerline.BuildY: return ship.Metadata.GetBuildCenterlineY();
             case Centerline.PaintX: return ship.Metadata.GetPaintCenterlineX();
             case Centerline.PaintY: return ship.Metadata.GetPaintCenterlineY();
+            case Centerline.BuildNESW: return ship.Metadata.GetBuildCenterlineNESW();
+            case Centerline.BuildNWSE: return ship.Metadata.GetBuildCenterlineNWSE();
+            case Centerline.PaintNESW: return ship.Metadata.GetPaintCenterlineNESW();
+            case Centerline.PaintNWSE: return ship.Metadata.GetPaintCenterlineNWSE();
             default: throw new ArgumentOutOfRangeException();
         }
     }
@@ -185,6 +246,8 @@ internal partial class CenterlineAdjuster : Widget
         {
             case Centerline.BuildX:
             case Centerline.BuildY:
+            case Centerline.BuildNESW:
+            case Centerline.BuildNWSE:
                 // Build lines use blueprint parts, so they follow the planned layout, not the
                 // built one. The current build state may then widen the bounds further.
                 bounds = ship.BlueprintParts.BoundingRect ?? ship.Rules.MaxBorders;
@@ -196,6 +259,8 @@ internal partial class CenterlineAdjuster : Widget
 
             case Centerline.PaintX:
             case Centerline.PaintY:
+            case Centerline.PaintNESW:
+            case Centerline.PaintNWSE:
                 return ship.Parts.BoundingRect ?? ship.Rules.MaxBorders;
 
             default: throw new ArgumentOutOfRangeException();
@@ -236,6 +301,26 @@ internal partial class CenterlineAdjuster : Widget
                     Mathx.Clamp((int)Mathx.Floor((expandY + 1) / 2), yMaxBorders)
                 );
 
+            case Centerline.BuildNESW:
+            case Centerline.PaintNESW:
+            case Centerline.BuildNWSE:
+            case Centerline.PaintNWSE:
+                {
+                    // The diagonals snap the same way, on X + Y or X - Y, clamped to the span that
+                    // sum or difference has over the maximum borders.
+                    bool nesw = _centerline == Centerline.BuildNESW || _centerline == Centerline.PaintNESW;
+                    IntRect mb = ship.Rules.MaxBorders;
+                    Range<int> maxRange = nesw
+                        ? new Range<int>(mb.Left + mb.Top, mb.Right + mb.Bottom)
+                        : new Range<int>(mb.Left - mb.Bottom, mb.Right - mb.Top);
+                    float d = nesw ? shipLoc.X + shipLoc.Y : shipLoc.X - shipLoc.Y;
+                    float expandD = Mathx.Round(d * 2);
+                    return new Range<int>(
+                        Mathx.Clamp((int)Mathx.Floor(expandD / 2), maxRange),
+                        Mathx.Clamp((int)Mathx.Floor((expandD + 1) / 2), maxRange)
+                    );
+                }
+
             default: throw new ArgumentOutOfRangeException();
         }
     }
@@ -248,6 +333,10 @@ internal partial class CenterlineAdjuster : Widget
             case Centerline.BuildY: ship.Metadata.BuildCenterlineY = centerline; break;
             case Centerline.PaintX: ship.Metadata.PaintCenterlineX = centerline; break;
             case Centerline.PaintY: ship.Metadata.PaintCenterlineY = centerline; break;
+            case Centerline.BuildNESW: ship.Metadata.BuildCenterlineNESW = centerline; break;
+            case Centerline.BuildNWSE: ship.Metadata.BuildCenterlineNWSE = centerline; break;
+            case Centerline.PaintNESW: ship.Metadata.PaintCenterlineNESW = centerline; break;
+            case Centerline.PaintNWSE: ship.Metadata.PaintCenterlineNWSE = centerline; break;
             default: throw new ArgumentOutOfRangeException();
         }
     }
@@ -258,6 +347,10 @@ internal partial class CenterlineAdjuster : Widget
         BuildY,
         PaintX,
         PaintY,
+        BuildNESW,
+        BuildNWSE,
+        PaintNESW,
+        PaintNWSE,
     }
 
     private class HandleDragController : BaseWidgetDragController
@@ -281,9 +374,38 @@ internal partial class CenterlineAdjuster : Widget
         /// </summary>
         private Vector2 ToShipLoc(Ship ship, Vector2 uiLoc)
         {
-            Vector2 pixelLoc = Root.TransformToPixels(uiLoc);
+            Vector2 pixelLoc = Widget.Root.TransformToPixels(uiLoc);
             Vector2 worldLoc = ship.Sim.Viewport.TransformScreenPointToWorld(pixelLoc);
             return ship.TransformPointFromWorld(worldLoc);
+        }
+
+        /// <summary>
+        /// Keeps how far the handle's centre lies from the cursor, in ship space, so the line does
+        /// not jump to the cursor when the drag starts.
+        /// </summary>
+        protected override void OnDragStarted(Vector2 cursorStartLoc)
+        {
+            Ship ship = _ca._getShip.Invoke();
+            if (ship == null)
+                return;
+            _shipOffset = ToShipLoc(ship, Widget.ScreenRect.Center) - ToShipLoc(ship, cursorStartLoc);
+        }
+
+        /// <summary>
+        /// Moves the centreline to the half tile nearest the dragged point; the drag ends when the
+        /// ship goes away.
+        /// </summary>
+        protected override bool OnDragContinued(Vector2 cursorStartLoc, Vector2 totalCursorDelta)
+        {
+            Ship ship = _ca._getShip.Invoke();
+            if (ship == null)
+                return false;
+            Vector2 shipLoc = ToShipLoc(ship, cursorStartLoc + totalCursorDelta) + _shipOffset;
+            Range<int> centerline = _ca.GetCenterlineFromShipLoc(ship, shipLoc);
+            if (!centerline.Equals(_ca.GetShipCenterline(ship)))
+                _ca.SetShipCenterline(ship, centerline);
+            _ca._gameGui.Game.Cursor = DragCursor;
+            return true;
         }
     }
 }

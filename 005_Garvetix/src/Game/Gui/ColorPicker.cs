@@ -60,7 +60,7 @@ namespace Garvetix.Game.Gui {
 				// no hue.
 				if (!value.Equals(prev)) {
 					value.ToHSV(out var h, out var s, out var v);
-					Hue = h;
+					Hue = Mathx.Clamp(h, HueRange.Min, HueRange.Max);
 					// Saturation and value are clamped to the configured ranges, so reading Color
 					// back may differ from the colour that was assigned.
 					Saturation = Mathx.Clamp(s, SaturationRange);
@@ -83,6 +83,11 @@ namespace Garvetix.Game.Gui {
 		float p_value;
 
 
+		/// <summary>
+		/// The hues that can be picked, in degrees within [0, 360); picking on the ring outside it
+		/// clamps to its nearer end.
+		/// </summary>
+		public Range<float> HueRange { get; set; } = new(0, Mathx.BitDecrement(360f));
 		public Range<float> SaturationRange { get; set; } = new(0, 1);
 		public Range<float> ValueRange { get; set; } = new(0, 1);
 
@@ -303,7 +308,7 @@ namespace Garvetix.Game.Gui {
 			GetHueCircle(out var center, out var _, out var _);
 			// Hue is the clockwise-positive angle from straight up to the mouse, matching the hue
 			// ring whose arc starts at Direction.Up.
-			Hue = Direction.Up.PositiveAngleTo(center.DirectionTo(Root.UIMouseLocation)).ToDegrees();
+			Hue = Mathx.Clamp(Direction.Up.PositiveAngleTo(center.DirectionTo(Root.UIMouseLocation)).ToDegrees(), HueRange.Min, HueRange.Max);
 
 			if (!Color.Equals(initColor) && ColorChanged != null) {
 				var c = new ColorEventArgs(_initColor, Color);
@@ -347,6 +352,35 @@ namespace Garvetix.Game.Gui {
 			// Only the inner radius is checked, so any point outside the inner edge, including
 			// beyond the ring, counts as the hue ring.
 			return distSquared >= innerRadius.Squared();
+		}
+
+		/// <summary>
+		/// Draws the hue ring, the saturation/value square of the current hue (saturation left to
+		/// right, value bottom to top, over their ranges), and a selection circle on each at the
+		/// current colour.
+		/// </summary>
+		void OnRender(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale) {
+			GetHueCircle(out var center, out var innerRadius, out var _);
+			_hueCircle.InnerRadius = innerRadius;
+			_hueCircle.Draw(gfx, center, colorScale);
+
+			var rect = GetSatValueRect();
+			Color corner(float s, float v) => Color.FromHSV(Hue, s, v) * colorScale;
+			var quad = new Quad(
+				new Vert(new Vector3(rect.Left, rect.Top, 0), corner(SaturationRange.Min, ValueRange.Max), Vector2.Zero),
+				new Vert(new Vector3(rect.Right, rect.Top, 0), corner(SaturationRange.Max, ValueRange.Max), Vector2.Zero),
+				new Vert(new Vector3(rect.Left, rect.Bottom, 0), corner(SaturationRange.Min, ValueRange.Min), Vector2.Zero),
+				new Vert(new Vector3(rect.Right, rect.Bottom, 0), corner(SaturationRange.Max, ValueRange.Min), Vector2.Zero));
+			gfx.SetToMaterial(null);
+			gfx.Draw(quad);
+
+			// The hue marker sits in the middle of the ring's thickness.
+			var hueLoc = center + new Vector2(0, -(innerRadius + _hueCircle.Thickness / 2)).Transform(Direction.FromDegrees(Hue));
+			_selectionCircle.Draw(gfx, hueLoc, colorScale);
+			var satValueLoc = new Vector2(
+				Mathx.Lerp(rect.Left, rect.Right, Mathx.InverseLerp(SaturationRange.Min, SaturationRange.Max, Saturation)),
+				Mathx.Lerp(rect.Bottom, rect.Top, Mathx.InverseLerp(ValueRange.Min, ValueRange.Max, Value)));
+			_selectionCircle.Draw(gfx, satValueLoc, colorScale);
 		}
 
 		Rect GetSatValueRect() {

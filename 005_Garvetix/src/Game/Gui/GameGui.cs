@@ -6,6 +6,9 @@ using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints.Graphics;
 using Garvetix.Ships.Parts;
+using Garvetix.Simulation;
+using Garvetix.Simulation.Doodads;
+using Halfling.Pooling;
 using Garvetix.Ships.Commands;
 using Garvetix.Tutorials;
 using Halfling;
@@ -35,9 +38,8 @@ namespace Garvetix.Game.Gui
 	{
 		public event EventHandler<DragEventArgs> DragEnter;
 
-		readonly Dictionary<Ship, ShipIndicator> _indicators = new Dictionary<Ship, ShipIndicator>();
-		readonly ConditionalWeakTable<Ship, Wrapper<bool>> _shipsInSight = new ConditionalWeakTable<Ship, Wrapper<bool>>();
-		readonly SimpleBox<ShipIndicator> _indicatorsBox;
+		readonly Dictionary<ObjectIndicatorSource, ObjectIndicator> _indicators = new Dictionary<ObjectIndicatorSource, ObjectIndicator>();
+		readonly SimpleBox<ObjectIndicator> _indicatorsBox;
 		readonly GameObjectToolTipSource _gameObjectToolTipSource;
 		readonly Label _pausedLbl;
 
@@ -72,6 +74,7 @@ namespace Garvetix.Game.Gui
 		public Miniview Miniview { get; }
 		public FtlJumpGui FtlJumpGui { get; }
 		public TutorialGui TutorialGui { get; }
+		public CodexHudGui CodexHudGui { get; }
 		public LayoutBox CurrenciesBox { get; }
 		public PlayerMoneyLabel PlayerMoneyLabel { get; }
 		public PlayerFuelLabel PlayerFuelLabel { get; }
@@ -79,7 +82,7 @@ namespace Garvetix.Game.Gui
 		public IDictionary<Widget, ISelectionState> SelectionStates { get; } = new Dictionary<Widget, ISelectionState>();
 		public List<Widget> IndicatorBlockers { get; } = new List<Widget>();
 		public bool Reacted { get; private set; }
-		public bool IsMouseOverIndicator => _indicators.Any(si => si.Value.IsMouseOver);
+		public bool IsMouseOverIndicator => _indicators.Values.Any(i => i.IsActive && i.IsMouseOver);
 		public GameSpeedBar GameSpeedBar { get; }
 		public PlayerResourcesDisplay PlayerResourcesDisplay { get; }
 		public Minimap Minimap => GlobalGui.Minimap;
@@ -171,7 +174,7 @@ namespace Garvetix.Game.Gui
 			};
 			AddDropTarget(ToolTipLabelAboveNoWrap);
 
-			_indicatorsBox = new SimpleBox<ShipIndicator>
+			_indicatorsBox = new SimpleBox<ObjectIndicator>
 			{
 				AnchorRect = AnchorPresets.Fill,
 				NineSlice = { Flags = Halfling.Gui.NineSliceFlags.None },
@@ -281,6 +284,9 @@ namespace Garvetix.Game.Gui
 
 			TutorialGui = new TutorialGui(Game, this) { Location = new Vector2(10, 68) };
 			RootWidget.AddChild(TutorialGui);
+
+			CodexHudGui = new CodexHudGui(Game, this);
+			RootWidget.AddChild(CodexHudGui);
 
 			PlayerResourcesDisplay = new PlayerResourcesDisplay(Game, this);
 			RootWidget.AddChild(PlayerResourcesDisplay);
@@ -422,7 +428,7 @@ namespace Garvetix.Game.Gui
 			RootWidget.AddChild(lbl);
 			await Task.WhenAll(
 				lbl.Animator.TweenColorTo(Color.TransparentWhite, duration, Mathx.EaseIn),
-				lbl.Animator.TweenOffsetTo(offsetTween, duration, dim: Halfling.Gui.Animation.DimensionMask.X | Halfling.Gui.Animation.DimensionMask.Y));
+				lbl.Animator.TweenOffsetTo(offsetTween, duration, mask: Halfling.Gui.Animation.DimensionMask.X | Halfling.Gui.Animation.DimensionMask.Y));
 			RootWidget.Children.Remove(lbl);
 		}
 
@@ -609,26 +615,135 @@ namespace Garvetix.Game.Gui
 		}
 
 		/// <summary>
-		/// Each flag selects which indicator kind counts; a ship without an indicator always gives
-		/// false.
+		/// Each flag selects which shown indicator of the ship counts: pixel, the plain icon shown on
+		/// screen in place of a ship too small to see; unique, a custom icon on screen; completely
+		/// out of view, the edge indicator of a ship off screen. A ship without a shown indicator
+		/// always gives false.
 		/// </summary>
-		public bool HasIndicatorFor(Ship ship, bool edge = true, bool zoomedOut = true, bool outOfSight = true)
+		public bool HasIndicatorFor(Ship ship, bool pixel = true, bool unique = true, bool completelyOutOfView = true)
 		{
 			if (ship == null)
 			{
 				throw new ArgumentNullException(nameof(ship));
 			}
 
-			if (_indicators.TryGetValue(ship, out var indicator))
+			var indicator = _indicators.Values.FirstOrDefault(i => i.Source is ShipIndicatorSource s && s.Ship == ship);
+			if (indicator == null || !indicator.IsActive)
 			{
-				return (edge && indicator.IsEdgeIndicator) || (zoomedOut && indicator.IsZoomedOutIndicator) || (outOfSight && indicator.IsOutOfSightIndicator);
+				return false;
 			}
-			return false;
+			return indicator.IsOffScreen
+				? completelyOutOfView
+				: (pixel && indicator.Source.HasDefaultIcon) || (unique && indicator.Source.HasCustomIcon);
+		}
+
+		/// <summary>
+		/// Whether the source's indicator is shown; with isFtlPoint, only an indicator that is (or is
+		/// not) shown as an FTL jump point counts.
+		/// </summary>
+		public bool HasIndicatorFor(ObjectIndicatorSource source, bool? isFtlPoint = null)
+		{
+			if (source == null)
+			{
+				throw new ArgumentNullException(nameof(source));
+			}
+
+			if (!_indicators.TryGetValue(source, out var indicator) || !indicator.IsActive)
+			{
+				return false;
+			}
+			if (isFtlPoint != null)
+			{
+				bool ftlPoint = source is ShipIndicatorSource s && GetSelectionState() is LocalFtlJumpState && s.IsValidFtlDestination();
+				return ftlPoint == isFtlPoint.Value;
+			}
+			return true;
 		}
 
 		public Ship GetMouseOverIndicatorShip()
 		{
-			return _indicators.FirstOrDefault(si => si.Value.IsMouseOver).Key;
+			return (GetMouseOverIndicator()?.Source as ShipIndicatorSource)?.Ship;
+		}
+
+		public POIDoodad GetMouseOverIndicatorPOIDoodad()
+		{
+			return (GetMouseOverIndicator()?.Source as POIDoodad.POIIndicatorSource)?.Doodad;
+		}
+
+		/// <summary>
+		/// The topmost shown indicator under the mouse: children are walked from last to first.
+		/// </summary>
+		ObjectIndicator GetMouseOverIndicator()
+		{
+			for (int i = _indicatorsBox.Children.Count - 1; i >= 0; i--)
+			{
+				var indicator = _indicatorsBox.Children[i];
+				if (indicator.IsActive && indicator.IsMouseOver)
+				{
+					return indicator;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Keeps one indicator for each indicator source of the sim and places them for this frame,
+		/// drawn in the sources' sort order. A source that newly asks to be pinged is pinged once,
+		/// with auto-slow for enemies where the mode allows it.
+		/// </summary>
+		void UpdateShipIndicators()
+		{
+			var sources = ObjectIndicatorSource.GetAllInScene(Sim);
+			using (var gone = TempList<ObjectIndicatorSource>.Alloc())
+			{
+				foreach (var source in _indicators.Keys)
+				{
+					if (!sources.Contains(source))
+					{
+						gone.Add(source);
+					}
+				}
+				foreach (var source in gone)
+				{
+					_indicatorsBox.Children.Remove(_indicators[source]);
+					_indicators.Remove(source);
+				}
+			}
+			bool added = false;
+			foreach (var source in sources)
+			{
+				if (!_indicators.ContainsKey(source))
+				{
+					var indicator = new ObjectIndicator(this, source) { ToolTipDisplay = ToolTipLabelRight };
+					_indicators.Add(source, indicator);
+					_indicatorsBox.AddChild(indicator);
+					added = true;
+				}
+			}
+			if (added)
+			{
+				using (var sorted = TempList<ObjectIndicator>.Alloc())
+				{
+					sorted.AddRange(_indicators.Values);
+					sorted.Sort();
+					for (int i = 0; i < sorted.Count; i++)
+					{
+						_indicatorsBox.Children.MoveChild(sorted[i], i);
+					}
+				}
+			}
+
+			var uiViewRect = ScaledBoundsProvider.ScreenRect;
+			ShipGui.AdjustViewingRect(ref uiViewRect);
+			foreach (var indicator in _indicators.Values)
+			{
+				bool isPingable = indicator.UpdateIndicator(Sim.Viewport, uiViewRect);
+				if (isPingable && !indicator.Source.WasPingable)
+				{
+					indicator.ShowPing(true, indicator.Source.IsEnemy && Game.Mode.AllowAutoSlow());
+				}
+				indicator.Source.WasPingable = isPingable;
+			}
 		}
 
 		public override void Input()
@@ -665,9 +780,9 @@ namespace Garvetix.Game.Gui
 				for (int i = _indicatorsBox.Children.Count - 1; i >= 0; i--)
 				{
 					var indicator = _indicatorsBox.Children[i];
-					if (indicator.IsMouseOver && indicator.Ship.ExistsInSim(Sim))
+					if (indicator.IsActive && indicator.IsMouseOver && indicator.Source.CommandContext is CommandContext context)
 					{
-						UICommandContext = new CommandContext.ShipContext(indicator.Ship);
+						UICommandContext = context;
 						break;
 					}
 				}

@@ -137,7 +137,7 @@ class GameMenu : DialogBase
 			resumeButton.TextProvider = Localization.Strings.KeyString("GameMenu/Resume");
 			// Binding the general cancel input makes the cancel key close the menu the same way as
 			// clicking resume.
-			resumeButton.Hotkey = Input.Inputs.General.Cancel;
+			resumeButton.Hotkey = Garvetix.Input.Inputs.General.Cancel;
 			resumeButton.ToolTips.TextProvider = Localization.Strings.KeyString("GameMenu/ResumeTip");
 			inGameButtonHolder.AddChild(resumeButton);
 			resumeButton.Clicked += OnResumeClicked;

@@ -74,8 +74,8 @@ partial class Minimap : SimpleBox, IDisposable
 
 		AddChild(catcher);
 
-		BeforeInputWhileActive(OnBeforeInput);
-		BeforeDrawWhileActive(OnUpdateMinimap);
+		this.BeforeInputWhileActive(OnBeforeInput);
+		this.BeforeDrawWhileActive(OnUpdateMinimap);
 	}
 
 	public void Dispose()
@@ -122,6 +122,32 @@ partial class Minimap : SimpleBox, IDisposable
 			ConfigureAltClick(Inputs.General.UIFocusClick, OnFocusClicked);
 		}
 
+		/// <summary>
+		/// Places the pip at the ship's spot in the panel (the inverse of GetWorldPoint) and shows
+		/// the friendly, enemy or neutral pip in the mode's colour for the ship.
+		/// </summary>
+		public void Update(RotRect minimapWorldRect)
+		{
+			var sprite = Ship.IsAlliesWithLocalPlayer ? s_rules.FriendlyPipSprite
+				: Ship.IsEnemiesWithLocalPlayer ? s_rules.EnemyPipSprite
+				: s_rules.NeutralPipSprite;
+			if(!ReferenceEquals(sprite, _curSprite))
+			{
+				_curSprite = sprite;
+				Sprite.CopySpriteFrom(sprite);
+			}
+			Sprite.VertexColor = Ship.Game.Mode.GetShipIndicatorColor(Ship);
+
+			var pivot = minimapWorldRect.Location;
+			var worldLoc = Ship.WorldCenter.RotateAround(ref pivot, (Direction)(-(float)minimapWorldRect.Rotation));
+			var panelRect = Parent?.RectProvider.ScreenRect ?? Rect.Zero;
+			var uiLoc = new Vector2(
+				Mathx.Lerp(panelRect.Left, panelRect.Right, Mathx.InverseLerp(minimapWorldRect.Left, minimapWorldRect.Right, worldLoc.X)),
+				Mathx.Lerp(panelRect.Top, panelRect.Bottom, Mathx.InverseLerp(minimapWorldRect.Top, minimapWorldRect.Bottom, worldLoc.Y)));
+			var size = sprite?.Size ?? Vector2.Zero;
+			ScreenRect = Rect.CenteredOn(uiLoc, size);
+		}
+
 		void OnFocusClicked(object? sender, EventArgs e)
 		{
 			Ship.Sim?.Camera.ViewController.FocusOn(Ship, keepRotation: false, moveCameraToUnlock: true,
@@ -155,6 +181,41 @@ partial class Minimap : SimpleBox, IDisposable
 		}
 
 		return uiPoint;
+	}
+
+	/// <summary>
+	/// Draws the grid (GridResolution lines each way, in GridLineColor) and the main view's rect,
+	/// mapped into the panel, under the ship pips.
+	/// </summary>
+	void OnRenderBackground(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+	{
+		gfx.SetToMaterial(null);
+		var lineColor = Rules.GridLineColor * colorScale;
+		for(int i = 1; i < Rules.GridResolution; i++)
+		{
+			float t = i / (float)Rules.GridResolution;
+			float x = Mathx.Lerp(uiScreenRect.Left, uiScreenRect.Right, t);
+			float y = Mathx.Lerp(uiScreenRect.Top, uiScreenRect.Bottom, t);
+			gfx.Draw(new Seg(new Segment(new Vector2(x, uiScreenRect.Top), new Vector2(x, uiScreenRect.Bottom)), lineColor));
+			gfx.Draw(new Seg(new Segment(new Vector2(uiScreenRect.Left, y), new Vector2(uiScreenRect.Right, y)), lineColor));
+		}
+
+		// The view rect's corners are mapped one by one, since the minimap may be turned against the
+		// camera.
+		var worldRect = GetMinimapWorldRect();
+		var viewRect = Sim.WorldViewRect;
+		var pivot = worldRect.Location;
+		Vector2 toPanel(Vector2 worldPoint)
+		{
+			var p = worldPoint.RotateAround(ref pivot, (Direction)(-(float)worldRect.Rotation));
+			return new Vector2(
+				Mathx.Lerp(uiScreenRect.Left, uiScreenRect.Right, Mathx.InverseLerp(worldRect.Left, worldRect.Right, p.X)),
+				Mathx.Lerp(uiScreenRect.Top, uiScreenRect.Bottom, Mathx.InverseLerp(worldRect.Top, worldRect.Bottom, p.Y)));
+		}
+		var center = toPanel(viewRect.Center);
+		float scale = uiScreenRect.Width / Mathx.Max(worldRect.Width, 1f);
+		var size = new Vector2(viewRect.Width, viewRect.Height) * scale;
+		Rules.ViewRectNineSlice.Draw(Rect.CenteredOn(center, size), (Direction)((float)viewRect.Rotation - (float)worldRect.Rotation), colorScale);
 	}
 
 	void OnBeforeInput(object? sender, EventArgs e)

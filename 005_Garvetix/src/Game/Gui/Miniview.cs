@@ -142,6 +142,7 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 	readonly Label _shipName;
 	Time _stickyTimeRemaining;
 
+	public SceneCamera Camera => _camNode.Camera;
 	public float CameraScale => _camNode.WorldUniformScale;
 	public Direction CameraRotation => _camNode.WorldRotation;
 	public Vector2 WorldMouseLoc => _viewport.TransformScreenPointToWorld((Vector2)App.Mouse.Location);
@@ -341,6 +342,26 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 			_stickyTimeRemaining -= App.Clock.DeltaTime;
 	}
 
+	/// <summary>
+	/// Follows the ship: the miniview camera takes it as its frames of reference and rotation,
+	/// focuses on it and zooms to fit it, and its name is shown. The view is set up only when the
+	/// tracked ship changes, so the player's own zoom and pan last until then; null releases it.
+	/// </summary>
+	void SetTrackedShip(Ship? ship) {
+		if(ship == _trackedShip) return;
+		_trackedShip = ship;
+		_hasModifiedView = false;
+		var viewController = _camNode.ViewController;
+		if(ship == null) {
+			viewController.ClearFocus(true);
+			_shipName.Text = "";
+			return;
+		}
+		_shipName.Text = ship.Metadata.ShipName;
+		viewController.FocusOn(ship, setFrameOfReference: true, setFrameOfRotation: true, zeroFRRotation: true);
+		viewController.ZoomToFit(new Vector2(ship.WorldBoundingRadius * 2), instant: true);
+	}
+
 	bool IsInCombat() => Sim.PlayerInput.SelectedShips.Any(s =>
 		s.Commands.IsCommandableByLocalPlayer && s.Commands.CurDisplayedCommand is IAttackCommand weaponCmd &&
 		weaponCmd.Target != null);
@@ -392,7 +413,7 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 	SceneViewport IViewControllerScene.Viewport => _viewport;
 	float IViewControllerScene.ZoomSoundVolume => 1;
 
-	void OnBeforeViewportDraw(object? sender, DrawEventArgs e) {
+	void OnBeforeViewportDraw(object? sender, EventArgs e) {
 		// This flag is set for exactly the span of the miniview draw, including overlays, and
 		// cleared afterwards so main view rendering is unaffected.
 		Sim.Rendering.IsRenderingMiniview = true;
@@ -400,14 +421,14 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 			/ GuiRoot.GlobalUIScale;
 	}
 
-	void OnAfterViewportDraw(object? sender, DrawEventArgs e) {
+	void OnAfterViewportDraw(object? sender, EventArgs e) {
 		DrawMiniviewOverlays();
 		Sim.Rendering.IsRenderingMiniview = false;
 	}
 
 	void DrawMiniviewOverlays() {
 		if(IsMouseOver) {
-			ISelectionState? selectionState = Game.Gui.GetSelectionState(checkHoverOnly: false);
+			ISelectionState? selectionState = Game.Gui.GetSelectionState(false);
 			// A selection state that disallows standard interaction takes over the overlay, and
 			// the usual target highlighting is skipped.
 			if(selectionState is { AllowStandardMiniviewInteraction: false, }) {
@@ -435,7 +456,7 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 	}
 
 	void OnMouseInside(object? sender, EventArgs e) {
-		ISelectionState? selectionState = Game.Gui.GetSelectionState(checkHoverOnly: false);
+		ISelectionState? selectionState = Game.Gui.GetSelectionState(false);
 		if(selectionState is { AllowStandardMiniviewInteraction: false, }) {
 			selectionState.InputMiniview();
 			return;
@@ -494,7 +515,7 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 
 	void OnFocusClicked(object? sender, EventArgs e) {
 		if(_trackedShip == null) return;
-		ISelectionState? selectionState = Game.Gui.GetSelectionState(checkHoverOnly:false);
+		ISelectionState? selectionState = Game.Gui.GetSelectionState(false);
 		// Some selection states turn off click-to-focus so their own clicks on the miniview aren't
 		// taken over.
 		if(selectionState is { DisableMiniviewClickToFocus: true, }) return;

@@ -14,6 +14,7 @@ using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Input;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Toggles;
+using Halfling.Scene2D;
 using Halfling.Timing;
 
 
@@ -226,6 +227,124 @@ internal partial class ObjectIndicator : Widget, IComparable<ObjectIndicator>
 
 
 
+
+	/// <summary>
+	/// Places the indicator for this frame. The source decides whether it shows (ShouldShowA, then
+	/// ShouldShowB once it is known whether its centre is on screen); an object off screen is shown
+	/// only when the source allows it, pinned inside the view edge by OffScreenDistFromEdge with an
+	/// arrow pointing at it. Returns whether the source asked to be pinged this frame.
+	/// </summary>
+	public bool UpdateIndicator(SceneViewport viewport, Rect uiViewRect)
+	{
+		bool? show = Source.ShouldShowA(out bool allowOffScreen, out bool isPingable);
+		Vector2 uiLoc = _gui.TransformToUI(viewport.TransformScreenPointFromWorld(Source.WorldLocation));
+		bool isCenterOnScreen = uiViewRect.Contains(uiLoc);
+		if (show == null)
+			show = (isCenterOnScreen || allowOffScreen) && Source.ShouldShowB(isCenterOnScreen);
+		else if (show == true && !isCenterOnScreen && !allowOffScreen)
+			show = false;
+
+		SelfActive = show.Value;
+		if (!show.Value)
+			return false;
+
+		float size = Source.UISize;
+		Size = new Vector2(size, size);
+		IsOffScreen = !isCenterOnScreen;
+		Vector2 viewCenter = uiViewRect.Center;
+		Vector2 loc = uiLoc;
+		if (IsOffScreen)
+		{
+			// The indicator slides along the line from the view centre to the object until it is
+			// OffScreenDistFromEdge inside the view, then keeps clear of the HUD blockers.
+			Vector2 half = new Vector2(Mathx.Max(uiViewRect.Width / 2f - Rules.OffScreenDistFromEdge, 0f), Mathx.Max(uiViewRect.Height / 2f - Rules.OffScreenDistFromEdge, 0f));
+			Vector2 offset = uiLoc - viewCenter;
+			float t = 1f;
+			if (Mathx.Abs(offset.X) > half.X)
+				t = Mathx.Min(t, half.X / Mathx.Abs(offset.X));
+			if (Mathx.Abs(offset.Y) > half.Y)
+				t = Mathx.Min(t, half.Y / Mathx.Abs(offset.Y));
+			loc = viewCenter + offset * t;
+			_gui.AdjustShipIndicatorLocation(ref loc, viewCenter);
+			_arrowRot = viewCenter.DirectionTo(uiLoc);
+			_arrowLoc = loc + new Vector2(size / 2f + Rules.ArrowDistFromEdge, 0f).Transform(_arrowRot);
+		}
+		Location = loc - Size / 2f;
+
+		_sourceRot = Source.IconRotation;
+		_sourceColor = Source.Color;
+		_spriteToggle.IsOn = Source.HasDefaultIcon;
+		_customIcon.SelfActive = Source.HasCustomIcon;
+		_pulse.SelfActive = Source.ShowPulse;
+		_arrow.SelfActive = IsOffScreen;
+		if (Source.HasDefaultIcon)
+		{
+			Source.GetIcons(out ISprite normal, out ISprite highlighted, out ISprite pressed);
+			if (!ReferenceEquals(normal, _normalIcon))
+				_normalSprite.CopySpriteFrom(_normalIcon = normal);
+			if (!ReferenceEquals(highlighted, _highlightedIcon))
+				_highlightedSprite.CopySpriteFrom(_highlightedIcon = highlighted);
+			if (!ReferenceEquals(pressed, _pressedIcon))
+				_pressedSprite.CopySpriteFrom(_pressedIcon = pressed);
+			_normalSprite.VertexColor = _sourceColor;
+			_highlightedSprite.VertexColor = _sourceColor;
+			_pressedSprite.VertexColor = _sourceColor;
+		}
+
+		// The texts sit below the icon, TextOffset away; the mouse-over text replaces the plain one
+		// while hovered, falling back to it.
+		string? plainText = Source.GetNonMouseoverText();
+		_normalText.Text = plainText ?? "";
+		_highlightedText.Text = Source.GetMouseoverText() ?? plainText ?? "";
+		_normalText.Color = Source.TextColor;
+		_highlightedText.Color = Source.TextColor;
+		if (Source.ShowDistance && IsOffScreen)
+		{
+			float dist = Mathx.Max((viewport.TransformScreenPointToWorld(viewport.ScreenRect.Center) - Source.WorldLocation).Length - Source.WorldRadius, 0f);
+			_distanceText.Text = (dist / 1000f).ToString("0.0") + "km";
+		}
+		else
+		{
+			_distanceText.Text = "";
+		}
+		return isPingable;
+	}
+
+	private void OnRenderPulse(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+	{
+		// One pulse every PulseInterval: the ring grows through its scale range while fading
+		// through its alpha range. Custom icons use their own scale range.
+		float phase = Rules.PulseInterval > 0 ? (float)(App.Clock.Time.Seconds % Rules.PulseInterval) / Rules.PulseInterval : 0f;
+		Range<float> scaleRange = Source.HasCustomIcon ? Rules.CustomIconPulseScaleRange : Rules.PulseScaleRange;
+		float scale = Mathx.Lerp(scaleRange.Min, scaleRange.Max, phase);
+		float alpha = Mathx.Lerp(Rules.PulseAlphaRange.Min, Rules.PulseAlphaRange.Max, phase);
+		Vector2 size = uiScreenRect.Size * scale;
+		Rect rect = Rect.CenteredOn(uiScreenRect.Center, size);
+		Color color = Rules.PulseSprite.VertexColor * _sourceColor * colorScale;
+		color.A *= alpha;
+		gfx.SetToMaterial(Rules.PulseSprite);
+		gfx.Draw(new Quad(rect, color, Rules.PulseSprite.UVRect));
+	}
+
+	private void OnRenderArrow(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+	{
+		// The arrow sprite points right at rotation zero and is turned towards the object.
+		Vector2 half = Rules.ArrowSprite.Size / 2f;
+		Rect uv = Rules.ArrowSprite.UVRect;
+		Color color = Rules.ArrowSprite.VertexColor * Source.ArrowColor * colorScale;
+		Vector3 corner(float x, float y)
+		{
+			Vector2 v = _arrowLoc + new Vector2(x, y).Transform(_arrowRot);
+			return new Vector3(v.X, v.Y, 0);
+		}
+		Quad quad = new Quad(
+			new Vert(corner(-half.X, -half.Y), color, new Vector2(uv.Left, uv.Top)),
+			new Vert(corner(half.X, -half.Y), color, new Vector2(uv.Right, uv.Top)),
+			new Vert(corner(-half.X, half.Y), color, new Vector2(uv.Left, uv.Bottom)),
+			new Vert(corner(half.X, half.Y), color, new Vector2(uv.Right, uv.Bottom)));
+		gfx.SetToMaterial(Rules.ArrowSprite);
+		gfx.Draw(quad);
+	}
 
 	private void OnRenderCustomIcon(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
 	{

@@ -1,5 +1,6 @@
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Events;
 using Halfling.Gui;
 using Halfling.Gui.Animation;
 using Halfling.Gui.Components;

@@ -460,6 +460,30 @@ namespace Garvetix.Game.Gui
 			_partName.Text = part.Rules.NameKey.Text;
 			_partHealth.Text = Strings.FormatText(key: "Hud/PartHealthFmt", part.Health, part.Rules.MaxHealth);
 		}
+		/// <summary>
+		/// The single selected part's health as a row of blocks of HealthBarHPPerBlock hit points
+		/// across the bar: the blocks its health fills are drawn full, the rest faint.
+		/// </summary>
+		private void OnDrawHealthBar(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+		{
+			Part part = Sim.PlayerInput.GetSingleSelectedPart();
+			if (part == null)
+				return;
+			var rules = Sim.Rules.SimGui;
+			_maxHealth = part.Rules.MaxHealth;
+			int blocks = rules.HealthBarHPPerBlock > 0 ? Mathx.Max(1, (int)Mathx.Ceiling(_maxHealth / rules.HealthBarHPPerBlock)) : 1;
+			int fullBlocks = _maxHealth > 0 ? (int)Mathx.Ceiling(blocks * (float)part.Health / _maxHealth) : 0;
+			float blockWidth = uiScreenRect.Width / blocks;
+			gfx.SetToMaterial(rules.HealthBarBlockSprite);
+			for (int i = 0; i < blocks; i++)
+			{
+				var rect = new Rect(uiScreenRect.Left + i * blockWidth, uiScreenRect.Top, Mathx.Max(blockWidth - 1, 1), uiScreenRect.Height);
+				var color = rules.HealthBarBlockSprite.VertexColor * colorScale;
+				if (i >= fullBlocks)
+					color.A *= 0.25f;
+				gfx.Draw(new Quad(rect, color, rules.HealthBarBlockSprite.UVRect));
+			}
+		}
 		private void UpdateForMultipleParts()
 		{
 			_infoBox.SelfActive = false;
@@ -547,7 +571,7 @@ namespace Garvetix.Game.Gui
 					if (didChange)
 					{
 						var cmd = new AutoThrustCommand(ship, Game.AllocLocalCommandID(), autoThrustThrusters, false);
-						Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd, false));
+						Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd, false, false));
 					}
 				}
 				else
@@ -565,7 +589,7 @@ namespace Garvetix.Game.Gui
 						if (autoThrustThrusters.Count > 0)
 						{
 							var cmd = new AutoThrustCommand(ship, Game.AllocLocalCommandID(), autoThrustThrusters, false);
-							Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd, false));
+							Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd, false, false));
 						}
 						else
 						{

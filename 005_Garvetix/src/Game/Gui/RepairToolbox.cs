@@ -1,4 +1,3 @@
-using Garvetix.Game.Cameras;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Gui;

@@ -1,4 +1,5 @@
 using System;
+using Halfling;
 using Halfling.Gui;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -48,6 +49,24 @@ namespace Garvetix.Game.Gui
             // not cover the icon.
             Components.Insert(Components.IndexOf(StateNormalTextRenderer),
                 new WidgetDelegatedRenderer(OnRender, StateNormalNineSlice));
+        }
+
+        /// <summary>
+        /// Draws the ship's ghost fitted on its tighter axis into the button's rect grown by
+        /// InflateLogo, in the colour factor given (times the logo colour factor unless that was
+        /// turned off). Nothing is drawn without a ship or parts.
+        /// </summary>
+        private void OnRender(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+        {
+            if (Ship?.Parts.BoundingRect is not { } partBounds)
+                return;
+            Rect bounds = partBounds;
+            Rect rect = InflateLogo.ExtendRect(uiScreenRect);
+            float scale = Mathx.Min(rect.Width / bounds.Width, rect.Height / bounds.Height) / Ship.UniformScale;
+            Color color = _getColorFactor() * colorScale;
+            if (_useShipLogoColorFactor)
+                color *= Rules.ShipLogoColorFactor;
+            Ship.Renderer.DrawShipGhost(rect.Center, Direction.Zero, color, scale, bounds.Center);
         }
     }
 

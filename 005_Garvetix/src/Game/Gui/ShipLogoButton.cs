@@ -57,5 +57,18 @@ namespace Garvetix.Game.Gui
 			Components.Insert(Components.IndexOf(StateNormalTextRenderer),
 				new WidgetDelegatedRenderer(OnRender, StateNormalNineSlice));
 		}
+
+		/// <summary>
+		/// Draws the ship's ghost fitted into the button on its tighter axis, in the colour factor
+		/// given times the logo colour factor. Nothing is drawn without a ship or parts.
+		/// </summary>
+		void OnRender(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+		{
+			if (Ship?.Parts.BoundingRect is not { } partBounds)
+				return;
+			Rect bounds = partBounds;
+			float scale = Mathx.Min(uiScreenRect.Width / bounds.Width, uiScreenRect.Height / bounds.Height) / Ship.UniformScale;
+			Ship.Renderer.DrawShipGhost(uiScreenRect.Center, Direction.Zero, _getColorFactor() * Rules.ShipLogoColorFactor * colorScale, scale, bounds.Center);
+		}
 	}
 }

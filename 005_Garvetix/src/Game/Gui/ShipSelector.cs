@@ -75,7 +75,23 @@ namespace Garvetix.Game.Gui {
       }
     }
 
+    /// <summary>
+    /// The selected ship's outline is drawn at the button's left edge, in the space the text
+    /// padding leaves.
+    /// </summary>
+    void OnRenderSelectedShipLogo(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale) {
+      if (SelectedShip is Ship ship)
+        DrawShipLogo(ship, GetLogoRect(uiScreenRect), colorScale);
+    }
+
+    /// <summary>
+    /// A 48-wide square area at the left of an entry, 5 in from its edges.
+    /// </summary>
+    static Rect GetLogoRect(Rect rect) => new Rect(rect.Left + 5, rect.Top + 5, 48, Mathx.Max(rect.Height - 10, 0));
+
     static void DrawShipLogo(Ship ship, Rect uiScreenRect, Color colorScale) {
+      // A ship without parts has no outline to draw.
+      if (ship.Parts.BoundingRect == null) return;
       Rect bounds = ship.Parts.BoundingRect ?? default;
 
       // Fits the ship's part bounds inside the rect on its tighter axis, e.g. bounds 20x10 in a
@@ -112,6 +128,10 @@ namespace Garvetix.Game.Gui {
 
       public void Update() {
         Text = Ship.Metadata.PlainShipName;
+      }
+
+      void OnRenderShipLogo(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale) {
+        DrawShipLogo(Ship, GetLogoRect(uiScreenRect), colorScale);
       }
     }
   }

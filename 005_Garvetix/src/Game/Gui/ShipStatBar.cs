@@ -101,11 +101,11 @@ namespace Garvetix.Game.Gui
             var t = Mathx.InverseLerp(0f, stats.Ideal, stats.Provided);
             if (t < 0.5f)
             {
-                _bar.ProgressNineSlice.CenterSprite.VertexColor = Color.Lerp(in Color.Red, in Color.Yellow, t * 2f);
+                _bar.ProgressNineSlice.CenterSprite.VertexColor = Color.Lerp(Color.Red, Color.Yellow, t * 2f);
             }
             else
             {
-                _bar.ProgressNineSlice.CenterSprite.VertexColor = Color.Lerp(in Color.Yellow, in Color.Green, (t * 2f) - 1f);
+                _bar.ProgressNineSlice.CenterSprite.VertexColor = Color.Lerp(Color.Yellow, Color.Green, (t * 2f) - 1f);
             }
             // The shader gets both values in block units, so it can tint the blocks between the
             // provided amount and the ideal.

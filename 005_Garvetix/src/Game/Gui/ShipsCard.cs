@@ -1,4 +1,5 @@
 using Garvetix.Game;
+using Garvetix.Game.Gui.Resources;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Gui;
 using Garvetix.Input;
@@ -68,6 +69,8 @@ namespace Garvetix.Game.Gui
 		public MenuCategory FormationOrderMenu { get; }
 		public MenuCategory ScreenshotMenu { get; }
 		public MenuItem DestructButton { get; }
+		public MenuItem AbandonButton { get; }
+		public MenuItem TransferCrewOrResourcesButton { get; }
 		public MenuItem ResetDefaultsButton { get; }
 
 		public bool DirectControlEnabled
@@ -340,6 +343,10 @@ namespace Garvetix.Game.Gui
 			SaveButton.ToolTips.TextProvider = Strings.KeyString("Hud/SaveShipTip");
 			DestructButton = Menu.AddItem(Strings.KeyString("Hud/SelfDestruct"), null, OnDestructClicked);
 			DestructButton.ToolTips.TextProvider = Strings.KeyString("Hud/SelfDestructTip");
+			AbandonButton = Menu.AddItem(Strings.KeyString("Hud/AbandonShip"), null, OnAbandonClicked);
+			AbandonButton.ToolTips.TextProvider = Strings.KeyString("Hud/AbandonShipTip");
+			TransferCrewOrResourcesButton = Menu.AddItem(Strings.KeyString("ResourcesBox/TransferCrewOrResources"), null, OnTransferCrewOrResourcesClicked);
+			TransferCrewOrResourcesButton.ToolTips.TextProvider = Strings.KeyString("ResourcesBox/TransferCrewOrResourcesTip");
 			ResetDefaultsButton = Menu.AddItem(Strings.KeyString("Hud/ResetDefaults"), null, OnResetDefaultsClicked);
 			ResetDefaultsButton.ToolTips.TextProvider = Strings.KeyString("Hud/ResetDefaultsTip");
 
@@ -778,6 +785,28 @@ namespace Garvetix.Game.Gui
 						Sim.PlayerInput.SelectedShips : Sim.PlayerInput.SelectedCommandExecutableShips);
 				Game.NetManager.EnqueueInput(input);
 			}
+		}
+
+		/// <summary>
+		/// After the same kind of confirmation as self-destruct, the selected ships the player can
+		/// command are given up, through one network input.
+		/// </summary>
+		async void OnAbandonClicked(object sender, EventArgs e)
+		{
+			bool confirmed = Inputs.General.SuppressConfirmation ||
+				await TwoButtonDialog.Show(Strings.GetText("Hud/ConfirmAbandonShip")) == TwoButtonDialog.DialogResponse.One;
+			if (confirmed)
+			{
+				Game.NetManager.EnqueueInput(new MPAbandonShipsInput(Sim.PlayerInput.SelectedCommandExecutableShips));
+			}
+		}
+
+		/// <summary>
+		/// Opens the transfer window with the single selected ship (or none) on its first side.
+		/// </summary>
+		void OnTransferCrewOrResourcesClicked(object sender, EventArgs e)
+		{
+			CrewAndResourceTransferWindow.OpenWindow(Game, Sim.PlayerInput.GetSingleSelectedShip());
 		}
 
 		void OnExteriorScreenshotClicked(object sender, EventArgs e)

@@ -51,6 +51,13 @@ namespace Garvetix.Game.Gui
             {
                 get;
             }
+            /// <summary>
+            /// An item styled like the picker's own, as a tool button.
+            /// </summary>
+            public TextureItem(Texture tex) : this(tex, WidgetRules.Instance.ToolButton)
+            {
+            }
+
             public TextureItem(Texture tex, ImageListItem copySettingsFrom) : base(tex, copySettingsFrom)
             {
                 // A white background drawn with the normal-state nine slice sits behind the image.

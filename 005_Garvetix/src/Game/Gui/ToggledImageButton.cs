@@ -12,8 +12,8 @@ using System;
 namespace Garvetix.Game.Gui
 {
     /// <summary>
-    /// Image button that swaps to separate normal, highlighted and pressed nine slices while it is
-    /// selected.
+    /// Image button that swaps to separate normal, highlighted, pressed and disabled nine slices while it
+    /// is selected.
     /// </summary>
     public class ToggledImageButton : SelectableButton
     {
@@ -32,6 +32,12 @@ namespace Garvetix.Game.Gui
 
         [Serialize(Optional = true, ReadContentOnly = true)]
         public WidgetNineSlice StatePressedSelectedNineSlice
+        {
+            get;
+        }
+
+        [Serialize(Optional = true, ReadContentOnly = true)]
+        public WidgetNineSlice StateDisabledSelectedNineSlice
         {
             get;
         }
@@ -63,24 +69,28 @@ namespace Garvetix.Game.Gui
             Components.Insert(imageIndex + 1, StateHighlightedSelectedNineSlice);
             StatePressedSelectedNineSlice = new WidgetNineSlice(this);
             Components.Insert(imageIndex + 2, StatePressedSelectedNineSlice);
+            StateDisabledSelectedNineSlice = new WidgetNineSlice(this);
+            Components.Insert(imageIndex + 3, StateDisabledSelectedNineSlice);
             ImageRectController = new InnerRectProvider(StateNormalNineSlice);
             ImageRectController.RemainderContentsDesiredSizeProvider = new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateNormalTextRenderer, StateHighlightedTextRenderer, StatePressedTextRenderer, StateDisabledTextRenderer);
             ImageSprite = new WidgetSingleSprite(ImageRectController);
-            Components.Insert(imageIndex + 3, ImageSprite);
+            Components.Insert(imageIndex + 4, ImageSprite);
             // Each selected slice shows only when the button is selected and the matching
             // unselected slice's own state toggle would show it.
             ComponentToggles[StateNormalSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[(IActiveStateToggled)StateNormalNineSlice]);
             ComponentToggles[StateHighlightedSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[(IActiveStateToggled)StateHighlightedNineSlice]);
             ComponentToggles[StatePressedSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[(IActiveStateToggled)StatePressedNineSlice]);
+            ComponentToggles[StateDisabledSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[(IActiveStateToggled)StateDisabledNineSlice]);
             // The plain slices get the opposite selection condition, so exactly one of each pair
             // can be active. These lines must follow the three above, because those read the
             // original toggles before they are replaced here.
             ComponentToggles[StateNormalNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[(IActiveStateToggled)StateNormalNineSlice]);
             ComponentToggles[StateHighlightedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[(IActiveStateToggled)StateHighlightedNineSlice]);
             ComponentToggles[StatePressedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[(IActiveStateToggled)StatePressedNineSlice]);
+            ComponentToggles[StateDisabledNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[(IActiveStateToggled)StateDisabledNineSlice]);
             // The desired size is the image's size plus the largest slice border plus the largest
             // text, so any state fits without resizing.
-            AutoSize.DesiredSizeProvider = new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Add, ImageRectController, new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateNormalNineSlice, StateHighlightedNineSlice, StatePressedNineSlice, StateDisabledNineSlice, StateNormalSelectedNineSlice, StateHighlightedSelectedNineSlice, StatePressedSelectedNineSlice), new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateNormalTextRenderer, StateHighlightedTextRenderer, StatePressedTextRenderer, StateDisabledTextRenderer, StateNormalSelectedNineSlice, StateHighlightedSelectedNineSlice, StatePressedSelectedNineSlice));
+            AutoSize.DesiredSizeProvider = new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Add, ImageRectController, new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateNormalNineSlice, StateHighlightedNineSlice, StatePressedNineSlice, StateDisabledNineSlice, StateNormalSelectedNineSlice, StateHighlightedSelectedNineSlice, StatePressedSelectedNineSlice, StateDisabledSelectedNineSlice), new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateNormalTextRenderer, StateHighlightedTextRenderer, StatePressedTextRenderer, StateDisabledTextRenderer, StateNormalSelectedNineSlice, StateHighlightedSelectedNineSlice, StatePressedSelectedNineSlice, StateDisabledSelectedNineSlice));
             if (copySettingsFrom != null)
             {
                 CopySettingsFrom(copySettingsFrom);
@@ -119,6 +129,7 @@ namespace Garvetix.Game.Gui
                     p_default.StateNormalSelectedNineSlice.CopySettingsFrom(p_default.StateNormalNineSlice);
                     p_default.StateHighlightedSelectedNineSlice.CopySettingsFrom(p_default.StateHighlightedNineSlice);
                     p_default.StatePressedSelectedNineSlice.CopySettingsFrom(p_default.StatePressedNineSlice);
+                    p_default.StateDisabledSelectedNineSlice.CopySettingsFrom(p_default.StateDisabledNineSlice);
                     p_default.ImageRectController.InnerRectMode = Halfling.Gui.Components.Rects.InnerRectMode.InnerNineSliceProportional;
                     p_default.ImageSprite.ScaleMode = Halfling.Gui.SpriteScaleMode.FillBestAspectRatioCropping;
                 }
@@ -142,6 +153,7 @@ namespace Garvetix.Game.Gui
                 StateNormalSelectedNineSlice.CopySettingsFrom(other.StateNormalSelectedNineSlice);
                 StateHighlightedSelectedNineSlice.CopySettingsFrom(other.StateHighlightedSelectedNineSlice);
                 StatePressedSelectedNineSlice.CopySettingsFrom(other.StatePressedSelectedNineSlice);
+                StateDisabledSelectedNineSlice.CopySettingsFrom(other.StateDisabledSelectedNineSlice);
                 ImageRectController.CopySettingsFrom(other.ImageRectController);
                 ImageSprite.CopySettingsFrom(other.ImageSprite);
             });

@@ -65,6 +65,16 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 	public virtual bool AllowStandardMiniviewInteraction => false;
 	public virtual bool IsTempDisabled => false;
 	/// <summary>
+	/// Whether the usual overlays of the selected ships (their selection boxes) are left out while
+	/// this state draws its own.
+	/// </summary>
+	public virtual bool DisableSelectionOverlays => false;
+	/// <summary>
+	/// Whether the simulation's background grid is hidden while this state is selected (a state
+	/// that draws a grid of its own).
+	/// </summary>
+	public virtual bool HideBackgroundGrid => false;
+	/// <summary>
 	/// How much the object indicators can be used while this state is selected.
 	/// </summary>
 	public virtual IndicatorInteractionsMode AllowIndicatorInteractions => IndicatorInteractionsMode.Full;

@@ -1,3 +1,5 @@
+using Garvetix.Localization;
+using Halfling.Geometry;
 using Garvetix.Ships;
 using static Garvetix.Input.Inputs.Game;
 using static Garvetix.Ships.Roles.Role;
@@ -34,7 +36,7 @@ internal class NewShipState : BaseSelectionState
             if (base.Sim.Mode.AllowStartNewShip(base.Game.LocalPlayerIndex, Loc, out var _))
             {
                 // A negative local player index is sent as player 0.
-                MPInputs.MPNewShipInput Input = new MPInputs.MPNewShipInput(_getShipClass().ID, Strings.GetText("Misc/DefaultShipName"), (base.Game.LocalPlayerIndex >= 0) ? base.Game.LocalPlayerIndex : 0, Loc, Settings.DefaultRoles, Settings.DefaultPaintScheme);
+                Multiplayer.MPInputs.MPNewShipInput Input = new Multiplayer.MPInputs.MPNewShipInput(_getShipClass().ID, Strings.GetText("Misc/DefaultShipName"), (base.Game.LocalPlayerIndex >= 0) ? base.Game.LocalPlayerIndex : 0, Loc, Settings.DefaultRoles, Settings.DefaultPaintScheme);
                 base.Game.NetManager.EnqueueInput(Input);
             }
             else

@@ -1,3 +1,5 @@
+using Garvetix.Input;
+using Halfling;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
 using Halfling.Timing;

@@ -1,3 +1,4 @@
+using Garvetix.Input;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;

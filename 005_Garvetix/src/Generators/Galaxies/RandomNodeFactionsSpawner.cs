@@ -20,6 +20,12 @@ namespace Garvetix.Generators.Galaxies
         [Serialize(Optional = true), PortableHash]
         public bool GuaranteeFactions = true;
 
+        [Halfling.Serialization.Generic.GenericConstructor]
+        protected RandomNodeFactionsSpawner(Halfling.Serialization.Generic.GenericSerialReader reader)
+            : base(reader)
+        {
+        }
+
         protected override void DoSpawn(MapRoot map, Rand rand, Action<MapNode> onNodeCreated)
         {
             foreach (var node in map.Nodes)

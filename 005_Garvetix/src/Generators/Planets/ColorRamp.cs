@@ -184,7 +184,7 @@ internal class ColorRamp: IEditable
 
 			// Sorting only after the button is up and during layout keeps entries from reordering
 			// under the cursor while a position is dragged.
-			if (!Mouse.LeftButton && gui.Phase == QuickGuiPhase.Layout)
+			if (!App.Mouse.LeftButton && gui.Phase == QuickGuiPhase.Layout)
 			{
 				Colors.Sort();
 			}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -60,7 +61,7 @@ using System.Threading;
 					// no layers.
 					if (cancellationToken.IsCancellationRequested)
 					{
-						layers.ForEach(layer => layer?.Dispose());
+						Array.ForEach(layers, layer => layer?.Dispose());
 						return;
 					}
 				}
@@ -68,7 +69,7 @@ using System.Threading;
 
 			if (cancellationToken.IsCancellationRequested)
 			{
-				layers.ForEach(layer => layer?.Dispose());
+				Array.ForEach(layers, layer => layer?.Dispose());
 				return;
 			}
 
@@ -113,7 +114,7 @@ using System.Threading;
 				_layers[i].DrawBack(rrect, _spin, colorScale ?? Color.White);
 			
 			for (var i = 0; i < _layers.Count; i++)
-				_layers[i].Draw(rrect, _spin, colorScale ?? Color.White);
+				_layers[i].Draw(rrect, _spin, colorScale ?? Color.White, time);
 		}
 
 		private readonly List<PlanetLayer> _layers = new List<PlanetLayer>();

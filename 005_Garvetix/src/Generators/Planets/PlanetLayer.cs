@@ -1,7 +1,9 @@
 using System;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Random;
+using Halfling.Timing;
 
 namespace Garvetix.Generators.Planets;
 
@@ -33,6 +35,40 @@ internal abstract class PlanetLayer: IDisposable
 		}
 
 		public virtual void DrawBack(RotRect rect, float planetSpin, Color colorScale)
+		{
+		}
+
+		/// <summary>
+		/// Draws the layer over the planet's rect, shrunk or grown about its centre by the layer's
+		/// Scale, with the layer's material set for the planet's spin.
+		/// </summary>
+		public virtual void Draw(RotRect rect, float planetSpin, Color colorScale, Time time = default)
+		{
+			SetMaterial(time, planetSpin);
+
+			var drawRect = RotRect.CenteredOn(rect.Center, rect.Size * Rules.Scale, rect.Rotation);
+			App.Graphics.Draw(new Quad(
+				new Vert(new Vector3(drawRect.Corner1, 0), colorScale, new Vector2(0, 0)),
+				new Vert(new Vector3(drawRect.Corner2, 0), colorScale, new Vector2(1, 0)),
+				new Vert(new Vector3(drawRect.Corner4, 0), colorScale, new Vector2(0, 1)),
+				new Vert(new Vector3(drawRect.Corner3, 0), colorScale, new Vector2(1, 1))));
+			UnsetMaterial();
+		}
+
+		/// <summary>
+		/// For layers that animate with the planet's time (waves); by default the time is not
+		/// needed.
+		/// </summary>
+		protected virtual void SetMaterial(Time time, float planetSpin)
+		{
+			SetMaterial(planetSpin);
+		}
+
+		/// <summary>
+		/// Undoes what the layer's material set beyond the material itself (extra textures); by
+		/// default nothing.
+		/// </summary>
+		protected virtual void UnsetMaterial()
 		{
 		}
 

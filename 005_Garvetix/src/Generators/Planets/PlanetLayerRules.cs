@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using System.Threading;
 using Halfling;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Performance;
 using Halfling.Random;
 using Halfling.Serialization;
 
@@ -80,7 +82,8 @@ internal abstract class PlanetLayerRules
 			uint seed,
 			CancellationToken cancellationToken,
 			bool multithreaded,
-			TextureSampleMode? overrideSampleMode
+			TextureSampleMode? overrideSampleMode,
+			IDictionary<string, Fast2DArray<float>> heightmaps = null
 		)
 		{
 			// Reseeding comes before the Chance roll, so the roll and the built layer share one
@@ -88,19 +91,43 @@ internal abstract class PlanetLayerRules
 			seed ^= Seed;
 			
 			if (Chance > 0 && (Chance >= 1 || new FastRand(seed).Single() <= Chance))
-				return CreatePlanetLayerImpl(planetPixelSize, seed, cancellationToken, multithreaded, overrideSampleMode);
+				return CreatePlanetLayerImpl(planetPixelSize, seed, heightmaps, cancellationToken, multithreaded, overrideSampleMode);
 			
 			return null;
 		}
 
-		protected abstract PlanetLayer CreatePlanetLayerImpl
+		/// <summary>
+		/// A layer overrides this one or the one with the planet's height maps, which calls this
+		/// one by default.
+		/// </summary>
+		protected virtual PlanetLayer CreatePlanetLayerImpl
 		(
 			IntVector2 planetPixelSize,
 			uint seed,
 			CancellationToken cancellationToken,
 			bool multithreaded,
 			TextureSampleMode? overrideSampleMode
-		);
+		)
+		{
+			throw new System.NotSupportedException($"{GetType().Name} overrides neither CreatePlanetLayerImpl.");
+		}
+
+		/// <summary>
+		/// Like the one above, with the height maps the planet was given by name (null when it has
+		/// none); layers built on a height map override this one.
+		/// </summary>
+		protected virtual PlanetLayer CreatePlanetLayerImpl
+		(
+			IntVector2 planetPixelSize,
+			uint seed,
+			IDictionary<string, Fast2DArray<float>> heightmaps,
+			CancellationToken cancellationToken,
+			bool multithreaded,
+			TextureSampleMode? overrideSampleMode
+		)
+		{
+			return CreatePlanetLayerImpl(planetPixelSize, seed, cancellationToken, multithreaded, overrideSampleMode);
+		}
 
 		/// <summary>
 		/// Falls back to the type name when Name is blank, so the editor always shows a label.

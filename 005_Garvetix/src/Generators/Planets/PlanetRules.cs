@@ -23,4 +23,10 @@ internal class PlanetRules
 		
 		[Serialize]
 		public readonly Material DefaultRingMaterial;
+
+		/// <summary>
+		/// Only styles with wave layers need it, so data may leave it out.
+		/// </summary>
+		[Serialize(Optional = true)]
+		public readonly Material DefaultWavesMaterial;
 	}

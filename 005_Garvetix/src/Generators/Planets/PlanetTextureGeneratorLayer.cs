@@ -1,4 +1,5 @@
 using System.Threading;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Random;

@@ -108,9 +108,9 @@ namespace Garvetix.Generators.Planets
         {
             base.SetMaterial(time, planetSpin);
 
-            Graphics.SetToMaterial(Rules.Material);
+            App.Graphics.SetToMaterial(Rules.Material);
 
-            Graphics.Texture = _tex;
+            App.Graphics.Texture = _tex;
 
             // Each normal map holds for Interval seconds. For example, with Interval 2 and time 5
             // the index is 2.5, so the blend runs from normal map 2 toward map 3 at 0.5.
@@ -121,13 +121,13 @@ namespace Garvetix.Generators.Planets
             int normalIndex1 = Mathx.Wrap(integerIndex + 1, _normals.Length);
             interpolatedIndex -= integerIndex;
 
-            Graphics.SetTexture(ShaderConstantIDs.NormalsTexture,  _normals[normalIndex0]);
-            Graphics.SetTexture(ShaderConstantIDs.NormalsTexture2, _normals[normalIndex1]);
+            App.Graphics.SetTexture(ShaderConstantIDs.NormalsTexture,  _normals[normalIndex0]);
+            App.Graphics.SetTexture(ShaderConstantIDs.NormalsTexture2, _normals[normalIndex1]);
 
             // WaveT1 is 1 while the fraction is at or below 0.5 and falls to 0 at 1. WaveT2 rises
             // from 0 at 0 to 1 at 0.5, so the two overlap during the first half of each interval.
-            Graphics.SetFloat(ShaderConstantIDs.WaveT1, Mathx.InverseLerp(1, 0.5f, interpolatedIndex));
-            Graphics.SetFloat(ShaderConstantIDs.WaveT2, Mathx.InverseLerp(0, 0.5f, interpolatedIndex));
+            App.Graphics.SetFloat(ShaderConstantIDs.WaveT1, Mathx.InverseLerp(1, 0.5f, interpolatedIndex));
+            App.Graphics.SetFloat(ShaderConstantIDs.WaveT2, Mathx.InverseLerp(0, 0.5f, interpolatedIndex));
         }
 
         protected override void UnsetMaterial()
@@ -136,8 +136,8 @@ namespace Garvetix.Generators.Planets
 
             // Clearing both normal slots keeps these textures from being bound when later
             // materials are drawn.
-            Graphics.SetTexture(ShaderConstantIDs.NormalsTexture, null);
-            Graphics.SetTexture(ShaderConstantIDs.NormalsTexture2, null);
+            App.Graphics.SetTexture(ShaderConstantIDs.NormalsTexture, null);
+            App.Graphics.SetTexture(ShaderConstantIDs.NormalsTexture2, null);
         }
     }
 }

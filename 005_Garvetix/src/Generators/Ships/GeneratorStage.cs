@@ -131,6 +131,14 @@ namespace Garvetix.Generators.Ships
             }
 		}
 
+        /// <summary>
+        /// Whether the blueprint part is of one of the given part types.
+        /// </summary>
+        protected static bool MatchesAnyID(global::Garvetix.Ships.Blueprints.BlueprintPart part, global::Garvetix.Data.ID<PartRules>[] ids)
+        {
+            return ids != null && Array.IndexOf(ids, part.Rules.ID) >= 0;
+        }
+
         protected GeneratorCommand.RemovePart RemovePart(Part part)
         {
 			return new GeneratorCommand.RemovePart(part);

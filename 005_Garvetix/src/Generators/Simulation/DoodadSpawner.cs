@@ -161,6 +161,11 @@ internal class MultiSpawnedObjectSearch
     public bool OnlyOpposingFactions { get; set; }
     [Serialize(Optional = true), PortableHash]
     public float Distance { get; set; } = float.PositiveInfinity;
+    /// <summary>
+    /// How many of the found objects a user of the search needs at the least; null for none.
+    /// </summary>
+    [Serialize(Optional = true), PortableHash]
+    public int? MinRequired { get; set; }
 
     [ObjectTextConstructor]
     protected MultiSpawnedObjectSearch(ObjectTextSerializer s, IOTNode node)

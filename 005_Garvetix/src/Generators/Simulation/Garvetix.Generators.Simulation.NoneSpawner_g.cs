@@ -22,7 +22,7 @@ namespace Garvetix.Generators.Simulation
 		/// <summary>
 		/// Spawns no object at all.
 		/// </summary>
-		protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object? spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID? ShipObjectID, Ship Ship, StasisSpawner Spawner, int? AdditionalData)> spawned)
+		protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object? spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID? obj, Ship ship, StasisSpawner stasisSpawner, int? stasisShipIndex)> spawned)
 		{
 			// An all-null entry is still added, so the spawned list gains one entry per call, as
 			// with other spawners.

@@ -109,7 +109,7 @@ namespace Garvetix.Generators.Simulation
 		[PortableHash]
 		public int MinPerlinNebulaTris;
 
-		protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object? spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID? ShipObjectID, Ship Ship, StasisSpawner Spawner, int? AdditionalData)> spawned)
+		protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object? spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID? obj, Ship ship, StasisSpawner stasisSpawner, int? stasisShipIndex)> spawned)
 		{
 			// Final radius is NebulaRadius times the multiply value (default 1) plus the add value
 			// (default 0), e.g. 100 * 1.5 + 20 = 170.

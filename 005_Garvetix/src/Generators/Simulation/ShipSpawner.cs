@@ -32,7 +32,7 @@ namespace Garvetix.Generators.Simulation;
 [SerialDerivedType(TypeName = "Ships")]
 [TrackMultipleReferences]
 [ReflectivePortableHashing(Explicit = true)]
-    internal class ShipSpawner:SimObjectSpawner{
+    internal partial class ShipSpawner:SimObjectSpawner{
         /// <summary>
         /// Ship(s) to spawn
         /// </summary>
@@ -380,9 +380,9 @@ namespace Garvetix.Generators.Simulation;
             int totalCount, object spawnData,
             Vector2 loc, List<SpawnedObject> parentTree,
             SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly,
-            List<(ObjectID? id, Ship
+            List<(ObjectID? obj, Ship
                 ship, StasisSpawner
-                stasisSpawner, int? domain)> spawned) {
+                stasisSpawner, int? stasisShipIndex)> spawned) {
             var shipsToSpawn = TempList<(ID<BuiltinShipRules> shipID, IReadOnlySet<ID<BuiltinShipTag>>
                 tags, ID<FactionRules>?
                 faction)>.Alloc();

@@ -282,7 +282,10 @@ internal abstract partial class SimObjectSpawner : SimSpawner
                 {
                     SpawnedObject so = ship is not null
                         ? new SpawnedObject(ship, batchNum, fleetNum)
-                        : new SpawnedObject(new Circle(loc, radius), obj, stasisSpawner, batchNum, fleetNum, stasisShipIndex);
+                        : new SpawnedObject(new Circle(loc, radius), obj, stasisSpawner, batchNum, fleetNum, stasisShipIndex)
+                        {
+                            Doodad = obj is ObjectID doodadID ? sim[doodadID] as global::Garvetix.Simulation.Doodads.Doodad : null
+                        };
                     // Only the first object returned for a spawn becomes the parent of
                     // sub-spawners; if DoSpawn returns nothing, sub-spawners are skipped.
                     first ??= so;

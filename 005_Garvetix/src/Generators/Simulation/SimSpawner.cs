@@ -166,6 +166,10 @@ abstract class SimSpawner
 		public readonly uint? BatchNum, FleetNum;
 		public readonly int? PlayerIndex;
 		/// <summary>
+		/// The doodad spawned, when the object is one (a point of interest, a ship plugin ...).
+		/// </summary>
+		public global::Garvetix.Simulation.Doodads.Doodad? Doodad { get; init; }
+		/// <summary>
 		/// Searched on each read: the first faction whose civilian or military player index matches
 		/// wins. Null when there is no player index or no faction matches.
 		/// </summary>

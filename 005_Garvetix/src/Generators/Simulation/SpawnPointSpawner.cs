@@ -19,7 +19,7 @@ namespace Garvetix.Generators.Simulation
 	[ReflectivePortableHashing(Explicit = true)]
 	class SpawnPointSpawner : SimObjectSpawner
 	{
-		protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID? spawnedID, Ship ship, StasisSpawner spawner, int? stasisKey)> spawned)
+		protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID? obj, Ship ship, StasisSpawner stasisSpawner, int? stasisShipIndex)> spawned)
 		{
 			// Only career games keep per-node data, so in other modes the location is dropped and
 			// nothing is recorded.

@@ -27,4 +27,13 @@ namespace Garvetix.Generators.Simulation
         HideUntilDiscovered = 1 << 4,
         Invulnerable = 1 << 5
     }
+
+    internal static class SpawnedShipFeaturesExtensions
+    {
+        /// <summary>
+        /// The features hash as their flag bits.
+        /// </summary>
+        public static void GetIntegrityHash(this SpawnedShipFeatures features, Garvetix.Game.Multiplayer.IntegrityHash iHash)
+            => ((int)features).GetIntegrityHash(iHash);
+    }
 }

@@ -23,7 +23,7 @@ namespace Garvetix.Generators.Simulation
 	[ReflectivePortableHashing(Explicit = true)]
 	class TierFieldSpawner : SimObjectSpawner
 	{
-		protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID? spawnedID, Ship ship, StasisSpawner spawner, int? stasisKey)> spawned)
+		protected override void DoSpawn(SimRoot sim, Rand rand, int wholeSpawnSeed, int index, int totalCount, object spawnData, Vector2 loc, List<SpawnedObject> parentTree, SpawnedObjectCollection spawnedObjects, float areaRadius, bool loadInstantly, List<(ObjectID? obj, Ship ship, StasisSpawner stasisSpawner, int? stasisShipIndex)> spawned)
 		{
 			// The cast throws unless the simulation runs in career mode.
 			TierFieldManager tierFields = ((CareerSimModeManager)sim.Mode).TierFields;

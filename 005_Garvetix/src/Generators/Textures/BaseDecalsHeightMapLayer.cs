@@ -216,7 +216,7 @@ namespace Garvetix.Generators.Textures
             ef.OnEditorGui(gui, member, this, curPath, flags, false, true);
 
             // Sort every once-in-a-while to allow editing the probability ramp table.
-            if (!Mouse.LeftButton && gui.Phase == QuickGuiPhase.PostScene)
+            if (!App.Mouse.LeftButton && gui.Phase == QuickGuiPhase.PostScene)
                 Probabilities.Sort();
 
             return this;

@@ -191,14 +191,14 @@ namespace Garvetix.Generators.Textures
                                 // exists.
                                 ColorPoint upperPosColor = Colors[i + 1];
                                 float pos = Mathx.InverseLerp(posColor.Position, upperPosColor.Position, value);
-                                return Color.Lerp(ref posColor.Color, ref upperPosColor.Color, pos);
+                                return Color.Lerp(posColor.Color, upperPosColor.Color, pos);
                             }
 
                         case InterpolateMode.Hsv:
                             {
                                 ColorPoint upperPosColor = Colors[i + 1];
                                 float pos = Mathx.InverseLerp(posColor.Position, upperPosColor.Position, value);
-                                return Color.LerpHSVA(ref posColor.Color, ref upperPosColor.Color, pos);
+                                return Color.LerpHSVA(posColor.Color, upperPosColor.Color, pos);
                             }
 
                         default:
@@ -217,7 +217,7 @@ namespace Garvetix.Generators.Textures
             ef.OnEditorGui(gui, member, this, curPath, flags, false, true);
 
             // Sort every once-in-a-while to allow editing the color ramp table.
-            if (!Mouse.LeftButton && gui.Phase == QuickGuiPhase.PostScene)
+            if (!App.Mouse.LeftButton && gui.Phase == QuickGuiPhase.PostScene)
                 Colors.Sort();
 
             return this;

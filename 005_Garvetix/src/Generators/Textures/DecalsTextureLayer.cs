@@ -67,6 +67,18 @@ internal partial class DecalsTextureLayer : BaseDecalsTextureLayer<DecalsTexture
 		return s_decalsCache.GetOrAdd(path, p => TextureData.LoadFrom((string)(FilePath)p));
 	}
 
+	/// <summary>
+	/// The decal image stretched over the decal's rect (nearest pixel), tinted by its colour.
+	/// </summary>
+	protected override Color GetDecalColor(DecalInfo decal, float decalU, float decalV,
+		TextureData td, int tdX, int tdY, Rand rand)
+	{
+		var size = decal.Decal.PixelSize;
+		var x = Mathx.Clamp((int)(decalU * size.X), 0, size.X - 1);
+		var y = Mathx.Clamp((int)(decalV * size.Y), 0, size.Y - 1);
+		return (Color)decal.Decal[x, y, 0] * decal.BaseColor;
+	}
+
 	#endregion
 
 	#region Types

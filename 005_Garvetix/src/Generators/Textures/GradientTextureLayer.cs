@@ -45,7 +45,7 @@ namespace Garvetix.Generators.Textures
             // above 1 squeezes the values toward the low end of the range.
             float cur = getColorAt(x, y) / GradientScale;
 
-            float value = Mathx.Lerp(-1, 1, Mathx.InverseLerp(min, max, cur));
+            float value = Mathx.Lerp(-1f, 1f, Mathx.InverseLerp(min, max, cur));
 
             return value;
         }

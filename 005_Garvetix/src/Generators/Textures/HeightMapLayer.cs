@@ -232,7 +232,35 @@ class SwirlHeightMapLayer : BaseDecalsHeightMapLayer<Rect>
 		this.BlendMode = HeightMapLayerBlendMode.Replace;
 	}
 
-	protected override void ApplyDecal(Random.Rand rand, Fast2DArray<float> heightmap, Vector2 loc)
+	/// <summary>
+	/// A swirl is just its rect: centred on the location, sized by the drawn scale.
+	/// </summary>
+	protected override Rect GetDecal(Vector2 loc, Vector2 scale, Fast2DArray<float> heightmap, Halfling.Random.Rand rand)
+	{
+		return new Rect(loc - scale / 2, scale);
+	}
+
+	/// <summary>
+	/// As the texture swirl: inside the rect's circle a cell takes the snapshot's height from its
+	/// place turned about the centre, by SwirlAmount radians times (1 - distance) ^ SwirlExponent;
+	/// outside it keeps its height.
+	/// </summary>
+	protected override float GetDecalHeight(Rect decal, float decalU, float decalV, Fast2DArray<float> heightmap, int tdX, int tdY, Halfling.Random.Rand rand)
+	{
+		var source = s_copiedHeightmap ?? heightmap;
+		var offset = new Vector2((decalU - 0.5f) * decal.Width, (decalV - 0.5f) * decal.Height);
+		var dist = new Vector2(decalU - 0.5f, decalV - 0.5f).Length * 2;
+		if (dist >= 1)
+			return source[tdX, tdY];
+
+		var angle = this.SwirlAmount * Pow(1 - dist, this.SwirlExponent);
+		var from = decal.Center + offset.RotateAroundOrigin(angle);
+		var x = Wrap((int)Floor(from.X), heightmap.Width);
+		var y = Wrap((int)Floor(from.Y), heightmap.Height);
+		return source[x, y];
+	}
+
+	protected override void ApplyDecal(Halfling.Random.Rand rand, Fast2DArray<float> heightmap, Vector2 loc)
 	{
 		// A fresh snapshot per decal, so each swirl reads what earlier decals left; it is cleared
 		// afterwards so the array is not kept alive after the call.

@@ -43,6 +43,24 @@ class HeightMapTextureLayer : BaseValueMapTextureLayer<Fast2DArray<float>>
 
 		return null;
 	}
+
+	protected override float GetValue(int x, int y, IntVector2 textureSize, uint seed, Fast2DArray<float> customData)
+		=> SampleHeight(customData, x, y, textureSize, HeightExponent);
+
+	/// <summary>
+	/// The heightmap's value at the texture pixel (the nearest cell when the sizes differ), raised
+	/// to <paramref name="exponent"/> (the sign kept); 0 without a heightmap.
+	/// </summary>
+	internal static float SampleHeight(Fast2DArray<float>? heightmap, int x, int y, IntVector2 textureSize, float exponent)
+	{
+		if (heightmap is null || heightmap.Width == 0 || heightmap.Height == 0)
+			return 0;
+
+		var hx = Clamp((int)((long)x * heightmap.Width / textureSize.X), 0, heightmap.Width - 1);
+		var hy = Clamp((int)((long)y * heightmap.Height / textureSize.Y), 0, heightmap.Height - 1);
+		var h = heightmap[hx, hy];
+		return exponent == 1f ? h : Sign(h) * Pow(Abs(h), exponent);
+	}
 }
 
 /// <summary>
@@ -71,4 +89,7 @@ class HeightMapToNormalsTextureLayer : BaseNormalsTextureLayer<Fast2DArray<float
 
 		return null;
 	}
+
+	protected override float GetHeight(int x, int y, IntVector2 textureSize, uint seed, Fast2DArray<float> customData)
+		=> HeightMapTextureLayer.SampleHeight(customData, x, y, textureSize, HeightExponent);
 }

@@ -1,3 +1,4 @@
+using System;
 using Halfling.Developer.Editing;
 using Halfling.Serialization;
 
@@ -52,4 +53,22 @@ public class PerlinNoiseEdgeEffects
 	public float BottomEdgeEffectExponent = 1.0f;
 
 	#endregion
+
+	/// <summary>
+	/// Adds each edge's effect at the normalized point (<paramref name="u"/>, <paramref name="v"/>),
+	/// both in [0, 1]: the full effect on its own edge, none on the opposite edge, and between
+	/// them the distance from the opposite edge raised to the edge's exponent. For example, a left
+	/// effect of -1 with exponent 2 takes 0.25 off a value at u = 0.5.
+	/// </summary>
+	public void ModifyValue(ref float value, float u, float v)
+	{
+		if (LeftEdgeEffect != 0)
+			value += LeftEdgeEffect * MathF.Pow(1 - u, LeftEdgeEffectExponent);
+		if (RightEdgeEffect != 0)
+			value += RightEdgeEffect * MathF.Pow(u, RightEdgeEffectExponent);
+		if (TopEdgeEffect != 0)
+			value += TopEdgeEffect * MathF.Pow(1 - v, TopEdgeEffectExponent);
+		if (BottomEdgeEffect != 0)
+			value += BottomEdgeEffect * MathF.Pow(v, BottomEdgeEffectExponent);
+	}
 }

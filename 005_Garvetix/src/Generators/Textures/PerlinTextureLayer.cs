@@ -124,13 +124,13 @@ internal class PerlinTextureLayer : TextureLayer, IEditable
 				{
 					var nextPoint = Colors[i + 1];
 					var frac = Mathx.InverseLerp(point.Position, nextPoint.Position, value);
-					return Color.Lerp(ref point.Color, ref nextPoint.Color, frac);
+					return Color.Lerp(point.Color, nextPoint.Color, frac);
 				}
 				case InterpolateMode.Hsv:
 				{
 					var nextPoint = Colors[i + 1];
 					var frac = Mathx.InverseLerp(point.Position, nextPoint.Position, value);
-					return Color.LerpHSVA(ref point.Color, ref nextPoint.Color, frac);
+					return Color.LerpHSVA(point.Color, nextPoint.Color, frac);
 				}
 				default:
 					throw new NotSupportedException($"Unknown interpolate mode '{Interpolate}'.");

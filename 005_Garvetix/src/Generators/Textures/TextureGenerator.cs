@@ -28,12 +28,14 @@ namespace Garvetix.Generators.Textures {
 
         /// <summary>
         /// Builds the texture by clearing to BaseColor and then applying each enabled layer in list
-        /// order, so later layers blend over earlier ones. Returns null instead of a texture
-        /// whenever cancellation is seen between stages.
+        /// order, so later layers blend over earlier ones; layers built on height maps read them
+        /// from <paramref name="heightmaps"/> by name. Returns null instead of a texture whenever
+        /// cancellation is seen between stages.
         /// </summary>
         public Texture Generate(IntVector2 size, uint seed,
             CancellationToken cancellationToken = default, bool multithreaded = true,
-            int mipLevels = 1, CompressionFormat compression = CompressionFormat.NoCompression, PerformanceMode perfMode = PerformanceMode.Static)
+            int mipCount = 1, CompressionFormat compression = CompressionFormat.NoCompression, PerformanceMode perfMode = PerformanceMode.Static,
+            IDictionary<string, Fast2DArray<float>> heightmaps = null)
         {
             // Both buffers are disposed on every exit path, including the early null returns on
             // cancellation, and only the created Texture outlives this call.
@@ -50,7 +52,7 @@ namespace Garvetix.Generators.Textures {
                     // Null entries and disabled layers are skipped, but cancellation is still
                     // checked after each one.
                     if (layer != null && layer.Enabled) {
-                        layer.ApplyTo(td, clippingMask, seed, cancellationToken, multithreaded);
+                        layer.ApplyTo(td, clippingMask, seed, cancellationToken, multithreaded, heightmaps);
                     }
                     if (cancellationToken.IsCancellationRequested) {
                         return null;
@@ -58,8 +60,8 @@ namespace Garvetix.Generators.Textures {
                 }
                 // A value of 1 keeps only the base level. Mipmaps are built before compression, so
                 // compression works on every level.
-                if (mipLevels != 1) {
-                    td.CreateMipmaps(mipLevels, linearLightSpace: true, sRGB: false);
+                if (mipCount != 1) {
+                    td.CreateMipmaps(mipCount, linearLightSpace: true, sRGB: false);
                 }
                 if (cancellationToken.IsCancellationRequested) {
                     return null;

@@ -240,7 +240,7 @@ namespace Garvetix.Gui.Multiplayer
 
             void RefreshMenu( object sender, EventArgs eventArgs )
             {
-                _menu.SelfActive = IsMouseOver || _menu.DropTargetController.IsShowingTarget;
+                _menu.SelfActive = IsMouseOver || _menu.DropTargetController.IsTargetShown;
             }
 
             void OnMuted( object sender, EventArgs e )

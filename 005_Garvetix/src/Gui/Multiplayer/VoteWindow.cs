@@ -127,7 +127,8 @@ namespace Garvetix.Gui.Multiplayer
 				game.Gui.OngoingVotes.Remove(voteID);
 				if (window?.Parent != null)
 				{
-					window.Parent.Children.Remove(window);
+					// The window was added to the game GUI's root widget above.
+					game.Gui.RootWidget.Children.Remove(window);
 				}
 			}
 		}

@@ -28,6 +28,14 @@ internal partial class AccessibilitySettingsTab : SettingsTab
 
 	private bool _dontDimBackgrounds = Settings.DontDimDialogBackgrounds;
 
+	public override bool HasChanges()
+	{
+		return _playerColor != Settings.PlayerColor
+			|| _enemyColor != Settings.EnemyColor
+			|| _neutralColor != Settings.NeutralColor
+			|| _dontDimBackgrounds != Settings.DontDimDialogBackgrounds;
+	}
+
 	/// <summary>
 	/// Copies the pending values into Settings; until this runs, changes on the tab leave the
 	/// stored settings untouched.
@@ -198,6 +206,20 @@ internal partial class AccessibilitySettingsTab : SettingsTab
 			_dontDimBackgrounds = dontDimBackgrounds.IsSelected;
 		};
 		page.Children.AddChildrenLocationTweens();
+	}
+
+	/// <summary>
+	/// The first preset whose three colors equal the pending ones, or null when none does. A color
+	/// left on the rules' default (null) matches no preset.
+	/// </summary>
+	private ColorblindPreset? GetMatchingColorblindPreset()
+	{
+		foreach (ColorblindPreset preset in GameApp.Rules.Game.GameGui.Colors.ColorblindPresets)
+		{
+			if (preset.PlayerColor == _playerColor && preset.EnemyColor == _enemyColor && preset.NeutralColor == _neutralColor)
+				return preset;
+		}
+		return null;
 	}
 
 	/// <summary>

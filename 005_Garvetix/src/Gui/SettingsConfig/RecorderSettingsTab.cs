@@ -83,7 +83,7 @@ namespace Garvetix.Gui.SettingsConfig
 				int.TryParse(seconds.Text, out res);
 				// The field holds the clamped value while the box may still show raw text. For
 				// example, typing "100" stores 30.
-				_seconds = res.Clamp(5, 30);
+				_seconds = res.ClampedTo(5, 30);
 			};
 
 			seconds.FocusController.Defocused += (a, b) =>
@@ -123,7 +123,7 @@ namespace Garvetix.Gui.SettingsConfig
 				int res;
 				int.TryParse(framerate.Text, out res);
 				// Range is 10 to 60 frames per second. Empty or unparsable text gives 10.
-				_framerate = res.Clamp(10, 60);
+				_framerate = res.ClampedTo(10, 60);
 			};
 
 			framerate.FocusController.Defocused += (a, b) =>
@@ -161,7 +161,7 @@ namespace Garvetix.Gui.SettingsConfig
 				int res;
 				int.TryParse(resolution.Text, out res);
 				// Width range is 160 to 640 pixels. Empty or unparsable text gives 160.
-				_resolution = res.Clamp(160, 640);
+				_resolution = res.ClampedTo(160, 640);
 			};
 
 			resolution.FocusController.Defocused += (a, b) =>

@@ -69,7 +69,7 @@ internal class SavesSettingsTab : SettingsTab
 
 		LayoutBox layoutBox = CreateCategoryBox(page, Strings.KeyString("Settings/Saves/SavedGamesLbl"));
 
-		ToggleButton autoSaveButton = new ToggleButton(default);
+		ToggleButton autoSaveButton = new ToggleButton();
 		autoSaveButton.TextProvider = Strings.KeyString("Settings/Saves/AutoSave");
 		autoSaveButton.ToolTips.TextProvider = Strings.KeyString("Settings/Saves/AutoSaveTip");
 		autoSaveButton.Height = 32f;
@@ -109,7 +109,7 @@ internal class SavesSettingsTab : SettingsTab
 		};
 		autoSaveRow.AddChild(CreateLabel("Settings/Saves/AutoSaveEveryMinutes"));
 
-		ToggleButton ftlAutoSaveButton = new ToggleButton(default);
+		ToggleButton ftlAutoSaveButton = new ToggleButton();
 		ftlAutoSaveButton.TextProvider = Strings.KeyString("Settings/Saves/FtlAutoSave");
 		ftlAutoSaveButton.ToolTips.TextProvider = Strings.KeyString("Settings/Saves/FtlAutoSaveTip");
 		ftlAutoSaveButton.Height = 32f;
@@ -160,7 +160,7 @@ internal class SavesSettingsTab : SettingsTab
 
 		LayoutBox layoutBox2 = CreateCategoryBox(page, Strings.KeyString("Settings/Saves/SavedShipsLbl"));
 
-		ToggleButton saveLostShipsButton = new ToggleButton(default);
+		ToggleButton saveLostShipsButton = new ToggleButton();
 		saveLostShipsButton.TextProvider = Strings.KeyString("Settings/Saves/SaveLostShips");
 		saveLostShipsButton.ToolTips.TextProvider = Strings.KeyString("Settings/Saves/SaveLostShipsTip");
 		saveLostShipsButton.Height = 32f;
@@ -220,7 +220,7 @@ internal class SavesSettingsTab : SettingsTab
 	/// </summary>
 	private static TextEditField CreateNumberField(string text, string toolTipKey, CharFilter filter)
 	{
-		TextEditField field = new TextEditField(default);
+		TextEditField field = new TextEditField();
 		field.Width = 50f;
 		field.Text = text;
 		field.ToolTips.TextProvider = Strings.KeyString(toolTipKey);

@@ -27,7 +27,7 @@ namespace Garvetix.Gui.SettingsConfig
         /// Returns the outer widget to add to a parent; the content box is given through box and
         /// the header through btn.
         /// </summary>
-        protected static Widget CreateToggledCategory(ITextProvider name, bool expanded, out LayoutBox box, out ToggleButton btn)
+        protected static Widget CreateToggledCategory(ITextProvider name, bool startToggled, out LayoutBox box, out ToggleButton btn)
         {
             var rootBox = new LayoutBox
             {
@@ -43,7 +43,7 @@ namespace Garvetix.Gui.SettingsConfig
             btn = new(WidgetRules.Instance.CategoryButton)
             {
                 TextProvider = name,
-                IsSelected = expanded,
+                IsSelected = startToggled,
             };
 
             rootBox.AddChild(btn);

@@ -155,12 +155,48 @@ namespace Garvetix.Modes.Bounty
 			throw new Exception("Internal error.");
 		}
 
+		/// <summary>
+		/// Where a bounty ship spawns. A ship joining a fleet spawns where the fleet's first ship is
+		/// (the fleet's formation places them all afterwards). Otherwise it is a spot in a random
+		/// direction from the players' ships (their mean center, or the origin when they have
+		/// none), at a random distance in the threat level's range, that keeps the threat level's
+		/// distance from the other bounty ships; after some tries, the last spot tried.
+		/// </summary>
+		Vector2 GetSpawnLocation(Rand rand, HashSet<Ship>? shipsInFleet)
+		{
+			if (shipsInFleet?.FirstOrDefault() is { } fleetShip)
+				return fleetShip.WorldCenter;
+
+			ThreatLevelRules threat = ThreatLevelRules;
+			Vector2 playerCenter = Vector2.Zero;
+			int playerShipCount = 0;
+			foreach (Ship ship in Sim.Ships.HumanPlayerShips)
+			{
+				playerCenter += ship.WorldCenter;
+				playerShipCount++;
+			}
+			if (playerShipCount > 0)
+				playerCenter /= playerShipCount;
+
+			Vector2 loc = playerCenter;
+			for (int i = 0; i < 20; i++)
+			{
+				float distance = rand.Single(threat.MinBountySpawnDistanceFromPlayer, threat.MaxBountySpawnDistanceFromPlayer);
+				loc = playerCenter + Vector2.FromAngle((float)rand.Direction()) * distance;
+				Vector2 candidate = loc;
+				if (!Sim.Ships.Any(s => s.Metadata.PlayerIndex == Rules.BountyShipPlayerIndex
+					&& s.WorldCenter.DistanceTo(candidate) < threat.MinDistanceBetweenBounties))
+					break;
+			}
+			return loc;
+		}
+
 		Ship GetSpawnShip(BountyRules rules, BountyTierRules tier, Vector2 spawnLoc, Rand rand)
 		{
 			Ship ship;
 			if (rules.DesignedShip != null)
 			{
-				using ShipBlueprints bps = rules.DesignedShip.LoadShipBlueprints();
+				using Ship bps = rules.DesignedShip.LoadShipBlueprints();
 				ship = Ship.CloneFromBlueprints(bps, Rules.BountyShipPlayerIndex, methodGroupsInScriptsAsInitial: true);
 			}
 			else if (rules.RandomShip != null)

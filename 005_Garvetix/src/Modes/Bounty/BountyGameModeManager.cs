@@ -1,5 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Game;
+using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Generators.Galaxies;
@@ -207,6 +208,48 @@ internal partial class BountyGameModeManager : GameModeManager {
         mapNodeData.NumFriendlyShips = Sim.Ships.LocalPlayerSignificantShips.Count();
     }
 
+    /// <summary>
+    /// The bounty mode's own controls: buy-ship and buy-fuel buttons on the menu bar, a sell item
+    /// in the selected ships' menu, and the hidden headline and reward labels that
+    /// <see cref="AnimateBountyCompletion"/> shows when a bounty is completed.
+    /// </summary>
+    private void CreateModeSpecificGui(GameGui gui) {
+        var buyShipBtn = new Button {
+            TextProvider = Strings.KeyString("BountyMode/BuyShip"),
+            AutoSize = { AutoWidthMode = AutoSizeMode.PaddingAddition, WidthPadding = 20f },
+        };
+        buyShipBtn.Clicked += OnBuyShipClicked;
+        gui.MenuBar.AddChild(buyShipBtn);
+
+        var buyFuelBtn = new Button {
+            TextProvider = Strings.KeyString("BountyMode/BuyFuel"),
+            AutoSize = { AutoWidthMode = AutoSizeMode.PaddingAddition, WidthPadding = 20f },
+        };
+        buyFuelBtn.Clicked += OnBuyFuelClicked;
+        gui.MenuBar.AddChild(buyFuelBtn);
+
+        gui.ShipGui.ShipsCard.Menu.AddItem(Strings.KeyString("BountyMode/Sell"), null, OnSellShipClicked);
+
+        _bountyCompletedLabel = new Label {
+            TextProvider = Strings.KeyString("BountyMode/BountyCompleted"),
+            AnchorRect = AnchorPresets.TopCenter,
+            Rect = new Rect(-200f, 80f, 400f, 40f),
+            InputBlockMode = InputBlockMode.None,
+            SelfActive = false,
+        };
+        _bountyCompletedLabel.TextRenderer.FontSize = 32;
+        gui.RootWidget.AddChild(_bountyCompletedLabel);
+
+        _bountyCompletedRewardLabel = new Label {
+            AnchorRect = AnchorPresets.TopCenter,
+            Rect = new Rect(-200f, 120f, 400f, 30f),
+            InputBlockMode = InputBlockMode.None,
+            SelfActive = false,
+        };
+        _bountyCompletedRewardLabel.TextRenderer.FontSize = 24;
+        gui.RootWidget.AddChild(_bountyCompletedRewardLabel);
+    }
+
     public void OnBountyCompleted(Bounty bounty) {
         if (bounty == null) {
             throw new ArgumentNullException("bounty");
@@ -378,6 +421,23 @@ internal partial class BountyGameModeManager : GameModeManager {
 
     private void OnBuyFuelClicked(object sender, EventArgs e) {
         App.Director.PushState(new BuyFuelDialog(Game, DifficultyRules));
+    }
+
+    /// <summary>
+    /// Where a bought ship of bounding radius <paramref name="radius"/> jumps in: at the
+    /// simulation's FTL jump-in location, pushed clear of the ships already there.
+    /// </summary>
+    private Vector2 GetBoughtShipSpawnLoc(float radius) {
+        Vector2 loc = Sim.Mode.GetFtlJumpInLocation();
+        Algorithms.SeparateCircles(
+            App.Rand,
+            1,
+            Sim.Ships.Count,
+            i => i < 1
+                ? new Circle(loc, radius)
+                : new Circle(Sim.Ships[i - 1].WorldCenter, Sim.Ships[i - 1].Parts.BoundingRadius),
+            (i, c) => loc = c);
+        return loc;
     }
 
     private async void OnBuyShipClicked(object sender, EventArgs e) {

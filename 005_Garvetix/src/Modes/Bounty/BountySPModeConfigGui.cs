@@ -94,7 +94,7 @@ namespace Garvetix.Modes.Bounty
       // Clamped so a stale saved index from a longer list still selects an existing item instead
       // of throwing.
       _difficulty.ListBox.Children[ Mathx.Clamp( Settings.DefaultBountyModeDifficulty, 0, _difficulty.ListBox.Children.Count - 1 ) ].IsSelected = true;
-      WrapInLabeledBox( _difficulty, this, Strings.KeyString( "BountyModeConfig/Difficulty" ), minW: 45 );
+      WrapInLabeledBox( _difficulty, this, Strings.KeyString( "BountyModeConfig/Difficulty" ), 45 );
       // Starting money depends on difficulty, so the remaining money and the start check must
       // refresh too.
       _difficulty.ListBox.SelectionManager.WidgetSelected += ( _, _ ) => RefreshShipInfo();
@@ -111,7 +111,7 @@ namespace Garvetix.Modes.Bounty
             }
           } );
       _mapSize.ListBox.Children[ Mathx.Clamp( Settings.DefaultBountyModeMapSize, 0, _mapSize.ListBox.Children.Count - 1 ) ].IsSelected = true;
-      WrapInLabeledBox( _mapSize, this, Strings.KeyString( "BountyModeConfig/MapSize" ), minW: 45 );
+      WrapInLabeledBox( _mapSize, this, Strings.KeyString( "BountyModeConfig/MapSize" ), 45 );
 
       var shipBox = new LayoutBox
       {

@@ -48,7 +48,7 @@ namespace Garvetix.Modes.Bounty {
     Boolean IsTooCloseToEnemy(Circle c) {
       // Grows the ship circle by the no-build radius, so an enemy counts when it is within that
       // distance of the ship's edge, not its center.
-      c = new Circle(c.Center, c.Radius + _bmRules.EnemyCombatNoBuildRadius);
+      c = new Circle(c.Center, c.Radius + ((BountyGameModeManager)Game.Mode).DifficultyRules.EnemyCombatNoBuildRadius);
       using(var ships = TempList<Ship>.Alloc()) {
         Sim.Ships.FindIntersectingWith(c, ships, true, s => s.IsEnemiesWithLocalPlayer && s.IsSignificant);
         return ships.Count > 0;

@@ -52,7 +52,6 @@ using Garvetix.Ships.Crew;
 using System.Runtime.InteropServices;
 using Halfling.Gui.Quick;
 using System.Runtime.CompilerServices;
-using Garvetix.MainMenu;
 using Halfling.Logging;
 using Halfling.Random;
 using Garvetix.Modes.Creative.MPInputs;
@@ -314,15 +313,29 @@ namespace Garvetix.Modes.Career
 			// The size index is clamped so an out-of-range init value picks the nearest configured
 			// map size rather than throwing.
 			int sizeIndex = Mathx.Clamp(Init.MapSizeIndex, 0, Rules.MapSizes.Length - 1);
-			Rules.MapSizes[sizeIndex].MapGenerator.Generate(mapRoot, rand, node =>
+			// The generator has no per-node callback; node data is attached as each node is added
+			// to the map during generation (and dropped again if a spawner removes the node).
+			EventHandler<MapNode> onNodeAdded = (_, node) =>
 			{
 				var data = new MapNodeData();
 				// Each node seed is drawn from the same galaxy random in generation order. The
 				// same galaxy seed therefore reproduces the same node seeds.
 				data.RandomSeed = rand.UInt64();
 
-				_nodeData.Add(node, data);
-			});
+				_nodeData[node] = data;
+			};
+			EventHandler<MapNode> onNodeRemoved = (_, node) => _nodeData.Remove(node);
+			mapRoot.Nodes.NodeAdded   += onNodeAdded;
+			mapRoot.Nodes.NodeRemoved += onNodeRemoved;
+			try
+			{
+				Rules.MapSizes[sizeIndex].MapGenerator.Generate(mapRoot, rand);
+			}
+			finally
+			{
+				mapRoot.Nodes.NodeAdded   -= onNodeAdded;
+				mapRoot.Nodes.NodeRemoved -= onNodeRemoved;
+			}
 
 			// Pick star system with initNode defined, or the one closest to the center if none exists.
 			initNode = mapRoot.Nodes.FirstOrDefault(n => GetMapNodeData(n).IsInitNode);
@@ -407,18 +420,8 @@ namespace Garvetix.Modes.Career
 
 				if (Init.StarterShip is ({ } shipName, { } shipData))
 				{
-					var ship = Ship.Load
-					(
-						shipData:   shipData,
-						name:       shipName,
-						playerID:   0,
-						orphaned:   false,
-						boardable:  false,
-						hasAI:      true,
-						mirror:     false,
-						randomize:  true,
-						Sim.Rand.UInt64()
-					);
+					using var shipStream = new MemoryStream(shipData);
+					var ship = Ship.Load(shipStream, shipName, playerIndex: 0, randSeed: Sim.Rand.UInt64());
 
 					_InitPlayer(ship);
 				}
@@ -696,7 +699,7 @@ namespace Garvetix.Modes.Career
 
 			if (Inputs.General.UIClick.WasPressed)
 			{
-				var node = Map.Nodes.GetNodeUnderCursor();
+				var node = Game.Map.Nodes.GetNodeUnderCursor();
 
 				if (node is not null && node != Game.CurrentMapNode)
 				{
@@ -712,7 +715,7 @@ namespace Garvetix.Modes.Career
 		{
 			if (Game.Gui.GetSelectionState() is null && !Game.IsDoingNodeJump)
 			{
-				var node = Map.Nodes.GetNodeUnderCursor();
+				var node = Game.Map.Nodes.GetNodeUnderCursor();
 				if (node is not null && node != Game.CurrentMapNode && GetMapNodeData(node).NumFriendlyShips > 0)
 				{
 					BaseSelectionState.DrawTextUnderCursor(Strings.GetText("CareerMode/GotoNode"));
@@ -1390,8 +1393,8 @@ namespace Garvetix.Modes.Career
 			// rounding. Example: 12.2 becomes 13.
 			int unroundedFame = (int)Mathx.Ceiling(Mathx.Lerp
 			(
-				CrewScarcity.CrewFamePrereqFameRange.Min,
-				CrewScarcity.CrewFamePrereqFameRange.Max,
+				(float)CrewScarcity.CrewFamePrereqFameRange.Min,
+				(float)CrewScarcity.CrewFamePrereqFameRange.Max,
 				lerpFactor
 			));
 
@@ -1643,7 +1646,7 @@ namespace Garvetix.Modes.Career
 					foreach (var rewardSpawner in Rules.SystemVisitMissions.Rewards)
 					{
 						var r = rewardSpawner.CreateReward(mission, rand, createdObjects,
-							Vector2.Zero, tierRange);
+							Vector2.Zero, tierRange, mission.Faction);
 
 						if (r is not null)
 							mission.AddReward(r);
@@ -1683,17 +1686,7 @@ namespace Garvetix.Modes.Career
 
             try
             {
-                return Ship.Load(
-                    stream: stream,
-                    name: shipInit.ShipName,
-                    playerID: playerIndex,
-                    orphaned: false,
-                    boardable: false,
-                    hasAI: true,
-                    mirror: false,
-                    randomize: true,
-                    Sim.Rand.UInt64()
-                );
+                return Ship.Load(stream, shipInit.ShipName, playerIndex, randSeed: Sim.Rand.UInt64());
             }
             catch
             {
@@ -1765,8 +1758,8 @@ namespace Garvetix.Modes.Career
 			customMarkerBtn.SelectionController.SelectionManager = Game.Gui.StateSelectionManager;
 			customMarkerBtn.SelectionController.DeselectWhenDeactivated = true;
 			customMarkerBtn.SelectionController.EnableDeselect          = true;
-			customMarkerBtn.Components.Add(WidgetFader.ShowWhenMapHidden(Game, doHide: false, doShow: true,
-										   editOffset: new Vector2(0, 200), guiFader: null));
+			customMarkerBtn.Components.Add(WidgetFader.ShowWhenMapHidden(Game, controlActiveState: false, controlOpacity: true,
+										   fadeOutOffset: new Vector2(0, 200)));
             Game.Gui.RootWidget.Children.InsertBelow(Game.Gui.Minimap, customMarkerBtn);
 
 			var placeCustomMarker = new PlaceCustomMarkerState(Game);
@@ -1822,7 +1815,7 @@ namespace Garvetix.Modes.Career
 								{
 									var dialog = new TwoButtonTextEntryDialog(
 										Strings.FormatText("CareerMode/TransferMoneyFmt", player.Name), 0.ToString(),
-										isValid: (str) => int.TryParse(str, out int amount) && amount > 0 && amount <= Game.LocalPlayerMoney)
+										validator: (str) => int.TryParse(str, out int amount) && amount > 0 && amount <= Game.LocalPlayerMoney)
 									{
 										TextEditField = { TextEditController = { CharFilter = CharFilters.UnsignedInteger } },
 									};
@@ -1884,7 +1877,7 @@ namespace Garvetix.Modes.Career
 		protected override void OnPositionChatBox(GameChatBox chatBox)
 		{
 			// The missions HUD sits below the player board, and the chat box sits below the HUD.
-			_missionsHud.Location = new Vector2(10, _playerBoard.Bottom + 10);
+			_missionsHud.Location = new Vector2(10, _playerboard.Bottom + 10);
 
 			chatBox.Location = new Vector2(10, _missionsHud.Bottom + 10);
         }

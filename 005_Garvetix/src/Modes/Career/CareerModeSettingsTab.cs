@@ -17,7 +17,7 @@ using Halfling.Network;
 using Halfling.Serialization;
 namespace Garvetix.Modes.Career;
 
-internal class CareerModeSettingsTab : SettingsConfig.SettingsTab
+internal class CareerModeSettingsTab : SettingsTab
 {
 	/// <summary>
 	/// Each input is serialized by its TypeName, so renaming the TypeName breaks matching with
@@ -516,7 +516,7 @@ internal class CareerModeSettingsTab : SettingsConfig.SettingsTab
 				{
 					// The seed is formatted again at click time, so the copied text matches the
 					// current Init.RandSeed.
-					Platform.SetClipboardText(_mode.Init.RandSeed.ToString());
+					App.Platform.SetClipboardText(_mode.Init.RandSeed.ToString());
 				}).ShowNearCursor(galaxySeed.Root);
 			}, WidgetRules.Instance.RightClickCursor);
 		}

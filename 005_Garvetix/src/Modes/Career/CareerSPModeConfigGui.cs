@@ -168,7 +168,7 @@ namespace Garvetix.Modes.Career {
                 var econDifficultyBinding = _econDifficultyBinding.GetDataForWidget(_econDifficulty.ListBox.SelectedWidget!);
                 // With no crew construction the cost shown is int.MaxValue, so the library shows
                 // no money limit; RefreshShipInfo then counts such a ship's cost as zero.
-                var cost = econDifficultyBinding.ConstructionMode == CrewConstructionMode.None ? int.MaxValue : econDifficultyBinding.StartingMoney;
+                var cost = econDifficultyBinding.ConstructionMode == ConstructionMode.Unlimited ? int.MaxValue : econDifficultyBinding.StartingMoney;
                 var path = await ShipLibraryDialog.Show(ShipDialogMode.Buy, maxCost: cost);
                 if(path is not null) {
                     _customShip = new ShipFile(new AbsolutePath(path));
@@ -251,7 +251,7 @@ namespace Garvetix.Modes.Career {
             var econDifficulty = _econDifficultyBinding.GetDataForWidget(_econDifficulty.ListBox.SelectedWidget!);
             // When the economy difficulty has no crew construction, the ship is treated as free,
             // so any legal ship can be afforded.
-            if(econDifficulty.ConstructionMode == CrewConstructionMode.None) {
+            if(econDifficulty.ConstructionMode == ConstructionMode.Unlimited) {
                 _shipCost = 0;
             } else {
                 // The cost covers the ship's blueprints plus the techs it needs. For example,

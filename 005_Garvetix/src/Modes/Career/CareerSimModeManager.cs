@@ -714,6 +714,15 @@ namespace Garvetix.Modes.Career
 			return !IsHumanPlayerShip(ship);
 		}
 
+		/// <summary>
+		/// Whether <paramref name="ship"/> belongs to a human player's allegiance; no ship (null)
+		/// does not.
+		/// </summary>
+		private bool IsHumanPlayerShip (Ship ship)
+		{
+			return ship != null && IsHumanPlayerAllegiance(ship.Metadata.PlayerIndex);
+		}
+
 		public override bool CanAttack (int sourcePlayer, int targetPlayer)
 		{
 			if (sourcePlayer == targetPlayer)

@@ -106,6 +106,23 @@ partial class ExplorationManager : CareerSimComponent, IGenericContentDeserializ
 
     public Vector2 this[int i] => _trail[i];
     #endregion
+
+    /// <summary>
+    /// Remakes the drawn segments from the points: each joins a point to the next, colored from
+    /// the rules' begin color at the oldest point to the end color at the newest.
+    /// </summary>
+    void RebuildSegs()
+    {
+      int count = Math.Min(_trail.Count - 1, _segs.Size);
+      for (int i = 0; i < count; i++)
+      {
+        Color color1 = Color.Lerp(Rules.BreadcrumbTrailBeginColor, Rules.BreadcrumbTrailEndColor, (float)i / Math.Max(_trail.Count - 1, 1));
+        Color color2 = Color.Lerp(Rules.BreadcrumbTrailBeginColor, Rules.BreadcrumbTrailEndColor, (float)(i + 1) / Math.Max(_trail.Count - 1, 1));
+        _segs[i] = new Seg(
+          new Vert(new Vector3(_trail[i], 0), color1, Vector2.Zero),
+          new Vert(new Vector3(_trail[i + 1], 0), color2, Vector2.Zero));
+      }
+    }
   }
 
   /// <summary>
@@ -237,6 +254,36 @@ partial class ExplorationManager : CareerSimComponent, IGenericContentDeserializ
       }
   }
   #endregion
+
+  /// <summary>
+  /// Whether any sector within <paramref name="viewRect"/> is still unexplored.
+  /// </summary>
+  bool IsUnexplored(RotRect viewRect)
+  {
+    Rect rect = viewRect.BoundingRect;
+    int minX = Mathx.Clamp((int)Mathx.Floor(rect.Left / _sectorSize), _minSector, _maxSector);
+    int maxX = Mathx.Clamp((int)Mathx.Floor(rect.Right / _sectorSize), _minSector, _maxSector);
+    int minY = Mathx.Clamp((int)Mathx.Floor(rect.Top / _sectorSize), _minSector, _maxSector);
+    int maxY = Mathx.Clamp((int)Mathx.Floor(rect.Bottom / _sectorSize), _minSector, _maxSector);
+    for (int x = minX; x <= maxX; x++)
+      for (int y = minY; y <= maxY; y++)
+        if (!_exploredSectors[x - _minSector, y - _minSector])
+          return true;
+    return false;
+  }
+
+  /// <summary>
+  /// The texture of unexplored space (one texel per sector, opaque where unexplored) and the
+  /// transform from world coordinates to its UV coordinates.
+  /// </summary>
+  public void GetUnexploredTexture(out Texture tex, out Matrix worldToUVTransform)
+  {
+    tex = _unexploredTex;
+    float x = _minSector * _sectorSize;
+    float y = _minSector * _sectorSize;
+    worldToUVTransform = Matrix.Scaling(1f / (_exploredSectors.Width * _sectorSize), 1f / (_exploredSectors.Height * _sectorSize))
+      * Matrix.Translation(-x, -y);
+  }
 
   public void DrawOnMinimap(Color colorScale, RotRect viewRect)
   {

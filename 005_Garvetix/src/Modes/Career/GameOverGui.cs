@@ -1,3 +1,4 @@
+using Garvetix.Localization;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Garvetix.Game;

@@ -9,6 +9,44 @@ namespace Garvetix.Modes.Career
 {
 	internal class WantedLabel : SimpleBox
 	{
+		/// <summary>
+		/// The banner shown at the top of the screen while the local player is wanted: it fades in
+		/// with an alert sound, and its bright text shrinks from the right (uncovering the dim text)
+		/// as the wanted time runs out. It checks each frame, before drawing, whether to show.
+		/// </summary>
+		public WantedLabel(CareerGameModeManager mode)
+		{
+			this._mode = mode ?? throw new ArgumentNullException(nameof(mode));
+
+			base.NineSlice.Flags = NineSliceFlags.None;
+			base.AnchorRect = AnchorPresets.TopCenter;
+			base.Size = new Vector2(300f, 40f);
+			base.Location = new Vector2(-150f, 60f);
+			base.InputBlockMode = InputBlockMode.None;
+			base.SelfActive = false;
+
+			this._dim = CreateLabel(0.4f);
+			this._bright = CreateLabel(1f);
+			base.AddChild(this._dim);
+			base.AddChild(this._bright);
+
+			base.BeforeFrameDraw += this.OnBeforeDraw;
+
+			Label CreateLabel(float alpha)
+			{
+				var label = new Label
+				{
+					TextProvider = Localization.Strings.KeyString("CareerMode/Wanted"),
+					AnchorRect = AnchorPresets.Fill,
+					InputBlockMode = InputBlockMode.None,
+				};
+				label.TextRenderer.FontSize = 32;
+				label.TextRenderer.FontStyle = Halfling.Graphics.Text.FontStyle.Bold;
+				label.TextRenderer.Color = new Halfling.Graphics.Color(1f, 0.25f, 0.25f, alpha);
+				return label;
+			}
+		}
+
 		private void OnBeforeDraw(object sender, EventArgs e)
 		{
 			float num;

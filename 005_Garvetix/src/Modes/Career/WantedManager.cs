@@ -347,6 +347,43 @@ namespace Garvetix.Modes.Career
 			#endregion
 		}
 
+		/// <summary>
+		/// Where a police ship hunting near <paramref name="nearLoc"/> comes in: at a random distance
+		/// in the rules' police spawn range from it, tried in eight directions evenly spread from a
+		/// random one; of the spots clear (by the rules' buffer) of the doodads police avoid, the
+		/// outermost (farthest from the center of the simulation), else the outermost of all.
+		/// </summary>
+		private Vector2 GetPoliceSpawnLoc(Vector2 nearLoc)
+		{
+			var rules = Rules.Wanted;
+			FastRand rand = Rand;
+			float distance = rand.Single(rules.PoliceSpawnDistance);
+			float startAngle = (float)rand.Direction();
+			Vector2? best = null, bestClear = null;
+			for (int i = 0; i < 8; i++)
+			{
+				Vector2 loc = nearLoc + Vector2.FromAngle(startAngle + Mathx.TwoPi * i / 8) * distance;
+				if (best == null || loc.LengthSquared > best.Value.LengthSquared)
+					best = loc;
+				if (IsClearOfAvoidableDoodads(loc) && (bestClear == null || loc.LengthSquared > bestClear.Value.LengthSquared))
+					bestClear = loc;
+			}
+			return bestClear ?? best!.Value;
+
+			bool IsClearOfAvoidableDoodads(Vector2 loc)
+			{
+				if (rules.PoliceSpawnAvoidableDoodadTags == null)
+					return true;
+				foreach (var doodad in Sim.Doodads)
+				{
+					if (doodad.Tags != null && doodad.Tags.Overlaps(rules.PoliceSpawnAvoidableDoodadTags)
+						&& doodad.WorldLocation.DistanceTo(loc) < rules.PoliceSpawnAvoidableDoodadBuffer)
+						return false;
+				}
+				return true;
+			}
+		}
+
 		private ObjectID SpawnPoliceShipNear(ID<FactionRules> faction, Vector2 nearLoc)
 		{
 			BuiltinShipsDatabase allShips = GameApp.Rules.BuiltinShips;

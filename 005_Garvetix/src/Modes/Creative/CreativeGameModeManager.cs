@@ -1,5 +1,6 @@
 using Garvetix.Data;
 using Garvetix.Game.Gui;
+using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Ships.Roles;
 using Halfling.Network.Rpc;
 using Halfling.Serialization;
@@ -21,10 +22,10 @@ namespace Garvetix.Modes.Creative
 		public CreativeSimModeManager SimMode => (CreativeSimModeManager)this.Sim.Mode;
 
 		[Serialize(Optional = true)]
-		public bool FogOfWar { get; private set; } = false;
+		public bool FogOfWar { get; set; } = false;
 
 		[Serialize(Optional = true)]
-		public bool FriendlyFire { get; private set; } = false;
+		public bool FriendlyFire { get; set; } = false;
 
 		/// <summary>
 		/// How construction works in this game; the players change it through
@@ -42,6 +43,15 @@ namespace Garvetix.Modes.Creative
 
 		[Serialize(Optional = true)]
 		public Gui.BenchmarkHelper.ConfigState BenchmarkHelperConfig { get; set; }
+
+		/// <summary>
+		/// The tool state that selects, moves, turns and scales objects in the simulation; made
+		/// the first time it is asked for, once the game is set up.
+		/// </summary>
+		public SelectionStates.SelectObjects.SelectObjectsState SelectObjectsState
+			=> _selectObjectsState ??= new SelectionStates.SelectObjects.SelectObjectsState(this.Game);
+
+		private SelectionStates.SelectObjects.SelectObjectsState? _selectObjectsState;
 
 		#region Nested
 
@@ -129,105 +139,6 @@ namespace Garvetix.Modes.Creative
 		/// </summary>
 		public override int GetMPPlayerIndex(Network.MessengerID playerID, int defaultPlayerIndex)
 			=> -1;
-
-		[ReflectiveSerialization(Explicit = true)]
-		[SerialDerivedType(TypeName = "NewShip")]
-		public class MPNewShipInput : Game.Multiplayer.MPInput
-		{
-			[Serialize]
-			public ID<Ships.ShipRules> RulesID { get; private set; }
-
-			[Serialize]
-			public string ShipName { get; private set; }
-
-			[Serialize]
-			public int PlayerIndex { get; private set; }
-
-			[Serialize]
-			public Geometry.Vector2 Location { get; private set; }
-
-			[Serialize(ReadContentOnly = true)]
-			public List<Role> InitialRoles { get; } = new List<Role>();
-
-			[Serialize]
-			public Ships.Paint.PaintScheme? InitialPaintScheme { get; private set; }
-
-			private MPNewShipInput() { }
-
-			public MPNewShipInput(ID<Ships.ShipRules> rulesID, string shipName, int playerIndex, Geometry.Vector2 location, IEnumerable<Role>? initialRoles, Ships.Paint.PaintScheme? initPaintScheme)
-			{
-				this.RulesID = rulesID;
-				this.ShipName = shipName;
-				this.PlayerIndex = playerIndex;
-				this.Location = location;
-				this.InitialPaintScheme = initPaintScheme;
-
-				if (initialRoles != null) { this.InitialRoles.AddRange(initialRoles); }
-			}
-
-			public override void Execute(Game.GameRoot game, int playerIndex, Network.MessengerID playerID, bool force = false)
-			{
-				var rules = GameApp.Rules.GetShipRules(this.RulesID);
-
-				var ship = new Ships.Ship(rules, this.ShipName, this.PlayerIndex);
-				ship.Location = this.Location;
-
-				// Reset ship to default roles
-				if (this.InitialRoles.Count > 0)
-				{
-					ship.Roles.ClearRoles();
-
-					foreach (var role in this.InitialRoles)
-					{
-						// Each copied role gets an ID counting up from int.MinValue, so with three
-						// roles the IDs are int.MinValue, int.MinValue + 1 and int.MinValue + 2.
-						// Count is read after each AddRole, which keeps every ID distinct.
-						ship.Roles.AddRole(role.Clone(int.MinValue + ship.Roles.Count));
-					}
-				}
-
-				if (this.InitialPaintScheme != null)
-				{
-					ship.Metadata.SetPaintScheme(this.InitialPaintScheme.Value);
-				}
-
-				game.Sim.Ships.Add(ship);
-
-				((CreativeSimModeManager)game.Sim.Mode).CullLocks[playerID] = ship;
-				if (playerID == game.NetManager.LocalPlayerID)
-				{
-					((CreativeGameModeManager)game.Mode)._curCullLock = ship;
-
-					OpenBuildToolbox(game, ship);
-				}
-			}
-
-			private async static void OpenBuildToolbox(Game.GameRoot game, Ships.Ship ship)
-			{
-				// Waits one input frame so the new ship is in the simulation before it is
-				// selected. The method is async void, so an exception here is not seen by Execute.
-				await game.UntilInput(1);
-
-				game.Sim.PlayerInput.SelectSingleShip(ship);
-				game.Gui.ShipGui.BuildToolbox.SelfActive = true;
-			}
-		}
-
-		private Ships.Ship? _curCullLock;
-
-		[ReflectiveSerialization(Explicit = true)]
-		[SerialDerivedType(TypeName = "SetCullLock")]
-		public class MPSetCullLockInput : Game.Multiplayer.MPInput
-		{
-			[Serialize]
-			public Ships.Ship? Ship { get; private set; }
-
-			public MPSetCullLockInput(Ships.Ship? ship)
-				=> this.Ship = ship;
-
-			public override void Execute(Game.GameRoot game, int playerIndex, Network.MessengerID playerID, bool force = false)
-				=> ((CreativeSimModeManager)game.Sim.Mode).CullLocks[playerID] = this.Ship;
-		}
 
 		[ReflectiveSerialization(Explicit = true)]
 		[SerialDerivedType(TypeName = "ClearSimulation")]
@@ -404,7 +315,7 @@ namespace Garvetix.Modes.Creative
 				this.Ship.WorldCenter = this.Location;
 
 				this.Ship.Physics.Body.Position = this.Ship.WorldLocation;
-				this.Ship.Physics.Body.Rotation = (float)this.Rotation;
+				this.Ship.Physics.Body.Rotation = this.Rotation;
 
 				// All velocity is cleared so the ship stays still at its new position instead of
 				// keeping its old momentum.
@@ -908,11 +819,11 @@ namespace Garvetix.Modes.Creative
 				: null;
 
 			// Compared by reference so that an input goes out only when the locked ship changes,
-			// not on every frame. _curCullLock is also set in MPNewShipInput.Execute, so a newly
+			// not on every frame. LocalCullLock is also set in MPNewShipInput.Execute, so a newly
 			// spawned ship does not send a duplicate lock input.
-			if (!ReferenceEquals(_curCullLock, ship))
+			if (!ReferenceEquals(this.LocalCullLock, ship))
 			{
-				_curCullLock = ship;
+				this.LocalCullLock = ship;
 				this.Game.NetManager.EnqueueInput(new MPSetCullLockInput(ship));
 			}
 		}

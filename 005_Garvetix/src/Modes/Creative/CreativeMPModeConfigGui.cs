@@ -58,7 +58,7 @@ namespace Garvetix.Modes.Creative
             : base(gameInfo)
         {
             // Offers 2 through 8 players (seven values from 2), defaulting to 8.
-            _maxPlayers = CreateSyncedDropList("CreativeModeConfig/MaxPlayers".KeyString(), "CreativeModeConfig/MaxPlayersTip".KeyString(),
+            _maxPlayers = CreateSyncedDropList(Strings.KeyString("CreativeModeConfig/MaxPlayers"), Strings.KeyString("CreativeModeConfig/MaxPlayersTip"),
                 Enumerable.Range(2, 7).ToList(), 8,
                 i => new SimpleTextProvider(i.ToString()),
                 nameof(MaxPlayers), (sender, e) => InvokeMaxPlayersChanged(e));
@@ -85,7 +85,7 @@ namespace Garvetix.Modes.Creative
                 Button loadGameBtn = new Button
                 {
                     SelfInputActive = gameInfo.IsHost,
-                    TextProvider = "CreativeModeConfig/LoadGame".KeyString(),
+                    TextProvider = Strings.KeyString("CreativeModeConfig/LoadGame"),
                     DockMode = DockMode.Left,
                     AutoSize = { AutoWidthMode = AutoSizeMode.Fill, WidthPadding = 20 },
                 };
@@ -145,7 +145,7 @@ namespace Garvetix.Modes.Creative
         public override bool IsCurrentTeamValid(IPlayerInfo player) => CanSeeTeam(player.Team);
 
         public override bool CanPlayerJoinTeam(IPlayerInfo player, int team, bool requestedByHost) => CanSeeTeam(team);
-        public override ITextProvider GetTeamName(int team) => "GameSetupScreen/Players".KeyString();
+        public override ITextProvider GetTeamName(int team) => Strings.KeyString("GameSetupScreen/Players");
 
         public override bool IsShipLegal(IPlayerInfo player, int shipIndex, Ship ship) => false;
 

@@ -37,7 +37,7 @@ namespace Garvetix.Modes.Creative
 			this.Children.BorderPadding = new Borders(10f);
 			this.Children.WidgetPadding = new Halfling.Geometry.Vector2(10f, 10f);
 			Label descLbl = new Label();
-			descLbl.TextProvider = "CreativeModeConfig/Description".KeyString();
+			descLbl.TextProvider = Strings.KeyString("CreativeModeConfig/Description");
 			descLbl.TextRenderer.XmlFormatting = true;
 			descLbl.AutoSize.AutoHeightMode = AutoSizeMode.Fill;
 			this.AddChild(descLbl);
@@ -55,7 +55,7 @@ namespace Garvetix.Modes.Creative
 			// The saved index is clamped so a stale setting or a shorter map size list still
 			// selects a valid entry.
 			_mapSize.ListBox.Children[Mathx.Clamp(Settings.DefaultCreativeModeMapSize, 0, (_mapSize.ListBox.Children.Count - 1))].IsSelected = true;
-			WrapInLabeledBox(_mapSize, this, "CreativeModeConfig/MapSize".KeyString(), 45f);
+			WrapInLabeledBox(_mapSize, this, Strings.KeyString("CreativeModeConfig/MapSize"), 45f);
 		}
 		
 		/// <summary>

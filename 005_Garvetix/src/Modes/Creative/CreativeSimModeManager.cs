@@ -35,12 +35,13 @@ namespace Garvetix.Modes.Creative
 		
 		[Serialize(Optional=true)]
 		public CameraHelper.ConfigState CameraHelperConfig { get; set; }
-		
+
 		/// <summary>
-		/// Ships held by a player are kept from being culled; each player holds at most one entry,
-		/// removed when they leave.
+		/// The auto builder's settings for this simulation; null until the auto builder first
+		/// asks for them.
 		/// </summary>
-		public Dictionary<MessengerID, Ship> CullLocks { get; } = new Dictionary<MessengerID, Ship>();
+		[Serialize(Optional=true)]
+		public AutoBuilder.ConfigState AutoBuilderConfig { get; set; }
 		
 		public CreativeSimModeManager(SimRoot sim) : 
 				base(sim)

@@ -143,7 +143,7 @@ namespace Garvetix.Modes.Pvp {
                     // The remaining time is in simulation time. Dividing by the confirmed clock
                     // scale turns it into real time, so at double speed 60 sim seconds shows as
                     // 00:30.
-                    TimeSpan t = timeRemaining / Sim.ClockScale.Confirmed;
+                    TimeSpan t = (TimeSpan)(timeRemaining / Sim.ClockScale.Confirmed);
                     // Only the minutes component is shown, so a remaining time of an hour or more
                     // wraps and loses the hours.
                     _timeRemainingLbl.Text = $"{(int)t.Minutes:00}:{(int)t.Seconds:00}";

@@ -1,3 +1,4 @@
+using static Halfling.App;
 using System;
 using System.Collections.Generic;
 using System.Linq;

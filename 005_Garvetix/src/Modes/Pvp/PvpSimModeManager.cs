@@ -11,6 +11,7 @@ using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
 using Halfling.Timing;
+using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
 using Garvetix.Ships;
@@ -146,7 +147,7 @@ namespace Garvetix.Modes.Pvp
             // The subscription is weak and static, so this manager is not kept alive by the
             // settings tab.
             Halfling.Events.WeakEventHandler.SubscribeStatic<EventArgs>(
-                typeof(SettingsConfig.MultiplayerSettingsTab), "MPShipColorModeChanged", OnMPShipColorModeChanged);
+                typeof(Garvetix.Gui.SettingsConfig.MultiplayerSettingsTab), "MPShipColorModeChanged", OnMPShipColorModeChanged);
 
             // Loaded ships carry whatever paint was saved, so repaint them under the current
             // colour mode.
@@ -230,7 +231,7 @@ namespace Garvetix.Modes.Pvp
             if (InitialPerimeter != null)
             {
                 // As the battle goes on, the perimeter will shrink to insist upon a resolution
-                var curPerimeter = GetPerimeterCircle();
+                var curPerimeter = GetPerimeterCircle(true);
                 foreach (var ship in Sim.Ships)
                 {
                     // Damage starts as soon as any part of the bounding circle leaves the ring,
@@ -255,7 +256,7 @@ namespace Garvetix.Modes.Pvp
             // can't go too near the perimeter
             if (InitialPerimeter != null)
             {
-                var curPerimeter = GetPerimeterCircle();
+                var curPerimeter = GetPerimeterCircle(true);
                 // The target circle is pulled in by twice the ship's bounding radius so the AI
                 // stays clear of the edge. It is clamped at 0 because late in a shrink the
                 // perimeter can be smaller than that margin.
@@ -268,7 +269,7 @@ namespace Garvetix.Modes.Pvp
         {
             if (InitialPerimeter != null)
             {
-                var curPerimeter = GetPerimeterCircle();
+                var curPerimeter = GetPerimeterCircle(true);
                 // The AI only attacks targets at least partly inside the perimeter, so it isn't
                 // drawn outside to chase them.
                 return curPerimeter.IntersectsWith(targetShip.Physics.WorldBoundingCircle);
@@ -281,7 +282,7 @@ namespace Garvetix.Modes.Pvp
         {
             if (InitialPerimeter != null)
             {
-                yield return GetPerimeterCircle().BoundingRect.RotateAroundCenter((float) minimapRot);
+                yield return GetPerimeterCircle(false).BoundingRect.RotateAroundCenter((float) minimapRot);
             }
         }
 
@@ -289,7 +290,7 @@ namespace Garvetix.Modes.Pvp
         {
             if (_minimapPerimeterRenderer != null)
             {
-                var curPerimeter = GetPerimeterCircle();
+                var curPerimeter = GetPerimeterCircle(false);
                 _minimapPerimeterRenderer.InnerRadius = curPerimeter.Radius;
                 _minimapPerimeterRenderer.Draw(App.Graphics, curPerimeter.Center, Color.White);
             }
@@ -375,6 +376,119 @@ namespace Garvetix.Modes.Pvp
             }
         }
 
+        /// <summary>
+        /// Steps the perimeter a mode smooths between ticks; the base perimeter needs no step, as it
+        /// follows the time remaining.
+        /// </summary>
+        public virtual void UpdatePerimeterCircle()
+        {
+        }
+
+        /// <summary>
+        /// Adds, by spawner tag, the places of the mode's own objects (such as capture points) that
+        /// the simulation's generators treat as tagged objects; the base mode has none.
+        /// </summary>
+        protected virtual void GetExtraTagLocs(Dictionary<Data.ID<Generators.Simulation.SimObjectSpawner>, List<Circle>> extraTagLocs)
+        {
+        }
+
+        /// <summary>
+        /// Places the starting fleets: each team's ships in a slot at the fleet distance from the
+        /// center, the slots evenly spread around it and dealt to the teams in an order shuffled
+        /// with the simulation's random numbers (the same on every peer), each fleet facing the
+        /// center.
+        /// </summary>
+        protected virtual void PositionStartingShips(List<Ship> ships)
+        {
+            var shipsPerTeam = new SortedDictionary<int, List<Ship>>();
+            foreach (var ship in ships)
+            {
+                int team = Game.GetPlayerState(ship.Metadata.PlayerIndex).Team;
+                if (!shipsPerTeam.TryGetValue(team, out var teamShips))
+                    shipsPerTeam.Add(team, teamShips = new List<Ship>());
+                teamShips.Add(ship);
+            }
+
+            var slots = new List<int>(Enumerable.Range(0, Math.Max(shipsPerTeam.Count, 1)));
+            Sim.Rand.RandomizeOrder(slots);
+            int slot = 0;
+            foreach (var teamShips in shipsPerTeam.Values)
+            {
+                var angle = (Angle)(Angle.ThreeSixty / slots.Count * slots[slot++]);
+                var loc = new Vector2(-Init.FleetDistance, 0).RotateAroundOrigin(angle);
+                PositionShipsInPattern(teamShips, Rules.SpawnPatterns, angle, loc, Rules.DistBetweenPlayersOnTeam, out _);
+            }
+        }
+
+        /// <summary>
+        /// Places one team's <paramref name="ships"/> around <paramref name="loc"/>, facing
+        /// <paramref name="angle"/>: each player's ships side by side across the facing,
+        /// <paramref name="distBetweenPlayers"/> apart, and within a player's group the ships at the
+        /// offsets of the pattern for that many ships (the largest pattern's, extended in a row,
+        /// for more), the offsets in units of the rules' distance between ships in a pattern plus
+        /// the ships' size. <paramref name="bounds"/> is the rect around all the placed ships.
+        /// </summary>
+        protected void PositionShipsInPattern(IList<Ship> ships, Vector2[][] patterns, Angle angle, Vector2 loc, float distBetweenPlayers, out Rect bounds)
+        {
+            var groups = ships.GroupBy(s => s.Metadata.PlayerIndex).OrderBy(g => g.Key).Select(g => g.ToList()).ToList();
+            float spacing = Rules.DistBetweenShipsInPattern + ships.Select(s => s.Parts.BoundingRadius * 2).DefaultIfEmpty(0).Max();
+            Direction facing = (Direction)(float)angle;
+            bounds = new Rect(loc, Vector2.Zero);
+            bool first = true;
+            for (int g = 0; g < groups.Count; g++)
+            {
+                // Groups line up across the facing, centered on loc.
+                Vector2 groupLoc = loc + new Vector2(0, (g - (groups.Count - 1) / 2f) * distBetweenPlayers).RotateAroundOrigin(angle);
+                List<Ship> group = groups[g];
+                for (int i = 0; i < group.Count; i++)
+                {
+                    Vector2[] pattern = patterns.Length > 0 ? patterns[Math.Min(group.Count, patterns.Length) - 1] : Array.Empty<Vector2>();
+                    Vector2 offset = i < pattern.Length ? pattern[i] : new Vector2(0, i);
+                    Ship ship = group[i];
+                    ship.WorldCenter = groupLoc + (offset * spacing).RotateAroundOrigin(angle);
+                    ship.WorldRotation = facing - ship.FlightDirection;
+                    Rect shipRect = ship.WorldBoundingCircle.BoundingRect;
+                    bounds = first ? shipRect : Rect.BoundRects(bounds, shipRect);
+                    first = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Places each of <paramref name="ships"/> as near the center as allowed: on rings from
+        /// <paramref name="minDistanceFromCenter"/> outward, stepping
+        /// <paramref name="distanceIncrement"/>, each ring tried every
+        /// <paramref name="angleIncrement"/> from a random start, at the first spot at least
+        /// <paramref name="minDistanceFromOthers"/> clear of the ships <paramref name="avoid"/>
+        /// picks (and of the ships already placed).
+        /// </summary>
+        protected void PositionShipsNearCenter(IList<Ship> ships, float minDistanceFromCenter, float minDistanceFromOthers, Angle angleIncrement, float distanceIncrement, Func<Ship, bool> avoid)
+        {
+            var placed = new List<Ship>();
+            foreach (var ship in ships)
+            {
+                float radius = ship.Parts.BoundingRadius;
+                float startAngle = (float)Sim.Rand.Direction();
+                bool done = false;
+                for (float distance = minDistanceFromCenter; !done; distance += Math.Max(distanceIncrement, 1f))
+                {
+                    for (float a = 0; a < Mathx.TwoPi && !done; a += Math.Max((float)angleIncrement, 0.01f))
+                    {
+                        Vector2 loc = Vector2.FromAngle(startAngle + a) * distance;
+                        bool clear = Sim.Ships.All(other => ships.Contains(other) || !avoid(other)
+                            || other.WorldCenter.DistanceTo(loc) >= radius + other.Parts.BoundingRadius + minDistanceFromOthers)
+                            && placed.All(other => other.WorldCenter.DistanceTo(loc) >= radius + other.Parts.BoundingRadius + minDistanceFromOthers);
+                        if (clear)
+                        {
+                            ship.WorldCenter = loc;
+                            done = true;
+                        }
+                    }
+                }
+                placed.Add(ship);
+            }
+        }
+
         protected virtual void SpawnPlayer(int playerIndex, bool setControlGroups, bool addToSim = true, List<Ship>? ships = null)
         {
             var playerInit = Init.Players[playerIndex];
@@ -446,8 +560,7 @@ namespace Garvetix.Modes.Pvp
             {
                 try
                 {
-                    var ship = Ship.Load(reader, shipInit.ShipName, playerIndex,
-                        suppressMinimapDraw: false, suppressWarnings: false, isAutoSave: false, bytesOffset: 0);
+                    var ship = Ship.Load(reader, shipInit.ShipName, playerIndex);
 
                     // This check runs on load failures only in the sense that any exception,
                     // including this one, attaches the ship file to crash reports before
@@ -538,7 +651,12 @@ namespace Garvetix.Modes.Pvp
             return closestShip;
         }
 
-        private Circle GetPerimeterCircle()
+        /// <summary>
+        /// The perimeter as it stands now. <paramref name="deterministic"/> asks for the value every
+        /// peer agrees on (for the simulation) rather than one smoothed for drawing; the base
+        /// perimeter follows the time remaining, which is both.
+        /// </summary>
+        protected virtual Circle GetPerimeterCircle(bool deterministic)
         {
             // Shrinks linearly with remaining time: with TotalTime 600s and 150s left, a 4000
             // radius becomes 1000. Callers must check InitialPerimeter first; the null-forgiving
@@ -555,7 +673,7 @@ namespace Garvetix.Modes.Pvp
 
         private void OnDrawPerimeter(object? sender, EventArgs e)
         {
-            var curPerimeter = GetPerimeterCircle();
+            var curPerimeter = GetPerimeterCircle(false);
             // The ring is skipped while the whole view lies inside the perimeter.
             if (!curPerimeter.Contains(Sim.WorldViewRect))
             {

@@ -15,9 +15,10 @@ namespace Garvetix.Ships.AI
 	internal abstract class AIStasisModule
 	{
 		/// <summary>
-		/// Return meaning is set by the caller.
+		/// Return meaning is set by the caller. Modules that only act on entering or leaving stasis
+		/// do nothing here and report false.
 		/// </summary>
-		public abstract bool StasisUpdate(SimRoot sim, StasisSpawner spawner, AIParameters parameters, Time interval);
+		public virtual bool StasisUpdate(SimRoot sim, StasisSpawner spawner, AIParameters parameters, Time interval) { return false; }
 
 		public virtual void GetIntegrityHash(IntegrityHash iHash) { }
 

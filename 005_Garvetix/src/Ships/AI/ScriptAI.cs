@@ -68,12 +68,12 @@ namespace Garvetix.Ships.AI
 
 		private void Move(Vector2 loc, Direction? rot)
 		{
-			Ship.Commands.GiveCommand(new Commands.MoveCommand(Ship, loc, rot, false, false), false, false);
+			Ship.Commands.EnqueueCommand(new Commands.MoveCommand(Ship, Ship.Commands.AllocGlobalCommandID(), loc, rot, false, false));
 		}
 
 		private void Attack(Ship target)
 		{
-			Ship.Commands.GiveCommand(new Commands.AttackCommand(Ship, target, false), false, false);
+			Ship.Commands.EnqueueCommand(new Commands.AttackCommand(Ship, Ship.Commands.AllocGlobalCommandID(), target, false, false, false));
 		}
 	}
 

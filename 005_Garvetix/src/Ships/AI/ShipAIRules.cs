@@ -80,7 +80,7 @@ namespace Garvetix.Ships.AI
 			// ID is not a serialized field; it is taken from the "Key" custom object of the serial
 			// operation currently running, so these rules only get an ID when read through that
 			// operation.
-			ID = (ID<ShipAIRules>)SerialState.CurrentOperation.GetCustomObject("Key");
+			ID = (ID<ShipAIRules>)SerialState.CurrentOperation.GetCustomObject<object>("Key");
 		}
 	}
 }

@@ -72,6 +72,18 @@ namespace Garvetix.Ships.Blueprints {
 			LoadSaveData(saveData, default);
 		}
 
+		/// <summary>
+		/// Plans the doors of <paramref name="saveData"/>, each moved by <paramref name="offset"/> (a
+		/// door saved without a type is the ship's default door); they are forced in, as the saved
+		/// parts may not all be planned yet.
+		/// </summary>
+		public void LoadSaveData(DoorSaveData[] saveData, IntVector2 offset) {
+			if(saveData == null) throw new ArgumentNullException(nameof(saveData));
+			foreach(var dsd in saveData) {
+				CreateBlueprintDoor(dsd.ID is { } id ? Ship.Rules.DoorsByID[id] : Ship.Rules.DefaultDoor, new DoorLocation(dsd.Location.Cell + offset, dsd.Location.Orientation), true);
+			}
+		}
+
 		public BlueprintDoor CreateBlueprintDoor(DoorRules rules, DoorLocation loc, bool force = false) {
 			var door = new BlueprintDoor(rules, loc);
 			AddBlueprintDoor(door, force);

@@ -376,7 +376,7 @@ internal class BuffManager
 			value = Mathx.Pow(value.Value, this.BuffType.Exponent) * this.BuffType.Multiplier + this.BuffType.BaseValue;
 
             var minValue = BuffType.MinValue;
-            if (receiver.MinBuffValues?.TryGetValue(BuffType.BuffID, out var minValueBuffValue) == true)
+            if (receiver.MinBuffValues?.TryGetValue(new Data.ID<BuffType>(BuffType.BuffID), out var minValueBuffValue) == true)
             {
                 // A receiver's own limits can only narrow the buff type's range: the higher
                 // minimum and the lower maximum win.
@@ -384,7 +384,7 @@ internal class BuffManager
             }
 
             var maxValue = BuffType.MaxValue;
-            if (receiver.MaxBuffValues?.TryGetValue(BuffType.BuffID, out var maxValueBuffValue) == true)
+            if (receiver.MaxBuffValues?.TryGetValue(new Data.ID<BuffType>(BuffType.BuffID), out var maxValueBuffValue) == true)
             {
                 maxValue = Mathx.Min(maxValue, maxValueBuffValue);
             }

@@ -14,7 +14,7 @@ namespace Garvetix.Ships.Buffs
 		{
 		   // The ID is taken from the key this entry is read under, not from a serialized field.
 		   // This is also why it is not hashed.
-		   BuffID = (string)Halfling.Serialization.SerialState.CurrentOperation.GetCustomObject("Key");
+		   BuffID = Halfling.Serialization.SerialState.CurrentOperation.GetCustomObject<string>("Key");
 		   reader.ReflectiveRead(this);
 		}
 

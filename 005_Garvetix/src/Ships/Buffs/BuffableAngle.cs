@@ -101,7 +101,7 @@ internal struct BuffableAngle
         // reset above.
         if (source is OTFieldNode)
         {
-            BaseValue = s.Read<Angle>(source, dest: member);
+            BaseValue = s.Read<Angle>(source, member: member);
         }
         else
         {

@@ -47,6 +47,8 @@ internal struct BuffableFloat
     public float MaxValue;
 
     public readonly bool IsBuffable => BuffType != null;
+    /// <summary>Zero and not buffable, so the value can never be anything but 0.</summary>
+    public readonly bool IsDefault => !IsBuffable && BaseValue == 0f;
     
     /// <summary>
     /// Open limits of minus and plus infinity mean the clamp never changes any result.
@@ -102,7 +104,7 @@ internal struct BuffableFloat
             
         if (source is OTFieldNode)
         {
-            BaseValue = s.Read<float>(source, dest: member);
+            BaseValue = s.Read<float>(source, member: member);
         }
         else
         {

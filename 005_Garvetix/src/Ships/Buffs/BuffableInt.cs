@@ -102,7 +102,7 @@ internal struct BuffableInt
 
         if (source is OTFieldNode)
         {
-            BaseValue = s.Read<int>(source, dest: member);
+            BaseValue = s.Read<int>(source, member: member);
         }
         else
         {

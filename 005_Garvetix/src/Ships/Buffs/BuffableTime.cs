@@ -113,7 +113,7 @@ namespace Garvetix.Ships.Buffs
                 // a copy of an unboxed struct would be lost, so the box is copied back below.
                 object thisBoxed = this;
                 s.ReflectiveRead(source, thisBoxed,
-                    progressTracker: progressTracker, member: member);
+                    progressTracker: progressTracker, dest: member);
                 this = (BuffableTime)thisBoxed;
 
                 // The ID is resolved only after the reflective read has set it; bare values keep

@@ -30,10 +30,64 @@ abstract class CommandContext {
     public class ShipContext : CommandContext {
         readonly public Ship Target;
 
+        public Ship Ship => Target;
+
         public ShipContext(Ship target) {
             if(target is null) throw new ArgumentNullException(nameof(target));
 
             Target = target;
+        }
+    }
+
+    /// <summary>
+    /// A part of a ship under the cursor, for part tools (salvage).
+    /// </summary>
+    public class PartContext : CommandContext {
+        readonly public Parts.Part Part;
+
+        public PartContext(Parts.Part part) {
+            if(part is null) throw new ArgumentNullException(nameof(part));
+
+            Part = part;
+        }
+    }
+
+    /// <summary>
+    /// A resource nugget floating in space, to collect.
+    /// </summary>
+    public class NuggetContext : CommandContext {
+        readonly public Garvetix.Resources.Nugget Nugget;
+
+        public NuggetContext(Garvetix.Resources.Nugget nugget) {
+            if(nugget is null) throw new ArgumentNullException(nameof(nugget));
+
+            Nugget = nugget;
+        }
+    }
+
+    /// <summary>
+    /// A doodad (a point of interest ...) under the cursor.
+    /// </summary>
+    public class DoodadContext : CommandContext {
+        readonly public Simulation.Doodads.Doodad Doodad;
+
+        public DoodadContext(Simulation.Doodads.Doodad doodad) {
+            if(doodad is null) throw new ArgumentNullException(nameof(doodad));
+
+            Doodad = doodad;
+        }
+    }
+
+    /// <summary>
+    /// A landmark still in stasis (it has no ship yet), such as an FTL point to jump to.
+    /// </summary>
+    public class StasisLandmarkContext : CommandContext {
+        readonly public Special.StasisLandmark Landmark;
+
+        public StasisLandmarkContext(Special.StasisLandmark landmark) {
+            if(landmark is null) throw new ArgumentNullException(nameof(landmark));
+
+            Landmark = landmark;
         }
     }
 }

@@ -230,9 +230,10 @@ namespace Garvetix.Ships.Commands
 		/// <summary>
 		/// Confirmed commands go after the last confirmed one, ahead of any unconfirmed tail;
 		/// unconfirmed ones always go at the end. Without append, only the matching group is
-		/// cleared or hidden.
+		/// cleared or hidden. By default (the simulation's own orders) the command replaces the
+		/// confirmed queue.
 		/// </summary>
-		public void EnqueueCommand(Command command, bool append, bool confirmed)
+		public void EnqueueCommand(Command command, bool append = false, bool confirmed = true)
 		{
 			if (confirmed)
 			{

@@ -23,6 +23,15 @@ namespace Garvetix.Ships.Commands
 		
 		[Serialize, PortableHash]
 		public WeaponTargetRules WeaponTarget;
+		
+		/// <summary>
+		/// Only games with gates and local jumps (career) need these, so data may leave them out.
+		/// </summary>
+		[Serialize(Optional = true), PortableHash]
+		public FtlGateJumpCommandRules FtlGateJump;
+		
+		[Serialize(Optional = true), PortableHash]
+		public FtlLocalJumpCommandRules FtlLocalJump;
 	}
 	
 	[ReflectiveSerialization(Explicit = true), ReflectivePortableHashing(Explicit = true)]

@@ -78,6 +78,10 @@ abstract partial class CommandWidget
 		return Rules.StateNoneSprite;
 	}
 
-	protected abstract Vector2   GetWorldLocation(Vector2 origin);
+	/// <summary>
+	/// By default the handle stands where the order (or the copy being adjusted) ends.
+	/// </summary>
+	protected virtual Vector2    GetWorldLocation(Vector2 origin)
+		=> (Command.AdjustmentCommand ?? Command).GetNextCommandOrigin(origin);
 	protected abstract Direction GetWorldRotation(Vector2 origin);
 }

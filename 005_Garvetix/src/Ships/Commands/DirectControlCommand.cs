@@ -29,7 +29,7 @@ class DirectControlCommand : Command, IAttackCommand
 	/// <summary>
 	/// Serialized under the name FireOnlyWeapons and may be null.
 	/// </summary>
-	[Serialize(Alias = "FireOnlyWeapons", Optional = true, OverrideSerializer = typeof(DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+	[Serialize(Alias = "FireOnlyWeapons", Optional = true, OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer), OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 	private HashSet<IntVector2> _fireOnlyWeapons;
 	public IReadOnlyCollection<IntVector2> FireOnlyWeapons
 		=> _fireOnlyWeapons;
@@ -61,7 +61,7 @@ class DirectControlCommand : Command, IAttackCommand
 	  int                      fireWeaponsFlags,
 	  HashSet<IntVector2>      fireOnlyWeapons,
 	  Ship                     shipTarget,
-	  IntVector2?              aimAssistTargetLoc) : base(ship, id)
+	  IntVector2?              aimAssistTargetLoc) : base(ship, id, false)
 	{
 		Flags = flags;
 		DesiredRotation = desiredRot;
@@ -185,6 +185,34 @@ class DirectControlCommand : Command, IAttackCommand
 		else if((Flags & DirectControlFlags.AutoBreak) != 0)
 			value = -Ship.Physics.Body.AngularVelocity * Ship.Rules.RetroAngularVelocityCalculateFactor;
 		return value;
+	}
+
+	/// <summary>
+	/// Forward and reverse run along the ship's flight direction, strafing across it; each pair
+	/// cancels to nothing when both are held. The thrust asked for is the ship's maximum in that
+	/// direction; with nothing held, auto-brake works against the current velocity.
+	/// </summary>
+	Vector2 GetLinearSRA()
+	{
+		float forward = 0, right = 0;
+		if((Flags & DirectControlFlags.Forward) != 0)
+			forward += 1;
+		if((Flags & DirectControlFlags.Reverse) != 0)
+			forward -= 1;
+		if((Flags & DirectControlFlags.StrafeRight) != 0)
+			right += 1;
+		if((Flags & DirectControlFlags.StrafeLeft) != 0)
+			right -= 1;
+
+		var dir = Vector2.FromAngle(Ship.FlightDirection) * forward + Vector2.FromAngle(Ship.FlightDirection + Mathx.HalfPi) * right;
+		if(dir.LengthSquared > 0)
+		{
+			dir /= dir.Length;
+			return dir * Ship.Thrusters.CalculateMaximumAccelerationAndRampTimeCached(dir.X, dir.Y).Item1 * Ship.Rules.VelocityCalculateFactor;
+		}
+		if((Flags & DirectControlFlags.AutoBreak) != 0)
+			return -Ship.Thrusters.GetCurrentSRV().XY * Ship.Rules.RetroVelocityCalculateFactor;
+		return Vector2.Zero;
 	}
 
 	protected override float GetPredictedArrivalTime(Command whoIsAsking) => 0f;

@@ -61,6 +61,22 @@ namespace Garvetix.Ships.Commands
       AllowJunkTargets = target.IsJunk;
     }
 
+    /// <summary>
+    /// For the orders the simulation gives itself (AI, formations): confirmed at once.
+    /// </summary>
+    public FollowCommand(Ship ship, CommandID id, Ship target, bool collisionAvoidance)
+      : this(ship, id, target, collisionAvoidance, false)
+    {
+    }
+
+    /// <summary>
+    /// As above; any avoidance flag turns avoidance on.
+    /// </summary>
+    public FollowCommand(Ship ship, CommandID id, Ship target, CollisionAvoidanceFlags collisionAvoidance)
+      : this(ship, id, target, collisionAvoidance != CollisionAvoidanceFlags.None, false)
+    {
+    }
+
     [GenericConstructor]
     protected FollowCommand(GenericSerialReader reader)
       : base(reader)
@@ -443,6 +459,43 @@ namespace Garvetix.Ships.Commands
         throw new InvalidOperationException(
             "Follow command wasn't registered on the ship.");
     }
+
+    /// <summary>
+    /// Gathers <paramref name="ships"/> into a formation as they stand: the leader (see
+    /// CompareAdHocFormationLeaders) gets no order, and each other ship follows it at its present
+    /// distance, angle and rotation relative to the leader. With <paramref name="requireNearby"/>
+    /// only ships near the leader join.
+    /// </summary>
+    internal static List<FollowCommand> CreateAdHocFormationCommands(IEnumerable<Ship> ships, bool collisionAvoidance, bool isTentative, bool requireNearby)
+    {
+      if (ships == null)
+        throw new ArgumentNullException(nameof(ships));
+
+      var sorted = new List<Ship>(ships);
+      sorted.Sort(CompareAdHocFormationLeaders);
+      var ret = new List<FollowCommand>();
+      if (sorted.Count < 2)
+        return ret;
+
+      var leader = sorted[0];
+      for (int i = 1; i < sorted.Count; i++)
+      {
+        var ship = sorted[i];
+        if (requireNearby && !AreShipsNearForAdHocFormation(leader, ship))
+          continue;
+
+        ret.Add(new FollowCommand(ship, ship.Commands.AllocLocalCommandID(), leader, collisionAvoidance, isTentative)
+        {
+          FollowRadius                = ship.WorldCenter.DistanceTo(leader.WorldCenter),
+          FollowAngle                 = leader.WorldCenter.DirectionTo(ship.WorldCenter) - leader.WorldRotation,
+          UseWorldRelativeFollowAngle = false,
+          RotationMode                = FollowRotationMode.TargetRotationRelative,
+          Rotation                    = ship.WorldRotation - leader.WorldRotation,
+        });
+      }
+      return ret;
+    }
+
 
     internal static bool AreShipsNearForAdHocFormation(Ship s1, Ship s2)
     {

@@ -5,6 +5,7 @@ using Garvetix.Graphics;
 using Garvetix.Simulation.Overlays;
 using Garvetix.Game.Multiplayer;
 using Garvetix.GalaxyMap;
+using Halfling;
 using Halfling.Input;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -47,7 +48,19 @@ namespace Garvetix.Ships.Commands {
     [SerialDerivedType(TypeName = "FtlGateJump")]
     class FtlGateJumpCommand : BaseFollowCommand {
         
-        public override FtlGateJumpCommandRules Rules => GameApp.Rules.Commands.FtlGateJump;
+        public new FtlGateJumpCommandRules Rules => GameApp.Rules.Commands.FtlGateJump;
+
+        /// <summary>
+        /// What the ship steers round; any flag turns the follow's avoidance on.
+        /// </summary>
+        [Serialize(Optional = true)]
+        public CollisionAvoidanceFlags CollisionAvoidanceFlags { get; set; }
+
+        /// <summary>
+        /// The jump waits until the ship's crew are back aboard.
+        /// </summary>
+        [Serialize(Optional = true)]
+        public bool WaitForCrew { get; set; }
         /// <summary>
         /// No other command may be queued alongside a gate jump.
         /// </summary>
@@ -62,8 +75,10 @@ namespace Garvetix.Ships.Commands {
         public MapNode? DestinationNode => FtlGate.GetGate(Target)?.DestinationNode;
 
 
-        public FtlGateJumpCommand(Ship ship, CommandID id, Ship gateShip, CollisionAvoidanceFlags collisionAvoidance, bool isTentative, bool waitForCrew = false)
-            : base(ship, id, gateShip, collisionAvoidance, isTentative, waitForCrew) {
+        public FtlGateJumpCommand(Ship ship, CommandID id, Ship gateShip, CollisionAvoidanceFlags collisionAvoidance = CollisionAvoidanceFlags.All, bool isTentative = false, bool waitForCrew = false)
+            : base(ship, id, gateShip, collisionAvoidance != CollisionAvoidanceFlags.None, isTentative) {
+            CollisionAvoidanceFlags = collisionAvoidance;
+            WaitForCrew = waitForCrew;
             // By default it'll stay at its current distance to the gate ship, but no farther out than the distance given by DefaultDistRadiusFactor
             var defaultDist = ship.WorldBoundingRadius + gateShip.WorldBoundingRadius + Rules.DefaultDistRadiusFactor * Mathx.Max(ship.WorldBoundingRadius, gateShip.WorldBoundingRadius);
             // The follow radius is the smaller of the current distance and the default. For
@@ -139,13 +154,13 @@ namespace Garvetix.Ships.Commands {
 
         protected override Color GetCommandColor() => Rules.CommandColor;
 
+        protected override BaseFollowCommandRules GetBaseFollowCommandRules() => Rules;
+
         /// <summary>
         /// Pressing the input button inverts the user setting. Without a target, the world-relative
         /// angle is always used.
         /// </summary>
-        protected override bool PreferWorldRelativeFollowAngle() => (bool)(InputButton)Garvetix.Input.Inputs.Game.WorldRelativeFollowAngle != Settings.PreferWorldRelativeFollowAngle || !HasTarget;
-
-        protected override bool ShouldUseRadiusStrafeMode() => false;
+        protected override bool PreferWorldRelativeFollowAngle() => (bool)(InputButton)Garvetix.Input.Inputs.Game.WorldRelativeFollowAngle != Settings.PreferWorldRelativeFollowAngle || !Target.IsWithinSightOfTeam(Ship.Metadata.Team);
 
         protected override bool ShouldUseOrbitMode() => false;
 

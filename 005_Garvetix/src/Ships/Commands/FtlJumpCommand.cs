@@ -54,10 +54,10 @@ namespace Garvetix.Ships.Commands
       Vector2 pos = Ship.Physics.WorldCenter;
       // The jump heading is the map direction from the current node to the destination node, not
       // anything in world space.
-      Direction? rot = Game.DestinationMapNode == null
+      Direction? rot = Game.DestinationMapNode.Confirmed == null
                      ? null
                      : Game.CurrentMapNode.Location
-                       .DirectionTo(Game.DestinationMapNode.Location);
+                       .DirectionTo(Game.DestinationMapNode.Confirmed.Location);
       return (pos, rot);
     }
 
@@ -67,7 +67,7 @@ namespace Garvetix.Ships.Commands
     {
       dests.Add((Ship.Location,
                  Game.CurrentMapNode.Location
-                     .DirectionTo(Game.DestinationMapNode.Location),
+                     .DirectionTo(Game.DestinationMapNode.Displayed!.Location),
                  PlayerTimeGiven,
                  Settings.GetCurrentPlayerColor()));
     }
@@ -78,7 +78,7 @@ namespace Garvetix.Ships.Commands
       // Thrusters are driven toward the heading relative to the flight direction, keeping the ship
       // at its center so it only turns.
       Direction dest = Game.CurrentMapNode.Location
-                           .DirectionTo(Game.DestinationMapNode!.Location)
+                           .DirectionTo(Game.DestinationMapNode.Confirmed!.Location)
                      - (Angle)Ship.FlightDirection;
 
       bool mainEngines   = true;

@@ -31,7 +31,7 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 
 	private IDisposable? _preloadDisposer;
 
-	public override FtlLocalJumpCommandRules Rules => GameApp.Rules.Commands.FtlLocalJump;
+	public new FtlLocalJumpCommandRules Rules => GameApp.Rules.Commands.FtlLocalJump;
 
 	[Serialize]
 	public ObjectID DestinationID { get; private init; }
@@ -60,7 +60,7 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 	}
 
 	public FtlLocalJumpCommand(Ship ship, CommandID id, ObjectID destinationID, bool waitForCrew = false)
-		: base(ship, id)
+		: base(ship, id, false)
 	{
 		DestinationID = destinationID;
 		WaitForCrew = waitForCrew;
@@ -159,16 +159,19 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 		return true;
 	}
 
-	public override void SetThrusterActivations(Time interval)
+	/// <summary>
+	/// The ship holds its place and turns its flight side toward the jump destination.
+	/// </summary>
+	public override void SetThrusterActivations()
 	{
 		if (!GetJumpDestination().HasValue)
 		{
 			return;
 		}
-		float rotationalSRA = GetDesiredRotationalSRA(interval, null, out var _);
-		Vector3 desiredSRA = new Vector3(GetDesiredLinearSRA(interval, Vector2.Zero, Angle.Zero, false, out var _, default(Vector2), 0f, default(Vector2), false, true), rotationalSRA);
-		base.Ship.Thrusters.CalculateDesiredSRA(desiredSRA, interval, ThrusterManager.ActivationRangeType.Normal);
-		base.Ship.Thrusters.CommitActivationLevels(interval);
+		var (loc, rot) = GetDestination();
+		bool adjustingPosition = true;
+		bool adjustingRotation = true;
+		SetThrusterActivations(loc, loc, rot, ref adjustingPosition, ref adjustingRotation);
 	}
 
 	public Vector2? GetJumpDestination(bool checkIsUsable = false)
@@ -271,7 +274,7 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 		SimRoot sim = base.Sim;
 		// Saving is blocked from the first delay until the ship is back in sim.Ships, so a save
 		// never captures it removed mid-transit.
-		GameSaveHandler.GameSavingUnblocker? gameSavingUnblocker = Game?.BlockGameSaving();
+		var gameSavingUnblocker = Game?.BlockGameSaving();
 		Direction direction;
 		bool isSelected;
 		try
@@ -312,7 +315,7 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 			// arrival area exists before the ship lands.
 			using (base.Ship.IsHumanPlayerShip ? sim.Stasis.ForceSpawnsNear(jumpDest) : null)
 			{
-				sim.Ships.Remove(base.Ship);
+				sim.Ships.Remove(base.Ship, dispose: false, handleLostShip: false);
 				List<Ship> jumpingShips = s_jumpingShips.GetOrCreateValue(sim);
 				jumpingShips.Add(base.Ship);
 				Ship ship = sim.Ships[DestinationID];
@@ -366,6 +369,8 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 			Rules.CourseLine.Draw(base.Ship.WorldCenter, valueOrDefault, color, base.Sim.Camera.UniformScale, (float)(-((Clock)App.Clock).Time) * Rules.CourseLineUOffsetSpeed * cameraScale);
 		}
 	}
+
+	protected override BaseCommandRules GetCommandRules() => Rules;
 
 	protected override Command CloneSubclass(CommandID newID)
 	{

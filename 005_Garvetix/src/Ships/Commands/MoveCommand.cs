@@ -9,6 +9,7 @@ using Halfling.Serialization.Generic;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Halfling.Timing;
 
 namespace Garvetix.Ships.Commands
 {
@@ -51,6 +52,14 @@ namespace Garvetix.Ships.Commands
 		[Serialize(Optional = true)]
 		public bool CollisionAvoidance { get; set; }
 
+		/// <summary>
+		/// The object the move heads for, when the location is that of an object that may not be a
+		/// ship yet (a station in stasis, a point of interest). Once a ship holds that ID, the move
+		/// is handed over to it (see <see cref="ReplaceMoveCommandsWith"/>).
+		/// </summary>
+		[Serialize(Optional = true)]
+		public Garvetix.Game.ObjectID? TargetObjectID { get; set; }
+
 		public MoveCommandRules Rules => GameApp.Rules.Commands.Move;
 		
 		public MoveCommand( Ship ship, CommandID id, Vector2? location, Direction? rotation, bool collisionAvoidance, bool isTentative, bool forceDestinationRotation = false ) : base( ship, id, isTentative )
@@ -74,6 +83,13 @@ namespace Garvetix.Ships.Commands
 			
 			AddWidgets();
 		}
+
+		/// <summary>
+		/// For the orders the simulation gives itself (AI, spawns): confirmed at once; any avoidance
+		/// flag turns avoidance on.
+		/// </summary>
+		public MoveCommand( Ship ship, CommandID id, Vector2? location = null, Direction? rotation = null, CollisionAvoidanceFlags collisionAvoidance = CollisionAvoidanceFlags.All )
+			: this( ship, id, location, rotation, collisionAvoidance != CollisionAvoidanceFlags.None, false ) { }
 
 		[GenericConstructor]
 		protected MoveCommand( GenericSerialReader reader ) : base( reader )
@@ -105,6 +121,10 @@ namespace Garvetix.Ships.Commands
 
 			ForceDestinationRotation.GetIntegrityHash( iHash );
 			CollisionAvoidance.GetIntegrityHash( iHash );
+			if( TargetObjectID.HasValue )
+				TargetObjectID.Value.GetIntegrityHash( iHash );
+			else
+				0.GetIntegrityHash( iHash );
 		}
 		
 		public override bool IsSatisfied()
@@ -157,6 +177,20 @@ namespace Garvetix.Ships.Commands
 			=> ( (MoveCommand)AdjustmentCommand ?? this ).Location ?? Ship.WorldCenter;
 
 		public override (Vector2, Direction?) GetDestination() => (Location ?? Ship.Physics.WorldCenter, GetWorldRotation());
+
+		/// <summary>
+		/// One ghost, at the location (or the origin, when there is none), turned to the wanted
+		/// rotation or else along the way from the origin.
+		/// </summary>
+		public override void GetWorldDestinations( List<(Vector2, Direction, Time, Halfling.Graphics.Color)> dests, Vector2 origin )
+		{
+			var command = (MoveCommand)AdjustmentCommand ?? this;
+			var loc = command.Location ?? origin;
+			var rot = command.GetWorldVisualRotation() ?? ( origin != loc ? origin.DirectionTo( loc ) - Ship.FlightDirection : (Direction)Ship.Rotation );
+			dests.Add( (loc, rot, PlayerTimeGiven, Settings.GetCurrentPlayerColor()) );
+		}
+
+		protected override float GetPredictedArrivalTime( Command whoIsAsking ) => Location.HasValue ? EstimateTravelTime( Location.Value ) : 0;
 
 		public override Direction? GetCurrentIntendedRotation()
 		{
@@ -223,8 +257,35 @@ namespace Garvetix.Ships.Commands
 		/// </summary>
 		protected override Command CloneSubclass( CommandID newID ) => new MoveCommand( Ship, newID, Location, Rotation,
 			CollisionAvoidance, false, ForceDestinationRotation ) {
-			RotationTarget = RotationTarget, ForceDestinationRotation = ForceDestinationRotation, CollisionAvoidance = CollisionAvoidance
+			RotationTarget = RotationTarget, ForceDestinationRotation = ForceDestinationRotation, CollisionAvoidance = CollisionAvoidance,
+			TargetObjectID = TargetObjectID
 		};
+
+		/// <summary>
+		/// Every ship's move toward <paramref name="objectID"/> becomes an order to follow
+		/// <paramref name="ship"/>, the ship that now holds that ID, in the same place of its queue.
+		/// Ships are gone through in the simulation's order, so every peer allocates the new IDs
+		/// alike.
+		/// </summary>
+		public static void ReplaceMoveCommandsWith( Garvetix.Game.ObjectID objectID, Ship ship )
+		{
+			if( ship == null ) throw new ArgumentNullException( nameof( ship ) );
+			using var moves = TempList<MoveCommand>.Alloc();
+			foreach( var other in ship.Sim.Ships.AllShips.ToArray() )
+			{
+				if( other == ship ) continue;
+				moves.Clear();
+				foreach( var command in other.Commands )
+					if( command is MoveCommand move && move.TargetObjectID == objectID )
+						moves.Add( move );
+				foreach( var move in moves )
+				{
+					var follow = new FollowCommand( other, other.Commands.AllocGlobalCommandID(), ship, move.CollisionAvoidance, false );
+					other.Commands.InsertCommandBefore( follow, move, move.IsConfirmed );
+					other.Commands.RemoveCommand( move );
+				}
+			}
+		}
 		protected override void InputImpl( Vector2 origin, Vector2 worldMouseLoc, Vector2 screenMouseLoc, Vector2? originScreenMouseLoc,
 			float cameraScale, float pixelToWorldScale, bool appendMode, ref Command replacementCommand ) => AdjustmentCommand = null;
 

@@ -5,6 +5,7 @@ using Garvetix.Data;
 using Garvetix.Resources;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Resources;
+using Garvetix.Ships.Crew.Jobs;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;

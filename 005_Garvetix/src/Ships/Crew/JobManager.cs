@@ -36,6 +36,7 @@ namespace Garvetix.Ships.Crew
         public IdleJob IdleJob { get; } = new IdleJob();
 
         readonly Queue<Job> _jobs = new Queue<Job>();
+        readonly HashSet<PartComponent> _idleStations = new HashSet<PartComponent>();
         /// <summary>
         /// Results of the parallel search, applied on the update thread in the order the searches
         /// dequeued their jobs.
@@ -86,9 +87,64 @@ namespace Garvetix.Ships.Crew
             }
             if (Sim != null) { ((IJobMembers)job).OnRemovingFromSim(); }
             ((IJobMembers)job).OnRemovingFromShip();
-            _jobs.Remove(job);
+            // A queue has no Remove: it is cycled once, every other job queued again in its order.
+            for (var i = _jobs.Count; i > 0; i--)
+            {
+                var queued = _jobs.Dequeue();
+                if (queued != job) { _jobs.Enqueue(queued); }
+            }
 
             JobRemoved?.Invoke(job);
+        }
+
+        /// <summary>
+        /// Ends a transfer job whose load can no longer reach its sink: its crew are released at
+        /// once, the job is removed (a manual one also from its ship's resource manager), and each
+        /// released crewman drops what it still carries.
+        /// </summary>
+        public void CancelJobAndDrop(ResourceTransferJob job)
+        {
+            if (job == null) { throw new ArgumentNullException(nameof(job)); }
+            if (job.Ship != Ship) { throw new InvalidOperationException("The specified job does not belong to the ship."); }
+            using (var crew = TempList<CrewSoul>.Alloc(job.AssignedCrew))
+            {
+                for (var i = crew.Count - 1; i >= 0; i--)
+                {
+                    job.UnassignCrew(crew[i]);
+                }
+                if (job.IsManual) { Ship.Resources.RemoveManualTransferJob(job); }
+                else { RemoveJob(job); }
+                foreach (var crewman in crew)
+                {
+                    crewman.DiscardCarriedResources();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Queues a job again as if newly added, keeping its crew, so the crew search hands it out
+        /// with its changed request (the remove-and-add that ResourceManager.SalvagePart also does).
+        /// </summary>
+        public void RevertJobToPending(Job job)
+        {
+            RemoveJob(job);
+            AddJob(job);
+        }
+
+        /// <summary>Part components where idle crew may wait, as CrewIdler adds and removes them.</summary>
+        public IReadOnlyCollection<PartComponent> IdleStations => _idleStations;
+
+        /// <summary>Adding a station twice keeps it once.</summary>
+        public void AddIdleStation(PartComponent station)
+        {
+            if (station == null) { throw new ArgumentNullException(nameof(station)); }
+            _idleStations.Add(station);
+        }
+
+        public void RemoveIdleStation(PartComponent station)
+        {
+            if (station == null) { throw new ArgumentNullException(nameof(station)); }
+            _idleStations.Remove(station);
         }
 
         public bool HasJobsForPart(Part part)

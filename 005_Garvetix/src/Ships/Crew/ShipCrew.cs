@@ -323,7 +323,7 @@ namespace Garvetix.Ships.Crew {
 				// A path still waiting to be registered has not been handed to the ship's paths,
 				// so it is only dropped, not released.
 				if((_updateFlags & UpdateFlags.RegisterPath) == 0) {
-					this.Ship.Paths.ReleasePath(_path, false);
+					this.Ship.Paths.ReleasePath(_path);
 				}
 				_path = null;
 			}
@@ -350,7 +350,7 @@ namespace Garvetix.Ships.Crew {
 			CurrentPart = null;
 			CurrentOpenedDoor = null;
 			if(HasPath) {
-				this.Ship.Paths.ReleasePath(_path, false);
+				this.Ship.Paths.ReleasePath(_path);
 				_path = null;
 			}
 			CarriedResource carriedRes = Soul.CarriedResource;

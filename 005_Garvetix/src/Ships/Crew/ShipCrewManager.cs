@@ -56,6 +56,8 @@ internal partial class ShipCrewManager : PermanentShipComponent, ShipCrew.IShipC
         TotalCrewCapacity + (Ship.OptionalConstructionManager?.CrewCapacityDelta ?? 0);
 
     public int RemainingCrewCapacity => TotalCrewCapacity - _assigned.Count;
+    /// <summary>The ship's own crew, aboard or not.</summary>
+    public int Count => _assigned.Count;
     public int RemainingCrewCapacityWithConstruction => TotalCrewCapacityWithConstruction - _assigned.Count;
 
     public int TotalMoneyValue => _assigned.Count * Rules.CostPerCrew;
@@ -220,7 +222,7 @@ internal partial class ShipCrewManager : PermanentShipComponent, ShipCrew.IShipC
         CrewAssigned?.Invoke(this, crew);
     }
 
-    public void UnassignCrew(CrewSoul crew, bool killed, bool removeFromJob = true)
+    public void UnassignCrew(CrewSoul crew, bool killed = false, bool removeFromJob = true)
     {
         if (crew == null) {
             throw new ArgumentNullException(nameof(crew));
@@ -339,6 +341,10 @@ internal partial class ShipCrewManager : PermanentShipComponent, ShipCrew.IShipC
         }
         return origCount - count;
     }
+
+    public void Clear() => DeleteAllAssigned();
+    public int RemoveRandomCrew(int count) => DeleteRandomAssigned(count);
+    public int CreateCrewmenAtRandomParts(int count, Queue<CrewSoul>? soulCache = null) => CreateCrewsAtRandomParts(count, soulCache);
 
     public void AdjustCrewPopulation()
     {

@@ -32,7 +32,7 @@ namespace Garvetix.Ships.Doors
 		public event EventHandler<EventArgs> Matched;
 		public event EventHandler<EventArgs> Unmatched;
 		
-		public Door(DoorRules rules, DoorLocation loc) : base(rules, loc) { }
+		public Door(DoorRules rules, DoorLocation loc, DoorFlags flags = DoorFlags.None) : base(rules, loc) { Flags = flags; }
 
 		[GenericConstructor]
 		protected Door(GenericSerialReader reader)

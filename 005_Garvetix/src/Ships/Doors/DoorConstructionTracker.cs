@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using Garvetix.Crew;
 using Garvetix.Resources;
 using Garvetix.Data;
+using Halfling;
 
 namespace Garvetix.Ships.Doors;
 

@@ -57,7 +57,7 @@ internal class DoorRules
     public bool IsBuildable = true;
     /// <summary>The resources building the door takes (and deconstructing it gives back), by type.</summary>
     [Serialize(Optional = true), PortableHash]
-    public (ID<ResourceRules>, int)[] Resources = Array.Empty<(ID<ResourceRules>, int)>();
+    public (ID<ResourceRules> Resource, int Number)[] Resources = Array.Empty<(ID<ResourceRules>, int)>();
     [Serialize(Optional = true)]
     public MultiMediaEffectRules ConstructionFinishedMediaEffects;
     [Serialize(Optional = true)]
@@ -162,6 +162,24 @@ internal class DoorRules
             DoorOrientation.Vertical => VerticalDoorSize,
             _ => throw new NotSupportedException($"Unknown DoorOrientation '{orientation}'.")
         };
+    }
+
+    /// <summary>
+    /// Draws the door's blueprint sprite centered on <paramref name="center"/> (moved by the
+    /// sprite's offset), turned <paramref name="radians"/> and tinted <paramref name="color"/>,
+    /// with the ship's normal blueprint material, or the invalid one when
+    /// <paramref name="valid"/> is false.
+    /// </summary>
+    public void DrawBlueprint(Vector2 center, float radians, DoorOrientation orientation, Color color, bool valid)
+    {
+        var atlasSprite = GetBlueprintAtlasSprite(orientation);
+        Rect rect = Rect.CenteredOn(center + atlasSprite.Offset, atlasSprite.Size);
+        var quad = new AtlasQuad(rect, radians, 1f, (float)atlasSprite.GetAnimationStartTime(null), atlasSprite, 0);
+        quad.MultiplyColor(color);
+        App.Graphics.SetToMaterial(valid ? ShipRules.Blueprints.Material : ShipRules.Blueprints.InvalidMaterial);
+        // The texture is the atlas page of the sprite's sub-layer.
+        App.Graphics.Texture = ShipRules.Blueprints.AtlasTextures[atlasSprite.SubLayerIndex];
+        App.Graphics.Draw(ref quad);
     }
 
     public ITextProvider GetTooltipText()

@@ -174,10 +174,9 @@ namespace Garvetix.Ships.Fire
 
             // Throws if no fire exists at loc.
             var state = _firesByLoc[loc];
-            // Crew are reassigned before the job leaves the job list, so nobody keeps working on a
+            // Crew are released as the job leaves the job list, so nobody keeps working on a
             // removed job.
-            state.Job.ReassignCrew();
-            Ship.Jobs.RemoveJob(state.Job);
+            Ship.Jobs.RemoveJob(state.Job, true);
             _firesByLoc.Remove(loc);
             // List.Remove is linear in the number of fires.
             _fireLocs.Remove(loc);
@@ -195,6 +194,30 @@ namespace Garvetix.Ships.Fire
             (Ship.Parts[loc, PartRectType.Physical] as IPartMembers)
                 ?.OnFireRemoved();
             FireRemoved?.Invoke(loc);
+        }
+
+        /// <summary>Puts out every fire, oldest first, as RemoveFire does one.</summary>
+        public void ClearFires()
+        {
+            // Copied first because RemoveFire changes the list during the loop.
+            using (var locs = TempList<IntVector2>.Alloc(_fireLocs))
+            {
+                for (int i = 0; i < locs.Count; ++i)
+                    RemoveFire(locs[i]);
+            }
+        }
+
+        /// <summary>
+        /// The fires <paramref name="playerIndex"/> started no longer count as that player's: their
+        /// source becomes -5, no player.
+        /// </summary>
+        public void ClearAllFireSourcePlayer(int playerIndex)
+        {
+            foreach (var fire in _firesByLoc.Values)
+            {
+                if (fire.SourcePlayer == playerIndex)
+                    fire.SourcePlayer = -5;
+            }
         }
 
         public bool HasFireAt(IntVector2 loc) => _firesByLoc.ContainsKey(loc);
@@ -480,10 +503,10 @@ namespace Garvetix.Ships.Fire
             // dies.
             if (Rand.Single() < Rules.KillChancePerUpdate)
             {
-                var crewAtLoc = Ship.Crew.GetCrewAt(loc);
+                var crewAtLoc = Ship.Crew.GetCrewAt(loc.X, loc.Y);
                 for (int i = 0; i < crewAtLoc.Count; ++i)
                 {
-                    var crew = crewAtLoc[i];
+                    var crew = crewAtLoc[i].Soul;
                     if (Rules.ImmuneWhenCarryingExtinguisher)
                     {
                         if (crew.CarriedAmmo.QuantityOfType(

@@ -99,12 +99,45 @@ namespace Garvetix.Ships.Parts {
     /// </summary>
     protected virtual Direction GetRotation() {
       if (ChainedComponent != null) {
-        return ChainedComponent.GetParentRotationForChild(this) + (float) (Angle) Rules.Rotation;
+        return ChainedComponent.GetParentRotationForChild(this) + (float) (Angle) GetRulesRotation();
       }
-      return Part.TransformRotationFromRules(Rules.Rotation);
+      return Part.TransformRotationFromRules(GetRulesRotation());
     }
 
+    /// <summary>
+    /// A chained component sits at its rules location turned with its parent, from the place its
+    /// parent gives it. An unchained component is placed by the part itself.
+    /// </summary>
+    protected virtual Vector2 GetLocation() {
+      if (ChainedComponent != null) {
+        return ChainedComponent.GetParentLocationForChild(this)
+          + GetRulesLocation().RotateAroundOrigin((float) ChainedComponent.GetParentRotationForChild(this));
+      }
+      return Part.TransformPointFromRules(GetRulesLocation());
+    }
+
+    /// <summary>
+    /// Where the component sits and how it is turned in its part's (or parent's) frame: as its
+    /// rules say, unless a subclass moves it.
+    /// </summary>
+    protected virtual Vector2 GetRulesLocation() => Rules.Location;
+    protected virtual Direction GetRulesRotation() => Rules.Rotation;
+
     protected virtual void OnAttachedLocationChanged(object sender, EventArgs e) => InvalidateLocation();
+
+    /// <summary>
+    /// Turning the parent turns this component and moves it around the parent.
+    /// </summary>
+    protected virtual void OnAttachedRotationChanged(object sender, EventArgs e) {
+      InvalidateRotation();
+      InvalidateLocation();
+    }
+
+    /// <summary>
+    /// Location and Rotation are in ship space already.
+    /// </summary>
+    public Vector2 ShipLocation => Location;
+    public Direction ShipAngle => Rotation;
 
     protected virtual void OnLocationChanged() { }
     protected virtual void OnRotationChanged() { }

@@ -1,5 +1,4 @@
 using Garvetix.Data;
-using Garvetix.Extensions;
 using Garvetix.Game.Gui;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Crew;
@@ -70,7 +69,7 @@ namespace Garvetix.Ships.Parts
 		}
 
 		ITextProvider IGameObjectToolTip.ToolTipText => Rules.GetTooltipText();
-		RotRect IGameObjectToolTip.WorldRect => Ship.TransformShapeToWorld<RotRect>(Rect);
+		RotRect IGameObjectToolTip.WorldRect => Ship.TransformShapeToWorld(new RotRect((Halfling.Geometry.Rect)Rect, Direction.Zero));
 		/// <summary>
 		/// The tooltip's IsValid relies on Game being null once the part is destroyed.
 		/// </summary>

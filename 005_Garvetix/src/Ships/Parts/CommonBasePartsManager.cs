@@ -1131,6 +1131,14 @@ internal abstract partial class CommonBasePartsManager<TPart>
 	}
 
 	/// <summary>
+	/// The cross product of <paramref name="a"/> - <paramref name="o"/> and
+	/// <paramref name="b"/> - <paramref name="o"/>: above zero when o, a, b turn counterclockwise,
+	/// zero when they lie on one line.
+	/// </summary>
+	private static long Cross(IntVector2 o, IntVector2 a, IntVector2 b)
+		=> (long)(a.X - o.X) * (b.Y - o.Y) - (long)(a.Y - o.Y) * (b.X - o.X);
+
+	/// <summary>
 	/// Adds the outer corner points of the parts in this manager to a list of points.
 	/// </summary>
 	/// <param name="points">The result points, which will be sorted by <see cref="IntVector2.CompareTo(IntVector2)"/> after to be able to operate to get around corners and edges.</param>

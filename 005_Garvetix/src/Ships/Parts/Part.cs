@@ -86,6 +86,39 @@ internal partial class Part : CommonBasePart,
         }
     }
 
+    /// <summary>
+    /// A part of <paramref name="rules"/> with the components its rules give a built part (those
+    /// limited to another rotation left out), at full health, or at 1 health when
+    /// <paramref name="defaultToMinHealth"/>. With <paramref name="isDoingTempLightweightUpdate"/>
+    /// (a part placed only to be checked) only the lightweight components are made.
+    /// </summary>
+    public Part(PartRules rules, IntVector2 loc, int rot, bool spawnedFromDestroyed, bool defaultToMinHealth = false,
+        bool isDoingTempLightweightUpdate = false) : base(rules, loc, rot)
+    {
+        _components = new List<PartComponent>();
+        _componentsByID = new Dictionary<ID<PartComponentRules>, PartComponent>();
+        _contiguousPathSets = new List<(ContiguousPathSet set, IntRect subPart)>();
+        _crewPresent = new List<ShipCrew>();
+        CrewPresent = _crewPresent.AsReadOnly();
+        ContiguousPathSets = _contiguousPathSets.AsReadOnly();
+        SpawnedFromDestroyed = spawnedFromDestroyed;
+        if (spawnedFromDestroyed)
+            Flags |= PartFlags.SpawnedFromDestroyed;
+        p_health = defaultToMinHealth ? 1 : rules.MaxHealth;
+
+        using var components = TempList<PartComponent>.Alloc();
+        foreach (var component in rules.PhysicalComponents)
+        {
+            if (isDoingTempLightweightUpdate && !component.IncludeInLightweightBlueprintUpdates)
+                continue;
+            if (component.OnlyWithRotation.HasValue && component.OnlyWithRotation.Value != rot)
+                continue;
+            components.Add(component.CreateComponent());
+        }
+        if (components.Count > 0)
+            AddComponents(components);
+    }
+
     public event Action<Part, int, int>? HealthChanged;
     private readonly List<PartComponent> _components;
     private readonly Dictionary<ID<PartComponentRules>, PartComponent> _componentsByID;
@@ -149,6 +182,48 @@ internal partial class Part : CommonBasePart,
     }
     
     public bool IsDestroyed => Health == 0;
+
+    /// <summary>
+    /// How the part came to be and what is happening to it (built by a player, under construction,
+    /// salvaged...).
+    /// </summary>
+    public PartFlags Flags { get; set; }
+
+    public bool IsUnderConstruction => (Flags & PartFlags.UnderConstruction) != 0;
+
+    /// <summary>
+    /// Health lost.
+    /// </summary>
+    public int Damage => Rules.MaxHealth - Health;
+
+    /// <summary>
+    /// The part of the damage done by salvaging it (its resources were taken, not lost).
+    /// </summary>
+    public int SalvageDamage { get; set; }
+
+    /// <summary>
+    /// The share of the part's resources still to be had: its health plus what salvaging took.
+    /// </summary>
+    public float SalvageFraction => Mathx.Clamp01((float)(Health + SalvageDamage) / Rules.MaxHealth);
+
+    /// <summary>
+    /// The share of the part's health lost other than by salvaging (what a repair puts back).
+    /// </summary>
+    public float NonSalvageDamageFraction => (float)Mathx.Max(0, Damage - SalvageDamage) / Rules.MaxHealth;
+
+    /// <summary>
+    /// A built part is never flipped: mirroring picks another rotation or another part instead
+    /// (see <see cref="PartInfo.MirrorX"/>).
+    /// </summary>
+    public bool FlipX => false;
+
+    public Direction WorldDirection => Ship.TransformRotationToWorld(Direction);
+
+    public Vector2 WorldSize => (Vector2)Size * Ship.UniformScale;
+
+    public Vector2 DetWorldCenter => Ship.Physics.TransformPointToWorld(LocalCenter);
+
+    public Vector2 DetWorldPhysicalCenter => Ship.Physics.TransformPointToWorld(LocalPhysicalCenter);
     
     public float DamageFraction => 1 - (float)Health / Rules.MaxHealth;
     /// <summary>
@@ -351,6 +426,40 @@ internal partial class Part : CommonBasePart,
     /// This throws rather than returning null, both when the ID is absent and when the type does
     /// not match.
     /// </summary>
+    #region Resource supplier links
+    /// <summary>
+    /// Whether this part supplies <paramref name="target"/> (a link kept in the ship's metadata).
+    /// </summary>
+    public bool IsSupplierTargetingPart(Part target)
+    {
+        if (target == null) throw new ArgumentNullException(nameof(target));
+        return Ship.Metadata.ResourceSupplierTargets.Contains(new PartSaveData(this), new PartSaveData(target));
+    }
+
+    public bool DoesSupplierHaveTarget() => Ship.Metadata.ResourceSupplierTargets.ContainsKey(new PartSaveData(this));
+
+    /// <summary>
+    /// Adds the built parts this part supplies to <paramref name="targets"/>.
+    /// </summary>
+    public void GetSupplierTargets(ICollection<Part> targets)
+    {
+        if (targets == null) throw new ArgumentNullException(nameof(targets));
+        if (!Ship.Metadata.ResourceSupplierTargets.TryGetValues(new PartSaveData(this), out var saved))
+            return;
+        foreach (var psd in saved)
+        {
+            if (Ship.Parts.GetExactPart(psd) is Part target)
+                targets.Add(target);
+        }
+    }
+    #endregion
+
+    public bool TryGetComponent<T>(ID<PartComponentRules> id, out T component) where T : class
+    {
+        component = _componentsByID.TryGetValue(id, out var pc) ? pc as T : null;
+        return component != null;
+    }
+
     public T GetComponent<T>(ID<PartComponentRules> id) where T : class
     {
         if (_componentsByID.TryGetValue(id, out var component))
@@ -458,11 +567,12 @@ internal partial class Part : CommonBasePart,
     public async void SelfDestruct(Time minTime, Time maxTime) 
     {
         using var unblockSaving = Game.GetSavingUnblocker();
-        float seconds = Game.Rand.NextFloat(minTime.Sec, maxTime.Sec);
+        float seconds = Game.Rand.Single(minTime.Sec, maxTime.Sec);
 
         await Task.Delay((int)(seconds * 1000));
-            
-        this.Ship?.Parts.Damage(this, new Damage(Rules.Cost * Rules.SelfDestructDamageMultiplier * 0.02f, PenetrationValues.Full, PenetrationType.Unreal));
+
+        if (this.Ship != null)
+            OnHit((int)(Rules.Cost * Rules.SelfDestructDamageMultiplier * 0.02f));
     }
     
     /// <summary>
@@ -535,6 +645,17 @@ internal partial class Part : CommonBasePart,
         }
         return false;
     }
+
+    // Whether crew can walk from this part to another. The path sets of this version make no
+    // difference for airlocks, so the flag does not change the answer.
+    public bool HasPathTo(Part part, bool allowAirlockTraversal = true) => IsPathContiguousWith(part);
+
+    public bool HasPathTo(IntVector2 ourCell, Part part, bool allowAirlockTraversal = true) => IsPathContiguousWith(ourCell, part);
+
+    public bool HasPathTo(Part part, IntVector2 theirCell, bool allowAirlockTraversal = true) => IsPathContiguousWith(part, theirCell);
+
+    public bool HasPathTo(IntVector2 ourCell, Part part, IntVector2 theirCell, bool allowAirlockTraversal = true) =>
+        IsPathContiguousWith(ourCell, part, theirCell);
 
     public bool IsPathContiguousWith(Part part, IntVector2 theirCell)
     {

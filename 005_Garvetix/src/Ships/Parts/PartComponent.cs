@@ -112,6 +112,35 @@ namespace Garvetix.Ships.Parts
 
 		public virtual IEnumerable<Job> GetJobs() { return Enumerable.Empty<Job>(); }
 
+		/// <summary>
+		/// Plays <paramref name="mediaEffects"/> once at this component (its location and
+		/// rotation moved by <paramref name="locOffset"/> and <paramref name="rotOffset"/>) after
+		/// the sim step, at <paramref name="intensity"/> and the ship's roof opacity of the moment
+		/// of the call. With <paramref name="anchor"/> the effects follow the component as the
+		/// ship moves. Null effects, or a component outside a sim, play nothing.
+		/// </summary>
+		public void PlayOneShotMediaEffects(MultiMediaEffectRules mediaEffects, float intensity = 1f, bool anchor = false,
+			Vector2 locOffset = default, Angle rotOffset = default)
+		{
+			if (mediaEffects == null || Sim == null)
+				return;
+
+			var sim = Sim;
+			var loc = Ship.TransformPointToWorld(Location + locOffset.RotateAroundOrigin(Rotation));
+			var rot = Ship.TransformRotationToWorld(Rotation + rotOffset);
+			var roofOpacity = Ship.Renderer.RoofOpacity;
+			var buffs = Part.Buffs;
+			sim.EnqueueNonDeterministic(() =>
+			{
+				var node = MultiMediaEffectNode.Alloc(mediaEffects, sim, loc, rot, intensity);
+				node.Parameters.AddBuffs(buffs);
+				node.Parameters.RoofOpacity = roofOpacity;
+				if (anchor && Part != null)
+					node.SetAnchor(this, locOffset, rotOffset);
+				node.PlayOneShot();
+			});
+		}
+
 		public override string ToString() {
 			return $"{{{GetType()}, \"{Rules.ID}\"}}";
 		}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Garvetix.Data;
+using Garvetix.Resources;
 using Garvetix.Game;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts.Ammo;
@@ -96,6 +97,14 @@ namespace Garvetix.Ships.Parts
 			Enumerable.Empty<ID<AmmoRules>>();
 		public virtual IEnumerable<ID<AmmoRules>> CanBeAmmoSupplierTargetForTypes =>
 			Enumerable.Empty<ID<AmmoRules>>();
+
+		/// <summary>
+		/// Empty by default, so rules that do not override this supply and take no resource types.
+		/// </summary>
+		public virtual IEnumerable<ID<ResourceRules>> CanBeResourceSupplierForTypes =>
+			Enumerable.Empty<ID<ResourceRules>>();
+		public virtual IEnumerable<ID<ResourceRules>> CanBeResourceSupplierTargetForTypes =>
+			Enumerable.Empty<ID<ResourceRules>>();
 
 		/// <summary>
 		/// Requires the concrete type to carry SerialDerivedTypeAttribute; without it this throws a

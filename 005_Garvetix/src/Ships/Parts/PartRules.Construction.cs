@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using Garvetix.Data;
+using Garvetix.Resources;
 using Garvetix.Localization;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.Graphics;
@@ -52,6 +54,78 @@ namespace Garvetix.Ships.Parts
 		[Serialize(Optional = true)]
 		[PortableHash]
 		public ID<PartRules> TempConstructionPartPerTile;
+
+		/// <summary>The resources building the part takes (and deconstructing it gives back), by type,
+		/// its underlying parts' included.</summary>
+		[Serialize(Optional = true)]
+		[PortableHash]
+		public (ID<ResourceRules>, int)[] Resources = System.Array.Empty<(ID<ResourceRules>, int)>();
+
+		Dictionary<ID<ResourceRules>, int>? _resourcesByType, _resourcesMinusUnderlying;
+
+		/// <summary><see cref="Resources"/> summed by type.</summary>
+		public IReadOnlyDictionary<ID<ResourceRules>, int> ResourcesByType
+		{
+			get
+			{
+				if (_resourcesByType == null)
+				{
+					var byType = new Dictionary<ID<ResourceRules>, int>();
+					foreach (var (type, count) in Resources)
+						byType.AddCount(type, count);
+					_resourcesByType = byType;
+				}
+				return _resourcesByType;
+			}
+		}
+
+		/// <summary>The resources of the part itself: <see cref="ResourcesByType"/> without those of the
+		/// part laid under it (once, or once per tile).</summary>
+		public IReadOnlyDictionary<ID<ResourceRules>, int> ResourcesMinusUnderlying
+		{
+			get
+			{
+				if (_resourcesMinusUnderlying == null)
+				{
+					var own = new Dictionary<ID<ResourceRules>, int>(ResourcesByType);
+					var (underlying, times) = GetUnderlying();
+					if (underlying != null)
+					{
+						foreach (var (type, count) in underlying.ResourcesByType)
+							own.AddCount(type, -count * times);
+					}
+					_resourcesMinusUnderlying = own;
+				}
+				return _resourcesMinusUnderlying;
+			}
+		}
+
+		/// <summary>The cost of the part itself, without that of the part laid under it.</summary>
+		public int CostMinusUnderlying
+		{
+			get
+			{
+				var (underlying, times) = GetUnderlying();
+				return underlying == null ? Cost : Cost - underlying.Cost * times;
+			}
+		}
+
+		/// <summary>
+		/// The part laid under this one and how many of it: one for <see cref="UnderlyingPart"/>,
+		/// one per tile of the physical size for <see cref="UnderlyingPartPerTile"/>; none when
+		/// neither is set.
+		/// </summary>
+		(PartRules? Rules, int Count) GetUnderlying()
+		{
+			if (UnderlyingPart != default)
+				return (ShipRules.PartsByID[UnderlyingPart], 1);
+			if (UnderlyingPartPerTile != default)
+			{
+				var tiles = GetPhysicalSize(0);
+				return (ShipRules.PartsByID[UnderlyingPartPerTile], tiles.X * tiles.Y);
+			}
+			return (null, 0);
+		}
 
 		/// <summary>Whether this part lies under others (floors and the like) rather than beside them.</summary>
 		[Serialize(Optional = true)]

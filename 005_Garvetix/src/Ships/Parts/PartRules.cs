@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Garvetix.Data;
+using Garvetix.Resources;
 using Garvetix.Ships.Crew;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Rendering;
@@ -68,6 +69,11 @@ namespace Garvetix.Ships.Parts
 		[Serialize]
 		[PortableHash]
 		public IntVector2 Size;
+
+		/// <summary>
+		/// Whether the part can be laid with a brush (dragged over cells): it covers one cell.
+		/// </summary>
+		public bool IsBrushCompatible => Size == IntVector2.One;
 		[Serialize(Optional = true)]
 		[PortableHash]
 		public IntRect? PhysicalRect;
@@ -265,6 +271,10 @@ namespace Garvetix.Ships.Parts
 		public HashSet<ID<AmmoRules>> CanBeAmmoSupplierForTypes { get; }
 		public HashSet<ID<AmmoRules>> CanBeAmmoSupplierTargetForTypes { get; }
 		public HashSet<ID<AmmoRules>> IsDownstreamAmmoSupplierForTypes { get; set; }
+		// As for ammo: null when no component lists a type.
+		public HashSet<ID<ResourceRules>> CanBeResourceSupplierForTypes { get; }
+		public HashSet<ID<ResourceRules>> CanBeResourceSupplierTargetForTypes { get; }
+		public HashSet<ID<ResourceRules>> IsDownstreamResourceSupplierForTypes { get; set; }
 
 		[ObjectTextConstructor]
 		PartRules(ObjectTextSerializer s, IOTNode node, ProgressTracker pt)
@@ -338,6 +348,18 @@ namespace Garvetix.Ships.Parts
 						if (CanBeAmmoSupplierTargetForTypes == null)
 							CanBeAmmoSupplierTargetForTypes = new HashSet<ID<AmmoRules>>();
 						CanBeAmmoSupplierTargetForTypes.Add(id);
+					}
+					foreach (ID<ResourceRules> id in pcr.CanBeResourceSupplierForTypes)
+					{
+						if (CanBeResourceSupplierForTypes == null)
+							CanBeResourceSupplierForTypes = new HashSet<ID<ResourceRules>>();
+						CanBeResourceSupplierForTypes.Add(id);
+					}
+					foreach (ID<ResourceRules> id in pcr.CanBeResourceSupplierTargetForTypes)
+					{
+						if (CanBeResourceSupplierTargetForTypes == null)
+							CanBeResourceSupplierTargetForTypes = new HashSet<ID<ResourceRules>>();
+						CanBeResourceSupplierTargetForTypes.Add(id);
 					}
 				}
 			}
@@ -526,6 +548,21 @@ namespace Garvetix.Ships.Parts
 			IntVector2 shipOutside = doorLoc.IdentifyOutsideCell(GetRect(partLoc, partRot));
 			return AllowsDoorAt(shipOutside, partLoc, partRot);
 		}
+		/// <summary>
+		/// Whether a door may stand at <paramref name="doorLoc"/> between the part inside (on its
+		/// cell) and the part outside (on the opposite cell): both must be there, be two parts, and
+		/// allow a door at that place. Null rules stand for an empty cell.
+		/// </summary>
+		public static bool AllowsDoorBetween(DoorLocation doorLoc, PartRules insideRules, IntVector2 insideLoc, int insideRot,
+			PartRules outsideRules, IntVector2 outsideLoc, int outsideRot)
+		{
+			if (insideRules == null || outsideRules == null)
+				return false;
+			if (insideRules == outsideRules && insideLoc == outsideLoc && insideRot == outsideRot)
+				return false;
+			return insideRules.AllowsDoorAt(doorLoc, insideLoc, insideRot) && outsideRules.AllowsDoorAt(doorLoc, outsideLoc, outsideRot);
+		}
+
 		public IEnumerable<DoorLocation> GetAllowedDoorLocations(IntVector2 partLoc, int partRot)
 		{
 			IntRect shipRect = GetRect(partLoc, partRot);
@@ -736,6 +773,28 @@ namespace Garvetix.Ships.Parts
 		public bool IsDownstreamAmmoSupplierForType(ID<AmmoRules> ammoType)
 		{
 			return IsDownstreamAmmoSupplierForTypes?.Contains(ammoType) ?? false;
+		}
+
+		public bool CanBeResourceSupplierForType(ID<ResourceRules> resourceType)
+		{
+			return CanBeResourceSupplierForTypes?.Contains(resourceType) ?? false;
+		}
+		public bool CanBeResourceSupplierTargetForType(ID<ResourceRules> resourceType)
+		{
+			return CanBeResourceSupplierTargetForTypes?.Contains(resourceType) ?? false;
+		}
+		public bool IsDownstreamResourceSupplierForType(ID<ResourceRules> resourceType)
+		{
+			return IsDownstreamResourceSupplierForTypes?.Contains(resourceType) ?? false;
+		}
+
+		/// <summary>
+		/// Whether this part can supply <paramref name="target"/> with some resource type.
+		/// </summary>
+		public bool CanBeResourceSupplierOf(PartRules target)
+		{
+			if (target == null) throw new ArgumentNullException(nameof(target));
+			return CanBeResourceSupplierForTypes?.Any(target.CanBeResourceSupplierTargetForType) ?? false;
 		}
 
 		string GenerateTooltipText(bool showStats)

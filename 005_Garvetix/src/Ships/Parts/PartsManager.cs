@@ -50,6 +50,11 @@ internal class PartsManager : CommonBasePartsManager<Part>
 	public ICollection<Part> DamagedParts { get; }
 
 	/// <summary>
+	/// The damaged parts a repair can mend: those not left from wreckage.
+	/// </summary>
+	public IEnumerable<Part> DamagedRepairableParts => _damagedParts.Where(p => !p.SpawnedFromDestroyed);
+
+	/// <summary>
 	/// All parts that are not on the ship's blueprint.
 	/// </summary>
 	public ICollection<Part> UnmatchedParts { get; }
@@ -81,6 +86,9 @@ internal class PartsManager : CommonBasePartsManager<Part>
 	private readonly Dictionary<IntVector2, Action<Part>> _cellRemoveHandlers = [];
 
 	private readonly Dictionary<PartRules, int> _discounts = new();
+
+	private readonly SortedDictionary<int, Action<SceneRoot>> _updateCallbacks = new();
+	private readonly SortedDictionary<int, Action<FixedUpdater, SceneRoot>> _fixedUpdateCallbacks = new();
 
 	private Time _lastFullRefundTime = Time.MinValue;
 
@@ -590,12 +598,74 @@ internal class PartsManager : CommonBasePartsManager<Part>
 		}
 	}
 
+	/// <summary>
+	/// Runs <paramref name="callback"/> on every update of the parts, in the order of
+	/// <paramref name="priority"/> (lowest first), until it is unregistered.
+	/// </summary>
+	public void RegisterUpdateCallback(int priority, Action<SceneRoot> callback)
+	{
+		ArgumentNullException.ThrowIfNull(callback);
+		_updateCallbacks.TryGetValue(priority, out var callbacks);
+		_updateCallbacks[priority] = callbacks + callback;
+	}
+
+	public void UnregisterUpdateCallback(int priority, Action<SceneRoot> callback)
+	{
+		if (_updateCallbacks.TryGetValue(priority, out var callbacks))
+		{
+			callbacks -= callback;
+			if (callbacks is null)
+				_updateCallbacks.Remove(priority);
+			else
+				_updateCallbacks[priority] = callbacks;
+		}
+	}
+
+	/// <summary>
+	/// Runs <paramref name="callback"/> on every fixed update of the parts, in the order of
+	/// <paramref name="priority"/> (lowest first), until it is unregistered.
+	/// </summary>
+	public void RegisterFixedUpdateCallback(int priority, Action<FixedUpdater, SceneRoot> callback)
+	{
+		ArgumentNullException.ThrowIfNull(callback);
+		_fixedUpdateCallbacks.TryGetValue(priority, out var callbacks);
+		_fixedUpdateCallbacks[priority] = callbacks + callback;
+	}
+
+	public void UnregisterFixedUpdateCallback(int priority, Action<FixedUpdater, SceneRoot> callback)
+	{
+		if (_fixedUpdateCallbacks.TryGetValue(priority, out var callbacks))
+		{
+			callbacks -= callback;
+			if (callbacks is null)
+				_fixedUpdateCallbacks.Remove(priority);
+			else
+				_fixedUpdateCallbacks[priority] = callbacks;
+		}
+	}
+
+	/// <summary>
+	/// The part at <paramref name="cell"/>, or null.
+	/// </summary>
+	public Part? GetPartAtCell(IntVector2 cell) => this[cell, PartRectType.Normal];
+
+	// The callbacks are copied first, as a callback may register or unregister others.
 	protected override void Update(SceneRoot root)
 	{
+		if (_updateCallbacks.Count == 0)
+			return;
+		using var callbacks = TempList<Action<SceneRoot>>.Alloc(_updateCallbacks.Values);
+		foreach (var callback in callbacks)
+			callback(root);
 	}
 
 	protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
 	{
+		if (_fixedUpdateCallbacks.Count == 0)
+			return;
+		using var callbacks = TempList<Action<FixedUpdater, SceneRoot>>.Alloc(_fixedUpdateCallbacks.Values);
+		foreach (var callback in callbacks)
+			callback(fixedUpdater, root);
 	}
 
 	private void OnShipComponentsCreated(object? sender, EventArgs eventArgs)

@@ -87,8 +87,9 @@ namespace Garvetix.Ships.Parts
                                 fires.AddRange(part.GetFires());
 
                                 // Doors, crew and fires are gathered before the part leaves the
-                                // old ship; removal is done without refunding positions.
-                                Ship.Parts.RemovePart(part, refundPositions: false);
+                                // old ship; it is removed without killing or moving its crew,
+                                // destroying it or removing its doors.
+                                Ship.Parts.RemovePart(part, false, false, false, false);
                                 part.SpawnedFromDestroyed = false;
                                 ship.Parts.AddPart(part);
                                 foreach (Door door in doors)
@@ -142,9 +143,9 @@ namespace Garvetix.Ships.Parts
                         }
                         // Blueprints and metadata follow the moved parts; blueprints are rebuilt
                         // first, and part metadata is culled only after the other copies.
-                        ship.MatchBlueprintsToPhysical(refundPositions: false);
-                        ship.Decals1.CopyDecalsFrom(Ship.Decals1, attachOnly: false, createBlueprint: true);
-                        ship.Decals2.CopyDecalsFrom(Ship.Decals2, attachOnly: false, createBlueprint: true);
+                        ship.MatchBlueprintsToPhysical(false);
+                        ship.Decals1.CopyDecalsFrom(Ship.Decals1, onlyNeeded: true);
+                        ship.Decals2.CopyDecalsFrom(Ship.Decals2, onlyNeeded: true);
                         ship.Metadata.CopyAestheticsFrom(Ship.Metadata);
                         ship.Physics.ForceUpdateFixtures();
                         // The new body takes the old pose, and its linear velocity is the old

@@ -22,7 +22,7 @@ internal class DestroyedDoor : CommonBaseDoor
 	{
 		// Uses the blueprint sprite for the door's orientation, centred on the door, in the
 		// redprint renderer's door quads.
-		_quad = new ManagedShipQuad(base.Ship.RedprintRenderer.DoorQuads, base.Rules.GetBlueprintAtlasSprite(base.Location.Orientation), isRedprint: false, base.Location.Center, Vector2.Zero, Direction.Zero, Halfling.Graphics.Color.White, 0f, 1f, base.Ship.Root?.Clock);
+		_quad = new ManagedShipQuad(base.Ship.RedprintRenderer.DoorQuads, base.Rules.GetBlueprintAtlasSprite(base.Location.Orientation), false, base.Location.Center, Vector2.Zero, Direction.Zero, Halfling.Graphics.Color.White, 0f, 1f, base.Ship.Root?.Clock);
 	}
 
 	protected override void OnComponentDetaching(SceneNode node)

@@ -169,7 +169,7 @@ internal class DestroyedPart : CommonBasePart
 	{
 		// This part's contiguity, turned to its rotation, limits which neighbouring sides are
 		// checked.
-		AdjacencyFlags mask = Extensions.Rotate(base.Rules.AllowedContiguity, Rotation);
+		AdjacencyFlags mask = base.Rules.AllowedContiguity.Rotate(Rotation);
 		foreach (var (pos, adjacentFlags) in GetAdjacentCellsWithAdjacency(PartRectType.Physical, mask))
 		{
 			// Only live parts count here; destroyed neighbours are ignored.
@@ -180,7 +180,7 @@ internal class DestroyedPart : CommonBasePart
 			}
 			// The neighbour's flags are turned two extra steps so they line up with the side
 			// facing this part.
-			AdjacencyFlags adjacencyFlags = Extensions.Rotate(part.Rules.AllowedContiguity, part.Rotation + 2);
+			AdjacencyFlags adjacencyFlags = part.Rules.AllowedContiguity.Rotate(part.Rotation + 2);
 			// Returns true only when both parts allow contact on at least one shared side.
 			if ((adjacentFlags & adjacencyFlags) != 0)
 			{

@@ -34,6 +34,22 @@ internal class DestroyedPartsManager : CommonBasePartsManager<DestroyedPart>
 		LoadSaveData(saveData, default(IntVector2));
 	}
 
+	/// <summary>
+	/// Marks the parts of <paramref name="saveData"/> destroyed, each moved by
+	/// <paramref name="offset"/>. A part ID the ship's rules do not know throws.
+	/// </summary>
+	public void LoadSaveData(PartSaveData[] saveData, IntVector2 offset)
+	{
+		if (saveData == null)
+		{
+			throw new ArgumentNullException("saveData");
+		}
+		foreach (PartSaveData psd in saveData)
+		{
+			CreateDestroyedPart(base.Ship.Rules.PartsByID[psd.ID], psd.Location + offset, psd.Rotation);
+		}
+	}
+
 	public DestroyedPart CreateDestroyedPart(PartRules rules, IntVector2 loc, int rot)
 	{
 		DestroyedPart destroyedPart = new DestroyedPart(rules, loc, rot);

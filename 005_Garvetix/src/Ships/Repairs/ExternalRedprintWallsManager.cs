@@ -80,7 +80,7 @@ internal partial class ExternalRedprintWallsManager : ShipComponent, IGeometryRe
 		// none.
 		AdjacencyFlags adjacencyFlags = ((!base.Ship.DestroyedParts.HasVirtualInternalCell(ourCell, theirCell)) ? (base.Ship.DestroyedParts[theirCell, PartRectType.Physical]?.Rules.GetExternalWalls(theirCell, base.Ship.DestroyedParts[theirCell, PartRectType.Physical].Location, base.Ship.DestroyedParts[theirCell, PartRectType.Physical].Rotation) ?? AdjacencyFlags.None) : AdjacencyFlags.All);
 		// Their flags are turned two steps so they are compared on the side that faces our wall.
-		adjacencyFlags &= Extensions.Rotate(ourWallToCheck, 2);
+		adjacencyFlags &= ourWallToCheck.Rotate(2);
 		// No wall is needed if we lack this wall or they have no wall facing it.
 		return (byte)ourWalls == 0 || adjacencyFlags == AdjacencyFlags.None;
 	}

@@ -57,6 +57,13 @@ namespace Garvetix.Ships.Resources
 			}
 		}
 
+		/// <summary>Adds every entry of <paramref name="other"/>, in its order.</summary>
+		public void Add(IReadOnlyCostedQuantities other)
+		{
+			foreach (var (quantity, pricePerUnit) in other)
+				Add(quantity, pricePerUnit);
+		}
+
 		/// <summary>
 		/// Removes up to <paramref name="quantity"/> units, the last added first, and returns the
 		/// quantity and value removed (the same value <see cref="GetTotalRefund"/> gives).

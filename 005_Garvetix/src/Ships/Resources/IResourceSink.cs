@@ -182,14 +182,14 @@ internal interface IResourceSink
 
     int GetSortPriority(bool externalDelivery, MPValueType valueType);
 
-    int GetRemainingCapacity(ID<ResourceRules> resourceType, bool allowPreferredTypeMismatch);
+    int GetRemainingCapacity(ID<ResourceRules> resourceType, bool allowPreferredTypeMismatch = false);
 
-    Destination GetDeliveryDestination(CrewSoul? crew, Destination? pickupDest);
+    Destination GetDeliveryDestination(CrewSoul? crew = null, Destination? pickupDest = null);
 
     int? GetBaseRolePriority(Role role, ID<ResourceRules> resourceType);
 
     /// <returns> how much of the resourceType is actually added to ShipResources after accounting for canisters etc.</returns>
-    int ReceiveResources(ID<ResourceRules> resourceType, int amount, bool sticky, bool playSound = true);
+    int ReceiveResources(ID<ResourceRules> resourceType, int amount, bool sticky = false, bool playSound = true);
 
     #endregion Overrides
 }

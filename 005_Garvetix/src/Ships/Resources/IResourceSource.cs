@@ -106,7 +106,7 @@ internal interface IResourceSource
     Vector2? OverrideExternalPickupLocation => null;
 
     /// <param name="allowAirlockTraversal">Check airlocks if the two parts aren't on the same pathset.</param>
-    bool IsSinkReachable(IResourceSink sink, bool allowDifferentShips, bool allowAirlockTraversal)
+    bool IsSinkReachable(IResourceSink sink, bool allowDifferentShips = false, bool allowAirlockTraversal = false)
     {
         // The sink picks its destination relative to the pick-up point, so the source destination
         // must be known first.

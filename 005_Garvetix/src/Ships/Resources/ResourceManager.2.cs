@@ -5,7 +5,6 @@ using Garvetix.Resources;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Construction;
 using Garvetix.Ships.Crew.Jobs;
-using Garvetix.Ships.Crew.Nodes;
 using Garvetix.Ships.Parts;
 
 using Halfling.Pooling;
@@ -69,7 +68,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 
 
 
-	public SalvageJob SalvagePart(Part part, HashSet<ID<ResourceRules>>? autoCollectResourceTypes, bool autoCancel, bool confirmed)
+	public SalvageJob SalvagePart(Part part, HashSet<ID<ResourceRules>>? autoCollectResourceTypes, bool autoCancel, bool confirmed = false)
 	{
 		ArgumentNullException.ThrowIfNull(part);
 
@@ -80,7 +79,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 				part,
 				autoCollectResourceTypes,
 				autoCancel,
-				immediatelyStartEligibleJobs: false,
+				false,
 				new(true, confirmed)
 			);
 			_salvageJobs.Add(job);
@@ -282,7 +281,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 		return sum;
 	}
 
-	public int GetResourceNetAnticipated(ID<ResourceRules> resourceType, MPValueType valueType)
+	public int GetResourceNetAnticipated(ID<ResourceRules> resourceType, MPValueType valueType = MPValueType.Confirmed)
 	{
 		_anticipatedResourceDeliveries.TryGetValue(resourceType, out var deliveries);
 		_anticipatedResourcePickups   .TryGetValue(resourceType, out var pickups);
@@ -457,7 +456,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 		ID<ResourceRules> resourceType,
 		MPValueType valueType,
 		List<(IResourceSource source, int quantity)> sources,
-		bool includeAnticipatedPickups,
+		bool includeAnticipatedPickups = true,
 		Ship? perspectiveShip = null,
 		bool sortBestFirst = false)
 	{
@@ -499,7 +498,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 	public void GetAllAvailableResourceSinks(ID<ResourceRules> resourceType,
 		MPValueType valueType,
 		ICollection<(IResourceSink sink, int capacity)> sinks,
-		bool includeAnticipatedDeliveries,
+		bool includeAnticipatedDeliveries = true,
 		bool excludeDeconstructionQueued = false,
 		bool ignoreAllowManualReceiveToggles = true,
 		Ship? perspectiveShip = null)
@@ -574,32 +573,11 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 			foreach (var tile in grid)
 				TryTake(tile);
 
+		// Each source is judged as for a manual transfer: of the type, valid, reachable from
+		// outside or through an airlock, with something left after the promised pickups, and
+		// ranked by its distance to the sink ship.
 		void TryTake(IResourceSource source)
-		{
-			// Only sources that the sink ship expects to take from are considered, meaning those
-			// with a negative anticipated delivery.
-			if (sinkShip.Resources.GetAnticipatedDelivery(source, resourceType, valueType) < 0)
-			{
-				int take = source.MaxTakeQuantity;
-				if (take > 0)
-				{
-					ShipVector? source2Pos;
-					if (source is BaseResourceStorage.ResourceTile tile)
-						source2Pos = tile.Parent.Position + tile.Offset;
-					else if (source is BaseResourceStorage storage)
-						source2Pos = storage.Position;
-					else
-						source2Pos = null;
-					// Sources with no known position cannot be ranked by distance, so they are
-					// left out.
-					if (source2Pos != null)
-					{
-						float distance = ((ShipVector) sinkShip.Crew.Position).DistanceTo(source2Pos.Value);
-						sources.Add((source, take, distance));
-					}
-				}
-			}
-		}
+			=> CollectManualSource(source, resourceType, perspectiveShip, valueType, sinkShip, sources);
 	}
 
 	public void SearchAllAvailableResourceSinks(Ship sourceShip, ID<ResourceRules> resourceType, MPValueType valueType,
@@ -631,30 +609,11 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 			foreach (var tile in grid)
 				TryAdd(tile);
 
+		// Each sink is judged as for a manual transfer: taking the type, reachable from outside
+		// or through an airlock, with room left after the promised deliveries, and ranked by its
+		// distance to the source ship.
 		void TryAdd(IResourceSink sink)
-		{
-			// Only sinks that the perspective ship marks with a negative anticipated delivery are
-			// considered.
-			if ((perspectiveShip ?? Ship).Resources.GetAnticipatedDelivery(sink, resourceType, valueType) < 0)
-			{
-				int capacity = sink.GetRemainingCapacity(resourceType, false);
-				if (capacity > 0)
-				{
-					ShipVector? sink2Pos;
-					if (sink is BaseResourceStorage.ResourceTile tile)
-						sink2Pos = tile.Parent.Position + tile.Offset;
-					else if (sink is BaseResourceStorage storage)
-						sink2Pos = storage.Position;
-					else
-						sink2Pos = null;
-					if (sink2Pos != null)
-					{
-						float distance = ((ShipVector) sourceShip.Crew.Position).DistanceTo(sink2Pos.Value);
-						sinks.Add((sink, capacity, distance));
-					}
-				}
-			}
-		}
+			=> CollectManualSink(sink, resourceType, perspectiveShip, valueType, sourceShip, sinks);
 	}
 
 	public IResourceSink? GetBestReceivingSink(

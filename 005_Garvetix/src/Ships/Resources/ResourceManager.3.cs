@@ -116,7 +116,7 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
         // is already coming for. For example, 10 in the nugget minus 4 anticipated needs 6. The
         // minimum stays 1 even when the whole nugget is spoken for.
         int requiredCapacity = allowPartial ? 1 : Math.Max(nugget.Quantity - GetAnticipatedPickUp(nugget, valueType), 1);
-        return GetRemainingCapacity(nugget.ResourceType, includeAvailableInStorages: true, includeAvailableInCargoHolds: true, applyResourceLimit: applyResourceLimit, valueType: valueType) >= requiredCapacity;
+        return GetRemainingCapacity(nugget.ResourceType, includeUntypedStorages: true, applyResourceLimit: applyResourceLimit, valueType: valueType) >= requiredCapacity;
     }
 
     /// <summary>
@@ -169,14 +169,13 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
         GetUsableConstructionResourceShips(usableConstructionShips);
         foreach (Ship ship in usableConstructionShips)
         {
-            res += ship.Resources.GetResourceTotal(resourceType, includeAvailableInStorages: true,
-                                                   includeAvailableInCargoHolds: false, includeNuggetsOnShip: false,
-                includeUnarrivedIncoming: includeAnticipated, includeCarriedResources: includeAnticipated,
-                                                   valueType);
+            res += ship.Resources.GetResourceTotal(resourceType, includeStored: true,
+                includeCarried: includeAnticipated, includeAnticipatedDeliveries: includeAnticipated,
+                                                   valueType: valueType);
         }
 
         // Carried resources are added here only when anticipated values are not requested.
-        // Otherwise GetResourceTotal above includes them through includeCarriedResources.
+        // Otherwise GetResourceTotal above includes them through includeCarried.
         if (!includeAnticipated)
         {
             using TempList<CrewSoul> usableConstructionCrew = TempList<CrewSoul>.Alloc();
@@ -215,7 +214,7 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
         GetUsableConstructionResourceShips(usableConstructionShips);
         foreach (Ship ship in usableConstructionShips)
         {
-            res += ship.Resources.GetCapacityTotal(resourceType, includeStorages: true, includeCargoHolds: true, includeNuggetsOnShip: true);
+            res += ship.Resources.GetCapacityTotal(resourceType);
         }
         
         return res;
@@ -263,8 +262,8 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
     {
         // Cargo holds, nuggets on the ship and incoming resources are left out. Only storages and
         // crew-carried resources count as sellable.
-        int total = GetResourceTotal(resourceType, includeAvailableInStorages: true, includeAvailableInCargoHolds: false, includeNuggetsOnShip: false,
-                                     includeUnarrivedIncoming: false, includeCarriedResources: true, valueType: valueType);
+        int total = GetResourceTotal(resourceType, includeStored: true,
+                                     includeCarried: true, valueType: valueType);
         // A negative total is clamped to 0 so it never lowers the sums built from it.
         return Math.Max(total, 0);
     }
@@ -335,10 +334,9 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
             {
                 foreach (ID<ResourceRules> resourceType in Ship.Rules.ConstructionResources)
                 {
-                    int total = ship.Resources.GetResourceTotal(resourceType, includeAvailableInStorages: true,
-                                                                includeAvailableInCargoHolds: false, includeNuggetsOnShip: false,
-                        includeUnarrivedIncoming: includeAnticipated, includeCarriedResources: includeAnticipated,
-                                                                valueType);
+                    int total = ship.Resources.GetResourceTotal(resourceType, includeStored: true,
+                        includeCarried: includeAnticipated, includeAnticipatedDeliveries: includeAnticipated,
+                                                                valueType: valueType);
                     resources.AddCount(resourceType, total);
                 }
             }
@@ -499,7 +497,7 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
             CostedQuantityTotal bought = purchaser switch
             {
                 Ship ship => ship.Resources._prePurchaseHandler.RemovePrePurchases(Ship, resourceType, purchaseQuantity),
-                Ships.Crew.Jobs.ResourceTransferJob job => job.Cancel(purchaseQuantity),
+                Ships.Crew.Jobs.ResourceTransferJob job => job.Cancel(purchaseQuantity, true),
                 _ => throw new ArgumentOutOfRangeException()
             };
             // The amount actually cancelled can be less than requested, so amount is reduced only
@@ -621,9 +619,8 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
         foreach (Ship ship in usableConstructionShips)
         {
             using TempList<(IResourceSource Source, int Amount)> availableSources = TempList<(IResourceSource Source, int Amount)>.Alloc();
-            // Nuggets limited by pickup range are excluded for usable ships. The buyable-ship step
-            // below does not exclude them.
-            ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, availableSources, includePickupRangeLimitedNuggets: false);
+            // Only the ship's storages and grids are listed here; the nuggets were used above.
+            ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, availableSources);
             // Sorting by the same comparison used when picking a source means the preferred
             // sources are emptied first.
             availableSources.Sort(CompareSourcesForTaking);

@@ -106,7 +106,7 @@ namespace Garvetix.Ships.Resources
 							int num6 = num4 - confirmed;
 							int mw = num5 - num6;
 							_CancelNonConstructionTransfers(nugget, mw);
-							ManualResourceTransfer(nugget, sink, num5, isOwnshipConstructionNugget: false, TradeType.None, 0, autoTransferToSink: false, true, Ship.Jobs.AllocGlobalJobID());
+							ManualResourceTransfer(nugget, sink, num5, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
 							amount -= num5;
 							if (amount <= 0)
 							{
@@ -120,7 +120,7 @@ namespace Garvetix.Ships.Resources
 			{
 				foreach (Ship item2 in tempList)
 				{
-					item2.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom2, forConstruction: true, null, includeSelf: false);
+					item2.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom2);
 					itemsToTakeFrom2.Sort(CompareSourcesForTaking);
 					for (int j = 0; j < itemsToTakeFrom2.Count; j++)
 					{
@@ -134,7 +134,7 @@ namespace Garvetix.Ships.Resources
 							continue;
 						}
 						int num7 = Mathx.Min(amount, item4);
-						ManualResourceTransfer(item3, sink, num7, isOwnshipConstructionNugget: false, TradeType.None, 0, autoTransferToSink: false, true, Ship.Jobs.AllocGlobalJobID());
+						ManualResourceTransfer(item3, sink, num7, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
 						amount -= num7;
 						if (amount <= 0)
 						{
@@ -162,7 +162,7 @@ namespace Garvetix.Ships.Resources
 						int num9 = num8 - confirmed2;
 						int mw = mw2 - num9;
 						_CancelNonConstructionTransfers(item5, mw);
-						ManualResourceTransfer(item5, sink, mw2, isOwnshipConstructionNugget: false, TradeType.None, 0, autoTransferToSink: false, true, Ship.Jobs.AllocGlobalJobID());
+						ManualResourceTransfer(item5, sink, mw2, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
 						amount -= mw2;
 						if (amount <= 0)
 						{
@@ -210,7 +210,7 @@ namespace Garvetix.Ships.Resources
 				{
 					using (TempList<(IResourceSource, int)> itemsToTakeFrom = TempList<(IResourceSource, int)>.Alloc())
 					{
-						ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom, forConstruction: true, null, includeSelf: false);
+						ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom);
 						itemsToTakeFrom.Sort(CompareSourcesForTaking);
 						for (int k = 0; k < itemsToTakeFrom.Count; k++)
 						{
@@ -218,7 +218,7 @@ namespace Garvetix.Ships.Resources
 							// Bounded by the remaining need, the rest of this pre-purchase and
 							// what the source holds.
 							int mw = Mathx.Min(Mathx.Min(amount, num10), num11);
-							ManualResourceTransfer(source2, sink, mw, isOwnshipConstructionNugget: false, TradeType.PrePurchased, item11, autoTransferToSink: false, true, Ship.Jobs.AllocGlobalJobID());
+							ManualResourceTransfer(source2, sink, mw, false, TradeType.PrePurchased, item11, false, true, Ship.Jobs.AllocGlobalJobID());
 							ship.Resources._prePurchaseHandler.RemovePrePurchases(Ship, resourceType, mw);
 							if ((amount -= mw) <= 0)
 							{
@@ -280,7 +280,7 @@ namespace Garvetix.Ships.Resources
 				GetBuyableConstructionResourceShips(tempList, resourceType);
 				foreach (Ship item in tempList)
 				{
-					item.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom, forConstruction: true, null, includeSelf: false);
+					item.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom);
 					itemsToTakeFrom.Sort(CompareSourcesForTaking);
 					int num = 0;
 					while (num < itemsToTakeFrom.Count && amount > 0)
@@ -567,7 +567,7 @@ namespace Garvetix.Ships.Resources
 			{
 				foreach (ResourceTransferJob item2 in tempList)
 				{
-					CostedQuantityTotal costedQuantityTotal = item2.Cancel(int.MaxValue, doSendCommand: false);
+					CostedQuantityTotal costedQuantityTotal = item2.Cancel(int.MaxValue, returnPrePurchased: false);
 					if (item2.Ship != null && _ShouldRefund(item2.Ship))
 					{
 						PlayerState playerState = Game.GetPlayerState(item2.Ship.Metadata.PlayerIndex);

@@ -244,7 +244,7 @@ namespace Garvetix.Ships.Resources
                                     source.Source.TileRect is { } sourceRect &&
                                     (source.NearestDoorAndDist ??= GetNearestDoorAndDist(sourcePart, sourceRect)) is { } nearest)
                                 {
-                                    distanceToSink = nearest.Item2 + nearest.Item1.ManhattanDistanceTo(tileRect);
+                                    distanceToSink = nearest.Item2 + tileRect.ManhattanDistanceTo(nearest.Item1);
                                 }
                                 else
                                 {
@@ -812,7 +812,7 @@ namespace Garvetix.Ships.Resources
                         continue;
                     }
 
-                    Ship.Jobs.RemoveJob(job);
+                    RemoveManualTransferJob(job);
                 }
 
                 toRemove.Dispose();

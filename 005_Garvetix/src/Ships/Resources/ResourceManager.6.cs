@@ -245,7 +245,7 @@ namespace Garvetix.Ships.Resources {
 				ships.Add(this.Ship);
 			ships.Sort(CompareShipsByDistance);
 		}
-		private void GetUsableConstructionResourceNuggets(ID<ResourceRules> resourceType, List<Nugget> nuggets, bool nearestFirst)
+		private void GetUsableConstructionResourceNuggets(ID<ResourceRules> resourceType, List<Nugget> nuggets, bool nearestFirst = false)
 		{
 			Circle searchCircle = this.Ship.DetWorldBoundingCircle.Inflate(GameApp.Rules.Crew.LoseHomeShipWarningDistance);
 			// Game modes can bar player-dropped nuggets from construction. In that case only
@@ -413,7 +413,11 @@ namespace Garvetix.Ships.Resources {
 				return result;
 			return s1.Item2.CompareTo(s2.Item2);
 		}
-		private static int ComparesSinksForReceiving((IResourceSink, int) s1, (IResourceSink, int) s2, int quantity, bool externalDelivery)
+		/// <summary>
+		/// Without a <paramref name="quantity"/>, sinks of equal priority are ordered by room,
+		/// least first.
+		/// </summary>
+		private static int ComparesSinksForReceiving((IResourceSink, int) s1, (IResourceSink, int) s2, int quantity = 0, bool externalDelivery = false)
 		{
 			int priority1 = s1.Item1.GetSortPriority(externalDelivery, MPValueType.Confirmed);
 			int priority2 = s2.Item1.GetSortPriority(externalDelivery, MPValueType.Confirmed);
@@ -428,7 +432,7 @@ namespace Garvetix.Ships.Resources {
 				return result;
 			return s1.Item2.CompareTo(s2.Item2);
 		}
-		private void CollectManualSource(IResourceSource source, ID<ResourceRules> resourceType, Ship perspectiveShip, MPValueType valueType, Ship sinkShip, List<ValueTuple<IResourceSource, int, float>> sources)
+		private void CollectManualSource(IResourceSource source, ID<ResourceRules> resourceType, Ship perspectiveShip, MPValueType valueType, Ship sinkShip, ICollection<(IResourceSource source, int quantity, float distance)> sources)
 		{
 			if (source.ResourceType != resourceType || !source.IsValidManualResourceSource)
 				return;
@@ -448,7 +452,7 @@ namespace Garvetix.Ships.Resources {
 				sources.Add((source, available, dist));
 			}
 		}
-		private void CollectManualSink(IResourceSink sink, ID<ResourceRules> resourceType, Ship perspectiveShip, MPValueType valueType, Ship sourceShip, List<ValueTuple<IResourceSink, int, float>> sinks)
+		private void CollectManualSink(IResourceSink sink, ID<ResourceRules> resourceType, Ship perspectiveShip, MPValueType valueType, Ship sourceShip, ICollection<(IResourceSink sink, int remainingCapacity, float distance)> sinks)
 		{
 			ID<ResourceRules>? receivableType = sink.GetManualReceivableResourceType(valueType);
 			// Sinks that report the default type are kept as accepting any type. Sinks set to

@@ -410,7 +410,7 @@ namespace Garvetix.Ships.Resources
                 rect.ForEach(inRect =>
                 {
                     if (!sources.TryGetValue(inRect, out var list))
-                        sources.Add(inRect, list = new TempList<SourceInfo>());
+                        sources.Add(inRect, list = TempList<SourceInfo>.Alloc());
                     list.Add(info);
                 });
             }
@@ -421,6 +421,19 @@ namespace Garvetix.Ships.Resources
                     _sets.Add(type, sources = new List<ContiguousPathSet>());
                 // Register for tile.
                 addTo(sources, sets);
+            }
+            // The list of this source type's sources in a path set, made on first use.
+            TempList<SourceInfo> newFor(ContiguousPathSet set) => GetPathSetSources(type, set);
+            // Adds the source's path sets to a type's list, and the source to each set's list of
+            // sources of that type (the Stackable lists for the Stackable type's list).
+            void addTo(List<ContiguousPathSet> list, IEnumerable<ContiguousPathSet> added)
+            {
+                var listType = ReferenceEquals(list, _sets[type]) ? type : ResourceRules.Stackable;
+                foreach (var set in added)
+                {
+                    list.Add(set);
+                    GetPathSetSources(listType, set).Add(info);
+                }
             }
         }
 
@@ -494,6 +507,16 @@ namespace Garvetix.Ships.Resources
                 // Unregister from tile.
                 removeFrom(sources, sets);
             }
+            // Undoes addTo: the sets leave the type's list and the source leaves each set's list.
+            void removeFrom(List<ContiguousPathSet> list, IEnumerable<ContiguousPathSet> removedSets)
+            {
+                var listType = ReferenceEquals(list, _sets[type]) ? type : ResourceRules.Stackable;
+                foreach (var set in removedSets)
+                {
+                    list.Remove(set);
+                    GetPathSetSources(listType, set).Remove(info);
+                }
+            }
         }
 
         /// <summary>
@@ -556,7 +579,7 @@ namespace Garvetix.Ships.Resources
         #endregion
 
         #region Resource Deliveries
-        public int GetAnticipatedDelivery(IResourceSink sink, MPValueType valueType)
+        public int GetAnticipatedDelivery(IResourceSink sink, MPValueType valueType = MPValueType.Confirmed)
         {
             if (sink == null)
                 throw new ArgumentNullException(nameof(sink));
@@ -572,7 +595,7 @@ namespace Garvetix.Ships.Resources
             return result;
         }
 
-        public int GetAnticipatedPickUp(IResourceSource source, MPValueType valueType)
+        public int GetAnticipatedPickUp(IResourceSource source, MPValueType valueType = MPValueType.Confirmed)
         {
             if (source == null)
                 throw new ArgumentNullException(nameof(source));

@@ -78,7 +78,8 @@ class Landmark : SpecialShipComponent, ISpecialShipIndicator, ISpecialSightProvi
 	/*****************/
 	/*** Functions ***/
 	/*****************/
-	public Landmark(ID<DoodadRules> doodadID)
+	/// <summary>A landmark of no doodad (a spawned ship) when <paramref name="doodadID"/> is left out.</summary>
+	public Landmark(ID<DoodadRules> doodadID = default)
 	{
 		DoodadID = doodadID;
 		// Both constructors set the same update bucket, so deserialized landmarks update on the
@@ -201,6 +202,8 @@ class Landmark : SpecialShipComponent, ISpecialShipIndicator, ISpecialSightProvi
 
 
 
+	public static bool IsLandmark(Ship ship) => GetLandmark(ship) != null;
+
 	public static Landmark? GetLandmark(Ship ship)
 	{
 		if (ship == null)
@@ -296,7 +299,7 @@ class Landmark : SpecialShipComponent, ISpecialShipIndicator, ISpecialSightProvi
 				GivesSightForHumans = false;
 			}
 
-			_updateCooldown += 1.0;
+			_updateCooldown += 1f;
 		}
 	}
 

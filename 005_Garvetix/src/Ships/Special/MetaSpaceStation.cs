@@ -73,10 +73,10 @@ namespace Garvetix.Ships.Special
 		public static MetaSpaceStation? GetStation(MetaShip ship, bool onlyOperating) {
 			if (ship.Ship != null) {
 				var station = SpaceStation.GetStation(ship.Ship, onlyOperating: onlyOperating);
-				return station == null ? null : new MetaSpaceStation(station);
+				return station == null ? default(MetaSpaceStation?) : new MetaSpaceStation(station);
 			} else {
 				var station = StasisSpaceStation.GetStation(ship.Spawner!, onlyOperating: onlyOperating);
-				return station == null ? null : new MetaSpaceStation(station);
+				return station == null ? default(MetaSpaceStation?) : new MetaSpaceStation(station);
 			}
 		}
 

@@ -138,7 +138,11 @@ namespace Garvetix.Ships.Special
 			return tags != null && Ship.Tags != null && tags.Overlaps(Ship.Tags);
 		}
 
-		public static IEnumerable<MetaSpaceStation> GetStations(Simulation.SimRoot sim, bool onlyOperating)
+		/// <summary>
+		/// All stations by default; <paramref name="significantOnly"/> keeps those whose ship the
+		/// mode counts as significant (a station in stasis always is).
+		/// </summary>
+		public static IEnumerable<MetaSpaceStation> GetStations(Simulation.SimRoot sim, bool onlyOperating = false, bool significantOnly = false)
 		{
 			if (sim == null)
 				throw new ArgumentNullException(nameof(sim));
@@ -146,10 +150,8 @@ namespace Garvetix.Ships.Special
 			// An unseen sim yields an empty sequence or zero, never an exception.
 			if (s_simStations.TryGetValue(sim, out List<MetaSpaceStation>? stations))
 			{
-				if (onlyOperating)
-					return stations.Where(ss => ss.IsOperating);
-				else
-					return stations;
+				IEnumerable<MetaSpaceStation> result = onlyOperating ? stations.Where(ss => ss.IsOperating) : stations;
+				return significantOnly ? result.Where(ss => ss.MetaShip.IsSignificant) : result;
 			}
 			else
 			{

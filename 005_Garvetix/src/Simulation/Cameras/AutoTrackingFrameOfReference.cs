@@ -150,6 +150,37 @@ namespace Garvetix.Simulation.Cameras
 			}
 		}
 
+		/// <summary>
+		/// Moves the frame by the ramp-weighted mean of how far the tracked targets moved since the
+		/// last update, and takes that motion over the frame time as its velocity. A ship whose
+		/// centre shifted because it gained or lost parts did not move by that shift.
+		/// </summary>
+		private void UpdateLocVel()
+		{
+			Vector2 deltaSum = Vector2.Zero;
+			float weightSum = 0;
+			foreach (var (target, trackingState) in _trackedTargets)
+			{
+				Vector2 worldCenter = target.WorldCenter;
+				Vector2 delta = worldCenter - trackingState.LastWorldCenter;
+				if (target is Ship ship)
+				{
+					Vector2 localCenter = ship.Parts.LocalCenter;
+					delta -= ship.TransformOffsetToWorld(localCenter - trackingState.LastLocalCenter);
+					trackingState.LastLocalCenter = localCenter;
+				}
+				trackingState.LastWorldCenter = worldCenter;
+
+				deltaSum += delta * trackingState.Ramp;
+				weightSum += trackingState.Ramp;
+			}
+
+			Vector2 move = weightSum > 0 ? deltaSum / weightSum : Vector2.Zero;
+			Location += move;
+			float dt = App.Clock.DeltaTime;
+			_velocity = dt > 0 ? move / dt : Vector2.Zero;
+		}
+
 		#region Trivial wrapper methods
 		event EventHandler<EventArgs> IFrameOfReference.WorldTransformChanged
 		{

@@ -651,6 +651,91 @@ namespace Garvetix.Simulation.Cameras
             TrackTargetZoom();
         }
 
+        /// <summary>
+        /// Moves the camera toward the middle of the focus targets (plus
+        /// <see cref="GetFocusTargetWorldOffset"/>): first by as much as the targets moved this
+        /// frame relative to the frame of reference, so a moving target does not pull away, then
+        /// over part of the rest, eased by the rules' follow factor. Targets that left the scene
+        /// are dropped; a focus made to cancel on arrival ends once the camera is there.
+        /// </summary>
+        private void TrackFocusTargets()
+        {
+            if (_focusTargets.Count == 0)
+                return;
+
+            var gone = _focusTargets.Keys.Where(t => !t.ExistsInScene(RootNode)).ToList();
+            foreach (var target in gone)
+            {
+                _focusTargets.Remove(target);
+                if (target is Ship ship)
+                    ship.StructureContiguity.ShipSplit -= OnFocusedShipSplit;
+            }
+            if (gone.Count > 0)
+                FocusChanged?.Invoke(this, EventArgs.Empty);
+            if (_focusTargets.Count == 0)
+                return;
+
+            Vector2 posSum = Vector2.Zero;
+            Vector2 velSum = Vector2.Zero;
+            foreach (var target in _focusTargets.Keys)
+            {
+                posSum += target.WorldCenter;
+                velSum += target.WorldVelocity;
+            }
+            Vector2 worldTarget = posSum / _focusTargets.Count + GetFocusTargetWorldOffset();
+            Vector2 worldVelocity = velSum / _focusTargets.Count;
+            if (FrameOfReference != null)
+                worldVelocity -= FrameOfReference.GetVelocityAtWorldPoint(worldTarget);
+
+            Vector2 frTarget = TransformWorldPointToFrame(worldTarget);
+            Vector2 frStep = TransformWorldOffsetToFrame(worldVelocity) * (float)RootNode.Clock.DeltaTime;
+            Vector2 loc = FRLocation;
+            loc = new Vector2(
+                Mathx.ReconcileToward(loc.X, frTarget.X, frStep.X),
+                Mathx.ReconcileToward(loc.Y, frTarget.Y, frStep.Y));
+
+            float followFac = Mathx.SmoothDamp(App.Clock.DeltaTime, Rules.FollowFactor);
+            float distance = loc.DistanceTo(frTarget);
+            if (distance > 0)
+                loc = loc.TranslateToward(frTarget, distance * followFac);
+            FRLocation = loc;
+
+            // Arrived once the rest is under one unit of the frame at the current zoom.
+            if (_cancelOnArrival && FRLocation.DistanceTo(frTarget) <= FRZoomScale)
+                ClearFocus();
+        }
+
+        /// <summary>
+        /// Eases <see cref="FRZoomScale"/> toward <see cref="FRTargetZoomScale"/> by the rules'
+        /// follow factor, moving the camera so that the world point at
+        /// <see cref="GetWorldZoomLocation"/> stays where it is on screen.
+        /// </summary>
+        private void TrackTargetZoom()
+        {
+            float cur = FRZoomScale;
+            float target = FRTargetZoomScale;
+            if (cur.Equals(target))
+                return;
+
+            Vector2 frOrigin = TransformWorldPointToFrame(GetWorldZoomLocation());
+            float followFac = Mathx.SmoothDamp(App.Clock.DeltaTime, Rules.FollowFactor);
+            float next = cur + (target - cur) * followFac;
+            // Close enough counts as there, so the easing ends.
+            if (MathF.Abs(next - target) <= MathF.Abs(target) * 1e-4f)
+                next = target;
+
+            FRZoomScale = next;
+            FRLocation = frOrigin + (FRLocation - frOrigin) * (next / cur);
+        }
+
+        /// <summary>
+        /// The world point a zoom keeps in place on screen: the middle of the view by default.
+        /// </summary>
+        protected virtual Vector2 GetWorldZoomLocation()
+        {
+            return Node.WorldLocation;
+        }
+
         protected virtual bool AllowBreakFrameOfReference()
         {
             return true;

@@ -77,12 +77,12 @@ namespace Garvetix.Simulation.Cameras
 			float actualShake = Pow(Min(desiredShake, 1f), _rules.ScreenShakeExponent);
 			// Dividing by the parent scale keeps the on-screen shake about the same size at any
 			// zoom.
-			float linearAmount = actualShake * _rules.LinearShakeAmount / ParentNode.UniformScale;
+			float linearAmount = actualShake * _rules.LinearShakeAmount / Node.Parent!.UniformScale;
 			Node.Location = new Vector2(
 				_rules.ShakePerlinNoise.GetValue((float)root.Clock.Time, 1) * linearAmount,
 				_rules.ShakePerlinNoise.GetValue((float)root.Clock.Time, 2) * linearAmount);
-			Angle angularAmount = actualShake * _rules.AngularShakeAmount / ParentNode.UniformScale;
-			Node.Rotation = _rules.ShakePerlinNoise.GetValue((float)root.Clock.Time, 3) * angularAmount;
+			Angle angularAmount = actualShake * _rules.AngularShakeAmount / Node.Parent!.UniformScale;
+			Node.Rotation = (Direction)(_rules.ShakePerlinNoise.GetValue((float)root.Clock.Time, 3) * angularAmount);
 		}
 
 		#endregion

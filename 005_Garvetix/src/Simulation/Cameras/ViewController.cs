@@ -1,3 +1,5 @@
+using Halfling;
+using Halfling.Gui;
 using Halfling.Scene2D;
 using Halfling.Geometry;
 using System;
@@ -134,6 +136,97 @@ namespace Garvetix.Simulation.Cameras
 			}
 		}
 
+		/// <summary>
+		/// This frame's keyboard pan, and the pan of the mouse on the edge of the window (as the
+		/// settings' edge pan mode says), in the camera's own space: x right, y down the screen.
+		/// </summary>
+		private Vector2 GetTotalLocalPan()
+		{
+			if (_scene.Game?.Gui.GetSelectionState()?.DisableCameraPan == true) return Vector2.Zero;
+
+			Vector2 pan = Vector2.Zero;
+			float keyStep = Settings.KeyboardPanSpeed * App.Clock.DeltaTime;
+			if (Inputs.View.PanLeft) pan.X -= keyStep;
+			if (Inputs.View.PanRight) pan.X += keyStep;
+			if (Inputs.View.PanUp) pan.Y -= keyStep;
+			if (Inputs.View.PanDown) pan.Y += keyStep;
+
+			// Only while the window has the focus: a window that regains it may report the cursor
+			// on an edge for a while.
+			if (App.Window.IsFocused && !DisablePanByMouse)
+			{
+				float edgeStep = Settings.EdgePanSpeed * App.Clock.DeltaTime;
+				Vector2 mouse = App.Mouse.Location;
+				IntVector2 size = App.Window.Size;
+				if (Settings.EdgePanMode == EdgePanMode.EightWay)
+				{
+					if (mouse.X < Rules.MousePanBorderThickness) pan.X -= edgeStep;
+					if (mouse.X >= size.X - Rules.MousePanBorderThickness) pan.X += edgeStep;
+					if (mouse.Y < Rules.MousePanBorderThickness) pan.Y -= edgeStep;
+					if (mouse.Y >= size.Y - Rules.MousePanBorderThickness) pan.Y += edgeStep;
+				}
+				else if (Settings.EdgePanMode == EdgePanMode.Analog)
+				{
+					var inner = new IntRect(IntVector2.Zero, size);
+					// Pans within one pixel of the window edge, away from the window's middle.
+					if (!inner.Inflate(-1, -1).Contains(App.Mouse.Location))
+						pan += Vector2.FromAngle(((Vector2)size / 2).DirectionTo(mouse)) * edgeStep;
+				}
+			}
+
+			return pan;
+		}
+
+		/// <summary>
+		/// Moves the camera by <paramref name="localPan"/>, given in its own turned and zoomed
+		/// space so that screen directions hold at any rotation; a pan ends the focus.
+		/// </summary>
+		private void ApplyPan(Vector2 localPan)
+		{
+			if (localPan == Vector2.Zero)
+				return;
+
+			ClearFocus();
+			FRLocation += localPan.RotateAroundOrigin(FRRotation) * FRZoomScale;
+		}
+
+		/// <summary>
+		/// While the focus button is held and has been dragged, keeps the point of the frame
+		/// grabbed under the cursor: the camera moves against the mouse. A drag ends the focus.
+		/// </summary>
+		private void PanByMouseDrag()
+		{
+			if (Inputs.View.DragFocus && HasMiddleDragged() && _scene.Game?.Gui.GetSelectionState()?.DisableCameraPan != true)
+			{
+				Vector2 frMouseLoc = FRMouseLoc;
+				if (_prevFRMouseLoc.HasValue)
+				{
+					ClearFocus();
+					FRLocation -= frMouseLoc - _prevFRMouseLoc.Value;
+				}
+				// Read again: the move above changed where the cursor points in the frame.
+				_prevFRMouseLoc = FRMouseLoc;
+			}
+			else
+			{
+				_prevFRMouseLoc = null;
+			}
+		}
+
+		/// <summary>
+		/// Whether the mouse moved more than four UI-scaled pixels since the focus button was
+		/// pressed; a smaller wobble still counts as a click.
+		/// </summary>
+		private bool HasMiddleDragged()
+		{
+			if (!_middleClickStartScreenLoc.HasValue)
+				return false;
+
+			Vector2 start = _middleClickStartScreenLoc.Value;
+			float distSquared = start.DistanceSquaredTo(App.Mouse.Location);
+			return distSquared > (4 * GuiRoot.GlobalUIScale).Squared();
+		}
+
 		private void ApplyRotation(Angle rot)
 		{
 			if (rot != Angle.Zero)
@@ -197,15 +290,15 @@ namespace Garvetix.Simulation.Cameras
 						Part partUnderCursor = shipUnderCursor.Sim.PlayerInput.GetPartUnderCursor(shipUnderCursor);
 						if (partUnderCursor != null)
 						{
-							FocusOn(partUnderCursor, Inputs.Game.AppendSelection, true, export: false);
+							FocusOn(partUnderCursor, Inputs.Game.AppendSelection, true);
 							SetFrameOfReference(shipUnderCursor, true);
 							if (Inputs.View.FocusCursorMode)
 								SetFrameOfRotation(shipUnderCursor, true, true);
 							return;
 						}
 					}
-					FocusOn(shipUnderCursor, Inputs.Game.AppendSelection, true, focusCamera: true, export: false, 
-						rotateCamera: Inputs.View.FocusCursorMode, rotateCameraWithMouse: true);
+					FocusOn(shipUnderCursor, Inputs.Game.AppendSelection, true, setFrameOfReference: true,
+						setFrameOfRotation: Inputs.View.FocusCursorMode);
 				}
 				else
 				{

@@ -88,12 +88,12 @@ class Doodad : SimObject, IGenericSerializable, IFocusTarget
         {
             // A node jump is already underway, so a second one is not started.
             if (Game.IsDoingNodeJump) { return; }
-            Game.JumpToNode(Game.CurrentMapNode, false);
+            Game.JumpToNode(Game.CurrentMapNode);
             // Waits one update tick at a time until the map view has fully faded out, then focuses
             // the camera.
             while (Game.MapDisplayFactor > 0)
             {
-                await Game.UntilInput(TickPhase.Update);
+                await Game.UntilUpdate();
             }
         }
         Sim!.Camera.ViewController.FocusOn(this, false, true, false, false,

@@ -64,7 +64,7 @@ namespace Garvetix.Simulation.Doodads
 
         public override ISelectionState CreateSpawnerSelectionState(GameRoot game)
         {
-            return (ISelectionState)new PlaceFtlGateState((DoodadRules)this, game, this.Ship, this.DescriptionKey)
+            return (ISelectionState)new PlaceFtlGateState(this, game, this.Ship, this.DescriptionKey)
             {
                 Allegiance = this.Allegiance
             };

@@ -44,7 +44,7 @@ namespace Garvetix.Simulation.Doodads
           StasisDoodadSpawner spawner,
           DoodadParameters parameters)
         {
-            yield return (SceneComponent)new StasisLandmark(spawner, this.DescriptionKey, (Vector2? )null, this.IsFtlPoint)
+            yield return (SceneComponent)new StasisLandmark(spawner, this.DescriptionKey, null, this.IsFtlPoint)
             {
                 IsDiscovered = ((LandmarkDoodadRules.Parameters)parameters)?.HideUntilDiscovered != true
             };

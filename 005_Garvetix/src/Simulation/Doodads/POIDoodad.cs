@@ -13,7 +13,6 @@ using Garvetix.Ships;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Special;
 using Halfling;
-using Halfling.Effects.Easings;
 using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;
@@ -296,7 +295,7 @@ class POIDoodad :
 
 	void IDeletableSimObject.DeleteSelf()
 	{
-		Sim.Doodads.Remove(this, removeComponents: true);
+		Sim.Doodads.Remove(this, dispose: true);
 	}
 
 	bool ITransformableSimObject.SetLocalTransform(Vector2 localCenter, Direction localRot, float localScale)

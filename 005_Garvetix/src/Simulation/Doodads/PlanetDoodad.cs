@@ -646,7 +646,7 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject
 			foreach ((var ship, var effect) in _shipEffects)
 			{
 				if (ship.Sim != null)
-					effect.Node.EndContinuous(destroy: false);
+					effect.Node.EndContinuous(immediate: false);
 			}
 		}
 

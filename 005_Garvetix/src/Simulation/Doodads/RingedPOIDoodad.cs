@@ -101,7 +101,7 @@ namespace Garvetix.Simulation.Doodads
 
         private RingRenderer? _ringRenderer;
 
-        public RingedPOIDoodad(RingedPOIDoodadRules rules, Vector2 loc, float scale, Parameters parameters, ObjectID id = default, ObjectID? autoRemoveWhenLandmarkDiscovered = null, 
+        public RingedPOIDoodad(RingedPOIDoodadRules rules, Vector2 loc, float scale, POIDoodadRules.Parameters parameters, ObjectID id = default, ObjectID? autoRemoveWhenLandmarkDiscovered = null, 
             List<ObjectiveTargetShip>? autoRemoveWhenShipsDestroyed = null, HashSet<ID<SimObjectSpawner>>? spawnTags = null) 
             : base(rules, loc, parameters, id, autoRemoveWhenLandmarkDiscovered, autoRemoveWhenShipsDestroyed, spawnTags) {
             UniformScale = scale;
@@ -156,7 +156,7 @@ namespace Garvetix.Simulation.Doodads
 
             private readonly CircleRenderer _cr, _minimapCR;
 
-            public RingRenderer(RingedPOIDoodad? poi, RingedPOIDoodadRules rules, Parameters parameters)
+            public RingRenderer(RingedPOIDoodad? poi, RingedPOIDoodadRules rules, POIDoodadRules.Parameters parameters)
             {
                 _rules = rules ?? throw new ArgumentNullException(nameof(rules));
                 // Showing only in fog moves the ring into bucket -1009 instead of -1030; the
@@ -171,7 +171,7 @@ namespace Garvetix.Simulation.Doodads
                 if (parameters != null) {
                     // Subscribed weakly so the parameters object does not keep this renderer
                     // alive.
-                    WeakEventHandler.Subscribe<Parameters, EventArgs>(parameters, "ShowOnlyInFogChanged", (_, _) => {
+                    WeakEventHandler.Subscribe<POIDoodadRules.Parameters, EventArgs>(parameters, "ShowOnlyInFogChanged", (_, _) => {
                         RenderBucket = parameters.ShowOnlyInFog ? -1009 : -1030;
                     }, false);
                 }

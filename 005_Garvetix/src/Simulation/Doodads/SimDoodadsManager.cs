@@ -125,7 +125,11 @@ internal class SimDoodadsManager : SimComponent, IReadOnlyCollection<Doodad>, Pl
 		this.Added?.Invoke(doodad);
 	}
 
-	public void Remove(Doodad doodad, bool dispose)
+	/// <summary>
+	/// Takes <paramref name="doodad"/> out of the sim; with <paramref name="dispose"/> (the
+	/// default: the doodad is gone for good) it is disposed too.
+	/// </summary>
+	public void Remove(Doodad doodad, bool dispose = true)
 	{
 		if (doodad == null)
 		{

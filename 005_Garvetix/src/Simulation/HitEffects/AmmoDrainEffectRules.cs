@@ -100,7 +100,7 @@ class AmmoDrainEffectRules : HitEffectRules
                 var worldPos = hitShip.TransformPointToWorld(((Rect)effectParams.HitPart.Rect).Center);
                 var worldRot = hitShip.TransformRotationToWorld(effectParams.HitPart.Direction);
                 var mediaFx = MultiMediaEffectNode.Alloc(MediaEffectsOnDrain, effectParams.Sim,
-                    worldPos, worldRot, destroyAtZeroInstances: false);
+                    worldPos, worldRot);
 
                 mediaFx.Parameters.AddBuffs(effectParams.Buffs);
                 mediaFx.Parameters.FrameOfReference =

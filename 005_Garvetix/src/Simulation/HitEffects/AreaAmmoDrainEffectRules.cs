@@ -194,7 +194,7 @@ class AreaAmmoDrainEffectRules : HitEffectRules
                 var worldPos = ship.TransformPointToWorld(((Rect)part.Rect).Center);
                 var worldRot = ship.TransformRotationToWorld(part.Direction);
                 var mediaFx = MultiMediaEffectNode.Alloc(MediaEffectsOnDrain, ship.Sim,
-                    worldPos, worldRot, destroyAtZeroInstances: false);
+                    worldPos, worldRot);
 
                 mediaFx.Parameters.AddBuffs(buffs);
                 mediaFx.Parameters.FrameOfReference =

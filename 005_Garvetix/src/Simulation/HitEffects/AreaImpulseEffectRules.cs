@@ -1,7 +1,9 @@
 using System;
+using System.Linq;
 using Garvetix.Bullets.Targeting;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
+using Garvetix.Ships.Parts.Defenses;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Geometry.Containers;
@@ -88,6 +90,106 @@ namespace Garvetix.Simulation.HitEffects
 					continue;
 				Vector2 shipLoc = ship.Physics.TransformPointFromWorld(worldLoc);
 				PushShip(ship, shipLoc, sourceShip, targetShip, impulsePerTile, radius, falloff, direction);
+			}
+		}
+
+		/// <summary>
+		/// How much of the impulse reaches <paramref name="distance"/> from the impact: all of it
+		/// at the impact, none at <paramref name="radius"/>, falling off by the power
+		/// <paramref name="falloff"/> between.
+		/// </summary>
+		private static float GetFalloffFactor(float distance, float radius, float falloff) =>
+			Mathx.Pow(Mathx.Clamp01(1f - distance / radius), falloff);
+
+		/// <summary>
+		/// The way a push at <paramref name="worldPoint"/> goes: the effect's direction when it
+		/// has one, else away from the impact at <paramref name="worldLoc"/>.
+		/// </summary>
+		private static Vector2 GetPushDirection(Vector2 worldLoc, Vector2 worldPoint, Direction direction)
+		{
+			if (direction != default)
+				return Vector2.FromAngle(direction);
+			Vector2 away = worldPoint - worldLoc;
+			return away == Vector2.Zero ? Vector2.Zero : away.Normalize();
+		}
+
+		/// <summary>
+		/// Pushes each part of <paramref name="ship"/> within <paramref name="radius"/> of the
+		/// impact at <paramref name="shipLoc"/> (in the ship's space) that the filter accepts:
+		/// <paramref name="impulsePerTile"/> for each of its tiles, by the falloff for its distance,
+		/// at its center, so that the ship also turns.
+		/// </summary>
+		private void PushShip(Ship ship, Vector2 shipLoc, Ship sourceShip, Ship targetShip, float impulsePerTile, float radius,
+			float falloff, Direction direction)
+		{
+			var body = ship.Physics.Body;
+			if (body == null)
+				return;
+
+			Vector2 worldLoc = ship.Physics.TransformPointToWorld(shipLoc);
+			foreach (var part in ship.Parts)
+			{
+				Vector2 partCenter = ((Rect)part.Rect).Center;
+				float distance = partCenter.DistanceTo(shipLoc);
+				if (distance >= radius || !Filter.ValidateHitShipAndPart(part, sourceShip, targetShip))
+					continue;
+
+				Vector2 worldCenter = ship.Physics.TransformPointToWorld(partCenter);
+				int tiles = part.Rect.Width * part.Rect.Height;
+				float magnitude = impulsePerTile * tiles * GetFalloffFactor(distance, radius, falloff);
+				body.ApplyLinearImpulse(GetPushDirection(worldLoc, worldCenter, direction) * magnitude, worldCenter);
+			}
+		}
+
+		/// <summary>
+		/// Pushes the ships of the shields within <paramref name="radius"/> of the impact that the
+		/// filter accepts, at each shield's part, by the falloff for its distance.
+		/// </summary>
+		private void PushShields(SimRoot sim, Vector2 worldLoc, Ship sourceShip, Ship targetShip, float impulse, float radius,
+			float falloff, Direction direction)
+		{
+			using var ships = TempList<Ship>.Alloc();
+			sim.Ships.FindIntersectingWith(new Circle(worldLoc, radius), true, ships, approximate: true);
+			foreach (var ship in ships)
+			{
+				var body = ship.Physics.Body;
+				if (body == null)
+					continue;
+
+				foreach (var shield in ArcShield.GetAllOnShip(ship))
+				{
+					Vector2 shieldCenter = shield.Part.WorldCenter;
+					float distance = shieldCenter.DistanceTo(worldLoc);
+					if (distance >= radius || !Filter.ValidateHitShield(shield, sourceShip, targetShip))
+						continue;
+
+					float magnitude = impulse * GetFalloffFactor(distance, radius, falloff);
+					body.ApplyLinearImpulse(GetPushDirection(worldLoc, shieldCenter, direction) * magnitude, shieldCenter);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Pushes the targetable bullets within <paramref name="searchRadius"/> of the impact that
+		/// the filter accepts, by the falloff for their distance within <paramref name="radius"/>.
+		/// </summary>
+		private void PushBullets(SimRoot sim, Vector2 worldLoc, Ship sourceShip, float impulse, float searchRadius, float radius,
+			float falloff, Direction direction)
+		{
+			foreach (var geo in sim.Bullets.TargetableBullets.FindIntersectsWith(new Circle(worldLoc, searchRadius)).ToList())
+			{
+				var targetable = geo.Object;
+				var body = targetable.Bullet.Physics.Body;
+				if (body == null || !Filter.ValidateHitBullet(targetable, sourceShip))
+					continue;
+
+				Vector2 bulletLoc = body.WorldCenter;
+				float distance = bulletLoc.DistanceTo(worldLoc);
+				if (distance >= radius)
+					continue;
+
+				float magnitude = impulse * GetFalloffFactor(distance, radius, falloff);
+				body.ApplyLinearImpulse(GetPushDirection(worldLoc, bulletLoc, direction) * magnitude);
 			}
 		}
 	}

@@ -165,7 +165,7 @@ namespace Garvetix.Simulation.HitEffects
 					{
 						var location = ship.TransformPointToWorld(((Rect)part.Rect).Center);
 						var rotation = ship.TransformRotationToWorld(part.Direction);
-						var media = MultiMediaEffectNode.Alloc(MediaEffectsOnDrain, ship.Sim, location, rotation, ship.WorldUniformScale, isLooping: false);
+						var media = MultiMediaEffectNode.Alloc(MediaEffectsOnDrain, ship.Sim, location, rotation, ship.WorldUniformScale);
 						media.Parameters.AddBuffs(buffs);
 						media.Parameters.FrameOfReference = ship.Physics.Body.GetLinearVelocityFromWorldPoint(location);
 						media.Parameters.WorldVelocity = media.Parameters.FrameOfReference;

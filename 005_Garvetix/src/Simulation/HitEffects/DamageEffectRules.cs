@@ -1,6 +1,7 @@
 using System;
 using Garvetix.Bullets;
 using Garvetix.Bullets.Hits;
+using Garvetix.Bullets.Physics;
 using Garvetix.Bullets.Targeting;
 using Garvetix.Data;
 using Garvetix.Ships;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Garvetix.Bullets;
 using Garvetix.Bullets.Targeting;
+using Garvetix.Crew;
 using Garvetix.Game;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
@@ -47,6 +48,19 @@ namespace Garvetix.Simulation.HitEffects
 		public Part HitPart { get; set; }
 		public ArcShield HitShield { get; set; }
 		public BulletTargetable HitBullet { get; set; }
+		public SpaceCrew HitCrew { get; set; }
+		public HitEffectFlags Flags { get; set; }
+
+		/// <summary>
+		/// The player the hit acts for: the one set here, else the one recorded with the hit,
+		/// else the source ship's; null when none is known.
+		/// </summary>
+		public int? SourcePlayerIndex
+		{
+			get => _sourcePlayerIndex ?? CurrentActionSourcePlayer ?? SourceShip?.Metadata.PlayerIndex;
+			set => _sourcePlayerIndex = value;
+		}
+		private int? _sourcePlayerIndex;
 		[PublicAPI]
 		public Dictionary<BuffType, float> Buffs { get; } = new Dictionary<BuffType, float>();
 		[PublicAPI]
@@ -73,6 +87,37 @@ namespace Garvetix.Simulation.HitEffects
 			return result;
 		}
 
+		/// <summary>
+		/// A new params object (reference count 1) holding the same values as
+		/// <paramref name="other"/>, for an effect that runs on after the hit that started it.
+		/// </summary>
+		public static HitEffectParams AllocClone(HitEffectParams other)
+		{
+			if (other == null)
+				throw new ArgumentNullException(nameof(other));
+
+			var result = Alloc(other.Sim, other.WorldPoint, other.Buffs);
+			result.WorldVelocity = other.WorldVelocity;
+			result.FrameOfReference = other.FrameOfReference;
+			result.WorldDirection = other.WorldDirection;
+			result.SourceShip = other.SourceShip;
+			result.SourcePart = other.SourcePart;
+			result.SourceShipRelativePoint = other.SourceShipRelativePoint;
+			result.SourceBullet = other.SourceBullet;
+			result.CurrentActionSourcePlayer = other.CurrentActionSourcePlayer;
+			result._sourcePlayerIndex = other._sourcePlayerIndex;
+			result.Target = other.Target;
+			result.TargetShip = other.TargetShip;
+			result.HitShip = other.HitShip;
+			result.HitPart = other.HitPart;
+			result.HitShield = other.HitShield;
+			result.HitBullet = other.HitBullet;
+			result.HitCrew = other.HitCrew;
+			result.Flags = other.Flags;
+			result.EffectScale = other.EffectScale;
+			return result;
+		}
+
 		protected override void Destroy()
 		{
 			ObjectPool<HitEffectParams>.Recycle(this);
@@ -90,6 +135,8 @@ namespace Garvetix.Simulation.HitEffects
 				obj.WorldDirection = default;
 				obj.SourceShipRelativePoint = default;
 				obj.CurrentActionSourcePlayer = default;
+				obj._sourcePlayerIndex = default;
+				obj.Flags = HitEffectFlags.None;
 				obj.EffectScale = 1f;
 				obj._refCount = 1;
 			};
@@ -107,6 +154,7 @@ namespace Garvetix.Simulation.HitEffects
 				obj.HitPart = null;
 				obj.HitShield = null;
 				obj.HitBullet = null;
+				obj.HitCrew = null;
 				obj.Buffs.Clear();
 			};
 		}

@@ -47,5 +47,29 @@ namespace Garvetix.Simulation.HitEffects
 					PushBullet(effectParams.HitBullet.Bullet, effectParams, direction, effectParams.EffectScale);
 			}
 		}
+
+		/// <summary>
+		/// Pushes <paramref name="ship"/> at the hit point along <paramref name="direction"/> by
+		/// the buffed impulse times <paramref name="scale"/>, so an off-centre hit also turns it.
+		/// </summary>
+		private void PushShip(Ship ship, HitEffectParams effectParams, Vector2 direction, float scale)
+		{
+			var body = ship?.Physics.Body;
+			if (body == null)
+				return;
+			body.ApplyLinearImpulse(direction * (Impulse.GetValue(effectParams) * scale), effectParams.WorldPoint);
+		}
+
+		/// <summary>
+		/// Pushes <paramref name="bullet"/> along <paramref name="direction"/> by the buffed impulse
+		/// times <paramref name="scale"/>.
+		/// </summary>
+		private void PushBullet(Bullets.Bullet bullet, HitEffectParams effectParams, Vector2 direction, float scale)
+		{
+			var body = bullet?.Physics.Body;
+			if (body == null)
+				return;
+			body.ApplyLinearImpulse(direction * (Impulse.GetValue(effectParams) * scale));
+		}
 	}
 }

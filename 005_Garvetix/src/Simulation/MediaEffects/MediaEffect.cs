@@ -69,6 +69,28 @@ abstract class MediaEffect : SceneComponent
 		Finished?.Invoke(this, EventArgs.Empty);
 	}
 
+	/// <summary>
+	/// The table's factor for how far the effect is from the middle of the view, measured in the
+	/// view's own units (the world distance over the camera's scale), so that it depends on how
+	/// far off screen the effect is, not on the zoom. With <paramref name="useCustomShapeForDistance"/>
+	/// the distance runs to the nearest point of the effect's custom shape (a beam), when it has
+	/// one. With <paramref name="checkSight"/> an effect out of the local player's sight gives 0.
+	/// </summary>
+	protected float GetViewScaledDistanceFactor(FloatLookupTable distToFactor, bool useCustomShapeForDistance, bool checkSight)
+	{
+		var sim = Sim;
+		Halfling.Geometry.Vector2 viewCenter = sim.Camera.WorldLocation;
+		Halfling.Geometry.Vector2 loc = useCustomShapeForDistance && Parameters.CustomShape != null
+			? Parameters.CustomShape.FindClosestPoint(viewCenter)
+			: Node.WorldLocation;
+
+		if (checkSight && !sim.Ships.LocalPlayerSightCirclesContains(loc))
+			return 0f;
+
+		float distance = viewCenter.DistanceTo(loc) / sim.Camera.UniformScale;
+		return distToFactor.Lookup(distance);
+	}
+
 	protected float GetZoomFactor(FloatLookupTable distToFactor)
 	{
 		// Camera scale stands in for distance here.
@@ -105,6 +127,16 @@ class MediaEffectParams
 	public Garvetix.Ships.Parts.Part HitPart { get; set; }
 	public Garvetix.Ships.Parts.Defenses.ArcShield HitShield { get; set; }
 	public Garvetix.Bullets.Targeting.BulletTargetable HitBullet { get; set; }
+	public Garvetix.Crew.SpaceCrew HitCrew { get; set; }
+	/// <summary>
+	/// The surface normal where the effect's hit landed; null when it is not known.
+	/// </summary>
+	public Halfling.Geometry.Vector2? HitNormal { get; set; }
+	/// <summary>
+	/// A colour the effect takes from its source (a part under construction, say); white by
+	/// default.
+	/// </summary>
+	public Halfling.Graphics.Color Color { get; set; }
 	public float RoofOpacity { get; set; }
 	public bool IsPenetrating { get; set; }
 	public float BeamLength { get; set; }
@@ -145,6 +177,9 @@ class MediaEffectParams
 		HitPart = default;
 		HitShield = default;
 		HitBullet = default;
+		HitCrew = default;
+		HitNormal = default;
+		Color = Halfling.Graphics.Color.White;
 		RoofOpacity = 0f;
 		IsPenetrating = false;
 		BeamLength = 0;

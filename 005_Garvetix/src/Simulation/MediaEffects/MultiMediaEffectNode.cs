@@ -57,7 +57,7 @@ partial class MultiMediaEffectNode : SceneNode
 
         // One delegate instance is shared by all effects, so each subscription adds the same
         // handler.
-        var effectFinished = OnEffectFinished;
+        EventHandler<EventArgs> effectFinished = OnEffectFinished;
         for (int i = 0; i < rules.Effects.Length; i++)
         {
             var eff = rules.Effects[i].CreateEffect(this);
@@ -69,9 +69,22 @@ partial class MultiMediaEffectNode : SceneNode
     }
 
 
+    /// <summary>
+    /// <see cref="Alloc(MultiMediaEffectRules, SceneNode, Vector2, Direction, bool)"/>, with the
+    /// effects' <see cref="MediaEffectParams.Intensity"/> set to <paramref name="intensity"/>.
+    /// </summary>
     public static MultiMediaEffectNode Alloc(
         MultiMediaEffectRules rules, SceneNode parent,
-        Vector2 loc, Direction rot, bool disableCaching = false)
+        Vector2 loc, Direction rot, float intensity, bool disableCaching = false)
+    {
+        var result = Alloc(rules, parent, loc, rot, disableCaching);
+        result.Parameters.Intensity = intensity;
+        return result;
+    }
+
+    public static MultiMediaEffectNode Alloc(
+        MultiMediaEffectRules rules, SceneNode parent,
+        Vector2 loc, Direction rot = default, bool disableCaching = false)
     {
         CtorHelper.EnsureArgumentNotNull(rules, nameof(rules));
         CtorHelper.EnsureArgumentNotNull(parent, nameof(parent));
@@ -390,6 +403,17 @@ partial class MultiMediaEffectNode : SceneNode
             @params.FrameOfReference = ship.Physics.Body.GetLinearVelocityFromWorldPoint(_curLoc);
         }
 
+
+        /// <summary>
+        /// The anchor point in the world as of the ship's physics: the component's location plus
+        /// the offset, turned with the component.
+        /// </summary>
+        private Vector2 GetPhysicsLocation(PartComponent component)
+        {
+            var body = component.Ship.Physics;
+            var loc = component.Location + _locOffset.RotateAroundOrigin(component.Rotation);
+            return body.TransformPointToWorld(loc);
+        }
 
         private Direction GetPhysicsRotation(PartComponent component)
         {

@@ -51,6 +51,20 @@ internal class PartQuadEffect : BaseQuadEffect<PartQuadEffect.PartQuad> {
 		worldRect = worldTransformed;
 	}
 
+	/// <summary>
+	/// The material's whole texture over the part's rect. The colour is the rules' colour for the
+	/// effect's intensity times its colour for the fade; the ship-space location of each corner
+	/// rides along for the shader.
+	/// </summary>
+	protected override void SetQuad(ref PartQuad quad, float fade) {
+		GetRects(out var world, out var local);
+		var color = Rules.ColorOverIntensity.Lerp(Parameters.Intensity) * Rules.ColorOverFade.Lerp(fade);
+		quad.V1 = new PartQuadVert { WorldLocation = new Halfling.Geometry.Vector3(world.Corner1, Rules.Z), Color = color, TextureUV = new(0, 0), ShipLocation = local.TopLeftCorner };
+		quad.V2 = new PartQuadVert { WorldLocation = new Halfling.Geometry.Vector3(world.Corner2, Rules.Z), Color = color, TextureUV = new(1, 0), ShipLocation = local.TopRightCorner };
+		quad.V3 = new PartQuadVert { WorldLocation = new Halfling.Geometry.Vector3(world.Corner4, Rules.Z), Color = color, TextureUV = new(0, 1), ShipLocation = local.BottomLeftCorner };
+		quad.V4 = new PartQuadVert { WorldLocation = new Halfling.Geometry.Vector3(world.Corner3, Rules.Z), Color = color, TextureUV = new(1, 1), ShipLocation = local.BottomRightCorner };
+	}
+
 	Garvetix.Ships.Ship? _cachedShip;
 	Halfling.Geometry.RotRect _cachedRect;
 

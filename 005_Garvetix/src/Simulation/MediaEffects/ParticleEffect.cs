@@ -1,6 +1,7 @@
 #nullable enable
 
 using Halfling;
+using Halfling.Geometry;
 using Halfling.Particles;
 using Halfling.Scene2D;
 using System;

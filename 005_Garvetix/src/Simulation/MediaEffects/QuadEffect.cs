@@ -28,6 +28,25 @@ internal partial class QuadEffect : BaseQuadEffect<QuadEffect.Quad> {
 			? 1 
 			: Mathx.Pow(Parameters.Intensity, Rules.IntensityScaleExponent) * Rules.IntensityScaleFactor;
 
+	/// <summary>
+	/// The quad in the world: the rules' size times the current scale, centered on the effect's
+	/// node and turned with it.
+	/// </summary>
+	private RotRect GetRect()
+		=> RotRect.CenteredOn(Node!.WorldLocation, Rules.Size * GetCurrentScale(), Node.WorldRotation);
+
+	/// <summary>
+	/// The material's whole texture over the quad, in white that fades with the effect.
+	/// </summary>
+	protected override void SetQuad(ref Quad quad, float fade) {
+		var rect = GetRect();
+		var color = new Color(1, 1, 1, fade);
+		quad.V1 = new QuadVert { WorldLocation = new Vector3(rect.Corner1, Rules.Z), Color = color, TextureUV = new Vector2(0, 0) };
+		quad.V2 = new QuadVert { WorldLocation = new Vector3(rect.Corner2, Rules.Z), Color = color, TextureUV = new Vector2(1, 0) };
+		quad.V3 = new QuadVert { WorldLocation = new Vector3(rect.Corner4, Rules.Z), Color = color, TextureUV = new Vector2(0, 1) };
+		quad.V4 = new QuadVert { WorldLocation = new Vector3(rect.Corner3, Rules.Z), Color = color, TextureUV = new Vector2(1, 1) };
+	}
+
 	protected override Halfling.Geometry.Rect? GetRenderBounds(Halfling.Scene2D.SceneViewport viewport, Halfling.Scene2D.SceneCamera camera, Halfling.Scene2D.SceneRoot root, Halfling.Geometry.RotRect viewRect) {
 		return GetRect().BoundingRect;
 	}
@@ -62,6 +81,11 @@ internal class QuadEffectRules : BaseQuadEffectRules {
 	/// <summary>
 	/// The default of 0 leaves the quad unscaled by intensity.
 	/// </summary>
+	/// <summary>
+	/// The quad's size at scale 1.
+	/// </summary>
+	[Serialize]
+	public Vector2 Size;
 	[Serialize(Optional = true)]
 	public float IntensityScaleFactor = 0;
 	[Serialize(Optional = true)]

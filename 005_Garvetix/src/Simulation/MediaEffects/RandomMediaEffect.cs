@@ -26,7 +26,7 @@ class RandomMediaEffect : MediaEffect, IDisposable
 
         Rules = rules;
 
-        var effectFinished = OnEffectFinished;
+        EventHandler<EventArgs> effectFinished = OnEffectFinished;
         foreach (var entry in rules.RandomOptions)
         {
             var effSet = new MediaEffect[entry.MediaEffects.Effects.Length];

@@ -45,7 +45,7 @@ namespace Garvetix.Simulation.MediaEffects
 				// When the system is attached to a simulation, work is queued through the
 				// simulation's non-deterministic queue. Otherwise it runs at once on the calling
 				// thread.
-				sim.EnqueueNonDeterministic(action, false);
+				sim.EnqueueNonDeterministic(action);
 			}
 			else
 			{

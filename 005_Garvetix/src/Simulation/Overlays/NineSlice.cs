@@ -1,3 +1,4 @@
+using System.Linq;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
@@ -23,9 +24,85 @@ namespace Garvetix.Simulation.Overlays
 		[Serialize(Optional = true)] public float EdgeCenterVPerHeight;
 
 		/// <summary>
+		/// How many of the nine cells have a sprite: the quads one box takes.
+		/// </summary>
+		public int SpriteCount => GetSprites().Count(sprite => sprite != null);
+
+		/// <summary>
+		/// The material every cell's sprite draws with, when they all share one (sprites of one
+		/// atlas texture, shader and blending); null when they differ or there are none. Only
+		/// such a nine-slice can be drawn in a single batch.
+		/// </summary>
+		public IMaterial SingleMaterial
+		{
+			get
+			{
+				ISprite first = null;
+				foreach (var sprite in GetSprites())
+				{
+					if (sprite == null)
+						continue;
+					if (first == null)
+						first = sprite;
+					else if (sprite.Texture != first.Texture || sprite.Shader != first.Shader || sprite.TargetBlendMode != first.TargetBlendMode)
+						return null;
+				}
+				return first;
+			}
+		}
+
+		private ISprite[] GetSprites() => new[]
+		{
+			TopLeftSprite, TopSprite, TopRightSprite,
+			LeftSprite, CenterSprite, RightSprite,
+			BottomLeftSprite, BottomSprite, BottomRightSprite,
+		};
+
+		/// <summary>
+		/// Writes the quads of a box over <paramref name="rect"/>, turned <paramref name="rot"/>
+		/// about its center, into <paramref name="quads"/> from <paramref name="start"/> on, one
+		/// for each cell with a sprite (<see cref="SpriteCount"/>), in the order top left to bottom
+		/// right, laid out as <see cref="Draw(Rect, Direction, Color, float, float)"/> lays them
+		/// out.
+		/// </summary>
+		public void SetQuads(GraphicsList<Quad> quads, int start, Rect rect, Direction rot, Color colorFactor)
+		{
+			Rect bleedRect = Bleed.ExtendRect(rect);
+			Rect borderRect = Borders.ShrinkRect(bleedRect);
+			var center = rect.Center;
+			int i = start;
+
+			void SetCell(ISprite sprite, Rect cellRect)
+			{
+				if (sprite == null)
+					return;
+				var uv = sprite.UVRect;
+				var color = sprite.VertexColor * colorFactor;
+				Vector3 Corner(float x, float y) => new Vector3((new Vector2(x, y) - center).Transform(rot) + center, 0);
+				quads[i++] = new Quad(
+					new Vert(Corner(cellRect.Left, cellRect.Top), color, new Vector2(uv.Left, uv.Top)),
+					new Vert(Corner(cellRect.Right, cellRect.Top), color, new Vector2(uv.Right, uv.Top)),
+					new Vert(Corner(cellRect.Left, cellRect.Bottom), color, new Vector2(uv.Left, uv.Bottom)),
+					new Vert(Corner(cellRect.Right, cellRect.Bottom), color, new Vector2(uv.Right, uv.Bottom)));
+			}
+
+			SetCell(TopLeftSprite, Rect.FromEdges(bleedRect.Left, bleedRect.Top, borderRect.Left, borderRect.Top));
+			SetCell(TopSprite, Rect.FromEdges(borderRect.Left, bleedRect.Top, borderRect.Right, borderRect.Top));
+			SetCell(TopRightSprite, Rect.FromEdges(borderRect.Right, bleedRect.Top, bleedRect.Right, borderRect.Top));
+			SetCell(LeftSprite, Rect.FromEdges(bleedRect.Left, borderRect.Top, borderRect.Left, borderRect.Bottom));
+			SetCell(CenterSprite, borderRect);
+			SetCell(RightSprite, Rect.FromEdges(borderRect.Right, borderRect.Top, bleedRect.Right, borderRect.Bottom));
+			SetCell(BottomLeftSprite, Rect.FromEdges(bleedRect.Left, borderRect.Bottom, borderRect.Left, bleedRect.Bottom));
+			SetCell(BottomSprite, Rect.FromEdges(borderRect.Left, borderRect.Bottom, borderRect.Right, bleedRect.Bottom));
+			SetCell(BottomRightSprite, Rect.FromEdges(borderRect.Right, borderRect.Bottom, bleedRect.Right, bleedRect.Bottom));
+		}
+
+		/// <summary>
 		/// Bleed pushes the outer edge past rect and borders pull the inner edge back in; both
 		/// scale with borderScale.
 		/// </summary>
+		public void Draw(Rect rect, Direction rot) => Draw(rect, rot, Color.White);
+
 		public void Draw(Rect rect, Direction rot,
 			Color colorFactor, float zDepth = 0.0f, float borderScale = 1.0f)
 		{

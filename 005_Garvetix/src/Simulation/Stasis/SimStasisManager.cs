@@ -114,6 +114,18 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 
 	#endregion
 
+	/// <summary>
+	/// Feeds the stasis records into <paramref name="iHash"/>, in the order of their IDs, with the
+	/// time left until the next stasis update.
+	/// </summary>
+	public void GetIntegrityHash(IntegrityHash iHash)
+	{
+		_timeUntilNextUpdate.GetIntegrityHash(iHash);
+		_stasisSpawnersByID.Count.GetIntegrityHash(iHash);
+		foreach (var id in _stasisSpawnersByID.Keys.OrderBy(id => id))
+			_stasisSpawnersByID[id].GetIntegrityHash(iHash);
+	}
+
 	#region Constructors
 
 	/// <summary>
@@ -122,7 +134,7 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 	/// <param name="sim">The <see cref="SimRoot"/> that this stasis manager is stasising objects for.</param>
 	public SimStasisManager(SimRoot sim) : base(sim)
 	{
-		FixedUpdateBucket = SimFixedUpdateBuckets.StasisUpdates;
+		FixedUpdateBucket = FixedUpdateBuckets.StasisUpdates;
 		SelfActive = false;
 		sim.Components.Add(this);
 	}
@@ -202,7 +214,7 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 		if(spawner.EnableStasisUpdating)
 			_updateableStasisSpawners.Add(spawner);
 		if (spawner.Node is not null)
-			Sim.Children.Add(spawner.Node);
+			spawner.Node.Parent = Sim;
 		spawner.LocationChanged += OnStasisSpawnerLocationChanged;
 		if (RegisteredSpawnerAdded is not null && _registeredSpawnerIDs.Contains(spawner.ReservedObjectID))
 			RegisteredSpawnerAdded.Invoke(this, spawner);
@@ -248,7 +260,7 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 		if(spawner.ReservedObjectID != default)
 			_stasisSpawnersByID.Remove(spawner.ReservedObjectID);
 		if (spawner.Node is not null)
-			Sim.Children.Remove(spawner.Node);
+			spawner.Node.Parent = null;
 		if (RegisteredSpawnerRemoved is not null && _registeredSpawnerIDs.Contains(spawner.ReservedObjectID))
 			RegisteredSpawnerRemoved.Invoke(this, spawner);
 	}
@@ -318,7 +330,7 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 	/// <param name="condition">An optional condition predicate that must pass for the spawner to return true for.</param>
 	/// <returns>true if any stasis spawners lie within the specified shape, and match the optional condition, else false.</returns>
 	public bool DetHasSpawnersWithin<TShape>(TShape area, Predicate<StasisSpawner> condition = null)
-		where TShape : IBounded2D, IShapeMethods<Vector2>
+		where TShape : IBounded2DShape, IShapeMethods<Vector2>
 	{
 		var rect = area.BoundingRect;
 		var topLeftCell = GetCell(rect.TopLeftCorner);
@@ -478,7 +490,7 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 					// stays live and is queued again on later passes.
 					if (s.OnEnteringStasis())
 					{
-						Sim.Ships.Remove(s);
+						Sim.Ships.Remove(s, dispose: false, handleLostShip: false);
 						AddStasisSpawner(new SerializedStasisShip(s, Sim));
 					}
 				}
@@ -565,7 +577,7 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 						if(ss.EnableStasisUpdating)
 							_updateableStasisSpawners.Remove(ss);
 						if (ss.Node is not null)
-							Sim.Children.Remove(ss.Node);
+							ss.Node.Parent = null;
 						ss.LocationChanged -= OnStasisSpawnerLocationChanged;
 						// The removed event fires after the spawner has left every table, so
 						// handlers see the manager already without it.
@@ -735,6 +747,53 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 		list.Add(n);
 	}
 	/// <summary>
+	/// Files a nugget that moved under the cell of its new location.
+	/// </summary>
+	void Nugget.ISimStasisManagerMembers.OnNuggetMoving(Nugget n, Vector2 oldLoc, Vector2 newLoc)
+	{
+		var oldCell = GetCell(oldLoc);
+		var newCell = GetCell(newLoc);
+		if (oldCell == newCell || !_nuggetsByCell.TryGetValue(oldCell, out var oldList) || !oldList.Remove(n))
+			return;
+		if (oldList.Count == 0)
+			_nuggetsByCell.Remove(oldCell);
+		if (!_nuggetsByCell.TryGetValue(newCell, out var newList))
+			_nuggetsByCell.Add(newCell, newList = new List<Nugget>());
+		newList.Add(n);
+	}
+
+	/// <summary>
+	/// Files a spawner that moved under the cell of its new location, with the pre-loadable
+	/// spawners of that cell too while it is not preloaded.
+	/// </summary>
+	private void OnStasisSpawnerLocationChanged(StasisSpawner spawner, Vector2 oldLoc, Vector2 newLoc)
+	{
+		var oldCell = GetCell(oldLoc);
+		var newCell = GetCell(newLoc);
+		if (oldCell == newCell)
+			return;
+
+		MoveBetweenCells(_stasisSpawners, spawner, oldCell, newCell, disposeEmpty: true);
+		if (spawner.SupportsPreloading && !_preloadedStasisSpawners.Contains(spawner))
+			MoveBetweenCells(_preLoadableStasisSpawners, spawner, oldCell, newCell, disposeEmpty: false);
+	}
+
+	private static void MoveBetweenCells(Dictionary<IntVector2, TempList<StasisSpawner>> cells, StasisSpawner spawner,
+		IntVector2 from, IntVector2 to, bool disposeEmpty)
+	{
+		if (!cells.TryGetValue(from, out var fromList) || !fromList.Remove(spawner))
+			return;
+		if (disposeEmpty && fromList.Count == 0)
+		{
+			cells.Remove(from);
+			fromList.Dispose();
+		}
+		if (!cells.TryGetValue(to, out var toList))
+			cells.Add(to, toList = TempList<StasisSpawner>.Alloc());
+		toList.Add(spawner);
+	}
+
+	/// <summary>
 	/// Called when a nugget is removed from this stasis manager's SimRoot.
 	/// </summary>
 	/// <param name="sender">The sender.</param>
@@ -826,8 +885,8 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 		public sealed override bool SupportsPreloading => true;
 		public sealed override bool IsPreloaded => _asyncSpawnTask is not null;
 
-		[Serialize(Optional = true, OverrideSerializer = typeof(DefaultSerializers.NullableSerializer),
-			OverrideDeserializer = typeof(DefaultSerializers.NullableSerializer))]
+		[Serialize(Optional = true, OverrideSerializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer),
+			OverrideDeserializer = typeof(Halfling.Serialization.DefaultSerializers.NullableSerializer))]
 		public AIParameters AIParameters { get; set; }
 		private ID<ShipAIRules>? p_ai;
 
@@ -878,7 +937,7 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 			if (ship.SpecialStasisHandler is StasisShipSpawner.StasisHandler stasisHandler)
 				_shipTier = GameApp.Rules.BuiltinShips[stasisHandler.OriginalSpawner.ShipID].Tier;
 			if (sim.Mode is CareerSimModeManager careerMode)
-				careerMode.GetShipFameInfo(ship, out _shipFame, out _shipMaxFame);
+				careerMode.GetShipFameInfo(ship, out _shipFame, out _shipMaxFame, applyDifficultyScaling: false);
 			if (ship.AI is not null)
 			{
 				AI = ship.AI.Rules.ID;

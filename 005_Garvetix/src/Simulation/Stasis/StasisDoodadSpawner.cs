@@ -315,7 +315,7 @@ internal class StasisDoodadSpawner : StasisSpawner
 			bool flag = !ship.PhysicalMatchesBlueprints || ship.NeedsRepairs;
 			// The ship is removed without being disposed, because the spawner's task still holds
 			// it.
-			simRoot.Ships.Remove(ship, addToDispose: false, destroyExternals: false, playRemovalFX: false);
+			simRoot.Ships.Remove(ship, dispose: false, handleLostShip: false);
 			if (flag)
 			{
 				// Serializing and compressing happen on a worker thread; the ObjectData getter

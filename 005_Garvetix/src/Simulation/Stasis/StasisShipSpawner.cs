@@ -253,7 +253,7 @@ namespace Garvetix.Simulation.Stasis
 				AIParameters.GetIntegrityHash(iHash);
 			else
 				((int)0).GetIntegrityHash(iHash);
-			Features.GetIntegrityHash(iHash);
+			((int)Features).GetIntegrityHash(iHash);
 			ObjectAllegiance.GetIntegrityHash(iHash);
 			InitToMax.GetIntegrityHash(iHash);
 			SpawnCrew.GetIntegrityHash(iHash);
@@ -556,7 +556,7 @@ namespace Garvetix.Simulation.Stasis
 					// Detached before removal, so the ship leaves the sim without this handler
 					// attached.
 					ship.RemoveSpecialComponent(this);
-					sim.Ships.Remove(ship);
+					sim.Ships.Remove(ship, dispose: false, handleLostShip: false);
 					// Serialization and gzip run off the simulation thread under the ship lock. If
 					// the ship was put back into a sim before the task ran, the result is null and
 					// the kept ship object is used instead.

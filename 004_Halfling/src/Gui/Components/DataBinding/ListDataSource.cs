@@ -30,6 +30,14 @@ namespace Halfling.Gui.Components.DataBinding
         {
         }
 
+        /// <summary>
+        /// A list that starts with <paramref name="items"/>.
+        /// </summary>
+        public ListDataSource(IEnumerable<T> items, bool autoDispose = false) : this(autoDispose)
+        {
+            _items.AddRange(items);
+        }
+
         public int Count => _items.Count;
 
         bool ICollection<T>.IsReadOnly => false;
@@ -184,6 +192,8 @@ namespace Halfling.Gui.Components.DataBinding
         public int IndexOf(T item) => _items.IndexOf(item);
 
         public int FindIndex(Predicate<T> match) => _items.FindIndex(match);
+
+        public int FindIndex(int startIndex, Predicate<T> match) => _items.FindIndex(startIndex, match);
 
         public bool Contains(T item) => _items.Contains(item);
 

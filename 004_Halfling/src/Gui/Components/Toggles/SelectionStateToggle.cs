@@ -13,9 +13,9 @@ public class SelectionStateToggle : Toggle {
 
     public override bool Value => _provider.IsSelected == _selected;
 
-    public SelectionStateToggle(ISelectionStateProvider provider, bool selected = true) {
+    public SelectionStateToggle(ISelectionStateProvider provider, bool isIncluded = true) {
         _provider = provider ?? throw new ArgumentNullException(nameof(provider));
-        _selected = selected;
+        _selected = isIncluded;
         _provider.Selected += (_, _) => OnValueChanged();
         _provider.Deselected += (_, _) => OnValueChanged();
     }

@@ -1,3 +1,4 @@
+using Halfling.Gui.Animation;
 using Halfling.Gui.Triggers;
 using Halfling.Timing;
 using System;
@@ -9,6 +10,7 @@ namespace Halfling.Gui.Components.Triggers;
 /// and back to 0 over OutTime when it ends (StopTween). The influencers the callback adds to the
 /// widget's animator read that weight; they are added when a tween starts from rest and dropped
 /// (the weight reads null) when it has come back to 0, or reached 1 with DontAnimateAtFull.
+/// Tweening in waits InDelay first and hands the weight through InEasingFunc.
 /// </summary>
 public abstract class BaseWidgetTweenTrigger : BaseWidgetTrigger {
 
@@ -35,6 +37,33 @@ public abstract class BaseWidgetTweenTrigger : BaseWidgetTrigger {
     /// </summary>
     public bool DontAnimateAtFull { get; set; }
 
+    /// <summary>
+    /// Gets or sets how long the weight stays where it is before it starts going up to 1.
+    /// </summary>
+    public Time InDelay { get; set; }
+
+    /// <summary>
+    /// Gets or sets the curve the weight follows while it goes up to 1, or null for a straight line.
+    /// </summary>
+    public EasingFunc? InEasingFunc { get; set; }
+
+    /// <summary>
+    /// Gets or sets whether the weight starts at 1 rather than 0, so the first start does not tween
+    /// in. Set it before the trigger is attached.
+    /// </summary>
+    public bool StartAtFull {
+        get => p_startAtFull;
+        set {
+            p_startAtFull = value;
+            if (!_influencersAdded) {
+                _tweeningIn = value;
+                _weightAtChange = value ? 1 : 0;
+            }
+        }
+    }
+
+    private bool p_startAtFull;
+
     protected BaseWidgetTweenTrigger(AddInfluencersCallback addInfluencers) {
         _addInfluencers = addInfluencers ?? throw new ArgumentNullException(nameof(addInfluencers));
     }
@@ -45,6 +74,9 @@ public abstract class BaseWidgetTweenTrigger : BaseWidgetTrigger {
         InTime = copyFrom.InTime;
         OutTime = copyFrom.OutTime;
         DontAnimateAtFull = copyFrom.DontAnimateAtFull;
+        InDelay = copyFrom.InDelay;
+        InEasingFunc = copyFrom.InEasingFunc;
+        StartAtFull = copyFrom.StartAtFull;
     }
 
     /// <summary>
@@ -85,12 +117,16 @@ public abstract class BaseWidgetTweenTrigger : BaseWidgetTrigger {
             _influencersAdded = false;
             return null;
         }
-        return weight;
+        return _tweeningIn && InEasingFunc is not null ? InEasingFunc(weight) : weight;
     }
 
     private float GetCurrentWeight() {
         double elapsed = Now() - _changeTime;
         if (_tweeningIn) {
+            elapsed -= InDelay.Seconds;
+            if (elapsed < 0) {
+                return _weightAtChange;
+            }
             double inTime = InTime.Seconds;
             return inTime <= 0 ? 1f : (float)Math.Min(1, _weightAtChange + elapsed / inTime);
         }

@@ -11,7 +11,8 @@ namespace Halfling.Gui.Components.Windows;
 /// (a window's border): pressing the interaction button there grabs the edges the press lies
 /// beyond (left of the inner rect grabs the left edge, above and left grabs the top-left corner),
 /// and while the button is held those edges follow the mouse. The size stays within MinSize and
-/// MaxSize, and with a BoundsProvider the edges stay inside its rect.
+/// MaxSize, and with a BoundsProvider the edges stay inside its rect. With ForceAspectRatio the
+/// edges not grabbed follow, so width over height stays that ratio.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
 public class WidgetResizeController : WidgetComponent {
@@ -46,6 +47,12 @@ public class WidgetResizeController : WidgetComponent {
     [Serialize(Optional = true)]
     public Vector2 MaxSize { get; set; } = new Vector2(float.MaxValue, float.MaxValue);
 
+    /// <summary>
+    /// Gets or sets the width over height a resize keeps, or null to resize freely.
+    /// </summary>
+    [Serialize(Optional = true)]
+    public float? ForceAspectRatio { get; set; }
+
     public Cursor? ResizeLeftCursor { get; set; }
     public Cursor? ResizeRightCursor { get; set; }
     public Cursor? ResizeTopCursor { get; set; }
@@ -73,6 +80,7 @@ public class WidgetResizeController : WidgetComponent {
 
         MinSize = other.MinSize;
         MaxSize = other.MaxSize;
+        ForceAspectRatio = other.ForceAspectRatio;
         ResizeLeftCursor = other.ResizeLeftCursor;
         ResizeRightCursor = other.ResizeRightCursor;
         ResizeTopCursor = other.ResizeTopCursor;
@@ -168,11 +176,45 @@ public class WidgetResizeController : WidgetComponent {
         if (_right) right = Math.Clamp(mouse.X, left + MinSize.X, left + MaxSize.X);
         if (_top) top = Math.Clamp(mouse.Y, bottom - MaxSize.Y, bottom - MinSize.Y);
         if (_bottom) bottom = Math.Clamp(mouse.Y, top + MinSize.Y, top + MaxSize.Y);
+        if (ForceAspectRatio is float ratio && ratio > 0) {
+            KeepAspectRatio(ratio, rect, ref left, ref top, ref right, ref bottom);
+        }
 
         Rect resized = Rect.FromEdges(left, top, right, bottom);
         if (resized != rect) {
             target.ScreenRect = resized;
         }
+    }
+
+    /// <summary>
+    /// Makes the dragged rect keep the ratio: a side edge sets the width, a top or bottom edge the
+    /// height, and a corner the smaller of the two (so the rect stays inside the one the mouse
+    /// spans). The edges not grabbed stay where they were, except the ones across the grabbed
+    /// edge, which move to fit; the size stays within MinSize, MaxSize and the bounds.
+    /// </summary>
+    private void KeepAspectRatio(float ratio, Rect rect, ref float left, ref float top, ref float right, ref float bottom) {
+        bool horizontal = _left || _right, vertical = _top || _bottom;
+        float width = right - left, height = bottom - top;
+        if (horizontal && vertical) {
+            width = Math.Min(width, height * ratio);
+        }
+        else if (vertical) {
+            width = height * ratio;
+        }
+
+        // The width is kept where both it and the height it brings fit the limits.
+        float maxWidth = Math.Min(MaxSize.X, MaxSize.Y * ratio);
+        float minWidth = Math.Max(MinSize.X, MinSize.Y * ratio);
+        if (BoundsProvider is not null) {
+            Rect bounds = BoundsProvider.ScreenRect;
+            maxWidth = Math.Min(maxWidth, _left ? rect.Right - bounds.Left : bounds.Right - rect.Left);
+            maxWidth = Math.Min(maxWidth, (_top ? rect.Bottom - bounds.Top : bounds.Bottom - rect.Top) * ratio);
+        }
+        width = Math.Max(Math.Min(width, maxWidth), minWidth);
+        height = width / ratio;
+
+        if (_left) left = rect.Right - width; else right = rect.Left + width;
+        if (_top) top = rect.Bottom - height; else bottom = rect.Top + height;
     }
 
     private void StopResizing(Widget? widget) {

@@ -15,7 +15,6 @@ using Halfling.Gui.Components.Focus;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Dialogs;
-using Halfling.Gui.Widgets;
 using Halfling.Input;
 using Halfling.Pooling;
 using System;
@@ -440,6 +439,14 @@ internal partial class CrewEditWindow : WindowBox
 		{
 			_hairColors.Children.RemoveAt(i);
 		}
+	}
+
+	/// <summary>
+	/// While parented, the window is kept within its parent's rect.
+	/// </summary>
+	private void OnParented(object sender, ParentEventArgs e)
+	{
+		BoundsProvider = e.Parent.RectProvider;
 	}
 
 	private void OnUnparenting(object sender, ParentEventArgs e)

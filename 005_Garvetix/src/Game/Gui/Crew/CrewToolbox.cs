@@ -9,6 +9,7 @@ using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Roles;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
@@ -774,6 +775,53 @@ namespace Garvetix.Game.Gui.Crew
 		private void OnRenderingDeactivated(object sender, EventArgs e)
 		{
 			Sim.Overlays.DrawingCustomOverlays -= OnDrawOverlays;
+		}
+
+		/// <summary>
+		/// Marks each crew quarters in view with the crew icon on its background, in the ship's
+		/// space: the icon takes the quarters' role colour, and the background pulses for the
+		/// hovered role and is dim for the others. The last ship keeps its overlay while the toolbox
+		/// fades out; the first frame after activation is skipped, as the overlay state is not up to
+		/// date yet.
+		/// </summary>
+		private void OnDrawOverlays(object sender, EventArgs e)
+		{
+			if (_ship != null)
+				_overlayShip = _ship;
+			if (_overlayShip == null || _overlayShip.Sim != Sim)
+				return;
+			if (_firstActiveFrame)
+			{
+				_firstActiveFrame = false;
+				return;
+			}
+
+			float interval = (float)Rules.SourceOverlayPulseInterval.Seconds;
+			float phase = interval > 0 ? (float)(App.Clock.Time.Seconds % interval) / interval : 0f;
+			Color pulsing = Color.Lerp(Rules.SourceOverlayPulsingColorRange.Min, Rules.SourceOverlayPulsingColorRange.Max, 1f - Mathx.Abs(phase * 2f - 1f));
+			RotRect viewRotRect = _overlayShip.TransformShapeFromWorld<RotRect>(Sim.WorldViewRect);
+			using (App.Graphics.PushTransformMultiply(_overlayShip.WorldTransform))
+			{
+				foreach (CrewSource source in CrewSource.GetAllOnShip(_overlayShip))
+				{
+					Rect partRect = source.Part.Rect;
+					if (!viewRotRect.IntersectsWith(partRect))
+						continue;
+					Role role = source.Role;
+					Color background = role != null && role == HoveredRole ? pulsing : Rules.SourceOverlayDimColor;
+					DrawOverlaySprite(Rules.CrewOverlayIconBackgroundSprite, partRect.Center, background);
+					DrawOverlaySprite(Rules.CrewOverlayIcon, partRect.Center, role?.Color.Displayed ?? Color.White);
+				}
+			}
+
+			// One tile of ship space, centred on the quarters.
+			static void DrawOverlaySprite(ISprite sprite, Vector2 center, Color color)
+			{
+				if (sprite == null)
+					return;
+				App.Graphics.SetToMaterial(sprite);
+				App.Graphics.Draw(new Quad(Rect.CenteredOn(center, new Vector2(1f, 1f)), sprite.VertexColor * color, sprite.UVRect));
+			}
 		}
 
 		private void OnCloseClicked(object sender, EventArgs e)

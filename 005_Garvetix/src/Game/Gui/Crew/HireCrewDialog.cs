@@ -8,6 +8,7 @@ using Halfling.Gui;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
 using Garvetix.Input;
+using Garvetix.Modes;
 using Garvetix.Ships.Parts;
 
 namespace Garvetix.Game.Gui.Crew {

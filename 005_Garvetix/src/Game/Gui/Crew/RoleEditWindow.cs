@@ -12,6 +12,7 @@ using Halfling.Geometry;
 using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Gui.Components;
+using Halfling.Gui.Components.Toggles;
 using Garvetix.Localization;
 
 namespace Garvetix.Game.Gui.Crew;
@@ -820,6 +821,17 @@ internal partial class RoleEditWindow : WindowBox
     /// Saves where the window was, keyed by role ID, and detaches it from the root bounds before it
     /// leaves the tree.
     /// </summary>
+    /// <summary>
+    /// The window is kept within its parent's rect, and reopens where the window for the same role
+    /// was last closed.
+    /// </summary>
+    private void OnParented(object? sender, Halfling.Gui.Components.Hierarchy.ParentEventArgs e)
+    {
+        BoundsProvider = e.Parent.RectProvider;
+        if (s_windowLocations.TryGetValue(Role.ID, out var rect))
+            ScreenRect = rect;
+    }
+
     private void OnUnparenting(object? sender, Halfling.Gui.Components.Hierarchy.ParentEventArgs e)
     {
         s_windowLocations[Role.ID] = ScreenRect;

@@ -146,6 +146,31 @@ partial class SelectCrewState : BaseCrewState
         ship.Renderer.EnqueueOneTimePreCrewDrawCallback(DrawCrewUnderlays);
     }
 
+    /// <summary>
+    /// Runs just before the ship's crew are drawn, in the ship's space, so everything lies beneath
+    /// the crew: the lines from crew to their quarters, the quarters' frames and the crew circles
+    /// in the player's colour. The queues are emptied for the next frame.
+    /// </summary>
+    void DrawCrewUnderlays()
+    {
+        var ship = Sim.PlayerInput.GetSingleSelectedShip();
+        if (ship is not null)
+        {
+            foreach (var (circle, source, line) in _drawSourceLines.Values)
+                DrawLine(circle, source.Rect, line);
+            foreach (var (part, nineSlice) in _drawSourceRects)
+                DrawRect(ship, part.Rect, nineSlice, Color.White);
+            var playerColor = Settings.GetCurrentPlayerColor();
+            foreach (var (crew, circle) in _drawSelectionCircles)
+                DrawCrewCircle(crew, circle, playerColor);
+        }
+        _drawSourceLines.Clear();
+        _drawSourceRects.Clear();
+        _drawSelectionCircles.Clear();
+        _drawPathLines.Clear();
+        _drawCrewText.Clear();
+    }
+
     public override void Input()
     {
         CullSelectedCrew();

@@ -91,7 +91,7 @@ namespace Garvetix.Game.Gui.Crew {
 				// leave none.
 				if ( !Game.Gui.Reacted && _canSelect ) {
 					var mouseLoc = Sim.Camera.ViewController.FRMouseLoc;
-					_frSelectionRect = new RotRect( ref mouseLoc, ref Vector2.Zero, Sim.Camera.ViewController.FRRotation );
+					_frSelectionRect = new RotRect( mouseLoc, Vector2.Zero, Sim.Camera.ViewController.FRRotation );
 				}
 				else {
 					_frSelectionRect = null;

@@ -948,6 +948,31 @@ namespace Garvetix.Game.Gui.Paint
 		}
 
 
+		/// <summary>
+		/// Like the base colour's commit: the live preview already wrote the dragged colour, so the
+		/// selected layer's colour from before the drag is restored first and the new one goes
+		/// through a registered, sent update, which keeps undo and other players in step.
+		/// </summary>
+		private void OnDecalColorChangeCommitted(HashSet<LayerItem> layerItems, ColorEventArgs args)
+		{
+			if (_ship == null)
+				return;
+			foreach (var item in layerItems)
+			{
+				if (item.IsSelected)
+				{
+					_ship.Metadata.RoofDecalColors[item.Layer] = args.InitColor;
+
+					using var update = PaintUpdateInfo.Alloc(_ship);
+					update.SetRoofDecalColor(item.Layer, args.NewColor);
+					_ship.PaintHistory.RegisterUpdate(update);
+					Game.NetManager.EnqueueInput(new MPUpdatePaintInput(update));
+					_ship.Metadata.HasUnsavedChanges = true;
+					break;
+				}
+			}
+		}
+
 		private void AddGrabDecalButton(GameGui gameGui, LayoutBox toolsBox, Func<int> getLayer)
 		{
 			var grabBtn = new ImageListItem(Rules.GrabDecalSprite, WidgetRules.Instance.ToolButton)
@@ -1262,7 +1287,7 @@ namespace Garvetix.Game.Gui.Paint
 			if (scheme != null)
 			{
 				using var update = PaintUpdateInfo.Alloc(_ship);
-				update.LoadPaintScheme(scheme);
+				update.LoadPaintScheme(scheme.Value);
 				_ship.PaintHistory.RegisterUpdate(update);
 				Game.NetManager.EnqueueInput(new MPUpdatePaintInput(update));
 				_ship.Metadata.HasUnsavedChanges = true;
@@ -1287,7 +1312,7 @@ namespace Garvetix.Game.Gui.Paint
 			if (scheme != null)
 			{
 				using var update = PaintUpdateInfo.Alloc(_ship);
-				update.LoadPaintScheme(scheme);
+				update.LoadPaintScheme(scheme.Value);
 				_ship.PaintHistory.RegisterUpdate(update);
 				Game.NetManager.EnqueueInput(new MPUpdatePaintInput(update));
 				_ship.Metadata.HasUnsavedChanges = true;

@@ -101,7 +101,7 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
         _copyBtn.Size = new(50f, 50f);
         _copyBtn.ToolTips.TextProvider = Strings.KeyString("PaintBox/CopyTip");
         _copyBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("PaintBox/NoDecalsSelected");
-        _copyBtn.Hotkey = Input.Inputs.Design.CopySelected;
+        _copyBtn.Hotkey = Garvetix.Input.Inputs.Design.CopySelected;
         _copyBtn.Clicked += OnCopyClicked;
 
         _cutBtn = new ImageButton(Rules.CutDecalsSprite);
@@ -109,7 +109,7 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
         _cutBtn.Size = new(50f, 50f);
         _cutBtn.ToolTips.TextProvider = Strings.KeyString("PaintBox/CutTip");
         _cutBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("PaintBox/NoDecalsSelected");
-        _cutBtn.Hotkey = Input.Inputs.Design.CutSelected;
+        _cutBtn.Hotkey = Garvetix.Input.Inputs.Design.CutSelected;
         _cutBtn.Clicked += OnCutClicked;
 
         _deleteBtn = new ImageButton(Rules.DeleteDecalsSprite);
@@ -117,7 +117,7 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
         _deleteBtn.Size = new(50f, 50f);
         _deleteBtn.ToolTips.TextProvider = Strings.KeyString("PaintBox/DeleteTip");
         _deleteBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("PaintBox/NoDecalsSelected");
-        _deleteBtn.Hotkey = Input.Inputs.Design.Delete;
+        _deleteBtn.Hotkey = Garvetix.Input.Inputs.Design.Delete;
         _deleteBtn.Clicked += OnDeleteClicked;
 
         _pasteBtn = new ImageButton(Rules.PasteDecalsSprite);
@@ -233,7 +233,7 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
         // Selected outlines are hidden while a fresh, non-append drag is in progress, so the old
         // selection doesn't show under the tentative one. They stay visible when the GUI took the
         // input.
-        if (_selectedDecals.Count > 0 && (!Input.Inputs.Game.Selection || Input.Inputs.Game.AppendSelection || Game.Gui.Reacted))
+        if (_selectedDecals.Count > 0 && (!Garvetix.Input.Inputs.Game.Selection || Garvetix.Input.Inputs.Game.AppendSelection || Game.Gui.Reacted))
         {
             using (App.Graphics.PushTransformMultiply(ship.WorldTransform))
             {
@@ -312,7 +312,7 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
         // A click (rect length under 0.01) in contiguous mode flood-fills from the clicked tile.
         // IsProhibitedTile and GetTileType below limit the fill to tiles that hold a decal and
         // group them by decal ID.
-        if (worldTransformedRect.Size.Length < 0.01f && Input.Inputs.Design.ContiguousSelectionMode)
+        if (worldTransformedRect.Size.Length < 0.01f && Garvetix.Input.Inputs.Design.ContiguousSelectionMode)
         {
             var worldPoint = ship.TransformPointFromWorld(worldTransformedRect.Location);
             var partLoc = BaseSelectionState.GetPartLoc(worldPoint);
@@ -337,10 +337,10 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
             layer.FindIntersectsWithWorldShape(worldTransformedRect, decals);
             // Select-same-type only extends the selection when a click hits a decal that is
             // already selected, with append held and the same-type input just released.
-            if (worldTransformedRect.Size.Length < 0.01f && Input.Inputs.Game.SelectSameTypedParts.WasReleased &&
-                Input.Inputs.Game.AppendSelection && decals.Count >= 1 && _selectedDecals.Contains(decals.GetAnyItem()))
+            if (worldTransformedRect.Size.Length < 0.01f && Garvetix.Input.Inputs.Game.SelectSameTypedParts.WasReleased &&
+                Garvetix.Input.Inputs.Game.AppendSelection && decals.Count >= 1 && _selectedDecals.Contains(decals.GetAnyItem()))
             {
-                decals.AddRange(layer.GetDecalsMatchingSelection(decals.First(), Input.Inputs.Game.SelectSameTypedPartsIgnoreRotation.WasReleased));
+                decals.AddRange(layer.GetDecalsMatchingSelection(decals.First(), Garvetix.Input.Inputs.Game.SelectSameTypedPartsIgnoreRotation.WasReleased));
             }
         }
     }
@@ -446,7 +446,7 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
     private void OnGrabStateExecuted(object sender, EventArgs e)
     {
         // If we're in append selection mode, don't replace selection, just append
-        if (!Input.Inputs.Game.AppendSelection)
+        if (!Garvetix.Input.Inputs.Game.AppendSelection)
         {
             GrabbedState = null;
         }

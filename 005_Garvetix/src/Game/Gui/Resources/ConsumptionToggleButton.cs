@@ -4,6 +4,8 @@ using Garvetix.Ships;
 using Garvetix.Ships.Parts.Resources;
 using Garvetix.Ships.Resources;
 using Halfling;
+using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Timing;
 
@@ -72,6 +74,26 @@ class ConsumptionToggleButton : ToggledImageButton
 			: "ResourcesBox/ConsumptionOffTipFmt", resourceType);
 	}
 	
+	/// <summary>
+	/// Keeps the button on its consumer's storage for this frame: centred on the storage's rect
+	/// (given in ship space) as it shows on screen, faded with the toolbox, and selected while
+	/// consumption is on.
+	/// </summary>
+	public void Update(Color colorScale, Rect storageRect)
+	{
+		var ship = _consumer.Ship;
+		if (ship == null || Root == null)
+		{
+			SelfActive = false;
+			return;
+		}
+		SelfActive = true;
+		Vector2 worldCenter = ship.TransformPointToWorld(storageRect.Center);
+		ScreenRect = Rect.CenteredOn(Root.TransformToUI(ship.Sim.Viewport.TransformScreenPointFromWorld(worldCenter)), Size);
+		RenderSettings.ColorScale = colorScale;
+		IsSelected = _consumer.IsConsumptionEnabled.Displayed;
+	}
+
 	private static void OnMouseOver(object? sender, EventArgs? e)
 	{
 		_lastMouseOverTime = App.Clock.Time;

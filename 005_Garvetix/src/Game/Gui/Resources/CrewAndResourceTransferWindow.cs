@@ -203,7 +203,7 @@ namespace Garvetix.Game.Gui.Resources
 			layoutBox.CopySettingsFrom(WidgetRules.Instance.HollowWidget);
 			layoutBox.Height = 70f;
 			layoutBox.DockMode = DockMode.Bottom;
-			((StaticWidget)layoutBox).NineSlice.Flags = NineSliceFlags.NoBottomSide;
+			layoutBox.NineSlice.Flags = NineSliceFlags.NoBottomSide;
 			layoutBox.Children.BorderPadding = new Borders(10f);
 			base.DockedChildren.InsertAbove(simpleBox, layoutBox);
 			_doTransferBtn = new Button(WidgetRules.Instance.GoodButton);
@@ -477,7 +477,7 @@ namespace Garvetix.Game.Gui.Resources
 				bool shouldPayShipCost2 = selectedShip2 != null && selectedShip2.Commands.CanExecuteCrewCommandsFromLocalPlayer;
 				bool hasChanges = false;
 				bool hasInProgress = false;
-				_crewTransfer.Update(selectedShip?.Crew.Assigned.Count ?? 0, (selectedShip != null && selectedShip.Commands.CanExecuteCrewCommandsFromLocalPlayer) ? selectedShip.Crew.Assigned.Count : 0, selectedShip?.Crew.Assigned.Count ?? 0, (selectedShip != null) ? GetCrewCapacityWithCrewLimitWhenReceivingFrom(selectedShip, selectedShip2) : 0, shouldPayShipCost: false, selectedShip2?.Crew.Assigned.Count ?? 0, (selectedShip2 != null && selectedShip2.Commands.CanExecuteCrewCommandsFromLocalPlayer) ? selectedShip2.Crew.Assigned.Count : 0, selectedShip2?.Crew.Assigned.Count ?? 0, (selectedShip2 != null) ? GetCrewCapacityWithCrewLimitWhenReceivingFrom(selectedShip2, selectedShip) : 0, false);
+				_crewTransfer.Update(selectedShip?.Crew.Assigned.Count ?? 0, (selectedShip != null && selectedShip.Commands.CanExecuteCrewCommandsFromLocalPlayer) ? selectedShip.Crew.Assigned.Count : 0, selectedShip?.Crew.Assigned.Count ?? 0, (selectedShip != null) ? GetCrewCapacityWithCrewLimitWhenReceivingFrom(selectedShip, selectedShip2) : 0, false, selectedShip2?.Crew.Assigned.Count ?? 0, (selectedShip2 != null && selectedShip2.Commands.CanExecuteCrewCommandsFromLocalPlayer) ? selectedShip2.Crew.Assigned.Count : 0, selectedShip2?.Crew.Assigned.Count ?? 0, (selectedShip2 != null) ? GetCrewCapacityWithCrewLimitWhenReceivingFrom(selectedShip2, selectedShip) : 0, false);
 				_crewTransfer.SelfInputActive = selectedShip != null && selectedShip2 != null;
 				hasChanges |= _crewTransfer.Delta != _crewTransfer.InProgress;
 				foreach (TransferWidget<ID<ResourceRules>> transferWidget2 in _transferWidgets)
@@ -596,6 +596,14 @@ namespace Garvetix.Game.Gui.Resources
 				}
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// While parented, the window is kept within its parent's rect.
+		/// </summary>
+		private void OnParented(object sender, ParentEventArgs e)
+		{
+			base.BoundsProvider = e.Parent.RectProvider;
 		}
 
 		private void OnUnparenting(object sender, ParentEventArgs e)

@@ -102,6 +102,11 @@ internal partial class ResourceLimitsWindow : WindowBox {
 		WidgetRules.AddBlur(this);
 	}
 	
+	private void OnParented(object sender, ParentEventArgs e) {
+		// While parented, the window is kept within its parent's rect.
+		BoundsProvider = e.Parent.RectProvider;
+	}
+
 	private void OnUnparenting(object sender, ParentEventArgs e) {
 		// Drops the bounds binding when the window is removed, so it does not keep pointing at the
 		// old parent.

@@ -791,6 +791,121 @@ namespace Garvetix.Game.Gui.Resources
 			_cancelTransfersBtn.SelfInputActive = anyManualTransfers;
 		}
 
+		/// <summary>
+		/// Frames each storage with the highlight of its state: consumption on or off, else supply on
+		/// or off, else the plain highlight; the colour pulses across StorageHighlightColorLerpRange
+		/// every StorageHighlightColorLerpInterval.
+		/// </summary>
+		private void DrawStorageHighlightOverlays(List<GridOverlayInfo> infos)
+		{
+			float interval = (float)Rules.StorageHighlightColorLerpInterval.Seconds;
+			float phase = interval > 0 ? (float)(App.Clock.Time.Seconds % interval) / interval : 0f;
+			// Up and back down within one interval.
+			Color color = Color.Lerp(Rules.StorageHighlightColorLerpRange.Min, Rules.StorageHighlightColorLerpRange.Max, 1f - Mathx.Abs(phase * 2f - 1f));
+			foreach (GridOverlayInfo info in infos)
+			{
+				var nineSlice = info.IsConsuming switch
+				{
+					true => Rules.StorageHighlightConsumptionOnNineSlice,
+					false => Rules.StorageHighlightConsumptionOffNineSlice,
+					null => info.IsSupplying switch
+					{
+						true => Rules.StorageHighlightSupplyOnNineSlice,
+						false => Rules.StorageHighlightSupplyOffNineSlice,
+						null => Rules.StorageHighlightNineSlice,
+					},
+				};
+				nineSlice.Draw(info.Rect, Direction.Zero, color);
+			}
+		}
+
+		/// <summary>
+		/// Dims the area of each storage with the overlay background, in StorageHighlightDimColor.
+		/// </summary>
+		private void DrawStorageBoxes(List<GridOverlayInfo> infos)
+		{
+			ISprite sprite = Rules.OverlayBackgroundSprite;
+			App.Graphics.SetToMaterial(sprite);
+			Color color = sprite.VertexColor * Rules.StorageHighlightDimColor;
+			foreach (GridOverlayInfo info in infos)
+			{
+				App.Graphics.Draw(new Quad(info.Rect, color, sprite.UVRect));
+			}
+		}
+
+		/// <summary>
+		/// Shows on each tile the icon of the resource it holds, or of the one it is set to take when
+		/// empty: the selected resource stands out (present or empty), a tile holding another
+		/// resource than it is set to is marked as incorrect, and the others are dim.
+		/// </summary>
+		private void DrawTileTypeOverlays(List<TileOverlayInfo> tiles)
+		{
+			ID<ResourceRules>? highlighted = HoveredResourceType ?? SelectedResourceType;
+			foreach (TileOverlayInfo tile in tiles)
+			{
+				ID<ResourceRules>? type = tile.Count > 0 ? tile.ActualType : tile.PreferredType;
+				if (type == null)
+					continue;
+				ISprite icon = type.Value.GetResourceRules().Icon ?? Rules.GenericTypeOverlay;
+				if (icon == null)
+					continue;
+				Color color;
+				if (tile.Count > 0 && tile.PreferredType != null && tile.ActualType != tile.PreferredType)
+					color = Rules.TileTypeOverlayIncorrectColor;
+				else if (type == highlighted)
+					color = tile.Count > 0 ? Rules.TileTypeOverlaySelectedPresentColor : Rules.TileTypeOverlaySelectedEmptyColor;
+				else if (tile.Count > 0)
+					continue;
+				else
+					color = Rules.TileTypeOverlayUnselectedEmptyColor;
+				// One tile is one unit of ship space.
+				App.Graphics.SetToMaterial(icon);
+				App.Graphics.Draw(new Quad(Rect.CenteredOn(tile.Center, new Vector2(1f, 1f)), icon.VertexColor * color, icon.UVRect));
+			}
+		}
+
+		/// <summary>
+		/// Writes the count (and the change on its way) over each tile that holds or expects
+		/// resources. Each tile keeps its own text renderer, and those of tiles no longer shown are
+		/// released.
+		/// </summary>
+		private void DrawTileCountOverlays(List<TileOverlayInfo> tiles)
+		{
+			using (TempHashSet<Vector2> unused = TempHashSet<Vector2>.Alloc(_tileCountRenderers.Keys))
+			{
+				foreach (TileOverlayInfo tile in tiles)
+				{
+					if (tile.Count == 0 && tile.RequestDelta == 0)
+						continue;
+					if (!_tileCountRenderers.TryGetValue(tile.Center, out TileCountRenderer tr))
+					{
+						tr = new TileCountRenderer(Rules);
+						_tileCountRenderers.Add(tile.Center, tr);
+					}
+					unused.Remove(tile.Center);
+					using (App.Graphics.PushTransformMultiply(Matrix.Translation(tile.Center + Rules.TileCountTextOffset)))
+					{
+						tr.Draw(tile.Count, tile.RequestDelta, Color.White);
+					}
+				}
+				foreach (Vector2 center in unused)
+				{
+					_tileCountRenderers[center].Dispose();
+					_tileCountRenderers.Remove(center);
+				}
+			}
+		}
+
+		/// <summary>
+		/// The scheduled-transfer line from one ship-space point to another, scrolling towards the
+		/// destination.
+		/// </summary>
+		private void DrawDashedLine(Vector2 from, Vector2 to, Color color)
+		{
+			float scale = Mathx.Sqrt(Sim.Camera.UniformScale);
+			Rules.ResourceTransferLine.Draw(from, to, color, scale, (float)App.Clock.Time * Rules.MoveResourcesCursorLineSpeed * scale, true, true, true);
+		}
+
 		private void SuppressRoofs(Ship ship)
 		{
 			// Roofs are hidden only on ships owned by the same player as the overlay ship.

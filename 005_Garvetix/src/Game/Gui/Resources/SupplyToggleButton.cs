@@ -4,6 +4,8 @@ using Garvetix.Ships;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Resources;
 using Halfling;
+using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.Gui;
 using Garvetix.Ships.Resources;
 using Halfling.Timing;
@@ -81,6 +83,26 @@ namespace Garvetix.Game.Gui.Resources
 				IsSelected ? "ResourcesBox/SupplyOnTipFmt" : "ResourcesBox/SupplyOffTipFmt",
 				pluralName
 			);
+		}
+
+		/// <summary>
+		/// Keeps the button on its storage for this frame: centred on the storage's rect (given in
+		/// ship space) as it shows on screen, faded with the toolbox, and selected while supply is
+		/// on.
+		/// </summary>
+		public void Update(Color colorScale, Rect storageRect)
+		{
+			var ship = _storage.Ship;
+			if (ship == null || Root == null)
+			{
+				SelfActive = false;
+				return;
+			}
+			SelfActive = true;
+			Vector2 worldCenter = ship.TransformPointToWorld(storageRect.Center);
+			ScreenRect = Rect.CenteredOn(Root.TransformToUI(ship.Sim.Viewport.TransformScreenPointFromWorld(worldCenter)), Size);
+			RenderSettings.ColorScale = colorScale;
+			IsSelected = _storage.IsSupplyEnabled.Displayed;
 		}
 
 		static void OnMouseOver(object sender, EventArgs e)

@@ -27,7 +27,7 @@ internal class PartChoiceArrayEditor : EditorBase<PartRules[]>
 	{
 		// New elements created by the array editor can be null, and the dropdown editor for a
 		// single part reads curValue.ShipRules, so nulls are swapped for the first part here.
-		curValue = _arrayEditor.OnEditorGui(gui, ef, typeof(PartRules[]), member, curValue, curPath, flags);
+		curValue = (PartRules[])_arrayEditor.OnEditorGui(gui, ef, typeof(PartRules[]), member, curValue, curPath, flags);
 
 		for (int i = 0; i < curValue.Length; i++)
 		{

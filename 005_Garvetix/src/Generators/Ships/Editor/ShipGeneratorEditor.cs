@@ -30,6 +30,16 @@ internal class ShipGeneratorEditor : QuickWindowBox
 	public GameRoot Game { get; }
 	public SimRoot Sim => Game.Sim;
 
+	/// <summary>
+	/// Opened from something the generator makes (a generated-ship doodad): the window is titled
+	/// with that thing's description when it has one.
+	/// </summary>
+	public ShipGeneratorEditor(GameRoot game, ShipGenerator generator, Garvetix.Localization.KeyString? descriptionKey) : this(game, generator)
+	{
+		if (descriptionKey != null)
+			TitleText = descriptionKey.Text;
+	}
+
 	public ShipGeneratorEditor(GameRoot game, ShipGenerator generator) : base()
 	{
 		if (game == null)
@@ -105,7 +115,9 @@ internal class ShipGeneratorEditor : QuickWindowBox
 		{
 			GeneratorStage curStage = _generator.Stages[i];
 
-			using (gui.ContextMenu(out ContextMenuRef contextMenu))
+			// Declared outside the using so the stage's label below can open the menu.
+			ContextMenuRef contextMenu;
+			using (gui.ContextMenu(out contextMenu))
 			{
 				curStage.IsEnabled = gui.MenuToggleItem(ToggleButton.Style.Checkbox, "Enabled", curStage.IsEnabled);
 

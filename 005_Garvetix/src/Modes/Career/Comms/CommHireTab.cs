@@ -27,7 +27,7 @@ using Halfling.Network;
 using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Timing;
-using Settings = Garvetix.Game.Settings;
+using Settings = Garvetix.Settings;
 
 
 namespace Garvetix.Modes.Career.Comms

@@ -1,3 +1,4 @@
+using static Halfling.App;
 using Garvetix.Simulation;
 using Garvetix.Ships;
 using Halfling.Gui;

@@ -214,6 +214,23 @@ internal partial class CommWindow : WindowBox {
     }
 
     /// <summary>
+    /// While it is in the GUI, the window is its callee's open comm window (see
+    /// <see cref="IsCommWindowOpen(Ship)"/>).
+    /// </summary>
+    private void OnParented(object sender, ParentEventArgs e) {
+        s_openWindows.AddOrUpdate(Callee, this);
+    }
+
+    /// <summary>
+    /// Leaving the GUI ends the call: the window is no longer the callee's open comm window, and
+    /// every peer is told the caller closed comms with the callee.
+    /// </summary>
+    private void OnUnparenting(object sender, ParentEventArgs e) {
+        s_openWindows.Remove(Callee);
+        Game.NetManager.EnqueueInput(new MPCloseCommsInput(Caller, Callee));
+    }
+
+    /// <summary>
     /// Hiding the window, for example by setting SelfActive to false, detaches it from its parent.
     /// </summary>
     private void OnRenderingDeactivated(object sender, EventArgs e) {

@@ -1,3 +1,4 @@
+using Halfling.Pooling;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;
@@ -324,6 +325,30 @@ namespace Garvetix.Modes.Career.Comms
 		/// Hail links are drawn every frame, from the hailer to its caller. The target link below
 		/// is skipped when the GUI already reacted to input, unless a row is hovered.
 		/// </summary>
+		/// <summary>
+		/// Draws a radio link with <paramref name="material"/> from circle <paramref name="from"/>
+		/// to circle <paramref name="to"/>: a band as wide as <paramref name="from"/> at its start,
+		/// narrowing (or widening) to twice <paramref name="toRadius"/> at its end, its texture
+		/// running from 0 at the start to 1 at the end.
+		/// </summary>
+		private static void DrawRadioUnderlay(Circle from, Circle to, float toRadius, IMaterial material)
+		{
+			Vector2 along = to.Center - from.Center;
+			if (along == Vector2.Zero)
+				return;
+			Vector2 side = new Vector2(-along.Y, along.X) / along.Length;
+			Vector2 fromSide = side * from.Radius;
+			Vector2 toSide = side * toRadius;
+
+			App.Graphics.SetToMaterial(material);
+			var quad = new Quad(
+				new Vert(new Vector3(from.Center - fromSide, 0), Color.White, new Vector2(0, 0)),
+				new Vert(new Vector3(to.Center - toSide, 0), Color.White, new Vector2(1, 0)),
+				new Vert(new Vector3(from.Center + fromSide, 0), Color.White, new Vector2(0, 1)),
+				new Vert(new Vector3(to.Center + toSide, 0), Color.White, new Vector2(1, 1)));
+			App.Graphics.Draw(ref quad);
+		}
+
 		public void OnDrawUnderlays(object sender, EventArgs e)
 		{
 			var targetShip = GetTargetShip();

@@ -154,6 +154,28 @@ namespace Garvetix.Modes.Career.Encounter
       }
     }
 
+    /// <summary>
+    /// A human player's ship entered <paramref name="trigger"/>: the trigger is used up, and its
+    /// encounter (if it holds one) spawns in a random direction from the ship, at the encounter's
+    /// distance (random shares of the ship's sight and radar radii, plus a random added distance).
+    /// Draws from Sim.Rand, so every peer spawns the same.
+    /// </summary>
+    void EncounterTriggered(EncounterTrigger trigger, Ship ship)
+    {
+      _spawnedEncounterTriggers.Remove(trigger);
+      if (trigger.EncounterID is not { } encounterID)
+        return;
+      EncounterRules encounter = Rules.PossibleEncounters.FirstOrDefault(e => e.ID == encounterID);
+      if (encounter is null)
+        return;
+
+      float distance = Sim.Rand.Single(encounter.RandomSightRadiusRatio) * ship.Sensors.DetWorldSightCircle.Radius
+        + Sim.Rand.Single(encounter.RandomRadarRadiusRatio) * ship.Sensors.DetWorldRadarCircle.Radius
+        + Sim.Rand.Single(encounter.RandomAddedDistanceFromPlayer);
+      Halfling.Geometry.Vector2 spawnPos = ship.DetWorldCenter + Halfling.Geometry.Vector2.FromAngle((float)Sim.Rand.Direction()) * distance;
+      SpawnEncounter(encounter, spawnPos);
+    }
+
     EncounterRules PickRandomEncounter(EncounterTrigger trigger)
     {
       using (var wheel = Halfling.Pooling.TempFloatRouletteWheel<EncounterRules>.Alloc())

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Garvetix.Data;
 using Garvetix.Game;
-using Garvetix.Game.Gui.Build;
 using Garvetix.Localization;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;

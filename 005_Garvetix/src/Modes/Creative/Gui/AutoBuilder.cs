@@ -161,6 +161,25 @@ internal partial class AutoBuilder : QuickWindowBox
 		}
 	}
 
+	/// <summary>
+	/// How many cells lie between part <paramref name="p"/> and the nearest side of the rect
+	/// bounding all of <paramref name="ship"/>'s parts: 0 for a part on the ship's edge.
+	/// </summary>
+	private static int GetDistToEdge(Part p, Ship ship)
+	{
+		int left = int.MaxValue, top = int.MaxValue, right = int.MinValue, bottom = int.MinValue;
+		foreach (Part part in ship.Parts)
+		{
+			IntRect r = part.PhysicalRect;
+			left = Math.Min(left, r.Left);
+			top = Math.Min(top, r.Top);
+			right = Math.Max(right, r.Right);
+			bottom = Math.Max(bottom, r.Bottom);
+		}
+		IntRect rect = p.PhysicalRect;
+		return Math.Min(Math.Min(rect.Left - left, right - rect.Right), Math.Min(rect.Top - top, bottom - rect.Bottom));
+	}
+
 	private void AddParts(Ship ship, List<Part> buildList, int count, ref Part lastBuiltPart)
 	{
 		for (int i = 0; i < count; i++)

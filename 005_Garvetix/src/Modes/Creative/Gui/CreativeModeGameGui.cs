@@ -177,7 +177,7 @@ internal class RandomShipsToolbox : WindowBox<SelectableButton>
         }
 
         this.AfterInputWhileActive(OnHandlingHotkeys);
-        this.AddDialogTweens();
+        WidgetRules.AddDialogTweens(this);
     }
 
     private void AddGeneratorItem(ShipGenerator generator)
@@ -193,7 +193,7 @@ internal class RandomShipsToolbox : WindowBox<SelectableButton>
         // stays ready to place after the item loses selection.
         li.Selected += (_, _) => shipPlacer.Randomize();
         li.Deselected += (_, _) =>
-            shipPlacer.SetShipPrototype(null, respawnTimeout: true);
+            shipPlacer.SetShipPrototype(null, true);
         if (GameApp.IsDeveloperMode)
             li.ConfigureAltClick(
                 Inputs.General.UIAltClick,

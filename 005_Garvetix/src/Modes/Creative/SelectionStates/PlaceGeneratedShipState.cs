@@ -32,16 +32,28 @@ namespace Garvetix.Modes.Creative.SelectionStates
         }
 
         /// <summary>
+        /// Places generated ships named <paramref name="shipName"/> (the generator's name when
+        /// null).
+        /// </summary>
+        public PlaceGeneratedShipState(GameRoot game, ShipGenerator generator, Halfling.Gui.Components.Text.ITextProvider shipName) :
+            this(game, generator)
+        {
+            _shipName = shipName;
+        }
+
+        private readonly Halfling.Gui.Components.Text.ITextProvider _shipName;
+
+        /// <summary>
         /// The generated ship is only a source; its blueprints are cloned into the prototype and
         /// the original is disposed.
         /// </summary>
         public void Randomize()
         {
-            using (Ship genShip = new Ship(_generator.ShipRules, _generator.ShipName))
+            using (Ship genShip = new Ship(_generator.ShipRules, _shipName?.Text ?? _generator.ShipName, 0))
             {
                 _generator.GenerateShipInstantly(genShip, App.Rand, true);
 
-                var shipProto = Ship.CloneFromBlueprints(genShip, 0, true);
+                var shipProto = Ship.CloneFromBlueprints(genShip, 0, true, true, false);
                 SetShipPrototype(shipProto, true);
 
                 // A new 64x64 icon is created for every roll.

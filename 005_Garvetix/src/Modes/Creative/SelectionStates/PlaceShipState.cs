@@ -17,6 +17,7 @@ namespace Garvetix.Modes.Creative.SelectionStates
 	using Halfling.Input;
 	using Halfling.Network;
     using System;
+    using System.Collections.Generic;
     using Garvetix.Input;
 	
 	
@@ -43,6 +44,11 @@ namespace Garvetix.Modes.Creative.SelectionStates
 		public Ship ShipPrototype { get; private set; }
 		
 		public Vector2 PotentialShipLoc { get; private set; }
+
+		/// <summary>
+		/// The allegiance placed ships get; null for the placing player's.
+		/// </summary>
+		public int? Allegiance { get; set; }
 		
 		public PlaceShipState(GameRoot game, Ship shipPrototype) : 
 				base(game)
@@ -92,7 +98,13 @@ namespace Garvetix.Modes.Creative.SelectionStates
 				this._pressedWhileValid = true;
 			}
 			
-			if ((Inputs.Game.UseTool && this._pressedWhileValid))
+			// A state that sets the rotation itself (such as toward an FTL gate's destination)
+			// overrides the dragged one.
+			if (GetShipRotation() is { } shipRotation)
+			{
+				this.Rotation = shipRotation;
+			}
+			else if ((Inputs.Game.UseTool && this._pressedWhileValid))
 			{
 				Vector2 potentialLoc = PotentialShipLoc;
 				// Drags under one world unit (squared distance above 1) leave the rotation alone,
@@ -105,7 +117,7 @@ namespace Garvetix.Modes.Creative.SelectionStates
 			
 			else if ((Inputs.Game.UseTool.WasReleased && this._pressedWhileValid))
 			{
-				if (IsShipLocValid(Sim, GetShipCircle(ShipPrototype, PotentialShipLoc)))
+				if (IsShipLocValid(GetShipCircle(PotentialShipLoc)))
 				{
 					SpawnShip();
 				}
@@ -137,6 +149,7 @@ namespace Garvetix.Modes.Creative.SelectionStates
 			// way.
 			MPPlaceShipInput input = new MPPlaceShipInput(ShipPrototype, PotentialShipLoc, Rotation, GetShipPlayerIndex(), 
 				!(bool)Inputs.CreativeMode.SpawnNotReady, (bool)Inputs.Game.AppendSelection);
+			CreateSpecialComponents(input.SpecialComponents);
 			this.Game.NetManager.EnqueueInput(input);
 			OnShipPlaced();
 			if ((this.Executed != null))
@@ -147,6 +160,8 @@ namespace Garvetix.Modes.Creative.SelectionStates
 		
 		protected virtual int GetShipPlayerIndex()
 		{
+			if (Allegiance is { } allegiance)
+				return allegiance;
 			// A negative local index, such as with no local player, falls back to player 0.
 			int result = this.Game.LocalPlayerIndex;
 			if ((result < 0))
@@ -156,6 +171,36 @@ namespace Garvetix.Modes.Creative.SelectionStates
 			return result;
 		}
 		
+		/// <summary>
+		/// The rotation the ship is placed with, or null to let the player drag it.
+		/// </summary>
+		protected virtual Direction? GetShipRotation() => null;
+
+		/// <summary>
+		/// Adds the special components (gate, landmark ...) the placed ship gets; none by default.
+		/// </summary>
+		protected virtual void CreateSpecialComponents(List<Garvetix.Ships.Special.SpecialShipComponent> specialComponents)
+		{
+		}
+
+		/// <summary>
+		/// The prototype's bounding circle at <paramref name="loc"/>.
+		/// </summary>
+		protected Circle GetShipCircle(Vector2 loc) => GetShipCircle(ShipPrototype, loc);
+
+		/// <summary>
+		/// Whether the ship may be placed covering <paramref name="c"/>; by default where it
+		/// touches no other ship.
+		/// </summary>
+		protected virtual bool IsShipLocValid(Circle c) => IsShipLocValid(Sim, c);
+
+		/// <summary>
+		/// Called on the placing player's machine once the placed ship is in the simulation.
+		/// </summary>
+		protected virtual void OnShipPlaced(Ship ship)
+		{
+		}
+
 		protected static Circle GetShipCircle(Ship shipPrototype, Vector2 loc)
 		{
 			Circle c = new Circle(ref loc, shipPrototype.BlueprintParts.BoundingRadius);
@@ -205,6 +250,14 @@ namespace Garvetix.Modes.Creative.SelectionStates
 			[Serialize]
 			private readonly bool _localAppend;
 
+			/// <summary>
+			/// The special components the placed ship gets.
+			/// </summary>
+			[Serialize(Optional = true)]
+			public List<Garvetix.Ships.Special.SpecialShipComponent> SpecialComponents { get; private set; } = new List<Garvetix.Ships.Special.SpecialShipComponent>();
+
+			private MPPlaceShipInput() { }
+
 			public MPPlaceShipInput(Ship shipPrototype, Vector2 center, Direction rotation, int shipPlayerIndex, bool initToMax, bool localAppend)
 			{
 				this.ShipPrototype = shipPrototype;
@@ -213,6 +266,31 @@ namespace Garvetix.Modes.Creative.SelectionStates
 				this.ShipPlayerIndex = shipPlayerIndex;
 				this.InitToMax = initToMax;
 				_localAppend = localAppend;
+			}
+
+			/// <summary>
+			/// Every peer builds the ship from the prototype's blueprints at the chosen spot, for the
+			/// chosen player, ready for action unless told otherwise. On the placing player's machine
+			/// the new ship is selected (added to the selection with append) and the placing state is
+			/// told.
+			/// </summary>
+			public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
+			{
+				Ship ship = Ship.CloneFromBlueprints(ShipPrototype, ShipPlayerIndex, true, false, InitToMax);
+				ship.Rotation = Rotation;
+				ship.WorldCenter = Center;
+				foreach (var component in SpecialComponents)
+					ship.AddSpecialComponent(component);
+				game.Sim.Ships.Add(ship, true);
+
+				if (playerID == game.NetManager.LocalPlayerID)
+				{
+					if (!_localAppend)
+						game.Sim.PlayerInput.ClearSelectedShips();
+					game.Sim.PlayerInput.SelectShips(new[] { ship }, forceDeselect: false);
+					if (game.Gui.GetSelectionState() is PlaceShipState state)
+						state.OnShipPlaced(ship);
+				}
 			}
 		}
 	}

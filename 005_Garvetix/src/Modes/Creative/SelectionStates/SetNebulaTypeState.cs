@@ -6,6 +6,7 @@ using Garvetix.Nebulas;
 using Garvetix.Simulation;
 using Halfling.Serialization;
 using Garvetix.Game.SelectionStates;
+using Halfling;
 using Halfling.Graphics;
 using Halfling.Input;
 using Halfling.Network;
@@ -38,6 +39,27 @@ namespace Garvetix.Modes.Creative.SelectionStates
 		public override void DrawUnderlay()
 		{
 			DrawGrid(new Color(1, 1, 1, 0.15f), Sim.WorldViewRect);
+		}
+
+		/// <summary>
+		/// Draws the nebula tiles' triangle grid over <paramref name="viewRect"/> in
+		/// <paramref name="color"/>: the edges of the upward tiles, which between them hold every edge
+		/// once.
+		/// </summary>
+		private void DrawGrid(Color color, Halfling.Geometry.RotRect viewRect)
+		{
+			var view = new Halfling.Geometry.Circle(viewRect.Center, viewRect.Size.Length / 2);
+			var coords = new System.Collections.Generic.List<TriCoord>();
+			Sim.Nebulas.GetApproxInside(view, coords);
+			float size = Sim.Nebulas.TriangleSize;
+			App.Graphics.SetToMaterial(null);
+			foreach (TriCoord coord in coords)
+			{
+				if (!coord.IsUp)
+					continue;
+				foreach (Halfling.Geometry.Segment edge in coord.GetEdges())
+					App.Graphics.Draw(new Seg(new Halfling.Geometry.Segment(edge.Point1 * size, edge.Point2 * size), color));
+			}
 		}
 
 		public override void Input()

@@ -17,6 +17,7 @@ using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Graphics.Text;
 using Halfling.Pooling;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
@@ -605,6 +606,64 @@ namespace Garvetix.Modes.Pvp.BuildBattle
 		}
 
 		public Time PhaseTimeRemaining => Mathx.Max(_timeToNextPhase, 0f);
+
+		/// <summary>
+		/// The perimeter's share of its full radius, stepped each tick and smoothed between ticks
+		/// for drawing (see <see cref="GetPerimeterCircle(bool)"/>).
+		/// </summary>
+		private Interpolated<float> _circleRadiusFactor;
+
+		/// <summary>
+		/// Places the build ships in their team's build area: each team's ships in the mode's spawn
+		/// pattern at the area's center, facing the area's spawn orientation (toward the center of
+		/// the map).
+		/// </summary>
+		public void PositionBuildShips(List<Ship> ships)
+		{
+			foreach (var areaShips in ships.GroupBy(s => GetBuildAreaForPlayer(s.Metadata.PlayerIndex)))
+			{
+				if (areaShips.Key == null)
+					continue;
+				PositionShipsInPattern(areaShips.ToList(), Rules.SpawnPatterns, (Angle)(float)areaShips.Key.SpawnOrientation,
+					areaShips.Key.Circle.Center, Rules.DistBetweenPlayersOnTeam, out _);
+			}
+		}
+
+		/// <summary>
+		/// Keeps each player's ships inside their build area during the build phase: a ship that
+		/// has drifted (even partly) out is moved back in, toward the area's center, and stopped.
+		/// </summary>
+		private void ContainShipsToBuildCircle()
+		{
+			foreach (var ship in Sim.Ships)
+			{
+				var area = GetBuildAreaForPlayer(ship.Metadata.PlayerIndex);
+				if (area == null)
+					continue;
+				Circle areaCircle = area.Circle;
+				Circle shipCircle = ship.WorldBoundingCircle;
+				float maxDistance = Mathx.Max(areaCircle.Radius - shipCircle.Radius, 0f);
+				if (shipCircle.Center.DistanceTo(areaCircle.Center) > maxDistance)
+				{
+					Vector2 offset = ship.WorldCenter - shipCircle.Center;
+					Vector2 fromCenter = shipCircle.Center - areaCircle.Center;
+					ship.WorldCenter = areaCircle.Center + fromCenter / fromCenter.Length * maxDistance + offset;
+					ship.Physics.PhysicsWrapper.LinearVelocity = Vector2.Zero;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Where the targeting asteroids go: one for each build area, <paramref name="distance"/> in
+		/// front of it (along its spawn orientation), at a random rotation.
+		/// </summary>
+		private List<(Vector2 pos, Direction dir)> GetBuildAreaAsteroidLocations(Halfling.Random.Rand rand, float distance)
+		{
+			var locations = new List<(Vector2 pos, Direction dir)>();
+			foreach (var area in _buildAreas)
+				locations.Add((area.Location + Vector2.FromAngle((float)area.SpawnOrientation) * distance, rand.Direction()));
+			return locations;
+		}
 
 		public BuildBattleBuildArea GetBuildAreaForPlayer(int playerIndex)
 		{

@@ -35,7 +35,7 @@ namespace Garvetix.Modes.Pvp.Domination
 			_curTeam = cp.Team;
 			RefreshIcon();
 
-			BeforeDrawWhileActive( OnUpdatingUIState );
+			this.BeforeDrawWhileActive( OnUpdatingUIState );
 		}
 
 		private void OnUpdatingUIState( object sender, EventArgs e )
@@ -46,6 +46,24 @@ namespace Garvetix.Modes.Pvp.Domination
 			{
 				_curTeam = CapturePoint.Team;
 				RefreshIcon();
+			}
+		}
+
+		/// <summary>
+		/// Shows the point's neutral icon while nobody holds it, else its owned icon in the owning
+		/// team's color.
+		/// </summary>
+		private void RefreshIcon()
+		{
+			if( _curTeam < 0 )
+			{
+				Sprite.CopySpriteFrom( (ISprite)CapturePoint.Rules.NeutralIcon );
+				RenderSettings.ColorScale = Color.White;
+			}
+			else
+			{
+				Sprite.CopySpriteFrom( (ISprite)CapturePoint.Rules.OwnedIcon );
+				RenderSettings.ColorScale = GameMode.GetTeamColor( _curTeam );
 			}
 		}
 

@@ -26,7 +26,7 @@ namespace Garvetix.Modes.Pvp.Elimination
 				Rules.VictoryConditions,
 				Rules.VictoryConditions.First( vc => vc.IsDefault ),
 				vc => Strings.KeyStringFmt( vc.NameFmtKey, vc.DestructionGoal * 100 ),
-				prefsKey: "VictoryCondition" );
+				syncName: "VictoryCondition" );
 		}
 
 		/// <summary>

@@ -126,7 +126,7 @@ namespace Garvetix.Ships.AI.CommsModules
                         // Interpolates between neighbouring points. For example, points (0.5, 100)
                         // and (1.0, 200) at a ratio of 0.75 give 150.
                         float lerpT = Mathx.InverseLerp(ratioStart, ratioEnd, totalCrewRatio);
-                        return Mathx.Lerp(Rules.CrewHireCostPerCrewRatio[i].cost, Rules.CrewHireCostPerCrewRatio[i + 1].cost, lerpT);
+                        return Mathx.Lerp(Rules.CrewHireCostPerCrewRatio[i].cost, Rules.CrewHireCostPerCrewRatio[i + 1].cost, (double)lerpT);
                     }
                 }
 

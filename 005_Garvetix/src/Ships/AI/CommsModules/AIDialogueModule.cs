@@ -96,7 +96,7 @@ namespace Garvetix.Ships.AI.CommsModules
 				// Skips non-enemies, players already hailed this tick, and players whose comms
 				// radius does not reach this ship. Distances are compared squared to avoid a
 				// square root.
-				if (!careerSimModeManager.AreEnemies(ship.Metadata.PlayerIndex, humanPlayerSignificantShip.Metadata.PlayerIndex) || tempHashSet.Contains(humanPlayerSignificantShip.Metadata.PlayerIndex) || humanPlayerSignificantShip.DetWorldCenter.DistanceSquaredTo(ship.DetWorldCenter) > Extensions.Squared(humanPlayerSignificantShip.Sensors.CommsRadius))
+				if (!careerSimModeManager.AreEnemies(ship.Metadata.PlayerIndex, humanPlayerSignificantShip.Metadata.PlayerIndex) || tempHashSet.Contains(humanPlayerSignificantShip.Metadata.PlayerIndex) || humanPlayerSignificantShip.DetWorldCenter.DistanceSquaredTo(ship.DetWorldCenter) > humanPlayerSignificantShip.Sensors.CommsRadius.Squared())
 				{
 					continue;
 				}

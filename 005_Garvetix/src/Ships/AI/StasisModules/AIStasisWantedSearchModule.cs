@@ -62,7 +62,7 @@ namespace Garvetix.Ships.AI.StasisModules
                 // marks the exit as actioned.
                 ship.Commands.EnqueueCommand(new MoveCommand(
                     ship, ship.Commands.AllocGlobalCommandID(true), dest,
-                    null, CollisionAvoidanceFlags.All, false, false, false), false, true);
+                    null, CollisionAvoidanceFlags.All), false, true);
                 return true;
             }
 

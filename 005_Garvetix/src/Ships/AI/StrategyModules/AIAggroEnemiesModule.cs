@@ -91,8 +91,8 @@ internal partial class AIAggroEnemiesModule : AIStrategyModule
 		_lastKnownTargetLoc = _target.DetWorldBoundingCircle;
 		if (!IsAttackCommandForTarget(ship))
 		{
-			// With RotateOnly the ship only turns to face, so no movement avoidance flags apply.
-			ship.Commands.EnqueueCommand(new AttackCommand(ship, ship.Commands.AllocGlobalCommandID(), _target, Rules.RotateOnly ? CollisionAvoidanceFlags.None : (CollisionAvoidanceFlags.AllySafe | CollisionAvoidanceFlags.LineOfSight | CollisionAvoidanceFlags.MaintainRng), Precise: false, AimOnly: true, Rules.RotateOnly));
+			// With RotateOnly the ship only turns to face, so no movement avoidance applies.
+			ship.Commands.EnqueueCommand(new AttackCommand(ship, ship.Commands.AllocGlobalCommandID(), _target, Rules.RotateOnly ? CollisionAvoidanceFlags.None : CollisionAvoidanceFlags.All));
 		}
 		return true;
 	}
@@ -256,6 +256,16 @@ internal partial class AIAggroEnemiesModule : AIStrategyModule
 		float totalFirePower = ship.Weapons.GetTotalFirePower();
 		_cachedFirepowerRatings[ship] = (totalFirePower, sim.LogicalTime);
 		return totalFirePower;
+	}
+
+	/// <summary>
+	/// Whether the ship is already on its way to where the target was last seen.
+	/// </summary>
+	private bool IsMovingToLastKnownTargetLoc(Ship ship)
+	{
+		return _lastKnownTargetLoc.HasValue
+			&& ship.Commands.CurConfirmedCommand is MoveCommand moveCommand
+			&& moveCommand.Location == _lastKnownTargetLoc.Value.Center;
 	}
 
 	private bool IsAttackCommandForTarget(Ship ship)

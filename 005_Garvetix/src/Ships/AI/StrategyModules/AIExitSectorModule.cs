@@ -54,7 +54,7 @@ internal partial class AIExitSectorModule : AIStrategyModule
 			}
 			// Nearest gate by squared distance; with no gates there is no destination and the tick
 			// returns false.
-			metaShip = tempList.Count > 0 ? tempList.MinBy((MetaShip d) => d.DetWorldCenter.DistanceSquaredTo(ship.DetWorldCenter)) : null;
+			metaShip = tempList.Count > 0 ? (MetaShip?)tempList.MinBy((MetaShip d) => d.DetWorldCenter.DistanceSquaredTo(ship.DetWorldCenter)) : null;
 			DestinationID = metaShip?.UniqueID;
 		}
 		if (!metaShip.HasValue)
@@ -82,6 +82,32 @@ internal partial class AIExitSectorModule : AIStrategyModule
 		{
 			DestinationID = DestinationID
 		};
+	}
+
+	/// <summary>
+	/// A gate still in stasis has no ship to jump through: the ship moves to the gate's place
+	/// (the move waits on the gate's ID, so it turns into a follow of the gate once the gate
+	/// spawns), and jumps out there.
+	/// </summary>
+	private void UpdateForStasisGate(Ship ship, StasisSpawner spawner)
+	{
+		SimRoot sim = ship.Sim;
+		if (ship.Commands.CurConfirmedCommand is MoveCommand moveCommand && moveCommand.TargetObjectID == spawner.ReservedObjectID)
+		{
+			if (moveCommand.IsSatisfied() && ship.Ftl.IsReadyToJump)
+			{
+				ship.Renderer.AnimateFtlJumpOut(ship.DetWorldCenter.DirectionTo(spawner.Location));
+				_ftlRemoveAt = sim.LogicalTime + ship.Rules.FtlEffects.TotalDuration;
+			}
+		}
+		else
+		{
+			ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), spawner.Location)
+			{
+				TargetObjectID = spawner.ReservedObjectID
+			});
+			_ftlRemoveAt = null;
+		}
 	}
 
 	private void UpdateForPhysicalGate(SimRoot sim, Ship ship, Ship gateShip)

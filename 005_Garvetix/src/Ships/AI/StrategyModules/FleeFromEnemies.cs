@@ -3,6 +3,7 @@ using System;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Resources;
+using Garvetix.Ships.Commands;
 using Garvetix.Ships.Special;
 using Garvetix.Simulation;
 using Garvetix.Ships.Repairs;
@@ -42,6 +43,52 @@ namespace Garvetix.Ships.AI.StrategyModules {
 		    ftlAt.GetIntegrityHash(iHash);
 		}
 		
+
+		/// <summary>
+		/// An enemy ship within FleeStartRange starts the flight, and none left within
+		/// FleeStopRange ends it. While fleeing the ship heads FleeDistance away from the enemies'
+		/// middle; with FtlAfter it jumps to a random reachable FTL point once that time (drawn when
+		/// the flight starts) has passed, first waiting for its crew with RecallCrew.
+		/// </summary>
+		public override bool OnAITick(Ship ship, ShipAI ai) {
+			var sim = ship.Sim;
+			var center = ship.DetWorldCenter;
+
+			using var enemies = TempList<Ship>.Alloc();
+			float searchRange = _isFleeing ? Rules.FleeStopRange : Rules.FleeStartRange;
+			var searchCircle = new Circle(center, Mathx.Min(searchRange, float.MaxValue / 4));
+			sim.Ships.DetFindIntersectingWith(searchCircle, enemies, predicate: s => s != ship && s.IsSignificant && s.IsEnemiesWith(ship));
+
+			if (enemies.Count == 0) {
+				_isFleeing = false;
+				_ftlAt = null;
+				return false;
+			}
+
+			if (!_isFleeing) {
+				_isFleeing = true;
+				_ftlAt = Rules.FtlAfter is Range<Time> ftlAfter ? sim.LogicalTime + ship.Rand.Time(ftlAfter) : null;
+			}
+
+			if (_ftlAt is Time ftlAt && sim.LogicalTime >= ftlAt) {
+				if (ship.Commands.CurConfirmedCommand is FtlLocalJumpCommand)
+					return true;
+				if (GetFtlDestination(ship) is ObjectID dest) {
+					ship.Commands.EnqueueCommand(new FtlLocalJumpCommand(ship, ship.Commands.AllocGlobalCommandID(), dest, waitForCrew: Rules.RecallCrew));
+					return true;
+				}
+			}
+
+			// Away from the middle of the enemies in range.
+			var enemiesCenter = Vector2.Zero;
+			foreach (var enemy in enemies)
+				enemiesCenter += enemy.DetWorldCenter;
+			enemiesCenter /= enemies.Count;
+			var away = enemiesCenter == center ? ship.Rand.Direction() : enemiesCenter.DirectionTo(center);
+			ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), center + Vector2.FromAngle(away) * Rules.FleeDistance));
+			return true;
+		}
+
 
 		public override AIStrategyModule Clone(AIParameters parameters) {
 			return new AIFleeFromEnemiesModule(Rules) {

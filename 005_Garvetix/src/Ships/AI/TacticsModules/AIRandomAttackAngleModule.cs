@@ -44,12 +44,12 @@ namespace Garvetix.Ships.AI.TacticsModules
                 // Find the combatant's total preferred angle including our radius and base rotation.
                 Direction _GetCombatantPreferredAngle()
                 {
-                    Direction localPreferredAngle = 0;
+                    Direction localPreferredAngle = Direction.Zero;
                     // Direction from the fleet leader's ship to the target centre. With no leader,
                     // the default ObjectID is looked up.
                     localPreferredAngle += (float)ai.Parameters.FleetLeader.GetValueOrDefault().GetShipByWorld().DirectionTo(ac.Target.Parts.Bounds.Center());
                     if (ac.FollowReversed)
-                        localPreferredAngle += 180;
+                        localPreferredAngle += MathF.PI;
                     localPreferredAngle -= ac.FollowAltAngle;
                     return localPreferredAngle;
                 }

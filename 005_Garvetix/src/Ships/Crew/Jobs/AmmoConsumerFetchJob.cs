@@ -1,6 +1,7 @@
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Roles;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Serialization.Generic;
 using JetBrains.Annotations;
@@ -37,7 +38,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			_consumer = consumer;
 		}
 
-		public override string GetDebugText(Crewman crewman)
+		public override string GetDebugText(CrewSoul crewman)
 		{
 			return $"{base.GetDebugText(crewman)}" +
 				$"\nPart: {_consumer.Part.Rules.ID}" +
@@ -47,7 +48,7 @@ namespace Garvetix.Ships.Crew.Jobs
 		public override string ToString()
 			=> $"{base.ToString()} for {_consumer.Part}";
 
-		public override string GetJobName(Crewman c)
+		public override string GetJobName(CrewSoul c)
 		{
 			if (Part == null)
 				return "";
@@ -58,13 +59,13 @@ namespace Garvetix.Ships.Crew.Jobs
 		}
 
 		protected override void OnAmmoDelivered(
-			Crewman crewman,
+			CrewSoul crewman,
 			out Destination newDest,
 			out int anticipatedAmmoDelta)
 		{
 			// The crewman is unassigned before the hand-off so that, if re-assigned below, the
 			// assign handlers run again and schedule a fresh pickup.
-			UnassignCrewman(crewman);
+			UnassignCrew(crewman);
 			// Int32.MaxValue lets the consumer take as much of the carried ammo as it will accept.
 			_consumer.ReceiveAmmo(crewman, Int32.MaxValue);
 
@@ -72,7 +73,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			// leaves with no destination.
 			if (AssignedCrew.Count < DesiredCrew)
 			{
-				AssignCrewman(crewman);
+				AssignCrew(crewman);
 				newDest = GetDestination(crewman);
 			}
 			else

@@ -5,6 +5,7 @@ using Garvetix.Simulation;
 using Halfling.Geometry;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
+using Halfling.Timing;
 using static Halfling.Mathx;
 using System;
 using System.Collections.Generic;
@@ -13,7 +14,6 @@ using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Roles;
 using JetBrains.Annotations;
 using static System.StringComparison;
-using Debug = Halfling.Debug;
 using Garvetix.Crew;
 
 namespace Garvetix.Ships.Crew.Jobs
@@ -55,14 +55,11 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		public int AnticipatedAmmoDelivery { get; private set; }
 
-		readonly Dictionary<Crewman, (ScheduledAmmoPickUp Pickup, float DistanceTo)> _scheduledPickups = new();
+		readonly Dictionary<CrewSoul, (ScheduledAmmoPickUp Pickup, float DistanceTo)> _scheduledPickups = new();
 
 		protected BaseAmmoFetchJob(ID<AmmoRules> ammoType)
 		{
 			AmmoType = ammoType;
-
-			CrewmanAssigned += OnAssigned;
-			CrewmanUnassigned += OnUnassigned;
 		}
 
 		public sealed override void OnUpdatingCrew(out bool wasExpensive)
@@ -89,8 +86,8 @@ namespace Garvetix.Ships.Crew.Jobs
 			int ammoPerJob = Min(AmmoTypeRules.MaxCarried, crewNeeded);
 			Destination dest = GetDeliveryDestination();
 			Part targetPart = dest.Part;
-			var targetCellRect = dest.Point.HasValue ?
-				new IntRect(Ship.GetCellFromShipLoc(dest.Point.Value), IntVector2.One) :
+			var targetCellRect = dest.SpecificPoint.HasValue ?
+				new IntRect(Ship.GetCellFromShipLoc(dest.SpecificPoint.Value), IntVector2.One) :
 				targetPart.PhysicalRect;
 			bool hasTargetedSuppliers = HasTargetedSuppliers();
 
@@ -207,13 +204,25 @@ namespace Garvetix.Ships.Crew.Jobs
 		}
 
 		protected abstract void OnAmmoDelivered(
-			Crewman crewman,
+			CrewSoul crewman,
 			out Destination newDest,
 			out int anticipatedAmmoDelta
 		);
 
-		public override bool CanAssignCrewman(Crewman crewman)
+		/// <summary>
+		/// Crew aboard the ship may take the job unless they carry a resource, or their current
+		/// job's part supplies this ammo type further down the line; assigned crew stay valid as
+		/// IsCurrentlyValidFor says.
+		/// </summary>
+		public override bool IsValidFor(CrewSoul crewman)
 		{
+			if (!base.IsValidFor(crewman))
+				return false;
+			if (crewman.Job == this)
+				return IsCurrentlyValidFor(crewman);
+			if (!crewman.IsOnShip)
+				return false;
+
 			// Don't allow crewman to deliver ammo to their own part.
 			var currentPart = crewman.Job?.Part;
 			// A crewman whose current job's part is a downstream supplier of this ammo type is
@@ -221,18 +230,22 @@ namespace Garvetix.Ships.Crew.Jobs
 			return currentPart == null || !currentPart.Rules.IsDownstreamAmmoSupplierForType(AmmoType);
 		}
 
-		public override bool IsCurrentlyValidFor(Crewman crewman)
+		/// <summary>
+		/// An assigned crewman going to a supplier must be able to walk there; one not going to a
+		/// supplier must carry this ammo.
+		/// </summary>
+		bool IsCurrentlyValidFor(CrewSoul crewman)
 		{
 			if (crewman == null)
 				throw new ArgumentNullException(nameof(crewman));
 
 			if (_scheduledPickups.TryGetValue(crewman, out var pickup))
-				return crewman.CurrentPart.IsPathContiguousWith(crewman.CurrentCell, pickup.Pickup.AmmoSupplier.Part);
+				return crewman.IsOnShip && crewman.ShipCrew.CurrentPart.IsPathContiguousWith(crewman.ShipCrew.CurrentCell, pickup.Pickup.AmmoSupplier.Part);
 			else
 				return crewman.CarriedAmmo.QuantityOfType(AmmoType) > 0;
 		}
 
-		public sealed override Destination GetDestination(Crewman crewman)
+		public sealed override Destination GetDestination(CrewSoul crewman)
 		{
 			if (crewman == null)
 				throw new ArgumentNullException(nameof(crewman));
@@ -246,7 +259,7 @@ namespace Garvetix.Ships.Crew.Jobs
 		protected abstract int GetMaxDesiredCrew(int maxPickUp, out int ammoNeeded);
 		protected abstract Destination GetDeliveryDestination();
 
-		public sealed override void OnCrewmanArrived(Crewman crewman, out Destination newDest)
+		public sealed override void OnCrewArrived(CrewSoul crewman, Time dt, out Destination newDest)
 		{
 			if (crewman == null)
 				throw new ArgumentNullException(nameof(crewman));
@@ -280,7 +293,7 @@ namespace Garvetix.Ships.Crew.Jobs
 				else if (supplier.CanGiveAmmoAnticipated)
 				{
 					// Not enough to pick up, but we can come back when the supplier has refilled.
-					newDest = new Destination(crewman.CurrentPart, null);
+					newDest = new Destination(crewman.ShipCrew.CurrentPart, null);
 					// The crewman stays in place and joins the supplier's waiting queue at its
 					// priority.
 					supplier.AddOrUpdateWaitingCrew(crewman, priority);
@@ -288,7 +301,7 @@ namespace Garvetix.Ships.Crew.Jobs
 				else
 				{
 					// The ammo may have been destroyed (for example by a fire).
-					UnassignCrewman(crewman);
+					UnassignCrew(crewman);
 					newDest = default;
 				}
 			}
@@ -299,12 +312,12 @@ namespace Garvetix.Ships.Crew.Jobs
 			}
 		}
 
-		public sealed override bool GetSearchOrigin(out IntRect? origin, out float distanceToOrigin)
+		public sealed override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin, List<Ship> additionalSearchShips)
 		{
 			if (_supplier != null && _supplier.Ship == Ship &&
 				_supplier.Part.IsPathContiguousWith(GetDeliveryDestination().Part))
 			{
-				origin = _supplier.Part.PhysicalRect;
+				origin = new Destination(_supplier.Part);
 				distanceToOrigin = _supplierDist;
 				return true;
 			}
@@ -329,7 +342,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			return 0;
 		}
 
-		public override int? GetPriority(Crewman c)
+		public override int? GetPriority(CrewSoul c, bool maybeBeingReplaced = false)
 		{
 			if (c.Job == this)
 			{
@@ -376,12 +389,12 @@ namespace Garvetix.Ships.Crew.Jobs
 			}
 		}
 
-		public sealed override float GetRemainingDistance(Crewman crewman)
+		public sealed override float GetRemainingDistance(CrewSoul crewman)
 		{
 			if (_scheduledPickups.TryGetValue(crewman, out var pickup))
-				return crewman.RemainingPathLength + pickup.DistanceTo;
+				return base.GetRemainingDistance(crewman) + pickup.DistanceTo;
 			else
-				return crewman.RemainingPathLength;
+				return base.GetRemainingDistance(crewman);
 		}
 
 		protected virtual bool HasTargetedSuppliers()
@@ -393,10 +406,10 @@ namespace Garvetix.Ships.Crew.Jobs
 		protected bool IsSupplierTargetingAnyJob(Part supplier)
 			=> AmmoConsumer.DoesSupplierHaveTarget(supplier);
 
-		protected bool IsDeliveringAmmo(Crewman crewman)
+		protected bool IsDeliveringAmmo(CrewSoul crewman)
 			=> !_scheduledPickups.ContainsKey(crewman);
 
-		public override void WriteTo(GenericSerialWriter writer)
+		public virtual void WriteTo(GenericSerialWriter writer)
 		{
 			var crew = new List<CrewSerialState>();
 			foreach (var c in AssignedCrew)
@@ -409,7 +422,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			writer.WriteToPath("AmmoFetchCrew", crew);
 		}
 
-		public override void ReadFrom(GenericSerialReader reader)
+		public virtual void ReadFrom(GenericSerialReader reader)
 		{
 			if (reader.HasValueAt("AmmoFetchCrew"))
 			{
@@ -421,14 +434,14 @@ namespace Garvetix.Ships.Crew.Jobs
 					// crew update picks a supplier again.
 					_supplier = cs.Supplier;
 					_supplierDist = cs.SupplierDistance;
-					AssignCrewman(cs.Crewman);
+					AssignCrew(cs.Crewman);
 				}
 				_supplier = null;
 				_supplierDist = 0f;
 			}
 		}
 
-		void OnAssigned(Job job, Crewman crewman)
+		protected override void OnCrewAssigned(CrewSoul crewman)
 		{
 			int carriedType = crewman.CarriedAmmo.QuantityOfType(AmmoType);
 			if (carriedType <= 0)
@@ -446,7 +459,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			}
 		}
 
-		void OnUnassigned(Job job, Crewman crewman)
+		protected override void OnCrewUnassigned(CrewSoul crewman)
 		{
 			if (_scheduledPickups.TryGetValue(crewman, out var pickup))
 			{
@@ -466,7 +479,7 @@ namespace Garvetix.Ships.Crew.Jobs
 		[ReflectiveSerialization(Explicit = true)]
 		struct CrewSerialState
 		{
-			[Serialize] public Crewman Crewman;
+			[Serialize] public CrewSoul Crewman;
 			[Serialize] public Part SupplierPart;
 			/// <summary>
 			/// The supplier is saved as part plus component ID and looked up again on load; if it
@@ -479,14 +492,14 @@ namespace Garvetix.Ships.Crew.Jobs
 			{
 				get
 				{
-					if (SupplierPart != null && SupplierPart.TryGetComponent<AmmoStorage>(SupplierComponentID, out var asr))
-						return asr;
+					if (SupplierPart != null && SupplierPart.Rules.ComponentsByID.ContainsKey(SupplierComponentID))
+						return SupplierPart.GetComponent<AmmoStorage>(SupplierComponentID);
 					else
 						return null;
 				}
 			}
 
-			public CrewSerialState(Crewman crewman, BaseAmmoStorage supplier, float supplierDistance)
+			public CrewSerialState(CrewSoul crewman, BaseAmmoStorage supplier, float supplierDistance)
 			{
 				Crewman = crewman;
 				SupplierPart = supplier?.Part;

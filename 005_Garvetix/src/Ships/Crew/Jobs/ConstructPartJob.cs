@@ -95,7 +95,7 @@ namespace Garvetix.Ships.Crew.Jobs
             // Relies on OnCrewAssigned having picked a tile for this crew; an unassigned crew
             // throws here because the key is missing.
             var localDest = GetLocalConstructionDest(_crewConstructionDests[crew]);
-            return new(Ship, localDest, destDist: crew.Rules.ConstructDistance);
+            return new(Ship, localDest, distance: crew.Rules.ConstructDistance);
         }
 
         public override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin, List<Ship> additionalSearchShips)
@@ -290,6 +290,13 @@ namespace Garvetix.Ships.Crew.Jobs
             physRect.Width *= factor;
             physRect.Height *= factor;
             return physRect;
+        }
+
+        /// <summary>The middle of a construction grid spot, in ship coordinates.</summary>
+        private Vector2 GetLocalConstructionDest(IntVector2 gridPos)
+        {
+            float factor = GetConstructionGridFactor();
+            return new Vector2((gridPos.X + 0.5f) / factor, (gridPos.Y + 0.5f) / factor);
         }
 
         protected override bool OverrideExclusiveAssignment() => true;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Garvetix.Crew;
 using Garvetix.Data;
@@ -90,6 +91,23 @@ namespace Garvetix.Ships.Crew.Jobs
         public override Destination GetDestination(CrewSoul crew)
         {
             return new Destination(Door.Ship, Door.LocalCenter);
+        }
+
+        /// <summary>
+        /// The search starts at the door; crew of nearby ships that may help with construction are
+        /// searched too. A door no longer on a ship has no origin.
+        /// </summary>
+        public override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin, List<Ship> additionalSearchShips)
+        {
+            distanceToOrigin = 0f;
+            if (Door.Ship == null)
+            {
+                origin = null;
+                return false;
+            }
+            origin = new Destination(Door.Ship, Door.LocalCenter);
+            GetNearbyConstructionHelperShips(Door.Ship, additionalSearchShips);
+            return true;
         }
 
         public override void OnCrewArrived(CrewSoul crew, Time dt, out Destination newDest)

@@ -4,6 +4,7 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Roles;
 using Garvetix.Simulation.MediaEffects;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Random;
 using Halfling.Serialization.Generic;
@@ -25,7 +26,7 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		public override Part Part => null;
 
-		readonly Dictionary<Crewman, MultiMediaEffectNode> _effectNodes = new();
+		readonly Dictionary<CrewSoul, MultiMediaEffectNode> _effectNodes = new();
 
 		readonly IntVector2 _fireLoc;
 		Time _extinguishTimeLeft;
@@ -39,8 +40,6 @@ namespace Garvetix.Ships.Crew.Jobs
 			_fireLoc = fireLoc;
 			// The extinguish time is randomized per fire at creation and saved along with the job.
 			_extinguishTimeLeft = rand.Time(rules.FireExtinguishTime);
-
-			CrewmanUnassigned += OnCrewmanUnassigned;
 		}
 
 		public override void WriteTo(GenericSerialWriter writer)
@@ -55,7 +54,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			_extinguishTimeLeft = reader.ReadFromPath<Time>("ExtinguishTimeLeft");
 		}
 
-		public override string GetJobName(Crewman c)
+		public override string GetJobName(CrewSoul c)
 		{
 			if (c.CarriedAmmo.QuantityOfType(Rules.FireExtinguishAmmo) > 0)
 			{
@@ -68,8 +67,9 @@ namespace Garvetix.Ships.Crew.Jobs
 			}
 		}
 
-		void OnCrewmanUnassigned(Job job, Crewman crewman)
+		protected override void OnCrewUnassigned(CrewSoul crewman)
 		{
+			base.OnCrewUnassigned(crewman);
 			if (_effectNodes.TryGetValue(crewman, out var effectNode))
 			{
 				Ship.Sim.EnqueueNonDeterministic(() =>
@@ -81,7 +81,7 @@ namespace Garvetix.Ships.Crew.Jobs
 		}
 
 		protected override void OnAmmoDelivered(
-			Crewman crewman,
+			CrewSoul crewman,
 			out Destination newDest,
 			out int anticipatedAmmoDelta)
 		{
@@ -102,7 +102,7 @@ namespace Garvetix.Ships.Crew.Jobs
 			{
 				// The timer counts down one crew update per charge used.
 				_extinguishTimeLeft -= 1f / crewman.Rules.CrewUpdatesPerSecond;
-				newDest = new Destination(crewman.CurrentPart, crewman.Location);
+				newDest = new Destination(crewman.ShipCrew.CurrentPart, crewman.ShipCrew.Location);
 			}
 
 			// Ship is checked because RemoveFire above may have detached this job from its ship.
@@ -110,14 +110,13 @@ namespace Garvetix.Ships.Crew.Jobs
 			{
 				if (crewman.CarriedAmmo.Quantity <= 0)
 				{
-					UnassignCrewman(crewman);
+					UnassignCrew(crewman);
 					newDest = default;
 				}
 				else
 				{
 					if (!_effectNodes.ContainsKey(crewman))
-						Ship.Sim.EnqueueNonDeterministic(() => Ship.AddToDetailsLayerFrom(this,
-							mediaLayer => CreateMediaEffect(crewman, mediaLayer)));
+						Ship.Sim.EnqueueNonDeterministic(() => CreateMediaEffect(crewman));
 				}
 			}
 		}

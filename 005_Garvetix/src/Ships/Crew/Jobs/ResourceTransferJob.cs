@@ -6,6 +6,7 @@ using Garvetix.Resources;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Resources;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Serialization.Generic;
@@ -70,6 +71,15 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 	private int p_anticipatedDelivery;
 
 	private int p_anticipatedPickUp;
+
+	/// <summary>
+	/// Sort priorities of sinks that are not storages. A repair takes its resources at the level a
+	/// construction does, 14: as high as any storage ranks for an external delivery.
+	/// </summary>
+	public enum SortKey
+	{
+		RepairJobs = 14,
+	}
 
 	public CommandID? ManualID { get; private set; }
 
@@ -359,7 +369,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			}
 			// An airlock is required when the source forbids external pickup, or when the sink
 			// forbids external delivery but is reachable from inside.
-			if (!Source.AllowExternalPickup || (!Sink.AllowExternalDelivery && Source.IsSinkReachable(Sink, isConfirmed: false, throughDoors: false)))
+			if (!Source.AllowExternalPickup || (!Sink.AllowExternalDelivery && Source.IsSinkReachable(Sink, false, false)))
 			{
 				return NonContiguousCrewSearchMode.EnabledRequireAirlock;
 			}
@@ -368,6 +378,21 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 	}
 
 	public override bool IsNonActive => ResourcesRequested.Confirmed <= 0;
+
+	/// <summary>True once a cancel has taken the job's whole confirmed request.</summary>
+	public bool Cancelled { get; private set; }
+
+	/// <summary>
+	/// Cancelled on this machine only: nothing is displayed as requested while the confirmed
+	/// request still stands, until the cancel is confirmed.
+	/// </summary>
+	public bool Suspended => ResourcesRequested.Displayed <= 0 && ResourcesRequested.Confirmed > 0;
+
+	/// <summary>
+	/// An automatic job, issued by the resupply search to tend a sink below its threshold rather
+	/// than by a player's order.
+	/// </summary>
+	public bool IsTendIssuedJob => !IsManual;
 
 	public override bool IsLowPriority
 	{
@@ -684,7 +709,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			Ship ship = ((Source.Ship?.IsSamePlayerAs(Sink.Ship) ?? false) || TradeType != TradeType.None) ? Sink.Ship : null;
 			// A manual job whose source cannot be reached from inside starts the search from
 			// outside the source, so crew on the source ship are searched instead.
-			if (IsManual && origin.Value.Part != null && Source.AllowExternalPickup && !Source.IsSinkReachable(Sink, isConfirmed: false, throughDoors: false))
+			if (IsManual && origin.Value.Part != null && Source.AllowExternalPickup && !Source.IsSinkReachable(Sink, false, false))
 			{
 				Destination externalOrigin = origin.Value;
 				ConvertDestinationToExternal(ref externalOrigin);
@@ -772,7 +797,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			float nuggetSpeed = ((Nugget)Source).LinearVelocity.LengthSquared;
 			// Nuggets faster than MaxNuggetCollectSpeed are not collected; squared lengths are
 			// compared to avoid a square root.
-			if (nuggetSpeed > Halfling.Extensions.Squared(GameApp.Rules.Crew.MaxNuggetCollectSpeed))
+			if (nuggetSpeed > Halfling.Geometry.Extensions.Squared(GameApp.Rules.Crew.MaxNuggetCollectSpeed))
 			{
 				return null;
 			}
@@ -906,6 +931,10 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			}
 		}
 		ResourcesRequested = mPValue;
+		if (mPValue.Confirmed <= 0)
+		{
+			Cancelled = true;
+		}
 		// Only the part of the cancelled amount not already carried by released crew is returned
 		// as pre-purchase stock or priced. Example: cancel 10 while released crew hold 4 gives 6.
 		int num3 = Mathx.Max(amount - num, 0);
@@ -921,7 +950,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				int num4 = item.CarriedResource.QuantityOfType(ResourceType);
 				// Released crew with cargo take it back to a sink on the source ship, under the
 				// reverse trade type.
-				IResourceSink bestReceivingSink = Source!.Ship.Resources.GetBestReceivingSink(item, num4, MPValueType.Confirmed, out var submittedQuantity, returnToSource: true, allowExchange: true, allowExternalExchange: false, disallowSameRole: true);
+				IResourceSink bestReceivingSink = Source!.Ship.Resources.GetBestReceivingSink(item, num4, MPValueType.Confirmed, out var submittedQuantity, true, true, false, true);
 				if (bestReceivingSink != null)
 				{
 					base.Ship.Resources.CarriedResourceTransfer(item, bestReceivingSink, Mathx.Min(num4, submittedQuantity), TradeType switch
@@ -948,7 +977,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		return _headedToSink;
 	}
 
-	public bool GetFinished(MPValueType valueType, bool checkSourceValid)
+	public bool GetFinished(MPValueType valueType, bool checkSourceValid = true)
 	{
 		if (ResourcesRequested.GetValue(valueType) <= 0)
 		{
@@ -1068,7 +1097,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		return Enumerable.Empty<ResourceTransferJob>();
 	}
 
-	public static IEnumerable<ResourceTransferJob> GetTransferJobsFor(IResourceSink sink, MPValueType valueType)
+	public static IEnumerable<ResourceTransferJob> GetTransferJobsFor(IResourceSink sink, MPValueType valueType = MPValueType.Confirmed)
 	{
 		if (sink == null)
 		{
@@ -1151,7 +1180,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				return false;
 			}
 			// Non-active jobs are checked against displayed values, active ones against confirmed.
-			if (!Sink.CheckPriority(Source, onlyNonContiguous: false, IsNonActive ? MPValueType.Displayed : MPValueType.Confirmed))
+			if (!Sink.CheckPriority(Source, false, IsNonActive ? MPValueType.Displayed : MPValueType.Confirmed))
 			{
 				return false;
 			}
@@ -1321,7 +1350,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 	protected virtual void DeliverResources(CrewSoul crew, out Destination newDest, int maxDelivery = int.MaxValue)
 	{
 		int quantity = crew.CarriedResource.Quantity;
-		int submittedQuantity = Sink.ReceiveResources(crew.CarriedResource.Type, Mathx.Min(quantity, maxDelivery), IsSticky, adjustQuantity: true);
+		int submittedQuantity = Sink.ReceiveResources(crew.CarriedResource.Type, Mathx.Min(quantity, maxDelivery), IsSticky, true);
 		ResourceRules resourceTypeRules = ResourceTypeRules;
 		// Resources the sink rejects stay with the crew, unless the type is lost on delivery.
 		int num = ((!resourceTypeRules.LoseExcessOnDelivery) ? (quantity - submittedQuantity) : 0);

@@ -140,12 +140,12 @@ namespace Garvetix.Ships.Crew.Jobs
 		protected SalvageJob(GenericSerialReader reader)
 			: this(
 				salvagePart: reader.ReadFromPath<Part>("SalvagePart")!,
-				autoCollectResourceTypes: reader.ReadOptionalFromPath<HashSet<ID<ResourceRules>>>("AutoCollectResourceTypes", deflt: null),
+				autoCollectResourceTypes: reader.ReadOptionalFromPath<HashSet<ID<ResourceRules>>>("AutoCollectResourceTypes", defaultValue: null),
 				autoCancel: reader.ReadOptionalFromPath<bool>("AutoCancel", false),
 				isDeconstruction: reader.ReadOptionalFromPath<bool>("IsDeconstruction", false),
 				enabled: new MPValue<bool>(true))
 		{
-			((IGenericContentDeserializable)this).ReadContentFrom(reader);
+			((IGenericContentDeserializable)this).ReadContentFrom(reader, null, null);
 		}
 
 		public override void GetIntegrityHash(IntegrityHash iHash)
@@ -231,7 +231,7 @@ namespace Garvetix.Ships.Crew.Jobs
 
 		public override Destination GetDestination(CrewSoul crew)
 			=> new Destination(SalvagePart.Ship, GetLocalSalvageDest(_crewSalvageDests[crew]),
-				minDistance: crew.Rules.SalvageDistance);
+				distance: crew.Rules.SalvageDistance);
 
 		public override bool GetSearchOrigin(out Destination? origin, out float distanceToOrigin,
 			List<Ship>? additionalSearchShips)
@@ -496,10 +496,9 @@ namespace Garvetix.Ships.Crew.Jobs
 						int remainingAmount =
 							nugget.Quantity - ship.Resources.GetAnticipatedPickUp(nugget, MPValueType.Confirmed);
 						int remainingCapacity = ship.Resources.GetRemainingCapacity(
-							nugget.ResourceType, potential: true,
-							inboundTransfers: true, inboundPickUps: true, inboundFakes: false,
-							onlyNonContiguous: true, onlyContiguous: false, allowAirlocks: true,
-							exceptDestroyed: null, MPValueType.Confirmed);
+							nugget.ResourceType, includeUntypedStorages: true,
+							includeAnticipatedDeliveries: true, includeAnticipatedPickups: true,
+							valueType: MPValueType.Confirmed);
 						// Splits the nugget across several sinks until it is fully routed, the
 						// ship's capacity runs out, or no sink is found.
 						while (remainingAmount > 0 && remainingCapacity > 0)
@@ -508,10 +507,9 @@ namespace Garvetix.Ships.Crew.Jobs
 								remainingAmount,
 								MPValueType.Confirmed,
 								out var capacity,
-								potential: true,
-								allowNonContiguous: true,
-								allowAirlocks: false,
-								onlyNonDestructing: true);
+								allowDifferentShips: true,
+								allowAirlockTraversal: false,
+								excludeDeconstructionQueued: true);
 							if (best == null)
 							{
 								break;
@@ -522,8 +520,8 @@ namespace Garvetix.Ships.Crew.Jobs
 							int amount = Mathx.Min(remainingAmount, capacity);
 
 							var job = ship.Resources.ManualResourceTransfer(
-								nugget, best, amount, free: false, TradeType.None, delaySeconds: 0,
-								autoCanceled: salvageJob.AutoCancel.Confirmed, bypassesDestructionPrevention: true,
+								nugget, best, amount, sticky: false, TradeType.None, pricePerResource: 0,
+								autoCancel: salvageJob.AutoCancel.Confirmed, confirmed: true,
 								ship.Jobs.AllocGlobalJobID());
 							job.PlayerTimeIssued = App.Clock.Time;
 
@@ -695,6 +693,13 @@ namespace Garvetix.Ships.Crew.Jobs
 			partRect.Height *= factor;
 
 			return partRect;
+		}
+
+		/// <summary>The middle of a salvage grid spot, in ship coordinates.</summary>
+		Vector2 GetLocalSalvageDest(IntVector2 gridPos)
+		{
+			float factor = GetSalvageGridFactor();
+			return new Vector2((gridPos.X + 0.5f) / factor, (gridPos.Y + 0.5f) / factor);
 		}
 
 		protected override bool OverrideExclusiveAssignment() => true;

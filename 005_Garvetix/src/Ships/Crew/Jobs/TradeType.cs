@@ -9,6 +9,8 @@ namespace Garvetix.Ships.Crew.Jobs
 		SellBack,
 		NpcTrade,
 		PrePurchased,
-		PrePurchasedReturn
+		PrePurchasedReturn,
+		/// <summary>Resources paid for like a Buy and refunded like one; no trade makes it yet.</summary>
+		Recycle
 	}
 }

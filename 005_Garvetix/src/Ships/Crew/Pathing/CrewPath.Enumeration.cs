@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Halfling.Geometry;
 
 namespace Garvetix.Ships.Crew.Pathing
@@ -6,16 +7,16 @@ namespace Garvetix.Ships.Crew.Pathing
 	partial class CrewPath
 	{
 		/// <summary>
-		/// Steps to the next point of the path: the grid cells in order, then the final point when
-		/// there is one. RemainingLength drops by each step's length, so it is the length still to
-		/// walk from Current.
+		/// Steps to the next point of the path: the middles of the grid cells in order, then the
+		/// final point when there is one. RemainingLength drops by each step's length, so it is the
+		/// length still to walk from Current.
 		/// </summary>
 		public bool MoveNext()
 		{
 			Vector2 next;
 			if (this._nextIndex < this._gridPath.Count)
 			{
-				next = (Vector2)this._gridPath[this._nextIndex];
+				next = CellCenter(this._gridPath[this._nextIndex]);
 			}
 			else if (this._nextIndex == this._gridPath.Count && this._finalPoint.HasValue)
 			{
@@ -34,5 +35,28 @@ namespace Garvetix.Ships.Crew.Pathing
 			this._nextIndex++;
 			return true;
 		}
+
+		/// <summary>
+		/// Adds the points still to walk: Current once walking has begun, the middles of the cells
+		/// after it, then the final point.
+		/// </summary>
+		public void GetRemainingPath(ICollection<Vector2> path)
+		{
+			if (this._nextIndex > 0)
+			{
+				path.Add(this.Current);
+			}
+			for (int i = this._nextIndex; i < this._gridPath.Count; i++)
+			{
+				path.Add(CellCenter(this._gridPath[i]));
+			}
+			if (this._finalPoint.HasValue && this._nextIndex <= this._gridPath.Count)
+			{
+				path.Add(this._finalPoint.Value);
+			}
+		}
+
+		/// <summary>A cell spans one unit from its coordinates, so its middle is half a unit in.</summary>
+		private static Vector2 CellCenter(IntVector2 cell) => new Vector2(cell.X + 0.5f, cell.Y + 0.5f);
 	}
 }

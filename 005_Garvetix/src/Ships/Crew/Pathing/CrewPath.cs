@@ -71,10 +71,10 @@ namespace Garvetix.Ships.Crew.Pathing
 			this._finalPoint = finalPoint;
 			if (finalPoint.HasValue)
 			{
-				// Needs at least one grid cell, since it measures from the last grid point to the
-				// final point. For example, a grid length of 5 with the final point 0.5 beyond the
-				// last cell gives 5.5.
-				this.TotalLength += finalPoint.Value.DistanceTo((Vector2)this._gridPath[^1]);
+				// Needs at least one grid cell, since it measures from the middle of the last grid
+				// cell to the final point. For example, a grid length of 5 with the final point 0.5
+				// beyond that middle gives 5.5.
+				this.TotalLength += finalPoint.Value.DistanceTo(CellCenter(this._gridPath[^1]));
 				this.RemainingLength = this.TotalLength;
 			}
 		}

@@ -1,6 +1,7 @@
 using Garvetix.Crew;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Logging;
 using Halfling.Pathfinding;
@@ -45,7 +46,7 @@ namespace Garvetix.Ships.Crew.Pathing
             _pathfinders?.Dispose();
         }
 
-        public CrewPath FindPath(IntVector2 start, IntVector2 end, bool useTraffic)
+        public CrewPath FindPath(IntVector2 start, IntVector2 end, bool useTraffic = false)
         {
             IntRect startRect = new(start.X, start.Y, 1, 1);
             IntRect endRect = new(end.X, end.Y, 1, 1);

@@ -5,6 +5,7 @@ using Halfling.Graphics;
 using Halfling.Physics2D.Collision.Shapes;
 using Halfling.Physics2D.Dynamics;
 using Halfling.Physics2D.Dynamics.Contacts;
+using Halfling;
 using Halfling.Geometry;
 
 namespace Garvetix.Ships.Parts.Defenses;

@@ -2,6 +2,7 @@ using Garvetix.Simulation.MediaEffects;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Data;
 using Garvetix.Ships.Buffs;
+using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 

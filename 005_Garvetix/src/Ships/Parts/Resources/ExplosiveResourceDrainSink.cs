@@ -4,6 +4,7 @@ using Garvetix.Simulation.MediaEffects;
 using Garvetix.Data;
 using Garvetix.Resources;
 using Garvetix.Ships.Buffs;
+using Halfling;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;

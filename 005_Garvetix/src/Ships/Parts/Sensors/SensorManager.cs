@@ -56,7 +56,7 @@ internal class SensorManager : ShipComponent, Sensor.ISensorManagerMembers, IRea
 				foreach (Sensor sensor in _sensors)
 				{
 					if (sensor.Rules.RadarRadius != null)
-						radarRadius = radarRadius.Max(sensor.Rules.RadarRadius.Value.GetValue(sensor.Part));
+						radarRadius = Mathx.Max(radarRadius, sensor.Rules.RadarRadius.Value.GetValue(sensor.Part));
 				}
 				_radarRadius = radarRadius * Ship.Nebulas.RadarRangeFactor;
 			}
@@ -77,7 +77,7 @@ internal class SensorManager : ShipComponent, Sensor.ISensorManagerMembers, IRea
 				foreach (Sensor sensor in _sensors)
 				{
 					if (sensor.Rules.CommsRadius != null)
-						commsRadius = commsRadius.Max(sensor.Rules.CommsRadius.Value.GetValue(sensor.Part));
+						commsRadius = Mathx.Max(commsRadius, sensor.Rules.CommsRadius.Value.GetValue(sensor.Part));
 				}
 				_commsRadius = commsRadius;
 			}

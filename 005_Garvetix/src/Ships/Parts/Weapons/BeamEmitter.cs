@@ -41,7 +41,7 @@ namespace Garvetix.Ships.Parts.Weapons
 		private float _initialHitLength;
 
 		[Serialize(Optional = true)]
-		private int _initHitShipID;
+		private Garvetix.Game.ObjectID _initHitShipID;
 		
 		/// <summary>The most recent scale factor. Used for media effects. Multiplied with the normal intensity of the effects.</summary>
 		[Serialize(Optional = true)]
@@ -342,7 +342,7 @@ namespace Garvetix.Ships.Parts.Weapons
 			// false also forces GetRangeT and GetRampUpT to 0.
 			_length = 0;
 			_initialHitLength = 0;
-			_initHitShipID = 0;
+			_initHitShipID = default;
 			_valueScale = 0;
 			IsToggleOn = false;
 			e_valueChanged?.Invoke(this, EventArgs.Empty);
@@ -385,7 +385,7 @@ namespace Garvetix.Ships.Parts.Weapons
 
 			if (operationalHit != null || structuralHit != null || shieldHit != null)
 			{
-				int hitShipID = (operationalHit?.Ship ?? structuralHit?.Ship ?? shieldHit!.Ship).UniqueID;
+				var hitShipID = (operationalHit?.Ship ?? structuralHit?.Ship ?? shieldHit!.Ship).UniqueID;
 				// Initial hit length is only re-captured when the beam moves onto another ship or
 				// the previous one has lapsed, so a beam that stays on one target keeps its first
 				// hit length.

@@ -55,7 +55,7 @@ class WeaponTarget : TargetManager.IWeaponTarget
     {
         // A target that is no longer in the sim hashes as a zero position, so the hash stays the
         // same on every peer.
-        var shipID = Target?.Ship?.UniqueID ?? 0;
+        var shipID = Target?.Ship?.UniqueID ?? default;
         shipID.GetIntegrityHash(iHash);
         if (Target.ExistsInSim(weapon.Sim))
         {

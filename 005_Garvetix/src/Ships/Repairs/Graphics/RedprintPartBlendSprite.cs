@@ -70,7 +70,7 @@ internal partial class RedprintPartBlendSprite : DestroyedPartComponent, IGeomet
 
 	private void CreateQuads()
 	{
-		_quad = new ManagedShipQuad(base.Ship.RedprintRenderer.PartQuads, null, isRedprint: false, base.Part.TransformPointFromRules(Rules.Location), Vector2.Zero, Direction.Zero, Halfling.Graphics.Color.White, 0f, 1f, base.Part.RootNode?.Clock);
+		_quad = new ManagedShipQuad(base.Ship.RedprintRenderer.PartQuads, null, false, base.Part.TransformPointFromRules(Rules.Location), Vector2.Zero, Direction.Zero, Halfling.Graphics.Color.White, 0f, 1f, base.Part.RootNode?.Clock);
 	}
 
 	private void UpdateSprites()

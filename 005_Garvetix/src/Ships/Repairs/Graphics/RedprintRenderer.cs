@@ -68,7 +68,7 @@ internal class RedprintRenderer : ShipComponent, IDisposable
 		if (!part.SpawnedFromDestroyed)
 		{
 			// The repair marker is centred on the part's physical rect.
-			ManagedShipQuad value = new ManagedShipQuad(IndicatorQuads, Rules.RepairIndicatorSprite, isRedprint: false, part.PhysicalRect.Rect.Center, Vector2.Zero, Direction.Zero, Halfling.Graphics.Color.White, 0f, 1f, App.Clock);
+			ManagedShipQuad value = new ManagedShipQuad(IndicatorQuads, Rules.RepairIndicatorSprite, false, part.PhysicalRect.Rect.Center, Vector2.Zero, Direction.Zero, Halfling.Graphics.Color.White, 0f, 1f, App.Clock);
 			_damagedPartQuads.Add(part, value);
 		}
 	}

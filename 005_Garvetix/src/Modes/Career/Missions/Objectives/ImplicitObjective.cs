@@ -50,7 +50,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
         }
 
         public override void GetRewardDisplayLines(
-            List<(ITextProvider Label, ITextProvider Reward)> lines, GameRoot game,
+            List<(ITextProvider label, ITextProvider reward)> lines, GameRoot game,
             Dictionary<int, int> implicitFame = null)
         {
         }

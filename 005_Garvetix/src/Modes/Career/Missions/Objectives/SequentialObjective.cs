@@ -229,7 +229,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 		}
 
 		public override void GetRewardDisplayLines(
-			List<(ITextProvider text, ITextProvider value)> lines,
+			List<(ITextProvider label, ITextProvider reward)> lines,
 			GameRoot game,
 			Dictionary<int, int> implicitFame = null)
 		{

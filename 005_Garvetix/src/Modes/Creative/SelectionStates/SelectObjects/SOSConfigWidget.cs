@@ -19,6 +19,11 @@ internal class SOSConfigWidget : ClickableSOSWidget<IConfigurableSimObject>
     /// <summary>
     /// Config widget stays upright so its 'X' is easy to hit.
     /// </summary>
+    /// <summary>
+    /// Sits on the top-right corner of the object's selection rect.
+    /// </summary>
+    protected override Vector2 GetWorldLocation() => GetSelectionRectPoint(Direction.UpRight);
+
     protected override Direction GetWorldRotation()
     {
         // don't rotate config widget, otherwise it's annoying to hit the 'X'.

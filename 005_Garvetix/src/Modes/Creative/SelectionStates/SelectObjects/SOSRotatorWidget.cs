@@ -29,6 +29,11 @@ internal class SOSRotatorWidget : DraggableSOSWidget<ITransformableSimObject>
 
     protected override Direction GetWorldRotation() => _objRelativeDir + _obj.WorldRotation;
 
+    /// <summary>
+    /// Sits on the edge of the object's selection rect in the object-relative direction.
+    /// </summary>
+    protected override Vector2 GetWorldLocation() => GetSelectionRectPoint(_objRelativeDir);
+
     protected override void OnStartDragging(Vector2 worldMouseLoc)
     {
         // Captured once per drag so every frame measures from the same base rotation instead of

@@ -31,6 +31,11 @@ internal class SOSScalerWidget : DraggableSOSWidget<ITransformableSimObject>
     /// </summary>
     protected override Direction GetWorldRotation() => _objRelativeDir + _obj.WorldRotation - Angle.FromDegrees(45);
 
+    /// <summary>
+    /// Sits on the corner of the object's selection rect in the object-relative direction.
+    /// </summary>
+    protected override Vector2 GetWorldLocation() => GetSelectionRectPoint(_objRelativeDir);
+
     protected override void OnStartDragging(Vector2 worldMouseLoc)
     {
         // Fixed at drag start so the ratio in GetDragScale always applies to the same base scale.

@@ -82,4 +82,37 @@ internal abstract partial class SOSWidget<TObj> : ISOSWidget where TObj : ISelec
 
     protected abstract Vector2 GetWorldLocation();
     protected abstract Direction GetWorldRotation();
+
+    /// <summary>
+    /// The handle's rect in the world: the sprite's pixel size at the view's scale, no larger
+    /// than the rules' maximum world size nor (relative to the object's selection rect) maximum
+    /// object-relative size where given, centered on <see cref="GetWorldLocation"/> moved by the
+    /// rules' pixel offset, and turned by <see cref="GetWorldRotation"/>.
+    /// </summary>
+    protected RotRect GetRect(Vector2 spriteSize, float pixelToWorldScale)
+    {
+        Vector2 size = spriteSize * pixelToWorldScale;
+        if (_rules.MaxWorldSize != Vector2.Zero)
+            size = Vector2.Min(size, _rules.MaxWorldSize);
+        if (_rules.MaxObjectRelativeSize != Vector2.Zero)
+            size = Vector2.Min(size, _state.GetSelectionRect(_obj).Size * _rules.MaxObjectRelativeSize);
+
+        Direction rotation = GetWorldRotation();
+        Vector2 center = GetWorldLocation() + (_rules.PixelOffset * pixelToWorldScale).Transform(rotation);
+        return RotRect.CenteredOn(center, size, rotation);
+    }
+
+    /// <summary>
+    /// The point of the object's selection rect that lies toward <paramref name="objRelativeDir"/>
+    /// from its center, in the object's frame: the middle of an edge for a straight direction
+    /// (Up is the middle of the top edge), a corner for a diagonal one (UpLeft is the top-left
+    /// corner).
+    /// </summary>
+    protected Vector2 GetSelectionRectPoint(Direction objRelativeDir)
+    {
+        RotRect rect = _state.GetSelectionRect(_obj);
+        Vector2 dir = Vector2.FromAngle((float)objRelativeDir);
+        Vector2 local = new Vector2(MathF.Sign(MathF.Round(dir.X)) * rect.Width / 2, MathF.Sign(MathF.Round(dir.Y)) * rect.Height / 2);
+        return rect.Center + local.Transform(rect.Rotation);
+    }
 }

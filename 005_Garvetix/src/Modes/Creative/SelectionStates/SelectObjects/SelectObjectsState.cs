@@ -1,3 +1,4 @@
+using Garvetix.Game;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Input;
 using Garvetix.Modes.Creative.MPInputs;
@@ -322,7 +323,7 @@ namespace Garvetix.Modes.Creative.SelectionStates.SelectObjects
         }
 
 
-        public void SelectObject(ISelectableSimObject obj, bool append)
+        public void SelectObject(ISelectableSimObject obj, bool append = false)
         {
             if (!append)
                 _selectedObjects.Clear();
@@ -476,6 +477,42 @@ namespace Garvetix.Modes.Creative.SelectionStates.SelectObjects
         }
 
 
+
+        /// <summary>
+        /// Adds the objects the selection box being dragged would select on release: those that
+        /// intersect it in the world.
+        /// </summary>
+        private void GetObjectsToSelect(ICollection<ISelectableSimObject> objects)
+        {
+            if (_frSelectionRect == null)
+                return;
+            RotRect worldRect = Sim.Camera.ViewController.TransformFrameShapeToWorld(_frSelectionRect.Value.Regularize());
+            foreach (var obj in Sim.Descendants.OfType<ISelectableSimObject>())
+            {
+                if (obj.IntersectsWith(worldRect))
+                    objects.Add(obj);
+            }
+        }
+
+        /// <summary>
+        /// Adds where each selected movable object goes when the command button held since
+        /// <see cref="_mouseOriginWorldLoc"/> is released: the group keeps its shape and rotations,
+        /// its center (the mean of the objects' centers) landing where the button was pressed.
+        /// </summary>
+        private void GetMovementLocations(IDictionary<ITransformableSimObject, (Vector2 Pos, Direction Rot)> movements)
+        {
+            if (_mouseOriginWorldLoc == null)
+                return;
+            var objects = _selectedObjects.Keys.OfType<ITransformableSimObject>().Where(o => o.CanMove).ToList();
+            if (objects.Count == 0)
+                return;
+            Vector2 groupCenter = Vector2.Zero;
+            foreach (var obj in objects)
+                groupCenter += obj.WorldCenter;
+            groupCenter /= objects.Count;
+            foreach (var obj in objects)
+                movements[obj] = (_mouseOriginWorldLoc.Value + (obj.WorldCenter - groupCenter), obj.WorldRotation);
+        }
 
         private void OnFrameOfReferenceChanged(object? sender,
             Halfling.Events.ValueChangedEventArgs<IFrameOfReference?> e)

@@ -7,7 +7,6 @@ using Halfling.Timing;
 using Halfling.Serialization;
 using Halfling.Graphics;
 using Halfling.Geometry;
-using Halfling.Localization;
 using Garvetix.GalaxyMap;
 using LightAttribute = Halfling.Serialization.LightAttribute;
 using StringsCfg = Garvetix.Localization.Strings;
