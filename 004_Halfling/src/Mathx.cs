@@ -19,72 +19,72 @@ public static class Mathx
 
 	#region Min, Max, Abs, Sign
 
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static byte Min(byte a, byte b) => a < b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static sbyte Min(sbyte a, sbyte b) => a < b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static short Min(short a, short b) => a < b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static ushort Min(ushort a, ushort b) => a < b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static int Min(int a, int b) => a < b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static uint Min(uint a, uint b) => a < b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static long Min(long a, long b) => a < b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static ulong Min(ulong a, ulong b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static byte Min(this byte a, byte b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static sbyte Min(this sbyte a, sbyte b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static short Min(this short a, short b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static ushort Min(this ushort a, ushort b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static int Min(this int a, int b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static uint Min(this uint a, uint b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static long Min(this long a, long b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static ulong Min(this ulong a, ulong b) => a < b ? a : b;
 	/// <summary>
 	/// Returns b when either is NaN and a is not smaller, as the comparison is a plain &lt;.
 	/// </summary>
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Min(float a, float b) => a < b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Min(double a, double b) => a < b ? a : b;
-	public static int Min(int a, int b, int c) => Min(Min(a, b), c);
-	public static float Min(float a, float b, float c) => Min(Min(a, b), c);
-	public static float Min(float a, float b, float c, float d) => Min(Min(a, b), Min(c, d));
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Min(this float a, float b) => a < b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Min(this double a, double b) => a < b ? a : b;
+	public static int Min(this int a, int b, int c) => Min(Min(a, b), c);
+	public static float Min(this float a, float b, float c) => Min(Min(a, b), c);
+	public static float Min(this float a, float b, float c, float d) => Min(Min(a, b), Min(c, d));
 	/// <summary>
 	/// Any comparable value, such as Time or Angle. On a tie the first argument is returned.
 	/// </summary>
 	public static T Min<T>(T a, T b) where T : IComparable<T> => b.CompareTo(a) < 0 ? b : a;
 
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static byte Max(byte a, byte b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static sbyte Max(sbyte a, sbyte b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static short Max(short a, short b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static ushort Max(ushort a, ushort b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static int Max(int a, int b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static uint Max(uint a, uint b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static long Max(long a, long b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static ulong Max(ulong a, ulong b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Max(float a, float b) => a > b ? a : b;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Max(double a, double b) => a > b ? a : b;
-	public static int Max(int a, int b, int c) => Max(Max(a, b), c);
-	public static float Max(float a, float b, float c) => Max(Max(a, b), c);
-	public static float Max(float a, float b, float c, float d) => Max(Max(a, b), Max(c, d));
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static byte Max(this byte a, byte b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static sbyte Max(this sbyte a, sbyte b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static short Max(this short a, short b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static ushort Max(this ushort a, ushort b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static int Max(this int a, int b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static uint Max(this uint a, uint b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static long Max(this long a, long b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static ulong Max(this ulong a, ulong b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Max(this float a, float b) => a > b ? a : b;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Max(this double a, double b) => a > b ? a : b;
+	public static int Max(this int a, int b, int c) => Max(Max(a, b), c);
+	public static float Max(this float a, float b, float c) => Max(Max(a, b), c);
+	public static float Max(this float a, float b, float c, float d) => Max(Max(a, b), Max(c, d));
 	public static T Max<T>(T a, T b) where T : IComparable<T> => b.CompareTo(a) > 0 ? b : a;
 
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static sbyte Abs(sbyte a) => a < 0 ? (sbyte)-a : a;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static short Abs(short a) => a < 0 ? (short)-a : a;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static int Abs(int a) => a < 0 ? -a : a;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static long Abs(long a) => a < 0 ? -a : a;
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Abs(float a) => MathF.Abs(a);
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Abs(double a) => Math.Abs(a);
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static sbyte Abs(this sbyte a) => a < 0 ? (sbyte)-a : a;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static short Abs(this short a) => a < 0 ? (short)-a : a;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static int Abs(this int a) => a < 0 ? -a : a;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static long Abs(this long a) => a < 0 ? -a : a;
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Abs(this float a) => MathF.Abs(a);
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Abs(this double a) => Math.Abs(a);
 
 	/// <summary>
 	/// -1, 0 or 1, like Math.Sign. NaN gives 0 instead of throwing.
 	/// </summary>
-	public static int Sign(float a) => a > 0 ? 1 : a < 0 ? -1 : 0;
-	public static int Sign(double a) => a > 0 ? 1 : a < 0 ? -1 : 0;
-	public static int Sign(int a) => a > 0 ? 1 : a < 0 ? -1 : 0;
-	public static int Sign(long a) => a > 0 ? 1 : a < 0 ? -1 : 0;
+	public static int Sign(this float a) => a > 0 ? 1 : a < 0 ? -1 : 0;
+	public static int Sign(this double a) => a > 0 ? 1 : a < 0 ? -1 : 0;
+	public static int Sign(this int a) => a > 0 ? 1 : a < 0 ? -1 : 0;
+	public static int Sign(this long a) => a > 0 ? 1 : a < 0 ? -1 : 0;
 
 	#endregion
 
 	#region Rounding
 
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Floor(float a) => MathF.Floor(a);
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Floor(double a) => Math.Floor(a);
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Ceiling(float a) => MathF.Ceiling(a);
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Ceiling(double a) => Math.Ceiling(a);
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Floor(this float a) => MathF.Floor(a);
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Floor(this double a) => Math.Floor(a);
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Ceiling(this float a) => MathF.Ceiling(a);
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Ceiling(this double a) => Math.Ceiling(a);
 	/// <summary>
 	/// Rounds half away from zero (2.5 gives 3, -2.5 gives -3), not to even as Math.Round does.
 	/// </summary>
-	public static float Round(float a) => MathF.Round(a, MidpointRounding.AwayFromZero);
-	public static double Round(double a) => Math.Round(a, MidpointRounding.AwayFromZero);
-	public static double Round(double a, int decimalPlaces) => Math.Round(a, decimalPlaces, MidpointRounding.AwayFromZero);
-	public static float Round(float a, int decimalPlaces) => (float)Math.Round(a, decimalPlaces, MidpointRounding.AwayFromZero);
+	public static float Round(this float a) => MathF.Round(a, MidpointRounding.AwayFromZero);
+	public static double Round(this double a) => Math.Round(a, MidpointRounding.AwayFromZero);
+	public static double Round(this double a, int decimalPlaces) => Math.Round(a, decimalPlaces, MidpointRounding.AwayFromZero);
+	public static float Round(this float a, int decimalPlaces) => (float)Math.Round(a, decimalPlaces, MidpointRounding.AwayFromZero);
 
 	/// <summary>
 	/// The smallest multiple of `multiple` that is not less than value: (7, 4) gives 8, (8, 4) gives 8.
@@ -102,13 +102,13 @@ public static class Mathx
 	/// <summary>
 	/// The largest multiple of `multiple` that is not greater than value: (7, 4) gives 4, (-1, 4) gives -4.
 	/// </summary>
-	public static int MultipleFloor(int value, int multiple)
+	public static int MultipleFloor(this int value, int multiple)
 	{
 		var rem = value % multiple;
 		if (rem == 0) return value;
 		return rem > 0 ? value - rem : value - rem - multiple;
 	}
-	public static float MultipleFloor(float value, float multiple) => MathF.Floor(value / multiple) * multiple;
+	public static float MultipleFloor(this float value, float multiple) => MathF.Floor(value / multiple) * multiple;
 
 	/// <summary>
 	/// The smallest power of two that is at least value; 0 and 1 give 1.
@@ -137,8 +137,8 @@ public static class Mathx
 
 	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Sqrt(float a) => MathF.Sqrt(a);
 	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Sqrt(double a) => Math.Sqrt(a);
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Pow(float a, float b) => MathF.Pow(a, b);
-	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Pow(double a, double b) => Math.Pow(a, b);
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Pow(this float a, float b) => MathF.Pow(a, b);
+	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static double Pow(this double a, double b) => Math.Pow(a, b);
 	public static float Log2(float a) => MathF.Log2(a);
 	public static double Log2(double a) => Math.Log2(a);
 	[MethodImpl(MethodImplOptions.AggressiveInlining)] public static float Sin(float a) => MathF.Sin(a);
@@ -169,41 +169,41 @@ public static class Mathx
 
 	#region Clamping and wrapping
 
-	public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+	public static int Clamp(this int value, int min, int max) => value < min ? min : value > max ? max : value;
 	/// <summary>
 	/// Same as Clamp, written value.ClampedTo(min, max).
 	/// </summary>
 	public static int ClampedTo(this int value, int min, int max) => Clamp(value, min, max);
-	public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
-	public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-	public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
+	public static long Clamp(this long value, long min, long max) => value < min ? min : value > max ? max : value;
+	public static float Clamp(this float value, float min, float max) => value < min ? min : value > max ? max : value;
+	public static double Clamp(this double value, double min, double max) => value < min ? min : value > max ? max : value;
 	public static T Clamp<T>(T value, T min, T max) where T : IComparable<T>
 		=> value.CompareTo(min) < 0 ? min : value.CompareTo(max) > 0 ? max : value;
 	/// <summary>
 	/// Clamps to the range, both ends included.
 	/// </summary>
-	public static int Clamp(int value, Range<int> range) => Clamp(value, range.Min, range.Max);
-	public static float Clamp(float value, Range<float> range) => Clamp(value, range.Min, range.Max);
+	public static int Clamp(this int value, in Range<int> range) => Clamp(value, range.Min, range.Max);
+	public static float Clamp(this float value, in Range<float> range) => Clamp(value, range.Min, range.Max);
 
 	public static float Clamp01(this float value) => Clamp(value, 0f, 1f);
 	public static double Clamp01(double value) => Clamp(value, 0d, 1d);
 
 	/// <summary>
-	/// Wraps value into [min, max], both ends inclusive, so Wrap(4, 0, 3) gives 0 and Wrap(-1, 0, 3)
+	/// Wraps value into [minInclusive, maxInclusive], so Wrap(4, 0, 3) gives 0 and Wrap(-1, 0, 3)
 	/// gives 3.
 	/// </summary>
-	public static int Wrap(this int value, int min, int max)
+	public static int Wrap(this int value, int minInclusive, int maxInclusive)
 	{
-		var range = max - min + 1;
-		var r = (value - min) % range;
+		var range = maxInclusive - minInclusive + 1;
+		var r = (value - minInclusive) % range;
 		if (r < 0) r += range;
-		return min + r;
+		return minInclusive + r;
 	}
 
 	/// <summary>
 	/// Wraps value into [0, count): Wrap(5, 5) gives 0, Wrap(-1, 5) gives 4.
 	/// </summary>
-	public static int Wrap(int value, int count)
+	public static int Wrap(this int value, int count)
 	{
 		var r = value % count;
 		return r < 0 ? r + count : r;
@@ -212,14 +212,14 @@ public static class Mathx
 	/// <summary>
 	/// Wraps value into [min, max); max itself wraps to min.
 	/// </summary>
-	public static float Wrap(float value, float min, float max)
+	public static float Wrap(this float value, float min, float max)
 	{
 		var range = max - min;
 		var r = (value - min) % range;
 		if (r < 0) r += range;
 		return min + r;
 	}
-	public static float Wrap(float value, float max) => Wrap(value, 0f, max);
+	public static float Wrap(this float value, float max) => Wrap(value, 0f, max);
 
 	#endregion
 
@@ -229,7 +229,7 @@ public static class Mathx
 	/// Interpolates with t clamped to [0, 1]; UnclampedLerp extrapolates.
 	/// </summary>
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
-	public static float Lerp(float from, float to, float t) => from + (to - from) * Clamp01(t);
+	public static float Lerp(this float from, float to, float t) => from + (to - from) * Clamp01(t);
 	public static double Lerp(double from, double to, double t) => from + (to - from) * Clamp01(t);
 	public static byte Lerp(byte from, byte to, double t) => (byte)Math.Round(Lerp((double)from, to, t));
 	public static sbyte Lerp(sbyte from, sbyte to, double t) => (sbyte)Math.Round(Lerp((double)from, to, t));
@@ -364,6 +364,16 @@ public static class Mathx
 	{
 		var phase = Wrap(time, onDuration + offDuration);
 		return phase < onDuration ? 1f : 0f;
+	}
+
+	/// <summary>
+	/// <see cref="Blink(float, float, float)"/> for <paramref name="count"/> cycles from time 0,
+	/// and 0 from then on (and before time 0).
+	/// </summary>
+	public static float Blink(float time, float onDuration, float offDuration, int count)
+	{
+		if (time < 0 || time >= count * (onDuration + offDuration)) return 0f;
+		return Blink(time, onDuration, offDuration);
 	}
 
 	/// <summary>

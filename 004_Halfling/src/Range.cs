@@ -64,5 +64,10 @@ public struct Range<T> : IEquatable<Range<T>>
 	/// </summary>
 	public static implicit operator Range<T>(T value) => new Range<T>(value);
 
+	/// <summary>
+	/// A (min, max) pair stands for the range between them.
+	/// </summary>
+	public static implicit operator Range<T>((T Min, T Max) range) => new Range<T>(range.Min, range.Max);
+
 	public override readonly string ToString() => $"{Min}..{Max}";
 }

@@ -70,5 +70,63 @@ namespace Halfling
                 await source.CopyToAsync(destination, cancellationToken).ConfigureAwait(false);
             }
         }
+
+        /// <summary>
+        /// Downloads the resource at <paramref name="uri"/> into the file <paramref name="filepath"/>
+        /// (replacing it), reporting the bytes written so far and the total (-1 when the server does
+        /// not say) to <paramref name="progress"/>. A canceled or failed download throws and deletes
+        /// the part it wrote; cancelling throws <see cref="TaskCanceledException"/>.
+        /// </summary>
+        public static async Task DownloadFileAsync(Uri uri, string filepath, CancellationToken cancellationToken = default,
+            IProgress<(long downloaded, long total)>? progress = null)
+        {
+            if (uri == null)
+                throw new ArgumentNullException(nameof(uri));
+            if (filepath == null)
+                throw new ArgumentNullException(nameof(filepath));
+
+            var created = false;
+            try
+            {
+                long total = -1;
+                Stream source;
+                if (uri.IsFile)
+                {
+                    source = File.OpenRead(uri.LocalPath);
+                    total = source.Length;
+                }
+                else
+                {
+                    var response = await s_downloadClient.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
+                    response.EnsureSuccessStatusCode();
+                    total = response.Content.Headers.ContentLength ?? -1;
+                    source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+                }
+
+                using (source)
+                using (var destination = File.Create(filepath))
+                {
+                    created = true;
+                    var buffer = new byte[81920];
+                    long downloaded = 0;
+                    progress?.Report((downloaded, total));
+                    int read;
+                    while ((read = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
+                    {
+                        await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
+                        downloaded += read;
+                        progress?.Report((downloaded, total));
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                if (created)
+                    File.Delete(filepath);
+                if (e is OperationCanceledException && e is not TaskCanceledException)
+                    throw new TaskCanceledException(e.Message, e, cancellationToken);
+                throw;
+            }
+        }
     }
 }

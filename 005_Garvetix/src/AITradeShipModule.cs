@@ -78,7 +78,7 @@ namespace Garvetix
 						// later ticks until the removal runs.
 						sim.EnqueueDeterministic(ship.UniqueID, delegate
 						{
-							sim.Ships.Remove(ship, true, false, false);
+							sim.Ships.Remove(ship, true, false);
 						});
 					}
 					// After the jump-out has started, the module does nothing else, so the ship
@@ -270,7 +270,7 @@ namespace Garvetix
 					// The kept crew is rounded up. For example, a capacity of 10 with
 					// TransferableCrew 0.35 keeps ceil(6.5) = 7 crew. With 9 assigned and 5 free
 					// station slots, 2 crew move.
-					int keepCrew = (ship.Crew.TotalCrewCapacity * (1 - sts.Rules.TransferableCrew)).Ceiling();
+					int keepCrew = (int)(ship.Crew.TotalCrewCapacity * (1 - sts.Rules.TransferableCrew)).Ceiling();
 					// The amount is clamped to 0 when the crew is already below the kept count.
 					int toTradeAmt = Mathx.Max(Mathx.Min(ship.Crew.Assigned.Count - keepCrew, station.Crew.RemainingCrewCapacity), 0);
 					using TempList<CrewSoul> toTrade = TempList<CrewSoul>.Alloc();
@@ -405,7 +405,7 @@ namespace Garvetix
 
 			public TradeShipRules Rules { get; private set; }
 
-			public StasisTradeShip(SimRoot sim, ID<TradeShipRules> id, Vector2 loc, Direction flightDir, int playerIndex, MetaShip? destination, ulong seed) : base(sim, GameApp.Rules.CareerMode.TradeShips[id].ShipID, loc, SpawnedShipFeatures.None, seed, null)
+			public StasisTradeShip(SimRoot sim, ID<TradeShipRules> id, Vector2 loc, Direction flightDir, int playerIndex, MetaShip? destination, ulong rngSeed) : base(sim, GameApp.Rules.CareerMode.TradeShips[id].ShipID, loc, SpawnedShipFeatures.None, rngSeed, null)
 			{
 				RulesID = id;
 				base.AI = new ID<ShipAIRules>?(Rules.AI);

@@ -95,9 +95,15 @@ internal static class Bootstrap
 		Logger.Log($"Input: {App.Input.GetType().Name}");
 		App.Audio = App.Platform.CreateAudioManager();
 		Logger.Log($"Audio: {App.Audio.GetType().Name}");
-		// The rules name their images and cursors by file; these read and write them.
+		// The rules name their images, shaders, fonts, sounds and cursors by file; these read and write them.
 		App.ObjectTextSerializer.RegisterCustomSerializer(App.Graphics.Textures);
 		App.ObjectTextSerializer.RegisterCustomDeserializer(App.Graphics.Textures);
+		App.ObjectTextSerializer.RegisterCustomSerializer(App.Graphics.Shaders);
+		App.ObjectTextSerializer.RegisterCustomDeserializer(App.Graphics.Shaders);
+		App.ObjectTextSerializer.RegisterCustomSerializer(App.Graphics.Fonts);
+		App.ObjectTextSerializer.RegisterCustomDeserializer(App.Graphics.Fonts);
+		App.ObjectTextSerializer.RegisterCustomSerializer(App.Audio.Sounds);
+		App.ObjectTextSerializer.RegisterCustomDeserializer(App.Audio.Sounds);
 		App.ObjectTextSerializer.RegisterCustomSerializer(App.Window.Cursors);
 		App.ObjectTextSerializer.RegisterCustomDeserializer(App.Window.Cursors);
 		AudioGroups.Create();

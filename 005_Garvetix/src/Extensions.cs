@@ -1,3 +1,4 @@
+using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
@@ -82,6 +83,20 @@ namespace Garvetix
                 : WidgetRules.Instance.InsufficientMoneyTextColor.FormatWithXml(cost.ToMoneyString());
         }
 
+        /// <summary>
+        /// A cost shown in the normal colour when the caller found it affordable, and in the
+        /// insufficient colour otherwise; a negative cost is a refund.
+        /// </summary>
+        public static string ToXmlCostString(this int cost, bool canAfford)
+        {
+            if (cost < 0)
+                return WidgetRules.Instance.MoneyRefundTextColor.FormatWithXml("+" + (-cost).ToMoneyString());
+
+            return canAfford
+                ? WidgetRules.Instance.MoneyTextColor.FormatWithXml(cost.ToMoneyString())
+                : WidgetRules.Instance.InsufficientMoneyTextColor.FormatWithXml(cost.ToMoneyString());
+        }
+
         public static string ToXmlCostString(this int cost, int minCost, int maxCost)
         {
             if (cost < 0)
@@ -107,13 +122,77 @@ namespace Garvetix
 
         public static string ToXmlFuelCostString(this int fuel, int maxCost, int? fontSize = null)
         {
+            // Fuel equal to the available amount still counts as affordable.
+            return fuel.ToXmlFuelCostString(fuel <= maxCost, fontSize);
+        }
+
+        /// <summary>
+        /// The fuel icon and amount when the caller found the cost affordable, otherwise the
+        /// no-fuel icon and the amount in the insufficient colour.
+        /// </summary>
+        public static string ToXmlFuelCostString(this int fuel, bool canAfford, int? fontSize = null)
+        {
             int fSize = fontSize ?? Label.Default.TextRenderer.FontSize;
 
-            // Fuel equal to the available amount still counts as affordable.
-            return fuel <= maxCost
+            return canAfford
                 ? fuel.ToXmlFuelString(fSize)
                 : $"<img name=\"no_fuel\" w=\"{fSize}\" h=\"{fSize}\"/>" +
                       WidgetRules.Instance.InsufficientFuelTextColor.FormatWithXml(fuel.ToString("n0"));
+        }
+
+        /// <summary>
+        /// The fuel cost as <see cref="ToXmlFuelCostString(int, int, int?)"/> shows it, against what
+        /// is available, followed by the available amount: "cost / available".
+        /// </summary>
+        public static string ToXmlFuelCostAndAvailableString(this int fuel, int available, int? fontSize = null)
+        {
+            return fuel.ToXmlFuelCostString(available, fontSize) + " / " + available.ToString("n0");
+        }
+
+        /// <summary>
+        /// The fame icon and amount. The icon takes the text's colour, which the caller sets (e.g.
+        /// <see cref="WidgetRules.FameTextColor"/>).
+        /// </summary>
+        public static string ToXmlFameString(this int fame)
+        {
+            return $"<img name='fame' colored='true'/>{fame:n0}";
+        }
+
+        public static string ToXmlTierString(this int tier)
+        {
+            return $"<b>{tier}</b>";
+        }
+
+        /// <summary>
+        /// A single tier when the range holds one, otherwise "min-max".
+        /// </summary>
+        public static string ToXmlTierString(this Range<int> tiers)
+        {
+            return tiers.IsRanged ? $"<b>{tiers.Min}-{tiers.Max}</b>" : tiers.Min.ToXmlTierString();
+        }
+
+        /// <summary>
+        /// Whether the player index is the civilian slot of one of the rules' factions.
+        /// </summary>
+        public static bool IsFactionCivilian(this int playerIndex)
+        {
+            foreach (var faction in GameApp.Rules.Factions)
+                if (faction.CivilianPlayerIndex == playerIndex)
+                    return true;
+
+            return false;
+        }
+
+        /// <summary>
+        /// Whether the player index is the military slot of one of the rules' factions.
+        /// </summary>
+        public static bool IsFactionMilitary(this int playerIndex)
+        {
+            foreach (var faction in GameApp.Rules.Factions)
+                if (faction.MilitaryPlayerIndex == playerIndex)
+                    return true;
+
+            return false;
         }
 
         public static string ToFileSize(this long value, int decimalPlaces = 0)
@@ -374,6 +453,26 @@ namespace Garvetix
             {
                 (*(long*)&num).GetIntegrityHash(iHash);
             }
+        }
+
+        /// <summary>
+        /// An enum adds its value, as casting an int-backed enum to int would (the hash code of
+        /// an enum is its underlying value's, which does not vary between processes).
+        /// </summary>
+        public static void GetIntegrityHash<TEnum>(this TEnum value, IntegrityHash iHash) where TEnum : struct, Enum
+            => iHash.AddHash(value.GetHashCode());
+
+        /// <summary>
+        /// An ID adds its name, not its index: peers intern names in their own order, so only the
+        /// name is the same on each of them. The name is hashed with FNV-1a, as string.GetHashCode
+        /// differs between processes.
+        /// </summary>
+        public static void GetIntegrityHash<T>(this ID<T> id, IntegrityHash iHash)
+        {
+            uint hash = 2166136261;
+            foreach (char c in id.ToString())
+                hash = (hash ^ c) * 16777619;
+            iHash.AddHash((int)hash);
         }
 
         public static void GetIntegrityHash(this bool b, IntegrityHash iHash)

@@ -254,7 +254,7 @@ internal class GameApp
 		if (Messenger != null)
 			return;
 
-		Messenger = new NetworkMessenger(Multiplayer.MPConfig.AppID, Multiplayer.MPConfig.Port);
+		Messenger = new NetworkMessenger(Multiplayer.MPConfig.AppID, Multiplayer.MPConfig.Port, Multiplayer.MPConfig.LanBroadcastPort);
 		App.Director.FrameStarting += (_, _) => Messenger.SendReceiveMessages();
 		Logger.Log($"Networking started on port {Multiplayer.MPConfig.Port} as {Messenger.UniqueID}.");
 	}

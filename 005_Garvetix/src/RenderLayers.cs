@@ -19,4 +19,12 @@ internal static class RenderLayers
 
     public const int   Overlays = 5;
     public const uint  OverlaysMask = 32;
+
+    /// <summary>The crew floating in space (found by their bounds through this layer).</summary>
+    public const int   DebugDrawObjects = 6;
+    public const uint  DebugDrawObjectsMask = 64;
+
+    /// <summary>Salvage in space: the nugget batches and the space crew manager's pass.</summary>
+    public const int   Junk     = 7;
+    public const uint  JunkMask     = 128;
 }

@@ -106,12 +106,12 @@ namespace Halfling.Audio
             if (createParams.Filepath == null) throw new SerializeException("Cannot serialize a sound that was not loaded from a file.");
             if (node is OTFieldNode && createParams.StreamingMode == StreamingMode.Auto)
             {
-                s.Write(node, (FilePath)createParams.Filepath, WriteFlags.None);
+                s.Write(node, createParams.Filepath, WriteFlags.None);
                 return;
             }
 
             var group = node as OTGroupNode ?? OTGroupNode.Replace(node);
-            s.WriteToPath(group, "File", (FilePath)createParams.Filepath);
+            s.WriteToPath(group, "File", createParams.Filepath);
             if (createParams.StreamingMode != StreamingMode.Auto || group.Contains("StreamingMode"))
                 s.WriteToPath(group, "StreamingMode", createParams.StreamingMode);
         }

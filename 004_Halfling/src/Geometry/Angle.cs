@@ -49,6 +49,11 @@ namespace Halfling.Geometry
         /// </summary>
         public static readonly Angle ThreeSixty = new Angle((float)(2.0 * Math.PI));
 
+        /// <summary>
+        /// A full turn, the same as <see cref="ThreeSixty"/>.
+        /// </summary>
+        public static readonly Angle Full = ThreeSixty;
+
 
         // ----- IsEmpty property ----------------------------------------
 

@@ -4,6 +4,10 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 using Halfling.Geometry;
+using Halfling.ObjectText;
+using Halfling.Serialization;
+using Halfling.Serialization.Base;
+using Halfling.Serialization.ObjectText;
 
 namespace Halfling.Graphics;
 
@@ -13,7 +17,7 @@ namespace Halfling.Graphics;
 /// layout of a shader's float4.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
-public struct Color : IEquatable<Color>, IComparable<Color>, IFormattable
+public struct Color : IEquatable<Color>, IComparable<Color>, IFormattable, IObjectTextSerializable, IObjectTextContentDeserializable
 {
 	public static readonly Color Zero = new(0, 0, 0, 0);
 	public static readonly Color Black = new(0, 0, 0, 1);
@@ -53,6 +57,19 @@ public struct Color : IEquatable<Color>, IComparable<Color>, IFormattable
 			R = value.X;
 			G = value.Y;
 			B = value.Z;
+		}
+	}
+
+	/// <summary>
+	/// The blue and alpha channels as X and Y, which shaders read as two more numbers.
+	/// </summary>
+	public Vector2 BA
+	{
+		readonly get => new(B, A);
+		set
+		{
+			B = value.X;
+			A = value.Y;
 		}
 	}
 
@@ -221,6 +238,57 @@ public struct Color : IEquatable<Color>, IComparable<Color>, IFormattable
 	public static Color operator *(float f, Color c) => new(c.R * f, c.G * f, c.B * f, c.A * f);
 	public static Color operator /(Color a, Color b) => new(a.R / b.R, a.G / b.G, a.B / b.B, a.A / b.A);
 	public static Color operator /(Color c, float f) => new(c.R / f, c.G / f, c.B / f, c.A / f);
+
+	/// <summary>
+	/// The channels of <paramref name="rgb"/>, fully opaque.
+	/// </summary>
+	public static implicit operator Color(Vector3 rgb) => new(rgb.X, rgb.Y, rgb.Z, 1);
+
+	// The tuple element names are only labels; conversion is positional, first slot to R.
+	public static implicit operator Color((float R, float G, float B, float A) tuple) => new(tuple.R, tuple.G, tuple.B, tuple.A);
+
+	/// <summary>
+	/// A list node gets the channels as items in R, G, B, A order, as rules files write colors
+	/// ("[1, 0.5, 0, 1]"); any other node is written reflectively (R, G, B, A by name).
+	/// </summary>
+	readonly void IBaseSerializable<ObjectTextSerializer, IOTNode>.WriteTo(ObjectTextSerializer s, IOTNode node, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
+	{
+		if(node is OTListNode)
+		{
+			s.WriteToPath(node, "0", R, WriteFlags.None, null, member);
+			s.WriteToPath(node, "1", G, WriteFlags.None, null, member);
+			s.WriteToPath(node, "2", B, WriteFlags.None, null, member);
+			s.WriteToPath(node, "3", A, WriteFlags.None, null, member);
+		}
+		else
+		{
+			s.ReflectiveWrite(node, this, null, member);
+		}
+	}
+
+	/// <summary>
+	/// Reads a list of three or four channels (alpha 1 when left out), or a group of R, G, B and A.
+	/// </summary>
+	void IBaseContentDeserializable<ObjectTextSerializer, IOTNode>.ReadContentFrom(ObjectTextSerializer s, IOTNode source, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
+	{
+		if(source is OTGroupNode group)
+		{
+			R = s.Read<float>(group["R"], ReadFlags.None, null, member);
+			G = s.Read<float>(group["G"], ReadFlags.None, null, member);
+			B = s.Read<float>(group["B"], ReadFlags.None, null, member);
+			A = s.Read<float>(group["A"], ReadFlags.None, null, member);
+			return;
+		}
+		if(source is OTListNode list)
+		{
+			R = s.Read<float>(list[0], ReadFlags.None, null, member);
+			G = s.Read<float>(list[1], ReadFlags.None, null, member);
+			B = s.Read<float>(list[2], ReadFlags.None, null, member);
+			A = list.Count > 3 ? s.Read<float>(list[3], ReadFlags.None, null, member) : 1f;
+			return;
+		}
+		throw new DeserializeException("Cannot deserialize a Color from the node at path \"" + source.PathWithFile + "\".");
+	}
 
 	public static bool operator ==(Color a, Color b) => a.Equals(b);
 	public static bool operator !=(Color a, Color b) => !a.Equals(b);

@@ -55,6 +55,29 @@ public class GraphicsList<T> : IDisposable where T : unmanaged
 		RefAdd() = item;
 	}
 
+	/// <summary>
+	/// Adds a default element, to fill later by index.
+	/// </summary>
+	public void Add()
+	{
+		RefAdd() = default;
+	}
+
+	/// <summary>
+	/// Adds <paramref name="count"/> default elements at the end.
+	/// </summary>
+	public void AddRange(int count)
+	{
+		if(count < 0) throw new ArgumentOutOfRangeException(nameof(count));
+		EnsureCapacity(_count + count);
+		for(int i = 0; i < count; i++)
+		{
+			_array![_count + i] = default;
+		}
+
+		_count += count;
+	}
+
 	public void AddRange(IEnumerable<T> items)
 	{
 		foreach(var item in items)
@@ -124,6 +147,31 @@ public class GraphicsList<T> : IDisposable where T : unmanaged
 		for(int i = 0; i < _count; i++)
 		{
 			array[arrayIndex + i] = _array![i];
+		}
+	}
+
+	/// <summary>
+	/// Copies <paramref name="count"/> elements from <paramref name="index"/> into a graphics
+	/// array (which may be this list's own <see cref="InternalArray"/>) at <paramref name="arrayIndex"/>.
+	/// </summary>
+	public void CopyTo(int index, GraphicsArray<T> array, int arrayIndex, int count)
+	{
+		if(index < 0 || count < 0 || index + count > _count) throw new ArgumentOutOfRangeException(nameof(index));
+		if(arrayIndex < 0 || arrayIndex + count > array.Size) throw new ArgumentOutOfRangeException(nameof(arrayIndex));
+		if(array == _array && arrayIndex > index)
+		{
+			// Overlapping ranges of one array are copied from the end.
+			for(int i = count - 1; i >= 0; i--)
+			{
+				array[arrayIndex + i] = _array![index + i];
+			}
+		}
+		else
+		{
+			for(int i = 0; i < count; i++)
+			{
+				array[arrayIndex + i] = _array![index + i];
+			}
 		}
 	}
 

@@ -186,6 +186,11 @@ float4 pix(PixelIn input) : SV_TARGET
 	}
 
 	/// <summary>
+	/// Sets <see cref="Color"/>, the color every drawn vertex is multiplied by.
+	/// </summary>
+	public void SetColor(Color value) => Color = value;
+
+	/// <summary>
 	/// The texture drawn with, the <c>_texture</c> constant of the shader; null draws plain white.
 	/// </summary>
 	public Texture? Texture
@@ -336,19 +341,19 @@ float4 pix(PixelIn input) : SV_TARGET
 	/// Draws <paramref name="count"/> primitives of an array from <paramref name="start"/>.
 	/// </summary>
 	public abstract void Draw<T>(GraphicsArray<T> array, int start, int count) where T : unmanaged;
-	public abstract void DrawInterleaved<T1, T2>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, int start, int count)
+	public abstract void DrawInterleaved<T1, T2>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, int firstQuad, int quadCount)
 		where T1 : unmanaged where T2 : unmanaged;
-	public abstract void DrawInterleaved<T1, T2, T3>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, int start, int count)
+	public abstract void DrawInterleaved<T1, T2, T3>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, int firstQuad, int quadCount)
 		where T1 : unmanaged where T2 : unmanaged where T3 : unmanaged;
-	public abstract void DrawInterleaved<T1, T2, T3, T4>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, int start, int count)
+	public abstract void DrawInterleaved<T1, T2, T3, T4>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, int firstQuad, int quadCount)
 		where T1 : unmanaged where T2 : unmanaged where T3 : unmanaged where T4 : unmanaged;
-	public abstract void DrawInterleaved<T1, T2, T3, T4, T5>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, GraphicsArray<T5> array5, int start, int count)
+	public abstract void DrawInterleaved<T1, T2, T3, T4, T5>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, GraphicsArray<T5> array5, int firstQuad, int quadCount)
 		where T1 : unmanaged where T2 : unmanaged where T3 : unmanaged where T4 : unmanaged where T5 : unmanaged;
-	public abstract void DrawInterleaved<T1, T2, T3, T4, T5, T6>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, GraphicsArray<T5> array5, GraphicsArray<T6> array6, int start, int count)
+	public abstract void DrawInterleaved<T1, T2, T3, T4, T5, T6>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, GraphicsArray<T5> array5, GraphicsArray<T6> array6, int firstQuad, int quadCount)
 		where T1 : unmanaged where T2 : unmanaged where T3 : unmanaged where T4 : unmanaged where T5 : unmanaged where T6 : unmanaged;
-	public abstract void DrawInterleaved<T1, T2, T3, T4, T5, T6, T7>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, GraphicsArray<T5> array5, GraphicsArray<T6> array6, GraphicsArray<T7> array7, int start, int count)
+	public abstract void DrawInterleaved<T1, T2, T3, T4, T5, T6, T7>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, GraphicsArray<T5> array5, GraphicsArray<T6> array6, GraphicsArray<T7> array7, int firstQuad, int quadCount)
 		where T1 : unmanaged where T2 : unmanaged where T3 : unmanaged where T4 : unmanaged where T5 : unmanaged where T6 : unmanaged where T7 : unmanaged;
-	public abstract void DrawInterleaved<T1, T2, T3, T4, T5, T6, T7, T8>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, GraphicsArray<T5> array5, GraphicsArray<T6> array6, GraphicsArray<T7> array7, GraphicsArray<T8> array8, int start, int count)
+	public abstract void DrawInterleaved<T1, T2, T3, T4, T5, T6, T7, T8>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, GraphicsArray<T4> array4, GraphicsArray<T5> array5, GraphicsArray<T6> array6, GraphicsArray<T7> array7, GraphicsArray<T8> array8, int firstQuad, int quadCount)
 		where T1 : unmanaged where T2 : unmanaged where T3 : unmanaged where T4 : unmanaged where T5 : unmanaged where T6 : unmanaged where T7 : unmanaged where T8 : unmanaged;
 
 	/// <summary>
@@ -374,6 +379,15 @@ float4 pix(PixelIn input) : SV_TARGET
 	/// <paramref name="stencil"/>. A null leaves that buffer as it is.
 	/// </summary>
 	public abstract void Clear(Color? color, float? depth = null, byte? stencil = null);
+
+	/// <summary>
+	/// Clears the color of the viewport (inside the clipper) to <see cref="Color.Zero"/>, leaving
+	/// the depth and stencil as they are.
+	/// </summary>
+	public void Clear()
+	{
+		Clear(Color.Zero);
+	}
 	#endregion
 
 	#region Resources
@@ -425,6 +439,25 @@ float4 pix(PixelIn input) : SV_TARGET
 	/// Copies a rectangle of the window's back buffer into a render target.
 	/// </summary>
 	public abstract void CopyBackBufferTo(RenderTarget target, IntRect sourceRect, IntVector2 destLoc, bool copyRgba = true, bool copyDepthStencil = false);
+
+	/// <summary>
+	/// Copies the colors of the window's back buffer (and, with <paramref name="copyDepthStencil"/>,
+	/// its depth and stencil) into the top left of a render target, as much of it as fits.
+	/// </summary>
+	public void CopyBackBufferTo(RenderTarget target, bool copyDepthStencil = false)
+	{
+		CopyBackBufferTo(target, true, copyDepthStencil);
+	}
+
+	/// <summary>
+	/// Copies the window's back buffer, the colors and (or) the depth and stencil, into the top left
+	/// of a render target, as much of it as fits.
+	/// </summary>
+	public void CopyBackBufferTo(RenderTarget target, bool copyRgba, bool copyDepthStencil)
+	{
+		if(target is null) throw new ArgumentNullException(nameof(target));
+		CopyBackBufferTo(target, new IntRect(IntVector2.Zero, IntVector2.Min(_window.Size, target.ActualSize)), IntVector2.Zero, copyRgba, copyDepthStencil);
+	}
 
 	/// <summary>
 	/// Text about the device for problem reports.

@@ -63,6 +63,25 @@ public struct Quad : IEquatable<Quad>
 	}
 
 	/// <summary>
+	/// A turned rectangle showing a sprite's part of its texture, in the sprite's vertex color.
+	/// </summary>
+	public Quad(RotRect rect, ISprite sprite)
+		: this(rect, sprite.VertexColor, sprite.UVRect)
+	{}
+
+	/// <summary>
+	/// A turned rectangle: the corners of its unturned rect, turned, with the matching corners of
+	/// <paramref name="uvRect"/>.
+	/// </summary>
+	public Quad(RotRect rect, Color color, Rect uvRect)
+	{
+		V1 = new Vert(new Vector3(rect.Corner1.X, rect.Corner1.Y, 0), color, new Vector2(uvRect.Left, uvRect.Top));
+		V2 = new Vert(new Vector3(rect.Corner2.X, rect.Corner2.Y, 0), color, new Vector2(uvRect.Right, uvRect.Top));
+		V3 = new Vert(new Vector3(rect.Corner4.X, rect.Corner4.Y, 0), color, new Vector2(uvRect.Left, uvRect.Bottom));
+		V4 = new Vert(new Vector3(rect.Corner3.X, rect.Corner3.Y, 0), color, new Vector2(uvRect.Right, uvRect.Bottom));
+	}
+
+	/// <summary>
 	/// Sets the depth of all four corners.
 	/// </summary>
 	public void SetZ(float z)

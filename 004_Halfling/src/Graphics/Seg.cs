@@ -36,6 +36,14 @@ public struct Seg
 	{}
 
 	/// <summary>
+	/// A line from <paramref name="point1"/> to <paramref name="point2"/>, as
+	/// <see cref="Seg(Segment, Color)"/>.
+	/// </summary>
+	public Seg(Vector2 point1, Vector2 point2, Color color)
+		: this(new Segment(point1, point2), color)
+	{}
+
+	/// <summary>
 	/// A line whose ends take the texture coordinates of the ends of <paramref name="uv"/>.
 	/// </summary>
 	public Seg(Segment segment, Color color, Segment uv)

@@ -287,7 +287,8 @@ namespace Halfling.Graphics
             {
                 switch (type)
                 {
-                    // Each cast must match the kind exactly. A boxed long passed as Int, or a
+                    // Each cast must match the kind exactly (except a Color given for a Vector4,
+                    // which is stored as its R, G, B, A). A boxed long passed as Int, or a
                     // boxed double passed as Float, throws InvalidCastException. A null value for
                     // a value kind throws NullReferenceException. The cast happens before anything
                     // is stored, so a failed cast leaves the collection unchanged.
@@ -296,7 +297,7 @@ namespace Halfling.Graphics
                     case (ShaderConstantType.Float): FloatConstants[id] = (float)value; break;
                     case (ShaderConstantType.Vector2): Vector2Constants[id] = (Vector2)value; break;
                     case (ShaderConstantType.Vector3): Vector3Constants[id] = (Vector3)value; break;
-                    case (ShaderConstantType.Vector4): Vector4Constants[id] = (Vector4)value; break;
+                    case (ShaderConstantType.Vector4): Vector4Constants[id] = ToVector4(value); break;
                     case (ShaderConstantType.Color): ColorConstants[id] = (Color)value; break;
                     case (ShaderConstantType.Matrix): MatrixConstants[id] = (Matrix)value; break;
                     case (ShaderConstantType.Texture): TextureConstants[id] = (Texture)value; break;
@@ -304,6 +305,41 @@ namespace Halfling.Graphics
                 }
             }
         }
+        /// <summary>
+        /// Gets or sets a constant by its ID alone. Getting finds the ID in the first kind that holds
+        /// it; setting replaces the value of the kind that holds the ID, or adds it under the kind
+        /// of the value's type.
+        /// </summary>
+        public object this[ShaderConstantID id]
+        {
+            get
+            {
+                if (TryFindType(id, out ShaderConstantType type))
+                    return this[id, type];
+                throw new KeyNotFoundException("The shader constant is not in the collection.");
+            }
+            set
+            {
+                if (!TryFindType(id, out ShaderConstantType type))
+                {
+                    type = value switch
+                    {
+                        bool => ShaderConstantType.Bool,
+                        int => ShaderConstantType.Int,
+                        float => ShaderConstantType.Float,
+                        Vector2 => ShaderConstantType.Vector2,
+                        Vector3 => ShaderConstantType.Vector3,
+                        Vector4 => ShaderConstantType.Vector4,
+                        Color => ShaderConstantType.Color,
+                        Matrix => ShaderConstantType.Matrix,
+                        Texture => ShaderConstantType.Texture,
+                        _ => throw new ArgumentException($"No shader constant type holds a value of type {value?.GetType()}.", nameof(value)),
+                    };
+                }
+                this[id, type] = value;
+            }
+        }
+
         public override object this[(ShaderConstantID, ShaderConstantType) key]
         {
             // The tuple form only forwards to the two-argument indexer, so both forms behave
@@ -379,7 +415,7 @@ namespace Halfling.Graphics
                 case (ShaderConstantType.Float): FloatConstants.Add(id, (float)value); break;
                 case (ShaderConstantType.Vector2): Vector2Constants.Add(id, (Vector2)value); break;
                 case (ShaderConstantType.Vector3): Vector3Constants.Add(id, (Vector3)value); break;
-                case (ShaderConstantType.Vector4): Vector4Constants.Add(id, (Vector4)value); break;
+                case (ShaderConstantType.Vector4): Vector4Constants.Add(id, ToVector4(value)); break;
                 case (ShaderConstantType.Color): ColorConstants.Add(id, (Color)value); break;
                 case (ShaderConstantType.Matrix): MatrixConstants.Add(id, (Matrix)value); break;
                 case (ShaderConstantType.Texture): TextureConstants.Add(id, (Texture)value); break;
@@ -472,6 +508,21 @@ namespace Halfling.Graphics
                 default: throw new ArgumentException($"Unknown ShaderConstantType '{type}'.", nameof(type));
             }
         }
+        private bool TryFindType(ShaderConstantID id, out ShaderConstantType type)
+        {
+            for (type = ShaderConstantType.Bool; type <= ShaderConstantType.Texture; type++)
+            {
+                if (ContainsKey(id, type))
+                    return true;
+            }
+            return false;
+        }
+
+        private static Vector4 ToVector4(object value)
+        {
+            return value is Color c ? new Vector4(c.R, c.G, c.B, c.A) : (Vector4)value;
+        }
+
         public override bool TryGetValue((ShaderConstantID, ShaderConstantType) key, out object value) =>
             TryGetValue(key.Item1, key.Item2, out value);
 

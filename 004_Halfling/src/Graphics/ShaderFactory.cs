@@ -92,12 +92,12 @@ public abstract class ShaderFactory : IEnumerable<Shader>, IBaseSerializer<Objec
 		// A shader with the default entry points, in a field, is written as its path alone.
 		if(node is OTFieldNode && cp.VertexEntryPoint == Shader.DefaultVertexEntryPoint && cp.PixelEntryPoint == Shader.DefaultPixelEntryPoint)
 		{
-			s.Write(node, (FilePath)cp.FilePath, WriteFlags.None);
+			s.Write(node, cp.FilePath, WriteFlags.None);
 			return;
 		}
 
 		var group = node as OTGroupNode ?? OTGroupNode.Replace(node);
-		s.WriteToPath(group, "File", (FilePath)cp.FilePath);
+		s.WriteToPath(group, "File", cp.FilePath);
 		if(cp.VertexEntryPoint != Shader.DefaultVertexEntryPoint || group.Contains("VertexEntryPoint")) s.WriteToPath(group, "VertexEntryPoint", cp.VertexEntryPoint);
 		if(cp.PixelEntryPoint != Shader.DefaultPixelEntryPoint || group.Contains("PixelEntryPoint")) s.WriteToPath(group, "PixelEntryPoint", cp.PixelEntryPoint);
 	}

@@ -7,9 +7,10 @@ namespace Halfling.Graphics;
 
 /// <summary>
 /// An image on the graphics device, made by a <see cref="TextureFactory"/>. A texture is also a
-/// material of its own: the default shader drawing it white with alpha blending.
+/// material of its own: the default shader drawing it white with alpha blending; and a sprite of
+/// its own: its whole source image, white, at its source size.
 /// </summary>
-public abstract class Texture : IDisposable, IMaterial
+public abstract class Texture : IDisposable, ISprite
 {
 	/// <summary>
 	/// What a texture was made from. A texture loaded from a file keeps its path, so it can be
@@ -53,6 +54,9 @@ public abstract class Texture : IDisposable, IMaterial
 	Texture? IMaterial.Texture => this;
 	Color IMaterial.Color => Color.White;
 	TargetBlendMode IMaterial.TargetBlendMode => TargetBlendMode.AlphaBlend;
+	Rect ISprite.UVRect => SourceUVRect;
+	Color ISprite.VertexColor => Color.White;
+	Vector2 ISprite.Size => new(SourceSize.X, SourceSize.Y);
 
 	public CreationParameters CreateParams { get; }
 	public PerformanceMode PerformanceMode { get; }

@@ -19,13 +19,13 @@ namespace Halfling.Graphics {
 		/// <param name="sourceSize">The size of the image within the data; by default the whole data.
 		/// Data padded to a power of two passes the size of the image before padding.</param>
 		public Texture Create(TextureData data, TextureSampleMode sampleMode = TextureSampleMode.Linear, TextureUVMode uMode = TextureUVMode.Clamp,
-			TextureUVMode vMode = TextureUVMode.Clamp, PerformanceMode perfMode = PerformanceMode.Immutable, IntVector2? sourceSize = null) {
+			TextureUVMode vMode = TextureUVMode.Clamp, PerformanceMode performanceMode = PerformanceMode.Immutable, IntVector2? sourceSize = null) {
 			if(data == null) { throw new ArgumentNullException(nameof(data)); }
 			if(!Enum.IsDefined(typeof(TextureSampleMode), sampleMode)) { throw new InvalidEnumArgumentException(nameof(sampleMode), (int)sampleMode, typeof(TextureSampleMode)); }
 			if(!Enum.IsDefined(typeof(TextureUVMode), uMode)) { throw new InvalidEnumArgumentException(nameof(uMode), (int)uMode, typeof(TextureUVMode)); }
 			if(!Enum.IsDefined(typeof(TextureUVMode), vMode)) { throw new InvalidEnumArgumentException(nameof(vMode), (int)vMode, typeof(TextureUVMode)); }
-			if(!Enum.IsDefined(typeof(PerformanceMode), perfMode)) { throw new InvalidEnumArgumentException(nameof(perfMode), (int)perfMode, typeof(PerformanceMode)); }
-			Texture t = CreateTexture(data, false, new Texture.CreationParameters(null), sampleMode, uMode, vMode, perfMode, sourceSize ?? data.PixelSize);
+			if(!Enum.IsDefined(typeof(PerformanceMode), performanceMode)) { throw new InvalidEnumArgumentException(nameof(performanceMode), (int)performanceMode, typeof(PerformanceMode)); }
+			Texture t = CreateTexture(data, false, new Texture.CreationParameters(null), sampleMode, uMode, vMode, performanceMode, sourceSize ?? data.PixelSize);
 			lock(_textures) { _textures.Add(t); }
 			return t;
 		}

@@ -25,6 +25,10 @@ namespace Halfling.Graphics {
 			_textures = new WeakCollection<Texture>(8, false);
 		}
 		/// <summary>
+		/// The sample mode a texture gets when none is given.
+		/// </summary>
+		public TextureSampleMode DefaultSampleMode => TextureSampleMode.Linear;
+		/// <summary>
 		/// Gets the texture loaded from the specified image file. If no such image was previously loaded,
 		/// a new texture will be created.
 		/// </summary>
@@ -189,7 +193,7 @@ namespace Halfling.Graphics {
 		/// <param name="uMode">The <see cref="UVMode"/> to use for this <see cref="Texture"/>.</param>
 		/// <param name="vMode">The <see cref="UVMode"/> to use for this <see cref="Texture"/>.</param>
 		/// <param name="mipLevels">The number of mip levels of this <see cref="Texture"/>. Specify <c>0</c> to get a default, full list of mipmaps.</param>
-		/// <param name="perfMode">
+		/// <param name="performanceMode">
 		/// The <see cref="PerformanceMode"/> to use for this <see cref="Texture"/>. A particular performance mode may not be possible
 		/// given certain properties of the texture and limitations of the underlying graphics library. The value <see cref="PerformanceMode.Immutable"/>
 		/// is not valid, because an immutable texture cannot be blank. If <see cref="PerformanceMode.Immutable"/> is specified, an
@@ -197,23 +201,23 @@ namespace Halfling.Graphics {
 		/// </param>
 		/// <returns>A blank texture with the specified size.</returns>
 		/// <exception cref="ArgumentException">The specified <paramref name="size"/> is less than 1x1.</exception>
-		/// <exception cref="ArgumentException"><paramref name="perfMode"/> is <see cref="PerformanceMode.Immutable"/>.</exception>
+		/// <exception cref="ArgumentException"><paramref name="performanceMode"/> is <see cref="PerformanceMode.Immutable"/>.</exception>
 		public Texture Create(IntVector2 size, int mipLevels = 0, TextureSampleMode sampleMode = TextureSampleMode.Linear,
 			TextureUVMode uMode = TextureUVMode.Clamp, TextureUVMode vMode = TextureUVMode.Clamp,
-			PerformanceMode perfMode = PerformanceMode.Static) {
+			PerformanceMode performanceMode = PerformanceMode.Static) {
 			// The size is checked first, so a bad size is reported even when the enums are also
 			// invalid.
 			if(size.X < 1 || size.Y < 1) { throw new ArgumentException("Size must be at least 1x1.", nameof(size)); }
 			if(!Enum.IsDefined(typeof(TextureSampleMode), sampleMode)) { throw new InvalidEnumArgumentException(nameof(sampleMode), (int)sampleMode, typeof(TextureSampleMode)); }
 			if(!Enum.IsDefined(typeof(TextureUVMode), uMode)) { throw new InvalidEnumArgumentException(nameof(uMode), (int)uMode, typeof(TextureUVMode)); }
 			if(!Enum.IsDefined(typeof(TextureUVMode), vMode)) { throw new InvalidEnumArgumentException(nameof(vMode), (int)vMode, typeof(TextureUVMode)); }
-			if(!Enum.IsDefined(typeof(PerformanceMode), perfMode)) { throw new InvalidEnumArgumentException(nameof(perfMode), (int)perfMode, typeof(PerformanceMode)); }
+			if(!Enum.IsDefined(typeof(PerformanceMode), performanceMode)) { throw new InvalidEnumArgumentException(nameof(performanceMode), (int)performanceMode, typeof(PerformanceMode)); }
 			// The other overloads default to Immutable, but this one defaults to Static and
 			// rejects Immutable, because there is no initial pixel data.
-			if(perfMode == PerformanceMode.Immutable) { throw new ArgumentException("Cannot create immutable textures without specifying initial pixel data.", nameof(perfMode)); }
+			if(performanceMode == PerformanceMode.Immutable) { throw new ArgumentException("Cannot create immutable textures without specifying initial pixel data.", nameof(performanceMode)); }
 			//Create a texture of blank (transparent black) pixels, which it owns
 			Texture t = CreateTexture(new TextureData(size, mipLevels, TextureFormat.Color), true, new Texture.CreationParameters(null),
-				sampleMode, uMode, vMode, perfMode, size);
+				sampleMode, uMode, vMode, performanceMode, size);
 			//Add the texture to the collection of textures we've created
 			lock(_textures) { _textures.Add(t); }
 			//Return it

@@ -80,6 +80,11 @@ public partial struct Borders : IBaseContentDeserializable<ObjectTextSerializer,
 		}
 	}
 
+	/// <summary>
+	/// The same value on all four sides.
+	/// </summary>
+	public static implicit operator Borders(float value) => new Borders(value);
+
 	public static bool operator ==(Borders b1, Borders b2) => b1.Left == b2.Left && b1.Top == b2.Top && b1.Right == b2.Right && b1.Bottom == b2.Bottom;
 	public static bool operator !=(Borders b1, Borders b2) => b1.Left != b2.Left || b1.Top != b2.Top || b1.Right != b2.Right || b1.Bottom != b2.Bottom;
 

@@ -53,6 +53,15 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
     public event EventHandler<EventArgs>? OutputRetrievable;
 
     /// <summary>
+    /// Raised each input frame after the mouse has passed through the tree (and
+    /// <see cref="Reacted"/> is known), together with the widgets' own AfterFrameInput handlers.
+    /// </summary>
+    public event EventHandler<EventArgs>? AfterFrameInput {
+        add => e_afterFrameInput += value;
+        remove => e_afterFrameInput -= value;
+    }
+
+    /// <summary>
     /// Raised each input frame after the deferred callbacks and before the mouse passes through the
     /// tree, together with the widgets' own BeforeFrameInput handlers.
     /// </summary>
@@ -75,6 +84,7 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
 
     private readonly SimpleRectProvider _rectProvider;
     private readonly UntilIntTaskQueue _inputTasks = new UntilIntTaskQueue();
+    private readonly UntilIntTaskQueue _drawTasks = new UntilIntTaskQueue();
     private readonly RenderTreeRoot _renderTree = new RenderTreeRoot();
     private readonly List<Widget> _dropTargets = new();
     private readonly PriorityQueue<Action<IGuiRoot>, (int, long)> _preDrawCallbacks = new();
@@ -176,12 +186,12 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
     /// </summary>
     public AudioGroup? DefaultAudioGroup { get; set; }
 
-    public void AddOneTimePreDrawCallback(Action<IGuiRoot> callback, int priority) {
+    public void AddOneTimePreDrawCallback(Action<IGuiRoot> callback, int priority = 0) {
         if (callback is null) throw new ArgumentNullException(nameof(callback));
         _preDrawCallbacks.Enqueue(callback, (priority, _callbackCounter++));
     }
 
-    public void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback, int priority) {
+    public void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback, int priority = 0) {
         if (callback is null) throw new ArgumentNullException(nameof(callback));
         _preInputOrDrawCallbacks.Enqueue(callback, (priority, _callbackCounter++));
     }
@@ -252,6 +262,14 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
         return _inputTasks.UntilDelta(count);
     }
 
+    /// <summary>
+    /// Sleeps the async task (without blocking) until this root has finished drawing
+    /// <paramref name="count"/> more frames.
+    /// </summary>
+    public Task UntilAfterDraw(int count = 1) {
+        return _drawTasks.UntilDelta(count);
+    }
+
     void ICursorRequester.RequestCursor(Cursor cursor) {
         _requestedCursor = cursor;
     }
@@ -277,6 +295,7 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
         }
 
         e_afterFrameDraw?.Invoke(this, EventArgs.Empty);
+        _drawTasks.Value++;
     }
 
     protected override void Input(Action inputParent) {

@@ -61,12 +61,12 @@ public interface IGuiRoot {
     /// Runs the callback once before the next draw. Callbacks run in ascending priority; those
     /// added while callbacks run still run in the same pass.
     /// </summary>
-    void AddOneTimePreDrawCallback(Action<IGuiRoot> callback, int priority);
+    void AddOneTimePreDrawCallback(Action<IGuiRoot> callback, int priority = 0);
 
     /// <summary>
     /// Runs the callback once before the next input or draw, whichever comes first.
     /// </summary>
-    void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback, int priority);
+    void AddOneTimePreInputOrDrawCallback(Action<IGuiRoot> callback, int priority = 0);
 
     /// <summary>
     /// Adds a widget that floats above the root widget (a pop-up, a menu, a tooltip).

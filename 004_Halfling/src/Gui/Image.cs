@@ -60,6 +60,12 @@ public class Image : Widget {
     public Image() : this(null, Default) {
     }
 
+    /// <summary>
+    /// An image without a sprite, with the settings of <paramref name="copySettingsFrom"/>.
+    /// </summary>
+    public Image(Image? copySettingsFrom) : this(null, copySettingsFrom) {
+    }
+
     public void CopySettingsFrom(Image other) {
         if (other is null) throw new ArgumentNullException(nameof(other));
 

@@ -64,6 +64,12 @@ public class ImageButton : Button {
     public ImageButton() : this(null, Default) {
     }
 
+    /// <summary>
+    /// A button without a sprite, with the settings of <paramref name="copySettingsFrom"/>.
+    /// </summary>
+    public ImageButton(ImageButton? copySettingsFrom) : this(null, copySettingsFrom) {
+    }
+
     public void CopySettingsFrom(ImageButton other) {
         if (other is null) throw new ArgumentNullException(nameof(other));
 

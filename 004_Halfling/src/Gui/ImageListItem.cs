@@ -1,19 +1,17 @@
 using Halfling.Graphics;
 using Halfling.Gui.Components.Graphics;
-using Halfling.Gui.Components.Input;
-using Halfling.Gui.Components.Selection;
-using Halfling.Gui.Components.Toggles;
+using Halfling.Gui.Components.Rects;
 using Halfling.Serialization;
 using System;
 
 namespace Halfling.Gui;
 
 /// <summary>
-/// A row of a list that shows a sprite: an image button that can be selected. While selected and
-/// not hovered or pressed, it shows SelectedNineSlice and SelectedTextRenderer.
+/// A row of a list that shows a sprite: a list item with an image, placed as in an ImageButton.
+/// While selected and not hovered or pressed, it shows SelectedNineSlice and SelectedTextRenderer.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
-public class ImageListItem : ImageButton, ISelectableWidget {
+public class ImageListItem : ListItem {
 
     private static ImageListItem? p_default;
 
@@ -21,7 +19,9 @@ public class ImageListItem : ImageButton, ISelectableWidget {
         get {
             if (p_default is null) {
                 p_default = new ImageListItem(null, null);
-                p_default.CopySettingsFrom(ImageButton.Default);
+                p_default.CopySettingsFrom(ListItem.Default);
+                p_default.ImageRectController.InnerRectMode = InnerRectMode.Fill;
+                p_default.ImageSprite.ScaleMode = SpriteScaleMode.Fit;
                 p_default.SelectedNineSlice.CopySettingsFrom(p_default.StatePressedNineSlice);
                 p_default.SelectedTextRenderer.CopySettingsFrom(p_default.StatePressedTextRenderer);
             }
@@ -30,54 +30,23 @@ public class ImageListItem : ImageButton, ISelectableWidget {
         set => p_default = value;
     }
 
-    public event EventHandler<EventArgs>? Selected {
-        add => SelectionController.Selected += value;
-        remove => SelectionController.Selected -= value;
-    }
+    /// <summary>
+    /// Gets what places the sprite's rect inside the item.
+    /// </summary>
+    public InnerRectProvider ImageRectController { get; }
 
-    public event EventHandler<EventArgs>? Deselected {
-        add => SelectionController.Deselected += value;
-        remove => SelectionController.Deselected -= value;
-    }
+    public WidgetSprite ImageSprite { get; }
 
-    public event EventHandler<EventArgs>? SelectionChanged {
-        add => SelectionController.SelectionChanged += value;
-        remove => SelectionController.SelectionChanged -= value;
-    }
+    public ImageListItem(ISprite? sprite, ImageListItem? copySettingsFrom) : base(null) {
+        ImageRectController = new InnerRectProvider(StateNormalNineSlice);
 
-    public WidgetSelectionController SelectionController { get; }
+        ImageSprite = new WidgetSprite(ImageRectController);
+        // The sprite draws above the backgrounds and below the texts.
+        Components.Insert(Components.IndexOf(StateNormalTextRenderer), ImageSprite);
 
-    ISelectionManager? ISelectableWidget.SelectionManager {
-        set => SelectionController.SelectionManager = value;
-    }
-
-    public WidgetNineSlice SelectedNineSlice { get; }
-
-    public WidgetTextRenderer SelectedTextRenderer { get; }
-
-    [Serialize(Optional = true)]
-    public bool IsSelected {
-        get => SelectionController.IsSelected;
-        set => SelectionController.SetSelected(value);
-    }
-
-    public ImageListItem(ISprite? sprite, ImageListItem? copySettingsFrom) : base(sprite, null) {
-        SelectionController = new WidgetSelectionController(ClickController);
-        Components.Add(SelectionController);
-
-        SelectedNineSlice = new WidgetNineSlice(this);
-        Components.Insert(Components.IndexOf(ImageSprite), SelectedNineSlice);
-
-        SelectedTextRenderer = new WidgetTextRenderer(StateNormalNineSlice);
-        Components.Add(SelectedTextRenderer);
-
-        var normal = new InputStateToggle(InputStateController, InputState.Normal | InputState.Inactive);
-        ComponentToggles[StateNormalNineSlice] = new AndToggle(normal, new SelectionStateToggle(SelectionController, false));
-        ComponentToggles[StateNormalTextRenderer] = new AndToggle(normal, new SelectionStateToggle(SelectionController, false));
-        ComponentToggles[SelectedNineSlice] = new AndToggle(normal, new SelectionStateToggle(SelectionController, true));
-        ComponentToggles[SelectedTextRenderer] = new AndToggle(normal, new SelectionStateToggle(SelectionController, true));
-
-        TextChanged += (_, e) => SelectedTextRenderer.Text = e.NewValue;
+        AutoSize.DesiredSizeProvider = new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Add,
+            new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateNormalNineSlice, StateHighlightedNineSlice, StatePressedNineSlice, StateDisabledNineSlice),
+            new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, ImageSprite, StateNormalTextRenderer));
 
         if (copySettingsFrom is not null) {
             CopySettingsFrom(copySettingsFrom);
@@ -93,14 +62,18 @@ public class ImageListItem : ImageButton, ISelectableWidget {
     public ImageListItem() : this(null, Default) {
     }
 
+    /// <summary>
+    /// An item without a sprite, with the settings of <paramref name="copySettingsFrom"/>.
+    /// </summary>
+    public ImageListItem(ImageListItem? copySettingsFrom) : this(null, copySettingsFrom) {
+    }
+
     public void CopySettingsFrom(ImageListItem other) {
         if (other is null) throw new ArgumentNullException(nameof(other));
 
-        DoCopySettingsFrom<ImageButton>(base.CopySettingsFrom, other, () => {
-            SelectionController.CopySettingsFrom(other.SelectionController);
-            SelectedNineSlice.CopySettingsFrom(other.SelectedNineSlice);
-            SelectedTextRenderer.CopySettingsFrom(other.SelectedTextRenderer);
-            SelectedTextRenderer.Text = Text;
+        DoCopySettingsFrom<ListItem>(base.CopySettingsFrom, other, () => {
+            ImageRectController.CopySettingsFrom(other.ImageRectController);
+            ImageSprite.CopySettingsFrom(other.ImageSprite);
         });
     }
 }

@@ -36,7 +36,7 @@ public class ListBox : ListBox<SelectableButton> {
     /// <summary>
     /// Copies the settings of a list of any items, such as a TabBox's TabsListBox.
     /// </summary>
-    public ListBox(ListBox<Widget> copySettingsFrom) : base(null) {
+    public ListBox(ListBox<Widget> copySettingsFrom) : base((ListBox<SelectableButton>?)null) {
         CopySettingsFrom(copySettingsFrom);
     }
 

@@ -79,9 +79,18 @@ public class ListBox<TChild> : ScrollBox<TChild>
     }
 
     /// <summary>
+    /// Copies the settings of a list of any items, such as a shared list box template.
+    /// </summary>
+    public ListBox(ListBox<Widget>? copySettingsFrom) : this((ListBox<TChild>?)null) {
+        if (copySettingsFrom is not null) {
+            CopySettingsFrom(copySettingsFrom);
+        }
+    }
+
+    /// <summary>
     /// Copies from ListBox.Default, whatever the child type.
     /// </summary>
-    public ListBox() : this(null) {
+    public ListBox() : this((ListBox<TChild>?)null) {
         CopySettingsFrom(ListBox.Default);
     }
 

@@ -13,6 +13,22 @@ namespace Halfling.Gui;
 [ReflectiveSerialization(Explicit = true)]
 public class MenuSubCategory : MenuItem {
 
+    private static MenuSubCategory? p_default;
+
+    /// <summary>
+    /// The template new MenuSubCategory() copies from: a menu item (MenuItem.Default's settings).
+    /// </summary>
+    public static new MenuSubCategory Default {
+        get {
+            if (p_default is null) {
+                p_default = new MenuSubCategory(null);
+                p_default.CopySettingsFrom(MenuItem.Default);
+            }
+            return p_default;
+        }
+        set => p_default = value;
+    }
+
     /// <summary>
     /// Gets the nested menu.
     /// </summary>

@@ -20,6 +20,12 @@ public class ScrollBarPaddle : Button {
     public WidgetPaddleRectController RectController { get; }
 
     /// <summary>
+    /// Gets what drags the paddle: its input state controller, Pressed (Dragging) while the paddle
+    /// is held.
+    /// </summary>
+    public Components.Input.WidgetInputStateController DragController => InputStateController;
+
+    /// <summary>
     /// Gets or sets whether the paddle shows the bar's value, formatted by ValueTextFormat.
     /// </summary>
     [Serialize(Optional = true)]

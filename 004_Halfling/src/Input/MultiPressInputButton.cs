@@ -58,6 +58,15 @@ namespace Halfling.Input
             _button.Pressed += OnButtonPressed;
         }
 
+        /// <summary>
+        /// Forgets the presses so far: the button is up, and the next press starts a new series.
+        /// </summary>
+        public void ResetPresses()
+        {
+            _pressCount = 0;
+            _prevPressCount = 0;
+        }
+
         private void OnButtonPressed(object? sender, EventArgs e)
         {
             var time = _clock.Time;

@@ -52,6 +52,14 @@ namespace Halfling.ObjectBits
             }
         }
 
+        /// <summary>
+        /// Reads a tree from a file written by <see cref="WriteTo(string)"/>.
+        /// </summary>
+        public OBNode(string filepath)
+            : this(File.OpenRead(filepath ?? throw new ArgumentNullException(nameof(filepath))), false)
+        {
+        }
+
         public OBNode(BinaryReader reader)
         {
             try
@@ -189,6 +197,17 @@ namespace Halfling.ObjectBits
         public BinaryReader GetDataReader()
         {
             return new BinaryReader(new MemoryStream(_data ?? Array.Empty<byte>(), false), Encoding.UTF8);
+        }
+
+        /// <summary>
+        /// Writes the tree into a file, replacing it.
+        /// </summary>
+        public void WriteTo(string filepath)
+        {
+            if (filepath == null)
+                throw new ArgumentNullException(nameof(filepath));
+            using var stream = File.Create(filepath);
+            WriteTo(stream);
         }
 
         public void WriteTo(Stream stream)

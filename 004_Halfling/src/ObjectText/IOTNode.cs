@@ -34,7 +34,9 @@ namespace Halfling.ObjectText
         /// refers to.</param>
         bool ExistsAtPath(string path, bool dereference = true);
 
-        IOTNode FindAtPath(string path, bool dereference = true);
+        /// <param name="create">When true, a path that leads nowhere is made, with empty groups
+        /// for the missing nodes, instead of throwing.</param>
+        IOTNode FindAtPath(string path, bool dereference = true, bool create = false);
 
         bool TryFindAtPath(string path, out IOTNode? node, bool dereference = true);
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
 namespace Halfling.ObjectText
@@ -30,6 +31,15 @@ namespace Halfling.ObjectText
         public bool Contains(IOTNode node) => IndexOf(node) >= 0;
 
         public OTNode? Find(string name) => _nodes.FirstOrDefault(n => n.Name == name);
+
+        /// <summary>
+        /// The first node of the name, as <see cref="Find"/> gives it.
+        /// </summary>
+        public bool TryGetNode(string name, [NotNullWhen(true)] out OTNode? node)
+        {
+            node = Find(name);
+            return node != null;
+        }
 
         public void Add(OTNode node)
         {

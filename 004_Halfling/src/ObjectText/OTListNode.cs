@@ -59,6 +59,19 @@ namespace Halfling.ObjectText
         internal OTFormatter? Formatter { get; private set; }
 
         /// <summary>
+        /// Makes <paramref name="node"/> a list: a list is kept as it is (with its items), any
+        /// other node is replaced in its parent by a new empty list.
+        /// </summary>
+        public static OTListNode Replace(IOTNode node)
+        {
+            if (node is OTListNode list && node is not OTInheritanceList)
+                return list;
+            var replacement = new OTListedListNode();
+            ((OTNode)node).ReplaceWith(replacement);
+            return replacement;
+        }
+
+        /// <summary>
         /// Makes <paramref name="node"/> a list of <paramref name="count"/> items: a list keeps its
         /// first items (and gets empty groups added, to be written), any other node is replaced in its parent by a
         /// new list. Given <paramref name="values"/> become the items' text.

@@ -99,10 +99,12 @@ namespace Halfling.ObjectText
             return TryFindAtPath(path, out _, dereference);
         }
 
-        public IOTNode FindAtPath(string path, bool dereference = true)
+        public IOTNode FindAtPath(string path, bool dereference = true, bool create = false)
         {
             if (TryFindAtPath(path, out var node, dereference))
                 return node!;
+            if (create)
+                return Serialization.ObjectText.ObjectTextSerializer.MakeAtPath(this, path);
             throw new OTNavigateException($"No node at path \"{path}\" from \"{PathWithFile}\".");
         }
 

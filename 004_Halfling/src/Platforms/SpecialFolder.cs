@@ -16,4 +16,6 @@ public enum SpecialFolder
 	RoamingAppData,
 	SavedGames,
 	Temp,
+	/// <summary>The same as <see cref="RoamingAppData"/>.</summary>
+	AppData = RoamingAppData,
 }

@@ -58,10 +58,24 @@ namespace Halfling.Scene2D
         /// </summary>
         public event EventHandler<UpdateEventArgs>? AfterUpdate;
 
+        private SceneNode? _node;
+
         /// <summary>
-        /// The node this component is attached to, or null.
+        /// The node this component is attached to, or null. Setting it moves the component: it is
+        /// removed from the components of its old node and added to those of the new one, as
+        /// <see cref="SceneComponentCollection.Remove"/> and <see cref="SceneComponentCollection.Add"/> do.
         /// </summary>
-        public SceneNode? Node { get; private set; }
+        public SceneNode? Node
+        {
+            get => _node;
+            set
+            {
+                if (value == _node)
+                    return;
+                _node?.Components.Remove(this);
+                value?.Components.Add(this);
+            }
+        }
 
         /// <summary>
         /// The scene root of the node while the component is active (and during its deactivation);
@@ -240,7 +254,7 @@ namespace Halfling.Scene2D
         internal void Attach(SceneNode node, Action add)
         {
             OnComponentAttaching(node);
-            Node = node;
+            _node = node;
             add();
             OnComponentAttached(node);
             Attached?.Invoke(this, EventArgs.Empty);
@@ -254,7 +268,7 @@ namespace Halfling.Scene2D
             Detaching?.Invoke(this, EventArgs.Empty);
             OnComponentDetaching(node);
             remove();
-            Node = null;
+            _node = null;
             OnComponentDetached(node);
         }
 

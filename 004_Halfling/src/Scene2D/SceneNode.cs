@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Threading;
 
 namespace Halfling.Scene2D
 {
@@ -13,6 +14,8 @@ namespace Halfling.Scene2D
     /// </summary>
     public partial class SceneNode : IDisposable
     {
+        private static readonly RootEventArgs s_rootEventArgs = new RootEventArgs();
+
         private SceneNode? _parent;
         private readonly List<SceneNode> _children = new List<SceneNode>();
         private bool _selfActive = true;
@@ -55,6 +58,19 @@ namespace Halfling.Scene2D
         public event EventHandler<EventArgs>? Parented;
 
         /// <summary>
+        /// Raised when the node's tree comes under a <see cref="SceneRoot"/> (or under another one),
+        /// on a node before its children and before the subtree is activated.
+        /// </summary>
+        public event EventHandler<RootEventArgs>? Rooted;
+
+        /// <summary>
+        /// Raised when the node's tree is about to leave its <see cref="SceneRoot"/>, on the children
+        /// before their node and after the subtree is deactivated; <see cref="Root"/> still gives
+        /// the root being left.
+        /// </summary>
+        public event EventHandler<RootEventArgs>? Unrooting;
+
+        /// <summary>
         /// Raised when this node's own location, rotation or scale changes.
         /// </summary>
         public event EventHandler<EventArgs>? LocalTransformChanged;
@@ -82,16 +98,22 @@ namespace Halfling.Scene2D
                     if (n == this)
                         throw new InvalidOperationException("A node cannot be made a child of itself or of its own descendant.");
 
+                SceneRoot? oldRoot = _parent != null ? Root : null;
+                SceneRoot? newRoot = value?.Root;
                 if (_parent != null)
                 {
                     Unparenting?.Invoke(this, EventArgs.Empty);
                     // The subtree leaves the scene while it still knows its root.
                     SetActive(false);
+                    if (oldRoot != null && oldRoot != newRoot)
+                        RaiseUnrooting();
                     _parent._children.Remove(this);
                 }
                 _parent = value;
                 _parent?._children.Add(this);
                 InvalidateWorldTransform();
+                if (newRoot != null && newRoot != oldRoot)
+                    RaiseRooted();
                 SetActive(GetInitParentIsActive() && _selfActive);
                 if (_parent != null)
                     Parented?.Invoke(this, EventArgs.Empty);
@@ -427,6 +449,20 @@ namespace Halfling.Scene2D
                     component.OnNodeActiveChanged(null);
                 Deactivated?.Invoke(this, EventArgs.Empty);
             }
+        }
+
+        private void RaiseRooted()
+        {
+            Rooted?.Invoke(this, s_rootEventArgs);
+            foreach (SceneNode child in _children.ToArray())
+                child.RaiseRooted();
+        }
+
+        private void RaiseUnrooting()
+        {
+            foreach (SceneNode child in _children.ToArray())
+                child.RaiseUnrooting();
+            Unrooting?.Invoke(this, s_rootEventArgs);
         }
 
         private void OnLocalTransformChanged()

@@ -20,7 +20,24 @@ namespace Halfling.Scene2D
 
         public int Count => _list.Count;
 
-        public SceneNode this[int index] => _list[index];
+        /// <summary>
+        /// The child at an index. Setting it unparents the child there and puts the given node in
+        /// its place.
+        /// </summary>
+        public SceneNode this[int index]
+        {
+            get => _list[index];
+            set
+            {
+                SceneNode old = _list[index];
+                if (value == old)
+                    return;
+                old.Parent = null;
+                value.Parent = _owner;
+                _list.Remove(value);
+                _list.Insert(index, value);
+            }
+        }
 
         public void Add(SceneNode child) => child.Parent = _owner;
 

@@ -14,9 +14,14 @@ namespace Halfling.Serialization
         private readonly Action<float>? _onProgress;
         private float _progress;
 
-        public ProgressTracker()
+        public ProgressTracker() : this(1)
         {
-            _frames.Push(new Frame(0f, 1f, 1));
+        }
+
+        /// <param name="steps">The number of steps of the whole operation.</param>
+        public ProgressTracker(int steps)
+        {
+            _frames.Push(new Frame(0f, 1f, Math.Max(1, steps)));
         }
 
         /// <param name="onProgress">Called with the new progress each time it changes.</param>

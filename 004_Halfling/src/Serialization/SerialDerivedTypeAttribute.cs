@@ -6,7 +6,7 @@ namespace Halfling.Serialization
     /// The name under which a derived type is written and chosen on reading. Without a name, the
     /// type's own name is used.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, Inherited = false, AllowMultiple = true)]
     public class SerialDerivedTypeAttribute : Attribute
     {
         public SerialDerivedTypeAttribute()

@@ -58,11 +58,12 @@ namespace Halfling.Serialization
 
         /// <summary>
         /// The name that records <paramref name="actualType"/>: its [SerialDerivedType] name (or its
-        /// own name when the attribute has none), else its full name.
+        /// own name when the attribute has none), else its full name. A type with several names
+        /// is written under the first and read under any of them.
         /// </summary>
         public static string GetTypeName(Type actualType)
         {
-            var attribute = actualType.GetCustomAttribute<SerialDerivedTypeAttribute>(false);
+            var attribute = actualType.GetCustomAttributes<SerialDerivedTypeAttribute>(false).FirstOrDefault();
             if (attribute != null)
                 return attribute.TypeName ?? actualType.Name;
             return actualType.FullName ?? actualType.Name;
@@ -91,9 +92,11 @@ namespace Halfling.Serialization
             var explicitOnly = GetBaseTypeAttribute(declaredType)?.Explicit ?? false;
             foreach (var type in GetDerivedTypes(declaredType))
             {
-                var attribute = type.GetCustomAttribute<SerialDerivedTypeAttribute>(false);
-                if (attribute != null && (attribute.TypeName ?? type.Name) == name)
-                    return type;
+                foreach (var attribute in type.GetCustomAttributes<SerialDerivedTypeAttribute>(false))
+                {
+                    if ((attribute.TypeName ?? type.Name) == name)
+                        return type;
+                }
             }
             if (explicitOnly)
                 return null;

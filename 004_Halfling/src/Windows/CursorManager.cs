@@ -131,7 +131,7 @@ public abstract class CursorManager : IEnumerable<Cursor>, IBaseSerializer<Objec
 		if(cp.OSCursor is null && node is OTFieldNode && cp.HotSpot == IntVector2.Zero && cp.Scale == 1)
 		{
 			if(cp.FilePath is null) throw new SerializeException("Cannot serialize a cursor that was not loaded from a file.");
-			s.Write(node, (FilePath)cp.FilePath, WriteFlags.None);
+			s.Write(node, cp.FilePath, WriteFlags.None);
 			return;
 		}
 
@@ -143,7 +143,7 @@ public abstract class CursorManager : IEnumerable<Cursor>, IBaseSerializer<Objec
 		}
 
 		if(cp.FilePath is null) throw new SerializeException("Cannot serialize a cursor that was not loaded from a file.");
-		s.WriteToPath(group, "File", (FilePath)cp.FilePath);
+		s.WriteToPath(group, "File", cp.FilePath);
 		if(cp.HotSpot != IntVector2.Zero || group.Contains("HotSpot")) s.WriteToPath(group, "HotSpot", cp.HotSpot);
 		if(cp.Scale != 1 || group.Contains("Scale")) s.WriteToPath(group, "Scale", cp.Scale);
 	}

@@ -8,19 +8,19 @@ namespace Halfling.Windows;
 /// A display mode of a monitor: resolution and refresh rate. Used for exclusive full screen.
 /// The default value (0x0 at 0 Hz) means "no mode chosen".
 /// </summary>
-public readonly struct ScreenMode : IEquatable<ScreenMode>, IComparable<ScreenMode>
+public struct ScreenMode : IEquatable<ScreenMode>, IComparable<ScreenMode>
 {
 	/// <summary>
 	/// The size of the screen, in pixels.
 	/// </summary>
-	public IntVector2 Resolution { get; }
+	public IntVector2 Resolution { get; set; }
 	/// <summary>
 	/// The refresh rate, in whole hertz.
 	/// </summary>
-	public int RefreshRate { get; }
+	public int RefreshRate { get; set; }
 
-	public int Width => Resolution.X;
-	public int Height => Resolution.Y;
+	public readonly int Width => Resolution.X;
+	public readonly int Height => Resolution.Y;
 
 	public ScreenMode(int width, int height, int refreshRate)
 		: this(new IntVector2(width, height), refreshRate)
@@ -32,15 +32,15 @@ public readonly struct ScreenMode : IEquatable<ScreenMode>, IComparable<ScreenMo
 		RefreshRate = refreshRate;
 	}
 
-	public bool Equals(ScreenMode other) => Resolution == other.Resolution && RefreshRate == other.RefreshRate;
-	public override bool Equals(object? obj) => obj is ScreenMode other && Equals(other);
-	public override int GetHashCode() => HashCode.Combine(Resolution.X, Resolution.Y, RefreshRate);
+	public readonly bool Equals(ScreenMode other) => Resolution == other.Resolution && RefreshRate == other.RefreshRate;
+	public override readonly bool Equals(object? obj) => obj is ScreenMode other && Equals(other);
+	public override readonly int GetHashCode() => HashCode.Combine(Resolution.X, Resolution.Y, RefreshRate);
 
 	/// <summary>
 	/// Orders by width, then height, then refresh rate, so a sorted list runs from the smallest
 	/// mode to the largest.
 	/// </summary>
-	public int CompareTo(ScreenMode other)
+	public readonly int CompareTo(ScreenMode other)
 	{
 		int c = Width.CompareTo(other.Width);
 		if(c != 0) return c;
@@ -52,5 +52,5 @@ public readonly struct ScreenMode : IEquatable<ScreenMode>, IComparable<ScreenMo
 	public static bool operator ==(ScreenMode a, ScreenMode b) => a.Equals(b);
 	public static bool operator !=(ScreenMode a, ScreenMode b) => !a.Equals(b);
 
-	public override string ToString() => $"{Width}x{Height} @ {RefreshRate} Hz";
+	public override readonly string ToString() => $"{Width}x{Height} @ {RefreshRate} Hz";
 }

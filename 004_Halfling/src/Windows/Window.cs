@@ -65,6 +65,16 @@ public abstract class Window
 	/// The display modes a monitor supports.
 	/// </summary>
 	public abstract IEnumerable<ScreenMode> GetMonitorScreenModes(int monitorIndex);
+	/// <summary>
+	/// The monitors, in the order of their index.
+	/// </summary>
+	public IEnumerable<MonitorInfo> GetAvailableMonitors()
+	{
+		for(int i = 0; i < MonitorCount; i++)
+		{
+			yield return new MonitorInfo(i, GetMonitorDesktopBounds(i));
+		}
+	}
 
 	/// <summary>
 	/// Called by the application loop before a frame: handles the window's pending messages.

@@ -343,9 +343,9 @@ namespace Garvetix.Crew
 				bodyType.IconSprite.ShaderConstants = new ShaderConstantCollection();
 				// Setting all three tint constants to white keeps the icon neutral, since no
 				// single crew member's colors apply to a body-type icon.
-				bodyType.IconSprite.ShaderConstants[ShaderConstantIDs.ShirtColor] = Color.White;
-                bodyType.IconSprite.ShaderConstants[ShaderConstantIDs.SkinColor] = Color.White;
-                bodyType.IconSprite.ShaderConstants[ShaderConstantIDs.HairColor] = Color.White;
+				bodyType.IconSprite.ShaderConstants[ShaderConstantIDs.ShirtColor, ShaderConstantType.Vector4] = Color.White;
+                bodyType.IconSprite.ShaderConstants[ShaderConstantIDs.SkinColor, ShaderConstantType.Vector4] = Color.White;
+                bodyType.IconSprite.ShaderConstants[ShaderConstantIDs.HairColor, ShaderConstantType.Vector4] = Color.White;
 			}
 
 			foreach (var suitType in SuitTypes)

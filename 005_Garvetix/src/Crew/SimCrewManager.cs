@@ -220,7 +220,7 @@ namespace Garvetix.Crew {
 				throw new ArgumentNullException(nameof(found));
 
 			using (TempList<Geo<IRenderableSceneObject, Rect>> cs = TempList<Geo<IRenderableSceneObject, Rect>>.Alloc()) {
-				Sim.BoundedRenderables.FindIntersectsWith(worldShape, cs, (uint)Bits.Bit(RenderLayers.DebugDrawObjects));
+				Sim.BoundedRenderables.FindIntersectsWith(worldShape, cs, RenderLayers.DebugDrawObjectsMask);
 				for (int i = 0; i < cs.Count; i++) {
 					SpaceCrew crew = ((SceneComponent)cs[i].Object).Node as SpaceCrew;
 					if (crew != null && worldShape.IntersectsWith(crew.WorldCircle)) {

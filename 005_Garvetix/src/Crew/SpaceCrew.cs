@@ -347,7 +347,7 @@ namespace Garvetix.Crew
 				if (destPart?.Ship == null) {return false;}
 				if (!destPart.ExistsInSim(Sim, allowNullSim:false)) {return false;}
 				if (IsEnemiesWith(destPart.Ship)) {return false;}
-				if (!destPart.HasPathTo(dest.Part, allowInaccessible:false)) {return false;}
+				if (!destPart.HasPathTo(dest.Part, false)) {return false;}
 				return true;
 			}
 		}
@@ -698,15 +698,15 @@ namespace Garvetix.Crew
 
 		private void ClearSalvageBeams() {
 			foreach (var beam in _salvageBeams) {
-				beam.BeamEffect.EndContinuous(reverse:false);
-				beam.HitEffect?.EndContinuous(reverse:false);
+				beam.BeamEffect.EndContinuous(false);
+				beam.HitEffect?.EndContinuous(false);
 			}
 			_salvageBeams.Clear();
 		}
 		private void ClearConstructionBeams() {
 			foreach (var beam in _constructionBeams) {
-				beam.BeamEffect.EndContinuous(reverse:false);
-				beam.HitEffect?.EndContinuous(reverse:false);
+				beam.BeamEffect.EndContinuous(false);
+				beam.HitEffect?.EndContinuous(false);
 			}
 			_constructionBeams.Clear();
 		}

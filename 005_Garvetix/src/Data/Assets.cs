@@ -21,6 +21,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -64,6 +65,11 @@ namespace Garvetix.Data
 		/// true value visible to Update, which acts on it.
 		/// </summary>
 		volatile bool _loaded;
+		/// <summary>
+		/// The loader thread's failure, kept for Update to throw on the main thread, where it ends
+		/// the main loop and goes to the crash handler as any other error does.
+		/// </summary>
+		volatile ExceptionDispatchInfo _loadError;
 		float _oldFpsLimit;
 		bool _modsDisabledOnUpgrade;
 		public bool HasMods { get; private set; }
@@ -126,6 +132,8 @@ namespace Garvetix.Data
 
 		protected override void Update(Action updateParent)
 		{
+			// A failed load (a data error) is thrown here with the loader thread's stack trace.
+			_loadError?.Throw();
 			_uncachedLabel.SelfActive = LoadingUncachedAssets;
 			// Nothing below runs until the loader thread has set Rules and finished the post-load
 			// mods.
@@ -321,6 +329,19 @@ namespace Garvetix.Data
 		}
 
 		void LoaderThread()
+		{
+			try
+			{
+				Load();
+			}
+			catch (Exception e)
+			{
+				Logger.Log("Loading the game data failed.");
+				_loadError = ExceptionDispatchInfo.Capture(e);
+			}
+		}
+
+		void Load()
 		{
 			var now = DateTime.Now;
 

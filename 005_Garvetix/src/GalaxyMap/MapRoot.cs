@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Garvetix.Backgrounds;
 using Garvetix.Game;
 using Garvetix.Input;
+using Garvetix.Ships;
 using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.Developer.Editing;
@@ -129,6 +131,50 @@ internal class MapRoot : SceneRoot, IBackgroundScene, IGridScene, IViewControlle
     }
 
     #endregion
+
+    /// <summary>
+    /// The FTL fuel <paramref name="ships"/> spend jumping from the current node to
+    /// <paramref name="destNode"/>; <paramref name="affordable"/> tells whether every one of them
+    /// has the fuel for its part, <paramref name="distance"/> is the jump's length on the map.
+    /// Each ship's cost goes to <paramref name="fuelCostPerShip"/> when given.
+    /// </summary>
+    public int GetTotalFtlJumpFuelCost(IEnumerable<Ship> ships, MapNode destNode, out bool affordable,
+        out float distance, IDictionary<Ship, int>? fuelCostPerShip = null)
+    {
+        if (destNode == null) throw new ArgumentNullException(nameof(destNode));
+
+        distance = Game.CurrentMapNode.Location.DistanceTo(destNode.Location);
+        return GetTotalFtlJumpFuelCost(ships, ship => ship.Ftl.GetTotalFtlJumpFuelCost(destNode), out affordable,
+            fuelCostPerShip);
+    }
+
+    /// <summary>
+    /// Like the node overload, for a jump of <paramref name="distance"/> that ends at no node (the
+    /// estimate shown while the cursor is off a valid node).
+    /// </summary>
+    public int GetTotalFtlJumpFuelCost(IEnumerable<Ship> ships, float distance, out bool affordable,
+        IDictionary<Ship, int>? fuelCostPerShip = null) =>
+        GetTotalFtlJumpFuelCost(ships, ship => ship.Ftl.GetTotalFtlJumpFuelCost(distance), out affordable,
+            fuelCostPerShip);
+
+    private static int GetTotalFtlJumpFuelCost(IEnumerable<Ship> ships, Func<Ship, int> getCost,
+        out bool affordable, IDictionary<Ship, int>? fuelCostPerShip)
+    {
+        if (ships == null) throw new ArgumentNullException(nameof(ships));
+
+        int total = 0;
+        affordable = true;
+        foreach (var ship in ships)
+        {
+            int cost = getCost(ship);
+            if (cost > ship.Ftl.GetTotalFuel())
+                affordable = false;
+            if (fuelCostPerShip != null)
+                fuelCostPerShip[ship] = cost;
+            total += cost;
+        }
+        return total;
+    }
 
     public void Input(bool allowWorldInput)
     {

@@ -87,7 +87,7 @@ namespace Garvetix.Game
 					{
 						if (gui.MenuItem(style.ID.ToString()))
 						{
-							Sim.Rendering.SetBackground(style);
+							Sim.Rendering.SetBackground(style, seed: null);
 						}
 					}
 				}

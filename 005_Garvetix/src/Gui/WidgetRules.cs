@@ -1257,7 +1257,7 @@ class WidgetRules
                 float startTime = (float)App.Clock.Time;
                 // Offsetting by the old location at full weight draws the widget at its old place
                 // at first, then releases it toward the new one as the weight falls.
-                oi = new OffsetInfluencer(new Halfling.Geometry.Vector2(b.OldLocalRect.Location), delegate ()
+                oi = new OffsetInfluencer(b.OldLocalRect.Location, delegate ()
                 {
                     // The weight drops linearly from 1 to 0 over the duration. With duration 0.1
                     // and a start time of 10.0, the clock at 10.05 gives a weight of 0.5.

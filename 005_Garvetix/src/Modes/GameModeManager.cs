@@ -519,8 +519,21 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		return AllowMPInput(mpInput, sourcePlayerIndex);
 	}
 
-	public virtual IAppState GetMatchResultsScreen()
+	/// <summary>
+	/// The results screen without its clean-up; prefer the form that hands it back.
+	/// </summary>
+	public IAppState GetMatchResultsScreen()
 	{
+		return GetMatchResultsScreen(out _);
+	}
+
+	/// <summary>
+	/// The screen shown after a match, if the mode has one; <paramref name="disposeMatchResults"/>
+	/// (may be null) frees what the screen keeps showing once it is closed.
+	/// </summary>
+	public virtual IAppState GetMatchResultsScreen(out Action disposeMatchResults)
+	{
+		disposeMatchResults = null;
 		return null;
 	}
 

@@ -73,6 +73,10 @@ namespace Garvetix.Modes
 			int ShipCount { get; }
 			int TotalShipValue { get; }
 			int GetShipCost(int shipIndex);
+			/// <summary>
+			/// The player's position among the players of its team (0 for the first).
+			/// </summary>
+			int IndexOnTeam { get; }
 
 			/// <summary>
 			/// Raised when the player moved to another team.
@@ -98,9 +102,35 @@ namespace Garvetix.Modes
 		/// </summary>
 		private readonly Dictionary<Widget, int> _sortValues = new();
 		protected readonly LayoutBox _rulesBox;
+		/// <summary>The drop list made by the last CreateSyncedDropList call (for listWidth).</summary>
+		private DropList<ListItem>? _lastDropList;
 		public abstract ISprite Icon { get; }
 		public abstract int MaxPlayers { get; }
 		public abstract bool AllowAIPlayers { get; }
+		/// <summary>
+		/// Whether the lobby may start the game with a countdown once everyone is ready.
+		/// </summary>
+		public virtual bool CanUseCountdown => true;
+
+		/// <summary>
+		/// Whether a ship's cost shown in the lobby includes the techs it needs.
+		/// </summary>
+		public virtual bool IncludeShipTechsCost() => false;
+
+		/// <summary>
+		/// The team whose readiness a not-ready player holds up; -1 (no team) by default.
+		/// </summary>
+		public virtual int GetNotReadyTeam(IPlayerInfo player) => -1;
+
+		/// <summary>
+		/// Last check before the host launches the game; false keeps the lobby open.
+		/// </summary>
+		public virtual bool ValidateGameLaunch() => true;
+
+		/// <summary>
+		/// Called when the setup screen holding this panel is shown.
+		/// </summary>
+		public virtual void OnPushed() { }
 		public event EventHandler<EventArgs>? ReadySettingChanged;
 		public event EventHandler<EventArgs>? InfoPanelSettingChanged;
 		public event EventHandler<ValueChangedEventArgs<int>>? MaxPlayersChanged;
@@ -159,7 +189,7 @@ namespace Garvetix.Modes
 				// With invert set, the rules box is enabled while the toggle is deselected, so
 				// clicking the button shows or hides the advanced rules.
 				button.ComponentToggles[_rulesBox] =
-					new SelectionStateToggle(button.SelectionController, invert: true);
+					new SelectionStateToggle(button.SelectionController, isIncluded: false);
 
 				// Hides the whole advanced section, button included, when every control in it is
 				// hidden by its showCondition.
@@ -306,7 +336,8 @@ namespace Garvetix.Modes
 			bool basic = false,
 			Func<TValue, string>? getInfoPanelText = null,
 			Func<bool>? showCondition = null,
-			bool includeInRuleset = true)
+			bool includeInRuleset = true,
+			Func<bool>? enabledCondition = null)
 		{
 			if (_gameInfo.IsPrototype)
 			{
@@ -378,6 +409,7 @@ namespace Garvetix.Modes
 			{
 				PercentileRect = new Rect(50, 0, 50, 100),
 			};
+			_lastDropList = dropList;
 			dropList.StateDisabledTextRenderer.CopySettingsFrom(dropList.StateNormalTextRenderer);
 			dropList.StateDisabledTextRenderer.SelfActive = false;
 			// Only the host can change the selection; clients just mirror RPCs. The disabled
@@ -466,6 +498,18 @@ namespace Garvetix.Modes
 				});
 			}
 
+			if (enabledCondition != null)
+			{
+				// A setting that does not apply right now stays visible but cannot be changed,
+				// and shows its disabled look so players see why.
+				this.BeforeInputWhileActive((a, b) =>
+				{
+					bool enabled = enabledCondition();
+					dropList.SelfInputActive = _gameInfo.IsHost && enabled;
+					dropList.StateDisabledTextRenderer.SelfActive = !enabled;
+				});
+			}
+
 			if (includeInRuleset)
 			{
 				if (_gameInfo.IsHost)
@@ -505,6 +549,174 @@ namespace Garvetix.Modes
 			return ret;
 		}
 
+		// Two other spellings of the synced-control helpers are in use by the mode setup GUIs:
+		// - the full form (Career, Build Battle): every argument given, with an enabled condition
+		//   before the last flag; its flags are named addToTopOfParent (= shown in the lobby info
+		//   panel), forMPHost (= placed in the basic section, above the advanced rules) and
+		//   isReadySetting (= part of a saved ruleset);
+		// - the short form (Domination): subOrder (= sort order), descriptionFormatter (= value
+		//   tooltip), formatter (= info-panel text), onlySelectableWhen (= enabled condition) and
+		//   listWidth (the drop list's width in pixels).
+		// Both forward to the helpers above.
+
+		protected Wrapper<TValue> CreateSyncedDropList<TValue>(
+			ITextProvider name, ITextProvider tooltip, IList<TValue> values, TValue defaultValue,
+			Func<TValue, ITextProvider> getValueName, string syncName,
+			EventHandler<ValueChangedEventArgs<TValue>>? onValueChanged,
+			Func<TValue, ITextProvider>? getValueTip,
+			int sortOrder,
+			bool addToTopOfParent,
+			bool forMPHost,
+			Func<TValue, string>? getInfoPanelText,
+			Func<bool>? showCondition,
+			Func<bool>? enabledCondition,
+			bool isReadySetting) =>
+			CreateSyncedDropList(name, tooltip, values, defaultValue, getValueName, syncName, onValueChanged,
+				getValueTip, sortOrder, addToTopOfParent, forMPHost, getInfoPanelText, showCondition,
+				isReadySetting, enabledCondition);
+
+		protected Wrapper<TValue> CreateSyncedDropList<TValue>(
+			ITextProvider name, ITextProvider tooltip, IList<TValue> values, TValue defaultValue,
+			Func<TValue, ITextProvider> getValueName, string syncName,
+			EventHandler<ValueChangedEventArgs<TValue>>? onValueChanged,
+			Func<TValue, ITextProvider>? descriptionFormatter,
+			float listWidth,
+			int subOrder = 0,
+			Func<TValue, string>? formatter = null,
+			Func<bool>? onlySelectableWhen = null)
+		{
+			var ret = CreateSyncedDropList(name, tooltip, values, defaultValue, getValueName, syncName, onValueChanged,
+				descriptionFormatter, subOrder, showInInfoPanel: true, basic: false, formatter, null,
+				includeInRuleset: true, onlySelectableWhen);
+			// The drop list keeps its half of the row; listWidth only widens the opened list.
+			if (ret is not null && listWidth > 0 && _lastDropList is { } dl)
+				dl.ListBox.Width = Mathx.Max(dl.ListBox.Width, listWidth);
+			return ret!;
+		}
+
+		protected Wrapper<int> CreateSyncedNumberBox(
+			ITextProvider name, ITextProvider tooltip, int minValue, int maxValue, int defaultValue, string syncName,
+			EventHandler<ValueChangedEventArgs<int>>? onValueChanged,
+			int sortOrder,
+			bool addToTopOfParent,
+			bool forMPHost,
+			Func<int, string>? getInfoPanelText,
+			Func<bool>? showCondition,
+			Func<bool>? enabledCondition,
+			bool isReadySetting) =>
+			CreateSyncedNumberBox(name, tooltip, minValue, maxValue, defaultValue, syncName, onValueChanged,
+				sortOrder, addToTopOfParent, forMPHost, getInfoPanelText, showCondition, isReadySetting, enabledCondition);
+
+		protected Wrapper<int> CreateSyncedNumberBox(
+			ITextProvider name, ITextProvider tooltip, int minValue, int maxValue, int defaultValue, string syncName,
+			int subOrder,
+			EventHandler<ValueChangedEventArgs<int>>? onValueChanged = null,
+			Func<int, string>? formatter = null,
+			Func<bool>? onlySelectableWhen = null) =>
+			CreateSyncedNumberBox(name, tooltip, minValue, maxValue, defaultValue, syncName, onValueChanged,
+				subOrder, showInInfoPanel: true, basic: false, formatter, null, includeInRuleset: true, onlySelectableWhen);
+
+		protected Wrapper<bool> CreateSyncedToggleButton(
+			ITextProvider name, ITextProvider tooltip, bool defaultValue, string syncName,
+			EventHandler<ValueChangedEventArgs<bool>>? onValueChanged,
+			int sortOrder,
+			bool addToTopOfParent,
+			bool forMPHost,
+			Func<bool, string>? getInfoPanelText,
+			Func<bool>? showCondition,
+			Func<bool>? enabledCondition,
+			bool isReadySetting) =>
+			CreateSyncedToggleButton(name, tooltip, defaultValue, syncName, onValueChanged, sortOrder,
+				addToTopOfParent, forMPHost, getInfoPanelText, showCondition, isReadySetting, enabledCondition);
+
+		protected Wrapper<bool> CreateSyncedToggleButton(
+			ITextProvider name, ITextProvider tooltip, bool defaultValue, string syncName,
+			int subOrder,
+			EventHandler<ValueChangedEventArgs<bool>>? onValueChanged = null,
+			Func<bool>? onlySelectableWhen = null) =>
+			CreateSyncedToggleButton(name, tooltip, defaultValue, syncName, onValueChanged, subOrder,
+				showInInfoPanel: true, basic: false, null, null, includeInRuleset: true, onlySelectableWhen);
+
+		/// <summary>
+		/// A synced box for a 64-bit number (a galaxy seed). The value is not part of rulesets
+		/// (they hold 32-bit options) and is not shown in the lobby info panel.
+		/// </summary>
+		protected Wrapper<ulong> CreateSyncedUInt64NumberBox(
+			ITextProvider name, ITextProvider tooltip, ulong minValue, ulong maxValue, ulong defaultValue, string syncName,
+			EventHandler<ValueChangedEventArgs<ulong>>? onValueChanged = null,
+			int sortOrder = 0,
+			bool forMPHost = false,
+			Func<bool>? showCondition = null,
+			Func<bool>? enabledCondition = null)
+		{
+			if (_gameInfo.IsPrototype)
+				return null!;
+
+			var box = new SimpleBox
+			{
+				Height = 32,
+				NineSlice = { Flags = NineSliceFlags.None },
+				ToolTips = { TextProvider = tooltip },
+			};
+			AddInSortedOrder(forMPHost ? this : _rulesBox, box, sortOrder);
+			box.AddChild(new Label { TextProvider = name, PercentileRect = new Rect(0, 0, 50, 100) });
+
+			var editField = new TextEditField(TextEditField.Style.Default)
+			{
+				PercentileRect = new Rect(50, 0, 50, 100),
+				Text = defaultValue.ToString(),
+			};
+			editField.TextEditController.CharFilter = new(Halfling.Input.CharFilters.UnsignedInteger);
+			editField.StateDisabledTextRenderer.CopySettingsFrom(editField.StateEnabledTextRenderer);
+			editField.StateDisabledTextRenderer.SelfActive = false;
+			editField.SelfInputActive = _gameInfo.IsHost;
+			box.AddChild(editField);
+
+			var ret = new Wrapper<ulong>(Mathx.Clamp(defaultValue, minValue, maxValue));
+			var setValue = _gameInfo.RpcManager.RegisterRpc<ulong>(value =>
+			{
+				editField.Text = value.ToString();
+				ret.Value = value;
+			}, syncName);
+			_onDisposing += () => _gameInfo.RpcManager.UnregisterRpc(setValue);
+
+			if (_gameInfo.IsHost)
+			{
+				setValue(ret.Value, RpcReceivers.Clients);
+				editField.TextChanged += (a, b) =>
+				{
+					// Text that is empty or does not parse keeps the previous value.
+					if (ulong.TryParse(editField.Text, out ulong parsed))
+					{
+						ulong value = Mathx.Clamp(parsed, minValue, maxValue);
+						if (value != ret.Value)
+						{
+							setValue(value, RpcReceivers.Others);
+							ret.Value = value;
+							InvokeReadySettingChanged();
+						}
+					}
+				};
+				editField.FocusController.Defocused += (a, b) => editField.Text = ret.Value.ToString();
+				_onSendingInitGameState += playerID => setValue(ret.Value, RpcReceivers.Single(playerID));
+			}
+
+			if (onValueChanged != null)
+				ret.ValueChanged += onValueChanged;
+			if (showCondition != null)
+				this.BeforeInputWhileActive((a, b) => box.SelfActive = showCondition());
+			if (enabledCondition != null)
+			{
+				this.BeforeInputWhileActive((a, b) =>
+				{
+					bool enabled = enabledCondition();
+					editField.SelfInputActive = _gameInfo.IsHost && enabled;
+					editField.StateDisabledTextRenderer.SelfActive = !enabled;
+				});
+			}
+			return ret;
+		}
+
 		protected Wrapper<int> CreateSyncedNumberBox(
 			ITextProvider name,
 			ITextProvider tooltip,
@@ -518,7 +730,8 @@ namespace Garvetix.Modes
 			bool basic = false,
 			Func<int, string>? getInfoPanelText = null,
 			Func<bool>? showCondition = null,
-			bool includeInRuleset = true)
+			bool includeInRuleset = true,
+			Func<bool>? enabledCondition = null)
 		{
 			if (_gameInfo.IsPrototype)
 			{
@@ -584,9 +797,9 @@ namespace Garvetix.Modes
 			// Allows only digits, so a minus sign cannot be typed; values below zero can only come
 			// from a preference, a ruleset or the default.
 			editField.TextEditController.CharFilter = new(Halfling.Input.CharFilters.UnsignedInteger);
-			editField.InternalTextField.StateDisabledTextRenderer.CopySettingsFrom(
-				editField.InternalTextField.StateEnabledTextRenderer);
-			editField.InternalTextField.StateDisabledTextRenderer.SelfActive = false;
+			editField.StateDisabledTextRenderer.CopySettingsFrom(
+				editField.StateEnabledTextRenderer);
+			editField.StateDisabledTextRenderer.SelfActive = false;
 			editField.SelfInputActive = _gameInfo.IsHost;
 			box.AddChild(editField);
 
@@ -666,6 +879,16 @@ namespace Garvetix.Modes
 				});
 			}
 
+			if (enabledCondition != null)
+			{
+				this.BeforeInputWhileActive((a, b) =>
+				{
+					bool enabled = enabledCondition();
+					editField.SelfInputActive = _gameInfo.IsHost && enabled;
+					editField.StateDisabledTextRenderer.SelfActive = !enabled;
+				});
+			}
+
 			if (includeInRuleset)
 			{
 				if (_gameInfo.IsHost)
@@ -708,7 +931,8 @@ namespace Garvetix.Modes
 			bool basic = false,
 			Func<bool, string>? getInfoPanelText = null,
 			Func<bool>? showCondition = null,
-			bool includeInRuleset = true)
+			bool includeInRuleset = true,
+			Func<bool>? enabledCondition = null)
 		{
 			if (_gameInfo.IsPrototype)
 			{
@@ -822,6 +1046,18 @@ namespace Garvetix.Modes
 				this.BeforeInputWhileActive((a, b) =>
 				{
 					toggle.SelfActive = showCondition();
+				});
+			}
+
+			if (enabledCondition != null)
+			{
+				this.BeforeInputWhileActive((a, b) =>
+				{
+					bool enabled = enabledCondition();
+					toggle.SelfInputActive = _gameInfo.IsHost && enabled;
+					toggle.StateDisabledTextRenderer.SelfActive = !enabled;
+					toggle.SelectedDisabledNineSlice.SelfActive = !enabled;
+					toggle.DeselectedDisabledNineSlice.SelfActive = !enabled;
 				});
 			}
 

@@ -347,7 +347,7 @@ internal class SimNebulasManager : SimComponent
 	/// The contiguity index of the region hiding an object at <paramref name="worldLoc"/> from
 	/// outside observers, or null when no nebula there is deep enough to hide it.
 	/// </summary>
-	private int? GetHiddenToSight(Vector2 worldLoc)
+	public int? GetHiddenToSight(Vector2 worldLoc)
 	{
 		foreach (var info in GetStrengths(worldLoc, NebulaFeatherType.LogicalFeather))
 		{

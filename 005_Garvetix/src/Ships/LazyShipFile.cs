@@ -24,7 +24,7 @@ internal class LazyShipFile
     /// </summary>
     public Ship LoadShipBlueprints()
     {
-        Ship ship = Ship.Load(this.Filepath, loadBlueprints: true);
+        Ship ship = Ship.Load(this.Filepath, blueprintsOnly: true);
         ship.UpdateBlueprintValidity();
         return ship;
     }

@@ -18,7 +18,7 @@ namespace Garvetix.Ships
 
         public object Read(GenericSerialReader reader, Type type, ProgressTracker progressTracker)
         {
-            var id = reader.Read<int>("UniqueID");
+            var id = reader.ReadFromPath<int>("UniqueID");
             // int.MaxValue marks a null reference; it matches the writer's null marker.
             if (id != int.MaxValue)
             {

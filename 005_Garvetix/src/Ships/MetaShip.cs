@@ -127,7 +127,7 @@ namespace Garvetix.Ships
         {
             if (Ship != null)
             {
-                return Ship.ExistsInSim(sim, isReal: true, isStasisClone: false, isMultisimClone: false);
+                return Ship.ExistsInSim(sim);
             }
             else
             {

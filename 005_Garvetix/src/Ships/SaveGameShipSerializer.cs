@@ -24,7 +24,7 @@ namespace Garvetix.Ships
                 // If the ship has already been written, store the ID only.
                 if (_idsByShip.TryGetValue(ship, out var shipId))
                 {
-                    writer.Write("UniqueID", shipId);
+                    writer.WriteToPath("UniqueID", shipId);
                 }
                 else
                 {
@@ -33,7 +33,7 @@ namespace Garvetix.Ships
                     shipId = int.MinValue + _idsByShip.Count;
                     _idsByShip.Add(ship, shipId);
 
-                    writer.Write("UniqueID", shipId);
+                    writer.WriteToPath("UniqueID", shipId);
                     // The ID is written before the body, because the reader needs the ID first to
                     // decide whether a body follows.
                     writer.Write(ship, WriteFlags.EnsureClosed, progressTracker);
@@ -42,7 +42,7 @@ namespace Garvetix.Ships
             else
             {
                 // Null ship.
-                writer.Write("UniqueID", int.MaxValue);
+                writer.WriteToPath("UniqueID", int.MaxValue);
             }
         }
     }

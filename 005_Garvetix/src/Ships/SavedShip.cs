@@ -30,7 +30,7 @@ internal class SavedShip : IComparable<SavedShip>
 
     public Ship LoadShipBlueprints()
     {
-        Ship ship = Ship.Load(this.FilePath, loadBlueprints: true);
+        Ship ship = Ship.Load(this.FilePath, blueprintsOnly: true);
         ship.UpdateBlueprintValidity();
         return ship;
     }

@@ -364,6 +364,11 @@ namespace Garvetix.Ships
 
 		public bool IntersectsWith(RotRect rr) => Parts.IntersectsWithWorldShape(rr);
 
+		/// <summary>
+		/// Whether the creative mode's object selection tool holds the ship.
+		/// </summary>
+		public bool IsSelectedBySelectTool => (Game?.Mode as Garvetix.Modes.Creative.CreativeGameModeManager)?.SelectObjectsState?.IsObjectSelected(this) ?? false;
+
 		public Direction WorldFlightDirection => TransformRotationToWorld(FlightDirection);
 
 		// Base values leave out the crew, which the callers add or compare apart.
@@ -933,6 +938,28 @@ namespace Garvetix.Ships
 			{
 				node.WriteTo(gZipStream);
 			}
+		}
+
+		/// <summary>
+		/// The saved design (<see cref="SaveDesign(Stream)"/>) carried in the pixels of a square
+		/// picture, four bytes a pixel, as <see cref="TextureDataStream"/> reads it back.
+		/// </summary>
+		public TextureData SaveDesignToTextureData()
+		{
+			using MemoryStream memoryStream = new MemoryStream();
+			SaveDesign(memoryStream);
+			byte[] bytes = memoryStream.ToArray();
+			int pixels = (bytes.Length + 3) / 4;
+			int size = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(pixels)));
+			TextureData textureData = new TextureData(size, size, 1, TextureFormat.R8G8B8A8);
+			textureData.Clear(new IntColor(0, 0, 0, 0));
+			for (int i = 0; i < pixels; i++)
+			{
+				int b = i * 4;
+				textureData[i % size, i / size] = new IntColor(bytes[b], _Byte(b + 1), _Byte(b + 2), _Byte(b + 3));
+			}
+			return textureData;
+			byte _Byte(int index) => index < bytes.Length ? bytes[index] : (byte)0;
 		}
 
 		public void SaveDesignAs(string filepath, bool dialogOnError, out bool error)

@@ -19,7 +19,7 @@ namespace Garvetix.Ships
 			// The path is serialized under an empty alias, so it is the only value read.
 			Filepath = reader.Read<AbsolutePath>();
 			// Loading happens on deserialization, and blueprint validity is refreshed right after.
-			ShipBlueprints = Ship.Load(Filepath, needBlueprints: true);
+			ShipBlueprints = Ship.Load(Filepath, blueprintsOnly: true);
             ShipBlueprints.UpdateBlueprintValidity();
         }
 

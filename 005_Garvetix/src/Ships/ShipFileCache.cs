@@ -44,7 +44,7 @@ namespace Garvetix.Ships
 				{
 					// The cache has no eviction, so every ship loaded here stays in memory for the
 					// life of the process.
-					ship = Ship.Load(ShipRules.Player, path, 0, true, false, false);
+					ship = Ship.Load(path, 0, true, false, false);
 					ship.UpdateBlueprintValidity();
 					s_cache.Add(path, ship);
 				}

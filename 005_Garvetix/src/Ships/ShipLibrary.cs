@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using Garvetix.Localization;
+using Halfling;
 using static Halfling.App;
 using Halfling.Gui.Components.DataBinding;
 using Halfling.Gui.Components.Text;

@@ -365,7 +365,7 @@ namespace Garvetix.Ships {
             // Damping grows with speed by the power law BaseDamping * (speed /
             // FactorPerSpeed)^Exponent and never drops below the minimum. For example, with base
             // 0.5, factor 10, exponent 2 and speed 20, the damping is 0.5 * 2² = 2.
-            var speed = Body.LinearVelocity.Length();
+            var speed = Body.LinearVelocity.Length;
             var mod = Mathx.Pow(speed / Rules.LinearDampingFactorPerSpeed,
                 Rules.LinearDampingFactorPerSpeedExponent);
             Body.LinearDamping = Mathx.Max(Rules.BaseLinearDamping * mod, Rules.MinLinearDamping);
@@ -456,6 +456,24 @@ namespace Garvetix.Ships {
                     foreach(var cell in part.GetCells(part.Rules.RectColliderRectType))
                         RemoveCell(cell);
             }
+        }
+
+        /// <summary>
+        /// A cell still waiting for a fixture just leaves the queue. A cell in a fixture takes the
+        /// fixture down (at the next fixture update) and its other cells are queued again, so the
+        /// fixtures are rebuilt without it.
+        /// </summary>
+        void RemoveCell(IntVector2 cell) {
+            if(_newCells.Remove(cell)) return;
+            if(!_fixturesByCell.TryGetValue(cell, out var info)) return;
+            foreach(var fixtureCell in info.Rect) {
+                _fixturesByCell.Remove(fixtureCell);
+                if(fixtureCell != cell)
+                    _newCells.Add(fixtureCell, (info.Density, info.Fixture.CollisionCategories));
+            }
+            info.Fixture.UserData = null;
+            _fixturesToDestroy.Add(info);
+            _updatedFixtures = true;
         }
 
         void AddCell(IntVector2 cell, float density, Category collisionCategories) {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Game;
+using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
 using Garvetix.Resources;
 using Garvetix.Ships;
@@ -383,6 +384,33 @@ internal class SimPlayerInputHandler
 					weapons.Add(weapon);
 			}
 		}
+	}
+
+	/// <summary>
+	/// Weapon targeting by the command button: on its release over a part, the selected weapons
+	/// that can be given a target and whose ships may attack that part's ship take it as their
+	/// explicit target (added to their targets with <paramref name="appendMode"/>). With
+	/// <paramref name="partsMode"/> Off nothing is targeted; with SelectedShipOnly only parts of
+	/// selected ships.
+	/// </summary>
+	public void InputWeaponTargets(bool appendMode, PartInputMode partsMode)
+	{
+		if (partsMode == PartInputMode.Off || Game == null || !Inputs.Game.Command.WasReleased)
+			return;
+
+		var target = GetPartUnderCursor();
+		if (target == null || (partsMode == PartInputMode.SelectedShipOnly && !IsShipSelected(target.Ship)))
+			return;
+
+		using var weapons = TempList<Weapon>.Alloc();
+		GetSelectedWeapons(weapons, w => w.Rules.CanBeGivenExplicitTarget && w.Part != target && target.Ship.CanBeAttackedBy(w.Ship, true));
+		if (weapons.Count == 0)
+			return;
+
+		var input = new MPEnqueueTargetsInput(append: appendMode, playLocalSound: true);
+		foreach (var weapon in weapons)
+			input.Targets.Add((weapon, new(weapon, target, Game.AllocLocalTargetID())));
+		Game.NetManager.EnqueueInput(input);
 	}
 
 	/// <summary>

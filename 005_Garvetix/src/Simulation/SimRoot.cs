@@ -717,6 +717,47 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	}
 
 	/// <summary>
+	/// The FTL fuel <paramref name="ships"/> spend on a local jump (within this sim) to
+	/// <paramref name="dest"/>; <paramref name="affordable"/> tells whether every one of them has
+	/// the fuel for its part. Each ship's cost and jump distance go to
+	/// <paramref name="fuelCostPerShip"/> when given.
+	/// </summary>
+	public int GetTotalFtlJumpFuelCost(IEnumerable<Garvetix.Ships.Ship> ships, Vector2 dest, out bool affordable,
+		IDictionary<Garvetix.Ships.Ship, (int FuelCost, float Distance)>? fuelCostPerShip = null) =>
+		GetTotalLocalFtlJumpFuelCost(ships, ship => (ship.Ftl.GetFtlLocalJumpFuelCost(dest, out float distance), distance),
+			out affordable, fuelCostPerShip);
+
+	/// <summary>
+	/// Like <see cref="GetTotalFtlJumpFuelCost(IEnumerable{Ships.Ship}, Vector2, out bool, IDictionary{Ships.Ship, ValueTuple{int, float}}?)"/>,
+	/// for a local jump to the ship <paramref name="destShip"/> (a gate or a landmark).
+	/// </summary>
+	public int GetTotalFtlJumpFuelCost(IEnumerable<Garvetix.Ships.Ship> ships, Garvetix.Ships.Ship destShip, out bool affordable,
+		IDictionary<Garvetix.Ships.Ship, (int FuelCost, float Distance)>? fuelCostPerShip = null) =>
+		GetTotalLocalFtlJumpFuelCost(ships, ship => (ship.Ftl.GetFtlLocalJumpFuelCost(destShip, out float distance), distance),
+			out affordable, fuelCostPerShip);
+
+	private static int GetTotalLocalFtlJumpFuelCost(IEnumerable<Garvetix.Ships.Ship> ships,
+		Func<Garvetix.Ships.Ship, (int FuelCost, float Distance)> getCost, out bool affordable,
+		IDictionary<Garvetix.Ships.Ship, (int FuelCost, float Distance)>? fuelCostPerShip)
+	{
+		if (ships == null)
+			throw new ArgumentNullException(nameof(ships));
+
+		int total = 0;
+		affordable = true;
+		foreach (var ship in ships)
+		{
+			var cost = getCost(ship);
+			if (cost.FuelCost > ship.Ftl.GetTotalFuel())
+				affordable = false;
+			if (fuelCostPerShip != null)
+				fuelCostPerShip[ship] = cost;
+			total += cost.FuelCost;
+		}
+		return total;
+	}
+
+	/// <summary>
 	/// Where a ship of bounds <paramref name="shipBounds"/> (centered on the origin) comes out of
 	/// the stasis gate <paramref name="gate"/>, leaving it in <paramref name="dir"/>: just clear of
 	/// the gate's spawn point along that direction.

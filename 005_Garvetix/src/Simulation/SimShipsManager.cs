@@ -41,7 +41,7 @@ namespace Garvetix.Simulation
 		private const float MAX_DIST_FROM_CENTER = 100000;
 
 		private readonly List<Ship> _ships = new();
-		private readonly Dictionary<int, Ship> _shipsById = new();
+		private readonly Dictionary<ObjectID, Ship> _shipsById = new();
 		private readonly GeoTree<Ship, Circle> _shipsTree = new();
 		private readonly Dictionary<Ship, int> _geoKeys = new();
 		private readonly Dictionary<int, TeamSightCircles> _sightCirclesByTeam = new();
@@ -52,6 +52,11 @@ namespace Garvetix.Simulation
 		public GameRoot Game => Sim.Game;
 		public int Count => _ships.Count;
 		public Ship this[int index] => _ships[index];
+
+		/// <summary>
+		/// The ship of this sim with <paramref name="id"/>; null when no ship has it.
+		/// </summary>
+		public Ship this[ObjectID id] => Sim[id] as Ship;
 		public IEnumerable<Ship> SignificantShips => _ships.Where(s => s.IsSignificant);
 		public IEnumerable<Ship> LocalPlayerShips => _ships.Where(s => s.IsLocalPlayerShip);
 		public IEnumerable<Ship> LocalPlayerSignificantShips => _ships.Where(s => s.IsLocalPlayerShip && s.IsSignificant);
@@ -112,7 +117,7 @@ namespace Garvetix.Simulation
 							teamSightCirclesCount.GetIntegrityHash(iHash);
 							for(var i = 0; i < teamSightCirclesCount; i++)
 							{
-								(teamSightCircles[i].Ship?.UniqueID ?? 0).GetIntegrityHash(iHash);
+								(teamSightCircles[i].Ship?.UniqueID ?? default).GetIntegrityHash(iHash);
 								teamSightCircles[i].Circle.GetIntegrityHash(iHash);
 							}
 						}
@@ -149,11 +154,9 @@ namespace Garvetix.Simulation
 			if(ship.Root is not null)
 				throw new InvalidOperationException("The specified ship is already part of another scene.");
 
-			// Id 0 is reserved and ids must be unique in _shipsById. Keep drawing from the sim's
-			// random source until a free id turns up. This advances Sim.Rand, so every peer must
-			// add ships in the same order.
-			while(ship.UniqueID == 0 || _shipsById.ContainsKey(ship.UniqueID))
-				ship.UniqueID = Sim.Rand.Int32();
+			// The ship's ID is made unique within the sim as the ship joins it (SimObject), drawn
+			// from the sim's random source. This advances Sim.Rand, so every peer must add ships
+			// in the same order.
 
 			// Ships read from a save pass false here to keep their stored random state.
 			if(reseedShipRand)
@@ -246,7 +249,7 @@ namespace Garvetix.Simulation
 				_shipsTree.Move(key, ship.Physics.WorldBoundingCircle);
 		}
 
-		public Ship GetShipByID(int uniqueID)
+		public Ship GetShipByID(ObjectID uniqueID)
 		{
 			_shipsById.TryGetValue(uniqueID, out var ship);
 			return ship;
@@ -594,17 +597,49 @@ namespace Garvetix.Simulation
 		public bool LocalPlayerSightCirclesContains(Vector2 p) =>
 			TeamSightCirclesContains(Game?.LocalPlayerState.Team ?? 0, p);
 
-		public bool TeamSightCirclesContains(int team, Vector2 p)
+		public bool TeamSightCirclesContains(int team, Vector2 p) =>
+			TeamSightCirclesContains(team, p, true, null);
+
+		/// <summary>
+		/// Whether <paramref name="p"/> lies in the sight of <paramref name="team"/>. A point hidden
+		/// in the nebula region <paramref name="isHiddenToSight"/> is seen only by the ships inside
+		/// that region. Without <paramref name="createIfDoesntExist"/>, a team whose sight was never
+		/// asked for sees nothing (the sight is not worked out for it here).
+		/// </summary>
+		public bool TeamSightCirclesContains(int team, Vector2 p, bool createIfDoesntExist, int? isHiddenToSight)
 		{
-			var teamSightCircles = this.GetSightCirclesForTeam(team);
+			var teamSightCircles = this.GetSightCirclesForTeam(team, createIfDoesntExist);
+			if(teamSightCircles is null)
+				return false;
 			for(int i = teamSightCircles.Count, j = 0; j < i; j++)
 			{
 				var c = teamSightCircles[j].Circle;
-				if(c.Radius == float.PositiveInfinity || c.Contains(p))
+				if((c.Radius == float.PositiveInfinity || c.Contains(p)) && SeesInto(teamSightCircles[j].Ship, isHiddenToSight))
 					return true;
 			}
 
 			return false;
+		}
+
+		/// <summary>
+		/// Whether the sight circle of <paramref name="ship"/> (null: a circle of the mode) sees into
+		/// the nebula region <paramref name="isHiddenToSight"/>: a hidden object is seen from inside
+		/// its region only.
+		/// </summary>
+		private bool SeesInto(Ship ship, int? isHiddenToSight) =>
+			isHiddenToSight is null || ship is null || Sim.Nebulas.GetHiddenToSight(ship.DetWorldCenter) == isHiddenToSight;
+
+		private ReadOnlyCollection<(Circle Circle, Ship Ship)> GetSightCirclesForTeam(int team, bool createIfDoesntExist)
+		{
+			if(!createIfDoesntExist)
+			{
+				lock(_sightCirclesByTeam)
+				{
+					if(!_sightCirclesByTeam.ContainsKey(team))
+						return null;
+				}
+			}
+			return GetSightCirclesForTeam(team);
 		}
 
 		/// <summary>
@@ -639,13 +674,32 @@ namespace Garvetix.Simulation
 			this.TeamSightCirclesIntersectWith(Game?.LocalPlayerState.Team ?? 0, s);
 
 		public bool TeamSightCirclesIntersectWith<TShape>(int team, TShape s)
+			where TShape : I2DShape =>
+			TeamSightCirclesIntersectWith(team, s, true, null);
+
+		/// <summary>
+		/// Whether the local player's team sees any of <paramref name="s"/> (see
+		/// <see cref="TeamSightCirclesIntersectWith{TShape}(int, TShape, bool, int?)"/>).
+		/// </summary>
+		public bool LocalPlayerSightCirclesIntersectWith<TShape>(TShape s, bool createIfDoesntExist, int? isHiddenToSight)
+			where TShape : I2DShape =>
+			TeamSightCirclesIntersectWith(Game?.LocalPlayerState.Team ?? 0, s, createIfDoesntExist, isHiddenToSight);
+
+		/// <summary>
+		/// Whether <paramref name="team"/> sees any of <paramref name="s"/>, hidden in the nebula
+		/// region <paramref name="isHiddenToSight"/> (see
+		/// <see cref="TeamSightCirclesContains(int, Vector2, bool, int?)"/>).
+		/// </summary>
+		public bool TeamSightCirclesIntersectWith<TShape>(int team, TShape s, bool createIfDoesntExist, int? isHiddenToSight)
 			where TShape : I2DShape
 		{
-			var teamSightCircles = this.GetSightCirclesForTeam(team);
+			var teamSightCircles = this.GetSightCirclesForTeam(team, createIfDoesntExist);
+			if(teamSightCircles is null)
+				return false;
 			for(int i = teamSightCircles.Count, j = 0; j < i; j++)
 			{
 				var c = teamSightCircles[j].Circle;
-				if(c.Radius == float.PositiveInfinity || s.IntersectsWith(c))
+				if((c.Radius == float.PositiveInfinity || s.IntersectsWith(c)) && SeesInto(teamSightCircles[j].Ship, isHiddenToSight))
 					return true;
 			}
 

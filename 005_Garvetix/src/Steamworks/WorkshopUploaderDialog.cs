@@ -262,7 +262,7 @@ class WorkshopUploaderDialog : DialogBase
                 ReplaceDeletePreviewPath(tempJpegPath);
             }
 
-            _preview.ImageSprite.CopySpriteFrom(App.Graphics.Textures.Load(_previewPath, minMipMapLevels: 1));
+            _preview.ImageSprite.CopySpriteFrom(App.Graphics.Textures.Load(_previewPath, mipLevels: 1));
 
             // Hides the "select preview" prompt text once an image is shown.
             _preview.StateNormalTextRenderer.Color = Halfling.Graphics.Color.TransparentWhite;

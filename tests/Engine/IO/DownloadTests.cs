@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Halfling;
 using Halfling.IO;
@@ -31,5 +34,36 @@ public class DownloadTests
         {
             Directory.Delete(dir, true);
         }
+    }
+
+    [Fact]
+    public async Task DownloadsIntoAFileReportProgressAndLeaveNothingWhenCanceled()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            // The updater downloads its installer this way.
+            AbsolutePath source = new AbsolutePath(dir) / "setup.exe";
+            File.WriteAllBytes(source, new byte[200_000]);
+            AbsolutePath target = new AbsolutePath(dir) / "download.exe";
+            var reports = new List<(long downloaded, long total)>();
+            await Util.DownloadFileAsync(new Uri((string)source), target, CancellationToken.None, new SyncProgress(reports));
+            Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
+            Assert.Equal((200_000L, 200_000L), reports[^1]);
+
+            File.Delete(target);
+            await Assert.ThrowsAsync<TaskCanceledException>(() => Util.DownloadFileAsync(new Uri((string)source), target, new CancellationToken(true)));
+            Assert.False(File.Exists(target));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// <summary>Records each report at once (Progress&lt;T&gt; posts them later).</summary>
+    private sealed class SyncProgress(List<(long, long)> reports) : IProgress<(long downloaded, long total)>
+    {
+        public void Report((long downloaded, long total) value) => reports.Add(value);
     }
 }

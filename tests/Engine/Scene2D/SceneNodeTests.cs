@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Halfling.Geometry;
 using Halfling.Scene2D;
 using Xunit;
@@ -21,5 +22,53 @@ public class SceneNodeTests
         // Setting the world rotation stores the local one under the parent.
         turret.WorldRotation = (Direction)(-3f);
         Assert.Equal(-6f + 2f * System.MathF.PI, (float)turret.Rotation, 4);
+    }
+
+    [Fact]
+    public void RootedAndUnrooting_FollowTheTreesSceneRoot()
+    {
+        var log = new List<string>();
+        var rootA = new SceneRoot("a");
+        var rootB = new SceneRoot("b");
+        var group = new SceneNode("group");
+        var ship = new SceneNode("ship") { Parent = group };
+        foreach (var node in new[] { group, ship })
+        {
+            node.Rooted += (s, e) => log.Add($"rooted {node.Name} under {node.Root!.Name}");
+            node.Unrooting += (s, e) => log.Add($"unrooting {node.Name} from {node.Root!.Name} active={node.IsActive}");
+        }
+
+        // Joining a root: parent before child, before the subtree comes on.
+        group.Parent = rootA;
+        // Moving within the same root raises nothing.
+        var holder = new SceneNode("holder") { Parent = rootA };
+        group.Parent = holder;
+        // Moving to another root: child before parent, after the subtree went off, root still known.
+        group.Parent = rootB;
+        group.Dispose();
+
+        Assert.Equal(new[]
+        {
+            "rooted group under a", "rooted ship under a",
+            "unrooting ship from a active=False", "unrooting group from a active=False",
+            "rooted group under b", "rooted ship under b",
+            "unrooting ship from b active=False", "unrooting group from b active=False",
+        }, log);
+    }
+
+    [Fact]
+    public void SettingAChildByIndex_ReplacesItInPlace()
+    {
+        var parent = new SceneNode("parent");
+        var a = new SceneNode("a") { Parent = parent };
+        var b = new SceneNode("b") { Parent = parent };
+        var c = new SceneNode("c") { Parent = parent };
+        var d = new SceneNode("d");
+
+        parent.Children[1] = d;
+
+        Assert.Equal(new[] { a, d, c }, parent.Children);
+        Assert.Null(b.Parent);
+        Assert.Same(parent, d.Parent);
     }
 }

@@ -1644,11 +1644,6 @@ namespace Halfling.Geometry.Containers2D
         }
 
         /// <summary>
-        /// Adds all <see cref="Geo{TObj, TPos}"/> boxes that intersect the <paramref name="search"/> position and are found on one of the specified <paramref name="layerMask"/> to the specified collection.
-        /// </summary>
-        /// <param name="search">The shape to find <see cref="Geo{TObj, TPos}"/>s that intersect it.</param>
-        /// <param name="found">The collection to add the boxes that intersect the specified <paramref name="search"/> region to.</param>
-        /// <summary>
         /// Sums a count over the entries that intersect the shape.
         /// </summary>
         public int CountIntersectsWith(I2DShape search, uint layerMask, Func<Geo<TObj, TPos>, int> count)
@@ -1661,6 +1656,11 @@ namespace Halfling.Geometry.Containers2D
             return total;
         }
 
+        /// <summary>
+        /// Adds all <see cref="Geo{TObj, TPos}"/> boxes that intersect the <paramref name="search"/> position and are found on one of the specified <paramref name="layerMask"/> to the specified collection.
+        /// </summary>
+        /// <param name="search">The shape to find <see cref="Geo{TObj, TPos}"/>s that intersect it.</param>
+        /// <param name="found">The collection to add the boxes that intersect the specified <paramref name="search"/> region to.</param>
         public void FindIntersectsWith(I2DShape search, ICollection<Geo<TObj, TPos>> found, uint layerMask = uint.MaxValue)
         {
             if (found == null)

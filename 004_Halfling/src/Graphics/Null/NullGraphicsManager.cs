@@ -210,12 +210,18 @@ public partial class NullGraphicsManager : GraphicsManager
 
 		public override int Size => _size;
 
+		/// <summary>
+		/// The largest power of two dividing the element size (AlignedAlloc takes only powers of
+		/// two; a 144-byte Quad is aligned to 16).
+		/// </summary>
+		private static nuint Alignment => (nuint)(sizeof(T) & -sizeof(T));
+
 		public NullGraphicsArray(int size, PerformanceMode perfMode)
 			: base(perfMode)
 		{
 			_size = size;
 			// For example, 10 floats need 40 bytes aligned to 4. The memory starts uninitialised.
-			_data = (T*)NativeMemory.AlignedAlloc((nuint)(size * sizeof(T)), (nuint)sizeof(T));
+			_data = (T*)NativeMemory.AlignedAlloc((nuint)(size * sizeof(T)), Alignment);
 		}
 
 		~NullGraphicsArray()
@@ -240,14 +246,14 @@ public partial class NullGraphicsManager : GraphicsManager
 				uint newSize = (uint)(size * sizeof(T));
 				// Realloc keeps the first elements up to the smaller of the old and new sizes. Any
 				// new elements are uninitialised.
-				_data = (T*)NativeMemory.AlignedRealloc(_data, newSize, (nuint)sizeof(T));
+				_data = (T*)NativeMemory.AlignedRealloc(_data, newSize, Alignment);
 			}
 			else
 			{
 				// Without keepData, the block is freed and a fresh uninitialised block is
 				// allocated.
 				NativeMemory.AlignedFree(_data);
-				_data = (T*)NativeMemory.AlignedAlloc((nuint)(size * sizeof(T)), (nuint)sizeof(T));
+				_data = (T*)NativeMemory.AlignedAlloc((nuint)(size * sizeof(T)), Alignment);
 			}
 
 			_size = size;

@@ -90,7 +90,7 @@ public abstract class FontFactory : IEnumerable<Font>, IBaseSerializer<ObjectTex
 		}
 
 		if(filepath is null) throw new SerializeException("Cannot serialize a font that was not loaded from a file.");
-		s.Write(node, (FilePath)new AbsolutePath(filepath), WriteFlags.None);
+		s.Write(node, new AbsolutePath(filepath), WriteFlags.None);
 	}
 
 	bool IBaseDeserializer<ObjectTextSerializer, IOTNode>.CanRead(Type type) => type == typeof(Font);

@@ -22,6 +22,7 @@ public enum OversizeMode
 
 	// Other names the game's widgets use for these values.
 	Clip = None,
+	HideOverflow = None,
 	Ignore = None,
 	Expand = None,
 	Undersize = None,

@@ -506,6 +506,10 @@ namespace Halfling.Serialization.Base
             {
                 return constructor is ConstructorInfo c ? c.Invoke(args) : constructor.Invoke(null, args)!;
             }
+            catch (TargetInvocationException e) when (e.InnerException is DeserializeAsNullException)
+            {
+                return null!;
+            }
             catch (TargetInvocationException e) when (e.InnerException != null)
             {
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();

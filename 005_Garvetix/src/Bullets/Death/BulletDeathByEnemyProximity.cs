@@ -91,12 +91,13 @@ internal class BulletDeathByEnemyProximity : BaseBulletDeath, IBulletComponentFa
 	{
 		// A bullet with no source ship never detects ships. Otherwise it detects enemies, or its
 		// own target if the source is allowed to damage it.
-		return base.Sim.Ships.HasIntersectingWith(searchArea, onlyEnabled: true, includeThickGeometry: false, ship => this.Bullet.SourceShip != null && (ship.IsEnemiesWith(this.Bullet.SourceShip) || ((object)this.Bullet.TargetShip == ship && ship.CanBeDamagedBy(this.Bullet.SourceShip, this.Bullet.TargetShip))));
+		return base.Sim.Ships.HasIntersectingWith(searchArea, true, false, ship => this.Bullet.SourceShip != null && (ship.IsEnemiesWith(this.Bullet.SourceShip) || ((object)this.Bullet.TargetShip == ship && ship.CanBeDamagedBy(this.Bullet.SourceShip, this.Bullet.TargetShip))));
 	}
 
 	private bool DetectBullets(Circle searchArea)
 	{
-		using TempList<Geo<Targeting.BulletTargetable, Vector2>> tempList = base.Sim.Bullets.TargetableBullets.FindIntersectsWith(searchArea);
+		using TempList<Geo<Targeting.BulletTargetable, Vector2>> tempList = TempList<Geo<Targeting.BulletTargetable, Vector2>>.Alloc();
+		base.Sim.Bullets.TargetableBullets.FindIntersectsWith(searchArea, tempList);
 		for (int i = 0; i < tempList.Count; i++)
 		{
 			Targeting.BulletTargetable targetableBullet = tempList[i].Object;

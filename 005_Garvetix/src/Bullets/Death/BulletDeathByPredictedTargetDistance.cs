@@ -46,7 +46,7 @@ internal class BulletDeathByPredictedTargetDistance : BaseBulletDeath
             if (target != null && target.ExistsInSim(this.Sim))
             {
                 float bulletSpeed = this.Bullet.Rules.Speed.GetValue(this.Bullet);
-                if (Algorithms.TryComputeImpactTime(target, this.Bullet.Location, this.Bullet.Physics.FrameOfReference, bulletSpeed, out var impactTime))
+                if (Algorithms.TryComputeImpactTime(target.DetWorldCenter, target.WorldVelocity, this.Bullet.Location, this.Bullet.Physics.FrameOfReference, bulletSpeed, out var impactTime))
                 {
                     // Distance is the bullet's current speed times the predicted impact time, and
                     // the random offset is added to it.

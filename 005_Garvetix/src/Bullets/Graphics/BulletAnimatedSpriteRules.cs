@@ -1,3 +1,6 @@
+using Garvetix.Simulation;
+using Halfling.Scene2D;
+using System.Collections.Generic;
 using Garvetix.Data;
 using Halfling;
 using Halfling.Graphics;
@@ -101,4 +104,29 @@ internal class BulletAnimatedSpriteRules : BulletComponentRules
 	/// </summary>
 	public BulletAnimatedSpriteRules() { }
 
+	/// <summary>
+	/// Hangs the sprite on a node of its own under the bullet, at <see cref="Offset"/>, shown
+	/// between <see cref="StartTime"/> and <see cref="EndTime"/> of the bullet's life; a scaler
+	/// sizes and spins it when the rules ask for it.
+	/// </summary>
+	public override void AddComponents(SimRoot sim, Bullet b, Dictionary<ID<BulletComponentRules>, IBulletComponent> components, BulletParams bp)
+	{
+		var node = new SceneNode("BulletSprite") { Location = Offset };
+		node.Parent = b;
+
+		var renderer = new BulletSpriteRenderer(b, Animation)
+		{
+			RenderBucket = RenderBucket.ToRenderBucket(),
+			ShouldRender = () => b.Lifetime >= StartTime && b.Lifetime < EndTime,
+			Animation = Animation,
+			AnimationOffset = AnimationOffset,
+		};
+		node.Components.Add(renderer);
+
+		if (ReduceScaleWith != null || LerpScaleFrom != null || Spin.Radians != 0f)
+		{
+			var factor = ReduceScaleWith != null ? (IBulletComponentFactor)b.ComponentsByID[ReduceScaleWith.Value] : null;
+			node.Components.Add(new BulletSpriteScaler(factor, ReduceScaleExponent, LerpScaleFrom, LerpTime, Offset) { Spin = Spin });
+		}
+	}
 }

@@ -4,6 +4,7 @@ using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Scene2D;
 using Halfling.Scene2D.Sprites;
+using Halfling.Timing;
 
 namespace Garvetix.Bullets.Graphics;
 
@@ -20,6 +21,17 @@ internal class BulletSpriteRenderer : SceneSpriteRenderer
 	/// Re-exposes the base property publicly so owners can switch updating on.
 	/// </summary>
 	new public bool UpdatingEnabled { get => base.UpdatingEnabled; set => base.UpdatingEnabled = value; }
+
+	/// <summary>
+	/// Re-exposes the base property publicly so the rules can place the sprite in its bucket.
+	/// </summary>
+	new public int RenderBucket { get => base.RenderBucket; set => base.RenderBucket = value; }
+	/// <summary>
+	/// When set, the frame of this animation at the bullet's age (plus
+	/// <see cref="AnimationOffset"/>) is drawn instead of a fixed sprite.
+	/// </summary>
+	public IAnimatedSprite? Animation { get; set; }
+	public Time AnimationOffset { get; set; }
 
 	private readonly Bullet _bullet;
 
@@ -43,7 +55,11 @@ internal class BulletSpriteRenderer : SceneSpriteRenderer
 	{
 		if (_bullet.ShouldRender)
 			if (ShouldRender == null || ShouldRender.Invoke())
+			{
+				if (Animation != null)
+					Sprite = Animation.GetFrame(_bullet.Lifetime + AnimationOffset);
 				base.Draw(viewport, camera, root, viewRect);
+			}
 	}
 
 	/// <summary>

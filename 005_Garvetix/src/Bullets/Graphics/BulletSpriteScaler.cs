@@ -32,6 +32,28 @@ internal class BulletSpriteScaler : SceneComponent
 		UpdateBucket = 8;
 	}
 
+	/// <summary>
+	/// Turn of the sprite per second of the bullet's life.
+	/// </summary>
+	public Angle Spin { get; init; }
+
+	/// <summary>
+	/// Sizes the sprite's node by the factor (raised to the exponent), or, with no factor, by the
+	/// share of the lerp time lived so far: at 1 the sprite has its full size, at 0 the lerp-from
+	/// size (or none). The node turns by <see cref="Spin"/>.
+	/// </summary>
+	protected override void Update(SceneRoot root)
+	{
+		_lifetime += root.Clock.DeltaTime;
+
+		float f = _factorFrom != null
+			? Mathx.Pow(_factorFrom.Factor, _factorFromExponent)
+			: _lerpTime > Time.Zero ? Mathx.Clamp01((float)(_lifetime.Seconds / _lerpTime.Seconds)) : 1f;
+		Node.Scale = _lerpScaleFrom is Vector2 from ? Vector2.Lerp(from, Vector2.One, f) : new Vector2(f, f);
+		Node.Location = _baseOffset;
+		Node.Rotation = Direction.Zero + Spin.Radians * (float)_lifetime.Seconds;
+	}
+
 }
 
 internal static class Extensions

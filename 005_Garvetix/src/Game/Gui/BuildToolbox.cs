@@ -206,10 +206,10 @@ namespace Garvetix.Game.Gui
 			Triggers.Add(new WidgetSelfActiveTweenTrigger(delegate (Widget widget, InfluencerWeightFunc weightFunc)
 			{
 				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => (float?)(1f)
-						- weightFunc.Invoke(), skipAtFull: true,
+						- weightFunc.Invoke(), true,
 					ColorChannelMask.RGBAlpha));
 				widget.Animator.AddActiveInfluencer(new OffsetInfluencer(new Vector2(0f, 50f), () => (float?)(1f)
-						- weightFunc.Invoke(), skipAtFull: true,
+						- weightFunc.Invoke(), true,
 					DimensionMask.XY));
 			})
 			{
@@ -356,7 +356,7 @@ namespace Garvetix.Game.Gui
 				}
 			};
 			_insufficientFundsLbl.Animator.AddActiveInfluencer(new ColorInfluencer(new Color(1f, 1f, 1f, 0.35f),
-				() => Mathx.Wave((float)App.Clock.Time, 1.5f), skipAtFull: false,
+				() => Mathx.Wave((float)App.Clock.Time, 1.5f), false,
 				ColorChannelMask.RGBAlpha));
 			_contextBox.DockedChildren.Add(_insufficientFundsLbl);
 			LayoutBox bottomBox = new LayoutBox
@@ -639,7 +639,7 @@ namespace Garvetix.Game.Gui
 					},
 					Children =
 					{
-						LayoutAlgorithm = (ILayoutAlgorithm)new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.VerticalRight, doubleLength: true, 2),
+						LayoutAlgorithm = (ILayoutAlgorithm)new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.VerticalRight, true, 2),
 						WidgetPadding = new Vector2(10f, 10f)
 					}
 				};
@@ -1148,10 +1148,10 @@ namespace Garvetix.Game.Gui
 			brushesBox.Triggers.Add(new WidgetSelfActiveTweenTrigger(delegate (Widget widget, InfluencerWeightFunc weightFunc)
 			{
 				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => (float?)(1f)
-						- weightFunc.Invoke(), skipAtFull: true,
+						- weightFunc.Invoke(), true,
 					ColorChannelMask.RGBAlpha));
 				widget.Animator.AddActiveInfluencer(new ScaleInfluencer(new Vector2(0f, 0f),() => (float?)(1f)
-						- weightFunc.Invoke(), skipAtFull: true,
+						- weightFunc.Invoke(), true,
 					DimensionMask.XY));
 			})
 			{
@@ -1210,7 +1210,7 @@ namespace Garvetix.Game.Gui
 					},
 					Children =
 					{
-						LayoutAlgorithm = (ILayoutAlgorithm)new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.Horizontal, doubleLength: false, 5),
+						LayoutAlgorithm = (ILayoutAlgorithm)new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.Horizontal, false, 5),
 						BorderPadding = new Borders(10),
 						WidgetPadding = new Vector2(10f, 10f)
 					}
@@ -1604,10 +1604,10 @@ namespace Garvetix.Game.Gui
 			item.Triggers.Add(new WidgetSelfActiveTweenTrigger(delegate (Widget widget, InfluencerWeightFunc weightFunc)
 			{
 				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => (float?)(1f)
-						- weightFunc.Invoke(), skipAtFull: true,
+						- weightFunc.Invoke(), true,
 					ColorChannelMask.RGBAlpha));
 				widget.Animator.AddActiveInfluencer(new OffsetInfluencer(new Vector2(0f, 100f), () => (float?)(1f)
-						- weightFunc.Invoke(), skipAtFull: true,
+						- weightFunc.Invoke(), true,
 					DimensionMask.XY));
 			})
 			{
@@ -1784,7 +1784,7 @@ namespace Garvetix.Game.Gui
 			// If the selected ship no longer matches the one this toolbox opened with, the crew
 			// bar is reset and the toolbox asks to close. Nothing below runs, because all of it
 			// reads _ship.
-			if (Sim.PlayerInput.GetSingleSelectedShip(allowInherited: true) != _ship)
+			if (Sim.PlayerInput.GetSingleSelectedShip(forBuild: true) != _ship)
 			{
 				_numCrewScrollBar.MaxValue = 0;
 				_numCrewScrollBar.Value = 0;
@@ -1973,6 +1973,87 @@ namespace Garvetix.Game.Gui
 			_updatingUIState?.Invoke();
 		}
 
+		/// <summary>
+		/// Blueprint mode: works out what Construct would do now and shows its cost on the
+		/// construct button, the crew it would hire or fire on the hire toggle, and whether the
+		/// player can pay for it. With forCost only the construct button's tooltip (the cost) is
+		/// refreshed, as it is about to show.
+		/// </summary>
+		private void OnBlueprintModeUpdatingUIState(bool forCost, out int numPendingCrewToHire)
+		{
+			GetConstructionConfiguration(out var flags, out int maxCrewToHire);
+			using (ShipUpdateInfo sui = ShipUpdateInfo.Alloc(_ship))
+			{
+				bool blocked = !sui.TryConstruct(flags, maxCrewToHire);
+				int cost = sui.GetTotalPhysicalCost();
+				// Firing shows as a negative count; only hires add to the crew the stat bars count.
+				numPendingCrewToHire = Mathx.Max(sui.CrewToHireOrFire, 0);
+
+				_constructBtn.ToolTips.Text = cost.ToXmlCostString(Game);
+				if (forCost)
+					return;
+
+				_constructBtn.SelfInputActive = _ship.IsConstructionLegal && !blocked && sui.HasModifications;
+				_constructBtn.ToolTips.InputDisabledText = !_ship.IsConstructionLegal
+					? Strings.GetText("BuildBox/CantModifyInCombat")
+					: blocked
+						? Strings.GetText("BuildBox/ConstructionBlocked")
+						: _constructBtn.ToolTips.Text;
+
+				// The label pulses (its wave influencer) for as long as the design costs more than
+				// the player can spend; a free or negative cost never counts as unaffordable.
+				_insufficientFundsLbl.SelfActive = cost > 0 && cost > Game.LocalPlayerSpendableMoney;
+				_insufficientFundsLbl.Animator.SelfActive = true;
+
+				UpdateHireCrewGui(sui.CrewToHireOrFire, Mathx.Max(_ship.BlueprintParts.TotalCrewCapacity - _ship.Crew.Count, 0));
+			}
+
+			_totalValue.Text = Strings.FormatText("BuildBox/TotalValueFmt", _ship.TotalBlueprintCost.ToXmlMoneyString());
+		}
+
+		/// <summary>
+		/// Shows the hire toggle while the mode lets crew be added and the blueprints have room
+		/// for more, labelled with the crew Construct would hire (and their cost) or fire; the
+		/// count bar is capped at the free room.
+		/// </summary>
+		private void UpdateHireCrewGui(int crewToHireOrFire, int extraCrewCapacity)
+		{
+			if (!Sim.Mode.AllowAddCrew(_ship, true))
+			{
+				_numCrewScrollBar.SelfActive = false;
+				_hireCrewToggle.SelfActive = false;
+				return;
+			}
+
+			_hireCrewToggle.SelfActive = extraCrewCapacity > 0;
+			// A negative count means firing; the absolute value is shown.
+			if (crewToHireOrFire < 0)
+			{
+				_hireCrewToggle.Text = Strings.FormatText("BuildBox/FireCrewFmt", -crewToHireOrFire);
+			}
+			else
+			{
+				// Crew cost nothing where construction is free; e.g. 3 hires at 50 each shows 150.
+				var crewCost = Sim.Mode.GetConstructionMode(_ship) == Garvetix.Modes.ConstructionMode.InstantFree ? 0 : GameApp.Rules.Crew.CostPerCrew;
+				_hireCrewToggle.Text = Strings.FormatText("BuildBox/HireCrewFmt", crewToHireOrFire, (crewToHireOrFire * crewCost).ToXmlCostString(Game));
+			}
+
+			_numCrewScrollBar.SelfActive = _hireCrewToggle.SelfActive;
+			if (_hireCrewToggle.SelfActive && _hireCrewToggle.IsSelected)
+			{
+				_numCrewScrollBar.SelfInputActive = true;
+				// A value at the old maximum follows the new one, so "all" stays chosen as the
+				// room changes; the Value setter keeps it within the range.
+				bool atMax = _numCrewScrollBar.Value.Equals(_numCrewScrollBar.MaxValue);
+				_numCrewScrollBar.MaxValue = extraCrewCapacity;
+				_numCrewScrollBar.Value = atMax ? extraCrewCapacity : _numCrewScrollBar.Value;
+			}
+			else
+			{
+				_numCrewScrollBar.SelfInputActive = false;
+			}
+		}
+
 		private void OnLiveModeUpdatingUIState()
 		{
 			// The "no funds" label blinks briefly after FlashInsufficientFunds and stays hidden
@@ -2082,7 +2163,7 @@ namespace Garvetix.Game.Gui
 		{
 			// _ship is assigned here and cleared in OnSelfDeactivated. Handlers that dereference
 			// it assume the toolbox is active.
-			_ship = Sim.PlayerInput.GetSingleSelectedShip(allowInherited: true);
+			_ship = Sim.PlayerInput.GetSingleSelectedShip(forBuild: true);
 			_ship.BlueprintParts.PartsChanged += OnShipDesignChanged;
 			_blueprintsToggle.IsSelected = RequiresBlueprintsMode(_ship) || DesiresBlueprintsMode(_ship);
 			if (Settings.BuildAutoInteriors)
@@ -2145,7 +2226,7 @@ namespace Garvetix.Game.Gui
 				Settings.ShowInteriors = _wasShowingInteriors;
 
 			Game.Gui.ShipGui.ShipsCard.DirectControlEnabled = _wasInDirectControlMode;
-			Sim.Camera.ViewController.SetFrameOfReference(Sim.Camera.ViewController.IsFocusedOn(_ship)
+			Sim.Camera.ViewController.SetFrameOfReference(Sim.Camera.ViewController.IsFocusedOn(_ship, false)
 				? _ship
 				: null);
 			Sim.Camera.ViewController.SetFrameOfRotation(null);
@@ -2458,6 +2539,90 @@ namespace Garvetix.Game.Gui
 				App.Audio.Play(Rules.BlueprintAddSound, AudioGroups.Interface);
 				_ship.UpdateBlueprintValidity();
 			}
+		}
+
+		/// <summary>
+		/// While an FTL drive is being placed, tints each blueprint tile by how strongly the drives
+		/// (those in the blueprints and those being placed) reach it, and shows on the FTL bar how
+		/// much they cut the ship's jump fuel cost. The tint is worked out again only when the
+		/// design or the drives being placed change.
+		/// </summary>
+		private void OnDrawOverlays(object sender, EventArgs e)
+		{
+			var pendingDrives = (Game.Gui.GetSelectionState() as BaseBuildState)?.PendingFtlDrives;
+			if (_ship == null || pendingDrives == null || pendingDrives.Count == 0)
+			{
+				_ftlOverlayBar.SelfActive = false;
+				_cachedPendingFtlDrives = null;
+				return;
+			}
+
+			if (_needRecalculateFtlEfficiency || _cachedPendingFtlDrives == null || !_cachedPendingFtlDrives.SequenceEqual(pendingDrives))
+			{
+				_needRecalculateFtlEfficiency = false;
+				_cachedPendingFtlDrives = new List<PendingFtlDrive>(pendingDrives);
+				RecalculateFtlEfficiency();
+			}
+
+			_ftlOverlayBar.SelfActive = true;
+			// The texture has one texel per cell of the largest ship bounds, in ship space.
+			using (App.Graphics.PushTransformMultiply(_ship.WorldTransform))
+			{
+				App.Graphics.SetToMaterial(_ftlOverlayTex);
+				var quad = new Quad((Rect)_largestShipBounds, Color.White, _ftlOverlayTex.SourceUVRect);
+				App.Graphics.Draw(ref quad);
+			}
+		}
+
+		/// <summary>
+		/// Each drive adds 1 to a tile inside the near end of its distance range, falling to 0 past
+		/// the far end, and several drives add up; a tile then costs its density scaled along the
+		/// ship's efficiency factor range by that sum. The efficiency is the plain mass over that
+		/// cost, so it is above 100% where drives lower the cost.
+		/// </summary>
+		private void RecalculateFtlEfficiency()
+		{
+			using var drives = TempList<(Vector2 Location, Range<float> DistanceRange)>.Alloc();
+			foreach (var part in _ship.BlueprintParts)
+			{
+				foreach (var driveRules in part.Rules.Components.OfType<Garvetix.Ships.Parts.Ftl.FtlDriveRules>())
+				{
+					var location = part.Rules.TransformPointToShip(driveRules.GetTotalLocation(part.Rules), part.Location, part.Rotation);
+					drives.Add((location, driveRules.JumpEfficiencyDistanceRange));
+				}
+			}
+			foreach (var pending in _cachedPendingFtlDrives)
+				drives.Add((pending.Location, pending.Rules.JumpEfficiencyDistanceRange));
+
+			var texRect = new IntRect(IntVector2.Zero, _largestShipBounds.Size);
+			for (int y = 0; y < texRect.Height; y++)
+				for (int x = 0; x < texRect.Width; x++)
+					_ftlOverlayTex[x, y] = default;
+
+			float effCost = 0f;
+			float totMass = 0f;
+			foreach (var part in _ship.BlueprintParts)
+			{
+				foreach (var tile in part.PhysicalRect)
+				{
+					var center = (Vector2)tile + new Vector2(0.5f, 0.5f);
+					float drivePower = 0f;
+					foreach (var drive in drives)
+						drivePower += 1f - Mathx.InverseLerp(drive.DistanceRange, center.DistanceTo(drive.Location));
+					effCost += Mathx.Lerp(_ship.Rules.FtlEfficiencyFactorRange, drivePower) * part.Rules.Density;
+					totMass += part.Rules.Density;
+
+					var texel = tile - _largestShipBounds.Location;
+					if (texRect.Contains(texel))
+					{
+						float hue = Mathx.Lerp(Rules.FtlOverlayHueRange, Mathx.Clamp(drivePower, 0f, 1f));
+						_ftlOverlayTex[texel.X, texel.Y] = (IntColor)Color.FromHSVA(hue, 1f, 1f, Rules.FtlOverlayAlpha);
+					}
+				}
+			}
+
+			float efficiency = effCost > 0f ? totMass / effCost : 0f;
+			_ftlOverlayBar.Update(new Garvetix.Ships.Blueprints.Stats.UIStatTotals(0f, efficiency * 100f));
 		}
 
 		private void OnShipDesignChanged(object sender, EventArgs e)

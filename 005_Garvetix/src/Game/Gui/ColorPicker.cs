@@ -107,7 +107,7 @@ namespace Garvetix.Game.Gui {
 			}
 
 			_hueCircle = new CircleRenderer(_hueTex, 18, 0, 128);
-			_hueCircle.Arc = new Arc(Direction.Up);
+			_hueCircle.Arc = new Arc(Direction.Up, Angle.ThreeSixty);
 
 			_selectionCircle = new CircleRenderer(null, 3, 6, 16);
 			_selectionCircle.VertexColor = Color.White;

@@ -13,6 +13,12 @@ namespace Garvetix.Game.Gui;
 internal static class Extensions
 {
     /// <summary>
+    /// The short money form (e.g. with a K or M suffix), escaped to sit inside XML-formatted text
+    /// that the caller colours.
+    /// </summary>
+    public static string ToXmlShortMoneyString(this int money) => money.ToShortMoneyString().EscapeForXml();
+
+    /// <summary>
     /// Subscribes the handler to BeforeFrameInput only while the widget is active, and
     /// re-subscribes on each activation. The Activated/Deactivated lambdas are never removed, so
     /// call this once per widget and handler.

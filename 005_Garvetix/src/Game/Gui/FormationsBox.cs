@@ -220,7 +220,7 @@ internal class FormationsBox : LayoutBox
             // stores the selection's layout in this slot.
             saveBtn.Clicked += (a, ea) =>
             {
-                var mpInput = new MPEnqueueCommandsInput(clearCommands: false, isImmediate: false);
+                var mpInput = new MPEnqueueCommandsInput(true, false);
                 foreach (var followCommand in FollowCommand.CreateAdHocFormationCommands(
                              _game.Sim.PlayerInput.SelectedCommandExecutableShips, false, false, true))
                 {
@@ -303,9 +303,9 @@ internal class FormationsBox : LayoutBox
     {
         var mpMultiInput = new MPMultiInput();
 
-        // clearCommands is true, so these replacement commands replace any other commands queued
-        // for the ship.
-        var mpEnqueueMovesInput = new MPEnqueueCommandsInput(clearCommands: true, isImmediate: false);
+        // append is false, so these replacement commands replace any other commands queued for
+        // the ship.
+        var mpEnqueueMovesInput = new MPEnqueueCommandsInput(false, false);
         foreach (var ship in _game.Sim.PlayerInput.SelectedShips)
         {
             mpMultiInput.SubInputs.Add(MPRemoveCommandInput.ClearCommands(ship));
@@ -317,11 +317,10 @@ internal class FormationsBox : LayoutBox
                 // ship takes over the attack instead of the positions.
                 if (leadShip.Commands.CurDisplayedCommand is AttackCommand attackCommand &&
                     attackCommand.IsValid() &&
-                    attackCommand.Target.CanBeAttackedBy(ship, intentional: false))
+                    attackCommand.Target.CanBeAttackedBy(ship))
                 {
                     var cmd = new AttackCommand(ship, _game.AllocLocalCommandID(), attackCommand.Target,
-                        curDisplayedFormationFollowCommand.CollisionAvoidance, explicitRequest: false,
-                        isPlayerRequest: false);
+                        curDisplayedFormationFollowCommand.CollisionAvoidance, false, false);
                     mpEnqueueMovesInput.Commands.Add(cmd);
                 }
                 else
@@ -336,8 +335,7 @@ internal class FormationsBox : LayoutBox
                         {
                             var dest = dests[i].Item1;
                             var cmd = new MoveCommand(ship, _game.AllocLocalCommandID(), dest, null,
-                                curDisplayedFormationFollowCommand.CollisionAvoidance, explicitRequest: false,
-                                isPlayerRequest: false);
+                                curDisplayedFormationFollowCommand.CollisionAvoidance, false, false);
                             mpEnqueueMovesInput.Commands.Add(cmd);
                         }
                     }

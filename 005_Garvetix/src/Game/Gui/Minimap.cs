@@ -41,7 +41,24 @@ partial class Minimap : SimpleBox, IDisposable
 
 	readonly Dictionary<Ship, ShipWidget> _shipWidgets = new();
 
-	RenderTarget _sightTarget;
+	RenderTarget? _sightTarget;
+
+	// Like the scene's sight mask: both blend with Max so overlapping circles merge; the inner
+	// disc is solid and the outer ring fades to nothing over the edge.
+	readonly CircleRenderer _innerSightCircle = new CircleRenderer()
+	{
+		QuadCount = 64,
+		TargetBlendMode = TargetBlendMode.Max,
+		VertexColor = Color.White,
+		InnerRadius = 0f,
+	};
+	readonly CircleRenderer _outerSightCircle = new CircleRenderer()
+	{
+		QuadCount = 64,
+		TargetBlendMode = TargetBlendMode.Max,
+		InnerVertexColor = Color.White,
+		OuterVertexColor = Color.Zero,
+	};
 
 	public Minimap(GameRoot game, GameGui gui)
 	{
@@ -81,6 +98,8 @@ partial class Minimap : SimpleBox, IDisposable
 	public void Dispose()
 	{
 		_sightTarget?.Dispose();
+		_innerSightCircle.Dispose();
+		_outerSightCircle.Dispose();
 	}
 
 	public Ship? GetShipUnderCursor()
@@ -150,8 +169,8 @@ partial class Minimap : SimpleBox, IDisposable
 
 		void OnFocusClicked(object? sender, EventArgs e)
 		{
-			Ship.Sim?.Camera.ViewController.FocusOn(Ship, keepRotation: false, moveCameraToUnlock: true,
-				onlyIfAlreadyFocusing: false, setSelection: Inputs.View.FocusCursorMode, zoomToShow: true);
+			Ship.Sim?.Camera.ViewController.FocusOn(Ship, false, true,
+				false, Inputs.View.FocusCursorMode, true);
 		}
 	}
 
@@ -184,8 +203,9 @@ partial class Minimap : SimpleBox, IDisposable
 	}
 
 	/// <summary>
-	/// Draws the grid (GridResolution lines each way, in GridLineColor) and the main view's rect,
-	/// mapped into the panel, under the ship pips.
+	/// Draws the grid (GridResolution lines each way, in GridLineColor), the doodads shown on the
+	/// minimap, the sight shroud and the main view's rect, mapped into the panel, under the ship
+	/// pips.
 	/// </summary>
 	void OnRenderBackground(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
 	{
@@ -212,10 +232,94 @@ partial class Minimap : SimpleBox, IDisposable
 				Mathx.Lerp(uiScreenRect.Left, uiScreenRect.Right, Mathx.InverseLerp(worldRect.Left, worldRect.Right, p.X)),
 				Mathx.Lerp(uiScreenRect.Top, uiScreenRect.Bottom, Mathx.InverseLerp(worldRect.Top, worldRect.Bottom, p.Y)));
 		}
+		// Doodads that show on the minimap draw themselves in world space, so the same mapping is
+		// given to the graphics as a transform; pixelScale is world units per screen pixel, which
+		// they use to keep line widths in pixels.
+		var doodads = Sim.Doodads.MinimapDoodads;
+		if(doodads.Count > 0)
+		{
+			var worldToPanel = GetWorldToPanelTransform(worldRect, uiScreenRect);
+			float pixelScale = (worldRect.Right - worldRect.Left) / Mathx.Max(pixelRect.Width, 1);
+			using(gfx.PushTransformMultiply(worldToPanel))
+			{
+				for(int i = 0; i < doodads.Count; i++)
+					doodads[i].DrawOnMinimap(pixelScale, colorScale, worldRect);
+			}
+		}
+
+		DrawShroud(gfx, uiScreenRect, pixelRect, worldRect, colorScale);
+
 		var center = toPanel(viewRect.Center);
 		float scale = uiScreenRect.Width / Mathx.Max(worldRect.Width, 1f);
 		var size = new Vector2(viewRect.Width, viewRect.Height) * scale;
 		Rules.ViewRectNineSlice.Draw(Rect.CenteredOn(center, size), (Direction)((float)viewRect.Rotation - (float)worldRect.Rotation), colorScale);
+	}
+
+	/// <summary>
+	/// The mapping of the background's toPanel as a transform: turn about the world rect's
+	/// location by minus its rotation, then stretch its bounds over the panel.
+	/// </summary>
+	static Matrix GetWorldToPanelTransform(RotRect worldRect, Rect uiScreenRect)
+	{
+		var pivot = worldRect.Location;
+		return Matrix.Translation(uiScreenRect.Left, uiScreenRect.Top)
+			* Matrix.Scaling(uiScreenRect.Width / Mathx.Max(worldRect.Right - worldRect.Left, 1f), uiScreenRect.Height / Mathx.Max(worldRect.Bottom - worldRect.Top, 1f))
+			* Matrix.Translation(-worldRect.Left, -worldRect.Top)
+			* Matrix.Translation(pivot)
+			* Matrix.RotationZ(-(float)worldRect.Rotation)
+			* Matrix.Translation(-pivot);
+	}
+
+	/// <summary>
+	/// Darkens what lies outside the local player's sight, as the main view's shroud does: the
+	/// sight circles are drawn white into a screen-sized mask through the world-to-panel mapping,
+	/// their last SightMaskEdgeSize pixels fading out, and the shroud material covers the panel
+	/// reading that mask as the sight target. Nothing is drawn when one circle holds the whole
+	/// minimap.
+	/// </summary>
+	void DrawShroud(GraphicsManager gfx, Rect uiScreenRect, IntRect pixelRect, RotRect worldRect, Color colorScale)
+	{
+		var circles = Sim.Ships.GetSightCirclesForLocalPlayer();
+		using var worldCircles = TempList<Circle>.Alloc();
+		for(int i = 0; i < circles.Count; i++)
+		{
+			var (circle, ship) = circles[i];
+			// Circles tied to a ship are in that ship's physics space.
+			var worldCircle = new Circle(ship?.Physics.ConvertWorldPointFromPhysics(circle.Center) ?? circle.Center, circle.Radius);
+			if(worldCircle.Contains(worldRect))
+				return;
+			worldCircles.Add(worldCircle);
+		}
+
+		var worldToPanel = GetWorldToPanelTransform(worldRect, uiScreenRect);
+		float edge = Rules.SightMaskEdgeSize * (worldRect.Right - worldRect.Left) / Mathx.Max(pixelRect.Width, 1);
+
+		gfx.UpdateOrCreateFullViewportRenderTarget(ref _sightTarget);
+		// The target cannot be drawn into while it is bound as shader input.
+		gfx.SetTexture(ShaderConstantIDs.SightTarget, null);
+		using(gfx.PushRenderTarget(_sightTarget))
+		{
+			gfx.Clear(Color.Zero, 1f, 0);
+			using(gfx.PushTransformMultiply(worldToPanel))
+			{
+				foreach(var circle in worldCircles)
+				{
+					if(!worldRect.IntersectsWith(circle))
+						continue;
+					_innerSightCircle.Thickness = Mathx.Max(circle.Radius - edge, 0f);
+					_innerSightCircle.Draw(gfx, circle.Center, Color.White);
+					_outerSightCircle.InnerRadius = _innerSightCircle.Thickness;
+					_outerSightCircle.Thickness = circle.Radius - _innerSightCircle.Thickness;
+					_outerSightCircle.Draw(gfx, circle.Center, Color.White);
+				}
+			}
+		}
+
+		gfx.SetTexture(ShaderConstantIDs.SightTarget, _sightTarget);
+		gfx.SetToMaterial(Rules.ShroudMaterial);
+		gfx.Draw(new Quad(uiScreenRect, colorScale));
+		// The scene's own mask is bound again for whatever draws the sim next.
+		gfx.SetTexture(ShaderConstantIDs.SightTarget, Sim.Rendering.SightMask);
 	}
 
 	void OnBeforeInput(object? sender, EventArgs e)
@@ -345,9 +449,9 @@ partial class Minimap : SimpleBox, IDisposable
 		var uiPoint = GetWorldPoint(Root.UIMouseLocation, GetMinimapWorldRect(), Children.RectProvider.ScreenRect);
 		if(Inputs.General.UIClick || Inputs.View.DragFocus)
 		{
-			Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(uiPoint), keepRotation: false,
-				moveCameraToUnlock: false,
-				onlyIfAlreadyFocusing: true, false, setSelection: false, zoomToShow: false, false, false);
+			Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(uiPoint), false,
+				false,
+				true, false, false, false, false, false);
 		}
 		else AfterFrameInput -= OnClickingCatcher;
 	}

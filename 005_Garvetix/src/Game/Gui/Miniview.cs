@@ -94,6 +94,24 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 				_middleClickStartScreenLoc = null;
 		}
 
+		/// <summary>
+		/// While the middle button drags past the dead zone, the view follows the cursor the way
+		/// the main view does: the frame location moves against the mouse, and the focus ends.
+		/// </summary>
+		void PanByMouseDrag() {
+			if(Inputs.General.UIFocusClick && HasMiddleDragged()) {
+				Vector2 frMouseLoc = FRMouseLoc;
+				if(_prevFRMouseLoc.HasValue) {
+					ClearFocus();
+					FRLocation -= frMouseLoc - _prevFRMouseLoc.Value;
+					_miniview._hasModifiedView = true;
+				}
+				// Read again: the move above changed where the cursor points in the frame.
+				_prevFRMouseLoc = FRMouseLoc;
+			} else
+				_prevFRMouseLoc = null;
+		}
+
 		bool HasMiddleDragged() {
 			if(!_middleClickStartScreenLoc.HasValue) return false;
 			Vector2 screenLoc = _middleClickStartScreenLoc.Value, mouseLoc = (Vector2)App.Mouse.Location;

@@ -171,13 +171,14 @@ internal partial class ObjectIndicator : Widget, IComparable<ObjectIndicator>
 	{
 		Time startTime = App.Clock.Time;
 		WidgetDelegatedRenderer? renderer = null;
-		// Draws nothing itself; it only marks how long the ping lasts. Removal waits until
-		// PostUpdate so the component list is not changed while it is being rendered.
+		// Draws nothing itself; it only marks how long the ping lasts. Removal waits for a
+		// one-time callback of the GUI root so the component list is not changed while it is
+		// being rendered.
 		renderer = new WidgetDelegatedRenderer((_, _, _, _) => {
 			if ((App.Clock.Time - startTime).Seconds >= Rules.PingDrawTime)
-				RootComponent!.PostUpdate += _ => {
+				Root!.AddOneTimePreInputOrDrawCallback(_ => {
 					Components.Remove(renderer!);
-				};
+				});
 		}, this);
 		Components.Add(renderer);
 

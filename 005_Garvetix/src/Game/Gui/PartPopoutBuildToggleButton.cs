@@ -110,8 +110,8 @@ class PartPopoutBuildToggleButton : BasePartBuildToggleButton
         };
         Components.Add(dropController);
 
-        // Tooltips on this button follow the focus state of the popout and are not inverted.
-        ComponentToggles[ToolTips] = new FocusStateToggle(focusController, setToInvertedValue: false);
+        // Tooltips show only while the popout is not focused (closed).
+        ComponentToggles[ToolTips] = new FocusStateToggle(focusController, false);
         
         for (int i = 0; i < rules.Choices.Length; i++)
         {

@@ -113,8 +113,8 @@ class PartPopoutToggleButton : BasePartToggleButton
         };
         Components.Add(dropController);
 
-        // Tooltips follow the popout's focus state, not inverted.
-        ComponentToggles[ToolTips] = new FocusStateToggle(focusController, setToInvertedValue: false);
+        // Tooltips show only while the popout is not focused (closed).
+        ComponentToggles[ToolTips] = new FocusStateToggle(focusController, false);
 
         for (int i = 0; i < rules.Choices.Length; i++)
         {

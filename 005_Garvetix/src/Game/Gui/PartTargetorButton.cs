@@ -421,7 +421,7 @@ class PartTargetorButton : ImageListItem
 				{
 					var input = new MPEnqueueTargetsInput(
 						append: append,
-						allowUntargetedWeapons: true
+						playLocalSound: true
 					);
 					foreach (var targetor in targetors)
 					{

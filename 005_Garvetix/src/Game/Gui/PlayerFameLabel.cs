@@ -76,7 +76,7 @@ namespace Garvetix.Game.Gui
             var destFame = GameMode.PlayerFame + DisplayDelta;
             // The first frame seeds both ends with the target, so the label starts at the current
             // fame without animating or ticking.
-            var displayFame = Mathx.Lerp(_prevFame ?? (_prevFame = destFame).Value, _newFame ?? (_newFame = destFame).Value, lerpFraction);
+            var displayFame = Mathx.Lerp(_prevFame ?? (_prevFame = destFame).Value, _newFame ?? (_newFame = destFame).Value, (double)lerpFraction);
             if (destFame != _newFame)
             {
                 // Restarts the ease from the value currently shown, so a change during an

@@ -39,6 +39,16 @@ internal class PlayerMoneyLabel : Label
 	} = true;
 
 
+	/// <summary>
+	/// Added to the player's money for display, so a reward can hold back an amount and count
+	/// it up later.
+	/// </summary>
+	public int DisplayDelta
+	{
+		get;
+		set;
+	}
+
 	public Func<int, string> OverrideTextFormat
 	{
 		get;
@@ -71,24 +81,25 @@ internal class PlayerMoneyLabel : Label
 		double t = Halfling.Mathx.InverseLerp(_prevMoneyTime, _prevMoneyTime + 0.5f, Halfling.App.Clock.Time);
 		int num = Halfling.Mathx.Lerp(_prevMoney, _newMoney, t);
 		PlayerState localPlayerState = Game.LocalPlayerState;
+		int money = localPlayerState.Money + DisplayDelta;
 		// On a new target, restart from the amount now shown so a change mid-animation does not
 		// jump.
-		if (localPlayerState.Money != _newMoney)
+		if (money != _newMoney)
 		{
 			_prevMoney = num;
 			_prevMoneyTime = Halfling.App.Clock.Time;
-			_newMoney = localPlayerState.Money;
+			_newMoney = money;
 		}
 		base.Text = (OverrideTextFormat?.Invoke(num) ?? num.ToMoneyString());
 		// Negative balances are drawn in the insufficient-money colour.
 		base.TextRenderer.Color = ((num >= 0) ? WidgetRules.Instance.MoneyTextColor : WidgetRules.Instance.InsufficientMoneyTextColor);
 		// Compares against the displayed value, so the tick sound lasts only while the count is
 		// still moving.
-		if (localPlayerState.Money > num)
+		if (money > num)
 		{
 			PlayTickUpSound();
 		}
-		else if (localPlayerState.Money < num)
+		else if (money < num)
 		{
 			PlayTickDownSound();
 		}

@@ -140,7 +140,7 @@ namespace Garvetix.Game.Gui
                 // pending change for it.
                 if (rr.IsStackable
                     && Sim.PlayerInput.SelectedCommandableShips.Any(s =>
-                        s.Resources.GetResourceTotal(rr.ID, limitToExistingResources: true, dontRequireMaintenanceHub: true, considerResourceTransfers: false, considerResourceCharge: false, onlyOperativeParts: false) > 0
+                        s.Resources.GetResourceTotal(rr.ID, true, true, false, false, false) > 0
                         || s.Resources.GetResourceNetAnticipated(rr.ID) != 0)) _resourcesToShow.TryAdd(rr.ID, null);
             }
         }
@@ -379,8 +379,8 @@ namespace Garvetix.Game.Gui
                 anticipated = 0;
                 foreach (var ship in Sim.PlayerInput.SelectedCommandableShips)
                 {
-                    quantity += ship.Resources.GetResourceTotal(resourceType, limitToExistingResources: true, dontRequireMaintenanceHub: true, considerResourceTransfers: false, considerResourceCharge: false, onlyOperativeParts: false);
-                    capacity += ship.Resources.GetCapacityTotal(resourceType, limitToExistingParts: true, limitToOperativeParts: true, limitToKnownResources: true);
+                    quantity += ship.Resources.GetResourceTotal(resourceType, true, true, false, false, false);
+                    capacity += ship.Resources.GetCapacityTotal(resourceType, true, true, true);
                     // One limited ship is enough to mark the combined capacity as limited.
                     capacityLimited = capacityLimited || ship.Metadata.HasResourceLimit(resourceType);
                     anticipated += ship.Resources.GetResourceNetAnticipated(resourceType);

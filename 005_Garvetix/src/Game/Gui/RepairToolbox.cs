@@ -109,10 +109,10 @@ namespace Garvetix.Game.Gui
 			{
 				w.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite,
 					weightFunc: () => 1f - weightFunc.Invoke(),
-					doSync: true));
+					true));
 				w.Animator.AddActiveInfluencer(new ScaleInfluencer(new Vector2(1, 0),
 					weightFunc: () => 1f - weightFunc.Invoke(),
-					doSync: true));
+					true));
 			})
 			{
 				InTime = 0.1f,
@@ -438,7 +438,8 @@ namespace Garvetix.Game.Gui
 						_numCrewScrollBar.Value = maxValue;
 					}
 					_numCrewScrollBar.MaxValue = maxValue;
-					_numCrewScrollBar.ClampValue();
+					// Setting the value again pulls it into the new range.
+					_numCrewScrollBar.Value = _numCrewScrollBar.Value;
 					_numCrewScrollBar.RenderSettings.ColorScale = Color.White;
 				}
 				else
@@ -560,7 +561,7 @@ namespace Garvetix.Game.Gui
 				// camera focuses on the ship, so the view never ends up framing empty space.
 				if (!zoomedByParts && !_ship.WorldBoundingCircle.Contains(Sim.Camera.WorldLocation))
 				{
-					Sim.Camera.ViewController.FocusOn(_ship, z: true);
+					Sim.Camera.ViewController.FocusOn(_ship);
 				}
 				
 				Sim.Camera.ViewController.SetFrameOfReference(new UnbreakableFrameOfReference(_ship), true);

@@ -65,9 +65,9 @@ namespace Garvetix.Game.Gui
 		public MenuCategory Menu { get; }
 		public MenuItem EditInfoButton { get; }
 		public MenuItem SaveButton { get; }
-		public MenuCategory ShipDirectionMenu { get; }
-		public MenuCategory FormationOrderMenu { get; }
-		public MenuCategory ScreenshotMenu { get; }
+		public MenuSubCategory ShipDirectionMenu { get; }
+		public MenuSubCategory FormationOrderMenu { get; }
+		public MenuSubCategory ScreenshotMenu { get; }
 		public MenuItem DestructButton { get; }
 		public MenuItem AbandonButton { get; }
 		public MenuItem TransferCrewOrResourcesButton { get; }
@@ -506,13 +506,13 @@ namespace Garvetix.Game.Gui
 									Sim.PlayerInput.SelectedShips.Add(ship);
 							}
 							else if (IsSingleSelectedShip() || Inputs.View.FocusCursorMode)
-								Sim.Camera.ViewController.FocusOn(ship, Inputs.Game.AppendSelection, doubleClickToZoom: true, distanceTest: false, mouseCentered: true, Inputs.View.FocusCursorMode, lockToTarget: true, panTest: false, inImmersiveMode: true);
+								Sim.Camera.ViewController.FocusOn(ship, Inputs.Game.AppendSelection, true, false, true, Inputs.View.FocusCursorMode, true, false, true);
 							else
 								Sim.PlayerInput.SelectSingleShip(ship);
 						};
 						button.ConfigureAltClick(Inputs.General.UIFocusClick, (a, e) =>
 						{
-							Sim.Camera.ViewController.FocusOn(ship, Inputs.Game.AppendSelection, doubleClickToZoom: true, distanceTest: false, mouseCentered: true, Inputs.View.FocusCursorMode, lockToTarget: true, panTest: false, inImmersiveMode: true);
+							Sim.Camera.ViewController.FocusOn(ship, Inputs.Game.AppendSelection, true, false, true, Inputs.View.FocusCursorMode, true, false, true);
 						});
 						_shipsBox.AddChild(button);
 						_shipButtons.Add(ship, button);
@@ -608,7 +608,7 @@ namespace Garvetix.Game.Gui
 
 				// Speed is rounded to one decimal before the change check, so small velocity noise
 				// doesn't reformat the text every frame.
-				float speed = ship.Physics.Body.LinearVelocity.Length().Round(1);
+				float speed = Mathx.Round(ship.Physics.Body.LinearVelocity.Length, 1);
 				if (!speed.Equals(_prevSpeed))
 				{
 					_shipSpeed.Text = Strings.FormatText("Hud/ShipSpeedFmt", speed);
@@ -741,7 +741,7 @@ namespace Garvetix.Game.Gui
 		void OnSaveClicked(object sender, EventArgs e)
 		{
 			var ship = Sim.PlayerInput.GetSingleSelectedShip();
-			ship.ShowSaveDialog();
+			ship.ShowSaveDialog(true);
 		}
 
 		void OnFormationOrderSelected(int order)
@@ -842,9 +842,9 @@ namespace Garvetix.Game.Gui
 						haltInput.SubInputs.Add(MPRemoveCommandInput.ClearCommands(ship));
 					if (ship.Weapons.HasExplicitTargetsDisplayed)
 					{
-						// Direct-fire weapons are excluded here, so their explicit targets survive
-						// a halt.
-						foreach (var weapon in ship.Weapons.GetShipWideTargetableWeapons(includeDirectFire: false))
+						// Weapons are tested against their displayed targets, as the player sees
+						// them.
+						foreach (var weapon in ship.Weapons.GetShipWideTargetableWeapons(false))
 						{
 							if (weapon.ExplicitTargets.CurDisplayedTarget != null)
 								clearTargetsInput.Weapons.Add(weapon);

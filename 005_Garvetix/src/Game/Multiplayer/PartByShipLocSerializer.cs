@@ -41,7 +41,7 @@ namespace Garvetix.Game.Multiplayer
 			dest.Write(hasObj);
 			if (hasObj)
 			{
-				dest.Write(part.Ship.UniqueID);
+				part.Ship.UniqueID.WriteTo(dest);
 				dest.Write(part.Location);
 				// The rules ID is stored so that a read which finds a different part at that
 				// location is rejected.
@@ -59,7 +59,7 @@ namespace Garvetix.Game.Multiplayer
 			var hasObj = source.ReadBoolean();
 			if (hasObj)
 			{
-				var shipUID = source.ReadInt32();
+				var shipUID = ObjectID.ReadFrom(source);
 				var shipLoc = (IntVector2)source.ReadIntVector2();
 				var partRulesID = new ID<PartRules>(source.ReadString());
 				// Returns null if the ship is gone, no part occupies the location, or the part's

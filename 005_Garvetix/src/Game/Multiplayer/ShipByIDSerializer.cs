@@ -34,7 +34,7 @@ namespace Garvetix.Game.Multiplayer
 			bool isNull = ship == null;
 			dest.Write(!isNull);
 			if (!isNull)
-				dest.Write(ship.UniqueID);
+				ship.UniqueID.WriteTo(dest);
 		}
 
 		public bool CanRead(Type type)
@@ -48,7 +48,7 @@ namespace Garvetix.Game.Multiplayer
 			if (isNull)
 				return null;
 
-			int id = source.ReadInt32();
+			ObjectID id = ObjectID.ReadFrom(source);
 			// The ship must already exist in the reading simulation for its ID to resolve.
 			return _game.Sim.Ships.GetShipByID(id);
 		}

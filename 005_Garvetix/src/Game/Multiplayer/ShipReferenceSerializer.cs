@@ -32,7 +32,7 @@ namespace Garvetix.Game.Multiplayer
             bool isReference = ship != null;
             dest.Write(isReference);
             if (isReference)
-                dest.Write(ship.UniqueID);
+                ship.UniqueID.WriteTo(dest);
         }
 
         public bool CanRead(Type type) =>
@@ -46,7 +46,7 @@ namespace Garvetix.Game.Multiplayer
             {
                 // An ID with no matching ship resolves to whatever GetShipByID returns for a
                 // missing ship; callers check ExistsInSim before acting.
-                int shipID = source.ReadInt32();
+                ObjectID shipID = ObjectID.ReadFrom(source);
                 return _game.Sim.Ships.GetShipByID(shipID);
             }
             return null;

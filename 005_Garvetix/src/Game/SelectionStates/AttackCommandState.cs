@@ -68,7 +68,7 @@ namespace Garvetix.Game.SelectionStates
 				// Create a new attack command
 				if (command == null || command.Target != targetShip || _adjustingCurrentCommand)
 				{
-					command = new AttackCommand(ship, Game.AllocLocalCommandID(), targetShip, appendMode: false, walkInPerfectFormation: true);
+					command = new AttackCommand(ship, Game.AllocLocalCommandID(), targetShip, collisionAvoidance: shouldCommandCollisionAvoidance, isTentative: true, walkInPerfectFormation: true);
 					_adjustingCurrentCommand = false;
 				}
 

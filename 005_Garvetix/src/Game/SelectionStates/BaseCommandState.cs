@@ -285,11 +285,11 @@ internal abstract class BaseCommandState<TCommand> : BaseSelectionState
                 if (Inputs.Game.AppendSelection && !this.UseUpdateMode(ship))
                 {
                     ship.Commands.DrawCommandUnderlays(mouseLoc, uniformScale, pixelToWorldScale, false);
-                    command.DrawUnderlay(ship.Commands.NextDisplayedCommandOrigin, mouseLoc, this.Sim.Camera.UniformScale, pixelToWorldScale);
+                    command.DrawUnderlay(ship.Commands.NextDisplayedCommandOrigin, mouseLoc, this.Sim.Camera.UniformScale, pixelToWorldScale, widgetMode: false, isPending: true);
                 }
                 else
                 {
-                    command.DrawUnderlay(ship.WorldCenter, mouseLoc, this.Sim.Camera.UniformScale, pixelToWorldScale);
+                    command.DrawUnderlay(ship.WorldCenter, mouseLoc, this.Sim.Camera.UniformScale, pixelToWorldScale, widgetMode: false, isPending: true);
                 }
             }
             else
@@ -313,11 +313,11 @@ internal abstract class BaseCommandState<TCommand> : BaseSelectionState
                 if (Inputs.Game.AppendSelection && !this.UseUpdateMode(ship))
                 {
                     ship.Commands.DrawCommandOverlays(mouseLoc, uniformScale, pixelToWorldScale, false);
-                    command.DrawOverlay(ship.Commands.NextDisplayedCommandOrigin, mouseLoc, this.Sim.Camera.UniformScale, pixelToWorldScale);
+                    command.DrawOverlay(ship.Commands.NextDisplayedCommandOrigin, mouseLoc, this.Sim.Camera.UniformScale, pixelToWorldScale, widgetMode: false, isPending: true);
                 }
                 else
                 {
-                    command.DrawOverlay(ship.WorldCenter, mouseLoc, this.Sim.Camera.UniformScale, pixelToWorldScale);
+                    command.DrawOverlay(ship.WorldCenter, mouseLoc, this.Sim.Camera.UniformScale, pixelToWorldScale, widgetMode: false, isPending: true);
                 }
             }
             else

@@ -81,7 +81,7 @@ namespace Garvetix.Game.SelectionStates {
         private FocusNode _focus;
         private Ship _prevShip;
         private Direction? _rotOffset;
-        private int _rotOffsetShipID;
+        private ObjectID _rotOffsetShipID;
         private bool? _setRotOffset;
         private Vector2 _smoothedScreenMouseLoc;
         private Ship _hardTarget;
@@ -146,7 +146,7 @@ namespace Garvetix.Game.SelectionStates {
             Sim.Camera.ViewController.FocusChanged -= OnCameraFocusChanged;
             Sim.BeforeInput -= OnHandleHotkeys;
             _rotOffset = null;
-            _rotOffsetShipID = 0;
+            _rotOffsetShipID = default;
             _setRotOffset = null;
             _hardTarget = null;
             // Returns the camera focus to the ship itself, replacing the FocusNode, which stops
@@ -208,7 +208,7 @@ namespace Garvetix.Game.SelectionStates {
             } else {
                 Ship targetShip = GetClosestPotentialShipTarget(ship, Sim.WorldMouseLoc);
                 if(targetShip != null) {
-                    Color color = targetShip.CanBeDamagedBy(ship)
+                    Color color = targetShip.CanBeDamagedBy(ship, target: targetShip)
                                       ? Settings.GetCurrentEnemyColor()
                                       : Settings.GetCurrentNeutralColor();
                     float prevSoftThickness = Game.Rules.GameGui.DirectControlSoftTargetCircle.Thickness;
@@ -268,7 +268,7 @@ namespace Garvetix.Game.SelectionStates {
             }
             Ship target = GetClosestPotentialShipTarget(ourShip, worldMouseLoc);
             if(target != null && !target.IsJunk) {
-                if(target.CanBeDamagedBy(ourShip)) {
+                if(target.CanBeDamagedBy(ourShip, target: target)) {
                     return target;
                 }
             }

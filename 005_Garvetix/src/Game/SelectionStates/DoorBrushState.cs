@@ -128,8 +128,8 @@ class DoorBrushState : BaseBuildState
             // The color pulses between the two rule colors, timed from selection so each use
             // starts at the same phase.
             var color = Color.Lerp(
-                ref Rules.LegalDoorLocationColor1,
-                ref Rules.LegalDoorLocationColor2,
+                Rules.LegalDoorLocationColor1,
+                Rules.LegalDoorLocationColor2,
                 Mathx.Wave(App.Clock.Time - _timeSelected, Rules.LegalDoorLocationInterval));
             ship.Rules.DefaultDoor.DrawBlueprint(doorLoc.Center, 0, doorLoc.Orientation, color, true);
         }

@@ -54,13 +54,13 @@ internal class LocalFtlJumpState : BaseSelectionState
             switch (_restoreFocusTargets.Count)
             {
                 case 0:
-                    base.Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(_restoreCamLoc), centerIfBigger: false, resetZoom: false, addPadding: true, animated: false, moveImmediately: false, setAsInitialTarget: false, forceFillViewport: true, waitForTargetToPopulate: true);
+                    base.Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(_restoreCamLoc));
                     break;
                 case 1:
-                    base.Sim.Camera.ViewController.FocusOn(_restoreFocusTargets[0], centerIfBigger: false, resetZoom: false, addPadding: false, animated: true, moveImmediately: false, setAsInitialTarget: false, forceFillViewport: false, waitForTargetToPopulate: true);
+                    base.Sim.Camera.ViewController.FocusOn(_restoreFocusTargets[0]);
                     break;
                 default:
-                    base.Sim.Camera.ViewController.FocusOn(_restoreFocusTargets, resetZoom: false, moveImmediately: false, animated: true, clear: true);
+                    base.Sim.Camera.ViewController.FocusOn(_restoreFocusTargets, append: false);
                     break;
             }
             base.Sim.Camera.ViewController.FRTargetZoomScale = _restoreCamZoom;

@@ -5,7 +5,7 @@ using Halfling.Geometry;
 using Halfling.Pooling;
 using Halfling.Windows;
 using System.Linq;
-using Input = Garvetix.Input.Inputs;
+using Inputs = Garvetix.Input.Inputs;
 
 namespace Garvetix.Game.SelectionStates;
 
@@ -25,7 +25,7 @@ class MoveCommandState : BaseCommandState<Command>
     {
         base.DrawUnderlay();
         // Draw follow circles if follow is enabled
-        if (Input.Game.InvertCollisionAvoidance.IsDown == Settings.EnableCollisionAvoidance)
+        if (Inputs.Game.InvertCollisionAvoidance.IsDown == Settings.EnableCollisionAvoidance)
             return;
         // A set, so a target shared by several selected ships gets one circle.
         using var targetShipsSet = TempHashSet<Ship>.Alloc();
@@ -50,7 +50,7 @@ class MoveCommandState : BaseCommandState<Command>
 
     protected override void UpdatePendingCommand(Ship ship, ref Command command)
     {
-        var collisionAvoidance = !(Input.Game.InvertCollisionAvoidance.IsDown == Settings.EnableCollisionAvoidance);
+        var collisionAvoidance = !(Inputs.Game.InvertCollisionAvoidance.IsDown == Settings.EnableCollisionAvoidance);
         var target = collisionAvoidance ? GetTargetShip(ship) : null;
         if (target != null)
         {
@@ -97,5 +97,5 @@ class MoveCommandState : BaseCommandState<Command>
     }
 
     protected override bool ShouldKeepStateActive() =>
-        base.ShouldKeepStateActive() || Input.Game.Move.IsDown;
+        base.ShouldKeepStateActive() || Inputs.Game.Move.IsDown;
 }

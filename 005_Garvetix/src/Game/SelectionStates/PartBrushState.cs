@@ -9,6 +9,7 @@ using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Ships;
+using Garvetix.Ships.Doors;
 using Garvetix.Ships.Paint;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.UI;
@@ -128,6 +129,11 @@ internal class PartBrushState : BaseAddPartsState, TileBrush.IBrushable
 		_mouseLocOffset = mouseLocOffset;
 		_allowBrushes = allowBrushes;
 		_grabbedPartLoc = grabbedPartLoc;
+		// The grabbed part is taken off by the first placement only.
+		if (grabbedPartLoc.HasValue)
+		{
+			Executed += (_, _) => _grabbedPartLoc = null;
+		}
 		ImageButton imageButton = new ImageButton(Rules.RotateLeftSprite, WidgetRules.Instance.HudImageButton);
 		IntVector2 size = new IntVector2(50, 50);
 		imageButton.Size = size;
@@ -201,6 +207,74 @@ internal class PartBrushState : BaseAddPartsState, TileBrush.IBrushable
 	protected override bool CanEdit(Ship ship)
 	{
 		return ship.Rules == Part.ShipRules;
+	}
+
+	protected override IntVector2? GrabbedPartLoc => _grabbedPartLoc;
+
+	/// <summary>
+	/// A single part sits centred on the cursor (plus the grab offset); a brush places one at each
+	/// of its tiles, from the press tile (or, in append mode, the end of the last shape) to the
+	/// cursor tile in drag mode. The set is rebuilt only when one of those changes.
+	/// </summary>
+	protected override bool UpdateAddedParts(Ship ship, Vector2 shipMouseLoc, HashSet<(PartInfo Part, PartMetadata Metadata)> parts, HashSet<DoorInfo> doors, bool force, out string cursorText)
+	{
+		TileBrush? brush = IsBrushCompatible ? _buildModeProvider.Brush : null;
+		IntVector2 partLoc;
+		if (brush != null)
+		{
+			partLoc = Ship.GetCellFromShipLoc(shipMouseLoc + brush.CursorOffset);
+		}
+		else
+		{
+			Vector2 loc = shipMouseLoc + _mouseLocOffset - (Vector2)Part.GetSize(_partRot) / 2f;
+			partLoc = new IntVector2((int)Mathx.Round(loc.X), (int)Mathx.Round(loc.Y));
+		}
+
+		// The shape starts where the press was; while the button is up it follows the cursor.
+		if (Inputs.Game.UseTool.WasPressed || !_isPressed)
+		{
+			_startPartLoc = Inputs.Design.AppendShapeMode && _appendStartPartLoc.HasValue ? _appendStartPartLoc.Value : partLoc;
+		}
+		// The end of a finished shape is where an appended one starts.
+		if (Inputs.Game.UseTool.WasReleased)
+		{
+			_appendStartPartLoc = partLoc;
+		}
+
+		bool restrictShapeMode = Inputs.Design.RestrictShapeMode;
+		if (force || partLoc != _prevPartLoc || _startPartLoc != _prevStartPartLoc || brush != _prevBrush || restrictShapeMode != _prevRestrictShapeMode)
+		{
+			_prevPartLoc = partLoc;
+			_prevStartPartLoc = _startPartLoc;
+			_prevBrush = brush;
+			_prevRestrictShapeMode = restrictShapeMode;
+			_cursorText = null;
+			parts.Clear();
+			doors.Clear();
+			if (brush != null)
+			{
+				using (var tiles = TempList<IntVector2>.Alloc())
+				using (TempStringBuilder.Alloc(out var builder))
+				{
+					brush.GetTiles(brush.UseDragMode ? _startPartLoc : partLoc, partLoc, tiles, ship, this, builder);
+					foreach (IntVector2 tile in tiles)
+					{
+						parts.Add((new PartInfo(Part, tile, _partRot), _metadata));
+					}
+					if (builder.Length > 0)
+					{
+						_cursorText = builder.ToString();
+					}
+				}
+			}
+			else
+			{
+				parts.Add((new PartInfo(Part, partLoc, _partRot), _metadata));
+			}
+		}
+
+		cursorText = _cursorText;
+		return parts.Count > 0;
 	}
 
 	private void OnRotateLeftClicked(object? sender, EventArgs e)

@@ -43,7 +43,7 @@ internal class RemovePartState(
 
     protected override void DrawOverlayImpl()
     {
-        var ship = this.Sim.PlayerInput.GetSingleSelectedShip( includeAllies: true );
+        var ship = this.Sim.PlayerInput.GetSingleSelectedShip( forBuild: true );
         if ( ship == null)
         {
             this._lastHoverPart = null;
@@ -161,7 +161,7 @@ internal class RemovePartState(
             : ship.BlueprintDoors.GetDoorUnderWorldPoint( this.Sim.WorldMouseLoc );
 
         var localMouseLoc = ship.TransformPointFromWorld( this.Sim.WorldMouseLoc );
-        var mouseTileLoc = this.GetPartLoc( localMouseLoc, IntVector2.One );
+        var mouseTileLoc = GetPartLoc( localMouseLoc, IntVector2.One );
 
         // A door press keeps door mode until release, even if the cursor leaves the door;
         // blueprintDoor can then be null and the tooltip is cleared.

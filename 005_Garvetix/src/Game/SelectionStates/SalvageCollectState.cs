@@ -635,7 +635,7 @@ namespace Garvetix.Game.SelectionStates {
 		void GetPartsToSalvage(List<Part> parts, RotRect worldSelectionRect, bool allowSalvageOwnShip) {
 			bool hasSalvageWeapons = Sim.PlayerInput.SelectedCrewCommandableShips.Any(s => s.Weapons.HasOperationalSalvageWeapons);
 			using (var shipsWithinLocalPlayerSite = TempList<Ship>.Alloc()) {
-				Sim.Ships.FindIntersectingWith(worldSelectionRect, shipsWithinLocalPlayerSite, s => {
+				Sim.Ships.FindIntersectingWith(worldSelectionRect, usePhysicsLocation: false, shipsWithinLocalPlayerSite, s => {
 					// Without the own-ship override, only attackable, unselected junk ships count.
 					return s.IsWithinSightOfLocalPlayer && (allowSalvageOwnShip || (s.CanBeAttackedByLocalPlayer && s.IsJunk && !s.IsSelected));
 				});
@@ -654,7 +654,7 @@ namespace Garvetix.Game.SelectionStates {
 
 		void GetSalvagedPartsToCancel(List<Part> parts, RotRect worldSelectionRect) {
 			using (var shipsWithinLocalPlayerSite = TempList<Ship>.Alloc()) {
-				Sim.Ships.FindIntersectingWith(worldSelectionRect, shipsWithinLocalPlayerSite);
+				Sim.Ships.FindIntersectingWith(worldSelectionRect, usePhysicsLocation: false, shipsWithinLocalPlayerSite);
 				foreach (var s in shipsWithinLocalPlayerSite) {
 					s.Parts.FindIntersectsWithWorldShape(worldSelectionRect, parts, p => {
 						return Sim.PlayerInput.SelectedCrewCommandableShips.Any(s => s.Resources.IsSalvaging(p, MPValueType.Displayed));

@@ -29,7 +29,7 @@ class TargetWeaponsState : BaseSelectionState
                 // target.
                 Sim.PlayerInput.GetSelectedWeapons(weapons, w => IsWeaponValidForTarget(w, target));
 
-                var eventData = new MPEnqueueTargetsInput(appendSelection: Inputs.Game.AppendSelection);
+                var eventData = new MPEnqueueTargetsInput(append: Inputs.Game.AppendSelection, playLocalSound: true);
                 foreach (var weapon in weapons)
                     eventData.Targets.Add((weapon, new(weapon, target, Game.AllocLocalTargetID())));
 

@@ -20,11 +20,20 @@ internal abstract class GalaxySpawner
     [Serialize(Optional = true), Editable]
     public float SpawnChance = 1.0f;
 
-    protected GalaxySpawner(GenericSerialReader reader)
+    /// <summary>
+    /// For spawners without a reading constructor, whose members the serializer fills after
+    /// creating them.
+    /// </summary>
+    protected GalaxySpawner()
     {
         // Only valid while the owning GalaxyGenerator's constructor is reading, since that is
         // where the custom object is set.
         Generator = SerialState.CurrentOperation.GetCustomObject<GalaxyGenerator>();
+    }
+
+    protected GalaxySpawner(GenericSerialReader reader)
+        : this()
+    {
         reader.ReflectiveRead(this);
     }
 

@@ -122,7 +122,7 @@ internal class ColorRamp: IEditable
 
 			object IEditable.OnEditorGui(QuickGui gui, EditorFactory ef, System.Reflection.MemberInfo member, string curPath, EditorFlags flags)
 			{
-				return ef.OnEditorGui(gui, member, this, curPath, flags, false, expand:true);
+				return ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
 			}
 		}
 

@@ -195,7 +195,7 @@ namespace Garvetix.Generators.Simulation;
         [GenericConstructor]
         protected ShipSpawner(GenericSerialReader reader, ProgressTracker pt)
         {
-	        reader.ReadContent(this, pt: pt);
+	        reader.ReadContent(this, progressTracker: pt);
 	        
 	        // Exactly one of Ship, Ships or ShipCriteria is used, checked in that order. A list
 	        // given as Ships must not be empty.

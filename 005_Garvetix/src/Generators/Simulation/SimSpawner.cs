@@ -7,7 +7,6 @@ using Garvetix.Game;
 using Garvetix.Localization;
 using Garvetix.Modes.Career;
 using Garvetix.Modes.Career.Map;
-using Garvetix.Doodads;
 using Garvetix.Ships;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Stasis;

@@ -6,7 +6,6 @@ using Garvetix.Factions;
 using Garvetix.Game;
 using Garvetix.Localization;
 using Garvetix.Modes.Career.Map;
-using Garvetix.Doodads;
 using Garvetix.Ships;
 using Garvetix.Simulation;
 using Garvetix.Simulation.Stasis;

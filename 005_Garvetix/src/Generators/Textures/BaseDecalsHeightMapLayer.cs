@@ -200,7 +200,7 @@ namespace Garvetix.Generators.Textures
 
             object IEditable.OnEditorGui(QuickGui gui, EditorFactory ef, MemberInfo member, string curPath, EditorFlags flags)
             {
-                return ef.OnEditorGui(gui, member, this, curPath, flags, false, true);
+                return ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
             }
         }
 
@@ -213,7 +213,7 @@ namespace Garvetix.Generators.Textures
         {
             // Sorting waits until the mouse button is up, so a row does not jump to a new place
             // while its Position is being dragged.
-            ef.OnEditorGui(gui, member, this, curPath, flags, false, true);
+            ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
 
             // Sort every once-in-a-while to allow editing the probability ramp table.
             if (!App.Mouse.LeftButton && gui.Phase == QuickGuiPhase.PostScene)

@@ -111,7 +111,7 @@ internal abstract partial class BaseDecalsTextureLayer<TDecal> : TextureLayer, I
 	object IEditable.OnEditorGui(QuickGui gui, EditorFactory ef, System.Reflection.MemberInfo member,
 		string curPath, EditorFlags flags)
 	{
-		ef.OnEditorGui(gui, member, this, curPath, flags, canGetInfoBlock: false, addMargin: true);
+		ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
 		// Sorting waits until the mouse button is up at the end of the GUI pass, so a point being
 		// dragged does not jump to a new index partway through the edit.
 		if (!App.Mouse.LeftButton && gui.Phase == QuickGuiPhase.End)
@@ -258,7 +258,7 @@ internal abstract partial class BaseDecalsTextureLayer<TDecal> : TextureLayer, I
 		readonly object IEditable.OnEditorGui(QuickGui gui, EditorFactory ef, System.Reflection.MemberInfo member,
 			string curPath, EditorFlags flags)
 		{
-			return ef.OnEditorGui(gui, member, this, curPath, flags, canGetInfoBlock: false, addMargin: true);
+			return ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
 		}
 
 		#endregion

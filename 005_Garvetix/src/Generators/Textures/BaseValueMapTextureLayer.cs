@@ -62,7 +62,7 @@ namespace Garvetix.Generators.Textures
 
             object IEditable.OnEditorGui(QuickGui gui, EditorFactory ef, MemberInfo member, string curPath, EditorFlags flags)
             {
-                return ef.OnEditorGui(gui, member, this, curPath, flags, false, true);
+                return ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
             }
         }
 
@@ -214,7 +214,7 @@ namespace Garvetix.Generators.Textures
         {
             // Sorting waits for mouse release so a stop does not reorder while its Position is
             // being dragged.
-            ef.OnEditorGui(gui, member, this, curPath, flags, false, true);
+            ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
 
             // Sort every once-in-a-while to allow editing the color ramp table.
             if (!App.Mouse.LeftButton && gui.Phase == QuickGuiPhase.PostScene)

@@ -95,10 +95,10 @@ abstract class HeightMapLayer
 				destH = h;
 				break;
 			case HeightMapLayerBlendMode.Min:
-				destH = Min(sourceH, h);
+				destH = Mathx.Min(sourceH, h);
 				break;
 			case HeightMapLayerBlendMode.Max:
-				destH = Max(sourceH, h);
+				destH = Mathx.Max(sourceH, h);
 				break;
 			default:
 				throw new NotSupportedException($"Unknown heightmap BlendMode '{this.BlendMode}'.");
@@ -107,12 +107,12 @@ abstract class HeightMapLayer
 		// Opacity is weighted by the cell's existing height, not the new one. With InRange 0..1
 		// and a source height of 0.25 the factor is 0.25, so Opacity 0.8 becomes 0.2.
 		var opacity = this.Opacity;
-		opacity *= InverseLerp(this.OpacityInRange, sourceH);
-		opacity *= 1 - InverseLerp(this.OpacityOutRange, sourceH);
+		opacity *= Mathx.InverseLerp(this.OpacityInRange, sourceH);
+		opacity *= 1 - Mathx.InverseLerp(this.OpacityOutRange, sourceH);
 
 		// Opacity 0 leaves the source height, opacity 1 takes the full blended value, and anything
 		// between mixes the two linearly.
-		destH = Lerp(sourceH, destH, opacity);
+		destH = Mathx.Lerp(sourceH, destH, opacity);
 
 		heightmap[x, y] = destH;
 	}
@@ -169,21 +169,21 @@ class PerlinDistortionHeightMapLayer : HeightMapLayer
 				var xx = distortedU * copy.Width;
 				var yy = distortedV * copy.Height;
 
-				var x0 = Floor(xx);
-				var y0 = Floor(yy);
+				var x0 = Mathx.Floor(xx);
+				var y0 = Mathx.Floor(yy);
 				// Wrap makes the source tile, so distortion that pushes past an edge samples from
 				// the opposite side.
-				var x1 = Wrap((int)x0, copy.Width);
-				var y1 = Wrap((int)y0, copy.Height);
+				var x1 = Mathx.Wrap((int)x0, copy.Width);
+				var y1 = Mathx.Wrap((int)y0, copy.Height);
 				// The modulo wraps the right and bottom neighbours: on a width of 64, x1 = 63
 				// pairs with x2 = 0.
 				var x2 = (x1 + 1) % copy.Width;
 				var y2 = (y1 + 1) % copy.Height;
 
 				// Bilinear sample: xx - x0 and yy - y0 are the fractional parts, each in [0, 1).
-				var val = Lerp(
-					Lerp(copy[x1, y1], copy[x2, y1], xx - x0),
-					Lerp(copy[x1, y2], copy[x2, y2], xx - x0),
+				var val = Mathx.Lerp(
+					Mathx.Lerp(copy[x1, y1], copy[x2, y1], xx - x0),
+					Mathx.Lerp(copy[x1, y2], copy[x2, y2], xx - x0),
 					yy - y0);
 
 				this.ApplyValue(val, heightmap, x, y);
@@ -253,10 +253,10 @@ class SwirlHeightMapLayer : BaseDecalsHeightMapLayer<Rect>
 		if (dist >= 1)
 			return source[tdX, tdY];
 
-		var angle = this.SwirlAmount * Pow(1 - dist, this.SwirlExponent);
+		var angle = this.SwirlAmount * Mathx.Pow(1 - dist, this.SwirlExponent);
 		var from = decal.Center + offset.RotateAroundOrigin(angle);
-		var x = Wrap((int)Floor(from.X), heightmap.Width);
-		var y = Wrap((int)Floor(from.Y), heightmap.Height);
+		var x = Mathx.Wrap((int)Mathx.Floor(from.X), heightmap.Width);
+		var y = Mathx.Wrap((int)Mathx.Floor(from.Y), heightmap.Height);
 		return source[x, y];
 	}
 
@@ -368,8 +368,8 @@ class RemapRangeHeightMapLayer : HeightMapLayer
 
 				// Unclamped, a height of 1.5 with InputRange 0..1 maps to 1.5, and with
 				// OutputRange 0..2 becomes 3.
-				var localH = this.ClampInputValue ? InverseLerp(this.InputRange, h) : UnclampedInverseLerp(this.InputRange, h);
-				h = this.ClampOutputValue ? Lerp(this.OutputRange, localH) : UnclampedLerp(this.OutputRange, localH);
+				var localH = this.ClampInputValue ? Mathx.InverseLerp(this.InputRange, h) : Mathx.UnclampedInverseLerp(this.InputRange, h);
+				h = this.ClampOutputValue ? Mathx.Lerp(this.OutputRange, localH) : Mathx.UnclampedLerp(this.OutputRange, localH);
 
 				this.ApplyValue(h, heightmap, x, y);
 			}

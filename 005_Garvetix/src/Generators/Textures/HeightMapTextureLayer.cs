@@ -56,10 +56,10 @@ class HeightMapTextureLayer : BaseValueMapTextureLayer<Fast2DArray<float>>
 		if (heightmap is null || heightmap.Width == 0 || heightmap.Height == 0)
 			return 0;
 
-		var hx = Clamp((int)((long)x * heightmap.Width / textureSize.X), 0, heightmap.Width - 1);
-		var hy = Clamp((int)((long)y * heightmap.Height / textureSize.Y), 0, heightmap.Height - 1);
+		var hx = Mathx.Clamp((int)((long)x * heightmap.Width / textureSize.X), 0, heightmap.Width - 1);
+		var hy = Mathx.Clamp((int)((long)y * heightmap.Height / textureSize.Y), 0, heightmap.Height - 1);
 		var h = heightmap[hx, hy];
-		return exponent == 1f ? h : Sign(h) * Pow(Abs(h), exponent);
+		return exponent == 1f ? h : Mathx.Sign(h) * Mathx.Pow(Mathx.Abs(h), exponent);
 	}
 }
 

@@ -66,8 +66,8 @@ class PerlinDistortionTextureLayer : TextureLayer
 				var xx = distortedU * copy.PixelSize.X;
 				var yy = distortedV * copy.PixelSize.Y;
 
-				var x0 = Floor(xx);
-				var y0 = Floor(yy);
+				var x0 = Mathx.Floor(xx);
+				var y0 = Mathx.Floor(yy);
 				int x1, y1, x2, y2;
 
 				// With Wrap off, the coordinates are clamped, so distortion past an edge repeats
@@ -81,12 +81,12 @@ class PerlinDistortionTextureLayer : TextureLayer
 				}
 				else
 				{
-					x1 = Clamp((int)x0, 0, copy.PixelSize.X - 1);
-					y1 = Clamp((int)y0, 0, copy.PixelSize.Y - 1);
+					x1 = Mathx.Clamp((int)x0, 0, copy.PixelSize.X - 1);
+					y1 = Mathx.Clamp((int)y0, 0, copy.PixelSize.Y - 1);
 					// At the last column x2 clamps to the same pixel as x1, so the lerp just
 					// returns that pixel.
-					x2 = Clamp(x1 + 1, 0, copy.PixelSize.X - 1);
-					y2 = Clamp(y1 + 1, 0, copy.PixelSize.Y - 1);
+					x2 = Mathx.Clamp(x1 + 1, 0, copy.PixelSize.X - 1);
+					y2 = Mathx.Clamp(y1 + 1, 0, copy.PixelSize.Y - 1);
 				}
 
 				// Only layer 0 of the copy is sampled, interpolated as integer colour before it is

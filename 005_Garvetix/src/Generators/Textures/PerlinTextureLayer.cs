@@ -80,7 +80,7 @@ internal class PerlinTextureLayer : TextureLayer, IEditable
 	object IEditable.OnEditorGui(QuickGui gui, EditorFactory ef, System.Reflection.MemberInfo member,
 		string curPath, EditorFlags flags)
 	{
-		ef.OnEditorGui(gui, member, this, curPath, flags, canGetInfoBlock: false, addMargin: true);
+		ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
 		// Sorting waits until the mouse button is up at the end of the GUI pass, so a point being
 		// dragged does not change index mid-drag.
 		if (!App.Mouse.LeftButton && gui.Phase == QuickGuiPhase.End)
@@ -205,7 +205,7 @@ internal class PerlinTextureLayer : TextureLayer, IEditable
 		readonly object IEditable.OnEditorGui(QuickGui gui, EditorFactory ef,
 			System.Reflection.MemberInfo member, string curPath, EditorFlags flags)
 		{
-			return ef.OnEditorGui(gui, member, this, curPath, flags, canGetInfoBlock: false, addMargin: true);
+			return ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
 		}
 
 		#endregion

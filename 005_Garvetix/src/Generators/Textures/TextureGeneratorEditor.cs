@@ -32,7 +32,7 @@ namespace Garvetix.Generators.Textures {
         private Vector2 _scroll;
         private string _defaultSavePath;
 
-        public TextureGeneratorEditor() : base() {
+        public TextureGeneratorEditor() : base(null) {
             RootWidget = new LayoutBox() {
                 AnchorRect = AnchorPresets.Fill,
                 NineSlice = { SelfActive = false, Flags = NineSliceFlags.None, Borders = new Borders(0) },
@@ -158,7 +158,7 @@ namespace Garvetix.Generators.Textures {
             gui.EmptySpace(24);
             using (gui.ScrollRegion(LayoutAlgorithms.StretchTopToBottom, ref _scroll, QuickWidgetModifiers.PercentileRect(0, 0, 100, 100), QuickWidgetModifiers.DisableAutoWidth, QuickWidgetModifiers.DisableAutoHeight)) {
                 using (gui.InlineLabelLayout("Texture Size")) {
-                    _size = _size.OnEditorGui(gui, _ef);
+                    _size = _ef.OnEditorGui(gui, value: _size, labeled: false);
                 }
                 // Passing the editable generator directly means edits apply to _gen immediately,
                 // and the next loop pass picks them up.

@@ -255,11 +255,11 @@ internal class GameplaySettingsTab : SettingsTab
 		aimAssist.Height = 32f;
 		aimAssist.IsSelected = _directControlAimAssist;
 		directControlBox.AddChild(aimAssist);
-		// Registers aimAssist under enableWeapons' selection controller with selected: true, so aim
+		// Registers aimAssist under enableWeapons' selection controller, on while selected, so aim
 		// assist follows the weapons toggle's selection state. Only the widget is affected.
 		// _directControlAimAssist keeps its last value and ApplySettings writes it back even while
 		// weapons are off.
-		enableWeapons.ComponentToggles[aimAssist] = new SelectionStateToggle(enableWeapons.SelectionController, selected: true);
+		enableWeapons.ComponentToggles[aimAssist] = new SelectionStateToggle(enableWeapons.SelectionController, true);
 		aimAssist.SelectionChanged += delegate
 		{
 			_directControlAimAssist = aimAssist.IsSelected;

@@ -101,7 +101,7 @@ namespace Garvetix.Modes.Bounty
 		{
 			foreach (Ship ship in _targetShips)
 				if (ship?.Game == Game)
-					Sim.Ships.Remove(ship);
+					Sim.Ships.Remove(ship, dispose: true, handleLostShip: false);
 		}
 
 		public void Update(out bool completed)
@@ -197,12 +197,12 @@ namespace Garvetix.Modes.Bounty
 			if (rules.DesignedShip != null)
 			{
 				using Ship bps = rules.DesignedShip.LoadShipBlueprints();
-				ship = Ship.CloneFromBlueprints(bps, Rules.BountyShipPlayerIndex, methodGroupsInScriptsAsInitial: true);
+				ship = Ship.CloneFromBlueprints(bps, Rules.BountyShipPlayerIndex, cloneAesthetics: true, blueprintsOnly: false, initializeToMax: true);
 			}
 			else if (rules.RandomShip != null)
 			{
 				ship = new Ship(rules.RandomShip.ShipRules, rules.RandomShip.ShipName, Rules.BountyShipPlayerIndex);
-				rules.RandomShip.GenerateShipInstantly(ship, rand, efficientlySortArcVertices: true);
+				rules.RandomShip.GenerateShipInstantly(ship, rand, initializeToMax: true);
 			}
 			else
 				throw new InvalidOperationException("Bounty specified neither a designed ship nor a random ship.");

@@ -181,7 +181,7 @@ internal partial class BountyGameModeManager : GameModeManager {
     }
 
     public override void FinishInitNewGame() {
-        Ship ship = Ship.CloneFromBlueprints(_starterShip.LoadShipBlueprints(), Game.LocalPlayerIndex);
+        Ship ship = Ship.CloneFromBlueprints(_starterShip.LoadShipBlueprints(), Game.LocalPlayerIndex, cloneAesthetics: true, blueprintsOnly: false, initializeToMax: true);
         ship.WorldCenter = Vector2.Zero;
         // The ship spawns at the origin and joins control group 0.
         Sim.Ships.Add(ship, false, true);
@@ -442,7 +442,7 @@ internal partial class BountyGameModeManager : GameModeManager {
 
     private async void OnBuyShipClicked(object sender, EventArgs e) {
         if (await ShipLibraryDialog.Show(ShipDialogMode.Buy, null, 0, Game.LocalPlayerSpendableMoney) is string shipFullName) {
-            Ship ship = Ship.TryLoad(shipFullName);
+            Ship ship = Ship.TryLoad(shipFullName, showErrorDialog: true);
             if (ship == null) {
                 return;
             }

@@ -192,7 +192,7 @@ namespace Garvetix.Modes.Bounty
       shipBox.AddChild( shipMenu );
 
       // The library dialog gets the current starting money so it can judge affordability.
-      shipMenu.AddItem( Strings.KeyString( "BountyModeConfig/LoadShip" ), null, clicked: async ( _, _ ) =>
+      shipMenu.AddItem( Strings.KeyString( "BountyModeConfig/LoadShip" ), null, onClick: async ( _, _ ) =>
       {
         var difficulty = _difficultyBinding.GetDataForWidget(_difficulty.ListBox.SelectedWidget);
         if (await ShipLibraryDialog.Show( ShipDialogMode.Buy, maxCost: difficulty.StartingMoney ) is {} filepath)
@@ -263,7 +263,7 @@ namespace Garvetix.Modes.Bounty
       // returns false.
       var startMoney = difficultyBounty.StartingMoney - _shipCost;
       if (_customShip == null) {
-        var description = Strings.GetText( Rules.StarterShips[_shipIndex].DescriptionKey );
+        var description = Rules.StarterShips[_shipIndex].DescriptionKey.Text;
         _shipDescription.Text = Strings.FormatText( "BountyModeConfig/ShipInfoFmt", shipName, description, startMoney.ToXmlMoneyString() );
       }
       else {

@@ -146,10 +146,10 @@ internal class BountySimModeManager : SimModeManager
 			
 			using var shipsInCircle = TempList<Ship>.Alloc();
 			Sim.Ships.FindIntersectingWith(circle,
-				notSignificant:true,
-				addTo:shipsInCircle,
-				onlyIndexed: true,
-				delegate(Ship s)
+				usePhysicsLocation: false,
+				shipsInCircle,
+				approximate: false,
+				condition: delegate(Ship s)
 				{
 					return s.IsEnemiesWith(ship)
 							 && s.Weapons.LastWeaponFireTime + DifficultyRules.EnemyCombatNoBuildDuration >= Sim.LogicalTime;
@@ -422,8 +422,8 @@ internal class BountySimModeManager : SimModeManager
 		// If none of the bounty ships are valid, all ships will get the command (this is allowed).
 		var formationInput = formation.MakeFormationInput(shipsInFleet,
 			() => Game.AllocGlobalCommandID(true),
-			requireLeader:true,
-			repairIfNoLeader:false);
+			collisionAvoidance: true,
+			playSound: false);
 		formationInput.Execute(Game, -1, MessengerID.Zero, true);
 		
 		// After executing the formation, ensure the ships are exactly where they should be before they get to the next update.

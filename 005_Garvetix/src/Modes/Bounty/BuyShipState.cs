@@ -50,7 +50,7 @@ namespace Garvetix.Modes.Bounty {
       // distance of the ship's edge, not its center.
       c = new Circle(c.Center, c.Radius + ((BountyGameModeManager)Game.Mode).DifficultyRules.EnemyCombatNoBuildRadius);
       using(var ships = TempList<Ship>.Alloc()) {
-        Sim.Ships.FindIntersectingWith(c, ships, true, s => s.IsEnemiesWithLocalPlayer && s.IsSignificant);
+        Sim.Ships.FindIntersectingWith(c, usePhysicsLocation: false, ships, approximate: true, condition: s => s.IsEnemiesWithLocalPlayer && s.IsSignificant);
         return ships.Count > 0;
       }
     }

@@ -1778,7 +1778,7 @@ namespace Garvetix.Modes.Career
 				{
 					if (player.PlayerID != Game.NetManager.LocalPlayerID)
 					{
-						shipsMenu.AddItem(player.Name, onClicked:  async (_, _) =>
+						shipsMenu.AddItem(player.Name, onClick: async (_, _) =>
 						{
 							if (!Inputs.General.SuppressConfirmation)
 							{
@@ -1811,7 +1811,7 @@ namespace Garvetix.Modes.Career
 						if (player.PlayerID != Game.NetManager.LocalPlayerID)
 						{
 							transferSubcategory.AddItem(player.Name,
-								onClicked: async (_, _) =>
+								onClick: async (_, _) =>
 								{
 									var dialog = new TwoButtonTextEntryDialog(
 										Strings.FormatText("CareerMode/TransferMoneyFmt", player.Name), 0.ToString(),

@@ -131,8 +131,8 @@ internal class CareerMPModeConfigGui : MPModeConfigGui
 		layoutBox.AddChild(_loadGameNameLbl);
 		// Only the host may send the loaded-game name. Clients can only display it.
 		_setLoadGameNameRpc = gameInfo.RpcManager.RegisterRpc<string>(SetLoadGameName, "SetLoadGameName", TransmitMode.Accumulated, 0, RpcAccessibility.FromHostOnly);
-		WeakEventHandler.Subscribe(gameInfo, "PlayerAdded", OnPlayerAdded, subscribeOnce: false);
-		WeakEventHandler.Subscribe(gameInfo, "PlayerRemoved", OnPlayerRemoved, subscribeOnce: false);
+		WeakEventHandler.Subscribe<IGameInfo, PlayerEventArgs>(gameInfo, "PlayerAdded", OnPlayerAdded, allowNonPublic: false);
+		WeakEventHandler.Subscribe<IGameInfo, PlayerEventArgs>(gameInfo, "PlayerRemoved", OnPlayerRemoved, allowNonPublic: false);
 		// Players already in the lobby are replayed through OnPlayerAdded so they get TeamChanged
 		// subscriptions too.
 		foreach (IPlayerInfo player in gameInfo.Players)
@@ -329,7 +329,7 @@ internal class CareerMPModeConfigGui : MPModeConfigGui
 		}
 		// Settings are sent as indices into the rule arrays, so those arrays must keep the same
 		// order on every machine.
-		return new CareerInit(players, Array.IndexOf(Rules.MapSizes, _mapSize.Value), Array.IndexOf(Rules.CombatDifficultyLevels, _combatDifficulty.Value), Array.IndexOf(Rules.EconDifficultyLevels, _econDifficulty.Value), Array.IndexOf(Rules.CrewScarcityLevels, _crewScarcity.Value), _disableCrewConstruction.Value, _disableExploration.Value, _disableSalvaging.Value, _disableNebulas.Value, _galaxySeed.Value);
+		return new CareerInit(players, Array.IndexOf(Rules.MapSizes, _mapSize.Value), Array.IndexOf(Rules.CombatDifficultyLevels, _combatDifficulty.Value), Array.IndexOf(Rules.EconDifficultyLevels, _econDifficulty.Value), Array.IndexOf(Rules.CrewScarcityLevels, _crewScarcity.Value), _disableCrewConstruction.Value, _disableExploration.Value, _disableSalvaging.Value, _disableNebulas.Value, _galaxySeed.Value, starterShip: null);
 	}
 
 	public override void OnPushed()
@@ -362,7 +362,7 @@ internal class CareerMPModeConfigGui : MPModeConfigGui
 		// Falls back to the class name when the attribute has no TypeName. The dialog filter and
 		// the header check both compare against this string.
 		string mode = typeof(CareerGameModeManager).GetCustomAttribute<SerialDerivedTypeAttribute>(inherit: false).TypeName ?? "CareerGameModeManager";
-		if (await LoadSaveGameDialog.Show(LoadSaveGameDialogMode.Load, showOtherFileTypes: false, null, (string m) => m == mode) is string text)
+		if (await LoadSaveGameDialog.Show(LoadSaveGameDialogMode.Load, null, (string m) => m == mode) is string text)
 		{
 			GameSaveHandler.SaveHeaderInfo headerInfo = GameRoot.GetHeaderInfo(text);
 			// The header is checked again so that a save from a different mode cannot be loaded.
@@ -401,13 +401,13 @@ internal class CareerMPModeConfigGui : MPModeConfigGui
 		InvokeShipAssignabilityChanged();
 		// Subscriptions are weak, so this panel does not keep players alive. Unsubscribing on
 		// removal avoids duplicate handlers.
-		WeakEventHandler.Subscribe(e.Player, "TeamChanged", OnPlayerTeamChanged, subscribeOnce: false);
+		WeakEventHandler.Subscribe<IPlayerInfo, EventArgs>(e.Player, "TeamChanged", OnPlayerTeamChanged, allowNonPublic: false);
 	}
 
 	private void OnPlayerRemoved(object sender, PlayerEventArgs e)
 	{
 		InvokeShipAssignabilityChanged();
-		WeakEventHandler.Unsubscribe(e.Player, "TeamChanged", OnPlayerTeamChanged);
+		WeakEventHandler.Unsubscribe<IPlayerInfo, EventArgs>(e.Player, "TeamChanged", OnPlayerTeamChanged);
 	}
 
 	private void OnPlayerTeamChanged(object sender, EventArgs e)

@@ -367,7 +367,7 @@ internal class CareerModeSettingsTab : SettingsTab
 		// The initial selection comes from the mode's current rules object, not from
 		// _combatDifficulty, which is what the binding maps to a widget.
 		combatDiff.SelectedWidget = combatDiffBinding.GetWidgetForData(_mode.CombatDifficulty);
-		layoutBox.AddChild(combatDiff.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/CombatDifficulty"), 45f, 32f, inline: false));
+		layoutBox.AddChild(combatDiff.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/CombatDifficulty"), 45f, 32f));
 		combatDiff.ListBox.SelectionManager.WidgetSelected += delegate
 		{
 			// The handler stores only the ID; nothing is sent until ApplySettings.
@@ -386,12 +386,12 @@ internal class CareerModeSettingsTab : SettingsTab
 			}
 		});
 		econDiff.SelectedWidget = econDiffBinding.GetWidgetForData(_mode.EconDifficulty);
-		layoutBox.AddChild(econDiff.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/EconDifficulty"), 45f, 32f, inline: false));
+		layoutBox.AddChild(econDiff.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/EconDifficulty"), 45f, 32f));
 		econDiff.ListBox.SelectionManager.WidgetSelected += delegate
 		{
 			_econDifficulty = econDiffBinding.GetDataForWidget(econDiff.SelectedWidget).ID;
 		};
-		LayoutBox layoutBox2 = CreateCategoryBox(page, Strings.KeyString("CareerModeConfig/Advanced"), separatorAbove: false);
+		LayoutBox layoutBox2 = CreateCategoryBox(page, Strings.KeyString("CareerModeConfig/Advanced"));
 		Label content = new Label
 		{
 			TextProvider = Strings.KeyString("CareerModeConfig/AdvancedInfo"),
@@ -418,7 +418,7 @@ internal class CareerModeSettingsTab : SettingsTab
 			}
 		});
 		crewScarcity.SelectedWidget = crewScarcityBinding.GetWidgetForData(_mode.CrewScarcity);
-		layoutBox2.AddChild(crewScarcity.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/CrewScarcity"), 45f, 32f, inline: false));
+		layoutBox2.AddChild(crewScarcity.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/CrewScarcity"), 45f, 32f));
 		crewScarcity.ListBox.SelectionManager.WidgetSelected += delegate
 		{
 			_crewScarcity = crewScarcityBinding.GetDataForWidget(crewScarcity.SelectedWidget).ID;
@@ -512,12 +512,14 @@ internal class CareerModeSettingsTab : SettingsTab
 			layoutBox2.AddChild(galaxySeed);
 			galaxySeed.ConfigureAltClick(Inputs.General.UIAltClick, delegate
 			{
-				new ContextMenu().AddItem(Strings.KeyString("Settings/CurrentGame/CopyGalaxySeed"), null, delegate
+				var menu = new ContextMenu();
+				menu.AddItem(Strings.KeyString("Settings/CurrentGame/CopyGalaxySeed"), null, delegate
 				{
 					// The seed is formatted again at click time, so the copied text matches the
 					// current Init.RandSeed.
 					App.Platform.SetClipboardText(_mode.Init.RandSeed.ToString());
-				}).ShowNearCursor(galaxySeed.Root);
+				});
+				menu.ShowNearCursor(galaxySeed.Root);
 			}, WidgetRules.Instance.RightClickCursor);
 		}
 		catch

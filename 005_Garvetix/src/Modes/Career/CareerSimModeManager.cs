@@ -219,7 +219,7 @@ namespace Garvetix.Modes.Career
 		{
 			base.FixedUpdate ();
 			
-	        foreach (var sightCircle in Sim.Ships.GetSightCirclesForTeam(0, true))
+	        foreach (var sightCircle in Sim.Ships.GetSightCirclesForTeam(0))
 	        {
 		        POIDoodad.MarkAllDiscovered(Sim, sightCircle.Circle);
 	        }
@@ -804,7 +804,8 @@ namespace Garvetix.Modes.Career
 						playerShip.Weapons.ClearAllWeaponTargetsAtPlayerIndex(aiShip.Metadata.PlayerIndex);
 						
 						// Clear all player attack commands
-						playerShip.Commands.RemoveAll(c => c is IAttackCommand {Target: var t} && t == aiShip);
+						foreach (var c in playerShip.Commands.Where(c => c is IAttackCommand {Target: var t} && t == aiShip).ToList())
+							playerShip.Commands.RemoveCommand(c);
 					}
 				}
 				
@@ -1537,7 +1538,7 @@ namespace Garvetix.Modes.Career
 			}
 		}
 
-		private void OnShipAdded (object sender, Ship ship)
+		private void OnShipAdded (Ship ship)
 		{
 			// Only store information once
 			var fr = FactionRules.GetShipFaction(ship);

@@ -163,7 +163,7 @@ partial class ExplorationManager : CareerSimComponent, IGenericContentDeserializ
     _exploredSectors = new(size, size);
 
     // One texel per sector; linear sampling blurs the fog edges across neighbouring sectors.
-    _unexploredTex = App.Graphics.Textures.Create(new(size, size), sampleMode: TextureSampleMode.Linear, performanceMode: PerformanceMode.Dynamic);
+    _unexploredTex = App.Graphics.Textures.Create(new IntVector2(size, size), sampleMode: TextureSampleMode.Linear, performanceMode: PerformanceMode.Dynamic);
 
     // Only a fresh game seeds the grid; on a load, ReadContentFrom fills the grid and texture
     // instead.
@@ -326,7 +326,7 @@ partial class ExplorationManager : CareerSimComponent, IGenericContentDeserializ
               IntColor color = _unexploredTex[textureX, textureY, 0];
               color.A = 0;
               // Fades the texel to transparent over half a second instead of popping it.
-              SetUnexploredTexColor(textureX, textureY, color, 0.5);
+              SetUnexploredTexColor(textureX, textureY, color, 0.5f);
             }
           }
         }

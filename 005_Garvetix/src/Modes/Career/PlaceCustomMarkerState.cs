@@ -138,7 +138,7 @@ internal class PlaceCustomMarkerState : BaseSelectionState
 
 	private string GetDefaultMarkerName(Vector2 worldMouseLoc)
 	{
-		string plainShipName = Sim.Ships.FindUnderPoint(worldMouseLoc, (Ship s) => s.IsWithinSightOfLocalPlayer)?.Metadata.PlainShipName ?? s_lastMarkerName ?? Rules.DescriptionKey?.Text;
+		string plainShipName = Sim.Ships.FindUnderPoint(worldMouseLoc, usePhysicsLocation: false, (Ship s) => s.IsWithinSightOfLocalPlayer)?.Metadata.PlainShipName ?? s_lastMarkerName ?? Rules.DescriptionKey?.Text;
 		if (plainShipName == null)
 		{
 			return null;

@@ -188,7 +188,7 @@ namespace Garvetix.Modes.Creative
 
 					foreach (var ship in shipsToRemove)
 					{
-						game.Sim.Ships.Remove(ship);
+						game.Sim.Ships.Remove(ship, dispose: true, handleLostShip: false);
 					}
 				}
 
@@ -267,7 +267,7 @@ namespace Garvetix.Modes.Creative
 					// though RemoveSelectedShips already filtered the list when it was sent.
 					if (mode.AllowCullShip(ship))
 					{
-						game.Sim.Ships.Remove(ship);
+						game.Sim.Ships.Remove(ship, dispose: true, handleLostShip: false);
 					}
 				}
 			}

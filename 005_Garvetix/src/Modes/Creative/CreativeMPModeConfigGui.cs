@@ -75,7 +75,7 @@ namespace Garvetix.Modes.Creative
                     DockedChildren =
                     {
                         BorderPadding = new Borders(5),
-                        RemainderPadding = new Borders(10, 0)
+                        RemainderPadding = new Borders(10, 0, 10, 0)
                     }
                 };
                 AddChild(topCtrl);

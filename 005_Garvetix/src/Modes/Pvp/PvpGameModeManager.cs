@@ -110,6 +110,18 @@ namespace Garvetix.Modes.Pvp {
             DisableShipEdit     = 1 << 12,
             DisableShipScreenshot = 1 << 13,
 
+            // Standard game GUI elements a mode keeps (set) or leaves out (clear). The game GUI
+            // builds none of them apart from the mode yet, so they take nothing away here.
+            DefaultShipRuleset  = 1 << 14,
+            CommunicationLog    = 1 << 15,
+            GameSpeed           = 1 << 16,
+            Ping                = 1 << 17,
+            Chat                = 1 << 18,
+            EndGameButton       = 1 << 19,
+            Intel               = 1 << 20,
+            ShipsetButton       = 1 << 21,
+            ShipPresetButton    = 1 << 22,
+
             All = uint.MaxValue,
         }
 
@@ -265,7 +277,7 @@ namespace Garvetix.Modes.Pvp {
                 //There's only one player on the team
                 foreach (int player in Players)
                     if (Game.GetPlayerState(player).Team == team)
-                        return new SimpleTextProvider(GetPlayerName(player), null);
+                        return new SimpleTextProvider(GetPlayerName(player));
                 // This can only be reached if player states and Players disagree about team
                 // membership.
                 throw new Exception("Internal error.");
@@ -362,8 +374,9 @@ namespace Garvetix.Modes.Pvp {
             if (_forfeitBtn != null)
                 _forfeitBtn.SelfActive = false;
         }
-        public override IAppState GetMatchResultsScreen()
+        public override IAppState GetMatchResultsScreen(out Action disposeMatchResults)
         {
+            disposeMatchResults = null;
             // MatchResultsDialog takes ownership of scoreboard if it's present, so we don't display the native one.
             if (_scoreboard != null)
             {
@@ -438,7 +451,7 @@ namespace Garvetix.Modes.Pvp {
         /// <summary>
         /// When undefeated is false, every player on the team is counted.
         /// </summary>
-        public int CountPlayersOnTeam(int team, bool undefeated)
+        public int CountPlayersOnTeam(int team, bool undefeated = false)
         {
             return Players.Count(index => Game.GetPlayerState(index).Team == team && (!undefeated || !IsPlayerDefeated(index)));
         }
@@ -711,7 +724,7 @@ namespace Garvetix.Modes.Pvp {
         }
 
 
-        async void OnForfeitClicked(object sender, EventArgs e)
+        protected virtual async void OnForfeitClicked(object sender, EventArgs e)
         {
             TwoButtonDialog.DialogResponse response = await TwoButtonDialog.Show(Strings.GetText($"{GetKeyStringGroup()}/ForfeitConfirm"));
             if (response == TwoButtonDialog.DialogResponse.OK)

@@ -54,6 +54,19 @@ internal abstract class PvpInit : MPGameInit
 	public bool FriendlyFire;
 
 	/// <summary>
+	/// Indexes into the mode rules' AsteroidDensities and NebulasTypes, for modes whose lobby
+	/// offers them.
+	/// </summary>
+	[Serialize]
+	public int AsteroidDensityIndex;
+
+	[Serialize]
+	public int NebulasTypeIndex;
+
+	[Serialize]
+	public bool AllowObservers;
+
+	/// <summary>
 	/// Arguments are stored as given, with no range checks.
 	/// </summary>
 	protected PvpInit(List<MPPlayerInit> players, ulong randSeed, int teams, float gameSpeed, GameSpeedControl gameSpeedControl, Time timeLimit, float perimeterDistance, bool shrinkingPerimeter, bool initToMax, bool fogOfWar, float fleetDistance, bool friendlyFire) : base(players, randSeed)
@@ -70,6 +83,14 @@ internal abstract class PvpInit : MPGameInit
 		FriendlyFire = friendlyFire;
 	}
 
+
+	protected PvpInit(List<MPPlayerInit> players, ulong randSeed, int teams, float gameSpeed, GameSpeedControl gameSpeedControl, Time timeLimit, int asteroidDensityIndex, int nebulasTypeIndex, float perimeterDistance, bool shrinkingPerimeter, bool fogOfWar, float fleetDistance, bool friendlyFire, bool initToMax, bool allowObservers)
+		: this(players, randSeed, teams, gameSpeed, gameSpeedControl, timeLimit, perimeterDistance, shrinkingPerimeter, initToMax, fogOfWar, fleetDistance, friendlyFire)
+	{
+		AsteroidDensityIndex = asteroidDensityIndex;
+		NebulasTypeIndex = nebulasTypeIndex;
+		AllowObservers = allowObservers;
+	}
 
 	/// <summary>
 	/// Fields are filled by reflective serialization, not by this constructor.

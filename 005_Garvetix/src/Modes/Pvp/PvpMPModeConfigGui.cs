@@ -46,6 +46,19 @@ namespace Garvetix.Modes.Pvp
 			AllowObservers = 1u<<16,
 			MaxShipValue = 1u<<17,
 			GameSpeedControl = 1u<<18,
+			AsteroidDensity = 1u<<19,
+			NebulasType = 1u<<20,
+			// Lobby choices this base offers no control for: no init carries a loss mode, a seed
+			// or a map type yet, so these bits only mark what a mode asks for.
+			LossMode = 1u<<21,
+			Seed = 1u<<22,
+			Map = 1u<<23,
+
+			PlayerLimit = MaxPlayers,
+			PerimeterDistance = Perimeter,
+			// The general lobby settings the base class's own rules (player count, ship
+			// assignment, teams, legality) and every mode's init read.
+			Breaker = MaxPlayers | GameSpeed | GameSpeedControl | ShipAssignment | ShareTeamFunds | AllowIllegalShips | LockTeams | AllowObservers,
 
 			All = uint.MaxValue
 		}
@@ -89,6 +102,8 @@ namespace Garvetix.Modes.Pvp
 		protected readonly Wrapper<bool> _friendlyFire;
 		protected readonly Wrapper<bool> _shareTeamFunds;
 		protected readonly Wrapper<bool> _lockTeams;
+		protected readonly Wrapper<AsteroidDensity> _asteroidDensity;
+		protected readonly Wrapper<NebulasType> _nebulasType;
 
 		//--------------------------------------------------------------------------------------------------
 
@@ -219,7 +234,7 @@ namespace Garvetix.Modes.Pvp
 			{
 				_gameSpeed = CreateSyncedDropList(
 					Strings.KeyString(keyStringGroup + "/GameSpeed"), Strings.KeyString(keyStringGroup + "/GameSpeedTip"),
-					GameApp.Rules.Simulation.GameSpeeds, GameApp.Rules.Simulation.GameSpeeds.Find(gs => gs.Speed.Equals(1.0f)), gs => gs.LongNameKey, "GameSpeed",
+					GameApp.Rules.Simulation.GameSpeeds, Array.Find(GameApp.Rules.Simulation.GameSpeeds, gs => gs.Speed.Equals(1.0f)), gs => gs.LongNameKey, "GameSpeed",
 					null, null, 200, true, false, null, null, true);
 			}
 			if ((features & Features.GameSpeedControl) != 0)
@@ -297,6 +312,20 @@ namespace Garvetix.Modes.Pvp
 				_shrinkingPerimeter = CreateSyncedToggleButton(Strings.KeyString(keyStringGroup + "/ShrinkingPerimeter"),
 					Strings.KeyString(keyStringGroup + "/ShrinkingPerimeterTip"), true, "ShrinkingPerimeter", null, 880, true, false, null,
 					() => _timeLimit.Value.Seconds > 0, true);
+			}
+			if ((features & Features.AsteroidDensity) != 0)
+			{
+				_asteroidDensity = CreateSyncedDropList(
+					Strings.KeyString(keyStringGroup + "/AsteroidDensity"), Strings.KeyString(keyStringGroup + "/AsteroidDensityTip"),
+					Rules.AsteroidDensities, Rules.AsteroidDensities.First(ad => ad.IsDefault), ad => ad.NameKey, "AsteroidDensity",
+					null, null, 830, true, false, null, null, true);
+			}
+			if ((features & Features.NebulasType) != 0)
+			{
+				_nebulasType = CreateSyncedDropList(
+					Strings.KeyString(keyStringGroup + "/NebulasType"), Strings.KeyString(keyStringGroup + "/NebulasTypeTip"),
+					Rules.NebulasTypes, Rules.NebulasTypes.First(nt => nt.IsDefault), nt => nt.NameKey, "NebulasType",
+					null, null, 840, true, false, null, null, true);
 			}
 			if ((features & Features.ShareTeamFunds) != 0)
 			{
@@ -544,7 +573,7 @@ namespace Garvetix.Modes.Pvp
 		{
 			// With one allowed ship the upper bound is int.MaxValue, so only total funds limit a
 			// lone ship's cost and the per-ship value box has no effect.
-			return new Range<int>(0, _maxShips > 1 ? _maxShipValue.Value : int.MaxValue);
+			return new Range<int>(0, _maxShips.Value > 1 ? _maxShipValue.Value : int.MaxValue);
 		}
 
 		public override bool IsShipLegal(IPlayerInfo player, int shipIndex, Ship ship)
@@ -699,7 +728,7 @@ namespace Garvetix.Modes.Pvp
 		private async void OnSaveRulesetClicked(object sender, EventArgs e)
 		{
 			// The predicate rejects empty names; null means the dialog was canceled.
-			string name = await TwoButtonTextEntryDialog.Show(Strings.GetText(_keyStringGroup + "/SaveCustomRulesetMsg"), predicate: s => s.Length > 0);
+			string name = await TwoButtonTextEntryDialog.Show(Strings.GetText(_keyStringGroup + "/SaveCustomRulesetMsg"), validator: s => s.Length > 0);
 			if (name != null)
 			{
 				var rs = new CustomRuleset(name);

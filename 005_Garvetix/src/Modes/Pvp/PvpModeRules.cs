@@ -57,6 +57,15 @@ internal abstract class PvpModeRules
 	[Serialize, PortableHash]
 	public FleetDistance[] FleetDistances;
 
+	/// <summary>
+	/// Optional: only modes whose lobby offers these choices carry them.
+	/// </summary>
+	[Serialize(Optional = true)]
+	public AsteroidDensity[] AsteroidDensities;
+
+	[Serialize(Optional = true)]
+	public NebulasType[] NebulasTypes;
+
 	[Serialize, PortableHash]
 	public PerimeterDistance[] PerimeterDistances;
 

@@ -107,7 +107,7 @@ namespace Garvetix.Modes.Pvp
 
             // Dependency creation is suppressed for the initial batch of spawned ships.
             foreach (var ship in spawnedShips)
-                Sim.Ships.Add(ship, suppressDependencyCreation: true);
+                Sim.Ships.Add(ship);
 
             if (Init.PerimeterDistance > 0)
             {
@@ -372,7 +372,7 @@ namespace Garvetix.Modes.Pvp
             if (curBounds != null)
             {
                 Sim.Camera.WorldLocation = curBounds.Value.Center;
-                Sim.Camera.ViewController.ZoomToFit(curBounds.Value.Size, force: true);
+                Sim.Camera.ViewController.ZoomToFit(curBounds.Value.Size, instant: true);
             }
         }
 
@@ -592,8 +592,7 @@ namespace Garvetix.Modes.Pvp
                     if (player >= 0)
                     {
                         var scheme = Game.Rules.PlayerColorSchemes[GameMode.GetPlayerColorSchemeIndex(player)];
-                        ship.Metadata.SetPaintScheme(scheme, coloredHulls: true, coloredOther: false, ignoreLock: true,
-                            suppressSync: true);
+                        ship.Metadata.SetPaintScheme(scheme, setRoofBaseColor: true, setRoofBaseTexture: false, setRoofDecalColor1: false, setRoofDecalColor2: false);
                     }
                     break;
                 // Spectators have no side, so FriendAndFoe falls back to per-team colours for
@@ -603,26 +602,25 @@ namespace Garvetix.Modes.Pvp
                     if (team >= 0)
                     {
                         var scheme = Game.Rules.PlayerColorSchemes[GameMode.GetTeamColorSchemeIndex(team)];
-                        ship.Metadata.SetPaintScheme(scheme, coloredHulls: true, coloredOther: false, ignoreLock: true, suppressSync: true);
+                        ship.Metadata.SetPaintScheme(scheme, setRoofBaseColor: true, setRoofBaseTexture: false, setRoofDecalColor1: false, setRoofDecalColor2: false);
                     }
                     break;
                 case MPShipColorMode.FriendAndFoe:
                     // Ships with no team (team < 0) keep their current paint.
                     if (ship.Metadata.PlayerIndex == Game.LocalPlayerIndex)
                         ship.Metadata.SetPaintScheme(Game.Rules.LocalPlayerColorScheme,
-                            coloredHulls: true, coloredOther: false, ignoreLock: true, suppressSync: true);
+                            setRoofBaseColor: true, setRoofBaseTexture: false, setRoofDecalColor1: false, setRoofDecalColor2: false);
                     else if (team == Game.LocalPlayerState.Team)
                         ship.Metadata.SetPaintScheme(Game.Rules.FriendlyPlayerColorScheme,
-                            coloredHulls: true, coloredOther: false, ignoreLock: true, suppressSync: true);
+                            setRoofBaseColor: true, setRoofBaseTexture: false, setRoofDecalColor1: false, setRoofDecalColor2: false);
                     else if (team >= 0)
                         ship.Metadata.SetPaintScheme(Game.Rules.EnemyPlayerColorScheme,
-                            coloredHulls: true, coloredOther: false, ignoreLock: true, suppressSync: true);
+                            setRoofBaseColor: true, setRoofBaseTexture: false, setRoofDecalColor1: false, setRoofDecalColor2: false);
                     break;
                 case MPShipColorMode.Original:
                     if (_originalPaintSchemes.TryGetValue(ship, out var wrapper))
                     {
-                        ship.Metadata.SetPaintScheme(wrapper.Value, coloredHulls: true, coloredOther: true,
-                            ignoreLock: true, suppressSync: true);
+                        ship.Metadata.SetPaintScheme(wrapper.Value, setRoofBaseColor: true, setRoofBaseTexture: true, setRoofDecalColor1: true, setRoofDecalColor2: true);
                     }
                     break;
                 default:

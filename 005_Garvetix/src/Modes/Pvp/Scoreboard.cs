@@ -8,6 +8,7 @@ using Halfling.Gui;
 using Halfling.Gui.Animation;
 using Halfling.Gui.Components;
 using Halfling.Gui.Components.Text;
+using Halfling.Gui.Components.Triggers;
 using Halfling.Gui.Triggers.TweenTriggers;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
@@ -54,7 +55,10 @@ class Scoreboard : LayoutBox
 		public HAlignment ValueAlignment = HAlignment.Center;
 		public bool Interactive;
 		public bool LocalPlayerIsHost;
-		
+		/// <summary>
+		/// How many icons a victory point column shows.
+		/// </summary>
+		public int VictoryPointLimit;
 	}
 
 	public class PlayerInfo
@@ -78,6 +82,93 @@ class Scoreboard : LayoutBox
 		public Func<int, float> GetValueForTeam;
 		public Func<float, string>? FormatValue;
 		public bool SortAscending;
+		/// <summary>
+		/// When set, a player's cell shows this texture instead of the value text.
+		/// </summary>
+		public Func<MessengerID, Texture?>? GetShipTexture;
+		/// <summary>
+		/// Called with true for team rows and false for player rows; a cell it refuses stays empty.
+		/// </summary>
+		public Func<bool, bool>? ShowColumn;
+		public bool XmlFormatting;
+		/// <summary>
+		/// A victory point column shows the config's VictoryPointLimit icons, the first value of
+		/// them as won; the two images give the looks.
+		/// </summary>
+		public bool IsVPColumn;
+		public Image? VPIcon;
+		public Image? VPWonIcon;
+
+		public ColumnInfo() { }
+
+		public ColumnInfo(ITextProvider name, Func<MessengerID, float> getValueForPlayer, Func<int, float> getValueForTeam)
+		{
+			Name = name;
+			GetValueForPlayer = getValueForPlayer;
+			GetValueForTeam = getValueForTeam;
+		}
+
+		/// <summary>
+		/// Makes a cell of this column: a box of the value width holding the label, and the image
+		/// or victory point icons the column shows in its place.
+		/// </summary>
+		internal LayoutBox CreateCell(ScoreboardConfig config, int fontSize, FontStyle fontStyle, out Label valueLabel)
+		{
+			var cell = new LayoutBox { Width = config.ValueWidth };
+			cell.NineSlice.Flags = NineSliceFlags.None;
+			cell.AutoSize.AutoHeightMode = AutoSizeMode.GrowOnly;
+			valueLabel = new Label { AnchorRect = AnchorPresets.Fill };
+			valueLabel.TextRenderer.Font = config.Font;
+			valueLabel.TextRenderer.FontSize = fontSize;
+			valueLabel.TextRenderer.FontStyle = fontStyle;
+			valueLabel.TextRenderer.HAlignment = config.ValueAlignment;
+			valueLabel.TextRenderer.OversizeMode = OversizeMode.None;
+			valueLabel.TextRenderer.XmlFormatting = XmlFormatting;
+			valueLabel.UserData = cell;
+			cell.AddChild(valueLabel);
+			if (GetShipTexture != null)
+			{
+				cell.AddChild(new Image { AnchorRect = AnchorPresets.Fill });
+			}
+			else if (IsVPColumn)
+			{
+				var icons = new LayoutBox { AnchorRect = AnchorPresets.Fill };
+				icons.NineSlice.Flags = NineSliceFlags.None;
+				icons.Children.LayoutAlgorithm = LayoutAlgorithms.CenterMiddleByRow;
+				for (int i = 0; i < config.VictoryPointLimit; i++)
+				{
+					icons.AddChild(new Image(VPIcon?.Sprite));
+				}
+				cell.AddChild(icons);
+			}
+			return cell;
+		}
+
+		/// <summary>
+		/// Shows <paramref name="value"/> in a cell made by CreateCell.
+		/// </summary>
+		internal void UpdateCell(Label valueLabel, float value, bool isTeamRow, MessengerID playerID)
+		{
+			var cell = (LayoutBox)valueLabel.UserData!;
+			cell.SelfActive = ShowColumn?.Invoke(isTeamRow) ?? true;
+			if (GetShipTexture != null)
+			{
+				if (!isTeamRow)
+					((Image)cell.Children[1]).Sprite.CopySpriteFrom(GetShipTexture(playerID));
+			}
+			else if (IsVPColumn)
+			{
+				var icons = (LayoutBox)cell.Children[1];
+				for (int i = 0; i < icons.Children.Count; i++)
+				{
+					((Image)icons.Children[i]).Sprite.CopySpriteFrom((i < value ? VPWonIcon : VPIcon)?.Sprite);
+				}
+			}
+			else
+			{
+				valueLabel.Text = FormatValue?.Invoke(value) ?? value.ToString();
+			}
+		}
 	}
 
 	const float COLUMN_PADDING = 5;
@@ -263,14 +354,7 @@ class Scoreboard : LayoutBox
 			_columnValues = new float[scoreboard._columns.Count];
 			for (int i = 0; i < _columnLabels.Length; i++)
 			{
-				Label valueLabel = new Label();
-				valueLabel.Width = config.ValueWidth;
-				valueLabel.TextRenderer.Font = config.Font;
-				valueLabel.TextRenderer.FontSize = config.TeamFontSize;
-				valueLabel.TextRenderer.FontStyle = FontStyle.Bold;
-				valueLabel.TextRenderer.HAlignment = config.ValueAlignment;
-				valueLabel.TextRenderer.OversizeMode = OversizeMode.None;
-				headerBox.AddChild(valueLabel);
+				headerBox.AddChild(scoreboard._columns[i].CreateCell(config, config.TeamFontSize, FontStyle.Bold, out Label valueLabel));
 				_columnLabels[i] = valueLabel;
 			}
 		}
@@ -286,7 +370,7 @@ class Scoreboard : LayoutBox
 
 				float val = column.GetValueForTeam(_team);
 				_columnValues[i] = val;
-				valueLabel.Text = column.FormatValue?.Invoke(val) ?? val.ToString();
+				column.UpdateCell(valueLabel, val, true, default);
 
 				// Italic is only ever added, never cleared, so a team stays italic once it has
 				// been reported as defeated.
@@ -517,19 +601,14 @@ class Scoreboard : LayoutBox
 
 				for (int i = 0; i < _columnLabels.Length; i++)
 				{
-					Label valueLabel = new Label();
-					valueLabel.Width = config.ValueWidth;
-					valueLabel.TextRenderer.Font = config.Font;
-					valueLabel.TextRenderer.FontSize = config.PlayerFontSize;
-					valueLabel.TextRenderer.HAlignment = config.ValueAlignment;
-					valueLabel.TextRenderer.OversizeMode = OversizeMode.None;
+					LayoutBox cell = scoreboard._columns[i].CreateCell(config, config.PlayerFontSize, FontStyle.Regular, out Label valueLabel);
 					if (_playerInfo.Color.HasValue)
 						valueLabel.TextRenderer.Color = _playerInfo.Color.Value;
 					// With teams shown, the player font size is replaced by 14 whatever
 					// PlayerFontSize is set to.
 					if (config.ShowTeams)
 						valueLabel.TextRenderer.FontSize = 14;
-					AddChild(valueLabel);
+					AddChild(cell);
 					_columnLabels[i] = valueLabel;
 				}
 			}
@@ -579,7 +658,7 @@ class Scoreboard : LayoutBox
 
 					float val = column.GetValueForPlayer(_playerInfo.PlayerID);
 					_columnValues![i] = val;
-					valueLabel.Text = column.FormatValue?.Invoke(val) ?? val.ToString();
+					column.UpdateCell(valueLabel, val, false, _playerInfo.PlayerID);
 
 					// Italic is only ever added, never cleared, so a player stays italic once
 					// reported as defeated, even if the provider later reports otherwise.

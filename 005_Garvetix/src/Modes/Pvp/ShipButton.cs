@@ -33,7 +33,10 @@ namespace Garvetix.Modes.Pvp
 		{
 			None,
 			LeftClick,
-			RightClick
+			RightClick,
+			// Left click keeps ShipClicked and the alternate click changes the ship; empty slots
+			// offer the add button.
+			AddChange = RightClick
 		}
 
 		public event EventHandler<EventArgs> ShipClicked;

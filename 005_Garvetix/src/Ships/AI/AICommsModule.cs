@@ -139,8 +139,8 @@ internal abstract class AICommsModule : IDisposable
         {
             throw new ArgumentNullException(nameof(reader));
         }
-        // Reads this object's own fields without recursing into nested objects.
-        reader.ReflectiveRead(this, recursive: false);
+        // Reads this object's serialized members.
+        reader.ReflectiveRead(this);
     }
 
     protected AICommsModule()

@@ -30,7 +30,7 @@ namespace Garvetix.Ships.AI
 		/// <summary>
 		/// The parameters of this AI (patrol radius, fleet leader ...); null when none were given.
 		/// </summary>
-		public AIParameters Parameters { get; }
+		public AIParameters Parameters { get; set; }
 
 		public List<AIStrategyModule> StrategyModules { get; } = new List<AIStrategyModule>();
 		public List<AICommsModule> CommsModules { get; } = new List<AICommsModule>();

@@ -121,6 +121,12 @@ namespace Garvetix.Ships.Blueprints {
 		}
 
 		/// <summary>
+		/// Has every planned door checked again at the next <see cref="UpdateValidity"/>, for a
+		/// change that can make doors valid or invalid without any being added or removed.
+		/// </summary>
+		public void FlagAllForValidityUpdate() => _needsValidityCheck = true;
+
+		/// <summary>
 		/// Recomputes only when a door was added or removed since the last check; otherwise returns
 		/// the cached result.
 		/// </summary>

@@ -106,7 +106,7 @@ abstract partial class Command : CommandManager.ICommandMembers, IGenericSeriali
         MatchArrivalTimesOf.Count.GetIntegrityHash(iHash);
 
         if(MatchArrivalTimesOf.Count > 0) {
-            using var list = TempList<KeyValuePair<int, CommandID>>.Alloc(MatchArrivalTimesOf);
+            using var list = TempList<KeyValuePair<ObjectID, CommandID>>.Alloc(MatchArrivalTimesOf);
             
             // Entries are sorted by ship id, then by order id, so equal maps hash the same
             // whatever order they were inserted in.
@@ -320,7 +320,7 @@ abstract partial class Command : CommandManager.ICommandMembers, IGenericSeriali
     }
 
     [Serialize(Optional = true, ReadContentOnly = true)]
-    public Dictionary<int, CommandID> MatchArrivalTimesOf { get; } = new();
+    public Dictionary<ObjectID, CommandID> MatchArrivalTimesOf { get; } = new();
     [Serialize(Optional = true)]
     public bool MatchArrivalTimesOfFormationFollowers { get; set; }
 

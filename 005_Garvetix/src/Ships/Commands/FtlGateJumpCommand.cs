@@ -75,19 +75,19 @@ namespace Garvetix.Ships.Commands {
         public MapNode? DestinationNode => FtlGate.GetGate(Target)?.DestinationNode;
 
 
-        public FtlGateJumpCommand(Ship ship, CommandID id, Ship gateShip, CollisionAvoidanceFlags collisionAvoidance = CollisionAvoidanceFlags.All, bool isTentative = false, bool waitForCrew = false)
-            : base(ship, id, gateShip, collisionAvoidance != CollisionAvoidanceFlags.None, isTentative) {
+        public FtlGateJumpCommand(Ship commandedShip, CommandID id, Ship target, CollisionAvoidanceFlags collisionAvoidance = CollisionAvoidanceFlags.All, bool isTentative = false, bool waitForCrew = false)
+            : base(commandedShip, id, target, collisionAvoidance != CollisionAvoidanceFlags.None, isTentative) {
             CollisionAvoidanceFlags = collisionAvoidance;
             WaitForCrew = waitForCrew;
             // By default it'll stay at its current distance to the gate ship, but no farther out than the distance given by DefaultDistRadiusFactor
-            var defaultDist = ship.WorldBoundingRadius + gateShip.WorldBoundingRadius + Rules.DefaultDistRadiusFactor * Mathx.Max(ship.WorldBoundingRadius, gateShip.WorldBoundingRadius);
+            var defaultDist = commandedShip.WorldBoundingRadius + target.WorldBoundingRadius + Rules.DefaultDistRadiusFactor * Mathx.Max(commandedShip.WorldBoundingRadius, target.WorldBoundingRadius);
             // The follow radius is the smaller of the current distance and the default. For
             // example, radii of 10 and 40 with a factor of 0.5 give 10+40+20=70, so a ship 50 away
             // stays at 50.
-            FollowRadius = Mathx.Min(defaultDist, ship.DetWorldCenter.DistanceTo(Target.DetWorldCenter));
+            FollowRadius = Mathx.Min(defaultDist, commandedShip.DetWorldCenter.DistanceTo(Target.DetWorldCenter));
             // The ship keeps its present heading relative to the gate. The rotation is stored as a
             // difference because the mode makes it relative to the target.
-            Rotation = gateShip.FlightDirection - ship.FlightDirection;
+            Rotation = target.FlightDirection - commandedShip.FlightDirection;
             RotationMode = FollowRotationMode.TargetRotationRelative;
         }
 

@@ -382,7 +382,7 @@ internal class ConstructionManager : PermanentShipComponent
             // itself can be undone.
             using var sui = ShipUpdateInfo.Alloc(Ship);
             sui.MatchBlueprintsToPhysical(true);
-            Ship.BuildHistory.RegisterUpdate(sui, false);
+            Ship.BuildHistory.RegisterUpdate(sui);
             sui.ApplyBlueprints(null, null, false);
             Ship.Metadata.HasUnsavedChanges = true;
             Ship.UpdateBlueprintValidity();
@@ -1435,7 +1435,7 @@ internal class ConstructionManager : PermanentShipComponent
         for (int i = 0; i < lowPriorities.Count; i++)
             RefreshReady(lowPriorities[i]);
         // Cancel everything if non-partial constructions are stuck without enough resources.
-        if (hasNonPartialConstruction && HasSinksNeedingResources && !Ship.Resources.HasConstructionTransferJobs(MPValueType.Confirmed, includeUnconfirmed: false) && !HasFullyReadyDeconstructions() &&
+        if (hasNonPartialConstruction && HasSinksNeedingResources && !Ship.Resources.HasConstructionTransferJobs(MPValueType.Confirmed) && !HasFullyReadyDeconstructions() &&
             !HasFreeConstructionRepairProgress() && HasNegativeResources())
         {
             // Also refunds the prepurchased resources recorded as negative anticipated deltas.
@@ -1469,7 +1469,7 @@ internal class ConstructionManager : PermanentShipComponent
                     // The room for more pickups per resource type is usable storage minus what is
                     // already held. It is cached per type, then reduced as transfers are issued,
                     // so several nuggets of one type cannot overfill it.
-                    morePickUps = Ship.Resources.GetUsableConstructionResourceTotal(not.ResourceType, applyLimit: true, MPValueType.Confirmed) - Ship.Resources.GetResourceTotal(not.ResourceType, true, true, false, true, false, MPValueType.Confirmed);
+                    morePickUps = Ship.Resources.GetUsableConstructionResourceTotal(not.ResourceType, true, MPValueType.Confirmed) - Ship.Resources.GetResourceTotal(not.ResourceType, true, true, false, true, false, MPValueType.Confirmed);
                     morePickUpsThere.Add(not.ResourceType, morePickUps);
                 }
                 if (morePickUps > 0)
@@ -1481,14 +1481,14 @@ internal class ConstructionManager : PermanentShipComponent
                     quantity = Mathx.Min(quantity, morePickUps);
                     while (quantity > 0 && searches > 0)
                     {
-                        var sink = Ship.Resources.GetBestReceivingSink(not, quantity, MPValueType.Confirmed, out int receivableQuantity, storageCrate: true, nugget: true, outgoing: true, crew: true);
+                        var sink = Ship.Resources.GetBestReceivingSink(not, quantity, MPValueType.Confirmed, out int receivableQuantity);
                         // Every sink lookup uses up a search, whether or not it finds a sink,
                         // which bounds the work done per tick.
                         --searches;
                         if (sink is not null)
                         {
                             var amount = Mathx.Min(quantity, receivableQuantity);
-                            var transfer = Ship.Resources.ManualResourceTransfer(not, sink, amount, repeating: false, TradeType.None, tradeCooldownTicks: 0, dispensedByCrew: false, useUnconfirmedInventory: true, Ship.Jobs.AllocGlobalJobID());
+                            var transfer = Ship.Resources.ManualResourceTransfer(not, sink, amount, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
                             // Stamps the transfer with the current clock time.
                             transfer.PlayerTimeIssued = App.Clock.Time;
                             quantity -= amount;
@@ -1537,7 +1537,7 @@ internal class ConstructionManager : PermanentShipComponent
         for (int i = Ship.Rules.ConstructionResources.Count - 1; i >= 0; --i)
         {
             var res = Ship.Rules.ConstructionResources[i];
-            var qty = Ship.Resources.GetUsableConstructionResourceTotal(res, applyLimit: true, MPValueType.Confirmed);
+            var qty = Ship.Resources.GetUsableConstructionResourceTotal(res, true, MPValueType.Confirmed);
             if (qty < 0)
                 return true;
         }

@@ -173,7 +173,7 @@ internal class QueuedDoorConstruction : SimpleShipComponent, ConstructionManager
     if (door is not null)
       return door.IsUnderConstruction;
     else
-      return Ship.Doors.CanAddDoorAt(Door.Location, ignoreQueuedConstruction: false);
+      return Ship.Doors.CanAddDoorAt(Door.Location);
   }
 
   // The door is created lazily on the first delivery, so a queued door has no physical door until

@@ -226,7 +226,7 @@ namespace Garvetix.Ships.Construction
                 }
 
                 // if there already is a part there, then limit resource transfers
-                return hasExistingPart ? 0 : this.Owner.Part.Rules.ResourcesMinusUnderlying.GetCount(resourceType);
+                return hasExistingPart ? 0 : this.Owner.Part.Rules.ResourcesMinusUnderlying.GetValueOrDefault(resourceType);
             }
 
             public Destination GetDeliveryDestination(CrewSoul crew, Destination? pickupDest)

@@ -663,7 +663,7 @@ internal partial class ShipCrewManager : PermanentShipComponent, ShipCrew.IShipC
 
     private void AutoFillCrewSources()
     {
-        IReadOnlyList<CrewSource> crewSources = CrewSource.GetAllOnShip(Ship);
+        IReadOnlyList<CrewSource> crewSources = CrewSource.GetAllOnShip(Ship).ToList();
         if (crewSources.Count == 0) {
             return;
         }

@@ -34,8 +34,8 @@ internal class CustomFormation : Formation
 	[Emitter(Explicit = true)]
 	private struct ShipInfo
 	{
-		[Serialization.Serialize] public readonly int PreferredShipID;
-		[Serialization.Serialize] public readonly int? FollowsID;
+		[Serialization.Serialize] public readonly Game.ObjectID PreferredShipID;
+		[Serialization.Serialize] public readonly Game.ObjectID? FollowsID;
 		/// <summary>
 		/// Used when the ship named by FollowsID is not in the current selection; the index counts
 		/// ships already placed, not entries.
@@ -53,7 +53,7 @@ internal class CustomFormation : Formation
 		/// </summary>
 		[Serialization.Serialize] public readonly Direction FollowRotation;
 
-		public ShipInfo(int preferredShipID, int? followsID, int? followsIndex, float followRadius, bool useWorldRelativeFollowAngle, Direction followAngle, FollowRotationMode followRotationMode, Direction followRot)
+		public ShipInfo(Game.ObjectID preferredShipID, Game.ObjectID? followsID, int? followsIndex, float followRadius, bool useWorldRelativeFollowAngle, Direction followAngle, FollowRotationMode followRotationMode, Direction followRot)
 		{
 			PreferredShipID = preferredShipID;
 			FollowsID = followsID;
@@ -88,7 +88,7 @@ internal class CustomFormation : Formation
 
 		// Falls back to the first remaining ship when the preferred ID is absent; callers must
 		// ensure remaining is not empty.
-		Ship _PullRemainingShip(int preferredShipID)
+		Ship _PullRemainingShip(Game.ObjectID preferredShipID)
 		{
 			int idx = remaining.FindIndex((s) => s.UniqueID == preferredShipID);
 
@@ -104,7 +104,7 @@ internal class CustomFormation : Formation
 			return ship;
 		}
 
-		Ship? _GetTargetShip(int? id, int? index)
+		Ship? _GetTargetShip(Game.ObjectID? id, int? index)
 		{
 			if (id.HasValue)
 			{

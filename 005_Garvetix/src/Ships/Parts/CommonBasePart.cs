@@ -51,6 +51,11 @@ namespace Garvetix.Ships.Parts
 		/// </summary>
 		public float Mass => Rules.GetPhysicalRect(Location, Rotation).Area * Rules.Density;
 		public IntRect Rect => Rules.GetRect(Location, Rotation);
+		/// <summary>
+		/// A part is never flipped: mirroring picks another rotation or another part instead (see
+		/// <see cref="PartInfo.MirrorX"/>).
+		/// </summary>
+		public bool FlipX => false;
 		public IntRect PhysicalRect => Rules.GetPhysicalRect(Location, Rotation);
 		public Vector2 LocalCenter => ((Halfling.Geometry.Rect)Rect).Center;
 		public Vector2 LocalPhysicalCenter => ((Halfling.Geometry.Rect)PhysicalRect).Center;

@@ -18,7 +18,7 @@ namespace Garvetix.Ships.Parts
 
         public object Read(GenericSerialReader reader, Type type, ProgressTracker progressTracker)
         {
-            var id = reader.Read<int>("UniqueID");
+            var id = reader.ReadFromPath<int>("UniqueID");
             // This value has to match the null marker that SaveGamePartSerializer writes.
             if (id != int.MaxValue)
             {

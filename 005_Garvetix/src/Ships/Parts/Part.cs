@@ -211,12 +211,6 @@ internal partial class Part : CommonBasePart,
     /// </summary>
     public float NonSalvageDamageFraction => (float)Mathx.Max(0, Damage - SalvageDamage) / Rules.MaxHealth;
 
-    /// <summary>
-    /// A built part is never flipped: mirroring picks another rotation or another part instead
-    /// (see <see cref="PartInfo.MirrorX"/>).
-    /// </summary>
-    public bool FlipX => false;
-
     public Direction WorldDirection => Ship.TransformRotationToWorld(Direction);
 
     public Vector2 WorldSize => (Vector2)Size * Ship.UniformScale;

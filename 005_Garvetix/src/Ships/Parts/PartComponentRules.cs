@@ -11,6 +11,7 @@ using Garvetix.Ships.Repairs;
 using Garvetix.Ships.Rendering;
 using Halfling;
 using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 
@@ -163,6 +164,39 @@ namespace Garvetix.Ships.Parts
 			Func<IntVector2, PartRectType, PartInfo?>? getPartAt,
 			Func<ID<PartToggleGuiRules>, int> getToggleMode
 		) {
+		}
+
+		/// <summary>
+		/// The quads of a ring arc of <paramref name="radius"/> centred on the +X direction and
+		/// spanning <paramref name="arc"/>, split into <paramref name="segments"/> pieces: the
+		/// sprite is stretched across the whole arc, its height is the ring's thickness, and the
+		/// arc's two tips fade out.
+		/// </summary>
+		protected static GraphicsArray<Quad> CreateArcQuads(ISprite sprite, int segments, float radius, Angle arc) {
+			Quad[] quads = new Quad[Math.Max(segments, 0)];
+			float segmentRadians = arc.Radians / segments;
+			float innerRadius = radius - sprite.Size.Y;
+			for (int i = 0; i < quads.Length; i++) {
+				var quad = new Quad(default(Rect), sprite);
+				Vector2 v1 = Vector2.FromAngle(segmentRadians * i - arc.Radians / 2);
+				Vector2 v2 = Vector2.FromAngle(segmentRadians * (i + 1) - arc.Radians / 2);
+				quad.V1.Location = new Vector3(v1 * radius, 0);
+				quad.V2.Location = new Vector3(v2 * radius, 0);
+				quad.V3.Location = new Vector3(v1 * innerRadius, 0);
+				quad.V4.Location = new Vector3(v2 * innerRadius, 0);
+				quad.V1.TextureUV.X = quad.V3.TextureUV.X = (float)i / segments;
+				quad.V2.TextureUV.X = quad.V4.TextureUV.X = (float)(i + 1) / segments;
+				if (i == 0) {
+					quad.V1.Color.A = 0;
+					quad.V3.Color.A = 0;
+				}
+				if (i == segments - 1) {
+					quad.V2.Color.A = 0;
+					quad.V4.Color.A = 0;
+				}
+				quads[i] = quad;
+			}
+			return App.Graphics.CreateGraphicsArray(quads);
 		}
 
 		/// <summary>

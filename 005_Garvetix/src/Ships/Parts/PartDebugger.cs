@@ -77,12 +77,12 @@ namespace Garvetix.Ships.Parts
 					gui.Label($"<white>Physical Rect:</white> {part.PhysicalRect}");
 
 					// The label shows health as a percentage of max, e.g. 30/120 gives 25%.
-					using (gui.InlineLabelLayout($"<white>Health:</white> {part.Health}/{part.Rules.MaxHealth} ({((float)part.Health) / part.Rules.MaxHealth * 100:0}%)", 70))
+					using (gui.InlineLabelLayout($"<white>Health:</white> {part.Health}/{part.Rules.MaxHealth} ({((float)part.Health) / part.Rules.MaxHealth * 100:0}%)"))
 						part.Health = gui.Int32EditField(part.Health);
 
-					part.SuppressDestroyedPartCreation = gui.ToggleButton("Suppress Destroyed Part Creation", part.SuppressDestroyedPartCreation);
-					part.SuppressDeathHitEffects = gui.ToggleButton("Suppress Death Hit Effects", part.SuppressDeathHitEffects);
-					part.SpawnedFromDestroyed = gui.ToggleButton("Spawned From Destroyed", part.SpawnedFromDestroyed);
+					part.SuppressDestroyedPartCreation = gui.ToggleButton(Halfling.Gui.ToggleButton.Style.CheckBox, "Suppress Destroyed Part Creation", part.SuppressDestroyedPartCreation);
+					part.SuppressDeathHitEffects = gui.ToggleButton(Halfling.Gui.ToggleButton.Style.CheckBox, "Suppress Death Hit Effects", part.SuppressDeathHitEffects);
+					part.SpawnedFromDestroyed = gui.ToggleButton(Halfling.Gui.ToggleButton.Style.CheckBox, "Spawned From Destroyed", part.SpawnedFromDestroyed);
 				});
 
 				Expandable(gui, $"Buffs ({part.Buffs?.Count ?? 0})", "buffs", () =>
@@ -109,6 +109,13 @@ namespace Garvetix.Ships.Parts
 				});
 			}
 		}
+
+		/// <summary>
+		/// For a component known by one of the interfaces components implement (a value, a toggle,
+		/// an ammo storage...); anything that is not a part component shows as none.
+		/// </summary>
+		public static void DoExpandableComponentGui(QuickGui gui, object? component, string? prefix = null)
+			=> DoExpandableComponentGui(gui, component as PartComponent, prefix);
 
 		public static void DoExpandableComponentGui(QuickGui gui, PartComponent? pc, string? prefix = null)
 		{
@@ -151,7 +158,7 @@ namespace Garvetix.Ships.Parts
 			var expanded = gui.GetVariable<bool>(s_expandKey + ".expanded");
 			using (gui.LayoutRegion(null, QuickWidgetModifiers.Height(28), QuickWidgetModifiers.DisableAutoHeight))
 			{
-				expanded.Value = gui.ToggleButton(expanded, Halfling.Gui.ToggleButton.Style.Style2, "", QuickWidgetModifiers.PercentileRect(0, 0, 100, 100));
+				expanded.Value = gui.ToggleButton(Halfling.Gui.ToggleButton.Style.Style2, "", expanded.Value, QuickWidgetModifiers.PercentileRect(0, 0, 100, 100));
 				// Leading spaces keep the text clear of the toggle's own graphic, which shares the
 				// same rect.
 				gui.Label("     " + labelText, QuickWidgetModifiers.PercentileRect(0, 0, 100, 100), QuickWidgetModifiers.XmlFormatting);

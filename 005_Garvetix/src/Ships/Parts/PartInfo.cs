@@ -19,6 +19,11 @@ internal struct PartInfo : IEquatable<PartInfo>, IComparable<PartInfo>
 	[Serialize] public int Rotation;
 
 	public readonly IntRect Rect => Rules.GetRect(Location, Rotation);
+
+	/// <summary>
+	/// A part is never flipped (see <see cref="CommonBasePart.FlipX"/>).
+	/// </summary>
+	public readonly bool FlipX => false;
 	public readonly IntRect PhysicalRect => Rules.GetPhysicalRect(Location, Rotation);
 
 	public PartInfo(PartRules rules, IntVector2 loc, int rot)

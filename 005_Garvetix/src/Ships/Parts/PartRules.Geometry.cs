@@ -58,6 +58,20 @@ namespace Garvetix.Ships.Parts
 		/// <summary>
 		/// The ship-space rect of a rules-relative rect.
 		/// </summary>
+		/// <summary>
+		/// As <see cref="GetShipRelativeRect(IntRect, IntVector2, int)"/>, the rect first mirrored
+		/// across the part's width when the part is flipped.
+		/// </summary>
+		public IntRect GetShipRelativeRect(IntRect rulesRelativeRect, IntVector2 partLoc, int partRot, bool flipX)
+			=> GetShipRelativeRect(flipX
+				? new IntRect(Size.X - rulesRelativeRect.Right, rulesRelativeRect.Y, rulesRelativeRect.Width, rulesRelativeRect.Height)
+				: rulesRelativeRect, partLoc, partRot);
+
+		public Rect GetShipRelativeRect(Rect rulesRelativeRect, IntVector2 partLoc, int partRot, bool flipX)
+			=> GetShipRelativeRect(flipX
+				? new Rect(Size.X - rulesRelativeRect.Right, rulesRelativeRect.Y, rulesRelativeRect.Width, rulesRelativeRect.Height)
+				: rulesRelativeRect, partLoc, partRot);
+
 		public IntRect GetShipRelativeRect(IntRect rulesRelativeRect, IntVector2 partLoc, int partRot)
 		{
 			IntVector2 a = RulesToRotatedCorner(rulesRelativeRect.TopLeft, partRot);

@@ -271,6 +271,11 @@ namespace Garvetix.Ships.Parts
 		public HashSet<ID<AmmoRules>> CanBeAmmoSupplierForTypes { get; }
 		public HashSet<ID<AmmoRules>> CanBeAmmoSupplierTargetForTypes { get; }
 		public HashSet<ID<AmmoRules>> IsDownstreamAmmoSupplierForTypes { get; set; }
+		/// <summary>
+		/// The cells the part's flex resource grids cover (their rules add them as they are read);
+		/// null without such grids.
+		/// </summary>
+		public HashSet<IntVector2> FlexResourceGridCells { get; set; }
 		// As for ammo: null when no component lists a type.
 		public HashSet<ID<ResourceRules>> CanBeResourceSupplierForTypes { get; }
 		public HashSet<ID<ResourceRules>> CanBeResourceSupplierTargetForTypes { get; }

@@ -23,7 +23,7 @@ namespace Garvetix.Ships.Parts
             {
                 if (_idsByPart.TryGetValue(part, out var partId))
                 {
-                    writer.Write("UniqueID", partId);
+                    writer.WriteToPath("UniqueID", partId);
                 }
                 else
                 {
@@ -32,13 +32,13 @@ namespace Garvetix.Ships.Parts
                     partId = int.MinValue + _idsByPart.Count;
                     _idsByPart.Add(part, partId);
 
-                    writer.Write("UniqueID", partId);
+                    writer.WriteToPath("UniqueID", partId);
                     writer.Write(part, WriteFlags.EnsureClosed, progressTracker);
                 }
             }
             else
             {
-                writer.Write("UniqueID", int.MaxValue);
+                writer.WriteToPath("UniqueID", int.MaxValue);
             }
         }
     }

@@ -18,6 +18,13 @@ namespace Garvetix.Ships.Parts
     {
         public event Action<Ship, /*newShip*/Ship> ShipSplit;
 
+        /// <summary>
+        /// Raised for each new piece once the parts, doors and crew have moved to it, before the
+        /// crew's jobs are checked: listeners move what goes with the moved parts (jobs and the
+        /// like) to the new ship.
+        /// </summary>
+        public event Action<Ship, /*newShip*/Ship> ShipSplitting;
+
         public StructureContiguityManager(Ship ship) : base(ship.Parts)
         {
             // Runs in fixed update bucket 7.
@@ -135,6 +142,7 @@ namespace Garvetix.Ships.Parts
 
                     foreach (Ship ship in newShips)
                     {
+                        ShipSplitting?.Invoke(Ship, ship);
                         foreach (ShipCrew crewman in ship.Crew.OnShip)
                         {
                             Job job = crewman.Soul.Job;

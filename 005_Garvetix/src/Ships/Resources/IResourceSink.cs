@@ -169,7 +169,7 @@ internal interface IResourceSink
 
     #region Position
 
-    Vector2 GetVisualLocationOnShip(Ship ship, IResourceSource fromSource)
+    Vector2 GetVisualLocationOnShip(Ship ship, IResourceSource? fromSource = null)
     {
         // On the sink's own ship the local center is used directly; on another ship the world
         // center is mapped into that ship's space.

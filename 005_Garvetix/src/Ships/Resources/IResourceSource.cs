@@ -72,7 +72,11 @@ internal interface IResourceSource
 
     Destination GetPickUpDestination();
 
-    Destination GetCrewSearchOrigin();
+    /// <summary>
+    /// Where the search for crew to fetch from this source starts: by default the source's part
+    /// itself. Throws unless the source is a part; partless sources must override this.
+    /// </summary>
+    Destination GetCrewSearchOrigin() => new Destination(Part ?? throw new NotSupportedException());
 
     bool IsWithinSightOfTeam(int team);
 

@@ -170,12 +170,13 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
         foreach (Ship ship in usableConstructionShips)
         {
             res += ship.Resources.GetResourceTotal(resourceType, includeStored: true,
-                includeCarried: includeAnticipated, includeAnticipatedDeliveries: includeAnticipated,
-                                                   valueType: valueType);
+                                                   includeCarried: false, includeOffShipCarried: false,
+                includeAnticipatedDeliveries: includeAnticipated, includeAnticipatedPickups: includeAnticipated,
+                                                   valueType);
         }
 
         // Carried resources are added here only when anticipated values are not requested.
-        // Otherwise GetResourceTotal above includes them through includeCarried.
+        // Otherwise they are among the anticipated deliveries GetResourceTotal adds above.
         if (!includeAnticipated)
         {
             using TempList<CrewSoul> usableConstructionCrew = TempList<CrewSoul>.Alloc();
@@ -260,10 +261,10 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
     /// </summary>
     public int GetBuyableConstructionResources(ID<ResourceRules> resourceType, MPValueType valueType = MPValueType.Confirmed)
     {
-        // Cargo holds, nuggets on the ship and incoming resources are left out. Only storages and
-        // crew-carried resources count as sellable.
-        int total = GetResourceTotal(resourceType, includeStored: true,
-                                     includeCarried: true, valueType: valueType);
+        // Only stored resources count as sellable, less the pickups already promised from them;
+        // carried and incoming resources are left out.
+        int total = GetResourceTotal(resourceType, includeStored: true, includeCarried: false, includeOffShipCarried: false,
+                                     includeAnticipatedDeliveries: false, includeAnticipatedPickups: true, valueType: valueType);
         // A negative total is clamped to 0 so it never lowers the sums built from it.
         return Math.Max(total, 0);
     }
@@ -335,8 +336,9 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
                 foreach (ID<ResourceRules> resourceType in Ship.Rules.ConstructionResources)
                 {
                     int total = ship.Resources.GetResourceTotal(resourceType, includeStored: true,
-                        includeCarried: includeAnticipated, includeAnticipatedDeliveries: includeAnticipated,
-                                                                valueType: valueType);
+                                                                includeCarried: false, includeOffShipCarried: false,
+                        includeAnticipatedDeliveries: includeAnticipated, includeAnticipatedPickups: includeAnticipated,
+                                                                valueType);
                     resources.AddCount(resourceType, total);
                 }
             }
@@ -619,8 +621,9 @@ internal partial class ResourceManager : PermanentShipComponent, Ships.Crew.Jobs
         foreach (Ship ship in usableConstructionShips)
         {
             using TempList<(IResourceSource Source, int Amount)> availableSources = TempList<(IResourceSource Source, int Amount)>.Alloc();
-            // Only the ship's storages and grids are listed here; the nuggets were used above.
-            ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, availableSources);
+            // Only the ship's storages and grids are listed here (the nuggets were used above), at
+            // their whole content: pickups promised to crew are not held back.
+            ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, availableSources, includeAnticipatedPickups: false);
             // Sorting by the same comparison used when picking a source means the preferred
             // sources are emptied first.
             availableSources.Sort(CompareSourcesForTaking);

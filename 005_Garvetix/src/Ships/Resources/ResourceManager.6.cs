@@ -180,7 +180,7 @@ namespace Garvetix.Ships.Resources {
 				float maxDistance = GameApp.Rules.Crew.LoseHomeShipWarningDistance;
 				foreach (Ship buyer in _prePurchaseHandler.Buyers)
 				{
-					if (buyer.ExistsInSim(Sim, false, false, false))
+					if (buyer.ExistsInSim(Sim))
 					{
 						Circle buyerCircle = buyer.DetWorldBoundingCircle;
 						Circle shipCircle = this.Ship.DetWorldBoundingCircle;

@@ -99,8 +99,7 @@ partial class FtlGate : Landmark, ISpecialCommandContext
 			id: commandedShip.Commands.AllocLocalCommandID(),
 			target: Ship,
 			collisionAvoidance: collisionAvoidance,
-			isTentative: isTentative,
-			isFromCommandQueue: false);
+			isTentative: isTentative);
 	}
 
 	/// <summary>
@@ -118,7 +117,13 @@ partial class FtlGate : Landmark, ISpecialCommandContext
 		// The circle is drawn at 1.5 times the target's bounding radius, so a radius of 40 gives a
 		// circle of 60.
 		float targetSize = targetShip.GetWorldBoundingRadius(1.5f);
-		Sim.Rules.SimGui.TentativeFtlCommandCircle.Draw(targetShip.WorldCenter, targetSize, Sim.Camera.UniformScale);
+		// The thickness is scaled to the camera for this draw only, as the other command circles do.
+		var circle = Sim.Rules.SimGui.TentativeFtlCommandCircle;
+		float oldThickness = circle.Thickness;
+		circle.InnerRadius = targetSize;
+		circle.Thickness *= Sim.Camera.UniformScale;
+		circle.Draw(App.Graphics, targetShip.WorldCenter, Color.White);
+		circle.Thickness = oldThickness;
 		return true;
 	}
 

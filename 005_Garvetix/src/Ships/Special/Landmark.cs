@@ -21,6 +21,7 @@ using Garvetix.Localization;
 using Garvetix.Ships.Parts;
 using Garvetix.Simulation.Doodads;
 using Garvetix.Simulation.Stasis;
+using Garvetix.Ships.Commands;
 
 namespace Garvetix.Ships.Special
 {
@@ -285,7 +286,7 @@ class Landmark : SpecialShipComponent, ISpecialShipIndicator, ISpecialSightProvi
 				// we don't do it based on the signals emitted by the ship, because otherwise it causes interesting issues related to things like nebulae
 
 				if (!Ship.IsEnemiesWith((int)Team.Humans) && Sim.Ships.DetHasIntersectingWith(Ship.Sensors.DetWorldSightCircle,
-					includeUncollidables: false, includeBeyondWorldBounds: false, s => s != Ship && s.Metadata.Team == (int)Team.Humans))
+					predicate: s => s != Ship && s.Metadata.Team == (int)Team.Humans))
 				{
 					GivesSightForHumans = true;
 				}

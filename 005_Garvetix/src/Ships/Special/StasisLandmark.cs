@@ -201,7 +201,7 @@ namespace Garvetix.Ships.Special
             if (Game!.Gui.GetSelectionState() is LocalFtlJumpState jumpState && IsValidFtlDestinationForLocalPlayer())
             {
                 int fuelCost =
-                    Sim!.GetTotalFtlJumpFuelCost(jumpState.GetJumpingShips(), WorldLocation, out bool shortened);
+                    Sim!.GetTotalFtlJumpFuelCost(jumpState.GetJumpingShips(WorldLocation), WorldLocation, out bool shortened);
                 return fuelCost.ToXmlFuelCostString(shortened);
             }
 
@@ -210,30 +210,12 @@ namespace Garvetix.Ships.Special
 
         public override void OnClicked()
         {
-            Sim.Camera.ViewController.FocusOn(
-                this,
-                appendSelection: Inputs.Game.AppendSelection,
-                zoom: true,
-                touchPlayerFocus: false,
-                refocus: false,
-                facingCamera: false,
-                immediateZoom: false,
-                raiseOtherCameras: true,
-                announceObjectName: true);
+            Sim.Camera.ViewController.FocusOn(this, Inputs.Game.AppendSelection, playSound: true);
         }
 
         public override void OnFocusClicked()
         {
-            Sim.Camera.ViewController.FocusOn(
-                this,
-                appendSelection: false,
-                zoom: true,
-                touchPlayerFocus: false,
-                refocus: false,
-                facingCamera: false,
-                immediateZoom: false,
-                raiseOtherCameras: true,
-                announceObjectName: true);
+            Sim.Camera.ViewController.FocusOn(this, playSound: true);
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace Garvetix.Simulation.Cameras
 				root.Clock.DeltaTime > 0f ? _screenShakers.Sum(ss => ss.ScreenShakeAmount) : 0f;
 			// Example: summed shake 2 clamps to 1 and gives full shake; 0.5 with exponent 2 gives
 			// 0.25.
-			float actualShake = Pow(Min(desiredShake, 1f), _rules.ScreenShakeExponent);
+			float actualShake = Halfling.Mathx.Pow(Min(desiredShake, 1f), _rules.ScreenShakeExponent);
 			// Dividing by the parent scale keeps the on-screen shake about the same size at any
 			// zoom.
 			float linearAmount = actualShake * _rules.LinearShakeAmount / Node.Parent!.UniformScale;

@@ -41,12 +41,30 @@ namespace Garvetix.Simulation.Cameras
 
 		public bool DisablePanByMouse { get; set; }
 
+		/// <summary>
+		/// While set, zooming heads for the usual point instead of the cursor; the next wheel zoom
+		/// clears it. Set when the zoom is put back by the game (leaving a toolbox), so the view
+		/// does not drift toward wherever the cursor happens to be.
+		/// </summary>
+		public bool TempSuppressZoomAtCursor { get; set; }
+
+		#endregion
+
+		#region Events
+
+		/// <summary>
+		/// Raised at the start of the camera's input, before the keys and the mouse move it.
+		/// </summary>
+		public event EventHandler<InputEventArgs>? BeforeInput;
+
 		#endregion
 
 		#region Methods
 
 		protected override void Input(Vector2 worldMouseLoc, SceneViewport viewport, SceneRoot root)
 		{
+			BeforeInput?.Invoke(this, new InputEventArgs(worldMouseLoc, viewport, root));
+
 			// Keyboard pan, rotation and zoom are applied before mouse handling in the same frame.
 			ApplyPan(GetTotalLocalPan());
 			ApplyRotation(GetTotalRotation());
@@ -111,7 +129,7 @@ namespace Garvetix.Simulation.Cameras
 			if (Inputs.View.ZoomIn) zoom -= App.Clock.DeltaTime;
 			// A factor, not a step: no keys gives 1 and no change; out multiplies by speed² per
 			// second of hold.
-			return Pow(Settings.KeyboardZoomSpeed.Squared(), zoom);
+			return Mathx.Pow(Settings.KeyboardZoomSpeed.Squared(), zoom);
 		}
 
 		private void ApplyAutoTracking()
@@ -263,9 +281,10 @@ namespace Garvetix.Simulation.Cameras
 
 			if (!zoom.Equals(0f))
 			{
+				TempSuppressZoomAtCursor = false;
 				// Each notch multiplies the target by speed² or its inverse, whatever the wheel
 				// delta; the current zoom then eases toward it.
-				FRTargetZoomScale *= Pow(Settings.MouseWheelZoomSpeed.Squared(), -Sign(zoom));
+				FRTargetZoomScale *= Mathx.Pow(Settings.MouseWheelZoomSpeed.Squared(), -Mathx.Sign(zoom));
 				FRTargetZoomScale = Clamp(FRTargetZoomScale, Rules.MinScale, Rules.MaxScale);
 			}
 		}
@@ -327,9 +346,9 @@ namespace Garvetix.Simulation.Cameras
 
 		protected override Vector2 GetWorldZoomLocation()
 		{
-			// Zooms at the cursor only with world mouse input on, no focus targets, the setting
+			// Zooms at the cursor only when not suppressed, with world mouse input on, no focus targets, the setting
 			// on, the cursor off the minimap, and panning allowed.
-			if (Inputs.WorldMouseInputEnabled && FocusTargets.Count == 0 && Settings.MouseWheelZoomAtCursor &&
+			if (!TempSuppressZoomAtCursor && Inputs.WorldMouseInputEnabled && FocusTargets.Count == 0 && Settings.MouseWheelZoomAtCursor &&
 				_scene.Game?.Gui.GlobalGui.Minimap.IsMouseOver != true &&
 				(FrameOfReference == null || FrameOfReference.AllowZoomAtCursor) &&
 				_scene.Game.Gui.GetSelectionState()?.DisableCameraPan != true)

@@ -146,7 +146,7 @@ namespace Garvetix.Simulation.Doodads
             // The ship's own Rand is reset to a fixed seed, so only the passed-in rand varies the
             // generated layout.
             ship.Rand.Reseed(0UL);
-            this.Generator.GenerateShipInstantly(ship, rand, true, true);
+            this.Generator.GenerateShipInstantly(ship, rand, true);
             ship.Metadata.PlayerIndex = this.Allegiance;
             return ship;
         }
@@ -165,7 +165,7 @@ namespace Garvetix.Simulation.Doodads
             // The final center is chosen from loc, the ship's bounding radius and sim.Rand, so it
             // need not equal loc.
             ship.WorldCenter = ShipSpawner.GetSpawnLocation(sim, loc, ship.WorldBoundingRadius, sim.Rand);
-            sim.Ships.Add(ship, false, true, false);
+            sim.Ships.Add(ship, false, true);
         }
     }
 }

@@ -304,6 +304,20 @@ class POIDoodad :
 		return true;
 	}
 
+	void ITransformableSimObject.DrawGhost(Vector2 worldCenter, Direction worldRot, float worldScale, Color color) =>
+		DrawGhost(worldCenter, worldRot, worldScale, color);
+
+	/// <summary>
+	/// The POI shows as its HUD icon, at the icon's screen size.
+	/// </summary>
+	protected virtual void DrawGhost(Vector2 worldCenter, Direction worldRot, float worldScale, Color color)
+	{
+		ISprite? icon = Rules.HudIcon;
+		if (icon == null) { return; }
+		App.Graphics.SetToMaterial(icon);
+		App.Graphics.Draw(new Quad(Rect.CenteredOn(worldCenter, icon.Size * Sim.Camera.WorldUniformScale), icon.VertexColor * color, icon.UVRect));
+	}
+
 	#region IConfigurableSimObject
 
 	private POIDoodadConfigWindow? _configWindow;

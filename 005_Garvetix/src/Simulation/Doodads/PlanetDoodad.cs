@@ -25,7 +25,7 @@ namespace Garvetix.Simulation.Doodads;
 
 [ReflectiveSerialization(Explicit = true)]
 [SerialDerivedType(TypeName = "Planet")]
-internal partial class PlanetDoodad : Doodad, ITransformableSimObject
+internal partial class PlanetDoodad : Doodad, ITransformableSimObject, IDeletableSimObject, IConfigurableSimObject
 {
 	public PlanetDoodadRules Rules
 	{
@@ -321,6 +321,31 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject
 		return visualScale / GetScaleFactor(cam, distance);
 	}
 
+	/// <summary>
+	/// Where the planet is drawn, seen through <paramref name="cam"/>: its origin moved toward the
+	/// camera by the parallax, so a far planet follows the camera more.
+	/// </summary>
+	public static Vector2 GetVisualLocationFromOrigin(SceneCamera cam, Vector2 originLoc, float distance)
+	{
+		if (cam == null)
+			throw new ArgumentNullException(nameof(cam));
+
+		return Vector2.Lerp(originLoc, cam.Node.WorldLocation, GetParallax(cam, distance));
+	}
+
+	/// <summary>
+	/// Inverse of <see cref="GetVisualLocationFromOrigin"/>: the origin that is drawn at
+	/// <paramref name="visualLoc"/>.
+	/// </summary>
+	public static Vector2 GetOriginLocationFromVisual(SceneCamera cam, Vector2 visualLoc, float distance)
+	{
+		if (cam == null)
+			throw new ArgumentNullException(nameof(cam));
+
+		// visual = origin + parallax * (camera - origin), and 1 - parallax is the scale factor.
+		return (visualLoc - cam.Node.WorldLocation * GetParallax(cam, distance)) / GetScaleFactor(cam, distance);
+	}
+
 	public static float GetVisualScaleFromOrigin(SceneCamera cam, float originScale, float distance)
 	{
 		if (cam == null)
@@ -368,13 +393,49 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject
 			_cancelSource.Cancel();
 			// Cancelling first makes any in-flight LOD pass stop, or dispose its result instead of
 			// installing it.
-			_planet.Dispose();
+			_planet?.Dispose();
 			_prerendered?.Dispose();
 		}
 		
 		public void Draw()
 		{
 			DrawGhost(Node.WorldLocation, Node.WorldRotation, Node.WorldUniformScale, Color.White);
+		}
+
+		/// <summary>
+		/// Draws the planet centred on <paramref name="worldCenter"/>, <paramref name="worldScale"/>
+		/// across, tinted by <paramref name="color"/>; nothing before its first texture is made. The
+		/// planet keeps the rotation it was generated with.
+		/// </summary>
+		public void DrawGhost(Vector2 worldCenter, Direction worldRot, float worldScale, Color color)
+		{
+			if (_planet == null)
+				return;
+			_planet.Draw(Rect.CenteredOn(worldCenter, new Vector2(worldScale, worldScale)), _doodad.GetLightNormal(),
+				_doodad.Sim.Clock.Time, color);
+		}
+
+		/// <summary>
+		/// On the minimap the planet stands at its origin and origin size, tinted by the rules'
+		/// minimap colour.
+		/// </summary>
+		void IMinimapDoodad.DrawOnMinimap(float pixelScale, Color colorScale, RotRect minimapWorldBounds)
+		{
+			var circle = new Circle(_doodad._originLoc, _doodad._originScale / 2 * _maxLayerScale);
+			if (!minimapWorldBounds.IntersectsWith(circle))
+				return;
+			DrawGhost(_doodad._originLoc, _doodad.WorldRotation, _doodad._originScale, _rules.MinimapColorScale * colorScale);
+		}
+
+		/// <summary>
+		/// Places the planet where <paramref name="camera"/> sees it (parallax and size by its
+		/// distance), before that camera draws.
+		/// </summary>
+		private void SetTransformForCamera(SceneCamera camera)
+		{
+			float distance = _doodad._distance.Displayed;
+			Node.Location = GetVisualLocationFromOrigin(camera, _doodad._originLoc, distance);
+			Node.UniformScale = GetVisualScaleFromOrigin(camera, _doodad._originScale, distance);
 		}
 
 		public int CompareTo(IPlanetRenderer other)
@@ -389,10 +450,10 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject
 		{
 			_doodad = doodad;
 			_rules = rules;
-			_style = GameApp.Rules.GetPlanetStyleRules(_rules.StyleImplName);
+			_style = GameApp.Rules.GetPlanetStyleRules(_rules.StyleID);
 			// textureScale scales the texture size and, below, the layer radius, so a higher value
 			// enlarges both the detail and the drawn extent.
-			_textureSize = (rules.MaxTextureSize * textureScale).Round();
+			_textureSize = new IntVector2((int)MathF.Round(rules.TextureSize.X * textureScale), (int)MathF.Round(rules.TextureSize.Y * textureScale));
 			
 			float maxScale = 0f;
 			foreach (var l in _style.Layers)
@@ -400,16 +461,20 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject
 
 			_maxLayerScale = maxScale * textureScale;
 
-			RootNodeChanged += (a, b) =>
+			Activated += (a, b) =>
 			{
 				RootNode.BeforeDraw += OnBeforeSceneDraw;
 				RootNode.AfterDraw += OnAfterSceneDraw;
 				
+				// A planet loaded or spawned instantly is made at full size at once (by now it has
+				// its rotation).
+				if (instant)
+					_planet ??= new Planet(_style, _textureSize, _doodad._seed.Confirmed, extraRot: _doodad.Rotation);
 				// generate LODs by creating progressively larger planets in memory, replacing our smaller texture with the results of the next larger texture
-				if (!instant)
+				else
 					GeneratePlanetLODs();
 			};
-			RootNodeDetached += (a, b) =>
+			Deactivated += (a, b) =>
 			{
 				RootNode.BeforeDraw -= OnBeforeSceneDraw;
 				RootNode.AfterDraw -= OnAfterSceneDraw;
@@ -446,7 +511,8 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject
 
 		protected override void Draw(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
 		{
-			((ISimDoodadsManagerMembers)_doodad.Sim.Doodads).QueuePlanetRender(this, _doodad.Game != null ? _rules.RenderStage : PlanetDoodadRules.PlanetRenderStage.Normal);
+			// Outside a game (a menu backdrop) every planet is drawn behind the rest of the scene.
+			((ISimDoodadsManagerMembers)_doodad.Sim.Doodads).QueuePlanetRender(this, _doodad.Game != null ? _rules.RenderStage : PlanetDoodadRules.PlanetRenderStage.Lower);
 		}
 
 		protected override Rect? GetRenderBounds(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
@@ -480,11 +546,11 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject
 				{
 					if (_doodad.Game != null) // only thread in a real game
 					{
-						planet = await _doodad.Game!.SingleThreadTaskQueue.Run(_ => new Planet(_style, new(w, h), _doodad._seed.Confirmed, _cancelSource.Token, includeNormalMap: false, overrideSampleMode: overrideSampleMode, textureScale: 1f));
+						planet = await _doodad.Game!.SingleThreadTaskQueue.Run(_ => new Planet(_style, new(w, h), _doodad._seed.Confirmed, _cancelSource.Token, extraRot: _doodad.Rotation, overrideSampleMode: overrideSampleMode));
 					}
 					else
 					{
-						planet = await Task.Run(() => new Planet(_style, new(w, h), _doodad._seed.Confirmed, _cancelSource.Token, includeNormalMap: false, overrideSampleMode: overrideSampleMode, textureScale: 1f));
+						planet = await Task.Run(() => new Planet(_style, new(w, h), _doodad._seed.Confirmed, _cancelSource.Token, extraRot: _doodad.Rotation, overrideSampleMode: overrideSampleMode));
 					}
 				}
 				catch (TaskCanceledException)
@@ -504,7 +570,7 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject
 				// new planet is assigned immediately.
 				App.Director.ExecuteOnMainThread(() =>
 				{
-					old.Dispose();
+					old?.Dispose();
 					_prerendered?.Dispose();
 					_prerendered = null;
 				});

@@ -251,6 +251,52 @@ namespace Garvetix.Simulation.Doodads
             }
 
             /// <summary>
+            /// Draws the ring of radius <paramref name="scale"/> around <paramref name="worldLoc"/>
+            /// for a camera of scale <paramref name="camScale"/> (on the minimap, its pixel scale),
+            /// its thickness times <paramref name="thicknessFactor"/>. In the world it fades in after
+            /// discovery, warms toward the hover colour under the mouse, and fades out as its
+            /// on-screen diameter leaves <see cref="RingedPOIDoodadRules.FadeOutSizeRange"/>.
+            /// </summary>
+            public void Draw(Vector2 worldLoc, float scale, float camScale, Color colorFactor, float thicknessFactor, bool isMinimap)
+            {
+                var cr = isMinimap ? _minimapCR : _cr;
+                // On the minimap the thickness is always in pixels.
+                float thickness = (isMinimap ? _rules.RingCircle.Thickness * camScale : GetThickness(camScale)) * thicknessFactor;
+                Color color = colorFactor;
+
+                if (!isMinimap)
+                {
+                    float dt = (float)App.Clock.DeltaTime;
+                    _discoveredT = _rules.DiscoveredAlphaTweenTime > Time.Zero
+                        ? Mathx.Min(_discoveredT + dt / (float)_rules.DiscoveredAlphaTweenTime, 1f) : 1f;
+                    bool hovered = RootNode is SimRoot sim && new Circle(worldLoc, scale + thickness / 2).Contains(sim.WorldMouseLoc)
+                        && !new Circle(worldLoc, scale - thickness / 2).Contains(sim.WorldMouseLoc);
+                    float hoverStep = _rules.MouseHoverColorTweenTime > Time.Zero ? dt / (float)_rules.MouseHoverColorTweenTime : 1f;
+                    _mouseHoverT = Mathx.Clamp(_mouseHoverT + (hovered ? hoverStep : -hoverStep), 0f, 1f);
+
+                    color *= Color.Lerp(Color.White, _rules.MouseHoverColorFactor, _mouseHoverT);
+                    float alpha = _discoveredT;
+                    if (_rules.FadeOutSizeRange.Max > 0)
+                    {
+                        float screenDiameter = 2 * scale / camScale;
+                        if (screenDiameter < _rules.FadeOutSizeRange.Min)
+                            alpha *= screenDiameter / _rules.FadeOutSizeRange.Min;
+                        else if (screenDiameter > _rules.FadeOutSizeRange.Max)
+                            alpha *= _rules.FadeOutSizeRange.Max / screenDiameter;
+                    }
+                    color *= new Color(1f, 1f, 1f, alpha);
+                }
+
+                cr.Thickness = thickness;
+                cr.InnerRadius = scale - thickness / 2;
+                // The texture repeats once per thickness-sized tile around the ring.
+                Rect uv = _rules.RingCircle.UVRect;
+                uv.Width = Mathx.Ceiling(uv.Width * 2f * MathF.PI * scale / thickness);
+                cr.UVRect = uv;
+                cr.Draw(App.Graphics, worldLoc, color);
+            }
+
+            /// <summary>
             /// With camera-relative thickness the world thickness grows with camera scale, so the
             /// ring keeps a steady on-screen width. With thickness 2 and camera scale 3, the result
             /// is 6.
@@ -265,7 +311,7 @@ namespace Garvetix.Simulation.Doodads
         /// <summary>
         /// The scale is used as the rectangle's width and height, not its radius.
         /// </summary>
-        public Rect BoundingRect => new RotRect(Location, UniformScale, UniformScale, Direction.None).BoundingRect;
+        public Rect BoundingRect => new RotRect(Location, UniformScale, UniformScale, Direction.Zero).BoundingRect;
         RotRect ISelectableSimObject.SelectionRect => _ringRenderer.OuterCircle.BoundingRect;
         bool ISelectableSimObject.IntersectsWith(RotRect rr) {
             // A POI with a HUD icon is selectable at its centre even before it is discovered.
@@ -295,5 +341,8 @@ namespace Garvetix.Simulation.Doodads
         }
 
         Direction ITransformableSimObject.WorldRotation => WorldRotation;
+
+        protected override void DrawGhost(Vector2 worldCenter, Direction worldRot, float worldScale, Color color) =>
+            _ringRenderer.Draw(worldCenter, worldScale, Sim.Camera.WorldUniformScale, color, 1f, false);
     }
 }

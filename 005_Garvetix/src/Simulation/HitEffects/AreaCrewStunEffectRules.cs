@@ -65,7 +65,7 @@ namespace Garvetix.Simulation.HitEffects
 			{
 				if (effectParams.HitShip != null)
 				{
-					if (Filter.ValidateHitShip(effectParams.HitShip, effectParams.SourceShip, effectParams.SourcePlayerIndex, effectParams.TargetShip))
+					if (Filter.ValidateHitShip(effectParams.HitShip, effectParams.SourceShip, effectParams.TargetShip))
 					{
 						// The circle is moved into ship-local cell space, where crew positions and
 						// cells are addressed.
@@ -81,7 +81,7 @@ namespace Garvetix.Simulation.HitEffects
 					effectParams.Sim.Ships.DetFindIntersectingWith(effectCircle, nearbyShips, onlyAlwaysSimulating:false);
 					foreach (var nearbyShip in nearbyShips)
 					{
-						if (Filter.ValidateHitShip(nearbyShip, effectParams.SourceShip, effectParams.SourcePlayerIndex, effectParams.TargetShip))
+						if (Filter.ValidateHitShip(nearbyShip, effectParams.SourceShip, effectParams.TargetShip))
 						{
 							var shipCircle = nearbyShip.DetTransformShapeFromWorld(effectCircle);
 							// Each ship is processed with the source player pushed as the current
@@ -106,7 +106,7 @@ namespace Garvetix.Simulation.HitEffects
 			// The cell test uses radius plus one so that cells whose centers lie just outside the
 			// circle still get checked; crew standing inside the exact radius is then filtered by
 			// its own distance below.
-			float radiusSquared = shipCircle.Radius.Plus(1).Squared();
+			float radiusSquared = (shipCircle.Radius + 1).Squared();
 			
 			using (var hitParts = TempDictionary<Part, int>.Alloc())
 			{
@@ -122,7 +122,7 @@ namespace Garvetix.Simulation.HitEffects
 						for (int i = 0; i < crew.Count; i++)
 						{
 							var c = crew[i];
-							if (!Filter.ValidateHitShipAndPart(ship, c.CurrentPart, sourceShip, sourcePlayerIndex, targetShip, flags)) { continue; }
+							if (!Filter.ValidateHitShipAndPart(c.CurrentPart, sourceShip, targetShip)) { continue; }
 
 							float dist = c.Location.DistanceTo(shipCircle.Center);
 							if (dist > shipCircle.Radius) { continue; }

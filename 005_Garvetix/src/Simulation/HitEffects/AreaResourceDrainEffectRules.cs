@@ -68,7 +68,7 @@ namespace Garvetix.Simulation.HitEffects
 				effectParams.Sim.Ships.DetFindIntersectingWith(effectCircle, nearbyShips, onlyAlwaysSimulating:false);
 				foreach (var nearbyShip in nearbyShips)
 				{
-					if (Filter.ValidateHitShip(nearbyShip, effectParams.SourceShip, effectParams.SourcePlayerIndex, effectParams.TargetShip))
+					if (Filter.ValidateHitShip(nearbyShip, effectParams.SourceShip, effectParams.TargetShip))
 					{
 						var shipCircle = nearbyShip.DetTransformShapeFromWorld(effectCircle);
 						using (effectParams.Sim.PushCurrentActionSourcePlayer(effectParams))
@@ -104,7 +104,7 @@ namespace Garvetix.Simulation.HitEffects
 						
 						var part = ship.Parts[x, y];
 						if (part == null) { continue; }
-						if (!Filter.ValidateHitShipAndPart(ship, part, sourceShip, sourcePlayerIndex, targetShip, flags)) { continue; }
+						if (!Filter.ValidateHitShipAndPart(part, sourceShip, targetShip)) { continue; }
 
 						float dist = Mathx.Sqrt(distSquared);
 						float amountFactor = Mathx.Pow(Mathx.InverseLerp(shipCircle.Radius, 0, dist), falloff);
@@ -112,7 +112,7 @@ namespace Garvetix.Simulation.HitEffects
 						// The fixed amount is scaled by distance, effect scale and the game mode's
 						// drain factor, then truncated toward zero; for example 10 * 0.5 * 1 * 1
 						// gives 5.
-						int actualAmount = (int)(amountPerPart * amountFactor * drainFactor * sim.Mode.GetResourceDrainFactor(sourceShip, ship));
+						int actualAmount = (int)(amountPerPart * amountFactor * drainFactor * sim.Mode.GetResourceDrainFactor(sourcePlayerIndex, ship.Metadata.PlayerIndex));
 						
 						if (!fractionPerPart.Equals(0f))
 						{

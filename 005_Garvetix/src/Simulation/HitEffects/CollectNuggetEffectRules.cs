@@ -8,6 +8,7 @@ using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Resources;
 
 using Halfling;
+using Halfling.Geometry;
 using Halfling.PortableHashing;
 using Halfling.Serialization;
 using Halfling.Timing;
@@ -38,6 +39,43 @@ namespace Garvetix.Simulation.HitEffects
 		/// </summary>
 		[Serialize(Optional = true), PortableHash]
 		public float DoorOpenDistance;
+
+		/// <summary>
+		/// Pulls the targeted nugget toward its sink. The distance, placed in
+		/// <see cref="OverDistance"/>, picks the pull from <see cref="AccelerationOverDistance"/>
+		/// and the damping of the nugget's motion relative to the sink from
+		/// <see cref="DampingOverDistance"/>, both times the effect scale (the hit's share of
+		/// time). Within <see cref="DeliveryDistance"/> the nugget is delivered: what the sink's jobs
+		/// did not ask for is split off into a new nugget, and the rest goes to the sink.
+		/// </summary>
+		public override void DoEffect(HitEffectParams effectParams)
+		{
+			if (effectParams.Target is not CollectNuggetTarget target || !((ITarget)target).ExistsInSim(effectParams.Sim, false))
+				return;
+
+			Nugget n = target.Nugget;
+			IResourceSink sink = target.Sink;
+			Vector2 sinkLoc = sink.WorldCenter;
+			Vector2 toSink = sinkLoc - n.DetWorldLocation;
+			float distance = toSink.Length;
+
+			if (distance <= DeliveryDistance)
+			{
+				int requested = GetRequestedTransfer(n, sink, out _, out _);
+				if (requested > 0 && n.Quantity > requested)
+					SplitUnrequestedResources(n, sink, requested);
+				TransferToSink(n, sink);
+				return;
+			}
+
+			float t = Mathx.InverseLerp(OverDistance, distance);
+			float scale = effectParams.EffectScale;
+			Vector2 frame = sink.Ship?.Physics.Body?.GetLinearVelocityFromWorldPoint(sinkLoc) ?? Vector2.Zero;
+			Vector2 relVelocity = n.LinearVelocity - frame;
+			relVelocity *= Mathx.Max(0f, 1f - Mathx.Lerp(DampingOverDistance, t) * scale);
+			relVelocity += toSink / distance * (Mathx.Lerp(AccelerationOverDistance, t) * scale);
+			n.LinearVelocity = frame + relVelocity;
+		}
 
 		/// <summary>
 		/// Hands a nugget's resources to one sink, capped by what that sink's confirmed jobs still

@@ -1,4 +1,5 @@
 using Garvetix.Game.Multiplayer;
+using Garvetix.Resources;
 using Garvetix.Ships;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts;
@@ -35,5 +36,33 @@ namespace Garvetix.Simulation.HitEffects
 		/// </summary>
 		[Serialize(Optional = true), PortableHash]
 		public float DoorOpenDistance;
+
+		/// <summary>
+		/// Pulls the targeted crew member in space toward where it is heading (the airlock it makes
+		/// for, or its point in space), as <see cref="CollectNuggetEffectRules"/> pulls a nugget:
+		/// pull and damping by distance, times the effect scale. Within
+		/// <see cref="DeliveryDistance"/> the crew member is left to make its own way in.
+		/// </summary>
+		public override void DoEffect(HitEffectParams effectParams)
+		{
+			if (effectParams.Target is not MoveCrewTarget target || !((ITarget)target).ExistsInSim(effectParams.Sim, false))
+				return;
+
+			var crew = target.SpaceCrew;
+			if (crew.DetNextDestination is not Vector2 dest)
+				return;
+
+			Vector2 toDest = dest - crew.DetWorldLocation;
+			float distance = toDest.Length;
+			if (distance <= DeliveryDistance)
+				return;
+
+			float t = Mathx.InverseLerp(OverDistance, distance);
+			float scale = effectParams.EffectScale;
+			Vector2 velocity = crew.Physics.LinearVelocity;
+			velocity *= Mathx.Max(0f, 1f - Mathx.Lerp(DampingOverDistance, t) * scale);
+			velocity += toDest / distance * (Mathx.Lerp(AccelerationOverDistance, t) * scale);
+			crew.Physics.LinearVelocity = velocity;
+		}
 	}
 }

@@ -45,13 +45,12 @@ class ResourceDrainEffectRules : HitEffectRules
 
 		var ship = effectParams.HitShip;
 
-		if (!Filter.ValidateHitShipAndPart(ship, effectParams.HitPart, effectParams.SourceShip
-			, effectParams.SourcePlayerIndex, effectParams.TargetShip, effectParams.Flags))
+		if (!Filter.ValidateHitShipAndPart(effectParams.HitPart, effectParams.SourceShip, effectParams.TargetShip))
 			return;
 
 		// The cast truncates toward zero, so 7 * 0.5 gives 3. A negative amount adds resources
 		// instead of draining them.
-		int amount = (int)(Amount.GetValue(effectParams) * effectParams.EffectScale * effectParams.Sim.Mode.GetDamageFactor(effectParams.SourceShip, ship));
+		int amount = (int)(Amount.GetValue(effectParams) * effectParams.EffectScale * effectParams.Sim.Mode.GetResourceDrainFactor(effectParams.SourcePlayerIndex, ship.Metadata.PlayerIndex));
 
 		int remainingAmount = amount;
 

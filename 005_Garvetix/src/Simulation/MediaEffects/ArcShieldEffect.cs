@@ -90,6 +90,26 @@ namespace Garvetix.Simulation.MediaEffects
 			}
 		}
 
+		protected override void Draw(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
+		{
+			float fadeScale = GetFadeScale();
+			// Shifting by -Radius before scaling makes the fade scale shrink or grow the ring
+			// about its centre rather than about the arc.
+			var angleTransform = Matrix.Translation(-Rules.Radius, 0) * Matrix.Scaling(fadeScale, fadeScale);
+
+			using (App.Graphics.PushTransformMultiply(Node.WorldTransform * angleTransform))
+			{
+				App.Graphics.SetToMaterial(Rules.ArcSprite);
+				App.Graphics.SetFloat(ShaderConstantIDs.RandomWaveTimeOffset, _randomWaveTimeOffset);
+				App.Graphics.SetFloat(ShaderConstantIDs.RandomWaveUOffset, _randomWaveUOffset);
+				App.Graphics.SetFloat(ShaderConstantIDs.PowerLevel, Parameters.Intensity);
+				// Fades out further as the blueprint overlay becomes opaque; at full overlay
+				// opacity the arc is invisible.
+				App.Graphics.Color *= GetFadeColor() * (1 - ((SimRoot)root).Overlays.BlueprintOpacity);
+				App.Graphics.Draw(Rules.ArcQuads);
+			}
+		}
+
 		private Color GetFadeColor()
 		{
 			var t = RootNode.Clock.Time;

@@ -189,7 +189,7 @@ internal class StasisDoodadSpawner : StasisSpawner
 		{
 			_rand.Reseed(Seed);
 		}
-		_asyncSpawnTask = DoodadRules.StartAsyncSpawn(sim, Location, Direction, _rand, Parameters, ObjectData, returnOnlyToStasis: true, ReservedObjectID, ScaleFactor);
+		_asyncSpawnTask = (Task<Ship>)DoodadRules.StartAsyncSpawn(sim, Location, Direction, _rand, Parameters, ObjectData, loadInstantly: true, ReservedObjectID, ScaleFactor);
 	}
 
 	public override async void CancelPreload()
@@ -219,12 +219,12 @@ internal class StasisDoodadSpawner : StasisSpawner
 		if (_asyncSpawnTask != null)
 		{
 			// A preloaded ship is finished here instead of being built a second time.
-			simObject = DoodadRules.FinishAsyncSpawn(_asyncSpawnTask, sim, Location, Direction, _rand, Parameters, returnOnlyToStasis: true, ScaleFactor, Tags);
+			simObject = DoodadRules.FinishAsyncSpawn(_asyncSpawnTask, sim, Location, Direction, _rand, Parameters, loadInstantly: true, ScaleFactor, Tags);
 			_asyncSpawnTask = null;
 		}
 		else
 		{
-			simObject = DoodadRules.SpawnAt(sim, Location, Direction, _rand, Parameters, null, ObjectData, returnOnlyToStasis: true, ReservedObjectID, ScaleFactor, Tags);
+			simObject = DoodadRules.SpawnAt(sim, Location, Direction, _rand, Parameters, null, ObjectData, loadInstantly: true, ReservedObjectID, ScaleFactor, Tags);
 		}
 		// The saved data is consumed once the ship exists again, and the live ship becomes the
 		// state that matters.

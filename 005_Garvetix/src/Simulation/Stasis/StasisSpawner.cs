@@ -5,6 +5,7 @@ using Garvetix.Modes.Career;
 using Garvetix.Modes.Career.Missions;
 using Garvetix.Nebulas;
 using Garvetix.Ships;
+using Garvetix.Generators.Simulation;
 using Halfling.Geometry;
 using Halfling.Scene2D;
 using Halfling.Serialization;
@@ -142,6 +143,67 @@ internal abstract class StasisSpawner : IGenericSerializable
 	public abstract void Spawn(SimRoot sim);
 
 	public virtual void StasisUpdate(SimRoot sim, Time interval) { }
+
+	/// <summary>
+	/// Moves the spawner toward <paramref name="dest"/> at <paramref name="speed"/> for
+	/// <paramref name="interval"/>, going around the avoidable doodads with one of
+	/// <paramref name="avoidTags"/> (their circles grown by <paramref name="avoidBuffer"/>): while the
+	/// straight way runs into one, it heads for the edge of that circle on the near side of the
+	/// way. With <paramref name="isDest"/> it stops at <paramref name="dest"/>, and returns true
+	/// once there; otherwise <paramref name="dest"/> only gives the heading.
+	/// </summary>
+	public bool MoveTowards(Vector2 dest, float speed, SimRoot sim, Time interval, HashSet<ID<SimObjectSpawner>> avoidTags,
+		bool isDest, ref DestAvoidanceState avoidState, float avoidBuffer)
+	{
+		Vector2 loc = Location;
+		float step = speed * (float)interval.Seconds;
+		float distance = loc.DistanceTo(dest);
+		if (isDest && distance <= step)
+		{
+			Location = dest;
+			avoidState.NextDestination = null;
+			avoidState.Success = true;
+			return true;
+		}
+
+		// The avoided circle that the way to dest enters first, when neither end lies in it.
+		avoidState.AvoidCircles ??= new List<Circle>();
+		avoidState.AvoidCircles.Clear();
+		Vector2 dir = (dest - loc).Normalize();
+		float nearest = float.PositiveInfinity;
+		Circle? blocking = null;
+		foreach (var doodad in sim.Doodads.AvoidableDoodads)
+		{
+			if (!doodad.MatchesTags(avoidTags))
+				continue;
+			Circle c = doodad.WorldCircle.Inflate(avoidBuffer);
+			avoidState.AvoidCircles.Add(c);
+			float along = (c.Center - loc).Dot(dir);
+			if (along <= 0 || along >= distance || c.Contains(loc) || c.Contains(dest))
+				continue;
+			if (Math.Abs((c.Center - loc).Cross(dir)) < c.Radius && along < nearest)
+			{
+				nearest = along;
+				blocking = c;
+			}
+		}
+
+		Vector2 target = dest;
+		if (blocking is Circle b)
+		{
+			// The point of the circle's edge straight out from its centre, on the side of the way
+			// the centre is not.
+			Vector2 side = new Vector2(-dir.Y, dir.X);
+			if ((b.Center - loc).Dot(side) > 0)
+				side = -side;
+			target = b.Center + side * b.Radius;
+		}
+		avoidState.NextDestination = blocking.HasValue ? target : null;
+		avoidState.Success = false;
+
+		Location = loc + (target - loc).Normalize() * step;
+		return false;
+	}
 
 	public MissionAssociation GetMissionAssociation(GameRoot? game, out Mission? mission)
 	{

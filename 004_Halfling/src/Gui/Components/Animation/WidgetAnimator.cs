@@ -146,11 +146,11 @@ public partial class WidgetAnimator : WidgetComponent {
     /// <param name="easing"> The easing function for the tween, between zero and one. </param>
     /// <param name="forceWidgetRendering"> Whether this influencer should force the widget it's attached to to re-render each frame.
     /// This is useful when the widget is backed by a static surface that doesn't re-render every frame. </param>
-    /// <param name="mask"> A mask indicating which dimensions of the property should be animated. </param>
+    /// <param name="dimensions"> A mask indicating which dimensions of the property should be animated. </param>
     /// <param name="clock"> The clock to drive this animator. </param>
     /// <returns> A task that completes once this animation is done. </returns>
-    public Task TweenOffsetFrom(Vector2 offset, Time duration, EasingFunc? easing = null, bool forceWidgetRendering = false, DimensionMask mask = DimensionMask.All, Clock? clock = null) {
-        return AddActiveInfluencer(OffsetInfluencer.TweenFrom(offset, duration, easing, forceWidgetRendering, mask, clock));
+    public Task TweenOffsetFrom(Vector2 offset, Time duration, EasingFunc? easing = null, bool forceWidgetRendering = false, DimensionMask dimensions = DimensionMask.All, Clock? clock = null) {
+        return AddActiveInfluencer(OffsetInfluencer.TweenFrom(offset, duration, easing, forceWidgetRendering, dimensions, clock));
     }
     /// <summary> Begins an influencer to the specified offset and returns a task that completes once the tween is finished. </summary>
     /// <param name="offset"> The offset to animate to. </param>
@@ -171,11 +171,11 @@ public partial class WidgetAnimator : WidgetComponent {
     /// <param name="easing"> The easing function for the tween, between zero and one. </param>
     /// <param name="forceWidgetRendering"> Whether this influencer should force the widget it's attached to to re-render each frame.
     /// This is useful when the widget is backed by a static surface that doesn't re-render every frame. </param>
-    /// <param name="mask"> A mask indicating which dimensions of the property should be animated. </param>
+    /// <param name="dimensions"> A mask indicating which dimensions of the property should be animated. </param>
     /// <param name="clock"> The clock to drive this animator. </param>
     /// <returns> A task that completes once this animation is done. </returns>
-    public Task TweenScaleFrom(Vector2 scale, Time duration, EasingFunc? easing = null, bool forceWidgetRendering = false, DimensionMask mask = DimensionMask.All, Clock? clock = null) {
-        return AddActiveInfluencer(ScaleInfluencer.TweenFrom(scale, duration, easing, forceWidgetRendering, mask, clock));
+    public Task TweenScaleFrom(Vector2 scale, Time duration, EasingFunc? easing = null, bool forceWidgetRendering = false, DimensionMask dimensions = DimensionMask.All, Clock? clock = null) {
+        return AddActiveInfluencer(ScaleInfluencer.TweenFrom(scale, duration, easing, forceWidgetRendering, dimensions, clock));
     }
     /// <summary> Begins an influencer to the specified scale and returns a task that completes once the tween is finished. </summary>
     /// <param name="scale"> The scale to animate to. </param>

@@ -25,4 +25,13 @@ public abstract class WidgetAudio : WidgetComponent {
             App.Audio.Play(sound, AudioGroup ?? GuiRoot.GlobalDefaultAudioGroup);
         }
     }
+
+    /// <summary>
+    /// Plays one of the effect's sounds, as <see cref="PlaySound(Sound?)"/> does.
+    /// </summary>
+    protected void PlaySound(ISoundEffect? soundEffect) {
+        if (soundEffect is not null && IsActive && App.Audio is not null) {
+            App.Audio.Play(soundEffect, AudioGroup ?? GuiRoot.GlobalDefaultAudioGroup);
+        }
+    }
 }

@@ -9,6 +9,7 @@ using Halfling.Serialization;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Halfling.Gui.Components.Children;
 
@@ -306,6 +307,40 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
         _renderNode.Insert(newIndex, node);
 
         ChildOrderChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// Reorders the children by the comparison, keeping the order of children that compare equal,
+    /// and keeps them linked.
+    /// </summary>
+    public void Sort(Comparison<TChild> comparison) {
+        if (comparison is null) throw new ArgumentNullException(nameof(comparison));
+
+        // OrderBy is a stable sort, unlike List.Sort.
+        var order = _children.OrderBy(c => c, Comparer<TChild>.Create(comparison)).ToList();
+        bool changed = false;
+        for (int i = 0; i < order.Count; i++) {
+            int index = _children.IndexOf(order[i]);
+            if (index != i) {
+                IRenderTreeNode node = _renderNode[index];
+                _children.RemoveAt(index);
+                _renderNode.RemoveAt(index);
+                _children.Insert(i, order[i]);
+                _renderNode.Insert(i, node);
+                changed = true;
+            }
+        }
+
+        if (changed) {
+            ChildOrderChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>
+    /// Reorders the children by their own ordering (IComparable), as <see cref="Sort(Comparison{TChild})"/> does.
+    /// </summary>
+    public void Sort() {
+        Sort(Comparer<TChild>.Default.Compare);
     }
 
     /// <summary>

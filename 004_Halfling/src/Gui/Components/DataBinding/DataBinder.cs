@@ -8,12 +8,14 @@ namespace Halfling.Gui.Components.DataBinding
     /// Keeps one widget per data item in a widget's children, in the data's order, from the
     /// child index the children had when bound. Bound to an IDataSource, the widgets follow it:
     /// added items get new widgets, removed items lose theirs, updated items get their widget made
-    /// again. The binder answers which widget shows which item, and back.
+    /// again (or updated in place by the binder's update action, when it has one). The binder
+    /// answers which widget shows which item, and back.
     /// </summary>
     public class DataBinder<TWidget, TData> where TWidget : Widget
     {
         private readonly WidgetChildren<TWidget> _children;
         private readonly Func<TData, TWidget> _createWidget;
+        private readonly Action<TData, TWidget>? _updateWidget;
         private readonly int _baseIndex;
         private readonly List<TData> _data = new List<TData>();
         private readonly List<TWidget> _widgets = new List<TWidget>();
@@ -22,8 +24,11 @@ namespace Halfling.Gui.Components.DataBinding
         /// <summary>
         /// Binds a data source; the widgets follow its changes.
         /// </summary>
-        public DataBinder(WidgetChildren<TWidget> children, IDataSource<TData> source, Func<TData, TWidget> createWidget)
-            : this(children, (IEnumerable<TData>)source, createWidget)
+        /// <param name="updateWidget">Shows an updated item in the widget it has; null makes the
+        /// widget again.</param>
+        public DataBinder(WidgetChildren<TWidget> children, IDataSource<TData> source, Func<TData, TWidget> createWidget,
+            Action<TData, TWidget>? updateWidget = null)
+            : this(children, (IEnumerable<TData>)source, createWidget, updateWidget)
         {
             _source = source;
             _source.DataRangeAdded += OnDataRangeAdded;
@@ -34,10 +39,12 @@ namespace Halfling.Gui.Components.DataBinding
         /// <summary>
         /// Binds a fixed set of data.
         /// </summary>
-        public DataBinder(WidgetChildren<TWidget> children, IEnumerable<TData> data, Func<TData, TWidget> createWidget)
+        public DataBinder(WidgetChildren<TWidget> children, IEnumerable<TData> data, Func<TData, TWidget> createWidget,
+            Action<TData, TWidget>? updateWidget = null)
         {
             _children = children ?? throw new ArgumentNullException(nameof(children));
             _createWidget = createWidget ?? throw new ArgumentNullException(nameof(createWidget));
+            _updateWidget = updateWidget;
             if (data == null) throw new ArgumentNullException(nameof(data));
             _baseIndex = children.Count;
             foreach (var item in data)
@@ -52,6 +59,16 @@ namespace Halfling.Gui.Components.DataBinding
         public bool HasWidgetForData(TData data)
         {
             return _data.IndexOf(data) >= 0;
+        }
+
+        /// <summary>
+        /// Gets the widget that shows an item, if it has one.
+        /// </summary>
+        public bool TryGetWidgetForData(TData data, out TWidget widget)
+        {
+            int index = _data.IndexOf(data);
+            widget = index >= 0 ? _widgets[index] : null!;
+            return index >= 0;
         }
 
         /// <summary>
@@ -113,6 +130,12 @@ namespace Halfling.Gui.Components.DataBinding
             for (int i = 0; i < e.Count; i++)
             {
                 int index = e.StartIndex + i;
+                if (_updateWidget != null)
+                {
+                    _data[index] = _source[index];
+                    _updateWidget(_data[index], _widgets[index]);
+                    continue;
+                }
                 RemoveWidget(index);
                 AddWidget(index, _source[index]);
             }

@@ -39,7 +39,7 @@ public class WidgetDragAndDropTarget : WidgetAudio {
     /// <summary>
     /// Gets or sets the sound played when a drop is received; null for none.
     /// </summary>
-    public Sound? DropSound { get; set; }
+    public ISoundEffect? DropSound { get; set; }
 
     public WidgetDragAndDropTarget(Func<Widget, object?, bool>? dropCondition = null) {
         DropCondition = dropCondition;

@@ -106,6 +106,14 @@ public class WidgetSprite : WidgetComponent, ISprite, IWidgetSprite, IDesiredSiz
     private bool p_clip;
 
     /// <summary>
+    /// Same as <see cref="Clip"/>.
+    /// </summary>
+    public bool Clipped {
+        get => Clip;
+        set => Clip = value;
+    }
+
+    /// <summary>
     /// Gets the screen rect the sprite is drawn in after scaling.
     /// </summary>
     public Rect RenderedRect => GetRenderedRect(p_rectProvider.ScreenRect);

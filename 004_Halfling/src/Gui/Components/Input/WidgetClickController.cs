@@ -10,10 +10,15 @@ namespace Halfling.Gui.Components.Input;
 /// HoldInitialRepeatInterval and then every HoldRepeatInterval.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
-public class WidgetClickController : WidgetComponent {
+public class WidgetClickController : WidgetComponent, ITrigger {
 
     public event EventHandler<EventArgs>? Clicked;
     public event EventHandler<EventArgs>? DoubleClicked;
+
+    /// <summary>
+    /// ITrigger listeners (a WidgetTriggeredAudio) receive the clicks, as they do a Button's.
+    /// </summary>
+    event EventHandler<EventArgs> ITrigger.Triggered { add { Clicked += value; } remove { Clicked -= value; } }
 
     private readonly WidgetInputStateController _inputStateController;
     private double _lastClickTime = double.NegativeInfinity;

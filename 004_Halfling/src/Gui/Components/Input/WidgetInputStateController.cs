@@ -48,6 +48,11 @@ public class WidgetInputStateController : WidgetComponent, IInputStateProvider {
     public InputState State => _state;
 
     /// <summary>
+    /// Same as <see cref="State"/>.
+    /// </summary>
+    public InputState InputState => _state;
+
+    /// <summary>
     /// Gets or sets the mouse button that presses the widget; null means
     /// Widget.GlobalDefaultInteractionButton.
     /// </summary>

@@ -18,6 +18,12 @@ public class WidgetScrollWheelController : WidgetComponent {
     [Serialize(Optional = true)]
     public float IncrementAmount { get; set; } = 40f;
 
+    /// <summary>
+    /// Whether a wheel scroll is still moving the bar. This controller moves the bar the whole
+    /// step at once, so none ever is.
+    /// </summary>
+    public bool IsSmoothScrolling => false;
+
     public WidgetScrollWheelController(ScrollBar scrollBar) {
         _scrollBar = scrollBar ?? throw new ArgumentNullException(nameof(scrollBar));
     }

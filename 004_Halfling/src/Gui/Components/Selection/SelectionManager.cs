@@ -29,7 +29,18 @@ public class SelectionManager : ISelectionManager {
 
     public MaxSelectedMode MaxSelectedMode { get; set; } = MaxSelectedMode.DeselectExisting;
 
+    /// <summary>
+    /// Gets or sets whether a new selection that makes an earlier one give way is made before or
+    /// after the earlier one is deselected.
+    /// </summary>
+    public SelectionChangeOrder SelectionChangeOrder { get; set; } = SelectionChangeOrder.OldToNew;
+
     public int SelectedCount => _selected.Count;
+
+    /// <summary>
+    /// Gets a selected widget by the order of selection: 0 is the one selected earliest.
+    /// </summary>
+    public Widget this[int index] => _selected[index].Widget!;
 
     /// <summary>
     /// Deselects every selected widget, whatever MinSelected says.
@@ -68,10 +79,24 @@ public class SelectionManager : ISelectionManager {
         if (MaxSelectedMode == MaxSelectedMode.IgnoreNew || _selected.Count == 0) {
             return false;
         }
+        if (SelectionChangeOrder == SelectionChangeOrder.NewToOld) {
+            // The earlier selections give way in FinishSelecting, once the new one is selected.
+            return true;
+        }
         while (_selected.Count >= MaxSelected && _selected.Count > 0) {
             _selected[0].SetSelected(false);
         }
         return true;
+    }
+
+    /// <summary>
+    /// After a selection made NewToOld: deselects the earliest selections until the group holds
+    /// no more than MaxSelected.
+    /// </summary>
+    internal void FinishSelecting(WidgetSelectionController controller) {
+        while (_selected.Count > MaxSelected && _selected.Count > 0 && _selected[0] != controller) {
+            _selected[0].SetSelected(false);
+        }
     }
 
     internal bool CanDeselect(WidgetSelectionController controller) {

@@ -110,6 +110,9 @@ public class WidgetSelectionController : WidgetComponent, ISelectionStateProvide
             Deselected?.Invoke(this, EventArgs.Empty);
         }
         SelectionChanged?.Invoke(this, EventArgs.Empty);
+        if (selected) {
+            p_selectionManager?.FinishSelecting(this);
+        }
     }
 
     protected override void OnComponentDeactivated() {

@@ -8,13 +8,13 @@ namespace Halfling.Gui.Components.Toggles;
 /// </summary>
 public class AndToggle : Toggle {
 
-    private readonly Toggle[] _toggles;
+    private readonly IToggle[] _toggles;
 
     public override bool Value => _toggles.All(t => t.Value);
 
-    public AndToggle(params Toggle[] toggles) {
+    public AndToggle(params IToggle[] toggles) {
         _toggles = toggles ?? throw new ArgumentNullException(nameof(toggles));
-        foreach (Toggle toggle in _toggles) {
+        foreach (IToggle toggle in _toggles) {
             toggle.ValueChanged += (_, _) => OnValueChanged();
         }
     }

@@ -38,6 +38,11 @@ public class WidgetDragController : WidgetComponent {
     [Serialize(Optional = true)]
     public bool MoveWhenBoundsChanged { get; set; }
 
+    /// <summary>
+    /// Raised when a drag ends: the button is let go, or the component stops.
+    /// </summary>
+    public event EventHandler<EventArgs>? DragEnded;
+
     public WidgetDragController(Widget target) {
         _target = target ?? throw new ArgumentNullException(nameof(target));
     }
@@ -89,6 +94,7 @@ public class WidgetDragController : WidgetComponent {
             if (widget is not null) {
                 widget.BeforeFrameInput -= OnBeforeFrameInput;
             }
+            DragEnded?.Invoke(this, EventArgs.Empty);
         }
     }
 

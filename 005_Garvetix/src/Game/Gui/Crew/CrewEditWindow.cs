@@ -218,8 +218,8 @@ internal partial class CrewEditWindow : WindowBox
 		AddChild(_hairColors);
 
 		var hamburger = new MenuCategory(WidgetRules.Instance.HamburgerMenuDown) { DockMode = DockMode.Right, };
-		hamburger.AddItem(Strings.KeyString("CrewEditor/Copy"), onClicked: OnCopyClicked);
-		var paste = hamburger.AddItem(Strings.KeyString("CrewEditor/Paste"), onClicked: OnPasteClicked);
+		hamburger.AddItem(Strings.KeyString("CrewEditor/Copy"), onClick: OnCopyClicked);
+		var paste = hamburger.AddItem(Strings.KeyString("CrewEditor/Paste"), onClick: OnPasteClicked);
 		// Paste is enabled each time the menu opens, and only once something has been copied.
 		hamburger.MenuBox.Activated += (_, _) =>
 		{
@@ -505,6 +505,17 @@ internal partial class CrewEditWindow : WindowBox
 		}
 	}
 
+	/// <summary>
+	/// Draws the crew member's portrait over the icon button, with the crew atlas material the
+	/// roster uses.
+	/// </summary>
+	private void OnDrawIcon(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+	{
+		RosterWindow.GetCrewIconQuad(Crew, pixelRect, out Ships.Rendering.CrewQuadCombined quad);
+		gfx.SetToMaterial(GameApp.Rules.Crew.ShipCrewAtlasMaterial);
+		gfx.Draw(ref quad);
+	}
+
 	private void OnIconClicked(object sender, EventArgs e)
 	{
 		// The toggle is sent as the negation of the current state. The shown star updates only
@@ -530,13 +541,13 @@ internal partial class CrewEditWindow : WindowBox
 		{
 			return;
 		}
-		// Button0 pastes name and appearance, and Button1 pastes appearance only. Any other
-		// response sends nothing.
-		if (result is ThreeButtonDialog.DialogResponse.Button0)
+		// The first button pastes name and appearance, and the second pastes appearance only. Any
+		// other response sends nothing.
+		if (result is ThreeButtonDialog.DialogResponse.Option1)
 		{
 			Game.NetManager.EnqueueInput(new MPSetCrewNameInput(Crew, s_copiedCrew.Value.Name));
 		}
-		if (result is ThreeButtonDialog.DialogResponse.Button0 || result is ThreeButtonDialog.DialogResponse.Button1)
+		if (result is ThreeButtonDialog.DialogResponse.Option1 || result is ThreeButtonDialog.DialogResponse.Option2)
 		{
 			Game.NetManager.EnqueueInput(new MPSetCrewAppearanceSeedInput(Crew, s_copiedCrew.Value.AppearanceSeed));
 		}

@@ -865,7 +865,7 @@ namespace Garvetix.Game.Gui.Crew
 
 		private void OnSaveClicked(object sender, EventArgs e)
 		{
-			_ship?.ShowSaveDialog();
+			_ship?.ShowSaveDialog(true);
 		}
 		private void OnLoadAddClicked(object sender, EventArgs e)
 		{
@@ -885,7 +885,7 @@ namespace Garvetix.Game.Gui.Crew
 
 			// The loaded ship is used only as a prototype for roles and is disposed when the
 			// method leaves.
-			using var ship = Ship.TryLoad(savePath);
+			using var ship = Ship.TryLoad(savePath, true);
 			if (ship == null)
 				return;
 			if (_ship != null)
@@ -1223,7 +1223,7 @@ namespace Garvetix.Game.Gui.Crew
 				// Add dragging.
 				var dragSource = new WidgetDragAndDropSource(Role);
 				_dragWidget = new Image(_btn.ImageSprite);
-				_dragWidget.Size = _dragWidget.Sprite.DesiredSize;
+				_dragWidget.Size = _dragWidget.Sprite.DesiredSize ?? _dragWidget.Sprite.Size;
 				dragSource.DragWidget = _dragWidget;
 				Components.Add(dragSource);
 

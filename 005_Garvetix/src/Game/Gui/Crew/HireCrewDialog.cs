@@ -54,11 +54,10 @@ namespace Garvetix.Game.Gui.Crew {
 			// Integer division rounds down, so the initial pick never costs more than the
 			// spendable money.
 			int hireLimit = _game.Sim.Mode.GetConstructionMode(ship) == ConstructionMode.Unlimited ? int.MaxValue : _game.LocalPlayerSpendableMoney / ship.Crew.Rules.CostPerCrew;
-			// Start at the most the player can afford; ClampValue then pulls it into
+			// Start at the most the player can afford; the Value setter pulls it into
 			// 1..RemainingCrewCapacity. In Unlimited mode int.MaxValue clamps to full capacity.
 			// E.g. 1000 spendable at 30 per crew gives 33, shown as 10 if only 10 seats remain.
 			_sb.Value = hireLimit;
-			_sb.ClampValue();
 			box.DockedChildren.Add(_sb);
 
 			LayoutBox bottomBox = new LayoutBox();

@@ -239,6 +239,50 @@ namespace Garvetix.Game.Gui.Crew
 			{
 				_window.Sim.Camera.ViewController.FocusOn((IFocusTarget)Crew.Form, (bool)Inputs.Game.AppendSelection, true, false, false, false, false, false, false);
 			}
+
+			/// <summary>
+			/// The crew member's portrait in the ICON_SIZE square centred in the row's left
+			/// margin, in screen pixels.
+			/// </summary>
+			public void GetQuad(out CrewQuadCombined quad)
+			{
+				var iconRect = new Rect(ScreenRect.Left + (50 - ICON_SIZE) / 2f, ScreenRect.Top + (HEIGHT - ICON_SIZE) / 2f, ICON_SIZE, ICON_SIZE);
+				GetCrewIconQuad(Crew, Root.TransformToPixels(iconRect), out quad);
+			}
+		}
+
+		/// <summary>
+		/// The crew member's look as its form draws it now, stood upright and evenly lit in the
+		/// middle of <paramref name="pixelRect"/> and scaled so the sprite fits it. A crew member
+		/// without a form gives an empty quad, which draws nothing.
+		/// </summary>
+		internal static void GetCrewIconQuad(CrewSoul crew, Rect pixelRect, out CrewQuadCombined quad)
+		{
+			if (crew.Form == null)
+			{
+				quad = default;
+				return;
+			}
+			crew.Form.GetQuad(out quad);
+
+			// The corners are offsets from the crew's centre in world units; the farthest one sets
+			// the scale.
+			float halfSize = 0f;
+			foreach (var offset in new[] { quad.V1.VertexOffset, quad.V2.VertexOffset, quad.V3.VertexOffset, quad.V4.VertexOffset })
+				halfSize = Mathx.Max(halfSize, Mathx.Max(MathF.Abs(offset.X), MathF.Abs(offset.Y)));
+			float scale = halfSize > 0f ? Mathx.Min(pixelRect.Width, pixelRect.Height) / 2f / halfSize : 0f;
+
+			void _Place(ref CrewVertCombined v)
+			{
+				v.VertexOffset *= scale;
+				v.Center = new Vector3(pixelRect.Center, 0f);
+				v.FromOffset = Vector3.Zero;
+				v.LightNormal = new Vector3(0f, 0f, 1f);
+			}
+			_Place(ref quad.V1);
+			_Place(ref quad.V2);
+			_Place(ref quad.V3);
+			_Place(ref quad.V4);
 		}
 
 		private enum SortMode
@@ -583,9 +627,9 @@ namespace Garvetix.Game.Gui.Crew
 			// crew give 960 pixels even though only the visible rows are built.
 			_crewListHeightWidget.Height = contentHeight;
 			// MaxValue is never negative, so a list shorter than the viewport does not scroll.
-			// ClampValue pulls the current value back after filtering shrinks the list.
+			// Setting the value again pulls it back into range after filtering shrinks the list.
 			_crewList.VerticalScrollBar.MaxValue = Mathx.Max(contentHeight - _crewList.Children.ClientScreenRect.Height, 0f);
-			_crewList.VerticalScrollBar.ClampValue();
+			_crewList.VerticalScrollBar.Value = _crewList.VerticalScrollBar.Value;
 			// The children offset moves up as the box scrolls, so it is negated to get a positive
 			// distance from the top.
 			float scrollOffset = 0f - _crewList.Children.OffsetProvider.Value.Y;

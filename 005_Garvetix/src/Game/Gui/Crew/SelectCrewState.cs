@@ -148,14 +148,29 @@ partial class SelectCrewState : BaseCrewState
 
     /// <summary>
     /// Runs just before the ship's crew are drawn, in the ship's space, so everything lies beneath
-    /// the crew: the lines from crew to their quarters, the quarters' frames and the crew circles
-    /// in the player's colour. The queues are emptied for the next frame.
+    /// the crew: the crew's paths, the lines from crew to their quarters, the quarters' frames and
+    /// the crew circles in the player's colour. The queues are emptied for the next frame; the
+    /// crew text is left for DrawOverlay, which comes later in the frame.
     /// </summary>
     void DrawCrewUnderlays()
     {
         var ship = Sim.PlayerInput.GetSingleSelectedShip();
         if (ship is not null)
         {
+            foreach (var (crew, line) in _drawPathLines)
+            {
+                // Crew aboard follow their path on the ship; crew in space fly to their next
+                // destination.
+                switch (crew.Form)
+                {
+                    case Ships.Crew.ShipCrew shipCrew:
+                        DrawPath(ship, shipCrew, line);
+                        break;
+                    case SpaceCrew spaceCrew:
+                        DrawPath(ship, spaceCrew, line);
+                        break;
+                }
+            }
             foreach (var (circle, source, line) in _drawSourceLines.Values)
                 DrawLine(circle, source.Rect, line);
             foreach (var (part, nineSlice) in _drawSourceRects)
@@ -168,7 +183,44 @@ partial class SelectCrewState : BaseCrewState
         _drawSourceRects.Clear();
         _drawSelectionCircles.Clear();
         _drawPathLines.Clear();
+    }
+
+    /// <summary>
+    /// Names the crew under the cursor beside it: one crew member by name and job, several by the
+    /// job they share (nothing when their jobs differ). The queue is emptied for the next frame.
+    /// </summary>
+    public override void DrawOverlay()
+    {
+        string? text = null;
+        if (_drawCrewText.Count == 1)
+        {
+            var c = _drawCrewText.First();
+            text = c.Name.EscapeForXml();
+            if (c.Job is { } job)
+                text += "\n" + job.GetJobName(c).EscapeForXml();
+        }
+        else if (_drawCrewText.Count > 1)
+        {
+            foreach (var c in _drawCrewText)
+            {
+                if (c.Job is not { } job)
+                    continue;
+                var jobName = job.GetJobName(c);
+                if (text is null)
+                    text = jobName;
+                else if (text != jobName)
+                {
+                    text = null;
+                    break;
+                }
+            }
+            text = text?.EscapeForXml();
+        }
         _drawCrewText.Clear();
+
+        if (text is not null)
+            DrawTextUnderCursor(text);
+        base.DrawOverlay();
     }
 
     public override void Input()
@@ -305,9 +357,13 @@ partial class SelectCrewState : BaseCrewState
     private void HandleHotkeys(Ships.Ship ship)
     {
         // SelectAll
-        if (Inputs.Crew.SelectAll && SelectedCrew.AddRange(ship.Crew.Assigned) > 0)
+        if (Inputs.Crew.SelectAll)
         {
-            Audio.Play(Rules.CrewSelectSound, AudioGroups.Interface);
+            // The sound plays only when the set grew.
+            int before = SelectedCrew.Count;
+            SelectedCrew.UnionWith(ship.Crew.Assigned);
+            if (SelectedCrew.Count > before)
+                Audio.Play(Rules.CrewSelectSound, AudioGroups.Interface);
         }
 
         // FocusSelected

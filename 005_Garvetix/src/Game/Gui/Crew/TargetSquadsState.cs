@@ -46,7 +46,7 @@ namespace Garvetix.Game.Gui.Crew {
 		}
 
 		public override void Input() {
-			var ship = Sim.PlayerInput.GetSingleSelectedShip( rootOnly: true );
+			var ship = Sim.PlayerInput.GetSingleSelectedShip( true );
 			if ( ship == null ) // If no ships are selected, do nothing
 				return;
 
@@ -113,9 +113,9 @@ namespace Garvetix.Game.Gui.Crew {
 					if ( _selectedSources.All( s => s.IsTargetingPart( targetPart ) ) ) {
 						// Remove the target
 						foreach ( var source in _selectedSources ) {
-							info.RemoveTarget( source, targetPart );
+							info.RemoveTarget( source.Part, targetPart );
 							foreach ( var (mirroredSource, mirroredTarget) in GetMirroredSourceTargetPairs( source, targetPart ) ) {
-								info.RemoveTarget( mirroredSource, mirroredTarget );
+								info.RemoveTarget( mirroredSource.Part, mirroredTarget );
 							}
 						}
 						_justRemovedTarget = targetPart;
@@ -124,9 +124,9 @@ namespace Garvetix.Game.Gui.Crew {
 					else {
 						// Add the target
 						foreach ( var source in _selectedSources ) {
-							info.AddTarget( source, targetPart );
+							info.AddTarget( source.Part, targetPart, true );
 							foreach ( var (mirroredSource, mirroredTarget) in GetMirroredSourceTargetPairs( source, targetPart ) ) {
-								info.AddTarget( mirroredSource, mirroredTarget );
+								info.AddTarget( mirroredSource.Part, mirroredTarget, true );
 							}
 						}
 						App.Audio.Play( Rules.AddSquadTargetSound, AudioGroups.Interface );
@@ -291,7 +291,7 @@ namespace Garvetix.Game.Gui.Crew {
 
 			// Draw faded highlights
 			foreach ( var (part, opacity) in _highlightOpacities ) {
-				Game.Gui.Rules.Resources.PartHighlightNineSlice.Draw( part.Rect, new Color( 1, 1, 1, opacity.Value ) );
+				Game.Gui.Rules.Resources.PartHighlightNineSlice.Draw( part.Rect, Direction.Zero, new Color( 1, 1, 1, opacity.Value ) );
 			}
 
 			// Draw dim overlay
@@ -340,11 +340,8 @@ namespace Garvetix.Game.Gui.Crew {
 
 			line.Draw(
 				target.LocalPhysicalCenter, source.LocalPhysicalCenter, Color.White,
-				uScale: shipScale4,
-				uOffset: uSpeed,
-				drawStart: true,
-				drawMiddle: true,
-				drawEnd: true );
+				shipScale4,
+				uSpeed );
 		}
 
 		private void GetOverlayInfo(
@@ -557,9 +554,9 @@ namespace Garvetix.Game.Gui.Crew {
 				return;
 			using var info = RoleUpdateInfo.Alloc( ship );
 			foreach ( var source in _selectedSources ) {
-				info.ClearTargets( source );
+				info.ClearTargets( source.Part );
 				foreach ( var mirroredSource in GetMirroredSources( source, excludeSelected: true ) ) {
-					info.ClearTargets( mirroredSource );
+					info.ClearTargets( mirroredSource.Part );
 				}
 			}
 			ship.RoleHistory.RegisterUpdate( info );

@@ -34,7 +34,7 @@ namespace Garvetix.Game.Gui.Paint
 		/// </summary>
 		protected abstract bool UpdateAddedDecals(Ship ship, Vector2 shipMouseLoc, HashSet<Decal> decals, bool force, out string cursorText);
 
-		protected BaseAddDecalsState(GameRoot game, IPaintModeProvider paintModeProvider, Func<Ship, Color> getDecalColor, Func<int> getLayer) : base(game, paintModeProvider, getLayer)
+		protected BaseAddDecalsState(GameRoot game, IPaintModeProvider paintModeProvider, Func<Ship, Color> getDecalColor, Func<DecalLayer> getLayer) : base(game, paintModeProvider, getLayer)
 		{
 			if (getDecalColor == null)
 				throw new ArgumentNullException(nameof(getDecalColor));
@@ -167,6 +167,82 @@ namespace Garvetix.Game.Gui.Paint
 			{
 				_isPressed = false;
 			}
+		}
+
+		/// <summary>
+		/// Rebuilds the preview for the selected ship: the decals the subclass places under the
+		/// cursor, their mirrored copies and the paint update that adds them (taking away the
+		/// decals they cover). False when no ship this state may paint is selected.
+		/// </summary>
+		bool Refresh(out Ship ship, bool force, out string cursorText)
+		{
+			cursorText = null;
+			ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+			if (ship == null || !CanEdit(ship))
+				return false;
+
+			if (_unmirroredDecals == null) _unmirroredDecals = TempHashSet<Decal>.Alloc();
+			if (_decals == null) _decals = TempHashSet<Decal>.Alloc();
+			if (_bounds == null) _bounds = TempList<IntRect>.Alloc();
+
+			var mirror = ship.Metadata.PaintMirrorEnabled ? ship.Metadata.PaintMirrorAxis : default(MirrorAxis);
+			// A newly selected state or a changed mirror setting rebuilds even when the cursor
+			// has not moved.
+			force |= _forceRefresh || mirror != _prevMirror;
+			_forceRefresh = false;
+			_prevMirror = mirror;
+
+			var shipMouseLoc = ship.TransformPointFromWorld(Sim.WorldMouseLoc);
+			_valid = UpdateAddedDecals(ship, shipMouseLoc, _unmirroredDecals, force, out cursorText);
+
+			_decals.Clear();
+			_bounds.Clear();
+			if (_unmirroredDecals.Count > 0)
+			{
+				var shipRules = ship.Rules;
+				var unmirroredBounds = IntRect.BoundRects(_unmirroredDecals.Select(d => d.GetRect(shipRules)));
+				// The originals' bounds go first, so a mirrored copy overlapping them is dropped.
+				_bounds.Add(unmirroredBounds);
+				if (mirror != 0)
+					MirrorDecals(ship, _unmirroredDecals, unmirroredBounds, _decals, _bounds, mirror);
+				_decals.UnionWith(_unmirroredDecals);
+			}
+			else
+			{
+				_valid = false;
+			}
+
+			_pui?.Release();
+			_pui = PaintUpdateInfo.Alloc(ship);
+			var layer = _getLayer();
+			if (GrabbedDecalLoc is { } grabbedLoc && ship.DecalLayers[layer][grabbedLoc] is Decal grabbed)
+			{
+				_pui.TryRemoveDecal(layer, grabbed);
+				foreach (var mirrored in GetMirroredDecals(ship, grabbed))
+					_pui.TryRemoveDecal(layer, mirrored);
+			}
+			var allowOverwrite = Settings.PaintAllowOverwrite || ForceAllowOverwrite();
+			foreach (var d in _decals)
+			{
+				var rect = d.GetRect(ship.Rules);
+				// Decals may reach one tile past the largest hull, as the brushes allow.
+				if (!ship.Rules.MaxBorders.Inflate(1).Contains(rect))
+					_valid = false;
+				// Decals covered by the new one are taken away; a covered decal equal to the new
+				// one is not an overwrite, as adding it back cancels its removal.
+				for (int y = rect.Top; y < rect.Bottom; y++)
+				{
+					for (int x = rect.Left; x < rect.Right; x++)
+					{
+						if (_pui.TryRemoveDecal(layer, new IntVector2(x, y), out var covered) && covered != d && !allowOverwrite)
+							_valid = false;
+					}
+				}
+			}
+			foreach (var d in _decals)
+				_pui.AddDecal(layer, d);
+
+			return true;
 		}
 
 		/// <summary>
@@ -331,6 +407,12 @@ namespace Garvetix.Game.Gui.Paint
 			}
 			return true;
 		}
+
+		/// <summary>
+		/// The cell of a decal that was picked up to be moved; placing takes it (and its mirrored
+		/// copies) off the ship in the same update.
+		/// </summary>
+		protected virtual IntVector2? GrabbedDecalLoc => null;
 
 		protected virtual bool CanEdit(Ship ship)
 		{

@@ -22,13 +22,13 @@ namespace Garvetix.Game.Gui.Paint
 
 		protected readonly IPaintModeProvider _paintModeProvider;
 		private readonly RemoveDecalState _removeDecalState;
-		protected readonly Func<int> _getLayer;
+		protected readonly Func<DecalLayer> _getLayer;
 
 		public event EventHandler<EventArgs> Executed;
 
 		Time _lastSoundPlayTime = Time.MinValue;
 
-		protected BaseDecalState(GameRoot game, IPaintModeProvider paintModeProvider, Func<int> getLayer) : base(game)
+		protected BaseDecalState(GameRoot game, IPaintModeProvider paintModeProvider, Func<DecalLayer> getLayer) : base(game)
 		{
 			if (paintModeProvider == null)
 				throw new ArgumentNullException(nameof(paintModeProvider));
@@ -133,15 +133,13 @@ namespace Garvetix.Game.Gui.Paint
 			rect = rect.Inflate(-Rules.RemoveDecalXLineRectDeflate);
 			Rules.RemoveDecalXLine.Draw(
 				rect.TopLeftCorner, rect.BottomRightCorner,
-				color: Color.White,
-				magnitude: Mathx.Sqrt(Sim.Camera.UniformScale), z: 0,
-				addEffectPart: true, addEffectMiddle: true, addEffectStart: true
+				Color.White,
+				Mathx.Sqrt(Sim.Camera.UniformScale)
 			);
 			Rules.RemoveDecalXLine.Draw(
 				rect.TopRightCorner, rect.BottomLeftCorner,
-				color: Color.White,
-				magnitude: Mathx.Sqrt(Sim.Camera.UniformScale), z: 0,
-				addEffectPart: true, addEffectMiddle: true, addEffectStart: true
+				Color.White,
+				Mathx.Sqrt(Sim.Camera.UniformScale)
 			);
 		}
 	}

@@ -5,9 +5,11 @@ using Garvetix.Input;
 using Garvetix.Ships;
 using Garvetix.Ships.Paint;
 using Garvetix.Ships.Parts;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
+using Halfling.Pooling;
 
 namespace Garvetix.Game.Gui.Paint
 {
@@ -57,7 +59,7 @@ namespace Garvetix.Game.Gui.Paint
         /// pose while it is moved.
         /// </summary>
         public DecalBrushState(GameRoot game, ShipRules shipRules, string decalID, IPaintModeProvider paintModeProvider, Func<Ship, Color> getDecalColor,
-            Func<int> getLayer, int rotation = 0, bool flipX = false, Vector2 mouseLocOffset = new Vector2(),
+            Func<DecalLayer> getLayer, int rotation = 0, bool flipX = false, Vector2 mouseLocOffset = new Vector2(),
             bool allowBrushes = true, IntVector2? grabbedDecalLoc = null) : base(game, paintModeProvider, getDecalColor, getLayer)
         {
             ShipRules = shipRules ?? throw new ArgumentNullException(nameof(shipRules));
@@ -67,7 +69,12 @@ namespace Garvetix.Game.Gui.Paint
             _grabbedDecalLoc = grabbedDecalLoc;
             _decalRot = rotation;
             _decalFlipX = flipX;
+            // The grabbed decal is taken off by the first placement only.
+            if (grabbedDecalLoc.HasValue)
+                Executed += (_, _) => _grabbedDecalLoc = null;
         }
+
+        protected override IntVector2? GrabbedDecalLoc => _grabbedDecalLoc;
 
         public override void GetContextButtons(List<Widget> btns)
         {
@@ -150,6 +157,71 @@ namespace Garvetix.Game.Gui.Paint
             _mouseLocOffset.Y = -_mouseLocOffset.Y;
         }
 
+        /// <summary>
+        /// A single decal sits centred on the cursor (plus the grab offset); a brush places one at
+        /// each of its tiles, from the press tile (or, in append mode, the end of the last shape)
+        /// to the cursor tile in drag mode. The set is rebuilt only when one of those changes.
+        /// </summary>
+        protected override bool UpdateAddedDecals(Ship ship, Vector2 shipMouseLoc, HashSet<Decal> decals, bool force, out string cursorText)
+        {
+            var brush = IsBrushCompatible ? _paintModeProvider.Brush : null;
+            IntVector2 decalLoc;
+            if (brush != null)
+            {
+                decalLoc = Ship.GetCellFromShipLoc(shipMouseLoc + brush.CursorOffset);
+            }
+            else
+            {
+                var size = ShipRules.Roofs.RoofDecals[DecalID].GetSize(_decalRot);
+                var loc = shipMouseLoc + _mouseLocOffset - (Vector2)size / 2f;
+                decalLoc = new IntVector2((int)Mathx.Round(loc.X), (int)Mathx.Round(loc.Y));
+            }
+
+            // The shape starts where the press was; while the button is up it follows the cursor.
+            if (Inputs.Game.UseTool.WasPressed || !_isPressed)
+            {
+                _startDecalLoc = Inputs.Design.AppendShapeMode && _appendStartDecalLoc.HasValue
+                    ? _appendStartDecalLoc.Value
+                    : decalLoc;
+            }
+            // The end of a finished shape is where an appended one starts.
+            if (Inputs.Game.UseTool.WasReleased)
+            {
+                _appendStartDecalLoc = decalLoc;
+            }
+
+            bool restrictShapeMode = Inputs.Design.RestrictShapeMode;
+            if (force || decalLoc != _prevDecalLoc || _startDecalLoc != _prevStartDecalLoc || brush != _prevBrush
+                || restrictShapeMode != _prevRestrictShapeMode)
+            {
+                _prevDecalLoc = decalLoc;
+                _prevStartDecalLoc = _startDecalLoc;
+                _prevBrush = brush;
+                _prevRestrictShapeMode = restrictShapeMode;
+                _cursorText = null;
+                decals.Clear();
+                if (brush != null)
+                {
+                    using (var tiles = TempList<IntVector2>.Alloc())
+                    using (var sb = TempStringBuilder.Alloc(out var builder))
+                    {
+                        brush.GetTiles(brush.UseDragMode ? _startDecalLoc : decalLoc, decalLoc, tiles, ship, this, builder);
+                        foreach (var tile in tiles)
+                            decals.Add(new Decal(DecalID, tile, _decalRot, _decalFlipX, false));
+                        if (builder.Length > 0)
+                            _cursorText = builder.ToString();
+                    }
+                }
+                else
+                {
+                    decals.Add(new Decal(DecalID, decalLoc, _decalRot, _decalFlipX, false));
+                }
+            }
+
+            cursorText = _cursorText;
+            return decals.Count > 0;
+        }
+
         protected override bool ForceAllowOverwrite()
         {
             return IsBrushCompatible && _paintModeProvider.Brush.AlwaysAllowOverwrite;
@@ -165,6 +237,14 @@ namespace Garvetix.Game.Gui.Paint
         protected override bool AllowOverlappingMirrors()
         {
             return IsBrushCompatible;
+        }
+
+        /// <summary>
+        /// A drag-mode brush places its shape once, on release, as the erase tool removes one.
+        /// </summary>
+        protected override bool ExecuteOnRelease()
+        {
+            return IsBrushCompatible && _paintModeProvider.Brush.UseDragMode;
         }
 
         protected override bool ExecuteOnPressOnly()

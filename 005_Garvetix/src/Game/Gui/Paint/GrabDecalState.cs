@@ -54,7 +54,7 @@ namespace Garvetix.Game.Gui.Paint
         }
 
         public GrabDecalState(GameRoot game, IPaintModeProvider paintModeProvider,
-            Func<Ship, Halfling.Graphics.Color> getDecalColor, Func<int> getLayer, Func<bool> clearOnEscape) : base(game, paintModeProvider, getLayer)
+            Func<Ship, Halfling.Graphics.Color> getDecalColor, Func<DecalLayer> getLayer, Func<bool> clearOnEscape) : base(game, paintModeProvider, getLayer)
         {
             _getDecalColor = getDecalColor;
             _clearOnEscape = clearOnEscape;
@@ -139,6 +139,45 @@ namespace Garvetix.Game.Gui.Paint
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// With a decal held, input goes to its placing state. Otherwise a click picks up the
+        /// decal under the cursor on the current layer: a placing state gets the decal's pose and
+        /// the cursor's offset from its centre, and takes the decal off where it was once it is
+        /// placed.
+        /// </summary>
+        protected override void InputImpl()
+        {
+            if (GrabbedState != null)
+            {
+                GrabbedState.Input();
+                return;
+            }
+
+            Game.Cursor = Rules.GrabDecalCursor;
+            if (!Inputs.Game.UseTool.WasPressed || Game.Gui.Reacted)
+                return;
+            Ship ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+            if (ship == null)
+                return;
+
+            Vector2 shipMouseLoc = ship.TransformPointFromWorld(Sim.WorldMouseLoc);
+            if (ship.DecalLayers[_getLayer()][Ship.GetCellFromShipLoc(shipMouseLoc)] is not Decal decal)
+                return;
+
+            // The placing state keeps flips as an X flip plus a turn, as its flip buttons do: a Y
+            // flip is an X flip with rotations 0 and 2 swapped.
+            int rotation = decal.Rotation;
+            bool flipX = decal.FlipX;
+            if (decal.FlipY)
+            {
+                flipX = !flipX;
+                rotation = rotation switch { 0 => 2, 2 => 0, _ => rotation };
+            }
+            Vector2 offset = ((Rect)decal.GetRect(ship.Rules)).Center - shipMouseLoc;
+            GrabbedState = new DecalBrushState(Game, ship.Rules, decal.ID, _paintModeProvider, _getDecalColor, _getLayer,
+                rotation, flipX, offset, allowBrushes: false, grabbedDecalLoc: decal.Location);
         }
 
         private void OnGrabStateExecuted(object sender, EventArgs e)

@@ -58,11 +58,11 @@ namespace Garvetix.Game.Gui.Paint
 
 		private Ship? _ship;
 
-		private readonly Dictionary<(ShipRules shipRules, string id), (SelectableButton imageButton, ListItem layerItem)> _decalButtons = new();
+		private readonly Dictionary<(ShipRules shipRules, string id), (ImageListItem imageButton, ImageListItem layerItem)> _decalButtons = new();
 
 		private readonly ListBox<LayerItem> _layersBox;
 
-		private readonly Dictionary<ShipRules, ListBox> _groupButtonsBoxes = new();
+		private readonly Dictionary<ShipRules, ListBox<Widget>> _groupButtonsBoxes = new();
 
 
 		private readonly CenterlineAdjuster _centerlineX;
@@ -809,7 +809,7 @@ namespace Garvetix.Game.Gui.Paint
 						if (_ship != null)
 						{
 							using var update = PaintUpdateInfo.Alloc(_ship);
-							update.ClearDecals(item.Layer);
+							update.ClearDecals((DecalLayer)item.Layer);
 							_ship.PaintHistory.RegisterUpdate(update);
 							Game.NetManager.EnqueueInput(new MPUpdatePaintInput(update));
 							_ship.Metadata.HasUnsavedChanges = true;
@@ -820,7 +820,7 @@ namespace Garvetix.Game.Gui.Paint
 					clearBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("PaintBox/NothingToClear");
 					// The clear item is enabled only when the layer holds decals. With no ship the
 					// comparison is false.
-					clearBtn.SelfInputActive = _ship?.DecalLayers[item.Layer].Count > 0;
+					clearBtn.SelfInputActive = _ship?.DecalLayers[(DecalLayer)item.Layer].Count > 0;
 					menu.ShowNearCursor(Root!);
 				}, WidgetRules.Instance.RightClickCursor);
 
@@ -828,13 +828,13 @@ namespace Garvetix.Game.Gui.Paint
 				{
 					if (_ship != null)
 					{
-						var color = _ship.Metadata.RoofDecalColors[item.Layer];
+						var color = _ship.Metadata.RoofDecalColors[(DecalLayer)item.Layer];
 						// Visibility is stored as the alpha of the layer colour: 1 shows the layer
 						// and 0 hides it.
 						color.A = 1;
 
 						using var update = PaintUpdateInfo.Alloc(_ship);
-						update.SetRoofDecalColor(item.Layer, color);
+						update.SetRoofDecalColor((DecalLayer)item.Layer, color);
 						_ship.PaintHistory.RegisterUpdate(update);
 						Game.NetManager.EnqueueInput(new MPUpdatePaintInput(update));
 						_ship.Metadata.HasUnsavedChanges = true;
@@ -844,11 +844,11 @@ namespace Garvetix.Game.Gui.Paint
 				{
 					if (_ship != null)
 					{
-						var color = _ship.Metadata.RoofDecalColors[item.Layer];
+						var color = _ship.Metadata.RoofDecalColors[(DecalLayer)item.Layer];
 						color.A = 0;
 
 						using var update = PaintUpdateInfo.Alloc(_ship);
-						update.SetRoofDecalColor(item.Layer, color);
+						update.SetRoofDecalColor((DecalLayer)item.Layer, color);
 						_ship.PaintHistory.RegisterUpdate(update);
 						Game.NetManager.EnqueueInput(new MPUpdatePaintInput(update));
 						_ship.Metadata.HasUnsavedChanges = true;
@@ -872,7 +872,7 @@ namespace Garvetix.Game.Gui.Paint
 				{
 					if (item.IsSelected && _ship != null)
 					{
-						args.InitColor = _ship.Metadata.RoofDecalColors[item.Layer];
+						args.InitColor = _ship.Metadata.RoofDecalColors[(DecalLayer)item.Layer];
 						break;
 					}
 				}
@@ -883,7 +883,7 @@ namespace Garvetix.Game.Gui.Paint
 				{
 					if (item.IsSelected && _ship != null)
 					{
-						_ship.Metadata.RoofDecalColors[item.Layer] = args.NewColor;
+						_ship.Metadata.RoofDecalColors[(DecalLayer)item.Layer] = args.NewColor;
 						break;
 					}
 				}
@@ -898,7 +898,7 @@ namespace Garvetix.Game.Gui.Paint
 					foreach (var item in layerItems)
 					{
 						if (item.IsSelected)
-							_colorPicker.Color = _ship.Metadata.RoofDecalColors[item.Layer];
+							_colorPicker.Color = _ship.Metadata.RoofDecalColors[(DecalLayer)item.Layer];
 					}
 				}
 			});
@@ -907,7 +907,7 @@ namespace Garvetix.Game.Gui.Paint
 				if (_ship != null)
 				{
 					foreach (var item in layerItems)
-						item.IsLayerVisible = _ship.Metadata.RoofDecalColors[item.Layer].A > 0;
+						item.IsLayerVisible = _ship.Metadata.RoofDecalColors[(DecalLayer)item.Layer].A > 0;
 				}
 			});
 
@@ -919,7 +919,7 @@ namespace Garvetix.Game.Gui.Paint
 			toggleContainer.NineSlice.RectProvider = new OffsetRectProvider(toggleContainer.NineSlice.RectProvider, 0, 34, 0, 0);
 			toggleContainer.Children.LayoutAlgorithm = new Halfling.Gui.Layout.LayoutTileAlgorithm(
 				Halfling.Gui.Layout.LayoutTileAlgorithm.LayoutDirection.Vertical,
-				maxPerRowOrColumn: 3);
+				false, 3);
 			toggleContainer.Children.BorderPadding = new Borders(10);
 			toggleContainer.Children.WidgetPadding = new Vector2(10);
 			decalBox.DockedChildren.Add(toggleContainer);
@@ -935,12 +935,12 @@ namespace Garvetix.Game.Gui.Paint
 
 			// The decal panel is active only while a decal layer is selected, so this is expected
 			// to run only while one is. It throws if called when no decal layer is selected.
-			int GetSelectedLayer()
+			DecalLayer GetSelectedLayer()
 			{
 				foreach (var layer in layerItems)
 				{
 					if (layer.IsSelected)
-						return layer.Layer;
+						return (DecalLayer)layer.Layer;
 				}
 
 				throw new Exception("No layer is selected!");
@@ -961,10 +961,10 @@ namespace Garvetix.Game.Gui.Paint
 			{
 				if (item.IsSelected)
 				{
-					_ship.Metadata.RoofDecalColors[item.Layer] = args.InitColor;
+					_ship.Metadata.RoofDecalColors[(DecalLayer)item.Layer] = args.InitColor;
 
 					using var update = PaintUpdateInfo.Alloc(_ship);
-					update.SetRoofDecalColor(item.Layer, args.NewColor);
+					update.SetRoofDecalColor((DecalLayer)item.Layer, args.NewColor);
 					_ship.PaintHistory.RegisterUpdate(update);
 					Game.NetManager.EnqueueInput(new MPUpdatePaintInput(update));
 					_ship.Metadata.HasUnsavedChanges = true;
@@ -973,7 +973,7 @@ namespace Garvetix.Game.Gui.Paint
 			}
 		}
 
-		private void AddGrabDecalButton(GameGui gameGui, LayoutBox toolsBox, Func<int> getLayer)
+		private void AddGrabDecalButton(GameGui gameGui, LayoutBox toolsBox, Func<DecalLayer> getLayer)
 		{
 			var grabBtn = new ImageListItem(Rules.GrabDecalSprite, WidgetRules.Instance.ToolButton)
 			{
@@ -1063,7 +1063,7 @@ namespace Garvetix.Game.Gui.Paint
 			Game.Gui.ShipGui.OverrideShowShipInteriors = null;
 			Game.Gui.ShipGui.ShipsCard.DirectControlEnabled = _wasInDirectControlMode;
 			// The camera stays attached to the ship only if it is still focused on it.
-			Sim.Camera.ViewController.SetFrameOfReference(_ship != null && Sim.Camera.ViewController.IsFocusedOn(_ship)
+			Sim.Camera.ViewController.SetFrameOfReference(_ship != null && Sim.Camera.ViewController.IsFocusedOn(_ship, false)
 				? _ship
 				: null);
 			Sim.Camera.ViewController.SetFrameOfRotation(null, true);
@@ -1111,7 +1111,7 @@ namespace Garvetix.Game.Gui.Paint
 			if (_redoBtn.SelfInputActive && Inputs.Design.Redo.WasPressed)
 				OnRedoClicked(null, null);
 
-			_clearAllBtn.SelfInputActive = _ship.DecalLayers.Any(dm => dm.Count > 0);
+			_clearAllBtn.SelfInputActive = _ship.DecalLayers.Values.Any(dm => dm.Count > 0);
 
 			// A mirror line is drawn only while mirroring is on, the decal panel is showing, and
 			// the axis flag includes that line.
@@ -1161,8 +1161,8 @@ namespace Garvetix.Game.Gui.Paint
 				// the number of tabs.
 				for (int j = 0; j < Inputs.Parts.SelectPartGroup.Length && j < groupBox.Children.Count; j++)
 				{
-					if (Inputs.Parts.SelectPartGroup[j].WasPressed)
-						groupBox.Children[j].IsSelected = true;
+					if (Inputs.Parts.SelectPartGroup[j].WasPressed && groupBox.Children[j] is ISelectableWidget tab)
+						tab.IsSelected = true;
 				}
 			}
 
@@ -1245,7 +1245,7 @@ namespace Garvetix.Game.Gui.Paint
 			// meanwhile. The check repeats after it returns.
 			if (shipPath != null && (_ship?.Sim == Sim)) // if ship exists, change didn't occur externally
 			{
-				using var shipToLoad = Ship.TryLoad(shipPath, inMenu: true);
+				using var shipToLoad = Ship.TryLoad(shipPath, true);
 				if (shipToLoad != null)
 				{
 					// Paint can only be copied between ships of the same class.
@@ -1357,7 +1357,7 @@ namespace Garvetix.Game.Gui.Paint
 		private void AddSelectDecalsButton(
 			GameGui gameGui, 
 			LayoutBox toolsBox, 
-			Func<int> getLayer)
+			Func<DecalLayer> getLayer)
 		{
 			var selectBtn = new ImageListItem(Rules.SelectDecalsSprite, WidgetRules.Instance.ToolButton)
 			{
@@ -1406,7 +1406,7 @@ namespace Garvetix.Game.Gui.Paint
 		}
 
 
-		private void AddRemoveDecalButton(GameGui gameGui, LayoutBox toolsBox, Func<int> getLayer)
+		private void AddRemoveDecalButton(GameGui gameGui, LayoutBox toolsBox, Func<DecalLayer> getLayer)
 		{
 			var removeBtn = new ImageListItem(Rules.RemoveDecalSprite, WidgetRules.Instance.ToolButton)
 			{
@@ -1628,7 +1628,7 @@ namespace Garvetix.Game.Gui.Paint
 					{
 						LayoutAlgorithm = new Halfling.Gui.Layout.LayoutTileAlgorithm(
 							Halfling.Gui.Layout.LayoutTileAlgorithm.LayoutDirection.Horizontal,
-							maxPerRowOrColumn: 5),
+							false, 5),
 						BorderPadding = new Borders(10),
 						WidgetPadding = new Vector2(10, 10)
 					}
@@ -1726,7 +1726,7 @@ namespace Garvetix.Game.Gui.Paint
 		}
 
 
-		private void AddDecalPicker(ShipRules shipRules, GameGui gameGui, LayoutBox box, Func<int> getLayer)
+		private void AddDecalPicker(ShipRules shipRules, GameGui gameGui, LayoutBox box, Func<DecalLayer> getLayer)
 		{
 			// Ship classes without decal groups get no picker and no group-hotkey entry.
 			if (shipRules.Roofs.RoofDecalGroups == null)

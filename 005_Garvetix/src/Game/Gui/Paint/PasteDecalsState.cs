@@ -5,6 +5,7 @@ using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Paint;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
@@ -36,7 +37,7 @@ namespace Garvetix.Game.Gui.Paint
 		readonly ImageButton _flipXBtn;
 		readonly ImageButton _flipYBtn;
 
-		public PasteDecalsState(GameRoot game, ShipRules shipRules, IPaintModeProvider paintModeProvider, Func<Ship,Color> getDecalColor, Func<int> getLayer, IEnumerable<Decal> decals, Vector2 mouseLocOffset = default(Vector2))
+		public PasteDecalsState(GameRoot game, ShipRules shipRules, IPaintModeProvider paintModeProvider, Func<Ship,Color> getDecalColor, Func<DecalLayer> getLayer, IEnumerable<Decal> decals, Vector2 mouseLocOffset = default(Vector2))
 			: base(game, paintModeProvider, getDecalColor, getLayer)
 		{
 			if (shipRules == null) throw new ArgumentNullException("shipRules");
@@ -103,6 +104,54 @@ namespace Garvetix.Game.Gui.Paint
 			}
 
 			return _bounds.Value;
+		}
+
+		void Rotate(int rotations)
+		{
+			// Every decal turns about the same centre, so the set keeps its layout.
+			var center = GetBounds().IntCenter;
+			for (int i = 0; i < _decals.Count; i++)
+			{
+				var d = _decals[i];
+				var r = d.GetRect(_shipRules);
+				// The rect reaches one past its last tile; turning it whole would move the decal
+				// by an extra cell.
+				r.Size -= IntVector2.One;
+				// Quarter turns stay in 0..3: 3 + 1 gives 0, 0 - 1 gives 3.
+				d.Rotation = Mathx.Wrap(d.Rotation + rotations, 0, 3);
+				d.Location = r.Rotate90Around(center, rotations).Location;
+				_decals[i] = d;
+			}
+			_updated = true;
+			_bounds = null;
+		}
+
+		/// <summary>
+		/// Moves the set so its bounds are centred on the cursor (plus the offset it was grabbed
+		/// with); the set is rebuilt only when that moves it, or after a turn or flip.
+		/// </summary>
+		protected override bool UpdateAddedDecals(Ship ship, Vector2 shipMouseLoc, HashSet<Decal> decals, bool force, out string cursorText)
+		{
+			cursorText = null;
+			if (_decals.Count == 0)
+				return false;
+
+			var bounds = GetBounds();
+			var loc = shipMouseLoc + _mouseLocOffset - (Vector2)bounds.Size / 2f;
+			var offset = new IntVector2((int)Mathx.Round(loc.X), (int)Mathx.Round(loc.Y)) - bounds.Location;
+			if (!force && !_updated && offset == _prevOffset)
+				return true;
+
+			_updated = false;
+			_prevOffset = offset;
+			decals.Clear();
+			foreach (var decal in _decals)
+			{
+				var d = decal;
+				d.Location += offset;
+				decals.Add(d);
+			}
+			return true;
 		}
 
 		void FlipX()

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Text;
 using Garvetix.Game.Gui.Brushes;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Input;
@@ -23,7 +25,7 @@ namespace Garvetix.Game.Gui.Paint
 
 		public override bool IsBrushCompatible => true;
 
-		public RemoveDecalState(GameRoot game, IPaintModeProvider paintModeProvider, Func<int> getLayer)
+		public RemoveDecalState(GameRoot game, IPaintModeProvider paintModeProvider, Func<DecalLayer> getLayer)
 			: base(game, paintModeProvider, getLayer)
 		{ }
 
@@ -102,6 +104,39 @@ namespace Garvetix.Game.Gui.Paint
 			}
 			else
 				_isPressed = false;
+		}
+
+		/// <summary>
+		/// Collects the layer's decals on the brush's tiles, with their mirrored copies. In drag
+		/// mode the shape runs from the press tile (or, in append mode, the end of the last shape)
+		/// to the cursor tile. The brush may add a label to cursorText when that is non-null.
+		/// </summary>
+		void GetDecalsToRemove(Ship ship, HashSet<Decal> decals, StringBuilder cursorText)
+		{
+			var brush = _paintModeProvider.Brush;
+			var curLoc = Ship.GetCellFromShipLoc(ship.TransformPointFromWorld(Sim.WorldMouseLoc) + brush.CursorOffset);
+			if (Inputs.Game.UseTool.WasPressed || !_isPressed)
+			{
+				_startLoc = Inputs.Design.AppendShapeMode && _appendStartLoc.HasValue ? _appendStartLoc.Value : curLoc;
+			}
+			if (Inputs.Game.UseTool.WasReleased)
+			{
+				_appendStartLoc = curLoc;
+			}
+
+			var layer = ship.DecalLayers[_getLayer()];
+			using (var tiles = TempList<IntVector2>.Alloc())
+			{
+				brush.GetTiles(brush.UseDragMode ? _startLoc : curLoc, curLoc, tiles, ship, this, cursorText);
+				foreach (var tile in tiles)
+				{
+					if (layer[tile] is Decal decal && decals.Add(decal))
+					{
+						foreach (var mirrored in GetMirroredDecals(ship, decal))
+							decals.Add(mirrored);
+					}
+				}
+			}
 		}
 
 		bool TileBrush.IBrushable.IsProhibitedTile(Ship ship, IntVector2 tile, out bool inBounds)

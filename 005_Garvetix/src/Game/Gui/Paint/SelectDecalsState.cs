@@ -77,7 +77,7 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
     }
     private BaseDecalState p_grabbedState;
     
-    public SelectDecalsState(GameRoot game, IPaintModeProvider paintModeProvider, Func<int> getLayer,
+    public SelectDecalsState(GameRoot game, IPaintModeProvider paintModeProvider, Func<DecalLayer> getLayer,
         Func<bool> clearOnEscape, Func<Ship, Color> getDecalColor) : base(game, paintModeProvider, getLayer)
     {
         if (clearOnEscape == null)
@@ -318,7 +318,7 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
             var partLoc = BaseSelectionState.GetPartLoc(worldPoint);
             using (var tempTiles = TempList<IntVector2>.Alloc())
             {
-                _fillBrush.GetTiles(partLoc, partLoc, tempTiles, ship, this);
+                _fillBrush.GetTiles(partLoc, partLoc, tempTiles, ship, this, null);
                 for (var i = 0; i < tempTiles.Count; i++)
                 {
                     // The filled tiles can include several tiles of one decal. Since decals is a

@@ -129,7 +129,7 @@ abstract class BaseResourcesState : BaseSelectionState
 		// the original.
 		info.uiTileRect = (unmirroredTile as BaseResourceStorage)?.Rules.UITileRect;
 		
-		if (info.ship.Metadata.BuildMirrorAxis.HasAny(MirrorAxis.Vertical))
+		if ((info.ship.Metadata.BuildMirrorAxis & MirrorAxis.Vertical) != 0)
 		{
 			// Iterates over a snapshot because the pass must not see its own results.
 			using var mirrors1 = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
@@ -151,7 +151,7 @@ abstract class BaseResourcesState : BaseSelectionState
 			}
 		}
 		
-		if (info.ship.Metadata.BuildMirrorAxis.HasAny(MirrorAxis.Horizontal))
+		if ((info.ship.Metadata.BuildMirrorAxis & MirrorAxis.Horizontal) != 0)
 		{
 			using var mirrors2 = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
 			foreach (var (tile, axes) in mirrors2)
@@ -169,7 +169,7 @@ abstract class BaseResourcesState : BaseSelectionState
 			}
 		}
 		
-		if (info.ship.Metadata.BuildMirrorAxis.HasAny(MirrorAxis.DiagonalNESW))
+		if ((info.ship.Metadata.BuildMirrorAxis & MirrorAxis.DiagonalNESW) != 0)
 		{
 			using var mirrors3 = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
 			foreach (var (tile, axes) in mirrors3)
@@ -187,7 +187,7 @@ abstract class BaseResourcesState : BaseSelectionState
 			}
 		}
 		
-		if (info.ship.Metadata.BuildMirrorAxis.HasAny(MirrorAxis.DiagonalNWSE))
+		if ((info.ship.Metadata.BuildMirrorAxis & MirrorAxis.DiagonalNWSE) != 0)
 		{
 			using var mirrors4 = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
 			foreach (var (tile, axes) in mirrors4)
@@ -213,6 +213,16 @@ abstract class BaseResourcesState : BaseSelectionState
 				?? (tile as IResourceSink)?.TileRect?.Location;
 		}
 		
+		static TTile? FindTileAtShipCell<TTile>(IEnumerable<TTile> grid, IntVector2 shipCell) where TTile : class, IResourceSource
+		{
+			foreach (var tile in grid)
+			{
+				if (tile.TileRect?.Location == shipCell)
+					return tile;
+			}
+			return null;
+		}
+		
 		static T? GetMirroredTile(IntVector2 mirroredSpot, MirrorAxis mirrorAxes, in MirrorInfo<T> info)
 		{
 			var mirroredPart = info.ship.Parts.GetPartAtCell(mirroredSpot);
@@ -232,10 +242,10 @@ abstract class BaseResourcesState : BaseSelectionState
 					{
 						if (info.typed)
 						{
-							var tile = grid.GetTileAt(mirroredSpot);
-							if (tile.HasValue)
+							var tile = FindTileAtShipCell(grid, mirroredSpot);
+							if (tile != null)
 							{
-								mirroredStorage = (T) (object) tile.Value.Tile;
+								mirroredStorage = (T) (object) tile;
 								break;
 							}
 						}
@@ -245,9 +255,9 @@ abstract class BaseResourcesState : BaseSelectionState
 						if (info.ui)
 						{
 							// Requires the original to have had a UI rect; without one, no
-							// non-grid storage ever matches.
-							if (info.uiTileRect.HasValue && store.UITileRect == info.uiTileRect
-								&& store.RotatedCell == mirroredSpot)
+							// non-grid storage ever matches. The rules' rect is compared, as the
+							// part at the mirrored cell already places the storage.
+							if (info.uiTileRect.HasValue && store.Rules.UITileRect == info.uiTileRect)
 							{
 								mirroredStorage = (T) (object) store;
 								break;
@@ -265,13 +275,12 @@ abstract class BaseResourcesState : BaseSelectionState
 				{
 					foreach (var flexGrid in FlexResourceGrid.GetAllOnPart(mirroredPart))
 					{
-						// The mirrored cell is rotated by the accumulated axes so it lands in the
-						// flex grid's own orientation.
-						var cell = flexGrid.GetRotatedCell(mirroredSpot, mirrorAxes.ToMatrix());
-						var tile = flexGrid.GetFlexBlockingTileRect(cell);
-						if (tile.HasValue)
+						// Flex tiles know their ship cell, so the mirrored cell is looked up
+						// directly.
+						var tile = FindTileAtShipCell(flexGrid, mirroredSpot);
+						if (tile != null)
 						{
-							mirroredStorage = (T) (object) tile.Value;
+							mirroredStorage = (T) (object) tile;
 							break;
 						}
 					}

@@ -135,7 +135,7 @@ namespace Garvetix.Game.Gui.Resources
 					{
 						foreach (TransferWidget<ID<ResourceRules>> widget in _transferWidgets)
 						{
-							int resourceTotal = _ship1.SelectedShip.Resources.GetResourceTotal(widget.ResourceType, true, true, false, useAllRequests: false, useUnusedRequests: false, MPValueType.Confirmed);
+							int resourceTotal = _ship1.SelectedShip.Resources.GetResourceTotal(widget.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
 							int desired = _ship1.SelectedShip.Resources.GetDesired(widget.ResourceType, MPValueType.Confirmed);
 							if (resourceTotal < desired)
 							{
@@ -166,7 +166,7 @@ namespace Garvetix.Game.Gui.Resources
 					{
 						foreach (TransferWidget<ID<ResourceRules>> widget2 in _transferWidgets)
 						{
-							int resourceTotal2 = _ship2.SelectedShip.Resources.GetResourceTotal(widget2.ResourceType, true, true, false, useAllRequests: false, useUnusedRequests: false, MPValueType.Confirmed);
+							int resourceTotal2 = _ship2.SelectedShip.Resources.GetResourceTotal(widget2.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
 							int desired2 = _ship2.SelectedShip.Resources.GetDesired(widget2.ResourceType, MPValueType.Confirmed);
 							if (resourceTotal2 < desired2)
 							{
@@ -554,7 +554,7 @@ namespace Garvetix.Game.Gui.Resources
 				}
 				foreach (ResourceRules resource in GameApp.Rules.Resources)
 				{
-					if (resource.IsStackable && ship.Resources.GetCapacityTotal(resource.ID, undesiredCapacity: true, shouldOnlyIncludeResourcesValidForShipType: true, shouldIncludeEmptyResources: true, null, MPValueType.Confirmed) > 0)
+					if (resource.IsStackable && ship.Resources.GetCapacityTotal(resource.ID, true, true, true, null, MPValueType.Confirmed) > 0)
 					{
 						return true;
 					}
@@ -590,7 +590,7 @@ namespace Garvetix.Game.Gui.Resources
 			}
 			foreach (ResourceRules resource in GameApp.Rules.Resources)
 			{
-				if (resource.IsStackable && ship.Resources.GetCapacityTotal(resource.ID, undesiredCapacity: true, shouldOnlyIncludeResourcesValidForShipType: true, shouldIncludeEmptyResources: true, null, MPValueType.Confirmed) > 0)
+				if (resource.IsStackable && ship.Resources.GetCapacityTotal(resource.ID, true, true, true, null, MPValueType.Confirmed) > 0)
 				{
 					return true;
 				}
@@ -788,8 +788,8 @@ namespace Garvetix.Game.Gui.Resources
 				{
 					return result;
 				}
-				int jobPriority1 = c1.Job?.GetPriority(c1, isQueued: false) ?? int.MinValue;
-				int jobPriority2 = c2.Job?.GetPriority(c2, isQueued: false) ?? int.MinValue;
+				int jobPriority1 = c1.Job?.GetPriority(c1, false) ?? int.MinValue;
+				int jobPriority2 = c2.Job?.GetPriority(c2, false) ?? int.MinValue;
 				return jobPriority1.CompareTo(jobPriority2);
 			}
 			static bool ContiguousWithAirlock(CrewSoul c)
@@ -933,7 +933,7 @@ namespace Garvetix.Game.Gui.Resources
 
 		private static void RestockResourceToCapacityOf(Ship ship, TransferWidget<ID<ResourceRules>> tw, bool isLeftShip)
 		{
-			int resourceTotal = ship.Resources.GetResourceTotal(tw.ResourceType, undesiredCapacity: true, shouldOnlyIncludeResourcesValidForShipType: true, conformedOnly: false, useAllRequests: false, useUnusedRequests: false, MPValueType.Confirmed);
+			int resourceTotal = ship.Resources.GetResourceTotal(tw.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
 			int desired = ship.Resources.GetDesired(tw.ResourceType, MPValueType.Confirmed);
 			// Restock asks for the shortfall to the desired level, capped by what the widget
 			// allows to move toward that side. Left ship receiving means a negative Delta. A ship
@@ -957,7 +957,7 @@ namespace Garvetix.Game.Gui.Resources
 				restockShipLeft.SelfInputActive = false;
 				if (_ship1.SelectedShip != null)
 				{
-					int resourceTotal = _ship1.SelectedShip.Resources.GetResourceTotal(tw.ResourceType, undesiredCapacity: true, shouldOnlyIncludeResourcesValidForShipType: true, conformedOnly: false, useAllRequests: false, useUnusedRequests: false, MPValueType.Confirmed);
+					int resourceTotal = _ship1.SelectedShip.Resources.GetResourceTotal(tw.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
 					restockShipLeft.SelfInputActive = resourceTotal < _ship1.SelectedShip.Resources.GetDesired(tw.ResourceType, MPValueType.Confirmed) && tw.MaxTransferLeft > 0;
 				}
 			};
@@ -977,7 +977,7 @@ namespace Garvetix.Game.Gui.Resources
 				restockShipRight.SelfInputActive = false;
 				if (_ship2.SelectedShip != null)
 				{
-					int resourceTotal2 = _ship2.SelectedShip.Resources.GetResourceTotal(tw.ResourceType, undesiredCapacity: true, shouldOnlyIncludeResourcesValidForShipType: true, conformedOnly: false, useAllRequests: false, useUnusedRequests: false, MPValueType.Confirmed);
+					int resourceTotal2 = _ship2.SelectedShip.Resources.GetResourceTotal(tw.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
 					int desired = _ship2.SelectedShip.Resources.GetDesired(tw.ResourceType, MPValueType.Confirmed);
 					restockShipRight.SelfInputActive = resourceTotal2 < desired && tw.MaxTransferRight > 0;
 				}

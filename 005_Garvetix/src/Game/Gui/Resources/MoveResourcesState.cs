@@ -62,7 +62,7 @@ class MoveResourcesState : BaseResourcesState
 		{
 			if (_selectedTile == null)
 			{
-				var tile = GetTileUnderCursor<IResourceSource>(ship, resources: true);
+				var tile = GetTileUnderCursor<IResourceSource>(ship, typed: true, flex: true, ui: true, nugget: true);
 				if (tile != null && IsValidPickUpTile(ship, tile, null, out var remainingResources))
 				{
 					_selectedTile = tile;
@@ -75,7 +75,7 @@ class MoveResourcesState : BaseResourcesState
 			}
 			else
 			{
-				var tile = GetTileUnderCursor<IResourceSink>(ship, resources: true, flip: true);
+				var tile = GetTileUnderCursor<IResourceSink>(ship, typed: true, flex: true, ui: true, airlock: true);
 				// Clicking the held tile again (after the pick-up click is over) grabs more from
 				// it, still capped by what is left after pending pick-ups.
 				if (
@@ -110,7 +110,7 @@ class MoveResourcesState : BaseResourcesState
 						var quantity = Mathx.Min(GetDesiredQuantity(), Mathx.Min(_quantity, remainingCap));
 						_quantity -= quantity;
 						_DoMove(_selectedTile, tile, quantity);
-						foreach (var (sinkTile, axis) in GetMirroredTiles(ship, tile))
+						foreach (var (sinkTile, axis) in GetMirroredTiles(ship, tile, true, true, true, true))
 						{
 							if (
 								pickupTiles.TryGetValue(axis, out var pickupTile) &&
@@ -202,7 +202,7 @@ class MoveResourcesState : BaseResourcesState
 			// tile is still drawn in the other branch.
 			if (Game.Gui.Reacted)
 				return;
-			var hover = GetTileUnderCursor<IResourceSource>(ship, resources: true);
+			var hover = GetTileUnderCursor<IResourceSource>(ship, typed: true, flex: true, ui: true, nugget: true);
 			if (hover is not null && IsValidPickUpTile(ship, hover, null))
 			{
 				DrawHoverSourceTile(hover, Rules.MoveResourcesTileHoverPickUpSprite);
@@ -235,14 +235,14 @@ class MoveResourcesState : BaseResourcesState
 			}
 			if (Game.Gui.Reacted)
 				return;
-			var hover = GetTileUnderCursor<IResourceSink>(ship, resources: true, flip: true);
+			var hover = GetTileUnderCursor<IResourceSink>(ship, typed: true, flex: true, ui: true, airlock: true);
 			if (hover is not null && IsValidPutDownTile(hover, _selectedTile))
 			{
 				DrawHoverSinkTile(hover, Rules.MoveResourcesTileHoverPutDownSprite);
 				DrawCursorLine(
 					_selectedTile.GetVisualLocationOnShip(ship),
 					hover.GetVisualLocationOnShip(ship, _selectedTile));
-				foreach (var (mirrored, axis) in GetMirroredTiles(ship, hover))
+				foreach (var (mirrored, axis) in GetMirroredTiles(ship, hover, true, true, true, true))
 				{
 					if (mirroredPickups.TryGetValue(axis, out var pickupTile) &&
 						IsValidPutDownTile(mirrored, pickupTile))

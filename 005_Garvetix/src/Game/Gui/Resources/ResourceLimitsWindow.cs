@@ -190,7 +190,7 @@ internal partial class ResourceLimitsWindow : WindowBox {
 				_tef.Components.Add(_capacity);
 				// The capacity hint is drawn only while the field is unfocused, so it never
 				// overlaps text the player is typing.
-				_tef.ComponentToggles[_capacity] = new FocusStateToggle(_tef.FocusController, invert: false);
+				_tef.ComponentToggles[_capacity] = new FocusStateToggle(_tef.FocusController, false);
 				// Count
 				_countLbl = new Label() { Width = 80, DockMode = DockMode.Right };
 				_countLbl.TextRenderer.HAlignment = HAlignment.Right;
@@ -215,7 +215,7 @@ internal partial class ResourceLimitsWindow : WindowBox {
 					setToDesignated.Text = Strings.FormatText("ResourceLimits/SetToDesignatedFmt", designatedTotal);
 				});
 				menu.ShowNearCursor(Root);
-			}, WidgetRules.Instance.RightClickCursor, hideAltPopup: false);
+			}, WidgetRules.Instance.RightClickCursor);
 		}
 		
 		// MARK: Update & Events
@@ -240,7 +240,7 @@ internal partial class ResourceLimitsWindow : WindowBox {
 				_star.TextRenderer.SelfActive = false;
 				// Capacity here counts filling and planting storage. The set-to-designated option
 				// leaves both out, so the two numbers can differ.
-				int capacity = ship.Resources.GetCapacityTotal(ResourceType, includeFilling: true, includePlanting: true, includeUninstalled: false, fillingExcludedDesignator: null, MPValueType.Displayed);
+				int capacity = ship.Resources.GetCapacityTotal(ResourceType, true, true, false, null, MPValueType.Displayed);
 				_capacity.Text = capacity.ToString();
 			}
 			if(_tef.FocusController.IsFocused) {
@@ -288,7 +288,7 @@ internal partial class ResourceLimitsWindow : WindowBox {
 			if(ship == null) return;
 			// Filling and planting are excluded here, unlike the capacity hint shown in the empty
 			// field.
-			int total = ship.Resources.GetCapacityTotal(ResourceType, includeFilling: false, includePlanting: false, includeUninstalled: false, fillingExcludedDesignator: null, MPValueType.Displayed);
+			int total = ship.Resources.GetCapacityTotal(ResourceType, false, false, false, null, MPValueType.Displayed);
 			_window.Game.NetManager.EnqueueInput(new MPSetResourceLimitInput(ship, ResourceType, total));
 		}
 	}
@@ -322,7 +322,7 @@ internal partial class ResourceLimitsWindow : WindowBox {
 			// Runs on every player's copy, so it checks again that the ship still exists and that
 			// the sending player may command it. An input queued for a ship that has since been
 			// destroyed or lost is dropped here without effect.
-			if(Ship == null || !Ship.ExistsInSim(game.Sim, true, false, false) || !Ship.Commands.IsCommandableBy(playerIndex)) return;
+			if(Ship == null || !Ship.ExistsInSim(game.Sim, true) || !Ship.Commands.IsCommandableBy(playerIndex)) return;
 			Ship.Metadata.SetResourceLimit(ResourceType, Limit, true);
 		}
 	}

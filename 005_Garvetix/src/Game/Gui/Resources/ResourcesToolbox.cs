@@ -1264,7 +1264,7 @@ namespace Garvetix.Game.Gui.Resources
 				Ship ship = _toolbox._ship;
 				if (ship == null)
 					return;
-				int total = ship.Resources.GetResourceTotal(_rr.ID, countInactive: true, exceptUnreachable: false, exceptInFirstPod: false, exceptInShield: true);
+				int total = ship.Resources.GetResourceTotal(_rr.ID, true, false, false, true);
 				int desired = ship.Resources.GetDesired(_rr.ID, MPValueType.Confirmed);
 				ContextMenu contextMenu = new ContextMenu();
 				MenuItem ejectSome = contextMenu.AddItem(Strings.KeyString("ResourcesBox/EjectSome"), null, OnEjectSomeClicked);
@@ -1284,7 +1284,7 @@ namespace Garvetix.Game.Gui.Resources
 				Ship ship = _toolbox._ship;
 				if (ship == null)
 					return;
-				int count = ship.Resources.GetResourceTotal(_rr.ID, countInactive: true, exceptUnreachable: false, exceptInFirstPod: false, exceptInShield: true);
+				int count = ship.Resources.GetResourceTotal(_rr.ID, true, false, false, true);
 				int cap = ship.Resources.GetCapacityTotal(_rr.ID);
 				string message = Strings.FormatText("ResourcesBox/EjectSomeDialogFmt", _rr.TextIconXml, _rr.PluralNameKey ?? _rr.NameKey, count, cap);
 				// A valid amount is from 1 up to the count taken when the dialog opened.
@@ -1299,7 +1299,7 @@ namespace Garvetix.Game.Gui.Resources
 					// dialog was open.
 					if (_toolbox._ship?.Sim == _toolbox.Sim)
 					{
-						count = ship.Resources.GetResourceTotal(_rr.ID, countInactive: true, exceptUnreachable: false, exceptInFirstPod: false, exceptInShield: true);
+						count = ship.Resources.GetResourceTotal(_rr.ID, true, false, false, true);
 						amount = Mathx.Min(amount, count);
 						EjectResources(ship, amount);
 					}
@@ -1311,7 +1311,7 @@ namespace Garvetix.Game.Gui.Resources
 				Ship ship = _toolbox._ship;
 				if (ship == null)
 					return;
-				int count = ship.Resources.GetResourceTotal(_rr.ID, countInactive: true, exceptUnreachable: false, exceptInFirstPod: false, exceptInShield: true);
+				int count = ship.Resources.GetResourceTotal(_rr.ID, true, false, false, true);
 				if (count <= 0)
 					return;
 				EjectResources(ship, count);
@@ -1322,7 +1322,7 @@ namespace Garvetix.Game.Gui.Resources
 				Ship ship = _toolbox._ship;
 				if (ship == null)
 					return;
-				int total = ship.Resources.GetResourceTotal(_rr.ID, countInactive: true, exceptUnreachable: false, exceptInFirstPod: false, exceptInShield: true);
+				int total = ship.Resources.GetResourceTotal(_rr.ID, true, false, false, true);
 				int desired = ship.Resources.GetDesired(_rr.ID, MPValueType.Confirmed);
 				if (total <= 0 || total <= desired)
 					return;
@@ -1336,7 +1336,7 @@ namespace Garvetix.Game.Gui.Resources
 					return;
 				using (TempList<(IResourceSource, int)> sources = TempList<(IResourceSource, int)>.Alloc())
 				{
-					ship.Resources.GetAllAvailableResourceSources(_rr.ID, MPValueType.Displayed, sources, exceptNonTransferable: true);
+					ship.Resources.GetAllAvailableResourceSources(_rr.ID, MPValueType.Displayed, sources, true);
 					// The amount is spread over the sources in order, each sending the smaller of
 					// its stock and what is left. Sources with no airlock contiguous with them are
 					// skipped.

@@ -30,7 +30,7 @@ namespace Garvetix.Game.Gui.Resources
 
             var playerInput = Sim.PlayerInput;
             // The tool acts only when exactly one ship is selected.
-            var ship = playerInput.GetSingleSelectedShip(correctHardpoints: true);
+            var ship = playerInput.GetSingleSelectedShip(true);
             if (ship is null)
                 return;
 
@@ -75,7 +75,7 @@ namespace Garvetix.Game.Gui.Resources
                 if (!tiles.Contains(t))
                     tiles.Add(t);
 
-                foreach (var (mirroredTile, mirrorAxis) in GetMirroredTiles(ship, t, onlyOnceValid: true))
+                foreach (var (mirroredTile, mirrorAxis) in GetMirroredTiles(ship, t, flex: true))
                 {
                     // The mirrored tile is checked against the condition on its own, so a tile
                     // that passes can still drop its mirror, and the Contains check keeps a tile
@@ -85,8 +85,9 @@ namespace Garvetix.Game.Gui.Resources
                 }
             }
 
-            // Offline tiles are included, so their preferred type can still be set.
-            var tile = GetTileUnderCursor(ship, allowOfflineTiles: true);
+            // Flex tiles are found whether or not their grid is online, so their preferred type can
+            // still be set.
+            var tile = GetTileUnderCursor<FlexResourceGrid.ResourceTile>(ship, flex: true);
             if (tile is null)
                 return;
 

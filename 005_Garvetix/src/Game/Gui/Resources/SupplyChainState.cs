@@ -389,7 +389,7 @@ internal class SupplyChainState : BaseResourcesState
         // left undimmed while it fades.
         foreach ( var (hp, o) in _highlightOpacities )
         {
-            Rules.PartHighlightNineSlice.Draw( hp.Rect, new Color( 1f, 1f, 1f, o.Value ) );
+            Rules.PartHighlightNineSlice.Draw( hp.Rect, Direction.Zero, new Color( 1f, 1f, 1f, o.Value ) );
         }
 
         App.Graphics.StencilBufferMode = new StencilBufferMode(
@@ -440,12 +440,9 @@ internal class SupplyChainState : BaseResourcesState
         line.Draw(
             consumer.LocalPhysicalCenter,
             producer.LocalPhysicalCenter,
-            color: Color.White,
-            wScale: sqrtOfScale,
-            u: u,
-            cutStart: true,
-            cutEnd: true,
-            spriteSnap: true
+            Color.White,
+            sqrtOfScale,
+            u
         );
     }
 

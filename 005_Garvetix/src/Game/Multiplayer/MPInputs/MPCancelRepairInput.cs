@@ -25,7 +25,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         {
             // Skips parts that have been removed or whose ship has no owner, and players who
             // cannot command the ship.
-            if (Part?.Ship != null && Part.ExistsInSim(game.Sim, checkDictionary: false) && Part.Ship.Commands.IsCommandableBy(playerIndex))
+            if (Part?.Ship != null && Part.ExistsInSim(game.Sim) && Part.Ship.Commands.IsCommandableBy(playerIndex))
             {
                 var constructionManager = Part.Ship.OptionalConstructionManager;
                 // Cancels only when a repair is actually queued, so a stale or duplicate input

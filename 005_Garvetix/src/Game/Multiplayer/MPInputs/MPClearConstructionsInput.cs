@@ -27,11 +27,11 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
         {
-            if (Ship != null && Ship.ExistsInSim(game.Sim, checkDictionary: false) && Ship.Commands.IsCommandableBy(playerIndex))
+            if (Ship != null && Ship.ExistsInSim(game.Sim) && Ship.Commands.IsCommandableBy(playerIndex))
             {
-                // Always forces the cancel. RevertBlueprints decides whether blueprints are
-                // reverted as well.
-                Ship.OptionalConstructionManager?.CancelAll(force: true, RevertBlueprints);
+                // Prepurchased resources are always refunded. RevertBlueprints decides whether
+                // blueprints are reverted as well.
+                Ship.OptionalConstructionManager?.CancelAll(true, RevertBlueprints);
             }
         }
     }

@@ -32,7 +32,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             PlayLocalSound = playLocalSound;
         }
 
-        public MPEnqueueCommandsInput(Command command, bool append, bool playLocalSound) : this(append, playLocalSound)
+        public MPEnqueueCommandsInput(Command command, bool append = false, bool playLocalSound = false) : this(append, playLocalSound)
         {
             Commands.Add(command);
         }

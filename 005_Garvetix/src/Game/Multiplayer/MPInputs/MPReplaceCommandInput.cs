@@ -96,7 +96,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                 void _UpdateArrivalTimeMatches(Command newCommand)
                 {
                     // Reads from existing, so this must run before existing is removed below.
-                    foreach ((int shipID, CommandID replaceWithCommandID) in existing.MatchArrivalTimesOf)
+                    foreach ((ObjectID shipID, CommandID replaceWithCommandID) in existing.MatchArrivalTimesOf)
                     {
                         var anotherShip = game.Sim.Ships.GetShipByID(shipID);
                         var anotherCmd = anotherShip?.Commands.GetConfirmedCommand(replaceWithCommandID);

@@ -21,7 +21,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 		/// </summary>
 		public bool PlayLocalSound { get; }
 
-		public MPSetDestinationMapNodeInput(MapNode node, bool playLocalSound)
+		public MPSetDestinationMapNodeInput(MapNode node, bool playLocalSound = true)
 		{
 			Node = node;
 			PlayLocalSound = playLocalSound;

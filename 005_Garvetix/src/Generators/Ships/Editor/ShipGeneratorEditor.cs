@@ -224,7 +224,7 @@ internal class ShipGeneratorEditor : QuickWindowBox
 		foreach (Ship oldShip in new List<Ship>(Sim.PlayerInput.SelectedShips))
 		{
 			Vector2 wCenter = oldShip.WorldCenter;
-			Sim.Ships.Remove(oldShip, destroyGliders: true);
+			Sim.Ships.Remove(oldShip, dispose: true, handleLostShip: false);
 			Sim.PlayerInput.SelectedShips.Remove(oldShip);
 
 			Ship newShip = new Ship(_generator.ShipRules, _generator.ShipName, GetShipPlayerIndex());
@@ -241,7 +241,7 @@ internal class ShipGeneratorEditor : QuickWindowBox
 				_generator.GenerateShipInstantly(newShip, _rand, true);
 				newShip.WorldCenter = wCenter;
 			}
-			Sim.Ships.Add(newShip, resetMotion: true);
+			Sim.Ships.Add(newShip);
 			Sim.PlayerInput.SelectedShips.Add(newShip);
 		}
 	}

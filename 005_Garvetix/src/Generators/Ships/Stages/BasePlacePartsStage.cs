@@ -105,7 +105,7 @@ namespace Garvetix.Generators.Ships.Stages
 		protected bool CheckPathSurroundingRemainsContiguous ( Ship ship, IntRect rect )
 		{
 			HashSet<IntVector2> hashSet = new HashSet<IntVector2>();
-			foreach (IntVector2 cell in rect.GetAdjacentCells(false))
+			foreach (IntVector2 cell in rect.GetAdjacentCells(AdjacencyFlags.Sides))
 			{
 				Part part = ship.Parts[cell, PartRectType.Physical];
 				if (part != null)
@@ -306,7 +306,7 @@ namespace Garvetix.Generators.Ships.Stages
 				foreach (IntVector2 cell in hashSet2)
 				{
 					IntVector2 cell2 = cell;
-					foreach (IntVector2 intVector in new IntRect(cell2, IntVector2.One).GetAdjacentCells(false))
+					foreach (IntVector2 intVector in new IntRect(cell2, IntVector2.One).GetAdjacentCells(AdjacencyFlags.Sides))
 					{
 						if (!ship.Parts.HasPartAt(intVector, PartRectType.Normal, null))
 						{
@@ -343,7 +343,7 @@ namespace Garvetix.Generators.Ships.Stages
 		protected static int CountAlignedParts ( Ship ship, IntRect loc )
 		{
 			HashSet<Part> hashSet = new HashSet<Part>();
-			foreach (IntVector2 cell in loc.GetAdjacentCells(true))
+			foreach (IntVector2 cell in loc.GetAdjacentCells(AdjacencyFlags.All))
 			{
 				Part part = ship.Parts[cell, PartRectType.Normal];
 				// Single-cell parts are skipped; only parts whose column span or row span matches

@@ -64,8 +64,8 @@ namespace Garvetix.Generators.Ships.Stages
 		{
 			// The target and its first ring are marked visited up front, so later rings never
 			// re-enqueue them.
-			var visitedOuterCells = new HashSet<IntVector2>(partToSurround.Rect.Union(partToSurround.Rect.GetAdjacentCells(true)));
-			var pendingCellsA = new Queue<IntVector2>(partToSurround.Rect.GetAdjacentCells(true));
+			var visitedOuterCells = new HashSet<IntVector2>(partToSurround.Rect.Union(partToSurround.Rect.GetAdjacentCells(AdjacencyFlags.All)));
+			var pendingCellsA = new Queue<IntVector2>(partToSurround.Rect.GetAdjacentCells(AdjacencyFlags.All));
 			var pendingCellsB = new Queue<IntVector2>();
 			// Each loop handles one ring: cells of ring A are filled, and their unvisited
 			// neighbours form ring B. With Layers at 2, two rings are filled.
@@ -80,7 +80,7 @@ namespace Garvetix.Generators.Ships.Stages
 					{
 						yield return AddPart(PartToAdd, loc, 0, true, true, true);
 					}
-					foreach (var adj in new IntRect(loc, IntVector2.One).GetAdjacentCells(true))
+					foreach (var adj in new IntRect(loc, IntVector2.One).GetAdjacentCells(AdjacencyFlags.All))
 					{
 						if (!visitedOuterCells.Contains(adj))
 						{

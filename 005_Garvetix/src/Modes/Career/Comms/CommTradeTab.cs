@@ -139,7 +139,7 @@ namespace Garvetix.Modes.Career.Comms
                 sellExcess.SelfInputActive = false;
                 foreach (var tw in _tradeWidgets)
                 {
-                    var total = Caller.Resources.GetResourceTotal(tw.ResourceType, includeIgnored: true, includeDisabled: true, includeFeeding: false, includeReserves: false, includeUnknown: false, MPValueType.Confirmed);
+                    var total = Caller.Resources.GetResourceTotal(tw.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
                     var desired = Caller.Resources.GetDesired(tw.ResourceType, MPValueType.Confirmed);
                     if (total > desired)
                     {
@@ -162,7 +162,7 @@ namespace Garvetix.Modes.Career.Comms
                 buyCapacity.SelfInputActive = false;
                 foreach (var tw in _tradeWidgets)
                 {
-                    var total = Caller.Resources.GetResourceTotal(tw.ResourceType, includeIgnored: true, includeDisabled: true, includeFeeding: false, includeReserves: false, includeUnknown: false, MPValueType.Confirmed);
+                    var total = Caller.Resources.GetResourceTotal(tw.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
                     var desired = Caller.Resources.GetDesired(tw.ResourceType, MPValueType.Confirmed);
                     if (total < desired)
                     {
@@ -358,15 +358,15 @@ namespace Garvetix.Modes.Career.Comms
                         // that way, through Max and Min. The last argument is the money left after
                         // everything counted so far.
                         tw.Update(
-                            Callee.Resources.GetResourceTotal(tw.ResourceType, includeIgnored: true, includeDisabled: true, includeFeeding: false, includeReserves: true, includeUnknown: true, MPValueType.Displayed) + inProgress,
-                            Callee.Resources.GetResourceTotal(tw.ResourceType, includeIgnored: true, includeDisabled: false, includeFeeding: false, includeReserves: false, includeUnknown: true, MPValueType.Displayed) + Mathx.Max(inProgress, 0),
-                            Callee.Resources.GetResourceTotal(tw.ResourceType, includeIgnored: true, includeDisabled: true, includeFeeding: false, includeReserves: true, includeUnknown: false, MPValueType.Displayed) + inProgress,
-                            Callee.Resources.GetCapacityTotal(tw.ResourceType, includeIgnored: true, includeDisabled: true, includeUnknown: true, callerPendingSell, MPValueType.Displayed),
+                            Callee.Resources.GetResourceTotal(tw.ResourceType, true, true, false, true, true, MPValueType.Displayed) + inProgress,
+                            Callee.Resources.GetResourceTotal(tw.ResourceType, true, false, false, false, true, MPValueType.Displayed) + Mathx.Max(inProgress, 0),
+                            Callee.Resources.GetResourceTotal(tw.ResourceType, true, true, false, true, false, MPValueType.Displayed) + inProgress,
+                            Callee.Resources.GetCapacityTotal(tw.ResourceType, true, true, true, callerPendingSell, MPValueType.Displayed),
                             Callee.Metadata.HasResourceLimit(tw.ResourceType, MPValueType.Displayed),
-                            Caller.Resources.GetResourceTotal(tw.ResourceType, includeIgnored: true, includeDisabled: true, includeFeeding: false, includeReserves: true, includeUnknown: true, MPValueType.Displayed) - inProgress,
-                            Caller.Resources.GetResourceTotal(tw.ResourceType, includeIgnored: true, includeDisabled: false, includeFeeding: false, includeReserves: false, includeUnknown: true, MPValueType.Displayed) - Mathx.Min(inProgress, 0),
-                            Caller.Resources.GetResourceTotal(tw.ResourceType, includeIgnored: true, includeDisabled: true, includeFeeding: false, includeReserves: true, includeUnknown: false, MPValueType.Displayed) - inProgress,
-                            Caller.Resources.GetCapacityTotal(tw.ResourceType, includeIgnored: true, includeDisabled: true, includeUnknown: true, calleePendingSell, MPValueType.Displayed),
+                            Caller.Resources.GetResourceTotal(tw.ResourceType, true, true, false, true, true, MPValueType.Displayed) - inProgress,
+                            Caller.Resources.GetResourceTotal(tw.ResourceType, true, false, false, false, true, MPValueType.Displayed) - Mathx.Min(inProgress, 0),
+                            Caller.Resources.GetResourceTotal(tw.ResourceType, true, true, false, true, false, MPValueType.Displayed) - inProgress,
+                            Caller.Resources.GetCapacityTotal(tw.ResourceType, true, true, true, calleePendingSell, MPValueType.Displayed),
                             Caller.Metadata.HasResourceLimit(tw.ResourceType, MPValueType.Displayed),
                             inProgress,
                             spendableMoney - totalPrice);
@@ -447,7 +447,7 @@ namespace Garvetix.Modes.Career.Comms
 
         void OnDoTradeClicked(object sender, EventArgs e)
         {
-            if (CrewAndResourceTransferWindow.DoMultiResourceTransfer(Game, Callee, Caller, _tradeWidgets, manual: true, Caller))
+            if (CrewAndResourceTransferWindow.DoMultiResourceTransfer(Game, Callee, Caller, _tradeWidgets, trade: true, Caller))
             {
                 Audio.Play(Game.Rules.GameGui.Resources.PutDownResourcesSound, AudioGroups.Interface, false);
             }

@@ -109,7 +109,7 @@ internal partial class CommWindow : WindowBox {
     private void OnUpdatingUIState(object sender, EventArgs e) {
         // Closes the window as soon as either ship leaves the sim, the callee refuses to answer,
         // or no tab is left to show; this is checked every frame while the window is active.
-        if (!Caller.ExistsInSim(Sim, true, false, false) || !Callee.ExistsInSim(Sim, true, false, false) || !SimMode.WillShipAnswerCall(Caller, Callee) || !UpdateTabs())
+        if (!Caller.ExistsInSim(Sim) || !Callee.ExistsInSim(Sim) || !SimMode.WillShipAnswerCall(Caller, Callee) || !UpdateTabs())
             SelfActive = false;
         // Keeps re-sending the open-comms input until the sim records this caller in the callee's
         // set, so a dropped or late input still ends up registered.

@@ -1456,6 +1456,92 @@ partial class MissionsPanel : LayoutBox, IEnumerable<MissionsPanel.MissionItem>
 
         private Mission? p_mission;
 
+        /// <summary>
+        /// Lays out, top to bottom: the faction icon beside the mission name, the description, the
+        /// enemy-faction warnings, the tier, the objectives, the rewards and the location. Every
+        /// part starts hidden; <see cref="Refresh"/> shows the parts the mission has.
+        /// </summary>
+        public MissionInfoPanel(ScrollBox? copySettingsFrom)
+            : base(copySettingsFrom ?? Default)
+        {
+            Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+            Children.BorderPadding = new Borders(10, 10, 10, 10);
+            Children.WidgetPadding = new(6, 6);
+
+            Label CreateLabel(bool header = false) => new Label
+            {
+                SelfActive = false,
+                AutoSize = { AutoHeightMode = AutoSizeMode.ParentOnly },
+                TextRenderer =
+                {
+                    HAlignment = HAlignment.Left,
+                    VAlignment = VAlignment.Top,
+                    InternalLineAlignment = VAlignment.Top,
+                    XmlFormatting = true,
+                    OversizeMode = OversizeMode.Word,
+                    FontStyle = header ? FontStyle.Bold : FontStyle.Regular,
+                },
+            };
+
+            LayoutBox<Label, Widget> CreateLineBox() => new LayoutBox<Label, Widget>
+            {
+                SelfActive = false,
+                AutoSize = { AutoHeightMode = AutoSizeMode.VerticalLayout },
+                Children =
+                {
+                    LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom,
+                    WidgetPadding = new(2, 2),
+                },
+            };
+
+            // Title row: the faction icon on the left, the name filling the rest.
+            _factionIcon = new Image
+            {
+                SelfActive = false,
+                Size = new Vector2(64, 64),
+            };
+            _name = CreateLabel();
+            _name.TextRenderer.FontSize = 20;
+            _name.TextRenderer.VAlignment = VAlignment.Center;
+            var titleRow = new LayoutBox
+            {
+                AutoSize = { AutoHeightMode = AutoSizeMode.VerticalLayout },
+                Children = { LayoutAlgorithm = LayoutAlgorithms.StretchLeftToRight, WidgetPadding = new(6, 0) },
+            };
+            titleRow.AddChild(_factionIcon);
+            titleRow.AddChild(_name);
+            AddChild(titleRow);
+
+            _desc = CreateLabel();
+            AddChild(_desc);
+
+            _enemyFactionWarnings = CreateLineBox();
+            AddChild(_enemyFactionWarnings);
+
+            _tier = CreateLabel();
+            AddChild(_tier);
+
+            _objectivesHeader = CreateLabel(header: true);
+            _objectivesHeader.TextProvider = Strings.KeyString("MissionLog/Objectives");
+            AddChild(_objectivesHeader);
+            _objectiveDisplayLines = CreateLineBox();
+            AddChild(_objectiveDisplayLines);
+
+            _rewardsHeader = CreateLabel(header: true);
+            _rewardsHeader.TextProvider = Strings.KeyString("MissionLog/Rewards");
+            AddChild(_rewardsHeader);
+            _rewardDisplayLines = CreateLineBox();
+            AddChild(_rewardDisplayLines);
+
+            _locationHeader = CreateLabel(header: true);
+            _locationHeader.TextProvider = Strings.KeyString("MissionLog/Location");
+            AddChild(_locationHeader);
+            _location = CreateLabel();
+            AddChild(_location);
+            _distance = CreateLabel();
+            AddChild(_distance);
+        }
+
         public Mission? Mission
         {
             get { return p_mission; }

@@ -61,7 +61,7 @@ namespace Garvetix.Modes.Career.Missions
 						Reputation: ftr.Fame,
 						NormalizedPos: (float)i / (repMilestones.Length - 1),
 						Name: ftr.NameKey,
-						Tooltip: new ReloadableFuncString(() => Strings.FormatText("ReputationLog/MaxCrewFmt", gameMode.GetMaxCrew(ftr.Fame, effective: false)))
+						Tooltip: new ReloadableFuncString(() => Strings.FormatText("ReputationLog/MaxCrewFmt", gameMode.GetMaxCrew(ftr.Fame, considerFreeBuild: false)))
 					);
 				}
 				pageBox.AddChild(new ReputationBox(game, Rules.ReputationIcon, Strings.KeyString("ReputationLog/Fame"), () => GameMode.PlayerFame, repMilestones,

@@ -128,7 +128,7 @@ namespace Garvetix.Modes.Career.TradeRoutes
 					if (comingFrom == null || ms != comingFrom.Value)
 						endpoints.Add(sim.MetaShip);
 				}
-				return endpoints.Count > 0 ? Rand.SelectElement(endpoints) : null;
+				return endpoints.Count > 0 ? Rand.SelectElement(endpoints) : (MetaShip?)null;
 			}
 		}
 

@@ -62,7 +62,7 @@ internal partial class AutoBuilder : QuickWindowBox
 		{
 			// All parts but the start part are removed before the delay, so the ship sits stripped
 			// to one part until rebuilding begins.
-			ship.Parts.RemovePart(item);
+			ship.Parts.RemovePart(item, killCrew: false, moveCrew: true, destroyed: false, removeDoors: true);
 		}
 		await App.Clock.UntilElapsed(Config.Delay);
 		Time startTime = App.Clock.Time;
@@ -77,7 +77,7 @@ internal partial class AutoBuilder : QuickWindowBox
 			// Lerp maps alpha 0..1 onto indices 0..totalParts-1, and the difference from the
 			// previous index is how many parts to add this frame. Example: 100 parts over 10 s,
 			// 2.5 s in, alpha 0.25 gives about index 24, so a frame after index 20 adds 4 parts.
-			int num = Mathx.Lerp(0, totalParts - 1, alpha);
+			int num = Mathx.Lerp(0, totalParts - 1, (double)alpha);
 			AddParts(ship, buildList, num - lastAddIndex, ref lastBuiltPart);
 			lastAddIndex = num;
 			await _game.UntilUpdate();
@@ -89,7 +89,7 @@ internal partial class AutoBuilder : QuickWindowBox
 		if (Config.SelfDestruct)
 		{
 			await App.Clock.UntilElapsed(Config.SelfDestructDelay);
-			ship.SelfDestruct(Config.SelfDestructDuration, Config.SelfDestructAllParts);
+			ship.SelfDestruct(Config.SelfDestructDuration); // (the ship's self-destruct always covers every part)
 		}
 		_isBuilding = false;
 	}

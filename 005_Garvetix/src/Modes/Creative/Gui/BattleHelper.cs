@@ -232,7 +232,7 @@ namespace Garvetix.Modes.Creative.Gui
 
 					// Anything overlapping the spawn circle blocks the spawn; the user either
 					// removes those ships or the load is abandoned.
-					_game.Sim.Ships.FindIntersectingWith(circle, inclusive: true, roiShips);
+					_game.Sim.Ships.FindIntersectingWith(circle, usePhysicsLocation: false, roiShips);
 
 					if (roiShips.Count > 0)
 					{
@@ -268,7 +268,7 @@ namespace Garvetix.Modes.Creative.Gui
 
 					if (_autoCamera)
 					{
-						_game.Sim.Camera.ViewController.FocusOn(ship, immediateMove: true, immediateZoom: true);
+						_game.Sim.Camera.ViewController.FocusOn(ship);
 						// Zoom to the ship's diameter plus a small margin, e.g. radius 40 gives a
 						// 82 x 82 area.
 						float diam = ship.BlueprintParts.BoundingRadius * 2 + 2;
@@ -331,7 +331,7 @@ namespace Garvetix.Modes.Creative.Gui
 					: 0
 			);
 			// The second side gets a 180-degree turn so the two sides face each other.
-			var direction = (-ship.FlightDirection) + Angle.OneEighty * playerIndex;
+			var direction = new Direction(-(float)ship.FlightDirection + MathF.PI * playerIndex);
 			return (position, direction);
 		}
 
@@ -477,8 +477,7 @@ namespace Garvetix.Modes.Creative.Gui
 			{
 				var sim = _game.Sim;
 				var foCtrl = sim.Camera.ViewController;
-				foCtrl.FocusOn(new FixedPointFocusTarget(rect.Value.Center),
-					immediateMove: true, immediateZoom: true);
+				foCtrl.FocusOn(new FixedPointFocusTarget(rect.Value.Center));
 				sim.Camera.ViewController.ZoomToFit(new Vector2(rect.Value.Width, rect.Value.Height));
 			}
 		}

@@ -171,7 +171,7 @@ internal class CameraHelper : QuickWindowBox
 			CameraNode camera = _game.Sim.Camera;
 			// Clearing focus stops the view controller from pulling the camera toward a followed
 			// target.
-			camera.ViewController.ClearFocus(immediately: true);
+			camera.ViewController.ClearFocus();
 			switch (Config.TweenMode)
 			{
 			case TweenMode.Linear:

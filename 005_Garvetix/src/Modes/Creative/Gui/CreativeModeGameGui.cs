@@ -56,7 +56,7 @@ internal class PlayAsMenu : MenuSubCategory
         }
 
         //Handle transition animation
-        Components.Add(WidgetFader.ShowWhenMapHidden(game, includeSelectable: true, onlyWhenFrameActive: true, screenPosOffset: new Vector2(0, -50)));
+        Components.Add(WidgetFader.ShowWhenMapHidden(game, controlActiveState: true, controlOpacity: true, fadeOutOffset: new Vector2(0, -50)));
         base.BeforeFrameInput += OnUpdatingUIState;
         base.AfterFrameInput += OnHandlingHotkeys;
     }

@@ -142,7 +142,7 @@ namespace Garvetix.Modes.Creative.Gui
                         // dropped either way.
                         if (existingShip.Exists)
                         {
-                            _game.Sim.Ships.Remove(existingShip, true);
+                            _game.Sim.Ships.Remove(existingShip, dispose: true, handleLostShip: false);
                         }
 
                         // Removing shifts the later entries down, so the loop stops here and the
@@ -326,7 +326,7 @@ namespace Garvetix.Modes.Creative.Gui
                 ships.AddRange(_game.Sim.Ships);
                 foreach (var ship in ships)
                 {
-                    _game.Sim.Ships.Remove(ship, true);
+                    _game.Sim.Ships.Remove(ship, dispose: true, handleLostShip: false);
                 }
             }
 

@@ -68,7 +68,7 @@ internal class MPClearObjectsInput : MPInput
       // enumerated.
       foreach (var ship in ships)
       {
-        game.Sim.Ships.Remove(ship);
+        game.Sim.Ships.Remove(ship, dispose: true, handleLostShip: false);
       }
     }
 
@@ -118,7 +118,7 @@ internal class MPClearObjectsInput : MPInput
       {
         // Crew count as homeless when they have no home ship or it is no longer in the simulation;
         // asteroids still count as homes.
-        if (crew.Soul.HomeShip?.ExistsInSim(game.Sim, allowAsteroid: true) != true)
+        if (crew.Soul.HomeShip?.ExistsInSim(game.Sim) != true)
         {
           game.Sim.Crew.RemoveSpaceCrew(crew);
         }

@@ -36,12 +36,12 @@ internal class MPResetCrewInput : MPInput
           // something to copy.
           if (assignedCrew.CrewSource == null)
           {
-            assignedCrew.RefreshSource(isWhitelisted: true);
+            assignedCrew.RefreshSource();
           }
           assignedCrew.ResetToSource();
         }
         // Crew are reset to full, but resource reserves are left as they are.
-        ship.InitializeToMax(allowResetResourceReserves: false, allowResetCrew: true);
+        ship.InitializeToMax(physical: true, resources: false);
       }
     }
   }

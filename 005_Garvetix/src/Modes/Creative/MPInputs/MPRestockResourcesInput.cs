@@ -33,7 +33,7 @@ internal class MPRestockResourcesInput : MPInput
       foreach (var ship in Ships)
       {
           // Null ships are skipped; reserves are refilled while crew are left untouched.
-          ship?.InitializeToMax(allowResetResourceReserves: true, allowResetCrew: false);
+          ship?.InitializeToMax(physical: false, resources: true);
       }
     }
   }

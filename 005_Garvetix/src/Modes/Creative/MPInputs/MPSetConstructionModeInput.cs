@@ -31,7 +31,7 @@ internal class MPSetConstructionModeInput : MPInput
         // Ships without a construction manager are skipped.
         if (constructionMgr != null)
         {
-          constructionMgr.CancelAll(transferToStandard: false);
+          constructionMgr.CancelAll();
         }
       }
     }

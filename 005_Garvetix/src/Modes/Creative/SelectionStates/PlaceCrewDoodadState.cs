@@ -34,7 +34,7 @@ internal class PlaceCrewDoodadState : BaseSelectionState {
 	/// </summary>
 	public override void Input() {
 		if(Inputs.Game.UseTool.WasPressed) {
-			var shipUnderPoint = this.Sim.Ships.FindUnderPoint(this.Sim.WorldMouseLoc);
+			var shipUnderPoint = this.Sim.Ships.FindUnderPoint(this.Sim.WorldMouseLoc, usePhysicsLocation: false);
 			this.Game.NetManager.EnqueueInput(new MPPlaceCrewDoodadInput(this.Rules.ID, shipUnderPoint, shipUnderPoint?.TransformPointFromWorld(this.Sim.WorldMouseLoc) ?? this.Sim.WorldMouseLoc, GetPlayerIndex()));
 		}
 	}

@@ -51,7 +51,7 @@ namespace Garvetix.Modes.Creative.SelectionStates
 		/// </summary>
 		private bool TryPickInSink()
 		{
-			Ship ship = Sim.Ships.FindUnderPoint(Sim.WorldMouseLoc, null);
+			Ship ship = Sim.Ships.FindUnderPoint(Sim.WorldMouseLoc, usePhysicsLocation: false);
 			if (ship == null) { return false; }
 
 			Part part = ship.Parts.GetPartUnderWorldPoint(Sim.WorldMouseLoc, PartRectType.Normal);

@@ -14,6 +14,7 @@ using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Timing;
 using Garvetix.Gui;
+using Garvetix.Localization;
 
 namespace Garvetix.Modes.Pvp.BuildBattle;
 
@@ -276,6 +277,65 @@ internal partial class BuildBattleCapturePoint : SceneComponent
     {
         DrawPoint(camera.Node.WorldUniformScale);
         DrawText();
+    }
+
+    private void DrawPoint(float thicknessScale)
+    {
+        float fraction = _captureProgress.Lerp(Sim.FixedUpdater.TValue);
+
+        // The progress disc grows with the capture; once full it thins into a ring over the
+        // transition, and fills back while the point is being taken away.
+        if (fraction > 0)
+        {
+            var pc = Rules.ProgressCircle;
+            float radius = Rules.Radius * fraction;
+            float t = Mathx.InverseLerp((float)_fullCaptureTime, (float)(_fullCaptureTime + Rules.ProgressCircleTransitionDuration), (float)App.Clock.Time);
+            pc.InnerRadius = radius * ((_captureProgress >= 1) ? t : (1 - t));
+            float thickness = pc.Thickness;
+            pc.Thickness = radius - pc.InnerRadius;
+            pc.Draw(App.Graphics, Location, GameMode.GetTeamUIColor(_team));
+            // The rules' renderer is shared, so its thickness goes back.
+            pc.Thickness = thickness;
+        }
+
+        // The outline fades from the previous owner's color to the current one, with a pulse of
+        // the transition tint midway.
+        float t2 = Mathx.InverseLerp((float)_teamChangeTime, (float)(_teamChangeTime + Rules.ColorTransitionDuration), (float)App.Clock.Time);
+        Color color = Color.Lerp(GameMode.GetTeamUIColor(_prevCapturedTeam), GameMode.GetTeamUIColor(Team), t2);
+        color *= Color.Lerp(Color.White, Rules.TransitionColorMultiply, Mathx.Wave(t2, 1));
+
+        var circle = Rules.Circle;
+        float circleThickness = circle.Thickness;
+        circle.InnerRadius = Rules.Radius;
+        circle.Thickness *= thicknessScale;
+        circle.Draw(App.Graphics, Location, color);
+        circle.Thickness = circleThickness;
+    }
+
+    private void DrawText()
+    {
+        // The income text follows the sim speed, so it is rebuilt when the clock scale changes.
+        float clockScale = Sim.ClockScale.Confirmed;
+        if (_clockScale != clockScale)
+        {
+            _clockScale = clockScale;
+            _tr.Text = Strings.FormatText("BuildBattleMode/IncomeFmt", Income, ModeRules.CapturePointIncomeInterval / (Time)clockScale);
+        }
+
+        // The text fades out as the camera zooms out through TextFadeZoomRange.
+        float zoom = Sim.Camera.UniformScale;
+        float alpha = 1 - Mathx.InverseLerp(Rules.TextFadeZoomRange.Min, Rules.TextFadeZoomRange.Max, zoom);
+        if (alpha <= 0)
+            return;
+        _tr.Color = Color.White * alpha;
+
+        // Drawn in screen space below the circle, at UI scale whatever the zoom.
+        Vector2 textPos = Sim.Viewport.TransformScreenPointFromWorld(Location + new Vector2(0, Rules.Radius + Rules.TextYOffset * zoom));
+        using (App.Graphics.PushTransform(Matrix.ProjectionOrthographic(App.Graphics) * Matrix.Translation(textPos)))
+        {
+            _tr.FontScale = Halfling.Gui.GuiRoot.GlobalUIScale;
+            _tr.Draw();
+        }
     }
 
     protected override Rect? GetRenderBounds(

@@ -222,6 +222,21 @@ namespace Garvetix.Modes.Pvp.BuildBattle
         /// winningTeam is a team index, or int.MaxValue for a tied round. Call this before
         /// _currentRoundNumber moves on, because the result is stored at the current round.
         /// </summary>
+        /// <summary>
+        /// The two-team timer shows each team's won points as won icons and the rest as open ones.
+        /// </summary>
+        private void UpdateVictoryPointUI()
+        {
+            foreach (var (team, icons) in _teamVictoryPointIcons)
+            {
+                int won = _teamVictoryPoints[team];
+                for (int i = 0; i < icons.Children.Count; i++)
+                {
+                    icons.Children[i].Sprite.CopySpriteFrom(i < won ? Rules.VictoryPointWonIcon : Rules.VictoryPointIcon);
+                }
+            }
+        }
+
         public void AddVictoryPoint(int winningTeam)
         {
             if (winningTeam != int.MaxValue) 
@@ -730,7 +745,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             // disposed.
             for (int i = ships.Count - 1; i >= 0; i--)
             {
-                Sim.Ships.Remove(ships[i], ships[i] != buildShip);
+                Sim.Ships.Remove(ships[i], dispose: ships[i] != buildShip, handleLostShip: false);
             }
 
             // The seed is drawn from the sim random source so every player clones with the same
@@ -1254,7 +1269,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
                 }
                 else
                 {
-                    Sim.Ships.Remove(Sim.Ships[i]);
+                    Sim.Ships.Remove(Sim.Ships[i], dispose: true, handleLostShip: false);
                 }
             }
 
@@ -1327,9 +1342,9 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             }
         }
 
-        protected override void GetPlayerBoardColumns(List<Scoreboard.ColumnInfo> columns)
+        protected override void GetPlayerboardColumns(List<Scoreboard.ColumnInfo> columns)
         {
-            base.GetPlayerBoardColumns(columns);
+            base.GetPlayerboardColumns(columns);
 
             // With exactly two teams, victory points are shown as icons next to the timer, so the
             // column is only added for other team counts.
@@ -1369,9 +1384,9 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             });
         }
 
-        protected override Scoreboard.ScoreboardConfig GetPlayerBoardConfig(string keyStringGroup)
+        protected override Scoreboard.ScoreboardConfig GetPlayerboardConfig()
         {
-            Scoreboard.ScoreboardConfig config = base.GetPlayerBoardConfig(GetKeyStringGroup());
+            Scoreboard.ScoreboardConfig config = base.GetPlayerboardConfig();
             config.VictoryPointLimit = Init.VictoryPointLimit;
             config.NameWidth = Init.HasTeams ? 150 : 125;
             return config;
@@ -1940,7 +1955,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
                             && ship.Metadata.Team == game.GetPlayerState(playerIndex).Team
                             && (ship.Metadata.PlayerIndex == playerIndex || ship.Metadata.PlayerIndex == playerIndex + AI_CONTROLLED_PLAYER_INDEX_OFFSET)))
                         {
-                            ship.SelfDestruct(Duration, false);
+                            ship.SelfDestruct(Duration);
                         }
                     }
                 }

@@ -258,7 +258,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
 							predicate: (s) => s.IsJunk && s != ship);
 						foreach (var intersectingShip in intersectingJunk)
 						{
-							Sim.Ships.Remove(intersectingShip, true, false, false);
+							Sim.Ships.Remove(intersectingShip, dispose: true, handleLostShip: false);
 						}
 					}
 
@@ -572,7 +572,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
 				for (var i = ships.Count - 1; i >= 0; i--)
 				{
 					var ship = ships[i];
-					Sim.Ships.Remove(ship, true, false, false);
+					Sim.Ships.Remove(ship, dispose: true, handleLostShip: false);
 				}
 			}
 		}

@@ -453,7 +453,7 @@ namespace Garvetix.Modes.Pvp.Domination
 				// Five slots, matching the index limit enforced in MPSetShipInput.
 				for (int i = 0; i < 5; i++)
 				{
-					ShipButton ship_button = new(Init.AllowChangeShips ? ShipButton.ChangeStyle.AddChange : ShipButton.ChangeStyle.None, useOwnerColor: true);
+					ShipButton ship_button = new(Init.AllowChangeShips ? ShipButton.ChangeStyle.AddChange : ShipButton.ChangeStyle.None, true);
 					if (i < local_ply.Ships.Count)
 						ship_button.SetHasShip(local_ply.Ships[i]);
 					else if (i == local_ply.Ships.Count && Init.AllowChangeShips)

@@ -168,7 +168,7 @@ namespace Garvetix.Modes.Pvp.Domination
 			{
 				using TempList<Ship> ships = TempList<Ship>.Alloc();
 				Sim.Ships.FindIntersectingWith(sp.Circle, true, ships,
-					predicate: s =>
+					condition: s =>
 					{
 						int team = s.Metadata.Team;
 						// Negative teams are skipped, so junk and other teamless ships never take
@@ -299,7 +299,7 @@ namespace Garvetix.Modes.Pvp.Domination
 			return maxValue - currentValue;
 		}
 
-		public int CountTeamCapturePoints(int team, bool requireUncontested)
+		public int CountTeamCapturePoints(int team, bool requireUncontested = false)
 		{
 			return _capturePoints.Count(cp => (cp.Team == team && (!requireUncontested || !cp.IsContested)));
 		}
@@ -389,8 +389,10 @@ namespace Garvetix.Modes.Pvp.Domination
 
 			// Index 0 is the new ship and index i maps to Sim.Ships[i - 1]. Only the new ship gets
 			// moved, because the center callback ignores i.
-			Algorithms.SeparateCircles(Sim.Rand, numTrials: 1, Sim.Ships.Count,
-				circleCallback: i =>
+			// (Coincident centers separate in a random direction; the engine offers no
+			// separation-origin callback for the movable/fixed form.)
+			Algorithms.SeparateCircles(Sim.Rand, movableCount: 1, fixedCount: Sim.Ships.Count,
+				getCircle: i =>
 				{
 					Circle circle =
 						i == 0
@@ -399,11 +401,10 @@ namespace Garvetix.Modes.Pvp.Domination
 					circle.Radius *= Rules.SpawnSeparationRadiusFactor;
 					return circle;
 				},
-				setCenterCallback: (i, center) =>
+				setCenter: (i, center) =>
 				{
 					newShip.WorldCenter = center;
-				},
-				getOffsetCallback: (i, j) => Sim.Ships[i - 1].WorldCenter - sp.Circle.Center);
+				});
 
 			// The ship is added only after it is placed, so the separation pass never sees it
 			// twice.
@@ -557,7 +558,7 @@ namespace Garvetix.Modes.Pvp.Domination
 			if (totalRect != null)
 			{
 				Sim.Camera.WorldLocation = totalRect.Value.Center;
-				Sim.Camera.ViewController.ZoomToFit(totalRect.Value.Size, immediately: true);
+				Sim.Camera.ViewController.ZoomToFit(totalRect.Value.Size, instant: true);
 			}
 		}
 

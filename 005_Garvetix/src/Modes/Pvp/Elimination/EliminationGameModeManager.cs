@@ -115,7 +115,7 @@ namespace Garvetix.Modes.Pvp.Elimination
 				// The empty portion marks the elimination threshold; a goal of 0.75 shows the bar
 				// as empty at 25% remaining strength.
 				bar.EmptyValue = Init.DestructionGoal > 0 ? 1 - Init.DestructionGoal : 0;
-				bar.ProgressNineSlice.CenterSprite.VertexColor = Color.LerpHSVA( ref Rules.ZeroHealthColor, ref Rules.FullHealthColor, fraction );
+				bar.ProgressNineSlice.CenterSprite.VertexColor = Color.LerpHSVA( Rules.ZeroHealthColor, Rules.FullHealthColor, fraction );
 			} );
 
 			var teamNameLabel = new Label();

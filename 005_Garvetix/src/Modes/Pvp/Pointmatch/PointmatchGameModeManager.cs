@@ -466,7 +466,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		// can add a ship, and later slots are inert, so ships can only be added at the end.
 		for (int i = 0; i < Init.MaxShipsPerPlayer; i++)
 		{
-			ShipButton shipButton = new ShipButton(ShipButton.ChangeStyle.LeftClick);
+			ShipButton shipButton = new ShipButton(ShipButton.ChangeStyle.LeftClick, showCost: true);
 			if (i < mPPlayerInit.Ships.Count)
 			{
 				shipButton.SetHasShip(mPPlayerInit.Ships[i]);
@@ -515,7 +515,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		// Respawn input is blocked while the ship loads and encodes. It is restored on the
 		// invalid-ship path and after sending, but it is not restored when loading returns null.
 		_respawnBtnBox.SelfInputActive = false;
-		using Ship ship = await Task.Run(() => Ship.TryLoad(filename, keepUnopenParts: true, 0, keepClientAssets: true, forRender: false));
+		using Ship ship = await Task.Run(() => Ship.TryLoad(filename, showErrorDialog: true, playerIndex: 0));
 		if (ship == null)
 		{
 			return;

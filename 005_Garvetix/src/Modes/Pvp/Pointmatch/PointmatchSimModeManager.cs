@@ -400,14 +400,14 @@ namespace Garvetix.Modes.Pvp.Pointmatch
         {
             using TempList<Ship> ships = TempList<Ship>.Alloc();
 
-            this.SpawnPlayer(playerIndex, initialSpawn: true, refundCost: false, spawnedShips: ships);
+            this.SpawnPlayer(playerIndex, setControlGroups: true, addToSim: false, ships: ships);
 
             this.PositionRespawnedShips(playerIndex, ships);
 
             foreach (Ship ship in ships)
             {
                 // Ships are added only after positioning so they start at their final spot.
-                this.Sim.Ships.Add(ship, startSim: true, initialSpawn: true);
+                this.Sim.Ships.Add(ship);
                 ship.SetTemporaryInvulnerability(this.Rules.ShipSpawnInvulnerabilityDuration);
             }
 
@@ -438,14 +438,7 @@ namespace Garvetix.Modes.Pvp.Pointmatch
 
                 // Assumes at least one ship spawned; an empty list would leave boundingRect null
                 // here.
-                this.Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(boundingRect.Value.Center), 
-                                                       stopTracking: false,
-                                                       soft: false,
-                                                       controlOrientation: true,
-                                                       ignoreViewArea: false,
-                                                       relative: false,
-                                                       smooth: false,
-                                                       checkEnemyCamera: true);
+                this.Sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(boundingRect.Value.Center));
 
                 this.Sim.Camera.ViewController.ZoomOutToFit(boundingRect.Value.Size);
             }

@@ -13,7 +13,7 @@ internal class AIDeleteSelfModule : AIStrategyModule
 		ship.Sim.EnqueueDeterministic(ship.UniqueID, delegate
 		{
 			// Sim may already be null if the ship was removed before this ran.
-			ship.Sim?.Ships.Remove(ship, true, false, false);
+			ship.Sim?.Ships.Remove(ship, true, false);
 		});
 		return true;
 	}

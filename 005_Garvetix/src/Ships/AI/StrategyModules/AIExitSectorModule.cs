@@ -39,7 +39,7 @@ internal partial class AIExitSectorModule : AIStrategyModule
 			{
 				sim.EnqueueDeterministic(ship.UniqueID, delegate
 				{
-					sim.Ships.Remove(ship, true, false, false);
+					sim.Ships.Remove(ship, true, false);
 				});
 			}
 			return true;

@@ -4,6 +4,7 @@ using Halfling.Serialization;
 using Halfling.Timing;
 using System;
 using System.Collections.Generic;
+using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Commands;
 
@@ -45,9 +46,10 @@ namespace Garvetix.Ships.AI.TacticsModules
                 Direction _GetCombatantPreferredAngle()
                 {
                     Direction localPreferredAngle = Direction.Zero;
-                    // Direction from the fleet leader's ship to the target centre. With no leader,
-                    // the default ObjectID is looked up.
-                    localPreferredAngle += (float)ai.Parameters.FleetLeader.GetValueOrDefault().GetShipByWorld().DirectionTo(ac.Target.Parts.Bounds.Center());
+                    // Direction from the fleet leader's ship to the target centre. With no leader
+                    // in the sim, the direction is taken from this ship.
+                    var leader = ai.Parameters?.FleetLeader is ObjectID leaderID ? ac.Sim.Ships.GetShipByID(leaderID) : null;
+                    localPreferredAngle += (float)(leader ?? ac.Ship).DetWorldCenter.DirectionTo(ac.Target.DetWorldCenter);
                     if (ac.FollowReversed)
                         localPreferredAngle += MathF.PI;
                     localPreferredAngle -= ac.FollowAltAngle;

@@ -107,7 +107,7 @@ namespace Garvetix.Ships.AI.TargetingModules
 							{
 								PlayerTimeGiven = App.Clock.Time
 							};
-							weapon.ExplicitTargets.EnqueueTarget(wt, false, true, true);
+							weapon.ExplicitTargets.EnqueueTarget(wt, false, true);
 						}
 						// Removed even when no new target was enqueued, since the weapon is
 						// already aimed at this part.

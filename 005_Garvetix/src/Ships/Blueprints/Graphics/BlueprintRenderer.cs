@@ -80,9 +80,9 @@ namespace Garvetix.Ships.Blueprints.Graphics
 
 			for (int i = 0; i < count; i++)
 			{
-				// The part may be removed while flashing is still awaiting; an empty component
-				// list is taken as that and ends the flash.
-				if (part.PartComponents.Count.IsZero())
+				// The part may be removed while flashing is still awaiting; a part without a ship
+				// is taken as that and ends the flash.
+				if (part.Ship == null)
 				{
 					return;
 				}
@@ -93,7 +93,7 @@ namespace Garvetix.Ships.Blueprints.Graphics
 				// afterwards; each remove is paired with a restore in the same loop pass.
 				if (flashProhibitedZone)
 				{
-					foreach (IntVector2 m in part.GetCellAreaIterator())
+					foreach (IntVector2 m in part.GetProhibitedCells())
 					{
 						part.Ship.BlueprintParts.TemporarilyRemoveProhibitedZone(m);
 					}
@@ -103,15 +103,18 @@ namespace Garvetix.Ships.Blueprints.Graphics
 				// each flash is on for one interval and off for one.
 				while (App.Clock.Time < startTime + interval)
 				{
-					if (part.PartComponents.Count.IsZero())
+					if (part.Ship == null)
 					{
 						return;
 					}
 
-					//This takes the offset and rotation of the part into account and makes all the drawing calls from its "top-leftmost" cell's center in the middle of them.
+					// Drawn in ship space, the part's own place and turn given, as invalid.
 					using (App.Graphics.PushTransformMultiply(part.Node.WorldTransform))
 					{
-						part.Rules.DrawBlueprint(part, Direction.Zero, 0, part.Rotation, false);
+						Ship ship = part.Ship;
+						part.Rules.DrawBlueprint(part.Location, part.Rotation * (MathF.PI / 2), part.Rotation, false, false,
+							(cell, rectType) => ship.BlueprintParts[cell, rectType] is BlueprintPart bp ? bp : null,
+							_ => 0);
 					}
 
 					await part.Sim.Overlays.UntilAfterDrawOverlays();
@@ -119,9 +122,9 @@ namespace Garvetix.Ships.Blueprints.Graphics
 
 				if (flashProhibitedZone)
 				{
-					foreach (IntVector2 m in part.GetCellAreaIterator())
+					foreach (IntVector2 m in part.GetProhibitedCells())
 					{
-						part.Ship.BlueprintParts.RestoreTemporarilyRemovedProhibitedZone(m);
+						part.Ship?.BlueprintParts.RestoreTemporarilyRemovedProhibitedZone(m);
 					}
 				}
 
@@ -211,6 +214,19 @@ namespace Garvetix.Ships.Blueprints.Graphics
 			_customBlueprints.Remove(cbr);
 		}
 
+		/// <summary>
+		/// The plan drawn into a new texture at a fixed number of pixels per cell, framed like
+		/// <see cref="CaptureScreenShot(RenderTarget)"/>.
+		/// </summary>
+		public RenderTarget CaptureFullSizeScreenShot()
+		{
+			const int pixelsPerCell = 32;
+			Rect bounds = ((Rect)Ship.BlueprintParts.BoundingRect.GetValueOrDefault(IntRect.Zero)).Inflate(BOUNDS_EXTEND, BOUNDS_EXTEND);
+			RenderTarget rt = App.Graphics.CreateRenderTarget(new IntVector2((int)(bounds.Width * pixelsPerCell), (int)(bounds.Height * pixelsPerCell)));
+			CaptureScreenShot(rt);
+			return rt;
+		}
+
 		public void CaptureScreenShot(RenderTarget rt)
 		{
 			if (rt == null)
@@ -259,6 +275,73 @@ namespace Garvetix.Ships.Blueprints.Graphics
 				// The viewport is not covered by the Push scopes, so it is restored by hand.
 				App.Graphics.Viewport = oldViewport;
 			}
+		}
+
+		/// <summary>
+		/// Draws the plan over the ship where it is, at <paramref name="opacity"/>.
+		/// </summary>
+		public void DrawBlueprints(float opacity)
+		{
+			using (App.Graphics.PushTransformMultiply(Ship.WorldTransform))
+			{
+				DrawBlueprintQuads(true, true, new Color(1, 1, 1, opacity));
+			}
+		}
+
+		/// <summary>
+		/// Draws the cells the plan forbids building on over the ship, at <paramref name="opacity"/>.
+		/// </summary>
+		public void DrawProhibitedZones(float opacity)
+		{
+			using (App.Graphics.PushTransformMultiply(Ship.WorldTransform))
+			{
+				DrawProhibitedQuads(new Color(1, 1, 1, opacity));
+			}
+		}
+
+		/// <summary>
+		/// Draws the plan as if the ship stood at <paramref name="worldLoc"/> turned
+		/// <paramref name="rotation"/> (a ship being placed): all of it in the invalid style when
+		/// the place is not valid, the forbidden cells unless <paramref name="hideProhibited"/>, and
+		/// the parts' own drawings when <paramref name="drawCustom"/>.
+		/// </summary>
+		public void DrawBlueprintsAt(Vector2 worldLoc, Direction rotation, bool isLocValid = true, bool hideProhibited = true, bool drawCustom = true)
+		{
+			RefreshGeometry();
+			using (App.Graphics.PushTransformMultiply(Matrix.RotationZ(rotation.ToRadians()) * Matrix.Translation(worldLoc)))
+			{
+				DrawBlueprintQuads(isLocValid, drawCustom, Color.White);
+				if (!hideProhibited)
+					DrawProhibitedQuads(Color.White);
+			}
+		}
+
+		void DrawBlueprintQuads(bool valid, bool drawCustom, Color colorScale)
+		{
+			App.Graphics.Color = colorScale;
+			App.Graphics.SetToMaterial(valid ? Rules.Material : Rules.InvalidMaterial);
+			ExternalWallQuads.DrawForEachTexture(Rules.AtlasTextures);
+			PartQuads1.DrawForEachTexture(Rules.AtlasTextures);
+			PartQuads2.DrawForEachTexture(Rules.AtlasTextures);
+			DoorQuads.DrawForEachTexture(Rules.AtlasTextures);
+			App.Graphics.SetToMaterial(Rules.InvalidMaterial);
+			InvalidPartQuads1.DrawForEachTexture(Rules.AtlasTextures);
+			InvalidPartQuads2.DrawForEachTexture(Rules.AtlasTextures);
+			InvalidDoorQuads.DrawForEachTexture(Rules.AtlasTextures);
+			if (drawCustom)
+			{
+				foreach (ICustomBlueprintRenderer cbr in _customBlueprints)
+					cbr.DrawCustomBlueprint(colorScale);
+			}
+			App.Graphics.Color = Color.White;
+		}
+
+		void DrawProhibitedQuads(Color colorScale)
+		{
+			App.Graphics.Color = colorScale;
+			App.Graphics.SetToMaterial(GameApp.Rules.Game.GameGui.Build.ProhibitedZoneSprite);
+			_prohibitedQuads.Draw();
+			App.Graphics.Color = Color.White;
 		}
 
 		public bool RegisterGeometryRefresh(IGeometryRefreshable toRefresh)

@@ -4,15 +4,24 @@ namespace Garvetix.Ships.Blueprints.Stats
 {
 	struct UIStatTotals
 	{
-		public float Ideal, Provided;
+		/// <summary>
+		/// The least the stat needs, the amount it should have, and the amount the parts give.
+		/// </summary>
+		public float Min, Ideal, Provided;
 
 		/// <summary>
 		/// Uses exact comparison with zero, so tiny rounding leftovers still count as non-zero.
 		/// </summary>
-		public bool IsNonZero => !Ideal.Equals(0f) || !Provided.Equals(0f);
+		public bool IsNonZero => !Min.Equals(0f) || !Ideal.Equals(0f) || !Provided.Equals(0f);
 
 		public UIStatTotals(float ideal, float provided)
+			: this(0f, ideal, provided)
 		{
+		}
+
+		public UIStatTotals(float min, float ideal, float provided)
+		{
+			Min = min;
 			Ideal = ideal;
 			Provided = provided;
 		}
@@ -24,6 +33,7 @@ namespace Garvetix.Ships.Blueprints.Stats
 		public static UIStatTotals operator +(UIStatTotals stats1, UIStatTotals stats2)
 		{
 			UIStatTotals retVal;
+			retVal.Min = stats1.Min + stats2.Min;
 			retVal.Ideal = stats1.Ideal + stats2.Ideal;
 			retVal.Provided = stats1.Provided + stats2.Provided;
 			return retVal;
@@ -32,6 +42,7 @@ namespace Garvetix.Ships.Blueprints.Stats
 		public static UIStatTotals operator -(UIStatTotals stats1, UIStatTotals stats2)
 		{
 			UIStatTotals retVal;
+			retVal.Min = stats1.Min - stats2.Min;
 			retVal.Ideal = stats1.Ideal - stats2.Ideal;
 			retVal.Provided = stats1.Provided - stats2.Provided;
 			return retVal;

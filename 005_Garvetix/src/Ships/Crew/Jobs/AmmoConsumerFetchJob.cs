@@ -103,7 +103,7 @@ namespace Garvetix.Ships.Crew.Jobs
 
 			// Example: 6 ammo needed with a pickup of 4 gives ceiling(1.5) = 2 extra crew. Zero or
 			// negative need adds nothing beyond the crew already assigned.
-			return AssignedCrew.Count + (int)Ceiling(ammoNeeded / (double)maxPickUp);
+			return AssignedCrew.Count + (int)Mathx.Ceiling(ammoNeeded / (double)maxPickUp);
 		}
 
 		protected override Destination GetDeliveryDestination()

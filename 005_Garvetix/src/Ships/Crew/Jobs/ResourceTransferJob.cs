@@ -358,10 +358,10 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				}
 				// Non-contiguous search is kept only if some crew station targeting the source or
 				// sink part has no walkable path to the source.
-				if (!CrewSource.GetPartTargeters(sourcePart).Any((CrewSource cs) => !cs.Part.HasPathTo(sourcePart, includeDisabled: false)))
+				if (!CrewSource.GetPartTargeters(sourcePart).Any((CrewSource cs) => !cs.Part.HasPathTo(sourcePart, false)))
 				{
 					Part? part = Sink.Part;
-					if (part == null || !CrewSource.GetPartTargeters(part).Any((CrewSource cs) => !cs.Part.HasPathTo(sourcePart, includeDisabled: false)))
+					if (part == null || !CrewSource.GetPartTargeters(part).Any((CrewSource cs) => !cs.Part.HasPathTo(sourcePart, false)))
 					{
 						return NonContiguousCrewSearchMode.Disabled;
 					}

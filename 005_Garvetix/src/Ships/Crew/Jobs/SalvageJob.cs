@@ -385,9 +385,14 @@ namespace Garvetix.Ships.Crew.Jobs
 			}
 		}
 
-		public void Cancel(bool confirmed)
+		/// <summary>
+		/// The confirmed cancel (<paramref name="returnResources"/>) releases the crew at once, so
+		/// they take back what they carry, and disables the job; the preview only shows it
+		/// disabled.
+		/// </summary>
+		public void Cancel(bool returnResources)
 		{
-			if (confirmed)
+			if (returnResources)
 			{
 				// Removes crew from the end of the list, so each removal leaves the earlier
 				// indexes in place.

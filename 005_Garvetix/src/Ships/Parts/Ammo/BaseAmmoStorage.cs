@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Halfling.Gui.Quick;
+using Garvetix.Crew;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Crew;
@@ -174,7 +175,7 @@ namespace Garvetix.Ships.Parts.Ammo
         private IPartComponentToggle? _expectedAmmoGenerationToggle;
         private IAmmoStorage[]? _anticipateMoreAmmoFrom;
         private List<IAnticipatedAmmoSource>? _anticipatedAmmoSources;
-        private Dictionary<Crewman, int>? _waitingCrewPriorities;
+        private Dictionary<CrewSoul, int>? _waitingCrewPriorities;
 
         private int  p_scheduledAmmoPickUp;
         private bool p_isToggleOn;
@@ -192,7 +193,7 @@ namespace Garvetix.Ships.Parts.Ammo
 
         public abstract void AddAmmo(int amount);
 
-        public bool GiveAmmo(Crewman crewman, float dt, int maxToGive = int.MaxValue)
+        public bool GiveAmmo(CrewSoul crewman, float dt, int maxToGive = int.MaxValue)
         {
             if (crewman == null)
             {
@@ -255,18 +256,18 @@ namespace Garvetix.Ships.Parts.Ammo
             return theoreticalPickUp / generationRate;
         }
 
-        public void AddOrUpdateWaitingCrew(Crewman c, int priority)
+        public void AddOrUpdateWaitingCrew(CrewSoul c, int priority)
         {
             if (c == null)
             {
                 throw new ArgumentNullException(nameof(c));
             }
 
-            _waitingCrewPriorities ??= new Dictionary<Crewman, int>();
+            _waitingCrewPriorities ??= new Dictionary<CrewSoul, int>();
             _waitingCrewPriorities[c] = priority;
         }
 
-        public void RemoveWaitingCrew(Crewman c)
+        public void RemoveWaitingCrew(CrewSoul c)
         {
             if (c == null)
             {
@@ -333,7 +334,7 @@ namespace Garvetix.Ships.Parts.Ammo
 
         public override void DoExpandedDebugGui(QuickGui gui)
         {
-            using (gui.InlineLabelLayout($"<white>Ammo:</white> {this.Ammo}/{this.MaxAmmo}", 70))
+            using (gui.InlineLabelLayout($"<white>Ammo:</white> {this.Ammo}/{this.MaxAmmo}"))
             {
                 this.Ammo = gui.Int32EditField(this.Ammo);
             }

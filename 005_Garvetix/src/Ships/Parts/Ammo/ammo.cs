@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Garvetix.Crew;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;
@@ -88,7 +89,7 @@ namespace Garvetix.Ships.Parts.Ammo
 			if (customObject.PriorityInfos.All((PriorityInfo pi) => pi.Key != this.PriorityKey))
 			{
 				AmmoRules ammoRules = GameApp.Rules.GetAmmoRules(this.AmmoType);
-				customObject.PriorityInfos.Add(new PriorityInfo(this.PriorityKey, this.OverridePriorityName ?? Strings.KeyStringFmt("JobNames/AmmoFetchFmt", new object[]
+				customObject.PriorityInfos.Add(new PriorityInfo(this.PriorityKey, (Halfling.Gui.Components.Text.ITextProvider)this.OverridePriorityName ?? Strings.KeyStringFmt("JobNames/AmmoFetchFmt", new object[]
 				{
 					ammoRules.NameKey
 				}), this.DefaultPriority, 1));
@@ -159,7 +160,7 @@ namespace Garvetix.Ships.Parts.Ammo
 			Rules = rules;
 			_ammoConsumerFetchJob = new AmmoConsumerFetchJob(this);
 		}
-		public int ReceiveAmmo(Crewman crewman, int maxToReceive = int.MaxValue)
+		public int ReceiveAmmo(CrewSoul crewman, int maxToReceive = int.MaxValue)
 		{
 			if (crewman == null)
 			{

@@ -7,6 +7,7 @@ using Halfling.Physics2D.Dynamics;
 using Halfling.Physics2D.Dynamics.Contacts;
 using Halfling;
 using Halfling.Geometry;
+using Halfling.Gui.Quick;
 
 namespace Garvetix.Ships.Parts.Defenses;
 

@@ -86,11 +86,32 @@ internal partial class ArcShieldRules : OperationalChainablePartComponentRules
 
 		if (BlueprintArcSprite != null)
 		{
-			_blueprintArcQuads = CreateArcQuads(BlueprintArcSprite, BlueprintArcSpriteSegments);
+			_blueprintArcQuads = CreateArcQuads(BlueprintArcSprite, BlueprintArcSpriteSegments, Radius, Arc);
 		}
 		if (CoverageArcSprite != null)
 		{
-			_coverageArcQuads = CreateArcQuads(CoverageArcSprite, CoverageArcSpriteSegments);
+			_coverageArcQuads = CreateArcQuads(CoverageArcSprite, CoverageArcSpriteSegments, Radius, Arc);
+		}
+	}
+	#endregion
+
+
+	#region	Rendering
+	/// <summary>
+	/// Draws the coverage arc of a shield at <paramref name="location"/> facing
+	/// <paramref name="rotation"/>, in the space of the current transform (the ship's).
+	/// </summary>
+	public void DrawCoverageArc(Vector2 location, Direction rotation, Color colorScale)
+	{
+		if (_coverageArcQuads == null)
+		{
+			return;
+		}
+		using (App.Graphics.PushTransformMultiply(Matrix.RotationZ(rotation.Radians) * Matrix.Translation(location)))
+		{
+			App.Graphics.SetToMaterial(CoverageArcSprite!);
+			App.Graphics.Color *= colorScale;
+			App.Graphics.Draw(_coverageArcQuads);
 		}
 	}
 	#endregion

@@ -40,7 +40,7 @@ internal class PartAmmoSpritesRules : ChainablePartComponentRules {
     /// For example, 4 sprites, no zero sprite, rounding up, and ammo 5 of 10 gives 0.5 times 4 is
     /// 2, then minus 1 is index 1.
     /// </summary>
-    public AtlasSprite GetAtlasSpriteForAmmo( int ammo, int maxAmmo ) {
+    public AtlasSprite? GetAtlasSpriteForAmmo( int ammo, int maxAmmo ) {
         if (AmmoLevels.Length == 0) return null;
 
         var value = (RangeLow == 0 && RangeHigh == 0)

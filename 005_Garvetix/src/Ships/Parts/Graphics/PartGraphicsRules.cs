@@ -74,7 +74,7 @@ namespace Garvetix.Ships.Parts.Graphics
 			/// null if <see cref="DamageLevels"/> has length 0 (or <paramref name="damageFraction"/> is above
 			/// <see cref="MaxDamageFraction"/>).
 			/// </summary>
-			public AtlasSprite GetAtlasSpriteForDamage(float damageFraction)
+			public AtlasSprite? GetAtlasSpriteForDamage(float damageFraction)
 			{
 				// An empty array short-circuits here before any indexing; fractions above the
 				// maximum hide the image entirely rather than clamping to the best image.

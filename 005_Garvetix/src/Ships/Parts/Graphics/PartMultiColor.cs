@@ -164,6 +164,38 @@ internal partial class PartMultiColor : PartComponent, IPartComponentColor
 		return num;
 	}
 
+	/// <summary>
+	/// Combines the source colours by the rules' modes, colour and alpha apart (with no source the
+	/// starting value of the mode: 0 for Add, 1 for Multiply, the extremes for Min and Max), then
+	/// inverts what the rules ask.
+	/// </summary>
+	private void OnColorChanged(object sender, EventArgs e)
+	{
+		Halfling.Geometry.Vector3 rgb = Rules.RGBMode switch
+		{
+			MultiValueMode.Add => CombineRGB(Halfling.Geometry.Vector3.Zero, (a, b) => a + b),
+			MultiValueMode.Multiply => CombineRGB(new Halfling.Geometry.Vector3(1, 1, 1), (a, b) => a * b),
+			MultiValueMode.Min => CombineRGB(new Halfling.Geometry.Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity),
+				(a, b) => new Halfling.Geometry.Vector3(Halfling.Mathx.Min(a.X, b.X), Halfling.Mathx.Min(a.Y, b.Y), Halfling.Mathx.Min(a.Z, b.Z))),
+			MultiValueMode.Max => CombineRGB(new Halfling.Geometry.Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity),
+				(a, b) => new Halfling.Geometry.Vector3(Halfling.Mathx.Max(a.X, b.X), Halfling.Mathx.Max(a.Y, b.Y), Halfling.Mathx.Max(a.Z, b.Z))),
+			_ => throw new ArgumentOutOfRangeException(),
+		};
+		float alpha = Rules.AMode switch
+		{
+			MultiValueMode.Add => CombineAlpha(0f, (a, b) => a + b),
+			MultiValueMode.Multiply => CombineAlpha(1f, (a, b) => a * b),
+			MultiValueMode.Min => CombineAlpha(float.PositiveInfinity, Halfling.Mathx.Min),
+			MultiValueMode.Max => CombineAlpha(float.NegativeInfinity, Halfling.Mathx.Max),
+			_ => throw new ArgumentOutOfRangeException(),
+		};
+		if (Rules.InvertRGB)
+			rgb = new Halfling.Geometry.Vector3(1 - rgb.X, 1 - rgb.Y, 1 - rgb.Z);
+		if (Rules.InvertA)
+			alpha = 1 - alpha;
+		Color = new Color(rgb.X, rgb.Y, rgb.Z, alpha);
+	}
+
 	private void OnViaBuffValueAdded(IPartComponentColor value)
 	{
 		value.ColorChanged += OnColorChanged;

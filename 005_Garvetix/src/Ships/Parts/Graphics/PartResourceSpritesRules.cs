@@ -71,7 +71,7 @@ internal class PartResourceSpritesRules : ChainablePartComponentRules
 		return new PartResourceSprites(this);
 	}
 
-	public AtlasSprite GetAtlasSprite(int resources, int maxResources)
+	public AtlasSprite? GetAtlasSprite(int resources, int maxResources)
 	{
 		// An empty list always gives no sprite.
 		if (ResourceLevels.Length == 0)

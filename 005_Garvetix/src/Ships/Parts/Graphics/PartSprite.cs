@@ -156,6 +156,22 @@ namespace Garvetix.Ships.Parts.Graphics
 				_mp.Data = MakeQuad();
 		}
 
+		/// <summary>
+		/// The sprite at the component's place and turn (its own offset turned with it), with the
+		/// part's random texture turn, tinted by the color component when there is one.
+		/// </summary>
+		private AtlasQuad MakeQuad()
+		{
+			AtlasSprite sprite = Rules.AtlasSprite;
+			float radians = Rotation.ToRadians();
+			Vector2 center = Location + sprite.Offset.RotateAroundOrigin(radians);
+			var rect = Halfling.Geometry.Rect.CenteredOn(center, sprite.Size);
+			var quad = new AtlasQuad(rect, radians, 1f, _animStartTime, sprite, _randomUVRotation);
+			if (_getColorFrom != null)
+				quad.MultiplyColor(_getColorFrom.Color);
+			return quad;
+		}
+
 		private void OnResetAnimation(object sender, EventArgs e)
 		{
 			if (Part == null)

@@ -93,7 +93,7 @@ namespace Garvetix.Ships.Parts.Resources
                         // An override name is shared by every resource type, so all of them show
                         // the same job label.
                         PartRules.PriorityInfos.Add(new PriorityInfo(pk,
-                            OverridePriorityName ?? 
+                            (Halfling.Gui.Components.Text.ITextProvider)OverridePriorityName ?? 
                             Strings.KeyStringFmt("JobNames/ResourceFetchFmt", resource.NameKey),
                             resource.FlexGridDefaultPriority));
                     }

@@ -159,7 +159,7 @@ namespace Garvetix.Ships.Parts.Resources
         public override void DoExpandedDebugGui(QuickGui gui)
         {
             base.DoExpandedDebugGui(gui);
-            using (gui.InlineLabelLayout($"<white>Converted Overflow:</white> {_convertedOverflow}/{Rules.ToQuantity - 1}", 70f))
+            using (gui.InlineLabelLayout($"<white>Converted Overflow:</white> {_convertedOverflow}/{Rules.ToQuantity - 1}"))
             {
                 int newValue = gui.Int32EditField(_convertedOverflow).ClampedTo(0, Rules.ToQuantity - 1);
                 if (newValue != _convertedOverflow)

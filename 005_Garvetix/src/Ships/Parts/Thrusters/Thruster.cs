@@ -137,6 +137,49 @@ partial class Thruster : OperationalChainablePartComponent, IPartComponentValue
 		return new Vector3(magnitude.X, magnitude.Y, t);
 	}
 
+	/// <summary>
+	/// The push of the thruster at full activation, in world space: against the way it faces, as
+	/// strong as its buffed force.
+	/// </summary>
+	public Vector2 GetWRFAtThruster()
+		=> Vector2.FromAngle((float)Ship.Physics.TransformRotationToWorld(Rotation)) * -Rules.Force.GetValue(Part);
+
+	/// <summary>
+	/// The same push in the ship's space.
+	/// </summary>
+	public Vector2 GetSRFAtThruster()
+		=> Vector2.FromAngle((float)Rotation) * -Rules.Force.GetValue(Part);
+
+	/// <summary>
+	/// Pushes the ship at the thruster for this fixed update, and burns the fuel that takes (whole
+	/// units from each fuel storage; the fractions are carried to the next update). A thruster at
+	/// zero pushes and burns nothing.
+	/// </summary>
+	public void ApplyForce()
+	{
+		if (ActivationLevel == 0f)
+			return;
+
+		var force = GetWRFAtThruster() * ActivationLevel;
+		var worldPoint = Ship.Physics.TransformPointToWorld(Location);
+		Ship.Physics.Body.ApplyForce(force, worldPoint);
+
+		if (_fuelStorages != null)
+		{
+			float seconds = (float)Sim.FixedUpdater.Interval;
+			for (int i = 0; i < _fuelStorages.Length; i++)
+			{
+				_accumulatedFuelUsages[i] += Math.Abs(ActivationLevel) * seconds * Rules.FuelUsage[i].FuelUsagePerSecond.GetValue(Part);
+				int used = (int)_accumulatedFuelUsages[i];
+				if (used > 0 && _fuelStorages[i] != null)
+				{
+					_accumulatedFuelUsages[i] -= used;
+					_fuelStorages[i].Ammo = Mathx.Max(0, _fuelStorages[i].Ammo - used);
+				}
+			}
+		}
+	}
+
 	public override void DoExpandedDebugGui(QuickGui gui)
 	{
 		base.DoExpandedDebugGui(gui);

@@ -122,6 +122,16 @@ partial class ThrusterManager : ShipComponent, IEnumerable<Thruster>, Thruster.I
 			v.Z);
 	}
 
+	/// <summary>
+	/// Sets the uncommitted levels to bring the ship to the ship-relative velocity
+	/// <paramref name="desiredSRV"/> (X, Y and turning): the difference is asked for as an
+	/// acceleration.
+	/// </summary>
+	public void CalculateDesiredSRV(Vector3 desiredSRV, bool useUnrampedActivationRanges = false)
+	{
+		CalculateDesiredSRA(desiredSRV - GetCurrentSRV(), useUnrampedActivationRanges);
+	}
+
 	public void CommitActivationLevels()
 	{
 		for (int c = _orderedThrusters.Count, i = 0; i < c; i++)
@@ -134,7 +144,7 @@ partial class ThrusterManager : ShipComponent, IEnumerable<Thruster>, Thruster.I
 			var rampTimeToUse = thruster.UncomittedActivationLevel > thruster.ActivationLevel
 				? thruster.Rules.ActivationIncreaseTime.GetValue(thruster.Part)
 				: thruster.Rules.ActivationRecoveryTime.GetValue(thruster.Part);
-			float step = FixedUpdater.Interval / (Time)rampTimeToUse;
+			float step = Sim.FixedUpdater.Interval / (Time)rampTimeToUse;
 			thruster.ActivationRecoveryLevel = Mathx.MoveToward(thruster.ActivationRecoveryLevel, thruster.UncomittedActivationLevel, step);
 			// Committed activation never exceeds the ramped recovery level, so increases lag while
 			// decreases take effect immediately.
@@ -230,6 +240,149 @@ partial class ThrusterManager : ShipComponent, IEnumerable<Thruster>, Thruster.I
 			}
 		}
 		return bestDir;
+	}
+
+	/// <summary>
+	/// Sets the uncommitted activation levels to come as near as the thrusters can to the
+	/// ship-relative force <paramref name="desiredSRF"/> (X, Y and torque), and returns the force
+	/// reached; <see cref="CommitActivationLevels"/> then applies them. A greedy solver: each of
+	/// the rules' passes spends the thrusters best aligned with what is still missing first, and
+	/// the first pass leaves torque out so the push is matched first. The ship rules' factors
+	/// weigh the axes. Each level stays within the thruster's buffed range, and unless
+	/// <paramref name="useUnrampedActivationRanges"/>, below what its ramp allows by the next
+	/// commit.
+	/// </summary>
+	public Vector3 CalculateDesiredSRF(Vector3 desiredSRF, bool useUnrampedActivationRanges = false)
+	{
+		for (int c = _orderedThrusters.Count, i = 0; i < c; i++)
+			_orderedThrusters[i].UncomittedActivationLevel = 0f;
+		if (desiredSRF == Vector3.Zero)
+			return Vector3.Zero;
+
+		var initialDesiredSRF = desiredSRF;
+		var data = ObjectPool<TempCalcData>.Alloc();
+		try
+		{
+			data.EnsureCapacity(_orderedThrusters.Count);
+			var transform = new SRFTransform { cosRot = 1, sinRot = 0, srfFactors = Ship.Rules.ThrusterSRFFactors };
+			for (int c = _orderedThrusters.Count, i = 0; i < c; i++)
+			{
+				var thruster = _orderedThrusters[i];
+				data.ThrusterSRFs[i] = thruster.GetSRF();
+				data.ThrusterFSRFs[i] = TransformSRF(data.ThrusterSRFs[i], false, ref transform);
+				// The normalized factored vectors only rank the thrusters.
+				data.ThrusterNFSRFs[i] = data.ThrusterFSRFs[i].Normalize();
+				data.ThrusterActivationRanges[i] = GetActivationRange(thruster, useUnrampedActivationRanges);
+			}
+
+			for (int it = 0; it < Ship.Rules.ThrusterSolverIterations; it++)
+			{
+				var zeroTorque = it == 0;
+				var localDesiredSRF = TransformSRF(desiredSRF, zeroTorque, ref transform);
+				if (localDesiredSRF.LengthSquared <= 0)
+					continue;
+				var normalizedLocalDesiredSRF = localDesiredSRF.Normalize();
+
+				using var solutionThrusters = TempList<(ThrusterInfo Info, int Index)>.Alloc();
+				for (int c = _orderedThrusters.Count, i = 0; i < c; i++)
+				{
+					var thruster = _orderedThrusters[i];
+					var range = data.ThrusterActivationRanges[i];
+					var fsrf = zeroTorque ? TransformSRF(data.ThrusterSRFs[i], true, ref transform) : data.ThrusterFSRFs[i];
+					// A thruster at both ends of its range sorts last. Its own direction counts while
+					// its level can rise, the opposite one while it can fall.
+					var distToDesired = float.MaxValue;
+					if (thruster.UncomittedActivationLevel < range.Max)
+						distToDesired = (data.ThrusterNFSRFs[i] - normalizedLocalDesiredSRF).LengthSquared;
+					if (thruster.UncomittedActivationLevel > range.Min)
+						distToDesired = Mathx.Min(distToDesired, (-data.ThrusterNFSRFs[i] - normalizedLocalDesiredSRF).LengthSquared);
+					solutionThrusters.Add((new ThrusterInfo(thruster, data.ThrusterSRFs[i], fsrf, distToDesired), i));
+				}
+				solutionThrusters.Sort((a, b) => a.Info.CompareTo(b.Info));
+
+				foreach (var (st, index) in solutionThrusters)
+				{
+					if (st.FSRF.LengthSquared <= 0)
+						continue;
+					// Projecting what is missing onto the thruster's factored force gives the level
+					// change that best reduces it; the range may cut it short, so the remainders
+					// shrink only by the change made.
+					var oldActivationLevel = st.Thruster.UncomittedActivationLevel;
+					var requiredActivationLevel = localDesiredSRF.Dot(st.FSRF) / st.FSRF.LengthSquared;
+					var range = data.ThrusterActivationRanges[index];
+					st.Thruster.UncomittedActivationLevel = Mathx.Clamp(oldActivationLevel + requiredActivationLevel, range.Min, range.Max);
+					var delta = st.Thruster.UncomittedActivationLevel - oldActivationLevel;
+					desiredSRF -= delta * st.SRF;
+					localDesiredSRF -= delta * st.FSRF;
+				}
+			}
+		}
+		finally
+		{
+			ObjectPool<TempCalcData>.Recycle(data);
+		}
+		return initialDesiredSRF - desiredSRF;
+	}
+
+	/// <summary>
+	/// The levels <paramref name="thruster"/> may be set to: its buffed range, and when ramped, no
+	/// higher than a commit can raise it from its recovery level in one fixed update.
+	/// </summary>
+	private Range<float> GetActivationRange(Thruster thruster, bool unramped)
+	{
+		var min = thruster.Rules.MinActivation.GetValue(thruster.Part);
+		var max = thruster.Rules.MaxActivation.GetValue(thruster.Part);
+		if (!unramped && Sim != null)
+		{
+			var increaseTime = (Time)thruster.Rules.ActivationIncreaseTime.GetValue(thruster.Part);
+			if (increaseTime > Time.Zero)
+			{
+				float step = Sim.FixedUpdater.Interval / increaseTime;
+				max = Mathx.Max(min, Mathx.Min(max, thruster.ActivationRecoveryLevel + step));
+			}
+		}
+		return new Range<float>(min, max);
+	}
+
+	/// <summary>
+	/// The most the thrusters can accelerate the ship along the ship-relative
+	/// <paramref name="direction"/> (X, Y and turning): far more is asked, and what is reached is
+	/// measured along the request. The uncommitted levels are left as the solver set them.
+	/// </summary>
+	public float CalculateMaximumAcceleration(Vector3 direction)
+	{
+		var v = direction * 1000;
+		var a = CalculateDesiredSRA(v, useUnrampedActivationRanges: true);
+		return a.ScalarProjectOnto(v);
+	}
+
+	/// <summary>
+	/// While the ship takes commands the time is noted. Once it no longer does, the levels are held
+	/// to the uncommanded range, and zeroed after the rules' shutdown delay. The thrusters then
+	/// push, and the acceleration they give is kept.
+	/// </summary>
+	protected override void FixedUpdate(FixedUpdater fixedUpdater, Halfling.Scene2D.SceneRoot root)
+	{
+		if (Ship.Commands.CanExecuteCommands)
+		{
+			_lastCommandedTime = Sim.LogicalTime;
+		}
+		else if (Sim.LogicalTime >= _lastCommandedTime + Ship.Rules.UncommandedThrusterShutdownDelay)
+		{
+			ZeroActivationLevels();
+		}
+		else
+		{
+			ClampUncommandedActivations();
+		}
+		ApplyThrusterForces();
+
+		var wrf = Vector3.Zero;
+		for (int c = _orderedThrusters.Count, i = 0; i < c; i++)
+			wrf += _orderedThrusters[i].GetWRF() * _orderedThrusters[i].ActivationLevel;
+		var body = Ship.Physics.Body;
+		WorldLinearAcceleration = body.Mass > 0 ? wrf.XY / body.Mass : Vector2.Zero;
+		AngularAcceleration = (Angle)(body.IntertiaAboutCentroid > 0 ? wrf.Z / body.IntertiaAboutCentroid : 0f);
 	}
 
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

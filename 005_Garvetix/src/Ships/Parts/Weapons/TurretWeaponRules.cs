@@ -96,7 +96,7 @@ internal class TurretWeaponRules : WeaponRules
 		// before construction finishes.
 		if (BlueprintArcSprite != null)
 		{
-			_blueprintArcQuads = CreateArcQuads(BlueprintArcSprite, BlueprintArcSpriteSegments);
+			_blueprintArcQuads = CreateArcQuads(BlueprintArcSprite, BlueprintArcSpriteSegments, BlueprintArcRadius, FiringArc.GetValue((IDictionary<BuffType, float>?)null));
 		}
 		// The coverage sector uses ValidArc when given, else FiringArc, read unbuffed by passing
 		// no buff table.

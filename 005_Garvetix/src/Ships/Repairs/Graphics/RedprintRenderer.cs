@@ -6,6 +6,7 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Rendering;
 using Halfling;
 using Halfling.Geometry;
+using Halfling.Graphics;
 
 namespace Garvetix.Ships.Repairs.Graphics;
 
@@ -48,6 +49,32 @@ internal class RedprintRenderer : ShipComponent, IDisposable
 		ExternalWallQuads.Dispose();
 		DoorQuads.Dispose();
 		IndicatorQuads.Dispose();
+	}
+
+	/// <summary>
+	/// Draws the outline layers (parts, external walls, doors) and then the repair markers in the
+	/// ship's frame, with their alpha scaled by <paramref name="opacity"/>. Pending geometry
+	/// refreshes are applied first.
+	/// </summary>
+	public void DrawRedprints(float opacity)
+	{
+		RefreshGeometry();
+		using (App.Graphics.PushTransformMultiply(base.Node.WorldTransform))
+		{
+			// The shaders turn the outline to the screen with the ship's rotation relative to the
+			// camera, undone.
+			App.Graphics.SetMatrix(ShaderConstantIDs.InvShipRotMatrix, Matrix.RotationZ(0f - (float)base.Ship.Rotation + (float)base.Sim.Camera.WorldRotation));
+			App.Graphics.SetToMaterial(Rules.Material);
+			// Multiplied, so a colour the caller set still applies.
+			App.Graphics.Color *= new Color(1f, 1f, 1f, opacity);
+			PartQuads.DrawForEachTexture(Rules.AtlasTextures);
+			ExternalWallQuads.DrawForEachTexture(Rules.AtlasTextures);
+			DoorQuads.DrawForEachTexture(Rules.AtlasTextures);
+			App.Graphics.SetToMaterial(Rules.IndicatorsMaterial);
+			// Applied again, since the material change may reset the colour.
+			App.Graphics.Color *= new Color(1f, 1f, 1f, opacity);
+			IndicatorQuads.DrawForEachTexture(Rules.IndicatorsAtlasTextures);
+		}
 	}
 
 	public bool RegisterGeometryRefresh(IGeometryRefreshable toRefresh)

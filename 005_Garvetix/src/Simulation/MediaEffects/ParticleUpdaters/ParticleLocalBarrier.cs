@@ -258,7 +258,9 @@ internal class ParticleWorldLocationFromPartRect : BaseParticleDataUpdater
                 // collider attached to the part.
                 bool PointInPart(Vector2 loc)
                 {
-                    if (part.Rules.GenerateRectCollider)
+                    // Unset, the rect collider is generated when the part has no custom one (as
+                    // the ship's physics builds it).
+                    if (part.Rules.GenerateRectCollider ?? part.Rules.CustomCollider == null)
                     {
                         Rect r = (Rect)part.GetRect(part.Rules.RectColliderRectType);
                         

@@ -219,7 +219,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
                 _subObjectives[i].RefreshDisplayLines(game);
 		}
 
-		public override void GetRewardDisplayLines(List<(ITextProvider, ITextProvider)> lines, GameRoot game, Dictionary<int, int> implicitFame = null)
+		public override void GetRewardDisplayLines(List<(ITextProvider label, ITextProvider reward)> lines, GameRoot game, Dictionary<int, int> implicitFame = null)
 		{
 			for (int i = 0; i < _subObjectives.Count; i++)
 				_subObjectives[i].GetRewardDisplayLines(lines, game, implicitFame);

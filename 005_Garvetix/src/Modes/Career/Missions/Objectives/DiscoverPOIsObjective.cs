@@ -178,7 +178,7 @@ internal class DiscoverPOIsObjective : Objective
 					{
 						if (obj.Doodad is POIDoodad poi)
 						{
-							yield return new ObjectiveTargetDoodad<POIDoodad>(poi);
+							yield return new ObjectiveTargetDoodad<POIDoodad>(sim.Game, poi);
 
 							// Only the first MinRequired matches from each tag list widen the tier
 							// range. Extra optional matches are still targets but do not change
@@ -187,8 +187,7 @@ internal class DiscoverPOIsObjective : Objective
 							{
 								--minRequired;
 
-								if (obj.Location is { } objLoc)
-									UpdateTier(objLoc);
+								UpdateTier(obj.Location.Center);
 							}
 						}
 					}
@@ -204,17 +203,17 @@ internal class DiscoverPOIsObjective : Objective
 					int minRequired = tagList.MinRequired ?? 0;
 					foreach (SimSpawner.SpawnedObject obj in objects.GetMultiSpawned(tagList, rand))
 					{
-						if (obj.Doodad is ShipPlugin { OwnerShip: { } landmarkShip } shipPlug &&
+						// Landmarks are spawned as ships; the spawned object carries the ship itself.
+						if (obj.Ship is { } landmarkShip &&
 						    Landmark.IsLandmark(landmarkShip))
 						{
-							yield return new ObjectiveTargetShip(landmarkShip);
+							yield return new ObjectiveTargetShip(sim.Game, landmarkShip);
 
 							if (minRequired > 0)
 							{
 								--minRequired;
 
-								if (obj.Location is { } objLoc)
-									UpdateTier(objLoc);
+								UpdateTier(obj.Location.Center);
 							}
 						}
 					}

@@ -38,7 +38,7 @@ internal abstract class ObjectiveSpawner
                 {
                     // Each reward is sized from the objective's tier range, which is read after
                     // the objective exists; a null reward is skipped.
-                    Reward reward = rewardSpawner.CreateReward(mission, rand, objects, loc, objective.GetTierRange(sim));
+                    Reward reward = rewardSpawner.CreateReward(mission, rand, objects, loc, objective.GetTierRange(sim), mission.Faction);
                     if (reward != null)
                     {
                         objective.AddReward(reward);

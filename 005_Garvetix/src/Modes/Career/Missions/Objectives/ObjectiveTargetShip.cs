@@ -133,7 +133,7 @@ internal class ObjectiveTargetShip
         ? new MetaShip(TargetShip)
         : TargetSpawner is not null
             ? new MetaShip(TargetSpawner)
-            : null;
+            : (MetaShip?)null;
     
     /// <summary>
     /// Defaults to true when the value is absent from saved data.

@@ -154,7 +154,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 				// its live AI or, when in stasis, on its AI rules.
 				if (Mission?.Game.CurrentMapNode.UniqueID is var currentMapNodeID && currentMapNodeID == contactNodeID)
 				{
-					if (MetaSpaceStation.GetStation(ship, allowInactive: true) is MetaSpaceStation station)
+					if (MetaSpaceStation.GetStation(ship, onlyOperating: false) is MetaSpaceStation station)
 					{
 						if (station.PhysicalShip?.AI?.CommsModules.Exists(m => m is AIMissionProviderModule) == true)
 							return true;

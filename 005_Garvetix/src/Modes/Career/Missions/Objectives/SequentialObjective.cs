@@ -75,7 +75,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 		{
 			reader.ReflectiveRead(
 				this,
-				throwOnMissing: false);
+				throwOnError: false);
 
 			List<Objective> subObjectives = reader.ReadFromPath<List<Objective>>(
 				nameof(SubObjectives));

@@ -61,7 +61,7 @@ namespace Garvetix.Modes.Career.Missions.Rewards
             // Implicit fame is looked up by this reward's cap, so extra fame shown alongside
             // shares the same MaxFame clamp.
             var fame = GetTotalAmount(game, implicitFame?.GetCount(MaxFame) ?? 0);
-            var lerpedFame = Mathx.Lerp(0, fame, lerpT);
+            var lerpedFame = Mathx.Lerp(0, fame, (double)lerpT);
             // A capped reward that would give nothing is still listed, but greyed out, so the
             // player sees the cap has been reached.
             if (fame > 0)

@@ -80,7 +80,7 @@ namespace Garvetix.Modes.Career.Missions.Rewards
             var money = this.GetScaledMoney(game);
             if (money > 0)
             {
-                money = Mathx.Lerp(0, money, lerpT);
+                money = Mathx.Lerp(0, money, (double)lerpT);
                 return WidgetRules.Instance.MoneyTextColor.FormatWithXml($"<img name='money' colored='true'/> +{money:n0}");
             }
             return null;

@@ -4,6 +4,7 @@ using Halfling;
 using Halfling.Serialization;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Crew;
+using Garvetix.Crew;
 using Halfling.Geometry;
 using System.Collections.Generic;
 using System.Linq;
@@ -195,13 +196,15 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
             }
         }
         
-        public override void OnCrewKilled(Ship ship, Crewman crewman)
+        public override void OnCrewKilled(CrewSoul crew, Vector2 worldLoc, Ship wasOnShip, Ship wasAssignedToShip)
         {
-            base.OnCrewKilled(ship, crewman);
+            base.OnCrewKilled(crew, worldLoc, wasOnShip, wasAssignedToShip);
             
-            if(_shipInfos.TryGetValue(ship, out var info) && info.RemainingPoints > 0)
+            // The credit goes to the ship the crew member died on (the damaged ship).
+            var ship = wasOnShip;
+            if(ship != null && _shipInfos.TryGetValue(ship, out var info) && info.RemainingPoints > 0)
             {
-                AccumulateDamage(ship, info, ship.TransformPointToWorld(crewman.Location));
+                AccumulateDamage(ship, info, worldLoc);
                 GiveKillCredit(ship, info);
             }
         }
@@ -414,10 +417,10 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
                 using var intersectingTempList = TempList<Ship>.Alloc();
                 // Any ship overlapping a respawned ship's bounding circle is removed, so respawns
                 // never spawn inside other ships.
-                Sim.Ships.FindIntersectingWith(ship.WorldBoundingCircle, initAABBIntersectorSource:true, existingList:intersectingTempList);
+                Sim.Ships.FindIntersectingWith(ship.WorldBoundingCircle, usePhysicsLocation: false, intersectingTempList);
                 
                 foreach(var intersecting in intersectingTempList) // delete existing ships in the way
-                    Sim.Ships.Remove(intersecting);
+                    Sim.Ships.Remove(intersecting, dispose: true, handleLostShip: false);
             }
         }
         

@@ -33,7 +33,7 @@ internal class ParticleWorldScaleFromPartSize : BaseParticleDataUpdater
         Part hitPart = sourceParams.HitPart;
         Vector2 size = hitPart?.GetRect(RectType).Size ?? new Vector2(2f, 2f);
         // Despite the name, this holds the smaller side when UseMinDimension is set.
-        float maxDimension = UseMinDimension ? size.Min() : size.Max();
+        float maxDimension = UseMinDimension ? Mathx.Min(size.X, size.Y) : Mathx.Max(size.X, size.Y);
         // Scale first, then inflate, so Inflate is an absolute padding unaffected by ScaleFactor.
         // Example: 3x1 rect, factor 2, inflate 0.5 gives 6.5 before ship scale.
         maxDimension *= ScaleFactor;
