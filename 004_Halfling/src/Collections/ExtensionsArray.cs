@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System;
 
 namespace Halfling.Collections
@@ -16,5 +17,15 @@ namespace Halfling.Collections
         /// The index of the first element that matches, or -1 when there is none.
         /// </summary>
         public static int FindIndex<T>(this T[] array, Predicate<T> match) => Array.FindIndex(array, match);
+
+        /// <summary>
+        /// The first element that matches, if any.
+        /// </summary>
+        public static bool TryFind<T>(this T[] array, Predicate<T> match, [MaybeNullWhen(false)] out T found)
+        {
+            int index = Array.FindIndex(array, match);
+            found = index >= 0 ? array[index] : default;
+            return index >= 0;
+        }
     }
 }

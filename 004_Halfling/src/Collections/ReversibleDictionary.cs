@@ -336,6 +336,22 @@ namespace Halfling.Collections
         }
 
 
+        /// <summary>Removes every key/value pair that <paramref name="match"/> picks.</summary>
+        /// <param name="match">Tells whether a pair is to be removed.</param>
+        /// <returns>The number of pairs removed.</returns>
+        public int RemoveAll(Func<KeyValuePair<TKey, TValue>, bool> match)
+        {
+            var matches = new List<TKey>();
+            foreach (KeyValuePair<TKey, TValue> pair in this)
+            {
+                if (match(pair))
+                    matches.Add(pair.Key);
+            }
+            foreach (TKey key in matches)
+                Remove(key);
+            return matches.Count;
+        }
+
         /// <summary>Removes a key from the collection.</summary>
         /// <param name="key">The key to remove.</param>
         /// <returns>Whether the key was removed.</returns>

@@ -195,6 +195,22 @@ namespace Halfling.Collections
         }
 
 
+        /// <summary>Removes every key/value pair that <paramref name="match"/> picks.</summary>
+        /// <param name="match">Tells whether a pair is to be removed.</param>
+        /// <returns>The number of pairs removed.</returns>
+        public int RemoveAll(Func<KeyValuePair<TKey, TValue>, bool> match)
+        {
+            var matches = new List<KeyValuePair<TKey, TValue>>();
+            foreach (KeyValuePair<TKey, TValue> pair in this)
+            {
+                if (match(pair))
+                    matches.Add(pair);
+            }
+            foreach (KeyValuePair<TKey, TValue> pair in matches)
+                Remove(pair.Key, pair.Value);
+            return matches.Count;
+        }
+
         /// <summary>Removes a value from a particular key.</summary>
         /// <param name="key">The key to remove the value from.</param>
         /// <param name="value">The value to remove.</param>

@@ -25,6 +25,7 @@ public class DeveloperTools : TransparentAppState
 
 	private readonly List<Action<QuickGui>> _debugMenus = new List<Action<QuickGui>>();
 	private readonly List<object> _editorTargets = new List<object>();
+	private readonly List<Sprite> _viewedTextures = new List<Sprite>();
 	private readonly Queue<string> _printedLines = new Queue<string>();
 	private readonly List<DebugShape> _shapes = new List<DebugShape>();
 	private readonly object _lockObj = new object();
@@ -62,6 +63,22 @@ public class DeveloperTools : TransparentAppState
 	}
 
 	/// <summary>
+	/// Shows <paramref name="texture"/> (a render target too, as it is now) in the developer GUI
+	/// until closed there (once per texture); a null texture is ignored.
+	/// </summary>
+	public void ViewTexture(Texture? texture)
+	{
+		if (texture == null)
+			return;
+
+		lock (_lockObj)
+		{
+			if (!_viewedTextures.Exists(s => s.Texture == texture))
+				_viewedTextures.Add(new Sprite(texture));
+		}
+	}
+
+	/// <summary>
 	/// Shows a line of text among the recent ones, and logs it.
 	/// </summary>
 	public void Print(string text)
@@ -77,17 +94,19 @@ public class DeveloperTools : TransparentAppState
 
 	/// <summary>
 	/// Declares the developer GUI: the recent printed lines, the registered debug menus, then an
-	/// editor of each opened object with a button that closes it.
+	/// editor of each opened object and each viewed texture, with a button that closes it.
 	/// </summary>
 	public void OnDevGui(QuickGui gui, EditorFactory ef)
 	{
 		Action<QuickGui>[] menus;
 		object[] targets;
+		Sprite[] textures;
 		string[] lines;
 		lock (_lockObj)
 		{
 			menus = _debugMenus.ToArray();
 			targets = _editorTargets.ToArray();
+			textures = _viewedTextures.ToArray();
 			lines = _printedLines.ToArray();
 		}
 		foreach (var line in lines)
@@ -103,6 +122,16 @@ public class DeveloperTools : TransparentAppState
 				continue;
 			}
 			ef.OnEditorGui(gui, null, targets[i], "Dev.Editor" + i, EditorFlags.None, false, false);
+		}
+		foreach (var texture in textures)
+		{
+			if (gui.Button("Close texture " + texture.Texture!.ActualSize))
+			{
+				lock (_lockObj)
+					_viewedTextures.Remove(texture);
+				continue;
+			}
+			gui.Image(texture);
 		}
 	}
 

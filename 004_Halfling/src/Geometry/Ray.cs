@@ -25,6 +25,15 @@ namespace Halfling.Geometry
             Point2 = point2;
         }
 
+        /// <summary>
+        /// The ray from <paramref name="point"/> toward <paramref name="direction"/>.
+        /// </summary>
+        public Ray(in Vector2 point, Direction direction)
+        {
+            Point1 = point;
+            Point2 = point + Vector2.FromAngle(direction);
+        }
+
         public Ray(float x1, float y1, float x2, float y2)
         {
             Point1 = new Vector2(x1, y1);

@@ -125,8 +125,27 @@ namespace Halfling.Geometry
 
         public readonly float Left => BoundingRect.Left;
         public readonly float Top => BoundingRect.Top;
-        public readonly float Right => BoundingRect.Right;
-        public readonly float Bottom => BoundingRect.Bottom;
+
+        /// <summary>
+        /// Reads the right edge of the bounding rect. Setting it moves the right edge of the
+        /// unturned Rect, measured in the rectangle's own frame about Location (as when a dragged
+        /// corner is turned back into that frame); with no rotation the two are the same edge.
+        /// </summary>
+        public float Right
+        {
+            readonly get => BoundingRect.Right;
+            set => Rect.Right = value;
+        }
+
+        /// <summary>
+        /// Reads the bottom edge of the bounding rect. Setting it moves the bottom edge of the
+        /// unturned Rect, as Right does.
+        /// </summary>
+        public float Bottom
+        {
+            readonly get => BoundingRect.Bottom;
+            set => Rect.Bottom = value;
+        }
 
         public readonly float Area => Rect.Area;
 
@@ -145,6 +164,24 @@ namespace Halfling.Geometry
         /// a negative size); the pivot and rotation stay.
         /// </summary>
         public readonly RotRect Regularize() => new RotRect(Rect.Regularize(), in Location, Rotation);
+
+        /// <summary>
+        /// Turns this rectangle by <paramref name="rotation"/>. With <paramref name="asLocalToWorld"/>
+        /// the turn comes before its own rotation, in its own frame and about its center (which
+        /// stays where it is); otherwise it comes after, about the world origin.
+        /// </summary>
+        public void PreMultiply(Direction rotation, bool asLocalToWorld)
+        {
+            if (!asLocalToWorld)
+            {
+                this = RotateAroundOrigin(rotation);
+                return;
+            }
+            Vector2 center = Center;
+            Rect = new Rect(center.X - Rect.Width / 2, center.Y - Rect.Height / 2, Rect.Width, Rect.Height);
+            Location = center;
+            Rotation = Rotation + rotation;
+        }
 
         readonly Vector2[] Corners() => new[] { Corner1, Corner2, Corner3, Corner4 };
 

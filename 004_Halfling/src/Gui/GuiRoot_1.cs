@@ -171,6 +171,10 @@ public class GuiRoot<TRoot> : AppState, IGuiRoot, IChildRaiseable, IWidgetStatus
         return windowPoint / UIScale;
     }
 
+    public Rect TransformToUI(Rect windowRect) {
+        return new Rect(windowRect.X / UIScale, windowRect.Y / UIScale, windowRect.Width / UIScale, windowRect.Height / UIScale);
+    }
+
     public Vector2 TransformToPixels(Vector2 uiPoint) {
         return uiPoint * UIScale;
     }

@@ -51,6 +51,9 @@ public class MenuSubCategory : MenuItem {
     public MenuToggleItem AddToggleItem(ToggleButton.Style style, string name, bool selected = false, ISprite? icon = null, EventHandler<EventArgs>? onSelectedChanged = null) =>
         MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged);
 
+    public MenuToggleItem AddToggleItem(ToggleButton.Style style, ITextProvider name, bool selected = false, ISprite? icon = null, EventHandler<EventArgs>? onSelectedChanged = null) =>
+        MenuBox.AddToggleItem(style, name, selected, icon, onSelectedChanged);
+
     public MenuSeparator AddSeparator() => MenuBox.AddSeparator();
 
     private void Open() {

@@ -1,4 +1,5 @@
 using Halfling.Events;
+using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Components.Rects;
@@ -59,6 +60,13 @@ public class ProgressBar : Widget, IRangedValueProvider<float> {
 
     public WidgetNineSlice Fill => FillNineSlice;
 
+    /// <summary>
+    /// Gets the UV settings of the fill's center sprite, measured against the whole bar: with
+    /// UMode Repeat the texture repeats every RepeatWidth across the bar, so a growing fill
+    /// uncovers more repeats instead of stretching one. Off until Enabled is set.
+    /// </summary>
+    public WidgetSpriteUVManager ProgressSpriteUVs { get; }
+
     [Serialize(Optional = true)]
     public float Value {
         get => p_value;
@@ -109,6 +117,8 @@ public class ProgressBar : Widget, IRangedValueProvider<float> {
         FillNineSlice = new WidgetNineSlice(FillRectController);
         Components.Add(FillNineSlice);
 
+        ProgressSpriteUVs = new WidgetSpriteUVManager(FillNineSlice, NineSlice, new FillCenterSprite(FillNineSlice), enabled: false);
+
         AutoSize.DesiredSizeProvider = NineSlice;
 
         if (copySettingsFrom is not null) {
@@ -126,8 +136,30 @@ public class ProgressBar : Widget, IRangedValueProvider<float> {
             NineSlice.CopySettingsFrom(other.NineSlice);
             FillNineSlice.CopySettingsFrom(other.FillNineSlice);
             FillRectController.CopySettingsFrom(other.FillRectController);
+            ProgressSpriteUVs.CopySettingsFrom(other.ProgressSpriteUVs);
             EmptyValue = other.EmptyValue;
             FullValue = other.FullValue;
         });
+    }
+
+    /// <summary>
+    /// The fill's center sprite as the UV manager sees it: a new UV rect also rebuilds the fill's
+    /// quads, which copy the UVs when they are made.
+    /// </summary>
+    private sealed class FillCenterSprite : IWidgetSprite {
+
+        private readonly WidgetNineSlice _fill;
+
+        public FillCenterSprite(WidgetNineSlice fill) {
+            _fill = fill;
+        }
+
+        public Rect UVRect {
+            get => _fill.CenterSprite.UVRect;
+            set {
+                _fill.CenterSprite.UVRect = value;
+                _fill.InvalidateSprites();
+            }
+        }
     }
 }

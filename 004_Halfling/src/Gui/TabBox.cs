@@ -1,3 +1,4 @@
+using System;
 using Halfling.Graphics;
 using Halfling.Graphics.Text;
 using Halfling.Gui.Components.Text;
@@ -80,4 +81,17 @@ public class TabBox : TabBox<ScrollBox> {
     public ScrollBox AddTab(string name, ScrollBox? page) => AddTab(new SimpleTextProvider(name), page);
 
     public ScrollBox AddTab(ITextProvider name, out ListItem tab) => AddTab(name, new ScrollBox(DefaultPageBox), out tab);
+
+    /// <summary>
+    /// Like <see cref="AddTab(ITextProvider, out ListItem)"/>, its tab made from
+    /// <paramref name="tabButton"/> instead of DefaultTabButton.
+    /// </summary>
+    public ScrollBox AddTab(ITextProvider name, out ListItem tab, ListItem tabButton) {
+        if (tabButton is null) throw new ArgumentNullException(nameof(tabButton));
+
+        var page = new ScrollBox(DefaultPageBox);
+        tab = new ListItem(tabButton) { TextProvider = name };
+        AddTab(tab, page);
+        return page;
+    }
 }

@@ -20,7 +20,7 @@ namespace Halfling.Gui;
 /// the provider of its own text, so other widgets can show or read it.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
-public class TextEditField : Widget, ITextProvider {
+public class TextEditField : Widget, ITextProvider, Halfling.Gui.Quick.WidgetModifiers.ITextEditProperties {
 
     /// <summary>
     /// The kinds of text field the defaults are made for.
@@ -90,6 +90,12 @@ public class TextEditField : Widget, ITextProvider {
     public WidgetNineSlice NineSlice { get; }
 
     /// <summary>
+    /// Gets the children docked to the field's edges (a search icon, a clear button ...); the text
+    /// takes the space they leave.
+    /// </summary>
+    public WidgetDockedChildren<Widget> DockedChildren { get; }
+
+    /// <summary>
     /// Gets the widget inside the field's borders that holds the text and its editing.
     /// </summary>
     public Widget InternalTextField { get; }
@@ -126,6 +132,14 @@ public class TextEditField : Widget, ITextProvider {
         set => TextEditController.MaxTextLength = value;
     }
 
+    /// <summary>
+    /// Gets or sets which characters may be typed where; null accepts all.
+    /// </summary>
+    public CharFilter? CharFilter {
+        get => TextEditController.CharFilter;
+        set => TextEditController.CharFilter = value;
+    }
+
     [Serialize(Optional = true)]
     public int MaxLines {
         get => TextEditController.MaxLines;
@@ -153,7 +167,10 @@ public class TextEditField : Widget, ITextProvider {
         FocusController = new WidgetFocusController();
         Components.Add(FocusController);
 
-        _internalChildren = new WidgetChildren<Widget>(NineSlice) { ClipChildren = true };
+        DockedChildren = new WidgetDockedChildren<Widget>(NineSlice);
+        Components.Add(DockedChildren);
+
+        _internalChildren = new WidgetChildren<Widget>(DockedChildren) { ClipChildren = true };
         Components.Add(_internalChildren);
 
         InternalTextField = new Widget(null) { Name = nameof(InternalTextField), AnchorRect = AnchorPresets.Fill };
@@ -220,6 +237,7 @@ public class TextEditField : Widget, ITextProvider {
 
         DoCopySettingsFrom<Widget>(base.CopySettingsFrom, other, () => {
             NineSlice.CopySettingsFrom(other.NineSlice);
+            DockedChildren.CopySettingsFrom(other.DockedChildren);
             StateEnabledTextRenderer.CopySettingsFrom(other.StateEnabledTextRenderer);
             StateDisabledTextRenderer.CopySettingsFrom(other.StateDisabledTextRenderer);
             FocusController.CopySettingsFrom(other.FocusController);

@@ -2414,6 +2414,12 @@ public partial class Widget : IChildWidget, IFrameEvents, IActiveStateToggled, I
         }
 
         /// <summary>
+        /// Gets the transform this widget is drawn with (offset, scale and rotation about its
+        /// anchor).
+        /// </summary>
+        public Graphics.Matrix TransformMatrix => _widget._renderNode.Transform;
+
+        /// <summary>
         /// Gets the translation / offset to apply to this Widget when rendering.
         /// </summary>
         public Vector2 LocationOffset {
@@ -2431,14 +2437,14 @@ public partial class Widget : IChildWidget, IFrameEvents, IActiveStateToggled, I
         }
 
         /// <summary>
-        /// Gets the scale factor of this Widget when rendering.
+        /// Gets or sets the scale factor of this Widget when rendering.
         /// </summary>
         public Vector2 ScaleFactor {
 
             get {
                 return p_scaleFactor;
             }
-            internal set {
+            set {
 
                 if (value != p_scaleFactor) {
                     p_scaleFactor = value;

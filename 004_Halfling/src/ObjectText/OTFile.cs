@@ -49,6 +49,16 @@ namespace Halfling.ObjectText
             OTParser.ParseFile(this, reader, filePath);
         }
 
+        /// <summary>
+        /// Reads ObjectText from the UTF-8 text of <paramref name="stream"/>, which is left open.
+        /// </summary>
+        public OTFile(Stream stream)
+            : this()
+        {
+            using var reader = new StreamReader(stream, System.Text.Encoding.UTF8, true, 1024, leaveOpen: true);
+            OTParser.ParseFile(this, reader, null);
+        }
+
         public AbsolutePath? FilePath { get; set; }
 
         /// <summary>

@@ -21,8 +21,5 @@ namespace Halfling.Pathfinding
         Sides = Top | Bottom | Left | Right,
         Corners = TopLeft | TopRight | BottomLeft | BottomRight,
         All = 0xFF,
-
-    // Other names the game's widgets use for these values.
-    RotateFlip = None,
-}
+    }
 }

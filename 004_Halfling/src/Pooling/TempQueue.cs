@@ -18,6 +18,16 @@ public class TempQueue<T> : Queue<T>, IDisposable {
         return ObjectPool<TempQueue<T>>.Alloc();
     }
 
+    /// <summary>
+    /// Enqueues each item in order.
+    /// </summary>
+    public void AddRange(IEnumerable<T> items) {
+        if (items is null) throw new ArgumentNullException(nameof(items));
+        foreach (var item in items) {
+            Enqueue(item);
+        }
+    }
+
     public void Dispose() {
         ObjectPool<TempQueue<T>>.Recycle(this);
     }

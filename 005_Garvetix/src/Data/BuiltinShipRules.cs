@@ -82,7 +82,7 @@ class BuiltinShipRules
         if (reader.HasValueAt("StasisIcon"))
         {
 			var path = reader.ReadFromPath<AbsolutePath>("StasisIcon");
-			var texture = App.Graphics.Textures.Load(path, 2, null, null, null, null, TextureSampleMode.Linear);
+			var texture = App.Graphics.Textures.Load(path, TextureSampleMode.Linear, mipLevels: 2);
             var object_indicators = GameApp.Rules.Game.GameGui.ObjectIndicators;
 			var direction = reader.ReadOptionalFromPath("FlightDirection", ShipFlightDirection.Up);
 			// Each state copies the neutral dot sprite and swaps in the loaded texture, so size

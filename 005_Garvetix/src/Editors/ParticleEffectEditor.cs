@@ -274,7 +274,7 @@ namespace Garvetix.Editors
 						// Each layer takes its delta from the app clock or the scaled scene clock,
 						// matching its UseRealTime flag, so the Speed setting has no effect on
 						// real-time layers.
-						layer.Emitter.EmitOneShot(layer.Rules.UseRealTime ? App.Clock.DeltaTime : _scene.Clock.DeltaTime, fullCycle: true);
+						layer.Emitter.EmitOneShot(layer.Rules.UseRealTime ? App.Clock.DeltaTime : _scene.Clock.DeltaTime);
 					}
 				}
 			}
@@ -389,7 +389,7 @@ namespace Garvetix.Editors
 						foreach (var layer in _layers)
 						{
 							layer.Emitter.EmissionScale = GetEmissionScale(layer);
-							layer.Emitter.EmitOneShot(layer.Rules.UseRealTime ? App.Clock.DeltaTime : _scene.Clock.DeltaTime, fullCycle: true);
+							layer.Emitter.EmitOneShot(layer.Rules.UseRealTime ? App.Clock.DeltaTime : _scene.Clock.DeltaTime);
 						}
 					}
 				}

@@ -243,9 +243,8 @@ namespace Garvetix.Gui
                 {
                     var gameRoot = GetGameRoot();
                     await using var ms = new MemoryStream();
-                    // Timer stats are left out of the save written for the report. The second
-                    // output of SaveTo is discarded.
-                    gameRoot.SaveTo(ms, out _, saveTimerStats: false);
+                    // The second output of SaveTo is discarded.
+                    gameRoot.SaveTo(ms, out _);
                     saveFileBytes = ms.ToArray();
                 }
                 catch (Exception ex)

@@ -37,6 +37,10 @@ namespace Garvetix.Gui
 		[Serialize] public ISprite SearchIcon;
 		[Serialize] public ISprite ExitIcon;
 		/// <summary>
+		/// Stands for a ship that has no picture of its own (e.g. a build battle round not played yet).
+		/// </summary>
+		[Serialize] public ISprite ShipLibraryIcon;
+		/// <summary>
 		/// Names the Steam lobbies, seeded with each lobby's ID so every client shows the same
 		/// name.
 		/// </summary>

@@ -342,7 +342,7 @@ namespace Garvetix.Gui
 				{
 					// Any load or layout failure below clears the partial description so that no
 					// half-built panel is left showing.
-					var image = App.Graphics.Textures.Load(mod.Logo, 2, null, null, null, CompressionFormat.None, TextureSampleMode.Linear, null, null, null, false);
+					var image = App.Graphics.Textures.Load(mod.Logo, TextureSampleMode.Linear, mipLevels: 2, useExisting: false);
 					var iBox = new Image(image);
 					iBox.Sprite.ScaleMode = SpriteScaleMode.FitRespectAspectRatio;
 					iBox.AutoSize.AutoHeightMode = AutoSizeMode.AutoShrink;

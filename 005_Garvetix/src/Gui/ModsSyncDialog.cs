@@ -9,6 +9,7 @@ using Halfling;
 using Halfling.Application;
 using Halfling.Geometry;
 using Halfling.Gui;
+using Halfling.Gui.Components.Graphics;
 using Halfling.Gui.Dialogs;
 using Halfling.Gui.Layout;
 

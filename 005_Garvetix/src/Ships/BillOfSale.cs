@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Garvetix.Data;
 using Garvetix.Localization;
+using Garvetix.Resources;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
 using Halfling;
@@ -89,6 +91,15 @@ internal class BillOfSale : ReferenceCounted
         int currentRefundOfCount;
         this.DeconstructionRefunds.TryGetValue(item, out currentRefundOfCount);
         this.DeconstructionRefunds[item] = currentRefundOfCount + count;
+    }
+
+    /// <summary>
+    /// Records <paramref name="count"/> units of a resource bought at <paramref name="unitCost"/>
+    /// each, as a construction line under the resource's name and the unit's credits.
+    /// </summary>
+    public void AddResourcePurchase(ID<ResourceRules> resourceType, ShipCost unitCost, int count)
+    {
+        this.AddConstructionCost(resourceType.GetResourceRules().NameKey.Text, unitCost.Credits, count);
     }
 
     /// <summary>

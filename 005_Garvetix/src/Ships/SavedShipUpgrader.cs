@@ -8,7 +8,6 @@ using Halfling.Geometry;
 using static Halfling.App;
 using Garvetix.Ships.Doors;
 using System.Linq;
-using Halfling.Files;
 using Garvetix.Data;
 using Halfling.Graphics;
 
@@ -36,7 +35,7 @@ namespace Garvetix.Ships
 			OTListNode oldParts = (OTListNode)node.FindAtPath("Parts", true);
 			OBNode partsNode = newNode.GetOrMakeChild("Parts");
 
-			foreach (OTListedGroupNode item in oldParts)
+			foreach (OTGroupNode item in oldParts)
 			{
 				OBNode partNode = new OBNode();
 				partsNode.AddChild(partNode);
@@ -59,7 +58,7 @@ namespace Garvetix.Ships
 				OTListNode oldDoors = (OTListNode)node.FindAtPath("Doors", true);
 				OBNode doorsNode = newNode.GetOrMakeChild("Doors");
 
-				foreach (OTListedGroupNode item in oldDoors)
+				foreach (OTGroupNode item in oldDoors)
 				{
 					OBNode doorNode = new OBNode();
 					doorsNode.AddChild(doorNode);
@@ -116,7 +115,7 @@ namespace Garvetix.Ships
 					OTListNode oldDecals = (OTListNode)node.FindAtPath(item, true);
 					OBNode decalsNode = newNode.GetOrMakeChild(item);
 
-					foreach (OTListedGroupNode decalItem in oldDecals)
+					foreach (OTGroupNode decalItem in oldDecals)
 					{
 						OBNode decalNode = new OBNode();
 						decalsNode.AddChild(decalNode);

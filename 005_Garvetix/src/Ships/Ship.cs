@@ -240,6 +240,16 @@ namespace Garvetix.Ships
 		public bool OnEnteringStasis() => SpecialStasisHandler?.OnEnteringStasis() ?? true;
 
 		/// <summary>
+		/// Settles what only goes on while the ship is in the live sim, before it is stored in
+		/// stasis: its fires go out and its queued construction is dropped.
+		/// </summary>
+		public void DoPreStasisActions()
+		{
+			Fires.ClearFires();
+			OptionalConstructionManager?.CancelAll();
+		}
+
+		/// <summary>
 		/// Makes the ship a landmark, station or the like, as a spawner asks.
 		/// </summary>
 		public void AddFeatures(SpawnedShipFeatures features) => ShipSpawner.AddFeatures(this, features);
@@ -505,18 +515,7 @@ namespace Garvetix.Ships
 			}
 		}
 
-		public Direction FlightDirection => Metadata.FlightDirection.Confirmed switch
-		{
-			ShipFlightDirection.UpLeft => Direction.UpLeft, 
-			ShipFlightDirection.Up => Direction.Up, 
-			ShipFlightDirection.UpRight => Direction.UpRight, 
-			ShipFlightDirection.Right => Direction.Right, 
-			ShipFlightDirection.DownRight => Direction.DownRight, 
-			ShipFlightDirection.Down => Direction.Down, 
-			ShipFlightDirection.DownLeft => Direction.DownLeft, 
-			ShipFlightDirection.Left => Direction.Left, 
-			_ => throw new ArgumentOutOfRangeException(), 
-		};
+		public Direction FlightDirection => Metadata.FlightDirection.Confirmed.ToDirection();
 
 		/// <summary>
 		/// The center of the ship's parts in world space; setting it moves the ship so that its
@@ -535,6 +534,12 @@ namespace Garvetix.Ships
 		// Physical value is the value of parts, minus their repair cost, plus the value of doors
 		// and crew.
 		public int TotalPhysicalValue => Parts.TotalMoneyValue - Parts.GetTotalCostToRepairDamagedParts() + Doors.TotalMoneyValue + Crew.TotalMoneyValue;
+
+		/// <summary>
+		/// How strong the ship is reckoned (e.g. for mission tiers): its physical value, crew
+		/// included, so damage lowers it.
+		/// </summary>
+		public int DifficultyValue => TotalPhysicalValue;
 
 		// Blueprint cost includes one crewman's cost for each unit of crew capacity.
 		public int TotalBlueprintCost => BlueprintParts.TotalMoneyValue + BlueprintDoors.TotalMoneyValue + BlueprintParts.TotalCrewCapacity * GameApp.Rules.Crew.CostPerCrew;
@@ -591,8 +596,8 @@ namespace Garvetix.Ships
 
 		public bool IsSelfDestructing { get; private set; }
 
-		public Ship(ShipRules rules, string shipName, int playerIndex, ulong? randSeed = null)
-			: this(rules, shipName, playerIndex, randSeed, createDefaultRole: true)
+		public Ship(ShipRules rules, string shipName, int playerIndex, ulong? randSeed = null, ObjectID id = default)
+			: this(rules, shipName, playerIndex, randSeed, createDefaultRole: true, id)
 		{
 		}
 
@@ -770,6 +775,20 @@ namespace Garvetix.Ships
 			Sensors.GetIntegrityHash(iHash);
 			Physics.GetIntegrityHash(iHash);
 			Rand.GetIntegrityHash(iHash);
+		}
+
+		/// <summary>
+		/// How the ship takes part in the career's missions (and <paramref name="mission"/>, the
+		/// mission); none outside a career game.
+		/// </summary>
+		public Modes.Career.Missions.MissionAssociation GetMissionAssociation(out Modes.Career.Missions.Mission? mission)
+		{
+			if (Game?.Mode is Modes.Career.CareerGameModeManager career)
+			{
+				return career.Missions.GetMissionAssociation(this, out mission);
+			}
+			mission = null;
+			return Modes.Career.Missions.MissionAssociation.None;
 		}
 
 		public bool ExistsInSim(SimRoot sim, bool allowNullSim = false)
@@ -1477,7 +1496,8 @@ namespace Garvetix.Ships
 			this.AfterFtlJump?.Invoke(this, EventArgs.Empty);
 		}
 
-		public void ApplyContinuousDamage(float damageChancePerPart, float damageFractionPerPart, MultiMediaEffectRules mediaEffects = null, Predicate<Part> partFilter = null)
+		public void ApplyContinuousDamage(float damageChancePerPart, float damageFractionPerPart, MultiMediaEffectRules mediaEffects = null, Predicate<Part> partFilter = null,
+			int minHealthRemaining = 0)
 		{
 			using TempList<Part> partsToDamage = TempList<Part>.Alloc();
 			using TempList<Part> tempList = TempList<Part>.Alloc();
@@ -1535,8 +1555,13 @@ namespace Garvetix.Ships
 						multiMediaEffectNode.PlayOneShot();
 					}
 					// The damage is rounded up, so any damage fraction above zero deals at least 1
-					// health.
-					part.OnHit((int)Mathx.Ceiling(damageFractionPerPart * (float)part.Rules.MaxHealth));
+					// health. With minHealthRemaining above 0, it stops short of leaving the part
+					// with less than that.
+					int damage = (int)Mathx.Ceiling(damageFractionPerPart * (float)part.Rules.MaxHealth);
+					if (minHealthRemaining > 0)
+						damage = Math.Min(damage, part.Health - minHealthRemaining);
+					if (damage > 0 || minHealthRemaining <= 0)
+						part.OnHit(damage);
 				}
 				partsToDamage.Clear();
 			}
@@ -1876,7 +1901,7 @@ namespace Garvetix.Ships
 			Ship result = CloneFromBlueprints(prototype, playerIndex, cloneAesthetics: true, blueprintsOnly: true, initializeToMax: false, randSeed);
 			foreach (Part part in prototype.Parts)
 			{
-				result.Parts.CreatePart(part.Rules, part.Location, part.Rotation, part.SpawnedFromDestroyed).Health = part.Health;
+				result.Parts.CreatePart(part.Rules, part.Location, part.Rotation, spawnedFromDestroyed: part.SpawnedFromDestroyed).Health = part.Health;
 			}
 			foreach (Door door in prototype.Doors)
 			{
@@ -1919,7 +1944,7 @@ namespace Garvetix.Ships
 			if (stream.CheckHeader(SAVE_FILE_HEADER))
 			{
 				using GZipStream gZipStream = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
-				result = new OBNode(gZipStream, ignoreWhitespace: false);
+				result = new OBNode(gZipStream);
 			}
 			else
 			{
@@ -2325,7 +2350,7 @@ namespace Garvetix.Ships
 			using MemoryStream stream = new MemoryStream(buffer);
 			// Base64 input is read directly as an uncompressed node, without the header check or
 			// the upgrader.
-			OBNode node = new OBNode(stream, ignoreWhitespace: false);
+			OBNode node = new OBNode(stream);
 			return Load(node, shipName, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
 		}
 

@@ -22,13 +22,14 @@ internal class ShipInViewMonitor : ShipComponent
 
     private ShipInViewMonitor()
     {
-        UpdateBucket = NormalBuckets.EconLate;
+        // Updated in the view controllers' bucket, the frame work that moves the camera.
+        UpdateBucket = UpdateBuckets.ViewController;
     }
 
     public static void Subscribe(Ship ship, Action<Ship, bool> onInViewChanged)
     {
-        ship ??= throw new ArgumentNullException(nameof(ship));
-        onInViewChanged ??= throw new ArgumentNullException(nameof(onInViewChanged));
+        ArgumentNullException.ThrowIfNull(ship);
+        ArgumentNullException.ThrowIfNull(onInViewChanged);
 
         var monitor = s_monitors.GetValue(ship, s =>
         {
@@ -59,8 +60,8 @@ internal class ShipInViewMonitor : ShipComponent
     
     public static void Unsubscribe(Ship ship, Action<Ship, bool> onInViewChanged)
     {
-        ship ??= throw new ArgumentNullException(nameof(ship));
-        onInViewChanged ??= throw new ArgumentNullException(nameof(onInViewChanged));
+        ArgumentNullException.ThrowIfNull(ship);
+        ArgumentNullException.ThrowIfNull(onInViewChanged);
 
         if (!s_monitors.TryGetValue(ship, out var monitor))
             return;

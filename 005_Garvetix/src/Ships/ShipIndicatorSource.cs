@@ -333,8 +333,8 @@ internal class ShipIndicatorSource : ObjectIndicatorSource
 
     public override void OnFocusClicked()
     {
-        Sim.Camera.ViewController.FocusOn(Ship, followedTarget: false, wantsToZoom: true, 
-            wantsToSetCursorMode: Inputs.View.FocusCursorMode);
+        Sim.Camera.ViewController.FocusOn(Ship, append: false, playSound: true,
+            cancelOnArrival: (bool)Inputs.View.FocusCursorMode);
     }
 
     virtual public bool IsValidFtlDestination()

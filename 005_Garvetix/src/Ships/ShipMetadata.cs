@@ -54,7 +54,10 @@ namespace Garvetix.Ships
 
         public string XmlShipName => XmlSafeShipName;
 
-        public string PlainShipName => ShipName;
+        /// <summary>
+        /// The ship's name as plain text (no markup); setting it renames the ship.
+        /// </summary>
+        public string PlainShipName { get => ShipName; set => ShipName = value; }
 
         string p_author = Settings.DefaultAuthorName;
 
@@ -135,7 +138,10 @@ namespace Garvetix.Ships
         /// </summary>
         public RoofDecalColorsByLayer RoofDecalColors => new RoofDecalColorsByLayer(this);
 
-        public readonly struct RoofDecalColorsByLayer
+        /// <summary>
+        /// A class, so its indexer can be set through <see cref="RoofDecalColors"/>.
+        /// </summary>
+        public sealed class RoofDecalColorsByLayer
         {
             readonly ShipMetadata _metadata;
 
@@ -1125,7 +1131,7 @@ namespace Garvetix.Ships
                 throw new ArgumentNullException(nameof(shipName));
             // Characters are checked one by one against the file name filter, so an empty name
             // passes.
-            return shipName.All(c => CharFilters.FileName(c) != FilterResults.Blocked);
+            return Enumerable.Range(0, shipName.Length).All(i => CharFilters.FileName(shipName, i, shipName[i]));
         }
         #endregion
     }

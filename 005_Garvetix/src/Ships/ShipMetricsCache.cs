@@ -120,7 +120,11 @@ internal class ShipMetricsCache : IDisposable
             AbsolutePath cachePath = Folder / "ships.cache";
             if (File.Exists(cachePath))
             {
-                OBNode node = new OBNode(cachePath);
+                OBNode node;
+                using (FileStream stream = File.OpenRead(cachePath))
+                {
+                    node = new OBNode(stream);
+                }
                 Dictionary<string, CacheInfo>? readCache = App.ObjectsBitsSerializer.Read<Dictionary<string, CacheInfo>>(node);
                 foreach ((string key, CacheInfo value) in readCache)
                 {
@@ -177,7 +181,10 @@ internal class ShipMetricsCache : IDisposable
             OBNode node = new OBNode();
             App.ObjectsBitsSerializer.Write(node, newCache);
             AbsolutePath cachePath = Folder / "ships.cache";
-            node.WriteTo(cachePath);
+            using (FileStream stream = File.Create(cachePath))
+            {
+                node.WriteTo(stream);
+            }
             _needsSave = false;
         }
         catch (Exception ex)

@@ -300,7 +300,7 @@ namespace Garvetix.Ships
 				{
 					var buffType = type.Buffs![i].BuffType;
 					var buffManager = Ship.Parts.GetBuffManager(buffType);
-					buffManager.RemoveBuffProvider(buffProviders[i]);
+					buffManager.RemoveWholeShipBuffProvider(buffProviders[i]);
 				}
 			}
 		}
@@ -332,19 +332,8 @@ namespace Garvetix.Ships
 					var buffManager = Ship.Parts.GetBuffManager(buff.BuffType);
 					var buffProvider = new SimpleWholeShipBuffProvider(buff.BuffAmount * strength, "Nebula");
 					buffProviders[i] = buffProvider;
-					// The pooled list holds the receivers found by AddProviderArea and returns to
-					// the pool on dispose, so it must not be kept.
-					using (var buffReceiversThoseCanReceiveThisBuff = TempList<IBuffReceiver>.Alloc())
-					{
-						// The provider is registered before its area is added and before buffs are
-						// handed out.
-						buffManager.AddBuffProvider(buffProvider);
-						buffManager.AddProviderArea(buffProvider, null, buffReceiversThoseCanReceiveThisBuff);
-						foreach (var buffReceiver in buffReceiversThoseCanReceiveThisBuff)
-						{
-							buffManager.ProvideBuff(buffProvider, buffReceiver);
-						}
-					}
+					// Every part of the ship gets the buff.
+					buffManager.AddWholeShipBuffProvider(buffProvider);
 				}
 			}
 			else

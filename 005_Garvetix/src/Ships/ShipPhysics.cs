@@ -5,6 +5,7 @@ using System.Numerics;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Colliders;
 using Halfling.Collections;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
@@ -164,12 +165,12 @@ namespace Garvetix.Ships {
                 // pass builds one larger rectangle from both sets.
                 if(!CombineWithExistingFixture(newFixture, density, collisionCategories)) {
                     var fixture = Body.CreateRectangle(
-                        newFixture.Width, newFixture.Height, density, newFixture.As<Rect>().Center);
+                        newFixture.Width, newFixture.Height, density, ((Rect)newFixture).Center);
                     fixture.CollisionCategories = collisionCategories;
                     fixture.Restitution = Rules.Restitution;
                     var info = new CellsFixtureInfo(newFixture, density, fixture);
                     fixture.UserData = info;
-                    info.TreeKey = _fixtureTree.AddGetKey(info, newFixture.As<Rect>());
+                    info.TreeKey = _fixtureTree.AddGetKey(info, (Rect)newFixture);
                     // Each cell must leave _newCells and enter _fixturesByCell together. Adding a
                     // cell that is already in _fixturesByCell throws.
                     foreach(var newFixtureCell in newFixture) {
@@ -232,6 +233,19 @@ namespace Garvetix.Ships {
         }
 
         /// <summary>
+        /// Like <see cref="GetContactPart"/>, for a contact point already in ship space;
+        /// <paramref name="collider"/> is the collider component whose fixture it is, if any.
+        /// </summary>
+        public Part GetLocalContactPart(Fixture contactFixture, Vector2 shipContactPoint, out BaseCollider collider) {
+            if(contactFixture == null) throw new ArgumentNullException(nameof(contactFixture));
+            collider = null;
+            if(contactFixture.UserData is not FixtureInfo cell) return null;
+            collider = (cell as CustomFixtureInfo)?.Key as BaseCollider;
+            var part = cell.GetContactPart(shipContactPoint, Ship);
+            return part?.Ship != null ? part : null;
+        }
+
+        /// <summary>
         /// The fixture is only queued here. It joins the body on the next ProcessUpdatedParts, but
         /// the tree and key lookup already include it. A key that is already present throws.
         /// </summary>
@@ -242,7 +256,7 @@ namespace Garvetix.Ships {
             var fixture = new Fixture(shape);
             fixture.CollisionCategories = collisionCategories;
             fixture.Restitution = Rules.Restitution;
-            var info = new CustomFixtureInfo(part, fixture);
+            var info = new CustomFixtureInfo(part, fixture, key);
             fixture.UserData = info;
             info.TreeKey = _fixtureTree.AddGetKey(info, circle);
             _customFixtures.Add(key, info);
@@ -259,7 +273,7 @@ namespace Garvetix.Ships {
             float minY = float.MaxValue;
             float maxY = float.MinValue;
             foreach(var v in vertices) {
-                var v2 = v.As<Vector2>();
+                var v2 = v;
                 minX = Mathx.Min(v2.X, minX);
                 maxX = Mathx.Max(v2.X, maxX);
                 minY = Mathx.Min(v2.Y, minY);
@@ -269,7 +283,7 @@ namespace Garvetix.Ships {
             var fixture = new Fixture(shape);
             fixture.CollisionCategories = collisionCategories;
             fixture.Restitution = Rules.Restitution;
-            var info = new CustomFixtureInfo(part, fixture);
+            var info = new CustomFixtureInfo(part, fixture, key);
             fixture.UserData = info;
             info.TreeKey = _fixtureTree.AddGetKey(info, Rect.FromEdges(minX, minY, maxX, maxY));
             _customFixtures.Add(key, info);
@@ -571,8 +585,14 @@ namespace Garvetix.Ships {
         class CustomFixtureInfo: FixtureInfo {
             readonly Part _part;
 
-            public CustomFixtureInfo(Part part, Fixture fixture) : base(fixture) {
+            /// <summary>
+            /// The key the collider was added under (a collider component, or a part).
+            /// </summary>
+            public object Key { get; }
+
+            public CustomFixtureInfo(Part part, Fixture fixture, object key) : base(fixture) {
                 _part = part;
+                Key = key;
             }
 
             /// <summary>

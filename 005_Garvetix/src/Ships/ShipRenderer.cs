@@ -204,12 +204,14 @@ namespace Garvetix.Ships
 		#region FTL animation
 		/// <summary>
 		/// Plays the ship arriving by FTL jump (from <paramref name="direction"/>, through
-		/// <paramref name="gate"/> when it came through one).
+		/// <paramref name="gate"/> when it came through one). The task completes when the
+		/// animation has run its course.
 		/// </summary>
-		public void AnimateFtlJumpIn(Direction? direction = null, Ship gate = null)
+		public System.Threading.Tasks.Task AnimateFtlJumpIn(Direction? direction = null, Ship gate = null)
 		{
 			StartFtlAnimation(true);
 			PlayFtlEffects(_ship.Rules.FtlEffects.JumpInMediaEffects, direction ?? _ship.WorldFlightDirection);
+			return App.Clock.UntilElapsed(_ship.Rules.FtlEffects.TotalDuration);
 		}
 
 		/// <summary>

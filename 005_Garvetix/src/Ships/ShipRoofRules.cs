@@ -64,7 +64,7 @@ namespace Garvetix.Ships
         [GenericConstructor]
         private ShipRoofRules(GenericSerialReader reader, ProgressTracker pt)
         {
-            reader.ReflectiveRead(this, pt: pt);
+            reader.ReflectiveRead(this, progressTracker: pt);
 
             // Textures must be loaded before the decal atlas is built, since both depend on the
             // fields read just above.

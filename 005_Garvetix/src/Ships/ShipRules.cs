@@ -231,10 +231,10 @@ namespace Garvetix.Ships {
 		public ReadOnlyDictionary<ID<DoorRules>, DoorRules> DoorsByID { get; }
 
 		/// <summary>
-		/// Returns the result of TryGet for a DefaultDoorID that is not indexed, whereas HoleDoor
+		/// Null for a DefaultDoorID that is not indexed, whereas HoleDoor
 		/// uses the indexer and throws for an unknown ID.
 		/// </summary>
-		public DoorRules DefaultDoor => DoorsByID.TryGet(DefaultDoorID);
+		public DoorRules DefaultDoor => DoorsByID.TryGetValue(DefaultDoorID, out var defaultDoor) ? defaultDoor : null;
 		public DoorRules HoleDoor => HoleDoorID == null ? null : DoorsByID[(ID<DoorRules>)HoleDoorID];
 
 		public float FastestCrewSpeedFactor { get; }
@@ -248,7 +248,7 @@ namespace Garvetix.Ships {
 
 		[GenericConstructor]
 		ShipRules(GenericSerialReader reader, ProgressTracker pt) {
-			reader.ReflectiveRead(this, pt: pt);
+			reader.ReflectiveRead(this, progressTracker: pt);
 			// The ID needs a '.' that is neither first nor last. For example "a.b" passes (index
 			// 1, length 3), while ".b", "a." and "ab" throw.
 			var idIndex = ID.ToString().IndexOf('.');

@@ -973,7 +973,7 @@ internal class ShipUpdateInfo : ReferenceCounted
 			DestroyedPart destroyed = _ship.DestroyedParts.GetExactPart(pi.Rules, pi.Location, pi.Rotation);
 			if (destroyed != null)
 				_ship.DestroyedParts.RemoveDestroyedPart(destroyed);
-			_ship.Parts.CreatePart(pi.Rules, pi.Location, pi.Rotation, false);
+			_ship.Parts.CreatePart(pi.Rules, pi.Location, pi.Rotation, spawnedFromDestroyed: false);
 		}
 		foreach (DoorInfo di in DoorsToAdd)
 		{

@@ -25,6 +25,17 @@ class SimObject : SimNode
         UniqueID.GetIntegrityHash(iHash);
     }
 
+    /// <summary>
+    /// Gives this object <paramref name="id"/> (an ID reserved for it) before it joins a sim; it
+    /// keeps it there if it is free.
+    /// </summary>
+    public void SetUniqueID(ObjectID id)
+    {
+        if (Sim != null)
+            throw new InvalidOperationException("The object is already in a sim.");
+        UniqueID = id;
+    }
+
     private void OnRooted(object? sender, RootEventArgs e)
     {
         if (Sim is not { } sim)

@@ -2,13 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Game;
+using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
 using Garvetix.Resources;
 using Garvetix.Ships;
+using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
+using Garvetix.Ships.Resources;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
@@ -321,14 +324,135 @@ internal class SimPlayerInputHandler
 	/// selected ships), an enemy ship of a selected ship that can execute commands, or nothing
 	/// (null).
 	/// </summary>
-	public CommandContext? GetCommandContext()
+	public CommandContext? GetCommandContext() => GetCommandContext(true, false, false, true);
+
+	/// <summary>
+	/// Like <see cref="GetCommandContext()"/>, with the kinds of context wanted: a nugget under
+	/// the mouse comes first, then a part of the ship under it, then that ship (an enemy of a
+	/// selected ship that can execute commands), then the point (over empty space or a selected
+	/// ship). Null when none of the wanted kinds is there.
+	/// </summary>
+	public CommandContext? GetCommandContext(bool includePoint, bool includeParts, bool includeNuggets, bool includeShips)
 	{
+		if (includeNuggets && GetNuggetUnderCursor() is { } nugget)
+			return new CommandContext.NuggetContext(nugget);
+
 		var shipUnderCursor = GetShipUnderCursor();
+		if (includeParts && shipUnderCursor != null && GetPartUnderCursor(shipUnderCursor) is { } part)
+			return new CommandContext.PartContext(part);
 		if (shipUnderCursor == null || SelectedShips.Contains(shipUnderCursor))
-			return new CommandContext.PointContext(Sim.WorldMouseLoc);
-		if (SelectedShips.Any(s => s.Commands.CanExecuteCommands && s.IsEnemiesWith(shipUnderCursor)))
+			return includePoint ? new CommandContext.PointContext(Sim.WorldMouseLoc) : null;
+		if (includeShips && SelectedShips.Any(s => s.Commands.CanExecuteCommands && s.IsEnemiesWith(shipUnderCursor)))
 			return new CommandContext.ShipContext(shipUnderCursor);
 		return null;
+	}
+
+	/// <summary>
+	/// A click of the salvage tool on <paramref name="part"/>: each selected ship whose crew takes
+	/// the local player's orders is told to salvage it (or, with <paramref name="cancel"/>, to stop
+	/// salvaging it). A double (or more) click takes every part of that ship with the same rules.
+	/// Junk ships in sight that the player may attack are salvaged, and the player's own ships
+	/// only with <paramref name="allowSalvageOwnShip"/>. Returns whether any order was given.
+	/// </summary>
+	public bool HandleSalvageContextClicked(Part part, int clicks, bool allowSalvageOwnShip, bool cancel)
+	{
+		if (part == null)
+			throw new ArgumentNullException(nameof(part));
+		if (Game == null)
+			return false;
+
+		var ship = part.Ship;
+		if (!cancel && !(ship.IsWithinSightOfLocalPlayer && (allowSalvageOwnShip || (ship.CanBeAttackedByLocalPlayer && ship.IsJunk && !ship.IsSelected))))
+			return false;
+
+		using var parts = TempList<Part>.Alloc();
+		if (clicks >= 2)
+			parts.AddRange(ship.Parts.Where(p => p.Rules == part.Rules));
+		else
+			parts.Add(part);
+
+		bool ordered = false;
+		foreach (var commandable in SelectedCrewCommandableShips)
+		{
+			var resourcesToIgnore = cancel ? null : commandable.Metadata.GetAutoCollectResourceTypes();
+			foreach (var p in parts)
+			{
+				bool salvaging = commandable.Resources.IsSalvaging(p, MPValueType.Displayed);
+				if (cancel && salvaging)
+				{
+					Game.NetManager.EnqueueInput(new MPCancelSalvagePartInput(commandable, p));
+					ordered = true;
+				}
+				else if (!cancel && !salvaging && p.IsWithinSightOfLocalPlayer)
+				{
+					Game.NetManager.EnqueueInput(new MPSalvagePartInput(commandable, p, resourcesToIgnore!, false));
+					ordered = true;
+				}
+			}
+		}
+
+		if (ordered)
+			App.Audio.Play(cancel ? Sim.Rules.SimGui.SalvageCancelSound : Sim.Rules.SimGui.SalvageSound, AudioGroups.Interface);
+		return ordered;
+	}
+
+	/// <summary>
+	/// A click of the salvage tool on <paramref name="nugget"/>: each selected ship whose crew
+	/// takes the local player's orders moves as much of it as it has room for into its best
+	/// receiving storages (or, with <paramref name="cancel"/>, drops its transfers from it). A
+	/// double (or more) click takes every nugget of the same resource type in sight. Returns
+	/// whether any order was given.
+	/// </summary>
+	public bool HandleNuggetContextClicked(Nugget nugget, int clicks, bool cancel)
+	{
+		if (nugget == null)
+			throw new ArgumentNullException(nameof(nugget));
+		if (Game == null)
+			return false;
+
+		using var nuggets = TempList<Nugget>.Alloc();
+		if (clicks >= 2)
+			nuggets.AddRange(Sim.Nuggets.Where(n => n.ResourceType == nugget.ResourceType && n.IsWithinSightOfLocalPlayer));
+		else if (nugget.IsWithinSightOfLocalPlayer || cancel)
+			nuggets.Add(nugget);
+
+		bool ordered = false;
+		foreach (var ship in SelectedCrewCommandableShips)
+		{
+			foreach (var n in nuggets)
+			{
+				if (cancel)
+				{
+					foreach (var job in ResourceTransferJob.GetTransferJobsFor(n, MPValueType.Displayed).ToList())
+					{
+						if (job.Ship == ship)
+						{
+							Game.NetManager.EnqueueInput(new MPCancelMoveResourcesInput(job, int.MaxValue));
+							ordered = true;
+						}
+					}
+					continue;
+				}
+
+				int remaining = n.Quantity;
+				using var sinks = TempList<(IResourceSink sink, int capacity)>.Alloc();
+				ship.Resources.GetAllAvailableResourceSinks(n.ResourceType, MPValueType.Displayed, sinks, true, false, true);
+				while (remaining > 0)
+				{
+					var sink = ship.Resources.GetBestReceivingSink(n, remaining, MPValueType.Displayed, out int capacity, sinks);
+					if (sink == null || capacity <= 0)
+						break;
+					int amount = Math.Min(remaining, capacity);
+					Game.NetManager.EnqueueInput(new MPMoveResourcesInput(n, sink, amount, ship.Jobs.AllocLocalJobID()));
+					remaining -= amount;
+					ordered = true;
+				}
+			}
+		}
+
+		if (ordered)
+			App.Audio.Play(cancel ? Sim.Rules.SimGui.NuggetCollectCancelSound : Sim.Rules.SimGui.NuggetCollectSound, AudioGroups.Interface);
+		return ordered;
 	}
 
 	/// <summary>

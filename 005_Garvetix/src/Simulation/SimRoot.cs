@@ -109,6 +109,11 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	public FastRand Rand { get; }
 
 	/// <summary>
+	/// Plots the crew paths the build tools draw; one is shared, since they are drawn one at a time.
+	/// </summary>
+	public Garvetix.Ships.Crew.Pathing.CrewPathPlotter BuildCrewPathPlotter { get; } = new();
+
+	/// <summary>
 	/// Number of ticks (fixed updates) run so far.
 	/// </summary>
 	public int Tick => FixedUpdater.FixedUpdateCount;

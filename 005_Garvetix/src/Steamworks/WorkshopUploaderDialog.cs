@@ -173,7 +173,7 @@ class WorkshopUploaderDialog : DialogBase
                 TextProvider = Strings.KeyString(stringsRoot + "/ViewInWorkshop"),
             };
             viewInWorkshop.Clicked += (sender, args) => ViewItemInOverlay(_updateFileID.Value);
-            _window.AddChild(UITools.WrapInLabeledBox(viewInWorkshop, Strings.KeyString(stringsRoot + "/UpdatingExisting"), 40, 32, true));
+            _window.AddChild(UITools.WrapInLabeledBox(viewInWorkshop, Strings.KeyString(stringsRoot + "/UpdatingExisting"), 40, 32));
 
             _changes = new TextEditField(TextEditField.Style.Multiline);
             _window.AddChild(UITools.WrapInLabeledBox(_changes, Strings.KeyString(stringsRoot + "/Changes"), 40, 4.0f * 32));
@@ -434,8 +434,8 @@ class WorkshopUploaderDialog : DialogBase
 
         foreach (var filePath in Directory.GetFiles(p.Folder, "*.ship.png"))
         {
-            cache.GetShipMetrics(filePath,
-                out _, out var powerRating, out _, out _, out _, out _);
+            // A ship's cost stands for its power rating.
+            cache.GetShipInfo(filePath, out var powerRating, out _, out _, out _);
 
             // Strict comparison means the first file found wins among equal ratings.
             if (powerRating <= highestPower)

@@ -216,4 +216,35 @@ public class GuiTests
         Frame(dialog);
         Assert.Equal(TwoButtonDialog.DialogResponse.Option2, await asked);
     }
+
+    [Fact]
+    public void ProgressBarFill_RepeatsItsTextureAcrossTheBar_InsteadOfStretchingIt()
+    {
+        var bar = new ProgressBar(null) { Rect = new Rect(0, 0, 100, 20), FullValue = 1f, Value = 0.5f };
+        bar.Fill.HorizontalFillMode = HorizontalFillMode.LeftToRight;
+        bar.ProgressSpriteUVs.UMode = SpriteUVMode.Repeat;
+        bar.ProgressSpriteUVs.RepeatWidth = 10f;
+        bar.ProgressSpriteUVs.Enabled = true;
+        _root.AddChild(bar);
+        Frame();
+
+        // Half of a 100-wide bar with a repeat every 10 shows five repeats from the start.
+        Assert.Equal(new Rect(0, 0, 50, 20), bar.Fill.RectProvider.ScreenRect);
+        Assert.Equal(0f, bar.Fill.CenterSprite.UVRect.X, 3);
+        Assert.Equal(5f, bar.Fill.CenterSprite.UVRect.Width, 3);
+        Assert.Equal(1f, bar.Fill.CenterSprite.UVRect.Height, 3);
+
+        bar.Value = 1f;
+        Frame();
+        Assert.Equal(10f, bar.Fill.CenterSprite.UVRect.Width, 3);
+
+        // Off, the UVs are left as they are.
+        bar.ProgressSpriteUVs.Enabled = false;
+        bar.Value = 0.2f;
+        Frame();
+        Assert.Equal(10f, bar.Fill.CenterSprite.UVRect.Width, 3);
+
+        // The fill mode belongs to the fill's rect: a nine-slice over any other rect has none.
+        Assert.Throws<System.InvalidOperationException>(() => bar.NineSlice.HorizontalFillMode = HorizontalFillMode.LeftToRight);
+    }
 }

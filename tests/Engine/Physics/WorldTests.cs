@@ -100,4 +100,30 @@ public class WorldTests
         world.Step(Dt);
         Assert.False(met);
     }
+
+    [Fact]
+    public void ThickRayCastFirstFindsTheNearestTakenFixture_AndAnyStopsAtOneTaken()
+    {
+        var world = new World();
+        Body near = world.CreateRectangle(1f, 4f, 1f, new Vector2(5f, 0f), 0f, BodyType.Static);
+        Body far = world.CreateRectangle(1f, 4f, 1f, new Vector2(10f, 0f), 0f, BodyType.Static);
+        Body aside = world.CreateRectangle(1f, 1f, 1f, new Vector2(7f, 3f), 0f, BodyType.Static);
+        far.SetCollisionCategories(Category.Cat2);
+
+        // The far body is listed after the near one or before it: the nearest is found either way.
+        Fixture hit = world.ThickRayCastFirst(new Vector2(0f, 0f), new Vector2(20f, 0f), out Vector2 point);
+        Assert.Same(near.FixtureList[0], hit);
+        Assert.Equal(4.5f, point.X, 3);
+
+        // The filter and the categories leave fixtures out.
+        hit = world.ThickRayCastFirst(new Vector2(0f, 0f), new Vector2(20f, 0f), out point, Category.All, (f, p) => f.Body != near);
+        Assert.Same(far.FixtureList[0], hit);
+        Assert.Equal(9.5f, point.X, 3);
+        Assert.Null(world.ThickRayCastFirst(new Vector2(0f, 0f), new Vector2(20f, 0f), out point, Category.Cat3));
+        Assert.Equal(20f, point.X, 3);
+
+        // A thick ray reaches what a thin one passes by.
+        Assert.Null(world.ThickRayCastAny(new Vector2(7f, 1.8f), new Vector2(20f, 1.8f), out _, Category.Cat1, (f, p) => f.Body == aside));
+        Assert.Same(aside.FixtureList[0], world.ThickRayCastAny(new Vector2(0f, 2.2f), new Vector2(20f, 2.2f), out _, Category.Cat1, (f, p) => f.Body == aside, 0.5f));
+    }
 }

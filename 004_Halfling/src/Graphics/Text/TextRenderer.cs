@@ -203,6 +203,14 @@ namespace Halfling.Graphics.Text
         #region -- Drawing --
         public void Draw()
         {
+            Draw(Color.White);
+        }
+
+        /// <summary>
+        /// Draws the text with its colors multiplied by <paramref name="colorFactor"/>.
+        /// </summary>
+        public void Draw(Color colorFactor)
+        {
             if (_needCalc)
                 CreateBuffers();
 
@@ -223,6 +231,9 @@ namespace Halfling.Graphics.Text
             {
                 var drawCall = _drawCalls[i];
                 App.Graphics.SetToMaterial(drawCall.Material);
+                // Applied after SetToMaterial, which sets the material's own color.
+                if (colorFactor != Color.White)
+                    App.Graphics.Color *= colorFactor;
                 App.Graphics.Draw(drawCall.Quads);
             }
 

@@ -28,7 +28,7 @@ public partial class OneButtonDialog : DialogBase
 			{
 				// Built with null so that reading Default does not recurse. The empty message is
 				// replaced per dialog.
-				p_default = new OneButtonDialog(null, "");
+				p_default = new OneButtonDialog((OneButtonDialog?)null, "");
 
 				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
 				p_default.OuterBox.AnchorRect = AnchorPresets.Center;

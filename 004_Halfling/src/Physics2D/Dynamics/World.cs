@@ -141,6 +141,55 @@ public class World {
     }
 
     /// <summary>
+    /// The nearest fixture in one of the categories that the segment from point1 to point2,
+    /// thickened by <paramref name="thickness"/>, crosses and that <paramref name="accept"/> (given
+    /// the fixture and the hit point) takes; null when there is none.
+    /// </summary>
+    /// <param name="hitPoint">Where the segment meets that fixture; point2 when nothing is hit.</param>
+    public Fixture? ThickRayCastFirst(Vector2 point1, Vector2 point2, out Vector2 hitPoint, Category collisionCategories = Category.All,
+        Func<Fixture, Vector2, bool>? accept = null, float thickness = 0f) {
+        Fixture? found = null;
+        Vector2 foundPoint = point2;
+        float foundFraction = float.MaxValue;
+        RayCast((fixture, point, normal, fraction) => {
+            if (fraction >= foundFraction)
+                return -1f;
+            if ((fixture.CollisionCategories & collisionCategories) == Category.None)
+                return -1f;
+            if (accept != null && !accept(fixture, point))
+                return -1f;
+            found = fixture;
+            foundPoint = point;
+            foundFraction = fraction;
+            // Only nearer fixtures are reported from here on.
+            return fraction;
+        }, point1, point2, thickness);
+        hitPoint = foundPoint;
+        return found;
+    }
+
+    /// <summary>
+    /// Like <see cref="ThickRayCastFirst"/>, but stops at the first fixture taken, which need not
+    /// be the nearest: for asking whether anything is in the way.
+    /// </summary>
+    public Fixture? ThickRayCastAny(Vector2 point1, Vector2 point2, out Vector2 hitPoint, Category collisionCategories = Category.All,
+        Func<Fixture, Vector2, bool>? accept = null, float thickness = 0f) {
+        Fixture? found = null;
+        Vector2 foundPoint = point2;
+        RayCast((fixture, point, normal, fraction) => {
+            if ((fixture.CollisionCategories & collisionCategories) == Category.None)
+                return -1f;
+            if (accept != null && !accept(fixture, point))
+                return -1f;
+            found = fixture;
+            foundPoint = point;
+            return 0f;
+        }, point1, point2, thickness);
+        hitPoint = foundPoint;
+        return found;
+    }
+
+    /// <summary>
     /// Calls back for every fixture whose box overlaps <paramref name="aabb"/> and that is in one
     /// of the categories; the query stops when the callback returns false.
     /// </summary>

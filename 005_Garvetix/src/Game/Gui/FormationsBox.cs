@@ -40,7 +40,7 @@ internal class FormationsBox : LayoutBox
         AutoSize.AutoWidthMode = AutoSizeMode.WrapContent;
         AutoSize.AutoHeightMode = AutoSizeMode.WrapContent;
         // Wraps to its contents but never grows beyond the window.
-        AutoSize.Bounds = App.Window;
+        AutoSize.Bounds = gameGui.ScaledBoundsProvider;
 
         Children.LayoutAlgorithm = LayoutAlgorithms.TileBottomLeftHorizontal;
         Children.BorderPadding = new Borders(10.0f);

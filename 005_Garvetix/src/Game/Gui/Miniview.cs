@@ -222,7 +222,7 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 		if(true) {
 			WidgetResizeController resizeController = new WidgetResizeController(
 				resizer, new PaddedRectProvider(resizer, new Borders(resizer.Width, 0, 0, resizer.Height)));
-			resizeController.AllowedEdges = DragEdges.Grow;
+			// The inner rect's padding leaves only the resizer's left and bottom strips to grab.
 			resizeController.MinSize = new Vector2(MIN_SIZE, MIN_SIZE);
 			resizeController.MaxSize = new Vector2(MAX_SIZE, MAX_SIZE);
 			resizeController.BoundsProvider = gui.ScaledBoundsProvider;

@@ -35,7 +35,7 @@ class PartPopoutBuildToggleButton : BasePartBuildToggleButton
             AutoSize = {
                 AutoWidthMode = AutoSizeMode.Fit,
                 AutoHeightMode = AutoSizeMode.Fit,
-                Bounds = Halfling.App.Window
+                Bounds = gameGui.ScaledBoundsProvider
             },
             Children = {
                 LayoutAlgorithm = LayoutAlgorithms.TileBottomLeftHorizontal,

@@ -36,7 +36,7 @@ class PartPopoutToggleButton : BasePartToggleButton
             AutoSize = {
                 AutoWidthMode = AutoSizeMode.Fit,
                 AutoHeightMode = AutoSizeMode.Fit,
-                Bounds = Halfling.App.Window
+                Bounds = gameGui.ScaledBoundsProvider
             },
             Children = {
                 LayoutAlgorithm = LayoutAlgorithms.TileBottomLeftHorizontal,

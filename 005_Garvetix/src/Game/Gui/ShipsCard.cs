@@ -229,7 +229,7 @@ namespace Garvetix.Game.Gui
 			_shipsBox.ScrollBarController.ShowHorizontal = ScrollBarShowMode.WhenNeeded;
 			_shipsBox.ScrollBarController.ShowVertical = ScrollBarShowMode.Always;
 			_shipsBox.AutoSize.AutoWidthMode = AutoSizeMode.Dynamic;
-			_shipsBox.AutoSize.DesiredSizeProvider = new DesiredSizeMultiProvider(DesiredSizeMultiOperation.IgnoreNull,
+			_shipsBox.AutoSize.DesiredSizeProvider = new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Add,
 				_shipsBox.NineSlice, _shipsBox.DockedChildren, _shipsBoxDesiredSizeProvider);
 			AddChild(_shipsBox);
 

@@ -8,6 +8,7 @@ using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Buffs;
+using Garvetix.Ships.Parts.Ftl;
 using Garvetix.Simulation.Overlays;
 using Halfling;
 using Halfling.Collections;
@@ -465,6 +466,124 @@ namespace Garvetix.Game.SelectionStates
 				}
 			return null;
 		}
+
+		/// <summary>
+		/// Rebuilds the preview for the selected ship: the parts and doors the subclass places under
+		/// the cursor, their mirrored copies, the update that adds them (taking away what they
+		/// replace), and the crew paths, buff areas and FTL drives shown with them. False when no
+		/// ship this state may edit is selected.
+		/// </summary>
+		bool Refresh(out Ship ship, bool force, out string cursorText)
+		{
+			cursorText = null;
+			ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+			if (ship == null || !CanEdit(ship)) return false;
+
+			_unmirroredParts ??= TempHashSet<(PartInfo PartInfo, PartMetadata Metadata)>.Alloc();
+			_unmirroredDoors ??= TempHashSet<DoorInfo>.Alloc();
+			_parts ??= TempDictionary<PartInfo, PartMetadata>.Alloc();
+			_doors ??= TempHashSet<DoorInfo>.Alloc();
+			_bounds ??= TempList<IntRect>.Alloc();
+			_suiPartsByCell ??= TempDictionary<IntVector2, PartInfo>.Alloc();
+			_pendingFtlDrives ??= TempList<PendingFtlDrive>.Alloc();
+			_extraCursorText ??= new StringBuilder();
+
+			MirrorAxis mirror = ship.Metadata.BuildMirrorEnabled ? ship.Metadata.BuildMirrorAxis : default;
+			bool noAutoDoors = Inputs.Design.NoAutoDoors;
+			// A newly selected state, a changed mirror or the no-auto-doors key rebuild even when
+			// the cursor has not moved.
+			force |= _forceRefresh || mirror != _prevMirror || noAutoDoors != _prevNoAutoDoors;
+			_forceRefresh = false;
+			_prevMirror = mirror;
+			_prevNoAutoDoors = noAutoDoors;
+
+			Vector2 shipMouseLoc = ship.TransformPointFromWorld(Sim.WorldMouseLoc);
+			_valid = UpdateAddedParts(ship, shipMouseLoc, _unmirroredParts, _unmirroredDoors, force, out cursorText);
+
+			_parts.Clear();
+			_doors.Clear();
+			_bounds.Clear();
+			if (_unmirroredParts.Count > 0 || _unmirroredDoors.Count > 0)
+			{
+				IntRect unmirroredBounds = IntRect.BoundRects(_unmirroredParts.Select(p => p.PartInfo.Rect)
+					.Concat(_unmirroredDoors.Select(d => new IntRect(d.Location.Cell, IntVector2.One))));
+				// The originals' bounds go first, so a mirrored copy overlapping them is dropped.
+				_bounds.Add(unmirroredBounds);
+				if (mirror != 0)
+					MirrorParts(ship, _unmirroredParts, _unmirroredDoors, unmirroredBounds, _parts, _doors, _bounds, mirror);
+				foreach ((PartInfo pi, PartMetadata pm) in _unmirroredParts)
+					_parts[pi] = pm;
+				_doors.UnionWith(_unmirroredDoors);
+			}
+			else
+				_valid = false;
+
+			_sui?.Release();
+			_sui = ShipUpdateInfo.Alloc(ship);
+			_invalidReasons = InvalidReasons.None;
+			bool performChecks = !IsEditingBlueprints;
+			// A part picked up to be moved (and its mirror images) leaves in the same update.
+			if (GrabbedPartLoc is { } grabbedLoc && ship.BlueprintParts[grabbedLoc, PartRectType.Normal] is { } grabbed)
+				_sui.TryRemoveBlueprintPart(grabbed, performChecks, out _, includeMirrored: mirror != 0);
+			bool allowOverwrite = Settings.BuildAllowOverwrite || ForceAllowOverwrite();
+			bool autoDoors = Settings.BuildAutoDoors != noAutoDoors;
+			foreach (PartInfo pi in _parts.Keys)
+			{
+				if (!_sui.TryAddBlueprintPart(pi.Rules, pi.Location, pi.Rotation, performChecks, allowOverwrite, autoDoors, Settings.AutoHireCrew, out InvalidReasons reasons))
+				{
+					_valid = false;
+					_invalidReasons |= reasons;
+				}
+			}
+			foreach (DoorInfo di in _doors)
+			{
+				if (_sui.GetCurrentBlueprintDoorAtLocation(di.Location) != null) continue;
+				_sui.BlueprintDoorsToAdd.Add(di);
+				if (performChecks)
+					_sui.DoorsToAdd.Add(di);
+			}
+			_suiPartsByCell.Clear();
+			foreach (PartInfo pi in _sui.BlueprintPartsToAdd)
+				foreach (IntVector2 cell in pi.Rect.GetCells())
+					_suiPartsByCell[cell] = pi;
+
+			// FTL drives the preview would add, for the jump efficiency shown while placing.
+			_pendingFtlDrives.Clear();
+			foreach (PartInfo pi in _parts.Keys)
+				foreach (FtlDriveRules ftl in pi.Rules.Components.OfType<FtlDriveRules>())
+					_pendingFtlDrives.Add(new PendingFtlDrive { Rules = ftl, Location = pi.Rules.TransformPointToShip(ftl.GetTotalLocation(pi.Rules), pi.Location, pi.Rotation), PartRect = pi.Rect });
+
+			_buffProviders = null;
+			if (ShowBuffs())
+				foreach (PartInfo pi in _parts.Keys)
+					foreach (BasePartBuffProviderRules rules in pi.Rules.Components.OfType<BasePartBuffProviderRules>())
+						(_buffProviders ??= new()).Add((pi, rules));
+
+			// Crew and ammo access of each new part; a part nobody can reach is reported under
+			// the cursor.
+			_crewPaths = null;
+			_extraCursorText.Clear();
+			if (_valid && ShowCrewPaths() && !SuppressExpensiveAlgorithms())
+			{
+				Ship s = ship;
+				_crewPaths = new();
+				foreach (PartInfo pi in _parts.Keys)
+				{
+					var paths = new List<(List<IntVector2> Path, CappedLine Line)>();
+					GetCrewPathInfo(ship, pi, paths, _extraCursorText, (part, id) => GetToggleMode(s, part, id), _sui);
+					_crewPaths.Add(pi, paths);
+				}
+				if (_extraCursorText.Length > 0)
+					cursorText = string.IsNullOrEmpty(cursorText) ? _extraCursorText.ToString() : cursorText + "\n" + _extraCursorText;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// The cell of a part that was picked up to be moved; placing takes it off the ship in the
+		/// same update.
+		/// </summary>
+		protected virtual IntVector2? GrabbedPartLoc => null;
 
 		protected virtual bool CanEdit(Ship ship) => true;
 		protected virtual bool ForceAllowOverwrite() => false;

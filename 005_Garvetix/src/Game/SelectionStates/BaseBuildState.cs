@@ -175,6 +175,26 @@ namespace Garvetix.Game.SelectionStates {
 			App.Graphics.Draw(new Quad(rect, this.Rules.ProhibitedZoneSprite));
 		}
 
+		/// <summary>
+		/// Marks the cells a part of <paramref name="rules"/> at this place forbids other parts in.
+		/// </summary>
+		protected void DrawProhibitedZones(PartRules rules, IntVector2 loc, int rot) {
+			foreach (IntVector2 cell in rules.GetProhibitedCells(loc, rot))
+				DrawProhibitedCell(cell);
+		}
+
+		/// <summary>
+		/// Draws each crew path (ship cells, in ship space) with its line type.
+		/// </summary>
+		protected void DrawCrewPaths(List<(List<IntVector2> Path, CappedLine Line)> paths) {
+			foreach ((List<IntVector2> path, CappedLine line) in paths) {
+				if (path.Count < 2)
+					continue;
+				Sim.BuildCrewPathPlotter.Begin(path);
+				RenderCrewPath(line);
+			}
+		}
+
 		private Time _lastSoundPlayTime = Time.MinValue;
 
 		protected void DrawRemovePartXRect(Rect rect) {

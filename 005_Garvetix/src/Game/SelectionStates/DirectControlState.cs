@@ -411,6 +411,65 @@ namespace Garvetix.Game.SelectionStates {
             Game.NetManager.EnqueueInput(mpInput);
         }
 
+        /// <summary>
+        /// Each tick, sends the selected ship a direct control order from the held keys, the
+        /// cursor and the target; nothing is sent while the order already standing says the same.
+        /// </summary>
+        private void OnFixedUpdate(object sender, FixedUpdateEventArgs e) {
+            Ship ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+            if(ship == null || !ship.Commands.CanExecuteCommandsFromLocalPlayer) return;
+
+            Vector2 worldMouseLoc = Sim.WorldMouseLoc;
+            Ship shipTarget = GetShipTarget(ship, worldMouseLoc);
+            IntVector2? aimAssistLoc = GetAimAssistTarget(shipTarget, worldMouseLoc)?.Location;
+            DirectControlFlags flags = GetFlags();
+            Direction? desiredRot = GetDesiredRotation(ship, worldMouseLoc);
+            // Weapons aim at the cursor, held in the ship's own space so the aim turns with it.
+            Vector2? aimAt = Settings.DirectControlEnableWeapons ? ship.TransformPointFromWorld(worldMouseLoc) : null;
+            int fireFlags = GetFireWeaponsFlags();
+            HashSet<IntVector2> fireOnly = GetFireOnlyWeapons(ship);
+
+            var prev = ship.Commands.CurDisplayedCommand as DirectControlCommand;
+            // GetFireOnlyWeapons hands back the standing order's own set when it is unchanged.
+            if(prev != null && prev.Flags == flags && prev.DesiredRotation == desiredRot && prev.AimWeaponsAtShipLoc == aimAt
+               && prev.FireWeaponsFlags == fireFlags && ReferenceEquals(prev.FireOnlyWeapons, fireOnly)
+               && prev.ShipTarget == shipTarget && prev.AimAssistTargetLoc == aimAssistLoc)
+                return;
+
+            var cmd = new DirectControlCommand(ship, Game.AllocLocalCommandID(), flags, desiredRot, aimAt, fireFlags, fireOnly, shipTarget, aimAssistLoc);
+            cmd.PlayerTimeGiven = App.Clock.Time;
+            if(prev != null)
+                Game.NetManager.EnqueueInput(new MPReplaceCommandInput(prev, cmd, false));
+            else
+                Game.NetManager.EnqueueInput(new MPEnqueueCommandsInput(cmd));
+        }
+
+        /// <summary>
+        /// Keeps the camera on a point that leads the controlled ship toward the cursor, as a
+        /// fraction of the cursor's distance from the screen centre; the cursor is followed with
+        /// some lag so the view does not jump with every flick of the mouse.
+        /// </summary>
+        private void OnUpdateCamera(object sender, InputEventArgs e) {
+            Ship ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+            if(ship == null) {
+                _prevShip = null;
+                return;
+            }
+            CameraRules rules = GameApp.Rules.Simulation.Camera;
+            _smoothedScreenMouseLoc = Vector2.Lerp(_smoothedScreenMouseLoc, (Vector2)App.Mouse.Location, 1 - rules.DirectControlSmoothStrength);
+            Vector2 screenOffset = _smoothedScreenMouseLoc - Sim.Viewport.ScreenRect.Center;
+            Vector2 worldOffset = Sim.Viewport.TransformScreenOffsetToWorld(screenOffset) * rules.DirectControlOffsetFactor;
+
+            if(_focus == null || ship != _prevShip) {
+                _focus = new FocusNode(this, ship);
+                _prevShip = ship;
+            }
+            _focus.WorldLocation = ship.WorldCenter + worldOffset;
+            _focus.WorldRotation = ship.WorldRotation;
+            if(!Sim.Camera.ViewController.IsFocusedOn(_focus, true))
+                Sim.Camera.ViewController.FocusOn(_focus, false, false, false, true, false, false, false, false);
+        }
+
         //Event Method
         private static void OnHandleHotkeys(object sender, InputEventArgs inputEventArgs) {
             if(Inputs.Game.DirectControlToggleWeapons.WasPressed)

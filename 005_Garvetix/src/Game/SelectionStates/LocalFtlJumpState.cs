@@ -198,7 +198,7 @@ internal class LocalFtlJumpState : BaseSelectionState
         {
             // Each ship gets its own locally allocated command ID and targets the destination
             // object, not the raw position.
-            FtlLocalJumpCommand Com = new FtlLocalJumpCommand(jumpingShip, jumpingShip.Commands.AllocLocalCommandID(), destID, fromStasis: false);
+            FtlLocalJumpCommand Com = new FtlLocalJumpCommand(jumpingShip, jumpingShip.Commands.AllocLocalCommandID(), destID);
             base.Game.NetManager.EnqueueInput(new MPInputs.MPEnqueueCommandsInput(Com));
         }
         base.Game.Gui.StateSelectionManager.ClearSelected();

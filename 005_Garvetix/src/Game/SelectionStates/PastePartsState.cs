@@ -140,6 +140,69 @@ internal partial class PastePartsState : BaseAddPartsState
 	}
 
 	/// <summary>
+	/// Turns every part and door about the centre of the group, so the pasted set keeps its layout.
+	/// </summary>
+	private void Rotate(int rotations)
+	{
+		IntRect bounds = GetBounds();
+		IntVector2 center = bounds.IntCenter;
+		for (int i = 0; i < _parts.Count; i++)
+		{
+			var (info, metadata) = _parts[i];
+			PartInfo rotated = info.RotateAround(center, rotations);
+			// Parts that cannot rotate themselves carry the turn in their metadata instead.
+			if (!info.Rules.IsRotateable)
+			{
+				metadata.Rotate(rotations, info, rotated, info.Rules.ShipRules, bounds);
+			}
+			_parts[i] = (rotated, metadata);
+		}
+		for (int i = 0; i < _doors.Count; i++)
+		{
+			DoorInfo door = _doors[i];
+			door.Location = door.Location.RotateAround(center, rotations);
+			_doors[i] = door;
+		}
+		_updated = true;
+		_bounds = null;
+	}
+
+	/// <summary>
+	/// Moves the group so its bounds are centred on the cursor (plus the offset it was grabbed
+	/// with); the sets are rebuilt only when that moves it, or after a turn or flip.
+	/// </summary>
+	protected override bool UpdateAddedParts(Ship ship, Vector2 shipMouseLoc, HashSet<(PartInfo Part, PartMetadata Metadata)> parts, HashSet<DoorInfo> doors, bool force, out string cursorText)
+	{
+		cursorText = null;
+		if (_parts.Count == 0)
+		{
+			return false;
+		}
+		IntRect bounds = GetBounds();
+		Vector2 loc = shipMouseLoc + _mouseLocOffset - (Vector2)bounds.Size / 2f;
+		IntVector2 offset = new IntVector2((int)Mathx.Round(loc.X), (int)Mathx.Round(loc.Y)) - bounds.Location;
+		if (!force && !_updated && offset == _prevOffset)
+		{
+			return true;
+		}
+		_updated = false;
+		_prevOffset = offset;
+		parts.Clear();
+		doors.Clear();
+		foreach (var (info, metadata) in _parts)
+		{
+			parts.Add((new PartInfo(info.Rules, info.Location + offset, info.Rotation), metadata));
+		}
+		foreach (DoorInfo door in _doors)
+		{
+			DoorInfo moved = door;
+			moved.Location = new DoorLocation(moved.Location.Cell + offset, moved.Location.Orientation);
+			doors.Add(moved);
+		}
+		return true;
+	}
+
+	/// <summary>
 	/// Mirrors parts, their metadata and doors across one shared range so the pasted group flips in
 	/// place.
 	/// </summary>

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Garvetix.Game.Gui.Brushes;
 using Garvetix.Ships;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Buffs;
 using Garvetix.Simulation.Overlays;
 using Halfling;
 using Halfling.Geometry;
@@ -290,6 +292,68 @@ internal class RemovePartState(
                 this._removingParts = false;
                 this._isPressed = false;
             }
+        }
+    }
+
+    /// <summary>
+    /// Collects the blueprint parts on the brush's tiles, with their mirrored copies. In drag mode
+    /// the shape runs from the press tile (or, in append mode, the end of the last shape) to the
+    /// cursor tile. A single hovered part also gets its crew paths, with their text added to
+    /// <paramref name="cursorText"/> when that is non-null; <paramref name="buffOrDebuffRemoved"/>
+    /// tells whether a part that gives buffs would go.
+    /// </summary>
+    private void GetPartsToRemove(
+        Ship ship,
+        HashSet<BlueprintPart> parts,
+        out Vector2 worldCenter,
+        out bool buffOrDebuffRemoved,
+        StringBuilder? cursorText = null )
+    {
+        var brush = this._buildModeProvider.Brush;
+        var curLoc = Ship.GetCellFromShipLoc( ship.TransformPointFromWorld( this.Sim.WorldMouseLoc ) + brush.CursorOffset );
+        if ( Garvetix.Input.Inputs.Game.UseTool.WasPressed || !this._isPressed )
+            this._startLoc = Garvetix.Input.Inputs.Design.AppendShapeMode && this._appendStartLoc.HasValue ? this._appendStartLoc.Value : curLoc;
+        if ( Garvetix.Input.Inputs.Game.UseTool.WasReleased )
+            this._appendStartLoc = curLoc;
+
+        using ( var tiles = TempList<IntVector2>.Alloc() )
+        {
+            brush.GetTiles( brush.UseDragMode ? this._startLoc : curLoc, curLoc, tiles, ship, this, cursorText );
+            foreach ( var tile in tiles )
+            {
+                if ( ship.BlueprintParts[ tile, PartRectType.Normal ] is not { } part || !parts.Add( part ) )
+                    continue;
+                foreach ( var mirrored in GetMirroredParts( part ) )
+                    parts.Add( mirrored );
+            }
+        }
+
+        worldCenter = this.Sim.WorldMouseLoc;
+        buffOrDebuffRemoved = false;
+        IntRect? bounds = null;
+        foreach ( var part in parts )
+        {
+            bounds = bounds is { } b ? IntRect.BoundRects( b, part.Rect ) : part.Rect;
+            buffOrDebuffRemoved |= part.Rules.Components.OfType<BasePartBuffProviderRules>().Any();
+        }
+        if ( bounds is { } r )
+            worldCenter = ship.TransformPointToWorld( ( (Rect)r ).Center );
+
+        // Crew paths are worked out again only when the hovered part changes.
+        var hoverPart = parts.Count == 1 ? parts.First() : null;
+        if ( hoverPart != this._lastHoverPart )
+        {
+            this._crewPaths.Clear();
+            this._extraCursorText.Clear();
+            if ( hoverPart != null )
+                GetCrewPathInfo( ship, hoverPart, this._crewPaths, this._extraCursorText, ( p, id ) => GetToggleMode( ship, p, id ) );
+            this._lastHoverPart = hoverPart;
+        }
+        if ( cursorText != null && this._extraCursorText.Length > 0 )
+        {
+            if ( cursorText.Length > 0 )
+                cursorText.AppendLine();
+            cursorText.Append( this._extraCursorText );
         }
     }
 

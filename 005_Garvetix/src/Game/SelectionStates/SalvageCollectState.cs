@@ -314,7 +314,7 @@ namespace Garvetix.Game.SelectionStates {
 			// dragging from where the cursor was.
 			if (!this.Game.Gui.Reacted && _canSelect) {
 				Vector2 corner1 = Sim.Camera.ViewController.FRMouseLoc;
-				_frSelectionRect = new RotRect(ref corner1, ref Vector2.Zero, Sim.Camera.ViewController.FRRotation);
+				_frSelectionRect = new RotRect(ref corner1, Vector2.Zero, Sim.Camera.ViewController.FRRotation);
 			} else {
 				_frSelectionRect = null;
 			}
@@ -502,15 +502,12 @@ namespace Garvetix.Game.SelectionStates {
 										// repeated passes don't double-fill the same storage.
 										int remainingCapacity = ship.Resources.GetRemainingCapacity(
 											rrid,
-											includeReserved: true,
+											includeUntypedStorages: true,
 											includeStored: true,
-											includeIncomplete: true,
-											includeInSystemPipes: false,
-											allowOverloading: true,
-											includeDrained: false,
-											includeAntimatter: true,
-											shipNuggetAssignments: shipResourceCapacities,
-											mpValueType: MPValueType.Displayed
+											includeAnticipatedDeliveries: true,
+											includeAnticipatedPickups: true,
+											plannedDelivery: shipResourceCapacities,
+											valueType: MPValueType.Displayed
 										);
 										for (int i = 0; i < rrNuggets.Count; i++) {
 											var n = rrNuggets[i];

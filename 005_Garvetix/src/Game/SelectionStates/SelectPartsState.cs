@@ -650,7 +650,7 @@ namespace Garvetix.Game.SelectionStates
 
 				using (var tentativeParts = TempList<IntVector2>.Alloc())
 				{
-					_fillBrush.GetTiles(tile, tile, tentativeParts, ship, this);
+					_fillBrush.GetTiles(tile, tile, tentativeParts, ship, this, null);
 
 					for (int i = 0; i < tentativeParts.Count; i++)
 					{

@@ -49,7 +49,7 @@ namespace Garvetix.Generators.Ships
             public void ExecuteCommand(GeneratorCommand.RemovePart cmd)
             {
                 var part = _ship.BlueprintParts[cmd.PartLoc, PartRectType.Normal];
-                _ship.BlueprintParts.RemoveBlueprintPart(part, true);
+                _ship.BlueprintParts.RemoveBlueprintPart(part);
                 _ship.MatchPhysicalToBlueprints(true);
             }
 

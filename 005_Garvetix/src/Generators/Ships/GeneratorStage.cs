@@ -85,6 +85,22 @@ namespace Garvetix.Generators.Ships
 		}
 
 		/// <summary>
+		/// Like the other overload, for stages that pick a flip too; parts never flip (see
+		/// <see cref="CommonBasePart.FlipX"/>), so <paramref name="flipX"/> changes nothing.
+		/// </summary>
+		protected GeneratorCommand.AddPart AddPart(
+			PartRules part,
+			IntVector2 loc,
+			int rot,
+			bool flipX,
+			bool noError,
+			bool replaceExisting,
+			bool autoDoors)
+		{
+			return AddPart(part, loc, rot, noError, replaceExisting, autoDoors);
+		}
+
+		/// <summary>
 		/// Traces the border of a rectangle whose interior is innerWidth by innerHeight parts,
 		/// stepping by the rotated part size, e.g. a 1 by 1 interior yields a 3 by 3 ring of 8
 		/// parts.

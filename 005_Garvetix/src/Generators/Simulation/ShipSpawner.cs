@@ -432,8 +432,9 @@ namespace Garvetix.Generators.Simulation;
                 }
                 else {
                     var shipFile = GameApp.Rules.BuiltinShips[shipID].File;
-                    var loadedShip = shipFile.LoadFullShip(allegiance, false, false, SpawnCrew, InitToMax, false,
-                        projectedID, default(ObjectID));
+                    var loadedShip = shipFile.LoadFullShip(allegiance, SpawnCrew, projectedID);
+                    if (InitToMax)
+                        loadedShip.InitializeToMax(physical: true, resources: false);
                     if (name != null)
                         loadedShip.Metadata.PlainShipName = name;
                     loadedShip.WorldRotation = sim.Rand.Direction();
@@ -460,8 +461,8 @@ namespace Garvetix.Generators.Simulation;
                         loadedShip.AI = new ShipAI(GameApp.Rules.ShipAIs[type.Value], parameters);
                     }
                     
-                    sim.Ships.Add(loadedShip, removeSpawnedEffect: false, playSound: true);
-                    sim.Mode.OnShipSpawned(loadedShip, silent: true);
+                    sim.Ships.Add(loadedShip);
+                    sim.Mode.OnShipSpawned(loadedShip, isInitSpawn: true);
                     // Fame is only recorded in career mode, and only when it is positive.
                     if (fame > 0) {
                         (sim.Mode as CareerSimModeManager)?.SetShipFameInfo(loadedShip, fame, maxFame);

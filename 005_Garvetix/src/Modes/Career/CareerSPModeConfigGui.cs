@@ -241,9 +241,7 @@ namespace Garvetix.Modes.Career {
             // The previous ship's texture is disposed before the new one is loaded, so browsing
             // ships does not keep every picture in memory.
             _shipImage.Sprite.Texture?.Dispose();
-            var shipTexture = GameApp.Graphics.Textures.Load(shipFile.FilePath, 1, null, null, null,
-                CompressionFormat.None,
-                TextureSampleMode.Smooth, null, null, null, null, false);
+            var shipTexture = GameApp.Graphics.Textures.Load(shipFile.FilePath, TextureSampleMode.Smooth, mipLevels: 1, useExisting: false);
             _shipImage.Sprite.CopySpriteFrom(shipTexture);
             // Loading the texture from disk can take a noticeable time, so this frame's elapsed
             // time is reset to keep the stall out of frame timing.

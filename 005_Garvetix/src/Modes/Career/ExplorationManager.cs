@@ -235,6 +235,34 @@ partial class ExplorationManager : CareerSimComponent, IGenericContentDeserializ
     return _exploredSectors[textureX, textureY];
   }
 
+  /// <summary>
+  /// Whether any part of <paramref name="circle"/> is explored: it touches an explored sector, or
+  /// reaches outside the grid.
+  /// </summary>
+  public bool IsExplored(Circle circle)
+  {
+    if (GameMode.DisableExploration.Confirmed)
+      return true;
+
+    int x0 = (int)Mathx.Floor((circle.Center.X - circle.Radius) / _sectorSize);
+    int x1 = (int)Mathx.Floor((circle.Center.X + circle.Radius) / _sectorSize);
+    int y0 = (int)Mathx.Floor((circle.Center.Y - circle.Radius) / _sectorSize);
+    int y1 = (int)Mathx.Floor((circle.Center.Y + circle.Radius) / _sectorSize);
+    for (int x = x0; x <= x1; x++)
+    {
+      for (int y = y0; y <= y1; y++)
+      {
+        var sectorRect = new Rect(x * _sectorSize, y * _sectorSize, _sectorSize, _sectorSize);
+        if (!circle.IntersectsWith(in sectorRect))
+          continue;
+        if (x < _minSector || x > _maxSector || y < _minSector || y > _maxSector
+          || _exploredSectors[x - _minSector, y - _minSector])
+          return true;
+      }
+    }
+    return false;
+  }
+
   #region  IGenericContentDeserializable Members
   void IGenericContentDeserializable.ReadContentFrom(GenericSerialReader reader, ProgressTracker progressTracker, System.Reflection.MemberInfo member)
   {

@@ -242,6 +242,29 @@ namespace Garvetix.Modes.Career
 				SwitchToSearching(wantedByFaction.ID, lastKnownLoc);
 		}
 
+		/// <summary>
+		/// The faction's searchers have looked at <paramref name="lastKnownLoc"/> and found nobody:
+		/// the wanted entry last known nearest that spot widens into a search area around it.
+		/// </summary>
+		public void SwitchToSearching(ID<FactionRules> wantedBy, Vector2 lastKnownLoc)
+		{
+			if (!_wantedShips.TryGetValue(wantedBy, out var shipsWantedBy))
+				return;
+			WantedInfo? closest = null;
+			float minDistSqrd = float.MaxValue;
+			foreach (var info in shipsWantedBy)
+			{
+				float thisDistSqrd = info.LastKnownLocation.DistanceSquaredTo(lastKnownLoc);
+				if (thisDistSqrd < minDistSqrd)
+				{
+					closest = info;
+					minDistSqrd = thisDistSqrd;
+				}
+			}
+			if (closest != null)
+				closest.IsSearching = true;
+		}
+
 		protected override void FixedUpdate(Halfling.Timing.FixedUpdater fixedUpdater, Halfling.Scene2D.SceneRoot root)
 		{
 			if (_wantedShips.Count > 0)
@@ -391,9 +414,9 @@ namespace Garvetix.Modes.Career
 			FastRand rand = Rand;
 			BuiltinShipRules? shipRules = allShips.GetRandomMatchingShip(
 				rand,
-				spawnTags: new[] {faction},
-				shipTier: GameMode.GetCurrentFameTitle().WantedPoliceTier,
-				required: Rules.Wanted.PoliceShipTags);
+				factions: new[] {faction},
+				tier: new Range<int>(GameMode.GetCurrentFameTitle().WantedPoliceTier),
+				tags: Rules.Wanted.PoliceShipTags);
 
 			// With no matching ship in the rules, the fixed update throws instead of looping
 			// forever below the cap.

@@ -7,6 +7,7 @@ using Garvetix.GalaxyMap;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;
+using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Gui;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
@@ -39,27 +40,6 @@ namespace Garvetix.Modes.Pvp {
         /// </summary>
         const float NEXT_GAME_SECONDS = 11;
 
-
-        [ReflectiveSerialization(Explicit = true)]
-        [SerialDerivedType(TypeName = "Forfeit")]
-        public class MPForfeitInput: MPInput {
-            public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
-            {
-                // This runs in the deterministic input stream on every machine. The check is
-                // repeated here because a forfeit queued before an earlier defeat or forfeit would
-                // otherwise be applied twice.
-                PvpGameModeManager mm = (PvpGameModeManager)game.Mode;
-                if (force || mm.CanForfeit(playerIndex)) {
-                    PvpSimModeManager sim = (PvpSimModeManager)game.Sim.Mode;
-
-                    // The simulation is told first, then the game-mode side records the forfeit.
-                    // CanForfeit was read before either change.
-                    sim.OnPlayerForfeited(playerIndex);
-
-                    mm.OnPlayerForfeited(playerIndex);
-                }
-            }
-        }
 
         protected abstract PvpModeRules GetPvpModeRules();
         protected abstract string GetKeyStringGroup();

@@ -313,14 +313,15 @@ namespace Garvetix.Modes.Pvp
 					Strings.KeyString(keyStringGroup + "/ShrinkingPerimeterTip"), true, "ShrinkingPerimeter", null, 880, true, false, null,
 					() => _timeLimit.Value.Seconds > 0, true);
 			}
-			if ((features & Features.AsteroidDensity) != 0)
+			// The lists are optional in the rules: modes asking for All without them offer no such choice.
+			if ((features & Features.AsteroidDensity) != 0 && Rules.AsteroidDensities != null)
 			{
 				_asteroidDensity = CreateSyncedDropList(
 					Strings.KeyString(keyStringGroup + "/AsteroidDensity"), Strings.KeyString(keyStringGroup + "/AsteroidDensityTip"),
 					Rules.AsteroidDensities, Rules.AsteroidDensities.First(ad => ad.IsDefault), ad => ad.NameKey, "AsteroidDensity",
 					null, null, 830, true, false, null, null, true);
 			}
-			if ((features & Features.NebulasType) != 0)
+			if ((features & Features.NebulasType) != 0 && Rules.NebulasTypes != null)
 			{
 				_nebulasType = CreateSyncedDropList(
 					Strings.KeyString(keyStringGroup + "/NebulasType"), Strings.KeyString(keyStringGroup + "/NebulasTypeTip"),

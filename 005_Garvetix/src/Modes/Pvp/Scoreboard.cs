@@ -150,7 +150,10 @@ class Scoreboard : LayoutBox
 		internal void UpdateCell(Label valueLabel, float value, bool isTeamRow, MessengerID playerID)
 		{
 			var cell = (LayoutBox)valueLabel.UserData!;
-			cell.SelfActive = ShowColumn?.Invoke(isTeamRow) ?? true;
+			// A refused cell keeps its place in the row, only its content is hidden.
+			bool show = ShowColumn?.Invoke(isTeamRow) ?? true;
+			foreach (Widget content in cell.Children)
+				content.SelfActive = show;
 			if (GetShipTexture != null)
 			{
 				if (!isTeamRow)

@@ -1,6 +1,7 @@
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Doors;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Repairs;
 using Halfling.Geometry;
 using Halfling.Pooling;
 using System;
@@ -53,6 +54,11 @@ namespace Garvetix.Ships.Blueprints {
 			}
 		}
 		public Part MatchingPhysicalPart { get; private set; } // Lets us know whether this part is currently built
+		/// <summary>
+		/// The destroyed part of the same rules in this part's place (its wreck), if the ship has
+		/// one.
+		/// </summary>
+		public DestroyedPart MatchingDestroyedPart => Ship?.DestroyedParts.GetExactPart(Rules, Location, Rotation);
 		/// <summary>
 		/// Null until the first buff arrives; the read-only view wraps the same dictionary, so
 		/// later changes show through it.

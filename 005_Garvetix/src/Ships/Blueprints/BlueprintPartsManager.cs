@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Data;
+using Garvetix.Game;
 using Garvetix.Ships.Blueprints.Buffs;
+using Garvetix.Ships.Blueprints.Stats;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts;
 using Halfling.Collections;
@@ -155,6 +157,35 @@ namespace Garvetix.Ships.Blueprints
 		{
 			if (part == null) throw new ArgumentNullException(nameof(part));
 			return GetExactPart(part.Rules, part.Location, part.Rotation);
+		}
+
+		/// <summary>
+		/// The totals a stat bar of <paramref name="rules"/> shows for the planned parts: the
+		/// first value of each part's recommended stat summed as the ideal, and of its provided
+		/// stat as the provided amount (a part that names the stat neither in its own stats nor
+		/// through the stat's built-in default adds nothing).
+		/// </summary>
+		public UIStatTotals GetStatTotals(StatBarRules rules)
+		{
+			if (rules == null) throw new ArgumentNullException(nameof(rules));
+			var totals = new UIStatTotals();
+			foreach (var part in this)
+			{
+				totals.Ideal += GetStatValue(part.Rules, rules.RecommendedStat);
+				totals.Provided += GetStatValue(part.Rules, rules.ProvidedStat);
+			}
+			return totals;
+
+			static float GetStatValue(PartRules partRules, ID<PartStatRules>? statID)
+			{
+				if (statID is not { } id)
+					return 0f;
+				if (partRules.Stats != null && partRules.Stats.TryGetValue(id, out PartStatValues stat)
+					|| GameApp.Rules.Game.GameGui.PartStats.FirstOrDefault(s => s.ID == id) is { } statRules
+						&& statRules.TryGetDefaultBuiltinStatValues(partRules, out stat))
+					return stat != null && stat.Values.Length > 0 ? stat.Values[0] : 0f;
+				return 0f;
+			}
 		}
 
 		public BuffManager<BlueprintPartBuffProvider, BlueprintPart> GetBuffManager(BuffType buffType)

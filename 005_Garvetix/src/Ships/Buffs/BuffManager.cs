@@ -16,6 +16,11 @@ namespace Garvetix.Ships.Buffs
 		private readonly Dictionary<TBuffReceiver, ReceiverInfo> _receivers = new Dictionary<TBuffReceiver, ReceiverInfo>();
 		private readonly Halfling.Geometry.Containers2D.GeoTree<ProviderInfo, Halfling.Geometry.Rect> _providerTree = new Halfling.Geometry.Containers2D.GeoTree<ProviderInfo, Halfling.Geometry.Rect>();
 		private readonly Halfling.Geometry.Containers2D.GeoTree<ReceiverInfo, Halfling.Geometry.Rect> _receiverTree = new Halfling.Geometry.Containers2D.GeoTree<ReceiverInfo, Halfling.Geometry.Rect>();
+		/// <summary>
+		/// Providers that buff every receiver of this manager, wherever it lies (a nebula's buffs
+		/// on the whole ship).
+		/// </summary>
+		private readonly List<SimpleWholeShipBuffProvider> _wholeShipProviders = new List<SimpleWholeShipBuffProvider>();
 
 		/// <summary>
 		/// Creates a new instance of <see cref="BuffManager{TBuffProvider,TBuffReceiver}" />.
@@ -132,6 +137,55 @@ namespace Garvetix.Ships.Buffs
 		}
 
 		/// <summary>
+		/// Adds a provider whose value every receiver of this manager gets, on top of the providers
+		/// in range.
+		/// </summary>
+		public void AddWholeShipBuffProvider(SimpleWholeShipBuffProvider provider)
+		{
+			if (provider == null)
+			{
+				throw new ArgumentNullException(nameof(provider));
+			}
+
+			_wholeShipProviders.Add(provider);
+			provider.BuffValueChanged += OnWholeShipProviderValueChanged;
+			UpdateAllReceiverValues();
+		}
+
+		/// <summary>
+		/// Removes a provider added by <see cref="AddWholeShipBuffProvider"/>.
+		/// </summary>
+		public void RemoveWholeShipBuffProvider(SimpleWholeShipBuffProvider provider)
+		{
+			if (provider == null)
+			{
+				throw new ArgumentNullException(nameof(provider));
+			}
+
+			provider.BuffValueChanged -= OnWholeShipProviderValueChanged;
+			if (_wholeShipProviders.Remove(provider))
+			{
+				UpdateAllReceiverValues();
+			}
+		}
+
+		private void OnWholeShipProviderValueChanged(object sender, EventArgs e) => UpdateAllReceiverValues();
+
+		private void UpdateAllReceiverValues()
+		{
+			// A copy, since the receivers' buff callbacks may add or remove receivers.
+			using (Halfling.Pooling.TempList<ReceiverInfo> _receiverInfos =
+					Halfling.Pooling.TempList<ReceiverInfo>.Alloc(_receivers.Values))
+			{
+				for (int i = 0; i < _receiverInfos.Count; i++)
+				{
+					if (_receivers.ContainsKey(_receiverInfos[i].Receiver))
+						UpdateReceiverValue(_receiverInfos[i]);
+				}
+			}
+		}
+
+		/// <summary>
 		/// Adds a buff receiver to this manager.
 		/// </summary>
 		/// <param name="receiver">The buff receiver to add.</param>
@@ -205,11 +259,11 @@ namespace Garvetix.Ships.Buffs
 				}
 			}
 
-			// Recomputing before removal fires OnBuffRemoved if the receiver had a buff, so it can
-			// clear its state.
+			// Recomputing after leaving the dictionary (which drops the whole-ship providers too)
+			// fires OnBuffRemoved if the receiver had a buff, so it can clear its state.
+			_receivers.Remove(receiver);
 			UpdateReceiverValue(_receiverInfo);
 
-			_receivers.Remove(receiver);
 			_receiverTree.Remove(_receiverInfo.TreeKey);
 		}
 
@@ -436,6 +490,14 @@ namespace Garvetix.Ships.Buffs
 		{
 			List<ProviderInfo> _providers = receiverInfo.Providers;
 			TBuffReceiver _receiver = receiverInfo.Receiver;
+			// Whole-ship providers reach every receiver still in this manager.
+			if (_receivers.ContainsKey(_receiver))
+			{
+				foreach (SimpleWholeShipBuffProvider _wholeShipProvider in _wholeShipProviders)
+				{
+					extraProviderValue = CombineBuffValues(extraProviderValue, _wholeShipProvider.BuffValue);
+				}
+			}
 			return CalculateReceiverValue(_providers, _receiver.PartInfo, extraProviderValue);
 		}
 

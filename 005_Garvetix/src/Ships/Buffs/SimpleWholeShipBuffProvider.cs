@@ -1,9 +1,10 @@
 namespace Garvetix.Ships.Buffs;
 
 /// <summary>
-/// Provides a buff value to the whole ship.
+/// Provides a buff value to the whole ship (see
+/// <see cref="BuffManager{TBuffProvider, TBuffReceiver}.AddWholeShipBuffProvider"/>).
 /// </summary>
-internal class SimpleWholeShipBuffProvider : IBuffProvider
+internal class SimpleWholeShipBuffProvider
 {
 	/// <summary>
 	/// Ships the same value to every receiver it is handed, in any area.
@@ -28,26 +29,5 @@ internal class SimpleWholeShipBuffProvider : IBuffProvider
 	{
 		DebugName = debugName ?? nameof(SimpleWholeShipBuffProvider);
 		BuffValue = buffValue;
-	}
-
-	bool IBuffProvider.ShouldBuff(IBuffReceiver receiver)
-	{
-		return true;
-	}
-
-	float IBuffProvider.GetBuffValue(IBuffReceiver receiver)
-	{
-		return BuffValue;
-	}
-
-	void IBuffProvider.OnBuffReceiverAddedToArea(BuffManager buffManager, IBuffReceiver receiver, int? areaKey)
-	{
-		// Accepts every receiver offered.
-		buffManager.ProvideBuff(this, receiver);
-	}
-
-	void IBuffProvider.OnBuffReceiverRemoved(IBuffReceiver receiver)
-	{
-
 	}
 }

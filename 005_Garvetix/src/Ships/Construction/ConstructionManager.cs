@@ -346,7 +346,7 @@ internal class ConstructionManager : PermanentShipComponent
                 if (Ship.Parts.GetExactPart(addJob.Part, PartRectType.Normal) is null)
                 {
                     if (!Ship.DestroyedParts.HasPartAt(addJob.Part.Rect, PartRectType.Normal))
-                        Ship.DestroyedParts.CreateDestroyedPart(addJob.Part.Rules, addJob.Part.Location, addJob.Part.Rotation, addJob.Part.FlipX);
+                        Ship.DestroyedParts.CreateDestroyedPart(addJob.Part.Rules, addJob.Part.Location, addJob.Part.Rotation);
                 }
             }
         }
@@ -445,7 +445,7 @@ internal class ConstructionManager : PermanentShipComponent
                 existing.OnHit(existing.Health, DamageType.Salvage);
             }
 
-            var temp = Ship.Parts.CreatePart(tempPartRules, p, rotation: 0, isUnderlying: false, flipX: false, Ship.IsHumanPlayerShip, fromBlueprints: true, isUnderConstruction: true);
+            var temp = Ship.Parts.CreatePart(tempPartRules, p, rotation: 0, flipX: false, isUnderlying: false, Ship.IsHumanPlayerShip, fromBlueprints: true, isUnderConstruction: true);
             // Temp tiles that are already queued for construction only need readiness rechecked.
             // All others are queued for removal.
             if (_partAdds.TryGetValue(temp, out var existingQc))
@@ -456,7 +456,7 @@ internal class ConstructionManager : PermanentShipComponent
         // Only the caller that opened the batch closes it, so a nested call does not end an outer
         // batch early.
         if (startedNewBatchUpdate)
-            EndBatchUpdate(part.Rect, tempPartRules.GetProhibitedCells(part.Location, part.Rotation, part.FlipX), part.Rules.ProhibitedBy, tempPartRules.IsUnderlying);
+            EndBatchUpdate(part.Rect, tempPartRules.GetProhibitedCategoryCells(part.Location, part.Rotation), part.Rules.ProhibitedBy, tempPartRules.IsUnderlying);
     }
 
     public bool TrySpawnTempConstructionTiles(PartInfo part)
@@ -648,7 +648,7 @@ internal class ConstructionManager : PermanentShipComponent
                 _partAddsByCell.Add(cell, items = new());
             items.Add(qpc);
         }
-        foreach (var prohibit in qpc.Part.Rules.GetProhibitedCells(qpc.Part.Location, qpc.Part.Rotation, qpc.Part.FlipX))
+        foreach (var prohibit in qpc.Part.Rules.GetProhibitedCategoryCells(qpc.Part.Location, qpc.Part.Rotation))
         {
             if (!_partAddsByProhibited.TryGetValue(prohibit, out var items))
                 _partAddsByProhibited.Add(prohibit, items = new());
@@ -732,7 +732,7 @@ internal class ConstructionManager : PermanentShipComponent
             if (items.Count is 0)
                 _partAddsByCell.Remove(cell);
         }
-        foreach (var p in qpc.Part.Rules.GetProhibitedCells(qpc.Part.Location, qpc.Part.Rotation, qpc.Part.FlipX))
+        foreach (var p in qpc.Part.Rules.GetProhibitedCategoryCells(qpc.Part.Location, qpc.Part.Rotation))
         {
             var items = _partAddsByProhibited[p];
             removedFromOrdered = items.Remove(qpc);
@@ -982,7 +982,7 @@ internal class ConstructionManager : PermanentShipComponent
     {
         _cachedHasHighPriorityParts = null;
         if (!_isDoingBatchUpdate)
-            RefreshPartRect(part.Rect, part.GetProhibitedCells(), part.Rules.ProhibitedBy);
+            RefreshPartRect(part.Rect, part.Rules.GetProhibitedCategoryCells(part.Location, part.Rotation), part.Rules.ProhibitedBy);
     }
 
     /// <summary>
@@ -1060,7 +1060,7 @@ internal class ConstructionManager : PermanentShipComponent
                                     TryRemovePartConstruct(underlying);
 
                                 if (!Ship.DestroyedParts.HasPartAt(existingPi.Rect, PartRectType.Normal))
-                                    Ship.DestroyedParts.CreateDestroyedPart(existingPi.Rules, existingPi.Location, existingPi.Rotation, existingPi.FlipX);
+                                    Ship.DestroyedParts.CreateDestroyedPart(existingPi.Rules, existingPi.Location, existingPi.Rotation);
                             }
                         });
                     }
@@ -1079,7 +1079,7 @@ internal class ConstructionManager : PermanentShipComponent
 
         if (!_isDoingBatchUpdate)
         {
-            RefreshPartRect(part.Rect, part.GetProhibitedCells(), part.Rules.ProhibitedBy);
+            RefreshPartRect(part.Rect, part.Rules.GetProhibitedCategoryCells(part.Location, part.Rotation), part.Rules.ProhibitedBy);
             // Only parts with no underlying part of their own can disconnect an underlying
             // network, so only they trigger that check.
             if (part.Rules.UnderlyingPart == default && part.Rules.UnderlyingPartPerTile == default)

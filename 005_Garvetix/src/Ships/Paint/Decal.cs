@@ -110,6 +110,40 @@ internal struct Decal : IEquatable<Decal>
         return mirror;
     }
 
+    /// <summary>
+    /// The decal mirrored across the NE-SW diagonal <paramref name="centerline"/> (see
+    /// <see cref="Ship.MirrorRectNESW"/>). A diagonal mirror is a vertical flip and a quarter
+    /// turn, so the flip toggles FlipY and the rotation goes to 3 - Rotation; the size swaps with
+    /// the rotation, as the mirrored rect's does.
+    /// </summary>
+    public readonly Decal MirrorNESW(ShipRules shipRules, Range<int> centerline)
+    {
+        if (shipRules == null)
+            throw new ArgumentNullException(nameof(shipRules));
+
+        Decal mirror = this;
+        mirror.Location = Ship.MirrorRectNESW(GetRect(shipRules), centerline).TopLeft;
+        mirror.Rotation = (7 - Rotation) % 4;
+        mirror.FlipY = !FlipY;
+        return mirror;
+    }
+
+    /// <summary>
+    /// Like <see cref="MirrorNESW"/>, across the NW-SE diagonal (see
+    /// <see cref="Ship.MirrorRectNWSE"/>): the rotation goes to 1 - Rotation.
+    /// </summary>
+    public readonly Decal MirrorNWSE(ShipRules shipRules, Range<int> centerline)
+    {
+        if (shipRules == null)
+            throw new ArgumentNullException(nameof(shipRules));
+
+        Decal mirror = this;
+        mirror.Location = Ship.MirrorRectNWSE(GetRect(shipRules), centerline).TopLeft;
+        mirror.Rotation = (5 - Rotation) % 4;
+        mirror.FlipY = !FlipY;
+        return mirror;
+    }
+
     public readonly void FlipAndRotateUVs(ref Quad quad)
     {
         // Flips are applied before rotation, and the two do not commute. Flipping both ways swaps

@@ -258,6 +258,46 @@ namespace Garvetix.Ships.Paint
 				&& (condition == null || condition.Invoke(d.Decal));
 		}
 		/// <summary>
+		/// The decals of this layer that mirror <paramref name="decal"/> under the ship's paint
+		/// mirroring (none while it is off): its images across each enabled axis in turn (X, Y,
+		/// then the diagonals, each also mirroring the images before it), and for each image the
+		/// decal lying at its place, or with <paramref name="exactMirror"/> only a decal exactly
+		/// equal to the image. The decal itself and repeats are left out.
+		/// </summary>
+		public IEnumerable<Decal> GetMirroredDecals(Decal decal, bool exactMirror = false)
+		{
+			var metadata = Ship.Metadata;
+			if(!metadata.PaintMirrorEnabled)
+				yield break;
+
+			var images = new List<Decal> { decal };
+			void MirrorAll(Func<Decal, Decal> mirror)
+			{
+				int count = images.Count;
+				for(int i = 0; i < count; i++)
+					images.Add(mirror(images[i]));
+			}
+			var axis = metadata.PaintMirrorAxis;
+			if((axis & MirrorAxis.Vertical) != 0)
+				MirrorAll(d => d.MirrorX(Ship.Rules, metadata.GetPaintCenterlineX()));
+			if((axis & MirrorAxis.Horizontal) != 0)
+				MirrorAll(d => d.MirrorY(Ship.Rules, metadata.GetPaintCenterlineY()));
+			if((axis & MirrorAxis.DiagonalNESW) != 0)
+				MirrorAll(d => d.MirrorNESW(Ship.Rules, metadata.GetPaintCenterlineNESW()));
+			if((axis & MirrorAxis.DiagonalNWSE) != 0)
+				MirrorAll(d => d.MirrorNWSE(Ship.Rules, metadata.GetPaintCenterlineNWSE()));
+
+			var returned = new HashSet<Decal> { decal };
+			for(int i = 1; i < images.Count; i++)
+			{
+				Decal image = images[i];
+				Decal? found = exactMirror ? (HasExactDecal(image) ? image : null) : this[image.Location];
+				if(found is Decal d && returned.Add(d))
+					yield return d;
+			}
+		}
+
+		/// <summary>
 		/// The first argument becomes X and the second Y. Despite the names, HasDecalAt(rect)
 		/// passes column then row.
 		/// </summary>

@@ -123,6 +123,9 @@ namespace Garvetix.Ships.Parts {
     protected virtual Vector2 GetRulesLocation() => Rules.Location;
     protected virtual Direction GetRulesRotation() => Rules.Rotation;
 
+    public override Vector2 RulesLocation => GetRulesLocation();
+    public override Direction RulesRotation => GetRulesRotation();
+
     protected virtual void OnAttachedLocationChanged(object sender, EventArgs e) => InvalidateLocation();
 
     /// <summary>

@@ -35,5 +35,20 @@ namespace Garvetix.Ships.Parts {
       // An unchained component returns its own rules rotation, with no part transform applied.
       return Rotation;
     }
+
+    /// <summary>
+    /// Walks up the ChainedTo links like <see cref="GetTotalRotation"/>: a chained component sits
+    /// at its location turned with its parent, from its parent's place.
+    /// </summary>
+    public override Vector2 GetTotalLocation(PartRules part) {
+      if (part == null) {
+        throw new ArgumentNullException(nameof(part));
+      }
+      if (ChainedTo.HasValue) {
+        var chainedTo = part.ComponentsByID[ChainedTo.Value];
+        return chainedTo.GetTotalLocation(part) + Location.RotateAroundOrigin((float) chainedTo.GetTotalRotation(part));
+      }
+      return Location;
+    }
   }
 }

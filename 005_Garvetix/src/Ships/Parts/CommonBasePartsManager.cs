@@ -615,7 +615,8 @@ internal abstract partial class CommonBasePartsManager<TPart>
 	/// <typeparam name="T">The shape's type.</typeparam>
 	/// <param name="localShape">The shape to check.</param>
 	/// <param name="found">The result of the query, to be added to the collection.</param>
-	public void FindIntersectsWithLocalShape<T>(T localShape, ICollection<TPart> found) 
+	/// <param name="condition">When given, only the parts it accepts are added.</param>
+	public void FindIntersectsWithLocalShape<T>(T localShape, ICollection<TPart> found, Predicate<TPart>? condition = null) 
 		where T : struct, I2DShape
 	{
 		if (found == null) throw new ArgumentNullException(nameof(found));
@@ -624,7 +625,8 @@ internal abstract partial class CommonBasePartsManager<TPart>
 
 		_partsTree.FindIntersectsWith(localShape, results, uint.MaxValue);
 
-		for (var i = 0; i < results.Count; i++) found.Add(results[i].Object);
+		for (var i = 0; i < results.Count; i++)
+			if (condition == null || condition(results[i].Object)) found.Add(results[i].Object);
 	}
 
 	/// <summary>
@@ -633,8 +635,9 @@ internal abstract partial class CommonBasePartsManager<TPart>
 	/// </summary>
 	/// <param name="localShape">The shape to check.</param>
 	/// <param name="found">The result of the query, to be added to the collection.</param>
+	/// <param name="condition">When given, only the parts it accepts are added.</param>
 	/// <exception cref="ArgumentNullException">If the provided shape is <c>null</c>.</exception>
-	public void FindIntersectsWithLocalShape(I2DShape localShape, ICollection<TPart> found) 
+	public void FindIntersectsWithLocalShape(I2DShape localShape, ICollection<TPart> found, Predicate<TPart>? condition = null) 
 	{
 		if (localShape == null) throw new ArgumentNullException(nameof(localShape));
 		if (found == null) throw new ArgumentNullException(nameof(found));
@@ -643,7 +646,8 @@ internal abstract partial class CommonBasePartsManager<TPart>
 
 		_partsTree.FindIntersectsWith(localShape, results, uint.MaxValue);
 
-		for (var i = 0; i < results.Count; i++) found.Add(results[i].Object);
+		for (var i = 0; i < results.Count; i++)
+			if (condition == null || condition(results[i].Object)) found.Add(results[i].Object);
 	}
 	
 	/// <summary>
@@ -701,11 +705,12 @@ internal abstract partial class CommonBasePartsManager<TPart>
 	/// <typeparam name="T">The shape's type.</typeparam>
 	/// <param name="worldShape">The world spaced shape to check.</param>
 	/// <param name="found">The result of the query, to be added to the collection.</param>
-	public void FindIntersectsWithWorldShape<T>(T worldShape, ICollection<TPart> found) 
+	/// <param name="condition">When given, only the parts it accepts are added.</param>
+	public void FindIntersectsWithWorldShape<T>(T worldShape, ICollection<TPart> found, Predicate<TPart>? condition = null) 
 		where T : struct, I2DShape
 	{
 		var localShape = Ship.TransformShapeFromWorld(worldShape);
-		FindIntersectsWithLocalShape(localShape, found);
+		FindIntersectsWithLocalShape(localShape, found, condition);
 	}
 
 	/// <summary>
@@ -714,13 +719,14 @@ internal abstract partial class CommonBasePartsManager<TPart>
 	/// </summary>
 	/// <param name="worldShape">The world spaced shape to check.</param>
 	/// <param name="found">The result of the query, to be added to the collection.</param>
+	/// <param name="condition">When given, only the parts it accepts are added.</param>
 	/// <exception cref="ArgumentNullException">If the provided shape is <c>null</c>.</exception>
-	public void FindIntersectsWithWorldShape(I2DShape worldShape, ICollection<TPart> found) 
+	public void FindIntersectsWithWorldShape(I2DShape worldShape, ICollection<TPart> found, Predicate<TPart>? condition = null) 
 	{
 		if (worldShape == null) throw new ArgumentNullException(nameof(worldShape));
 
 		var localShape = (I2DShape)Ship.TransformShapeFromWorld(worldShape);
-		FindIntersectsWithLocalShape(localShape, found);
+		FindIntersectsWithLocalShape(localShape, found, condition);
 	}
 
 	/// <summary>

@@ -42,5 +42,24 @@ namespace Garvetix.Ships.Parts
                 }
             }
         }
+
+        /// <summary>
+        /// Mirrors the adjacency bits left to right when <paramref name="flipX"/> (top left swaps
+        /// with top right, left with right, bottom left with bottom right), then rotates them by
+        /// <paramref name="rot"/> quarter turns as <see cref="Rotate"/> does.
+        /// </summary>
+        public static AdjacencyFlags RotateFlip(this AdjacencyFlags flags, int rot, bool flipX)
+        {
+            if (flipX)
+            {
+                var c = (byte)flags;
+                flags = (AdjacencyFlags)(
+                        (c & 0x22) |
+                        ((c & 0x01) << 2) | ((c & 0x04) >> 2) |
+                        ((c & 0x08) << 4) | ((c & 0x80) >> 4) |
+                        ((c & 0x10) << 2) | ((c & 0x40) >> 2));
+            }
+            return flags.Rotate(rot);
+        }
     }
 }

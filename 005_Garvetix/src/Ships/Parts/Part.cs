@@ -240,6 +240,22 @@ internal partial class Part : CommonBasePart,
 
     public bool IsWithinSightOfLocalPlayer => IsWithinSightOfTeam(Game.LocalPlayerState.Team);
 
+    /// <summary>
+    /// Whether the local player may salvage this part: the game mode lets them salvage its ship
+    /// (see <see cref="Modes.SimModeManager.CanSalvage"/>), and it is not their own ship unless
+    /// <paramref name="allowSalvageOwnShip"/>.
+    /// </summary>
+    public bool CanBeSalvagedByLocalPlayer(bool allowSalvageOwnShip)
+    {
+        var ship = Ship;
+        if (ship?.Sim == null || IsDestroyed)
+            return false;
+        int localPlayer = Game.LocalPlayerIndex;
+        if (!allowSalvageOwnShip && ship.Metadata.PlayerIndex == localPlayer)
+            return false;
+        return ship.Sim.Mode.CanSalvage(localPlayer, ship, deterministic: false);
+    }
+
     public bool IsSelected => Sim.PlayerInput.SelectedParts.Contains(this);
 
     public bool IsOnFire => _fireCount > 0;
@@ -261,7 +277,9 @@ internal partial class Part : CommonBasePart,
 
     /// <summary>
     /// Damage of 0 is ignored. Positive damage on a part that is in a sim resets the ship's
-    /// full-refund time. Negative damage heals the part and does not touch the refund time.
+    /// full-refund time, and takes all its health when it breaks when hit
+    /// (<see cref="PartFlags.BreaksWhenHit"/>). Negative damage heals the part and does not touch
+    /// the refund time.
     /// </summary>
     public void OnHit(int damage)
     {
@@ -270,8 +288,22 @@ internal partial class Part : CommonBasePart,
 
         if (damage > 0 && Sim != null)
             Ship!.FullRefundTime = Sim.LogicalTime;
+
+        if (damage > 0 && (Flags & PartFlags.BreaksWhenHit) != 0)
+            damage = Mathx.Max(damage, Health);
         
         Health -= damage;
+    }
+
+    /// <summary>
+    /// As <see cref="OnHit(int)"/>, for damage of <paramref name="damageType"/>: salvage damage
+    /// is also counted in <see cref="SalvageDamage"/> (as much of it as the part's health took).
+    /// </summary>
+    public void OnHit(int damage, ID<DamageType> damageType)
+    {
+        if (damageType == DamageType.Salvage && damage > 0)
+            SalvageDamage += Mathx.Min(damage, Health);
+        OnHit(damage);
     }
 
     /// <summary>
@@ -499,6 +531,28 @@ internal partial class Part : CommonBasePart,
         }
         
         return count;
+    }
+
+    /// <summary>
+    /// Whether this part lies under <paramref name="other"/>: with <paramref name="exactMatch"/>,
+    /// it is one of the parts <paramref name="other"/> lays under itself (same rules, place and
+    /// rotation, see <see cref="PartInfo.GetUnderlyingConstructions"/>); without, it is any
+    /// underlying part (<see cref="PartRules.IsUnderlying"/>) within <paramref name="other"/>'s
+    /// rect.
+    /// </summary>
+    public bool IsUnderlyingOf(PartInfo other, bool exactMatch)
+    {
+        if (exactMatch)
+        {
+            PartInfo self = this;
+            foreach (var underlying in other.GetUnderlyingConstructions())
+            {
+                if (underlying.Equals(self))
+                    return true;
+            }
+            return false;
+        }
+        return Rules.IsUnderlying && other.Rect.Contains(Rect);
     }
 
     #endregion

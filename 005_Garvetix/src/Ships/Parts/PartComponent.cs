@@ -9,6 +9,7 @@ using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Simulation;
+using Garvetix.Simulation.HitEffects;
 using Garvetix.Simulation.MediaEffects;
 using Halfling;
 using Halfling.Geometry;
@@ -45,6 +46,14 @@ namespace Garvetix.Ships.Parts
 		/// Location of this component, in its parent part.
 		/// </summary>
 		public virtual Vector2 Location => ((Rect)Part.Rect).Center;
+		/// <summary>
+		/// Location of this component in its part's rules space.
+		/// </summary>
+		public virtual Vector2 RulesLocation => Part.TransformPointToRules(Location);
+		/// <summary>
+		/// Rotation of this component in its part's rules space.
+		/// </summary>
+		public virtual Direction RulesRotation => Part.TransformRotationToRules(Rotation);
 		/// <summary>
 		/// Location of this component, in world space (including ship and parent part locations).
 		/// </summary>
@@ -139,6 +148,33 @@ namespace Garvetix.Ships.Parts
 					node.SetAnchor(this, locOffset, rotOffset);
 				node.PlayOneShot();
 			});
+		}
+
+		/// <summary>
+		/// Does <paramref name="hitEffects"/> at once (they change the sim) at this component, as
+		/// its physics body places it, scaled by <paramref name="factor"/>: the part and its ship
+		/// are their source, moving with the ship. Null effects, or a component outside a sim, do
+		/// nothing.
+		/// </summary>
+		protected void DoHitEffects(MultiHitEffectRules? hitEffects, float factor)
+		{
+			if (hitEffects == null || Sim == null)
+				return;
+
+			var location = WorldPhysicsLocation;
+			var velocity = (Ship.Physics.Body?.GetLinearVelocityFromWorldPoint(location)).GetValueOrDefault();
+			using (var effectParams = HitEffectParams.Alloc(Sim, location, Part.Buffs))
+			{
+				effectParams.WorldVelocity = velocity;
+				effectParams.FrameOfReference = velocity;
+				effectParams.WorldDirection = WorldPhysicsRotation;
+				effectParams.SourceShip = Ship;
+				effectParams.SourcePart = Part;
+				effectParams.SourceShipRelativePoint = Location;
+				effectParams.CurrentActionSourcePlayer = Sim.CurrentActionSourcePlayer;
+				effectParams.EffectScale = factor;
+				hitEffects.DoEffect(effectParams);
+			}
 		}
 
 		public override string ToString() {

@@ -157,6 +157,14 @@ namespace Garvetix.Ships.Parts
 		}
 
 		/// <summary>
+		/// Where the component sits in the rules space of <paramref name="part"/>: the part's
+		/// center unless overridden (as a placed component sits at its part's center).
+		/// </summary>
+		public virtual Vector2 GetTotalLocation(PartRules part) {
+			return (Vector2)part.Size / 2;
+		}
+
+		/// <summary>
 		/// Does nothing by default. IsBlueprintDrawable reports whether a subclass overrides it.
 		/// </summary>
 		public virtual void DrawBlueprint(PartRules partRules, Vector2 topLeft,
@@ -164,6 +172,16 @@ namespace Garvetix.Ships.Parts
 			Func<IntVector2, PartRectType, PartInfo?>? getPartAt,
 			Func<ID<PartToggleGuiRules>, int> getToggleMode
 		) {
+		}
+
+		/// <summary>
+		/// What the resources this component starts with cost: a cost that holds whatever the
+		/// part's toggles, and an adjustment that depends on their modes (null when none). None by
+		/// default.
+		/// </summary>
+		public virtual void GetStoredResourcesCosts(out int unconditionalCost, out ConditionalResourceCost? conditionalCost) {
+			unconditionalCost = 0;
+			conditionalCost = null;
 		}
 
 		/// <summary>

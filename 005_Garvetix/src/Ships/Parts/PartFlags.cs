@@ -16,6 +16,10 @@ namespace Garvetix.Ships.Parts
 		SpawnUnderlying = 0x10,
 		UnderConstruction = 0x20,
 		NoComponents = 0x40,
-		DontKill = 0x80
+		DontKill = 0x80,
+		/// <summary>
+		/// Any hit destroys the part, whatever its health.
+		/// </summary>
+		BreaksWhenHit = 0x100
 	}
 }

@@ -26,6 +26,32 @@ internal struct PartInfo : IEquatable<PartInfo>, IComparable<PartInfo>
 	public readonly bool FlipX => false;
 	public readonly IntRect PhysicalRect => Rules.GetPhysicalRect(Location, Rotation);
 
+	/// <summary>
+	/// The center of the part's rect, in ship space.
+	/// </summary>
+	public readonly Vector2 LocalCenter => ((Rect)Rect).Center;
+
+	/// <summary>
+	/// The parts to be built under this one before it (see <see cref="PartRules.UnderlyingPart"/>
+	/// and <see cref="PartRules.UnderlyingPartPerTile"/>): one in its place, or one on each tile of
+	/// its physical rect; none when its rules lay nothing under it.
+	/// </summary>
+	public readonly System.Collections.Generic.IEnumerable<PartInfo> GetUnderlyingConstructions()
+	{
+		var result = new System.Collections.Generic.List<PartInfo>();
+		if (Rules.UnderlyingPart != default)
+		{
+			result.Add(new PartInfo(Rules.ShipRules.PartsByID[Rules.UnderlyingPart], Location, Rotation));
+		}
+		else if (Rules.UnderlyingPartPerTile != default)
+		{
+			var tileRules = Rules.ShipRules.PartsByID[Rules.UnderlyingPartPerTile];
+			foreach (IntVector2 tile in PhysicalRect)
+				result.Add(new PartInfo(tileRules, tile, 0));
+		}
+		return result;
+	}
+
 	public PartInfo(PartRules rules, IntVector2 loc, int rot)
 	{
 		if (rules == null)
@@ -114,6 +140,28 @@ internal struct PartInfo : IEquatable<PartInfo>, IComparable<PartInfo>
 		return ignoreRotation ?
 			ship.BlueprintParts.GetExactPart(Rules, Rect, PartRectType.Normal) :
 			ship.BlueprintParts.GetExactPart(Rules, Location, Rotation, PartRectType.Normal);
+	}
+
+	/// <summary>
+	/// The part turned <paramref name="rotations"/> quarter turns (in the sense part rotations
+	/// turn) about the cell corner <paramref name="center"/>: its rect's center moves round, and a
+	/// rotateable part turns with it (one that cannot rotate keeps its rotation).
+	/// </summary>
+	public readonly PartInfo RotateAround(IntVector2 center, int rotations)
+	{
+		var result = this;
+		int turns = ((rotations % 4) + 4) % 4;
+		if (result.Rules.IsRotateable)
+			result.Rotation = (Rotation + turns) % 4;
+		IntRect rect = Rect;
+		// Twice the coordinates, so the rect's center stays whole.
+		int px = rect.Left * 2 + rect.Width - center.X * 2;
+		int py = rect.Top * 2 + rect.Height - center.Y * 2;
+		for (int i = 0; i < turns; i++)
+			(px, py) = (-py, px);
+		IntVector2 size = result.Rules.GetSize(result.Rotation);
+		result.Location = new IntVector2((px + center.X * 2 - size.X) >> 1, (py + center.Y * 2 - size.Y) >> 1);
+		return result;
 	}
 
 	public readonly PartInfo MirrorX(Halfling.Range<int> shipBounds)

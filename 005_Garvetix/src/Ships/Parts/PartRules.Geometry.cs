@@ -48,6 +48,15 @@ namespace Garvetix.Ships.Parts
 		}
 
 		/// <summary>
+		/// As <see cref="GetShipRelativeCell(IntVector2, IntVector2, int)"/>, the cell first
+		/// mirrored across the part's width when the part is flipped.
+		/// </summary>
+		public IntVector2 GetShipRelativeCell(IntVector2 rulesRelativeCell, IntVector2 partLoc, int partRot, bool flipX)
+			=> GetShipRelativeCell(flipX
+				? new IntVector2(Size.X - 1 - rulesRelativeCell.X, rulesRelativeCell.Y)
+				: rulesRelativeCell, partLoc, partRot);
+
+		/// <summary>
 		/// The rules-relative cell of ship cell <paramref name="shipRelativeCell"/>.
 		/// </summary>
 		public IntVector2 GetRulesRelativeCell(IntVector2 shipRelativeCell, IntVector2 partLoc, int partRot)

@@ -280,11 +280,16 @@ namespace Garvetix.Ships.Parts
 		public HashSet<ID<ResourceRules>> CanBeResourceSupplierForTypes { get; }
 		public HashSet<ID<ResourceRules>> CanBeResourceSupplierTargetForTypes { get; }
 		public HashSet<ID<ResourceRules>> IsDownstreamResourceSupplierForTypes { get; set; }
+		/// <summary>
+		/// Whether parts of these rules can supply resources to others, and so can have supplier
+		/// targets.
+		/// </summary>
+		public bool HasPossibleSupplierTargets => CanBeResourceSupplierForTypes is { Count: > 0 };
 
 		[ObjectTextConstructor]
 		PartRules(ObjectTextSerializer s, IOTNode node, ProgressTracker pt)
 		{
-			s.ReflectiveRead(node, this, pt: pt);
+			s.ReflectiveRead(node, this, progressTracker: pt);
 
 			// The ID must contain a period that is neither its first nor its last character. "a.b"
 			// passes, while ".b", "a." and "ab" throw. Only the first period is checked.
@@ -509,6 +514,17 @@ namespace Garvetix.Ships.Parts
 			foreach (IntRect ir in GetProhibitedRects(loc, rot))
 				foreach (IntVector2 c in ir.GetCells())
 					yield return c;
+		}
+		/// <summary>
+		/// The cells a part of these rules at <paramref name="loc"/> and <paramref name="rot"/>
+		/// keeps other parts from, once for each of its <see cref="ProhibitedBy"/> categories: a
+		/// part bars the parts that share a prohibition category with it.
+		/// </summary>
+		public IEnumerable<(ID<ProhibitCategory> category, IntVector2 cell)> GetProhibitedCategoryCells(IntVector2 loc, int rot)
+		{
+			foreach (ID<ProhibitCategory> category in ProhibitedBy)
+				foreach (IntVector2 c in GetProhibitedCells(loc, rot))
+					yield return (category, c);
 		}
 		/// <summary>
 		/// The rects are rules-relative: each is turned into the part's rotated footprint and then
@@ -888,6 +904,22 @@ namespace Garvetix.Ships.Parts
 					return cell;
 			}
 		}
+		/// <summary>
+		/// What the resources the part's components start with cost, with its toggles in the
+		/// modes <paramref name="getToggleMode"/> gives.
+		/// </summary>
+		public int GetStoredResourcesCost(Func<ID<PartToggleGuiRules>, int?> getToggleMode)
+		{
+			int total = 0;
+			foreach (PartComponentRules component in Components)
+			{
+				component.GetStoredResourcesCosts(out int unconditionalCost, out ConditionalResourceCost? conditionalCost);
+				total += unconditionalCost;
+				conditionalCost?.Invoke(this, getToggleMode, ref total);
+			}
+			return total;
+		}
+
 		/// <summary>
 		/// This is the inverse of RulesToRotatedCell and uses the unrotated Size. With Size (2,3)
 		/// at rot 1, (2,0) maps back to (0, 3-2-1) = (0,0).

@@ -201,6 +201,41 @@ internal class PartsManager : CommonBasePartsManager<Part>
 		return part;
 	}
 
+	/// <summary>
+	/// A new part of <paramref name="rules"/> added at <paramref name="location"/> and
+	/// <paramref name="rotation"/>, as construction makes it: built by the player when
+	/// <paramref name="isHumanPlayerShip"/>, and when <paramref name="isUnderConstruction"/> marked
+	/// under construction and starting at 1 health, which the building adds to. Parts never flip
+	/// (<paramref name="flipX"/>), and an underlying part or one made from a blueprint
+	/// (<paramref name="isUnderlying"/>, <paramref name="fromBlueprints"/>) is made like any other.
+	/// </summary>
+	public Part CreatePart(
+		PartRules rules,
+		IntVector2 location,
+		int rotation,
+		bool flipX,
+		bool isUnderlying = false,
+		bool isHumanPlayerShip = false,
+		bool fromBlueprints = false,
+		bool isUnderConstruction = false)
+	{
+		if (rules is null)
+		{
+			throw new ArgumentNullException(nameof(rules));
+		}
+		Part part = new Part(rules, location, rotation, false, defaultToMinHealth: isUnderConstruction);
+		if (isHumanPlayerShip)
+		{
+			part.Flags |= PartFlags.BuiltByPlayer;
+		}
+		if (isUnderConstruction)
+		{
+			part.Flags |= PartFlags.UnderConstruction;
+		}
+		this.AddPart(part);
+		return part;
+	}
+
 	public void AddPart(Part part)
 	{
 		if (part is null)
@@ -339,6 +374,71 @@ internal class PartsManager : CommonBasePartsManager<Part>
 			}
 		}
 	}
+
+	/// <summary>
+	/// Whether <paramref name="part"/>, not yet on the ship, would join its structure: the ship
+	/// has no parts yet, or a cell beside the part's physical rect holds a part's physical rect.
+	/// </summary>
+	public bool IsNewPartContiguous(Part part)
+	{
+		if (part is null)
+		{
+			throw new ArgumentNullException(nameof(part));
+		}
+		if (Count == 0)
+		{
+			return true;
+		}
+		return HasPartAdjacentTo(part.PhysicalRect, PartRectType.Physical);
+	}
+
+	/// <summary>
+	/// The arc that the ship's parts fill as seen from <paramref name="worldPoint"/>: from the
+	/// tangent on one side of the convex hull of their physical rects to the tangent on the other.
+	/// Null when the ship has no parts or the point is within the hull (the arc would be half a
+	/// turn or more).
+	/// </summary>
+	public Arc? GetConvexHullTangents(Vector2 worldPoint)
+	{
+		if (Count == 0)
+		{
+			return null;
+		}
+		Direction toCenter = worldPoint.DirectionTo(Ship.Physics.WorldCenter);
+		float min = float.MaxValue;
+		float max = float.MinValue;
+		foreach (Part part in this)
+		{
+			IntRect rect = part.PhysicalRect;
+			foreach (Vector2 corner in new[] { (Vector2)rect.TopLeft, (Vector2)rect.TopRight, (Vector2)rect.BottomLeft, (Vector2)rect.BottomRight })
+			{
+				float angle = (float)toCenter.AngleTo(worldPoint.DirectionTo(Ship.Physics.TransformPointToWorld(corner)));
+				min = Math.Min(min, angle);
+				max = Math.Max(max, angle);
+			}
+		}
+		if (max - min >= MathF.PI)
+		{
+			return null;
+		}
+		return new Arc(toCenter + min, (Angle)(max - min));
+	}
+
+	/// <summary>
+	/// What happens to the crew on a part that is removed.
+	/// </summary>
+	public enum CrewAction
+	{
+		/// <summary>The crew stay where they are.</summary>
+		None,
+		/// <summary>The crew are killed.</summary>
+		Kill,
+		/// <summary>The crew go back to their source, or leave the ship.</summary>
+		Eject,
+	}
+
+	public void RemovePart(Part part, CrewAction crewAction, bool destroyed = false, bool removeDoors = false)
+		=> this.RemovePart(part, crewAction == CrewAction.Kill, crewAction == CrewAction.Eject, destroyed, removeDoors);
 
 	public void RemovePart(
 		Part part,
@@ -767,7 +867,7 @@ internal class PartsManager : CommonBasePartsManager<Part>
 				// toward zero. For example, max 1000 with fraction 0.25 gives 250, and max 3 with
 				// fraction 0.5 gives 1.
 				int health = (int)(partRules.MaxHealth * part.Rules.DestroyedPartHealthFraction);
-				var newPart = this.CreatePart(partRules, part.Location, rot, true);
+				var newPart = this.CreatePart(partRules, part.Location, rot, spawnedFromDestroyed: true);
 				newPart.Health = health;
 			}
 			else if (part.Rules.CreatePartPerTileWhenDestroyed != default)
@@ -786,7 +886,7 @@ internal class PartsManager : CommonBasePartsManager<Part>
 				// more wreckage.
 				foreach (IntVector2 cell in part.PhysicalRect)
 				{
-					var newPart = this.CreatePart(partRules, cell, rot, true);
+					var newPart = this.CreatePart(partRules, cell, rot, spawnedFromDestroyed: true);
 					newPart.Health = health;
 				}
 			}

@@ -31,6 +31,42 @@ namespace Garvetix.Ships.Parts
             FixedUpdateBucket = 7;
         }
 
+        /// <summary>
+        /// Whether the ship would stay in one piece without <paramref name="part"/>: every part
+        /// beside it (by physical rect) can still reach the others through parts other than it.
+        /// </summary>
+        public bool WillRemainContiguousIfRemoved(Part part)
+        {
+            if (part == null)
+                throw new ArgumentNullException(nameof(part));
+
+            var parts = Ship.Parts;
+            var neighbours = new HashSet<Part>(parts.GetAdjacentParts(part.PhysicalRect, PartRectType.Physical));
+            neighbours.Remove(part);
+            if (neighbours.Count <= 1)
+                return true;
+
+            var reached = new HashSet<Part> { part };
+            var open = new Queue<Part>();
+            Part first = neighbours.First();
+            reached.Add(first);
+            open.Enqueue(first);
+            int found = 1;
+            while (open.Count > 0 && found < neighbours.Count)
+            {
+                foreach (Part adjacent in parts.GetAdjacentParts(open.Dequeue().PhysicalRect, PartRectType.Physical))
+                {
+                    if (reached.Add(adjacent))
+                    {
+                        if (neighbours.Contains(adjacent))
+                            found++;
+                        open.Enqueue(adjacent);
+                    }
+                }
+            }
+            return found == neighbours.Count;
+        }
+
         protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
         {
             UpdateContiguity();

@@ -26,6 +26,32 @@ namespace Garvetix.Ships.Rendering
 		/// within the largest texture the graphics allow. No sprites give no textures.
 		/// </summary>
 		public static Texture[] BuildAtlases(IEnumerable<AtlasSprite> sprites, AtlasTextureParams atlasParams)
+			=> BuildAtlases(sprites, atlasParams, frames: true);
+
+		/// <summary>
+		/// The single atlas texture of <paramref name="sprites"/> (<paramref name="rgbaTexture"/>,
+		/// null when there are no sprites), for materials that take one texture; with
+		/// <paramref name="frames"/> a sprite's UV rect is its first frame, otherwise its whole
+		/// image. The sprites carry no normal-map images, so the normals atlases
+		/// (<paramref name="normalsXYTexture"/>, <paramref name="normalsZATexture"/>) stay null.
+		/// Sprites that do not fit in one texture throw.
+		/// </summary>
+		public static void BuildAtlas(IEnumerable<AtlasSprite> sprites, AtlasTextureParams atlasParams, bool frames,
+			out Texture rgbaTexture, out Texture normalsXYTexture, out Texture normalsZATexture)
+		{
+			Texture[] textures = BuildAtlases(sprites, atlasParams, frames);
+			if (textures.Length > 1)
+			{
+				foreach (Texture texture in textures)
+					texture.Dispose();
+				throw new InvalidOperationException("The sprites do not fit in one atlas texture.");
+			}
+			rgbaTexture = textures.Length == 1 ? textures[0] : null;
+			normalsXYTexture = null;
+			normalsZATexture = null;
+		}
+
+		static Texture[] BuildAtlases(IEnumerable<AtlasSprite> sprites, AtlasTextureParams atlasParams, bool frames)
 		{
 			if (sprites == null) throw new ArgumentNullException(nameof(sprites));
 			if (atlasParams == null) throw new ArgumentNullException(nameof(atlasParams));
@@ -74,11 +100,12 @@ namespace Garvetix.Ships.Rendering
 					remaining.RemoveRange(0, count);
 				}
 
-				// A sprite's UV rect is its first frame: the frames lie side by side in its image.
+				// A sprite's UV rect is its first frame (the frames lie side by side in its image),
+				// or its whole image without frames.
 				foreach (AtlasSprite sprite in placed)
 				{
 					var (subLayer, rect, atlasSize) = rectsByImage[images[sprite.Texture]];
-					float frameWidth = (float)rect.Width / sprite.Frames;
+					float frameWidth = frames ? (float)rect.Width / sprite.Frames : rect.Width;
 					var uvRect = new Rect(
 						(float)rect.Left / atlasSize.X, (float)rect.Top / atlasSize.Y,
 						frameWidth / atlasSize.X, (float)rect.Height / atlasSize.Y);

@@ -94,7 +94,7 @@ namespace Garvetix.Simulation.Doodads
             }
             else
             {
-                ship = Ship.LoadShipBlueprints(id);
+                ship = Ship.LoadShipBlueprints(reservedObjID: id);
 
                 var desc = DescriptionKey?.Text;
                 if (desc != null)
@@ -105,10 +105,10 @@ namespace Garvetix.Simulation.Doodads
                 ship.Rand.Reseed(0);
 
                 // Create the physical layout of the ship from its blueprints
-                ship.MatchPhysicalToBlueprints(withPower: true, withResources: false);
+                ship.MatchPhysicalToBlueprints(adjustCrew: true);
 
                 // Initialize everything to the max
-                ship.InitializeToMax(withResources: true, withFluidStorageContents: true);
+                ship.InitializeToMax(physical: true, resources: true);
 
                 // Placed before ConfigureSpawnedShip so derived classes see the position.
                 // SpawnShip sets both again.

@@ -99,7 +99,7 @@ namespace Garvetix.Simulation.Effects
 		[GenericConstructor]
 		private ScreenShakeEffectRules(GenericSerialReader reader, ProgressTracker pt)
 		{
-			reader.ReflectiveRead(this, pt: pt);
+			reader.ReflectiveRead(this, progressTracker: pt);
 
 			// Built after reading so it uses the loaded distances and falloff; 100 is the table's
 			// sample count.

@@ -164,11 +164,8 @@ namespace Garvetix.Simulation.HitEffects
 			sim.PhysicsWorld.QueryAABB(f => {
 				if (!Filter.Shields)
 					return false;
-				if (!(f.Shape is SwitchingShape switchingShape))
-					return false;
-				if (!switchingShape.Active)
-					return false;
-				if (!(f.Body.UserData is ArcShield shield))
+				// A shield has its fixture only while it is operational.
+				if (!(f.UserData is ArcShield shield))
 					return false;
 				if (!Filter.ValidateHitShip(shield.Ship, sourceShip, targetShip))
 					return false;
@@ -200,7 +197,7 @@ namespace Garvetix.Simulation.HitEffects
 				for (var s = 0; s < splits; ++s)
 				{
 					// Each segment is sampled at its midpoint angle on the shield circle.
-					Angle shieldAngle = shieldSector.Arc.NearEdge + s * splitSize + splitSize / 2;
+					Direction shieldAngle = shieldSector.Arc.NearEdge + (float)(s * splitSize + splitSize / 2);
 					var shieldDamageLocWorld = shieldSector.Circle.FindPointAtDirection(shieldAngle);
 					var distSq = shieldDamageLocWorld.DistanceSquaredTo(worldLoc);
 					// Segments whose sample point is outside the radius are skipped even when

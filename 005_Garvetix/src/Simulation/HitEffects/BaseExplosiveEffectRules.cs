@@ -58,6 +58,23 @@ namespace Garvetix.Simulation.HitEffects
 			}
 		}
 
+		/// <summary>
+		/// Where a blast meets an arc shield that covers it: the point of the shield's arc in the
+		/// blast's direction from the shield's center, and the squared distance from the blast to
+		/// that point.
+		/// </summary>
+		protected struct InShieldInfo
+		{
+			public Vector2 ShieldPoint;
+			public float Distance;
+
+			public InShieldInfo(Vector2 shieldPoint, float distance)
+			{
+				ShieldPoint = shieldPoint;
+				Distance = distance;
+			}
+		}
+
 		[Serialize]
 		[PortableHash]
 		public BuffableFloat Radius;
@@ -298,6 +315,47 @@ namespace Garvetix.Simulation.HitEffects
 			var arc2 = new Arc(effectInfo.WorldLoc.DirectionTo(worldSeg.Point2), Angle.Zero);
 			arc = Arc.BoundArcs(arc, arc2);
 			return GetSliceRange(arc, effectInfo);
+		}
+
+		/// <summary>
+		/// Where the blast meets <paramref name="shield"/> (emitted by <paramref name="emitter"/>),
+		/// or null when the shield does not cover it: a shield stops what comes at it from outside
+		/// its circle within its arc, so a blast inside the circle, or outside the arc as seen from
+		/// the shield's center, passes it by.
+		/// </summary>
+		protected static InShieldInfo? GetArcShieldCoverSector(ArcShield shield, Part emitter, EffectInfo effectInfo)
+		{
+			if (emitter.Ship == null || !shield.IsOperational) return null;
+			var sector = shield.WorldSector;
+			var center = sector.Circle.Center;
+			if (center.DistanceSquaredTo(effectInfo.WorldLoc) <= sector.Circle.Radius.Squared()) return null;
+			var direction = center.DirectionTo(effectInfo.WorldLoc);
+			if (!sector.Arc.Contains(direction)) return null;
+			var shieldPoint = sector.Circle.FindPointAtDirection(direction);
+			return new InShieldInfo(shieldPoint, shieldPoint.DistanceSquaredTo(effectInfo.WorldLoc));
+		}
+
+		/// <summary>
+		/// The slices a shield covering the blast takes: those toward the two ends of its arc and
+		/// everything between, as seen from the blast.
+		/// </summary>
+		protected Range<int> GetSliceRange(ArcShield shield, EffectInfo effectInfo)
+		{
+			var sector = shield.WorldSector;
+			var end1 = sector.Circle.FindPointAtDirection(sector.Arc.NearEdge);
+			var end2 = sector.Circle.FindPointAtDirection(sector.Arc.NearEdge + (float)sector.Arc.Width);
+			return GetSliceRange(new Segment(end1, end2), effectInfo);
+		}
+
+		/// <summary>
+		/// The one slice a point lies in (all of them when it is the blast point itself).
+		/// </summary>
+		protected Range<int> GetSliceRange(Vector2 worldPoint, EffectInfo effectInfo)
+		{
+			if (effectInfo.NumSlices == 1) return new(0, 0);
+			if (worldPoint == effectInfo.WorldLoc) return new(0, effectInfo.NumSlices - 1);
+
+			return GetSliceRange(new Arc(effectInfo.WorldLoc.DirectionTo(worldPoint), Angle.Zero), effectInfo);
 		}
 
 		private static Range<int> GetSliceRange(Arc arc, EffectInfo effectInfo)

@@ -76,6 +76,41 @@ namespace Garvetix.Simulation.HitEffects
 			}
 		}
 
+		/// <summary>
+		/// For each part of <paramref name="ship"/> the blast reaches that the filter lets be hit:
+		/// its ammo storages of AmmoType and its drain sinks for it, at the distance of the part's
+		/// center, taking the slices its rect spans.
+		/// </summary>
+		private void FindDrainableStoragesOnShip(List<ExplosiveAmmoDrainEffectRules.Proxy> objects, Ship ship, BaseExplosiveEffectRules<ExplosiveAmmoDrainEffectRules.Proxy, ExplosiveAmmoDrainEffectRules>.EffectInfo effectInfo, Ship sourceShip, Ship targetShip, float maxRadius)
+		{
+			Circle circle = new Circle(effectInfo.WorldLoc, maxRadius);
+			using (TempList<Part> parts = TempList<Part>.Alloc())
+			{
+				ship.Parts.FindIntersectsWithWorldShape(circle, parts);
+				foreach (Part part in parts)
+				{
+					if (!this.Filter.ValidateHitShipAndPart(part, sourceShip, targetShip))
+					{
+						continue;
+					}
+					RotRect worldRect = ship.DetTransformShapeToWorld(new RotRect((Rect)part.Rect, Direction.Zero));
+					float distance = effectInfo.WorldLoc.DistanceTo(part.DetWorldCenter);
+					Range<int> sliceRange = this.GetSliceRange(worldRect, effectInfo);
+					foreach (PartComponent component in part.Components)
+					{
+						if (component is IAmmoStorage storage && storage.AmmoType == this.AmmoType)
+						{
+							objects.Add(new Proxy(storage, distance, sliceRange));
+						}
+					}
+					foreach (ExplosiveAmmoDrainSink sink in ExplosiveAmmoDrainSink.GetAllOfTypeOnPart(this.AmmoType, part))
+					{
+						objects.Add(new Proxy(sink, distance, sliceRange));
+					}
+				}
+			}
+		}
+
 		private void FindDrainableShields(List<ExplosiveAmmoDrainEffectRules.Proxy> objects, SimRoot sim, BaseExplosiveEffectRules<ExplosiveAmmoDrainEffectRules.Proxy, ExplosiveAmmoDrainEffectRules>.EffectInfo effectInfo, Ship sourceShip, Ship targetShip, float maxRadius)
 		{
 			// Cover-sector distance is compared against the squared radius, so the threshold is
@@ -104,7 +139,7 @@ namespace Garvetix.Simulation.HitEffects
 								// The true distance is recomputed to the shield point, because the
 								// cover-sector distance is compared as a squared value.
 								float distance = effectInfo.WorldLoc.DistanceTo(arcShieldCoverSector.Value.ShieldPoint);
-								Range<int> sliceRangeForDistance = GetSliceRangeForDistance(distance);
+								Range<int> sliceRangeForDistance = GetSliceRange(arcShield, effectInfo);
 								Proxy item = new Proxy(arcShield, distance, sliceRangeForDistance);
 								objects.Add(item);
 							}

@@ -74,6 +74,30 @@ namespace Garvetix.Simulation.HitEffects
 			}
 		}
 
+		/// <summary>
+		/// One proxy for each part of <paramref name="ship"/> the blast reaches that the filter
+		/// lets be hit, at the distance of its center, taking the slices its rect spans; its cell
+		/// is the one fires start in.
+		/// </summary>
+		private void FindDamageablePartsOnShip(List<ExplosiveDamageEffectRules.Proxy> objects, Ship ship, Ship sourceShip, Ship targetShip, BaseExplosiveEffectRules<ExplosiveDamageEffectRules.Proxy, ExplosiveDamageEffectRules.HitInfo>.EffectInfo effectInfo, float maxRadius)
+		{
+			Circle circle = new Circle(effectInfo.WorldLoc, maxRadius);
+			using (TempList<Part> parts = TempList<Part>.Alloc())
+			{
+				ship.Parts.FindIntersectsWithWorldShape(circle, parts);
+				foreach (Part part in parts)
+				{
+					if (!this.Filter.ValidateHitShipAndPart(part, sourceShip, targetShip))
+					{
+						continue;
+					}
+					RotRect worldRect = ship.DetTransformShapeToWorld(new RotRect((Rect)part.Rect, Direction.Zero));
+					float distance = effectInfo.WorldLoc.DistanceTo(part.DetWorldCenter);
+					objects.Add(new ExplosiveDamageEffectRules.Proxy(part, distance, this.GetSliceRange(worldRect, effectInfo), part.Location));
+				}
+			}
+		}
+
 		private void FindDamageableShields(List<ExplosiveDamageEffectRules.Proxy> objects, SimRoot sim, BaseExplosiveEffectRules<ExplosiveDamageEffectRules.Proxy, ExplosiveDamageEffectRules.HitInfo>.EffectInfo effectInfo, Ship sourceShip, Ship targetShip, float maxRadius)
 		{
 			// Squared so it can be compared directly with the squared cover-sector distance.
@@ -99,8 +123,8 @@ namespace Garvetix.Simulation.HitEffects
 							if (arcShieldCoverSector.Value.Distance < sqrMaxRadius)
 							{
 								float distance = effectInfo.WorldLoc.DistanceTo(arcShieldCoverSector.Value.ShieldPoint);
-								Range<int> sliceRangeForDistance = GetSliceRangeForDistance(distance);
-								ExplosiveDamageEffectRules.Proxy item = new ExplosiveDamageEffectRules.Proxy(arcShield, distance, sliceRangeForDistance);
+								Range<int> sliceRangeForDistance = GetSliceRange(arcShield, effectInfo);
+								ExplosiveDamageEffectRules.Proxy item = new ExplosiveDamageEffectRules.Proxy(arcShield, distance, sliceRangeForDistance, default(IntVector2), arcShieldCoverSector.Value.ShieldPoint);
 								objects.Add(item);
 							}
 						}
@@ -315,6 +339,46 @@ namespace Garvetix.Simulation.HitEffects
                 this._shieldPoint = shieldPoint;
                 this.Distance = distance;
                 this.SliceRange = sliceRange;
+            }
+
+            /// <summary>
+            /// Deals <paramref name="amount"/> damage. A part may catch fire in its cell (a chance
+            /// of FireChancePerDamage for each point) and its ship is pushed away from the blast by
+            /// ImpulsePerDamage for each point; a shield takes it where the blast meets it.
+            /// </summary>
+            public void OnHit(SimRoot sim, int amount, BaseExplosiveEffectRules<ExplosiveDamageEffectRules.Proxy, ExplosiveDamageEffectRules.HitInfo>.EffectInfo effectInfo, HitEffectParams effectParams, ExplosiveDamageEffectRules.HitInfo hitInfo)
+            {
+                object obj = this._obj;
+                if (obj is Part part)
+                {
+                    Ship ship = part.Ship;
+                    part.OnHit(amount);
+                    if (hitInfo.FireChancePerDamage > 0f && sim.Rand.Single() < hitInfo.FireChancePerDamage * amount && ship.Fires.CanAddFireAt(this._cell))
+                    {
+                        ship.Fires.AddFire(this._cell);
+                    }
+                    if (hitInfo.ImpulsePerDamage != 0f && ship.Physics.Body != null)
+                    {
+                        Vector2 partCenter = ship.Physics.TransformPointToWorld(part.LocalCenter);
+                        Vector2 away = partCenter - effectInfo.WorldLoc;
+                        if (away != Vector2.Zero)
+                        {
+                            ship.Physics.Body.ApplyLinearImpulse(away.Normalize() * (hitInfo.ImpulsePerDamage * amount), partCenter);
+                        }
+                    }
+                    return;
+                }
+                if (obj is ArcShield arcShield)
+                {
+                    arcShield.OnHit(this._shieldPoint, amount);
+                    return;
+                }
+                if (obj is BulletTargetable targetable)
+                {
+                    targetable.OnHit(amount);
+                    return;
+                }
+                throw new Exception("Internal error.");
             }
 
             private readonly object _obj;

@@ -1,4 +1,5 @@
 using System.Linq;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Gui;
@@ -103,6 +104,13 @@ namespace Garvetix.Simulation.Overlays
 		/// </summary>
 		public void Draw(Rect rect, Direction rot) => Draw(rect, rot, Color.White);
 
+		/// <summary>
+		/// Draws a box over a turned rectangle; the borders and bleed scale with
+		/// <paramref name="borderScale"/>.
+		/// </summary>
+		public void Draw(RotRect rect, Color colorFactor, float borderScale)
+			=> Draw(Rect.CenteredOn(rect.Center, rect.Size), rect.Rotation, colorFactor, 0.0f, borderScale);
+
 		public void Draw(Rect rect, Direction rot,
 			Color colorFactor, float zDepth = 0.0f, float borderScale = 1.0f)
 		{
@@ -117,14 +125,20 @@ namespace Garvetix.Simulation.Overlays
 
 			void DrawCell(ISprite sprite, Rect cellRect, bool stretchX, bool stretchY)
 			{
-				var stretch = new Vector2(stretchX ? 1.0f : 0.0f, stretchY ? 1.0f : 0.0f);
-				var cellCenter = cellRect.Center;
-				// Cell centers are laid out unrotated and then rotated about the rect center, so
-				// the whole frame turns as one.
-				var cellLocation = (cellCenter - center).Transform(rot) + center;
-				// A stretch of 1 on an axis doubles the scale factor and fills the cell along that
-				// axis; corners keep their own size.
-				sprite.Draw(Vector2.Zero, 0.0f, cellLocation, rot, zDepth, colorFactor, Vector2.One + stretch, false, false, stretch);
+				// The cell's corners are laid out unrotated and then rotated about the rect
+				// center, so the whole frame turns as one; each cell fills its rect, so the edges
+				// and the center stretch between the corners while the corners keep their size.
+				var uv = sprite.UVRect;
+				var color = sprite.VertexColor * colorFactor;
+				Vector3 Corner(float x, float y) => new Vector3((new Vector2(x, y) - center).Transform(rot) + center, zDepth);
+				var quad = new Quad(
+					new Vert(Corner(cellRect.Left, cellRect.Top), color, new Vector2(uv.Left, uv.Top)),
+					new Vert(Corner(cellRect.Right, cellRect.Top), color, new Vector2(uv.Right, uv.Top)),
+					new Vert(Corner(cellRect.Left, cellRect.Bottom), color, new Vector2(uv.Left, uv.Bottom)),
+					new Vert(Corner(cellRect.Right, cellRect.Bottom), color, new Vector2(uv.Right, uv.Bottom)));
+				// Cells may use different materials, so each is drawn on its own.
+				App.Graphics.SetToMaterial(sprite);
+				App.Graphics.Draw(in quad);
 			}
 
 			// Each cell is drawn only when its sprite is set, so any part of the frame can be left

@@ -413,7 +413,7 @@ namespace Garvetix.Simulation.Stasis
 				// Crew is initialised only for a ship that should have crew and has no stored
 				// resources; when ResourcesMemory exists, RestoreResources below restores it
 				// instead.
-				ship = ShipFile.LoadFullShip(ObjectAllegiance, randomizePilot: false, randomizeCrew: false, initializeCrew: SpawnCrew && ResourcesMemory is null, isAsteroidChunk: false, randomizedLayout: false, randSeed: RandSeed, reservedObjID: ReservedObjectID);
+				ship = ShipFile.LoadFullShip(ObjectAllegiance, initializeCrew: SpawnCrew && ResourcesMemory is null, randSeed: RandSeed, reservedObjID: ReservedObjectID);
 				if (OverrideName != null)
 				{
 					ship.Metadata.PlainShipName = OverrideName;

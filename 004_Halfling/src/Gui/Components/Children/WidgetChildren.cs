@@ -5,6 +5,7 @@ using Halfling.Gui.Components.Hierarchy;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Scrolling;
 using Halfling.Gui.Components.ToolTips;
+using Halfling.Gui.Components.Values;
 using Halfling.Serialization;
 using System;
 using System.Collections;
@@ -60,6 +61,7 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
     private Borders p_clipPadding;
     private bool p_clipChildren;
     private Vector2 p_scrollOffset;
+    private SimpleValueProvider<Vector2>? _offsetProvider;
     private bool _isInputActive;
     private bool _isRenderingActive;
     private bool _needsDesiredSize = true;
@@ -144,10 +146,19 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
         set {
             if (value != p_scrollOffset) {
                 p_scrollOffset = value;
+                if (_offsetProvider is not null) {
+                    _offsetProvider.Value = -value;
+                }
                 RefreshClientRect();
             }
         }
     }
+
+    /// <summary>
+    /// Gets how far the children are moved by scrolling: the negated ScrollOffset, so it moves up
+    /// and left as the content scrolls down and right.
+    /// </summary>
+    public IValueProvider<Vector2> OffsetProvider => _offsetProvider ??= new SimpleValueProvider<Vector2>(-p_scrollOffset, this);
 
     /// <summary>
     /// Gets or sets whether children wholly outside the clip rect may be left out when drawing.

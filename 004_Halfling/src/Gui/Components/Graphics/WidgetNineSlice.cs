@@ -50,6 +50,19 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
     }
 
     /// <summary>
+    /// Gets or sets how the filled rect this nine-slice covers grows across its width, for a
+    /// nine-slice over a <see cref="FilledRectProvider"/> (a progress bar's fill).
+    /// </summary>
+    /// <exception cref="InvalidOperationException">The nine-slice does not cover a filled rect.</exception>
+    public HorizontalFillMode HorizontalFillMode {
+        get => FilledRect.HorizontalFillMode;
+        set => FilledRect.HorizontalFillMode = value;
+    }
+
+    private FilledRectProvider FilledRect => p_rectProvider as FilledRectProvider
+        ?? throw new InvalidOperationException("This nine-slice does not cover a filled rect.");
+
+    /// <summary>
     /// Gets or sets the size of the border parts.
     /// </summary>
     [Serialize(Optional = true)]
@@ -130,6 +143,13 @@ public class WidgetNineSlice : WidgetComponent, IDesiredSizeProvider, IRectProvi
     }
 
     protected override void OnComponentActivated() {
+        SetNeedsRefresh();
+    }
+
+    /// <summary>
+    /// Rebuilds the quads before the next draw, for a sprite setting changed from outside.
+    /// </summary>
+    internal void InvalidateSprites() {
         SetNeedsRefresh();
     }
 

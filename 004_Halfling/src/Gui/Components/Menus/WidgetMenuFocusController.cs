@@ -7,10 +7,11 @@ namespace Halfling.Gui.Components.Menus;
 
 /// <summary>
 /// The focus of a menu: the menu shows while focused, and clicking one of its items (a Button
-/// among the given items that is not a sub-category) gives the focus up, which closes it.
+/// among the given items that is not a sub-category) gives the focus up, which closes it. Like
+/// any mouse focus, it follows presses of its MouseButton.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
-public class WidgetMenuFocusController : WidgetFocusController {
+public class WidgetMenuFocusController : WidgetMouseFocusController {
 
     private readonly IEnumerable<Widget> _items;
 

@@ -27,6 +27,7 @@ public enum InnerRectMode
 	InToOut = Fill,
 	InnerAll = Fill,
 	InnerNineSliceProportional = Fill,
+	Contain = Fill,
 	Scaled = Fill,
 	Aspect = Center,
 	AspectFit = Center,

@@ -221,12 +221,7 @@ namespace Garvetix.Game.Gui.Paint
 				{
 					SelfActive = false
 				},
-				AutoClose = false,
-
-				ChildMask =
-				{
-					SelfActive = false
-				}
+				AutoClose = false
 			};
 
 			windowBox.CloseButton.Clicked += OnCloseClicked;
@@ -648,10 +643,6 @@ namespace Garvetix.Game.Gui.Paint
 				NineSlice =
 				{
 					Flags = NineSliceFlags.None
-				},
-				ChildMask =
-				{
-					SelfActive = false
 				},
 				DockedChildren =
 				{

@@ -910,7 +910,7 @@ namespace Garvetix.Game.Gui.Resources
 		{
 			// Roofs are hidden only on ships owned by the same player as the overlay ship.
 			if (ship != null && ship.Metadata.PlayerIndex == _overlayShip.Metadata.PlayerIndex)
-				Sim.Rendering.ForceShowRoofs[ship] = false;
+				Sim.Rendering.ForceShowRoofs = false;
 		}
 
 		IEnumerable<ResourceTransferJob> GetAllTransferJobs(bool manualOnly = false)

@@ -580,9 +580,9 @@ internal class SupplyChainState : BaseResourcesState
 
         void _EvaluateSupplyLines( Part producer )
         {
-            using var targets = TempList< BaseResourceConsumer >.Alloc();
+            using var targets = TempList< Part >.Alloc();
             producer.GetSupplierTargets( targets );
-            foreach ( var consumer in targets )
+            foreach ( var consumerPart in targets )
             {
                 // With a selection, selected producers' lines are Selected and the rest are Dim.
                 // Without one, lines from hovered producers are Selected and the rest are Full.
@@ -593,7 +593,7 @@ internal class SupplyChainState : BaseResourcesState
                     : producersUnderCursor.Contains( producer ) 
                         ? SupplyLineState.Selected 
                         : SupplyLineState.Full;
-                supplyLines[ ( producer: producer, consumer: consumer.Part ) ] = state;
+                supplyLines[ ( producer: producer, consumer: consumerPart ) ] = state;
             }
         }
 

@@ -34,7 +34,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         /// Paint is optional, so it uses the nullable serializer.
         /// </summary>
         [Serialize(OverrideSerializer = typeof(NullableSerializer), OverrideDeserializer =  typeof(NullableSerializer))]
-        public PaintScheme InitialPaintScheme { get; private set; }
+        public PaintScheme? InitialPaintScheme { get; private set; }
         [Serialize(ReadContentOnly = true)]
         public List<Role> InitialRoles { get; } = new List<Role>();
 
@@ -43,7 +43,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         /// </summary>
         private MPNewShipInput() { }
 
-        public MPNewShipInput(ID<ShipRules> rulesID, string shipName, int playerIndex, Vector2 location, IEnumerable<Role> initialRoles, PaintScheme initPaintScheme)
+        public MPNewShipInput(ID<ShipRules> rulesID, string shipName, int playerIndex, Vector2 location, IEnumerable<Role> initialRoles, PaintScheme? initPaintScheme)
         {
             this.RulesID = rulesID;
             this.ShipName = shipName;
@@ -85,7 +85,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             }
             if (InitialPaintScheme != null)
             {
-                ship.Metadata.SetPaintScheme(InitialPaintScheme, true, true, true);
+                ship.Metadata.SetPaintScheme(InitialPaintScheme.Value, true, true, true);
             }
             game.Sim.Ships.Add(ship);
             // The new ship becomes the sender's cull lock on every peer. Only the sender's own

@@ -71,8 +71,9 @@ namespace Garvetix.Generators.Ships.Stages
 				}
 			}
 
-			// Prepare available cells
-			availableCells.Add(currentShip.SpawnpointLocations.First().Location);
+			// Prepare available cells: growth starts at the ship's origin cell, as the modular
+			// structure stage's does.
+			availableCells.Add(IntVector2.Zero);
 
 			while (addedCells.Count < partCount && availableCells.Count > 0)
 			{

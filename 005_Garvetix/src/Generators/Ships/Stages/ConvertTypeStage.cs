@@ -80,7 +80,7 @@ internal class ConvertTypeStage : GeneratorStage
             {
                 var newType = conversionMap[part.Rules.ID];
                 // The new part keeps the old part's location, rotation and flip.
-                yield return AddPart(newType, part.Location, part.Rotation, part.FlipX, false, true, false);
+                yield return AddPart(currentShip.Rules.PartsByID[newType], part.Location, part.Rotation, part.FlipX, false, true, false);
             }
         }
     }

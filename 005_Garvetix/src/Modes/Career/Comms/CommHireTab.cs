@@ -785,6 +785,16 @@ namespace Garvetix.Modes.Career.Comms
 				return result;
 			}
 
+			/// <summary>
+			/// Draws the crew member's portrait in the square icon slot, as the roster does.
+			/// </summary>
+			private void OnRenderIcon(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale)
+			{
+				Garvetix.Game.Gui.Crew.RosterWindow.GetCrewIconQuad(this.Crew, pixelRect, out Garvetix.Ships.Rendering.CrewQuadCombined quad);
+				gfx.SetToMaterial(GameApp.Rules.Crew.ShipCrewAtlasMaterial);
+				gfx.Draw(ref quad);
+			}
+
 			private async void OnHireClicked(object sender, EventArgs e)
 			{
 				Ship homeShip = this.Crew.HomeShip;

@@ -117,7 +117,7 @@ internal partial class CommWindow : WindowBox {
             Game.NetManager.EnqueueInput(new MPOpenCommsInput(Caller, Callee));
 
         // Roofs on the callee stay hidden for as long as the window is updating.
-        Sim.Rendering.ForceShowRoofs[Callee] = false;
+        Sim.Rendering.ForceShowRoofs = false;
     }
 
     /// <summary>

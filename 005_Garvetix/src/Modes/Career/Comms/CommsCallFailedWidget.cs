@@ -57,7 +57,8 @@ namespace Garvetix.Modes.Career.Comms
 
 		void RemoveFromParent()
 		{
-			Parent?.Children.Remove(this);
+			if (Parent != null)
+				Garvetix.Game.Gui.Extensions.Unparent(this);
 		}
 	}
 }

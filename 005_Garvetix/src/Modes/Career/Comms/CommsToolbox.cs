@@ -15,6 +15,7 @@ using Halfling.Gui;
 using Halfling.Gui.Animation;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Components.Triggers;
+using Halfling.Gui.Triggers;
 using Halfling.Gui.Triggers.TweenTriggers;
 using Halfling.Input;
 using Halfling.Graphics;
@@ -89,7 +90,8 @@ namespace Garvetix.Modes.Career.Comms
 			Children.BorderPadding = new Borders(10);
 			Children.WidgetPadding = new Vector2(10);
 
-			ChildMask.CopySettingsFrom(Garvetix.Gui.WidgetRules.Instance.MaskedLayoutBox.ChildMask);
+			// The engine's widgets have no child mask (no mask provider draws one), so the masked
+			// layout box look of the rules is not copied here.
 
 			TitleBox.DockedChildren.BorderPadding = new Borders(2, 0, 2, 0);
 
@@ -438,8 +440,7 @@ namespace Garvetix.Modes.Career.Comms
 				DockedChildren.WidgetPadding = new Vector2(5);
 
 				var factionLogo = new ShipIconButton(toolbox.Game, ship,
-					() => toolbox.Game.Mode.GetShipIndicatorColor(ship, ignoreIffMapping: true),
-					drawHealth: false);
+					() => toolbox.Game.Mode.GetShipIndicatorColor(ship));
 				factionLogo.Rect = new Rect(0, 0, Height, Height);
 				factionLogo.StateNormalNineSlice.Flags = 0;
 				factionLogo.StateHighlightedNineSlice.Flags = 0;

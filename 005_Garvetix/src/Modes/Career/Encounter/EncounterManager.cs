@@ -74,8 +74,7 @@ namespace Garvetix.Modes.Career.Encounter
       // The generator is expected to call back into AddTrigger for each zone it creates. Each of
       // those calls rolls an encounter at that moment, using the tier, reputation and conditions
       // that hold then.
-      Rules.EncounterTriggersGenerator.Generate(Sim, Sim.Rand, noChance: true, center: default(Halfling.Geometry.Vector2),
-        generateFromPos: 0f, onlyCheckCenter: true, gridObstacles: null, spawnFlags: SimMode.GetSpawnFlags());
+      Rules.EncounterTriggersGenerator.Generate(Sim, Sim.Rand, loadInstantly: true, spawnFlags: SimMode.GetSpawnFlags());
     }
 
     public void AddTrigger(EncounterTrigger trigger)
@@ -88,8 +87,8 @@ namespace Garvetix.Modes.Career.Encounter
 
     public void SpawnEncounter(EncounterRules encounter, Halfling.Geometry.Vector2 spawnPos)
     {
-      encounter.EncounterGenerator.Generate(sim: Sim, rand: Sim.Rand, noChance: true, center: spawnPos,
-        generateFromPos: 0f, onlyCheckCenter: true, gridObstacles: null, spawnFlags: SimMode.GetSpawnFlags());
+      encounter.EncounterGenerator.Generate(sim: Sim, rand: Sim.Rand, loadInstantly: true, rootLoc: spawnPos,
+        spawnFlags: SimMode.GetSpawnFlags());
       // The count is bumped before it is stored, so the newest encounter has a distance of 0. With
       // a count of 5 stored, two more spawns make the distance 7 - 5 = 2.
       _triggeredCount += 1;

@@ -420,8 +420,7 @@ namespace Garvetix.Modes.Career.TradeRoutes
 			ulong shipSeed = Rand.UInt64();
 			Task<Ship> shipGenTask = Task.Run(delegate
 			{
-				Ship ship = tsr.ShipFile.LoadFullShip(
-					fr.CivilianPlayerIndex, saveToFileOnReserialize: false, isEndOfRound: false, isDemoBuildThatShouldntCountForPlayerOrAI: true, allowHelpTexts: true, reverseDifficultyConversionIfNotCompatible: false, shipSeed: shipSeed);
+				Ship ship = tsr.ShipFile.LoadFullShip(fr.CivilianPlayerIndex, randSeed: shipSeed);
 				ship.AI = new ShipAI(GameApp.Rules.ShipAIs[tsr.AI]);
 				return ship;
 			});

@@ -23,6 +23,17 @@ namespace Garvetix.Modes.Creative.Gui
 		private readonly GameRoot _game;
 		private readonly POIDoodad _doodad;
 
+		/// <summary>
+		/// A window of <paramref name="game"/>'s GUI that edits <paramref name="doodad"/>.
+		/// </summary>
+		public POIDoodadConfigWindow(GameRoot game, POIDoodad doodad)
+		{
+			_game = game ?? throw new ArgumentNullException(nameof(game));
+			_doodad = doodad ?? throw new ArgumentNullException(nameof(doodad));
+			BoundsProvider = game.Gui.RootWidget;
+			QuickWidgetManager.Callback += OnQuickGui;
+		}
+
 		private void OnQuickGui(QuickGui gui)
 		{
 			if (_doodad.Sim != _game.Sim)

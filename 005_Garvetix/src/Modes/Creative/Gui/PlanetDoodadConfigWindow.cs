@@ -25,6 +25,17 @@ namespace Garvetix.Modes.Creative.Gui
 		private readonly GameRoot _game;
 		private readonly PlanetDoodad _doodad;
 
+		/// <summary>
+		/// A window of <paramref name="game"/>'s GUI that edits <paramref name="doodad"/>.
+		/// </summary>
+		public PlanetDoodadConfigWindow(GameRoot game, PlanetDoodad doodad)
+		{
+			_game = game ?? throw new ArgumentNullException(nameof(game));
+			_doodad = doodad ?? throw new ArgumentNullException(nameof(doodad));
+			BoundsProvider = game.Gui.RootWidget;
+			QuickWidgetManager.Callback += OnQuickGui;
+		}
+
 		private void OnQuickGui(QuickGui gui)
 		{
 			// The doodad belongs to a different simulation than the current game, so the window

@@ -68,7 +68,7 @@ namespace Garvetix.Modes.Creative.SelectionStates
 					if (connectionUnderCursor is not (MapNode node1, MapNode node2))
 						return;
 
-					ModeGuiRules.DeleteConnectionLine.Draw(node1.Location, node2.Location, Color.White, Map.Camera.Node.WorldUniformScale, layer: 0f, flip: true, flipV: true);
+					ModeGuiRules.DeleteConnectionLine.Draw(node1.Location, node2.Location, Color.White, Map.Camera.Node.WorldUniformScale, 0f, true, true);
 					DrawTextUnderCursor(Strings.GetText("CreativeMode/DeleteConnectionHover"));
 				}
 			}

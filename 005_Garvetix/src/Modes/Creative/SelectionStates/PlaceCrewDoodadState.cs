@@ -109,7 +109,8 @@ internal class PlaceCrewDoodadState : BaseSelectionState {
 				var uid2 = game.Sim.Rand.UInt32();
 				var uid3 = game.Sim.Rand.UInt32();
 				var uid = CrewSoul.CreateAppearanceSeed(uid1, uid2, uid3);
-				return new CrewSoul(rules.Name, uid, CrewAITypes.Creature, Allegiance);
+				// Role 0, as the crew doodads give their creatures.
+				return new CrewSoul(rules.Name, uid, 0, Allegiance);
 			}
 		}
 	}

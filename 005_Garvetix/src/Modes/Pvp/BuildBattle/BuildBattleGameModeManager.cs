@@ -771,7 +771,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             {
                 battleShip = Ship.CloneExactFrom(buildShip, playerIndex, randSeed);
             }
-            Sim.Ships.Add(battleShip, false, true, false);
+            Sim.Ships.Add(battleShip, false, true);
         }
 
         private void BeginBuildPhaseForPlayer(int playerIndex, Ship buildShip)
@@ -783,7 +783,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             buildShip.Physics.PhysicsWrapper.LinearVelocity = Vector2.Zero;
             buildShip.Physics.PhysicsWrapper.AngularVelocity = Angle.Zero;
             buildShip.Thrusters.ZeroActivationLevels();
-            Sim.Ships.Add(buildShip, false, true, false);
+            Sim.Ships.Add(buildShip, false, true);
 
             // Pays the income for the new round. FinishInitNewGame paid round 0. FundsPerRound
             // must have an entry for every round up to GetMaxRoundsThisGame.

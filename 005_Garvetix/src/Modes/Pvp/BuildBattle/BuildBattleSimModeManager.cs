@@ -310,7 +310,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
 							// type.
 							if (tile.ResourceType != tile.PreferredResourceType.Confirmed)
 							{
-								tile.SetResources(0);
+								tile.ClearResources();
 							}
 						}
 					}

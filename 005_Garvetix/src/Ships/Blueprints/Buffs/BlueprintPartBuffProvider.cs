@@ -1,7 +1,6 @@
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Buffs;
-using Garvetix.Ships.Parts.Compatibility;
 using System;
 using System.Collections.Generic;
 
@@ -11,7 +10,6 @@ using Halfling.Geometry;
 
 namespace Garvetix.Ships.Blueprints.Buffs
 {
-	[PartCompatibility(typeof(BasePartBuffProviderRules))]
 	class BlueprintPartBuffProvider : BlueprintPartComponent, IBuffProvider<BlueprintPartBuffProvider, BlueprintPart>
 	{
 		public BasePartBuffProviderRules Rules { get; }

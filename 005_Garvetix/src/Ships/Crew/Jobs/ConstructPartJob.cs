@@ -205,7 +205,7 @@ namespace Garvetix.Ships.Crew.Jobs
                     }
                 }
 
-                ship.ConstructionManager.EndBatchUpdate(part.Rect, part.GetProhibitedCells(), part.Rules.ProhibitedBy, part.Rules.IsUnderlying || anyUnderlyings);
+                ship.ConstructionManager.EndBatchUpdate(part.Rect, part.Rules.GetProhibitedCategoryCells(part.Location, part.Rotation), part.Rules.ProhibitedBy, part.Rules.IsUnderlying || anyUnderlyings);
             }
 
             // An already completed part is reported as null so crew stop working on it.

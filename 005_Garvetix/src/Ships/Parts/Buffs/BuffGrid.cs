@@ -45,7 +45,7 @@ namespace Garvetix.Ships.Parts.Buffs {
     }
 
     public bool IsInRegion(PartInfo provider, IntVector2 cell) {
-      var cellRect = new IntRect(ref cell, ref IntVector2.One);
+      var cellRect = new IntRect(cell, IntVector2.One);
       return GetDistance(provider.PhysicalRect, cellRect) <= GridDistance;
     }
 

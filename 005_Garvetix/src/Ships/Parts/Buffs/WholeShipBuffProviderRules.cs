@@ -24,14 +24,17 @@ namespace Garvetix.Ships.Parts.Buffs
 		{
 		}
 
-		public override IntRect? GetApproximateArea(PartInfo provider) => null;
+		/// <summary>
+		/// Every cell a ship can have.
+		/// </summary>
+		public override IntRect GetApproximateArea(PartInfo provider) => provider.Rules.ShipRules.MaxBorders;
 
 		public override void GetExactArea(PartInfo provider, ICollection<IntVector2> cells)
 		{
 			// Don't need to do anything here, because all cells of the ship are buffed
 		}
 
-		public override bool CanBuffCell(PartInfo provider, IntVector2 cell) => true;
+		public bool CanBuffCell(PartInfo provider, IntVector2 cell) => true;
 
 		public override bool ShouldBuff(PartInfo provider, PartInfo receiver)
 		{

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Halfling.Geometry;
 
 namespace Garvetix.Ships.Parts.Colliders
@@ -21,6 +24,21 @@ namespace Garvetix.Ships.Parts.Colliders
         /// value for a given part.
         /// </summary>
         protected abstract void GetMassInfo(out float mass, out Vector2 center);
+
+        /// <summary>
+        /// Whether <paramref name="shipPoint"/> (in ship space) lies in the collider's shape.
+        /// </summary>
+        public abstract bool ContainsPoint(Vector2 shipPoint);
+
+        /// <summary>
+        /// The colliders of <paramref name="part"/>.
+        /// </summary>
+        public static IEnumerable<BaseCollider> GetAllOnPart(Part part)
+        {
+            if (part == null)
+                throw new ArgumentNullException(nameof(part));
+            return part.Components.OfType<BaseCollider>();
+        }
 
         protected BaseCollider(BaseColliderRules rules, bool rotationSensitive) : base(rules)
         {

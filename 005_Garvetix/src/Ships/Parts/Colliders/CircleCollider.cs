@@ -24,6 +24,10 @@ namespace Garvetix.Ships.Parts.Colliders
         {
             Ship.Physics.RemoveCustomCollider(this);
         }
+        public override bool ContainsPoint(Vector2 shipPoint)
+        {
+            return new Circle(Location, Rules.Radius).Contains(shipPoint);
+        }
         protected override void GetMassInfo(out float mass, out Vector2 center)
         {
             Circle circle = new Circle(Location, Rules.Radius);

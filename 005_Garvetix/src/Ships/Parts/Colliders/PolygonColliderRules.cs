@@ -31,8 +31,7 @@ namespace Garvetix.Ships.Parts.Colliders {
       }
       // The area is signed, so clockwise vertex order gives a negative weight.
       float area = (areaA - areaB) / 2f;
-      // A density set on the collider overrides the part's density.
-      float density = Density ?? PartRules.Density;
+      float density = Density;
       return area * density;
     }
 

@@ -243,7 +243,7 @@ class PartConstructionTracker : OperationalPartComponent, Logic.IPartComponentVa
 		// Carries accumulated health over, with salvage damage added back, onto the freshly
 		// created operational part.
 		newPart.Health = part.Health + part.SalvageDamage;
-		ship.ConstructionManager.EndBatchUpdate(newPart.Rect, newPart.GetProhibitedCells(), newPart.Rules.ProhibitedBy, newPart.Rules.IsUnderlying);
+		ship.ConstructionManager.EndBatchUpdate(newPart.Rect, newPart.Rules.GetProhibitedCategoryCells(newPart.Location, newPart.Rotation), newPart.Rules.ProhibitedBy, newPart.Rules.IsUnderlying);
 	}
 
 	public int GetStoredResources(ID<ResourceRules> resourceType)
@@ -427,7 +427,7 @@ class PartConstructionTracker : OperationalPartComponent, Logic.IPartComponentVa
 			effects.Parameters.Intensity = Progress;
 			effects.Parameters.Color = Color;
 
-			effects.PlayContinuous(false);
+			effects.PlayContinuous();
 
 			state = new ConstructionEffectsState(effects, sim.LogicalTime);
 

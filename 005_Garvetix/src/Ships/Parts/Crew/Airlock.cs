@@ -4,6 +4,7 @@ using Garvetix.Resources;
 using Garvetix.Ships.Crew.Pathing;
 using Garvetix.Ships.Resources;
 using Garvetix.Ships.Roles;
+using Halfling;
 using Halfling.Geometry;
 using System;
 using System.Collections.Generic;
@@ -45,44 +46,42 @@ namespace Garvetix.Ships.Parts.Crew
 
         public void OnCrewEnter()
         {
-            PlayOneShotMediaEffects(Rules.CrewEnterEffects, forceStandardVoice: true);
+            PlayOneShotMediaEffects(Rules.CrewEnterEffects);
         }
 
         public void OnCrewLeave()
         {
-			PlayOneShotMediaEffects(Rules.CrewLeaveEffects, forceStandardVoice: true);
+			PlayOneShotMediaEffects(Rules.CrewLeaveEffects);
 		}
 
-        public void EjectResources(Data.ID<ResourceRules> resourceType, int amount, Action<Garvetix.Resources.Nugget> onEjected = null)
+        /// <summary>
+        /// Puts <paramref name="amount"/> of <paramref name="resourceType"/> out of the airlock as
+        /// nuggets (at most the type's per-nugget quantity each) at its enter/exit point, each flung
+        /// at a speed and a direction (from the airlock's facing) drawn from the rules' ranges, on
+        /// top of the ship's motion there. A human player's nuggets belong to the player.
+        /// </summary>
+        private void EjectResources(ID<ResourceRules> resourceType, int amount)
         {
             // Important: Any possible callers of this method need to be verified as being thread-safe, with or without "EnqueueDeterministic".
             Sim.EnqueueDeterministic(Ship.UniqueID, () =>
             {
-                // A temporary crew soul carries the spawned nugget to this part. It is placed in
-                // the ship's shipyard area when the ship is in a shipyard.
-                var wanderer = new CrewSoul(Ship, Sim.Rng, default, Sim.Spaceship.IsShipInShipyard(Ship) ? Sim.Spaceship.GetAreaContainingShip(Ship) : null);
-                var nugget = Ship.SpawnResource(resourceType, amount);
-                wanderer.WanderToPart(this.Part, nugget, onArrive: (w, lastD, np) =>
+                var ship = Ship;
+                var sim = ship?.Sim;
+                if (sim == null)
+                    return;
+                int maxPerNugget = Mathx.Max(resourceType.GetResourceRules().MaxPerNugget, 1);
+                var flags = ship.IsHumanPlayerShip ? NuggetFlags.BelongsToPlayer : NuggetFlags.None;
+                Vector2 loc = ship.Physics.TransformPointToWorld(Part.TransformPointFromRules(Rules.EnterExitPoint));
+                Vector2 shipVelocity = (ship.Physics.Body?.GetLinearVelocityFromWorldPoint(loc)).GetValueOrDefault();
+                Direction facing = WorldPhysicsRotation;
+                while (amount > 0)
                 {
-                    // The eject effect plays and the nugget is dropped only if the carrier still
-                    // holds it and the nugget is free. Otherwise the carrier is just disposed.
-                    if (w.IsCarryingSomething && nugget.WhereAmI == Nugget.Location.Free)
-                    {
-                        PlayOneShotMediaEffects(Rules.NuggetEjectEffects, wait: true, forceStandardVoice: true);
-                        w.DropCarryingAndDie();
-                    }
-                    else
-                    {
-                        w.Dispose();
-                    }
-
-                    if (onEjected != null)
-                    {
-                        // The callback runs when the nugget is disposed, not when the carrier
-                        // arrives.
-                        nugget.Disposed += nugget => onEjected(nugget);
-                    }
-                });
+                    int quantity = Mathx.Min(amount, maxPerNugget);
+                    amount -= quantity;
+                    Direction dir = facing + (float)sim.Rand.Angle(Rules.NuggetEjectDirection);
+                    Vector2 velocity = shipVelocity + Vector2.FromAngle(dir) * sim.Rand.Single(Rules.NuggetEjectVelocity);
+                    sim.Nuggets.AddNugget(new Nugget(resourceType, quantity, loc, dir, flags, velocity));
+                }
             });
         }
 
@@ -150,7 +149,7 @@ namespace Garvetix.Ships.Parts.Crew
             var ship = part.Ship;
 
             // Maybe we're standing directly on an airlock.
-            foreach (var (p, _, _) in ship.Paths.SearchPartsFrom(part.Rect, includeOrigin: true, ship.Rules.MaxPartSearchIterations))
+            foreach (var (p, _, _) in ship.Paths.SearchPartsFrom(part.Rect, useTraffic: false, ship.Rules.MaxPartSearchIterations))
             {
                 if (GetOnPart(p) is { } airlock) return airlock;
             }
@@ -174,7 +173,7 @@ namespace Garvetix.Ships.Parts.Crew
 				throw new ArgumentNullException(nameof(ship));
 
 			// Maybe we're standing directly on an airlock.
-			foreach (var (p, _, _) in ship.Paths.SearchPartsFrom(cell, includeOrigin: true, ship.Rules.MaxPartSearchIterations))
+			foreach (var (p, _, _) in ship.Paths.SearchPartsFrom(cell, useTraffic: false, ship.Rules.MaxPartSearchIterations))
             {
                 if (GetOnPart(p) is { } airlock) 
                     return airlock;

@@ -8,6 +8,7 @@ using Halfling.Physics2D.Dynamics.Contacts;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui.Quick;
+using Garvetix.Simulation.MediaEffects;
 
 namespace Garvetix.Ships.Parts.Defenses;
 
@@ -90,6 +91,53 @@ internal partial class ArcShield : OperationalChainablePartComponent
 
 
 	#region	Shield behaivor
+	/// <summary>
+	/// Whether something at <paramref name="bulletLoc"/> moving at <paramref name="bulletVel"/>
+	/// hits this shield: the shield is operational, the point lies within its arc as seen from
+	/// its center, and the motion heads inward (toward the center), so shots from inside the
+	/// shield pass out through it.
+	/// </summary>
+	public bool ValidateShieldHit(Vector2 bulletLoc, Vector2 bulletVel)
+	{
+		if (!IsOperational || Ship == null)
+		{
+			return false;
+		}
+		var center = Ship.Physics.TransformPointToWorld(Location);
+		var outward = bulletLoc - center;
+		if (outward.Dot(bulletVel) >= 0)
+		{
+			return false;
+		}
+		return WorldArc.Contains(center.DirectionTo(bulletLoc));
+	}
+
+	/// <summary>
+	/// The part that emits this shield.
+	/// </summary>
+	public Part Emitter => Part!;
+
+	/// <summary>
+	/// A hit of <paramref name="damage"/> at <paramref name="worldPoint"/>: the shield's health is
+	/// its ammo, so the damage drains <see cref="ArcShieldRules.AmmoDrainPerDamage"/> ammo for
+	/// each point, and the hit effects play where it struck.
+	/// </summary>
+	public void OnHit(Vector2 worldPoint, int damage)
+	{
+		if (AmmoStorage != null && damage > 0)
+		{
+			int drain = (int)Mathx.Ceiling(damage * Rules.AmmoDrainPerDamage.GetValue(Part!));
+			AmmoStorage.Ammo = Mathx.Max(AmmoStorage.Ammo - drain, 0);
+		}
+		var sim = Sim;
+		if (Rules.HitMediaEffects != null && sim != null)
+		{
+			var effects = Rules.HitMediaEffects;
+			var rot = Ship!.Physics.TransformPointToWorld(Location).DirectionTo(worldPoint);
+			sim.EnqueueNonDeterministic(() => MultiMediaEffectNode.Alloc(effects, sim, worldPoint, rot, 1f).PlayOneShot());
+		}
+	}
+
 	/// <summary>
 	/// Like <see cref="ValidateShieldHit(Vector2, Vector2)"/>, but first checks whether
 	/// the given collision rules allow a hit on this shield, depending on whether its
@@ -285,8 +333,8 @@ internal partial class ArcShield : OperationalChainablePartComponent
 		// The contact stands if any manifold point passes the shield's hit check.
 		for (int i = 0; i < contact.Manifold.PointCount; i++)
 		{
-			var loc  = new Vector2(worldPoints[i]);
-			var vel = new Vector2(normal);
+			var loc  = worldPoints[i];
+			var vel = normal;
 			if (ValidateShieldHit(loc, vel))
 			{
 				return true;

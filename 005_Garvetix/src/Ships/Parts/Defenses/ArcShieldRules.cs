@@ -107,7 +107,7 @@ internal partial class ArcShieldRules : OperationalChainablePartComponentRules
 		{
 			return;
 		}
-		using (App.Graphics.PushTransformMultiply(Matrix.RotationZ(rotation.Radians) * Matrix.Translation(location)))
+		using (App.Graphics.PushTransformMultiply(Matrix.RotationZ(rotation.ToRadians()) * Matrix.Translation(location)))
 		{
 			App.Graphics.SetToMaterial(CoverageArcSprite!);
 			App.Graphics.Color *= colorScale;

@@ -11,24 +11,31 @@ namespace Garvetix.Ships.Parts.Effects
 {
     /////////////// ENTITY CODE ///////////////
 
-    class PartOperationEffects : ChainablePartComponent
+    class PartOperationEffects : OperationalChainablePartComponent
     {
-        public PartOperationEffectsRules Rules { get; }
+        public new PartOperationEffectsRules Rules { get; }
 
         /// <summary>
-        /// Each handler is subscribed only when its effect list is set, so the handlers never
-        /// receive a null list.
+        /// The effects play as the component becomes operational or stops being so (with the
+        /// part: see <see cref="OperationalChainablePartComponent"/>); an effect list that is not
+        /// set plays nothing.
         /// </summary>
-        public PartOperationEffects( Part part, PartOperationEffectsRules rules )
-            : base( part, rules )
+        public PartOperationEffects( PartOperationEffectsRules rules )
+            : base( rules )
         {
             Rules = rules;
+        }
 
-            if( rules.BecameOperationalMediaEffects != null )
-                part.BecameOperational += OnPartBecameOperational;
+        protected override void OnOperational()
+        {
+            if( Rules.BecameOperationalMediaEffects != null )
+                OnPartBecameOperational( this, EventArgs.Empty );
+        }
 
-            if( rules.BecameNonOperationalMediaEffects != null )
-                part.BecameNonOperational += OnPartBecameNonOperational;
+        protected override void OnNonOperational()
+        {
+            if( Rules.BecameNonOperationalMediaEffects != null )
+                OnPartBecameNonOperational( this, EventArgs.Empty );
         }
 
         void OnPartBecameOperational( object sender, EventArgs e )

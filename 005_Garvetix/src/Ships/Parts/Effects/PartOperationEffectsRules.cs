@@ -16,7 +16,7 @@ namespace Garvetix.Ships.Parts.Effects
     [ReflectiveSerialization( Explicit = true )]
     [SerialDerivedType( TypeName = "OperationEffects" )]
     [ReflectivePortableHashing( Explicit = true )]
-    class PartOperationEffectsRules : ChainablePartComponentRules
+    class PartOperationEffectsRules : OperationalChainablePartComponentRules
     {
         /// <summary>
         /// Null means no effect plays and no handler is attached; nothing here is marked for
@@ -35,11 +35,6 @@ namespace Garvetix.Ships.Parts.Effects
         [Serialize( Optional = true )]
         public bool AnchorMediaEffects;
 
-        /// <summary>
-        /// Must stay paired with CreateComponent, which builds the one component named here.
-        /// </summary>
-        public override IEnumerable<Type> ComponentTypes => OneComponent<PartOperationEffects>();
-
-        public override PartComponent CreateComponent( Part part ) => new PartOperationEffects( part, this );
+        public override PartComponent CreateComponent() => new PartOperationEffects( this );
     }
 }

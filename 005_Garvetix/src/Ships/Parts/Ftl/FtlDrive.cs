@@ -169,6 +169,19 @@ namespace Garvetix.Ships.Parts.Ftl
 		public float ReadinessDenominator => _ammoStorage?.MaxAmmo ?? 1;
 
 		/// <summary>
+		/// The FTL fuel held in this drive's ammo storage (0 without one).
+		/// </summary>
+		public int Fuel
+		{
+			get => _ammoStorage?.Ammo ?? 0;
+			set
+			{
+				if (_ammoStorage != null)
+					_ammoStorage.Ammo = value;
+			}
+		}
+
+		/// <summary>
 		/// While spinning down the shown value follows the spin-down, not the real readiness, which
 		/// is already 0.
 		/// </summary>

@@ -37,6 +37,13 @@ namespace Garvetix.Ships.Parts.Ftl
 			=> HasFtlDrives && Ship.Commands.CanExecuteCommands && _ftlDrives.All(x => x.IsReadyToJump);
 
 		/// <summary>
+		/// Whether the ship is getting ready to jump: it has FTL drives and a jump command is
+		/// confirmed, so its drives are turned on (see <see cref="FixedUpdate"/>).
+		/// </summary>
+		public bool IsPreparingToJump
+			=> HasFtlDrives && Ship.Commands.CurConfirmedCommand is FtlJumpCommand;
+
+		/// <summary>
 		/// A value between 0 and 1 indicating the this ship's aggregated readiness progress for performing an FTL jump.
 		/// </summary>
 		public float FtlReadinessProgress
@@ -95,6 +102,15 @@ namespace Garvetix.Ships.Parts.Ftl
 		{
 			if (destNode == null)
 				throw new ArgumentNullException(nameof(destNode));
+			return GetTotalFtlJumpFuelCost(Sim.MapNode.Location.DistanceTo(destNode.Location));
+		}
+
+		/// <summary>
+		/// Computes how much FTL fuel this ship will have to spend in an FTL jump over
+		/// <paramref name="dist"/>.
+		/// </summary>
+		public int GetTotalFtlJumpFuelCost(float dist)
+		{
 			if (!HasFtlDrives)
 				throw new InvalidOperationException("This ship has no FTL drives.");
 
@@ -105,13 +121,92 @@ namespace Garvetix.Ships.Parts.Ftl
 				_cachedJumpCostEfficiency = efficiency;
 			}
 
-			float dist = Sim.MapNode.Location.DistanceTo(destNode.Location);
 			float distPow = Mathx.Pow(dist, Ship.Rules.FtlDistanceExponent);
 			// Base fuel is a fixed per-mass cost plus a distance term raised to the ship's
 			// exponent.
 			float baseFuel = Ship.Rules.FtlFuelCostPerMass + distPow * Ship.Rules.FtlFuelCostPerMassDistance;
 			// Rounded up so any fractional fuel costs a whole unit.
 			return (int)(_cachedJumpCostFactor.Value * baseFuel).Ceiling();
+		}
+
+		/// <summary>
+		/// Computes how much FTL fuel this ship will have to spend in a local jump (within its sim)
+		/// to <paramref name="dest"/>, the same cost as a jump between map nodes over the
+		/// <paramref name="distance"/> from the ship's center to there.
+		/// </summary>
+		public int GetFtlLocalJumpFuelCost(Vector2 dest, out float distance)
+		{
+			distance = Ship.DetWorldCenter.DistanceTo(dest);
+			return GetTotalFtlJumpFuelCost(distance);
+		}
+
+		/// <summary>
+		/// Like <see cref="GetFtlLocalJumpFuelCost(Vector2, out float)"/>, for a local jump to the
+		/// ship <paramref name="destShip"/> (a gate or a landmark).
+		/// </summary>
+		public int GetFtlLocalJumpFuelCost(Ship destShip, out float distance)
+		{
+			if (destShip == null)
+				throw new ArgumentNullException(nameof(destShip));
+			return GetFtlLocalJumpFuelCost(destShip.DetWorldCenter, out distance);
+		}
+
+		/// <summary>
+		/// The FTL fuel held by this ship's operational drives.
+		/// </summary>
+		public int GetTotalFuel()
+		{
+			int total = 0;
+			foreach (FtlDrive drive in _ftlDrives)
+				total += drive.Fuel;
+			return total;
+		}
+
+		/// <summary>
+		/// Takes <paramref name="amount"/> of FTL fuel from this ship's operational drives, emptying
+		/// them one after the other; it takes no more than they hold.
+		/// </summary>
+		public void SubtractFuel(int amount)
+		{
+			if (amount < 0)
+				throw new ArgumentOutOfRangeException(nameof(amount));
+			foreach (FtlDrive drive in _ftlDrives)
+			{
+				if (amount == 0)
+					break;
+				int taken = Math.Min(amount, drive.Fuel);
+				drive.Fuel -= taken;
+				amount -= taken;
+			}
+		}
+
+		/// <summary>
+		/// The ship's mass as weighed for a jump: each cell of a part counts its density, scaled
+		/// within the ship rules' efficiency factor range by the summed power of the operational
+		/// drives (each gives 1 within the near end of its distance range, down to 0 beyond the far
+		/// end). <paramref name="efficiency"/> is the plain mass over that cost, above 1 where drives
+		/// lower it.
+		/// </summary>
+		public float CalculateJumpCostFactor(out float efficiency)
+		{
+			if (!HasFtlDrives)
+				throw new InvalidOperationException("This ship has no FTL drives.");
+			float effCost = 0f;
+			float totMass = 0f;
+			foreach (Part part in Ship.Parts)
+			{
+				foreach (IntVector2 tile in part.PhysicalRect)
+				{
+					Vector2 center = (Vector2)tile + new Vector2(0.5f, 0.5f);
+					float drivePower = 0f;
+					foreach (FtlDrive drive in _ftlDrives)
+						drivePower += 1f - Mathx.InverseLerp(drive.Rules.JumpEfficiencyDistanceRange, center.DistanceTo(drive.Location));
+					effCost += Mathx.Lerp(Ship.Rules.FtlEfficiencyFactorRange, drivePower) * part.Rules.Density;
+					totMass += part.Rules.Density;
+				}
+			}
+			efficiency = totMass / effCost;
+			return effCost;
 		}
 
 		void FtlDrive.IFtlManagerMembers.OnFtlDriveOperational(FtlDrive drive)

@@ -72,13 +72,14 @@ internal class PartAmmoSprites : ChainablePartComponent {
     void CreateQuad() {
         _quad = new ManagedShipQuad(
             Ship.Renderer.GetLayerQuads( Rules.Layer ),
-            wantsDepthiness: false,
+            sprite: null,
+            randomUVRotation: false,
             location: Location,
-            visualSize: Vector2.Zero,
+            offset: Vector2.Zero,
             rotation: Rotation,
             color: Color.White,
             depthInflate: Ship.Rules.RenderLayers[Rules.Layer].Inflate,
-            renderOrder: 1,
+            animationSpeedFactor: 1,
             clock: Part.RootNode?.Clock
         );
     }

@@ -146,12 +146,10 @@ partial class PartBlendSpriteGrid : OperationalChainablePartComponent, IGeometry
 				spriteInfo.Quad = new ManagedShipQuad(
 					Ship!.Renderer.GetLayerQuads(Rules.Layer), 
 					null,
-					0,
 					false,
 					GetSpriteLocation(x, y), 
 					Vector2.Zero,
 					(Direction)ShipAngle, 
-					Ship.WorldUniformScale, 
 					color,
 					Ship.Rules.RenderLayers[Rules.Layer].Inflate,
 					1, 

@@ -10,8 +10,9 @@ namespace Garvetix.Ships.Parts.Graphics;
 class PartBlendSpriteGridRules : PartBlendSpriteRules
 {
 	/// <summary>
-	/// Not serialized, so it must be set outside object text; a zero size gives an empty grid.
+	/// Number of cells in X and Y; a zero size gives an empty grid.
 	/// </summary>
+	[Serialize]
 	public IntVector2 GridSize;
 
 	/// <summary>

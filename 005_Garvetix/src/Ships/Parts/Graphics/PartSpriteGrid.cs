@@ -217,6 +217,42 @@ namespace Garvetix.Ships.Parts.Graphics
 			}
 		}
 
+		/// <summary>
+		/// A number fixed for cell (<paramref name="x"/>, <paramref name="y"/>) of the grid of a
+		/// part at its place, so each cell keeps its sprite variant and texture turn.
+		/// </summary>
+		private int GetRulesCellHash(int x, int y)
+		{
+			IntVector2 loc = Part.Location;
+			return unchecked((loc.X + x) * 73856093 ^ (loc.Y + y) * 19349663 ^ Part.Rotation * 83492791);
+		}
+
+		/// <summary>
+		/// The center of cell (<paramref name="x"/>, <paramref name="y"/>) in ship space: the grid
+		/// is centered on the component, its cells <see cref="PartSpriteGridRules.GridSpacing"/>
+		/// apart, and turns with it.
+		/// </summary>
+		private Vector2 GetSpriteLocation(int x, int y)
+		{
+			var offset = new Vector2((x - (_grid.Width - 1) / 2f) * Rules.GridSpacing.X, (y - (_grid.Height - 1) / 2f) * Rules.GridSpacing.Y);
+			return Location + offset.RotateAroundOrigin(Rotation);
+		}
+
+		/// <summary>
+		/// The quad of <paramref name="sprite"/> for cell (<paramref name="x"/>, <paramref name="y"/>),
+		/// turned with the component (and a quarter-turn texture turn picked by the cell's hash when
+		/// the rules ask for random turns), tinted by <paramref name="color"/>.
+		/// </summary>
+		private Rendering.AtlasQuad MakeQuad(Rendering.AtlasSprite sprite, in SpriteInfo spriteInfo, int x, int y, int rulesCellHash, Color color)
+		{
+			float radians = Rotation.ToRadians();
+			Vector2 center = GetSpriteLocation(x, y) + sprite.Offset.RotateAroundOrigin(radians);
+			int uvRotation = Rules.RandomUVRotation ? Mathx.Abs(rulesCellHash % 4) : 0;
+			var quad = new Rendering.AtlasQuad(Rect.CenteredOn(center, sprite.Size), radians, 1f, spriteInfo.AnimStartTime, sprite, uvRotation);
+			quad.MultiplyColor(color);
+			return quad;
+		}
+
 		private struct SpriteInfo
 		{
 			public Rendering.ManagedAtlasQuad Quad;

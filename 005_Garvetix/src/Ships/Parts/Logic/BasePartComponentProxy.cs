@@ -157,7 +157,7 @@ namespace Garvetix.Ships.Parts.Logic
             }
         }
 
-        private void OnProxiedPartComponentAdded(PartComponent component)
+        private void OnProxiedPartComponentAdded(Part part, PartComponent component)
         {
             if (component.Rules.ID == Rules.ComponentID)
             {
@@ -170,7 +170,7 @@ namespace Garvetix.Ships.Parts.Logic
                 }
             }
         }
-        private void OnProxiedPartComponentRemoved(PartComponent component)
+        private void OnProxiedPartComponentRemoved(Part part, PartComponent component)
         {
             if ((object)component == ProxiedComponent)
             {

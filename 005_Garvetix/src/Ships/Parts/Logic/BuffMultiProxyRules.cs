@@ -28,7 +28,7 @@ internal class BuffMultiProxyRules
 	{
 		// Names are resolved through the game's buff registry; an unknown name fails here, at load
 		// time.
-		reader.ReflectiveRead(this, reflective: false, pt);
+		reader.ReflectiveRead(this, progressTracker: pt);
 		if (!reader.HasValueAt("IncomingBuffTypes"))
 		{
 			return;

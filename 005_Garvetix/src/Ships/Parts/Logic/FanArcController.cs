@@ -97,7 +97,7 @@ class FanArcController : OperationalChainablePartComponent {
 	}
 	
 	private void OnOperationalFixedUpdate(object sender, FixedUpdateEventArgs e) {
-		var targetShip = _targetFrom.GetShipTarget();
+		var targetShip = _targetFrom.GetShipTarget(checkRange: false, checkProhibited: true);
 		Angle arc;
 		if (targetShip != null) {
 			var tangents = targetShip.Parts.GetConvexHullTangents(WorldPhysicsLocation);

@@ -1,4 +1,5 @@
 using System;
+using Garvetix.Data;
 using Halfling.PortableHashing;
 using Halfling.Scene2D;
 using Halfling.Serialization;
@@ -26,7 +27,7 @@ namespace Garvetix.Ships.Parts.Logic
 		/// <summary>[optional] The name of the PartComponent which, when it triggers, will delay the DelayTrigger timer. (string, nullable)</summary>
 		[Serialize(Optional = true)]
 		[PortableHash]
-		public PartComponentID? DelayTrigger;
+		public ID<PartComponentRules>? DelayTrigger;
 		/// <summary>[optional] Amount of time to delay the next trigger each time DelayTrigger triggers. (Time &gt;= 0)</summary>
 		[Serialize(Optional = true)]
 		[PortableHash]

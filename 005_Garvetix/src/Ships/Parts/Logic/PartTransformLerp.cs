@@ -62,6 +62,17 @@ namespace Garvetix.Ships.Parts.Logic
             InvalidateRotation();
         }
 
+        /// <summary>
+        /// The transform between the rules' start and end at the source's value (0 at the start,
+        /// 1 at the end).
+        /// </summary>
+        private void UpdatedCurPosAndRot()
+        {
+            float t = _valueFrom.Value;
+            _curLoc = Vector2.Lerp(Rules.StartLocation, Rules.EndLocation, t);
+            _curRot = Direction.Lerp(Rules.StartRotation, Rules.EndRotation, t);
+        }
+
         protected override Vector2 GetRulesLocation()
         {
             // When not operational, the rules' own transform is used instead of the interpolated

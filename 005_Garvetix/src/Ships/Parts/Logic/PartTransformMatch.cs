@@ -171,7 +171,7 @@ namespace Garvetix.Ships.Parts.Logic
                 }
 
                 var newRot = Rules.ClampRotationToArc is { } clampRotationToArc
-                    ? _rulesRot.RotateToward(targetRot, (float)speed * (float)fixedUpdater.Interval, clampRotationToArc)
+                    ? clampRotationToArc.ClampDirection(_rulesRot.RotateToward(targetRot, (float)speed * (float)fixedUpdater.Interval))
                     : _rulesRot.RotateToward(targetRot, (float)speed * (float)fixedUpdater.Interval);
 
                 if (useResetProperties ||

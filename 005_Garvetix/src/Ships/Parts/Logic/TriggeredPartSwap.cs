@@ -63,8 +63,8 @@ internal class TriggeredPartSwap : PartComponent {
         // The new rectangle is relative to the old part and is mapped through its location and
         // rotation.
         newPartRect = Part.Rules.GetShipRelativeRect( newPartRect, Part.Location, Part.Rotation );
-        ship.Parts.RemovePart( Part, Rules.KillCrew, Rules.MoveCrew );
-        var newPart = ship.Parts.CreatePart( newPartRules, newPartRect.Location, Part.Rotation + Rules.NewPartRotation );
+        ship.Parts.RemovePart( Part, Rules.KillCrew, Rules.MoveCrew, destroyed: false, removeDoors: false );
+        var newPart = ship.Parts.CreatePart( newPartRules, newPartRect.Location, Part.Rotation + Rules.NewPartRotation, spawnedFromDestroyed: false );
         // The health scales whatever health the new part starts with and is cut down to a whole
         // number.
         newPart.Health = (int)(newPart.Health * health);

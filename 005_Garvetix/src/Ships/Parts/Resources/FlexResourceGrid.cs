@@ -12,6 +12,8 @@ using Garvetix.Ships.Roles;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Geometry;
+using Halfling.Graphics;
+using Garvetix.Modes;
 using Halfling.Gui.Components.Text;
 using Halfling.Performance;
 using Halfling.Serialization;
@@ -438,6 +440,39 @@ namespace Garvetix.Ships.Parts.Resources
 			#endregion
 
 			#region IResourceTileMembers
+			/// <summary>
+			/// Places the tile in the ship (its cell, rect and center follow the part's place),
+			/// adds its capacity to the ship's totals and shows its stack sprite, turned with the
+			/// part and by the tile's random quarter turns.
+			/// </summary>
+			void IResourceTileMembers.OnPartAttached()
+			{
+				var part = Grid.Part;
+				var ship = Grid.Ship;
+				ShipCell = part.Rules.GetShipRelativeCell(Grid.Rules.GridRect.Location + GridCell, part.Location, part.Rotation);
+				Rect = GetRect(Grid, GridCell);
+				Center = Rect.Center;
+				UpdateCapacityTotal(1);
+				_quad = new ManagedShipQuad(ship.Renderer.GetLayerQuads(Grid.Rules.Layer), null, false, Center, Vector2.Zero,
+					part.Direction + _rot * Mathx.HalfPi, Color.White, ship.Rules.RenderLayers[Grid.Rules.Layer].Inflate, 1f, part.Sim?.Clock);
+				UpdateSprite();
+			}
+
+			/// <summary>
+			/// The tile's stock spills from its rect as nuggets when its part is destroyed.
+			/// </summary>
+			void IResourceTileMembers.OnDestroying()
+			{
+				var ship = Grid.Ship;
+				if(HasResources && ship?.Sim != null)
+				{
+					RotRect worldRect = ship.DetTransformShapeToWorld<Rect>(Rect);
+					Vector2 velocity = (ship.Physics.Body?.GetLinearVelocityFromWorldPoint(worldRect.Center)).GetValueOrDefault();
+					ship.Sim.Nuggets.DropNuggets(ResourceType.Value, Resources, worldRect, NuggetDropSource.Storage, Grid.Part.SalvageFraction,
+						destroyed: true, ship.IsHumanPlayerShip, ship, velocity);
+				}
+			}
+
 			void IResourceTileMembers.OnPartDetaching()
 			{
 				// Withdraws this tile's capacity before the part leaves the ship;
@@ -496,7 +531,7 @@ namespace Garvetix.Ships.Parts.Resources
 				get
 				{
 					var p = ShipCell;
-					return new IntRect(ref p, ref IntVector2.One);
+					return new IntRect(p, IntVector2.One);
 				}
 			}
 
@@ -569,7 +604,7 @@ namespace Garvetix.Ships.Parts.Resources
 				get
 				{
 					var p = ShipCell;
-					return new IntRect(ref p, ref IntVector2.One);
+					return new IntRect(p, IntVector2.One);
 				}
 			}
 

@@ -47,7 +47,7 @@ namespace Garvetix.Ships.Parts.Resources
         /// </summary>
         private bool _updatingResources = false;
 
-        public InlineResourceConverterRules Rules => As<InlineResourceConverterRules>(base.Rules);
+        public InlineResourceConverterRules Rules => (InlineResourceConverterRules)base.Rules;
         public override int Resources
         {
             get

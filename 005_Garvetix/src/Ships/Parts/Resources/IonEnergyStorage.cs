@@ -34,7 +34,7 @@ namespace Garvetix.Ships.Parts.Resources
         private readonly List<int> _resourceAdditions = new();
         private int _totalResources;
 
-        public IonEnergyStorageRules Rules => As<IonEnergyStorageRules>(base.Rules);
+        public IonEnergyStorageRules Rules => (IonEnergyStorageRules)base.Rules;
 
         public IonEnergyStorage(IonEnergyStorageRules rules) : base(rules)
         {
@@ -145,7 +145,7 @@ namespace Garvetix.Ships.Parts.Resources
             return (int)last;
         }
 
-        private void OnPartDeactivated(CommonBasePart part)
+        private void OnPartDeactivated(object? sender, EventArgs e)
         {
             // Deactivating the part drains all stored energy.
             if (HasResources) DoSubtractResources(Resources);

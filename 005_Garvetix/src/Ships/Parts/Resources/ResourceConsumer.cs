@@ -30,6 +30,12 @@ namespace Garvetix.Ships.Parts.Resources
         public ID<PartComponentRules> Storage;
         [Serialize, PortableHash]
         public int DefaultPriority;
+        /// <summary>
+        /// When set, a consumer that is not operational and whose part is queued for
+        /// deconstruction asks for nothing.
+        /// </summary>
+        [Serialize(Optional = true), PortableHash]
+        public bool DisableWhenDeconstructing;
 
         [GenericConstructor]
         public ResourceConsumerRules(GenericSerialReader reader)
@@ -160,7 +166,7 @@ namespace Garvetix.Ships.Parts.Resources
                 {
                     return priority;
                 }
-                else if (!Rules.DisableWhenDeconstructing || this.Ship?.OptionalConstructionManager?.IsDeconstructionQueued(this.Part) != true)
+                else if (!Rules.DisableWhenDeconstructing || this.Ship?.OptionalConstructionManager?.IsDeconstructionQueued(this.Part, includeUnderlying: false) != true)
                 {
                     return priority - 1000;
                 }

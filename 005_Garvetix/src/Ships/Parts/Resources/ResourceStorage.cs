@@ -164,9 +164,9 @@ internal class ResourceStorage : BaseResourceStorage
 			RotRect obj = ship.DetTransformShapeToWorld<Rect>(rect);
 			// Undoes the part's rotation so the drop rectangle matches the part's footprint in
 			// world space.
-			obj.PreMultiply(part.Rotation.Reversed(), asLocalToWorld: true);
+			obj.PreMultiply(Direction.Zero - part.Direction, asLocalToWorld: true);
 			Vector2 val = (Ship.Physics.Body?.GetLinearVelocityFromWorldPoint(obj.Center)).GetValueOrDefault();
-			Sim.Nuggets.DropNuggets(ResourceType, Resources, obj, NuggetDropSource.Storage, 1f, replicable: false, Ship.IsHumanPlayerShip, Ship, val);
+			Sim.Nuggets.DropNuggets(ResourceType, Resources, obj, NuggetDropSource.Storage, 1f, destroyed: false, Ship.IsHumanPlayerShip, Ship, val);
 		}
 	}
 
@@ -177,13 +177,11 @@ internal class ResourceStorage : BaseResourceStorage
 			Ship ship = Ship;
 			IntRect rect = Part.Rect;
 			RotRect obj = ship.DetTransformShapeToWorld<Rect>(rect);
-			obj.PreMultiply(Part.Rotation.Reversed(), asLocalToWorld: true);
+			obj.PreMultiply(Direction.Zero - Part.Direction, asLocalToWorld: true);
 			Vector2 val = (Ship.Physics.Body?.GetLinearVelocityFromWorldPoint(obj.Center)).GetValueOrDefault();
-			// Salvaged parts drop non-replicable nuggets, and the amount is scaled by
-			// SalvageFraction.
-			bool replicable = (Part.Flags & PartFlags.Salvaged) == 0;
+			// The amount is scaled by SalvageFraction.
 			bool isHumanPlayer = ((Part.Flags & PartFlags.BuiltByPlayer) == 0) ? (Game?.Mode.IsHumanPlayerIndex(Ship.Metadata.PlayerIndex) ?? false) : true;
-			Sim.Nuggets.DropNuggets(ResourceType, Resources, obj, NuggetDropSource.Storage, Part.SalvageFraction, replicable, isHumanPlayer, Ship, val);
+			Sim.Nuggets.DropNuggets(ResourceType, Resources, obj, NuggetDropSource.Storage, Part.SalvageFraction, destroyed: true, isHumanPlayer, Ship, val);
 		}
 	}
 

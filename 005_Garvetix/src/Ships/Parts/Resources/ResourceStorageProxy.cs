@@ -89,15 +89,7 @@ internal class ResourceStorageProxy : BaseResourceStorage
 		PartDebugger.DoExpandableComponentGui(gui, (PartComponent)_proxy.ProxiedComponent, "Proxy");
 	}
 
-	protected sealed override void OnAddedToPart2(Part part)
-	{
-		_proxy.OnAddedToPart(Part);
-	}
-
-	protected sealed override void OnRemovedFromPart2(Part part)
-	{
-		_proxy.OnRemovedFromPart(Part);
-	}
+	// The proxy follows its target only while the part is on a ship (see OnPartAttached2).
 
 	protected sealed override void OnPartAttached2()
 	{

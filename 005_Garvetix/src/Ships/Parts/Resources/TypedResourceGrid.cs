@@ -10,6 +10,8 @@ using Garvetix.Ships.Roles;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Geometry;
+using Halfling.Graphics;
+using Garvetix.Modes;
 using Halfling.Gui.Components.Text;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
@@ -93,12 +95,43 @@ internal partial class TypedResourceGrid : BaseResourceStorage, IEnumerable<Type
         {
             Grid = trg;
             GridCell = gridCell;
-            _rot = trg.Rules.RandomSpriteRotation ? App.Rand.Int32(0, maxValueExclusive: 3) : 0;
+            _rot = trg.Rules.RandomSpriteRotation ? App.Rand.Int32(0, 3) : 0;
             _isDisabled = isDisabled;
         }
 
         public int GetAnticipatedDelta(MPValueType valueType)
             => Grid.Ship!.Resources.GetAnticipatedDelivery(this, valueType) - Grid.Ship.Resources.GetAnticipatedPickUp(this, valueType);
+
+        /// <summary>
+        /// Places the tile in the ship (its cell, rect and center follow the part's place) and
+        /// shows its stack sprite, turned with the part and by the tile's random quarter turns.
+        /// </summary>
+        void IResourceTileMembers.OnPartAttached()
+        {
+            var part = Grid.Part;
+            var ship = Grid.Ship;
+            ShipCell = part.Rules.GetShipRelativeCell(Grid.Rules.GridRect.Location + GridCell, part.Location, part.Rotation);
+            Rect = GetRect(Grid, GridCell);
+            Center = Rect.Center;
+            _quad = new ManagedShipQuad(ship.Renderer.GetLayerQuads(Grid.Rules.Layer), null, false, Center, Vector2.Zero,
+                part.Direction + _rot * Mathx.HalfPi, Color.White, ship.Rules.RenderLayers[Grid.Rules.Layer].Inflate, 1f, part.Sim?.Clock);
+            UpdateSprite();
+        }
+
+        /// <summary>
+        /// The tile's stock spills from its rect as nuggets when its part is destroyed.
+        /// </summary>
+        void IResourceTileMembers.OnDestroying()
+        {
+            var ship = Grid.Ship;
+            if (HasResources && ship?.Sim != null)
+            {
+                RotRect worldRect = ship.DetTransformShapeToWorld<Rect>(Rect);
+                Vector2 velocity = (ship.Physics.Body?.GetLinearVelocityFromWorldPoint(worldRect.Center)).GetValueOrDefault();
+                ship.Sim.Nuggets.DropNuggets(Grid.ResourceType, Resources, worldRect, NuggetDropSource.Storage, Grid.Part.SalvageFraction,
+                    destroyed: true, ship.IsHumanPlayerShip, ship, velocity);
+            }
+        }
 
         void IResourceTileMembers.OnPartDetaching()
         {

@@ -1,4 +1,5 @@
 using Garvetix.Data;
+using Garvetix.Resources;
 using Garvetix.Ships.Rendering;
 using Halfling.Geometry;
 using Halfling.Gui;

@@ -3,6 +3,7 @@ using Garvetix.Ships.Parts.Defenses;
 using Garvetix.Simulation.HitEffects;
 using Garvetix.Simulation.MediaEffects;
 using Halfling.Geometry;
+using Halfling.Physics2D.Dynamics;
 
 namespace Garvetix.Ships.Parts.Weapons
 {
@@ -11,6 +12,73 @@ namespace Garvetix.Ships.Parts.Weapons
 	/// </summary>
 	internal partial class BeamEmitter
 	{
+		/// <summary>
+		/// What the beam from <paramref name="worldSpawnLoc"/> along
+		/// <paramref name="worldSpawnDir"/> hits: the first operational part or shield across the
+		/// beam's width (<paramref name="operationalHit"/> or <paramref name="shieldHit"/>, at
+		/// <paramref name="operationalHitLoc"/>), and the first structure before that
+		/// (<paramref name="structuralHit"/> at <paramref name="structuralHitLoc"/>). A structure
+		/// the beam does not pass through (one it cannot damage, or any when the beam does not
+		/// penetrate structure) stops it there and drops the hit beyond. The beam reaches its range,
+		/// or its stretch range once it holds a hit (<paramref name="isInitialHit"/> false), and
+		/// ends at <paramref name="nothingHitLoc"/>, <paramref name="length"/> from its spawn.
+		/// </summary>
+		private void GetHitInfo(Vector2 worldSpawnLoc, Direction worldSpawnDir, bool isInitialHit,
+			out Part? operationalHit, out ArcShield? shieldHit, out Vector2 operationalHitLoc,
+			out Part? structuralHit, out Vector2 structuralHitLoc, out Vector2 nothingHitLoc, out float length)
+		{
+			operationalHit = null;
+			shieldHit = null;
+			structuralHit = null;
+
+			length = !isInitialHit && Rules.StretchRange != null
+				? Rules.StretchRange.Value.GetValue(Part)
+				: Rules.Range.GetValue(Part);
+			nothingHitLoc = worldSpawnLoc + Vector2.FromAngle(worldSpawnDir) * length;
+
+			// ValidateHit runs as a callback without access to the spawn point, so it is read
+			// from this field.
+			_tempWorldSpawnLoc = worldSpawnLoc;
+
+			var fixture = Sim.PhysicsWorld.ThickRayCastFirst(worldSpawnLoc, nothingHitLoc, out operationalHitLoc, Category.Cat2 | Category.Cat7, _validateHit, Rules.Width);
+			if (fixture != null)
+			{
+				shieldHit = fixture.UserData as ArcShield;
+				if (shieldHit == null)
+					operationalHit = ((Ship)fixture.Body.UserData).Physics.GetContactPart(fixture, operationalHitLoc);
+				length = worldSpawnLoc.DistanceTo(operationalHitLoc);
+				nothingHitLoc = operationalHitLoc;
+			}
+
+			fixture = Sim.PhysicsWorld.RayCastFirst(worldSpawnLoc, nothingHitLoc, out structuralHitLoc, Category.Cat3, _validateHit);
+			if (fixture != null)
+			{
+				structuralHit = ((Ship)fixture.Body.UserData).Physics.GetContactPart(fixture, structuralHitLoc);
+				if (structuralHit != null && (!Rules.PenetratesStructure || !structuralHit.Ship.CanBeDamagedBy(Ship, GetShipTarget())))
+				{
+					operationalHit = null;
+					shieldHit = null;
+					operationalHitLoc = Vector2.Zero;
+					nothingHitLoc = structuralHitLoc;
+					length = worldSpawnLoc.DistanceTo(structuralHitLoc);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Whether the beam may hit <paramref name="fixture"/> at <paramref name="worldPoint"/>:
+		/// a shield only as its collision rules allow for a beam coming from the spawn point, and
+		/// the beam's own ship only when the rules let it collide with it.
+		/// </summary>
+		private bool ValidateHit(Fixture fixture, Vector2 worldPoint)
+		{
+			if (fixture.UserData is ArcShield shield)
+				return shield.ValidateShieldHit(worldPoint, (worldPoint - _tempWorldSpawnLoc) * 10000.0f, Ship, GetShipTarget(), Rules.ShieldCollisions);
+			if (!Rules.SourceShipCollisions && fixture.Body?.UserData == Ship)
+				return false;
+			return true;
+		}
+
 		/// <summary>
 		/// The hit effects of <paramref name="hitRules"/> on what the beam hit (any of
 		/// <paramref name="hitShip"/>, <paramref name="hitPart"/>, <paramref name="hitShield"/>;

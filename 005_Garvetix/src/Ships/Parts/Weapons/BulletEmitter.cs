@@ -33,7 +33,7 @@ namespace Garvetix.Ships.Parts.Weapons
 			// the fire delay is added so aim accounts for the wait before the shot.
 			if (Rules.TargetLeadPrediction)
 			{
-				return Algorithms.TryComputeAimLocation(target, GetWorldSpawnLoc(), this.Ship.Physics.Body.WorldCenter, this.Ship.Physics.Body.LinearVelocity, this.Ship.Physics.Body.AngularVelocity, Rules.Bullet.Speed.GetValue(this.Part.Buffs), out aimLoc, out _, considerDelay ? (float)GetFireDelay() : 0f);
+				return Algorithms.TryComputeAimLocation(target.DetWorldCenter, target.WorldVelocity, GetWorldSpawnLoc(), this.Ship.Physics.Body.WorldCenter, this.Ship.Physics.Body.LinearVelocity, this.Ship.Physics.Body.AngularVelocity, Rules.Bullet.Speed.GetValue(this.Part.Buffs), out aimLoc, out _, considerDelay ? (float)GetFireDelay() : 0f);
 			}
 			// Without lead prediction the aim is simply the target's centre, which always
 			// succeeds.

@@ -131,7 +131,7 @@ internal class DirectControlToggle : PartComponent, IPartComponentToggle
 	private void OnFixedUpdate( Halfling.Timing.FixedUpdater fixedUpdater, Halfling.Scene2D.SceneRoot root )
 	{
 		// Still evaluated on the tick control ends; the ended command itself is not checked here.
-		this.IsToggleOn = _weapon.IsUnderDirectControl && (!Rules.RequireWeaponBindingPressed || _weapon.IsDirectControlBindingPressed);
+		this.IsToggleOn = _weapon.IsUnderDirectControl && (!Rules.RequireWeaponBindingPressed || _weapon.IsDirectControlBindingPressed());
 
 		// Unsubscribe if not in direct control.
 		if ( !(Ship.Commands.CurConfirmedCommand is DirectControlCommand) )

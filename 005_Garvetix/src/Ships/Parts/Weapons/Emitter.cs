@@ -82,6 +82,18 @@ namespace Garvetix.Ships.Parts.Weapons
 			}
 			return true;
 		}
+		/// <summary>
+		/// Pushes the ship back from a shot: an impulse of the rules' recoil against the spawn
+		/// direction, at the spawn point. No recoil, or no body, pushes nothing.
+		/// </summary>
+		private void Recoil()
+		{
+			float recoil = Rules.Recoil.GetValue(Part);
+			var body = Ship.Physics.Body;
+			if (recoil != 0f && body != null)
+				body.ApplyLinearImpulse(-Vector2.FromAngle(GetWorldSpawnDir()) * recoil, GetWorldSpawnLoc());
+		}
+
 		public Vector2 GetWorldSpawnLoc()
 		{
 			return this.Ship.Physics.TransformPointToWorld(Location);

@@ -9,6 +9,7 @@ using Garvetix.Ships.Parts.Logic;
 using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Simulation.Overlays;
 using Halfling;
+using Halfling.Graphics;
 using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.Physics2D;
@@ -131,6 +132,94 @@ internal class FixedWeapon : Weapon
 		return false;
 	}
 
+	/// <summary>
+	/// The part the weapon's fire line (cut at its own ship) meets first, <paramref name="hitLoc"/>
+	/// being where, when the weapon would shoot at it: a visible part in range on a valid target
+	/// ship, or, with <paramref name="onlyIfChained"/>, a part of an ally with chain fire on. With
+	/// <paramref name="includeDirectControlBindingCheck"/>, a weapon under direct control whose
+	/// binding is released counts only such chained parts. Null when the line meets no such part.
+	/// </summary>
+	private Part? GetEnemyPartInSights(out Vector2 hitLoc, bool includeDirectControlBindingCheck, bool onlyIfChained)
+	{
+		if (includeDirectControlBindingCheck && IsUnderDirectControl && !IsDirectControlBindingPressed())
+		{
+			onlyIfChained = true;
+		}
+		Segment worldFireSegment = GetWorldFireSegment(null, true);
+		float thickness = GetTargetingEmitter().GetEmittedThickness() ?? 0.001f;
+		Fixture fixture = Sim.PhysicsWorld.ThickRayCastFirst(worldFireSegment.Point1, worldFireSegment.Point2, out hitLoc, Category.Cat1, _raycastForTarget, thickness);
+		if (fixture?.Body.UserData is not Ship ship || ship == Ship)
+		{
+			return null;
+		}
+		Part part = ship.Physics.GetContactPart(fixture, hitLoc);
+		if (part == null || !IsVisibleTargetPart(part))
+		{
+			return null;
+		}
+		if (onlyIfChained)
+		{
+			return Rules.ChainFireToggleComponent.HasValue && IsChainFireEnabledAlly(part) ? part : null;
+		}
+		return IsValidTargetShip(ship) && IsPartInRange(part, worldFireSegment.Point1) ? part : null;
+	}
+
+	/// <summary>
+	/// Whether <paramref name="part"/> is the part the weapon's fire line meets first (see
+	/// <see cref="GetEnemyPartInSights"/>).
+	/// </summary>
+	private bool HasSpecificPartInSights(Part part)
+	{
+		return GetEnemyPartInSights(out _, includeDirectControlBindingCheck: true, onlyIfChained: false) == part;
+	}
+
+	/// <summary>
+	/// The line the weapon fires along, in ship space: from its targeting emitter's spawn point
+	/// along its spawn direction for the emitter's range (its ideal range against a target of
+	/// <paramref name="radiusForIdealRange"/> when given), cut short where it would hit its own
+	/// ship when <paramref name="clipToOwnShip"/>.
+	/// </summary>
+	private Segment GetLocalFireSegment(float? radiusForIdealRange, bool clipToOwnShip)
+	{
+		IEmitter targetingEmitter = GetTargetingEmitter();
+		float length = radiusForIdealRange.HasValue ? targetingEmitter.GetCurrentIdealRange(radiusForIdealRange.Value) : targetingEmitter.GetCurrentRange();
+		if (clipToOwnShip)
+		{
+			length = ClipLengthToOwnShip(length);
+		}
+		Vector2 begin = targetingEmitter.GetLocalSpawnLoc();
+		Vector2 end = begin + Vector2.FromAngle(targetingEmitter.GetLocalSpawnDir()) * length;
+		return new Segment(in begin, in end);
+	}
+
+	/// <summary>
+	/// <see cref="GetLocalFireSegment"/> in world space.
+	/// </summary>
+	private Segment GetWorldFireSegment(float? radiusForIdealRange, bool clipToOwnShip)
+	{
+		Segment local = GetLocalFireSegment(radiusForIdealRange, clipToOwnShip);
+		Vector2 begin = Ship.Physics.TransformPointToWorld(local.Point1);
+		Vector2 end = Ship.Physics.TransformPointToWorld(local.Point2);
+		return new Segment(in begin, in end);
+	}
+
+	/// <summary>
+	/// Draws the coverage line (the fire line, uncut) as if the ship's center stood at
+	/// <paramref name="shipLoc"/> turned <paramref name="shipRot"/>.
+	/// </summary>
+	public override void DrawCoverageArea(Vector2 shipLoc, Direction shipRot, Color colorFactor)
+	{
+		if (Rules.CoverageLine == null)
+		{
+			return;
+		}
+		Segment local = GetLocalFireSegment(null, false);
+		Vector2 center = Ship.Parts.LocalCenter;
+		Vector2 begin = shipLoc + (local.Point1 - center).RotateAroundOrigin(shipRot);
+		Vector2 end = shipLoc + (local.Point2 - center).RotateAroundOrigin(shipRot);
+		Rules.CoverageLine.Draw(begin, end, colorFactor);
+	}
+
 	private Sector GetLocalTargetingSector(float? radiusForIdealRange)
 	{
 		IEmitter targetingEmitter = GetTargetingEmitter();
@@ -198,7 +287,7 @@ internal class FixedWeapon : Weapon
 		// enemy.
 		if ((object)GetShipTarget(false, true) == ship)
 		{
-			return ship.CanBeAttackedBy(Ship, forceCheck: true);
+			return ship.CanBeAttackedBy(Ship, allowSelfTarget: true);
 		}
 		return ship.IsEnemiesWith(Ship);
 	}

@@ -48,7 +48,7 @@ internal class FixedWeaponRules : WeaponRules
 		: base(reader)
 	{
 		// Auto-targeting accepts only ship parts; any other setting is rejected at load time.
-		if (AutoTarget.TargetType != Types.TargetTypes.ShipParts)
+		if (AutoTarget.TargetType != WeaponTargetType.ShipParts)
 		{
 			throw new Exception("FixedWeapon currently only supports 'ShipParts' as an auto-target TargetType.");
 		}

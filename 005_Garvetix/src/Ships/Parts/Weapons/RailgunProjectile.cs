@@ -76,6 +76,50 @@ internal class RailgunProjectile : OperationalChainablePartComponent, IPartCompo
 		part.BuffRemoved -= OnBuffsUpdated;
 	}
 
+	/// <summary>
+	/// The time the slug takes over its whole path, its speed going from the start speed to the
+	/// end speed with the distance covered; kept until the buffs change.
+	/// </summary>
+	public Time Time
+	{
+		get
+		{
+			if (_cachedTime == null)
+			{
+				var start = new Vector2(Rules.XStartOffset.GetValue(Part), Rules.YStartOffset.GetValue(Part));
+				var end = new Vector2(Rules.XEndOffset.GetValue(Part), Rules.YEndOffset.GetValue(Part));
+				float dist = start.DistanceTo(end);
+				float speedStart = Rules.SpeedStart.GetValue(Part);
+				float speedEnd = Rules.SpeedEnd.GetValue(Part);
+				double seconds = dist <= 0f ? 0.0
+					: Math.Abs(speedEnd - speedStart) < 1e-6f ? dist / speedStart
+					: dist * Math.Log(speedEnd / speedStart) / (speedEnd - speedStart);
+				_cachedTime = Time.FromSeconds(seconds);
+			}
+			return _cachedTime.Value;
+		}
+	}
+
+	/// <summary>
+	/// The slug starts at its start offset from the component's place (turned with it) and heads
+	/// for its end offset, moving each fixed tick.
+	/// </summary>
+	protected sealed override void OnOperational()
+	{
+		Vector2 origin = base.GetLocation();
+		_curLoc = origin + new Vector2(Rules.XStartOffset.GetValue(Part), Rules.YStartOffset.GetValue(Part)).RotateAroundOrigin(Rotation);
+		_destLoc = origin + new Vector2(Rules.XEndOffset.GetValue(Part), Rules.YEndOffset.GetValue(Part)).RotateAroundOrigin(Rotation);
+		_prevLoc = _curLoc;
+		_totalDist = _curLoc.DistanceTo(in _destLoc);
+		Value = 0f;
+		Ship.Parts.BeforeFixedUpdate += OnOperationalFixedUpdate;
+		if (Rules.Interpolate)
+		{
+			Ship.Parts.AfterUpdate += OnInterpolate;
+		}
+		InvalidateLocation();
+	}
+
 	protected sealed override void OnNonOperational()
 	{
 		Ship.Parts.BeforeFixedUpdate -= OnOperationalFixedUpdate;

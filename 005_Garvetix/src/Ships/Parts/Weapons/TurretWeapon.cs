@@ -9,6 +9,7 @@ using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Logic;
 using Garvetix.Simulation;
 using Halfling;
+using Halfling.Graphics;
 using Halfling.Geometry;
 using Halfling.Random;
 using Halfling.Serialization;
@@ -165,7 +166,7 @@ namespace Garvetix.Ships.Parts.Weapons
 			{
 				Arc baseArc = GetBaseArc(ArcType.Normal);
 				Direction desiredRot = (GetDesiredRotation() - (float)_baseRot).Clamp(baseArc);
-				Direction curBaseRelativeRot = (Direction)_baseRelativeRot;
+				Direction curBaseRelativeRot = _baseRelativeRot.Value;
 				// A limited arc is handled as a plain number range so the turret never turns
 				// through the blocked side; a full circle may take the shortest way round.
 				if (baseArc.Width < Angle.ThreeSixty)
@@ -461,6 +462,68 @@ namespace Garvetix.Ships.Parts.Weapons
 			}
 
 			return target != null;
+		}
+
+		/// <summary>
+		/// Picks a part of <paramref name="ship"/> within <paramref name="worldSector"/> to shoot
+		/// at: up to the rules' checks per search, a random one of those parts is tried and the
+		/// first valid one taken.
+		/// </summary>
+		private bool TryAcquireShipPartTarget(Rand rand, Sector worldSector, Ship explicitShipTarget, Ship ship, out ITarget target)
+		{
+			target = null;
+			using (TempList<Part> parts = TempList<Part>.Alloc())
+			{
+				foreach (Part part in ship.Parts)
+				{
+					if (worldSector.Contains(((ITarget)part).WorldCenter))
+						parts.Add(part);
+				}
+
+				for (int tries = Rules.TargetChecksPerSearch.GetValue(Part); tries > 0 && parts.Count > 0; tries--)
+				{
+					// Removing each picked part means no part is checked twice in one search.
+					Part part = rand.RemoveElement(parts);
+					if (IsTargetValid(part, explicitShipTarget))
+					{
+						target = part;
+						break;
+					}
+				}
+			}
+			return target != null;
+		}
+
+		/// <summary>
+		/// Where the turret aims to hit <paramref name="target"/> (see
+		/// <see cref="IEmitter.TryGetAimLocation"/>), in ship space; false when its emitter finds no
+		/// aim point.
+		/// </summary>
+		private bool TryGetLocalAimLoc(ITarget target, out Vector2 localAimLoc)
+		{
+			if (GetTargetingEmitter() is { } emitter && emitter.TryGetAimLocation(target, true, out Vector2 aimLoc))
+			{
+				localAimLoc = Ship.Physics.TransformPointFromWorld(aimLoc);
+				return true;
+			}
+			localAimLoc = default;
+			return false;
+		}
+
+		/// <summary>
+		/// Draws the coverage sector (centered on the turret's mount direction) as if the ship's
+		/// center stood at <paramref name="shipLoc"/> turned <paramref name="shipRot"/>.
+		/// </summary>
+		public override void DrawCoverageArea(Vector2 shipLoc, Direction shipRot, Color colorFactor)
+		{
+			if (Rules.CoverageSectorArc == null)
+				return;
+			Vector2 worldLoc = shipLoc + (Location - Ship.Parts.LocalCenter).RotateAroundOrigin(shipRot);
+			Direction worldRot = shipRot + (float)_baseRot;
+			using (App.Graphics.PushTransformMultiply(Matrix.RotationZ(worldRot.ToRadians()) * Matrix.Translation(worldLoc)))
+			{
+				Rules.CoverageSectorArc.Draw(App.Graphics, Vector2.Zero, colorFactor);
+			}
 		}
 
 		private bool TryAcquireBulletTarget(Rand rand, WeaponAutoTargetRules autoTargetRules, Sector worldSector, out ITarget target)
@@ -786,12 +849,12 @@ namespace Garvetix.Ships.Parts.Weapons
 			Direction desiredDir = loc.DirectionTo(ref localTargetLoc);
 			// Fires only when the current rotation is within FireThresholdAngle of the direction
 			// to the target.
-			return (float)(((Direction)_baseRelativeRot + (float)_baseRot).AngularDistanceTo(desiredDir)) <= (float)Rules.FireThresholdAngle.GetValue(Part);
+			return (float)((_baseRelativeRot.Value + (float)_baseRot).AngularDistanceTo(desiredDir)) <= (float)Rules.FireThresholdAngle.GetValue(Part);
 		}
 
 		protected override Direction GetRotation()
 		{
-			return (Direction)_baseRelativeRot + (float)_baseRot;
+			return _baseRelativeRot.Value + (float)_baseRot;
 		}
 
 		protected override void OnAttachedRotationChanged(object sender, EventArgs e)

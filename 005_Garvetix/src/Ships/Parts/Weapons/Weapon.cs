@@ -588,7 +588,47 @@ internal abstract class Weapon : OperationalChainablePartComponent, IPartCompone
 		return _autoFireToggle?.IsToggleOn ?? false;
 	}
 
-	protected bool IsDirectControlBindingPressed()
+	/// <summary>
+	/// A local choice shown before the network confirms it (see <see cref="AutoFire"/>).
+	/// </summary>
+	private bool? _displayedAutoFire;
+
+	/// <summary>
+	/// Whether the weapon fires on its own: confirmed, the state of the part toggle it takes
+	/// auto-fire from (<see cref="WeaponRules.AutoFireToggle"/>); displayed, a local choice
+	/// awaiting confirmation, or the same. Setting a confirmed value sets that toggle when it is a
+	/// <see cref="UI.PartUIToggle"/> (its first on choice; off, its default or the lowest mode that is
+	/// off).
+	/// </summary>
+	public MPValue<bool> AutoFire
+	{
+		get
+		{
+			bool confirmed = IsAutoFiring();
+			return new MPValue<bool>(_displayedAutoFire ?? confirmed, confirmed);
+		}
+		set
+		{
+			if (value.Confirmed != IsAutoFiring() && _autoFireToggle is UI.PartUIToggle toggle)
+			{
+				var onChoices = toggle.Rules.ToggledOnChoices;
+				if (value.Confirmed)
+					toggle.Mode = onChoices is { Count: > 0 } ? onChoices[0] : 1;
+				else if (onChoices is null)
+					toggle.Mode = 0;
+				else
+				{
+					int mode = onChoices.Contains(toggle.Rules.Default) ? 0 : toggle.Rules.Default;
+					while (onChoices.Contains(mode))
+						mode++;
+					toggle.Mode = mode;
+				}
+			}
+			_displayedAutoFire = value.Displayed != value.Confirmed ? value.Displayed : null;
+		}
+	}
+
+	public bool IsDirectControlBindingPressed()
 	{
 		// Bindings are bit indices into FireFlags; binding 3 tests mask 8. Callers must ensure a
 		// binding and input exist.

@@ -51,6 +51,22 @@ class WeaponManager : ShipComponent, Weapon.IWeaponManagerMembers, Emitter.IWeap
     public bool AutoRotate { get; set; }
     public ReadOnlyCollection<Weapon> OperationalWeapons { get; }
 
+    /// <summary>
+    /// Whether any operational weapon is a salvage weapon (<see cref="WeaponRules.IsSalvageWeapon"/>).
+    /// </summary>
+    public bool HasOperationalSalvageWeapons
+    {
+        get
+        {
+            foreach (Weapon weapon in OperationalWeapons)
+            {
+                if (weapon.Rules.IsSalvageWeapon)
+                    return true;
+            }
+            return false;
+        }
+    }
+
     [Serialize(Optional = true)]
     public Time LastWeaponFireTime { get; private set; }
 

@@ -57,6 +57,13 @@ abstract class WeaponRules : OperationalChainablePartComponentRules
     [Serialize(Optional = true)]
     [PortableHash]
     public bool IsDefensiveOnly;
+    /// <summary>
+    /// The weapon salvages the parts it hits, so ships carrying it can salvage parts their crew
+    /// cannot (see <see cref="WeaponManager.HasOperationalSalvageWeapons"/>).
+    /// </summary>
+    [Serialize(Optional = true)]
+    [PortableHash]
+    public bool IsSalvageWeapon;
     [Serialize(Optional = true)]
     [PortableHash]
     public ID<PartComponentRules>? EstimateFirepowerToggle;
