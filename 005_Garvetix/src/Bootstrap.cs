@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Halfling;
 using Halfling.Application;
@@ -73,6 +74,9 @@ internal static class Bootstrap
 
 		App.Platform = CreatePlatform();
 		Logger.LogFile = Paths.LogsFolder / "log.txt";
+		// What the engine only traces (a rules member that was not read, ...) goes to the log too.
+		if (!Trace.Listeners.OfType<LogTraceListener>().Any())
+			Trace.Listeners.Add(new LogTraceListener());
 		Logger.Log($"Platform: {App.Platform.GetDebugText() ?? App.Platform.GetType().Name}");
 		Logger.Log($"System: {App.Platform.GetSystemInfo()}");
 
@@ -175,6 +179,26 @@ internal static class Bootstrap
 			PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal));
 	}
 
+	/// <summary>
+	/// Writes traced lines to the log.
+	/// </summary>
+	private sealed class LogTraceListener : TraceListener
+	{
+		private readonly System.Text.StringBuilder _line = new System.Text.StringBuilder();
+
+		public override void Write(string? message)
+		{
+			_line.Append(message);
+		}
+
+		public override void WriteLine(string? message)
+		{
+			_line.Append(message);
+			Logger.Log(_line.ToString());
+			_line.Clear();
+		}
+	}
+
 	private sealed class SignalRegistrations : IDisposable
 	{
 		private readonly PosixSignalRegistration[] _registrations;
@@ -226,7 +250,7 @@ internal static class Bootstrap
 		try
 		{
 			if (OperatingSystem.IsWindows())
-				Gui.ErrorBox.Show(message, details, Logger.LogFile!, GameApp.Assets?.HasMods ?? false);
+				ShowErrorBox(message, details);
 			else if (App.Platform != null)
 				App.Platform.ShowError(message, details, Logger.LogFile);
 			else
@@ -236,5 +260,15 @@ internal static class Bootstrap
 		{
 			Logger.LogError("The error could not be shown: " + showError);
 		}
+	}
+
+	/// <summary>
+	/// Shows the game's ErrorBox (WinForms). A method of its own, so that the crash handler is
+	/// compiled without the WinForms types, which the portable build does not carry.
+	/// </summary>
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	private static void ShowErrorBox(string message, string details)
+	{
+		Gui.ErrorBox.Show(message, details, Logger.LogFile!, GameApp.Assets?.HasMods ?? false);
 	}
 }

@@ -56,6 +56,11 @@ public abstract class Window
 	/// Raised when the user asks to close the window (its close button, Alt+F4...).
 	/// </summary>
 	public event EventHandler? CloseRequested;
+	/// <summary>
+	/// Raised when the drawing area's size or the window mode changes (full-window GUI rects and
+	/// the settings' display lists follow it, through weak subscriptions by name).
+	/// </summary>
+	public event EventHandler<EventArgs>? ResizedOrModeChanged;
 
 	/// <summary>
 	/// The area of a monitor's desktop, in desktop coordinates.
@@ -103,5 +108,10 @@ public abstract class Window
 	protected virtual void OnCloseRequested()
 	{
 		CloseRequested?.Invoke(this, EventArgs.Empty);
+	}
+
+	protected virtual void OnResizedOrModeChanged()
+	{
+		ResizedOrModeChanged?.Invoke(this, EventArgs.Empty);
 	}
 }

@@ -62,6 +62,12 @@ internal class Rules
    [Serialize]
    public AbsolutePath StarterShipsFolder;
 
+   /// <summary>
+   /// In the order of the rules file, which is the order the game lists resources in.
+   /// Read before <see cref="Crew"/>, whose atlas takes the resources' nugget sprites.
+   /// </summary>
+   [Serialize][PortableHash]
+   public List<ResourceRules> Resources;
    [Serialize][PortableHash]
    public CrewRules Crew;
    [Serialize][PortableHash]
@@ -111,11 +117,6 @@ internal class Rules
    public BuiltinShipsDatabase BuiltinShips;
    [Serialize][PortableHash]
    public List<FactionRules> Factions;
-   /// <summary>
-   /// In the order of the rules file, which is the order the game lists resources in.
-   /// </summary>
-   [Serialize][PortableHash]
-   public List<ResourceRules> Resources;
    [Serialize][PortableHash]
    public NuggetRules Nuggets;
    [Serialize][PortableHash]

@@ -148,6 +148,9 @@ namespace Garvetix.GalaxyMap
 			// Game comes from the running load, not from the saved data.
 			Game = SerialState.CurrentOperation.GetCustomObject<GameRoot>();
 
+			// The node is registered before its members are read, so the connections of the
+			// nodes it connects to, which point back at it, resolve to this instance.
+			SerialState.CurrentOperation.TrackObject(reader.SourceKey, this);
 			reader.ReflectiveRead(this);
 			// Data that has no SimSeed is given a new random seed, so it differs from one load to
 			// the next.

@@ -619,11 +619,12 @@ namespace Garvetix.Ships
 			base.Components.Add(Weapons = new WeaponManager(this));
 			base.Components.Add(Sensors = new SensorManager(this));
 			Nebulas = new ShipNebulasTracker(this);
-			base.Components.Add(Crew = new ShipCrewManager(this));
+			// The crew and fire managers add themselves (after the crew manager's pre-update proxy).
+			Crew = new ShipCrewManager(this);
 			base.Components.Add(Renderer = new ShipRenderer(this));
 			base.Components.Add(ExternalWalls = new ExternalWallsManager(this));
 			base.Components.Add(Physics = new ShipPhysics(this));
-			base.Components.Add(Fires = new FireManager(this));
+			Fires = new FireManager(this);
 			base.Components.Add(Commands = new CommandManager(this));
 			base.Components.Add(Paths = new PathManager(this));
 			base.Components.Add(Jobs = new JobManager());
@@ -2288,8 +2289,18 @@ namespace Garvetix.Ships
 			{
 				throw new ArgumentNullException("stream");
 			}
-			OBNode node = LoadOBNode(stream);
-			return Load(node, shipName, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
+			// As with a file: a saved-ship stream has the header, anything else is a ship image
+			// (the bytes of a .ship.png). CheckHeader consumes bytes, so the position goes back.
+			long start = stream.Position;
+			if (stream.CheckHeader(SAVE_FILE_HEADER))
+			{
+				stream.Position = start;
+				OBNode node = LoadOBNode(stream);
+				return Load(node, shipName, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
+			}
+			stream.Position = start;
+			using TextureData data = TextureData.LoadFrom(stream);
+			return Load(data, shipName, playerIndex, blueprintsOnly, centerOnZero, initializeToMax, randSeed);
 		}
 
 		public static Ship Load(TextureData data, string shipName, int playerIndex = 0, bool blueprintsOnly = false, bool centerOnZero = false, bool initializeToMax = false, ulong? randSeed = null)

@@ -194,11 +194,12 @@ namespace Garvetix.Ships
 
         /// <summary>
         /// Puts the ship in control group <paramref name="group"/> of each of
-        /// <paramref name="players"/> who may command it.
+        /// <paramref name="players"/> who may command it. A single-player game has no player list
+        /// (null), and nothing is done.
         /// </summary>
-        public void AddControlGroupForCommandablePlayers(int group, IEnumerable<MPPlayerInit> players, Garvetix.Modes.GameModeManager mode)
+        public void AddControlGroupForCommandablePlayers(int group, IEnumerable<MPPlayerInit>? players, Garvetix.Modes.GameModeManager mode)
         {
-            if (players == null) throw new ArgumentNullException(nameof(players));
+            if (players == null) return;
             if (mode == null) throw new ArgumentNullException(nameof(mode));
             foreach (MPPlayerInit player in players)
             {

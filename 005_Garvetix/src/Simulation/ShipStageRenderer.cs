@@ -43,8 +43,8 @@ namespace Garvetix.Simulation
         protected override void Draw(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
         {
             // Toolbox drawing applies only while a toolbox is open and the build toolbox itself is
-            // not active.
-            bool isToolbox = _sim.Game.Gui.ShipGui.HasOpenToolbox && !_sim.Game.Gui.ShipGui.BuildToolbox.SelfActive;
+            // not active; a sim outside a game has no toolboxes.
+            bool isToolbox = _sim.Game != null && _sim.Game.Gui.ShipGui.HasOpenToolbox && !_sim.Game.Gui.ShipGui.BuildToolbox.SelfActive;
 
             for (int i = 0; i < _toRender.Count; i++)
             {

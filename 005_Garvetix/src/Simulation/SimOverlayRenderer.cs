@@ -172,7 +172,8 @@ namespace Garvetix.Simulation
         /// </summary>
         private void OnDrawUnderlays(object sender, Halfling.Scene2D.DrawEventArgs e)
         {
-            if (!Game.Gui.RootWidget.SelfActive)
+            // A sim outside a game (a menu backdrop) has no GUI and draws no helpers.
+            if (Game == null || !Game.Gui.RootWidget.SelfActive)
             {
                 return;
             }
@@ -561,7 +562,8 @@ namespace Garvetix.Simulation
         /// </summary>
         private void OnDrawOverlays(object sender, Halfling.Scene2D.DrawEventArgs e)
         {
-            if (!Game.Gui.RootWidget.SelfActive)
+            // A sim outside a game (a menu backdrop) has no GUI and draws no helpers.
+            if (Game == null || !Game.Gui.RootWidget.SelfActive)
             {
                 return;
             }

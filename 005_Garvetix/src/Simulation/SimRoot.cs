@@ -27,6 +27,8 @@ using Halfling.Gui;
 using Halfling.Physics2D.Dynamics;
 using Halfling.Random;
 using Halfling.Scene2D;
+using Halfling.Serialization;
+using Halfling.Serialization.Generic;
 using Halfling.Timing;
 
 namespace Garvetix.Simulation;
@@ -58,7 +60,7 @@ internal interface IMicroUpdateableSimObject
 /// <see cref="EnqueueDeterministic(ObjectID, Action)"/>.
 /// </para>
 /// </summary>
-internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene, IGridScene, IViewControllerScene
+internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene, IGridScene, IViewControllerScene, IGenericSerializable
 {
 	#region Fields
 	private readonly Dictionary<ObjectID, SimObject> _objectsByID = new();
@@ -82,6 +84,9 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 
 	private MPValue<bool> _isPaused;
 	private MPValue<float> _clockScale = new MPValue<float>(1f);
+
+	// The seed Rand was made with; a loaded sim is made with it again, then given the saved state.
+	private readonly ulong _seed;
 	#endregion
 
 	#region Properties
@@ -299,6 +304,7 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		MapNode = mapNode;
 		IsLockstep = isLockstep;
 		Rand = new FastRand(seed);
+		_seed = seed;
 		MicroUpdater = new FixedUpdater(FixedUpdater.Interval);
 		PhysicsWorld = new World(Vector2.Zero);
 		DefaultAudioGroup = App.Audio.CreateAudioGroup("Sim", AudioGroups.Effects);
@@ -336,6 +342,46 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 
 		Mode = createMode?.Invoke(this) ?? new SimModeManager(this);
 		Mode.InitSimRoot();
+	}
+
+	/// <summary>
+	/// Reads a sim written by <see cref="IGenericSerializable.WriteTo"/>. The game and the map node
+	/// come from the serial operation (set by <see cref="GameRoot"/> and the sim archive); the
+	/// sim's mode part is made anew by the game's mode, and the stored ships and doodads are put
+	/// back with their own random state.
+	/// </summary>
+	[GenericConstructor]
+	protected SimRoot(GenericSerialReader reader)
+		: this(SerialState.CurrentOperation.GetCustomObject<GameRoot>(),
+			SerialState.CurrentOperation.GetCustomObject<MapNode>(),
+			reader.ReadFromPath<BackgroundKey>("Background"),
+			sim => sim.Game!.Mode.CreateSimMode(sim, sim.MapNode!),
+			reader.ReadFromPath<ulong>("Seed"),
+			reader.ReadFromPath<bool>("IsLockstep"))
+	{
+		reader.ReadContentFromPath("Rand", Rand);
+		foreach (var ship in reader.ReadFromPath<Garvetix.Ships.Ship[]>("Ships"))
+			Ships.Add(ship, false, false);
+		foreach (var doodad in reader.ReadFromPath<Doodad[]>("Doodads"))
+		{
+			// Doodads whose rules are gone from the game data load as null.
+			if (doodad != null)
+				Doodads.Add(doodad);
+		}
+	}
+
+	/// <summary>
+	/// Writes what a save keeps of the sim: its backdrop, clock kind and random state, and its
+	/// ships and doodads. Bullets, effects and the view are not kept.
+	/// </summary>
+	void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
+	{
+		writer.WriteToPath("Background", Rendering.Background.Key);
+		writer.WriteToPath("Seed", _seed);
+		writer.WriteToPath("IsLockstep", IsLockstep);
+		writer.WriteToPath("Rand", Rand);
+		writer.WriteToPath("Ships", Ships.AllShips.ToArray());
+		writer.WriteToPath("Doodads", Doodads.ToArray());
 	}
 	#endregion
 

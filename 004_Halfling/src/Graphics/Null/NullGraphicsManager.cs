@@ -107,9 +107,26 @@ public partial class NullGraphicsManager : GraphicsManager
 		public override void LinkDepthStencilToBackBuffer()
 		{} //Nothing to do.
 
-		public override nint GetUnsafeTempPointer(int mipLevel, out int strideBytes, bool readOnly)
+		/// <summary>
+		/// Nothing is ever drawn, so the target's pixels are a blank (zeroed) block the size of the
+		/// target, made on first access and freed on Dispose.
+		/// </summary>
+		private nint _pixels;
+
+		public override unsafe nint GetUnsafeTempPointer(int mipLevel, out int strideBytes, bool readOnly)
 		{
-			throw new NotSupportedException();
+			var size = GetMipLevelSize(mipLevel);
+			strideBytes = size.X * sizeof(IntColor);
+			if(_pixels == 0)
+				_pixels = (nint)NativeMemory.AllocZeroed((nuint)(strideBytes * size.Y));
+			return _pixels;
+		}
+
+		protected override unsafe void Dispose(bool disposing)
+		{
+			base.Dispose(disposing);
+			NativeMemory.Free((void*)_pixels);
+			_pixels = 0;
 		}
 
 		public override void CopyTo(RenderTarget target, IntRect sourceRect, IntVector2 destLoc, bool copyRgba = true, bool copyDepthStencil = false)

@@ -296,7 +296,13 @@ namespace Halfling.Serialization.Base
                 if (isNull)
                 {
                     if (type.IsValueType && Nullable.GetUnderlyingType(type) == null)
+                    {
+                        // A struct that writes a null value as its own content (such as a wrapper
+                        // of a null) comes back as its default.
+                        if (type.IsDefined(typeof(DisableNullSerializationAttribute), true))
+                            return Activator.CreateInstance(type);
                         throw new DeserializeException($"A value of type {type} can't be null.");
+                    }
                     return null;
                 }
                 if (trackKey != null && SerialState.CurrentOperation.TryGetTrackedObject(trackKey, out var existing))

@@ -163,7 +163,7 @@ namespace Garvetix.Gui.SettingsConfig
 
             // The page's widgets are built each time it becomes visible and cleared when hidden,
             // so only the visible tab holds a widget tree.
-            tabPage.RenderingActivated += (_, _) =>
+            void CreateGui()
             {
                 if (tabPage.SelfActive)
                 {
@@ -172,7 +172,16 @@ namespace Garvetix.Gui.SettingsConfig
                     // resetting it keeps that spike out of time-based updates.
                     App.Clock.ResetThisFrameElapsedTime();
                 }
-            };
+            }
+            tabPage.RenderingActivated += (_, _) => CreateGui();
+
+            // The first tab is shown by AddTab itself, before the handlers above were added.
+            if (tabPage.IsActive)
+            {
+                _activeTab = tab;
+                if (tabPage.IsRenderingActive)
+                    CreateGui();
+            }
             tabPage.RenderingDeactivated += (_, _) =>
             {
                 tabPage.Children.Clear();

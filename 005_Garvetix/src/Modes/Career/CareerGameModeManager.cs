@@ -1760,7 +1760,8 @@ namespace Garvetix.Modes.Career
 			customMarkerBtn.SelectionController.EnableDeselect          = true;
 			customMarkerBtn.Components.Add(WidgetFader.ShowWhenMapHidden(Game, controlActiveState: false, controlOpacity: true,
 										   fadeOutOffset: new Vector2(0, 200)));
-            Game.Gui.RootWidget.Children.InsertBelow(Game.Gui.Minimap, customMarkerBtn);
+            // The minimap sits in the global panel, so the button goes just below that panel.
+            Game.Gui.RootWidget.Children.InsertBelow(Game.Gui.GlobalGui, customMarkerBtn);
 
 			var placeCustomMarker = new PlaceCustomMarkerState(Game);
 			Game.Gui.SelectionStates.Add(customMarkerBtn, placeCustomMarker);            

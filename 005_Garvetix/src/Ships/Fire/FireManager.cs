@@ -78,7 +78,7 @@ namespace Garvetix.Ships.Fire
 
                 // Written as location and source player pairs; ReadFrom still accepts the older
                 // "Fires" list, which has locations only.
-                writer.WriteToPath("FiresV2", tempFires);
+                writer.WriteToPath("FiresV2", new List<(IntVector2 Loc, int SourcePlayer)>(tempFires));
 
                 var fireJobWriter = writer.GetWriterAtPath("FireJobs");
                 // Jobs are keyed by their index in _fireLocs, so ReadFrom must rebuild _fireLocs

@@ -87,6 +87,26 @@ internal partial class Part : CommonBasePart,
     }
 
     /// <summary>
+    /// Writes what the deserialization constructor reads: the rules, place and health, and the
+    /// state of each component that has one.
+    /// </summary>
+    void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
+    {
+        writer.WriteToPath("ShipRulesID", Rules.ShipRules.ID);
+        writer.WriteToPath("RulesID", Rules.ID);
+        writer.WriteToPath("Location", Location);
+        writer.WriteToPath("Rotation", Rotation);
+        writer.WriteToPath("SpawnedFromDestroyed", SpawnedFromDestroyed);
+        writer.WriteToPath("HealthNumerator", Health);
+        writer.WriteToPath("HealthDenominator", Rules.MaxHealth);
+        foreach (var component in _components)
+        {
+            if (component.HasSaveState)
+                component.WriteTo(writer.GetWriterAtPath("Components/" + component.Rules.SerialID));
+        }
+    }
+
+    /// <summary>
     /// A part of <paramref name="rules"/> with the components its rules give a built part (those
     /// limited to another rotation left out), at full health, or at 1 health when
     /// <paramref name="defaultToMinHealth"/>. With <paramref name="isDoingTempLightweightUpdate"/>

@@ -108,7 +108,7 @@ namespace Garvetix.Simulation.Cameras
 
 		private Angle GetTotalRotation()
 		{
-			if (_scene.Game.Gui.GetSelectionState()?.DisableCameraRotation == true) return Angle.Zero;
+			if (_scene.Game?.Gui.GetSelectionState()?.DisableCameraRotation == true) return Angle.Zero;
 
 			Angle rot = Angle.Zero;
 			if (Inputs.View.RotateRight) rot += App.Clock.DeltaTime;
@@ -118,7 +118,7 @@ namespace Garvetix.Simulation.Cameras
 
 		private float GetTotalZoom()
 		{
-			if (_scene.Game.Gui.GetSelectionState()?.DisableCameraZoom == true) return 0f;
+			if (_scene.Game?.Gui.GetSelectionState()?.DisableCameraZoom == true) return 0f;
 
 			// Infinity is clamped to MaxScale by ApplyZoom, and 0 to MinScale.
 			if (Inputs.View.ZoomMin) return float.PositiveInfinity;
@@ -271,7 +271,7 @@ namespace Garvetix.Simulation.Cameras
 		{
 			if (!Settings.EnableMouseWheelZoom) return;
 
-			if (_scene.Game.Gui.GetSelectionState()?.DisableCameraZoom == true) return;
+			if (_scene.Game?.Gui.GetSelectionState()?.DisableCameraZoom == true) return;
 
 			// Wheel input is ignored while the cursor is outside the window.
 			if (!new IntRect(IntVector2.Zero, App.Window.Size).Contains(App.Mouse.Location)) return;
@@ -291,7 +291,7 @@ namespace Garvetix.Simulation.Cameras
 
 		private void FocusWithMiddleMouseButton(bool allowFocus)
 		{
-			if (_scene.Game.Gui.GetSelectionState()?.DisableCameraPan == true) return;
+			if (_scene.Game?.Gui.GetSelectionState()?.DisableCameraPan == true) return;
 
 			// Press stores the screen point; a release without a drag counts as a click.
 			if (Inputs.View.DragFocus.WasPressed)
@@ -351,7 +351,7 @@ namespace Garvetix.Simulation.Cameras
 			if (!TempSuppressZoomAtCursor && Inputs.WorldMouseInputEnabled && FocusTargets.Count == 0 && Settings.MouseWheelZoomAtCursor &&
 				_scene.Game?.Gui.GlobalGui.Minimap.IsMouseOver != true &&
 				(FrameOfReference == null || FrameOfReference.AllowZoomAtCursor) &&
-				_scene.Game.Gui.GetSelectionState()?.DisableCameraPan != true)
+				_scene.Game?.Gui.GetSelectionState()?.DisableCameraPan != true)
 			{
 				return _scene.Viewport.TransformScreenPointToWorld(App.Mouse.Location);
 			}

@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Garvetix;
+using Garvetix.Bullets;
+using Garvetix.Data;
+using Garvetix.Gui;
+using Garvetix.Ships;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Thrusters;
+using Garvetix.Simulation;
+using Halfling;
+using Halfling.Application;
+using Halfling.Geometry;
+using Halfling.ObjectText;
+using Halfling.Serialization;
+using Xunit;
+
+namespace Tests.Game;
+
+/// <summary>
+/// The simulation: ships built from rules (tests/Game/Data/simulation.rules) and a blueprint inside
+/// a SimRoot, stepped one tick at a time as the lockstep network manager steps it. A bullet's hit
+/// takes health from the part it hits, and a ship moves under its thrusters. The game runs on the
+/// headless platform with its own data, as it starts on this machine (see <see cref="StartTests"/>).
+/// </summary>
+[Collection("Gui")]
+public class SimulationTests
+{
+    private static readonly TimeSpan LoadTimeout = TimeSpan.FromSeconds(60);
+
+    [Fact]
+    public void BulletHit_TakesItsDamageFromThePartItHits()
+    {
+        InBootedGame((sim, shipRules, bulletRules) =>
+        {
+            // A bullet of another player's ship flies at the hull of a ship and takes its damage
+            // (7) from the part's health as it hits, then is gone.
+            var hullRules = shipRules.PartsByID[new ID<PartRules>("test.hull")];
+            var target = BuildShip(shipRules, "Target", 0, new Vector2(0, 0), (hullRules, new IntVector2(0, 0)));
+            var shooter = BuildShip(shipRules, "Shooter", 1, new Vector2(0, -300), (hullRules, new IntVector2(0, 0)));
+            sim.Ships.Add(target);
+            sim.Ships.Add(shooter);
+            var hull = target.Parts.Single();
+            int healthBefore = hull.Health;
+            var aim = hull.DetWorldCenter;
+            var from = aim + new Vector2(-3, 0);
+            var bullet = new Bullet(bulletRules, new BulletParams(sim, shooter, shooter.Parts.Single(), default, hull, target, from,
+                from.DirectionTo(aim), Vector2.Zero, Vector2.Zero, sim.LogicalTime), null);
+            sim.Bullets.Add(bullet);
+            Step(sim, 120, () => sim.Bullets.Count == 0);
+            Assert.Empty(sim.Bullets);
+            Assert.Equal(healthBefore - 7, hull.Health);
+        });
+    }
+
+    [Fact]
+    public void Thrusters_MoveTheShipAlongTheirPush()
+    {
+        InBootedGame((sim, shipRules, _) =>
+        {
+            // A ship with a thruster that always fires moves along the thruster's push; a ship
+            // without thrusters stays put.
+            var hullRules = shipRules.PartsByID[new ID<PartRules>("test.hull")];
+            var thrusterRules = shipRules.PartsByID[new ID<PartRules>("test.thruster")];
+            var runner = BuildShip(shipRules, "Runner", 0, new Vector2(0, 500),
+                (hullRules, new IntVector2(0, 0)), (thrusterRules, new IntVector2(0, 1)));
+            var idle = BuildShip(shipRules, "Idle", 0, new Vector2(0, 0), (hullRules, new IntVector2(0, 0)));
+            sim.Ships.Add(runner);
+            sim.Ships.Add(idle);
+            var thruster = runner.Parts.SelectMany(Thruster.GetAllOnPart).Single();
+            var start = runner.DetWorldCenter;
+            var idleStart = idle.DetWorldCenter;
+            Step(sim, 60, () => false);
+            var moved = runner.DetWorldCenter - start;
+            var push = thruster.GetWRF().XY;
+            Assert.True(moved.Length > 0.5f, $"The ship moved only {moved.Length}.");
+            Assert.True(moved.Normalize().Dot(push.Normalize()) > 0.9f, $"The ship moved {moved}, its thruster pushes {push}.");
+            Assert.True(idle.DetWorldCenter.DistanceTo(idleStart) < 0.5f);
+        });
+    }
+
+    /// <summary>
+    /// Boots the game on its own player folder, waits for its data, and runs
+    /// <paramref name="test"/> with a lockstep sim and the test rules.
+    /// </summary>
+    private static void InBootedGame(Action<SimRoot, ShipRules, BulletRules> test)
+    {
+        var dataHome = Directory.CreateTempSubdirectory("garvetix-sim-");
+        var prevDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome.FullName);
+        var prevContext = SynchronizationContext.Current;
+        try
+        {
+            var gameApp = Bootstrap.Start(Array.Empty<string>());
+            SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
+            RunFramesUntilTop<TitleScreen>();
+
+            var (shipRules, bulletRules) = ReadTestRules();
+            var sim = new SimRoot(null, null, null, null, seed: 1, isLockstep: true);
+            test(sim, shipRules, bulletRules);
+
+            sim.Dispose();
+            Bootstrap.Shutdown(gameApp);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(prevContext);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", prevDataHome);
+            dataHome.Delete(true);
+        }
+    }
+
+    /// <summary>
+    /// A ship of <paramref name="rules"/> and <paramref name="playerIndex"/> at
+    /// <paramref name="worldCenter"/> whose blueprint holds <paramref name="parts"/> (at rotation
+    /// 0), built to match its blueprint.
+    /// </summary>
+    private static Ship BuildShip(ShipRules rules, string name, int playerIndex, Vector2 worldCenter, params (PartRules rules, IntVector2 location)[] parts)
+    {
+        var ship = new Ship(rules, name, playerIndex, 1);
+        foreach (var (partRules, location) in parts)
+            ship.BlueprintParts.CreateBlueprintPart(partRules, location, 0);
+        Assert.True(ship.UpdateBlueprintValidity(), $"The blueprint of {name} is not valid.");
+        ship.MatchPhysicalToBlueprints(false);
+        Assert.Equal(parts.Length, ship.Parts.Count);
+        ship.WorldCenter = worldCenter;
+        return ship;
+    }
+
+    /// <summary>
+    /// Runs sim ticks, one input tick each, until <paramref name="done"/> or
+    /// <paramref name="maxTicks"/>.
+    /// </summary>
+    private static void Step(SimRoot sim, int maxTicks, Func<bool> done)
+    {
+        for (int i = 0; i < maxTicks && !done(); i++)
+        {
+            sim.OnInputTick(sim.FixedUpdater.Interval);
+            sim.Update();
+        }
+    }
+
+    /// <summary>
+    /// The test ship and bullet rules, read from the data file beside this test.
+    /// </summary>
+    private static (ShipRules ship, BulletRules bullet) ReadTestRules()
+    {
+        var file = new OTFile(Path.Combine(Path.GetDirectoryName(ThisFile())!, "Data", "simulation.rules"));
+        using var state = SerialState.BeginOperation();
+        state.SetCustomObject(new Dictionary<ID<ShipRules>, ShipRules>());
+        state.SetCustomObject(new Dictionary<ID<BulletRules>, BulletRules>());
+        var ship = App.ObjectTextSerializer.ReadFromPath<ShipRules>(file, "Ship");
+        var bullet = App.ObjectTextSerializer.ReadFromPath<BulletRules>(file, "Bullet");
+        return (ship, bullet);
+    }
+
+    private static string ThisFile([CallerFilePath] string path = "") => path;
+
+    /// <summary>
+    /// Runs frames until a <typeparamref name="T"/> is the top state (the game's data is loaded
+    /// then).
+    /// </summary>
+    private static void RunFramesUntilTop<T>() where T : AppState
+    {
+        var deadline = DateTime.UtcNow + LoadTimeout;
+        while (App.Director.PeekState() is not T)
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"{typeof(T).Name} did not come up; the top state is {App.Director.PeekState()?.GetType().Name}.");
+            App.Director.RunFrame();
+        }
+    }
+}
