@@ -1,6 +1,8 @@
 using System;
+using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.RenderTrees;
+using Halfling.Gui.Layout;
 using Halfling.Serialization;
 
 namespace Halfling.Gui.Dialogs;
@@ -14,6 +16,37 @@ public abstract partial class DialogBase : GuiRoot
 	/// whether the states behind it are drawn.
 	/// </summary>
 	static DialogBase() => GlobalBackgroundColorScale = Color.White;
+
+	/// <summary>
+	/// The default look of a message dialog: a 400 wide box centered on the screen, the message
+	/// above and a 50 high row of buttons docked along the bottom.
+	/// </summary>
+	protected static void SetDefaultMessageLayout(LayoutBox outerBox, Label messageLabel, LayoutBox buttonBox)
+	{
+		outerBox.CopySettingsFrom(LayoutBox.Default);
+		outerBox.AnchorRect = AnchorPresets.Center;
+		// With the center anchor, X = -200 and Width = 400 put the box from 200 left of
+		// center to 200 right of it. The height comes from auto-size around the vertical
+		// middle and is never below 150.
+		outerBox.X = -200;
+		outerBox.Width = 400;
+		outerBox.AutoSize.AutoHeightMode = AutoSizeMode.Enable;
+		outerBox.AutoSize.Anchor = new Vector2(0.5f, 0.5f);
+		outerBox.AutoSize.MinHeight = 150;
+		outerBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+		outerBox.Children.BorderPadding = new Borders(10f);
+		outerBox.DockedChildren.BorderPadding = new Borders(10f, 0f, 10f, 10f);
+		outerBox.RenderSettings.PerformanceMode = RenderPerformanceMode.Static;
+
+		messageLabel.CopySettingsFrom(Label.Default);
+		messageLabel.AnchorRect = AnchorPresets.Fill;
+		messageLabel.AutoSize.AutoHeightMode = AutoSizeMode.CalculateOnly;
+
+		buttonBox.CopySettingsFrom(LayoutBox.Default);
+		buttonBox.Height = 50f;
+		buttonBox.DockMode = DockMode.Bottom;
+		buttonBox.NineSlice.SelfActive = false;
+	}
 
 	public void CopySettingsFrom(DialogBase other)
 	{

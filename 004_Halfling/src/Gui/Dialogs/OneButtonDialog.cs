@@ -30,29 +30,7 @@ public partial class OneButtonDialog : DialogBase
 				// replaced per dialog.
 				p_default = new OneButtonDialog((OneButtonDialog?)null, "");
 
-				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
-				p_default.OuterBox.AnchorRect = AnchorPresets.Center;
-				// With the center anchor, X = -200 and Width = 400 put the box from 200 left of
-				// center to 200 right of it. The height comes from auto-size around the vertical
-				// middle and is never below 150.
-				p_default.OuterBox.X = -200;
-				p_default.OuterBox.Width = 400;
-				p_default.OuterBox.AutoSize.AutoHeightMode = AutoSizeMode.Enable;
-				p_default.OuterBox.AutoSize.Anchor = new Vector2(0.5f, 0.5f);
-				p_default.OuterBox.AutoSize.MinHeight = 150;
-				p_default.OuterBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
-				p_default.OuterBox.Children.BorderPadding = new Borders(10f);
-				p_default.OuterBox.DockedChildren.BorderPadding = new Borders(10f, 0f, 10f, 10f);
-				p_default.OuterBox.RenderSettings.PerformanceMode = RenderPerformanceMode.Static;
-
-				p_default.MessageLabel.CopySettingsFrom(Label.Default);
-				p_default.MessageLabel.AnchorRect = AnchorPresets.Fill;
-				p_default.MessageLabel.AutoSize.AutoHeightMode = AutoSizeMode.CalculateOnly;
-
-				p_default.ButtonBox.CopySettingsFrom(LayoutBox.Default);
-				p_default.ButtonBox.Height = 50f;
-				p_default.ButtonBox.DockMode = DockMode.Bottom;
-				p_default.ButtonBox.NineSlice.SelfActive = false;
+				SetDefaultMessageLayout(p_default.OuterBox, p_default.MessageLabel, p_default.ButtonBox);
 
 				p_default.Button.CopySettingsFrom(Button.Default);
 				p_default.Button.PercentileRect = new Rect(25f, 0, 50f, 100f);

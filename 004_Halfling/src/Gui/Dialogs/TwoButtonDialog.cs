@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Halfling.Application;
 using Halfling.Geometry;
-using Halfling.Graphics.RenderTrees;
 using Halfling.Serialization;
 
 namespace Halfling.Gui.Dialogs;
@@ -57,26 +56,7 @@ public class TwoButtonDialog : DialogBase
 			{
 				p_default = new TwoButtonDialog((TwoButtonDialog?)null, "");
 
-				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
-				p_default.OuterBox.AnchorRect = AnchorPresets.Center;
-				p_default.OuterBox.X = -200;
-				p_default.OuterBox.Width = 400;
-				p_default.OuterBox.AutoSize.AutoHeightMode = AutoSizeMode.Enable;
-				p_default.OuterBox.AutoSize.Anchor = new Vector2(0.5f, 0.5f);
-				p_default.OuterBox.AutoSize.MinHeight = 150;
-				p_default.OuterBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
-				p_default.OuterBox.Children.BorderPadding = new Borders(10f);
-				p_default.OuterBox.DockedChildren.BorderPadding = new Borders(10f, 0f, 10f, 10f);
-				p_default.OuterBox.RenderSettings.PerformanceMode = RenderPerformanceMode.Static;
-
-				p_default.MessageLabel.CopySettingsFrom(Label.Default);
-				p_default.MessageLabel.AnchorRect = AnchorPresets.Fill;
-				p_default.MessageLabel.AutoSize.AutoHeightMode = AutoSizeMode.CalculateOnly;
-
-				p_default.ButtonBox.CopySettingsFrom(LayoutBox.Default);
-				p_default.ButtonBox.Height = 50f;
-				p_default.ButtonBox.DockMode = DockMode.Bottom;
-				p_default.ButtonBox.NineSlice.SelfActive = false;
+				SetDefaultMessageLayout(p_default.OuterBox, p_default.MessageLabel, p_default.ButtonBox);
 
 				p_default.Option1Button.CopySettingsFrom(Button.Default);
 				p_default.Option1Button.PercentileRect = new Rect(5f, 0f, 40f, 100f);
