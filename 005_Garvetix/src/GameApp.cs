@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using Garvetix.Data;
 using Garvetix.Localization;
 using Garvetix.News;
+using Garvetix.Server;
 using Halfling;
 using Halfling.Application;
 using Halfling.Developer;
@@ -101,9 +102,20 @@ internal class GameApp
 	public static NetworkMessenger Messenger { get; private set; } = null!;
 
 	/// <summary>
-	/// The connection to the lobby server while in an online lobby or game.
+	/// The connection to the lobby server while in an online lobby or game. The messenger's
+	/// virtual LAN runs through it: games listed on the server are reached through its relay.
 	/// </summary>
-	public static RemoteConnection? VLanConnection { get; set; }
+	public static RemoteConnection? VLanConnection
+	{
+		get => s_vlanSocket?.VLanConnection;
+		set => s_vlanSocket!.VLanConnection = value!;
+	}
+
+	/// <summary>
+	/// The socket <see cref="Messenger"/> talks through: the UDP socket, with the lobby server's
+	/// virtual LAN (addresses on port 0) over <see cref="VLanConnection"/>.
+	/// </summary>
+	private static VirtualLanSocket? s_vlanSocket;
 
 	/// <summary>
 	/// A program to start once the game has shut down (the updater's installer): the file, its
@@ -219,8 +231,11 @@ internal class GameApp
 		Logger.Log("Exiting.");
 		Exiting?.Invoke(this, EventArgs.Empty);
 		// The loop that handled the messenger's messages has ended, so connections are dropped
-		// at once rather than closed with a message.
+		// at once rather than closed with a message, and the socket is closed here.
 		Messenger?.ShutdownNetworking(false);
+		Messenger?.SendReceiveMessages();
+		Messenger = null!;
+		s_vlanSocket = null;
 		SaveSettings();
 	}
 
@@ -254,7 +269,8 @@ internal class GameApp
 		if (Messenger != null)
 			return;
 
-		Messenger = new NetworkMessenger(Multiplayer.MPConfig.AppID, Multiplayer.MPConfig.Port, Multiplayer.MPConfig.LanBroadcastPort);
+		s_vlanSocket = new VirtualLanSocket(NetworkMessenger.CreateSocket(Multiplayer.MPConfig.Port));
+		Messenger = new NetworkMessenger(Multiplayer.MPConfig.AppID, s_vlanSocket, Multiplayer.MPConfig.LanBroadcastPort);
 		App.Director.FrameStarting += (_, _) => Messenger.SendReceiveMessages();
 		Logger.Log($"Networking started on port {Multiplayer.MPConfig.Port} as {Messenger.UniqueID}.");
 	}

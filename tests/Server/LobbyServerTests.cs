@@ -215,7 +215,7 @@ namespace Tests.Server
         /// <summary>
         /// The server program, started with the given options on free ports and stopped by an attached "shutdown".
         /// </summary>
-        private sealed class ServerProcess : IDisposable
+        internal sealed class ServerProcess : IDisposable
         {
             private readonly Process _process;
             private readonly StringBuilder _output = new StringBuilder();

@@ -183,13 +183,29 @@ namespace Halfling.Network
         /// <param name="port">The UDP port, or 0 for any free one.</param>
         /// <param name="broadcastPort">The UDP port every messenger of the application broadcasts to and listens on.</param>
         public NetworkMessenger(int appID, int port, int broadcastPort)
-            : this(appID, CreateSocket(port))
+            : this(appID, CreateSocket(port), broadcastPort)
+        {
+        }
+
+        /// <summary>
+        /// Constructor: talks through <paramref name="socket"/>, which this messenger closes when it shuts down,
+        /// with a <see cref="Broadcaster"/> on <paramref name="broadcastPort"/>.
+        /// </summary>
+        /// <param name="appID">The application ID; only messengers with the same one talk to each other.</param>
+        /// <param name="socket">The socket to send and receive through; broadcasts leave through it too.</param>
+        /// <param name="broadcastPort">The UDP port every messenger of the application broadcasts to and listens on.</param>
+        public NetworkMessenger(int appID, IVirtualSocket socket, int broadcastPort)
+            : this(appID, socket)
         {
             Broadcaster = new Broadcaster(this, broadcastPort);
         }
 
-        // Broadcasting is allowed so the Broadcaster's messages leave from this socket, with its address.
-        private static IVirtualSocket CreateSocket(int port) => new NonVirtualSocket(new UdpClient(new IPEndPoint(IPAddress.Any, port)) { EnableBroadcast = true }, null, true);
+        /// <summary>
+        /// Opens the UDP socket (IPv4, all local addresses) a messenger made with a port talks through.
+        /// Broadcasting is allowed so the Broadcaster's messages leave from this socket, with its address.
+        /// </summary>
+        /// <param name="port">The UDP port, or 0 for any free one.</param>
+        public static IVirtualSocket CreateSocket(int port) => new NonVirtualSocket(new UdpClient(new IPEndPoint(IPAddress.Any, port)) { EnableBroadcast = true }, null, true);
 
         private static ulong NewID()
         {

@@ -6,7 +6,7 @@ namespace Garvetix.Multiplayer
 {
 	static class MPConfig
 	{
-		public const int AppID = 0;
+		public const int AppID = Garvetix.Server.ServerApp.AppID;
 		public const int DefaultPort = 35862;
 		public const int DefaultLanBroadcastPort = 35863;
 		public const int MaxPlayers = 8;

@@ -173,8 +173,23 @@ namespace Halfling.Serialization.Binary
 
             public void ReadContent(object obj, Type type, ReadFlags flags, ProgressTracker? progressTracker, MemberInfo? member)
             {
-                using var reader = _node.GetDataReader();
-                _serializer.ReadContent(reader, obj, type, flags, progressTracker, member);
+                // A value written whole (WriteGeneric: its members are this node's children) is
+                // read back from the node, as a [GenericConstructor] reads its own object; a value
+                // written at a path holds its bytes as the node's data, after the header Write put
+                // in front of them.
+                if (_node.NodeType == OBNodeType.ChildList)
+                {
+                    var reader = new GenericSerialReader(this);
+                    if (obj is IGenericContentDeserializable deserializable)
+                        deserializable.ReadContentFrom(reader, progressTracker, member);
+                    else
+                        reader.ReflectiveRead(obj, type, true, progressTracker);
+                    return;
+                }
+                using var dataReader = _node.GetDataReader();
+                _serializer.ReadHeader(dataReader, type, SerialTypes.GetBaseTypeAttribute(type), out bool isNull, out _, out _);
+                if (!isNull)
+                    _serializer.ReadContent(dataReader, obj, type, flags, progressTracker, member);
             }
 
             public IGenericSource? GetChild(string path)

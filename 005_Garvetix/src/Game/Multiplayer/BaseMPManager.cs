@@ -274,7 +274,7 @@ internal abstract class BaseMPManager : NetManager
 		}
 	}
 
-	protected enum GameEndReason
+	internal enum GameEndReason
 	{
 		Deliberate,
 		Kicked,
@@ -422,6 +422,7 @@ internal abstract class BaseMPManager : NetManager
 				// Recording failures are only logged. With _recording left null, the game runs
 				// without recording.
 				GameApp.RemoveOldFiles(Paths.MPRecordingsFolder, ".rec", 9);
+				Directory.CreateDirectory(Paths.MPRecordingsFolder);
 				_recordingPath = Paths.MPRecordingsFolder / $"mp {DateTime.Now:yyyy-MM-dd HH_mm_ss}.rec";
 				_recording = new BinaryWriter(System.IO.File.Create(_recordingPath));
 				_recording.Write("0.15.18");

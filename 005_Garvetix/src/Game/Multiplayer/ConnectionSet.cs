@@ -8,7 +8,8 @@ namespace Garvetix.Game.Multiplayer
 {
 	/// <summary>
 	/// The connections to the other players of one game. A connection leaves the set when it
-	/// closes; <see cref="Multicaster"/> sends to and receives from every connection still in it.
+	/// closes; <see cref="Multicaster"/> sends to and receives from every connection still in it,
+	/// and stays open while the set is used, even with no connection (a host waiting for players).
 	/// </summary>
 	internal class ConnectionSet<T> : IEnumerable<T> where T : Connection
 	{
@@ -20,14 +21,23 @@ namespace Garvetix.Game.Multiplayer
 			_multicaster = new SetChannel(this);
 			foreach (var connection in connections)
 			{
-				if (!connection.IsOpen || Contains(connection.TargetID))
-				{
-					continue;
-				}
-				_connections.Add(connection);
-				connection.Closed += OnConnectionClosed;
-				connection.MessageReceived += _multicaster.OnMessageReceived;
+				Add(connection);
 			}
+		}
+
+		/// <summary>
+		/// Adds an open connection (a player who joined); a closed one, or a second one to the same
+		/// messenger, is left out.
+		/// </summary>
+		public void Add(T connection)
+		{
+			if (!connection.IsOpen || Contains(connection.TargetID))
+			{
+				return;
+			}
+			_connections.Add(connection);
+			connection.Closed += OnConnectionClosed;
+			connection.MessageReceived += _multicaster.OnMessageReceived;
 		}
 
 		/// <summary>
@@ -79,14 +89,10 @@ namespace Garvetix.Game.Multiplayer
 			connection.Closed -= OnConnectionClosed;
 			connection.MessageReceived -= _multicaster.OnMessageReceived;
 			ConnectionRemoved?.Invoke(this, new ConnectionClosedEventArgs<T>(connection, e.Cause, e.Message));
-			if (_connections.Count == 0)
-			{
-				_multicaster.OnAllClosed();
-			}
 		}
 
 		/// <summary>
-		/// The channel over the connections of one set. It stays open while any of them is.
+		/// The channel over the connections of one set. It stays open until it is closed.
 		/// </summary>
 		sealed class SetChannel : IChannel
 		{
@@ -106,7 +112,7 @@ namespace Garvetix.Game.Multiplayer
 
 			public int QueuedMessageCount => _receivedMessages.Count;
 
-			public bool IsOpen => !_closed && _set._connections.Count != 0;
+			public bool IsOpen => !_closed;
 
 			public IEnumerable<Connection> Connections => _set._connections;
 

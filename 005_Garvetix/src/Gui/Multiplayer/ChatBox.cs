@@ -138,6 +138,8 @@ namespace Garvetix.Gui.Multiplayer
 			int? team = _teamToggle != null && _teamToggle.IsSelected ? _getTeam() : null;
 			var message = new ChatMessage(_nameProvider.Text, text, team);
 			_chatProvider.SendChat(message);
+			// No provider hands a message back to its sender, so the own line is shown here.
+			OnChatReceived(message);
 			_textField.Text = "";
 		}
 

@@ -125,9 +125,10 @@ namespace Garvetix.Gui.Multiplayer
             item.UserData = game;
             item.SelfInputActive = IsJoinable( game );
 
-            string modeName;
-            if(game.Mode == null || !Strings.TryGetText( game.Mode + "Config/Name", out modeName ))
-                modeName = Strings.GetText( "Misc/Unknown" );
+            // The mode is listed by its ID; one this game does not have is unknown.
+            string modeName = game.Mode != null && Modes.MPModes.ModesByID.TryGetValue( game.Mode, out var mode )
+                ? mode.Metadata.NameKey.Text
+                : Strings.GetText( "Misc/Unknown" );
             string state = game.IsInProgress
                 ? Strings.GetText( "LobbyScreen/InProgress" )
                 : game.IsClosed ? Strings.GetText( "LobbyScreen/Closed" ) : "";
