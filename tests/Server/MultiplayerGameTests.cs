@@ -52,6 +52,9 @@ namespace Tests.Server
             // The reason, as the game's strings word it with the game's version.
             Assert.Matches(@"^denied Incorrect Password: [\d.]+ [\d.]+$", peer.WaitFor("denied"));
             Assert.Equal("players 2", host.WaitFor("players"));
+            // The setup screen's chat: the line sent shows on both, the sender's own too.
+            Assert.EndsWith("hello", peer.WaitFor("own chat"));
+            Assert.Equal(peer.WaitFor("own chat").Substring(4), host.WaitFor("chat"));
             // Through the lobby server, the peer is at an address of the server's virtual LAN.
             Assert.Equal("relay " + (serverPort != null), host.WaitFor("relay"));
             // Lockstep: both games pass the same input ticks, on the same mode and with the same ships.
@@ -161,9 +164,11 @@ namespace Tests.Server
                     Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => "Creative".Equals(i.UserData)))
                         .ListBox.Children.First(i => "Creative".Equals(i.UserData)).IsSelected = true;
                     Console.WriteLine("PLAYER hosting");
-                    var start = Find<Button>(setup, b => b.TextProvider is KeyString { Key: "NewGame/StartNewGame" });
-                    RunUntil(() => setup.Players.Count() == 2 && start.SelfInputActive);
+                    RunUntil(() => setup.Players.Count() == 2 && setup.ChatMessages.Count > 0);
                     Console.WriteLine("PLAYER players " + setup.Players.Count());
+                    Console.WriteLine("PLAYER chat " + setup.ChatMessages.Last().Text);
+                    var start = Find<Button>(setup, b => b.TextProvider is KeyString { Key: "NewGame/StartNewGame" });
+                    RunUntil(() => start.SelfInputActive);
                     Click(setup, "NewGame/StartNewGame");
                     game = RunUntilTop<GameRoot>();
                     Console.WriteLine("PLAYER relay " + GameApp.Messenger.RemoteConnections.Any(c => c.TargetEndPoint.Port == VirtualLanSocket.VLAN_PORT));
@@ -178,6 +183,9 @@ namespace Tests.Server
                     Join("pw");
                     var setup = RunUntilTop<GameSetupScreen>();
                     RunUntil(() => setup.ModeConfigGui != null && setup.Players.Count() == 2);
+                    Find<ChatBox>(setup, c => true).GetChainedWidgets(true).OfType<TextEditField>().Single().Text = "hello";
+                    Click(setup, "Chat/Send");
+                    Console.WriteLine("PLAYER own chat " + setup.ChatMessages.Last().Text);
                     Find<ToggleButton>(setup, b => b.TextProvider is KeyString { Key: "GameSetupScreen/Ready" }).ClickController.Click();
                     game = RunUntilTop<GameRoot>();
                 }

@@ -391,6 +391,7 @@ namespace Garvetix.Gui.Multiplayer {
 				_requestStateRpc(RpcReceivers.Server);
 			}
 			_readyBtn.IsSelected = false;
+			_startBtn.SelfInputActive = false;
 			_config?.OnPushed();
 			_playersChanged = true;
 		}
@@ -422,8 +423,6 @@ namespace Garvetix.Gui.Multiplayer {
 		public void Dispose() {
 			if (_disposed) return;
 
-			// A match played before this screen came back stops listing itself when it goes.
-			PopPreviousGames();
 			Close();
 			_disposed = true;
 			if (IsHost) {
@@ -439,6 +438,8 @@ namespace Garvetix.Gui.Multiplayer {
 		/// Closes the connections to the other players and goes back to the lobby.
 		/// </summary>
 		void LeaveToLobby() {
+			// A match played before this screen came back stops listing itself when it goes.
+			PopPreviousGames();
 			_connections.CloseAllConnections(null);
 			Dispose();
 			if (Director.ContainsState(this)) {
@@ -508,13 +509,18 @@ namespace Garvetix.Gui.Multiplayer {
 			}
 			var local = _players.FirstOrDefault(p => p.IsLocalPlayer);
 			_readyBtn.SelfInputActive = local != null && _config != null && (local.IsReady || _config.CanPlayerReady(local));
-			_readyBtn.TextProvider = Strings.KeyString(_readyBtn.IsSelected ? "GameSetupScreen/CancelReady" : "GameSetupScreen/Ready");
-			_startBtn.SelfInputActive = _config != null && _players.All(p => p.IsHostPlayer ? _config.CanPlayerReady(p) : p.IsReady);
+			_startBtn.SelfInputActive = CanStart;
 			if (_playersChanged) {
 				_playersChanged = false;
 				RefreshPlayers();
 			}
 		}
+
+		/// <summary>
+		/// Whether the host may start the game: the mode lets the host get ready, and every other
+		/// player is ready.
+		/// </summary>
+		bool CanStart => _config != null && _players.All(p => p.IsHostPlayer ? _config.CanPlayerReady(p) : p.IsReady);
 
 		/// <summary>
 		/// Keeps the lobby polling while dialogs are pushed on top.
@@ -724,6 +730,7 @@ namespace Garvetix.Gui.Multiplayer {
 		}
 
 		void OnReadyChanged(object sender, EventArgs e) {
+			_readyBtn.TextProvider = Strings.KeyString(_readyBtn.IsSelected ? "GameSetupScreen/CancelReady" : "GameSetupScreen/Ready");
 			var local = _players.FirstOrDefault(p => p.IsLocalPlayer);
 			if (_settingReady || local == null) return;
 			_setReadyRpc(local.PlayerID, _readyBtn.IsSelected, RpcReceivers.Server);
@@ -886,7 +893,7 @@ namespace Garvetix.Gui.Multiplayer {
 		/// is sent it, and each machine makes the same game from it.
 		/// </summary>
 		void OnStartClicked(object sender, EventArgs e) {
-			if (_config == null || !_config.ValidateGameLaunch()) return;
+			if (!CanStart || !_config.ValidateGameLaunch()) return;
 
 			var players = _players.Select(p => {
 				var init = new MPPlayerInit(p.PlayerID, p.MachineID, p.Name, p.Team, true, p.IsHostPlayer, false, null);
