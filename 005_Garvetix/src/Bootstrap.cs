@@ -232,9 +232,9 @@ internal static class Bootstrap
 	}
 
 	/// <summary>
-	/// Logs the exception and shows it: in the game's ErrorBox on Windows, through the platform
-	/// elsewhere (or on standard error when there is no platform yet). Only the first crash is
-	/// shown.
+	/// Logs the exception, hands it to the game's reporter (<see cref="Metrics.OnException"/>) and
+	/// shows it: in the game's ErrorBox on Windows, through the platform elsewhere (or on standard
+	/// error when there is no platform yet). Only the first crash is shown.
 	/// </summary>
 	private static void OnCrash(Exception? e)
 	{
@@ -245,7 +245,18 @@ internal static class Bootstrap
 		string details = e?.ToString() ?? "Unknown error";
 		Logger.LogError(details);
 		if (e != null)
+		{
 			App.Platform?.LogPlatformSpecificExceptionInfo(e);
+			// The game's metrics and error reporter decide for themselves whether to send it.
+			try
+			{
+				Metrics.OnException(e);
+			}
+			catch (Exception reportError)
+			{
+				Logger.LogError("The error could not be reported: " + reportError);
+			}
+		}
 		string message = e?.Message ?? "Unknown error";
 		try
 		{

@@ -268,16 +268,17 @@ internal class GameApp
 	}
 
 	/// <summary>
-	/// Starts the game again with <paramref name="args"/> (the mods dialog passes --no-mods, the
-	/// settings dialog none) and ends this run.
+	/// Starts the game again with this run's command line less <paramref name="leaveOut"/> (the
+	/// mods dialog leaves out --no-mods, so that the mods it enabled load; the settings dialog
+	/// nothing) and ends this run.
 	/// </summary>
-	public static void RestartApp(params string[] args)
+	public static void RestartApp(params string[] leaveOut)
 	{
 		var processArgs = new List<string>();
 		// Started through the dotnet host, the game's dll comes first.
 		if (!string.Equals(Path.GetFileNameWithoutExtension(Environment.ProcessPath), typeof(GameApp).Assembly.GetName().Name, StringComparison.OrdinalIgnoreCase))
 			processArgs.Add(typeof(GameApp).Assembly.Location);
-		processArgs.AddRange(args);
+		processArgs.AddRange(Instance.CommandLineArgs.Where(arg => !leaveOut.Contains(arg)));
 		FileToRunOnExit = (Environment.ProcessPath!, string.Join(" ", processArgs.Select(QuoteArgument)), Environment.CurrentDirectory);
 		Logger.Log("Restarting with: " + FileToRunOnExit.Value.args);
 		App.Director.Exit();

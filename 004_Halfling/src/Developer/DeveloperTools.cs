@@ -4,7 +4,9 @@ using Halfling.Application;
 using Halfling.Developer.Editing;
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Gui;
 using Halfling.Gui.Quick;
+using Halfling.Gui.Quick.Components;
 using Halfling.Logging;
 using Halfling.Timing;
 
@@ -12,16 +14,18 @@ namespace Halfling.Developer;
 
 /// <summary>
 /// The developer tools: a state above all others (<see cref="AppDirector.PushDevState"/>) that
-/// lets the states below run as if uncovered and draws debug shapes over them. It also keeps the
-/// debug menus states register, the objects opened for editing and the recent printed lines, which
-/// the developer GUI declares through <see cref="OnDevGui"/>.
+/// lets the states below run as if uncovered and draws debug shapes and the developer GUI over
+/// them. The GUI (<see cref="OnDevGui"/>) shows the debug menus states register, the objects
+/// opened for editing and the recent printed lines; it takes input before the states below.
 /// </summary>
-public class DeveloperTools : TransparentAppState
+public class DeveloperTools : GuiRoot
 {
 	/// <summary>
 	/// How many printed lines are kept.
 	/// </summary>
 	private const int MaxPrintedLines = 32;
+
+	private readonly EditorFactory _editorFactory = new EditorFactory();
 
 	private readonly List<Action<QuickGui>> _debugMenus = new List<Action<QuickGui>>();
 	private readonly List<object> _editorTargets = new List<object>();
@@ -29,6 +33,13 @@ public class DeveloperTools : TransparentAppState
 	private readonly Queue<string> _printedLines = new Queue<string>();
 	private readonly List<DebugShape> _shapes = new List<DebugShape>();
 	private readonly object _lockObj = new object();
+
+	public DeveloperTools()
+	{
+		RootWidget.InputBlockMode = InputBlockMode.None;
+		RootWidget.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+		RootWidget.Components.Add(new QuickWidgetManager(gui => OnDevGui(gui, _editorFactory), RootWidget));
+	}
 
 	/// <summary>
 	/// Adds menus to the developer GUI; <paramref name="onDebugMenu"/> declares them each time the
@@ -93,8 +104,9 @@ public class DeveloperTools : TransparentAppState
 	}
 
 	/// <summary>
-	/// Declares the developer GUI: the recent printed lines, the registered debug menus, then an
-	/// editor of each opened object and each viewed texture, with a button that closes it.
+	/// Declares the developer GUI: the registered debug menus in a menu bar, the recent printed
+	/// lines, then an editor of each opened object and each viewed texture, with a button that
+	/// closes it.
 	/// </summary>
 	public void OnDevGui(QuickGui gui, EditorFactory ef)
 	{
@@ -109,10 +121,16 @@ public class DeveloperTools : TransparentAppState
 			textures = _viewedTextures.ToArray();
 			lines = _printedLines.ToArray();
 		}
+		if (menus.Length > 0)
+		{
+			using (gui.MenuBar())
+			{
+				foreach (var menu in menus)
+					menu(gui);
+			}
+		}
 		foreach (var line in lines)
 			gui.Label(line);
-		foreach (var menu in menus)
-			menu(gui);
 		for (int i = 0; i < targets.Length; i++)
 		{
 			if (gui.Button("Close " + targets[i].GetType().Name))
@@ -195,6 +213,22 @@ public class DeveloperTools : TransparentAppState
 
 	#endregion
 
+	protected override void Input(Action inputParent)
+	{
+		Input();
+		inputParent();
+	}
+
+	protected override void Update(Action updateParent)
+	{
+		updateParent();
+	}
+
+	protected override string GetDebugText(Func<string> getParentDebugText)
+	{
+		return getParentDebugText();
+	}
+
 	protected override void Draw(Action drawParent)
 	{
 		drawParent();
@@ -214,6 +248,8 @@ public class DeveloperTools : TransparentAppState
 		var now = App.Clock?.Time ?? Time.MaxValue;
 		lock (_lockObj)
 			_shapes.RemoveAll(s => s.ExpiresAt <= now);
+
+		Draw();
 	}
 
 	/// <summary>

@@ -138,6 +138,94 @@ namespace Garvetix.Gui
 		readonly Button _activateBtn;
 		readonly Button _deactivateBtn;
 
+		/// <summary>
+		/// The installed mods on the left, the selected one's description on the right, the folder
+		/// and link menu in the title bar, and Okay, Cancel and the on/off buttons along the bottom.
+		/// </summary>
+		public ModsDialog()
+		{
+			var toolTipLabel = new ToolTipLabel();
+			AddDropTarget(toolTipLabel);
+			ToolTipDisplay = toolTipLabel;
+
+			_window = new WindowBox();
+			_window.Size = new Vector2(DEFAULT_WIDTH, DEFAULT_HEIGHT);
+			_window.ResizeController.MinSize = _window.Size;
+			_window.BoundsProvider = RootWidget;
+			_window.TitleTextProvider = Strings.KeyString("Mods/DialogName");
+			_window.AutoClose = false;
+			_window.CloseButton.Hotkey = Inputs.General.Cancel;
+			_window.CloseButton.Clicked += OnCancelClicked;
+			AddChild(_window);
+
+			var menu = new MenuCategory(WidgetRules.Instance.HamburgerMenu);
+			menu.DockMode = DockMode.Right;
+			menu.AddItem(Strings.KeyString("Mods/InstallMod"), null, OnInstallModClicked);
+			var folderMenu = menu.AddSubCategory(Strings.KeyString("Mods/ShowFolder"));
+			folderMenu.AddItem(Strings.KeyString("Mods/BuiltInFolder"), null, OnShowBuiltInFolderClicked);
+			folderMenu.AddItem(Strings.KeyString("Mods/UserFolder"), null, OnShowUserFolderClicked);
+			menu.AddSeparator();
+			menu.AddItem(Strings.KeyString("Mods/FindMods"), null, OnFindModsClicked);
+			menu.AddItem(Strings.KeyString("Mods/FindTranslations"), null, OnFindTranslationsClicked);
+			_window.TitleBox.DockedChildren.Add(menu);
+
+			var bottomBox = new LayoutBox();
+			bottomBox.CopySettingsFrom(WidgetRules.Instance.HollowWidget);
+			bottomBox.DockMode = DockMode.Bottom;
+			bottomBox.Height = 60;
+			bottomBox.DockedChildren.BorderPadding = new Borders(10);
+			bottomBox.DockedChildren.WidgetPadding = new Vector2(10);
+			_window.DockedChildren.Add(bottomBox);
+
+			var okayBtn = new Button(WidgetRules.Instance.OkayButton);
+			okayBtn.PercentileWidth = 20;
+			okayBtn.TextProvider = Strings.KeyString("Misc/Okay");
+			okayBtn.Hotkey = Inputs.General.Confirm;
+			okayBtn.Clicked += OnOkayClicked;
+			bottomBox.DockedChildren.Add(okayBtn);
+
+			var cancelBtn = new Button();
+			cancelBtn.PercentileWidth = 20;
+			cancelBtn.TextProvider = Strings.KeyString("Misc/Cancel");
+			cancelBtn.Clicked += OnCancelClicked;
+			bottomBox.DockedChildren.Add(cancelBtn);
+
+			_deactivateBtn = new Button();
+			_deactivateBtn.DockMode = DockMode.Right;
+			_deactivateBtn.PercentileWidth = 20;
+			_deactivateBtn.TextProvider = Strings.KeyString("Mods/Deactivate");
+			_deactivateBtn.Clicked += OnDeactivateClicked;
+			bottomBox.DockedChildren.Add(_deactivateBtn);
+
+			_activateBtn = new Button();
+			_activateBtn.DockMode = DockMode.Right;
+			_activateBtn.PercentileWidth = 20;
+			_activateBtn.TextProvider = Strings.KeyString("Mods/Activate");
+			_activateBtn.Clicked += OnActivateClicked;
+			bottomBox.DockedChildren.Add(_activateBtn);
+
+			_mods = new ListBox<ModItem>();
+			_mods.DockMode = DockMode.Left;
+			_mods.PercentileWidth = 50;
+			_mods.SelectionManager.WidgetSelected += OnModSelected;
+			_mods.SelectionManager.WidgetDeselected += OnModDeselected;
+			_window.DockedChildren.Add(_mods);
+
+			_descBox = new ScrollBox();
+			_descBox.AnchorRect = AnchorPresets.Fill;
+			_descBox.NineSlice.Flags = NineSliceFlags.None;
+			_descBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
+			_descBox.Children.BorderPadding = new Borders(10);
+			_descBox.Children.WidgetPadding = new Vector2(10);
+			_descBox.ScrollBarController.ShowHorizontal = ScrollBarShowMode.Never;
+			_window.AddChild(_descBox);
+
+			PopulateModsList();
+			RefreshToggleButtons();
+
+			WidgetRules.AddDialogTweens(this, _window);
+		}
+
 		public override void Input()
 		{
 			try

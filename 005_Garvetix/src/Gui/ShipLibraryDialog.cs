@@ -1,6 +1,8 @@
+using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
+using Garvetix.Modes.Creative;
 using Garvetix.Ships;
 using Halfling;
 using Halfling.Geometry;
@@ -296,6 +298,43 @@ namespace Garvetix.Gui
 			}
 			_confirmed = true;
 			App.Director.PopState(this);
+			if(_mode == ShipDialogMode.PlayTest)
+				PlayTest(_selectedShip);
+		}
+
+		/// <summary>
+		/// Starts a Creative game, made as the Creative setup makes it, with the ship in it for the
+		/// player (player 0, as a ship placed in Creative mode); a ship that fails to load is shown
+		/// and no game starts.
+		/// </summary>
+		static async void PlayTest(SavedShip savedShip)
+		{
+			var configGui = new CreativeSPModeConfigGui();
+			var loading = new ZeroButtonDialog(Strings.GetText("NewGame/Starting"));
+			App.Director.PushState(loading);
+			GameRoot game = null;
+			try
+			{
+				game = await Task.Run(() =>
+				{
+					Ship prototype = savedShip.LoadShipBlueprints();
+					GameRoot newGame = configGui.CreateGame();
+					newGame.Sim.Ships.Add(Ship.CloneFromBlueprints(prototype, 0, true, false, true), true);
+					return newGame;
+				});
+			}
+			catch(Exception ex)
+			{
+				Logger.Log(ex.ToString());
+				OneButtonDialog.Show(Strings.FormatText("Misc/LoadShipError", StringTools.EscapeForXml(ex.GetBaseException().Message)));
+			}
+			App.Director.PopState(loading);
+			if(game == null)
+				return;
+			game.SetMainThread(Thread.CurrentThread);
+			App.Director.PushState(game);
+			Metrics.OnNewGameStarted(game.Mode.GetType().Name, false);
+			App.Clock.ResetThisFrameElapsedTime();
 		}
 	}
 }

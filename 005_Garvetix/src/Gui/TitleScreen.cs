@@ -258,9 +258,11 @@ namespace Garvetix.Gui
             App.Director.PushState(new ModsDialog());
         }
 
-        private static void OnShipsClicked(object sender, EventArgs e)
+        private static async void OnShipsClicked(object sender, EventArgs e)
         {
-            ShipLibraryDialog.Show(ShipDialogMode.PlayTest, null);
+            // The dialog starts the play test itself; awaiting it lets its errors reach the main
+            // loop.
+            await ShipLibraryDialog.Show(ShipDialogMode.PlayTest, null);
         }
 
         private static void OnCreditsClicked(object sender, EventArgs e)

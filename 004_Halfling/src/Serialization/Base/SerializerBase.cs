@@ -288,6 +288,10 @@ namespace Halfling.Serialization.Base
                     return overridden;
             }
 
+            // A value declared as the format's own node type (an OTNode) is the source node as it is.
+            if (typeof(TSource).IsAssignableFrom(type) && type.IsInstanceOfType(source))
+                return source;
+
             var actualType = type;
             object? trackKey = null;
             if ((flags & ReadFlags.ContentOnly) == 0)

@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Garvetix;
+using Garvetix.Game;
+using Garvetix.Gui;
+using Garvetix.Gui.SettingsConfig;
+using Garvetix.Localization;
+using Garvetix.Modes.Creative;
+using Garvetix.News;
+using Garvetix.Ships;
+using Halfling;
+using Halfling.Application;
+using Halfling.Gui;
+using Halfling.Gui.Dialogs;
+using Halfling.Platforms;
+using Xunit;
+
+namespace Tests.Game;
+
+/// <summary>
+/// The title screen's jobs, each through its own button, in the game booted headless as its main
+/// (<see cref="Bootstrap"/>) boots it: the Null window, graphics, input and audio over the host
+/// stand-in, the data the game ships, a player folder of the test's own. The tests run the
+/// director's frames themselves, as its main loop does; a restart is a shutdown and a new start
+/// with the command line the game left to run.
+/// </summary>
+[Collection("Gui")]
+public class TitleScreenTests : IDisposable
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
+
+    private readonly DirectoryInfo _dataHome = Directory.CreateTempSubdirectory("garvetix-title-");
+    private readonly string _prevDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly SynchronizationContext _prevContext = SynchronizationContext.Current;
+    private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
+    private HttpListener _services;
+    private GameApp _gameApp;
+
+    public TitleScreenTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome.FullName);
+    }
+
+    public void Dispose()
+    {
+        if (_gameApp != null)
+            Bootstrap.Shutdown(_gameApp);
+        _services?.Close();
+        SynchronizationContext.SetSynchronizationContext(_prevContext);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _prevDataHome);
+        _dataHome.Delete(true);
+    }
+
+    [Fact]
+    public void Boot_ReachesTheTitleScreen_WhoseNewGameButtonOpensTheSetup()
+    {
+        var title = Boot();
+        Assert.IsType<HeadlessPlatform>(App.Platform);
+        // Booting writes the settings file, so the player's settings survive a later crash.
+        Assert.True(File.Exists(_gameApp.SettingsFile.FilePath));
+
+        Click(title, "TitleScreen/NewGame");
+        Assert.IsType<NewGameDialog>(App.Director.PeekState());
+    }
+
+    [Fact]
+    public void Settings_ChangedAndOkayed_AreReadBackAfterARestart()
+    {
+        bool before = Settings.AllowShipDeselection;
+        Click(Boot(), "TitleScreen/Settings");
+        var dialog = Assert.IsType<SettingsDialog>(App.Director.PeekState());
+        Click(dialog, "Settings/Gameplay/TabName");
+        Click(dialog, "Settings/Gameplay/AllowShipDeselection");
+        Click(dialog, "Misc/Okay");
+        Assert.IsType<TitleScreen>(App.Director.PeekState());
+
+        Restart(() => Settings.AllowShipDeselection = before);
+        Assert.Equal(!before, Settings.AllowShipDeselection);
+        Settings.AllowShipDeselection = before;
+    }
+
+    [Fact]
+    public void Mods_ListsTheLocalMods_AndTheEnabledOnesOverrideAppliesAfterTheRestart()
+    {
+        var title = Boot();
+        foreach (var name in new[] { "A", "B" })
+        {
+            Directory.CreateDirectory(Paths.UserModsFolder / name);
+            File.WriteAllText(Paths.UserModsFolder / name / "mod.txt",
+                $"ID = \"test.{name}\"\nName = \"Test {name}\"\nCompatibleGameVersions = [\"0.15.18\"]\n"
+                + $"Actions [ {{ Action = \"Overrides\"; OverrideIn = \"Crew\"; Overrides {{ CostPerCrew = {(int)name[0]} }} }} ]\n");
+        }
+        try
+        {
+            Click(title, "TitleScreen/Mods");
+            var dialog = Assert.IsType<ModsDialog>(App.Director.PeekState());
+            Assert.Equal(2, dialog.RootWidget.GetChainedWidgets(true).OfType<ListItem>().Count(i => i.Text.StartsWith("Mod Off: Test ")));
+            Click(dialog, "Mod Off: Test A");
+            Click(dialog, "Mods/Activate");
+            Click(dialog, "Misc/Okay");
+            Click(Assert.IsType<TwoButtonDialog>(App.Director.PeekState()), "Restart Now");
+
+            Restart();
+            Assert.Equal(new[] { "A" }, Settings.EnabledMods);
+            Assert.Equal('A', GameApp.Rules.Crew.CostPerCrew);
+        }
+        finally
+        {
+            Directory.Delete(Paths.UserModsFolder, true);
+        }
+    }
+
+    [Fact]
+    public void Ships_ListsAShip_WhosePlayTestStartsACreativeGameWithIt_UnderTheDeveloperGui()
+    {
+        var title = Boot("--dev");
+        Directory.CreateDirectory(Paths.SavedShipsFolder);
+        File.Copy(Paths.DataFolder / "ships" / "logo.ship.png", Paths.SavedShipsFolder / "logo.ship.png", true);
+        Click(title, "TitleScreen/Ships");
+        var dialog = Assert.IsType<ShipLibraryDialog>(App.Director.PeekState());
+        var ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().First();
+        var name = ((SavedShip)ship.UserData).ShipName;
+        ship.ClickController.Click();
+        RunFrame();
+        Click(dialog, "ShipLibrary/Okay/PlayTest");
+
+        var game = RunFramesUntilTop<GameRoot>();
+        Assert.IsType<CreativeGameModeManager>(game.Mode);
+        Assert.Contains(game.Sim.Ships, s => s.Metadata.ShipName == name);
+    }
+
+    [Fact]
+    public void Feedback_IsPostedToTheServices()
+    {
+        var title = Boot();
+        Serve("Thanks");
+        Click(title, "TitleScreen/Feedback");
+        var dialog = Assert.IsType<FeedbackDialog>(App.Director.PeekState());
+        // The e-mail field is docked, so it comes before the text.
+        var fields = dialog.RootWidget.GetChainedWidgets(true).OfType<TextEditField>().ToArray();
+        fields[0].Text = "player@example.com";
+        fields[1].Text = "The ship is too fast.";
+        Click(dialog, "Feedback/Submit");
+
+        var thanks = RunFramesUntilTop<OneButtonDialog>();
+        Assert.Contains(thanks.RootWidget.GetChainedWidgets(true).OfType<Label>(), l => l.Text == "Thanks");
+        Assert.Single(_requests, r => r.StartsWith("/feedback_report.php?replyto=player%40example.com") && r.Contains("The ship is too fast."));
+    }
+
+    [Fact]
+    public void News_IsReadFromTheServices_CountsTheUnread_AndKeepsAnAlertHidden()
+    {
+        Boot();
+        Serve("Articles [ { ID = \"n1\"; Items [ { Type = \"Text\"; Text = \"Docks open.\" } ] } ]\n"
+            + "Alerts [ { Type = \"Link\"; ID = \"a1\"; Text = \"Sale\"; Link = \"http://127.0.0.1/\" } ]\n");
+        Settings.ShowNewsOnStartup = false;
+        var title = Restart();
+        RunFramesUntil(() => NewsChecker.Articles.Count > 0, "The news did not come.");
+
+        Click(title, "TitleScreen/HideAlert");
+        Click(Assert.IsType<TwoButtonDialog>(App.Director.PeekState()), "Misc/Okay");
+        Assert.Contains("a1", Settings.HiddenNewsAlerts);
+        Click(title, Strings.FormatText("TitleScreen/NewsFmt", 1));
+        Assert.IsType<NewsDialog>(App.Director.PeekState());
+    }
+
+    [Fact]
+    public void Exit_EndsTheMainLoop_WithExitCodeZero()
+    {
+        RunAppUntilTitle(title => Find(title, "TitleScreen/Exit").ClickController.Click());
+        Assert.Equal(0, Environment.ExitCode);
+    }
+
+    [Fact]
+    public void Crash_InTheMainLoop_IsHandedToTheReporter()
+    {
+        RunAppUntilTitle(_ =>
+        {
+            Serve("");
+            Settings.EnableMetrics = true;
+            throw new InvalidOperationException("Test crash");
+        });
+        Assert.Equal(1, Environment.ExitCode);
+        Environment.ExitCode = 0;
+        // Metrics sends the exception on (Steam is not running, so the error reporter sends none).
+        SpinWait.SpinUntil(() => _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")), Timeout);
+        Assert.Contains(_requests, r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException"));
+    }
+
+    /// <summary>
+    /// Starts the game with <paramref name="args"/> and runs frames until the title screen is up.
+    /// </summary>
+    private TitleScreen Boot(params string[] args)
+    {
+        _gameApp = Bootstrap.Start(args);
+        SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
+        return RunFramesUntilTop<TitleScreen>();
+    }
+
+    /// <summary>
+    /// Shuts the game down (which saves the settings), runs <paramref name="forget"/> to drop what
+    /// only this process knows, and boots again with the options of the command line the game
+    /// left to run (none when it left none).
+    /// </summary>
+    private TitleScreen Restart(Action forget = null)
+    {
+        var args = GameApp.FileToRunOnExit?.args.Split(' ').Where(a => a.StartsWith("--")).ToArray() ?? [];
+        GameApp.FileToRunOnExit = null;
+        Bootstrap.Shutdown(_gameApp);
+        _gameApp = null;
+        forget?.Invoke();
+        return Boot(args);
+    }
+
+    /// <summary>
+    /// Runs the game's main (<see cref="Bootstrap.RunApp"/>) on this thread until its main loop
+    /// ends; once the title screen is up, <paramref name="onTitle"/> runs in a frame.
+    /// </summary>
+    private static void RunAppUntilTitle(Action<TitleScreen> onTitle)
+    {
+        var director = App.Director;
+        Task.Run(() =>
+        {
+            while (App.Director == director || App.Director.PeekState() is not TitleScreen)
+                Thread.Sleep(10);
+            var title = (TitleScreen)App.Director.PeekState();
+            App.Director.SynchronizationContext.Post(() => onTitle(title));
+        });
+        Bootstrap.RunApp(Array.Empty<string>());
+    }
+
+    /// <summary>
+    /// A local HTTP listener on a free port, set as Settings.ServicesUrl: it answers every request
+    /// with <paramref name="body"/> and keeps each one's path, query and body.
+    /// </summary>
+    private void Serve(string body)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Settings.ServicesUrl = $"http://127.0.0.1:{port}/";
+        _services = new HttpListener();
+        _services.Prefixes.Add(Settings.ServicesUrl);
+        _services.Start();
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await _services.GetContextAsync();
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    _requests.Enqueue(context.Request.Url.PathAndQuery + "\n" + reader.ReadToEnd());
+                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
+                context.Response.Close();
+            }
+        });
+    }
+
+    private static void RunFrame()
+    {
+        App.Director.RunFrame();
+    }
+
+    /// <summary>
+    /// Runs frames until a <typeparamref name="T"/> is the top state; the data loads on a thread
+    /// of its own meanwhile, and a failed load (a data error) is thrown by the next frame.
+    /// </summary>
+    private static T RunFramesUntilTop<T>() where T : AppState
+    {
+        RunFramesUntil(() => App.Director.PeekState() is T, $"{typeof(T).Name} did not come up.");
+        return (T)App.Director.PeekState();
+    }
+
+    private static void RunFramesUntil(Func<bool> condition, string failure)
+    {
+        var deadline = DateTime.UtcNow + Timeout;
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"{failure} The top state is {App.Director.PeekState()?.GetType().Name}.");
+            RunFrame();
+        }
+    }
+
+    /// <summary>
+    /// The button of <paramref name="root"/> labelled with the string <paramref name="label"/>
+    /// (its key) or with the text <paramref name="label"/>.
+    /// </summary>
+    private static Button Find<TRoot>(GuiRoot<TRoot> root, string label) where TRoot : Widget
+    {
+        return root.RootWidget.GetChainedWidgets(true).OfType<Button>()
+            .First(b => b.IsActive && ((b.TextProvider is KeyString key && key.Key == label) || b.Text == label));
+    }
+
+    /// <summary>
+    /// Clicks the button labelled <paramref name="label"/>, then runs two frames (a widget that
+    /// was hidden stops drawing a frame later).
+    /// </summary>
+    private static void Click<TRoot>(GuiRoot<TRoot> root, string label) where TRoot : Widget
+    {
+        Find(root, label).ClickController.Click();
+        RunFrame();
+        RunFrame();
+    }
+}
