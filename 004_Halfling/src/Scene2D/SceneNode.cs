@@ -326,9 +326,9 @@ namespace Halfling.Scene2D
         public T TransformShapeFromWorld<T>(T shape) where T : struct, IShape => (T)TransformShapeFromWorld((IShape)shape);
 
         /// <summary>
-        /// Maps a point, segment, circle, rectangle or rotated rectangle in this node's space to
-        /// world space. Circles scale by the X scale; a rectangle comes back as the box around its
-        /// turned corners.
+        /// Maps a point, segment, circle, sector, rectangle or rotated rectangle in this node's
+        /// space to world space. Circles and sectors scale by the X scale; a rectangle comes back
+        /// as the box around its turned corners.
         /// </summary>
         public IShape TransformShapeToWorld(IShape shape)
         {
@@ -352,6 +352,8 @@ namespace Halfling.Scene2D
                     return new Segment(point(s.Point1), point(s.Point2));
                 case Circle c:
                     return new Circle(point(c.Center), c.Radius * MathF.Abs(scale));
+                case Sector sc:
+                    return new Sector(point(sc.Circle.Center), sc.Circle.Radius * MathF.Abs(scale), rotation(sc.Arc.NearEdge), sc.Arc.Width);
                 case RotRect rr:
                 {
                     // The corner the rectangle turns about moves as a point; the sides as offsets.
