@@ -63,9 +63,10 @@ partial class ThrusterManager : ShipComponent, IEnumerable<Thruster>, Thruster.I
 
 	public Vector3 CalculateDesiredWRF(Vector3 desiredWRF, bool useUnrampedActivationRanges = false)
 	{
-		// Rotates the world vector into the ship frame with the negated ship rotation. On the way
-		// back, sin and cos are swapped in the out parameters to undo this mapping.
-		Mathx.SinCos(-(float)Ship.Physics.Rotation, out var sin, out var cos);
+		// Rotates the world vector into the ship frame with the negated ship rotation, and the
+		// result back with the ship rotation; both calls swap sin and cos in the out parameters,
+		// as the formulas below take them.
+		Mathx.SinCos(-(float)Ship.Physics.Rotation, out var cos, out var sin);
 		var srf = new Vector3(
 			desiredWRF.X * sin - desiredWRF.Y * cos,
 			desiredWRF.X * cos + desiredWRF.Y * sin,
