@@ -106,10 +106,11 @@ namespace Garvetix.Input
 				}
 			}
 
-			// The runtime hotkey tables are filled only here, and Dictionary.Add throws on a
-			// duplicate key. Calling ReadFrom a second time without clearing them throws, and
-			// until ReadFrom has run the getters below find nothing. Brush IDs repeated across
-			// brush groups also throw.
+			// The runtime hotkey tables are filled only here (afresh, as the rules of each boot
+			// are new), and Dictionary.Add throws on a duplicate key. Until ReadFrom has run the
+			// getters below find nothing. Brush IDs repeated across brush groups throw.
+			s_brushHotkeys.Clear();
+			s_partHotkeys.Clear();
 			foreach (var brushRules in from arr in GameApp.Rules.Game.GameGui.Brushes from b in arr select b)
 			{
 				var input = new CustomInput(InputContexts.DESIGN, brushRules.DefaultEditorHotkey);
