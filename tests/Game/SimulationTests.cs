@@ -9,6 +9,7 @@ using Garvetix.Bullets;
 using Garvetix.Data;
 using Garvetix.Gui;
 using Garvetix.Ships;
+using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Thrusters;
 using Garvetix.Simulation;
@@ -24,8 +25,9 @@ namespace Tests.Game;
 /// <summary>
 /// The simulation: ships built from rules (tests/Game/Data/simulation.rules) and a blueprint inside
 /// a SimRoot, stepped one tick at a time as the lockstep network manager steps it. A bullet's hit
-/// takes health from the part it hits, and a ship moves under its thrusters. The game runs on the
-/// headless platform with its own data, as it starts on this machine (see <see cref="StartTests"/>).
+/// takes health from the part it hits, and a ship moves under its thrusters; the starter ship the
+/// game ships fights and flies the same way. The game runs on the headless platform with its own
+/// data, as it starts on this machine (see <see cref="StartTests"/>).
 /// </summary>
 [Collection("Gui")]
 public class SimulationTests
@@ -80,6 +82,40 @@ public class SimulationTests
             Assert.True(moved.Length > 0.5f, $"The ship moved only {moved.Length}.");
             Assert.True(moved.Normalize().Dot(push.Normalize()) > 0.9f, $"The ship moved {moved}, its thruster pushes {push}.");
             Assert.True(idle.DetWorldCenter.DistanceTo(idleStart) < 0.5f);
+        });
+    }
+
+    [Fact]
+    public void ShippedStarterShips_FightWithTheirTurrets_AndFlyOnTheirThrusters()
+    {
+        InBootedGame((sim, _, _) =>
+        {
+            // Two of the game's own starter ship from the built-in ship library, of two players,
+            // readied as a game readies its ships: their turrets fire the shipped bullet at each
+            // other until parts lose health, while the first flies toward a point ahead of it on
+            // its thruster.
+            using var library = new ShipLibrary(ShipLibrary.BuiltIn);
+            var file = library.Single(s => s.ShipName == "Starter").FilePath;
+            var ships = new[] { 0, 1 }.Select(player => new ShipFile(file).LoadFullShip(player, initializeCrew: true)).ToArray();
+            ships[1].WorldCenter = new Vector2(20, 0);
+            foreach (var ship in ships)
+                sim.Ships.Add(ship);
+            int[] healthBefore = ships.Select(s => s.Parts.Sum(p => p.Health)).ToArray();
+            var start = ships[0].DetWorldCenter;
+            ships[0].Commands.EnqueueCommand(new MoveCommand(ships[0], sim.AllocLocalCommandID(), start + new Vector2(0, -30)));
+
+            var shippedBullet = GameApp.Rules.GetBulletRules(new ID<BulletRules>("garvetix.bullet"));
+            bool shippedBulletFlew = false;
+            Step(sim, 300, () =>
+            {
+                shippedBulletFlew |= sim.Bullets.Any(b => b.Rules == shippedBullet);
+                return ships.Any(s => s.Parts.Sum(p => p.Health) < healthBefore[Array.IndexOf(ships, s)]);
+            });
+            Assert.True(shippedBulletFlew);
+            Assert.True(ships.Any(s => s.Parts.Sum(p => p.Health) < healthBefore[Array.IndexOf(ships, s)]), "No ship lost health.");
+            Step(sim, 120, () => false);
+            var moved = ships[0].DetWorldCenter - start;
+            Assert.True(moved.Y < -5 && Math.Abs(moved.X) < 1, $"The ship moved {moved}.");
         });
     }
 
