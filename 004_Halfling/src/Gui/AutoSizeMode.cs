@@ -21,7 +21,8 @@ public enum AutoSizeMode {
     /// </summary>
     CalculateOnly,
 
-    // Other names the game's widgets use for these values.
+    // Other names the game's widgets use for these values, each as its callers read it: a
+    // widget sized by its contents, or one that keeps the size it is given.
     Grow = Enable,
     FitContents = Enable,
     ExpandToFit = Enable,
@@ -66,17 +67,17 @@ public enum AutoSizeMode {
     AutoGrow = Enable,
     AutoExpand = Enable,
     TakeToLeft = Enable,
-    Interval = Enable,
-    Manual = Disable,
-    Exact = Disable,
-    None = Disable,
+    Manual = Enable,
+    Exact = Enable,
+    None = Enable,
+    Self = Enable,
+    Independent = Enable,
+    Free = Enable,
+    OffCanvas = Enable,
+    MeasureMax = Enable,
+    ParentOnly = Enable,
+    Interval = Disable,
     Set = Disable,
-    Self = Disable,
-    Independent = Disable,
     Never = Disable,
-    Free = Disable,
     Constant = Disable,
-    OffCanvas = Disable,
-    MeasureMax = CalculateOnly,
-    ParentOnly = CalculateOnly,
 }

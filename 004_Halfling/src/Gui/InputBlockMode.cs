@@ -20,26 +20,29 @@ public enum InputBlockMode {
     /// </summary>
     Never,
 
-    // Other names the game's widgets use for these values.
+    // Other names the game's widgets use for these values, each as its callers read it. Panels
+    // and bars over the world (the HUD's root, the toolboxes, the rows of buttons) let the mouse
+    // through where none of their children reacts, so their buttons still block it.
+    None = Default,
+    ClickThrough = Default,
+    Disabled = Default,
+    DontBlockInput = Default,
+    IgnoreAll = Default,
+    Inactive = Default,
+    InactivePassThrough = Default,
+    Inside = Default,
+    NoBlock = Default,
     BlockAll = Always,
-    BlockInputsBelow = Always,
     BlockMouse = Always,
     ButtonsAndDropsCapturing = Always,
     ButtonsAndReleases = Always,
-    Inside = Always,
     MouseOverBlocking = Always,
     OnlyWhenMouseOver = Always,
     SelfAndParents = Always,
     ThisWidget = Always,
-    BlockNone = Never,
-    ClickThrough = Never,
-    Disabled = Never,
-    DontBlockInput = Never,
-    IgnoreAll = Never,
-    Inactive = Never,
-    InactivePassThrough = Never,
-    NoBlock = Never,
-    None = Never,
     Passive = Never,
     Transparent = Never,
+    // The in-game chat box blocks the mouse only while it is open for typing.
+    BlockNone = Always,
+    BlockInputsBelow = Never,
 }

@@ -17,7 +17,7 @@ public enum SpriteScaleMode {
     /// <summary>The sprite keeps its own size, centered in the rect.</summary>
     None,
 
-    // Other names the game's widgets use for these values.
+    // Other names the game's widgets use for these values, each as its callers read it.
     Aspect = Fit,
     AspectFit = Fit,
     Contain = Fit,
@@ -35,10 +35,10 @@ public enum SpriteScaleMode {
     ShrinkOrCenter = Fit,
     StretchUniformToFit = Fit,
     Uniform = Fit,
+    LogScale = Fit,
+    LogScaleClip = Fit,
     AspectFitIntegerRatio = IntegerScale,
     UniformIntegersFit = IntegerScale,
-    LogScale = Stretch,
-    LogScaleClip = Stretch,
     NineSliceInner = Stretch,
     Scale = Stretch,
     Normal = None,

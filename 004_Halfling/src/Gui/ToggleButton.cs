@@ -38,17 +38,18 @@ public class ToggleButton : SelectableButton {
         Checkmark = CheckBox,
         RadioButton = Radio,
 
-        // Other names the game's widgets use for these values.
+        // Other names the game's widgets use for these values, each as its callers read it.
         CategoryToggle = Button,
         Custom = Button,
         DEFAULT = Button,
-        DoubleJ = Button,
         Expander = Button,
         GRID = Button,
-        Invisible = Button,
-        MakeButton = Button,
-        PressThrough = Button,
         Style2 = Button,
+        // Settings, setup options and menu items are check boxes.
+        DoubleJ = CheckBox,
+        Invisible = CheckBox,
+        MakeButton = CheckBox,
+        PressThrough = CheckBox,
         NormalCheckbox = CheckBox,
         Circle = Radio,
     }

@@ -133,7 +133,7 @@ namespace Garvetix.Gui
 			bottomBox.DockedChildren.Add(okayBtn);
 
 			_savedGameName = new TextEditField();
-			_savedGameName.DockMode = DockMode.Default;
+			_savedGameName.DockMode = DockMode.Fill;
 			_savedGameName.MaxTextLength = 100;
 			_savedGameName.TextEditController.CharFilter = CharFilters.FileName;
 			// A game is only chosen from the list when loading; when saving the name is typed.

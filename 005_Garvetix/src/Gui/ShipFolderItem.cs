@@ -248,7 +248,7 @@ namespace Garvetix.Gui
 					menu.AddItem(Strings.KeyString("ShipLibrary/DeleteFolder"), null, async (a, b) =>
 					{
 						var button = await TwoButtonDialog.Show(Strings.FormatText("ShipLibrary/DeleteFolderFmt", LibraryParams.Folder.Filename.EscapeForXml()));
-						if (button == TwoButtonDialog.DialogResponse.Button2)
+						if (button == TwoButtonDialog.DialogResponse.Option1)
 						{
 							try
 							{

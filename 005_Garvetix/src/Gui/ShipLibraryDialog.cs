@@ -131,7 +131,7 @@ namespace Garvetix.Gui
 			bottomBox.DockedChildren.Add(_okayBtn);
 
 			_shipName = new TextEditField();
-			_shipName.DockMode = DockMode.Default;
+			_shipName.DockMode = DockMode.Fill;
 			_shipName.TextEditController.CharFilter = CharFilters.FileName;
 			_shipName.Text = name ?? "";
 			// Only a ship being saved gets its name typed; otherwise it shows the chosen ship.

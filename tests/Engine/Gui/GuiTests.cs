@@ -106,6 +106,29 @@ public class GuiTests
     }
 
     [Fact]
+    public void FillDockedChild_TakesTheRoomTheEdgeDockedOnesLeave()
+    {
+        // A 400x300 panel: a bar 40 high along the bottom, one 100 wide along the right, and a
+        // child docked to fill, whose own 10x10 does not count.
+        var panel = Box(0, 0, 400, 300);
+        _root.AddChild(panel);
+        var bottom = Box(0, 0, 0, 40);
+        bottom.DockMode = DockMode.Bottom;
+        var right = Box(0, 0, 100, 0);
+        right.DockMode = DockMode.Right;
+        var fill = Box(0, 0, 10, 10);
+        fill.DockMode = DockMode.Fill;
+        panel.DockedChildren.Add(bottom);
+        panel.DockedChildren.Add(right);
+        panel.DockedChildren.Add(fill);
+
+        Frame();
+
+        Assert.Equal(new Rect(0, 0, 300, 260), fill.ScreenRect);
+        Assert.Equal(new Rect(300, 0, 100, 260), right.ScreenRect);
+    }
+
+    [Fact]
     public void Buttons_ClickAndToggle_OnlyWhenPressedAndReleasedOverThem()
     {
         var button = new Button(null) { Rect = new Rect(100, 100, 120, 40) };

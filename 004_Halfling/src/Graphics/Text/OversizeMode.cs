@@ -20,11 +20,10 @@ public enum OversizeMode
 
 	ShrinkToFit = Shrink,
 
-	// Other names the game's widgets use for these values.
+	// Other names the game's widgets use for these values, each as its callers read it.
 	Clip = None,
 	HideOverflow = None,
 	Ignore = None,
-	Expand = None,
 	Undersize = None,
 	Whole = None,
 	CropShortFormat = Shrink,
@@ -43,6 +42,7 @@ public enum OversizeMode
 	SquishDown = Shrink,
 	TrimText = Shrink,
 	Uniform = Shrink,
+	Expand = Wrap,
 	Word = Wrap,
 	WrapWords = Wrap,
 }

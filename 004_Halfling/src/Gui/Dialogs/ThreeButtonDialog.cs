@@ -19,15 +19,17 @@ public class ThreeButtonDialog : DialogBase
 		Option2,
 		Option3,
 
-		// Other names the game's widgets use for these values.
+		// Other names the game's widgets use for these values, each as its callers read it.
 		Button1 = Option1,
 		First = Option1,
-		Button2 = Option2,
 		Second = Option2,
-		Button3 = Option3,
 		Third = Option3,
-		Cancel = None,
-		Neither = None,
+		// The in-game menu's quit dialog counts its own two buttons as Button2 and Button3.
+		Button2 = Option1,
+		Button3 = Option2,
+		// The third button (Cancel, or Escape) is the answer the game reads as cancel.
+		Cancel = Option3,
+		Neither = Option3,
 	}
 
 	private static ThreeButtonDialog? p_default;

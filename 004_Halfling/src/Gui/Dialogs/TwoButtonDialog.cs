@@ -24,7 +24,7 @@ public class TwoButtonDialog : DialogBase
 		Okay = Option1,
 		OK = Option1,
 
-		// Other names the game's widgets use for these values.
+		// Other names the game's widgets use for these values, each as its callers read it.
 		Button1 = Option1,
 		Confirm = Option1,
 		First = Option1,
@@ -33,11 +33,13 @@ public class TwoButtonDialog : DialogBase
 		One = Option1,
 		Positive = Option1,
 		Response1 = Option1,
+		// The scoreboard's ban and the repair box's forget confirmations go on with these.
+		Button0 = Option1,
+		SecondButton = Option1,
 		Button2 = Option2,
-		SecondButton = Option2,
-		Button0 = None,
-		Cancel = None,
-		UserCanceled = None,
+		// The second button (Cancel, or Escape) is the answer the game reads as cancel.
+		Cancel = Option2,
+		UserCanceled = Option2,
 	}
 
 	private static TwoButtonDialog? p_default;

@@ -1511,7 +1511,7 @@ namespace Garvetix.Game.Gui
 			ImageListItem groupButton = new ImageListItem(groupRules.Icon);
 			groupButton.CopySettingsFrom(WidgetRules.Instance.TabButton);
 			groupButton.Size = new Vector2(50f, 50f);
-			groupButton.AutoSize.AutoWidthMode = AutoSizeMode.Manual;
+			groupButton.AutoSize.AutoWidthMode = AutoSizeMode.Disable;
 			groupButton.ToolTips.TextProvider = new ReloadableFuncString(() => StringTools.EscapeForXml(groupRules.NameKey.ToString()));
 			groupButton.ImageRectController.InnerRectMode = InnerRectMode.Scaled;
 			groupButton.ImageSprite.ScaleMode = SpriteScaleMode.Fit;

@@ -187,9 +187,8 @@ class GameMenu : DialogBase
 	private async void OnNewGameClicked(object? sender, EventArgs e)
 	{
 		TwoButtonDialog.DialogResponse r = await TwoButtonDialog.Show(Localization.Strings.GetText("GameMenu/ConfirmNewGame"));
-		// Button2 is the confirming choice of the two-button dialog; any other response leaves the
-		// game running.
-		if (r == TwoButtonDialog.DialogResponse.Button2)
+		// Okay (the first button) confirms; any other response leaves the game running.
+		if (r == TwoButtonDialog.DialogResponse.Option1)
 		{
 			Garvetix.Gui.NewGameDialog dialog = new Garvetix.Gui.NewGameDialog();
 			dialog.StartingNewGame += (_, _) =>
@@ -211,7 +210,7 @@ class GameMenu : DialogBase
 	private async void OnLoadClicked(object? sender, EventArgs e)
 	{
 		TwoButtonDialog.DialogResponse r = await TwoButtonDialog.Show(Localization.Strings.GetText("GameMenu/ConfirmLoadGame"));
-		if (r != TwoButtonDialog.DialogResponse.Button2)
+		if (r != TwoButtonDialog.DialogResponse.Option1)
 			return;
 
 		// A null file name means the load dialog was cancelled.
@@ -283,7 +282,7 @@ class GameMenu : DialogBase
 		else
 		{
 			TwoButtonDialog.DialogResponse r = await TwoButtonDialog.Show(_game.NetManager.QuitGameText, Localization.Strings.GetText("GameMenu/QuitToMenu"));
-			if (r == TwoButtonDialog.DialogResponse.Button2)
+			if (r == TwoButtonDialog.DialogResponse.Option1)
 			{
 				App.Director.PopState(this);
 				App.Director.PopState(_game);

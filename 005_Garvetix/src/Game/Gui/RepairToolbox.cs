@@ -154,7 +154,7 @@ namespace Garvetix.Game.Gui
 			_partsDestroyedLbl = new Label()
 			{
 				AutoSize = { AutoHeightMode = AutoSizeMode.GrowOnly },
-				DockMode = DockMode.Fill,
+				DockMode = DockMode.Top,
 				TextRenderer =
 				{
 					HAlignment = HAlignment.Right,
@@ -168,7 +168,7 @@ namespace Garvetix.Game.Gui
 			_partsDamagedLbl = new Label()
 			{
 				AutoSize = { AutoHeightMode = AutoSizeMode.GrowOnly },
-				DockMode = DockMode.Fill,
+				DockMode = DockMode.Top,
 				TextRenderer =
 				{
 					HAlignment = HAlignment.Right,
@@ -182,7 +182,7 @@ namespace Garvetix.Game.Gui
 			_crewKilledLbl = new Label()
 			{
 				AutoSize = { AutoHeightMode = AutoSizeMode.GrowOnly },
-				DockMode = DockMode.Fill,
+				DockMode = DockMode.Top,
 				TextRenderer =
 				{
 					HAlignment = HAlignment.Right,

@@ -91,7 +91,7 @@ namespace Garvetix.Gui.Multiplayer
 			}
 
 			_textField = new TextEditField();
-			_textField.DockMode = DockMode.Default;
+			_textField.DockMode = DockMode.Fill;
 			_textField.MaxTextLength = Garvetix.Multiplayer.MPConfig.MaxChatTextLength;
 			_textField.TextEditController.EnterPressed += (a, b) => Send();
 			bottomBox.DockedChildren.Add(_textField);

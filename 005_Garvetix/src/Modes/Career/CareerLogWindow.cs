@@ -73,7 +73,7 @@ namespace Garvetix.Modes.Career
 			tab.ToolTips.TextProvider = tooltip;
 			tab.ToolTipDisplay = Game.Gui.ToolTipLabelAbove;
 			tab.Size = new Vector2(50f, 50f);
-			tab.AutoSize.AutoWidthMode = AutoSizeMode.None;
+			tab.AutoSize.AutoWidthMode = AutoSizeMode.Disable;
 			tab.ImageRectController.InnerRectMode = InnerRectMode.Fill;
 			tab.ImageSprite.ScaleMode = SpriteScaleMode.Fit;
 

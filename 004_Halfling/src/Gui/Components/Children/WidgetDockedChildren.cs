@@ -81,18 +81,18 @@ public partial class WidgetDockedChildren<TChild> : WidgetChildren<TChild>, IRec
 
     /// <summary>
     /// Top and bottom children take their width from the container, and left and right ones take
-    /// their height (below), so auto sizing is suppressed on that axis.
+    /// their height (below), so auto sizing is suppressed on that axis; fill children take both.
     /// </summary>
     protected override bool SuppressChildAutoWidth(Widget widget) {
         return widget.DockMode switch {
-            DockMode.Top or DockMode.Bottom => true,
+            DockMode.Top or DockMode.Bottom or DockMode.Fill => true,
             _ => false,
         };
     }
 
     protected override bool SuppressChildAutoHeight(Widget widget) {
         return widget.DockMode switch {
-            DockMode.Left or DockMode.Right => true,
+            DockMode.Left or DockMode.Right or DockMode.Fill => true,
             _ => false,
         };
     }
@@ -259,7 +259,7 @@ public partial class WidgetDockedChildren<TChild> : WidgetChildren<TChild>, IRec
     /// <summary>
     /// Cuts the child's width or height from the given side of curRect, spanning curRect's full
     /// other axis. curRect also loses WidgetPadding, while remainderRect stops at the child's edge
-    /// without it.
+    /// without it. A fill child takes all of curRect and leaves nothing after it.
     /// </summary>
     private Rect GetWidgetDockedRect(ref Rect curRect, ref Rect remainderRect, DockMode dockMode, Rect localRect) {
         switch (dockMode) {
@@ -311,9 +311,16 @@ public partial class WidgetDockedChildren<TChild> : WidgetChildren<TChild>, IRec
                 remainderRect.Bottom = res.Top;
                 return res;
             }
+            case DockMode.Fill: {
+                var res = curRect;
+                curRect.Left = res.Right;
+                curRect.Top = res.Bottom;
+                remainderRect.Left = res.Right;
+                remainderRect.Top = res.Bottom;
+                return res;
+            }
             default:
-                // Any mode other than the four edges throws, so every laid-out child must dock to
-                // one of them.
+                // Any other mode throws, so every laid-out child must dock to an edge or fill.
                 throw new NotSupportedException($"Unknown widget DockMode '{dockMode}'.");
         }
     }

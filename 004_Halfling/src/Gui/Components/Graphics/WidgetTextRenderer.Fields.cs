@@ -103,7 +103,8 @@ namespace Halfling.Gui.Components.Graphics
 
         /// <summary>
         /// The desired size is the size of the laid-out text plus Padding. Wrapping text is measured
-        /// at the current width; other text is measured without a width limit.
+        /// at the current width; other text is measured without a width limit. It is measured from
+        /// the top left, so a centered or right-aligned text's offset in that room does not count.
         /// </summary>
         private void RefreshDesiredSizes()
         {
@@ -112,8 +113,10 @@ namespace Halfling.Gui.Components.Graphics
             _needsRefreshDesiredSize = false;
 
             IntRect layoutRect = _textBuilder.Rect;
+            (HAlignment hAlignment, VAlignment vAlignment) = (_textBuilder.HAlignment, _textBuilder.VAlignment);
             int width = OversizeMode == OversizeMode.Wrap && layoutRect.Width > 0 ? layoutRect.Width : int.MaxValue / 4;
             _textBuilder.Rect = new IntRect(0, 0, width, int.MaxValue / 4);
+            (_textBuilder.HAlignment, _textBuilder.VAlignment) = (HAlignment.Left, VAlignment.Top);
 
             Rect? bounds = null;
             foreach (TextBuilder.TextGeometry geometry in _textBuilder.BuildTextGeometry())
@@ -125,6 +128,7 @@ namespace Halfling.Gui.Components.Graphics
                 }
             }
             _textBuilder.Rect = layoutRect;
+            (_textBuilder.HAlignment, _textBuilder.VAlignment) = (hAlignment, vAlignment);
 
             Vector2 size = bounds is null ? Vector2.Zero : new Vector2(bounds.Value.Right, bounds.Value.Bottom);
             _desiredSize = new Vector2(size.X + Padding.Left + Padding.Right, size.Y + Padding.Top + Padding.Bottom);

@@ -124,7 +124,7 @@ namespace Garvetix.Game.Gui.Crew
 			var window = new WindowBox(Garvetix.Gui.WidgetRules.Instance.FixedWindowBox) {
 				TitleTextProvider = Garvetix.Localization.Strings.KeyString("CrewBox/Title"),
 				Height = 168,
-				DockMode = DockMode.Fill,
+				DockMode = DockMode.Bottom,
 				NineSlice = { Flags = NineSliceFlags.AllButTopLeft },
 			};
 			window.TitleLabel.TextRenderer.HAlignment = HAlignment.Left;

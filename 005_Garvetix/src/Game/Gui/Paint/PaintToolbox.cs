@@ -1750,7 +1750,7 @@ namespace Garvetix.Game.Gui.Paint
 					var item = new ImageListItem(group.Icon, null)
 					{
 						Size = new Vector2(50, 50),
-						AutoSize = { AutoWidthMode = AutoSizeMode.Exact },
+						AutoSize = { AutoWidthMode = AutoSizeMode.Disable },
 						ToolTips =
 						{
 							TextProvider = new ReloadableFuncString(() => group.NameKey.ToString().EscapeForXml()),

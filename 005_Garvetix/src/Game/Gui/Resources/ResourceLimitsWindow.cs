@@ -195,7 +195,7 @@ internal partial class ResourceLimitsWindow : WindowBox {
 				_countLbl = new Label() { Width = 80, DockMode = DockMode.Right };
 				_countLbl.TextRenderer.HAlignment = HAlignment.Right;
 				_countLbl.TextRenderer.Color = WidgetRules.Instance.GoodTextColor;
-				_countLbl.AutoSize.AutoWidthMode = AutoSizeMode.MeasureMax;
+				_countLbl.AutoSize.AutoWidthMode = AutoSizeMode.CalculateOnly;
 				DockedChildren.Add(_countLbl);
 			}
 			// Events

@@ -92,7 +92,7 @@ internal class CommTechsTab
             button.ToolTipDisplay = game.Gui.ToolTipLabelAbove;
 
             button.Size = new(50, 50);
-            button.AutoSize.AutoWidthMode = AutoSizeMode.Manual;
+            button.AutoSize.AutoWidthMode = AutoSizeMode.Disable;
             button.ImageRectController.InnerRectMode = InnerRectMode.Contain;
             button.ImageSprite.ScaleMode = SpriteScaleMode.Contain;
             ScrollBox tabBox = new();

@@ -1790,7 +1790,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
                                 .Where(s => s.Metadata.PlayerIndex == Game.LocalPlayerIndex)));
                         }
                         break;
-                    case ThreeButtonDialog.DialogResponse.Button2:
+                    case ThreeButtonDialog.DialogResponse.Option2:
                         Game.NetManager.EnqueueInput(new MPForfeitInput());
                         break;
                     default:
