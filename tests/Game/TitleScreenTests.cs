@@ -52,6 +52,8 @@ public class TitleScreenTests : IDisposable
     {
         if (_gameApp != null)
             Bootstrap.Shutdown(_gameApp);
+        // The tooltips of a game played here must not outlive it into a later boot's loading.
+        GameMenuTests.ForgetEarlierBootsLanguageSubscribers();
         _services?.Close();
         SynchronizationContext.SetSynchronizationContext(_prevContext);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _prevDataHome);
@@ -121,11 +123,14 @@ public class TitleScreenTests : IDisposable
     public void Ships_ListsAShip_WhosePlayTestStartsACreativeGameWithIt_UnderTheDeveloperGui()
     {
         var title = Boot("--dev");
-        Directory.CreateDirectory(Paths.SavedShipsFolder);
-        File.Copy(Paths.DataFolder / "ships" / "logo.ship.png", Paths.SavedShipsFolder / "logo.ship.png", true);
         Click(title, "TitleScreen/Ships");
         var dialog = Assert.IsType<ShipLibraryDialog>(App.Director.PeekState());
-        var ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().First();
+        // The ships that come with the game: the starter ship among them.
+        dialog.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single().ClickController.Click();
+        RunFrame();
+        dialog.RootWidget.GetChainedWidgets(true).OfType<ShipFolderItem>().Single(f => f.LibraryParams == ShipLibrary.BuiltIn).Item.ClickController.Click();
+        RunFrame();
+        var ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().Single(i => ((SavedShip)i.UserData).FilePath.Filename == "Starter.ship.png");
         var name = ((SavedShip)ship.UserData).ShipName;
         ship.ClickController.Click();
         RunFrame();
@@ -134,6 +139,11 @@ public class TitleScreenTests : IDisposable
         var game = RunFramesUntilTop<GameRoot>();
         Assert.IsType<CreativeGameModeManager>(game.Mode);
         Assert.Contains(game.Sim.Ships, s => s.Metadata.ShipName == name);
+        // The developer GUI offers the game's debug menu, whose Edit GameRoot opens an editor.
+        RunFrame();
+        Click(App.Dev, "Sim");
+        Click(App.Dev, "Edit GameRoot");
+        Assert.True(Find(App.Dev, "Close GameRoot").IsActive);
     }
 
     [Fact]
@@ -199,6 +209,7 @@ public class TitleScreenTests : IDisposable
     /// </summary>
     private TitleScreen Boot(params string[] args)
     {
+        GameMenuTests.ForgetEarlierBootsLanguageSubscribers();
         _gameApp = Bootstrap.Start(args);
         SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
         return RunFramesUntilTop<TitleScreen>();

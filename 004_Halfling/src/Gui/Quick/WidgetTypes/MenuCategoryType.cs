@@ -15,7 +15,14 @@ namespace Halfling.Gui.Quick.WidgetTypes
 		{
 			var button = new DropButton();
 			button.AutoSize.AutoWidthMode = AutoSizeMode.Enable;
-			button.DropTargetController.DropTarget = new ContextMenu();
+			// As a MenuCategory's menu: shown and placed by the button alone, not also by its own
+			// focus and rect controller (two placements would move it back and forth without
+			// end), and as wide as its items.
+			var menu = new ContextMenu();
+			menu.ComponentToggles.Remove(menu);
+			menu.Components.Remove(menu.RectController);
+			button.DropTargetController.DropTarget = menu;
+			button.TargetRectController.MatchWidth = false;
 			return button;
 		}
 	}
