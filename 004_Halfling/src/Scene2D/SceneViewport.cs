@@ -15,7 +15,7 @@ namespace Halfling.Scene2D
             if (copySettingsFrom != null)
             {
                 Camera = copySettingsFrom.Camera;
-                ScreenRect = copySettingsFrom.ScreenRect;
+                _screenRect = copySettingsFrom._screenRect;
                 AspectMode = copySettingsFrom.AspectMode;
                 ClearColor = copySettingsFrom.ClearColor;
                 ClearDepth = copySettingsFrom.ClearDepth;
@@ -34,9 +34,11 @@ namespace Halfling.Scene2D
         public SceneCamera? Camera { get; set; }
 
         /// <summary>
-        /// The screen area (in pixels) the viewport draws into.
+        /// The screen area (in pixels) the viewport draws into; until one is set, the whole window.
         /// </summary>
-        public Rect ScreenRect { get; set; }
+        public Rect ScreenRect { get => _screenRect ?? new IntRect(IntVector2.Zero, App.Window.Size); set => _screenRect = value; }
+
+        private Rect? _screenRect;
 
         public AspectMode AspectMode { get; set; } = AspectMode.Extend;
 
