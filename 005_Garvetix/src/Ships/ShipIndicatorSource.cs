@@ -12,6 +12,7 @@ using Halfling;
 using static Halfling.App;
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Gui.Components.Input;
 using Halfling.Input;
 using Halfling.Scene2D;
 
@@ -280,6 +281,28 @@ internal class ShipIndicatorSource : ObjectIndicatorSource
             highlighted = objectIndicators.NeutralShipDotHighlightedSprite;
             pressed = objectIndicators.NeutralShipDotPressedSprite;
         }
+    }
+
+    /// <summary>
+    /// The ship's ghost, fitted into the icon, turned as it lies on screen and coloured by the
+    /// indicator's input state, when the ship shows one (its special indicator decides, else a
+    /// ship without the default icon does); then the special indicator's own drawing.
+    /// </summary>
+    public override void DrawCustomIcon(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale, InputState inputState)
+    {
+        var special = Ship.SpecialShipIndicator;
+        if ((special?.ShowGhost ?? !HasDefaultIcon) && Ship.Parts.BoundingRect is { } partBounds)
+        {
+            var rules = GameApp.Rules.Game.GameGui.ObjectIndicators;
+            Color factor = (inputState & InputState.Pressed) != 0 ? rules.ShipGhostPressedColorFactor
+                : (inputState & InputState.Highlighted) != 0 ? rules.ShipGhostHighlightedColorFactor
+                : rules.ShipGhostNormalColorFactor;
+            Rect bounds = partBounds;
+            float scale = Mathx.Min(uiScreenRect.Width / bounds.Width, uiScreenRect.Height / bounds.Height) / Ship.UniformScale;
+            Ship.Renderer.DrawShipGhost(uiScreenRect.Center, Ship.WorldRotation - Sim!.Camera.WorldRotation, Color * factor * colorScale, scale, bounds.Center);
+        }
+        if (special?.HasSpecialIndicator == true)
+            special.DrawSpecialIndicator(pixelRect, uiScreenRect, colorScale, _alpha);
     }
 
     public override string? GetMouseoverText()
