@@ -58,9 +58,9 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
         {
-            // A player may only spawn a ship for their own index. Otherwise the command is ignored
-            // on every peer.
-            if (PlayerIndex != playerIndex)
+            // A player may only spawn a ship for their own index (index -1, all players, for any).
+            // Otherwise the command is ignored on every peer.
+            if (PlayerIndex != playerIndex && playerIndex != -1)
             {
                 return; // ignore
             }
