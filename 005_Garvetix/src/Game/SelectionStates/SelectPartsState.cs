@@ -496,6 +496,62 @@ namespace Garvetix.Game.SelectionStates
 			}
 		}
 
+		/// <summary>
+		/// Hands the input to the grabbed state while there is one. Otherwise a held selection
+		/// drags the box's far corner with the mouse, its release selects the parts under the box
+		/// (an append-click on one selected part deselects it), and each frame without a drag starts
+		/// a zero-size box at the mouse unless the GUI took the input or a grab just ended.
+		/// </summary>
+		protected override void InputImpl()
+		{
+			if (!(GrabbedState is null))
+			{
+				GrabbedState.Input();
+				_canSelect = false;
+				return;
+			}
+
+			CullSelectedParts();
+			if (!_canSelect)
+				_canSelect = !Inputs.Game.Selection;
+
+			Ship? ship = Sim.PlayerInput.GetSingleSelectedShip(forBuild: true);
+			if (ship is null)
+				return;
+
+			ViewController viewController = Sim.Camera.ViewController;
+			if (_frSelectionRect.HasValue && Inputs.Game.Selection && !Inputs.Game.Selection.WasPressed)
+			{
+				RotRect rr = _frSelectionRect.Value;
+				rr.Rotation = viewController.FRRotation;
+				Vector2 rightBottom = viewController.FRMouseLoc.RotateAround(rr.Location, -rr.Rotation);
+				rr.Right = rightBottom.X;
+				rr.Bottom = rightBottom.Y;
+				_frSelectionRect = rr;
+				return;
+			}
+			else if (Inputs.Game.Selection.WasReleased && _frSelectionRect.HasValue)
+			{
+				using (var parts = TempHashSet<BlueprintPart>.Alloc())
+				{
+					GetPartsToSelect(ship, parts);
+					if (Inputs.Game.AppendSelection && parts.Count == 1 && _selectedParts.Contains(parts.GetAnyItem()))
+						_selectedParts.Remove(parts.GetAnyItem());
+					else
+					{
+						if (!Inputs.Game.AppendSelection)
+							_selectedParts.Clear();
+						_selectedParts.AddRange(parts);
+					}
+				}
+			}
+
+			_frSelectionRect = !Game.Gui.Reacted && _canSelect
+				? new RotRect(viewController.FRMouseLoc, Vector2.Zero, viewController.FRRotation)
+				: null;
+			HandleHotkeys();
+		}
+
 		private void HandleHotkeys()
 		{
 			Ship? ship = Sim.PlayerInput.GetSingleSelectedShip(forBuild: true);
