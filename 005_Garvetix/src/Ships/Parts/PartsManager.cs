@@ -452,6 +452,15 @@ internal class PartsManager : CommonBasePartsManager<Part>
 			throw new ArgumentNullException(nameof(part));
 		}
 
+		// The doors go while the part is still on the ship, which finds them.
+		if (removeDoors)
+		{
+			foreach (Door door in part.GetDoors())
+			{
+				Ship.Doors.RemoveDoor(door, false);
+			}
+		}
+
 		this.RemovePart(
 			part,
 			() =>
@@ -517,14 +526,6 @@ internal class PartsManager : CommonBasePartsManager<Part>
 		if (part.Rules.CanBeCrewSourceTarget)
 		{
 			CrewSource.RemoveTargetPartFromAllSources(part);
-		}
-
-		if (removeDoors)
-		{
-			foreach (Door door in part.GetDoors())
-			{
-				Ship.Doors.RemoveDoor(door, false);
-			}
 		}
 
 		var rect = part.Rect;
