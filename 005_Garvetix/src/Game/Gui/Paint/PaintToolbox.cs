@@ -780,14 +780,14 @@ namespace Garvetix.Game.Gui.Paint
 			parent.AddChild(decalBox);
 
 			var layerItems = new HashSet<LayerItem>();
-			// Three decal layers are built here. That count must match the literal 3 used in
-			// OnLayerMoved.
-			for (int i = 0; i < 3; i++)
+			// One item per decal layer of a ship (DecalLayer). That count must match the literal 2
+			// used in OnLayerMoved.
+			for (int i = 0; i < 2; i++)
 			{
 				var item = new LayerItem(i, Strings.KeyStringFmt("PaintBox/DecalsLayerFmt", i + 1), true, true);
 				WidgetRules.AddWidgetLocationTweens(item, 0.1f);
-				// Inserting each new layer at index 0 puts layer 2 on top and layer 0 directly
-				// above the base paint item. OnLayerMoved depends on this order through its 3 -
+				// Inserting each new layer at index 0 puts layer 1 on top and layer 0 directly
+				// above the base paint item. OnLayerMoved depends on this order through its 2 -
 				// index - 1 mapping.
 				_layersBox.Children.Insert(0, item);
 				layerItems.Add(item);
@@ -1894,11 +1894,11 @@ namespace Garvetix.Game.Gui.Paint
 				newIndex--;
 			if (newIndex != oldIndex)
 			{
-				// The list shows the highest layer first and holds three decal items over the
-				// paint item, so index 0 is layer 2 and index 2 is layer 0. For example, oldIndex
-				// 0 gives oldLayer 3 - 0 - 1 = 2.
-				var oldLayer = 3 - oldIndex - 1;
-				var newLayer = 3 - newIndex - 1;
+				// The list shows the highest layer first and holds two decal items over the
+				// paint item, so index 0 is layer 1 and index 1 is layer 0. For example, oldIndex
+				// 0 gives oldLayer 2 - 0 - 1 = 1.
+				var oldLayer = 2 - oldIndex - 1;
+				var newLayer = 2 - newIndex - 1;
 
 				using var update = PaintUpdateInfo.Alloc(_ship);
 				update.MoveLayer(oldLayer, newLayer);
@@ -1911,11 +1911,11 @@ namespace Garvetix.Game.Gui.Paint
 				mpInput.PaintUpdated += (s, e) =>
 				{
 					_layersBox.Children.MoveChild(item, newIndex);
-					// Only the first three children are renumbered because they are the decal
+					// Only the first two children are renumbered because they are the decal
 					// layers; the base paint item stays last with layer -1.
-					for (int i = 0; i < 3; i++)
+					for (int i = 0; i < 2; i++)
 					{
-						var layerNum = 3 - i - 1;
+						var layerNum = 2 - i - 1;
 						LayerItem layer = _layersBox.Children[i];
 						layer.Layer = layerNum;
 						layer.TextProvider = Strings.KeyStringFmt("PaintBox/DecalsLayerFmt", layerNum + 1);
