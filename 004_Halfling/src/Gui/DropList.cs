@@ -22,8 +22,8 @@ namespace Halfling.Gui
     public partial class DropList : DropList<SelectableButton>
     {
         /// <summary>
-        /// Same template pattern as DropButton.Default. The list box auto-sizes its height and
-        /// starts inactive, and choosing an entry closes it and sets the caption.
+        /// Same template pattern as DropButton.Default. The list box auto-sizes its height, keeps
+        /// one entry chosen and starts inactive, and choosing an entry closes it and sets the caption.
         /// </summary>
         public static new DropList Default
         {
@@ -37,6 +37,7 @@ namespace Halfling.Gui
                     (p_default as DropButton).CopySettingsFrom(DropButton.Default);
                     p_default.ListBox.CopySettingsFrom<SelectableButton>(Halfling.Gui.ListBox.Default);
                     p_default.ListBox.AutoSize.AutoHeightMode = AutoSizeMode.Enable;
+                    p_default.ListBox.MinSelected = 1;
                     p_default.ListBox.SelfActive = false;
                     p_default.MatchTextToSelection = true;
                     p_default.HideListWhenSelected = true;
