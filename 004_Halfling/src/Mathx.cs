@@ -251,12 +251,13 @@ public static class Mathx
 	public static float UnclampedLerp(Range<float> range, float t) => UnclampedLerp(range.Min, range.Max, t);
 
 	/// <summary>
-	/// Where value lies between from and to, clamped to [0, 1]. When from equals to the result is 0.
+	/// Where value lies between from and to, clamped to [0, 1]. When from equals to the range is a
+	/// step: 0 before it, 1 at or past it.
 	/// </summary>
 	public static float InverseLerp(float from, float to, float value) => Clamp01(UnclampedInverseLerp(from, to, value));
 	public static double InverseLerp(double from, double to, double value) => Clamp01(UnclampedInverseLerp(from, to, value));
-	public static float UnclampedInverseLerp(float from, float to, float value) => from == to ? 0f : (value - from) / (to - from);
-	public static double UnclampedInverseLerp(double from, double to, double value) => from == to ? 0d : (value - from) / (to - from);
+	public static float UnclampedInverseLerp(float from, float to, float value) => from == to ? (value < from ? 0f : 1f) : (value - from) / (to - from);
+	public static double UnclampedInverseLerp(double from, double to, double value) => from == to ? (value < from ? 0d : 1d) : (value - from) / (to - from);
 	/// <summary>
 	/// The InverseLerp between the range's Min and its Max.
 	/// </summary>
