@@ -147,7 +147,7 @@ namespace Halfling.Input
         }
 
         /// <summary>
-        /// A key combination as one button.
+        /// A key combination as one button; a combination of no keys is never down.
         /// </summary>
         private class Hotkey : InputButton
         {
@@ -155,8 +155,8 @@ namespace Halfling.Input
             private readonly InputButton[] _keys;
             private readonly InputButton[] _refusedModifiers;
 
-            public override bool IsDown => _keys.All(k => k.IsDown) && !_refusedModifiers.Any(m => m.IsDown);
-            public override bool WasDown => _keys.All(k => k.WasDown) && !_refusedModifiers.Any(m => m.WasDown);
+            public override bool IsDown => _keys.Length > 0 && _keys.All(k => k.IsDown) && !_refusedModifiers.Any(m => m.IsDown);
+            public override bool WasDown => _keys.Length > 0 && _keys.All(k => k.WasDown) && !_refusedModifiers.Any(m => m.WasDown);
 
             public Hotkey(Keyboard keyboard, InputButton[] keys, InputButton[] refusedModifiers)
             {
