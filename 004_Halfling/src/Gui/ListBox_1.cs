@@ -1,3 +1,4 @@
+using Halfling.Gui.Components;
 using Halfling.Gui.Components.Selection;
 using Halfling.Input;
 using Halfling.Serialization;
@@ -48,9 +49,10 @@ public class ListBox<TChild> : ScrollBox<TChild>
 
     /// <summary>
     /// Gets the first selected child, or null; setting one selects it (null clears the selection).
+    /// A child that selects through a widget of its own (a tree item's Item) is the one got.
     /// </summary>
     public TChild? SelectedWidget {
-        get => SelectionManager.OfType<TChild>().FirstOrDefault();
+        get => SelectionManager.Select(OwningChild).FirstOrDefault(c => c != null);
         set {
             if (value is null) {
                 SelectionManager.ClearSelected();
@@ -59,6 +61,13 @@ public class ListBox<TChild> : ScrollBox<TChild>
                 selectable.IsSelected = true;
             }
         }
+    }
+
+    private static TChild? OwningChild(Widget? widget) {
+        for (; widget != null; widget = (widget.Parent as WidgetComponent)?.Widget)
+            if (widget is TChild child)
+                return child;
+        return null;
     }
 
     public ListBox(ListBox<TChild>? copySettingsFrom) : base(null) {
