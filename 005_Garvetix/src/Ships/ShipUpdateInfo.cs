@@ -759,8 +759,8 @@ internal class ShipUpdateInfo : ReferenceCounted
 
 	/// <summary>
 	/// Whether the plan stays valid with this update: it is applied to the plan, the plan's
-	/// validity checked, and the plan put back. <paramref name="reasons"/> gathers why the parts
-	/// made invalid are.
+	/// validity checked, and the plan put back, with the same planned parts and doors (which the
+	/// player may hold selected). <paramref name="reasons"/> gathers why the parts made invalid are.
 	/// </summary>
 	public bool TestValidity(out InvalidReasons reasons)
 	{
@@ -779,7 +779,9 @@ internal class ShipUpdateInfo : ReferenceCounted
 		foreach (BlueprintPart part in _ship.BlueprintParts.InvalidParts)
 			invalidBefore.Add(part);
 
-		ApplyBlueprints(null, null, false);
+		using var takenParts = TempDictionary<PartInfo, BlueprintPart>.Alloc();
+		using var takenDoors = TempDictionary<DoorInfo, BlueprintDoor>.Alloc();
+		ApplyBlueprints(takenParts, takenDoors, false);
 		try
 		{
 			_ship.BlueprintParts.UpdateValidity();
@@ -792,7 +794,7 @@ internal class ShipUpdateInfo : ReferenceCounted
 		finally
 		{
 			using ShipUpdateInfo reversed = Reverse();
-			reversed.ApplyBlueprints(null, null, false);
+			reversed.ApplyBlueprints(takenParts, takenDoors, false);
 			_ship.BlueprintParts.UpdateValidity();
 		}
 		return reasons == InvalidReasons.None;
