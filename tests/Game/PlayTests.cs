@@ -1,0 +1,210 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Garvetix;
+using Garvetix.Game;
+using Garvetix.Gui;
+using Garvetix.Input;
+using Garvetix.Localization;
+using Garvetix.Ships;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Gui.Dialogs;
+using Tests.Engine.Gui;
+using Xunit;
+
+namespace Tests.Game;
+
+/// <summary>
+/// A running Creative game, made as a player makes it: title screen, New game, the Creative tab,
+/// Start; a ship made by the mode's New ship menu, on the data the game ships. The mouse on the
+/// sim view is a scripted one, which the game's inputs are bound to as a player's bindings are.
+/// </summary>
+[Collection("Gui")]
+public class PlayTests
+{
+    [Fact]
+    public void Sim_Ticks_AndAFrameDrawsAShipsIndicator()
+    {
+        RunInNewCreativeGame((game, ship, mouse) =>
+        {
+            int tick = game.Sim.Tick;
+            Frames(30);
+            Assert.True(game.Sim.Tick > tick, "The simulation did not advance.");
+
+            // A ship planned but not built: a hull in blueprint mode. With the build toolbox closed
+            // (and the close confirmed) it is marked by its indicator, whose custom icon is drawn
+            // each frame.
+            Click(game.Gui.ShipGui.BuildToolbox, "BuildBox/EditBlueprintsTip");
+            mouse.PlaceHulls(1);
+            Assert.Equal((1, 0), (ship.BlueprintParts.Count, ship.Parts.Count));
+            Click(game.Gui.RootWidget, "Hud/BuildTip");
+            Assert.IsType<TwoButtonDialog>(App.Director.PeekState()).Option1Button.ClickController.Click();
+            Frames(3);
+            Assert.True(game.Gui.HasIndicatorFor(ship));
+        });
+    }
+
+    [Fact]
+    public void Building_PlaceSelectCopyPasteUndo_GivesThePartCounts()
+    {
+        RunInNewCreativeGame((game, ship, mouse) =>
+        {
+            var toolbox = game.Gui.ShipGui.BuildToolbox;
+            mouse.PlaceHulls(3);
+            Assert.Equal(3, ship.BlueprintParts.Count);
+
+            // A drag over the first two parts selects them; their copy is pasted below them.
+            Click(toolbox, "BuildBox/SelectTip");
+            mouse.Drag(0.2f, 0.2f, 1.5f, 0.8f);
+            Click(game.Gui.RootWidget, "BuildBox/CopyTip");
+            Click(game.Gui.RootWidget, "BuildBox/PasteTip");
+            mouse.Drag(1f, 1.5f, 1f, 1.5f);
+            Assert.Equal(5, ship.BlueprintParts.Count);
+
+            Click(toolbox, "BuildBox/Undo");
+            Assert.Equal(3, ship.BlueprintParts.Count);
+            Click(toolbox, "BuildBox/Redo");
+            Assert.Equal(5, ship.BlueprintParts.Count);
+        });
+    }
+
+    /// <summary>
+    /// Boots the game in a player folder of the test's own, starts a Creative game through the
+    /// title screen and the setup screen, makes a ship with New ship, and runs
+    /// <paramref name="test"/> with a mouse on the sim view.
+    /// </summary>
+    private static void RunInNewCreativeGame(Action<GameRoot, Ship, SimMouse> test)
+    {
+        var dataHome = Directory.CreateTempSubdirectory("garvetix-play-");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome.FullName);
+        var prevContext = SynchronizationContext.Current;
+        DropEarlierBootsTexts();
+        try
+        {
+            var gameApp = Bootstrap.Start(Array.Empty<string>());
+            SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
+            var title = RunFramesUntilTop<TitleScreen>();
+            Click(title.RootWidget, "TitleScreen/NewGame");
+            var newGame = Assert.IsType<NewGameDialog>(App.Director.PeekState());
+            Click(newGame.RootWidget, "CreativeModeConfig/Name");
+            Click(newGame.RootWidget, "NewGame/StartNewGame");
+            var game = RunFramesUntilTop<GameRoot>();
+
+            Click(game.Gui.RootWidget, "CreativeMode/NewShip");
+            Click(game.Gui.RootWidget, ((KeyString)GameApp.Rules.Ships.First().NameKey).Key);
+            // The camera settles on the new ship, with its build toolbox open.
+            Frames(60);
+            var ship = Assert.Single(game.Sim.Ships);
+
+            test(game, ship, new SimMouse(game, ship));
+            Bootstrap.Shutdown(gameApp);
+        }
+        finally
+        {
+            DropEarlierBootsTexts();
+            SynchronizationContext.SetSynchronizationContext(prevContext);
+            dataHome.Delete(true);
+        }
+    }
+
+    /// <summary>
+    /// The game boots once a process: the texts a game made of its rules (part tool tips, which
+    /// static events keep) would be reloaded by the next boot's language load before that boot
+    /// has rules. The tests, which boot again, drop them from the language's listeners.
+    /// </summary>
+    private static void DropEarlierBootsTexts()
+    {
+        var events = (System.Collections.IDictionary)typeof(Halfling.Events.WeakEventHandler)
+            .GetField("s_staticEvents", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var state = events[typeof(Strings).GetEvent(nameof(Strings.LanguageLoaded))];
+        if (state != null)
+            ((System.Collections.IList)state.GetType().GetField("_subscribers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(state)).Clear();
+    }
+
+    private static T RunFramesUntilTop<T>() where T : Halfling.Application.AppState
+    {
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
+        while (App.Director.PeekState() is not T)
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"{typeof(T).Name} did not come up; the top state is {App.Director.PeekState()?.GetType().Name}.");
+            App.Director.RunFrame();
+        }
+        return (T)App.Director.PeekState();
+    }
+
+    private static void Frames(int count)
+    {
+        for (int i = 0; i < count; i++)
+            App.Director.RunFrame();
+    }
+
+    /// <summary>
+    /// Clicks the button under <paramref name="root"/> labelled, or tool-tipped, with the string
+    /// <paramref name="key"/>, then runs two frames.
+    /// </summary>
+    private static void Click(Widget root, string key)
+    {
+        root.GetChainedWidgets(true).OfType<Button>()
+            .First(b => b.TextProvider is KeyString k && k.Key == key || b.ToolTips.TextProvider is KeyString t && t.Key == key)
+            .ClickController.Click();
+        Frames(2);
+    }
+
+    /// <summary>
+    /// The left mouse button over the sim view, at points of the ship's grid. The game's inputs
+    /// are bound anew to it, as they are when a player's bindings are read.
+    /// </summary>
+    private sealed class SimMouse
+    {
+        private readonly ScriptedInput _input = new();
+        private readonly GameRoot _game;
+        private readonly Ship _ship;
+
+        public SimMouse(GameRoot game, Ship ship)
+        {
+            _game = game;
+            _ship = ship;
+            App.Input = _input;
+            foreach (var type in typeof(Inputs).GetNestedTypes())
+                foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
+                    if (field.GetValue(null) is CustomInput input)
+                    {
+                        var primary = input.Primary;
+                        input.Primary = null;
+                        input.Primary = primary;
+                    }
+        }
+
+        /// <summary>Places hulls (the first part) in a row from the ship's origin, one click each.</summary>
+        public void PlaceHulls(int count)
+        {
+            var hull = _ship.Rules.Parts.First();
+            _game.Gui.ShipGui.BuildToolbox.GetChainedWidgets(true).OfType<ListItem>()
+                .First(b => b.TextProvider == (hull.IconNameKey ?? hull.NameKey)).ClickController.Click();
+            for (int x = 0; x < count; x++)
+                Drag(x + 0.5f, 0.5f, x + 0.5f, 0.5f);
+        }
+
+        /// <summary>Presses at one ship point, moves to another and lets go there.</summary>
+        public void Drag(float x0, float y0, float x1, float y1)
+        {
+            MoveTo(x0, y0);
+            _input.SetMouseDown(true);
+            Frames(1);
+            MoveTo(x1, y1);
+            _input.SetMouseDown(false);
+            Frames(2);
+        }
+
+        private void MoveTo(float x, float y)
+        {
+            var pixel = _game.Sim.Viewport.TransformScreenPointFromWorld(_ship.TransformPointToWorld(new Vector2(x, y)));
+            _input.MoveMouse((int)pixel.X, (int)pixel.Y);
+            Frames(1);
+        }
+    }
+}
