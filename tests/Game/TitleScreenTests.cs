@@ -126,19 +126,15 @@ public class TitleScreenTests : IDisposable
         Click(title, "TitleScreen/Ships");
         var dialog = Assert.IsType<ShipLibraryDialog>(App.Director.PeekState());
         // The ships that come with the game: the starter ship among them.
-        dialog.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single().ClickController.Click();
-        RunFrame();
-        dialog.RootWidget.GetChainedWidgets(true).OfType<ShipFolderItem>().Single(f => f.LibraryParams == ShipLibrary.BuiltIn).Item.ClickController.Click();
-        RunFrame();
+        Click(dialog.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single());
+        Click(dialog.RootWidget.GetChainedWidgets(true).OfType<ShipFolderItem>().Single(f => f.LibraryParams == ShipLibrary.BuiltIn).Item);
         var ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().Single(i => ((SavedShip)i.UserData).FilePath.Filename == "Starter.ship.png");
-        var name = ((SavedShip)ship.UserData).ShipName;
-        ship.ClickController.Click();
-        RunFrame();
+        Click(ship);
         Click(dialog, "ShipLibrary/Okay/PlayTest");
 
         var game = RunFramesUntilTop<GameRoot>();
         Assert.IsType<CreativeGameModeManager>(game.Mode);
-        Assert.Contains(game.Sim.Ships, s => s.Metadata.ShipName == name);
+        Assert.Contains(game.Sim.Ships, s => s.Metadata.ShipName == ((SavedShip)ship.UserData).ShipName);
         // The developer GUI offers the game's debug menu, whose Edit GameRoot opens an editor.
         RunFrame();
         Click(App.Dev, "Sim");
@@ -197,11 +193,11 @@ public class TitleScreenTests : IDisposable
             Settings.EnableMetrics = true;
             throw new InvalidOperationException("Test crash");
         });
-        Assert.Equal(1, Environment.ExitCode);
+        int exitCode = Environment.ExitCode;
         Environment.ExitCode = 0;
+        Assert.Equal(1, exitCode);
         // Metrics sends the exception on (Steam is not running, so the error reporter sends none).
-        SpinWait.SpinUntil(() => _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")), Timeout);
-        Assert.Contains(_requests, r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException"));
+        Assert.True(SpinWait.SpinUntil(() => _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")), Timeout));
     }
 
     /// <summary>
@@ -239,11 +235,10 @@ public class TitleScreenTests : IDisposable
         var director = App.Director;
         Task.Run(() =>
         {
-            while (App.Director == director || App.Director.PeekState() is not TitleScreen)
-                Thread.Sleep(10);
-            var title = (TitleScreen)App.Director.PeekState();
-            App.Director.SynchronizationContext.Post(() => onTitle(title));
+            if (SpinWait.SpinUntil(() => App.Director != director && App.Director.PeekState() is TitleScreen, Timeout))
+                App.Director.SynchronizationContext.Post(() => onTitle((TitleScreen)App.Director.PeekState()));
         });
+        GameMenuTests.ForgetEarlierBootsLanguageSubscribers();
         Bootstrap.RunApp(Array.Empty<string>());
     }
 
@@ -309,13 +304,18 @@ public class TitleScreenTests : IDisposable
             .First(b => b.IsActive && ((b.TextProvider is KeyString key && key.Key == label) || b.Text == label));
     }
 
-    /// <summary>
-    /// Clicks the button labelled <paramref name="label"/>, then runs two frames (a widget that
-    /// was hidden stops drawing a frame later).
-    /// </summary>
     private static void Click<TRoot>(GuiRoot<TRoot> root, string label) where TRoot : Widget
     {
-        Find(root, label).ClickController.Click();
+        Click(Find(root, label));
+    }
+
+    /// <summary>
+    /// Clicks <paramref name="button"/>, then runs two frames (a widget that was hidden stops
+    /// drawing a frame later).
+    /// </summary>
+    private static void Click(Button button)
+    {
+        button.ClickController.Click();
         RunFrame();
         RunFrame();
     }

@@ -312,7 +312,7 @@ namespace Garvetix.Gui
 			var configGui = new CreativeSPModeConfigGui();
 			var loading = new ZeroButtonDialog(Strings.GetText("NewGame/Starting"));
 			App.Director.PushState(loading);
-			GameRoot game = null;
+			GameRoot game;
 			try
 			{
 				game = await Task.Run(() =>
@@ -326,11 +326,11 @@ namespace Garvetix.Gui
 			catch(Exception ex)
 			{
 				Logger.Log(ex.ToString());
+				App.Director.PopState(loading);
 				OneButtonDialog.Show(Strings.FormatText("Misc/LoadShipError", StringTools.EscapeForXml(ex.GetBaseException().Message)));
+				return;
 			}
 			App.Director.PopState(loading);
-			if(game == null)
-				return;
 			game.SetMainThread(Thread.CurrentThread);
 			App.Director.PushState(game);
 			Metrics.OnNewGameStarted(game.Mode.GetType().Name, false);

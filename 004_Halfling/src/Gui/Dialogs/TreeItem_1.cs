@@ -62,18 +62,8 @@ public class TreeItem<TSelf> : LayoutBox<TSelf>, ISelectableWidget
         Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
         Children.BorderPadding = new Borders(20f, 0f, 0f, 0f);
         ComponentToggles[Children] = new SelectionStateToggle(ShowToggle.SelectionController, true);
-        // The selection belongs to the node, so a list's selection gives the node, not its Item;
-        // the nodes below join the same selection group.
-        Item.Components.Remove(Item.SelectionController);
-        Components.Add(Item.SelectionController);
-        Children.ChildAdded += (_, e) => {
-            if (e.Child is ISelectableWidget child) child.SelectionManager = Item.SelectionController.SelectionManager;
-            RefreshShowToggle();
-        };
-        Children.ChildRemoved += (_, e) => {
-            if (e.Child is ISelectableWidget child) child.SelectionManager = null;
-            RefreshShowToggle();
-        };
+        Children.ChildAdded += (_, _) => RefreshShowToggle();
+        Children.ChildRemoved += (_, _) => RefreshShowToggle();
         RefreshShowToggle();
 
         if (copySettingsFrom is not null) {
@@ -89,12 +79,7 @@ public class TreeItem<TSelf> : LayoutBox<TSelf>, ISelectableWidget
     }
 
     ISelectionManager? ISelectableWidget.SelectionManager {
-        set {
-            Item.SelectionController.SelectionManager = value;
-            foreach (var child in Children) {
-                if (child is ISelectableWidget selectable) selectable.SelectionManager = value;
-            }
-        }
+        set => Item.SelectionController.SelectionManager = value;
     }
 
     public bool IsSelected {
