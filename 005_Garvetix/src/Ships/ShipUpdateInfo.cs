@@ -393,6 +393,16 @@ internal class ShipUpdateInfo : ReferenceCounted
 			RemovePhysical(PartsToAdd, PartsToRemove, info);
 	}
 
+	/// <summary>
+	/// Plans <paramref name="door"/>; when <paramref name="permanent"/> it is built too.
+	/// </summary>
+	public void AddBlueprintDoor(DoorInfo door, bool permanent)
+	{
+		AddBlueprint(BlueprintDoorsToAdd, BlueprintDoorsToRemove, door);
+		if (permanent)
+			AddPhysical(DoorsToAdd, DoorsToRemove, door);
+	}
+
 	public void RemoveBlueprintDoor(DoorInfo door, bool permanent)
 	{
 		RemoveBlueprint(BlueprintDoorsToAdd, BlueprintDoorsToRemove, door);

@@ -131,6 +131,18 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 		return Ship.GetCellFromShipLoc(a);
 	}
 
+	/// <summary>
+	/// The door place nearest a ship-space point among the four edges of its cell: one between two
+	/// planned parts that may hold a door, within 0.3 cells of the edge's middle; null if none.
+	/// </summary>
+	protected static DoorLocation? GetBlueprintDoorLocation(Ship ship, Vector2 shipPoint)
+	{
+		IntVector2 cell = Ship.GetCellFromShipLoc(shipPoint);
+		return GetClosestValidBlueprintDoorLoc(ship, shipPoint,
+			new DoorLocation(cell, DoorOrientation.Vertical), new DoorLocation(cell, DoorOrientation.Horizontal),
+			new DoorLocation(cell + new IntVector2(1, 0), DoorOrientation.Vertical), new DoorLocation(cell + new IntVector2(0, 1), DoorOrientation.Horizontal));
+	}
+
 	private static DoorLocation? GetClosestValidBlueprintDoorLoc(Ship ship, Vector2 shipPoint, params DoorLocation[] doors)
 	{
 		DoorLocation? result = null;

@@ -45,6 +45,9 @@ class DoorBrushState : BaseBuildState
         _door = door;
         _mouseLocOffset = mouseLocOffset;
         _grabbedDoorLoc = grabbedDoorLoc;
+        // The grabbed door is taken off by the first placement only.
+        if (grabbedDoorLoc.HasValue)
+            Executed += (_, _) => _grabbedDoorLoc = null;
     }
 
     public override void OnSelected()
@@ -56,6 +59,89 @@ class DoorBrushState : BaseBuildState
     public override void OnDeselected()
     {
         _isPressed = false;
+    }
+
+    protected override void DrawOverlayImpl()
+    {
+        var ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+        if (ship == null || ship.Rules != _door.ShipRules)
+            return;
+        DrawValidDoorLocations(ship);
+        using var sui = ShipUpdateInfo.Alloc(ship);
+        using var doors = TempList<DoorInfo>.Alloc();
+        bool valid = TryGetUpdate(ship, sui, doors, out var shipPoint);
+        using (App.Graphics.PushTransformMultiply(ship.WorldTransform))
+        {
+            // With no door place under the cursor, the door follows the cursor as invalid.
+            if (doors.Count == 0)
+                _door.DrawBlueprint(shipPoint, 0, DoorOrientation.Vertical, Color.White, false);
+            foreach (var d in doors.Distinct())
+                _door.DrawBlueprint(d.Location.Center, 0, d.Location.Orientation, Color.White, valid && sui.BlueprintDoorsToAdd.Contains(d));
+        }
+        DrawCostTextUnderCursor(valid ? GetCost(sui) : _door.Cost);
+    }
+
+    /// <summary>
+    /// A press on a door place, or a drag over several, places the door there (with its mirror
+    /// copies, or on every valid place in fill mode); each place once a press.
+    /// </summary>
+    protected override void InputImpl()
+    {
+        if (!Inputs.Game.UseTool.IsDown)
+            _addedDoors.Clear();
+        var ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+        if (ship == null || ship.Rules != _door.ShipRules)
+            return;
+        if (Inputs.Game.UseTool.WasPressed || _isPressed && Inputs.Game.UseTool.IsDown)
+        {
+            using var sui = ShipUpdateInfo.Alloc(ship);
+            using var doors = TempList<DoorInfo>.Alloc();
+            if (TryGetUpdate(ship, sui, doors, out _))
+            {
+                if (!_addedDoors.Contains(doors[0].Location) && TryApplyUpdate(sui, ship.TransformPointToWorld(doors[0].Location.Center)))
+                {
+                    foreach (var d in sui.BlueprintDoorsToAdd)
+                        _addedDoors.Add(d.Location);
+                }
+            }
+            else if (Inputs.Game.UseTool.WasPressed)
+                PlayErrorSound();
+            _isPressed = Inputs.Game.UseTool.IsDown;
+        }
+        else
+            _isPressed = false;
+    }
+
+    /// <summary>
+    /// Fills <paramref name="doors"/> with the doors a click would place, the one under the cursor
+    /// first, and <paramref name="sui"/> with the update that places those that fit (a grabbed
+    /// door leaves in it; with overwrite on, a door in the way too). False when there is no door
+    /// place under the cursor or the door can't go there (or already stands there).
+    /// </summary>
+    bool TryGetUpdate(Ship ship, ShipUpdateInfo sui, List<DoorInfo> doors, out Vector2 shipPoint)
+    {
+        shipPoint = ship.TransformPointFromWorld(Sim.WorldMouseLoc) + _mouseLocOffset;
+        if (GetBlueprintDoorLocation(ship, shipPoint) is not { } doorLoc)
+            return false;
+        doors.Add(new DoorInfo(_door, doorLoc));
+        GetDoorsToAdd(ship, doorLoc, doors);
+        bool permanent = !IsEditingBlueprints;
+        if (_grabbedDoorLoc is { } grabbedLoc && ship.BlueprintDoors[grabbedLoc] is { } grabbed)
+            sui.RemoveBlueprintDoor(grabbed, permanent);
+        foreach (var d in doors.Distinct())
+        {
+            if (!ship.BlueprintDoors.CanAddDoorAt(d.Location, true))
+                continue;
+            if (sui.GetCurrentBlueprintDoorAtLocation(d.Location) is { } existing)
+            {
+                if (existing == d || !Settings.BuildAllowOverwrite)
+                    continue;
+                sui.RemoveBlueprintDoor(existing, permanent);
+            }
+            sui.AddBlueprintDoor(d, permanent);
+        }
+        // A grabbed door put back where it was is a placement that changes nothing.
+        return sui.GetCurrentBlueprintDoorAtLocation(doorLoc) == doors[0] && (sui.HasModifications || _grabbedDoorLoc.HasValue);
     }
 
     /// <summary>

@@ -203,6 +203,42 @@ class GrabPartState : BaseBuildState
     }
 
     /// <summary>
+    /// With something grabbed, input goes to the state that places it. Otherwise a click picks up
+    /// the door under the cursor, else the part: a brush of its type takes the cursor's offset
+    /// from its middle (and a part its turn and settings), and takes it off where it was once it
+    /// is placed.
+    /// </summary>
+    protected override void InputImpl()
+    {
+        if (GrabbedState != null)
+        {
+            GrabbedState.Input();
+            return;
+        }
+
+        Game.Cursor = Rules.GrabPartCursor;
+        if (!Garvetix.Input.Inputs.Game.UseTool.WasPressed || Game.Gui.Reacted)
+            return;
+        var ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+        if (ship is null)
+            return;
+
+        var shipLoc = ship.TransformPointFromWorld(Sim.WorldMouseLoc);
+        var door = ship.BlueprintDoors.GetDoorUnderWorldPoint(Sim.WorldMouseLoc);
+        if (door != null)
+        {
+            GrabbedState = new DoorBrushState(Game, _buildModeProvider, door.Rules, door.Location.Center - shipLoc, door.Location);
+        }
+        else if (ship.BlueprintParts[GetPartLoc(shipLoc)] is { } part)
+        {
+            var brush = new PartBrushState(Game, Game.Gui, _buildModeProvider, part.Rules, part.Rotation,
+                ((Rect)part.Rect).Center - shipLoc, false, part.Location);
+            brush.SetPartMetadata(new PartMetadata(ship, part, p => p == part));
+            GrabbedState = brush;
+        }
+    }
+
+    /// <summary>
     /// Holding append-selection keeps the grab after each placement.
     /// </summary>
     void OnGrabStateExecuted(object sender, EventArgs e)
