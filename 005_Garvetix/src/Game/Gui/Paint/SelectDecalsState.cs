@@ -302,6 +302,59 @@ internal class SelectDecalsState : BaseDecalState, TileBrush.IBrushable
     }
 
     /// <summary>
+    /// Hands the input to the grabbed state while there is one. Otherwise a held selection drags
+    /// the box's far corner with the mouse, its release selects the decals under the box (an
+    /// append-click on one selected decal deselects it), and each frame without a drag starts a
+    /// zero-size box at the mouse unless the GUI took the input or a grab just ended.
+    /// </summary>
+    protected override void InputImpl()
+    {
+        if (GrabbedState != null)
+        {
+            GrabbedState.Input();
+            _canSelect = false;
+            return;
+        }
+
+        CullSelectedDecals();
+        if (!_canSelect)
+            _canSelect = !Garvetix.Input.Inputs.Game.Selection;
+        Game.Cursor = Rules.SelectDecalsCursor;
+        var ship = Sim.PlayerInput.GetSingleSelectedShip(true);
+        if (ship == null)
+            return;
+
+        var viewController = Sim.Camera.ViewController;
+        if (_frSelectionRect.HasValue && Garvetix.Input.Inputs.Game.Selection && !Garvetix.Input.Inputs.Game.Selection.WasPressed)
+        {
+            var rr = _frSelectionRect.Value;
+            rr.Rotation = viewController.FRRotation;
+            var rightBottom = viewController.FRMouseLoc.RotateAround(rr.Location, -rr.Rotation);
+            rr.Right = rightBottom.X;
+            rr.Bottom = rightBottom.Y;
+            _frSelectionRect = rr;
+            return;
+        }
+        if (Garvetix.Input.Inputs.Game.Selection.WasReleased && _frSelectionRect.HasValue)
+        {
+            using var decals = TempHashSet<Decal>.Alloc();
+            GetDecalsToSelect(ship, decals);
+            if (Garvetix.Input.Inputs.Game.AppendSelection && decals.Count == 1 && _selectedDecals.Contains(decals.GetAnyItem()))
+                _selectedDecals.Remove(decals.GetAnyItem());
+            else
+            {
+                if (!Garvetix.Input.Inputs.Game.AppendSelection)
+                    _selectedDecals.Clear();
+                _selectedDecals.AddRange(decals);
+            }
+        }
+
+        _frSelectionRect = !Game.Gui.Reacted && _canSelect
+            ? new RotRect(viewController.FRMouseLoc, Vector2.Zero, viewController.FRRotation)
+            : null;
+    }
+
+    /// <summary>
     /// Precondition: _frSelectionRect must be non-null, because .Value is read without a check.
     /// Results are added to decals and the set is never cleared first.
     /// </summary>
