@@ -98,6 +98,16 @@ abstract class ObjectIndicatorSource : SceneComponent
         throw new NotSupportedException("DrawCustomIcon() is not implemented.");
     }
 
+    /// <summary>
+    /// Draws <paramref name="sprite"/> at its own size centred on <paramref name="uiCenter"/>, a
+    /// point of the UI, tinted by <paramref name="colorScale"/>: a mark that a custom icon adds.
+    /// </summary>
+    protected static void DrawIconMark(GraphicsManager gfx, ISprite sprite, Vector2 uiCenter, Color colorScale)
+    {
+        gfx.SetToMaterial(sprite);
+        gfx.Draw(new Quad(Rect.CenteredOn(uiCenter, sprite.Size), sprite.VertexColor * colorScale, sprite.UVRect));
+    }
+
     public virtual string? GetMouseoverText()
     {
         return null;

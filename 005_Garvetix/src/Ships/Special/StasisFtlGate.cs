@@ -6,6 +6,7 @@ using Garvetix.Simulation.Stasis;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
+using Halfling.Gui.Components.Input;
 using Halfling.Serialization;
 
 namespace Garvetix.Ships.Special
@@ -54,6 +55,21 @@ namespace Garvetix.Ships.Special
 		public override Direction IconRotation => Sim.MapNode.Location.DirectionTo(DestinationNode!.Location) + (Angle)Angle.Ninety - (Angle)Sim.Camera.WorldRotation;
 		public override bool HasDefaultIcon => true;
 		public override bool HasCustomIcon => IsDestinationGate;
+
+		/// <summary>
+		/// Frames the gate on the way to the confirmed destination with the destination nine-slice,
+		/// turned with the icon, as the gate ship is framed: over each pulse interval the frame grows
+		/// from the begin scale to the end scale of the icon's size. Then the landmark's own mark.
+		/// </summary>
+		public override void DrawCustomIcon(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale, InputState inputState)
+		{
+			var rules = GameApp.Rules.Game.GameGui.ObjectIndicators;
+			float interval = rules.DestinationGateNineSlicePulseInterval;
+			float t = interval > 0 ? (float)App.Clock.Time % interval / interval : 0;
+			float scale = Mathx.UnclampedLerp(rules.DestinationGateNineSlicePulseScaleBegin, rules.DestinationGateNineSlicePulseScaleEnd, t);
+			rules.DestinationGateNineSlice.Draw(Rect.CenteredOn(uiScreenRect.Center, uiScreenRect.Size * scale), IconRotation, colorScale, 0, 1);
+			base.DrawCustomIcon(gfx, pixelRect, uiScreenRect, colorScale, inputState);
+		}
 
 		public static StasisFtlGate? GetGate(StasisSpawner spawner)
 		{

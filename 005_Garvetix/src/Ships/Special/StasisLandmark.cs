@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using Garvetix.Game;
 using Garvetix.Game.SelectionStates;
 using Garvetix.Input;
+using Garvetix.Modes.Career.Missions;
 using Garvetix.Nebulas;
 using Garvetix.Ships.Commands;
 using Garvetix.Simulation;
@@ -13,6 +14,7 @@ using Garvetix.Simulation.Stasis;
 using Halfling.Geometry;
 using Halfling.Gui.Components.Text;
 using Halfling.Graphics;
+using Halfling.Gui.Components.Input;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 
@@ -192,6 +194,22 @@ namespace Garvetix.Ships.Special
                 highlighted = rules.NeutralShipDotHighlightedSprite;
                 pressed = rules.NeutralShipDotPressedSprite;
             }
+        }
+
+        /// <summary>
+        /// The mark of the mission the landmark's spawner belongs to, tracked or not, at its
+        /// offset from the icon's middle; nothing when it belongs to none.
+        /// </summary>
+        public override void DrawCustomIcon(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale, InputState inputState)
+        {
+            var association = StasisSpawner.GetMissionAssociation(Game, out _);
+            if (association == MissionAssociation.None)
+                return;
+            var missions = GameApp.Rules.CareerMode.Gui.Missions;
+            if (association == MissionAssociation.Tracked)
+                DrawIconMark(gfx, missions.TrackedMissionLandmarkIcon, uiScreenRect.Center + missions.TrackedMissionLandmarkIconOffset, colorScale);
+            else
+                DrawIconMark(gfx, missions.UntrackedMissionLandmarkIcon, uiScreenRect.Center + missions.UntrackedMissionLandmarkIconOffset, colorScale);
         }
 
         public override string GetNonMouseoverText()

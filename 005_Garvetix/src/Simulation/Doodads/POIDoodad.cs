@@ -19,6 +19,7 @@ using Halfling.Geometry.Containers;
 using Halfling.Geometry.Containers2D;
 using Halfling.Graphics;
 using Halfling.Gui;
+using Halfling.Gui.Components.Input;
 using Halfling.Pooling;
 using Halfling.Scene2D;
 using Halfling.Serialization;
@@ -234,6 +235,18 @@ class POIDoodad :
 			{
 				normal = highlighted = pressed = Doodad.Rules.HudIcon;
 			}
+		}
+
+		/// <summary>
+		/// The mark of the POI's mission, tracked or not, at its offset from the icon's middle.
+		/// </summary>
+		public override void DrawCustomIcon(GraphicsManager gfx, IntRect pixelRect, Rect uiScreenRect, Color colorScale, InputState inputState)
+		{
+			var missions = GameApp.Rules.CareerMode.Gui.Missions;
+			if (Doodad.GetMissionAssociation(out _) == MissionAssociation.Tracked)
+				DrawIconMark(gfx, missions.TrackedMissionPOIIcon, uiScreenRect.Center + missions.TrackedMissionPOIIconOffset, colorScale);
+			else
+				DrawIconMark(gfx, missions.UntrackedMissionPOIIcon, uiScreenRect.Center + missions.UntrackedMissionPOIIconOffset, colorScale);
 		}
 
 		public override string? GetMouseoverText()
