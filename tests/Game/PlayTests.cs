@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using Garvetix;
 using Garvetix.Game;
+using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
@@ -69,6 +70,34 @@ public class PlayTests
             Assert.Equal(3, ship.BlueprintParts.Count);
             Click(toolbox, "BuildBox/Redo");
             Assert.Equal(5, ship.BlueprintParts.Count);
+        });
+    }
+
+    [Fact]
+    public void DoorAndDecal_PlacedByTheirTools_AndTheDoorUndone()
+    {
+        RunInNewCreativeGame((game, ship, mouse) =>
+        {
+            // A hull (the outside) beside a bridge (inside): the door brush puts the shipped door
+            // between the two, and Undo takes it away.
+            var toolbox = game.Gui.ShipGui.BuildToolbox;
+            mouse.PlaceHulls(1);
+            var bridge = ship.Rules.Parts[1];
+            ClickFirst<ListItem>(toolbox, b => b.TextProvider == (bridge.IconNameKey ?? bridge.NameKey));
+            mouse.Drag(1.5f, 0.5f, 1.5f, 0.5f);
+            var door = ship.Rules.DefaultDoor;
+            ClickFirst<ListItem>(toolbox, b => b.TextProvider == (door.IconNameKey ?? door.NameKey));
+            mouse.Drag(1f, 0.5f, 1f, 0.5f);
+            Assert.Equal((2, 1), (ship.Parts.Count, ship.Doors.Count));
+            Click(toolbox, "BuildBox/Undo");
+            Assert.Equal((2, 0), (ship.Parts.Count, ship.Doors.Count));
+
+            // Paint: a decal layer, the shipped decal, a click on the hull.
+            Click(game.Gui.RootWidget, "Hud/PaintTip");
+            ClickFirst<ListItem>(game.Gui.RootWidget, b => b.TextProvider is FormattedKeyString { Key: "PaintBox/DecalsLayerFmt" });
+            ClickFirst<TexturePicker.TextureItem>(game.Gui.RootWidget, _ => true);
+            mouse.Drag(0.5f, 0.5f, 0.5f, 0.5f);
+            Assert.Equal(1, ship.DecalLayers.Values.Sum(layer => layer.Count));
         });
     }
 
@@ -154,6 +183,12 @@ public class PlayTests
         Frames(2);
     }
 
+    private static void ClickFirst<T>(Widget root, Func<T, bool> match) where T : Button
+    {
+        root.GetChainedWidgets(true).OfType<T>().First(match).ClickController.Click();
+        Frames(2);
+    }
+
     /// <summary>
     /// The left mouse button over the sim view, at points of the ship's grid. The game's inputs
     /// are bound anew to it, as they are when a player's bindings are read.
@@ -183,8 +218,7 @@ public class PlayTests
         public void PlaceHulls(int count)
         {
             var hull = _ship.Rules.Parts.First();
-            _game.Gui.ShipGui.BuildToolbox.GetChainedWidgets(true).OfType<ListItem>()
-                .First(b => b.TextProvider == (hull.IconNameKey ?? hull.NameKey)).ClickController.Click();
+            ClickFirst<ListItem>(_game.Gui.ShipGui.BuildToolbox, b => b.TextProvider == (hull.IconNameKey ?? hull.NameKey));
             for (int x = 0; x < count; x++)
                 Drag(x + 0.5f, 0.5f, x + 0.5f, 0.5f);
         }
