@@ -17,7 +17,7 @@ namespace Garvetix.Data;
 /// so those dictionaries are written as named child nodes rather than in the generic form.
 /// </summary>
 [DefaultSerializer(Order = -1)]
-public class IDDictionarySerializer : IObjectTextSerializer
+public class IDDictionarySerializer : IObjectTextSerializer, IObjectTextDeserializer, IObjectTextContentDeserializer
 {
    private static readonly GenericDictionarySerializer s_genericSerializer =
          SerializerCache.Get<GenericDictionarySerializer>();

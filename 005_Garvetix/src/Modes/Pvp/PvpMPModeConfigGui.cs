@@ -674,6 +674,9 @@ namespace Garvetix.Modes.Pvp
 		private bool _onRulesetOptionChangedRegistered;
 		protected override void OnRulesetOptionChanged()
 		{
+			// Without the rulesets feature there is no ruleset list to keep in step.
+			if (_rulesetsDropList == null)
+				return;
 			// Many options can change in one frame, for example when a ruleset is applied; the
 			// flag makes sure the matching ruleset is worked out only once, at the start of the
 			// next frame.
