@@ -411,6 +411,7 @@ namespace Garvetix.Game
 
 			Mode.FinishInitNewGame();
 
+			Sim.Mode.OnSimStarting(false);
 			Mode.OnGameStarting(false);
 		}
 
@@ -502,6 +503,7 @@ namespace Garvetix.Game
 					new BackgroundPlanetObject(Sim.Clock, CurrentMapNode.Location, mapPlanetObject.GetBackgroundPlanetObjectInfo()));
 			}
 
+			Sim.Mode.OnSimStarting(true);
 			Mode.OnGameStarting(true);
 		}
 		#endregion
@@ -742,14 +744,22 @@ namespace Garvetix.Game
 				if (node == CurrentMapNode)
 					return;
 
+				// The jumping ships leave the old sim first, so it is archived without them and
+				// they can join the new one.
+				if (shipsToJumpIn != null)
+					foreach (Ship s in shipsToJumpIn)
+						Sim.Ships.Remove(s, false, false);
+
 				SimRoot? newSim = null;
+				bool loaded = false;
 				await Task.Run(() =>
 				{
 					// The current sim is archived before the node changes, keyed by
 					// CurrentMapNode. The field is only reassigned after this task and the switch
 					// finish.
 					SimArchive.SaveSim(CurrentMapNode, Sim);
-					if (SimArchive.ContainsSim(node))
+					loaded = SimArchive.ContainsSim(node);
+					if (loaded)
 					{
 						newSim = SimArchive.LoadSim(node, true);
 					}
@@ -821,6 +831,7 @@ namespace Garvetix.Game
 				// Runs back on the calling thread after the await, so SwitchSimulation claims that
 				// thread as the new sim's scene and physics thread. The old sim is disposed here.
 				SwitchSimulation(newSim!, true);
+				Sim.Mode.OnSimStarting(loaded);
 			}
 		}
 

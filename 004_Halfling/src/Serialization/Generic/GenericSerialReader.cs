@@ -178,9 +178,8 @@ namespace Halfling.Serialization.Generic
             }
 
             var reader = GetReaderAtPath(key);
-            if (m.Attribute.OverrideDeserializer != null)
+            if (m.Attribute.OverrideDeserializer != null && DefaultSerializers.SerializerCache.Get(m.Attribute.OverrideDeserializer) is IGenericDeserializer deserializer)
             {
-                var deserializer = (IGenericDeserializer)DefaultSerializers.SerializerCache.Get(m.Attribute.OverrideDeserializer);
                 m.SetValue(obj, deserializer.Read(reader, m.Type, null, m.Member));
                 return;
             }

@@ -95,8 +95,10 @@ namespace Halfling.Serialization.Generic
                     {
                         var value = m.GetValue(obj);
                         var writer = GetWriterAtPath(m.Name);
-                        if (m.Attribute.OverrideSerializer != null)
-                            ((IGenericSerializer)DefaultSerializers.SerializerCache.Get(m.Attribute.OverrideSerializer)).Write(writer, value!, m.Type, progressTracker, m.Member);
+                        // An override serves only the formats it is written for (a binary one leaves the
+                        // others to the writer, which tries it again for its own format).
+                        if (m.Attribute.OverrideSerializer != null && DefaultSerializers.SerializerCache.Get(m.Attribute.OverrideSerializer) is IGenericSerializer overrideSerializer)
+                            overrideSerializer.Write(writer, value!, m.Type, progressTracker, m.Member);
                         else
                             writer.Write(value, m.Type, WriteFlags.None, null, m.Member);
                     }

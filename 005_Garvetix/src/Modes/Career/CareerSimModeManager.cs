@@ -15,6 +15,7 @@ using Garvetix.Generators.Simulation;
 using Garvetix.Modes.Career.Comms;
 using Garvetix.Modes.Career.Map;
 using Garvetix.Modes.Career.Missions;
+using Garvetix.Modes.Career.Encounter;
 using Garvetix.Modes.Career.Missions.Objectives;
 using Garvetix.Modes.Career.Missions.Rewards;
 using Garvetix.Modes.Career.TradeRoutes;
@@ -103,6 +104,9 @@ namespace Garvetix.Modes.Career
 
 		[Serialize(ReadContentOnly = true, Optional = true)]
 		public WantedManager Wanted { get; private set; }
+
+		[Serialize(ReadContentOnly = true, Optional = true)]
+		public EncounterManager Encounters { get; private set; }
 
 		public override bool AllowFreeBuild
 		{
@@ -213,6 +217,7 @@ namespace Garvetix.Modes.Career
 		    Sim.Stasis.SelfActive = true;
 		    
 		    RedistributeOrphanedPlayerShips();
+		    Encounters.OnSimStarting(loaded);
 	    }
 
 		public override void FixedUpdate ()
@@ -1466,6 +1471,7 @@ namespace Garvetix.Modes.Career
 		[MemberNotNull(nameof(TradeRoutes))]
 		[MemberNotNull(nameof(Wanted))]
 		[MemberNotNull(nameof(TierFields))]
+		[MemberNotNull(nameof(Encounters))]
 		private void SetupSimComponents ()
 		{
 			// Runs before ReflectiveRead in the load constructor, so these objects exist for
@@ -1475,6 +1481,7 @@ namespace Garvetix.Modes.Career
 			TradeRoutes = new TradeRoutesManager(Sim, MapNodeData.SectorType.TradeRoutes);
 			Wanted = new WantedManager(Sim);
 			TierFields = new TierFieldManager(Sim);
+			Encounters = new EncounterManager(Sim);
 
 			// We need to track ships across time in order to determine reputation fall-off
 			Sim.Ships.Added += OnShipAdded;
