@@ -731,6 +731,8 @@ namespace Garvetix.Game
 			{
 				await SwitchToNodeSimulation(shipsToJump);
 				CurrentMapNode = node;
+				// The view goes to the node's sim (a jump to the current node closes the map).
+				ShowMap = false;
 			}
 			finally
 			{
