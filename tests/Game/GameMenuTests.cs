@@ -88,7 +88,7 @@ public class GameMenuTests
     /// Drops what earlier boots in this process subscribed to the language event: the tooltips
     /// of their games' parts would be rebuilt on this boot's language load, before its rules exist.
     /// </summary>
-    private static void ForgetEarlierBootsLanguageSubscribers()
+    internal static void ForgetEarlierBootsLanguageSubscribers()
     {
         const BindingFlags nonPublicStatic = BindingFlags.NonPublic | BindingFlags.Static;
         typeof(Strings).GetField(nameof(Strings.LanguageLoaded), nonPublicStatic)!.SetValue(null, null);

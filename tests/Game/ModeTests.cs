@@ -1,30 +1,46 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Garvetix;
 using Garvetix.Game;
+using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
+using Garvetix.Gui.SettingsConfig;
+using Garvetix.Localization;
 using Garvetix.Modes;
 using Garvetix.Modes.Bounty;
 using Garvetix.Modes.Career;
 using Garvetix.Modes.Creative;
+using Garvetix.Modes.Pvp;
 using Garvetix.Modes.Pvp.BuildBattle;
 using Garvetix.Modes.Pvp.Domination;
 using Garvetix.Modes.Pvp.Elimination;
 using Garvetix.Modes.Pvp.Pointmatch.Arena;
 using Garvetix.Multiplayer;
+using Garvetix.Ships.Special;
+using Garvetix.Tutorials;
 using Halfling;
+using Halfling.Gui;
+using Halfling.Network;
+using Halfling.Network.Rpc;
+using Halfling.Platforms;
 using Xunit;
 
 namespace Tests.Game;
 
 /// <summary>
 /// The game modes on the game's own data: the registries the new-game dialog and the lobby list
-/// offer the current modes, and a Creative and a Career game, each made by its mode's own setup
-/// screen, go through the game's save and come back from its load. The game is booted to the
-/// title screen first (rules, strings and textures loaded), as the setup screens need.
+/// offer the current modes; a Creative and a Career game, each made by its mode's own setup
+/// screen, go through the game's save and come back from its load; each single-player mode starts
+/// from the new-game dialog and its sim runs (Career jumps to another node and meets its
+/// encounter), each PvP mode's game is made by its setup panel, and the tutorials and the
+/// controls tab open. The game is booted to the title screen first (rules, strings and textures
+/// loaded), as the setup screens need.
 /// </summary>
 [Collection("Gui")]
 public class ModeTests
@@ -107,6 +123,186 @@ public class ModeTests
         });
     }
 
+    [Fact]
+    public void BountyGame_StartedFromTheNewGameDialog_RunsWithTheBountyShip()
+    {
+        RunBooted(_ =>
+        {
+            GameRoot game = StartFromNewGameDialog("BountyModeConfig/Name");
+            Assert.IsType<BountyGameModeManager>(game.Mode);
+            Assert.Contains(game.Sim.Ships, s => s.IsLocalPlayerShip && s.Crew.Count > 0);
+            Assert.Contains(game.Sim.Ships, s => s.Metadata.PlayerIndex == GameApp.Rules.BountyMode.BountyShipPlayerIndex);
+            // Spotting the bounty pauses the game (the player's default); the player resumes it.
+            RunFramesUntil(() => game.Sim.Paused, "the pause");
+            Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString key && key.Key == "Hud/PauseTip"));
+            RunSim(game);
+            App.Director.PopState(game);
+        });
+    }
+
+    [Fact]
+    public void CareerGame_JumpsToAnotherNode_MeetsItsEncounter_AndSaves()
+    {
+        RunBooted(saves =>
+        {
+            GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+            var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+            Assert.True(ship.Crew.Count > 0);
+            // The start node's station comes out of stasis beside the starter ship.
+            RunFramesUntil(() => game.Sim.Ships.Any(s => s.TryGetSpecialComponent<SpaceStation>(out _)), "the station");
+
+            // Map, another node's fly-out, Plot Course; then the jump, once the drive is charged.
+            var start = game.CurrentMapNode;
+            var dest = game.Map.Nodes.First(n => n != start);
+            Click(game.Gui.GlobalGui.ToggleMapButton);
+            game.Gui.ShowMapNodeFlyOut(dest);
+            App.Director.RunFrame();
+            Click(Find(game.Gui.RootWidget, "GalaxyMap/PlotCourse"));
+            var jump = game.Gui.FtlJumpGui.GetChainedWidgets(true).OfType<Button>()
+                .Single(b => b.ToolTips.TextProvider is KeyString key && key.Key == "Hud/FtlDoJumpTip");
+            RunFramesUntil(() => game.Gui.FtlJumpGui.SelfActive && ship.Ftl.IsReadyToJump, "the charged drive");
+            Click(jump);
+            RunFramesUntil(() => game.CurrentMapNode == dest && game.Sim.Ships.Contains(ship), "the jump");
+
+            // Past the start node, the jump-in point holds a trigger: a raider turns up.
+            RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2 && s.IsEnemiesWith(ship)), "the encounter");
+            string file = Path.Combine(saves, "jumped.savedgame");
+            game.SaveAs(file);
+            Assert.Equal("CareerMode", GameRoot.GetHeaderInfo(file).Mode);
+            App.Director.PopState(game);
+        });
+    }
+
+    [Fact]
+    public void CreativeGame_StartedFromTheNewGameDialog_Runs_AndItsMenuOpensTheTutorials()
+    {
+        RunBooted(_ =>
+        {
+            GameRoot game = StartFromNewGameDialog("CreativeModeConfig/Name");
+            RunSim(game);
+            Click(Find(game.Gui.RootWidget, "Hud/Menu"));
+            var menu = Assert.IsType<GameMenu>(App.Director.PeekState());
+            Click(Find(menu.RootWidget, "GameMenu/Tutorials"));
+            var tutorials = Assert.IsType<TutorialsDialog>(App.Director.PeekState());
+            // The first page is shown at once, and so counts as seen.
+            Assert.True(GameApp.Rules.Tutorials.TutorialPages[0].IsSeen);
+            App.Director.PopState(tutorials);
+            App.Director.PopState(menu);
+            App.Director.PopState(game);
+        });
+    }
+
+    [Fact]
+    public void ControlsTab_NamesEveryBinding()
+    {
+        RunBooted(_ =>
+        {
+            var title = Assert.IsType<TitleScreen>(App.Director.PeekState());
+            Click(Find(title.RootWidget, "TitleScreen/Settings"));
+            var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
+            Click(Find(settings.RootWidget, "Settings/Controls/TabName"));
+            Assert.Contains(settings.RootWidget.GetChainedWidgets(true).OfType<Label>(),
+                l => l.TextProvider is KeyString key && key.Key == "Inputs/Game/MapFtlJump");
+            App.Director.PopState(settings);
+        });
+    }
+
+    [Theory]
+    [InlineData("Elimination")]
+    [InlineData("Arena")]
+    [InlineData("Domination")]
+    [InlineData("BuildBattleMode")]
+    public void PvpGame_MadeByItsSetupPanel_Runs(string modeID)
+    {
+        RunBooted(_ =>
+        {
+            // Two players, each bringing the shipped starter ship, as the lobby hands them on.
+            using var lobby = new HostGameInfo();
+            var setup = (MPModeConfigGui)Activator.CreateInstance(MPModes.ModesByID[modeID].ConfigGuiType, lobby);
+            byte[] ship = File.ReadAllBytes(Paths.DataFolder / "ships" / "Starter.ship.png");
+            var players = new List<MPPlayerInit>();
+            for (int i = 0; i < 2; i++)
+            {
+                players.Add(new MPPlayerInit(new MessengerID((ulong)i + 1), MachineID.Zero, $"Player {i + 1}", i, true, i == 0, false, null));
+                players[i].Ships.Add(new MPShipInit(ship, ship, "Starter", 0));
+            }
+            GameRoot game = setup.CreateMPGameInit(players, 1).CreateGame(SPManager.Create);
+            setup.Dispose();
+            Assert.IsAssignableFrom<PvpGameModeManager>(game.Mode);
+            Assert.NotNull(game.CurrentMapNode);
+            App.Director.PushState(game);
+            RunSim(game);
+            App.Director.PopState(game);
+        });
+    }
+
+    /// <summary>
+    /// Title screen, New Game, the mode's tab, Start: the frames run until the game is the top
+    /// state.
+    /// </summary>
+    private static GameRoot StartFromNewGameDialog(string modeNameKey)
+    {
+        Click(Find(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/NewGame"));
+        var dialog = Assert.IsType<NewGameDialog>(App.Director.PeekState());
+        Click(Find(dialog.RootWidget, modeNameKey));
+        Click(Find(dialog.RootWidget, "NewGame/StartNewGame"));
+        RunFramesUntil(() => App.Director.PeekState() is GameRoot, "the game");
+        return (GameRoot)App.Director.PeekState();
+    }
+
+    /// <summary>Runs frames until the game's sim has run a second.</summary>
+    private static void RunSim(GameRoot game)
+    {
+        var end = game.Sim.LogicalTime + Halfling.Timing.Time.FromSeconds(1);
+        RunFramesUntil(() => game.Sim.LogicalTime >= end, "a second of the sim");
+    }
+
+    private static void RunFramesUntil(Func<bool> done, string what)
+    {
+        var deadline = DateTime.UtcNow + LoadTimeout;
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"Waited in vain for {what}.");
+            App.Director.RunFrame();
+        }
+    }
+
+    private static Button Find(Widget root, string textKey) =>
+        root.GetChainedWidgets(true).OfType<Button>().First(b => b.TextProvider is KeyString key && key.Key == textKey);
+
+    /// <summary>Clicks the button and runs the frames that carry its handler's awaits on.</summary>
+    private static void Click(Button button)
+    {
+        button.ClickController.Click();
+        App.Director.RunFrame();
+        App.Director.RunFrame();
+    }
+
+    /// <summary>
+    /// The lobby as its host sees it, alone on a socket of this machine: its messages go nowhere,
+    /// as no player has joined.
+    /// </summary>
+    private sealed class HostGameInfo : MPModeConfigGui.IGameInfo, IDisposable
+    {
+        private readonly NonVirtualSocket _socket = new(new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)), null, true);
+
+        public HostGameInfo()
+        {
+            var messenger = new NetworkMessenger(1, _socket);
+            RpcManager = new RpcManager(messenger, messenger.Multicaster, App.BinarySerializer, true);
+        }
+
+        public bool IsHost => true;
+        public bool IsPrototype => false;
+        public RpcManager RpcManager { get; }
+        public MPModeConfigGui.IPlayerInfo LocalPlayer => null;
+        public IEnumerable<MPModeConfigGui.IPlayerInfo> Players => [];
+        public event EventHandler<MPModeConfigGui.PlayerEventArgs> PlayerAdded { add { } remove { } }
+        public event EventHandler<MPModeConfigGui.PlayerEventArgs> PlayerRemoved { add { } remove { } }
+
+        public void Dispose() => _socket.Close();
+    }
+
     /// <summary>
     /// Boots the game in a player folder of the test's own up to the title screen, runs
     /// <paramref name="test"/> with a folder for its saves, and shuts the game down.
@@ -118,6 +314,7 @@ public class ModeTests
         var prevContext = SynchronizationContext.Current;
         try
         {
+            GameMenuTests.ForgetEarlierBootsLanguageSubscribers();
             var gameApp = Bootstrap.Start(Array.Empty<string>());
             SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
             var deadline = DateTime.UtcNow + LoadTimeout;
