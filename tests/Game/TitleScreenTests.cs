@@ -143,6 +143,17 @@ public class TitleScreenTests : IDisposable
     }
 
     [Fact]
+    public void Credits_ShowTheLinesOfTheCreditsFile()
+    {
+        Click(Boot(), "TitleScreen/Credits");
+        var credits = Assert.IsType<CreditsMenu>(App.Director.PeekState());
+        var shown = credits.RootWidget.GetChainedWidgets(true).OfType<Label>().Select(l => l.Text).ToArray();
+        // A line is a heading, or two columns split at its '|'.
+        foreach (var line in File.ReadLines(Paths.CreditsFile))
+            Assert.All(line.Split('|').Take(2), column => Assert.Contains(column.Trim(), shown));
+    }
+
+    [Fact]
     public void Feedback_IsPostedToTheServices()
     {
         var title = Boot();
