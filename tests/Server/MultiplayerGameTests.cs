@@ -14,6 +14,7 @@ using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
 using Garvetix.Server;
+using Garvetix.Ships;
 using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
@@ -57,8 +58,10 @@ namespace Tests.Server
             Assert.Equal(peer.WaitFor("own chat").Substring(4), host.WaitFor("chat"));
             // Through the lobby server, the peer is at an address of the server's virtual LAN.
             Assert.Equal("relay " + (serverPort != null), host.WaitFor("relay"));
-            // Lockstep: both games pass the same input ticks, on the same mode and with the same ships.
-            Assert.Equal(host.WaitFor("tick 30 "), peer.WaitFor("tick 30 "));
+            // Lockstep: both games pass the same input ticks, on the same mode and with the same ships, one each.
+            var tick = host.WaitFor("tick 30 ");
+            Assert.Equal(2, tick.Split(' ')[3].Split(',').Length);
+            Assert.Equal(tick, peer.WaitFor("tick 30 "));
         }
 
         /// <summary>
@@ -123,9 +126,10 @@ namespace Tests.Server
     /// <summary>
     /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", its player
     /// folder, "host" or "join", "lan" or the lobby server's port, then the game's options). It boots the game and
-    /// plays through its buttons: the host opens the lobby, hosts a Creative game with a password and starts it once
-    /// the other player is ready; the other joins the listed game (first with a wrong password) and gets ready. Once
-    /// the game runs, each writes every input tick its game passes, until its standard input closes.
+    /// plays through its buttons: the host opens the lobby, hosts an Elimination game with a password and starts it
+    /// once the other player is ready; the other joins the listed game (first with a wrong password), says hello in
+    /// the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every input
+    /// tick its game passes, until its standard input closes.
     /// </summary>
     internal static class Player
     {
@@ -161,14 +165,13 @@ namespace Tests.Server
                     Click(RunUntilTop<LobbyScreen>(), "LobbyScreen/HostGame");
                     var setup = RunUntilTop<GameSetupScreen>();
                     Find<TextEditField>(setup, f => f.FieldStyle == TextEditField.Style.SingleLinePassword).Text = "pw";
-                    Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => "Creative".Equals(i.UserData)))
-                        .ListBox.Children.First(i => "Creative".Equals(i.UserData)).IsSelected = true;
+                    Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => "Elimination".Equals(i.UserData)))
+                        .ListBox.Children.First(i => "Elimination".Equals(i.UserData)).IsSelected = true;
                     Console.WriteLine("PLAYER hosting");
                     RunUntil(() => setup.Players.Count() == 2 && setup.ChatMessages.Count > 0);
                     Console.WriteLine("PLAYER players " + setup.Players.Count());
                     Console.WriteLine("PLAYER chat " + setup.ChatMessages.Last().Text);
-                    var start = Find<Button>(setup, b => b.TextProvider is KeyString { Key: "NewGame/StartNewGame" });
-                    RunUntil(() => start.SelfInputActive);
+                    AddShip(setup);
                     Click(setup, "NewGame/StartNewGame");
                     game = RunUntilTop<GameRoot>();
                     Console.WriteLine("PLAYER relay " + GameApp.Messenger.RemoteConnections.Any(c => c.TargetEndPoint.Port == VirtualLanSocket.VLAN_PORT));
@@ -186,7 +189,10 @@ namespace Tests.Server
                     Find<ChatBox>(setup, c => true).GetChainedWidgets(true).OfType<TextEditField>().Single().Text = "hello";
                     Click(setup, "Chat/Send");
                     Console.WriteLine("PLAYER own chat " + setup.ChatMessages.Last().Text);
-                    Find<ToggleButton>(setup, b => b.TextProvider is KeyString { Key: "GameSetupScreen/Ready" }).ClickController.Click();
+                    AddShip(setup);
+                    var ready = Find<ToggleButton>(setup, b => b.TextProvider is KeyString { Key: "GameSetupScreen/Ready" });
+                    RunUntil(() => ready.SelfInputActive);
+                    ready.ClickController.Click();
                     game = RunUntilTop<GameRoot>();
                 }
 
@@ -220,6 +226,23 @@ namespace Tests.Server
             fields[2].Text = port.ToString();
             fields[3].Text = "lobbypw";
             Click(dialog, "Misc/Okay");
+        }
+
+        /// <summary>
+        /// Adds a ship to the local player's slots: the first ship of the game's built-in library it can afford.
+        /// </summary>
+        private static void AddShip(GameSetupScreen setup)
+        {
+            Click(setup, "GameSetupScreen/AddShip");
+            var dialog = RunUntilTop<ShipLibraryDialog>();
+            Find<DropList<ShipFolderItem>>(dialog, d => true).ListBox.Children.First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true;
+            ImageListItem ship = null;
+            // A ship's item takes input once its icon and cost are read and the funds cover it.
+            RunUntil(() => (ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>()
+                .FirstOrDefault(i => i.ImageSprite.Texture != null && i.SelfInputActive)) != null);
+            ship.IsSelected = true;
+            Click(dialog, "ShipLibrary/Okay/Buy");
+            RunUntil(() => App.Director.PeekState() == setup && setup.LocalPlayer?.ShipCount == 1);
         }
 
         /// <summary>
@@ -259,12 +282,12 @@ namespace Tests.Server
 
         /// <summary>
         /// Clicks the button labelled with the string <paramref name="textKey"/> (or the one <paramref name="match"/>
-        /// picks) once the state shows it, then runs a frame.
+        /// picks) once the state shows it taking input, then runs a frame.
         /// </summary>
         private static void Click(AppState state, string textKey, Func<Button, bool> match = null)
         {
             Button button = null;
-            RunUntil(() => (button = ((GuiRoot)state).RootWidget.GetChainedWidgets(true).OfType<Button>()
+            RunUntil(() => (button = ((GuiRoot)state).RootWidget.GetChainedWidgets(true).OfType<Button>().Where(b => b.IsActive && b.IsInputActive)
                 .FirstOrDefault(match ?? (b => b.TextProvider is KeyString key && key.Key == textKey))) != null);
             button.ClickController.Click();
             App.Director.RunFrame();

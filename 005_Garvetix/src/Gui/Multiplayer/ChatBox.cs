@@ -44,7 +44,9 @@ namespace Garvetix.Gui.Multiplayer
 
 		/// <param name="chatProvider">Where messages come from and go to.</param>
 		/// <param name="nameProvider">The local player's name, sent with each message.</param>
-		/// <param name="inputActive">Whether the box takes input from the start.</param>
+		/// <param name="inputActive">Whether the chat is open for typing from the start. The box
+		/// takes input as any widget does: a lobby's chat is always open (its callers give false),
+		/// and the game's chat box opens and closes itself.</param>
 		/// <param name="scrollToNewest">Whether the messages scroll down to each new one.</param>
 		/// <param name="messages">The messages so far; new ones are added to it.</param>
 		/// <param name="getTeam">The local player's team, or null for a chat without teams.</param>
@@ -58,7 +60,6 @@ namespace Garvetix.Gui.Multiplayer
 			_nameProvider = nameProvider ?? throw new ArgumentNullException(nameof(nameProvider));
 			_getTeam = getTeam;
 			Messages = messages ?? new ListDataSource<ChatRecord>();
-			SelfInputActive = inputActive;
 
 			var bottomBox = new LayoutBox();
 			bottomBox.NineSlice.Flags = NineSliceFlags.None;

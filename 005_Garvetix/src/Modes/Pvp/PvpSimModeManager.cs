@@ -560,7 +560,9 @@ namespace Garvetix.Modes.Pvp
             {
                 try
                 {
-                    var ship = Ship.Load(reader, shipInit.ShipName, playerIndex);
+                    // Seeded from the sim, as every peer loads the same ship with the same random
+                    // state (its crew's first updates come from it).
+                    var ship = Ship.Load(reader, shipInit.ShipName, playerIndex, randSeed: Sim.Rand.UInt64());
 
                     // This check runs on load failures only in the sense that any exception,
                     // including this one, attaches the ship file to crash reports before
