@@ -183,7 +183,12 @@ internal static class Settings
 	public static float AutoSlowWhenEnemySpotted { get; set; }
 	public static bool PauseWhenHailedByEnemy { get; set; } = true;
 	public static bool PauseOnOpenDialogueWithEnemy { get; set; } = true;
-	public static bool BlueprintAutoPause { get; set; } = true;
+	/// <summary>
+	/// Whether opening the blueprints pauses the game where the net manager allows it. Off by
+	/// default: a multiplayer game opens them while it is made (the build battle), when its
+	/// stand-in net manager answers no questions.
+	/// </summary>
+	public static bool BlueprintAutoPause { get; set; }
 	public static bool AutoFtlJump { get; set; }
 	public static bool AutoSave { get; set; } = true;
 	/// <summary>

@@ -440,8 +440,8 @@ namespace Garvetix.Gui.Multiplayer {
 		void LeaveToLobby() {
 			// A match played before this screen came back stops listing itself when it goes.
 			PopPreviousGames();
-			_connections.CloseAllConnections(null);
 			Dispose();
+			_connections.CloseAllConnections(null);
 			if (Director.ContainsState(this)) {
 				Director.PopStatesUntil(this, true);
 			}

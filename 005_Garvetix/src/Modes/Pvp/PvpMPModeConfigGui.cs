@@ -633,7 +633,7 @@ namespace Garvetix.Modes.Pvp
 		public override void GetModeSettingsForLobbyGameUpdate(List<ValueTuple<string, int>> modeSettings, out int? officialRuleset)
 		{
 			base.GetModeSettingsForLobbyGameUpdate(modeSettings, out officialRuleset);
-			if (_rulesetsDropList.SelectedWidget != null)
+			if (_rulesetsDropList?.SelectedWidget != null)
 			{
 				Ruleset rs = _rulesetsBinder.GetDataForWidget(_rulesetsDropList.SelectedWidget);
 				if (rs is OfficialRuleset officialRs)
