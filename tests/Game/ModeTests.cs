@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Garvetix;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
@@ -30,6 +29,7 @@ using Halfling.Network;
 using Halfling.Network.Rpc;
 using Halfling.Platforms;
 using Xunit;
+using static Tests.Game.BootedGame;
 
 namespace Tests.Game;
 
@@ -45,8 +45,6 @@ namespace Tests.Game;
 [Collection("Gui")]
 public class ModeTests
 {
-    private static readonly TimeSpan LoadTimeout = TimeSpan.FromSeconds(60);
-
     [Fact]
     public void Registries_OfferTheCurrentModes()
     {
@@ -236,46 +234,11 @@ public class ModeTests
         });
     }
 
-    /// <summary>
-    /// Title screen, New Game, the mode's tab, Start: the frames run until the game is the top
-    /// state.
-    /// </summary>
-    private static GameRoot StartFromNewGameDialog(string modeNameKey)
-    {
-        Click(Find(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/NewGame"));
-        var dialog = Assert.IsType<NewGameDialog>(App.Director.PeekState());
-        Click(Find(dialog.RootWidget, modeNameKey));
-        Click(Find(dialog.RootWidget, "NewGame/StartNewGame"));
-        RunFramesUntil(() => App.Director.PeekState() is GameRoot, "the game");
-        return (GameRoot)App.Director.PeekState();
-    }
-
     /// <summary>Runs frames until the game's sim has run a second.</summary>
     private static void RunSim(GameRoot game)
     {
         var end = game.Sim.LogicalTime + Halfling.Timing.Time.FromSeconds(1);
         RunFramesUntil(() => game.Sim.LogicalTime >= end, "a second of the sim");
-    }
-
-    private static void RunFramesUntil(Func<bool> done, string what)
-    {
-        var deadline = DateTime.UtcNow + LoadTimeout;
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"Waited in vain for {what}.");
-            App.Director.RunFrame();
-        }
-    }
-
-    private static Button Find(Widget root, string textKey) =>
-        root.GetChainedWidgets(true).OfType<Button>().First(b => b.TextProvider is KeyString key && key.Key == textKey);
-
-    /// <summary>Clicks the button and runs the frames that carry its handler's awaits on.</summary>
-    private static void Click(Button button)
-    {
-        button.ClickController.Click();
-        App.Director.RunFrame();
-        App.Director.RunFrame();
     }
 
     /// <summary>
@@ -304,32 +267,12 @@ public class ModeTests
     }
 
     /// <summary>
-    /// Boots the game in a player folder of the test's own up to the title screen, runs
-    /// <paramref name="test"/> with a folder for its saves, and shuts the game down.
+    /// Boots the game up to the title screen and runs <paramref name="test"/> with a folder for
+    /// its saves.
     /// </summary>
     private static void RunBooted(Action<string> test)
     {
-        var dataHome = Directory.CreateTempSubdirectory("garvetix-modes-");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome.FullName);
-        var prevContext = SynchronizationContext.Current;
-        try
-        {
-            GameMenuTests.ForgetEarlierBootsLanguageSubscribers();
-            var gameApp = Bootstrap.Start(Array.Empty<string>());
-            SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
-            var deadline = DateTime.UtcNow + LoadTimeout;
-            while (App.Director.PeekState() is not TitleScreen)
-            {
-                Assert.True(DateTime.UtcNow < deadline, "The title screen did not come up.");
-                App.Director.RunFrame();
-            }
-            test(dataHome.CreateSubdirectory("saves").FullName);
-            Bootstrap.Shutdown(gameApp);
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(prevContext);
-            dataHome.Delete(true);
-        }
+        using var boot = BootedGame.Start();
+        test(boot.DataHome.CreateSubdirectory("saves").FullName);
     }
 }

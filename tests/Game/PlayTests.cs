@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Garvetix;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
@@ -16,6 +14,7 @@ using Halfling.Gui;
 using Halfling.Gui.Dialogs;
 using Tests.Engine.Gui;
 using Xunit;
+using static Tests.Game.BootedGame;
 
 namespace Tests.Game;
 
@@ -108,79 +107,15 @@ public class PlayTests
     /// </summary>
     private static void RunInNewCreativeGame(Action<GameRoot, Ship, SimMouse> test)
     {
-        var dataHome = Directory.CreateTempSubdirectory("garvetix-play-");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome.FullName);
-        var prevContext = SynchronizationContext.Current;
-        DropEarlierBootsTexts();
-        try
-        {
-            var gameApp = Bootstrap.Start(Array.Empty<string>());
-            SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
-            var title = RunFramesUntilTop<TitleScreen>();
-            Click(title.RootWidget, "TitleScreen/NewGame");
-            var newGame = Assert.IsType<NewGameDialog>(App.Director.PeekState());
-            Click(newGame.RootWidget, "CreativeModeConfig/Name");
-            Click(newGame.RootWidget, "NewGame/StartNewGame");
-            var game = RunFramesUntilTop<GameRoot>();
+        using var boot = BootedGame.Start();
+        var game = StartFromNewGameDialog("CreativeModeConfig/Name");
 
-            Click(game.Gui.RootWidget, "CreativeMode/NewShip");
-            Click(game.Gui.RootWidget, ((KeyString)GameApp.Rules.Ships.First().NameKey).Key);
-            // The camera settles on the new ship, with its build toolbox open.
-            Frames(60);
-            var ship = Assert.Single(game.Sim.Ships);
-
-            test(game, ship, new SimMouse(game, ship));
-            Bootstrap.Shutdown(gameApp);
-        }
-        finally
-        {
-            DropEarlierBootsTexts();
-            SynchronizationContext.SetSynchronizationContext(prevContext);
-            dataHome.Delete(true);
-        }
-    }
-
-    /// <summary>
-    /// The game boots once a process: the texts a game made of its rules (part tool tips, which
-    /// static events keep) would be reloaded by the next boot's language load before that boot
-    /// has rules. The tests, which boot again, drop them from the language's listeners.
-    /// </summary>
-    private static void DropEarlierBootsTexts()
-    {
-        var events = (System.Collections.IDictionary)typeof(Halfling.Events.WeakEventHandler)
-            .GetField("s_staticEvents", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        var state = events[typeof(Strings).GetEvent(nameof(Strings.LanguageLoaded))];
-        if (state != null)
-            ((System.Collections.IList)state.GetType().GetField("_subscribers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(state)).Clear();
-    }
-
-    private static T RunFramesUntilTop<T>() where T : Halfling.Application.AppState
-    {
-        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
-        while (App.Director.PeekState() is not T)
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"{typeof(T).Name} did not come up; the top state is {App.Director.PeekState()?.GetType().Name}.");
-            App.Director.RunFrame();
-        }
-        return (T)App.Director.PeekState();
-    }
-
-    private static void Frames(int count)
-    {
-        for (int i = 0; i < count; i++)
-            App.Director.RunFrame();
-    }
-
-    /// <summary>
-    /// Clicks the button under <paramref name="root"/> labelled, or tool-tipped, with the string
-    /// <paramref name="key"/>, then runs two frames.
-    /// </summary>
-    private static void Click(Widget root, string key)
-    {
-        root.GetChainedWidgets(true).OfType<Button>()
-            .First(b => b.TextProvider is KeyString k && k.Key == key || b.ToolTips.TextProvider is KeyString t && t.Key == key)
-            .ClickController.Click();
-        Frames(2);
+        Click(game.Gui.RootWidget, "CreativeMode/NewShip");
+        Click(game.Gui.RootWidget, ((KeyString)GameApp.Rules.Ships.First().NameKey).Key);
+        // The camera settles on the new ship, with its build toolbox open.
+        Frames(60);
+        var ship = Assert.Single(game.Sim.Ships);
+        test(game, ship, new SimMouse(game, ship));
     }
 
     private static void ClickFirst<T>(Widget root, Func<T, bool> match) where T : Button

@@ -27,13 +27,11 @@ namespace Tests.Game;
 /// a SimRoot, stepped one tick at a time as the lockstep network manager steps it. A bullet's hit
 /// takes health from the part it hits, and a ship moves under its thrusters; the starter ship the
 /// game ships fights and flies the same way. The game runs on the headless platform with its own
-/// data, as it starts on this machine (see <see cref="StartTests"/>).
+/// data, as it starts on this machine (see <see cref="BootedGame"/>).
 /// </summary>
 [Collection("Gui")]
 public class SimulationTests
 {
-    private static readonly TimeSpan LoadTimeout = TimeSpan.FromSeconds(60);
-
     [Fact]
     public void BulletHit_TakesItsDamageFromThePartItHits()
     {
@@ -125,29 +123,10 @@ public class SimulationTests
     /// </summary>
     private static void InBootedGame(Action<SimRoot, ShipRules, BulletRules> test)
     {
-        var dataHome = Directory.CreateTempSubdirectory("garvetix-sim-");
-        var prevDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome.FullName);
-        var prevContext = SynchronizationContext.Current;
-        try
-        {
-            var gameApp = Bootstrap.Start(Array.Empty<string>());
-            SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
-            RunFramesUntilTop<TitleScreen>();
-
-            var (shipRules, bulletRules) = ReadTestRules();
-            var sim = new SimRoot(null, null, null, null, seed: 1, isLockstep: true);
-            test(sim, shipRules, bulletRules);
-
-            sim.Dispose();
-            Bootstrap.Shutdown(gameApp);
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(prevContext);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", prevDataHome);
-            dataHome.Delete(true);
-        }
+        using var boot = BootedGame.Start();
+        var (shipRules, bulletRules) = ReadTestRules();
+        using var sim = new SimRoot(null, null, null, null, seed: 1, isLockstep: true);
+        test(sim, shipRules, bulletRules);
     }
 
     /// <summary>
@@ -195,18 +174,4 @@ public class SimulationTests
     }
 
     private static string ThisFile([CallerFilePath] string path = "") => path;
-
-    /// <summary>
-    /// Runs frames until a <typeparamref name="T"/> is the top state (the game's data is loaded
-    /// then).
-    /// </summary>
-    private static void RunFramesUntilTop<T>() where T : AppState
-    {
-        var deadline = DateTime.UtcNow + LoadTimeout;
-        while (App.Director.PeekState() is not T)
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"{typeof(T).Name} did not come up; the top state is {App.Director.PeekState()?.GetType().Name}.");
-            App.Director.RunFrame();
-        }
-    }
 }

@@ -21,6 +21,7 @@ using Halfling.Gui;
 using Halfling.Gui.Dialogs;
 using Halfling.Platforms;
 using Xunit;
+using static Tests.Game.BootedGame;
 
 namespace Tests.Game;
 
@@ -34,30 +35,14 @@ namespace Tests.Game;
 [Collection("Gui")]
 public class TitleScreenTests : IDisposable
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
-
-    private readonly DirectoryInfo _dataHome = Directory.CreateTempSubdirectory("garvetix-title-");
-    private readonly string _prevDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly SynchronizationContext _prevContext = SynchronizationContext.Current;
+    private readonly BootedGame _game = new BootedGame();
     private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
     private HttpListener _services;
-    private GameApp _gameApp;
-
-    public TitleScreenTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome.FullName);
-    }
 
     public void Dispose()
     {
-        if (_gameApp != null)
-            Bootstrap.Shutdown(_gameApp);
-        // The tooltips of a game played here must not outlive it into a later boot's loading.
-        GameMenuTests.ForgetEarlierBootsLanguageSubscribers();
+        _game.Dispose();
         _services?.Close();
-        SynchronizationContext.SetSynchronizationContext(_prevContext);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _prevDataHome);
-        _dataHome.Delete(true);
     }
 
     [Fact]
@@ -66,7 +51,7 @@ public class TitleScreenTests : IDisposable
         var title = Boot();
         Assert.IsType<HeadlessPlatform>(App.Platform);
         // Booting writes the settings file, so the player's settings survive a later crash.
-        Assert.True(File.Exists(_gameApp.SettingsFile.FilePath));
+        Assert.True(File.Exists(_game.GameApp.SettingsFile.FilePath));
 
         Click(title, "TitleScreen/NewGame");
         Assert.IsType<NewGameDialog>(App.Director.PeekState());
@@ -136,7 +121,7 @@ public class TitleScreenTests : IDisposable
         Assert.IsType<CreativeGameModeManager>(game.Mode);
         Assert.Contains(game.Sim.Ships, s => s.Metadata.ShipName == ((SavedShip)ship.UserData).ShipName);
         // The developer GUI offers the game's debug menu, whose Edit GameRoot opens an editor.
-        RunFrame();
+        App.Director.RunFrame();
         Click(App.Dev, "Sim");
         Click(App.Dev, "Edit GameRoot");
         Assert.True(Find(App.Dev, "Close GameRoot").IsActive);
@@ -179,7 +164,7 @@ public class TitleScreenTests : IDisposable
             + "Alerts [ { Type = \"Link\"; ID = \"a1\"; Text = \"Sale\"; Link = \"http://127.0.0.1/\" } ]\n");
         Settings.ShowNewsOnStartup = false;
         var title = Restart();
-        RunFramesUntil(() => NewsChecker.Articles.Count > 0, "The news did not come.");
+        RunFramesUntil(() => NewsChecker.Articles.Count > 0, "the news");
 
         Click(title, "TitleScreen/HideAlert");
         Click(Assert.IsType<TwoButtonDialog>(App.Director.PeekState()), "Misc/Okay");
@@ -208,19 +193,10 @@ public class TitleScreenTests : IDisposable
         Environment.ExitCode = 0;
         Assert.Equal(1, exitCode);
         // Metrics sends the exception on (Steam is not running, so the error reporter sends none).
-        Assert.True(SpinWait.SpinUntil(() => _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")), Timeout));
+        Assert.True(SpinWait.SpinUntil(() => _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")), BootedGame.Timeout));
     }
 
-    /// <summary>
-    /// Starts the game with <paramref name="args"/> and runs frames until the title screen is up.
-    /// </summary>
-    private TitleScreen Boot(params string[] args)
-    {
-        GameMenuTests.ForgetEarlierBootsLanguageSubscribers();
-        _gameApp = Bootstrap.Start(args);
-        SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
-        return RunFramesUntilTop<TitleScreen>();
-    }
+    private TitleScreen Boot(params string[] args) => _game.Boot(args);
 
     /// <summary>
     /// Shuts the game down (which saves the settings), runs <paramref name="forget"/> to drop what
@@ -231,8 +207,7 @@ public class TitleScreenTests : IDisposable
     {
         var args = GameApp.FileToRunOnExit?.args.Split(' ').Where(a => a.StartsWith("--")).ToArray() ?? [];
         GameApp.FileToRunOnExit = null;
-        Bootstrap.Shutdown(_gameApp);
-        _gameApp = null;
+        _game.Shutdown();
         forget?.Invoke();
         return Boot(args);
     }
@@ -246,10 +221,10 @@ public class TitleScreenTests : IDisposable
         var director = App.Director;
         Task.Run(() =>
         {
-            if (SpinWait.SpinUntil(() => App.Director != director && App.Director.PeekState() is TitleScreen, Timeout))
+            if (SpinWait.SpinUntil(() => App.Director != director && App.Director.PeekState() is TitleScreen, BootedGame.Timeout))
                 App.Director.SynchronizationContext.Post(() => onTitle((TitleScreen)App.Director.PeekState()));
         });
-        GameMenuTests.ForgetEarlierBootsLanguageSubscribers();
+        ForgetEarlierBootsLanguageSubscribers();
         Bootstrap.RunApp(Array.Empty<string>());
     }
 
@@ -278,56 +253,5 @@ public class TitleScreenTests : IDisposable
                 context.Response.Close();
             }
         });
-    }
-
-    private static void RunFrame()
-    {
-        App.Director.RunFrame();
-    }
-
-    /// <summary>
-    /// Runs frames until a <typeparamref name="T"/> is the top state; the data loads on a thread
-    /// of its own meanwhile, and a failed load (a data error) is thrown by the next frame.
-    /// </summary>
-    private static T RunFramesUntilTop<T>() where T : AppState
-    {
-        RunFramesUntil(() => App.Director.PeekState() is T, $"{typeof(T).Name} did not come up.");
-        return (T)App.Director.PeekState();
-    }
-
-    private static void RunFramesUntil(Func<bool> condition, string failure)
-    {
-        var deadline = DateTime.UtcNow + Timeout;
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"{failure} The top state is {App.Director.PeekState()?.GetType().Name}.");
-            RunFrame();
-        }
-    }
-
-    /// <summary>
-    /// The button of <paramref name="root"/> labelled with the string <paramref name="label"/>
-    /// (its key) or with the text <paramref name="label"/>.
-    /// </summary>
-    private static Button Find<TRoot>(GuiRoot<TRoot> root, string label) where TRoot : Widget
-    {
-        return root.RootWidget.GetChainedWidgets(true).OfType<Button>()
-            .First(b => b.IsActive && ((b.TextProvider is KeyString key && key.Key == label) || b.Text == label));
-    }
-
-    private static void Click<TRoot>(GuiRoot<TRoot> root, string label) where TRoot : Widget
-    {
-        Click(Find(root, label));
-    }
-
-    /// <summary>
-    /// Clicks <paramref name="button"/>, then runs two frames (a widget that was hidden stops
-    /// drawing a frame later).
-    /// </summary>
-    private static void Click(Button button)
-    {
-        button.ClickController.Click();
-        RunFrame();
-        RunFrame();
     }
 }
