@@ -19,6 +19,7 @@ using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
+using Tests.Game;
 using Xunit;
 
 namespace Tests.Server
@@ -65,22 +66,20 @@ namespace Tests.Server
         }
 
         /// <summary>
-        /// A player's process, on a free port and with a player folder of its own, that hosts or joins a LAN game
-        /// or one of the lobby server on <c>serverPort</c>.
+        /// A player's process, on a free port (and with a player folder of its own, <see cref="BootedGame"/>), that
+        /// hosts or joins a LAN game or one of the lobby server on <c>serverPort</c>.
         /// </summary>
         private sealed class PlayerProcess : IDisposable
         {
-            private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
             private readonly Process _process;
             private readonly List<string> _lines = new List<string>();
-            private readonly string _dataHome = Directory.CreateTempSubdirectory("garvetix-player-").FullName;
 
             public PlayerProcess(string role, int? serverPort)
             {
                 using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
-                foreach(var argument in new[] { typeof(Player).Assembly.Location, "player", _dataHome, role, serverPort?.ToString() ?? "lan",
+                foreach(var argument in new[] { typeof(Player).Assembly.Location, "player", role, serverPort?.ToString() ?? "lan",
                     "--port", ((IPEndPoint)socket.LocalEndPoint).Port.ToString(), "--broadcast-port", MPConfig.DefaultLanBroadcastPort.ToString() })
                     start.ArgumentList.Add(argument);
                 socket.Close();
@@ -104,7 +103,7 @@ namespace Tests.Server
                         var line = _lines.FirstOrDefault(l => l != null && l.StartsWith("PLAYER " + prefix));
                         if(line != null)
                             return line.Substring(7);
-                        Assert.False(_process.HasExited || clock.Elapsed > Timeout, $"No \"{prefix}\" from the player:\n" + string.Join("\n", _lines));
+                        Assert.False(_process.HasExited || clock.Elapsed > BootedGame.Timeout, $"No \"{prefix}\" from the player:\n" + string.Join("\n", _lines));
                     }
                     Thread.Sleep(10);
                 }
@@ -116,99 +115,80 @@ namespace Tests.Server
                 if(!_process.WaitForExit(20000))
                     _process.Kill();
                 _process.Dispose();
-                // The player deletes its folder as it ends, unless it failed.
-                if(Directory.Exists(_dataHome))
-                    Directory.Delete(_dataHome, true);
             }
         }
     }
 
     /// <summary>
-    /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", its player
-    /// folder, "host" or "join", "lan" or the lobby server's port, then the game's options). It boots the game and
-    /// plays through its buttons: the host opens the lobby, hosts an Elimination game with a password and starts it
-    /// once the other player is ready; the other joins the listed game (first with a wrong password), says hello in
-    /// the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every input
-    /// tick its game passes, until its standard input closes.
+    /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", "host" or
+    /// "join", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
+    /// and plays through its buttons: the host opens the lobby, hosts an Elimination game with a password and starts
+    /// it once the other player is ready; the other joins the listed game (first with a wrong password), says hello
+    /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
+    /// input tick its game passes, until its standard input closes.
     /// </summary>
     internal static class Player
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
-
         public static int Main(string[] args)
         {
-            if(args.Length < 4 || args[0] != "player")
+            if(args.Length < 3 || args[0] != "player")
                 return 1;
             bool stop = false;
             new Thread(() => { while(Console.ReadLine() != null) { } stop = true; }) { IsBackground = true }.Start();
-            var prevDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", args[1]);
-            try
+            using var booted = BootedGame.Start(args);
+            Click(App.Director.PeekState(), "TitleScreen/Multiplayer");
+            if(args[2] == "lan")
             {
-                var gameApp = Bootstrap.Start(args);
-                SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
-                Click(RunUntilTop<TitleScreen>(), "TitleScreen/Multiplayer");
-                if(args[3] == "lan")
-                {
-                    Click(RunUntilTop<LobbyScreen>(), "LobbyScreen/LAN");
-                }
-                else
-                {
-                    // Without the direct addresses the server would list, games are reached through its relay.
-                    Settings.AllowP2PConnections = false;
-                    AddServer(int.Parse(args[3]));
-                }
-
-                GameRoot game;
-                if(args[2] == "host")
-                {
-                    Click(RunUntilTop<LobbyScreen>(), "LobbyScreen/HostGame");
-                    var setup = RunUntilTop<GameSetupScreen>();
-                    Find<TextEditField>(setup, f => f.FieldStyle == TextEditField.Style.SingleLinePassword).Text = "pw";
-                    Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => "Elimination".Equals(i.UserData)))
-                        .ListBox.Children.First(i => "Elimination".Equals(i.UserData)).IsSelected = true;
-                    Console.WriteLine("PLAYER hosting");
-                    RunUntil(() => setup.Players.Count() == 2 && setup.ChatMessages.Count > 0);
-                    Console.WriteLine("PLAYER players " + setup.Players.Count());
-                    Console.WriteLine("PLAYER chat " + setup.ChatMessages.Last().Text);
-                    AddShip(setup);
-                    Click(setup, "NewGame/StartNewGame");
-                    game = RunUntilTop<GameRoot>();
-                    Console.WriteLine("PLAYER relay " + GameApp.Messenger.RemoteConnections.Any(c => c.TargetEndPoint.Port == VirtualLanSocket.VLAN_PORT));
-                }
-                else
-                {
-                    Join("wrong");
-                    var denial = RunUntilTop<OneButtonDialog>();
-                    RunUntil(() => denial.MessageLabel.Text != Strings.GetText("LobbyScreen/Joining"));
-                    Console.WriteLine("PLAYER denied " + denial.MessageLabel.Text);
-                    denial.Button.ClickController.Click();
-                    Join("pw");
-                    var setup = RunUntilTop<GameSetupScreen>();
-                    RunUntil(() => setup.ModeConfigGui != null && setup.Players.Count() == 2);
-                    Find<ChatBox>(setup, c => true).GetChainedWidgets(true).OfType<TextEditField>().Single().Text = "hello";
-                    Click(setup, "Chat/Send");
-                    Console.WriteLine("PLAYER own chat " + setup.ChatMessages.Last().Text);
-                    AddShip(setup);
-                    var ready = Find<ToggleButton>(setup, b => b.TextProvider is KeyString { Key: "GameSetupScreen/Ready" });
-                    RunUntil(() => ready.SelfInputActive);
-                    ready.ClickController.Click();
-                    game = RunUntilTop<GameRoot>();
-                }
-
-                var netManager = (BaseMPManager)game.NetManager;
-                for(int written = 0; !stop && App.Director.PeekState() == game; App.Director.RunFrame())
-                {
-                    for(; written < netManager.NetworkInputTick; written++)
-                        Console.WriteLine($"PLAYER tick {written + 1} {game.Mode.GetType().Name} "
-                            + string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName).OrderBy(n => n)));
-                }
-                Bootstrap.Shutdown(gameApp);
+                Click(BootedGame.RunFramesUntilTop<LobbyScreen>(), "LobbyScreen/LAN");
             }
-            finally
+            else
             {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", prevDataHome);
-                Directory.Delete(args[1], true);
+                // Without the direct addresses the server would list, games are reached through its relay.
+                Settings.AllowP2PConnections = false;
+                AddServer(int.Parse(args[2]));
+            }
+
+            GameRoot game;
+            if(args[1] == "host")
+            {
+                Click(BootedGame.RunFramesUntilTop<LobbyScreen>(), "LobbyScreen/HostGame");
+                var setup = BootedGame.RunFramesUntilTop<GameSetupScreen>();
+                Find<TextEditField>(setup, f => f.FieldStyle == TextEditField.Style.SingleLinePassword).Text = "pw";
+                Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => "Elimination".Equals(i.UserData)))
+                    .ListBox.Children.First(i => "Elimination".Equals(i.UserData)).IsSelected = true;
+                Console.WriteLine("PLAYER hosting");
+                BootedGame.RunFramesUntil(() => setup.Players.Count() == 2 && setup.ChatMessages.Count > 0, "the other player");
+                Console.WriteLine("PLAYER players " + setup.Players.Count());
+                Console.WriteLine("PLAYER chat " + setup.ChatMessages.Last().Text);
+                AddShip(setup);
+                Click(setup, "NewGame/StartNewGame");
+                game = BootedGame.RunFramesUntilTop<GameRoot>();
+                Console.WriteLine("PLAYER relay " + GameApp.Messenger.RemoteConnections.Any(c => c.TargetEndPoint.Port == VirtualLanSocket.VLAN_PORT));
+            }
+            else
+            {
+                Join("wrong");
+                var denial = BootedGame.RunFramesUntilTop<OneButtonDialog>();
+                BootedGame.RunFramesUntil(() => denial.MessageLabel.Text != Strings.GetText("LobbyScreen/Joining"), "the host's answer");
+                Console.WriteLine("PLAYER denied " + denial.MessageLabel.Text);
+                BootedGame.Click(denial.Button);
+                Join("pw");
+                var setup = BootedGame.RunFramesUntilTop<GameSetupScreen>();
+                BootedGame.RunFramesUntil(() => setup.ModeConfigGui != null && setup.Players.Count() == 2, "the game's state");
+                Find<ChatBox>(setup, c => true).GetChainedWidgets(true).OfType<TextEditField>().Single().Text = "hello";
+                Click(setup, "Chat/Send");
+                Console.WriteLine("PLAYER own chat " + setup.ChatMessages.Last().Text);
+                AddShip(setup);
+                Click(setup, "GameSetupScreen/Ready");
+                game = BootedGame.RunFramesUntilTop<GameRoot>();
+            }
+
+            var netManager = (BaseMPManager)game.NetManager;
+            for(int written = 0; !stop && App.Director.PeekState() == game; App.Director.RunFrame())
+            {
+                for(; written < netManager.NetworkInputTick; written++)
+                    Console.WriteLine($"PLAYER tick {written + 1} {game.Mode.GetType().Name} "
+                        + string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName).OrderBy(n => n)));
             }
             return 0;
         }
@@ -218,8 +198,8 @@ namespace Tests.Server
         /// </summary>
         private static void AddServer(int port)
         {
-            Click(RunUntilTop<LobbyScreen>(), null, b => b.Text == "+");
-            var dialog = RunUntilTop<CustomServerDialog>();
+            Click(BootedGame.RunFramesUntilTop<LobbyScreen>(), "+");
+            var dialog = BootedGame.RunFramesUntilTop<CustomServerDialog>();
             var fields = dialog.RootWidget.GetChainedWidgets(true).OfType<TextEditField>().ToList();
             fields[0].Text = "local";
             fields[1].Text = "127.0.0.1";
@@ -234,15 +214,15 @@ namespace Tests.Server
         private static void AddShip(GameSetupScreen setup)
         {
             Click(setup, "GameSetupScreen/AddShip");
-            var dialog = RunUntilTop<ShipLibraryDialog>();
+            var dialog = BootedGame.RunFramesUntilTop<ShipLibraryDialog>();
             Find<DropList<ShipFolderItem>>(dialog, d => true).ListBox.Children.First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true;
             ImageListItem ship = null;
             // A ship's item takes input once its icon and cost are read and the funds cover it.
-            RunUntil(() => (ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>()
-                .FirstOrDefault(i => i.ImageSprite.Texture != null && i.SelfInputActive)) != null);
+            BootedGame.RunFramesUntil(() => (ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>()
+                .FirstOrDefault(i => i.ImageSprite.Texture != null && i.SelfInputActive)) != null, "an affordable ship");
             ship.IsSelected = true;
             Click(dialog, "ShipLibrary/Okay/Buy");
-            RunUntil(() => App.Director.PeekState() == setup && setup.LocalPlayer?.ShipCount == 1);
+            BootedGame.RunFramesUntil(() => App.Director.PeekState() == setup && setup.LocalPlayer?.ShipCount == 1, "the ship set");
         }
 
         /// <summary>
@@ -250,47 +230,29 @@ namespace Tests.Server
         /// </summary>
         private static void Join(string password)
         {
-            var lobby = RunUntilTop<LobbyScreen>();
+            var lobby = BootedGame.RunFramesUntilTop<LobbyScreen>();
             ListItem game = null;
-            RunUntil(() => (game = lobby.RootWidget.GetChainedWidgets(true).OfType<ListItem>().FirstOrDefault(i => i.UserData is LobbyGameInfo)) != null);
+            BootedGame.RunFramesUntil(() => (game = lobby.RootWidget.GetChainedWidgets(true).OfType<ListItem>().FirstOrDefault(i => i.UserData is LobbyGameInfo)) != null, "a listed game");
             game.IsSelected = true;
             Click(lobby, "LobbyScreen/JoinGame");
-            var dialog = RunUntilTop<TwoButtonTextEntryDialog>();
+            var dialog = BootedGame.RunFramesUntilTop<TwoButtonTextEntryDialog>();
             dialog.TextEditField.Text = password;
-            dialog.Option1Button.ClickController.Click();
-        }
-
-        private static T RunUntilTop<T>() where T : AppState
-        {
-            RunUntil(() => App.Director.PeekState() is T);
-            return (T)App.Director.PeekState();
-        }
-
-        private static void RunUntil(Func<bool> done)
-        {
-            var deadline = DateTime.UtcNow + Timeout;
-            while(!done())
-            {
-                if(DateTime.UtcNow > deadline)
-                    throw new TimeoutException($"Timed out; the top state is {App.Director.PeekState()?.GetType().Name}.");
-                App.Director.RunFrame();
-            }
+            BootedGame.Click(dialog.Option1Button);
         }
 
         private static T Find<T>(AppState state, Func<T, bool> match) where T : Widget =>
             ((GuiRoot)state).RootWidget.GetChainedWidgets(true).OfType<T>().First(match);
 
         /// <summary>
-        /// Clicks the button labelled with the string <paramref name="textKey"/> (or the one <paramref name="match"/>
-        /// picks) once the state shows it taking input, then runs a frame.
+        /// Clicks the button labelled with the string <paramref name="label"/> (its key), or showing the text
+        /// <paramref name="label"/>, once the state shows it taking input.
         /// </summary>
-        private static void Click(AppState state, string textKey, Func<Button, bool> match = null)
+        private static void Click(AppState state, string label)
         {
             Button button = null;
-            RunUntil(() => (button = ((GuiRoot)state).RootWidget.GetChainedWidgets(true).OfType<Button>().Where(b => b.IsActive && b.IsInputActive)
-                .FirstOrDefault(match ?? (b => b.TextProvider is KeyString key && key.Key == textKey))) != null);
-            button.ClickController.Click();
-            App.Director.RunFrame();
+            BootedGame.RunFramesUntil(() => (button = ((GuiRoot)state).RootWidget.GetChainedWidgets(true).OfType<Button>()
+                .FirstOrDefault(b => b.IsActive && b.IsInputActive && (b.TextProvider is KeyString key && key.Key == label || b.Text == label))) != null, label);
+            BootedGame.Click(button);
         }
     }
 }
