@@ -4,6 +4,7 @@ using System.Reflection;
 using Halfling.Serialization;
 using Halfling.Serialization.Base;
 using Halfling.Serialization.Binary;
+using Halfling.Serialization.Generic;
 
 namespace Halfling.Network
 {
@@ -11,7 +12,7 @@ namespace Halfling.Network
     /// Identifies one messenger (one program taking part in a network session). Each messenger draws a
     /// random, nonzero ID when it is created and tells it to every peer in the connection handshake.
     /// </summary>
-    public readonly struct MessengerID : IEquatable<MessengerID>, IComparable<MessengerID>, IBinarySerializable
+    public readonly struct MessengerID : IEquatable<MessengerID>, IComparable<MessengerID>, IGenericSerializable, IBinarySerializable
     {
         /// <summary>
         /// The ID no messenger has: used for "nobody" and as the default.
@@ -33,6 +34,17 @@ namespace Halfling.Network
         private MessengerID(BinaryReader reader)
         {
             _id = reader.ReadUInt64();
+        }
+
+        [GenericConstructor]
+        private MessengerID(GenericSerialReader reader, MemberInfo member)
+        {
+            _id = reader.Read<ulong>(ReadFlags.None, null, member);
+        }
+
+        void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, MemberInfo? member)
+        {
+            writer.Write(_id, WriteFlags.None, null, member);
         }
 
         void IBaseSerializable<BinarySerializer, BinaryWriter>.WriteTo(BinarySerializer s, BinaryWriter writer, ProgressTracker progressTracker, MemberInfo member)

@@ -3,6 +3,7 @@ using Garvetix.Gui.Multiplayer;
 using Garvetix.Multiplayer;
 using Halfling;
 using Halfling.Network;
+using Halfling.Serialization;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,15 +30,8 @@ namespace Garvetix.Game
 			if (connections == null) throw new ArgumentNullException(nameof(connections));
 			if (channel == null) throw new ArgumentNullException(nameof(channel));
 			if (game == null) throw new ArgumentNullException(nameof(game));
-			var mp = (BaseMPManager)game.NetManager;
-
 			// Player indices are kept, so every player gets the same slot in the resynced game.
-			var setupInfo = new MPNetworkSetupInfo(mp.HasTeams);
-			foreach (var player in mp.Players)
-			{
-				setupInfo.Players.Add(new MPNetworkPlayerSetupInfo(player.PlayerID, player.PlayerIndex, player.Name,
-					mp.IsPlayerHost(player.PlayerID), player.HasLeftGame));
-			}
+			var setupInfo = ((BaseMPManager)game.NetManager).CreateMPSetupInfo();
 
 			byte[] saveData;
 			using (var stream = new MemoryStream())
@@ -66,13 +60,26 @@ namespace Garvetix.Game
 			connections.ConnectionRemoved += OnConnectionRemoved;
 			try
 			{
-				using (var message = MessageData.Alloc())
+				byte[] bytes;
+				using (var stream = new MemoryStream())
 				{
-					var writer = message.GetWriter(true);
+					var writer = new BinaryWriter(stream);
 					GameApp.BinarySerializer.Write(writer, setupInfo);
 					writer.Write(saveData.Length);
 					writer.Write(saveData);
-					channel.SendMessage(message, TransmitMode.Reliable);
+					bytes = stream.ToArray();
+				}
+				// The game goes in pieces that each fit in a message, the last one marked.
+				int pieceLength = channel.GetIdealMessageLength(TransmitMode.Reliable) - 1;
+				for (int offset = 0; offset < bytes.Length; offset += pieceLength)
+				{
+					using (var message = MessageData.Alloc())
+					{
+						var writer = message.GetWriter(true);
+						writer.Write(offset + pieceLength >= bytes.Length);
+						writer.Write(bytes, offset, Math.Min(pieceLength, bytes.Length - offset));
+						channel.SendMessage(message, TransmitMode.Reliable);
+					}
 				}
 				if (pending.Count == 0 || !await allLoaded.Task)
 					return null;
@@ -83,10 +90,11 @@ namespace Garvetix.Game
 				connections.ConnectionRemoved -= OnConnectionRemoved;
 			}
 
-			using (var stream = new MemoryStream(saveData))
-			{
-				return GameRoot.Load(stream, newGame => new MPHostManager(gameSetupScreen, lobbyProvider, newGame, connections, null, setupInfo, true));
-			}
+			// The game managers need the game's mode, so the game is loaded under a stand-in first.
+			var resyncedGame = GameRoot.Load(new MemoryStream(saveData), newGame => new MPTempSetupManager(newGame, true));
+			resyncedGame.NetManager = new MPHostManager(gameSetupScreen, lobbyProvider, resyncedGame, connections, null, setupInfo, true);
+			resyncedGame.OnResyncedFrom(game);
+			return resyncedGame;
 		}
 
 		/// <summary>
@@ -101,13 +109,19 @@ namespace Garvetix.Game
 			if (game == null) throw new ArgumentNullException(nameof(game));
 
 			var received = new TaskCompletionSource<(MPNetworkSetupInfo SetupInfo, byte[] SaveData)?>();
+			var data = new MemoryStream();
 
 			void OnGameReceived(object sender, MessageReceivedEventArgs e)
 			{
 				var reader = e.Message.Data.GetReader();
-				var setupInfo = GameApp.BinarySerializer.Read<MPNetworkSetupInfo>(reader);
-				int length = reader.ReadInt32();
-				received.TrySetResult((setupInfo, reader.ReadBytes(length)));
+				bool last = reader.ReadBoolean();
+				reader.BaseStream.CopyTo(data);
+				if (!last)
+					return;
+				data.Position = 0;
+				var dataReader = new BinaryReader(data);
+				var setupInfo = GameApp.BinarySerializer.Read<MPNetworkSetupInfo>(dataReader);
+				received.TrySetResult((setupInfo, dataReader.ReadBytes(dataReader.ReadInt32())));
 			}
 
 			void OnConnectionRemoved(object sender, ConnectionClosedEventArgs<RemoteConnection> e)
@@ -131,11 +145,16 @@ namespace Garvetix.Game
 			if (result is not { } resync)
 				return null;
 
+			// The host's game is loaded as this player's: under its own player index, and under a
+			// stand-in manager first, since the game managers need the game's mode.
 			GameRoot resyncedGame;
-			using (var stream = new MemoryStream(resync.SaveData))
+			using (var state = SerialState.BeginOperation())
 			{
-				resyncedGame = GameRoot.Load(stream, newGame => new MPClientManager(gameSetupScreen, newGame, connections, null, resync.SetupInfo, true));
+				state.SetCustomObject(GameRoot.OverrideLocalPlayerIndexKey, game.LocalPlayerIndex);
+				resyncedGame = GameRoot.Load(new MemoryStream(resync.SaveData), newGame => new MPTempSetupManager(newGame, false));
 			}
+			resyncedGame.NetManager = new MPClientManager(gameSetupScreen, resyncedGame, connections, null, resync.SetupInfo, true);
+			resyncedGame.OnResyncedFrom(game);
 
 			// An empty answer tells the host this client has loaded.
 			using (var answer = MessageData.Alloc())

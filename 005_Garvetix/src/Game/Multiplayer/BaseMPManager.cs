@@ -391,11 +391,6 @@ internal abstract class BaseMPManager : NetManager
 
 	public GameChatBox ChatBox { get; }
 
-	/// <summary>
-	/// Whether the players play in teams, as the game was set up.
-	/// </summary>
-	public bool HasTeams { get; }
-
 	protected BaseMPManager(GameSetupScreen gameSetupScreen, GameRoot game, ConnectionSet<RemoteConnection> connections, MPGameInit initForRecording, MPNetworkSetupInfo setupInfo, bool isHost, bool isResync)
 		: base(game, setupInfo.EnableDesyncDebugging)
 	{
@@ -403,7 +398,6 @@ internal abstract class BaseMPManager : NetManager
 		{
 			throw new ArgumentNullException("gameSetupScreen");
 		}
-		HasTeams = setupInfo.HasTeams;
 		if (connections == null)
 		{
 			throw new ArgumentNullException("connections");
@@ -873,10 +867,11 @@ internal abstract class BaseMPManager : NetManager
 		_splitter.Close();
 		_connections.ConnectionRemoved -= OnConnectionClosed;
 		// Returning to setup and resyncing keep the connections open, so the lobby carries on;
-		// every other reason closes all connections and sends the reason to the peers.
+		// every other reason closes all connections and sends the reason to the peers. A resynced
+		// game takes the place of this one.
 		if (reason == GameEndReason.ReturnToGameSetup || reason == GameEndReason.Resyncing)
 		{
-			App.Director.PopStatesUntil(Game);
+			App.Director.PopStatesUntil(Game, reason == GameEndReason.Resyncing);
 			if (reason == GameEndReason.ReturnToGameSetup)
 			{
 				App.Director.PushState(_gameSetupScreen);
