@@ -740,6 +740,10 @@ namespace Garvetix.Ships
 				}
 			}
 			IsInvulnerable = reader.ReadOptionalFromPath<bool>("IsInvulnerable", false);
+			foreach (SpecialShipComponent component in reader.ReadOptionalFromPath("SpecialComponents", Array.Empty<SpecialShipComponent>()))
+			{
+				AddSpecialComponent(component);
+			}
 			// Metadata is culled after everything else is read, so stale part references are
 			// dropped.
 			Metadata.CullPartMetadata();
@@ -1297,6 +1301,7 @@ namespace Garvetix.Ships
 				writer.WriteToPath("AIType", (ID<ShipAIRules>?)null, typeof(ID<ShipAIRules>?));
 			}
 			writer.WriteToPath("IsInvulnerable", IsInvulnerable);
+			writer.WriteToPath("SpecialComponents", _specialComponents.ToArray());
 		}
 
 		public void MatchPhysicalToBlueprints(bool adjustCrew)

@@ -298,6 +298,17 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	/// <param name="isLockstep">See <see cref="IsLockstep"/>.</param>
 	public SimRoot(GameRoot? game, MapNode? mapNode, BackgroundKey? backgroundKey,
 		Func<SimRoot, SimModeManager>? createMode, ulong seed, bool isLockstep)
+		: this(game, mapNode, backgroundKey, seed, isLockstep)
+	{
+		// A new sim only: its mode fills it (a sector's stations, a node's bounties).
+		Mode = createMode?.Invoke(this) ?? new SimModeManager(this);
+		Mode.InitSimRoot();
+	}
+
+	/// <summary>
+	/// The sim with its managers, before its mode is made or read.
+	/// </summary>
+	private SimRoot(GameRoot? game, MapNode? mapNode, BackgroundKey? backgroundKey, ulong seed, bool isLockstep)
 		: base("Sim", 1f / GameApp.Rules.Simulation.PhysicsUpdatesPerSecond)
 	{
 		Game = game;
@@ -339,27 +350,27 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		SharedParticleSystems = new SharedParticleSystemManager(this);
 		ConcurrentSounds = new ConcurrentSoundEffectManager(DefaultAudioGroup);
 		PlayerInput = new SimPlayerInputHandler(this);
-
-		Mode = createMode?.Invoke(this) ?? new SimModeManager(this);
-		Mode.InitSimRoot();
 	}
 
 	/// <summary>
 	/// Reads a sim written by <see cref="IGenericSerializable.WriteTo"/>. The game and the map node
 	/// come from the serial operation (set by <see cref="GameRoot"/> and the sim archive); the
-	/// sim's mode part is made anew by the game's mode, and the stored ships and doodads are put
-	/// back with their own random state.
+	/// sim's mode part, what is still in stasis, and the stored ships and doodads are put back
+	/// with their own random state. The mode does not fill a loaded sim again.
 	/// </summary>
 	[GenericConstructor]
 	protected SimRoot(GenericSerialReader reader)
 		: this(SerialState.CurrentOperation.GetCustomObject<GameRoot>(),
 			SerialState.CurrentOperation.GetCustomObject<MapNode>(),
 			reader.ReadFromPath<BackgroundKey>("Background"),
-			sim => sim.Game!.Mode.CreateSimMode(sim, sim.MapNode!),
 			reader.ReadFromPath<ulong>("Seed"),
 			reader.ReadFromPath<bool>("IsLockstep"))
 	{
+		// The mode's, the stasis spawners' and the ships' readers find this sim here.
+		using var state = SerialState.BeginOperation(this);
 		reader.ReadContentFromPath("Rand", Rand);
+		Mode = reader.ReadFromPath<SimModeManager>("Mode");
+		Stasis.ReadFrom(reader.GetReaderAtPath("Stasis"));
 		foreach (var ship in reader.ReadFromPath<Garvetix.Ships.Ship[]>("Ships"))
 			Ships.Add(ship, false, false);
 		foreach (var doodad in reader.ReadFromPath<Doodad[]>("Doodads"))
@@ -371,8 +382,9 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	}
 
 	/// <summary>
-	/// Writes what a save keeps of the sim: its backdrop, clock kind and random state, and its
-	/// ships and doodads. Bullets, effects and the view are not kept.
+	/// Writes what a save keeps of the sim: its backdrop, clock kind and random state, its mode
+	/// part, its stasis spawners, and its ships and doodads. Bullets, effects and the view are not
+	/// kept.
 	/// </summary>
 	void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
 	{
@@ -380,6 +392,8 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		writer.WriteToPath("Seed", _seed);
 		writer.WriteToPath("IsLockstep", IsLockstep);
 		writer.WriteToPath("Rand", Rand);
+		writer.WriteToPath("Mode", Mode);
+		Stasis.WriteTo(writer.GetWriterAtPath("Stasis"));
 		writer.WriteToPath("Ships", Ships.AllShips.ToArray());
 		writer.WriteToPath("Doodads", Doodads.ToArray());
 	}

@@ -14,8 +14,8 @@ using Halfling.Serialization.ObjectText;
 namespace Halfling.Serialization.DefaultSerializers
 {
     /// <summary>
-    /// Arrays (of one dimension), List, HashSet, Queue and Stack, and the collection interfaces
-    /// that a List serves. The binary form is the count and the items; the bit-node form one
+    /// Arrays (of one dimension), List, HashSet, Queue, Stack and the GUI's ListDataSource, and
+    /// the collection interfaces that a List serves. The binary form is the count and the items; the bit-node form one
     /// child a item; the text form a list. Lists and sets may also be filled in place.
     /// </summary>
     [DefaultSerializer(Order = 2)]
@@ -35,7 +35,7 @@ namespace Halfling.Serialization.DefaultSerializers
 
         private static readonly Type[] s_filledTypes =
         {
-            typeof(List<>), typeof(HashSet<>), typeof(Queue<>), typeof(Stack<>),
+            typeof(List<>), typeof(HashSet<>), typeof(Queue<>), typeof(Stack<>), typeof(Gui.Components.DataBinding.ListDataSource<>),
         };
 
         public bool CanWrite(Type type)
