@@ -108,11 +108,22 @@ public class TitleScreenTests : IDisposable
     public void Ships_ListsAShip_WhosePlayTestStartsACreativeGameWithIt_UnderTheDeveloperGui()
     {
         var title = Boot("--dev");
+        var subfolder = ShipLibrary.SavedShips.Folder / "Fleet";
+        Directory.CreateDirectory((string)subfolder);
+        File.Copy((string)(Paths.DataFolder / "ships" / "Starter.ship.png"), (string)(subfolder / "Copy.ship.png"));
         Click(title, "TitleScreen/Ships");
         var dialog = Assert.IsType<ShipLibraryDialog>(App.Director.PeekState());
+        var folders = () => dialog.RootWidget.GetChainedWidgets(true).OfType<ShipFolderItem>();
+        var ships = () => dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().Select(i => (SavedShip)i.UserData);
+        var folderList = dialog.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single();
+        Click(folderList);
+        // A subfolder of the player's ships, once its folder is expanded, is chosen as a folder is.
+        Click(folders().Single(f => f.LibraryParams == ShipLibrary.SavedShips).ShowToggle);
+        Click(folders().Single(f => f.LibraryParams.Folder == subfolder).Item);
+        Assert.Contains(ships(), s => s.FilePath.Filename == "Copy.ship.png");
         // The ships that come with the game: the starter ship among them.
-        Click(dialog.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single());
-        Click(dialog.RootWidget.GetChainedWidgets(true).OfType<ShipFolderItem>().Single(f => f.LibraryParams == ShipLibrary.BuiltIn).Item);
+        Click(folderList);
+        Click(folders().Single(f => f.LibraryParams == ShipLibrary.BuiltIn).Item);
         var ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().Single(i => ((SavedShip)i.UserData).FilePath.Filename == "Starter.ship.png");
         Click(ship);
         Click(dialog, "ShipLibrary/Okay/PlayTest");

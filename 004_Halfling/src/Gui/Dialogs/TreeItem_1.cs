@@ -8,14 +8,16 @@ namespace Halfling.Gui.Dialogs;
 
 /// <summary>
 /// A node of a tree: a row with a toggle that shows or hides the node's children and the node's
-/// own selectable Item, with the children listed below it, indented. Unless ManualShowToggle is
-/// set, the toggle can be clicked only while there are children.
+/// own selectable Item, with the children listed below it, indented; the children share the
+/// node's selection group. Unless ManualShowToggle is set, the toggle can be clicked only while
+/// there are children.
 /// </summary>
 [ReflectiveSerialization(Explicit = true)]
 public class TreeItem<TSelf> : LayoutBox<TSelf>, ISelectableWidget
     where TSelf : TreeItem<TSelf> {
 
     private bool p_manualShowToggle;
+    private ISelectionManager? _selectionManager;
 
     /// <summary>
     /// Gets the row holding ShowToggle and Item, docked at the top.
@@ -62,8 +64,19 @@ public class TreeItem<TSelf> : LayoutBox<TSelf>, ISelectableWidget
         Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
         Children.BorderPadding = new Borders(20f, 0f, 0f, 0f);
         ComponentToggles[Children] = new SelectionStateToggle(ShowToggle.SelectionController, true);
-        Children.ChildAdded += (_, _) => RefreshShowToggle();
-        Children.ChildRemoved += (_, _) => RefreshShowToggle();
+        // The nodes below join the selection group this node is in.
+        Children.ChildAdded += (_, e) => {
+            RefreshShowToggle();
+            if (e.Child is ISelectableWidget selectable) {
+                selectable.SelectionManager = _selectionManager;
+            }
+        };
+        Children.ChildRemoved += (_, e) => {
+            RefreshShowToggle();
+            if (e.Child is ISelectableWidget selectable) {
+                selectable.SelectionManager = null;
+            }
+        };
         RefreshShowToggle();
 
         if (copySettingsFrom is not null) {
@@ -79,7 +92,15 @@ public class TreeItem<TSelf> : LayoutBox<TSelf>, ISelectableWidget
     }
 
     ISelectionManager? ISelectableWidget.SelectionManager {
-        set => Item.SelectionController.SelectionManager = value;
+        set {
+            _selectionManager = value;
+            Item.SelectionController.SelectionManager = value;
+            foreach (var child in Children) {
+                if (child is ISelectableWidget selectable) {
+                    selectable.SelectionManager = value;
+                }
+            }
+        }
     }
 
     public bool IsSelected {
