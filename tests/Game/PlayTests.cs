@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Garvetix;
@@ -97,6 +98,24 @@ public class PlayTests
             ClickFirst<TexturePicker.TextureItem>(game.Gui.RootWidget, _ => true);
             mouse.Drag(0.5f, 0.5f, 0.5f, 0.5f);
             Assert.Equal(1, ship.DecalLayers.Values.Sum(layer => layer.Count));
+        });
+    }
+
+    [Fact]
+    public void ShipScreenshot_QuickSavedFromTheSaveDialog()
+    {
+        RunInNewCreativeGame((game, ship, mouse) =>
+        {
+            // The ship card's menu, Screenshot, Exterior: the save dialog's Quick Save writes the
+            // picture to the player's screenshots.
+            mouse.PlaceHulls(1);
+            Click(game.Gui.RootWidget, "Hud/BuildTip");
+            var card = game.Gui.ShipGui.ShipsCard;
+            Click(card.Menu);
+            Click(card.ScreenshotMenu);
+            Click(card, "Hud/ScreenshotExterior");
+            Click(Assert.IsType<SaveMediaDialog>(App.Director.PeekState()), "SaveMedia/QuickSave");
+            Assert.Single(Directory.GetFiles((string)Paths.ScreenshotsFolder));
         });
     }
 

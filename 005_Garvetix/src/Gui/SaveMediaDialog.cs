@@ -109,9 +109,7 @@ namespace Garvetix.Gui
 
             bottomBox.DockedChildren.Add(CreateButton("Misc/Cancel", OnCanceled));
             bottomBox.DockedChildren.Add(CreateButton("SaveMedia/SaveAs", OnSaveAsClicked));
-            var quickSaveBtn = CreateButton("SaveMedia/QuickSave", OnQuickSaveClicked);
-            quickSaveBtn.CopySettingsFrom(WidgetRules.Instance.OkayButton);
-            bottomBox.DockedChildren.Add(quickSaveBtn);
+            bottomBox.DockedChildren.Add(CreateButton("SaveMedia/QuickSave", OnQuickSaveClicked, WidgetRules.Instance.OkayButton));
             if (mode == Mode.Image)
                 bottomBox.DockedChildren.Add(CreateButton("SaveMedia/Copy", OnCopyClicked));
             else
@@ -191,9 +189,10 @@ namespace Garvetix.Gui
             WidgetRules.AddDialogTweens(this, _window);
             RefreshInfo();
 
-            static Button CreateButton(string textKey, EventHandler<EventArgs> clicked)
+            // The button's own caption and place go over the look of the template.
+            static Button CreateButton(string textKey, EventHandler<EventArgs> clicked, Button template = null)
             {
-                var button = new Button();
+                var button = new Button(template ?? Button.Default);
                 button.TextProvider = Strings.KeyString(textKey);
                 button.DockMode = DockMode.Right;
                 button.AutoSize.AutoWidthMode = AutoSizeMode.Shrink;
