@@ -37,8 +37,8 @@ namespace Tests.Game;
 /// The game modes on the game's own data: the registries the new-game dialog and the lobby list
 /// offer the current modes; a Creative and a Career game, each made by its mode's own setup
 /// screen, go through the game's save and come back from its load; each single-player mode starts
-/// from the new-game dialog and its sim runs (Career jumps to another node and meets its
-/// encounter), each PvP mode's game is made by its setup panel, and the tutorials and the
+/// from the new-game dialog and its sim runs (Bounty buys fuel, Career jumps to another node and
+/// meets its encounter; a saved node comes back as it was left), each PvP mode's game is made by its setup panel, and the tutorials and the
 /// controls tab open. The game is booted to the title screen first (rules, strings and textures
 /// loaded), as the setup screens need.
 /// </summary>
@@ -122,9 +122,9 @@ public class ModeTests
     }
 
     [Fact]
-    public void BountyGame_StartedFromTheNewGameDialog_RunsWithTheBountyShip()
+    public void BountyGame_StartedFromTheNewGameDialog_RunsWithTheBountyShip_BuysFuel_AndSaves()
     {
-        RunBooted(_ =>
+        RunBooted(saves =>
         {
             GameRoot game = StartFromNewGameDialog("BountyModeConfig/Name");
             Assert.IsType<BountyGameModeManager>(game.Mode);
@@ -134,6 +134,23 @@ public class ModeTests
             RunFramesUntil(() => game.Sim.Paused, "the pause");
             Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString key && key.Key == "Hud/PauseTip"));
             RunSim(game);
+
+            // Buy Fuel: ten units at the difficulty's price.
+            var player = game.LocalPlayerState;
+            (int fuel, int money) = (player.FtlFuel, player.Money);
+            Click(game.Gui.RootWidget, "BountyMode/BuyFuel");
+            var buyFuel = Assert.IsType<BuyFuelDialog>(App.Director.PeekState());
+            buyFuel.RootWidget.GetChainedWidgets(true).OfType<ScrollBar>().Single().Value = 10;
+            Click(buyFuel, "Misc/Okay");
+            Assert.Equal((fuel + 10, money - 10), (player.FtlFuel, player.Money));
+
+            // A save comes back with the node's bounty and its ship, and no bounty spawned again.
+            string file = Path.Combine(saves, "bounty.savedgame");
+            game.SaveAs(file);
+            using GameRoot loaded = GameRoot.Load(file, SPManager.Create);
+            var bounty = Assert.Single(Assert.IsType<BountySimModeManager>(loaded.Sim.Mode).BountiesDataSource);
+            Assert.Equal(game.Sim.Ships.Count, loaded.Sim.Ships.Count);
+            Assert.Contains(loaded.Sim.Ships, bounty.IsShipSignificant);
             App.Director.PopState(game);
         });
     }
@@ -147,7 +164,8 @@ public class ModeTests
             var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
             Assert.True(ship.Crew.Count > 0);
             // The start node's station comes out of stasis beside the starter ship.
-            RunFramesUntil(() => game.Sim.Ships.Any(s => s.TryGetSpecialComponent<SpaceStation>(out _)), "the station");
+            RunFramesUntil(() => game.Sim.Ships.Any(IsStation), "the station");
+            var station = game.Sim.Ships.Single(IsStation);
 
             // Map, another node's fly-out, Plot Course; then the jump, once the drive is charged.
             var start = game.CurrentMapNode;
@@ -167,8 +185,19 @@ public class ModeTests
             string file = Path.Combine(saves, "jumped.savedgame");
             game.SaveAs(file);
             Assert.Equal("CareerMode", GameRoot.GetHeaderInfo(file).Mode);
+
+            // The save comes back with the start node's sim kept: going back there meets its
+            // station as it was left, not one the node's generator makes again.
+            GameRoot loaded = GameRoot.Load(file, SPManager.Create);
             App.Director.PopState(game);
+            App.Director.PushState(loaded);
+            var back = loaded.JumpToNode(loaded.Map.Nodes.Single(n => n.Location == start.Location), loaded.Sim.Ships.LocalPlayerSignificantShips.ToList());
+            RunFramesUntil(() => back.IsCompleted, "the jump back");
+            Assert.Equal(station.UniqueID, loaded.Sim.Ships.Single(IsStation).UniqueID);
+            App.Director.PopState(loaded);
         });
+
+        static bool IsStation(Garvetix.Ships.Ship ship) => ship.TryGetSpecialComponent<SpaceStation>(out _);
     }
 
     [Fact]
