@@ -13,6 +13,7 @@ using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
+using Halfling.Input;
 using Tests.Engine.Gui;
 using Xunit;
 using static Tests.Game.BootedGame;
@@ -23,6 +24,7 @@ namespace Tests.Game;
 /// A running Creative game, made as a player makes it: title screen, New game, the Creative tab,
 /// Start; a ship made by the mode's New ship menu, on the data the game ships. The mouse on the
 /// sim view is a scripted one, which the game's inputs are bound to as a player's bindings are.
+/// The zoom is tried on a Career game, whose starter ship is crewed.
 /// </summary>
 [Collection("Gui")]
 public class PlayTests
@@ -45,6 +47,7 @@ public class PlayTests
             Click(game.Gui.RootWidget, "Hud/BuildTip");
             Assert.IsType<TwoButtonDialog>(App.Director.PeekState()).Option1Button.ClickController.Click();
             Frames(3);
+            Console.WriteLine($"DBG junk {ship.IsJunk} signif {ship.IsSignificant} radar {ship.IsWithinRadarOfLocalPlayer} scale {game.Sim.Camera.UniformScale} r {ship.WorldBoundingRadius} sight {ship.IsWithinSightOfLocalPlayer} zoomin {Garvetix.Input.Inputs.View.ZoomMin.IsDown} special {ship.SpecialShipIndicator} blips {Garvetix.Settings.ShowZoomedOutBlips} toolbox {game.Gui.ShipGui.HasOpenToolbox} selsel {ship.IsSelectedBySelectTool} sel {ship.IsSelected}");
             Assert.True(game.Gui.HasIndicatorFor(ship));
         });
     }
@@ -99,6 +102,25 @@ public class PlayTests
             mouse.Drag(0.5f, 0.5f, 0.5f, 0.5f);
             Assert.Equal(1, ship.DecalLayers.Values.Sum(layer => layer.Count));
         });
+    }
+
+    [Fact]
+    public void ZoomedOut_AShipIsMarked()
+    {
+        // The Career starter ship, crewed and so significant, is drawn as itself; zoomed out all
+        // the way (Ctrl+Minus) it is too small to see and gets its marker instead.
+        using var boot = BootedGame.Start();
+        var game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        // The keyboard is the mouse's scripted input, which the game's bindings now read.
+        new SimMouse(game, ship);
+        Frames(2);
+        Assert.False(game.Gui.HasIndicatorFor(ship));
+        var keys = (ScriptedInput)App.Input;
+        keys.SetDown(InputButtonID.Control, true);
+        keys.SetDown(InputButtonID.Minus, true);
+        Frames(3);
+        Assert.True(game.Gui.HasIndicatorFor(ship));
     }
 
     [Fact]
