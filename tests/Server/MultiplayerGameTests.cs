@@ -39,6 +39,21 @@ namespace Tests.Server
         }
 
         [Fact]
+        public void LanGame_GoneOutOfSync_IsResyncedFromTheHostAndRunsOnInLockstep()
+        {
+            using var host = new PlayerProcess("host", null);
+            host.WaitFor("hosting");
+            // This player drops a ship on its machine alone: its next hash differs from the host's.
+            using var peer = new PlayerProcess("desync", null);
+            var tick = host.WaitFor("resynced tick 30 ");
+            Assert.Equal(2, tick.Split(' ')[4].Split(',').Length);
+            Assert.Equal(tick, peer.WaitFor("resynced tick 30 "));
+            // Each plays on as the player it was, not as the host whose game it got.
+            Assert.NotEqual(host.WaitFor("index"), peer.WaitFor("index"));
+            Assert.Equal("resynced " + peer.WaitFor("index"), peer.WaitFor("resynced index"));
+        }
+
+        [Fact]
         public void OnlineGame_IsListedByTheLobbyServerJoinedThroughItsRelayStartedAndRunInLockstep()
         {
             using var server = new LobbyServerTests.ServerProcess("--password", "lobbypw");
@@ -120,12 +135,13 @@ namespace Tests.Server
     }
 
     /// <summary>
-    /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", "host" or
-    /// "join", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
+    /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", "host",
+    /// "join" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
     /// and plays through its buttons: the host opens the lobby, hosts an Elimination game with a password and starts
     /// it once the other player is ready; the other joins the listed game (first with a wrong password), says hello
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
-    /// input tick its game passes, until its standard input closes.
+    /// input tick its game passes (anew, as "resynced", once a resync replaced the game), until its standard input
+    /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine.
     /// </summary>
     internal static class Player
     {
@@ -183,12 +199,27 @@ namespace Tests.Server
                 game = BootedGame.RunFramesUntilTop<GameRoot>();
             }
 
-            var netManager = (BaseMPManager)game.NetManager;
-            for(int written = 0; !stop && App.Director.PeekState() == game; App.Director.RunFrame())
+            bool desync = args[1] == "desync", resynced = false;
+            Console.WriteLine("PLAYER index " + game.LocalPlayerIndex);
+            for(int written = 0; !stop; App.Director.RunFrame())
             {
-                for(; written < netManager.NetworkInputTick; written++)
-                    Console.WriteLine($"PLAYER tick {written + 1} {game.Mode.GetType().Name} "
-                        + string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName).OrderBy(n => n)));
+                // A resync replaces the game with the one the host sent, whose input ticks count anew.
+                if(App.Director.PeekState() is GameRoot top && top != game && ((BaseMPManager)game.NetManager).IsEnded)
+                {
+                    (game, written, resynced) = (top, 0, true);
+                    Console.WriteLine("PLAYER resynced index " + game.LocalPlayerIndex);
+                }
+                if(App.Director.PeekState() != game)
+                    break;
+                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName).OrderBy(n => n));
+                for(; written < ((BaseMPManager)game.NetManager).NetworkInputTick; written++)
+                    Console.WriteLine($"PLAYER {(resynced ? "resynced " : "")}tick {written + 1} {game.Mode.GetType().Name} {ships}");
+                // This player loses a ship on its own machine only, so its game goes out of sync.
+                if(desync && written >= 20)
+                {
+                    game.Sim.Ships.Remove(game.Sim.Ships.First(), false, false);
+                    desync = false;
+                }
             }
             return 0;
         }
