@@ -177,8 +177,8 @@ internal static class Settings
 	#region Gameplay
 	public static bool AutoPauseOnLostFocus { get; set; }
 	/// <summary>
-	/// The clock scale that the game slows to when an enemy comes into view; 0 or less leaves the
-	/// clock alone.
+	/// The clock scale that the game slows to when an enemy comes into view; 0 or less pauses the
+	/// game instead (ObjectIndicator.ShowPing).
 	/// </summary>
 	public static float AutoSlowWhenEnemySpotted { get; set; }
 	public static bool PauseWhenHailedByEnemy { get; set; } = true;

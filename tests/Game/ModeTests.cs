@@ -38,7 +38,7 @@ namespace Tests.Game;
 /// offer the current modes; a Creative and a Career game, each made by its mode's own setup
 /// screen, go through the game's save and come back from its load; each single-player mode starts
 /// from the new-game dialog and its sim runs (Bounty buys fuel, Career jumps to another node and
-/// meets its encounter; a saved node comes back as it was left), each PvP mode's game is made by its setup panel, and the tutorials and the
+/// meets its encounter; jumping back, a saved node comes back as it was left), each PvP mode's game is made by its setup panel, and the tutorials and the
 /// controls tab open. The game is booted to the title screen first (rules, strings and textures
 /// loaded), as the setup screens need.
 /// </summary>
@@ -167,9 +167,33 @@ public class ModeTests
             RunFramesUntil(() => game.Sim.Ships.Any(IsStation), "the station");
             var station = game.Sim.Ships.Single(IsStation);
 
-            // Map, another node's fly-out, Plot Course; then the jump, once the drive is charged.
             var start = game.CurrentMapNode;
-            var dest = game.Map.Nodes.First(n => n != start);
+            JumpThroughTheButtons(game, game.Map.Nodes.First(n => n != start));
+
+            // Past the start node, the jump-in point holds a trigger: a raider turns up.
+            RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2 && s.IsEnemiesWith(ship)), "the encounter");
+            string file = Path.Combine(saves, "jumped.savedgame");
+            game.SaveAs(file);
+            Assert.Equal("CareerMode", GameRoot.GetHeaderInfo(file).Mode);
+
+            // The save comes back with the start node's sim kept: jumping back there meets its
+            // station as it was left, not one the node's generator makes again. Spotting the
+            // raider pauses the game (the player's default), and a paused drive doesn't charge;
+            // resumed, it charges with the raider near.
+            GameRoot loaded = GameRoot.Load(file, SPManager.Create);
+            App.Director.PopState(game);
+            App.Director.PushState(loaded);
+            RunFramesUntil(() => loaded.Sim.Paused, "the pause");
+            Click(loaded.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString key && key.Key == "Hud/PauseTip"));
+            JumpThroughTheButtons(loaded, loaded.Map.Nodes.Single(n => n.Location == start.Location));
+            Assert.Equal(station.UniqueID, loaded.Sim.Ships.Single(IsStation).UniqueID);
+            App.Director.PopState(loaded);
+        });
+
+        // Map, the node's fly-out, Plot Course; then the jump, once the drive is charged.
+        static void JumpThroughTheButtons(GameRoot game, Garvetix.GalaxyMap.MapNode dest)
+        {
+            var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
             Click(game.Gui.GlobalGui.ToggleMapButton);
             game.Gui.ShowMapNodeFlyOut(dest);
             App.Director.RunFrame();
@@ -179,23 +203,7 @@ public class ModeTests
             RunFramesUntil(() => game.Gui.FtlJumpGui.SelfActive && ship.Ftl.IsReadyToJump, "the charged drive");
             Click(jump);
             RunFramesUntil(() => game.CurrentMapNode == dest && game.Sim.Ships.Contains(ship), "the jump");
-
-            // Past the start node, the jump-in point holds a trigger: a raider turns up.
-            RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2 && s.IsEnemiesWith(ship)), "the encounter");
-            string file = Path.Combine(saves, "jumped.savedgame");
-            game.SaveAs(file);
-            Assert.Equal("CareerMode", GameRoot.GetHeaderInfo(file).Mode);
-
-            // The save comes back with the start node's sim kept: going back there meets its
-            // station as it was left, not one the node's generator makes again.
-            GameRoot loaded = GameRoot.Load(file, SPManager.Create);
-            App.Director.PopState(game);
-            App.Director.PushState(loaded);
-            var back = loaded.JumpToNode(loaded.Map.Nodes.Single(n => n.Location == start.Location), loaded.Sim.Ships.LocalPlayerSignificantShips.ToList());
-            RunFramesUntil(() => back.IsCompleted, "the jump back");
-            Assert.Equal(station.UniqueID, loaded.Sim.Ships.Single(IsStation).UniqueID);
-            App.Director.PopState(loaded);
-        });
+        }
 
         static bool IsStation(Garvetix.Ships.Ship ship) => ship.TryGetSpecialComponent<SpaceStation>(out _);
     }
