@@ -25,9 +25,9 @@ using Xunit;
 namespace Tests.Server
 {
     /// <summary>
-    /// Two game processes play one game, each the game booted by this test assembly started as a program (see
-    /// <see cref="Player"/>), with a player folder and a port of its own, playing through the game's buttons: one
-    /// hosts, the other joins (a wrong password first). They find each other on the LAN broadcast port, or through
+    /// Two or three game processes play one game, each the game booted by this test assembly started as a program
+    /// (see <see cref="Player"/>), with a player folder and a port of its own, playing through the game's buttons:
+    /// one hosts, the others join (a wrong password first). They find each other on the LAN broadcast port, or through
     /// the lobby server process. Each writes what it sees ("PLAYER ..." lines) for the test to compare.
     /// </summary>
     public class MultiplayerGameTests
@@ -41,13 +41,16 @@ namespace Tests.Server
         [Fact]
         public void LanGame_GoneOutOfSync_IsResyncedFromTheHostAndRunsOnInLockstep()
         {
-            using var host = new PlayerProcess("host", null);
+            using var host = new PlayerProcess("host3", null);
             host.WaitFor("hosting");
             // This player drops a ship on its machine alone: its next hash differs from the host's.
             using var peer = new PlayerProcess("desync", null);
+            // The third stays in sync, and is resynced with the others.
+            using var third = new PlayerProcess("join", null);
             var tick = host.WaitFor("resynced tick 30 ");
-            Assert.Equal(2, tick.Split(' ')[4].Split(',').Length);
+            Assert.Equal(3, tick.Split(' ')[4].Split(',').Length);
             Assert.Equal(tick, peer.WaitFor("resynced tick 30 "));
+            Assert.Equal(tick, third.WaitFor("resynced tick 30 "));
             // Each plays on as the player it was, not as the host whose game it got.
             Assert.NotEqual(host.WaitFor("index"), peer.WaitFor("index"));
             Assert.Equal("resynced " + peer.WaitFor("index"), peer.WaitFor("resynced index"));
@@ -136,9 +139,9 @@ namespace Tests.Server
 
     /// <summary>
     /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", "host",
-    /// "join" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
+    /// "host3", "join" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
     /// and plays through its buttons: the host opens the lobby, hosts an Elimination game with a password and starts
-    /// it once the other player is ready; the other joins the listed game (first with a wrong password), says hello
+    /// it once the other player ("host3": the two others) is ready; the other joins the listed game (first with a wrong password), says hello
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
     /// input tick its game passes (anew, as "resynced", once a resync replaced the game), until its standard input
     /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine.
@@ -165,7 +168,7 @@ namespace Tests.Server
             }
 
             GameRoot game;
-            if(args[1] == "host")
+            if(args[1].StartsWith("host"))
             {
                 Click(BootedGame.RunFramesUntilTop<LobbyScreen>(), "LobbyScreen/HostGame");
                 var setup = BootedGame.RunFramesUntilTop<GameSetupScreen>();
@@ -173,7 +176,8 @@ namespace Tests.Server
                 Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => "Elimination".Equals(i.UserData)))
                     .ListBox.Children.First(i => "Elimination".Equals(i.UserData)).IsSelected = true;
                 Console.WriteLine("PLAYER hosting");
-                BootedGame.RunFramesUntil(() => setup.Players.Count() == 2 && setup.ChatMessages.Count > 0, "the other player");
+                int players = args[1] == "host3" ? 3 : 2;
+                BootedGame.RunFramesUntil(() => setup.Players.Count() == players && setup.ChatMessages.Count >= players - 1, "the other players");
                 Console.WriteLine("PLAYER players " + setup.Players.Count());
                 Console.WriteLine("PLAYER chat " + setup.ChatMessages.Last().Text);
                 AddShip(setup);
@@ -190,7 +194,7 @@ namespace Tests.Server
                 BootedGame.Click(denial.Button);
                 Join("pw");
                 var setup = BootedGame.RunFramesUntilTop<GameSetupScreen>();
-                BootedGame.RunFramesUntil(() => setup.ModeConfigGui != null && setup.Players.Count() == 2, "the game's state");
+                BootedGame.RunFramesUntil(() => setup.ModeConfigGui != null && setup.Players.Count() >= 2, "the game's state");
                 Find<ChatBox>(setup, c => true).GetChainedWidgets(true).OfType<TextEditField>().Single().Text = "hello";
                 Click(setup, "Chat/Send");
                 Console.WriteLine("PLAYER own chat " + setup.ChatMessages.Last().Text);

@@ -10,9 +10,10 @@ namespace Halfling.Network.Rpc
     /// Calls methods on other messengers (remote procedure calls) through a channel. Every RPC is registered
     /// under a name on each side; a call sends one message: [RpcReceivers][the name, or its hash][the arguments,
     /// written by the serializer]. The receiving manager runs the handler if the receivers include it and the
-    /// RPC's accessibility allows the sender (<see cref="RpcTools.IsCallableBy"/>). Calls are not forwarded: a
-    /// call reaches the messengers the channel connects to directly. A call whose receivers include the caller
-    /// also runs at once, locally.
+    /// RPC's accessibility allows the sender (<see cref="RpcTools.IsCallableBy"/>). A call reaches the messengers
+    /// the channel connects to directly; a server whose clients reach each other through it only
+    /// (<see cref="PassesOnCalls"/>) passes a client's call on to the other clients it is meant for. A call whose
+    /// receivers include the caller also runs at once, locally.
     /// </summary>
     public partial class RpcManager
     {
@@ -26,6 +27,11 @@ namespace Halfling.Network.Rpc
             public RpcAccessibility Accessibility;
             public Action<BinaryReader, RpcInfo> Receive = null!;
         }
+
+        /// <summary>
+        /// The flag, among the receivers' custom flags, of a call the server passes on; the caller's ID follows.
+        /// </summary>
+        private const byte PassedOnFlag = 0b00010000;
 
         private readonly Dictionary<string, RegisteredRpc> _rpcsByName = new Dictionary<string, RegisteredRpc>();
         private readonly Dictionary<uint, RegisteredRpc> _rpcsByHash = new Dictionary<uint, RegisteredRpc>();
@@ -79,6 +85,13 @@ namespace Halfling.Network.Rpc
         public BinarySerializer? Serializer { get; set; }
 
         public bool IsServer { get; set; }
+
+        /// <summary>
+        /// True on a server whose clients connect to it only and call each other through it: it passes a client's
+        /// call on to the other clients the call is meant for, with the caller's ID, before running it itself.
+        /// False on a server that answers its clients' calls itself.
+        /// </summary>
+        public bool PassesOnCalls { get; set; }
 
         /// <summary>
         /// The messenger that owns the RPCs of this manager; null when the server does.
@@ -344,30 +357,57 @@ namespace Halfling.Network.Rpc
         private void OnMessageReceived(object? sender, MessageReceivedEventArgs e)
         {
             var reader = e.Message.Data.GetReader(true);
-            var receivers = new RpcReceivers(reader);
+            var receivers = new RpcReceivers(reader, out byte flags);
+            var senderID = (flags & PassedOnFlag) != 0 ? reader.ReadMessengerID() : e.Message.SenderID ?? MessengerID.Zero;
+            int callStart = (int)reader.BaseStream.Position;
             RegisteredRpc? rpc;
             if(AliasSize == AliasSize.None)
                 _rpcsByName.TryGetValue(reader.ReadString(), out rpc);
             else
                 _rpcsByHash.TryGetValue(reader.ReadUInt32(), out rpc);
 
-            // Calls of RPCs not registered here, or not meant for this messenger, are ignored.
-            var senderID = e.Message.SenderID ?? MessengerID.Zero;
-            if(rpc == null || Messenger == null || !IsReceiver(receivers, Messenger.UniqueID, senderID))
+            // Calls of RPCs not registered here, or that the caller may not make, are ignored.
+            if(rpc == null || Messenger == null || !RpcTools.IsCallableBy(senderID, rpc.Accessibility, this))
                 return;
-            if(!RpcTools.IsCallableBy(senderID, rpc.Accessibility, this))
-                return;
+            // Passed on first, so the call reaches the other clients ahead of what its handler sends them.
+            if(PassesOnCalls)
+                PassOn(e.Message.Data, callStart, receivers, senderID, rpc);
+            if(IsReceiver(receivers, Messenger.UniqueID, senderID))
+                rpc.Receive(reader, new RpcInfo(senderID, e.Message.Mode));
+        }
 
-            rpc.Receive(reader, new RpcInfo(senderID, e.Message.Mode));
+        /// <summary>
+        /// Sends a client's call (its bytes from <paramref name="callStart"/> on) to the other clients that
+        /// <paramref name="receivers"/> include.
+        /// </summary>
+        private void PassOn(MessageData call, int callStart, RpcReceivers receivers, MessengerID callerID, RegisteredRpc rpc)
+        {
+            var self = Messenger!.UniqueID;
+            Predicate<MessengerID> filter = id => id != callerID && id != self && IsReceiver(receivers, id, callerID, false, OwnerID == id);
+            using(var data = MessageData.Alloc(0))
+            {
+                var writer = data.GetWriter(true);
+                receivers.WriteTo(writer, PassedOnFlag);
+                writer.Write(callerID);
+                writer.Write(call.GetStream().GetBuffer(), callStart, call.Length - callStart);
+                Channel!.SendMessage(data, rpc.Mode, rpc.StreamIndex, filter);
+            }
         }
 
         /// <summary>
         /// Whether a call for <paramref name="receivers"/> runs on the messenger <paramref name="id"/>, which is
         /// the local one; <paramref name="callerID"/> is who made the call.
         /// </summary>
-        private bool IsReceiver(RpcReceivers receivers, MessengerID id, MessengerID? callerID = null)
+        private bool IsReceiver(RpcReceivers receivers, MessengerID id, MessengerID? callerID = null) =>
+            IsReceiver(receivers, id, callerID ?? id, IsServer, IsOwner);
+
+        /// <summary>
+        /// Whether a call for <paramref name="receivers"/> by <paramref name="caller"/> runs on the messenger
+        /// <paramref name="id"/>, which is the server or the owner as <paramref name="isServer"/> and
+        /// <paramref name="isOwner"/> say.
+        /// </summary>
+        private static bool IsReceiver(RpcReceivers receivers, MessengerID id, MessengerID caller, bool isServer, bool isOwner)
         {
-            var caller = callerID ?? id;
             bool other = id != caller;
             bool notExcepted = receivers.MessengerID != id;
             switch(receivers.Mode)
@@ -376,16 +416,16 @@ namespace Halfling.Network.Rpc
                 case RpcMode.AllExcept: return notExcepted;
                 case RpcMode.Others: return other;
                 case RpcMode.OthersExcept: return other && notExcepted;
-                case RpcMode.Server: return IsServer;
-                case RpcMode.Clients: return !IsServer;
-                case RpcMode.ClientsExcept: return !IsServer && notExcepted;
-                case RpcMode.OtherClients: return !IsServer && other;
-                case RpcMode.OtherClientsExcept: return !IsServer && other && notExcepted;
-                case RpcMode.Owner: return IsOwner;
-                case RpcMode.Slaves: return !IsOwner;
-                case RpcMode.SlavesExcept: return !IsOwner && notExcepted;
-                case RpcMode.OtherSlaves: return !IsOwner && other;
-                case RpcMode.OtherSlavesExcept: return !IsOwner && other && notExcepted;
+                case RpcMode.Server: return isServer;
+                case RpcMode.Clients: return !isServer;
+                case RpcMode.ClientsExcept: return !isServer && notExcepted;
+                case RpcMode.OtherClients: return !isServer && other;
+                case RpcMode.OtherClientsExcept: return !isServer && other && notExcepted;
+                case RpcMode.Owner: return isOwner;
+                case RpcMode.Slaves: return !isOwner;
+                case RpcMode.SlavesExcept: return !isOwner && notExcepted;
+                case RpcMode.OtherSlaves: return !isOwner && other;
+                case RpcMode.OtherSlavesExcept: return !isOwner && other && notExcepted;
                 case RpcMode.Self: return !other;
                 case RpcMode.Single: return receivers.MessengerID == id;
                 default: return false;

@@ -445,8 +445,10 @@ internal abstract class BaseMPManager : NetManager
 		_inputTickChannel.MessageReceived += OnInputTickReceived;
 		RpcReflector rpcReflector = new RpcReflector(GameApp.Messenger, _splitter.OpenChannel(2), _serializer, isHost);
 		rpcReflector.RegisterRpcsFor(this);
+		rpcReflector.Manager.PassesOnCalls = isHost;
 		RpcReflector rpcReflector2 = new RpcReflector(GameApp.Messenger, _splitter.OpenChannel(9), _serializer, isHost);
 		rpcReflector2.RegisterRpcsFor(Game.Mode);
+		rpcReflector2.Manager.PassesOnCalls = isHost;
 		// The local player has to be in the list; LocalPlayer, the chat setup and Update all look
 		// it up by key.
 		if (setupInfo.Players.All((MPNetworkPlayerSetupInfo p) => p.PlayerID != LocalPlayerID))
