@@ -21,9 +21,11 @@ using Garvetix.Modes.Pvp.Domination;
 using Garvetix.Modes.Pvp.Elimination;
 using Garvetix.Modes.Pvp.Pointmatch.Arena;
 using Garvetix.Multiplayer;
+using Garvetix.Ships;
 using Garvetix.Ships.Special;
 using Garvetix.Tutorials;
 using Halfling;
+using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Network;
 using Halfling.Network.Rpc;
@@ -84,11 +86,26 @@ public class ModeTests
             var creativeMode = Assert.IsType<CreativeGameModeManager>(creative.Mode);
             Assert.Equal(-1, creative.LocalPlayerIndex);
             creativeMode.FogOfWar = true;
+            // Two players' starter ships fight; a bullet in flight and a crewman floating in space
+            // go along in the save with the ships they belong to.
+            using var library = new ShipLibrary(ShipLibrary.BuiltIn);
+            var shipFile = library.Single(s => s.ShipName == "Starter").FilePath;
+            var ships = new[] { 0, 1 }.Select(player => new ShipFile(shipFile).LoadFullShip(player, initializeCrew: true)).ToArray();
+            ships[1].WorldCenter = new Vector2(20, 0);
+            foreach (var ship in ships)
+                creative.Sim.Ships.Add(ship);
+            App.Director.PushState(creative);
+            RunFramesUntil(() => creative.Sim.Bullets.Count > 0, "a bullet");
+            var floating = ships[0].Crew.OnShip[0].ConvertToSpaceCrew();
             string creativeFile = Path.Combine(saves, "creative.savedgame");
             creative.SaveAs(creativeFile);
             Assert.Equal("CreativeMode", GameRoot.GetHeaderInfo(creativeFile).Mode);
 
             GameRoot creativeLoaded = GameRoot.Load(creativeFile, SPManager.Create);
+            Assert.Equal(creative.Sim.Bullets.Select(b => b.SourceShip.UniqueID), creativeLoaded.Sim.Bullets.Select(b => b.SourceShip.UniqueID));
+            Assert.All(creativeLoaded.Sim.Bullets, b => Assert.Contains(b.SourceShip, creativeLoaded.Sim.Ships));
+            Assert.Equal(floating.Soul.UniqueID, Assert.Single(creativeLoaded.Sim.Crew.InSpace).Soul.UniqueID);
+            App.Director.PopState(creative);
             Assert.True(Assert.IsType<CreativeGameModeManager>(creativeLoaded.Mode).FogOfWar);
             Assert.Equal(creative.Map.Nodes.NodeCount, creativeLoaded.Map.Nodes.NodeCount);
             Assert.Equal(creative.CurrentMapNode.Location, creativeLoaded.CurrentMapNode.Location);
@@ -116,7 +133,7 @@ public class ModeTests
             File.WriteAllText(Path.Combine(saves, "bad.savedgame"), "not a game");
             Assert.Throws<IncompatibleSavedGameVersionException>(() => GameRoot.Load(Path.Combine(saves, "bad.savedgame"), SPManager.Create));
 
-            foreach (var game in new[] { creative, creativeLoaded, career, careerLoaded })
+            foreach (var game in new[] { creativeLoaded, career, careerLoaded })
                 game.Dispose();
         });
     }
@@ -187,6 +204,8 @@ public class ModeTests
             Click(loaded.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString key && key.Key == "Hud/PauseTip"));
             JumpThroughTheButtons(loaded, loaded.Map.Nodes.Single(n => n.Location == start.Location));
             Assert.Equal(station.UniqueID, loaded.Sim.Ships.Single(IsStation).UniqueID);
+            // The raider's Career records (its value, kept for the reputation) work as before.
+            Assert.All(loaded.Sim.Ships.SelectMany(s => s.SpecialComponents), c => Assert.True(c.IsActive));
             App.Director.PopState(loaded);
         });
 

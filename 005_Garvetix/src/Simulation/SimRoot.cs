@@ -356,7 +356,8 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	/// Reads a sim written by <see cref="IGenericSerializable.WriteTo"/>. The game and the map node
 	/// come from the serial operation (set by <see cref="GameRoot"/> and the sim archive); the
 	/// sim's mode part, what is still in stasis, and the stored ships and doodads are put back
-	/// with their own random state. The mode does not fill a loaded sim again.
+	/// with their own random state, then what lies or flies between them and the view. The mode
+	/// does not fill a loaded sim again.
 	/// </summary>
 	[GenericConstructor]
 	protected SimRoot(GenericSerialReader reader)
@@ -379,12 +380,19 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 			if (doodad != null)
 				Doodads.Add(doodad);
 		}
+		// After the ships they refer to; the nebulae before the nuggets hidden in them.
+		Nebulas.ReadFrom(reader.GetReaderAtPath("Nebulas"));
+		Nuggets.ReadFrom(reader.GetReaderAtPath("Nuggets"));
+		Crew.ReadFrom(reader.GetReaderAtPath("Crew"));
+		Bullets.ReadFrom(reader.GetReaderAtPath("Bullets"));
+		ResumableEffects.ReadFrom(reader.GetReaderAtPath("ResumableEffects"));
+		Camera.ReadFrom(reader.GetReaderAtPath("Camera"));
 	}
 
 	/// <summary>
 	/// Writes what a save keeps of the sim: its backdrop, clock kind and random state, its mode
-	/// part, its stasis spawners, and its ships and doodads. Bullets, effects and the view are not
-	/// kept.
+	/// part, its stasis spawners, its ships and doodads, its nebulae, the nuggets, the crew
+	/// floating in space, the bullets in flight, the effects still running, and the view.
 	/// </summary>
 	void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker? progressTracker, System.Reflection.MemberInfo? member)
 	{
@@ -396,6 +404,12 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		Stasis.WriteTo(writer.GetWriterAtPath("Stasis"));
 		writer.WriteToPath("Ships", Ships.AllShips.ToArray());
 		writer.WriteToPath("Doodads", Doodads.ToArray());
+		Nebulas.WriteTo(writer.GetWriterAtPath("Nebulas"));
+		Nuggets.WriteTo(writer.GetWriterAtPath("Nuggets"));
+		Crew.WriteTo(writer.GetWriterAtPath("Crew"));
+		Bullets.WriteTo(writer.GetWriterAtPath("Bullets"));
+		ResumableEffects.WriteTo(writer.GetWriterAtPath("ResumableEffects"));
+		Camera.WriteTo(writer.GetWriterAtPath("Camera"));
 	}
 	#endregion
 

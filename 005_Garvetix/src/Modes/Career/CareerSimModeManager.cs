@@ -1168,6 +1168,12 @@ namespace Garvetix.Modes.Career
 				Fame = fame;
 				MaxFame = maxFame;
 			}
+
+			[GenericConstructor]
+			private ShipFameInfo(GenericSerialReader reader)
+				: base(reader)
+			{
+			}
 		}
 
 		public void SetShipFameInfo(Ship ship, int fame, int maxFame)
@@ -1507,6 +1513,12 @@ namespace Garvetix.Modes.Career
 				PrevValue = GetReputationValue(ship);
 				Faction = fr.ID;
 				IsCivilian = ship.Metadata.PlayerIndex == fr.CivilianPlayerIndex;
+			}
+
+			[GenericConstructor]
+			private ShipValueInfo(GenericSerialReader reader)
+				: base(reader)
+			{
 			}
 
 			public static int GetReputationValue(Ship ship)
