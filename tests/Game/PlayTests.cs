@@ -9,6 +9,7 @@ using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Ships;
+using Garvetix.Ships.Commands;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
@@ -24,7 +25,8 @@ namespace Tests.Game;
 /// A running Creative game, made as a player makes it: title screen, New game, the Creative tab,
 /// Start; a ship made by the mode's New ship menu, on the data the game ships. The mouse on the
 /// sim view is a scripted one, which the game's inputs are bound to as a player's bindings are.
-/// The zoom is tried on a Career game, whose starter ship is crewed.
+/// The zoom is tried on a Career game, whose starter ship is crewed; the command card's orders on
+/// crewed ships placed from the ship library.
 /// </summary>
 [Collection("Gui")]
 public class PlayTests
@@ -141,6 +143,45 @@ public class PlayTests
         });
     }
 
+
+    [Fact]
+    public void Commands_FollowAFriendAndAttackAnEnemy_FromTheCommandCard()
+    {
+        // The shipped starter ship, placed from the ship library as player 2, then twice as
+        // player 1: the ship placed last is selected.
+        using var boot = BootedGame.Start();
+        var game = StartFromNewGameDialog("CreativeModeConfig/Name");
+        var mouse = new SimMouse(game, null);
+        Click(game.Gui.RootWidget, "CreativeMode/ShipLibrary");
+        game.Gui.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single().ListBox.Children.First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true;
+        ImageListItem starter = null;
+        RunFramesUntil(() => (starter = game.Gui.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().FirstOrDefault(i => i.UserData is SavedShip { ShipName: "Starter" })) != null, "the starter ship");
+        var playAs = game.Gui.RootWidget.GetChainedWidgets(true).OfType<Garvetix.Modes.Creative.Gui.PlayAsMenu>().Single();
+        var menu = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MenuCategory>().First(m => m.GetChainedWidgets(true).Contains(playAs));
+        foreach (var (player, x) in new[] { (1, 12f), (0, 0f), (0, 6f) })
+        {
+            Click(menu);
+            Click(playAs);
+            Click(playAs.GetChainedWidgets(true).OfType<MenuToggleItem>().ElementAt(player + 1));
+            Click(menu);
+            if (!starter.IsSelected)
+                Click(starter);
+            RunFramesUntil(() => ((Garvetix.Modes.Creative.SelectionStates.PlaceShipState)game.Gui.GetSelectionState(false)).ShipPrototype != null, "the ship's load");
+            mouse.DragWorld(new Vector2(x, 0), new Vector2(x, 0));
+        }
+        var ship = game.Sim.Ships.Single(s => s.IsSelected);
+        var friend = game.Sim.Ships.Single(s => s != ship && s.Metadata.PlayerIndex == 0);
+        var enemy = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == 1);
+
+        // Move on the friend follows it; Attack on the enemy attacks it.
+        Click(game.Gui.RootWidget, "Hud/MoveTip");
+        mouse.DragWorld(friend.WorldCenter, friend.WorldCenter);
+        Assert.Equal(friend, Assert.IsType<FollowCommand>(ship.Commands.CurDisplayedCommand).Target);
+        Click(game.Gui.RootWidget, "Hud/AttackTip");
+        mouse.DragWorld(enemy.WorldCenter, enemy.WorldCenter);
+        Assert.Equal(enemy, Assert.IsType<AttackCommand>(ship.Commands.CurDisplayedCommand).Target);
+    }
+
     /// <summary>
     /// Boots the game in a player folder of the test's own, starts a Creative game through the
     /// title screen and the setup screen, makes a ship with New ship, and runs
@@ -166,8 +207,8 @@ public class PlayTests
     }
 
     /// <summary>
-    /// The left mouse button over the sim view, at points of the ship's grid. The game's inputs
-    /// are bound anew to it, as they are when a player's bindings are read.
+    /// The left mouse button over the sim view, at points of the ship's grid or of the world. The
+    /// game's inputs are bound anew to it, as they are when a player's bindings are read.
     /// </summary>
     private sealed class SimMouse
     {
@@ -200,19 +241,23 @@ public class PlayTests
         }
 
         /// <summary>Presses at one ship point, moves to another and lets go there.</summary>
-        public void Drag(float x0, float y0, float x1, float y1)
+        public void Drag(float x0, float y0, float x1, float y1) =>
+            DragWorld(_ship.TransformPointToWorld(new Vector2(x0, y0)), _ship.TransformPointToWorld(new Vector2(x1, y1)));
+
+        /// <summary>Presses at one world point, moves to another and lets go there.</summary>
+        public void DragWorld(Vector2 from, Vector2 to)
         {
-            MoveTo(x0, y0);
+            MoveTo(from);
             _input.SetMouseDown(true);
             Frames(1);
-            MoveTo(x1, y1);
+            MoveTo(to);
             _input.SetMouseDown(false);
             Frames(2);
         }
 
-        private void MoveTo(float x, float y)
+        private void MoveTo(Vector2 world)
         {
-            var pixel = _game.Sim.Viewport.TransformScreenPointFromWorld(_ship.TransformPointToWorld(new Vector2(x, y)));
+            var pixel = _game.Sim.Viewport.TransformScreenPointFromWorld(world);
             _input.MoveMouse((int)pixel.X, (int)pixel.Y);
             Frames(1);
         }

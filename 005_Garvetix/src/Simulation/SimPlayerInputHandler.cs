@@ -321,15 +321,15 @@ internal class SimPlayerInputHandler
 	#region Commands and weapons
 	/// <summary>
 	/// What a command given at the mouse would act on: a point in space (empty space, or one of the
-	/// selected ships), an enemy ship of a selected ship that can execute commands, or nothing
-	/// (null).
+	/// selected ships), another ship while a selected ship can execute commands (an enemy to
+	/// attack, any ship to follow), or nothing (null).
 	/// </summary>
 	public CommandContext? GetCommandContext() => GetCommandContext(true, false, false, true);
 
 	/// <summary>
 	/// Like <see cref="GetCommandContext()"/>, with the kinds of context wanted: a nugget under
-	/// the mouse comes first, then a part of the ship under it, then that ship (an enemy of a
-	/// selected ship that can execute commands), then the point (over empty space or a selected
+	/// the mouse comes first, then a part of the ship under it, then that ship (while a selected
+	/// ship can execute commands), then the point (over empty space or a selected
 	/// ship). Null when none of the wanted kinds is there.
 	/// </summary>
 	public CommandContext? GetCommandContext(bool includePoint, bool includeParts, bool includeNuggets, bool includeShips)
@@ -342,7 +342,7 @@ internal class SimPlayerInputHandler
 			return new CommandContext.PartContext(part);
 		if (shipUnderCursor == null || SelectedShips.Contains(shipUnderCursor))
 			return includePoint ? new CommandContext.PointContext(Sim.WorldMouseLoc) : null;
-		if (includeShips && SelectedShips.Any(s => s.Commands.CanExecuteCommands && s.IsEnemiesWith(shipUnderCursor)))
+		if (includeShips && SelectedShips.Any(s => s.Commands.CanExecuteCommands))
 			return new CommandContext.ShipContext(shipUnderCursor);
 		return null;
 	}
