@@ -38,7 +38,7 @@ namespace Tests.Game;
 /// offer the current modes; a Creative and a Career game, each made by its mode's own setup
 /// screen, go through the game's save and come back from its load; each single-player mode starts
 /// from the new-game dialog and its sim runs (Bounty buys fuel, Career jumps to another node and
-/// meets its encounter; jumping back, a saved node comes back as it was left), each PvP mode's game is made by its setup panel, and the tutorials and the
+/// meets its encounter; jumping back, a saved node comes back as it was left), each PvP mode's game is made by its setup panel, and the codex, the tutorials and the
 /// controls tab open. The game is booted to the title screen first (rules, strings and textures
 /// loaded), as the setup screens need.
 /// </summary>
@@ -209,12 +209,18 @@ public class ModeTests
     }
 
     [Fact]
-    public void CreativeGame_StartedFromTheNewGameDialog_Runs_AndItsMenuOpensTheTutorials()
+    public void CreativeGame_StartedFromTheNewGameDialog_Runs_AndOpensTheCodexAndTheTutorials()
     {
         RunBooted(_ =>
         {
             GameRoot game = StartFromNewGameDialog("CreativeModeConfig/Name");
             RunSim(game);
+            // The codex lists its shipped page, which its button opens and shows.
+            var page = GameApp.Rules.Codex.CodexPages.Single();
+            Click(Find(game.Gui.CodexHudGui, ((KeyString)page.TabNameKey).Key));
+            var codex = Assert.IsType<Garvetix.Codex.TipsDialog>(App.Director.PeekState());
+            Assert.Contains(codex.RootWidget.GetChainedWidgets(true).OfType<Label>(), l => l.TextProvider == page.Entries.Single().TextKey);
+            App.Director.PopState(codex);
             Click(Find(game.Gui.RootWidget, "Hud/Menu"));
             var menu = Assert.IsType<GameMenu>(App.Director.PeekState());
             Click(Find(menu.RootWidget, "GameMenu/Tutorials"));
