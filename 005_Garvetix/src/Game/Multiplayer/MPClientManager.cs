@@ -105,6 +105,8 @@ internal class MPClientManager : BaseMPManager
                 _ourIntegrityHashQueue.Clear();
                 _theirIntegrityHashQueue.Clear();
                 
+                // This client found the desync; the hash before this one still matched.
+                ErrorReporter.OnOutOfSync(IsHost, true, ourHash.InputTick - 1, _enableDesyncDebugging);
                 _onOutOfSyncRpc.Invoke(new RpcReceivers());
             }
 

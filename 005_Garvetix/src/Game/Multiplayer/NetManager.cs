@@ -16,7 +16,7 @@ namespace Garvetix.Game.Multiplayer
 	{
 		public GameRoot Game { get; }
 		public SimRoot Sim => Game.Sim;
-		private readonly bool _enableDesyncDebugging;
+		protected readonly bool _enableDesyncDebugging;
 
 		public abstract Time NetworkTime { get; }
 		public abstract Time TimeSinceInputTick { get; }
