@@ -77,9 +77,11 @@ namespace Tests.Server
             Assert.Equal(peer.WaitFor("own chat").Substring(4), host.WaitFor("chat"));
             // Through the lobby server, the peer is at an address of the server's virtual LAN.
             Assert.Equal("relay " + (serverPort != null), host.WaitFor("relay"));
-            // Lockstep: both games pass the same input ticks, on the same mode and with the same ships, one each.
+            // Lockstep: both games pass the same input ticks, on the same mode and with the same ships, one each,
+            // the joiner's turned by its input.
             var tick = host.WaitFor("tick 30 ");
             Assert.Equal(2, tick.Split(' ')[3].Split(',').Length);
+            Assert.Contains(":Right", tick);
             Assert.Equal(tick, peer.WaitFor("tick 30 "));
         }
 
@@ -203,7 +205,7 @@ namespace Tests.Server
                 game = BootedGame.RunFramesUntilTop<GameRoot>();
             }
 
-            bool desync = args[1] == "desync", resynced = false;
+            bool desync = args[1] == "desync", resynced = false, turned = false;
             Console.WriteLine("PLAYER index " + game.LocalPlayerIndex);
             for(int written = 0; !stop; App.Director.RunFrame())
             {
@@ -215,9 +217,15 @@ namespace Tests.Server
                 }
                 if(App.Director.PeekState() != game)
                     break;
-                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName).OrderBy(n => n));
+                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName + ":" + s.Metadata.FlightDirection.Confirmed).OrderBy(n => n));
                 for(; written < ((BaseMPManager)game.NetManager).NetworkInputTick; written++)
                     Console.WriteLine($"PLAYER {(resynced ? "resynced " : "")}tick {written + 1} {game.Mode.GetType().Name} {ships}");
+                // A joiner's input naming its ship reaches every machine as that ship.
+                if(args[1] == "join" && written == 10 && !turned)
+                {
+                    game.NetManager.EnqueueInput(new Garvetix.Game.Multiplayer.MPInputs.MPSetFlightDirectionInput(game.Sim.Ships.First(s => s.Metadata.PlayerIndex == game.LocalPlayerIndex), ShipFlightDirection.Right));
+                    turned = true;
+                }
                 // This player loses a ship on its own machine only, so its game goes out of sync.
                 if(desync && written >= 20)
                 {

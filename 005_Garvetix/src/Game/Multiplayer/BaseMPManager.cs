@@ -437,6 +437,14 @@ internal abstract class BaseMPManager : NetManager
 		PartComponentByIDSerializer partComponentByIDSerializer = new PartComponentByIDSerializer();
 		_serializer.RegisterCustomSerializer(partComponentByIDSerializer);
 		_serializer.RegisterCustomDeserializer(partComponentByIDSerializer);
+		// The crew, doodads, nuggets, queued constructions and map nodes that inputs name go as
+		// references too.
+		foreach (object reference in new object[] { new SimObjectReferenceSerializer(game), new NuggetReferenceSerializer(game), new DoodadReferenceSerializer(game),
+			new CrewSoulReferenceSerializer(game), new QueuedConstructionReferenceSerializer(game), new MapNodeReferenceSerializer(game) })
+		{
+			_serializer.RegisterCustomSerializer(reference);
+			_serializer.RegisterCustomDeserializer(reference);
+		}
 		_splitter = new ChannelSplitter8(connections.Multicaster);
 		// Messages on channels that are not open are dropped rather than thrown, for example after
 		// the splitter closes.

@@ -15,7 +15,7 @@ namespace Garvetix.Game.Multiplayer
 	/// Writes a Part as a reference (ship ID, grid location, rules ID) rather than its full data,
 	/// and resolves it against the current sim when read.
 	/// </summary>
-	internal class PartByShipLocSerializer : IBinarySerializer
+	internal class PartByShipLocSerializer : IBinarySerializer, IBinaryDeserializer
 	{
 		private readonly GameRoot _game;
 

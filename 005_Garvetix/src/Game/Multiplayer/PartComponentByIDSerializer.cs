@@ -13,7 +13,7 @@ namespace Garvetix.Game.Multiplayer
 	/// Writes a component as a reference to its owning Part, through the registered Part
 	/// serializer, plus the component's rules ID.
 	/// </summary>
-	internal class PartComponentByIDSerializer : IBinarySerializer
+	internal class PartComponentByIDSerializer : IBinarySerializer, IBinaryDeserializer
 	{
 		public bool CanWrite(Type type)
 		{

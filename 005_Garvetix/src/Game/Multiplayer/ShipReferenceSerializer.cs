@@ -11,7 +11,7 @@ namespace Garvetix.Game.Multiplayer
     /// Serializes a ship as a one-byte presence flag followed, when present, by its unique ID, so
     /// both ends must already hold the same ship set.
     /// </summary>
-    internal class ShipReferenceSerializer : IBinarySerializer
+    internal class ShipReferenceSerializer : IBinarySerializer, IBinaryDeserializer
     {
         private readonly GameRoot _game;
 

@@ -12,7 +12,7 @@ namespace Garvetix.Game.Multiplayer
     /// Serializes the full ship content instead of a reference, for cases where the reader has no
     /// matching ship to look up.
     /// </summary>
-    internal class WholeShipSerializer : IBinarySerializer
+    internal class WholeShipSerializer : IBinarySerializer, IBinaryDeserializer
     {
         public bool CanWrite(Type type) =>
             type == typeof(Ship);
