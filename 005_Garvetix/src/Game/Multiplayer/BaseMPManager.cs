@@ -480,8 +480,10 @@ internal abstract class BaseMPManager : NetManager
 	public override void Update()
 	{
 		// While out of sync or after the splitter is closed, nothing is sent, and the banked real
-		// time is dropped so the clock does not jump forward on resume.
-		if (_isOutOfSync || !_splitter.IsOpen)
+		// time is dropped so the clock does not jump forward on resume. A client sends its first
+		// input tick once the host's first has come: a resynced host loads its game only after
+		// every client has, and a tick sent before would reach the host's old game.
+		if (_isOutOfSync || !_splitter.IsOpen || (!_isHost && _nextInputTickToSend == 1 && !_playerInfos[HostPlayerID].HasQueuedInputTick(1)))
 		{
 			_realDeltaTime = Time.Zero;
 			return;
@@ -827,6 +829,12 @@ internal abstract class BaseMPManager : NetManager
 		if (!ValidateSendingPlayer(e.Message.SenderID.Value, inputTick.PlayerID))
 		{
 			throw new Exception($"Player {e.Message.SenderID} is not allowed to send us input on behalf of player {inputTick.PlayerID}.");
+		}
+		// A game out of sync neither takes nor passes on input ticks: they belong to the game
+		// that the resynced one replaces.
+		if (_isOutOfSync)
+		{
+			return;
 		}
 		_playerInfos[inputTick.PlayerID].EnqueueInputTick(inputTick);
 		ForwardInputTick(inputTick, e.Message.SenderID.Value, _inputTickChannel);
