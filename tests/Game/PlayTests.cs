@@ -145,7 +145,7 @@ public class PlayTests
 
 
     [Fact]
-    public void Commands_FollowAFriendAndAttackAnEnemy_FromTheCommandCard()
+    public void Commands_FollowAFriendAttackAnEnemyAndMoveBehind_FromTheCommandCard()
     {
         // The shipped starter ship, placed from the ship library as player 2, then twice as
         // player 1: the ship placed last is selected.
@@ -180,6 +180,12 @@ public class PlayTests
         Click(game.Gui.RootWidget, "Hud/AttackTip");
         mouse.DragWorld(enemy.WorldCenter, enemy.WorldCenter);
         Assert.Equal(enemy, Assert.IsType<AttackCommand>(ship.Commands.CurDisplayedCommand).Target);
+
+        // Move to a point behind the ship and to its side: it turns, flies there and brakes.
+        var point = ship.WorldCenter + new Vector2(-30, 40);
+        Click(game.Gui.RootWidget, "Hud/MoveTip");
+        mouse.DragWorld(point, point);
+        RunFramesUntil(() => ship.WorldCenter.DistanceTo(point) < 0.5f && ((Vector2)ship.Physics.Body.LinearVelocity).Length < 0.1f, "the ship's arrival");
     }
 
     /// <summary>
