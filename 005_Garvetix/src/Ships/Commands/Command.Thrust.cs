@@ -29,6 +29,10 @@ abstract partial class Command
         var curVel = (Vector2)Ship.Physics.Body.LinearVelocity;
         var reachDist = Ship.Parts.BoundingRadius * 2 * shipRules.TargetReachedDistanceSizeRatio;
 
+        // Beyond twice the reach distance an order travels again (a player's move, made before
+        // its place was known, starts adjusting), unless it wants a rotation: a strafe keeps its
+        // facing all the way.
+        if(adjustingPosition && !thisRot.HasValue && thisLoc.DistanceSquaredTo(shipLoc) > (reachDist * 2).Squared()) adjustingPosition = adjustingRotation = false;
         if(!adjustingPosition && thisLoc.DistanceSquaredTo(shipLoc) <= reachDist.Squared()) adjustingPosition = true;
         if(adjustingPosition && !adjustingRotation && (curVel - matchVelocity).Length <= shipRules.AdjustRotationVelocity) adjustingRotation = true;
 
