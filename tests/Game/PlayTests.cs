@@ -49,7 +49,6 @@ public class PlayTests
             Click(game.Gui.RootWidget, "Hud/BuildTip");
             Assert.IsType<TwoButtonDialog>(App.Director.PeekState()).Option1Button.ClickController.Click();
             Frames(3);
-            Console.WriteLine($"DBG junk {ship.IsJunk} signif {ship.IsSignificant} radar {ship.IsWithinRadarOfLocalPlayer} scale {game.Sim.Camera.UniformScale} r {ship.WorldBoundingRadius} sight {ship.IsWithinSightOfLocalPlayer} zoomin {Garvetix.Input.Inputs.View.ZoomMin.IsDown} special {ship.SpecialShipIndicator} blips {Garvetix.Settings.ShowZoomedOutBlips} toolbox {game.Gui.ShipGui.HasOpenToolbox} selsel {ship.IsSelectedBySelectTool} sel {ship.IsSelected}");
             Assert.True(game.Gui.HasIndicatorFor(ship));
         });
     }
