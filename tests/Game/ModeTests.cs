@@ -81,6 +81,9 @@ public class ModeTests
     {
         RunBooted(saves =>
         {
+            // The Creative setup's closed map size list shows the chosen size.
+            var mapSize = new CreativeSPModeConfigGui().GetChainedWidgets(true).OfType<DropList>().Single();
+            Assert.Equal(mapSize.SelectedWidget.TextProvider.Text, mapSize.Text);
             // Creative: a fresh map with no player ship; a mode setting goes along in the save.
             GameRoot creative = new CreativeSPModeConfigGui().CreateGame();
             var creativeMode = Assert.IsType<CreativeGameModeManager>(creative.Mode);

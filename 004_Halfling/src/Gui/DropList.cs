@@ -141,9 +141,9 @@ namespace Halfling.Gui
         }
 
         /// <summary>
-        /// Subscribes to the selected widget's text so the caption follows later text changes. The
-        /// call with nulls refreshes the caption now. Widgets that provide no text leave the
-        /// caption alone.
+        /// Subscribes to the selected widget's text (a text provider's, or a button's such as a
+        /// ListItem's) so the caption follows later text changes. The call with nulls refreshes the
+        /// caption now. Widgets that provide no text leave the caption alone.
         /// </summary>
         private void OnWidgetSelected(object sender, WidgetEventArgs e)
         {   
@@ -151,6 +151,11 @@ namespace Halfling.Gui
             if(unknownWidget is ITextProvider textProv)
             {
                 textProv.TextChanged += OnSelectedWidgetTextChanged;
+                OnSelectedWidgetTextChanged(null, null);
+            }
+            else if(unknownWidget is Button button)
+            {
+                button.TextChanged += OnSelectedWidgetTextChanged;
                 OnSelectedWidgetTextChanged(null, null);
             }
             if (HideListWhenSelected)
@@ -182,6 +187,11 @@ namespace Halfling.Gui
                 textProv.TextChanged -= OnSelectedWidgetTextChanged;
                 OnSelectedWidgetTextChanged(null, null);
             }
+            else if (unknownWidget is Button button)
+            {
+                button.TextChanged -= OnSelectedWidgetTextChanged;
+                OnSelectedWidgetTextChanged(null, null);
+            }
         }
 
         private void OnSelectedWidgetTextChanged(object sender, ValueChangedEventArgs<string> e)
@@ -190,20 +200,26 @@ namespace Halfling.Gui
             {
                 if (ListBox.SelectionManager.SelectedCount > 0)
                 {
-                    // With one entry, the caption is bound to that widget's text provider. With
-                    // several, the texts are joined and the provider is cleared so the fixed Text
-                    // shows. For example, "Red", "" and "Blue" give "Red, Blue".
+                    // With one entry, the caption is bound to that widget's text provider, or
+                    // takes a button's text. With several, the texts are joined and the provider
+                    // is cleared so the fixed Text shows. For example, "Red", "" and "Blue" give
+                    // "Red, Blue".
                     if (ListBox.SelectionManager.SelectedCount == 1)
                     {
                         if(ListBox.SelectedWidget is ITextProvider textProv)
                             TextProvider = textProv;
+                        else if(ListBox.SelectedWidget is Button button)
+                        {
+                            TextProvider = null;
+                            Text = button.Text;
+                        }
                     }
                     else
                     {
                         var bob = new StringBuilder();
                         foreach (var child in ListBox.SelectionManager)
                         {
-                            var text = (child as ITextProvider)?.Text;
+                            var text = (child as ITextProvider)?.Text ?? (child as Button)?.Text;
                             if (!string.IsNullOrEmpty(text))
                             {
                                 if(bob.Length > 0)
