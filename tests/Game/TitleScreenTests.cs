@@ -77,16 +77,21 @@ public class TitleScreenTests : IDisposable
     public void Mods_ListsTheLocalMods_AndTheEnabledOnesOverrideAppliesAfterTheRestart()
     {
         var title = Boot();
-        foreach (var name in new[] { "A", "B" })
+        // C is broken: its ID has no dot.
+        foreach (var name in new[] { "A", "B", "C" })
         {
             Directory.CreateDirectory(Paths.UserModsFolder / name);
             File.WriteAllText(Paths.UserModsFolder / name / "mod.txt",
-                $"ID = \"test.{name}\"\nName = \"Test {name}\"\nCompatibleGameVersions = [\"0.15.18\"]\n"
+                $"ID = \"{(name == "C" ? "" : "test.")}{name}\"\nName = \"Test {name}\"\nCompatibleGameVersions = [\"0.15.18\"]\n"
                 + $"Actions [ {{ Action = \"Overrides\"; OverrideIn = \"Crew\"; Overrides {{ CostPerCrew = {(int)name[0]} }} }} ]\n");
         }
         try
         {
             Click(title, "TitleScreen/Mods");
+            // The broken mod's error shows over the dialog, which lists the good ones.
+            var error = Assert.IsType<ExceptionDialog>(App.Director.PeekState());
+            Assert.Contains("Mod ID 'C' must be in the form", error.ExceptionField.Text);
+            Click(error.Button);
             var dialog = Assert.IsType<ModsDialog>(App.Director.PeekState());
             Assert.Equal(2, dialog.RootWidget.GetChainedWidgets(true).OfType<ListItem>().Count(i => i.Text.StartsWith("Mod Off: Test ")));
             Click(dialog, "Mod Off: Test A");

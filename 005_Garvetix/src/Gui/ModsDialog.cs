@@ -220,10 +220,17 @@ namespace Garvetix.Gui
 			_descBox.ScrollBarController.ShowHorizontal = ScrollBarShowMode.Never;
 			_window.AddChild(_descBox);
 
-			PopulateModsList();
 			RefreshToggleButtons();
 
 			WidgetRules.AddDialogTweens(this, _window);
+		}
+
+		protected override void Pushed()
+		{
+			base.Pushed();
+
+			// The list is filled once the dialog is pushed, so the errors of broken mods show over it.
+			PopulateModsList();
 		}
 
 		public override void Input()
