@@ -247,10 +247,11 @@ internal static class Bootstrap
 		if (e != null)
 		{
 			App.Platform?.LogPlatformSpecificExceptionInfo(e);
-			// The game's metrics and error reporter decide for themselves whether to send it.
+			// The game's metrics and error reporter decide for themselves whether to send it; the
+			// metrics post is waited for (a while), or the process would end before it is made.
 			try
 			{
-				Metrics.OnException(e);
+				Metrics.OnException(e).Wait(TimeSpan.FromSeconds(10));
 			}
 			catch (Exception reportError)
 			{

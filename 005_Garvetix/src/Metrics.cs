@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Halfling.Logging;
 
 namespace Garvetix;
@@ -20,13 +21,18 @@ internal static class Metrics
 	/// </summary>
 	public static List<(byte[] FileContent, string AttachedFilename)> AttachFilesOnCrash => ErrorReporter.AttachFilesOnCrash;
 
-	public static void OnException(Exception e)
+	/// <summary>
+	/// Sends the exception's event and hands it to <see cref="ErrorReporter"/>. The returned task
+	/// ends once the event is posted (or not sent), for a crash to wait on before the process ends.
+	/// </summary>
+	public static Task OnException(Exception e)
 	{
 		if (e == null)
 			throw new ArgumentNullException(nameof(e));
 
-		Send("exception", ("type", e.GetType().FullName!));
+		var sent = Send("exception", ("type", e.GetType().FullName!));
 		ErrorReporter.OnException(e);
+		return sent;
 	}
 
 	public static void OnLoadShipError(string shipName, Exception e)
@@ -66,7 +72,7 @@ internal static class Metrics
 		Send("new_version_response", ("version", version), ("install", install));
 	}
 
-	private static async void Send(string eventName, params (string Name, object Value)[] properties)
+	private static async Task Send(string eventName, params (string Name, object Value)[] properties)
 	{
 		if (!Settings.EnableMetrics || GameApp.IsDeveloperMode)
 			return;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -197,19 +198,34 @@ public class TitleScreenTests : IDisposable
     }
 
     [Fact]
-    public void Crash_InTheMainLoop_IsHandedToTheReporter()
+    public void Crash_InTheMainLoop_SendsItsMetricsReportBeforeTheProcessEnds()
+    {
+        Serve("");
+        foreach (bool enableMetrics in new[] { false, true })
+        {
+            var start = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(TitleScreenTests).Assembly.Location, "crash", Settings.ServicesUrl, enableMetrics.ToString() } };
+            using var process = Process.Start(start);
+            Assert.True(process.WaitForExit(BootedGame.Timeout));
+            Assert.Equal(1, process.ExitCode);
+            // Metrics sends the exception on, if allowed (Steam is not running, so the error reporter sends none).
+            Assert.Equal(enableMetrics, _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")));
+        }
+    }
+
+    /// <summary>
+    /// The crash of <see cref="Crash_InTheMainLoop_SendsItsMetricsReportBeforeTheProcessEnds"/>, in this test assembly
+    /// started as a program (see <see cref="Tests.Server.Player"/>): the game's main runs, and once the title screen is
+    /// up an error is raised in its main loop, with the services at <paramref name="servicesUrl"/>.
+    /// </summary>
+    internal static int Crash(string servicesUrl, bool enableMetrics)
     {
         RunAppUntilTitle(_ =>
         {
-            Serve("");
-            Settings.EnableMetrics = true;
+            Settings.ServicesUrl = servicesUrl;
+            Settings.EnableMetrics = enableMetrics;
             throw new InvalidOperationException("Test crash");
         });
-        int exitCode = Environment.ExitCode;
-        Environment.ExitCode = 0;
-        Assert.Equal(1, exitCode);
-        // Metrics sends the exception on (Steam is not running, so the error reporter sends none).
-        Assert.True(SpinWait.SpinUntil(() => _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")), BootedGame.Timeout));
+        return Environment.ExitCode;
     }
 
     private TitleScreen Boot(params string[] args) => _game.Boot(args);

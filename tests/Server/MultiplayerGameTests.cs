@@ -146,12 +146,15 @@ namespace Tests.Server
     /// it once the other player ("host3": the two others) is ready; the other joins the listed game (first with a wrong password), says hello
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
     /// input tick its game passes (anew, as "resynced", once a resync replaced the game), until its standard input
-    /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine.
+    /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine. Started with "crash", the
+    /// assembly runs <see cref="TitleScreenTests.Crash"/> instead.
     /// </summary>
     internal static class Player
     {
         public static int Main(string[] args)
         {
+            if(args.Length == 3 && args[0] == "crash")
+                return TitleScreenTests.Crash(args[1], bool.Parse(args[2]));
             if(args.Length < 3 || args[0] != "player")
                 return 1;
             bool stop = false;
