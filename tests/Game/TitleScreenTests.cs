@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -77,16 +78,21 @@ public class TitleScreenTests : IDisposable
     public void Mods_ListsTheLocalMods_AndTheEnabledOnesOverrideAppliesAfterTheRestart()
     {
         var title = Boot();
-        foreach (var name in new[] { "A", "B" })
+        // C is broken: its ID has no dot.
+        foreach (var name in new[] { "A", "B", "C" })
         {
             Directory.CreateDirectory(Paths.UserModsFolder / name);
             File.WriteAllText(Paths.UserModsFolder / name / "mod.txt",
-                $"ID = \"test.{name}\"\nName = \"Test {name}\"\nCompatibleGameVersions = [\"0.15.18\"]\n"
+                $"ID = \"{(name == "C" ? "" : "test.")}{name}\"\nName = \"Test {name}\"\nCompatibleGameVersions = [\"0.15.18\"]\n"
                 + $"Actions [ {{ Action = \"Overrides\"; OverrideIn = \"Crew\"; Overrides {{ CostPerCrew = {(int)name[0]} }} }} ]\n");
         }
         try
         {
             Click(title, "TitleScreen/Mods");
+            // The broken mod's error shows over the dialog, which lists the good ones.
+            var error = Assert.IsType<ExceptionDialog>(App.Director.PeekState());
+            Assert.Contains("Mod ID 'C' must be in the form", error.ExceptionField.Text);
+            Click(error.Button);
             var dialog = Assert.IsType<ModsDialog>(App.Director.PeekState());
             Assert.Equal(2, dialog.RootWidget.GetChainedWidgets(true).OfType<ListItem>().Count(i => i.Text.StartsWith("Mod Off: Test ")));
             Click(dialog, "Mod Off: Test A");
@@ -192,19 +198,34 @@ public class TitleScreenTests : IDisposable
     }
 
     [Fact]
-    public void Crash_InTheMainLoop_IsHandedToTheReporter()
+    public void Crash_InTheMainLoop_SendsItsMetricsReportBeforeTheProcessEnds()
+    {
+        Serve("");
+        foreach (bool enableMetrics in new[] { false, true })
+        {
+            var start = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(TitleScreenTests).Assembly.Location, "crash", Settings.ServicesUrl, enableMetrics.ToString() } };
+            using var process = Process.Start(start);
+            Assert.True(process.WaitForExit(BootedGame.Timeout));
+            Assert.Equal(1, process.ExitCode);
+            // Metrics sends the exception on, if allowed (Steam is not running, so the error reporter sends none).
+            Assert.Equal(enableMetrics, _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")));
+        }
+    }
+
+    /// <summary>
+    /// The crash of <see cref="Crash_InTheMainLoop_SendsItsMetricsReportBeforeTheProcessEnds"/>, in this test assembly
+    /// started as a program (see <see cref="Tests.Server.Player"/>): the game's main runs, and once the title screen is
+    /// up an error is raised in its main loop, with the services at <paramref name="servicesUrl"/>.
+    /// </summary>
+    internal static int Crash(string servicesUrl, bool enableMetrics)
     {
         RunAppUntilTitle(_ =>
         {
-            Serve("");
-            Settings.EnableMetrics = true;
+            Settings.ServicesUrl = servicesUrl;
+            Settings.EnableMetrics = enableMetrics;
             throw new InvalidOperationException("Test crash");
         });
-        int exitCode = Environment.ExitCode;
-        Environment.ExitCode = 0;
-        Assert.Equal(1, exitCode);
-        // Metrics sends the exception on (Steam is not running, so the error reporter sends none).
-        Assert.True(SpinWait.SpinUntil(() => _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")), BootedGame.Timeout));
+        return Environment.ExitCode;
     }
 
     private TitleScreen Boot(params string[] args) => _game.Boot(args);
