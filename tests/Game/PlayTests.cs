@@ -59,15 +59,19 @@ public class PlayTests
         RunInNewCreativeGame((game, ship, mouse) =>
         {
             var toolbox = game.Gui.ShipGui.BuildToolbox;
-            mouse.PlaceHulls(3);
+            mouse.PlaceHulls(2);
+            mouse.Drag(0.5f, 1.5f, 0.5f, 1.5f);
             Assert.Equal(3, ship.BlueprintParts.Count);
 
-            // A drag over the first two parts selects them; their copy is pasted below them.
+            // A drag over the first two parts selects them; their copy, pasted away from the ship,
+            // is refused, and pasted at (0,2)-(1,2), touching the ship only at (0,1), is taken.
             Click(toolbox, "BuildBox/SelectTip");
             mouse.Drag(0.2f, 0.2f, 1.5f, 0.8f);
             Click(game.Gui.RootWidget, "BuildBox/CopyTip");
             Click(game.Gui.RootWidget, "BuildBox/PasteTip");
-            mouse.Drag(1f, 1.5f, 1f, 1.5f);
+            mouse.Drag(1f, 4.5f, 1f, 4.5f);
+            Assert.Equal(3, ship.BlueprintParts.Count);
+            mouse.Drag(1f, 2.5f, 1f, 2.5f);
             Assert.Equal(5, ship.BlueprintParts.Count);
 
             Click(toolbox, "BuildBox/Undo");

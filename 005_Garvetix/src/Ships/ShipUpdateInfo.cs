@@ -260,10 +260,11 @@ internal class ShipUpdateInfo : ReferenceCounted
 	/// also built (and the plan must stay valid); <paramref name="addRequiredDoors"/> plans a door to
 	/// each walled neighbour not yet reached, and <paramref name="hireCrew"/> hires the crew the part
 	/// holds. On failure nothing is recorded. <paramref name="noError"/> only quietens the failure
-	/// (a generator trying places).
+	/// (a generator trying places). Without <paramref name="testValidity"/> the caller tests the
+	/// plan once a group of parts is added (<see cref="TestValidity"/>).
 	/// </summary>
 	public bool TryAddBlueprintPart(PartRules rules, IntVector2 loc, int rot, bool performChecks, bool replaceExisting,
-		bool addRequiredDoors, bool hireCrew, out InvalidReasons reasons, bool noError = false)
+		bool addRequiredDoors, bool hireCrew, out InvalidReasons reasons, bool noError = false, bool testValidity = true)
 	{
 		if (rules == null) throw new ArgumentNullException(nameof(rules));
 		reasons = InvalidReasons.None;
@@ -302,7 +303,7 @@ internal class ShipUpdateInfo : ReferenceCounted
 		if (hireCrew && performChecks)
 			attempt.CrewToHireOrFire += rules.CrewCapacity;
 
-		if (performChecks && !attempt.TestValidity(out reasons))
+		if (performChecks && testValidity && !attempt.TestValidity(out reasons))
 			return false;
 
 		Clear();

@@ -529,11 +529,17 @@ namespace Garvetix.Game.SelectionStates
 			bool autoDoors = Settings.BuildAutoDoors != noAutoDoors;
 			foreach (PartInfo pi in _parts.Keys)
 			{
-				if (!_sui.TryAddBlueprintPart(pi.Rules, pi.Location, pi.Rotation, performChecks, allowOverwrite, autoDoors, Settings.AutoHireCrew, out InvalidReasons reasons))
+				if (!_sui.TryAddBlueprintPart(pi.Rules, pi.Location, pi.Rotation, performChecks, allowOverwrite, autoDoors, Settings.AutoHireCrew, out InvalidReasons reasons, testValidity: false))
 				{
 					_valid = false;
 					_invalidReasons |= reasons;
 				}
+			}
+			// The group is judged as a whole: a part may touch the ship only through another of it.
+			if (performChecks && !_sui.TestValidity(out InvalidReasons groupReasons))
+			{
+				_valid = false;
+				_invalidReasons |= groupReasons;
 			}
 			foreach (DoorInfo di in _doors)
 			{
