@@ -155,23 +155,7 @@ public class PlayTests
         using var boot = BootedGame.Start();
         var game = StartFromNewGameDialog("CreativeModeConfig/Name");
         var mouse = new SimMouse(game, null);
-        Click(game.Gui.RootWidget, "CreativeMode/ShipLibrary");
-        game.Gui.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single().ListBox.Children.First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true;
-        ImageListItem starter = null;
-        RunFramesUntil(() => (starter = game.Gui.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().FirstOrDefault(i => i.UserData is SavedShip { ShipName: "Starter" })) != null, "the starter ship");
-        var playAs = game.Gui.RootWidget.GetChainedWidgets(true).OfType<Garvetix.Modes.Creative.Gui.PlayAsMenu>().Single();
-        var menu = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MenuCategory>().First(m => m.GetChainedWidgets(true).Contains(playAs));
-        foreach (var (player, x) in new[] { (1, 12f), (0, 0f), (0, 6f) })
-        {
-            Click(menu);
-            Click(playAs);
-            Click(playAs.GetChainedWidgets(true).OfType<MenuToggleItem>().ElementAt(player + 1));
-            Click(menu);
-            if (!starter.IsSelected)
-                Click(starter);
-            RunFramesUntil(() => ((Garvetix.Modes.Creative.SelectionStates.PlaceShipState)game.Gui.GetSelectionState(false)).ShipPrototype != null, "the ship's load");
-            mouse.DragWorld(new Vector2(x, 0), new Vector2(x, 0));
-        }
+        PlaceStarterShips(game, mouse, (1, 12f), (0, 0f), (0, 6f));
         var ship = game.Sim.Ships.Single(s => s.IsSelected);
         var friend = game.Sim.Ships.Single(s => s != ship && s.Metadata.PlayerIndex == 0);
         var enemy = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == 1);
@@ -189,6 +173,48 @@ public class PlayTests
         Click(game.Gui.RootWidget, "Hud/MoveTip");
         mouse.DragWorld(point, point);
         RunFramesUntil(() => ship.WorldCenter.DistanceTo(point) < 0.5f && ((Vector2)ship.Physics.Body.LinearVelocity).Length < 0.1f, "the ship's arrival");
+    }
+
+    [Fact]
+    public void Ships_SelectedByAClickAndByADraggedBox()
+    {
+        // Two starter ships of the player, no tool in hand: the one placed last is selected. A
+        // click on the other selects it alone; a box dragged over both selects both.
+        using var boot = BootedGame.Start();
+        var game = StartFromNewGameDialog("CreativeModeConfig/Name");
+        var mouse = new SimMouse(game, null);
+        PlaceStarterShips(game, mouse, (0, 0f), (0, 12f));
+        var second = game.Sim.Ships.Single(s => s.IsSelected);
+        var first = game.Sim.Ships.Single(s => s != second);
+        mouse.DragWorld(first.WorldCenter, first.WorldCenter);
+        Assert.Equal(new[] { first }, game.Sim.PlayerInput.SelectedShips);
+        mouse.DragWorld(first.WorldCenter - new Vector2(1, 1), second.WorldCenter + new Vector2(1, 1));
+        Assert.Equal(2, game.Sim.PlayerInput.SelectedShips.Count);
+    }
+
+    /// <summary>
+    /// The shipped starter ship, placed from the Creative ship library for each player at each
+    /// world x (on the x axis), the player chosen in the Play as menu.
+    /// </summary>
+    private static void PlaceStarterShips(GameRoot game, SimMouse mouse, params (int Player, float X)[] places)
+    {
+        Click(game.Gui.RootWidget, "CreativeMode/ShipLibrary");
+        game.Gui.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single().ListBox.Children.First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true;
+        ImageListItem starter = null;
+        RunFramesUntil(() => (starter = game.Gui.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().FirstOrDefault(i => i.UserData is SavedShip { ShipName: "Starter" })) != null, "the starter ship");
+        var playAs = game.Gui.RootWidget.GetChainedWidgets(true).OfType<Garvetix.Modes.Creative.Gui.PlayAsMenu>().Single();
+        var menu = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MenuCategory>().First(m => m.GetChainedWidgets(true).Contains(playAs));
+        foreach (var (player, x) in places)
+        {
+            Click(menu);
+            Click(playAs);
+            Click(playAs.GetChainedWidgets(true).OfType<MenuToggleItem>().ElementAt(player + 1));
+            Click(menu);
+            if (!starter.IsSelected)
+                Click(starter);
+            RunFramesUntil(() => ((Garvetix.Modes.Creative.SelectionStates.PlaceShipState)game.Gui.GetSelectionState(false)).ShipPrototype != null, "the ship's load");
+            mouse.DragWorld(new Vector2(x, 0), new Vector2(x, 0));
+        }
     }
 
     /// <summary>

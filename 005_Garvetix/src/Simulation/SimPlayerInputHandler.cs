@@ -86,12 +86,118 @@ internal class SimPlayerInputHandler
 	/// </summary>
 	public bool IsPlayerControlEnabled =>
 		Game != null && Game.Gui.GetSelectionState() == null && !Game.Gui.ShipGui.HasOpenToolbox;
+
+	// The selection rectangle in the camera's frame (see WorldSelectionRect), and whether the
+	// Selection press that started it was seen here.
+	RotRect? _frSelectionRect;
+	bool _pressedToSelect;
 	#endregion
 
 	#region Constructors
 	public SimPlayerInputHandler(SimRoot sim)
 	{
 		Sim = sim ?? throw new ArgumentNullException(nameof(sim));
+	}
+	#endregion
+
+	#region Input
+	/// <summary>
+	/// The player's selecting with the mouse, from the sim's input: only while the player controls
+	/// the sim directly (a tool or toolbox holding the input comes first).
+	/// </summary>
+	public void HandleInput()
+	{
+		GetPlayerInputState(out _, out bool appendMode, out _, out bool focusMode);
+		if (IsPlayerControlEnabled)
+			InputSelectShipsAndParts(appendMode, focusMode);
+		else
+		{
+			_pressedToSelect = false;
+			_frSelectionRect = null;
+		}
+		WorldSelectionRect = _frSelectionRect is RotRect fr ? Sim.Camera.ViewController.TransformFrameShapeToWorld(fr.Regularize()) : null;
+	}
+
+	/// <summary>
+	/// While Selection is held the rectangle follows the mouse; on its release a click (a rectangle
+	/// too small to matter) or a box selects the ships in it, or the parts in it of the single
+	/// selected ship when only that ship is there. Append adds to the selection; in focus mode the
+	/// camera focuses on them instead.
+	/// </summary>
+	void InputSelectShipsAndParts(bool appendMode, bool focusMode)
+	{
+		var viewController = Sim.Camera.ViewController;
+		if (_frSelectionRect is RotRect rect && Inputs.Game.Selection && !Inputs.Game.Selection.WasPressed)
+		{
+			rect.Rotation = viewController.FRRotation;
+			Vector2 rightBottom = viewController.FRMouseLoc.RotateAround(rect.Location, -rect.Rotation);
+			rect.Right = rightBottom.X;
+			rect.Bottom = rightBottom.Y;
+			_frSelectionRect = rect;
+			return;
+		}
+
+		// A release only counts after a press this handler saw, not after one the GUI took.
+		if (Inputs.Game.Selection.WasReleased && _frSelectionRect != null && _pressedToSelect)
+		{
+			_pressedToSelect = false;
+			using var foundShips = TempList<Ship>.Alloc();
+			GetShipsInSelectionRect(foundShips, focusMode);
+			var ship = GetSingleSelectedShip(allowSelectedParts: true);
+			if (focusMode)
+			{
+				// Already focused on the one ship found: its parts in the rectangle instead.
+				if (foundShips.Count == 1 && viewController.IsFocusedOnShipOrParts(foundShips[0], true))
+				{
+					using var parts = TempList<Part>.Alloc();
+					GetPartsInSelectionRect(foundShips[0], parts);
+					if (parts.Count > 0)
+						viewController.FocusOn(parts, appendMode, true);
+				}
+				else if (foundShips.Count > 0)
+					viewController.FocusOn(foundShips, appendMode, true);
+			}
+			// The single selected ship alone in the rectangle: its parts are selected instead.
+			else if (ship != null && foundShips.Count == 1 && foundShips[0] == ship)
+			{
+				using var foundParts = TempList<Part>.Alloc();
+				GetPartsInSelectionRect(ship, foundParts);
+				// A double click on one part takes its likes too (a triple one of any rotation).
+				if (foundParts.Count == 1 && Inputs.Game.SelectSameTypedParts.WasReleased)
+					foundParts.AddRange(ship.Parts.GetPartsMatchingSelection(foundParts[0], Inputs.Game.SelectSameTypedPartsIgnoreRotation.WasReleased, false));
+				if (!appendMode)
+					SelectedParts.Clear();
+				SelectedParts.UnionWith(foundParts);
+				if (foundParts.Count > 0)
+					App.Audio.Play(Sim.Rules.SimGui.PartSelectSound, AudioGroups.Interface);
+			}
+			else if ((Settings.AllowShipDeselection && SelectedParts.Count == 0) || foundShips.Count > 0)
+			{
+				if (!appendMode)
+					SelectedShips.Clear();
+				// Selecting ships drops the part selection, even in append mode.
+				SelectedParts.Clear();
+				foreach (var found in foundShips)
+				{
+					if (!SelectedShips.Contains(found))
+						SelectedShips.Add(found);
+				}
+				if (foundShips.Count > 0)
+				{
+					App.Audio.Play(Sim.Rules.SimGui.ShipSelectSound, AudioGroups.Interface);
+					// A release during this ship click must not widen a later part click.
+					Inputs.Game.SelectSameTypedParts.ResetPresses();
+					Inputs.Game.SelectSameTypedPartsIgnoreRotation.ResetPresses();
+				}
+			}
+			else if (!appendMode)
+				SelectedParts.Clear();
+		}
+		else if (Inputs.Game.Selection.WasPressed)
+			_pressedToSelect = true;
+
+		// A rectangle of no size at the mouse, for the next frame, unless the GUI took the input.
+		_frSelectionRect = Game!.Gui.Reacted ? null : new RotRect(viewController.FRMouseLoc, Vector2.Zero, viewController.FRRotation);
 	}
 	#endregion
 

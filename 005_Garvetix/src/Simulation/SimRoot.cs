@@ -488,6 +488,7 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		Viewport.Input();
 		// Again, as the input may have moved the camera.
 		WorldMouseLoc = Viewport.TransformScreenPointToWorld(App.Mouse.Location);
+		PlayerInput.HandleInput();
 		if (!allowWorldInput)
 			Inputs.WorldMouseInputEnabled = true;
 	}
