@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Garvetix.Game;
+using Garvetix.Input;
 using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.Collections;
@@ -735,6 +736,19 @@ namespace Garvetix.GalaxyMap
 
 			List<MapNode> nodes = new List<MapNode>(this);
 			writer.WriteToPath("Nodes", nodes);
+		}
+
+		/// <summary>
+		/// Keeps the node under the cursor while the world has the mouse; a click on it, with no map
+		/// tool in hand, opens the node.
+		/// </summary>
+		protected override void Input(Vector2 worldMouseLoc, SceneViewport viewport, SceneRoot root)
+		{
+			_nodeUnderCursor = Inputs.WorldMouseInputEnabled ? GetNodeUnderCursor() : null;
+			if (_nodeUnderCursor != null && Inputs.General.UIClick.WasReleased && Game.Gui.GetSelectionState() == null)
+			{
+				OnNodeClicked(_nodeUnderCursor);
+			}
 		}
 
 		#region Event Handling

@@ -1691,6 +1691,7 @@ namespace Garvetix.Game
 			{
 				// 100% map
 				Map.Input(!Gui.Reacted);
+				Mode.InputMap();
 			}
 			else
 			{
