@@ -4,12 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Garvetix;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
 using Garvetix.Gui.SettingsConfig;
+using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Modes;
 using Garvetix.Modes.Bounty;
@@ -30,6 +32,7 @@ using Halfling.Gui;
 using Halfling.Network;
 using Halfling.Network.Rpc;
 using Halfling.Platforms;
+using Tests.Engine.Gui;
 using Xunit;
 using static Tests.Game.BootedGame;
 
@@ -185,7 +188,7 @@ public class ModeTests
             var station = game.Sim.Ships.Single(IsStation);
 
             var start = game.CurrentMapNode;
-            JumpThroughTheButtons(game, game.Map.Nodes.First(n => n != start));
+            JumpThroughTheButtons(game, start.Connections.First());
 
             // Past the start node, the jump-in point holds a trigger: a raider turns up.
             RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2 && s.IsEnemiesWith(ship)), "the encounter");
@@ -209,14 +212,19 @@ public class ModeTests
             App.Director.PopState(loaded);
         });
 
-        // Map, the node's fly-out, Plot Course; then the jump, once the drive is charged.
+        // Map, a mouse click on the node, its fly-out's Plot Course; then the jump, once the drive
+        // is charged.
         static void JumpThroughTheButtons(GameRoot game, Garvetix.GalaxyMap.MapNode dest)
         {
             var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
             Click(game.Gui.GlobalGui.ToggleMapButton);
-            game.Gui.ShowMapNodeFlyOut(dest);
-            App.Director.RunFrame();
-            Click(Find(game.Gui.RootWidget, "GalaxyMap/PlotCourse"));
+            RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
+            var mouse = BindMouse();
+            MouseClick(mouse, game.Map.Viewport.TransformScreenPointFromWorld(dest.Location));
+            var flyOut = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MapNodeFlyOut>().Single(f => f.Node == dest);
+            var plot = game.Gui.TransformToPixels(Find(flyOut, "GalaxyMap/PlotCourse").ScreenRect);
+            Assert.True(plot.Width > 0 && plot.Height > 0 && new Rect(0, 0, 1280, 720).Contains(plot), $"Plot Course at {plot}");
+            MouseClick(mouse, plot.Center);
             var jump = game.Gui.FtlJumpGui.GetChainedWidgets(true).OfType<Button>()
                 .Single(b => b.ToolTips.TextProvider is KeyString key && key.Key == "Hud/FtlDoJumpTip");
             RunFramesUntil(() => game.Gui.FtlJumpGui.SelfActive && ship.Ftl.IsReadyToJump, "the charged drive");
@@ -225,6 +233,35 @@ public class ModeTests
         }
 
         static bool IsStation(Garvetix.Ships.Ship ship) => ship.TryGetSpecialComponent<SpaceStation>(out _);
+
+        // The engine's mouse, scripted, which the widgets and the game's inputs are bound to anew.
+        static ScriptedInput BindMouse()
+        {
+            var mouse = new ScriptedInput();
+            App.Input = mouse;
+            Widget.GlobalDefaultInteractionButton = App.Mouse.LeftButton;
+            foreach (var type in typeof(Inputs).GetNestedTypes())
+                foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
+                    if (field.GetValue(null) is CustomInput input)
+                    {
+                        var primary = input.Primary;
+                        input.Primary = null;
+                        input.Primary = primary;
+                    }
+            return mouse;
+        }
+
+        // The left button pressed and released at a point of the 1280 x 720 window.
+        static void MouseClick(ScriptedInput mouse, Vector2 pixel)
+        {
+            Assert.True(new Rect(0, 0, 1280, 720).Contains(pixel), $"{pixel} lies out of the window");
+            mouse.MoveMouse((int)pixel.X, (int)pixel.Y);
+            Frames(1);
+            mouse.SetMouseDown(true);
+            Frames(1);
+            mouse.SetMouseDown(false);
+            Frames(2);
+        }
     }
 
     [Fact]

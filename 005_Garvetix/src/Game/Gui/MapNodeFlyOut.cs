@@ -57,7 +57,7 @@ namespace Garvetix.Game.Gui
 
 			if (node == game.CurrentMapNode || game.Mode.AllowFreeMapNodeSwitch(node))
 			{
-				var viewBtn = new Button { DockMode = DockMode.Top, TextProvider = Strings.KeyString("GalaxyMap/ViewSector") };
+				var viewBtn = new Button { DockMode = DockMode.Top, Height = 40f, TextProvider = Strings.KeyString("GalaxyMap/ViewSector") };
 				viewBtn.Clicked += OnViewSectorClicked;
 				DockedChildren.Add(viewBtn);
 			}
@@ -65,14 +65,14 @@ namespace Garvetix.Game.Gui
 			{
 				var fuelCostPerShip = new Dictionary<Ship, int>();
 				int total = game.Sim.GetTotalFtlJumpFuelCost(node, false, false, fuelCostPerShip);
-				var plotBtn = new Button { DockMode = DockMode.Top, TextProvider = Strings.KeyString("GalaxyMap/PlotCourse") };
+				var plotBtn = new Button { DockMode = DockMode.Top, Height = 40f, TextProvider = Strings.KeyString("GalaxyMap/PlotCourse") };
 				plotBtn.ToolTips.Text = GetFuelCostBreakdown(fuelCostPerShip, total);
 				plotBtn.Clicked += OnPlotCourseClicked;
 				DockedChildren.Add(plotBtn);
 			}
 			if (game.DestinationMapNode.Displayed == node)
 			{
-				var cancelBtn = new Button { DockMode = DockMode.Top, TextProvider = Strings.KeyString("GalaxyMap/CancelJump") };
+				var cancelBtn = new Button { DockMode = DockMode.Top, Height = 40f, TextProvider = Strings.KeyString("GalaxyMap/CancelJump") };
 				cancelBtn.Clicked += OnCancelCourseClicked;
 				DockedChildren.Add(cancelBtn);
 			}
