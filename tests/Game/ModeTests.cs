@@ -228,6 +228,21 @@ public class ModeTests
     }
 
     [Fact]
+    public void CareerGame_ShipFlownFarFromTheStation_PlaysOnWithTheStationInStasis()
+    {
+        RunBooted(_ =>
+        {
+            GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+            Func<Garvetix.Ships.Ship, bool> isStation = s => s.TryGetSpecialComponent(out SpaceStation _);
+            RunFramesUntil(() => game.Sim.Ships.Any(isStation), "the station");
+            game.Sim.Ships.LocalPlayerSignificantShips.Single().WorldCenter += new Vector2(5000, 0);
+            RunFramesUntil(() => !game.Sim.Ships.Any(isStation), "the station's stasis");
+            RunSim(game);
+            App.Director.PopState(game);
+        });
+    }
+
+    [Fact]
     public void CreativeGame_StartedFromTheNewGameDialog_Runs_AndOpensTheCodexAndTheTutorials()
     {
         RunBooted(_ =>

@@ -238,6 +238,10 @@ namespace Halfling.Scene2D
 
         void IFixedUpdateableSceneObject.FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
         {
+            // The root walks a copy of its list, so a component taken out earlier in the same
+            // pass is still handed the step; it is no longer the root's to update.
+            if (!_inFixedUpdateables)
+                return;
             BeforeFixedUpdate?.Invoke(this, new FixedUpdateEventArgs(fixedUpdater, root));
             FixedUpdate(fixedUpdater, root);
             AfterFixedUpdate?.Invoke(this, new FixedUpdateEventArgs(fixedUpdater, root));
