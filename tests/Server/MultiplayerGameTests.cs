@@ -57,6 +57,22 @@ namespace Tests.Server
         }
 
         [Fact]
+        public void LanCareerGame_EachPlayerCommandsItsOwnShipOnly_InLockstep()
+        {
+            using var host = new PlayerProcess("host-career", null);
+            host.WaitFor("hosting");
+            using var peer = new PlayerProcess("join-career", null);
+            // Each plays as its own ship's player, and turns every ship (the host left, the joiner right): only
+            // its own turns, alike on both machines.
+            string hostIndex = host.WaitFor("index ").Substring(6), peerIndex = peer.WaitFor("index ").Substring(6);
+            Assert.NotEqual(hostIndex, peerIndex);
+            var tick = host.WaitFor("tick 30 ");
+            Assert.Contains($"@{hostIndex}:Left", tick);
+            Assert.Contains($"@{peerIndex}:Right", tick);
+            Assert.Equal(tick, peer.WaitFor("tick 30 "));
+        }
+
+        [Fact]
         public void OnlineGame_IsListedByTheLobbyServerJoinedThroughItsRelayStartedAndRunInLockstep()
         {
             using var server = new LobbyServerTests.ServerProcess("--password", "lobbypw");
@@ -141,8 +157,8 @@ namespace Tests.Server
 
     /// <summary>
     /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", "host",
-    /// "host3", "join" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
-    /// and plays through its buttons: the host opens the lobby, hosts an Elimination game with a password and starts
+    /// "host3", "host-career", "join", "join-career" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
+    /// and plays through its buttons: the host opens the lobby, hosts an Elimination (or Career) game with a password and starts
     /// it once the other player ("host3": the two others) is ready; the other joins the listed game (first with a wrong password), says hello
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
     /// input tick its game passes (anew, as "resynced", once a resync replaced the game), until its standard input
@@ -170,13 +186,15 @@ namespace Tests.Server
             }
 
             GameRoot game;
+            bool career = args[1].EndsWith("career");
             if(args[1].StartsWith("host"))
             {
                 Click(BootedGame.RunFramesUntilTop<LobbyScreen>(), "LobbyScreen/HostGame");
                 var setup = BootedGame.RunFramesUntilTop<GameSetupScreen>();
                 Find<TextEditField>(setup, f => f.FieldStyle == TextEditField.Style.SingleLinePassword).Text = "pw";
-                Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => "Elimination".Equals(i.UserData)))
-                    .ListBox.Children.First(i => "Elimination".Equals(i.UserData)).IsSelected = true;
+                string mode = career ? "Career" : "Elimination";
+                Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => mode.Equals(i.UserData)))
+                    .ListBox.Children.First(i => mode.Equals(i.UserData)).IsSelected = true;
                 Console.WriteLine("PLAYER hosting");
                 int players = args[1] == "host3" ? 3 : 2;
                 BootedGame.RunFramesUntil(() => setup.Players.Count() == players && setup.ChatMessages.Count >= players - 1, "the other players");
@@ -217,13 +235,15 @@ namespace Tests.Server
                 }
                 if(App.Director.PeekState() != game)
                     break;
-                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName + ":" + s.Metadata.FlightDirection.Confirmed).OrderBy(n => n));
+                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName + "@" + s.Metadata.PlayerIndex + ":" + s.Metadata.FlightDirection.Confirmed).OrderBy(n => n));
                 for(; written < ((BaseMPManager)game.NetManager).NetworkInputTick; written++)
                     Console.WriteLine($"PLAYER {(resynced ? "resynced " : "")}tick {written + 1} {game.Mode.GetType().Name} {ships}");
-                // A joiner's input naming its ship reaches every machine as that ship.
-                if(args[1] == "join" && written == 10 && !turned)
+                // A joiner's input naming its ship reaches every machine as that ship. In a Career game each player
+                // names every ship, the host to turn left, the joiner right.
+                if((args[1] == "join" || career) && written == 10 && !turned)
                 {
-                    game.NetManager.EnqueueInput(new Garvetix.Game.Multiplayer.MPInputs.MPSetFlightDirectionInput(game.Sim.Ships.First(s => s.Metadata.PlayerIndex == game.LocalPlayerIndex), ShipFlightDirection.Right));
+                    foreach(var ship in game.Sim.Ships.Where(s => career || s.Metadata.PlayerIndex == game.LocalPlayerIndex))
+                        game.NetManager.EnqueueInput(new Garvetix.Game.Multiplayer.MPInputs.MPSetFlightDirectionInput(ship, args[1] == "host-career" ? ShipFlightDirection.Left : ShipFlightDirection.Right));
                     turned = true;
                 }
                 // This player loses a ship on its own machine only, so its game goes out of sync.

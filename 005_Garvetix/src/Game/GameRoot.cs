@@ -399,6 +399,10 @@ namespace Garvetix.Game
 		{
 			// The game mode must exist first: it builds the map, start node and sim used below.
 			Mode = gameMode?.Invoke(this) ?? new GameModeManager(this, null);
+			// The local player plays as the index the mode gives them, by default their place in
+			// the players list.
+			if (Mode.Init?.MPPlayers is { } players)
+				LocalPlayerIndex = Mode.GetMPPlayerIndex(NetManager.LocalPlayerID, players.FindIndex(p => p.PlayerID == NetManager.LocalPlayerID));
 
 			SwitchGalaxyMap(Mode.InitGalaxyMap(out MapNode mapNode), false);
 			CurrentMapNode = mapNode;

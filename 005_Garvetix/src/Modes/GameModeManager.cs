@@ -221,7 +221,11 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 
 	public virtual int GetMPPlayerIndex(MessengerID playerID, int defaultPlayerIndex)
 	{
-		return defaultPlayerIndex;
+		// A player plays as the index the mode's hooks give for the player's init.
+		MPPlayerInit playerInit = Init?.MPPlayers?.Find(p => p.PlayerID == playerID);
+		return playerInit != null && playerInit.IsObserver
+			? GetInitObserverPlayerIndex(playerInit, defaultPlayerIndex)
+			: GetInitHumanPlayerIndex(playerInit, defaultPlayerIndex);
 	}
 
 	public virtual void OnSwitchingSimulation()
