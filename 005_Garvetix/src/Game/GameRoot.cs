@@ -399,10 +399,9 @@ namespace Garvetix.Game
 		{
 			// The game mode must exist first: it builds the map, start node and sim used below.
 			Mode = gameMode?.Invoke(this) ?? new GameModeManager(this, null);
-			// The local player plays as the index the mode gives them, by default their place in
-			// the players list.
-			if (Mode.Init?.MPPlayers is { } players)
-				LocalPlayerIndex = Mode.GetMPPlayerIndex(NetManager.LocalPlayerID, players.FindIndex(p => p.PlayerID == NetManager.LocalPlayerID));
+			// The local player plays as the index the mode's hooks give them, by default the one
+			// the mode has set so far.
+			LocalPlayerIndex = Mode.GetMPPlayerIndex(NetManager.LocalPlayerID, LocalPlayerIndex);
 
 			SwitchGalaxyMap(Mode.InitGalaxyMap(out MapNode mapNode), false);
 			CurrentMapNode = mapNode;
