@@ -7,11 +7,15 @@ using System.Threading;
 using Garvetix;
 using Garvetix.Game;
 using Garvetix.Gui;
+using Garvetix.Input;
 using Garvetix.Localization;
 using Halfling;
 using Halfling.Application;
 using Halfling.Events;
+using Halfling.Geometry;
 using Halfling.Gui;
+using Halfling.Gui.Components;
+using Tests.Engine.Gui;
 using Xunit;
 
 namespace Tests.Game;
@@ -50,8 +54,31 @@ internal sealed class BootedGame : IDisposable
     {
         ForgetEarlierBootsLanguageSubscribers();
         GameApp = Bootstrap.Start(args);
+        UseScriptedInput();
         SynchronizationContext.SetSynchronizationContext(App.Director.SynchronizationContext);
         return RunFramesUntilTop<TitleScreen>();
+    }
+
+    /// <summary>The mouse and keyboard of the game booted last, which the tests drive.</summary>
+    public static ScriptedInput Input { get; private set; }
+
+    /// <summary>
+    /// Makes a scripted input the game's: the widgets' mouse button and the game's inputs are
+    /// bound anew to it, as they are when a player's bindings are read.
+    /// </summary>
+    public static ScriptedInput UseScriptedInput()
+    {
+        App.Input = Input = new ScriptedInput();
+        Widget.GlobalDefaultInteractionButton = App.Mouse.LeftButton;
+        foreach (var type in typeof(Inputs).GetNestedTypes())
+            foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
+                if (field.GetValue(null) is CustomInput input)
+                {
+                    var primary = input.Primary;
+                    input.Primary = null;
+                    input.Primary = primary;
+                }
+        return Input;
     }
 
     public void Shutdown()
@@ -135,13 +162,57 @@ internal sealed class BootedGame : IDisposable
     public static Button Find<TRoot>(GuiRoot<TRoot> root, string label) where TRoot : Widget => Find(root.RootWidget, label);
 
     /// <summary>
-    /// Clicks <paramref name="button"/>, then runs the two frames that carry its handler's awaits
-    /// on (a widget that was hidden stops drawing a frame later).
+    /// Clicks <paramref name="button"/> as a player does, once a frame has shown it: the mouse moved
+    /// to its centre, inside the window, and the left button pressed and released there, each a
+    /// frame; it fails unless the click reaches the button. Then it runs the two frames that carry
+    /// its handler's awaits on (a widget that was hidden stops drawing a frame later).
     /// </summary>
     public static void Click(Button button)
     {
-        button.ClickController.Click();
+        // The player sees the button once a frame has laid it out.
+        Frames(1);
+        var rect = button.ScreenRect;
+        var root = button.Root;
+        Assert.True(rect.Width > 0 && rect.Height > 0, $"{Name(button)} has no area: {rect}.");
+        Assert.NotNull(root);
+        var centre = rect.Center * root.UIScale;
+        Assert.True(centre.X >= 0 && centre.Y >= 0 && centre.X < App.Window.Size.X && centre.Y < App.Window.Size.Y,
+            $"{Name(button)} lies out of the {App.Window.Size.X}x{App.Window.Size.Y} window: {rect}.");
+        bool clicked = false;
+        EventHandler<EventArgs> onClicked = (_, _) => clicked = true;
+        button.ClickController.Clicked += onClicked;
+        try
+        {
+            Input.MoveMouse((int)centre.X, (int)centre.Y);
+            Frames(1);
+            Input.SetMouseDown(true);
+            Frames(1);
+            Input.SetMouseDown(false);
+            Frames(1);
+        }
+        finally
+        {
+            button.ClickController.Clicked -= onClicked;
+        }
+        Assert.True(clicked, $"The click at {rect.Center} did not reach {Name(button)}; {Outside(button, rect.Center)}.");
         Frames(2);
+    }
+
+    private static string Name(Widget widget) => $"{widget.GetType().Name} \"{(widget as Button)?.Text}\" {widget.ScreenRect}";
+
+    /// <summary>The first parent of <paramref name="widget"/> not holding <paramref name="point"/>, or what lies over it there.</summary>
+    private static string Outside(Widget widget, Vector2 point)
+    {
+        static Widget ParentOf(Widget w) => w.Parent as Widget ?? (w.Parent as WidgetComponent)?.Widget;
+        var rootWidget = widget;
+        for (var parent = ParentOf(widget); parent != null; parent = ParentOf(parent))
+        {
+            if (!parent.ScreenRect.Contains(point))
+                return "it lies outside its parent " + Name(parent);
+            rootWidget = parent;
+        }
+        var top = rootWidget.GetWidgetsUnderPoint(point, true, true).LastOrDefault();
+        return "the widget there is " + (top == null ? "none" : Name(top));
     }
 
     public static void Click(Widget root, string label) => Click(Find(root, label));

@@ -1,12 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Garvetix;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Gui;
-using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
@@ -24,7 +22,7 @@ namespace Tests.Game;
 /// <summary>
 /// A running Creative game, made as a player makes it: title screen, New game, the Creative tab,
 /// Start; a ship made by the mode's New ship menu, on the data the game ships. The mouse on the
-/// sim view is a scripted one, which the game's inputs are bound to as a player's bindings are.
+/// sim view is the booted game's scripted one, as its clicks are.
 /// The zoom is tried on a Career game, whose starter ship is crewed; the command card's orders on
 /// crewed ships placed from the ship library.
 /// </summary>
@@ -47,8 +45,7 @@ public class PlayTests
             mouse.PlaceHulls(1);
             Assert.Equal((1, 0), (ship.BlueprintParts.Count, ship.Parts.Count));
             Click(game.Gui.RootWidget, "Hud/BuildTip");
-            Assert.IsType<TwoButtonDialog>(App.Director.PeekState()).Option1Button.ClickController.Click();
-            Frames(3);
+            Click(Assert.IsType<TwoButtonDialog>(App.Director.PeekState()).Option1Button);
             Assert.True(game.Gui.HasIndicatorFor(ship));
         });
     }
@@ -113,11 +110,9 @@ public class PlayTests
         using var boot = BootedGame.Start();
         var game = StartFromNewGameDialog("CareerModeConfig/Name");
         var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
-        // The keyboard is the mouse's scripted input, which the game's bindings now read.
-        new SimMouse(game, ship);
         Frames(2);
         Assert.False(game.Gui.HasIndicatorFor(ship));
-        var keys = (ScriptedInput)App.Input;
+        var keys = BootedGame.Input;
         keys.SetDown(InputButtonID.Control, true);
         keys.SetDown(InputButtonID.Minus, true);
         Frames(3);
@@ -154,7 +149,6 @@ public class PlayTests
         Click(game.Gui.RootWidget, "CreativeMode/ShipLibrary");
         game.Gui.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single().ListBox.Children.First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true;
         ImageListItem starter = null;
-        RunFramesUntil(() => (starter = game.Gui.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().FirstOrDefault(i => i.UserData is SavedShip { ShipName: "Starter" })) != null, "the starter ship");
         var playAs = game.Gui.RootWidget.GetChainedWidgets(true).OfType<Garvetix.Modes.Creative.Gui.PlayAsMenu>().Single();
         var menu = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MenuCategory>().First(m => m.GetChainedWidgets(true).Contains(playAs));
         foreach (var (player, x) in new[] { (1, 12f), (0, 0f), (0, 6f) })
@@ -163,6 +157,7 @@ public class PlayTests
             Click(playAs);
             Click(playAs.GetChainedWidgets(true).OfType<MenuToggleItem>().ElementAt(player + 1));
             Click(menu);
+            RunFramesUntil(() => (starter = game.Gui.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>().FirstOrDefault(i => i.IsActive && i.UserData is SavedShip { ShipName: "Starter" })) != null, "the starter ship");
             if (!starter.IsSelected)
                 Click(starter);
             RunFramesUntil(() => ((Garvetix.Modes.Creative.SelectionStates.PlaceShipState)game.Gui.GetSelectionState(false)).ShipPrototype != null, "the ship's load");
@@ -172,7 +167,9 @@ public class PlayTests
         var friend = game.Sim.Ships.Single(s => s != ship && s.Metadata.PlayerIndex == 0);
         var enemy = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == 1);
 
-        // Move on the friend follows it; Attack on the enemy attacks it.
+        // Move on the friend follows it; Attack on the enemy attacks it. The command card shows
+        // them once the player's settings show the advanced commands.
+        Settings.ShowAdvancedCommands = true;
         Click(game.Gui.RootWidget, "Hud/MoveTip");
         mouse.DragWorld(friend.WorldCenter, friend.WorldCenter);
         Assert.Equal(friend, Assert.IsType<FollowCommand>(ship.Commands.CurDisplayedCommand).Target);
@@ -185,6 +182,7 @@ public class PlayTests
         Click(game.Gui.RootWidget, "Hud/MoveTip");
         mouse.DragWorld(point, point);
         RunFramesUntil(() => ship.WorldCenter.DistanceTo(point) < 0.5f && ((Vector2)ship.Physics.Body.LinearVelocity).Length < 0.1f, "the ship's arrival");
+        Settings.ShowAdvancedCommands = false;
     }
 
     /// <summary>
@@ -207,17 +205,15 @@ public class PlayTests
 
     private static void ClickFirst<T>(Widget root, Func<T, bool> match) where T : Button
     {
-        root.GetChainedWidgets(true).OfType<T>().First(match).ClickController.Click();
-        Frames(2);
+        Click(root.GetChainedWidgets(true).OfType<T>().First(match));
     }
 
     /// <summary>
-    /// The left mouse button over the sim view, at points of the ship's grid or of the world. The
-    /// game's inputs are bound anew to it, as they are when a player's bindings are read.
+    /// The left mouse button over the sim view, at points of the ship's grid or of the world.
     /// </summary>
-    private sealed class SimMouse
+    internal sealed class SimMouse
     {
-        private readonly ScriptedInput _input = new();
+        private readonly ScriptedInput _input = BootedGame.Input;
         private readonly GameRoot _game;
         private readonly Ship _ship;
 
@@ -225,15 +221,6 @@ public class PlayTests
         {
             _game = game;
             _ship = ship;
-            App.Input = _input;
-            foreach (var type in typeof(Inputs).GetNestedTypes())
-                foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
-                    if (field.GetValue(null) is CustomInput input)
-                    {
-                        var primary = input.Primary;
-                        input.Primary = null;
-                        input.Primary = primary;
-                    }
         }
 
         /// <summary>Places hulls (the first part) in a row from the ship's origin, one click each.</summary>

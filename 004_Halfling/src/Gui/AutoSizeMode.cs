@@ -62,7 +62,6 @@ public enum AutoSizeMode {
     Resize = Enable,
     MinAndPadding = Enable,
     GrowToFit = Enable,
-    FillContainer = Enable,
     ContentOrMinSizeFit = Enable,
     AutoGrow = Enable,
     AutoExpand = Enable,
@@ -78,6 +77,7 @@ public enum AutoSizeMode {
     ParentOnly = Enable,
     Interval = Disable,
     Set = Disable,
+    FillContainer = Disable,
     Never = Disable,
     Constant = Disable,
 }

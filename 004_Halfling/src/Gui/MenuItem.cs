@@ -20,6 +20,7 @@ public class MenuItem : Button {
                 p_default = new MenuItem(null);
                 p_default.CopySettingsFrom(Button.Default);
                 p_default.Height = 26;
+                p_default.AutoSize.AutoWidthMode = AutoSizeMode.CalculateOnly;
                 p_default.IconSprite.SelfActive = false;
                 p_default.IconSprite.ScaleMode = SpriteScaleMode.Fit;
                 foreach (WidgetTextRenderer renderer in new[] { p_default.StateNormalTextRenderer, p_default.StateHighlightedTextRenderer, p_default.StatePressedTextRenderer, p_default.StateDisabledTextRenderer }) {

@@ -94,6 +94,7 @@ public class MenuToggleItem : ToggleButton {
         var item = new MenuToggleItem((MenuToggleItem?)null);
         item.CopySettingsFrom(ToggleButton.GetDefault(style));
         item.Height = 26;
+        item.AutoSize.AutoWidthMode = AutoSizeMode.CalculateOnly;
         return item;
     }
 }

@@ -57,7 +57,7 @@ public class TreeItem<TSelf> : LayoutBox<TSelf>, ISelectableWidget
         Header = new LayoutBox { DockMode = DockMode.Top, Height = 24, NineSlice = { Flags = NineSliceFlags.None } };
         ShowToggle = new ToggleButton(ToggleButton.Style.CheckBox) { DockMode = DockMode.Left, Width = 20 };
         Header.DockedChildren.Add(ShowToggle);
-        Item = new ListItem { AnchorRect = AnchorPresets.Fill };
+        Item = new ListItem { AnchorRect = AnchorPresets.Fill, Height = 0 };
         Header.AddChild(Item);
         DockedChildren.Add(Header);
 

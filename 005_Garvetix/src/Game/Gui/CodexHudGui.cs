@@ -80,7 +80,7 @@ namespace Garvetix.Game.Gui
 				NineSlice = { Flags = NineSliceFlags.None },
 				Height = 28,
 				AutoSize = { AutoWidthMode = AutoSizeMode.Enable },
-				Children = { LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom },
+				Children = { LayoutAlgorithm = LayoutAlgorithms.StretchLeftToRight },
 			};
 
 			var openBtn = new Button

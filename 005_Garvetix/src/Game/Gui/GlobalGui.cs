@@ -42,6 +42,7 @@ namespace Garvetix.Game.Gui
 			GlobalButtons = new LayoutBox();
 			GlobalButtons.DockMode = DockMode.Left;
 			GlobalButtons.AutoSize.AutoHeightMode = AutoSizeMode.Dynamic;
+			GlobalButtons.AutoSize.AutoWidthMode = AutoSizeMode.Dynamic;
 			GlobalButtons.NineSlice.Flags = NineSliceFlags.None;
 			GlobalButtons.Children.WidgetPadding = new Vector2(10f, 10f);
 			GlobalButtons.Children.LayoutAlgorithm = LayoutAlgorithms.TileBottomRightHorizontal;

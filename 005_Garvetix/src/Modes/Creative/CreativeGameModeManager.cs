@@ -393,6 +393,7 @@ namespace Garvetix.Modes.Creative
 			var newShipCategory = new Halfling.Gui.MenuCategory()
 			{
 				TextProvider = Localization.Strings.KeyString("CreativeMode/NewShip"),
+				AutoSize = { AutoWidthMode = Halfling.Gui.AutoSizeMode.Grow },
 				StateNormalNineSlice = { Flags = Halfling.Gui.NineSliceFlags.All },
 				StateHighlightedNineSlice = { Flags = Halfling.Gui.NineSliceFlags.All },
 				StatePressedNineSlice = { Flags = Halfling.Gui.NineSliceFlags.All },

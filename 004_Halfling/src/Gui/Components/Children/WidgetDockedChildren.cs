@@ -241,15 +241,28 @@ public partial class WidgetDockedChildren<TChild> : WidgetChildren<TChild>, IRec
 
     /// <summary>
     /// The remainder adds nothing here beyond RemainderPadding. Only the room the docked children
-    /// used and the paddings count.
+    /// used and the paddings count; a left or right child, which spans the height the top and
+    /// bottom ones docked before it leave, wants the height its contents want there.
     /// </summary>
     protected override Vector2 CalculateDesiredSizes() {
+        float height = _usedHeight, topAndBottom = 0;
+        foreach (var child in this) {
+            if (!child.SelfActive || child.IgnoreInLayout) {
+                continue;
+            }
+            if (child.DockMode is DockMode.Top or DockMode.Bottom) {
+                topAndBottom += child.LocalRect.Height + WidgetPadding.Y;
+            }
+            else if (child.DockMode is DockMode.Left or DockMode.Right && child.AutoSize.DesiredSizeProvider is not null) {
+                height = MathF.Max(height, topAndBottom + child.AutoSize.DesiredSizeProvider.DesiredScreenHeight);
+            }
+        }
         return new(
             _usedWidth
                 + ClipPadding.Left + ClipPadding.Right
                 + BorderPadding.Left + BorderPadding.Right
                 + RemainderPadding.Left + RemainderPadding.Right,
-            _usedHeight
+            height
                 + ClipPadding.Top + ClipPadding.Bottom
                 + BorderPadding.Top + BorderPadding.Bottom
                 + RemainderPadding.Top + RemainderPadding.Bottom
