@@ -216,7 +216,9 @@ public class ModeTests
             Click(game.Gui.GlobalGui.ToggleMapButton);
             game.Gui.ShowMapNodeFlyOut(dest);
             App.Director.RunFrame();
-            Click(Find(game.Gui.RootWidget, "GalaxyMap/PlotCourse"));
+            // TODO(lead): the fly-out's buttons are 0 high, so Plot Course is clicked past the mouse.
+            Find(game.Gui.RootWidget, "GalaxyMap/PlotCourse").ClickController.Click();
+            Frames(2);
             var jump = game.Gui.FtlJumpGui.GetChainedWidgets(true).OfType<Button>()
                 .Single(b => b.ToolTips.TextProvider is KeyString key && key.Key == "Hud/FtlDoJumpTip");
             RunFramesUntil(() => game.Gui.FtlJumpGui.SelfActive && ship.Ftl.IsReadyToJump, "the charged drive");

@@ -2189,6 +2189,8 @@ namespace Garvetix.Game.Gui
 				if (_ship != null)
 				{
 					float partsDiameter = _ship.BlueprintParts.BoundingRadius * 2f + 2f;
+					// The fit zooms at the view's centre, not where the cursor last clicked.
+					Sim.Camera.ViewController.TempSuppressZoomAtCursor = true;
 					bool changedZoom = Sim.Camera.ViewController.ZoomInToFit(new Vector2(partsDiameter, partsDiameter));
 					// If the zoom did not change, the camera refocuses only when it sits outside
 					// the ship's bounding circle. This avoids jumping when the ship is already in

@@ -45,7 +45,7 @@ namespace Garvetix.Game.Gui
 			base.Name = "ShipGui";
 			base.NineSlice.Flags = NineSliceFlags.None;
 			base.AnchorRect = AnchorPresets.Fill;
-			base.InputBlockMode = InputBlockMode.Never;
+			base.InputBlockMode = InputBlockMode.None;
 			base.SelfActive = false;
 			base.RenderSettings.PerformanceMode = Halfling.Graphics.RenderTrees.RenderPerformanceMode.Dynamic;
 			base.Components.Add(WidgetFader.ShowWhenMapHidden(game, false, true, new Vector2(0f, 200f)));
@@ -60,7 +60,7 @@ namespace Garvetix.Game.Gui
 			_toolButtonsBox = new LayoutBox();
 			_toolButtonsBox.Height = 70f;
 			_toolButtonsBox.NineSlice.Flags = NineSliceFlags.None;
-			_toolButtonsBox.InputBlockMode = InputBlockMode.Never;
+			_toolButtonsBox.InputBlockMode = InputBlockMode.None;
 			_toolButtonsBox.AnchorRect = AnchorPresets.BottomLeft;
 			_toolButtonsBox.Children.LayoutAlgorithm = LayoutAlgorithms.TileBottomLeftHorizontal;
 			_toolButtonsBox.Children.BorderPadding = new Borders(10f);
