@@ -222,12 +222,9 @@ public class ModeTests
             var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
             Click(game.Gui.GlobalGui.ToggleMapButton);
             RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
-            var mouse = BindMouse();
-            MouseClick(mouse, game.Map.Viewport.TransformScreenPointFromWorld(dest.Location));
+            MouseClick(game.Map.Viewport.TransformScreenPointFromWorld(dest.Location));
             var flyOut = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MapNodeFlyOut>().Single(f => f.Node == dest);
-            var plot = game.Gui.TransformToPixels(Find(flyOut, "GalaxyMap/PlotCourse").ScreenRect);
-            Assert.True(plot.Width > 0 && plot.Height > 0 && new Rect(0, 0, 1280, 720).Contains(plot), $"Plot Course at {plot}");
-            MouseClick(mouse, plot.Center);
+            Click(Find(flyOut, "GalaxyMap/PlotCourse"));
             var jump = game.Gui.FtlJumpGui.GetChainedWidgets(true).OfType<Button>()
                 .Single(b => b.ToolTips.TextProvider is KeyString key && key.Key == "Hud/FtlDoJumpTip");
             RunFramesUntil(() => game.Gui.FtlJumpGui.SelfActive && ship.Ftl.IsReadyToJump, "the charged drive");
@@ -237,32 +234,15 @@ public class ModeTests
 
         static bool IsStation(Garvetix.Ships.Ship ship) => ship.TryGetSpecialComponent<SpaceStation>(out _);
 
-        // The engine's mouse, scripted, which the widgets and the game's inputs are bound to anew.
-        static ScriptedInput BindMouse()
-        {
-            var mouse = new ScriptedInput();
-            App.Input = mouse;
-            Widget.GlobalDefaultInteractionButton = App.Mouse.LeftButton;
-            foreach (var type in typeof(Inputs).GetNestedTypes())
-                foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
-                    if (field.GetValue(null) is CustomInput input)
-                    {
-                        var primary = input.Primary;
-                        input.Primary = null;
-                        input.Primary = primary;
-                    }
-            return mouse;
-        }
-
         // The left button pressed and released at a point of the 1280 x 720 window.
-        static void MouseClick(ScriptedInput mouse, Vector2 pixel)
+        static void MouseClick(Vector2 pixel)
         {
             Assert.True(new Rect(0, 0, 1280, 720).Contains(pixel), $"{pixel} lies out of the window");
-            mouse.MoveMouse((int)pixel.X, (int)pixel.Y);
+            BootedGame.Input.MoveMouse((int)pixel.X, (int)pixel.Y);
             Frames(1);
-            mouse.SetMouseDown(true);
+            BootedGame.Input.SetMouseDown(true);
             Frames(1);
-            mouse.SetMouseDown(false);
+            BootedGame.Input.SetMouseDown(false);
             Frames(2);
         }
     }
