@@ -162,40 +162,52 @@ internal sealed class BootedGame : IDisposable
     public static Button Find<TRoot>(GuiRoot<TRoot> root, string label) where TRoot : Widget => Find(root.RootWidget, label);
 
     /// <summary>
-    /// Clicks <paramref name="button"/> as a player does, once a frame has shown it: the mouse moved
-    /// to its centre, inside the window, and the left button pressed and released there, each a
-    /// frame; it fails unless the click reaches the button. Then it runs the two frames that carry
-    /// its handler's awaits on (a widget that was hidden stops drawing a frame later).
+    /// Clicks <paramref name="button"/> as a player does (<see cref="PressAndRelease"/>); it fails
+    /// unless the click reaches the button. Then it runs the two frames that carry its handler's
+    /// awaits on (a widget that was hidden stops drawing a frame later).
     /// </summary>
     public static void Click(Button button)
     {
-        // The player sees the button once a frame has laid it out.
-        Frames(1);
-        var rect = button.ScreenRect;
-        var root = button.Root;
-        Assert.True(rect.Width > 0 && rect.Height > 0, $"{Name(button)} has no area: {rect}.");
-        Assert.NotNull(root);
-        var centre = rect.Center * root.UIScale;
-        Assert.True(centre.X >= 0 && centre.Y >= 0 && centre.X < App.Window.Size.X && centre.Y < App.Window.Size.Y,
-            $"{Name(button)} lies out of the {App.Window.Size.X}x{App.Window.Size.Y} window: {rect}.");
         bool clicked = false;
         EventHandler<EventArgs> onClicked = (_, _) => clicked = true;
         button.ClickController.Clicked += onClicked;
         try
         {
-            Input.MoveMouse((int)centre.X, (int)centre.Y);
-            Frames(1);
-            Input.SetMouseDown(true);
-            Frames(1);
-            Input.SetMouseDown(false);
-            Frames(1);
+            PressAndRelease(button, () => clicked);
         }
         finally
         {
             button.ClickController.Clicked -= onClicked;
         }
-        Assert.True(clicked, $"The click at {rect.Center} did not reach {Name(button)}; {Outside(button, rect.Center)}.");
         Frames(2);
+    }
+
+    /// <summary>Clicks <paramref name="field"/> as a player does, which focuses it for typing.</summary>
+    public static void Click(TextEditField field) => PressAndRelease(field, () => field.FocusController.IsFocused);
+
+    /// <summary>
+    /// Once a frame has shown <paramref name="widget"/>, moves the mouse to its centre, inside the
+    /// window, and presses and releases the left button there, each a frame; fails unless
+    /// <paramref name="reached"/> then holds.
+    /// </summary>
+    private static void PressAndRelease(Widget widget, Func<bool> reached)
+    {
+        // The player sees the widget once a frame has laid it out.
+        Frames(1);
+        var rect = widget.ScreenRect;
+        var root = widget.Root;
+        Assert.True(rect.Width > 0 && rect.Height > 0, $"{Name(widget)} has no area.");
+        Assert.NotNull(root);
+        var centre = rect.Center * root.UIScale;
+        Assert.True(centre.X >= 0 && centre.Y >= 0 && centre.X < App.Window.Size.X && centre.Y < App.Window.Size.Y,
+            $"{Name(widget)} lies out of the {App.Window.Size.X}x{App.Window.Size.Y} window.");
+        Input.MoveMouse((int)centre.X, (int)centre.Y);
+        Frames(1);
+        Input.SetMouseDown(true);
+        Frames(1);
+        Input.SetMouseDown(false);
+        Frames(1);
+        Assert.True(reached(), $"The click at {rect.Center} did not reach {Name(widget)}; {Outside(widget, rect.Center)}.");
     }
 
     private static string Name(Widget widget) => $"{widget.GetType().Name} \"{(widget as Button)?.Text}\" {widget.ScreenRect}";

@@ -265,6 +265,21 @@ public class ModeTests
             Click(Find(settings.RootWidget, "Settings/Controls/TabName"));
             Assert.Contains(settings.RootWidget.GetChainedWidgets(true).OfType<Label>(),
                 l => l.TextProvider is KeyString key && key.Key == "Inputs/Game/MapFtlJump");
+
+            // A category opens from its header; a binding's button opens the key capture dialog,
+            // whose Clear and Okay clear the binding, and whose Cancel drops its Default.
+            Click(Find(settings.RootWidget, "Inputs/Game/Name"));
+            var move = settings.RootWidget.GetChainedWidgets(true).OfType<SimpleBox>()
+                .First(row => row.Children.OfType<Label>().Any(l => l.TextProvider is KeyString { Key: "Inputs/Game/Move" }))
+                .Children.OfType<Button>().First();
+            foreach (var (set, close) in new[] { ("Inputs/Clear", "Misc/Okay"), ("Inputs/Default", "Misc/Cancel") })
+            {
+                Click(move);
+                var capture = Assert.IsType<CustomizeInputDialog>(App.Director.PeekState());
+                Click(capture, set);
+                Click(capture, close);
+                Assert.Equal("", move.Text);
+            }
             App.Director.PopState(settings);
         });
     }

@@ -211,7 +211,7 @@ public class PlayTests
     /// <summary>
     /// The left mouse button over the sim view, at points of the ship's grid or of the world.
     /// </summary>
-    internal sealed class SimMouse
+    private sealed class SimMouse
     {
         private readonly ScriptedInput _input = BootedGame.Input;
         private readonly GameRoot _game;

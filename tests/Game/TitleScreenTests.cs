@@ -156,10 +156,16 @@ public class TitleScreenTests : IDisposable
         Serve("Thanks");
         Click(title, "TitleScreen/Feedback");
         var dialog = Assert.IsType<FeedbackDialog>(App.Director.PeekState());
-        // The e-mail field is docked, so it comes before the text.
+        // The e-mail field is docked, so it comes before the text; it is typed in once clicked.
         var fields = dialog.RootWidget.GetChainedWidgets(true).OfType<TextEditField>().ToArray();
-        fields[0].Text = "player@example.com";
+        Click(fields[0]);
+        Input.Type("player@example.com");
+        Frames(1);
         fields[1].Text = "The ship is too fast.";
+        // The screenshot box takes clicks; it is cleared again, as the headless graphics take no
+        // screenshots.
+        Click(dialog, "Feedback/AttachScreenshot");
+        Click(dialog, "Feedback/AttachScreenshot");
         Click(dialog, "Feedback/Submit");
 
         var thanks = RunFramesUntilTop<OneButtonDialog>();
@@ -187,7 +193,23 @@ public class TitleScreenTests : IDisposable
     [Fact]
     public void Exit_EndsTheMainLoop_WithExitCodeZero()
     {
-        RunAppUntilTitle(title => Find(title, "TitleScreen/Exit").ClickController.Click());
+        // Once a frame has shown it, the mouse moved onto Exit, pressed a frame later and released
+        // the next: the main loop runs the frames, so Click can't (a click that misses ends the
+        // loop by a crash).
+        RunAppUntilTitle(title =>
+        {
+            var input = UseScriptedInput();
+            var exit = Find(title, "TitleScreen/Exit");
+            int frame = 0;
+            App.Director.FrameStarting += (_, _) =>
+            {
+                if (++frame == 2)
+                    input.MoveMouse((int)exit.ScreenRect.Center.X, (int)exit.ScreenRect.Center.Y);
+                input.SetMouseDown(frame == 3);
+                if (frame > 10)
+                    throw new InvalidOperationException("Exit was not clicked.");
+            };
+        });
         Assert.Equal(0, Environment.ExitCode);
     }
 

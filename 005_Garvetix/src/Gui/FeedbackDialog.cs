@@ -81,7 +81,8 @@ namespace Garvetix.Gui
 
             _textBox = new TextEditField(TextEditField.Style.MultiLine)
             {
-                AnchorRect = AnchorPresets.Fill
+                AnchorRect = AnchorPresets.Fill,
+                Height = 0
             };
             _textBox.TextChanged += OnTextChanged;
             mainLayout.AddChild(_textBox);

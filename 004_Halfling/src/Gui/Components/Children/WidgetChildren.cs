@@ -451,18 +451,19 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
     }
 
     /// <summary>
-    /// The child's rect in client-local space with its desired size in place of its size. A child
-    /// whose anchors stretch with the container has no desired rect, since its size follows the
-    /// container; nor has a child that asks to be left out of its parent's auto-size.
+    /// The child's rect in client-local space with its desired size in place of its size. On an
+    /// axis where the child's anchors stretch with the container its size follows the container,
+    /// so only its start counts there; a child stretching on both has no desired rect, nor has a
+    /// child that asks to be left out of its parent's auto-size.
     /// </summary>
     protected Rect? GetChildDesiredRect(Widget child) {
-        if (child.AnchorRect.Width != 0 || child.AnchorRect.Height != 0 || child.AutoSize.IgnoreForParentAutoSize) {
+        if (child.AnchorRect.Width != 0 && child.AnchorRect.Height != 0 || child.AutoSize.IgnoreForParentAutoSize) {
             return null;
         }
 
         Rect rect = child.LocalRect;
-        rect.Width = child.AutoSize.DesiredScreenWidth;
-        rect.Height = child.AutoSize.DesiredScreenHeight;
+        rect.Width = child.AnchorRect.Width != 0 ? 0 : child.AutoSize.DesiredScreenWidth;
+        rect.Height = child.AnchorRect.Height != 0 ? 0 : child.AutoSize.DesiredScreenHeight;
         return rect;
     }
 
