@@ -5,6 +5,7 @@ using Garvetix;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Gui;
+using Garvetix.Gui.SettingsConfig;
 using Garvetix.Localization;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
@@ -145,9 +146,15 @@ public class PlayTests
     [Fact]
     public void Commands_FollowAFriendAttackAnEnemyAndMoveBehind_FromTheCommandCard()
     {
-        // The shipped starter ship, placed from the ship library as player 2, then twice as
-        // player 1: the ship placed last is selected.
+        // The player's Gameplay settings show the advanced commands (Move and Attack on the
+        // command card). The shipped starter ship, placed from the ship library as player 2, then
+        // twice as player 1: the ship placed last is selected.
         using var boot = BootedGame.Start();
+        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/Settings");
+        var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
+        Click(settings, "Settings/Gameplay/TabName");
+        Click(settings, "Settings/Gameplay/ShowAdvancedCommands");
+        Click(settings, "Misc/Okay");
         var game = StartFromNewGameDialog("CreativeModeConfig/Name");
         var mouse = new SimMouse(game, null);
         PlaceStarterShips(game, mouse, (1, 12f), (0, 0f), (0, 6f));
@@ -155,9 +162,7 @@ public class PlayTests
         var friend = game.Sim.Ships.Single(s => s != ship && s.Metadata.PlayerIndex == 0);
         var enemy = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == 1);
 
-        // Move on the friend follows it; Attack on the enemy attacks it. The command card shows
-        // them once the player's settings show the advanced commands.
-        Settings.ShowAdvancedCommands = true;
+        // Move on the friend follows it; Attack on the enemy attacks it.
         Click(game.Gui.RootWidget, "Hud/MoveTip");
         mouse.DragWorld(friend.WorldCenter, friend.WorldCenter);
         Assert.Equal(friend, Assert.IsType<FollowCommand>(ship.Commands.CurDisplayedCommand).Target);
