@@ -63,8 +63,8 @@ internal sealed class BootedGame : IDisposable
     public static ScriptedInput Input { get; private set; }
 
     /// <summary>
-    /// Makes a scripted input the game's: the widgets' mouse button and the game's inputs are
-    /// bound anew to it, as they are when a player's bindings are read.
+    /// Makes a scripted input the game's: the widgets' mouse button and the game's inputs (those
+    /// of the arrays too) are bound anew to it, as they are when a player's bindings are read.
     /// </summary>
     public static ScriptedInput UseScriptedInput()
     {
@@ -72,8 +72,10 @@ internal sealed class BootedGame : IDisposable
         Widget.GlobalDefaultInteractionButton = App.Mouse.LeftButton;
         foreach (var type in typeof(Inputs).GetNestedTypes())
             foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
-                if (field.GetValue(null) is CustomInput input)
+                foreach (var input in field.GetValue(null) is CustomInput[] array ? array : new[] { field.GetValue(null) as CustomInput })
                 {
+                    if (input == null)
+                        continue;
                     var primary = input.Primary;
                     input.Primary = null;
                     input.Primary = primary;

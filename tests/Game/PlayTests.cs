@@ -199,7 +199,7 @@ public class PlayTests
     /// The shipped starter ship, placed from the Creative ship library for each player at each
     /// world x (on the x axis), the player chosen in the Play as menu.
     /// </summary>
-    private static void PlaceStarterShips(GameRoot game, SimMouse mouse, params (int Player, float X)[] places)
+    internal static void PlaceStarterShips(GameRoot game, SimMouse mouse, params (int Player, float X)[] places)
     {
         Click(game.Gui.RootWidget, "CreativeMode/ShipLibrary");
         game.Gui.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single().ListBox.Children.First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true;
@@ -244,9 +244,9 @@ public class PlayTests
     }
 
     /// <summary>
-    /// The left mouse button over the sim view, at points of the ship's grid or of the world.
+    /// The mouse buttons over the sim view, at points of the ship's grid or of the world.
     /// </summary>
-    private sealed class SimMouse
+    internal sealed class SimMouse
     {
         private readonly ScriptedInput _input = BootedGame.Input;
         private readonly GameRoot _game;
@@ -271,14 +271,14 @@ public class PlayTests
         public void Drag(float x0, float y0, float x1, float y1) =>
             DragWorld(_ship.TransformPointToWorld(new Vector2(x0, y0)), _ship.TransformPointToWorld(new Vector2(x1, y1)));
 
-        /// <summary>Presses at one world point, moves to another and lets go there.</summary>
-        public void DragWorld(Vector2 from, Vector2 to)
+        /// <summary>Presses at one world point, moves to another and lets go there (the left button, or <paramref name="button"/>).</summary>
+        public void DragWorld(Vector2 from, Vector2 to, InputButtonID button = InputButtonID.MouseLeft)
         {
             MoveTo(from);
-            _input.SetMouseDown(true);
+            _input.SetDown(button, true);
             Frames(1);
             MoveTo(to);
-            _input.SetMouseDown(false);
+            _input.SetDown(button, false);
             Frames(2);
         }
 

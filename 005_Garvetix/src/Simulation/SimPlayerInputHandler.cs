@@ -7,11 +7,13 @@ using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Input;
 using Garvetix.Resources;
 using Garvetix.Ships;
+using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Crew.Jobs;
 using Garvetix.Ships.Commands;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Ships.Resources;
+using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.Collections;
 using Halfling.Geometry;
@@ -91,6 +93,10 @@ internal class SimPlayerInputHandler
 	// Selection press that started it was seen here.
 	RotRect? _frSelectionRect;
 	bool _pressedToSelect;
+	// The input that gives the pending commands on the Command button's release, and the screen
+	// point where the button went down.
+	MPEnqueueCommandsInput? _pendingCommandsInput;
+	Vector2? _pendingCommandMouseOriginLoc;
 	#endregion
 
 	#region Constructors
@@ -102,20 +108,41 @@ internal class SimPlayerInputHandler
 
 	#region Input
 	/// <summary>
-	/// The player's selecting with the mouse, from the sim's input: only while the player controls
-	/// the sim directly (a tool or toolbox holding the input comes first).
+	/// The player's input in space, from the sim's input: only while the player controls the sim
+	/// directly (a tool or toolbox holding the input comes first), the command widgets of the
+	/// selected ships, else selecting with the mouse and (out of focus mode) orders by the Command
+	/// button; then the control groups and select-all keys. The focus keys work always.
 	/// </summary>
 	public void HandleInput()
 	{
-		GetPlayerInputState(out _, out bool appendMode, out _, out bool focusMode);
+		GetPlayerInputState(out _, out bool appendMode, out bool widgetMode, out bool focusMode, out var partsMode);
+		bool selecting = false;
 		if (IsPlayerControlEnabled)
-			InputSelectShipsAndParts(appendMode, focusMode);
-		else
 		{
-			_pressedToSelect = false;
-			_frSelectionRect = null;
+			if (focusMode)
+				Game!.Cursor = Sim.Rules.SimGui.FocusModeCursor;
+
+			if (!InputCommandWidgets(widgetMode, appendMode))
+			{
+				InputSelectShipsAndParts(appendMode, focusMode);
+				selecting = true;
+				if (!focusMode)
+				{
+					InputShipCommands(appendMode);
+					InputWeaponTargets(appendMode, partsMode);
+				}
+			}
+			InputControlGroups();
+			InputSelectAll();
 		}
+		else
+			_pressedToSelect = false;
+		// The rectangle is dropped on frames where selection input did not run: a command widget
+		// took the mouse, or the player has no control.
+		if (!selecting)
+			_frSelectionRect = null;
 		WorldSelectionRect = _frSelectionRect is RotRect fr ? Sim.Camera.ViewController.TransformFrameShapeToWorld(fr.Regularize()) : null;
+		InputFocusKeys();
 	}
 
 	/// <summary>
@@ -157,8 +184,9 @@ internal class SimPlayerInputHandler
 				else if (foundShips.Count > 0)
 					viewController.FocusOn(foundShips, appendMode, true);
 			}
-			// The single selected ship alone in the rectangle: its parts are selected instead.
-			else if (ship != null && foundShips.Count == 1 && foundShips[0] == ship)
+			// The single selected ship alone in the rectangle: its parts are selected instead (with
+			// CtrlSelectsParts, only while SelectParts is held).
+			else if (ship != null && foundShips.Count == 1 && foundShips[0] == ship && (!Settings.CtrlSelectsParts || Inputs.Game.SelectParts))
 			{
 				using var foundParts = TempList<Part>.Alloc();
 				GetPartsInSelectionRect(ship, foundParts);
@@ -198,6 +226,216 @@ internal class SimPlayerInputHandler
 
 		// A rectangle of no size at the mouse, for the next frame, unless the GUI took the input.
 		_frSelectionRect = Game!.Gui.Reacted ? null : new RotRect(viewController.FRMouseLoc, Vector2.Zero, viewController.FRRotation);
+	}
+
+	/// <summary>
+	/// The command widgets of the selected ships' orders take the mouse (while no parts are
+	/// selected); returns whether one of them reacted.
+	/// </summary>
+	bool InputCommandWidgets(bool widgetMode, bool appendMode)
+	{
+		if (SelectedShips.Count == 0 || SelectedParts.Count > 0)
+			return false;
+		bool reacted = false;
+		foreach (var ship in SelectedCommandableShips)
+			reacted = ship.Commands.InputCommands(Sim.WorldMouseLoc, App.Mouse.Location, _pendingCommandMouseOriginLoc, Sim.Camera.UniformScale, Sim.PixelToWorldScale, widgetMode, appendMode, reacted);
+		return reacted;
+	}
+
+	/// <summary>
+	/// The button that gives orders in space (Command, the right button): whether it went down
+	/// this frame, is held, and went up this frame.
+	/// </summary>
+	static void ReadOrderButton(out bool pressed, out bool down, out bool released)
+	{
+		pressed = Inputs.Game.Command.WasPressed;
+		down = Inputs.Game.Command.IsDown;
+		released = Inputs.Game.Command.WasReleased;
+	}
+
+	/// <summary>
+	/// Orders by the Command button to the selected ships (while no parts are selected): its press
+	/// makes the pending commands for what lies under the mouse (a hovered indicator's context
+	/// first), holding it adjusts them (a drag sets the facing), and its release gives them to every
+	/// machine as one input.
+	/// </summary>
+	void InputShipCommands(bool appendMode)
+	{
+		ReadOrderButton(out bool pressed, out bool down, out bool released);
+		if (SelectedShips.Count > 0 && SelectedParts.Count == 0 && (pressed || down || released))
+		{
+			if (pressed)
+			{
+				PendingCommands.Clear();
+				var context = Game!.Gui.UICommandContext ?? GetCommandContext();
+				_pendingCommandsInput = context == null ? null
+					: CommandManager.GetGroupCommandInput(context, SelectedCommandExecutableShips.ToList(), appendMode, Settings.EnableArrivalMatching, true);
+				foreach (var command in _pendingCommandsInput?.Commands ?? Enumerable.Empty<Command>())
+					PendingCommands[command.Ship] = command;
+				_pendingCommandMouseOriginLoc = App.Mouse.Location;
+				return;
+			}
+			if (!released)
+			{
+				foreach (var command in PendingCommands.Values)
+					command.HoldClickAdjust(Sim.WorldMouseLoc, App.Mouse.Location, _pendingCommandMouseOriginLoc ?? App.Mouse.Location);
+				return;
+			}
+			if (_pendingCommandsInput is { } input)
+			{
+				foreach (var command in input.Commands)
+					command.PlayerTimeGiven = App.Clock.Time;
+				input.Commands.RemoveAll(c => !c.IsValid() || !c.Ship.Commands.CanExecuteCommandsFromLocalPlayer);
+				if (!input.IsEmpty)
+					Game!.NetManager.EnqueueInput(input);
+			}
+		}
+		// Pending commands never outlive the press that began them.
+		PendingCommands.Clear();
+		_pendingCommandsInput = null;
+		_pendingCommandMouseOriginLoc = null;
+	}
+
+	/// <summary>
+	/// The control group keys: select the ships (or the selected ships' parts) of group i, make
+	/// the selection group i, or take the selection out of it.
+	/// </summary>
+	void InputControlGroups()
+	{
+		bool append = Inputs.Game.AppendSelection;
+		for (int i = 0; i < Inputs.ControlGroups.SelectShipGroup.Length; i++)
+		{
+			if (!Inputs.ControlGroups.SelectShipGroup[i].WasPressed)
+				continue;
+			using var ships = TempList<Ship>.Alloc();
+			Sim.Ships.GetInControlGroup(i, ships, s => s.IsSelectable);
+			if (ships.Count > 0)
+			{
+				// The ship selection is replaced unless appending; selected parts always go.
+				SelectShips(ships, !append, false);
+				SelectedParts.Clear();
+				App.Audio.Play(Sim.Rules.SimGui.ShipSelectSound, AudioGroups.Interface);
+			}
+		}
+		for (int i = 0; i < Inputs.ControlGroups.CreateShipGroup.Length; i++)
+		{
+			if (Inputs.ControlGroups.CreateShipGroup[i].WasPressed && SelectedShips.Count > 0 && SelectedParts.Count == 0)
+			{
+				Sim.Ships.ClearControlGroup(i);
+				foreach (var ship in SelectedShips)
+					ship.Metadata.ControlGroups.Add(i);
+			}
+		}
+		for (int i = 0; i < Inputs.ControlGroups.RemoveFromShipGroup.Length; i++)
+		{
+			if (Inputs.ControlGroups.RemoveFromShipGroup[i].WasPressed && SelectedParts.Count == 0)
+			{
+				foreach (var ship in SelectedShips)
+					ship.Metadata.ControlGroups.Remove(i);
+			}
+		}
+
+		for (int i = 0; i < Inputs.ControlGroups.SelectPartGroup.Length; i++)
+		{
+			if (!Inputs.ControlGroups.SelectPartGroup[i].WasPressed)
+				continue;
+			using var parts = TempList<Part>.Alloc();
+			foreach (var ship in SelectedShips)
+			{
+				if (ship.Metadata.PartControlGroups.TryGetValue(i, out var group))
+					parts.AddRange(group.Select(p => ship.Parts.GetExactPart(p)).Where(p => p != null));
+			}
+			if (parts.Count > 0)
+			{
+				if (!append)
+					SelectedParts.Clear();
+				SelectedParts.UnionWith(parts);
+				App.Audio.Play(Sim.Rules.SimGui.PartSelectSound, AudioGroups.Interface);
+			}
+		}
+		// Part groups are shared by the players commanding the ship, so they change through inputs;
+		// only on the selected ships (a group keeps its parts on other ships).
+		for (int i = 0; i < Inputs.ControlGroups.CreatePartGroup.Length; i++)
+		{
+			if (Inputs.ControlGroups.CreatePartGroup[i].WasPressed && SelectedShips.Count > 0 && SelectedParts.Count > 0)
+			{
+				foreach (var ship in SelectedShips)
+					Game!.NetManager.EnqueueInput(new MPSetPartGroupInput(ship, i, SelectedParts.Where(p => p.Ship == ship).Select(p => new PartSaveData(p))));
+			}
+		}
+		for (int i = 0; i < Inputs.ControlGroups.RemoveFromPartGroup.Length; i++)
+		{
+			if (!Inputs.ControlGroups.RemoveFromPartGroup[i].WasPressed)
+				continue;
+			foreach (var ship in SelectedShips)
+			{
+				var removed = SelectedParts.Where(p => p.Ship == ship).Select(p => new PartSaveData(p)).ToHashSet();
+				if (ship.Metadata.PartControlGroups.TryGetValue(i, out var group) && group.Overlaps(removed))
+					Game!.NetManager.EnqueueInput(new MPSetPartGroupInput(ship, i, group.Where(p => !removed.Contains(p)).ToList()));
+			}
+		}
+	}
+
+	/// <summary>
+	/// SelectAllShips adds every ship of the local player's that may be selected; SelectAllParts
+	/// every part of the selected ships.
+	/// </summary>
+	void InputSelectAll()
+	{
+		if (Inputs.Game.SelectAllShips.WasPressed)
+		{
+			int count = SelectedShips.Count;
+			SelectShips(Sim.Ships.LocalPlayerShips.Where(s => s.IsSelectable).ToList(), false, false);
+			if (SelectedShips.Count > count)
+				App.Audio.Play(Sim.Rules.SimGui.ShipSelectSound, AudioGroups.Interface);
+		}
+		if (Inputs.Game.SelectAllParts.WasPressed)
+		{
+			int count = SelectedParts.Count;
+			foreach (var ship in SelectedShips)
+				SelectedParts.UnionWith(ship.Parts);
+			if (SelectedParts.Count > count)
+				App.Audio.Play(Sim.Rules.SimGui.PartSelectSound, AudioGroups.Interface);
+		}
+	}
+
+	/// <summary>
+	/// The focus keys: the camera on the selected parts (else ships), on the selected ships'
+	/// attack targets, or on both; the rotation keys turn the camera with a single target too.
+	/// </summary>
+	void InputFocusKeys()
+	{
+		IEnumerable<IFocusTarget> selected = SelectedParts.Count > 0 ? SelectedParts : SelectedShips;
+		var targets = SelectedShips.Select(s => (s.Commands.CurDisplayedCommand as IAttackCommand)?.Target).OfType<Ship>();
+		if (Inputs.View.RotationFocusTargets.WasPressed)
+			FocusOn(targets, true);
+		else if (Inputs.View.FocusMidpoint.WasPressed)
+			FocusOn(SelectedShips.Concat(targets), false);
+		else if (Inputs.View.FocusTargets.WasPressed)
+			FocusOn(targets, false);
+		else if (Inputs.View.RotationFocusSelected.WasPressed)
+			FocusOn(selected, true);
+		else if (Inputs.View.FocusSelected.WasPressed)
+			FocusOn(selected, false);
+	}
+
+	/// <summary>
+	/// Focuses the camera on <paramref name="targets"/> (added to the focus with AppendSelection):
+	/// a single one becomes the frame of reference, and with <paramref name="rotation"/> the frame
+	/// of rotation too; several clear both.
+	/// </summary>
+	void FocusOn(IEnumerable<IFocusTarget> targets, bool rotation)
+	{
+		var list = targets.Distinct().ToList();
+		var viewController = Sim.Camera.ViewController;
+		if (list.Count == 1)
+		{
+			var target = list[0];
+			viewController.FocusOn(target, Inputs.Game.AppendSelection, true, false, target is IFrameOfReference,
+				rotation && target is IFrameOfRotation, true, true, rotation || viewController.FrameOfRotation != target);
+		}
+		else if (list.Count > 1)
+			viewController.FocusOn(list, Inputs.Game.AppendSelection, true, true, true);
 	}
 	#endregion
 
@@ -567,7 +805,8 @@ internal class SimPlayerInputHandler
 	/// <param name="showSelected">Whether the current selection is shown (rather than what the
 	/// rectangle being dragged would select).</param>
 	/// <param name="appendMode">Whether selections add to the current one.</param>
-	/// <param name="widgetMode">Whether the command widgets react to the mouse.</param>
+	/// <param name="widgetMode">Whether the command widgets show and react to the mouse: while
+	/// ShowCommandWidgets is held, or always with the AlwaysShowCommandWidgets setting.</param>
 	/// <param name="focusMode">Whether clicks focus the camera instead of selecting.</param>
 	public void GetPlayerInputState(out bool showSelected, out bool appendMode, out bool widgetMode, out bool focusMode)
 	{
@@ -577,7 +816,7 @@ internal class SimPlayerInputHandler
 		// is disabled.
 		showSelected = appendMode || focusMode || !Inputs.Game.Selection || !IsPlayerControlEnabled ||
 			(!Settings.AllowShipDeselection && !HasShipsInSelectionRect(false));
-		widgetMode = appendMode;
+		widgetMode = Inputs.Game.ShowCommandWidgets || Settings.AlwaysShowCommandWidgets;
 	}
 
 	/// <summary>
@@ -625,7 +864,8 @@ internal class SimPlayerInputHandler
 	/// </summary>
 	public void InputWeaponTargets(bool appendMode, PartInputMode partsMode)
 	{
-		if (partsMode == PartInputMode.Off || Game == null || !Inputs.Game.Command.WasReleased)
+		ReadOrderButton(out _, out _, out bool released);
+		if (partsMode == PartInputMode.Off || Game == null || !released)
 			return;
 
 		var target = GetPartUnderCursor();
