@@ -18,7 +18,9 @@ using Garvetix.Ships;
 using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
+using Halfling.Geometry;
 using Halfling.Gui.Dialogs;
+using Halfling.Input;
 using Tests.Game;
 using Xunit;
 
@@ -94,10 +96,10 @@ namespace Tests.Server
             // Through the lobby server, the peer is at an address of the server's virtual LAN.
             Assert.Equal("relay " + (serverPort != null), host.WaitFor("relay"));
             // Lockstep: both games pass the same input ticks, on the same mode and with the same ships, one each,
-            // the joiner's turned by its input.
+            // the joiner's turned by its input and ordered to move by its right click.
             var tick = host.WaitFor("tick 30 ");
             Assert.Equal(2, tick.Split(' ')[3].Split(',').Length);
-            Assert.Contains(":Right", tick);
+            Assert.Contains(":Right:MoveCommand", tick);
             Assert.Equal(tick, peer.WaitFor("tick 30 "));
         }
 
@@ -238,7 +240,7 @@ namespace Tests.Server
                 }
                 if(App.Director.PeekState() != game)
                     break;
-                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName + "@" + s.Metadata.PlayerIndex + ":" + s.Metadata.FlightDirection.Confirmed).OrderBy(n => n));
+                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName + "@" + s.Metadata.PlayerIndex + ":" + s.Metadata.FlightDirection.Confirmed + ":" + s.Commands.CurConfirmedCommand?.GetType().Name).OrderBy(n => n));
                 for(; written < ((BaseMPManager)game.NetManager).NetworkInputTick; written++)
                     Console.WriteLine($"PLAYER {(resynced ? "resynced " : "")}tick {written + 1} {game.Mode.GetType().Name} {ships}");
                 // A joiner's input naming its ship reaches every machine as that ship. In a Career game each player
@@ -248,6 +250,16 @@ namespace Tests.Server
                     foreach(var ship in game.Sim.Ships.Where(s => career || s.Metadata.PlayerIndex == game.LocalPlayerIndex))
                         game.NetManager.EnqueueInput(new Garvetix.Game.Multiplayer.MPInputs.MPSetFlightDirectionInput(ship, args[1] == "host-career" ? ShipFlightDirection.Left : ShipFlightDirection.Right));
                     turned = true;
+                    // The joiner also selects its ship (a click on it) and orders it beside it (a right click there).
+                    if(args[1] == "join")
+                    {
+                        var own = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == game.LocalPlayerIndex);
+                        var mouse = new PlayTests.SimMouse(game, null);
+                        if(!own.IsSelected)
+                            mouse.DragWorld(own.WorldCenter, own.WorldCenter);
+                        var point = own.WorldCenter + new Vector2(0, own.Parts.BoundingRadius + 10);
+                        mouse.DragWorld(point, point, InputButtonID.MouseRight);
+                    }
                 }
                 // This player loses a ship on its own machine only, so its game goes out of sync.
                 if(desync && written >= 20)
