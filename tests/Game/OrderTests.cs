@@ -2,6 +2,8 @@ using System.Linq;
 using Garvetix;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
+using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Weapons;
 using Halfling.Geometry;
 using Halfling.Input;
 using Xunit;
@@ -12,7 +14,7 @@ namespace Tests.Game;
 
 /// <summary>
 /// The player's input in space in a Creative game, by the mouse and keys of the booted game: the
-/// right button's orders to the selected ships, the control groups, and the select-all, focus and
+/// right button's orders to the selected ships (and targets to their selected weapons), the control groups, and the select-all, focus and
 /// part keys. The ships are the shipped starter ship (bridge and crew quarters), placed from the
 /// ship library; the one placed last is selected.
 /// </summary>
@@ -20,7 +22,7 @@ namespace Tests.Game;
 public class OrderTests
 {
     [Fact]
-    public void RightClick_MovesToThePointAttacksTheEnemy_AndADragSetsTheFacing()
+    public void RightClick_MovesToThePointAttacksTheEnemy_ADragSetsTheFacing_AndTargetsTheSelectedWeapons()
     {
         using var boot = BootedGame.Start();
         var game = StartFromNewGameDialog("CreativeModeConfig/Name");
@@ -44,6 +46,14 @@ public class OrderTests
 
         mouse.DragWorld(enemy.WorldCenter, enemy.WorldCenter, InputButtonID.MouseRight);
         Assert.Equal(enemy, Assert.IsType<AttackCommand>(ship.Commands.CurDisplayedCommand).Target);
+
+        // With its parts selected (Ctrl+Shift+A), a right click on the enemy gives their weapons the
+        // enemy's part there as their target.
+        Press(InputButtonID.Control, InputButtonID.Shift, InputButtonID.A);
+        mouse.DragWorld(enemy.WorldCenter, enemy.WorldCenter, InputButtonID.MouseRight);
+        var weapons = ship.Parts.SelectMany(p => p.Components.OfType<Weapon>()).ToList();
+        Assert.NotEmpty(weapons);
+        Assert.All(weapons, w => Assert.Equal(enemy, Assert.IsAssignableFrom<Part>(w.ExplicitTargets.CurDisplayedTarget?.Target).Ship));
     }
 
     [Fact]

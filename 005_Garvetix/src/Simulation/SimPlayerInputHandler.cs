@@ -115,7 +115,7 @@ internal class SimPlayerInputHandler
 	/// </summary>
 	public void HandleInput()
 	{
-		GetPlayerInputState(out _, out bool appendMode, out bool widgetMode, out bool focusMode, out var partsMode);
+		GetPlayerInputState(out _, out bool appendMode, out bool widgetMode, out bool focusMode);
 		bool selecting = false;
 		if (IsPlayerControlEnabled)
 		{
@@ -129,7 +129,8 @@ internal class SimPlayerInputHandler
 				if (!focusMode)
 				{
 					InputShipCommands(appendMode);
-					InputWeaponTargets(appendMode, partsMode);
+					// The selected weapons take a part of any ship under the mouse as their target.
+					InputWeaponTargets(appendMode, PartInputMode.On);
 				}
 			}
 			InputControlGroups();
