@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Garvetix.Data;
+using Garvetix.Game;
+using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.News;
+using Garvetix.Recording;
 using Garvetix.Server;
 using Halfling;
 using Halfling.Application;
@@ -21,6 +24,7 @@ using Halfling.Random;
 using Halfling.Serialization.Binary;
 using Halfling.Serialization.ObjectText;
 using Halfling.Timing;
+using Halfling.Windows;
 
 namespace Garvetix;
 
@@ -208,6 +212,8 @@ internal class GameApp
 	public async void OnGameBooted()
 	{
 		Logger.Log("Game booted: the title screen is up.");
+		App.Director.InputEnded += OnInputEnded;
+		App.Director.DrawEnded += OnDrawEnded;
 		// The file exists from the first start on, so a crash later does not lose the settings.
 		SaveSettings();
 
@@ -303,6 +309,62 @@ internal class GameApp
 	private static string QuoteArgument(string arg)
 	{
 		return arg.Length > 0 && !arg.Any(c => char.IsWhiteSpace(c) || c == '"') ? arg : "\"" + arg.Replace("\"", "\\\"") + "\"";
+	}
+
+	/// <summary>
+	/// Set by the screenshot key outside a game: the frame's picture is taken once it is drawn.
+	/// </summary>
+	private bool _screenshotRequested;
+
+	/// <summary>
+	/// The global keys, read once a frame after the states' input, except while the key capture
+	/// dialog is taking a key.
+	/// </summary>
+	private void OnInputEnded(object? sender, EventArgs e)
+	{
+		if (App.Director.PeekState() is Gui.SettingsConfig.CustomizeInputDialog)
+			return;
+
+		if (Inputs.General.ToggleFullscreen.WasPressed)
+		{
+			App.Window.WindowMode = App.Window.WindowMode is WindowMode.BorderlessFullScreen or WindowMode.ExclusiveFullScreen
+				? WindowMode.Resizable
+				: Settings.PreferBorderlessWindowToggle ? WindowMode.BorderlessFullScreen : WindowMode.ExclusiveFullScreen;
+		}
+		if (Inputs.General.TakeScreenshot.WasPressed)
+		{
+			// In a game the picture is the game's view, as it is drawn for the saves.
+			if (App.Director.States.OfType<GameRoot>().FirstOrDefault() is GameRoot game)
+				Gui.SaveMediaDialog.SaveImage(game.CaptureScreenShot());
+			else
+				_screenshotRequested = true;
+		}
+		if (Inputs.General.CaptureGif.WasPressed)
+		{
+			var frames = GifRecorder.GetRecordedFrames(true);
+			if (frames.Length > 0)
+				Gui.SaveMediaDialog.SaveGif(frames, Settings.GifRecorderFramerate);
+		}
+		if (Inputs.General.SubmitFeedback.WasPressed && !App.Director.States.OfType<Gui.FeedbackDialog>().Any())
+			App.Director.PushState(new Gui.FeedbackDialog());
+		if (Inputs.General.RestartApp.WasPressed)
+			RestartApp();
+	}
+
+	/// <summary>
+	/// Once the frame is drawn: the screenshot asked for outside a game, and the GIF recorder's
+	/// frame.
+	/// </summary>
+	private void OnDrawEnded(object? sender, EventArgs e)
+	{
+		if (_screenshotRequested)
+		{
+			_screenshotRequested = false;
+			var screen = App.Graphics.CreateFullViewportRenderTarget();
+			App.Graphics.CopyBackBufferTo(screen);
+			Gui.SaveMediaDialog.SaveImage(screen);
+		}
+		GifRecorder.Record();
 	}
 
 	/// <summary>

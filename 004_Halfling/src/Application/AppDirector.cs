@@ -11,7 +11,7 @@ namespace Halfling.Application;
 /// <summary>
 /// Stacks the application's states and runs the main loop. Each frame: FrameStarting, clock and
 /// window, input (top state, then InputEnded), update (top state, states that always update and
-/// states in limbo), the main thread's posted work, audio events, draw, then the delayed
+/// states in limbo), the main thread's posted work, audio events, draw (then DrawEnded), then the delayed
 /// lifecycle hooks of the frame. Game code reaches it as App.Director (or a state's Director); the
 /// class has its own name so that Director stays unambiguous in files that import both
 /// Halfling.Application and Halfling.App.
@@ -37,6 +37,11 @@ public class AppDirector
     /// Raised every frame once the states have handled input.
     /// </summary>
     public event EventHandler? InputEnded;
+    /// <summary>
+    /// Raised every frame once the states have drawn, while the frame is still being drawn (before
+    /// it is shown).
+    /// </summary>
+    public event EventHandler? DrawEnded;
     /// <summary>
     /// Raised when the user asks to close the application. A handler that sets Cancel keeps it
     /// running; it may call <see cref="Exit"/> later.
@@ -338,10 +343,16 @@ public class AppDirector
         if (graphics != null)
         {
             using (graphics.BeginDraw())
+            {
                 DrawStates(states, dev);
+                DrawEnded?.Invoke(this, EventArgs.Empty);
+            }
         }
         else
+        {
             DrawStates(states, dev);
+            DrawEnded?.Invoke(this, EventArgs.Empty);
+        }
 
         UpdateCursor();
         App.Window?.EndFrame();

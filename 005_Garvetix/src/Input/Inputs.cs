@@ -28,6 +28,34 @@ namespace Garvetix.Input
 		/// </summary>
 		private static readonly InputButton s_commandMouseInputEnabled = new DelegatedInputButton(App.Input, () => WorldMouseInputEnabled || NonWorldCommandEnabled, () => WorldMouseInputEnabled || NonWorldCommandEnabled);
 
+		/// <summary>
+		/// Selection clicks are gated as world mouse inputs, and the left button selects nothing
+		/// while it stands in for the right one (General.EmulateRightClick).
+		/// </summary>
+		private static readonly InputButton s_selectionMouseInputEnabled = new DelegatedInputButton(App.Input, () => WorldMouseInputEnabled && !General.EmulateRightClick.IsDown, () => WorldMouseInputEnabled && !General.EmulateRightClick.WasDown);
+
+		/// <summary>
+		/// A mouse input that the left button also presses while General.EmulateRightClick is held
+		/// (the game's orders, Game.Command, for a mouse without a right button), under the same
+		/// condition as its bindings.
+		/// </summary>
+		private sealed class EmulatedRightClickInput : CustomInput
+		{
+			private static readonly InputButton s_leftClick = new DelegatedInputButton(App.Input,
+				() => General.EmulateRightClick.IsDown && App.Mouse.LeftButton.IsDown,
+				() => General.EmulateRightClick.WasDown && App.Mouse.LeftButton.WasDown);
+
+			public EmulatedRightClickInput(InputContext context, MouseButton mouseButton) : base(context, mouseButton, isExclusive: false) { }
+
+			public override bool IsDown => base.IsDown || s_leftClick.IsDown && Condition?.IsDown != false;
+
+			public override bool WasDown => base.WasDown || s_leftClick.WasDown && Condition?.WasDown != false;
+
+			public override bool WasPressed => base.WasPressed || s_leftClick.WasPressed && Condition?.IsDown != false;
+
+			public override bool WasReleased => base.WasReleased || s_leftClick.WasReleased && Condition?.WasDown != false;
+		}
+
 		#region Runtime data
 		private static readonly Dictionary<string, CustomInput> s_brushHotkeys = new Dictionary<string, CustomInput>();
 		private static readonly Dictionary<(ShipRules, string), CustomInput> s_partHotkeys = new Dictionary<(ShipRules, string), CustomInput>();
@@ -528,7 +556,7 @@ namespace Garvetix.Input
 
 			#region RTS
 			[CustomInput("Inputs/Game/Selection")]
-			public static readonly CustomInput Selection = new CustomInput(InputContexts.RTS_CONTROL, MouseButton.Left, isExclusive: false) { Condition = s_worldMouseInputEnabled, UICursorContext = false };
+			public static readonly CustomInput Selection = new CustomInput(InputContexts.RTS_CONTROL, MouseButton.Left, isExclusive: false) { Condition = s_selectionMouseInputEnabled, UICursorContext = false };
 			[CustomInput("Inputs/Game/SelectParts")]
 			public static readonly CustomInput SelectParts = new CustomInput(InputContexts.RTS_CONTROL, ViKey.Control, isExclusive: false);
 			[CustomInput("Inputs/Game/AppendSelection")]
@@ -543,7 +571,7 @@ namespace Garvetix.Input
 			[CustomInput("Inputs/Game/WorldRelativeFollowAngle")]
 			public static readonly CustomInput WorldRelativeFollowAngle = new CustomInput(InputContexts.FOLLOW_COMMAND, ViKey.Alt, isExclusive: false);
 			[CustomInput("Inputs/Game/Command")]
-			public static readonly CustomInput Command = new CustomInput(InputContexts.RTS_CONTROL, MouseButton.Right, isExclusive: false) { Condition = s_commandMouseInputEnabled, UICursorContext = false };
+			public static readonly CustomInput Command = new EmulatedRightClickInput(InputContexts.RTS_CONTROL, MouseButton.Right) { Condition = s_commandMouseInputEnabled, UICursorContext = false };
 			/// <summary>
 			/// A second press of Command within the multi-press window counts as a double click.
 			/// Because it is built on the Command input, it follows any rebinding of Command.

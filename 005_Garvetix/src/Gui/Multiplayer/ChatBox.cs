@@ -1,3 +1,4 @@
+using Garvetix.Game.Gui;
 using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Multiplayer;
@@ -96,6 +97,20 @@ namespace Garvetix.Gui.Multiplayer
 			_textField.MaxTextLength = Garvetix.Multiplayer.MPConfig.MaxChatTextLength;
 			_textField.TextEditController.EnterPressed += (a, b) => Send();
 			bottomBox.DockedChildren.Add(_textField);
+			if (_teamToggle != null)
+			{
+				// The team key flips the toggle while the player types. The game's chat field keeps
+				// the keys from everything else while focused, so its filter is lifted to read it.
+				_textField.BeforeInputWhileFocused(delegate
+				{
+					var inputFilter = App.Input.InputFilter;
+					App.Input.InputFilter = null;
+					bool wasPressed = Inputs.Multiplayer.ToggleTeamChat.WasPressed;
+					App.Input.InputFilter = inputFilter;
+					if (wasPressed)
+						_teamToggle.IsSelected = !_teamToggle.IsSelected;
+				});
+			}
 
 			_messagesBox = new ScrollBox<Label>();
 			_messagesBox.AnchorRect = AnchorPresets.Fill;

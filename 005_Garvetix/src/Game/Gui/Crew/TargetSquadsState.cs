@@ -42,6 +42,7 @@ namespace Garvetix.Game.Gui.Crew {
 			_clearTargetsBtn.CopySettingsFrom( WidgetRules.Instance.SquareButton );
 			_clearTargetsBtn.Size = new Vector2( 50, 50 );
 			_clearTargetsBtn.ToolTips.TextProvider = Strings.KeyString( "CrewBox/ClearTargetsTip" );
+			_clearTargetsBtn.Hotkey = Inputs.Crew.ClearPriorityTargets;
 			_clearTargetsBtn.Clicked += OnClearTargetsClicked;
 		}
 
