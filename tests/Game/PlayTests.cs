@@ -137,8 +137,12 @@ public class PlayTests
             Click(card.Menu);
             Click(card.ScreenshotMenu);
             Click(card, "Hud/ScreenshotExterior");
-            Click(Assert.IsType<SaveMediaDialog>(App.Director.PeekState()), "SaveMedia/QuickSave");
+            var save = Assert.IsType<SaveMediaDialog>(App.Director.PeekState());
+            Click(save, "SaveMedia/QuickSave");
             Assert.Single(Directory.GetFiles((string)Paths.ScreenshotsFolder));
+            // Closed, as a player closes it: an open save dialog holds the GIF recorder off.
+            App.Director.PopState(App.Director.PeekState());
+            Click(save, "Misc/Cancel");
         });
     }
 
