@@ -1,11 +1,18 @@
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Garvetix;
+using Garvetix.Game;
 using Garvetix.Gui;
+using Garvetix.Gui.Multiplayer;
 using Garvetix.Gui.SettingsConfig;
 using Garvetix.Localization;
 using Garvetix.Recording;
+using Garvetix.Ships;
+using Garvetix.Ships.Parts.Crew;
 using Halfling;
+using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
@@ -17,13 +24,14 @@ namespace Tests.Game;
 
 /// <summary>
 /// The keys the game reads wherever the player is, pressed through the booted game's scripted
-/// keyboard; the GIF recorder switched on in the Settings dialog's Recorder tab.
+/// keyboard, and the crew tool's and the game chat's keys; the GIF recorder switched on in the
+/// Settings dialog's Recorder tab.
 /// </summary>
 [Collection("Gui")]
 public class GlobalKeyTests
 {
     [Fact]
-    public void GlobalKeys_ToggleTheWindow_SaveAScreenshot_AndOpenFeedbackOnce_ButNotWhileAKeyIsCaptured()
+    public void GlobalKeys_ToggleTheWindow_SaveAScreenshot_OpenFeedbackOnce_NotWhileAKeyIsCaptured_AndDeleteClearsSquadTargets()
     {
         using var boot = BootedGame.Start();
         var title = Assert.IsType<TitleScreen>(App.Director.PeekState());
@@ -67,6 +75,70 @@ public class GlobalKeyTests
         Assert.DoesNotContain(App.Director.States, s => s is FeedbackDialog);
         Click(capture, "Misc/Cancel");
         App.Director.PopState(settings);
+
+        // In a Career game Ctrl+Alt+C shows the game's view. With the starter ship's quarters
+        // (its squad) selected by the crew toolbox's target tool and given the turret as their
+        // target by a right click, Delete (its Clear Targets button's key) clears the target.
+        var game = StartFromNewGameDialog("CareerModeConfig/Name");
+        Frames(60);
+        Press(InputButtonID.Control, InputButtonID.Alt, InputButtonID.C);
+        Click(Assert.IsType<SaveMediaDialog>(App.Director.PeekState()), "Misc/Cancel");
+        Assert.Same(game, App.Director.PeekState());
+
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        var quarters = ship.Parts.Single(p => CrewSource.GetOnPart(p) != null);
+        var turret = ship.Parts.First(p => p.Rules.CanBeCrewSourceTarget);
+        Click(game.Gui.RootWidget, "Hud/CrewTip");
+        Click(game.Gui.RootWidget, "CrewBox/TargetToolTip");
+        var centre = (Vector2)quarters.Location + new Vector2(0.5f, 0.5f);
+        MoveTo(game, ship, centre - new Vector2(0.2f, 0.2f));
+        Input.SetMouseDown(true);
+        Frames(1);
+        MoveTo(game, ship, centre + new Vector2(0.2f, 0.2f));
+        Input.SetMouseDown(false);
+        Frames(2);
+        MoveTo(game, ship, (Vector2)turret.Location + new Vector2(0.5f, 0.5f));
+        Press(InputButtonID.MouseRight);
+        Frames(5);
+        Assert.Equal(new[] { turret }, CrewSource.GetOnPart(quarters).TargetedParts);
+        Press(InputButtonID.Delete);
+        Frames(5);
+        Assert.Empty(CrewSource.GetOnPart(quarters).TargetedParts ?? []);
+    }
+
+    [Fact]
+    public void TeamChatKey_InAHostedGame_FlipsTeamOnlyWhileThePlayerTypes()
+    {
+        // A LAN Creative game (a game with teams) hosted alone, on a free port of this machine.
+        int port;
+        using (var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            port = ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
+        using var boot = BootedGame.Start("--port", port.ToString());
+        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/Multiplayer");
+        Click(RunFramesUntilTop<LobbyScreen>().RootWidget, "LobbyScreen/LAN");
+        Click(RunFramesUntilTop<LobbyScreen>().RootWidget, "LobbyScreen/HostGame");
+        var setup = RunFramesUntilTop<GameSetupScreen>();
+        setup.RootWidget.GetChainedWidgets(true).OfType<DropList<ListItem>>()
+            .SelectMany(d => d.ListBox.Children).First(i => "Creative".Equals(i.UserData)).IsSelected = true;
+        Click(setup.RootWidget, "NewGame/StartNewGame");
+        var game = RunFramesUntilTop<GameRoot>();
+        var teamOnly = game.Gui.RootWidget.GetChainedWidgets(true).OfType<ToggleButton>().Single(t => t.TextProvider is KeyString { Key: "Chat/TeamOnly" });
+        Assert.False(teamOnly.IsSelected);
+
+        // Enter opens the chat for typing; Ctrl+T flips Team Only, and again.
+        Press(InputButtonID.Enter);
+        Press(InputButtonID.Control, InputButtonID.T);
+        Assert.True(teamOnly.IsSelected);
+        Press(InputButtonID.Control, InputButtonID.T);
+        Assert.False(teamOnly.IsSelected);
+    }
+
+    /// <summary>Moves the mouse over a point of <paramref name="ship"/>, for a frame.</summary>
+    private static void MoveTo(GameRoot game, Ship ship, Vector2 shipPoint)
+    {
+        var pixel = game.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(shipPoint));
+        Input.MoveMouse((int)pixel.X, (int)pixel.Y);
+        Frames(1);
     }
 
     [Fact]
