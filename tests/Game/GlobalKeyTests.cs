@@ -7,6 +7,7 @@ using Garvetix.Game;
 using Garvetix.Gui;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Gui.SettingsConfig;
+using Garvetix.Input;
 using Garvetix.Localization;
 using Garvetix.Recording;
 using Garvetix.Ships;
@@ -31,7 +32,7 @@ namespace Tests.Game;
 public class GlobalKeyTests
 {
     [Fact]
-    public void GlobalKeys_ToggleTheWindow_SaveAScreenshot_OpenFeedbackOnce_NotWhileAKeyIsCaptured_AndDeleteClearsSquadTargets()
+    public void GlobalKeys_ToggleTheWindow_SaveAScreenshot_OpenFeedbackOnce_TakeKeysInTheCaptureDialog_AndDeleteClearsSquadTargets()
     {
         using var boot = BootedGame.Start();
         var title = Assert.IsType<TitleScreen>(App.Director.PeekState());
@@ -59,26 +60,31 @@ public class GlobalKeyTests
         Assert.Single(App.Director.States.OfType<FeedbackDialog>());
         App.Director.PopState(App.Director.PeekState());
 
-        // While the key capture dialog takes a key (for the first general binding), F11 is that
-        // key, not Feedback.
+        // While the key capture dialog takes a key, F11 is that key, not Feedback. The key taken
+        // for Emulate Right Click is Insert.
         Click(title, "TitleScreen/Settings");
         var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
         Click(settings, "Settings/Controls/TabName");
         Click(settings, "Inputs/General/Name");
         var binding = settings.RootWidget.GetChainedWidgets(true).OfType<SimpleBox>()
-            .First(row => row.Children.OfType<Label>().Any(l => l.TextProvider is KeyString { Key: "Inputs/General/UIClick" }))
+            .First(row => row.Children.OfType<Label>().Any(l => l.TextProvider is KeyString { Key: "Inputs/General/EmulateRightClick" }))
             .Children.OfType<Button>().First();
+        var page = settings.RootWidget.GetChainedWidgets(true).OfType<ScrollBox>().Last(box => box.GetChainedWidgets(true).Contains(binding));
+        for (int i = 0; i < 50 && binding.ScreenRect.Bottom > page.ScreenRect.Bottom; i++)
+            Click(page.VerticalScrollBar.IncrementButton);
         Click(binding);
         var capture = Assert.IsType<CustomizeInputDialog>(App.Director.PeekState());
         Press(InputButtonID.F11);
         Assert.Same(capture, App.Director.PeekState());
         Assert.DoesNotContain(App.Director.States, s => s is FeedbackDialog);
-        Click(capture, "Misc/Cancel");
-        App.Director.PopState(settings);
+        Press(InputButtonID.Insert);
+        Click(capture, "Misc/Okay");
+        Click(settings, "Misc/Okay");
 
         // In a Career game Ctrl+Alt+C shows the game's view. With the starter ship's quarters
         // (its squad) selected by the crew toolbox's target tool and given the turret as their
-        // target by a right click, Delete (its Clear Targets button's key) clears the target.
+        // target by a left click counted as the right one (Insert held), Delete (the Clear
+        // Targets button's key) clears the target.
         var game = StartFromNewGameDialog("CareerModeConfig/Name");
         Frames(60);
         Press(InputButtonID.Control, InputButtonID.Alt, InputButtonID.C);
@@ -98,12 +104,15 @@ public class GlobalKeyTests
         Input.SetMouseDown(false);
         Frames(2);
         MoveTo(game, ship, (Vector2)turret.Location + new Vector2(0.5f, 0.5f));
-        Press(InputButtonID.MouseRight);
+        Input.SetDown(InputButtonID.Insert, true);
+        Press(InputButtonID.MouseLeft);
+        Input.SetDown(InputButtonID.Insert, false);
         Frames(5);
         Assert.Equal(new[] { turret }, CrewSource.GetOnPart(quarters).TargetedParts);
         Press(InputButtonID.Delete);
         Frames(5);
         Assert.Empty(CrewSource.GetOnPart(quarters).TargetedParts ?? []);
+        Inputs.General.EmulateRightClick.Primary = null;
     }
 
     [Fact]
