@@ -38,18 +38,20 @@ public class GlobalKeyTests
         var title = Assert.IsType<TitleScreen>(App.Director.PeekState());
 
         // Alt+Enter: full screen (borderless, as preferred by default), then the resizable window.
-        var windowed = App.Window.WindowMode;
+        Assert.Equal(WindowMode.Resizable, App.Window.WindowMode);
         Press(InputButtonID.Alt, InputButtonID.Enter);
         Assert.Equal(WindowMode.BorderlessFullScreen, App.Window.WindowMode);
         Press(InputButtonID.Alt, InputButtonID.Enter);
         Assert.Equal(WindowMode.Resizable, App.Window.WindowMode);
-        Assert.Equal(WindowMode.Resizable, windowed);
 
         // Ctrl+Alt+C: the drawn screen in the save dialog, whose Quick Save writes a PNG.
+        var screenshots = Files((string)Paths.ScreenshotsFolder);
         Press(InputButtonID.Control, InputButtonID.Alt, InputButtonID.C);
         var save = Assert.IsType<SaveMediaDialog>(App.Director.PeekState());
         Click(save, "SaveMedia/QuickSave");
-        Assert.EndsWith(".png", Assert.Single(Directory.GetFiles((string)Paths.ScreenshotsFolder)));
+        var png = Assert.Single(Files((string)Paths.ScreenshotsFolder).Except(screenshots));
+        Assert.EndsWith(".png", png);
+        File.Delete(png);
         Click(Assert.IsType<TwoButtonDialog>(App.Director.PeekState()).Option1Button);
         Click(save, "Misc/Cancel");
         Assert.Same(title, App.Director.PeekState());
@@ -112,6 +114,7 @@ public class GlobalKeyTests
         Press(InputButtonID.Delete);
         Frames(5);
         Assert.Empty(CrewSource.GetOnPart(quarters).TargetedParts ?? []);
+        // The bindings outlive the boot in this process.
         Inputs.General.EmulateRightClick.Primary = null;
     }
 
@@ -142,14 +145,6 @@ public class GlobalKeyTests
         Assert.False(teamOnly.IsSelected);
     }
 
-    /// <summary>Moves the mouse over a point of <paramref name="ship"/>, for a frame.</summary>
-    private static void MoveTo(GameRoot game, Ship ship, Vector2 shipPoint)
-    {
-        var pixel = game.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(shipPoint));
-        Input.MoveMouse((int)pixel.X, (int)pixel.Y);
-        Frames(1);
-    }
-
     [Fact]
     public void GifKey_WithTheRecorderOn_OpensTheRecordingInTheSaveDialog_WhoseQuickSaveWritesAGif()
     {
@@ -171,10 +166,13 @@ public class GlobalKeyTests
 
             // The frames drawn since are kept; the key hands them to the save dialog.
             RunFramesUntil(() => GifRecorder.GetRecordedFrames(false).Length >= 3, "three recorded frames");
+            var gifs = Files((string)Paths.GifsFolder);
             Press(InputButtonID.Control, InputButtonID.Alt, InputButtonID.G);
             Click(Assert.IsType<SaveMediaDialog>(App.Director.PeekState()), "SaveMedia/QuickSave");
             RunFramesUntil(() => App.Director.PeekState() is TwoButtonDialog, "the saved message");
-            Assert.EndsWith(".gif", Assert.Single(Directory.GetFiles((string)Paths.GifsFolder)));
+            var gif = Assert.Single(Files((string)Paths.GifsFolder).Except(gifs));
+            Assert.EndsWith(".gif", gif);
+            File.Delete(gif);
         }
         finally
         {
@@ -190,6 +188,20 @@ public class GlobalKeyTests
         Frames(1);
         foreach (var key in keys)
             Input.SetDown(key, false);
+        Frames(1);
+    }
+
+    /// <summary>
+    /// The files of <paramref name="folder"/>. The player folder is fixed on its first use in
+    /// the process, so other tests' pictures may lie there too; the tests here delete their own.
+    /// </summary>
+    private static string[] Files(string folder) => Directory.Exists(folder) ? Directory.GetFiles(folder) : [];
+
+    /// <summary>Moves the mouse over a point of <paramref name="ship"/>, for a frame.</summary>
+    private static void MoveTo(GameRoot game, Ship ship, Vector2 shipPoint)
+    {
+        var pixel = game.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(shipPoint));
+        Input.MoveMouse((int)pixel.X, (int)pixel.Y);
         Frames(1);
     }
 }

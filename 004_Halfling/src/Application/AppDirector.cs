@@ -11,10 +11,10 @@ namespace Halfling.Application;
 /// <summary>
 /// Stacks the application's states and runs the main loop. Each frame: FrameStarting, clock and
 /// window, input (top state, then InputEnded), update (top state, states that always update and
-/// states in limbo), the main thread's posted work, audio events, draw (then DrawEnded), then the delayed
-/// lifecycle hooks of the frame. Game code reaches it as App.Director (or a state's Director); the
-/// class has its own name so that Director stays unambiguous in files that import both
-/// Halfling.Application and Halfling.App.
+/// states in limbo), the main thread's posted work, audio events, draw (then DrawEnded), then the
+/// delayed lifecycle hooks of the frame. Game code reaches it as App.Director (or a state's
+/// Director); the class has its own name so that Director stays unambiguous in files that import
+/// both Halfling.Application and Halfling.App.
 /// </summary>
 public class AppDirector
 {
