@@ -56,7 +56,7 @@ internal interface IMicroUpdateableSimObject
 /// Time: each fixed update is one sim tick. A lockstep sim only moves its clock when the network
 /// manager hands it an input tick (<see cref="OnInputTick"/>), so every peer runs the same ticks; a
 /// sim that is not lockstep follows the app's clock. In each tick the microupdates run first, then
-/// the scene's fixed updates and physics, then the work queued with
+/// the scene's fixed updates and physics, then the mode's, then the work queued with
 /// <see cref="EnqueueDeterministic(ObjectID, Action)"/>.
 /// </para>
 /// </summary>
@@ -417,12 +417,14 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	/// <summary>
 	/// Hands the sim one input tick of <paramref name="dt"/> real time. A lockstep sim's clock
 	/// moves only here (by dt times the clock scale, and not while paused); the ticks it makes room
-	/// for run in the next <see cref="Update"/>. Does nothing to a sim that is not lockstep.
+	/// for run in the next <see cref="Update"/>; the clock of a sim that is not lockstep is left
+	/// alone. The mode gets every input tick, the same on every peer.
 	/// </summary>
 	public void OnInputTick(Time dt)
 	{
 		if (IsLockstep)
 			Clock.Advance(dt);
+		Mode.OnInputTick(dt);
 	}
 
 	/// <summary>
@@ -465,12 +467,13 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 
 	#region Update, input and drawing
 	/// <summary>
-	/// Runs the ticks that are due, then the frame's update; the queued presentation work
-	/// (<see cref="EnqueueNonDeterministic"/>) runs after both.
+	/// Runs the ticks that are due, then the frame's update, then the mode's; the queued
+	/// presentation work (<see cref="EnqueueNonDeterministic"/>) runs after them.
 	/// </summary>
 	public override void Update()
 	{
 		base.Update();
+		Mode.Update();
 		ExecuteNonDeterministic();
 		WorldMouseLoc = Viewport.TransformScreenPointToWorld(App.Mouse.Location);
 	}
@@ -489,6 +492,7 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		// Again, as the input may have moved the camera.
 		WorldMouseLoc = Viewport.TransformScreenPointToWorld(App.Mouse.Location);
 		PlayerInput.HandleInput();
+		Mode.Input();
 		if (!allowWorldInput)
 			Inputs.WorldMouseInputEnabled = true;
 	}
@@ -506,6 +510,7 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		var oldZoomScale = Camera.ViewController.FRZoomScale;
 		Camera.ViewController.FRZoomScale *= zoomScale;
 		Viewport.Draw();
+		Mode.Draw();
 		Camera.ViewController.UpdateZoomSound();
 		Camera.ViewController.FRZoomScale = oldZoomScale;
 
@@ -514,8 +519,8 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 	}
 
 	/// <summary>
-	/// One tick: the microupdates, then the scene's fixed updates and physics, then the
-	/// deterministic work queued during the tick.
+	/// One tick: the microupdates, then the scene's fixed updates and physics, then the mode's,
+	/// then the deterministic work queued during the tick.
 	/// </summary>
 	protected override void FixedUpdate()
 	{
@@ -523,6 +528,7 @@ internal class SimRoot : SceneRoot, SimObject.ISimRootMembers, IBackgroundScene,
 		MicroUpdater.Advance(MicroUpdate);
 
 		base.FixedUpdate();
+		Mode.FixedUpdate();
 
 		ExecuteQueued();
 	}
