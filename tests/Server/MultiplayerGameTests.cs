@@ -12,6 +12,7 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
+using Garvetix.Modes.Pvp;
 using Garvetix.Multiplayer;
 using Garvetix.Server;
 using Garvetix.Ships;
@@ -70,6 +71,19 @@ namespace Tests.Server
             Assert.Contains($"@{hostIndex}:Left", tick);
             Assert.Contains($"@{peerIndex}:Right", tick);
             Assert.Equal(tick, peer.WaitFor("tick 30 "));
+        }
+
+        [Fact]
+        public void LanEliminationGame_OnePlayersShipsSelfDestructed_EndsOnBothMachinesAtOnce_TheOtherTeamWinning()
+        {
+            using var host = new PlayerProcess("host-end", null);
+            host.WaitFor("hosting");
+            using var peer = new PlayerProcess("join-end", null);
+            // The joiner self-destructs its ship through the ship menu: the battle ends at the same tick on both
+            // machines, the host's team (named after its one player) the winner on both.
+            var ended = host.WaitFor("ended ");
+            Assert.EndsWith(" host-end Wins", ended);
+            Assert.Equal(ended, peer.WaitFor("ended "));
         }
 
         [Fact]
@@ -162,7 +176,9 @@ namespace Tests.Server
     /// it once the other player ("host3": the two others) is ready; the other joins the listed game (first with a wrong password), says hello
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
     /// input tick its game passes (anew, as "resynced", once a resync replaced the game), until its standard input
-    /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine. Started with "crash", the
+    /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine; the "join-end" player
+    /// self-destructs its ships through the ship menu at tick 10, and each "-end" player writes the sim tick and the
+    /// victory label its game ends the battle with. Started with "crash", the
     /// assembly runs <see cref="TitleScreenTests.Crash"/> instead.
     /// </summary>
     internal static class Player
@@ -176,6 +192,8 @@ namespace Tests.Server
             bool stop = false;
             new Thread(() => { while(Console.ReadLine() != null) { } stop = true; }) { IsBackground = true }.Start();
             using var booted = BootedGame.Start(args);
+            // Each player goes by its role's name, which the lobby's name field shows.
+            Settings.PlayerName = args[1];
             Click(App.Director.PeekState(), "TitleScreen/Multiplayer");
             if(args[2] == "lan")
             {
@@ -226,7 +244,7 @@ namespace Tests.Server
                 game = BootedGame.RunFramesUntilTop<GameRoot>();
             }
 
-            bool desync = args[1] == "desync", resynced = false, turned = false;
+            bool desync = args[1] == "desync", resynced = false, turned = false, ended = false;
             Console.WriteLine("PLAYER index " + game.LocalPlayerIndex);
             for(int written = 0; !stop; App.Director.RunFrame())
             {
@@ -248,6 +266,20 @@ namespace Tests.Server
                     foreach(var ship in game.Sim.Ships.Where(s => career || s.Metadata.PlayerIndex == game.LocalPlayerIndex))
                         game.NetManager.EnqueueInput(new Garvetix.Game.Multiplayer.MPInputs.MPSetFlightDirectionInput(ship, args[1] == "host-career" ? ShipFlightDirection.Left : ShipFlightDirection.Right));
                     turned = true;
+                }
+                if(args[1] == "join-end" && written == 10 && !turned)
+                {
+                    var card = game.Gui.ShipGui.ShipsCard;
+                    BootedGame.Click(card.Menu);
+                    BootedGame.Click(card.DestructButton);
+                    BootedGame.Click(BootedGame.RunFramesUntilTop<TwoButtonDialog>().Option1Button);
+                    turned = true;
+                }
+                if(args[1].EndsWith("-end") && !ended && game.Mode is PvpGameModeManager { IsBattleEnded: true } pvp)
+                {
+                    var label = game.Gui.RootWidget.Children.OfType<Label>().Single(l => pvp.Teams.Any(t => l.Text == Strings.FormatText("EliminationMode/WinnerFmt", pvp.GetTeamName(t).Text)));
+                    Console.WriteLine($"PLAYER ended {game.Sim.Tick} {label.Text}");
+                    ended = true;
                 }
                 // This player loses a ship on its own machine only, so its game goes out of sync.
                 if(desync && written >= 20)

@@ -627,17 +627,19 @@ internal partial class Part : CommonBasePart,
     #region Other
     
     /// <summary>
-    /// Damage applies after a random delay between minTime and maxTime, measured in wall-clock
-    /// time. The saving unblocker stays held across the await. If the part has left its ship by
-    /// then, nothing happens. The damage equals Cost * SelfDestructDamageMultiplier * 0.02, so a
-    /// Cost of 500 with a multiplier of 1 gives 10.
+    /// Damage applies after a random delay between minTime and maxTime of sim time, drawn from the
+    /// sim's random numbers, so that every peer hits the part in the same tick. The saving
+    /// unblocker stays held across the await. If the part has left its ship by then, nothing
+    /// happens. The damage equals Cost * SelfDestructDamageMultiplier * 0.02, so a Cost of 500 with
+    /// a multiplier of 1 gives 10.
     /// </summary>
     public async void SelfDestruct(Time minTime, Time maxTime) 
     {
         using var unblockSaving = Game.GetSavingUnblocker();
-        float seconds = Game.Rand.Single(minTime.Sec, maxTime.Sec);
+        var sim = Sim!;
+        float seconds = sim.Rand.Single(minTime.Sec, maxTime.Sec);
 
-        await Task.Delay((int)(seconds * 1000));
+        await sim.UntilLogicalTimeElapsed((Time)seconds);
 
         if (this.Ship != null)
             OnHit((int)(Rules.Cost * Rules.SelfDestructDamageMultiplier * 0.02f));
