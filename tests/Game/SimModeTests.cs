@@ -1,8 +1,18 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Garvetix;
 using Garvetix.Game;
+using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;
+using Garvetix.Modes;
 using Garvetix.Modes.Bounty;
+using Garvetix.Modes.Pvp;
+using Garvetix.Modes.Pvp.Domination;
+using Halfling;
 using Halfling.Gui;
+using Halfling.Network;
+using Halfling.Platforms;
 using Xunit;
 using static Tests.Game.BootedGame;
 
@@ -10,7 +20,8 @@ namespace Tests.Game;
 
 /// <summary>
 /// The sim's part of a mode, stepped by the sim: a Bounty game pays a bounty once its ships are
-/// destroyed.
+/// destroyed; in Domination a ship held at the capture point captures it, and its team, holding
+/// every point, wins.
 /// </summary>
 [Collection("Gui")]
 public class SimModeTests
@@ -38,5 +49,37 @@ public class SimModeTests
         Frames(10);
         Assert.Equal((money + bounty.RewardMoney, fuel + bounty.RewardFuel), (player.Money, player.FtlFuel));
         Assert.Equal(bounties - 1, node.NumBounties);
+    }
+
+    [Fact]
+    public void DominationGame_ShipHeldAtTheCapturePoint_CapturesIt_AndItsTeamWins()
+    {
+        using var boot = BootedGame.Start();
+        // Two players, each bringing the shipped starter ship, as the lobby hands them on.
+        using var lobby = new ModeTests.HostGameInfo();
+        var setup = new DominationMPModeConfigGui(lobby);
+        byte[] shipFile = File.ReadAllBytes(Paths.DataFolder / "ships" / "Starter.ship.png");
+        var players = new List<MPPlayerInit>();
+        for (int i = 0; i < 2; i++)
+        {
+            players.Add(new MPPlayerInit(new MessengerID((ulong)i + 1), MachineID.Zero, $"Player {i + 1}", i, true, i == 0, false, null));
+            players[i].Ships.Add(new MPShipInit(shipFile, shipFile, "Starter", 0));
+        }
+        GameRoot game = setup.CreateMPGameInit(players, 1).CreateGame(SPManager.Create);
+        setup.Dispose();
+        App.Director.PushState(game);
+        var mode = Assert.IsType<DominationGameModeManager>(game.Mode);
+        var point = Assert.Single(mode.SimMode.CapturePoints);
+
+        // The player buys its ship with its ship button; it comes out at the player's base, and is
+        // flown to the capture point and held there.
+        Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<ShipButton>().First().GetChainedWidgets(true).OfType<ImageButton>().Single());
+        RunFramesUntil(() => game.Sim.Ships.LocalPlayerShips.Any(), "the ship");
+        var ship = game.Sim.Ships.LocalPlayerShips.Single();
+        ship.WorldCenter = point.Location;
+        RunFramesUntil(() => point.Team == ship.Metadata.Team, "the capture");
+        RunFramesUntil(() => mode.IsBattleEnded, "the battle's end");
+        Assert.Contains(game.Gui.RootWidget.Children.OfType<Label>(), l => l.Text == Strings.FormatText("DominationMode/WinnerFmt", "Player 1"));
+        App.Director.PopState(game);
     }
 }
