@@ -21,6 +21,9 @@ public class ScrollBox : ScrollBox<Widget> {
                 p_default.CopySettingsFrom(LayoutBox.Default);
                 p_default.HorizontalScrollBar.CopySettingsFrom(ScrollBar.DefaultHorizontal);
                 p_default.VerticalScrollBar.CopySettingsFrom(ScrollBar.DefaultVertical);
+                // The bars dock along the bottom and the right, as the constructor docks them.
+                p_default.HorizontalScrollBar.DockMode = DockMode.Bottom;
+                p_default.VerticalScrollBar.DockMode = DockMode.Right;
                 p_default.ScrollBarController.ShowHorizontal = ScrollBarShowMode.WhenNeeded;
                 p_default.ScrollBarController.ShowVertical = ScrollBarShowMode.WhenNeeded;
                 p_default.Children.ClipChildren = true;

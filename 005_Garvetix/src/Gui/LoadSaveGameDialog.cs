@@ -170,6 +170,7 @@ namespace Garvetix.Gui
 			static Button CreateButton(string textKey, EventHandler<EventArgs> clicked)
 			{
 				var button = new Button();
+				button.Height = 32;
 				button.TextProvider = Strings.KeyString(textKey);
 				button.Clicked += clicked;
 				return button;

@@ -601,6 +601,7 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		var newShipCategory = new MenuCategory
 		{
 			TextProvider = Strings.KeyString("Hud/NewShip"),
+			AutoSize = { AutoWidthMode = AutoSizeMode.Grow },
 		};
 		newShipCategory.Components.Add(WidgetFader.ShowWhenMapHidden(Game, true, true, new Vector2(0, -50)));
 		newShipCategory.BeforeFrameInput += (a, b) =>

@@ -15,6 +15,7 @@ public class ScriptedInput : InputManager
     private HashSet<InputButtonID> _down = new();
     private HashSet<InputButtonID> _prevDown = new();
     private IntVector2 _nextCursor, _cursor, _prevCursor;
+    private float _nextWheel, _wheel;
     private readonly Queue<char> _nextTyped = new();
     private readonly Queue<char> _typed = new();
 
@@ -34,6 +35,9 @@ public class ScriptedInput : InputManager
 
     public void SetMouseDown(bool down) => SetDown(InputButtonID.MouseLeft, down);
 
+    /// <summary>Turns the mouse wheel by <paramref name="notches"/> (positive away from the user) in the next frame.</summary>
+    public void Wheel(float notches) => _nextWheel = notches;
+
     public void Type(string text)
     {
         foreach (char c in text) _nextTyped.Enqueue(c);
@@ -45,6 +49,8 @@ public class ScriptedInput : InputManager
         _down = new HashSet<InputButtonID>(_nextDown);
         _prevCursor = _cursor;
         _cursor = _nextCursor;
+        _wheel = _nextWheel;
+        _nextWheel = 0;
         // Characters typed since the last poll become readable; those not taken are dropped.
         _typed.Clear();
         while (_nextTyped.Count > 0) _typed.Enqueue(_nextTyped.Dequeue());
@@ -53,8 +59,9 @@ public class ScriptedInput : InputManager
     protected override InputButton CreateButton(InputButtonID id) =>
         new DelegatedInputButton(this, () => _down.Contains(id), () => _prevDown.Contains(id));
 
-    protected override InputAxis CreateFloatAxis(InputAxisID id) =>
-        new DelegatedInputAxis(this, () => 0f, () => 0f);
+    protected override InputAxis CreateFloatAxis(InputAxisID id) => id == InputAxisID.MouseWheelVelocity
+        ? new DelegatedInputAxis(this, () => _wheel, () => 0f)
+        : new DelegatedInputAxis(this, () => 0f, () => 0f);
 
     protected override InputIntAxis CreateIntAxis(InputIntAxisID id) => id switch
     {

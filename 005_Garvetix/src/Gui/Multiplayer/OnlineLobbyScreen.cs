@@ -159,7 +159,7 @@ namespace Garvetix.Gui.Multiplayer
             pickerBox.AddChild( serverList );
             foreach(var server in ServerListManager.AllServers)
             {
-                var item = new SelectableButton
+                var item = new ListItem
                 {
                     Text = server.Name ?? server.Address,
                     UserData = server

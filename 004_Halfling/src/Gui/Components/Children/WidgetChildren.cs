@@ -453,17 +453,23 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
     /// <summary>
     /// The child's rect in client-local space with its desired size in place of its size. On an
     /// axis where the child's anchors stretch with the container its size follows the container,
-    /// so only its start counts there; a child stretching on both has no desired rect, nor has a
-    /// child that asks to be left out of its parent's auto-size.
+    /// so only its start counts there, unless it sizes itself on that axis (its desired size then
+    /// counts); a child following the container on both has no desired rect, nor has a child that
+    /// asks to be left out of its parent's auto-size. A child anchored at the far edge counts with
+    /// its distance from that edge.
     /// </summary>
     protected Rect? GetChildDesiredRect(Widget child) {
-        if (child.AnchorRect.Width != 0 && child.AnchorRect.Height != 0 || child.AutoSize.IgnoreForParentAutoSize) {
+        bool followsWidth = child.AnchorRect.Width != 0 && child.AutoSize.AutoWidthMode == AutoSizeMode.Disable;
+        bool followsHeight = child.AnchorRect.Height != 0 && child.AutoSize.AutoHeightMode == AutoSizeMode.Disable;
+        if (followsWidth && followsHeight || child.AutoSize.IgnoreForParentAutoSize) {
             return null;
         }
 
         Rect rect = child.LocalRect;
-        rect.Width = child.AnchorRect.Width != 0 ? 0 : child.AutoSize.DesiredScreenWidth;
-        rect.Height = child.AnchorRect.Height != 0 ? 0 : child.AutoSize.DesiredScreenHeight;
+        rect.X = child.AnchorRect.X == 1 ? -child.Rect.Right : rect.X;
+        rect.Y = child.AnchorRect.Y == 1 ? -child.Rect.Bottom : rect.Y;
+        rect.Width = followsWidth ? 0 : child.AutoSize.DesiredScreenWidth;
+        rect.Height = followsHeight ? 0 : child.AutoSize.DesiredScreenHeight;
         return rect;
     }
 
@@ -481,9 +487,13 @@ public partial class WidgetChildren<TChild> : WidgetComponent, IList<TChild>, IW
 
     float IDesiredSizeProvider.DesiredScreenHeight => GetDesiredSize().Y;
 
+    /// <summary>
+    /// Never below zero: negative paddings over no children want no room, rather than taking room
+    /// from the docked children beside them.
+    /// </summary>
     private Vector2 GetDesiredSize() {
         if (_needsDesiredSize) {
-            _desiredSize = CalculateDesiredSizes();
+            _desiredSize = Vector2.Max(CalculateDesiredSizes(), Vector2.Zero);
             _needsDesiredSize = false;
         }
         return _desiredSize;

@@ -58,7 +58,9 @@ internal class PlayAsMenu : MenuSubCategory
         //Handle transition animation
         Components.Add(WidgetFader.ShowWhenMapHidden(game, controlActiveState: true, controlOpacity: true, fadeOutOffset: new Vector2(0, -50)));
         base.BeforeFrameInput += OnUpdatingUIState;
-        base.AfterFrameInput += OnHandlingHotkeys;
+        // The hotkeys work while the menu is shown, open or closed; a closed menu's items get no
+        // frame input, so the game's GUI polls them.
+        game.Gui.AfterFrameInput += OnHandlingHotkeys;
     }
 
     private MenuToggleItem CreateIndexButton(int playerIndex)
@@ -93,9 +95,10 @@ internal class PlayAsMenu : MenuSubCategory
                 ? Inputs.CreativeMode.PlayAsAllPlayers
                 : Inputs.CreativeMode.PlayAs[i - 1];
 
-            // Hotkeys only fire while their button accepts input. The index sent is i - 1,
-            // matching the slot mapping used by CreateIndexButton.
-            if (button.IsInputActive && hotkey.WasPressed)
+            // Hotkeys only fire while their button is enabled and the menu is shown (it hides
+            // with the map, as the menu's button does). The index sent is i - 1, matching the slot
+            // mapping used by CreateIndexButton.
+            if (button.SelfInputActive && _game.MapDisplayFactor < 1 && hotkey.WasPressed)
                 _game.NetManager.EnqueueInput(new MPSetPlayerIndexInput(i - 1));
         }
     }
