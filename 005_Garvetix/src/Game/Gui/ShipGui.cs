@@ -589,10 +589,10 @@ namespace Garvetix.Game.Gui
 			}
 			_cancelBtn.SelfActive = flag7;
 			// The button row sits directly above the highest of the active cards and toolboxes.
-			// This starts from the bottom of the client area and takes the smallest Top among
-			// them. For example, a card at Top 600 and a toolbox at Top 450 give a row at 450 - 70
-			// = 380.
-			float a = base.Children.ClientScreenRect.Bottom;
+			// This starts from the bottom of this GUI's own rect (its children's client rect is laid
+			// out only after the frame it is shown in) and takes the smallest Top among them. For
+			// example, a card at Top 600 and a toolbox at Top 450 give a row at 450 - 70 = 380.
+			float a = base.ScreenRect.Bottom;
 			if (ShipsCard.IsActive)
 			{
 				float b = a;
@@ -639,7 +639,7 @@ namespace Garvetix.Game.Gui
 			Rect screenRect7 = default(Rect);
 			screenRect7.X = 0f;
 			screenRect7.Y = a - _toolButtonsBox.Height;
-			screenRect7.Width = base.Children.ClientScreenRect.Width;
+			screenRect7.Width = base.ScreenRect.Width;
 			screenRect7.Height = _toolButtonsBox.Height;
 			_toolButtonsBox.ScreenRect = screenRect7;
 			Rect screenRect8 = Game.Gui.ScaledBoundsProvider.ScreenRect;
