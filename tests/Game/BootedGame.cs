@@ -15,6 +15,8 @@ using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components;
+using Halfling.Gui.Components.Rects;
+using Halfling.Gui.Components.Scrolling;
 using Tests.Engine.Gui;
 using Xunit;
 
@@ -163,8 +165,9 @@ internal sealed class BootedGame : IDisposable
 
     /// <summary>
     /// Clicks <paramref name="button"/> as a player does (<see cref="PressAndRelease"/>); it fails
-    /// unless the click reaches the button. Then it runs the two frames that carry its handler's
-    /// awaits on (a widget that was hidden stops drawing a frame later).
+    /// unless the click reaches the button, and on any other shown, enabled button of the screen
+    /// that a player could not click (<see cref="Unreachable"/>). Then it runs the two frames that
+    /// carry its handler's awaits on (a widget that was hidden stops drawing a frame later).
     /// </summary>
     public static void Click(Button button)
     {
@@ -196,11 +199,15 @@ internal sealed class BootedGame : IDisposable
         Frames(1);
         var rect = widget.ScreenRect;
         var root = widget.Root;
-        Assert.True(rect.Width > 0 && rect.Height > 0, $"{Name(widget)} has no area.");
         Assert.NotNull(root);
+        Assert.Null(Unreachable(widget, false));
+        // The other shown (not drawn fully transparent), enabled buttons of the screen (the root's
+        // widget and the tree the widget is in, an open menu's say) must take a player's click too.
+        var screen = new[] { Top(widget), root.GetType().GetProperty("RootWidget")?.GetValue(root) as Widget }.OfType<Widget>().Distinct();
+        Assert.Empty(screen.SelectMany(w => w.GetChainedWidgets(true).Prepend(w)).Distinct().OfType<Button>()
+            .Where(b => b != widget && b.IsActive && b.IsInputActive && b.RenderSettings.ColorScale.A > 0)
+            .Select(b => Unreachable(b, InScrolledContent(b))).OfType<string>());
         var centre = rect.Center * root.UIScale;
-        Assert.True(centre.X >= 0 && centre.Y >= 0 && centre.X < App.Window.Size.X && centre.Y < App.Window.Size.Y,
-            $"{Name(widget)} lies out of the {App.Window.Size.X}x{App.Window.Size.Y} window.");
         Input.MoveMouse((int)centre.X, (int)centre.Y);
         Frames(1);
         Input.SetMouseDown(true);
@@ -210,12 +217,51 @@ internal sealed class BootedGame : IDisposable
         Assert.True(reached(), $"The click at {rect.Center} did not reach {Name(widget)}; {Outside(widget, rect.Center)}.");
     }
 
+    /// <summary>
+    /// Why a player could not click <paramref name="widget"/>: it has no area, or its centre lies
+    /// out of the window or out of an ancestor's rect; null when nothing stops the click. A widget
+    /// in a scroll box's contents (<paramref name="scrolled"/>) is reached by scrolling, so only its
+    /// area counts.
+    /// </summary>
+    private static string Unreachable(Widget widget, bool scrolled)
+    {
+        var rect = widget.ScreenRect;
+        if (!(rect.Width > 0 && rect.Height > 0))
+            return $"{Name(widget)} has no area.";
+        if (scrolled)
+            return null;
+        var centre = rect.Center * widget.Root.UIScale;
+        if (!(centre.X >= 0 && centre.Y >= 0 && centre.X < App.Window.Size.X && centre.Y < App.Window.Size.Y))
+            return $"{Name(widget)} lies out of the {App.Window.Size.X}x{App.Window.Size.Y} window.";
+        for (var parent = ParentOf(widget); parent != null; parent = ParentOf(parent))
+            if (!parent.ScreenRect.Contains(rect.Center))
+                return $"{Name(widget)} lies outside its ancestor {Name(parent)}.";
+        return null;
+    }
+
+    /// <summary>Whether <paramref name="widget"/> lies in the scrolled contents (not the bars) of a scroll box.</summary>
+    private static bool InScrolledContent(Widget widget)
+    {
+        for (var w = widget; w != null; w = ParentOf(w))
+            if (w.Parent is WidgetComponent children and not IRectProvider && children.Widget.Components.OfType<WidgetScrollBarController>().Any())
+                return true;
+        return false;
+    }
+
+    private static Widget ParentOf(Widget w) => w.Parent as Widget ?? (w.Parent as WidgetComponent)?.Widget;
+
+    private static Widget Top(Widget widget)
+    {
+        while (ParentOf(widget) is { } parent)
+            widget = parent;
+        return widget;
+    }
+
     private static string Name(Widget widget) => $"{widget.GetType().Name} \"{(widget as Button)?.Text}\" {widget.ScreenRect}";
 
     /// <summary>The first parent of <paramref name="widget"/> not holding <paramref name="point"/>, or what lies over it there.</summary>
     private static string Outside(Widget widget, Vector2 point)
     {
-        static Widget ParentOf(Widget w) => w.Parent as Widget ?? (w.Parent as WidgetComponent)?.Widget;
         var rootWidget = widget;
         for (var parent = ParentOf(widget); parent != null; parent = ParentOf(parent))
         {
