@@ -1403,10 +1403,41 @@ namespace Garvetix.Modes.Career
 			return ret;
 		}
 
+		/// <summary>
+		/// The price of <paramref name="surrenderer"/> giving in to the enemy
+		/// <paramref name="surrenderingTo"/>, one of them an AI ship with a dialogue module, or null
+		/// while it would not: the AI gives in once the player's ship is worth more than its own by
+		/// its value ratio difference, and the player gives in on the same terms. The surrenderer pays its
+		/// payout multiple of its own ship's value; the player adds the fame
+		/// title's base cost, and its payoff cost while the AI's faction wants the player.
+		/// <paramref name="dontAllowHail"/>: the player could not pay the price, so the AI does not
+		/// demand it.
+		/// </summary>
 		public int? GetSurrenderForPrice(Ship surrenderer, Ship surrenderingTo, out bool dontAllowHail)
 		{
-			dontAllowHail = true;
-			return null;
+			dontAllowHail = false;
+			bool playerSurrendering = surrenderer.IsHumanPlayerShip;
+			var ai = playerSurrendering ? surrenderingTo : surrenderer;
+			var player = playerSurrendering ? surrenderer : surrenderingTo;
+			if (ai.IsHumanPlayerShip || !player.IsHumanPlayerShip || ai.AI?.GetCommsModule<AIDialogueModule>() is not {} module ||
+				!AreEnemies(ai.Metadata.PlayerIndex, player.Metadata.PlayerIndex) ||
+				(playerSurrendering ? SurrenderedToAIs : SurrenderedAIs).Contains(ai.UniqueID))
+				return null;
+			float ownValue = surrenderer.TotalPhysicalValue;
+			if (surrenderingTo.TotalPhysicalValue < ownValue * (1 + module.ValueRatioDifferenceToSurrender))
+				return null;
+			float price = ownValue * (playerSurrendering ? module.Rules.PlayerSurrenderPayoutMultiple : module.Rules.AISurrenderPayoutMultiple);
+			if (playerSurrendering)
+			{
+				var title = GameMode.GetCurrentFameTitle();
+				price += title.PlayerSurrenderBaseCost;
+				if (Wanted.IsPlayerWantedBy(player.Metadata.PlayerIndex, ai.Metadata.PlayerIndex))
+					price += title.PlayerWantedPayoffCost;
+			}
+			int round = Math.Max(1, Rules.Dialogue.SurrenderPayoutRoundToMultiple);
+			int ret = Math.Max(round, (int)Math.Round(price / round) * round);
+			dontAllowHail = playerSurrendering && ret > GameMode.GetSpendableMoney(player.Metadata.PlayerIndex);
+			return ret;
 		}
 		
 		public override void OnResourceTradePickup (TradeType tradeType, ID<ResourceRules> resourceType, int amount, CrewSoul crew, Ship sourceShip, Ship sinkShip)

@@ -145,8 +145,24 @@ namespace Garvetix.Ships.AI.CommsModules
 			return GetDialogueExchange(caller, callee) != null;
 		}
 
+		/// <summary>
+		/// The surrender the hail checks for: this ship's own, at its price, while it would still
+		/// surrender to the player, or else the player's, while it would still accept it.
+		/// </summary>
 		public override DialogueExchange GetDialogueExchange(Ship player, Ship aiShip)
 		{
+			if (!(aiShip.Sim?.Mode is CareerSimModeManager simMode))
+			{
+				return null;
+			}
+			if (WouldConsiderSurrenderingToPlayer && simMode.GetSurrenderForPrice(aiShip, player) is int aiPrice)
+			{
+				return GetSurrenderDialogue(simMode, player, aiShip, false, aiPrice);
+			}
+			if (WouldConsiderAcceptingSurrenderFromPlayer && simMode.GetSurrenderForPrice(player, aiShip) is int playerPrice)
+			{
+				return GetSurrenderDialogue(simMode, player, aiShip, true, playerPrice);
+			}
 			return null;
 		}
 

@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.GalaxyMap;
+using Garvetix.Localization;
+using Garvetix.Modes.Career;
+using Garvetix.Modes.Career.Comms;
+using Garvetix.Ships;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Xunit;
+using static Tests.Game.BootedGame;
+
+namespace Tests.Game;
+
+/// <summary>
+/// The Career hooks that were left unconnected, each driven as a player drives the game, from the
+/// new-game dialog on the shipped data.
+/// </summary>
+[Collection("Gui")]
+public class CareerHookTests
+{
+    [Fact]
+    public void RaiderOffersSurrender_AnsweredInTheCommWindow_IsTaken()
+    {
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        Jump(game, game.CurrentMapNode.Connections.First());
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2 && s.IsEnemiesWith(ship)), "the encounter");
+        var raider = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == -2);
+        var mode = (CareerSimModeManager)game.Sim.Mode;
+
+        // The raider, no stronger than the player's ship, hails it to offer its surrender; with
+        // the ship selected, the comms box's Accept opens the comm window on its Dialogue tab.
+        Resume(game);
+        RunFramesUntil(() => mode.IsShipHailingLocalPlayer(raider), "the hail");
+        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter));
+        Click(game.Gui.RootWidget, "CareerMode/CommsTip");
+        Click(game.Gui.RootWidget, "CommsBox/AcceptHail");
+        var window = game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single();
+        Assert.Contains(window.GetChainedWidgets(true).OfType<ListItem>(), t => t.IsSelected && t.ToolTips.TextProvider is KeyString { Key: "CommWindow/Dialogue" });
+        Click(window, Strings.FormatText("Dialogue/Surrender/AISurrender"));
+        RunFramesUntil(() => mode.SurrenderedAIs.Contains(raider.UniqueID), "the surrender");
+        Assert.False(raider.IsEnemiesWith(ship));
+    }
+
+    /// <summary>Resumes the game the spotted raider paused, with the HUD's pause button.</summary>
+    private static void Resume(GameRoot game)
+    {
+        RunFramesUntil(() => game.Sim.Paused, "the pause");
+        Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
+    }
+
+    /// <summary>
+    /// Map, a mouse click on the node, its fly-out's Plot Course; then the jump, once the drive is
+    /// charged.
+    /// </summary>
+    private static void Jump(GameRoot game, MapNode dest)
+    {
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        PlotCourse(game, dest);
+        var jump = game.Gui.FtlJumpGui.GetChainedWidgets(true).OfType<Button>()
+            .Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/FtlDoJumpTip" });
+        RunFramesUntil(() => game.Gui.FtlJumpGui.SelfActive && ship.Ftl.IsReadyToJump, "the charged drive");
+        Click(jump);
+        RunFramesUntil(() => game.CurrentMapNode == dest && game.Sim.Ships.Contains(ship), "the jump");
+    }
+
+    private static void PlotCourse(GameRoot game, MapNode dest)
+    {
+        if (game.MapDisplayFactor < 1)
+        {
+            Click(game.Gui.GlobalGui.ToggleMapButton);
+            RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
+        }
+        MouseClick(game.Map.Viewport.TransformScreenPointFromWorld(dest.Location));
+        var flyOut = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MapNodeFlyOut>().Single(f => f.Node == dest);
+        Click(Find(flyOut, "GalaxyMap/PlotCourse"));
+    }
+
+    /// <summary>The left button pressed and released at a point of the 1280 x 720 window.</summary>
+    private static void MouseClick(Vector2 pixel)
+    {
+        Assert.True(new Rect(0, 0, 1280, 720).Contains(pixel), $"{pixel} lies out of the window");
+        BootedGame.Input.MoveMouse((int)pixel.X, (int)pixel.Y);
+        Frames(1);
+        BootedGame.Input.SetMouseDown(true);
+        Frames(1);
+        BootedGame.Input.SetMouseDown(false);
+        Frames(2);
+    }
+}
