@@ -1537,8 +1537,12 @@ partial class MissionsPanel : LayoutBox, IEnumerable<MissionsPanel.MissionItem>
             _locationHeader.TextProvider = Strings.KeyString("MissionLog/Location");
             AddChild(_locationHeader);
             _location = CreateLabel();
+            AddFocusClick(_location);
+            _location.UserData = (Action<GameRoot>)OnLocationFocusClicked;
             AddChild(_location);
             _distance = CreateLabel();
+            AddFocusClick(_distance);
+            _distance.UserData = (Action<GameRoot>)OnDistanceFocusClicked;
             AddChild(_distance);
         }
 
