@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using Garvetix.Game;
+using Garvetix.Gui;
 using Garvetix.Game.Gui;
+using Garvetix.Game.SelectionStates;
 using Garvetix.GalaxyMap;
 using Garvetix.Localization;
 using Garvetix.Modes.Career;
@@ -10,6 +12,7 @@ using Garvetix.Ships;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
+using Halfling.Gui.Components.Text;
 using Xunit;
 using static Tests.Game.BootedGame;
 
@@ -45,6 +48,36 @@ public class CareerHookTests
         Click(window, Strings.FormatText("Dialogue/Surrender/AISurrender"));
         RunFramesUntil(() => mode.SurrenderedAIs.Contains(raider.UniqueID), "the surrender");
         Assert.False(raider.IsEnemiesWith(ship));
+    }
+
+    [Fact]
+    public void CourseThroughAnUnvisitedSystem_IsRefused()
+    {
+        // Galaxy seed 3 of the Career setup's advanced options: three systems in a row, the game
+        // starting at one end. The map's Plot Course tool gets no course to the other end, by way
+        // of the middle system, not visited yet (the tool stays in hand); it does get one to the
+        // middle.
+        using var boot = BootedGame.Start();
+        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/NewGame");
+        var dialog = Assert.IsType<NewGameDialog>(App.Director.PeekState());
+        Click(dialog.RootWidget, "CareerModeConfig/Name");
+        Click(dialog.RootWidget, "CareerModeConfig/Advanced");
+        var advanced = Assert.IsAssignableFrom<Halfling.Gui.Dialogs.DialogBase>(App.Director.PeekState());
+        Click(advanced.RootWidget.GetChainedWidgets(true).OfType<ULongEditField>().Single());
+        BootedGame.Input.Type(new string('\b', 20) + new string(WidgetTextEditController.DeleteChar, 20) + "3");
+        Frames(1);
+        Click(advanced.RootWidget, "Misc/Okay");
+        Click(dialog.RootWidget, "NewGame/StartNewGame");
+        GameRoot game = RunFramesUntilTop<GameRoot>();
+        var middle = Assert.Single(game.CurrentMapNode.Connections);
+        var far = Assert.Single(middle.Connections, n => n != game.CurrentMapNode);
+        Click(game.Gui.GlobalGui.ToggleMapButton);
+        RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
+        Click(game.Gui.RootWidget, "GalaxyMap/PlotCourse");
+        MouseClick(game.Map.Viewport.TransformScreenPointFromWorld(far.Location));
+        Assert.IsType<MapFtlJumpState>(game.Gui.GetSelectionState());
+        MouseClick(game.Map.Viewport.TransformScreenPointFromWorld(middle.Location));
+        Assert.Null(game.Gui.GetSelectionState());
     }
 
     /// <summary>Resumes the game the spotted raider paused, with the HUD's pause button.</summary>

@@ -375,7 +375,8 @@ namespace Garvetix.GalaxyMap
 
 		/// <summary>
 		/// The shortest way from the current node to <paramref name="dest"/>, the current node
-		/// first and <paramref name="dest"/> last, or null when there is none.
+		/// first and <paramref name="dest"/> last, each hop one the mode allows, or null when there
+		/// is none.
 		/// </summary>
 		private List<MapNode> FindPathTo(MapNode dest, bool treatUnknownNodesAsImpassable)
 		{
@@ -407,7 +408,7 @@ namespace Garvetix.GalaxyMap
 				foreach (var next in node.Connections)
 				{
 					// The destination itself may be unknown; only the way there must be known.
-					if (treatUnknownNodesAsImpassable && next != dest && !IsAccessible(next))
+					if (treatUnknownNodesAsImpassable && next != dest && !IsAccessible(next) || !Game.Mode.CanJumpBetween(node, next))
 					{
 						continue;
 					}

@@ -282,6 +282,8 @@ namespace Garvetix.Game.Gui
 			FtlJumpGui = new FtlJumpGui(Game, this);
 			RootWidget.AddChild(FtlJumpGui);
 
+			RootWidget.AddChild(new GalaxyMap.Gui.MapGui(Game, this));
+
 			TutorialGui = new TutorialGui(Game, this) { Location = new Vector2(10, 68) };
 			RootWidget.AddChild(TutorialGui);
 
