@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Game;
 using Garvetix.Gui;
@@ -9,6 +10,7 @@ using Garvetix.Localization;
 using Garvetix.Modes.Career;
 using Garvetix.Modes.Career.Comms;
 using Garvetix.Ships;
+using Garvetix.Ships.Parts;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
@@ -78,6 +80,41 @@ public class CareerHookTests
         Assert.IsType<MapFtlJumpState>(game.Gui.GetSelectionState());
         MouseClick(game.Map.Viewport.TransformScreenPointFromWorld(middle.Location));
         Assert.Null(game.Gui.GetSelectionState());
+    }
+
+    [Fact]
+    public void SoldPart_BoughtBackAtItsSalePrice_OnlyUntilTheNextJump()
+    {
+        // A battery built beside the player's ship and sold by Undo can be bought back at its
+        // sale price (the ship's discounts hold it), and is by Redo; sold again, the ship's jump
+        // to the next system ends that.
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        var battery = ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.battery");
+        var cell = ship.Parts.Select(p => p.Location + new IntVector2(0, -1)).First(c => ship.Parts[c] == null);
+        Assert.Equal(new[] { ship }, game.Sim.PlayerInput.SelectedShips);
+        Frames(3);
+        Click(game.Gui.RootWidget, "Hud/BuildTip");
+        var toolbox = game.Gui.ShipGui.BuildToolbox;
+        Click(toolbox.GetChainedWidgets(true).OfType<ListItem>().First(b => b.TextProvider == (battery.IconNameKey ?? battery.NameKey)));
+        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(cell.X + 0.5f, cell.Y + 0.5f))));
+        Assert.Equal(battery, ship.Parts[cell]?.Rules);
+        foreach (var (button, sold) in new[] { ("BuildBox/Undo", 1), ("BuildBox/Redo", 0), ("BuildBox/Undo", 1) })
+        {
+            Click(toolbox, button);
+            Assert.Equal(sold, Discounts(ship).GetValueOrDefault(battery));
+        }
+        Click(game.Gui.RootWidget, "Hud/BuildTip");
+        Jump(game, game.CurrentMapNode.Connections.First());
+        Assert.Empty(Discounts(ship));
+
+        static Dictionary<PartRules, int> Discounts(Ship ship)
+        {
+            var discounts = new Dictionary<PartRules, int>();
+            ship.Parts.GetDiscounts(discounts);
+            return discounts;
+        }
     }
 
     /// <summary>Resumes the game the spotted raider paused, with the HUD's pause button.</summary>

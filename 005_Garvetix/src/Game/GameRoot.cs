@@ -753,7 +753,10 @@ namespace Garvetix.Game
 				// they can join the new one.
 				if (shipsToJumpIn != null)
 					foreach (Ship s in shipsToJumpIn)
+					{
+						s.OnBeforeFtlJump();
 						Sim.Ships.Remove(s, false, false);
+					}
 
 				SimRoot? newSim = null;
 				bool loaded = false;
@@ -837,6 +840,9 @@ namespace Garvetix.Game
 				// thread as the new sim's scene and physics thread. The old sim is disposed here.
 				SwitchSimulation(newSim!, true);
 				Sim.Mode.OnSimStarting(loaded);
+				if (shipsToJumpIn != null)
+					foreach (Ship s in shipsToJumpIn)
+						s.OnAfterFtlJump();
 			}
 		}
 

@@ -964,21 +964,37 @@ internal class ShipUpdateInfo : ReferenceCounted
 
 	/// <summary>
 	/// Builds, removes and repairs, then hires and fires crew. Removed parts take their doors and
-	/// move their crew back to their sources.
+	/// move their crew back to their sources. Each part or door sold is one of its rules that can
+	/// be bought back at the sale price until the ship's next FTL jump (the ship's discounts, as
+	/// <see cref="GetTotalPhysicalCost"/> prices them); one built takes up such a sale.
 	/// </summary>
 	public void ApplyPhysical(bool destroyBlocking = false)
 	{
+		using var partCounts = TempDictionary<PartRules, int>.Alloc();
+		using var doorCounts = TempDictionary<DoorRules, int>.Alloc();
+		_ship.Parts.GetDiscounts(partCounts);
+		_ship.Doors.GetDiscounts(doorCounts);
 		foreach (DoorInfo di in DoorsToRemove)
 		{
 			Door door = di.GetDoor(_ship);
-			if (door != null)
-				_ship.Doors.RemoveDoor(door, false);
+			if (door == null) continue;
+			if (!di.Rules.IsHole)
+			{
+				_ship.Doors.AddDiscount(di.Rules);
+				doorCounts.AddCount(di.Rules, 1);
+			}
+			_ship.Doors.RemoveDoor(door, false);
 		}
 		foreach (PartInfo pi in PartsToRemove)
 		{
 			Part part = pi.GetPart(_ship);
-			if (part != null)
-				_ship.Parts.RemovePart(part, false, true, false, true);
+			if (part == null) continue;
+			if (!part.SpawnedFromDestroyed)
+			{
+				_ship.Parts.AddDiscount(pi.Rules);
+				partCounts.AddCount(pi.Rules, 1);
+			}
+			_ship.Parts.RemovePart(part, false, true, false, true);
 		}
 		foreach (PartInfo pi in PartsToAdd)
 		{
@@ -986,6 +1002,11 @@ internal class ShipUpdateInfo : ReferenceCounted
 			DestroyedPart destroyed = _ship.DestroyedParts.GetExactPart(pi.Rules, pi.Location, pi.Rotation);
 			if (destroyed != null)
 				_ship.DestroyedParts.RemoveDestroyedPart(destroyed);
+			if (partCounts.GetValueOrDefault(pi.Rules) > 0)
+			{
+				_ship.Parts.RemoveDiscount(pi.Rules);
+				partCounts.AddCount(pi.Rules, -1);
+			}
 			_ship.Parts.CreatePart(pi.Rules, pi.Location, pi.Rotation, spawnedFromDestroyed: false);
 		}
 		foreach (DoorInfo di in DoorsToAdd)
@@ -994,6 +1015,11 @@ internal class ShipUpdateInfo : ReferenceCounted
 			DestroyedDoor destroyed = _ship.DestroyedDoors.GetExactDoor(di.Rules, di.Location);
 			if (destroyed != null)
 				_ship.DestroyedDoors.RemoveDestroyedDoor(destroyed);
+			if (doorCounts.GetValueOrDefault(di.Rules) > 0)
+			{
+				_ship.Doors.RemoveDiscount(di.Rules);
+				doorCounts.AddCount(di.Rules, -1);
+			}
 			_ship.Doors.CreateDoor(di.Rules, di.Location);
 		}
 		foreach (PartInfo pi in PartsToRepair)

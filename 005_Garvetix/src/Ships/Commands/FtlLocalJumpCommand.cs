@@ -336,6 +336,7 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 				jumpingShips.Remove(base.Ship);
 			}
 			sim.Ships.Add(base.Ship);
+			base.Ship.OnAfterFtlJump();
 		}
 		finally
 		{
