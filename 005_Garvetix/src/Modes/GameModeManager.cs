@@ -511,6 +511,11 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		{
 			return true;
 		}
+		// The crew's salvage orders, which the salvage tool gives.
+		if (mpInput is MPSalvagePartInput || mpInput is MPCancelSalvagePartInput)
+		{
+			return true;
+		}
 		return false;
 	}
 

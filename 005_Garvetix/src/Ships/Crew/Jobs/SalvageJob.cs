@@ -305,7 +305,15 @@ namespace Garvetix.Ships.Crew.Jobs
 						effectParams.Flags |= HitEffectFlags.DontSpawnUnderlying;
 					}
 
+					var salvagedShip = SalvagePart.Ship;
+					int oldNuggets = Sim.Nuggets.Count;
 					crew.Rules.SalvageHitEffects.DoEffect(effectParams);
+					// The hit that takes the part apart hands its nuggets to the salvage
+					// orders that collect them.
+					if (SalvagePart.IsDestroyed)
+					{
+						OnPartSalvaged(Sim, SalvagePart, salvagedShip, oldNuggets);
+					}
 
 					_salvageHitEffectsCooldownRemaining += crew.Rules.SalvageHitEffectsInterval;
 				}
