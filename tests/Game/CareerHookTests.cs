@@ -97,6 +97,9 @@ public class CareerHookTests
         Frames(3);
         Click(game.Gui.RootWidget, "Hud/BuildTip");
         var toolbox = game.Gui.ShipGui.BuildToolbox;
+        // Built, not planned: the toolbox's blueprint mode off.
+        if (Find(toolbox, "BuildBox/EditBlueprintsTip") is SelectableButton { IsSelected: true } blueprints)
+            Click(blueprints);
         Click(toolbox.GetChainedWidgets(true).OfType<ListItem>().First(b => b.TextProvider == (battery.IconNameKey ?? battery.NameKey)));
         MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(cell.X + 0.5f, cell.Y + 0.5f))));
         Assert.Equal(battery, ship.Parts[cell]?.Rules);
