@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Garvetix.Game;
+using Garvetix.Gui;
+using Garvetix.Game.Gui;
+using Garvetix.Game.SelectionStates;
+using Garvetix.GalaxyMap;
+using Garvetix.Localization;
+using Garvetix.Modes.Career;
+using Garvetix.Modes.Career.Comms;
+using Garvetix.Ships;
+using Garvetix.Ships.Parts;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Gui;
+using Halfling.Gui.Components.Text;
+using Xunit;
+using static Tests.Game.BootedGame;
+
+namespace Tests.Game;
+
+/// <summary>
+/// The Career hooks that were left unconnected, each driven as a player drives the game, from the
+/// new-game dialog on the shipped data.
+/// </summary>
+[Collection("Gui")]
+public class CareerHookTests
+{
+    [Fact]
+    public void RaiderOffersSurrender_AnsweredInTheCommWindow_IsTaken()
+    {
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        Jump(game, game.CurrentMapNode.Connections.First());
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2 && s.IsEnemiesWith(ship)), "the encounter");
+        var raider = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == -2);
+        var mode = (CareerSimModeManager)game.Sim.Mode;
+
+        // The raider, no stronger than the player's ship, hails it to offer its surrender; with
+        // the ship selected, the comms box's Accept opens the comm window on its Dialogue tab.
+        Resume(game);
+        RunFramesUntil(() => mode.IsShipHailingLocalPlayer(raider), "the hail");
+        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter));
+        Click(game.Gui.RootWidget, "CareerMode/CommsTip");
+        Click(game.Gui.RootWidget, "CommsBox/AcceptHail");
+        var window = game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single();
+        Assert.Contains(window.GetChainedWidgets(true).OfType<ListItem>(), t => t.IsSelected && t.ToolTips.TextProvider is KeyString { Key: "CommWindow/Dialogue" });
+        Click(window, Strings.FormatText("Dialogue/Surrender/AISurrender"));
+        RunFramesUntil(() => mode.SurrenderedAIs.Contains(raider.UniqueID), "the surrender");
+        Assert.False(raider.IsEnemiesWith(ship));
+    }
+
+    [Fact]
+    public void CourseThroughAnUnvisitedSystem_IsRefused()
+    {
+        // Galaxy seed 3 of the Career setup's advanced options: three systems in a row, the game
+        // starting at one end. The map's Plot Course tool gets no course to the other end, by way
+        // of the middle system, not visited yet (the tool stays in hand); it does get one to the
+        // middle.
+        using var boot = BootedGame.Start();
+        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/NewGame");
+        var dialog = Assert.IsType<NewGameDialog>(App.Director.PeekState());
+        Click(dialog.RootWidget, "CareerModeConfig/Name");
+        Click(dialog.RootWidget, "CareerModeConfig/Advanced");
+        var advanced = Assert.IsAssignableFrom<Halfling.Gui.Dialogs.DialogBase>(App.Director.PeekState());
+        Click(advanced.RootWidget.GetChainedWidgets(true).OfType<ULongEditField>().Single());
+        BootedGame.Input.Type(new string('\b', 20) + new string(WidgetTextEditController.DeleteChar, 20) + "3");
+        Frames(1);
+        Click(advanced.RootWidget, "Misc/Okay");
+        Click(dialog.RootWidget, "NewGame/StartNewGame");
+        GameRoot game = RunFramesUntilTop<GameRoot>();
+        var middle = Assert.Single(game.CurrentMapNode.Connections);
+        var far = Assert.Single(middle.Connections, n => n != game.CurrentMapNode);
+        Click(game.Gui.GlobalGui.ToggleMapButton);
+        RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
+        Click(game.Gui.RootWidget, "GalaxyMap/PlotCourse");
+        MouseClick(game.Map.Viewport.TransformScreenPointFromWorld(far.Location));
+        Assert.IsType<MapFtlJumpState>(game.Gui.GetSelectionState());
+        MouseClick(game.Map.Viewport.TransformScreenPointFromWorld(middle.Location));
+        Assert.Null(game.Gui.GetSelectionState());
+    }
+
+    [Fact]
+    public void SoldPart_BoughtBackAtItsSalePrice_OnlyUntilTheNextJump()
+    {
+        // A battery built beside the player's ship and sold by Undo can be bought back at its
+        // sale price (the ship's discounts hold it), and is by Redo; sold again, the ship's jump
+        // to the next system ends that.
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        var battery = ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.battery");
+        var cell = ship.Parts.Select(p => p.Location + new IntVector2(0, -1)).First(c => ship.Parts[c] == null);
+        Assert.Equal(new[] { ship }, game.Sim.PlayerInput.SelectedShips);
+        Frames(3);
+        Click(game.Gui.RootWidget, "Hud/BuildTip");
+        var toolbox = game.Gui.ShipGui.BuildToolbox;
+        // Built, not planned: the toolbox's blueprint mode off.
+        if (Find(toolbox, "BuildBox/EditBlueprintsTip") is SelectableButton { IsSelected: true } blueprints)
+            Click(blueprints);
+        Click(toolbox.GetChainedWidgets(true).OfType<ListItem>().First(b => b.TextProvider == (battery.IconNameKey ?? battery.NameKey)));
+        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(cell.X + 0.5f, cell.Y + 0.5f))));
+        Assert.Equal(battery, ship.Parts[cell]?.Rules);
+        foreach (var (button, sold) in new[] { ("BuildBox/Undo", 1), ("BuildBox/Redo", 0), ("BuildBox/Undo", 1) })
+        {
+            Click(toolbox, button);
+            Assert.Equal(sold, Discounts(ship).GetValueOrDefault(battery));
+        }
+        Click(game.Gui.RootWidget, "Hud/BuildTip");
+        Jump(game, game.CurrentMapNode.Connections.First());
+        Assert.Empty(Discounts(ship));
+
+        static Dictionary<PartRules, int> Discounts(Ship ship)
+        {
+            var discounts = new Dictionary<PartRules, int>();
+            ship.Parts.GetDiscounts(discounts);
+            return discounts;
+        }
+    }
+
+    /// <summary>Resumes the game the spotted raider paused, with the HUD's pause button.</summary>
+    private static void Resume(GameRoot game)
+    {
+        RunFramesUntil(() => game.Sim.Paused, "the pause");
+        Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
+    }
+
+    /// <summary>
+    /// Map, a mouse click on the node, its fly-out's Plot Course; then the jump, once the drive is
+    /// charged.
+    /// </summary>
+    private static void Jump(GameRoot game, MapNode dest)
+    {
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        PlotCourse(game, dest);
+        var jump = game.Gui.FtlJumpGui.GetChainedWidgets(true).OfType<Button>()
+            .Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/FtlDoJumpTip" });
+        RunFramesUntil(() => game.Gui.FtlJumpGui.SelfActive && ship.Ftl.IsReadyToJump, "the charged drive");
+        Click(jump);
+        RunFramesUntil(() => game.CurrentMapNode == dest && game.Sim.Ships.Contains(ship), "the jump");
+    }
+
+    private static void PlotCourse(GameRoot game, MapNode dest)
+    {
+        if (game.MapDisplayFactor < 1)
+        {
+            Click(game.Gui.GlobalGui.ToggleMapButton);
+            RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
+        }
+        MouseClick(game.Map.Viewport.TransformScreenPointFromWorld(dest.Location));
+        var flyOut = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MapNodeFlyOut>().Single(f => f.Node == dest);
+        Click(Find(flyOut, "GalaxyMap/PlotCourse"));
+    }
+
+    /// <summary>The left button pressed and released at a point of the 1280 x 720 window.</summary>
+    private static void MouseClick(Vector2 pixel)
+    {
+        Assert.True(new Rect(0, 0, 1280, 720).Contains(pixel), $"{pixel} lies out of the window");
+        BootedGame.Input.MoveMouse((int)pixel.X, (int)pixel.Y);
+        Frames(1);
+        BootedGame.Input.SetMouseDown(true);
+        Frames(1);
+        BootedGame.Input.SetMouseDown(false);
+        Frames(2);
+    }
+}
