@@ -17,6 +17,7 @@ internal static class AudioGroups
 	private static AudioGroup? s_effects;
 	private static AudioGroup? s_interface;
 	private static AudioGroup? s_unscaled;
+	private static bool s_windowFocused = true;
 
 	public static AudioGroup Effects => s_effects ?? throw NotCreated();
 
@@ -39,16 +40,29 @@ internal static class AudioGroups
 	}
 
 	/// <summary>
-	/// Gives the groups the volumes now in <see cref="Settings"/>; does nothing before
+	/// Gives the groups the volumes now in <see cref="Settings"/>, the master volume 0 while the
+	/// window is unfocused and <see cref="Settings.MuteWhenUnfocused"/> is on; does nothing before
 	/// <see cref="Create"/>.
 	/// </summary>
 	public static void UpdateVolumes()
 	{
 		if (s_master == null)
 			return;
-		s_master.Volume = Settings.MasterVolume;
+		s_master.Volume = Settings.MuteWhenUnfocused && !App.Window.IsFocused ? 0f : Settings.MasterVolume;
 		s_effects!.Volume = Settings.EffectsVolume;
 		s_interface!.Volume = Settings.InterfaceVolume;
+	}
+
+	/// <summary>
+	/// Gives the volumes anew when the window's focus has changed since the last frame. Called by
+	/// the director at the start of each frame.
+	/// </summary>
+	public static void OnFrameStarting(object? sender, EventArgs e)
+	{
+		if (App.Window.IsFocused == s_windowFocused)
+			return;
+		s_windowFocused = App.Window.IsFocused;
+		UpdateVolumes();
 	}
 
 	private static InvalidOperationException NotCreated() =>

@@ -120,6 +120,7 @@ internal static class Bootstrap
 		}
 
 		App.Director = new AppDirector();
+		App.Director.FrameStarting += AudioGroups.OnFrameStarting;
 		App.Director.PushState(gameApp.CreateInitialState());
 		Logger.Log("Loading.");
 		return gameApp;

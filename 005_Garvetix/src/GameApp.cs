@@ -211,6 +211,11 @@ internal class GameApp
 		// The file exists from the first start on, so a crash later does not lose the settings.
 		SaveSettings();
 
+		// Unless the player turned it off, the start checks for a new version as the Misc tab's
+		// Check for update button does, from the same services address.
+		if (Settings.VersionCheckMode != VersionCheckMode.Off)
+			await AutoUpdater.CheckForNewVersion(Settings.ServicesUrl + (Settings.VersionCheckMode == VersionCheckMode.Unstable ? "rc_version.txt" : "version.txt"), false);
+
 		// The news comes from the services address of the settings (this machine by default); a
 		// failed check only logs. Unread articles open at once when the player wants them to.
 		if (await NewsChecker.CheckForNews(Settings.ServicesUrl + "news.txt") && Settings.ShowNewsOnStartup)

@@ -35,11 +35,12 @@ internal class BackgroundPlanetObject : IDisposable
 	}
 
 	/// <summary>
-	/// Draws the planet, tinted by <paramref name="colorScale"/>.
+	/// Draws the planet, tinted by <paramref name="colorScale"/>; it turns only while the settings
+	/// animate backgrounds.
 	/// </summary>
 	public void Draw(Color colorScale)
 	{
-		_planet?.Draw(Rect, Info.LightNormal, _clock.Time, colorScale);
+		_planet?.Draw(Rect, Info.LightNormal, Settings.AnimateBackgrounds ? _clock.Time : Time.Zero, colorScale);
 	}
 
 	public void Dispose()

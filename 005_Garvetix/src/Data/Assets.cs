@@ -147,6 +147,12 @@ namespace Garvetix.Data
 				// Input settings are read before the title screen is created, so they apply from
 				// the first frame.
 				Garvetix.Input.Inputs.ReadFrom(App.ObjectTextSerializer.CreateGenericSerialReader(GameApp.Instance.SettingsFile.MakeAtPath("InputSettings")));
+				// The cursor stays in the window from the start when the player locks it.
+				if (Settings.LockCursor)
+					App.Mouse.Trap();
+				// Each start shows the next menu background, unless the player keeps one.
+				if (Settings.CycleMainMenuBackground)
+					Settings.MainMenuBackgroundIndex = Mathx.Wrap(Settings.MainMenuBackgroundIndex + 1, Rules.Menus.MainMenuBackgrounds.Length);
 				TitleScreen titleScreen = new TitleScreen();
 				App.Director.SetState(titleScreen);
 				// A chosen initial state only applies in developer mode and only when the tilde

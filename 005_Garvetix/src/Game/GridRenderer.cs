@@ -114,9 +114,9 @@ namespace Garvetix.Game
 		protected override void Draw(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
 		{
 			// A grid opacity of 0 or less hides the grid entirely (in a simulation it fades out
-			// as the ship grid fades in).
+			// as the ship grid fades in), as does the player's Background Grid setting turned off.
 			float opacity = _scene.GridOpacity;
-			if (opacity <= 0) return;
+			if (opacity <= 0 || !Settings.BackgroundGrid) return;
 
 			// Move view to this node's coordinate space.
 			viewRect = Node.TransformShapeFromWorld(viewRect);

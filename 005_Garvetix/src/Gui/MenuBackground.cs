@@ -119,14 +119,14 @@ namespace Garvetix.Gui
 		public MenuBackground Clone() => new MenuBackground(this);
 
 		/// <summary>
-		/// Steps the scene and drifts the camera along the background's direction, 700 units a
-		/// second. The first frame does not move: its elapsed time may hold the whole wait before
+		/// Steps the scene and, while the settings animate backgrounds, drifts the camera along the
+		/// background's direction, 700 units a second. The first frame does not move: its elapsed time may hold the whole wait before
 		/// the menu showed.
 		/// </summary>
 		void OnBeforeDraw(object sender, EventArgs e)
 		{
 			_scene.Update();
-			if(MovingBackground && !_isFirstFrame)
+			if(MovingBackground && Settings.AnimateBackgrounds && !_isFirstFrame)
 				_cam.Node.Location += Vector2.FromAngle(_direction) * 700 * (float)App.Clock.DeltaTime;
 			_isFirstFrame = false;
 		}

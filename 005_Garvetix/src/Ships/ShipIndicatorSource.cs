@@ -215,7 +215,7 @@ internal class ShipIndicatorSource : ObjectIndicatorSource
         }
 
         allowOffScreen =
-            (Ship.SpecialShipIndicator?.AllowOffScreen ?? Ship.IsWithinRadarOfLocalPlayer) || isFtlStateWithValidDest();
+            (Ship.SpecialShipIndicator?.AllowOffScreen ?? (Settings.ShowOffScreenBlips && Ship.IsWithinRadarOfLocalPlayer)) || isFtlStateWithValidDest();
         isPingable = !Ship.IsJunk && Ship.IsSignificant && !Ship.IsLocalPlayerShip && 
             Ship.IsWithinRadarOfLocalPlayer;
 

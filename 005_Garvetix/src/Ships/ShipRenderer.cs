@@ -283,7 +283,8 @@ namespace Garvetix.Ships
 			rendering.ShipLowestStage.QueueRender(this);
 			rendering.ShipLowerStage.QueueRender(this);
 			rendering.ShipUpperStage.QueueRender(this);
-			rendering.ShipIndicatorsStage.QueueRender(this);
+			if (Settings.ShowOnShipIndicators)
+				rendering.ShipIndicatorsStage.QueueRender(this);
 		}
 
 		/// <summary>

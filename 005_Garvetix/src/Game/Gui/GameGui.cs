@@ -738,7 +738,7 @@ namespace Garvetix.Game.Gui
 			foreach (var indicator in _indicators.Values)
 			{
 				bool isPingable = indicator.UpdateIndicator(Sim.Viewport, uiViewRect);
-				if (isPingable && !indicator.Source.WasPingable)
+				if (isPingable && !indicator.Source.WasPingable && (Settings.PingNearbyEnemies || !indicator.Source.IsEnemy))
 				{
 					indicator.ShowPing(true, indicator.Source.IsEnemy && Game.Mode.AllowAutoSlow());
 				}

@@ -361,8 +361,9 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 	}
 
 	/// <summary>
-	/// Follows the ship: the miniview camera takes it as its frames of reference and rotation,
-	/// focuses on it and zooms to fit it, and its name is shown. The view is set up only when the
+	/// Follows the ship: the miniview camera takes it as its frame of reference and, unless the
+	/// settings lock the miniview's rotation, of rotation, focuses on it and zooms to fit it, and
+	/// its name is shown. The view is set up only when the
 	/// tracked ship changes, so the player's own zoom and pan last until then; null releases it.
 	/// </summary>
 	void SetTrackedShip(Ship? ship) {
@@ -376,7 +377,8 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 			return;
 		}
 		_shipName.Text = ship.Metadata.ShipName;
-		viewController.FocusOn(ship, setFrameOfReference: true, setFrameOfRotation: true, zeroFRRotation: true);
+		bool turnsWithShip = !Settings.MiniviewLockRotation;
+		viewController.FocusOn(ship, setFrameOfReference: true, setFrameOfRotation: turnsWithShip, zeroFRRotation: turnsWithShip, clearFrameOfRotation: !turnsWithShip);
 		viewController.ZoomToFit(new Vector2(ship.WorldBoundingRadius * 2), instant: true);
 	}
 

@@ -154,6 +154,10 @@ namespace Garvetix.Game.SelectionStates {
             Ship ship = Sim.PlayerInput.GetSingleSelectedShip(true);
             if(ship != null)
                 Sim.Camera.ViewController.FocusOn(ship, false, false, false, true, false, false, false, false);
+            // The view stops turning with the ship, and turns with it again on the next control.
+            if(Settings.DirectControlAutoRotateView)
+                Sim.Camera.ViewController.SetFrameOfRotation(null);
+            _prevShip = null;
             CancelAllDirectControlCommands();
         }
 
@@ -445,9 +449,11 @@ namespace Garvetix.Game.SelectionStates {
         }
 
         /// <summary>
-        /// Keeps the camera on a point that leads the controlled ship toward the cursor, as a
-        /// fraction of the cursor's distance from the screen centre; the cursor is followed with
-        /// some lag so the view does not jump with every flick of the mouse.
+        /// Keeps the camera on a point that leads the controlled ship toward the cursor (when the
+        /// view follows the cursor by the settings), as a fraction of the cursor's distance from the
+        /// screen centre; the cursor is followed with some lag so the view does not jump with every
+        /// flick of the mouse. By the settings the view also turns with the ship, as the toolboxes'
+        /// own auto-rotate does.
         /// </summary>
         private void OnUpdateCamera(object sender, InputEventArgs e) {
             Ship ship = Sim.PlayerInput.GetSingleSelectedShip(true);
@@ -458,11 +464,15 @@ namespace Garvetix.Game.SelectionStates {
             CameraRules rules = GameApp.Rules.Simulation.Camera;
             _smoothedScreenMouseLoc = Vector2.Lerp(_smoothedScreenMouseLoc, (Vector2)App.Mouse.Location, 1 - rules.DirectControlSmoothStrength);
             Vector2 screenOffset = _smoothedScreenMouseLoc - Sim.Viewport.ScreenRect.Center;
-            Vector2 worldOffset = Sim.Viewport.TransformScreenOffsetToWorld(screenOffset) * rules.DirectControlOffsetFactor;
+            Vector2 worldOffset = Settings.DirectControlViewFollowsCursor
+                ? Sim.Viewport.TransformScreenOffsetToWorld(screenOffset) * rules.DirectControlOffsetFactor
+                : Vector2.Zero;
 
             if(_focus == null || ship != _prevShip) {
                 _focus = new FocusNode(this, ship);
                 _prevShip = ship;
+                if(Settings.DirectControlAutoRotateView)
+                    Sim.Camera.ViewController.SetFrameOfRotation(new UnbreakableFrameOfRotation(ship));
             }
             _focus.WorldLocation = ship.WorldCenter + worldOffset;
             _focus.WorldRotation = ship.WorldRotation;

@@ -96,6 +96,10 @@ namespace Garvetix.Gui.SettingsConfig {
             App.Window.VSync = _vsyncMode;
             Settings.DpiScaleMode = _dpiScaleMode;
             Settings.LockCursor = _lockCursor;
+            if (Settings.LockCursor)
+                App.Mouse.Trap();
+            else
+                App.Mouse.Untrap();
             Settings.TargetFps = _targetFps;
             App.Window.FpsLimit = _fpsLimitEnabled ? _fpsLimitValue : 0.0f;
             Settings.AnimateBackgrounds = _animateBackgrounds;

@@ -197,20 +197,23 @@ namespace Garvetix.Simulation.Cameras
 
 		/// <summary>
 		/// Moves the camera by <paramref name="localPan"/>, given in its own turned and zoomed
-		/// space so that screen directions hold at any rotation; a pan ends the focus.
+		/// space so that screen directions hold at any rotation; a pan ends the focus, unless the
+		/// player's focus is sticky.
 		/// </summary>
 		private void ApplyPan(Vector2 localPan)
 		{
 			if (localPan == Vector2.Zero)
 				return;
 
-			ClearFocus();
+			if (!Settings.StickyFocus)
+				ClearFocus();
 			FRLocation += localPan.RotateAroundOrigin(FRRotation) * FRZoomScale;
 		}
 
 		/// <summary>
 		/// While the focus button is held and has been dragged, keeps the point of the frame
-		/// grabbed under the cursor: the camera moves against the mouse. A drag ends the focus.
+		/// grabbed under the cursor: the camera moves against the mouse. A drag ends the focus,
+		/// unless the player's focus is sticky.
 		/// </summary>
 		private void PanByMouseDrag()
 		{
@@ -219,7 +222,8 @@ namespace Garvetix.Simulation.Cameras
 				Vector2 frMouseLoc = FRMouseLoc;
 				if (_prevFRMouseLoc.HasValue)
 				{
-					ClearFocus();
+					if (!Settings.StickyFocus)
+						ClearFocus();
 					FRLocation -= frMouseLoc - _prevFRMouseLoc.Value;
 				}
 				// Read again: the move above changed where the cursor points in the frame.

@@ -324,10 +324,13 @@ namespace Garvetix.Ships.Blueprints.Graphics
 			PartQuads1.DrawForEachTexture(Rules.AtlasTextures);
 			PartQuads2.DrawForEachTexture(Rules.AtlasTextures);
 			DoorQuads.DrawForEachTexture(Rules.AtlasTextures);
-			App.Graphics.SetToMaterial(Rules.InvalidMaterial);
-			InvalidPartQuads1.DrawForEachTexture(Rules.AtlasTextures);
-			InvalidPartQuads2.DrawForEachTexture(Rules.AtlasTextures);
-			InvalidDoorQuads.DrawForEachTexture(Rules.AtlasTextures);
+			if (Settings.ShowInvalidBlueprints)
+			{
+				App.Graphics.SetToMaterial(Rules.InvalidMaterial);
+				InvalidPartQuads1.DrawForEachTexture(Rules.AtlasTextures);
+				InvalidPartQuads2.DrawForEachTexture(Rules.AtlasTextures);
+				InvalidDoorQuads.DrawForEachTexture(Rules.AtlasTextures);
+			}
 			if (drawCustom)
 			{
 				foreach (ICustomBlueprintRenderer cbr in _customBlueprints)
