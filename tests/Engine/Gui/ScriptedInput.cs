@@ -24,6 +24,9 @@ public class ScriptedInput : InputManager
         new ScriptedMouse(this);
     }
 
+    /// <summary>Whether the mouse is kept in the window (<see cref="Mouse.Trap()"/>).</summary>
+    public bool IsMouseTrapped { get; private set; }
+
     public void MoveMouse(int x, int y) => _nextCursor = new IntVector2(x, y);
 
     public void SetDown(InputButtonID id, bool down)
@@ -88,10 +91,10 @@ public class ScriptedInput : InputManager
 
         public override void SetLocation(IntVector2 loc) => _im._nextCursor = loc;
 
-        public override void Trap() { }
+        public override void Trap() => _im.IsMouseTrapped = true;
 
-        public override void Trap(IntRect area) { }
+        public override void Trap(IntRect area) => _im.IsMouseTrapped = true;
 
-        public override void Untrap() { }
+        public override void Untrap() => _im.IsMouseTrapped = false;
     }
 }
