@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
@@ -7,11 +8,15 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Garvetix;
+using Garvetix.Game;
+using Garvetix.Ships;
+using Garvetix.Simulation.Cameras;
 using Garvetix.Gui;
 using Garvetix.Gui.SettingsConfig;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui.Dialogs;
+using Halfling.Input;
 using Halfling.Scene2D;
 using Halfling.Windows;
 using Halfling.Windows.Null;
@@ -34,7 +39,8 @@ public class SettingsEffectTests : IDisposable
     {
         nameof(Settings.ServicesUrl), nameof(Settings.VersionCheckMode), nameof(Settings.CycleMainMenuBackground),
         nameof(Settings.MainMenuBackgroundIndex), nameof(Settings.LockCursor), nameof(Settings.AnimateBackgrounds),
-        nameof(Settings.MuteWhenUnfocused),
+        nameof(Settings.MuteWhenUnfocused), nameof(Settings.StickyFocus), nameof(Settings.DirectControlAutoRotateView),
+        nameof(Settings.DirectControlViewFollowsCursor), nameof(Settings.MiniviewLockRotation), nameof(Settings.MiniviewNotInCombatMode),
     }.Select(n => typeof(Settings).GetProperty(n)).ToArray();
 
     private readonly object[] _before = s_changed.Select(p => p.GetValue(null)).ToArray();
@@ -113,6 +119,87 @@ public class SettingsEffectTests : IDisposable
         game.Boot();
         RunFramesUntil(() => _requests.Contains("/version.txt"), "the version check");
         Assert.Equal(Mathx.Wrap(6, GameApp.Rules.Menus.MainMenuBackgrounds.Length), Settings.MainMenuBackgroundIndex);
+    }
+
+    [Fact]
+    public void Camera_StickyFocusDirectControlViewAndMiniviewRotation_FollowTheSettings()
+    {
+        // The Camera tab's rows for these lie scrolled out of sight, and the miniview's mode is a
+        // drop list: they are set here. The miniview shows the selected Career starter ship.
+        using var boot = BootedGame.Start();
+        Settings.MiniviewNotInCombatMode = MiniviewNonCombatMode.ShowPlayer;
+        Settings.StickyFocus = true;
+        Settings.DirectControlAutoRotateView = true;
+        Settings.DirectControlViewFollowsCursor = false;
+        Settings.MiniviewLockRotation = true;
+        var game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        var view = game.Sim.Camera.ViewController;
+        Frames(2);
+        Assert.Null(MiniviewView(game).FrameOfRotation);
+        Assert.Single(FocusThenPan(game, ship));
+        // In direct control, with the cursor away from the centre, the view turns with the ship
+        // and stays on it; out of it, the view stops turning.
+        ToggleDirectControl();
+        Assert.IsType<UnbreakableFrameOfRotation>(view.FrameOfRotation);
+        Assert.True(view.FocusTargets.Single().WorldCenter.DistanceTo(ship.WorldCenter) < 0.01f);
+        ToggleDirectControl();
+        Assert.Null(view.FrameOfRotation);
+
+        Settings.StickyFocus = false;
+        Settings.DirectControlAutoRotateView = false;
+        Settings.DirectControlViewFollowsCursor = true;
+        Settings.MiniviewLockRotation = false;
+        // The miniview lets the ship go and takes it again.
+        Settings.MiniviewNotInCombatMode = MiniviewNonCombatMode.DontShow;
+        Frames(1);
+        Settings.MiniviewNotInCombatMode = MiniviewNonCombatMode.ShowPlayer;
+        Frames(1);
+        Assert.Equal(ship, MiniviewView(game).FrameOfRotation);
+        Assert.Empty(FocusThenPan(game, ship));
+        ToggleDirectControl();
+        Assert.Null(view.FrameOfRotation);
+        Assert.True(view.FocusTargets.Single().WorldCenter.DistanceTo(ship.WorldCenter) > 0.5f);
+    }
+
+    /// <summary>
+    /// A middle click on the ship focuses the camera on it; the Left key then pans. Gives the
+    /// camera's focus after the pan.
+    /// </summary>
+    private static ICollection<IFocusTarget> FocusThenPan(GameRoot game, Ship ship)
+    {
+        var view = game.Sim.Camera.ViewController;
+        var pixel = game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter);
+        Input.MoveMouse((int)pixel.X, (int)pixel.Y);
+        Frames(1);
+        Input.SetDown(InputButtonID.MouseMiddle, true);
+        Frames(1);
+        Input.SetDown(InputButtonID.MouseMiddle, false);
+        Frames(1);
+        Assert.NotEmpty(view.FocusTargets);
+        Input.SetDown(InputButtonID.Left, true);
+        Frames(2);
+        Input.SetDown(InputButtonID.Left, false);
+        Frames(1);
+        return view.FocusTargets.ToList();
+    }
+
+    /// <summary>Ctrl+D, the direct control key, with the cursor near the window's corner; then a few frames.</summary>
+    private static void ToggleDirectControl()
+    {
+        Input.MoveMouse(1200, 100);
+        Input.SetDown(InputButtonID.Control, true);
+        Input.SetDown(InputButtonID.D, true);
+        Frames(1);
+        Input.SetDown(InputButtonID.Control, false);
+        Input.SetDown(InputButtonID.D, false);
+        Frames(10);
+    }
+
+    private static BaseViewController MiniviewView(GameRoot game)
+    {
+        var node = typeof(Garvetix.Game.Gui.Miniview).GetField("_camNode", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(game.Gui.Miniview)!;
+        return (BaseViewController)node.GetType().GetProperty("ViewController")!.GetValue(node)!;
     }
 
     /// <summary>Whether the camera of the title screen's background moves over a few frames.</summary>
