@@ -10,11 +10,15 @@ using System.Threading.Tasks;
 using Garvetix;
 using Garvetix.Game;
 using Garvetix.Ships;
+using Garvetix.Ships.Rendering;
 using Garvetix.Simulation.Cameras;
 using Garvetix.Gui;
 using Garvetix.Gui.SettingsConfig;
+using Garvetix.Localization;
 using Halfling;
 using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Graphics.Null;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
 using Halfling.Scene2D;
@@ -29,8 +33,9 @@ namespace Tests.Game;
 /// The player's settings, each seen where it acts, grouped by the part they touch: the window,
 /// the volume, the menu background and the version check at start; the camera in a game; the
 /// ships' indicators, pings and drawings. A setting whose widget takes a click is changed in the
-/// Settings dialog; the drop lists (the version check mode) and the scrolled rows that no click
-/// reaches yet are set in <see cref="Settings"/> before the step, as the settings file would.
+/// Settings dialog; the drop lists (the version check mode) and the rows scrolled out of sight,
+/// which no click reaches yet, are set in <see cref="Settings"/> between steps (a restart reads
+/// them back from the settings file).
 /// </summary>
 [Collection("Gui")]
 public class SettingsEffectTests : IDisposable
@@ -41,28 +46,38 @@ public class SettingsEffectTests : IDisposable
         nameof(Settings.MainMenuBackgroundIndex), nameof(Settings.LockCursor), nameof(Settings.AnimateBackgrounds),
         nameof(Settings.MuteWhenUnfocused), nameof(Settings.StickyFocus), nameof(Settings.DirectControlAutoRotateView),
         nameof(Settings.DirectControlViewFollowsCursor), nameof(Settings.MiniviewLockRotation), nameof(Settings.MiniviewNotInCombatMode),
+        nameof(Settings.ShowOffScreenBlips), nameof(Settings.PingNearbyEnemies), nameof(Settings.BackgroundGrid),
+        nameof(Settings.ShowOnShipIndicators),
     }.Select(n => typeof(Settings).GetProperty(n)).ToArray();
 
     private readonly object[] _before = s_changed.Select(p => p.GetValue(null)).ToArray();
+    private readonly BootedGame _game = new BootedGame();
     private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
     private HttpListener _services;
 
+    /// <summary>
+    /// Gives the settings back before the game's shutdown writes them into the player's settings
+    /// file, which the boots of a test run share.
+    /// </summary>
     public void Dispose()
     {
-        _services?.Close();
         for (int i = 0; i < s_changed.Length; i++)
             s_changed[i].SetValue(null, _before[i]);
+        _game.Dispose();
+        _services?.Close();
     }
 
     [Fact]
     public void TitleScreen_CursorLockMuteBackgroundAndVersionCheck_FollowTheSettings()
     {
+        // Set for the next start, which reads them back from the settings file: no version check
+        // (a drop list), the menu background kept (a row of the Misc tab scrolled out of sight).
+        _game.Boot();
         Serve("0.15.18\nhttp://127.0.0.1/notes\nhttp://127.0.0.1/{0}.zip\n");
         Settings.VersionCheckMode = VersionCheckMode.Off;
         Settings.CycleMainMenuBackground = false;
         Settings.MainMenuBackgroundIndex = 5;
-        using var game = new BootedGame();
-        var title = game.Boot();
+        var title = Restart();
         // The news is asked for after the version check would be.
         RunFramesUntil(() => _requests.Contains("/news.txt"), "the news check");
         Assert.DoesNotContain("/version.txt", _requests);
@@ -110,13 +125,12 @@ public class SettingsEffectTests : IDisposable
             App.Window = window;
         }
 
-        // Checking for updates (a drop list) and cycling the menu background (a row of the Misc tab
-        // scrolled out of sight): the next start asks the services for the version, and shows the
-        // next menu background.
+        // With the version check and the cycling on, the next start asks the services for the
+        // version, and shows the next menu background; the cursor locked is trapped from the start.
         Settings.VersionCheckMode = VersionCheckMode.Stable;
         Settings.CycleMainMenuBackground = true;
-        game.Shutdown();
-        game.Boot();
+        Restart();
+        Assert.True(Input.IsMouseTrapped);
         RunFramesUntil(() => _requests.Contains("/version.txt"), "the version check");
         Assert.Equal(Mathx.Wrap(6, GameApp.Rules.Menus.MainMenuBackgrounds.Length), Settings.MainMenuBackgroundIndex);
     }
@@ -126,7 +140,7 @@ public class SettingsEffectTests : IDisposable
     {
         // The Camera tab's rows for these lie scrolled out of sight, and the miniview's mode is a
         // drop list: they are set here. The miniview shows the selected Career starter ship.
-        using var boot = BootedGame.Start();
+        _game.Boot();
         Settings.MiniviewNotInCombatMode = MiniviewNonCombatMode.ShowPlayer;
         Settings.StickyFocus = true;
         Settings.DirectControlAutoRotateView = true;
@@ -160,6 +174,133 @@ public class SettingsEffectTests : IDisposable
         ToggleDirectControl();
         Assert.Null(view.FrameOfRotation);
         Assert.True(view.FocusTargets.Single().WorldCenter.DistanceTo(ship.WorldCenter) > 0.5f);
+    }
+
+    [Fact]
+    public void Indicators_OffScreenBlipsAndEnemyPing_FollowTheSettings()
+    {
+        // Show Off Screen Blips and Ping Nearby Enemies off (the Gameplay tab's rows for them lie
+        // scrolled out of sight).
+        _game.Boot();
+        Settings.ShowOffScreenBlips = false;
+        Settings.PingNearbyEnemies = false;
+
+        // The player's ship, an enemy beside it, and a second ship of the player's (which makes
+        // the player the one playing); zoomed in (Ctrl+=), the enemy is off the screen.
+        var game = StartFromNewGameDialog("CreativeModeConfig/Name");
+        var mouse = new PlayTests.SimMouse(game, null);
+        PlayTests.PlaceStarterShips(game, mouse, (0, 0f), (1, 15f), (0, 30f));
+        var enemy = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == 1);
+        Input.SetDown(InputButtonID.Control, true);
+        Input.SetDown(InputButtonID.Equals, true);
+        Frames(3);
+        Input.SetDown(InputButtonID.Control, false);
+        Input.SetDown(InputButtonID.Equals, false);
+        Frames(10);
+        Assert.False(game.Gui.HasIndicatorFor(enemy));
+
+        // Its blip shows once the setting is back, without a ping (whose auto-slow, by default,
+        // pauses the game).
+        Settings.ShowOffScreenBlips = true;
+        Frames(10);
+        Assert.True(game.Gui.HasIndicatorFor(enemy));
+        Assert.False(game.Sim.IsPaused.Confirmed);
+
+        // Hidden and shown again with the ping back on, it pings.
+        Settings.ShowOffScreenBlips = false;
+        Frames(2);
+        Settings.ShowOffScreenBlips = true;
+        Settings.PingNearbyEnemies = true;
+        Frames(10);
+        Assert.True(game.Sim.IsPaused.Confirmed);
+    }
+
+    [Fact]
+    public void Drawing_BackgroundGridAndOnShipIndicators_FollowTheSettings()
+    {
+        // Background Grid off (its Graphics row lies scrolled out of sight); the frames' draws
+        // are counted, and the ships handed to the indicators render stage (the shipped ships
+        // have no layers there).
+        _game.Boot();
+        Settings.BackgroundGrid = false;
+        var game = StartFromNewGameDialog("CreativeModeConfig/Name");
+        var gfx = App.Graphics;
+        var draws = new DrawRecorder(App.Window);
+        App.Graphics = draws;
+        var probe = new IndicatorsStageProbe(game.Sim.Rendering.ShipIndicatorsStage);
+        game.Sim.Components.Add(probe);
+        try
+        {
+            // The grid's lines, in an empty sim.
+            Frames(2);
+            Assert.Equal(0, draws.Count<Seg>());
+            Settings.BackgroundGrid = true;
+            Frames(2);
+            Assert.True(draws.Count<Seg>() > 0);
+
+            // A new ship's indicators, until Show On Ship Indicators (a Gameplay row scrolled out
+            // of sight) is turned off.
+            Click(game.Gui.RootWidget, "CreativeMode/NewShip");
+            Click(game.Gui.RootWidget, ((KeyString)GameApp.Rules.Ships.First().NameKey).Key);
+            Frames(2);
+            Assert.Equal(1, probe.Queued);
+            Settings.ShowOnShipIndicators = false;
+            Frames(2);
+            Assert.Equal(0, probe.Queued);
+        }
+        finally
+        {
+            App.Graphics = gfx;
+        }
+    }
+
+    /// <summary>The Null graphics, keeping how many primitives of each type the last frame drew.</summary>
+    private sealed class DrawRecorder : NullGraphicsManager
+    {
+        private Dictionary<Type, int> _drawing = new Dictionary<Type, int>();
+        private Dictionary<Type, int> _drawn = new Dictionary<Type, int>();
+
+        public DrawRecorder(Window window) : base(window) { }
+
+        public int Total => _drawn.Values.Sum();
+
+        public int Count<T>() => _drawn.GetValueOrDefault(typeof(T));
+
+        public override DrawEnder BeginDraw()
+        {
+            (_drawn, _drawing) = (_drawing, new Dictionary<Type, int>());
+            return base.BeginDraw();
+        }
+
+        public override void Draw<T>(in T primitive) => Add(typeof(T), 1);
+
+        public override void Draw<T>(GraphicsArray<T> array, int start, int count) => Add(typeof(T), count);
+
+        public override void DrawInterleaved<T1, T2>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, int start, int count) => Add(typeof(T1), count);
+
+        public override void DrawInterleaved<T1, T2, T3>(GraphicsArray<T1> array1, GraphicsArray<T2> array2, GraphicsArray<T3> array3, int start, int count) => Add(typeof(T1), count);
+
+        private void Add(Type type, int count) => _drawing[type] = _drawing.GetValueOrDefault(type) + count;
+    }
+
+    /// <summary>
+    /// Drawn after the ships and before their indicators stage: keeps how many ships the stage
+    /// was given to draw.
+    /// </summary>
+    private sealed class IndicatorsStageProbe : SceneComponent
+    {
+        private readonly object _stage;
+
+        public IndicatorsStageProbe(object stage)
+        {
+            _stage = stage;
+            RenderBucket = 59;
+        }
+
+        public int Queued { get; private set; }
+
+        protected override void Draw(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect) =>
+            Queued = ((System.Collections.IList)_stage.GetType().GetField("_toRender", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_stage)!).Count;
     }
 
     /// <summary>
@@ -200,6 +341,13 @@ public class SettingsEffectTests : IDisposable
     {
         var node = typeof(Garvetix.Game.Gui.Miniview).GetField("_camNode", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(game.Gui.Miniview)!;
         return (BaseViewController)node.GetType().GetProperty("ViewController")!.GetValue(node)!;
+    }
+
+    /// <summary>Shuts the game down, which writes the settings, and starts it again.</summary>
+    private TitleScreen Restart()
+    {
+        _game.Shutdown();
+        return _game.Boot();
     }
 
     /// <summary>Whether the camera of the title screen's background moves over a few frames.</summary>
