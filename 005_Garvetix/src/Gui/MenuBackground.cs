@@ -120,8 +120,8 @@ namespace Garvetix.Gui
 
 		/// <summary>
 		/// Steps the scene and, while the settings animate backgrounds, drifts the camera along the
-		/// background's direction, 700 units a second. The first frame does not move: its elapsed time may hold the whole wait before
-		/// the menu showed.
+		/// background's direction, 700 units a second. The first frame does not move: its elapsed
+		/// time may hold the whole wait before the menu showed.
 		/// </summary>
 		void OnBeforeDraw(object sender, EventArgs e)
 		{

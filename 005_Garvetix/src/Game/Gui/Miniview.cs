@@ -363,8 +363,8 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 	/// <summary>
 	/// Follows the ship: the miniview camera takes it as its frame of reference and, unless the
 	/// settings lock the miniview's rotation, of rotation, focuses on it and zooms to fit it, and
-	/// its name is shown. The view is set up only when the
-	/// tracked ship changes, so the player's own zoom and pan last until then; null releases it.
+	/// its name is shown. The view is set up only when the tracked ship changes, so the player's
+	/// own zoom and pan last until then; null releases it.
 	/// </summary>
 	void SetTrackedShip(Ship? ship) {
 		if(ship == _trackedShip) return;
