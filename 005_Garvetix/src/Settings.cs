@@ -97,7 +97,22 @@ internal static class Settings
 	public static bool BackgroundGrid { get; set; } = true;
 	public static bool UncompressedTextures { get; set; }
 	public static bool UIAnimations { get; set; } = true;
-	public static bool DontDimDialogBackgrounds { get; set; }
+	private static bool s_dontDimDialogBackgrounds;
+	/// <summary>
+	/// Dialogs dim what lies behind them by their background scaled by the global background
+	/// scale, which this makes clear. The dialogs' type sets that scale when first used, so that
+	/// runs before.
+	/// </summary>
+	public static bool DontDimDialogBackgrounds
+	{
+		get => s_dontDimDialogBackgrounds;
+		set
+		{
+			s_dontDimDialogBackgrounds = value;
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Halfling.Gui.Dialogs.DialogBase).TypeHandle);
+			Halfling.Gui.GuiRoot.GlobalBackgroundColorScale = value ? new Color(1f, 1f, 1f, 0f) : Color.White;
+		}
+	}
 	#endregion
 
 	#region Audio

@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Gui;
 using Garvetix.Input;
 using Garvetix.Simulation.Cameras;
 using Halfling;
@@ -10,13 +12,17 @@ using Halfling.Geometry;
 using Halfling.Geometry.Containers;
 using Halfling.Geometry.Containers2D;
 using Halfling.Graphics;
+using Halfling.Graphics.Text;
+using Halfling.Events;
 using Halfling.Gui;
+using Halfling.Gui.Components.Text;
 using Halfling.Input;
 using Halfling.Pooling;
 using Halfling.Random;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
+using Halfling.Timing;
 
 namespace Garvetix.GalaxyMap
 {
@@ -45,6 +51,11 @@ namespace Garvetix.GalaxyMap
 		private readonly Dictionary<ObjectID, MapNode> _nodesByID = new Dictionary<ObjectID, MapNode>();
 
 		private MapNode _nodeUnderCursor;
+		private MapNode _pressedNode;
+		private NodeToolTip _toolTip;
+		private MapNode _destNode;
+		private Time _destSetTime;
+		private readonly TextRenderer _nodeText;
 
 		/// <summary>
 		/// How far from a node or a connection, in screen pixels, the cursor still counts as over
@@ -134,6 +145,15 @@ namespace Garvetix.GalaxyMap
 			this.Map = map;
 			// Drawn above the hex grid, which uses bucket 0.
 			this.RenderBucket = 10;
+			_nodeText = new TextRenderer("", IntRect.Zero, PerformanceMode.Dynamic)
+			{
+				Font = WidgetRules.Instance.ShadowFont,
+				HAlignment = HAlignment.Center,
+				VAlignment = VAlignment.Top,
+				Clip = false,
+				UseOrthographicTransforms = true,
+				XmlFormatting = true,
+			};
 		}
 
 		/// <summary>
@@ -451,16 +471,122 @@ namespace Garvetix.GalaxyMap
 			{
 				return;
 			}
+			var color = Color.Lerp(Color.White, Rules.CourseLinePulseColorFactor, GetPulse(Rules.CourseLinePulseInterval));
 			for (int i = 1; i < path.Count; i++)
 			{
-				DrawCourseLine(path[i - 1].Location, path[i].Location, Color.White);
+				DrawCourseLine(path[i - 1].Location, path[i].Location, color);
 			}
 		}
 
+		/// <summary>
+		/// Draws one leg of a course with <see cref="MapRules.CourseLine"/>, as thick as the nodes
+		/// are scaled.
+		/// </summary>
 		public void DrawCourseLine(Vector2 from, Vector2 to, Color color)
 		{
-			App.Graphics.SetToMaterial(null);
-			App.Graphics.Draw(new Seg(new Segment(from, to), color));
+			Rules.CourseLine.Draw(from, to, color, NodeScale);
+		}
+
+		/// <summary>
+		/// The scale nodes are drawn at: the camera's, up to <see cref="MapRules.MaxNodeScale"/>.
+		/// </summary>
+		private float NodeScale => Mathx.Min(Map.Camera.Node.WorldUniformScale, Rules.MaxNodeScale);
+
+		/// <summary>
+		/// Where <paramref name="interval"/> has got to, from 0 to 1, repeating; 0 without an
+		/// interval.
+		/// </summary>
+		private static float GetPulse(float interval)
+		{
+			return interval > 0 ? (float)App.Clock.Time % interval / interval : 0f;
+		}
+
+		/// <summary>
+		/// Draws the course to the destination, then each visible node (its sprite, the mode's
+		/// extras and text) and the current node's and the destination's markers.
+		/// </summary>
+		protected override void Draw(SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
+		{
+			float scale = NodeScale;
+			MapNode dest = Game.DestinationMapNode.Displayed;
+			if (dest != _destNode)
+			{
+				_destNode = dest;
+				_destSetTime = App.Clock.Time;
+			}
+			if (dest != null)
+			{
+				DrawCoursePath(dest);
+			}
+
+			var rot = (Direction)(Rules.NodeSpriteRotSpeed * (float)App.Clock.Time);
+			using (var nodes = TempList<MapNode>.Alloc())
+			using (var _ = TempStringBuilder.Alloc(out var sb))
+			{
+				FindNodesWithin(viewRect, nodes);
+				foreach (var node in nodes)
+				{
+					var state = GetInputState(node);
+					var color = state == NodeInputState.Pressed ? Rules.NodeSpritePressedColor
+						: state == NodeInputState.Highlighted ? Rules.NodeSpriteHighlightedColor
+						: Rules.NodeSpriteNormalColor;
+					if (Game.Mode.ShowNodeVisited(node))
+					{
+						color *= Rules.NodeSpriteVisitedColorFactor;
+					}
+					App.Graphics.SetToMaterial(Rules.NodeSprite);
+					App.Graphics.Draw(new Quad(RotRect.CenteredOn(node.Location, Rules.NodeSprite.Size * scale, rot), color, Rules.NodeSprite.UVRect));
+					Game.Mode.DrawMapNodeExtras(node, scale, rot, state);
+
+					sb.Clear();
+					Game.Mode.GetMapNodeText(node, sb);
+					if (sb.Length > 0)
+					{
+						Vector2 below = viewport.TransformScreenPointFromWorld(node.Location);
+						_nodeText.Text = sb.ToString();
+						_nodeText.Rect = new IntRect((int)below.X - 200, (int)below.Y + 8, 400, 100);
+						_nodeText.Draw();
+					}
+				}
+			}
+
+			if (Game.CurrentMapNode != null)
+			{
+				float t = GetPulse(Rules.CurNodePulseInterval);
+				DrawMarker(Rules.CurNodeSprite, Game.CurrentMapNode.Location,
+					Rules.UnscaledCurNodeWorldSize * Mathx.Lerp(Rules.CurNodeBeginScale, Rules.CurNodeEndScale, t) * scale,
+					Color.Lerp(Rules.CurNodeBeginColor, Rules.CurNodeEndColor, t), Direction.Zero);
+			}
+			if (dest != null)
+			{
+				float t = GetPulse(Rules.DestNodePulseInterval);
+				float destScale = Mathx.Lerp(Rules.DestNodeBeginScale, Rules.DestNodeEndScale, t);
+				var destColor = Color.Lerp(Rules.DestNodeBeginColor, Rules.DestNodeEndColor, t);
+				// Set anew, the marker comes in from its From look over DestNodeFromTime.
+				float shown = Rules.DestNodeFromTime > 0 ? Mathx.Min(1f, (App.Clock.Time - _destSetTime) / Rules.DestNodeFromTime) : 1f;
+				DrawMarker(Rules.DestNodeSprite, dest.Location,
+					Rules.UnscaledDestNodeWorldSize * Mathx.Lerp(Rules.DestNodeFromScale, destScale, shown) * scale,
+					Color.Lerp(Rules.DestNodeFromColor, destColor, shown), (Direction)(Rules.DestNodeFromRot * (1f - shown)));
+			}
+		}
+
+		private static void DrawMarker(ISprite sprite, Vector2 loc, Vector2 size, Color color, Direction rot)
+		{
+			App.Graphics.SetToMaterial(sprite);
+			App.Graphics.Draw(new Quad(RotRect.CenteredOn(loc, size, rot), sprite.VertexColor * color, sprite.UVRect));
+		}
+
+		/// <summary>
+		/// The node under the cursor is highlighted, and pressed while the click that began on it
+		/// is held.
+		/// </summary>
+		private NodeInputState GetInputState(MapNode node)
+		{
+			if (node != _nodeUnderCursor)
+			{
+				return NodeInputState.Normal;
+			}
+			return node == _pressedNode && Inputs.General.UIClick.IsDown ? NodeInputState.Pressed : NodeInputState.Highlighted;
 		}
 
 		/// <summary>
@@ -744,11 +870,64 @@ namespace Garvetix.GalaxyMap
 		/// </summary>
 		protected override void Input(Vector2 worldMouseLoc, SceneViewport viewport, SceneRoot root)
 		{
+			var previous = _nodeUnderCursor;
 			_nodeUnderCursor = Inputs.WorldMouseInputEnabled ? GetNodeUnderCursor() : null;
+			if (_nodeUnderCursor != null && _nodeUnderCursor != previous)
+			{
+				App.Audio.Play(Rules.NodeHighlightSound, AudioGroups.Interface);
+			}
+			if (_nodeUnderCursor != null && Inputs.General.UIClick.WasPressed)
+			{
+				_pressedNode = _nodeUnderCursor;
+				App.Audio.Play(Rules.NodePressedSound, AudioGroups.Interface);
+			}
 			if (_nodeUnderCursor != null && Inputs.General.UIClick.WasReleased && Game.Gui.GetSelectionState() == null)
 			{
 				OnNodeClicked(_nodeUnderCursor);
 			}
+			if (!Inputs.General.UIClick.IsDown)
+			{
+				_pressedNode = null;
+			}
+
+			if (_nodeUnderCursor == null)
+			{
+				_toolTip = null;
+			}
+			else if (_toolTip?.Node != _nodeUnderCursor)
+			{
+				_toolTip = new NodeToolTip(this, _nodeUnderCursor);
+			}
+			if (_toolTip != null && Game.Mode.GetMapNodeToolTip(_toolTip.Node) != null)
+			{
+				Game.Gui.SetGameObjectForToolTip(_toolTip, Map.Viewport);
+			}
+		}
+
+		/// <summary>
+		/// The tool tip of the node under the cursor: the mode's text for it.
+		/// </summary>
+		private sealed class NodeToolTip : IGameObjectToolTip, ITextProvider
+		{
+			private readonly MapNodeManager _manager;
+
+			public MapNode Node { get; }
+
+			public NodeToolTip(MapNodeManager manager, MapNode node)
+			{
+				_manager = manager;
+				Node = node;
+			}
+
+			public ITextProvider ToolTipText => this;
+
+			public RotRect WorldRect => RotRect.CenteredOn(Node.Location, _manager.Rules.NodeSprite.Size * _manager.NodeScale, Direction.Zero);
+
+			public bool IsValid => _manager.ContainsNode(Node);
+
+			public string Text => _manager.Game.Mode.GetMapNodeToolTip(Node) ?? "";
+
+			public event EventHandler<ValueChangedEventArgs<string>> TextChanged { add { } remove { } }
 		}
 
 		#region Event Handling

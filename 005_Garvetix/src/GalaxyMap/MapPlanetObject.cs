@@ -14,6 +14,7 @@ using Halfling.Performance;
 using Halfling.Scene2D;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
+using Halfling.Timing;
 
 namespace Garvetix.GalaxyMap;
 
@@ -272,6 +273,8 @@ class MapPlanetObject : MapObject
             _tr.FontStyle = GameApp.Rules.GalaxyMap.PlanetNameFontStyle;
             _tr.HAlignment = GameApp.Rules.GalaxyMap.PlanetNameHAlignment;
             _tr.VAlignment = GameApp.Rules.GalaxyMap.PlanetNameVAlignment;
+            _tr.Clip = false;
+            _tr.UseOrthographicTransforms = true;
 
             _bounds = Rect.CenteredOn(obj.Location, obj.Scale);
 
@@ -288,6 +291,41 @@ class MapPlanetObject : MapObject
             SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
         {
             return _bounds;
+        }
+
+        /// <summary>
+        /// The name fades in while the cursor is within <see cref="MapRules.PlanetNameShowDist"/>
+        /// of the planet and out after: a line from the planet to the name's place, the name there
+        /// and a line under it.
+        /// </summary>
+        protected override void Draw(
+            SceneViewport viewport, SceneCamera camera, SceneRoot root, RotRect viewRect)
+        {
+            var rules = GameApp.Rules.GalaxyMap;
+            bool show = ((MapRoot)root).WorldMouseLoc.DistanceTo(_obj.Location) <= rules.PlanetNameShowDist;
+            Time fadeTime = show ? rules.PlanetNameFadeInTime : rules.PlanetNameFadeOutTime;
+            _alpha = Mathx.MoveToward(_alpha, show ? 1f : 0f, fadeTime > 0 ? App.Clock.DeltaTime / fadeTime : 1f);
+            if (_alpha <= 0)
+            {
+                return;
+            }
+
+            var fade = new Color(1, 1, 1, _alpha);
+            Vector2 anchor = _obj.Location + rules.PlanetNameWorldOffset;
+            App.Graphics.SetToMaterial(null);
+            App.Graphics.Draw(new Seg(_obj.Location, anchor, rules.PlanetNameLineColor * fade));
+
+            Vector2 screen = viewport.TransformScreenPointFromWorld(anchor);
+            _tr.Rect = new IntRect((int)screen.X, (int)screen.Y, 0, 0);
+            _tr.Color = rules.PlanetNameFontColor * fade;
+            _tr.Draw();
+
+            var text = _tr.BoundingRect;
+            using (App.Graphics.PushTransform(Matrix.ProjectionOrthographic(App.Graphics, 1.0f)))
+            {
+                App.Graphics.SetToMaterial(null);
+                App.Graphics.Draw(new Seg(text.BottomLeftCorner, text.BottomRightCorner, rules.PlanetNameUnderlineColor * fade));
+            }
         }
     }
 }

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Reflection;
 using Garvetix.Backgrounds;
 using Garvetix.Game;
+using Garvetix.Game.SelectionStates;
 using Garvetix.Input;
 using Garvetix.Ships;
+using Garvetix.Simulation;
 using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.Developer.Editing;
@@ -104,6 +106,15 @@ internal class MapRoot : SceneRoot, IBackgroundScene, IGridScene, IViewControlle
 
         Objects = new(this);
         Components.Add(Objects);
+
+        // The map tool in hand draws below the nodes and above the planet names, as the sim's
+        // hooks do for its tools.
+        var underlayHook = new RenderHook(9);
+        underlayHook.AfterDraw += (_, e) => (Game.Gui.GetSelectionState() as BaseSelectionState)?.DrawMapUnderlay(e.Camera.Node.UniformScale);
+        Components.Add(underlayHook);
+        var overlayHook = new RenderHook(30);
+        overlayHook.AfterDraw += (_, e) => (Game.Gui.GetSelectionState() as BaseSelectionState)?.DrawMapOverlay(e.Camera.Node.UniformScale);
+        Components.Add(overlayHook);
     }
 
     #endregion

@@ -1805,6 +1805,7 @@ namespace Garvetix.Game
 			{
 				// Fully on map, draw directly to viewport
 				Map.Draw(!Gui.Reacted, 1);
+				Mode.DrawMap();
 			}
 			else if (factor > 0)
 			{
@@ -1834,6 +1835,7 @@ namespace Garvetix.Game
 			}
 
 			Gui.Draw();
+			(Gui.GetSelectionState() as SelectionStates.BaseSelectionState)?.DrawGuiOverlay();
 			Mode.Draw();
 		}
 		#endregion

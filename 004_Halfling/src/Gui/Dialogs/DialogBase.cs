@@ -84,7 +84,19 @@ public abstract partial class DialogBase : GuiRoot
 	protected override void Draw(Action drawParent)
 	{
 		// draw parent states underneath if the background is not fully opaque
-		if (BackgroundColor.A * GlobalBackgroundColorScale.A < 1f) drawParent();
+		Color dim = BackgroundColor * GlobalBackgroundColorScale;
+		if (dim.A < 1f) drawParent();
+
+		// then dim them with the background, over the whole screen
+		if (dim.A > 0f && App.Graphics is not null)
+		{
+			using (App.Graphics.PushTransform(Matrix.Identity))
+			{
+				App.Graphics.SetToMaterial(null);
+				var quad = new Quad(new Rect(-1, -1, 2, 2), dim);
+				App.Graphics.Draw(ref quad);
+			}
+		}
 
 		base.Draw(drawParent);
 	}

@@ -13,6 +13,7 @@ using Garvetix.Simulation.Cameras;
 using Halfling;
 using Halfling.Application;
 using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.Gui;
 using Halfling.Gui.Components.Children;
 using Halfling.Gui.Dialogs;
@@ -303,6 +304,23 @@ internal partial class BountyGameModeManager : GameModeManager {
         MapNodeData mapNodeData = GetMapNodeData(node);
         // A free switch is allowed only into systems where friendly ships were left behind.
         return mapNodeData.NumFriendlyShips > 0;
+    }
+
+    public override void DrawMapNodeExtras(MapNode node, float scale, Direction rot, NodeInputState inputState) {
+        MapNodeData mapNodeData = GetMapNodeData(node);
+        if (mapNodeData.NumBounties > 0) {
+            ThreatLevelRules nodeThreatLevelRules = GetNodeThreatLevelRules(node);
+            // The offset turns and scales with the node, so the marker keeps its place beside it.
+            Vector2 center = node.Location + nodeThreatLevelRules.ThreatLevelSpriteOffset.RotateAroundOrigin(rot) * scale;
+            App.Graphics.SetToMaterial(nodeThreatLevelRules.ThreatLevelSprite);
+            App.Graphics.Draw(new Quad(RotRect.CenteredOn(center, nodeThreatLevelRules.ThreatLevelSprite.Size * scale, rot), nodeThreatLevelRules.ThreatLevelSprite));
+        }
+        // The friendlies marker is skipped on the current node, where the player's ships are.
+        if (mapNodeData.NumFriendlyShips > 0 && node != Game.CurrentMapNode) {
+            Vector2 center = node.Location + Rules.Gui.FriendliesPresentSpriteOffset.RotateAroundOrigin(rot) * scale;
+            App.Graphics.SetToMaterial(Rules.Gui.FriendliesPresentSprite);
+            App.Graphics.Draw(new Quad(RotRect.CenteredOn(center, Rules.Gui.FriendliesPresentSprite.Size * scale, rot), Rules.Gui.FriendliesPresentSprite));
+        }
     }
 
     public override void AddCustomNodeFlyOutInfo(MapNode node, WidgetDockedChildren<Widget> parent) {

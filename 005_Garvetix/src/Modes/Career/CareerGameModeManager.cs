@@ -644,6 +644,18 @@ namespace Garvetix.Modes.Career
 			sb.Append($"<s16>\n<gray>{data.SectorType.NameKey}</gray></s16>");
 		}
 
+		public override void DrawMapNodeExtras(MapNode node, float scale, Direction rot, NodeInputState inputState)
+		{
+			// The friendlies marker is skipped on the current node, where the player's ships are.
+			if (GetMapNodeData(node).NumFriendlyShips > 0 && node != Game.CurrentMapNode)
+			{
+				var sprite = Rules.Map.FriendliesPresentSprite;
+				Vector2 center = node.Location + Rules.Map.FriendliesPresentSpriteOffset.RotateAroundOrigin(rot) * scale;
+				Halfling.App.Graphics.SetToMaterial(sprite);
+				Halfling.App.Graphics.Draw(new Quad(RotRect.CenteredOn(center, sprite.Size * scale, rot), sprite));
+			}
+		}
+
 		public override string GetMapNodeToolTip(MapNode node)
 		{
 			using var _ = TempStringBuilder.Alloc(out var sb);

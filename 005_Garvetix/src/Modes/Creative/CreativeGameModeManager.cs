@@ -872,6 +872,20 @@ namespace Garvetix.Modes.Creative
 			return nodeData;
 		}
 
+		public override void DrawMapNodeExtras(GalaxyMap.MapNode node, float scale, Geometry.Direction rot, GalaxyMap.NodeInputState inputState)
+		{
+			var data = GetMapNodeData(node);
+			// The marker is skipped on the current node, whose count may be stale until the next
+			// switch.
+			if (data.NumShips > 0 && node != this.Game.CurrentMapNode)
+			{
+				var sprite = Rules.Gui.ShipsPresentSprite;
+				var center = node.Location + Rules.Gui.ShipsPresentSpriteOffset.RotateAroundOrigin(rot) * scale;
+				Halfling.App.Graphics.SetToMaterial(sprite);
+				Halfling.App.Graphics.Draw(new Halfling.Graphics.Quad(Geometry.RotRect.CenteredOn(center, sprite.Size * scale, rot), sprite));
+			}
+		}
+
 		public Dictionary<Network.MessengerID, CursorLoc> OtherPlayerWorldMouseLocs { get; } = new();
 
 		public class CursorLoc

@@ -247,6 +247,27 @@ namespace Garvetix.Game.Gui.Crew {
 			return null;
 		}
 
+		/// <summary>
+		/// Draws, in the single selected ship's transform, the highlights of the parts, then the
+		/// target lines: the unselected ones before the selected ones.
+		/// </summary>
+		public override void DrawOverlay() {
+			var ship = Sim.PlayerInput.GetSingleSelectedShip( true );
+			if ( ship == null )
+				return;
+
+			using var sourcesInRect = TempHashSet<CrewSource>.Alloc();
+			using var parts = TempDictionary<Part, PartOverlayInfo>.Alloc();
+			using var targetLines = TempDictionary<(Part Source, Part Target), TargetLineState>.Alloc();
+			GetSourcesToSelect( ship, sourcesInRect );
+			GetOverlayInfo( ship, sourcesInRect, parts, targetLines );
+
+			using var _ = App.Graphics.PushTransformMultiply( ship.WorldTransform );
+			DrawRectHighlightOverlays( parts );
+			DrawTargetLines( targetLines, false );
+			DrawTargetLines( targetLines, true );
+		}
+
 		private void DrawRectHighlightOverlays( Dictionary<Part, PartOverlayInfo> parts ) {
 			// Setup
 			var graphics = App.Graphics;

@@ -327,6 +327,27 @@ internal class SupplyChainState : BaseResourcesState
     #region Overlay
 
     /// <summary>
+    /// Draws, in the single selected ship's transform, the highlights of the parts, then the
+    /// supply lines: the unselected ones before the selected ones.
+    /// </summary>
+    public override void DrawOverlay()
+    {
+        var ship = Sim.PlayerInput.GetSingleSelectedShip( true );
+        if ( ship == null ) return;
+
+        using var producersInRect = TempHashSet< Part >.Alloc();
+        using var parts           = TempDictionary< Part, PartOverlayInfo >.Alloc();
+        using var supplyLines     = TempDictionary< (Part producer, Part consumer), SupplyLineState >.Alloc();
+        GetPartsToSelect( ship, producersInRect );
+        GetOverlayInfo( ship, producersInRect, parts, supplyLines );
+
+        using var _ = App.Graphics.PushTransformMultiply( ship.WorldTransform );
+        DrawRectHighlightOverlays( parts );
+        DrawSupplyLines( supplyLines, false );
+        DrawSupplyLines( supplyLines, true );
+    }
+
+    /// <summary>
     /// Fades highlights with a per-part opacity where 0 is fully shown and 1 is gone, then dims
     /// everything outside the highlighted rects through the stencil buffer.
     /// </summary>

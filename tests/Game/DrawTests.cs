@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Garvetix;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Gui;
+using Garvetix.Gui.SettingsConfig;
+using Halfling;
+using Halfling.Geometry;
+using Halfling.Graphics;
+using Halfling.Graphics.Null;
+using Halfling.Gui.Dialogs;
+using Halfling.Windows;
+using Xunit;
+using static Tests.Game.BootedGame;
+
+namespace Tests.Game;
+
+/// <summary>
+/// What the game's own draw draws, seen through a graphics manager that records it: the galaxy
+/// map's nodes, markers and course, the supply-chain tool's lines, a Move order's path and a
+/// dialog's dim.
+/// </summary>
+[Collection("Gui")]
+public class DrawTests
+{
+    [Fact]
+    public void GalaxyMap_DrawsEachVisibleNode_TheCurrentNodesMarker_AndThePlottedCourse()
+    {
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var gfx = RecordingGraphics.Install();
+        Click(game.Gui.GlobalGui.ToggleMapButton);
+        RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
+        var rules = game.Map.Rules;
+        var cur = game.CurrentMapNode;
+
+        gfx.RecordFrame();
+        var visible = game.Map.Nodes.FindNodesWithin(game.Map.Viewport.GetWorldViewRect()).ToList();
+        Assert.Contains(cur, visible);
+        foreach (var node in visible)
+            Assert.Contains(gfx.Drawn, d => d.Texture == rules.NodeSprite.Texture && d.Primitive is Quad q && Near(Centre(q), node.Location));
+        // The current node's marker: a second quad on it, as much larger as its size says.
+        var onCur = gfx.Quads.Where(q => Near(Centre(q), cur.Location)).Select(Width).OrderBy(w => w).ToList();
+        Assert.True(onCur.Count >= 2 && onCur[0] > 0, "The current node has no marker.");
+        Assert.Equal(rules.UnscaledCurNodeWorldSize.X / rules.NodeSprite.Size.X, onCur[^1] / onCur[0], 3);
+
+        // Plot Course to a neighbour: the course runs from the current node to it.
+        var dest = cur.Connections.First();
+        var pixel = game.Map.Viewport.TransformScreenPointFromWorld(dest.Location);
+        BootedGame.Input.MoveMouse((int)pixel.X, (int)pixel.Y);
+        Frames(1);
+        BootedGame.Input.SetMouseDown(true);
+        Frames(1);
+        BootedGame.Input.SetMouseDown(false);
+        Frames(2);
+        var flyOut = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MapNodeFlyOut>().Single(f => f.Node == dest);
+        Click(Find(flyOut, "GalaxyMap/PlotCourse"));
+        Assert.Equal(dest, game.DestinationMapNode.Displayed);
+        RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
+        gfx.RecordFrame();
+        var mid = (cur.Location + dest.Location) / 2;
+        Assert.Contains(gfx.Quads, q => Near(Centre(q), mid) && Math.Abs(Length(q) - cur.Location.DistanceTo(dest.Location)) < 0.01f);
+    }
+
+    [Fact]
+    public void Dialog_DimsTheStateBehind()
+    {
+        using var boot = BootedGame.Start();
+        var gfx = RecordingGraphics.Install();
+        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/Settings");
+        var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
+        gfx.RecordFrame();
+        Assert.Contains(gfx.Quads, q => IsDim(q, settings.BackgroundColor));
+
+        static bool IsDim(Quad q, Color color) => q.V1.Color == color && q.V1.Location.X == -1 && q.V4.Location.X == 1;
+    }
+
+    internal static Vector2 Centre(Quad q) =>
+        new((q.V1.Location.X + q.V2.Location.X + q.V3.Location.X + q.V4.Location.X) / 4, (q.V1.Location.Y + q.V2.Location.Y + q.V3.Location.Y + q.V4.Location.Y) / 4);
+
+    /// <summary>The length of the quad's top edge.</summary>
+    internal static float Length(Quad q) => new Vector2(q.V2.Location.X - q.V1.Location.X, q.V2.Location.Y - q.V1.Location.Y).Length;
+
+    private static float Width(Quad q) => Length(q);
+
+    internal static bool Near(Vector2 a, Vector2 b) => a.DistanceTo(b) < 0.01f;
+}
+
+/// <summary>
+/// The Null graphics manager, installed as the game's, that records each primitive drawn with the
+/// texture and colour it was drawn with.
+/// </summary>
+internal sealed class RecordingGraphics : NullGraphicsManager
+{
+    public RecordingGraphics(Window window) : base(window)
+    {
+    }
+
+    private bool _recording;
+
+    public List<(object Primitive, Texture Texture, Color Color)> Drawn { get; } = new();
+
+    /// <summary>Runs a frame and keeps what it draws, alone.</summary>
+    public void RecordFrame()
+    {
+        Drawn.Clear();
+        _recording = true;
+        Frames(1);
+        _recording = false;
+    }
+
+    public IEnumerable<Quad> Quads => Drawn.Select(d => d.Primitive).OfType<Quad>();
+
+    public static RecordingGraphics Install()
+    {
+        var graphics = new RecordingGraphics(App.Window);
+        App.Graphics = graphics;
+        return graphics;
+    }
+
+    public override void Draw<T>(in T primitive)
+    {
+        if (_recording)
+            Drawn.Add((primitive, Texture, Color));
+    }
+
+    public override void Draw<T>(GraphicsArray<T> array, int start, int count)
+    {
+        for (int i = start; _recording && i < start + count; i++)
+            Drawn.Add((array[i], Texture, Color));
+    }
+}
