@@ -6,6 +6,7 @@ using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Gui.SettingsConfig;
+using Garvetix.Ships.Commands;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
@@ -65,6 +66,37 @@ public class DrawTests
     }
 
     [Fact]
+    public void MoveOrder_OnAFriend_DrawsItsPathLine()
+    {
+        // The player's Gameplay settings show Move on the command card; two of the player's
+        // starter ships, the one placed last selected, ordered to move onto the other.
+        using var boot = BootedGame.Start();
+        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/Settings");
+        var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
+        Click(settings, "Settings/Gameplay/TabName");
+        Click(settings, "Settings/Gameplay/ShowAdvancedCommands");
+        Click(settings, "Misc/Okay");
+        var game = StartFromNewGameDialog("CreativeModeConfig/Name");
+        var mouse = new PlayTests.SimMouse(game, null);
+        PlayTests.PlaceStarterShips(game, mouse, (0, 0f), (0, 12f));
+        var ship = game.Sim.Ships.Single(s => s.IsSelected);
+        var friend = game.Sim.Ships.Single(s => s != ship);
+        Click(game.Gui.RootWidget, "Hud/MoveTip");
+        mouse.DragWorld(friend.WorldCenter, friend.WorldCenter);
+        var order = Assert.IsType<FollowCommand>(ship.Commands.CurDisplayedCommand);
+
+        var gfx = RecordingGraphics.Install();
+        gfx.RecordFrame();
+        var line = GameApp.Rules.Commands.Follow.MovePathLine;
+        Assert.Contains(gfx.Drawn, d => d.Texture == line.LineSprite.Texture && d.Primitive is Quad q
+            && Near(Mid(q.V1, q.V3), ship.WorldCenter, 0.5f)
+            && Math.Abs(Mid(q.V2, q.V4).DistanceTo(friend.WorldCenter) - order.FollowRadius) < 0.5f);
+        Settings.ShowAdvancedCommands = false;
+
+        static Vector2 Mid(Vert a, Vert b) => new((a.Location.X + b.Location.X) / 2, (a.Location.Y + b.Location.Y) / 2);
+    }
+
+    [Fact]
     public void Dialog_DimsTheStateBehind()
     {
         using var boot = BootedGame.Start();
@@ -85,7 +117,7 @@ public class DrawTests
 
     private static float Width(Quad q) => Length(q);
 
-    internal static bool Near(Vector2 a, Vector2 b) => a.DistanceTo(b) < 0.01f;
+    internal static bool Near(Vector2 a, Vector2 b, float within = 0.01f) => a.DistanceTo(b) < within;
 }
 
 /// <summary>

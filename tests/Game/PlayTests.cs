@@ -199,7 +199,7 @@ public class PlayTests
     /// The shipped starter ship, placed from the Creative ship library for each player at each
     /// world x (on the x axis), the player chosen in the Play as menu.
     /// </summary>
-    private static void PlaceStarterShips(GameRoot game, SimMouse mouse, params (int Player, float X)[] places)
+    internal static void PlaceStarterShips(GameRoot game, SimMouse mouse, params (int Player, float X)[] places)
     {
         Click(game.Gui.RootWidget, "CreativeMode/ShipLibrary");
         game.Gui.RootWidget.GetChainedWidgets(true).OfType<DropList<ShipFolderItem>>().Single().ListBox.Children.First(f => f.LibraryParams == ShipLibrary.BuiltIn).IsSelected = true;
@@ -246,7 +246,7 @@ public class PlayTests
     /// <summary>
     /// The left mouse button over the sim view, at points of the ship's grid or of the world.
     /// </summary>
-    private sealed class SimMouse
+    internal sealed class SimMouse
     {
         private readonly ScriptedInput _input = BootedGame.Input;
         private readonly GameRoot _game;

@@ -315,6 +315,36 @@ internal abstract partial class BaseFollowCommand : Command
         }
     }
 
+    /// <summary>
+    /// Draws the order with <see cref="BaseFollowCommandRules"/>: the path from
+    /// <paramref name="origin"/> to the destination and on to the target, the circle round the
+    /// target and the facing at the destination (toward the rotation target when there is one),
+    /// then <see cref="DrawExtraUnderlays"/>.
+    /// </summary>
+    protected override void DrawUnderlayImpl(Vector2 origin, Vector2 worldMouseLoc,
+                                             float cameraScale, float pixelToWorldScale, bool isPending)
+    {
+        var rules = GetBaseFollowCommandRules();
+        var color = GetCommandColor();
+        GetVisualDestination(origin, out var destLoc, out var destRot);
+
+        rules.MovePathLine.Draw(origin, destLoc, color, Mathx.Pow(cameraScale, rules.MovePathLineCamScaleExponent));
+        rules.TargetPathLine.Draw(destLoc, Target.WorldCenter, color, Mathx.Pow(cameraScale, rules.TargetPathLineCamScaleExponent));
+
+        float oldThickness = rules.Circle.Thickness;
+        rules.Circle.Thickness *= cameraScale;
+        rules.Circle.InnerRadius = TargetRadius + rules.CircleAddedRadius;
+        rules.Circle.Draw(App.Graphics, Target.WorldCenter, color);
+        rules.Circle.Thickness = oldThickness;
+
+        var facing = HasRotationTarget()
+            ? RotationTarget!.WorldCenter
+            : destLoc + Vector2.FromAngle(destRot + Ship.FlightDirection) * Ship.WorldBoundingRadius;
+        rules.RotationTargetLine.Draw(destLoc, facing, color, cameraScale);
+
+        DrawExtraUnderlays(origin, worldMouseLoc, cameraScale, pixelToWorldScale, isPending, destLoc, destRot);
+    }
+
     protected virtual void DrawExtraUnderlays(Vector2 origin, Vector2 worldMouseLoc,
                                               float cameraScale, float pixelToWorldScale,
                                               bool isPending, Vector2 destLoc, Direction destRot)
