@@ -512,6 +512,11 @@ namespace Garvetix.Simulation
             if (command is Ships.Commands.CommandContext.ShipContext shipTarget)
             {
                 var target = shipTarget.Target;
+                // A ship with a special context (an FTL gate) draws its own circle.
+                if (target.SpecialCommandContext?.DrawContextCircle(target) == true)
+                {
+                    return;
+                }
                 if (shipTarget.Target.DefaultToAttack && target.IsWithinSightOfLocalPlayer)
                 {
                     // The circle's rule object is shared, so its thickness is scaled for the
@@ -540,6 +545,7 @@ namespace Garvetix.Simulation
                             overlays[i].DrawUnderlay(camScale);
                         }
                         overlays.Clear();
+                        DrawShieldCoverage(part.Ship, part);
                     }
                 }
                 else
@@ -552,6 +558,28 @@ namespace Garvetix.Simulation
                             overlays[i].DrawUnderlay(camScale);
                         }
                         overlays.Clear();
+                        DrawShieldCoverage(ship, null);
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// The coverage arcs of the ship's arc shields, in the ship's transform: those on
+        /// <paramref name="part"/> alone when one is given.
+        /// </summary>
+        private static void DrawShieldCoverage(Ships.Ship ship, Ships.Parts.Part part)
+        {
+            if (ship == null)
+            {
+                return;
+            }
+            using (App.Graphics.PushTransformMultiply(ship.WorldTransform))
+            {
+                foreach (var shield in Ships.Parts.Defenses.ArcShield.GetAllOnShip(ship))
+                {
+                    if (part == null || shield.Part == part)
+                    {
+                        shield.DrawCoverageArc(Color.White);
                     }
                 }
             }
