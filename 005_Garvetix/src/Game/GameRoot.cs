@@ -1811,6 +1811,7 @@ namespace Garvetix.Game
 			{
 				// Fully on map, draw directly to viewport
 				Map.Draw(!Gui.Reacted, 1);
+				Mode.DrawMap();
 			}
 			else if (factor > 0)
 			{
@@ -1840,6 +1841,7 @@ namespace Garvetix.Game
 			}
 
 			Gui.Draw();
+			(Gui.GetSelectionState() as SelectionStates.BaseSelectionState)?.DrawGuiOverlay();
 			Mode.Draw();
 		}
 		#endregion
