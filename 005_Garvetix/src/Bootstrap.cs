@@ -29,10 +29,21 @@ internal static class Bootstrap
 {
 	private const string CAPTION = "Garvetix";
 
+	/// <summary>
+	/// The option of the process a <see cref="FreezeDetector"/> starts: the frozen game's process
+	/// id and the pipe to write its stacks to follow.
+	/// </summary>
+	private const string FREEZELOG_OPTION = "--freezelog";
+
 	private static bool s_crashed;
 
 	public static void RunApp(string[] args)
 	{
+		if (args.FirstOrDefault() == FREEZELOG_OPTION)
+		{
+			WriteFreezeLog(args);
+			return;
+		}
 		AppDomain.CurrentDomain.UnhandledException += (_, e) => OnCrash(e.ExceptionObject as Exception);
 		try
 		{
@@ -56,11 +67,30 @@ internal static class Bootstrap
 	{
 		var gameApp = Start(args);
 
+		// Each frame tells the detector that the main loop is alive.
+		var freezeDetector = new FreezeDetector();
+		App.Director.FrameStarting += (_, _) => freezeDetector.OnNotFrozen();
 		using (ListenForExitSignals())
 			App.Director.Run();
+		freezeDetector.Stop();
 		Logger.Log("Main loop ended.");
 
 		Shutdown(gameApp);
+	}
+
+	/// <summary>
+	/// Writes the stacks of a frozen game to the pipe its detector gave, or, without one (started
+	/// by hand), of another running game to freezelog.txt.
+	/// </summary>
+	private static void WriteFreezeLog(string[] args)
+	{
+		int? processID = args.Length > 1 ? int.Parse(args[1]) : FreezeDetector.GetOtherGarvetixProcessID();
+		if (processID == null)
+			Console.WriteLine("No other game is running.");
+		else if (args.Length > 2)
+			FreezeDetector.WriteFreezeLogToAnonPipe(processID.Value, args[2]);
+		else
+			FreezeDetector.WriteFreezeLogToFile(processID.Value, "freezelog.txt");
 	}
 
 	/// <summary>

@@ -138,10 +138,19 @@ class FreezeDetector
                         string exeDir = Path.GetDirectoryName(args[0]);
                         string exeName = Path.GetFileNameWithoutExtension(args[0]) + ".exe";
                         string consolePath = Path.Combine(exeDir, exeName);
+                        // Elsewhere than on Windows the executable is the process's own: the
+                        // dotnet host is given the game's assembly first.
+                        string hostArgs = "";
+                        if (!OperatingSystem.IsWindows())
+                        {
+                            consolePath = Environment.ProcessPath;
+                            if (Path.GetFileNameWithoutExtension(consolePath) == "dotnet")
+                                hostArgs = $"\"{args[0]}\" ";
+                        }
                         int currentProcessID = Process.GetCurrentProcess().Id;
                         // The helper is the same executable started with --freezelog, given this
                         // PID and the pipe handle to write back to.
-                        Process.Start(consolePath, $"--freezelog {currentProcessID} \"{server.GetClientHandleAsString()}\"");
+                        Process.Start(consolePath, $"{hostArgs}--freezelog {currentProcessID} \"{server.GetClientHandleAsString()}\"");
                         
                         // The server's copy of the client handle must be dropped, otherwise
                         // ReadLine never sees end-of-stream after the helper exits.

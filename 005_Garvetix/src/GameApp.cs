@@ -211,6 +211,9 @@ internal class GameApp
 		// The file exists from the first start on, so a crash later does not lose the settings.
 		SaveSettings();
 
+		// The official servers of the online lobby come from the services address too.
+		Multiplayer.ServerListManager.DownloadOfficialServers(Settings.ServicesUrl + "servers.txt");
+
 		// The news comes from the services address of the settings (this machine by default); a
 		// failed check only logs. Unread articles open at once when the player wants them to.
 		if (await NewsChecker.CheckForNews(Settings.ServicesUrl + "news.txt") && Settings.ShowNewsOnStartup)

@@ -270,7 +270,7 @@ public class TitleScreenTests : IDisposable
     /// Runs the game's main (<see cref="Bootstrap.RunApp"/>) on this thread until its main loop
     /// ends; once the title screen is up, <paramref name="onTitle"/> runs in a frame.
     /// </summary>
-    private static void RunAppUntilTitle(Action<TitleScreen> onTitle)
+    internal static void RunAppUntilTitle(Action<TitleScreen> onTitle)
     {
         var director = App.Director;
         Task.Run(() =>

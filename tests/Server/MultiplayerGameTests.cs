@@ -163,7 +163,7 @@ namespace Tests.Server
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
     /// input tick its game passes (anew, as "resynced", once a resync replaced the game), until its standard input
     /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine. Started with "crash", the
-    /// assembly runs <see cref="TitleScreenTests.Crash"/> instead.
+    /// assembly runs <see cref="TitleScreenTests.Crash"/> instead, with "freeze" <see cref="StartedPartsTests.Freeze"/>.
     /// </summary>
     internal static class Player
     {
@@ -171,6 +171,14 @@ namespace Tests.Server
         {
             if(args.Length == 3 && args[0] == "crash")
                 return TitleScreenTests.Crash(args[1], bool.Parse(args[2]));
+            if(args.Length == 1 && args[0] == "freeze")
+                return StartedPartsTests.Freeze();
+            // The freeze log's helper, which the game's main starts (see StartedPartsTests.Freeze).
+            if(args.Length > 0 && args[0] == "--freezelog")
+            {
+                Bootstrap.RunApp(args);
+                return 0;
+            }
             if(args.Length < 3 || args[0] != "player")
                 return 1;
             bool stop = false;
