@@ -734,6 +734,8 @@ namespace Garvetix.Game
 			{
 				await SwitchToNodeSimulation(shipsToJump);
 				CurrentMapNode = node;
+				if (node.Name != null)
+					Gui.ShowAreaName(node.Name);
 				// The view goes to the node's sim (a jump to the current node closes the map).
 				ShowMap = false;
 			}
@@ -1541,6 +1543,7 @@ namespace Garvetix.Game
 			catch (Exception e)
 			{
 				Logger.Log(e.ToString());
+				ErrorReporter.OnLoadGameError(Path.GetFileName(filepath), e);
 
 #pragma warning disable CS4014 // Compiler incorrectly thinks that we need to await this line. https://github.com/dotnet/csharplang/discussions/2258#discussioncomment-869317
 				if (showErrorDialog)
@@ -1577,6 +1580,7 @@ namespace Garvetix.Game
 			catch (Exception e)
 			{
 				Logger.Log(e.ToString());
+				ErrorReporter.OnLoadGameError(Path.GetFileName(filepath), e);
 				if (showErrorDialog)
 				{
 					error = Strings.FormatText("Misc/LoadGameError", StringTools.EscapeForXml(e.GetBaseException().Message));

@@ -359,11 +359,11 @@ namespace Garvetix.Ships
 
 		public bool ShowOnMinimap => ShouldShowInMinimap(Sim);
 
-		public bool SelfInvulnerable
-		{
-			get => IsInvulnerable;
-			set => IsInvulnerable = value;
-		}
+		/// <summary>
+		/// The ship's own invulnerability, which it keeps through saves; <see cref="IsInvulnerable"/>
+		/// adds the mode's.
+		/// </summary>
+		public bool SelfInvulnerable { get; set; }
 
 		public float WorldBoundingRadius => WorldBoundingCircle.Radius;
 
@@ -592,7 +592,15 @@ namespace Garvetix.Ships
 			}
 		}
 
-		public bool IsInvulnerable { get; set; }
+		/// <summary>
+		/// Whether the ship takes no damage: its own invulnerability, or the mode's rule for it
+		/// (Build Battle's build phase, Career's invulnerable player). Set, it sets the ship's own.
+		/// </summary>
+		public bool IsInvulnerable
+		{
+			get => SelfInvulnerable || Sim?.Mode.IsInvulnerable(this) == true;
+			set => SelfInvulnerable = value;
+		}
 
 		public bool IsSelfDestructing { get; private set; }
 
@@ -1300,7 +1308,7 @@ namespace Garvetix.Ships
 				// null.
 				writer.WriteToPath("AIType", (ID<ShipAIRules>?)null, typeof(ID<ShipAIRules>?));
 			}
-			writer.WriteToPath("IsInvulnerable", IsInvulnerable);
+			writer.WriteToPath("IsInvulnerable", SelfInvulnerable);
 			writer.WriteToPath("SpecialComponents", _specialComponents.ToArray());
 		}
 

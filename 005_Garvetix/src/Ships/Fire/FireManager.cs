@@ -227,7 +227,8 @@ namespace Garvetix.Ships.Fire
 
         public bool CanAddFireAt(IntVector2 loc, out Part part)
         {
-            if (HasFireAt(loc))
+            // The mode may keep a ship from catching fire (Career's junk ships).
+            if (HasFireAt(loc) || Sim?.Mode.CanStartFire(Ship) == false)
             {
                 part = null;
                 return false;

@@ -102,7 +102,7 @@ namespace Garvetix.Ships.Parts
 
                     ship.Metadata.CopyPartMetadataFrom(Ship.Metadata);
                     ship.Roles.CopyRolesFrom(Ship.Roles);
-                    ship.IsInvulnerable = Ship.IsInvulnerable;
+                    ship.SelfInvulnerable = Ship.SelfInvulnerable;
 
                     return ship;
                 }

@@ -88,9 +88,10 @@ namespace Garvetix.Simulation.HitEffects
 			sim.Ships.FindIntersectingWith(testArea, true, ships);
 			foreach (var ship in ships)
 			{
+				// The mode scales the damage by who hits whom.
 				if (Filter.ValidateHitShip(ship, sourceShip, targetShip))
 					DamageShip(ship, worldLoc, sourceShip, targetShip, damage, damagePerTileHealth, radius, falloff,
-						effectScale);
+						effectScale * sim.Mode.GetDamageFactor(sim.CurrentActionSourcePlayer, ship.Metadata.PlayerIndex));
 			}
 		}
 
@@ -206,7 +207,8 @@ namespace Garvetix.Simulation.HitEffects
 						continue;
 					var dist = Mathx.Sqrt(distSq);
 					float distScale = Mathx.Pow(Mathx.InverseLerp(radius, 0f, dist), falloff);
-					int shieldDamage = (int)(damagePerMeter * distScale * magnitudeMul * effectScale);
+					int shieldDamage = (int)(damagePerMeter * distScale * magnitudeMul * effectScale
+						* sim.Mode.GetDamageFactor(sim.CurrentActionSourcePlayer, shield.Ship.Metadata.PlayerIndex));
 					if (shieldDamage != 0)
 						shield.OnHit(shieldDamageLocWorld, shieldDamage);
 				}

@@ -62,7 +62,9 @@ namespace Garvetix.Simulation.HitEffects
 				// Fires started on this ship are credited to the effect's source player; the scope
 				// ends with each loop pass.
 				using var _2 = ship.Sim.PushCurrentActionSourcePlayer(effectParams);
-				StartFires(ship, shipLoc, effectParams.SourceShip, effectParams.TargetShip, fireChancePerTile, radius, Falloff.GetValue(effectParams));
+				// The mode scales the chance by who hits whom.
+				float fireChanceFactor = ship.Sim.Mode.GetFireChanceFactor(effectParams.SourcePlayerIndex, ship.Metadata.PlayerIndex);
+				StartFires(ship, shipLoc, effectParams.SourceShip, effectParams.TargetShip, fireChancePerTile * fireChanceFactor, radius, Falloff.GetValue(effectParams));
 			}
 		}
 

@@ -48,15 +48,17 @@ namespace Garvetix.Simulation.HitEffects
 	      if (effectParams == null) throw new ArgumentNullException(nameof(effectParams));
 	      using var _ = effectParams.Sim.PushCurrentActionSourcePlayer(effectParams);
 	      // Shield and part are both tried; HitPart itself skips the part when a shield was hit,
-	      // unless TreatShieldAsPart is set.
+	      // unless TreatShieldAsPart is set. The mode scales the damage to a ship by who hits whom.
 	      if (Filter.ValidateHitShield(effectParams.HitShield, effectParams.SourceShip, effectParams.TargetShip))
 	      {
-		      HitShield(effectParams.HitShield!, effectParams.EffectScale, effectParams);
+		      float damageFactor = effectParams.Sim.Mode.GetDamageFactor(effectParams.SourcePlayerIndex, effectParams.HitShield!.Ship.Metadata.PlayerIndex);
+		      HitShield(effectParams.HitShield!, effectParams.EffectScale * damageFactor, effectParams);
 	      }
       
 	      if (Filter.ValidateHitShipAndPart(effectParams.HitPart, effectParams.SourceShip, effectParams.TargetShip))
 	      {
-		      HitPart(effectParams.HitPart!, effectParams.HitShield, effectParams.EffectScale, effectParams);
+		      float damageFactor = effectParams.Sim.Mode.GetDamageFactor(effectParams.SourcePlayerIndex, effectParams.HitPart!.Ship.Metadata.PlayerIndex);
+		      HitPart(effectParams.HitPart!, effectParams.HitShield, effectParams.EffectScale * damageFactor, effectParams);
 	      }
 
 	      if (Filter.ValidateHitBullet(effectParams.HitBullet, effectParams.SourceShip))

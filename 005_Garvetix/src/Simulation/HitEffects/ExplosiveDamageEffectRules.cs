@@ -22,9 +22,13 @@ namespace Garvetix.Simulation.HitEffects
 	[ReflectiveSerialization(Explicit=true), ReflectivePortableHashing(Explicit=true), SerialDerivedType("ExplosiveDamage")]
 	internal partial class ExplosiveDamageEffectRules : BaseExplosiveEffectRules<ExplosiveDamageEffectRules.Proxy, ExplosiveDamageEffectRules.HitInfo>
 	{
+		/// <summary>
+		/// The blast's damage, scaled by the mode's damage factor for the ship hit, if any.
+		/// </summary>
 		protected override int GetTotalAmount(HitEffectParams effectParams)
 		{
-			return this.TotalDamage.GetValue(effectParams);
+			return (int)(this.TotalDamage.GetValue(effectParams)
+				* effectParams.Sim.Mode.GetDamageFactor(effectParams.SourcePlayerIndex, effectParams.HitShip?.Metadata.PlayerIndex));
 		}
 
 		protected override ExplosiveDamageEffectRules.HitInfo GetHitInfo(HitEffectParams effectParams)
@@ -353,7 +357,9 @@ namespace Garvetix.Simulation.HitEffects
                 {
                     Ship ship = part.Ship;
                     part.OnHit(amount);
-                    if (hitInfo.FireChancePerDamage > 0f && sim.Rand.Single() < hitInfo.FireChancePerDamage * amount && ship.Fires.CanAddFireAt(this._cell))
+                    // The mode scales the chance by who hits whom.
+                    float fireChance = hitInfo.FireChancePerDamage * amount * sim.Mode.GetFireChanceFactor(effectParams.SourcePlayerIndex, ship.Metadata.PlayerIndex);
+                    if (hitInfo.FireChancePerDamage > 0f && sim.Rand.Single() < fireChance && ship.Fires.CanAddFireAt(this._cell))
                     {
                         ship.Fires.AddFire(this._cell);
                     }

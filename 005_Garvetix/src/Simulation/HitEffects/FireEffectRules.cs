@@ -33,8 +33,10 @@ namespace Garvetix.Simulation.HitEffects
 			{
 				return;
 			}
-			// Chance is scaled by effect scale; 0.3 at scale 0.5 gives 0.15.
-			float num = this.FireChance.GetValue(effectParams) * effectParams.EffectScale;
+			// Chance is scaled by effect scale; 0.3 at scale 0.5 gives 0.15. The mode scales it
+			// too, by who hits whom.
+			float num = this.FireChance.GetValue(effectParams) * effectParams.EffectScale
+				* effectParams.Sim.Mode.GetFireChanceFactor(effectParams.SourcePlayerIndex, effectParams.HitPart.Ship.Metadata.PlayerIndex);
 			if (effectParams.HitPart.Ship.Rand.Single() < num)
 			{
 				Vector2 loc = effectParams.HitPart.Ship.Physics.TransformPointFromWorld(effectParams.WorldPoint);
