@@ -9,8 +9,15 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Garvetix;
+using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.GalaxyMap;
 using Garvetix.Gui.Multiplayer;
+using Garvetix.Gui.SettingsConfig;
+using Garvetix.Localization;
+using Garvetix.Modes.Career;
 using Garvetix.Multiplayer;
+using Garvetix.Simulation;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Logging;
@@ -90,6 +97,54 @@ public class StartedPartsTests : IDisposable
             using var reader = new StreamReader(new FileStream(Logger.LogFile!, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             return reader.ReadToEnd().Contains("ManagedThreadId");
         }, TimeSpan.FromSeconds(90));
+    }
+
+    [Fact]
+    public void CareerGame_ItsMenusSettingsMakeThePlayerInvulnerable_AndAnArrivalShowsTheSystemsName()
+    {
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var mode = Assert.IsType<CareerGameModeManager>(game.Mode);
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        Assert.False(ship.IsInvulnerable);
+
+        // The game menu's Settings has the current game's tab, under the mode's name; the
+        // combat difficulty chosen there becomes the game's, and with it the mode's rule that
+        // the player's ships take no hits.
+        Click(game.Gui.RootWidget, "Hud/Menu");
+        Click(Assert.IsType<GameMenu>(App.Director.PeekState()).RootWidget, "GameMenu/Settings");
+        var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
+        Click(settings, "CareerModeConfig/Name");
+        var combatDifficulty = settings.RootWidget.GetChainedWidgets(true).OfType<DropList>()
+            .Single(d => d.ToolTips.TextProvider is KeyString { Key: "CareerModeConfig/CombatDifficultyTip" });
+        Click(combatDifficulty);
+        Click(combatDifficulty.ListBox.Children.OfType<ListItem>().Single(i => i.Text == "Invulnerable"));
+        Click(settings, "Misc/Okay");
+        App.Director.PopState(Assert.IsType<GameMenu>(App.Director.PeekState()));
+        RunFramesUntil(() => mode.CombatDifficulty.IsPlayerInvulnerable, "the new combat difficulty");
+        Assert.True(ship.IsInvulnerable);
+        Assert.False(new EffectFilter(EffectFilter.Defaults.Enemy).ValidateHitShip(ship, null, null));
+
+        // Arriving at another system shows its name.
+        var dest = game.CurrentMapNode.Connections.First();
+        Click(game.Gui.GlobalGui.ToggleMapButton);
+        RunFramesUntil(() => game.MapDisplayFactor >= 1, "the map");
+        var pixel = game.Map.Viewport.TransformScreenPointFromWorld(dest.Location);
+        Input.MoveMouse((int)pixel.X, (int)pixel.Y);
+        Frames(1);
+        Input.SetMouseDown(true);
+        Frames(1);
+        Input.SetMouseDown(false);
+        Frames(2);
+        var flyOut = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MapNodeFlyOut>().Single(f => f.Node == dest);
+        Click(Find(flyOut, "GalaxyMap/PlotCourse"));
+        var jump = game.Gui.FtlJumpGui.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/FtlDoJumpTip" });
+        RunFramesUntil(() => game.Gui.FtlJumpGui.SelfActive && ship.Ftl.IsReadyToJump, "the charged drive");
+        Click(jump);
+        RunFramesUntil(() => game.CurrentMapNode == dest, "the jump");
+        Assert.NotNull(dest.Name);
+        Assert.Contains(game.Gui.RootWidget.Children.OfType<Label>(), l => l.Text == dest.Name);
+        App.Director.PopState(game);
     }
 
     /// <summary>

@@ -237,9 +237,9 @@ class GameMenu : DialogBase
 		App.Director.PushState(new Tutorials.TutorialsDialog());
 	}
 
-	private static void OnSettingsClicked(object? sender, EventArgs e)
+	private void OnSettingsClicked(object? sender, EventArgs e)
 	{
-		App.Director.PushState(new Garvetix.Gui.SettingsConfig.SettingsDialog());
+		App.Director.PushState(new Garvetix.Gui.SettingsConfig.SettingsDialog(_game.Mode));
 	}
 
 	private static void OnFeedbackClicked(object? sender, EventArgs e)

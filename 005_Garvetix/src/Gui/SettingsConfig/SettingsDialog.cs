@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Garvetix.Localization;
 using Garvetix.Input;
@@ -10,6 +11,7 @@ using Halfling.Gui;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
 using Halfling.Logging;
+using Halfling.Serialization;
 
 namespace Garvetix.Gui.SettingsConfig
 {
@@ -34,9 +36,16 @@ namespace Garvetix.Gui.SettingsConfig
         /// input.
         /// </summary>
         SettingsTab? _activeTab;
+        /// <summary>
+        /// The mode of the game whose menu opened the dialog, or null.
+        /// </summary>
+        readonly Modes.GameModeManager? _currentGameMode;
 
-        public SettingsDialog()
+        /// <param name="currentGameMode">Opened from a game's menu, the game's mode, whose
+        /// settings of the game under way get a tab of their own, under the mode's name.</param>
+        public SettingsDialog(Modes.GameModeManager? currentGameMode = null)
         {
+            _currentGameMode = currentGameMode;
             // Tooltips for all children render in this label rather than in a floating popup.
             var toolTipLabel = new ToolTipLabel(); AddDropTarget(toolTipLabel); ToolTipDisplay = toolTipLabel;
 
@@ -64,6 +73,8 @@ namespace Garvetix.Gui.SettingsConfig
             AddSettingsGroup(_tabBox, Strings.KeyString("Settings/Controls/TabName"), new ControlBindingsTab());
             AddSettingsGroup(_tabBox, Strings.KeyString("Settings/GifRecorder/TabName"), new RecorderSettingsTab());
             AddSettingsGroup(_tabBox, Strings.KeyString("Settings/Misc/TabName"), new MiscSettings());
+            if (currentGameMode?.GetCurrentGameSettingsTab() is { } gameTab)
+                AddSettingsGroup(_tabBox, Modes.SPModes.ModesByID[currentGameMode.GetType().GetCustomAttribute<SerialDerivedTypeAttribute>()!.TypeName].Metadata.NameKey, gameTab);
 
             var okayCancelBox = new SimpleBox
             {
@@ -223,7 +234,7 @@ namespace Garvetix.Gui.SettingsConfig
                 // Pop before constructing the replacement so the new dialog reads the settings as
                 // just applied or reverted.
                 App.Director.PopState(this);
-                var dialog = new SettingsDialog();
+                var dialog = new SettingsDialog(_currentGameMode);
                 dialog._tabBox.TabsListBox.SelectedWidget = dialog._tabBox.TabsListBox.Children[oldIndex];
                 App.Director.PushState(dialog);
             }
