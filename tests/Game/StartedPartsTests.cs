@@ -100,7 +100,7 @@ public class StartedPartsTests : IDisposable
     }
 
     [Fact]
-    public void CareerGame_ItsMenusSettingsMakeThePlayerInvulnerable_AndAnArrivalShowsTheSystemsName()
+    public void CareerGame_MenusSettingsMakeThePlayerInvulnerable_SoARaidersHitsDoNoDamage_AndAnArrivalShowsTheSystemsName()
     {
         using var boot = BootedGame.Start();
         GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
@@ -144,6 +144,19 @@ public class StartedPartsTests : IDisposable
         RunFramesUntil(() => game.CurrentMapNode == dest, "the jump");
         Assert.NotNull(dest.Name);
         Assert.Contains(game.Gui.RootWidget.Children.OfType<Label>(), l => l.Text == dest.Name);
+
+        // The raider waiting there fires at the ship, whose parts its hits leave whole.
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the raider");
+        var raider = game.Sim.Ships.First(s => s.IsEnemiesWith(ship));
+        var arrival = game.Sim.LogicalTime;
+        Frames(2);
+        if (game.Sim.Paused)
+            Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
+        RunFramesUntil(() => raider.Weapons.LastWeaponFireTime > arrival, "the raider's fire");
+        var end = game.Sim.LogicalTime + Halfling.Timing.Time.FromSeconds(5);
+        RunFramesUntil(() => game.Sim.LogicalTime >= end, "the raider's hits");
+        Assert.All(ship.Parts, p => Assert.Equal(0, p.Damage));
+        Assert.Equal(0, ship.DestroyedParts.Count);
         App.Director.PopState(game);
     }
 
