@@ -354,7 +354,7 @@ public class ModeTests
     /// The lobby as its host sees it, alone on a socket of this machine: its messages go nowhere,
     /// as no player has joined.
     /// </summary>
-    private sealed class HostGameInfo : MPModeConfigGui.IGameInfo, IDisposable
+    internal sealed class HostGameInfo : MPModeConfigGui.IGameInfo, IDisposable
     {
         private readonly NonVirtualSocket _socket = new(new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)), null, true);
 

@@ -15,12 +15,17 @@ using Garvetix.GalaxyMap;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Gui.SettingsConfig;
 using Garvetix.Localization;
+using Garvetix.Game.Multiplayer;
+using Garvetix.Modes;
 using Garvetix.Modes.Career;
+using Garvetix.Modes.Pvp.BuildBattle;
 using Garvetix.Multiplayer;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Gui;
 using Halfling.Logging;
+using Halfling.Network;
+using Halfling.Platforms;
 using Xunit;
 using static Tests.Game.BootedGame;
 
@@ -157,6 +162,31 @@ public class StartedPartsTests : IDisposable
         RunFramesUntil(() => game.Sim.LogicalTime >= end, "the raider's hits");
         Assert.All(ship.Parts, p => Assert.Equal(0, p.Damage));
         Assert.Equal(0, ship.DestroyedParts.Count);
+        App.Director.PopState(game);
+    }
+
+    [Fact]
+    public void BuildBattle_InTheBuildPhase_NoShipCanBeHit()
+    {
+        using var boot = BootedGame.Start();
+        // Two players, each bringing the shipped starter ship, as the lobby hands them on.
+        using var lobby = new ModeTests.HostGameInfo();
+        var setup = (MPModeConfigGui)Activator.CreateInstance(MPModes.ModesByID["BuildBattleMode"].ConfigGuiType, lobby);
+        byte[] shipFile = File.ReadAllBytes(Paths.DataFolder / "ships" / "Starter.ship.png");
+        var players = new List<MPPlayerInit>();
+        for (int i = 0; i < 2; i++)
+        {
+            players.Add(new MPPlayerInit(new MessengerID((ulong)i + 1), MachineID.Zero, $"Player {i + 1}", i, true, i == 0, false, null));
+            players[i].Ships.Add(new MPShipInit(shipFile, shipFile, "Starter", 0));
+        }
+        GameRoot game = setup.CreateMPGameInit(players, 1).CreateGame(SPManager.Create);
+        setup.Dispose();
+        App.Director.PushState(game);
+        Frames(2);
+        Assert.True(Assert.IsType<BuildBattleGameModeManager>(game.Mode).IsBuildPhase);
+        var ships = game.Sim.Ships.Where(s => s.Metadata.PlayerIndex >= 0).ToList();
+        Assert.Equal(2, ships.Count);
+        Assert.All(ships, s => Assert.False(new EffectFilter(EffectFilter.Defaults.Enemy).ValidateHitShip(s, ships.First(o => o != s), null)));
         App.Director.PopState(game);
     }
 
