@@ -12,6 +12,7 @@ using Garvetix;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.GalaxyMap;
+using Garvetix.Gui;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Gui.SettingsConfig;
 using Garvetix.Localization;
@@ -39,24 +40,41 @@ namespace Tests.Game;
 public class StartedPartsTests : IDisposable
 {
     private readonly BootedGame _game = new BootedGame();
-    private HttpListener _services;
+    private TcpListener _services;
 
     public void Dispose()
     {
         _game.Dispose();
-        _services?.Close();
+        _services?.Stop();
     }
 
     [Fact]
     public void OfficialServers_DownloadedAtStart_AreListedInTheOnlineLobby()
     {
+        // The game runs in a process of its own (see OfficialServers), whose services are a
+        // listener here.
         Serve(new Dictionary<string, string> { ["/servers.txt"] = "OfficialServers [ { Name = \"Official 1\"; Address = \"127.0.0.1\"; Port = 1 } ]\n" });
-        var title = _game.Boot();
-        RunFramesUntil(() => ServerListManager.OfficialServers.Any(s => s.Name == "Official 1"), "the official servers");
+        var start = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(StartedPartsTests).Assembly.Location, "servers", Settings.ServicesUrl } };
+        start.Environment["XDG_DATA_HOME"] = _game.DataHome.FullName;
+        using var process = Process.Start(start);
+        Assert.True(process.WaitForExit(BootedGame.Timeout * 2));
+        Assert.Equal(0, process.ExitCode);
+    }
 
-        Click(title, "TitleScreen/Multiplayer");
+    /// <summary>
+    /// The game of <see cref="OfficialServers_DownloadedAtStart_AreListedInTheOnlineLobby"/>, in this test assembly
+    /// started as a program (see <see cref="Tests.Server.Player"/>), with the services at <paramref name="servicesUrl"/>:
+    /// once the official servers are downloaded, the title screen's Multiplayer opens the online lobby, which lists them.
+    /// </summary>
+    internal static int OfficialServers(string servicesUrl)
+    {
+        Settings.ServicesUrl = servicesUrl;
+        using var booted = BootedGame.Start();
+        RunFramesUntil(() => ServerListManager.OfficialServers.Any(s => s.Name == "Official 1"), "the official servers");
+        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()), "TitleScreen/Multiplayer");
         var lobby = RunFramesUntilTop<OnlineLobbyScreen>();
         Assert.Contains(lobby.RootWidget.GetChainedWidgets(true).OfType<SelectableButton>(), b => b.Text == "Official 1");
+        return 0;
     }
 
     [Fact]
@@ -191,29 +209,28 @@ public class StartedPartsTests : IDisposable
     }
 
     /// <summary>
-    /// A local HTTP listener on a free port, set as Settings.ServicesUrl: it answers each path of
-    /// <paramref name="bodies"/> with its body, any other with Not Found.
+    /// A local HTTP server on a free port, set as Settings.ServicesUrl: it answers each path of
+    /// <paramref name="bodies"/> with its body, any other with Not Found, one request a
+    /// connection.
     /// </summary>
     private void Serve(Dictionary<string, string> bodies)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Settings.ServicesUrl = $"http://127.0.0.1:{port}/";
-        _services = new HttpListener();
-        _services.Prefixes.Add(Settings.ServicesUrl);
+        _services = new TcpListener(IPAddress.Loopback, 0);
         _services.Start();
+        Settings.ServicesUrl = $"http://127.0.0.1:{((IPEndPoint)_services.LocalEndpoint).Port}/";
         Task.Run(async () =>
         {
             while (true)
             {
-                var context = await _services.GetContextAsync();
-                if (bodies.TryGetValue(context.Request.Url.AbsolutePath, out var body))
-                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
-                else
-                    context.Response.StatusCode = 404;
-                context.Response.Close();
+                using var client = await _services.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var reader = new StreamReader(stream);
+                string path = (await reader.ReadLineAsync())?.Split(' ')[1] ?? "";
+                while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                byte[] body = Encoding.UTF8.GetBytes(bodies.GetValueOrDefault(path, ""));
+                string status = bodies.ContainsKey(path) ? "200 OK" : "404 Not Found";
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                await stream.WriteAsync(body);
             }
         });
     }

@@ -163,7 +163,8 @@ namespace Tests.Server
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
     /// input tick its game passes (anew, as "resynced", once a resync replaced the game), until its standard input
     /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine. Started with "crash", the
-    /// assembly runs <see cref="TitleScreenTests.Crash"/> instead, with "freeze" <see cref="StartedPartsTests.Freeze"/>.
+    /// assembly runs <see cref="TitleScreenTests.Crash"/> instead, with "freeze" <see cref="StartedPartsTests.Freeze"/>, with "servers"
+    /// <see cref="StartedPartsTests.OfficialServers"/>.
     /// </summary>
     internal static class Player
     {
@@ -173,6 +174,8 @@ namespace Tests.Server
                 return TitleScreenTests.Crash(args[1], bool.Parse(args[2]));
             if(args.Length == 1 && args[0] == "freeze")
                 return StartedPartsTests.Freeze();
+            if(args.Length == 2 && args[0] == "servers")
+                return StartedPartsTests.OfficialServers(args[1]);
             // The freeze log's helper, which the game's main starts (see StartedPartsTests.Freeze).
             if(args.Length > 0 && args[0] == "--freezelog")
             {
