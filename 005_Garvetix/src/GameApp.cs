@@ -217,6 +217,8 @@ internal class GameApp
 		// The file exists from the first start on, so a crash later does not lose the settings.
 		SaveSettings();
 
+		// The official servers of the online lobby come from the services address too.
+		Multiplayer.ServerListManager.DownloadOfficialServers(Settings.ServicesUrl + "servers.txt");
 		// Unless the player turned it off, the start checks for a new version as the Misc tab's
 		// Check for update button does, from the same services address.
 		if (Settings.VersionCheckMode != VersionCheckMode.Off)

@@ -181,7 +181,8 @@ namespace Tests.Server
     /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine; the "join-end" player
     /// self-destructs its ships through the ship menu at tick 10, and each "-end" player writes the sim tick and the
     /// victory label its game ends the battle with. Started with "crash", the
-    /// assembly runs <see cref="TitleScreenTests.Crash"/> instead.
+    /// assembly runs <see cref="TitleScreenTests.Crash"/> instead, with "freeze" <see cref="StartedPartsTests.Freeze"/>, with "servers"
+    /// <see cref="StartedPartsTests.OfficialServers"/>.
     /// </summary>
     internal static class Player
     {
@@ -189,6 +190,16 @@ namespace Tests.Server
         {
             if(args.Length == 3 && args[0] == "crash")
                 return TitleScreenTests.Crash(args[1], bool.Parse(args[2]));
+            if(args.Length == 1 && args[0] == "freeze")
+                return StartedPartsTests.Freeze();
+            if(args.Length == 2 && args[0] == "servers")
+                return StartedPartsTests.OfficialServers(args[1]);
+            // The freeze log's helper, which the game's main starts (see StartedPartsTests.Freeze).
+            if(args.Length > 0 && args[0] == "--freezelog")
+            {
+                Bootstrap.RunApp(args);
+                return 0;
+            }
             if(args.Length < 3 || args[0] != "player")
                 return 1;
             bool stop = false;
