@@ -9,13 +9,14 @@ namespace Halfling.Gui;
 public static class LabeledBoxExtensions {
 
     /// <summary>
-    /// Returns a row of the given height holding a label of the given width, then the widget.
+    /// Returns a row of the given height holding a label of the given percent of its width, then the widget in the rest.
     /// </summary>
     public static LayoutBox WrapInLabeledBox(this Widget widget, ITextProvider label, float labelWidth, float height) {
         var box = new LayoutBox { Height = height };
         box.AutoSize.AutoHeightMode = AutoSizeMode.Disable;
         box.Children.LayoutAlgorithm = LayoutAlgorithms.StretchLeftToRight;
-        box.Children.Add(new Label { TextProvider = label, Width = labelWidth });
+        box.Children.Add(new Label { TextProvider = label, PercentileWidth = labelWidth });
+        widget.PercentileWidth = 100f - labelWidth;
         box.Children.Add(widget);
         return box;
     }
