@@ -172,10 +172,13 @@ public class StartedPartsTests : IDisposable
         RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the raider");
         var raider = game.Sim.Ships.First(s => s.IsEnemiesWith(ship));
         var arrival = game.Sim.LogicalTime;
-        Frames(2);
-        if (game.Sim.Paused)
-            Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
-        RunFramesUntil(() => raider.Weapons.LastWeaponFireTime > arrival, "the raider's fire");
+        // The arrival and the raider's hail pause the game; the player resumes it each time.
+        while (raider.Weapons.LastWeaponFireTime <= arrival)
+        {
+            RunFramesUntil(() => game.Sim.Paused || raider.Weapons.LastWeaponFireTime > arrival, "the raider's fire");
+            if (game.Sim.Paused)
+                Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
+        }
         var end = game.Sim.LogicalTime + Halfling.Timing.Time.FromSeconds(5);
         RunFramesUntil(() => game.Sim.LogicalTime >= end, "the raider's hits");
         Assert.All(ship.Parts, p => Assert.Equal(0, p.Damage));
