@@ -1036,6 +1036,36 @@ internal class ShipUpdateInfo : ReferenceCounted
 		else if (CrewToHireOrFire < 0)
 			_ship.Crew.DeleteRandomAssigned(-CrewToHireOrFire);
 	}
+
+	/// <summary>
+	/// Queues the builds, removals and repairs on the ship's construction manager for its crew to
+	/// carry out, then hires and fires crew as <see cref="ApplyPhysical"/> does.
+	/// </summary>
+	public void QueuePhysical(bool allowPartialConstruction)
+	{
+		var manager = _ship.ConstructionManager;
+		foreach (DoorInfo di in DoorsToRemove)
+			manager.QueueDeconstructDoor(di);
+		foreach (PartInfo pi in PartsToRemove)
+			manager.QueueDeconstructPart(pi);
+		foreach (PartInfo pi in PartsToAdd)
+			manager.QueueConstructPart(pi, false, allowPartialConstruction);
+		foreach (DoorInfo di in DoorsToAdd)
+			manager.QueueConstructDoor(di, false, allowPartialConstruction);
+		foreach (PartInfo pi in PartsToRepair)
+		{
+			Part part = pi.GetPart(_ship);
+			if (part != null && !manager.IsRepairQueued(part))
+				manager.QueueRepairPart(part, allowPartialConstruction);
+		}
+
+		foreach (ObjectID id in CrewIDsToFire)
+			_ship.Crew.Assigned.FirstOrDefault(c => c.UniqueID == id)?.Delete(false);
+		if (CrewToHireOrFire > 0)
+			_ship.Crew.CreateCrewsAtRandomParts(CrewToHireOrFire);
+		else if (CrewToHireOrFire < 0)
+			_ship.Crew.DeleteRandomAssigned(-CrewToHireOrFire);
+	}
 	#endregion
 
 	#region Destruction

@@ -231,6 +231,10 @@ internal class PartsManager : CommonBasePartsManager<Part>
 		if (isUnderConstruction)
 		{
 			part.Flags |= PartFlags.UnderConstruction;
+			// The health still to be built counts as salvage damage, which the building moves into
+			// health (PartConstructionTracker.DoConstruction), and the tracker records the progress.
+			part.SalvageDamage = rules.MaxHealth;
+			part.AddComponent(new Construction.PartConstructionTracker(rules));
 		}
 		this.AddPart(part);
 		return part;

@@ -222,7 +222,17 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                     // Money is charged before parts are placed. A negative cost pays back into the
                     // player's funds.
                     game.GetPlayerState(playerIndex).AddMoney(-sui.GetTotalPhysicalCost());
-                    sui.ApplyPhysical(destroyBlocking);
+                    // Crew-built modes hand the work to the ship's crew through its construction
+                    // queue (paid above, so the work waits for any resources rather than being
+                    // dropped); the others place it at once.
+                    if (game.Sim.Mode.GetConstructionMode(sui.Ship) is Modes.ConstructionMode.CrewResources or Modes.ConstructionMode.NuggetResources)
+                    {
+                        sui.QueuePhysical(allowPartialConstruction: true);
+                    }
+                    else
+                    {
+                        sui.ApplyPhysical(destroyBlocking);
+                    }
                     if (eventsAdded)
                     {
                         sui.Ship.Crew.CrewAssigned -= OnCrewmanAdded;

@@ -27,8 +27,8 @@ namespace Garvetix.Ships.Crew.Jobs
         {
             get
             {
-                // Returns 0 when the part does not exist yet on the ship, so no crew are requested
-                // until something else creates it.
+                // Until the part exists, crew are requested only for a part that needs no resources
+                // delivered (a delivery creates any other): their first visit places it.
                 var part = Ship.Parts.GetExactPart(PartToConstruct);
                 if (part != null)
                 {
@@ -49,7 +49,7 @@ namespace Garvetix.Ships.Crew.Jobs
                         return 0;
                 }
                 else
-                    return 0;
+                    return PartToConstruct.Rules.ResourcesMinusUnderlying.Count == 0 ? GetConstructionGridRect().Area : 0;
             }
         }
 
@@ -176,7 +176,7 @@ namespace Garvetix.Ships.Crew.Jobs
                     }
                 }
 
-                part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, isHumanPlayerShip: ship.IsHumanPlayerShip);
+                part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, isHumanPlayerShip: ship.IsHumanPlayerShip, isUnderConstruction: true);
 
                 if (totalCostAhead > 0)
                 {

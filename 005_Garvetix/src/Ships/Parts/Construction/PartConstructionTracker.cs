@@ -107,8 +107,8 @@ class PartConstructionTracker : OperationalPartComponent, Logic.IPartComponentVa
 
 	/// <summary>
 	/// Fraction of the part's own cost already delivered, e.g. 30 of 50 total resources gives 0.6;
-	/// Progress is clamped to it, so building cannot outpace deliveries. A part with zero total
-	/// cost yields NaN.
+	/// Progress is clamped to it, so building cannot outpace deliveries. A part that costs no
+	/// resources may be built in full.
 	/// </summary>
 	public float MaxProgress
 	{
@@ -121,7 +121,7 @@ class PartConstructionTracker : OperationalPartComponent, Logic.IPartComponentVa
 				remainingCost += _storedResources.GetCount(type);
 			}
 
-			return (float)remainingCost / totalCost;
+			return totalCost == 0 ? 1f : (float)remainingCost / totalCost;
 		}
 	}
 
