@@ -38,9 +38,6 @@ public class ConstructionTests
         // Queued for the crew, not placed at once; then placed under construction and finished.
         Assert.True(ship.ConstructionManager.IsConstructionQueued(cell));
         Assert.False(ship.Parts[cell] is { IsUnderConstruction: false });
-        Frames(120);
-        var q = ship.ConstructionManager.GetQueuedConstruction(cell, false);
-        System.IO.File.WriteAllText("/tmp/i35c_dbg.txt", $"ready={q?.IsReady} jobship={q?.ConstructionJob.Ship != null} desired={q?.ConstructionJob.DesiredCrew} assigned={q?.ConstructionJob.AssignedCrew.Count} crew={ship.Crew.Assigned.Count} prio={q?.ConstructionJob.GetBaseRolePriority(null)} active={ship.ConstructionManager.IsActive} jobs={string.Join(",", ship.Crew.Assigned.Select(c => c.Job?.GetType().Name))} part={ship.Parts[cell]}");
         RunFramesUntil(() => ship.Parts[cell] is { IsUnderConstruction: true }, "the crew starting the battery");
         RunFramesUntil(() => ship.Parts[cell] is { IsUnderConstruction: false } part && part.Rules == battery, "the built battery");
         Assert.Equal(battery.MaxHealth, ship.Parts[cell].Health);

@@ -19,17 +19,31 @@ namespace Garvetix.Ships.Crew {
 			if(HasPath || (_updateFlags & UpdateFlags.Stunned) != 0) {
 				return;
 			}
-			if(!dest.HasDestination || dest.Part == null || dest.Part.Ship != this.Ship || CurrentPart == null) {
+			if(!dest.HasDestination || CurrentPart == null) {
 				return;
 			}
-
-			bool atDestination = dest.SpecificPoint is Vector2 point ? Location == point : CurrentPart == dest.Part;
-			if(atDestination) {
-				_updateFlags |= UpdateFlags.Arrived;
-				return;
+			CrewPath path;
+			if(dest.SpacePointAnchorShip == this.Ship && dest.SpecificPoint is Vector2 shipPoint) {
+				// A point of this ship with no part to walk on (a part still to be built) is
+				// reached within the destination's distance, from the cells around it.
+				if(Location.DistanceTo(shipPoint) <= dest.Distance) {
+					_updateFlags |= UpdateFlags.Arrived;
+					return;
+				}
+				int reach = Mathx.Max((int)Mathx.Ceiling(dest.Distance), 1);
+				IntVector2 cell = Ship.GetCellFromShipLoc(shipPoint);
+				path = this.Ship.Paths.FindPath(CurrentCell, new IntRect(cell.X - reach, cell.Y - reach, 2 * reach + 1, 2 * reach + 1), true);
+			} else {
+				if(dest.Part == null || dest.Part.Ship != this.Ship) {
+					return;
+				}
+				bool atDestination = dest.SpecificPoint is Vector2 point ? Location == point : CurrentPart == dest.Part;
+				if(atDestination) {
+					_updateFlags |= UpdateFlags.Arrived;
+					return;
+				}
+				path = this.Ship.Paths.FindPath(CurrentCell, dest, true);
 			}
-
-			CrewPath path = this.Ship.Paths.FindPath(CurrentCell, dest, true);
 			if(path == null) {
 				_updateFlags |= UpdateFlags.UnassignJob;
 				return;

@@ -388,7 +388,7 @@ namespace Garvetix.Ships.Crew {
 					_updateFlags &= ~UpdateFlags.RegisterPath;
 				}
 				Part destPart = Soul.Destination.Part;
-				if(destPart != null && CurrentPart == destPart) {
+				if((destPart != null && CurrentPart == destPart) || Soul.Destination.SpacePointAnchorShip == Ship) {
 					if(Soul.Job is { Ship: not null }) {
 						if(IsOnHomeShip) {
 							// The tool delay is one crew update interval. Example: 10 updates per

@@ -32,6 +32,9 @@ namespace Garvetix.Ships.Crew.Jobs
                 var part = Ship.Parts.GetExactPart(PartToConstruct);
                 if (part != null)
                 {
+                    // A finished part, not yet taken off the queue, has no work left.
+                    if (!part.IsUnderConstruction)
+                        return 0;
                     var constructionTracker = PartConstructionTracker.GetConstructionTracker(part);
                     var workLeft = constructionTracker.MaxProgress - constructionTracker.Progress;
 
@@ -121,7 +124,7 @@ namespace Garvetix.Ships.Crew.Jobs
                     return;
                 }
                 var constructionTracker = PartConstructionTracker.GetConstructionTracker(part);
-                constructionTracker.DoConstruction(dt, crew.SpaceCrew.WorldLocation, this);
+                constructionTracker.DoConstruction(dt, crew.Form.DetWorldLocation, this);
                 // Sends the crew back to the same tile until progress reaches 1, then returns an
                 // empty destination to end the visit.
                 newDest = constructionTracker.Progress >= 1f ? new Destination() : GetDestination(crew);
