@@ -87,9 +87,14 @@ public class CareerHookTests
     {
         // A battery built beside the player's ship and sold by Undo can be bought back at its
         // sale price (the ship's discounts hold it), and is by Redo; sold again, the ship's jump
-        // to the next system ends that.
+        // to the next system ends that. Sold for money and bought back is the instant build's
+        // (crew-built, the default, takes a part apart for its resources), so the setup's Disable
+        // Crew Construction is on, as a player's settings may keep it.
         using var boot = BootedGame.Start();
-        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        Garvetix.Settings.DefaultCareerModeDisableCrewConstruction = true;
+        GameRoot game;
+        try { game = StartFromNewGameDialog("CareerModeConfig/Name"); }
+        finally { Garvetix.Settings.DefaultCareerModeDisableCrewConstruction = false; }
         var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
         var battery = ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.battery");
         var cell = ship.Parts.Select(p => p.Location + new IntVector2(0, -1)).First(c => ship.Parts[c] == null);
