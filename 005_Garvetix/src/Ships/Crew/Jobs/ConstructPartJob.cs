@@ -27,11 +27,14 @@ namespace Garvetix.Ships.Crew.Jobs
         {
             get
             {
-                // Returns 0 when the part does not exist yet on the ship, so no crew are requested
-                // until something else creates it.
+                // Until the part exists, crew are requested only for a part that needs no resources
+                // delivered (a delivery creates any other): their first visit places it.
                 var part = Ship.Parts.GetExactPart(PartToConstruct);
                 if (part != null)
                 {
+                    // A finished part, not yet taken off the queue, has no work left.
+                    if (!part.IsUnderConstruction)
+                        return 0;
                     var constructionTracker = PartConstructionTracker.GetConstructionTracker(part);
                     var workLeft = constructionTracker.MaxProgress - constructionTracker.Progress;
 
@@ -49,7 +52,7 @@ namespace Garvetix.Ships.Crew.Jobs
                         return 0;
                 }
                 else
-                    return 0;
+                    return PartToConstruct.Rules.ResourcesMinusUnderlying.Count == 0 ? GetConstructionGridRect().Area : 0;
             }
         }
 
@@ -121,7 +124,7 @@ namespace Garvetix.Ships.Crew.Jobs
                     return;
                 }
                 var constructionTracker = PartConstructionTracker.GetConstructionTracker(part);
-                constructionTracker.DoConstruction(dt, crew.SpaceCrew.WorldLocation, this);
+                constructionTracker.DoConstruction(dt, crew.Form.DetWorldLocation, this);
                 // Sends the crew back to the same tile until progress reaches 1, then returns an
                 // empty destination to end the visit.
                 newDest = constructionTracker.Progress >= 1f ? new Destination() : GetDestination(crew);
@@ -176,7 +179,7 @@ namespace Garvetix.Ships.Crew.Jobs
                     }
                 }
 
-                part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, isHumanPlayerShip: ship.IsHumanPlayerShip);
+                part = ship.Parts.CreatePart(PartToConstruct.Rules, PartToConstruct.Location, PartToConstruct.Rotation, PartToConstruct.FlipX, isHumanPlayerShip: ship.IsHumanPlayerShip, isUnderConstruction: true);
 
                 if (totalCostAhead > 0)
                 {
