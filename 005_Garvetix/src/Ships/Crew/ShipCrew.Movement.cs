@@ -1,6 +1,7 @@
 using Garvetix.Crew;
 using Garvetix.Ships.Crew.Pathing;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Crew;
 using Garvetix.Ships.Rendering;
 using Halfling;
 using Halfling.Geometry;
@@ -12,15 +13,25 @@ namespace Garvetix.Ships.Crew {
 		/// <summary>
 		/// Finds a path to the soul's destination when the crew has none: a destination already
 		/// reached counts as arrived, and one that cannot be walked to drops the job after the
-		/// update. A new path is registered with the ship's paths after movement.
+		/// update. A destination off this ship (in space, or on another ship) is walked to by way
+		/// of the airlock nearest to it that the crew can reach, where the crew leaves the ship on
+		/// arriving. A new path is registered with the ship's paths after movement.
 		/// </summary>
 		void ShipCrewManager.IShipCrewMembers.UpdateDestinationAsync() {
 			Destination dest = Soul.Destination;
 			if(HasPath || (_updateFlags & UpdateFlags.Stunned) != 0) {
 				return;
 			}
-			if(!dest.HasDestination || dest.Part == null || dest.Part.Ship != this.Ship || CurrentPart == null) {
+			if(!dest.HasDestination || CurrentPart == null) {
 				return;
+			}
+			if(dest.Part == null || dest.Part.Ship != this.Ship) {
+				Vector2? worldPoint = dest.SpacePoint ?? dest.Part?.DetWorldCenter;
+				Airlock airlock = worldPoint is Vector2 p ? Airlock.GetNearestOnShip(this.Ship, p, CurrentPart, CurrentCell) : null;
+				if(airlock == null) {
+					return;
+				}
+				dest = new Destination(airlock.Part, airlock.LocalEnterExitPoint);
 			}
 
 			bool atDestination = dest.SpecificPoint is Vector2 point ? Location == point : CurrentPart == dest.Part;
