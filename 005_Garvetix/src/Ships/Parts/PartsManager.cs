@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Data;
 using Garvetix.Game.Multiplayer;
+using Garvetix.Modes;
 using Garvetix.Ships.Blueprints;
 using Garvetix.Ships.Buffs;
 using Garvetix.Ships.Commands;
@@ -846,6 +847,19 @@ internal class PartsManager : CommonBasePartsManager<Part>
 			!part.SuppressDestroyedPartCreation
 			&& (part.Rules.CreatePartWhenDestroyed != default
 				|| part.Rules.CreatePartPerTileWhenDestroyed != default);
+		// What a finished part was made of is left as nuggets, each unit by the resource's part
+		// drop rates (from the destroyed rate to the salvaged one by how much of its health was
+		// salvaged), as a storage leaves its resources.
+		if (!part.IsUnderConstruction)
+		{
+			RotRect worldRect = Ship.DetTransformShapeToWorld<Rect>(part.Rect);
+			Vector2 velocity = (Ship.Physics.Body?.GetLinearVelocityFromWorldPoint(worldRect.Center)).GetValueOrDefault();
+			bool isHumanPlayer = (part.Flags & PartFlags.BuiltByPlayer) != 0 || (Ship.Game?.Mode.IsHumanPlayerIndex(Ship.Metadata.PlayerIndex) ?? false);
+			foreach (var (resourceType, quantity) in part.Rules.ResourcesMinusUnderlying)
+			{
+				Ship.Sim!.Nuggets.DropNuggets(resourceType, quantity, worldRect, NuggetDropSource.Part, part.SalvageFraction, true, isHumanPlayer, Ship, velocity);
+			}
+		}
 		// Crew are killed only when no replacement part is spawned; when wreckage takes the part's
 		// place, the crew stay and are updated onto the new part.
 		this.RemovePart(part, !createDestroyedPart, false, true, false);
