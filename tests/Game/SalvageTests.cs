@@ -1,10 +1,10 @@
 using System.Linq;
 using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer.MPInputs;
+using Garvetix.Gui;
 using Garvetix.Modes.Creative.Gui;
 using Halfling.Geometry;
 using Halfling.Gui;
-using Garvetix.Gui;
 using Xunit;
 using static Tests.Game.BootedGame;
 using static Tests.Game.PlayTests;
@@ -14,7 +14,9 @@ namespace Tests.Game;
 /// <summary>
 /// Salvage in a Creative game: two starter ships of the player placed from the ship library, the
 /// first made a derelict (junk) by the Allegiance menu; the other's crew is ordered to salvage one
-/// of the derelict's parts by the salvage order the game's salvage tool gives.
+/// of the derelict's parts by the salvage order (MPSalvagePartInput) that the salvage tool
+/// (SalvageCollectState) gives, through the game's input queue: no button or key of this version
+/// starts that tool.
 /// </summary>
 [Collection("Gui")]
 public class SalvageTests
@@ -46,6 +48,7 @@ public class SalvageTests
         var cell = new[] { new IntVector2(0, -1), new IntVector2(0, 1), new IntVector2(-1, 0), new IntVector2(1, 0) }.Select(d => bridge + d).First(c => ship.Parts[c] == null);
         Click(game.Gui.RootWidget, "Hud/BuildTip");
         var toolbox = game.Gui.ShipGui.BuildToolbox;
+        // Built, not planned: the toolbox's blueprint mode off.
         if (Find(toolbox, "BuildBox/EditBlueprintsTip") is SelectableButton { IsSelected: true } blueprints)
             Click(blueprints);
         Click(toolbox.GetChainedWidgets(true).OfType<ListItem>().First(b => b.TextProvider == (airlock.IconNameKey ?? airlock.NameKey)));
