@@ -61,5 +61,7 @@ public class SalvageTests
         // The crew walks out by the airlock and takes the part apart in space.
         RunFramesUntil(() => part.IsDestroyed, "the part taken apart");
         Assert.Contains(ship.Crew.Assigned, c => c.SpaceCrew != null);
+        // Taken apart by salvage, not shot to pieces: it yields at its resources' salvaged rates.
+        Assert.Equal(1f, part.SalvageFraction);
     }
 }

@@ -255,17 +255,15 @@ namespace Garvetix.Ships
         public bool IsResourceTypeBanned(ID<ResourceRules> resourceType) => BannedResourceTypes?.Contains(resourceType) == true;
 
         /// <summary>
-        /// The resource types the crew collects by itself when salvaging: all but the banned ones;
-        /// null when none is banned (every type).
+        /// The resource types the crew collects by itself when salvaging: all but the banned ones
+        /// (a salvage order collects only the types in its set).
         /// </summary>
         public HashSet<ID<ResourceRules>> GetAutoCollectResourceTypes()
         {
-            if (BannedResourceTypes == null)
-                return null;
             var types = new HashSet<ID<ResourceRules>>();
             foreach (ResourceRules rules in GameApp.Rules.Resources)
             {
-                if (!BannedResourceTypes.Contains(rules.ID))
+                if (!IsResourceTypeBanned(rules.ID))
                     types.Add(rules.ID);
             }
             return types;

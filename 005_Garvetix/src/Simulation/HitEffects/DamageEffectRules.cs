@@ -39,6 +39,14 @@ namespace Garvetix.Simulation.HitEffects
       [Serialize(Optional = true)]
       [PortableHash]
       public bool TreatShieldAsPart;
+
+      /// <summary>
+      /// The kind of damage done to a part: a crew's salvage hits do salvage damage, which the
+      /// part's salvage fraction (and so what it leaves) counts.
+      /// </summary>
+      [Serialize(Optional = true)]
+      [PortableHash]
+      public ID<DamageType> DamageType = Garvetix.DamageType.Default;
       [Serialize(Optional = true, ReadContentOnly = true)]
       [PortableHash]
       public readonly EffectFilter Filter = new(EffectFilter.Defaults.Enemy);
@@ -74,7 +82,7 @@ namespace Garvetix.Simulation.HitEffects
 			      // Total is the flat damage plus a share of the part's per-tile health, scaled
 			      // once afterwards.
 			      var damage = Damage.GetValue(effectParams) + (int)(DamagePerTileHealth.GetValue(effectParams) * hitPart.Rules.HealthPerTile);
-			      hitPart.OnHit((int) (damage * effectScale));
+			      hitPart.OnHit((int) (damage * effectScale), DamageType);
 		      }
 	      }
 	      
