@@ -6,12 +6,15 @@ using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Gui.SettingsConfig;
+using Garvetix.Localization;
 using Garvetix.Ships.Commands;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Null;
+using Halfling.Gui;
 using Halfling.Gui.Dialogs;
+using Halfling.Input;
 using Halfling.Windows;
 using Xunit;
 using static Tests.Game.BootedGame;
@@ -63,6 +66,43 @@ public class DrawTests
         gfx.RecordFrame();
         var mid = (cur.Location + dest.Location) / 2;
         Assert.Contains(gfx.Quads, q => Near(Centre(q), mid) && Math.Abs(Length(q) - cur.Location.DistanceTo(dest.Location)) < 0.01f);
+    }
+
+    [Fact]
+    public void SupplyChainTool_DrawsTheSupplyLine_FromAProducerToAConsumer()
+    {
+        // A new Creative ship built of a magazine (which supplies the shipped resource) and a
+        // battery beside it (which takes it). The Resources toolbox's supply tool: a click selects
+        // the magazine, a right click on the battery makes it the magazine's target.
+        using var boot = BootedGame.Start();
+        var game = StartFromNewGameDialog("CreativeModeConfig/Name");
+        Click(game.Gui.RootWidget, "CreativeMode/NewShip");
+        Click(game.Gui.RootWidget, ((KeyString)GameApp.Rules.Ships.First().NameKey).Key);
+        Frames(60);
+        var ship = Assert.Single(game.Sim.Ships);
+        var mouse = new PlayTests.SimMouse(game, ship);
+        foreach (var (id, x) in new[] { ("garvetix.magazine", 0.5f), ("garvetix.battery", 1.5f) })
+        {
+            var part = ship.Rules.Parts.Single(p => p.ID.ToString() == id);
+            Click(game.Gui.ShipGui.BuildToolbox.GetChainedWidgets(true).OfType<ListItem>().First(b => b.TextProvider == (part.IconNameKey ?? part.NameKey)));
+            mouse.Drag(x, 0.5f, x, 0.5f);
+        }
+        var producer = ship.Parts[new IntVector2(0, 0)];
+        var consumer = ship.Parts[new IntVector2(1, 0)];
+        Click(game.Gui.RootWidget, "Hud/BuildTip");
+        Click(game.Gui.RootWidget, "Hud/ResourcesTip");
+        Click(game.Gui.RootWidget, "ResourcesBox/SupplyToolTip");
+        mouse.Drag(0.5f, 0.5f, 0.5f, 0.5f);
+        var onConsumer = ship.TransformPointToWorld(new Vector2(1.5f, 0.5f));
+        mouse.DragWorld(onConsumer, onConsumer, InputButtonID.MouseRight);
+        Assert.True(producer.IsSupplierTargetingPart(consumer));
+
+        var gfx = RecordingGraphics.Install();
+        gfx.RecordFrame();
+        var line = GameApp.Rules.Game.GameGui.Resources.SupplyLineSelected;
+        var mid = (producer.LocalPhysicalCenter + consumer.LocalPhysicalCenter) / 2;
+        Assert.Contains(gfx.Drawn, d => d.Texture == line.LineSprite.Texture && d.Primitive is Quad q && Near(Centre(q), mid)
+            && Math.Abs(Length(q) - producer.LocalPhysicalCenter.DistanceTo(consumer.LocalPhysicalCenter)) < 0.01f);
     }
 
     [Fact]

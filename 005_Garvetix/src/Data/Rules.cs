@@ -55,6 +55,13 @@ internal class Rules
    public Dictionary<string, BuffType> Buffs;
    [Serialize][PortableHash]
    public AmmoRules[] Ammo;
+   /// <summary>
+   /// In the order of the rules file, which is the order the game lists resources in.
+   /// Read before <see cref="Ships"/>, whose parts' resource consumers look their resource up,
+   /// and before <see cref="Crew"/>, whose atlas takes the resources' nugget sprites.
+   /// </summary>
+   [Serialize][PortableHash]
+   public List<ResourceRules> Resources;
    [Serialize][PortableHash]
    public ShipRules[] Ships;
    [Serialize]
@@ -62,12 +69,6 @@ internal class Rules
    [Serialize]
    public AbsolutePath StarterShipsFolder;
 
-   /// <summary>
-   /// In the order of the rules file, which is the order the game lists resources in.
-   /// Read before <see cref="Crew"/>, whose atlas takes the resources' nugget sprites.
-   /// </summary>
-   [Serialize][PortableHash]
-   public List<ResourceRules> Resources;
    [Serialize][PortableHash]
    public CrewRules Crew;
    [Serialize][PortableHash]

@@ -259,6 +259,11 @@ namespace Garvetix.Game.Gui
 			{
 				CrewButton.IsSelected = false;
 			};
+			ToggledImageButton resourcesButton = new ToggledImageButton(Rules.Resources.ToolIcon, CLOSEABLE_MODE_BUTTON);
+			resourcesButton.ToolTips.TextProvider = Strings.KeyString("Hud/ResourcesTip");
+			resourcesButton.InputStateController.Hotkey = Garvetix.Input.Inputs.Resources.OpenClose;
+			AddToolbox(gameGui, resourcesButton, new Garvetix.Game.Gui.Resources.ResourcesToolbox(Game, gameGui));
+			UpdatingToolboxButtons += shown => resourcesButton.SelfActive = shown;
 			base.BeforeFrameInput += OnUpdatingUIState;
 		}
 

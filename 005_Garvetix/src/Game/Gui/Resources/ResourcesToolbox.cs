@@ -221,7 +221,7 @@ namespace Garvetix.Game.Gui.Resources
 			toolBox.DockMode = DockMode.Left;
 			toolBox.AutoSize.AutoWidthMode = AutoSizeMode.ContentOrMinSizeFit;
 			toolBox.NineSlice.Flags = NineSliceFlags.Bottom;
-			toolBox.Children.LayoutAlgorithm = new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.YMin_XProgresses, false);
+			toolBox.Children.LayoutAlgorithm = new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.YMin_XProgresses, false, 2);
 			toolBox.Children.BorderPadding = new Borders(10f, 10f, 10f, 10f);
 			toolBox.Children.WidgetPadding = new Vector2(10f, 10f);
 			window.DockedChildren.Add(toolBox);
