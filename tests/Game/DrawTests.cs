@@ -81,6 +81,9 @@ public class DrawTests
         Frames(60);
         var ship = Assert.Single(game.Sim.Ships);
         var mouse = new PlayTests.SimMouse(game, ship);
+        // Built, not planned: the toolbox's blueprint mode off.
+        if (Find(game.Gui.ShipGui.BuildToolbox, "BuildBox/EditBlueprintsTip") is SelectableButton { IsSelected: true } blueprints)
+            Click(blueprints);
         foreach (var (id, x) in new[] { ("garvetix.magazine", 0.5f), ("garvetix.battery", 1.5f) })
         {
             var part = ship.Rules.Parts.Single(p => p.ID.ToString() == id);
