@@ -15,6 +15,7 @@ using Halfling.Events;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Components;
+using Halfling.Input;
 using Halfling.Gui.Components.Rects;
 using Halfling.Gui.Components.Scrolling;
 using Tests.Engine.Gui;
@@ -153,6 +154,17 @@ internal sealed class BootedGame : IDisposable
     {
         for (int i = 0; i < count; i++)
             App.Director.RunFrame();
+    }
+
+    /// <summary>Holds <paramref name="keys"/> down for a frame, then lets them go for a frame.</summary>
+    public static void Press(params InputButtonID[] keys)
+    {
+        foreach (var key in keys)
+            Input.SetDown(key, true);
+        Frames(1);
+        foreach (var key in keys)
+            Input.SetDown(key, false);
+        Frames(1);
     }
 
     /// <summary>

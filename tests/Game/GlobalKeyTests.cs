@@ -180,17 +180,6 @@ public class GlobalKeyTests
         }
     }
 
-    /// <summary>Holds the keys down for a frame, then lets them go for a frame.</summary>
-    private static void Press(params InputButtonID[] keys)
-    {
-        foreach (var key in keys)
-            Input.SetDown(key, true);
-        Frames(1);
-        foreach (var key in keys)
-            Input.SetDown(key, false);
-        Frames(1);
-    }
-
     /// <summary>
     /// The files of <paramref name="folder"/>. The player folder is fixed on its first use in
     /// the process, so other tests' pictures may lie there too; the tests here delete their own.

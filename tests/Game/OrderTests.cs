@@ -147,15 +147,4 @@ public class OrderTests
             Settings.CtrlSelectsParts = false;
         }
     }
-
-    /// <summary>Holds <paramref name="keys"/> down a frame, then lets them go.</summary>
-    private static void Press(params InputButtonID[] keys)
-    {
-        foreach (var key in keys)
-            Input.SetDown(key, true);
-        Frames(1);
-        foreach (var key in keys)
-            Input.SetDown(key, false);
-        Frames(1);
-    }
 }
