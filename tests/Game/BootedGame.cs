@@ -203,6 +203,17 @@ internal sealed class BootedGame : IDisposable
     public static void Click(TextEditField field) => PressAndRelease(field, () => field.FocusController.IsFocused);
 
     /// <summary>
+    /// Clicks <paramref name="widget"/> (a label that takes a click, say) as a player does; fails
+    /// unless <paramref name="reached"/> then holds. Then it runs the two frames that a button's
+    /// click runs.
+    /// </summary>
+    public static void Click(Widget widget, Func<bool> reached)
+    {
+        PressAndRelease(widget, reached);
+        Frames(2);
+    }
+
+    /// <summary>
     /// Once a frame has shown <paramref name="widget"/>, moves the mouse to its centre, inside the
     /// window, and presses and releases the left button there, each a frame; fails unless
     /// <paramref name="reached"/> then holds.

@@ -9,8 +9,10 @@ using Garvetix.GalaxyMap;
 using Garvetix.Localization;
 using Garvetix.Modes.Career;
 using Garvetix.Modes.Career.Comms;
+using Garvetix.Modes.Career.Missions;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Special;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
@@ -169,5 +171,32 @@ public class CareerHookTests
         Frames(1);
         BootedGame.Input.SetMouseDown(false);
         Frames(2);
+    }
+
+    [Fact]
+    public void MissionLogLocation_Clicked_OpensTheMapOnTheObjectivesSystem()
+    {
+        // The start system's station, hailed over comms, offers a visit to a neighbouring system;
+        // accepted, the mission is in the log, whose Location opens the map on that system.
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.TryGetSpecialComponent(out SpaceStation station) && station.IsOperating), "the station");
+        Click(game.Gui.RootWidget, "CareerMode/CommsTip");
+        Click(game.Gui.RootWidget, "CommsBox/Hail");
+        RunFramesUntil(() => game.Gui.FloatingWindows.Children.OfType<CommWindow>().Any(), "the comm window");
+        var window = game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single();
+        Click(window.GetChainedWidgets(true).OfType<MissionsPanel.MissionItem>().First().GetChainedWidgets(true).OfType<ListItem>().First());
+        Click(window, "CommWindow/AcceptMission");
+        var mission = Assert.Single(((CareerGameModeManager)game.Mode).Missions);
+        var target = mission.GetClosestObjectiveMapNode(out _);
+        Assert.NotEqual(game.CurrentMapNode, target);
+        Click(window.CloseButton);
+
+        Click(game.Gui.RootWidget, "CareerMode/MissionLogTip");
+        var log = game.Gui.FloatingWindows.Children.OfType<CareerLogWindow>().Single();
+        Click(log.GetChainedWidgets(true).OfType<MissionsPanel.MissionItem>().Single().GetChainedWidgets(true).OfType<ListItem>().First());
+        var location = log.GetChainedWidgets(true).OfType<Label>().Single(l => l.IsActive && l.TextProvider is FormattedKeyString { Key: "MissionLog/StarSystemRemoteIconFmt" });
+        Click(location, () => game.ShowMap);
+        RunFramesUntil(() => game.MapDisplayFactor >= 1 && game.Map.ViewController.IsFocusedOn(target, true), "the map on the objective's system");
     }
 }

@@ -77,6 +77,9 @@ namespace Garvetix.Modes.Career.Comms
 			{
 				AnchorRect = AnchorPresets.Fill,
 			};
+			// The missions offered wherever they can be accepted (a system visit, say) are offered
+			// here too.
+			_offered.AddCustomMissions(((CareerGameModeManager)Game.Mode).GameGlobalAvailableMissions);
 			pageBox.Children.Add(_offered);
 
 			pageBox.BeforeFrameInput += OnUpdatingUIState;
@@ -107,9 +110,9 @@ namespace Garvetix.Modes.Career.Comms
 		}
 
 		/// <summary>
-		/// The players take on a mission the ship offers: it leaves the ship's offers and joins the
-		/// players' missions, tracked. Ignored when the mission is no longer offered or can't be
-		/// accepted in this simulation.
+		/// The players take on a mission the ship offers (its own, or one offered anywhere): it leaves
+		/// the offers and joins the players' missions, tracked. Ignored when the mission is no longer
+		/// offered or can't be accepted in this simulation.
 		/// </summary>
 		[ReflectiveSerialization(Explicit = true)]
 		[SerialDerivedType(TypeName = "AcceptMission")]
@@ -136,6 +139,8 @@ namespace Garvetix.Modes.Career.Comms
 			public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
 			{
 				MissionList offered = Provider?.AI?.GetProvidedMissions(Caller);
+				if (offered?[MissionID] == null)
+					offered = ((CareerGameModeManager)game.Mode).GameGlobalAvailableMissions;
 				Mission mission = offered?[MissionID];
 				if (mission == null || !mission.CanAccept(game.Sim))
 					return;
@@ -145,7 +150,8 @@ namespace Garvetix.Modes.Career.Comms
 		}
 
 		/// <summary>
-		/// The players turn down a mission the ship offers: it leaves the ship's offers.
+		/// The players turn down a mission the ship offers (its own, or one offered anywhere): it
+		/// leaves the offers.
 		/// </summary>
 		[ReflectiveSerialization(Explicit = true)]
 		[SerialDerivedType(TypeName = "DeclineMission")]
@@ -172,6 +178,8 @@ namespace Garvetix.Modes.Career.Comms
 			public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
 			{
 				MissionList offered = Provider?.AI?.GetProvidedMissions(Caller);
+				if (offered?[MissionID] == null)
+					offered = ((CareerGameModeManager)game.Mode).GameGlobalAvailableMissions;
 				if (offered?[MissionID] is { } mission)
 					offered.RemoveMission(mission);
 			}
