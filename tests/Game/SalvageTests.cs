@@ -1,8 +1,10 @@
 using System.Linq;
+using Garvetix.Data;
 using Garvetix.Game.Gui;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Gui;
 using Garvetix.Modes.Creative.Gui;
+using Garvetix.Resources;
 using Halfling.Geometry;
 using Halfling.Gui;
 using Xunit;
@@ -16,7 +18,7 @@ namespace Tests.Game;
 /// first made a derelict (junk) by the Allegiance menu; the other's crew is ordered to salvage one
 /// of the derelict's parts by the salvage order (MPSalvagePartInput) that the salvage tool
 /// (SalvageCollectState) gives, through the game's input queue: no button or key of this version
-/// starts that tool.
+/// starts that tool. The part's resources are collected by the order's auto-collect.
 /// </summary>
 [Collection("Gui")]
 public class SalvageTests
@@ -56,12 +58,16 @@ public class SalvageTests
         Assert.Equal(airlock, ship.Parts[cell]?.Rules);
         Click(game.Gui.RootWidget, "Hud/BuildTip");
 
-        var part = derelict.Parts.First();
+        var part = derelict.Parts.First(p => p.Rules.Resources.Length > 0);
+        var supplies = new ID<ResourceRules>("supplies");
+        int stored = ship.Resources.GetResourceTotal(supplies, includeCarried: false);
         game.NetManager.EnqueueInput(new MPSalvagePartInput(ship, part, ship.Metadata.GetAutoCollectResourceTypes(), false));
         // The crew walks out by the airlock and takes the part apart in space.
         RunFramesUntil(() => part.IsDestroyed, "the part taken apart");
         Assert.Contains(ship.Crew.Assigned, c => c.SpaceCrew != null);
         // Taken apart by salvage, not shot to pieces: it yields at its resources' salvaged rates.
         Assert.Equal(1f, part.SalvageFraction);
+        // What it was made of is left as a nugget, which the crew picks up and stores aboard.
+        RunFramesUntil(() => ship.Resources.GetResourceTotal(supplies, includeCarried: false) > stored, "the yield stored aboard");
     }
 }

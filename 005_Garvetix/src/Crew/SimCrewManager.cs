@@ -197,6 +197,9 @@ namespace Garvetix.Crew {
 			RemoveCrewFromUpdateList(crew);
 			_crewTree.Remove(_crewTreeKeys[crew]);
 			_crewTreeKeys.Remove(crew);
+			// The culler that queued it may have drawn after this frame's pass, so it leaves the
+			// queue too rather than being drawn out of the sim.
+			_renderQueue.Remove(crew);
 			((ISpaceCrewMembers)crew).NextUpdateAt -= CrewTime;
 
 			RemovedSpaceCrew?.Invoke(this, crew);
