@@ -131,9 +131,16 @@ public class DrawTests
         var gfx = RecordingGraphics.Install();
         gfx.RecordFrame();
         var line = GameApp.Rules.Commands.Follow.MovePathLine;
-        Assert.Contains(gfx.Drawn, d => d.Texture == line.LineSprite.Texture && d.Primitive is Quad q
+        var path = gfx.Drawn.Where(d => d.Texture == line.LineSprite.Texture && d.Primitive is Quad q
             && Near(Mid(q.V1, q.V3), ship.WorldCenter, 0.5f)
-            && Math.Abs(Mid(q.V2, q.V4).DistanceTo(friend.WorldCenter) - order.FollowRadius) < 0.5f);
+            && Math.Abs(Mid(q.V2, q.V4).DistanceTo(friend.WorldCenter) - order.FollowRadius) < 0.5f).ToList();
+        Assert.NotEmpty(path);
+        // The ship's ghost at the line's end: its ghost layer drawn with the ship's centre there.
+        var dest = Mid(((Quad)path[0].Primitive).V2, ((Quad)path[0].Primitive).V4);
+        var toWorld = path[0].Transform.Inverted();
+        var ghost = ship.Rules.RenderLayers.Values.Single(l => l.DrawWithShipGhost);
+        Assert.Contains(gfx.Drawn, d => ghost.AtlasTextures.Contains(d.Texture)
+            && Near((toWorld * d.Transform).TransformPoint(ship.Parts.LocalCenter), dest, 0.5f));
         Settings.ShowAdvancedCommands = false;
 
         static Vector2 Mid(Vert a, Vert b) => new((a.Location.X + b.Location.X) / 2, (a.Location.Y + b.Location.Y) / 2);
@@ -165,7 +172,7 @@ public class DrawTests
 
 /// <summary>
 /// The Null graphics manager, installed as the game's, that records each primitive drawn with the
-/// texture and colour it was drawn with.
+/// texture, colour and transform it was drawn with.
 /// </summary>
 internal sealed class RecordingGraphics : NullGraphicsManager
 {
@@ -175,7 +182,7 @@ internal sealed class RecordingGraphics : NullGraphicsManager
 
     private bool _recording;
 
-    public List<(object Primitive, Texture Texture, Color Color)> Drawn { get; } = new();
+    public List<(object Primitive, Texture Texture, Color Color, Matrix Transform)> Drawn { get; } = new();
 
     /// <summary>Runs a frame and keeps what it draws, alone.</summary>
     public void RecordFrame()
@@ -198,12 +205,12 @@ internal sealed class RecordingGraphics : NullGraphicsManager
     public override void Draw<T>(in T primitive)
     {
         if (_recording)
-            Drawn.Add((primitive, Texture, Color));
+            Drawn.Add((primitive, Texture, Color, Transform));
     }
 
     public override void Draw<T>(GraphicsArray<T> array, int start, int count)
     {
         for (int i = start; _recording && i < start + count; i++)
-            Drawn.Add((array[i], Texture, Color));
+            Drawn.Add((array[i], Texture, Color, Transform));
     }
 }

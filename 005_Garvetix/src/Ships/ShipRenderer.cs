@@ -376,7 +376,7 @@ namespace Garvetix.Ships
 		public void DrawShipGhost(Vector2 center, Direction rotation, Color colorScale, float scale, Vector2 pivot)
 		{
 			RefreshGeometry();
-			Matrix transform = Matrix.Translation(-pivot) * Matrix.Scaling(scale, scale) * Matrix.RotationZ(rotation) * Matrix.Translation(center);
+			Matrix transform = Matrix.Translation(center) * Matrix.RotationZ(rotation) * Matrix.Scaling(scale, scale) * Matrix.Translation(-pivot);
 			using (App.Graphics.PushTransformMultiply(transform))
 			{
 				App.Graphics.Color = colorScale;
