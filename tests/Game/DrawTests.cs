@@ -154,9 +154,22 @@ public class DrawTests
         Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/Settings");
         var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
         gfx.RecordFrame();
-        Assert.Contains(gfx.Quads, q => IsDim(q, settings.BackgroundColor));
+        Assert.Contains(gfx.Quads, q => IsDim(q) && q.V1.Color == settings.BackgroundColor);
 
-        static bool IsDim(Quad q, Color color) => q.V1.Color == color && q.V1.Location.X == -1 && q.V4.Location.X == 1;
+        // The Graphics setting not to dim: none is drawn.
+        bool dontDim = Settings.DontDimDialogBackgrounds;
+        Settings.DontDimDialogBackgrounds = true;
+        try
+        {
+            gfx.RecordFrame();
+            Assert.DoesNotContain(gfx.Quads, IsDim);
+        }
+        finally
+        {
+            Settings.DontDimDialogBackgrounds = dontDim;
+        }
+
+        static bool IsDim(Quad q) => q.V1.Location.X == -1 && q.V4.Location.X == 1;
     }
 
     internal static Vector2 Centre(Quad q) =>
