@@ -308,7 +308,7 @@ namespace Garvetix.Ships.Blueprints.Graphics
 		public void DrawBlueprintsAt(Vector2 worldLoc, Direction rotation, bool isLocValid = true, bool hideProhibited = true, bool drawCustom = true)
 		{
 			RefreshGeometry();
-			using (App.Graphics.PushTransformMultiply(Matrix.RotationZ(rotation.ToRadians()) * Matrix.Translation(worldLoc)))
+			using (App.Graphics.PushTransformMultiply(Matrix.Translation(worldLoc) * Matrix.RotationZ(rotation.ToRadians())))
 			{
 				DrawBlueprintQuads(isLocValid, drawCustom, Color.White);
 				if (!hideProhibited)

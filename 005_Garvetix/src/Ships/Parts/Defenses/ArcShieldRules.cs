@@ -107,7 +107,7 @@ internal partial class ArcShieldRules : OperationalChainablePartComponentRules
 		{
 			return;
 		}
-		using (App.Graphics.PushTransformMultiply(Matrix.RotationZ(rotation.ToRadians()) * Matrix.Translation(location)))
+		using (App.Graphics.PushTransformMultiply(Matrix.Translation(location) * Matrix.RotationZ(rotation.ToRadians())))
 		{
 			App.Graphics.SetToMaterial(CoverageArcSprite!);
 			App.Graphics.Color *= colorScale;

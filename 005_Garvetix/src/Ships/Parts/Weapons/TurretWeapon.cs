@@ -520,7 +520,7 @@ namespace Garvetix.Ships.Parts.Weapons
 				return;
 			Vector2 worldLoc = shipLoc + (Location - Ship.Parts.LocalCenter).RotateAroundOrigin(shipRot);
 			Direction worldRot = shipRot + (float)_baseRot;
-			using (App.Graphics.PushTransformMultiply(Matrix.RotationZ(worldRot.ToRadians()) * Matrix.Translation(worldLoc)))
+			using (App.Graphics.PushTransformMultiply(Matrix.Translation(worldLoc) * Matrix.RotationZ(worldRot.ToRadians())))
 			{
 				Rules.CoverageSectorArc.Draw(App.Graphics, Vector2.Zero, colorFactor);
 			}
