@@ -9,6 +9,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Garvetix;
+using Garvetix.Bullets;
+using Garvetix.Data;
 using Garvetix.Game;
 using Garvetix.Game.Gui;
 using Garvetix.GalaxyMap;
@@ -21,8 +23,10 @@ using Garvetix.Modes;
 using Garvetix.Modes.Career;
 using Garvetix.Modes.Pvp.BuildBattle;
 using Garvetix.Multiplayer;
+using Garvetix.Ships;
 using Garvetix.Simulation;
 using Halfling;
+using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Logging;
 using Halfling.Network;
@@ -123,7 +127,7 @@ public class StartedPartsTests : IDisposable
     }
 
     [Fact]
-    public void CareerGame_MenusSettingsMakeThePlayerInvulnerable_SoARaidersHitsDoNoDamage_AndAnArrivalShowsTheSystemsName()
+    public void CareerGame_MenusSettingsMakeThePlayerInvulnerable_SoARaidersHitsDoNoDamage_AndAnArrivalShowsTheSystemsName_AndAJunkShipCatchesNoFire()
     {
         using var boot = BootedGame.Start();
         GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
@@ -179,11 +183,33 @@ public class StartedPartsTests : IDisposable
             if (game.Sim.Paused)
                 Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
         }
+        // The turret's bullet sets the raider's magazine on fire.
+        ShootTheMagazine(game, ship, raider);
+        Assert.True(raider.Fires.FireCount > 0);
         var end = game.Sim.LogicalTime + Halfling.Timing.Time.FromSeconds(5);
         RunFramesUntil(() => game.Sim.LogicalTime >= end, "the raider's hits");
         Assert.All(ship.Parts, p => Assert.Equal(0, p.Damage));
         Assert.Equal(0, ship.DestroyedParts.Count);
+
+        // The derelict the raider came with, a junk ship, takes the same hit without catching fire.
+        var derelict = game.Sim.Ships.Single(s => s.IsJunk);
+        ShootTheMagazine(game, ship, derelict);
+        Assert.Equal(0, derelict.Fires.FireCount);
         App.Director.PopState(game);
+    }
+
+    /// <summary>
+    /// The shipped turret's bullet, of <paramref name="shooter"/>, fired at <paramref name="target"/>'s
+    /// magazine from beside its open side; the frames run until it has hit.
+    /// </summary>
+    private static void ShootTheMagazine(GameRoot game, Ship shooter, Ship target)
+    {
+        var magazine = target.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.magazine");
+        var from = target.TransformPointToWorld(magazine.LocalCenter + new Vector2(1, 0));
+        var bullet = new Bullet(GameApp.Rules.GetBulletRules(new ID<BulletRules>("garvetix.bullet")), new BulletParams(game.Sim, shooter,
+            shooter.Parts.First(), default, magazine, target, from, from.DirectionTo(magazine.DetWorldCenter), Vector2.Zero, Vector2.Zero, game.Sim.LogicalTime), null);
+        game.Sim.Bullets.Add(bullet);
+        RunFramesUntil(() => !game.Sim.Bullets.Contains(bullet), "the bullet's hit");
     }
 
     [Fact]

@@ -57,6 +57,7 @@ namespace Garvetix.Ships.Fire
 
             FixedUpdateBucket = 6;
             ship.Parts.PartRemoving += OnPartRemoving;
+            ship.Components.Add(this);
         }
 
         public void GetIntegrityHash(IntegrityHash iHash)
