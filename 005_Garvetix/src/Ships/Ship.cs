@@ -450,7 +450,7 @@ namespace Garvetix.Ships
 			{
 				if (Sim != null && !IsSelfDestructing)
 				{
-					return Sim.Mode.IsConstructionLegalFor(this);
+					return Sim.Mode.GetConstructionLegality(this) == Modes.ConstructionLegality.Legal;
 				}
 				return false;
 			}
