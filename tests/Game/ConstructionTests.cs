@@ -1,15 +1,28 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Garvetix.Game;
+using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
+using Garvetix.Gui.Multiplayer;
+using Garvetix.Modes;
+using Garvetix.Modes.Pvp.BuildBattle;
+using Garvetix.Multiplayer;
 using Garvetix.Ships;
+using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
+using Halfling.Network;
+using Halfling.Platforms;
 using Xunit;
 using static Tests.Game.BootedGame;
 
 namespace Tests.Game;
 
-/// <summary>Crew-built construction, driven through the build toolbox as a player builds.</summary>
+/// <summary>
+/// Construction, driven through the build toolbox as a player builds: crew-built in Career, at
+/// once in Build Battle's build phase.
+/// </summary>
 [Collection("Gui")]
 public class ConstructionTests
 {
@@ -42,5 +55,41 @@ public class ConstructionTests
         RunFramesUntil(() => ship.Parts[cell] is { IsUnderConstruction: false } part && part.Rules == battery, "the built battery");
         Assert.Equal(battery.MaxHealth, ship.Parts[cell].Health);
         Assert.False(ship.ConstructionManager.IsConstructionQueued(cell));
+    }
+
+    [Fact]
+    public void BuildBattle_PartPlacedInTheBuildPhase_IsBuiltAtOnce()
+    {
+        using var boot = BootedGame.Start();
+        // Two players as the lobby hands them on; each gets the mode's empty build ship.
+        using var lobby = new ModeTests.HostGameInfo();
+        var setup = (MPModeConfigGui)Activator.CreateInstance(MPModes.ModesByID["BuildBattleMode"].ConfigGuiType, lobby);
+        var players = new List<MPPlayerInit>();
+        for (int i = 0; i < 2; i++)
+            players.Add(new MPPlayerInit(new MessengerID((ulong)i + 1), MachineID.Zero, $"Player {i + 1}", i, true, i == 0, false, null));
+        GameRoot game = setup.CreateMPGameInit(players, 1).CreateGame(SPManager.Create);
+        setup.Dispose();
+        App.Director.PushState(game);
+        Frames(3);
+        Assert.True(Assert.IsType<BuildBattleGameModeManager>(game.Mode).IsBuildPhase);
+        var ship = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == game.LocalPlayerIndex);
+        Assert.Empty(ship.Parts);
+        Assert.Equal(ConstructionMode.InstantCredits, game.Sim.Mode.GetConstructionMode(ship));
+        var bridge = ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.bridge");
+
+        // The build phase opens the build toolbox on the player's ship.
+        Click(game.Gui.ShipGui.BuildToolbox.GetChainedWidgets(true).OfType<ListItem>().First(b => b.TextProvider == (bridge.IconNameKey ?? bridge.NameKey)));
+        var pixel = game.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(0.5f, 0.5f)));
+        BootedGame.Input.MoveMouse((int)pixel.X, (int)pixel.Y);
+        Frames(1);
+        int money = game.LocalPlayerSpendableMoney;
+        BootedGame.Input.SetMouseDown(true);
+        Frames(1);
+        BootedGame.Input.SetMouseDown(false);
+        Frames(2);
+
+        Assert.True(ship.Parts.Single() is { IsUnderConstruction: false } part && part.Rules == bridge);
+        Assert.Equal(money - bridge.Cost, game.LocalPlayerSpendableMoney);
+        App.Director.PopState(game);
     }
 }

@@ -370,7 +370,8 @@ namespace Garvetix.Modes.Pvp.BuildBattle
 
 
         /// <summary>
-        /// The mode's own inputs always pass here; their Execute methods do their own checks.
+        /// The mode's own inputs and the build toolbox's ship updates always pass here; their
+        /// Execute methods do their own checks (a ship update, the mode's construction legality).
         /// Abandoning ships is never allowed, and self-destruct is allowed only in battle.
         /// </summary>
         public override bool AllowMPInput(MPInput mpInput, int sourcePlayerIndex, MessengerID sourcePlayerID)
@@ -379,7 +380,8 @@ namespace Garvetix.Modes.Pvp.BuildBattle
                 || mpInput is MPRefundTechInput
                 || mpInput is MPSetReadyInput
                 || mpInput is MPStashTechInput
-                || mpInput is MPUnStashTechInput)
+                || mpInput is MPUnStashTechInput
+                || mpInput is MPUpdateShipInput)
                 return true;
             if (mpInput is MPAbandonShipsInput)
                 return false;
