@@ -109,7 +109,7 @@ public class DrawTests
     }
 
     [Fact]
-    public void MoveOrder_OnAFriend_DrawsItsPathLine()
+    public void MoveOrder_OnAFriend_AndToEmptySpace_DrawsItsPathLine_AndTheGhostAtItsEnd()
     {
         // The player's Gameplay settings show Move on the command card; two of the player's
         // starter ships, the one placed last selected, ordered to move onto the other.
@@ -127,21 +127,30 @@ public class DrawTests
         Click(game.Gui.RootWidget, "Hud/MoveTip");
         mouse.DragWorld(friend.WorldCenter, friend.WorldCenter);
         var order = Assert.IsType<FollowCommand>(ship.Commands.CurDisplayedCommand);
-
         var gfx = RecordingGraphics.Install();
-        gfx.RecordFrame();
-        var line = GameApp.Rules.Commands.Follow.MovePathLine;
-        var path = gfx.Drawn.Where(d => d.Texture == line.LineSprite.Texture && d.Primitive is Quad q
-            && Near(Mid(q.V1, q.V3), ship.WorldCenter, 0.5f)
-            && Math.Abs(Mid(q.V2, q.V4).DistanceTo(friend.WorldCenter) - order.FollowRadius) < 0.5f).ToList();
-        Assert.NotEmpty(path);
-        // The ship's ghost at the line's end: its ghost layer drawn with the ship's centre there.
-        var dest = Mid(((Quad)path[0].Primitive).V2, ((Quad)path[0].Primitive).V4);
-        var toWorld = path[0].Transform.Inverted();
-        var ghost = ship.Rules.RenderLayers.Values.Single(l => l.DrawWithShipGhost);
-        Assert.Contains(gfx.Drawn, d => ghost.AtlasTextures.Contains(d.Texture)
-            && Near((toWorld * d.Transform).TransformPoint(ship.Parts.LocalCenter), dest, 0.5f));
+        AssertPathAndGhost(GameApp.Rules.Commands.Follow.MovePathLine, end => Math.Abs(end.DistanceTo(friend.WorldCenter) - order.FollowRadius) < 0.5f);
+
+        // A right click on empty space: a plain Move there.
+        var point = ship.WorldCenter + new Vector2(0, 20);
+        mouse.DragWorld(point, point, InputButtonID.MouseRight);
+        Assert.IsType<MoveCommand>(ship.Commands.CurDisplayedCommand);
+        AssertPathAndGhost(GameApp.Rules.Commands.Move.PathLine, end => Near(end, point, 0.5f));
         Settings.ShowAdvancedCommands = false;
+
+        // The path line from the ship to where endsAt says, and the ship's ghost at its end: its
+        // ghost layer drawn with the ship's centre there.
+        void AssertPathAndGhost(Garvetix.Simulation.Overlays.CappedLine line, Func<Vector2, bool> endsAt)
+        {
+            gfx.RecordFrame();
+            var path = gfx.Drawn.Where(d => d.Texture == line.LineSprite.Texture && d.Primitive is Quad q
+                && Near(Mid(q.V1, q.V3), ship.WorldCenter, 0.5f) && endsAt(Mid(q.V2, q.V4))).ToList();
+            Assert.NotEmpty(path);
+            var dest = Mid(((Quad)path[0].Primitive).V2, ((Quad)path[0].Primitive).V4);
+            var toWorld = path[0].Transform.Inverted();
+            var ghost = ship.Rules.RenderLayers.Values.Single(l => l.DrawWithShipGhost);
+            Assert.Contains(gfx.Drawn, d => ghost.AtlasTextures.Contains(d.Texture)
+                && Near((toWorld * d.Transform).TransformPoint(ship.Parts.LocalCenter), dest, 0.5f));
+        }
 
         static Vector2 Mid(Vert a, Vert b) => new((a.Location.X + b.Location.X) / 2, (a.Location.Y + b.Location.Y) / 2);
     }

@@ -320,9 +320,8 @@ internal abstract partial class BaseFollowCommand : Command
     /// <paramref name="origin"/> to the destination and on to the target, the circle round the
     /// target (shrinking over CircleDuration once the order is given), the ship's ghost at the
     /// destination and its facing there (toward the rotation target when there is one), then
-    /// <see cref="DrawExtraUnderlays"/>. The ghost blinks BlinkCount times, once every
-    /// BlinkInterval, after the order is given, and fades out as the ship's remaining distance and
-    /// turn both drop from the Fade maxima to the minima.
+    /// <see cref="DrawExtraUnderlays"/>. The ghost blinks and fades as
+    /// <see cref="Command.DrawOrderGhost"/> says.
     /// </summary>
     protected override void DrawUnderlayImpl(Vector2 origin, Vector2 worldMouseLoc,
                                              float cameraScale, float pixelToWorldScale, bool isPending)
@@ -334,20 +333,10 @@ internal abstract partial class BaseFollowCommand : Command
         rules.MovePathLine.Draw(origin, destLoc, color, Mathx.Pow(cameraScale, rules.MovePathLineCamScaleExponent));
         rules.TargetPathLine.Draw(destLoc, Target.WorldCenter, color, Mathx.Pow(cameraScale, rules.TargetPathLineCamScaleExponent));
 
-        float sinceGiven = App.Clock.Time - PlayerTimeGiven;
-        float oldThickness = rules.Circle.Thickness;
-        rules.Circle.Thickness *= cameraScale;
-        rules.Circle.InnerRadius = (TargetRadius + rules.CircleAddedRadius)
-            * Mathx.Lerp(rules.CircleShrinkFromFactor, 1f, Mathx.InverseLerp(0f, rules.CircleDuration, sinceGiven));
-        rules.Circle.Draw(App.Graphics, Target.WorldCenter, color);
-        rules.Circle.Thickness = oldThickness;
-
-        bool blinking = rules.BlinkInterval > 0 && sinceGiven >= 0 && sinceGiven < rules.BlinkInterval * rules.BlinkCount
-                        && sinceGiven % rules.BlinkInterval < rules.BlinkInterval / 2;
-        float fade = Mathx.Max(Mathx.InverseLerp(rules.FadeMinDistance, rules.FadeMaxDistance, Ship.WorldCenter.DistanceTo(destLoc)),
-                               Mathx.InverseLerp(rules.FadeMinAngle, rules.FadeMaxAngle, Ship.WorldRotation.AngularDistanceTo(destRot)));
-        Ship.Renderer.DrawShipGhost(destLoc, destRot, (blinking ? rules.GhostBlinkColorFactor : rules.GhostColorFactor) * fade,
-                                    Ship.UniformScale, Ship.Parts.LocalCenter);
+        DrawOrderCircle(rules.Circle, Target.WorldCenter, TargetRadius + rules.CircleAddedRadius, rules.CircleShrinkFromFactor,
+                        rules.CircleDuration, color, cameraScale);
+        DrawOrderGhost(destLoc, destRot, rules.GhostColorFactor, rules.GhostBlinkColorFactor, rules.BlinkInterval, rules.BlinkCount,
+                       rules.FadeMinDistance, rules.FadeMaxDistance, rules.FadeMinAngle, rules.FadeMaxAngle);
 
         var facing = HasRotationTarget()
             ? RotationTarget!.WorldCenter

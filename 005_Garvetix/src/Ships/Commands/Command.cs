@@ -226,6 +226,34 @@ abstract partial class Command : CommandManager.ICommandMembers, IGenericSeriali
 
     protected virtual void DrawUnderlayImpl(Vector2 origin, Vector2 worldMouseLoc, float cameraScale, float pixelToWorldScale, bool isPending) { }
     protected virtual void DrawOverlayImpl(Vector2 origin, Vector2 worldMouseLoc, float cameraScale, float pixelToWorldScale, bool isPending) { }
+
+    /// <summary>
+    /// Draws <paramref name="circle"/> round <paramref name="center"/>, its thickness scaled with the camera and its radius
+    /// going from <paramref name="fromFactor"/> times <paramref name="radius"/> to the whole of it over
+    /// <paramref name="duration"/> once the order is given.
+    /// </summary>
+    protected void DrawOrderCircle(CircleRenderer circle, Vector2 center, float radius, float fromFactor, Time duration, Color color, float cameraScale) {
+        float oldThickness = circle.Thickness;
+        circle.Thickness *= cameraScale;
+        circle.InnerRadius = radius * Mathx.Lerp(fromFactor, 1f, Mathx.InverseLerp(0f, duration, App.Clock.Time - PlayerTimeGiven));
+        circle.Draw(App.Graphics, center, color);
+        circle.Thickness = oldThickness;
+    }
+
+    /// <summary>
+    /// Draws the ship's ghost at <paramref name="destLoc"/> in <paramref name="colorFactor"/>, or in
+    /// <paramref name="blinkColorFactor"/> while it blinks (<paramref name="blinkCount"/> times, once every
+    /// <paramref name="blinkInterval"/>, after the order is given). It fades out as the ship's remaining distance and
+    /// turn both drop from the Fade maxima to the minima.
+    /// </summary>
+    protected void DrawOrderGhost(Vector2 destLoc, Direction destRot, Color colorFactor, Color blinkColorFactor, float blinkInterval, int blinkCount,
+                                  float fadeMinDistance, float fadeMaxDistance, Angle fadeMinAngle, Angle fadeMaxAngle) {
+        float sinceGiven = App.Clock.Time - PlayerTimeGiven;
+        bool blinking = blinkInterval > 0 && sinceGiven >= 0 && sinceGiven < blinkInterval * blinkCount && sinceGiven % blinkInterval < blinkInterval / 2;
+        float fade = Mathx.Max(Mathx.InverseLerp(fadeMinDistance, fadeMaxDistance, Ship.WorldCenter.DistanceTo(destLoc)),
+                               Mathx.InverseLerp(fadeMinAngle, fadeMaxAngle, Ship.WorldRotation.AngularDistanceTo(destRot)));
+        Ship.Renderer.DrawShipGhost(destLoc, destRot, (blinking ? blinkColorFactor : colorFactor) * fade, Ship.UniformScale, Ship.Parts.LocalCenter);
+    }
     
     protected virtual void InputImpl(Vector2 origin, Vector2 worldMouseLoc, Vector2 screenMouseLoc, Vector2? originScreenMouseLoc, float cameraScale, float pixelToWorldScale, bool appendMode, ref Command replacementCommand) { }
 

@@ -184,10 +184,33 @@ namespace Garvetix.Ships.Commands
 		/// </summary>
 		public override void GetWorldDestinations( List<(Vector2, Direction, Time, Halfling.Graphics.Color)> dests, Vector2 origin )
 		{
-			var command = (MoveCommand)AdjustmentCommand ?? this;
-			var loc = command.Location ?? origin;
-			var rot = command.GetWorldVisualRotation() ?? ( origin != loc ? origin.DirectionTo( loc ) - Ship.FlightDirection : (Direction)Ship.Rotation );
+			( (MoveCommand)AdjustmentCommand ?? this ).GetVisualDestination( origin, out var loc, out var rot );
 			dests.Add( (loc, rot, PlayerTimeGiven, Settings.GetCurrentPlayerColor()) );
+		}
+
+		void GetVisualDestination( Vector2 origin, out Vector2 loc, out Direction rot )
+		{
+			loc = Location ?? origin;
+			rot = GetWorldVisualRotation() ?? ( origin != loc ? origin.DirectionTo( loc ) - Ship.FlightDirection : (Direction)Ship.Rotation );
+		}
+
+		/// <summary>
+		/// Draws the order with <see cref="MoveCommandRules"/>: the path from <paramref name="origin"/> to the
+		/// destination, the circle there (growing from CircleGrowFactor over CircleDuration once the order is
+		/// given), the ship's ghost there and, when the order has a facing, that facing (toward the rotation
+		/// target when there is one).
+		/// </summary>
+		protected override void DrawUnderlayImpl( Vector2 origin, Vector2 worldMouseLoc, float cameraScale, float pixelToWorldScale, bool isPending )
+		{
+			var color = Settings.GetCurrentPlayerColor();
+			GetVisualDestination( origin, out var loc, out var rot );
+			Rules.PathLine.Draw( origin, loc, color, Mathx.Pow( cameraScale, Rules.PathLineCamScaleExponent ) );
+			DrawOrderCircle( Rules.Circle, loc, Ship.WorldBoundingRadius, Rules.CircleGrowFactor, Rules.CircleDuration, color, cameraScale );
+			DrawOrderGhost( loc, rot, Rules.GhostColorFactor, Rules.GhostBlinkColorFactor, Rules.BlinkInterval, Rules.BlinkCount,
+				Rules.FadeMinDistance, Rules.FadeMaxDistance, Rules.FadeMinAngle, Rules.FadeMaxAngle );
+			if( Rotation.HasValue )
+				Rules.RotationTargetLine.Draw( loc, HasRotationTarget() ? RotationTarget.WorldCenter
+					: loc + Vector2.FromAngle( rot + Ship.FlightDirection ) * Ship.WorldBoundingRadius, color, cameraScale );
 		}
 
 		protected override float GetPredictedArrivalTime( Command whoIsAsking ) => Location.HasValue ? EstimateTravelTime( Location.Value ) : 0;
