@@ -28,6 +28,7 @@ using Garvetix.Simulation;
 using Halfling;
 using Halfling.Geometry;
 using Halfling.Gui;
+using Halfling.Gui.Dialogs;
 using Halfling.Logging;
 using Halfling.Network;
 using Halfling.Platforms;
@@ -38,7 +39,7 @@ namespace Tests.Game;
 
 /// <summary>
 /// Parts of the game that its start, main loop and game states set going: the official servers,
-/// the freeze log, and the mode's rules of a game.
+/// the freeze log, the mode's rules of a game, and a damaged save's load.
 /// </summary>
 [Collection("Gui")]
 public class StartedPartsTests : IDisposable
@@ -235,6 +236,33 @@ public class StartedPartsTests : IDisposable
         Assert.Equal(2, ships.Count);
         Assert.All(ships, s => Assert.False(new EffectFilter(EffectFilter.Defaults.Enemy).ValidateHitShip(s, ships.First(o => o != s), null)));
         App.Director.PopState(game);
+    }
+
+    [Fact]
+    public void DamagedSave_LoadedFromTheTitleScreen_EndsInTheLoadErrorDialog()
+    {
+        // On its way to this dialog the failed load passes ErrorReporter.OnLoadGameError, which
+        // sends nothing in this build (Steam.IsInitialized is false without Steam).
+        using var boot = BootedGame.Start();
+        string file = Path.Combine(Directory.CreateDirectory(Paths.SavedGamesFolder).FullName, "damaged.savedgame");
+        File.WriteAllText(file, "not a saved game");
+        try
+        {
+            Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/LoadGame");
+            var load = Assert.IsType<LoadSaveGameDialog>(App.Director.PeekState());
+            var list = load.RootWidget.GetChainedWidgets(true).OfType<ListBox<ImageListItem>>().Single();
+            var item = list.Children.Single(i => (string)i.UserData == "damaged");
+            Click(item, () => list.SelectedWidget == item);
+            Click(load, "LoadSaveGame/OkayLoad");
+            var error = RunFramesUntilTop<OneButtonDialog>();
+            Assert.StartsWith(Strings.FormatText("Misc/LoadGameError", ""), error.MessageLabel.Text);
+            Click(error.Button);
+            RunFramesUntilTop<TitleScreen>();
+        }
+        finally
+        {
+            File.Delete(file);
+        }
     }
 
     /// <summary>
