@@ -128,7 +128,7 @@ public class CareerHookTests
     }
 
     /// <summary>Resumes the game the spotted raider paused, with the HUD's pause button.</summary>
-    private static void Resume(GameRoot game)
+    internal static void Resume(GameRoot game)
     {
         RunFramesUntil(() => game.Sim.Paused, "the pause");
         Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
@@ -138,7 +138,7 @@ public class CareerHookTests
     /// Map, a mouse click on the node, its fly-out's Plot Course; then the jump, once the drive is
     /// charged.
     /// </summary>
-    private static void Jump(GameRoot game, MapNode dest)
+    internal static void Jump(GameRoot game, MapNode dest)
     {
         var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
         PlotCourse(game, dest);

@@ -7,6 +7,7 @@ using Garvetix.Game.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Modes;
 using Garvetix.Modes.Bounty;
+using Garvetix.Modes.Career;
 using Garvetix.Modes.Pvp;
 using Garvetix.Modes.Pvp.Domination;
 using Halfling;
@@ -21,7 +22,7 @@ namespace Tests.Game;
 /// <summary>
 /// The sim's part of a mode, stepped by the sim: a Bounty game pays a bounty once its ships are
 /// destroyed; in Domination a ship held at the capture point captures it, and its team, holding
-/// every point, wins.
+/// every point, wins; in Career a raider the player reduces to junk gives its fame and burns no more.
 /// </summary>
 [Collection("Gui")]
 public class SimModeTests
@@ -49,6 +50,35 @@ public class SimModeTests
         Frames(10);
         Assert.Equal((money + bounty.RewardMoney, fuel + bounty.RewardFuel), (player.Money, player.FtlFuel));
         Assert.Equal(bounties - 1, node.NumBounties);
+    }
+
+    [Fact]
+    public void CareerGame_RaiderReducedToJunk_GivesThePlayerItsFame_AndItsFiresGoOut()
+    {
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        CareerHookTests.Jump(game, game.CurrentMapNode.Connections.First());
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2), "the encounter");
+        var raider = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == -2);
+        var mode = (CareerGameModeManager)game.Mode;
+        int fame = mode.PlayerFame, reward = ((CareerSimModeManager)game.Sim.Mode).GetShipFameReward(raider, true);
+        Assert.True(reward > 0);
+
+        // The player's bullet sets the raider's magazine on fire; hits that destroy its bridge and
+        // its turret leave it junk.
+        CareerHookTests.Resume(game);
+        StartedPartsTests.ShootTheMagazine(game, ship, raider);
+        Assert.True(raider.Fires.FireCount > 0);
+        foreach (var id in new[] { "garvetix.bridge", "garvetix.turret" })
+        {
+            var part = raider.Parts.Single(p => p.Rules.ID.ToString() == id);
+            part.OnHit(part.Health);
+        }
+        Assert.True(raider.IsJunk);
+        Assert.Equal(fame + reward, mode.PlayerFame);
+        Assert.Equal(0, raider.Fires.FireCount);
+        App.Director.PopState(game);
     }
 
     [Fact]

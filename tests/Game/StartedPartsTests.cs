@@ -202,7 +202,7 @@ public class StartedPartsTests : IDisposable
     /// The shipped turret's bullet, of <paramref name="shooter"/>, fired at <paramref name="target"/>'s
     /// magazine from beside its open side; the frames run until it has hit.
     /// </summary>
-    private static void ShootTheMagazine(GameRoot game, Ship shooter, Ship target)
+    internal static void ShootTheMagazine(GameRoot game, Ship shooter, Ship target)
     {
         var magazine = target.Parts.Single(p => p.Rules.ID.ToString() == "garvetix.magazine");
         var from = target.TransformPointToWorld(magazine.LocalCenter + new Vector2(1, 0));

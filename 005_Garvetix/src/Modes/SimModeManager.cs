@@ -45,6 +45,9 @@ namespace Garvetix.Modes
 				throw new ArgumentNullException(nameof(sim));
 
 			Sim = sim;
+			// The mode hears of every ship of the sim that turns junk, whatever turned it.
+			Sim.Ships.Added += ship => ship.Metadata.PlayerIndexChanged += OnShipPlayerIndexChanged;
+			Sim.Ships.Removed += ship => ship.Metadata.PlayerIndexChanged -= OnShipPlayerIndexChanged;
 		}
 
 		// Timekeeping
@@ -290,6 +293,16 @@ namespace Garvetix.Modes
 		public virtual void OnShipSpawned(Ship ship, bool isInitSpawn) { }
 
 		protected virtual void OnShipJunked(Ship ship, int oldAllegiance) { }
+
+		/// <summary>
+		/// A ship that turns junk (-3) is handed to <see cref="OnShipJunked"/> with the allegiance
+		/// it had.
+		/// </summary>
+		private void OnShipPlayerIndexChanged(object? sender, Halfling.Events.ValueChangedEventArgs<int> e)
+		{
+			if (e.NewValue == -3)
+				OnShipJunked(((ShipMetadata)sender!).Ship, e.OldValue);
+		}
 
 		/// <summary>
 		/// The text shown over a ship under the mouse: its name, in <paramref name="nameColor"/>
