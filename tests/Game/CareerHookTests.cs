@@ -198,5 +198,23 @@ public class CareerHookTests
         var location = log.GetChainedWidgets(true).OfType<Label>().Single(l => l.IsActive && l.TextProvider is FormattedKeyString { Key: "MissionLog/StarSystemRemoteIconFmt" });
         Click(location, () => game.ShowMap);
         RunFramesUntil(() => game.MapDisplayFactor >= 1 && game.Map.ViewController.IsFocusedOn(target, true), "the map on the objective's system");
+
+        // Flown there, the visit is done; its rewards are collected over comms from the
+        // system's station, and the mission leaves the log.
+        Click(game.Gui.GlobalGui.ToggleMapButton);
+        RunFramesUntil(() => game.MapDisplayFactor <= 0, "the closed map");
+        Click(log.CloseButton);
+        Jump(game, target);
+        Resume(game);
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.TryGetSpecialComponent(out SpaceStation station) && station.IsOperating), "the station there");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter));
+        Click(game.Gui.RootWidget, "CareerMode/CommsTip");
+        Click(game.Gui.RootWidget, "CommsBox/Hail");
+        RunFramesUntil(() => game.Gui.FloatingWindows.Children.OfType<CommWindow>().Any(), "the comm window there");
+        window = game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single();
+        Assert.True(window.Callee.TryGetSpecialComponent(out SpaceStation _));
+        Click(window, "CommWindow/CollectRewards");
+        RunFramesUntil(() => mission.Completion == CompletionState.Completed && !((CareerGameModeManager)game.Mode).Missions.Contains(mission), "the collected rewards");
     }
 }

@@ -607,6 +607,10 @@ namespace Garvetix.Game
 					Sim.Dispose();
 			}
 			Sim = newSim;
+			// The game is at the new sim's node from here: the switching handlers saw the node
+			// left, the switched handlers (an objective's arrival, say) see the node reached.
+			if (newSim.MapNode != null)
+				CurrentMapNode = newSim.MapNode;
 			// Every tick of the current sim is passed on as the game's EventHub.Tick.
 			Sim.AfterFixedUpdate += OnSimAfterFixedUpdate;
 
@@ -765,8 +769,7 @@ namespace Garvetix.Game
 				await Task.Run(() =>
 				{
 					// The current sim is archived before the node changes, keyed by
-					// CurrentMapNode. The field is only reassigned after this task and the switch
-					// finish.
+					// CurrentMapNode. The field is only reassigned by the switch below.
 					SimArchive.SaveSim(CurrentMapNode, Sim);
 					loaded = SimArchive.ContainsSim(node);
 					if (loaded)

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
@@ -66,11 +68,8 @@ namespace Garvetix.Modes.Career.Comms
 			_collectBtn = CreateButton("CommWindow/CollectRewards", DockMode.Left);
 			_collectBtn.Clicked += (_, _) =>
 			{
-				if (Callee.AI?.GetPendingMissionRewards(Caller) is { } pending)
-				{
-					foreach (Mission mission in pending)
-						Game.NetManager.EnqueueInput(new MPMissionPaymentInput(mission));
-				}
+				foreach (Mission mission in PendingRewards())
+					Game.NetManager.EnqueueInput(new MPMissionPaymentInput(mission));
 			};
 
 			_offered = new MissionsPanel(Game, Callee.AI.GetProvidedMissions(Caller), Strings.KeyString("CommWindow/NoMissions"), false, false)
@@ -106,8 +105,18 @@ namespace Garvetix.Modes.Career.Comms
 			Mission selected = _offered.SelectedMission;
 			_acceptBtn.SelfInputActive = selected != null && selected.CanAccept(Game.Sim);
 			_declineBtn.SelfInputActive = selected != null;
-			_collectBtn.SelfActive = Callee.AI?.GetPendingMissionRewards(Caller)?.Count > 0;
+			_collectBtn.SelfActive = PendingRewards().Any();
 		}
+
+		/// <summary>
+		/// The rewards the called ship holds for the players, and those held wherever they are
+		/// reached (the current system, for a visit; anywhere).
+		/// </summary>
+		private IEnumerable<Mission> PendingRewards() =>
+			(Callee.AI?.GetPendingMissionRewards(Caller) ?? Enumerable.Empty<Mission>())
+				.Concat(((CareerSimModeManager)Game.Sim.Mode).SimGlobalPendingRewards)
+				.Concat(((CareerGameModeManager)Game.Mode).GameGlobalPendingRewards)
+				.ToList();
 
 		/// <summary>
 		/// The players take on a mission the ship offers (its own, or one offered anywhere): it leaves
