@@ -210,7 +210,11 @@ public class CareerHookTests
         var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
         MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter));
         Click(game.Gui.RootWidget, "CareerMode/CommsTip");
-        Click(game.Gui.RootWidget, "CommsBox/Hail");
+        // The station's row of the comms box (the raider and the derelict, ships of the same
+        // design and name, have rows too).
+        var station = game.Sim.Ships.Single(s => s.TryGetSpecialComponent(out SpaceStation _));
+        var row = game.Gui.RootWidget.GetChainedWidgets(true).First(w => w.GetType().Name == "CallShipItem" && w.GetType().GetProperty("Ship").GetValue(w) == station);
+        Click(row, "CommsBox/Hail");
         RunFramesUntil(() => game.Gui.FloatingWindows.Children.OfType<CommWindow>().Any(), "the comm window there");
         window = game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single();
         Assert.True(window.Callee.TryGetSpecialComponent(out SpaceStation _));
