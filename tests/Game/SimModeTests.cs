@@ -65,16 +65,13 @@ public class SimModeTests
         int fame = mode.PlayerFame, reward = ((CareerSimModeManager)game.Sim.Mode).GetShipFameReward(raider, true);
         Assert.True(reward > 0);
 
-        // The player's bullet sets the raider's magazine on fire; hits that destroy its bridge and
-        // its turret leave it junk.
+        // The player's bullet sets the raider's magazine on fire; hits that destroy the parts its
+        // crew are in kill them all and leave it junk.
         CareerHookTests.Resume(game);
         StartedPartsTests.ShootTheMagazine(game, ship, raider);
         Assert.True(raider.Fires.FireCount > 0);
-        foreach (var id in new[] { "garvetix.bridge", "garvetix.turret" })
-        {
-            var part = raider.Parts.Single(p => p.Rules.ID.ToString() == id);
+        foreach (var part in raider.Crew.OnShip.Select(c => raider.Parts.GetPartAtCell(c.CurrentCell)!).Distinct().ToList())
             part.OnHit(part.Health);
-        }
         Assert.True(raider.IsJunk);
         Assert.Equal(fame + reward, mode.PlayerFame);
         Assert.Equal(0, raider.Fires.FireCount);

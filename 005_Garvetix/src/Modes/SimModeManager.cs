@@ -463,7 +463,7 @@ namespace Garvetix.Modes
 				throw new ArgumentNullException(nameof(part));
 
 			// Damage can leave a ship insignificant, so its owner is recomputed after each loss.
-			ship.Metadata.PlayerIndex = GetAllegianceForReducedShip(ship);
+			SetReducedAllegiance(ship, null);
 		}
 
 		/// <summary>
@@ -484,9 +484,9 @@ namespace Garvetix.Modes
 
 			// Both the remnant and each fragment are reassigned, since any piece may have lost its
 			// crew or command parts.
-			oldShip.Metadata.PlayerIndex = GetAllegianceForReducedShip(oldShip);
+			SetReducedAllegiance(oldShip, null);
 			foreach (Ship newShip in newShips)
-				newShip.Metadata.PlayerIndex = GetAllegianceForReducedShip(newShip);
+				SetReducedAllegiance(newShip, oldShip);
 		}
 
 		/// <summary>
@@ -500,7 +500,19 @@ namespace Garvetix.Modes
 				throw new ArgumentNullException(nameof(crew));
 
 			if (wasOnShip != null)
-				wasOnShip.Metadata.PlayerIndex = GetAllegianceForReducedShip(wasOnShip);
+				SetReducedAllegiance(wasOnShip, null);
+		}
+
+		/// <summary>
+		/// Gives <paramref name="ship"/>, reduced from <paramref name="originalShip"/> (null: from
+		/// itself), its reduced allegiance, and its assigned crew theirs when the mode gives one.
+		/// </summary>
+		private void SetReducedAllegiance(Ship ship, Ship originalShip)
+		{
+			ship.Metadata.PlayerIndex = GetAllegianceForReducedShip(ship, originalShip, out int? crewAllegiance);
+			if (crewAllegiance != null)
+				foreach (Crew.CrewSoul crew in ship.Crew.Assigned)
+					crew.PlayerIndex = crewAllegiance.Value;
 		}
 
 		/// <summary>
