@@ -516,11 +516,6 @@ namespace Garvetix.Modes
 		}
 
 		/// <summary>
-		/// Returns -3 for a ship that has lost significance and has no crew, or has no command
-		/// parts and only defensive weapons (or none, since All is true on empty); otherwise keeps
-		/// the owner.
-		/// </summary>
-		/// <summary>
 		/// The allegiance of <paramref name="ship"/>, reduced from <paramref name="originalShip"/>
 		/// (by damage or a split); <paramref name="updateCrewAllegiance"/> is the allegiance its crew
 		/// take on, or null to leave them. By default as <see cref="GetAllegianceForReducedShip(Ship)"/>,
@@ -532,6 +527,11 @@ namespace Garvetix.Modes
 			return GetAllegianceForReducedShip(ship);
 		}
 
+		/// <summary>
+		/// Returns -3 for a ship that has lost significance and has no crew, or has no command
+		/// parts and only defensive weapons (or none, since All is true on empty); otherwise keeps
+		/// the owner.
+		/// </summary>
 		public virtual int GetAllegianceForReducedShip(Ship ship)
 		{
 			if (ship.IsSignificant) return ship.Metadata.PlayerIndex;
