@@ -192,8 +192,9 @@ public class StartedPartsTests : IDisposable
         Assert.All(ship.Parts, p => Assert.Equal(0, p.Damage));
         Assert.Equal(0, ship.DestroyedParts.Count);
 
-        // The derelict the raider came with, a junk ship, takes the same hit without catching fire.
-        var derelict = game.Sim.Ships.Single(s => s.IsJunk);
+        // The derelict the raider came with, a junk ship, takes the same hit without catching fire
+        // (the raider, under the ship's return fire meanwhile, may have turned junk too).
+        var derelict = game.Sim.Ships.Single(s => s.IsJunk && s != raider);
         ShootTheMagazine(game, ship, derelict);
         Assert.Equal(0, derelict.Fires.FireCount);
         App.Director.PopState(game);
