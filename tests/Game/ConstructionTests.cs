@@ -76,9 +76,13 @@ public class ConstructionTests
         Assert.Empty(ship.Parts);
         Assert.Equal(ConstructionMode.InstantCredits, game.Sim.Mode.GetConstructionMode(ship));
         var bridge = ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.bridge");
+        var airlock = ship.Rules.Parts.Single(p => p.ID.ToString() == "garvetix.airlock");
+        ListItem Button(Garvetix.Ships.Parts.PartRules part) => game.Gui.ShipGui.BuildToolbox.GetChainedWidgets(true).OfType<ListItem>().First(b => b.TextProvider == (part.IconNameKey ?? part.NameKey));
 
-        // The build phase opens the build toolbox on the player's ship.
-        Click(game.Gui.ShipGui.BuildToolbox.GetChainedWidgets(true).OfType<ListItem>().First(b => b.TextProvider == (bridge.IconNameKey ?? bridge.NameKey)));
+        // The build phase opens the build toolbox on the player's ship. The airlock is off the
+        // mode's parts whitelist, so its button takes no click; the bridge is on it.
+        Click(Button(airlock), () => !Button(airlock).IsSelected);
+        Click(Button(bridge));
         var pixel = game.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(new Vector2(0.5f, 0.5f)));
         BootedGame.Input.MoveMouse((int)pixel.X, (int)pixel.Y);
         Frames(1);

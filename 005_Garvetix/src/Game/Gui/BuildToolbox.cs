@@ -1631,11 +1631,14 @@ namespace Garvetix.Game.Gui
 			_updatingUIState += delegate
 			{
 				var canPurchase = IsEditingBlueprints || part.Cost <= Game.LocalPlayerSpendableMoney;
+				// A part the mode locks cannot be used at all, and its tooltip then says why.
+				var isLocked = Game.Mode.IsPartLocked(part, false, false, out var lockedTooltip);
+				item.ToolTips.InputDisabledTextProvider = isLocked ? lockedTooltip : item.ToolTips.TextProvider;
 
 				costText.Color = canPurchase ? WidgetRules.Instance.MoneyTextColor : WidgetRules.Instance.InsufficientMoneyTextColor;
 				// A selected button stays usable even when it cannot be afforded, so the active
 				// tool is not cut off mid-use.
-				item.SelfInputActive = canPurchase || item.IsSelected;
+				item.SelfInputActive = !isLocked && (canPurchase || item.IsSelected);
 				item.ImageSprite.Shader = canPurchase ? null : WidgetRules.Instance.GrayscaleIconShader;
 
 				// Part hotkeys are shared across ship classes, so only the button for the current
