@@ -177,18 +177,22 @@ public class StartedPartsTests : IDisposable
         RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the raider");
         var raider = game.Sim.Ships.First(s => s.IsEnemiesWith(ship));
         var arrival = game.Sim.LogicalTime;
-        // The arrival and the raider's hail pause the game; the player resumes it each time.
-        while (raider.Weapons.LastWeaponFireTime <= arrival)
+        // The arrival and the raider's hails pause the game; the player resumes it each time.
+        void RunUnpaused(Func<bool> done, string what)
         {
-            RunFramesUntil(() => game.Sim.Paused || raider.Weapons.LastWeaponFireTime > arrival, "the raider's fire");
-            if (game.Sim.Paused)
-                Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
+            while (!done())
+            {
+                RunFramesUntil(() => game.Sim.Paused || done(), what);
+                if (game.Sim.Paused)
+                    Click(game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>().Single(b => b.ToolTips.TextProvider is KeyString { Key: "Hud/PauseTip" }));
+            }
         }
+        RunUnpaused(() => raider.Weapons.LastWeaponFireTime > arrival, "the raider's fire");
         // The turret's bullet sets the raider's magazine on fire.
         ShootTheMagazine(game, ship, raider);
         Assert.True(raider.Fires.FireCount > 0);
         var end = game.Sim.LogicalTime + Halfling.Timing.Time.FromSeconds(5);
-        RunFramesUntil(() => game.Sim.LogicalTime >= end, "the raider's hits");
+        RunUnpaused(() => game.Sim.LogicalTime >= end, "the raider's hits");
         Assert.All(ship.Parts, p => Assert.Equal(0, p.Damage));
         Assert.Equal(0, ship.DestroyedParts.Count);
 
