@@ -1029,12 +1029,7 @@ internal class ShipUpdateInfo : ReferenceCounted
 				part.Health = part.Rules.MaxHealth;
 		}
 
-		foreach (ObjectID id in CrewIDsToFire)
-			_ship.Crew.Assigned.FirstOrDefault(c => c.UniqueID == id)?.Delete(false);
-		if (CrewToHireOrFire > 0)
-			_ship.Crew.CreateCrewsAtRandomParts(CrewToHireOrFire);
-		else if (CrewToHireOrFire < 0)
-			_ship.Crew.DeleteRandomAssigned(-CrewToHireOrFire);
+		HireAndFireCrew();
 	}
 
 	/// <summary>
@@ -1059,6 +1054,14 @@ internal class ShipUpdateInfo : ReferenceCounted
 				manager.QueueRepairPart(part, allowPartialConstruction);
 		}
 
+		HireAndFireCrew();
+	}
+
+	/// <summary>
+	/// Fires the crew named to fire, then hires or fires <see cref="CrewToHireOrFire"/> more.
+	/// </summary>
+	private void HireAndFireCrew()
+	{
 		foreach (ObjectID id in CrewIDsToFire)
 			_ship.Crew.Assigned.FirstOrDefault(c => c.UniqueID == id)?.Delete(false);
 		if (CrewToHireOrFire > 0)
