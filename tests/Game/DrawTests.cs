@@ -114,11 +114,7 @@ public class DrawTests
         // The player's Gameplay settings show Move on the command card; two of the player's
         // starter ships, the one placed last selected, ordered to move onto the other.
         using var boot = BootedGame.Start();
-        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/Settings");
-        var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
-        Click(settings, "Settings/Gameplay/TabName");
-        Click(settings, "Settings/Gameplay/ShowAdvancedCommands");
-        Click(settings, "Misc/Okay");
+        PlayTests.ShowAdvancedCommandsInTheSettings();
         var game = StartFromNewGameDialog("CreativeModeConfig/Name");
         var mouse = new PlayTests.SimMouse(game, null);
         PlayTests.PlaceStarterShips(game, mouse, (0, 0f), (0, 12f));

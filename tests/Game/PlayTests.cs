@@ -154,11 +154,7 @@ public class PlayTests
         // command card). The shipped starter ship, placed from the ship library as player 2, then
         // twice as player 1: the ship placed last is selected.
         using var boot = BootedGame.Start();
-        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/Settings");
-        var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
-        Click(settings, "Settings/Gameplay/TabName");
-        Click(settings, "Settings/Gameplay/ShowAdvancedCommands");
-        Click(settings, "Misc/Okay");
+        ShowAdvancedCommandsInTheSettings();
         var game = StartFromNewGameDialog("CreativeModeConfig/Name");
         var mouse = new SimMouse(game, null);
         PlaceStarterShips(game, mouse, (1, 12f), (0, 0f), (0, 6f));
@@ -180,6 +176,19 @@ public class PlayTests
         mouse.DragWorld(point, point);
         RunFramesUntil(() => ship.WorldCenter.DistanceTo(point) < 0.5f && ((Vector2)ship.Physics.Body.LinearVelocity).Length < 0.1f, "the ship's arrival");
         Settings.ShowAdvancedCommands = false;
+    }
+
+    /// <summary>
+    /// The player's Gameplay settings, changed from the title screen's Settings, show the advanced
+    /// commands (Move and Attack on the command card).
+    /// </summary>
+    internal static void ShowAdvancedCommandsInTheSettings()
+    {
+        Click(Assert.IsType<TitleScreen>(App.Director.PeekState()).RootWidget, "TitleScreen/Settings");
+        var settings = Assert.IsType<SettingsDialog>(App.Director.PeekState());
+        Click(settings, "Settings/Gameplay/TabName");
+        Click(settings, "Settings/Gameplay/ShowAdvancedCommands");
+        Click(settings, "Misc/Okay");
     }
 
     [Fact]

@@ -52,8 +52,7 @@ public class SettingsEffectTests : IDisposable
 
     private readonly object[] _before = s_changed.Select(p => p.GetValue(null)).ToArray();
     private readonly BootedGame _game = new BootedGame();
-    private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
-    private HttpListener _services;
+    private LocalServices _services;
 
     /// <summary>
     /// Gives the settings back before the game's shutdown writes them into the player's settings
@@ -64,7 +63,7 @@ public class SettingsEffectTests : IDisposable
         for (int i = 0; i < s_changed.Length; i++)
             s_changed[i].SetValue(null, _before[i]);
         _game.Dispose();
-        _services?.Close();
+        _services?.Dispose();
     }
 
     [Fact]
@@ -73,14 +72,14 @@ public class SettingsEffectTests : IDisposable
         // Set for the next start, which reads them back from the settings file: no version check
         // (a drop list), the menu background kept (a row of the Misc tab scrolled out of sight).
         _game.Boot();
-        Serve("0.15.18\nhttp://127.0.0.1/notes\nhttp://127.0.0.1/{0}.zip\n");
+        _services = new LocalServices(_ => "0.15.18\nhttp://127.0.0.1/notes\nhttp://127.0.0.1/{0}.zip\n");
         Settings.VersionCheckMode = VersionCheckMode.Off;
         Settings.CycleMainMenuBackground = false;
         Settings.MainMenuBackgroundIndex = 5;
         var title = Restart();
         // The news is asked for after the version check would be.
-        RunFramesUntil(() => _requests.Contains("/news.txt"), "the news check");
-        Assert.DoesNotContain("/version.txt", _requests);
+        RunFramesUntil(() => Requested("/news.txt"), "the news check");
+        Assert.False(Requested("/version.txt"));
         Assert.Equal(5, Settings.MainMenuBackgroundIndex);
         Assert.False(Input.IsMouseTrapped);
 
@@ -131,7 +130,7 @@ public class SettingsEffectTests : IDisposable
         Settings.CycleMainMenuBackground = true;
         Restart();
         Assert.True(Input.IsMouseTrapped);
-        RunFramesUntil(() => _requests.Contains("/version.txt"), "the version check");
+        RunFramesUntil(() => Requested("/version.txt"), "the version check");
         Assert.Equal(Mathx.Wrap(6, GameApp.Rules.Menus.MainMenuBackgrounds.Length), Settings.MainMenuBackgroundIndex);
     }
 
@@ -372,29 +371,6 @@ public class SettingsEffectTests : IDisposable
         public override bool IsFocused => Focused;
     }
 
-    /// <summary>
-    /// A local HTTP listener on a free port, set as Settings.ServicesUrl: it answers every request
-    /// with <paramref name="body"/> and keeps each one's path.
-    /// </summary>
-    private void Serve(string body)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Settings.ServicesUrl = $"http://127.0.0.1:{port}/";
-        _services = new HttpListener();
-        _services.Prefixes.Add(Settings.ServicesUrl);
-        _services.Start();
-        Task.Run(async () =>
-        {
-            while (true)
-            {
-                var context = await _services.GetContextAsync();
-                _requests.Enqueue(context.Request.Url.AbsolutePath);
-                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
-                context.Response.Close();
-            }
-        });
-    }
+    /// <summary>Whether the services were asked for <paramref name="path"/>.</summary>
+    private bool Requested(string path) => _services.Requests.Any(r => r.Split('?', '\n')[0] == path);
 }

@@ -37,13 +37,12 @@ namespace Tests.Game;
 public class TitleScreenTests : IDisposable
 {
     private readonly BootedGame _game = new BootedGame();
-    private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
-    private HttpListener _services;
+    private LocalServices _services;
 
     public void Dispose()
     {
         _game.Dispose();
-        _services?.Close();
+        _services?.Dispose();
     }
 
     [Fact]
@@ -159,7 +158,7 @@ public class TitleScreenTests : IDisposable
     public void Feedback_IsPostedToTheServices()
     {
         var title = Boot();
-        Serve("Thanks");
+        _services = new LocalServices(_ => "Thanks");
         Click(title, "TitleScreen/Feedback");
         var dialog = Assert.IsType<FeedbackDialog>(App.Director.PeekState());
         // The e-mail field is docked, so it comes before the text; it is typed in once clicked.
@@ -176,14 +175,14 @@ public class TitleScreenTests : IDisposable
 
         var thanks = RunFramesUntilTop<OneButtonDialog>();
         Assert.Contains(thanks.RootWidget.GetChainedWidgets(true).OfType<Label>(), l => l.Text == "Thanks");
-        Assert.Single(_requests, r => r.StartsWith("/feedback_report.php?replyto=player%40example.com") && r.Contains("The ship is too fast."));
+        Assert.Single(_services.Requests, r => r.StartsWith("/feedback_report.php?replyto=player%40example.com") && r.Contains("The ship is too fast."));
     }
 
     [Fact]
     public void News_IsReadFromTheServices_CountsTheUnread_AndKeepsAnAlertHidden()
     {
         Boot();
-        Serve("Articles [ { ID = \"n1\"; Items [ { Type = \"Text\"; Text = \"Docks open.\" } ] } ]\n"
+        _services = new LocalServices(_ => "Articles [ { ID = \"n1\"; Items [ { Type = \"Text\"; Text = \"Docks open.\" } ] } ]\n"
             + "Alerts [ { Type = \"Link\"; ID = \"a1\"; Text = \"Sale\"; Link = \"http://127.0.0.1/\" } ]\n");
         Settings.ShowNewsOnStartup = false;
         var title = Restart();
@@ -222,7 +221,7 @@ public class TitleScreenTests : IDisposable
     [Fact]
     public void Crash_InTheMainLoop_SendsItsMetricsReportBeforeTheProcessEnds()
     {
-        Serve("");
+        _services = new LocalServices(_ => "");
         foreach (bool enableMetrics in new[] { false, true })
         {
             var start = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(TitleScreenTests).Assembly.Location, "crash", Settings.ServicesUrl, enableMetrics.ToString() } };
@@ -230,7 +229,7 @@ public class TitleScreenTests : IDisposable
             Assert.True(process.WaitForExit(BootedGame.Timeout));
             Assert.Equal(1, process.ExitCode);
             // Metrics sends the exception on, if allowed (Steam is not running, so the error reporter sends none).
-            Assert.Equal(enableMetrics, _requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")));
+            Assert.Equal(enableMetrics, _services.Requests.Any(r => r.StartsWith("/metrics.php\nevent=exception&type=System.InvalidOperationException")));
         }
     }
 
@@ -280,32 +279,5 @@ public class TitleScreenTests : IDisposable
         });
         ForgetEarlierBootsLanguageSubscribers();
         Bootstrap.RunApp(Array.Empty<string>());
-    }
-
-    /// <summary>
-    /// A local HTTP listener on a free port, set as Settings.ServicesUrl: it answers every request
-    /// with <paramref name="body"/> and keeps each one's path, query and body.
-    /// </summary>
-    private void Serve(string body)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Settings.ServicesUrl = $"http://127.0.0.1:{port}/";
-        _services = new HttpListener();
-        _services.Prefixes.Add(Settings.ServicesUrl);
-        _services.Start();
-        Task.Run(async () =>
-        {
-            while (true)
-            {
-                var context = await _services.GetContextAsync();
-                using (var reader = new StreamReader(context.Request.InputStream))
-                    _requests.Enqueue(context.Request.Url.PathAndQuery + "\n" + reader.ReadToEnd());
-                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
-                context.Response.Close();
-            }
-        });
     }
 }
