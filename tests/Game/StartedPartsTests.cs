@@ -45,12 +45,12 @@ namespace Tests.Game;
 public class StartedPartsTests : IDisposable
 {
     private readonly BootedGame _game = new BootedGame();
-    private TcpListener _services;
+    private LocalServices _services;
 
     public void Dispose()
     {
         _game.Dispose();
-        _services?.Stop();
+        _services?.Dispose();
     }
 
     [Fact]
@@ -58,7 +58,7 @@ public class StartedPartsTests : IDisposable
     {
         // The game runs in a process of its own (see OfficialServers), whose services are a
         // listener here.
-        Serve(new Dictionary<string, string> { ["/servers.txt"] = "OfficialServers [ { Name = \"Official 1\"; Address = \"127.0.0.1\"; Port = 1 } ]\n" });
+        _services = new LocalServices(path => path == "/servers.txt" ? "OfficialServers [ { Name = \"Official 1\"; Address = \"127.0.0.1\"; Port = 1 } ]\n" : null);
         var start = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(StartedPartsTests).Assembly.Location, "servers", Settings.ServicesUrl } };
         start.Environment["XDG_DATA_HOME"] = _game.DataHome.FullName;
         using var process = Process.Start(start);
@@ -176,6 +176,9 @@ public class StartedPartsTests : IDisposable
         // The raider waiting there fires at the ship, whose parts its hits leave whole.
         RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the raider");
         var raider = game.Sim.Ships.First(s => s.IsEnemiesWith(ship));
+        // The derelict it came with is the junk ship there on arrival (the ship's return fire may
+        // later junk the raider, or pieces of it).
+        var derelict = game.Sim.Ships.Single(s => s.IsJunk);
         var arrival = game.Sim.LogicalTime;
         // The arrival and the raider's hails pause the game; the player resumes it each time.
         void RunUnpaused(Func<bool> done, string what)
@@ -196,9 +199,7 @@ public class StartedPartsTests : IDisposable
         Assert.All(ship.Parts, p => Assert.Equal(0, p.Damage));
         Assert.Equal(0, ship.DestroyedParts.Count);
 
-        // The derelict the raider came with, a junk ship, takes the same hit without catching fire
-        // (the raider, under the ship's return fire meanwhile, may have turned junk too).
-        var derelict = game.Sim.Ships.Single(s => s.IsJunk && s != raider);
+        // The derelict the raider came with, a junk ship, takes the same hit without catching fire.
         ShootTheMagazine(game, ship, derelict);
         Assert.Equal(0, derelict.Fires.FireCount);
         App.Director.PopState(game);
@@ -268,32 +269,5 @@ public class StartedPartsTests : IDisposable
         {
             File.Delete(file);
         }
-    }
-
-    /// <summary>
-    /// A local HTTP server on a free port, set as Settings.ServicesUrl: it answers each path of
-    /// <paramref name="bodies"/> with its body, any other with Not Found, one request a
-    /// connection.
-    /// </summary>
-    private void Serve(Dictionary<string, string> bodies)
-    {
-        _services = new TcpListener(IPAddress.Loopback, 0);
-        _services.Start();
-        Settings.ServicesUrl = $"http://127.0.0.1:{((IPEndPoint)_services.LocalEndpoint).Port}/";
-        Task.Run(async () =>
-        {
-            while (true)
-            {
-                using var client = await _services.AcceptTcpClientAsync();
-                var stream = client.GetStream();
-                var reader = new StreamReader(stream);
-                string path = (await reader.ReadLineAsync())?.Split(' ')[1] ?? "";
-                while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
-                byte[] body = Encoding.UTF8.GetBytes(bodies.GetValueOrDefault(path, ""));
-                string status = bodies.ContainsKey(path) ? "200 OK" : "404 Not Found";
-                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
-                await stream.WriteAsync(body);
-            }
-        });
     }
 }
