@@ -19,7 +19,8 @@ namespace Tests.Game;
 /// <summary>
 /// Widgets that had no area, or lay out of their box, clicked as a player clicks them: the build
 /// toolbox's, the Settings' and the Load dialog's (scrolled to where they lie below a box's view);
-/// and a menu item's hotkey pressed with its menu closed.
+/// the bottom toolboxes' ☰ menus, which open above their button; and a menu item's hotkey pressed
+/// with its menu closed.
 /// </summary>
 [Collection("Gui")]
 public class WidgetReachTests
@@ -64,6 +65,28 @@ public class WidgetReachTests
         {
             Settings.BuildMirrorEnabled = mirror;
             Settings.BuildMirrorAxis = axis;
+        }
+    }
+
+    [Fact]
+    public void CrewAndPaintToolboxMenus_OpenAboveTheirButton_WhichClosesThem()
+    {
+        using var boot = BootedGame.Start();
+        var game = StartFromNewGameDialog("CreativeModeConfig/Name");
+        Click(game.Gui.RootWidget, "CreativeMode/NewShip");
+        Click(game.Gui.RootWidget, ((KeyString)GameApp.Rules.Ships.First().NameKey).Key);
+        Frames(60);
+        foreach (var (tool, item) in new[] { ("Hud/CrewTip", "CrewBox/AddCrew"), ("Hud/PaintTip", "PaintBox/ClearAll") })
+        {
+            Click(game.Gui.RootWidget, tool);
+            var menu = game.Gui.RootWidget.GetChainedWidgets(true).OfType<MenuCategory>()
+                .Single(m => m.MenuBox.Children.OfType<Button>().Any(i => i.TextProvider is KeyString { Key: var key } && key == item));
+            Click(menu);
+            Assert.True(menu.MenuBox.IsActive);
+            Assert.True(menu.MenuBox.ScreenRect.Bottom <= menu.ScreenRect.Top, $"{menu.MenuBox.ScreenRect} is not above {menu.ScreenRect}.");
+            // The second click reaches the ☰ itself, not an item of its menu.
+            Click(menu);
+            Assert.False(menu.MenuBox.IsActive);
         }
     }
 

@@ -305,7 +305,7 @@ class WidgetRules
     public SelectableButton TutorialButton { get; } = new SelectableButton();
 
     [Serialize(ReadContentOnly = true)]
-    public MenuCategory HamburgerMenuUp { get; } = new MenuCategory();
+    public MenuCategory HamburgerMenuUp { get; } = new MenuCategory { MenuBoxRectController = { SourceCorner = Corner.TopLeft, TargetCorner = Corner.BottomLeft } };
 
     [Serialize(ReadContentOnly = true)]
     public MenuCategory HamburgerMenuDown { get; } = new MenuCategory();
@@ -314,7 +314,7 @@ class WidgetRules
     public MenuCategory HamburgerButtonDown { get; } = new MenuCategory();
 
     [Serialize(ReadContentOnly = true)]
-    public MenuCategory HamburgerFlatButtonUp { get; } = new MenuCategory();
+    public MenuCategory HamburgerFlatButtonUp { get; } = new MenuCategory { MenuBoxRectController = { SourceCorner = Corner.TopLeft, TargetCorner = Corner.BottomLeft } };
 
     [Serialize(ReadContentOnly = true)]
     public ScrollBar HorizontalSlider { get; } = new ScrollBar(ScrollBar.Direction.Horizontal);
