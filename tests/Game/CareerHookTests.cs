@@ -36,8 +36,8 @@ public class CareerHookTests
         GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
         var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
         Jump(game, game.CurrentMapNode.Connections.First());
-        RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2 && s.IsEnemiesWith(ship)), "the encounter");
-        var raider = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == -2);
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the encounter");
+        var raider = game.Sim.Ships.Single(s => s.IsEnemiesWith(ship));
         var mode = (CareerSimModeManager)game.Sim.Mode;
 
         // The raider, no stronger than the player's ship, hails it to offer its surrender; with
@@ -52,6 +52,38 @@ public class CareerHookTests
         Click(window, Strings.FormatText("Dialogue/Surrender/AISurrender"));
         RunFramesUntil(() => mode.SurrenderedAIs.Contains(raider.UniqueID), "the surrender");
         Assert.False(raider.IsEnemiesWith(ship));
+        Assert.False(raider.IsHumanPlayerShip);
+    }
+
+    [Fact]
+    public void PlayersSurrender_AnsweredInTheCommWindow_CostsItsPrice()
+    {
+        // Hit, the player's ship is worth less than the raider, which hails to demand its
+        // surrender; Player Surrender pays the price, and the truced raider is neither the player's
+        // enemy nor a human player's ship.
+        using var boot = BootedGame.Start();
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        Jump(game, game.CurrentMapNode.Connections.First());
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the encounter");
+        var raider = game.Sim.Ships.Single(s => s.IsEnemiesWith(ship));
+        var mode = (CareerSimModeManager)game.Sim.Mode;
+        foreach (var part in ship.Parts.ToList())
+            part.OnHit(part.Health / 2);
+        Resume(game);
+        RunFramesUntil(() => mode.IsShipHailingLocalPlayer(raider), "the hail");
+        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter));
+        Click(game.Gui.RootWidget, "CareerMode/CommsTip");
+        Click(game.Gui.RootWidget, "CommsBox/AcceptHail");
+        var window = game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single();
+        var player = game.GetPlayerState(game.LocalPlayerIndex);
+        (int money, int price) = (player.Money, mode.GetSurrenderForPrice(ship, raider)!.Value);
+        Click(window, Strings.FormatText("Dialogue/Surrender/PlayerSurrender"));
+        RunFramesUntil(() => mode.SurrenderedToAIs.Contains(raider.UniqueID), "the surrender");
+        Assert.Equal(money - price, player.Money);
+        Assert.False(raider.IsEnemiesWith(ship));
+        Assert.False(raider.IsHumanPlayerShip);
+        Assert.DoesNotContain(raider, game.Sim.Ships.HumanPlayerSignificantShips);
     }
 
     [Fact]

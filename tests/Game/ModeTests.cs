@@ -191,7 +191,7 @@ public class ModeTests
             JumpThroughTheButtons(game, start.Connections.First());
 
             // Past the start node, the jump-in point holds a trigger: a raider turns up.
-            RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2 && s.IsEnemiesWith(ship)), "the encounter");
+            RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the encounter");
             string file = Path.Combine(saves, "jumped.savedgame");
             game.SaveAs(file);
             Assert.Equal("CareerMode", GameRoot.GetHeaderInfo(file).Mode);

@@ -59,8 +59,8 @@ public class SimModeTests
         GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
         var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
         CareerHookTests.Jump(game, game.CurrentMapNode.Connections.First());
-        RunFramesUntil(() => game.Sim.Ships.Any(s => s.Metadata.PlayerIndex == -2), "the encounter");
-        var raider = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == -2);
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the encounter");
+        var raider = game.Sim.Ships.Single(s => s.IsEnemiesWith(ship));
         var mode = (CareerGameModeManager)game.Mode;
         int fame = mode.PlayerFame, reward = ((CareerSimModeManager)game.Sim.Mode).GetShipFameReward(raider, true);
         Assert.True(reward > 0);
