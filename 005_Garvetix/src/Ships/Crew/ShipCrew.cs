@@ -399,6 +399,10 @@ namespace Garvetix.Ships.Crew {
 						} else {
 							Sim.EnqueueDeterministic(Ship.UniqueID, Soul, static data => {
 								CrewSoul soul = (CrewSoul)data;
+								// The job may have ended by the time the queue runs this (an
+								// unassignment queued before it, say).
+								if(soul.Job is not { Ship: not null })
+									return;
 								Time toolDelay = (Time)(1.0 / soul.Rules.CrewUpdatesPerSecond);
 								soul.Job.OnCrewArrived(soul, toolDelay, out Destination newDest);
 								soul.Destination = newDest;

@@ -181,6 +181,10 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
 
         public async void AnimateEnemyDefeated(int pointsEarned)
         {
+            // No code makes these labels yet (the Arena interface that made them is missing), so a
+            // kill credit animates nothing.
+            if (_enemyDefeatedLbl == null)
+                return;
             // Only one animation plays at a time. A defeat that happens while one is showing gets
             // no animation of its own.
             if (_enemyDefeatedLbl.SelfActive || _enemyDefeatedPointsLbl.SelfActive)
