@@ -13,6 +13,7 @@ using Garvetix.Gui;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
 using Garvetix.Modes.Pvp;
+using Garvetix.Modes.Pvp.Pointmatch;
 using Garvetix.Multiplayer;
 using Garvetix.Server;
 using Garvetix.Ships;
@@ -20,6 +21,7 @@ using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
 using Halfling.Geometry;
+using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
 using Tests.Game;
@@ -86,6 +88,22 @@ namespace Tests.Server
             var ended = host.WaitFor("ended ");
             Assert.EndsWith(" host-end Wins", ended);
             Assert.Equal(ended, peer.WaitFor("ended "));
+        }
+
+        [Fact]
+        public void LanArenaGame_HostsHitsScoreAFewPoints_HostsTeamWinsAtTheGoalOnBothMachines_AShipOutsideThePerimeterLosesHealth()
+        {
+            using var host = new PlayerProcess("host-arena-end", null);
+            host.WaitFor("hosting");
+            using var peer = new PlayerProcess("join-arena-end", null);
+            // The host chose a goal of 3 on the setup screen. The joiner flies its ship out past the perimeter, where
+            // it loses health; then the host's ship attacks it, until the host's team reaches the goal.
+            Assert.Equal("outside lost health", host.WaitFor("outside"));
+            var ended = host.WaitFor("ended ");
+            Assert.EndsWith(" host-arena-end Wins", ended);
+            Assert.Equal(ended, peer.WaitFor("ended "));
+            // A few points a hit (the joiner's ship is worth 61), not the endless worth of ValuePerPoint 0.
+            Assert.InRange(int.Parse(host.WaitFor("points ").Substring(7)), 3, 61);
         }
 
         [Fact]
@@ -173,14 +191,16 @@ namespace Tests.Server
 
     /// <summary>
     /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", "host",
-    /// "host3", "host-career", "join", "join-career" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
-    /// and plays through its buttons: the host opens the lobby, hosts an Elimination (or Career) game with a password and starts
+    /// "host3", "host-career", "host-end", "host-arena-end", "join", "join-career", "join-end", "join-arena-end" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
+    /// and plays through its buttons: the host opens the lobby, hosts an Elimination (or Career, or Arena with a goal of 3 points) game with a password and starts
     /// it once the other player ("host3": the two others) is ready; the other joins the listed game (first with a wrong password), says hello
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
     /// input tick its game passes (anew, as "resynced", once a resync replaced the game), until its standard input
     /// closes; the "desync" player, a joiner, drops a ship at tick 20 on its own machine; the "join-end" player
     /// self-destructs its ships through the ship menu at tick 10, and each "-end" player writes the sim tick and the
-    /// victory label its game ends the battle with. Started with "crash", the
+    /// victory label its game ends the battle with; the "join-arena-end" player orders its ship out past the perimeter
+    /// at tick 10, the "host-arena-end" player, once that ship has lost health there, orders its own to attack it, and
+    /// each Arena player writes its points as the battle ends. Started with "crash", the
     /// assembly runs <see cref="TitleScreenTests.Crash"/> instead, with "freeze" <see cref="StartedPartsTests.Freeze"/>, with "servers"
     /// <see cref="StartedPartsTests.OfficialServers"/>.
     /// </summary>
@@ -220,15 +240,24 @@ namespace Tests.Server
             }
 
             GameRoot game;
-            bool career = args[1].EndsWith("career");
+            bool career = args[1].EndsWith("career"), arena = args[1].Contains("arena");
             if(args[1].StartsWith("host"))
             {
                 Click(BootedGame.RunFramesUntilTop<LobbyScreen>(), "LobbyScreen/HostGame");
                 var setup = BootedGame.RunFramesUntilTop<GameSetupScreen>();
                 Find<TextEditField>(setup, f => f.FieldStyle == TextEditField.Style.SingleLinePassword).Text = "pw";
-                string mode = career ? "Career" : "Elimination";
+                string mode = career ? "Career" : arena ? "Arena" : "Elimination";
                 Find<DropList<ListItem>>(setup, d => d.ListBox.Children.Any(i => mode.Equals(i.UserData)))
                     .ListBox.Children.First(i => mode.Equals(i.UserData)).IsSelected = true;
+                // The Arena host types a goal of 3 points into the Goal Points box.
+                if(arena)
+                {
+                    TextEditField goal = null;
+                    BootedGame.RunFramesUntil(() => (goal = setup.RootWidget.GetChainedWidgets(true).OfType<SimpleBox>().FirstOrDefault(b => b.Children.OfType<Label>()
+                        .Any(l => l.TextProvider is KeyString { Key: "ArenaModeConfig/GoalPoints" }))?.Children.OfType<TextEditField>().Single()) != null, "the goal box");
+                    BootedGame.Click(goal);
+                    BootedGame.Input.Type(new string('\b', 4) + new string(WidgetTextEditController.DeleteChar, 4) + "3");
+                }
                 Console.WriteLine("PLAYER hosting");
                 int players = args[1] == "host3" ? 3 : 2;
                 BootedGame.RunFramesUntil(() => setup.Players.Count() == players && setup.ChatMessages.Count >= players - 1, "the other players");
@@ -279,16 +308,23 @@ namespace Tests.Server
                     foreach(var ship in game.Sim.Ships.Where(s => career || s.Metadata.PlayerIndex == game.LocalPlayerIndex))
                         game.NetManager.EnqueueInput(new Garvetix.Game.Multiplayer.MPInputs.MPSetFlightDirectionInput(ship, args[1] == "host-career" ? ShipFlightDirection.Left : ShipFlightDirection.Right));
                     turned = true;
-                    // The joiner also selects its ship (a click on it) and orders it beside it (a right click there).
+                    // The joiner also orders its ship beside it.
                     if(args[1] == "join")
-                    {
-                        var own = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == game.LocalPlayerIndex);
-                        var mouse = new PlayTests.SimMouse(game, null);
-                        if(!own.IsSelected)
-                            mouse.DragWorld(own.WorldCenter, own.WorldCenter);
-                        var point = own.WorldCenter + new Vector2(0, own.Parts.BoundingRadius + 10);
-                        mouse.DragWorld(point, point, InputButtonID.MouseRight);
-                    }
+                        Order(game, own => own.WorldCenter + new Vector2(0, own.Parts.BoundingRadius + 10));
+                }
+                // In Arena the joiner orders its ship out past the perimeter (which lies 10 beyond the ships' start,
+                // 40 from the centre); once it loses health there, the host orders its own ship to attack it.
+                if(args[1] == "join-arena-end" && written == 10 && !turned)
+                {
+                    Order(game, own => own.WorldCenter * 1.6f);
+                    turned = true;
+                }
+                if(args[1] == "host-arena-end" && !turned && game.Sim.Ships.FirstOrDefault(s => s.Metadata.PlayerIndex != game.LocalPlayerIndex) is { } enemy
+                    && !((PvpSimModeManager)game.Sim.Mode).InitialPerimeter.Value.Contains(enemy.Physics.WorldBoundingCircle) && enemy.Parts.Any(p => p.Health < p.Rules.MaxHealth))
+                {
+                    Console.WriteLine("PLAYER outside lost health");
+                    Order(game, _ => enemy.WorldCenter);
+                    turned = true;
                 }
                 if(args[1] == "join-end" && written == 10 && !turned)
                 {
@@ -302,6 +338,8 @@ namespace Tests.Server
                 {
                     var label = game.Gui.RootWidget.Children.OfType<Label>().Single(l => pvp.Teams.Any(t => l.Text == Strings.FormatText("EliminationMode/WinnerFmt", pvp.GetTeamName(t).Text)));
                     Console.WriteLine($"PLAYER ended {game.Sim.Tick} {label.Text}");
+                    if(arena)
+                        Console.WriteLine("PLAYER points " + ((PointmatchSimModeManager)game.Sim.Mode).LocalPlayerScore);
                     ended = true;
                 }
                 // This player loses a ship on its own machine only, so its game goes out of sync.
@@ -312,6 +350,20 @@ namespace Tests.Server
                 }
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Selects the player's ship (a click on it) and right-clicks at the point <paramref name="at"/> gives for it:
+        /// a move there, or an attack on the ship there.
+        /// </summary>
+        private static void Order(GameRoot game, Func<Ship, Vector2> at)
+        {
+            var own = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == game.LocalPlayerIndex);
+            var mouse = new PlayTests.SimMouse(game, null);
+            if(!own.IsSelected)
+                mouse.DragWorld(own.WorldCenter, own.WorldCenter);
+            var point = at(own);
+            mouse.DragWorld(point, point, InputButtonID.MouseRight);
         }
 
         /// <summary>
