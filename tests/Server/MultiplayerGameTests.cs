@@ -107,6 +107,15 @@ namespace Tests.Server
         }
 
         [Fact]
+        public void LanArenaGame_RespawnButton_Confirmed_GivesTheJoinerANewShip()
+        {
+            using var host = new PlayerProcess("host-arena-end", null);
+            host.WaitFor("hosting");
+            using var peer = new PlayerProcess("join-arena-respawn", null);
+            Assert.Equal("respawned", peer.WaitFor("respawned"));
+        }
+
+        [Fact]
         public void OnlineGame_IsListedByTheLobbyServerJoinedThroughItsRelayStartedAndRunInLockstep()
         {
             using var server = new LobbyServerTests.ServerProcess("--password", "lobbypw");
@@ -191,7 +200,7 @@ namespace Tests.Server
 
     /// <summary>
     /// A player of <see cref="MultiplayerGameTests"/>: this test assembly started as a program ("player", "host",
-    /// "host3", "host-career", "host-end", "host-arena-end", "join", "join-career", "join-end", "join-arena-end" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
+    /// "host3", "host-career", "host-end", "host-arena-end", "join", "join-career", "join-end", "join-arena-end", "join-arena-respawn" or "desync", "lan" or the lobby server's port, then the game's options). It boots the game (<see cref="BootedGame"/>)
     /// and plays through its buttons: the host opens the lobby, hosts an Elimination (or Career, or Arena with a goal of 3 points) game with a password and starts
     /// it once the other player ("host3": the two others) is ready; the other joins the listed game (first with a wrong password), says hello
     /// in the chat and gets ready. Each brings a ship of the game's library. Once the game runs, each writes every
@@ -324,6 +333,19 @@ namespace Tests.Server
                 {
                     Console.WriteLine("PLAYER outside lost health");
                     Order(game, _ => enemy.WorldCenter);
+                    turned = true;
+                }
+                // The Arena joiner clicks Manual Respawn, confirms it and, its ships kept (Respawn), gets a new ship.
+                if(args[1] == "join-arena-respawn" && written == 10 && !turned)
+                {
+                    var own = game.Sim.Ships.Single(s => s.Metadata.PlayerIndex == game.LocalPlayerIndex);
+                    BootedGame.Click(BootedGame.Find(game.Gui.RootWidget, "ArenaMode/ManualRespawnTip"));
+                    BootedGame.Click(BootedGame.RunFramesUntilTop<TwoButtonDialog>().Option1Button);
+                    BootedGame.RunFramesUntil(() => game.Gui.RootWidget.GetChainedWidgets(true).OfType<Button>()
+                        .Any(b => b.IsActive && b.IsInputActive && b.TextProvider is KeyString { Key: "ArenaMode/Respawn" }), "the Respawn button");
+                    BootedGame.Click(BootedGame.Find(game.Gui.RootWidget, "ArenaMode/Respawn"));
+                    BootedGame.RunFramesUntil(() => game.Sim.Ships.Any(s => s != own && s.Metadata.PlayerIndex == game.LocalPlayerIndex), "the respawned ship");
+                    Console.WriteLine("PLAYER respawned");
                     turned = true;
                 }
                 if(args[1] == "join-end" && written == 10 && !turned)

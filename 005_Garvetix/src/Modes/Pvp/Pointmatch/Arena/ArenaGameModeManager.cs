@@ -1,4 +1,6 @@
 using Garvetix.Game;
+using Garvetix.Game.Gui;
+using Garvetix.Gui;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.GalaxyMap;
@@ -6,6 +8,8 @@ using Garvetix.Simulation;
 using Garvetix.Ships;
 using Halfling;
 using Halfling.Audio;
+using Halfling.Geometry;
+using Halfling.Graphics.Text;
 using Halfling.Gui;
 using Halfling.Serialization;
 using Halfling.Serialization.Generic;
@@ -181,10 +185,6 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
 
         public async void AnimateEnemyDefeated(int pointsEarned)
         {
-            // No code makes these labels yet (the Arena interface that made them is missing), so a
-            // kill credit animates nothing.
-            if (_enemyDefeatedLbl == null)
-                return;
             // Only one animation plays at a time. A defeat that happens while one is showing gets
             // no animation of its own.
             if (_enemyDefeatedLbl.SelfActive || _enemyDefeatedPointsLbl.SelfActive)
@@ -248,6 +248,86 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
         #endregion
 
         #region Player Interface
+
+        /// <summary>
+        /// Adds the lead/deficit label (with an opponent to compare with), the enemy-defeated
+        /// labels and the manual respawn button; a player on team -1 gets none of them.
+        /// </summary>
+        protected override void CreateModeSpecificGui()
+        {
+            base.CreateModeSpecificGui();
+            if (Game.LocalPlayerState.Team == -1)
+                return;
+            if (Players.Count > 1)
+            {
+                _aheadBehindLbl = new Label
+                {
+                    AnchorRect = AnchorPresets.TopCenter,
+                    Y = 60f,
+                    AutoSize = { AutoWidthMode = AutoSizeMode.PreferredSize, AutoHeightMode = AutoSizeMode.PreferredSize, Anchor = new Vector2(0.5f, 0f) },
+                };
+                _aheadBehindLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
+                _aheadBehindLbl.TextRenderer.HAlignment = HAlignment.Center;
+                _aheadBehindLbl.TextRenderer.VAlignment = VAlignment.Top;
+                _aheadBehindLbl.TextRenderer.OversizeMode = OversizeMode.Wrap;
+                _aheadBehindLbl.TextRenderer.FontSize = 12;
+                _aheadBehindLbl.TextRenderer.Color *= new Color(1f, 1f, 1f, 0.5f);
+                Game.Gui.RootWidget.AddChild(_aheadBehindLbl);
+                Game.Gui.IndicatorBlockers.Add(_aheadBehindLbl);
+            }
+
+            _enemyDefeatedLbl = new Label
+            {
+                AnchorRect = AnchorPresets.TopCenter,
+                Y = 100f,
+                TextProvider = StringsCfg.KeyString(GetKeyStringGroup() + "/EnemyDefeated"),
+                SelfActive = false,
+            };
+            _enemyDefeatedLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
+            _enemyDefeatedLbl.TextRenderer.FontSize = 32;
+            _enemyDefeatedLbl.TextRenderer.Color = WidgetRules.Instance.BadTextColor;
+            _enemyDefeatedLbl.TextRenderer.FontStyle = FontStyle.Bold;
+            _enemyDefeatedLbl.TextRenderer.HAlignment = HAlignment.Center;
+            _enemyDefeatedLbl.TextRenderer.VAlignment = VAlignment.Middle;
+            _enemyDefeatedLbl.TextRenderer.OversizeMode = OversizeMode.Wrap;
+            _enemyDefeatedLbl.TextRenderer.Clip = false;
+            Game.Gui.RootWidget.AddChild(_enemyDefeatedLbl);
+
+            _enemyDefeatedPointsLbl = new Label { AnchorRect = AnchorPresets.TopCenter, Y = 130f, SelfActive = false };
+            _enemyDefeatedPointsLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
+            _enemyDefeatedPointsLbl.TextRenderer.FontSize = 24;
+            _enemyDefeatedPointsLbl.TextRenderer.FontStyle = FontStyle.Bold;
+            _enemyDefeatedPointsLbl.TextRenderer.HAlignment = HAlignment.Center;
+            _enemyDefeatedPointsLbl.TextRenderer.VAlignment = VAlignment.Middle;
+            _enemyDefeatedPointsLbl.TextRenderer.OversizeMode = OversizeMode.Wrap;
+            _enemyDefeatedPointsLbl.TextRenderer.Clip = false;
+            Game.Gui.RootWidget.AddChild(_enemyDefeatedPointsLbl);
+
+            _respawnBtn = new Button
+            {
+                AnchorRect = AnchorPresets.TopRight,
+                Location = new Vector2(-10f, 10f),
+                Height = 40f,
+                AutoSize = { AutoWidthMode = AutoSizeMode.PreferredSize, Anchor = new Vector2(1f, 0f) },
+                ToolTips = { TextProvider = StringsCfg.KeyString(GetKeyStringGroup() + "/ManualRespawnTip") },
+                SelfActive = false,
+            };
+            foreach (var renderer in new[] { _respawnBtn.StateNormalTextRenderer, _respawnBtn.StateHighlightedTextRenderer, _respawnBtn.StatePressedTextRenderer, _respawnBtn.StateDisabledTextRenderer })
+            {
+                renderer.FontSize = 14;
+                renderer.Padding = new Borders(10, 2, 10, 2);
+                renderer.XmlFormatting = true;
+                renderer.Font = WidgetRules.Instance.ShadowFont;
+            }
+            _respawnBtn.Clicked += OnRespawnClicked;
+            Game.Gui.RootWidget.AddChild(_respawnBtn);
+            Game.Gui.IndicatorBlockers.Add(_respawnBtn);
+            // The miniview moves below the respawn button.
+            Game.Gui.Miniview.Y = _respawnBtn.Bottom + 10f;
+
+            // Self-destruct is refused in an Arena battle (AllowMPInput), so its button goes.
+            Game.Gui.ShipGui.ShipsCard.DestructButton.Unparent();
+        }
 
         private async void OnRespawnClicked(object sender, EventArgs e)
         {
