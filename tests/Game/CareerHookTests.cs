@@ -32,22 +32,10 @@ public class CareerHookTests
     [Fact]
     public void RaiderOffersSurrender_AnsweredInTheCommWindow_IsTaken()
     {
-        using var boot = BootedGame.Start();
-        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
-        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
-        Jump(game, game.CurrentMapNode.Connections.First());
-        RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the encounter");
-        var raider = game.Sim.Ships.Single(s => s.IsEnemiesWith(ship));
-        var mode = (CareerSimModeManager)game.Sim.Mode;
-
         // The raider, no stronger than the player's ship, hails it to offer its surrender; with
         // the ship selected, the comms box's Accept opens the comm window on its Dialogue tab.
-        Resume(game);
-        RunFramesUntil(() => mode.IsShipHailingLocalPlayer(raider), "the hail");
-        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter));
-        Click(game.Gui.RootWidget, "CareerMode/CommsTip");
-        Click(game.Gui.RootWidget, "CommsBox/AcceptHail");
-        var window = game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single();
+        using var boot = BootedGame.Start();
+        var (ship, raider, mode, window) = CommWindowAtTheRaidersHail(hitFirst: false);
         Assert.Contains(window.GetChainedWidgets(true).OfType<ListItem>(), t => t.IsSelected && t.ToolTips.TextProvider is KeyString { Key: "CommWindow/Dialogue" });
         Click(window, Strings.FormatText("Dialogue/Surrender/AISurrender"));
         RunFramesUntil(() => mode.SurrenderedAIs.Contains(raider.UniqueID), "the surrender");
@@ -62,28 +50,39 @@ public class CareerHookTests
         // surrender; Player Surrender pays the price, and the truced raider is neither the player's
         // enemy nor a human player's ship.
         using var boot = BootedGame.Start();
-        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
-        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
-        Jump(game, game.CurrentMapNode.Connections.First());
-        RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the encounter");
-        var raider = game.Sim.Ships.Single(s => s.IsEnemiesWith(ship));
-        var mode = (CareerSimModeManager)game.Sim.Mode;
-        foreach (var part in ship.Parts.ToList())
-            part.OnHit(part.Health / 2);
-        Resume(game);
-        RunFramesUntil(() => mode.IsShipHailingLocalPlayer(raider), "the hail");
-        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter));
-        Click(game.Gui.RootWidget, "CareerMode/CommsTip");
-        Click(game.Gui.RootWidget, "CommsBox/AcceptHail");
-        var window = game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single();
-        var player = game.GetPlayerState(game.LocalPlayerIndex);
+        var (ship, raider, mode, window) = CommWindowAtTheRaidersHail(hitFirst: true);
+        var player = ship.Sim.Game.GetPlayerState(ship.Sim.Game.LocalPlayerIndex);
         (int money, int price) = (player.Money, mode.GetSurrenderForPrice(ship, raider)!.Value);
         Click(window, Strings.FormatText("Dialogue/Surrender/PlayerSurrender"));
         RunFramesUntil(() => mode.SurrenderedToAIs.Contains(raider.UniqueID), "the surrender");
         Assert.Equal(money - price, player.Money);
         Assert.False(raider.IsEnemiesWith(ship));
         Assert.False(raider.IsHumanPlayerShip);
-        Assert.DoesNotContain(raider, game.Sim.Ships.HumanPlayerSignificantShips);
+        Assert.DoesNotContain(raider, ship.Sim.Ships.HumanPlayerSignificantShips);
+    }
+
+    /// <summary>
+    /// A new Career game jumped to the raider's system (the player's ship hit for half of each
+    /// part's health first, <paramref name="hitFirst"/>); once the raider hails, the ship is
+    /// selected and the comms box's Accept opens the comm window.
+    /// </summary>
+    private static (Ship Ship, Ship Raider, CareerSimModeManager Mode, CommWindow Window) CommWindowAtTheRaidersHail(bool hitFirst)
+    {
+        GameRoot game = StartFromNewGameDialog("CareerModeConfig/Name");
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        Jump(game, game.CurrentMapNode.Connections.First());
+        RunFramesUntil(() => game.Sim.Ships.Any(s => s.IsEnemiesWith(ship)), "the encounter");
+        var raider = game.Sim.Ships.Single(s => s.IsEnemiesWith(ship));
+        var mode = (CareerSimModeManager)game.Sim.Mode;
+        if (hitFirst)
+            foreach (var part in ship.Parts.ToList())
+                part.OnHit(part.Health / 2);
+        Resume(game);
+        RunFramesUntil(() => mode.IsShipHailingLocalPlayer(raider), "the hail");
+        MouseClick(game.Sim.Viewport.TransformScreenPointFromWorld(ship.WorldCenter));
+        Click(game.Gui.RootWidget, "CareerMode/CommsTip");
+        Click(game.Gui.RootWidget, "CommsBox/AcceptHail");
+        return (ship, raider, mode, game.Gui.FloatingWindows.Children.OfType<CommWindow>().Single());
     }
 
     [Fact]
