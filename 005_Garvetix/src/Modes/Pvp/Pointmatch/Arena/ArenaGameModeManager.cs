@@ -283,25 +283,20 @@ namespace Garvetix.Modes.Pvp.Pointmatch.Arena
                 TextProvider = StringsCfg.KeyString(GetKeyStringGroup() + "/EnemyDefeated"),
                 SelfActive = false,
             };
-            _enemyDefeatedLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
             _enemyDefeatedLbl.TextRenderer.FontSize = 32;
             _enemyDefeatedLbl.TextRenderer.Color = WidgetRules.Instance.BadTextColor;
-            _enemyDefeatedLbl.TextRenderer.FontStyle = FontStyle.Bold;
-            _enemyDefeatedLbl.TextRenderer.HAlignment = HAlignment.Center;
-            _enemyDefeatedLbl.TextRenderer.VAlignment = VAlignment.Middle;
-            _enemyDefeatedLbl.TextRenderer.OversizeMode = OversizeMode.Wrap;
-            _enemyDefeatedLbl.TextRenderer.Clip = false;
-            Game.Gui.RootWidget.AddChild(_enemyDefeatedLbl);
-
             _enemyDefeatedPointsLbl = new Label { AnchorRect = AnchorPresets.TopCenter, Y = 130f, SelfActive = false };
-            _enemyDefeatedPointsLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
             _enemyDefeatedPointsLbl.TextRenderer.FontSize = 24;
-            _enemyDefeatedPointsLbl.TextRenderer.FontStyle = FontStyle.Bold;
-            _enemyDefeatedPointsLbl.TextRenderer.HAlignment = HAlignment.Center;
-            _enemyDefeatedPointsLbl.TextRenderer.VAlignment = VAlignment.Middle;
-            _enemyDefeatedPointsLbl.TextRenderer.OversizeMode = OversizeMode.Wrap;
-            _enemyDefeatedPointsLbl.TextRenderer.Clip = false;
-            Game.Gui.RootWidget.AddChild(_enemyDefeatedPointsLbl);
+            foreach (var label in new[] { _enemyDefeatedLbl, _enemyDefeatedPointsLbl })
+            {
+                label.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
+                label.TextRenderer.FontStyle = FontStyle.Bold;
+                label.TextRenderer.HAlignment = HAlignment.Center;
+                label.TextRenderer.VAlignment = VAlignment.Middle;
+                label.TextRenderer.OversizeMode = OversizeMode.Wrap;
+                label.TextRenderer.Clip = false;
+                Game.Gui.RootWidget.AddChild(label);
+            }
 
             _respawnBtn = new Button
             {
