@@ -183,6 +183,7 @@ namespace Halfling.Audio.XA2
             // XAudio2 lets a voice send only to voices at a higher processing stage. The root
             // takes int.MaxValue and each child one less, e.g. a grandchild is int.MaxValue - 2.
             _processingStage = xaParent == null ? int.MaxValue : xaParent._processingStage - 1;
+            if (xaParent != null) TotalSpeed = _speed * xaParent.TotalSpeed;
             _submixVoice = new SubmixVoice(
                 aud.XAudio2, aud.MasteringVoice.VoiceDetails.InputChannelCount,
                 aud.MasteringVoice.VoiceDetails.InputSampleRate,
