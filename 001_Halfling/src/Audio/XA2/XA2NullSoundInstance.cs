@@ -117,13 +117,14 @@ internal class XA2NullSoundInstance : XA2BaseSoundInstance {
 			}
 
 			// Example: Speed 2, group speed 0.5 and dt 0.01 s advance the position by 0.01 s.
-			Position += (Timing.Time)(Speed * _audioGroup!.TotalSpeed * (float)dt);
+			p_position += (Timing.Time)(Speed * _audioGroup!.TotalSpeed * (float)dt);
 			if (Position > Sound.Duration) {
 				if (Loop) {
 					// Looping restarts at zero, and any overshoot past Duration is dropped.
+					InvokePositionCallbacks(_prevPosition, Sound.Duration);
 					Position = (Timing.Time)0f;
 				} else {
-					Position = Sound.Duration;
+					p_position = Sound.Duration;
 					// MaxValue as the end of the range makes callbacks fire up to and past the end
 					// before the stop.
 					InvokePositionCallbacks(_prevPosition, Timing.Time.MaxValue);
