@@ -31,7 +31,10 @@ namespace Halfling.Graphics.D3D11
 
 		protected override void Dispose(bool disposing)
 		{
-			this._gfx.AssertOnMainThread();
+			if (disposing)
+			{
+				this._gfx.AssertOnMainThread();
+			}
 
 			if (!this._disposed)
 			{
