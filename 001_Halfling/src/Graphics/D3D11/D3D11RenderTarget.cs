@@ -224,7 +224,7 @@ internal class D3D11RenderTarget : RenderTarget, ID3D11Texture
         lock (_gfx.ContextLock)
         {
             IntVector2 mipSize = TextureData.CalculateMipmapLevelSize(ActualSize, mipLevel);
-            // The staging texture is created once, sized for the mip level asked for first, and
+            // The staging texture is created once, sized for mip level 0 so every level fits, and
             // reused after that. Later calls only unmap it before copying again.
             if (_staging is null)
             {
@@ -234,8 +234,8 @@ internal class D3D11RenderTarget : RenderTarget, ID3D11Texture
                     BindFlags = BindFlags.None,
                     CpuAccessFlags = CpuAccessFlags.Read,
                     Format = Format.B8G8R8A8_UNorm,
-                    Width = mipSize.X,
-                    Height = mipSize.Y,
+                    Width = ActualSize.X,
+                    Height = ActualSize.Y,
                     MipLevels = 1,
                     OptionFlags = ResourceOptionFlags.None,
                     SampleDescription = new SampleDescription(1, 0),
