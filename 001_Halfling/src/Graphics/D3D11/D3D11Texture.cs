@@ -325,10 +325,9 @@ internal class D3D11Texture : Texture, ID3D11Texture
                     {
                         // We need to handle dynamic textures separately.
                         var mRes = _gfx.Context.MapSubresource(_tex2D, i, MapMode.WriteDiscard, MapFlags.None);
-                        _data!.GetMipLevelData(i, out var pixels, out _, out _, out var pitch);
-                        // The copy rectangle is always the full ActualSize, including on smaller
-                        // mip levels.
-                        TextureData.CopyRect(pixels, pitch, new IntRect(IntVector2.Zero, ActualSize),
+                        _data!.GetMipLevelData(i, out var pixels, out var mipSize, out _, out var pitch);
+                        // The copy rectangle is the full size of the current mip level.
+                        TextureData.CopyRect(pixels, pitch, new IntRect(IntVector2.Zero, mipSize),
                             mRes.DataPointer, mRes.RowPitch, IntVector2.Zero);
                         _gfx.Context.UnmapSubresource(_tex2D, i);
                     }
