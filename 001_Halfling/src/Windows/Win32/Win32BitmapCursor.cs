@@ -26,6 +26,8 @@ public class Win32BitmapCursor : Win32BaseCursor
 	private static extern bool GetIconInfo(IntPtr hIcon, out IconInfo pIconInfo);
 	[DllImport("user32.dll")]
 	private static extern IntPtr CreateIconIndirect(ref IconInfo icon);
+	[DllImport("gdi32.dll")]
+	private static extern bool DeleteObject(IntPtr hObject);
 	private int _lastModeChangeCount;
 
 	public Win32BitmapCursor(TextureData data, bool ownsData, IntVector2 hotspot, float scale, AbsolutePath filepath)
@@ -110,10 +112,13 @@ public class Win32BitmapCursor : Win32BaseCursor
 		{
 			var icon = bitmap.GetHicon();
 			GetIconInfo(icon, out var ii);
+			DestroyIcon(icon);
 			ii.xHotspot = hotSpot.X;
 			ii.yHotspot = hotSpot.Y;
 			ii.fIcon = false;
 			icon = CreateIconIndirect(ref ii);
+			DeleteObject(ii.hbmMask);
+			DeleteObject(ii.hbmColor);
 			return new ScaledCursorInfo(new System.Windows.Forms.Cursor(icon), icon);
 		}
 	}
