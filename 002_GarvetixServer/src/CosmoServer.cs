@@ -172,7 +172,11 @@ namespace Garvetix.Server
 				_Deny(ServerJoinDenyReason.VersionIncompatible);
 				return;
 			}
-			if (_bannedIPs.Contains(e.Message.SenderIPEP.Address) || _bannedMachines.Contains(requestMessage.MachineID))
+			bool banned;
+			lock (_bannedIPs)
+			lock (_bannedMachines)
+				banned = _bannedIPs.Contains(e.Message.SenderIPEP.Address) || _bannedMachines.Contains(requestMessage.MachineID);
+			if (banned)
 			{
 				_Deny(ServerJoinDenyReason.Banned);
 				return;
