@@ -145,7 +145,7 @@ namespace Garvetix.Server
 						// this loop keeps calling ReadLine until shutdown.
 						HandleCommand (Console.ReadLine ());
 					} while (!_exitter.Task.IsCompleted);
-				}).Start ();
+				}) { IsBackground = true }.Start ();
 		}
 
 		/// <summary>
@@ -212,7 +212,10 @@ namespace Garvetix.Server
 						StreamReader reader = new StreamReader (stream);
 						while (true)
 						{
-							Char c = (Char) reader.Read ();
+							Int32 r = reader.Read ();
+							if (r < 0)
+								break;
+							Char c = (Char) r;
 							Console.Write (c);
 						}
 					}
