@@ -47,7 +47,9 @@ namespace Garvetix.Server
 					if (p_vlanConnection != null)
 					{
 						_vlanChannel.MessageReceived -= OnVLanMessageReceived;
-						_vlanSplitter.Close ();
+						// The splitter has closed itself already where the connection closed first.
+						if (_vlanSplitter.IsOpen)
+							_vlanSplitter.Close ();
 						_vlanSplitter = null;
 						_vlanChannel = null;
 
@@ -147,6 +149,9 @@ namespace Garvetix.Server
 		/// </summary>
 		public void Close ()
 		{
+			_socket.PacketReceivedAsync -= OnRegularPacketReceivedAsync;
+			VLanConnection = null;
+
 			if (_ownsSocket)
 			{
 				_socket.Close ();
