@@ -225,12 +225,15 @@ namespace Halfling.Collections
             var occ = 0;
 
             // After a removal, slot i holds an item moved in by RemoveAtIndex, so i is not
-            // advanced and that item is tested too.
+            // advanced and that item is tested too. If the moved item sifts up to an earlier
+            // slot, the scan restarts from the beginning so that item is tested as well.
             while (i < _list.Count)
                 if (match(_list[i]))
                 {
+                    bool movesUp = i > 0 && i < _list.Count - 1 && Comparer.Compare(_list[_list.Count - 1], _list[(i - 1) / 2]) < 0;
                     RemoveAtIndex(i);
                     occ++;
+                    if (movesUp) i = 0;
                 }
                 else
                     i++;
@@ -306,6 +309,13 @@ namespace Halfling.Collections
             // index, that slot is simply dropped and the loop exits on its first pass.
             _list[i] = item = _list[_list.Count - 1];
             _list.RemoveAt(_list.Count - 1);
+
+            // The moved item may be smaller than its new parent; if so it sifts up instead.
+            while (i > 0 && i < _list.Count && Comparer.Compare(item, _list[(i - 1) / 2]) < 0)
+            {
+                _list[i] = _list[(i - 1) / 2];
+                _list[i = (i - 1) / 2] = item;
+            }
 
             while (true)
             {
