@@ -47,6 +47,7 @@ namespace Halfling.Collections
                     {
                         // Only do this processing if the values are not equal, otherwise
                         // there's nothing to do.
+                        bool found = _reverse.TryGetValue(value, out HashSet<TKey>? newKeySet);
                         _forward[key] = value;
 
                         // The old value's set must exist because of the invariant. The key is
@@ -62,14 +63,14 @@ namespace Halfling.Collections
 
                         // New sets use KeyComparer so that key membership in _reverse matches key
                         // equality in _forward.
-                        if (!_reverse.TryGetValue(value, out HashSet<TKey>? newKeySet))
+                        if (!found)
                         {
                             _reverse.Add(value, newKeySet = new HashSet<TKey>(KeyComparer));
                         }
 
                         // The key was just removed from the old set and the values differ, so it
                         // cannot already be in this set.
-                        success = newKeySet.Add(key);
+                        success = newKeySet!.Add(key);
                     }
                 }
                 else
@@ -300,18 +301,20 @@ namespace Halfling.Collections
         ///     already exists in the dictionary.</exception>
         public void Add(TKey key, TValue value)
         {
+            // See if the set exists in the reverse dictionary; it is created below if not.
+            bool found = _reverse.TryGetValue(value, out HashSet<TKey>? keySet);
+
             // The forward add will throw if the key already exists.
             _forward.Add(key, value);
 
-            // See if the set exists in the reverse dictionary, creating it if not.
-            if (!_reverse.TryGetValue(value, out HashSet<TKey>? keySet))
+            if (!found)
             {
                 // The key set gets KeyComparer, the same equality the forward map uses.
                 _reverse.Add(value, keySet = new HashSet<TKey>(KeyComparer));
             }
 
             // The forward add succeeded, so this key is new and the set cannot already contain it.
-            bool success = keySet.Add(key);
+            bool success = keySet!.Add(key);
         }
 
 
