@@ -240,11 +240,12 @@ namespace Halfling.Geometry
             {
                 // At 180 degrees or wider the sector is not convex, so a segment whose two ends
                 // are both inside can still cross the uncovered wedge at the apex. The point of
-                // the segment nearest the center must therefore lie in the arc as well. Narrower
+                // the segment must therefore not cross either straight edge as well. Narrower
                 // sectors are convex, so the two endpoint checks are enough.
                 if (Arc.Width >= Angle.OneEighty)
                 {
-                    return Arc.Contains(Circle.Center.DirectionTo(segment.FindClosestPoint(in Circle.Center)));
+                    return !segment.IntersectsWith(NearSegment, false, false, false, false)
+                        && !segment.IntersectsWith(FarSegment, false, false, false, false);
                 }
                 return true;
             }
