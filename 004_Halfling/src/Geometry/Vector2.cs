@@ -307,8 +307,8 @@ namespace Halfling.Geometry
     {
       if (points == null) throw new ArgumentNullException(nameof(points));
       // The two fixed arguments and the array are reduced separately and then compared. If the
-      // array is empty, its result is Zero, and Zero can beat a and b when it is closer to this
-      // point.
+      // array is empty, only a and b are compared.
+      if (points.Length == 0) return FindClosest(a, b);
       return FindClosest(FindClosest(a, b), FindClosest((System.Collections.Generic.IEnumerable<Vector2>)points));
     }
     public readonly Vector2 FindClosest(System.Collections.Generic.IEnumerable<Vector2> points)
