@@ -254,6 +254,9 @@ namespace Halfling.Geometry
             if (points == null)
                 throw new ArgumentNullException(nameof(points));
 
+            if (points.Length == 0)
+                return FindClosest(a, b);
+
             return FindClosest(FindClosest(a, b), FindClosest(points));
         }
 
