@@ -33,7 +33,7 @@ namespace Halfling.Graphics.Atlasing
             // The free region starts at (padding, padding), so every packed rect keeps a
             // padding-pixel gap from the top and left border. The gaps on the right and bottom
             // come from each rect's own padded size.
-            availableRects.AddLast(new IntRect(new IntVector2(padding, padding), maxSize));
+            availableRects.AddLast(new IntRect(new IntVector2(padding, padding), new IntVector2(maxSize.X - padding, maxSize.Y - padding)));
 
             return AddAtlasRects(sizes, powerOf2, padding, availableRects, resultRects, out resultSize);
         }
