@@ -145,7 +145,7 @@ namespace Halfling.Graphics.Atlasing
         {
             if (_imageRects.TryGetValue(key, out IntRect rect))
             {
-                uvRect = Texture.GetUVRect(rect);
+                uvRect = Texture.GetUVRect(((Rect)rect).Inflate(-EdgeBleedProtection, -EdgeBleedProtection));
                 return true;
             }
 
