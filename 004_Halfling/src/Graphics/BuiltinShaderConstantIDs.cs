@@ -5,7 +5,7 @@ namespace Halfling.Graphics;
 /// <summary>
 /// All the default constant ID's that are provided by the standard library.
 /// </summary>
-public static class BuiltinShaderConstantIDs
+public static partial class BuiltinShaderConstantIDs
 {
     /// <summary>
     /// The texture constant ID. This is the equivalent of a <see cref="ShaderConstantType.Int"/>
