@@ -256,9 +256,17 @@ namespace Halfling.Graphics
             CopyFrom((IMaterial)sprite);
             if (sprite != null)
             {
-                // Reading VertexColor from a CircleRenderer with differing inner and outer colours
-                // throws, so such a renderer cannot be copied through this overload.
-                VertexColor = sprite.VertexColor;
+                // A CircleRenderer's inner and outer colours are copied separately, since they may
+                // differ.
+                if (sprite is CircleRenderer circle)
+                {
+                    InnerVertexColor = circle.InnerVertexColor;
+                    OuterVertexColor = circle.OuterVertexColor;
+                }
+                else
+                {
+                    VertexColor = sprite.VertexColor;
+                }
                 UVRect = sprite.UVRect; 
             }
             else
