@@ -349,6 +349,13 @@ namespace Halfling.Graphics
 				else
 				{
 					node = OTListNode.Replace(node, 0, new string[0]);
+					s.WriteToPath(node, "0", R, WriteFlags.None, null, member);
+					s.WriteToPath(node, "1", G, WriteFlags.None, null, member);
+					s.WriteToPath(node, "2", B, WriteFlags.None, null, member);
+					if (A != 255)
+					{
+						s.WriteToPath(node, "3", A, WriteFlags.None, null, member);
+					}
 				}
 			}
 			else if (node is OTListNode listNode)
