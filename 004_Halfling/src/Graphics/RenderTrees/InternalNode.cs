@@ -420,6 +420,11 @@ public partial class InternalNode : ICloneable, IRenderTreeInternalNode, IList<I
     public InternalNode Clone()
     {
         var node = new InternalNode();
+        node.p_isEnabled = p_isEnabled;
+        node.p_performanceMode = p_performanceMode;
+        node.p_transform = p_transform;
+        node.p_colorScale = p_colorScale;
+        node.p_clipper = p_clipper;
         for (var i = 0; i < _children.Count; i++)
         {
             // Each child is cloned, so the two trees share no child nodes.
