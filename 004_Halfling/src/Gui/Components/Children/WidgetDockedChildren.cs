@@ -169,8 +169,9 @@ public partial class WidgetDockedChildren<TChild> : WidgetChildren<TChild>, IRec
             Rect candidateRemainderRect;
 
             // Assigning child.Rect can yield a different rect than proposed. The next pass
-            // recomputes from the child's updated LocalRect, and the loop ends only once the
-            // assigned rect equals the proposal.
+            // recomputes from the child's updated LocalRect, and the loop ends once the
+            // assigned rect equals the proposal or the proposal stops changing.
+            Rect? lastProposedRect = null;
             while(true) {
                 candidateCurRect = curRect;
                 candidateRemainderRect = remainderRect;
@@ -186,10 +187,12 @@ public partial class WidgetDockedChildren<TChild> : WidgetChildren<TChild>, IRec
                 );
                 child.Rect = proposedRect;
 
-                if (child.Rect.Equals(proposedRect)) {
+                if (child.Rect.Equals(proposedRect)
+                    || (lastProposedRect is Rect lastRect && proposedRect.Equals(lastRect))) {
                     //no change, we can keep our state and continue
                     break;
                 }
+                lastProposedRect = proposedRect;
             }
 
             // Only the candidates from the accepted pass are committed, so rejected passes leave
