@@ -484,9 +484,9 @@ namespace Halfling.Gui.Components.ToolTips
 
         private void Refresh()
         {
-            // While this component is self-inactive on a widget, setting changes are stored but
-            // not applied.
-            if (!SelfActive && this.Widget != null)
+            // While this component has no widget or is self-inactive, setting changes are stored
+            // but not applied.
+            if (this.Widget == null || !SelfActive)
             {
                 return;
             }
@@ -504,7 +504,10 @@ namespace Halfling.Gui.Components.ToolTips
                     // The text is copied, not bound. Later source edits arrive through
                     // OnSourceTextChanged.
                     TextProvider.Text = _curSource.TextProvider.Text;
-                    RaiseToFront();
+                    if (AutoRaise)
+                    {
+                        RaiseToFront();
+                    }
                     Reposition();
                 }
             }
