@@ -200,6 +200,7 @@ namespace Halfling.Gui.Components.ToolTips
             // Enabling or disabling input switches between Text and InputDisabledText.
             widget.InputActivated += OnInputActivatedOrDeactivated;
             widget.InputDeactivated += OnInputActivatedOrDeactivated;
+            RefreshProvidedText();
         }
 
         /// <summary>
