@@ -2235,7 +2235,8 @@ public partial class Widget : IChildWidget, IFrameEvents, IActiveStateToggled, I
             }
 
             set {
-                _widget._components[index] = value;
+                this.RemoveAt(index);
+                this.Insert(index, value);
             }
         }
 
