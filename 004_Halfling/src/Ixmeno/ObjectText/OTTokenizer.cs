@@ -123,6 +123,7 @@ namespace Ixmeno.ObjectText
                     {
                         // do not advance the ii because we need to process this iteration again.
                         ii--; // This is the ONLY place we go backwards.
+                        it = '/'; // The slash is the character to process again.
                         goto case FState.AddToken;
                     }
                     break;
