@@ -58,7 +58,7 @@ namespace Halfling.Network
         /// <summary>
         /// Gets the number of bytes that have been written to this stream, but not yet delivered to the recipient.
         /// </summary>
-        public long UnsentBytes => (int)_outBuf.Length;
+        public long UnsentBytes => (int)(_outBuf.Length - _outBuf.Position);
 
         /// <summary>
         /// Gets the number of bytes that were receved but not yet read by the application.
@@ -249,9 +249,9 @@ namespace Halfling.Network
             _inBuf.Position=oldPos;
 
             // force is true when less than one ideal message is buffered, so a short tail is sent
-            // now. When nothing is unconfirmed, one message is sent anyway to report the updated
-            // BytesReceived.
-            Flush(_outBuf.Length<_idealMessageLength, BytesSent-BytesSentConfirmed==0);
+            // now. When the message carried payload and nothing is unconfirmed, one message is sent
+            // anyway to report the updated BytesReceived.
+            Flush(_outBuf.Length-_outBuf.Position<_idealMessageLength, e.Message.Data.Length>8 && BytesSent-BytesSentConfirmed==0);
         }
 
         private void TrimBuffer(MemoryStream buffer)
