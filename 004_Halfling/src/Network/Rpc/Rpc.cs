@@ -317,8 +317,7 @@ namespace Halfling.Network.Rpc
         void IBaseSerializable<BinarySerializer, BinaryWriter>.WriteTo(BinarySerializer s, BinaryWriter writer, ProgressTracker progressTracker,
             MemberInfo member)
         {
-            writer.Write((byte)Mode);
-            writer.Write(MessengerID);
+            WriteTo(writer);
         }
 
         #endregion
