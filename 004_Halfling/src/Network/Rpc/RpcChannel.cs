@@ -110,6 +110,7 @@ namespace Halfling.Network.Rpc
 					// block.
 					message.Retain();
 					_receivedMessages.Enqueue(message);
+					InvokeMessageEnqueued();
 				}
 			}
 		}
