@@ -29,7 +29,7 @@ public partial class ParticleLerp : BaseParticleDataUpdater
         EditorFlags flags)
     {
         // Range is drawn first, ahead of the form generated for the rest of this object.
-        Range = (FlexRange?)ef.OnEditorGui(gui, typeof(FlexValue), null, Range, curPath + "/Range", flags);
+        Range = (FlexRange?)ef.OnEditorGui(gui, typeof(FlexRange), null, Range, curPath + "/Range", flags);
         ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, makeForm: true);
 
         return this;

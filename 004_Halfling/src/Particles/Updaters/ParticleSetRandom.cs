@@ -157,7 +157,7 @@ public partial class ParticleSetRandom : BaseParticleDataUpdater, IEditable
     object IEditable.OnEditorGui(QuickGui gui, EditorFactory ef, System.Reflection.MemberInfo member,
         string curPath, EditorFlags flags)
     {
-        Range = (FlexRange)ef.OnEditorGui(gui, typeof(FlexValue), null, Range, curPath + "/Range", flags);
+        Range = (FlexRange)ef.OnEditorGui(gui, typeof(FlexRange), null, Range, curPath + "/Range", flags);
         ef.OnEditorGui(gui, GetType(), member, this, curPath, flags, false, true);
         return this;
     }
