@@ -434,7 +434,7 @@ namespace Halfling.Pathfinding
 
                 if (filter is null || filter(current))
                 {
-                    yield return (current, currentOpenNode.TotalEstimatedCost);
+                    yield return (current, _distancesFromStart[current]);
                 }
             }
             
