@@ -290,8 +290,8 @@ namespace Halfling.Performance
             {
                 // The offsets count items, not bytes, because adding them to a T* already scales
                 // by sizeof(T). Only the length passed to CopyBlock is multiplied into bytes.
-                var sourceOffset = (sourceY + y) * sourceArray._width;
-                var destOffset = (destY + y) * _width;
+                var sourceOffset = (sourceY + y) * sourceArray._width + sourceX;
+                var destOffset = (destY + y) * _width + destX;
                 var bytes = width * sizeof(T);
                 Unsafe.CopyBlock(_array + destOffset, sourceArray._array + sourceOffset, (uint)bytes);
             }
