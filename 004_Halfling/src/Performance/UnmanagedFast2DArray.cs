@@ -92,7 +92,7 @@ namespace Halfling.Performance
             // The block is not zeroed, so a grid built by this constructor holds arbitrary items
             // until it is written or Clear is called. Later code treats _array as row-major: cell
             // (x, y) is item y * _width + x.
-            _array = (T*)NativeMemory.AlignedAlloc((nuint)lengthInBytes, (nuint)sizeof(T));
+            _array = (T*)NativeMemory.AlignedAlloc((nuint)lengthInBytes, (nuint)(sizeof(T) & -sizeof(T)));
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace Halfling.Performance
                 _height = copyFrom.GetLength(1);
                 
                 var lengthInBytes = checked(_width * _height * sizeof(T));
-                _array = (T*)NativeMemory.AlignedAlloc((nuint)lengthInBytes, (nuint)sizeof(T));
+                _array = (T*)NativeMemory.AlignedAlloc((nuint)lengthInBytes, (nuint)(sizeof(T) & -sizeof(T)));
 
                 for (int y = 0; y < _height; ++y)
                 {
@@ -128,7 +128,7 @@ namespace Halfling.Performance
                 _height = copyFrom.GetLength(0);
 
                 var lengthInBytes = checked(_width * _height * sizeof(T));
-                _array = (T*)NativeMemory.AlignedAlloc((nuint)lengthInBytes, (nuint)sizeof(T));
+                _array = (T*)NativeMemory.AlignedAlloc((nuint)lengthInBytes, (nuint)(sizeof(T) & -sizeof(T)));
 
                 for (int y = 0; y < _height; ++y)
                 {
@@ -154,7 +154,7 @@ namespace Halfling.Performance
             _height = copyFrom._height;
 
             var lengthInBytes = checked(_width * _height * sizeof(T));
-            _array = (T*)NativeMemory.AlignedAlloc((nuint)lengthInBytes, (nuint)sizeof(T));
+            _array = (T*)NativeMemory.AlignedAlloc((nuint)lengthInBytes, (nuint)(sizeof(T) & -sizeof(T)));
 
             Unsafe.CopyBlock(_array, copyFrom._array, (uint)lengthInBytes);
         }

@@ -130,10 +130,10 @@ public partial class UnmanagedFast3DArray<T> : IDisposable, IEnumerable<T>, IClo
         // 1024 x 1024 x 1024 cells of a 4-byte T need 2^32 bytes, which does not fit in an int.
         int totalBytesNum = checked(width * height * depth * sizeof(T));
 
-        // AlignedAlloc requires the alignment to be a power of two, so it throws for an element
-        // type whose size is not one (for example a 12-byte struct). A zero-sized grid still
+        // AlignedAlloc requires the alignment to be a power of two, so the largest power of two
+        // dividing the element size is used (4 for a 12-byte struct). A zero-sized grid still
         // passes through this call with a byte count of 0.
-        _array = (T*)NativeMemory.AlignedAlloc((UIntPtr)(totalBytesNum), (UIntPtr)sizeof(T));
+        _array = (T*)NativeMemory.AlignedAlloc((UIntPtr)(totalBytesNum), (UIntPtr)(sizeof(T) & -sizeof(T)));
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ public partial class UnmanagedFast3DArray<T> : IDisposable, IEnumerable<T>, IClo
             _depth = copyFrom.GetLength(2);
             totalBytesNum = checked(_width * _height * _depth * sizeof(T));
 
-            _array = (T*)NativeMemory.AlignedAlloc((UIntPtr)(totalBytesNum), (UIntPtr)sizeof(T));
+            _array = (T*)NativeMemory.AlignedAlloc((UIntPtr)(totalBytesNum), (UIntPtr)(sizeof(T) & -sizeof(T)));
 
             for (int z = 0; z < _depth; z++)
                 for (int y = 0; y < _height; y++)
@@ -174,7 +174,7 @@ public partial class UnmanagedFast3DArray<T> : IDisposable, IEnumerable<T>, IClo
 
             totalBytesNum = checked(_width * _height * _depth * sizeof(T));
 
-            _array = (T*)NativeMemory.AlignedAlloc((UIntPtr)(totalBytesNum), (UIntPtr)sizeof(T));
+            _array = (T*)NativeMemory.AlignedAlloc((UIntPtr)(totalBytesNum), (UIntPtr)(sizeof(T) & -sizeof(T)));
 
             for (int z = 0; z < _depth; z++)
                 for (int y = 0; y < _height; y++)
@@ -198,7 +198,7 @@ public partial class UnmanagedFast3DArray<T> : IDisposable, IEnumerable<T>, IClo
 
         int totalBytesNum = checked(_width * _height * _depth * sizeof(T));
 
-        _array = (T*)NativeMemory.AlignedAlloc((UIntPtr)(totalBytesNum), (UIntPtr)sizeof(T));
+        _array = (T*)NativeMemory.AlignedAlloc((UIntPtr)(totalBytesNum), (UIntPtr)(sizeof(T) & -sizeof(T)));
 
         // Both arrays share dimensions and therefore layout, and T is unmanaged, so a raw byte
         // copy reproduces every cell.
