@@ -37,7 +37,7 @@ public partial class NetworkedSceneComponent : SceneComponent
                 // RootNode is null until the component is attached, for example during
                 // construction. In that case the channel is opened later, on activation, instead
                 // of here.
-                if (RootNode != null)
+                if (RootNode != null && IsActive && NetworkingEnabled && RootNode.Messenger != null)
                     ReChannel();
             }
         }
@@ -65,7 +65,7 @@ public partial class NetworkedSceneComponent : SceneComponent
                 p_objectIndex = value;
                 // Setting the index back to null does not re-channel. The automatically chosen ID
                 // already in use stays in place until the next re-channel.
-                if (p_objectIndex != null && RootNode != null)
+                if (p_objectIndex != null && RootNode != null && IsActive && NetworkingEnabled && RootNode.Messenger != null)
                     ReChannel();
             }
         }
