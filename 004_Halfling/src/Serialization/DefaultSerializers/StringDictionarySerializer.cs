@@ -79,7 +79,8 @@ namespace Halfling.Serialization.DefaultSerializers
             var enumerable = (IEnumerable)obj;
             // Count is read through reflection because obj is only known as object. Its value
             // sizes the progress sub-operation.
-            var count = (int)type.GetProperty("Count")!.GetValue(obj)!;
+            var countType = type.IsInterface ? typeof(ICollection<>).MakeGenericType(pairType) : type;
+            var count = (int)countType.GetProperty("Count")!.GetValue(obj)!;
             using (progressTracker?.BeginSubOperation(count))
             {
                 foreach (var pair in enumerable)
@@ -184,7 +185,8 @@ namespace Halfling.Serialization.DefaultSerializers
             {
                 // Clearing first drops entries that the node no longer lists. It also keeps Add
                 // from throwing on keys that are already present.
-                type.InvokeMember("Clear", BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public, null, obj, null);
+                var clearType = type.IsInterface ? typeof(ICollection<>).MakeGenericType(typeof(KeyValuePair<,>).MakeGenericType(args)) : type;
+                clearType.InvokeMember("Clear", BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public, null, obj, null);
                 foreach (IOTGroupedNode child in groupNode)
                 {
                     var key = child.Name;
