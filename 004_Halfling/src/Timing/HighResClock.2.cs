@@ -84,11 +84,11 @@ namespace Halfling.Timing
 
                 // A long stall is capped here: with a 0.1 cap, a 2 second gap adds only 0.1 to the
                 // total.
-                _deltaTime = Mathx.Min(_realDeltaTime, MaxDeltaTime);
+                _deltaTime = Mathx.Min(_realDeltaTime * ScaleFactor, MaxDeltaTime);
 
                 // Only reachable when the maximum step is zero or negative, since the real delta
                 // is positive here.
-                if (_deltaTime <= 0)
+                if (Mathx.Min(_realDeltaTime, MaxDeltaTime) <= 0)
                 {
                     Logger.Log($"stopwatchTime: {_stopwatch.Elapsed}");
                     Logger.Log($"_lastStopwatchTime: {_lastStopwatchTime}");
