@@ -186,7 +186,7 @@ static class AutoUpdater
             Gui.WidgetRules.AddDialogTweens(this);
         }
 
-        public void Report((long, long) progress)
+        public void Report((long downloaded, long total) progress)
         {
             _bytesDownloaded = progress.Item1;
             _bytesTotal = progress.Item2;
