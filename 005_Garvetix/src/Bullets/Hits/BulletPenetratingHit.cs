@@ -248,14 +248,17 @@ namespace Garvetix.Bullets.Hits
 					DoHitEffect(ship, part, null, _rules.FinishedPenetratingOperational, worldPoint, true, penetrationRemaining, out _);
 				}
 			}
-			else if (!_alreadyHitStructural)
+			else if (_rules.HitsFriendlyStructure || ship.CanBeDamagedBy(Bullet.SourceShip, Bullet.TargetShip, part.Rules.HealthType))
 			{
-				DoHitEffect(ship, part, null, _rules.HitStructural, worldPoint, true, penetrationRemaining, out _);
-				_alreadyHitStructural = true;
-			}
-			else
-			{
-				DoHitEffect(ship, part, null, _rules.FinishedPenetratingStructural, worldPoint, true, penetrationRemaining, out _);
+				if (!_alreadyHitStructural)
+				{
+					DoHitEffect(ship, part, null, _rules.HitStructural, worldPoint, true, penetrationRemaining, out _);
+					_alreadyHitStructural = true;
+				}
+				else
+				{
+					DoHitEffect(ship, part, null, _rules.FinishedPenetratingStructural, worldPoint, true, penetrationRemaining, out _);
+				}
 			}
 
 			HandleDestroyedPartPenetrationResistance(ship, part, worldPoint);
