@@ -112,6 +112,7 @@ namespace Garvetix.Bullets.Targeting
             // Relies on OnCreatedBody having run first; a body destroyed without being created
             // would leave _geoKey null.
             Sim.Bullets.TargetableBullets.Remove(_geoKey.Value);
+            _geoKey = null;
         }
 
         protected override void FixedUpdate(FixedUpdater fixedUpdater, SceneRoot root)
