@@ -458,13 +458,12 @@ namespace Garvetix.Crew {
 		}
 		private void RemoveCrewFromUpdateList(SpaceCrew c) {
 			// This mirrors InsertCrewIntoUpdateList, so the same segment is searched for c.
-			// BinarySearch finds an entry with an equal NextUpdateAt, which need not be c itself
-			// when two crew share a time.
+			// The segment is searched for c itself, because two crew can share a time.
 			double nextUpdate = (_nextCrewToUpdate > 0 ? _inSpace[0].NextUpdateAt : float.MaxValue);
 
 			if (c.NextUpdateAt < nextUpdate) {
 				// This crew has not yet been updated so remove it after _nextCrewToUpdate
-				int removeIndex = _inSpace.BinarySearch(_nextCrewToUpdate, _inSpace.Count - _nextCrewToUpdate, c, SpaceCrew.UpdateTimeComparer.Instance);
+				int removeIndex = _inSpace.IndexOf(c, _nextCrewToUpdate, _inSpace.Count - _nextCrewToUpdate);
 				_inSpace.RemoveAt(removeIndex);
 				// Removing the last tail entry can leave the cursor equal to Count, so it wraps
 				// back to the head.
@@ -475,7 +474,7 @@ namespace Garvetix.Crew {
 			else {
 				// This crew has already been updated once since _nextCrewToUpdate so remove it
 				// before _nextCrewToUpdate and decrement _nextCrewToUpdate
-				int removeIndex = _inSpace.BinarySearch(0, _nextCrewToUpdate, c, SpaceCrew.UpdateTimeComparer.Instance);
+				int removeIndex = _inSpace.IndexOf(c, 0, _nextCrewToUpdate);
 				_inSpace.RemoveAt(removeIndex);
 				_nextCrewToUpdate--;
 			}
