@@ -91,7 +91,7 @@ public class IDDictionarySerializer : IObjectTextSerializer, IObjectTextDeserial
       PropertyInfo valueProp = pairType.GetProperty("Value");
 
       IEnumerable enumerable = (IEnumerable)obj;
-      var count = (int)type.GetProperty("Count").GetValue(obj, null);
+      var count = (int)obj.GetType().GetProperty("Count").GetValue(obj, null);
       using (progressTracker?.BeginSubOperation(count))
       {
          foreach (object pair in enumerable)
@@ -219,7 +219,7 @@ public class IDDictionarySerializer : IObjectTextSerializer, IObjectTextDeserial
          // Clearing first makes the result mirror the document exactly; without it, entries
          // missing from the file would survive and entries present would hit Add's duplicate-key
          // exception.
-         type.InvokeMember("Clear", BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public,
+         obj.GetType().InvokeMember("Clear", BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public,
                null, obj, null);
          foreach (IOTGroupedNode child in groupNode)
          {
