@@ -80,7 +80,7 @@ namespace Garvetix.Editors
 			_effectNode = new SceneNode { Parent = _scene };
 
             // Only paths that still exist on disk are reopened. A file that exists but fails to
-            // parse is not caught here.
+            // parse is skipped.
             if (App.Preferences.ContainsKey("ParticleEffectEditorLayers"))
             {
 				var layerFilePaths = App.Preferences.Get<AbsolutePath[]>("ParticleEffectEditorLayers");
@@ -88,9 +88,15 @@ namespace Garvetix.Editors
 				{
 					if (File.Exists((string)filepath))
 					{
-						var file = new OTFile((string)filepath);
-						var readRules = App.ObjectTextSerializer.Read<ParticleEffectRules>(file);
-						_layers.Add(new Layer(readRules, _effectNode, _layers.Count) { Name = file.FilePath.FilenameWithoutExtension, Filepath = file.FilePath });
+						try
+						{
+							var file = new OTFile((string)filepath);
+							var readRules = App.ObjectTextSerializer.Read<ParticleEffectRules>(file);
+							_layers.Add(new Layer(readRules, _effectNode, _layers.Count) { Name = file.FilePath.FilenameWithoutExtension, Filepath = file.FilePath });
+						}
+						catch (Exception)
+						{
+						}
 					}
 				}
             }
