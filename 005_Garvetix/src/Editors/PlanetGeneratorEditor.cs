@@ -37,6 +37,7 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 	Vector2 _scroll;
 	string? _defaultSavePath;
 	bool _stopLoop;
+	int _loopVersion;
 	TimeSpan _generateTime;
 	MenuBackground? _bg;
 	ID<Backgrounds.BackgroundStyleRules> _curBgStyle;
@@ -73,7 +74,14 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 		// A remembered path whose file is gone falls back to default rules rather than failing.
 		if (_defaultSavePath is not null && System.IO.File.Exists(_defaultSavePath))
 		{
-			_style = App.ObjectTextSerializer.Read<PlanetStyleRules>(new OTFile(_defaultSavePath));
+			try
+			{
+				_style = App.ObjectTextSerializer.Read<PlanetStyleRules>(new OTFile(_defaultSavePath));
+			}
+			catch (Exception)
+			{
+				_style = new PlanetStyleRules();
+			}
 		}
 		else
 		{
@@ -107,11 +115,12 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 	{
 		// The priority change applies to whichever thread runs this part; the restore at the end
 		// runs after the awaits and only once the loop stops.
+		var loopVersion = ++_loopVersion;
 		var oldPriority = Thread.CurrentThread.Priority;
 		Thread.CurrentThread.Priority = ThreadPriority.Highest;
 		// Each pass regenerates from the current style and seed, so edits show up without an
 		// explicit trigger.
-		while (!_stopLoop)
+		while (!_stopLoop && loopVersion == _loopVersion)
 		{
 			// The style is copied through object text so the worker thread reads its own instance
 			// while the GUI keeps editing _style; generation never touches the live object.
@@ -134,7 +143,7 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 
 			// While the editor panel is hidden, regeneration pauses and the loop only waits for
 			// draws, so the last planet stays on screen.
-			while (!_editorWindow.SelfActive)
+			while (!_editorWindow.SelfActive && !_stopLoop && loopVersion == _loopVersion)
 				await UntilAfterDraw();
 		}
 
