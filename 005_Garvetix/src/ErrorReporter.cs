@@ -154,10 +154,10 @@ static class ErrorReporter
         message.AppendLine(msg);
         message.AppendLine();
 
-        // Censoring runs before the log history is appended, so only the header and message text
-        // are censored here.
-        Logger.CensorUserFolderIn(message);
+        // Censoring runs after the log history is appended, so the header, message text and log
+        // history are all censored here.
         message.Append(Logger.History);
+        Logger.CensorUserFolderIn(message);
 
         try
         {
@@ -295,11 +295,17 @@ static class ErrorReporter
         AbsolutePath path = game.NetManager.GetRecordingFile(closeFile: true);
         if (path != null)
         {
-            // Unlike the other Try methods, a read failure here is not caught and propagates to
-            // the caller.
-            recordingBytes = File.ReadAllBytes(path);
-            filename = path.Filename;
-            return true;
+            // Like the other Try methods, a read failure here is caught and logged.
+            try
+            {
+                recordingBytes = File.ReadAllBytes(path);
+                filename = path.Filename;
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Log("Exception reading recording file: " + e.Message);
+            }
         }
 
         recordingBytes = null;
