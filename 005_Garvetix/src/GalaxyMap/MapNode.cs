@@ -90,7 +90,8 @@ namespace Garvetix.GalaxyMap
 		[Serialize]
 		public MapObject AttachedObject { get; private set; }
 
-		public ulong SimSeed { get; }
+		[Serialize(Optional = true)]
+		public ulong SimSeed { get; private set; }
 
 		/// <summary>
 		/// Worked out from Location on each call; Location is set only in the constructors or on
