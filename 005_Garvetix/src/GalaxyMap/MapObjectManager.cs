@@ -69,8 +69,8 @@ namespace Garvetix.GalaxyMap
             if (obj == null) throw new ArgumentNullException(nameof(obj));
 
             _objectsByLoc.Remove(obj.Location);
-            // Removes by hex key only, not by object.
-            _objectsByHex.Remove(obj.Hex);
+            // Removes only this object from its hex, leaving other objects in the hex indexed.
+            _objectsByHex.Remove(obj.Hex, obj);
             obj.Parent = null;
 
             if (dispose) obj.Dispose();
