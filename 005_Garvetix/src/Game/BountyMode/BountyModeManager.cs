@@ -132,8 +132,8 @@ namespace Garvetix.Game.BountyMode
                 // callback runs later, after the completion animation's first tween.
                 Bounty completedBounty = _completedBounty;
                 // Rewards are paid from the animation, not here. If a completion animation is
-                // already showing, AnimateBountyCompletion returns at once and never invokes the
-                // callback, so that bounty's reward is never given.
+                // already showing, AnimateBountyCompletion pays the reward at once and skips the
+                // animation.
                 AnimateBountyCompletion(_completedBounty.RewardMoney, () => completedBounty.GiveRewards());
                 _bounties.Remove(_completedBounty);
                 // Makes room so the list never grows past MaxBounties once the new ones are added.
@@ -537,7 +537,10 @@ namespace Garvetix.Game.BountyMode
         {
             // Only one completion animation plays at a time; see the reward note above.
             if (_bountyCompletedLabel.WidgetActive || _bountyCompletedRewardLabel.WidgetActive)
+            {
+                onGiveRewards?.Invoke();
                 return;
+            }
 
             App.Audio.Play(Rules.BountyCompletedSound, AudioGroups.Interface);
             
