@@ -58,8 +58,8 @@ namespace Garvetix.Game.Cameras
 				throw new ArgumentNullException(nameof(reader));
 
 			Location = reader.ReadOptional("Location", Vector2D.Zero);
-			// A missing scale reads back as zero, which later makes the zoom-to-fit checks throw.
-			UniformScale = reader.ReadOptional<float>("Scale", 0f);
+			// A missing scale reads back as the default camera scale.
+			UniformScale = reader.ReadOptional<float>("Scale", GameApp.Rules.Game.Camera.DefaultScale);
 			ViewController.DefaultRotation = reader.ReadOptional("Rotation", Direction.Zero);
 			// Snaps straight to the saved angle instead of easing toward it.
 			Rotation = ViewController.DefaultRotation;

@@ -80,9 +80,9 @@ namespace Garvetix.Simulation.Cameras
 			if (reader == null) throw new ArgumentNullException(nameof(reader));
 
 			Location = reader.ReadOptionalFromPath<Vector2>("Location", Vector2.Zero);
-			// A missing "Scale" gives 0; the zoom is set as is, without clamping to MinScale or
-			// MaxScale.
-			ViewController.FRZoomScale = reader.ReadOptionalFromPath<float>("Scale", 0f);
+			// A missing "Scale" gives the default camera scale; the zoom is set as is, without
+			// clamping to MinScale or MaxScale.
+			ViewController.FRZoomScale = reader.ReadOptionalFromPath<float>("Scale", GameApp.Rules.Simulation.Camera.DefaultScale);
 			// Setting target equal to current stops the controller easing from the old zoom to the
 			// loaded one.
 			ViewController.FRTargetZoomScale = ViewController.FRZoomScale;
