@@ -36,6 +36,7 @@ namespace Garvetix.Game.CreativeMode.SelectionStates
             }
             SetShipPrototype(blueprintShip, true);
             // A new 64x64 render target is made on every call and receives the prototype's icon.
+            Icon?.Dispose();
             Icon = App.Graphics.CreateRenderTarget(new IntVector2D(64, 64));
             blueprintShip.BlueprintRenderer.CaptureScreenShot(Icon);
         }

@@ -57,6 +57,7 @@ namespace Garvetix.Modes.Creative.SelectionStates
                 SetShipPrototype(shipProto, true);
 
                 // A new 64x64 icon is created for every roll.
+                Icon?.Dispose();
                 Icon = App.Graphics.CreateRenderTarget(new IntVector2(64, 64));
                 shipProto.BlueprintRenderer.CaptureScreenShot(Icon);
             }
