@@ -378,8 +378,8 @@ partial class GameDebugTools
 			{
 				// The selection is copied before deleting, since removing ships from the sim can
 				// change the selected-ships collection being iterated.
-				foreach (var selectedShip in new List<Ship>(Sim.PlayerInput.SelectedShips))
-					Sim.Ships.Remove(selectedShip);
+				foreach (var ship in new List<Ship>(Sim.PlayerInput.SelectedShips))
+					Sim.Ships.Remove(ship);
 			}
 
 			var selectedShip = Sim.PlayerInput.GetSingleSelectedShip();
