@@ -58,8 +58,8 @@ namespace Garvetix.Game
 
 			// Clear the material and apply the grid opacity.
 			App.Graphics.SetToMaterial((IMaterial)null);
-			// This multiplies the current color and is not undone here, so the caller's color
-			// state stays dimmed after the call.
+			// This multiplies the current color; the previous color is restored after drawing.
+			Color previousColor = App.Graphics.Color;
 			App.Graphics.Color *= new Color(1f, 1f, 1f, opacity);
 
 			// Grid cell size that gives the desired number of lines across the view.
@@ -102,6 +102,8 @@ namespace Garvetix.Game
 				// Larger grid level, fading in as we zoom out.
 				DrawGrid(largerPowerOfTwo, 1f - value, viewBounds, rules);
 			}
+
+			App.Graphics.Color = previousColor;
 		}
 
 		/// <summary>
