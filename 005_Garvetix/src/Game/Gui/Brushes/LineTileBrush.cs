@@ -67,8 +67,8 @@ namespace Garvetix.Game.Gui.Brushes
 				int count = 0;
 
 				// Each component of the step is -1, 0 or 1, so a line that is neither straight nor
-				// a true diagonal steps diagonally and then ends short of the cursor on the longer
-				// axis.
+				// a true diagonal steps diagonally until the shorter axis is covered, then runs
+				// straight along the longer axis to the cursor.
 				IntVector2 step = new IntVector2(
 					startTile.X == curTile.X ? 0
 						: (startTile.X < curTile.X ? 1 : -1),
@@ -90,6 +90,14 @@ namespace Garvetix.Game.Gui.Brushes
 					}
 
 					tile += step;
+					if (tile.X == curTile.X)
+					{
+						step.X = 0;
+					}
+					if (tile.Y == curTile.Y)
+					{
+						step.Y = 0;
+					}
 				}
 
 				return count;
