@@ -52,7 +52,7 @@ namespace Garvetix.Game.Gui
                     ToolTips.TextProvider = currentChoice.ButtonToolTipKey;
                     if (ToolTips.TextProvider == null)
                     {
-                        Text = "";
+                        ToolTips.Text = "";
                     }
                     ModeChanged?.Invoke(this, new ValueChangedEventArgs<int>(PrevMode, p_mode));
                 }

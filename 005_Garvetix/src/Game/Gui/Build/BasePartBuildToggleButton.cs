@@ -48,7 +48,7 @@ internal abstract class BasePartBuildToggleButton : ImageButton
                 this.ToolTips.TextProvider = choice.ButtonToolTipKey;
                 if (this.ToolTips.TextProvider == null)
                 {
-                    this.Text = "";
+                    this.ToolTips.Text = "";
                 }
 
                 // The virtual hook runs before subscribers are raised, so subclasses update their
