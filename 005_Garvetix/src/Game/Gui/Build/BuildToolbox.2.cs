@@ -129,7 +129,7 @@ internal partial class BuildToolbox : LayoutBox, IBuildModeProvider, IShipToolbo
 		return false;
 	}
 
-	public void LoadFileIntoPasteMode(string filename)
+	public async void LoadFileIntoPasteMode(string filename)
 	{
 		// TryLoad yields null when the file cannot be loaded. In that case nothing happens and no
 		// dialog is shown.
@@ -137,7 +137,7 @@ internal partial class BuildToolbox : LayoutBox, IBuildModeProvider, IShipToolbo
 		{
 			if (prototype is not null)
 			{
-				LoadShipIntoPasteMode(prototype);
+				await LoadShipIntoPasteModeAsync(prototype);
 			}
 		}
 	}
@@ -147,6 +147,11 @@ internal partial class BuildToolbox : LayoutBox, IBuildModeProvider, IShipToolbo
 	/// Note that prototype is not disposed of.
 	/// </summary>
 	public async void LoadShipIntoPasteMode(Ship prototype)
+	{
+		await LoadShipIntoPasteModeAsync(prototype);
+	}
+
+	private async Task LoadShipIntoPasteModeAsync(Ship prototype)
 	{
 		if (prototype is null)
 		{
