@@ -350,7 +350,7 @@ namespace Garvetix.Game.Gui.Build
         /// </summary>
         private string GetItemCostText(int credits, (ID<ResourceRules> ID, int Required)[] resources, out bool canAfford)
         {
-            var tempXmlSb = Pooling.TempStringBuilder.Alloc(out var xmlSb);
+            using var tempXmlSb = Pooling.TempStringBuilder.Alloc(out var xmlSb);
             // The final cost is disposed when the method returns, so only the built string leaves
             // this method.
             using var finalCost = GetFinalItemCost(credits, resources);
