@@ -409,15 +409,17 @@ internal partial class BuildToolbox : LayoutBox, IBuildModeProvider, IShipToolbo
 			shipRulesBox.InputBlockMode = InputBlockMode.None;
 			windowBox.AddChild(shipRulesBox);
 			// _repairToolBtn has to exist by this point; AddRepairToolButton above creates it.
-			// Every ship type's palette is hidden while the repair tool is active and shown again
-			// when it goes away.
+			// Every ship type's palette is hidden while the repair tool is active, and each one
+			// returns to the state it had when the tool went away.
+			bool wasShipRulesBoxActive = false;
 			_repairToolBtn.SelfActivated += delegate
 			{
+				wasShipRulesBoxActive = shipRulesBox.IsSelfActive;
 				shipRulesBox.SelfActive = false;
 			};
 			_repairToolBtn.SelfDeactivated += delegate
 			{
-				shipRulesBox.SelfActive = true;
+				shipRulesBox.SelfActive = wasShipRulesBoxActive;
 			};
 			LayoutBox groupTilesBox = new LayoutBox();
 			groupTilesBox.CopySettingsFrom(WidgetRules.Instance.HollowWidget);
