@@ -231,9 +231,9 @@ namespace Garvetix.Game.Gui.Build
 				}
 				btns.Add(this._pasteBtn);
 				// Paste is enabled only when the selected ship uses the same ship rules the
-				// clipboard was copied under, and the clipboard holds at least one part or door. A
-				// null selected ship would throw here.
-				this._pasteBtn.SelfInputActive = ship.Rules == s_copiedShipRules && (s_copiedParts.Count > 0 || s_copiedDoors.Count > 0);
+				// clipboard was copied under, and the clipboard holds at least one part or door. With
+				// no selected ship, paste is disabled.
+				this._pasteBtn.SelfInputActive = ship != null && ship.Rules == s_copiedShipRules && (s_copiedParts.Count > 0 || s_copiedDoors.Count > 0);
 				this._copyBtn.ImageSprite.Shader = this._copyBtn.SelfInputActive ? null : WidgetRules.Instance.DisabledIconShader;
 				this._cutBtn.ImageSprite.Shader = this._cutBtn.SelfInputActive ? null : WidgetRules.Instance.DisabledIconShader;
 				this._deleteBtn.ImageSprite.Shader = this._deleteBtn.SelfInputActive ? null : WidgetRules.Instance.DisabledIconShader;
