@@ -113,11 +113,13 @@ namespace Garvetix.Game.Gui
             _bar.ProgressNineSlice.CenterSprite.GetShaderConstants()[ShaderConstantIDs.LerpTo] = stats.Provided * BlocksPerValue;
             // One block's width in pixels, so each repeat of the block sprite stands for
             // BlocksPerValue of the stat. With a 150 px bar, full value 15 and one block per
-            // value, each block is 10 px.
-            _bar.ProgressSpriteUVs.RepeatWidth = (_bar.Fill.RectProvider.ScreenRect.Width / _bar.FullValue) / BlocksPerValue;
+            // value, each block is 10 px. A zero full value is treated as one to keep the width
+            // finite.
+            var fullValue = _bar.FullValue != 0f ? _bar.FullValue : 1f;
+            _bar.ProgressSpriteUVs.RepeatWidth = (_bar.Fill.RectProvider.ScreenRect.Width / fullValue) / BlocksPerValue;
             // The marker sits at the ideal's fraction of the full scale, so it moves if the bar is
             // rescaled by a larger provided value.
-            _ideal.AnchorRect = new Halfling.Geometry.Rect(stats.Ideal / _bar.FullValue, 0f, 0f, 1f);
+            _ideal.AnchorRect = new Halfling.Geometry.Rect(stats.Ideal / fullValue, 0f, 0f, 1f);
             _count.Text = (ProvidedValueFormatter?.Invoke(stats.Provided)) ?? stats.Provided.ToString();
             if (ShowIdeal)
             {

@@ -159,11 +159,12 @@ internal class ShipStatBar : LayoutBox
 
         // One repeat of the block sprite spans 1/BlocksPerValue of a stat unit on screen. Example:
         // a 150 px bar with full value 15 and 2 blocks per value gives 5 px per block. This
-        // divides by FullValue, so a zero full value does not give a finite width.
-        _bar.ProgressSpriteUVs.RepeatWidth = _bar.Fill.RectProvider.ScreenRect.Width / _bar.FullValue / BlocksPerValue;
+        // divides by FullValue, so a zero full value is treated as one to keep the width finite.
+        var fullValue = _bar.FullValue != 0.0f ? _bar.FullValue : 1.0f;
+        _bar.ProgressSpriteUVs.RepeatWidth = _bar.Fill.RectProvider.ScreenRect.Width / fullValue / BlocksPerValue;
         // The ideal marker's horizontal anchor is its fraction of the full value. It lies inside
         // the bar as long as the ideal is not negative.
-        _ideal.AnchorRect = new Rect(stats.Ideal / _bar.FullValue, 0.0f, 0.0f, 1.0f);
+        _ideal.AnchorRect = new Rect(stats.Ideal / fullValue, 0.0f, 0.0f, 1.0f);
 
         if (CustomValueTextKey is not null)
             _count.Text = Strings.FormatText(CustomValueTextKey, stats.Provided, stats.Ideal, stats.Minimum, stats.Capacity);
