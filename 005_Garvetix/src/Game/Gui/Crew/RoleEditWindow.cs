@@ -619,7 +619,7 @@ internal partial class RoleEditWindow : WindowBox
                 var li = new ListItem(WidgetRules.Instance.ToolButton)
                 {
                     Size = new Vector2(28f),
-                    DockMode = DockMode.None,
+                    DockMode = DockMode.Left,
                     SelectionController =
                     {
                         EnableSelect = false,
