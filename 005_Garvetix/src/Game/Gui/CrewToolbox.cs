@@ -1587,7 +1587,7 @@ namespace Garvetix.Game.Gui
 
         private void OnSaveDefaultRolesClicked(object sender, EventArgs e)
         {
-            Settings.DefaultRoles = new List<Role>(_ship.Roles);
+            Settings.DefaultRoles = new List<Role>(_ship.Roles.Select(r => r.Clone()));
         }
 
         private void OnLoadDefaultRolesAddClicked(object sender, EventArgs e)

@@ -939,7 +939,7 @@ namespace Garvetix.Game.Gui.Crew
 		private void OnSaveDefaultRolesClicked(object sender, EventArgs e)
 		{
 			if (_ship != null)
-				Settings.DefaultRoles = new List<Role>(_ship.Roles);
+				Settings.DefaultRoles = new List<Role>(_ship.Roles.Select(r => r.Clone()));
 		}
 		private void OnLoadDefaultRolesAddClicked(object sender, EventArgs e)
 		{
