@@ -291,7 +291,6 @@ partial class Miniview : SimpleBox, IViewControllerScene {
 			// reveals ships the player could not otherwise see.
 			if(targetShip != null && !targetShip.IsWithinSightOfLocalPlayer)
 				targetShip = null;
-			_stickyTimeRemaining = Time.Zero;
 
 			switch(Settings.MiniviewInCombatMode) {
 				case MiniviewCombatMode.DontShow:
