@@ -594,16 +594,17 @@ namespace Garvetix.Game.Gui.Paint
 				if (item.IsSelected && _ship != null)
 				{
 					// The live preview has already written the dragged colour into the metadata.
-					// The alpha from the start of the drag is restored first so the registered
+					// The colour from the start of the drag is restored first so the registered
 					// update goes from the pre-drag state to the new colour, which keeps undo
 					// correct.
 					var color = _ship.Metadata.RoofBaseColor;
-					color.RGB = args.NewColor.RGB;
+					color.RGB = args.InitColor.RGB;
 					color.A = args.InitColor.A;
 					_ship.Metadata.RoofBaseColor = color;
 
-					// The final alpha goes only into the update. The metadata then changes through
+					// The final colour goes only into the update. The metadata then changes through
 					// the update, which history and peers both see.
+					color.RGB = args.NewColor.RGB;
 					color.A = args.NewColor.A;
 					using var update = PaintUpdateInfo.Alloc(_ship);
 					update.SetRoofBaseColor(color);
@@ -1270,12 +1271,13 @@ namespace Garvetix.Game.Gui.Paint
 
 		private async void OnLoadSchemeClicked(object? sender, EventArgs e)
 		{
-			// Checks before the dialog only. The ship may change while the dialog is open.
+			// The ship may change while the dialog is open, so the check repeats after it returns.
 			if (_ship == null || _ship?.Sim != Sim)
 				return;
 
+			var ship = _ship;
 			var scheme = await PaintSchemeDialog.Show(_ship.Rules);
-			if (scheme != null)
+			if (scheme != null && _ship != null && _ship == ship && _ship.Sim == Sim)
 			{
 				using var update = PaintUpdateInfo.Alloc(_ship);
 				update.LoadPaintScheme(scheme.Value);
