@@ -96,7 +96,7 @@ internal class PartTriggerButton : ImageButton
 		{
 			// The same usability test as in OnUpdatingUIState, so a click can only send triggers
 			// that enabled the button.
-			if ((!item.Rules.RequiresCommand || item.Ship.Commands.CanExecuteCommandsFromLocalPlayer) && item.IsOperational)
+			if (item.Ship.Commands.IsCommandableByLocalPlayer && (!item.Rules.RequiresCommand || item.Ship.Commands.CanExecuteCommandsFromLocalPlayer) && item.IsOperational)
 			{
 				mPUITriggersInput.Triggers.Add(item);
 				if (Rules.OnlyOne)
