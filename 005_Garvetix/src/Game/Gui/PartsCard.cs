@@ -543,6 +543,9 @@ namespace Garvetix.Game.Gui
 
 			foreach (Part part in Sim.PlayerInput.SelectedParts)
 			{
+				if (!part.Ship.Commands.CanExecuteCommandsFromLocalPlayer)
+					continue;
+
 				foreach (Thruster thruster in Thruster.GetAllOnPart(part))
 				{
 					if (!thrustersPerShip.TryGetValue(thruster.Ship, out var parts))
