@@ -145,8 +145,8 @@ abstract class BaseResourcesState : BaseSelectionState
 				if (GetMirroredTile(mirroredSpot, newAxes, in info) is not {} mirroredTile)
 					continue;
 				
-				// Yielded tiles are never added back into mirroredTiles, so each pass only sees
-				// the seed tile.
+				// Yielded tiles are added back into mirroredTiles so later passes mirror them too.
+				info.mirroredTiles.Add((mirroredTile, newAxes));
 				yield return (mirroredTile, newAxes);
 			}
 		}
@@ -165,6 +165,7 @@ abstract class BaseResourcesState : BaseSelectionState
 				if (GetMirroredTile(mirroredSpot, newAxes, in info) is not {} mirroredTile)
 					continue;
 				
+				info.mirroredTiles.Add((mirroredTile, newAxes));
 				yield return (mirroredTile, newAxes);
 			}
 		}
@@ -183,6 +184,7 @@ abstract class BaseResourcesState : BaseSelectionState
 				if (GetMirroredTile(mirroredSpot, newAxes, in info) is not {} mirroredTile)
 					continue;
 				
+				info.mirroredTiles.Add((mirroredTile, newAxes));
 				yield return (mirroredTile, newAxes);
 			}
 		}
@@ -201,6 +203,7 @@ abstract class BaseResourcesState : BaseSelectionState
 				if (GetMirroredTile(mirroredSpot, newAxes, in info) is not {} mirroredTile)
 					continue;
 				
+				info.mirroredTiles.Add((mirroredTile, newAxes));
 				yield return (mirroredTile, newAxes);
 			}
 		}
