@@ -1201,9 +1201,9 @@ namespace Garvetix.Game.Gui.Resources
 				}
 				else
 				{
-					// Non-stackable types stay hidden in the normal case.
-					SelfActive = _rr.IsStackable;
-					SelfInputActive = SelfActive;
+					// Non-stackable types stay visible but input-disabled in the normal case.
+					SelfActive = true;
+					SelfInputActive = _rr.IsStackable;
 				}
 
 				if (SelfActive)
