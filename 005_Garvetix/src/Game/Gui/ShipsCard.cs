@@ -782,7 +782,7 @@ namespace Garvetix.Game.Gui
 			{
 				var input = new MPSelfDestructShipsInput(
 					Sim.Mode.AllowUnlimitedSelfDestruct() ?
-						Sim.PlayerInput.SelectedShips : Sim.PlayerInput.SelectedCommandExecutableShips);
+						Sim.PlayerInput.SelectedCommandableShips : Sim.PlayerInput.SelectedCommandExecutableShips);
 				Game.NetManager.EnqueueInput(input);
 			}
 		}
