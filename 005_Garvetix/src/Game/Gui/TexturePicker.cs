@@ -34,7 +34,7 @@ namespace Garvetix.Game.Gui
                 var item = new TextureItem(tex, WidgetRules.Instance.ToolButton);
                 item.Size = new GVector2(112f, 112f);
                 item.ToolTips.Text = tex.CreateParams.FilePath.FilenameWithoutExtension;
-                item.Components.Add(new Halfling.Gui.Components.Graphics.WidgetSingleSprite(item.StateNormalNineSlice, null));
+                item.Components.Insert(item.Components.IndexOf(item.ImageSprite), new Halfling.Gui.Components.Graphics.WidgetSingleSprite(item.StateNormalNineSlice, null));
                 AddChild(item);
                 // Only items whose texture equals selected are marked, so a null or unlisted
                 // selected texture leaves the list with no selection.
