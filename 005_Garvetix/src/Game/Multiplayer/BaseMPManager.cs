@@ -954,8 +954,8 @@ internal abstract class BaseMPManager : NetManager
 		switch (e.Cause)
 		{
 		case DisconnectionCause.Deliberate:
-			// A deliberate disconnect seen by the host means a client left; seen by a client, it
-			// is reported as Kicked.
+			// The host sees a deliberate close where it closed the connection itself, as it does to
+			// kick a player; a client sees one where the host closed without giving a reason.
 			reason = (_isHost ? GameEndReason.Kicked : GameEndReason.Deliberate);
 			break;
 		case DisconnectionCause.MessageSent:
