@@ -183,10 +183,10 @@ namespace Garvetix.Game.Multiplayer
 				}
 
 				Time delay = Time.Zero;
-				// Only the two smallest weighted latencies are summed, which roughly approximates
-				// a round trip between the two fastest peers. With no connections the delay is
+				// Only the two largest weighted latencies are summed, which roughly approximates
+				// a relay between the two slowest peers. With no connections the delay is
 				// zero, and the clamp raises it to the minimum.
-				for (int i = 0; i < 2 && i < srtLatencies.Count; i++)
+				for (int i = srtLatencies.Count - 1; i >= 0 && i >= srtLatencies.Count - 2; i--)
 				{
 					delay += srtLatencies[i];
 				}
