@@ -40,7 +40,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             ResourceTransferJob manualTransferJob = Ship.Resources.GetManualTransferJob(ManualID);
             // Only the displayed value is lowered as a preview; the confirmed value changes when
             // Execute runs on the tick.
-            manualTransferJob.ResourcesRequested = new MPValue<int>(manualTransferJob.ResourcesRequested.Displayed - Amount, manualTransferJob.ResourcesRequested.Confirmed);
+            manualTransferJob.ResourcesRequested = new MPValue<int>(Math.Max(0, manualTransferJob.ResourcesRequested.Displayed - Amount), manualTransferJob.ResourcesRequested.Confirmed);
         }
 
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
