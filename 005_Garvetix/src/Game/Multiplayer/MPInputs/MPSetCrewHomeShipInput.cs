@@ -53,7 +53,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 			if (homeShip == null || !homeShip.ExistsInSim(game.Sim)) { return; }
 			// A junk ship can still be boarded when every crew member already assigned to it
 			// belongs to this player; an empty junk ship passes this check too.
-			if (!homeShip.Commands.CanExecuteCrewCommandsFromLocalPlayer && !homeShip.IsAlliesWith(playerIndex)) 
+			if (!homeShip.Commands.CanExecuteCrewCommandsFrom(playerIndex) && !homeShip.IsAlliesWith(playerIndex)) 
 			{
 				if (!(homeShip.IsJunk && homeShip.Crew.Assigned.All(c => c.PlayerIndex == playerIndex)))
 				{
