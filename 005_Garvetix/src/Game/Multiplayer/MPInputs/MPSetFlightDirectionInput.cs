@@ -46,7 +46,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
         {
             // Checks that Ship.Sim matches the game's sim, not ExistsInSim.
-            if (force || (Ship != null && Ship.Commands.IsCommandableBy(playerIndex) && Ship.Sim == game.Sim))
+            if (Ship != null && (force || (Ship.Commands.IsCommandableBy(playerIndex) && Ship.Sim == game.Sim)))
             {
                 Ship.Metadata.FlightDirection = new MPValue<ShipFlightDirection>(FlightDirection);
             }
