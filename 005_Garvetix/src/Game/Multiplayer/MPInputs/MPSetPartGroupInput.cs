@@ -56,7 +56,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
         {
-            if ((Ship != null && Ship.Commands.IsCommandableBy(playerIndex)) || force)
+            if (Ship != null && (Ship.Commands.IsCommandableBy(playerIndex) || force))
             {
                 // Groups are created on first use and afterwards their contents are overwritten.
                 if (!Ship.Metadata.PartControlGroups.TryGetValue(Group, out HashSet<PartSaveData>? hashSet))
