@@ -69,13 +69,16 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 
 			var rui = UpdateInfo;
 
-			if (!rui.HasShip || !rui.Ship.ExistsInSim(game.Sim) || !rui.Ship.Commands.IsCommandableBy(playerIndex)) { return; }
+			if (!rui.HasShip || !rui.Ship.ExistsInSim(game.Sim)) { return; }
+			// A rejected input of this player still retires its optimistic update, but is not applied.
+			bool rejected = !rui.Ship.Commands.IsCommandableBy(playerIndex);
 
 			// Check this status now, because we won't know by the end of this method
 			// whether the method is executing due to a locally made input, as opposed
 			// to an input that is received remotely. We can determine it with certainty
 			// only at the beginning of the method.
 			bool isLocalPlayer = (playerID == game.NetManager.LocalPlayerID);
+			if (rejected && !isLocalPlayer) { return; }
 
 			// Always works on the same ship's list, creating an empty one when none exists.
 			var updates = s_localOptimisticUpdates.GetOrCreateValue(rui.Ship);
@@ -106,7 +109,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
 			}
 
 			// Apply the authoritative state.
-			if (rui.CanApply())
+			if (!rejected && rui.CanApply())
 			{
 				// The event fires only when the authoritative change actually applied.
 				rui.Apply();

@@ -42,15 +42,16 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
         {
             var rui = UpdateInfo;
-            // Rejected inputs return before the pending updates are touched, so local previews
-            // stay applied. A player lacking command rights may still edit roles while
-            // construction is legal.
-            if (rui.Ship == null || !rui.Ship.ExistsInSim(game.Sim) || !rui.Ship.Commands.IsCommandableBy(playerIndex)
-                || (!rui.Ship.Commands.CanExecuteCommandsFrom(playerIndex) && !rui.Ship.IsConstructionLegal))
+            // Rejected remote inputs return before the pending updates are touched; a rejected
+            // local input still retires its pending entry but is not applied. A player lacking
+            // command rights may still edit roles while construction is legal.
+            var rejected = rui.Ship == null || !rui.Ship.ExistsInSim(game.Sim) || !rui.Ship.Commands.IsCommandableBy(playerIndex)
+                || (!rui.Ship.Commands.CanExecuteCommandsFrom(playerIndex) && !rui.Ship.IsConstructionLegal);
+            var isLocalPlayer = playerID == game.NetManager.LocalPlayerID;
+            if (rui.Ship == null || (rejected && !isLocalPlayer))
             {
                 return;
             }
-            var isLocalPlayer = playerID == game.NetManager.LocalPlayerID;
             var localOptimisticUpdates = s_localOptimisticUpdates.GetOrCreateValue(rui.Ship);
             //reverse all local optimistic updates, newest first
             for (int i = localOptimisticUpdates.Count - 1; i >= 0; i--)
@@ -66,7 +67,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                 localOptimisticUpdates[0].Release();
                 localOptimisticUpdates.RemoveAt(0);
             }
-            if (rui.CanApply())
+            if (!rejected && rui.CanApply())
             {
                 rui.Apply();
                 // Fires only for the confirmed update, never for optimistic previews.
