@@ -55,7 +55,7 @@ namespace Garvetix.Game.Multiplayer
 		}
 
 		/// <summary>
-		/// Delay comes from the two lowest adjusted latencies added together, scaled and rounded up
+		/// Delay comes from the two highest adjusted latencies added together, scaled and rounded up
 		/// to whole physics ticks, then clamped to the rules' min and max. For example, 0.05 s +
 		/// 0.07 s = 0.12 s, times factor 1 and scale 1 at 60 updates per second, gives 7.2, rounded
 		/// up to 8 ticks.
@@ -80,7 +80,7 @@ namespace Garvetix.Game.Multiplayer
 				Time worstLatency = Time.Zero;
 				// With no connections the sum stays zero and the result falls back to
 				// MinInputTickDelay.
-				for(int i = 0; i < 2 && i < latencies.Count; ++i)
+				for(int i = latencies.Count - 1; i >= 0 && i >= latencies.Count - 2; --i)
 					worstLatency += latencies[i];
 
 				var delayTime = (Time)(worstLatency
