@@ -522,7 +522,11 @@ namespace Garvetix.Game
 				// Awaits one game update so the camera has moved before the rect is reprojected;
 				// because this method is async void, the caller continues and its later steps see
 				// the rect as it was before this frame's update.
+				var startRect = WorldSelectionRect;
 				await Game.UntilAfterUpdate(1);
+				if(!Equals(WorldSelectionRect, startRect)) {
+					return;
+				}
 				var rect = WorldSelectionRect.Value;
 				// Shifts the drag origin by however far the focused camera target moved, so the
 				// anchor corner stays on the same world point while the camera follows a ship.
@@ -729,7 +733,7 @@ namespace Garvetix.Game
 
 				// Check if the selection rect intersects it.
 				var worldCircle = ship.TransformShapeToWorld(ship.Parts.BoundingCircle.Value);
-				return rect.IntersectsWith(worldCircle);
+				return inflatedRect.IntersectsWith(worldCircle);
 			});
 		}	
 		
