@@ -118,6 +118,16 @@ namespace Garvetix.Game
 
 				// Insertion sort
 				AbsolutePath newPath = new AbsolutePath(e.FullPath);
+				// A path that is already listed (e.g. another file renamed onto it) is taken out first,
+				// then re-inserted at the position its current times call for.
+				int existing = _saves.IndexOf(newPath);
+				if (existing >= 0)
+				{
+					e_dataRangeRemoving?.Invoke(this, new DataRangeEventArgs(startIndex: existing, count: 1));
+					_saves.RemoveAt(existing);
+					SaveRemoved?.Invoke(newPath);
+					e_dataRangeRemoved?.Invoke(this, new DataRangeEventArgs(startIndex: existing, count: 1));
+				}
 				// BinarySearch relies on the list already being in s_comparer order; a found match
 				// means the path is already listed.
 				int index = _saves.BinarySearch(newPath, s_comparer);
