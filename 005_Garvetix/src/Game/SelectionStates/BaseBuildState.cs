@@ -584,7 +584,7 @@ namespace Garvetix.Game.SelectionStates {
 				// The texture offset uses the accumulated length minus time times speed, so the
 				// pattern scrolls along the path and stays continuous across segments. Width and
 				// speed scale with the square root of the zoom.
-				lineType.Draw(seg.Point1, seg.Point2, Color.White, 0, ortho, -length - (float)App.Clock.Time * Rules.CrewPathLineUSpeed * ortho, true, drawBeginCap, true);
+				oldLineType.Draw(seg.Point1, seg.Point2, Color.White, 0, ortho, -length - (float)App.Clock.Time * Rules.CrewPathLineUSpeed * ortho, true, drawBeginCap, true);
 			}
 		}
 	}
