@@ -123,7 +123,7 @@ internal class RemoveDecalState(
             .Contains( tile );
 
         return !inBounds
-               && ship.GetDecalsLayer(this._getLayer())
+               && !ship.GetDecalsLayer(this._getLayer())
                    .HasDecalAt( tile );
     }
 
