@@ -245,7 +245,8 @@ internal class RemovePartState(
                     var removedSomething = updateInfo.TryRemoveBlueprintParts(
                         partsToRemoveCopy,
                         permanent: !this.IsEditingBlueprints,
-                        out var invalidReasons );
+                        out var invalidReasons,
+                        includeMirrored: true );
 
                     if ( removedSomething )
                     {
