@@ -445,6 +445,7 @@ namespace Garvetix.Game.SelectionStates {
 			RotRect worldSelectionRect
 		) {
 			bool changedAssignments;
+			Dictionary<Ship, TempDictionary<ID<ResourceRules>, int>> assignedByShip = null;
 			using (var nuggetsWithinLocalPlayerSiteHashSet = TempList<Nugget>.Alloc()) {
 				Sim.Nuggets.FindIntersectingWith(worldSelectionRect, nuggetsWithinLocalPlayerSiteHashSet, n => n.IsWithinSightOfLocalPlayer);
 
@@ -475,6 +476,7 @@ namespace Garvetix.Game.SelectionStates {
 
 							changedAssignments = true;
 							using var shipNuggetAssignments = TempDictionary<Ship, TempDictionary<ID<ResourceRules>, int>>.Alloc();
+							assignedByShip = shipNuggetAssignments;
 							using var shipResourcesThatCanBeCollected = TempHashSet<ID<ResourceRules>>.Alloc();
 							// Assignment repeats until stable: when a closer ship takes part of a
 							// nugget, farther ships lose amounts in RecordUsed, which sets
@@ -606,6 +608,9 @@ namespace Garvetix.Game.SelectionStates {
 						for (int j = i + 1; j < shipAssignments.Count; ++j) {
 							if (quantity <= 0) {
 								changedAssignments = true;
+								for (int k = j; k < shipAssignments.Count; ++k) {
+									Unassign(shipAssignments[k].ship, n.ResourceType, shipAssignments[k].amount);
+								}
 								shipAssignments.RemoveRange(j, shipAssignments.Count - j);
 								break;
 							}
@@ -613,6 +618,7 @@ namespace Garvetix.Game.SelectionStates {
 							var (walkShip, assignAmount, assignDistance) = shipAssignments[j];
 
 							if (quantity < assignAmount) {
+								Unassign(walkShip, n.ResourceType, assignAmount - quantity);
 								assignAmount = Mathx.Min(quantity, assignAmount);
 								shipAssignments[j] = (walkShip, assignAmount, assignDistance);
 								changedAssignments = true;
@@ -626,6 +632,17 @@ namespace Garvetix.Game.SelectionStates {
 					}
 				}
 				shipAssignments.Add((ship, amount, distance));
+			}
+
+			// Takes a trimmed or dropped amount back out of the ship's assigned counts and the
+			// reported totals, so the ship's capacity is free again on the next pass.
+			void Unassign(Ship ship, ID<ResourceRules> rrid, int amount) {
+				if (assignedByShip != null && assignedByShip.TryGetValue(ship, out var shipCounts)) {
+					shipCounts[rrid] = shipCounts.GetCount(rrid) - amount;
+				}
+				if (quantities != null) {
+					quantities[rrid] = quantities.GetCount(rrid) - amount;
+				}
 			}
 		}
 
