@@ -176,8 +176,8 @@ namespace Garvetix.Game.SelectionStates
 				_deleteBtn.SelfInputActive = _selectedDecals.Count > 0;
 				// Paste is enabled only when the copied decals came from a ship with the same
 				// ShipRules as the selected one, so decal tiles and rects stay valid for that
-				// ship. A null selected ship throws here.
-				_pasteBtn.SelfInputActive = selectedShip.Rules == s_copiedShipRules && s_copiedDecals.Count > 0;
+				// ship. With no single selected ship, paste is disabled.
+				_pasteBtn.SelfInputActive = selectedShip != null && selectedShip.Rules == s_copiedShipRules && s_copiedDecals.Count > 0;
 
 				_copyBtn.ImageSprite.Shader = _copyBtn.SelfInputActive ? null : WidgetRules.Instance.DisabledIconShader;
 				_cutBtn.ImageSprite.Shader = _cutBtn.SelfInputActive ? null : WidgetRules.Instance.DisabledIconShader;
