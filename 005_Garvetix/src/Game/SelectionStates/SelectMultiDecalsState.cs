@@ -159,9 +159,9 @@ namespace Garvetix.Game.SelectionStates {
 				_copyBtn.SelfInputActive = (_selectedDecals.Count > 0);
 				_cutBtn.SelfInputActive = (_selectedDecals.Count > 0);
 				_deleteBtn.SelfInputActive = (_selectedDecals.Count > 0);
-				// This dereferences ship without a null check, so the branch expects a selected
-				// ship; paste needs decals copied from a ship with the same rules object.
-				_pasteBtn.SelfInputActive = (ship.Rules == s_copiedShipRules && s_copiedDecals.Count > 0);
+				// Paste needs a selected ship and decals copied from a ship with the same rules
+				// object.
+				_pasteBtn.SelfInputActive = (ship != null && ship.Rules == s_copiedShipRules && s_copiedDecals.Count > 0);
 				_copyBtn.ImageSprite.Shader = _copyBtn.SelfInputActive ? null : Game.Rules.GameGui.DisabledIconShader;
 				_cutBtn.ImageSprite.Shader = _cutBtn.SelfInputActive ? null : Game.Rules.GameGui.DisabledIconShader;
 				_deleteBtn.ImageSprite.Shader = _deleteBtn.SelfInputActive ? null : Game.Rules.GameGui.DisabledIconShader;
