@@ -228,7 +228,7 @@ namespace Garvetix.Game.SelectionStates
                 // Both the ship rules and a non-empty clipboard are required. Doors alone are
                 // enough, because copied doors can be pasted without parts.
                 _pasteBtn.SelfInputActive =
-                    (ship.Rules == s_copiedShipRules) &&
+                    (ship != null) && (ship.Rules == s_copiedShipRules) &&
                     ((s_copiedParts.Count > 0) || (s_copiedDoors.Count > 0));
 
                 _copyBtn.ImageSprite.Shader = _copyBtn.SelfInputActive ? null : this.Game.Rules.GameGui.DisabledIconShader;
