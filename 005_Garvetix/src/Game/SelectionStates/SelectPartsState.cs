@@ -241,10 +241,10 @@ namespace Garvetix.Game.SelectionStates
 			}
 
 			btns.Add(_pasteBtn);
-			// This dereferences mainShip without a null check, so it relies on a build ship being
-			// selected whenever context buttons are requested.
+			// Paste stays disabled while no single build ship is selected.
 			_pasteBtn.SelfInputActive =
-				mainShip.Rules == s_copiedShipRules
+				mainShip is not null
+				&& mainShip.Rules == s_copiedShipRules
 				&& (s_copiedParts.Count > 0 || s_copiedDoors.Count > 0);
 
 			_copyBtn.ImageSprite.Shader = _copyBtn.SelfInputActive ? null : WidgetRules.Instance.DisabledIconShader;
