@@ -31,7 +31,9 @@ namespace Garvetix.Generators.Galaxies
             foreach (var node in map.Nodes)
             {
                 // With GuaranteeFactions on, the draw repeats until the node has at least one
-                // faction. If no configured range can be positive, this loop never ends.
+                // faction. If no listed range of a current faction can be positive, the draw is made
+                // once.
+                bool anyPositive = false;
                 do
                 {
                     // A faction missing from FactionStrengths gets no strength. Redraws on later
@@ -42,6 +44,7 @@ namespace Garvetix.Generators.Galaxies
                         {
                             if (FactionStrengths.TryGetValue(fRules.ID, out var strengths))
                             {
+                                anyPositive |= strengths.Min > 0f || strengths.Max > 0f;
                                 float strength = rand.Single(strengths);
                                 if (strength > 0f)
                                     node.SetFactionStrength(fRules.ID, strength);
@@ -51,13 +54,14 @@ namespace Garvetix.Generators.Galaxies
                         {
                             // With no table, each faction has about a 50% chance of a strength in
                             // (0, 1].
+                            anyPositive = true;
                             float strength = rand.Single(-1, +1);
                             if (strength > 0f)
                                 node.SetFactionStrength(fRules.ID, strength);
                         }
                     }
                 }
-                while (GuaranteeFactions && node.FactionStrengths.Count == 0);
+                while (GuaranteeFactions && anyPositive && node.FactionStrengths.Count == 0);
             }
         }
     }
