@@ -35,14 +35,21 @@ using System.Threading;
 				
 				// Each index writes only its own slot, so the array needs no locking; disabled or
 				// null rules leave their slot null.
-				Parallel.For(0, layers.Length, options, (i) =>
+				try
 				{
-					var l = style.Layers[i];
+					Parallel.For(0, layers.Length, options, (i) =>
+					{
+						var l = style.Layers[i];
 
-					if (l == null || !l.Enabled)
-						return;
-					layers[i] = l.CreatePlanetLayer(planetPixelSize, seed, cancellationToken, multithreaded, overrideSampleMode);
-				});
+						if (l == null || !l.Enabled)
+							return;
+						layers[i] = l.CreatePlanetLayer(planetPixelSize, seed, cancellationToken, multithreaded, overrideSampleMode);
+					});
+				}
+				catch (OperationCanceledException)
+				{
+					// The layers built so far are disposed by the cancellation check below.
+				}
 			}
 			else
 			{
