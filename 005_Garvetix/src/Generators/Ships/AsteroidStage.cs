@@ -52,7 +52,7 @@ namespace Garvetix.Generators.Ships
 			for (int i = 0; i < numParts; ++i)
 			{
 				// Choose a random part to add
-				PartRules ruleToAdd = (rand.Next() < 0.75) ? Parts[0] : Parts[1];
+				PartRules ruleToAdd = (rand.Next() < 0.75 || Parts.Length < 2) ? Parts[0] : Parts[1];
 
 				// Generate a location for it
 				IntVector2 cell;
