@@ -101,11 +101,12 @@ namespace Garvetix.Generators.Ships.Stages
 
 			// With no fixed target, a count is still drawn from MinCount to MaxCount here.
 			int currentTarget = targetCount ?? rand.Int32(MinCount, MaxCount);
+			if (!HasReplaceablePart(currentShip))
+				yield break;
 			while (currentTarget > 0)
 			{
 				BlueprintPart part;
-				// Repeats until a replaceable part is found, so it never ends if the ship has
-				// none.
+				// Repeats until a replaceable part is found; the ship is known to hold one.
 				do
 				{
 					part = currentShip.BlueprintParts[rand.Int32(0, currentShip.BlueprintParts.Count - 1)];
@@ -126,6 +127,8 @@ namespace Garvetix.Generators.Ships.Stages
 
 		private int GenerateDeposit(Garvetix.Ships.Ship currentShip, Rand rand, int max, List<GeneratorCommand> commands)
 		{
+			if (!HasReplaceablePart(currentShip))
+				return 0;
 			BlueprintPart part;
 			do
 			{
@@ -182,6 +185,14 @@ namespace Garvetix.Generators.Ships.Stages
 
 			// Returns the number of parts actually placed, which may be below the target.
 			return addedCells.Count;
+		}
+
+		private bool HasReplaceablePart(Garvetix.Ships.Ship ship)
+		{
+			for (int i = 0; i < ship.BlueprintParts.Count; i++)
+				if (ReplaceableParts.Contains(ship.BlueprintParts[i].Rules.ID))
+					return true;
+			return false;
 		}
 	}
 }
