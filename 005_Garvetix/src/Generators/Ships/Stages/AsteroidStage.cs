@@ -59,15 +59,13 @@ namespace Garvetix.Generators.Ships.Stages
 			void FlagAvailable(int x, int y)
 			{
 				IntVector2 c = new IntVector2(x, y);
-				// A cell next to several placed cells can be inserted more than once; because it
-				// is added to addedCells when placed, a later pick of a duplicate adds a part
-				// again and counts only once.
+				// A cell next to several placed cells is inserted only once, and cells already
+				// placed are skipped via addedCells.
 				if (!addedCells.Contains(c))
 				{
 					int index = availableCells.BinarySearch(c);
 					if (index < 0)
-						index = ~index;
-					availableCells.Insert(index, c);
+						availableCells.Insert(~index, c);
 				}
 			}
 
