@@ -41,7 +41,8 @@ internal class AsteroidWedgesStage : GeneratorStage
         if (WedgeParts is null)
             WedgeParts = new[] { Generator.ShipRules.Parts[0].ID };
 
-        ReplaceableParts = new[] { Generator.ShipRules.Parts[0].ID };
+        if (ReplaceableParts is null)
+            ReplaceableParts = new[] { Generator.ShipRules.Parts[0].ID };
     }
 
     public override IEnumerable<GeneratorCommand> Generate(Ship currentShip, Rand rand)
