@@ -77,9 +77,9 @@ namespace Garvetix.Generators.Ships.Stages
 			// loop once every part has been removed.
 			while (totalScore > 0 && availableParts.Any(p => p.Score <= totalScore))
 			{
-				// PickPart draws from all configured parts, not only those still available, so a
-				// removed part can be drawn again.
-				ScoredPart sp = PickPart(totalScore, rand);
+				// PickPart draws only from the parts still available, so a removed part is not
+				// drawn again.
+				ScoredPart sp = PickPart(availableParts, totalScore, rand);
 				int[] rotations = GetAllowedRotationsInPreferenceOrder(currentShip, rand);
 				LocationComparison comparison = GetLocationComparison(currentShip, rand);
 				if (TryFindBestPartLocation(currentShip, sp.Part, rotations, comparison, rand, out var loc, out var rot))
@@ -111,8 +111,13 @@ namespace Garvetix.Generators.Ships.Stages
 
 		private ScoredPart PickPart(int remainingScore, Rand rand)
 		{
+			return PickPart(Parts, remainingScore, rand);
+		}
+
+		private ScoredPart PickPart(IEnumerable<ScoredPart> candidates, int remainingScore, Rand rand)
+		{
 			var wheel = new FloatRouletteWheel<ScoredPart>();
-			foreach (ScoredPart part in Parts.Where(p => p.Score <= remainingScore))
+			foreach (ScoredPart part in candidates.Where(p => p.Score <= remainingScore))
 			{
 				wheel.Add(part, part.Weight);
 			}
