@@ -417,8 +417,13 @@ internal abstract partial class SimObjectSpawner : SimSpawner
                             if (!spawnedObjects.TryGetValue(farTag, out List<SpawnedObject>? farObjs))
                                 farObjs = new List<SpawnedObject>();
                             // Chooses the tagged location whose nearest far-tag object is farthest
-                            // away. If no far-tag objects exist, the inner MinBy yields null and
-                            // dereferencing it throws.
+                            // away. If no far-tag objects exist, a tagged location is picked at
+                            // random instead.
+                            if (farObjs.Count == 0)
+                            {
+                                rootLocs.Add(rand.RemoveElement(locs));
+                                continue;
+                            }
                             Vector2 best = locs.MaxBy(r => r.DistanceTo(farObjs.MinBy(o => o.Location.DistanceTo(r))!.Location))!;
                             rootLocs.Add(best);
                             locs.Remove(best);
