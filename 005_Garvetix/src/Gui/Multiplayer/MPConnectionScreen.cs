@@ -37,9 +37,9 @@ namespace Garvetix.Gui.Multiplayer
 			GameName = gameName;
 			CurPlayers = curPlayers;
 			MaxPlayers = maxPlayers;
-			// The version here is a fixed string, while JoinRequestMessage takes
-			// Versions.MPGameVersion, so the two are not forced to agree.
-			GameVersion = "0.13.3";
+			// The version here is Versions.MPGameVersion, the same value JoinRequestMessage
+			// takes, so the two agree.
+			GameVersion = Versions.MPGameVersion;
 			RulesHash = GameApp.Rules.RulesHash;
 			Is64Bit = Environment.Is64BitProcess;
 			// Copies the loaded mods into a set so the listing can be compared with another
