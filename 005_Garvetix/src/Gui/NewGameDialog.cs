@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using Halfling;
 using Halfling.Gui.Components.Hierarchy;
+using Halfling.Logging;
 
 namespace Garvetix.Gui;
 
@@ -125,7 +126,20 @@ class NewGameDialog : DialogBase
 
 		// The game is built off the UI thread so the loading dialog keeps drawing; after the
 		// await, the runner is bound to the thread that resumes.
-		var runner = await Task.Run(() => _selectedMode.CreateGame());
+		var createTask = Task.Run(() => _selectedMode.CreateGame());
+		try
+		{
+			await createTask;
+		}
+		catch (Exception ex)
+		{
+			Logger.Log(ex.ToString());
+			App.Director.PopState(loading);
+			App.Director.PushState(this);
+			OneButtonDialog.Show(Strings.FormatText("Misc/LoadGameError", ex.GetBaseException().Message.EscapeForXml()));
+			return;
+		}
+		var runner = createTask.Result;
 		runner.SetMainThread(Thread.CurrentThread);
 
 		App.Director.PopState(loading);
