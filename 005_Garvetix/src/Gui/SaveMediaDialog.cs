@@ -364,12 +364,20 @@ namespace Garvetix.Gui
         /// </summary>
         private async void OnCalculateSizeClicked(object sender, EventArgs e)
         {
-            await using var stream = new MemoryStream();
-            await SaveGifTo(stream);
-            // The cast to int assumes the encoded size stays below 2 GB.
-            var length = (int)stream.Length;
+            try
+            {
+                await using var stream = new MemoryStream();
+                await SaveGifTo(stream);
+                // The cast to int assumes the encoded size stays below 2 GB.
+                var length = (int)stream.Length;
 
-            OneButtonDialog.Show(Strings.FormatText("SaveMedia/FileSizeFmt", length.ToFileSize()), null);
+                OneButtonDialog.Show(Strings.FormatText("SaveMedia/FileSizeFmt", length.ToFileSize()), null);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex.ToString());
+                OneButtonDialog.Show(ex.Message.EscapeForXml(), null);
+            }
         }
 
         private void OnCopyClicked(object sender, EventArgs e)
@@ -396,9 +404,8 @@ namespace Garvetix.Gui
             try
             {
                 Directory.CreateDirectory(filepath.Directory);
-                // OpenWrite does not truncate, so overwriting a larger existing file could leave
-                // trailing bytes.
-                using (var stream = File.OpenWrite(filepath))
+                // Create truncates an existing file, so no trailing bytes of a larger file remain.
+                using (var stream = File.Create(filepath))
                 {
                     SaveImageTo(stream, format);
                     ShowSavedDialog(filepath);
@@ -436,7 +443,7 @@ namespace Garvetix.Gui
             try
             {
                 Directory.CreateDirectory(filepath.Directory);
-                await using (var stream = File.OpenWrite(filepath))
+                await using (var stream = File.Create(filepath))
                 {
                     await SaveGifTo(stream);
                     ShowSavedDialog(filepath);
@@ -465,32 +472,38 @@ namespace Garvetix.Gui
                 }
             }
 
-            await Task.Run(() =>
+            try
             {
-                // The GIF canvas is sized to the crop, and CopyFrame fills each frame from the
-                // read-back data. The first frame reuses the image's own root frame, and the rest
-                // are appended.
-                var img = new Image<Bgra32>(_cropRect.Width, _cropRect.Height);
-                CopyFrame(frameDatas[0], img.Frames[0]);
-                for (int i = 1; i < frameDatas.Count; i++)
+                await Task.Run(() =>
                 {
-                    CopyFrame(frameDatas[i], img.Frames.CreateFrame());
+                    // The GIF canvas is sized to the crop, and CopyFrame fills each frame from the
+                    // read-back data. The first frame reuses the image's own root frame, and the rest
+                    // are appended.
+                    var img = new Image<Bgra32>(_cropRect.Width, _cropRect.Height);
+                    CopyFrame(frameDatas[0], img.Frames[0]);
+                    for (int i = 1; i < frameDatas.Count; i++)
+                    {
+                        CopyFrame(frameDatas[i], img.Frames.CreateFrame());
+                    }
+
+                    // RepeatCount 0 makes the GIF loop forever.
+                    img.Metadata.GetGifMetadata().RepeatCount = 0;
+                    img.SaveAsGif(stream);
+                });
+            }
+            finally
+            {
+                // These are disposed only after encoding finishes; the task above still reads them
+                // until then.
+                for (int i = 0; i < frameDatas.Count; i++)
+                {
+                    frameDatas[i].Dispose();
                 }
 
-                // RepeatCount 0 makes the GIF loop forever.
-                img.Metadata.GetGifMetadata().RepeatCount = 0;
-                img.SaveAsGif(stream);
-            });
-            // These are disposed only after encoding finishes; the task above still reads them
-            // until then.
-            for (int i = 0; i < frameDatas.Count; i++)
-            {
-                frameDatas[i].Dispose();
+                // TryPopState is used because the progress dialog may already have been removed from
+                // the stack.
+                App.Director.TryPopState(zbd);
             }
-
-            // TryPopState is used because the progress dialog may already have been removed from
-            // the stack.
-            App.Director.TryPopState(zbd);
         }
 
         private static async void ShowSavedDialog(AbsolutePath filepath)
