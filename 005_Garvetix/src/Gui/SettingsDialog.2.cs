@@ -220,6 +220,11 @@ namespace Garvetix.Gui
                 });
                 var fullscreenRefreshRateBinding = new DataBinder<SelectableButton, int>(fullscreenRefreshRate.ListBox.Children, new FuncBinding<int, Text>(rr => Strings.KeyString("Settings/Graphics/FullscreenRefreshRateHertz", rr.ToString())));
                 fullscreenRefreshRateBinding.CreateWidgetDataBinding();
+                fullscreenRefreshRate.SelectedWidgetChanged += (a, b) =>
+                {
+                    if (fullscreenRefreshRate.SelectedWidget != null)
+                        _fullscreenMode.RefreshRate = fullscreenRefreshRateBinding.GetDataForWidget(fullscreenRefreshRate.SelectedWidget);
+                };
                 // Changing monitor rebuilds the resolution list and reselects; setting
                 // SelectedWidget then fires the resolution handler, which in turn refreshes the
                 // refresh-rate list for the new monitor.
@@ -252,7 +257,7 @@ namespace Garvetix.Gui
                 };
                 // Same selection rule as on a resolution change, run once here because the handler
                 // above only fires on later changes.
-                fullscreenRefreshRate.SelectedWidget = fullscreenRefreshRateBinding.HasWidgetForData(_fullscreenMode.RefreshRate) ? fullscreenRefreshRateBinding.GetWidgetForData(_fullscreenMode.RefreshRate) : fullscreenRefreshRateBinding.GetWidgetForData(refreshRates.Last());
+                fullscreenRefreshRate.SelectedWidget = fullscreenRefreshRateBinding.HasWidgetForData(_fullscreenMode.RefreshRate) ? fullscreenRefreshRateBinding.GetWidgetForData(_fullscreenMode.RefreshRate) : fullscreenRefreshRateBinding.GetWidgetForData(refreshRates.LastOrDefault());
                 var fullscreenRefreshRateBox = UITools.WrapInLabeledBox(fullscreenRefreshRate, Strings.KeyString("Settings/Graphics/FullscreenRefreshRate"), labelLRPortion: 240f);
                 fullscreenRefreshRateBox.SelfActive = windowMode.SelectedWidget == windowModeBinding.GetWidgetForData(WindowMode.Fullscreen);
                 fullscreenRefreshRateBox.SelfTransitionActive = true;
