@@ -304,6 +304,7 @@ namespace Garvetix.Gui
         }
 
         //Color picker
+        bool suppressColorChanged = false;
         ColorPicker colorPicker;
         {
           colorPicker = new ColorPicker(null, Color.White)
@@ -321,6 +322,7 @@ namespace Garvetix.Gui
           // selected before UpdateColorsBox first assigns the picker color.
           colorPicker.ColorChanged += (a, b) =>
           {
+            if (suppressColorChanged) return;
             var colorTypeWidget = colorsBox.SelectedWidget;
             colorTypeWidget.Sprite.VertexColor = colorPicker.Color;
             // Writes the picked color as an explicit value, so from then on the field no longer
@@ -344,7 +346,12 @@ namespace Garvetix.Gui
                          };
             colorsBox.AddChild(button);
             // Loads the clicked type's current color into the picker, which then edits that type.
-            button.Selected += (a, b) => colorPicker.Color = ct.GetColor();
+            button.Selected += (a, b) =>
+            {
+              suppressColorChanged = true;
+              colorPicker.Color = ct.GetColor();
+              suppressColorChanged = false;
+            };
           }
 
           //Presets
@@ -386,7 +393,9 @@ namespace Garvetix.Gui
             colorTypeWidget.Sprite.VertexColor = colorTypeWidget.ColorType.GetColor();
           }
 
+          suppressColorChanged = true;
           colorPicker.Color = colorsBox.SelectedWidget.ColorType.GetColor();
+          suppressColorChanged = false;
         }
       }
 
