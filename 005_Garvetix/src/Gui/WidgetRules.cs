@@ -1082,7 +1082,6 @@ class WidgetRules
         AddDialogTweens(ThreeButtonDialog.Default);
         AddDialogTweens(OneButtonTextEntryDialog.Default);
         AddDialogTweens(TwoButtonTextEntryDialog.Default);
-        AddDialogTweens(ThreeButtonDialog.Default);
     }
 
     /// <summary>
