@@ -79,7 +79,7 @@ namespace Garvetix
 			PropertyInfo valueProperty = kvpType.GetProperty("Value");
 			IEnumerable objSet = (IEnumerable)obj;
 
-			int count = (int)type.GetProperty("Count").GetValue(obj, null);
+			int count = (int)obj.GetType().GetProperty("Count").GetValue(obj, null);
 			using (progressTracker?.BeginSubOperation(count))
             {
 				foreach (var kvpObj in objSet)
@@ -197,7 +197,7 @@ namespace Garvetix
 			{
 				// Clearing first keeps leftover entries from staying behind and keeps Add from
 				// hitting keys that are already present.
-				type.InvokeMember("Clear", BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public, null, obj, null);
+				obj.GetType().InvokeMember("Clear", BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public, null, obj, null);
 				foreach (IOTGroupedNode childNode in parentNode)
 				{
 					var key_mg = Activator.CreateInstance(keyType, childNode.Name);
