@@ -178,10 +178,13 @@ class CustomInput : InputButton {
 			}
 		}
 
-		// If there is only one part, it is returned as is. Otherwise any one of the parts triggers
-		// the button. If there is none, an empty combined button is returned.
+		// If there is only one part, it is returned as is. Keys with mouse buttons trigger the
+		// button only all together; otherwise (the empty exclusive-modifier hotkey is never down)
+		// any one of the parts triggers it. If there is none, an empty combined button is returned.
 		if (buttons.Count == 1)
 			return buttons[0];
+		else if (info.Keys != null && info.Keys.Length > 0)
+			return new MultiInputButton(App.Input, ButtonCombineMode.And, buttons.ToArray());
 		else
 			return new MultiInputButton(App.Input, ButtonCombineMode.Any, buttons.ToArray());
 	}
