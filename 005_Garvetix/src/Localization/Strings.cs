@@ -98,7 +98,7 @@ static class Strings {
 		if (!s_cachedStrings.TryGetValue(key, out string? value)) {
 			// The active files are searched first. English is searched only when the active
 			// language lacks the key.
-			if (!TryFindString(s_loadedStrings, key, out IOTNode? node) &&
+			if (!TryFindString(s_loadedStrings ?? s_defaultStrings, key, out IOTNode? node) &&
 				!TryFindString(s_defaultStrings, key, out node))
 				throw new KeyNotFoundException("String matching key '" + key + "' was not found.");
 
@@ -116,7 +116,7 @@ static class Strings {
 		    throw new ArgumentNullException(nameof(key));
 	    
 	    if (!s_cachedStrings.TryGetValue(key, out text)) {
-		    if (!TryFindString(s_loadedStrings, key, out IOTNode? node) &&
+		    if (!TryFindString(s_loadedStrings ?? s_defaultStrings, key, out IOTNode? node) &&
 		        !TryFindString(s_defaultStrings, key, out node)) {
 			    text = null;
 			    return false;
@@ -226,7 +226,9 @@ static class Strings {
 								Reload();
 								reloaded = true;
 							}
-							catch { }
+							catch {
+								Thread.Sleep(500);
+							}
 						}
 					};
 					watcher.EnableRaisingEvents = true;
@@ -318,7 +320,13 @@ static class Strings {
 		// LoadLanguage call.
 		string lang = s_curLang!;
 		s_curLang = null;
-		LoadLanguage(lang);
+		try {
+			LoadLanguage(lang);
+		}
+		catch {
+			s_curLang = lang;
+			throw;
+		}
 	}
 	
 	public static void MaybeShowTranslationMessage() {
