@@ -217,8 +217,7 @@ namespace Garvetix.Gui
                     // not the dialog itself.
                     RootWidget.RenderSettings.ColorScale = Halfling.Graphics.Color.TransparentWhite;
                     // Listeners get TakingScreenshot before the capture and TookScreenshot after
-                    // it. On an exception the catch below returns before TookScreenshot is raised
-                    // and before the color scale is restored to white.
+                    // it, also when the catch below handles an exception.
                     TakingScreenshot?.Invoke(this, EventArgs.Empty);
                     using var td = await App.Graphics.GetEndOfFrameScreenShot();
                     await using var ms = new MemoryStream();
@@ -232,6 +231,8 @@ namespace Garvetix.Gui
                 {
                     // Any failure while capturing or encoding the screenshot aborts the whole
                     // submission, and no upload is attempted.
+                    TookScreenshot?.Invoke(this, EventArgs.Empty);
+                    RootWidget.RenderSettings.ColorScale = Halfling.Graphics.Color.White;
                     OneButtonDialog.Show(ex.Message);
                     return;
                 }

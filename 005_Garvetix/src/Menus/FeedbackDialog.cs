@@ -260,12 +260,14 @@ namespace Garvetix.Menus
 
 					// restore
 					TookScreenshot?.Invoke(this, EventArgs.Empty);
-					// Only reached on success; if the capture throws, the colour scale is not
-					// reset here.
+					// Only reached on success; if the capture throws, the catch below restores
+					// the colour scale.
 					RootWidget.RenderSettings.ColorScale = Halfling.Graphics.Color.White;
 				}
 				catch (Exception ex)
 				{
+					TookScreenshot?.Invoke(this, EventArgs.Empty);
+					RootWidget.RenderSettings.ColorScale = Halfling.Graphics.Color.White;
 					OneButtonDialog.Show(ex.Message);
 					return;
 				}
