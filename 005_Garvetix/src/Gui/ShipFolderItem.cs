@@ -368,10 +368,12 @@ namespace Garvetix.Gui
 					{
 						// A file that fails to load, or whose rename throws, is moved into an
 						// "ERRORS" subfolder, so a second pass never meets it again in this
-						// folder.
+						// folder; if that subfolder already has a file of its name, it stays.
 						Directory.CreateDirectory(LibraryParams.Folder / "ERRORS");
 						var fn = Path.GetFileName(fileName);
-						File.Move(fileName, LibraryParams.Folder / "ERRORS" / fn);
+						var errorPath = LibraryParams.Folder / "ERRORS" / fn;
+						if (!File.Exists(errorPath))
+							File.Move(fileName, errorPath);
 					}
 				}
 			});

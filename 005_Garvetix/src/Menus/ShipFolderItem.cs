@@ -316,7 +316,9 @@ namespace Garvetix.Menus
                         {
                             Directory.CreateDirectory(LibraryParams.Folder / "ERRORS");
                             string filename = System.IO.Path.GetFileName(shipFile);
-                            File.Move(shipFile, LibraryParams.Folder / "ERRORS" / filename);
+                            var errorPath = LibraryParams.Folder / "ERRORS" / filename;
+                            if (!File.Exists(errorPath))
+                                File.Move(shipFile, errorPath);
                         }
                     }
                 }
