@@ -171,12 +171,13 @@ namespace Garvetix.Modes.Career {
                 var cost = econDifficultyBinding.ConstructionMode == ConstructionMode.Unlimited ? int.MaxValue : econDifficultyBinding.StartingMoney;
                 var path = await ShipLibraryDialog.Show(ShipDialogMode.Buy, maxCost: cost);
                 if(path is not null) {
+                    var previousCustomShip = _customShip;
                     _customShip = new ShipFile(new AbsolutePath(path));
                     // RefreshShipInfo refuses an illegal design before touching the picture or
-                    // cost, so clearing _customShip here leaves the previous ship's display and
-                    // cost as they were.
+                    // cost, so restoring the previous _customShip here leaves the previous ship's
+                    // display and cost as they were.
                     if(!RefreshShipInfo()) {
-                        _customShip = null;
+                        _customShip = previousCustomShip;
                         OneButtonDialog.Show(Strings.GetText("GameSetupScreen/InvalidShip"));
                     } else {
                         // -1 marks a loaded custom ship. It is saved as the default starter ship,
