@@ -752,8 +752,11 @@ namespace Garvetix.Modes.Career
 			ClearAggressivePlayerActsToAndFromShip(aiShip);
 
 			// Change the ship so it belongs to some other player index
-			Game.GetPlayerState(-aiShip.Metadata.PlayerIndex, true).Team = aiShip.Metadata.Team;
-			aiShip.Metadata.PlayerIndex = -aiShip.Metadata.PlayerIndex; // Flipped back once the truce has ended
+			if (aiShip.Metadata.PlayerIndex > -100)
+			{
+				Game.GetPlayerState(-aiShip.Metadata.PlayerIndex, true).Team = aiShip.Metadata.Team;
+				aiShip.Metadata.PlayerIndex = -aiShip.Metadata.PlayerIndex; // Flipped back once the truce has ended
+			}
 		}
 
 		public void AddProtectionAgreement(Ship aiShip, Ship playerShip, Time duration)
@@ -1639,7 +1642,8 @@ namespace Garvetix.Modes.Career
 						// matching the refresh interval in FixedUpdate.
 						var timeLimit = SectorType.ResourceDeliveryMissions.TimeLimit / countPerStation * (i + 1);
 						var mission = CreateResourceDeliveryMission(station.MetaShip, rand, timeLimit, mainMissions);
-						mainMissions.AddMission(mission);
+						if (mission != null)
+							mainMissions.AddMission(mission);
 					}
 				}
 			}
@@ -1652,13 +1656,18 @@ namespace Garvetix.Modes.Career
 			ResourceDeliveryMissionRules.DeliveryTypeRules type;
 			using (var wheel = TempFloatRouletteWheel<ResourceDeliveryMissionRules.DeliveryTypeRules>.Alloc())
 			{
+				var remaining = 0;
 				foreach (var dt in r.DeliveryTypes)
+				{
 					wheel.Add(dt, dt.RandomWeight);
+					remaining++;
+				}
 				// Each pick removes that type from the wheel, so no type is drawn twice. If every
-				// type already has a mission at this station, the wheel empties before the loop
-				// can stop.
+				// type already has a mission at this station, no mission is created.
 				do
 				{
+					if (remaining-- == 0)
+						return null;
 					type = wheel.RemoveRandom(rand).Object;
 				}
 				while (existingMissions.Any(m => m.HasObjective(o => o is DeliverResourcesObjective ro &&
