@@ -467,12 +467,19 @@ namespace Garvetix.Modes.Career.Comms
 			int num2 = allowDebt ? this.Caller.Crew.KilledCrew : 0;
 			List<ValueTuple<CrewSource, int>> list = CommHireTab.GetAvailableSources(this.Caller);
 			int num3;
-			// num3 counts every row, including skipped ones, so the fame slot and price follow row
-			// position in the same way as the tally in OnUpdatingUIState. Every child of the page
-			// is expected to be a CrewItem.
+			int num7 = -1;
+			// num7 counts every active row, including skipped ones, so the fame slot and price follow
+			// row position in the same way as the tally in OnUpdatingUIState. Rows that are fading
+			// out are passed over.
 			for (num3 = 0; num3 < this._pageBox.Children.Count; num3++)
 			{
-				CommHireTab.CrewItem item = (CommHireTab.CrewItem)this._pageBox.Children[num3];
+				CommHireTab.CrewItem item = this._pageBox.Children[num3] as CommHireTab.CrewItem;
+				bool flag7 = item == null || !item.SelfActive;
+				if (flag7)
+				{
+					continue;
+				}
+				num7++;
 				bool flag = availableSpace <= 0;
 				if (!flag)
 				{
@@ -480,13 +487,13 @@ namespace Garvetix.Modes.Career.Comms
 					bool flag2 = ((homeShip != null) ? homeShip.AI : null) == null;
 					if (!flag2)
 					{
-						int? num4 = careerGameModeManager.GetFamePrereq(curOnCrewCount + num3 + 1, true);
+						int? num4 = careerGameModeManager.GetFamePrereq(curOnCrewCount + num7 + 1, true);
 						int? num5 = num4;
 						int num6 = playerFame;
 						bool flag3 = num6 >= num5.GetValueOrDefault() & num5 != null;
 						if (flag3)
 						{
-							int hireCost = CommHireTab.GetHireCost(this.Game, item.Crew, curOnCrewCount + num3 + 1, maxCrew);
+							int hireCost = CommHireTab.GetHireCost(this.Game, item.Crew, curOnCrewCount + num7 + 1, maxCrew);
 							// Money is checked against the running total of crew already picked,
 							// not against this crew alone.
 							bool flag4 = availableMoney >= hireCost + num || num2 > 0;
