@@ -59,8 +59,8 @@ namespace Garvetix.Modes.Career.Comms
             pageBox.Children.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
             pageBox.Children.BorderPadding = new Borders(10);
             pageBox.Children.WidgetPadding = new Vector2(10);
-            pageBox.ScrollBarController.ShowHorizontal = ScrollBarShowMode.Auto;
-            pageBox.ScrollBarController.ShowVertical = ScrollBarShowMode.Never;
+            pageBox.ScrollBarController.ShowHorizontal = ScrollBarShowMode.Never;
+            pageBox.ScrollBarController.ShowVertical = ScrollBarShowMode.Auto;
 
             var shipIconLabel = new SimpleBox
             {
