@@ -70,7 +70,7 @@ internal class MPShipSurrenderedInput : MPInput
 		{
 			careerSimModeManager.SurrenderedToAIs.Add(ship.UniqueID);
 			game.GetPlayerState(playerIndex, true).AddMoney(-SurrenderPrice);
-			FactionRules faction = FactionRules.GetFaction(SurrenderingTo.Metadata.PlayerIndex);
+			FactionRules faction = FactionRules.GetFaction(SurrenderingTo.Metadata.Team);
 			if (faction != null)
 			{
 				careerSimModeManager.Wanted.RemoveFactionFromWanting(faction.ID);
