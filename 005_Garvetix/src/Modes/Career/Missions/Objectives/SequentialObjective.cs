@@ -142,9 +142,9 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 
 
 		/// <summary>
-		/// Removing an entry at or before the current index moves _curIndex back by one, so the
-		/// same later sub-objective stays current. Removing an object that is not in the list
-		/// throws.
+		/// Removing an entry before the current index moves _curIndex back by one, so the
+		/// same later sub-objective stays current; removing the current one makes its successor
+		/// current. Removing an object that is not in the list throws.
 		/// </summary>
 		public void RemoveSubObjective(Objective o)
 		{
@@ -155,12 +155,19 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 				throw new InvalidOperationException("The specified Objective was not a sub-objective of this SequentialObjective.");
 
 			_subObjectives.RemoveAt(index);
-			if (_curIndex >= index)
+			if (_curIndex > index)
 			{
 				if (Mission != null)
 					UnregisterSubObjective(o);
 
 				--_curIndex;
+			}
+			else if (_curIndex == index && Mission != null)
+			{
+				UnregisterSubObjective(o);
+
+				--_curIndex;
+				OnSubObjectiveCompleted(o, EventArgs.Empty);
 			}
 
 			o.DisplayLinesChanged -= OnSubObjectiveDisplayLinesChanged;
