@@ -364,6 +364,8 @@ namespace Garvetix.Modes.Career.TradeRoutes
 			ID<TradeShipRules> trSpawnID = PickRandomTradeShip();
 			using (TempList<MetaFtlGate> gates = TempList<MetaFtlGate>.Alloc(FtlGate.GetGates(Sim)))
 			{
+				if (gates.Count == 0)
+					return;
 				MetaFtlGate gate = Rand.SelectElement(gates);
 				StasisFtlGate? stasisGate = gate.StasisGate;
 				if (stasisGate != null)
