@@ -362,9 +362,10 @@ namespace Garvetix.Modes.Career
 					var nearLoc = Rand.SelectElement(wantedInfos).LastKnownLocation;
 					var spawnedID = SpawnPoliceShipNear(wantedByFaction, nearLoc);
 					// A physical spawn returns a default ID here, and SpawnPhysicalAfterPreload
-					// adds the real ID later. The list can therefore hold default IDs alongside
-					// real ones.
-					policeShips.Add(spawnedID);
+					// adds the real ID later. Until then it is counted by _asyncPoliceSpawns, so
+					// the default ID is not added.
+					if (!EqualityComparer<ObjectID>.Default.Equals(spawnedID, default))
+						policeShips.Add(spawnedID);
 				}
 			}
 			#endregion
