@@ -122,6 +122,7 @@ internal class PlayAsMenu : MenuSubCategory
             private set;
         }
 
+        public MPSetPlayerIndexInput() { }
         public MPSetPlayerIndexInput(int newPlayerIndex)
         {
             NewPlayerIndex = newPlayerIndex;
