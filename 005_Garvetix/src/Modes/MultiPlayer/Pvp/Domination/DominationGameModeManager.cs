@@ -535,6 +535,10 @@ namespace Garvetix.Modes.MultiPlayer.Pvp.Domination
             if( ShipIndex >= 0 && ShipIndex < playerInit.Ships.Count ) {
                playerInit.Ships.RemoveAt( ShipIndex );
 
+               // Later slots shift down one place, so their cached ships are refreshed too.
+               for( int i = ShipIndex; i < playerInit.Ships.Count; ++i )
+                  gameMode.SimMode.RefreshCachedShip( sourcePlayer, i );
+
                if( sourcePlayer == game.LocalPlayerIndex )
                   gameMode.RefreshShipButtons();
             }
