@@ -128,10 +128,13 @@ namespace Garvetix.Modes.MultiPlayer.Pvp.Domination
                     var team = map.GetClosestSpawnPoint(setLocs[0]).Team;
                     for (var i = 0; i < setLocs.Count; i++) {
                         var setLoc = setLocs[i];
-                        // A nonzero starting count gives the whole set owners; the value is not
-                        // used as a number here.
+                        // A nonzero starting count gives the whole set owners; each owned set
+                        // uses up one of that count.
                         var cpTeam = startingCpCounts[setCpType] > 0 ? (team + i) % mapRules.Teams : -1;
                         map.CapturePoints.Add(new CapturePoint(setCpRules, setLoc, cpTeam, init, id++));
+                    }
+                    if (startingCpCounts[setCpType] > 0) {
+                        startingCpCounts[setCpType]--;
                     }
                 }
             }
@@ -143,7 +146,7 @@ namespace Garvetix.Modes.MultiPlayer.Pvp.Domination
         {
             var area = teams * rules.SpawnPointType.AreaExpand;
             for (var i = 0; i < cpCounts.Length; i++) {
-                area += rules.CapturePointTypes[i].AreaExpand;
+                area += rules.CapturePointTypes[i].AreaExpand * cpCounts[i];
             }
             // Treats the summed AreaExpand as a disc area: an area of 314.16 gives radius 10.
             var radius = Mathx.Sqrt(area / 3.1415927f);

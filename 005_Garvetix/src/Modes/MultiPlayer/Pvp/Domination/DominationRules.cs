@@ -52,8 +52,8 @@ namespace Garvetix.Modes.MultiPlayer.Pvp.Domination
         [Serialize, PortableHash]
         public int[] CapturePointTypeCounts;
         /// <summary>
-        /// Indexed like CapturePointTypeCounts. Map generation only checks whether each entry is
-        /// above zero, not how large it is.
+        /// Indexed like CapturePointTypeCounts: how many sets of each type start owned, one point
+        /// per team in each set; further sets start neutral.
         /// </summary>
         [Serialize, PortableHash]
         public int[] StartingCapturePointTypeCountsPerTeam;
@@ -76,8 +76,8 @@ namespace Garvetix.Modes.MultiPlayer.Pvp.Domination
         [Serialize, PortableHash]
         public float MinDistanceBuffer;
         /// <summary>
-        /// Feeds the map radius, whose disc area is the sum of these values over all capture types
-        /// plus the spawn AreaExpand times the team count.
+        /// Feeds the map radius, whose disc area is this value times the count of points of this
+        /// type, summed over all capture types, plus the spawn AreaExpand times the team count.
         /// </summary>
         [Serialize, PortableHash]
         public float AreaExpand;
