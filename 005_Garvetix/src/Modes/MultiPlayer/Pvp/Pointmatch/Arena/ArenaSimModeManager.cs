@@ -423,11 +423,12 @@ namespace Garvetix.Modes.MultiPlayer.Pvp.Pointmatch.Arena
             {
                 using (TempList<Ship> junk = TempList<Ship>.Alloc())
                 {
-                    // Any ship overlapping a respawned ship's bounding circle is removed, per the
-                    // junk comment below.
+                    // Junk overlapping a respawned ship's bounding circle is removed, per the
+                    // junk comment above.
                     Sim.Ships.FindIntersectingWith(ship.WorldBoundingCircle, true, junk);
                     foreach (Ship j in junk)
-                        Sim.Ships.Remove(j);
+                        if (j.IsJunk)
+                            Sim.Ships.Remove(j);
                 }
             }
         }
