@@ -558,10 +558,10 @@ namespace Garvetix.Modes.MultiPlayer.Pvp
                 {
                     var s = Init.FleetDistance + (maxRadiusScanCircleRadius / 2);
                     // With three or more teams, fleets sit on the corners of a regular polygon
-                    // whose side is s. The distance from centre to corner is s / (2·cos(π/n)),
+                    // whose side is s. The distance from centre to corner is s / (2·sin(π/n)),
                     // which is 0.707·s for n = 4. Half of the tallest team stack is added to s, so
                     // neighbouring teams keep FleetDistance of clearance.
-                    teamShipDist = s * (1f / Mathx.Cos((float)Math.PI / playerShipsLists.Count)) / 2;
+                    teamShipDist = s * (1f / Mathx.Sin((float)Math.PI / playerShipsLists.Count)) / 2;
                 }
 
                 var teamIndex = 0;
