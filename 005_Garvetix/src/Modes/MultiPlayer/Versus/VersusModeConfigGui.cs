@@ -224,7 +224,7 @@ namespace Garvetix.Modes.MultiPlayer.Versus
         /// With one ship, that ship is capped only by the funds, so it reports no per-ship limit.
         /// </summary>
         public override int GetMaxShipValue(IPlayerInfo player, int shipIndex) =>
-            _maxShips <= 1 ? Int32.MaxValue : _maxShipValue.Value;
+            _maxShips.Value <= 1 ? Int32.MaxValue : _maxShipValue.Value;
 
         /// <summary>
         /// Team 0 is the single shared players team, and team -1 is the observer team.
