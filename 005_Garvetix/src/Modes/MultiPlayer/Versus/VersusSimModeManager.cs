@@ -233,6 +233,7 @@ namespace Garvetix.Modes.MultiPlayer.Versus
 
         public override void ClampAIDestination(Ship ship, ref Vector2D avoidanceLoc)
         {
+            if (GameMode.InitialPerimeter == null) return;
             var perimeterCircle = GetPerimeterCircle();
             // The circle shrinks by twice the ship's bounding radius so the whole ship stays
             // inside. The radius is floored at 0.
@@ -241,9 +242,9 @@ namespace Garvetix.Modes.MultiPlayer.Versus
         }
 
         /// <summary>
-        /// The AI only attacks targets that overlap the current perimeter.
+        /// When there is a perimeter, the AI only attacks targets that overlap the current perimeter.
         /// </summary>
-        public override bool AllowAIToAttack(Ship sourceShip, Ship targetShip) => GetPerimeterCircle().IntersectsWith(targetShip.Physics.WorldBoundingCircle);
+        public override bool AllowAIToAttack(Ship sourceShip, Ship targetShip) => GameMode.InitialPerimeter == null || GetPerimeterCircle().IntersectsWith(targetShip.Physics.WorldBoundingCircle);
 
         public override IEnumerable<Rect> GetMinimapViewRects()
         {
