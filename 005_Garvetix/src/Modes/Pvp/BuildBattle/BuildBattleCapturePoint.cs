@@ -151,7 +151,7 @@ internal partial class BuildBattleCapturePoint : SceneComponent
                     _fullCaptureTime = App.Clock.Time;
                 }
             }
-            else if (_occupyingTeam is not (< 0 and not -2))
+            else if (_occupyingTeam is not null and not (< 0 and not -2))
             {
                 // Capture loss in progress.
                 progress -= fixedUpdater.Interval / Rules.TimeToUncapture;
