@@ -483,9 +483,9 @@ namespace Garvetix.Modes.Pvp.BuildBattle
                 {
                     playerIndex.GetIntegrityHash(iHash);
                     choices.Count.GetIntegrityHash(iHash);
-                    // Ordered only by toggle ID. Two choices of the same toggle in one set keep
-                    // whatever order OrderBy gets from the set.
-                    foreach (var (id, choice) in choices.OrderBy(v => v.Item1))
+                    // Ordered by toggle ID, then by choice, so two choices of the same toggle
+                    // always come out in the same order.
+                    foreach (var (id, choice) in choices.OrderBy(v => v.Item1).ThenBy(v => v.Item2))
                     {
                         id.GetIntegrityHash(iHash);
                         choice.GetIntegrityHash(iHash);
@@ -645,6 +645,9 @@ namespace Garvetix.Modes.Pvp.BuildBattle
                 // Offers are drawn after funds are paid. The local buttons are rebuilt only from
                 // the new offers.
                 RandomizeAllPlayersTechSelection();
+                // The record of a stash bought last round is cleared on every machine, as it is
+                // part of the shared state.
+                _playersUnlockedStashedTech.Clear();
                 if (!Init.MPPlayers[Game.LocalPlayerIndex].IsObserver && !HasPlayerForfeited(Game.LocalPlayerIndex))
                 {
                     UpdateTechButtons(_techButtonBox);
@@ -1002,7 +1005,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
         /// </summary>
         private void RefundUnlockedTech(ID<BuildBattleTechRules> tech, int playerIndex)
         {
-            if (_playerUnlockedTechs[playerIndex].Remove(tech))
+            if (_playerUnlockedTechs.TryGetValue(playerIndex, out var playerUnlockedTechs) && playerUnlockedTechs.Remove(tech))
             {
 
                 if (_playersUnlockedStashedTech.TryGetValue(playerIndex, out var unlockedStashedTech) && unlockedStashedTech == tech)
@@ -1434,10 +1437,6 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             var separator = new MenuSeparator { Width = 2, Height = 92 };
             buttonBox.AddChild(separator);
 
-            // The record of a stash bought this round is cleared only when the buttons are rebuilt
-            // at the start of a build phase. That record is local to each player's machine and is
-            // not part of the shared state.
-            _playersUnlockedStashedTech.Clear();
             if (!_playersStashedTech.TryGetValue(Game.LocalPlayerIndex, out var stashedTech))
             {
                 _stashedTechButton = new BuildBattleTechButton(null, this, Game.LocalPlayerIndex, true);
@@ -1860,7 +1859,9 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
             {
                 var mode = (BuildBattleGameModeManager)game.Mode;
-                if (mode.CanRefundTech(TechID, playerIndex, false))
+                if (mode._playerUnlockedTechsThisRound.TryGetValue(playerIndex, out var techsThisRound)
+                    && techsThisRound.Contains(TechID)
+                    && mode.CanRefundTech(TechID, playerIndex, false))
                 {
                     mode.RefundUnlockedTech(TechID, playerIndex);
                 }
