@@ -298,11 +298,11 @@ namespace Garvetix.Modes.Pvp.Domination
 					ply.Money += amount;
 					_totalPlayerIncome.TryGetValue(ply.Index, out int total);
 					_totalPlayerIncome[ply.Index] = total + amount;
-					_totalTeamIncome.TryGetValue(team, out int team_total);
-					// The team total gets each member's share added, so with shared funds it grows
-					// by the amount times the member count.
-					_totalTeamIncome[team] = team_total + amount;
 				}
+				_totalTeamIncome.TryGetValue(team, out int team_total);
+				// With shared funds the team total grows by the amount once, since every member
+				// holds a copy of one pool. Otherwise it grows by the sum of the members' shares.
+				_totalTeamIncome[team] = team_total + (Init.ShareTeamFunds ? amount : amount * players.Count);
 			}
 		}
 

@@ -161,14 +161,13 @@ namespace Garvetix.Modes.MultiPlayer.Pvp.Domination
                int playerIncome;
                _totalPlayerIncome.TryGetValue( playerState.Index, out playerIncome );
                _totalPlayerIncome[playerState.Index] = playerIncome + amount;
-
-               int teamIncome;
-               _totalTeamIncome.TryGetValue( team, out teamIncome );
-               // This runs once per player, so in shared mode the team total grows by amount times
-               // the player count, and in split mode by the split share times the count, which can
-               // be less than the amount passed in.
-               _totalTeamIncome[team] = teamIncome + amount;
             }
+
+            int teamIncome;
+            _totalTeamIncome.TryGetValue( team, out teamIncome );
+            // In shared mode the team total grows by the amount once, since every member holds a
+            // copy of one team balance; in split mode by the split share times the player count.
+            _totalTeamIncome[team] = teamIncome + ( Init.ShareTeamFunds ? amount : amount * players.Count );
          }
       }
 
