@@ -148,13 +148,13 @@ namespace Garvetix.Modes.Pvp.Domination
 		private static Circle ComputeMapCircle(DominationModeRules rules, int[] cpCounts, int teams)
 		{
 			// Each spawn and each capture point type adds its AreaExpand to the total area, and
-			// the radius is the circle with that area. This sums one AreaExpand per type index,
-			// not one per point.
+			// the radius is the circle with that area. This sums one AreaExpand per point of
+			// each type.
 			float totalArea = teams * rules.SpawnPointType.AreaExpand;
 
 			for (int i = 0; i < cpCounts.Length; i++)
 			{
-				totalArea += rules.CapturePointTypes[i].AreaExpand;
+				totalArea += rules.CapturePointTypes[i].AreaExpand * cpCounts[i];
 			}
 
 			float mapRadius = Mathx.Sqrt(totalArea / 3.1415927f);
