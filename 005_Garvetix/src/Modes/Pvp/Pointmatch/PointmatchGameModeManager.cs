@@ -285,8 +285,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 	public int GetPlayerRemainingFunds(int playerIndex)
 	{
 		// This counts teammates who have not forfeited, so an equal share of team funds goes only
-		// to players still in. If every player on the team has forfeited, the count is zero and
-		// the division below fails.
+		// to players still in. If every player on the team has forfeited, the count is taken as one.
 		int _CountPlayersOnTeam()
 		{
 			int num = 0;
@@ -319,7 +318,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		}
 		// Without shared funds, each player gets an equal share rounded down. Example: 10000 funds
 		// with 3 active teammates gives 3333 each before their own ships are taken off.
-		int num2 = Init.TeamFunds / _CountPlayersOnTeam();
+		int num2 = Init.TeamFunds / Math.Max(_CountPlayersOnTeam(), 1);
 		foreach (MPShipInit item2 in mPPlayerInit.Ships)
 		{
 			num2 -= item2.ShipCost;
@@ -513,11 +512,12 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 			return;
 		}
 		// Respawn input is blocked while the ship loads and encodes. It is restored on the
-		// invalid-ship path and after sending, but it is not restored when loading returns null.
+		// invalid-ship path, when loading returns null, and after sending.
 		_respawnBtnBox.SelfInputActive = false;
 		using Ship ship = await Task.Run(() => Ship.TryLoad(filename, showErrorDialog: true, playerIndex: 0));
 		if (ship == null)
 		{
+			_respawnBtnBox.SelfInputActive = true;
 			return;
 		}
 		if (!IsShipLegal(base.Game.LocalPlayerIndex, hasShipIndex, ship))

@@ -171,8 +171,8 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		}
 		// Without shared funds, team funds are split evenly among team members who have not
 		// forfeited, using integer division; 1000 funds over 3 players gives 333 each. If every
-		// member of the team has forfeited, the count is zero and the division throws.
-		int num2 = Init.TeamFunds / _CountPlayersOnTeam();
+		// member of the team has forfeited, the count is taken as one.
+		int num2 = Init.TeamFunds / Math.Max(_CountPlayersOnTeam(), 1);
 		foreach (MPShipInit ship2 in mPPlayerInit.Ships)
 		{
 			num2 -= ship2.ShipCost;
