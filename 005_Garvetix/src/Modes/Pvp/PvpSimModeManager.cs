@@ -548,10 +548,15 @@ namespace Garvetix.Modes.Pvp
             var playerInit = Init.Players[playerIndex];
             
             var shipInit = playerInit.Ships[shipIndex];
-            return LoadSpawnShip(playerIndex, shipIndex, shipInit);
+            return LoadSpawnShip(playerIndex, shipIndex, shipInit, false);
         }
 
         protected Ship LoadSpawnShip(int playerIndex, int shipIndex, MPShipInit shipInit)
+        {
+            return LoadSpawnShip(playerIndex, shipIndex, shipInit, true);
+        }
+
+        private Ship LoadSpawnShip(int playerIndex, int shipIndex, MPShipInit shipInit, bool throwIfIllegal)
         {
             if (shipInit is null)
                 throw new ArgumentNullException(nameof(shipInit));
@@ -567,7 +572,7 @@ namespace Garvetix.Modes.Pvp
                     // This check runs on load failures only in the sense that any exception,
                     // including this one, attaches the ship file to crash reports before
                     // rethrowing.
-                    if (!GameMode.IsShipLegal(playerIndex, shipIndex, ship))
+                    if (throwIfIllegal && !GameMode.IsShipLegal(playerIndex, shipIndex, ship))
                         throw new InvalidOperationException($"Player {GameMode.GetPlayerName(playerIndex)} tried to spawn an illegal ship.");
                     
                     return ship;
