@@ -92,7 +92,7 @@ namespace Garvetix.Modes.SinglePlayer.Bounty
 				// bounties every time it is built.
 				Sim.Rand.Reseed(mapNodeData.RandomSeed);
 				// Create some bounties
-				foreach (int tier in ThreatLevelRules.GetTiersToSpawn(initial: mapNodeData.IsInitNode))
+				foreach (int tier in ThreatLevelRules.GetTiersToSpawn(mapNodeData.IsInitNode))
 				{
 					// A FleetChance of zero never rolls, so no random number is used for that
 					// tier.
