@@ -551,7 +551,7 @@ namespace Garvetix.Modes.SinglePlayer.Creative {
 								ms.Position = 0;
 								using (TextureData texData = TextureData.LoadFrom(ms)) {
 									var name = Ship.GetNameFromFilename(e.Text);
-									return Ship.Load(texData, name, Game.LocalPlayerIndex);
+									return Ship.Load(texData, name, Game.LocalPlayerIndex >= 0 ? Game.LocalPlayerIndex : 0);
 								}
 							}
 						}
