@@ -231,8 +231,9 @@ namespace Garvetix.Modes.SinglePlayer.Creative.Gui
 
         void OnUnpaused(object sender, EventArgs e)
         {
-            // With GoWhenUnpaused set, every unpause restarts the glide from the start view.
-            if (Config.GoWhenUnpaused)
+            // With GoWhenUnpaused set and a positive duration, every unpause restarts the glide
+            // from the start view.
+            if (Config.GoWhenUnpaused && Config.Duration > 0)
                 _startTime = App.Clock.Time;
         }
 
