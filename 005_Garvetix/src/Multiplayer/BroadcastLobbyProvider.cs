@@ -312,8 +312,13 @@ namespace Garvetix.Multiplayer {
             if((_subscriptions & LobbySubscriptions.Chat) == 0) {
                 return;
             }
-            var reader = e.Message.Data.GetReader(true);
-            var chatMessage = App.BinarySerializer.Read<ChatMessage>(reader);
+            ChatMessage chatMessage;
+            try {
+                var reader = e.Message.Data.GetReader(true);
+                chatMessage = App.BinarySerializer.Read<ChatMessage>(reader);
+            } catch {
+                return;
+            }
             e_chatReceived?.Invoke(chatMessage);
         }
     }
