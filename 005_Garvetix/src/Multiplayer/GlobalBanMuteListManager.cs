@@ -34,7 +34,7 @@ static class GlobalBanMuteListManager {
 		try {
 			var uri = new Uri(url);
 			// A missing local file is treated as an empty list, not an error.
-			if(uri.IsFile && !File.Exists(url))
+			if(uri.IsFile && !File.Exists(uri.LocalPath))
 				return;
 			//Data can be so big we should stream it
 			Stream stream = await Util.DownloadFileAsync(uri);
