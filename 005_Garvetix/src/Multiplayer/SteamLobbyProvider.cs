@@ -416,13 +416,13 @@ namespace Garvetix.Multiplayer
             {
                 //User joined the lobby
                 string inLobby = SteamMatchmaking.GetLobbyMemberData(_connection.LobbyID, playerID, IN_LOBBY_KEY);
-                // Only members that publish InLobby as "true" are listed. Add throws if the ID is
-                // already present, for example when it was added by an earlier data update.
+                // Only members that publish InLobby as "true" are listed. An ID that is already
+                // present, for example when it was added by an earlier data update, is kept as is.
                 if (inLobby == "true")
                 {
                     var info = CreateLobbyPlayerInfo(playerID);
-                    _playersByID.Add(playerID, info);
-                    _players.Add(info);
+                    if (_playersByID.TryAdd(playerID, info))
+                        _players.Add(info);
                 }
             }
             else if ((up.m_rgfChatMemberStateChange & (1 << 1 | 1 << 2 | 1 << 3 | 1 << 4)) != 0)
@@ -430,6 +430,8 @@ namespace Garvetix.Multiplayer
                 //User left the lobby
                 if (_playersByID.Remove(playerID, out LobbyPlayerInfo info))
                     _players.Remove(info);
+                if (_gamesByID.Remove(playerID, out LobbyGameInfo gameInfo))
+                    _games.Remove(gameInfo);
             }
         }
         private void OnLobbyChatMsg(LobbyChatMsg_t msg)
