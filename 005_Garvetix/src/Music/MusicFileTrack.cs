@@ -112,7 +112,7 @@ internal class MusicFileTrack : MusicTrack
 					case 2:
 						using (TempArray<short>.AllocMin(buf.Length, out var shortBuf))
 						{
-							int shortBytesRead = _stream.Read(MemoryMarshal.Cast<short, byte>(shortBuf.AsSpan()).Slice(0, buf.Length));
+							int shortBytesRead = _stream.Read(MemoryMarshal.Cast<short, byte>(shortBuf.AsSpan()).Slice(0, buf.Length * sizeof(short)));
 							int shortSamplesRead = shortBytesRead / sizeof(short);
 							for (int i = 0; i < shortSamplesRead; i++)
 								buf[i] = shortBuf[i] / (float)short.MaxValue;
@@ -121,7 +121,7 @@ internal class MusicFileTrack : MusicTrack
 					case 4:
 						using (TempArray<int>.AllocMin(buf.Length, out var intBuf))
 						{
-							int intBytesRead = _stream.Read(MemoryMarshal.Cast<int, byte>(intBuf.AsSpan()).Slice(0, buf.Length));
+							int intBytesRead = _stream.Read(MemoryMarshal.Cast<int, byte>(intBuf.AsSpan()).Slice(0, buf.Length * sizeof(int)));
 							int intSamplesRead = intBytesRead / sizeof(int);
 							for (int i = 0; i < intSamplesRead; i++)
 								buf[i] = intBuf[i] / (float)int.MaxValue;
@@ -130,7 +130,7 @@ internal class MusicFileTrack : MusicTrack
 					case 8:
 						using (TempArray<long>.AllocMin(buf.Length, out var longBuf))
 						{
-							int longBytesRead = _stream.Read(MemoryMarshal.Cast<long, byte>(longBuf.AsSpan()).Slice(0, buf.Length));
+							int longBytesRead = _stream.Read(MemoryMarshal.Cast<long, byte>(longBuf.AsSpan()).Slice(0, buf.Length * sizeof(long)));
 							int longSamplesRead = longBytesRead / sizeof(long);
 							for (int i = 0; i < longSamplesRead; i++)
 								buf[i] = longBuf[i] / (float)long.MaxValue;
