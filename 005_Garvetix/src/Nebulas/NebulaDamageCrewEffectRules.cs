@@ -66,7 +66,7 @@ internal class NebulaDamageCrewEffectRules : NebulaActiveEffectRules
 				int newHealth = Mathx.Max(item.Health - DamagePerCrewPerTick, MinHealthRemaining);
 				int damage = item.Health - newHealth;
 				// Crew already at or below the minimum take no hit and get no effects.
-				if (damage != 0)
+				if (damage > 0)
 				{
 					item.OnHit(damage);
 					if (OnDamageMediaEffects != null)
