@@ -77,8 +77,8 @@ internal partial class AIExitSectorModule : AIStrategyModule
 
 	public override AIStrategyModule Clone(AIParameters parameters)
 	{
-		// Copies the destination into an AITradeShipModule.
-		return new AITradeShipModule
+		// Copies the destination into an AIExitSectorModule.
+		return new AIExitSectorModule
 		{
 			DestinationID = DestinationID
 		};
