@@ -70,6 +70,7 @@ namespace Garvetix.Ships.Blueprints {
 			// Loading goes through AddDoor, so each loaded door fires DoorAdded and is matched
 			// against built doors right away.
 			LoadSaveData(saveData, default);
+			_needsValidityCheck = true;
 		}
 
 		/// <summary>
@@ -127,8 +128,8 @@ namespace Garvetix.Ships.Blueprints {
 		public void FlagAllForValidityUpdate() => _needsValidityCheck = true;
 
 		/// <summary>
-		/// Recomputes only when a door was added or removed since the last check; otherwise returns
-		/// the cached result.
+		/// Recomputes only when a door was added, removed, matched or unmatched since the last
+		/// check; otherwise returns the cached result.
 		/// </summary>
 		public bool UpdateValidity() {
 			if(_needsValidityCheck) {
@@ -151,7 +152,7 @@ namespace Garvetix.Ships.Blueprints {
 
 		/// <summary>
 		/// Overrides every door's validity and clears the pending check, so the forced state holds
-		/// until the next add or remove.
+		/// until the next add, remove, match or unmatch.
 		/// </summary>
 		public void ForceValidity(bool valid) {
 			foreach(BlueprintDoor door in this) {
@@ -217,6 +218,7 @@ namespace Garvetix.Ships.Blueprints {
 			if(blueprintDoor != null) {
 				_unmatchedDoors.Remove(blueprintDoor);
 				((IBlueprintDoorMembers)blueprintDoor).OnMatched(door);
+				_needsValidityCheck = true;
 				DoorMatched?.Invoke(blueprintDoor);
 			}
 		}
@@ -225,6 +227,7 @@ namespace Garvetix.Ships.Blueprints {
 			var blueprintDoor = GetMatchingBlueprintDoor(door);
 			if(blueprintDoor != null) {
 				_unmatchedDoors.Add(blueprintDoor);
+				_needsValidityCheck = true;
 				((IBlueprintDoorMembers)blueprintDoor).OnUnmatched();
 				DoorUnmatched?.Invoke(blueprintDoor);
 			}
