@@ -115,6 +115,13 @@ namespace Tests.Server
             Assert.Contains("1 players connected", server.Command("stats", "bytes/sec out (average)"));
         }
 
+        [Fact]
+        public void ShutdownFromAnAttacher_EndsAServerThatReadsItsConsole()
+        {
+            // Its standard input stays open and empty, so the server waits in ReadLine; Dispose asserts that it exits.
+            using var server = new ServerProcess(false, "--password", "pw");
+        }
+
         /// <summary>
         /// A lobby client built as the game builds its own (ServerLobbyProvider, VirtualLanSocket).
         /// </summary>
@@ -221,12 +228,16 @@ namespace Tests.Server
             private readonly StringBuilder _output = new StringBuilder();
             private readonly int _attachPort;
 
-            public ServerProcess(params string[] options)
+            public ServerProcess(params string[] options) : this(true, options)
+            {
+            }
+
+            public ServerProcess(bool noStdin, params string[] options)
             {
                 Port = FreePort(SocketType.Dgram, ProtocolType.Udp);
                 _attachPort = FreePort(SocketType.Stream, ProtocolType.Tcp);
-                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-                foreach(var argument in new[] { Path.Combine(AppContext.BaseDirectory, "GarvetixServer.dll"), "--port", Port.ToString(), "--nostdin", "--log-verbose", "--attachable", "--attachport", _attachPort.ToString() }.Concat(options))
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = !noStdin, UseShellExecute = false };
+                foreach(var argument in new[] { Path.Combine(AppContext.BaseDirectory, "GarvetixServer.dll"), "--port", Port.ToString(), "--nostdin", "--log-verbose", "--attachable", "--attachport", _attachPort.ToString() }.Where(a => noStdin || a != "--nostdin").Concat(options))
                     start.ArgumentList.Add(argument);
                 _process = Process.Start(start);
                 _process.OutputDataReceived += (sender, e) => { lock(_output) _output.AppendLine(e.Data); };
