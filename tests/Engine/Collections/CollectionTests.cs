@@ -62,4 +62,21 @@ public class CollectionTests
         Assert.True(byRef.Remove(0, b));
         Assert.Same(a, byRef[0].Single());
     }
+
+    [Fact]
+    public void MinQueue_ItemRemovedFromTheMiddle_TheRestStillDequeueSmallestFirst()
+    {
+        // The pathfinder removes a node from its open queue when it finds a shorter way there.
+        // Here the last item (10), moved into the removed item's slot, is smaller than that
+        // slot's parent (13), so it must move up.
+        var queue = new MinQueue<int>();
+        foreach (var item in new[] { 5, 15, 10, 13, 16, 17, 2 })
+            queue.Enqueue(item);
+        Assert.True(queue.Remove(15));
+
+        var dequeued = new List<int>();
+        while (queue.Count > 0)
+            dequeued.Add(queue.Dequeue());
+        Assert.Equal(new[] { 2, 5, 10, 13, 16, 17 }, dequeued);
+    }
 }
