@@ -131,6 +131,8 @@ public class ModeTests
             Assert.IsType<CareerGameModeManager>(careerLoaded.Mode);
             Assert.Equal(money, careerLoaded.LocalPlayerMoney);
             Assert.Equal(shipNames, careerLoaded.Sim.Ships.Select(s => s.Metadata.ShipName).OrderBy(n => n));
+            // Each system keeps its seed, so its battle is the same one after the load.
+            Assert.All(career.Map.Nodes, n => Assert.Equal(n.SimSeed, careerLoaded.Map.Nodes[n.Location].SimSeed));
 
             // A file that is no saved game is refused.
             File.WriteAllText(Path.Combine(saves, "bad.savedgame"), "not a game");
