@@ -41,6 +41,9 @@ public class CareerHookTests
         RunFramesUntil(() => mode.SurrenderedAIs.Contains(raider.UniqueID), "the surrender");
         Assert.False(raider.IsEnemiesWith(ship));
         Assert.False(raider.IsHumanPlayerShip);
+        // A truce added again (a player's surrender truces all of its team) extends this one.
+        mode.AddTruce(raider, mode.Rules.Dialogue.AISurrenderDuration);
+        Assert.False(raider.IsEnemiesWith(ship));
     }
 
     [Fact]
