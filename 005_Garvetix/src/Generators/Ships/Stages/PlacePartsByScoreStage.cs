@@ -109,11 +109,6 @@ namespace Garvetix.Generators.Ships.Stages
 		{
 		}
 
-		private ScoredPart PickPart(int remainingScore, Rand rand)
-		{
-			return PickPart(Parts, remainingScore, rand);
-		}
-
 		private ScoredPart PickPart(IEnumerable<ScoredPart> candidates, int remainingScore, Rand rand)
 		{
 			var wheel = new FloatRouletteWheel<ScoredPart>();
