@@ -120,14 +120,7 @@ namespace Garvetix.Game
 				AbsolutePath newPath = new AbsolutePath(e.FullPath);
 				// A path that is already listed (e.g. another file renamed onto it) is taken out first,
 				// then re-inserted at the position its current times call for.
-				int existing = _saves.IndexOf(newPath);
-				if (existing >= 0)
-				{
-					e_dataRangeRemoving?.Invoke(this, new DataRangeEventArgs(startIndex: existing, count: 1));
-					_saves.RemoveAt(existing);
-					SaveRemoved?.Invoke(newPath);
-					e_dataRangeRemoved?.Invoke(this, new DataRangeEventArgs(startIndex: existing, count: 1));
-				}
+				RemoveListed(newPath);
 				// BinarySearch relies on the list already being in s_comparer order; a found match
 				// means the path is already listed.
 				int index = _saves.BinarySearch(newPath, s_comparer);
@@ -146,22 +139,23 @@ namespace Garvetix.Game
 
 		private void OnSaveRemoved(object sender, FileSystemEventArgs e)
 		{
-			App.Director.ExecuteOnMainThread(() =>
+			App.Director.ExecuteOnMainThread(() => RemoveListed(new AbsolutePath(e.FullPath)));
+		}
+
+		private void RemoveListed(AbsolutePath removedPath)
+		{
+			// Removal searches linearly because the file's times may already have changed, so
+			// a binary search by date could miss it.
+			int index = _saves.IndexOf(removedPath);
+			// A path that is not listed is ignored, so duplicate or late delete events do
+			// nothing.
+			if (index >= 0)
 			{
-				AbsolutePath removedPath = new AbsolutePath(e.FullPath);
-				// Removal searches linearly because the file's times may already have changed, so
-				// a binary search by date could miss it.
-				int index = _saves.IndexOf(removedPath);
-				// A path that is not listed is ignored, so duplicate or late delete events do
-				// nothing.
-				if (index >= 0)
-				{
-					e_dataRangeRemoving?.Invoke(this, new DataRangeEventArgs(startIndex: index, count: 1));
-					_saves.RemoveAt(index);
-					SaveRemoved?.Invoke(removedPath);
-					e_dataRangeRemoved?.Invoke(this, new DataRangeEventArgs(startIndex: index, count: 1));
-				}
-			});
+				e_dataRangeRemoving?.Invoke(this, new DataRangeEventArgs(startIndex: index, count: 1));
+				_saves.RemoveAt(index);
+				SaveRemoved?.Invoke(removedPath);
+				e_dataRangeRemoved?.Invoke(this, new DataRangeEventArgs(startIndex: index, count: 1));
+			}
 		}
 
 		private void OnSaveRenamed(object sender, RenamedEventArgs e)
