@@ -321,11 +321,13 @@ namespace Tests.Server
                     if(args[1] == "join")
                         Order(game, own => own.WorldCenter + new Vector2(0, own.Parts.BoundingRadius + 10));
                 }
-                // In Arena the joiner orders its ship out past the perimeter (which lies 10 beyond the ships' start,
-                // 40 from the centre); once it loses health there, the host orders its own ship to attack it.
+                // In Arena the joiner orders its ship out onto the perimeter (which lies 10 beyond the ships' start,
+                // 40 from the centre), half a radius past it, so that a ship attacking it stays inside; once it loses
+                // health there, the host orders its own ship to attack it.
                 if(args[1] == "join-arena-end" && written == 10 && !turned)
                 {
-                    Order(game, own => own.WorldCenter * 1.6f);
+                    float radius = ((PvpSimModeManager)game.Sim.Mode).InitialPerimeter.Value.Radius;
+                    Order(game, own => own.WorldCenter * ((radius + own.Parts.BoundingRadius / 2) / own.WorldCenter.Length));
                     turned = true;
                 }
                 if(args[1] == "host-arena-end" && !turned && game.Sim.Ships.FirstOrDefault(s => s.Metadata.PlayerIndex != game.LocalPlayerIndex) is { } enemy
