@@ -68,8 +68,8 @@ namespace Garvetix.Ships.Blueprints
 		private void OnPartDetaching(object sender, Halfling.Scene.Dim2.NodeEventArgs e)
 		{
 			// Skipping while updates are suppressed keeps the subscription and the quads that were
-			// made when the part was attached.
-			if (_part.Ship.BlueprintRenderer.SuppressBlueprintGraphicsUpdates)
+			// made when the part was attached. Nothing is made while attaching under suppression.
+			if (_part.Ship.BlueprintRenderer.SuppressBlueprintGraphicsUpdates || _validQuad == null)
 				return;
 
 			_part.IsValidChanged -= OnPartValidityChanged;
