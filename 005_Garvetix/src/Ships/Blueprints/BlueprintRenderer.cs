@@ -44,6 +44,8 @@ namespace Garvetix.Ships.Blueprints
 		readonly MultiDictionary<IntVector2D, ManagedPrimitive<Quad>> _prohibitedMPs = new MultiDictionary<IntVector2D, ManagedPrimitive<Quad>>(
 			dontAllowEmptySets: true);
 
+		readonly Dictionary<IntVector2D, int> _prohibitedCounts = new Dictionary<IntVector2D, int>();
+
 		readonly HashSet<BlueprintPart> _specialBlueprints = new HashSet<BlueprintPart>();
 
 
@@ -288,17 +290,18 @@ namespace Garvetix.Ships.Blueprints
 			ManagedPrimitive<Quad> primitive;
 			if (_prohibitedMPs.ContainsKey(cell))
 			{
-				// A cell can be prohibited by several sources at once, so each extra add stores
-				// the same primitive again instead of drawing a second overlapping quad. The
-				// cell's set then counts how many sources still prohibit it.
+				// A cell can be prohibited by several sources at once, so each extra add reuses
+				// the same primitive instead of drawing a second overlapping quad. A separate
+				// count tracks how many sources still prohibit it.
 				primitive = _prohibitedMPs[cell].First();
-				_prohibitedMPs.Add(cell, primitive);
+				_prohibitedCounts[cell]++;
 			} else
 			{
 				var rect = new Rect(cell, Vector2D.One);
 				var quad = new Quad(rect, GameApp.Rules.Game.GameGui.Build.ProhibitedZoneSprite);
 				primitive = _prohibitedQuads.CreatePrimitive(quad);
 				_prohibitedMPs.Add(cell, primitive);
+				_prohibitedCounts[cell] = 1;
 			}
 		}
 
@@ -307,6 +310,8 @@ namespace Garvetix.Ships.Blueprints
 			// Precondition: the cell must currently be prohibited, or the lookup fails. One
 			// reference is dropped per call, matching one add.
 			var primitive = _prohibitedMPs[cell].First();
+			if (--_prohibitedCounts[cell] > 0) { return; }
+			_prohibitedCounts.Remove(cell);
 			_prohibitedMPs[cell].Remove(primitive);
 			// The map drops empty sets on its own, so a missing key means this was the last
 			// reference and the shared quad can be disposed.
