@@ -107,6 +107,12 @@ internal class BuffManager
 
     public void RemoveProviderArea( IBuffProvider provider, int? areaKey )
     {
+        if (_providers.TryGetValue(provider, out var areaInfo))
+        {
+            int areaIndex = areaInfo.Areas.FindIndex(a => a.TreeKey == areaKey);
+            if (areaIndex >= 0)
+                areaInfo.Areas.RemoveAt(areaIndex);
+        }
         if (areaKey is { } key)
         {
             _providerTree.Remove(key);
