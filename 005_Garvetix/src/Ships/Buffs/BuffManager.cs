@@ -293,11 +293,11 @@ namespace Garvetix.Ships.Buffs
 					if (providerType.ShouldBuff(provider, _receiverInfo.Receiver.PartInfo))
 					{
 						// The preview value comes from the rules and the hypothetical part. It is
-						// added as an extra value, so it combines with the providers already
-						// linked to the receiver.
+						// added as the only value, so the providers already linked to the
+						// receiver are left out.
 						float buffValue = providerType.BuffAmount.BaseValue * providerType.GetBuffValueFactor(
 								provider, _receiverInfo.Receiver.PartInfo);
-						float? totalValue = CalculateReceiverValue(_receiverInfo, buffValue);
+						float? totalValue = CalculateReceiverValue(Array.Empty<ProviderInfo>(), _receiverInfo.Receiver.PartInfo, buffValue);
 						// CalculateReceiverValue gets an extra value here, so the result is never
 						// null and .Value cannot throw.
 						receivers.Add((_receiverInfo.Receiver, totalValue.Value));
