@@ -442,14 +442,20 @@ namespace Garvetix.Ships.Commands
 		public bool InputCommands(Vector2 worldMouseLoc, Vector2 screenMouseLoc, Vector2? originScreenMouseLoc, float cameraScale, float pixelToWorldScale, bool widgetMode, bool appendMode, bool reacted)
 		{
 			Vector2 origin = Ship.WorldCenter;
+			var origins = new Vector2[_commands.Count];
+			for (int i = 0; i < _commands.Count; i++)
+			{
+				origins[i] = origin;
+				if (_commands[i].IsDisplayed && _commands[i].IsValid())
+					origin = _commands[i].GetNextCommandOrigin(origin);
+			}
 			for (int i = _commands.Count - 1; i >= 0; i--)
 			{
 				var command = _commands[i];
 				if (command.IsDisplayed && command.IsValid())
 				{
 					var input = command;
-					reacted |= command.Input(origin, worldMouseLoc, screenMouseLoc, originScreenMouseLoc, cameraScale, pixelToWorldScale, widgetMode, appendMode, ref input, reacted);
-					origin = command.GetNextCommandOrigin(origin);
+					reacted |= command.Input(origins[i], worldMouseLoc, screenMouseLoc, originScreenMouseLoc, cameraScale, pixelToWorldScale, widgetMode, appendMode, ref input, reacted);
 					
 					if (input != command)
 					{
