@@ -1379,9 +1379,12 @@ internal class ConstructionManager : PermanentShipComponent
                 AddPartRepair(partRepair);
         }
         // Salvage entries are read straight into the list without being re-registered, so the
-        // update flag depends on the add calls above.
+        // update flag is refreshed here afterwards.
         if (reader.HasValueAt("DeconstructionNuggets"))
+        {
             reader.ReadContentFromPath("DeconstructionNuggets", _deconstructionNuggets);
+            RefreshFixedUpdatingEnabled();
+        }
     }
 
     /// <summary>
