@@ -62,8 +62,12 @@ namespace Garvetix.Ships.Crew.Jobs
                 }
             }
 
-            if (!_wanderOrigins.TryGetValue(crew, out var origin))
-                _wanderOrigins.Add(crew, origin = crew.Form.DetWorldLocation);
+            Vector2 origin;
+            lock (this)
+            {
+                if (!_wanderOrigins.TryGetValue(crew, out origin))
+                    _wanderOrigins.Add(crew, origin = crew.Form.DetWorldLocation);
+            }
 
             var wander = new Circle(ref origin, GameApp.Rules.Crew.HomelessWanderDistance);
             return new(_sim.Rand.PointInside(wander));
