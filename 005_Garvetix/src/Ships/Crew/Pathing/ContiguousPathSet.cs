@@ -113,7 +113,7 @@ namespace Garvetix.Ships.Crew.Pathing
 			// all sets that build this part to find one that actually has the crewman inside.
 			foreach (var (set, subRect) in c.CurrentPart.ContiguousPathSets)
 			{
-				if (set == this && subRect.Contains(c.CurrentCell))
+				if (set == this && subRect.Contains(c.CurrentCell) && !this._crewPresent.Contains(c))
 				{
 					this._crewPresent.Add(c);
 					return;
