@@ -241,9 +241,9 @@ internal class PathContiguityManager : ShipComponent, IEnumerable<ContiguousPath
     {
         ArgumentNullException.ThrowIfNull(searchOrigin);
 
-        // The yield-based search below copies nothing from origins before it is enumerated, yet
-        // origins is released once this method returns.
-        using var origins = TempList<(ContiguousPathSet set, IntRect rect)>.Alloc();
+        // The yield-based search below reads origins only when it is enumerated, so origins is a
+        // plain list that lives as long as the search does.
+        var origins = new List<(ContiguousPathSet set, IntRect rect)>();
         // A default rect is passed because no fromRect is given here, so the rect is never
         // checked.
         origins.Add((searchOrigin, default));
