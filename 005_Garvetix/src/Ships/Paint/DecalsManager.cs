@@ -155,10 +155,9 @@ namespace Garvetix.Ships.Paint
 
 
 		/// <summary>
-		/// Without replaceExisting, a decal overlapping any occupied cell throws from
-		/// Dictionary.Add partway through the loop, leaving earlier cells indexed and the other
-		/// indexes not updated. An ID missing from the rules throws before any change, but after
-		/// the Adding events have fired.
+		/// Without replaceExisting, a decal overlapping any occupied cell throws
+		/// ArgumentException before any change. Like an ID missing from the rules, this
+		/// throws after the Adding events have fired.
 		/// </summary>
 		public void AddDecal(Decal decal, bool replaceExisting = false)
 		{
@@ -168,6 +167,9 @@ namespace Garvetix.Ships.Paint
 			RoofDecalInfo ri = Rules.RoofDecals[decal.ID];
 			IntRect rect = new IntRect(decal.Location, ri.GetSize(decal.Rotation));
 			var d = new DecalState(decal);
+
+			if(!replaceExisting && HasDecalAt(rect))
+				throw new ArgumentException("A decal already occupies part of this area.", "decal");
 
 			//only add primitive for actually covered parts
 			if(this.Ship.Parts.HasPartAt(rect.Inflate(1, 1)))
