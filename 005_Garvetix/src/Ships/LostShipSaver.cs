@@ -87,7 +87,7 @@ internal static class LostShipSaver
 
     /// <summary>
     /// This creates an empty file to claim the name, so two saves running at the same time cannot
-    /// pick the same path. It loops until a name is free.
+    /// pick the same path. It loops until a name is free or a file cannot be created there.
     /// </summary>
     private static AbsolutePath GetFilepath(string shipName)
     {
@@ -103,6 +103,10 @@ internal static class LostShipSaver
         int i = 2;
         while (!TryCreateFile(path))
         {
+            // The name is not taken, so creation failed for another reason; the save reports it.
+            if (!File.Exists(path))
+                break;
+
             // Example: if "Ship.ship.png" is taken, the names tried next are "Ship (2).ship.png",
             // then "Ship (3).ship.png".
             filename = shipName + $" ({i})" + ".ship.png";
