@@ -139,6 +139,7 @@ namespace Garvetix.Ships
             Rules = shipRules.PartsByID [reader.ReadFromPath<string> ("RulesID")];
             Location = reader.ReadFromPath<IntVector2D> ("Location");
             Rotation = reader.ReadFromPath<int> ("Rotation");
+            Location = Location - Rules.GetSaveLocationOffset (Rotation);
         }
 
 
