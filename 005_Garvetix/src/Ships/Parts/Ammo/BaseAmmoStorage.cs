@@ -206,7 +206,7 @@ namespace Garvetix.Ships.Parts.Ammo
                 int theoreticalPickUp = MaxPickUp - carryingAmount;
                 // Limited by room left in the crewman's hands, the stock, and the caller's cap.
                 // CanGiveAmmo has already required some ready ammo.
-                int amount = Mathx.Min(theoreticalPickUp, Mathx.Min(this.Ammo, maxToGive));
+                int amount = Mathx.Min(theoreticalPickUp, Mathx.Min(this.AmmoReadyToUse, maxToGive));
 
                 // With empty hands, InitPickUp is all or nothing. With InitPickUp 5 and only 3
                 // available, nothing is given.
