@@ -538,9 +538,8 @@ namespace Garvetix.Ships.Parts.Ammo
 
         /// <summary>
         /// Spreads total over the first count entries of storages, writing into deltas and reducing
-        /// total by what was placed. maxPerStorage limits each store's accumulated delta in deltas,
-        /// not only what this call adds. With useAmmoAsCapacity, a store's ammo is its limit
-        /// instead of its free room.
+        /// total by what was placed. maxPerStorage limits what this call adds to each store's delta
+        /// in deltas. With useAmmoAsCapacity, a store's ammo is its limit instead of its free room.
         /// </summary>
         private static void DistributeEvenly(IList<IAmmoStorage> storages, int count,
             Dictionary<IAmmoStorage, int> deltas, ref int total, int maxPerStorage = int.MaxValue, bool useAmmoAsCapacity = false)
@@ -560,9 +559,11 @@ namespace Garvetix.Ships.Parts.Ammo
 
             // Get a temp list of valid storages (ones with capacity, or ammo if we're subtracting).
             using var validStorages = TempList<IAmmoStorage>.Alloc();
+            using var startDeltas = TempDictionary<IAmmoStorage, int>.Alloc();
             for (var i = 0; i < count; i++)
             {
                 var storage = storages[i];
+                startDeltas[storage] = deltas.GetValueOrDefault(storage);
                 if (_GetCapacity(storage) > 0)
                     validStorages.Add(storage);
             }
@@ -583,7 +584,7 @@ namespace Garvetix.Ships.Parts.Ammo
                         var storage = validStorages[i];
                         var currentAmmo = deltas.GetValueOrDefault(storage);
 
-                        var capacity = Mathx.Min(maxPerStorage, _GetCapacity(storage));
+                        var capacity = Mathx.Min((int)Math.Min((long)startDeltas[storage] + maxPerStorage, int.MaxValue), _GetCapacity(storage));
                         // A store already at its limit from an earlier call gets nothing here and
                         // is dropped from the list.
                         var amount = Mathx.Min(perStorage, capacity - currentAmmo);
