@@ -20,8 +20,8 @@ namespace Garvetix.Ships.Parts.Buffs {
 
     public IntRect GetApproximateArea(PartInfo provider) {
       var location = provider.Location;
-      // The box side is the diameter rounded up, so a radius of 1.5 gives a 3×3 box.
-      var area = new IntVector2((int)Mathx.Ceiling(Radius * 2));
+      // The box side is twice the whole part of the radius plus the centre cell, so a radius of 1.5 gives a 3×3 box.
+      var area = new IntVector2((int)Radius * 2 + 1);
       return IntRect.CenteredOn(ref location, ref area);
     }
 
