@@ -55,9 +55,9 @@ namespace Garvetix.Ships.Parts.Buffs
             part.BuffAdded += OnBuffsUpdated;
             part.BuffUpdated += OnBuffsUpdated;
             part.BuffRemoved += OnBuffsUpdated;
-            // default is passed as the buff type to set the starting state, so the type check
-            // below passes only if Rules.BuffType equals default.
-            OnBuffsUpdated(default, 0);
+            // Rules.BuffType is passed as the buff type to set the starting state, so the type check
+            // below passes.
+            OnBuffsUpdated(Rules.BuffType, 0);
         }
         protected override void OnRemovedFromPart(Part part)
         {
