@@ -96,9 +96,11 @@ namespace Garvetix.Ships.Parts.Buffs
 
         private Circle GetBuffCircle(PartInfo provider)
         {
-            // BuffCenter is used as given, without moving it by the part's location; without it
-            // the part's center is used.
-            Vector2 buffCenter = BuffCenter ?? ((Rect)provider.Rect).Center;
+            // BuffCenter is relative to the part and is moved and rotated into ship coordinates;
+            // without it the part's center is used.
+            Vector2 buffCenter = BuffCenter.HasValue
+                ? provider.Rules.GetShipRelativePoint(BuffCenter.Value, provider.Location, provider.Rotation)
+                : ((Rect)provider.Rect).Center;
             return new Circle(buffCenter, BuffRadius);
         }
     }
