@@ -221,6 +221,7 @@ internal class PartFloodBuffProvider : PartBuffProvider, IBuffProvider
         void _TryConnectOrphanedReceiverToTree(TreeNode<BuffNodeData> sourceNode, IBuffReceiver receiver)
         {
             if (!orphanedNodes.TryGetValue(receiver, out var orphan) ||
+                !IsBelowChainLimit(sourceNode) ||
                 !Rules.ShouldBuff(Part, receiver.PartInfo, sourceNode.Data.Receiver.PartInfo))
             {
                 return;
@@ -251,6 +252,8 @@ internal class PartFloodBuffProvider : PartBuffProvider, IBuffProvider
                 buffManager.RemoveProviderArea(this, n.Data.AreaKey);
 
                 OnBuffReceiverRemoved(n.Data.Receiver);
+
+                _RemoveOrphanedReceivers(n.Children);
             }
         }
     }
