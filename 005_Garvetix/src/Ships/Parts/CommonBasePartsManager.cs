@@ -851,8 +851,8 @@ internal abstract partial class CommonBasePartsManager<TPart>
 	/// <returns>The closest part, or <see langword="null"/> if nothing can be found.</returns>
 	public TPart FindClosestToPhysicsWorldPoint(Vector2 point, Predicate<TPart> condition = null)
 	{
-		var worldPoint = Ship.Physics.TransformPointToWorld(point);
-		return FindClosestToLocalPoint(worldPoint, condition);
+		var shipPoint = Ship.Physics.TransformPointFromWorld(point);
+		return FindClosestToLocalPoint(shipPoint, condition);
 	}
 
 	/// <summary>
