@@ -46,6 +46,7 @@ namespace Garvetix.Ships.Parts.Flight
 		}
 
 		private BaseAmmoStorage _fuelStorage;
+		private float _fuelRemainder;
 
 		public Thruster(Part part, ThrusterRules rules)
 			: base(part, rules)
@@ -81,9 +82,11 @@ namespace Garvetix.Ships.Parts.Flight
 			// Levels at or below 0.05 in magnitude burn no fuel at all.
 			if (_fuelStorage != null && Mathx.Abs(ActivationLevel) > 0.05f)
 			{
-				// Truncation to int drops fractions per step; e.g. 0.5 * 1/60 s * 60 fuel/s = 0.5,
-				// which burns 0.
-				var exhausted = (int)(Mathx.Abs(ActivationLevel) * (float)Sim.FixedUpdater.Interval * Rules.FuelUsagePerSecond);
+				// Fractions carry over between steps; e.g. 0.5 * 1/60 s * 60 fuel/s = 0.5,
+				// which burns 1 every second step.
+				var burn = Mathx.Abs(ActivationLevel) * (float)Sim.FixedUpdater.Interval * Rules.FuelUsagePerSecond + _fuelRemainder;
+				var exhausted = (int)burn;
+				_fuelRemainder = burn - exhausted;
 				_fuelStorage.Ammo -= exhausted;
 			}
 		}

@@ -32,6 +32,7 @@ namespace Garvetix.Ships.Parts.Propulsion
         public ThrusterRules Rules { get; }
 
         private readonly BaseAmmoStorage _fuelStorage;
+        private float _fuelRemainder;
 
         private float p_activationLevel;
         [Serial]
@@ -85,13 +86,15 @@ namespace Garvetix.Ships.Parts.Propulsion
             // Thruster fuel
             if (_fuelStorage != null && Math.Abs(ActivationLevel) > .05f)
             {
-                // Truncated to whole units. For example, activation 1, a 1/60 s interval and 120
-                // per second give 2 units. If the product is below 1 it truncates to 0. Levels of
-                // magnitude 0.05 or less burn nothing.
-                int fuelUsedThisTick = (int)(
+                // Whole units are burnt and the fraction carries to the next tick. For example,
+                // activation 1, a 1/60 s interval and 120 per second give 2 units; 0.5 units a tick
+                // burn 1 every second tick. Levels of magnitude 0.05 or less burn nothing.
+                float fuelToBurn =
                     Math.Abs(ActivationLevel) *
                     (float)Sim.FixedUpdater.Interval *
-                    Rules.FuelUsagePerSecond);
+                    Rules.FuelUsagePerSecond + _fuelRemainder;
+                int fuelUsedThisTick = (int)fuelToBurn;
+                _fuelRemainder = fuelToBurn - fuelUsedThisTick;
                 _fuelStorage.Ammo -= fuelUsedThisTick;
             }
         }
