@@ -466,8 +466,9 @@ namespace Garvetix.Ships.Parts.Flight
 					num += drive.ReadinessNumerator;
 					den += drive.ReadinessDenominator;
 				}
-				// Weighted by each drive's denominator rather than averaging drive ratios.
-				return num / den;
+				// Weighted by each drive's denominator rather than averaging drive ratios; with no
+				// drives, progress is 0.
+				return den > 0f ? num / den : 0f;
 			}
 		}
 		private readonly HashSet<FtlDrive> _ftlDrives = new HashSet<FtlDrive>();

@@ -57,9 +57,9 @@ namespace Garvetix.Ships.Parts.Ftl
 					num += ftlDrive.ReadinessNumerator;
 					denom += ftlDrive.ReadinessDenominator;
 				}
-				// Sums fuel over all drives so larger tanks weigh more; with no drives, 0 over 0
-				// gives NaN.
-				return num / denom;
+				// Sums fuel over all drives so larger tanks weigh more; with no drives, progress
+				// is 0.
+				return denom > 0.0f ? num / denom : 0.0f;
 			}
 		}
 
