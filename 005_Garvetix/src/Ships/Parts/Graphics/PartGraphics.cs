@@ -607,7 +607,7 @@ namespace Garvetix.Ships.Parts.Graphics;
     {
       // The trigger can fire while this component is not on a part. In that case there are no
       // quads to reset.
-      if (Part == null)
+      if (Part?.RootNode == null)
       {
         return;
       }

@@ -174,7 +174,7 @@ namespace Garvetix.Ships.Parts.Graphics
 
 		private void OnResetAnimation(object sender, EventArgs e)
 		{
-			if (Part == null)
+			if (Part?.RootNode == null)
 				return;
 			// Restarts the animation from the current clock time; the quad is rebuilt only if
 			// currently shown.

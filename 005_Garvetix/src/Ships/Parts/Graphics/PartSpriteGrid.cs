@@ -159,9 +159,9 @@ namespace Garvetix.Ships.Parts.Graphics
 
         private void OnResetAnimation(object sender, EventArgs e)
         {
-            // The trigger can fire when the component has no part. Without this guard, Part.Sim
-            // below would throw.
-            if (Part == null)
+            // The trigger can fire when the component has no part or the part is in no sim.
+            // Without this guard, Part.Sim below would throw.
+            if (Part?.Sim == null)
             {
                 return;
             }
