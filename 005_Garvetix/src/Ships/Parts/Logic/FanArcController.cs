@@ -116,9 +116,9 @@ class FanArcController : OperationalChainablePartComponent {
 		if (arc != _prevArc) {
 			// Example: a 60° arc over 4 components gives start -30° and step 20°, so the offsets
 			// are -30°, -10°, 10° and 30°.
-			Angle start = -(float)arc / 2;
-			// With exactly one fan component this divides by zero.
-			Angle stepSize = (float) arc / (_fanComponents.Length - 1);
+			Angle start = _fanComponents.Length > 1 ? (Angle)(-(float)arc / 2) : Angle.Zero;
+			// With exactly one fan component it sits at the centre of the arc.
+			Angle stepSize = _fanComponents.Length > 1 ? (Angle)((float) arc / (_fanComponents.Length - 1)) : Angle.Zero;
 			for (int i = 0; i < _fanComponents.Length; i++) {
 				_rotOffsets[_fanComponents[i]] = start + i * stepSize;
 			}
