@@ -105,13 +105,18 @@ namespace Garvetix.Ships.Parts.Logic
 		{
 			_cumulativeTime += args.FixedUpdater.Interval;
 			// Several triggers can fire in one update when the step exceeds Interval. A
-			// non-positive Interval never exits this loop.
+			// non-positive Interval fires at most once per update.
 			while (_cumulativeTime >= Time.Zero)
 			{
 				// Re-reads the interval each time, so a buff change takes effect on the next
 				// cycle.
-				_cumulativeTime -= Rules.Interval.GetValue(Part);
+				Time interval = Rules.Interval.GetValue(Part);
+				// A non-positive Interval carries nothing over, so a later positive one fires no
+				// burst.
+				_cumulativeTime = interval > Time.Zero ? _cumulativeTime - interval : Time.Zero;
 				Triggered?.Invoke(this, EventArgs.Empty);
+				if (Time.Zero >= interval)
+					break;
 			}
 		}
 
