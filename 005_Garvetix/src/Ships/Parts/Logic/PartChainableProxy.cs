@@ -106,13 +106,12 @@ class PartChainableProxy : ChainablePartComponent {
 
 	protected override Vector2 GetLocation() {
 		var component = _proxy.ProxiedComponent;
-		// Read even when MatchLocation is false; those flags only control subscribing and
-		// invalidation.
-		return component != null ? component.Location : base.GetLocation();
+		// Read only when MatchLocation is true; otherwise the own chain supplies the value.
+		return component != null && Rules.MatchLocation ? component.Location : base.GetLocation();
 	}
 
 	protected override Direction GetRotation() {
 		var component = _proxy.ProxiedComponent;
-		return component != null ? component.Rotation : base.GetRotation();
+		return component != null && Rules.MatchRotation ? component.Rotation : base.GetRotation();
 	}
 }
