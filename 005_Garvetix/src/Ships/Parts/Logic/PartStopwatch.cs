@@ -96,10 +96,10 @@ namespace Garvetix.Ships.Parts.Logic
         {
             // Advance is scaled by TimeScaleMultiplier, e.g. a 0.1 s interval at multiplier 2 adds
             // 0.2 s.
-            ElapsedTime += (Time)((float)fixedUpdater.Interval * Rules.TimeScaleMultiplier);
+            Time nextElapsedTime = ElapsedTime + (Time)((float)fixedUpdater.Interval * Rules.TimeScaleMultiplier);
             // Caps the time at Max; once it is reached, further ticks set the same value and raise
             // no change event.
-            ElapsedTime = (Time)Mathx.Min((float)ElapsedTime, Rules.Max);
+            ElapsedTime = (Time)Mathx.Min((float)nextElapsedTime, Rules.Max);
         }
 
         private void ResetTriggered(object sender, EventArgs eventArgs)
