@@ -72,7 +72,7 @@ class PartValueTween : OperationalPartComponent, IPartComponentValue
 
 	private void AdjustTweenCallback()
 	{
-		if (!IsOperational) return;
+		if (!IsOperational || _isOnToggle is null) return;
         
 		// Exact float comparison works because the steps above clamp onto the target exactly.
 		if ((!_isOnToggle!.IsToggleOn && Value != Rules.OffValue) || // toggle is off, we're not at the OFF value yet
