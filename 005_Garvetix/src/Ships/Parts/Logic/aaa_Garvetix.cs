@@ -485,14 +485,14 @@ namespace Garvetix.Ships.Parts.Logic
 			// This works out the switch state from rules alone, before any craft is built. Each
 			// referenced component must exist in partRules and must implement
 			// IBlueprintComponentToggle, or an InvalidOperationException is thrown.
+			ToggleRules[] toggles = Toggles ?? new ToggleRules[0];
 			bool result;
 			switch(Mode) {
 				case MultiToggleMode.All:
-					// Toggles is dereferenced without a null check here, unlike the live
-					// component, which accepts a null Toggles. Each nested toggle is resolved
-					// against the same partRules, so a toggle that refers to itself through a
-					// chain would recurse without limit.
-					result = Toggles.All(toggle => {
+					// A null Toggles counts as no inputs, as in the live component. Each nested
+					// toggle is resolved against the same partRules, so a toggle that refers to
+					// itself through a chain would recurse without limit.
+					result = toggles.All(toggle => {
 						PartComponentRules rules;
 						if(!partRules.ComponentsByID.TryGetValue(toggle.Toggle, out rules)) {
 							throw new InvalidOperationException($"Part {partRules.ID} has no component {toggle.Toggle}");
@@ -505,7 +505,7 @@ namespace Garvetix.Ships.Parts.Logic
 					});
 					break;
 				case MultiToggleMode.Any:
-					result = Toggles.Any(toggle => {
+					result = toggles.Any(toggle => {
 						PartComponentRules rules;
 						if(!partRules.ComponentsByID.TryGetValue(toggle.Toggle, out rules)) {
 							throw new InvalidOperationException($"Part {partRules.ID} has no component {toggle.Toggle}");
@@ -522,7 +522,7 @@ namespace Garvetix.Ships.Parts.Logic
 					// false. If the toggles are ON, OFF, ON, the first sets the result to true and
 					// the third resets it to false and stops the loop.
 					result = false;
-					foreach(ToggleRules toggle in Toggles) {
+					foreach(ToggleRules toggle in toggles) {
 						PartComponentRules rules;
 						if(!partRules.ComponentsByID.TryGetValue(toggle.Toggle, out rules)) {
 							throw new InvalidOperationException($"Part {partRules.ID} has no component {toggle.Toggle}");
@@ -541,7 +541,7 @@ namespace Garvetix.Ships.Parts.Logic
 					}
 					break;
 				case MultiToggleMode.None:
-					result = !Toggles.Any(toggle => {
+					result = !toggles.Any(toggle => {
 						PartComponentRules rules;
 						if(!partRules.ComponentsByID.TryGetValue(toggle.Toggle, out rules)) {
 							throw new InvalidOperationException($"Part {partRules.ID} has no component {toggle.Toggle}");
