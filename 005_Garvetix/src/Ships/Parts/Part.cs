@@ -778,7 +778,7 @@ internal partial class Part : CommonBasePart,
     Angle ITarget.AngularAcceleration => Ship.Thrusters.AngularAcceleration;
     Vector2 ITarget.WorldCenterOfMass => Ship.Physics.Body.WorldCenter;
     float ITarget.LinearDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.LinearDamping : 0;
-    float ITarget.AngularDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.AngularVelocity : 0;
+    float ITarget.AngularDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.AngularDamping : 0;
 
     bool ITarget.CanBeAttackedBy(Ship ship, bool allowSelfTarget) => Ship.CanBeAttackedBy(ship, allowSelfTarget);
     bool ITarget.IsEnemiesWith(Ship ship) => Ship.IsEnemiesWith(ship);
