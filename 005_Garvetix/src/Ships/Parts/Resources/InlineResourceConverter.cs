@@ -109,9 +109,9 @@ namespace Garvetix.Ships.Parts.Resources
             {
                 // Overflow plus the request is capped at MaxResources; whole batches go to
                 // FromStorage and the remainder stays in overflow. With From=3, To=2, overflow 1
-                // and amount 4: extra=5, toAdd=7, overflow=1.
+                // and amount 4: extra=5, toAdd=6, overflow=1.
                 int extra = Mathx.Min(_convertedOverflow + amount, MaxResources);
-                int toAdd = extra * Rules.FromQuantity / Rules.ToQuantity;
+                int toAdd = extra / Rules.ToQuantity * Rules.FromQuantity;
                 _convertedOverflow = extra % Rules.ToQuantity;
                 _fromStorage.AddResources(toAdd);
             }
@@ -122,7 +122,7 @@ namespace Garvetix.Ships.Parts.Resources
                 amount = Mathx.Min(-amount, Resources);
                 int toSubtract = Mathx.Max(amount - _convertedOverflow, 0);
                 int fromStorageToSubtract = 
-                    (toSubtract + Rules.ToQuantity - 1) * Rules.FromQuantity / Rules.ToQuantity;
+                    (toSubtract + Rules.ToQuantity - 1) / Rules.ToQuantity * Rules.FromQuantity;
                 if (toSubtract > 0)
                 {
                     _fromStorage.AddResources(-fromStorageToSubtract);
