@@ -544,9 +544,9 @@ internal class MultiResourceStorage : BaseResourceStorage
 	}
 
 	/// <summary>
-	/// Only the first count entries are used. maxPerStorage caps the total delta each store may
-	/// hold in deltas, including earlier amounts, and the limit is also capped by the chosen
-	/// capacity. Stores with zero capacity are never used.
+	/// Only the first count entries are used. maxPerStorage caps what each store may gain within
+	/// this call, and the total delta each store holds, including earlier amounts, is capped by the
+	/// chosen capacity. Stores with zero capacity are never used.
 	/// </summary>
 	private static void DistributeEvenly(IList<IResourceStorage> storages, int count, Dictionary<IResourceStorage, int> deltas, ref int total, CapacityMode capacityMode, int maxPerStorage = int.MaxValue)
 	{
@@ -555,12 +555,15 @@ internal class MultiResourceStorage : BaseResourceStorage
 			return;
 		}
 		using TempList<IResourceStorage> tempList = TempList<IResourceStorage>.Alloc();
+		using TempDictionary<IResourceStorage, int> startValues = TempDictionary<IResourceStorage, int>.Alloc();
 		for (int i = 0; i < count; i++)
 		{
 			IResourceStorage resourceStorage = storages[i];
 			if (GetCapacity(resourceStorage, capacityMode) > 0)
 			{
 				((List<IResourceStorage>)tempList).Add(resourceStorage);
+				deltas.TryGetValue(resourceStorage, out var startValue);
+				((Dictionary<IResourceStorage, int>)startValues)[resourceStorage] = startValue;
 			}
 		}
 		while (total > 0 && tempList.Count > 0)
@@ -574,14 +577,15 @@ internal class MultiResourceStorage : BaseResourceStorage
 				{
 					IResourceStorage key = tempList[j];
 					deltas.TryGetValue(key, out var value);
-					int limit = Mathx.Min(maxPerStorage, GetCapacity(key, capacityMode));
-					// limit - value is the room left within this call, because value already holds
+					((Dictionary<IResourceStorage, int>)startValues).TryGetValue(key, out var start);
+					// limit is the room left within this call, because value already holds
 					// earlier deltas.
-					int amount = Mathx.Min(share, limit - value);
+					int limit = Mathx.Min(maxPerStorage - (value - start), GetCapacity(key, capacityMode) - value);
+					int amount = Mathx.Min(share, limit);
 					value += amount;
 					total -= amount;
 					deltas[key] = value;
-					if (value >= limit)
+					if (amount >= limit)
 					{
 						((List<IResourceStorage>)tempList).RemoveAt(j);
 						j--;
@@ -627,7 +631,8 @@ internal class MultiResourceStorage : BaseResourceStorage
 				int capacity = GetCapacity(resourceStorage, proportionMode);
 				if (capacity > 0)
 				{
-					int available = GetCapacity(resourceStorage, capacityMode);
+					deltas.TryGetValue(resourceStorage, out var given);
+					int available = GetCapacity(resourceStorage, capacityMode) - given;
 					float fraction = (float)capacity / (float)totalProportion;
 					// Example: total 10 with weights 3 and 7. The first store gets
 					// round(10*0.3)=3, then the second gets round(7*1.0)=7.
