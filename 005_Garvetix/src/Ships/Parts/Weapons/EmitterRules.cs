@@ -92,7 +92,7 @@ internal abstract class EmitterRules : OperationalChainablePartComponentRules
 			AmmoUsage.Add(new AmmoUsageRules
 			{
 				AmmoStorage = reader.ReadFromPath<ID<PartComponentRules>>("AmmoStorage"),
-				AmmoUsed = reader.ReadFromPath<BuffableInt>("AmmoUsed"),
+				AmmoUsed = reader.HasValueAt("AmmoUsed") ? reader.ReadFromPath<BuffableInt>("AmmoUsed") : (BuffableInt)1,
 				MinAmmoUsed = reader.ReadOptionalFromPath<BuffableInt?>("MinAmmoUsed")
 			});
 		}
