@@ -41,10 +41,10 @@ public struct CostedQuantityTotal
     {
         var result = default(CostedQuantityTotal);
 
-        foreach (var (quantity, totalValue) in costedQuantities)
+        foreach (var costedQuantity in costedQuantities)
         {
-            result.Quantity += quantity;
-            result.TotalValue += totalValue;
+            result.Quantity += costedQuantity.Quantity;
+            result.TotalValue += costedQuantity.TotalValue;
         }
 
         return result;
