@@ -415,7 +415,7 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 			includeUntypedStorages,
 			applyResourceLimit,
 			plannedDelivery,
-			MPValueType.Confirmed);
+			valueType);
 
 		// Can be negative when the ship holds more than its capacity or its limit allows.
 		return capacity - quantityUsed;
@@ -588,14 +588,8 @@ internal partial class ResourceManager : PermanentShipComponent, ResourceTransfe
 
 		foreach (var tank in BaseResourceStorage.GetAllSuppliersOnShip(Ship))
 		{
-			// Typed grids are expanded into their tiles here, and again in the next loop, so a
-			// grid that is also a supplier can yield its tiles twice.
-			if (tank is TypedResourceGrid nullable)
-			{
-				foreach (var tile in nullable)
-					TryAdd(tile);
-			}
-			else
+			// Typed grids are skipped here because they are listed tile by tile in the next loop.
+			if (tank is not TypedResourceGrid)
 			{
 				TryAdd(tank);
 			}
