@@ -708,15 +708,15 @@ namespace Garvetix.Ships.Resources
                                                         GameApp.Rules.Crew.ManualTransferJobExpensiveCheckInterval;
                 var span = (int)_accumulatedManualJobExpensiveChecks;
                 _accumulatedManualJobExpensiveChecks -= span;
-                // These index bounds are never advanced in this code, so the window stays fixed in
-                // place.
+                // The window starts where the previous tick stopped and wraps around the job list.
+                _nextManualJobExpensiveCheckIndex %= receivingJobs.Count;
                 var spanEnd = _nextManualJobExpensiveCheckIndex + span;
 
                 for (int i = 0; i < receivingJobs.Count; i++)
                 {
                     var job = receivingJobs[i];
-                    var checkSourcePath = i >= _nextManualJobExpensiveCheckIndex &&
-                                          i < spanEnd;
+                    var checkSourcePath = (i >= _nextManualJobExpensiveCheckIndex &&
+                                           i < spanEnd) || i < spanEnd - receivingJobs.Count;
 
                     // Non-active jobs use confirmed values and active jobs use predicted values.
                     if (job.GetFinished(job.IsNonActive
@@ -744,6 +744,8 @@ namespace Garvetix.Ships.Resources
                         }
                     }
                 }
+
+                _nextManualJobExpensiveCheckIndex = spanEnd % receivingJobs.Count;
             }
             else
             {
