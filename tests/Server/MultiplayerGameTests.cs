@@ -406,7 +406,7 @@ namespace Tests.Server
         }
 
         /// <summary>
-        /// Adds a ship to the local player's slots: the first ship of the game's built-in library it can afford.
+        /// Adds a ship to the local player's slots: the built-in library's Starter ship.
         /// </summary>
         private static void AddShip(GameSetupScreen setup)
         {
@@ -416,7 +416,7 @@ namespace Tests.Server
             ImageListItem ship = null;
             // A ship's item takes input once its icon and cost are read and the funds cover it.
             BootedGame.RunFramesUntil(() => (ship = dialog.RootWidget.GetChainedWidgets(true).OfType<ImageListItem>()
-                .FirstOrDefault(i => i.ImageSprite.Texture != null && i.SelfInputActive)) != null, "an affordable ship");
+                .FirstOrDefault(i => i.ImageSprite.Texture != null && i.SelfInputActive && ((SavedShip)i.UserData).ShipName == "Starter")) != null, "the Starter ship");
             ship.IsSelected = true;
             Click(dialog, "ShipLibrary/Okay/Buy");
             BootedGame.RunFramesUntil(() => App.Director.PeekState() == setup && setup.LocalPlayer?.ShipCount == 1, "the ship set");

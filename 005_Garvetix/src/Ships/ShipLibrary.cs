@@ -85,10 +85,11 @@ namespace Garvetix.Ships
 
 			// The folder is created up front so the watcher can be attached even on first run.
 			Directory.CreateDirectory(parameters.Folder);
-			// The initial list follows the file system's order; later inserts binary-search this
+			// The initial list is sorted after loading; later inserts binary-search this
 			// list, which assumes it is sorted.
 			foreach (string filename in Directory.GetFiles(parameters.Folder, "*.ship.png"))
 				_ships.Add(new SavedShip(new AbsolutePath(filename)));
+			_ships.Sort();
 
 			_fsw = new FileSystemWatcher(parameters.Folder);
 			// Only name and last-write changes raise events, limited to files ending in .ship.png.
