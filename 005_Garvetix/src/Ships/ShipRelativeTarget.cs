@@ -43,7 +43,7 @@ namespace Garvetix.Ships
 		/// Drag is reported only while the ship has zero thrust; otherwise it is 0.
 		/// </summary>
 		float ITarget.LinearDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.LinearDamping : 0;
-		float ITarget.AngularDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.AngularVelocity : 0;
+		float ITarget.AngularDrag => Ship.Thrusters.HasZeroThrust ? Ship.Physics.Body.AngularDamping : 0;
 
 		SimRoot ITarget.Sim => Ship?.Sim;
 		Ship ITarget.Ship => null;
