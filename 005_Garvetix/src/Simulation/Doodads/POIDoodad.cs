@@ -380,6 +380,10 @@ class POIDoodad :
 	#region Impl
 	private void OnActivated(object? sender, EventArgs e)
 	{
+		if (IsUndiscovered)
+		{
+			AddToUndiscovered();
+		}
 		if (AutoRemoveWhenLandmarkDiscovered.HasValue && Game != null)
 		{
 			WeakEventHandler.Subscribe<EventHub, Landmark>(Game.EventHub, nameof(EventHub.LandmarkDiscovered), OnLandmarkDiscovered, false);
@@ -389,17 +393,13 @@ class POIDoodad :
 			foreach (var ots in AutoRemoveWhenShipsDestroyed)
 			{
 				ots.Killed += OnAutoRemoveShipKilled;
-				// Ships already dead at activation trigger the check at once, so a POI whose ships
-				// have all died is removed.
-				if (!ots.IsAlive)
-				{
-					OnAutoRemoveShipKilled(null, null);
-				}
 			}
-		}
-		if (IsUndiscovered)
-		{
-			AddToUndiscovered();
+			// Ships already dead at activation trigger the check at once, so a POI whose ships
+			// have all died is removed.
+			if (AutoRemoveWhenShipsDestroyed.Any(ots => !ots.IsAlive))
+			{
+				OnAutoRemoveShipKilled(null, null);
+			}
 		}
 	}
 
