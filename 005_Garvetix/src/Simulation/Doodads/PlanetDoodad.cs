@@ -527,15 +527,14 @@ internal partial class PlanetDoodad : Doodad, ITransformableSimObject, IDeletabl
 			int width = Mathx.Min(8, _textureSize.X);
 			int height = Mathx.Min(8, _textureSize.Y);
 
-			// If the target size is not 8 times a power of two, the doubling overshoots before
-			// equalling it, so the last pass is not at full size and full sampling is never
-			// reached.
-			while (width <= _textureSize.X && height <= _textureSize.Y)
+			// If the target size is not 8 times a power of two, the doubling overshoots it, so
+			// each pass is clamped to the target and the loop ends after a full-size pass.
+			while (width / 2 < _textureSize.X || height / 2 < _textureSize.Y)
 			{
 				int w = Mathx.Min(width, _textureSize.X);
 				int h = Mathx.Min(height, _textureSize.Y);
 				
-				bool lastPass = width == _textureSize.X && height == _textureSize.Y;
+				bool lastPass = w == _textureSize.X && h == _textureSize.Y;
 				// Intermediate passes use linear filtering without mips; only the final full-size
 				// pass keeps the style's own sample mode.
 				var overrideSampleMode = lastPass ? (TextureSampleMode?)null : TextureSampleMode.LinearFilteringNoMips;
