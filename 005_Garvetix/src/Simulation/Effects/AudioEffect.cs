@@ -126,15 +126,23 @@ namespace Garvetix.Simulation.Effects
 				filterFactor
 			);
 
-			_instance.Stopped += (a, b) =>
+			if (_instance != null)
 			{
-				_instance = null;
-				OnFinished();
-			};
+				_instance.Stopped += (a, b) =>
+				{
+					_instance = null;
+					OnFinished();
+				};
+			}
 		}
 
 		public override void EndContinuous()
 		{
+			if (_instance == null)
+			{
+				return;
+			}
+
 			// Sounds with a concurrency limit are ended outright rather than left to finish their
 			// loop.
 			if (Rules.EndContinuousImmediately || Rules.MaxConcurrent > 0)
