@@ -47,6 +47,7 @@ namespace Garvetix.Simulation.Effects
 			virtualInstance = VirtualSoundInstance.Alloc();
 			((VirtualSoundInstance)virtualInstance).Init(this, volume, filterFactor);
 			_virtualInstances.Add((VirtualSoundInstance)virtualInstance);
+			UpdateVolume();
 		}
 
 		public SoundInstance AddVirtualInstance(float volume, float filterFactor)

@@ -258,6 +258,7 @@ namespace Garvetix.Simulation.MediaEffects
 			virtualInstance = VirtualSoundInstance.Alloc();
 			((VirtualSoundInstance)virtualInstance).Init(this, volume, filterFactor);
 			this._virtualInstances.Add((VirtualSoundInstance)virtualInstance);
+			UpdateVolume();
 		}
 
 		public SoundInstance AddVirtualInstance(float volume, float filterFactor)
