@@ -201,9 +201,9 @@ class AreaAmmoDrainEffectRules : HitEffectRules
                     part.Ship.Physics.Body.GetLinearVelocityFromWorldPoint(worldPos);
                 mediaFx.Parameters.Intensity = 1 - (float)remainingAmt / fullAmt;
                 mediaFx.Parameters.RoofOpacity = part.Ship.Renderer.RoofOpacity;
-                // For area effects, the source location is the ship-local centre of the drain, not
-                // a world point.
-                mediaFx.Parameters.SourceLocation = loc;
+                // For area effects, the source location is the centre of the drain, as a world
+                // point.
+                mediaFx.Parameters.SourceLocation = ship.TransformPointToWorld(loc);
                 mediaFx.PlayOneShot();
             }
         }
