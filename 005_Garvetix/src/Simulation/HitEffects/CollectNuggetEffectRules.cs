@@ -104,7 +104,7 @@ namespace Garvetix.Simulation.HitEffects
 			SubtractRequestedResources(n, sink, requestedTransfer);
 
 			if (received < requestedTransfer && sink.Ship != null) // Check whether the sink didn't receive the requested amount of resources (split).
-				RequeueRemainingResources(n, sink.Ship, requestedTransfer - received, sticky, autoCancel); // Send out a new pickup to get rest of the resources.
+				RequeueRemainingResources(n, sink.Ship, resourcesToTransfer - received, sticky, autoCancel); // Send out a new pickup to get rest of the resources.
 		}
 
 		/// <summary>
