@@ -140,8 +140,14 @@ namespace Garvetix.Simulation.HitEffects
 								// cover-sector distance is compared as a squared value.
 								float distance = effectInfo.WorldLoc.DistanceTo(arcShieldCoverSector.Value.ShieldPoint);
 								Range<int> sliceRangeForDistance = GetSliceRange(arcShield, effectInfo);
-								Proxy item = new Proxy(arcShield, distance, sliceRangeForDistance);
-								objects.Add(item);
+								// The shield itself holds no ammo; the drain falls on the storage that
+								// powers it.
+								IAmmoStorage shieldStorage = arcShield.AmmoStorage;
+								if (shieldStorage != null && shieldStorage.AmmoType == this.AmmoType)
+								{
+									Proxy item = new Proxy(shieldStorage, distance, sliceRangeForDistance);
+									objects.Add(item);
+								}
 							}
 						}
 					}
