@@ -159,7 +159,7 @@ namespace Garvetix.Simulation.HitEffects
 				if (!Filter.ValidateHit(friendly, shield.Ship == sourceShip))
 					return true;
 
-				objects.Add(new Proxy(shield, sim.ConvWorldLengthToTexel(shipSquaredDistance), ShieldUtil.GetSliceRange(shield, fixture)));
+				objects.Add(new Proxy(shield, sim.ConvWorldLengthToTexel((float)System.Math.Sqrt(shipSquaredDistance)), ShieldUtil.GetSliceRange(shield, fixture)));
 				return true;
 			}
 		}
