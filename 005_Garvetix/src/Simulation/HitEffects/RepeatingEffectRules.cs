@@ -123,6 +123,7 @@ class RepeatingEffectRules : ResumableHitEffectRules<RepeatingEffectRules.Resume
 				}
 			}
 
+			effectParams.WorldPoint = worldPoint;
 			effectParams.EffectScale = CalculateEffectScale(effectParams, baseEffectScale, iteration, targetCount);
 			
 			HitEffects?.DoEffect(effectParams);
@@ -145,9 +146,9 @@ class RepeatingEffectRules : ResumableHitEffectRules<RepeatingEffectRules.Resume
 			return baseEffectScale * HitEffectsScaleOverIterations.Min.GetValue(ep);
 		}
 
-		// Divides by targetIterations - 1; with one round this is 0/0. Example: 5 rounds and
+		// Divides by targetIterations - 1; a single round uses the full norm. Example: 5 rounds and
 		// exponent 2 give round 2 a norm of (2/4)^2 = 0.25.
-		float norm = Mathx.Pow((float)currentIteration / (targetIterations - 1), HitEffectsScaleOverIterationsExponent);
+		float norm = Mathx.Pow(targetIterations > 1 ? (float)currentIteration / (targetIterations - 1) : 1f, HitEffectsScaleOverIterationsExponent);
 		return baseEffectScale * Mathx.Lerp(HitEffectsScaleOverIterations.Min.GetValue(ep), HitEffectsScaleOverIterations.Max.GetValue(ep), norm);
 	}
 	
