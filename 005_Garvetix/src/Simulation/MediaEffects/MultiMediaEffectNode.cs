@@ -247,6 +247,7 @@ partial class MultiMediaEffectNode : SceneNode
 
             if (_playingEffects.Count == 0)
             {
+                var finished = Finished;
                 Reset();
 
                 if (_cache == null)
@@ -259,7 +260,7 @@ partial class MultiMediaEffectNode : SceneNode
                 else
                     _cache.Recycle(this);
 
-                Finished?.Invoke(this, EventArgs.Empty);
+                finished?.Invoke(this, EventArgs.Empty);
             }
         });
     }
