@@ -261,9 +261,10 @@ class ParticleEffect : MediaEffect, IDisposable
         // is queued so it happens outside this event.
         if (_pe == null && _sps!.ParticleCount == 0)
         {
-            _sps.AfterUpdate -= OnAfterUpdateParticles;
+            var sps = _sps;
+            sps.AfterUpdate -= OnAfterUpdateParticles;
             _sps = null;
-            Sim.EnqueueNonDeterministic(() => UpdatingEnabled = false);
+            Sim.EnqueueNonDeterministic(() => { UpdatingEnabled = false; sps.Dispose(); });
             OnFinished();
         }
     }
