@@ -576,9 +576,9 @@ namespace Garvetix.Simulation
 
 							foreach(var ship in _ships)
 							{
-								// Sim.Mode is dereferenced here without a null check, unlike the
-								// custom-circles call above.
-								if(ship.GivesSightFor(team) && Sim.Mode.DoesShipHaveSight(ship))
+								// With no mode set, a ship that gives sight for the team always
+								// has sight, matching the custom-circles call above.
+								if(ship.GivesSightFor(team) && (Sim.Mode?.DoesShipHaveSight(ship) ?? true))
 								{
 									var circle = ship.Physics.WorldSightCircle;
 									_AddCircle(circle, ship);
