@@ -940,8 +940,8 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 				careerMode.GetShipFameInfo(ship, out _shipFame, out _shipMaxFame, applyDifficultyScaling: false);
 			if (ship.AI is not null)
 			{
-				AI = ship.AI.Rules.ID;
 				AIParameters = ship.AI.Parameters;
+				AI = ship.AI.Rules.ID;
 			}
 			if (_stasisModules is not null)
 			{
@@ -1022,6 +1022,8 @@ internal partial class SimStasisManager : SimComponent, Nugget.ISimStasisManager
 			var spawnTask = _asyncSpawnTask;
 			_asyncSpawnTask = null;
 			var ship = await spawnTask;
+			// The background serialization reads the ship, so it has to finish before disposal.
+			await Task.WhenAny(_asyncShipDataTask);
 			ship?.Dispose();
 		}
 

@@ -198,7 +198,11 @@ internal class StasisDoodadSpawner : StasisSpawner
 		// cancelled task.
 		Task<Ship> spawnTask = _asyncSpawnTask;
 		_asyncSpawnTask = null;
-		(await spawnTask).Dispose();
+		Ship ship = await spawnTask;
+		// The background serialization reads the ship, so it has to finish before disposal.
+		if (_asyncObjectDataTask != null)
+			await Task.WhenAny(_asyncObjectDataTask);
+		ship.Dispose();
 	}
 
 	public override void Spawn(SimRoot sim)

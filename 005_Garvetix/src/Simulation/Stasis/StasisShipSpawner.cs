@@ -280,6 +280,9 @@ namespace Garvetix.Simulation.Stasis
 			var task = _asyncSpawnTask;
 			_asyncSpawnTask = null;
 			using var res = await task;
+			// The background serialization reads the ship, so it has to finish before disposal.
+			if (_asyncShipDataTask != null)
+				await Task.WhenAny(_asyncShipDataTask);
 		}
 		public override void Spawn(SimRoot sim)
 		{
