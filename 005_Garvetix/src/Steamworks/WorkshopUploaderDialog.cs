@@ -330,7 +330,16 @@ class WorkshopUploaderDialog : DialogBase
 
         // For ship folders this writes fleet.rules into the folder. It has to happen before
         // SetItemContent and SubmitItemUpdate so the file goes up with the content.
-        _onUploading?.Invoke(_folder);
+        try
+        {
+            _onUploading?.Invoke(_folder);
+        }
+        catch (Exception ex)
+        {
+            Logger.Log(ex.ToString());
+            OnUploadingError(ex.Message, sendingDialog);
+            return;
+        }
 
         var updateHandle = SteamUGC.StartItemUpdate(Steam.AppID, fileID);
         if (_name != null)
