@@ -67,7 +67,7 @@ namespace Garvetix.Tutorials
                 if (!page.IsShown)
                 {
                     page.IsShown = true;
-                    page.IsHidden = true;
+                    page.IsHidden = false;
                 }
             };
             headerLayout.AddChild(pageBtn);
