@@ -216,10 +216,10 @@ namespace TsfSharp
                     var _cchLocal =  _cch;
                     ref var _changeRefLocal = ref Unsafe.AsRef<TsTextchange>(_changeRef);
                     var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
-                    // The text is read up to its first null character, not for _cch characters.
+                    // The text is read for exactly _cch characters, not up to a null character.
                     // _cch is passed on separately so the callee can rely on the count. A null
                     // pointer decodes to a null string, so SetText must accept null text.
-                    _pchTextLocal = Marshal.PtrToStringUni( __tempPchText); 
+                    _pchTextLocal = __tempPchText == IntPtr.Zero ? null : Marshal.PtrToStringUni( __tempPchText, (int)_cchLocal); 
                     _changeRefLocal = __target__.SetText(_flagsLocal, _acpStartLocal, _acpEndLocal, _pchTextLocal, _cchLocal);
                     return Result.Ok.Code;
                 }
@@ -315,9 +315,9 @@ namespace TsfSharp
                     ref var _pacpEndLocal = ref Unsafe.AsRef<int>(_pacpEnd);
                     ref var _changeRefLocal = ref Unsafe.AsRef<TsTextchange>(_changeRef);
                     var __target__ = CppObjectShadow.ToCallback<ITextStoreACP>(thisObject);
-                    // As in SetText_, the text is decoded up to the first null character, and _cch
+                    // As in SetText_, the text is decoded for exactly _cch characters, and _cch
                     // is passed alongside it. A null _pchText gives the callee a null string.
-                    _pchTextLocal = Marshal.PtrToStringUni( __tempPchText); 
+                    _pchTextLocal = __tempPchText == IntPtr.Zero ? null : Marshal.PtrToStringUni( __tempPchText, (int)_cchLocal); 
                     __target__.InsertTextAtSelection(_flagsLocal, _pchTextLocal, _cchLocal, out _pacpStartLocal, out _pacpEndLocal, out _changeRefLocal);
                     return Result.Ok.Code;
                 }
