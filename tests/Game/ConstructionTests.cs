@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Garvetix;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
 using Garvetix.Gui;
@@ -55,6 +57,17 @@ public class ConstructionTests
         RunFramesUntil(() => ship.Parts[cell] is { IsUnderConstruction: false } part && part.Rules == battery, "the built battery");
         Assert.Equal(battery.MaxHealth, ship.Parts[cell].Health);
         Assert.False(ship.ConstructionManager.IsConstructionQueued(cell));
+
+        // The crew's paths: a search from one walkable set of cells finds that set first, at no distance.
+        var set = ship.Parts.First(p => p.ContiguousPathSets.Count > 0).ContiguousPathSets[0].Item1;
+        Assert.Equal((set, 0), ship.PathContiguity.SearchSetsFrom(set).First());
+        // Built on, the ship's design is unsaved, so the ship, lost, is saved among the lost ships: the first
+        // one too, before their folder exists (the ship library makes it once opened).
+        Assert.True(ship.Metadata.HasUnsavedChanges);
+        if (Directory.Exists(Paths.LostShipsFolder))
+            Directory.Delete(Paths.LostShipsFolder, true);
+        game.Sim.Ships.Remove(ship, false, true);
+        RunFramesUntil(() => Directory.Exists(Paths.LostShipsFolder) && Directory.GetFiles(Paths.LostShipsFolder, "*.ship.png").Length == 1, "the lost ship saved");
     }
 
     [Fact]
