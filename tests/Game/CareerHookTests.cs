@@ -12,6 +12,7 @@ using Garvetix.Modes.Career.Comms;
 using Garvetix.Modes.Career.Missions;
 using Garvetix.Ships;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Resources;
 using Garvetix.Ships.Special;
 using Halfling;
 using Halfling.Geometry;
@@ -205,6 +206,16 @@ public class CareerHookTests
         Frames(1);
         BootedGame.Input.SetMouseDown(false);
         Frames(2);
+    }
+
+    [Fact]
+    public void PrePurchasedResources_AreWorthEachQuantityAtItsPrice()
+    {
+        // What a jump refunds of the resources bought ahead: 5 at 10 and 2 at 3 are 7 worth 56.
+        using var bought = CostedQuantities.Alloc();
+        bought.Add(5, 10);
+        bought.Add(2, 3);
+        Assert.Equal((7, 56), (bought.GetTotalQuantity(), bought.GetTotalValue()));
     }
 
     [Fact]
