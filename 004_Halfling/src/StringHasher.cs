@@ -2,16 +2,16 @@ internal sealed class StringHasher
 {
     internal static uint ComputeStringHash(string s)
     {
-        uint num = 0u;
+        uint hash = 0u;
         if (s != null)
         {
             // 32-bit FNV-1a over UTF-16 code units; null hashes to 0.
-            num = 2166136261u;
+            hash = 2166136261u;
             for (int i = 0; i < s.Length; i++)
             {
-                num = ((uint)s[i] ^ num) * 16777619u;
+                hash = ((uint)s[i] ^ hash) * 16777619u;
             }
         }
-        return num;
+        return hash;
     }
 }
