@@ -243,14 +243,14 @@ namespace Halfling.Graphics
 		{
 			// Ordering is lexicographic, with R deciding first, then G, then B, then A. For
 			// example, (10, 255, 0, 0) sorts before (11, 0, 0, 0).
-			int num = R.CompareTo(color.R);
-			if (num != 0) return num;
+			int comparison = R.CompareTo(color.R);
+			if (comparison != 0) return comparison;
 
-			num = G.CompareTo(color.G);
-			if (num != 0) return num;
+			comparison = G.CompareTo(color.G);
+			if (comparison != 0) return comparison;
 
-			num = B.CompareTo(color.B);
-			if (num != 0) return num;
+			comparison = B.CompareTo(color.B);
+			if (comparison != 0) return comparison;
 
 			return A.CompareTo(color.A);
 		}
@@ -822,22 +822,22 @@ namespace Halfling.Graphics
 			{
 				// Both radio pairs test the state read at the start of the call. A click changes
 				// the flag for the next draw, not partway through this one.
-				bool value = (bool)useSliders;
-				if (gui.MenuToggleItem(style: ToggleButton.Style.Radio, text: "Text", pressed: !value) & value)
+				bool wasOn = (bool)useSliders;
+				if (gui.MenuToggleItem(style: ToggleButton.Style.Radio, text: "Text", pressed: !wasOn) & wasOn)
 				{
 					useSliders.Value = false;
 				}
-				if (gui.MenuToggleItem(style: ToggleButton.Style.Radio, text: "Sliders", pressed: value) && !value)
+				if (gui.MenuToggleItem(style: ToggleButton.Style.Radio, text: "Sliders", pressed: wasOn) && !wasOn)
 				{
 					useSliders.Value = true;
 				}
 				gui.MenuSeparator();
-				value = (bool)useHsva;
-				if (gui.MenuToggleItem(style: ToggleButton.Style.Radio, text: "RGBA", pressed: !value) & value)
+				wasOn = (bool)useHsva;
+				if (gui.MenuToggleItem(style: ToggleButton.Style.Radio, text: "RGBA", pressed: !wasOn) & wasOn)
 				{
 					useHsva.Value = false;
 				}
-				if (gui.MenuToggleItem(style: ToggleButton.Style.Radio, text: "HSVA", pressed: value) && !value)
+				if (gui.MenuToggleItem(style: ToggleButton.Style.Radio, text: "HSVA", pressed: wasOn) && !wasOn)
 				{
 					useHsva.Value = true;
 				}
