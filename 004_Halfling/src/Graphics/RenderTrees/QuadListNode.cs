@@ -303,8 +303,8 @@ public partial class QuadListNode : BaseRenderTreeLeafNode<QuadListNode>, IList<
     {
         // Starts as null. The first quad sets it and later quads grow it.
         Rect? bounds = default;
-        var c = _quads.Count;
-        for (var i = 0; i < c; i++)
+        var count = _quads.Count;
+        for (var i = 0; i < count; i++)
         {
             var quad = _quads[i];
             // All four corners are transformed before bounding, so a rotated or skewed quad gets
@@ -316,9 +316,9 @@ public partial class QuadListNode : BaseRenderTreeLeafNode<QuadListNode>, IList<
 
             var a = (Vector2)topLeft;
             var b = (Vector2)topRight;
-            var c2 = (Vector2)bottomRight;
+            var c = (Vector2)bottomRight;
             var d = (Vector2)bottomLeft;
-            var rect = Rect.BoundPoints(a, b, c2, d);
+            var rect = Rect.BoundPoints(a, b, c, d);
             bounds = bounds.HasValue ? Rect.BoundRects(bounds.Value, rect) : rect;
         }
         // An empty list still reports a value: a zero-size rectangle at the minimum float corner
