@@ -55,20 +55,20 @@ namespace Halfling.Gui
 					p_default.CloseButton.StateDisabledNineSlice.Flags = NineSliceFlags.Center;
 					p_default.CloseButton.ImageRectController.InnerRectMode = InnerRectMode.Center;
 					p_default.DragController.MoveWhenBoundsChanged = true;
-					Cursor moveCursor = App.Window.Cursors.GetOSCursor(OSCursor.SizeWE);
+					Cursor horizontalCursor = App.Window.Cursors.GetOSCursor(OSCursor.SizeWE);
 					Cursor verticalCursor = App.Window.Cursors.GetOSCursor(OSCursor.SizeNS);
-					Cursor diagonalCursor1 = App.Window.Cursors.GetOSCursor(OSCursor.SizeNWSE);
-					Cursor diagonalCursor2 = App.Window.Cursors.GetOSCursor(OSCursor.SizeNESW);
+					Cursor nwseCursor = App.Window.Cursors.GetOSCursor(OSCursor.SizeNWSE);
+					Cursor neswCursor = App.Window.Cursors.GetOSCursor(OSCursor.SizeNESW);
 					// Left and right edges share one horizontal cursor and top and bottom share
 					// one vertical cursor. Opposite corners share one diagonal cursor.
-					p_default.ResizeController.ResizeLeftCursor = moveCursor;
-					p_default.ResizeController.ResizeRightCursor = moveCursor;
+					p_default.ResizeController.ResizeLeftCursor = horizontalCursor;
+					p_default.ResizeController.ResizeRightCursor = horizontalCursor;
 					p_default.ResizeController.ResizeTopCursor = verticalCursor;
 					p_default.ResizeController.ResizeBottomCursor = verticalCursor;
-					p_default.ResizeController.ResizeTopLeftCursor = diagonalCursor1;
-					p_default.ResizeController.ResizeBottomRightCursor = diagonalCursor1;
-					p_default.ResizeController.ResizeTopRightCursor = diagonalCursor2;
-					p_default.ResizeController.ResizeBottomLeftCursor = diagonalCursor2;
+					p_default.ResizeController.ResizeTopLeftCursor = nwseCursor;
+					p_default.ResizeController.ResizeBottomRightCursor = nwseCursor;
+					p_default.ResizeController.ResizeTopRightCursor = neswCursor;
+					p_default.ResizeController.ResizeBottomLeftCursor = neswCursor;
 					p_default.ResizeController.MinSize = new Vector2(100, 100);
 					p_default.ScrollBarController.ShowHorizontal = ScrollBarShowMode.WhenNeeded;
 					p_default.ScrollBarController.ShowVertical = ScrollBarShowMode.WhenNeeded;
