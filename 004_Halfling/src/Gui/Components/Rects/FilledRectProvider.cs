@@ -255,10 +255,10 @@ public partial class FilledRectProvider : IRectProvider
 			return;
 
 		Rect providedRect = this.RectProvider.ScreenRect;
-		float val = Mathx.InverseLerp(this.ValueProvider.MinValue, this.ValueProvider.MaxValue, this.ValueProvider.Value);
+		float fraction = Mathx.InverseLerp(this.ValueProvider.MinValue, this.ValueProvider.MaxValue, this.ValueProvider.Value);
 
-		GetLeftAndRight(out float left, out float right, providedRect.Left, providedRect.Right, val, this.HorizontalFillMode);
-		GetTopAndBottom(out float top, out float bottom, providedRect.Top, providedRect.Bottom, val, VerticalFillMode);
+		GetLeftAndRight(out float left, out float right, providedRect.Left, providedRect.Right, fraction, this.HorizontalFillMode);
+		GetTopAndBottom(out float top, out float bottom, providedRect.Top, providedRect.Bottom, fraction, VerticalFillMode);
 		ScreenRect = Rect.FromEdges(left, top, right, bottom);
 		}
 
