@@ -856,7 +856,7 @@ namespace Halfling.Gui.Quick
          // from the same keys gets the same InputButton, and App.Keyboard.CreateHotkey runs once
          // per distinct combination. If two threads race on a new combination, the factory can run
          // twice; ConcurrentDictionary keeps one result and returns that one to both callers.
-         var hotkey = s_hotkeys.GetOrAdd(hk, hk2 => App.Keyboard.CreateHotkey(hk2.Keys, hk2.ExclusiveModifiers));
+         var hotkey = s_hotkeys.GetOrAdd(hk, k => App.Keyboard.CreateHotkey(k.Keys, k.ExclusiveModifiers));
          // Each call gets its own modifier object, but buttons with the same keys share the one
          // cached InputButton.
          return new ButtonHotkeyModifier(hotkey);
