@@ -22,7 +22,7 @@ namespace Halfling.ObjectText
                 {
                     //if we're inside angle brackets (<>), validate that we have a valid file system path inside
                     string identifier = m.Groups[2].Value;
-                    return identifier.All(c => INVALID_FILE_PATH_CHARS.All(c2 => c != c2));
+                    return identifier.All(c => INVALID_FILE_PATH_CHARS.All(invalidChar => c != invalidChar));
                 }
 
                 return true;
