@@ -281,8 +281,8 @@ namespace Halfling.Graphics.Text
                 // so a character is not counted twice.
                 if (tg.Pass == 0)
                 {
-                    charPositions.Add((Rect)tg.Position);
-                    _boundingRect = _boundingRect != Halfling.Geometry.Rect.Zero ? Halfling.Geometry.Rect.BoundRects(_boundingRect, (Rect)tg.Position) : (Rect)tg.Position;
+                    charPositions.Add(tg.Position);
+                    _boundingRect = _boundingRect != Halfling.Geometry.Rect.Zero ? Halfling.Geometry.Rect.BoundRects(_boundingRect, tg.Position) : tg.Position;
                 }
 
                 if (tg.Quad.HasValue)
