@@ -85,7 +85,7 @@ namespace Halfling.Gui.Components.Graphics
                 // Only the first pass gives character positions; later passes (effects) add quads.
                 if (geometry.Pass == 0)
                 {
-                    Rect charRect = (Rect)geometry.Position;
+                    Rect charRect = geometry.Position;
                     _charRects.Add(charRect);
                     bounds = bounds is null ? charRect : Rect.BoundRects(bounds.Value, charRect);
                 }
@@ -123,7 +123,7 @@ namespace Halfling.Gui.Components.Graphics
             {
                 if (geometry.Pass == 0)
                 {
-                    Rect charRect = (Rect)geometry.Position;
+                    Rect charRect = geometry.Position;
                     bounds = bounds is null ? charRect : Rect.BoundRects(bounds.Value, charRect);
                 }
             }
