@@ -199,7 +199,7 @@ namespace Halfling.Geometry
         [MethodImpl( MethodImplOptions.AggressiveInlining )]
         public readonly int ManhattanDistanceTo( in IntVector2 v )
             {
-            return (int) ( Abs( X - v.X ) + Abs( Y - v.Y ) );
+            return Abs( X - v.X ) + Abs( Y - v.Y );
             }
 
         public override readonly string ToString()
