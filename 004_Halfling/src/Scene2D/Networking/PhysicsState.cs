@@ -38,10 +38,9 @@ public partial struct PhysicsState
         // Checked before the wrapper's body and properties are read.
         if (pw == null)
             throw new ArgumentNullException("pw");
-        // The body's centers and the wrapper's rotation are converted into this struct's own
-        // geometry types.
-        WorldCenter = (Vector2)pw.Body.WorldCenter;
-        LocalCenter = (Vector2)pw.Body.LocalCenter;
+        // The wrapper's rotation is converted into this struct's own angle type.
+        WorldCenter = pw.Body.WorldCenter;
+        LocalCenter = pw.Body.LocalCenter;
         Rotation = (Angle)pw.Rotation;
         LinearVelocity = pw.LinearVelocity;
         AngularVelocity = pw.AngularVelocity;

@@ -16,7 +16,7 @@ public partial class ScenePhysicsNetworker
     {
         var rotation = (Direction)state.Rotation;
         _pw.Rotation = rotation;
-        Vector2 localCenter = _trackLocalCenter || _pw.Body == null ? state.LocalCenter : (Vector2)_pw.Body.LocalCenter;
+        Vector2 localCenter = _trackLocalCenter || _pw.Body == null ? state.LocalCenter : _pw.Body.LocalCenter;
         _pw.Location = state.WorldCenter - localCenter.RotateAroundOrigin(rotation);
         _pw.LinearVelocity = state.LinearVelocity;
         _pw.AngularVelocity = state.AngularVelocity;
