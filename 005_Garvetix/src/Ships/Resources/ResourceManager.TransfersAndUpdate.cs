@@ -37,11 +37,11 @@ namespace Garvetix.Ships.Resources
 				{
 					return;
 				}
-				foreach (ResourceTransferJob item in from rtj in ResourceTransferJob.GetTransferJobsFor(source, MPValueType.Confirmed).OrderBy((ResourceTransferJob rtj) => rtj.ManualID)
+				foreach (ResourceTransferJob job in from rtj in ResourceTransferJob.GetTransferJobsFor(source, MPValueType.Confirmed).OrderBy((ResourceTransferJob rtj) => rtj.ManualID)
 					where !rtj.Sink.IsConstructionSink
 					select rtj)
 				{
-					mw -= item.Cancel(mw);
+					mw -= job.Cancel(mw);
 					if (mw <= 0)
 					{
 						break;
@@ -61,25 +61,25 @@ namespace Garvetix.Ships.Resources
 			{
 				return;
 			}
-			using TempList<Ship> tempList = TempList<Ship>.Alloc();
-			GetUsableConstructionResourceShips(tempList);
-			using (TempList<CrewSoul> tempList2 = TempList<CrewSoul>.Alloc())
+			using TempList<Ship> usableShips = TempList<Ship>.Alloc();
+			GetUsableConstructionResourceShips(usableShips);
+			using (TempList<CrewSoul> usableCrew = TempList<CrewSoul>.Alloc())
 			{
-				GetUsableConstructionResourceCrew(resourceType, tempList2, tempList, true);
-				foreach (CrewSoul item in tempList2)
+				GetUsableConstructionResourceCrew(resourceType, usableCrew, usableShips, true);
+				foreach (CrewSoul crew in usableCrew)
 				{
 					// Crew already delivering to a construction sink are left alone so one build
 					// does not steal another's materials.
-					if (item.Job is ResourceTransferJob resourceTransferJob && resourceTransferJob.Sink != null && resourceTransferJob.Sink.IsConstructionSink)
+					if (crew.Job is ResourceTransferJob crewJob && crewJob.Sink != null && crewJob.Sink.IsConstructionSink)
 					{
 						continue;
 					}
-					int num2 = item.CarriedResource.QuantityOfType(resourceType);
+					int carried = crew.CarriedResource.QuantityOfType(resourceType);
 					// The crew is released from its old job before its load is sent to the sink.
-					item.Job?.UnassignCrew(item);
-					int num3 = Mathx.Min(num2, amount);
-					CarriedResourceTransfer(item, sink, num3, TradeType.None);
-					amount -= num3;
+					crew.Job?.UnassignCrew(crew);
+					int toMove = Mathx.Min(carried, amount);
+					CarriedResourceTransfer(crew, sink, toMove, TradeType.None);
+					amount -= toMove;
 					if (amount <= 0)
 					{
 						return;
@@ -94,20 +94,21 @@ namespace Garvetix.Ships.Resources
 					Nugget nugget = optionalConstructionManager.DeconstructionNuggets[i];
 					if (!(nugget.ResourceType != resourceType) && nugget.Sim == Sim)
 					{
-						GetAnticipatedConstructionPickups(nugget, out var displayed, out var confirmed);
-						// num4 is what remains after displayed pickups. mw is num5 minus (num4 -
-						// confirmed). Example: Quantity 10, displayed 3, confirmed 5, amount 6
-						// gives num4 7, num5 6, num6 2, and up to 4 units cancelled from
+						GetAnticipatedConstructionPickups(nugget, out var constructionPickups, out var nonConstructionPickups);
+						// freeForConstruction is what remains after construction pickups. toCancel is
+						// toTake minus (freeForConstruction - nonConstructionPickups). Example: Quantity
+						// 10, construction pickups 3, other pickups 5, amount 6 gives freeForConstruction
+						// 7, toTake 6, unclaimed 2, and up to 4 units cancelled from
 						// non-construction jobs.
-						int num4 = nugget.Quantity - displayed;
-						if (num4 > 0)
+						int freeForConstruction = nugget.Quantity - constructionPickups;
+						if (freeForConstruction > 0)
 						{
-							int num5 = Mathx.Min(num4, amount);
-							int num6 = num4 - confirmed;
-							int mw = num5 - num6;
-							_CancelNonConstructionTransfers(nugget, mw);
-							ManualResourceTransfer(nugget, sink, num5, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
-							amount -= num5;
+							int toTake = Mathx.Min(freeForConstruction, amount);
+							int unclaimed = freeForConstruction - nonConstructionPickups;
+							int toCancel = toTake - unclaimed;
+							_CancelNonConstructionTransfers(nugget, toCancel);
+							ManualResourceTransfer(nugget, sink, toTake, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
+							amount -= toTake;
 							if (amount <= 0)
 							{
 								return;
@@ -116,26 +117,24 @@ namespace Garvetix.Ships.Resources
 					}
 				}
 			}
-			using (TempList<(IResourceSource, int)> itemsToTakeFrom2 = TempList<(IResourceSource, int)>.Alloc())
+			using (TempList<(IResourceSource, int)> itemsToTakeFrom = TempList<(IResourceSource, int)>.Alloc())
 			{
-				foreach (Ship item2 in tempList)
+				foreach (Ship ship in usableShips)
 				{
-					item2.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom2);
-					itemsToTakeFrom2.Sort(CompareSourcesForTaking);
-					for (int j = 0; j < itemsToTakeFrom2.Count; j++)
+					ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom);
+					itemsToTakeFrom.Sort(CompareSourcesForTaking);
+					for (int j = 0; j < itemsToTakeFrom.Count; j++)
 					{
-						(IResourceSource, int) tuple = itemsToTakeFrom2[j];
-						IResourceSource item3 = tuple.Item1;
-						int item4 = tuple.Item2;
+						var (source, available) = itemsToTakeFrom[j];
 						// Sources closed to external pickup are used only if they can reach the
 						// sink themselves.
-						if (!item3.AllowExternalPickup && !item3.IsSinkReachable(sink))
+						if (!source.AllowExternalPickup && !source.IsSinkReachable(sink))
 						{
 							continue;
 						}
-						int num7 = Mathx.Min(amount, item4);
-						ManualResourceTransfer(item3, sink, num7, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
-						amount -= num7;
+						int toTake = Mathx.Min(amount, available);
+						ManualResourceTransfer(source, sink, toTake, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
+						amount -= toTake;
 						if (amount <= 0)
 						{
 							return;
@@ -143,27 +142,27 @@ namespace Garvetix.Ships.Resources
 					}
 					// The list is reused for the next ship, so this ship's sources must not carry
 					// over.
-					itemsToTakeFrom2.Clear();
+					itemsToTakeFrom.Clear();
 				}
 			}
-			using (TempList<Nugget> tempList3 = TempList<Nugget>.Alloc())
+			using (TempList<Nugget> usableNuggets = TempList<Nugget>.Alloc())
 			{
-				GetUsableConstructionResourceNuggets(resourceType, tempList3);
-				foreach (Nugget item5 in tempList3)
+				GetUsableConstructionResourceNuggets(resourceType, usableNuggets);
+				foreach (Nugget nugget in usableNuggets)
 				{
-					GetAnticipatedConstructionPickups(item5, out var displayed2, out var confirmed2);
-					// Same arithmetic as for deconstruction nuggets: free quantity by displayed
-					// pickups, and the part past (free - confirmed) is cancelled from
+					GetAnticipatedConstructionPickups(nugget, out var constructionPickups, out var nonConstructionPickups);
+					// Same arithmetic as for deconstruction nuggets: free quantity by construction
+					// pickups, and the part past (free - other pickups) is cancelled from
 					// non-construction jobs.
-					int num8 = item5.Quantity - displayed2;
-					if (num8 > 0)
+					int freeForConstruction = nugget.Quantity - constructionPickups;
+					if (freeForConstruction > 0)
 					{
-						int mw2 = Mathx.Min(num8, amount);
-						int num9 = num8 - confirmed2;
-						int mw = mw2 - num9;
-						_CancelNonConstructionTransfers(item5, mw);
-						ManualResourceTransfer(item5, sink, mw2, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
-						amount -= mw2;
+						int toTake = Mathx.Min(freeForConstruction, amount);
+						int unclaimed = freeForConstruction - nonConstructionPickups;
+						int toCancel = toTake - unclaimed;
+						_CancelNonConstructionTransfers(nugget, toCancel);
+						ManualResourceTransfer(nugget, sink, toTake, false, TradeType.None, 0, false, true, Ship.Jobs.AllocGlobalJobID());
+						amount -= toTake;
 						if (amount <= 0)
 						{
 							return;
@@ -172,41 +171,40 @@ namespace Garvetix.Ships.Resources
 				}
 			}
 			using TempList<(object, int, int)> itemsToFulfillWith = TempList<(object, int, int)>.Alloc();
-			foreach (ResourceTransferJob item6 in _manualTransferJobs)
+			foreach (ResourceTransferJob job in _manualTransferJobs)
 			{
-				if (item6.ResourceType == resourceType && (item6.TradeType == TradeType.SellBack || item6.TradeType == TradeType.PrePurchasedReturn) && item6.AssignedCrew.Count > 0)
+				if (job.ResourceType == resourceType && (job.TradeType == TradeType.SellBack || job.TradeType == TradeType.PrePurchasedReturn) && job.AssignedCrew.Count > 0)
 				{
-					int value = item6.ResourcesRequested.GetValue(MPValueType.Confirmed);
-					if (value > 0)
+					int requested = job.ResourcesRequested.GetValue(MPValueType.Confirmed);
+					if (requested > 0)
 					{
-						itemsToFulfillWith.Add((item6, item6.ResourcesRequested.Confirmed, item6.PricePerResource));
+						itemsToFulfillWith.Add((job, job.ResourcesRequested.Confirmed, job.PricePerResource));
 					}
 				}
 			}
-			using TempList<Ship> tempList4 = TempList<Ship>.Alloc();
-			GetBuyableConstructionResourceShips(tempList4, resourceType);
-			foreach (Ship item7 in tempList4)
+			using TempList<Ship> buyableShips = TempList<Ship>.Alloc();
+			GetBuyableConstructionResourceShips(buyableShips, resourceType);
+			foreach (Ship buyableShip in buyableShips)
 			{
-				if (item7.Resources._prePurchaseHandler.TryGetPrePurchases(Ship, resourceType, out var purchasesForShip))
+				if (buyableShip.Resources._prePurchaseHandler.TryGetPrePurchases(Ship, resourceType, out var purchasesForShip))
 				{
-					foreach (var (quantity, value2) in purchasesForShip)
+					foreach (var (quantity, price) in purchasesForShip)
 					{
 						if (quantity > 0)
 						{
-							itemsToFulfillWith.Add((item7, quantity, value2));
+							itemsToFulfillWith.Add((buyableShip, quantity, price));
 						}
 					}
 				}
 			}
 			// Cheapest price first. OrderBy is stable, so at equal price crew jobs come before
 			// pre-purchases, as they were added first.
-			foreach (var item8 in itemsToFulfillWith.OrderBy(((object Item1, int Item2, int Item3) b) => b.Item3))
+			foreach (var offer in itemsToFulfillWith.OrderBy(((object Item1, int Item2, int Item3) b) => b.Item3))
 			{
-				object item9 = item8.Item1;
-				int item10 = item8.Item2;
-				int item11 = item8.Item3;
-				int num10 = item10;
-				if (item9 is Ship ship)
+				object supplier = offer.Item1;
+				int offerLeft = offer.Item2;
+				int price = offer.Item3;
+				if (supplier is Ship ship)
 				{
 					using (TempList<(IResourceSource, int)> itemsToTakeFrom = TempList<(IResourceSource, int)>.Alloc())
 					{
@@ -214,17 +212,17 @@ namespace Garvetix.Ships.Resources
 						itemsToTakeFrom.Sort(CompareSourcesForTaking);
 						for (int k = 0; k < itemsToTakeFrom.Count; k++)
 						{
-							var (source2, num11) = itemsToTakeFrom[k];
+							var (source, available) = itemsToTakeFrom[k];
 							// Bounded by the remaining need, the rest of this pre-purchase and
 							// what the source holds.
-							int mw = Mathx.Min(Mathx.Min(amount, num10), num11);
-							ManualResourceTransfer(source2, sink, mw, false, TradeType.PrePurchased, item11, false, true, Ship.Jobs.AllocGlobalJobID());
-							ship.Resources._prePurchaseHandler.RemovePrePurchases(Ship, resourceType, mw);
-							if ((amount -= mw) <= 0)
+							int toTake = Mathx.Min(Mathx.Min(amount, offerLeft), available);
+							ManualResourceTransfer(source, sink, toTake, false, TradeType.PrePurchased, price, false, true, Ship.Jobs.AllocGlobalJobID());
+							ship.Resources._prePurchaseHandler.RemovePrePurchases(Ship, resourceType, toTake);
+							if ((amount -= toTake) <= 0)
 							{
 								return;
 							}
-							if ((num10 -= mw) <= 0)
+							if ((offerLeft -= toTake) <= 0)
 							{
 								break;
 							}
@@ -232,34 +230,34 @@ namespace Garvetix.Ships.Resources
 						continue;
 					}
 				}
-				if (!(item9 is ResourceTransferJob resourceTransferJob2))
+				if (!(supplier is ResourceTransferJob tradeJob))
 				{
 					// Only Ship and ResourceTransferJob entries are ever added.
 					throw new ArgumentOutOfRangeException();
 				}
-				CrewSoul crewSoul = resourceTransferJob2.AssignedCrew[0];
-				int num12 = crewSoul.CarriedResource.QuantityOfType(resourceType);
+				CrewSoul crewSoul = tradeJob.AssignedCrew[0];
+				int carried = crewSoul.CarriedResource.QuantityOfType(resourceType);
 				// A crew's load is moved whole or not at all. If it exceeds the remaining need the
 				// offer is skipped, not split.
-				if (num12 > amount)
+				if (carried > amount)
 				{
 					continue;
 				}
-				resourceTransferJob2.UnassignCrew(crewSoul);
-				resourceTransferJob2.Cancel(int.MaxValue);
-				CarriedResourceTransfer(crewSoul, sink, num12, TradeType.PrePurchased, item11);
+				tradeJob.UnassignCrew(crewSoul);
+				tradeJob.Cancel(int.MaxValue);
+				CarriedResourceTransfer(crewSoul, sink, carried, TradeType.PrePurchased, price);
 				// For a sell-back, the sink ship's pre-purchases from this ship are reduced by the
 				// moved units, and their value is paid back to this ship's player.
-				if (resourceTransferJob2.TradeType == TradeType.SellBack)
+				if (tradeJob.TradeType == TradeType.SellBack)
 				{
-					Ship ship2 = resourceTransferJob2.Sink.Ship;
-					if (ship2 != null)
+					Ship sinkShip = tradeJob.Sink.Ship;
+					if (sinkShip != null)
 					{
-						CostedQuantityTotal costedQuantityTotal = ship2.Resources._prePurchaseHandler.RemovePrePurchases(Ship, resourceType, num12);
+						CostedQuantityTotal costedQuantityTotal = sinkShip.Resources._prePurchaseHandler.RemovePrePurchases(Ship, resourceType, carried);
 						Game.GetPlayerState(Ship.Metadata.PlayerIndex).AddMoney(costedQuantityTotal.TotalValue);
 					}
 				}
-				if ((amount -= num12) > 0)
+				if ((amount -= carried) > 0)
 				{
 					continue;
 				}
@@ -275,23 +273,21 @@ namespace Garvetix.Ships.Resources
 			}
 			if (amount != 0)
 			{
-				using TempList<Ship> tempList = TempList<Ship>.Alloc();
+				using TempList<Ship> buyableShips = TempList<Ship>.Alloc();
 				using TempList<(IResourceSource, int)> itemsToTakeFrom = TempList<(IResourceSource, int)>.Alloc();
-				GetBuyableConstructionResourceShips(tempList, resourceType);
-				foreach (Ship item in tempList)
+				GetBuyableConstructionResourceShips(buyableShips, resourceType);
+				foreach (Ship ship in buyableShips)
 				{
-					item.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom);
+					ship.Resources.GetAllAvailableResourceSources(resourceType, MPValueType.Confirmed, itemsToTakeFrom);
 					itemsToTakeFrom.Sort(CompareSourcesForTaking);
-					int num = 0;
-					while (num < itemsToTakeFrom.Count && amount > 0)
+					int i = 0;
+					while (i < itemsToTakeFrom.Count && amount > 0)
 					{
-						(IResourceSource, int) tuple = itemsToTakeFrom[num];
-						IResourceSource item2 = tuple.Item1;
-						int item3 = tuple.Item2;
+						var (source, available) = itemsToTakeFrom[i];
 						// SubtractResources returns what was actually taken, and only that is
 						// deducted from amount.
-						amount -= item2.SubtractResources(Mathx.Min(amount, item3));
-						num++;
+						amount -= source.SubtractResources(Mathx.Min(amount, available));
+						i++;
 					}
 					itemsToTakeFrom.Clear();
 				}
@@ -320,10 +316,8 @@ namespace Garvetix.Ships.Resources
 				itemsToReceive.Sort(((IResourceSink Sink, int AmountAvailableForReceiving) s1, (IResourceSink Sink, int AmountAvailableForReceiving) s2) => ComparesSinksForReceiving(s1, s2));
 				for (int i = 0; i < itemsToReceive.Count && amount > 0; i++)
 				{
-					(IResourceSink, int) tuple = itemsToReceive[i];
-					IResourceSink item = tuple.Item1;
-					int item2 = tuple.Item2;
-					amount -= item.ReceiveResources(resourceType, Mathx.Min(amount, item2));
+					var (sink, available) = itemsToReceive[i];
+					amount -= sink.ReceiveResources(resourceType, Mathx.Min(amount, available));
 				}
 			}
 		}
@@ -335,30 +329,30 @@ namespace Garvetix.Ships.Resources
 		public bool InstantlyFinishInProgressTrades()
 		{
 			bool result = false;
-			foreach (ResourceTransferJob item in GetTransferJobs())
+			foreach (ResourceTransferJob job in GetTransferJobs())
 			{
-				if (item.TradeType == TradeType.NpcTrade && item.ResourcesRequested.Confirmed > 0)
+				if (job.TradeType == TradeType.NpcTrade && job.ResourcesRequested.Confirmed > 0)
 				{
-					item.Sink.ReceiveResources(item.ResourceType, item.ResourcesRequested.Confirmed);
+					job.Sink.ReceiveResources(job.ResourceType, job.ResourcesRequested.Confirmed);
 					// The sink gets the full confirmed amount, but the source only loses what is
 					// not already in hand. Example: requested 10, in hand 3 means the sink gets 10
 					// and the source loses 7.
-					item.Source?.SubtractResources(Mathx.Max(item.ResourcesRequested.Confirmed - item.ResourcesInHand, 0));
+					job.Source?.SubtractResources(Mathx.Max(job.ResourcesRequested.Confirmed - job.ResourcesInHand, 0));
 					// The request is cut to what is in hand before cancelling, so Cancel does not
 					// release the delivered part again.
-					item.ResourcesRequested = new MPValue<int>(item.ResourcesInHand);
+					job.ResourcesRequested = new MPValue<int>(job.ResourcesInHand);
 					// Iterates a copy because UnassignCrew changes AssignedCrew.
-					foreach (CrewSoul item2 in new List<CrewSoul>(item.AssignedCrew))
+					foreach (CrewSoul crew in new List<CrewSoul>(job.AssignedCrew))
 					{
-						item.UnassignCrew(item2);
-						if (item2.CarriedResource.QuantityOfType(item.ResourceType) > 0)
+						job.UnassignCrew(crew);
+						if (crew.CarriedResource.QuantityOfType(job.ResourceType) > 0)
 						{
 							// The load was already counted in the delivery above, so it is dropped
 							// rather than carried on.
-							item2.CarriedResource = CarriedResource.None;
+							crew.CarriedResource = CarriedResource.None;
 						}
 					}
-					item.Cancel(int.MaxValue);
+					job.Cancel(int.MaxValue);
 					result = true;
 				}
 			}
@@ -378,8 +372,8 @@ namespace Garvetix.Ships.Resources
 				SinkInfo sinkInfo = GetSinkInfo(sink);
 				// Interlocked because these counters can be updated from several threads at once.
 				// Displayed and Confirmed move by the same delta.
-				int num = Interlocked.Add(ref sinkInfo.AnticipatedDelivery.Displayed, delta);
-				num = Interlocked.Add(ref sinkInfo.AnticipatedDelivery.Confirmed, delta);
+				Interlocked.Add(ref sinkInfo.AnticipatedDelivery.Displayed, delta);
+				Interlocked.Add(ref sinkInfo.AnticipatedDelivery.Confirmed, delta);
 				if (sinkShip != null && sink.IncludeInShipDeltas)
 				{
 					lock (sinkShip.Resources._anticipatedResourceDeliveries)
@@ -401,12 +395,12 @@ namespace Garvetix.Ships.Resources
 				return;
 			}
 			SinkInfo sinkInfo = GetSinkInfo(sink);
-			int num = Interlocked.Add(ref sinkInfo.RequestedDelivery.Displayed, delta.Displayed);
-			num = Interlocked.Add(ref sinkInfo.RequestedDelivery.Confirmed, delta.Confirmed);
+			Interlocked.Add(ref sinkInfo.RequestedDelivery.Displayed, delta.Displayed);
+			Interlocked.Add(ref sinkInfo.RequestedDelivery.Confirmed, delta.Confirmed);
 			if (isManual)
 			{
-				num = Interlocked.Add(ref sinkInfo.AnticipatedDelivery.Displayed, delta.Displayed);
-				num = Interlocked.Add(ref sinkInfo.AnticipatedDelivery.Confirmed, delta.Confirmed);
+				Interlocked.Add(ref sinkInfo.AnticipatedDelivery.Displayed, delta.Displayed);
+				Interlocked.Add(ref sinkInfo.AnticipatedDelivery.Confirmed, delta.Confirmed);
 				if (sinkShip != null && sink.IncludeInShipDeltas)
 				{
 					lock (sinkShip.Resources._anticipatedResourceDeliveries)
@@ -430,10 +424,9 @@ namespace Garvetix.Ships.Resources
 				SourceInfo sourceInfo = GetSourceInfo(source);
 				// Creates the per-ship count only once, even if several threads arrive together.
 				LazyInitializer.EnsureInitialized(ref sourceInfo.AnticipatedPickUp, () => new PerShipCount());
-				MPValue<int> mPValue2;
 				lock (sourceInfo.AnticipatedPickUp)
 				{
-					mPValue2 = sourceInfo.AnticipatedPickUp.AddCount(Ship, new MPValue<int>(delta, delta));
+					sourceInfo.AnticipatedPickUp.AddCount(Ship, new MPValue<int>(delta, delta));
 				}
 				if (sourceShip != null && source.IncludeInShipDeltas)
 				{
@@ -479,10 +472,9 @@ namespace Garvetix.Ships.Resources
 		void ResourceTransferJob.IResourceManagerMembers.AddOrUpdateWaitingCrew(IResourceSource source, CrewSoul c, int priority)
 		{
 			SourceInfo sourceInfo = GetSourceInfo(source);
-			SourceInfo sourceInfo2 = sourceInfo;
-			if (sourceInfo2.WaitingCrewPriorities == null)
+			if (sourceInfo.WaitingCrewPriorities == null)
 			{
-				sourceInfo2.WaitingCrewPriorities = new Dictionary<CrewSoul, int>();
+				sourceInfo.WaitingCrewPriorities = new Dictionary<CrewSoul, int>();
 			}
 			sourceInfo.WaitingCrewPriorities[c] = priority;
 		}
@@ -490,7 +482,7 @@ namespace Garvetix.Ships.Resources
 		void ResourceTransferJob.IResourceManagerMembers.RemoveWaitingCrew(IResourceSource source, CrewSoul c)
 		{
 			SourceInfo sourceInfo = GetSourceInfo(source);
-			bool result = sourceInfo.WaitingCrewPriorities.Remove(c);
+			sourceInfo.WaitingCrewPriorities.Remove(c);
 		}
 
 		/// <summary>
@@ -502,18 +494,18 @@ namespace Garvetix.Ships.Resources
 		bool ResourceTransferJob.IResourceManagerMembers.CanGiveResourcesToWaitingCrew(IResourceSource source, int priority, int maxPickUp)
 		{
 			SourceInfo sourceInfo = GetSourceInfo(source);
-			int num = sourceInfo.Source.Resources;
+			int available = sourceInfo.Source.Resources;
 			if (sourceInfo.WaitingCrewPriorities != null)
 			{
-				foreach (var (soul, num2) in sourceInfo.WaitingCrewPriorities)
+				foreach (var (soul, waitingPriority) in sourceInfo.WaitingCrewPriorities)
 				{
-					if (num2 > priority)
+					if (waitingPriority > priority)
 					{
-						num -= maxPickUp - soul.CarriedResource.QuantityOfType(source.ResourceType);
+						available -= maxPickUp - soul.CarriedResource.QuantityOfType(source.ResourceType);
 					}
 				}
 			}
-			return num > 0;
+			return available > 0;
 		}
 
 		private void OnPrePurchasesChanged(object sender, PrePurchaseEventArgs e)
@@ -549,39 +541,39 @@ namespace Garvetix.Ships.Resources
 				}
 				return Game.ShipsInJumpLimbo.Contains(buyer);
 			}
-			TempList<ResourceTransferJob> tempList = null;
+			TempList<ResourceTransferJob> otherShipJobs = null;
 			// Jobs of other ships are collected first so that cancelling does not happen while the
 			// job set is being enumerated.
-			foreach (ResourceTransferJob item in ResourceTransferJob.GetTransferJobsFor(Ship, MPValueType.Confirmed))
+			foreach (ResourceTransferJob job in ResourceTransferJob.GetTransferJobsFor(Ship, MPValueType.Confirmed))
 			{
-				if (item.Ship != Ship)
+				if (job.Ship != Ship)
 				{
-					if (tempList == null)
+					if (otherShipJobs == null)
 					{
-						tempList = TempList<ResourceTransferJob>.Alloc();
+						otherShipJobs = TempList<ResourceTransferJob>.Alloc();
 					}
-					tempList.Add(item);
+					otherShipJobs.Add(job);
 				}
 			}
-			if (tempList != null)
+			if (otherShipJobs != null)
 			{
-				foreach (ResourceTransferJob item2 in tempList)
+				foreach (ResourceTransferJob job in otherShipJobs)
 				{
-					CostedQuantityTotal costedQuantityTotal = item2.Cancel(int.MaxValue, returnPrePurchased: false);
-					if (item2.Ship != null && _ShouldRefund(item2.Ship))
+					CostedQuantityTotal costedQuantityTotal = job.Cancel(int.MaxValue, returnPrePurchased: false);
+					if (job.Ship != null && _ShouldRefund(job.Ship))
 					{
-						PlayerState playerState = Game.GetPlayerState(item2.Ship.Metadata.PlayerIndex);
+						PlayerState playerState = Game.GetPlayerState(job.Ship.Metadata.PlayerIndex);
 						playerState.AddMoney(costedQuantityTotal.TotalValue);
 					}
 				}
-				tempList.Dispose();
+				otherShipJobs.Dispose();
 			}
 			foreach (var (ship, costedResourceMap) in _prePurchaseHandler.GetPrePurchases())
 			{
 				if (_ShouldRefund(ship))
 				{
-					PlayerState playerState2 = Game.GetPlayerState(ship.Metadata.PlayerIndex);
-					playerState2.AddMoney(costedResourceMap.GetTotalValue());
+					PlayerState playerState = Game.GetPlayerState(ship.Metadata.PlayerIndex);
+					playerState.AddMoney(costedResourceMap.GetTotalValue());
 				}
 			}
 			// Cleared whether or not each entry was refunded, so unrefunded pre-purchases are
