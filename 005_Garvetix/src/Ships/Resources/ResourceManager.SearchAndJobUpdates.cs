@@ -322,10 +322,10 @@ namespace Garvetix.Ships.Resources
                     // false for a number already present, an airlock in one of these sets is
                     // skipped, since that set has already been searched.
                     using var intersectingContiguousParts = TempHashSet<int>.Alloc();
-                    var sinkPart2 = sinkPart.ContiguousPathSets;
-                    if (sinkPart2 != null)
+                    var sinkPathSets = sinkPart.ContiguousPathSets;
+                    if (sinkPathSets != null)
                     {
-                        foreach (var (set, rect) in sinkPart2)
+                        foreach (var (set, rect) in sinkPathSets)
                         {
                             if (rect.IntersectsWith(ref searchRect))
                             {
