@@ -100,15 +100,15 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 	{
 		get
 		{
-			int num = Resources + Ship.Resources.GetAnticipatedDelivery(this, MPValueType.Confirmed);
+			int anticipated = Resources + Ship.Resources.GetAnticipatedDelivery(this, MPValueType.Confirmed);
 			if (_anticipatedResourceSources != null)
 			{
 				for (int i = 0; i < _anticipatedResourceSources.Count; i++)
 				{
-					num += _anticipatedResourceSources[i].GetAnticipatedResourcesFor(this);
+					anticipated += _anticipatedResourceSources[i].GetAnticipatedResourcesFor(this);
 				}
 			}
-			return num;
+			return anticipated;
 		}
 	}
 
@@ -325,9 +325,9 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 	int IResourceSource.GiveResources(CrewSoul crew, float dt, int maxToGive)
 	{
 		// The shared helper only fills the crew's load, so the stock is subtracted here.
-		int num = GiveResources(this, crew, dt, maxToGive);
-		AddResources(-num);
-		return num;
+		int given = GiveResources(this, crew, dt, maxToGive);
+		AddResources(-given);
+		return given;
 	}
 
 	int IResourceSource.SubtractResources(int amount)
@@ -430,16 +430,16 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 	/// </summary>
 	int IResourceSink.ReceiveResources(ID<ResourceRules> resourceType, int amount, bool sticky, bool playSound)
 	{
-		int num = MaxResources - Resources;
-		if (num > 0 && amount > 0)
+		int room = MaxResources - Resources;
+		if (room > 0 && amount > 0)
 		{
-			int num2 = Mathx.Min(num, amount);
-			Resources += num2;
-			if (playSound && num2 > 0)
+			int received = Mathx.Min(room, amount);
+			Resources += received;
+			if (playSound && received > 0)
 			{
 				PlayOneShotMediaEffects(Rules.ReceiveResourceMediaEffects);
 			}
-			return num2;
+			return received;
 		}
 		return 0;
 	}
@@ -524,8 +524,8 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 		{
 			// ConditionalWeakTable keys on Part, so a list disappears with its part and does not
 			// keep it alive.
-			List<BaseResourceStorage> value = s_partResourceStorages.GetOrAdd(type, (ID<ResourceRules> _) => new ConditionalWeakTable<Part, List<BaseResourceStorage>>()).GetValue(part, (Part _) => new List<BaseResourceStorage>());
-			value.Add(this);
+			List<BaseResourceStorage> storages = s_partResourceStorages.GetOrAdd(type, (ID<ResourceRules> _) => new ConditionalWeakTable<Part, List<BaseResourceStorage>>()).GetValue(part, (Part _) => new List<BaseResourceStorage>());
+			storages.Add(this);
 		}
 	}
 
@@ -562,7 +562,7 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 
 		void RemoveFromAllList(ID<ResourceRules> type)
 		{
-			if (!s_partResourceStorages.TryGetValue(type, out var value) || !value.TryGetValue(part, out var value2) || !value2.Remove(this))
+			if (!s_partResourceStorages.TryGetValue(type, out var storagesByPart) || !storagesByPart.TryGetValue(part, out var storages) || !storages.Remove(this))
 			{
 				throw new InvalidOperationException("Was not associated with part.");
 			}
@@ -586,9 +586,9 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 			if (Rules.HasSupplyToggle && Rules.SuppliesResources)
 			{
 				(PartSaveData, ID<PartComponentRules>) key = (new PartSaveData(base.Part), Rules.ID);
-				if (Ship.Metadata.ResourceSupplyToggles.TryGetValue(key, out var value))
+				if (Ship.Metadata.ResourceSupplyToggles.TryGetValue(key, out var supplyEnabled))
 				{
-					IsSupplyEnabled = new MPValue<bool>(value);
+					IsSupplyEnabled = new MPValue<bool>(supplyEnabled);
 				}
 				else
 				{
@@ -616,7 +616,7 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 		OnPartDetaching2();
 		// The condition must match the one in OnPartAttached. A mismatch throws instead of leaving
 		// a stale entry.
-		if ((Rules.SuppliesResources || Rules.UITileRect.HasValue) && (!s_shipSuppliers.TryGetValue(Ship, out var value) || !value.Remove(this)))
+		if ((Rules.SuppliesResources || Rules.UITileRect.HasValue) && (!s_shipSuppliers.TryGetValue(Ship, out var suppliers) || !suppliers.Remove(this)))
 		{
 			throw new Exception("Was not associated with our ship.");
 		}
@@ -676,19 +676,18 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 	/// </summary>
 	private void UpdateSourceRegistration()
 	{
-		bool flag;
+		bool shouldRegister;
 		if (Ship != null && Rules.SuppliesResources && IsSupplyEnabled.Confirmed && (_suppliesResourcesToggle?.IsToggleOn ?? true))
 		{
-			flag = HasResources || !Rules.ExpectedResourceGenerationRate.IsDefault;
+			shouldRegister = HasResources || !Rules.ExpectedResourceGenerationRate.IsDefault;
 		}
 		else
 		{
-			flag = false;
+			shouldRegister = false;
 		}
-		bool flag2 = flag;
-		if (flag2 != _sourcesRegistered)
+		if (shouldRegister != _sourcesRegistered)
 		{
-			if (flag2)
+			if (shouldRegister)
 			{
 				RegisterSourcesImpl();
 				_sourcesRegistered = true;
@@ -738,28 +737,28 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 		}
 		if (source.HasResources)
 		{
-			int num = crew.CarriedResource.QuantityOfType(source.ResourceType);
-			int num2 = Rules.MaxResourcesPickUp ?? source.ResourceTypeRules.MaxPerNugget;
+			int carried = crew.CarriedResource.QuantityOfType(source.ResourceType);
+			int maxCarried = Rules.MaxResourcesPickUp ?? source.ResourceTypeRules.MaxPerNugget;
 			// Room left in the crew's load for this type. Example: a cap of 10 with 4 already
 			// carried leaves 6, and the pick-up is also limited by the source stock and maxToGive.
-			int num3 = num2 - num;
-			int num4 = Mathx.Min(num3, Mathx.Min(source.Resources, maxToGive));
+			int room = maxCarried - carried;
+			int toGive = Mathx.Min(room, Mathx.Min(source.Resources, maxToGive));
 			// The first grab of an empty-handed crew must be exactly InitPickUp or nothing at all.
 			// Example: InitPickUp 5 with only 3 available gives 0, and with 8 available gives 5.
-			if (num == 0 && Rules.InitPickUp.HasValue)
+			if (carried == 0 && Rules.InitPickUp.HasValue)
 			{
-				int num5 = Rules.InitPickUp.Value;
-				num4 = ((!(num4 >= num5)) ? 0 : num5);
+				int initPickUp = Rules.InitPickUp.Value;
+				toGive = ((!(toGive >= initPickUp)) ? 0 : initPickUp);
 			}
 			else
 			{
 				// Later grabs are limited by rate times frame time, rounded up, so any positive
 				// rate moves at least 1 per tick. Example: rate 2.5 and dt 0.1 give Ceiling(0.25)
 				// = 1.
-				num4 = Mathx.Min(num4, Rules.PickUpRate.HasValue ? ((int)Mathx.Ceiling(Rules.PickUpRate.Value * dt)) : int.MaxValue);
+				toGive = Mathx.Min(toGive, Rules.PickUpRate.HasValue ? ((int)Mathx.Ceiling(Rules.PickUpRate.Value * dt)) : int.MaxValue);
 			}
-			crew.CarriedResource = crew.CarriedResource.AddOrReplace(num4, source.ResourceType);
-			return num4;
+			crew.CarriedResource = crew.CarriedResource.AddOrReplace(toGive, source.ResourceType);
+			return toGive;
 		}
 		return 0;
 	}
@@ -771,28 +770,28 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 	/// </summary>
 	private int GetSortPriority(bool externalDelivery)
 	{
-		int num;
+		int priority;
 		if (Rules.IsIntermediateStorage)
 		{
-			num = 3;
+			priority = 3;
 		}
 		else if (Consumer != null)
 		{
-			num = 4;
+			priority = 4;
 		}
 		else if (Ship?.Metadata.HasResourceLimit(ResourceType, MPValueType.Confirmed) ?? false)
 		{
-			num = -1;
+			priority = -1;
 		}
 		else
 		{
-			num = 1;
+			priority = 1;
 		}
 		if (externalDelivery && Rules.AllowExternalPickupAndDelivery)
 		{
-			num += 10;
+			priority += 10;
 		}
-		return num;
+		return priority;
 	}
 
 	public static IEnumerable<BaseResourceStorage> GetAllOfTypeOnPart(ID<ResourceRules> resourceType, Part part)
@@ -801,9 +800,9 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 		{
 			throw new ArgumentNullException("part");
 		}
-		if (s_partResourceStorages.TryGetValue(resourceType, out var value) && value.TryGetValue(part, out var value2))
+		if (s_partResourceStorages.TryGetValue(resourceType, out var storagesByPart) && storagesByPart.TryGetValue(part, out var storages))
 		{
-			return value2;
+			return storages;
 		}
 		return Enumerable.Empty<BaseResourceStorage>();
 	}
@@ -842,9 +841,9 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 		{
 			throw new ArgumentNullException("ship");
 		}
-		if (s_shipSuppliers.TryGetValue(ship, out var value))
+		if (s_shipSuppliers.TryGetValue(ship, out var suppliers))
 		{
-			return value;
+			return suppliers;
 		}
 		return Enumerable.Empty<BaseResourceStorage>();
 	}
