@@ -59,18 +59,18 @@ internal class ResourceStorage : BaseResourceStorage
 			value = Mathx.Clamp(value, 0, Rules.MaxResources);
 			if (value != p_resources)
 			{
-				int num = p_resources;
+				int oldResources = p_resources;
 				p_resources = value;
 				// Only a gain restarts the ready delay; spending leaves the existing delay
 				// running.
-				if (p_resources > num)
+				if (p_resources > oldResources)
 				{
 					_readyDelayedSince = Sim?.LogicalTime ?? Time.MinValue;
 				}
 				OnResourcesChanged();
 				// Passes the delta, not the new total, so with no ship attached nothing is counted
 				// and attach adds the full amount later.
-				Ship?.Resources.UpdateStoredResourceTotal(ResourceType, value - num);
+				Ship?.Resources.UpdateStoredResourceTotal(ResourceType, value - oldResources);
 			}
 		}
 	}

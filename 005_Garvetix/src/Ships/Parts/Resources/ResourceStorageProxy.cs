@@ -73,14 +73,14 @@ internal class ResourceStorageProxy : BaseResourceStorage
 		{
 			return 0;
 		}
-		int num = 0;
+		int anticipated = 0;
 		for (int i = 0; i < anticipatedResourceSources.Count; i++)
 		{
 			// Asks each source for this proxy rather than the given storage, so the argument only
 			// has to be non-null.
-			num += anticipatedResourceSources[i].GetAnticipatedResourcesFor(this);
+			anticipated += anticipatedResourceSources[i].GetAnticipatedResourcesFor(this);
 		}
-		return num;
+		return anticipated;
 	}
 
 	public override void DoExpandedDebugGui(QuickGui gui)
@@ -132,20 +132,20 @@ internal class ResourceStorageProxy : BaseResourceStorage
 
 	private void OnResourcesChanged(object sender, EventArgs e)
 	{
-		int num = _proxy.ProxiedComponent?.Resources ?? 0;
-		if (num != _resources)
+		int resources = _proxy.ProxiedComponent?.Resources ?? 0;
+		if (resources != _resources)
 		{
-			_resources = num;
+			_resources = resources;
 			OnResourcesChanged();
 		}
 	}
 
 	private void OnMaxResourcesChanged(object sender, EventArgs e)
 	{
-		int num = _proxy.ProxiedComponent?.MaxResources ?? 0;
-		if (num != _maxResources)
+		int maxResources = _proxy.ProxiedComponent?.MaxResources ?? 0;
+		if (maxResources != _maxResources)
 		{
-			_maxResources = num;
+			_maxResources = maxResources;
 			this.MaxResourcesChanged?.Invoke(this, EventArgs.Empty);
 		}
 	}
