@@ -53,11 +53,11 @@ internal class BuffMultiProxyHandler<TComponent> where TComponent : class
 			// the later event-driven path.
 			foreach (BuffType buffType in incomingBuffTypes)
 			{
-				using TempList<PartBuffProvider> copyToCommon = TempList<PartBuffProvider>.Alloc();
-				part.GetBuffProviders(buffType, copyToCommon);
-				foreach (PartBuffProvider item in copyToCommon)
+				using TempList<PartBuffProvider> providers = TempList<PartBuffProvider>.Alloc();
+				part.GetBuffProviders(buffType, providers);
+				foreach (PartBuffProvider provider in providers)
 				{
-					OnIncomingBuffProviderAdded(buffType, item);
+					OnIncomingBuffProviderAdded(buffType, provider);
 				}
 			}
 		}
@@ -70,16 +70,15 @@ internal class BuffMultiProxyHandler<TComponent> where TComponent : class
 		{
 			// Each configured outgoing provider must exist on the part; existing receivers are
 			// added the same way as new ones.
-			PartBuffProvider partComponent = part.GetComponent<PartBuffProvider>(Rules.OutgoingBuffProviders[i]);
-			partComponent.BuffReceiverAdded += AddProxiedPart;
-			partComponent.BuffReceiverRemoved += RemoveProxiedPart;
-			_outgoingBuffProviders[i] = partComponent;
-			using TempList<(Part, float)> copyToCommon2 = TempList<(Part, float)>.Alloc();
-			partComponent.GetBuffReceivers(copyToCommon2);
-			foreach (var item2 in copyToCommon2)
+			PartBuffProvider outgoingProvider = part.GetComponent<PartBuffProvider>(Rules.OutgoingBuffProviders[i]);
+			outgoingProvider.BuffReceiverAdded += AddProxiedPart;
+			outgoingProvider.BuffReceiverRemoved += RemoveProxiedPart;
+			_outgoingBuffProviders[i] = outgoingProvider;
+			using TempList<(Part, float)> receivers = TempList<(Part, float)>.Alloc();
+			outgoingProvider.GetBuffReceivers(receivers);
+			foreach (var receiver in receivers)
 			{
-				Part item3 = item2.Item1;
-				AddProxiedPart(item3);
+				AddProxiedPart(receiver.Item1);
 			}
 		}
 	}
@@ -99,11 +98,11 @@ internal class BuffMultiProxyHandler<TComponent> where TComponent : class
 			BuffType[] incomingBuffTypes = Rules.IncomingBuffTypes;
 			foreach (BuffType buffType in incomingBuffTypes)
 			{
-				using TempList<PartBuffProvider> copyToCommon = TempList<PartBuffProvider>.Alloc();
-				part.GetBuffProviders(buffType, copyToCommon);
-				foreach (PartBuffProvider item in copyToCommon)
+				using TempList<PartBuffProvider> providers = TempList<PartBuffProvider>.Alloc();
+				part.GetBuffProviders(buffType, providers);
+				foreach (PartBuffProvider provider in providers)
 				{
-					OnIncomingBuffProviderRemoved(buffType, item);
+					OnIncomingBuffProviderRemoved(buffType, provider);
 				}
 			}
 		}
@@ -112,15 +111,14 @@ internal class BuffMultiProxyHandler<TComponent> where TComponent : class
 			PartBuffProvider[] outgoingBuffProviders = _outgoingBuffProviders;
 			for (int i = 0; i < outgoingBuffProviders.Length; i++)
 			{
-				PartBuffProvider partBuffProvider = outgoingBuffProviders[i];
-				partBuffProvider.BuffReceiverAdded -= AddProxiedPart;
-				partBuffProvider.BuffReceiverRemoved -= RemoveProxiedPart;
-				using TempList<(Part, float)> copyToCommon2 = TempList<(Part, float)>.Alloc();
-				partBuffProvider.GetBuffReceivers(copyToCommon2);
-				foreach (var item2 in copyToCommon2)
+				PartBuffProvider outgoingProvider = outgoingBuffProviders[i];
+				outgoingProvider.BuffReceiverAdded -= AddProxiedPart;
+				outgoingProvider.BuffReceiverRemoved -= RemoveProxiedPart;
+				using TempList<(Part, float)> receivers = TempList<(Part, float)>.Alloc();
+				outgoingProvider.GetBuffReceivers(receivers);
+				foreach (var receiver in receivers)
 				{
-					Part item3 = item2.Item1;
-					RemoveProxiedPart(item3);
+					RemoveProxiedPart(receiver.Item1);
 				}
 			}
 			_outgoingBuffProviders = null;
@@ -144,9 +142,9 @@ internal class BuffMultiProxyHandler<TComponent> where TComponent : class
 	/// </summary>
 	private void AddProxiedPart(Part part)
 	{
-		if (_proxiedParts.TryGetValue(part, out var value))
+		if (_proxiedParts.TryGetValue(part, out var count))
 		{
-			_proxiedParts[part] = value + 1;
+			_proxiedParts[part] = count + 1;
 			return;
 		}
 		_proxiedParts.Add(part, 1);
@@ -166,10 +164,10 @@ internal class BuffMultiProxyHandler<TComponent> where TComponent : class
 	{
 		// The indexer throws if the part was never added, so add and remove calls must stay
 		// paired.
-		int num = _proxiedParts[part];
-		if (num > 1)
+		int count = _proxiedParts[part];
+		if (count > 1)
 		{
-			_proxiedParts[part] = num - 1;
+			_proxiedParts[part] = count - 1;
 		}
 		else
 		{
