@@ -161,13 +161,13 @@ namespace Garvetix.Ships.Parts {
             }
             int largestContiguityNum = -1;
             int largesetContiguityTotalSize = int.MinValue;
-            foreach (var (num, (size, hco)) in sizes) {
+            foreach (var (contiguityNum, (size, hco)) in sizes) {
               if (contOriginFound && !hco) {
                 continue;
               }
               if (size > largesetContiguityTotalSize ||
-                  (size == largesetContiguityTotalSize && num < largestContiguityNum)) {
-                largestContiguityNum = num;
+                  (size == largesetContiguityTotalSize && contiguityNum < largestContiguityNum)) {
+                largestContiguityNum = contiguityNum;
                 largesetContiguityTotalSize = size;
               }
             }
