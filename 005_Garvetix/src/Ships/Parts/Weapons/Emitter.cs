@@ -61,23 +61,23 @@ namespace Garvetix.Ships.Parts.Weapons
 			for (int i = 0; i < _ammoStorages.Length; i++)
 			{
 				IAmmoStorage ammoStorage = _ammoStorages[i];
-				int num = (useAnticipated ? ammoStorage.AnticipatedAmmo : ammoStorage.AmmoReadyToUse);
-				int value = 0;
+				int available = (useAnticipated ? ammoStorage.AnticipatedAmmo : ammoStorage.AmmoReadyToUse);
+				int alreadyUsed = 0;
 				if (usedAmmo != null)
 				{
-					usedAmmo.TryGetValue(ammoStorage, out value);
-					num -= value;
+					usedAmmo.TryGetValue(ammoStorage, out alreadyUsed);
+					available -= alreadyUsed;
 				}
 				// MinAmmoUsed, if set, is the threshold; otherwise it is the per-shot use rounded
 				// up, e.g. 3 times factor 0.5 gives 1.5, rounded up to 2.
-				int num2 = Rules.AmmoUsage[i].MinAmmoUsed?.GetValue(this.Part) ?? ((int)Mathx.Ceiling((float)Rules.AmmoUsage[i].AmmoUsed.GetValue(this.Part) * ammoUsageFactor));
-				if (num < num2)
+				int needed = Rules.AmmoUsage[i].MinAmmoUsed?.GetValue(this.Part) ?? ((int)Mathx.Ceiling((float)Rules.AmmoUsage[i].AmmoUsed.GetValue(this.Part) * ammoUsageFactor));
+				if (available < needed)
 				{
 					return false;
 				}
 				if (usedAmmo != null)
 				{
-					usedAmmo[ammoStorage] = value + num2;
+					usedAmmo[ammoStorage] = alreadyUsed + needed;
 				}
 			}
 			return true;
@@ -275,7 +275,7 @@ namespace Garvetix.Ships.Parts.Weapons
 		{
 			do
 			{
-				bool flag = _burstRemaining <= 0;
+				bool startsNewBurst = _burstRemaining <= 0;
 				if (!HasAmmo(false))
 				{
 					_burstRemaining = 0;
@@ -289,12 +289,12 @@ namespace Garvetix.Ships.Parts.Weapons
 					_fireDelayRemaining = null;
 					continue;
 				}
-				if (flag)
+				if (startsNewBurst)
 				{
-					int num = Rules.Burst.Min.GetValue(this.Part);
-					int num2 = Rules.Burst.Max.GetValue(this.Part);
+					int minBurst = Rules.Burst.Min.GetValue(this.Part);
+					int maxBurst = Rules.Burst.Max.GetValue(this.Part);
 					// Burst size is fixed when Max is not above Min, else random between them.
-					_burstRemaining = ((num2 <= num) ? num : Rand.Int32(num, num2));
+					_burstRemaining = ((maxBurst <= minBurst) ? minBurst : Rand.Int32(minBurst, maxBurst));
 					_totalBurst = _burstRemaining;
 				}
 				_burstRemaining--;
@@ -320,10 +320,10 @@ namespace Garvetix.Ships.Parts.Weapons
 					for (int i = 0; i < _ammoStorages.Length; i++)
 					{
 						// Use is rounded up so any nonzero factor still costs at least one unit.
-						int num3 = (int)Mathx.Ceiling((float)Rules.AmmoUsage[i].AmmoUsed.GetValue(this.Part) * ammoUsageFactor);
-						if (num3 > 0)
+						int used = (int)Mathx.Ceiling((float)Rules.AmmoUsage[i].AmmoUsed.GetValue(this.Part) * ammoUsageFactor);
+						if (used > 0)
 						{
-							usedAmmo.Array[i].AddAmmo(-num3);
+							usedAmmo.Array[i].AddAmmo(-used);
 						}
 					}
 				}
