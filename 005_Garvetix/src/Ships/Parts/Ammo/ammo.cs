@@ -172,17 +172,17 @@ namespace Garvetix.Ships.Parts.Ammo
 			{
 				// Accepted amount is the least of free room, carried quantity and maxToReceive;
 				// e.g. 3 free, 5 carried, no cap gives 3.
-				int num = Storage.MaxAmmo - Storage.Ammo;
-				int num2 = Mathx.Min(num, Mathx.Min(crewman.CarriedAmmo.Quantity, maxToReceive));
+				int room = Storage.MaxAmmo - Storage.Ammo;
+				int received = Mathx.Min(room, Mathx.Min(crewman.CarriedAmmo.Quantity, maxToReceive));
 				// The whole carried load is cleared even when only part of it fits, so in the
 				// example above the other 2 are lost.
 				crewman.CarriedAmmo = CarriedAmmo.None;
-				Storage.AddAmmo(num2);
-				if (num2 > 0)
+				Storage.AddAmmo(received);
+				if (received > 0)
 				{
 					PlayOneShotMediaEffects(Rules.ReceiveAmmoMediaEffects);
 				}
-				return num2;
+				return received;
 			}
 			return 0;
 		}
@@ -235,14 +235,14 @@ namespace Garvetix.Ships.Parts.Ammo
 			{
 				_targetedSuppliers = null;
 			}
-			if (!s_supplierTargets.TryGetValue(supplierPart, out var value))
+			if (!s_supplierTargets.TryGetValue(supplierPart, out var consumers))
 			{
 				throw new InvalidOperationException("Internal error.");
 			}
-			value.Remove(this);
+			consumers.Remove(this);
 			// The supplier's entry is dropped once no consumer targets it, so
 			// DoesSupplierHaveTarget reports false afterwards.
-			if (value.Count == 0)
+			if (consumers.Count == 0)
 			{
 				s_supplierTargets.Remove(supplierPart);
 			}
@@ -263,11 +263,11 @@ namespace Garvetix.Ships.Parts.Ammo
 			{
 				throw new ArgumentNullException("part");
 			}
-			if (s_partAmmoConsumers.TryGetValue(ammoType, out var value) && value.TryGetValue(part, out var value2))
+			if (s_partAmmoConsumers.TryGetValue(ammoType, out var consumersByPart) && consumersByPart.TryGetValue(part, out var consumers))
 			{
 				// Returns the live registry list, not a copy; callers should not keep it across
 				// attach or remove.
-				return value2;
+				return consumers;
 			}
 			return Enumerable.Empty<AmmoConsumer>();
 		}
@@ -281,9 +281,9 @@ namespace Garvetix.Ships.Parts.Ammo
 			{
 				throw new ArgumentNullException("targets");
 			}
-			if (s_supplierTargets.TryGetValue(supplier, out var value))
+			if (s_supplierTargets.TryGetValue(supplier, out var consumers))
 			{
-				targets.AddRange(value);
+				targets.AddRange(consumers);
 			}
 		}
 		public static bool IsSupplierTargetingPart(Part supplier, Part target)
@@ -296,9 +296,9 @@ namespace Garvetix.Ships.Parts.Ammo
 			{
 				throw new ArgumentNullException("target");
 			}
-			if (s_supplierTargets.TryGetValue(supplier, out var value))
+			if (s_supplierTargets.TryGetValue(supplier, out var consumers))
 			{
-				return value.Any((AmmoConsumer ac) => ac.Part == target);
+				return consumers.Any((AmmoConsumer ac) => ac.Part == target);
 			}
 			return false;
 		}
@@ -314,9 +314,9 @@ namespace Garvetix.Ships.Parts.Ammo
 		{
 			// Registers this consumer under its ammo type and part, creating both levels on
 			// demand.
-			ConditionalWeakTable<Part, List<AmmoConsumer>> conditionalWeakTable = s_partAmmoConsumers.GetOrAdd(AmmoType, (ID<AmmoRules> _) => new ConditionalWeakTable<Part, List<AmmoConsumer>>());
-			List<AmmoConsumer> value = conditionalWeakTable.GetValue(part, (Part _) => new List<AmmoConsumer>());
-			value.Add(this);
+			ConditionalWeakTable<Part, List<AmmoConsumer>> consumersByPart = s_partAmmoConsumers.GetOrAdd(AmmoType, (ID<AmmoRules> _) => new ConditionalWeakTable<Part, List<AmmoConsumer>>());
+			List<AmmoConsumer> consumers = consumersByPart.GetValue(part, (Part _) => new List<AmmoConsumer>());
+			consumers.Add(this);
 			// Storage must resolve here because removal and CanReceiveAmmo use it without null
 			// checks.
 			Storage = part.GetComponent<IAmmoStorage>(Rules.Storage);
@@ -324,19 +324,19 @@ namespace Garvetix.Ships.Parts.Ammo
 			// Extra storages are optional; when absent the property stays null.
 			if (Rules.AdditionalStorageForJobPriority != null)
 			{
-				List<IAmmoStorage> list = new List<IAmmoStorage>(Rules.AdditionalStorageForJobPriority.Length);
+				List<IAmmoStorage> additionalStorages = new List<IAmmoStorage>(Rules.AdditionalStorageForJobPriority.Length);
 				for (int i = 0; i < Rules.AdditionalStorageForJobPriority.Length; i++)
 				{
-					list.Add(Part.GetComponent<IAmmoStorage>(Rules.AdditionalStorageForJobPriority[i]));
+					additionalStorages.Add(Part.GetComponent<IAmmoStorage>(Rules.AdditionalStorageForJobPriority[i]));
 				}
-				AdditionalStorageForJobPriority = list.AsReadOnly();
+				AdditionalStorageForJobPriority = additionalStorages.AsReadOnly();
 			}
 		}
 		protected sealed override void OnRemovedFromPart2(Part part)
 		{
 			// Throws if this consumer was never registered for the part, keeping add and remove
 			// paired.
-			if (!s_partAmmoConsumers.TryGetValue(AmmoType, out var value) || !value.TryGetValue(part, out var value2) || !value2.Remove(this))
+			if (!s_partAmmoConsumers.TryGetValue(AmmoType, out var consumersByPart) || !consumersByPart.TryGetValue(part, out var consumers) || !consumers.Remove(this))
 			{
 				throw new InvalidOperationException("Was not associated with part.");
 			}
@@ -361,9 +361,9 @@ namespace Garvetix.Ships.Parts.Ammo
 			{
 				return;
 			}
-			foreach (PartSaveData item in keys)
+			foreach (PartSaveData supplierKey in keys)
 			{
-				Part exactPart = Ship.Parts.GetExactPart(item);
+				Part exactPart = Ship.Parts.GetExactPart(supplierKey);
 				if (exactPart != null && exactPart.Rules.CanBeAmmoSupplierForType(Rules.AmmoType))
 				{
 					AddSupplierTarget(exactPart);
