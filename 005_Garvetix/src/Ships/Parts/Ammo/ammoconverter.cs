@@ -224,10 +224,10 @@ namespace Garvetix.Ships.Parts.Ammo
 					}
 					for (int j = 0; j < _toStorages.Length; j++)
 					{
-						IAmmoStorage ammoStorage2 = _toStorages[j];
-						AmmoConverterRules.AmmoInfo ammoInfo2 = Rules.To[j];
-						BuffableInt quantity2 = ammoInfo2.Quantity;
-						ammoStorage2.AddAmmo(quantity2.GetValue(Part));
+						IAmmoStorage ammoStorage = _toStorages[j];
+						AmmoConverterRules.AmmoInfo ammoInfo = Rules.To[j];
+						BuffableInt quantity = ammoInfo.Quantity;
+						ammoStorage.AddAmmo(quantity.GetValue(Part));
 					}
 					this.Triggered?.Invoke(this, EventArgs.Empty);
 				}
@@ -253,8 +253,8 @@ namespace Garvetix.Ships.Parts.Ammo
 				BuffableInt? minQuantityForConversion = Rules.From[i].MinQuantityForConversion;
 				// Each source must hold at least MinQuantityForConversion, or Quantity when that
 				// is not set, in ammo ready to use.
-				int num = (minQuantityForConversion.HasValue ? minQuantityForConversion.GetValueOrDefault().GetValue(Part) : Rules.From[i].Quantity.GetValue(Part));
-				if (_fromStorages[i].AmmoReadyToUse < num)
+				int required = (minQuantityForConversion.HasValue ? minQuantityForConversion.GetValueOrDefault().GetValue(Part) : Rules.From[i].Quantity.GetValue(Part));
+				if (_fromStorages[i].AmmoReadyToUse < required)
 				{
 					return false;
 				}
@@ -266,11 +266,11 @@ namespace Garvetix.Ships.Parts.Ammo
 			}
 			for (int j = 0; j < _toStorages.Length; j++)
 			{
-				BuffableInt? minQuantityForConversion2 = Rules.To[j].MinQuantityForConversion;
-				int num2 = (minQuantityForConversion2.HasValue ? minQuantityForConversion2.GetValueOrDefault().GetValue(Part) : 1);
+				BuffableInt? minQuantityForConversion = Rules.To[j].MinQuantityForConversion;
+				int requiredRoom = (minQuantityForConversion.HasValue ? minQuantityForConversion.GetValueOrDefault().GetValue(Part) : 1);
 				// Any one To storage with room for its minimum, 1 by default, is enough; others
 				// may overflow.
-				if (_toStorages[j].Ammo <= _toStorages[j].MaxAmmo - num2)
+				if (_toStorages[j].Ammo <= _toStorages[j].MaxAmmo - requiredRoom)
 				{
 					return true;
 				}
