@@ -72,8 +72,8 @@ internal class PartOpenCloseSprite : OperationalChainablePartComponent
 			// animation mirrored at 1 - that progress. Example: closing 3s long and 1s in gives
 			// 1/3; a 6s opening then starts as if 4s had already passed, so the part reverses from
 			// its current pose.
-			float num = Mathx.InverseLerp((float)_quad.AnimationStartTime, (float)(_quad.AnimationStartTime + closedAtlasSpriteForDamage.AnimationDuration), (float)time);
-			_quad.AnimationStartTime = time - (Time)((1f - num) * (float)openAtlasSpriteForDamage.AnimationDuration);
+			float closingProgress = Mathx.InverseLerp((float)_quad.AnimationStartTime, (float)(_quad.AnimationStartTime + closedAtlasSpriteForDamage.AnimationDuration), (float)time);
+			_quad.AnimationStartTime = time - (Time)((1f - closingProgress) * (float)openAtlasSpriteForDamage.AnimationDuration);
 		}
 	}
 
@@ -88,8 +88,8 @@ internal class PartOpenCloseSprite : OperationalChainablePartComponent
 			Time time = this.Ship.Sim.Clock.Time;
 			// Mirror of OnOperational: reverses from the opening animation's progress into the
 			// closing one.
-			float num = Mathx.InverseLerp((float)_quad.AnimationStartTime, (float)(_quad.AnimationStartTime + openAtlasSpriteForDamage.AnimationDuration), (float)time);
-			_quad.AnimationStartTime = time - (Time)((1f - num) * (float)closedAtlasSpriteForDamage.AnimationDuration);
+			float openingProgress = Mathx.InverseLerp((float)_quad.AnimationStartTime, (float)(_quad.AnimationStartTime + openAtlasSpriteForDamage.AnimationDuration), (float)time);
+			_quad.AnimationStartTime = time - (Time)((1f - openingProgress) * (float)closedAtlasSpriteForDamage.AnimationDuration);
 		}
 	}
 

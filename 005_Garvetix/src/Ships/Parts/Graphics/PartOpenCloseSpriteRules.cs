@@ -31,8 +31,8 @@ internal class PartOpenCloseSpriteRules : OperationalChainablePartComponentRules
 		// required and its absence is an error.
 		if (reader.HasValueAt("OpenAtlasSprite"))
 		{
-			AtlasSprite atlasSprite = reader.ReadFromPath<AtlasSprite>("OpenAtlasSprite", ReadFlags.None, (ProgressTracker)null, (MemberInfo)null);
-			OpenDamageLevelSprites = new AtlasSprite[] { atlasSprite };
+			AtlasSprite openSprite = reader.ReadFromPath<AtlasSprite>("OpenAtlasSprite", ReadFlags.None, (ProgressTracker)null, (MemberInfo)null);
+			OpenDamageLevelSprites = new AtlasSprite[] { openSprite };
 		}
 		else
 		{
@@ -44,8 +44,8 @@ internal class PartOpenCloseSpriteRules : OperationalChainablePartComponentRules
 		}
 		if (reader.HasValueAt("ClosedAtlasSprite"))
 		{
-			AtlasSprite atlasSprite2 = reader.ReadFromPath<AtlasSprite>("ClosedAtlasSprite", ReadFlags.None, (ProgressTracker)null, (MemberInfo)null);
-			ClosedDamageLevelSprites = new AtlasSprite[] { atlasSprite2 };
+			AtlasSprite closedSprite = reader.ReadFromPath<AtlasSprite>("ClosedAtlasSprite", ReadFlags.None, (ProgressTracker)null, (MemberInfo)null);
+			ClosedDamageLevelSprites = new AtlasSprite[] { closedSprite };
 			// Returning after each branch leaves the throw below only for the case where neither
 			// closed form is defined.
 			return;
@@ -88,15 +88,15 @@ internal class PartOpenCloseSpriteRules : OperationalChainablePartComponentRules
 	{
 		// Splits damage 0..1 evenly across the levels. Example: 3 levels at 0.5 gives index 1;
 		// damage 1.0 gives 3 and is clamped to 2.
-		int num = (int)(damageFraction * (float)OpenDamageLevelSprites.Length);
-		num = Mathx.Min(OpenDamageLevelSprites.Length - 1, num);
-		return OpenDamageLevelSprites[num];
+		int level = (int)(damageFraction * (float)OpenDamageLevelSprites.Length);
+		level = Mathx.Min(OpenDamageLevelSprites.Length - 1, level);
+		return OpenDamageLevelSprites[level];
 	}
 
 	public AtlasSprite GetClosedAtlasSpriteForDamage(float damageFraction)
 	{
-		int num = (int)(damageFraction * (float)ClosedDamageLevelSprites.Length);
-		num = Mathx.Min(ClosedDamageLevelSprites.Length - 1, num);
-		return ClosedDamageLevelSprites[num];
+		int level = (int)(damageFraction * (float)ClosedDamageLevelSprites.Length);
+		level = Mathx.Min(ClosedDamageLevelSprites.Length - 1, level);
+		return ClosedDamageLevelSprites[level];
 	}
 }
