@@ -60,8 +60,8 @@ namespace Garvetix.Ships.Parts.Weapons
 				{
 					return 0f;
 				}
-				float num = _emitter.Length;
-				if (num <= 0f)
+				float length = _emitter.Length;
+				if (length <= 0f)
 				{
 					return 0f;
 				}
@@ -78,12 +78,12 @@ namespace Garvetix.Ships.Parts.Weapons
 					}
 					// In relative mode only the length beyond the first hit point counts, e.g.
 					// length 50 with initial hit 30 maps 20.
-					num -= initialHitLength;
+					length -= initialHitLength;
 				}
 				// Length maps to 0..1 across BeamLengthRange and then to OutputValueRange, e.g.
 				// range 0..40 and output 0..1 turn 20 into 0.5.
-				float num2 = Mathx.InverseLerp(Rules.BeamLengthRange.Min.GetValue(this.Part), Rules.BeamLengthRange.Max.GetValue(this.Part), num);
-				return Mathx.Lerp(Rules.OutputValueRange.Min.GetValue(this.Part), Rules.OutputValueRange.Max.GetValue(this.Part), num2);
+				float fraction = Mathx.InverseLerp(Rules.BeamLengthRange.Min.GetValue(this.Part), Rules.BeamLengthRange.Max.GetValue(this.Part), length);
+				return Mathx.Lerp(Rules.OutputValueRange.Min.GetValue(this.Part), Rules.OutputValueRange.Max.GetValue(this.Part), fraction);
 			}
 		}
 		public event EventHandler<EventArgs> ValueChanged;
@@ -96,12 +96,12 @@ namespace Garvetix.Ships.Parts.Weapons
 			ValueChanged?.Invoke(this, EventArgs.Empty);
 			if (_autoClearTargetOf != null)
 			{
-				bool flag = _emitter.InitialHitLength > 0f;
-				if (!flag && _hadContact)
+				bool hasContact = _emitter.InitialHitLength > 0f;
+				if (!hasContact && _hadContact)
 				{
 					_autoClearTargetOf.ExplicitTargets.ClearConfirmed();
 				}
-				_hadContact = flag;
+				_hadContact = hasContact;
 			}
 		}
 	}
