@@ -47,10 +47,10 @@ internal class FixedWeapon : Weapon
 		if (checkLOS)
 		{
 			Segment worldFireSegment = GetWorldFireSegment(radiusForIdealRange, true);
-			Fixture obj = Sim.PhysicsWorld.ThickRayCastFirst(worldFireSegment.Point1, worldFireSegment.Point2, out var _, Category.Cat1, _raycastForTarget, 0.001f);
+			Fixture firstHit = Sim.PhysicsWorld.ThickRayCastFirst(worldFireSegment.Point1, worldFireSegment.Point2, out var _, Category.Cat1, _raycastForTarget, 0.001f);
 			// Line of sight counts as blocked only when the first hit belongs to this ship; an
 			// empty ray or a hit on anything else counts as clear.
-			return obj?.Body.UserData != Ship;
+			return firstHit?.Body.UserData != Ship;
 		}
 		return true;
 	}
@@ -65,8 +65,8 @@ internal class FixedWeapon : Weapon
 		if (checkLOS)
 		{
 			Segment worldFireSegment = GetWorldFireSegment(radiusForIdealRange, true);
-			Fixture obj = Sim.PhysicsWorld.ThickRayCastFirst(worldFireSegment.Point1, worldFireSegment.Point2, out var _, Category.Cat1, _raycastForTarget, 0.001f);
-			return obj?.Body.UserData != Ship;
+			Fixture firstHit = Sim.PhysicsWorld.ThickRayCastFirst(worldFireSegment.Point1, worldFireSegment.Point2, out var _, Category.Cat1, _raycastForTarget, 0.001f);
+			return firstHit?.Body.UserData != Ship;
 		}
 		return true;
 	}
@@ -92,29 +92,29 @@ internal class FixedWeapon : Weapon
 
 	private bool IsEnemyInSights(bool onlyIfChained)
 	{
-		bool flag;
+		bool autoTargeting;
 		IPartComponentToggle partComponentToggle;
 		// Auto-targeting is active only when a toggle is configured and switched on; with no
 		// toggle the weapon fires only at an explicit target.
 		if (Rules.AutoTarget.Toggle.HasValue)
 		{
 			partComponentToggle = this.Part.GetComponent<IPartComponentToggle>(Rules.AutoTarget.Toggle.Value);
-			flag = partComponentToggle.IsToggleOn;
+			autoTargeting = partComponentToggle.IsToggleOn;
 		}
 		else
 		{
-			flag = false;
+			autoTargeting = false;
 		}
-		if (flag)
+		if (autoTargeting)
 		{
-			Vector2 vector;
-			return GetEnemyPartInSights(out vector, includeDirectControlBindingCheck: true, onlyIfChained) != null;
+			Vector2 hitLoc;
+			return GetEnemyPartInSights(out hitLoc, includeDirectControlBindingCheck: true, onlyIfChained) != null;
 		}
 		ITarget target = ExplicitTargets.CurConfirmedTarget?.Target;
 		if (target != null)
 		{
-			Vector2 vector2;
-			Part enemyPartInSights = GetEnemyPartInSights(out vector2, includeDirectControlBindingCheck: true, onlyIfChained);
+			Vector2 hitLoc;
+			Part enemyPartInSights = GetEnemyPartInSights(out hitLoc, includeDirectControlBindingCheck: true, onlyIfChained);
 			// A part in the sights is accepted if it is on the targeted ship or on any enemy ship,
 			// so a stray enemy in the line of fire still triggers a shot.
 			if (enemyPartInSights != null && (enemyPartInSights.Ship == target.Ship || enemyPartInSights.Ship.IsEnemiesWith(Ship)))
@@ -229,10 +229,10 @@ internal class FixedWeapon : Weapon
 		// default factor, for example 400 × 1.5 = 600.
 		Circle circle = new Circle(in location, (!targetingRange.HasValue) ? ((radiusForIdealRange.HasValue ? targetingEmitter.GetCurrentIdealRange(radiusForIdealRange.Value) : targetingEmitter.GetCurrentRange()) * Ship.Rules.DefaultTargetingRangeFactor) : ((float)targetingRange.GetValueOrDefault().GetValue(Part)));
 		// TargetingArc is read without a null check, so targeting requires it to be set.
-		Angle value = Rules.TargetingArc.Value.GetValue(Part);
+		Angle targetingArc = Rules.TargetingArc.Value.GetValue(Part);
 		// The arc is centred on the rotation: a 60-degree arc spans rotation − 30 to rotation +
 		// 30.
-		Arc arc = new Arc(Rotation - (float)value / 2f, value);
+		Arc arc = new Arc(Rotation - (float)targetingArc / 2f, targetingArc);
 		return new Sector(in circle, in arc);
 	}
 
@@ -252,9 +252,9 @@ internal class FixedWeapon : Weapon
 		Segment worldFireSegment = GetWorldFireSegment(null, false);
 		float? emittedThickness = GetTargetingEmitter().GetEmittedThickness();
 		// Emitters that report no thickness are cast as a near-zero thick ray.
-		float num = (emittedThickness.HasValue ? emittedThickness.GetValueOrDefault() : 0.001f);
-		Fixture obj = Sim.PhysicsWorld.ThickRayCastFirst(worldFireSegment.Point1, worldFireSegment.Point2, out var closestPoint, Category.Cat1, RaycastForOwnShipObstruction, num);
-		if (obj?.Body?.UserData == Ship)
+		float thickness = (emittedThickness.HasValue ? emittedThickness.GetValueOrDefault() : 0.001f);
+		Fixture firstHit = Sim.PhysicsWorld.ThickRayCastFirst(worldFireSegment.Point1, worldFireSegment.Point2, out var closestPoint, Category.Cat1, RaycastForOwnShipObstruction, thickness);
+		if (firstHit?.Body?.UserData == Ship)
 		{
 			// The shot is cut short at the first point where it hits its own ship.
 			length = worldFireSegment.Point1.DistanceTo(in closestPoint);
