@@ -133,24 +133,24 @@ internal class RailgunProjectile : OperationalChainablePartComponent, IPartCompo
 	private void OnOperationalFixedUpdate(object sender, FixedUpdateEventArgs e)
 	{
 		_prevLoc = _curLoc;
-		float num = _curLoc.DistanceTo(in _destLoc);
+		float remaining = _curLoc.DistanceTo(in _destLoc);
 		// At the destination it triggers again on every tick until it is no longer operational,
 		// because nothing stops the handler here.
-		if (num <= 0f)
+		if (remaining <= 0f)
 		{
 			this.Triggered?.Invoke(this, EventArgs.Empty);
 			return;
 		}
 		// Progress runs from 0 at the start of the path to 1 at the end: with _totalDist 100 and
 		// 25 remaining, progress is 0.75.
-		float value = Mathx.InverseLerp(_totalDist, 0f, num);
-		float value2 = Rules.SpeedStart.GetValue(Part);
-		float value3 = Rules.SpeedEnd.GetValue(Part);
+		float progress = Mathx.InverseLerp(_totalDist, 0f, remaining);
+		float speedStart = Rules.SpeedStart.GetValue(Part);
+		float speedEnd = Rules.SpeedEnd.GetValue(Part);
 		// Speed blends linearly from the start speed to the end speed as progress grows; at 0.75
 		// with speeds 10 and 50 it is 40.
-		float num2 = Mathx.Lerp(value2, value3, value);
-		_curLoc = _curLoc.TranslateToward(in _destLoc, num2 * (float)e.FixedUpdater.Interval);
-		Value = value;
+		float speed = Mathx.Lerp(speedStart, speedEnd, progress);
+		_curLoc = _curLoc.TranslateToward(in _destLoc, speed * (float)e.FixedUpdater.Interval);
+		Value = progress;
 		InvalidateLocation();
 	}
 
