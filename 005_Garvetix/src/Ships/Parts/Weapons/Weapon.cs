@@ -86,10 +86,10 @@ internal abstract class Weapon : OperationalChainablePartComponent, IPartCompone
 		}
 		set
 		{
-			int? dc_dcBinding = p_dcBinding;
-			int? num = value;
+			int? oldBinding = p_dcBinding;
+			int? newBinding = value;
 			// Compares both value and presence so that null and 0 count as different bindings.
-			if (!(dc_dcBinding.GetValueOrDefault() == num.GetValueOrDefault() && dc_dcBinding.HasValue == num.HasValue))
+			if (!(oldBinding.GetValueOrDefault() == newBinding.GetValueOrDefault() && oldBinding.HasValue == newBinding.HasValue))
 			{
 				p_dcBinding = value;
 				if (Ship != null && Rules.AllowDirectControl)
@@ -381,11 +381,11 @@ internal abstract class Weapon : OperationalChainablePartComponent, IPartCompone
 			return true;
 		}
 		// Otherwise any one emitter with ammo is enough.
-		int totalEmitterCount2 = _ammoCheckEmitters.Length;
-		for (int j = 0; j < totalEmitterCount2; j++)
+		int emitterCount = _ammoCheckEmitters.Length;
+		for (int j = 0; j < emitterCount; j++)
 		{
-			IEmitter? emitter2 = _ammoCheckEmitters[j];
-			if (emitter2!.HasAmmo(useAnticipated, null))
+			IEmitter? emitter = _ammoCheckEmitters[j];
+			if (emitter!.HasAmmo(useAnticipated, null))
 			{
 				return true;
 			}
