@@ -122,8 +122,8 @@ namespace Garvetix.Ships.Parts.Weapons
 			}
 			// Radius maps to 0..1 across IdealRadius, e.g. min 10, max 30, radius 20 gives 0.5,
 			// which then picks the midpoint of IdealRange.
-			float num = Mathx.InverseLerp(IdealRadius.Min.GetValue(buffs), IdealRadius.Max.GetValue(buffs), targetRadius);
-			return Mathx.Lerp(IdealRange.Value.Min.GetValue(buffs), IdealRange.Value.Max.GetValue(buffs), num);
+			float t = Mathx.InverseLerp(IdealRadius.Min.GetValue(buffs), IdealRadius.Max.GetValue(buffs), targetRadius);
+			return Mathx.Lerp(IdealRange.Value.Min.GetValue(buffs), IdealRange.Value.Max.GetValue(buffs), t);
 		}
 	}
 }
