@@ -1257,9 +1257,9 @@ internal abstract partial class CommonBasePartsManager<TPart>
 					var inter = part.Rules.GetShipRelativeCell(vic.InternalCell, part.Location, part.Rotation);
 
 					// Add.
-					var key2 = (ext, inter);
-					_virtualInternalCells.TryGetValue(key2, out var ct);
-					_virtualInternalCells[key2] = ++ct;
+					var cellPair = (ext, inter);
+					_virtualInternalCells.TryGetValue(cellPair, out var ct);
+					_virtualInternalCells[cellPair] = ++ct;
 				}
 		}
 
@@ -1356,10 +1356,10 @@ internal abstract partial class CommonBasePartsManager<TPart>
 					var inter = part.Rules.GetShipRelativeCell(vic.InternalCell, part.Location, part.Rotation);
 
 					// Remove.
-					var key2 = (ext, inter);
-					_virtualInternalCells.TryGetValue(key2, out var ct);
-					if (ct == 1)	_virtualInternalCells.Remove(key2);
-					else			_virtualInternalCells[key2] = --ct;
+					var cellPair = (ext, inter);
+					_virtualInternalCells.TryGetValue(cellPair, out var ct);
+					if (ct == 1)	_virtualInternalCells.Remove(cellPair);
+					else			_virtualInternalCells[cellPair] = --ct;
 				}
 		}
 
