@@ -139,16 +139,16 @@ internal class PartResourceSprites : ChainablePartComponent
 		// speed 0.
 		if (_animationToggle == null || _animationToggle.IsToggleOn)
 		{
-			float num = _animationSpeedFactor?.Value ?? 1f;
+			float speedFactor = _animationSpeedFactor?.Value ?? 1f;
 			// Snaps values within 0.0001 of zero to exactly 0 before mapping, so a near-zero input
 			// maps to the range start exactly.
-			if (Mathx.Abs(num) < 0.0001)
+			if (Mathx.Abs(speedFactor) < 0.0001)
 			{
-				num = 0f;
+				speedFactor = 0f;
 			}
 			// Maps the raw factor onto AnimationSpeedFactorRenormalize without clamping. Example:
 			// range (0.5, 2) with input 0.5 gives 1.25.
-			return Mathx.UnclampedLerp(Rules.AnimationSpeedFactorRenormalize, num);
+			return Mathx.UnclampedLerp(Rules.AnimationSpeedFactorRenormalize, speedFactor);
 		}
 		return 0f;
 	}

@@ -85,28 +85,28 @@ internal class PartResourceSpritesRules : ChainablePartComponentRules
 		}
 		// Example: 5 of 10 with 4 levels and Round Up gives 0.5 * 4 = 2, minus 1 is index 1; with
 		// HasZeroResourceSprite, 0.5 * 3 = 1.5 rounds up to index 2.
-		double num = ((RangeLow == 0 && RangeHigh == 0) ? ((double)resources / (double)maxResources) : ((double)(resources - RangeLow) / (double)(RangeHigh - RangeLow)));
-		int num2;
+		double fraction = ((RangeLow == 0 && RangeHigh == 0) ? ((double)resources / (double)maxResources) : ((double)(resources - RangeLow) / (double)(RangeHigh - RangeLow)));
+		int level;
 		if (HasZeroResourceSprite)
 		{
-			num2 = (int)RoundValue(num * (double)(ResourceLevels.Length - 1));
+			level = (int)RoundValue(fraction * (double)(ResourceLevels.Length - 1));
 		}
 		else
 		{
-			num2 = (int)RoundValue(num * (double)ResourceLevels.Length) - 1;
+			level = (int)RoundValue(fraction * (double)ResourceLevels.Length) - 1;
 		}
 		// A negative index means below the first level and shows nothing; an index past the end is
 		// clamped to the last sprite.
-		if (num2 < 0)
+		if (level < 0)
 		{
 			return null;
 		}
-		if (num2 >= ResourceLevels.Length)
+		if (level >= ResourceLevels.Length)
 		{
 			AtlasSprite[] resourceLevels = ResourceLevels;
 			return resourceLevels[resourceLevels.Length - 1];
 		}
-		return ResourceLevels[num2];
+		return ResourceLevels[level];
 	}
 
 	public override IEnumerable<AtlasSprite> GetAtlasSprites(ID<ShipRenderLayerRules> layerID)
