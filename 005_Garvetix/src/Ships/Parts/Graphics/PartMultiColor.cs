@@ -123,22 +123,22 @@ internal partial class PartMultiColor : PartComponent, IPartComponentColor
 	/// </summary>
 	private Halfling.Geometry.Vector3 CombineRGB(Halfling.Geometry.Vector3 initColor, Func<Halfling.Geometry.Vector3, Halfling.Geometry.Vector3, Halfling.Geometry.Vector3> combine)
 	{
-		Halfling.Geometry.Vector3 val = initColor;
+		Halfling.Geometry.Vector3 rgb = initColor;
 		if (_colors != null)
 		{
 			for (int i = 0; i < _colors.Length; i++)
 			{
-				val = combine(val, _colors[i].Color.RGB);
+				rgb = combine(rgb, _colors[i].Color.RGB);
 			}
 		}
 		if (_viaBuffs != null)
 		{
 			for (int j = 0; j < _viaBuffs.ProxiedComponents.Count; j++)
 			{
-				val = combine(val, _viaBuffs.ProxiedComponents[j].Color.RGB);
+				rgb = combine(rgb, _viaBuffs.ProxiedComponents[j].Color.RGB);
 			}
 		}
-		return val;
+		return rgb;
 	}
 
 	/// <summary>
@@ -146,22 +146,22 @@ internal partial class PartMultiColor : PartComponent, IPartComponentColor
 	/// </summary>
 	private float CombineAlpha(float initValue, Func<float, float, float> combine)
 	{
-		float num = initValue;
+		float alpha = initValue;
 		if (_colors != null)
 		{
 			for (int i = 0; i < _colors.Length; i++)
 			{
-				num = combine(num, _colors[i].Color.A);
+				alpha = combine(alpha, _colors[i].Color.A);
 			}
 		}
 		if (_viaBuffs != null)
 		{
 			for (int j = 0; j < _viaBuffs.ProxiedComponents.Count; j++)
 			{
-				num = combine(num, _viaBuffs.ProxiedComponents[j].Color.A);
+				alpha = combine(alpha, _viaBuffs.ProxiedComponents[j].Color.A);
 			}
 		}
-		return num;
+		return alpha;
 	}
 
 	/// <summary>
