@@ -27,9 +27,9 @@ internal class PartRoofOpacityValue : PartComponent, IPartComponentValue
 		{
 			// With no ship, opacity is taken as 0 and still remapped, so the result is
 			// OutputRange's value at 0 input.
-			float num = base.Ship?.Renderer.RoofOpacity ?? 0f;
-			float num2 = Mathx.InverseLerp(Rules.InputRange, num);
-			return Mathx.Lerp(Rules.OutputRange, num2);
+			float roofOpacity = base.Ship?.Renderer.RoofOpacity ?? 0f;
+			float t = Mathx.InverseLerp(Rules.InputRange, roofOpacity);
+			return Mathx.Lerp(Rules.OutputRange, t);
 		}
 	}
 
