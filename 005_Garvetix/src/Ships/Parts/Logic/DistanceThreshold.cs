@@ -112,12 +112,12 @@ internal class DistanceThreshold : OperationalPartComponent, IPartComponentToggl
 			threshold = Rules.ThresholdDistance.GetValue(Part);
 			distance = _distanceFrom.Distance;
 		}
-		bool num = distance >= threshold;
-		IsToggleOn = num != Rules.InvertToggle;
+		bool beyondThreshold = distance >= threshold;
+		IsToggleOn = beyondThreshold != Rules.InvertToggle;
 		// Value falls with distance from the threshold. Example: threshold 100, falloff 50,
 		// exponent 1, distance 120: t=0.4, Value=0.6 (0.4 if inverted).
-		float num2 = (distance - threshold).Abs();
-		float num3 = Halfling.Mathx.InverseLerp(0f, Rules.ValueFalloffFromThreshold, num2).Pow(Rules.ValueFalloffFromThresholdExponent);
-		Value = (Rules.InvertValue ? num3 : (1f - num3));
+		float offset = (distance - threshold).Abs();
+		float t = Halfling.Mathx.InverseLerp(0f, Rules.ValueFalloffFromThreshold, offset).Pow(Rules.ValueFalloffFromThresholdExponent);
+		Value = (Rules.InvertValue ? t : (1f - t));
 	}
 }
