@@ -45,12 +45,12 @@ internal class PartTimer : OperationalPartComponent, IPartComponentTrigger, IPar
 			// Clamped at zero so the value never goes negative and the toggle state (time at or
 			// below zero) changes once per expiry.
 			value = (Time)Mathx.Max(0f, (float)value);
-			bool num = p_timeRemaining <= Time.Zero;
+			bool wasExpired = p_timeRemaining <= Time.Zero;
 			p_timeRemaining = value;
-			bool flag = p_timeRemaining <= Time.Zero;
+			bool isExpired = p_timeRemaining <= Time.Zero;
 			// ToggleChanged fires only when crossing zero. ValueChanged fires on every assignment,
 			// including each tick.
-			if (num != flag)
+			if (wasExpired != isExpired)
 			{
 				e_toggleChanged?.Invoke(this, EventArgs.Empty);
 			}
@@ -273,9 +273,9 @@ internal class PartTimer : OperationalPartComponent, IPartComponentTrigger, IPar
 
 	private void OnResetTriggered(object sender, EventArgs e)
 	{
-		BuffableFloat? obj = Rules.DurationAfterResetTrigger;
+		BuffableFloat? durationAfterReset = Rules.DurationAfterResetTrigger;
 		// Reset leaves IsRunning unchanged. A stopped timer keeps the new time until it is
 		// started.
-		TimeRemaining = (Time)(obj.HasValue ? obj.GetValueOrDefault().GetValue(base.Part) : ((float)Rules.Duration.GetValue(base.Part)));
+		TimeRemaining = (Time)(durationAfterReset.HasValue ? durationAfterReset.GetValueOrDefault().GetValue(base.Part) : ((float)Rules.Duration.GetValue(base.Part)));
 	}
 }
