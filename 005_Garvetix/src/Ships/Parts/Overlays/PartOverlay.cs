@@ -41,11 +41,11 @@ internal abstract class PartOverlay : OperationalPartComponent
 		{
 			throw new ArgumentNullException("overlays");
 		}
-		if (s_partOverlays.TryGetValue(part, out var value))
+		if (s_partOverlays.TryGetValue(part, out var partOverlays))
 		{
-			for (int i = 0; i < value.Count; i++)
+			for (int i = 0; i < partOverlays.Count; i++)
 			{
-				overlays.Add(value[i]);
+				overlays.Add(partOverlays[i]);
 			}
 		}
 	}
@@ -60,11 +60,11 @@ internal abstract class PartOverlay : OperationalPartComponent
 		{
 			throw new ArgumentNullException("overlays");
 		}
-		if (s_shipOverlays.TryGetValue(ship, out var value))
+		if (s_shipOverlays.TryGetValue(ship, out var shipOverlays))
 		{
-			for (int i = 0; i < value.Count; i++)
+			for (int i = 0; i < shipOverlays.Count; i++)
 			{
-				overlays.Add(value[i]);
+				overlays.Add(shipOverlays[i]);
 			}
 		}
 	}
@@ -87,7 +87,7 @@ internal abstract class PartOverlay : OperationalPartComponent
 	{
 		// Removal must mirror addition; a missing entry throws, so RenderWhenPartSelected must not
 		// change between add and remove.
-		if (Rules.RenderWhenPartSelected && (!PartOverlay.s_partOverlays.TryGetValue(part, out var value) || !value.Remove(this)))
+		if (Rules.RenderWhenPartSelected && (!PartOverlay.s_partOverlays.TryGetValue(part, out var partOverlays) || !partOverlays.Remove(this)))
 		{
 			throw new InvalidOperationException("Wasn't associated with the part.");
 		}
@@ -115,7 +115,7 @@ internal abstract class PartOverlay : OperationalPartComponent
 	{
 		// Throws if the overlay was never added for this ship, for example if
 		// RenderWhenShipSelected changed in between.
-		if (Rules.RenderWhenShipSelected && (!PartOverlay.s_shipOverlays.TryGetValue(ship, out var value) || !value.Remove(this)))
+		if (Rules.RenderWhenShipSelected && (!PartOverlay.s_shipOverlays.TryGetValue(ship, out var shipOverlays) || !shipOverlays.Remove(this)))
 		{
 			throw new InvalidOperationException("Wasn't associated with the ship.");
 		}
