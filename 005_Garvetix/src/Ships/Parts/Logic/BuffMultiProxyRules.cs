@@ -34,11 +34,11 @@ internal class BuffMultiProxyRules
 			return;
 		}
 		// Absent key leaves IncomingBuffTypes null, which the handler treats as no incoming links.
-		string[] array = reader.ReadFromPath<string[]>("IncomingBuffTypes", (ReadFlags)0, (ProgressTracker)null, (MemberInfo)null);
-		IncomingBuffTypes = new BuffType[array.Length];
-		for (int i = 0; i < array.Length; i++)
+		string[] buffTypeNames = reader.ReadFromPath<string[]>("IncomingBuffTypes", (ReadFlags)0, (ProgressTracker)null, (MemberInfo)null);
+		IncomingBuffTypes = new BuffType[buffTypeNames.Length];
+		for (int i = 0; i < buffTypeNames.Length; i++)
 		{
-			IncomingBuffTypes[i] = GameApp.Rules.Buffs[array[i]];
+			IncomingBuffTypes[i] = GameApp.Rules.Buffs[buffTypeNames[i]];
 		}
 	}
 }
