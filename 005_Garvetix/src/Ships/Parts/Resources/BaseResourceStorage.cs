@@ -813,9 +813,9 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 		{
 			throw new ArgumentNullException("part");
 		}
-		foreach (BaseResourceStorage item in GetAllOfTypeOnPart(resourceType, part))
+		foreach (BaseResourceStorage storage in GetAllOfTypeOnPart(resourceType, part))
 		{
-			yield return item;
+			yield return storage;
 		}
 		foreach (FlexResourceGrid grid in FlexResourceGrid.GetAllOnPart(part))
 		{

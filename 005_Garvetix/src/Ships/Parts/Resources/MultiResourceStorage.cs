@@ -256,16 +256,16 @@ internal class MultiResourceStorage : BaseResourceStorage
 
 	private void DoAddResources(int total)
 	{
-		using TempDictionary<IResourceStorage, int> tempDictionary = TempDictionary<IResourceStorage, int>.Alloc();
-		CalculateAddResourceDeltas(total, tempDictionary);
-		if (tempDictionary.Count > 0)
+		using TempDictionary<IResourceStorage, int> resourceDeltas = TempDictionary<IResourceStorage, int>.Alloc();
+		CalculateAddResourceDeltas(total, resourceDeltas);
+		if (resourceDeltas.Count > 0)
 		{
 			// The flag must be set before the loop and cleared after it, or each child change
 			// would raise its own event. An exception from a child would leave it set.
 			_suppressResourcesChanged = true;
-			foreach (KeyValuePair<IResourceStorage, int> item in (Dictionary<IResourceStorage, int>)tempDictionary)
+			foreach (KeyValuePair<IResourceStorage, int> delta in (Dictionary<IResourceStorage, int>)resourceDeltas)
 			{
-				item.Key.AddResources(item.Value);
+				delta.Key.AddResources(delta.Value);
 			}
 			_suppressResourcesChanged = false;
 			OnResourcesChanged();
@@ -286,9 +286,9 @@ internal class MultiResourceStorage : BaseResourceStorage
 	{
 		void _AddResources(IResourceStorage storage, int resources)
 		{
-			resourceDeltas.TryGetValue(storage, out var value);
-			value += resources;
-			resourceDeltas[storage] = value;
+			resourceDeltas.TryGetValue(storage, out var delta);
+			delta += resources;
+			resourceDeltas[storage] = delta;
 			// Changes the captured parameter, so the loops below see the reduced remainder.
 			total -= resources;
 		}
@@ -406,14 +406,14 @@ internal class MultiResourceStorage : BaseResourceStorage
 
 	private void DoSubtractResources(int total)
 	{
-		using TempDictionary<IResourceStorage, int> tempDictionary = TempDictionary<IResourceStorage, int>.Alloc();
-		CalculateSubtractResourceDeltas(total, tempDictionary);
-		if (tempDictionary.Count > 0)
+		using TempDictionary<IResourceStorage, int> resourceDeltas = TempDictionary<IResourceStorage, int>.Alloc();
+		CalculateSubtractResourceDeltas(total, resourceDeltas);
+		if (resourceDeltas.Count > 0)
 		{
 			_suppressResourcesChanged = true;
-			foreach (KeyValuePair<IResourceStorage, int> item in (Dictionary<IResourceStorage, int>)tempDictionary)
+			foreach (KeyValuePair<IResourceStorage, int> delta in (Dictionary<IResourceStorage, int>)resourceDeltas)
 			{
-				item.Key.AddResources(-item.Value);
+				delta.Key.AddResources(-delta.Value);
 			}
 			_suppressResourcesChanged = false;
 			OnResourcesChanged();
@@ -432,9 +432,9 @@ internal class MultiResourceStorage : BaseResourceStorage
 	{
 		void _RemoveResources(IResourceStorage storage, int resources)
 		{
-			((Dictionary<IResourceStorage, int>)resourceDeltas).TryGetValue(storage, out var value);
-			value += resources;
-			((Dictionary<IResourceStorage, int>)resourceDeltas)[storage] = value;
+			((Dictionary<IResourceStorage, int>)resourceDeltas).TryGetValue(storage, out var delta);
+			delta += resources;
+			((Dictionary<IResourceStorage, int>)resourceDeltas)[storage] = delta;
 			total -= resources;
 		}
 
@@ -554,40 +554,40 @@ internal class MultiResourceStorage : BaseResourceStorage
 		{
 			return;
 		}
-		using TempList<IResourceStorage> tempList = TempList<IResourceStorage>.Alloc();
+		using TempList<IResourceStorage> openStorages = TempList<IResourceStorage>.Alloc();
 		using TempDictionary<IResourceStorage, int> startValues = TempDictionary<IResourceStorage, int>.Alloc();
 		for (int i = 0; i < count; i++)
 		{
 			IResourceStorage resourceStorage = storages[i];
 			if (GetCapacity(resourceStorage, capacityMode) > 0)
 			{
-				((List<IResourceStorage>)tempList).Add(resourceStorage);
+				((List<IResourceStorage>)openStorages).Add(resourceStorage);
 				deltas.TryGetValue(resourceStorage, out var startValue);
 				((Dictionary<IResourceStorage, int>)startValues)[resourceStorage] = startValue;
 			}
 		}
-		while (total > 0 && tempList.Count > 0)
+		while (total > 0 && openStorages.Count > 0)
 		{
 			// The whole-share pass runs only while total is more than the number of stores.
 			// Example: total 10 over 3 stores gives 3 each, leaving 1 for the unit pass.
-			if (total > tempList.Count)
+			if (total > openStorages.Count)
 			{
-				int share = total / tempList.Count;
-				for (int j = 0; j < tempList.Count; j++)
+				int share = total / openStorages.Count;
+				for (int j = 0; j < openStorages.Count; j++)
 				{
-					IResourceStorage key = tempList[j];
-					deltas.TryGetValue(key, out var value);
-					((Dictionary<IResourceStorage, int>)startValues).TryGetValue(key, out var start);
-					// limit is the room left within this call, because value already holds
+					IResourceStorage storage = openStorages[j];
+					deltas.TryGetValue(storage, out var delta);
+					((Dictionary<IResourceStorage, int>)startValues).TryGetValue(storage, out var start);
+					// limit is the room left within this call, because delta already holds
 					// earlier deltas.
-					int limit = Mathx.Min(maxPerStorage - (value - start), GetCapacity(key, capacityMode) - value);
+					int limit = Mathx.Min(maxPerStorage - (delta - start), GetCapacity(storage, capacityMode) - delta);
 					int amount = Mathx.Min(share, limit);
-					value += amount;
+					delta += amount;
 					total -= amount;
-					deltas[key] = value;
+					deltas[storage] = delta;
 					if (amount >= limit)
 					{
-						((List<IResourceStorage>)tempList).RemoveAt(j);
+						((List<IResourceStorage>)openStorages).RemoveAt(j);
 						j--;
 					}
 				}
@@ -601,7 +601,7 @@ internal class MultiResourceStorage : BaseResourceStorage
 				{
 					break;
 				}
-				IResourceStorage storage = tempList[k];
+				IResourceStorage storage = openStorages[k];
 				deltas.TryGetValue(storage, out var current);
 				deltas[storage] = current + 1;
 				total--;
@@ -667,9 +667,9 @@ internal class MultiResourceStorage : BaseResourceStorage
 	{
 		if (_storages.Count > 0)
 		{
-			IResourceStorage item = _storages[0];
+			IResourceStorage first = _storages[0];
 			_storages.RemoveAt(0);
-			_storages.Add(item);
+			_storages.Add(first);
 		}
 	}
 
