@@ -21,19 +21,19 @@ internal class PartRulesReferenceSerializer : IGenericSerializer, IGenericDeseri
 
 	public void Write(GenericSerialWriter writer, object obj, Type type, ProgressTracker progressTracker, System.Reflection.MemberInfo member)
 	{
-		PartRules value = (PartRules)obj;
+		PartRules partRules = (PartRules)obj;
 		// Without a ship context, the owning ship rules ID is written beside the part ID so the
 		// part can be found again on load.
 		if (_shipRules == null)
 		{
-			writer.WriteToPath("ShipRules", value.ShipRules.ID);
-			writer.WriteToPath("PartRules", value.ID);
+			writer.WriteToPath("ShipRules", partRules.ShipRules.ID);
+			writer.WriteToPath("PartRules", partRules.ID);
 		}
 		else
 		{
 			// With a ship context, only the part ID is written, so the reader must be built with
 			// the same ShipRules.
-			writer.Write(value.ID);
+			writer.Write(partRules.ID);
 		}
 	}
 
