@@ -49,21 +49,21 @@ internal class PartToggledComponentsRules : PartComponentRules
 		s.ReflectiveRead(node, this);
 		// With create: true, a missing Components entry becomes an empty group, so the list may be
 		// empty. A node that is not a group is rejected.
-		OTGroupNode oTGroupNode = node.FindAtPath("Components", create: true) as OTGroupNode;
-		if (oTGroupNode == null)
+		OTGroupNode componentsNode = node.FindAtPath("Components", create: true) as OTGroupNode;
+		if (componentsNode == null)
 		{
 			throw new DeserializeException("Node at path " + node.PathWithFile + "/Components must be a group.");
 		}
-		foreach (IOTGroupedNode item in oTGroupNode)
+		foreach (IOTGroupedNode componentNode in componentsNode)
 		{
-			PartComponentRules partComponentRules = s.Read<PartComponentRules>(item);
+			PartComponentRules partComponentRules = s.Read<PartComponentRules>(componentNode);
 			// Only rules that have a physical component are accepted as children.
 			if (!partComponentRules.HasPhysicalComponent)
 			{
 				throw new DeserializeException("ToggledComponents is not compatible with components of type '" + partComponentRules.GetType().Name + "'.");
 			}
 			// Each child's ID is taken from its node name.
-			partComponentRules.ID = new ID<PartComponentRules>(item.Name);
+			partComponentRules.ID = new ID<PartComponentRules>(componentNode.Name);
 			Components.Add(partComponentRules);
 		}
 	}
@@ -105,11 +105,11 @@ internal class PartToggledComponentsRules : PartComponentRules
 			throw new ArgumentNullException("getToggleMode");
 		}
 		// The toggle ID must name a component of the same part, otherwise this throws.
-		if (!partRules.ComponentsByID.TryGetValue(Toggle, out var value))
+		if (!partRules.ComponentsByID.TryGetValue(Toggle, out var toggleRules))
 		{
 			throw new InvalidOperationException($"Part {partRules.ID} has no component {Toggle}");
 		}
-		if (!(value is IBlueprintComponentToggle blueprintComponentToggle))
+		if (!(toggleRules is IBlueprintComponentToggle blueprintComponentToggle))
 		{
 			// A toggle with no blueprint state counts as on, and Invert is not applied to it.
 			return true;
