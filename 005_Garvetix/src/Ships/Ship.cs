@@ -420,13 +420,13 @@ namespace Garvetix.Ships
 			get
 			{
 				// The cached result is kept until ResetSightCache clears it.
-				bool? obj = _inSightOfLocalPlayer;
-				if (!obj.HasValue)
+				bool? cached = _inSightOfLocalPlayer;
+				if (!cached.HasValue)
 				{
-					bool? obj2 = (bool?)(_inSightOfLocalPlayer = IsWithinSightOfTeam(Game.LocalPlayerState.Team));
-					return obj2.GetValueOrDefault();
+					bool? inSight = (bool?)(_inSightOfLocalPlayer = IsWithinSightOfTeam(Game.LocalPlayerState.Team));
+					return inSight.GetValueOrDefault();
 				}
-				return obj.GetValueOrDefault();
+				return cached.GetValueOrDefault();
 			}
 		}
 
@@ -735,14 +735,14 @@ namespace Garvetix.Ships
 			{
 				reader.ReadContentFromPath("Rand", Rand);
 			}
-			ID<ShipAIRules>? valueOrDefault = ((!reader.HasValueAt("AIType")) ? null : reader.ReadFromPath<ID<ShipAIRules>?>("AIType"));
-			if (valueOrDefault.HasValue)
+			ID<ShipAIRules>? aiType = ((!reader.HasValueAt("AIType")) ? null : reader.ReadFromPath<ID<ShipAIRules>?>("AIType"));
+			if (aiType.HasValue)
 			{
-				ID<ShipAIRules> value = valueOrDefault.Value;
+				ID<ShipAIRules> aiTypeID = aiType.Value;
 				// An AI is created only when an AI type was saved and its ID is not empty.
-				if (value.ToString() != "")
+				if (aiTypeID.ToString() != "")
 				{
-					ShipAIRules shipAIRules = GameApp.Rules.ShipAIs[value];
+					ShipAIRules shipAIRules = GameApp.Rules.ShipAIs[aiTypeID];
 					AI = shipAIRules.CreateAI();
 					AI.ReadFrom(reader.GetReaderAtPath("AI"));
 				}
@@ -835,110 +835,103 @@ namespace Garvetix.Ships
 			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Author"), Metadata.Author);
 			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Description"), Metadata.Description);
 			Roles.WriteTo(App.ObjectsBitsSerializer.CreateGenericSerialWriter(node.GetOrMakeChild("Roles")));
-			Dictionary<int, HashSet<PartSaveData>> dictionary = new Dictionary<int, HashSet<PartSaveData>>();
-			foreach (var (num, hashSet) in Metadata.PartControlGroups)
+			Dictionary<int, HashSet<PartSaveData>> controlGroups = new Dictionary<int, HashSet<PartSaveData>>();
+			foreach (var (group, groupParts) in Metadata.PartControlGroups)
 			{
-				foreach (PartSaveData item in hashSet)
+				foreach (PartSaveData partData in groupParts)
 				{
 					// Only metadata for parts that exist in the blueprints is saved. Groups left
 					// with no surviving part are omitted entirely.
-					if (BlueprintParts.GetExactPart(item) != null)
+					if (BlueprintParts.GetExactPart(partData) != null)
 					{
-						if (!dictionary.TryGetValue(num, out var value))
+						if (!controlGroups.TryGetValue(group, out var savedParts))
 						{
-							dictionary.Add(num, value = new HashSet<PartSaveData>());
+							controlGroups.Add(group, savedParts = new HashSet<PartSaveData>());
 						}
-						value.Add(item);
+						savedParts.Add(partData);
 					}
 				}
 			}
-			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("PartControlGroups"), dictionary);
-			Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int> dictionary2 = new Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int>();
-			foreach (var (value2, num2) in Metadata.PartUIToggleStates)
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("PartControlGroups"), controlGroups);
+			Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int> toggleStates = new Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int>();
+			foreach (var (toggleKey, state) in Metadata.PartUIToggleStates)
 			{
-				(PartSaveData, ID<PartToggleGuiRules>) tuple = value2;
-				var (key, key2) = tuple;
-				int value3 = num2;
-				if (BlueprintParts.GetExactPart(key) != null)
+				var (partData, toggleID) = toggleKey;
+				if (BlueprintParts.GetExactPart(partData) != null)
 				{
-					dictionary2.Add((key, key2), value3);
+					toggleStates.Add((partData, toggleID), state);
 				}
 			}
-			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("PartUIToggleStates"), dictionary2);
-			Dictionary<PartSaveData, int> dictionary3 = new Dictionary<PartSaveData, int>();
-			foreach (var (value4, num3) in Metadata.CrewSourceRoles)
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("PartUIToggleStates"), toggleStates);
+			Dictionary<PartSaveData, int> crewSourceRoles = new Dictionary<PartSaveData, int>();
+			foreach (var (partData, roleID) in Metadata.CrewSourceRoles)
 			{
-				var (key3, value5) = (value4, num3);
 				// Crew source roles are kept only when both the part and the role still exist.
-				if (BlueprintParts.GetExactPart(key3) != null && Roles.GetRoleByID(value5) != null)
+				if (BlueprintParts.GetExactPart(partData) != null && Roles.GetRoleByID(roleID) != null)
 				{
-					dictionary3.Add(key3, value5);
+					crewSourceRoles.Add(partData, roleID);
 				}
 			}
-			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("CrewSourceRoles"), dictionary3);
-			Dictionary<PartSaveData, List<PartSaveData>> dictionary4 = new Dictionary<PartSaveData, List<PartSaveData>>();
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("CrewSourceRoles"), crewSourceRoles);
+			Dictionary<PartSaveData, List<PartSaveData>> crewSourceTargets = new Dictionary<PartSaveData, List<PartSaveData>>();
 			foreach (KeyValuePair<PartSaveData, PartSaveData> crewSourceTarget in Metadata.CrewSourceTargets)
 			{
-				var (key4, value6) = crewSourceTarget;
-				if (BlueprintParts.GetExactPart(key4) != null && BlueprintParts.GetExactPart(value6) != null)
+				var (sourcePart, targetPart) = crewSourceTarget;
+				if (BlueprintParts.GetExactPart(sourcePart) != null && BlueprintParts.GetExactPart(targetPart) != null)
 				{
-					if (!dictionary4.TryGetValue(key4, out var value7))
+					if (!crewSourceTargets.TryGetValue(sourcePart, out var targets))
 					{
-						dictionary4.Add(key4, value7 = new List<PartSaveData>());
+						crewSourceTargets.Add(sourcePart, targets = new List<PartSaveData>());
 					}
-					value7.Add(value6);
+					targets.Add(targetPart);
 				}
 			}
-			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("CrewSourceTargets"), dictionary4);
-			Dictionary<PartSaveData, List<PartSaveData>> dictionary5 = new Dictionary<PartSaveData, List<PartSaveData>>();
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("CrewSourceTargets"), crewSourceTargets);
+			Dictionary<PartSaveData, List<PartSaveData>> ammoSupplierTargets = new Dictionary<PartSaveData, List<PartSaveData>>();
 			foreach (KeyValuePair<PartSaveData, PartSaveData> ammoSupplierTarget in Metadata.AmmoSupplierTargets)
 			{
-				var (key5, value8) = ammoSupplierTarget;
-				if (BlueprintParts.GetExactPart(key5) != null && BlueprintParts.GetExactPart(value8) != null)
+				var (supplierPart, targetPart) = ammoSupplierTarget;
+				if (BlueprintParts.GetExactPart(supplierPart) != null && BlueprintParts.GetExactPart(targetPart) != null)
 				{
-					if (!dictionary5.TryGetValue(key5, out var value9))
+					if (!ammoSupplierTargets.TryGetValue(supplierPart, out var targets))
 					{
-						dictionary5.Add(key5, value9 = new List<PartSaveData>());
+						ammoSupplierTargets.Add(supplierPart, targets = new List<PartSaveData>());
 					}
-					value9.Add(value8);
+					targets.Add(targetPart);
 				}
 			}
-			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("AmmoSupplierTargets"), dictionary5);
-			ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData> reversibleDictionary = new ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData>();
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("AmmoSupplierTargets"), ammoSupplierTargets);
+			ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData> weaponSelfTargets = new ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData>();
 			foreach (KeyValuePair<(PartSaveData, ID<PartComponentRules>), PartSaveData> weaponSelfTarget in Metadata.WeaponSelfTargets)
 			{
-				var (item2, key6) = weaponSelfTarget;
-				var (key7, value10) = item2;
-				PartSaveData partSaveData = key6;
-				if (BlueprintParts.GetExactPart(key7) != null && BlueprintParts.GetExactPart(partSaveData) != null)
+				var (weaponKey, targetPart) = weaponSelfTarget;
+				var (weaponPart, componentID) = weaponKey;
+				if (BlueprintParts.GetExactPart(weaponPart) != null && BlueprintParts.GetExactPart(targetPart) != null)
 				{
-					reversibleDictionary.Add((key7, value10), partSaveData);
+					weaponSelfTargets.Add((weaponPart, componentID), targetPart);
 				}
 			}
-			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponSelfTargets"), reversibleDictionary);
-			Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2> dictionary6 = new Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2>();
-			foreach (var (value11, value12) in Metadata.WeaponShipRelativeTargets)
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponSelfTargets"), weaponSelfTargets);
+			Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2> relativeTargets = new Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2>();
+			foreach (var (weaponKey, target) in Metadata.WeaponShipRelativeTargets)
 			{
-				(PartSaveData, ID<PartComponentRules>) tuple = value11;
-				var (key8, key9) = tuple;
-				if (BlueprintParts.GetExactPart(key8) != null)
+				var (weaponPart, componentID) = weaponKey;
+				if (BlueprintParts.GetExactPart(weaponPart) != null)
 				{
-					dictionary6.Add((key8, key9), value12);
+					relativeTargets.Add((weaponPart, componentID), target);
 				}
 			}
-			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponShipRelativeTargets"), dictionary6);
-			Dictionary<(PartSaveData, ID<PartComponentRules>), int?> dictionary7 = new Dictionary<(PartSaveData, ID<PartComponentRules>), int?>();
-			foreach (var (value13, value14) in Metadata.WeaponDirectControlBindings)
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponShipRelativeTargets"), relativeTargets);
+			Dictionary<(PartSaveData, ID<PartComponentRules>), int?> directControlBindings = new Dictionary<(PartSaveData, ID<PartComponentRules>), int?>();
+			foreach (var (weaponKey, binding) in Metadata.WeaponDirectControlBindings)
 			{
-				(PartSaveData, ID<PartComponentRules>) tuple = value13;
-				var (key10, key11) = tuple;
-				int? value15 = value14;
-				if (BlueprintParts.GetExactPart(key10) != null)
+				var (weaponPart, componentID) = weaponKey;
+				if (BlueprintParts.GetExactPart(weaponPart) != null)
 				{
-					dictionary7.Add((key10, key11), value15);
+					directControlBindings.Add((weaponPart, componentID), binding);
 				}
 			}
-			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponDirectControlBindings"), dictionary7);
+			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("WeaponDirectControlBindings"), directControlBindings);
 			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Parts"), BlueprintParts.GetSaveData());
 			App.ObjectsBitsSerializer.Write(node.GetOrMakeChild("Doors"), BlueprintDoors.GetSaveData());
 			// The displayed value is saved rather than the confirmed one, so an edit the player
@@ -1033,17 +1026,17 @@ namespace Garvetix.Ships
 			}
 			FileStream _OpenFileStream()
 			{
-				int num = 10;
+				int attemptsLeft = 10;
 				while (true)
 				{
-					num--;
+					attemptsLeft--;
 					try
 					{
 						return new FileStream(filepath, FileMode.Create, FileAccess.Write);
 					}
 					catch (IOException ex) when (ex.HResult == -2147024864)
 					{
-						if (num <= 0)
+						if (attemptsLeft <= 0)
 						{
 							throw;
 						}
@@ -1055,15 +1048,15 @@ namespace Garvetix.Ships
 
 		public async void ShowSaveDialog(bool renameShip)
 		{
-			string text = await ShipLibraryDialog.Show(ShipDialogMode.Save, Metadata.ShipName);
-			if (text == null)
+			string filename = await ShipLibraryDialog.Show(ShipDialogMode.Save, Metadata.ShipName);
+			if (filename == null)
 			{
 				return;
 			}
-			SaveDesignAs(text, dialogOnError: true, out var error);
+			SaveDesignAs(filename, dialogOnError: true, out var error);
 			if (renameShip && !error)
 			{
-				string nameFromFilename = GetNameFromFilename(text);
+				string nameFromFilename = GetNameFromFilename(filename);
 				if (Game != null)
 				{
 					Game.NetManager.EnqueueInput(new MPSetShipInfoInput(this, nameFromFilename, Metadata.Author, Metadata.Description));
@@ -1386,54 +1379,54 @@ namespace Garvetix.Ships
 		public void InitializeToReady(bool isPvp = false)
 		{
 			PathContiguity.UpdateContiguity();
-			using TempList<AmmoStorage> tempList = TempList<AmmoStorage>.Alloc();
-			using TempList<PartCrew> tempList2 = TempList<PartCrew>.Alloc();
+			using TempList<AmmoStorage> ammoStorages = TempList<AmmoStorage>.Alloc();
+			using TempList<PartCrew> crewParts = TempList<PartCrew>.Alloc();
 			foreach (Part part in Parts)
 			{
 				foreach (PartComponent component in part.Components)
 				{
-					if (component is AmmoStorage item)
+					if (component is AmmoStorage ammoStorage)
 					{
-						tempList.Add(item);
+						ammoStorages.Add(ammoStorage);
 					}
-					else if (component is PartCrew item2)
+					else if (component is PartCrew partCrew)
 					{
-						tempList2.Add(item2);
+						crewParts.Add(partCrew);
 					}
 				}
 			}
-			foreach (AmmoStorage item3 in (List<AmmoStorage>)tempList)
+			foreach (AmmoStorage ammoStorage in (List<AmmoStorage>)ammoStorages)
 			{
 				// Components are gathered before initialization starts. The ship owner is checked
 				// again for each one because earlier steps may have moved a part to a different
 				// ship.
-				if (item3.Ship == this)
+				if (ammoStorage.Ship == this)
 				{
-					item3.InitializeToMax(isPvp);
+					ammoStorage.InitializeToMax(isPvp);
 				}
 			}
-			bool flag;
+			bool assignedAny;
 			// Assigning crew to one part can change what other parts can take, so assignment is
 			// repeated until a full pass assigns nothing new.
 			do
 			{
-				flag = false;
-				foreach (PartCrew item4 in (List<PartCrew>)tempList2)
+				assignedAny = false;
+				foreach (PartCrew partCrew in (List<PartCrew>)crewParts)
 				{
-					if (item4.Ship == this)
+					if (partCrew.Ship == this)
 					{
-						flag = item4.AssignInitialCrew() || flag;
+						assignedAny = partCrew.AssignInitialCrew() || assignedAny;
 					}
 				}
 			}
-			while (flag);
+			while (assignedAny);
 			// Crew are only teleported after every assignment has settled, so each crewman moves
 			// exactly once to his final part.
-			foreach (PartCrew item5 in (List<PartCrew>)tempList2)
+			foreach (PartCrew partCrew in (List<PartCrew>)crewParts)
 			{
-				if (item5.Ship == this)
+				if (partCrew.Ship == this)
 				{
-					item5.TeleportAssignedCrew();
+					partCrew.TeleportAssignedCrew();
 				}
 			}
 		}
@@ -1457,26 +1450,26 @@ namespace Garvetix.Ships
 
 		public int GetTotalSellValue()
 		{
-			int num = 0;
-			using TempDictionary<PartRules, int> tempDictionary = TempDictionary<PartRules, int>.Alloc();
-			Parts.GetDiscounts(tempDictionary);
+			int total = 0;
+			using TempDictionary<PartRules, int> partDiscounts = TempDictionary<PartRules, int>.Alloc();
+			Parts.GetDiscounts(partDiscounts);
 			foreach (Part part in Parts)
 			{
 				// AddCount returns the remaining discount count for these rules. While that count
 				// is above zero, the part is valued at the mode's sale refund; otherwise it is
 				// valued at its full cost.
-				num += ((tempDictionary.AddCount(part.Rules, 1) > 0) ? Sim.Mode.GetSaleRefund(part.Rules.Cost) : part.Rules.Cost);
+				total += ((partDiscounts.AddCount(part.Rules, 1) > 0) ? Sim.Mode.GetSaleRefund(part.Rules.Cost) : part.Rules.Cost);
 			}
-			using TempDictionary<DoorRules, int> tempDictionary2 = TempDictionary<DoorRules, int>.Alloc();
-			Doors.GetDiscounts(tempDictionary2);
+			using TempDictionary<DoorRules, int> doorDiscounts = TempDictionary<DoorRules, int>.Alloc();
+			Doors.GetDiscounts(doorDiscounts);
 			foreach (Door door in Doors)
 			{
-				num += ((tempDictionary2.AddCount(door.Rules, 1) > 0) ? Sim.Mode.GetSaleRefund(door.Rules.Cost) : door.Rules.Cost);
+				total += ((doorDiscounts.AddCount(door.Rules, 1) > 0) ? Sim.Mode.GetSaleRefund(door.Rules.Cost) : door.Rules.Cost);
 			}
-			num += Crew.Assigned.Count * Crew.Rules.RefundPerCrewman;
+			total += Crew.Assigned.Count * Crew.Rules.RefundPerCrewman;
 			// Repair cost is subtracted, so a damaged ship sells for less than an intact one. The
 			// result can be negative.
-			return num - Parts.GetTotalCostToRepairDamagedParts();
+			return total - Parts.GetTotalCostToRepairDamagedParts();
 		}
 
 		public bool ShouldShowInMinimap(SimRoot sim)
@@ -1514,38 +1507,38 @@ namespace Garvetix.Ships
 			int minHealthRemaining = 0)
 		{
 			using TempList<Part> partsToDamage = TempList<Part>.Alloc();
-			using TempList<Part> tempList = TempList<Part>.Alloc();
-			int num = ((partFilter != null) ? Parts.Count((Part p) => partFilter(p)) : Parts.Count);
+			using TempList<Part> candidates = TempList<Part>.Alloc();
+			int eligibleCount = ((partFilter != null) ? Parts.Count((Part p) => partFilter(p)) : Parts.Count);
 			// The expected number of hits is the chance per part times the number of parts. For
 			// example, 0.25 × 10 parts gives 2.5 hits. Each full unit always hits, and the
 			// fractional 0.5 that remains hits with that probability.
-			for (float num2 = damageChancePerPart * (float)num; num2 > 0f; num2 -= 1f)
+			for (float hitsLeft = damageChancePerPart * (float)eligibleCount; hitsLeft > 0f; hitsLeft -= 1f)
 			{
 				// Candidates are drawn without replacement from the parts that share the highest
 				// health ratio. Once that pool runs out, the pending damage is applied and the
 				// pool is rebuilt from the new health values, so damage spreads toward the
 				// healthiest parts first.
-				if (tempList.Count == 0)
+				if (candidates.Count == 0)
 				{
 					applyCurrentDamage();
-					GetHighestHealthRatioParts(tempList);
-					if (tempList.Count == 0)
+					GetHighestHealthRatioParts(candidates);
+					if (candidates.Count == 0)
 					{
 						// The loop stops early when no part passes the filter, or when the ship
 						// has no parts.
 						break;
 					}
 				}
-				if (!(num2 > 1f) && !(((Rand)Sim.Rand).Single() < num2))
+				if (!(hitsLeft > 1f) && !(((Rand)Sim.Rand).Single() < hitsLeft))
 				{
 					continue;
 				}
 				// The upper bound of the random draw is passed as the last valid index, which
 				// keeps the index inside the list.
-				int index = ((Rand)Sim.Rand).Int32(0, tempList.Count - 1);
-				Part item = tempList[index];
-				tempList.RemoveAt(index);
-				partsToDamage.Add(item);
+				int index = ((Rand)Sim.Rand).Int32(0, candidates.Count - 1);
+				Part chosen = candidates[index];
+				candidates.RemoveAt(index);
+				partsToDamage.Add(chosen);
 			}
 			applyCurrentDamage();
 			void applyCurrentDamage()
@@ -1557,14 +1550,13 @@ namespace Garvetix.Ships
 					{
 						using DataStack.StackFramePopper stackFramePopper = DataStack.PushStackFrame<Part>(part);
 						Ship ship = part.Ship;
-						Rect part2 = part.Rect;
-						Vector2 center = part2.Center;
+						Vector2 center = part.Rect.Center;
 						Vector2 p = ship.TransformPointToWorld(center);
 						Direction d = part.Ship.TransformRotationToWorld(part.Direction);
 						MultiMediaEffectNode multiMediaEffectNode = MultiMediaEffectNode.Alloc(mediaEffects, Sim, p, d);
-						MediaEffectParams obj = multiMediaEffectNode.Parameters;
+						MediaEffectParams effectParams = multiMediaEffectNode.Parameters;
 						System.Numerics.Vector2 worldVel = part.Ship.Physics.Body.GetLinearVelocityFromWorldPoint(p);
-						obj.FrameOfReference = (Vector2)worldVel;
+						effectParams.FrameOfReference = (Vector2)worldVel;
 						multiMediaEffectNode.Parameters.Intensity = damageFractionPerPart;
 						multiMediaEffectNode.PlayOneShot();
 					}
@@ -1581,24 +1573,24 @@ namespace Garvetix.Ships
 			}
 			void GetHighestHealthRatioParts(IList<Part> parts)
 			{
-				float num3 = 0f;
-				foreach (Part part2 in Parts)
+				float highestRatio = 0f;
+				foreach (Part part in Parts)
 				{
-					if (partFilter == null || partFilter(part2))
+					if (partFilter == null || partFilter(part))
 					{
-						float num4 = (float)part2.Health / (float)part2.Rules.MaxHealth;
+						float ratio = (float)part.Health / (float)part.Rules.MaxHealth;
 						// Parts whose ratio equals the current maximum join the pool. A strictly
 						// higher ratio clears the pool and raises the threshold. The threshold
 						// starts at 0, so parts at 0 health can still be chosen when nothing
 						// healthier remains.
-						if (!(num4 < num3))
+						if (!(ratio < highestRatio))
 						{
-							if (num4 > num3)
+							if (ratio > highestRatio)
 							{
-								num3 = num4;
+								highestRatio = ratio;
 								parts.Clear();
 							}
-							parts.Add(part2);
+							parts.Add(part);
 						}
 					}
 				}
@@ -1620,10 +1612,10 @@ namespace Garvetix.Ships
 				await Sim.UntilLogicalTimeElapsed(duration);
 				// After the wait, the flag is cleared and the split handler is removed on every
 				// ship that was collected, including pieces that split off during the wait.
-				foreach (Ship item in (List<Ship>)ships)
+				foreach (Ship ship in (List<Ship>)ships)
 				{
-					item.IsInvulnerable = false;
-					item.StructureContiguity.ShipSplit -= new Action<Ship, Ship>(StructureContiguity_ShipSplit);
+					ship.IsInvulnerable = false;
+					ship.StructureContiguity.ShipSplit -= new Action<Ship, Ship>(StructureContiguity_ShipSplit);
 				}
 				void SetInvulnerable(Ship ship)
 				{
@@ -1728,8 +1720,8 @@ namespace Garvetix.Ships
 			{
 				Body body = Physics.Body;
 				// The body can be null here, and in that case the velocity is zero.
-				System.Numerics.Vector2 vector = body?.LinearVelocity ?? System.Numerics.Vector2.Zero;
-				return (Vector2)vector;
+				System.Numerics.Vector2 velocity = body?.LinearVelocity ?? System.Numerics.Vector2.Zero;
+				return (Vector2)velocity;
 			}
 		}
 
@@ -1962,8 +1954,8 @@ namespace Garvetix.Ships
 			}
 			else
 			{
-				using GZipStream gZipStream2 = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
-				result = SavedShipUpgrader.ConvertFromObjectText(new OTFile(gZipStream2));
+				using GZipStream gZipStream = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
+				result = SavedShipUpgrader.ConvertFromObjectText(new OTFile(gZipStream));
 			}
 			SavedShipUpgrader.Upgrade(result);
 			return result;
@@ -2048,226 +2040,211 @@ namespace Garvetix.Ships
 			}
 			if (node.ContainsChild("PartUIToggleStates"))
 			{
-				Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int> dictionary = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int>>(node["PartUIToggleStates"]);
-				foreach (var (value, result) in dictionary)
+				Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int> toggleStates = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartToggleGuiRules>), int>>(node["PartUIToggleStates"]);
+				foreach (var (toggleKey, state) in toggleStates)
 				{
-					var (partSaveData, key) = value;
-					PartSaveData key2 = partSaveData;
+					var (partData, toggleID) = toggleKey;
 					// A saved part ID can map to rules whose ID differs, for example through an
 					// alias. The key is then rewritten to the current ID. If the file already
 					// holds an entry under the rewritten key, this one is dropped so the two never
 					// collide on Add.
-					if (ship.Rules.PartsByID.TryGetValue(key2.ID, out var value2) && value2.ID != key2.ID)
+					if (ship.Rules.PartsByID.TryGetValue(partData.ID, out var partRules) && partRules.ID != partData.ID)
 					{
-						key2.ID = value2.ID;
-						if (dictionary.ContainsKey((key2, key)))
+						partData.ID = partRules.ID;
+						if (toggleStates.ContainsKey((partData, toggleID)))
 						{
 							continue;
 						}
 					}
-					ship.Metadata.PartUIToggleStates.Add((key2, key), result);
+					ship.Metadata.PartUIToggleStates.Add((partData, toggleID), state);
 				}
 			}
 			if (node.ContainsChild("CrewSourceRoles"))
 			{
-				Dictionary<PartSaveData, int> dictionary2 = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, int>>(node["CrewSourceRoles"]);
-				foreach (var (partSaveData2, num) in dictionary2)
+				Dictionary<PartSaveData, int> crewSourceRoles = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, int>>(node["CrewSourceRoles"]);
+				foreach (var (savedPart, roleID) in crewSourceRoles)
 				{
-					PartSaveData key3 = partSaveData2;
-					if (ship.Roles.GetRoleByID(num) != null)
+					if (ship.Roles.GetRoleByID(roleID) != null)
 					{
-						PartSaveData key4 = key3;
-						if (ship.Rules.PartsByID.TryGetValue(key4.ID, out var value3) && value3.ID != key4.ID)
+						PartSaveData partData = savedPart;
+						if (ship.Rules.PartsByID.TryGetValue(partData.ID, out var partRules) && partRules.ID != partData.ID)
 						{
-							key4.ID = value3.ID;
-							if (dictionary2.ContainsKey(key4))
+							partData.ID = partRules.ID;
+							if (crewSourceRoles.ContainsKey(partData))
 							{
 								continue;
 							}
 						}
-						ship.Metadata.CrewSourceRoles.Add(key4, num);
+						ship.Metadata.CrewSourceRoles.Add(partData, roleID);
 					}
 				}
 			}
 			if (node.ContainsChild("CrewSourceTargets"))
 			{
-				Dictionary<PartSaveData, List<PartSaveData>> dictionary3 = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["CrewSourceTargets"]);
-				foreach (var (partSaveData3, list) in dictionary3)
+				Dictionary<PartSaveData, List<PartSaveData>> crewSourceTargets = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["CrewSourceTargets"]);
+				foreach (var (savedSource, savedTargets) in crewSourceTargets)
 				{
-					PartSaveData key5 = partSaveData3;
-					if (ship.Rules.PartsByID.TryGetValue(key5.ID, out var value4) && value4.ID != key5.ID)
+					PartSaveData sourcePart = savedSource;
+					if (ship.Rules.PartsByID.TryGetValue(sourcePart.ID, out var sourceRules) && sourceRules.ID != sourcePart.ID)
 					{
-						key5.ID = value4.ID;
-						if (dictionary3.ContainsKey(key5))
+						sourcePart.ID = sourceRules.ID;
+						if (crewSourceTargets.ContainsKey(sourcePart))
 						{
 							continue;
 						}
 					}
-					foreach (PartSaveData item in list)
+					foreach (PartSaveData savedTarget in savedTargets)
 					{
-						PartSaveData key6 = item;
-						if (ship.Rules.PartsByID.TryGetValue(key6.ID, out var value5) && value5.ID != key6.ID)
+						PartSaveData targetPart = savedTarget;
+						if (ship.Rules.PartsByID.TryGetValue(targetPart.ID, out var targetRules) && targetRules.ID != targetPart.ID)
 						{
-							key6.ID = value5.ID;
+							targetPart.ID = targetRules.ID;
 							// The same remap applies to the target entries. A remapped target that
 							// already appears in the list is skipped so it is not added twice.
-							if (list.Contains(key6))
+							if (savedTargets.Contains(targetPart))
 							{
 								continue;
 							}
 						}
-						ship.Metadata.CrewSourceTargets.Add(key5, key6);
+						ship.Metadata.CrewSourceTargets.Add(sourcePart, targetPart);
 					}
 				}
 			}
 			if (node.ContainsChild("AmmoSupplierTargets"))
 			{
-				Dictionary<PartSaveData, List<PartSaveData>> dictionary4 = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["AmmoSupplierTargets"]);
-				foreach (var (partSaveData4, list2) in dictionary4)
+				Dictionary<PartSaveData, List<PartSaveData>> ammoSupplierTargets = App.ObjectsBitsSerializer.Read<Dictionary<PartSaveData, List<PartSaveData>>>(node["AmmoSupplierTargets"]);
+				foreach (var (savedSupplier, savedTargets) in ammoSupplierTargets)
 				{
-					PartSaveData key7 = partSaveData4;
-					if (ship.Rules.PartsByID.TryGetValue(key7.ID, out var value6) && value6.ID != key7.ID)
+					PartSaveData supplierPart = savedSupplier;
+					if (ship.Rules.PartsByID.TryGetValue(supplierPart.ID, out var supplierRules) && supplierRules.ID != supplierPart.ID)
 					{
-						key7.ID = value6.ID;
-						if (dictionary4.ContainsKey(key7))
+						supplierPart.ID = supplierRules.ID;
+						if (ammoSupplierTargets.ContainsKey(supplierPart))
 						{
 							continue;
 						}
 					}
-					foreach (PartSaveData item2 in list2)
+					foreach (PartSaveData savedTarget in savedTargets)
 					{
-						PartSaveData key8 = item2;
-						if (ship.Rules.PartsByID.TryGetValue(key8.ID, out var value7) && value7.ID != key8.ID)
+						PartSaveData targetPart = savedTarget;
+						if (ship.Rules.PartsByID.TryGetValue(targetPart.ID, out var targetRules) && targetRules.ID != targetPart.ID)
 						{
-							key8.ID = value7.ID;
-							if (list2.Contains(key8))
+							targetPart.ID = targetRules.ID;
+							if (savedTargets.Contains(targetPart))
 							{
 								continue;
 							}
 						}
-						ship.Metadata.AmmoSupplierTargets.Add(key7, key8);
+						ship.Metadata.AmmoSupplierTargets.Add(supplierPart, targetPart);
 					}
 				}
 			}
 			if (node.ContainsChild("WeaponSelfTargets"))
 			{
-				ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData> reversibleDictionary = App.ObjectsBitsSerializer.Read<ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData>>(node["WeaponSelfTargets"]);
-				foreach (var (value8, value9) in reversibleDictionary)
+				ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData> weaponSelfTargets = App.ObjectsBitsSerializer.Read<ReversibleDictionary<(PartSaveData, ID<PartComponentRules>), PartSaveData>>(node["WeaponSelfTargets"]);
+				foreach (var (weaponKey, savedTarget) in weaponSelfTargets)
 				{
-					(PartSaveData, ID<PartComponentRules>) tuple = value8;
-					var (key9, item3) = tuple;
-					PartSaveData partSaveData5 = value9;
-					PartSaveData partSaveData6 = key9;
-					if (ship.Rules.PartsByID.TryGetValue(partSaveData6.ID, out var value10) && value10.ID != partSaveData6.ID)
+					var (weaponPart, componentID) = weaponKey;
+					if (ship.Rules.PartsByID.TryGetValue(weaponPart.ID, out var weaponRules) && weaponRules.ID != weaponPart.ID)
 					{
-						partSaveData6.ID = value10.ID;
-						if (reversibleDictionary.ContainsKey((partSaveData6, item3)))
+						weaponPart.ID = weaponRules.ID;
+						if (weaponSelfTargets.ContainsKey((weaponPart, componentID)))
 						{
 							continue;
 						}
 					}
-					PartSaveData partSaveData7 = partSaveData5;
+					PartSaveData targetPart = savedTarget;
 					// The target side of a self-target is remapped without a duplicate check,
 					// because only the key side of the pair can collide.
-					if (ship.Rules.PartsByID.TryGetValue(partSaveData7.ID, out var value11) && value11.ID != partSaveData7.ID)
+					if (ship.Rules.PartsByID.TryGetValue(targetPart.ID, out var targetRules) && targetRules.ID != targetPart.ID)
 					{
-						partSaveData7.ID = value11.ID;
+						targetPart.ID = targetRules.ID;
 					}
-					ship.Metadata.WeaponSelfTargets.Add((partSaveData6, item3), partSaveData7);
+					ship.Metadata.WeaponSelfTargets.Add((weaponPart, componentID), targetPart);
 				}
 			}
 			if (node.ContainsChild("WeaponShipRelativeTargets"))
 			{
-				Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2> dictionary5 = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2>>(node["WeaponShipRelativeTargets"]);
-				foreach (var (value12, value13) in dictionary5)
+				Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2> relativeTargets = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartComponentRules>), Vector2>>(node["WeaponShipRelativeTargets"]);
+				foreach (var (weaponKey, target) in relativeTargets)
 				{
-					(PartSaveData, ID<PartComponentRules>) tuple = value12;
-					var (key10, item4) = tuple;
-					Vector2 value14 = value13;
-					PartSaveData key11 = key10;
-					if (ship.Rules.PartsByID.TryGetValue(key11.ID, out var value15) && value15.ID != key11.ID)
+					var (weaponPart, componentID) = weaponKey;
+					if (ship.Rules.PartsByID.TryGetValue(weaponPart.ID, out var weaponRules) && weaponRules.ID != weaponPart.ID)
 					{
-						key11.ID = value15.ID;
-						if (dictionary5.ContainsKey((key11, item4)))
+						weaponPart.ID = weaponRules.ID;
+						if (relativeTargets.ContainsKey((weaponPart, componentID)))
 						{
 							continue;
 						}
 					}
-					ship.Metadata.WeaponShipRelativeTargets.Add((key11, item4), value14);
+					ship.Metadata.WeaponShipRelativeTargets.Add((weaponPart, componentID), target);
 				}
 			}
 			if (node.ContainsChild("WeaponDirectControlBindings"))
 			{
-				Dictionary<(PartSaveData, ID<PartComponentRules>), int?> dictionary6 = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartComponentRules>), int?>>(node["WeaponDirectControlBindings"]);
-				foreach (var (value16, value17) in dictionary6)
+				Dictionary<(PartSaveData, ID<PartComponentRules>), int?> directControlBindings = App.ObjectsBitsSerializer.Read<Dictionary<(PartSaveData, ID<PartComponentRules>), int?>>(node["WeaponDirectControlBindings"]);
+				foreach (var (weaponKey, binding) in directControlBindings)
 				{
-					(PartSaveData, ID<PartComponentRules>) tuple = value16;
-					var (key12, item5) = tuple;
-					int? value18 = value17;
-					PartSaveData partSaveData8 = key12;
-					if (ship.Rules.PartsByID.TryGetValue(partSaveData8.ID, out var value19) && value19.ID != partSaveData8.ID)
+					var (weaponPart, componentID) = weaponKey;
+					if (ship.Rules.PartsByID.TryGetValue(weaponPart.ID, out var weaponRules) && weaponRules.ID != weaponPart.ID)
 					{
-						partSaveData8.ID = value19.ID;
-						if (dictionary6.ContainsKey((partSaveData8, item5)))
+						weaponPart.ID = weaponRules.ID;
+						if (directControlBindings.ContainsKey((weaponPart, componentID)))
 						{
 							continue;
 						}
 					}
-					ship.Metadata.WeaponDirectControlBindings.Add((partSaveData8, item5), value18);
+					ship.Metadata.WeaponDirectControlBindings.Add((weaponPart, componentID), binding);
 				}
 			}
 			if (node.ContainsChild("PartControlGroups"))
 			{
-				Dictionary<int, HashSet<PartSaveData>> dictionary7 = App.ObjectsBitsSerializer.Read<Dictionary<int, HashSet<PartSaveData>>>(node["PartControlGroups"]);
-				foreach (var (num2, hashSet) in dictionary7)
+				Dictionary<int, HashSet<PartSaveData>> controlGroups = App.ObjectsBitsSerializer.Read<Dictionary<int, HashSet<PartSaveData>>>(node["PartControlGroups"]);
+				foreach (var (group, groupParts) in controlGroups)
 				{
-					foreach (PartSaveData item6 in hashSet)
+					foreach (PartSaveData savedPart in groupParts)
 					{
-						PartSaveData key13 = item6;
-						if (ship.Rules.PartsByID.TryGetValue(key13.ID, out var value20) && value20.ID != key13.ID)
+						PartSaveData partData = savedPart;
+						if (ship.Rules.PartsByID.TryGetValue(partData.ID, out var partRules) && partRules.ID != partData.ID)
 						{
-							key13.ID = value20.ID;
-							if (hashSet.Contains(key13))
+							partData.ID = partRules.ID;
+							if (groupParts.Contains(partData))
 							{
 								continue;
 							}
 						}
-						if (!ship.Metadata.PartControlGroups.TryGetValue(num2, out var value21))
+						if (!ship.Metadata.PartControlGroups.TryGetValue(group, out var groupSet))
 						{
-							Dictionary<int, HashSet<PartSaveData>> partControlGroups = ship.Metadata.PartControlGroups;
-							int key14 = num2;
-							HashSet<PartSaveData> value22 = new HashSet<PartSaveData>();
-							value21 = value22;
-							partControlGroups.Add(key14, value22);
+							ship.Metadata.PartControlGroups.Add(group, groupSet = new HashSet<PartSaveData>());
 						}
-						value21.Add(key13);
+						groupSet.Add(partData);
 					}
 				}
 			}
-			IntVector2 item7 = IntVector2.Zero;
+			IntVector2 offset = IntVector2.Zero;
 			if (node.ContainsChild("Parts"))
 			{
-				PartSaveData[] array = App.ObjectsBitsSerializer.Read<PartSaveData[]>(node["Parts"]);
+				PartSaveData[] savedParts = App.ObjectsBitsSerializer.Read<PartSaveData[]>(node["Parts"]);
 				if (centerOnZero)
 				{
 					// Every part is shifted by the negated center, so a design centered at (5, 3)
 					// is loaded with its center at (0, 0). Doors and both decal layers use the
 					// same offset so they stay aligned with the parts.
-					item7 = -PartSaveData.GetCenter(shipRules, array);
+					offset = -PartSaveData.GetCenter(shipRules, savedParts);
 				}
 				// Parts are sorted by location before loading, so the blueprint build order
 				// depends only on where parts sit and not on the order they were saved in.
-				Array.Sort(array, (PartSaveData psd1, PartSaveData psd2) => psd1.Location.CompareTo(psd2.Location));
-				ship.BlueprintParts.LoadSaveData(array, item7);
+				Array.Sort(savedParts, (PartSaveData psd1, PartSaveData psd2) => psd1.Location.CompareTo(psd2.Location));
+				ship.BlueprintParts.LoadSaveData(savedParts, offset);
 				// Part metadata is culled once parts exist, so entries that point at absent parts
 				// are removed.
 				ship.Metadata.CullPartMetadata();
 			}
 			if (node.ContainsChild("Doors"))
 			{
-				DoorSaveData[] array2 = App.ObjectsBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
-				Array.Sort(array2, (DoorSaveData d1, DoorSaveData d2) => d1.Location.CompareTo(d2.Location));
-				ship.BlueprintDoors.LoadSaveData(array2, item7);
+				DoorSaveData[] savedDoors = App.ObjectsBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
+				Array.Sort(savedDoors, (DoorSaveData d1, DoorSaveData d2) => d1.Location.CompareTo(d2.Location));
+				ship.BlueprintDoors.LoadSaveData(savedDoors, offset);
 			}
 			if (!blueprintsOnly)
 			{
@@ -2276,15 +2253,15 @@ namespace Garvetix.Ships
 			}
 			if (node.ContainsChild("Decals1"))
 			{
-				Decal[] array3 = App.ObjectsBitsSerializer.Read<Decal[]>(node["Decals1"]);
-				Array.Sort(array3, (Decal d1, Decal d2) => d1.Location.CompareTo(d2.Location));
-				ship.Decals1.LoadSaveData(array3, item7);
+				Decal[] savedDecals1 = App.ObjectsBitsSerializer.Read<Decal[]>(node["Decals1"]);
+				Array.Sort(savedDecals1, (Decal d1, Decal d2) => d1.Location.CompareTo(d2.Location));
+				ship.Decals1.LoadSaveData(savedDecals1, offset);
 			}
 			if (node.ContainsChild("Decals2"))
 			{
-				Decal[] array4 = App.ObjectsBitsSerializer.Read<Decal[]>(node["Decals2"]);
-				Array.Sort(array4, (Decal d1, Decal d2) => d1.Location.CompareTo(d2.Location));
-				ship.Decals2.LoadSaveData(array4, item7);
+				Decal[] savedDecals2 = App.ObjectsBitsSerializer.Read<Decal[]>(node["Decals2"]);
+				Array.Sort(savedDecals2, (Decal d1, Decal d2) => d1.Location.CompareTo(d2.Location));
+				ship.Decals2.LoadSaveData(savedDecals2, offset);
 			}
 			if (initializeToMax)
 			{
@@ -2389,40 +2366,40 @@ namespace Garvetix.Ships
 			crew = 0;
 			if (node.ContainsChild("Parts"))
 			{
-				PartSaveData[] array = App.ObjectsBitsSerializer.Read<PartSaveData[]>(node["Parts"]);
-				foreach (PartSaveData partSaveData in array)
+				PartSaveData[] savedParts = App.ObjectsBitsSerializer.Read<PartSaveData[]>(node["Parts"]);
+				foreach (PartSaveData partSaveData in savedParts)
 				{
 					// Parts whose ID is unknown to these rules add nothing to cost, crew or the
 					// counts.
-					if (!rules.PartsByID.TryGetValue(partSaveData.ID, out var value))
+					if (!rules.PartsByID.TryGetValue(partSaveData.ID, out var partRules))
 					{
 						continue;
 					}
-					cost += value.Cost;
-					crew += value.CrewCapacity;
+					cost += partRules.Cost;
+					crew += partRules.CrewCapacity;
 					if (parts != null)
 					{
-						parts.TryGetValue(partSaveData.ID, out var value2);
-						parts[partSaveData.ID] = value2 + 1;
+						parts.TryGetValue(partSaveData.ID, out var partCount);
+						parts[partSaveData.ID] = partCount + 1;
 					}
 				}
 			}
 			if (node.ContainsChild("Doors"))
 			{
-				DoorSaveData[] array2 = App.ObjectsBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
-				foreach (DoorSaveData doorSaveData in array2)
+				DoorSaveData[] savedDoors = App.ObjectsBitsSerializer.Read<DoorSaveData[]>(node["Doors"]);
+				foreach (DoorSaveData doorSaveData in savedDoors)
 				{
 					// A door with no ID is counted as the ship rules' default door.
-					ID<DoorRules> key = doorSaveData.ID ?? rules.DefaultDoorID;
-					if (!rules.DoorsByID.TryGetValue(key, out var value3))
+					ID<DoorRules> doorID = doorSaveData.ID ?? rules.DefaultDoorID;
+					if (!rules.DoorsByID.TryGetValue(doorID, out var doorRules))
 					{
 						continue;
 					}
-					cost += value3.Cost;
+					cost += doorRules.Cost;
 					if (doors != null)
 					{
-						doors.TryGetValue(key, out var value4);
-						doors[key] = value4 + 1;
+						doors.TryGetValue(doorID, out var doorCount);
+						doors[doorID] = doorCount + 1;
 					}
 				}
 			}
