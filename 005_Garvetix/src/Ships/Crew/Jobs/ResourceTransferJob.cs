@@ -115,39 +115,39 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			// before the delta is taken.
 			value.Displayed = Mathx.Max(value.Displayed, 0);
 			value.Confirmed = Mathx.Max(value.Confirmed, 0);
-			MPValue<int> val = new MPValue<int>(value.Displayed - p_resourcesRequested.Displayed, value.Confirmed - p_resourcesRequested.Confirmed);
+			MPValue<int> delta = new MPValue<int>(value.Displayed - p_resourcesRequested.Displayed, value.Confirmed - p_resourcesRequested.Confirmed);
 			// An unchanged value skips all manager updates and money bookings.
-			if (val == default(MPValue<int>))
+			if (delta == default(MPValue<int>))
 			{
 				return;
 			}
 			// The previous request is kept so the pick-up delta is the change in CalculatePickUp,
 			// not in the raw request; resources already in hand never count as pick-ups.
-			MPValue<int> mPValue = p_resourcesRequested;
+			MPValue<int> previousRequest = p_resourcesRequested;
 			p_resourcesRequested = value;
 			if (base.Sim != null)
 			{
-				IResourceManagerMembers? obj = Ship?.Resources;
-				if (obj != null)
+				IResourceManagerMembers? resources = Ship?.Resources;
+				if (resources != null)
 				{
-					obj.UpdateRequestedDelivery(Sink, ResourceType, val, IsManual, _sinkShip);
+					resources.UpdateRequestedDelivery(Sink, ResourceType, delta, IsManual, _sinkShip);
 				}
 				IResourceSource? source = Source;
 				if (source != null)
 				{
-					MPValue<int> mPValue2 = CalculatePickUp(mPValue, ResourcesInHand);
-					MPValue<int> mPValue3 = CalculatePickUp(p_resourcesRequested, ResourcesInHand);
-					MPValue<int> mPValue4 = new MPValue<int>(mPValue3.Displayed - mPValue2.Displayed, mPValue3.Confirmed - mPValue2.Confirmed);
-					IResourceManagerMembers? obj2 = Ship?.Resources;
-					if (obj2 != null)
+					MPValue<int> oldPickUp = CalculatePickUp(previousRequest, ResourcesInHand);
+					MPValue<int> newPickUp = CalculatePickUp(p_resourcesRequested, ResourcesInHand);
+					MPValue<int> pickUpDelta = new MPValue<int>(newPickUp.Displayed - oldPickUp.Displayed, newPickUp.Confirmed - oldPickUp.Confirmed);
+					IResourceManagerMembers? pickUpResources = Ship?.Resources;
+					if (pickUpResources != null)
 					{
-						obj2.UpdateRequestedPickUp(source, ResourceType, mPValue4, IsManual, _sourceShip);
+						pickUpResources.UpdateRequestedPickUp(source, ResourceType, pickUpDelta, IsManual, _sourceShip);
 					}
 				}
 			}
 			// Only confirmed changes touch money and anticipated amounts; displayed-only changes
 			// are bookkeeping for the resource manager.
-			if (val.Confirmed != 0)
+			if (delta.Confirmed != 0)
 			{
 				RefreshAnticipated();
 				GameRoot? game = base.Game;
@@ -159,24 +159,24 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				switch (tradeType)
 				{
 				// Purchases are paid up front as the confirmed request grows and refunded as it
-				// shrinks; the sign follows val.Confirmed.
+				// shrinks; the sign follows delta.Confirmed.
 				case TradeType.Buy:
 				{
-					PlayerState playerState2 = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-					playerState2.AddMoney(-val.Confirmed * PricePerResource);
+					PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
+					playerState.AddMoney(-delta.Confirmed * PricePerResource);
 					break;
 				}
 				// Sales only adjust the expected money; the actual payment is added on delivery.
 				case TradeType.Sell:
 				{
-					PlayerState playerState3 = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-					playerState3.AnticipatedMoneyDelta += val.Confirmed * PricePerResource;
+					PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
+					playerState.AnticipatedMoneyDelta += delta.Confirmed * PricePerResource;
 					break;
 				}
 				case TradeType.SellBack:
 				{
 					PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-					playerState.AnticipatedMoneyDelta += val.Confirmed * PricePerResource;
+					playerState.AnticipatedMoneyDelta += delta.Confirmed * PricePerResource;
 					break;
 				}
 				}
@@ -196,22 +196,22 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			{
 				return;
 			}
-			int resourceInHand = p_resourceInHand;
+			int previousInHand = p_resourceInHand;
 			p_resourceInHand = value;
 			IResourceSource source = Source;
 			if (source != null)
 			{
 				// Picking up shifts resources from requested pick-up to in hand, so the manager
 				// gets the change in pick-up caused by the new in-hand amount.
-				MPValue<int> mPValue = CalculatePickUp(ResourcesRequested, resourceInHand);
-				MPValue<int> mPValue2 = CalculatePickUp(ResourcesRequested, value);
-				MPValue<int> val = new MPValue<int>(mPValue2.Displayed - mPValue.Displayed, mPValue2.Confirmed - mPValue.Confirmed);
+				MPValue<int> oldPickUp = CalculatePickUp(ResourcesRequested, previousInHand);
+				MPValue<int> newPickUp = CalculatePickUp(ResourcesRequested, value);
+				MPValue<int> pickUpDelta = new MPValue<int>(newPickUp.Displayed - oldPickUp.Displayed, newPickUp.Confirmed - oldPickUp.Confirmed);
 				if (base.Sim != null)
 				{
-					IResourceManagerMembers? obj = Ship?.Resources;
-					if (obj != null)
+					IResourceManagerMembers? resources = Ship?.Resources;
+					if (resources != null)
 					{
-						obj.UpdateRequestedPickUp(source, ResourceType, val, IsManual, _sourceShip);
+						resources.UpdateRequestedPickUp(source, ResourceType, pickUpDelta, IsManual, _sourceShip);
 					}
 				}
 			}
@@ -243,31 +243,31 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				// Outstanding amount still to be picked up: the unrouted request rounded up to
 				// MinPickUp, minus resources held by crew who have not yet set off for the sink.
 				// Example: requested 7, in route 2, in hand 3, MinPickUp 2 gives 6 - 1 = 5.
-				int val = Mathx.MultipleCeiling(ResourcesRequested.Confirmed - ResourcesInRoute, Source?.MinPickUp ?? 1) - (ResourcesInHand - ResourcesInRoute);
+				int outstanding = Mathx.MultipleCeiling(ResourcesRequested.Confirmed - ResourcesInRoute, Source?.MinPickUp ?? 1) - (ResourcesInHand - ResourcesInRoute);
 				IResourceSource source = Source;
 				if (source != null && !source.IsGeneratingResources)
 				{
 					// For a finite source, cap by what it still holds after other jobs'
 					// anticipated pick-ups, adding back this job's own share so it is not counted
 					// against itself.
-					int val2 = Source.Resources - Ship.Resources.GetAnticipatedPickUp(Source, MPValueType.Confirmed) + AnticipatedPickUp;
+					int available = Source.Resources - Ship.Resources.GetAnticipatedPickUp(Source, MPValueType.Confirmed) + AnticipatedPickUp;
 					if (IsManual)
 					{
 						// Manual jobs may take what they requested even if the source is already
 						// promised elsewhere, so the request replaces this job's own anticipated
 						// share.
-						val2 += ResourcesRequested.Confirmed;
-						val2 -= AnticipatedPickUp;
+						available += ResourcesRequested.Confirmed;
+						available -= AnticipatedPickUp;
 					}
-					val = Mathx.Min(val, val2);
+					outstanding = Mathx.Min(outstanding, available);
 				}
-				int num = Source?.MaxPickUp ?? 0;
-				// Integer ceiling of val / MaxPickUp, clamped at zero. Example: val 9, MaxPickUp 4
-				// gives 3 crew. A source with MaxPickUp 0 would divide by zero here.
-				int num2 = Mathx.Max((val + num - 1) / num, 0);
+				int maxPickUp = Source?.MaxPickUp ?? 0;
+				// Integer ceiling of outstanding / MaxPickUp, clamped at zero. Example: outstanding 9,
+				// MaxPickUp 4 gives 3 crew. A source with MaxPickUp 0 would divide by zero here.
+				int pickUpCrew = Mathx.Max((outstanding + maxPickUp - 1) / maxPickUp, 0);
 				// Crew already carrying to the sink always count on top of those needed for
 				// further pick-ups.
-				return _headedToSink.Count + num2;
+				return _headedToSink.Count + pickUpCrew;
 			}
 			return _headedToSink.Count;
 		}
@@ -299,14 +299,14 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		private set
 		{
 			// Only the difference is sent so the manager's totals stay the sum over all jobs.
-			int num = value - p_anticipatedDelivery;
+			int delta = value - p_anticipatedDelivery;
 			p_anticipatedDelivery = value;
-			if (num != 0 && base.Sim != null)
+			if (delta != 0 && base.Sim != null)
 			{
-				IResourceManagerMembers? obj = Ship?.Resources;
-				if (obj != null)
+				IResourceManagerMembers? resources = Ship?.Resources;
+				if (resources != null)
 				{
-					obj.UpdateAnticipatedDelivery(Sink, ResourceType, num, IsManual, _sinkShip);
+					resources.UpdateAnticipatedDelivery(Sink, ResourceType, delta, IsManual, _sinkShip);
 				}
 			}
 		}
@@ -322,14 +322,14 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		{
 			// As with delivery, the manager receives deltas; nothing is sent when the job has no
 			// source or is not in a simulation.
-			int num = value - p_anticipatedPickUp;
+			int delta = value - p_anticipatedPickUp;
 			p_anticipatedPickUp = value;
-			if (num != 0 && Source != null && base.Sim != null)
+			if (delta != 0 && Source != null && base.Sim != null)
 			{
-				IResourceManagerMembers? obj = Ship?.Resources;
-				if (obj != null)
+				IResourceManagerMembers? resources = Ship?.Resources;
+				if (resources != null)
 				{
-					obj.UpdateAnticipatedPickUp(Source, ResourceType, num, IsManual, _sourceShip);
+					resources.UpdateAnticipatedPickUp(Source, ResourceType, delta, IsManual, _sourceShip);
 				}
 			}
 		}
@@ -459,15 +459,15 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 
 	public override void OnUpdatedCrew()
 	{
-		Ship ship = Sink.Ship;
-		Ship ship2 = Source?.Ship;
+		Ship sinkShip = Sink.Ship;
+		Ship sourceShip = Source?.Ship;
 		// Manager totals are keyed by sink and source ship, so when either ship changes this job's
 		// totals are withdrawn under the old ships and re-added under the new ones.
-		if (ship != _sinkShip || ship2 != _sourceShip)
+		if (sinkShip != _sinkShip || sourceShip != _sourceShip)
 		{
 			UpdateDeltas(-1);
-			_sinkShip = ship;
-			_sourceShip = ship2;
+			_sinkShip = sinkShip;
+			_sourceShip = sourceShip;
 			UpdateDeltas(1);
 		}
 	}
@@ -620,8 +620,8 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 					IntVector2? shipCell = dest.ShipCell;
 					if (shipCell.HasValue)
 					{
-						IntVector2 valueOrDefault = shipCell.GetValueOrDefault();
-						if (!shipCrew.CurrentPart.HasPathTo(shipCrew.CurrentCell, dest.Part, valueOrDefault, false))
+						IntVector2 cell = shipCell.GetValueOrDefault();
+						if (!shipCrew.CurrentPart.HasPathTo(shipCrew.CurrentCell, dest.Part, cell, false))
 						{
 							ConvertDestinationToExternal(ref dest, Sink.OverrideExternalDeliveryLocation);
 						}
@@ -646,8 +646,8 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 					IntVector2? shipCell = dest.ShipCell;
 					if (shipCell.HasValue)
 					{
-						IntVector2 valueOrDefault = shipCell.GetValueOrDefault();
-						if (!shipCrew.CurrentPart.HasPathTo(shipCrew.CurrentCell, dest.Part, valueOrDefault, false))
+						IntVector2 cell = shipCell.GetValueOrDefault();
+						if (!shipCrew.CurrentPart.HasPathTo(shipCrew.CurrentCell, dest.Part, cell, false))
 						{
 							ConvertDestinationToExternal(ref dest, Source!.OverrideExternalPickupLocation);
 						}
@@ -701,8 +701,8 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			IntRect? tileRect = Source.TileRect;
 			if (tileRect.HasValue)
 			{
-				IntRect valueOrDefault = tileRect.GetValueOrDefault();
-				distanceToOrigin += (float)(valueOrDefault.Width + valueOrDefault.Height);
+				IntRect rect = tileRect.GetValueOrDefault();
+				distanceToOrigin += (float)(rect.Width + rect.Height);
 			}
 			// When source and sink belong to the same player, or when trading, the sink ship is
 			// searched too for crew.
@@ -738,8 +738,8 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 	{
 		// Crew of this job who already carry the resource keep maximum priority when the job is
 		// manual, they wait at the source, or the sink is targeted by the source.
-		bool num = c.Job == this && c.CarriedResource.QuantityOfType(ResourceType) > 0;
-		if (num)
+		bool carriesResource = c.Job == this && c.CarriedResource.QuantityOfType(ResourceType) > 0;
+		if (carriesResource)
 		{
 			if (IsManual)
 			{
@@ -757,12 +757,12 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		int? baseRolePriority = GetBaseRolePriority(c.Role);
 		if (baseRolePriority.HasValue)
 		{
-			int valueOrDefault = baseRolePriority.GetValueOrDefault();
+			int basePriority = baseRolePriority.GetValueOrDefault();
 			// Crew carrying this resource who may be replaced get the targeting bonus of 100 to
 			// stay on.
-			if (num && maybeBeingReplaced)
+			if (carriesResource && maybeBeingReplaced)
 			{
-				return valueOrDefault + 100;
+				return basePriority + TARGETED_PRIORITY_BONUS;
 			}
 			CrewSource? crewSource = c.CrewSource;
 			// Crew from a station with targeted parts only take this job if it touches a targeted
@@ -772,20 +772,20 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				Part part = Sink.Part;
 				if (part != null && crewSource!.IsTargetingPart(part))
 				{
-					return valueOrDefault + 100;
+					return basePriority + TARGETED_PRIORITY_BONUS;
 				}
-				Part part2 = Source?.Part;
-				if (part2 != null && crewSource!.IsTargetingPart(part2))
+				Part sourcePart = Source?.Part;
+				if (sourcePart != null && crewSource!.IsTargetingPart(sourcePart))
 				{
-					return valueOrDefault + 100;
+					return basePriority + TARGETED_PRIORITY_BONUS;
 				}
 				if (OverrideExclusiveAssignment())
 				{
-					return valueOrDefault;
+					return basePriority;
 				}
 				return null;
 			}
-			return valueOrDefault;
+			return basePriority;
 		}
 		return null;
 	}
@@ -801,25 +801,25 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			{
 				return null;
 			}
-			int num;
+			int priority;
 			if (Ship.Rules.AssociateCollectNuggetJobWithPart.HasValue)
 			{
 				PriorityKey priorityKey = new PriorityKey(Ship.Rules.AssociateCollectNuggetJobWithPart.Value, FakeCollectJobComponentID);
-				if (role == null || !role.Priorities.TryGetValue(priorityKey, out num))
+				if (role == null || !role.Priorities.TryGetValue(priorityKey, out priority))
 				{
-					num = Ship.Rules.DefaultCollectNuggetPriority;
+					priority = Ship.Rules.DefaultCollectNuggetPriority;
 				}
 			}
 			else
 			{
-				num = Ship.Rules.DefaultCollectNuggetPriority;
+				priority = Ship.Rules.DefaultCollectNuggetPriority;
 			}
 			// A non-positive priority turns nugget collection off for this role.
-			if (num <= 0)
+			if (priority <= 0)
 			{
 				return null;
 			}
-			return num;
+			return priority;
 		}
 		return Sink.GetBaseRolePriority(role, ResourceType);
 	}
@@ -829,25 +829,25 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		Part part = Sink.Part;
 		if (part != null && CrewSource.IsPartTargeted(part))
 		{
-			return 100;
+			return TARGETED_PRIORITY_BONUS;
 		}
-		Part part2 = Source?.Part;
-		if (part2 != null && CrewSource.IsPartTargeted(part2))
+		Part sourcePart = Source?.Part;
+		if (sourcePart != null && CrewSource.IsPartTargeted(sourcePart))
 		{
-			return 100;
+			return TARGETED_PRIORITY_BONUS;
 		}
 		return 0;
 	}
 
 	public override float GetRemainingDistance(CrewSoul crew)
 	{
-		float num = base.GetRemainingDistance(crew);
+		float distance = base.GetRemainingDistance(crew);
 		// Crew still walking to the source have the source-to-sink Distance still ahead of them.
-		if (num < float.MaxValue && !_headedToSink.Contains(crew))
+		if (distance < float.MaxValue && !_headedToSink.Contains(crew))
 		{
-			num += Distance;
+			distance += Distance;
 		}
-		return num;
+		return distance;
 	}
 
 	public override string GetDebugText(CrewSoul? crew)
@@ -893,24 +893,24 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			return default(CostedQuantityTotal);
 		}
 		amount = Mathx.Min(amount, ResourcesRequested.Confirmed);
-		MPValue<int> mPValue = default(MPValue<int>);
-		mPValue.Confirmed = ResourcesRequested.Confirmed - amount;
-		mPValue.Displayed = mPValue.Confirmed;
-		TempList<CrewSoul>? val = null;
-		int num = 0;
+		MPValue<int> newRequest = default(MPValue<int>);
+		newRequest.Confirmed = ResourcesRequested.Confirmed - amount;
+		newRequest.Displayed = newRequest.Confirmed;
+		TempList<CrewSoul>? releasedWithCargo = null;
+		int releasedQuantity = 0;
 		if (AssignedCrew.Count > 0)
 		{
-			using TempList<CrewSoul> pooledList = TempList<CrewSoul>.Alloc(AssignedCrew);
+			using TempList<CrewSoul> crewByLoad = TempList<CrewSoul>.Alloc(AssignedCrew);
 			// Crew carrying the least are released first, so crew with full loads are kept as long
 			// as possible.
-			pooledList.Sort((CrewSoul c1, CrewSoul c2) => c1.CarriedResource.QuantityOfType(ResourceType).CompareTo(c2.CarriedResource.QuantityOfType(ResourceType)));
+			crewByLoad.Sort((CrewSoul c1, CrewSoul c2) => c1.CarriedResource.QuantityOfType(ResourceType).CompareTo(c2.CarriedResource.QuantityOfType(ResourceType)));
 			// Crew are released until the expected delivery fits the lower request, stopping
 			// before a release would bring it below the request.
-			while (AnticipatedDelivery > mPValue.Confirmed)
+			while (AnticipatedDelivery > newRequest.Confirmed)
 			{
-				CrewSoul crewSoul = pooledList[0];
-				int num2 = crewSoul.CarriedResource.QuantityOfType(ResourceType);
-				if (AnticipatedDelivery - num2 <= mPValue.Confirmed)
+				CrewSoul crewSoul = crewByLoad[0];
+				int carried = crewSoul.CarriedResource.QuantityOfType(ResourceType);
+				if (AnticipatedDelivery - carried <= newRequest.Confirmed)
 				{
 					break;
 				}
@@ -918,42 +918,42 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				{
 					// Purchased resources already in the released crew's hands are charged here,
 					// because lowering the request below refunds them.
-					base.Game?.GetPlayerState(Ship.Metadata.PlayerIndex, true).AddMoney(-num2 * PricePerResource);
+					base.Game?.GetPlayerState(Ship.Metadata.PlayerIndex, true).AddMoney(-carried * PricePerResource);
 				}
 				UnassignCrew(crewSoul);
-				pooledList.RemoveAt(0);
-				num += num2;
-				if (num2 > 0 && Source?.Ship != null)
+				crewByLoad.RemoveAt(0);
+				releasedQuantity += carried;
+				if (carried > 0 && Source?.Ship != null)
 				{
-					val ??= TempList<CrewSoul>.Alloc();
-					val.Add(crewSoul);
+					releasedWithCargo ??= TempList<CrewSoul>.Alloc();
+					releasedWithCargo.Add(crewSoul);
 				}
 			}
 		}
-		ResourcesRequested = mPValue;
-		if (mPValue.Confirmed <= 0)
+		ResourcesRequested = newRequest;
+		if (newRequest.Confirmed <= 0)
 		{
 			Cancelled = true;
 		}
 		// Only the part of the cancelled amount not already carried by released crew is returned
 		// as pre-purchase stock or priced. Example: cancel 10 while released crew hold 4 gives 6.
-		int num3 = Mathx.Max(amount - num, 0);
-		int val2 = num3 * PricePerResource;
+		int returnedQuantity = Mathx.Max(amount - releasedQuantity, 0);
+		int totalValue = returnedQuantity * PricePerResource;
 		if (returnPrePurchased && TradeType == TradeType.PrePurchased)
 		{
-			Source?.Ship?.Resources.AddPrePurchaseResources(Ship, ResourceType, num3, PricePerResource);
+			Source?.Ship?.Resources.AddPrePurchaseResources(Ship, ResourceType, returnedQuantity, PricePerResource);
 		}
-		if (val != null)
+		if (releasedWithCargo != null)
 		{
-			foreach (CrewSoul item in val)
+			foreach (CrewSoul releasedCrew in releasedWithCargo)
 			{
-				int num4 = item.CarriedResource.QuantityOfType(ResourceType);
+				int carried = releasedCrew.CarriedResource.QuantityOfType(ResourceType);
 				// Released crew with cargo take it back to a sink on the source ship, under the
 				// reverse trade type.
-				IResourceSink bestReceivingSink = Source!.Ship.Resources.GetBestReceivingSink(item, num4, MPValueType.Confirmed, out var submittedQuantity, true, true, false, true);
+				IResourceSink bestReceivingSink = Source!.Ship.Resources.GetBestReceivingSink(releasedCrew, carried, MPValueType.Confirmed, out var submittedQuantity, true, true, false, true);
 				if (bestReceivingSink != null)
 				{
-					base.Ship.Resources.CarriedResourceTransfer(item, bestReceivingSink, Mathx.Min(num4, submittedQuantity), TradeType switch
+					base.Ship.Resources.CarriedResourceTransfer(releasedCrew, bestReceivingSink, Mathx.Min(carried, submittedQuantity), TradeType switch
 					{
 						TradeType.None => TradeType.None, 
 						TradeType.Buy => TradeType.SellBack, 
@@ -967,9 +967,9 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 					}, PricePerResource);
 				}
 			}
-			val.Dispose();
+			releasedWithCargo.Dispose();
 		}
-		return new CostedQuantityTotal(amount, val2);
+		return new CostedQuantityTotal(amount, totalValue);
 	}
 
 	public IEnumerable<CrewSoul> GetCrewHeadedToSink()
@@ -990,13 +990,11 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		if (IsManual)
 		{
 			ID<ResourceRules>? manualReceivableResourceType = Sink.GetManualReceivableResourceType(valueType);
-			ID<ResourceRules>? val = manualReceivableResourceType;
 			// A manual sink that now takes some other specific resource type ends the job; a
 			// default type or none does not.
-			if (!((val.HasValue && val.GetValueOrDefault() == default(ID<ResourceRules>)) ? true : false))
+			if (!((manualReceivableResourceType.HasValue && manualReceivableResourceType.GetValueOrDefault() == default(ID<ResourceRules>)) ? true : false))
 			{
-				val = manualReceivableResourceType;
-				if (!((val.HasValue && val.GetValueOrDefault() == ResourceType) ? true : false))
+				if (!((manualReceivableResourceType.HasValue && manualReceivableResourceType.GetValueOrDefault() == ResourceType) ? true : false))
 				{
 					return true;
 				}
@@ -1004,11 +1002,9 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		}
 		else
 		{
-			ID<ResourceRules> val2 = Sink.GetResourceType(valueType);
-			ID<ResourceRules> val3 = val2;
-			ID<ResourceRules> val4 = default(ID<ResourceRules>);
+			ID<ResourceRules> sinkResourceType = Sink.GetResourceType(valueType);
 			// An automatic sink whose resource type has changed away from this one ends the job.
-			if (val3 != val4 && val2 != ResourceType)
+			if (sinkResourceType != default(ID<ResourceRules>) && sinkResourceType != ResourceType)
 			{
 				return true;
 			}
@@ -1048,9 +1044,9 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		{
 			throw new ArgumentNullException("ship");
 		}
-		if (s_shipTransferJobs.TryGetValue(ship, out var list))
+		if (s_shipTransferJobs.TryGetValue(ship, out var jobs))
 		{
-			foreach (ResourceTransferJob job in list)
+			foreach (ResourceTransferJob job in jobs)
 			{
 				if (job.ResourcesRequested.GetValue(valueType) > 0 && (job.Ship == ship || job.Source?.Ship == ship || job.Sink.Ship == ship))
 				{
@@ -1066,9 +1062,9 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		{
 			throw new ArgumentNullException("ship");
 		}
-		if (s_shipTransferJobs.TryGetValue(ship, out var list))
+		if (s_shipTransferJobs.TryGetValue(ship, out var jobs))
 		{
-			foreach (ResourceTransferJob job in list)
+			foreach (ResourceTransferJob job in jobs)
 			{
 				if (job.ResourcesRequested.GetValue(valueType) > 0 && job.IsManual && (condition == null || condition(job)))
 				{
@@ -1088,11 +1084,11 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		{
 			throw new ArgumentNullException("source");
 		}
-		if (s_sourceTransferJobs.TryGetValue(source, out var list))
+		if (s_sourceTransferJobs.TryGetValue(source, out var jobs))
 		{
 			// Lazy filter over the live list; the list may change while the result is being
 			// enumerated.
-			return list.Where((ResourceTransferJob j) => j.ResourcesRequested.GetValue(valueType) > 0);
+			return jobs.Where((ResourceTransferJob j) => j.ResourcesRequested.GetValue(valueType) > 0);
 		}
 		return Enumerable.Empty<ResourceTransferJob>();
 	}
@@ -1103,9 +1099,9 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		{
 			throw new ArgumentNullException("sink");
 		}
-		if (s_sinkTransferJobs.TryGetValue(sink, out var list))
+		if (s_sinkTransferJobs.TryGetValue(sink, out var jobs))
 		{
-			return list.Where((ResourceTransferJob j) => j.ResourcesRequested.GetValue(valueType) > 0);
+			return jobs.Where((ResourceTransferJob j) => j.ResourcesRequested.GetValue(valueType) > 0);
 		}
 		return Enumerable.Empty<ResourceTransferJob>();
 	}
@@ -1199,44 +1195,44 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 
 	protected sealed override void OnCrewAssigned(CrewSoul crew)
 	{
-		int num = crew.CarriedResource.QuantityOfType(ResourceType);
-		ResourcesInHand += num;
+		int carried = crew.CarriedResource.QuantityOfType(ResourceType);
+		ResourcesInHand += carried;
 		if (crew != Source)
 		{
 			// The request grows by what the new crew carry, unless the crew member is the source
 			// itself.
-			ResourcesRequested = new MPValue<int>(ResourcesRequested.Displayed + num, ResourcesRequested.Confirmed + num);
+			ResourcesRequested = new MPValue<int>(ResourcesRequested.Displayed + carried, ResourcesRequested.Confirmed + carried);
 		}
 		// Crew with cargo go to the sink at once, unless they collect from a nugget that still has
 		// resources and they are below MaxPerNugget.
-		if (num > 0 && (Source is not Nugget nugget || nugget.Quantity <= 0 || num >= ResourceTypeRules.MaxPerNugget))
+		if (carried > 0 && (Source is not Nugget nugget || nugget.Quantity <= 0 || carried >= ResourceTypeRules.MaxPerNugget))
 		{
 			_headedToSink.Add(crew);
-			ResourcesInRoute += num;
+			ResourcesInRoute += carried;
 		}
 		RefreshAnticipated();
 	}
 
 	protected sealed override void OnCrewUnassigned(CrewSoul crew)
 	{
-		int num = crew.CarriedResource.QuantityOfType(ResourceType);
-		ResourcesInHand -= num;
+		int carried = crew.CarriedResource.QuantityOfType(ResourceType);
+		ResourcesInHand -= carried;
 		if (_headedToSink.Remove(crew))
 		{
-			ResourcesInRoute -= num;
+			ResourcesInRoute -= carried;
 		}
 		else if (_waitingAtSource.Remove(crew))
 		{
-			IResourceManagerMembers? obj = Ship?.Resources;
-			if (obj != null)
+			IResourceManagerMembers? resources = Ship?.Resources;
+			if (resources != null)
 			{
-				obj.RemoveWaitingCrew(Source, crew);
+				resources.RemoveWaitingCrew(Source, crew);
 			}
 		}
 		if (crew != Source)
 		{
 			// Mirrors OnCrewAssigned so the request shrinks by what the crew took with them.
-			ResourcesRequested = new MPValue<int>(ResourcesRequested.Displayed - num, ResourcesRequested.Confirmed - num);
+			ResourcesRequested = new MPValue<int>(ResourcesRequested.Displayed - carried, ResourcesRequested.Confirmed - carried);
 		}
 		RefreshAnticipated();
 		OnCrewUnassigned2(crew);
@@ -1249,22 +1245,22 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 	protected virtual void PickupResources(CrewSoul crew, out Destination newDest)
 	{
 		bool isGeneratingResources = Source!.IsGeneratingResources;
-		int num = crew.CarriedResource.QuantityOfType(ResourceType);
+		int carried = crew.CarriedResource.QuantityOfType(ResourceType);
 		// Pick-up target is bounded by MaxPickUp and by the anticipated pick-up plus what is
 		// already carried; an invalid source gives zero.
-		int num2 = (IsSourceValid() ? Mathx.Min(Source!.MaxPickUp, AnticipatedPickUp + num) : 0);
+		int pickUpTarget = (IsSourceValid() ? Mathx.Min(Source!.MaxPickUp, AnticipatedPickUp + carried) : 0);
 		// A source that keeps producing makes crew wait for a full load; a finite one needs just
 		// one unit.
-		int num3 = (isGeneratingResources ? num2 : Mathx.Min(1, num2));
-		int valueOrDefault = GetPriority(crew).GetValueOrDefault(int.MinValue);
+		int neededLoad = (isGeneratingResources ? pickUpTarget : Mathx.Min(1, pickUpTarget));
+		int priority = GetPriority(crew).GetValueOrDefault(int.MinValue);
 		// Waiting crew with higher priority at the same source are served before this crew member.
-		if (num2 > num && ((IResourceManagerMembers)Ship!.Resources).CanGiveResourcesToWaitingCrew(Source, valueOrDefault, num3))
+		if (pickUpTarget > carried && ((IResourceManagerMembers)Ship!.Resources).CanGiveResourcesToWaitingCrew(Source, priority, neededLoad))
 		{
 			// Only one crew update step's worth is taken per arrival.
-			int num4 = Source!.GiveResources(crew, 1f / (float)GameApp.Rules.Crew.CrewUpdatesPerSecond, num2 - num);
-			num += num4;
-			AnticipatedPickUp -= num4;
-			ResourcesInHand += num4;
+			int pickedUp = Source!.GiveResources(crew, 1f / (float)GameApp.Rules.Crew.CrewUpdatesPerSecond, pickUpTarget - carried);
+			carried += pickedUp;
+			AnticipatedPickUp -= pickedUp;
+			ResourcesInHand += pickedUp;
 			TradeType tradeType = TradeType;
 			switch (tradeType)
 			{
@@ -1272,13 +1268,13 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			case TradeType.Sell:
 			case TradeType.PrePurchased:
 			case TradeType.PrePurchasedReturn:
-				base.Sim!.Mode.OnResourceTradePickup(TradeType, ResourceType, num4, crew, Source?.Ship, Sink.Ship);
-				base.Game?.EventHub.OnResourceTradePickup(TradeType, ResourceType, num4, crew, Source?.Ship, Sink.Ship);
+				base.Sim!.Mode.OnResourceTradePickup(TradeType, ResourceType, pickedUp, crew, Source?.Ship, Sink.Ship);
+				base.Game?.EventHub.OnResourceTradePickup(TradeType, ResourceType, pickedUp, crew, Source?.Ship, Sink.Ship);
 				break;
 			}
 		}
 		// Crew leave when they reach the needed load, or with any amount from a finite source.
-		if (num >= num3 || (num > 0 && !Source!.IsGeneratingResources))
+		if (carried >= neededLoad || (carried > 0 && !Source!.IsGeneratingResources))
 		{
 			if (_waitingAtSource.Remove(crew))
 			{
@@ -1286,7 +1282,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			}
 			// Crew with room after a nugget move on to the nearest other nugget job for the same
 			// sink.
-			if (num < ResourceTypeRules.MaxPerNugget && Source is Nugget)
+			if (carried < ResourceTypeRules.MaxPerNugget && Source is Nugget)
 			{
 				ResourceTransferJob resourceTransferJob = FindNextNuggetJob(crew.SpaceCrew!);
 				if (resourceTransferJob != null)
@@ -1298,7 +1294,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				}
 			}
 			_headedToSink.Add(crew);
-			ResourcesInRoute += num;
+			ResourcesInRoute += carried;
 			newDest = GetDestination(crew);
 			RefreshAnticipated();
 		}
@@ -1308,7 +1304,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			// waiting list.
 			newDest = new Destination(crew.ShipCrew!.CurrentPart, null);
 			_waitingAtSource.Add(crew);
-			((IResourceManagerMembers)Ship!.Resources).AddOrUpdateWaitingCrew(Source, crew, valueOrDefault);
+			((IResourceManagerMembers)Ship!.Resources).AddOrUpdateWaitingCrew(Source, crew, priority);
 		}
 		else
 		{
@@ -1319,29 +1315,29 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 
 	private ResourceTransferJob FindNextNuggetJob(SpaceCrew sc)
 	{
-		float num = sc.Rules.ExtraNuggetCollectDistance.Squared();
+		float bestDistanceSquared = sc.Rules.ExtraNuggetCollectDistance.Squared();
 		ObjectID uniqueID = default(ObjectID);
 		ResourceTransferJob? result = null;
-		foreach (ResourceTransferJob item in GetTransferJobsFor(Sink, MPValueType.Confirmed))
+		foreach (ResourceTransferJob job in GetTransferJobsFor(Sink, MPValueType.Confirmed))
 		{
-			if (item == this || !(item.Source is Nugget))
+			if (job == this || !(job.Source is Nugget))
 			{
 				continue;
 			}
-			Nugget nugget = (Nugget)item.Source;
-			if (item.ResourcesRequested.Confirmed <= item.AnticipatedDelivery)
+			Nugget nugget = (Nugget)job.Source;
+			if (job.ResourcesRequested.Confirmed <= job.AnticipatedDelivery)
 			{
 				continue;
 			}
 			Vector2 crewLocation = sc.DetWorldLocation;
 			Vector2 nuggetLocation = nugget.DetWorldLocation;
-			float num2 = crewLocation.DistanceSquaredTo(ref nuggetLocation);
+			float distanceSquared = crewLocation.DistanceSquaredTo(ref nuggetLocation);
 			// Ties in distance go to the lower nugget ID so every machine makes the same choice.
-			if (num2 < num || (num2.Equals(num) && nugget.UniqueID < uniqueID))
+			if (distanceSquared < bestDistanceSquared || (distanceSquared.Equals(bestDistanceSquared) && nugget.UniqueID < uniqueID))
 			{
-				num = num2;
+				bestDistanceSquared = distanceSquared;
 				uniqueID = nugget.UniqueID;
-				result = item;
+				result = job;
 			}
 		}
 		return result;
@@ -1353,44 +1349,43 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		int submittedQuantity = Sink.ReceiveResources(crew.CarriedResource.Type, Mathx.Min(quantity, maxDelivery), IsSticky, true);
 		ResourceRules resourceTypeRules = ResourceTypeRules;
 		// Resources the sink rejects stay with the crew, unless the type is lost on delivery.
-		int num = ((!resourceTypeRules.LoseExcessOnDelivery) ? (quantity - submittedQuantity) : 0);
-		CrewSoul obj = crew;
+		int keptQuantity = ((!resourceTypeRules.LoseExcessOnDelivery) ? (quantity - submittedQuantity) : 0);
 		CarriedResource carriedResource = crew.CarriedResource;
-		obj.CarriedResource = carriedResource.UpdateQuantity(num);
+		crew.CarriedResource = carriedResource.UpdateQuantity(keptQuantity);
 		// Amount leaving the crew, counting both what the sink took and what was lost.
-		int num2 = quantity - num;
+		int leavingQuantity = quantity - keptQuantity;
 		switch (TradeType)
 		{
 		case TradeType.Buy:
 		{
-			int num4 = PricePerResource * submittedQuantity;
+			int payment = PricePerResource * submittedQuantity;
 			GameRoot? game = base.Game;
 			if (game != null)
 			{
-				PlayerState playerState2 = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-				playerState2.AddMoney(-num4);
+				PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
+				playerState.AddMoney(-payment);
 			}
 			break;
 		}
 		case TradeType.Sell:
 		{
-			int num3 = PricePerResource * submittedQuantity;
+			int payment = PricePerResource * submittedQuantity;
 			GameRoot? game = base.Game;
 			if (game != null)
 			{
 				PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-				playerState.AddMoney(num3);
+				playerState.AddMoney(payment);
 			}
 			break;
 		}
 		case TradeType.SellBack:
 		{
-			int num5 = PricePerResource * submittedQuantity;
+			int payment = PricePerResource * submittedQuantity;
 			GameRoot? game = base.Game;
 			if (game != null)
 			{
-				PlayerState playerState3 = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-				playerState3.AddMoney(num5);
+				PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
+				playerState.AddMoney(payment);
 			}
 			break;
 		}
@@ -1410,9 +1405,9 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			base.Sim!.Mode.OnResourceTradeDelivery(TradeType, ResourceType, submittedQuantity, crew, Source?.Ship, Sink.Ship);
 			base.Game?.EventHub.OnResourceTradeDelivery(TradeType, ResourceType, submittedQuantity, crew, Source?.Ship, Sink.Ship);
 		}
-		ResourcesInHand -= num2;
-		ResourcesInRoute -= num2;
-		ResourcesRequested = new MPValue<int>(ResourcesRequested.Displayed - num2, ResourcesRequested.Confirmed - num2);
+		ResourcesInHand -= leavingQuantity;
+		ResourcesInRoute -= leavingQuantity;
+		ResourcesRequested = new MPValue<int>(ResourcesRequested.Displayed - leavingQuantity, ResourcesRequested.Confirmed - leavingQuantity);
 		if (crew.Job == this)
 		{
 			carriedResource = crew.CarriedResource;
@@ -1470,8 +1465,8 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		if (Source != null)
 		{
 			((IResourceManagerMembers)Ship.Resources).UpdateAnticipatedPickUp(Source, ResourceType, AnticipatedPickUp * sign, IsManual, _sourceShip);
-			MPValue<int> mPValue = CalculatePickUp(ResourcesRequested, ResourcesInHand);
-			((IResourceManagerMembers)Ship.Resources).UpdateRequestedPickUp(Source, ResourceType, new MPValue<int>(mPValue.Displayed * sign, mPValue.Confirmed * sign), IsManual, _sourceShip);
+			MPValue<int> pickUp = CalculatePickUp(ResourcesRequested, ResourcesInHand);
+			((IResourceManagerMembers)Ship.Resources).UpdateRequestedPickUp(Source, ResourceType, new MPValue<int>(pickUp.Displayed * sign, pickUp.Confirmed * sign), IsManual, _sourceShip);
 		}
 	}
 
@@ -1483,29 +1478,29 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 
 	protected override void OnAddedToShip()
 	{
-		List<ResourceTransferJob> list = s_sinkTransferJobs.GetValue(Sink, (IResourceSink _) => new List<ResourceTransferJob>());
+		List<ResourceTransferJob> sinkJobs = s_sinkTransferJobs.GetValue(Sink, (IResourceSink _) => new List<ResourceTransferJob>());
 		// The lists are shared across jobs and locked while changed.
-		lock (list)
+		lock (sinkJobs)
 		{
-			list.Add(this);
+			sinkJobs.Add(this);
 		}
 		if (Source != null)
 		{
-			List<ResourceTransferJob> list2 = s_sourceTransferJobs.GetValue(Source, (IResourceSource _) => new List<ResourceTransferJob>());
-			lock (list2)
+			List<ResourceTransferJob> sourceJobs = s_sourceTransferJobs.GetValue(Source, (IResourceSource _) => new List<ResourceTransferJob>());
+			lock (sourceJobs)
 			{
-				list2.Add(this);
+				sourceJobs.Add(this);
 			}
-			foreach (CrewSoul item in _waitingAtSource)
+			foreach (CrewSoul crew in _waitingAtSource)
 			{
-				((IResourceManagerMembers)Ship.Resources).AddOrUpdateWaitingCrew(Source, item, GetPriority(item).GetValueOrDefault(int.MinValue));
+				((IResourceManagerMembers)Ship.Resources).AddOrUpdateWaitingCrew(Source, crew, GetPriority(crew).GetValueOrDefault(int.MinValue));
 			}
 		}
 		for (int i = 0; i < AssignedCrew.Count; i++)
 		{
 			CrewSoul crewSoul = AssignedCrew[i];
-			int num = crewSoul.CarriedResource.QuantityOfType(ResourceType);
-			if (num <= 0)
+			int carried = crewSoul.CarriedResource.QuantityOfType(ResourceType);
+			if (carried <= 0)
 			{
 				continue;
 			}
@@ -1516,49 +1511,49 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				{
 					// Carried totals are moved from no job to this job so the ship's resources
 					// know they are spoken for; removal reverses it.
-					ship.Resources.UpdateCarriedResourceTotal(ResourceType, -num, null);
-					ship.Resources.UpdateCarriedResourceTotal(ResourceType, num, this);
+					ship.Resources.UpdateCarriedResourceTotal(ResourceType, -carried, null);
+					ship.Resources.UpdateCarriedResourceTotal(ResourceType, carried, this);
 				}
 			}
 		}
 		foreach (Ship associatedShip in _associatedShips)
 		{
-			List<ResourceTransferJob> list3 = s_shipTransferJobs.GetValue(associatedShip, (Ship _) => new List<ResourceTransferJob>());
-			lock (list3)
+			List<ResourceTransferJob> shipJobs = s_shipTransferJobs.GetValue(associatedShip, (Ship _) => new List<ResourceTransferJob>());
+			lock (shipJobs)
 			{
-				list3.Add(this);
+				shipJobs.Add(this);
 			}
 		}
 	}
 
 	protected override void OnRemovingFromShip()
 	{
-		if (s_sinkTransferJobs.TryGetValue(Sink, out var value))
+		if (s_sinkTransferJobs.TryGetValue(Sink, out var sinkJobs))
 		{
-			lock (value)
+			lock (sinkJobs)
 			{
-				value.Remove(this);
+				sinkJobs.Remove(this);
 			}
 		}
 		if (Source != null)
 		{
-			if (s_sourceTransferJobs.TryGetValue(Source, out var value2))
+			if (s_sourceTransferJobs.TryGetValue(Source, out var sourceJobs))
 			{
-				lock (value2)
+				lock (sourceJobs)
 				{
-					value2.Remove(this);
+					sourceJobs.Remove(this);
 				}
 			}
-			foreach (CrewSoul item in _waitingAtSource)
+			foreach (CrewSoul crew in _waitingAtSource)
 			{
-				((IResourceManagerMembers)Ship.Resources).RemoveWaitingCrew(Source, item);
+				((IResourceManagerMembers)Ship.Resources).RemoveWaitingCrew(Source, crew);
 			}
 		}
 		for (int i = 0; i < AssignedCrew.Count; i++)
 		{
 			CrewSoul crewSoul = AssignedCrew[i];
-			int num = crewSoul.CarriedResource.QuantityOfType(ResourceType);
-			if (num <= 0)
+			int carried = crewSoul.CarriedResource.QuantityOfType(ResourceType);
+			if (carried <= 0)
 			{
 				continue;
 			}
@@ -1567,18 +1562,18 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 				Ship? ship = shipCrew.Ship;
 				if (ship != null)
 				{
-					ship.Resources.UpdateCarriedResourceTotal(ResourceType, -num, this);
-					ship.Resources.UpdateCarriedResourceTotal(ResourceType, num, null);
+					ship.Resources.UpdateCarriedResourceTotal(ResourceType, -carried, this);
+					ship.Resources.UpdateCarriedResourceTotal(ResourceType, carried, null);
 				}
 			}
 		}
 		foreach (Ship associatedShip in _associatedShips)
 		{
-			if (s_shipTransferJobs.TryGetValue(associatedShip, out var value3))
+			if (s_shipTransferJobs.TryGetValue(associatedShip, out var shipJobs))
 			{
-				lock (value3)
+				lock (shipJobs)
 				{
-					value3.Remove(this);
+					shipJobs.Remove(this);
 				}
 			}
 		}
@@ -1600,14 +1595,14 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			// was already paid when the job was first made.
 			if (SerialState.CurrentOperation == null)
 			{
-				PlayerState playerState2 = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-				playerState2.AddMoney(-ResourcesRequested.Confirmed * PricePerResource);
+				PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
+				playerState.AddMoney(-ResourcesRequested.Confirmed * PricePerResource);
 			}
 			break;
 		case TradeType.Sell:
 		{
-			PlayerState playerState3 = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-			playerState3.AnticipatedMoneyDelta += ResourcesRequested.Confirmed * PricePerResource;
+			PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
+			playerState.AnticipatedMoneyDelta += ResourcesRequested.Confirmed * PricePerResource;
 			break;
 		}
 		case TradeType.SellBack:
@@ -1633,14 +1628,14 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		case TradeType.Buy:
 			if (SerialState.CurrentOperation == null)
 			{
-				PlayerState playerState2 = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-				playerState2.AddMoney(ResourcesRequested.Confirmed * PricePerResource);
+				PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
+				playerState.AddMoney(ResourcesRequested.Confirmed * PricePerResource);
 			}
 			break;
 		case TradeType.Sell:
 		{
-			PlayerState playerState3 = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
-			playerState3.AnticipatedMoneyDelta -= ResourcesRequested.Confirmed * PricePerResource;
+			PlayerState playerState = game.GetPlayerState(Ship.Metadata.PlayerIndex, createIfNone: true);
+			playerState.AnticipatedMoneyDelta -= ResourcesRequested.Confirmed * PricePerResource;
 			break;
 		}
 		case TradeType.SellBack:
