@@ -334,10 +334,10 @@ namespace Garvetix.Ships.Crew.Jobs
 			// Targeting either the delivery part or the current supplier raises priority by up to
 			// 100, matching the bonus in GetPriority.
 			if (Part != null && CrewSource.IsPartTargeted(Part))
-				return 100;
+				return TARGETED_PRIORITY_BONUS;
 
 			if (_supplier != null && CrewSource.IsPartTargeted(_supplier.Part))
-				return 100;
+				return TARGETED_PRIORITY_BONUS;
 
 			return 0;
 		}
@@ -369,7 +369,7 @@ namespace Garvetix.Ships.Crew.Jobs
 				if (source?.TargetedParts != null)
 				{
 					if (source.IsTargetingPart(Part) || _IsSupplierTargeted())
-						return basePriority + 100;
+						return basePriority + TARGETED_PRIORITY_BONUS;
 
 					// When the crew source targets parts, untargeted jobs are dropped unless the
 					// subclass overrides exclusive assignment.
