@@ -66,8 +66,8 @@ internal partial class AIAggroEnemiesModule : AIStrategyModule
 			// that ship still exists and is still an enemy.
 			if (Rules.GotoLastKnownTargetLocation && !Rules.RotateOnly && _lastKnownTargetLoc.HasValue)
 			{
-				Circle value = _lastKnownTargetLoc.Value;
-				if (!ship.DetWorldBoundingCircle.IntersectsWith(in value))
+				Circle lastKnownLoc = _lastKnownTargetLoc.Value;
+				if (!ship.DetWorldBoundingCircle.IntersectsWith(in lastKnownLoc))
 				{
 					// A move already under way counts as handling the tick, so no duplicate
 					// command is queued.
@@ -77,7 +77,7 @@ internal partial class AIAggroEnemiesModule : AIStrategyModule
 					}
 					if (oldTarget != null && oldTarget.ExistsInSim(ship.Sim) && oldTarget.IsEnemiesWith(ship))
 					{
-						ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), value.Center));
+						ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), lastKnownLoc.Center));
 						return true;
 					}
 					// Reached, or no longer worth chasing, so the location is dropped.
@@ -99,9 +99,9 @@ internal partial class AIAggroEnemiesModule : AIStrategyModule
 
 	public override AIStrategyModule Clone(AIParameters parameters)
 	{
-		AIAggroEnemiesModule aIAggroEnemiesModule = new AIAggroEnemiesModule(Rules);
-		aIAggroEnemiesModule._target = _target;
-		return aIAggroEnemiesModule;
+		AIAggroEnemiesModule clone = new AIAggroEnemiesModule(Rules);
+		clone._target = _target;
+		return clone;
 	}
 
 	private Ship FindBestTarget(Ship ship, ShipAI ai)
@@ -119,11 +119,11 @@ internal partial class AIAggroEnemiesModule : AIStrategyModule
 		// only past the unacquire range.
 		if (_target == null)
 		{
-			float? patrolRadius = ai.Parameters?.TargetAcquireRangeFromOrigin;
-			if (patrolRadius.HasValue)
+			float? acquireRange = ai.Parameters?.TargetAcquireRangeFromOrigin;
+			if (acquireRange.HasValue)
 			{
-				float valueOrDefault = patrolRadius.GetValueOrDefault();
-				if (dest.DistanceSquaredTo(ai.Origin) > valueOrDefault * valueOrDefault)
+				float range = acquireRange.GetValueOrDefault();
+				if (dest.DistanceSquaredTo(ai.Origin) > range * range)
 				{
 					return null;
 				}
@@ -131,115 +131,114 @@ internal partial class AIAggroEnemiesModule : AIStrategyModule
 		}
 		else
 		{
-			float? patrolRadius2 = ai.Parameters?.TargetUnacquireRangeFromOrigin;
-			if (patrolRadius2.HasValue)
+			float? unacquireRange = ai.Parameters?.TargetUnacquireRangeFromOrigin;
+			if (unacquireRange.HasValue)
 			{
-				float valueOrDefault2 = patrolRadius2.GetValueOrDefault();
-				if (dest.DistanceSquaredTo(ai.Origin) > valueOrDefault2 * valueOrDefault2)
+				float range = unacquireRange.GetValueOrDefault();
+				if (dest.DistanceSquaredTo(ai.Origin) > range * range)
 				{
 					return null;
 				}
 			}
 		}
-		bool flag = Rules.AcquireAggroWithinRadar;
+		bool useRadar = Rules.AcquireAggroWithinRadar;
 		// Damage taken since the last scan widens the search from sight to radar for this tick.
-		if (!flag && Rules.ReleaseAggroWithinRadar)
+		if (!useRadar && Rules.ReleaseAggroWithinRadar)
 		{
 			int basePhysicalValue = ship.BasePhysicalValue;
 			int? lastSelfValue = _lastSelfValue;
 			if (lastSelfValue.HasValue && basePhysicalValue < lastSelfValue.GetValueOrDefault())
 			{
-				flag = true;
+				useRadar = true;
 			}
 			_lastSelfValue = basePhysicalValue;
 		}
-		Circle circle = (sim.Mode.TeamHasUnlimitedSight(ship.Metadata.Team) ? new Circle(Vector2.Zero, float.MaxValue) : (flag ? ship.Sensors.DetWorldRadarCircle : ship.Sensors.DetWorldSightCircle));
-		using TempList<Ship> tempList = TempList<Ship>.Alloc();
-		sim.Ships.DetFindIntersectingWith(circle, tempList);
+		Circle circle = (sim.Mode.TeamHasUnlimitedSight(ship.Metadata.Team) ? new Circle(Vector2.Zero, float.MaxValue) : (useRadar ? ship.Sensors.DetWorldRadarCircle : ship.Sensors.DetWorldSightCircle));
+		using TempList<Ship> candidates = TempList<Ship>.Alloc();
+		sim.Ships.DetFindIntersectingWith(circle, candidates);
 		// A held target that left the scan circle stays a candidate while it still touches the
 		// radar circle.
-		if (Rules.ReleaseAggroWithinRadar && _target?.Sim != null && !tempList.Contains(_target))
+		if (Rules.ReleaseAggroWithinRadar && _target?.Sim != null && !candidates.Contains(_target))
 		{
-			Circle value = _target.DetWorldBoundingCircle;
-			Circle value2 = ship.Sensors.DetWorldRadarCircle;
-			if (value.IntersectsWith(in value2))
+			Circle targetCircle = _target.DetWorldBoundingCircle;
+			Circle radarCircle = ship.Sensors.DetWorldRadarCircle;
+			if (targetCircle.IntersectsWith(in radarCircle))
 			{
-				tempList.Add(_target);
+				candidates.Add(_target);
 			}
 		}
 		IReadOnlyList<Ship> shipsForPlayer = sim.Ships.GetShipsForPlayer(ship.Metadata.PlayerIndex);
-		using TempHashSet<Ship> tempHashSet = TempHashSet<Ship>.Alloc();
+		using TempHashSet<Ship> alliedTargets = TempHashSet<Ship>.Alloc();
 		// Targets already attacked by this player's other ships, used to spread fire.
-		foreach (Ship item2 in shipsForPlayer)
+		foreach (Ship playerShip in shipsForPlayer)
 		{
-			if (item2 != ship && item2.Commands.CurConfirmedCommand is AttackCommand attackCommand && attackCommand.Target != null)
+			if (playerShip != ship && playerShip.Commands.CurConfirmedCommand is AttackCommand attackCommand && attackCommand.Target != null)
 			{
-				tempHashSet.Add(attackCommand.Target);
+				alliedTargets.Add(attackCommand.Target);
 			}
 		}
 		Ship result = null;
-		float num = 0f;
-		float num2 = 0f;
-		Circle value3 = ship.DetWorldBoundingCircle;
-		for (int i = 0; i < tempList.Count; i++)
+		float bestScore = 0f;
+		float bestTieBreak = 0f;
+		Circle ownCircle = ship.DetWorldBoundingCircle;
+		for (int i = 0; i < candidates.Count; i++)
 		{
-			Ship ship2 = tempList[i];
-			if (ship2 == ship)
+			Ship candidate = candidates[i];
+			if (candidate == ship)
 			{
 				continue;
 			}
-			if (ship.IsAlliesWith(ship2))
+			if (ship.IsAlliesWith(candidate))
 			{
 				// Targets of allied attacks are added to the list, so this loop also scores them.
-				if (ship2.Commands.CurConfirmedCommand is AttackCommand attackCommand2 && !tempList.Contains(attackCommand2.Target) && attackCommand2.IsValid())
+				if (candidate.Commands.CurConfirmedCommand is AttackCommand attackCommand && !candidates.Contains(attackCommand.Target) && attackCommand.IsValid())
 				{
-					tempList.Add(attackCommand2.Target);
+					candidates.Add(attackCommand.Target);
 				}
 				continue;
 			}
-			if (!ship.IsEnemiesWith(ship2) || !sim.Mode.AllowAIToAttack(ship, ship2))
+			if (!ship.IsEnemiesWith(candidate) || !sim.Mode.AllowAIToAttack(ship, candidate))
 			{
 				continue;
 			}
-			if (flag && _target != ship2 || (Rules.ReleaseAggroWithinRadar && _target == ship2))
+			if (useRadar && _target != candidate || (Rules.ReleaseAggroWithinRadar && _target == candidate))
 			{
-				if (!ship2.IsWithinRadarOfPlayer(ship.Metadata.PlayerIndex))
+				if (!candidate.IsWithinRadarOfPlayer(ship.Metadata.PlayerIndex))
 				{
 					continue;
 				}
 			}
-			else if (!ship2.IsWithinSightOfPlayer(ship.Metadata.PlayerIndex))
+			else if (!candidate.IsWithinSightOfPlayer(ship.Metadata.PlayerIndex))
 			{
 				continue;
 			}
-			float value4 = 1f;
-			Circle value5 = ship2.DetWorldBoundingCircle;
+			Circle candidateCircle = candidate.DetWorldBoundingCircle;
 			// Closeness weight: 1 over distance, floored at 1, to TargetDistanceFactorExponent. At
 			// distance 100 and exponent 2 this is 0.0001.
-			float num3 = ((float)Mathx.Pow(value4 / Mathx.Max(value3.DistanceTo(in value5), 1f), Rules.TargetDistanceFactorExponent));
-			float shipFirepowerRating = GetShipFirepowerRating(ship2);
-			sim.Mode.ModifyAIAttackValue(ship, ship2, ref shipFirepowerRating);
+			float closeness = ((float)Mathx.Pow(1f / Mathx.Max(ownCircle.DistanceTo(in candidateCircle), 1f), Rules.TargetDistanceFactorExponent));
+			float shipFirepowerRating = GetShipFirepowerRating(candidate);
+			sim.Mode.ModifyAIAttackValue(ship, candidate, ref shipFirepowerRating);
 			// Score is weight times firepower; mass times weight breaks exact ties.
-			float val = num3 * shipFirepowerRating;
-			float val2 = ship2.Parts.Mass * num3;
-			if (tempHashSet.Contains(ship2))
+			float score = closeness * shipFirepowerRating;
+			float tieBreak = candidate.Parts.Mass * closeness;
+			if (alliedTargets.Contains(candidate))
 			{
-				val *= Rules.AlreadyTargetedByAllyFactor;
-				val2 *= Rules.AlreadyTargetedByAllyFactor;
+				score *= Rules.AlreadyTargetedByAllyFactor;
+				tieBreak *= Rules.AlreadyTargetedByAllyFactor;
 			}
-			if (ship2 == _target)
+			if (candidate == _target)
 			{
 				// A factor above 1 favours the current target, so a rival must beat it by that
 				// margin to take over.
-				val *= Rules.TargetSwitchThresholdFactor;
-				val2 *= Rules.TargetSwitchThresholdFactor;
+				score *= Rules.TargetSwitchThresholdFactor;
+				tieBreak *= Rules.TargetSwitchThresholdFactor;
 			}
 			// Strictly greater wins, so on a full tie the earlier ship in the list is kept.
-			if (val > num || (float.Equals(val, num) && val2 > num2))
+			if (score > bestScore || (float.Equals(score, bestScore) && tieBreak > bestTieBreak))
 			{
-				result = ship2;
-				num = val;
-				num2 = val2;
+				result = candidate;
+				bestScore = score;
+				bestTieBreak = tieBreak;
 			}
 		}
 		return result;
@@ -249,9 +248,9 @@ internal partial class AIAggroEnemiesModule : AIStrategyModule
 	{
 		SimRoot sim = ship.Sim;
 		// A cached entry counts only while younger than TargetFirepowerCacheTime.
-		if (_cachedFirepowerRatings.TryGetValue(ship, out (float, Time) value) && value.Item2 > sim.LogicalTime - Rules.TargetFirepowerCacheTime)
+		if (_cachedFirepowerRatings.TryGetValue(ship, out (float, Time) cached) && cached.Item2 > sim.LogicalTime - Rules.TargetFirepowerCacheTime)
 		{
-			return value.Item1;
+			return cached.Item1;
 		}
 		float totalFirePower = ship.Weapons.GetTotalFirePower();
 		_cachedFirepowerRatings[ship] = (totalFirePower, sim.LogicalTime);
