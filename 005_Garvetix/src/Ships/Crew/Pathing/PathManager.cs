@@ -124,15 +124,15 @@ namespace Garvetix.Ships.Crew.Pathing
 
                 foreach (IntVector2 cell in ((ICrewPathMembers)path).GetGridPathList())
                 {
-                    TempList<CrewPath> list = _pathsByCell[cell];
-                    bool wasRemoved = list.Remove(path);
+                    TempList<CrewPath> cellPaths = _pathsByCell[cell];
+                    bool wasRemoved = cellPaths.Remove(path);
 
                     // Empty per-cell lists are removed and returned to the pool, so _pathsByCell
                     // only holds cells that are still on a path.
-                    if (list.Count == 0)
+                    if (cellPaths.Count == 0)
                     {
                         _pathsByCell.Remove(cell);
-                        list.Dispose();
+                        cellPaths.Dispose();
                     }
                 }
 
