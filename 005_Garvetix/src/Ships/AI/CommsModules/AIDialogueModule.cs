@@ -85,39 +85,39 @@ namespace Garvetix.Ships.AI.CommsModules
 				return;
 			}
 			Circle circle = new Circle(ship.DetWorldCenter, careerSimModeManager.Rules.Dialogue.SurrenderAreaCheckRadius);
-			using TempList<Ship> tempList = TempList<Ship>.Alloc();
+			using TempList<Ship> nearbyTeammates = TempList<Ship>.Alloc();
 			// Gathers same-team ships near this one. They are used to choose one dialogue leader
 			// and to silence their demands once this ship has demanded.
-			ship.Sim.Ships.DetFindIntersectingWith(circle, tempList, true, false, (Ship s) => s.Metadata.Team == ship.Metadata.Team);
+			ship.Sim.Ships.DetFindIntersectingWith(circle, nearbyTeammates, true, false, (Ship s) => s.Metadata.Team == ship.Metadata.Team);
 			bool shouldStopDialogue = false;
-			using TempHashSet<int> tempHashSet = TempHashSet<int>.Alloc();
+			using TempHashSet<int> hailedPlayers = TempHashSet<int>.Alloc();
 			foreach (Ship humanPlayerSignificantShip in careerSimModeManager.Sim.Ships.HumanPlayerSignificantShips)
 			{
 				// Skips non-enemies, players already hailed this tick, and players whose comms
 				// radius does not reach this ship. Distances are compared squared to avoid a
 				// square root.
-				if (!careerSimModeManager.AreEnemies(ship.Metadata.PlayerIndex, humanPlayerSignificantShip.Metadata.PlayerIndex) || tempHashSet.Contains(humanPlayerSignificantShip.Metadata.PlayerIndex) || humanPlayerSignificantShip.DetWorldCenter.DistanceSquaredTo(ship.DetWorldCenter) > humanPlayerSignificantShip.Sensors.CommsRadius.Squared())
+				if (!careerSimModeManager.AreEnemies(ship.Metadata.PlayerIndex, humanPlayerSignificantShip.Metadata.PlayerIndex) || hailedPlayers.Contains(humanPlayerSignificantShip.Metadata.PlayerIndex) || humanPlayerSignificantShip.DetWorldCenter.DistanceSquaredTo(ship.DetWorldCenter) > humanPlayerSignificantShip.Sensors.CommsRadius.Squared())
 				{
 					continue;
 				}
 				// With no leader found, the ship leads itself.
-				Ship dialogueLeader = careerSimModeManager.GetDialogueLeaderAgainstPlayer(ship, tempList) ?? ship;
+				Ship dialogueLeader = careerSimModeManager.GetDialogueLeaderAgainstPlayer(ship, nearbyTeammates) ?? ship;
 				// Offering surrender is checked before demanding it, so a ship that could do both
 				// offers.
 				if (WouldConsiderOfferingSurrender && careerSimModeManager.GetSurrenderForPrice(ship, humanPlayerSignificantShip).HasValue)
 				{
 					AIHailPlayer(ship, humanPlayerSignificantShip);
-					tempHashSet.Add(humanPlayerSignificantShip.Metadata.PlayerIndex);
+					hailedPlayers.Add(humanPlayerSignificantShip.Metadata.PlayerIndex);
 				}
 				else if (dialogueLeader == ship && WouldConsiderDemandingSurrender && careerSimModeManager.GetSurrenderForPrice(humanPlayerSignificantShip, ship, out var isSuppressed).HasValue && !isSuppressed)
 				{
 					AIHailPlayer(ship, humanPlayerSignificantShip);
 					shouldStopDialogue = true;
-					tempHashSet.Add(humanPlayerSignificantShip.Metadata.PlayerIndex);
+					hailedPlayers.Add(humanPlayerSignificantShip.Metadata.PlayerIndex);
 				}
 			}
 			// Nothing was sent, so the flags stay set and the check repeats next tick.
-			if (tempHashSet.Count <= 0)
+			if (hailedPlayers.Count <= 0)
 			{
 				return;
 			}
@@ -131,9 +131,9 @@ namespace Garvetix.Ships.AI.CommsModules
 			}
 			// After a demand, the nearby teammates also lose their demand flag so the player is
 			// not demanded of again by the rest of the group.
-			foreach (Ship item in tempList)
+			foreach (Ship teammate in nearbyTeammates)
 			{
-				if (item.AI?.GetCommsModule<AIDialogueModule>() is AIDialogueModule otherModule)
+				if (teammate.AI?.GetCommsModule<AIDialogueModule>() is AIDialogueModule otherModule)
 				{
 					otherModule.WouldConsiderDemandingSurrender = false;
 				}

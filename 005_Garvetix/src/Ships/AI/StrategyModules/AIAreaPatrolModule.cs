@@ -29,8 +29,8 @@ internal class AIAreaPatrolModule : AIStrategyModule
 		SimRoot sim = ship.Sim;
 		// Patrol centres on the world origin or on the AI's own origin; the radius falls back to
 		// DefaultPatrolRadius.
-		bool num = ai.Parameters?.PatrolAroundWorldOrigin ?? false;
-		Vector2 origin = (num ? Vector2.Zero : ai.Origin);
+		bool aroundWorldOrigin = ai.Parameters?.PatrolAroundWorldOrigin ?? false;
+		Vector2 origin = (aroundWorldOrigin ? Vector2.Zero : ai.Origin);
 		float? patrolRadius = ai.Parameters?.PatrolRadius;
 		float radius = (patrolRadius.HasValue ? patrolRadius.GetValueOrDefault() : Rules.DefaultPatrolRadius);
 		Circle patrolArea = new Circle(origin, radius);
@@ -38,8 +38,8 @@ internal class AIAreaPatrolModule : AIStrategyModule
 		{
 			if (ship.Commands.CurConfirmedCommand is MoveCommand moveCommand && moveCommand.Location.HasValue)
 			{
-				Vector2 value = moveCommand.Location.Value;
-				if (patrolArea.Contains(in value) && IsValidPatrolLoc(value))
+				Vector2 location = moveCommand.Location.Value;
+				if (patrolArea.Contains(in location) && IsValidPatrolLoc(location))
 				{
 					// A move that is done is not valid, so a new point is picked.
 					return !moveCommand.IsSatisfied();
@@ -66,37 +66,36 @@ internal class AIAreaPatrolModule : AIStrategyModule
 		{
 			// At most one random point is tried per tick; a rejected point just waits for the next
 			// tick.
-			Vector2 vector = ship.Rand.PointInside(patrolArea);
-			sim.Mode.ClampAIDestination(ship, ref vector);
-			bool value2 = true;
+			Vector2 patrolPoint = ship.Rand.PointInside(patrolArea);
+			sim.Mode.ClampAIDestination(ship, ref patrolPoint);
+			bool pathAllowed = true;
 			if (minPatrolRadius.HasValue)
 			{
 				Circle circle = new Circle(origin, minPatrolRadius.GetValueOrDefault());
-				Circle value3 = circle;
 				Vector2 point = ship.DetWorldCenter;
-				bool? obj;
-				if (!value3.Contains(in point))
+				bool? allowed;
+				if (!circle.Contains(in point))
 				{
 					// From outside the inner circle, a path that crosses it is rejected, so
 					// patrols stay out of the minimum radius.
-					obj = !new Line(ship.DetWorldCenter, vector).IntersectsWith(in circle);
+					allowed = !new Line(ship.DetWorldCenter, patrolPoint).IntersectsWith(in circle);
 				}
 				else
 				{
-					obj = true;
+					allowed = true;
 				}
-				value2 = obj.GetValueOrDefault();
+				pathAllowed = allowed.GetValueOrDefault();
 			}
-			if (value2 && IsValidPatrolLoc(vector))
+			if (pathAllowed && IsValidPatrolLoc(patrolPoint))
 			{
 				if (ship.Commands.CurConfirmedCommand is MoveCommand moveCommand)
 				{
 					// An existing move is retargeted, not queued again.
-					moveCommand.Location = vector;
+					moveCommand.Location = patrolPoint;
 				}
 				else
 				{
-					ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), vector));
+					ship.Commands.EnqueueCommand(new MoveCommand(ship, ship.Commands.AllocGlobalCommandID(), patrolPoint));
 				}
 			}
 		}

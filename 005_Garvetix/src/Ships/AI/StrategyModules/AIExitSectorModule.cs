@@ -47,25 +47,25 @@ internal partial class AIExitSectorModule : AIStrategyModule
 		MetaShip? metaShip = MetaShip.GetInSim(sim, DestinationID);
 		if (!metaShip.HasValue)
 		{
-			using TempList<MetaShip> tempList = TempList<MetaShip>.Alloc();
+			using TempList<MetaShip> gates = TempList<MetaShip>.Alloc();
 			foreach (MetaFtlGate gate in FtlGate.GetGates(sim))
 			{
-				tempList.Add(gate.MetaShip);
+				gates.Add(gate.MetaShip);
 			}
 			// Nearest gate by squared distance; with no gates there is no destination and the tick
 			// returns false.
-			metaShip = tempList.Count > 0 ? (MetaShip?)tempList.MinBy((MetaShip d) => d.DetWorldCenter.DistanceSquaredTo(ship.DetWorldCenter)) : null;
+			metaShip = gates.Count > 0 ? (MetaShip?)gates.MinBy((MetaShip d) => d.DetWorldCenter.DistanceSquaredTo(ship.DetWorldCenter)) : null;
 			DestinationID = metaShip?.UniqueID;
 		}
 		if (!metaShip.HasValue)
 		{
 			return false;
 		}
-		Ship ship2 = metaShip.Value.Ship;
+		Ship gateShip = metaShip.Value.Ship;
 		// A gate with no live ship is held by a stasis spawner and is handled separately.
-		if (ship2 != null)
+		if (gateShip != null)
 		{
-			UpdateForPhysicalGate(sim, ship, ship2);
+			UpdateForPhysicalGate(sim, ship, gateShip);
 		}
 		else
 		{
