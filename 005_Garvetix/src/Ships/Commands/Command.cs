@@ -106,19 +106,19 @@ abstract partial class Command : CommandManager.ICommandMembers, IGenericSeriali
         MatchArrivalTimesOf.Count.GetIntegrityHash(iHash);
 
         if(MatchArrivalTimesOf.Count > 0) {
-            using var list = TempList<KeyValuePair<ObjectID, CommandID>>.Alloc(MatchArrivalTimesOf);
+            using var sortedEntries = TempList<KeyValuePair<ObjectID, CommandID>>.Alloc(MatchArrivalTimesOf);
             
             // Entries are sorted by ship id, then by order id, so equal maps hash the same
             // whatever order they were inserted in.
-            list.Sort((kvp1, kvp2) => {
+            sortedEntries.Sort((kvp1, kvp2) => {
                 var comparison = kvp1.Key.CompareTo(kvp2.Key);
                 if(comparison == 0) return kvp1.Value.CompareTo(kvp2.Value);
                 return comparison;
             });
 
-            for(int i = 0; i < list.Count; i++) {
-                list[i].Key.GetIntegrityHash(iHash);
-                list[i].Value.GetIntegrityHash(iHash);
+            for(int i = 0; i < sortedEntries.Count; i++) {
+                sortedEntries[i].Key.GetIntegrityHash(iHash);
+                sortedEntries[i].Value.GetIntegrityHash(iHash);
             }
         }
     }

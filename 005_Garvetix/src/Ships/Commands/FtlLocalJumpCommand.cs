@@ -47,13 +47,13 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 	{
 		get
 		{
-			MetaShip? inSim = MetaShip.GetInSim(base.Sim, DestinationID);
-			if (inSim.HasValue)
+			MetaShip? destinationShip = MetaShip.GetInSim(base.Sim, DestinationID);
+			if (destinationShip.HasValue)
 			{
-				MetaShip valueOrDefault = inSim.GetValueOrDefault();
-				Vector2 worldCenter = valueOrDefault.DetWorldCenter;
-				Vector2 worldCenter2 = base.Ship.DetWorldCenter;
-				return worldCenter.DistanceTo(in worldCenter2);
+				MetaShip metaShip = destinationShip.GetValueOrDefault();
+				Vector2 destinationCenter = metaShip.DetWorldCenter;
+				Vector2 shipCenter = base.Ship.DetWorldCenter;
+				return destinationCenter.DistanceTo(in shipCenter);
 			}
 			return 0f;
 		}
@@ -85,20 +85,20 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 		{
 			return false;
 		}
-		Vector2 valueOrDefault = jumpDestination.GetValueOrDefault();
+		Vector2 destination = jumpDestination.GetValueOrDefault();
 		if (!base.Ship.Ftl.HasFtlDrives || base.Ship.Nebulas.ProhibitFtlJumpOut)
 		{
 			return false;
 		}
 		// Measured from the edge of the ship's bounding circle, so a large ship needs less centre
 		// distance than a small one to reach the minimum.
-		if (base.Ship.DetWorldBoundingCircle.DistanceTo(in valueOrDefault) < base.Ship.Rules.LocalJumpMinDistance)
+		if (base.Ship.DetWorldBoundingCircle.DistanceTo(in destination) < base.Ship.Rules.LocalJumpMinDistance)
 		{
 			return false;
 		}
 		// Fuel is not checked while a jump is running, because the cost is subtracted mid-jump and
 		// a recheck would fail against the reduced total.
-		if (!IsDoingJump && base.Ship.Ftl.GetFtlLocalJumpFuelCost(valueOrDefault, out var _) > base.Ship.Ftl.GetTotalFuel())
+		if (!IsDoingJump && base.Ship.Ftl.GetFtlLocalJumpFuelCost(destination, out var _) > base.Ship.Ftl.GetTotalFuel())
 		{
 			return false;
 		}
@@ -113,42 +113,41 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 	public override (Vector2, Direction?) GetDestination()
 	{
 		Vector2 detWorldCenter = base.Ship.DetWorldCenter;
-		Direction value;
+		Direction heading;
 		if (!GetJumpDestination().HasValue)
 		{
 			Direction detRotation = base.Ship.DetRotation;
-			value = detRotation;
+			heading = detRotation;
 		}
 		else
 		{
-			Vector2 valueOrDefault = GetJumpDestination().GetValueOrDefault();
-			Direction direction = detWorldCenter.DirectionTo(in valueOrDefault);
+			Vector2 destination = GetJumpDestination().GetValueOrDefault();
+			Direction direction = detWorldCenter.DirectionTo(in destination);
 			// Stored relative to the ship's flight direction, so the heading reported is where the
 			// ship faces, not where it points in the world.
 			direction -= (float)(Angle)base.Ship.FlightDirection;
-			value = direction;
+			heading = direction;
 		}
-		return (detWorldCenter, value);
+		return (detWorldCenter, heading);
 	}
 
 	public override void GetWorldDestinations(List<(Vector2, Direction, Time, Color)> dests, Vector2 origin)
 	{
 		Vector2 worldCenter = base.Ship.WorldCenter;
-		Direction value;
+		Direction heading;
 		if (!GetJumpDestination().HasValue)
 		{
 			Direction worldRotation = base.Ship.WorldRotation;
-			value = worldRotation;
+			heading = worldRotation;
 		}
 		else
 		{
-			Vector2 valueOrDefault = GetJumpDestination().GetValueOrDefault();
-			Direction direction = worldCenter.DirectionTo(in valueOrDefault);
+			Vector2 destination = GetJumpDestination().GetValueOrDefault();
+			Direction direction = worldCenter.DirectionTo(in destination);
 			direction -= (float)(Angle)base.Ship.FlightDirection;
-			value = direction;
+			heading = direction;
 		}
-		Direction item = value;
-		dests.Add((worldCenter, item, base.PlayerTimeGiven, Rules.CommandColor));
+		dests.Add((worldCenter, heading, base.PlayerTimeGiven, Rules.CommandColor));
 	}
 
 	public override bool TryGetIconInfo(out ISprite? icon, out float value, out IconValueMode mode)
@@ -202,9 +201,9 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 
 	public static bool IsShipJumping(SimRoot sim, ObjectID id)
 	{
-		foreach (Ship item in GetJumpingShips(sim))
+		foreach (Ship jumpingShip in GetJumpingShips(sim))
 		{
-			if (item.UniqueID == id)
+			if (jumpingShip.UniqueID == id)
 			{
 				return true;
 			}
@@ -219,8 +218,8 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 			Vector2? jumpDestination = GetJumpDestination();
 			if (jumpDestination.HasValue)
 			{
-				Vector2 valueOrDefault = jumpDestination.GetValueOrDefault();
-				_preloadDisposer = base.Sim.Stasis.StartPreloadingNear(valueOrDefault);
+				Vector2 destination = jumpDestination.GetValueOrDefault();
+				_preloadDisposer = base.Sim.Stasis.StartPreloadingNear(destination);
 			}
 		}
 	}
@@ -238,10 +237,10 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 			Vector2? jumpDestination = GetJumpDestination();
 			if (jumpDestination.HasValue)
 			{
-				Vector2 valueOrDefault = jumpDestination.GetValueOrDefault();
+				Vector2 destination = jumpDestination.GetValueOrDefault();
 				if (_preloadDisposer == null)
 				{
-					_preloadDisposer = base.Sim.Stasis.StartPreloadingNear(valueOrDefault);
+					_preloadDisposer = base.Sim.Stasis.StartPreloadingNear(destination);
 				}
 			}
 		}
@@ -365,9 +364,9 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 		Vector2? jumpDestination = GetJumpDestination();
 		if (jumpDestination.HasValue)
 		{
-			Vector2 valueOrDefault = jumpDestination.GetValueOrDefault();
+			Vector2 destination = jumpDestination.GetValueOrDefault();
 			Color color = Color.Lerp(Color.White, Rules.CourseLinePulseColorFactor, Mathx.Wave((float)((Clock)App.Clock).Time, Rules.CourseLinePulseInterval));
-			Rules.CourseLine.Draw(base.Ship.WorldCenter, valueOrDefault, color, base.Sim.Camera.UniformScale, (float)(-((Clock)App.Clock).Time) * Rules.CourseLineUOffsetSpeed * cameraScale);
+			Rules.CourseLine.Draw(base.Ship.WorldCenter, destination, color, base.Sim.Camera.UniformScale, (float)(-((Clock)App.Clock).Time) * Rules.CourseLineUOffsetSpeed * cameraScale);
 		}
 	}
 
