@@ -27,16 +27,16 @@ namespace Garvetix.Ships
 
     public override bool Equals(object obj)
     {
-      bool flag;
-      if (obj is ColorInfo ci1)
+      bool isEqual;
+      if (obj is ColorInfo other)
       {
-        flag = this.Equals(ci1);
+        isEqual = this.Equals(other);
       }
       else
       {
-        flag = false;
+        isEqual = false;
       }
-      return flag;
+      return isEqual;
     }
 
     /// <summary>

@@ -38,24 +38,24 @@ namespace Garvetix.Ships
 
     public override bool Equals(object obj)
     {
-      bool flag;
-      if (obj is PaintScheme ps1)
+      bool isEqual;
+      if (obj is PaintScheme other)
       {
-        flag = this.Equals(ps1);
+        isEqual = this.Equals(other);
       }
       else
       {
-        flag = false;
+        isEqual = false;
       }
-      return flag;
+      return isEqual;
     }
 
     public override int GetHashCode()
     {
       // A null texture hashes as 0. This keeps the hash consistent with Equals, which treats two
       // nulls as equal.
-      int num = ((this.RoofBaseColor.GetHashCode() * 397 ^ (this.RoofBaseTexture != null ? this.RoofBaseTexture.GetHashCode() : 0)) * 397 ^ this.RoofDecalColor1.GetHashCode()) * 397 ^ this.RoofDecalColor2.GetHashCode();
-      return (num * 397 ^ this.CrewUniformColor.GetHashCode());
+      int hash = ((this.RoofBaseColor.GetHashCode() * 397 ^ (this.RoofBaseTexture != null ? this.RoofBaseTexture.GetHashCode() : 0)) * 397 ^ this.RoofDecalColor1.GetHashCode()) * 397 ^ this.RoofDecalColor2.GetHashCode();
+      return (hash * 397 ^ this.CrewUniformColor.GetHashCode());
     }
 
     void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker progressTracker)

@@ -25,23 +25,23 @@ namespace Garvetix.Ships
 
     public override bool Equals(object obj)
     {
-      bool flag;
-      if (obj is TextureInfo ti1)
+      bool isEqual;
+      if (obj is TextureInfo other)
       {
-        flag = this.Equals(ti1);
+        isEqual = this.Equals(other);
       }
       else
       {
-        flag = false;
+        isEqual = false;
       }
-      return flag;
+      return isEqual;
     }
 
     public override int GetHashCode()
     {
       // A null name hashes as 0, so the hash agrees with Equals for null pairs.
-      int num = (this.FromTexture != null ? this.FromTexture.GetHashCode() : 0) * 397;
-      return (this.ToTexture != null ? this.ToTexture.GetHashCode() : 0) ^ num;
+      int hash = (this.FromTexture != null ? this.FromTexture.GetHashCode() : 0) * 397;
+      return (this.ToTexture != null ? this.ToTexture.GetHashCode() : 0) ^ hash;
     }
 
     /// <summary>

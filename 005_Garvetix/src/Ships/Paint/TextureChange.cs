@@ -31,8 +31,8 @@ namespace Garvetix.Ships.Paint
         public readonly override int GetHashCode() {
             // A null texture hashes as 0, so changes that Equals calls equal, nulls included, hash
             // alike.
-            int num = this.FromTexture?.GetHashCode()??0;
-            return num*397^(this.ToTexture?.GetHashCode()??0);
+            int hash = this.FromTexture?.GetHashCode()??0;
+            return hash*397^(this.ToTexture?.GetHashCode()??0);
         }
 
         /// <summary>
