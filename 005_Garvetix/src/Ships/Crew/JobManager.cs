@@ -408,16 +408,16 @@ namespace Garvetix.Ships.Crew
             }
 
 
-            void _Insert(CrewSoul crew2, int priority)
+            void _Insert(CrewSoul candidate, int priority)
             {
                 // Appending is the common case because candidates come roughly in order of
                 // distance.
                 if (priorities.Count == 0 || priorities[priorities.Count - 1] >= priority)
                 {
                     if (priorities.Count >= desiredCrew) { return; }
-                    crew.Add(crew2);
+                    crew.Add(candidate);
                     priorities.Add(priority);
-                    crewHash.Add(crew2);
+                    crewHash.Add(candidate);
                 }
                 else
                 {
@@ -425,9 +425,9 @@ namespace Garvetix.Ships.Crew
                     // the insertion point.
                     var insertIndex = priorities.BinarySearch(priority, CrewPriorityComparer.Instance);
                     if (insertIndex < 0) { insertIndex = ~insertIndex; }
-                    crew.Insert(insertIndex, crew2);
+                    crew.Insert(insertIndex, candidate);
                     priorities.Insert(insertIndex, priority);
-                    crewHash.Add(crew2);
+                    crewHash.Add(candidate);
                 }
                 // At most one element overflows, so dropping the last keeps crew, priorities and
                 // crewHash to desiredCrew entries.

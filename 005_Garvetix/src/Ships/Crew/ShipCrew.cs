@@ -229,7 +229,7 @@ namespace Garvetix.Ships.Crew {
 
 			// Velocity is sampled before removal so the new space crew keeps the ship's motion at
 			// that point; a ship without a body gives zero.
-			Vector2 vector2 = Ship.Physics.Body?.GetLinearVelocityFromWorldPoint(loc) ?? Vector2.Zero;
+			Vector2 velocity = Ship.Physics.Body?.GetLinearVelocityFromWorldPoint(loc) ?? Vector2.Zero;
 
 			Ship.Crew.RemoveCrew(this, false);
 			// The soul's form is cleared before the new form exists so it never refers to two
@@ -241,7 +241,7 @@ namespace Garvetix.Ships.Crew {
 			Soul.Form = newCrew;
 
 			sim.Crew.AddSpaceCrew(newCrew, false);
-			newCrew.Physics.Body.LinearVelocity = vector2;
+			newCrew.Physics.Body.LinearVelocity = velocity;
 
 			return newCrew;
 		}

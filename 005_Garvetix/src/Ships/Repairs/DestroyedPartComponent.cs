@@ -46,12 +46,12 @@ internal abstract class DestroyedPartComponent : DestroyedPart.IDestroyedPartCom
 		{
 			throw new ArgumentNullException("pc");
 		}
-		int num = Part.Location.CompareTo(pc.Part.Location);
-		if (num == 0)
+		int comparison = Part.Location.CompareTo(pc.Part.Location);
+		if (comparison == 0)
 		{
-			num = Rules.ID.CompareTo(pc.Rules.ID);
+			comparison = Rules.ID.CompareTo(pc.Rules.ID);
 		}
-		return num;
+		return comparison;
 	}
 
 	void DestroyedPart.IDestroyedPartComponentMethods.OnAddedToPart(DestroyedPart part)
