@@ -35,20 +35,20 @@ namespace Garvetix.Ships
 			OTListNode oldParts = (OTListNode)node.FindAtPath("Parts", true);
 			OBNode partsNode = newNode.GetOrMakeChild("Parts");
 
-			foreach (OTGroupNode item in oldParts)
+			foreach (OTGroupNode oldPart in oldParts)
 			{
 				OBNode partNode = new OBNode();
 				partsNode.AddChild(partNode);
 
-				string idString = ObjectTextSerializer.ReadFromPath<string>(item, "IDString");
+				string idString = ObjectTextSerializer.ReadFromPath<string>(oldPart, "IDString");
 				ObjectsBitsSerializer.Write(partNode.GetOrMakeChild("IDString"), idString);
 
-				IntVector2 location = ObjectTextSerializer.ReadFromPath<IntVector2>(item, "Location");
+				IntVector2 location = ObjectTextSerializer.ReadFromPath<IntVector2>(oldPart, "Location");
 				ObjectsBitsSerializer.Write(partNode.GetOrMakeChild("Location"), location);
 
-				if (item.Contains("Rotation"))
+				if (oldPart.Contains("Rotation"))
 				{
-					int rotation = ObjectTextSerializer.ReadFromPath<int>(item, "Rotation");
+					int rotation = ObjectTextSerializer.ReadFromPath<int>(oldPart, "Rotation");
 					ObjectsBitsSerializer.Write(partNode.GetOrMakeChild("Rotation"), rotation);
 				}
 			}
@@ -58,23 +58,23 @@ namespace Garvetix.Ships
 				OTListNode oldDoors = (OTListNode)node.FindAtPath("Doors", true);
 				OBNode doorsNode = newNode.GetOrMakeChild("Doors");
 
-				foreach (OTGroupNode item in oldDoors)
+				foreach (OTGroupNode oldDoor in oldDoors)
 				{
 					OBNode doorNode = new OBNode();
 					doorsNode.AddChild(doorNode);
 
 					// A door without an IDString is still kept, with only its cell and
 					// orientation.
-					if (item.ExistsAtPath("IDString", true))
+					if (oldDoor.ExistsAtPath("IDString", true))
 					{
-						string idString = ObjectTextSerializer.ReadFromPath<string>(item, "IDString");
+						string idString = ObjectTextSerializer.ReadFromPath<string>(oldDoor, "IDString");
 						ObjectsBitsSerializer.Write(doorNode.GetOrMakeChild("IDString"), idString);
 					}
 
-					IntVector2 cell = ObjectTextSerializer.ReadFromPath<IntVector2>(item, "Cell");
+					IntVector2 cell = ObjectTextSerializer.ReadFromPath<IntVector2>(oldDoor, "Cell");
 					ObjectsBitsSerializer.Write(doorNode.GetOrMakeChild("Cell"), cell);
 
-					DoorOrientation orientation = ObjectTextSerializer.ReadFromPath<DoorOrientation>(item, "Orientation");
+					DoorOrientation orientation = ObjectTextSerializer.ReadFromPath<DoorOrientation>(oldDoor, "Orientation");
 					ObjectsBitsSerializer.Write(doorNode.GetOrMakeChild("Orientation"), orientation);
 				}
 			}
@@ -108,12 +108,12 @@ namespace Garvetix.Ships
 			}
 
 			// Both decal layers have the same shape, so one loop serves for each name.
-			foreach (string item in new string[] { "Decals1", "Decals2" })
+			foreach (string layerName in new string[] { "Decals1", "Decals2" })
 			{
-				if (node.ExistsAtPath(item, true))
+				if (node.ExistsAtPath(layerName, true))
 				{
-					OTListNode oldDecals = (OTListNode)node.FindAtPath(item, true);
-					OBNode decalsNode = newNode.GetOrMakeChild(item);
+					OTListNode oldDecals = (OTListNode)node.FindAtPath(layerName, true);
+					OBNode decalsNode = newNode.GetOrMakeChild(layerName);
 
 					foreach (OTGroupNode decalItem in oldDecals)
 					{

@@ -118,9 +118,9 @@ namespace Garvetix.Ships.Commands
         {
           if (drawFinalDest)
           {
-            using var tempList = TempList<(Vector2 position, Direction rotation, Time time, Color color)>.Alloc();
-            c.GetWorldDestinations(tempList, origin);
-            foreach ((Vector2 position, Direction rotation, Time time, Color color) in (List<(Vector2 position, Direction rotation, Time time, Color color)>)tempList)
+            using var targetDests = TempList<(Vector2 position, Direction rotation, Time time, Color color)>.Alloc();
+            c.GetWorldDestinations(targetDests, origin);
+            foreach ((Vector2 position, Direction rotation, Time time, Color color) in (List<(Vector2 position, Direction rotation, Time time, Color color)>)targetDests)
             {
               Vector2 pos;
               Direction rot;

@@ -325,8 +325,8 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 					// The camera target uses App.Rand, which leaves the sim's random stream
 					// untouched; the final position below uses sim.Rand, so the two spots can
 					// differ.
-					Vector2 vector = GetJumpInLoc(destCircle, detWorldCenter, sim, App.Rand);
-					sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(vector));
+					Vector2 cameraTarget = GetJumpInLoc(destCircle, detWorldCenter, sim, App.Rand);
+					sim.Camera.ViewController.FocusOn(new FixedPointFocusTarget(cameraTarget));
 				}
 				await sim.UntilLogicalTimeElapsed(Rules.ShipTransitDelay);
 				// Keeps the heading it had before the jump.

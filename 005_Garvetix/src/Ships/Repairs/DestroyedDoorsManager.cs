@@ -34,8 +34,8 @@ internal class DestroyedDoorsManager : CommonBaseDoorsManager<DestroyedDoor, Des
 			throw new ArgumentNullException("reader");
 		}
 		// Loaded doors are added to the ones already held. Call Clear first for a fresh load.
-		DoorSaveData[] array = reader.ReadFromPath<DoorSaveData[]>("DestroyedDoors");
-		foreach (DoorSaveData doorSaveData in array)
+		DoorSaveData[] savedDoors = reader.ReadFromPath<DoorSaveData[]>("DestroyedDoors");
+		foreach (DoorSaveData doorSaveData in savedDoors)
 		{
 			// A save entry with no ID loads as the ship's default door.
 			DoorRules rules = (doorSaveData.ID.HasValue ? base.Ship.Rules.DoorsByID[doorSaveData.ID.Value] : base.Ship.Rules.DefaultDoor);

@@ -37,13 +37,13 @@ internal class RedprintPartSprite : DestroyedPartComponent
 		{
 			return true;
 		}
-		PartSaveData item = new PartSaveData(base.Part);
-		(PartSaveData, Data.ID<PartToggleGuiRules>) key = (item, Rules.ShowOnlyInToggleMode.Value.ToggleID);
-		if (!base.Ship.Metadata.PartUIToggleStates.TryGetValue(key, out var value))
+		PartSaveData partData = new PartSaveData(base.Part);
+		(PartSaveData, Data.ID<PartToggleGuiRules>) key = (partData, Rules.ShowOnlyInToggleMode.Value.ToggleID);
+		if (!base.Ship.Metadata.PartUIToggleStates.TryGetValue(key, out var toggleState))
 		{
 			// If no state has been saved, the part rules' default for that toggle is used.
-			value = base.Part.Rules.UIToggleComponentsByID[Rules.ShowOnlyInToggleMode.Value.ToggleID].Default;
+			toggleState = base.Part.Rules.UIToggleComponentsByID[Rules.ShowOnlyInToggleMode.Value.ToggleID].Default;
 		}
-		return value == Rules.ShowOnlyInToggleMode.Value.Mode;
+		return toggleState == Rules.ShowOnlyInToggleMode.Value.Mode;
 	}
 }
