@@ -36,23 +36,19 @@ namespace Garvetix.Modes.Career.Comms
 	{
 		public CommHireTab(ScrollBox pageBox, GameRoot game, Ship caller, Ship callee)
 		{
-			bool flag = pageBox == null;
-			if (flag)
+			if (pageBox == null)
 			{
 				throw new ArgumentNullException("pageBox");
 			}
-			bool flag2 = game == null;
-			if (flag2)
+			if (game == null)
 			{
 				throw new ArgumentNullException("game");
 			}
-			bool flag3 = caller == null;
-			if (flag3)
+			if (caller == null)
 			{
 				throw new ArgumentNullException("caller");
 			}
-			bool flag4 = callee == null;
-			if (flag4)
+			if (callee == null)
 			{
 				throw new ArgumentNullException("callee");
 			}
@@ -309,24 +305,21 @@ namespace Garvetix.Modes.Career.Comms
 			// The set starts with every soul currently shown; each soul still offered is removed
 			// from it, so whatever is left afterwards has stopped being for hire and its row must
 			// go.
-			using (TempHashSet<CrewSoul> tempHashSet = TempHashSet<CrewSoul>.Alloc(this._crewItemsBySoul.Keys))
+			using (TempHashSet<CrewSoul> staleSouls = TempHashSet<CrewSoul>.Alloc(this._crewItemsBySoul.Keys))
 			{
 				foreach (AICommsModule aicommsModule in this.Callee.AI.CommsModules)
 				{
 					AICrewProviderModule aicrewProviderModule = aicommsModule as AICrewProviderModule;
-					bool flag = aicrewProviderModule == null;
-					if (!flag)
+					if (aicrewProviderModule != null)
 					{
 						foreach (CrewSoul crewSoul in aicrewProviderModule.CrewForHire)
 						{
 							ShipCrew shipCrew = crewSoul.ShipCrew;
 							// Only crew with no ShipCrew or with airlock access are listed.
-							bool flag2 = shipCrew == null || shipCrew.HasAirlockAccess;
-							if (flag2)
+							if (shipCrew == null || shipCrew.HasAirlockAccess)
 							{
-								tempHashSet.Remove(crewSoul);
-								bool flag3 = !this._crewItemsBySoul.ContainsKey(crewSoul);
-								if (flag3)
+								staleSouls.Remove(crewSoul);
+								if (!this._crewItemsBySoul.ContainsKey(crewSoul))
 								{
 									CommHireTab.CrewItem crewItem = new CommHireTab.CrewItem(this, crewSoul);
 									this._pageBox.Children.Add(crewItem);
@@ -336,10 +329,10 @@ namespace Garvetix.Modes.Career.Comms
 						}
 					}
 				}
-				foreach (CrewSoul crewSoul2 in tempHashSet)
+				foreach (CrewSoul staleSoul in staleSouls)
 				{
 					CommHireTab.CrewItem item;
-					this._crewItemsBySoul.Remove(crewSoul2, out item);
+					this._crewItemsBySoul.Remove(staleSoul, out item);
 					// The row is not removed right away: clearing SelfActive starts the fade-out
 					// tween, and the widget leaves the page only once rendering stops. Until then
 					// it stays in Children, which is why the loops below skip inactive rows.
@@ -357,75 +350,68 @@ namespace Garvetix.Modes.Career.Comms
 				int playerFame = careerGameModeManager.PlayerFame;
 				int totalPlayerCrew = careerGameModeManager.GetTotalPlayerCrew(this.Game.LocalPlayerIndex);
 				int currentMaxCrew = careerGameModeManager.GetCurrentMaxCrew();
-				int num = this.Caller.Crew.RemainingCrewCapacity;
-				int num2 = this.Game.LocalPlayerSpendableMoney;
-				int num3 = 0;
-				int num4 = 0;
-				int num5 = 0;
+				int remainingBeds = this.Caller.Crew.RemainingCrewCapacity;
+				int remainingMoney = this.Game.LocalPlayerSpendableMoney;
+				int autoHireCount = 0;
+				int hireableCount = 0;
+				int autoHireCost = 0;
 				bool allowDebt = this.Sim.Mode.AllowRepairDebt(this.Game.LocalPlayerIndex);
 				// Crew killed on the caller can be rehired on debt only when repair debt is
 				// allowed. Each such slot lets one hire go ahead without enough money.
-				int num6 = allowDebt ? this.Caller.Crew.KilledCrew : 0;
-				bool flag4 = num6 > 0;
-				int num7 = 0;
-				Circle detWorldBoundingCircle = this.Caller.DetWorldBoundingCircle;
+				int debtSlots = allowDebt ? this.Caller.Crew.KilledCrew : 0;
+				bool hasDebtSlots = debtSlots > 0;
+				int activeRowIndex = 0;
+				Circle callerBoundingCircle = this.Caller.DetWorldBoundingCircle;
 				Circle calleeBoundingCircle = this.Callee.DetWorldBoundingCircle;
 				// The same distance limit is checked again in MPHireCrewInput.Execute. If the two
 				// drift apart, the button can be enabled while the input is silently dropped.
-				bool isWithinDistance = detWorldBoundingCircle.DistanceTo(ref calleeBoundingCircle) <= GameApp.Rules.Crew.LoseHomeShipWarningDistance;
+				bool isWithinDistance = callerBoundingCircle.DistanceTo(ref calleeBoundingCircle) <= GameApp.Rules.Crew.LoseHomeShipWarningDistance;
 				foreach (Widget widget in this._pageBox.Children)
 				{
-					CommHireTab.CrewItem crewItem2 = widget as CommHireTab.CrewItem;
-					bool flag5 = crewItem2 == null || !crewItem2.SelfActive;
-					if (!flag5)
+					CommHireTab.CrewItem crewItem = widget as CommHireTab.CrewItem;
+					bool isInactive = crewItem == null || !crewItem.SelfActive;
+					if (!isInactive)
 					{
 						// The fame prerequisite is for the slot this row would take if every
 						// active row above it were hired. For example, with 5 crew already, the
 						// third active row is checked against the prerequisite for crew number 8.
-						// num7 counts every active row, including ones that are unaffordable or
+						// activeRowIndex counts every active row, including ones that are unaffordable or
 						// out of reach.
-						int? familyPrereq = careerGameModeManager.GetFamePrereq(totalPlayerCrew + num7 + 1, true);
-						int? num9 = familyPrereq;
-						int num10 = playerFame;
-						bool flag6 = num9.GetValueOrDefault() <= num10 & num9 != null;
+						int? famePrereq = careerGameModeManager.GetFamePrereq(totalPlayerCrew + activeRowIndex + 1, true);
+						bool hasFame = famePrereq <= playerFame;
 						// The cost shown on the row is priced as if this crew were hired alone
 						// (next slot only). The auto-hire total below is priced by the running
 						// slot instead.
-						int hireCost = CommHireTab.GetHireCost(this.Game, crewItem2.Crew, totalPlayerCrew + 1, currentMaxCrew);
-						crewItem2.Update(familyPrereq, flag6, hireCost, flag4, isWithinDistance);
-						bool flag7 = flag6 && isWithinDistance;
-						if (flag7)
+						int hireCost = CommHireTab.GetHireCost(this.Game, crewItem.Crew, totalPlayerCrew + 1, currentMaxCrew);
+						crewItem.Update(famePrereq, hasFame, hireCost, hasDebtSlots, isWithinDistance);
+						if (hasFame && isWithinDistance)
 						{
-							num4++;
-							int hireCost2 = CommHireTab.GetHireCost(this.Game, crewItem2.Crew, totalPlayerCrew + num7 + 1, currentMaxCrew);
-							bool flag8 = num > 0;
-							if (flag8)
+							hireableCount++;
+							int slotHireCost = CommHireTab.GetHireCost(this.Game, crewItem.Crew, totalPlayerCrew + activeRowIndex + 1, currentMaxCrew);
+							if (remainingBeds > 0)
 							{
-								// Hiring on debt consumes one killed-crew slot, so num6 can go
+								// Hiring on debt consumes one killed-crew slot, so debtSlots can go
 								// negative once those slots run out.
-								bool flag9 = num2 >= hireCost2 || num6 > 0;
-								if (flag9)
+								if (remainingMoney >= slotHireCost || debtSlots > 0)
 								{
-									num3++;
-									num--;
-									num6--;
-									num2 -= hireCost2;
-									num5 += hireCost2;
+									autoHireCount++;
+									remainingBeds--;
+									debtSlots--;
+									remainingMoney -= slotHireCost;
+									autoHireCost += slotHireCost;
 								}
 							}
 						}
-						num7++;
+						activeRowIndex++;
 					}
 				}
 				// Auto-hire and the too-far label are mutually exclusive; only one of them is ever
 				// shown.
 				this._autoHireBtn.SelfActive = isWithinDistance;
 				this._tooFarLbl.SelfActive = !isWithinDistance;
-				bool selfActive = this._autoHireBtn.SelfActive;
-				if (selfActive)
+				if (this._autoHireBtn.SelfActive)
 				{
-					bool flag10 = num3 <= 0;
-					if (flag10)
+					if (autoHireCount <= 0)
 					{
 						this._autoHireBtn.SelfInputActive = false;
 						this._autoHireBtn.Text = Strings.GetText("CommWindow/AutoHireNone");
@@ -435,15 +421,15 @@ namespace Garvetix.Modes.Career.Comms
 						this._autoHireBtn.SelfInputActive = true;
 						this._autoHireBtn.Text = Strings.FormatText("CommWindow/AutoHireFmt", new object[]
 						{
-							num3,
-							num5.ToXmlCostString(this.Game)
+							autoHireCount,
+							autoHireCost.ToXmlCostString(this.Game)
 						});
 					}
 				}
 				this._fameCountLbl.Text = Strings.FormatText("CommWindow/FameAndCountFmt", new object[]
 				{
 					playerFame,
-					num4,
+					hireableCount,
 					this.Callee.Metadata.XmlShipName
 				});
 				this._crewLbl.Text = this.Caller.Crew.Assigned.Count.ToString("n0");
@@ -460,48 +446,42 @@ namespace Garvetix.Modes.Career.Comms
 			int curOnCrewCount = careerGameModeManager.GetTotalPlayerCrew(this.Game.LocalPlayerIndex);
 			int availableSpace = this.Caller.Crew.RemainingCrewCapacity;
 			int availableMoney = this.Game.LocalPlayerSpendableMoney;
-			int num = 0;
+			int totalCost = 0;
 			int playerFame = ((CareerGameModeManager)this.Game.Mode).PlayerFame;
 			int maxCrew = careerGameModeManager.GetCurrentMaxCrew();
 			bool allowDebt = this.Sim.Mode.AllowRepairDebt(this.Game.LocalPlayerIndex);
-			int num2 = allowDebt ? this.Caller.Crew.KilledCrew : 0;
-			List<ValueTuple<CrewSource, int>> list = CommHireTab.GetAvailableSources(this.Caller);
-			int num3;
-			int num7 = -1;
-			// num7 counts every active row, including skipped ones, so the fame slot and price follow
+			int debtSlots = allowDebt ? this.Caller.Crew.KilledCrew : 0;
+			List<ValueTuple<CrewSource, int>> sources = CommHireTab.GetAvailableSources(this.Caller);
+			int i;
+			int activeRowIndex = -1;
+			// activeRowIndex counts every active row, including skipped ones, so the fame slot and price follow
 			// row position in the same way as the tally in OnUpdatingUIState. Rows that are fading
 			// out are passed over.
-			for (num3 = 0; num3 < this._pageBox.Children.Count; num3++)
+			for (i = 0; i < this._pageBox.Children.Count; i++)
 			{
-				CommHireTab.CrewItem item = this._pageBox.Children[num3] as CommHireTab.CrewItem;
-				bool flag7 = item == null || !item.SelfActive;
-				if (flag7)
+				CommHireTab.CrewItem item = this._pageBox.Children[i] as CommHireTab.CrewItem;
+				if (item == null || !item.SelfActive)
 				{
 					continue;
 				}
-				num7++;
-				bool flag = availableSpace <= 0;
-				if (!flag)
+				activeRowIndex++;
+				bool outOfSpace = availableSpace <= 0;
+				if (!outOfSpace)
 				{
 					Ship homeShip = item.Crew.HomeShip;
-					bool flag2 = ((homeShip != null) ? homeShip.AI : null) == null;
-					if (!flag2)
+					bool hasNoAI = ((homeShip != null) ? homeShip.AI : null) == null;
+					if (!hasNoAI)
 					{
-						int? num4 = careerGameModeManager.GetFamePrereq(curOnCrewCount + num7 + 1, true);
-						int? num5 = num4;
-						int num6 = playerFame;
-						bool flag3 = num6 >= num5.GetValueOrDefault() & num5 != null;
-						if (flag3)
+						int? famePrereq = careerGameModeManager.GetFamePrereq(curOnCrewCount + activeRowIndex + 1, true);
+						if (playerFame >= famePrereq)
 						{
-							int hireCost = CommHireTab.GetHireCost(this.Game, item.Crew, curOnCrewCount + num7 + 1, maxCrew);
+							int hireCost = CommHireTab.GetHireCost(this.Game, item.Crew, curOnCrewCount + activeRowIndex + 1, maxCrew);
 							// Money is checked against the running total of crew already picked,
 							// not against this crew alone.
-							bool flag4 = availableMoney >= hireCost + num || num2 > 0;
-							if (flag4)
+							if (availableMoney >= hireCost + totalCost || debtSlots > 0)
 							{
-								CrewSource crewSource = CommHireTab.GetReachableCrewSource(list, item.Crew);
-								bool flag5 = crewSource == null;
-								if (flag5)
+								CrewSource crewSource = CommHireTab.GetReachableCrewSource(sources, item.Crew);
+								if (crewSource == null)
 								{
 									this.Game.Gui.PlayErrorSound();
 									OneButtonDialog.Show(Strings.GetText("CommWindow/NoPathToBed"), null);
@@ -511,8 +491,8 @@ namespace Garvetix.Modes.Career.Comms
 								}
 								output.Crew.Add(new ValueTuple<CrewSoul, CrewSource>(item.Crew, crewSource));
 								availableSpace--;
-								num2--;
-								num += hireCost;
+								debtSlots--;
+								totalCost += hireCost;
 							}
 						}
 					}
@@ -520,8 +500,7 @@ namespace Garvetix.Modes.Career.Comms
 			}
 			// The input is sent only if the player accepts, or does not need to accept, the debt
 			// for the whole batch.
-			bool flag6 = !(await this.Game.Gui.ValidateRehireDebt(num, this.Caller));
-			if (!flag6)
+			if (await this.Game.Gui.ValidateRehireDebt(totalCost, this.Caller))
 			{
 				this.Game.NetManager.EnqueueInput(output);
 			}
@@ -537,8 +516,7 @@ namespace Garvetix.Modes.Career.Comms
 			foreach (AICommsModule aicommsModule in c.HomeShip.AI.CommsModules)
 			{
 				AICrewProviderModule aicrewProviderModule = aicommsModule as AICrewProviderModule;
-				bool flag = aicrewProviderModule != null && aicrewProviderModule.CrewForHire.Contains(c);
-				if (flag)
+				if (aicrewProviderModule != null && aicrewProviderModule.CrewForHire.Contains(c))
 				{
 					return aicrewProviderModule.GetHireCost(game, c.HomeShip, totalCrew, maxCrew);
 				}
@@ -548,20 +526,19 @@ namespace Garvetix.Modes.Career.Comms
 
 		private static List<ValueTuple<CrewSource, int>> GetAvailableSources(Ship ship)
 		{
-			List<ValueTuple<CrewSource, int>> list = new List<ValueTuple<CrewSource, int>>();
+			List<ValueTuple<CrewSource, int>> sources = new List<ValueTuple<CrewSource, int>>();
 			foreach (CrewSource crewSource in CrewSource.GetAllOnShip(ship))
 			{
 				int remainingCapacity = crewSource.RemainingCapacity;
-				bool flag = remainingCapacity > 0;
-				if (flag)
+				if (remainingCapacity > 0)
 				{
-					list.Add(new ValueTuple<CrewSource, int>(crewSource, remainingCapacity));
+					sources.Add(new ValueTuple<CrewSource, int>(crewSource, remainingCapacity));
 				}
 			}
 			// Sources are sorted by descending AssignmentPriority, so higher-priority roles get
 			// beds first.
-			list.Sort((ValueTuple<CrewSource, int> s1, ValueTuple<CrewSource, int> s2) => s2.Item1.Role.AssignmentPriority.CompareTo(s1.Item1.Role.AssignmentPriority));
-			return list;
+			sources.Sort((ValueTuple<CrewSource, int> s1, ValueTuple<CrewSource, int> s2) => s2.Item1.Role.AssignmentPriority.CompareTo(s1.Item1.Role.AssignmentPriority));
+			return sources;
 		}
 
 		private static CrewSource GetReachableCrewSource(List<ValueTuple<CrewSource, int>> allSources, CrewSoul c)
@@ -569,15 +546,14 @@ namespace Garvetix.Modes.Career.Comms
 			for (int i = 0; i < allSources.Count; i++)
 			{
 				ValueTuple<CrewSource, int> valueTuple = allSources[i];
-				CrewSource item = valueTuple.Item1;
-				int item2 = valueTuple.Item2;
-				bool flag = item2 > 0 && c.HasPathTo(item);
-				if (flag)
+				CrewSource source = valueTuple.Item1;
+				int capacity = valueTuple.Item2;
+				if (capacity > 0 && c.HasPathTo(source))
 				{
 					// Writing back one less capacity lets repeated calls over the same list avoid
 					// putting more crew in a source than it holds.
-					allSources[i] = new ValueTuple<CrewSource, int>(item, item2 - 1);
-					return item;
+					allSources[i] = new ValueTuple<CrewSource, int>(source, capacity - 1);
+					return source;
 				}
 			}
 			return null;
@@ -615,13 +591,11 @@ namespace Garvetix.Modes.Career.Comms
 
 			public CrewItem(CommHireTab tab, CrewSoul crew)
 			{
-				bool flag = tab == null;
-				if (flag)
+				if (tab == null)
 				{
 					throw new ArgumentNullException("tab");
 				}
-				bool flag2 = crew == null;
-				if (flag2)
+				if (crew == null)
 				{
 					throw new ArgumentNullException("crew");
 				}
@@ -698,16 +672,14 @@ namespace Garvetix.Modes.Career.Comms
 				this._icon.RenderSettings.ColorScale = color;
 				this._cost.Text = cost.ToXmlCostString(this._tab.Game);
 				this._cost.RenderSettings.ColorScale = color;
-				bool flag = !isWithinDistance;
-				if (flag)
+				if (!isWithinDistance)
 				{
 					this._hireBtn.SelfInputActive = false;
 					this._hireBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("CommWindow/ShipsTooFar");
 				}
 				else
 				{
-					bool flag2 = !hasFame;
-					if (flag2)
+					if (!hasFame)
 					{
 						this._hireBtn.SelfInputActive = false;
 						this._hireBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("CommWindow/InsufficientFame");
@@ -715,8 +687,7 @@ namespace Garvetix.Modes.Career.Comms
 					else
 					{
 						// Bed count is read live from the caller rather than passed in.
-						bool flag3 = this._tab.Caller.Crew.RemainingCrewCapacity <= 0;
-						if (flag3)
+						if (this._tab.Caller.Crew.RemainingCrewCapacity <= 0)
 						{
 							this._hireBtn.SelfInputActive = false;
 							this._hireBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("CommWindow/InsufficientBeds");
@@ -724,8 +695,7 @@ namespace Garvetix.Modes.Career.Comms
 						else
 						{
 							// With debt allowed, lack of money never disables the button.
-							bool flag4 = !allowDebt && cost > this._tab.Game.LocalPlayerSpendableMoney;
-							if (flag4)
+							if (!allowDebt && cost > this._tab.Game.LocalPlayerSpendableMoney)
 							{
 								this._hireBtn.SelfInputActive = false;
 								this._hireBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("CommWindow/InsufficientFunds");
@@ -742,16 +712,14 @@ namespace Garvetix.Modes.Career.Comms
 
 			public int CompareTo(CommHireTab.CrewItem other)
 			{
-				bool flag = this == other;
 				int result;
-				if (flag)
+				if (this == other)
 				{
 					result = 0;
 				}
 				else
 				{
-					bool flag2 = other == null;
-					if (flag2)
+					if (other == null)
 					{
 						result = 1;
 					}
@@ -765,24 +733,21 @@ namespace Garvetix.Modes.Career.Comms
 
 			public int CompareTo(object obj)
 			{
-				bool flag = obj == null;
 				int result;
-				if (flag)
+				if (obj == null)
 				{
 					result = 1;
 				}
 				else
 				{
-					bool flag2 = this == obj;
-					if (flag2)
+					if (this == obj)
 					{
 						result = 0;
 					}
 					else
 					{
 						CommHireTab.CrewItem crewItem = obj as CommHireTab.CrewItem;
-						bool flag3 = crewItem == null;
-						if (flag3)
+						if (crewItem == null)
 						{
 							throw new ArgumentException("Object must be of type CrewItem");
 						}
@@ -805,8 +770,8 @@ namespace Garvetix.Modes.Career.Comms
 			private async void OnHireClicked(object sender, EventArgs e)
 			{
 				Ship homeShip = this.Crew.HomeShip;
-				bool flag = ((homeShip != null) ? homeShip.AI : null) == null;
-				if (!flag)
+				bool hasNoAI = ((homeShip != null) ? homeShip.AI : null) == null;
+				if (!hasNoAI)
 				{
 					CareerGameModeManager careerGameModeManager = (CareerGameModeManager)this._tab.Game.Mode;
 					int totalCurrentPlayerCrew = careerGameModeManager.GetTotalPlayerCrew(this._tab.Game.LocalPlayerIndex);
@@ -814,13 +779,11 @@ namespace Garvetix.Modes.Career.Comms
 					int hireCost = CommHireTab.GetHireCost(this._tab.Game, this.Crew, totalCurrentPlayerCrew + 1, currentMaxCrew);
 					// The debt prompt comes before the bed search. A crew with no reachable bed
 					// may therefore still show the prompt first.
-					bool flag2 = !(await this._tab.Game.Gui.ValidateRehireDebt(hireCost, this._tab.Caller));
-					if (!flag2)
+					if (await this._tab.Game.Gui.ValidateRehireDebt(hireCost, this._tab.Caller))
 					{
 						List<ValueTuple<CrewSource, int>> allSources = CommHireTab.GetAvailableSources(this._tab.Caller);
 						CrewSource reachableCrewSource = CommHireTab.GetReachableCrewSource(allSources, this.Crew);
-						bool flag3 = reachableCrewSource == null;
-						if (flag3)
+						if (reachableCrewSource == null)
 						{
 							this._tab.Game.Gui.PlayErrorSound();
 							OneButtonDialog.Show(Strings.GetText("CommWindow/NoPathToBed"), null);
@@ -863,13 +826,11 @@ namespace Garvetix.Modes.Career.Comms
 
 			public MPHireCrewInput(Ship fromShip, Ship toShip)
 			{
-				bool flag = fromShip == null;
-				if (flag)
+				if (fromShip == null)
 				{
 					throw new ArgumentNullException("fromShip");
 				}
-				bool flag2 = toShip == null;
-				if (flag2)
+				if (toShip == null)
 				{
 					throw new ArgumentNullException("toShip");
 				}
@@ -879,8 +840,7 @@ namespace Garvetix.Modes.Career.Comms
 
 			public MPHireCrewInput(Ship fromShip, Ship toShip, CrewSoul crew, CrewSource source) : this(fromShip, toShip)
 			{
-				bool flag = crew == null;
-				if (flag)
+				if (crew == null)
 				{
 					throw new ArgumentNullException("crew");
 				}
@@ -898,117 +858,107 @@ namespace Garvetix.Modes.Career.Comms
 			{
 				// Execute runs on every peer. Each check below returns without changing anything,
 				// so one bad entry rejects the whole batch.
-				bool flag = this.FromShip?.AI == null || this.ToShip == null;
-				if (!flag)
+				bool isMissingShip = this.FromShip?.AI == null || this.ToShip == null;
+				if (!isMissingShip)
 				{
 					// There must be a bed for every crew in the batch, not just for some of them.
-					bool flag2 = this.ToShip.Crew.RemainingCrewCapacity < this.Crew.Count;
-					if (!flag2)
+					bool isShortOfBeds = this.ToShip.Crew.RemainingCrewCapacity < this.Crew.Count;
+					if (!isShortOfBeds)
 					{
-						Circle detWorldBoundingCircle = this.FromShip.DetWorldBoundingCircle;
+						Circle fromShipBoundingCircle = this.FromShip.DetWorldBoundingCircle;
 						Circle toShipBoundingCircle = this.ToShip.DetWorldBoundingCircle;
-						bool flag3 = detWorldBoundingCircle.DistanceTo(ref toShipBoundingCircle) > GameApp.Rules.Crew.LoseHomeShipWarningDistance;
-						if (!flag3)
+						bool isTooFar = fromShipBoundingCircle.DistanceTo(ref toShipBoundingCircle) > GameApp.Rules.Crew.LoseHomeShipWarningDistance;
+						if (!isTooFar)
 						{
-							HashSet<CrewSoul> hashSet = new HashSet<CrewSoul>();
+							HashSet<CrewSoul> crewForHire = new HashSet<CrewSoul>();
 							foreach (AICrewProviderModule aicrewProviderModule in from s in this.FromShip.AI.CommsModules
 							select s as AICrewProviderModule into s
 							where s != null
 							select s)
 							{
-								hashSet.AddRange(aicrewProviderModule.CrewForHire);
+								crewForHire.AddRange(aicrewProviderModule.CrewForHire);
 							}
 							CareerGameModeManager careerGameModeManager = (CareerGameModeManager)game.Mode;
-							int num = 0;
-							int num2 = careerGameModeManager.GetTotalPlayerCrew(playerIndex);
+							int totalCost = 0;
+							int totalCrew = careerGameModeManager.GetTotalPlayerCrew(playerIndex);
 							int playerFame = careerGameModeManager.PlayerFame;
 							int currentMaxCrew = careerGameModeManager.GetCurrentMaxCrew();
 							// Tracks each source's remaining capacity within this batch, so two
 							// crew cannot both take the last bed of one source.
-							Dictionary<CrewSource, int> dictionary = new Dictionary<CrewSource, int>();
+							Dictionary<CrewSource, int> remainingBySource = new Dictionary<CrewSource, int>();
 							foreach (ValueTuple<CrewSoul, CrewSource> valueTuple in this.Crew)
 							{
-								CrewSoul item = valueTuple.Item1;
-								CrewSource item2 = valueTuple.Item2;
+								CrewSoul crew = valueTuple.Item1;
+								CrewSource source = valueTuple.Item2;
 								// The crew must still belong to FromShip and still be offered for
 								// hire there.
-								bool flag4 = item == null || item.HomeShip != this.FromShip || !hashSet.Contains(item);
-								if (flag4)
+								if (crew == null || crew.HomeShip != this.FromShip || !crewForHire.Contains(crew))
 								{
 									return;
 								}
 								// The bed must be on ToShip and reachable by this crew.
-								bool flag5 = item2 == null || item2.Ship != this.ToShip || !item.HasPathTo(item2);
-								if (flag5)
+								if (source == null || source.Ship != this.ToShip || !crew.HasPathTo(source))
 								{
 									return;
 								}
-								int num3;
-								bool flag6 = !dictionary.TryGetValue(item2, out num3);
-								if (flag6)
+								int remaining;
+								if (!remainingBySource.TryGetValue(source, out remaining))
 								{
-									num3 = item2.RemainingCapacity;
+									remaining = source.RemainingCapacity;
 								}
-								bool flag7 = num3 < 1;
-								if (flag7)
+								if (remaining < 1)
 								{
 									return;
 								}
-								dictionary[item2] = num3 - 1;
+								remainingBySource[source] = remaining - 1;
 								// The fame and price for each crew use the slot it would take, so
-								// each extra crew in the batch raises num2 by one.
-								int? familyPrereq = careerGameModeManager.GetFamePrereq(num2 + 1, true);
-								int? num4 = familyPrereq;
-								int num5 = playerFame;
-								bool flag8 = num4.GetValueOrDefault() <= num5 & num4 != null;
-								if (!flag8)
+								// each extra crew in the batch raises totalCrew by one.
+								int? famePrereq = careerGameModeManager.GetFamePrereq(totalCrew + 1, true);
+								bool hasFame = famePrereq <= playerFame;
+								if (!hasFame)
 								{
 									return;
 								}
-								num += CommHireTab.GetHireCost(game, item, num2 + 1, currentMaxCrew);
-								num2++;
+								totalCost += CommHireTab.GetHireCost(game, crew, totalCrew + 1, currentMaxCrew);
+								totalCrew++;
 							}
 							// Going over spendable money is allowed only with repair debt and only
 							// when the batch is no larger than the number of killed crew on
 							// ToShip.
-							bool flag9 = num > game.Mode.GetSpendableMoney(playerIndex);
-							if (flag9)
+							if (totalCost > game.Mode.GetSpendableMoney(playerIndex))
 							{
-								bool flag10 = !game.Sim.Mode.AllowRepairDebt(playerIndex);
-								if (flag10)
+								if (!game.Sim.Mode.AllowRepairDebt(playerIndex))
 								{
 									return;
 								}
-								bool flag11 = this.Crew.Count > this.ToShip.Crew.KilledCrew;
-								if (flag11)
+								if (this.Crew.Count > this.ToShip.Crew.KilledCrew)
 								{
 									return;
 								}
 							}
 							// Money is charged only after every entry has passed, so a rejected
 							// batch never charges partially.
-							game.GetPlayerState(playerIndex, true).AddMoney(-num);
+							game.GetPlayerState(playerIndex, true).AddMoney(-totalCost);
 							foreach (ValueTuple<CrewSoul, CrewSource> valueTuple2 in this.Crew)
 							{
-								CrewSoul item3 = valueTuple2.Item1;
-								CrewSource item4 = valueTuple2.Item2;
-								ResourceTransferJob resourceTransferJob = item3.Job as ResourceTransferJob;
+								CrewSoul crew = valueTuple2.Item1;
+								CrewSource source = valueTuple2.Item2;
+								ResourceTransferJob resourceTransferJob = crew.Job as ResourceTransferJob;
 								// A crew carrying cargo for a transfer job hands it to the sink
 								// and reduces the job's requested amount (both displayed and
 								// confirmed) before leaving, so the load is not lost.
-								bool flag12 = resourceTransferJob != null && item3.CarriedResource.Quantity > 0 && item3.CarriedResource.Type == resourceTransferJob.ResourceType;
-								if (flag12)
+								if (resourceTransferJob != null && crew.CarriedResource.Quantity > 0 && crew.CarriedResource.Type == resourceTransferJob.ResourceType)
 								{
-									resourceTransferJob.UnassignCrew(item3);
-									resourceTransferJob.Sink.ReceiveResources(item3.CarriedResource.Type, item3.CarriedResource.Quantity, resourceTransferJob.IsSticky, false);
-									resourceTransferJob.ResourcesRequested = new MPValue<int>(resourceTransferJob.ResourcesRequested.Displayed - item3.CarriedResource.Quantity, resourceTransferJob.ResourcesRequested.Confirmed - item3.CarriedResource.Quantity);
-									item3.CarriedResource = CarriedResource.None;
+									resourceTransferJob.UnassignCrew(crew);
+									resourceTransferJob.Sink.ReceiveResources(crew.CarriedResource.Type, crew.CarriedResource.Quantity, resourceTransferJob.IsSticky, false);
+									resourceTransferJob.ResourcesRequested = new MPValue<int>(resourceTransferJob.ResourcesRequested.Displayed - crew.CarriedResource.Quantity, resourceTransferJob.ResourcesRequested.Confirmed - crew.CarriedResource.Quantity);
+									crew.CarriedResource = CarriedResource.None;
 								}
 								// The crew is unassigned from its old ship before it is assigned
 								// to ToShip and its bed.
-								item3.HomeShip.Crew.UnassignCrew(item3, false, true);
-								this.ToShip.Crew.AssignCrew(item3);
-								item4.AssignCrew(item3);
+								crew.HomeShip.Crew.UnassignCrew(crew, false, true);
+								this.ToShip.Crew.AssignCrew(crew);
+								source.AssignCrew(crew);
 								this.ToShip.Crew.KilledCrew--;
 							}
 						}
