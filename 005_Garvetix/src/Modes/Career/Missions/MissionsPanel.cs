@@ -896,24 +896,24 @@ partial class MissionsPanel : LayoutBox, IEnumerable<MissionsPanel.MissionItem>
         {
             string? text = null;
 
-            var d1 = Mission.GetDistanceToClosestObjective();
-            if (!float.IsInfinity(d1))
+            var distance = Mission.GetDistanceToClosestObjective();
+            if (!float.IsInfinity(distance))
             {
                 // Objectives in the current system show a distance in thousands of units.
                 // Otherwise the map node distance is shown in light-years, and nothing when both
                 // are infinite.
                 text += Strings.FormatText(
                     "MissionLog/DistanceFmt",
-                    d1 / 1000f);
+                    distance / 1000f);
             }
             else
             {
-                d1 = Mission.GetDistanceToClosestObjectiveMapNode();
-                if (!float.IsInfinity(d1))
+                distance = Mission.GetDistanceToClosestObjectiveMapNode();
+                if (!float.IsInfinity(distance))
                 {
                     text += Strings.FormatText(
                         "MissionLog/DistanceLYFmt",
-                        d1);
+                        distance);
                 }
             }
 
@@ -1610,9 +1610,9 @@ partial class MissionsPanel : LayoutBox, IEnumerable<MissionsPanel.MissionItem>
                 {
                     _enemyFactionWarnings.SelfActive = true;
 
-                    foreach (var id2 in potentialEnemies)
+                    foreach (var factionId in potentialEnemies)
                     {
-                        var faction = GameApp.Rules.GetFactionRules(id2);
+                        var faction = GameApp.Rules.GetFactionRules(factionId);
 
                         var lbl = new Label
                         {
@@ -1746,13 +1746,13 @@ partial class MissionsPanel : LayoutBox, IEnumerable<MissionsPanel.MissionItem>
                         Mission.Game.Map.Nodes.FindDistanceTo(node, true));
                 }
 
-                var d1 = Mission.GetDistanceToClosestObjective();
-                if (!float.IsInfinity(d1))
+                var distance = Mission.GetDistanceToClosestObjective();
+                if (!float.IsInfinity(distance))
                 {
                     _distance.SelfActive = true;
                     _distance.Text = Strings.FormatText(
                         "MissionLog/DistanceIconFmt",
-                        d1 / 1000f);
+                        distance / 1000f);
                 }
                 else
                 {
