@@ -78,45 +78,45 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 			// Clamping to the ship count means any index past the end, including int.MaxValue from
 			// an add click, becomes an append at slot Ships.Count; negative indices stay negative
 			// and are rejected below.
-			int num = Mathx.Min(ShipIndex, count);
+			int slotIndex = Mathx.Min(ShipIndex, count);
 			// Every player runs this check, so a request for a slot beyond MaxShipsPerPlayer is
 			// dropped the same way everywhere and the ship lists stay in step.
-			if (num < 0 || num >= pointmatchGameModeManager.Init.MaxShipsPerPlayer)
+			if (slotIndex < 0 || slotIndex >= pointmatchGameModeManager.Init.MaxShipsPerPlayer)
 			{
 				return;
 			}
-			int num2;
+			int shipCost;
 			using (MemoryStream shipDataStream = new MemoryStream(ShipData))
 			{
 				// Cost comes from the ship data itself, not from anything the sender claims, so
 				// each machine checks the same value.
-				Ship.LoadMetrics(shipDataStream, out var _, null, null, out num2, out var _, out var _, out var _);
+				Ship.LoadMetrics(shipDataStream, out var _, null, null, out shipCost, out var _, out var _, out var _);
 			}
 			// When replacing a ship, its cost is added back, since it will be freed. Example: 300
 			// remaining plus a 500 ship being replaced gives a budget of 800.
-			int num3 = pointmatchGameModeManager.GetPlayerRemainingFunds(playerIndex);
-			if (num < mPPlayerInit.Ships.Count)
+			int budget = pointmatchGameModeManager.GetPlayerRemainingFunds(playerIndex);
+			if (slotIndex < mPPlayerInit.Ships.Count)
 			{
-				MPShipInit mPShipInit = mPPlayerInit.Ships[num];
-				num3 += mPShipInit.ShipCost;
+				MPShipInit mPShipInit = mPPlayerInit.Ships[slotIndex];
+				budget += mPShipInit.ShipCost;
 			}
 			// The ship is rejected if it is over the budget or over the per-ship cap, whichever is
 			// lower.
-			if (num2 > num3 || num2 > pointmatchGameModeManager.Init.MaxShipValue)
+			if (shipCost > budget || shipCost > pointmatchGameModeManager.Init.MaxShipValue)
 			{
 				return;
 			}
-			if (num < mPPlayerInit.Ships.Count)
+			if (slotIndex < mPPlayerInit.Ships.Count)
 			{
-				mPPlayerInit.Ships[num] = new MPShipInit(ShipData, IconData, ShipName, num2);
+				mPPlayerInit.Ships[slotIndex] = new MPShipInit(ShipData, IconData, ShipName, shipCost);
 			}
 			else
 			{
-				mPPlayerInit.Ships.Add(new MPShipInit(ShipData, IconData, ShipName, num2));
+				mPPlayerInit.Ships.Add(new MPShipInit(ShipData, IconData, ShipName, shipCost));
 			}
 			// The cached ship is refreshed only after the list is updated, so the sim reads the
 			// new entry at this index.
-			pointmatchGameModeManager.SimMode.RefreshCachedShip(playerIndex, num);
+			pointmatchGameModeManager.SimMode.RefreshCachedShip(playerIndex, slotIndex);
 			if (playerIndex == game.LocalPlayerIndex)
 			{
 				pointmatchGameModeManager.RefreshShipButtons();
@@ -219,8 +219,8 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 				// The delay is in sim time. It is divided by the clock scale and rounded up, so
 				// the label shows whole real seconds and only reaches 0 when the delay is over.
 				// Example: 2.5 sim seconds at a scale of 1 shows 3.
-				int num = (int)Mathx.Ceiling(localPlayerRespawnDelayRemaining.Value / Sim.ClockScale.Confirmed);
-				_respawnCountdownLbl.Text = (playerAutoRespawn ? Strings.FormatText(GetKeyStringGroup() + "/RespawnCountdownFmt", num) : Strings.FormatText(GetKeyStringGroup() + "/CanRespawnCountdownFmt", num));
+				int countdownSeconds = (int)Mathx.Ceiling(localPlayerRespawnDelayRemaining.Value / Sim.ClockScale.Confirmed);
+				_respawnCountdownLbl.Text = (playerAutoRespawn ? Strings.FormatText(GetKeyStringGroup() + "/RespawnCountdownFmt", countdownSeconds) : Strings.FormatText(GetKeyStringGroup() + "/CanRespawnCountdownFmt", countdownSeconds));
 				_respawnCountdownLbl.SelfActive = true;
 				_respawnBtnBox.SelfActive = false;
 			}
@@ -288,42 +288,42 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		// to players still in. If every player on the team has forfeited, the count is taken as one.
 		int _CountPlayersOnTeam()
 		{
-			int num = 0;
+			int count = 0;
 			for (int i = 0; i < Init.Players.Count; i++)
 			{
 				if (base.Game.GetPlayerState(playerIndex).Team == base.Game.GetPlayerState(i).Team && !HasPlayerForfeited(i))
 				{
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 		MPPlayerInit mPPlayerInit = Init.Players[playerIndex];
 		// With shared funds, every teammate's ships, including those of forfeited players, are
 		// taken from one pool. The result can be negative.
 		if (Init.ShareTeamFunds)
 		{
-			int num = Init.TeamFunds;
+			int teamFunds = Init.TeamFunds;
 			for (int i = 0; i < Init.Players.Count; i++)
 			{
 				if (base.Game.GetPlayerState(playerIndex).Team == base.Game.GetPlayerState(i).Team)
 				{
-					foreach (MPShipInit item in Init.Players[i].Ships)
+					foreach (MPShipInit shipInit in Init.Players[i].Ships)
 					{
-						num -= item.ShipCost;
+						teamFunds -= shipInit.ShipCost;
 					}
 				}
 			}
-			return num;
+			return teamFunds;
 		}
 		// Without shared funds, each player gets an equal share rounded down. Example: 10000 funds
 		// with 3 active teammates gives 3333 each before their own ships are taken off.
-		int num2 = Init.TeamFunds / Math.Max(_CountPlayersOnTeam(), 1);
-		foreach (MPShipInit item2 in mPPlayerInit.Ships)
+		int playerFunds = Init.TeamFunds / Math.Max(_CountPlayersOnTeam(), 1);
+		foreach (MPShipInit shipInit in mPPlayerInit.Ships)
 		{
-			num2 -= item2.ShipCost;
+			playerFunds -= shipInit.ShipCost;
 		}
-		return num2;
+		return playerFunds;
 	}
 
 	public override bool IsShipLegal(int playerIndex, int shipIndex, Ship ship)
@@ -364,22 +364,22 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		_scoreLbl.ToolTipDisplay = base.Game.Gui.ToolTipLabelBelow;
 		base.Game.Gui.RootWidget.AddChild((Widget)_scoreLbl);
 		base.Game.Gui.IndicatorBlockers.Add(_scoreLbl);
-		Label label = new Label();
-		label.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/Points");
-		label.AnchorRect = AnchorPresets.TopCenter;
-		label.Location = new Vector2(-55f, 34f);
-		label.AutoSize.AutoWidthMode = AutoSizeMode.Grow;
-		label.AutoSize.AutoHeightMode = AutoSizeMode.Grow;
-		label.AutoSize.Anchor = new Vector2(1f, 0f);
-		label.TextRenderer.FontSize = 12;
-		label.TextRenderer.HAlignment = HAlignment.Right;
-		label.TextRenderer.VAlignment = VAlignment.Top;
-		label.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
-		label.TextRenderer.OversizeMode = OversizeMode.None;
-		label.ToolTips.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/PointsTip");
-		label.ToolTipDisplay = base.Game.Gui.ToolTipLabelBelow;
-		base.Game.Gui.RootWidget.AddChild((Widget)label);
-		base.Game.Gui.IndicatorBlockers.Add(label);
+		Label pointsLbl = new Label();
+		pointsLbl.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/Points");
+		pointsLbl.AnchorRect = AnchorPresets.TopCenter;
+		pointsLbl.Location = new Vector2(-55f, 34f);
+		pointsLbl.AutoSize.AutoWidthMode = AutoSizeMode.Grow;
+		pointsLbl.AutoSize.AutoHeightMode = AutoSizeMode.Grow;
+		pointsLbl.AutoSize.Anchor = new Vector2(1f, 0f);
+		pointsLbl.TextRenderer.FontSize = 12;
+		pointsLbl.TextRenderer.HAlignment = HAlignment.Right;
+		pointsLbl.TextRenderer.VAlignment = VAlignment.Top;
+		pointsLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
+		pointsLbl.TextRenderer.OversizeMode = OversizeMode.None;
+		pointsLbl.ToolTips.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/PointsTip");
+		pointsLbl.ToolTipDisplay = base.Game.Gui.ToolTipLabelBelow;
+		base.Game.Gui.RootWidget.AddChild((Widget)pointsLbl);
+		base.Game.Gui.IndicatorBlockers.Add(pointsLbl);
 		_rankLbl = new Label();
 		_rankLbl.AnchorRect = AnchorPresets.TopCenter;
 		_rankLbl.Location = new Vector2(55f, 6f);
@@ -393,20 +393,20 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		_rankLbl.TextRenderer.OversizeMode = OversizeMode.None;
 		base.Game.Gui.RootWidget.AddChild((Widget)_rankLbl);
 		base.Game.Gui.IndicatorBlockers.Add(_rankLbl);
-		Label label2 = new Label();
-		label2.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/Place");
-		label2.AnchorRect = AnchorPresets.TopCenter;
-		label2.Location = new Vector2(55f, 34f);
-		label2.AutoSize.AutoWidthMode = AutoSizeMode.Grow;
-		label2.AutoSize.AutoHeightMode = AutoSizeMode.Grow;
-		label2.AutoSize.Anchor = new Vector2(0f, 0f);
-		label2.TextRenderer.FontSize = 12;
-		label2.TextRenderer.HAlignment = HAlignment.Left;
-		label2.TextRenderer.VAlignment = VAlignment.Top;
-		label2.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
-		label2.TextRenderer.OversizeMode = OversizeMode.None;
-		base.Game.Gui.RootWidget.AddChild((Widget)label2);
-		base.Game.Gui.IndicatorBlockers.Add(label2);
+		Label placeLbl = new Label();
+		placeLbl.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/Place");
+		placeLbl.AnchorRect = AnchorPresets.TopCenter;
+		placeLbl.Location = new Vector2(55f, 34f);
+		placeLbl.AutoSize.AutoWidthMode = AutoSizeMode.Grow;
+		placeLbl.AutoSize.AutoHeightMode = AutoSizeMode.Grow;
+		placeLbl.AutoSize.Anchor = new Vector2(0f, 0f);
+		placeLbl.TextRenderer.FontSize = 12;
+		placeLbl.TextRenderer.HAlignment = HAlignment.Left;
+		placeLbl.TextRenderer.VAlignment = VAlignment.Top;
+		placeLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
+		placeLbl.TextRenderer.OversizeMode = OversizeMode.None;
+		base.Game.Gui.RootWidget.AddChild((Widget)placeLbl);
+		base.Game.Gui.IndicatorBlockers.Add(placeLbl);
 		_respawnCountdownLbl = new Label();
 		_respawnCountdownLbl.DockMode = DockMode.Top;
 		_respawnCountdownLbl.Height = 64f;
@@ -501,12 +501,12 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		MPPlayerInit mPPlayerInit = Init.Players[base.Game.LocalPlayerIndex];
 		// The budget offered in the dialog mirrors the check in MPSetShipInput, so a ship chosen
 		// here should pass it, unless funds change while the dialog is open.
-		int num = GetPlayerRemainingFunds(base.Game.LocalPlayerIndex);
+		int budget = GetPlayerRemainingFunds(base.Game.LocalPlayerIndex);
 		if (shipButton.Mode == ShipButton.ShipButtonMode.HasShip)
 		{
-			num += mPPlayerInit.Ships[hasShipIndex].ShipCost;
+			budget += mPPlayerInit.Ships[hasShipIndex].ShipCost;
 		}
-		string filename = await ShipLibraryDialog.Show(ShipDialogMode.Buy, null, 0, Mathx.Min(num, Init.MaxShipValue));
+		string filename = await ShipLibraryDialog.Show(ShipDialogMode.Buy, null, 0, Mathx.Min(budget, Init.MaxShipValue));
 		if (filename == null)
 		{
 			return;
@@ -535,12 +535,12 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 				ship.SaveDesign(memoryStream);
 				shipData = memoryStream.ToArray();
 				using TextureData textureData = TextureData.LoadFrom(filename);
-				using MemoryStream memoryStream2 = new MemoryStream();
+				using MemoryStream iconStream = new MemoryStream();
 				// The icon is shrunk to fit within 64 by 64 before being sent with every ship
 				// change.
 				textureData.Resize(64, 64, ResizeMode.Max);
-				textureData.SaveTo(memoryStream2, ImageFileFormat.Png);
-				iconData = memoryStream2.ToArray();
+				textureData.SaveTo(iconStream, ImageFileFormat.Png);
+				iconData = iconStream.ToArray();
 			}
 		});
 		// The ship is only queued as input here. The local list and the buttons change when the
