@@ -106,8 +106,8 @@ internal class DefeatShipsObjective : Objective
             }
             else if (TargetCountFraction.HasValue)
             {
-                float num = TargetCountFraction.Value;
-                defeatShipsObjective.TargetCount = (int)Mathx.Ceiling((float)list.Count * num);
+                float fraction = TargetCountFraction.Value;
+                defeatShipsObjective.TargetCount = (int)Mathx.Ceiling((float)list.Count * fraction);
             }
 
             if (TargetAreaTag != null)
@@ -299,24 +299,24 @@ internal class DefeatShipsObjective : Objective
             return;
         }
 
-        var line2 = default(DisplayLine);
-        line2.CanFocus = CanFocusDisplayLine;
-        line2.OnFocused = OnDisplayLineFocused;
+        var aggregateLine = default(DisplayLine);
+        aggregateLine.CanFocus = CanFocusDisplayLine;
+        aggregateLine.OnFocused = OnDisplayLineFocused;
         int paramTargetCount = TargetCount ?? _targetShips.Count;
-        int num = _targetShips.Count((ObjectiveTargetShip s) => IsDefeated(s));
+        int defeatedCount = _targetShips.Count((ObjectiveTargetShip s) => IsDefeated(s));
         // The aggregate line counts only live ships as still winnable, unlike the event handler,
         // so the two can briefly disagree after an NPC kill.
-        if (num >= paramTargetCount)
+        if (defeatedCount >= paramTargetCount)
         {
-            line2.State = CompletionState.Completed;
+            aggregateLine.State = CompletionState.Completed;
         }
-        else if (num + _targetShips.Count((ObjectiveTargetShip s) => s.IsAlive) < paramTargetCount)
+        else if (defeatedCount + _targetShips.Count((ObjectiveTargetShip s) => s.IsAlive) < paramTargetCount)
         {
-            line2.State = CompletionState.Failed;
+            aggregateLine.State = CompletionState.Failed;
         }
         else
         {
-            line2.State = CompletionState.InProgress;
+            aggregateLine.State = CompletionState.InProgress;
         }
 
         ITextProvider textProvider;
@@ -333,10 +333,10 @@ internal class DefeatShipsObjective : Objective
 
         // The counter is hidden once the objective has failed.
         if (Completion != CompletionState.Failed)
-            line2.Text = Strings.KeyStringFmt("Objectives/CountableFmt", textProvider, num, paramTargetCount);
+            aggregateLine.Text = Strings.KeyStringFmt("Objectives/CountableFmt", textProvider, defeatedCount, paramTargetCount);
         else
-            line2.Text = textProvider;
-        lines.Add(line2);
+            aggregateLine.Text = textProvider;
+        lines.Add(aggregateLine);
     }
 
     public override MapNode GetFirstMapNode(GameRoot game)
@@ -376,8 +376,7 @@ internal class DefeatShipsObjective : Objective
 
         if (POIDoodadID.HasValue)
         {
-            ObjectID value2 = POIDoodadID.Value;
-            if (game.Sim.Doodads[value2] is POIDoodad pOIDoodad && (pOIDoodad.IsExplored || DiscoverPOIWhenActivated))
+            if (game.Sim.Doodads[POIDoodadID.Value] is POIDoodad pOIDoodad && (pOIDoodad.IsExplored || DiscoverPOIWhenActivated))
             {
                 value = new Circle(pOIDoodad.WorldLocation, pOIDoodad.WorldUniformScale);
                 return value;
@@ -386,8 +385,7 @@ internal class DefeatShipsObjective : Objective
 
         if (LandmarkID.HasValue)
         {
-            ObjectID value3 = LandmarkID.Value;
-            Ship ship = game.Sim.Ships[value3];
+            Ship ship = game.Sim.Ships[LandmarkID.Value];
             if (ship != null && ship.IsWithinRadarOfLocalPlayer)
             {
                 value = new Circle(ship.WorldLocation, 0f);
@@ -466,11 +464,11 @@ internal class DefeatShipsObjective : Objective
             args["target_ship"] = _targetShips[0].GetXmlTargetName(game.Sim);
         }
 
-        int num = TargetCount ?? _targetShips.Count;
-        args["target_count"] = num;
+        int targetCount = TargetCount ?? _targetShips.Count;
+        args["target_count"] = targetCount;
         // Divides by the list count. The list is empty only after the constructor has already
         // completed the objective.
-        args["target_perc"] = (float)num / (float)_targetShips.Count * 100f;
+        args["target_perc"] = (float)targetCount / (float)_targetShips.Count * 100f;
         // The faction is named only when every target shares one original faction; otherwise
         // "None" is used.
         ID<FactionRules>? id = _targetShips.Select((ObjectiveTargetShip ots) => ots.GetTargetOriginalFaction(game.Sim)).Distinct().SoloOrDefault();
@@ -509,12 +507,12 @@ internal class DefeatShipsObjective : Objective
             if (targetFame != 0)
             {
                 int count = implicitFame.GetCount(targetedAllegiance);
-                int num = ((CareerGameModeManager)game.Mode).PlayerFame + count;
-                int num2 = Mathx.Min(targetFame + num, targetedAllegiance);
-                int num3 = Mathx.Max(num2 - num, 0);
-                if (num3 > 0)
+                int currentFame = ((CareerGameModeManager)game.Mode).PlayerFame + count;
+                int cappedFame = Mathx.Min(targetFame + currentFame, targetedAllegiance);
+                int addedFame = Mathx.Max(cappedFame - currentFame, 0);
+                if (addedFame > 0)
                 {
-                    implicitFame[targetedAllegiance] = count + num3;
+                    implicitFame[targetedAllegiance] = count + addedFame;
                 }
             }
         }
@@ -539,18 +537,17 @@ internal class DefeatShipsObjective : Objective
             return true;
         }
 
-        int num = 0;
+        int defeatedCount = 0;
         foreach (ObjectiveTargetShip targetShip in _targetShips)
         {
             if (IsDefeated(targetShip))
             {
-                num++;
+                defeatedCount++;
             }
         }
 
-        int? targetCount = TargetCount;
-        int num2 = targetCount ?? _targetShips.Count;
-        return num >= num2;
+        int requiredCount = TargetCount ?? _targetShips.Count;
+        return defeatedCount >= requiredCount;
     }
 
     /// <summary>
@@ -614,8 +611,8 @@ internal class DefeatShipsObjective : Objective
 
         if (LandmarkID.HasValue)
         {
-            Ship ship2 = game.Sim.Ships[LandmarkID.Value];
-            return ship2 != null && ship2.IsWithinRadarOfLocalPlayer;
+            Ship landmarkShip = game.Sim.Ships[LandmarkID.Value];
+            return landmarkShip != null && landmarkShip.IsWithinRadarOfLocalPlayer;
         }
 
         return false;
@@ -634,10 +631,10 @@ internal class DefeatShipsObjective : Objective
         }
         else if (LandmarkID.HasValue)
         {
-            Ship ship2 = game.Sim.Ships[LandmarkID.Value];
-            if (ship2 != null && ship2.IsWithinRadarOfLocalPlayer)
+            Ship landmarkShip = game.Sim.Ships[LandmarkID.Value];
+            if (landmarkShip != null && landmarkShip.IsWithinRadarOfLocalPlayer)
             {
-                ship2.FocusCamera();
+                landmarkShip.FocusCamera();
             }
         }
     }
@@ -710,13 +707,13 @@ internal class DefeatShipsObjective : Objective
     /// </summary>
     private void OnTargetShipDefeated(object sender, EventArgs e)
     {
-        int num = TargetCount ?? _targetShips.Count;
-        int num2 = _targetShips.Count((ObjectiveTargetShip s) => IsDefeated(s));
-        if (num2 >= num)
+        int requiredCount = TargetCount ?? _targetShips.Count;
+        int defeatedCount = _targetShips.Count((ObjectiveTargetShip s) => IsDefeated(s));
+        if (defeatedCount >= requiredCount)
         {
             Complete();
         }
-        else if (num2 + _targetShips.Count((ObjectiveTargetShip s) => !IsDefeated(s, forceIncludeNpcKills: true)) < num)
+        else if (defeatedCount + _targetShips.Count((ObjectiveTargetShip s) => !IsDefeated(s, forceIncludeNpcKills: true)) < requiredCount)
         {
             Fail();
         }
