@@ -167,7 +167,7 @@ internal class CameraHelper : QuickWindowBox
 			// Delay shifts the clock back rather than the range. Example: start 10, delay 1,
 			// duration 4, time 13 gives (13-1-10)/4 = 0.5. During the delay the value is negative
 			// unless InverseLerp clamps it.
-			float num = Mathx.InverseLerp((float)_startTime.Value, (float)(_startTime.Value + Config.Duration), (float)(App.Clock.Time - Config.Delay));
+			float progress = Mathx.InverseLerp((float)_startTime.Value, (float)(_startTime.Value + Config.Duration), (float)(App.Clock.Time - Config.Delay));
 			CameraNode camera = _game.Sim.Camera;
 			// Clearing focus stops the view controller from pulling the camera toward a followed
 			// target.
@@ -175,24 +175,24 @@ internal class CameraHelper : QuickWindowBox
 			switch (Config.TweenMode)
 			{
 			case TweenMode.Linear:
-				camera.Location = Vector2.Lerp(Config.Start.Value.Location, Config.End.Value.Location, num);
-				camera.Rotation = Direction.Lerp(Config.Start.Value.Rotation, Config.End.Value.Rotation, num);
-				camera.UniformScale = Mathx.Lerp(Config.Start.Value.UniformScale, Config.End.Value.UniformScale, num);
+				camera.Location = Vector2.Lerp(Config.Start.Value.Location, Config.End.Value.Location, progress);
+				camera.Rotation = Direction.Lerp(Config.Start.Value.Rotation, Config.End.Value.Rotation, progress);
+				camera.UniformScale = Mathx.Lerp(Config.Start.Value.UniformScale, Config.End.Value.UniformScale, progress);
 				break;
 			case TweenMode.EaseIn:
-				camera.Location = Vector2.EaseIn(Config.Start.Value.Location, Config.End.Value.Location, num);
-				camera.Rotation = Direction.EaseIn(Config.Start.Value.Rotation, Config.End.Value.Rotation, num);
-				camera.UniformScale = Mathx.EaseIn(Config.Start.Value.UniformScale, Config.End.Value.UniformScale, num);
+				camera.Location = Vector2.EaseIn(Config.Start.Value.Location, Config.End.Value.Location, progress);
+				camera.Rotation = Direction.EaseIn(Config.Start.Value.Rotation, Config.End.Value.Rotation, progress);
+				camera.UniformScale = Mathx.EaseIn(Config.Start.Value.UniformScale, Config.End.Value.UniformScale, progress);
 				break;
 			case TweenMode.EaseOut:
-				camera.Location = Vector2.EaseOut(Config.Start.Value.Location, Config.End.Value.Location, num);
-				camera.Rotation = Direction.EaseOut(Config.Start.Value.Rotation, Config.End.Value.Rotation, num);
-				camera.UniformScale = Mathx.EaseOut(Config.Start.Value.UniformScale, Config.End.Value.UniformScale, num);
+				camera.Location = Vector2.EaseOut(Config.Start.Value.Location, Config.End.Value.Location, progress);
+				camera.Rotation = Direction.EaseOut(Config.Start.Value.Rotation, Config.End.Value.Rotation, progress);
+				camera.UniformScale = Mathx.EaseOut(Config.Start.Value.UniformScale, Config.End.Value.UniformScale, progress);
 				break;
 			case TweenMode.EaseInOut:
-				camera.Location = Vector2.EaseInOut(Config.Start.Value.Location, Config.End.Value.Location, num);
-				camera.Rotation = Direction.EaseInOut(Config.Start.Value.Rotation, Config.End.Value.Rotation, num);
-				camera.UniformScale = Mathx.EaseInOut(Config.Start.Value.UniformScale, Config.End.Value.UniformScale, num);
+				camera.Location = Vector2.EaseInOut(Config.Start.Value.Location, Config.End.Value.Location, progress);
+				camera.Rotation = Direction.EaseInOut(Config.Start.Value.Rotation, Config.End.Value.Rotation, progress);
+				camera.UniformScale = Mathx.EaseInOut(Config.Start.Value.UniformScale, Config.End.Value.UniformScale, progress);
 				break;
 			default:
 				throw new ArgumentOutOfRangeException();
@@ -203,7 +203,7 @@ internal class CameraHelper : QuickWindowBox
 			camera.ViewController.FRTargetZoomScale = camera.UniformScale;
 			// Only the tween end clears _startTime; a pending interior toggle later than Delay +
 			// Duration never fires.
-			if (num >= 1f)
+			if (progress >= 1f)
 			{
 				// If Start or End is cleared mid-move, _startTime stays set and only the Stop
 				// button ends it.
