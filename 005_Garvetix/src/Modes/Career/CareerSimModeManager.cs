@@ -252,7 +252,7 @@ namespace Garvetix.Modes.Career
 						}
 						
 						// Close comms with ships that left comm distance
-						using (var removables2 = TempList<Ship>.Alloc())
+						using (var shipsOutOfRange = TempList<Ship>.Alloc())
 						{
 							foreach (var shipInComms in shipsInComms)
 							{
@@ -260,12 +260,12 @@ namespace Garvetix.Modes.Career
 								// while iterating through OpenComms
 								if (!shipWhoOpenedComms.ExistsInSim(Sim) || !CanShipCallShip(shipInComms, shipWhoOpenedComms) || !WillShipAnswerCall(shipInComms, shipWhoOpenedComms))
 								{
-									removables2.Add(shipInComms);
+									shipsOutOfRange.Add(shipInComms);
 								}
 							}
 							
 							// Remove the accumulated ships whose comms have been closed
-							foreach (var removable in removables2)
+							foreach (var removable in shipsOutOfRange)
 							{
 								shipsInComms.Remove(removable);
 							}
