@@ -77,9 +77,9 @@ internal partial class AutoBuilder : QuickWindowBox
 			// Lerp maps alpha 0..1 onto indices 0..totalParts-1, and the difference from the
 			// previous index is how many parts to add this frame. Example: 100 parts over 10 s,
 			// 2.5 s in, alpha 0.25 gives about index 24, so a frame after index 20 adds 4 parts.
-			int num = Mathx.Lerp(0, totalParts - 1, (double)alpha);
-			AddParts(ship, buildList, num - lastAddIndex, ref lastBuiltPart);
-			lastAddIndex = num;
+			int addIndex = Mathx.Lerp(0, totalParts - 1, (double)alpha);
+			AddParts(ship, buildList, addIndex - lastAddIndex, ref lastBuiltPart);
+			lastAddIndex = addIndex;
 			await _game.UntilUpdate();
 		}
 		// Adds whatever the loop left unbuilt, so every part returns even if the last frame passed
@@ -112,8 +112,8 @@ internal partial class AutoBuilder : QuickWindowBox
 			break;
 		case BuildOrder.Outer:
 		{
-			Dictionary<Part, int> distMap2 = GetDistMap();
-			buildList.Sort((Part p1, Part p2) => distMap2[p1].CompareTo(distMap2[p2]));
+			Dictionary<Part, int> distMap = GetDistMap();
+			buildList.Sort((Part p1, Part p2) => distMap[p1].CompareTo(distMap[p2]));
 			break;
 		}
 		case BuildOrder.Inner:
@@ -151,10 +151,9 @@ internal partial class AutoBuilder : QuickWindowBox
 		Dictionary<Part, int> GetDistMap()
 		{
 			Dictionary<Part, int> distMap = new Dictionary<Part, int>();
-			List<Part> buildList2 = buildList;
-			for (int j = 0; j < buildList2.Count; j++)
+			for (int j = 0; j < buildList.Count; j++)
 			{
-				Part p = buildList2[j];
+				Part p = buildList[j];
 				distMap.Add(p, GetDistToEdge(p, ship));
 			}
 			return distMap;
@@ -260,10 +259,10 @@ internal partial class AutoBuilder : QuickWindowBox
 			Config.StartingPart = null;
 		}
 		gui.Label(Garvetix.Localization.Strings.FormatText("CreativeMode/AutoBuilder/StartingPartFmt", Config.StartingPart?.Rules.NameKey.Text ?? "NONE"));
-		bool flag = _game.Sim.PlayerInput.GetSingleSelectedPart() != null;
+		bool hasSelectedPart = _game.Sim.PlayerInput.GetSingleSelectedPart() != null;
 		if (gui.Button(Garvetix.Localization.Strings.GetText("CreativeMode/AutoBuilder/SetStartingPart"), new IQuickWidgetModifier<Button>[]
 		{
-			flag ? null : QuickWidgetModifiers.InputDisabled
+			hasSelectedPart ? null : QuickWidgetModifiers.InputDisabled
 		}))
 		{
 			Config.StartingPart = _game.Sim.PlayerInput.GetSingleSelectedPart();
