@@ -49,42 +49,42 @@ namespace Garvetix.Modes.Career
 
 		private void OnBeforeDraw(object sender, EventArgs e)
 		{
-			float num;
+			float timeFractionRemaining;
 			if (this._mode.SimMode.Wanted.IsLocalPlayerWanted)
 			{
 				this._baseAlpha = Mathx.MoveToward(this._baseAlpha, 1f, (float)App.Clock.DeltaTime);
-				num = this._mode.SimMode.Wanted.GetLocalPlayerWantedTimeFractionRemaining();
+				timeFractionRemaining = this._mode.SimMode.Wanted.GetLocalPlayerWantedTimeFractionRemaining();
 			}
 			else
 			{
 				this._baseAlpha = Mathx.MoveToward(this._baseAlpha, 0f, (float)App.Clock.DeltaTime);
-				num = 0f;
+				timeFractionRemaining = 0f;
 			}
-			bool selfActive = base.SelfActive;
+			bool wasActive = base.SelfActive;
 			base.SelfActive = this._baseAlpha > 0f;
 			if (base.SelfActive)
 			{
 				base.RenderSettings.ColorScale = new Halfling.Graphics.Color(1f, 1f, 1f, this._baseAlpha * (1f - this._mode.Game.MapDisplayFactor));
-				float num2 = 1f + Mathx.Wave((float)App.Clock.Time, 1f) * 0.75f;
-				this._bright.RenderSettings.ColorScale = new Halfling.Graphics.Color(1f, 1f, 1f, num2);
-				if (!selfActive)
+				float brightAlpha = 1f + Mathx.Wave((float)App.Clock.Time, 1f) * 0.75f;
+				this._bright.RenderSettings.ColorScale = new Halfling.Graphics.Color(1f, 1f, 1f, brightAlpha);
+				if (!wasActive)
 				{
 					base.Animator.TweenScaleFrom(new Vector2(2f), 0.5f, new EasingFunc(Mathx.EaseIn), false, DimensionMask.X | DimensionMask.Y, null);
 					App.Audio.Play(this._mode.Rules.Wanted.WantedAlertSound, AudioGroups.Interface, false);
-					this._timeRemainingT = num;
+					this._timeRemainingT = timeFractionRemaining;
 				}
 				else
 				{
-					this._timeRemainingT = Mathx.MoveToward(this._timeRemainingT, num, (float)App.Clock.DeltaTime * 2f);
+					this._timeRemainingT = Mathx.MoveToward(this._timeRemainingT, timeFractionRemaining, (float)App.Clock.DeltaTime * 2f);
 				}
 				if (this._timeRemainingT < 1f)
 				{
-					Rect screenRect = this._bright.ScreenRect;
-					screenRect.Width *= this._timeRemainingT;
-					this._bright.RenderSettings.Clipper = new Rect?(screenRect);
-					Rect screenRect2 = this._dim.ScreenRect;
-					screenRect2.Left = Mathx.Lerp(screenRect2.Left, screenRect2.Right, this._timeRemainingT);
-					this._dim.RenderSettings.Clipper = new Rect?(screenRect2);
+					Rect brightRect = this._bright.ScreenRect;
+					brightRect.Width *= this._timeRemainingT;
+					this._bright.RenderSettings.Clipper = new Rect?(brightRect);
+					Rect dimRect = this._dim.ScreenRect;
+					dimRect.Left = Mathx.Lerp(dimRect.Left, dimRect.Right, this._timeRemainingT);
+					this._dim.RenderSettings.Clipper = new Rect?(dimRect);
 					this._dim.SelfActive = true;
 					return;
 				}
