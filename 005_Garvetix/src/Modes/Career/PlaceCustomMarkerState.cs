@@ -150,16 +150,16 @@ internal class PlaceCustomMarkerState : BaseSelectionState
 	{
 		Vector2 loc = Sim.WorldMouseLoc;
 		_dialogOpen = true;
-		string text = GetDefaultMarkerName(loc);
-		string text2 = await TwoButtonTextEntryDialog.Show(Strings.GetText("CareerMode/CustomMarkerName"), text);
+		string defaultName = GetDefaultMarkerName(loc);
+		string markerName = await TwoButtonTextEntryDialog.Show(Strings.GetText("CareerMode/CustomMarkerName"), defaultName);
 		_dialogOpen = false;
-		if (text2 != null)
+		if (markerName != null)
 		{
-			if (text2 != text)
+			if (markerName != defaultName)
 			{
-				s_lastMarkerName = text2;
+				s_lastMarkerName = markerName;
 			}
-			Game.NetManager.EnqueueInput(new MPCreateCustomMarkerInput(loc, text2));
+			Game.NetManager.EnqueueInput(new MPCreateCustomMarkerInput(loc, markerName));
 			if (!Inputs.Game.AppendSelection)
 			{
 				Game.Gui.StateSelectionManager.ClearSelected();
@@ -170,13 +170,13 @@ internal class PlaceCustomMarkerState : BaseSelectionState
 	private async void OnRenameMarker(POIDoodad doodad)
 	{
 		_dialogOpen = true;
-		string text = Strings.GetText("CareerMode/CustomMarkerName");
-		string text2 = doodad.CustomName ?? Rules.DescriptionKey?.Text;
-		string text3 = await TwoButtonTextEntryDialog.Show(text, text2);
+		string title = Strings.GetText("CareerMode/CustomMarkerName");
+		string currentName = doodad.CustomName ?? Rules.DescriptionKey?.Text;
+		string newName = await TwoButtonTextEntryDialog.Show(title, currentName);
 		_dialogOpen = false;
-		if (text3 != null)
+		if (newName != null)
 		{
-			Game.NetManager.EnqueueInput(new MPRenameCustomMarkerInput(doodad.UniqueID, text3));
+			Game.NetManager.EnqueueInput(new MPRenameCustomMarkerInput(doodad.UniqueID, newName));
 			if (!Inputs.Game.AppendSelection)
 			{
 				Game.Gui.StateSelectionManager.ClearSelected();
