@@ -350,7 +350,7 @@ internal class CareerModeSettingsTab : SettingsTab
 
 	public override void CreateSettingsGui(ScrollBox page)
 	{
-		LayoutBox layoutBox = CreateCategoryBox(page, Strings.KeyString("Settings/CurrentGame/DifficultyLbl"));
+		LayoutBox difficultyBox = CreateCategoryBox(page, Strings.KeyString("Settings/CurrentGame/DifficultyLbl"));
 		DropList combatDiff = new DropList();
 		// Only the host gets input; clients see the control greyed out with the host-only tooltip.
 		combatDiff.SelfInputActive = _mode.Game.NetManager.IsHost;
@@ -367,7 +367,7 @@ internal class CareerModeSettingsTab : SettingsTab
 		// The initial selection comes from the mode's current rules object, not from
 		// _combatDifficulty, which is what the binding maps to a widget.
 		combatDiff.SelectedWidget = combatDiffBinding.GetWidgetForData(_mode.CombatDifficulty);
-		layoutBox.AddChild(combatDiff.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/CombatDifficulty"), 45f, 32f));
+		difficultyBox.AddChild(combatDiff.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/CombatDifficulty"), 45f, 32f));
 		combatDiff.ListBox.SelectionManager.WidgetSelected += delegate
 		{
 			// The handler stores only the ID; nothing is sent until ApplySettings.
@@ -386,12 +386,12 @@ internal class CareerModeSettingsTab : SettingsTab
 			}
 		});
 		econDiff.SelectedWidget = econDiffBinding.GetWidgetForData(_mode.EconDifficulty);
-		layoutBox.AddChild(econDiff.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/EconDifficulty"), 45f, 32f));
+		difficultyBox.AddChild(econDiff.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/EconDifficulty"), 45f, 32f));
 		econDiff.ListBox.SelectionManager.WidgetSelected += delegate
 		{
 			_econDifficulty = econDiffBinding.GetDataForWidget(econDiff.SelectedWidget).ID;
 		};
-		LayoutBox layoutBox2 = CreateCategoryBox(page, Strings.KeyString("CareerModeConfig/Advanced"));
+		LayoutBox advancedBox = CreateCategoryBox(page, Strings.KeyString("CareerModeConfig/Advanced"));
 		Label content = new Label
 		{
 			TextProvider = Strings.KeyString("CareerModeConfig/AdvancedInfo"),
@@ -404,7 +404,7 @@ internal class CareerModeSettingsTab : SettingsTab
 				Padding = new Borders(0f, 0f, 0f, 10f)
 			}
 		};
-		layoutBox2.AddChild(content);
+		advancedBox.AddChild(content);
 		DropList crewScarcity = new DropList();
 		crewScarcity.SelfInputActive = _mode.Game.NetManager.IsHost;
 		crewScarcity.ToolTips.TextProvider = Strings.KeyString("CareerModeConfig/CrewScarcityTip");
@@ -418,7 +418,7 @@ internal class CareerModeSettingsTab : SettingsTab
 			}
 		});
 		crewScarcity.SelectedWidget = crewScarcityBinding.GetWidgetForData(_mode.CrewScarcity);
-		layoutBox2.AddChild(crewScarcity.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/CrewScarcity"), 45f, 32f));
+		advancedBox.AddChild(crewScarcity.WrapInLabeledBox(Strings.KeyString("CareerModeConfig/CrewScarcity"), 45f, 32f));
 		crewScarcity.ListBox.SelectionManager.WidgetSelected += delegate
 		{
 			_crewScarcity = crewScarcityBinding.GetDataForWidget(crewScarcity.SelectedWidget).ID;
@@ -430,7 +430,7 @@ internal class CareerModeSettingsTab : SettingsTab
 		disableCrewConstruction.Height = 32f;
 		disableCrewConstruction.SelfInputActive = _mode.Game.NetManager.IsHost;
 		disableCrewConstruction.IsSelected = _disableCrewConstruction;
-		layoutBox2.AddChild(disableCrewConstruction);
+		advancedBox.AddChild(disableCrewConstruction);
 		disableCrewConstruction.SelectionChanged += delegate
 		{
 			_disableCrewConstruction = disableCrewConstruction.IsSelected;
@@ -475,7 +475,7 @@ internal class CareerModeSettingsTab : SettingsTab
 			// that salvaging can only be disabled together with crew construction.
 			disableSalvaging.IsSelected = _disableSalvaging && _disableCrewConstruction;
 		}
-		layoutBox2.AddChild(disableSalvaging);
+		advancedBox.AddChild(disableSalvaging);
 		ToggleButton disableExploration = new ToggleButton();
 		disableExploration.TextProvider = Strings.KeyString("CareerModeConfig/DisableExploration");
 		disableExploration.ToolTips.TextProvider = Strings.KeyString("CareerModeConfig/DisableExplorationTip");
@@ -483,7 +483,7 @@ internal class CareerModeSettingsTab : SettingsTab
 		disableExploration.Height = 32f;
 		disableExploration.SelfInputActive = _mode.Game.NetManager.IsHost;
 		disableExploration.IsSelected = _disableExploration;
-		layoutBox2.AddChild(disableExploration);
+		advancedBox.AddChild(disableExploration);
 		disableExploration.SelectionChanged += delegate
 		{
 			_disableExploration = disableExploration.IsSelected;
@@ -495,7 +495,7 @@ internal class CareerModeSettingsTab : SettingsTab
 		disableNebulas.Height = 32f;
 		disableNebulas.SelfInputActive = _mode.Game.NetManager.IsHost;
 		disableNebulas.IsSelected = _disableNebulas;
-		layoutBox2.AddChild(disableNebulas);
+		advancedBox.AddChild(disableNebulas);
 		disableNebulas.SelectionChanged += delegate
 		{
 			_disableNebulas = disableNebulas.IsSelected;
@@ -509,7 +509,7 @@ internal class CareerModeSettingsTab : SettingsTab
 			galaxySeed.ToolTips.TextProvider = Strings.KeyString("CareerModeConfig/GalaxySeedTip");
 			galaxySeed.Height = 32f;
 			galaxySeed.TextRenderer.XmlFormatting = true;
-			layoutBox2.AddChild(galaxySeed);
+			advancedBox.AddChild(galaxySeed);
 			galaxySeed.ConfigureAltClick(Inputs.General.UIAltClick, delegate
 			{
 				var menu = new ContextMenu();
@@ -527,6 +527,6 @@ internal class CareerModeSettingsTab : SettingsTab
 		}
 		// Tweens are added only after every child exists, so all the added widgets get them.
 		WidgetRules.AddChildrenLocationTweens(page.Children);
-		WidgetRules.AddChildrenLocationTweens(layoutBox.Children);
+		WidgetRules.AddChildrenLocationTweens(difficultyBox.Children);
 	}
 }
