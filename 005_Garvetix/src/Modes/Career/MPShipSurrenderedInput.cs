@@ -61,8 +61,8 @@ internal class MPShipSurrenderedInput : MPInput
 		{
 			return;
 		}
-		float num = Mathx.Abs((float)(surrenderForPrice.Value - SurrenderPrice) / (float)surrenderForPrice.Value);
-		if (num > careerSimModeManager.Rules.Dialogue.SurrenderValidCheckBufferMult)
+		float priceDeviation = Mathx.Abs((float)(surrenderForPrice.Value - SurrenderPrice) / (float)surrenderForPrice.Value);
+		if (priceDeviation > careerSimModeManager.Rules.Dialogue.SurrenderValidCheckBufferMult)
 		{
 			return;
 		}
@@ -77,9 +77,9 @@ internal class MPShipSurrenderedInput : MPInput
 			}
 			else
 			{
-				foreach (Ship item in careerSimModeManager.Sim.Ships.Where((Ship s) => s.Metadata.Team == ship.Metadata.Team))
+				foreach (Ship teamShip in careerSimModeManager.Sim.Ships.Where((Ship s) => s.Metadata.Team == ship.Metadata.Team))
 				{
-					careerSimModeManager.AddTruce(item, careerSimModeManager.Rules.Dialogue.PlayerSurrenderDuration);
+					careerSimModeManager.AddTruce(teamShip, careerSimModeManager.Rules.Dialogue.PlayerSurrenderDuration);
 				}
 			}
 		}
@@ -102,10 +102,10 @@ internal class MPShipSurrenderedInput : MPInput
 		{
 			using TempList<PlayerState> tempList = TempList<PlayerState>.Alloc();
 			game.GetHumanPlayerStates(tempList, true);
-			int num2 = SurrenderPrice / ((System.Collections.Generic.List<PlayerState>)tempList).Count;
-			foreach (PlayerState item2 in (System.Collections.Generic.List<PlayerState>)tempList)
+			int share = SurrenderPrice / ((System.Collections.Generic.List<PlayerState>)tempList).Count;
+			foreach (PlayerState playerState in (System.Collections.Generic.List<PlayerState>)tempList)
 			{
-				item2.AddMoney(num2);
+				playerState.AddMoney(share);
 			}
 		}
 		else
