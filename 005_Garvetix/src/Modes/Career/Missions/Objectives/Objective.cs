@@ -406,17 +406,17 @@ internal abstract class Objective : Mission.IObjectiveMembers, IGenericSerializa
                 break;
             case TierCombine.ValueSum:
                 {
-                    if (!(game.Mode is CareerGameModeManager careerGameModeManager2))
+                    if (!(game.Mode is CareerGameModeManager careerGameModeManager))
                     {
                         throw new InvalidOperationException("Cannot combine tiers using ValueSum when not in career mode.");
                     }
-                    int overhead2 = careerGameModeManager2.Rules.Gui.TierValueCombineOverhead;
-                    valueAccumulator.Min += (careerGameModeManager2.Rules.Gui.TierValueMaximums[newTier.Min - 1] - overhead2);
-                    valueAccumulator.Max += (careerGameModeManager2.Rules.Gui.TierValueMaximums[newTier.Max - 1] - overhead2);
+                    int overhead = careerGameModeManager.Rules.Gui.TierValueCombineOverhead;
+                    valueAccumulator.Min += (careerGameModeManager.Rules.Gui.TierValueMaximums[newTier.Min - 1] - overhead);
+                    valueAccumulator.Max += (careerGameModeManager.Rules.Gui.TierValueMaximums[newTier.Max - 1] - overhead);
                     // The overhead is subtracted once per combined tier but added back once here,
                     // so combining several objectives costs less than summing their raw values
                     // before the tier is re-estimated.
-                    existingTierRange = new Range<int>(careerGameModeManager2.GetEstimatedTier(valueAccumulator.Min + overhead2), careerGameModeManager2.GetEstimatedTier(valueAccumulator.Max + overhead2));
+                    existingTierRange = new Range<int>(careerGameModeManager.GetEstimatedTier(valueAccumulator.Min + overhead), careerGameModeManager.GetEstimatedTier(valueAccumulator.Max + overhead));
                     break;
                 }
             default:
