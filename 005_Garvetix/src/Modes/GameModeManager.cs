@@ -453,10 +453,10 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 	{
 		// FindIndex returns -1 for an unknown player, and -1 % Count stays -1 in C#, so the
 		// indexer would then throw.
-		int num = Init.MPPlayers.FindIndex((MPPlayerInit p) => p.PlayerID == playerID);
+		int playerListIndex = Init.MPPlayers.FindIndex((MPPlayerInit p) => p.PlayerID == playerID);
 		// The modulo lets players share schemes when there are more players than schemes; with 10
 		// schemes, player 12 gets the scheme at slot 2.
-		return _colorSchemeIndexes[num % _colorSchemeIndexes.Count];
+		return _colorSchemeIndexes[playerListIndex % _colorSchemeIndexes.Count];
 	}
 
 	public Color GetPlayerScoreboardColor(MessengerID playerID)
@@ -474,15 +474,15 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		// is named with 3.
 		int _CountPreviousAiPlayers()
 		{
-			int num = 0;
+			int count = 0;
 			for (int i = 0; i < playerIndex; i++)
 			{
 				if (Init.MPPlayers[i].IsAIPlayer)
 				{
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 		if (playerIndex >= 0 && playerIndex < Init.MPPlayers.Count)
 		{
