@@ -148,14 +148,14 @@ internal class CareerMPModeConfigGui : MPModeConfigGui
 	public override int GetNewPlayerTeam()
 	{
 		int result = -1;
-		int num = int.MaxValue;
+		int fewestPlayers = int.MaxValue;
 		for (int i = 0; i < _maxPlayers.Value; i++)
 		{
-			int num2 = _gameInfo.Players.Count((IPlayerInfo p) => p.Team == i);
-			if (num2 < num)
+			int teamPlayerCount = _gameInfo.Players.Count((IPlayerInfo p) => p.Team == i);
+			if (teamPlayerCount < fewestPlayers)
 			{
 				result = i;
-				num = num2;
+				fewestPlayers = teamPlayerCount;
 			}
 		}
 		return result;
