@@ -116,12 +116,12 @@ namespace Garvetix.Modes.Career.Missions.Rewards
             [Serialize(Optional = true), PortableHash] public int RoundToMultiple = 1;
             public override Reward CreateReward(Mission mission, Rand rand, SpawnedObjectCollection objects, Vector2 loc, Range<int>? tierRange, ID<FactionRules>? faction)
             {
-                ID<FactionRules> faction2;
+                ID<FactionRules> rewardFaction;
                 // The spawner's own faction wins over the one supplied by the caller; with neither
                 // there is no reward at all and null is returned.
                 if ((this.Faction ?? faction) is ID<FactionRules> fac)
                 {
-                    faction2 = fac;
+                    rewardFaction = fac;
                 }
                 else
                 {
@@ -149,7 +149,7 @@ namespace Garvetix.Modes.Career.Missions.Rewards
                 // Negative amounts round the same way, for example -37 with multiple 10 becomes
                 // -40.
                 amount = (int)(Mathx.Round((float)amount / this.RoundToMultiple) * this.RoundToMultiple);
-                return new ReputationReward(amount, faction2);
+                return new ReputationReward(amount, rewardFaction);
             }
         }
     }
