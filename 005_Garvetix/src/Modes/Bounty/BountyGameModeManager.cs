@@ -274,8 +274,8 @@ internal partial class BountyGameModeManager : GameModeManager {
         Game.Gui.PlayerMoneyLabel.UpdatingEnabled = true;
         Game.Gui.PlayerFuelLabel.UpdatingEnabled = true;
         _bountyCompletedRewardLabel.SelfActive = true;
-        Task task = _bountyCompletedRewardLabel.Animator.TweenColorFrom(Halfling.Graphics.Color.TransparentWhite, 0.5f);
-        Task task2 = _bountyCompletedRewardLabel.Animator.TweenOffsetFrom(new Vector2(0f, -25f), 0.5f);
+        Task colorTween = _bountyCompletedRewardLabel.Animator.TweenColorFrom(Halfling.Graphics.Color.TransparentWhite, 0.5f);
+        Task offsetTween = _bountyCompletedRewardLabel.Animator.TweenOffsetFrom(new Vector2(0f, -25f), 0.5f);
         Halfling.Timing.Time startTime = App.Clock.Time;
         Halfling.Timing.Time endTime = startTime + 0.5f;
         // The shown amount counts up from 0 to rewardMoney over 0.5 seconds, one step per drawn
@@ -289,7 +289,7 @@ internal partial class BountyGameModeManager : GameModeManager {
         // The exact final amount is written here because the loop can exit before reaching the
         // full value, and the int cast truncates.
         _bountyCompletedRewardLabel.Text = "+" + rewardMoney.ToMoneyString();
-        await Task.WhenAll(task, task2);
+        await Task.WhenAll(colorTween, offsetTween);
         await Task.WhenAll(_bountyCompletedLabel.Animator.TweenColorTo(Halfling.Graphics.Color.TransparentWhite, 1f));
         _bountyCompletedLabel.SelfActive = false;
         await Task.WhenAll(_bountyCompletedRewardLabel.Animator.TweenColorTo(Halfling.Graphics.Color.TransparentWhite, 1f));
