@@ -32,14 +32,14 @@ namespace Garvetix.Modes.Career
 			{
 				return;
 			}
-			PlayerState playerState = game.GetPlayerState(playerID, true);
-			PlayerState playerState2 = game.GetPlayerState(this.ToPlayerID, true);
-			if (this.Amount > playerState.Money)
+			PlayerState fromPlayerState = game.GetPlayerState(playerID, true);
+			PlayerState toPlayerState = game.GetPlayerState(this.ToPlayerID, true);
+			if (this.Amount > fromPlayerState.Money)
 			{
 				return;
 			}
-			playerState.AddMoney(-this.Amount);
-			playerState2.AddMoney(this.Amount);
+			fromPlayerState.AddMoney(-this.Amount);
+			toPlayerState.AddMoney(this.Amount);
 		}
 	}
 }
