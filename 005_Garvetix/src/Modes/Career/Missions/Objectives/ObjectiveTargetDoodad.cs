@@ -194,9 +194,9 @@ internal class ObjectiveTargetDoodad<TDoodad> where TDoodad : Doodad
     private void OnAnyDoodadAdded(Doodad doodad)
     {
         // Both id and type must match; an object with the right id but another type is ignored.
-        if (doodad.UniqueID == DoodadID && doodad is TDoodad doodad2)
+        if (doodad.UniqueID == DoodadID && doodad is TDoodad targetDoodad)
         {
-            OnTargetDoodadAdded(doodad2);
+            OnTargetDoodadAdded(targetDoodad);
         }
     }
 
