@@ -236,8 +236,8 @@ namespace Garvetix.Modes.Creative.Gui
 
 					if (roiShips.Count > 0)
 					{
-						var result1 = await TwoButtonDialog.Show(Strings.GetText("CreativeMode/BattleHelper/SpawnBlocked"));
-						if (result1 == TwoButtonDialog.DialogResponse.Positive)
+						var response = await TwoButtonDialog.Show(Strings.GetText("CreativeMode/BattleHelper/SpawnBlocked"));
+						if (response == TwoButtonDialog.DialogResponse.Positive)
 						{
 							foreach (var roiShip in roiShips)
 							{
