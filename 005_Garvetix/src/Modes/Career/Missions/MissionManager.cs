@@ -320,8 +320,8 @@ internal class MissionManager : MissionList
 		// through TrackMission and must already be in the log read by the base class.
 		if (reader.HasValueAt("TrackedMissions"))
 		{
-			Mission[] array = reader.ReadFromPath<Mission[]>("TrackedMissions", ReadFlags.None, null, null);
-			foreach (Mission m in array)
+			Mission[] trackedMissions = reader.ReadFromPath<Mission[]>("TrackedMissions", ReadFlags.None, null, null);
+			foreach (Mission m in trackedMissions)
 			{
 				TrackMission(m);
 			}
