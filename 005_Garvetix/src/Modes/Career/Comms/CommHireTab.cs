@@ -61,7 +61,7 @@ namespace Garvetix.Modes.Career.Comms
 			pageBox.Children.WidgetPadding = new Vector2(10f);
 			pageBox.ScrollBarController.ShowHorizontal = ScrollBarShowMode.Never;
 			pageBox.ScrollBarController.ShowVertical = ScrollBarShowMode.Always;
-			LayoutBox layoutBox = new LayoutBox
+			LayoutBox headerBox = new LayoutBox
 			{
 				Height = 86f,
 				DockMode = DockMode.Top,
@@ -75,7 +75,7 @@ namespace Garvetix.Modes.Career.Comms
 					WidgetPadding = new Vector2(20f)
 				}
 			};
-			pageBox.DockedChildren.Insert(0, layoutBox);
+			pageBox.DockedChildren.Insert(0, headerBox);
 			this._autoHireBtn = new Button
 			{
 				AutoSize = 
@@ -102,7 +102,7 @@ namespace Garvetix.Modes.Career.Comms
 				}
 			};
 			this._autoHireBtn.Clicked += this.OnAutoHireClicked;
-			layoutBox.DockedChildren.Add(this._autoHireBtn);
+			headerBox.DockedChildren.Add(this._autoHireBtn);
 			this._tooFarLbl = new Label
 			{
 				SelfActive = false,
@@ -118,7 +118,7 @@ namespace Garvetix.Modes.Career.Comms
 				},
 				DockMode = DockMode.Right
 			};
-			layoutBox.DockedChildren.Add(this._tooFarLbl);
+			headerBox.DockedChildren.Add(this._tooFarLbl);
 			this._fameCountLbl = new Label
 			{
 				AutoSize = 
@@ -132,8 +132,8 @@ namespace Garvetix.Modes.Career.Comms
 					XmlFormatting = true
 				}
 			};
-			layoutBox.DockedChildren.Add(this._fameCountLbl);
-			LayoutBox layoutBox2 = new LayoutBox
+			headerBox.DockedChildren.Add(this._fameCountLbl);
+			LayoutBox crewBedsBox = new LayoutBox
 			{
 				NineSlice = 
 				{
@@ -150,8 +150,8 @@ namespace Garvetix.Modes.Career.Comms
 					WidgetPadding = new Vector2(5f)
 				}
 			};
-			layoutBox.DockedChildren.Add(layoutBox2);
-			SimpleBox simpleBox = new SimpleBox
+			headerBox.DockedChildren.Add(crewBedsBox);
+			SimpleBox countsBox = new SimpleBox
 			{
 				NineSlice = 
 				{
@@ -162,7 +162,7 @@ namespace Garvetix.Modes.Career.Comms
 					AutoWidthMode = AutoSizeMode.PaddingAddition
 				}
 			};
-			layoutBox2.AddChild(simpleBox);
+			crewBedsBox.AddChild(countsBox);
 			this._crewLbl = new Label
 			{
 				PercentileRect = new Rect(100f, 0f, 0f, 50f),
@@ -180,7 +180,7 @@ namespace Garvetix.Modes.Career.Comms
 					InternalLineAlignment = VAlignment.Bottom
 				}
 			};
-			simpleBox.AddChild(this._crewLbl);
+			countsBox.AddChild(this._crewLbl);
 			this._bedsLbl = new Label
 			{
 				PercentileRect = new Rect(100f, 50f, 0f, 50f),
@@ -198,8 +198,8 @@ namespace Garvetix.Modes.Career.Comms
 					InternalLineAlignment = VAlignment.Top
 				}
 			};
-			simpleBox.AddChild(this._bedsLbl);
-			SimpleBox simpleBox2 = new SimpleBox
+			countsBox.AddChild(this._bedsLbl);
+			SimpleBox captionsBox = new SimpleBox
 			{
 				NineSlice = 
 				{
@@ -210,8 +210,8 @@ namespace Garvetix.Modes.Career.Comms
 					AutoWidthMode = AutoSizeMode.PaddingAddition
 				}
 			};
-			layoutBox2.AddChild(simpleBox2);
-			Label label = new Label
+			crewBedsBox.AddChild(captionsBox);
+			Label crewCaptionLbl = new Label
 			{
 				PercentileRect = new Rect(0f, 0f, 0f, 50f),
 				Bottom = -2f,
@@ -228,8 +228,8 @@ namespace Garvetix.Modes.Career.Comms
 					InternalLineAlignment = VAlignment.Bottom
 				}
 			};
-			simpleBox2.AddChild(label);
-			Label label2 = new Label
+			captionsBox.AddChild(crewCaptionLbl);
+			Label bedsCaptionLbl = new Label
 			{
 				PercentileRect = new Rect(0f, 50f, 0f, 50f),
 				Top = 2f,
@@ -246,7 +246,7 @@ namespace Garvetix.Modes.Career.Comms
 					InternalLineAlignment = VAlignment.Top
 				}
 			};
-			simpleBox2.AddChild(label2);
+			captionsBox.AddChild(bedsCaptionLbl);
 			ShipIconButton shipIconButton = new ShipIconButton(game, caller, () => WidgetRules.Instance.Label.TextRenderer.Color, true)
 			{
 				Width = 32f,
@@ -269,20 +269,20 @@ namespace Garvetix.Modes.Career.Comms
 				},
 				SelfInputActive = false
 			};
-			layoutBox2.AddChild(shipIconButton);
-			MenuSeparator child = new MenuSeparator
+			crewBedsBox.AddChild(shipIconButton);
+			MenuSeparator separator = new MenuSeparator
 			{
 				PercentileRect = new Rect(0f, 50f, 100f, 0f),
 				Top = -1f,
 				Bottom = 1f,
-				Right = -shipIconButton.Width - layoutBox2.Children.WidgetPadding.X,
+				Right = -shipIconButton.Width - crewBedsBox.Children.WidgetPadding.X,
 				AutoSize = 
 				{
 					IgnoreForParentAutoSize = true
 				},
 				IgnoreInLayout = true
 			};
-			layoutBox2.AddChild(child);
+			crewBedsBox.AddChild(separator);
 			pageBox.BeforeInputWhileActive(new EventHandler<EventArgs>(this.OnUpdatingUIState));
 		}
 
