@@ -164,11 +164,11 @@ namespace Garvetix.Game.Gui.Resources
 					}
 					else
 					{
-						foreach (TransferWidget<ID<ResourceRules>> widget2 in _transferWidgets)
+						foreach (TransferWidget<ID<ResourceRules>> widget in _transferWidgets)
 						{
-							int resourceTotal2 = _ship2.SelectedShip.Resources.GetResourceTotal(widget2.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
-							int desired2 = _ship2.SelectedShip.Resources.GetDesired(widget2.ResourceType, MPValueType.Confirmed);
-							if (resourceTotal2 < desired2)
+							int resourceTotal = _ship2.SelectedShip.Resources.GetResourceTotal(widget.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
+							int desired = _ship2.SelectedShip.Resources.GetDesired(widget.ResourceType, MPValueType.Confirmed);
+							if (resourceTotal < desired)
 							{
 								restockToCapacityShip2.SelfInputActive = true;
 								break;
@@ -480,31 +480,31 @@ namespace Garvetix.Game.Gui.Resources
 				_crewTransfer.Update(selectedShip?.Crew.Assigned.Count ?? 0, (selectedShip != null && selectedShip.Commands.CanExecuteCrewCommandsFromLocalPlayer) ? selectedShip.Crew.Assigned.Count : 0, selectedShip?.Crew.Assigned.Count ?? 0, (selectedShip != null) ? GetCrewCapacityWithCrewLimitWhenReceivingFrom(selectedShip, selectedShip2) : 0, false, selectedShip2?.Crew.Assigned.Count ?? 0, (selectedShip2 != null && selectedShip2.Commands.CanExecuteCrewCommandsFromLocalPlayer) ? selectedShip2.Crew.Assigned.Count : 0, selectedShip2?.Crew.Assigned.Count ?? 0, (selectedShip2 != null) ? GetCrewCapacityWithCrewLimitWhenReceivingFrom(selectedShip2, selectedShip) : 0, false);
 				_crewTransfer.SelfInputActive = selectedShip != null && selectedShip2 != null;
 				hasChanges |= _crewTransfer.Delta != _crewTransfer.InProgress;
-				foreach (TransferWidget<ID<ResourceRules>> transferWidget2 in _transferWidgets)
+				foreach (TransferWidget<ID<ResourceRules>> transferWidget in _transferWidgets)
 				{
-					if (!transferWidget2.SelfActive)
+					if (!transferWidget.SelfActive)
 					{
 						continue;
 					}
-					transferWidget2.SelfInputActive = bothSelected;
+					transferWidget.SelfInputActive = bothSelected;
 					// Requested manual transfers from ship1 to ship2 are added back to ship1 and
 					// taken from ship2 so each side displays its totals as if those pending
 					// transfers had not happened.
-					int requested = (bothSelected ? selectedShip.Resources.GetRequestedManualTransferTo(transferWidget2.ResourceType, selectedShip2, MPValueType.Displayed) : 0);
-					transferWidget2.Update((selectedShip?.Resources.GetResourceTotal(transferWidget2.ResourceType, true, true, false, true, true, MPValueType.Displayed) ?? 0) + requested, (shouldPayShipCost ? selectedShip.Resources.GetResourceTotal(transferWidget2.ResourceType, true, false, false, false, true, MPValueType.Displayed) : 0) + Mathx.Max(requested, 0), (selectedShip?.Resources.GetResourceTotal(transferWidget2.ResourceType, true, true, false, true, false, MPValueType.Displayed) ?? 0) + requested, selectedShip?.Resources.GetCapacityTotal(transferWidget2.ResourceType, true, true, true, pendingToShip1, MPValueType.Confirmed) ?? 0, selectedShip?.Metadata.HasResourceLimit(transferWidget2.ResourceType, MPValueType.Displayed) ?? false, (selectedShip2?.Resources.GetResourceTotal(transferWidget2.ResourceType, true, true, false, true, true, MPValueType.Displayed) ?? 0) - requested, (shouldPayShipCost2 ? selectedShip2.Resources.GetResourceTotal(transferWidget2.ResourceType, true, false, false, false, true, MPValueType.Displayed) : 0) - Mathx.Min(requested, 0), (selectedShip2?.Resources.GetResourceTotal(transferWidget2.ResourceType, true, true, false, true, false, MPValueType.Displayed) ?? 0) - requested, selectedShip2?.Resources.GetCapacityTotal(transferWidget2.ResourceType, true, true, true, pendingToShip2, MPValueType.Confirmed) ?? 0, selectedShip2?.Metadata.HasResourceLimit(transferWidget2.ResourceType, MPValueType.Displayed) ?? false, requested);
-					hasChanges |= transferWidget2.Delta != transferWidget2.InProgress;
-					hasInProgress |= transferWidget2.InProgress != 0;
+					int requested = (bothSelected ? selectedShip.Resources.GetRequestedManualTransferTo(transferWidget.ResourceType, selectedShip2, MPValueType.Displayed) : 0);
+					transferWidget.Update((selectedShip?.Resources.GetResourceTotal(transferWidget.ResourceType, true, true, false, true, true, MPValueType.Displayed) ?? 0) + requested, (shouldPayShipCost ? selectedShip.Resources.GetResourceTotal(transferWidget.ResourceType, true, false, false, false, true, MPValueType.Displayed) : 0) + Mathx.Max(requested, 0), (selectedShip?.Resources.GetResourceTotal(transferWidget.ResourceType, true, true, false, true, false, MPValueType.Displayed) ?? 0) + requested, selectedShip?.Resources.GetCapacityTotal(transferWidget.ResourceType, true, true, true, pendingToShip1, MPValueType.Confirmed) ?? 0, selectedShip?.Metadata.HasResourceLimit(transferWidget.ResourceType, MPValueType.Displayed) ?? false, (selectedShip2?.Resources.GetResourceTotal(transferWidget.ResourceType, true, true, false, true, true, MPValueType.Displayed) ?? 0) - requested, (shouldPayShipCost2 ? selectedShip2.Resources.GetResourceTotal(transferWidget.ResourceType, true, false, false, false, true, MPValueType.Displayed) : 0) - Mathx.Min(requested, 0), (selectedShip2?.Resources.GetResourceTotal(transferWidget.ResourceType, true, true, false, true, false, MPValueType.Displayed) ?? 0) - requested, selectedShip2?.Resources.GetCapacityTotal(transferWidget.ResourceType, true, true, true, pendingToShip2, MPValueType.Confirmed) ?? 0, selectedShip2?.Metadata.HasResourceLimit(transferWidget.ResourceType, MPValueType.Displayed) ?? false, requested);
+					hasChanges |= transferWidget.Delta != transferWidget.InProgress;
+					hasInProgress |= transferWidget.InProgress != 0;
 					// Restock flags come from the hamburger menu and apply to every visible row in
 					// one pass; they are cleared afterwards so a click acts once.
 					if (bothSelected)
 					{
 						if (_restockShip1)
 						{
-							RestockResourceToCapacityOf(selectedShip, transferWidget2, isLeftShip: true);
+							RestockResourceToCapacityOf(selectedShip, transferWidget, isLeftShip: true);
 						}
 						else if (_restockShip2)
 						{
-							RestockResourceToCapacityOf(selectedShip2, transferWidget2, isLeftShip: false);
+							RestockResourceToCapacityOf(selectedShip2, transferWidget, isLeftShip: false);
 						}
 					}
 				}
@@ -736,9 +736,9 @@ namespace Garvetix.Game.Gui.Resources
 					}
 					// Sinks are marked used only after the whole resource type is done, so within
 					// one type a sink can take from several sources.
-					foreach (IResourceSink key in scheduled.Keys)
+					foreach (IResourceSink scheduledSink in scheduled.Keys)
 					{
-						usedSinks.Add(key);
+						usedSinks.Add(scheduledSink);
 					}
 					// Returns how much was scheduled, which may be less than asked if sources or
 					// sinks ran short.
@@ -830,9 +830,9 @@ namespace Garvetix.Game.Gui.Resources
 				otherCrew.Sort(_CompareCrew);
 				for (; amount > 0 && otherCrew.Count > 0; amount--)
 				{
-					CrewSoul crew2 = otherCrew[0];
+					CrewSoul crew = otherCrew[0];
 					otherCrew.RemoveAt(0);
-					toTransfer.Add(crew2);
+					toTransfer.Add(crew);
 				}
 			}
 			if (toTransfer.Count > 0)
@@ -878,10 +878,10 @@ namespace Garvetix.Game.Gui.Resources
 			}
 			for (int j = 0; amount > 0 && j < jobs.Count; j++)
 			{
-				ResourceTransferJob job2 = jobs[j];
-				int cancelAmount2 = Mathx.Min(amount, job2.ResourcesInHand);
-				cancelAmounts.AddCount(job2, cancelAmount2);
-				amount -= cancelAmount2;
+				ResourceTransferJob job = jobs[j];
+				int cancelAmount = Mathx.Min(amount, job.ResourcesInHand);
+				cancelAmounts.AddCount(job, cancelAmount);
+				amount -= cancelAmount;
 			}
 			// Amounts from both passes are summed per job so each job gets a single cancel input.
 			foreach (var (jobToCancel, count) in cancelAmounts)
@@ -977,9 +977,9 @@ namespace Garvetix.Game.Gui.Resources
 				restockShipRight.SelfInputActive = false;
 				if (_ship2.SelectedShip != null)
 				{
-					int resourceTotal2 = _ship2.SelectedShip.Resources.GetResourceTotal(tw.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
+					int resourceTotal = _ship2.SelectedShip.Resources.GetResourceTotal(tw.ResourceType, true, true, false, false, false, MPValueType.Confirmed);
 					int desired = _ship2.SelectedShip.Resources.GetDesired(tw.ResourceType, MPValueType.Confirmed);
-					restockShipRight.SelfInputActive = resourceTotal2 < desired && tw.MaxTransferRight > 0;
+					restockShipRight.SelfInputActive = resourceTotal < desired && tw.MaxTransferRight > 0;
 				}
 			};
 			restockShipRight.Clicked += delegate
