@@ -476,23 +476,23 @@ namespace Garvetix.Game.Gui
 
 		private void OnUpdatingUIState(object sender, EventArgs e)
 		{
-			// Each flag counts a toolbox as covering the screen only once it is self-active and
+			// Each of these counts a toolbox as covering the screen only once it is self-active and
 			// its fade-in has reached full alpha (A >= 1), so the global HUD stays visible while
 			// the toolbox is still fading in.
-			bool flag = BuildToolbox.SelfActive && BuildToolbox.RenderSettings.ColorScale.A >= 1f;
-			bool flag2 = PaintToolbox.SelfActive && PaintToolbox.RenderSettings.ColorScale.A >= 1f;
-			bool flag3 = CrewToolbox.SelfActive && CrewToolbox.RenderSettings.ColorScale.A >= 1f;
+			bool buildToolboxShown = BuildToolbox.SelfActive && BuildToolbox.RenderSettings.ColorScale.A >= 1f;
+			bool paintToolboxShown = PaintToolbox.SelfActive && PaintToolbox.RenderSettings.ColorScale.A >= 1f;
+			bool crewToolboxShown = CrewToolbox.SelfActive && CrewToolbox.RenderSettings.ColorScale.A >= 1f;
 			// The global HUD is shown only when no build, paint or crew toolbox (nor an added one
 			// that hides the ship card) is fully shown; the repair toolbox never hides it.
-			bool flag3b = _addedToolboxes.Any(t => t.SelfActive && t.RenderSettings.ColorScale.A >= 1f && !((IShipToolbox)t).ShowShipCardWhenVisible);
-			bool flag4 = !(flag || flag2 || flag3 || flag3b);
-			Game.Gui.GlobalGui.SelfActive = flag4;
-			bool flag5 = ShipsCard.HasShipsToDisplay();
-			bool flag6 = PartsCard.HasPartsToDisplay();
+			bool addedToolboxShown = _addedToolboxes.Any(t => t.SelfActive && t.RenderSettings.ColorScale.A >= 1f && !((IShipToolbox)t).ShowShipCardWhenVisible);
+			bool noToolboxShown = !(buildToolboxShown || paintToolboxShown || crewToolboxShown || addedToolboxShown);
+			Game.Gui.GlobalGui.SelfActive = noToolboxShown;
+			bool hasShipsToDisplay = ShipsCard.HasShipsToDisplay();
+			bool hasPartsToDisplay = PartsCard.HasPartsToDisplay();
 			// The overlay runs only while the map is not fully displayed (MapDisplayFactor < 1)
 			// and there are ships or parts to show. Otherwise it resets the tutorial bounds to the
 			// whole screen and closes any open toolbox.
-			base.SelfActive = Game.MapDisplayFactor < 1f && (flag5 || flag6);
+			base.SelfActive = Game.MapDisplayFactor < 1f && (hasShipsToDisplay || hasPartsToDisplay);
 			if (!base.SelfActive)
 			{
 				_tutorialBoundsProvider.ScreenRect = Game.Gui.ScaledBoundsProvider.ScreenRect;
@@ -504,35 +504,35 @@ namespace Garvetix.Game.Gui
 			// Parts take precedence over ships. The parts card is shown when parts are selected
 			// and ships are shown only when no parts are. Both require that no full-screen toolbox
 			// is open, so both cards hide while one is.
-			bool flag7 = flag4 && flag6;
-			bool flag8 = flag4 && !flag7 && flag5;
-			bool selfActive = ShipsCard.SelfActive;
-			bool selfActive2 = PartsCard.SelfActive;
+			bool showPartsCard = noToolboxShown && hasPartsToDisplay;
+			bool showShipsCard = noToolboxShown && !showPartsCard && hasShipsToDisplay;
+			bool shipsCardWasActive = ShipsCard.SelfActive;
+			bool partsCardWasActive = PartsCard.SelfActive;
 			// This compares the old card state with the new one before writing it. Switching from
 			// ships to parts slides the current widgets off to the left, and parts to ships slides
 			// them off to the right. The matching slide-on runs at the end, after the new set of
 			// widgets is active.
-			if (selfActive && flag7)
+			if (shipsCardWasActive && showPartsCard)
 			{
 				TransitionActiveOffLeft();
 			}
-			else if (selfActive2 && flag8)
+			else if (partsCardWasActive && showShipsCard)
 			{
 				TransitionActiveOffRight();
 			}
-			ShipsCard.SelfActive = flag8;
-			PartsCard.SelfActive = flag7;
+			ShipsCard.SelfActive = showShipsCard;
+			PartsCard.SelfActive = showPartsCard;
 			// Tool buttons other than cancel and interior apply only to a ship selection with no
 			// parts and at least one commandable ship.
-			bool flag9 = flag5 && !flag6 && Sim.PlayerInput.SelectedCommandableShips.Any();
-			bool flag10 = flag9 && Sim.PlayerInput.SelectedCommandableShips.Any((Garvetix.Ships.Ship s) => s.NeedsRepairs);
-			bool flag11 = Sim.PlayerInput.SelectedCommandableShips.All((Garvetix.Ships.Ship s) => s.IsConstructionLegal);
+			bool showToolButtons = hasShipsToDisplay && !hasPartsToDisplay && Sim.PlayerInput.SelectedCommandableShips.Any();
+			bool anyNeedsRepairs = showToolButtons && Sim.PlayerInput.SelectedCommandableShips.Any((Garvetix.Ships.Ship s) => s.NeedsRepairs);
+			bool allConstructionLegal = Sim.PlayerInput.SelectedCommandableShips.All((Garvetix.Ships.Ship s) => s.IsConstructionLegal);
 			// Repair is offered only when nothing in the selection is a part, a ship needs repairs
 			// and the build toolbox is closed. With a single ship it is also hidden while the
 			// SuppressRepair input is held, so Build can take its slot. It is shown but disabled
 			// when construction is illegal for any selected ship.
-			RepairButton.SelfActive = Sim.PlayerInput.SelectedParts.Count == 0 && flag10 && (Sim.PlayerInput.SelectedCommandableShips.Count() > 1 || !(bool)Garvetix.Input.Inputs.Repair.SuppressRepair) && !BuildToolbox.SelfActive;
-			RepairButton.SelfInputActive = flag10 && flag11;
+			RepairButton.SelfActive = Sim.PlayerInput.SelectedParts.Count == 0 && anyNeedsRepairs && (Sim.PlayerInput.SelectedCommandableShips.Count() > 1 || !(bool)Garvetix.Input.Inputs.Repair.SuppressRepair) && !BuildToolbox.SelfActive;
+			RepairButton.SelfInputActive = anyNeedsRepairs && allConstructionLegal;
 			// The tooltip text is only updated when disabled. The pulsing shader is set only while
 			// enabled, and OnShipButtonSettingsCopied swaps in the disabled shader on
 			// deactivation.
@@ -540,17 +540,17 @@ namespace Garvetix.Game.Gui
 			{
 				RepairButton.ImageSprite.Shader = (RepairButton.IsSelected ? null : WidgetRules.Instance.PulsingIconShader);
 			}
-			else if (!flag10)
+			else if (!anyNeedsRepairs)
 			{
 				RepairButton.ToolTips.InputDisabledText = Strings.GetText("Hud/NoRepairsNeeded");
 			}
-			else if (!flag11)
+			else if (!allConstructionLegal)
 			{
 				RepairButton.ToolTips.InputDisabledText = Strings.GetText("Hud/CantRepairInCombat");
 			}
 			// Build and Repair never appear together. Build replaces Repair whenever Repair is
 			// hidden.
-			BuildButton.SelfActive = flag9 && !RepairButton.SelfActive;
+			BuildButton.SelfActive = showToolButtons && !RepairButton.SelfActive;
 			// Build needs exactly one selected ship. It stays enabled while its toolbox is open so
 			// the button can still close it, even if construction becomes illegal. SuppressRepair
 			// also lets it be enabled with illegal construction.
@@ -570,10 +570,10 @@ namespace Garvetix.Game.Gui
 					BuildButton.ToolTips.InputDisabledText = Strings.GetText("Hud/CantBuildInCombat");
 				}
 			}
-			PaintButton.SelfActive = flag9;
+			PaintButton.SelfActive = showToolButtons;
 			PaintButton.SelfInputActive = singleSelectedShip != null;
-			CrewButton.SelfActive = flag9;
-			UpdatingToolboxButtons?.Invoke(flag9);
+			CrewButton.SelfActive = showToolButtons;
+			UpdatingToolboxButtons?.Invoke(showToolButtons);
 			// Crew needs a single ship the local player can command or legally build on. The
 			// capacity count and pulse appear only when construction is legal and there is free
 			// capacity. The pulse runs only if the player can afford at least one crewman.
@@ -592,81 +592,69 @@ namespace Garvetix.Game.Gui
 				CrewButton.ImageSprite.Shader = null;
 				CrewButton.Text = "";
 			}
-			_cancelBtn.SelfActive = flag7;
+			_cancelBtn.SelfActive = showPartsCard;
 			// The button row sits directly above the highest of the active cards and toolboxes.
 			// This starts from the bottom of this GUI's own rect (its children's client rect is laid
 			// out only after the frame it is shown in) and takes the smallest Top among them. For
 			// example, a card at Top 600 and a toolbox at Top 450 give a row at 450 - 70 = 380.
-			float a = base.ScreenRect.Bottom;
+			float highestTop = base.ScreenRect.Bottom;
 			if (ShipsCard.IsActive)
 			{
-				float b = a;
-				Rect screenRect = ShipsCard.ScreenRect;
-				a = Mathx.Min(b, screenRect.Top);
+				highestTop = Mathx.Min(highestTop, ShipsCard.ScreenRect.Top);
 			}
 			if (PartsCard.IsActive)
 			{
-				float b2 = a;
-				Rect screenRect2 = PartsCard.ScreenRect;
-				a = Mathx.Min(b2, screenRect2.Top);
+				highestTop = Mathx.Min(highestTop, PartsCard.ScreenRect.Top);
 			}
 			if (BuildToolbox.IsActive)
 			{
-				float b3 = a;
-				Rect screenRect3 = BuildToolbox.PrimaryWidget.ScreenRect;
-				a = Mathx.Min(b3, screenRect3.Top);
+				highestTop = Mathx.Min(highestTop, BuildToolbox.PrimaryWidget.ScreenRect.Top);
 			}
 			if (PaintToolbox.IsActive)
 			{
-				float b4 = a;
-				Rect screenRect4 = PaintToolbox.PrimaryWidget.ScreenRect;
-				a = Mathx.Min(b4, screenRect4.Top);
+				highestTop = Mathx.Min(highestTop, PaintToolbox.PrimaryWidget.ScreenRect.Top);
 			}
 			if (RepairToolbox.IsActive)
 			{
-				float b5 = a;
-				Rect screenRect5 = RepairToolbox.ScreenRect;
-				a = Mathx.Min(b5, screenRect5.Top);
+				highestTop = Mathx.Min(highestTop, RepairToolbox.ScreenRect.Top);
 			}
 			if (CrewToolbox.IsActive)
 			{
-				float b6 = a;
-				Rect screenRect6 = CrewToolbox.PrimaryWidget.ScreenRect;
-				a = Mathx.Min(b6, screenRect6.Top);
+				highestTop = Mathx.Min(highestTop, CrewToolbox.PrimaryWidget.ScreenRect.Top);
 			}
 			foreach (Widget toolbox in _addedToolboxes)
 			{
 				if (toolbox.IsActive)
 				{
-					a = Mathx.Min(a, ((IShipToolbox)toolbox).PrimaryWidget.ScreenRect.Top);
+					highestTop = Mathx.Min(highestTop, ((IShipToolbox)toolbox).PrimaryWidget.ScreenRect.Top);
 				}
 			}
-			Rect screenRect7 = default(Rect);
-			screenRect7.X = 0f;
-			screenRect7.Y = a - _toolButtonsBox.Height;
-			screenRect7.Width = base.ScreenRect.Width;
-			screenRect7.Height = _toolButtonsBox.Height;
-			_toolButtonsBox.ScreenRect = screenRect7;
-			Rect screenRect8 = Game.Gui.ScaledBoundsProvider.ScreenRect;
+			Rect toolButtonsRect = default(Rect);
+			toolButtonsRect.X = 0f;
+			toolButtonsRect.Y = highestTop - _toolButtonsBox.Height;
+			toolButtonsRect.Width = base.ScreenRect.Width;
+			toolButtonsRect.Height = _toolButtonsBox.Height;
+			_toolButtonsBox.ScreenRect = toolButtonsRect;
+			Rect tutorialBounds = Game.Gui.ScaledBoundsProvider.ScreenRect;
 			// The tutorial bounds are the scaled screen cut off at the top edge of the button row.
-			screenRect8.Bottom = screenRect7.Top;
-			_tutorialBoundsProvider.ScreenRect = screenRect8;
-			bool flag12 = Sim.PlayerInput.SelectedShips.Any((Garvetix.Ships.Ship s) => s.IsViewableByLocalPlayer);
+			tutorialBounds.Bottom = toolButtonsRect.Top;
+			_tutorialBoundsProvider.ScreenRect = tutorialBounds;
+			bool anyViewable = Sim.PlayerInput.SelectedShips.Any((Garvetix.Ships.Ship s) => s.IsViewableByLocalPlayer);
 			// The part interior toggle takes the ship toggle's slot when parts are shown. The ship
 			// toggle is also hidden while paint or crew is open. Both toggles need at least one
 			// selected ship viewable by the local player. Each frame they are re-synced from
 			// Settings.ShowInteriors so the two stay consistent.
-			_partInteriorToggle.SelfActive = (flag7 && flag12);
+			_partInteriorToggle.SelfActive = (showPartsCard && anyViewable);
 			_partInteriorToggle.SelfInputActive = (Sim.PlayerInput.SelectedShips.Count > 0);
 			_partInteriorToggle.IsSelected = Settings.ShowInteriors;
-			_shipInteriorToggle.SelfActive = (!_partInteriorToggle.SelfActive && flag12 && !PaintToolbox.SelfActive && !CrewToolbox.SelfActive);
+			_shipInteriorToggle.SelfActive = (!_partInteriorToggle.SelfActive && anyViewable && !PaintToolbox.SelfActive && !CrewToolbox.SelfActive);
 			_shipInteriorToggle.SelfInputActive = (Sim.PlayerInput.SelectedShips.Count > 0);
 			_shipInteriorToggle.IsSelected = Settings.ShowInteriors;
-			if (selfActive && flag7)
+			if (shipsCardWasActive && showPartsCard)
 			{
 				TransitionActiveOnRight();
 			}
-			else if (selfActive2 && flag8)
+			else if (partsCardWasActive && showShipsCard)
 			{
 				TransitionActiveOnLeft();
 			}
@@ -674,37 +662,37 @@ namespace Garvetix.Game.Gui
 
 		private void TransitionActiveOffRight()
 		{
-			foreach (Widget item in GetActiveWidgetsToTransition())
+			foreach (Widget widget in GetActiveWidgetsToTransition())
 			{
-				item.Animator.TweenColorTo(Halfling.Graphics.Color.TransparentWhite, TWEEN_INTERVAL, null, true, ColorChannelMask.All);
-				item.Animator.TweenOffsetTo(new Vector2(TWEEN_DISTANCE, 0f), TWEEN_INTERVAL, null, true, DimensionMask.X | DimensionMask.Y);
+				widget.Animator.TweenColorTo(Halfling.Graphics.Color.TransparentWhite, TWEEN_INTERVAL, null, true, ColorChannelMask.All);
+				widget.Animator.TweenOffsetTo(new Vector2(TWEEN_DISTANCE, 0f), TWEEN_INTERVAL, null, true, DimensionMask.X | DimensionMask.Y);
 			}
 		}
 
 		private void TransitionActiveOffLeft()
 		{
-			foreach (Widget item in GetActiveWidgetsToTransition())
+			foreach (Widget widget in GetActiveWidgetsToTransition())
 			{
-				item.Animator.TweenColorTo(Halfling.Graphics.Color.TransparentWhite, TWEEN_INTERVAL, null, true, ColorChannelMask.All);
-				item.Animator.TweenOffsetTo(new Vector2(-150f, 0f), TWEEN_INTERVAL, null, true, DimensionMask.X | DimensionMask.Y);
+				widget.Animator.TweenColorTo(Halfling.Graphics.Color.TransparentWhite, TWEEN_INTERVAL, null, true, ColorChannelMask.All);
+				widget.Animator.TweenOffsetTo(new Vector2(-TWEEN_DISTANCE, 0f), TWEEN_INTERVAL, null, true, DimensionMask.X | DimensionMask.Y);
 			}
 		}
 
 		private void TransitionActiveOnRight()
 		{
-			foreach (Widget item in GetActiveWidgetsToTransition())
+			foreach (Widget widget in GetActiveWidgetsToTransition())
 			{
-				item.Animator.TweenColorFrom(Halfling.Graphics.Color.TransparentWhite, TWEEN_INTERVAL, null, false, ColorChannelMask.All);
-				item.Animator.TweenOffsetFrom(new Vector2(TWEEN_DISTANCE, 0f), TWEEN_INTERVAL, null, false, DimensionMask.X | DimensionMask.Y);
+				widget.Animator.TweenColorFrom(Halfling.Graphics.Color.TransparentWhite, TWEEN_INTERVAL, null, false, ColorChannelMask.All);
+				widget.Animator.TweenOffsetFrom(new Vector2(TWEEN_DISTANCE, 0f), TWEEN_INTERVAL, null, false, DimensionMask.X | DimensionMask.Y);
 			}
 		}
 
 		private void TransitionActiveOnLeft()
 		{
-			foreach (Widget item in GetActiveWidgetsToTransition())
+			foreach (Widget widget in GetActiveWidgetsToTransition())
 			{
-				item.Animator.TweenColorFrom(Halfling.Graphics.Color.TransparentWhite, TWEEN_INTERVAL, null, false, ColorChannelMask.All);
-				item.Animator.TweenOffsetFrom(new Vector2(-150f, 0f), TWEEN_INTERVAL, null, false, DimensionMask.X | DimensionMask.Y);
+				widget.Animator.TweenColorFrom(Halfling.Graphics.Color.TransparentWhite, TWEEN_INTERVAL, null, false, ColorChannelMask.All);
+				widget.Animator.TweenOffsetFrom(new Vector2(-TWEEN_DISTANCE, 0f), TWEEN_INTERVAL, null, false, DimensionMask.X | DimensionMask.Y);
 			}
 		}
 
