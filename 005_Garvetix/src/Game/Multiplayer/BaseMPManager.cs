@@ -323,9 +323,9 @@ internal abstract class BaseMPManager : NetManager
 
 	private readonly AbsolutePath _recordingPath;
 
-	private Queue<(InputTick inptutTick, int playerIndex)> _displayedReplayInputs;
+	private Queue<(InputTick inputTick, int playerIndex)> _displayedReplayInputs;
 
-	private Queue<(InputTick inptutTick, int playerIndex)> _confirmedReplayInputs;
+	private Queue<(InputTick inputTick, int playerIndex)> _confirmedReplayInputs;
 
 	private bool _gameEnded;
 
@@ -454,9 +454,9 @@ internal abstract class BaseMPManager : NetManager
 		RpcReflector rpcReflector = new RpcReflector(GameApp.Messenger, _splitter.OpenChannel(2), _serializer, isHost);
 		rpcReflector.RegisterRpcsFor(this);
 		rpcReflector.Manager.PassesOnCalls = isHost;
-		RpcReflector rpcReflector2 = new RpcReflector(GameApp.Messenger, _splitter.OpenChannel(9), _serializer, isHost);
-		rpcReflector2.RegisterRpcsFor(Game.Mode);
-		rpcReflector2.Manager.PassesOnCalls = isHost;
+		RpcReflector modeRpcReflector = new RpcReflector(GameApp.Messenger, _splitter.OpenChannel(9), _serializer, isHost);
+		modeRpcReflector.RegisterRpcsFor(Game.Mode);
+		modeRpcReflector.Manager.PassesOnCalls = isHost;
 		// The local player has to be in the list; LocalPlayer, the chat setup and Update all look
 		// it up by key.
 		if (setupInfo.Players.All((MPNetworkPlayerSetupInfo p) => p.PlayerID != LocalPlayerID))
@@ -500,11 +500,11 @@ internal abstract class BaseMPManager : NetManager
 		// current tick at 10 and a delay of 3, ticks up to 13 are sent, and only tick 13 carries
 		// the pending inputs; any tick skipped in between still goes out empty so every peer
 		// receives a gap-free sequence.
-		int num = _curInputTick + GetInputTickDelay();
-		while (_nextInputTickToSend <= num)
+		int lastTickToSend = _curInputTick + GetInputTickDelay();
+		while (_nextInputTickToSend <= lastTickToSend)
 		{
 			InputTick inputTick = InputTick.Alloc(LocalPlayerID, _nextInputTickToSend, _curInputTick);
-			if (_nextInputTickToSend == num)
+			if (_nextInputTickToSend == lastTickToSend)
 			{
 				for (int i = 0; i < _outgoingInputs.Count; i++)
 				{
@@ -537,11 +537,11 @@ internal abstract class BaseMPManager : NetManager
 		}
 		// This is the time at which the next input tick begins. At 20 ticks per second and current
 		// tick 10, it is 11 / 20 = 0.55 seconds.
-		double num = (_curInputTick + 1.0) / (double)Rules.InputTicksPerSecond;
+		double nextTickStart = (_curInputTick + 1.0) / (double)Rules.InputTicksPerSecond;
 		// BitDecrement keeps network time just below a tick boundary, so reaching the boundary is
 		// what allows the next tick to run; the clamp below never lets time pass it while a tick
 		// is still missing.
-		if (_networkTime >= Mathx.BitDecrement(num))
+		if (_networkTime >= Mathx.BitDecrement(nextTickStart))
 		{
 			// The game waits here until every player still in the game has queued inputs for the
 			// next tick. This lockstep wait is what keeps every machine running the same inputs on
@@ -549,19 +549,19 @@ internal abstract class BaseMPManager : NetManager
 			if (IsReadyForTick(_curInputTick + 1))
 			{
 				_curInputTick++;
-				num = (_curInputTick + 1.0) / (double)Rules.InputTicksPerSecond;
+				nextTickStart = (_curInputTick + 1.0) / (double)Rules.InputTicksPerSecond;
 				CheckGameSyncDebug(IntegrityHashPhase.TickStart, -1);
 				// The SortedDictionary walks players in MessengerID order, so every machine
 				// executes inputs in the same order.
-				foreach (PlayerInfo value in _playerInfos.Values)
+				foreach (PlayerInfo playerInfo in _playerInfos.Values)
 				{
 					// Players who left and whose final tick has been used up have empty queues and
 					// are skipped.
-					if (value.QueuedInputTicks <= 0)
+					if (playerInfo.QueuedInputTicks <= 0)
 					{
 						continue;
 					}
-					using InputTick inputTick = value.DequeueInputTick(_curInputTick);
+					using InputTick inputTick = playerInfo.DequeueInputTick(_curInputTick);
 					// Only ticks that hold inputs are recorded: a type byte
 					// (RECORDING_TYPE_INPUT_TICK), the tick itself, then the player index.
 					// LoadReplayedInputs reads back this same layout.
@@ -569,7 +569,7 @@ internal abstract class BaseMPManager : NetManager
 					{
 						_recording.Write((byte)0);
 						_serializer.Write(_recording, inputTick);
-						_recording.Write(value.PlayerIndex);
+						_recording.Write(playerInfo.PlayerIndex);
 						_recording.Flush();
 					}
 					for (int i = 0; i < inputTick.Inputs.Count; i++)
@@ -580,13 +580,13 @@ internal abstract class BaseMPManager : NetManager
 						// Each machine runs the mode's own check again on execution, so the
 						// outcome depends only on the simulated state, which is the same
 						// everywhere.
-						if (Game.Mode.AllowMPInput(mPInput, value.PlayerIndex, value.PlayerID))
+						if (Game.Mode.AllowMPInput(mPInput, playerInfo.PlayerIndex, playerInfo.PlayerID))
 						{
 							if (inputTick.InputsLocalData != null)
 							{
 								mPInput.SetLocalData(inputTick.InputsLocalData[i]);
 							}
-							mPInput.Execute(Game, value.PlayerIndex, value.PlayerID);
+							mPInput.Execute(Game, playerInfo.PlayerIndex, playerInfo.PlayerID);
 							_lastProcessedInputTime = _networkTime;
 						}
 					}
@@ -596,23 +596,23 @@ internal abstract class BaseMPManager : NetManager
 				// immediately.
 				if (_displayedReplayInputs != null)
 				{
-					while (_displayedReplayInputs.Count > 0 && _displayedReplayInputs.Peek().inptutTick.OriginalTick == _curInputTick)
+					while (_displayedReplayInputs.Count > 0 && _displayedReplayInputs.Peek().inputTick.OriginalTick == _curInputTick)
 					{
-						(InputTick, int) tuple = _displayedReplayInputs.Dequeue();
-						InputTick item = tuple.Item1;
-						int item2 = tuple.Item2;
-						if (item2 != LocalPlayer.PlayerIndex)
+						(InputTick, int) replayInput = _displayedReplayInputs.Dequeue();
+						InputTick inputTick = replayInput.Item1;
+						int playerIndex = replayInput.Item2;
+						if (playerIndex != LocalPlayer.PlayerIndex)
 						{
 							continue;
 						}
-						for (int j = 0; j < item.Inputs.Count; j++)
+						for (int j = 0; j < inputTick.Inputs.Count; j++)
 						{
-							MemoryStream stream2 = new MemoryStream(item.Inputs[j]);
-							BinaryReader reader2 = new BinaryReader(stream2);
-							using MPInput mPInput2 = _serializer.Read<MPInput>(reader2);
-							if (Game.Mode.AllowMPInput(mPInput2, item2, item.PlayerID))
+							MemoryStream stream = new MemoryStream(inputTick.Inputs[j]);
+							BinaryReader reader = new BinaryReader(stream);
+							using MPInput mPInput = _serializer.Read<MPInput>(reader);
+							if (Game.Mode.AllowMPInput(mPInput, playerIndex, inputTick.PlayerID))
 							{
-								mPInput2.ExecuteLocalImmediate(Game);
+								mPInput.ExecuteLocalImmediate(Game);
 							}
 						}
 					}
@@ -621,19 +621,19 @@ internal abstract class BaseMPManager : NetManager
 				// shared simulation like live inputs.
 				if (_confirmedReplayInputs != null)
 				{
-					while (_confirmedReplayInputs.Count > 0 && _confirmedReplayInputs.Peek().inptutTick.Tick == _curInputTick)
+					while (_confirmedReplayInputs.Count > 0 && _confirmedReplayInputs.Peek().inputTick.Tick == _curInputTick)
 					{
-						(InputTick, int) tuple2 = _confirmedReplayInputs.Dequeue();
-						InputTick item3 = tuple2.Item1;
-						int item4 = tuple2.Item2;
-						for (int k = 0; k < item3.Inputs.Count; k++)
+						(InputTick, int) replayInput = _confirmedReplayInputs.Dequeue();
+						InputTick inputTick = replayInput.Item1;
+						int playerIndex = replayInput.Item2;
+						for (int k = 0; k < inputTick.Inputs.Count; k++)
 						{
-							MemoryStream stream3 = new MemoryStream(item3.Inputs[k]);
-							BinaryReader reader3 = new BinaryReader(stream3);
-							using MPInput mPInput3 = _serializer.Read<MPInput>(reader3);
-							if (Game.Mode.AllowMPInput(mPInput3, item4, item3.PlayerID))
+							MemoryStream stream = new MemoryStream(inputTick.Inputs[k]);
+							BinaryReader reader = new BinaryReader(stream);
+							using MPInput mPInput = _serializer.Read<MPInput>(reader);
+							if (Game.Mode.AllowMPInput(mPInput, playerIndex, inputTick.PlayerID))
 							{
-								mPInput3.Execute(Game, item4, item3.PlayerID);
+								mPInput.Execute(Game, playerIndex, inputTick.PlayerID);
 								_lastProcessedInputTime = _networkTime;
 							}
 						}
@@ -660,14 +660,14 @@ internal abstract class BaseMPManager : NetManager
 		{
 			isInputTick = false;
 		}
-		double b = Mathx.BitDecrement(num);
+		double justBeforeNextTick = Mathx.BitDecrement(nextTickStart);
 		// Time moves forward by the real time banked in Update, but never past the next tick
 		// boundary, and whatever is used is taken out of the bank.
-		double num2 = Mathx.Min((double)(_networkTime + _realDeltaTime), b);
-		if (num2 > _networkTime)
+		double newNetworkTime = Mathx.Min((double)(_networkTime + _realDeltaTime), justBeforeNextTick);
+		if (newNetworkTime > _networkTime)
 		{
-			_realDeltaTime -= (Time)num2 - _networkTime;
-			_networkTime = (Time)num2;
+			_realDeltaTime -= (Time)newNetworkTime - _networkTime;
+			_networkTime = (Time)newNetworkTime;
 			return true;
 		}
 		return isInputTick;
@@ -691,14 +691,14 @@ internal abstract class BaseMPManager : NetManager
 
 	public override string GetDebugText()
 	{
-		using TempStringBuilder item = TempStringBuilder.Alloc(out var stringBuilder);
+		using TempStringBuilder tempBuilder = TempStringBuilder.Alloc(out var stringBuilder);
 		stringBuilder.AppendLine("Input Tick: " + NetworkInputTick.ToString());
 		stringBuilder.AppendLine("Input Tick Delay: " + GetInputTickDelay().ToString());
-		foreach (PlayerInfo value in _playerInfos.Values)
+		foreach (PlayerInfo playerInfo in _playerInfos.Values)
 		{
-			if (value.PlayerID != LocalPlayerID)
+			if (playerInfo.PlayerID != LocalPlayerID)
 			{
-				stringBuilder.AppendLine("Queued Inputs: " + value.QueuedInputTicks.ToString());
+				stringBuilder.AppendLine("Queued Inputs: " + playerInfo.QueuedInputTicks.ToString());
 			}
 		}
 		return stringBuilder.ToString();
@@ -722,15 +722,15 @@ internal abstract class BaseMPManager : NetManager
 		// the end of the stream. Record type 1 keeps only the last hash that was read.
 		while (stream.Position < stream.Length)
 		{
-			byte b = reader.ReadByte();
-			switch (b)
+			byte recordType = reader.ReadByte();
+			switch (recordType)
 			{
 			case 0:
 			{
-				InputTick item = _serializer.Read<InputTick>(reader);
-				int item2 = reader.ReadInt32();
-				_confirmedReplayInputs.Enqueue((item, item2));
-				_displayedReplayInputs.Enqueue((item, item2));
+				InputTick inputTick = _serializer.Read<InputTick>(reader);
+				int playerIndex = reader.ReadInt32();
+				_confirmedReplayInputs.Enqueue((inputTick, playerIndex));
+				_displayedReplayInputs.Enqueue((inputTick, playerIndex));
 				break;
 			}
 			case 1:
@@ -738,7 +738,7 @@ internal abstract class BaseMPManager : NetManager
 				_validateHashRecordingBytes = reader.ReadBytes(reader.ReadInt32());
 				break;
 			default:
-				throw new Exception($"Unknown recording type {b}.");
+				throw new Exception($"Unknown recording type {recordType}.");
 			}
 		}
 	}
@@ -746,10 +746,10 @@ internal abstract class BaseMPManager : NetManager
 	public MPNetworkSetupInfo CreateMPSetupInfo()
 	{
 		MPNetworkSetupInfo mPNetworkSetupInfo = new MPNetworkSetupInfo(ChatBox.HasTeamToggle);
-		foreach (PlayerInfo value in _playerInfos.Values)
+		foreach (PlayerInfo playerInfo in _playerInfos.Values)
 		{
-			bool num = value.PlayerID == HostPlayerID;
-			mPNetworkSetupInfo.Players.Add(new MPNetworkPlayerSetupInfo(value.PlayerID, value.PlayerIndex, value.Name, num, value.HasLeftGame));
+			bool isHostPlayer = playerInfo.PlayerID == HostPlayerID;
+			mPNetworkSetupInfo.Players.Add(new MPNetworkPlayerSetupInfo(playerInfo.PlayerID, playerInfo.PlayerIndex, playerInfo.Name, isHostPlayer, playerInfo.HasLeftGame));
 		}
 		return mPNetworkSetupInfo;
 	}
@@ -771,9 +771,9 @@ internal abstract class BaseMPManager : NetManager
 
 	public bool TryGetPlayer(MessengerID playerID, out MPPlayer player)
 	{
-		if (_playerInfos.TryGetValue(playerID, out var value))
+		if (_playerInfos.TryGetValue(playerID, out var playerInfo))
 		{
-			player = value;
+			player = playerInfo;
 			return true;
 		}
 		player = null;
@@ -855,13 +855,13 @@ internal abstract class BaseMPManager : NetManager
 	private bool IsReadyForTick(int tick)
 	{
 		bool result = true;
-		foreach (PlayerInfo value in _playerInfos.Values)
+		foreach (PlayerInfo playerInfo in _playerInfos.Values)
 		{
 			// Every player is checked, not stopping at the first not-ready one, so each player's
 			// delaying flag is correct for display.
-			bool flag = value.HasQueuedInputTick(tick) || value.HasLeftGame;
-			value.SetIsDelayingGame(!flag);
-			if (!flag)
+			bool isReady = playerInfo.HasQueuedInputTick(tick) || playerInfo.HasLeftGame;
+			playerInfo.SetIsDelayingGame(!isReady);
+			if (!isReady)
 			{
 				result = false;
 			}
@@ -902,8 +902,8 @@ internal abstract class BaseMPManager : NetManager
 			}
 			if (showMessage)
 			{
-				string text = Strings.GetText("Multiplayer/GameEndReason/" + reason);
-				OneButtonDialog.Show(text);
+				string message = Strings.GetText("Multiplayer/GameEndReason/" + reason);
+				OneButtonDialog.Show(message);
 			}
 		}
 		else
@@ -925,8 +925,8 @@ internal abstract class BaseMPManager : NetManager
 			if (showMessage)
 			{
 				App.Director.PopStatesUntil(Game, includeTop: false);
-				string text2 = Strings.GetText("Multiplayer/GameEndReason/" + reason);
-				await OneButtonDialog.Show(text2);
+				string message = Strings.GetText("Multiplayer/GameEndReason/" + reason);
+				await OneButtonDialog.Show(message);
 				App.Director.PopState(Game);
 			}
 			if (Settings.PreferLAN)
@@ -1013,9 +1013,9 @@ internal abstract class BaseMPManager : NetManager
 
 	protected void OnHostUpdate(HostUpdate update)
 	{
-		foreach (PlayerInfo value in _playerInfos.Values)
+		foreach (PlayerInfo playerInfo in _playerInfos.Values)
 		{
-			value.OnHostUpdate(update);
+			playerInfo.OnHostUpdate(update);
 		}
 	}
 
