@@ -65,46 +65,46 @@ internal partial class PastePartsState : BaseAddPartsState
 		_parts.AddRange(parts.Select(((PartInfo, PartMetadata) tuple) => (Item1: tuple.Item1, Item2: tuple.Item2.Clone())));
 		_doors.AddRange(doors);
 		_mouseLocOffset = mouseLocOffset;
-		ImageButton imageButton = new ImageButton(Rules.RotateLeftSprite, WidgetRules.Instance.HudImageButton);
+		ImageButton rotateLeftBtn = new ImageButton(Rules.RotateLeftSprite, WidgetRules.Instance.HudImageButton);
 		IntVector2 size = new IntVector2(50, 50);
-		imageButton.Size = size;
-		((Widget)imageButton).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
-		((Button)imageButton).Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
-		((Button)imageButton).Clicked += delegate
+		rotateLeftBtn.Size = size;
+		((Widget)rotateLeftBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
+		((Button)rotateLeftBtn).Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
+		((Button)rotateLeftBtn).Clicked += delegate
 		{
 			Rotate(-1);
 		};
-		_rotateLeftBtn = imageButton;
-		ImageButton imageButton2 = new ImageButton(Rules.RotateRightSprite, WidgetRules.Instance.HudImageButton);
+		_rotateLeftBtn = rotateLeftBtn;
+		ImageButton rotateRightBtn = new ImageButton(Rules.RotateRightSprite, WidgetRules.Instance.HudImageButton);
 		size = new IntVector2(50, 50);
-		imageButton2.Size = size;
-		((Widget)imageButton2).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
-		((Button)imageButton2).Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
-		((Button)imageButton2).Clicked += delegate
+		rotateRightBtn.Size = size;
+		((Widget)rotateRightBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
+		((Button)rotateRightBtn).Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
+		((Button)rotateRightBtn).Clicked += delegate
 		{
 			Rotate(1);
 		};
-		_rotateRightBtn = imageButton2;
-		ImageButton imageButton3 = new ImageButton(Rules.FlipHorizontalSprite, WidgetRules.Instance.HudImageButton);
+		_rotateRightBtn = rotateRightBtn;
+		ImageButton flipXBtn = new ImageButton(Rules.FlipHorizontalSprite, WidgetRules.Instance.HudImageButton);
 		size = new IntVector2(50, 50);
-		imageButton3.Size = size;
-		((Widget)imageButton3).ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipXTip");
-		((Button)imageButton3).Hotkey = (IInputButton)(object)Inputs.Design.FlipX;
-		((Button)imageButton3).Clicked += delegate
+		flipXBtn.Size = size;
+		((Widget)flipXBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipXTip");
+		((Button)flipXBtn).Hotkey = (IInputButton)(object)Inputs.Design.FlipX;
+		((Button)flipXBtn).Clicked += delegate
 		{
 			FlipX();
 		};
-		_flipXBtn = imageButton3;
-		ImageButton imageButton4 = new ImageButton(Rules.FlipVerticalSprite, WidgetRules.Instance.HudImageButton);
+		_flipXBtn = flipXBtn;
+		ImageButton flipYBtn = new ImageButton(Rules.FlipVerticalSprite, WidgetRules.Instance.HudImageButton);
 		size = new IntVector2(50, 50);
-		imageButton4.Size = size;
-		((Widget)imageButton4).ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipYTip");
-		((Button)imageButton4).Hotkey = (IInputButton)(object)Inputs.Design.FlipY;
-		((Button)imageButton4).Clicked += delegate
+		flipYBtn.Size = size;
+		((Widget)flipYBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipYTip");
+		((Button)flipYBtn).Hotkey = (IInputButton)(object)Inputs.Design.FlipY;
+		((Button)flipYBtn).Clicked += delegate
 		{
 			FlipY();
 		};
-		_flipYBtn = imageButton4;
+		_flipYBtn = flipYBtn;
 	}
 
 	public override void GetContextButtons(List<Widget> btns)
@@ -211,12 +211,12 @@ internal partial class PastePartsState : BaseAddPartsState
 		IntRect bounds = GetBounds();
 		for (int i = 0; i < _parts.Count; i++)
 		{
-			var (partInfo2, partMetadata) = _parts[i];
-			PartInfo partInfo = partInfo2.MirrorX(bounds.XRange);
+			var (oldPartInfo, partMetadata) = _parts[i];
+			PartInfo mirroredPartInfo = oldPartInfo.MirrorX(bounds.XRange);
 			// Metadata flip receives both the old and mirrored part info so it can remap per-part
 			// settings.
-			partMetadata.FlipX(partInfo2, partInfo, partInfo2.Rules.ShipRules, bounds.XRange);
-			_parts[i] = (Item1: partInfo, Item2: partMetadata);
+			partMetadata.FlipX(oldPartInfo, mirroredPartInfo, oldPartInfo.Rules.ShipRules, bounds.XRange);
+			_parts[i] = (Item1: mirroredPartInfo, Item2: partMetadata);
 		}
 		for (int j = 0; j < _doors.Count; j++)
 		{
@@ -233,10 +233,10 @@ internal partial class PastePartsState : BaseAddPartsState
 		IntRect bounds = GetBounds();
 		for (int i = 0; i < _parts.Count; i++)
 		{
-			var (partInfo2, partMetadata) = _parts[i];
-			PartInfo partInfo = partInfo2.MirrorY(bounds.YRange);
-			partMetadata.FlipY(partInfo2, partInfo, partInfo2.Rules.ShipRules, bounds.YRange);
-			_parts[i] = (Item1: partInfo, Item2: partMetadata);
+			var (oldPartInfo, partMetadata) = _parts[i];
+			PartInfo mirroredPartInfo = oldPartInfo.MirrorY(bounds.YRange);
+			partMetadata.FlipY(oldPartInfo, mirroredPartInfo, oldPartInfo.Rules.ShipRules, bounds.YRange);
+			_parts[i] = (Item1: mirroredPartInfo, Item2: partMetadata);
 		}
 		for (int j = 0; j < _doors.Count; j++)
 		{
