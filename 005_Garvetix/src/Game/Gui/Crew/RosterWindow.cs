@@ -65,7 +65,7 @@ namespace Garvetix.Game.Gui.Crew
 				}
 				_window = window;
 				base.StateNormalNineSlice.Flags = NineSliceFlags.None;
-				base.Height = 48f;
+				base.Height = HEIGHT;
 				base.PercentileWidth = 100f;
 				base.StateNormalTextRenderer.Padding = new Borders(50f, 5f, 0f, 0f);
 				base.StateHighlightedTextRenderer.Padding = new Borders(50f, 5f, 0f, 0f);
@@ -151,10 +151,10 @@ namespace Garvetix.Game.Gui.Crew
 				}
 				else if ((bool)Inputs.Crew.SelectRange && _window._lastCrewClicked != null)
 				{
-					using TempList<CrewSoul> tempList = TempList<CrewSoul>.Alloc();
-					_window.GetCrewToShow(singleSelectedShip, tempList);
-					int first = tempList.IndexOf(_window._lastCrewClicked);
-					int last = tempList.IndexOf(Crew);
+					using TempList<CrewSoul> shownCrew = TempList<CrewSoul>.Alloc();
+					_window.GetCrewToShow(singleSelectedShip, shownCrew);
+					int first = shownCrew.IndexOf(_window._lastCrewClicked);
+					int last = shownCrew.IndexOf(Crew);
 					if (first >= 0 && last >= 0)
 					{
 						if (first > last)
@@ -163,7 +163,7 @@ namespace Garvetix.Game.Gui.Crew
 						}
 						for (int i = first; i <= last; i++)
 						{
-							_window._selectCrewState.SelectedCrew.Add(tempList[i]);
+							_window._selectCrewState.SelectedCrew.Add(shownCrew[i]);
 						}
 					}
 				}
@@ -191,10 +191,10 @@ namespace Garvetix.Game.Gui.Crew
 				menuItem.SelfInputActive = CrewEditWindow.GetOpenWindowCount(_window.Game) < 3;
 				if (_window.Sim.Mode.AllowRemoveCrew(singleSelectedShip, false, out var _))
 				{
-					MenuItem menuItem2 = contextMenu.AddItem(Strings.KeyString("Roster/RemoveCrew"), null, OnRemoveClicked);
+					MenuItem removeItem = contextMenu.AddItem(Strings.KeyString("Roster/RemoveCrew"), null, OnRemoveClicked);
 					// Removal is offered whenever the mode allows it, but it is clickable only
 					// while the ship's construction is legal.
-					menuItem2.SelfInputActive = _window.Sim.Mode.GetConstructionLegality(singleSelectedShip) == ConstructionLegality.Legal;
+					removeItem.SelfInputActive = _window.Sim.Mode.GetConstructionLegality(singleSelectedShip) == ConstructionLegality.Legal;
 				}
 				contextMenu.AddSeparator();
 				contextMenu.AddToggleItem(ToggleButton.Style.CheckBox, Strings.KeyString("Roster/Favorite"), Crew.IsFavorite, null, delegate
@@ -619,10 +619,10 @@ namespace Garvetix.Game.Gui.Crew
 				count = 0;
 				return;
 			}
-			using TempList<CrewSoul> tempList = TempList<CrewSoul>.Alloc();
-			GetCrewToShow(singleSelectedShip, tempList);
-			count = tempList.Count;
-			float contentHeight = tempList.Count * 48;
+			using TempList<CrewSoul> shownCrew = TempList<CrewSoul>.Alloc();
+			GetCrewToShow(singleSelectedShip, shownCrew);
+			count = shownCrew.Count;
+			float contentHeight = shownCrew.Count * CrewItem.HEIGHT;
 			// The spacer's height makes the scroll box believe all rows exist. For example, 20
 			// crew give 960 pixels even though only the visible rows are built.
 			_crewListHeightWidget.Height = contentHeight;
@@ -637,8 +637,8 @@ namespace Garvetix.Game.Gui.Crew
 			// a 200-pixel viewport scrolled down 100 pixels, firstIndex is floor(100 / 48) = 2 and
 			// lastIndex is floor(300 / 48) = 6, so 5 rows exist. Both indices are clamped to Count
 			// - 1. On an empty list that is -1, which makes visibleCount 0.
-			int firstIndex = Mathx.Min((int)Mathx.Floor(scrollOffset / 48f), tempList.Count - 1);
-			int lastIndex = Mathx.Min((int)Mathx.Floor((_crewList.Children.ClientScreenRect.Height + scrollOffset) / 48f), tempList.Count - 1);
+			int firstIndex = Mathx.Min((int)Mathx.Floor(scrollOffset / CrewItem.HEIGHT), shownCrew.Count - 1);
+			int lastIndex = Mathx.Min((int)Mathx.Floor((_crewList.Children.ClientScreenRect.Height + scrollOffset) / CrewItem.HEIGHT), shownCrew.Count - 1);
 			int visibleCount = ((firstIndex >= 0 && lastIndex >= 0) ? (lastIndex - firstIndex + 1) : 0);
 			// Surplus rows are trimmed from the end so that index i keeps mapping to row i +
 			// firstIndex. The spacer at the last position is never touched.
@@ -652,30 +652,30 @@ namespace Garvetix.Game.Gui.Crew
 			{
 				CrewItem crewItem = (CrewItem)_crewList.Children[i];
 				int index = i + firstIndex;
-				crewItem.Update(tempList[index]);
-				crewItem.Y = index * 48;
+				crewItem.Update(shownCrew[index]);
+				crewItem.Y = index * CrewItem.HEIGHT;
 			}
 			// Missing rows are inserted at j, which is before the spacer, so the spacer stays
 			// last. Each row is positioned absolutely at index * 48 inside the scrolled area.
 			for (int j = _crewList.Children.Count - 1; j < visibleCount; j++)
 			{
 				int index = j + firstIndex;
-				CrewItem item = new CrewItem(this, tempList[index])
+				CrewItem crewItem = new CrewItem(this, shownCrew[index])
 				{
-					Y = index * 48
+					Y = index * CrewItem.HEIGHT
 				};
-				_crewList.Children.Insert(j, item);
+				_crewList.Children.Insert(j, crewItem);
 			}
 			if (_scrollTo != null)
 			{
-				int scrollIndex = tempList.IndexOf(_scrollTo);
+				int scrollIndex = shownCrew.IndexOf(_scrollTo);
 				if (scrollIndex >= 0)
 				{
 					// This centers the requested crew in the viewport. Index 10 in a 200-pixel
 					// viewport gives 10.5 * 48 - 100 = 404, which is then clamped into the scroll
 					// range. _scrollTo is cleared even when the crew is filtered out, so the
 					// request is not retried.
-					float scrollValue = (scrollIndex + 0.5f) * 48f - _crewList.Children.ClientScreenRect.Height / 2f;
+					float scrollValue = (scrollIndex + 0.5f) * CrewItem.HEIGHT - _crewList.Children.ClientScreenRect.Height / 2f;
 					_crewList.VerticalScrollBar.Value = Mathx.Clamp(scrollValue, _crewList.VerticalScrollBar.MinValue, _crewList.VerticalScrollBar.MaxValue);
 				}
 				_scrollTo = null;
@@ -805,10 +805,10 @@ namespace Garvetix.Game.Gui.Crew
 
 		private void UpdateRoleFilters(Ship ship)
 		{
-			using TempDictionary<Role, bool> tempDictionary = TempDictionary<Role, bool>.Alloc();
+			using TempDictionary<Role, bool> wasSelected = TempDictionary<Role, bool>.Alloc();
 			foreach (ToggleButton roleFilter in _roleFilters)
 			{
-				tempDictionary.Add((Role)roleFilter.UserData, roleFilter.IsSelected);
+				wasSelected.Add((Role)roleFilter.UserData, roleFilter.IsSelected);
 			}
 			for (int i = 0; i < ship.Roles.Count; i++)
 			{
@@ -840,9 +840,9 @@ namespace Garvetix.Game.Gui.Crew
 				filter.StateHighlightedTextRenderer.Color = readableTextColor;
 				filter.StatePressedTextRenderer.Color = readableTextColor;
 				filter.StateDisabledTextRenderer.Color = readableTextColor;
-				if (tempDictionary.TryGetValue(role, out var value))
+				if (wasSelected.TryGetValue(role, out var selected))
 				{
-					filter.IsSelected = value;
+					filter.IsSelected = selected;
 				}
 				else
 				{
@@ -901,13 +901,13 @@ namespace Garvetix.Game.Gui.Crew
 				return;
 			}
 			s_copiedCrew.Clear();
-			using TempList<CrewSoul> tempList = TempList<CrewSoul>.Alloc();
+			using TempList<CrewSoul> shownCrew = TempList<CrewSoul>.Alloc();
 			// Copy captures the crew as currently filtered and sorted. Paste applies entries in
 			// that same order to whatever list is shown then.
-			GetCrewToShow(singleSelectedShip, tempList);
-			foreach (CrewSoul item in tempList)
+			GetCrewToShow(singleSelectedShip, shownCrew);
+			foreach (CrewSoul crew in shownCrew)
 			{
-				s_copiedCrew.Add(new CopiedCrew(item));
+				s_copiedCrew.Add(new CopiedCrew(crew));
 			}
 		}
 
@@ -920,14 +920,14 @@ namespace Garvetix.Game.Gui.Crew
 			Ship singleSelectedShip = Sim.PlayerInput.GetSingleSelectedShip(true);
 			if (singleSelectedShip != null)
 			{
-				using TempList<CrewSoul> tempList = TempList<CrewSoul>.Alloc();
-				GetCrewToShow(singleSelectedShip, tempList);
+				using TempList<CrewSoul> shownCrew = TempList<CrewSoul>.Alloc();
+				GetCrewToShow(singleSelectedShip, shownCrew);
 				// Copied looks are paired by position. Extra copied entries, or extra crew, are
 				// left untouched.
-				for (int j = 0; j < Mathx.Min(tempList.Count, s_copiedCrew.Count); j++)
+				for (int j = 0; j < Mathx.Min(shownCrew.Count, s_copiedCrew.Count); j++)
 				{
-					Game.NetManager.EnqueueInput(new MPSetCrewNameInput(tempList[j], s_copiedCrew[j].Name));
-					Game.NetManager.EnqueueInput(new MPSetCrewAppearanceSeedInput(tempList[j], s_copiedCrew[j].AppearanceSeed));
+					Game.NetManager.EnqueueInput(new MPSetCrewNameInput(shownCrew[j], s_copiedCrew[j].Name));
+					Game.NetManager.EnqueueInput(new MPSetCrewAppearanceSeedInput(shownCrew[j], s_copiedCrew[j].AppearanceSeed));
 				}
 			}
 		}
@@ -941,13 +941,13 @@ namespace Garvetix.Game.Gui.Crew
 			Ship singleSelectedShip = Sim.PlayerInput.GetSingleSelectedShip(true);
 			if (singleSelectedShip != null)
 			{
-				using TempList<CrewSoul> tempList = TempList<CrewSoul>.Alloc();
-				GetCrewToShow(singleSelectedShip, tempList);
-				foreach (CrewSoul item in tempList)
+				using TempList<CrewSoul> shownCrew = TempList<CrewSoul>.Alloc();
+				GetCrewToShow(singleSelectedShip, shownCrew);
+				foreach (CrewSoul crew in shownCrew)
 				{
-					string name = item.Rules.NameGenerator.GenerateName(App.Rand, 30);
-					Game.NetManager.EnqueueInput(new MPSetCrewNameInput(item, name));
-					Game.NetManager.EnqueueInput(new MPSetCrewAppearanceSeedInput(item, App.Rand.UInt32()));
+					string name = crew.Rules.NameGenerator.GenerateName(App.Rand, 30);
+					Game.NetManager.EnqueueInput(new MPSetCrewNameInput(crew, name));
+					Game.NetManager.EnqueueInput(new MPSetCrewAppearanceSeedInput(crew, App.Rand.UInt32()));
 				}
 			}
 		}
@@ -968,15 +968,15 @@ namespace Garvetix.Game.Gui.Crew
 			if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 			{
 				string[] lines = File.ReadAllLines(openFileDialog.FileName);
-				using TempList<CrewSoul> tempList = TempList<CrewSoul>.Alloc();
-				GetCrewToShow(singleSelectedShip, tempList);
+				using TempList<CrewSoul> shownCrew = TempList<CrewSoul>.Alloc();
+				GetCrewToShow(singleSelectedShip, shownCrew);
 				// Line i renames the i-th shown crew. Surplus lines, or surplus crew, are ignored.
-				for (int i = 0; i < Mathx.Min(lines.Length, tempList.Count); i++)
+				for (int i = 0; i < Mathx.Min(lines.Length, shownCrew.Count); i++)
 				{
 					// Each name is cut to 30 characters, the same limit that is passed to the
 					// random name generator; an empty line gives an empty name.
-					string text = lines[i].Substring(0, Mathx.Min(lines[i].Length, 30));
-					Game.NetManager.EnqueueInput(new MPSetCrewNameInput(tempList[i], text));
+					string name = lines[i].Substring(0, Mathx.Min(lines[i].Length, 30));
+					Game.NetManager.EnqueueInput(new MPSetCrewNameInput(shownCrew[i], name));
 				}
 			}
 		}
