@@ -1758,9 +1758,9 @@ namespace Garvetix.Game.Gui
 						sui.TryConstruct(ConstructionFlags.RebuildDestroyed, blockedOK: false);
 
 					int cost = sui.GetTotalPhysicalCost();
-					string text = Strings.GetText("BuildBox/Repair") + "\n" + cost.ToXmlCostString(Game);
+					string repairButtonText = Strings.GetText("BuildBox/Repair") + "\n" + cost.ToXmlCostString(Game);
 
-					var r = await TwoButtonDialog.Show(msg, text);
+					var r = await TwoButtonDialog.Show(msg, repairButtonText);
 					if (r == TwoButtonDialog.DialogResponse.Button2)
 						return false;
 					if (!canRepair)
@@ -2354,10 +2354,10 @@ namespace Garvetix.Game.Gui
 
 		private async void OnLoadShipReplaceClicked(object sender, EventArgs e)
 		{
-			string text = await ShipLibraryDialog.Show(ShipDialogMode.Load);
-			if (text != null && _ship.Sim == Sim)
+			string filename = await ShipLibraryDialog.Show(ShipDialogMode.Load);
+			if (filename != null && _ship.Sim == Sim)
 			{
-				using (Ship? prototype = Ship.TryLoad(text, true, 0))
+				using (Ship? prototype = Ship.TryLoad(filename, true, 0))
 				{
 					if (prototype == null)
 						return;
@@ -2390,10 +2390,10 @@ namespace Garvetix.Game.Gui
 
 		private async void OnLoadShipIntoClicked(object sender, EventArgs e)
 		{
-			string text = await ShipLibraryDialog.Show(ShipDialogMode.Load);
-			if (text != null && _ship.Sim == Sim)
+			string filename = await ShipLibraryDialog.Show(ShipDialogMode.Load);
+			if (filename != null && _ship.Sim == Sim)
 			{
-				LoadFileIntoPasteMode(text);
+				LoadFileIntoPasteMode(filename);
 			}
 		}
 
