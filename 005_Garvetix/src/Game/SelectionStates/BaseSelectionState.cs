@@ -148,27 +148,27 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 		DoorLocation? result = null;
 		// Squared-distance threshold: only doors whose centre lies within 0.3 cells of the point
 		// (0.3² = 0.09) are candidates, and the nearest one wins.
-		float num = 0.09f;
+		float closestDistanceSquared = 0.09f;
 		for (int i = 0; i < doors.Length; i++)
 		{
 			DoorLocation doorLoc = doors[i];
 			BlueprintPart? blueprintPart = ship.BlueprintParts[doorLoc.Cell, PartRectType.Normal];
-			BlueprintPart? blueprintPart2 = ship.BlueprintParts[doorLoc.OppositeCell, PartRectType.Normal];
+			BlueprintPart? oppositeBlueprintPart = ship.BlueprintParts[doorLoc.OppositeCell, PartRectType.Normal];
 			// Skip a door slot with no part on either side, with the same part on both sides, or
 			// where neither side is walled and both sides agree on being external; an empty cell
 			// counts as external.
-			if (blueprintPart == null && blueprintPart2 == null
-				|| blueprintPart == blueprintPart2
-				|| (blueprintPart?.Rules.IsWalled != true && blueprintPart2?.Rules.IsWalled != true
-					&& (blueprintPart?.Rules.IsExternal ?? true) == (blueprintPart2?.Rules.IsExternal ?? true)))
+			if (blueprintPart == null && oppositeBlueprintPart == null
+				|| blueprintPart == oppositeBlueprintPart
+				|| (blueprintPart?.Rules.IsWalled != true && oppositeBlueprintPart?.Rules.IsWalled != true
+					&& (blueprintPart?.Rules.IsExternal ?? true) == (oppositeBlueprintPart?.Rules.IsExternal ?? true)))
 			{
 				continue;
 			}
 
-			if (shipPoint.DistanceSquaredTo(doorLoc.Center) is var num2 && num2 < num)
+			if (shipPoint.DistanceSquaredTo(doorLoc.Center) is var distanceSquared && distanceSquared < closestDistanceSquared)
 			{
 				result = doorLoc;
-				num = num2;
+				closestDistanceSquared = distanceSquared;
 			}
 		}
 
@@ -229,23 +229,23 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 		s_textRenderer.FontScale = GuiRoot.GlobalUIScale;
 		s_textRenderer.HAlignment = hAlignment;
 		s_textRenderer.VAlignment = vAlignment;
-		if (avoidRect is Rect value)
+		if (avoidRect is Rect avoid)
 		{
 			// Checks the text's padded bounds against avoidRect and moves the text horizontally
 			// just far enough to clear it.
 			Rect rect = s_textRenderer.BoundingRect.Inflate(10f);
-			if (value.IntersectsWith(rect))
+			if (avoid.IntersectsWith(rect))
 			{
 				IntRect textRect = s_textRenderer.Rect;
 				// This condition holds whenever the rects overlap, so in practice the text is
 				// pushed to the left of avoidRect.
-				if (rect.Right > value.Left)
+				if (rect.Right > avoid.Left)
 				{
-					textRect.X -= (int)(rect.Right - value.Left);
+					textRect.X -= (int)(rect.Right - avoid.Left);
 				}
 				else
 				{
-					textRect.X += (int)(value.Right - rect.Left);
+					textRect.X += (int)(avoid.Right - rect.Left);
 				}
 				s_textRenderer.Rect = textRect;
 			}
@@ -256,8 +256,8 @@ internal abstract partial class BaseSelectionState(GameRoot game) : ISelectionSt
 		using (App.Graphics.PushTransform(Matrix.ProjectionOrthographic(App.Graphics)))
 		{
 			App.Graphics.SetToMaterial(null);
-			Rect rect2 = s_textRenderer.BoundingRect.Inflate(4f);
-			App.Graphics.Draw(new Quad(rect2, new Color(0f, 0f, 0f, 0.5f)));
+			Rect backingRect = s_textRenderer.BoundingRect.Inflate(4f);
+			App.Graphics.Draw(new Quad(backingRect, new Color(0f, 0f, 0f, 0.5f)));
 		}
 		s_textRenderer.Draw();
 	}
