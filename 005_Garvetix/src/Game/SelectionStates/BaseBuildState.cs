@@ -223,9 +223,9 @@ namespace Garvetix.Game.SelectionStates {
 				// The shown number is buffValue * IconTextMultiply + IconTextAdd; e.g. 0.25 * 100
 				// + 0 shows 25. A result of exactly zero is hidden unless ShowIconTextForZeroValue
 				// is set.
-				float text = buffValue * buffType.IconTextMultiply + buffType.IconTextAdd;
-				if (buffType.ShowIconTextForZeroValue || !text.Equals(0.0f)) {
-					string displayText = Strings.FormatText(buffType.IconTextFormatKey, text);
+				float iconValue = buffValue * buffType.IconTextMultiply + buffType.IconTextAdd;
+				if (buffType.ShowIconTextForZeroValue || !iconValue.Equals(0.0f)) {
+					string displayText = Strings.FormatText(buffType.IconTextFormatKey, iconValue);
 					Vector2 textPos = this.Sim.Viewport.TransformScreenPointFromWorld(ship.TransformPointToWorld(buffIconPos));
 					this.DrawText(textPos, displayText, HAlignment.Center, VAlignment.Center, null);
 				}
@@ -275,8 +275,8 @@ namespace Garvetix.Game.SelectionStates {
 			App.Graphics.SetToMaterial(null);
 			Color rectFillColor = rules.BuffType.RectFillColor;
 			if (rectFillColor.A > 0.0f) {
-				foreach (IntVector2 intVector2 in usedCells)
-					App.Graphics.Draw(new Quad(new Rect(intVector2, Vector2.One), rectFillColor));
+				foreach (IntVector2 cell in usedCells)
+					App.Graphics.Draw(new Quad(new Rect(cell, Vector2.One), rectFillColor));
 			}
 			Color rectBorderColor = rules.BuffType.RectBorderColor;
 			if ((double) rectBorderColor.A <= 0.0)
@@ -284,9 +284,8 @@ namespace Garvetix.Game.SelectionStates {
 			// Draws only the outer outline of the area. An edge is drawn only where the
 			// neighbouring cell is not part of the area, so inner shared edges are skipped.
 			// Contains is a linear search, so this is quadratic in the cell count.
-			foreach (IntVector2 intVector2 in usedCells) {
-				IntVector2 cell = intVector2;
-				Rect rect = new Rect((IntVector2) cell, Vector2.One);
+			foreach (IntVector2 cell in usedCells) {
+				Rect rect = new Rect(cell, Vector2.One);
 				if (!usedCells.Contains(new IntVector2(cell.X - 1, cell.Y)))
 					App.Graphics.Draw(new Seg(rect.LeftEdge, rectBorderColor));
 				if (!usedCells.Contains(new IntVector2(cell.X + 1, cell.Y)))
