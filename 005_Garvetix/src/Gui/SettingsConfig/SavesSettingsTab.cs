@@ -67,14 +67,14 @@ internal class SavesSettingsTab : SettingsTab
 		warningLabel.TextRenderer.HAlignment = default;
 		page.AddChild(warningLabel);
 
-		LayoutBox layoutBox = CreateCategoryBox(page, Strings.KeyString("Settings/Saves/SavedGamesLbl"));
+		LayoutBox savedGamesBox = CreateCategoryBox(page, Strings.KeyString("Settings/Saves/SavedGamesLbl"));
 
 		ToggleButton autoSaveButton = new ToggleButton();
 		autoSaveButton.TextProvider = Strings.KeyString("Settings/Saves/AutoSave");
 		autoSaveButton.ToolTips.TextProvider = Strings.KeyString("Settings/Saves/AutoSaveTip");
 		autoSaveButton.Height = 32f;
 		autoSaveButton.IsSelected = _autoSave;
-		layoutBox.AddChild(autoSaveButton);
+		savedGamesBox.AddChild(autoSaveButton);
 		autoSaveButton.SelectionChanged += delegate
 		{
 			_autoSave = autoSaveButton.IsSelected;
@@ -82,7 +82,7 @@ internal class SavesSettingsTab : SettingsTab
 
 		LayoutBox autoSaveRow = CreateRow();
 		autoSaveRow.Children.BorderPadding = new Borders(32f, 0f, 0f, 0f);
-		layoutBox.AddChild(autoSaveRow);
+		savedGamesBox.AddChild(autoSaveRow);
 		// The interval row is shown only while the autosave toggle is selected; it depends on
 		// autoSaveButton already existing and owning the selection controller.
 		autoSaveButton.ComponentToggles[autoSaveRow] = new SelectionStateToggle(autoSaveButton.SelectionController, true);
@@ -92,10 +92,10 @@ internal class SavesSettingsTab : SettingsTab
 		autoSaveRow.AddChild(autoSaveIntervalField);
 		autoSaveIntervalField.TextChanged += delegate(object sender, ValueChangedEventArgs<string> args)
 		{
-			// An empty or unparsable field leaves value at 0, and TryParse's result is ignored, so
+			// An empty or unparsable field leaves minutes at 0, and TryParse's result is ignored, so
 			// bad text falls through to the clamp below instead of keeping the previous interval.
-			float.TryParse(autoSaveIntervalField.Text, out float value);
-			Time interval = Time.FromMinutes(value);
+			float.TryParse(autoSaveIntervalField.Text, out float minutes);
+			Time interval = Time.FromMinutes(minutes);
 			// The interval is floored at Settings.MIN_AUTO_SAVE_INTERVAL, so the stored value can
 			// differ from the typed text; the Defocused handler below writes the clamped minutes
 			// back into the field.
@@ -114,14 +114,14 @@ internal class SavesSettingsTab : SettingsTab
 		ftlAutoSaveButton.ToolTips.TextProvider = Strings.KeyString("Settings/Saves/FtlAutoSaveTip");
 		ftlAutoSaveButton.Height = 32f;
 		ftlAutoSaveButton.IsSelected = _ftlAutoSave;
-		layoutBox.AddChild(ftlAutoSaveButton);
+		savedGamesBox.AddChild(ftlAutoSaveButton);
 		ftlAutoSaveButton.SelectionChanged += delegate
 		{
 			_ftlAutoSave = ftlAutoSaveButton.IsSelected;
 		};
 
 		LayoutBox autoSavesToKeepRow = CreateRow();
-		layoutBox.AddChild(autoSavesToKeepRow);
+		savedGamesBox.AddChild(autoSavesToKeepRow);
 		autoSavesToKeepRow.AddChild(CreateLabel("Settings/Saves/AutoSavesToKeep1"));
 
 		TextEditField autoSavesToKeepField = CreateNumberField(_autoSavesToKeep.ToString(), "Settings/Saves/AutoSavesToKeepTip", CharFilters.UnsignedInteger);
@@ -130,8 +130,8 @@ internal class SavesSettingsTab : SettingsTab
 		{
 			// Empty or unparsable text yields 0, which the floor of 1 then replaces, so at least
 			// one autosave is always kept.
-			int.TryParse(autoSavesToKeepField.Text, out int value);
-			_autoSavesToKeep = Mathx.Max(value, 1);
+			int.TryParse(autoSavesToKeepField.Text, out int count);
+			_autoSavesToKeep = Mathx.Max(count, 1);
 		};
 		autoSavesToKeepField.FocusController.Defocused += delegate
 		{
@@ -140,17 +140,17 @@ internal class SavesSettingsTab : SettingsTab
 		autoSavesToKeepRow.AddChild(CreateLabel("Settings/Saves/AutoSavesToKeep2"));
 
 		LayoutBox quickSavesToKeepRow = CreateRow();
-		layoutBox.AddChild(quickSavesToKeepRow);
+		savedGamesBox.AddChild(quickSavesToKeepRow);
 		quickSavesToKeepRow.AddChild(CreateLabel("Settings/Saves/QuickSavesToKeep1"));
 
 		TextEditField quickSavesToKeepField = CreateNumberField(_quickSavesToKeep.ToString(), "Settings/Saves/QuickSavesToKeepTip", CharFilters.UnsignedInteger);
 		quickSavesToKeepRow.AddChild(quickSavesToKeepField);
 		quickSavesToKeepField.TextChanged += delegate(object sender, ValueChangedEventArgs<string> args)
 		{
-			int.TryParse(quickSavesToKeepField.Text, out int value);
+			int.TryParse(quickSavesToKeepField.Text, out int count);
 			// Same rule as autosaves: 0 or empty text becomes 1, so quicksaves to keep is never
 			// below 1.
-			_quickSavesToKeep = Mathx.Max(value, 1);
+			_quickSavesToKeep = Mathx.Max(count, 1);
 		};
 		quickSavesToKeepField.FocusController.Defocused += delegate
 		{
@@ -158,31 +158,31 @@ internal class SavesSettingsTab : SettingsTab
 		};
 		quickSavesToKeepRow.AddChild(CreateLabel("Settings/Saves/QuickSavesToKeep2"));
 
-		LayoutBox layoutBox2 = CreateCategoryBox(page, Strings.KeyString("Settings/Saves/SavedShipsLbl"));
+		LayoutBox savedShipsBox = CreateCategoryBox(page, Strings.KeyString("Settings/Saves/SavedShipsLbl"));
 
 		ToggleButton saveLostShipsButton = new ToggleButton();
 		saveLostShipsButton.TextProvider = Strings.KeyString("Settings/Saves/SaveLostShips");
 		saveLostShipsButton.ToolTips.TextProvider = Strings.KeyString("Settings/Saves/SaveLostShipsTip");
 		saveLostShipsButton.Height = 32f;
 		saveLostShipsButton.IsSelected = _saveLostShips;
-		layoutBox2.AddChild(saveLostShipsButton);
+		savedShipsBox.AddChild(saveLostShipsButton);
 		saveLostShipsButton.SelectionChanged += delegate
 		{
 			_saveLostShips = saveLostShipsButton.IsSelected;
 		};
 
 		LayoutBox lostShipsToKeepRow = CreateRow();
-		layoutBox2.AddChild(lostShipsToKeepRow);
+		savedShipsBox.AddChild(lostShipsToKeepRow);
 		lostShipsToKeepRow.AddChild(CreateLabel("Settings/Saves/LostShipsToKeep1"));
 
 		TextEditField lostShipsToKeepField = CreateNumberField(_lostShipsToKeep.ToString(), "Settings/Saves/LostShipsToKeepTip", CharFilters.UnsignedInteger);
 		lostShipsToKeepRow.AddChild(lostShipsToKeepField);
 		lostShipsToKeepField.TextChanged += delegate(object sender, ValueChangedEventArgs<string> args)
 		{
-			int.TryParse(lostShipsToKeepField.Text, out int value);
+			int.TryParse(lostShipsToKeepField.Text, out int count);
 			// Same floor of 1 for lost ships, so for example clearing the field stores 1 and shows
 			// "1" once focus leaves.
-			_lostShipsToKeep = Mathx.Max(value, 1);
+			_lostShipsToKeep = Mathx.Max(count, 1);
 		};
 		lostShipsToKeepField.FocusController.Defocused += delegate
 		{
@@ -193,8 +193,8 @@ internal class SavesSettingsTab : SettingsTab
 		// Tweens are added after all children exist, so every row and toggle built above gets
 		// animated moves when layout shifts, such as when the interval row hides.
 		WidgetRules.AddChildrenLocationTweens<Widget>(page.Children);
-		WidgetRules.AddChildrenLocationTweens<Widget>(layoutBox.Children);
-		WidgetRules.AddChildrenLocationTweens<Widget>(layoutBox2.Children);
+		WidgetRules.AddChildrenLocationTweens<Widget>(savedGamesBox.Children);
+		WidgetRules.AddChildrenLocationTweens<Widget>(savedShipsBox.Children);
 	}
 
 	private static LayoutBox CreateRow()
