@@ -287,9 +287,9 @@ namespace Garvetix.Gui
 			foreach (var modInfo in ModInfo.LoadMods(false, false, out _, false, errors))
 			{
 				bool? enabled = null;
-				if (enabledMap.TryGetValue(modInfo.Folder, out bool value))
+				if (enabledMap.TryGetValue(modInfo.Folder, out bool wasEnabled))
 				{
-					enabled = value;
+					enabled = wasEnabled;
 				}
 				var mi = new ModItem(this, modInfo, enabled);
 				_mods.AddChild(mi);
@@ -389,9 +389,9 @@ namespace Garvetix.Gui
 			{
 				string modName = error.ModName;
 				string message = error.Message;
-				string text = Strings.FormatText("Mods/ModLoadError", modName, message);
-				Logger.Log(text);
-				await ExceptionDialog.Show(text);
+				string errorText = Strings.FormatText("Mods/ModLoadError", modName, message);
+				Logger.Log(errorText);
+				await ExceptionDialog.Show(errorText);
 			}
 		}
 
