@@ -60,16 +60,16 @@ internal class PartTriggerButton : ImageButton
 
 	private void OnClicked(object sender, EventArgs e)
 	{
-		using TempList<PartUITrigger> pooledList = TempList<PartUITrigger>.Alloc();
+		using TempList<PartUITrigger> triggers = TempList<PartUITrigger>.Alloc();
 		// A part selection takes precedence; ships are searched only when no parts are selected.
 		if (Sim.PlayerInput.SelectedParts.Count > 0)
 		{
 			foreach (Ships.Parts.Part selectedPart in Sim.PlayerInput.SelectedParts)
 			{
-				PartUITrigger onPart = PartUITrigger.GetOnPart(selectedPart, Rules.TriggerID);
-				if (onPart != null)
+				PartUITrigger trigger = PartUITrigger.GetOnPart(selectedPart, Rules.TriggerID);
+				if (trigger != null)
 				{
-					pooledList.Add(onPart);
+					triggers.Add(trigger);
 				}
 			}
 		}
@@ -77,11 +77,11 @@ internal class PartTriggerButton : ImageButton
 		{
 			foreach (Ship selectedShip in Sim.PlayerInput.SelectedShips)
 			{
-				PartUITrigger.GetAllOnShip(selectedShip, Rules.TriggerID, pooledList);
+				PartUITrigger.GetAllOnShip(selectedShip, Rules.TriggerID, triggers);
 			}
 		}
 		// Nothing matched, so no input is queued.
-		if (pooledList.Count <= 0)
+		if (triggers.Count <= 0)
 		{
 			return;
 		}
@@ -89,16 +89,16 @@ internal class PartTriggerButton : ImageButton
 		// matches at random instead of always the same part.
 		if (Rules.OnlyOne)
 		{
-			Halfling.App.Rand.RandomizeOrder(pooledList);
+			Halfling.App.Rand.RandomizeOrder(triggers);
 		}
-		MPUITriggersInput mPUITriggersInput = new MPUITriggersInput();
-		foreach (PartUITrigger item in pooledList)
+		MPUITriggersInput triggersInput = new MPUITriggersInput();
+		foreach (PartUITrigger trigger in triggers)
 		{
 			// The same usability test as in OnUpdatingUIState, so a click can only send triggers
 			// that enabled the button.
-			if (item.Ship.Commands.IsCommandableByLocalPlayer && (!item.Rules.RequiresCommand || item.Ship.Commands.CanExecuteCommandsFromLocalPlayer) && item.IsOperational)
+			if (trigger.Ship.Commands.IsCommandableByLocalPlayer && (!trigger.Rules.RequiresCommand || trigger.Ship.Commands.CanExecuteCommandsFromLocalPlayer) && trigger.IsOperational)
 			{
-				mPUITriggersInput.Triggers.Add(item);
+				triggersInput.Triggers.Add(trigger);
 				if (Rules.OnlyOne)
 				{
 					break;
@@ -107,22 +107,22 @@ internal class PartTriggerButton : ImageButton
 		}
 		// Triggers are not fired here; they go through the network input queue so every peer
 		// applies them. The input may hold no triggers if none were usable.
-		Game.NetManager.EnqueueInput(mPUITriggersInput);
+		Game.NetManager.EnqueueInput(triggersInput);
 	}
 
 	private void OnUpdatingUIState(object sender, EventArgs e)
 	{
-		bool flag = false;
-		bool flag2 = false;
-		using TempList<PartUITrigger> pooledList = TempList<PartUITrigger>.Alloc();
+		bool anyCommandable = false;
+		bool anyUsable = false;
+		using TempList<PartUITrigger> triggers = TempList<PartUITrigger>.Alloc();
 		if (Sim.PlayerInput.SelectedParts.Count > 0)
 		{
 			foreach (Ships.Parts.Part selectedPart in Sim.PlayerInput.SelectedParts)
 			{
-				PartUITrigger onPart = PartUITrigger.GetOnPart(selectedPart, Rules.TriggerID);
-				if (onPart != null)
+				PartUITrigger trigger = PartUITrigger.GetOnPart(selectedPart, Rules.TriggerID);
+				if (trigger != null)
 				{
-					pooledList.Add(onPart);
+					triggers.Add(trigger);
 				}
 			}
 		}
@@ -130,31 +130,31 @@ internal class PartTriggerButton : ImageButton
 		{
 			foreach (Ship selectedShip in Sim.PlayerInput.SelectedShips)
 			{
-				PartUITrigger.GetAllOnShip(selectedShip, Rules.TriggerID, pooledList);
+				PartUITrigger.GetAllOnShip(selectedShip, Rules.TriggerID, triggers);
 			}
 		}
-		foreach (PartUITrigger item in pooledList)
+		foreach (PartUITrigger trigger in triggers)
 		{
-			if (!item.Ship.Commands.IsCommandableByLocalPlayer)
+			if (!trigger.Ship.Commands.IsCommandableByLocalPlayer)
 			{
 				continue;
 			}
 			// Shown when any matching trigger is on a ship the local player may command.
-			flag = true;
+			anyCommandable = true;
 			// Enabled only once one of those is also operational and, where it requires command,
 			// executable now.
-			if (item.IsOperational && (!item.Rules.RequiresCommand || item.Ship.Commands.CanExecuteCommandsFromLocalPlayer))
+			if (trigger.IsOperational && (!trigger.Rules.RequiresCommand || trigger.Ship.Commands.CanExecuteCommandsFromLocalPlayer))
 			{
-				flag2 = true;
+				anyUsable = true;
 				break;
 			}
 		}
 		// Hotkey fires only when the button would accept a click.
-		if (flag && flag2 && Inputs.GetPartTriggerHotkey(Rules).WasPressed)
+		if (anyCommandable && anyUsable && Inputs.GetPartTriggerHotkey(Rules).WasPressed)
 		{
 			base.ClickController.InvokeClicked();
 		}
-		base.SelfActive = flag;
-		base.SelfInputActive = flag2;
+		base.SelfActive = anyCommandable;
+		base.SelfInputActive = anyUsable;
 	}
 }
