@@ -134,34 +134,34 @@ internal class PartBrushState : BaseAddPartsState, TileBrush.IBrushable
 		{
 			Executed += (_, _) => _grabbedPartLoc = null;
 		}
-		ImageButton imageButton = new ImageButton(Rules.RotateLeftSprite, WidgetRules.Instance.HudImageButton);
+		ImageButton rotateLeftBtn = new ImageButton(Rules.RotateLeftSprite, WidgetRules.Instance.HudImageButton);
 		IntVector2 size = new IntVector2(50, 50);
-		imageButton.Size = size;
-		((Widget)imageButton).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
-		((Widget)imageButton).ToolTips.InputDisabledTextProvider = Strings.KeyString("BuildBox/CantRotateTip");
-		((Button)imageButton).Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
-		((Button)imageButton).Clicked += OnRotateLeftClicked;
-		_rotateLeftBtn = imageButton;
-		ImageButton imageButton2 = new ImageButton(Rules.RotateRightSprite, WidgetRules.Instance.HudImageButton);
+		rotateLeftBtn.Size = size;
+		((Widget)rotateLeftBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
+		((Widget)rotateLeftBtn).ToolTips.InputDisabledTextProvider = Strings.KeyString("BuildBox/CantRotateTip");
+		((Button)rotateLeftBtn).Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
+		((Button)rotateLeftBtn).Clicked += OnRotateLeftClicked;
+		_rotateLeftBtn = rotateLeftBtn;
+		ImageButton rotateRightBtn = new ImageButton(Rules.RotateRightSprite, WidgetRules.Instance.HudImageButton);
 		size = new IntVector2(50, 50);
-		imageButton2.Size = size;
-		((Widget)imageButton2).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
-		((Widget)imageButton2).ToolTips.InputDisabledTextProvider = Strings.KeyString("BuildBox/CantRotateTip");
-		((Button)imageButton2).Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
-		((Button)imageButton2).Clicked += OnRotateRightClicked;
-		_rotateRightBtn = imageButton2;
+		rotateRightBtn.Size = size;
+		((Widget)rotateRightBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
+		((Widget)rotateRightBtn).ToolTips.InputDisabledTextProvider = Strings.KeyString("BuildBox/CantRotateTip");
+		((Button)rotateRightBtn).Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
+		((Button)rotateRightBtn).Clicked += OnRotateRightClicked;
+		_rotateRightBtn = rotateRightBtn;
 		// One toggle button per UI toggle component whose toggle is shown in the editor; others
 		// stay hidden.
-		foreach (PartUIToggleRules item in Enumerable.OfType<PartUIToggleRules>((IEnumerable)part.Components))
+		foreach (PartUIToggleRules toggleRules in Enumerable.OfType<PartUIToggleRules>((IEnumerable)part.Components))
 		{
-			PartToggleGuiRules toggle = game.Rules.GameGui.TogglesByID[item.ToggleID];
+			PartToggleGuiRules toggle = game.Rules.GameGui.TogglesByID[toggleRules.ToggleID];
 			if (toggle.ShowInEditor)
 			{
 				BasePartBuildToggleButton basePartBuildToggleButton = BasePartBuildToggleButton.Create(gameGui, toggle);
 				// A null choice list leaves the button offering all of its choices.
-				if (item.AvailableChoices != null)
+				if (toggleRules.AvailableChoices != null)
 				{
-					basePartBuildToggleButton.SetAvailableChoices(new HashSet<int>(item.AvailableChoices));
+					basePartBuildToggleButton.SetAvailableChoices(new HashSet<int>(toggleRules.AvailableChoices));
 				}
 				_toggleButtons.Add(basePartBuildToggleButton);
 			}
@@ -194,13 +194,13 @@ internal class PartBrushState : BaseAddPartsState, TileBrush.IBrushable
 		_metadata = metadata;
 		foreach (BasePartBuildToggleButton toggleButton in _toggleButtons)
 		{
-			if (!metadata.UIToggles.TryGetValue(toggleButton.Rules.ToggleID, out var value))
+			if (!metadata.UIToggles.TryGetValue(toggleButton.Rules.ToggleID, out var mode))
 			{
 				// Assumes every toggle button maps to a component in UIToggleComponentsByID; a
 				// missing ID throws.
-				value = Part.UIToggleComponentsByID[toggleButton.Rules.ToggleID].Default;
+				mode = Part.UIToggleComponentsByID[toggleButton.Rules.ToggleID].Default;
 			}
-			toggleButton.Mode = value;
+			toggleButton.Mode = mode;
 		}
 	}
 
