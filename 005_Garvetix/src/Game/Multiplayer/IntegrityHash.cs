@@ -61,18 +61,18 @@ internal class IntegrityHash : ReferenceCounted, IEquatable<IntegrityHash>
 
     public static IntegrityHash Alloc()
     {
-        var value = ObjectPool<IntegrityHash>.Alloc();
+        var hash = ObjectPool<IntegrityHash>.Alloc();
         // A pooled object may come back with a count of 0, so the first owner's reference is set
         // here.
-        value._refCount = 1;
-        return value;
+        hash._refCount = 1;
+        return hash;
     }
     
     public static IntegrityHash Alloc(int tick, int inputTick, IntegrityHashPhase phase, int bucket, bool recordHashes, IntegrityHashValidator validator)
     {
-        var value = Alloc();
-        value.Initialize(tick, inputTick, phase, bucket, recordHashes, validator);
-        return value;
+        var hash = Alloc();
+        hash.Initialize(tick, inputTick, phase, bucket, recordHashes, validator);
+        return hash;
     }
 
     public void AddHash(int hash)
@@ -134,17 +134,17 @@ internal class IntegrityHash : ReferenceCounted, IEquatable<IntegrityHash>
 
     public override bool Equals(object obj)
     {
-        return obj is IntegrityHash value && Equals(value);
+        return obj is IntegrityHash other && Equals(other);
     }
 
     public override int GetHashCode()
     {
-        var value = this.Tick;
-        value = (value * 397) ^ this.InputTick;
-        value = (value * 397) ^ (int)this.Phase;
-        value = (value * 397) ^ this.Bucket;
-        value = (value * 397) ^ this.Hash;
-        return value;
+        var hashCode = this.Tick;
+        hashCode = (hashCode * 397) ^ this.InputTick;
+        hashCode = (hashCode * 397) ^ (int)this.Phase;
+        hashCode = (hashCode * 397) ^ this.Bucket;
+        hashCode = (hashCode * 397) ^ this.Hash;
+        return hashCode;
     }
 
     /// <summary>
