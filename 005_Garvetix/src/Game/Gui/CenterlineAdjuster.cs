@@ -146,7 +146,7 @@ internal partial class CenterlineAdjuster : Widget
 
     private Segment GetUISegment(Ship ship)
     {
-        float value = GetShipCenterlineValue(ship);
+        float centerlineValue = GetShipCenterlineValue(ship);
         // Inflating by 4 stretches the drawn line a little past the parts at each end. With no
         // parts, the bounds fall back to MaxBorders.
         IntRect bounds = GetShipBounds(ship).Inflate(4);
@@ -157,16 +157,16 @@ internal partial class CenterlineAdjuster : Widget
             case Centerline.BuildX:
             case Centerline.PaintX:
                 {
-                    shipSeg.Point1 = new Vector2(value, bounds.Top);
-                    shipSeg.Point2 = new Vector2(value, bounds.Bottom);
+                    shipSeg.Point1 = new Vector2(centerlineValue, bounds.Top);
+                    shipSeg.Point2 = new Vector2(centerlineValue, bounds.Bottom);
                 }
                 break;
 
             case Centerline.BuildY:
             case Centerline.PaintY:
                 {
-                    shipSeg.Point1 = new Vector2(bounds.Left, value);
-                    shipSeg.Point2 = new Vector2(bounds.Right, value);
+                    shipSeg.Point1 = new Vector2(bounds.Left, centerlineValue);
+                    shipSeg.Point2 = new Vector2(bounds.Right, centerlineValue);
                 }
                 break;
 
@@ -175,15 +175,15 @@ internal partial class CenterlineAdjuster : Widget
                 {
                     // The line X + Y = value, cut to the part of it inside the bounds (or across the
                     // bounds' X span when it misses them).
-                    float x1 = Mathx.Max(bounds.Left, value - bounds.Bottom);
-                    float x2 = Mathx.Min(bounds.Right, value - bounds.Top);
+                    float x1 = Mathx.Max(bounds.Left, centerlineValue - bounds.Bottom);
+                    float x2 = Mathx.Min(bounds.Right, centerlineValue - bounds.Top);
                     if (x1 > x2)
                     {
                         x1 = bounds.Left;
                         x2 = bounds.Right;
                     }
-                    shipSeg.Point1 = new Vector2(x1, value - x1);
-                    shipSeg.Point2 = new Vector2(x2, value - x2);
+                    shipSeg.Point1 = new Vector2(x1, centerlineValue - x1);
+                    shipSeg.Point2 = new Vector2(x2, centerlineValue - x2);
                 }
                 break;
 
@@ -191,15 +191,15 @@ internal partial class CenterlineAdjuster : Widget
             case Centerline.PaintNWSE:
                 {
                     // The line X - Y = value, cut the same way.
-                    float x1 = Mathx.Max(bounds.Left, bounds.Top + value);
-                    float x2 = Mathx.Min(bounds.Right, bounds.Bottom + value);
+                    float x1 = Mathx.Max(bounds.Left, bounds.Top + centerlineValue);
+                    float x2 = Mathx.Min(bounds.Right, bounds.Bottom + centerlineValue);
                     if (x1 > x2)
                     {
                         x1 = bounds.Left;
                         x2 = bounds.Right;
                     }
-                    shipSeg.Point1 = new Vector2(x1, x1 - value);
-                    shipSeg.Point2 = new Vector2(x2, x2 - value);
+                    shipSeg.Point1 = new Vector2(x1, x1 - centerlineValue);
+                    shipSeg.Point2 = new Vector2(x2, x2 - centerlineValue);
                 }
                 break;
 
