@@ -267,30 +267,27 @@ internal class GameGuiRules
 	public GameGuiRules(GenericSerialReader reader, ProgressTracker pt)
 	{
 		reader.ReflectiveRead(this, progressTracker: pt);
-		Dictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules> dictionary = new Dictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules>();
-		PartTriggerGuiRules[] partTriggers = PartTriggers;
-		foreach (PartTriggerGuiRules partTriggerGuiRules in partTriggers)
+		Dictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules> triggersByID = new Dictionary<ID<PartTriggerGuiRules>, PartTriggerGuiRules>();
+		foreach (PartTriggerGuiRules partTriggerGuiRules in PartTriggers)
 		{
 			// Dictionary.Add throws on a duplicate ID, so two triggers sharing an ID make loading
 			// fail rather than one silently replacing the other.
-			dictionary.Add(partTriggerGuiRules.TriggerID, partTriggerGuiRules);
+			triggersByID.Add(partTriggerGuiRules.TriggerID, partTriggerGuiRules);
 		}
-		TriggersByID = dictionary;
-		Dictionary<ID<PartTargetorGuiRules>, PartTargetorGuiRules> dictionary2 = new Dictionary<ID<PartTargetorGuiRules>, PartTargetorGuiRules>();
-		PartTargetorGuiRules[] partTargetors = PartTargetors;
-		foreach (PartTargetorGuiRules partTargetorGuiRules in partTargetors)
+		TriggersByID = triggersByID;
+		Dictionary<ID<PartTargetorGuiRules>, PartTargetorGuiRules> targetorsByID = new Dictionary<ID<PartTargetorGuiRules>, PartTargetorGuiRules>();
+		foreach (PartTargetorGuiRules partTargetorGuiRules in PartTargetors)
 		{
 			// The same rule applies here: duplicate targetor IDs throw during construction.
-			dictionary2.Add(partTargetorGuiRules.TargetorID, partTargetorGuiRules);
+			targetorsByID.Add(partTargetorGuiRules.TargetorID, partTargetorGuiRules);
 		}
-		TargetorsByID = dictionary2;
-		Dictionary<ID<PartToggleGuiRules>, PartToggleGuiRules> dictionary3 = new Dictionary<ID<PartToggleGuiRules>, PartToggleGuiRules>();
-		PartToggleGuiRules[] partToggles = PartToggles;
-		foreach (PartToggleGuiRules partToggleGuiRules in partToggles)
+		TargetorsByID = targetorsByID;
+		Dictionary<ID<PartToggleGuiRules>, PartToggleGuiRules> togglesByID = new Dictionary<ID<PartToggleGuiRules>, PartToggleGuiRules>();
+		foreach (PartToggleGuiRules partToggleGuiRules in PartToggles)
 		{
 			// The same rule applies here: duplicate toggle IDs throw during construction.
-			dictionary3.Add(partToggleGuiRules.ToggleID, partToggleGuiRules);
+			togglesByID.Add(partToggleGuiRules.ToggleID, partToggleGuiRules);
 		}
-		TogglesByID = dictionary3;
+		TogglesByID = togglesByID;
 	}
 }
