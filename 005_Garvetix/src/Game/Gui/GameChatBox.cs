@@ -160,15 +160,15 @@ internal class GameChatBox : ChatBox {
 		// Walks from newest to oldest. Messages are hidden oldest first, so hidden ones form a
 		// prefix and the loop can stop at the first hidden child. Child indices must match indices
 		// in Messages.
-		for (int num = _messagesBox.Children.Count - 1; num >= 0; num--) {
-			if (!_messagesBox.Children[num].SelfActive) {
+		for (int i = _messagesBox.Children.Count - 1; i >= 0; i--) {
+			if (!_messagesBox.Children[i].SelfActive) {
 				break;
 			}
 
 			// With the clock at 100, a message sent at 65 is older than 70 and gets hidden; one
 			// sent at 75 stays visible.
-			if (Messages[num].Time < App.Clock.Time - TIMEOUT) {
-				_messagesBox.Children[num].SelfActive = false;
+			if (Messages[i].Time < App.Clock.Time - TIMEOUT) {
+				_messagesBox.Children[i].SelfActive = false;
 			}
 		}
 	}

@@ -399,9 +399,8 @@ namespace Garvetix.Game.Gui
 
 		public RotRect GetWorldViewRect(SceneViewport viewport)
 		{
-			var viewport2 = viewport;
 			var screenRect = GetScreenViewRect();
-			return viewport2.TransformScreenShapeToWorld<RotRect>(screenRect);
+			return viewport.TransformScreenShapeToWorld<RotRect>(screenRect);
 		}
 
 		/// <summary>

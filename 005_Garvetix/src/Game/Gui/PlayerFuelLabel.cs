@@ -59,16 +59,16 @@ internal class PlayerFuelLabel : Label
 		// Fraction of the half-second animation elapsed; e.g. 0.25 s after a change from 10 to 30
 		// shows 20.
 		double t = Halfling.Mathx.InverseLerp(_prevFuelTime, _prevFuelTime + 0.5f, Halfling.App.Clock.Time);
-		int num = Halfling.Mathx.Lerp(_prevFuel, _newFuel, t);
+		int shownFuel = Halfling.Mathx.Lerp(_prevFuel, _newFuel, t);
 		PlayerState localPlayerState = Game.LocalPlayerState;
 		// On a new target, restart from the value now shown so a change mid-animation does not
 		// jump.
 		if (localPlayerState.FtlFuel != _newFuel)
 		{
-			_prevFuel = num;
+			_prevFuel = shownFuel;
 			_prevFuelTime = Halfling.App.Clock.Time;
 			_newFuel = localPlayerState.FtlFuel;
 		}
-		base.Text = num.ToXmlFuelString(base.TextRenderer.FontSize);
+		base.Text = shownFuel.ToXmlFuelString(base.TextRenderer.FontSize);
 	}
 }

@@ -79,27 +79,27 @@ internal class PlayerMoneyLabel : Label
 		// Fraction of the half-second animation elapsed; e.g. 0.25 s after a change from 100 to
 		// 300 shows 200.
 		double t = Halfling.Mathx.InverseLerp(_prevMoneyTime, _prevMoneyTime + 0.5f, Halfling.App.Clock.Time);
-		int num = Halfling.Mathx.Lerp(_prevMoney, _newMoney, t);
+		int shownMoney = Halfling.Mathx.Lerp(_prevMoney, _newMoney, t);
 		PlayerState localPlayerState = Game.LocalPlayerState;
 		int money = localPlayerState.Money + DisplayDelta;
 		// On a new target, restart from the amount now shown so a change mid-animation does not
 		// jump.
 		if (money != _newMoney)
 		{
-			_prevMoney = num;
+			_prevMoney = shownMoney;
 			_prevMoneyTime = Halfling.App.Clock.Time;
 			_newMoney = money;
 		}
-		base.Text = (OverrideTextFormat?.Invoke(num) ?? num.ToMoneyString());
+		base.Text = (OverrideTextFormat?.Invoke(shownMoney) ?? shownMoney.ToMoneyString());
 		// Negative balances are drawn in the insufficient-money colour.
-		base.TextRenderer.Color = ((num >= 0) ? WidgetRules.Instance.MoneyTextColor : WidgetRules.Instance.InsufficientMoneyTextColor);
+		base.TextRenderer.Color = ((shownMoney >= 0) ? WidgetRules.Instance.MoneyTextColor : WidgetRules.Instance.InsufficientMoneyTextColor);
 		// Compares against the displayed value, so the tick sound lasts only while the count is
 		// still moving.
-		if (money > num)
+		if (money > shownMoney)
 		{
 			PlayTickUpSound();
 		}
-		else if (money < num)
+		else if (money < shownMoney)
 		{
 			PlayTickDownSound();
 		}
