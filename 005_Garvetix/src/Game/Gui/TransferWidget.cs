@@ -209,18 +209,18 @@ namespace Garvetix.Game.Gui {
 				countField.InternalTextField.Components.Remove(countField.MouseTextSelector);
 
 				countField.ConfigureEnterDefocus();
-				var countField2 = countField;
+				var localCountField = countField;
 
 				// The length limit applies only while typing. Once the field loses focus,
 				// formatted values longer than 5 characters can still be shown.
 				countField.FocusController.Focused += delegate
 				{
-					countField2.MaxTextLength = 5;
+					localCountField.MaxTextLength = 5;
 				};
 
 				countField.FocusController.Defocused += delegate
 				{
-					countField2.MaxTextLength = int.MaxValue;
+					localCountField.MaxTextLength = int.MaxValue;
 				};
 
 

@@ -132,8 +132,8 @@ abstract class BaseResourcesState : BaseSelectionState
 		if ((info.ship.Metadata.BuildMirrorAxis & MirrorAxis.Vertical) != 0)
 		{
 			// Iterates over a snapshot because the pass must not see its own results.
-			using var mirrors1 = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
-			foreach (var (tile, axes) in mirrors1)
+			using var snapshot = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
+			foreach (var (tile, axes) in snapshot)
 			{
 				// Tiles with no tile rect have no cell to mirror and are skipped.
 				if (GetTileCell(tile) is not {} spot)
@@ -153,8 +153,8 @@ abstract class BaseResourcesState : BaseSelectionState
 		
 		if ((info.ship.Metadata.BuildMirrorAxis & MirrorAxis.Horizontal) != 0)
 		{
-			using var mirrors2 = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
-			foreach (var (tile, axes) in mirrors2)
+			using var snapshot = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
+			foreach (var (tile, axes) in snapshot)
 			{
 				if (GetTileCell(tile) is not {} spot)
 					continue;
@@ -172,8 +172,8 @@ abstract class BaseResourcesState : BaseSelectionState
 		
 		if ((info.ship.Metadata.BuildMirrorAxis & MirrorAxis.DiagonalNESW) != 0)
 		{
-			using var mirrors3 = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
-			foreach (var (tile, axes) in mirrors3)
+			using var snapshot = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
+			foreach (var (tile, axes) in snapshot)
 			{
 				if (GetTileCell(tile) is not {} spot)
 					continue;
@@ -191,8 +191,8 @@ abstract class BaseResourcesState : BaseSelectionState
 		
 		if ((info.ship.Metadata.BuildMirrorAxis & MirrorAxis.DiagonalNWSE) != 0)
 		{
-			using var mirrors4 = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
-			foreach (var (tile, axes) in mirrors4)
+			using var snapshot = TempList<(T, MirrorAxis)>.Alloc(info.mirroredTiles);
+			foreach (var (tile, axes) in snapshot)
 			{
 				if (GetTileCell(tile) is not {} spot)
 					continue;

@@ -707,12 +707,12 @@ namespace Garvetix.Game.Gui.Resources
 					// them.
 					if ((Game.Gui.GetSelectionState() as BaseResourcesState)?.ShowAirlockTiles ?? false)
 					{
-						foreach (Airlock lock2 in Airlock.GetAllOnShip(_overlayShip))
+						foreach (Airlock airlock in Airlock.GetAllOnShip(_overlayShip))
 						{
-							Rect partRect = lock2.Part.Rect;
+							Rect partRect = airlock.Part.Rect;
 							if (!viewRotRect.IntersectsWith(partRect))
 								continue;
-							gridOverlayInfos.Add(new GridOverlayInfo(lock2));
+							gridOverlayInfos.Add(new GridOverlayInfo(airlock));
 						}
 					}
 

@@ -127,9 +127,9 @@ internal class SupplyChainState : BaseResourcesState
             var rect = _frSelectionRect.Value;
             rect.Rotation = Sim.Camera.ViewController.FRRotation;
             Vector2 mouseLoc = Sim.Camera.ViewController.FRMouseLoc, rotOffset = rect.Location;
-            var vector2 = mouseLoc.RotateAround(ref rotOffset, -(float) rect.Rotation);
-            rect.Right        = vector2.X;
-            rect.Bottom       = vector2.Y;
+            var rotatedMouseLoc = mouseLoc.RotateAround(ref rotOffset, -(float) rect.Rotation);
+            rect.Right        = rotatedMouseLoc.X;
+            rect.Bottom       = rotatedMouseLoc.Y;
             _frSelectionRect = rect;
         }
         else
