@@ -34,9 +34,9 @@ namespace Garvetix.Game.Multiplayer
         {
             SimObject simObject = (SimObject)obj;
             // Null is written as a single false flag with no ID after it.
-            bool flag = simObject != null;
-            dest.Write(flag);
-            if (flag)
+            bool hasObject = simObject != null;
+            dest.Write(hasObject);
+            if (hasObject)
             {
                 simObject.UniqueID.WriteTo(dest);
             }

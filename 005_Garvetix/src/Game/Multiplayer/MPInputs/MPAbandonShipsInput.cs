@@ -52,10 +52,10 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                 {
                     continue;
                 }
-                using TempList<CrewSoul> tempList = TempList<CrewSoul>.Alloc(ship.Crew.Assigned);
-                foreach (CrewSoul item in tempList)
+                using TempList<CrewSoul> assignedCrew = TempList<CrewSoul>.Alloc(ship.Crew.Assigned);
+                foreach (CrewSoul crew in assignedCrew)
                 {
-                    ship.Crew.UnassignCrew(item);
+                    ship.Crew.UnassignCrew(crew);
                 }
                 ship.Resources.ClearAllManualTransferJobs();
                 ship.Resources.ClearAllSalvageJobs();

@@ -41,12 +41,12 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                 // Groups are stored per player key, so each player keeps separate groups on the
                 // same ship.
                 MetadataPlayerKey metadataPlayerKey = game.Mode.GetMetadataPlayerKey(playerID);
-                if (!Ship.Metadata.ControlGroupsByPlayer.TryGetValue(metadataPlayerKey, out var value))
+                if (!Ship.Metadata.ControlGroupsByPlayer.TryGetValue(metadataPlayerKey, out var groups))
                 {
-                    Ship.Metadata.ControlGroupsByPlayer.Add(metadataPlayerKey, value = new HashSet<int>());
+                    Ship.Metadata.ControlGroupsByPlayer.Add(metadataPlayerKey, groups = new HashSet<int>());
                 }
                 // The set ignores duplicates, so adding the same group again has no effect.
-                value.Add(Group);
+                groups.Add(Group);
             }
         }
     }

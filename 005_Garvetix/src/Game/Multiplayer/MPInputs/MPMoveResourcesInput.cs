@@ -177,7 +177,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         /// </summary>
         internal static bool IsManualTransferTile(object tile, bool sink)
         {
-            if (tile is TypedResourceGrid.ResourceTile || tile is FlexResourceGrid.ResourceTile || tile is BaseResourceStorage tile2 && tile2.UITileRect is not null) return true;
+            if (tile is TypedResourceGrid.ResourceTile || tile is FlexResourceGrid.ResourceTile || tile is BaseResourceStorage storage && storage.UITileRect is not null) return true;
             if (tile is Garvetix.Ships.Parts.Crew.Airlock && sink || tile is Garvetix.Resources.Nugget && !sink) return true;
             return false;
         }

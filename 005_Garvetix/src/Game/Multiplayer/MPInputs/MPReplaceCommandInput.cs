@@ -153,10 +153,10 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                 {
                     ship.Commands.SetDisplayed(command, true);
                 }
-                Command replaceCommand2 = ship.Commands[ReplaceWithCommand.UniqueID];
-                if (replaceCommand2 != null)
+                Command replaceCommand = ship.Commands[ReplaceWithCommand.UniqueID];
+                if (replaceCommand != null)
                 {
-                    ship.Commands.RemoveCommand(replaceCommand2);
+                    ship.Commands.RemoveCommand(replaceCommand);
                 }
             }
         }

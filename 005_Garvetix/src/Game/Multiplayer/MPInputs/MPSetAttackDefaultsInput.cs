@@ -33,19 +33,19 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             // wait for Execute.
             if (Ship.ExistsInSim(game.Sim))
             {
-                var mpvFloat = Ship.Metadata.DefaultAttackRadius;
+                var radius = Ship.Metadata.DefaultAttackRadius;
                 // Each value is copied out, changed and written back because the property returns
                 // it by value.
-                mpvFloat.Displayed = DefaultAttackInfo.EdgeToEdgeFollowRadius;
-                Ship.Metadata.DefaultAttackRadius = mpvFloat;
+                radius.Displayed = DefaultAttackInfo.EdgeToEdgeFollowRadius;
+                Ship.Metadata.DefaultAttackRadius = radius;
 
-                var mpvDir = Ship.Metadata.DefaultAttackRotation;
-                mpvDir.Displayed = DefaultAttackInfo.Rotation;
-                Ship.Metadata.DefaultAttackRotation = mpvDir;
+                var rotation = Ship.Metadata.DefaultAttackRotation;
+                rotation.Displayed = DefaultAttackInfo.Rotation;
+                Ship.Metadata.DefaultAttackRotation = rotation;
 
-                var mpvDir2 = Ship.Metadata.DefaultAttackFollowAngle;
-                mpvDir2.Displayed = DefaultAttackInfo.FollowAngle;
-                Ship.Metadata.DefaultAttackFollowAngle = mpvDir2;
+                var followAngle = Ship.Metadata.DefaultAttackFollowAngle;
+                followAngle.Displayed = DefaultAttackInfo.FollowAngle;
+                Ship.Metadata.DefaultAttackFollowAngle = followAngle;
             }
         }
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)

@@ -59,12 +59,12 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             if (Ship != null && (Ship.Commands.IsCommandableBy(playerIndex) || force))
             {
                 // Groups are created on first use and afterwards their contents are overwritten.
-                if (!Ship.Metadata.PartControlGroups.TryGetValue(Group, out HashSet<PartSaveData>? hashSet))
+                if (!Ship.Metadata.PartControlGroups.TryGetValue(Group, out HashSet<PartSaveData>? groupParts))
                 {
-                    Ship.Metadata.PartControlGroups.Add(Group, hashSet = new HashSet<PartSaveData>());
+                    Ship.Metadata.PartControlGroups.Add(Group, groupParts = new HashSet<PartSaveData>());
                 }
-                hashSet.Clear();
-                hashSet.AddRange(Parts);
+                groupParts.Clear();
+                groupParts.AddRange(Parts);
             }
         }
     }

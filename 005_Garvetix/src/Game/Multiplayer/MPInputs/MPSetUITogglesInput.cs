@@ -85,11 +85,11 @@ namespace Garvetix.Game.Multiplayer.MPInputs
             foreach ((PartUIToggle, int) toggleValue in (List<(PartUIToggle, int)>)toggleValues)
             {
                 (PartUIToggle, int) entry = toggleValue;
-                var partUiToggle2 = entry.Item1;
+                var partUiToggle = entry.Item1;
                 int newMode = entry.Item2;
                 // Forced entries are not checked, so they must carry a live toggle.
-                partUiToggle2.Mode = newMode;
-                partUiToggle2.Part.MatchingBlueprintPart?.OnPartUIToggleStatesChanged();
+                partUiToggle.Mode = newMode;
+                partUiToggle.Part.MatchingBlueprintPart?.OnPartUIToggleStatesChanged();
             }
         }
     }
