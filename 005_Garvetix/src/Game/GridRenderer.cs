@@ -83,7 +83,7 @@ namespace Garvetix.Game
 			float desiredGridPower = largerPowerOfTwo;
 
 			// Blend factor between the smaller and the larger grid level.
-			float value = Mathx.Lerp(1f, 0f,
+			float blend = Mathx.Lerp(1f, 0f,
 				(desiredResolution - smallerPowerOfTwo) / (desiredGridPower - smallerPowerOfTwo));
 
 			Rect viewBounds = viewRect.BoundingRect; ;
@@ -98,9 +98,9 @@ namespace Garvetix.Game
 			else
 			{
 				// Smaller grid level, fading out as we zoom out.
-				DrawGrid(largerPowerOfTwo / rules.ResolutionIncrementFactor, value, viewBounds, rules);
+				DrawGrid(largerPowerOfTwo / rules.ResolutionIncrementFactor, blend, viewBounds, rules);
 				// Larger grid level, fading in as we zoom out.
-				DrawGrid(largerPowerOfTwo, 1f - value, viewBounds, rules);
+				DrawGrid(largerPowerOfTwo, 1f - blend, viewBounds, rules);
 			}
 
 			App.Graphics.Color = previousColor;

@@ -136,7 +136,7 @@ internal class MapFtlJumpState : BaseSelectionState
         // the user must confirm. Cancel sends nothing.
         if (!AffordableForEveryShip)
         {
-            TwoButtonDialog.DialogResponse num;
+            TwoButtonDialog.DialogResponse response;
             using (TempStringBuilder.Alloc(out var Sb))
             {
                 Sb.AppendLine(Strings.GetText("GalaxyMap/InsufficientFuel"));
@@ -147,9 +147,9 @@ internal class MapFtlJumpState : BaseSelectionState
                     int FuelAvailable = Ship.Ftl.GetTotalFuel();
                     Sb.AppendLine($"{Ship.Metadata.XmlShipName}: {FuelCost.ToXmlFuelCostAndAvailableString(FuelAvailable)}");
                 }
-                num = await TwoButtonDialog.Show(Sb.ToString());
+                response = await TwoButtonDialog.Show(Sb.ToString());
             }
-            if (num == TwoButtonDialog.DialogResponse.Option2)
+            if (response == TwoButtonDialog.DialogResponse.Option2)
             {
                 return;
             }

@@ -23,7 +23,7 @@ internal struct PendingFtlDrive : IEquatable<PendingFtlDrive>
 
     public override readonly bool Equals(object obj)
     {
-        return obj is PendingFtlDrive ftlswell && Equals(ftlswell);
+        return obj is PendingFtlDrive other && Equals(other);
     }
 
     public override readonly int GetHashCode()
