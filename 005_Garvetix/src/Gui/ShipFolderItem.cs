@@ -140,7 +140,7 @@ namespace Garvetix.Gui
 					// It's possible that OnCollapsed() was already called (because the folder was collapsed) but FileSystemWatcher reports an event that happened before that.
 					// It's also possible that the folder was already expanded, and we have already reported about this folder. Either way, if there's already a child node
 					// representing this folder, we do NOT want to add a duplicate node.
-					if (Children.All(fi2 => fi2.LibraryParams.Folder != fullFolderPath))
+					if (Children.All(child => child.LibraryParams.Folder != fullFolderPath))
 					{
 						var itm = new ShipFolderItem(LibraryParams.ForSubFolder(fullFolderPath), false);
 
@@ -174,7 +174,7 @@ namespace Garvetix.Gui
 				if (ShowToggle.IsSelected)
 				{
 					var fullFolderPath = new Halfling.IO.AbsolutePath(e.FullPath);
-					ShipFolderItem itm = Children.FirstOrDefault(fi2 => fi2.LibraryParams.Folder == fullFolderPath);
+					ShipFolderItem itm = Children.FirstOrDefault(child => child.LibraryParams.Folder == fullFolderPath);
 
 					// It's possible that OnCollapsed() was already called (because the folder was collapsed) but FileSystemWatcher reports an event that happened before that.
 					// It's also possible that this specific folder just wasn't found in the Children list and doesn't need to be removed, because it's still there if so.
@@ -385,11 +385,11 @@ namespace Garvetix.Gui
 			// returning the first path that doesn't exist yet. With "Foo.ship.png" and "Foo
 			// 2.ship.png" taken, the result is "Foo 3.ship.png".
 			var filename = LibraryParams.Folder / (shipName + ".ship.png");
-			var num = 2;
+			var copyNumber = 2;
 			while (File.Exists(filename))
 			{
-				filename = LibraryParams.Folder / (shipName + " " + num + ".ship.png");
-				num++;
+				filename = LibraryParams.Folder / (shipName + " " + copyNumber + ".ship.png");
+				copyNumber++;
 			}
 			return filename;
 		}

@@ -85,9 +85,9 @@ namespace Garvetix.Gui.Multiplayer
 
         void OnPlayersAdded( object sender, DataRangeEventArgs e )
         {
-            for(var index0 = 0; index0 < e.Count; index0++)
+            for(var i = 0; i < e.Count; i++)
             {
-                var index = index0 + e.StartIndex;
+                var index = i + e.StartIndex;
                 var item = new PlayerItem( _players[index] );
                 // Insert at the source index keeps _playerItems aligned with the data source, so
                 // update and remove can index it directly.

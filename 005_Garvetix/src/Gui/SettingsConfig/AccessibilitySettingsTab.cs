@@ -71,7 +71,7 @@ internal partial class AccessibilitySettingsTab : SettingsTab
 			TextProvider = preset.NameKey
 		});
 		layoutBox.AddChild(presets.WrapInLabeledBox(Strings.KeyString("Settings/Accessibility/Preset"), 40f, 32f));
-		Halfling.Gui.LayoutBox layoutBox2 = new Halfling.Gui.LayoutBox
+		Halfling.Gui.LayoutBox colorsEditBox = new Halfling.Gui.LayoutBox
 		{
 			NineSlice = 
 			{
@@ -86,7 +86,7 @@ internal partial class AccessibilitySettingsTab : SettingsTab
 				BorderPadding = new Borders(10f, 10f, 10f, 0f)
 			}
 		};
-		layoutBox.AddChild(layoutBox2);
+		layoutBox.AddChild(colorsEditBox);
 		ListBox<ColorTypeWidget> colorsBox = new ListBox<ColorTypeWidget>
 		{
 			Width = 200f,
@@ -109,7 +109,7 @@ internal partial class AccessibilitySettingsTab : SettingsTab
 				ShowVertical = ScrollBarShowMode.IfNeeded
 			}
 		};
-		layoutBox2.AddChild(colorsBox);
+		colorsEditBox.AddChild(colorsBox);
 		ColorPicker colorPicker = new ColorPicker(null, Color.White)
 		{
 			NineSlice = 
@@ -120,7 +120,7 @@ internal partial class AccessibilitySettingsTab : SettingsTab
 			Left = 210f,
 			Height = 200f
 		};
-		layoutBox2.AddChild(colorPicker);
+		colorsEditBox.AddChild(colorPicker);
 		// Runs on every picker change, including ones UpdatePresetToSelection makes itself, so the
 		// selected color type always ends up holding the picker's color.
 		void update()
