@@ -355,14 +355,14 @@ namespace Garvetix.Game.Gui.Crew {
 		private void DrawTargetLine( Part source, Part target, CappedLine line ) {
 			var shipScale = Sim.Camera.UniformScale;
 			// The square root makes the dash scale and scroll speed grow more slowly than the
-			// zoom. At a zoom scale of 4, uScale is 2.
-			var shipScale4 = Mathx.Sqrt( shipScale );
-			var shipScale4Time = (float)App.Clock.Time * shipScale4;
-			var uSpeed = shipScale4Time * Rules.TargetLineUSpeed;
+			// zoom. At a zoom scale of 4, rootScale is 2.
+			var rootScale = Mathx.Sqrt( shipScale );
+			var rootScaleTime = (float)App.Clock.Time * rootScale;
+			var uSpeed = rootScaleTime * Rules.TargetLineUSpeed;
 
 			line.Draw(
 				target.LocalPhysicalCenter, source.LocalPhysicalCenter, Color.White,
-				shipScale4,
+				rootScale,
 				uSpeed );
 		}
 
