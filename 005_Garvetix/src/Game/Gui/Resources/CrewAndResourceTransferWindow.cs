@@ -372,10 +372,10 @@ namespace Garvetix.Game.Gui.Resources
 				{
 					// Mirror of the positive case: opposite-direction transfers toward ship2 are
 					// cancelled before any new transfer from ship2 to ship1 is started.
-					int toCancel2 = Mathx.Min(Mathx.Max(transferWidget.InProgress, 0), -amount);
-					if (toCancel2 > 0)
+					int toCancel = Mathx.Min(Mathx.Max(transferWidget.InProgress, 0), -amount);
+					if (toCancel > 0)
 					{
-						amount += CancelTransfers(ship1, ship2, transferWidget.ResourceType, toCancel2);
+						amount += CancelTransfers(ship1, ship2, transferWidget.ResourceType, toCancel);
 					}
 					if (amount < 0)
 					{
