@@ -108,10 +108,10 @@ namespace Garvetix.Game.Gui.Paint
 
 					var color = _getDecalColor(ship);
 
-					var tuple = ship.Rules.Roofs.RoofDecals[d.ID];
-					var q = new Quad(quad, color, tuple.UVRect);
+					var roofDecal = ship.Rules.Roofs.RoofDecals[d.ID];
+					var q = new Quad(quad, color, roofDecal.UVRect);
 					d.FlipAndRotateUVs(ref q);
-					App.Graphics.SetToMaterial(ship.Rules.Roofs.AtlasTextures[tuple.SubLayerIndex]);
+					App.Graphics.SetToMaterial(ship.Rules.Roofs.AtlasTextures[roofDecal.SubLayerIndex]);
 					App.Graphics.Draw(ref q);
 				}
 
