@@ -745,13 +745,13 @@ internal abstract class BaseMPManager : NetManager
 
 	public MPNetworkSetupInfo CreateMPSetupInfo()
 	{
-		MPNetworkSetupInfo mPNetworkSetupInfo = new MPNetworkSetupInfo(ChatBox.HasTeamToggle);
+		MPNetworkSetupInfo setupInfo = new MPNetworkSetupInfo(ChatBox.HasTeamToggle);
 		foreach (PlayerInfo playerInfo in _playerInfos.Values)
 		{
 			bool isHostPlayer = playerInfo.PlayerID == HostPlayerID;
-			mPNetworkSetupInfo.Players.Add(new MPNetworkPlayerSetupInfo(playerInfo.PlayerID, playerInfo.PlayerIndex, playerInfo.Name, isHostPlayer, playerInfo.HasLeftGame));
+			setupInfo.Players.Add(new MPNetworkPlayerSetupInfo(playerInfo.PlayerID, playerInfo.PlayerIndex, playerInfo.Name, isHostPlayer, playerInfo.HasLeftGame));
 		}
-		return mPNetworkSetupInfo;
+		return setupInfo;
 	}
 
 	public override bool OnEscapePressed()
