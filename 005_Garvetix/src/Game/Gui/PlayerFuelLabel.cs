@@ -58,7 +58,7 @@ internal class PlayerFuelLabel : Label
 		}
 		// Fraction of the half-second animation elapsed; e.g. 0.25 s after a change from 10 to 30
 		// shows 20.
-		double t = Halfling.Mathx.InverseLerp(_prevFuelTime, _prevFuelTime + 0.5f, Halfling.App.Clock.Time);
+		double t = Halfling.Mathx.InverseLerp(_prevFuelTime, _prevFuelTime + LERP_DURATION, Halfling.App.Clock.Time);
 		int shownFuel = Halfling.Mathx.Lerp(_prevFuel, _newFuel, t);
 		PlayerState localPlayerState = Game.LocalPlayerState;
 		// On a new target, restart from the value now shown so a change mid-animation does not

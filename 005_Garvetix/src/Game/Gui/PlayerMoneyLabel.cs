@@ -78,7 +78,7 @@ internal class PlayerMoneyLabel : Label
 		}
 		// Fraction of the half-second animation elapsed; e.g. 0.25 s after a change from 100 to
 		// 300 shows 200.
-		double t = Halfling.Mathx.InverseLerp(_prevMoneyTime, _prevMoneyTime + 0.5f, Halfling.App.Clock.Time);
+		double t = Halfling.Mathx.InverseLerp(_prevMoneyTime, _prevMoneyTime + LERP_DURATION, Halfling.App.Clock.Time);
 		int shownMoney = Halfling.Mathx.Lerp(_prevMoney, _newMoney, t);
 		PlayerState localPlayerState = Game.LocalPlayerState;
 		int money = localPlayerState.Money + DisplayDelta;
