@@ -43,7 +43,7 @@ namespace Garvetix.Gui
             ToolTipDisplay = toolTipLabel;
 
             _window = new WindowBox {
-                Size = new(600, 600)
+                Size = new(DEFAULT_WIDTH, DEFAULT_HEIGHT)
             };
 
             // The minimum size is set equal to the starting size, so the window can only grow,
