@@ -104,54 +104,54 @@ namespace Garvetix.Generators.Ships.Stages
 		/// </summary>
 		protected bool CheckPathSurroundingRemainsContiguous ( Ship ship, IntRect rect )
 		{
-			HashSet<IntVector2> hashSet = new HashSet<IntVector2>();
+			HashSet<IntVector2> trackedNeighbours = new HashSet<IntVector2>();
 			foreach (IntVector2 cell in rect.GetAdjacentCells(AdjacencyFlags.Sides))
 			{
 				Part part = ship.Parts[cell, PartRectType.Physical];
 				if (part != null)
 				{
-					IntVector2 cell2;
+					IntVector2 innerCell;
 					// Steps one cell back toward the rect, so the wall test looks at the edge
 					// between the neighbour and the cell it borders.
 					if (cell.X < rect.Left)
 					{
-						cell2 = new IntVector2(cell.X + 1, cell.Y);
+						innerCell = new IntVector2(cell.X + 1, cell.Y);
 					}
 					else if (cell.X >= rect.Right)
 					{
-						cell2 = new IntVector2(cell.X - 1, cell.Y);
+						innerCell = new IntVector2(cell.X - 1, cell.Y);
 					}
 					else if (cell.Y < rect.Top)
 					{
-						cell2 = new IntVector2(cell.X, cell.Y + 1);
+						innerCell = new IntVector2(cell.X, cell.Y + 1);
 					}
 					else
 					{
-						cell2 = new IntVector2(cell.X, cell.Y - 1);
+						innerCell = new IntVector2(cell.X, cell.Y - 1);
 					}
-					Part part2 = ship.Parts[cell2, PartRectType.Physical];
-					if (part2 != null && !part.IsWalledAgainst(part2, cell2, true))
+					Part innerPart = ship.Parts[innerCell, PartRectType.Physical];
+					if (innerPart != null && !part.IsWalledAgainst(innerPart, innerCell, true))
 					{
-						hashSet.Add(cell);
+						trackedNeighbours.Add(cell);
 					}
 				}
 			}
 			// With no tracked neighbours there is nothing to keep connected.
-			if (hashSet.Count == 0)
+			if (trackedNeighbours.Count == 0)
 			{
 				return true;
 			}
-			IntVector2 initialCell = hashSet.First<IntVector2>();
+			IntVector2 initialCell = trackedNeighbours.First<IntVector2>();
 			// The search starts at one tracked neighbour, treats the rect cells as blocked, and
 			// stops after ContiguousPathSearchLength steps. A neighbour that is joined only by a
 			// longer detour therefore fails the check.
-			using (IEnumerator<ValueTuple<IntVector2, int>> enumerator2 = ship.Paths.BreadthFirstPassabilitySearch(initialCell, this.ContiguousPathSearchLength, (IntVector2 c) => !rect.Contains(c), null).GetEnumerator())
+			using (IEnumerator<ValueTuple<IntVector2, int>> enumerator = ship.Paths.BreadthFirstPassabilitySearch(initialCell, this.ContiguousPathSearchLength, (IntVector2 c) => !rect.Contains(c), null).GetEnumerator())
 			{
-				while (enumerator2.MoveNext())
+				while (enumerator.MoveNext())
 				{
 					// Success as soon as every tracked neighbour has been reached; if the search
 					// runs out first, the placement is rejected.
-					if (hashSet.Remove(enumerator2.Current.Item1) && hashSet.Count == 0)
+					if (trackedNeighbours.Remove(enumerator.Current.Item1) && trackedNeighbours.Count == 0)
 					{
 						return true;
 					}
@@ -234,20 +234,20 @@ namespace Garvetix.Generators.Ships.Stages
 			}
 			if (includeDiagonals)
 			{
-				IntVector2 cell2 = new IntVector2(cell.X - 1, cell.Y - 1);
-				IntVector2 cell3 = new IntVector2(cell.X + 1, cell.Y - 1);
-				IntVector2 cell4 = new IntVector2(cell.X - 1, cell.Y + 1);
-				IntVector2 cell5 = new IntVector2(cell.X + 1, cell.Y + 1);
-				if (!ship.Parts.HasPartAt(cell2, PartRectType.Normal, null) || !ship.Parts.HasPartAt(cell3, PartRectType.Normal, null) || !ship.Parts.HasPartAt(cell4, PartRectType.Normal, null) || !ship.Parts.HasPartAt(cell5, PartRectType.Normal, null))
+				IntVector2 topLeft = new IntVector2(cell.X - 1, cell.Y - 1);
+				IntVector2 topRight = new IntVector2(cell.X + 1, cell.Y - 1);
+				IntVector2 bottomLeft = new IntVector2(cell.X - 1, cell.Y + 1);
+				IntVector2 bottomRight = new IntVector2(cell.X + 1, cell.Y + 1);
+				if (!ship.Parts.HasPartAt(topLeft, PartRectType.Normal, null) || !ship.Parts.HasPartAt(topRight, PartRectType.Normal, null) || !ship.Parts.HasPartAt(bottomLeft, PartRectType.Normal, null) || !ship.Parts.HasPartAt(bottomRight, PartRectType.Normal, null))
 				{
 					return true;
 				}
 			}
-			IntVector2 cell6 = new IntVector2(cell.X - 1, cell.Y);
-			IntVector2 cell7 = new IntVector2(cell.X + 1, cell.Y);
-			IntVector2 cell8 = new IntVector2(cell.X, cell.Y - 1);
-			IntVector2 cell9 = new IntVector2(cell.X, cell.Y + 1);
-			return !ship.Parts.HasPartAt(cell6, PartRectType.Normal, null) || !ship.Parts.HasPartAt(cell7, PartRectType.Normal, null) || !ship.Parts.HasPartAt(cell8, PartRectType.Normal, null) || !ship.Parts.HasPartAt(cell9, PartRectType.Normal, null);
+			IntVector2 left = new IntVector2(cell.X - 1, cell.Y);
+			IntVector2 right = new IntVector2(cell.X + 1, cell.Y);
+			IntVector2 above = new IntVector2(cell.X, cell.Y - 1);
+			IntVector2 below = new IntVector2(cell.X, cell.Y + 1);
+			return !ship.Parts.HasPartAt(left, PartRectType.Normal, null) || !ship.Parts.HasPartAt(right, PartRectType.Normal, null) || !ship.Parts.HasPartAt(above, PartRectType.Normal, null) || !ship.Parts.HasPartAt(below, PartRectType.Normal, null);
 		}
 
 		protected static LocationComparison GetComparisonForStrategy ( BasePlacePartsStage.PartPlacementStrategy strategy )
@@ -297,38 +297,37 @@ namespace Garvetix.Generators.Ships.Stages
 		/// </summary>
 		protected static int GetProtectionDepth ( Ship ship, IntRect loc, int rot )
 		{
-			int num = 0;
-			HashSet<IntVector2> hashSet = new HashSet<IntVector2>(loc);
-			HashSet<IntVector2> hashSet2 = new HashSet<IntVector2>(loc.GetBorderCells());
-			HashSet<IntVector2> hashSet3 = new HashSet<IntVector2>();
-			while (hashSet2.Count > 0)
+			int depth = 0;
+			HashSet<IntVector2> visited = new HashSet<IntVector2>(loc);
+			HashSet<IntVector2> ring = new HashSet<IntVector2>(loc.GetBorderCells());
+			HashSet<IntVector2> nextRing = new HashSet<IntVector2>();
+			while (ring.Count > 0)
 			{
-				foreach (IntVector2 cell in hashSet2)
+				foreach (IntVector2 cell in ring)
 				{
-					IntVector2 cell2 = cell;
-					foreach (IntVector2 intVector in new IntRect(cell2, IntVector2.One).GetAdjacentCells(AdjacencyFlags.Sides))
+					foreach (IntVector2 neighbour in new IntRect(cell, IntVector2.One).GetAdjacentCells(AdjacencyFlags.Sides))
 					{
-						if (!ship.Parts.HasPartAt(intVector, PartRectType.Normal, null))
+						if (!ship.Parts.HasPartAt(neighbour, PartRectType.Normal, null))
 						{
-							return num;
+							return depth;
 						}
-						if (!hashSet.Contains(intVector))
+						if (!visited.Contains(neighbour))
 						{
 							// The cell being expanded is what gets marked as visited, not its
 							// neighbour, so the same neighbours can be queued again on later
 							// rings.
-							hashSet.Add(cell2);
-							hashSet3.Add(intVector);
+							visited.Add(cell);
+							nextRing.Add(neighbour);
 						}
 					}
 				}
 				// The next ring becomes the current one and the old set is reused, which avoids a
 				// new allocation on each ring.
-				Util.Swap(ref hashSet2, ref hashSet3);
-				hashSet3.Clear();
-				num++;
+				Util.Swap(ref ring, ref nextRing);
+				nextRing.Clear();
+				depth++;
 			}
-			return num;
+			return depth;
 		}
 
 		/// <summary>
@@ -342,7 +341,7 @@ namespace Garvetix.Generators.Ships.Stages
 
 		protected static int CountAlignedParts ( Ship ship, IntRect loc )
 		{
-			HashSet<Part> hashSet = new HashSet<Part>();
+			HashSet<Part> alignedParts = new HashSet<Part>();
 			foreach (IntVector2 cell in loc.GetAdjacentCells(AdjacencyFlags.All))
 			{
 				Part part = ship.Parts[cell, PartRectType.Normal];
@@ -353,11 +352,11 @@ namespace Garvetix.Generators.Ships.Stages
 					IntRect rect = part.Rect;
 					if ((rect.X == loc.X && rect.Width == loc.Width) || (rect.Y == loc.Y && rect.Height == loc.Height))
 					{
-						hashSet.Add(part);
+						alignedParts.Add(part);
 					}
 				}
 			}
-			return hashSet.Count;
+			return alignedParts.Count;
 		}
 		#endregion
 
@@ -404,16 +403,16 @@ namespace Garvetix.Generators.Ships.Stages
 				{
 					throw new InvalidOperationException("Tried to pick a random weighted rotation sequence, but no rotations had positive weights.");
 				}
-				List<int> list = new List<int>(floatRouletteWheel.Count);
+				List<int> sequence = new List<int>(floatRouletteWheel.Count);
 				while (floatRouletteWheel.Count > 0)
 				{
 					WeightedObject<int, float> weightedObject = floatRouletteWheel.PickRandom(rand);
 					// Each pick is removed so no rotation repeats and the loop ends when the wheel
 					// is empty.
 					floatRouletteWheel.Remove(weightedObject);
-					list.Add(weightedObject.Object);
+					sequence.Add(weightedObject.Object);
 				}
-				return list.ToArray();
+				return sequence.ToArray();
 			}
 			#region Data
 			[Serialize(Optional = true)]
