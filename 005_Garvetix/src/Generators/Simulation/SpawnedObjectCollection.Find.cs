@@ -25,7 +25,7 @@ partial class SpawnedObjectCollection
                 if(enemyFactions == null) throw new InvalidOperationException("OnlyOpposingFactions was enabled but is unsupported in this context.");
                 if(so.Faction is ID<FactionRules> faction && enemyFactions.Contains(faction)) continue;
             }
-            if(search.OnlyFactions != null && so.Faction is ID<FactionRules> faction2 && !search.OnlyFactions.Contains(faction2)) continue;
+            if(search.OnlyFactions != null && so.Faction is ID<FactionRules> soFaction && !search.OnlyFactions.Contains(soFaction)) continue;
             passing.Add(so);
         }
         if(passing.Count == 0) return false;

@@ -54,7 +54,7 @@ partial class SpawnedObjectCollection : Dictionary<ID<SimObjectSpawner>, List<Si
                 if(enemyFactions == null) throw new InvalidOperationException("OnlyOpposingFactions was enabled but is unsupported in this context.");
                 if(so.Faction is ID<FactionRules> faction && enemyFactions.Contains(faction)) return false;
             }
-            if(search.OnlyFactions != null && so.Faction is ID<FactionRules> faction2 && !search.OnlyFactions.Contains(faction2)) return false;
+            if(search.OnlyFactions != null && so.Faction is ID<FactionRules> soFaction && !search.OnlyFactions.Contains(soFaction)) return false;
             return true;
         }
 
@@ -70,14 +70,14 @@ partial class SpawnedObjectCollection : Dictionary<ID<SimObjectSpawner>, List<Si
                     // The first accepted object fixes the batch; only later objects from that same
                     // batch pass. Objects without a batch number are skipped.
                     if(search.LimitToBatch) {
-                        if(v.BatchNum is not uint batchNumV2) continue;
-                        if(batchNum is uint prevBatchNumV) { if(prevBatchNumV != batchNumV2) continue; }
-                        else batchNum = batchNumV2;
+                        if(v.BatchNum is not uint batchNumV) continue;
+                        if(batchNum is uint prevBatchNumV) { if(prevBatchNumV != batchNumV) continue; }
+                        else batchNum = batchNumV;
                     }
                     if(search.LimitToFleet) {
-                        if(v.FleetNum is not uint fleetNumV2) continue;
-                        if(fleetNum is uint prevFleetNumV) { if(prevFleetNumV != fleetNumV2) continue; }
-                        else fleetNum = fleetNumV2;
+                        if(v.FleetNum is not uint fleetNumV) continue;
+                        if(fleetNum is uint prevFleetNumV) { if(prevFleetNumV != fleetNumV) continue; }
+                        else fleetNum = fleetNumV;
                     }
                     yield return v;
                 }
@@ -86,21 +86,21 @@ partial class SpawnedObjectCollection : Dictionary<ID<SimObjectSpawner>, List<Si
 
             case SpawnedObjectSearchMode.Latest: {
                 var max = Mathx.Min(result.Count, search.Max);
-                uint? fleetNum = null, batchNum = null;
+                uint? batchNum = null, fleetNum = null;
                 for(int i=0; i < max; i++) {
                     // Walks from the end of the list, so the most recently added objects come
                     // first.
                     var v = result[^(i+1)];
                     if(!AssessCondition(v)) continue;
                     if(search.LimitToBatch) {
-                        if(v.BatchNum is not uint batchNumV2) continue;
-                        if(fleetNum is uint prevFleetNumV) { if(prevFleetNumV != batchNumV2) continue; }
-                        else fleetNum = batchNumV2;
+                        if(v.BatchNum is not uint batchNumV) continue;
+                        if(batchNum is uint prevBatchNumV) { if(prevBatchNumV != batchNumV) continue; }
+                        else batchNum = batchNumV;
                     }
                     if(search.LimitToFleet) {
-                        if(v.FleetNum is not uint fleetNumV2) continue;
-                        if(batchNum is uint prevBatchNumV) { if(prevBatchNumV != fleetNumV2) continue; }
-                        else batchNum = fleetNumV2;
+                        if(v.FleetNum is not uint fleetNumV) continue;
+                        if(fleetNum is uint prevFleetNumV) { if(prevFleetNumV != fleetNumV) continue; }
+                        else fleetNum = fleetNumV;
                     }
                     yield return v;
                 }
@@ -115,19 +115,19 @@ partial class SpawnedObjectCollection : Dictionary<ID<SimObjectSpawner>, List<Si
                 result.Sort((a, b) => loc.SqrDist(a.Location.Center).CompareTo(loc.SqrDist(b.Location.Center)));
                 
                 var max = Mathx.Min(result.Count, search.Max);
-                uint? fleetNum = null, batchNum = null;
+                uint? batchNum = null, fleetNum = null;
                 for(int i=0; i < max; i++) {
                     var v = result[i];
                     if(!AssessCondition(v)) continue;
                     if(search.LimitToBatch) {
-                        if(v.BatchNum is not uint batchNumV2) continue;
-                        if(fleetNum is uint prevFleetNumV) { if(prevFleetNumV != batchNumV2) continue; }
-                        else fleetNum = batchNumV2;
+                        if(v.BatchNum is not uint batchNumV) continue;
+                        if(batchNum is uint prevBatchNumV) { if(prevBatchNumV != batchNumV) continue; }
+                        else batchNum = batchNumV;
                     }
                     if(search.LimitToFleet) {
-                        if(v.FleetNum is not uint fleetNumV2) continue;
-                        if(batchNum is uint prevBatchNumV) { if(prevBatchNumV != fleetNumV2) continue; }
-                        else batchNum = fleetNumV2;
+                        if(v.FleetNum is not uint fleetNumV) continue;
+                        if(fleetNum is uint prevFleetNumV) { if(prevFleetNumV != fleetNumV) continue; }
+                        else fleetNum = fleetNumV;
                     }
                     yield return v;
                 }
@@ -142,19 +142,19 @@ partial class SpawnedObjectCollection : Dictionary<ID<SimObjectSpawner>, List<Si
                 rand.RandomizeOrder(result);
 
                 var max = Mathx.Min(result.Count, search.Max);
-                uint? fleetNum = null, batchNum = null;
+                uint? batchNum = null, fleetNum = null;
                 for(int i=0; i < max; i++) {
                     var v = result[i];
                     if(!AssessCondition(v)) continue;
                     if(search.LimitToBatch) {
-                        if(v.BatchNum is not uint batchNumV2) continue;
-                        if(fleetNum is uint prevFleetNumV) { if(prevFleetNumV != batchNumV2) continue; }
-                        else fleetNum = batchNumV2;
+                        if(v.BatchNum is not uint batchNumV) continue;
+                        if(batchNum is uint prevBatchNumV) { if(prevBatchNumV != batchNumV) continue; }
+                        else batchNum = batchNumV;
                     }
                     if(search.LimitToFleet) {
-                        if(v.FleetNum is not uint fleetNumV2) continue;
-                        if(batchNum is uint prevBatchNumV) { if(prevBatchNumV != fleetNumV2) continue; }
-                        else batchNum = fleetNumV2;
+                        if(v.FleetNum is not uint fleetNumV) continue;
+                        if(fleetNum is uint prevFleetNumV) { if(prevFleetNumV != fleetNumV) continue; }
+                        else fleetNum = fleetNumV;
                     }
                     yield return v;
                 }
