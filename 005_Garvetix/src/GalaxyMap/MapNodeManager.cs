@@ -311,13 +311,13 @@ namespace Garvetix.GalaxyMap
 				{
 					continue;
 				}
-				foreach (var other2 in other.Connections)
+				foreach (var otherConnected in other.Connections)
 				{
-					if (other2 == node)
+					if (otherConnected == node)
 					{
 						continue;
 					}
-					if (segment.IntersectsWith(new Segment(other.Location, other2.Location)))
+					if (segment.IntersectsWith(new Segment(other.Location, otherConnected.Location)))
 					{
 						return true;
 					}

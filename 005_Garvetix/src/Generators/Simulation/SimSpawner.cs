@@ -117,13 +117,13 @@ abstract class SimSpawner
             // always passes.
             if(MinNodeTier is int minNodeTier && sim.Game.Mode is CareerGameModeManager gmm3) {
                 var mapNodeData = gmm3.GetMapNodeData(sim.MapNode);
-                if(mapNodeData.TierRange is Range<int> range4 && range4.Max < minNodeTier) return false;
+                if(mapNodeData.TierRange is Range<int> tierRange && tierRange.Max < minNodeTier) return false;
             }
             // Mirrors the minimum check: a node with tiers 2..4 passes a maximum of 2 and fails a
             // maximum of 1.
             if(MaxNodeTier is int maxNodeTier && sim.Game.Mode is CareerGameModeManager gmm4) {
                 var mapNodeData = gmm4.GetMapNodeData(sim.MapNode);
-                if(mapNodeData.TierRange is Range<int> range5 && range5.Min > maxNodeTier) return false;
+                if(mapNodeData.TierRange is Range<int> tierRange && tierRange.Min > maxNodeTier) return false;
             }
 
 			// Unlike the node checks, this samples one tier value at the parent's location, not a
@@ -142,7 +142,7 @@ abstract class SimSpawner
 
             // Outside career games fame is not checked.
             var reqFame = RequiredFame;
-            if(sim.Game.Mode is CareerGameModeManager csmm5 && csmm5.PlayerFame < reqFame)
+            if(sim.Game.Mode is CareerGameModeManager gmm5 && gmm5.PlayerFame < reqFame)
                 return false;
 
 			return true;
