@@ -48,23 +48,23 @@ namespace Garvetix.Bullets.Targeting
             // search.
             foreach (WeaponTargetType weaponTargetType in this._rules.TargetTypesByPriority)
             {
-                bool flag;
+                bool found;
                 switch (weaponTargetType)
                 {
                     case WeaponTargetType.ShipParts:
-                        flag = this.SearchForPartTarget(range);
+                        found = this.SearchForPartTarget(range);
                         break;
                     case WeaponTargetType.ShipCenters:
-                        flag = this.SearchForShipTarget(range);
+                        found = this.SearchForShipTarget(range);
                         break;
                     case WeaponTargetType.Bullets:
-                        flag = this.SearchForBulletTarget(range);
+                        found = this.SearchForBulletTarget(range);
                         break;
                     default:
                         // Target types not handled here fail loudly rather than being skipped.
                         throw new ArgumentOutOfRangeException();
                 }
-                if (flag)
+                if (found)
                     break;
             }
             // The interval restarts even when nothing was found, so a failed search waits a full
@@ -100,24 +100,24 @@ namespace Garvetix.Bullets.Targeting
 
         private Ship FindClosestShip(float range)
         {
-            using (TempList<Ship> a = TempList<Ship>.Alloc())
+            using (TempList<Ship> ships = TempList<Ship>.Alloc())
             {
                 Vector2 location = this.Bullet.Physics.Location;
                 Circle circle = new Circle(ref location, range);
                 // Only ships this bullet could damage, given its source and current target ship,
                 // are candidates.
-                this.Sim.Ships.FindIntersectingWith(circle, true, (List<Ship>) a, false, s => s.CanBeDamagedBy(Bullet.SourceShip, Bullet.TargetShip, null));
+                this.Sim.Ships.FindIntersectingWith(circle, true, (List<Ship>) ships, false, s => s.CanBeDamagedBy(Bullet.SourceShip, Bullet.TargetShip, null));
                 Ship ship = null;
-                float num1 = float.MaxValue;
-                foreach (Ship ship2 in (List<Ship>) a)
+                float closestDist = float.MaxValue;
+                foreach (Ship candidate in (List<Ship>) ships)
                 {
                     // Measures distance to each ship's bounding circle rather than its centre, so
                     // large ships near the edge count as close.
-                    float num2 = ship2.Physics.WorldBoundingCircle.DistanceTo(ref circle.Center);
-                    if (num2 < num1)
+                    float dist = candidate.Physics.WorldBoundingCircle.DistanceTo(ref circle.Center);
+                    if (dist < closestDist)
                     {
-                        ship = ship2;
-                        num1 = num2;
+                        ship = candidate;
+                        closestDist = dist;
                     }
                 }
                 return ship;
@@ -126,29 +126,29 @@ namespace Garvetix.Bullets.Targeting
 
         private bool SearchForBulletTarget(float range)
         {
-            using (TempList<Geo<BulletTargetable, Vector2>> a = TempList<Geo<BulletTargetable, Vector2>>.Alloc())
+            using (TempList<Geo<BulletTargetable, Vector2>> targetables = TempList<Geo<BulletTargetable, Vector2>>.Alloc())
             {
                 Vector2 location = this.Bullet.Physics.Location;
                 Circle circle = new Circle(ref location, range);
-                Sim.Bullets.TargetableBullets.FindIntersectsWith((I2DShape) circle, (List<Geo<BulletTargetable, Vector2>>) a, uint.MaxValue);
+                Sim.Bullets.TargetableBullets.FindIntersectsWith((I2DShape) circle, (List<Geo<BulletTargetable, Vector2>>) targetables, uint.MaxValue);
                 Bullet bullet = null;
-                float num1 = float.MaxValue;
-                foreach (Geo<BulletTargetable, Vector2> geo in (List<Geo<BulletTargetable, Vector2>>) a)
+                float closestDistSq = float.MaxValue;
+                foreach (Geo<BulletTargetable, Vector2> geo in (List<Geo<BulletTargetable, Vector2>>) targetables)
                 {
-                    BulletTargetable @object = geo.Object;
+                    BulletTargetable targetable = geo.Object;
                     // Bullets with no source ship skip the allegiance check and may target any
                     // targetable bullet.
-                    if (Bullet.SourceShip == null || @object.Bullet.ShouldBeTargetedBy(Bullet.SourceShip))
+                    if (Bullet.SourceShip == null || targetable.Bullet.ShouldBeTargetedBy(Bullet.SourceShip))
                     {
                         // A null category list means any category is accepted.
-                        if (_rules.BulletTargetCategories == null || @object.MatchesCategories(_rules.BulletTargetCategories))
+                        if (_rules.BulletTargetCategories == null || targetable.MatchesCategories(_rules.BulletTargetCategories))
                         {
                             // Squared distance is enough for comparison and avoids a square root.
-                            float num2 = geo.Position.DistanceSquaredTo(ref circle.Center);
-                            if (num2 < num1)
+                            float distSq = geo.Position.DistanceSquaredTo(ref circle.Center);
+                            if (distSq < closestDistSq)
                             {
-                                bullet = @object.Bullet;
-                                num1 = num2;
+                                bullet = targetable.Bullet;
+                                closestDistSq = distSq;
                             }
                         }
                     }
