@@ -58,7 +58,7 @@ namespace Garvetix.Generators.Ships.Stages
 		{
 			for (int i = 0; i < this.Iterations; i++)
 			{
-				List<IntVector2> list = new List<IntVector2>();
+				List<IntVector2> cellsToFill = new List<IntVector2>();
 				// Only cells inside the current bounding rect are scanned, so gaps are never
 				// filled outside the ship's extent.
 				foreach (IntVector2 pt in currentShip.Parts.BoundingRect.Value)
@@ -67,11 +67,11 @@ namespace Garvetix.Generators.Ships.Stages
 					{
 						if (this.ShouldFillCell(currentShip, pt))
 						{
-							list.Add(pt);
+							cellsToFill.Add(pt);
 						}
 					}
 				}
-				foreach (IntVector2 loc in list)
+				foreach (IntVector2 loc in cellsToFill)
 				{
 					// Filled cells always use rotation 0.
 					yield return this.AddPart(this.Part, loc, 0, true, false, true);
@@ -90,24 +90,24 @@ namespace Garvetix.Generators.Ships.Stages
 				return (this.ScanLeft(ship, cell) && this.ScanRight(ship, cell)) || (this.ScanUp(ship, cell) && this.ScanDown(ship, cell));
 			case GapFillMode.ThreeSides:
 			{
-				int num = 0;
+				int sidesFound = 0;
 				if (this.ScanLeft(ship, cell))
 				{
-					num++;
+					sidesFound++;
 				}
 				if (this.ScanRight(ship, cell))
 				{
-					num++;
+					sidesFound++;
 				}
 				if (this.ScanUp(ship, cell))
 				{
-					num++;
+					sidesFound++;
 				}
 				if (this.ScanDown(ship, cell))
 				{
-					num++;
+					sidesFound++;
 				}
-				return num >= 3;
+				return sidesFound >= 3;
 			}
 			default:
 				throw new NotSupportedException(String.Format("Unknown GapFillMode '{0}'.", this.FillMode));
@@ -122,8 +122,8 @@ namespace Garvetix.Generators.Ships.Stages
 		{
 			for (int i = 1; i <= this.ScanRange; i++)
 			{
-				IntVector2 cell2 = new IntVector2(cell.X - i, cell.Y);
-				if (ship.Parts.HasPartAt(cell2, PartRectType.Normal, null))
+				IntVector2 scanned = new IntVector2(cell.X - i, cell.Y);
+				if (ship.Parts.HasPartAt(scanned, PartRectType.Normal, null))
 				{
 					return true;
 				}
@@ -135,8 +135,8 @@ namespace Garvetix.Generators.Ships.Stages
 		{
 			for (int i = 1; i <= this.ScanRange; i++)
 			{
-				IntVector2 cell2 = new IntVector2(cell.X + i, cell.Y);
-				if (ship.Parts.HasPartAt(cell2, PartRectType.Normal, null))
+				IntVector2 scanned = new IntVector2(cell.X + i, cell.Y);
+				if (ship.Parts.HasPartAt(scanned, PartRectType.Normal, null))
 				{
 					return true;
 				}
@@ -148,8 +148,8 @@ namespace Garvetix.Generators.Ships.Stages
 		{
 			for (int i = 1; i <= this.ScanRange; i++)
 			{
-				IntVector2 cell2 = new IntVector2(cell.X, cell.Y - i);
-				if (ship.Parts.HasPartAt(cell2, PartRectType.Normal, null))
+				IntVector2 scanned = new IntVector2(cell.X, cell.Y - i);
+				if (ship.Parts.HasPartAt(scanned, PartRectType.Normal, null))
 				{
 					return true;
 				}
@@ -161,8 +161,8 @@ namespace Garvetix.Generators.Ships.Stages
 		{
 			for (int i = 1; i <= this.ScanRange; i++)
 			{
-				IntVector2 cell2 = new IntVector2(cell.X, cell.Y + i);
-				if (ship.Parts.HasPartAt(cell2, PartRectType.Normal, null))
+				IntVector2 scanned = new IntVector2(cell.X, cell.Y + i);
+				if (ship.Parts.HasPartAt(scanned, PartRectType.Normal, null))
 				{
 					return true;
 				}
