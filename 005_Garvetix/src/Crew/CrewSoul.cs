@@ -515,14 +515,14 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 		// Sim, location, ship and home ship are captured before Delete, which clears Form and
 		// home-ship assignment, so the mode callback still gets them.
 		var sim = Sim;
-		var location2 = Form.DetWorldLocation;
+		var deathLocation = Form.DetWorldLocation;
 
 
 		var ship = ShipCrew?.Ship;
 		var homeShip = HomeShip;
 		Delete(true);
 
-		sim.Mode.OnCrewKilled(this, location2, ship, homeShip);
+		sim.Mode.OnCrewKilled(this, deathLocation, ship, homeShip);
 	}
 
 
@@ -536,20 +536,20 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 			if (part == null || part.Rules.CrewCapacity == 0)
 				return false;
 
-			var source2 = CrewSource.GetOnPart(part);
-			if (source2 == null || source2.RemainingCapacity <= 0 || !HasPathTo(source2))
+			var partSource = CrewSource.GetOnPart(part);
+			if (partSource == null || partSource.RemainingCapacity <= 0 || !HasPathTo(partSource))
 				return false;
 
-			source2.AssignCrew(this);
+			partSource.AssignCrew(this);
 			return true;
 		}
 
-		if (CrewSource is { } source1)
+		if (CrewSource is { } oldSource)
 		{
 			// An old source is dropped when its part is gone from the sim or it belongs to a ship
 			// other than the one we're on.
-			if (source1.Part == null || !source1.Part.ExistsInSim(Sim) || source1.Ship != CurrentShip)
-				source1.UnassignCrew(this);
+			if (oldSource.Part == null || !oldSource.Part.ExistsInSim(Sim) || oldSource.Ship != CurrentShip)
+				oldSource.UnassignCrew(this);
 		}
 
 		if (CrewSource == null && HomeShip is { } homeShip)
@@ -563,12 +563,12 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 			if (IsOnHomeShip && _TryAssignToPart(ShipCrew.CurrentPart))
 				return;
 
-			foreach (var source2 in CrewSource.GetAllOnShip(HomeShip)
+			foreach (var source in CrewSource.GetAllOnShip(HomeShip)
 				         .OrderByDescending(cs => cs.Role.AssignmentPriority))
 			{
-				if (source2.RemainingCapacity > 0 && (allowNoPath || HasPathTo(source2)))
+				if (source.RemainingCapacity > 0 && (allowNoPath || HasPathTo(source)))
 				{
-					source2.AssignCrew(this);
+					source.AssignCrew(this);
 					return;
 				}
 			}
