@@ -87,18 +87,18 @@ internal static class TextureCache
          }
       }
 
-      var logging = GameApp.Assets;
-      logging.LoadingUncachedAssets = true;
+      var assets = GameApp.Assets;
+      assets.LoadingUncachedAssets = true;
 
-      TextureData texture2 = TextureData.LoadFrom(filepath);
+      TextureData newTexture = TextureData.LoadFrom(filepath);
       // The size is taken before padding to a power of two, so callers get the original
       // dimensions.
-      sourceSize = texture2.PixelSize;
+      sourceSize = newTexture.PixelSize;
       if (requirePow2)
       {
-         texture2.MakePowerOf2();
+         newTexture.MakePowerOf2();
       }
-      texture2.ApplyPostProcessParams(postProcessParams);
+      newTexture.ApplyPostProcessParams(postProcessParams);
 
       try
       {
@@ -108,7 +108,7 @@ internal static class TextureCache
          using (var bw = new BinaryWriter(cs))
          {
             bw.Write(sourceSize);
-            texture2.WriteToRaw(bw);
+            newTexture.WriteToRaw(bw);
             // The file is recorded only once it has been written in full; if writing fails, the
             // catch deletes the partial file so it is never read later.
             UsedCacheFiles.Add(new AbsolutePath(hash));
@@ -130,7 +130,7 @@ internal static class TextureCache
          }
       }
 
-      return texture2;
+      return newTexture;
    }
 
    public static void DeleteUnusedCacheFiles()
