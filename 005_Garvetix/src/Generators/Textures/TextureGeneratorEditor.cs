@@ -97,14 +97,14 @@ namespace Garvetix.Generators.Textures {
                     App.ObjectTextSerializer.Write(otf, _gen);
                     // The await resumes on the calling context, so disposing and swapping _tex
                     // below stays off the worker thread.
-                    Texture tex2 = await Task.Run(() => {
-                        TextureGenerator gen2 = App.ObjectTextSerializer.Read<TextureGenerator>(otf);
-                        return gen2.Generate(_size, _seed, multithreaded: true, perfMode: PerformanceMode.Dynamic);
+                    Texture newTex = await Task.Run(() => {
+                        TextureGenerator genCopy = App.ObjectTextSerializer.Read<TextureGenerator>(otf);
+                        return genCopy.Generate(_size, _seed, multithreaded: true, perfMode: PerformanceMode.Dynamic);
                     });
                     // The old preview texture is disposed only after the new one exists, so _img
                     // never goes without a texture between passes.
                     _tex?.Dispose();
-                    _tex = tex2;
+                    _tex = newTex;
                     _img.Sprite.CopySpriteFrom(_tex);
                 }
             }
@@ -180,9 +180,9 @@ namespace Garvetix.Generators.Textures {
                 _gen = App.ObjectTextSerializer.Read<TextureGenerator>(otf);
                 _defaultSavePath = dialog.FileName;
             } catch (Exception ex) {
-                var dialog2 = new OneButtonDialog(ex.Message);
-                dialog2.MessageLabel.TextRenderer.XmlFormatting = false;
-                App.Director.PushState(dialog2);
+                var errorDialog = new OneButtonDialog(ex.Message);
+                errorDialog.MessageLabel.TextRenderer.XmlFormatting = false;
+                App.Director.PushState(errorDialog);
             }
         }
 
@@ -196,9 +196,9 @@ namespace Garvetix.Generators.Textures {
                 // come from.
                 _defaultSavePath = null;
             } catch (Exception ex) {
-                var dialog2 = new OneButtonDialog(ex.Message);
-                dialog2.MessageLabel.TextRenderer.XmlFormatting = false;
-                App.Director.PushState(dialog2);
+                var errorDialog = new OneButtonDialog(ex.Message);
+                errorDialog.MessageLabel.TextRenderer.XmlFormatting = false;
+                App.Director.PushState(errorDialog);
             }
         }
 

@@ -273,22 +273,22 @@ namespace Garvetix.Simulation.MediaEffects
 
 		private void UpdateVolume()
 		{
-			float num = 0f;
+			float volume = 0f;
 			for (int i = 0; i < this._virtualInstances.Count; i++)
 			{
-				num += this._virtualInstances[i].Volume;
+				volume += this._virtualInstances[i].Volume;
 			}
-			this.TotalVolume = num;
+			this.TotalVolume = volume;
 			// TotalVolume keeps the uncapped sum, for example 3 × 0.5 = 1.5, while the real sound
 			// gets min(1.5, cap).
-			num = Mathx.Min(num, this._maxConcurrentVolume);
+			volume = Mathx.Min(volume, this._maxConcurrentVolume);
 			try
 			{
-				this._actualInstance.Volume = num;
+				this._actualInstance.Volume = volume;
 			}
 			catch
 			{
-				Logger.Log("Failed setting volume to: " + num);
+				Logger.Log("Failed setting volume to: " + volume);
 				throw;
 			}
 		}
@@ -301,19 +301,19 @@ namespace Garvetix.Simulation.MediaEffects
 			}
 			// Starts at 1, the highest factor allowed, so with no instances the base filter is
 			// built from a factor of 1.
-			float num = 1f;
+			float filterFactor = 1f;
 			for (int i = 0; i < this._virtualInstances.Count; i++)
 			{
 				VirtualSoundInstance virtualSoundInstance = this._virtualInstances[i];
-				num = Mathx.Min(num, virtualSoundInstance.FilterFactor);
+				filterFactor = Mathx.Min(filterFactor, virtualSoundInstance.FilterFactor);
 			}
 			try
 			{
-				this._actualInstance.Filter = _baseFilter?.ToFilterParams(num);
+				this._actualInstance.Filter = _baseFilter?.ToFilterParams(filterFactor);
 			}
 			catch
 			{
-				Logger.Log("Failed setting filter factor to: " + num);
+				Logger.Log("Failed setting filter factor to: " + filterFactor);
 				throw;
 			}
 		}
