@@ -213,14 +213,14 @@ internal class ResourceRules
 		// 1. Quantity must be 1..MaxPerNugget or the index falls outside the array.
 		int baseQuadIndex = (quantity - 1) * BaseResourceQuads.Length / MaxPerNugget;
 		// First quantity minus one covered by this sub-array; with the numbers above, 1*10/2 = 5.
-		int num = baseQuadIndex * MaxPerNugget / BaseResourceQuads.Length;
+		int rangeStart = baseQuadIndex * MaxPerNugget / BaseResourceQuads.Length;
 		// End of this sub-array's share, exclusive; here 2*10/2 = 10, so the sub-array covers
 		// quantities 6..10.
-		int num2 = (baseQuadIndex + 1) * MaxPerNugget / BaseResourceQuads.Length;
+		int rangeEnd = (baseQuadIndex + 1) * MaxPerNugget / BaseResourceQuads.Length;
 		// Picks the entry within the sub-array in proportion to where quantity falls in that
 		// range. Example: 3 entries, quantity 7 gives (7-5-1)*3/5 = 0.
-		int num3 = (quantity - num - 1) * BaseResourceQuads[baseQuadIndex].Length / (num2 - num);
-		return ref BaseResourceQuads[baseQuadIndex][num3];
+		int entryIndex = (quantity - rangeStart - 1) * BaseResourceQuads[baseQuadIndex].Length / (rangeEnd - rangeStart);
+		return ref BaseResourceQuads[baseQuadIndex][entryIndex];
 	}
 
 	public AtlasSprite GetAtlasSprite(int quantity)
@@ -228,10 +228,10 @@ internal class ResourceRules
 		// Same index math as GetBaseResourceQuad, so the sprite and the quad always agree for one
 		// quantity. NuggetSprites must have the same shape as BaseResourceQuads.
 		int baseQuadIndex = (quantity - 1) * BaseResourceQuads.Length / MaxPerNugget;
-		int num = baseQuadIndex * MaxPerNugget / BaseResourceQuads.Length;
-		int num2 = (baseQuadIndex + 1) * MaxPerNugget / BaseResourceQuads.Length;
-		int num3 = (quantity - num - 1) * BaseResourceQuads[baseQuadIndex].Length / (num2 - num);
-		return NuggetSprites[baseQuadIndex][num3];
+		int rangeStart = baseQuadIndex * MaxPerNugget / BaseResourceQuads.Length;
+		int rangeEnd = (baseQuadIndex + 1) * MaxPerNugget / BaseResourceQuads.Length;
+		int entryIndex = (quantity - rangeStart - 1) * BaseResourceQuads[baseQuadIndex].Length / (rangeEnd - rangeStart);
+		return NuggetSprites[baseQuadIndex][entryIndex];
 	}
 
 	public string GetXmlResourceString(int quantity)

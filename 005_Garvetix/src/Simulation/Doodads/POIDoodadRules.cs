@@ -67,43 +67,43 @@ namespace Garvetix.Simulation.Doodads
 
         private static ObjectID? FindLandmarkToDiscover(ref POIDoodadRules.SpawnContext context)
         {
-            SpawnedObjectSearch local1 = context.p?.AutoRemoveWhenTagDiscovered;
+            SpawnedObjectSearch discoverSearch = context.p?.AutoRemoveWhenTagDiscovered;
             // This is null when there are no parameters or no AutoRemoveWhenTagDiscovered search,
             // so the doodad is not tied to any landmark.
-            return (local1 != null) ? ((ObjectID?) context.spawnedObjects.FindObject(local1, context.loc, context.rand, null).UniqueID) : null;
+            return (discoverSearch != null) ? ((ObjectID?) context.spawnedObjects.FindObject(discoverSearch, context.loc, context.rand, null).UniqueID) : null;
         }
 
         private static List<ObjectiveTargetShip> FindShipsToDestroy(ref POIDoodadRules.SpawnContext context)
         {
             // The list stays null unless at least one destroy search is set. If a multi-search
             // matches nothing, the result is an empty list, not null.
-            List<ObjectiveTargetShip> list = null;
-            SpawnedObjectSearch local1 = context.p?.AutoRemoveWhenTagDestroyed;
-            if (local1 != null)
+            List<ObjectiveTargetShip> targets = null;
+            SpawnedObjectSearch destroySearch = context.p?.AutoRemoveWhenTagDestroyed;
+            if (destroySearch != null)
             {
-                if (list == null)
+                if (targets == null)
                 {
-                    list = new List<ObjectiveTargetShip>();
+                    targets = new List<ObjectiveTargetShip>();
                 }
                 // UniqueID.Value throws if the found object has no ID, so every matched ship must
                 // have one.
-                list.Add(new ObjectiveTargetShip(context.sim.Game, context.sim.MapNode.UniqueID, context.spawnedObjects.FindObject(local1, context.loc, context.rand, null).UniqueID.Value));
+                targets.Add(new ObjectiveTargetShip(context.sim.Game, context.sim.MapNode.UniqueID, context.spawnedObjects.FindObject(destroySearch, context.loc, context.rand, null).UniqueID.Value));
             }
             // Both searches can be set together. The single target comes first, followed by every
             // match of the multi-search.
-            MultiSpawnedObjectSearch local2 = context.p?.AutoRemoveWhenTagsDestroyed;
-            if (local2 != null)
+            MultiSpawnedObjectSearch multiDestroySearch = context.p?.AutoRemoveWhenTagsDestroyed;
+            if (multiDestroySearch != null)
             {
-                if (list == null)
+                if (targets == null)
                 {
-                    list = new List<ObjectiveTargetShip>();
+                    targets = new List<ObjectiveTargetShip>();
                 }
-                foreach (SimSpawner.SpawnedObject current in context.spawnedObjects.FindObjects(local2, context.loc, context.rand, null))
+                foreach (SimSpawner.SpawnedObject current in context.spawnedObjects.FindObjects(multiDestroySearch, context.loc, context.rand, null))
                 {
-                    list.Add(new ObjectiveTargetShip(context.sim.Game, context.sim.MapNode.UniqueID, current.UniqueID.Value));
+                    targets.Add(new ObjectiveTargetShip(context.sim.Game, context.sim.MapNode.UniqueID, current.UniqueID.Value));
                 }
             }
-            return list;
+            return targets;
         }
 
         [ReflectiveSerialization(Explicit=true), ReflectivePortableHashing(Explicit=true), SerialDerivedType(TypeName="POI")]
