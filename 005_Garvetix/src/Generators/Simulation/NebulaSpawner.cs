@@ -138,16 +138,16 @@ namespace Garvetix.Generators.Simulation
 			Dictionary<TriCoord, ID<NebulaTypeRules>> originalTypes = new Dictionary<TriCoord, ID<NebulaTypeRules>>();
 			// Tris are visited nearest-first, so placement order depends only on distance from the
 			// center and not on set order.
-			foreach (TriCoord item in from t in trisInBounds
+			foreach (TriCoord tri in from t in trisInBounds
 				orderby t.Center.DistanceSquaredTo(in bounds.Center)
 				select t)
 			{
-				if (TestLocation(bounds.Center, item, triSize, scale, bounds.Radius, sim, symmetry))
+				if (TestLocation(bounds.Center, tri, triSize, scale, bounds.Radius, sim, symmetry))
 				{
 					// Add throws on a repeated key; each tri appears once in the set, so it is
 					// recorded at most once with its type from before this spawn.
-					originalTypes.Add(item, sim.Nebulas[item]);
-					sim.Nebulas[item] = NebulaType;
+					originalTypes.Add(tri, sim.Nebulas[tri]);
+					sim.Nebulas[tri] = NebulaType;
 				}
 			}
 			// A threshold of 0 or 1 can never remove a group, so the patch pass is skipped.
@@ -157,23 +157,23 @@ namespace Garvetix.Generators.Simulation
 			}
 			HashSet<TriCoord> filledTris = new HashSet<TriCoord>();
 			HashSet<TriCoord> visitedTris = new HashSet<TriCoord>();
-			foreach (TriCoord item2 in trisInBounds)
+			foreach (TriCoord startTri in trisInBounds)
 			{
-				if (visitedTris.Add(item2))
+				if (visitedTris.Add(startTri))
 				{
 					// FloodFill collects the connected group of tris of this spawner's type within
-					// bounds, starting at item2.
-					sim.Nebulas.FloodFill(item2, NebulaType, bounds, filledTris);
+					// bounds, starting at startTri.
+					sim.Nebulas.FloodFill(startTri, NebulaType, bounds, filledTris);
 					// Groups smaller than MinPerlinNebulaTris are reverted; tris that were already
 					// this type before the spawn are absent from originalTypes and stay as they
 					// are.
 					if (filledTris.Count < MinPerlinNebulaTris)
 					{
-						foreach (TriCoord item3 in filledTris)
+						foreach (TriCoord filledTri in filledTris)
 						{
-							if (originalTypes.TryGetValue(item3, out var originalType))
+							if (originalTypes.TryGetValue(filledTri, out var originalType))
 							{
-								sim.Nebulas[item3] = originalType;
+								sim.Nebulas[filledTri] = originalType;
 							}
 						}
 					}
@@ -231,20 +231,20 @@ namespace Garvetix.Generators.Simulation
 			using TempMinQueue<TriCoord> queue = TempMinQueue<TriCoord>.Alloc(Comparer<TriCoord>.Create((TriCoord t1, TriCoord t2) => t1.Center.DistanceSquaredTo(in triCenter).CompareTo(t2.Center.DistanceSquaredTo(in triCenter))));
 			using TempHashSet<TriCoord> visited = TempHashSet<TriCoord>.Alloc();
 			using TempHashSet<TriCoord> unreached = TempHashSet<TriCoord>.Alloc();
-			foreach (TriCoord item in tri.GetAllAdjacent(true))
+			foreach (TriCoord adjacent in tri.GetAllAdjacent(true))
 			{
-				if (sim.Nebulas[item] != NebulaType)
+				if (sim.Nebulas[adjacent] != NebulaType)
 				{
 					// The first non-nebula neighbour seeds the search; the rest must be reached
 					// from it.
 					if (queue.Count == 0)
 					{
-						queue.Enqueue(item);
-						visited.Add(item);
+						queue.Enqueue(adjacent);
+						visited.Add(adjacent);
 					}
 					else
 					{
-						unreached.Add(item);
+						unreached.Add(adjacent);
 					}
 				}
 			}

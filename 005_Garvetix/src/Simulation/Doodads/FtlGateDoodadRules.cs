@@ -102,23 +102,23 @@ namespace Garvetix.Simulation.Doodads
 
         private static MapNode GetConnectionNode(SimRoot sim, Vector2 loc)
         {
-            MapNode mapNode1 = (MapNode)null;
+            MapNode closest = null;
             // Starting at a full turn lets the first connection always win. The strict `<` keeps
             // the earlier node on ties.
             Angle angle = Angle.ThreeSixty;
-            MapNode mapNode2 = sim.MapNode;
-            foreach (MapNode connection in (IEnumerable<MapNode>)mapNode2.Connections)
+            MapNode currentNode = sim.MapNode;
+            foreach (MapNode connection in (IEnumerable<MapNode>)currentNode.Connections)
             {
                 // Compares the direction of loc itself with the bearing from this node to each
                 // neighbour on the galaxy map.
-                Angle angularDistanceTo = loc.Direction.AngularDistanceTo(mapNode2.Location.DirectionTo(connection.Location));
+                Angle angularDistanceTo = loc.Direction.AngularDistanceTo(currentNode.Location.DirectionTo(connection.Location));
                 if ((double)angularDistanceTo < (double)angle)
                 {
-                    mapNode1 = connection;
+                    closest = connection;
                     angle = angularDistanceTo;
                 }
             }
-            return mapNode1;
+            return closest;
         }
     }
 }
