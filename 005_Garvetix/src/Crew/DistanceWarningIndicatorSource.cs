@@ -44,10 +44,8 @@ namespace Garvetix.Crew
       out bool allowOffScreen,
       out bool isPingable)
     {
-      bool? nullable1 = new bool?(true);
-      allowOffScreen = nullable1.Value;
-      bool? nullable2 = new bool?(false);
-      isPingable = nullable2.Value;
+      allowOffScreen = true;
+      isPingable = false;
       // Shown only for the local player's crew, and always allowed off screen, so the arrow can
       // lead to a crew member out of view. Never pingable.
       return new bool?(this._soul.IsLocalPlayerCrew);

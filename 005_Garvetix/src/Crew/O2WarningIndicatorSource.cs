@@ -45,10 +45,8 @@ namespace Garvetix.Crew
       out bool allowOffScreen,
       out bool isPingable)
     {
-      bool? nullable1 = new bool?(true);
-      allowOffScreen = nullable1.Value;
-      bool? nullable2 = new bool?(false);
-      isPingable = nullable2.Value;
+      allowOffScreen = true;
+      isPingable = false;
       // Visibility follows the soul's ownership, so other players' crew in space never show this
       // warning.
       return new bool?(this._sc.Soul.IsLocalPlayerCrew);

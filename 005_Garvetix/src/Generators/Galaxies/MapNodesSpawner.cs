@@ -101,12 +101,12 @@ namespace Garvetix.Generators.Galaxies
                 if (node == curNode || node == adjNode)
                     continue;
 
-                foreach (var node2 in node.Connections)
+                foreach (var connected in node.Connections)
                 {
-                    if (node2 == curNode || node2 == adjNode)
+                    if (connected == curNode || connected == adjNode)
                         continue;
 
-                    if (region.IntersectsWith(new Segment(node.Location, node2.Location)))
+                    if (region.IntersectsWith(new Segment(node.Location, connected.Location)))
                         return true;
                 }
             }

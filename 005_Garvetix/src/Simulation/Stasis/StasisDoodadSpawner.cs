@@ -316,11 +316,11 @@ internal class StasisDoodadSpawner : StasisSpawner
 			ship.DoPreStasisActions();
 			// Only a ship that differs from its blueprints or needs repairs is serialized;
 			// otherwise the seed rebuilds it exactly.
-			bool flag = !ship.PhysicalMatchesBlueprints || ship.NeedsRepairs;
+			bool mustSerialize = !ship.PhysicalMatchesBlueprints || ship.NeedsRepairs;
 			// The ship is removed without being disposed, because the spawner's task still holds
 			// it.
 			simRoot.Ships.Remove(ship, dispose: false, handleLostShip: false);
-			if (flag)
+			if (mustSerialize)
 			{
 				// Serializing and compressing happen on a worker thread; the ObjectData getter
 				// waits for the result.
@@ -328,7 +328,7 @@ internal class StasisDoodadSpawner : StasisSpawner
 				{
 					OBNode oBNode = new OBNode();
 					Halfling.App.ObjectBitsSerializer.Write(oBNode, ship);
-					byte[] result2;
+					byte[] compressed;
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
 						using (GZipStream destination = new GZipStream(memoryStream, CompressionLevel.Fastest))
@@ -337,9 +337,9 @@ internal class StasisDoodadSpawner : StasisSpawner
 						}
 						// ToArray is called after the GZip stream is disposed, so the compressed
 						// bytes are complete.
-						result2 = memoryStream.ToArray();
+						compressed = memoryStream.ToArray();
 					}
-					return result2;
+					return compressed;
 				});
 			}
 			simRoot.Stasis.AddStasisSpawner(stasisDoodadSpawner);
