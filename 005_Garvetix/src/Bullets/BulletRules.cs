@@ -70,8 +70,8 @@ namespace Garvetix.Bullets
             s.ReflectiveRead(node, this, progressTracker: pt);
             // The ID needs a '.' that is neither the first nor the last character. For example,
             // "a.b" passes, while ".b" and "a." fail.
-            int num = ID.ToString().IndexOf('.');
-            if (num < 1 || num >= ID.ToString().Length - 1)
+            int dotIndex = ID.ToString().IndexOf('.');
+            if (dotIndex < 1 || dotIndex >= ID.ToString().Length - 1)
             {
                 throw new Exception($"Bullet ID '{ID}' must be in the form of 'author_name.bullet_name'.");
             }
@@ -97,15 +97,15 @@ namespace Garvetix.Bullets
             }
             // Components is required and must be a group. Each child's name becomes that
             // component's ID.
-            OTGroupNode iOTGroupNode = node.FindAtPath("Components", true) as OTGroupNode;
-            if (iOTGroupNode == null)
+            OTGroupNode componentsNode = node.FindAtPath("Components", true) as OTGroupNode;
+            if (componentsNode == null)
             {
                 throw new DeserializeException("Node at path " + node.PathWithFile + "/Components must be a group.");
             }
-            foreach (IOTGroupedNode item in iOTGroupNode)
+            foreach (IOTGroupedNode componentNode in componentsNode)
             {
-                BulletComponentRules bc = s.Read<BulletComponentRules>(item);
-                bc.ID = new ID<BulletComponentRules>(item.Name);
+                BulletComponentRules bc = s.Read<BulletComponentRules>(componentNode);
+                bc.ID = new ID<BulletComponentRules>(componentNode.Name);
                 Components.Add(bc);
             }
             if (ReceivableBuffIDs != null && ReceivableBuffIDs.Count > 0)

@@ -166,10 +166,10 @@ namespace Garvetix.Editors
 
 					if (gui.MenuItem("Load"))
 					{
-						var newLayer2 = LoadLayerFromFile(_layers.Count);
-						if (newLayer2 != null)
+						var loadedLayer = LoadLayerFromFile(_layers.Count);
+						if (loadedLayer != null)
 						{
-							_layers.Add(newLayer2);
+							_layers.Add(loadedLayer);
 						}
 					}
 				}

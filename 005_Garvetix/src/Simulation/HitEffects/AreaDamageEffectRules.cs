@@ -158,8 +158,8 @@ namespace Garvetix.Simulation.HitEffects
 			float radius, float falloff, float effectScale)
 		{
 			var testArea = new Circle(worldLoc, radius);
-			var testArea2 = testArea.BoundingRect;
-			var aabb = (AABB)testArea2;
+			var testBounds = testArea.BoundingRect;
+			var aabb = (AABB)testBounds;
 			using var shieldsToDamage = TempList<(ArcShield Shield, float SquaredDist)>.Alloc();
 			// The callback always returns false and only collects matches into the list.
 			sim.PhysicsWorld.QueryAABB(f => {

@@ -35,21 +35,21 @@ namespace Garvetix.Simulation.HitEffects
 			}
 			// Chance is scaled by effect scale; 0.3 at scale 0.5 gives 0.15. The mode scales it
 			// too, by who hits whom.
-			float num = this.FireChance.GetValue(effectParams) * effectParams.EffectScale
+			float fireChance = this.FireChance.GetValue(effectParams) * effectParams.EffectScale
 				* effectParams.Sim.Mode.GetFireChanceFactor(effectParams.SourcePlayerIndex, effectParams.HitPart.Ship.Metadata.PlayerIndex);
-			if (effectParams.HitPart.Ship.Rand.Single() < num)
+			if (effectParams.HitPart.Ship.Rand.Single() < fireChance)
 			{
 				Vector2 loc = effectParams.HitPart.Ship.Physics.TransformPointFromWorld(effectParams.WorldPoint);
 				// The cell is clamped into the part's rect so the fire lands on the hit part, even
 				// when the hit point lies just outside it.
-				IntVector2 intVector = effectParams.HitPart.PhysicalRect.ClampPoint(Ship.GetCellFromShipLoc(loc));
-				if (effectParams.HitPart.Ship.Fires.CanAddFireAt(intVector))
+				IntVector2 cell = effectParams.HitPart.PhysicalRect.ClampPoint(Ship.GetCellFromShipLoc(loc));
+				if (effectParams.HitPart.Ship.Fires.CanAddFireAt(cell))
 				{
 					// The acting player is pushed for the duration so the new fire is credited to
 					// the hit's source.
 					using (effectParams.HitPart.Ship.Sim.PushCurrentActionSourcePlayer(effectParams))
 					{
-						effectParams.HitPart.Ship.Fires.AddFire(intVector);
+						effectParams.HitPart.Ship.Fires.AddFire(cell);
 					}
 				}
 			}

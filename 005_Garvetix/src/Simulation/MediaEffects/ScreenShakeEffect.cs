@@ -114,8 +114,8 @@ namespace Garvetix.Simulation.MediaEffects
 				// Fraction left runs from 1 at the start to 0 at the end, raised to
 				// DurationFalloff. For example, halfway through with a falloff of 2 gives 0.5^2 =
 				// 0.25.
-				float num = (isContinuous ? 1f : Mathx.Pow(Mathx.InverseLerp((float)value, (float)this._shakingSince.Value, (float)root.Clock.Time), this.Rules.DurationFalloff.GetValue(this.Parameters)));
-				this._shakeAmount = viewScaledDistanceFactor * num * this.Parameters.Intensity * this.Rules.ShakeAmount.GetValue(this.Parameters);
+				float falloffFactor = (isContinuous ? 1f : Mathx.Pow(Mathx.InverseLerp((float)value, (float)this._shakingSince.Value, (float)root.Clock.Time), this.Rules.DurationFalloff.GetValue(this.Parameters)));
+				this._shakeAmount = viewScaledDistanceFactor * falloffFactor * this.Parameters.Intensity * this.Rules.ShakeAmount.GetValue(this.Parameters);
 			}
 		}
 	}

@@ -97,10 +97,10 @@ namespace Garvetix.Simulation.MediaEffects
 
 			public override int GetHashCode()
 			{
-				int num = ((this._def != null) ? this._def.GetHashCode() : 0);
-				num = (num * 397) ^ (int)this._bucket;
-				num = (num * 397) ^ this._useRealTime.GetHashCode();
-				return (num * 397) ^ this._captureBackBuffer.GetHashCode();
+				int hash = ((this._def != null) ? this._def.GetHashCode() : 0);
+				hash = (hash * 397) ^ (int)this._bucket;
+				hash = (hash * 397) ^ this._useRealTime.GetHashCode();
+				return (hash * 397) ^ this._captureBackBuffer.GetHashCode();
 			}
 		}
 	}

@@ -36,10 +36,9 @@ namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 
 		public static ushort AllocBarrier(Vector2 loc = default(Vector2), Vector2 nrml = default(Vector2))
 		{
-			ushort num = s_nextBarrierID++;
-			ushort num2 = num;
-			s_barriers[num2] = (loc, nrml);
-			return num2;
+			ushort id = s_nextBarrierID++;
+			s_barriers[id] = (loc, nrml);
+			return id;
 		}
 
 		public static void SetBarrier(ushort id, Vector2 loc, Vector2 nrml)
