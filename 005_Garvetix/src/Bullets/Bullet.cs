@@ -155,9 +155,9 @@ namespace Garvetix.Bullets
             // readers must handle null.
             if (buffs != null && rules.ReceivableBuffs != null)
             {
-                foreach (KeyValuePair<BuffType, float> item in buffs)
+                foreach (KeyValuePair<BuffType, float> buff in buffs)
                 {
-                    if (rules.ReceivableBuffs.Contains(item.Key))
+                    if (rules.ReceivableBuffs.Contains(buff.Key))
                     {
                         if (Buffs == null)
                         {
@@ -165,7 +165,7 @@ namespace Garvetix.Bullets
                         }
                         // Dictionary.Add throws on a duplicate key, so each incoming buff type
                         // must be unique.
-                        Buffs.Add(item.Key, item.Value);
+                        Buffs.Add(buff.Key, buff.Value);
                     }
                 }
             }
@@ -199,17 +199,17 @@ namespace Garvetix.Bullets
         {
             if (reader.HasValueAt("Buffs"))
             {
-                Dictionary<string, float> dictionary = reader.ReadFromPath<Dictionary<string, float>>("Buffs");
-                foreach (KeyValuePair<string, float> item in dictionary)
+                Dictionary<string, float> savedBuffs = reader.ReadFromPath<Dictionary<string, float>>("Buffs");
+                foreach (KeyValuePair<string, float> savedBuff in savedBuffs)
                 {
-                    BuffType value;
-                    if (GameApp.Rules.Buffs.TryGetValue(item.Key, out value))
+                    BuffType buffType;
+                    if (GameApp.Rules.Buffs.TryGetValue(savedBuff.Key, out buffType))
                     {
                         if (Buffs == null)
                         {
                             Buffs = new Dictionary<BuffType, float>();
                         }
-                        Buffs.Add(value, item.Value);
+                        Buffs.Add(buffType, savedBuff.Value);
                     }
                 }
             }
@@ -319,12 +319,12 @@ namespace Garvetix.Bullets
             // and the reader treats that as optional.
             if (Buffs != null && Buffs.Count > 0)
             {
-                Dictionary<string, float> dictionary = new Dictionary<string, float>();
+                Dictionary<string, float> buffsByID = new Dictionary<string, float>();
                 foreach (KeyValuePair<BuffType, float> buff in Buffs)
                 {
-                    dictionary.Add(buff.Key.BuffID, buff.Value);
+                    buffsByID.Add(buff.Key.BuffID, buff.Value);
                 }
-                writer.WriteToPath("Buffs", dictionary);
+                writer.WriteToPath("Buffs", buffsByID);
             }
             GenericSerialWriter writerAtPath = writer.GetWriterAtPath("Components");
             foreach (KeyValuePair<ID<BulletComponentRules>, IBulletComponent> componentsById in _componentsByID)

@@ -43,7 +43,7 @@ namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 			// With no Part on the data stack, particles are spread over a 2×2 square centred on
 			// the origin, grown by Inflate on each side. For example, Inflate 0.5 gives a 3×3
 			// square.
-			if (!DataStack.TryGetValue<Part>(out Part value))
+			if (!DataStack.TryGetValue<Part>(out Part part))
 			{
 				Rect rectangle = new Rect(-1f, -1f, 2f, 2f);
 				Rect rect = rectangle.Inflate(Inflate, Inflate);
@@ -54,26 +54,26 @@ namespace Garvetix.Simulation.MediaEffects.ParticleUpdaters
 			}
 			else if (this.UseWorldLocation)
 			{
-				Ship ship = value.Ship;
+				Ship ship = part.Ship;
 				// The part rectangle is converted into a rotated world rectangle, so the points
 				// follow the ship's position and rotation.
-				RotRect viewRect = ship.TransformShapeToWorld<RotRect>((RotRect)value.GetRect(this.RectType));
-				RotRect rect2 = viewRect.Inflate(Inflate, Inflate);
+				RotRect viewRect = ship.TransformShapeToWorld<RotRect>((RotRect)part.GetRect(this.RectType));
+				RotRect inflatedRect = viewRect.Inflate(Inflate, Inflate);
 				for (int j = 0; j < count; j++)
 				{
-					ptr[j] = rand.PointInside(rect2);
+					ptr[j] = rand.PointInside(inflatedRect);
 				}
 			}
 			else
 			{
 				// Without world location, points stay in the part's own rectangle coordinates,
 				// cast from integer to float.
-				IntRect rect3 = value.GetRect(this.RectType);
-				Rect rectangle = (Rect)rect3;
-				Rect rect4 = rectangle.Inflate(Inflate, Inflate);
+				IntRect partRect = part.GetRect(this.RectType);
+				Rect rectangle = (Rect)partRect;
+				Rect inflatedRect = rectangle.Inflate(Inflate, Inflate);
 				for (int k = 0; k < count; k++)
 				{
-					ptr[k] = rand.PointInside(rect4);
+					ptr[k] = rand.PointInside(inflatedRect);
 				}
 			}
 		}
