@@ -427,16 +427,16 @@ internal class SimPlayerInputHandler
 	/// </summary>
 	void FocusOn(IEnumerable<IFocusTarget> targets, bool rotation)
 	{
-		var list = targets.Distinct().ToList();
+		var distinctTargets = targets.Distinct().ToList();
 		var viewController = Sim.Camera.ViewController;
-		if (list.Count == 1)
+		if (distinctTargets.Count == 1)
 		{
-			var target = list[0];
+			var target = distinctTargets[0];
 			viewController.FocusOn(target, Inputs.Game.AppendSelection, true, false, target is IFrameOfReference,
 				rotation && target is IFrameOfRotation, true, true, rotation || viewController.FrameOfRotation != target);
 		}
-		else if (list.Count > 1)
-			viewController.FocusOn(list, Inputs.Game.AppendSelection, true, true, true);
+		else if (distinctTargets.Count > 1)
+			viewController.FocusOn(distinctTargets, Inputs.Game.AppendSelection, true, true, true);
 	}
 	#endregion
 

@@ -36,12 +36,12 @@ namespace Garvetix.Generators.Textures
 
 			// The group renders into its own scratch texture and mask, so sublayers never touch td
 			// or clippingMask directly until the final composite.
-			using (var td2 = new TextureData(td.PixelSize, 1, TextureFormat.RGBA32))
-			using (var mask2 = new UnmanagedFast2DArray<byte>(clippingMask.Width, clippingMask.Height))
+			using (var groupTd = new TextureData(td.PixelSize, 1, TextureFormat.RGBA32))
+			using (var groupMask = new UnmanagedFast2DArray<byte>(clippingMask.Width, clippingMask.Height))
 			{
 				// Sublayers draw over this fill, so with no enabled sublayers the group
 				// contributes plain BaseColor.
-				td2.Clear(BaseColor);
+				groupTd.Clear(BaseColor);
 
 				if (cancellationToken.IsCancellationRequested)
 					return;
@@ -49,9 +49,9 @@ namespace Garvetix.Generators.Textures
 				// When not importing, sublayers start from an empty mask of their own rather than
 				// the caller's clipping.
 				if (ImportClippingMask)
-					mask2.CopyFrom(clippingMask);
+					groupMask.CopyFrom(clippingMask);
 				else
-					mask2.Clear();
+					groupMask.Clear();
 
 				if (cancellationToken.IsCancellationRequested)
 					return;
@@ -62,13 +62,13 @@ namespace Garvetix.Generators.Textures
 				{
 					TextureLayer layer = SubLayers[i];
 					if (layer != null && layer.Enabled)
-						layer.ApplyTo(td2, mask2, seed, cancellationToken, multithreaded);
+						layer.ApplyTo(groupTd, groupMask, seed, cancellationToken, multithreaded);
 
 					if (cancellationToken.IsCancellationRequested)
 						return;
 				}
 
-				// Compositing reads the caller's clippingMask, not mask2, so the group as a whole
+				// Compositing reads the caller's clippingMask, not groupMask, so the group as a whole
 				// is clipped by what was passed in.
 				if (multithreaded)
 				{
@@ -80,7 +80,7 @@ namespace Garvetix.Generators.Textures
 					Parallel.For(0, td.PixelSize.Y, options, y =>
 					{
 						for (int x = 0; x < td.PixelSize.X; ++x)
-							ApplyColor(td2[x, y, 0], td, clippingMask, x, y);
+							ApplyColor(groupTd[x, y, 0], td, clippingMask, x, y);
 					});
 				}
 				else
@@ -90,7 +90,7 @@ namespace Garvetix.Generators.Textures
 					for (int y = 0; y < td.PixelSize.Y; ++y)
 					{
 						for (int x = 0; x < td.PixelSize.X; ++x)
-							ApplyColor(td2[x, y, 0], td, clippingMask, x, y);
+							ApplyColor(groupTd[x, y, 0], td, clippingMask, x, y);
 						if (cancellationToken.IsCancellationRequested)
 							return;
 					}

@@ -94,8 +94,8 @@ internal class SimDoodadsManager : SimComponent, IReadOnlyCollection<Doodad>, Pl
 		{
 			throw new ArgumentNullException("reader");
 		}
-		Doodad[] array = reader.Read<Doodad[]>();
-		foreach (Doodad doodad in array)
+		Doodad[] savedDoodads = reader.Read<Doodad[]>();
+		foreach (Doodad doodad in savedDoodads)
 		{
 			// Null entries in saved data are skipped rather than rejected.
 			if (doodad != null)

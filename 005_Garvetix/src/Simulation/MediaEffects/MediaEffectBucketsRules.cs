@@ -19,10 +19,10 @@ namespace Garvetix.Simulation.MediaEffects;
 internal class MediaEffectBucketIDEditor : EditorBase<ID<MediaEffectBucketsRules>> {
 	protected override ID<MediaEffectBucketsRules> OnEditorGui(QuickGui gui, EditorFactory ef, MemberInfo member, ID<MediaEffectBucketsRules> curValue, string curPath, EditorFlags flags) {
 		var buckets = GameApp.Rules.EffectBuckets;
-		var list = buckets.BucketNamesInOrder;
-		int index = list.IndexOf(curValue.ToString());
+		var bucketNames = buckets.BucketNamesInOrder;
+		int index = bucketNames.IndexOf(curValue.ToString());
 
-		gui.DropList(list, ref index, EditorHelpers.ReadOnly(flags));
+		gui.DropList(bucketNames, ref index, EditorHelpers.ReadOnly(flags));
 
 		// IndexOf gives -1 when the current ID is not a defined bucket; the value is kept until
 		// the user picks one.
