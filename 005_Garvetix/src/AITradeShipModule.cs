@@ -275,10 +275,10 @@ namespace Garvetix
 					int toTradeAmt = Mathx.Max(Mathx.Min(ship.Crew.Assigned.Count - keepCrew, station.Crew.RemainingCrewCapacity), 0);
 					using TempList<CrewSoul> toTrade = TempList<CrewSoul>.Alloc();
 					ship.Crew.GetLowPriorityAssignedCrew(toTradeAmt, toTrade);
-					foreach (CrewSoul item in toTrade)
+					foreach (CrewSoul soul in toTrade)
 					{
-						ship.Crew.UnassignCrew(item, false, true);
-						station.Crew.AssignCrew(item);
+						ship.Crew.UnassignCrew(soul, false, true);
+						station.Crew.AssignCrew(soul);
 					}
 				}
 			}

@@ -320,11 +320,11 @@ class MapPlanetObject : MapObject
             _tr.Color = rules.PlanetNameFontColor * fade;
             _tr.Draw();
 
-            var text = _tr.BoundingRect;
+            var textRect = _tr.BoundingRect;
             using (App.Graphics.PushTransform(Matrix.ProjectionOrthographic(App.Graphics, 1.0f)))
             {
                 App.Graphics.SetToMaterial(null);
-                App.Graphics.Draw(new Seg(text.BottomLeftCorner, text.BottomRightCorner, rules.PlanetNameUnderlineColor * fade));
+                App.Graphics.Draw(new Seg(textRect.BottomLeftCorner, textRect.BottomRightCorner, rules.PlanetNameUnderlineColor * fade));
             }
         }
     }

@@ -59,21 +59,21 @@ internal class NebulaDamageCrewEffectRules : NebulaActiveEffectRules
 		{
 			// Hits are collected first and applied after the scan, so taking damage cannot change
 			// the crew list while it is being read.
-			foreach (SpaceCrew item in result)
+			foreach (SpaceCrew crew in result)
 			{
 				// Health is clamped at MinHealthRemaining. Example: health 10, damage 8, minimum 5
 				// gives new health 5 and damage 5.
-				int newHealth = Mathx.Max(item.Health - DamagePerCrewPerTick, MinHealthRemaining);
-				int damage = item.Health - newHealth;
+				int newHealth = Mathx.Max(crew.Health - DamagePerCrewPerTick, MinHealthRemaining);
+				int damage = crew.Health - newHealth;
 				// Crew already at or below the minimum take no hit and get no effects.
 				if (damage > 0)
 				{
-					item.OnHit(damage);
+					crew.OnHit(damage);
 					if (OnDamageMediaEffects != null)
 					{
-						MultiMediaEffectNode mediaNode = MultiMediaEffectNode.Alloc(OnDamageMediaEffects, sim, item.Location, item.Rotation, 1f, false);
-						mediaNode.Parameters.WorldVelocity = item.Physics.LinearVelocity;
-						mediaNode.Parameters.HitCrew = item;
+						MultiMediaEffectNode mediaNode = MultiMediaEffectNode.Alloc(OnDamageMediaEffects, sim, crew.Location, crew.Rotation, 1f, false);
+						mediaNode.Parameters.WorldVelocity = crew.Physics.LinearVelocity;
+						mediaNode.Parameters.HitCrew = crew;
 						mediaNode.PlayOneShot();
 					}
 				}

@@ -31,15 +31,15 @@ internal class NebulaDamageShipsEffectRules : NebulaActiveEffectRules
 		var shipsInNebula = nebulas.GetShipsInNebula(nebulaType.ID);
 		for (int i = 0; i < shipsInNebula.Count; i++)
 		{
-			var item = shipsInNebula[i];
+			var ship = shipsInNebula[i];
 			// Ships whose rules grant environmental immunity, and ships that are currently
 			// invulnerable, are skipped.
-			if (!item.Rules.ImmuneToEnvDamage && !item.IsInvulnerable)
+			if (!ship.Rules.ImmuneToEnvDamage && !ship.IsInvulnerable)
 			{
 				// This uses the ship's own strength for this nebula, not a per-part depth. The
 				// chance is scaled, but the damage fraction is not.
-				float strengthFactor = DamageChancePerPartPerTick * item.Nebulas.GetNebulaStrength(nebulaType.ID);
-				item.ApplyContinuousDamage(strengthFactor, DamageFractionPerPartPerTick, OnDamageMediaEffects, null, MinHealthRemaining);
+				float strengthFactor = DamageChancePerPartPerTick * ship.Nebulas.GetNebulaStrength(nebulaType.ID);
+				ship.ApplyContinuousDamage(strengthFactor, DamageFractionPerPartPerTick, OnDamageMediaEffects, null, MinHealthRemaining);
 			}
 		}
 	}

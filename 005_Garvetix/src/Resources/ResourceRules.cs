@@ -170,8 +170,8 @@ internal class ResourceRules
 		// null.
 		if (reader.HasValueAt("NuggetSprite"))
 		{
-			AtlasSprite item = reader.ReadFromPath<AtlasSprite>("NuggetSprite");
-			NuggetSprites = new AtlasSprite[1][] { new AtlasSprite[1] { item } };
+			AtlasSprite sprite = reader.ReadFromPath<AtlasSprite>("NuggetSprite");
+			NuggetSprites = new AtlasSprite[1][] { new AtlasSprite[1] { sprite } };
 		}
 		else if (reader.HasValueAt("NuggetSprites"))
 		{

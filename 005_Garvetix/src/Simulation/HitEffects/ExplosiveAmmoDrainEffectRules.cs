@@ -145,8 +145,8 @@ namespace Garvetix.Simulation.HitEffects
 								IAmmoStorage shieldStorage = arcShield.AmmoStorage;
 								if (shieldStorage != null && shieldStorage.AmmoType == this.AmmoType)
 								{
-									Proxy item = new Proxy(shieldStorage, distance, sliceRangeForDistance);
-									objects.Add(item);
+									Proxy proxy = new Proxy(shieldStorage, distance, sliceRangeForDistance);
+									objects.Add(proxy);
 								}
 							}
 						}

@@ -128,8 +128,8 @@ namespace Garvetix.Simulation.HitEffects
 							{
 								float distance = effectInfo.WorldLoc.DistanceTo(arcShieldCoverSector.Value.ShieldPoint);
 								Range<int> sliceRangeForDistance = GetSliceRange(arcShield, effectInfo);
-								ExplosiveDamageEffectRules.Proxy item = new ExplosiveDamageEffectRules.Proxy(arcShield, distance, sliceRangeForDistance, default(IntVector2), arcShieldCoverSector.Value.ShieldPoint);
-								objects.Add(item);
+								ExplosiveDamageEffectRules.Proxy proxy = new ExplosiveDamageEffectRules.Proxy(arcShield, distance, sliceRangeForDistance, default(IntVector2), arcShieldCoverSector.Value.ShieldPoint);
+								objects.Add(proxy);
 							}
 						}
 					}
@@ -157,14 +157,13 @@ namespace Garvetix.Simulation.HitEffects
 					// against the squared radius.
 					if (sqrDistance < sqrMaxRadius && this.Filter.ValidateHitBullet(targetable, sourceShip))
 					{
-						BulletTargetable hitObject = targetable;
 						float distance = effectInfo.WorldLoc.DistanceTo(worldPoint);
 						// Bullets take slices from their actual point, unlike shields which take
 						// them from distance alone.
 						Range<int> sliceRange = this.GetSliceRange(worldPoint, effectInfo);
 						// Bullets carry no cell or shield point and never block all damage.
-						ExplosiveDamageEffectRules.Proxy item = new ExplosiveDamageEffectRules.Proxy(hitObject, distance, sliceRange, default(IntVector2), default(Vector2), false);
-						objects.Add(item);
+						ExplosiveDamageEffectRules.Proxy proxy = new ExplosiveDamageEffectRules.Proxy(targetable, distance, sliceRange, default(IntVector2), default(Vector2), false);
+						objects.Add(proxy);
 					}
 				}
 			}

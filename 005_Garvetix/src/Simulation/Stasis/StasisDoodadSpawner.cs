@@ -158,7 +158,7 @@ internal class StasisDoodadSpawner : StasisSpawner
 	{
 		SceneNode sceneNode = null;
 		// The node is made lazily, so an empty component list leaves _node null.
-		foreach (SceneComponent item in DoodadRules.CreateStasisSpawnerComponents(sim, this, Parameters))
+		foreach (SceneComponent component in DoodadRules.CreateStasisSpawnerComponents(sim, this, Parameters))
 		{
 			if (sceneNode == null)
 			{
@@ -168,7 +168,7 @@ internal class StasisDoodadSpawner : StasisSpawner
 					Rotation = Direction
 				};
 			}
-			sceneNode.Components.Add(item);
+			sceneNode.Components.Add(component);
 		}
 		_node = sceneNode;
 	}
@@ -306,9 +306,9 @@ internal class StasisDoodadSpawner : StasisSpawner
 			};
 			if (stasisDoodadSpawner.Node != null)
 			{
-				foreach (SpecialShipComponent current in ship.SpecialComponents)
+				foreach (SpecialShipComponent specialComponent in ship.SpecialComponents)
 				{
-					current.CopyToStasisComponents(stasisDoodadSpawner.Node.Components);
+					specialComponent.CopyToStasisComponents(stasisDoodadSpawner.Node.Components);
 				}
 			}
 			// Pre-stasis actions run before the blueprint and repair check, so that check sees the
