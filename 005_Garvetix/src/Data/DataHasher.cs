@@ -22,9 +22,9 @@ namespace Garvetix.Data
         public static string CalculateDataHash()
         {
             using var md5 = MD5.Create();
-            foreach (var item in HASH_PATHS)
+            foreach (var path in HASH_PATHS)
             {
-                HashPath(item, md5);
+                HashPath(path, md5);
             }
             // Finalizes the hash. The result is lowercase hex without dashes, 32 characters long.
             md5.TransformFinalBlock(Array.Empty<byte>(), 0, 0);

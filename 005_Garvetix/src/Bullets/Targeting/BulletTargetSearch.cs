@@ -109,7 +109,7 @@ namespace Garvetix.Bullets.Targeting
                 this.Sim.Ships.FindIntersectingWith(circle, true, (List<Ship>) ships, false, s => s.CanBeDamagedBy(Bullet.SourceShip, Bullet.TargetShip, null));
                 Ship ship = null;
                 float closestDist = float.MaxValue;
-                foreach (Ship candidate in (List<Ship>) ships)
+                foreach (Ship candidate in ships)
                 {
                     // Measures distance to each ship's bounding circle rather than its centre, so
                     // large ships near the edge count as close.
@@ -133,7 +133,7 @@ namespace Garvetix.Bullets.Targeting
                 Sim.Bullets.TargetableBullets.FindIntersectsWith((I2DShape) circle, (List<Geo<BulletTargetable, Vector2>>) targetables, uint.MaxValue);
                 Bullet bullet = null;
                 float closestDistSq = float.MaxValue;
-                foreach (Geo<BulletTargetable, Vector2> geo in (List<Geo<BulletTargetable, Vector2>>) targetables)
+                foreach (Geo<BulletTargetable, Vector2> geo in targetables)
                 {
                     BulletTargetable targetable = geo.Object;
                     // Bullets with no source ship skip the allegiance check and may target any

@@ -107,7 +107,7 @@ namespace Garvetix.Simulation.Doodads
             // the earlier node on ties.
             Angle angle = Angle.ThreeSixty;
             MapNode currentNode = sim.MapNode;
-            foreach (MapNode connection in (IEnumerable<MapNode>)currentNode.Connections)
+            foreach (MapNode connection in currentNode.Connections)
             {
                 // Compares the direction of loc itself with the bearing from this node to each
                 // neighbour on the galaxy map.
