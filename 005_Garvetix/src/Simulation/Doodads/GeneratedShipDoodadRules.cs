@@ -85,10 +85,10 @@ namespace Garvetix.Simulation.Doodads
             // Uses one draw from the caller's rand to seed a separate FastRand, so the background
             // task never touches the caller's generator. This draw pattern differs from SpawnAt,
             // which passes rand straight through.
-            Rand val = new FastRand(((Rand)rand).UInt64());
+            Rand taskRand = new FastRand(rand.UInt64());
             // The returned object is a Task<Ship>, and FinishAsyncSpawn relies on that type in its
             // cast.
-            return (object)sim.Game.SingleThreadTaskQueue.Run<Ship>((Func<ThreadedTaskQueue, Ship>)(_ => this.CreateShip(val, id, savedData)));
+            return (object)sim.Game.SingleThreadTaskQueue.Run<Ship>((Func<ThreadedTaskQueue, Ship>)(_ => this.CreateShip(taskRand, id, savedData)));
         }
 
         public override SimObject FinishAsyncSpawn(

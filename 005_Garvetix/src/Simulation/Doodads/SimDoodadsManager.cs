@@ -195,8 +195,8 @@ internal class SimDoodadsManager : SimComponent, IReadOnlyCollection<Doodad>, Pl
 			if (avoidableDoodad.MatchesTags(tags))
 			{
 				// A buffer of 10 grows a radius of 50 to 60.
-				Circle val = avoidableDoodad.WorldCircle.Inflate(buffer);
-				if (val.Contains(ref loc))
+				Circle avoidCircle = avoidableDoodad.WorldCircle.Inflate(buffer);
+				if (avoidCircle.Contains(ref loc))
 				{
 					return true;
 				}
@@ -210,8 +210,8 @@ internal class SimDoodadsManager : SimComponent, IReadOnlyCollection<Doodad>, Pl
 		for (int i = 0; i < _avoidableDoodads.Count; i++)
 		{
 			IAvoidableDoodad avoidableDoodad = _avoidableDoodads[i];
-			Circle val = avoidableDoodad.WorldCircle.Inflate(buffer);
-			if (val.Contains(ref loc))
+			Circle avoidCircle = avoidableDoodad.WorldCircle.Inflate(buffer);
+			if (avoidCircle.Contains(ref loc))
 			{
 				return true;
 			}
