@@ -347,9 +347,9 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             UpdateDirtyStates(mpi);
         }
 
-        D3D11BaseGraphicsArray<T> array0 = (D3D11BaseGraphicsArray<T>)array;
-        array0.UpdateDirtyData();
-        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(array0._vertices, primInfo.VertexByteSize, 0));
+        D3D11BaseGraphicsArray<T> d3dArray = (D3D11BaseGraphicsArray<T>)array;
+        d3dArray.UpdateDirtyData();
+        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(d3dArray._vertices, primInfo.VertexByteSize, 0));
         // Splits the draw into batches no larger than the index buffer covers. Each batch reuses
         // the same indices starting at 0 and moves the base vertex forward instead. For example,
         // with a limit of 10922 primitives, a count of 25000 becomes batches of 10922, 10922 and
@@ -391,13 +391,13 @@ internal partial class D3D11GraphicsManager : GraphicsManager
         }
 
 
-        D3D11BaseGraphicsArray<T1> array10 = (D3D11BaseGraphicsArray<T1>)(object)array1;
-        D3D11BaseGraphicsArray<T2> array20 = (D3D11BaseGraphicsArray<T2>)(object)array2;
-        array10.UpdateDirtyData();
-        array20.UpdateDirtyData();
+        D3D11BaseGraphicsArray<T1> d3dArray1 = (D3D11BaseGraphicsArray<T1>)(object)array1;
+        D3D11BaseGraphicsArray<T2> d3dArray2 = (D3D11BaseGraphicsArray<T2>)(object)array2;
+        d3dArray1.UpdateDirtyData();
+        d3dArray2.UpdateDirtyData();
 
-        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(array10._vertices, primInfo1.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(array20._vertices, primInfo2.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(d3dArray1._vertices, primInfo1.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(d3dArray2._vertices, primInfo2.VertexByteSize, 0));
         
         do
         {
@@ -438,16 +438,16 @@ internal partial class D3D11GraphicsManager : GraphicsManager
         }
 
 
-        D3D11BaseGraphicsArray<T1> array10 = (D3D11BaseGraphicsArray<T1>)(object)array1;
-        D3D11BaseGraphicsArray<T2> array20 = (D3D11BaseGraphicsArray<T2>)(object)array2;
-        D3D11BaseGraphicsArray<T3> array30 = (D3D11BaseGraphicsArray<T3>)(object)array3;
-        array10.UpdateDirtyData();
-        array20.UpdateDirtyData();
-        array30.UpdateDirtyData();
+        D3D11BaseGraphicsArray<T1> d3dArray1 = (D3D11BaseGraphicsArray<T1>)(object)array1;
+        D3D11BaseGraphicsArray<T2> d3dArray2 = (D3D11BaseGraphicsArray<T2>)(object)array2;
+        D3D11BaseGraphicsArray<T3> d3dArray3 = (D3D11BaseGraphicsArray<T3>)(object)array3;
+        d3dArray1.UpdateDirtyData();
+        d3dArray2.UpdateDirtyData();
+        d3dArray3.UpdateDirtyData();
 
-        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(array10._vertices, primInfo1.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(array20._vertices, primInfo2.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(array30._vertices, primInfo3.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(d3dArray1._vertices, primInfo1.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(d3dArray2._vertices, primInfo2.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(d3dArray3._vertices, primInfo3.VertexByteSize, 0));
 
         do
         {
@@ -487,19 +487,19 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             UpdateDirtyStates(mpi);
         }
 
-        D3D11BaseGraphicsArray<T1> array10 = (D3D11BaseGraphicsArray<T1>)(object)array1;
-        D3D11BaseGraphicsArray<T2> array20 = (D3D11BaseGraphicsArray<T2>)(object)array2;
-        D3D11BaseGraphicsArray<T3> array30 = (D3D11BaseGraphicsArray<T3>)(object)array3;
-        D3D11BaseGraphicsArray<T4> array40 = (D3D11BaseGraphicsArray<T4>)(object)array4;
-        array10.UpdateDirtyData();
-        array20.UpdateDirtyData();
-        array30.UpdateDirtyData();
-        array40.UpdateDirtyData();
+        D3D11BaseGraphicsArray<T1> d3dArray1 = (D3D11BaseGraphicsArray<T1>)(object)array1;
+        D3D11BaseGraphicsArray<T2> d3dArray2 = (D3D11BaseGraphicsArray<T2>)(object)array2;
+        D3D11BaseGraphicsArray<T3> d3dArray3 = (D3D11BaseGraphicsArray<T3>)(object)array3;
+        D3D11BaseGraphicsArray<T4> d3dArray4 = (D3D11BaseGraphicsArray<T4>)(object)array4;
+        d3dArray1.UpdateDirtyData();
+        d3dArray2.UpdateDirtyData();
+        d3dArray3.UpdateDirtyData();
+        d3dArray4.UpdateDirtyData();
 
-        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(array10._vertices, primInfo1.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(array20._vertices, primInfo2.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(array30._vertices, primInfo3.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(array40._vertices, primInfo4.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(d3dArray1._vertices, primInfo1.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(d3dArray2._vertices, primInfo2.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(d3dArray3._vertices, primInfo3.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(d3dArray4._vertices, primInfo4.VertexByteSize, 0));
 
         do
         {
@@ -541,22 +541,22 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             UpdateDirtyStates(mpi);
         }
 
-        D3D11BaseGraphicsArray<T1> array10 = (D3D11BaseGraphicsArray<T1>)(object)array1;
-        D3D11BaseGraphicsArray<T2> array20 = (D3D11BaseGraphicsArray<T2>)(object)array2;
-        D3D11BaseGraphicsArray<T3> array30 = (D3D11BaseGraphicsArray<T3>)(object)array3;
-        D3D11BaseGraphicsArray<T4> array40 = (D3D11BaseGraphicsArray<T4>)(object)array4;
-        D3D11BaseGraphicsArray<T5> array50 = (D3D11BaseGraphicsArray<T5>)(object)array5;
-        array10.UpdateDirtyData();
-        array20.UpdateDirtyData();
-        array30.UpdateDirtyData();
-        array40.UpdateDirtyData();
-        array50.UpdateDirtyData();
+        D3D11BaseGraphicsArray<T1> d3dArray1 = (D3D11BaseGraphicsArray<T1>)(object)array1;
+        D3D11BaseGraphicsArray<T2> d3dArray2 = (D3D11BaseGraphicsArray<T2>)(object)array2;
+        D3D11BaseGraphicsArray<T3> d3dArray3 = (D3D11BaseGraphicsArray<T3>)(object)array3;
+        D3D11BaseGraphicsArray<T4> d3dArray4 = (D3D11BaseGraphicsArray<T4>)(object)array4;
+        D3D11BaseGraphicsArray<T5> d3dArray5 = (D3D11BaseGraphicsArray<T5>)(object)array5;
+        d3dArray1.UpdateDirtyData();
+        d3dArray2.UpdateDirtyData();
+        d3dArray3.UpdateDirtyData();
+        d3dArray4.UpdateDirtyData();
+        d3dArray5.UpdateDirtyData();
 
-        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(array10._vertices, primInfo1.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(array20._vertices, primInfo2.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(array30._vertices, primInfo3.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(array40._vertices, primInfo4.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(4, new VertexBufferBinding(array50._vertices, primInfo5.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(d3dArray1._vertices, primInfo1.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(d3dArray2._vertices, primInfo2.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(d3dArray3._vertices, primInfo3.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(d3dArray4._vertices, primInfo4.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(4, new VertexBufferBinding(d3dArray5._vertices, primInfo5.VertexByteSize, 0));
 
         do
         {
@@ -600,25 +600,25 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             UpdateDirtyStates(mpi);
         }
 
-        D3D11BaseGraphicsArray<T1> array10 = (D3D11BaseGraphicsArray<T1>)(object)array1;
-        D3D11BaseGraphicsArray<T2> array20 = (D3D11BaseGraphicsArray<T2>)(object)array2;
-        D3D11BaseGraphicsArray<T3> array30 = (D3D11BaseGraphicsArray<T3>)(object)array3;
-        D3D11BaseGraphicsArray<T4> array40 = (D3D11BaseGraphicsArray<T4>)(object)array4;
-        D3D11BaseGraphicsArray<T5> array50 = (D3D11BaseGraphicsArray<T5>)(object)array5;
-        D3D11BaseGraphicsArray<T6> array60 = (D3D11BaseGraphicsArray<T6>)(object)array6;
-        array10.UpdateDirtyData();
-        array20.UpdateDirtyData();
-        array30.UpdateDirtyData();
-        array40.UpdateDirtyData();
-        array50.UpdateDirtyData();
-        array60.UpdateDirtyData();
+        D3D11BaseGraphicsArray<T1> d3dArray1 = (D3D11BaseGraphicsArray<T1>)(object)array1;
+        D3D11BaseGraphicsArray<T2> d3dArray2 = (D3D11BaseGraphicsArray<T2>)(object)array2;
+        D3D11BaseGraphicsArray<T3> d3dArray3 = (D3D11BaseGraphicsArray<T3>)(object)array3;
+        D3D11BaseGraphicsArray<T4> d3dArray4 = (D3D11BaseGraphicsArray<T4>)(object)array4;
+        D3D11BaseGraphicsArray<T5> d3dArray5 = (D3D11BaseGraphicsArray<T5>)(object)array5;
+        D3D11BaseGraphicsArray<T6> d3dArray6 = (D3D11BaseGraphicsArray<T6>)(object)array6;
+        d3dArray1.UpdateDirtyData();
+        d3dArray2.UpdateDirtyData();
+        d3dArray3.UpdateDirtyData();
+        d3dArray4.UpdateDirtyData();
+        d3dArray5.UpdateDirtyData();
+        d3dArray6.UpdateDirtyData();
 
-        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(array10._vertices, primInfo1.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(array20._vertices, primInfo2.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(array30._vertices, primInfo3.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(array40._vertices, primInfo4.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(4, new VertexBufferBinding(array50._vertices, primInfo5.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(5, new VertexBufferBinding(array60._vertices, primInfo6.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(d3dArray1._vertices, primInfo1.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(d3dArray2._vertices, primInfo2.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(d3dArray3._vertices, primInfo3.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(d3dArray4._vertices, primInfo4.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(4, new VertexBufferBinding(d3dArray5._vertices, primInfo5.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(5, new VertexBufferBinding(d3dArray6._vertices, primInfo6.VertexByteSize, 0));
 
         do
         {
@@ -664,28 +664,28 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             UpdateDirtyStates(mpi);
         }
 
-        D3D11BaseGraphicsArray<T1> array10 = (D3D11BaseGraphicsArray<T1>)(object)array1;
-        D3D11BaseGraphicsArray<T2> array20 = (D3D11BaseGraphicsArray<T2>)(object)array2;
-        D3D11BaseGraphicsArray<T3> array30 = (D3D11BaseGraphicsArray<T3>)(object)array3;
-        D3D11BaseGraphicsArray<T4> array40 = (D3D11BaseGraphicsArray<T4>)(object)array4;
-        D3D11BaseGraphicsArray<T5> array50 = (D3D11BaseGraphicsArray<T5>)(object)array5;
-        D3D11BaseGraphicsArray<T6> array60 = (D3D11BaseGraphicsArray<T6>)(object)array6;
-        D3D11BaseGraphicsArray<T7> array70 = (D3D11BaseGraphicsArray<T7>)(object)array7;
-        array10.UpdateDirtyData();
-        array20.UpdateDirtyData();
-        array30.UpdateDirtyData();
-        array40.UpdateDirtyData();
-        array50.UpdateDirtyData();
-        array60.UpdateDirtyData();
-        array70.UpdateDirtyData();
+        D3D11BaseGraphicsArray<T1> d3dArray1 = (D3D11BaseGraphicsArray<T1>)(object)array1;
+        D3D11BaseGraphicsArray<T2> d3dArray2 = (D3D11BaseGraphicsArray<T2>)(object)array2;
+        D3D11BaseGraphicsArray<T3> d3dArray3 = (D3D11BaseGraphicsArray<T3>)(object)array3;
+        D3D11BaseGraphicsArray<T4> d3dArray4 = (D3D11BaseGraphicsArray<T4>)(object)array4;
+        D3D11BaseGraphicsArray<T5> d3dArray5 = (D3D11BaseGraphicsArray<T5>)(object)array5;
+        D3D11BaseGraphicsArray<T6> d3dArray6 = (D3D11BaseGraphicsArray<T6>)(object)array6;
+        D3D11BaseGraphicsArray<T7> d3dArray7 = (D3D11BaseGraphicsArray<T7>)(object)array7;
+        d3dArray1.UpdateDirtyData();
+        d3dArray2.UpdateDirtyData();
+        d3dArray3.UpdateDirtyData();
+        d3dArray4.UpdateDirtyData();
+        d3dArray5.UpdateDirtyData();
+        d3dArray6.UpdateDirtyData();
+        d3dArray7.UpdateDirtyData();
 
-        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(array10._vertices, primInfo1.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(array20._vertices, primInfo2.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(array30._vertices, primInfo3.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(array40._vertices, primInfo4.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(4, new VertexBufferBinding(array50._vertices, primInfo5.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(5, new VertexBufferBinding(array60._vertices, primInfo6.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(6, new VertexBufferBinding(array70._vertices, primInfo7.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(d3dArray1._vertices, primInfo1.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(d3dArray2._vertices, primInfo2.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(d3dArray3._vertices, primInfo3.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(d3dArray4._vertices, primInfo4.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(4, new VertexBufferBinding(d3dArray5._vertices, primInfo5.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(5, new VertexBufferBinding(d3dArray6._vertices, primInfo6.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(6, new VertexBufferBinding(d3dArray7._vertices, primInfo7.VertexByteSize, 0));
 
         do
         {
@@ -734,31 +734,31 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             UpdateDirtyStates(mpi);
         }
 
-        D3D11BaseGraphicsArray<T1> array10 = (D3D11BaseGraphicsArray<T1>)(object)array1;
-        D3D11BaseGraphicsArray<T2> array20 = (D3D11BaseGraphicsArray<T2>)(object)array2;
-        D3D11BaseGraphicsArray<T3> array30 = (D3D11BaseGraphicsArray<T3>)(object)array3;
-        D3D11BaseGraphicsArray<T4> array40 = (D3D11BaseGraphicsArray<T4>)(object)array4;
-        D3D11BaseGraphicsArray<T5> array50 = (D3D11BaseGraphicsArray<T5>)(object)array5;
-        D3D11BaseGraphicsArray<T6> array60 = (D3D11BaseGraphicsArray<T6>)(object)array6;
-        D3D11BaseGraphicsArray<T7> array70 = (D3D11BaseGraphicsArray<T7>)(object)array7;
-        D3D11BaseGraphicsArray<T8> array80 = (D3D11BaseGraphicsArray<T8>)(object)array8;
-        array10.UpdateDirtyData();
-        array20.UpdateDirtyData();
-        array30.UpdateDirtyData();
-        array40.UpdateDirtyData();
-        array50.UpdateDirtyData();
-        array60.UpdateDirtyData();
-        array70.UpdateDirtyData();
-        array80.UpdateDirtyData();
+        D3D11BaseGraphicsArray<T1> d3dArray1 = (D3D11BaseGraphicsArray<T1>)(object)array1;
+        D3D11BaseGraphicsArray<T2> d3dArray2 = (D3D11BaseGraphicsArray<T2>)(object)array2;
+        D3D11BaseGraphicsArray<T3> d3dArray3 = (D3D11BaseGraphicsArray<T3>)(object)array3;
+        D3D11BaseGraphicsArray<T4> d3dArray4 = (D3D11BaseGraphicsArray<T4>)(object)array4;
+        D3D11BaseGraphicsArray<T5> d3dArray5 = (D3D11BaseGraphicsArray<T5>)(object)array5;
+        D3D11BaseGraphicsArray<T6> d3dArray6 = (D3D11BaseGraphicsArray<T6>)(object)array6;
+        D3D11BaseGraphicsArray<T7> d3dArray7 = (D3D11BaseGraphicsArray<T7>)(object)array7;
+        D3D11BaseGraphicsArray<T8> d3dArray8 = (D3D11BaseGraphicsArray<T8>)(object)array8;
+        d3dArray1.UpdateDirtyData();
+        d3dArray2.UpdateDirtyData();
+        d3dArray3.UpdateDirtyData();
+        d3dArray4.UpdateDirtyData();
+        d3dArray5.UpdateDirtyData();
+        d3dArray6.UpdateDirtyData();
+        d3dArray7.UpdateDirtyData();
+        d3dArray8.UpdateDirtyData();
 
-        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(array10._vertices, primInfo1.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(array20._vertices, primInfo2.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(array30._vertices, primInfo3.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(array40._vertices, primInfo4.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(4, new VertexBufferBinding(array50._vertices, primInfo5.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(5, new VertexBufferBinding(array60._vertices, primInfo6.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(6, new VertexBufferBinding(array70._vertices, primInfo7.VertexByteSize, 0));
-        Context.InputAssembler.SetVertexBuffers(7, new VertexBufferBinding(array80._vertices, primInfo8.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(d3dArray1._vertices, primInfo1.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(1, new VertexBufferBinding(d3dArray2._vertices, primInfo2.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(2, new VertexBufferBinding(d3dArray3._vertices, primInfo3.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(3, new VertexBufferBinding(d3dArray4._vertices, primInfo4.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(4, new VertexBufferBinding(d3dArray5._vertices, primInfo5.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(5, new VertexBufferBinding(d3dArray6._vertices, primInfo6.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(6, new VertexBufferBinding(d3dArray7._vertices, primInfo7.VertexByteSize, 0));
+        Context.InputAssembler.SetVertexBuffers(7, new VertexBufferBinding(d3dArray8._vertices, primInfo8.VertexByteSize, 0));
 
         do
         {
