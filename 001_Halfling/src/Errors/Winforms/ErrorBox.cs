@@ -19,8 +19,8 @@ namespace Halfling.Errors.Winforms
         private Button okButton = null!;
         private TextBox detailsText = null!;
         private Label spacer = null!;
-        private Label label1 = null!;
-        private Label label2 = null!;
+        private Label belowOkSpacer = null!;
+        private Label aboveDetailsSpacer = null!;
         private Button logButton = null!;
 
         /// <summary>
@@ -87,8 +87,8 @@ namespace Halfling.Errors.Winforms
             this.okButton = new System.Windows.Forms.Button();
             this.detailsText = new System.Windows.Forms.TextBox();
             this.spacer = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
-            this.label2 = new System.Windows.Forms.Label();
+            this.belowOkSpacer = new System.Windows.Forms.Label();
+            this.aboveDetailsSpacer = new System.Windows.Forms.Label();
             this.logButton = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
@@ -165,23 +165,23 @@ namespace Halfling.Errors.Winforms
             this.spacer.Size = new System.Drawing.Size(517, 7);
             this.spacer.TabIndex = 8;
             // 
-            // label1
+            // belowOkSpacer
             // 
-            this.label1.Dock = System.Windows.Forms.DockStyle.Bottom;
-            this.label1.Location = new System.Drawing.Point(128, 373);
-            this.label1.Margin = new System.Windows.Forms.Padding(4, 0, 4, 0);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(517, 7);
-            this.label1.TabIndex = 9;
+            this.belowOkSpacer.Dock = System.Windows.Forms.DockStyle.Bottom;
+            this.belowOkSpacer.Location = new System.Drawing.Point(128, 373);
+            this.belowOkSpacer.Margin = new System.Windows.Forms.Padding(4, 0, 4, 0);
+            this.belowOkSpacer.Name = "belowOkSpacer";
+            this.belowOkSpacer.Size = new System.Drawing.Size(517, 7);
+            this.belowOkSpacer.TabIndex = 9;
             // 
-            // label2
+            // aboveDetailsSpacer
             // 
-            this.label2.Dock = System.Windows.Forms.DockStyle.Top;
-            this.label2.Location = new System.Drawing.Point(128, 44);
-            this.label2.Margin = new System.Windows.Forms.Padding(4, 0, 4, 0);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(517, 7);
-            this.label2.TabIndex = 10;
+            this.aboveDetailsSpacer.Dock = System.Windows.Forms.DockStyle.Top;
+            this.aboveDetailsSpacer.Location = new System.Drawing.Point(128, 44);
+            this.aboveDetailsSpacer.Margin = new System.Windows.Forms.Padding(4, 0, 4, 0);
+            this.aboveDetailsSpacer.Name = "aboveDetailsSpacer";
+            this.aboveDetailsSpacer.Size = new System.Drawing.Size(517, 7);
+            this.aboveDetailsSpacer.TabIndex = 10;
             // 
             // logButton
             // 
@@ -206,8 +206,8 @@ namespace Halfling.Errors.Winforms
             this.Controls.Add(this.spacer);
             this.Controls.Add(this.logButton);
             this.Controls.Add(this.okButton);
-            this.Controls.Add(this.label1);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.belowOkSpacer);
+            this.Controls.Add(this.aboveDetailsSpacer);
             this.Controls.Add(this.messageText);
             this.Controls.Add(this.headerText);
             this.Controls.Add(this.bigText);
