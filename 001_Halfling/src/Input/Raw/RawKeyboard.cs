@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using Halfling.Gui.Components.Text;
 using Halfling.Windows.Win32;
 
 using WinForms = System.Windows.Forms;
@@ -112,8 +113,8 @@ namespace Halfling.Input.Raw
 			if (e.KeyCode == WinForms.Keys.Delete)
 			{
 				// Get <delete> key.
-				_newTypedChars.Enqueue('\u0010');
-				CharTyped?.Invoke(this, new CharTypedEventArgs('\u0010'));
+				_newTypedChars.Enqueue(WidgetTextEditController.DeleteChar);
+				CharTyped?.Invoke(this, new CharTypedEventArgs(WidgetTextEditController.DeleteChar));
 			}
 		}
 	}
