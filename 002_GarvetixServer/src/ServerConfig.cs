@@ -32,12 +32,12 @@ namespace Garvetix.Server
 		private static int GetPort ()
 		{
 			var args = Environment.GetCommandLineArgs();
-			int port = args.IndexOf("--port");
-			if (port >= 0)
+			int portIndex = args.IndexOf("--port");
+			if (portIndex >= 0)
 			{
 				// Parsing as UInt16 rejects values outside 0 to 65535. A flag given with no value
 				// after it throws IndexOutOfRangeException.
-				return UInt16.Parse (args[port + 1]);
+				return UInt16.Parse (args[portIndex + 1]);
 			}
 			else
 			{
@@ -48,10 +48,10 @@ namespace Garvetix.Server
 		private static int GetAttachPort ()
 		{
 			var args = Environment.GetCommandLineArgs ();
-			int port = args.IndexOf ("--attachport");
-			if (port >= 0)
+			int portIndex = args.IndexOf ("--attachport");
+			if (portIndex >= 0)
 			{
-				return UInt16.Parse (args [port + 1]);
+				return UInt16.Parse (args [portIndex + 1]);
 			}
 			else
 			{
@@ -62,12 +62,12 @@ namespace Garvetix.Server
 		private static int GetMaxPlayers ()
 		{
 			var args = Environment.GetCommandLineArgs();
-			int mp = args.IndexOf("--maxplayers");
-			if (mp >= 0)
+			int maxPlayersIndex = args.IndexOf("--maxplayers");
+			if (maxPlayersIndex >= 0)
 			{
 				// Capped at 65535, so "--maxplayers 100000" becomes 65535. Zero and negative
 				// values are not changed here.
-				return Math.Min (Int32.Parse (args[mp + 1]), UInt16.MaxValue);
+				return Math.Min (Int32.Parse (args[maxPlayersIndex + 1]), UInt16.MaxValue);
 			}
 			else
 			{
@@ -78,10 +78,10 @@ namespace Garvetix.Server
 		private static String GetPassword ()
 		{
 			var args = Environment.GetCommandLineArgs();
-			int pass = args.IndexOf ("--password");
-			if (pass >= 0)
+			int passwordIndex = args.IndexOf ("--password");
+			if (passwordIndex >= 0)
 			{
-				return args[pass + 1];
+				return args[passwordIndex + 1];
 			}
 			else
 			{
@@ -92,10 +92,10 @@ namespace Garvetix.Server
 		private static String GetBanlist ()
 		{
 			var args = Environment.GetCommandLineArgs();
-			int file = args.IndexOf("--banlist");
-			if (file >= 0)
+			int banlistIndex = args.IndexOf("--banlist");
+			if (banlistIndex >= 0)
 			{
-				String path = args [file + 1];
+				String path = args [banlistIndex + 1];
 				if (!path.Contains ("://"))
 				{
 					path = "file://" + (String) (FilePath) new AbsolutePath (path);

@@ -21,10 +21,10 @@ namespace Garvetix.Server
 		private static String GetMetricsName ()
 		{
 			var args = Environment.GetCommandLineArgs();
-			int name = args.IndexOf("--metrics");
-			if (name >= 0)
+			int nameIndex = args.IndexOf("--metrics");
+			if (nameIndex >= 0)
 			{
-				return args [name + 1];
+				return args [nameIndex + 1];
 			}
 			else
 			{
