@@ -55,7 +55,7 @@ namespace Garvetix.Server
 		public CosmoServer()
 		{
 			ServerLog.Log("Starting server on UDP port " + ServerConfig.Port + "...");
-			_mes = new NetworkMessenger(70435250, ServerConfig.Port);
+			_mes = new NetworkMessenger(ServerApp.AppID, ServerConfig.Port);
 			_mes.ConnectionRequested += OnConnectionRequested;
 			_mes.RemoteConnections.ConnectionClosed += OnConnectionClosed;
 
