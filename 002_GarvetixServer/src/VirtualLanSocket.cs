@@ -62,7 +62,7 @@ namespace Garvetix.Server
 					{
 						_vlanSplitter = new ChannelStreamIndexSplitter (p_vlanConnection, VLAN_PORT);
 						_vlanSplitter.ThrowIfChannelNotOpen = false;
-						_vlanChannel = _vlanSplitter.OpenChannel (1);
+						_vlanChannel = _vlanSplitter.OpenChannel (CosmoServer.VLAN_STREAM_INDEX);
 						_vlanChannel.MessageReceived += OnVLanMessageReceived;
 
 						// Four bytes are reserved for the UInt32 destination ID written in front
