@@ -483,13 +483,13 @@ namespace Garvetix.Ships.Commands
 				return null;
 			// Avoidance is off when the invert key and the setting agree, e.g. the setting on and
 			// the key held.
-			bool disableAvoidance = Inputs.Game.InvertCollisionAvoidance != Settings.EnableCollisionAvoidance;
+			bool collisionAvoidance = Inputs.Game.InvertCollisionAvoidance != Settings.EnableCollisionAvoidance;
 			
 			if (context is CommandContext.PointContext)
 			{
 				var pointContext = ((CommandContext.PointContext)context);
 				return new MoveCommand(Ship, Game.AllocLocalCommandID(), pointContext.Location, null,
-					disableAvoidance, isTentative, false);
+					collisionAvoidance, isTentative, false);
 			}
 			else if (context is CommandContext.ShipContext)
 			{
@@ -501,7 +501,7 @@ namespace Garvetix.Ships.Commands
 				if (shipContext.Target.DefaultToAttack && shipContext.Target.CanBeAttackedBy(Ship, false))
 				{
 					return new AttackCommand(Ship, Game.AllocLocalCommandID(), shipContext.Target,
-						disableAvoidance, isTentative, false);
+						collisionAvoidance, isTentative, false);
 				}
 				else
 				{
@@ -509,7 +509,7 @@ namespace Garvetix.Ships.Commands
 						c is FollowCommand && ((FollowCommand)c).IsFollowingDisplayed(Ship)))
 						return null; // Don't allow a mutual follow
 					return new FollowCommand(Ship, Game.AllocLocalCommandID(), shipContext.Target,
-						disableAvoidance, isTentative);
+						collisionAvoidance, isTentative);
 				}
 			}
 			throw new NotSupportedException("Command context type '" + context.GetType().FullName + "' is not supported.");
