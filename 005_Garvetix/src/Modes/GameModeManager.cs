@@ -486,12 +486,12 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		}
 		if (playerIndex >= 0 && playerIndex < Init.MPPlayers.Count)
 		{
-			MPPlayerInit mPPlayerInit = Init.MPPlayers[playerIndex];
-			if (mPPlayerInit.IsAIPlayer)
+			MPPlayerInit playerInit = Init.MPPlayers[playerIndex];
+			if (playerInit.IsAIPlayer)
 			{
 				return Strings.FormatText("Multiplayer/AINameFmt", _CountPreviousAiPlayers() + 1);
 			}
-			return mPPlayerInit.Name;
+			return playerInit.Name;
 		}
 		// Indexes outside the player list give null instead of throwing.
 		return null;

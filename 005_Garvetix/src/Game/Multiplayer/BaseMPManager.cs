@@ -509,15 +509,15 @@ internal abstract class BaseMPManager : NetManager
 				for (int i = 0; i < _outgoingInputs.Count; i++)
 				{
 					using TempMemoryStream tempMemoryStream = TempMemoryStream.Alloc();
-					MPInput mPInput = _outgoingInputs[i];
-					_serializer.Write(tempMemoryStream.Writer, mPInput, typeof(MPInput));
+					MPInput input = _outgoingInputs[i];
+					_serializer.Write(tempMemoryStream.Writer, input, typeof(MPInput));
 					inputTick.Inputs.Add(tempMemoryStream.ToArray());
 					inputTick.InputsLocalData = inputTick.InputsLocalData ?? new List<object>();
 					// The local data stays on this machine only; the serialized bytes are what
 					// goes out, and only the sender's own queued tick carries it so its inputs can
 					// be rejoined on execution.
-					inputTick.InputsLocalData.Add(mPInput.GetLocalData());
-					mPInput.Dispose();
+					inputTick.InputsLocalData.Add(input.GetLocalData());
+					input.Dispose();
 				}
 				_outgoingInputs.Clear();
 			}
@@ -576,17 +576,17 @@ internal abstract class BaseMPManager : NetManager
 					{
 						MemoryStream stream = new MemoryStream(inputTick.Inputs[i]);
 						BinaryReader reader = new BinaryReader(stream);
-						using MPInput mPInput = _serializer.Read<MPInput>(reader);
+						using MPInput input = _serializer.Read<MPInput>(reader);
 						// Each machine runs the mode's own check again on execution, so the
 						// outcome depends only on the simulated state, which is the same
 						// everywhere.
-						if (Game.Mode.AllowMPInput(mPInput, playerInfo.PlayerIndex, playerInfo.PlayerID))
+						if (Game.Mode.AllowMPInput(input, playerInfo.PlayerIndex, playerInfo.PlayerID))
 						{
 							if (inputTick.InputsLocalData != null)
 							{
-								mPInput.SetLocalData(inputTick.InputsLocalData[i]);
+								input.SetLocalData(inputTick.InputsLocalData[i]);
 							}
-							mPInput.Execute(Game, playerInfo.PlayerIndex, playerInfo.PlayerID);
+							input.Execute(Game, playerInfo.PlayerIndex, playerInfo.PlayerID);
 							_lastProcessedInputTime = _networkTime;
 						}
 					}
@@ -609,10 +609,10 @@ internal abstract class BaseMPManager : NetManager
 						{
 							MemoryStream stream = new MemoryStream(inputTick.Inputs[j]);
 							BinaryReader reader = new BinaryReader(stream);
-							using MPInput mPInput = _serializer.Read<MPInput>(reader);
-							if (Game.Mode.AllowMPInput(mPInput, playerIndex, inputTick.PlayerID))
+							using MPInput input = _serializer.Read<MPInput>(reader);
+							if (Game.Mode.AllowMPInput(input, playerIndex, inputTick.PlayerID))
 							{
-								mPInput.ExecuteLocalImmediate(Game);
+								input.ExecuteLocalImmediate(Game);
 							}
 						}
 					}
@@ -630,10 +630,10 @@ internal abstract class BaseMPManager : NetManager
 						{
 							MemoryStream stream = new MemoryStream(inputTick.Inputs[k]);
 							BinaryReader reader = new BinaryReader(stream);
-							using MPInput mPInput = _serializer.Read<MPInput>(reader);
-							if (Game.Mode.AllowMPInput(mPInput, playerIndex, inputTick.PlayerID))
+							using MPInput input = _serializer.Read<MPInput>(reader);
+							if (Game.Mode.AllowMPInput(input, playerIndex, inputTick.PlayerID))
 							{
-								mPInput.Execute(Game, playerIndex, inputTick.PlayerID);
+								input.Execute(Game, playerIndex, inputTick.PlayerID);
 								_lastProcessedInputTime = _networkTime;
 							}
 						}

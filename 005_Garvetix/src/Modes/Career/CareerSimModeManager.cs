@@ -1784,9 +1784,9 @@ namespace Garvetix.Modes.Career
 			return false;
 		}
 		
-		private Truce GetTruce(Ship aIShip)
+		private Truce GetTruce(Ship aiShip)
 		{
-			return _truces.FirstOrDefault(truce => truce.shipID == aIShip.UniqueID);
+			return _truces.FirstOrDefault(truce => truce.shipID == aiShip.UniqueID);
 		}
 		
 		private void ValidateTruces()

@@ -73,8 +73,8 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
 		{
 			PointmatchGameModeManager pointmatchGameModeManager = (PointmatchGameModeManager)game.Mode;
-			MPPlayerInit mPPlayerInit = pointmatchGameModeManager.Init.Players[playerIndex];
-			int count = mPPlayerInit.Ships.Count;
+			MPPlayerInit playerInit = pointmatchGameModeManager.Init.Players[playerIndex];
+			int count = playerInit.Ships.Count;
 			// Clamping to the ship count means any index past the end, including int.MaxValue from
 			// an add click, becomes an append at slot Ships.Count; negative indices stay negative
 			// and are rejected below.
@@ -95,10 +95,10 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 			// When replacing a ship, its cost is added back, since it will be freed. Example: 300
 			// remaining plus a 500 ship being replaced gives a budget of 800.
 			int budget = pointmatchGameModeManager.GetPlayerRemainingFunds(playerIndex);
-			if (slotIndex < mPPlayerInit.Ships.Count)
+			if (slotIndex < playerInit.Ships.Count)
 			{
-				MPShipInit mPShipInit = mPPlayerInit.Ships[slotIndex];
-				budget += mPShipInit.ShipCost;
+				MPShipInit shipInit = playerInit.Ships[slotIndex];
+				budget += shipInit.ShipCost;
 			}
 			// The ship is rejected if it is over the budget or over the per-ship cap, whichever is
 			// lower.
@@ -106,13 +106,13 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 			{
 				return;
 			}
-			if (slotIndex < mPPlayerInit.Ships.Count)
+			if (slotIndex < playerInit.Ships.Count)
 			{
-				mPPlayerInit.Ships[slotIndex] = new MPShipInit(ShipData, IconData, ShipName, shipCost);
+				playerInit.Ships[slotIndex] = new MPShipInit(ShipData, IconData, ShipName, shipCost);
 			}
 			else
 			{
-				mPPlayerInit.Ships.Add(new MPShipInit(ShipData, IconData, ShipName, shipCost));
+				playerInit.Ships.Add(new MPShipInit(ShipData, IconData, ShipName, shipCost));
 			}
 			// The cached ship is refreshed only after the list is updated, so the sim reads the
 			// new entry at this index.
@@ -139,12 +139,12 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
 		{
 			PointmatchGameModeManager pointmatchGameModeManager = (PointmatchGameModeManager)game.Mode;
-			MPPlayerInit mPPlayerInit = pointmatchGameModeManager.Init.Players[playerIndex];
+			MPPlayerInit playerInit = pointmatchGameModeManager.Init.Players[playerIndex];
 			// An out-of-range index does nothing, so a removal that arrives after the list has
 			// already shrunk is ignored.
-			if (ShipIndex >= 0 && ShipIndex < mPPlayerInit.Ships.Count)
+			if (ShipIndex >= 0 && ShipIndex < playerInit.Ships.Count)
 			{
-				mPPlayerInit.Ships.RemoveAt(ShipIndex);
+				playerInit.Ships.RemoveAt(ShipIndex);
 				// The sim is told which index was removed after RemoveAt, because the ships after
 				// it have moved down one place.
 				pointmatchGameModeManager.SimMode.OnShipRemoved(playerIndex, ShipIndex);
@@ -298,7 +298,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 			}
 			return count;
 		}
-		MPPlayerInit mPPlayerInit = Init.Players[playerIndex];
+		MPPlayerInit playerInit = Init.Players[playerIndex];
 		// With shared funds, every teammate's ships, including those of forfeited players, are
 		// taken from one pool. The result can be negative.
 		if (Init.ShareTeamFunds)
@@ -319,7 +319,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		// Without shared funds, each player gets an equal share rounded down. Example: 10000 funds
 		// with 3 active teammates gives 3333 each before their own ships are taken off.
 		int playerFunds = Init.TeamFunds / Math.Max(_CountPlayersOnTeam(), 1);
-		foreach (MPShipInit shipInit in mPPlayerInit.Ships)
+		foreach (MPShipInit shipInit in playerInit.Ships)
 		{
 			playerFunds -= shipInit.ShipCost;
 		}
@@ -460,17 +460,17 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		_shipButtons.SelfActive = false;
 		_shipButtons.InputBlockMode = InputBlockMode.InactivePassThrough;
 		_scoreboardBox.DockedChildren.Add(_shipButtons);
-		MPPlayerInit mPPlayerInit = Init.Players[base.Game.LocalPlayerIndex];
+		MPPlayerInit playerInit = Init.Players[base.Game.LocalPlayerIndex];
 		// One button is made per allowed slot. Filled slots show their ship, the first free slot
 		// can add a ship, and later slots are inert, so ships can only be added at the end.
 		for (int i = 0; i < Init.MaxShipsPerPlayer; i++)
 		{
 			ShipButton shipButton = new ShipButton(ShipButton.ChangeStyle.LeftClick, showCost: true);
-			if (i < mPPlayerInit.Ships.Count)
+			if (i < playerInit.Ships.Count)
 			{
-				shipButton.SetHasShip(mPPlayerInit.Ships[i]);
+				shipButton.SetHasShip(playerInit.Ships[i]);
 			}
-			else if (i == mPPlayerInit.Ships.Count)
+			else if (i == playerInit.Ships.Count)
 			{
 				shipButton.SetEmptyAddable();
 			}
@@ -498,13 +498,13 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		ShipButton shipButton = (ShipButton)sender;
 		// int.MaxValue marks an add, which MPSetShipInput clamps to an append.
 		int hasShipIndex = ((shipButton.Mode == ShipButton.ShipButtonMode.HasShip) ? _shipButtons.Children.IndexOf(shipButton) : int.MaxValue);
-		MPPlayerInit mPPlayerInit = Init.Players[base.Game.LocalPlayerIndex];
+		MPPlayerInit playerInit = Init.Players[base.Game.LocalPlayerIndex];
 		// The budget offered in the dialog mirrors the check in MPSetShipInput, so a ship chosen
 		// here should pass it, unless funds change while the dialog is open.
 		int budget = GetPlayerRemainingFunds(base.Game.LocalPlayerIndex);
 		if (shipButton.Mode == ShipButton.ShipButtonMode.HasShip)
 		{
-			budget += mPPlayerInit.Ships[hasShipIndex].ShipCost;
+			budget += playerInit.Ships[hasShipIndex].ShipCost;
 		}
 		string filename = await ShipLibraryDialog.Show(ShipDialogMode.Buy, null, 0, Mathx.Min(budget, Init.MaxShipValue));
 		if (filename == null)
@@ -563,15 +563,15 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 
 	private void RefreshShipButtons()
 	{
-		MPPlayerInit mPPlayerInit = Init.Players[base.Game.LocalPlayerIndex];
+		MPPlayerInit playerInit = Init.Players[base.Game.LocalPlayerIndex];
 		for (int i = 0; i < _shipButtons.Children.Count; i++)
 		{
 			ShipButton shipButton = _shipButtons.Children[i];
-			if (i < mPPlayerInit.Ships.Count)
+			if (i < playerInit.Ships.Count)
 			{
-				shipButton.SetHasShip(mPPlayerInit.Ships[i]);
+				shipButton.SetHasShip(playerInit.Ships[i]);
 			}
-			else if (i == mPPlayerInit.Ships.Count)
+			else if (i == playerInit.Ships.Count)
 			{
 				shipButton.SetEmptyAddable();
 			}

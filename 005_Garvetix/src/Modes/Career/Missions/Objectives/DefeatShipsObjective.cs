@@ -376,9 +376,9 @@ internal class DefeatShipsObjective : Objective
 
         if (POIDoodadID.HasValue)
         {
-            if (game.Sim.Doodads[POIDoodadID.Value] is POIDoodad pOIDoodad && (pOIDoodad.IsExplored || DiscoverPOIWhenActivated))
+            if (game.Sim.Doodads[POIDoodadID.Value] is POIDoodad poi && (poi.IsExplored || DiscoverPOIWhenActivated))
             {
-                value = new Circle(pOIDoodad.WorldLocation, pOIDoodad.WorldUniformScale);
+                value = new Circle(poi.WorldLocation, poi.WorldUniformScale);
                 return value;
             }
         }
@@ -560,7 +560,7 @@ internal class DefeatShipsObjective : Objective
         {
             if (POIDoodadID.HasValue)
             {
-                if (game.Sim.Doodads[POIDoodadID.Value] is POIDoodad pOIDoodad && pOIDoodad.IsExplored)
+                if (game.Sim.Doodads[POIDoodadID.Value] is POIDoodad poi && poi.IsExplored)
                 {
                     return true;
                 }
@@ -582,9 +582,9 @@ internal class DefeatShipsObjective : Objective
     {
         if (_targetShips.Count != 1 || !_targetShips[0].OnFocused())
         {
-            if (POIDoodadID.HasValue && game.Sim.Doodads[POIDoodadID.Value] is POIDoodad pOIDoodad && pOIDoodad.IsExplored)
+            if (POIDoodadID.HasValue && game.Sim.Doodads[POIDoodadID.Value] is POIDoodad poi && poi.IsExplored)
             {
-                pOIDoodad.FocusCamera();
+                poi.FocusCamera();
             }
             else if (LandmarkID.HasValue)
             {
@@ -604,7 +604,7 @@ internal class DefeatShipsObjective : Objective
             return true;
         }
 
-        if (POIDoodadID.HasValue && game.Sim.Doodads[POIDoodadID.Value] is POIDoodad pOIDoodad && pOIDoodad.IsExplored)
+        if (POIDoodadID.HasValue && game.Sim.Doodads[POIDoodadID.Value] is POIDoodad poi && poi.IsExplored)
         {
             return true;
         }
@@ -625,9 +625,9 @@ internal class DefeatShipsObjective : Objective
             return;
         }
 
-        if (POIDoodadID.HasValue && game.Sim.Doodads[POIDoodadID.Value] is POIDoodad pOIDoodad && pOIDoodad.IsExplored)
+        if (POIDoodadID.HasValue && game.Sim.Doodads[POIDoodadID.Value] is POIDoodad poi && poi.IsExplored)
         {
-            pOIDoodad.FocusCamera();
+            poi.FocusCamera();
         }
         else if (LandmarkID.HasValue)
         {
@@ -643,9 +643,9 @@ internal class DefeatShipsObjective : Objective
     {
         // Discovery happens on every registration, including loads, which has no further effect
         // once the area is discovered.
-        if (DiscoverPOIWhenActivated && POIDoodadID.HasValue && game.Sim != null && game.Sim.Doodads[POIDoodadID.Value] is POIDoodad pOIDoodad)
+        if (DiscoverPOIWhenActivated && POIDoodadID.HasValue && game.Sim != null && game.Sim.Doodads[POIDoodadID.Value] is POIDoodad poi)
         {
-            pOIDoodad.IsUndiscovered = false;
+            poi.IsUndiscovered = false;
         }
 
         for (int i = 0; i < _targetShips.Count; i++)
@@ -757,19 +757,19 @@ internal class DefeatShipsObjective : Objective
             return;
         }
 
-        ShipAI aI = ship.AI;
-        if (aI != null)
+        ShipAI ai = ship.AI;
+        if (ai != null)
         {
-            AIDialogueModule commsModule = aI.GetCommsModule<AIDialogueModule>();
-            if (commsModule != null && commsModule.GetChanceToSurrenderToPlayer(aI) > 0f)
+            AIDialogueModule commsModule = ai.GetCommsModule<AIDialogueModule>();
+            if (commsModule != null && commsModule.GetChanceToSurrenderToPlayer(ai) > 0f)
             {
-                if (aI.Parameters != null)
+                if (ai.Parameters != null)
                 {
-                    aI.Parameters.ChanceToConsiderSurrenderingToPlayer = 0f;
+                    ai.Parameters.ChanceToConsiderSurrenderingToPlayer = 0f;
                 }
                 else
                 {
-                    aI.Parameters = new AIParameters
+                    ai.Parameters = new AIParameters
                     {
                         ChanceToConsiderSurrenderingToPlayer = 0f
                     };

@@ -285,7 +285,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 
          // A POI is only used once it has been explored, or when it will be revealed on activation
          // anyway.
-         if( POIDoodadID is { } iD && game.Sim.Doodads[iD] is POIDoodad poi &&
+         if( POIDoodadID is { } id && game.Sim.Doodads[id] is POIDoodad poi &&
              ( poi.IsExplored || DiscoverPOIWhenActivated ) )
          {
             return new Circle( poi.WorldLocation, poi.WorldUniformScale );
@@ -389,7 +389,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
          // POI, then to a landmark on radar, in the same order as OnDisplayLineFocused.
          if( _targetShips.Count != 1 || !_targetShips[0].CanFocus() )
          {
-            if( POIDoodadID is { } iD && game.Sim.Doodads[iD] is POIDoodad poi && poi.IsExplored )
+            if( POIDoodadID is { } id && game.Sim.Doodads[id] is POIDoodad poi && poi.IsExplored )
             {
             }
             else if( LandmarkID is not null && game.Sim.Ships[LandmarkID.Value] is { } shp && shp.IsWithinRadarOfLocalPlayer )
@@ -407,7 +407,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
          // or landmark fallback is tried instead.
          if( _targetShips.Count != 1 || !_targetShips[0].OnFocused() )
          {
-            if( POIDoodadID is { } iD && game.Sim.Doodads[iD] is POIDoodad poi && poi.IsExplored )
+            if( POIDoodadID is { } id && game.Sim.Doodads[id] is POIDoodad poi && poi.IsExplored )
                poi.FocusCamera();
             else if( LandmarkID is not null && game.Sim.Ships[LandmarkID.Value] is { } shp && shp.IsWithinRadarOfLocalPlayer )
                shp.FocusCamera();
@@ -422,7 +422,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
       {
          if( !ship.CanFocus() )
          {
-            if( POIDoodadID is { } iD && game.Sim.Doodads[iD] is POIDoodad poi && poi.IsExplored )
+            if( POIDoodadID is { } id && game.Sim.Doodads[id] is POIDoodad poi && poi.IsExplored )
             {
             }
             else if( LandmarkID is not null && game.Sim.Ships[LandmarkID.Value] is { } shp && shp.IsWithinRadarOfLocalPlayer )
@@ -438,7 +438,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
       {
          if( !ship.OnFocused() )
          {
-            if( POIDoodadID is { } iD && game.Sim.Doodads[iD] is POIDoodad poi && poi.IsExplored )
+            if( POIDoodadID is { } id && game.Sim.Doodads[id] is POIDoodad poi && poi.IsExplored )
                poi.FocusCamera();
             else if( LandmarkID is not null && game.Sim.Ships[LandmarkID.Value] is { } shp && shp.IsWithinRadarOfLocalPlayer )
                shp.FocusCamera();
@@ -450,9 +450,9 @@ namespace Garvetix.Modes.Career.Missions.Objectives
          // Marks the POI as discovered at activation; this runs on load as well as on first
          // activation.
          if( DiscoverPOIWhenActivated &&
-             POIDoodadID is { } iD &&
+             POIDoodadID is { } id &&
              game.Sim is not null &&
-             game.Sim.Doodads[iD] is POIDoodad poi )
+             game.Sim.Doodads[id] is POIDoodad poi )
          {
             poi.IsUndiscovered = false;
          }
