@@ -301,11 +301,11 @@ internal partial class AutoBuilder : QuickWindowBox
 			gui.ToggleButton(default(ToggleButton.Style), Garvetix.Localization.Strings.GetText("CreativeMode/AutoBuilder/SelfDestructAllParts"), ref Config.SelfDestructAllParts);
 		}
 		gui.ToggleButton(default(ToggleButton.Style), Garvetix.Localization.Strings.GetText("CreativeMode/AutoBuilder/GoWhenUnpaused"), ref Config.GoWhenUnpaused);
-		bool num = CanGo();
+		bool canGo = CanGo();
 		if (gui.Button(Garvetix.Localization.Strings.GetText("CreativeMode/AutoBuilder/Start"), new IQuickWidgetModifier<Button>[]
 		{
 			QuickWidgetModifiers.Height(50f),
-			num ? null : QuickWidgetModifiers.InputDisabled
+			canGo ? null : QuickWidgetModifiers.InputDisabled
 		}))
 		{
 			DoAutoBuild();
