@@ -127,7 +127,7 @@ internal class XA2AudioManager : AudioManager {
 		DefaultAudioGroup = CreateAudioGroup("Default", null);
 
 		// 128 zeroed bytes are enough for one block of any format whose BlockAlign is at most 128.
-		_sourceVoiceResetBuf.AudioDataPointer = (nint)NativeMemory.AllocZeroed((nuint)128);
+		_sourceVoiceResetBuf.AudioDataPointer = (nint)NativeMemory.AllocZeroed(128);
 		_sourceVoiceResetBuf.Flags = BufferFlags.EndOfStream;
 
 		_updaterRunning = true;

@@ -94,7 +94,7 @@ namespace Halfling.Audio.XA2
 							{
 								var data = _sound.Data;
 								_buf.AudioDataPointer = data.Pointer;
-								_buf.AudioBytes = (int)data.Size;
+								_buf.AudioBytes = data.Size;
 								// 255 is XAudio2's loop-forever count.
 								_buf.LoopCount = 255;
 								_buf.PlayBegin = 0;
@@ -193,7 +193,7 @@ namespace Halfling.Audio.XA2
 
 						var data = _sound.Data;
 						_buf.AudioDataPointer = data.Pointer;
-						_buf.AudioBytes = (int)data.Size;
+						_buf.AudioBytes = data.Size;
 						_buf.LoopCount = Loop ? 255 : 0;
 						_buf.PlayBegin = s;
 
@@ -255,7 +255,7 @@ namespace Halfling.Audio.XA2
 
 				var data = sound.Data;
 				_buf.AudioDataPointer = data.Pointer;
-				_buf.AudioBytes = (int)data.Size;
+				_buf.AudioBytes = data.Size;
 				_buf.LoopCount = (loop ? 255 : 0);
 				_buf.PlayBegin = 0;
 				_sourceVoice.SubmitSourceBuffer(_buf, null);

@@ -393,7 +393,7 @@ namespace Halfling.Audio.XA2
 				if (!loop)
 				{
 					// Without looping, nothing past the end is requested.
-					bufferSize = (int)Mathx.Min((long)bufferSize, srcSound.TotalSamples - samplePosition);
+					bufferSize = (int)Mathx.Min(bufferSize, srcSound.TotalSamples - samplePosition);
 				}
 				int numQueuedSamples = (int)(totalSubmittedSamples - samplesPlayed);
 				int sizeToQueue = bufferSize - numQueuedSamples;

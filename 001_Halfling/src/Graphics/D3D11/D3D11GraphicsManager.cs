@@ -813,7 +813,7 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             // ignored on this path.
             if (dsView is not null && (depth is not null || stencil is not null))
             {
-                DepthStencilClearFlags clearFlags = (DepthStencilClearFlags)0;
+                DepthStencilClearFlags clearFlags = 0;
                 if (depth is not null)
                 {
                     clearFlags |= DepthStencilClearFlags.Depth;
@@ -1291,7 +1291,7 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             };
 
             // The memory is aligned to 16 bytes, which is sizeof(ushort) * 8.
-            short* dat = (short*)NativeMemory.AlignedAlloc(sizeof(short) * (nuint)INDEX_BUFFER_COUNT, unchecked((nuint)(sizeof(ushort) * 8)));
+            short* dat = (short*)NativeMemory.AlignedAlloc(sizeof(short) * (nuint)INDEX_BUFFER_COUNT, unchecked(sizeof(ushort) * 8));
             for (int i = 0; i < primInfo.IndexBufferPrimitives; i++)
             {
                 int baseIndex = i * primInfo.TotalVertexCount;
