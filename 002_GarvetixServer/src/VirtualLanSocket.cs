@@ -167,7 +167,7 @@ namespace Garvetix.Server
 			return ((UInt32) vals[0] << 24) |
 				((UInt32) vals[1] << 16) |
 				((UInt32) vals[2] << 8) |
-				((UInt32) vals[3]);
+				vals[3];
 		}
 
 		/// <summary>
