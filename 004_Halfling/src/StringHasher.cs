@@ -9,7 +9,7 @@ internal sealed class StringHasher
             hash = 2166136261u;
             for (int i = 0; i < s.Length; i++)
             {
-                hash = ((uint)s[i] ^ hash) * 16777619u;
+                hash = (s[i] ^ hash) * 16777619u;
             }
         }
         return hash;

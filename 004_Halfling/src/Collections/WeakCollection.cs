@@ -258,7 +258,7 @@ namespace Halfling.Collections
 				get {
 					// A null _current means MoveNext hasn't been called, or has returned false.
 					// Live items are never null, so this marks "no element".
-					if ((object?)_current == null) throw new InvalidOperationException("No current element.");
+					if (_current == null) throw new InvalidOperationException("No current element.");
 					return _current;
 				}
 			}

@@ -309,7 +309,7 @@ namespace Halfling.Geometry
       // The two fixed arguments and the array are reduced separately and then compared. If the
       // array is empty, only a and b are compared.
       if (points.Length == 0) return FindClosest(a, b);
-      return FindClosest(FindClosest(a, b), FindClosest((System.Collections.Generic.IEnumerable<Vector2>)points));
+      return FindClosest(FindClosest(a, b), FindClosest(points));
     }
     public readonly Vector2 FindClosest(System.Collections.Generic.IEnumerable<Vector2> points)
     {

@@ -786,7 +786,7 @@ namespace Halfling.Graphics
 		
 		// A three-byte tuple becomes an opaque color with alpha 255.
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public static implicit operator IntColor((byte R, byte G, byte B) tuple) => new IntColor(tuple.R, tuple.G, tuple.B, (byte)255);
+		public static implicit operator IntColor((byte R, byte G, byte B) tuple) => new IntColor(tuple.R, tuple.G, tuple.B, 255);
 
 		/// <summary>
 		/// Converts a color to a 32-bit integer
@@ -922,7 +922,7 @@ namespace Halfling.Graphics
 								Gui.Quick.QuickWidgetModifiers.Width(24f));
 							// The scrollbar works in floats over 0 to 255, and the cast back to
 							// byte truncates. A thumb at 200.7 stores 200.
-							A = (byte)gui.HorizontalScrollBar((float)A,
+							A = (byte)gui.HorizontalScrollBar(A,
 								Gui.Quick.QuickWidgetModifiers.MinValue(0f),
 								Gui.Quick.QuickWidgetModifiers.MaxValue(255f),
 								Gui.Quick.QuickWidgetModifiers.ScrollInterval(1f),
@@ -1005,7 +1005,7 @@ namespace Halfling.Graphics
 								Gui.Quick.QuickWidgetModifiers.Width(24f));
 							// Each channel slider casts to byte, truncating, and writes straight
 							// into the channel, so no conversion step follows in RGBA mode.
-							R = (byte)gui.HorizontalScrollBar((float)R,
+							R = (byte)gui.HorizontalScrollBar(R,
 								Gui.Quick.QuickWidgetModifiers.MinValue(0f),
 								Gui.Quick.QuickWidgetModifiers.MaxValue(255f),
 								Gui.Quick.QuickWidgetModifiers.ScrollInterval(1f),
@@ -1019,7 +1019,7 @@ namespace Halfling.Graphics
 							gui.Label("G:",
 								Gui.Quick.QuickWidgetModifiers.Dock(DockMode.Left),
 								Gui.Quick.QuickWidgetModifiers.Width(24f));
-							G = (byte)gui.HorizontalScrollBar((float)G,
+							G = (byte)gui.HorizontalScrollBar(G,
 								Gui.Quick.QuickWidgetModifiers.MinValue(0f),
 								Gui.Quick.QuickWidgetModifiers.MaxValue(255f),
 								Gui.Quick.QuickWidgetModifiers.ScrollInterval(1f),
@@ -1033,7 +1033,7 @@ namespace Halfling.Graphics
 							gui.Label("B:",
 								Gui.Quick.QuickWidgetModifiers.Dock(DockMode.Left),
 								Gui.Quick.QuickWidgetModifiers.Width(24f));
-							B = (byte)gui.HorizontalScrollBar((float)B,
+							B = (byte)gui.HorizontalScrollBar(B,
 								Gui.Quick.QuickWidgetModifiers.MinValue(0f),
 								Gui.Quick.QuickWidgetModifiers.MaxValue(255f),
 								Gui.Quick.QuickWidgetModifiers.ScrollInterval(1f),
@@ -1047,7 +1047,7 @@ namespace Halfling.Graphics
 							gui.Label("A:",
 								Gui.Quick.QuickWidgetModifiers.Dock(DockMode.Left),
 								Gui.Quick.QuickWidgetModifiers.Width(24f));
-							A = (byte)gui.HorizontalScrollBar((float)A,
+							A = (byte)gui.HorizontalScrollBar(A,
 								Gui.Quick.QuickWidgetModifiers.MinValue(0f),
 								Gui.Quick.QuickWidgetModifiers.MaxValue(255f),
 								Gui.Quick.QuickWidgetModifiers.ScrollInterval(1f),

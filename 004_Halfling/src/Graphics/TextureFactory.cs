@@ -77,7 +77,7 @@ namespace Halfling.Graphics {
 			if(useExisting) {
 				Texture existingTexture;
 				lock(_textures) {
-					existingTexture = _textures.FirstOrDefault(t => (string)(FilePath)t.CreateParams.FilePath == filepath &&
+					existingTexture = _textures.FirstOrDefault(t => (string)t.CreateParams.FilePath == filepath &&
 						t.CreateParams.ColorKey == colorKey &&
 						t.CreateParams.FixTransparentColors == fixTransparentColors &&
 						t.CreateParams.PreMultiplyByAlpha == preMultiplyByAlpha &&
@@ -257,7 +257,7 @@ namespace Halfling.Graphics {
 			// A non-Texture obj throws InvalidCastException. A null obj is allowed and is written
 			// as an empty file path.
 			Texture actualValue = (Texture)obj;
-			string filePath = (actualValue == null) ? "" : (string)(FilePath)actualValue.CreateParams.FilePath;
+			string filePath = (actualValue == null) ? "" : (string)actualValue.CreateParams.FilePath;
 			// Only textures created through Load carry a file path, so textures from the Create
 			// overloads end up here.
 			if(filePath == null) { throw new SerializeException("Cannot serialize the path of a Texture that was not originally created from a file."); }
@@ -357,7 +357,7 @@ namespace Halfling.Graphics {
 				if(group.Contains("PerformanceMode")) { perfMode = s.Read<PerformanceMode>(group["PerformanceMode"]); }
 			}
 			//Create the Texture from the settings and return it
-			return Load((string)(FilePath)file, sampleMode, uMode, vMode, mipLevels, colorKey, fixTransparentColors, preMultiplyByAlpha, perfMode, true);
+			return Load((string)file, sampleMode, uMode, vMode, mipLevels, colorKey, fixTransparentColors, preMultiplyByAlpha, perfMode, true);
 		}
 	}
 }

@@ -22,7 +22,7 @@ public class ImageButton : Button {
     public static new ImageButton Default {
         get {
             if (p_default is null) {
-                p_default = new ImageButton((ISprite?)null, null);
+                p_default = new ImageButton(null, null);
                 p_default.CopySettingsFrom(Button.Default);
                 p_default.ImageRectController.InnerRectMode = InnerRectMode.Fill;
                 p_default.ImageSprite.ScaleMode = SpriteScaleMode.Fit;

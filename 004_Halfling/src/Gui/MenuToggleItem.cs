@@ -63,7 +63,7 @@ public class MenuToggleItem : ToggleButton {
     /// </summary>
     public bool CloseWhenClicked { get; set; } = true;
 
-    public MenuToggleItem(MenuToggleItem? copySettingsFrom) : base((ToggleButton?)null) {
+    public MenuToggleItem(MenuToggleItem? copySettingsFrom) : base(null) {
         IconRectController = new InnerRectProvider(StateNormalNineSlice) { InnerRectMode = InnerRectMode.Right, InnerRectSize = new Geometry.Vector2(20f, 20f) };
         IconSprite = new WidgetSprite(IconRectController) { ScaleMode = SpriteScaleMode.Fit, SelfActive = false };
         Components.Insert(Components.IndexOf(StateNormalTextRenderer), IconSprite);
@@ -91,7 +91,7 @@ public class MenuToggleItem : ToggleButton {
     }
 
     private static MenuToggleItem CreateDefault(Style style) {
-        var item = new MenuToggleItem((MenuToggleItem?)null);
+        var item = new MenuToggleItem(null);
         item.CopySettingsFrom(ToggleButton.GetDefault(style));
         item.Height = 26;
         item.AutoSize.AutoWidthMode = AutoSizeMode.CalculateOnly;

@@ -142,11 +142,11 @@ public class ScrollBar : LayoutBox {
     }
 
     public ScrollBar(ScrollBar? copySettingsFrom) : base(null) {
-        DecrementButton = new ImageButton((ISprite?)null, null);
+        DecrementButton = new ImageButton(null, null);
         DecrementButton.Clicked += (_, _) => Value -= Interval;
         DockedChildren.Add(DecrementButton);
 
-        IncrementButton = new ImageButton((ISprite?)null, null);
+        IncrementButton = new ImageButton(null, null);
         IncrementButton.Clicked += (_, _) => Value += Interval;
         DockedChildren.Add(IncrementButton);
 
@@ -238,7 +238,7 @@ public class ScrollBar : LayoutBox {
     }
 
     private static ScrollBar CreateDefault(Direction direction) {
-        var bar = new ScrollBar((ScrollBar?)null);
+        var bar = new ScrollBar(null);
         bar.CopySettingsFrom(LayoutBox.Default);
         bar.BarDirection = direction;
         if (direction == Direction.Horizontal) {

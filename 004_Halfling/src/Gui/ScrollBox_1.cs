@@ -22,10 +22,10 @@ public class ScrollBox<TChild> : LayoutBox<TChild, Widget>
     public WidgetScrollWheelController ScrollWheelController { get; }
 
     public ScrollBox(ScrollBox<TChild>? copySettingsFrom) : base(null) {
-        HorizontalScrollBar = new ScrollBar((ScrollBar?)null) { Name = nameof(HorizontalScrollBar), DockMode = DockMode.Bottom };
+        HorizontalScrollBar = new ScrollBar(null) { Name = nameof(HorizontalScrollBar), DockMode = DockMode.Bottom };
         DockedChildren.Add(HorizontalScrollBar);
 
-        VerticalScrollBar = new ScrollBar((ScrollBar?)null) { Name = nameof(VerticalScrollBar), DockMode = DockMode.Right, BarDirection = ScrollBar.Direction.Vertical };
+        VerticalScrollBar = new ScrollBar(null) { Name = nameof(VerticalScrollBar), DockMode = DockMode.Right, BarDirection = ScrollBar.Direction.Vertical };
         DockedChildren.Add(VerticalScrollBar);
 
         Children.ClipChildren = true;

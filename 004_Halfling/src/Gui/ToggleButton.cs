@@ -154,7 +154,7 @@ public class ToggleButton : SelectableButton {
     }
 
     private static ToggleButton CreateDefault(Style style) {
-        var button = new ToggleButton((ToggleButton?)null);
+        var button = new ToggleButton(null);
         button.CopySettingsFrom(SelectableButton.Default);
         button.SelectedDisabledNineSlice.CopySettingsFrom(button.StateDisabledNineSlice);
         button.SelectionController.EnableDeselect = style != Style.Radio;

@@ -46,7 +46,7 @@ namespace Halfling.Gui
 		/// CopySettingsFrom touches all of them, so copying waits until the end.
 		/// </summary>
 		public WindowBox(WindowBox<TChild> copySettingsFrom)
-		: base((ScrollBox<TChild>)null)
+		: base(null)
 		{
 			TitleBox = new LayoutBox(null);
 			// Inserted at index 0 so the title bar comes before any other docked child.
@@ -55,7 +55,7 @@ namespace Halfling.Gui
 			TitleLabel = new Label(null);
 			TitleBox.AddChild(TitleLabel);
 
-			CloseButton = new ImageButton((ISprite)null, null);
+			CloseButton = new ImageButton(null, null);
 			CloseButton.Clicked += OnCloseClicked;
 			TitleBox.DockedChildren.Add(CloseButton);
 

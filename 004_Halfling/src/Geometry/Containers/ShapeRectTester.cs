@@ -16,7 +16,7 @@ namespace Halfling.Geometry.Containers
 
         public override bool SearchEqualsPos(TSearch search, Rect pos)
         {
-            return search.Equals((object)pos);
+            return search.Equals(pos);
         }
 
         public override bool SearchContainsPos(TSearch search, Rect pos)

@@ -171,7 +171,7 @@ namespace Halfling.Graphics.Text
         private float GetThickness(int fontSize)
         {
             // Thickness 0.1 relative at size 20 plus 1 absolute gives 3.
-            return (RelativeThickness * (float)fontSize) + AbsoluteThickness;
+            return (RelativeThickness * fontSize) + AbsoluteThickness;
         }
     }
 }

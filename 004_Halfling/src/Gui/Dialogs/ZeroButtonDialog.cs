@@ -21,7 +21,7 @@ public class ZeroButtonDialog : DialogBase
 		{
 			if (p_default is null)
 			{
-				p_default = new ZeroButtonDialog((ZeroButtonDialog?)null, "");
+				p_default = new ZeroButtonDialog(null, "");
 
 				p_default.OuterBox.CopySettingsFrom(LayoutBox.Default);
 				p_default.OuterBox.AnchorRect = AnchorPresets.Center;

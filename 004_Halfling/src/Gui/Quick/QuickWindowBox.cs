@@ -27,7 +27,7 @@ namespace Halfling.Gui.Quick
 		/// Creates the window with no callback yet.
 		/// </summary>
 		public QuickWindowBox()
-			: this((QuickGuiCallback)null)
+			: this(null)
 		{
 		}
 	}

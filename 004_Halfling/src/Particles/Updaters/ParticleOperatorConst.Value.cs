@@ -49,7 +49,7 @@ public partial class ParticleOperatorConst
                 Operator.SubtractDt => a - (int)(c * dt),
                 Operator.InvSubtract => c - a,
                 Operator.Multiply => a * c,
-                Operator.MultiplyPowDt => (int)(a * Mathx.Pow((float)c, dt)),
+                Operator.MultiplyPowDt => (int)(a * Mathx.Pow(c, dt)),
                 Operator.Divide => a / c,
                 Operator.InvDivide => c / a,
                 Operator.Modulus => a % c,

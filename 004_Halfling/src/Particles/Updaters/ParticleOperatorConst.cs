@@ -787,7 +787,7 @@ public partial class ParticleOperatorConst : BaseParticleDataUpdater, IEditable
                 for (var i = 0; i < count; i++)
                 {
                     // The float product is truncated toward zero. 7 × 2^0.5 ≈ 9.9 is stored as 9.
-                    res[i] = (int)(ain[i] * Mathx.Pow((float)Value.IntValue, dt));
+                    res[i] = (int)(ain[i] * Mathx.Pow(Value.IntValue, dt));
                 }
 
                 break;
@@ -802,7 +802,7 @@ public partial class ParticleOperatorConst : BaseParticleDataUpdater, IEditable
             case Operator.InvDivide:
                 for (var i = 0; i < count; i++)
                 {
-                    res[i] = (int)(Value.IntValue / ain[i]);
+                    res[i] = Value.IntValue / ain[i];
                 }
 
                 break;

@@ -195,8 +195,8 @@ public abstract partial class SceneStateNetworker<TState> : NetworkedSceneCompon
         // the count is zero. Their average time is advanced by our time elapsed since the average
         // receipt. For example, their times 10.0 and 10.1, our times 12.0 and 12.1, and now 12.2
         // give 10.05 + 0.15 = 10.2.
-        Time avgTheirTime = _totalTheirTime / (Time)(float)_bufferedStateCount;
-        Time avgOurTime = _totalOurTime / (Time)(float)_bufferedStateCount;
+        Time avgTheirTime = _totalTheirTime / (Time)_bufferedStateCount;
+        Time avgOurTime = _totalOurTime / (Time)_bufferedStateCount;
         Time timeSinceTimedState = RootNode.Messenger.ClockTime - avgOurTime;
         return avgTheirTime + timeSinceTimedState;
     }

@@ -154,7 +154,7 @@ namespace Halfling.Serialization.ObjectText
             var valueField = baseType?.ValueFieldName ?? SerialBaseTypeAttribute.DefaultValueFieldName;
             if (valueField.Length == 0)
                 return group;
-            return group.GetChild(valueField) ?? (OTNode)group;
+            return group.GetChild(valueField) ?? group;
         }
 
         protected override string Describe(IOTNode source)
@@ -212,7 +212,7 @@ namespace Halfling.Serialization.ObjectText
                 if (_node.Parent != null && _node.Parent.LocalChildren.IndexOf(_node) < 0)
                 {
                     var name = _node.Name;
-                    var replacement = name == null ? null : ((OTParentNode)_node.Parent).GetChild(name, false);
+                    var replacement = name == null ? null : _node.Parent.GetChild(name, false);
                     if (replacement != null && replacement.Parent == _node.Parent)
                         _node = replacement;
                 }
