@@ -179,7 +179,7 @@ namespace Garvetix.Bullets
             // rotation, and the random generator is not advanced.
             if (isNew && rules.RandomRotation)
             {
-                Rotation = ((Rand)bp.Sim.Rand).Direction();
+                Rotation = bp.Sim.Rand.Direction();
             }
             // The target is dropped when the bullet leaves the scene, so a removed bullet does not
             // keep referring to its target.
@@ -345,7 +345,7 @@ namespace Garvetix.Bullets
 
         Vector2 ITarget.WorldCenter => base.WorldLocation;
 
-        Direction ITarget.DetWorldRotation => (Direction)Physics.Body.Rotation;
+        Direction ITarget.DetWorldRotation => Physics.Body.Rotation;
 
         Direction ITarget.WorldRotation => base.WorldRotation;
 
@@ -353,7 +353,7 @@ namespace Garvetix.Bullets
 
         Vector2 ITarget.WorldAcceleration => Physics.Body.LinearAcceleration;
 
-        Angle ITarget.AngularVelocity => (Angle)Physics.Body.AngularVelocity;
+        Angle ITarget.AngularVelocity => Physics.Body.AngularVelocity;
 
         Angle ITarget.AngularAcceleration => Angle.Zero;
 

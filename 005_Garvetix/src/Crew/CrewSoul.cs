@@ -396,7 +396,7 @@ internal partial class CrewSoul : IGenericSerializable, IFocusTarget, IResourceS
 		CrewSourceLoc.GetIntegrityHash(iHash);
 		// Jobs that are null or non-active hash as 0, so they all give the same hash.
 		if (Job is { IsNonActive: false }) Job.GetIntegrityHash(iHash);
-		else ((int)0).GetIntegrityHash(iHash);
+		else 0.GetIntegrityHash(iHash);
 		Destination.GetIntegrityHash(iHash);
 	}
 

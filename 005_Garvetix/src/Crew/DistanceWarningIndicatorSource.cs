@@ -56,9 +56,9 @@ namespace Garvetix.Crew
       out ISprite highlighted,
       out ISprite pressed)
     {
-      normal = (ISprite) this._soul.Rules.DistanceWarningSprite;
-      highlighted = (ISprite) this._soul.Rules.DistanceWarningSprite;
-      pressed = (ISprite) this._soul.Rules.DistanceWarningSprite;
+      normal = this._soul.Rules.DistanceWarningSprite;
+      highlighted = this._soul.Rules.DistanceWarningSprite;
+      pressed = this._soul.Rules.DistanceWarningSprite;
     }
 
     public override void OnClicked()
@@ -72,7 +72,7 @@ namespace Garvetix.Crew
 
     public override void OnFocusClicked()
     {
-      Sim.Camera.ViewController.FocusOn((IFocusTarget) this._soul, false, true, false, false, false, false, true, true);
+      Sim.Camera.ViewController.FocusOn(this._soul, false, true, false, false, false, false, true, true);
     }
   }
 }

@@ -57,9 +57,9 @@ namespace Garvetix.Crew
       out ISprite highlighted,
       out ISprite pressed)
     {
-      normal = (ISprite) this._sc.Rules.OxygenWarningSprite;
-      highlighted = (ISprite) this._sc.Rules.OxygenWarningSprite;
-      pressed = (ISprite) this._sc.Rules.OxygenWarningSprite;
+      normal = this._sc.Rules.OxygenWarningSprite;
+      highlighted = this._sc.Rules.OxygenWarningSprite;
+      pressed = this._sc.Rules.OxygenWarningSprite;
     }
   }
 }

@@ -43,7 +43,7 @@ namespace Garvetix.Crew
 			// The velocity is measured against the anchor ship's, so crew keep pace with a moving
 			// ship they head for.
 			if (_intermediateDest.SpacePointAnchorShip is { Physics.Body: { } anchorBody }) {
-				desiredVelocity += (Vector2)anchorBody.GetLinearVelocityFromWorldPoint(target);
+				desiredVelocity += anchorBody.GetLinearVelocityFromWorldPoint(target);
 			}
 
 			Vector2 change = desiredVelocity - Physics.LinearVelocity;

@@ -487,7 +487,7 @@ namespace Garvetix.Crew
 		Direction ITarget.WorldRotation {get{return WorldRotation;}}
 		Angle ITarget.AngularVelocity {get{return Physics.AngularVelocity;}}
 		Vector2 ITarget.WorldAcceleration {get{return Physics.Body.LinearAcceleration;}}
-		Angle ITarget.AngularAcceleration  {get{return (Angle)Physics.Body.AngularAcceleration;}}
+		Angle ITarget.AngularAcceleration  {get{return Physics.Body.AngularAcceleration;}}
 		Vector2 ITarget.WorldCenterOfMass    {get{return DetWorldLocation;}}
 		float ITarget.LinearDrag        {get{return Physics.Body.LinearDamping;}}
 		float ITarget.AngularDrag       {get{return Physics.Body.AngularDamping;}}

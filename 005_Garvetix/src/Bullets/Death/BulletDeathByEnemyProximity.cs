@@ -91,7 +91,7 @@ internal class BulletDeathByEnemyProximity : BaseBulletDeath, IBulletComponentFa
 	{
 		// A bullet with no source ship never detects ships. Otherwise it detects enemies, or its
 		// own target if the source is allowed to damage it.
-		return base.Sim.Ships.HasIntersectingWith(searchArea, true, false, ship => this.Bullet.SourceShip != null && (ship.IsEnemiesWith(this.Bullet.SourceShip) || ((object)this.Bullet.TargetShip == ship && ship.CanBeDamagedBy(this.Bullet.SourceShip, this.Bullet.TargetShip))));
+		return base.Sim.Ships.HasIntersectingWith(searchArea, true, false, ship => this.Bullet.SourceShip != null && (ship.IsEnemiesWith(this.Bullet.SourceShip) || (this.Bullet.TargetShip == ship && ship.CanBeDamagedBy(this.Bullet.SourceShip, this.Bullet.TargetShip))));
 	}
 
 	private bool DetectBullets(Circle searchArea)

@@ -72,7 +72,7 @@ namespace Garvetix.Bullets.Hits
 				// A null category list means any targetable bullet is hit.
 				if (_rules.HitsBulletCategories == null || targetable.MatchesCategories(_rules.HitsBulletCategories))
 				{
-					var bulletPos = (Vector2)Bullet.Physics.Body.WorldCenter;
+					var bulletPos = Bullet.Physics.Body.WorldCenter;
 					var bulletFlight = Bullet.Physics.LinearVelocity.Normalize();
 					DoHitEffect(targetable, _rules.HitBullet, bulletPos, bulletFlight);
 					Bullet.MarkForDestruction(bulletPos);

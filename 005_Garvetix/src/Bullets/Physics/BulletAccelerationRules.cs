@@ -25,7 +25,7 @@ namespace Garvetix.Bullets.Physics
 
         public override void AddComponents(SimRoot sim, Bullet b, Dictionary<ID<BulletComponentRules>, IBulletComponent> components, BulletParams bp) {
             BulletAcceleration component = new BulletAcceleration(b, this);
-            components.Add(ID, (IBulletComponent) component);
+            components.Add(ID, component);
             b.Components.Add(component);
         }
     }

@@ -20,7 +20,7 @@ namespace Garvetix.Bullets.Physics
 
         public override void AddComponents(SimRoot sim, Bullet b, Dictionary<Garvetix.Data.ID<BulletComponentRules>, IBulletComponent> components, BulletParams bp) {
             BulletBoxPhysics component = new BulletBoxPhysics(sim, b, this, bp.InheritedVelocity, bp.FrameOfReference);
-            components.Add(ID, (IBulletComponent) component);
+            components.Add(ID, component);
             b.Components.Add(component);
         }
     }

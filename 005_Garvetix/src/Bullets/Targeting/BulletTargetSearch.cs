@@ -106,7 +106,7 @@ namespace Garvetix.Bullets.Targeting
                 Circle circle = new Circle(ref location, range);
                 // Only ships this bullet could damage, given its source and current target ship,
                 // are candidates.
-                this.Sim.Ships.FindIntersectingWith(circle, true, (List<Ship>) ships, false, s => s.CanBeDamagedBy(Bullet.SourceShip, Bullet.TargetShip, null));
+                this.Sim.Ships.FindIntersectingWith(circle, true, ships, false, s => s.CanBeDamagedBy(Bullet.SourceShip, Bullet.TargetShip, null));
                 Ship ship = null;
                 float closestDist = float.MaxValue;
                 foreach (Ship candidate in ships)

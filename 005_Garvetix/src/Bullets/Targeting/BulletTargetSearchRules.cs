@@ -31,7 +31,7 @@ namespace Garvetix.Bullets.Targeting
 
         public override void AddComponents(SimRoot sim, Bullet b, Dictionary<ID<BulletComponentRules>, IBulletComponent> components, BulletParams bp) {
             BulletTargetSearch component = new BulletTargetSearch(b, this);
-            components.Add(ID, (IBulletComponent) component);
+            components.Add(ID, component);
             b.Components.Add(component);
         }
     }

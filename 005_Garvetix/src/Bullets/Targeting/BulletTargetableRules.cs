@@ -37,7 +37,7 @@ namespace Garvetix.Bullets.Targeting
             BulletTargetable component = new BulletTargetable(b, this, bp);
             // Adding a second component with the same ID throws, since Dictionary.Add rejects
             // duplicate keys.
-            components.Add(ID, (IBulletComponent) component);
+            components.Add(ID, component);
             b.Components.Add(component);
         }
     }
