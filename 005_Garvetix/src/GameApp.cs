@@ -411,7 +411,7 @@ internal class GameApp
 	/// </summary>
 	public static async void ShowScreenshotSavedDialog(AbsolutePath path)
 	{
-		var result = await TwoButtonDialog.Show(Strings.FormatText("SaveMedia/SavedFmt", ((FilePath)path).EscapeForXml()), null, Strings.GetText("Misc/ScreenshotOpenFolder"));
+		var result = await TwoButtonDialog.Show(Strings.FormatText("SaveMedia/SavedFmt", path.EscapeForXml()), null, Strings.GetText("Misc/ScreenshotOpenFolder"));
 		if (result == TwoButtonDialog.DialogResponse.Button2)
 		{
 			try

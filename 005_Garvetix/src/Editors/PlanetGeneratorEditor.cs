@@ -249,7 +249,7 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 	void OnLoadFromFile()
 	{
 		var op = new System.Windows.Forms.OpenFileDialog();
-		op.InitialDirectory = (string)(FilePath)new AbsolutePath(DEFAULT_PATH);
+		op.InitialDirectory = (string)new AbsolutePath(DEFAULT_PATH);
 		op.Filter = "Text files (*.txt)|*.txt";
 		op.RestoreDirectory = true;
 
@@ -280,7 +280,7 @@ partial class PlanetGeneratorEditor : GuiRoot<LayoutBox>
 	void OnSaveAs()
 	{
 		var sd = new System.Windows.Forms.SaveFileDialog();
-		sd.InitialDirectory = (string)(FilePath)new AbsolutePath(DEFAULT_PATH);
+		sd.InitialDirectory = (string)new AbsolutePath(DEFAULT_PATH);
 		sd.Filter = "Text files (*.txt)|*.txt";
 		sd.RestoreDirectory = true;
 

@@ -262,7 +262,7 @@ namespace Garvetix.Game
 				if (value != p_destMapNode)
 				{
 					p_destMapNode = value;
-					DestinationChangedTime = ((Clock)App.Clock).Time;
+					DestinationChangedTime = App.Clock.Time;
 				}
 			}
 		}
@@ -290,10 +290,10 @@ namespace Garvetix.Game
 					// elapsed part of the new one. For example, with a 1s duration and 0.3s left,
 					// the start becomes now - 0.3s, so MapDisplayFactor resumes from the same
 					// visual point instead of snapping.
-					Time remaining = (Time)Mathx.Max((double)(_mapTransitionStartTime + Rules.MapTransitionDuration - ((Clock)App.Clock).Time), 0d);
+					Time remaining = (Time)Mathx.Max((double)(_mapTransitionStartTime + Rules.MapTransitionDuration - App.Clock.Time), 0d);
 					// Starting from Time.MinValue makes remaining clamp to 0 on the first toggle,
 					// so the fade begins at the current time.
-					_mapTransitionStartTime = ((Clock)App.Clock).Time - remaining;
+					_mapTransitionStartTime = App.Clock.Time - remaining;
 					if (ShowMap)
 					{
 						Gui.ShipGui.CloseOpenToolboxes();
@@ -315,7 +315,7 @@ namespace Garvetix.Game
 				float t = Mathx.InverseLerp(
 					(float)_mapTransitionStartTime,
 					(float)(_mapTransitionStartTime + Rules.MapTransitionDuration),
-					(float)((Clock)App.Clock).Time);
+					(float)App.Clock.Time);
 				if (!ShowMap)
 					t = 1f - t;
 				return Mathx.EaseInOut(0f, 1f, t);
@@ -959,7 +959,7 @@ namespace Garvetix.Game
 
 			// Marking the time before writing restarts the auto-save interval even if the write
 			// then fails.
-			_lastSaveTime = ((Clock)App.Clock).Time;
+			_lastSaveTime = App.Clock.Time;
 
 			// Create the directory if it doesn't exist
 			string? dirPath = Path.GetDirectoryName(filepath);
@@ -998,7 +998,7 @@ namespace Garvetix.Game
 				zbd = new ZeroButtonDialog(Strings.GetText(savingStringKey));
 				zbdTask = App.Director.PushState(zbd, PopTaskMode.PoppedDelayed);
 				// The short delay lets the saving dialog appear before the heavy work begins.
-				await ((Clock)App.Clock).UntilElapsed((Time)0.3f);
+				await App.Clock.UntilElapsed((Time)0.3f);
 			}
 
 			// Compute the save state on another thread
@@ -1574,7 +1574,7 @@ namespace Garvetix.Game
 			{
 				zeroButtonDialog = new ZeroButtonDialog(Strings.GetText("LoadSaveGame/Loading"));
 				zeroButtonDialogTask = App.Director.PushState(zeroButtonDialog);
-				await ((Clock)App.Clock).UntilElapsed((Time)0.3f);
+				await App.Clock.UntilElapsed((Time)0.3f);
 			}
 
 			GameRoot? newGame = null;
@@ -1650,7 +1650,7 @@ namespace Garvetix.Game
 			PushingDelayed?.Invoke(this, EventArgs.Empty);
 			// Pushing the state restarts the auto-save interval, so a just-loaded game does not
 			// auto-save immediately.
-			_lastSaveTime = ((Clock)App.Clock).Time;
+			_lastSaveTime = App.Clock.Time;
 			App.Director.InputEnded += OnAfterAppInput;
 			Logger.Log("Game pushed onto stack.");
 			Logger.Log("Game mode is: " + Mode.GetType().Name);
@@ -1875,7 +1875,7 @@ namespace Garvetix.Game
 			// The confirmation is skipped when the suppress button state differs from developer
 			// mode. In normal mode, holding the button skips the dialog. In developer mode the
 			// dialog is skipped by default and shown only while the button is held.
-			if ((bool)(InputButton)Inputs.General.SuppressConfirmation != GameApp.IsDeveloperMode)
+			if ((bool)Inputs.General.SuppressConfirmation != GameApp.IsDeveloperMode)
 				return; // Skip exit dialog
 
 			// Cancel must be set before the first await, otherwise the director has already read
@@ -1913,7 +1913,7 @@ namespace Garvetix.Game
 		{
 			if (Settings.AutoSave)
 			{
-				if (Sim != null && ((Clock)App.Clock).Time > _lastSaveTime + Settings.AutoSaveInterval && !IsGameSavingBlocked && Mode.AllowSaveGame)
+				if (Sim != null && App.Clock.Time > _lastSaveTime + Settings.AutoSaveInterval && !IsGameSavingBlocked && Mode.AllowSaveGame)
 				{
 					await AutoSave();
 				}
@@ -1922,7 +1922,7 @@ namespace Garvetix.Game
 			{
 				// With auto-save off, the timer keeps resetting, so turning it on later waits a
 				// full interval.
-				_lastSaveTime = ((Clock)App.Clock).Time;
+				_lastSaveTime = App.Clock.Time;
 			}
 		}
 

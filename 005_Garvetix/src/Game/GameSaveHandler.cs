@@ -89,7 +89,7 @@ namespace Garvetix.Game
 			// The name has one-second resolution, so two quick saves in the same second target the
 			// same file.
 			string filename = $"Quick-Save {DateTime.Now:yyyy-MM-dd_HH-mm-ss}";
-			string filepath = (FilePath)(Paths.QuickSavesFolder / (filename + ".savedgame"));
+			string filepath = Paths.QuickSavesFolder / (filename + ".savedgame");
 
 			await TrySaveAsAsync(filepath, true, true, "LoadSaveGame/QuickSaving");
 
@@ -439,7 +439,7 @@ namespace Garvetix.Game
 
 		public Halfling.IO.AbsolutePath LastSaveFile { get; private set; }
 
-		public int GameSaveBlocks => (int)_gameSaveBlocks;
+		public int GameSaveBlocks => _gameSaveBlocks;
 
 		public bool IsSavingAsync { get; private set; }
 

@@ -57,7 +57,7 @@ namespace Garvetix.Game
 			if (opacity <= 0) return;
 
 			// Clear the material and apply the grid opacity.
-			App.Graphics.SetToMaterial((IMaterial)null);
+			App.Graphics.SetToMaterial(null);
 			// This multiplies the current color; the previous color is restored after drawing.
 			Color previousColor = App.Graphics.Color;
 			App.Graphics.Color *= new Color(1f, 1f, 1f, opacity);

@@ -192,7 +192,7 @@ namespace Garvetix.Game
 			if (result != 0) return result;
 
 			// Alphabetical
-			return ((FilePath)path1).CompareTo(path2);
+			return path1.CompareTo(path2);
 		}
 
 		private static readonly IComparer<AbsolutePath> s_comparer = Comparer<AbsolutePath>.Create(CompareSaves);

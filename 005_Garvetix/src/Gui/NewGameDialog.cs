@@ -94,7 +94,7 @@ class NewGameDialog : DialogBase
 				okayBtn.SelfInputActive = _selectedMode.CanStartNewGame;
 			};
 
-			if ((string)Settings.DefaultGameMode == mode.Metadata.ID)
+			if (Settings.DefaultGameMode == mode.Metadata.ID)
 			{
 				tabBtn.IsSelected = true;
 			}

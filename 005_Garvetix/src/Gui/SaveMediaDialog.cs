@@ -508,7 +508,7 @@ namespace Garvetix.Gui
 
         private static async void ShowSavedDialog(AbsolutePath filepath)
         {
-            var result = await TwoButtonDialog.Show(Strings.FormatText("SaveMedia/SavedFmt", ((FilePath)filepath).EscapeForXml()), null, Strings.GetText("Misc/ScreenshotOpenFolder"));
+            var result = await TwoButtonDialog.Show(Strings.FormatText("SaveMedia/SavedFmt", filepath.EscapeForXml()), null, Strings.GetText("Misc/ScreenshotOpenFolder"));
             if (result == TwoButtonDialog.DialogResponse.Button2)
             {
                 try

@@ -1055,7 +1055,7 @@ class WidgetRules
 
         // Context menus open on either click
 
-        ((WidgetMouseFocusController)ContextMenu.Default.FocusController).MouseButton = new MultiInputButton(App.Input, ButtonCombineMode.Any,
+        ContextMenu.Default.FocusController.MouseButton = new MultiInputButton(App.Input, ButtonCombineMode.Any,
             new IInputButton[] { Inputs.General.UIClick, Inputs.General.UIAltClick });
 
         // Dialogs

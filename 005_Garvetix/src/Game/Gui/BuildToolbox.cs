@@ -205,10 +205,10 @@ namespace Garvetix.Game.Gui
 
 			Triggers.Add(new WidgetSelfActiveTweenTrigger(delegate (Widget widget, InfluencerWeightFunc weightFunc)
 			{
-				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => (float?)(1f)
+				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => 1f
 						- weightFunc.Invoke(), true,
 					ColorChannelMask.RGBAlpha));
-				widget.Animator.AddActiveInfluencer(new OffsetInfluencer(new Vector2(0f, 50f), () => (float?)(1f)
+				widget.Animator.AddActiveInfluencer(new OffsetInfluencer(new Vector2(0f, 50f), () => 1f
 						- weightFunc.Invoke(), true,
 					DimensionMask.XY));
 			})
@@ -518,7 +518,7 @@ namespace Garvetix.Game.Gui
 				},
 				Children =
 				{
-					LayoutAlgorithm = (ILayoutAlgorithm)new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.VerticalLeft, false, 3),
+					LayoutAlgorithm = new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.VerticalLeft, false, 3),
 					BorderPadding = new Borders(10f, 0f, 0f, 0f),
 					WidgetPadding = new Vector2(10f, 10f)
 				},
@@ -639,7 +639,7 @@ namespace Garvetix.Game.Gui
 					},
 					Children =
 					{
-						LayoutAlgorithm = (ILayoutAlgorithm)new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.VerticalRight, true, 2),
+						LayoutAlgorithm = new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.VerticalRight, true, 2),
 						WidgetPadding = new Vector2(10f, 10f)
 					}
 				};
@@ -1147,10 +1147,10 @@ namespace Garvetix.Game.Gui
 			};
 			brushesBox.Triggers.Add(new WidgetSelfActiveTweenTrigger(delegate (Widget widget, InfluencerWeightFunc weightFunc)
 			{
-				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => (float?)(1f)
+				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => 1f
 						- weightFunc.Invoke(), true,
 					ColorChannelMask.RGBAlpha));
-				widget.Animator.AddActiveInfluencer(new ScaleInfluencer(new Vector2(0f, 0f),() => (float?)(1f)
+				widget.Animator.AddActiveInfluencer(new ScaleInfluencer(new Vector2(0f, 0f),() => 1f
 						- weightFunc.Invoke(), true,
 					DimensionMask.XY));
 			})
@@ -1210,7 +1210,7 @@ namespace Garvetix.Game.Gui
 					},
 					Children =
 					{
-						LayoutAlgorithm = (ILayoutAlgorithm)new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.Horizontal, false, 5),
+						LayoutAlgorithm = new LayoutTileAlgorithm(LayoutTileAlgorithm.LayoutDirection.Horizontal, false, 5),
 						BorderPadding = new Borders(10),
 						WidgetPadding = new Vector2(10f, 10f)
 					}
@@ -1603,10 +1603,10 @@ namespace Garvetix.Game.Gui
 			item.ComponentToggles[item] = new SelfActiveStateToggle(box, true);
 			item.Triggers.Add(new WidgetSelfActiveTweenTrigger(delegate (Widget widget, InfluencerWeightFunc weightFunc)
 			{
-				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => (float?)(1f)
+				widget.Animator.AddActiveInfluencer(new ColorInfluencer(Color.TransparentWhite, () => 1f
 						- weightFunc.Invoke(), true,
 					ColorChannelMask.RGBAlpha));
-				widget.Animator.AddActiveInfluencer(new OffsetInfluencer(new Vector2(0f, 100f), () => (float?)(1f)
+				widget.Animator.AddActiveInfluencer(new OffsetInfluencer(new Vector2(0f, 100f), () => 1f
 						- weightFunc.Invoke(), true,
 					DimensionMask.XY));
 			})

@@ -64,44 +64,44 @@ internal class GameChatBox : ChatBox {
 			child.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
 		}
 
-		_textField.ComponentToggles[(IActiveStateToggled)_textField.NineSlice] =
+		_textField.ComponentToggles[_textField.NineSlice] =
 			new SelfInputActiveStateToggle(this, inverted: true);
 		// Keeps the existing toggle and adds the closed-state condition, so the disabled look
 		// needs both to hold.
-		_sendBtn.ComponentToggles[(IActiveStateToggled)_sendBtn.StateDisabledNineSlice] =
+		_sendBtn.ComponentToggles[_sendBtn.StateDisabledNineSlice] =
 			new AndToggle(new SelfInputActiveStateToggle(this, inverted: true),
-			              _sendBtn.ComponentToggles[(IActiveStateToggled)_sendBtn
+			              _sendBtn.ComponentToggles[_sendBtn
 				              .StateDisabledNineSlice]);
-		_sendBtn.ComponentToggles[(IActiveStateToggled)_sendBtn.StateDisabledTextRenderer] =
+		_sendBtn.ComponentToggles[_sendBtn.StateDisabledTextRenderer] =
 			new AndToggle(new SelfInputActiveStateToggle(this, inverted: true),
-			              _sendBtn.ComponentToggles[(IActiveStateToggled)_sendBtn
+			              _sendBtn.ComponentToggles[_sendBtn
 				              .StateDisabledTextRenderer]);
-		_sendBtn.ComponentToggles[(IActiveStateToggled)_sendBtnBacking] =
+		_sendBtn.ComponentToggles[_sendBtnBacking] =
 			new SelfInputActiveStateToggle(this, inverted: true);
 		if (_teamToggle != null) {
-			_teamToggle.ComponentToggles[(IActiveStateToggled)_teamToggle.StateDisabledNineSlice]
+			_teamToggle.ComponentToggles[_teamToggle.StateDisabledNineSlice]
 				=
 				new AndToggle(new SelfInputActiveStateToggle(this, inverted: true),
-				              _teamToggle.ComponentToggles[(IActiveStateToggled)_teamToggle
+				              _teamToggle.ComponentToggles[_teamToggle
 					              .StateDisabledNineSlice]);
-			_teamToggle.ComponentToggles[(IActiveStateToggled)_teamToggle
+			_teamToggle.ComponentToggles[_teamToggle
 				.StateDisabledTextRenderer] =
 				new AndToggle(new SelfInputActiveStateToggle(this, inverted: true),
-				              _teamToggle.ComponentToggles[(IActiveStateToggled)_teamToggle
+				              _teamToggle.ComponentToggles[_teamToggle
 					              .StateDisabledTextRenderer]);
-			_teamToggle.ComponentToggles[(IActiveStateToggled)_teamToggle.SelectedDisabledNineSlice]
+			_teamToggle.ComponentToggles[_teamToggle.SelectedDisabledNineSlice]
 				=
 				new AndToggle(new SelfInputActiveStateToggle(this, inverted: true),
-				              _teamToggle.ComponentToggles[(IActiveStateToggled)_teamToggle
+				              _teamToggle.ComponentToggles[_teamToggle
 					              .SelectedDisabledNineSlice]);
-			_teamToggle.ComponentToggles[(IActiveStateToggled)_teamToggle
+			_teamToggle.ComponentToggles[_teamToggle
 				.DeselectedDisabledNineSlice] =
 				new AndToggle(new SelfInputActiveStateToggle(this, inverted: true),
-				              _teamToggle.ComponentToggles[(IActiveStateToggled)_teamToggle
+				              _teamToggle.ComponentToggles[_teamToggle
 					              .DeselectedDisabledNineSlice]);
 		}
 
-		_messagesBox.ComponentToggles[(IActiveStateToggled)_messagesBox.NineSlice] =
+		_messagesBox.ComponentToggles[_messagesBox.NineSlice] =
 			new SelfInputActiveStateToggle(this, inverted: true);
 		SelfInputActivated += delegate {
 			ShowAllMessages();

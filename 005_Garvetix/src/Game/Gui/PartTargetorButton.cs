@@ -49,7 +49,7 @@ class PartTargetorButton : ImageListItem
 		this.SelectedTextRenderer        .XmlFormatting = true;
 		this.ToolTips.TextProvider = rules.ButtonToolTipKey;
 		this.UserData = rules.SortOrder;
-		((WidgetSelectionController)this.SelectionController).DeselectWhenDeactivated = true;
+		this.SelectionController.DeselectWhenDeactivated = true;
 		this.SelectionController.EnableDeselect = true;
 		this.ClickController.HotkeyMode = ClickMode.Single;
 		this.SelectionState = new TargetorState(Game, rules);

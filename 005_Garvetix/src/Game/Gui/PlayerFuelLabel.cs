@@ -46,7 +46,7 @@ internal class PlayerFuelLabel : Label
 		_newFuel = localPlayerState.FtlFuel;
 		base.TextRenderer.XmlFormatting = true;
 		base.Text = localPlayerState.FtlFuel.ToXmlFuelString(base.TextRenderer.FontSize);
-		base.ToolTips.TextProvider = (ITextProvider)Strings.KeyString("Hud/FtlFuelTip");
+		base.ToolTips.TextProvider = Strings.KeyString("Hud/FtlFuelTip");
 		base.BeforeFrameDraw += OnBeforeFrameDraw;
 	}
 

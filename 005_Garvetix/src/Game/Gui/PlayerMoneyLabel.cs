@@ -66,7 +66,7 @@ internal class PlayerMoneyLabel : Label
 		_prevMoney = localPlayerState.Money;
 		_newMoney = localPlayerState.Money;
 		base.Text = localPlayerState.Money.ToMoneyString();
-		base.ToolTips.TextProvider = (ITextProvider)Strings.KeyString("Hud/MoneyTip");
+		base.ToolTips.TextProvider = Strings.KeyString("Hud/MoneyTip");
 		base.BeforeFrameDraw += OnBeforeFrameDraw;
 	}
 

@@ -89,7 +89,7 @@ namespace Garvetix.Game.Gui
                 stats.Ideal = (float)Mathx.Ceiling(Mathx.Max(stats.Ideal - 0.001, 0.0));
                 // Provided is truncated toward zero, so 4.9 shows as 4 and never rounds up to meet
                 // the ideal.
-                stats.Provided = (float)(int)stats.Provided;
+                stats.Provided = (int)stats.Provided;
             }
             _bar.Value = stats.Provided;
             // The scale covers whichever is larger, provided or ideal times the extra-space

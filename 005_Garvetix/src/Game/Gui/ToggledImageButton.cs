@@ -58,7 +58,7 @@ namespace Garvetix.Game.Gui
         /// The base is built with no settings source, so every extra component exists before any
         /// settings are copied in at the end.
         /// </summary>
-        public ToggledImageButton(ToggledImageButton copySettingsFrom) : base((SelectableButton)(null))
+        public ToggledImageButton(ToggledImageButton copySettingsFrom) : base(null)
         {
             // The selected-state nine slices, and then the image, go at the position of the normal
             // text renderer, ahead of it, so labels still draw over them.
@@ -77,17 +77,17 @@ namespace Garvetix.Game.Gui
             Components.Insert(imageIndex + 4, ImageSprite);
             // Each selected slice shows only when the button is selected and the matching
             // unselected slice's own state toggle would show it.
-            ComponentToggles[StateNormalSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[(IActiveStateToggled)StateNormalNineSlice]);
-            ComponentToggles[StateHighlightedSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[(IActiveStateToggled)StateHighlightedNineSlice]);
-            ComponentToggles[StatePressedSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[(IActiveStateToggled)StatePressedNineSlice]);
-            ComponentToggles[StateDisabledSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[(IActiveStateToggled)StateDisabledNineSlice]);
+            ComponentToggles[StateNormalSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[StateNormalNineSlice]);
+            ComponentToggles[StateHighlightedSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[StateHighlightedNineSlice]);
+            ComponentToggles[StatePressedSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[StatePressedNineSlice]);
+            ComponentToggles[StateDisabledSelectedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: true), ComponentToggles[StateDisabledNineSlice]);
             // The plain slices get the opposite selection condition, so exactly one of each pair
             // can be active. These lines must follow the three above, because those read the
             // original toggles before they are replaced here.
-            ComponentToggles[StateNormalNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[(IActiveStateToggled)StateNormalNineSlice]);
-            ComponentToggles[StateHighlightedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[(IActiveStateToggled)StateHighlightedNineSlice]);
-            ComponentToggles[StatePressedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[(IActiveStateToggled)StatePressedNineSlice]);
-            ComponentToggles[StateDisabledNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[(IActiveStateToggled)StateDisabledNineSlice]);
+            ComponentToggles[StateNormalNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[StateNormalNineSlice]);
+            ComponentToggles[StateHighlightedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[StateHighlightedNineSlice]);
+            ComponentToggles[StatePressedNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[StatePressedNineSlice]);
+            ComponentToggles[StateDisabledNineSlice] = new AndToggle(new SelectionStateToggle(SelectionController, isIncluded: false), ComponentToggles[StateDisabledNineSlice]);
             // The desired size is the image's size plus the largest slice border plus the largest
             // text, so any state fits without resizing.
             AutoSize.DesiredSizeProvider = new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Add, ImageRectController, new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateNormalNineSlice, StateHighlightedNineSlice, StatePressedNineSlice, StateDisabledNineSlice, StateNormalSelectedNineSlice, StateHighlightedSelectedNineSlice, StatePressedSelectedNineSlice, StateDisabledSelectedNineSlice), new DesiredSizeMultiProvider(DesiredSizeMultiOperation.Max, StateNormalTextRenderer, StateHighlightedTextRenderer, StatePressedTextRenderer, StateDisabledTextRenderer, StateNormalSelectedNineSlice, StateHighlightedSelectedNineSlice, StatePressedSelectedNineSlice, StateDisabledSelectedNineSlice));

@@ -476,7 +476,7 @@ internal abstract class BaseMPManager : NetManager
 		}
 		string name = _playerInfos[LocalPlayerID].Name;
 		ChannelChatProvider textProvider = new ChannelChatProvider(_splitter.OpenChannel(3), TransmitMode.Reliable, isHost);
-		ChatBox = new GameChatBox(textProvider, new SimpleTextProvider(name), gameSetupScreen.ChatMessages, (!setupInfo.HasTeams) ? ((Func<int>)null) : (() => LocalPlayer.Team));
+		ChatBox = new GameChatBox(textProvider, new SimpleTextProvider(name), gameSetupScreen.ChatMessages, (!setupInfo.HasTeams) ? null : (() => LocalPlayer.Team));
 		ChatBox.Location = new Vector2(10f, 44f);
 		game.Gui.RootWidget.Children.Insert(0, ChatBox);
 		Game.Pushing += OnGamePushed;
@@ -537,7 +537,7 @@ internal abstract class BaseMPManager : NetManager
 		}
 		// This is the time at which the next input tick begins. At 20 ticks per second and current
 		// tick 10, it is 11 / 20 = 0.55 seconds.
-		double nextTickStart = (_curInputTick + 1.0) / (double)Rules.InputTicksPerSecond;
+		double nextTickStart = (_curInputTick + 1.0) / Rules.InputTicksPerSecond;
 		// BitDecrement keeps network time just below a tick boundary, so reaching the boundary is
 		// what allows the next tick to run; the clamp below never lets time pass it while a tick
 		// is still missing.
@@ -549,7 +549,7 @@ internal abstract class BaseMPManager : NetManager
 			if (IsReadyForTick(_curInputTick + 1))
 			{
 				_curInputTick++;
-				nextTickStart = (_curInputTick + 1.0) / (double)Rules.InputTicksPerSecond;
+				nextTickStart = (_curInputTick + 1.0) / Rules.InputTicksPerSecond;
 				CheckGameSyncDebug(IntegrityHashPhase.TickStart, -1);
 				// The SortedDictionary walks players in MessengerID order, so every machine
 				// executes inputs in the same order.

@@ -191,7 +191,7 @@ namespace Garvetix.Game.Multiplayer
 					delay += srtLatencies[i];
 				}
 
-				Time delayScaled = (Time)(delay * Rules.InputTickDelayLatencyFactor);
+				Time delayScaled = (delay * Rules.InputTickDelayLatencyFactor);
 				// Rounds up to whole input ticks; for example 0.25 s at 10 ticks/s gives 3 ticks
 				// before clamping.
 				int inputDelay = (int)Mathx.Ceiling(delayScaled * Rules.InputTicksPerSecond);

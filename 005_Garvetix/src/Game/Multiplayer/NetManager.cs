@@ -130,7 +130,7 @@ namespace Garvetix.Game.Multiplayer
 			var desiredDeltaTime = 1f / (int)Settings.TargetFps;
 			if (App.Clock.DeltaTime > desiredDeltaTime)
 			{
-				return (Time)(desiredDeltaTime.Squared() / App.Clock.DeltaTime);
+				return (desiredDeltaTime.Squared() / App.Clock.DeltaTime);
 			}
 			return App.Clock.DeltaTime;
 		}

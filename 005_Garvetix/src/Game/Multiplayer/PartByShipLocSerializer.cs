@@ -60,7 +60,7 @@ namespace Garvetix.Game.Multiplayer
 			if (hasObj)
 			{
 				var shipUID = ObjectID.ReadFrom(source);
-				var shipLoc = (IntVector2)source.ReadIntVector2();
+				var shipLoc = source.ReadIntVector2();
 				var partRulesID = new ID<PartRules>(source.ReadString());
 				// Returns null if the ship is gone, no part occupies the location, or the part's
 				// rules do not match.

@@ -128,7 +128,7 @@ namespace Garvetix.Game.SelectionStates
 					foreach (PartInfo pi in _sui.BlueprintPartsToRemove)
 						DrawRemovePartXRect(pi.Rect);
 					foreach (DoorInfo di in _sui.BlueprintDoorsToRemove)
-						DrawRemovePartXRect(Rect.CenteredOn(di.Location.Center, (Vector2)di.Rules.GetDoorSize(di.Location.Orientation)));
+						DrawRemovePartXRect(Rect.CenteredOn(di.Location.Center, di.Rules.GetDoorSize(di.Location.Orientation)));
 				}
 
 				// Preview

@@ -279,7 +279,7 @@ namespace Garvetix.Game.SelectionStates {
 					App.Graphics.Draw(new Quad(new Rect(cell, Vector2.One), rectFillColor));
 			}
 			Color rectBorderColor = rules.BuffType.RectBorderColor;
-			if ((double) rectBorderColor.A <= 0.0)
+			if (rectBorderColor.A <= 0.0)
 				return;
 			// Draws only the outer outline of the area. An edge is drawn only where the
 			// neighbouring cell is not part of the area, so inner shared edges are skipped.

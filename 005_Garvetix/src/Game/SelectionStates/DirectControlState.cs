@@ -384,7 +384,7 @@ namespace Garvetix.Game.SelectionStates {
             TempHashSet<IntVector2> result = TempHashSet<IntVector2>.Alloc(); 
             foreach (Part p in Sim.PlayerInput.SelectedParts) {
                 if(p.Ship == ship && Weapon.HasOnPart(p))
-                    ((HashSet<IntVector2>)result).Add(p.Location);
+                    result.Add(p.Location);
             }
 
             DirectControlCommand prevDirectControlCommand = ship.Commands.CurDisplayedCommand as DirectControlCommand;
@@ -392,7 +392,7 @@ namespace Garvetix.Game.SelectionStates {
             // When the set matches the one the current command already holds, the pooled set goes
             // back to the pool and the existing instance is returned. That lets the caller see the
             // weapons as unchanged by reference.
-            if(prevDirectControlCommand != null && prevDirectControlCommand.FireOnlyWeapons != null && ((HashSet<IntVector2>)result).SetEquals(prevDirectControlCommand.FireOnlyWeapons)) {
+            if(prevDirectControlCommand != null && prevDirectControlCommand.FireOnlyWeapons != null && result.SetEquals(prevDirectControlCommand.FireOnlyWeapons)) {
                 result.Dispose();
                 return (HashSet<IntVector2>)prevDirectControlCommand.FireOnlyWeapons;
             }

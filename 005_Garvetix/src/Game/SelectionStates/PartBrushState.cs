@@ -137,22 +137,22 @@ internal class PartBrushState : BaseAddPartsState, TileBrush.IBrushable
 		ImageButton rotateLeftBtn = new ImageButton(Rules.RotateLeftSprite, WidgetRules.Instance.HudImageButton);
 		IntVector2 size = new IntVector2(50, 50);
 		rotateLeftBtn.Size = size;
-		((Widget)rotateLeftBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
-		((Widget)rotateLeftBtn).ToolTips.InputDisabledTextProvider = Strings.KeyString("BuildBox/CantRotateTip");
-		((Button)rotateLeftBtn).Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
-		((Button)rotateLeftBtn).Clicked += OnRotateLeftClicked;
+		rotateLeftBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
+		rotateLeftBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("BuildBox/CantRotateTip");
+		rotateLeftBtn.Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
+		rotateLeftBtn.Clicked += OnRotateLeftClicked;
 		_rotateLeftBtn = rotateLeftBtn;
 		ImageButton rotateRightBtn = new ImageButton(Rules.RotateRightSprite, WidgetRules.Instance.HudImageButton);
 		size = new IntVector2(50, 50);
 		rotateRightBtn.Size = size;
-		((Widget)rotateRightBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
-		((Widget)rotateRightBtn).ToolTips.InputDisabledTextProvider = Strings.KeyString("BuildBox/CantRotateTip");
-		((Button)rotateRightBtn).Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
-		((Button)rotateRightBtn).Clicked += OnRotateRightClicked;
+		rotateRightBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
+		rotateRightBtn.ToolTips.InputDisabledTextProvider = Strings.KeyString("BuildBox/CantRotateTip");
+		rotateRightBtn.Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
+		rotateRightBtn.Clicked += OnRotateRightClicked;
 		_rotateRightBtn = rotateRightBtn;
 		// One toggle button per UI toggle component whose toggle is shown in the editor; others
 		// stay hidden.
-		foreach (PartUIToggleRules toggleRules in Enumerable.OfType<PartUIToggleRules>((IEnumerable)part.Components))
+		foreach (PartUIToggleRules toggleRules in Enumerable.OfType<PartUIToggleRules>(part.Components))
 		{
 			PartToggleGuiRules toggle = game.Rules.GameGui.TogglesByID[toggleRules.ToggleID];
 			if (toggle.ShowInEditor)

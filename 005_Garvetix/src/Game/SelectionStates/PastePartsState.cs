@@ -68,9 +68,9 @@ internal partial class PastePartsState : BaseAddPartsState
 		ImageButton rotateLeftBtn = new ImageButton(Rules.RotateLeftSprite, WidgetRules.Instance.HudImageButton);
 		IntVector2 size = new IntVector2(50, 50);
 		rotateLeftBtn.Size = size;
-		((Widget)rotateLeftBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
-		((Button)rotateLeftBtn).Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
-		((Button)rotateLeftBtn).Clicked += delegate
+		rotateLeftBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateLeftTip");
+		rotateLeftBtn.Hotkey = (IInputButton)(object)Inputs.Design.RotateLeft;
+		rotateLeftBtn.Clicked += delegate
 		{
 			Rotate(-1);
 		};
@@ -78,9 +78,9 @@ internal partial class PastePartsState : BaseAddPartsState
 		ImageButton rotateRightBtn = new ImageButton(Rules.RotateRightSprite, WidgetRules.Instance.HudImageButton);
 		size = new IntVector2(50, 50);
 		rotateRightBtn.Size = size;
-		((Widget)rotateRightBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
-		((Button)rotateRightBtn).Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
-		((Button)rotateRightBtn).Clicked += delegate
+		rotateRightBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/RotateRightTip");
+		rotateRightBtn.Hotkey = (IInputButton)(object)Inputs.Design.RotateRight;
+		rotateRightBtn.Clicked += delegate
 		{
 			Rotate(1);
 		};
@@ -88,9 +88,9 @@ internal partial class PastePartsState : BaseAddPartsState
 		ImageButton flipXBtn = new ImageButton(Rules.FlipHorizontalSprite, WidgetRules.Instance.HudImageButton);
 		size = new IntVector2(50, 50);
 		flipXBtn.Size = size;
-		((Widget)flipXBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipXTip");
-		((Button)flipXBtn).Hotkey = (IInputButton)(object)Inputs.Design.FlipX;
-		((Button)flipXBtn).Clicked += delegate
+		flipXBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipXTip");
+		flipXBtn.Hotkey = (IInputButton)(object)Inputs.Design.FlipX;
+		flipXBtn.Clicked += delegate
 		{
 			FlipX();
 		};
@@ -98,9 +98,9 @@ internal partial class PastePartsState : BaseAddPartsState
 		ImageButton flipYBtn = new ImageButton(Rules.FlipVerticalSprite, WidgetRules.Instance.HudImageButton);
 		size = new IntVector2(50, 50);
 		flipYBtn.Size = size;
-		((Widget)flipYBtn).ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipYTip");
-		((Button)flipYBtn).Hotkey = (IInputButton)(object)Inputs.Design.FlipY;
-		((Button)flipYBtn).Clicked += delegate
+		flipYBtn.ToolTips.TextProvider = Strings.KeyString("BuildBox/FlipYTip");
+		flipYBtn.Hotkey = (IInputButton)(object)Inputs.Design.FlipY;
+		flipYBtn.Clicked += delegate
 		{
 			FlipY();
 		};

@@ -327,7 +327,7 @@ namespace Garvetix.Gui.Multiplayer {
 			}
 			Open();
 			if (IsHost) {
-				((SelectableButton)_modeList.ListBox.Children[0]).IsSelected = true;
+				_modeList.ListBox.Children[0].IsSelected = true;
 				SetMode(MPModes.ModesInOrder[0].Metadata.ID);
 			}
 			// Subscribed after the first mode is set, so only a choice of the host changes it.

@@ -93,7 +93,7 @@ namespace Garvetix.Gui.Multiplayer
         /// Opens the online lobby on the default server and connects to it once pushed.
         /// </summary>
         public OnlineLobbyScreen( MenuBackground background )
-            : this( (RemoteConnection)null, background )
+            : this( null, background )
         {
         }
 

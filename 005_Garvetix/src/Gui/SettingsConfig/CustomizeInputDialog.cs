@@ -29,7 +29,7 @@ namespace Garvetix.Gui.SettingsConfig
                 // Reference comparison through object skips operator overloads, so assigning the
                 // same instance again does nothing; an equal but distinct instance still relabels
                 // and rechecks conflicts.
-                if ((object)value != p_inputInfo)
+                if (value != p_inputInfo)
                 {
                     p_inputInfo = value;
                     // Null shows an empty box, which is how a cleared binding looks.
@@ -303,7 +303,7 @@ namespace Garvetix.Gui.SettingsConfig
                 {
                     // Reference comparison keeps the edited control out of its own list; a clash
                     // also needs overlapping contexts, not just shared buttons.
-                    if ((object)input != CustomInput
+                    if (input != CustomInput
                         && input.Context.ConflictsWith(CustomInput.Context)
                         && inputState.ConflictsWith(InputInfo, CustomInput))
                     {

@@ -33,7 +33,7 @@ namespace Garvetix.Game.Gui.Brushes
 
             // With the restrict-shape input held, the shorter side is stretched to match the
             // longer, so the box becomes a square. A drag of 5 by -2 becomes 5 by -5.
-            if ((InputButton)Inputs.Design.RestrictShapeMode)
+            if (Inputs.Design.RestrictShapeMode)
             {
                 var xDiff = curTile.X - startTile.X;
                 var yDiff = curTile.Y - startTile.Y;

@@ -48,7 +48,7 @@ namespace Garvetix.Game.Gui.Brushes
 
 			// With the restrict key held, the line snaps to whichever axis has the larger offset;
 			// a tie goes to horizontal.
-			if ((InputButton)Inputs.Design.RestrictShapeMode)
+			if (Inputs.Design.RestrictShapeMode)
 			{
 				int xOffs = Mathx.Abs(startTile.X - curTile.X);
 				int yOffs = Mathx.Abs(startTile.Y - curTile.Y);

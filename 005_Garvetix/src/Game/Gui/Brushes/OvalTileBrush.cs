@@ -48,7 +48,7 @@ namespace Garvetix.Game.Gui.Brushes
 
 			// Restrict mode grows the shorter offset to match the longer one, keeping its sign, so
 			// the shape becomes a circle.
-			if ((InputButton)Inputs.Design.RestrictShapeMode)
+			if (Inputs.Design.RestrictShapeMode)
 			{
 				int xOffs = curTile.X - startTile.X;
 				int yOffs = curTile.Y - startTile.Y;

@@ -46,7 +46,7 @@ namespace Garvetix.Game.Gui.Brushes
 				throw new ArgumentNullException(nameof(brushable));
 			}
 
-			if ((InputButton)Inputs.Design.RestrictShapeMode)
+			if (Inputs.Design.RestrictShapeMode)
 			{
 				int xOffs = curTile.X - startTile.X;
 				int yOffs = curTile.Y - startTile.Y;

@@ -59,7 +59,7 @@ namespace Garvetix.Game.Gui.Crew {
       scale = global::Halfling.Mathx.Sqrt(Sim.Camera.UniformScale);
       // The clock time times the speed gives the dash offset, so the pattern scrolls along the
       // line. A speed of 0 keeps it still.
-      line.Draw(start, end, global::Halfling.Graphics.Color.White, scale, (float)((Halfling.Timing.Clock)global::Halfling.App.Clock).Time * speed * scale, true, true, true);
+      line.Draw(start, end, global::Halfling.Graphics.Color.White, scale, (float)global::Halfling.App.Clock.Time * speed * scale, true, true, true);
     }
     protected void DrawLine(Rect rect1, Rect rect2, CappedLine line, float speed = 0f) {
       Vector2 start, end;
@@ -79,11 +79,11 @@ namespace Garvetix.Game.Gui.Crew {
         return;
       }
       scale = global::Halfling.Mathx.Sqrt(Sim.Camera.UniformScale);
-      line.Draw(start, end, global::Halfling.Graphics.Color.White, scale, (float)((Halfling.Timing.Clock)global::Halfling.App.Clock).Time * speed * scale, true, true, true);
+      line.Draw(start, end, global::Halfling.Graphics.Color.White, scale, (float)global::Halfling.App.Clock.Time * speed * scale, true, true, true);
     }
     protected void DrawLine(Vector2 p1, Vector2 p2, CappedLine line, float speed = 0f, bool drawLine = true, bool drawBeginCap = true, bool drawEndCap = true) {
       float scale = global::Halfling.Mathx.Sqrt(Sim.Camera.UniformScale);
-      line.Draw(p1, p2, global::Halfling.Graphics.Color.White, scale, (float)((Halfling.Timing.Clock)global::Halfling.App.Clock).Time * speed * scale, drawLine, drawBeginCap, drawEndCap);
+      line.Draw(p1, p2, global::Halfling.Graphics.Color.White, scale, (float)global::Halfling.App.Clock.Time * speed * scale, drawLine, drawBeginCap, drawEndCap);
     }
     protected void DrawRect(Ship ship, Rect rect, NineSlice nineSlice, Halfling.Graphics.Color color) {
       nineSlice.Draw(rect, Direction.Zero, color, global::Halfling.Mathx.Sqrt(Sim.Camera.UniformScale));

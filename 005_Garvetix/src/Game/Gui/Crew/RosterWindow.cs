@@ -237,7 +237,7 @@ namespace Garvetix.Game.Gui.Crew
 
 			private void OnFocusClicked(object sender, EventArgs e)
 			{
-				_window.Sim.Camera.ViewController.FocusOn((IFocusTarget)Crew.Form, (bool)Inputs.Game.AppendSelection, true, false, false, false, false, false, false);
+				_window.Sim.Camera.ViewController.FocusOn(Crew.Form, (bool)Inputs.Game.AppendSelection, true, false, false, false, false, false, false);
 			}
 
 			/// <summary>
@@ -400,7 +400,7 @@ namespace Garvetix.Game.Gui.Crew
 			_sortMode.StateHighlightedTextRenderer.XmlFormatting = true;
 			_sortMode.StatePressedTextRenderer.XmlFormatting = true;
 			_sortMode.StateDisabledTextRenderer.XmlFormatting = true;
-			_sortModeBinder = _sortMode.ListBox.Children.BindToData<SortMode>((IList<SortMode>)(SortMode[])Enum.GetValues(typeof(SortMode)), delegate(SortMode ssm)
+			_sortModeBinder = _sortMode.ListBox.Children.BindToData<SortMode>((SortMode[])Enum.GetValues(typeof(SortMode)), delegate(SortMode ssm)
 			{
 				ListItem listItem = new ListItem();
 				listItem.TextProvider = Strings.KeyString($"Roster/SortMode/{ssm}");
@@ -789,7 +789,7 @@ namespace Garvetix.Game.Gui.Crew
 					CrewItem crewItem = (CrewItem)_crewList.Children[i];
 					// Icons are drawn only for crew whose home ship is the selected ship. Crew
 					// shown in the list from elsewhere get no portrait.
-					if ((object)crewItem.Crew.HomeShip == singleSelectedShip)
+					if (crewItem.Crew.HomeShip == singleSelectedShip)
 					{
 						crewItem.GetQuad(out CrewQuadCombined quad);
 						App.Graphics.Draw(ref quad);

@@ -383,7 +383,7 @@ partial class SelectCrewState : BaseCrewState
 
         // Widens the picked crew to every assigned crew on the ship that shares a role with any of
         // them.
-        if (((InputButton) Inputs.Game.SelectSameTypedParts).WasReleased)
+        if (Inputs.Game.SelectSameTypedParts.WasReleased)
         {
             using var roles = Halfling.Pooling.TempHashSet<Ships.Roles.Role>.Alloc(crewToSelect.Select(c => c.Role));
             crewToSelect.AddRange(ship.Crew.Assigned.Where(c => roles.Contains(c.Role)));

@@ -1208,9 +1208,9 @@ namespace Garvetix.Game.Gui.Resources
 
 				if (SelfActive)
 				{
-					float total = (float)_toolbox._ship.Resources.GetResourceTotal(_rr.ID) / _rr.QuantityDisplayDivisor;
-					float capacity = (float)_toolbox._ship.Resources.GetCapacityTotal(_rr.ID) / _rr.QuantityDisplayDivisor;
-					float anticipated = (float)_toolbox._ship.Resources.GetResourceNetAnticipated(_rr.ID, MPValueType.Displayed) / _rr.QuantityDisplayDivisor;
+					float total = _toolbox._ship.Resources.GetResourceTotal(_rr.ID) / _rr.QuantityDisplayDivisor;
+					float capacity = _toolbox._ship.Resources.GetCapacityTotal(_rr.ID) / _rr.QuantityDisplayDivisor;
+					float anticipated = _toolbox._ship.Resources.GetResourceNetAnticipated(_rr.ID, MPValueType.Displayed) / _rr.QuantityDisplayDivisor;
 					// The count text is rebuilt only when a displayed value changes. The cached
 					// fields start at zero, so a type with all values at zero leaves the text
 					// unset until one of them moves.

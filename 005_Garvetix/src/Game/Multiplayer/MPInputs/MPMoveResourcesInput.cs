@@ -134,7 +134,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
                         if (buyCost != PricePerResource) return;
                         // The cost uses the requested Amount, not the clamped amount. A zero or
                         // negative total skips the money check.
-                        int totalCost = buyCost * (int)Amount;
+                        int totalCost = buyCost * Amount;
                         if (totalCost > 0 && totalCost > game.GetPlayerState(playerIndex).Money) return;
                         break;
                     case TradeType.Sell:
