@@ -578,7 +578,7 @@ internal class GameModeManager : IDisposable, IGenericSerializable
 		}
 		_playerboard = new Scoreboard(GetPlayerboardDataProvider(), GetPlayerboardConfig());
 		// Clearing all nine-slice flags removes the board's frame.
-		_playerboard.NineSlice.Flags = (NineSliceFlags)0;
+		_playerboard.NineSlice.Flags = 0;
 		_playerboard.Location = new Vector2(Game.Gui.MenuBar.Left, Game.Gui.MenuBar.Bottom + 10f);
 		Game.Gui.RootWidget.AddChild(_playerboard);
 		// Registering the board as an indicator blocker keeps ship indicators from drawing over

@@ -429,7 +429,7 @@ namespace Garvetix.Modes
 				return listItem;
 			});
 			if (selectedValue is not null)
-				((SelectableButton)binder.GetWidgetForData(selectedValue)).IsSelected = true;
+				binder.GetWidgetForData(selectedValue).IsSelected = true;
 			var ret = new Wrapper<TValue>(selectedValue);
 
 			// Clients apply the index they receive without checking its bounds, so host and client
@@ -437,7 +437,7 @@ namespace Garvetix.Modes
 			var setSelected = _gameInfo.RpcManager.RegisterRpc<int>((index)
 				=>
 			{
-				((SelectableButton)dropList.ListBox.Children[index]).IsSelected = true;
+				dropList.ListBox.Children[index].IsSelected = true;
 				ret.Value = binder.GetDataForWidget(dropList.SelectedWidget);
 				OnRulesetOptionChanged();
 			}, syncName);
@@ -519,7 +519,7 @@ namespace Garvetix.Modes
 						if (ruleset.Options.TryGetValue(syncName, out var index)
 							&& index >= 0 && index < values.Count)
 						{
-							((SelectableButton)dropList.ListBox.Children[index]).IsSelected = true;
+							dropList.ListBox.Children[index].IsSelected = true;
 						}
 						else
 							dropList.SelectedWidget = binder.GetWidgetForData(defaultValue!);

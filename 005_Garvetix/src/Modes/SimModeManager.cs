@@ -326,7 +326,7 @@ namespace Garvetix.Modes
 		/// </summary>
 		public virtual string GetShipMouseOverText(Ship ship, int fontSize)
 		{
-			return GetShipMouseOverText(ship, (Halfling.Graphics.Color?)null);
+			return GetShipMouseOverText(ship, null);
 		}
 
 		/// <summary>

@@ -64,7 +64,7 @@ internal partial class BountyGameModeManager : GameModeManager {
     /// The base receives no multiplayer init. The GUI is built here, so every constructor path,
     /// including loading a save, creates the bounty labels.
     /// </summary>
-    private BountyGameModeManager(GameRoot game) : base(game, (MPGameInit)null) {
+    private BountyGameModeManager(GameRoot game) : base(game, null) {
         CreateModeSpecificGui(Game.Gui);
     }
 
@@ -282,7 +282,7 @@ internal partial class BountyGameModeManager : GameModeManager {
         // frame. For example, with a reward of 1000, a frame drawn at 0.25 seconds shows +500.
         while (App.Clock.Time < endTime) {
             float value = Mathx.InverseLerp((float)startTime, (float)endTime, (float)App.Clock.Time);
-            int i = (int)((float)rewardMoney * value);
+            int i = (int)(rewardMoney * value);
             _bountyCompletedRewardLabel.Text = "+" + i.ToMoneyString();
             await Sim.UntilDraw();
         }

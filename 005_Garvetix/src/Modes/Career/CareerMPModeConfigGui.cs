@@ -369,7 +369,7 @@ internal class CareerMPModeConfigGui : MPModeConfigGui
 			if (mode == headerInfo.Mode)
 			{
 				_loadGamePath = new AbsolutePath(text);
-				_setLoadGameNameRpc.Invoke(((FilePath)_loadGamePath).FilenameWithoutExtension, default(RpcReceivers));
+				_setLoadGameNameRpc.Invoke(_loadGamePath.FilenameWithoutExtension, default(RpcReceivers));
 				InvokeReadySettingChanged();
 				_clearLoadedGameBtn.SelfActive = true;
 			}

@@ -102,7 +102,7 @@ internal class MPShipSurrenderedInput : MPInput
 		{
 			using TempList<PlayerState> tempList = TempList<PlayerState>.Alloc();
 			game.GetHumanPlayerStates(tempList, true);
-			int share = SurrenderPrice / ((System.Collections.Generic.List<PlayerState>)tempList).Count;
+			int share = SurrenderPrice / tempList.Count;
 			foreach (PlayerState playerState in (System.Collections.Generic.List<PlayerState>)tempList)
 			{
 				playerState.AddMoney(share);

@@ -38,7 +38,7 @@ internal class PlaceCustomMarkerState : BaseSelectionState
 		public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
 		{
 			POIDoodadRules rules = (POIDoodadRules)GameApp.Rules.GetDoodadRules(GameApp.Rules.CareerMode.CustomMarkerDoodad);
-			POIDoodad doodad = new POIDoodad(rules, Location, new POIDoodadRules.Parameters(), default(ObjectID), (ObjectID?)null, null, null)
+			POIDoodad doodad = new POIDoodad(rules, Location, new POIDoodadRules.Parameters(), default(ObjectID), null, null, null)
 			{
 				CustomName = CustomName
 			};

@@ -568,7 +568,7 @@ namespace Garvetix.Modes.Career.Comms
 					else if (Ship.IsAlliesWithLocalPlayer) _iff.Text = Strings.GetText("CommsBox/IffAlly");
 					else _iff.Text = Strings.GetText("CommsBox/IffNeutral");
 
-					var callerShip = (Ship)_toolbox.GetBestCallerShip(Ship);
+					var callerShip = _toolbox.GetBestCallerShip(Ship);
 					if (callerShip != null)
 					{
 						// Distance between bounding circles, divided by 1000 for display. For

@@ -103,7 +103,7 @@ internal class ProgressionNodeTiersSpawner : GalaxySpawner {
 					
 					MapNode bestAdjNode = GetBestAdjNode(n, desiredAdjTier, dtd, usedNodes, recentlyUsedNodes, originalTiers, mode);
 					if (bestAdjNode != null) {
-						((HashSet<MapNode>)recentlyUsedNodes).Add(bestAdjNode);
+						recentlyUsedNodes.Add(bestAdjNode);
 						
 						// Requeueing at the new priority moves the node out of any lower-priority
 						// queue so it is expanded once, with its final tier.

@@ -327,7 +327,7 @@ namespace Garvetix.Modes.Career.Missions
                     if (minTime != null)
                     {
                         Time minTimeVal = minTime.Value;
-                        minTime = (Time)Mathx.Min(time, minTimeVal);
+                        minTime = Mathx.Min(time, minTimeVal);
                     }
                     else
                     {

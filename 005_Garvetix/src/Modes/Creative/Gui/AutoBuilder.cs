@@ -138,10 +138,10 @@ internal partial class AutoBuilder : QuickWindowBox
 			buildList.Sort((Part p1, Part p2) => Config.BuildOrderNoise.GetValue(p1.LocalCenter).CompareTo(Config.BuildOrderNoise.GetValue(p2.LocalCenter)));
 			break;
 		case BuildOrder.Cheap:
-			buildList.Sort((Part p1, Part p2) => ((float)p1.Rules.Cost).CompareTo((float)p2.Rules.Cost));
+			buildList.Sort((Part p1, Part p2) => ((float)p1.Rules.Cost).CompareTo(p2.Rules.Cost));
 			break;
 		case BuildOrder.Expensive:
-			buildList.Sort((Part p1, Part p2) => ((float)p2.Rules.Cost).CompareTo((float)p1.Rules.Cost));
+			buildList.Sort((Part p1, Part p2) => ((float)p2.Rules.Cost).CompareTo(p1.Rules.Cost));
 			break;
 		default:
 			throw new ArgumentOutOfRangeException();
@@ -314,9 +314,9 @@ internal partial class AutoBuilder : QuickWindowBox
 
 	private static void ProcessCell(IntVector2 cell, ref TempHashSet<IntVector2> usedCells, ref TempHashSet<IntVector2> nextCells)
 	{
-		if (!((HashSet<IntVector2>)usedCells).Contains(cell))
+		if (!usedCells.Contains(cell))
 		{
-			((HashSet<IntVector2>)nextCells).Add(cell);
+			nextCells.Add(cell);
 		}
 	}
 

@@ -60,7 +60,7 @@ internal class BenchmarkHelper : QuickWindowBox
 	public ConfigState Config => ((CreativeGameModeManager)_game.Mode).BenchmarkHelperConfig ??= new ConfigState();
 
 	public BenchmarkHelper(GameRoot game)
-		: base((QuickGuiCallback)null)
+		: base(null)
 	{
 		if (game == null)
 		{
@@ -71,7 +71,7 @@ internal class BenchmarkHelper : QuickWindowBox
 		base.BoundsProvider = game.Gui.RootWidget;
 		((WidgetChildren<Widget>)(object)base.Children).BorderPadding = new Borders(5f);
 		base.Children.WidgetPadding = new Vector2(5f, 5f);
-		base.QuickWidgetManager.Callback = (QuickGuiCallback)(object)Delegate.Combine((Delegate)(object)base.QuickWidgetManager.Callback, (Delegate)new QuickGuiCallback(OnEditorGui));
+		base.QuickWidgetManager.Callback = (QuickGuiCallback)(object)Delegate.Combine((Delegate)(object)base.QuickWidgetManager.Callback, new QuickGuiCallback(OnEditorGui));
 		base.BeforeFrameDraw += OnFrame;
 		game.SwitchingSimulation += OnSwitchingSimulation;
 		game.SwitchedSimulation += OnSwitchedSimulation;
@@ -119,9 +119,9 @@ internal class BenchmarkHelper : QuickWindowBox
 		gui.Label(Strings.FormatText("CreativeMode/BenchmarkHelper/TimeFmt", _time), (IQuickWidgetModifier<Label>[])(object)new IQuickWidgetModifier<Label>[1] { QuickWidgetModifiers.TextAlignLeft });
 		gui.Label(Strings.FormatText("CreativeMode/BenchmarkHelper/FramesFmt", _totalFrames), (IQuickWidgetModifier<Label>[])(object)new IQuickWidgetModifier<Label>[1] { QuickWidgetModifiers.TextAlignLeft });
 		// Before any run _time is zero, so this shows NaN (0/0); float division does not throw.
-		gui.Label(Strings.FormatText("CreativeMode/BenchmarkHelper/FpsFmt", (float)_totalFrames / _time), (IQuickWidgetModifier<Label>[])(object)new IQuickWidgetModifier<Label>[1] { QuickWidgetModifiers.TextAlignLeft });
+		gui.Label(Strings.FormatText("CreativeMode/BenchmarkHelper/FpsFmt", _totalFrames / _time), (IQuickWidgetModifier<Label>[])(object)new IQuickWidgetModifier<Label>[1] { QuickWidgetModifiers.TextAlignLeft });
 		gui.Label(Strings.FormatText("CreativeMode/BenchmarkHelper/TicksFmt", _totalTicks), (IQuickWidgetModifier<Label>[])(object)new IQuickWidgetModifier<Label>[1] { QuickWidgetModifiers.TextAlignLeft });
-		gui.Label(Strings.FormatText("CreativeMode/BenchmarkHelper/TpsFmt", (float)_totalTicks / _time), (IQuickWidgetModifier<Label>[])(object)new IQuickWidgetModifier<Label>[1] { QuickWidgetModifiers.TextAlignLeft });
+		gui.Label(Strings.FormatText("CreativeMode/BenchmarkHelper/TpsFmt", _totalTicks / _time), (IQuickWidgetModifier<Label>[])(object)new IQuickWidgetModifier<Label>[1] { QuickWidgetModifiers.TextAlignLeft });
 		using (gui.InlineLabelLayout(Strings.GetText("CreativeMode/BenchmarkHelper/Duration")))
 		{
 			Config.Duration = (Time)gui.DoubleEditField((double)Config.Duration);
@@ -183,7 +183,7 @@ internal class BenchmarkHelper : QuickWindowBox
 		if (_isRunning)
 		{
 			_totalFrames++;
-			_time += ((Clock)_clock).DeltaTime;
+			_time += _clock.DeltaTime;
 			// Strictly greater: the run ends on the first frame past Duration, so measured time
 			// slightly exceeds it.
 			if (_time > Config.Duration)

@@ -82,7 +82,7 @@ internal class CameraHelper : QuickWindowBox
 	public ConfigState Config => ((CreativeSimModeManager)_game.Sim.Mode).CameraHelperConfig ??= new ConfigState();
 
 	public CameraHelper(GameRoot game)
-		: base((QuickGuiCallback)null)
+		: base(null)
 	{
 		if (game == null)
 		{
@@ -93,7 +93,7 @@ internal class CameraHelper : QuickWindowBox
 		base.BoundsProvider = game.Gui.RootWidget;
 		((WidgetChildren<Widget>)(object)base.Children).BorderPadding = new Borders(5f);
 		base.Children.WidgetPadding = new Vector2(5f, 5f);
-		base.QuickWidgetManager.Callback = (QuickGuiCallback)(object)Delegate.Combine((Delegate)(object)base.QuickWidgetManager.Callback, (Delegate)new QuickGuiCallback(OnEditorGui));
+		base.QuickWidgetManager.Callback = (QuickGuiCallback)(object)Delegate.Combine((Delegate)(object)base.QuickWidgetManager.Callback, new QuickGuiCallback(OnEditorGui));
 		base.BeforeFrameDraw += OnUpdateCamera;
 		game.SwitchingSimulation += OnSwitchingSimulation;
 		game.SwitchedSimulation += OnSwitchedSimulation;

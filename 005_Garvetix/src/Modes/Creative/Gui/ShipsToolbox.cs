@@ -244,7 +244,7 @@ namespace Garvetix.Modes.Creative.Gui
 						{
 							// Holding the suppress-confirmation input skips the yes/no dialog and
 							// deletes at once.
-							if ((bool)(InputButton)Inputs.General.SuppressConfirmation || (await TwoButtonDialog.Show(Strings.FormatText("ShipLibrary/ConfirmDeleteShipFmt", savedShip.ShipName.EscapeForXml()), null) == TwoButtonDialog.DialogResponse.Yes))
+							if ((bool)Inputs.General.SuppressConfirmation || (await TwoButtonDialog.Show(Strings.FormatText("ShipLibrary/ConfirmDeleteShipFmt", savedShip.ShipName.EscapeForXml()), null) == TwoButtonDialog.DialogResponse.Yes))
 							{
 								try
 								{

@@ -204,7 +204,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
             {
                 // Round 0 funds are added here. Every later round's funds are added in
                 // BeginBuildPhaseForPlayer, so round 0 must not be paid there again.
-                _playerTotalMoneyEarned.Add(player, (int)((float)Init.FundsPerRound[0] * _playerTeamMoneyFactor[player]));
+                _playerTotalMoneyEarned.Add(player, (int)(Init.FundsPerRound[0] * _playerTeamMoneyFactor[player]));
             }
             foreach (int team in Teams)
             {
@@ -1339,7 +1339,7 @@ namespace Garvetix.Modes.Pvp.BuildBattle
                     {
                         int playerIndex = GetPlayerIndex(playerID);
                         // Rounds not yet played show the library icon in place of a snapshot.
-                        return _currentRoundNumber > round ? _playerShipSnapshots[playerIndex][round] : ((IMaterial)GameApp.Rules.Menus.ShipLibraryIcon).Texture;
+                        return _currentRoundNumber > round ? _playerShipSnapshots[playerIndex][round] : GameApp.Rules.Menus.ShipLibraryIcon.Texture;
                     },
 
                     ShowColumn = (isTeamRow) => _currentRoundNumber > round,

@@ -88,13 +88,13 @@ namespace Garvetix.Modes.Pvp.BuildBattle
         {
             // Build phases run at the rules' BuildGameSpeed rather than the lobby game speed;
             // round must be below MAX_ROUNDS.
-            return (Time)(BuildTimeLimits[round] * GameApp.Rules.BuildBattleMode.BuildGameSpeed);
+            return (BuildTimeLimits[round] * GameApp.Rules.BuildBattleMode.BuildGameSpeed);
         }
 
         /// <summary>
         /// Battle duration scales with the lobby game speed chosen for this match.
         /// </summary>
-        public Time GetBattleTotalTime => (Time)(BattleTimeLimit * GameSpeed);
+        public Time GetBattleTotalTime => (BattleTimeLimit * GameSpeed);
 
         /// <summary>
         /// Caps the victory point limit so round count stays within MAX_ROUNDS. Zero teams or more

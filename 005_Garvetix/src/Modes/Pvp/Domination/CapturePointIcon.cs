@@ -57,12 +57,12 @@ namespace Garvetix.Modes.Pvp.Domination
 		{
 			if( _curTeam < 0 )
 			{
-				Sprite.CopySpriteFrom( (ISprite)CapturePoint.Rules.NeutralIcon );
+				Sprite.CopySpriteFrom( CapturePoint.Rules.NeutralIcon );
 				RenderSettings.ColorScale = Color.White;
 			}
 			else
 			{
-				Sprite.CopySpriteFrom( (ISprite)CapturePoint.Rules.OwnedIcon );
+				Sprite.CopySpriteFrom( CapturePoint.Rules.OwnedIcon );
 				RenderSettings.ColorScale = GameMode.GetTeamColor( _curTeam );
 			}
 		}

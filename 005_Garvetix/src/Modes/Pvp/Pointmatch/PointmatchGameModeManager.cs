@@ -362,7 +362,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		_scoreLbl.TextRenderer.OversizeMode = OversizeMode.None;
 		_scoreLbl.ToolTips.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/PointsTip");
 		_scoreLbl.ToolTipDisplay = base.Game.Gui.ToolTipLabelBelow;
-		base.Game.Gui.RootWidget.AddChild((Widget)_scoreLbl);
+		base.Game.Gui.RootWidget.AddChild(_scoreLbl);
 		base.Game.Gui.IndicatorBlockers.Add(_scoreLbl);
 		Label pointsLbl = new Label();
 		pointsLbl.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/Points");
@@ -378,7 +378,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		pointsLbl.TextRenderer.OversizeMode = OversizeMode.None;
 		pointsLbl.ToolTips.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/PointsTip");
 		pointsLbl.ToolTipDisplay = base.Game.Gui.ToolTipLabelBelow;
-		base.Game.Gui.RootWidget.AddChild((Widget)pointsLbl);
+		base.Game.Gui.RootWidget.AddChild(pointsLbl);
 		base.Game.Gui.IndicatorBlockers.Add(pointsLbl);
 		_rankLbl = new Label();
 		_rankLbl.AnchorRect = AnchorPresets.TopCenter;
@@ -391,7 +391,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		_rankLbl.TextRenderer.VAlignment = VAlignment.Top;
 		_rankLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
 		_rankLbl.TextRenderer.OversizeMode = OversizeMode.None;
-		base.Game.Gui.RootWidget.AddChild((Widget)_rankLbl);
+		base.Game.Gui.RootWidget.AddChild(_rankLbl);
 		base.Game.Gui.IndicatorBlockers.Add(_rankLbl);
 		Label placeLbl = new Label();
 		placeLbl.TextProvider = Strings.KeyString(GetKeyStringGroup() + "/Place");
@@ -405,7 +405,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		placeLbl.TextRenderer.VAlignment = VAlignment.Top;
 		placeLbl.TextRenderer.Font = WidgetRules.Instance.ShadowFont;
 		placeLbl.TextRenderer.OversizeMode = OversizeMode.None;
-		base.Game.Gui.RootWidget.AddChild((Widget)placeLbl);
+		base.Game.Gui.RootWidget.AddChild(placeLbl);
 		base.Game.Gui.IndicatorBlockers.Add(placeLbl);
 		_respawnCountdownLbl = new Label();
 		_respawnCountdownLbl.DockMode = DockMode.Top;
@@ -588,7 +588,7 @@ internal abstract class PointmatchGameModeManager : PvpGameModeManager
 		columns.Add(new Scoreboard.ColumnInfo
 		{
 			Name = Strings.KeyString(GetKeyStringGroup() + "/Scoreboard/Place"),
-			GetValueForPlayer = (MessengerID playerID) => (float)SimMode.GetPlayerRank(GetPlayerIndex(playerID)),
+			GetValueForPlayer = (MessengerID playerID) => SimMode.GetPlayerRank(GetPlayerIndex(playerID)),
 			GetValueForTeam = (int team) => SimMode.GetTeamRank(team),
 			FormatValue = (float rank) => Strings.GetText($"{GetKeyStringGroup()}/Ranks/{rank}"),
 			SortAscending = true

@@ -107,7 +107,7 @@ internal class DefeatShipsObjective : Objective
             else if (TargetCountFraction.HasValue)
             {
                 float fraction = TargetCountFraction.Value;
-                defeatShipsObjective.TargetCount = (int)Mathx.Ceiling((float)list.Count * fraction);
+                defeatShipsObjective.TargetCount = (int)Mathx.Ceiling(list.Count * fraction);
             }
 
             if (TargetAreaTag != null)

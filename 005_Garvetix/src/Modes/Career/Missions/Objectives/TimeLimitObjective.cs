@@ -196,7 +196,7 @@ namespace Garvetix.Modes.Career.Missions.Objectives
 			{
 				// When StartOnCreation is false, the clock starts at registration instead of at
 				// spawn.
-				Time? startTime = StartOnCreation ? sim.LogicalTime : (Time?)null;
+				Time? startTime = StartOnCreation ? sim.LogicalTime : null;
 				TimeLimitObjective tlo = new TimeLimitObjective(CreateSubObjectives(sim, mission, rand, objects, loc, out invalid), startTime, TimeLimit);
 				tlo.TierCombineMode = TierCombineMode;
 				tlo.TierOffset = TierOffset;
