@@ -61,7 +61,7 @@ namespace Garvetix.Ships
     void IGenericSerializable.WriteTo(GenericSerialWriter writer, ProgressTracker progressTracker)
     {
       writer.WriteToPath(nameof (RoofBaseColor), (object) this.RoofBaseColor);
-      writer.WriteToPath(nameof (RoofBaseTexture), (object) this.RoofBaseTexture, typeof (string));
+      writer.WriteToPath(nameof (RoofBaseTexture), this.RoofBaseTexture, typeof (string));
       writer.WriteToPath(nameof (RoofDecalColor1), (object) this.RoofDecalColor1);
       writer.WriteToPath(nameof (RoofDecalColor2), (object) this.RoofDecalColor2);
       writer.WriteToPath(nameof (CrewUniformColor), (object) this.CrewUniformColor);

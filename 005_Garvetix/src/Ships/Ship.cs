@@ -423,7 +423,7 @@ namespace Garvetix.Ships
 				bool? cached = _inSightOfLocalPlayer;
 				if (!cached.HasValue)
 				{
-					bool? inSight = (bool?)(_inSightOfLocalPlayer = IsWithinSightOfTeam(Game.LocalPlayerState.Team));
+					bool? inSight = (_inSightOfLocalPlayer = IsWithinSightOfTeam(Game.LocalPlayerState.Team));
 					return inSight.GetValueOrDefault();
 				}
 				return cached.GetValueOrDefault();
@@ -1299,7 +1299,7 @@ namespace Garvetix.Ships
 			{
 				// A null AI type is always written, so the load side finds the path and reads
 				// null.
-				writer.WriteToPath("AIType", (ID<ShipAIRules>?)null, typeof(ID<ShipAIRules>?));
+				writer.WriteToPath("AIType", null, typeof(ID<ShipAIRules>?));
 			}
 			writer.WriteToPath("IsInvulnerable", SelfInvulnerable);
 			writer.WriteToPath("SpecialComponents", _specialComponents.ToArray());
@@ -1512,7 +1512,7 @@ namespace Garvetix.Ships
 			// The expected number of hits is the chance per part times the number of parts. For
 			// example, 0.25 × 10 parts gives 2.5 hits. Each full unit always hits, and the
 			// fractional 0.5 that remains hits with that probability.
-			for (float hitsLeft = damageChancePerPart * (float)eligibleCount; hitsLeft > 0f; hitsLeft -= 1f)
+			for (float hitsLeft = damageChancePerPart * eligibleCount; hitsLeft > 0f; hitsLeft -= 1f)
 			{
 				// Candidates are drawn without replacement from the parts that share the highest
 				// health ratio. Once that pool runs out, the pending damage is applied and the
@@ -1529,13 +1529,13 @@ namespace Garvetix.Ships
 						break;
 					}
 				}
-				if (!(hitsLeft > 1f) && !(((Rand)Sim.Rand).Single() < hitsLeft))
+				if (!(hitsLeft > 1f) && !(Sim.Rand.Single() < hitsLeft))
 				{
 					continue;
 				}
 				// The upper bound of the random draw is passed as the last valid index, which
 				// keeps the index inside the list.
-				int index = ((Rand)Sim.Rand).Int32(0, candidates.Count - 1);
+				int index = Sim.Rand.Int32(0, candidates.Count - 1);
 				Part chosen = candidates[index];
 				candidates.RemoveAt(index);
 				partsToDamage.Add(chosen);
@@ -1563,7 +1563,7 @@ namespace Garvetix.Ships
 					// The damage is rounded up, so any damage fraction above zero deals at least 1
 					// health. With minHealthRemaining above 0, it stops short of leaving the part
 					// with less than that.
-					int damage = (int)Mathx.Ceiling(damageFractionPerPart * (float)part.Rules.MaxHealth);
+					int damage = (int)Mathx.Ceiling(damageFractionPerPart * part.Rules.MaxHealth);
 					if (minHealthRemaining > 0)
 						damage = Math.Min(damage, part.Health - minHealthRemaining);
 					if (damage > 0 || minHealthRemaining <= 0)
@@ -1620,7 +1620,7 @@ namespace Garvetix.Ships
 				void SetInvulnerable(Ship ship)
 				{
 					ship.IsInvulnerable = true;
-					((List<Ship>)ships).Add(ship);
+					ships.Add(ship);
 					// When a ship splits, the new pieces are made invulnerable too and added to
 					// the list, so they are cleared along with the rest when the time runs out.
 					ship.StructureContiguity.ShipSplit += new Action<Ship, Ship>(StructureContiguity_ShipSplit);
@@ -1659,7 +1659,7 @@ namespace Garvetix.Ships
 			}
 		}
 
-		Angle ITarget.AngularVelocity => (Angle)Physics.Body.AngularVelocity;
+		Angle ITarget.AngularVelocity => Physics.Body.AngularVelocity;
 
 		Vector2 ITarget.WorldAcceleration => Thrusters.WorldLinearAcceleration;
 

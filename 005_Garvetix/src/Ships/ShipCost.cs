@@ -267,7 +267,7 @@ namespace Garvetix.Ships
         public bool CanPlayerAfford(int playerIndex, Ship contextShip, MPValueType valueType, int factor = 1, bool allowCreditDebt = false)
         {
             using var insufficientResources = TempList<ID<ResourceRules>>.Alloc();
-            return CanPlayerAfford(playerIndex, contextShip, out var _, (List<ID<ResourceRules>>)insufficientResources, valueType, factor, allowCreditDebt);
+            return CanPlayerAfford(playerIndex, contextShip, out var _, insufficientResources, valueType, factor, allowCreditDebt);
         }
 
         public bool CanLocalPlayerAfford(Ship contextShip, out bool insufficientCredits, List<ID<ResourceRules>> insufficientResources, MPValueType valueType, int factor = 1, bool allowCreditDebt = false)

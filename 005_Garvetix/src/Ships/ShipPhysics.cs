@@ -57,7 +57,7 @@ namespace Garvetix.Ships {
         public ScenePhysicsWrapper PhysicsWrapper { get; }
 
         public Vector2 Location => Body.Position;
-        public Direction Rotation => (Direction)Body.Rotation;
+        public Direction Rotation => Body.Rotation;
         public Angle RotationOffset => Rotation - Ship.Rotation;
         public Circle WorldBoundingCircle => new Circle(WorldCenter, Ship.Parts.BoundingRadius);
         public Circle WorldSightCircle => new Circle(WorldCenter, Ship.Sensors.SightRadius);
@@ -81,13 +81,13 @@ namespace Garvetix.Ships {
         }
 
         public void GetIntegrityHash(IntegrityHash iHash) {
-            ((Vector2)Body.LocalCenter).GetIntegrityHash(iHash);
-            ((Vector2)Body.WorldCenter).GetIntegrityHash(iHash);
+            Body.LocalCenter.GetIntegrityHash(iHash);
+            Body.WorldCenter.GetIntegrityHash(iHash);
             Body.Mass.GetIntegrityHash(iHash);
             Body.Inertia.GetIntegrityHash(iHash);
-            ((Vector2)Body.Position).GetIntegrityHash(iHash);
+            Body.Position.GetIntegrityHash(iHash);
             Body.Rotation.GetIntegrityHash(iHash);
-            ((Vector2)Body.LinearVelocity).GetIntegrityHash(iHash);
+            Body.LinearVelocity.GetIntegrityHash(iHash);
             Body.AngularVelocity.GetIntegrityHash(iHash);
         }
 
@@ -202,7 +202,7 @@ namespace Garvetix.Ships {
         }
         public bool IntersectsWithWorldShape(I2DShape worldShape) {
             if(worldShape == null) throw new ArgumentNullException(nameof(worldShape));
-            var shipShape = (I2DShape)TransformShapeFromWorld((IShape)worldShape);
+            var shipShape = (I2DShape)TransformShapeFromWorld(worldShape);
             return _fixtureTree.HasIntersectsWith(shipShape);
         }
 
@@ -417,7 +417,7 @@ namespace Garvetix.Ships {
         void OnCreatedBody(object sender, EventArgs e) {
             // Rebuilding every fixture resets mass data, so the velocities are saved first and
             // restored afterwards.
-            var vel = ((Vector2)Body.LinearVelocity);
+            var vel = Body.LinearVelocity;
             var angVel = Body.AngularVelocity;
             // Parts that existed before the body was created are added now, because OnPartAdded
             // ignores them while Body is null.

@@ -32,7 +32,7 @@ namespace Garvetix.Ships
 		Direction ITarget.WorldRotation => Ship.WorldRotation;
 
 		Vector2 ITarget.WorldVelocity => Ship.Physics.Body.LinearVelocity;
-		Angle ITarget.AngularVelocity => (Angle)Ship.Physics.Body.AngularVelocity;
+		Angle ITarget.AngularVelocity => Ship.Physics.Body.AngularVelocity;
 
 		Vector2 ITarget.WorldAcceleration => Ship.Thrusters.WorldLinearAcceleration;
 		Angle ITarget.AngularAcceleration => Ship.Thrusters.AngularAcceleration;

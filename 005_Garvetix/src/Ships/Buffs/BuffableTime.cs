@@ -84,7 +84,7 @@ namespace Garvetix.Ships.Buffs
                 BuffValueMode.Add => BaseValue + (Time)val,
                 BuffValueMode.Subtract => BaseValue - (Time)val,
                 BuffValueMode.Multiply => (Time)((float)BaseValue * val),
-                BuffValueMode.Divide => (Time)(BaseValue / (Time)val),
+                BuffValueMode.Divide => (BaseValue / (Time)val),
                 BuffValueMode.Lerp => (Time)Mathx.Lerp((float)MinValue, (float)MaxValue, val),
                 _ => throw new ArgumentOutOfRangeException(),
             };

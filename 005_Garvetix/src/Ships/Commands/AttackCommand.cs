@@ -245,7 +245,7 @@ internal class AttackCommand : BaseFollowCommand, IAttackCommand
         => Target.Rotation;
 
     protected override bool PreferWorldRelativeFollowAngle()
-        => (bool)(InputButton)Inputs.Game.ShipRelativeAttackAngle == Settings.PreferShipRelativeAttackAngle || !Target.IsWithinSightOfTeam(Ship.Metadata.Team);
+        => (bool)Inputs.Game.ShipRelativeAttackAngle == Settings.PreferShipRelativeAttackAngle || !Target.IsWithinSightOfTeam(Ship.Metadata.Team);
 
     protected override bool ShouldUseOrbitMode()
         => true;

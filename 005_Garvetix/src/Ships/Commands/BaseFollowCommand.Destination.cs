@@ -90,7 +90,7 @@ internal abstract partial class BaseFollowCommand
         if (CollisionAvoidance)
             AdjustDesiredDestForAvoidance(ref ourLoc, ref destRot, ref _adjustingPosition, ref _adjustingRotation);
 
-        var matchVelocity = (Vector2)Target.Physics.Body.LinearVelocity * Rules.MatchVelocityFactor;
+        var matchVelocity = Target.Physics.Body.LinearVelocity * Rules.MatchVelocityFactor;
         SetThrusterActivations(destLoc, ourLoc, destRot, ref _adjustingPosition, ref _adjustingRotation,
             matchVelocity, forceExtrapolate: Ship.Commands.LastConfirmedCommand != this);
     }

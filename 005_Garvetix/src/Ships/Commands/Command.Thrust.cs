@@ -26,7 +26,7 @@ abstract partial class Command
     protected void SetThrusterActivations(Vector2 thisLoc, Vector2 ourLoc, Direction? thisRot, ref bool adjustingPosition, ref bool adjustingRotation, Vector2 matchVelocity = default, bool forceExtrapolate = false) {
         var shipRules = Ship.Rules;
         var shipLoc = Ship.Physics.WorldCenter;
-        var curVel = (Vector2)Ship.Physics.Body.LinearVelocity;
+        var curVel = Ship.Physics.Body.LinearVelocity;
         var reachDist = Ship.Parts.BoundingRadius * 2 * shipRules.TargetReachedDistanceSizeRatio;
 
         // Beyond twice the reach distance an order travels again (a player's move, made before

@@ -41,7 +41,7 @@ abstract class DraggableCommandWidget : CommandWidget
 				OnDragging(origin, _startWorldMouseLoc, worldMouseLoc);
 				var adjCmd = Command.AdjustmentCommand;
 				// Timestamp set only on the first dragging frame and kept afterward.
-				adjCmd.AdjustingSince ??= ((Halfling.Timing.Clock)Halfling.App.Clock).Time;
+				adjCmd.AdjustingSince ??= Halfling.App.Clock.Time;
 			}
 		}
 		else if(Command.AdjustmentCommand != null && !Inputs.General.UIClick)

@@ -381,7 +381,7 @@ namespace Garvetix.Ships.Commands
 
 
     protected override bool PreferWorldRelativeFollowAngle()
-      => (bool)(InputButton)Inputs.Game.WorldRelativeFollowAngle != Settings.PreferWorldRelativeFollowAngle || Target == null || !Target.IsWithinSightOfTeam(Ship.Metadata.Team);
+      => (bool)Inputs.Game.WorldRelativeFollowAngle != Settings.PreferWorldRelativeFollowAngle || Target == null || !Target.IsWithinSightOfTeam(Ship.Metadata.Team);
     
     protected override bool ShouldUseOrbitMode()
       => true;

@@ -160,7 +160,7 @@ namespace Garvetix.Ships.Commands {
         /// Pressing the input button inverts the user setting. Without a target, the world-relative
         /// angle is always used.
         /// </summary>
-        protected override bool PreferWorldRelativeFollowAngle() => (bool)(InputButton)Garvetix.Input.Inputs.Game.WorldRelativeFollowAngle != Settings.PreferWorldRelativeFollowAngle || !Target.IsWithinSightOfTeam(Ship.Metadata.Team);
+        protected override bool PreferWorldRelativeFollowAngle() => (bool)Garvetix.Input.Inputs.Game.WorldRelativeFollowAngle != Settings.PreferWorldRelativeFollowAngle || !Target.IsWithinSightOfTeam(Ship.Metadata.Team);
 
         protected override bool ShouldUseOrbitMode() => false;
 

@@ -365,8 +365,8 @@ internal class FtlLocalJumpCommand : Command, ICrewWaitableCommand
 		if (jumpDestination.HasValue)
 		{
 			Vector2 destination = jumpDestination.GetValueOrDefault();
-			Color color = Color.Lerp(Color.White, Rules.CourseLinePulseColorFactor, Mathx.Wave((float)((Clock)App.Clock).Time, Rules.CourseLinePulseInterval));
-			Rules.CourseLine.Draw(base.Ship.WorldCenter, destination, color, base.Sim.Camera.UniformScale, (float)(-((Clock)App.Clock).Time) * Rules.CourseLineUOffsetSpeed * cameraScale);
+			Color color = Color.Lerp(Color.White, Rules.CourseLinePulseColorFactor, Mathx.Wave((float)App.Clock.Time, Rules.CourseLinePulseInterval));
+			Rules.CourseLine.Draw(base.Ship.WorldCenter, destination, color, base.Sim.Camera.UniformScale, (float)(-App.Clock.Time) * Rules.CourseLineUOffsetSpeed * cameraScale);
 		}
 	}
 

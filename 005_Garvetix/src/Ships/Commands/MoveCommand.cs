@@ -191,7 +191,7 @@ namespace Garvetix.Ships.Commands
 		void GetVisualDestination( Vector2 origin, out Vector2 loc, out Direction rot )
 		{
 			loc = Location ?? origin;
-			rot = GetWorldVisualRotation() ?? ( origin != loc ? origin.DirectionTo( loc ) - Ship.FlightDirection : (Direction)Ship.Rotation );
+			rot = GetWorldVisualRotation() ?? ( origin != loc ? origin.DirectionTo( loc ) - Ship.FlightDirection : Ship.Rotation );
 		}
 
 		/// <summary>

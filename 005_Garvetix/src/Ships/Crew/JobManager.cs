@@ -492,7 +492,7 @@ namespace Garvetix.Ships.Crew
                     // the ship's paths; any other origin is measured in a straight line.
                     IntVector2? originCell = originDest?.ShipCell
                         ?? (originDest?.Part is { } originPart && originPart.Ship == Ship ? (IntVector2?)originPart.Location : null)
-                        ?? (originDest?.SpacePointAnchorShip == Ship ? (IntVector2?)Ship.GetCellFromShipLoc(originDest.Value.SpecificPoint!.Value) : null);
+                        ?? (originDest?.SpacePointAnchorShip == Ship ? Ship.GetCellFromShipLoc(originDest.Value.SpecificPoint!.Value) : null);
                     // A cell with no part (one still to be built) has no paths or contiguity, so its
                     // crew are measured in a straight line as for an origin off the ship.
                     IntRect? origin = originCell is IntVector2 oc && Ship.Parts[oc] != null ? new IntRect(oc, 1, 1) : null;

@@ -375,7 +375,7 @@ namespace Garvetix.Ships.Crew {
 					// Off the home ship, job changes are deferred through the deterministic queue
 					// keyed by this ship's ID, so every peer applies them in the same order.
 					Sim.EnqueueDeterministic(Ship.UniqueID, Soul, static data => {
-						CrewSoul soul = (CrewSoul)data;
+						CrewSoul soul = data;
 						soul.Job?.UnassignCrew(soul);
 					});
 				}
@@ -398,7 +398,7 @@ namespace Garvetix.Ships.Crew {
 							Soul.Destination = newDest;
 						} else {
 							Sim.EnqueueDeterministic(Ship.UniqueID, Soul, static data => {
-								CrewSoul soul = (CrewSoul)data;
+								CrewSoul soul = data;
 								// The job may have ended by the time the queue runs this (an
 								// unassignment queued before it, say).
 								if(soul.Job is not { Ship: not null })

@@ -719,7 +719,7 @@ internal partial class ShipCrewManager : PermanentShipComponent, ShipCrew.IShipC
                 ((ICrewSoulMembers)crew.Soul).UpdateJob(Rand);
             } else {
                 Sim.EnqueueDeterministic(Ship.UniqueID, crew, static (c) => {
-                    CrewSoul soul = ((ShipCrew)c).Soul;
+                    CrewSoul soul = c.Soul;
                     ((ICrewSoulMembers)soul).UpdateJob(soul.Sim.Rand);
                 });
             }

@@ -67,7 +67,7 @@ namespace Garvetix.Ships.Doors
 				// 0.25, and a 2s opening sprite then starts 1.5s in the past.
 				float fractionOpened = Mathx.InverseLerp(_quad.AnimationStartTime, _quad.AnimationStartTime + closedSprite.AnimationDuration, now);
 
-				_quad.AnimationStartTime = now - (Time)((1.0f - fractionOpened) * atlasSprite.AnimationDuration);
+				_quad.AnimationStartTime = now - ((1.0f - fractionOpened) * atlasSprite.AnimationDuration);
 			}
 		}
 
@@ -90,7 +90,7 @@ namespace Garvetix.Ships.Doors
 
 				// Mirrors Open: the time already spent opening is turned into the same point of
 				// the closing animation.
-				_quad.AnimationStartTime = now - (Time)((1.0f - fractionOpened) * closedSprite.AnimationDuration);
+				_quad.AnimationStartTime = now - ((1.0f - fractionOpened) * closedSprite.AnimationDuration);
 			}
 		}
 

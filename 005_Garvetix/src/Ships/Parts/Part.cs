@@ -773,7 +773,7 @@ internal partial class Part : CommonBasePart,
     Direction ITarget.DetWorldRotation => Ship.Physics.TransformRotationToWorld(Direction);
     Direction ITarget.WorldRotation => Ship.TransformRotationToWorld(Direction);
     Vector2 ITarget.WorldVelocity => Ship.Physics.Body.LinearVelocity;
-    Angle ITarget.AngularVelocity => (Angle)Ship.Physics.Body.AngularVelocity;
+    Angle ITarget.AngularVelocity => Ship.Physics.Body.AngularVelocity;
     Vector2 ITarget.WorldAcceleration => Ship.Thrusters.WorldLinearAcceleration;
     Angle ITarget.AngularAcceleration => Ship.Thrusters.AngularAcceleration;
     Vector2 ITarget.WorldCenterOfMass => Ship.Physics.Body.WorldCenter;

@@ -770,7 +770,7 @@ namespace Garvetix.Ships.Parts
 			if (_toolTipText == null)
 			{
 				_toolTipText = new ReloadableFuncString(() => GenerateTooltipText(
-					(bool)(InputButton)Inputs.Design.ShowStats != Settings.PartToolTipsDefaultToStats));
+					(bool)Inputs.Design.ShowStats != Settings.PartToolTipsDefaultToStats));
 				ControlBindingsTab.ControlBindingsChanged += Reload;
 				Settings.PartToolTipsDefaultToStatsChanged += Reload;
 				Inputs.Design.ShowStats.Pressed += Reload;

@@ -71,7 +71,7 @@ namespace Garvetix.Ships.Rendering
 		[GenericConstructor]
 		AtlasSprite(GenericSerialReader reader)
 			: this(reader.ReadFromPath<string>("Texture"),
-				reader.HasValueAt("Size") ? reader.ReadFromPath<Vector2>("Size") : (Vector2?)null,
+				reader.HasValueAt("Size") ? reader.ReadFromPath<Vector2>("Size") : null,
 				reader.ReadOptionalFromPath("Offset", Vector2.Zero),
 				reader.ReadOptionalFromPath("Frames", 1),
 				reader.ReadOptionalFromPath("AnimationInterval", Time.Zero),

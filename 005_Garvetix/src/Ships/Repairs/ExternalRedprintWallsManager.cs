@@ -82,6 +82,6 @@ internal partial class ExternalRedprintWallsManager : ShipComponent, IGeometryRe
 		// Their flags are turned two steps so they are compared on the side that faces our wall.
 		adjacencyFlags &= ourWallToCheck.Rotate(2);
 		// No wall is needed if we lack this wall or they have no wall facing it.
-		return (byte)ourWalls == 0 || adjacencyFlags == AdjacencyFlags.None;
+		return ourWalls == 0 || adjacencyFlags == AdjacencyFlags.None;
 	}
 }

@@ -211,7 +211,7 @@ namespace Garvetix.Ships.Resources {
 			{
 				foreach (ResourceTransferJob job in _manualTransferJobs)
 				{
-					if ((object)job.Sink.Ship == newShip)
+					if (job.Sink.Ship == newShip)
 						movedJobs.Add(job);
 				}
 

@@ -165,7 +165,7 @@ internal class RoleUpdateInfo : ReferenceCounted
 	}
 
 	/// <inheritdoc cref="AddRole(Role, Rand, int)"/>
-	public Role AddRole(Role role, int index) => AddRole(role, (Rand)null, index);
+	public Role AddRole(Role role, int index) => AddRole(role, null, index);
 
 	/// <summary>
 	/// Adds copies of <paramref name="roles"/> under new IDs after the others; with
@@ -187,7 +187,7 @@ internal class RoleUpdateInfo : ReferenceCounted
 	}
 
 	/// <inheritdoc cref="AddRoles(IEnumerable{Role}, Rand, bool)"/>
-	public void AddRoles(IEnumerable<Role> roles, bool replaceExisting) => AddRoles(roles, (Rand)null, replaceExisting);
+	public void AddRoles(IEnumerable<Role> roles, bool replaceExisting) => AddRoles(roles, null, replaceExisting);
 
 	/// <summary>
 	/// Removes <paramref name="role"/>; crew sources that give it fall back to the default role.

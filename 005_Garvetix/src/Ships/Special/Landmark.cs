@@ -137,9 +137,9 @@ class Landmark : SpecialShipComponent, ISpecialShipIndicator, ISpecialSightProvi
 	/// FTL points never show a ghost. Otherwise a discovered landmark shows one, and an
 	/// undiscovered one returns null to defer to the default.
 	/// </summary>
-	public virtual bool? ShowGhost => IsFtlPoint ? false : IsDiscovered ? true : (bool?)null;
+	public virtual bool? ShowGhost => IsFtlPoint ? false : IsDiscovered ? true : null;
 
-	public virtual bool? ShowPulse => IsDiscovered ? false : (bool?)null;
+	public virtual bool? ShowPulse => IsDiscovered ? false : null;
 
 	public virtual bool HasSpecialIndicator => false;
 
@@ -195,7 +195,7 @@ class Landmark : SpecialShipComponent, ISpecialShipIndicator, ISpecialSightProvi
 	/// <summary>
 	/// Returns null rather than false for other teams, so this landmark never jams anyone's sight.
 	/// </summary>
-	public virtual bool? GivesSightFor(int team) => team == (int)Team.Humans && GivesSightForHumans ? true : null;
+	public virtual bool? GivesSightFor(int team) => team == Team.Humans && GivesSightForHumans ? true : null;
 
 	bool? ISpecialSignificanceProvider.IsSignificant => true;
 
@@ -285,8 +285,8 @@ class Landmark : SpecialShipComponent, ISpecialShipIndicator, ISpecialSightProvi
 				// determine whether guive away sight to humans
 				// we don't do it based on the signals emitted by the ship, because otherwise it causes interesting issues related to things like nebulae
 
-				if (!Ship.IsEnemiesWith((int)Team.Humans) && Sim.Ships.DetHasIntersectingWith(Ship.Sensors.DetWorldSightCircle,
-					predicate: s => s != Ship && s.Metadata.Team == (int)Team.Humans))
+				if (!Ship.IsEnemiesWith(Team.Humans) && Sim.Ships.DetHasIntersectingWith(Ship.Sensors.DetWorldSightCircle,
+					predicate: s => s != Ship && s.Metadata.Team == Team.Humans))
 				{
 					GivesSightForHumans = true;
 				}

@@ -52,7 +52,7 @@ namespace Garvetix.Ships.Special
 		/// Points from this node toward the destination, offset a quarter turn and by the camera
 		/// rotation so the icon stays right on screen.
 		/// </summary>
-		public override Direction IconRotation => Sim.MapNode.Location.DirectionTo(DestinationNode!.Location) + (Angle)Angle.Ninety - (Angle)Sim.Camera.WorldRotation;
+		public override Direction IconRotation => Sim.MapNode.Location.DirectionTo(DestinationNode!.Location) + Angle.Ninety - (Angle)Sim.Camera.WorldRotation;
 		public override bool HasDefaultIcon => true;
 		public override bool HasCustomIcon => IsDestinationGate;
 

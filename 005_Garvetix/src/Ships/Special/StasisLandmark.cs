@@ -341,6 +341,6 @@ namespace Garvetix.Ships.Special
 
         bool IFocusTarget.IsSignificant => true;
 
-        bool IFocusTarget.ExistsInScene(SceneRoot scene) => (object?) Sim == scene;
+        bool IFocusTarget.ExistsInScene(SceneRoot scene) => Sim == scene;
     }
 }

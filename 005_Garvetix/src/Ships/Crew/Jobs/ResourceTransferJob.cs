@@ -544,7 +544,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			{
 				// Ships that forbid crew exit need both the crew and the source to reach the sink
 				// from inside; crew already headed to the sink skip the source check.
-				IResourceSource rSource = (IResourceSource)crew;
+				IResourceSource rSource = crew;
 				if (!rSource.IsSinkReachable(Sink, false, false))
 				{
 					return false;
@@ -702,7 +702,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 			if (tileRect.HasValue)
 			{
 				IntRect rect = tileRect.GetValueOrDefault();
-				distanceToOrigin += (float)(rect.Width + rect.Height);
+				distanceToOrigin += (rect.Width + rect.Height);
 			}
 			// When source and sink belong to the same player, or when trading, the sink ship is
 			// searched too for crew.
@@ -1257,7 +1257,7 @@ internal class ResourceTransferJob : Job, IGenericSerializable, ResourceManager.
 		if (pickUpTarget > carried && ((IResourceManagerMembers)Ship!.Resources).CanGiveResourcesToWaitingCrew(Source, priority, neededLoad))
 		{
 			// Only one crew update step's worth is taken per arrival.
-			int pickedUp = Source!.GiveResources(crew, 1f / (float)GameApp.Rules.Crew.CrewUpdatesPerSecond, pickUpTarget - carried);
+			int pickedUp = Source!.GiveResources(crew, 1f / GameApp.Rules.Crew.CrewUpdatesPerSecond, pickUpTarget - carried);
 			carried += pickedUp;
 			AnticipatedPickUp -= pickedUp;
 			ResourcesInHand += pickedUp;

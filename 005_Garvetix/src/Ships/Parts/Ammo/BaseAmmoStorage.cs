@@ -143,7 +143,7 @@ namespace Garvetix.Ships.Parts.Ammo
         /// </summary>
         public float Value =>
             Mathx.Lerp(Rules.ProvidedValueRange, (float)this.Ammo / MaxAmmo)
-            + (float)this.Ammo * Rules.ProvidedValuePerAmmo;
+            + this.Ammo * Rules.ProvidedValuePerAmmo;
 
         /// <summary>
         /// Subscribers hear both ammo and maximum changes.

@@ -108,7 +108,7 @@ namespace Garvetix.Ships.Parts.Construction {
     public void DoRepair(Time dt) {
       // RepairDuration is the time for a full repair. The fallback scales the per-health default
       // by MaxHealth.
-      Time repairDuration = Part.Rules.RepairDuration ?? (Time)(Ship.Rules.DefaultRepairDurationPerHealth * Part.Rules.MaxHealth);
+      Time repairDuration = Part.Rules.RepairDuration ?? (Ship.Rules.DefaultRepairDurationPerHealth * Part.Rules.MaxHealth);
       // Rounding up means every tick repairs at least 1 health while dt is positive. With dt 0.1s,
       // 50 max health and a 10s duration, that is ceil(0.5) = 1.
       int healthRepairedPerSecond = (int)Mathx.Ceiling((dt * Part.Rules.MaxHealth) / repairDuration);

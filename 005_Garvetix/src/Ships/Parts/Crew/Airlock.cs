@@ -351,7 +351,7 @@ namespace Garvetix.Ships.Parts.Crew
         int IResourceSink.GetRemainingCapacity(ID<ResourceRules> resourceType, bool allowPreferredTypeMismatch) => int.MaxValue;
 
         Destination IResourceSink.GetDeliveryDestination(CrewSoul crew, Destination? pickupDest)
-            => new Destination(Part, (Vector2?)null);
+            => new Destination(Part, null);
 
 		/// <remarks>
 		/// For IResourceSink, you can only make it priority-based by using an airlock on the ship.

@@ -27,7 +27,7 @@ namespace Garvetix.Ships.Parts.Crew
     public List<CrewSoul> AssignedCrew { get; } = new List<CrewSoul>();
 
     public CrewIdler(CrewIdlerRules rules)
-      : base((PartComponentRules) rules)
+      : base(rules)
     {
       this.Rules = rules;
     }
@@ -37,7 +37,7 @@ namespace Garvetix.Ships.Parts.Crew
       if (part == null)
         throw new ArgumentNullException(nameof (part));
       List<CrewIdler> crewIdlerList;
-      return CrewIdler.s_partIdlers.TryGetValue(part, out crewIdlerList) ? (IEnumerable<CrewIdler>) crewIdlerList : Enumerable.Empty<CrewIdler>();
+      return CrewIdler.s_partIdlers.TryGetValue(part, out crewIdlerList) ? crewIdlerList : Enumerable.Empty<CrewIdler>();
     }
 
     public static IEnumerable<CrewIdler> GetAllInSet(ContiguousPathSet set)
@@ -45,7 +45,7 @@ namespace Garvetix.Ships.Parts.Crew
       if (set == null)
         throw new ArgumentNullException(nameof (set));
       List<CrewIdler> crewIdlerList;
-      return CrewIdler.s_pathSetIdlers.TryGetValue(set, out crewIdlerList) ? (IEnumerable<CrewIdler>) crewIdlerList : Enumerable.Empty<CrewIdler>();
+      return CrewIdler.s_pathSetIdlers.TryGetValue(set, out crewIdlerList) ? crewIdlerList : Enumerable.Empty<CrewIdler>();
     }
 
     protected sealed override void OnAddedToPart(Part part)
@@ -88,7 +88,7 @@ namespace Garvetix.Ships.Parts.Crew
       this.Part.FireExtinguished += new EventHandler<EventArgs>(this.OnPartFireExtinguished);
       if (this.Part.IsOnFire)
         return;
-      this.Ship.Jobs.AddIdleStation((PartComponent) this);
+      this.Ship.Jobs.AddIdleStation(this);
     }
 
     protected sealed override void OnPartDetaching()
@@ -98,15 +98,15 @@ namespace Garvetix.Ships.Parts.Crew
       // A burning part's station was already removed on ignition, so removing it again is skipped.
       if (this.Part.IsOnFire)
         return;
-      this.Ship.Jobs.RemoveIdleStation((PartComponent) this);
+      this.Ship.Jobs.RemoveIdleStation(this);
     }
 
     /// <summary>
     /// Ignition and extinguishing must alternate; each one toggles whether this is an idle station.
     /// </summary>
-    private void OnPartFireIgnited(object sender, EventArgs e) => this.Ship.Jobs.RemoveIdleStation((PartComponent) this);
+    private void OnPartFireIgnited(object sender, EventArgs e) => this.Ship.Jobs.RemoveIdleStation(this);
 
-    private void OnPartFireExtinguished(object sender, EventArgs e) => this.Ship.Jobs.AddIdleStation((PartComponent) this);
+    private void OnPartFireExtinguished(object sender, EventArgs e) => this.Ship.Jobs.AddIdleStation(this);
 
     private void OnAddedToPathSet(ContiguousPathSet set, IntRect subPart)
     {

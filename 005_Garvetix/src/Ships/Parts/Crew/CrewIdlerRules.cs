@@ -18,6 +18,6 @@ namespace Garvetix.Ships.Parts.Crew
     [PortableHash]
     public float Buffer;
 
-    public override PartComponent CreateComponent() => (PartComponent) new CrewIdler(this);
+    public override PartComponent CreateComponent() => new CrewIdler(this);
   }
 }

@@ -222,7 +222,7 @@ namespace Garvetix.Ships.Parts.Graphics
 				if (_indicatorToggles[i].IsToggleOn == Rules.Indicators[i].ShowWhenToggleOn
 					&& (Game == null
 						|| Rules.Indicators[i].ShowInBuildMode
-						|| !((Widget)Game.Gui.ShipGui.BuildToolbox).SelfActive))
+						|| !Game.Gui.ShipGui.BuildToolbox.SelfActive))
 				{
 					_quad.SetSprite(Rules.Indicators[i].AtlasSprite, Part.RootNode?.Clock);
 					return;

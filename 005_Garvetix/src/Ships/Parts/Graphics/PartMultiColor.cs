@@ -28,7 +28,7 @@ internal partial class PartMultiColor : PartComponent, IPartComponentColor
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		get
 		{
-			return Unsafe.As<PartMultiColorRules>((object)base.Rules);
+			return Unsafe.As<PartMultiColorRules>(base.Rules);
 		}
 	}
 

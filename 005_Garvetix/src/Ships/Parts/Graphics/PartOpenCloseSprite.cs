@@ -23,7 +23,7 @@ internal class PartOpenCloseSprite : OperationalChainablePartComponent
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		get
 		{
-			return Unsafe.As<PartOpenCloseSpriteRules>((object)base.Rules);
+			return Unsafe.As<PartOpenCloseSpriteRules>(base.Rules);
 		}
 	}
 
@@ -36,7 +36,7 @@ internal class PartOpenCloseSprite : OperationalChainablePartComponent
 	{
 		// The initial sprite follows the current operational state, so a part attached while
 		// non-operational starts closed.
-		_quad = new ManagedShipQuad(this.Ship.Renderer.GetLayerQuads(Rules.Layer), this.IsOperational ? Rules.GetOpenAtlasSpriteForDamage(this.Part.DamageFraction) : Rules.GetClosedAtlasSpriteForDamage(this.Part.DamageFraction), false, this.ShipLocation, Vector2.Zero, (Direction)this.ShipAngle, Color.White, this.Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1f, this.Ship.Root?.Clock);
+		_quad = new ManagedShipQuad(this.Ship.Renderer.GetLayerQuads(Rules.Layer), this.IsOperational ? Rules.GetOpenAtlasSpriteForDamage(this.Part.DamageFraction) : Rules.GetClosedAtlasSpriteForDamage(this.Part.DamageFraction), false, this.ShipLocation, Vector2.Zero, this.ShipAngle, Color.White, this.Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1f, this.Ship.Root?.Clock);
 		// Health is only watched when a damage level could change the sprite; with one sprite per
 		// state it never changes.
 		if (Rules.OpenDamageLevelSprites.Length > 1 || Rules.ClosedDamageLevelSprites.Length > 1)
@@ -120,7 +120,7 @@ internal class PartOpenCloseSprite : OperationalChainablePartComponent
 	{
 		if (_quad != null)
 		{
-			_quad.Rotation = (Direction)this.ShipAngle;
+			_quad.Rotation = this.ShipAngle;
 		}
 	}
 }

@@ -26,7 +26,7 @@ internal class PartOpenCloseSpriteRules : OperationalChainablePartComponentRules
 	{
 		// Reads the annotated fields first; the sprite arrays are not marked for serialization and
 		// are filled by hand below.
-		reader.ReflectiveRead(this, false, pt, (MemberInfo)null);
+		reader.ReflectiveRead(this, false, pt, null);
 		// A single sprite is accepted as a one-entry damage-level list; otherwise the list form is
 		// required and its absence is an error.
 		if (reader.HasValueAt("OpenAtlasSprite"))
@@ -88,14 +88,14 @@ internal class PartOpenCloseSpriteRules : OperationalChainablePartComponentRules
 	{
 		// Splits damage 0..1 evenly across the levels. Example: 3 levels at 0.5 gives index 1;
 		// damage 1.0 gives 3 and is clamped to 2.
-		int level = (int)(damageFraction * (float)OpenDamageLevelSprites.Length);
+		int level = (int)(damageFraction * OpenDamageLevelSprites.Length);
 		level = Mathx.Min(OpenDamageLevelSprites.Length - 1, level);
 		return OpenDamageLevelSprites[level];
 	}
 
 	public AtlasSprite GetClosedAtlasSpriteForDamage(float damageFraction)
 	{
-		int level = (int)(damageFraction * (float)ClosedDamageLevelSprites.Length);
+		int level = (int)(damageFraction * ClosedDamageLevelSprites.Length);
 		level = Mathx.Min(ClosedDamageLevelSprites.Length - 1, level);
 		return ClosedDamageLevelSprites[level];
 	}

@@ -109,7 +109,7 @@ internal class PartResourceSprites : ChainablePartComponent
 	{
 		if (_quad != null)
 		{
-			_quad.Rotation = (Halfling.Geometry.Direction)base.ShipAngle;
+			_quad.Rotation = base.ShipAngle;
 		}
 	}
 
@@ -124,7 +124,7 @@ internal class PartResourceSprites : ChainablePartComponent
 	{
 		// Created with no sprite; UpdateSprite sets it straight after, which allows an empty
 		// sprite at low fill.
-		_quad = new ManagedShipQuad(base.Ship.Renderer.GetLayerQuads(Rules.Layer), null, false, base.ShipLocation, Halfling.Geometry.Vector2.Zero, (Halfling.Geometry.Direction)base.ShipAngle, Halfling.Graphics.Color.White, base.Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1f, base.Part.Sim?.Clock);
+		_quad = new ManagedShipQuad(base.Ship.Renderer.GetLayerQuads(Rules.Layer), null, false, base.ShipLocation, Halfling.Geometry.Vector2.Zero, base.ShipAngle, Halfling.Graphics.Color.White, base.Ship.Rules.RenderLayers[Rules.Layer].Inflate, 1f, base.Part.Sim?.Clock);
 	}
 
 	private void UpdateSprite()

@@ -89,11 +89,11 @@ internal class PartResourceSpritesRules : ChainablePartComponentRules
 		int level;
 		if (HasZeroResourceSprite)
 		{
-			level = (int)RoundValue(fraction * (double)(ResourceLevels.Length - 1));
+			level = (int)RoundValue(fraction * (ResourceLevels.Length - 1));
 		}
 		else
 		{
-			level = (int)RoundValue(fraction * (double)ResourceLevels.Length) - 1;
+			level = (int)RoundValue(fraction * ResourceLevels.Length) - 1;
 		}
 		// A negative index means below the first level and shows nothing; an index past the end is
 		// clamped to the last sprite.

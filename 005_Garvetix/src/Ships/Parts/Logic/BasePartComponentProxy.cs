@@ -172,7 +172,7 @@ namespace Garvetix.Ships.Parts.Logic
         }
         private void OnProxiedPartComponentRemoved(Part part, PartComponent component)
         {
-            if ((object)component == ProxiedComponent)
+            if (component == ProxiedComponent)
             {
                 ProxiedComponent = null;
                 // The part is still present, so wait for a matching component to come back.

@@ -346,7 +346,7 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 	Destination IResourceSource.GetPickUpDestination()
 	{
 		Vector2? pickUpLocation = Rules.PickUpLocation;
-		Vector2? loc = ((!pickUpLocation.HasValue) ? ((Vector2?)null) : new Vector2?(base.Part.TransformPointFromRules(pickUpLocation.Value)));
+		Vector2? loc = ((!pickUpLocation.HasValue) ? null : new Vector2?(base.Part.TransformPointFromRules(pickUpLocation.Value)));
 		return new Destination(base.Part, loc);
 	}
 
@@ -406,7 +406,7 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 	Destination IResourceSink.GetDeliveryDestination(CrewSoul crew, Destination? pickupDest)
 	{
 		Vector2? deliveryLocation = Rules.DeliveryLocation;
-		Vector2? loc = ((!deliveryLocation.HasValue) ? ((Vector2?)null) : new Vector2?(base.Part.TransformPointFromRules(deliveryLocation.Value)));
+		Vector2? loc = ((!deliveryLocation.HasValue) ? null : new Vector2?(base.Part.TransformPointFromRules(deliveryLocation.Value)));
 		return new Destination(base.Part, loc);
 	}
 
@@ -475,7 +475,7 @@ abstract class BaseResourceStorage : PartComponent, IResourceStorage, ISimpleRes
 
 	IEnumerable<Part> IResourceSink.GetTargeters()
 	{
-		return (IEnumerable<Part>)(Consumer?.GetSupplierTargets()) ?? Enumerable.Empty<Part>();
+		return (Consumer?.GetSupplierTargets()) ?? Enumerable.Empty<Part>();
 	}
 
 	bool IResourceSink.AllowExternalDelivery => Rules.AllowExternalPickupAndDelivery;

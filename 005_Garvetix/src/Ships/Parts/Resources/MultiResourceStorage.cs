@@ -56,7 +56,7 @@ internal class MultiResourceStorage : BaseResourceStorage
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		get
 		{
-			return Unsafe.As<MultiResourceStorageRules>((PartComponentRules)base.Rules);
+			return Unsafe.As<MultiResourceStorageRules>(base.Rules);
 		}
 	}
 
@@ -432,7 +432,7 @@ internal class MultiResourceStorage : BaseResourceStorage
 	{
 		void _RemoveResources(IResourceStorage storage, int resources)
 		{
-			((Dictionary<IResourceStorage, int>)resourceDeltas).TryGetValue(storage, out var delta);
+			resourceDeltas.TryGetValue(storage, out var delta);
 			delta += resources;
 			((Dictionary<IResourceStorage, int>)resourceDeltas)[storage] = delta;
 			total -= resources;
@@ -561,7 +561,7 @@ internal class MultiResourceStorage : BaseResourceStorage
 			IResourceStorage resourceStorage = storages[i];
 			if (GetCapacity(resourceStorage, capacityMode) > 0)
 			{
-				((List<IResourceStorage>)openStorages).Add(resourceStorage);
+				openStorages.Add(resourceStorage);
 				deltas.TryGetValue(resourceStorage, out var startValue);
 				((Dictionary<IResourceStorage, int>)startValues)[resourceStorage] = startValue;
 			}
@@ -577,7 +577,7 @@ internal class MultiResourceStorage : BaseResourceStorage
 				{
 					IResourceStorage storage = openStorages[j];
 					deltas.TryGetValue(storage, out var delta);
-					((Dictionary<IResourceStorage, int>)startValues).TryGetValue(storage, out var start);
+					startValues.TryGetValue(storage, out var start);
 					// limit is the room left within this call, because delta already holds
 					// earlier deltas.
 					int limit = Mathx.Min(maxPerStorage - (delta - start), GetCapacity(storage, capacityMode) - delta);
@@ -587,7 +587,7 @@ internal class MultiResourceStorage : BaseResourceStorage
 					deltas[storage] = delta;
 					if (amount >= limit)
 					{
-						((List<IResourceStorage>)openStorages).RemoveAt(j);
+						openStorages.RemoveAt(j);
 						j--;
 					}
 				}
@@ -636,7 +636,7 @@ internal class MultiResourceStorage : BaseResourceStorage
 					float fraction = (float)capacity / (float)totalProportion;
 					// Example: total 10 with weights 3 and 7. The first store gets
 					// round(10*0.3)=3, then the second gets round(7*1.0)=7.
-					int amount = Mathx.Min((int)Mathx.Round((float)total * fraction), available);
+					int amount = Mathx.Min((int)Mathx.Round(total * fraction), available);
 					deltas.AddCount(resourceStorage, amount);
 					total -= amount;
 					totalProportion -= capacity;

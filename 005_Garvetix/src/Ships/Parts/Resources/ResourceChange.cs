@@ -21,7 +21,7 @@ internal class ResourceChange : PartComponent
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		get
 		{
-			return Unsafe.As<ResourceChangeRules>((PartComponentRules)base.Rules);
+			return Unsafe.As<ResourceChangeRules>(base.Rules);
 		}
 	}
 
@@ -32,8 +32,8 @@ internal class ResourceChange : PartComponent
 
 	protected sealed override void OnAddedToPart(Part part)
 	{
-		_resourceStorage = part.GetComponent<IResourceStorage>((ID<PartComponentRules>)Rules.ResourceStorage);
-		_trigger = part.GetComponent<IPartComponentTrigger>((ID<PartComponentRules>)Rules.Trigger);
+		_resourceStorage = part.GetComponent<IResourceStorage>(Rules.ResourceStorage);
+		_trigger = part.GetComponent<IPartComponentTrigger>(Rules.Trigger);
 		// Subscribes for the part's lifetime, and OnRemovedFromPart undoes it.
 		_trigger.Triggered += OnTriggered;
 	}

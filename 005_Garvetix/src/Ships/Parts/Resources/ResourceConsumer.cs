@@ -230,7 +230,7 @@ namespace Garvetix.Ships.Parts.Resources
                 // The toggle state is stored in ship metadata under the part's save data plus this
                 // rule ID, so it is restored when the part attaches again; a missing entry is
                 // seeded with the current value.
-                var saveData = new PartSaveData((CommonBasePart)Part);
+                var saveData = new PartSaveData(Part);
                 var key = (saveData, Rules.ID);
                 if (Ship.Metadata.ResourceConsumptionToggles.TryGetValue(key, out bool enabled))
                 {

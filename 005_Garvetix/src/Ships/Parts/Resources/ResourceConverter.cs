@@ -291,7 +291,7 @@ namespace Garvetix.Ships.Parts.Resources
                     // the previous frame.
                     if (!this.FixedUpdatingEnabled)
                     {
-                        Sim.EnqueueDeterministic(converter.Ship.UniqueID, this, static self => ((ResourceConverterManager)self).FixedUpdatingEnabled = true);
+                        Sim.EnqueueDeterministic(converter.Ship.UniqueID, this, static self => self.FixedUpdatingEnabled = true);
                     }
                 }
             }
@@ -329,7 +329,7 @@ namespace Garvetix.Ships.Parts.Resources
                     // Remote clients are receiving their updates in bundles, so there can be enough time for multiple resource
                     // converters to `EnqueueConversion` all at once. This could then trigger an enable + disable + enable of
                     // updates. Disabling/enabling causes reallocation of memory in the scenarios so it should be avoided if possible.
-                    Sim.EnqueueDeterministic(Ship.UniqueID, this, static self => ((ResourceConverterManager)self).FixedUpdatingEnabled = false);
+                    Sim.EnqueueDeterministic(Ship.UniqueID, this, static self => self.FixedUpdatingEnabled = false);
                 }
             }
         }

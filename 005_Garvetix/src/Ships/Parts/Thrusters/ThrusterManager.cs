@@ -115,7 +115,7 @@ partial class ThrusterManager : ShipComponent, IEnumerable<Thruster>, Thruster.I
 
 	public Vector3 GetCurrentSRV()
 	{
-		var v = new Vector3((Vector2)Ship.Physics.Body.LinearVelocity, Ship.Physics.Body.AngularVelocity);
+		var v = new Vector3(Ship.Physics.Body.LinearVelocity, Ship.Physics.Body.AngularVelocity);
 		Mathx.SinCos(-(float)Ship.Physics.Rotation, out var sin, out var cos);
 		return new Vector3(
 			v.X * cos - v.Y * sin,
@@ -145,7 +145,7 @@ partial class ThrusterManager : ShipComponent, IEnumerable<Thruster>, Thruster.I
 			var rampTimeToUse = thruster.UncomittedActivationLevel > thruster.ActivationLevel
 				? thruster.Rules.ActivationIncreaseTime.GetValue(thruster.Part)
 				: thruster.Rules.ActivationRecoveryTime.GetValue(thruster.Part);
-			float step = Sim.FixedUpdater.Interval / (Time)rampTimeToUse;
+			float step = Sim.FixedUpdater.Interval / rampTimeToUse;
 			thruster.ActivationRecoveryLevel = Mathx.MoveToward(thruster.ActivationRecoveryLevel, thruster.UncomittedActivationLevel, step);
 			// Committed activation never exceeds the ramped recovery level, so increases lag while
 			// decreases take effect immediately.
@@ -335,7 +335,7 @@ partial class ThrusterManager : ShipComponent, IEnumerable<Thruster>, Thruster.I
 		var max = thruster.Rules.MaxActivation.GetValue(thruster.Part);
 		if (!unramped && Sim != null)
 		{
-			var increaseTime = (Time)thruster.Rules.ActivationIncreaseTime.GetValue(thruster.Part);
+			var increaseTime = thruster.Rules.ActivationIncreaseTime.GetValue(thruster.Part);
 			if (increaseTime > Time.Zero)
 			{
 				float step = Sim.FixedUpdater.Interval / increaseTime;

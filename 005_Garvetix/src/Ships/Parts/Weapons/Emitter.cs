@@ -70,7 +70,7 @@ namespace Garvetix.Ships.Parts.Weapons
 				}
 				// MinAmmoUsed, if set, is the threshold; otherwise it is the per-shot use rounded
 				// up, e.g. 3 times factor 0.5 gives 1.5, rounded up to 2.
-				int needed = Rules.AmmoUsage[i].MinAmmoUsed?.GetValue(this.Part) ?? ((int)Mathx.Ceiling((float)Rules.AmmoUsage[i].AmmoUsed.GetValue(this.Part) * ammoUsageFactor));
+				int needed = Rules.AmmoUsage[i].MinAmmoUsed?.GetValue(this.Part) ?? ((int)Mathx.Ceiling(Rules.AmmoUsage[i].AmmoUsed.GetValue(this.Part) * ammoUsageFactor));
 				if (available < needed)
 				{
 					return false;
@@ -320,7 +320,7 @@ namespace Garvetix.Ships.Parts.Weapons
 					for (int i = 0; i < _ammoStorages.Length; i++)
 					{
 						// Use is rounded up so any nonzero factor still costs at least one unit.
-						int used = (int)Mathx.Ceiling((float)Rules.AmmoUsage[i].AmmoUsed.GetValue(this.Part) * ammoUsageFactor);
+						int used = (int)Mathx.Ceiling(Rules.AmmoUsage[i].AmmoUsed.GetValue(this.Part) * ammoUsageFactor);
 						if (used > 0)
 						{
 							usedAmmo.Array[i].AddAmmo(-used);

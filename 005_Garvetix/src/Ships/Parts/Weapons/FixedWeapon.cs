@@ -285,7 +285,7 @@ internal class FixedWeapon : Weapon
 		}
 		// The ship the weapon is targeting only needs to be attackable; any other ship must be an
 		// enemy.
-		if ((object)GetShipTarget(false, true) == ship)
+		if (GetShipTarget(false, true) == ship)
 		{
 			return ship.CanBeAttackedBy(Ship, allowSelfTarget: true);
 		}

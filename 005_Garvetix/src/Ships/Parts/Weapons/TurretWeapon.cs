@@ -251,7 +251,7 @@ namespace Garvetix.Ships.Parts.Weapons
 				// Start each attached turret at a random fraction of a search so turrets don't all
 				// search on the same step. The guard keeps a negative accumulator as it is; a
 				// negative value also stops the rotation below.
-				_accumulatedAcquisitions = ((Rand)Ship.Rand).Single();
+				_accumulatedAcquisitions = Ship.Rand.Single();
 			}
 		}
 
@@ -389,7 +389,7 @@ namespace Garvetix.Ships.Parts.Weapons
 						// Store the complement while under direct control so the target is dropped
 						// once direct control ends and WantsToFire refuses to fire at it on its
 						// own.
-						_autoTargetIndex = directControl ? ~i : (int?)i;
+						_autoTargetIndex = directControl ? ~i : i;
 						break;
 					}
 				}
