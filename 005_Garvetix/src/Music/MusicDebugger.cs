@@ -15,7 +15,7 @@ internal class MusicDebugger : QuickWindowBox
     private readonly MusicStream _stream;
 
     public MusicDebugger(MusicStream stream)
-        : base((QuickGuiCallback)null)
+        : base(null)
     {
         if (stream == null)
         {
@@ -29,7 +29,7 @@ internal class MusicDebugger : QuickWindowBox
         Size = new Vector2(550f, 500f);
         Children.BorderPadding = new Borders(5f, 0f, 5f, 0f);
         Button button = new Button();
-        button.DockMode = (DockMode)0;
+        button.DockMode = 0;
         button.AutoSize.AutoWidthMode = (AutoSizeMode)1;
         button.Text = " Reload ";
         button.StateNormalNineSlice.Flags = (NineSliceFlags)16;
@@ -47,7 +47,7 @@ internal class MusicDebugger : QuickWindowBox
     {
         gui.LayoutAlgorithm = LayoutAlgorithms.StretchTopToBottom;
         _stream.Parameters.DoDebuggerGui(gui);
-        ((IQuickGui)gui).MenuSeparator(Array.Empty<IQuickWidgetModifier<MenuSeparator>>());
+        gui.MenuSeparator(Array.Empty<IQuickWidgetModifier<MenuSeparator>>());
         _stream.DoDebuggerGui(gui);
     }
 

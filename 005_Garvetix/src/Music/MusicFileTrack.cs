@@ -37,7 +37,7 @@ internal class MusicFileTrackRules : MusicTrackRules
 	{
 		// This stream is opened only to measure the file and is closed inside the queued task once
 		// Length has been read.
-		SoundStream sounds = SoundStream.FromFile((string)(FilePath)File);
+		SoundStream sounds = SoundStream.FromFile((string)File);
 		ThreadedTaskQueue ttq = SerialState.CurrentOperation.GetCustomObject<ThreadedTaskQueue>();
 		_byteLength = ttq.Run((ThreadedTaskQueue _) =>
 		{
@@ -76,7 +76,7 @@ internal class MusicFileTrack : MusicTrack
 
 		Rules = rules;
 
-		_stream = SoundStream.FromFile((string)(FilePath)rules.File);
+		_stream = SoundStream.FromFile((string)rules.File);
 
 		// Samples are passed through without resampling or remixing, so the file has to match the
 		// mixer's channel count and frequency exactly.
@@ -147,7 +147,7 @@ internal class MusicFileTrack : MusicTrack
 				DebugReadingSampleCount = buf.Length;
 				// Float32 data is read straight into the output buffer through a byte view, with
 				// no conversion step.
-				int nativeBytesRead = (int)_stream.Read(MemoryMarshal.Cast<float, byte>(buf));
+				int nativeBytesRead = _stream.Read(MemoryMarshal.Cast<float, byte>(buf));
 				DebugReadingPath = default;
 				DebugReadingStartSample = null;
 				DebugReadingSampleCount = null;

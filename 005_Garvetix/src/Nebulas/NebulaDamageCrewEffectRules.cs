@@ -44,7 +44,7 @@ internal class NebulaDamageCrewEffectRules : NebulaActiveEffectRules
 			float damageChance = DamageChancePerCrewPerTick * insideStrength;
 			// The RNG is drawn only when the chance is positive, so a crew member at zero strength
 			// uses no random value.
-			if (damageChance > 0f && ((Rand)sim.Rand).Single() <= damageChance)
+			if (damageChance > 0f && sim.Rand.Single() <= damageChance)
 			{
 				// The list is allocated only on the first hit, so a tick with no hits allocates
 				// nothing.

@@ -95,7 +95,7 @@ namespace Garvetix.Resources
 		{
 			if (Sink.Ship == ship)
 			{
-				return ResourceTransferJob.GetTransferJobsFor((IResourceSource)Nugget, MPValueType.Confirmed).Any((ResourceTransferJob rtj) => rtj.Sink == Sink);
+				return ResourceTransferJob.GetTransferJobsFor(Nugget, MPValueType.Confirmed).Any((ResourceTransferJob rtj) => rtj.Sink == Sink);
 			}
 			return false;
 		}

@@ -183,7 +183,7 @@ internal class ResourceRules
 		}
 		// Only resources with an icon get a TextIconName. Without one, TextIconXml is null and the
 		// cost strings show the bare number.
-		if ((object)Icon != null)
+		if (Icon != null)
 		{
 			// The image name is unique per resource because IDs are checked for duplicates above.
 			TextIconName = $"resource.{ID}";

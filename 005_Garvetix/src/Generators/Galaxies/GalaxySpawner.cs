@@ -56,7 +56,7 @@ internal abstract class GalaxySpawner
     /// </summary>
     protected virtual void DoSpawn(MapRoot map, Rand rand, SpawnInfo spawnInfo, Queue<KeyValuePair<GalaxySpawner, SpawnInfo>> spawnerQueue)
     {
-        DoSpawn(map, rand, (Action<MapNode>)null);
+        DoSpawn(map, rand, null);
     }
 
     /// <summary>

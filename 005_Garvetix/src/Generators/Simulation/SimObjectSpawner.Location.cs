@@ -163,7 +163,7 @@ internal abstract partial class SimObjectSpawner
         return true;
 
         IEnumerable<SpawnedObject> tagged(ID<SimObjectSpawner> tag) =>
-            spawnedObjects.TryGetValue(tag, out var list) ? list : (IEnumerable<SpawnedObject>)System.Array.Empty<SpawnedObject>();
+            spawnedObjects.TryGetValue(tag, out var list) ? list : System.Array.Empty<SpawnedObject>();
 
         bool hasNebulaWithin(ID<NebulaTypeRules> nebula, float radius)
         {

@@ -64,7 +64,7 @@ internal partial class DecalsTextureLayer : BaseDecalsTextureLayer<DecalsTexture
 	private static readonly ConcurrentDictionary<AbsolutePath, TextureData> s_decalsCache = new();
 	private static TextureData LoadDecal(AbsolutePath path)
 	{
-		return s_decalsCache.GetOrAdd(path, p => TextureData.LoadFrom((string)(FilePath)p));
+		return s_decalsCache.GetOrAdd(path, p => TextureData.LoadFrom((string)p));
 	}
 
 	/// <summary>

@@ -48,7 +48,7 @@ namespace Garvetix.Simulation.Doodads
             MapNode connectionNode = GetConnectionNode(sim, spawner.Location);
             if (connectionNode != null)
             {
-                yield return (SceneComponent)new StasisFtlGate(spawner, IsFtlPoint, connectionNode)
+                yield return new StasisFtlGate(spawner, IsFtlPoint, connectionNode)
                 {
                     // A missing or differently typed parameter object makes the `?.` yield null,
                     // so the gate starts discovered.
@@ -64,7 +64,7 @@ namespace Garvetix.Simulation.Doodads
 
         public override ISelectionState CreateSpawnerSelectionState(GameRoot game)
         {
-            return (ISelectionState)new PlaceFtlGateState(this, game, this.Ship, this.DescriptionKey)
+            return new PlaceFtlGateState(this, game, this.Ship, this.DescriptionKey)
             {
                 Allegiance = this.Allegiance
             };
@@ -77,7 +77,7 @@ namespace Garvetix.Simulation.Doodads
         {
             MapNode connectionNode = GetConnectionNode(sim, ship.WorldCenter);
             if (connectionNode != null)
-                return (Landmark)new FtlGate(connectionNode, this.JumpEffectsSource, this.ID);
+                return new FtlGate(connectionNode, this.JumpEffectsSource, this.ID);
             return base.CreateLandmarkComponent(sim, ship, parameters);
         }
 

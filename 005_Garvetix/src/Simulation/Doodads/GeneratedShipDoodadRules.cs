@@ -68,7 +68,7 @@ namespace Garvetix.Simulation.Doodads
         {
             Ship ship = this.CreateShip(rand, id, savedData);
             SpawnShip(sim, ship, loc, rot, spawnTags);
-            return (SimObject)ship;
+            return ship;
         }
 
         public override object StartAsyncSpawn(
@@ -106,12 +106,12 @@ namespace Garvetix.Simulation.Doodads
             // AggregateException.
             Ship ship = ((Task<Ship>)asyncSpawnObj).Result;
             SpawnShip(sim, ship, loc, rot, spawnTags);
-            return (SimObject)ship;
+            return ship;
         }
 
         public override ISelectionState CreateSpawnerSelectionState(GameRoot game)
         {
-            return (ISelectionState)new PlaceGeneratedShipState(game, this.Generator, this.DescriptionKey)
+            return new PlaceGeneratedShipState(game, this.Generator, this.DescriptionKey)
             {
                 Allegiance = new int?(this.Allegiance)
             };
@@ -122,7 +122,7 @@ namespace Garvetix.Simulation.Doodads
             // The generator editor on alt-click exists only in developer mode.
             if (!GameApp.IsDeveloperMode)
                 return;
-            btn.ConfigureAltClick(Inputs.General.UIAltClick, (EventHandler<EventArgs>)((a, b) =>
+            btn.ConfigureAltClick(Inputs.General.UIAltClick, ((a, b) =>
             {
                 ShipGeneratorEditor child = new ShipGeneratorEditor(game, this.Generator, this.DescriptionKey);
                 child.Location = game.Gui.UIMouseLocation;
@@ -138,8 +138,8 @@ namespace Garvetix.Simulation.Doodads
             if (savedData != null)
             {
                 using MemoryStream memoryStream = new MemoryStream(savedData);
-                using MemoryStream stream = Extensions.DecompressGzip((Stream)memoryStream);
-                OBNode node = new OBNode((Stream)stream);
+                using MemoryStream stream = Extensions.DecompressGzip(memoryStream);
+                OBNode node = new OBNode(stream);
                 return App.ObjectBitsSerializer.Read<Ship>(node);
             }
             Ship ship = new Ship(this.Generator.ShipRules, this.DescriptionKey?.Text ?? "", this.Allegiance, id: id);

@@ -44,7 +44,7 @@ namespace Garvetix.Simulation.Doodads
           StasisDoodadSpawner spawner,
           DoodadParameters parameters)
         {
-            yield return (SceneComponent)new StasisLandmark(spawner, this.DescriptionKey, null, this.IsFtlPoint)
+            yield return new StasisLandmark(spawner, this.DescriptionKey, null, this.IsFtlPoint)
             {
                 IsDiscovered = ((LandmarkDoodadRules.Parameters)parameters)?.HideUntilDiscovered != true
             };
@@ -71,7 +71,7 @@ namespace Garvetix.Simulation.Doodads
             // Hidden only when the parameters explicitly set HideUntilDiscovered. Null parameters
             // leave the landmark discovered.
             specialShipComponent.IsDiscovered = ((LandmarkDoodadRules.Parameters)parameters)?.HideUntilDiscovered != true;
-            ship.AddSpecialComponent((SpecialShipComponent)specialShipComponent);
+            ship.AddSpecialComponent(specialShipComponent);
         }
 
         /// <summary>

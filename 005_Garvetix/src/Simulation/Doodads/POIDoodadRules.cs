@@ -70,7 +70,7 @@ namespace Garvetix.Simulation.Doodads
             SpawnedObjectSearch discoverSearch = context.p?.AutoRemoveWhenTagDiscovered;
             // This is null when there are no parameters or no AutoRemoveWhenTagDiscovered search,
             // so the doodad is not tied to any landmark.
-            return (discoverSearch != null) ? ((ObjectID?) context.spawnedObjects.FindObject(discoverSearch, context.loc, context.rand, null).UniqueID) : null;
+            return (discoverSearch != null) ? (context.spawnedObjects.FindObject(discoverSearch, context.loc, context.rand, null).UniqueID) : null;
         }
 
         private static List<ObjectiveTargetShip> FindShipsToDestroy(ref POIDoodadRules.SpawnContext context)

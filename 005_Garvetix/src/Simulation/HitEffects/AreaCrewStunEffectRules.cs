@@ -135,7 +135,7 @@ namespace Garvetix.Simulation.HitEffects
 							
 							// Each crew member gets its own random roll within the duration range,
 							// scaled by its factor.
-							Time stunDuration = (Time)(sim.Rand.Time(duration) * amountFactor);
+							Time stunDuration = (sim.Rand.Time(duration) * amountFactor);
 							
 							c.Stun(stunDuration, Cumulative);
 						}

@@ -208,7 +208,7 @@ namespace Garvetix.Simulation.HitEffects
 				}
 			}
 
-			var expandDuration = (Time)(ExpandDuration.GetValue(effectParams) * radiusEffectScale);
+			var expandDuration = (ExpandDuration.GetValue(effectParams) * radiusEffectScale);
 			if (expandDuration > Time.Zero)
 			{
 				var expandStartRadius = ExpandStartRadius.GetValue(effectParams);
@@ -218,7 +218,7 @@ namespace Garvetix.Simulation.HitEffects
 				// run at radii 0, 1.67, 3.33 and 5.
 				var extraIncrements = (int)Mathx.Ceiling(radiusDiff / expandIncrement);
 				var extraIncrementThickness = radiusDiff / extraIncrements;
-				var interval = (Time)(expandDuration / (Time)extraIncrements);
+				var interval = (expandDuration / (Time)extraIncrements);
 				// The loop is inclusive, so the full radius is always reached unless the slices
 				// run dry first.
 				for (int i = 0; i <= extraIncrements && totalAbsAmount > 0; i++)

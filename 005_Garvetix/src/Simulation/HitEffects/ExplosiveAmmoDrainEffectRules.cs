@@ -293,7 +293,7 @@ namespace Garvetix.Simulation.HitEffects
 						mediaEffectNode.Parameters.SourceLocation = new Vector2?(effectInfo.WorldLoc);
 						// Intensity grows with the drained amount; with 40 drained and factor 0.5
 						// the intensity is 20.
-						mediaEffectNode.Parameters.Intensity = (float)Mathx.Abs(amount) * effectRules.MediaEffectsOnDrainFactor;
+						mediaEffectNode.Parameters.Intensity = Mathx.Abs(amount) * effectRules.MediaEffectsOnDrainFactor;
 						mediaEffectNode.PlayOneShot();
 					}
 				}

@@ -37,8 +37,8 @@ namespace Garvetix.Simulation.HitEffects
 			// 10 damage gives 0.05 per damage.
 			return new ExplosiveDamageEffectRules.HitInfo
 			{
-				FireChancePerDamage = this.FireChancePerNDamage.GetValue(effectParams) / (float)this.NDamage,
-				ImpulsePerDamage = this.ImpulsePerNDamage.GetValue(effectParams) / (float)this.NDamage
+				FireChancePerDamage = this.FireChancePerNDamage.GetValue(effectParams) / this.NDamage,
+				ImpulsePerDamage = this.ImpulsePerNDamage.GetValue(effectParams) / this.NDamage
 			};
 		}
 

@@ -25,7 +25,7 @@ namespace Garvetix.Simulation.MediaEffects
 			{
 				throw new ArgumentNullException("sim");
 			}
-			((SceneNode)sim).Components.Add(this);
+			sim.Components.Add(this);
 		}
 
 		public SimParticleSystem Get(ParticleSystemDef def, MediaEffectBucket bucket, bool useRealTime, bool captureBackBuffer)

@@ -129,7 +129,7 @@ namespace Garvetix.Simulation.MediaEffects
 				}
 				set
 				{
-					if (!value.Equals((object)this.Filter))
+					if (!value.Equals(this.Filter))
 					{
 						throw new InvalidOperationException("Cannot change the filter of a shared sound effect.");
 					}

@@ -252,7 +252,7 @@ namespace Garvetix.Simulation.Stasis
 			if (AIParameters != null)
 				AIParameters.GetIntegrityHash(iHash);
 			else
-				((int)0).GetIntegrityHash(iHash);
+				0.GetIntegrityHash(iHash);
 			((int)Features).GetIntegrityHash(iHash);
 			ObjectAllegiance.GetIntegrityHash(iHash);
 			InitToMax.GetIntegrityHash(iHash);

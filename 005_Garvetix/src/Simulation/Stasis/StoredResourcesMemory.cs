@@ -243,7 +243,7 @@ namespace Garvetix.Simulation.Stasis
 				_storedFlexGridResources = new SortedDictionary<IntVector2, (ID<ResourceRules>? ResourceType, int Resources)>();
 			// The default ID is stored as null so that an empty flex cell always looks the same;
 			// AddResources' second pass and GetTotalResources both test HasValue.
-			_storedFlexGridResources[cell] = (resourceType == default(ID<ResourceRules>) ? (ID<ResourceRules>?)null : resourceType, amount);
+			_storedFlexGridResources[cell] = (resourceType == default(ID<ResourceRules>) ? null : resourceType, amount);
 		}
 
 		/// <summary>
@@ -385,7 +385,7 @@ namespace Garvetix.Simulation.Stasis
 							int newRes = res - remove;
 							// A flex cell drained to zero goes back to having no type, so
 							// AddResources can claim it for any resource.
-							_storedFlexGridResources[key] = (newRes <= 0 ? (ID<ResourceRules>?)null : type, newRes);
+							_storedFlexGridResources[key] = (newRes <= 0 ? null : type, newRes);
 							amount -= remove;
 							if (amount <= 0)
 								return origAmount;

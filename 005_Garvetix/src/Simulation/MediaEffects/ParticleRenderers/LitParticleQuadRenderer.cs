@@ -126,14 +126,14 @@ internal class LitParticleQuadRenderer : StandardParticleQuadRenderer<LitParticl
                 {
                     // The target texture is unbound before being rendered into, since a texture
                     // cannot be both sampled and written in one pass.
-                    App.Graphics.SetTexture(ShaderConstantIDs.NormalsTarget, (Texture?)null);
+                    App.Graphics.SetTexture(ShaderConstantIDs.NormalsTarget, null);
                     App.Graphics.RenderTarget = sim.Rendering.NormalsTarget;
                     App.Graphics.Shader = NormalsShader;
                     _Draw();
                 }
                 if (sim.Rendering.DiffuseTarget is not null)
                 {
-                    App.Graphics.SetTexture(ShaderConstantIDs.DiffuseTarget, (Texture?)null);
+                    App.Graphics.SetTexture(ShaderConstantIDs.DiffuseTarget, null);
                     App.Graphics.RenderTarget = sim.Rendering.DiffuseTarget;
                     // Falls back to the standard particle shader when no diffuse shader is set.
                     App.Graphics.Shader = DiffuseShader ?? DefaultParticleShader;
