@@ -23,8 +23,8 @@ namespace Garvetix.Gui
         System.Windows.Forms.Button okButton;
         TextBox detailsText;
         System.Windows.Forms.Label spacer;
-        System.Windows.Forms.Label label1;
-        System.Windows.Forms.Label label2;
+        System.Windows.Forms.Label belowOkSpacer;
+        System.Windows.Forms.Label aboveDetailsSpacer;
         System.Windows.Forms.Button logButton;
         System.Windows.Forms.Button noModsBtn;
 
@@ -96,8 +96,8 @@ namespace Garvetix.Gui
             this.okButton = new System.Windows.Forms.Button();
             this.detailsText = new System.Windows.Forms.TextBox();
             this.spacer = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
-            this.label2 = new System.Windows.Forms.Label();
+            this.belowOkSpacer = new System.Windows.Forms.Label();
+            this.aboveDetailsSpacer = new System.Windows.Forms.Label();
             this.logButton = new System.Windows.Forms.Button();
             this.noModsBtn = new System.Windows.Forms.Button();
             this.SuspendLayout();
@@ -175,23 +175,23 @@ namespace Garvetix.Gui
             this.spacer.Size = new System.Drawing.Size(776, 11);
             this.spacer.TabIndex = 8;
             // 
-            // label1
+            // belowOkSpacer
             // 
-            this.label1.Dock = System.Windows.Forms.DockStyle.Bottom;
-            this.label1.Location = new System.Drawing.Point(192, 582);
-            this.label1.Margin = new System.Windows.Forms.Padding(6, 0, 6, 0);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(776, 11);
-            this.label1.TabIndex = 9;
+            this.belowOkSpacer.Dock = System.Windows.Forms.DockStyle.Bottom;
+            this.belowOkSpacer.Location = new System.Drawing.Point(192, 582);
+            this.belowOkSpacer.Margin = new System.Windows.Forms.Padding(6, 0, 6, 0);
+            this.belowOkSpacer.Name = "belowOkSpacer";
+            this.belowOkSpacer.Size = new System.Drawing.Size(776, 11);
+            this.belowOkSpacer.TabIndex = 9;
             // 
-            // label2
+            // aboveDetailsSpacer
             // 
-            this.label2.Dock = System.Windows.Forms.DockStyle.Top;
-            this.label2.Location = new System.Drawing.Point(192, 67);
-            this.label2.Margin = new System.Windows.Forms.Padding(6, 0, 6, 0);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(776, 11);
-            this.label2.TabIndex = 10;
+            this.aboveDetailsSpacer.Dock = System.Windows.Forms.DockStyle.Top;
+            this.aboveDetailsSpacer.Location = new System.Drawing.Point(192, 67);
+            this.aboveDetailsSpacer.Margin = new System.Windows.Forms.Padding(6, 0, 6, 0);
+            this.aboveDetailsSpacer.Name = "aboveDetailsSpacer";
+            this.aboveDetailsSpacer.Size = new System.Drawing.Size(776, 11);
+            this.aboveDetailsSpacer.TabIndex = 10;
             // 
             // logButton
             // 
@@ -230,8 +230,8 @@ namespace Garvetix.Gui
             this.Controls.Add(this.noModsBtn);
             this.Controls.Add(this.logButton);
             this.Controls.Add(this.okButton);
-            this.Controls.Add(this.label1);
-            this.Controls.Add(this.label2);
+            this.Controls.Add(this.belowOkSpacer);
+            this.Controls.Add(this.aboveDetailsSpacer);
             this.Controls.Add(this.messageText);
             this.Controls.Add(this.headerText);
             this.Controls.Add(this.bigText);
