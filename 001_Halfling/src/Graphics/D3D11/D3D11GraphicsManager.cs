@@ -841,10 +841,9 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             // Depth testing is off so every pixel is written. Depth writing is on only when a
             // depth value was requested, and the quad's Z coordinate carries that value.
             DepthBufferMode = new DepthBufferMode(false, depth is not null);
-            // The stencil write mask is 0xFF whenever stencil is non-zero, and that includes null.
-            // With stencil null, the reference value is 0, so a stencil buffer would be reset to 0
-            // when only color or depth was requested.
-            StencilBufferMode = new StencilBufferMode(0, stencil != 0 ? (byte)0xFF : (byte)0, stencil ?? 0, StencilComparison.Always, StencilModification.Replace);
+            // The stencil write mask is 0xFF only when a stencil value was requested, so a clear of
+            // only color or depth leaves the stencil buffer as it is.
+            StencilBufferMode = new StencilBufferMode(0, stencil is not null ? (byte)0xFF : (byte)0, stencil ?? 0, StencilComparison.Always, StencilModification.Replace);
             // With no color requested, channel writes are disabled so only depth and stencil
             // change.
             ChannelWriteMask = color is null ? ChannelMask.None : ChannelMask.All;
