@@ -1356,9 +1356,11 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             bool useStencilWrite = StencilBufferMode.Modification != StencilModification.NoModification && StencilBufferMode.WriteMask != 0x0;
             var desc = new DepthStencilStateDescription()
             {
-                IsDepthEnabled = DepthBufferMode.TestingEnabled,
+                // Direct3D writes no depth while depth is disabled, so writing without testing
+                // keeps depth enabled and lets every pixel pass.
+                IsDepthEnabled = DepthBufferMode.TestingEnabled || DepthBufferMode.WritingEnabled,
                 DepthWriteMask = DepthBufferMode.WritingEnabled ? DepthWriteMask.All : DepthWriteMask.Zero,
-                DepthComparison = Comparison.LessEqual,
+                DepthComparison = DepthBufferMode.TestingEnabled ? Comparison.LessEqual : Comparison.Always,
                 IsStencilEnabled = useStencilTest || useStencilWrite,
                 StencilReadMask = !useStencilTest ? (byte)0 : StencilBufferMode.TestMask,
                 StencilWriteMask = !useStencilWrite ? (byte)0 : StencilBufferMode.WriteMask,
