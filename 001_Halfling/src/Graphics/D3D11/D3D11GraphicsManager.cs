@@ -1048,6 +1048,12 @@ internal partial class D3D11GraphicsManager : GraphicsManager
             {
                 throw new InvalidOperationException($"{nameof(copyDepthStencil)} was true but the destination render target does not have a depth+stencil buffer.");
             }
+            // Direct3D 11 copies depth and stencil only as a whole subresource to the origin, and
+            // skips any other copy without an error.
+            if (region is not null || destLoc != IntVector2.Zero)
+            {
+                throw new NotSupportedException("Depth+stencil can only be copied as the whole back buffer, to the top left of the destination.");
+            }
             Context.CopySubresourceRegion(_depthStencil, 0, region, depthTex, 0, destLoc.X, destLoc.Y, 0);
         }
     }

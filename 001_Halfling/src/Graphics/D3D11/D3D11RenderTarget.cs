@@ -282,6 +282,10 @@ internal class D3D11RenderTarget : RenderTarget, ID3D11Texture
                     throw new InvalidOperationException("copyDepthStencil was true but the source render target does not have a depth+stencil buffer.");
                 if (d3dDest._dsTex is null)
                     throw new InvalidOperationException("copyDepthStencil was true but the destination render target does not have a depth+stencil buffer.");
+                // Direct3D 11 copies depth and stencil only as a whole subresource to the origin,
+                // and skips any other copy without an error.
+                if (sourceRegion is not null || destLoc != IntVector2.Zero)
+                    throw new NotSupportedException("Depth+stencil can only be copied as the whole render target, to the top left of the destination.");
 
                 _gfx.Context.CopySubresourceRegion(_dsTex, 0, sourceRegion, d3dDest._dsTex, 0, destLoc.X, destLoc.Y, 0);
             }
