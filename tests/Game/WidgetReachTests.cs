@@ -20,7 +20,7 @@ namespace Tests.Game;
 /// Widgets that had no area, or lay out of their box, clicked as a player clicks them: the build
 /// toolbox's, the Settings' and the Load dialog's (scrolled to where they lie below a box's view);
 /// the bottom toolboxes' ☰ menus, which open above their button; and a menu item's hotkey pressed
-/// with its menu closed.
+/// with its menu closed; the repair box, which stays open while construction is illegal.
 /// </summary>
 [Collection("Gui")]
 public class WidgetReachTests
@@ -88,6 +88,25 @@ public class WidgetReachTests
             Click(menu);
             Assert.False(menu.MenuBox.IsActive);
         }
+    }
+
+    [Fact]
+    public void RepairBox_WhenConstructionTurnsIllegal_StaysOpen_WithItsRepairButtonDisabled()
+    {
+        using var boot = BootedGame.Start();
+        var game = StartFromNewGameDialog("CareerModeConfig/Name");
+        Frames(60);
+        var ship = game.Sim.Ships.LocalPlayerSignificantShips.Single();
+        ship.Parts.First().Health -= 1;
+        Frames(5);
+        Click(game.Gui.RootWidget, "Hud/RepairTip");
+        var box = game.Gui.ShipGui.RepairToolbox;
+        Assert.True(box.SelfActive);
+        // A ship counting down to its self-destruct may not be built on.
+        ship.SelfDestruct(Halfling.Timing.Time.FromSeconds(1000));
+        Frames(5);
+        Assert.True(box.SelfActive);
+        Assert.False(box.GetChainedWidgets(true).OfType<ImageButton>().Single(b => b.Hotkey == Garvetix.Input.Inputs.Repair.RepairAll).IsInputActive);
     }
 
     [Fact]

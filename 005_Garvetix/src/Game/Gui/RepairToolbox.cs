@@ -318,11 +318,10 @@ namespace Garvetix.Game.Gui
 
 		private void OnUpdatingUIState(object sender, EventArgs e)
 		{
-			// The box closes itself once no selected ship needs repairs, any selected ship is in
-			// an illegal construction state, or the repair selection state has been replaced by
-			// another tool.
+			// The box closes itself once no selected ship needs repairs or the repair selection
+			// state has been replaced by another tool. While construction is illegal it stays
+			// open with the repair button disabled.
 			if (!Sim.PlayerInput.SelectedCommandableShips.Any(s => s.NeedsRepairs)
-			    || Sim.PlayerInput.SelectedCommandableShips.Any(s => !s.IsConstructionLegal)
 			    || !_repairStateItem.IsSelected)
 			{
 				SelfActive = false;
