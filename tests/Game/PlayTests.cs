@@ -7,6 +7,7 @@ using Garvetix.Game.Gui;
 using Garvetix.Gui;
 using Garvetix.Gui.SettingsConfig;
 using Garvetix.Localization;
+using Garvetix.Music;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
 using Halfling;
@@ -14,6 +15,7 @@ using Halfling.Geometry;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
+using Halfling.ObjectText;
 using Tests.Engine.Gui;
 using Xunit;
 using static Tests.Game.BootedGame;
@@ -206,6 +208,18 @@ public class PlayTests
         Assert.Equal(new[] { first }, game.Sim.PlayerInput.SelectedShips);
         mouse.DragWorld(first.WorldCenter - new Vector2(1, 1), second.WorldCenter + new Vector2(1, 1));
         Assert.Equal(2, game.Sim.PlayerInput.SelectedShips.Count);
+    }
+
+    [Fact]
+    public void Music_ASilenceThatLoopsOnce_ReadsOnPastItsFirstEnd()
+    {
+        // A second of silence at 10 samples a second, played twice, read 15 samples at a time.
+        using var boot = BootedGame.Start();
+        var file = new OTFile(new StringReader("Track { Type = Silence; Length = 1; Loop = 1 }"));
+        var stream = new MusicStream(App.ObjectTextSerializer.ReadFromPath<MusicTrackRules>(file, "Track"), new MusicParameters(), 1, 10);
+        var buf = new byte[15 * sizeof(float)];
+        Assert.Equal(buf.Length, stream.Read(buf));
+        Assert.Equal(buf.Length, stream.Read(buf));
     }
 
     /// <summary>

@@ -12,6 +12,7 @@ namespace Garvetix.Music
 		/// </summary>
 		public override long? SampleLength => (long)((float)Rules.Length * Frequency) * ChannelCount;
 		public override bool IsFiniteLength => true;
+		long _position;
 
 
 		public MusicSilenceTrack(MusicSilenceTrackRules rules, int channelCount, int frequency)
@@ -30,7 +31,8 @@ namespace Garvetix.Music
 		{
 			int availSamples = buf.Length;
 			// Never returns more than remains, so a short return marks the end of the silence.
-			int numSamples = Mathx.Min(availSamples, (int)(SampleLength!.Value - SamplesRead));
+			int numSamples = Mathx.Min(availSamples, (int)(SampleLength!.Value - _position));
+			_position += numSamples;
 			buf = buf.Slice(0, numSamples);
 			buf.Clear();
 			return numSamples;
@@ -39,9 +41,11 @@ namespace Garvetix.Music
 		protected override int AdvanceImpl(int samples, MusicParameters parameters)
 		{
 			int availSamples = samples;
-			return Mathx.Min(availSamples, (int)(SampleLength!.Value - SamplesRead));
+			int numSamples = Mathx.Min(availSamples, (int)(SampleLength!.Value - _position));
+			_position += numSamples;
+			return numSamples;
 		}
 
-		protected override void ResetImpl(MusicParameters parameters) { }
+		protected override void ResetImpl(MusicParameters parameters) => _position = 0;
 	}
 }
