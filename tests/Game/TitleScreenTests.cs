@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,6 +22,7 @@ using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
 using Halfling.Gui.Dialogs;
+using Halfling.Input;
 using Halfling.Platforms;
 using Xunit;
 using static Tests.Game.BootedGame;
@@ -94,6 +97,17 @@ public class TitleScreenTests : IDisposable
             Click(error.Button);
             var dialog = Assert.IsType<ModsDialog>(App.Director.PeekState());
             Assert.Equal(2, dialog.RootWidget.GetChainedWidgets(true).OfType<ListItem>().Count(i => i.Text.StartsWith("Mod Off: Test ")));
+            // Uninstalling a mod whose folder is already gone shows the error, then the dialog again.
+            Directory.Delete(Paths.UserModsFolder / "B", true);
+            var b = Find(dialog.RootWidget, "Mod Off: Test B");
+            Input.MoveMouse((int)b.ScreenRect.Center.X, (int)b.ScreenRect.Center.Y);
+            Frames(1);
+            Press(InputButtonID.MouseRight);
+            var dropTargets = (List<Widget>)typeof(GuiRoot<LayoutBox>).GetField("_dropTargets", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog);
+            Click(dropTargets.OfType<ContextMenu>().Single().GetChainedWidgets(true).OfType<Button>().Single(i => i.Text == Strings.GetText("Mods/UninstallMod")));
+            Click(Assert.IsType<TwoButtonDialog>(App.Director.PeekState()).Option1Button);
+            Click(RunFramesUntilTop<ExceptionDialog>().Button);
+            Assert.Same(dialog, App.Director.PeekState());
             Click(dialog, "Mod Off: Test A");
             Click(dialog, "Mods/Activate");
             Click(dialog, "Misc/Okay");

@@ -321,13 +321,19 @@ namespace Garvetix.Gui
 								{
 									var zbd = new ZeroButtonDialog(Strings.GetText("Mods/UninstallingMod"));
 									App.Director.PushState(zbd);
-									await Task.Run(() =>
+									try
 									{
-										Directory.Delete(modInfo.Folder, true);
-									});
-									// If the delete throws, the progress dialog is not popped here
-									// and the settings and list stay unchanged.
-									App.Director.PopState(zbd);
+										await Task.Run(() =>
+										{
+											Directory.Delete(modInfo.Folder, true);
+										});
+									}
+									finally
+									{
+										// The progress dialog is popped even when the delete
+										// throws; the settings and list then stay unchanged.
+										App.Director.PopState(zbd);
+									}
 								}
 								catch (Exception ex)
 								{
@@ -538,11 +544,17 @@ namespace Garvetix.Gui
 					}
 					var zbd = new ZeroButtonDialog(Strings.GetText("Mods/InstallingMod"));
 					App.Director.PushState(zbd);
-					await Task.Run(() =>
+					try
 					{
-						ZipFile.ExtractToDirectory(sourceFile, destFolder);
-					});
-					App.Director.PopState(zbd);
+						await Task.Run(() =>
+						{
+							ZipFile.ExtractToDirectory(sourceFile, destFolder);
+						});
+					}
+					finally
+					{
+						App.Director.PopState(zbd);
+					}
 					var errors = new List<(string ModName, string Message)>();
 					// An archive that does not load as a mod is deleted again so that no broken
 					// folder is left behind in the user mods folder.
