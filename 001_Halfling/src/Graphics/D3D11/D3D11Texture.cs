@@ -287,12 +287,16 @@ internal class D3D11Texture : Texture, ID3D11Texture
     }
 
     /// <summary>
-    /// Throws a NullReferenceException on immutable textures because _data is null there.
+    /// Computed from the texture's size, so it also works on immutable textures, whose CPU copy
+    /// has been released.
     /// </summary>
     public override IntVector2 GetMipLevelSize(int mipLevel)
     {
-        _data!.GetMipLevelData(mipLevel, out _, out var size, out _, out _);
-        return size;
+        if (_disposed)
+            throw new ObjectDisposedException(nameof(D3D11Texture));
+        if (mipLevel < 0 || mipLevel >= MipLevels)
+            throw new ArgumentOutOfRangeException(nameof(mipLevel));
+        return TextureData.CalculateMipmapLevelSize(ActualSize, mipLevel);
     }
 
     void ID3D11Texture.IncrementBindCount() => _bindCount += 1;
