@@ -10,7 +10,9 @@ using Garvetix.Data;
 using Garvetix.Gui;
 using Garvetix.Ships;
 using Garvetix.Ships.Commands;
+using Garvetix.Ships.Crew;
 using Garvetix.Ships.Parts;
+using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Parts.Thrusters;
 using Garvetix.Simulation;
 using Halfling;
@@ -114,6 +116,25 @@ public class SimulationTests
             Step(sim, 120, () => false);
             var moved = ships[0].DetWorldCenter - start;
             Assert.True(moved.Y < -5 && Math.Abs(moved.X) < 1, $"The ship moved {moved}.");
+
+            // A crewman bringing a turret more ammo than it has room for (a carry limit of 5, as a
+            // mod's rules may give) hands over what fits and keeps the rest.
+            var consumer = ships[0].Parts.SelectMany(p => p.Components.OfType<AmmoConsumer>()).First();
+            var ammo = GameApp.Rules.GetAmmoRules(consumer.AmmoType);
+            int maxCarried = ammo.MaxCarried;
+            ammo.MaxCarried = 5;
+            try
+            {
+                var crewman = ships[0].Crew.Assigned.First();
+                consumer.Storage.AddAmmo(consumer.Storage.MaxAmmo - consumer.Storage.Ammo - 2);
+                crewman.CarriedAmmo = new CarriedAmmo(5, consumer.AmmoType);
+                Assert.Equal(2, consumer.ReceiveAmmo(crewman));
+                Assert.Equal(3, crewman.CarriedAmmo.Quantity);
+            }
+            finally
+            {
+                ammo.MaxCarried = maxCarried;
+            }
         });
     }
 

@@ -174,9 +174,9 @@ namespace Garvetix.Ships.Parts.Ammo
 				// e.g. 3 free, 5 carried, no cap gives 3.
 				int room = Storage.MaxAmmo - Storage.Ammo;
 				int received = Mathx.Min(room, Mathx.Min(crewman.CarriedAmmo.Quantity, maxToReceive));
-				// The whole carried load is cleared even when only part of it fits, so in the
-				// example above the other 2 are lost.
-				crewman.CarriedAmmo = CarriedAmmo.None;
+				// Only the accepted amount leaves the carried load, so in the example above the
+				// other 2 stay with the crewman.
+				crewman.CarriedAmmo = crewman.CarriedAmmo.UpdateQuantity(crewman.CarriedAmmo.Quantity - received);
 				Storage.AddAmmo(received);
 				if (received > 0)
 				{
