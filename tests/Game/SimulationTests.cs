@@ -14,9 +14,11 @@ using Garvetix.Ships.Crew;
 using Garvetix.Ships.Parts;
 using Garvetix.Ships.Parts.Ammo;
 using Garvetix.Ships.Parts.Thrusters;
+using Garvetix.Ships.Parts.Weapons;
 using Garvetix.Simulation;
 using Halfling;
 using Halfling.Application;
+using Halfling.Collections;
 using Halfling.Geometry;
 using Halfling.ObjectText;
 using Halfling.Serialization;
@@ -134,6 +136,21 @@ public class SimulationTests
             finally
             {
                 ammo.MaxCarried = maxCarried;
+            }
+
+            // A turret whose rules add the ratings of turrets targeting it, given its own part as
+            // its target, is rated at its own rating once.
+            var turret = ships[0].Parts.SelectMany(p => p.Components.OfType<Weapon>()).Single();
+            var turretRules = turret.Rules;
+            turretRules.AddAIFirepowerRatingsWhenTargetedByPartCategories = new() { new ID<PartCategory>("garvetix.turret") };
+            try
+            {
+                var selfTargets = new ReversibleDictionary<Weapon, Part> { { turret, turret.Part } };
+                Assert.Equal(1f, turret.GetAIFirepowerRating(selfTargets, new Dictionary<Weapon, float>()));
+            }
+            finally
+            {
+                turretRules.AddAIFirepowerRatingsWhenTargetedByPartCategories = null;
             }
         });
     }

@@ -413,14 +413,16 @@ internal abstract class Weapon : OperationalChainablePartComponent, IPartCompone
 		{
 			throw new ArgumentNullException("aiFirepowerRatingCache");
 		}
-		// The cache is locked only around lookups and inserts; two threads may compute the same
-		// rating, and TryAdd keeps the first.
+		// The cache is locked only around lookups and inserts. A weapon is entered at 0 before the
+		// weapons targeting its part are summed, so a loop of weapons targeting each other's parts
+		// adds nothing more once it leads back to a weapon being rated.
 		lock (aiFirepowerRatingCache)
 		{
 			if (aiFirepowerRatingCache.TryGetValue(this, out var cachedRating))
 			{
 				return cachedRating;
 			}
+			aiFirepowerRatingCache.Add(this, 0f);
 		}
 		float totalRating = Rules.AIFirepowerRating.GetValue(Part);
 		// Adds ratings of weapons targeting this part when their part category qualifies; the
@@ -437,7 +439,7 @@ internal abstract class Weapon : OperationalChainablePartComponent, IPartCompone
 		}
 		lock (aiFirepowerRatingCache)
 		{
-			aiFirepowerRatingCache.TryAdd(this, totalRating);
+			aiFirepowerRatingCache[this] = totalRating;
 		}
 		return totalRating;
 	}
