@@ -179,9 +179,10 @@ namespace Halfling.Network
                     // The return still runs the finally, so the args go back to the pool, but no
                     // further receive is posted on this socket.
                     case SocketError.OperationAborted:
-                    case SocketError.MessageSize:
                         return;
-                    // These are ignored, and receiving continues.
+                    // These are ignored, and receiving continues. A datagram too large for the
+                    // buffer is dropped.
+                    case SocketError.MessageSize:
                     case SocketError.NetworkReset:
                     case SocketError.ConnectionReset:
                         break;
