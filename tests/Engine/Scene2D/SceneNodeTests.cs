@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Halfling.Geometry;
 using Halfling.Scene2D;
+using Halfling.Scene2D.Collision;
 using Xunit;
 
 namespace Tests.Engine.Scene2D;
@@ -70,5 +71,26 @@ public class SceneNodeTests
         Assert.Equal(new[] { a, d, c }, parent.Children);
         Assert.Null(b.Parent);
         Assert.Same(parent, d.Parent);
+    }
+
+    [Fact]
+    public void CollideeIsFoundOnItsCollisionLayer()
+    {
+        var root = new StillRoot();
+        var rock = new SceneNode("rock") { Parent = root };
+        rock.Components.Add(new SceneCollidee { CollisionLayer = 2 });
+        root.Update();
+
+        var area = new Rect(-5, -5, 10, 10);
+        Assert.Single(root.Collidables.FindIntersectsWith(area, 1u << 2));
+        Assert.Empty(root.Collidables.FindIntersectsWith(area, 1u));
+    }
+
+    /// <summary>A root whose clock stands still, so it updates without the app's clock.</summary>
+    private class StillRoot : SceneRoot
+    {
+        public StillRoot() : base("root") { }
+
+        protected override void AdvanceClockTime() { }
     }
 }

@@ -146,7 +146,7 @@ public partial class SceneCollidee : SceneComponent
     private void AddToCollidables()
     {
         if (_transformedShape != null)
-            RootNode.Collidables.Add(this, this._transformedShape, 0);
+            RootNode.Collidables.Add(this, this._transformedShape, CollisionLayer);
     }
 
     /// <summary>
