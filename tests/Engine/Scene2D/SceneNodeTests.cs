@@ -78,12 +78,19 @@ public class SceneNodeTests
     {
         var root = new StillRoot();
         var rock = new SceneNode("rock") { Parent = root };
-        rock.Components.Add(new SceneCollidee { CollisionLayer = 2 });
+        var collidee = new SceneCollidee { CollisionLayer = 2 };
+        rock.Components.Add(collidee);
         root.Update();
 
         var area = new Rect(-5, -5, 10, 10);
         Assert.Single(root.Collidables.FindIntersectsWith(area, 1u << 2));
         Assert.Empty(root.Collidables.FindIntersectsWith(area, 1u));
+
+        // A new layer moves it there.
+        collidee.CollisionLayer = 3;
+        root.Update();
+        Assert.Single(root.Collidables.FindIntersectsWith(area, uint.MaxValue));
+        Assert.Single(root.Collidables.FindIntersectsWith(area, 1u << 3));
     }
 
     /// <summary>A root whose clock stands still, so it updates without the app's clock.</summary>

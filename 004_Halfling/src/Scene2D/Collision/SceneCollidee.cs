@@ -51,6 +51,9 @@ public partial class SceneCollidee : SceneComponent
                 throw new ArgumentOutOfRangeException("value", "The specified collision layer must be between 0 and 31, inclusive.");
             if (value != p_collisionLayer)
             {
+                // The entry on the old layer is taken out, and the re-add puts it on the new one.
+                if (RootNode != null)
+                    RemoveFromCollidables();
                 p_collisionLayer = value;
                 // The root is refreshed only when the layer actually changes.
                 SetNeedsReAddCollidable();
