@@ -413,8 +413,14 @@ namespace Halfling.Graphics
                 s.WriteToPath(thisGroup, "Color", Color);
             }
 
-            // This reads VertexColor, so writing requires matching inner and outer colours.
-            if (VertexColor != Color.White || thisGroup.Contains("VertexColor"))
+            // VertexColor holds only matching inner and outer colours, so a gradient writes each
+            // colour under its own key.
+            if (!InnerVertexColor.Equals(OuterVertexColor) || thisGroup.Contains("InnerVertexColor") || thisGroup.Contains("OuterVertexColor"))
+            {
+                s.WriteToPath(thisGroup, "InnerVertexColor", InnerVertexColor);
+                s.WriteToPath(thisGroup, "OuterVertexColor", OuterVertexColor);
+            }
+            else if (VertexColor != Color.White || thisGroup.Contains("VertexColor"))
             {
                 s.WriteToPath(thisGroup, "VertexColor", VertexColor);
             }
@@ -551,6 +557,17 @@ namespace Halfling.Graphics
             {
                 // This sets both the inner and outer vertex colours.
                 VertexColor = s.Read<Color>(thisGroup["VertexColor"]);
+            }
+
+            // A gradient's own inner and outer colours are read after VertexColor, so they win.
+            if (thisGroup.Contains("InnerVertexColor"))
+            {
+                InnerVertexColor = s.Read<Color>(thisGroup["InnerVertexColor"]);
+            }
+
+            if (thisGroup.Contains("OuterVertexColor"))
+            {
+                OuterVertexColor = s.Read<Color>(thisGroup["OuterVertexColor"]);
             }
 
             if (thisGroup.Contains("Thickness"))

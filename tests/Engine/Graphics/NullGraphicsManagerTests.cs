@@ -3,15 +3,20 @@ using System.IO;
 using Halfling.Geometry;
 using Halfling.Graphics;
 using Halfling.Graphics.Null;
+using Halfling.ObjectText;
 using Halfling.Platforms;
+using Halfling.Serialization.ObjectText;
 using Halfling.Windows;
 using Halfling.Windows.Null;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
+using Color = Halfling.Graphics.Color;
 
 namespace Tests.Engine.Graphics;
 
+// In the Gui collection, since the circle test sets the application's graphics.
+[Collection("Gui")]
 public class NullGraphicsManagerTests : IDisposable
 {
     private readonly string _pngPath = Path.Combine(Path.GetTempPath(), $"gfxtest_{Guid.NewGuid():N}.png");
@@ -67,5 +72,18 @@ public class NullGraphicsManagerTests : IDisposable
         Assert.Equal(3, tex.MipLevels);
         Assert.Equal(new IntVector2(2, 1), tex.GetMipLevelSize(1));
         Assert.Equal(new IntColor(191, 0, 128, 191), tex[0, 0, 1]);
+    }
+
+    [Fact]
+    public void CircleRendererGradientRoundTripsThroughObjectText()
+    {
+        // The circle's default shader is made from the application's graphics on first use.
+        var graphics = Halfling.App.Graphics;
+        Halfling.App.Graphics ??= _gfx;
+        var file = new OTFile();
+        new ObjectTextSerializer().Write(file, new CircleRenderer { InnerVertexColor = Color.White, OuterVertexColor = Color.Zero });
+        var copy = new ObjectTextSerializer().Read<CircleRenderer>(new OTFile(new StringReader(file.GetDefiningText())));
+        Halfling.App.Graphics = graphics;
+        Assert.Equal((Color.White, Color.Zero), (copy.InnerVertexColor, copy.OuterVertexColor));
     }
 }
