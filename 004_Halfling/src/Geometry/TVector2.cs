@@ -314,7 +314,7 @@ namespace Halfling.Geometry
             builder.Append("TVector2");
             builder.Append(" { ");
             // PrintMembers always returns true, so a space is always written before the closing
-            // brace, giving "TVector2 { X = ..., Y = ... }" around the member list.
+            // brace, giving "TVector2 { X = ..., Y = ..., XXX = ... }" around the member list.
             if (PrintMembers(builder))
                 builder.Append(' ');
             builder.Append('}');
@@ -329,14 +329,8 @@ namespace Halfling.Geometry
             builder.Append((object)this.X);
             builder.Append(", Y = ");
             builder.Append((object)this.Y);
-            builder.Append(", XX = ");
-            builder.Append(XX.ToString());
-            builder.Append(", XY = ");
-            builder.Append(XY.ToString());
-            builder.Append(", YX = ");
-            builder.Append(YX.ToString());
-            builder.Append(", YY = ");
-            builder.Append(YY.ToString());
+            // The two-component swizzles are left out: each is a TVector2, whose own printing
+            // would print its swizzles again without end.
             builder.Append(", XXX = ");
             builder.Append(XXX.ToString());
             builder.Append(", XXY = ");

@@ -92,4 +92,10 @@ public class ShapeTests
         // A quarter turn about the origin covers the turned cells.
         Assert.Equal(new IntRect(-3, 1, 2, 3), rect.Rotate90Around(IntVector2.Zero, 1));
     }
+
+    [Fact]
+    public void TVector2_PrintsItsComponents()
+    {
+        Assert.StartsWith("TVector2 { X = 1, Y = 2, XXX = ", new TVector2<int>(1, 2).ToString());
+    }
 }
