@@ -9,6 +9,7 @@ using System.Threading;
 using Garvetix;
 using Garvetix.Game;
 using Garvetix.Game.Multiplayer;
+using Garvetix.Game.Multiplayer.MPInputs;
 using Garvetix.Gui;
 using Garvetix.Gui.Multiplayer;
 using Garvetix.Localization;
@@ -17,10 +18,12 @@ using Garvetix.Modes.Pvp.Pointmatch;
 using Garvetix.Multiplayer;
 using Garvetix.Server;
 using Garvetix.Ships;
+using Garvetix.Ships.Paint;
 using Halfling;
 using Halfling.Application;
 using Halfling.Gui;
 using Halfling.Geometry;
+using Halfling.Graphics;
 using Halfling.Gui.Components.Text;
 using Halfling.Gui.Dialogs;
 using Halfling.Input;
@@ -75,6 +78,9 @@ namespace Tests.Server
             Assert.Contains($"@{hostIndex}:Left", tick);
             Assert.Contains($"@{peerIndex}:Right", tick);
             Assert.Equal(tick, peer.WaitFor("tick 30 "));
+            // Each ship has only its own player's roof colour.
+            Assert.Contains($"@{hostIndex}:Left::Red", tick);
+            Assert.Contains($"@{peerIndex}:Right::Blue", tick);
         }
 
         [Fact]
@@ -296,6 +302,7 @@ namespace Tests.Server
             }
 
             bool desync = args[1] == "desync", resynced = false, turned = false, ended = false;
+            int refitted = 0;
             Console.WriteLine("PLAYER index " + game.LocalPlayerIndex);
             for(int written = 0; !stop; App.Director.RunFrame())
             {
@@ -307,7 +314,8 @@ namespace Tests.Server
                 }
                 if(App.Director.PeekState() != game)
                     break;
-                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName + "@" + s.Metadata.PlayerIndex + ":" + s.Metadata.FlightDirection.Confirmed + ":" + s.Commands.CurConfirmedCommand?.GetType().Name).OrderBy(n => n));
+                var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName + "@" + s.Metadata.PlayerIndex + ":" + s.Metadata.FlightDirection.Confirmed + ":" + s.Commands.CurConfirmedCommand?.GetType().Name
+                    + (career ? $":{(s.Metadata.RoofBaseColor == Color.Red ? "Red" : s.Metadata.RoofBaseColor == Color.Blue ? "Blue" : "")}" : "")).OrderBy(n => n));
                 for(; written < ((BaseMPManager)game.NetManager).NetworkInputTick; written++)
                     Console.WriteLine($"PLAYER {(resynced ? "resynced " : "")}tick {written + 1} {game.Mode.GetType().Name} {ships}");
                 // A joiner's input naming its ship reaches every machine as that ship. In a Career game each player
@@ -320,6 +328,17 @@ namespace Tests.Server
                     // The joiner also orders its ship beside it.
                     if(args[1] == "join")
                         Order(game, own => own.WorldCenter + new Vector2(0, own.Parts.BoundingRadius + 10));
+                }
+                // Then each paints the roof of each player's ship, the host red, the joiner blue: only its own ship takes it.
+                if(career && written == 12 && refitted < written)
+                {
+                    foreach(var ship in game.Sim.Ships.Where(s => s.Metadata.PlayerIndex >= 0))
+                    {
+                        using var paint = PaintUpdateInfo.Alloc(ship);
+                        paint.SetRoofBaseColor(args[1] == "host-career" ? Color.Red : Color.Blue);
+                        game.NetManager.EnqueueInput(new MPUpdatePaintInput(paint));
+                    }
+                    refitted = written;
                 }
                 // In Arena the joiner orders its ship out onto the perimeter (which lies 10 beyond the ships' start,
                 // 40 from the centre), half a radius past it, so that a ship attacking it stays inside; once it loses

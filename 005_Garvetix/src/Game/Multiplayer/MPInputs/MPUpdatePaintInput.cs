@@ -53,7 +53,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
         {
             var pui = UpdateInfo;
-            if (pui.Ship == null)
+            if (pui.Ship == null || (!force && (!pui.Ship.Commands.IsCommandableBy(playerIndex) || pui.Ship.Sim != game.Sim)))
             {
                 return;
             }
