@@ -78,9 +78,9 @@ namespace Tests.Server
             Assert.Contains($"@{hostIndex}:Left", tick);
             Assert.Contains($"@{peerIndex}:Right", tick);
             Assert.Equal(tick, peer.WaitFor("tick 30 "));
-            // Each ship has only its own player's roof colour.
-            Assert.Contains($"@{hostIndex}:Left::Red", tick);
-            Assert.Contains($"@{peerIndex}:Right::Blue", tick);
+            // Each ship has only its own player's roof colour, and lost one crew member, not two.
+            Assert.Contains($"@{hostIndex}:Left::Red:1", tick);
+            Assert.Contains($"@{peerIndex}:Right::Blue:1", tick);
         }
 
         [Fact]
@@ -315,7 +315,7 @@ namespace Tests.Server
                 if(App.Director.PeekState() != game)
                     break;
                 var ships = string.Join(",", game.Sim.Ships.Select(s => s.Metadata.ShipName + "@" + s.Metadata.PlayerIndex + ":" + s.Metadata.FlightDirection.Confirmed + ":" + s.Commands.CurConfirmedCommand?.GetType().Name
-                    + (career ? $":{(s.Metadata.RoofBaseColor == Color.Red ? "Red" : s.Metadata.RoofBaseColor == Color.Blue ? "Blue" : "")}" : "")).OrderBy(n => n));
+                    + (career ? $":{(s.Metadata.RoofBaseColor == Color.Red ? "Red" : s.Metadata.RoofBaseColor == Color.Blue ? "Blue" : "")}:{s.Crew.Assigned.Count}" : "")).OrderBy(n => n));
                 for(; written < ((BaseMPManager)game.NetManager).NetworkInputTick; written++)
                     Console.WriteLine($"PLAYER {(resynced ? "resynced " : "")}tick {written + 1} {game.Mode.GetType().Name} {ships}");
                 // A joiner's input naming its ship reaches every machine as that ship. In a Career game each player
@@ -329,14 +329,17 @@ namespace Tests.Server
                     if(args[1] == "join")
                         Order(game, own => own.WorldCenter + new Vector2(0, own.Parts.BoundingRadius + 10));
                 }
-                // Then each paints the roof of each player's ship, the host red, the joiner blue: only its own ship takes it.
-                if(career && written == 12 && refitted < written)
+                // Then each paints the roof of each player's ship, the host red, the joiner blue, and two ticks on fires one of
+                // its crew: only its own ship takes them.
+                if(career && (written == 12 || written == 14) && refitted < written)
                 {
                     foreach(var ship in game.Sim.Ships.Where(s => s.Metadata.PlayerIndex >= 0))
                     {
                         using var paint = PaintUpdateInfo.Alloc(ship);
+                        using var fire = ShipUpdateInfo.Alloc(ship);
                         paint.SetRoofBaseColor(args[1] == "host-career" ? Color.Red : Color.Blue);
-                        game.NetManager.EnqueueInput(new MPUpdatePaintInput(paint));
+                        fire.CrewToHireOrFire = -1;
+                        game.NetManager.EnqueueInput(written == 12 ? new MPUpdatePaintInput(paint) : new MPUpdateShipInput(fire, UpdateShipFlags.Build));
                     }
                     refitted = written;
                 }

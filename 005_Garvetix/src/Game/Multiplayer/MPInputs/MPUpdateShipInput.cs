@@ -114,7 +114,7 @@ namespace Garvetix.Game.Multiplayer.MPInputs
         public override void Execute(GameRoot game, int playerIndex, MessengerID playerID, bool force = false)
         {
             var sui = UpdateInfo;
-            if (sui.Ship == null)
+            if (sui.Ship == null || (!force && (!sui.Ship.Commands.IsCommandableBy(playerIndex) || sui.Ship.Sim != game.Sim)))
             {
                 return;
             }
