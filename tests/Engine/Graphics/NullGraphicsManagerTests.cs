@@ -75,6 +75,18 @@ public class NullGraphicsManagerTests : IDisposable
     }
 
     [Fact]
+    public void RenderTargetHasEachOfItsMipLevels()
+    {
+        // A full mip chain of 8x4 has 4 levels; every level reads back blank, whichever is read first.
+        using var rt = _gfx.CreateRenderTarget(new IntVector2(8, 4), mipLevels: 0);
+        Assert.Equal(IntColor.Zero, rt[1, 1, 1]);
+        Assert.Equal(new IntVector2(4, 2), rt.GetMipLevelSize(1));
+        using var data = rt.ToData();
+        Assert.Equal(IntColor.Zero, data[7, 3, 0]);
+        Assert.Equal(IntColor.Zero, data[0, 0, 3]);
+    }
+
+    [Fact]
     public void CircleRendererGradientRoundTripsThroughObjectText()
     {
         // The circle's default shader is made from the application's graphics on first use.

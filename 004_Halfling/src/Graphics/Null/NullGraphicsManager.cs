@@ -109,7 +109,7 @@ public partial class NullGraphicsManager : GraphicsManager
 
 		/// <summary>
 		/// Nothing is ever drawn, so the target's pixels are a blank (zeroed) block the size of the
-		/// target, made on first access and freed on Dispose.
+		/// target (level 0, so every mip level fits), made on first access and freed on Dispose.
 		/// </summary>
 		private nint _pixels;
 
@@ -118,7 +118,7 @@ public partial class NullGraphicsManager : GraphicsManager
 			var size = GetMipLevelSize(mipLevel);
 			strideBytes = size.X * sizeof(IntColor);
 			if(_pixels == 0)
-				_pixels = (nint)NativeMemory.AllocZeroed((nuint)(strideBytes * size.Y));
+				_pixels = (nint)NativeMemory.AllocZeroed((nuint)(ActualSize.X * ActualSize.Y * sizeof(IntColor)));
 			return _pixels;
 		}
 
@@ -134,7 +134,7 @@ public partial class NullGraphicsManager : GraphicsManager
 
 		public override IntVector2 GetMipLevelSize(int mipLevel)
 		{
-			if(mipLevel != 0) throw new ArgumentOutOfRangeException(nameof(mipLevel));
+			if(mipLevel < 0 || mipLevel >= MipLevels) throw new ArgumentOutOfRangeException(nameof(mipLevel));
 			return TextureData.CalculateMipmapLevelSize(ActualSize, mipLevel);
 		}
 
