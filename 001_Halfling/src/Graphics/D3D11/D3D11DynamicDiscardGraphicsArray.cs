@@ -80,7 +80,14 @@ namespace Halfling.Graphics.D3D11
 				throw new ArgumentOutOfRangeException("index");
 			}
 
-			// Maps on first access after an upload, even for reads, so the pointer below is valid.
+			// After an upload the buffer is unmapped, and mapping it again with WriteDiscard drops its
+			// contents, so a read has nothing to return.
+			if (readOnly && (this._data == IntPtr.Zero))
+			{
+				throw new NotSupportedException("Reading a D3D11DynamicDiscardGraphicsArray after UploadHint is not supported: mapping it again with WriteDiscard drops its contents.");
+			}
+
+			// Maps on first write access after an upload, so the pointer below is valid.
 			this.MapData();
 
 			// Byte offset is index times the element length, e.g. index 3 with 32-byte elements
@@ -102,7 +109,11 @@ namespace Halfling.Graphics.D3D11
 					throw new ArgumentOutOfRangeException("i");
 				}
 
-				this.MapData();
+				// See GetRef: after an upload the stored values cannot be read back.
+				if (this._data == IntPtr.Zero)
+				{
+					throw new NotSupportedException("Reading a D3D11DynamicDiscardGraphicsArray after UploadHint is not supported: mapping it again with WriteDiscard drops its contents.");
+				}
 
 				return Unsafe.AsRef<T>((byte*)(IntPtr)this._data + i * PrimitiveInfos<T>.Info.TotalLength);
 			}
@@ -169,6 +180,12 @@ namespace Halfling.Graphics.D3D11
 			if (this._disposed)
 			{
 				throw new ObjectDisposedException(this.GetType().Name);
+			}
+
+			// See GetRef: after an upload the stored values cannot be read back.
+			if (readOnly && (this._data == IntPtr.Zero))
+			{
+				throw new NotSupportedException("Reading a D3D11DynamicDiscardGraphicsArray after UploadHint is not supported: mapping it again with WriteDiscard drops its contents.");
 			}
 
 			this.MapData();
