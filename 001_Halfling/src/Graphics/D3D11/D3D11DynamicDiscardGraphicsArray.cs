@@ -150,6 +150,13 @@ namespace Halfling.Graphics.D3D11
 				throw new ArgumentOutOfRangeException("size");
 			}
 
+			// After an upload the buffer is unmapped and its contents cannot be read back, so there
+			// is no old data to copy.
+			if (keepData && (this._data == IntPtr.Zero) && (this._size > 0))
+			{
+				throw new NotSupportedException("Resizing a D3D11DynamicDiscardGraphicsArray after UploadHint and keeping its data is not supported: its contents cannot be read back.");
+			}
+
 			this.ResizeImpl(size, null, keepData);
 		}
 
