@@ -87,6 +87,17 @@ public class NullGraphicsManagerTests : IDisposable
     }
 
     [Fact]
+    public void GraphicsArrayMayBeDisposedTwice()
+    {
+        // Dispose may be called again, as by a CircleRenderer disposed twice; it frees the memory once.
+        var array = _gfx.CreateGraphicsArray<Quad>(4, PerformanceMode.Dynamic);
+        array.Dispose();
+        array.Dispose();
+        using var other = _gfx.CreateGraphicsArray<Quad>(4, PerformanceMode.Dynamic);
+        other[3] = default;
+    }
+
+    [Fact]
     public void CircleRendererGradientRoundTripsThroughObjectText()
     {
         // The circle's default shader is made from the application's graphics on first use.

@@ -250,6 +250,7 @@ public partial class NullGraphicsManager : GraphicsManager
 		{
 			base.Dispose(disposing);
 			NativeMemory.AlignedFree(_data);
+			_data = null;
 
 			//Doesn't hurt to needlessly call this, as this class does adhere to the IDisposable pattern proper,
 			//but the annoying optimization compiler will be unhappy unless this call is here...for whatever reason...
