@@ -62,6 +62,27 @@ public class SimulationTests
     }
 
     [Fact]
+    public void Weapon_FallsBackToTheAttackTarget_OnlyWhileItIsInTheSim()
+    {
+        InBootedGame((sim, _, _) =>
+        {
+            // A starter ship's turret with no target of its own aims at the ship its ship is told
+            // to attack; once that ship is taken out of the sim, the turret has no ship target.
+            using var library = new ShipLibrary(ShipLibrary.BuiltIn);
+            var file = library.Single(s => s.ShipName == "Starter").FilePath;
+            var ships = new[] { 0, 1 }.Select(player => new ShipFile(file).LoadFullShip(player, initializeCrew: true)).ToArray();
+            ships[1].WorldCenter = new Vector2(20, 0);
+            foreach (var ship in ships)
+                sim.Ships.Add(ship);
+            var turret = ships[0].Parts.SelectMany(p => p.Components.OfType<Weapon>()).Single();
+            ships[0].Commands.EnqueueCommand(new AttackCommand(ships[0], sim.AllocLocalCommandID(), ships[1]));
+            Assert.Same(ships[1], turret.GetShipTarget(checkRange: true, checkProhibited: true));
+            sim.Ships.Remove(ships[1], dispose: false, handleLostShip: false);
+            Assert.Null(turret.GetShipTarget(checkRange: true, checkProhibited: true));
+        });
+    }
+
+    [Fact]
     public void Thrusters_MoveTheShipAlongTheirPush()
     {
         InBootedGame((sim, shipRules, _) =>

@@ -331,7 +331,11 @@ internal abstract class Weapon : OperationalChainablePartComponent, IPartCompone
 		}
 		// Falls back to the ship's attack command target when the weapon itself has none.
 		commandTarget = (Ship.Commands.CurConfirmedCommand as IAttackCommand)?.Target;
-		if (commandTarget != null && commandTarget.ExistsInSim(Sim))
+		if (commandTarget != null && !commandTarget.ExistsInSim(Sim))
+		{
+			commandTarget = null;
+		}
+		if (commandTarget != null)
 		{
 			if (checkRange)
 			{
