@@ -233,4 +233,35 @@ public class SimulationTests
     }
 
     private static string ThisFile([CallerFilePath] string path = "") => path;
+
+    [Fact]
+    public void CrewDoodad_TakesTheLookItsRulesSet()
+    {
+        InBootedGame((sim, _, _) =>
+        {
+            // Crew rules that set body type 1, skin colour 2 and hair colour 1 spawn a crewman of
+            // that look, with three body types of three colours each to choose from.
+            var crew = GameApp.Rules.Crew;
+            var bodyTypes = crew.BodyTypes;
+            var body = bodyTypes[0];
+            var colors = new[] { Halfling.Graphics.Color.White, Halfling.Graphics.Color.Black, Halfling.Graphics.Color.White };
+            var (skins, hairs) = (body.SkinColors, body.HairColors);
+            crew.BodyTypes = new[] { body, body, body };
+            (body.SkinColors, body.HairColors) = (colors, colors);
+            try
+            {
+                var text = "{ Type = \"Crew\"; ID = \"test.crew\"; CategoryKey = \"Rules/Doodads_Item_CategoryKey\"; BodyTypeIndex = 1; SkinColorIndex = 2; HairColorIndex = 1 }";
+                using var state = SerialState.BeginOperation();
+                state.SetCustomObject(new Dictionary<ID<Garvetix.Simulation.Doodads.DoodadRules>, Garvetix.Simulation.Doodads.DoodadRules>());
+                var rules = App.ObjectTextSerializer.ReadFromPath<Garvetix.Simulation.Doodads.DoodadRules>(new OTFile(new StringReader("Doodad " + text)), "Doodad");
+                var spawned = (Garvetix.Crew.SpaceCrew)rules.SpawnAt(sim, Vector2.Zero, default, new Halfling.Random.FastRand(1), null, null, null, false);
+                Assert.Equal((1u, 2u, 1u), (spawned.Soul.BodyTypeIndex, spawned.Soul.SkinColorIndex, spawned.Soul.HairColorIndex));
+            }
+            finally
+            {
+                crew.BodyTypes = bodyTypes;
+                (body.SkinColors, body.HairColors) = (skins, hairs);
+            }
+        });
+    }
 }

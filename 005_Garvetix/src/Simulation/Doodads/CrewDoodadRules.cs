@@ -42,13 +42,13 @@ namespace Garvetix.Simulation.Doodads
 
 		public override SimObject SpawnAt(SimRoot sim, Vector2 loc, Direction rot, Rand rand, DoodadParameters parameters, SpawnedObjectCollection spawnedObjects, byte[] savedData, bool loadInstantly, Game.ObjectID id = default(Game.ObjectID), float scaleFactor = 1.0f, HashSet<Data.ID<SimObjectSpawner>> tags = null)
 		{
-			// These three draws, in this fixed order, feed the appearance seed. Changing their
-			// count or order changes every crew member's look and shifts any later draws from the
-			// same rand.
+			// These three draws, in this fixed order, feed the appearance seed where the rules set no
+			// index. Changing their count or order changes every crew member's look and shifts any
+			// later draws from the same rand.
 			uint bits = rand.UInt32();
 			uint bits2 = rand.UInt32();
 			uint bits3 = rand.UInt32();
-			uint hash = CrewSoul.CreateAppearanceSeed(bits, bits2, bits3);
+			uint hash = CrewSoul.CreateAppearanceSeed((uint?)BodyTypeIndex ?? bits, (uint?)SkinColorIndex ?? bits2, (uint?)HairColorIndex ?? bits3);
 			// With no Allegiance set, -1 is passed.
 			CrewSoul crewSoul = new CrewSoul(Name, hash, 0, Allegiance.GetValueOrDefault(-1));
 			SpaceCrew spaceCrew = new SpaceCrew(crewSoul, loc, rot, id);

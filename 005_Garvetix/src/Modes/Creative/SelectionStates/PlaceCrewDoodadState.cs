@@ -108,7 +108,7 @@ internal class PlaceCrewDoodadState : BaseSelectionState {
 				var uid1 = game.Sim.Rand.UInt32();
 				var uid2 = game.Sim.Rand.UInt32();
 				var uid3 = game.Sim.Rand.UInt32();
-				var uid = CrewSoul.CreateAppearanceSeed(uid1, uid2, uid3);
+				var uid = CrewSoul.CreateAppearanceSeed((uint?)rules.BodyTypeIndex ?? uid1, (uint?)rules.SkinColorIndex ?? uid2, (uint?)rules.HairColorIndex ?? uid3);
 				// Role 0, as the crew doodads give their creatures.
 				return new CrewSoul(rules.Name, uid, 0, Allegiance);
 			}
