@@ -264,4 +264,32 @@ public class SimulationTests
             }
         });
     }
+
+    [Fact]
+    public void AreaDamage_OnTheRimOfALargeShield_DamagesTheShield()
+    {
+        // An explosion of radius 2 on the rim of a half-circle shield of radius 10, whose centre
+        // lies beyond the explosion's reach, drains the shield's ammo.
+        using var boot = BootedGame.Start();
+        var path = Path.Combine(Path.GetDirectoryName(ThisFile())!, "Data", "simulation.rules");
+        var text = File.ReadAllText(path).Replace("Components { }",
+            "Components { Ammo { Type = AmmoStorage; AmmoType = \"ammo\"; MaxAmmo = 1000; StartingAmmo = 1000 }; Shield { Type = ArcShield; Radius = 10; Arc = 3.14; DrainAmmoFrom = \"Ammo\" } }");
+        using var state = SerialState.BeginOperation();
+        state.SetCustomObject(new Dictionary<ID<ShipRules>, ShipRules>());
+        var shipRules = App.ObjectTextSerializer.ReadFromPath<ShipRules>(new OTFile(new StringReader(text), new Halfling.IO.AbsolutePath(path)), "Ship");
+        using var sim = new SimRoot(null, null, null, null, seed: 1, isLockstep: true);
+        var hullRules = shipRules.PartsByID[new ID<PartRules>("test.hull")];
+        var shielded = BuildShip(shipRules, "Shielded", 0, new Vector2(0, 0), (hullRules, new IntVector2(0, 0)));
+        var shooter = BuildShip(shipRules, "Shooter", 1, new Vector2(0, -300), (hullRules, new IntVector2(0, 0)));
+        sim.Ships.Add(shielded);
+        sim.Ships.Add(shooter);
+        Step(sim, 2, () => false);
+        var shield = Garvetix.Ships.Parts.Defenses.ArcShield.GetAllOnShip(shielded).Single();
+        var sector = shield.WorldSector;
+        var rim = sector.Circle.FindPointAtDirection(sector.Arc.NearEdge + (float)sector.Arc.Width / 2);
+        var hit = Garvetix.Simulation.HitEffects.HitEffectParams.Alloc(sim, rim);
+        hit.SourceShip = shooter;
+        new Garvetix.Simulation.HitEffects.AreaDamageEffectRules { Damage = 100, Radius = 2 }.DoEffect(hit);
+        Assert.True(shield.AmmoStorage!.Ammo < 1000, "The shield lost no ammo.");
+    }
 }

@@ -170,11 +170,12 @@ namespace Garvetix.Simulation.HitEffects
 					return false;
 				if (!Filter.ValidateHitShip(shield.Ship, sourceShip, targetShip))
 					return false;
-				// Both the circle test and the centre-distance test must pass, so only shields
-				// whose centre lies within the radius are collected.
+				// Both the circle test and the sector-distance test must pass, so a shield is collected
+				// when any of its sector, such as its rim, lies within the radius, wherever its centre
+				// lies.
 				if (!new Circle(worldLoc, radius).Intersects(shield.WorldSector.Circle))
 					return false;
-				float distSq = shield.WorldSector.Circle.Center.DistanceSquaredTo(worldLoc);
+				float distSq = shield.WorldSector.DistanceSquaredTo(worldLoc);
 				float radiusSq = radius.Squared();
 				if (distSq > radiusSq)
 					return false;
