@@ -420,7 +420,8 @@ namespace Garvetix.Modes.Pvp
 				case ShipAssignMode.Host:
 					return fromPlayer.IsHostPlayer;
 				case ShipAssignMode.Team:
-					return fromPlayer.Team == forPlayer.Team;
+					return fromPlayer == forPlayer || (fromPlayer.IsHostPlayer && forPlayer.IsAIPlayer && GetTeamCount() == 0) ||
+						(fromPlayer.Team == forPlayer.Team && GetTeamCount() > 0);
 				case ShipAssignMode.All:
 					return true;
 				default:
