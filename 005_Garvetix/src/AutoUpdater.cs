@@ -12,6 +12,7 @@ static class AutoUpdater
     public static bool HasNewVersion { get; private set; }
     public static bool ErrorCheckingNewVersion { get; private set; }
     public static DateTime? NextUpdateAt { get; private set; }
+    private static string? _errorMessage;
 
     public static async Task<bool> CheckForNewVersion(string versionFileUrl, bool showNoUpdateMessage)
     {
@@ -47,8 +48,10 @@ static class AutoUpdater
         }
         else if (showNoUpdateMessage)
         {
-            await Halfling.Gui.Dialogs.OneButtonDialog.Show(
-                Localization.Strings.GetText("VersionCheck/NoUpdateMsg"));
+            // A version file that could not be read is an error, not the news that there is no update.
+            await Halfling.Gui.Dialogs.OneButtonDialog.Show(ErrorCheckingNewVersion
+                ? Localization.Strings.FormatText("VersionCheck/ErrorFmt", _errorMessage)
+                : Localization.Strings.GetText("VersionCheck/NoUpdateMsg"));
         }
 
         return HasNewVersion;
@@ -60,6 +63,7 @@ static class AutoUpdater
         string? releaseNotesUrl;
         string? downloadUrl;
         DateTime? nextUpdateAt = null;
+        ErrorCheckingNewVersion = false;
         try
         {
             using var stream = await Halfling.Util.DownloadFileAsync(versionFileUrl);
@@ -72,12 +76,13 @@ static class AutoUpdater
                 nextUpdateAt = DateTime.Parse(timeStr, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
             }
         }
-        catch
+        catch (Exception e)
         {
             latestVersion = null;
             releaseNotesUrl = null;
             downloadUrl = null;
             ErrorCheckingNewVersion = true;
+            _errorMessage = e.Message;
         }
 
         return (latestVersion, releaseNotesUrl, downloadUrl, nextUpdateAt);

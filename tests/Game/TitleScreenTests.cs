@@ -77,6 +77,30 @@ public class TitleScreenTests : IDisposable
     }
 
     [Fact]
+    public void Settings_CheckForUpdate_ShowsAnUnreadableVersionFileAsAnError_AndTheCurrentOneAsNoUpdate()
+    {
+        var title = Boot();
+        string versionFile = null;
+        _services = new LocalServices(path => path == "/version.txt" ? versionFile : null);
+        Click(title, "TitleScreen/Settings");
+        var dialog = Assert.IsType<SettingsDialog>(App.Director.PeekState());
+        Click(dialog, "Settings/Misc/TabName");
+        // First the services answer no version file, then the version of this build.
+        foreach (var (file, shown) in new (string, string)[]
+        {
+            (null, Strings.FormatText("VersionCheck/ErrorFmt", "")),
+            ("0.15.18\nhttp://127.0.0.1/notes\nhttp://127.0.0.1/{0}.zip\n", Strings.GetText("VersionCheck/NoUpdateMsg")),
+        })
+        {
+            versionFile = file;
+            Click(dialog, "Settings/Misc/CheckForUpdate");
+            var message = RunFramesUntilTop<OneButtonDialog>();
+            Assert.Contains(message.RootWidget.GetChainedWidgets(true).OfType<Label>(), l => l.Text.StartsWith(shown));
+            Click(message.Button);
+        }
+    }
+
+    [Fact]
     public void Mods_ListsTheLocalMods_AndTheEnabledOnesOverrideAppliesAfterTheRestart()
     {
         var title = Boot();
