@@ -551,6 +551,14 @@ namespace Garvetix.Gui
 							ZipFile.ExtractToDirectory(sourceFile, destFolder);
 						});
 					}
+					catch
+					{
+						// A folder partly extracted before the archive failed (a corrupt zip, a
+						// full disk) is deleted again; the error is shown by the catch below.
+						if (Directory.Exists(destFolder))
+							Directory.Delete(destFolder, true);
+						throw;
+					}
 					finally
 					{
 						App.Director.PopState(zbd);
