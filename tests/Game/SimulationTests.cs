@@ -68,12 +68,7 @@ public class SimulationTests
         {
             // A starter ship's turret with no target of its own aims at the ship its ship is told
             // to attack; once that ship is taken out of the sim, the turret has no ship target.
-            using var library = new ShipLibrary(ShipLibrary.BuiltIn);
-            var file = library.Single(s => s.ShipName == "Starter").FilePath;
-            var ships = new[] { 0, 1 }.Select(player => new ShipFile(file).LoadFullShip(player, initializeCrew: true)).ToArray();
-            ships[1].WorldCenter = new Vector2(20, 0);
-            foreach (var ship in ships)
-                sim.Ships.Add(ship);
+            var ships = AddStarterShips(sim);
             var turret = ships[0].Parts.SelectMany(p => p.Components.OfType<Weapon>()).Single();
             ships[0].Commands.EnqueueCommand(new AttackCommand(ships[0], sim.AllocLocalCommandID(), ships[1]));
             Assert.Same(ships[1], turret.GetShipTarget(checkRange: true, checkProhibited: true));
@@ -117,12 +112,7 @@ public class SimulationTests
             // readied as a game readies its ships: their turrets fire the shipped bullet at each
             // other until parts lose health, while the first flies toward a point ahead of it on
             // its thruster.
-            using var library = new ShipLibrary(ShipLibrary.BuiltIn);
-            var file = library.Single(s => s.ShipName == "Starter").FilePath;
-            var ships = new[] { 0, 1 }.Select(player => new ShipFile(file).LoadFullShip(player, initializeCrew: true)).ToArray();
-            ships[1].WorldCenter = new Vector2(20, 0);
-            foreach (var ship in ships)
-                sim.Ships.Add(ship);
+            var ships = AddStarterShips(sim);
             int[] healthBefore = ships.Select(s => s.Parts.Sum(p => p.Health)).ToArray();
             var start = ships[0].DetWorldCenter;
             ships[0].Commands.EnqueueCommand(new MoveCommand(ships[0], sim.AllocLocalCommandID(), start + new Vector2(0, -30)));
@@ -233,6 +223,17 @@ public class SimulationTests
     }
 
     private static string ThisFile([CallerFilePath] string path = "") => path;
+
+    private static Ship[] AddStarterShips(SimRoot sim)
+    {
+        using var library = new ShipLibrary(ShipLibrary.BuiltIn);
+        var file = library.Single(s => s.ShipName == "Starter").FilePath;
+        var ships = new[] { 0, 1 }.Select(player => new ShipFile(file).LoadFullShip(player, initializeCrew: true)).ToArray();
+        ships[1].WorldCenter = new Vector2(20, 0);
+        foreach (var ship in ships)
+            sim.Ships.Add(ship);
+        return ships;
+    }
 
     [Fact]
     public void CrewDoodad_TakesTheLookItsRulesSet()
